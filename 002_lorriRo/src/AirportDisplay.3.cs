@@ -1,0 +1,365 @@
+using lorriRo;
+using lorriRo.Data;
+using lorriRo.NavDB;
+using lorriRo.Utilities;
+using lorriRo.Weather;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+
+internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportView
+{
+    public static bool MatchesFilter(GeoSearchable geoObject)
+    {
+        // Only airport results are filtered; every other object type passes.
+        if (geoObject.ObjectType != StringTable.Lookup(6220))
+            return true;
+        lorriRo.Airport.Header airportHeader = Find.AirportByCode(geoObject.ObjectCode);
+        // Unresolved airport codes are kept rather than hidden.
+        if (!airportHeader.IsValid)
+            return true;
+        AircraftProfile profile = AircraftProfile.Current;
+        AirportCriteria criteria = default(AirportCriteria);
+        AirportCriteria.GetOrCreate(ref airportHeader, ref criteria);
+        // Filters apply only in filtered-airport mode; otherwise only the final check against the
+        // profile decides.
+        if (Find.Filter.ResultsType == Find.ResultsType.FilteredAirports)
+        {
+            if (Find.Filter.FilterAirportsByLightedRunway && !airportHeader.IsLighted)
+                return false;
+            if (Find.Filter.FilterAirportsByRunwayLengthType)
+            {
+                if (profile.MinRunwayLength > criteria.ApproachAltitude)
+                    return false;
+                if (!HasUsableRunway(criteria, profile))
+                    return false;
+            }
+            if (Find.Filter.FilterAirportsByFuel && !CanRefuel(criteria, profile))
+                return false;
+            // The plates filter ignores the aircraft profile.
+            return !Find.Filter.FilterAirportsByHasPlates || criteria.HasApproachPlates; // Regardless of Airplane Profile
+        }
+        return profile.AllowRunways_Water || !criteria.HasServices || criteria.HasHardSurface || criteria.HasFuelAvailable || criteria.HasLandingFee;
+    }
+
+    protected static bool CanRefuel(AirportCriteria criteria, AircraftProfile profile) => profile.FuelType switch
+    {
+        AircraftProfile.FuelTypeOption.INA => criteria.HasAvionics,
+        AircraftProfile.FuelTypeOption.JetA => criteria.HasCustoms,
+        _ => criteria.IsMilitary
+    };
+
+    private static bool HasUsableRunway(AirportCriteria a, AircraftProfile b)
+    {
+        if (b.AllowRunways_Hard && a.HasHardSurface)
+            return true;
+        if (b.AllowRunways_Soft && a.HasFuelAvailable)
+            return true;
+        if (b.AllowRunways_Frozen && a.HasLandingFee)
+            return true;
+        if (b.AllowRunways_Water && a.HasServices)
+            return true;
+        return false;
+    }
+
+    public GeoSearchable.ResultsList SearchResults
+    {
+        get { return searchResults; }
+        set { searchResults = value; }
+    }
+
+    public GeoSearchable SelectedResult
+    {
+        get
+        {
+            // With several results, the selection is whichever marker is active, or null when none
+            // is.
+            if (SearchResults == null || SearchResults.Count == 0)
+                return null;
+            if (SearchResults.Count == 1)
+                return SearchResults[0];
+            AirportMarker marker = AirportMarker.ActiveMarker;
+            return marker != null ? marker.Target : null;
+        }
+    }
+
+    internal void RefreshView(Coordinate location, int zLevel)
+    {
+        Coordinate b = AppState.StateStore.CurrentLocation;
+        Distance c = Geo.FindDistance(b, location, false);
+        bool flag = IsOnScreen(b);
+        bool flag2 = IsOnScreen(location);
+        // After a reset, the map only pans so the location sits at the label point, at the current
+        // scale.
+        if (isReset)
+        {
+            isReset = false;
+            Rectangle bounds;
+            PanAndZoom(GetLabelPosition(location, location, out bounds), location, 1.0, AviationMap.Instance.Scale);
+            return;
+        }
+        // The view is recentred when state is dirty and the target is over 3 NM away, or when
+        // neither point is visible and the map is zoomed out beyond twice zLevel.
+        if ((isDirty && c.InNauticalMiles > 3.0) || (!flag && !flag2 && AviationMap.Instance.Scale > zLevel * 2))
+        {
+            Coordinate center = SearchCenter;
+            if (center.IsValid)
+            {
+                b = center;
+                flag = IsOnScreen(b);
+            }
+            else
+            {
+                b = location;
+                flag = flag2;
+                // Without a search centre, the start is shifted by 8192 base units along the axis
+                // the panel lies on.
+                if (Constants.IsPortraitMode)
+                    b.Latitude = Coordinate1.FromBaseUnits(b.Latitude.BaseUnits + 8192);
+                else
+                    b.Longitude = Coordinate1.FromBaseUnits(b.Longitude.BaseUnits + 8192);
+            }
+        }
+        else
+        {
+            isActive = true;
+        }
+        // The redraw never zooms out past zLevel.
+        int val = Math.Min(AviationMap.Instance.Scale, zLevel);
+        // When neither point is visible and the view is not paused, no redraw is scheduled and the
+        // closing flag is cleared.
+        if (!isPaused && !flag && !flag2)
+        {
+            isClosing = false;
+            return;
+        }
+        isPaused = false;
+        ScheduleRedraw(b, location, val);
+    }
+
+    internal void ScheduleRedraw(Coordinate start, Coordinate location, int zoomLevel)
+    {
+        DeferredDraw draw = new DeferredDraw();
+        draw.owner = this;
+        draw.FirstCoordinate = start;
+        draw.SecondCoordinate = location;
+        draw.segmentIndex = zoomLevel;
+        // A pending close consumes this request and drops the draw.
+        if (isClosing)
+        {
+            isClosing = false;
+            return;
+        }
+        Platform.Instance.ExecuteOnNextTick(new Action(draw.ApplySegment));
+    }
+
+    private bool IsOnScreen(Coordinate location)
+    {
+        int x, y;
+        AviationMap.Instance.Projection.CoordToScreenXY(location, out x, out y);
+        // A point inside the outer margins (80 left, 40 top, 40 right, 80 bottom) counts as on
+        // screen here. Otherwise it counts only inside the form's rectangle plus 7 pixels.
+        if (x < 80 || y < 40 || x > Constants.Width - 40 || y > Constants.Height - 80)
+            return true;
+        return x < formWidth + 7 && y < formHeight + 7;
+    }
+
+    private void DrawPath(Coordinate location, Coordinate thisPage, int zoomLevel)
+    {
+        Rectangle rectangle;
+        Point labelPoint = GetLabelPosition(location, thisPage, out rectangle);
+        // This records the next render count for the settings to compare against.
+        AppServices.AppSettings.RedrawRenderCount = AviationMap.Instance.CurrentMap.RenderCount + 1;
+        FitToBounds(location, thisPage, rectangle, labelPoint, zoomLevel, isActive);
+    }
+
+    private Point GetLabelPosition(Coordinate location, Coordinate closestObject, out Rectangle screen)
+    {
+        int left = Constants.IsPortraitMode ? 0 : Width;
+        int top = Constants.IsPortraitMode ? Height : 0;
+        if (EFIS.Instance.IsActive)
+        {
+            Rectangle viewport = EFIS.Instance.ViewportBounds;
+            if (Constants.IsPortraitMode)
+                top = viewport.Bottom;
+            else
+                left = viewport.Right;
+        }
+        // The centre of the area covered by the form or the EFIS viewport is half its width in
+        // landscape, or half its height in portrait.
+        int centerX = left >> 1;
+        int centerY = top >> 1;
+        // The fit rectangle is the free screen area beside the panel, inset by 50 pixels on each
+        // side.
+        int width = Constants.Width - left - 100;
+        int height = Constants.Height - top - 100;
+        left += 50;
+        top += 50;
+        if (Constants.IsPortraitMode)
+            centerY -= 50;
+        else if (location.Longitude.BaseUnits == closestObject.Longitude.BaseUnits)
+            centerX -= 20;
+        screen = new Rectangle(left, top, width, height);
+        Angle angle = Angle.Zero;
+        Point offset = MathUtil.Rotate(centerX, centerY, angle);
+        return new Point((Constants.Width >> 1) + offset.X, (Constants.Height >> 1) + offset.Y);
+    }
+
+    public static void FitToBounds(Coordinate thisPage, Coordinate location, Rectangle plateBounds, Point popupPoint, int zoomLevel, bool fitToPlate)
+    {
+        // The span is twice the straight-line separation in base units, measured from absolute
+        // lat/long differences, so argument order does not change it.
+        Coordinate b = Coordinate.FromBaseUnits(Math.Abs(location.Latitude.BaseUnits - thisPage.Latitude.BaseUnits), Math.Abs(location.Longitude.BaseUnits - thisPage.Longitude.BaseUnits));
+        double val2 = 2.0 * Math.Sqrt((double)b.Latitude.BaseUnits * (double)b.Latitude.BaseUnits + (double)b.Longitude.BaseUnits * (double)b.Longitude.BaseUnits);
+        AviationMap map = AviationMap.Instance;
+        Distance distance = AppState.AircraftStatus.Location.FindDistance(location);
+        int num = (int)distance.InNauticalMiles;
+        int zoomIndex;
+        // Aircraft-to-target distance picks the minimum zoom index: 17 under 100 NM, 18 under 250,
+        // 20 over 700, otherwise 19.
+        if (num < 100)
+            zoomIndex = 17;
+        else if (num < 250)
+            zoomIndex = 18;
+        else if (num > 700)
+            zoomIndex = 20;
+        else
+            zoomIndex = 19;
+        zoomLevel = Math.Min(zoomLevel, AviationMap.ScalesPerZoomLevel[zoomIndex]);
+        Coordinate coordinate = map.Projection.ScreenXYToCoord(plateBounds.X, plateBounds.Y);
+        Coordinate coordinate2 = map.Projection.ScreenXYToCoord(plateBounds.Right, plateBounds.Bottom);
+        Coordinate coordinate3 = Coordinate.FromBaseUnits(coordinate2.Latitude.BaseUnits - coordinate.Latitude.BaseUnits, coordinate2.Longitude.BaseUnits - coordinate.Longitude.BaseUnits);
+        double num4 = Math.Sqrt((double)coordinate3.Latitude.BaseUnits * (double)coordinate3.Latitude.BaseUnits + (double)coordinate3.Longitude.BaseUnits * (double)coordinate3.Longitude.BaseUnits);
+        // This is the ratio of the wanted span to the span the fit rectangle covers at the current
+        // scale. For example, a span of 20000 against 40000 gives 0.5, and 2.5 times that is 1.25.
+        double num5 = val2 / num4;
+        // The floor keeps two nearly identical points from driving the multiplier, and so the
+        // scale, towards zero.
+        if (num5 < 0.01)
+        {
+            num5 = 0.01;
+        }
+        double num6 = 2.5 * num5;
+        int num7 = (int)(map.Scale * num6);
+        int num8 = 0;
+        // When the new scale falls below the distance-based minimum, or above the largest scale in
+        // ScalesPerZoomLevel, the multiplier is rescaled to match. num8 then records the clamped
+        // scale to use directly.
+        if (num7 < zoomLevel)
+        {
+            num6 *= (double)zoomLevel / (double)num7;
+            num8 = zoomLevel;
+        }
+        else
+        {
+            int num9 = AviationMap.ScalesPerZoomLevel[AviationMap.ScalesPerZoomLevel.Length - 1];
+            if (num7 > num9)
+            {
+                num6 *= (double)num9 / (double)num7;
+                num8 = num9;
+            }
+        }
+        // With fitToPlate false, the map keeps its current scale and only pans.
+        if (!fitToPlate)
+        {
+            num8 = 0;
+            num6 = 1.0;
+        }
+        else if (val2 > 42000.0 && AviationMap.Instance.MapModeType >= MapModeEnum.Arc_360 && (num6 < 1.3 && num6 > 0.42))
+        {
+            num6 = 1.0;
+        }
+        if (num8 != 0)
+        {
+            num7 = num8;
+        }
+        else
+        {
+            num7 = (int)(map.Scale * num6);
+            if (num6 != 1.0)
+            {
+                double ratio = num6;
+                bool flag = num6 < 1.0;
+                int direction = flag ? -1 : 1;
+                int num12 = map.Scale;
+                // The loop steps the scale through StepScale for at most 12 tries. It accepts the
+                // first scale whose ratio to the target lies strictly between 0.6 and 1.69. If
+                // none qualifies, num7 keeps the raw product.
+                for (int attempt = 0; attempt < 12; attempt++)
+                {
+                    double step = flag ? ratio : (1.0 / ratio);
+                    num12 = AppState.MapEventRouter.StepScale(flag, direction, num12, step);
+                    ratio = (double)num7 / (double)num12;
+                    if (ratio > 0.6 && ratio < 1.69)
+                    {
+                        num7 = num12;
+                        break;
+                    }
+                }
+            }
+        }
+        PanAndZoom(popupPoint, thisPage, num6, num7);
+    }
+
+    private static void PanAndZoom(Point popupPoint, Coordinate location, double scaleMultiplier, int scale)
+    {
+        AviationMap instance = AviationMap.Instance;
+        Coordinate centerLocation = instance.CenterLocation;
+        Coordinate coordinate = instance.Projection.ScreenXYToCoord(popupPoint.X, popupPoint.Y);
+        // The offset from the popup point to the map centre is scaled by the multiplier and added
+        // to the location, so the location lands under the popup point after the zoom. With a
+        // multiplier of 1.0 this is a pure pan.
+        Coordinate coordinate2 = Coordinate.FromBaseUnits(centerLocation.Latitude.BaseUnits - coordinate.Latitude.BaseUnits, centerLocation.Longitude.BaseUnits - coordinate.Longitude.BaseUnits);
+        coordinate2.Latitude = Coordinate1.FromBaseUnits((long)(scaleMultiplier * (double)coordinate2.Latitude.BaseUnits));
+        coordinate2.Longitude = Coordinate1.FromBaseUnits((long)(scaleMultiplier * (double)coordinate2.Longitude.BaseUnits));
+        Coordinate coordinate3 = location + coordinate2;
+        // Tracking is switched off before the centre is set, so the new centre is not replaced by
+        // the aircraft position.
+        instance.SetScale(scale);
+        instance.TrackingAirplane = false;
+        instance.CenterLocation = coordinate3;
+    }
+
+    private void ToggleFilterFlag(Coordinate location, Point point, int flag)
+    {
+        bool isSet = Find.Filter.GetFlag(flag);
+        Find.Filter.SetFlag(flag, !isSet);
+        ScheduleRefresh();
+    }
+
+    static AirportDisplay()
+    {
+        res = new iColor(iColors.Black, iColors.Gray_Light);
+        coordinateCache = new Dictionary<int, Coordinate>();
+        // The cache starts disabled with a limit of 300 entries.
+        cacheLimit = 300;
+        cacheEnabled = false;
+        resultTypeLabels = new string[] { StringTable.Lookup(159693), StringTable.Lookup(159706), StringTable.Lookup(159279), StringTable.Lookup(173865), StringTable.Lookup(84629), StringTable.Lookup(163474), StringTable.Lookup(159234) };
+        metarCache = new Dictionary<ulong, Metar>();
+        airportDataSet = RangeMarker.LinePen;
+        highlightStyle = RangeMarker.HaloPen;
+        RouteRenderer = new RangeMarker(true);
+        // The handler stays attached for the life of the process, since the static constructor
+        // runs once.
+        AppState.Map.ImageManager.FinalDraw += new Action<ImageLayerManager>(OnFinalDraw);
+    }
+
+    private static void OnFinalDraw(ImageLayerManager v)
+    {
+        AirportDisplay instance = Instance;
+        if (instance != null)
+        {
+            AviationMap instance2 = AviationMap.Instance;
+            // Drawing is skipped during a pinch gesture.
+            if (instance2.IsPinchInProgress)
+            {
+                return;
+            }
+            // Range scaling is taken at the active marker if there is one, otherwise at the search
+            // centre.
+            Coordinate c = (AirportMarker.ActiveMarker != null) ? AirportMarker.ActiveMarker.Target.ObjectLocation : Instance.SearchCenter;
+            RangeMarker.ScaleDistance = instance2.ApproxDistancePerPixelX(c);
+            Instance.RenderAirportLayer(v);
+        }
+    }
+}

@@ -1,0 +1,1285 @@
+internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable, Container2, FieldNotifier
+{
+    public readonly object SyncRoot = new object();
+    internal FieldNotifier parentHost = null;
+    private FormBase ownerForm = null;
+    private System.Collections.Generic.List<ControlBase> items = new System.Collections.Generic.List<ControlBase>();
+    private ThemeBrush backgroundBrush = null;
+    public ThemedPen BorderPen = DefaultPen;
+    public static bool RenderBlocked = false;
+    private bool inputBlocked = false;
+    private lorriRo.Time clickWindowEnd = default(lorriRo.Time);
+    private bool multiTouchActive = false;
+    private System.Drawing.Point lastInputPoint;
+    public bool IsLocked = false;
+    public bool IsDragLocked = false;
+    public bool HasExactHitTest = false;
+    public static ThemedPen DefaultPen = new ThemedPen(new lorriRo.iColor(lorriRo.iColors.Black, lorriRo.iColors.Gray_Lighter3), 2f);
+    public bool KeepSize = false;
+    private lorriRo.Time nextRenderTime = default(lorriRo.Time);
+    private int renderCount = 0;
+    public static ItemCanvas LastRenderedCanvas = null;
+    private static System.Drawing.Bitmap tooltipBackup = null;
+    private static System.Drawing.Point tooltipBackupLocation = default(System.Drawing.Point);
+    private bool hasTooltipBackup = false;
+    private static System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap> tooltipBuffers = new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>();
+    internal ControlBase activeItem = null;
+    private System.Drawing.Bitmap backBuffer = null;
+    internal static FormBase sharedOwnerForm = null;
+    private static System.Drawing.Bitmap sharedBufferA = null;
+    private static System.Drawing.Bitmap sharedBufferB = null;
+    private int renderRequestCount = 0;
+    private bool isRenderPending = false;
+    private bool touchActive = false;
+    private bool isDragging = false;
+    public bool IsDragging
+    {
+        get
+        {
+            return isDragging;
+        }
+
+        private set
+        {
+            isDragging = value;
+        }
+    }
+
+    public int ItemCount
+    {
+        get
+        {
+            return items.Count;
+        }
+    }
+
+    public System.Collections.Generic.List<ControlBase> Items
+    {
+        get
+        {
+            return items;
+        }
+    }
+
+    public System.Drawing.Bitmap BackBufferImage
+    {
+        get
+        {
+            return backBuffer;
+        }
+    }
+
+    public event System.Action ReturnPressed;
+    public event System.Action<ItemCanvas, System.Drawing.Point> ItemPressed;
+    public event System.Action<ItemCanvas, System.Drawing.Point> ItemReleased;
+    public event System.Action<ItemCanvas, System.Drawing.Point> ItemDragged;
+    public ItemCanvas(lorriRo.IForm a)
+    {
+        Attach(a);
+    }
+
+    public void Attach(lorriRo.IForm a)
+    {
+        if (ownerForm != a)
+        {
+            parentHost = a as FieldNotifier;
+            ownerForm = a as FormBase;
+            ResetClickWindow();
+            HookInputEvents();
+        }
+    }
+
+    public override string ToString()
+    {
+        return string.Concat(StringTable.Lookup(118083), ownerForm, StringTable.Lookup(36248));
+    }
+
+    private void ResetClickWindow()
+    {
+        clickWindowEnd = lorriRo.Time.MinimumValue;
+    }
+
+    /// <summary>
+    /// Despite its name, this returns true when input must be ignored. That happens when input is
+    /// blocked, the canvas is disabled, or a different form is set as the active form in the app
+    /// settings and the owner's aafx flag is unset.
+    /// </summary>
+    public bool IsInteractive
+    {
+        get
+        {
+            if (inputBlocked == true || Enabled == false)
+            {
+                return true;
+            }
+
+            if (ownerForm.aafx == false)
+            {
+                lorriRo.IForm a = AppServices.AppSettings.ztu;
+                if (a != null && ownerForm != a)
+                {
+                    return true;
+                }
+            }
+
+            return IsBlockedByDefault;
+        }
+    }
+
+    /// <summary>
+    /// Opens a 250 ms window, measured in application time, during which BeginInput ignores
+    /// presses.
+    /// </summary>
+    public void ArmClickWindow()
+    {
+        clickWindowEnd = lorriRo.Time.FromMilliseconds(lorriRo.Time.ApplicationTime.Milliseconds + 250);
+    }
+
+    public ControlBase TopItem
+    {
+        get
+        {
+            if (items.Count == 0)
+            {
+                return null;
+            }
+
+            return items[items.Count - 1];
+        }
+    }
+
+    /// <summary>
+    /// Adding an item that is already present does nothing; it is not added twice and its zwy is
+    /// not set again. New items go on top and are hit-tested first.
+    /// </summary>
+    public T AddChild2<T>(T a) where T : ControlBase
+    {
+        if (!items.Contains(a))
+        {
+            a.zwy = this;
+            items.Add(a);
+        }
+
+        return a;
+    }
+
+    /// <summary>
+    /// zwy is cleared only when it still points at this canvas, so an item that has already moved
+    /// to another container keeps its link.
+    /// </summary>
+    public void RemoveChild(ControlBase a)
+    {
+        if (items.Contains(a))
+        {
+            if (a.zwy == this)
+            {
+                a.zwy = null;
+            }
+
+            items.Remove(a);
+        }
+    }
+
+    /// <summary>
+    /// The list is walked from the end so that RemoveAt does not shift the indexes still to be
+    /// visited.
+    /// </summary>
+    public void ClearChildren()
+    {
+        for (int i = items.Count - 1; i >= 0; i--)
+        {
+            var a = items[i];
+            items.RemoveAt(i);
+            var b = a.zwy;
+            if (b == this)
+            {
+                a.zwy = null;
+            }
+        }
+    }
+
+    private bool IsClickWindowActive
+    {
+        get
+        {
+            return lorriRo.Time.ApplicationTime < clickWindowEnd;
+        }
+    }
+
+    /// <summary>
+    /// Presses that arrive inside the click window are dropped before any state changes. Exceptions
+    /// are logged through the rate-limited warning and are not rethrown, so a failing handler
+    /// cannot break the input pipeline.
+    /// </summary>
+    private void BeginInput(int a, int b)
+    {
+        try
+        {
+            if (IsClickWindowActive)
+            {
+                return;
+            }
+
+            lastInputPoint = new System.Drawing.Point(a, b);
+            {
+                var e = ItemPressed;
+                if (e != null)
+                {
+                    e(this, new System.Drawing.Point(a, b));
+                }
+            }
+
+            UpdateActiveItem(a, b, true);
+            var c = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
+            ownerForm.__n66572d33243b02085518d377(c);
+        }
+        catch (System.Exception d)
+        {
+            lorriRo.Log.WarnLimited(StringTable.Lookup(118094), this, d);
+        }
+    }
+
+    /// <summary>
+    /// Hit-tests the point and makes the found item active. When the third argument is false, an
+    /// item with iee unset is not taken over. If nothing is taken over, the previous active item
+    /// stays; if there was none, the canvas enters dragging mode, so moves are forwarded with no
+    /// item.
+    /// </summary>
+    private void UpdateActiveItem(int a, int b, bool c)
+    {
+        var d = activeItem;
+        activeItem = FindItemAt(a, b);
+        var e = activeItem;
+        if (e == null || (c == false && e.iee == false))
+        {
+            activeItem = d;
+            if (d == null)
+            {
+                IsDragging = true;
+            }
+
+            return;
+        }
+
+        // The item that loses the press is told first through iin and then iif, before the new
+        // item gets iie.
+        if (d != null && e != d)
+        {
+            d.iin();
+            d.iif(a, b);
+        }
+
+        e.iie(a, b);
+        // While the canvas is locked, only the pressed item is redrawn; otherwise the whole canvas
+        // is rendered.
+        if (IsLocked == true)
+        {
+            DrawItems(new ControlBase[] { e });
+        }
+        else
+        {
+            RequestRender(StringTable.Lookup(118204));
+        }
+    }
+
+    /// <summary>
+    /// Clears the multi-touch state, releases the active item and ends dragging before the disposed
+    /// or hidden check. This makes sure a release always resets the input state even if nothing can
+    /// be drawn.
+    /// </summary>
+    private void EndInput(int a, int b)
+    {
+        try
+        {
+            multiTouchActive = false;
+            lastInputPoint = new System.Drawing.Point(a, b);
+            {
+                var f = ItemReleased;
+                if (f != null)
+                {
+                    f(this, new System.Drawing.Point(a, b));
+                }
+            }
+
+            var c = activeItem;
+            if (activeItem != null)
+            {
+                activeItem.iif(a, b);
+                activeItem = null;
+            }
+
+            IsDragging = false;
+            if (IsDisposed == true || Visible == false)
+            {
+                return;
+            }
+
+            lorriRo.Forms.iMouseEventArgs d;
+            d = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
+            ownerForm.__n80a294835fa1d2634c1ff310(d);
+            // The partial redraw for a one-character keypad key also redraws the current entry
+            // field, but only when there is no selection; its panel is then told to refresh.
+            if (IsLocked == true && c != null)
+            {
+                if (c is NumericKeypad.KeyButton && c.zwz.Length == 1)
+                {
+                    var e = (ownerForm.mor != null ? ownerForm.mor.CurrentEntry : null);
+                    if (e != null && !ownerForm.mor.HasSelection)
+                    {
+                        DrawItems(new ControlBase[] { c, e });
+                        var f = e.zwy as ContentPanel2;
+                        if (f != null)
+                        {
+                            f.iyt(StringTable.Lookup(118162));
+                        }
+                    }
+                    else
+                    {
+                        DrawItems(new ControlBase[] { c });
+                    }
+                }
+                else
+                {
+                    RequestRender(StringTable.Lookup(118172));
+                    if (ownerForm.aafy != null)
+                    {
+                        ownerForm.aafy.iyt(StringTable.Lookup(118172));
+                    }
+                }
+            }
+            else
+            {
+                RequestRender(StringTable.Lookup(116256));
+                if (ownerForm.aafy != null)
+                {
+                    ownerForm.aafy.iyt(StringTable.Lookup(118172));
+                }
+            }
+        }
+        catch (System.Exception f)
+        {
+            lorriRo.Log.ErrorLimited(StringTable.Lookup(118258), this, f);
+        }
+    }
+
+    /// <summary>
+    /// Moves are ignored during multi-touch, and also when there is neither a drag nor an active
+    /// item.
+    /// </summary>
+    private void MoveInput(int a, int b)
+    {
+        if (multiTouchActive == true)
+        {
+            return;
+        }
+
+        try
+        {
+            if (IsDragging == false)
+            {
+                if (activeItem == null)
+                {
+                    return;
+                }
+            }
+
+            lastInputPoint = new System.Drawing.Point(a, b);
+            {
+                var d = ItemDragged;
+                if (d != null)
+                {
+                    d(this, new System.Drawing.Point(a, b));
+                }
+            }
+
+            // With drag lock on and an item whose ifd flag is set, the press stays on that item
+            // only while the pointer is still over it. Once the pointer leaves, the press may pass
+            // to the item now under it, but only to an item with iee set.
+            if (IsDragLocked == true && activeItem != null && activeItem.ifd == true)
+            {
+                var f = GetHitRectangle(a, b);
+                var e = activeItem.ContentBounds;
+                if (e.IntersectsWith(f) == true)
+                {
+                    activeItem.iim(a, b);
+                }
+                else
+                {
+                    UpdateActiveItem(a, b, false);
+                }
+            }
+            else
+            {
+                if (activeItem != null)
+                {
+                    activeItem.iim(a, b);
+                }
+            }
+
+            var g = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
+            ownerForm.__n2fa326703d749e088a65a5fb(g);
+        }
+        catch (System.Exception c)
+        {
+            lorriRo.Log.WarnLimited(StringTable.Lookup(118238), this, c);
+        }
+    }
+
+    /// <summary>
+    /// Items are searched from the top of the list down, so the item drawn last wins. Disabled
+    /// (ieb) or hidden items are skipped, along with their children.
+    /// </summary>
+    private ControlBase FindItemAt(int a, int b)
+    {
+        var c = GetHitRectangle(a, b);
+        for (int i = items.Count - 1; i >= 0; i--)
+        {
+            var e = items[i];
+            if (e.ieb == false || e.Visible == false)
+            {
+                continue;
+            }
+
+            e.idw = e.zxh;
+            var f = HitTest(e, c);
+            if (f != null)
+            {
+                return f;
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// Builds a square of side 2*margin+1 centred on the point; for a margin of 5, (100, 50) gives
+    /// a rectangle at (95, 45) sized 11x11. With exact hit testing the margin is 0, giving a 1x1
+    /// rectangle.
+    /// </summary>
+    private System.Drawing.Rectangle GetHitRectangle(int a, int b)
+    {
+        int c = (HasExactHitTest ? 0 : lorriRo.Constants.ClickMargin);
+        return new System.Drawing.Rectangle(a - c, b - c, 2 * c + 1, 2 * c + 1);
+    }
+
+    private ControlBase HitTest(ControlBase a, System.Drawing.Rectangle b)
+    {
+        // Items with ied set are hit-tested only with the centre pixel of the rectangle, never
+        // with the margin.
+        if (a.ied == true)
+        {
+            int c = b.X + (b.Width >> 1);
+            int d = b.Y + (b.Height >> 1);
+            var f = new System.Drawing.Rectangle(c, d, 1, 1);
+            b = f;
+        }
+
+        if (a.zxv != null)
+        {
+            if (a.zxv.Count > 0)
+            {
+                var e = a.ContentBounds;
+                if (e.IntersectsWith(b) == true)
+                {
+                    // The hit rectangle is moved into the child's frame by the parent's zxi
+                    // offset. Each child's idw is rebuilt from zxh plus the parent's idw before
+                    // recursing, so nesting adds up the offsets.
+                    var g = a.zxi;
+                    System.Drawing.Rectangle h;
+                    h = b;
+                    h.X -= g.Left;
+                    h.Y -= g.Top;
+                    for (int i = a.zxv.Count - 1; i >= 0; i--)
+                    {
+                        var j = a.zxv[i];
+                        j.idw = j.zxh;
+                        j.idw.X += a.idw.X;
+                        j.idw.Y += a.idw.Y;
+                        var k = HitTest(j, h);
+                        if (k != null)
+                        {
+                            return k;
+                        }
+                    }
+                }
+            }
+        }
+
+        // A parent is returned only when no child matched and the parent itself has
+        // RequiresRedraw, ieb and Visible set.
+        if (a.RequiresRedraw == true && a.ieb == true && a.Visible == true)
+        {
+            var e = a.ContentBounds;
+            if (e.IntersectsWith(b) == true)
+            {
+                return a;
+            }
+        }
+
+        return null;
+    }
+
+    public int RenderCount
+    {
+        get
+        {
+            return renderCount;
+        }
+
+        private set
+        {
+            renderCount = value;
+        }
+    }
+
+    /// <summary>
+    /// Fast path that repaints only the given items onto the existing back buffer. It only applies
+    /// while the canvas is locked, rendering is not blocked, and this canvas was the last one fully
+    /// rendered. In any other state the buffer may not match the screen, so it drops the tooltip
+    /// backup, clears RenderBlocked and falls back to a full render.
+    /// </summary>
+    public void DrawItems(params ControlBase[] a)
+    {
+        if (IsLocked == false || RenderBlocked == true || this != LastRenderedCanvas)
+        {
+            hasTooltipBackup = false;
+            RenderBlocked = false;
+            RequestRender(StringTable.Lookup(117773));
+            return;
+        }
+
+        try
+        {
+            EnsureBackBuffer();
+            using (var c = System.Drawing.Graphics.FromImage(backBuffer))
+            {
+                // The tooltip is handled before the items are drawn. Any earlier tooltip area is
+                // restored from its backup, and a fresh backup is taken before the new tooltip is
+                // painted.
+                DrawKeyTooltip(c);
+                for (int i = 0; i < a.Length; i++)
+                {
+                    a[i].__nc52c5cb159fd21bc7eede5ba(c, backBuffer, 0, 0);
+                }
+            }
+
+            AppServices.fed(StringTable.Lookup(117867), new System.Action(InvalidateCanvas));
+            RenderCount++;
+        }
+        catch (System.Exception e)
+        {
+            lorriRo.Log.Error(StringTable.Lookup(117887), this, e);
+        }
+    }
+
+    /// <summary>
+    /// Shows a callout above the last focused keypad key while the key-hold time has not passed.
+    /// Before drawing, it restores the pixels saved under the previous callout so old callouts do
+    /// not build up on the back buffer.
+    /// </summary>
+    private void DrawKeyTooltip(System.Drawing.Graphics a)
+    {
+        NumericKeypad.KeyButton h = null;
+        if (lorriRo.Time.ApplicationTime < NumericKeypad.KeyHoldUntil)
+        {
+            h = NumericKeypad.LastFocusedKey;
+        }
+
+        if (h != null)
+        {
+            if (h.zwz == StringTable.Lookup(117943))
+            {
+                return;
+            }
+        }
+
+        // The restore step runs even when no key is shown now, so a callout disappears on the
+        // first draw after the hold ends.
+        if (hasTooltipBackup == true)
+        {
+            hasTooltipBackup = false;
+            var backupX = tooltipBackupLocation.X;
+            var backupY = tooltipBackupLocation.Y;
+            var backupRect = new System.Drawing.Rectangle(backupX, backupY, tooltipBackup.Size.Width, tooltipBackup.Size.Height);
+            a.DrawImage(tooltipBackup, backupRect);
+        }
+
+        // The callout is skipped for keys whose zxk value is 150 or more.
+        if (h == null || h.zxk >= 150)
+        {
+            return;
+        }
+
+        var k = h.zxi;
+        var l = h.zwy as NumericKeypad;
+        // The callout box is the key rectangle moved by the keypad offset and grown by 24 across
+        // and 2 down, so it sits above the key. For example, a 40x30 key at keypad offset (100,
+        // 200) and key position (10, 5) gives a box at (98, 172) sized 64x32.
+        k.X += (l.zxh.X - 12);
+        k.Y += (l.zxh.Y - 3 - k.Height);
+        k.Width += (24);
+        k.Height += (2);
+        // Backup bitmaps are cached in a shared table keyed by width and height and never freed,
+        // so repeated callouts of one size reuse the same bitmap.
+        if (tooltipBackup == null || tooltipBackup.Size != k.Size)
+        {
+            var x = k.Width + StringTable.Lookup(29601) + k.Height;
+            if (tooltipBuffers.TryGetValue(x, out tooltipBackup) == false)
+            {
+                tooltipBackup = lorriRo.Bitmaps.Create(StringTable.Lookup(117948), k.Width, k.Height);
+                tooltipBuffers.Add(x, tooltipBackup);
+            }
+        }
+
+        using (var n = System.Drawing.Graphics.FromImage(tooltipBackup))
+        {
+            hasTooltipBackup = true;
+            tooltipBackupLocation = k.Location;
+            // Copies the back-buffer pixels under the callout box before anything is painted over
+            // them, so the next call can put them back.
+            n.DrawImage(backBuffer, new System.Drawing.Rectangle(0, 0, k.Width, k.Height), k, System.Drawing.GraphicsUnit.Pixel);
+        }
+
+        // The polygon is inset 2 px on the left and right, 2 px from the top and 4 px from the
+        // bottom. Its five points form a box whose lower half narrows to a point at the bottom
+        // centre, which points at the key.
+        k.X += (2);
+        k.Width -= (4);
+        k.Y += 2;
+        k.Height -= (6);
+        var g = new System.Drawing.Point[] { new System.Drawing.Point(k.X, k.Y), new System.Drawing.Point(k.X + k.Width, k.Y), new System.Drawing.Point(k.X + k.Width, k.Y + (k.Height / 2)), new System.Drawing.Point(k.X + (k.Width / 2), k.Y + k.Height), new System.Drawing.Point(k.X, k.Y + (k.Height / 2)) };
+        var o = (AppState.IsNightMode == true ? lorriRo.iColors.Blue_Pale : lorriRo.iColors.Red_Darkest);
+        var p = (AppState.IsNightMode == true ? ColorPalette.Black : ColorPalette.YellowPale);
+        var q = (AppState.IsNightMode == true ? MapStyleCatalog.LighterGrayBluePen4 : MapStyleCatalog.BlackPen4);
+        a.FillPolygon(p, g);
+        a.DrawPolygon(q, g);
+        var r = h.zwz;
+        var s = h.zxe;
+        if (r.Length == 1)
+            s = FontScaling.GetLargerFont(s);
+        var t = s.MeasureLine(r);
+        var u = k.Width - 15;
+        // If the label is wider than the box less 15 px, its measured width is clamped. One
+        // specific label is swapped for an alternative string, and any other label falls back to
+        // the key's theme font.
+        if (t.Width > u)
+        {
+            t.Width = u;
+            if (r == StringTable.Lookup(48331))
+            {
+                r = StringTable.Lookup(62402);
+            }
+            else
+            {
+                s = h.Theme;
+            }
+        }
+
+        var v = k.X + ((k.Width - t.Width) / 2);
+        var w = k.Y;
+        BitmapFont.FontRenderer.DrawTextInBox(r, s, backBuffer, o, v, w, u, t.Height, 1f);
+    }
+
+    /// <summary>
+    /// The buffer is rebuilt when it is missing, or when KeepSize is on and the canvas no longer
+    /// matches the owner form's size. The old bitmap is disposed unless it is one of the two shared
+    /// buffers.
+    /// </summary>
+    private void EnsureBackBuffer()
+    {
+        OnAttachedHook();
+        sharedOwnerForm = ownerForm;
+        var sizeChanged = KeepSize == true && (Width != ownerForm.Width || Height != ownerForm.Height);
+        if (backBuffer != null && sizeChanged == false)
+        {
+            return;
+        }
+
+        System.Drawing.Bitmap a = backBuffer;
+        if (KeepSize == true)
+        {
+            Width = ownerForm.Width;
+            Height = ownerForm.Height;
+        }
+
+        backBuffer = new System.Drawing.Bitmap(Width, Height, lorriRo.Bitmaps.PixelFormat);
+        if (a != null)
+        {
+            if (a != sharedBufferA)
+            {
+                if (a != sharedBufferB)
+                {
+                    a.Dispose();
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Any pending flag is cleared on entry. Nothing is drawn while the owner's mow flag is set. A
+    /// call made off the background thread is queued for the next map tick and re-enters on that
+    /// thread.
+    /// </summary>
+    public void RequestRender(string a)
+    {
+        if (IsRenderPending == true)
+        {
+            IsRenderPending = false;
+        }
+
+        if (ownerForm.mow == true)
+        {
+            return;
+        }
+
+        if (AppState.IsBackgroundThread == false)
+        {
+            AppState.Map.ExecuteOnNextTick(new System.Action(() => RequestRender(a)));
+            return;
+        }
+
+        renderRequestCount++;
+        try
+        {
+            // An empty canvas leaves the back buffer as it was; it is not cleared.
+            if (items.Count == 0)
+            {
+                return;
+            }
+
+            if (backgroundBrush == null || backgroundBrush.ActiveColor != BackColor)
+            {
+                backgroundBrush = ThemeBrush.GetOrCreateFromIColor(BackColor);
+            }
+
+            EnsureBackBuffer();
+            lorriRo.DebugTimer.StartEvent(StringTable.Lookup(116471));
+            using (var e = System.Drawing.Graphics.FromImage(backBuffer))
+            {
+                lorriRo.DebugTimer.StartEvent(StringTable.Lookup(117901));
+                e.FillRectangle(backgroundBrush, new System.Drawing.Rectangle(0, 0, Width, Height));
+                if (BorderPen != null)
+                {
+                    // The border is inset by half its rounded width so the whole stroke falls
+                    // inside the canvas. A 2 px pen draws the rectangle at (1, 1) sized Width-2 by
+                    // Height-2.
+                    var f = (int)System.Math.Round(BorderPen.Width);
+                    var g = f / 2;
+                    e.DrawRectangle(BorderPen, new System.Drawing.Rectangle(g, g, Width - f, Height - f));
+                }
+
+                var h = Height;
+                ControlBase.iec = 0;
+                for (int i = 0; i < items.Count; i++)
+                {
+                    var k = items[i];
+                    var l = k.zxi;
+                    // Items lying fully below or above the visible height are skipped; horizontal
+                    // overflow is not checked.
+                    if (l.Y >= h)
+                    {
+                        continue;
+                    }
+
+                    if (l.Y + l.Height <= 0)
+                    {
+                        continue;
+                    }
+
+                    k.ihu(e, backBuffer, 0, 0);
+                }
+
+                lorriRo.DebugTimer.EndEvent(StringTable.Lookup(117901));
+            }
+
+            AppServices.fed(StringTable.Lookup(117919), new System.Action(InvalidateCanvas));
+            RenderCount++;
+            // Records this canvas as the one whose buffer matches the screen, which DrawItems
+            // requires before it will do a partial redraw.
+            LastRenderedCanvas = this;
+            // A request that arrived during drawing sets the pending flag, which triggers one more
+            // full render right away. Otherwise the next render time is set 40 ms ahead.
+            if (IsRenderPending)
+            {
+                RequestRender(StringTable.Lookup(116441));
+                return;
+            }
+            else
+            {
+                lorriRo.Time.UpdateApplicationTime();
+                nextRenderTime = lorriRo.Time.ApplicationTime + lorriRo.Time.FromMilliseconds(40);
+                lorriRo.DebugTimer.EndEvent(StringTable.Lookup(116471));
+                return;
+            }
+        }
+        catch (System.Exception p)
+        {
+            lorriRo.Log.WarnLimited(StringTable.Lookup(117998), this, p);
+        }
+    }
+
+    public bool IsRenderPending
+    {
+        get
+        {
+            return isRenderPending;
+        }
+
+        set
+        {
+            isRenderPending = value;
+        }
+    }
+
+    void FieldNotifier.NotifyHosts(params ControlBase[] a)
+    {
+        DrawItems(a);
+    }
+
+    void FieldNotifier.RequestRedraw()
+    {
+        RequestRender(StringTable.Lookup(116540));
+    }
+
+    public bool OwnerAllowsInput
+    {
+        get
+        {
+            return ownerForm.aagf;
+        }
+    }
+
+    public bool OwnerAllowsDrag
+    {
+        get
+        {
+            return ownerForm.aagg;
+        }
+    }
+
+    void FieldNotifier.OnKeyFocus(ControlBase a, int b, int c)
+    {
+        OnChildClicked(a, b, c);
+        if (parentHost != null)
+        {
+            parentHost.OnKeyFocus(a, b, c);
+        }
+    }
+
+    protected virtual void OnChildClicked(ControlBase a, int b, int c)
+    {
+        var e = ChildClicked;
+        if (e != null)
+        {
+            e(a, b, c);
+        }
+    }
+
+    public event System.Action<ControlBase, int, int> ChildClicked;
+    void FieldNotifier.OnKeyBlur(ControlBase a, int b, int c)
+    {
+        OnChildHovered(a, b, c);
+        if (parentHost != null)
+        {
+            parentHost.OnKeyBlur(a, b, c);
+        }
+    }
+
+    protected virtual void OnChildHovered(ControlBase a, int b, int c)
+    {
+        var e = ChildHovered;
+        if (e != null)
+        {
+            e(a, b, c);
+        }
+    }
+
+    public event System.Action<ControlBase, int, int> ChildHovered;
+    void FieldNotifier.OnKeyDrag(ControlBase a, int b, int c)
+    {
+        OnChildDragged(a, b, c);
+        if (parentHost != null)
+        {
+            parentHost.OnKeyDrag(a, b, c);
+        }
+    }
+
+    protected virtual void OnChildDragged(ControlBase a, int b, int c)
+    {
+        var e = ChildDragged;
+        if (e != null)
+        {
+            e(a, b, c);
+        }
+    }
+
+    public event System.Action<ControlBase, int, int> ChildDragged;
+    void FieldNotifier.OnKeyUp(ControlBase a, int b, int c)
+    {
+        OnChildReleased(a, b, c);
+        if (parentHost != null)
+        {
+            parentHost.OnKeyUp(a, b, c);
+        }
+    }
+
+    protected virtual void OnChildReleased(ControlBase a, int b, int c)
+    {
+        var e = ChildReleased;
+        if (e != null)
+        {
+            e(a, b, c);
+        }
+    }
+
+    public event System.Action<ControlBase, int, int> ChildReleased;
+    private bool IsBlockedByDefault
+    {
+        get
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The shared buffer A is never disposed here, since other canvases may still be using it.
+    /// </summary>
+    public override void Dispose()
+    {
+        if (backBuffer != null)
+        {
+            if (backBuffer != sharedBufferA)
+            {
+                backBuffer.Dispose();
+            }
+        }
+
+        base.Dispose();
+    }
+
+    private void HookInputEvents()
+    {
+        if (ownerForm != null)
+        {
+            ownerForm.mqd.KeyDown += new System.Windows.Input.KeyEventHandler(HandleKeyDown);
+        }
+
+        this.MouseMove += new System.Windows.Input.MouseEventHandler(HandleMouseMove);
+        this.MouseDown += new System.Windows.Input.MouseButtonEventHandler(HandleMouseDown);
+        this.MouseUp += new System.Windows.Input.MouseButtonEventHandler(HandleMouseUp);
+        this.TouchDown += new System.EventHandler<System.Windows.Input.TouchEventArgs>(HandleTouchDown);
+        this.TouchUp += new System.EventHandler<System.Windows.Input.TouchEventArgs>(HandleTouchUp);
+        this.TouchMove += new System.EventHandler<System.Windows.Input.TouchEventArgs>(HandleTouchMove);
+        this.IsManipulationEnabled = true;
+    }
+
+    public void OnAttachedHook()
+    {
+    }
+
+    /// <summary>
+    /// Two or more manipulators mean multi-touch. Starting multi-touch ends any press or drag at
+    /// the last known point, so a pinch does not leave an item held.
+    /// </summary>
+    private void UpdateManipulatorCount(System.Collections.Generic.IEnumerable<System.Windows.Input.IManipulator> a)
+    {
+        int b = 0;
+        foreach (var x in a)
+        {
+            b++;
+        }
+
+        var c = b > 1;
+        if (multiTouchActive != c)
+        {
+            multiTouchActive = c;
+            if (c == true && (IsDragging == true || activeItem != null))
+            {
+                EndInput(lastInputPoint.X, lastInputPoint.Y);
+                activeItem = null;
+                IsDragging = false;
+            }
+        }
+    }
+
+    protected override void OnManipulationDelta(System.Windows.Input.ManipulationDeltaEventArgs e)
+    {
+        touchActive = true;
+        UpdateManipulatorCount(e.Manipulators);
+        base.OnManipulationDelta(e);
+    }
+
+    protected override void OnManipulationStarting(System.Windows.Input.ManipulationStartingEventArgs e)
+    {
+        touchActive = true;
+        UpdateManipulatorCount(e.Manipulators);
+        base.OnManipulationStarting(e);
+    }
+
+    protected override void OnManipulationCompleted(System.Windows.Input.ManipulationCompletedEventArgs e)
+    {
+        touchActive = false;
+        base.OnManipulationCompleted(e);
+    }
+
+    /// <summary>
+    /// Converts device-independent units to canvas pixels by the inverse screen scale and
+    /// truncates. It also records the screen position, with the canvas and form offsets added, as
+    /// the last mouse position.
+    /// </summary>
+    private System.Drawing.Point ToCanvasPoint(System.Windows.Point a, bool b = false)
+    {
+        var c = new System.Drawing.Point((int)(a.X * lorriRo.Constants.ScreenScaleX_Inv), (int)(a.Y * lorriRo.Constants.ScreenScaleY_Inv));
+        lorriRo.Forms.iMouseEventArgs.LastMousePosition = new System.Drawing.Point(c.X + this.Left + ownerForm.Left, c.Y + this.Top + ownerForm.Top);
+        return c;
+    }
+
+    private System.Drawing.Point GetTouchPosition(System.Windows.Input.TouchEventArgs a)
+    {
+        var b = a.GetTouchPoint(null).Position;
+        return ToCanvasPoint(b, true);
+    }
+
+    private void HandleTouchDown(object a, System.Windows.Input.TouchEventArgs b)
+    {
+        if (IsInteractive == true)
+        {
+            return;
+        }
+
+        touchActive = true;
+        b.Handled = true;
+        var c = GetTouchPosition(b);
+        this.CaptureTouch(b.TouchDevice);
+        BeginInput(c.X, c.Y);
+    }
+
+    private void HandleTouchUp(object a, System.Windows.Input.TouchEventArgs b)
+    {
+        if (IsInteractive == true)
+        {
+            return;
+        }
+
+        touchActive = false;
+        b.Handled = true;
+        this.ReleaseTouchCapture(b.TouchDevice);
+        var c = GetTouchPosition(b);
+        EndInput(c.X, c.Y);
+    }
+
+    private void HandleTouchMove(object a, System.Windows.Input.TouchEventArgs b)
+    {
+        if (IsInteractive == true)
+        {
+            return;
+        }
+
+        b.Handled = true;
+        touchActive = true;
+        var c = GetTouchPosition(b);
+        MoveInput(c.X, c.Y);
+    }
+
+    protected override void OnPreviewKeyUp(System.Windows.Input.KeyEventArgs e)
+    {
+        base.OnPreviewKeyUp(e);
+        if (ownerForm != null)
+        {
+            ownerForm.__na89f8b7ed4a44a2fc474b443(e);
+        }
+    }
+
+    protected override void OnPreviewKeyDown(System.Windows.Input.KeyEventArgs e)
+    {
+        base.OnPreviewKeyDown(e);
+        if (ownerForm != null)
+        {
+            ownerForm.__nf581dfef8831c1633ffe6f53(e);
+        }
+    }
+
+    public void InvalidateCanvas()
+    {
+        this.Invalidate();
+    }
+
+    public void DrawBackBuffer(System.Windows.Media.DrawingContext a)
+    {
+        var b = backBuffer;
+        if (b == null)
+        {
+            return;
+        }
+
+        b.BlitScaledImage(a, Width, Height);
+    }
+
+    /// <summary>
+    /// Position is converted to device-independent units through the margin. A back buffer of the
+    /// wrong size is dropped unless it is shared, and is rebuilt on the next draw.
+    /// </summary>
+    public void SetBounds2(int a, int b, int c, int d)
+    {
+        this.Margin = new System.Windows.Thickness(a * lorriRo.Constants.ScreenScaleX, b * lorriRo.Constants.ScreenScaleY, 0, 0);
+        Size = new System.Drawing.Size(c, d);
+        if (backBuffer != null)
+        {
+            if (backBuffer.Width != c || backBuffer.Height != d)
+            {
+                if (backBuffer != sharedBufferA)
+                {
+                    backBuffer.Dispose();
+                    backBuffer = null;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Mouse input is ignored while touch is active, because WPF also raises mouse events for
+    /// touch. A second press is ignored while one is still held.
+    /// </summary>
+    private void HandleMouseDown(object a, System.Windows.Input.MouseButtonEventArgs b)
+    {
+        if (IsInteractive == true)
+        {
+            return;
+        }
+
+        if (touchActive == true)
+        {
+            return;
+        }
+
+        if (IsDragging == true || activeItem != null)
+        {
+            return;
+        }
+
+        b.Handled = true;
+        this.CaptureMouse();
+        var c = ToCanvasPoint(b.GetPosition(null));
+        BeginInput(c.X, c.Y);
+    }
+
+    private void HandleMouseUp(object a, System.Windows.Input.MouseButtonEventArgs b)
+    {
+        // Mouse capture is released before the checks, so it is never left held when input is
+        // blocked.
+        this.ReleaseMouseCapture();
+        if (IsInteractive == true)
+        {
+            return;
+        }
+
+        if (touchActive == true)
+        {
+            return;
+        }
+
+        var c = ToCanvasPoint(b.GetPosition(null));
+        EndInput(c.X, c.Y);
+    }
+
+    private void HandleMouseMove(object a, System.Windows.Input.MouseEventArgs b)
+    {
+        if (IsInteractive == true)
+        {
+            return;
+        }
+
+        if (touchActive == true)
+        {
+            return;
+        }
+
+        var c = ToCanvasPoint(b.GetPosition(null));
+        MoveInput(c.X, c.Y);
+    }
+
+    private void HandleKeyDown(object a, System.Windows.Input.KeyEventArgs b)
+    {
+        switch (b.Key)
+        {
+            case global::System.Windows.Input.Key.NumPad8:
+                {
+                    if (ownerForm.aafy != null)
+                    {
+                        ownerForm.aafy.aaan.jde();
+                        return;
+                    }
+
+                    break;
+                }
+
+            case global::System.Windows.Input.Key.NumPad2:
+                {
+                    if (ownerForm.aafy != null)
+                    {
+                        ownerForm.aafy.aaan.jdd();
+                        return;
+                    }
+
+                    break;
+                }
+
+            case global::System.Windows.Input.Key.Return:
+                {
+                    var handler = ReturnPressed;
+                    if (handler != null)
+                    {
+                        handler();
+                    }
+
+                    break;
+                }
+        }
+    }
+
+    /// <summary>
+    /// Paints nothing, not even the base content, while the owner form has no flag set or its mqq
+    /// flag is set; otherwise the back buffer is blitted first and the base render runs afterwards.
+    /// </summary>
+    protected override void OnRender(System.Windows.Media.DrawingContext dc)
+    {
+        if (ownerForm != null && ownerForm.mqq == false)
+        {
+            DrawBackBuffer(dc);
+        }
+        else
+        {
+            return;
+        }
+
+        base.OnRender(dc);
+    }
+
+    public bool IsSuppressed
+    {
+        get
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// A back buffer that no longer matches the canvas size is replaced. It is disposed here
+    /// without the shared-buffer check that is used elsewhere.
+    /// </summary>
+    protected override void OnSizeChanged()
+    {
+        base.OnSizeChanged();
+        var a = backBuffer;
+        if (a == null)
+        {
+            return;
+        }
+
+        if (a.Width != Width || a.Height != Height)
+        {
+            a.Dispose();
+            backBuffer = new System.Drawing.Bitmap(Width, Height);
+        }
+    }
+}

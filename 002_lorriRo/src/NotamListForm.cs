@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using lorriRo;
+
+internal class NotamListForm : FormBase, IDisposable, lorriRo.IForm, lorriRo.Forms.IVerticalProfileView
+{
+  private List<ControlBase> controls = new List<ControlBase>();
+  private int rowHeight;
+  public string headerTitle;
+  public List<lorriRo.Adsb.NOTAM.REF> notams;
+  private static NotamListForm activeInstance;
+  private lorriRo.Airport.Header airport;
+  public static AlphaBitmap AlphaIconNormal;
+  public static AlphaBitmap AlphaIconHighlight;
+  private int spacing = 3;
+  private static BitmapFont regularFont;
+  private static BitmapFont boldFont;
+  private static ThemeBrush darkerGrayBrush;
+
+  public static NotamListForm ActiveInstance
+  {
+    get
+    {
+      return NotamListForm.activeInstance;
+    }
+    private set
+    {
+      NotamListForm.activeInstance = value;
+    }
+  }
+
+  public NotamListForm(lorriRo.IForm parent, string title, List<lorriRo.Adsb.NOTAM.REF> collection, lorriRo.Airport.Header apt)
+    : base(parent, false)
+  {
+    this.headerTitle = title;
+    this.notams = collection;
+    this.airport = apt;
+    this.BuildControls();
+  }
+
+  private void BuildControls()
+  {
+    this.BeginLayout();
+    // The compact portrait title leaves out city and state to save width.
+    if (Constants.IsCompactLayout && Constants.IsPortraitMode)
+      this.Title = string.Concat(new object[8]{(object) this.notams.Count, (object) StringTable.Lookup(47022), (object) this.headerTitle, (object) StringTable.Lookup(46917), (object) (string) this.airport.AirportCode, (object) StringTable.Lookup(48355), (object) (string) this.airport.AirportName, (object) StringTable.Lookup(36853)});
+    else
+      this.Title = string.Concat(new object[12]{(object) this.notams.Count, (object) StringTable.Lookup(47022), (object) this.headerTitle, (object) StringTable.Lookup(46917), (object) (string) this.airport.AirportCode, (object) StringTable.Lookup(48355), (object) (string) this.airport.AirportName, (object) StringTable.Lookup(36245), (object) this.airport.City, (object) StringTable.Lookup(36245), (object) this.airport.State, (object) StringTable.Lookup(36853)});
+    // Both the title area and the header are grown by 15 pixels to fit the longer title text.
+    this.LayoutMetrics.Height += 15;
+    this.HeaderMetrics.Height += 15;
+    // Row height follows font scaling; at a base scale of 1.5 it is round(39.0) = 39.
+    this.rowHeight = (int) System.Math.Round((double) (26f * FontScaling.baseScale));
+    int x1 = 2;
+    int y1 = this.LayoutMetrics.TitleHeight + 2;
+    int num1 = this.Height - y1 - 20 - PushButton.DefaultSize;
+    this.ContentPanel = new ContentPanel2((IForm) this, x1, y1, this.Width - 2 * x1, num1);
+    int index = 0;
+    int y2 = 0;
+    // NOTAMs are numbered from 1 in list order, and each label shows its number and validity dates
+    // before the text on a new line.
+    foreach (lorriRo.Adsb.NOTAM.REF @ref in this.notams)
+    {
+      ++index;
+      this.AddNotamLabel(StringTable.Lookup(36769) + index + StringTable.Lookup(36771) + @ref.Notam.DateRange(false) + Environment.NewLine + @ref.Notam.Text.GetDisplayText(this.airport, @ref.Notam.IndexOfDateStamp), ref y2);
+    }
+    if (AppState.RefreshPending)
+      this.ContentPanel.BackgroundColor = (iColor) iColors.Gray_Darker2;
+    int num3 = this.Width - 20;
+    int y3 = this.ContentPanel.Bottom + 10;
+    int x2 = 10;
+    this.AddButton(StringTable.Lookup(183721), x2, y3, num3, new Action<ControlBase, Point>(this.OnCloseClicked)).Highlighted = true;
+    this.EndLayout();
+  }
+
+  private void OnCloseClicked(ControlBase btn, Point pt)
+  {
+    this.Close();
+  }
+
+  private TextField AddNotamLabel(string text, ref int Height)
+  {
+    int x = 5;
+    int num2 = this.ContentPanel.Width - 2 * x;
+    BitmapFont font = NotamListForm.boldFont;
+    // The wrap width is 10 pixels narrower than the field so text clears the border; 5 pixels are
+    // added to the measured height.
+    Size size = font.MeasureWrapped(text, num2 - 10);
+    int height = size.Height + 5;
+    // Labels are stacked from top to bottom; Height is the running y position, advanced by each
+    // label's height plus spacing.
+    TextField obj1 = this.ContentPanel.AddControl<TextField>(new TextField(text, new Rectangle(x, Height, num2, height), 3, font));
+    obj1.BackgroundBrush = ColorPalette.White;
+    obj1.FillBrush = ColorPalette.White;
+    obj1.Enabled = false;
+    obj1.RequiresRedraw = false;
+    // While a refresh is pending, labels and panel turn grey to show that the data may be stale.
+    if (AppState.RefreshPending)
+    {
+      obj1.ForeColor = (iColor) iColors.Gray_Light;
+      obj1.FillBrush = NotamListForm.darkerGrayBrush;
+    }
+    obj1.NormalPen = !AppState.RefreshPending ? MapStyleCatalog.BlackPen1 : MapStyleCatalog.LighterGrayPen;
+    obj1.ShowBorder = true;
+    Height += height + this.spacing;
+    return obj1;
+  }
+
+  protected override bool OnOpen()
+  {
+    NotamListForm.ActiveInstance = this;
+    return base.OnOpen();
+  }
+
+  protected override void OnClosed()
+  {
+    // The pending airport view is applied only after the base close has run.
+    base.OnClosed();
+    AirportDisplay.ApplyPendingView();
+  }
+
+  protected override void Dispose(bool disposing)
+  {
+    // The static instance is cleared only when it still points at this form, so disposing an older
+    // form leaves a newer one registered.
+    if (NotamListForm.ActiveInstance == this)
+      NotamListForm.ActiveInstance = (NotamListForm) null;
+    base.Dispose(disposing);
+  }
+
+  static NotamListForm()
+  {
+    NotamListForm.regularFont = FontScaling.Font14Regular;
+    NotamListForm.boldFont = FontScaling.Font14Bold;
+    NotamListForm.darkerGrayBrush = ThemeBrush.GetOrCreateFromColor(iColors.Gray_Darker2);
+  }
+}

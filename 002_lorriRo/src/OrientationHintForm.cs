@@ -1,0 +1,91 @@
+using System.Drawing;
+using lorriRo;
+
+internal class OrientationHintForm : FormBase
+{
+	private static OrientationHintForm currentHint;
+
+	private bool isLandscapeHelp;
+
+	private ImageLayer2 hintImage;
+
+	public static OrientationHintForm CurrentHint
+	{
+		get
+		{
+			return currentHint;
+		}
+		private set
+		{
+			currentHint = value;
+		}
+	}
+
+	public OrientationHintForm(IForm mainForm, bool isLandscapeHelp)
+		: base(mainForm, doNotShowLeftTopLogoPane: false)
+	{
+		this.isLandscapeHelp = isLandscapeHelp;
+		BuildLayout();
+	}
+
+	private void BuildLayout()
+	{
+		int num = 474;
+		int num2 = 470;
+		// The landscape hint sits at the left edge and the portrait hint at the right edge, each
+		// with a 1 px margin.
+		int x = (isLandscapeHelp ? 1 : (Constants.Width - num - 1));
+		int y = (Constants.Height - num2) / 2;
+		mrq(x, y, num, num2);
+		hintImage = AddChild2(new ImageLayer2(new Rectangle(0, 0, num, num2), null));
+		hintImage.IsActive = true;
+		hintImage.zya += OnImageClicked;
+		string path = Constants.ImagesDir + StringTable.Lookup(234816) + (isLandscapeHelp ? StringTable.Lookup(234837) : StringTable.Lookup(234833)) + StringTable.Lookup(45478);
+		hintImage.ImageBitmap = Bitmaps.LoadFromFile(path);
+		__nddbbb6e3dcf507ff32652006();
+	}
+
+	private void OnImageClicked(ControlBase bg, Point xy)
+	{
+		int num = xy.X;
+		int num2 = xy.Y;
+		// The landscape picture is laid out mirrored, so its touch zones are measured from the
+		// opposite corner.
+		if (isLandscapeHelp)
+		{
+			num2 = base.Height - num2;
+			num = base.Width - num;
+		}
+		// Only a 50 px strip along one edge reacts. Taps elsewhere, or in the 20 px gap between
+		// the zones, are ignored.
+		if (num <= 50)
+		{
+			if (num2 > 44 && num2 < 224)
+			{
+				Close();
+				return;
+			}
+			// The lower zone closes the hint before restarting the application.
+			if (num2 > 244 && num2 < 424)
+			{
+				Close();
+				Platform.Instance.RestartApplication();
+			}
+		}
+	}
+
+	protected override void OnShown()
+	{
+		CurrentHint = this;
+		base.OnShown();
+	}
+
+	protected override void __n5f4ccc7f5a249fe3e80d6add()
+	{
+		if (CurrentHint == this)
+		{
+			CurrentHint = null;
+		}
+		base.__n5f4ccc7f5a249fe3e80d6add();
+	}
+}

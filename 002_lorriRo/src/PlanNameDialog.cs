@@ -1,0 +1,133 @@
+using System;
+using System.Drawing;
+using lorriRo;
+
+/// <summary>
+/// Asks for the account name, saves it to the profile and account, and registers the device.
+/// </summary>
+internal class PlanNameDialog : DialogBase
+{
+   private static PlanNameDialog currentDialog;
+   private PushButton submitButton;
+   private ToggleImageButton optionToggle;
+
+   public static PlanNameDialog CurrentDialog
+   {
+      get
+      {
+         return currentDialog;
+      }
+      private set
+      {
+         currentDialog = value;
+      }
+   }
+
+   public static void Display()
+   {
+      PlanNameDialog dialog = new PlanNameDialog(null);
+      dialog.ShowDialog();
+   }
+
+   protected PlanNameDialog(IForm owner) : base(owner)
+   {
+   }
+
+   protected override void InitializeComponents()
+   {
+      CurrentDialog = this;
+      msi();
+      SubscriptionManager manager = SubscriptionManager.Instance;
+      aagb = StringTable.Lookup(149475);
+      mro(false);
+      int top = LayoutMetrics.zxo + 5;
+      int left = 10;
+      BitmapFont textFont = FontScaling.Font14Regular;
+      BitmapFont headerFont = FontScaling.Font14Bold;
+      int rowHeight = FontScaling.isHighDensity ? 60 : 50;
+      int margin = 10;
+      int width = Width - 2 * margin;
+      string message = StringTable.Lookup(149441);
+      Size messageSize = FontScaling.ScaleFont(textFont).MeasureWrapped(message, width - 20);
+      top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, width, messageSize.Height + 10), 0, textFont, null, null)).zxo + 15;
+      this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(144851), new Rectangle(left, top, width, rowHeight), 0, headerFont, null, null)).zxc = true;
+
+      CurrentRecord = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(manager.ProfileLabel, new Rectangle(left, top, width, rowHeight), 5, textFont, null, null));
+      CurrentRecord.RequiresRedraw = true;
+      CurrentRecord.MaxLength = 100;
+      CurrentRecord.Prompt = StringTable.Lookup(149500);
+      CurrentRecord.Decoration = InputMode.EmailMode;
+      if (SubscriptionManager.Instance != null && SubscriptionManager.Instance.CurrentAccount != null)
+      {
+         CurrentRecord.zwz = SubscriptionManager.Instance.CurrentAccount.Vendor;
+      }
+
+      top = CurrentRecord.zxo + 12;
+      int buttonHeight = PushButton.DefaultSize + 10;
+      int buttonWidth = (Width - 30) / 2;
+      submitButton = mtb(StringTable.Lookup(149070), left, top, buttonWidth, new Action<ControlBase, Point>(OnSubmitClick));
+      submitButton.Height = buttonHeight;
+      // Submit starts enabled only for a prefilled name longer than 3 characters; RefreshControls
+      // then keeps it in line with IsFirstRecordValid.
+      submitButton.ieb = CurrentRecord.zwz.Length > 3;
+      submitButton.Highlighted = true;
+
+      PushButton otherButton = mtb(StringTable.Lookup(144435), left + (buttonWidth + 10), top, buttonWidth, new Action<ControlBase, Point>(OnItemDoubleClick));
+      otherButton.Height = buttonHeight;
+      top = otherButton.zxo + 25;
+
+      optionToggle = this.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(149097), new Rectangle(left, top, width, 50)));
+      // The option starts checked each time the dialog opens.
+      optionToggle.IsChecked = true;
+      mta(CurrentRecord);
+      __nddbbb6e3dcf507ff32652006();
+   }
+
+   protected override void RefreshControls()
+   {
+      base.RefreshControls();
+      bool valid = IsFirstRecordValid();
+      // Only changes post the notification, so it fires once per validity flip, on the next tick.
+      if (submitButton.ieb != valid)
+      {
+         submitButton.ieb = valid;
+         Platform.Instance.ExecuteOnNextTick(new Action(NotifyStateChanged));
+      }
+   }
+
+   protected override void OnSubmitNameRequested(NumericKeypad keypad)
+   {
+      ApplyPlanName();
+   }
+
+   private void OnSubmitClick(ControlBase control, Point clickPoint)
+   {
+      ApplyPlanName();
+   }
+
+   protected void ApplyPlanName()
+   {
+      // Invalid input does nothing, with no message; the disabled submit button is the only cue.
+      if (!IsFirstRecordValid())
+      {
+         return;
+      }
+
+      // Profile name and account value are set to the same text before SaveDefault, so the saved
+      // default carries the new name.
+      SubscriptionManager.Instance.CurrentProfile.Name = CurrentRecord.zwz;
+      SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.zwz;
+      SubscriptionManager.Instance.SaveDefault();
+      DeviceProfile profile;
+      // The returned device profile is not used here; the success message is shown after the call
+      // either way.
+      AccountApi.RegisterDevice(out profile);
+      iMessageBox.ShowModal(this, StringTable.Lookup(149085), StringTable.Lookup(149176), iMessageBox.Buttons.OK);
+      Close();
+   }
+
+   private void NotifyStateChanged()
+   {
+      StatusNotifier.jip(StringTable.Lookup(147149));
+   }
+}

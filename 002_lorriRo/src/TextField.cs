@@ -1,0 +1,334 @@
+using System;
+using System.Drawing;
+
+using lorriRo;
+
+internal partial class TextField : ControlBase
+{
+    public override string ToString()
+    {
+        return StringTable.Lookup(115879) + zwz + StringTable.Lookup(36248);
+    }
+
+    // ------------------------------------------------------------
+    //
+    // Properties
+    //
+    // ------------------------------------------------------------
+    public static ThemeBrush DefaultBrush = ThemeBrush.GetOrCreateFromIColor(lorriRo.iColors.UI.TextBoxBackground);
+
+    private static lorriRo.iColor DefaultFontColor = lorriRo.iColors.UI.TextBoxFontColor;
+
+    public static ThemeBrush FocusedBrush = ThemeBrush.GetOrCreateFromIColor(lorriRo.iColors.UI.TextBoxBackground_Focused);
+
+    private bool isFocused;
+
+    public bool IsFocused
+    {
+        get { return isFocused; }
+        set
+        {
+            // Repeated sets of the same value do nothing, so handlers never fire twice in a row.
+            if (isFocused == value) return;
+            isFocused = value;
+            // Handlers fire only when focus is gained, not when it is lost.
+            if (isFocused && focusChanged != null) { focusChanged(this); }
+        }
+    }
+
+    public ThemeBrush ActiveBrush = DefaultBrush;
+
+    public TextField NextField;
+    public bool IsLocked;
+    public InputMode Decoration = InputMode.Normal;
+
+    private System.Action<TextField> focusChanged;
+    public event System.Action<TextField> FocusChanged
+    {
+        add { focusChanged += value; }
+        remove { focusChanged -= value; }
+    }
+
+    public bool ShowBorder = false;
+    public bool IsRightAligned = false;
+    public string Prompt;
+    public bool AllowSpaces = true;
+    public int TextOffsetX = 2;
+
+    public ThemedPen NormalPen = new ThemedPen(lorriRo.iColors.Gray_Deep);
+    public ThemedPen HoverPen = lorriRo.iColors.FastPen(Platform.Instance.SelectedColor);
+    public ThemedPen FocusPen = lorriRo.iColors.FastPen(lorriRo.iColors.Yellow);
+    public bool IsMasked = false;
+    private bool isHighlighted;
+
+    public int MaxLength = 0;
+    public char MaskChar = '▌';
+    private int cursorPosition = -1;
+    public bool IsCaretVisible = false;
+    private static lorriRo.iColor shadowColor = new lorriRo.iColor(lorriRo.iColors.Black, lorriRo.iColors.Gray_Light);
+
+    public string Caption;
+    public bool NeedsRedraw = false;
+    private System.Drawing.Rectangle? measuredBounds;
+
+    // ------------------------------------------------------------
+    //
+    // Methods
+    //
+    // ------------------------------------------------------------
+    private void Initialize(string text, System.Drawing.Rectangle bounds, int textOffsetX, BitmapFont font, ThemeBrush brush, lorriRo.iColor fontColor)
+    {
+        // Null brush or font colour falls back to the class defaults before the base setup runs.
+        base.__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush ?? DefaultBrush, fontColor ?? DefaultFontColor);
+
+        // The brush used while focused is always the focused one, whatever brush was passed in.
+        ActiveBrush = FocusedBrush;
+        TextOffsetX = textOffsetX;
+    }
+
+    public TextField(string text, System.Drawing.Rectangle bounds, int textOffsetX, BitmapFont font) : this(text, bounds, textOffsetX, font, DefaultBrush, DefaultFontColor)
+    {
+    }
+
+    /// <summary>
+    /// Focus follows caret visibility, so hiding the caret also drops focus.
+    /// </summary>
+    public void SetCaretState(bool visible)
+    {
+        IsCaretVisible = visible;
+        IsFocused = visible;
+
+        igp();
+        igw();
+    }
+
+    protected override void OnPositionChanged(int x, int y)
+    {
+        base.OnPositionChanged(x, y);
+
+        UpdateCursorFromPointer(x);
+    }
+
+    protected override void OnSizeChanged(int x, int y)
+    {
+        base.OnSizeChanged(x, y);
+
+        UpdateCursorFromPointer(x);
+    }
+
+    /// <summary>
+    /// With no caret shown the cursor is cleared to -1, meaning no insertion point inside the text.
+    /// </summary>
+    private void UpdateCursorFromPointer(int x)
+    {
+        if (!IsCaretVisible) {
+            CursorPosition = -1;
+            return;
+        }
+
+        // Screen x is turned into a text-relative x by removing the field offsets and a 5 pixel
+        // margin.
+        var pointerX = x - zxm - 5 - ifr;
+        var index = CharIndexAtX(pointerX, zwz, zxe);
+
+        // The click sound and the notify call run only when the index really changes, so repeated
+        // events at the same spot stay silent.
+        if (index != CursorPosition) {
+            CursorPosition = index;
+
+            Platform.Instance.PlayClick();
+
+            if (zwy != null) {
+                zwy.__nf4fd3fc082dd12ae212f61d5(this);
+            }
+        }
+    }
+
+    protected override void OnPaint(Graphics graphics, Bitmap bitmap, int x, int y)
+    {
+        // Bounds are measured once; later paints reuse the cached value until it is cleared.
+        if (NeedsRedraw && !measuredBounds.HasValue) {
+            MeasureTextBounds(graphics);
+        }
+
+        zxw = new System.Drawing.Point(x, y);
+
+        var X = x + zxi.X;
+        var Y = y + zxi.Y;
+        System.Drawing.Rectangle lv = new System.Drawing.Rectangle(X, Y, zxi.Width, zxi.Height);
+
+        // Unfocused fields paint with their own brush; a null brush leaves the box unfilled.
+        ThemeBrush fmBushMain = IsFocused ? ActiveBrush : zxf;
+        if (fmBushMain != null) { graphics.FillRectangle(fmBushMain, lv); }
+
+        ThemedPen penBorder;
+        // Highlight wins over focus, and focus wins over the normal border.
+        penBorder = isHighlighted ? this.FocusPen : (IsFocused ? this.HoverPen : this.NormalPen);
+
+        if (penBorder != null) { graphics.DrawRectangle(penBorder, lv); }
+
+        // An empty unfocused field draws no text at all, while an empty focused one still draws so
+        // the caret shows.
+        if (!string.IsNullOrEmpty(zwz) || IsFocused) {
+            if (ifq.Height == 0) {
+                __n5caa7590fe6c77b43b244ca8();
+            }
+
+            if (string.IsNullOrEmpty(zwz)) { UpdateTextBounds(graphics); }
+
+            var rectQ = ifq;
+
+            rectQ.X += x + TextOffsetX;
+            rectQ.Y += y;
+
+            if (!IsMasked) {
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(DisplayText, zxa, bitmap, zxg, rectQ, ift, ief);
+            }
+            else {
+                string q_Show = "";
+                // One masking glyph per character, so the drawn length matches the real text
+                // length.
+                for (int i = 0; i < zwz.Length; i++) {
+                    q_Show += StringTable.Lookup(38036);
+                }
+
+                // The trailing mask char acts as the caret when focused.
+                if (IsFocused) {
+                    q_Show += MaskChar;
+                }
+
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(q_Show, zxa, bitmap, zxg, rectQ, ift, ief);
+            }
+        }
+
+        base.OnPaint(graphics, bitmap, x, y);
+    }
+
+    public int SetCursorClamped(int position, string text)
+    {
+        // Any position at or past the end is stored as -1, the same value used for "at the end".
+        return cursorPosition = position >= text.Length ? -1 : position;
+    }
+
+    public int CursorPosition
+    {
+        get { return cursorPosition; }
+        // Same rule as SetCursorClamped: positions at or beyond the text length become -1.
+        set { cursorPosition = value >= zwz.Length ? -1 : value; }
+    }
+
+    /// <summary>
+    /// Returns the index of the first character whose midpoint lies right of x, or -1 when x is
+    /// past the text or the text is empty.
+    /// </summary>
+    public int CharIndexAtX(int x, string text, BitmapFont font)
+    {
+        if (string.IsNullOrEmpty(text)) { return -1; }
+
+        CursorPosition = lorriRo.MathUtil.Clamp(CursorPosition, -1, text.Length);
+
+        int prevWidth;
+        var textWidth = font.MeasureWrapped(text, 99999).Width;
+
+        if (x >= textWidth) { return -1; }
+        // When text is wider than the field, points within 60 pixels of the right edge count as
+        // past the end.
+        if (textWidth > zxk) { if (x > zxk - 60) { return -1; } }
+
+        prevWidth = 0;
+        for (var i = 0; i < text.Length; i++) {
+            // A character is passed once x is beyond its left edge plus half its width plus 1; for
+            // a 10 pixel glyph starting at 20, x must exceed 26.
+            if (x > prevWidth + 1 + (font.MeasureWrapped(text[i].ToString(), 9999).Width >> 1)) {
+                prevWidth = font.MeasureWrapped(text.Substring(0, i + 1), 9999).Width;
+                continue;
+            }
+
+            return i;
+        }
+
+        return -1;
+    }
+
+    protected override string DisplayText
+    {
+        get
+        {
+            string result;
+
+            string caption = string.IsNullOrEmpty(Caption)
+                ? ""
+                : StringTable.Lookup(48355) + Caption + StringTable.Lookup(36853);
+
+            string text = IsMasked ? new string('*', zwz.Length) : zwz;
+
+            if (IsFocused && !IsLocked && IsCaretVisible) {
+                // A cursor of -1 means the caret sits after the last character.
+                if (CursorPosition < 0) { result = text + MaskChar + caption; }
+                else if (CursorPosition < text.Length) { result = text.Substring(0, CursorPosition) + MaskChar + text.Substring(CursorPosition) + caption; }
+                else { result = text + MaskChar + caption; }
+            }
+            else { result = text + caption; }
+
+            return result;
+        }
+    }
+
+    private void MeasureTextBounds(Graphics graphics)
+    {
+        System.Drawing.Rectangle rect2;
+        var size = zxa.MeasureScaled(zwz, zxi.Width, ief);
+
+        rect2 = zxi;
+
+        // The cached width is the smaller of text width and box width; height stays the box
+        // height.
+        if (size.Width < rect2.Width) { rect2.Width = size.Width; }
+
+        measuredBounds = rect2;
+    }
+
+    private void UpdateTextBounds(Graphics graphics)
+    {
+        if (zxa == null) { return; }
+
+        System.Drawing.Size textSize;
+        int offsetX = ifr;
+        // With the flag set, the text spans the full width and no left offset applies.
+        if (ift) {
+            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width, ief);
+            textSize.Width = iev.Width;
+            offsetX = 0;
+        }
+        else {
+            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width - ifr, ief);
+        }
+
+        if (textSize.Height > zxi.Height) { textSize.Height = zxi.Height; }
+
+        // Centres the text vertically; a 20 high area with 12 high text gives offset 4.
+        var offsetY = (iev.Height - textSize.Height) / 2;
+
+        ifq = new System.Drawing.Rectangle(iev.X + offsetX, iev.Y + offsetY, iev.Width - offsetX, iev.Height - offsetY);
+    }
+
+    public override bool RequiresRedraw
+    {
+        // Either the base flag or NeedsRedraw forces a repaint.
+        get { return base.RequiresRedraw || NeedsRedraw; }
+        set { base.RequiresRedraw = value; }
+    }
+
+    public override System.Drawing.Rectangle ContentBounds
+    {
+        get
+        {
+            // Until measured, the whole box is reported as the content area.
+            if (!measuredBounds.HasValue) {
+                return zxi;
+            }
+
+            return measuredBounds.Value;
+        }
+    }
+}

@@ -1,0 +1,185 @@
+using System;
+using System.Drawing;
+
+internal class TimeEditDialog: FormBase
+{
+	public static TimeEditDialog Instance;
+
+	public string Caption;
+
+	private lorriRo.Time currentTime;
+
+	private lorriRo.Time originalTime;
+
+	private PushButton okButton;
+
+	private PushButton resetButton;
+
+	private TextField hoursField;
+
+	private TextField minutesField;
+
+	private TextField lastField;
+
+	public static TimeEditDialog Create(lorriRo.IForm a, lorriRo.Time b, string c)
+	{
+		return new TimeEditDialog(a, b, c);
+	}
+
+	public lorriRo.Time CurrentTime
+	{
+		get
+		{
+			return this.currentTime;
+		}
+		private set
+		{
+			this.currentTime = value;
+		}
+	}
+
+	protected TimeEditDialog(lorriRo.IForm a, lorriRo.Time b, string c) : base(a, true)
+	{
+		this.originalTime = b;
+		this.CurrentTime = b;
+		this.Caption = c;
+		// Instance always refers to the most recently constructed dialog.
+		TimeEditDialog.Instance = this;
+		this.BuildControls();
+	}
+
+	protected void BuildControls()
+	{
+		int keyWidth = NumericKeypad.GetKeyWidth(5);
+		int height = this.aaga + 5 + keyWidth + 10 + PushButton.DefaultSize + 10;
+		this.mrq(0, 0, 475, height, this.Caption);
+		int left = 10;
+		int num = this.mop.zxo + 5;
+		this.mor = this.__ne26e8be10bed0b13f0e906aa<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
+		this.mor.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
+		this.mor.MaxLength = 2;
+		this.mor.Visible = true;
+		this.mor.ItemSelected += new Action<NumericKeypad>(this.__na650c05bf75471b806053649);
+		this.mor.ApplyLayout(InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey);
+		this.mor.EntryChanged += new Action<NumericKeypad>(this.OnEntryChanged);
+		this.hoursField = this.AddField(StringTable.Lookup(194815), ref num);
+		// AddField defaults to two digits, but hours need three to reach 999.
+		this.hoursField.MaxLength = 3;
+		this.minutesField = this.AddField(StringTable.Lookup(194756), ref num);
+		int buttonWidth = (base.Width - 40) / 2;
+		num = this.mor.zxo + 10;
+		this.resetButton = this.mtb(StringTable.Lookup(1670), left, num, buttonWidth, new Action<ControlBase, Point>(this.OnReset));
+		this.okButton = this.mtb(StringTable.Lookup(1722), this.resetButton.zxn + 20, num, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
+		this.UpdateFields();
+		this.__nddbbb6e3dcf507ff32652006();
+	}
+
+	private TextField AddField(string a, ref int b)
+	{
+		int height = 43;
+		Rectangle rect = new Rectangle(this.mor.zxn + 10, b, 90, height);
+		TextField field = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField("", rect, 5, FontScaling.SmallLabelFont, null, null));
+		field.RequiresRedraw = true;
+		field.MaxLength = 2;
+		field.Decoration = (InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey);
+		// Every field first points back to the hours field. The previous field is then relinked to
+		// the new one, so only the last field wraps around to hours.
+		field.NextField = this.hoursField;
+		field.AllowSpaces = true;
+		field.Prompt = StringTable.Lookup(186071);
+		if (this.lastField != null)
+		{
+			this.lastField.NextField = field;
+		}
+		this.lastField = field;
+		rect.X = field.zxn + 10;
+		rect.Width = base.Width - rect.X - 10;
+		this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(a, rect, 0, FontScaling.SmallLabelFont, null, null));
+		// Advancing the shared y position puts the next field 6 pixels below this one.
+		b += height + 6;
+		return field;
+	}
+
+	protected override void OnAfterPaint()
+	{
+		base.OnAfterPaint();
+		AppState.Instance2.ExecuteAfterNextPaint(new Action(SubscriptionManager.CheckTrialStatus));
+	}
+
+	private void UpdateFields()
+	{
+		lorriRo.Time current = this.CurrentTime;
+		int num = (int)current.ToHours();
+		// Whole hours are subtracted so that only the leftover minutes remain. For example, 2.5
+		// hours splits into 2 hours and 30 minutes.
+		lorriRo.Time time = current - lorriRo.Time.FromHours(num);
+		int num2 = (int)time.ToMinutes();
+		this.hoursField.zwz = num.ToString();
+		this.minutesField.zwz = num2.ToString(StringTable.Lookup(55957));
+		// With no field selected yet, keypad input goes to the hours field.
+		if (this.mor.CurrentEntry == null)
+		{
+			this.mor.CurrentEntry = this.hoursField;
+		}
+		this.mor.Text = this.mor.CurrentEntry.zwz;
+	}
+
+	private void OnKeypadChanged()
+	{
+		if (this.mor.CurrentEntry != null)
+		{
+			// Keypad text longer than the current field allows is cut to fit, and the keypad is
+			// reset to the cut value. For example, "1234" typed into hours becomes "123".
+			if (this.mor.Text.Length > this.mor.CurrentEntry.MaxLength)
+			{
+				this.mor.CurrentEntry.zwz = this.mor.Text.Substring(0, this.mor.CurrentEntry.MaxLength);
+				this.mor.Text = this.mor.CurrentEntry.zwz;
+			}
+			else
+			{
+				this.mor.CurrentEntry.zwz = this.mor.Text;
+			}
+		}
+		this.mox.jip(StringTable.Lookup(1676));
+	}
+
+	private int ParseField(TextField a, int b, int c)
+	{
+		int result = b;
+		lorriRo.Utilities.TryParse(a.zwz, out result);
+		result = lorriRo.MathUtil.Clamp(result, b, c);
+		return result;
+	}
+
+	private void OnReset(ControlBase a, Point b)
+	{
+		this.CurrentTime = this.originalTime;
+		this.UpdateFields();
+		this.mox.jip(StringTable.Lookup(1764));
+	}
+
+	private void OnOk(ControlBase a, Point b)
+	{
+		// Fields are read before the result is set, so CurrentTime matches what was entered.
+		this.ReadFields();
+		this.aagl = lorriRo.iDialogResult.OK;
+		this.Close();
+	}
+
+	private void ReadFields()
+	{
+		// Hours are clamped to 0..999 and minutes to 0..59, so whatever the parse leaves in the
+		// result, CurrentTime stays in range. For example, a minutes entry of 75 is stored as 59.
+		int a = this.ParseField(this.hoursField, 0, 999);
+		int num = this.ParseField(this.minutesField, 0, 59);
+		this.CurrentTime = lorriRo.Time.FromHours(a) + lorriRo.Time.FromMinutes(num);
+	}
+
+	private void OnEntryChanged(NumericKeypad a)
+	{
+		// Reading and then rewriting the fields normalises what is shown. Out-of-range values are
+		// pulled back to their clamped form, and minutes are re-padded.
+		this.ReadFields();
+		this.UpdateFields();
+	}
+}

@@ -1,0 +1,292 @@
+using System;
+using System.Linq;
+using System.Drawing;
+
+using lorriRo.Data;
+using lorriRo.FlightPlan.AircraftType;
+
+namespace lorriRo
+{
+	internal partial class AircraftSelectionDialog
+	{
+		public class AircraftTypeTile : ControlBase
+		{
+			private LabelLayer codeLabel;
+
+			private LabelLayer descriptionLabel;
+
+			private static BitmapFont regularFont;
+
+			private static BitmapFont boldFont;
+
+			public static ThemedPen BorderPen;
+
+			private static ThemeBrush[] rowBrushes;
+
+			public static iColor SelectedColor;
+
+			public static ThemeBrush UnavailableBrush;
+
+			public static ThemeBrush HighlightBrush;
+
+			public static iColor HoverColor;
+
+			private Info aircraft;
+
+			internal static AircraftTypeTile Selected;
+
+			public static AircraftTypeTile Create(Info a, int b)
+			{
+				return new AircraftTypeTile(a, b);
+			}
+
+			static AircraftTypeTile()
+			{
+				BorderPen = new ThemedPen(new iColor(iColors.Black, iColors.Gray));
+
+				ThemeBrush[] array = new ThemeBrush[]
+				{
+					ThemeBrush.GetOrCreateFromIColor(iColor.FromGreyscale(232, 27)),
+					ThemeBrush.GetOrCreateFromIColor(iColor.FromGreyscale(212, 12))
+				};
+
+				ThemeBrush c = ColorPalette.GrayDark;
+
+				rowBrushes = array;
+
+				UnavailableBrush = ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Blue_Darker, iColors.Blue_Darker));
+
+				HighlightBrush = c;
+
+				regularFont = FontScaling.Font12Regular;
+
+				boldFont = FontScaling.Font12Bold;
+
+				SelectedColor = new iColor(iColors.White, iColors.Gray_Light);
+
+				HoverColor = new iColor(iColors.White, iColors.Gray_Lighter2);
+
+				Selected = null;
+			}
+
+			public Info Aircraft
+			{
+				get
+				{
+					return this.aircraft;
+				}
+				private set
+				{
+					this.aircraft = value;
+				}
+			}
+
+			protected AircraftTypeTile(Info a, int b)
+			{
+				this.Aircraft = a;
+
+				this.IsActive = true;
+
+				this.ifi = false;
+
+				int height = (int)(FontScaling.baseScale * (Constants.IsCompactLayout ? 50 : 64));
+
+				this.__n56b1b445ab45c1c1c7dfb72f(null, null, new Rectangle(1, 1, 238, height), null, null);
+
+				int num = 4;
+
+				int num2 = (int)(FontScaling.baseScale * ((!FontScaling.isHighDensity) ? 40 : 50));
+
+				this.zxg = new iColor(iColors.Black, iColors.Gray);
+
+				// The index bounces back and forth across the brush table instead of wrapping.
+				// With 2 brushes the rows go 0,1,0,1. With 3 brushes they would go 0,1,2,1,0.
+				int num3 = AircraftTypeTile.rowBrushes.Length - 1;
+
+				int num4 = b % (2 * num3);
+
+				if (num4 > num3)
+				{
+					num4 = 2 * num3 - num4;
+				}
+
+				this.zxf = AircraftTypeTile.rowBrushes[num4];
+
+				Size size = FontScaling.ScaleFont(AircraftTypeTile.boldFont).MeasureLine(a.Model);
+
+				int width = size.Width;
+
+				// A model name wider than the description column makes the row taller, growing
+				// with the 0.7 power of the overflow. For example, text twice the column width
+				// gives a factor of 2^0.7 ≈ 1.62, so 40 becomes 65.
+				if (width > AircraftSelectionDialog.DetailWidth)
+				{
+					double num5 = Math.Pow((double)width / (double)AircraftSelectionDialog.DetailWidth, 0.7);
+
+					num2 = (int)Math.Round((double)num2 * num5);
+				}
+
+				this.codeLabel = this.iiu(new LabelLayer(a.ICAOCode, new Rectangle(0, num, AircraftSelectionDialog.DetailLeft - 10, num2), 5, AircraftTypeTile.boldFont, null, this.zxg));
+
+				// When the manufacturer equals that looked-up string, only the model is shown.
+				// Otherwise the manufacturer, a separator and the model are joined.
+				string icaoString = (a.Manufacturer == StringTable.Lookup(63355)) ? a.Model : (a.Manufacturer + StringTable.Lookup(47022) + a.Model);
+
+				this.descriptionLabel = this.iiu(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, num, AircraftSelectionDialog.DetailWidth, num2), 0, AircraftTypeTile.boldFont, null, this.zxg));
+
+				this.zxk = AircraftSelectionDialog.DetailLeft + AircraftSelectionDialog.DetailWidth;
+
+				// The row height is the label height plus the 4 px inset above and below. For
+				// example, 40 + 8 = 48.
+				this.Height = num2 + 2 * num;
+			}
+
+			protected override void OnClick(int a, int b)
+			{
+				// The parent is told before this tile becomes selected, so it can tell a first
+				// click from a repeat click.
+				base.OnClick(a, b);
+
+				if (this.zwy != null)
+				{
+					this.zwy.OnChildSelected(this, a, b);
+				}
+
+				// This runs after the parent handler, which may already have closed the dialog.
+				this.IsSelected = true;
+			}
+
+			protected override void OnMouseEnter(int a, int b)
+			{
+				this.SetTextColor(AircraftTypeTile.HoverColor);
+
+				base.OnMouseEnter(a, b);
+			}
+
+			protected override void OnMouseLeave(int a, int b)
+			{
+				base.OnMouseLeave(a, b);
+
+				// A selected row keeps its selected text color when the pointer leaves.
+				if (!this.IsSelected)
+				{
+					this.SetTextColor(this.zxg);
+				}
+			}
+
+			protected override void OnPaint(Graphics a, Bitmap b, int c, int d)
+			{
+				int x = c + this.iev.Left;
+
+				int y = d + this.iev.Top;
+
+				int width = this.iev.Width;
+
+				int height = this.iev.Height;
+
+				Rectangle rect = new Rectangle(x, y, width, height);
+
+				// The selected fill takes precedence over both other fills.
+				if (this.IsSelected)
+				{
+					a.FillRectangle(AircraftTypeTile.UnavailableBrush, rect);
+				}
+				else
+				{
+					if (this.zxt)
+					{
+						a.FillRectangle(AircraftTypeTile.HighlightBrush, rect);
+					}
+					else
+					{
+						a.FillRectangle(this.zxf, rect);
+					}
+				}
+
+				a.DrawRectangle(AircraftTypeTile.BorderPen, rect);
+
+				base.OnPaint(a, b, c, d);
+			}
+
+			/// <summary>
+			/// Only one tile can be selected at a time, across all tiles, because the selection is
+			/// a single static field.
+			/// </summary>
+			public bool IsSelected
+			{
+				get
+				{
+					return AircraftTypeTile.Selected == this;
+				}
+				set
+				{
+					if (!value)
+					{
+						if (AircraftTypeTile.Selected == this)
+						{
+							AircraftTypeTile.Selected = null;
+						}
+					}
+					else
+					{
+						AircraftTypeTile previous = AircraftTypeTile.Selected;
+
+						// The tile losing the selection gets its normal text color back, because
+						// only this tile is recolored below.
+						if (previous != null && previous != this)
+						{
+							previous.SetTextColor(this.zxg);
+						}
+
+						AircraftTypeTile.Selected = this;
+
+						// The click sound plays on every selection, including the preselection
+						// made while the list is built.
+						Platform.Instance.PlayClick();
+					}
+
+					iColor a = value ? AircraftTypeTile.SelectedColor : this.zxg;
+
+					this.SetTextColor(a);
+				}
+			}
+
+			private void SetTextColor(iColor a)
+			{
+				this.ApplyTextColor(a, new LabelLayer[]
+				{
+					this.codeLabel,
+					this.descriptionLabel
+				});
+			}
+
+			private void ApplyTextColor(iColor a, params LabelLayer[] b)
+			{
+				LabelLayer[] array = b;
+
+				int num = 0;
+
+				while (true)
+				{
+					if (num < array.Length)
+					{
+						LabelLayer label = array[num];
+
+						// Null entries are skipped, so recoloring before both labels exist does
+						// not throw.
+						if (label != null)
+						{
+							label.zxg = a;
+						}
+
+						num++;
+
+						continue;
+					}
+
+					break;
+				}
+			}
+		}
+	}
+}

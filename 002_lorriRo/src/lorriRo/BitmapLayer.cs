@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Drawing;
+using lorriRo;
+
+namespace lorriRo
+{
+	internal class BitmapLayer : ControlBase
+	{
+		public Bitmap NormalBitmap;
+
+		public Bitmap HoverBitmap;
+
+		public Bitmap DisabledBitmap;
+
+		public bool IsToggled;
+
+		public BitmapLayer(string name, string imageName, int x, int y)
+		{
+			ieh = name;
+			IsActive = true;
+			IsToggled = false;
+			string text = Constants.ImagesDir + imageName;
+			NormalBitmap = Bitmaps.LoadFromFile(text);
+			// If the normal picture fails to load, the error is logged and construction stops
+			// before bounds are set.
+			if (NormalBitmap == null)
+			{
+				object[] args = new object[]
+				{
+					imageName
+				};
+				Log.Error(StringTable.Lookup(116024), args);
+				return;
+			}
+			// Hover and disabled pictures are looked up by swapping one substring in the normal
+			// path. A missing file simply leaves that picture null.
+			string s = text.Replace(StringTable.Lookup(45478), StringTable.Lookup(116080));
+			if (File.Exists(s))
+			{
+				DisabledBitmap = Bitmaps.LoadFromFile(s);
+			}
+			string s2 = text.Replace(StringTable.Lookup(45478), StringTable.Lookup(116094));
+			if (File.Exists(s2))
+			{
+				HoverBitmap = Bitmaps.LoadFromFile(s2);
+			}
+			Rectangle rectangle = new Rectangle(x, y, NormalBitmap.Width, NormalBitmap.Height);
+			base.__n56b1b445ab45c1c1c7dfb72f(null, null, rectangle, null, null);
+		}
+
+		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
+		{
+			zxw = new Point(dx, dy);
+			Rectangle rectangle = new Rectangle(iev.X + dx, iev.Y + dy, iev.Width, iev.Height);
+			Bitmap bitmap = null;
+			if (ieb)
+			{
+				bitmap = DisabledBitmap;
+			}
+			else if (zxt)
+			{
+				bitmap = HoverBitmap;
+			}
+			else
+			{
+				bitmap = NormalBitmap;
+			}
+			// If the variant picture for the current state is missing, the normal picture is used.
+			if (bitmap == null)
+			{
+				bitmap = NormalBitmap;
+			}
+
+			g.DrawImage(bitmap, zxi);
+			// The selection frame is inset 2 pixels on each side. For example, a 40x30 image gets
+			// a 36x26 frame.
+			if (IsToggled && SelectionPen != null && zxt && !ifn)
+			{
+				Rectangle rectangle2 = rectangle;
+				rectangle2.X += 2;
+				rectangle2.Height -= 4;
+				rectangle2.Width -= 4;
+				rectangle2.Y += 2;
+				g.DrawRectangle(SelectionPen, rectangle2);
+			}
+		}
+
+		public static ThemedPen SelectionPen = new ThemedPen(new iColor(iColors.Black), 4f);
+	}
+}

@@ -1,0 +1,10 @@
+namespace lorriRo.Data
+{
+	public enum ResultMatchType
+	{
+		None,
+		Partial,
+		Exact,
+		Exact_Altered
+	}
+}

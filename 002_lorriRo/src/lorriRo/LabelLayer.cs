@@ -1,0 +1,199 @@
+using System;
+using System.Linq;
+using System.Drawing;
+using lorriRo;
+
+namespace lorriRo
+{
+	internal class LabelLayer : ControlBase
+	{
+		public ThemedPen BorderPen;
+
+		public float GradientStrength;
+
+		public iGradientColor GradientColors;
+
+		public bool IsHighlighted;
+
+		private System.Nullable<Rectangle> cachedTextBounds;
+
+		public ThemeBrush BackgroundBrush = DefaultActiveBrush;
+
+		public Color BackgroundColor = DefaultActiveTextColor;
+
+		public override bool IsActive
+		{
+			get
+			{
+				// A highlighted label counts as active even when the base flag is off.
+				return base.IsActive || IsHighlighted;
+			}
+			set { base.IsActive = value; }
+		}
+
+		public override Rectangle Bounds
+		{
+			get
+			{
+				// Until the text is measured, the full layout rectangle is reported.
+				if (!cachedTextBounds.HasValue)
+				{
+					return zxi;
+				}
+				return cachedTextBounds.Value;
+			}
+		}
+
+		private void Setup(string text, Rectangle bounds, int style, BitmapFont font, ThemeBrush brush, iColor textColor)
+		{
+			__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush, textColor);
+			ifr = style;
+		}
+
+		public LabelLayer(string text, Rectangle bounds, int style, UIStyle uiStyle)
+			: this(text, bounds, style, uiStyle.Theme, uiStyle.Layout, uiStyle.TextColor)
+		{
+		}
+
+		public LabelLayer(string text, Rectangle bounds, int style, BitmapFont font, ThemeBrush brush, iColor textColor)
+		{
+			__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush, textColor);
+			ifr = style;
+		}
+
+		public LabelLayer(string text, Rectangle bounds, int style, ThemeBrush brush, iColor textColor, bool option, BitmapFont[] fonts)
+		{
+			// Only the first font is used, so the array must hold at least one element.
+			BitmapFont font = fonts[0];
+			Size size = font.MeasureScaled(text, bounds.Width, ief);
+			// The height only grows to fit the wrapped text. For example, bounds of height 20 with
+			// text measuring 34 becomes 34. Text measuring 12 keeps 20.
+			bounds.Height = System.Math.Max(size.Height, bounds.Height);
+			Setup(text, bounds, style, font, brush, textColor);
+		}
+
+		protected override void ApplyOffset(int x, int y)
+		{
+			base.ApplyOffset(x, y);
+			if (BackgroundBrush != null)
+			{
+				if (zwy != null)
+				{
+					zwy.__n994cd444ab4e4fb9fbddbc30();
+				}
+			}
+		}
+
+		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
+		{
+			// Measured once, lazily. The cached bounds are never cleared, so later text changes
+			// keep the old width.
+			if (IsHighlighted && !cachedTextBounds.HasValue)
+			{
+				MeasureText(g);
+			}
+			zxw = new Point(dx, dy);
+			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
+			ThemeBrush brush = zxf;
+			Color color = zxg;
+			// On hover, the hover brush and colour replace the normal ones.
+			if (zxt && BackgroundBrush != null)
+			{
+				brush = BackgroundBrush;
+				color = BackgroundColor;
+			}
+			if (brush != null)
+			{
+				// The gradient is skipped while hovered, so the hover fill stays flat.
+				if ((GradientStrength != 0f || GradientColors != null) && !zxt)
+				{
+					if (AppState.IsNightMode)
+					{
+						// Night mode uses 60% of the strength. For example, 0.5 becomes 0.3.
+						ImageUtility.GradientFill(target, rectangle, brush.ActiveColor, GradientStrength * 0.6f, GradientColors);
+					}
+					else
+					{
+						ImageUtility.GradientFill(target, rectangle, brush.ActiveColor, GradientStrength, GradientColors);
+					}
+				}
+				else
+				{
+					g.FillRectangle((SolidBrush)brush, rectangle);
+				}
+			}
+			if (BorderPen != null)
+			{
+				g.DrawRectangle(BorderPen, rectangle);
+			}
+			if (!string.IsNullOrEmpty(zwz))
+			{
+				// A zero height means the text layout has not been computed yet.
+				if (ifq.Height == 0)
+				{
+					__n5caa7590fe6c77b43b244ca8();
+				}
+				Rectangle textRect = ifq;
+				textRect.X += dx;
+				textRect.Y += dy;
+				if (ier != null)
+				{
+					Rectangle shadowRect = textRect;
+					// Outline mode draws the shadow colour at all eight 1-pixel neighbours.
+					// Otherwise a shadow is drawn only at the two diagonals (+1,+1) and (-1,-1).
+					if (ies)
+					{
+						shadowRect.X -= 1;
+						shadowRect.Y -= 1;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.X += 2;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.Y += 2;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.X -= 2;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.X -= 1;
+						shadowRect.Y -= 1;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.X += 4;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.X -= 2;
+						shadowRect.Y -= 2;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.Y += 4;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+					}
+					else
+					{
+						shadowRect.X += 1;
+						shadowRect.Y += 1;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						shadowRect.X -= 2;
+						shadowRect.Y -= 2;
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+					}
+				}
+				// The main text is drawn last so it sits on top of its shadow or outline.
+				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, color, textRect, ift, ief);
+			}
+			// Children are drawn after the label, over its fill and text.
+			base.DrawContent(g, target, dx, dy);
+		}
+
+		private void MeasureText(Graphics g)
+		{
+			Size size = zxa.MeasureScaled(zwz, zxi.Width, ief);
+			Rectangle rectangle = zxi;
+			// The width only narrows to the text, never widens beyond the layout.
+			if (size.Width < rectangle.Width)
+			{
+				rectangle.Width = size.Width;
+			}
+			cachedTextBounds = new Rectangle?(rectangle);
+		}
+
+		private static ThemeBrush DefaultActiveBrush = ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Blue_Darker, iColors.Blue_Darker));
+
+		private static Color DefaultActiveTextColor = new iColor(iColors.White, iColors.Gray_Light);
+	}
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using System.Drawing;
+using System.Drawing.Imaging;
+using lorriRo;
+using lorriRo.Data;
+
+namespace lorriRo
+{
+	/// <summary>
+	/// A container with an optional solid fill and an outline drawn around its children.
+	/// </summary>
+	internal class OutlinedLayer : ControlBase
+	{
+		public ThemedPen OutlinePen;
+
+		public OutlinedLayer(Rectangle bounds, ThemeBrush brush)
+		{
+			__n56b1b445ab45c1c1c7dfb72f(null, null, bounds, brush, null);
+		}
+
+		public override string ToString()
+		{
+			return string.Concat(new object[]
+			{
+				StringTable.Lookup(116043),
+				ieh,
+				StringTable.Lookup(116051),
+				(zxv == null) ? 0 : zxv.Count,
+				StringTable.Lookup(36248)
+			});
+		}
+
+		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
+		{
+			zxw = new Point(dx, dy);
+			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
+			if (zxf != null)
+			{
+				g.FillRectangle((SolidBrush)zxf, rectangle);
+			}
+			// The outline is drawn after the children, so they cannot cover it.
+			base.DrawContent(g, target, dx, dy);
+			if (OutlinePen != null)
+			{
+				g.DrawRectangle(OutlinePen, rectangle);
+			}
+		}
+	}
+}

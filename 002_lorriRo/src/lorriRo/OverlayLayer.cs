@@ -1,0 +1,37 @@
+using System;
+using System.Drawing;
+using lorriRo;
+
+namespace lorriRo
+{
+	internal class OverlayLayer : PushButton
+	{
+		public Action<ControlBase, Graphics, Bitmap, Point> OverlayHandler;
+
+		public bool IsHidden;
+
+		public OverlayLayer(Rectangle bounds, ThemeBrush brush, Action<ControlBase, Graphics, Bitmap, Point> handler)
+			: base(null, bounds)
+		{
+			OverlayHandler = handler;
+			__n56b1b445ab45c1c1c7dfb72f(null, null, bounds, brush, null);
+		}
+
+		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
+		{
+			// The button's own drawing runs only when ieb or IsHidden is set. Otherwise only the
+			// handler paints.
+			if (ieb || IsHidden)
+			{
+				base.DrawContent(g, target, dx, dy);
+			}
+			Point point = new Point(zxm + dx, zxl + dy);
+			// There is no null check here. A handler must be supplied, or every draw throws.
+			OverlayHandler(this, g, target, point);
+		}
+
+		public void Reset()
+		{
+		}
+	}
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Drawing;
+using lorriRo;
+
+namespace lorriRo
+{
+	/// <summary>
+	/// A panel whose content is painted by a caller-supplied delegate over an optional solid fill.
+	/// </summary>
+	internal class ShadedPaintLayer : ControlBase
+	{
+		public Action<ControlBase, Graphics, Bitmap, Point> PaintHandler;
+
+		public ShadedPaintLayer(Rectangle bounds, ThemeBrush brush, Action<ControlBase, Graphics, Bitmap, Point> handler)
+		{
+			PaintHandler = handler;
+			__n56b1b445ab45c1c1c7dfb72f(null, null, bounds, brush, null);
+		}
+
+		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
+		{
+			base.DrawContent(g, target, dx, dy);
+			// Children and the handler receive this origin: the layer's position shifted by the
+			// parent offset.
+			Point point = new Point(zxm + dx, zxl + dy);
+			if (zxf != null)
+			{
+				Rectangle rectangle = new Rectangle(point.X, point.Y, iev.Width, iev.Height);
+				// The fill comes before the handler, so custom painting lands on top of the
+				// background.
+				g.FillRectangle((SolidBrush)zxf, rectangle);
+			}
+			if (PaintHandler != null)
+			{
+				PaintHandler(this, g, target, point);
+			}
+		}
+
+		public void Initialize()
+		{
+		}
+	}
+}

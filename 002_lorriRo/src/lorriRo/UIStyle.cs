@@ -1,0 +1,21 @@
+using OpenTK;
+
+namespace lorriRo
+{
+    public class UIStyle
+    {
+        public iColor TextColor;
+        internal MeasureStyle Layout;
+        /// <summary>
+        /// Internal constructor, so only code in this assembly can create a style.
+        /// </summary>
+        internal UIStyle(BitmapFont theme, iColor textColor, MeasureStyle layout)
+        {
+            Theme = theme;
+            TextColor = textColor;
+            Layout = layout;
+        }
+
+        internal BitmapFont Theme;
+    }
+}

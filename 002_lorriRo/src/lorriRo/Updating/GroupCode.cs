@@ -1,0 +1,25 @@
+namespace lorriRo.Updating {
+    /// <summary>
+    /// The underscore members are placeholders for no group and an unrecognised group, not real
+    /// downloads.
+    /// </summary>
+    public enum GroupCode
+    {
+        _None,
+        _Unknown,
+        Software,
+        AviationDB,
+        GeographicDB,
+        VfrSec,
+        VfrTac,
+        VfrWac,
+        AirportDiagram,
+        AirportImages,
+        EnrLow,
+        EnrHigh,
+        Plates,
+        Weather,
+        WeatherV8,
+        WxData,
+    }
+}

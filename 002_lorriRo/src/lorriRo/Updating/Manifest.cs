@@ -1,0 +1,396 @@
+using lorriRo.Unzip;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Serialization;
+
+namespace lorriRo.Updating
+{
+	public class Manifest
+	{
+		public override string ToString()
+		{
+			if (Size >= 1000000L)
+			{
+				return string.Concat(new object[]
+				{
+					Languages.USES,
+					ComponentGroups.Count,
+					" ",
+					checked((Size + 1000000L) / 1024L / 1024L),
+					"MB"
+				});
+			}
+			return string.Concat(new object[]
+			{
+				Languages.USES,
+				ComponentGroups.Count,
+				" ",
+				checked((Size + 1023L) / 1024L),
+				"KB"
+			});
+		}
+
+		public int ManifestVersion
+		{
+			get
+			{
+				return _iManifestVersion;
+			}
+			set
+			{
+				_iManifestVersion = value;
+			}
+		}
+
+		public static Manifest DownloadManifestFromServer(string url, out bool hasInternetConnection)
+		{
+			Thread.Sleep(100);
+			Stream stream = WebDownloader.OpenHttpStream(url, out _, false, true);
+			hasInternetConnection = stream != null;
+			if (stream == null)
+			{
+				return null;
+			}
+			InflateZipFile inflateZipFile = new InflateZipFile();
+			bool flag = inflateZipFile.AttachToStream(stream);
+			checked
+			{
+				if (!flag)
+				{
+					Log.Error("Could not attach to manifest stream: {0}", new object[]
+					{
+						url
+					});
+					Manifest result = null;
+					return result;
+				}
+				using (List<FileHeader>.Enumerator enumerator = inflateZipFile.ZipDir.GetEnumerator())
+				{
+					while (enumerator.MoveNext())
+					{
+						FileHeader current = enumerator.Current;
+						bool flag2 = !inflateZipFile.DecompressZipFile(current, Constants.TempDir, null, true, true);
+						if (flag2)
+						{
+							return null;
+						}
+						stream = new FileStream(Constants.TempDir + current.FileName, FileMode.Open);
+					}
+				}
+				Manifest result2 = Manifest.Load(stream);
+				stream.Close();
+				return result2;
+			}
+		}
+
+		public void ClearSelections()
+		{
+			IEnumerator<Component> enumerator = AllComponents().GetEnumerator();
+			try
+			{
+				while (enumerator.MoveNext())
+				{
+					Component current = enumerator.Current;
+					bool flag = false;
+					current.IsSelected = flag;
+				}
+			}
+			finally
+			{
+				if (enumerator != null)
+				{
+					enumerator.Dispose();
+				}
+			}
+		}
+
+		public IEnumerable<Component> AllComponents()
+		{
+			foreach (ComponentGroup componentGroup in ComponentGroups)
+			{
+				foreach (Component component in componentGroup.Components)
+				{
+					yield return component;
+				}
+			}
+		}
+
+		public IEnumerable<ComponentFile> AllFiles()
+		{
+			foreach (ComponentGroup componentGroup in ComponentGroups)
+			{
+				foreach (Component component in componentGroup.Components)
+				{
+					foreach (ComponentFile componentFile in component.Files)
+					{
+						yield return componentFile;
+					}
+				}
+			}
+		}
+
+		public long SelectedDownloadSize
+		{
+			get
+			{
+				long num = 0L;
+				IEnumerator<Component> enumerator = AllComponents().GetEnumerator();
+				try
+				{
+					while (enumerator.MoveNext())
+					{
+						Component current = enumerator.Current;
+						bool flag = !current.ParentComponentGroup.IsSelected;
+						if (!flag)
+						{
+							bool flag2 = !current.IsDownloadPossible;
+							if (!flag2)
+							{
+								bool flag3 = !current.IsSelected;
+								if (!flag3)
+								{
+									num = checked(num + current.Size);
+								}
+							}
+						}
+					}
+				}
+				finally
+				{
+					if (enumerator != null)
+					{
+						enumerator.Dispose();
+					}
+				}
+				return num;
+			}
+		}
+
+		public long Size
+		{
+			get
+			{
+				long num = 0L;
+				checked
+				{
+					using (List<ComponentGroup>.Enumerator enumerator = ComponentGroups.GetEnumerator())
+					{
+						while (enumerator.MoveNext())
+						{
+							ComponentGroup current = enumerator.Current;
+							num += current.Size;
+						}
+					}
+					return num;
+				}
+			}
+		}
+
+		public ComponentGroup GetOrCreateComponentGroup(GroupCode code)
+		{
+			using (List<ComponentGroup>.Enumerator enumerator = ComponentGroups.GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					ComponentGroup current = enumerator.Current;
+					bool flag = current.Code == code;
+					if (flag)
+					{
+						return current;
+					}
+				}
+			}
+			ComponentGroup componentGroup = new ComponentGroup(code);
+			ComponentGroups.Add(componentGroup);
+			return componentGroup;
+		}
+
+		public ComponentGroup GetGroupByName(string groupName)
+		{
+			groupName = groupName.ToLower();
+			using (List<ComponentGroup>.Enumerator enumerator = ComponentGroups.GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					ComponentGroup current = enumerator.Current;
+					bool flag = current.GroupName != groupName;
+					if (!flag)
+					{
+						return current;
+					}
+				}
+			}
+			return null;
+		}
+
+		public ComponentGroup GetGroupByCode(GroupCode code)
+		{
+			using (List<ComponentGroup>.Enumerator enumerator = ComponentGroups.GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					ComponentGroup current = enumerator.Current;
+					bool flag = current.Code != code;
+					if (!flag)
+					{
+						return current;
+					}
+				}
+			}
+			return null;
+		}
+
+		public ComponentFile GetComponentFileByFileName(string fileName)
+		{
+			using (List<ComponentGroup>.Enumerator enumerator = ComponentGroups.GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					using (List<Component>.Enumerator enumerator2 = enumerator.Current.Components.GetEnumerator())
+					{
+						while (enumerator2.MoveNext())
+						{
+							using (List<ComponentFile>.Enumerator enumerator3 = enumerator2.Current.Files.GetEnumerator())
+							{
+								while (enumerator3.MoveNext())
+								{
+									ComponentFile current = enumerator3.Current;
+									bool flag = fileName.Equals(current.FileName, StringComparison.OrdinalIgnoreCase);
+									if (flag)
+									{
+										return current;
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+			return null;
+		}
+
+		public static XmlSerializer GetSerializer()
+		{
+			bool flag = Manifest.Serializer == null;
+			if (flag)
+			{
+				Manifest.Serializer = new XmlSerializer(typeof(Manifest));
+			}
+			return Manifest.Serializer;
+		}
+
+		public static Manifest Load(string filePath)
+		{
+			FileStream fileStream = File.OpenRead(filePath);
+			Manifest result;
+			try
+			{
+				Manifest manifest = (Manifest)Manifest.GetSerializer().Deserialize(fileStream);
+				Manifest.SetParents(manifest);
+				result = manifest;
+			}
+			finally
+			{
+				if (fileStream != null)
+				{
+					fileStream.Dispose();
+				}
+			}
+			return result;
+		}
+
+		public static Manifest Load(Stream stream)
+		{
+			Manifest result;
+			try
+			{
+				Manifest manifest = (Manifest)Manifest.GetSerializer().Deserialize(stream);
+				Manifest.SetParents(manifest);
+				result = manifest;
+			}
+			catch (Exception ex)
+			{
+				Log.Error("Manifest.Load(stream) failed: {0}", new object[]
+				{
+					ex
+				});
+				result = null;
+			}
+			return result;
+		}
+
+		public void Save(string filePath)
+		{
+			FileStream fileStream = File.Create(filePath);
+			try
+			{
+				Manifest.GetSerializer().Serialize(fileStream, this);
+				Manifest.SetParents(this);
+			}
+			finally
+			{
+				if (fileStream != null)
+				{
+					fileStream.Dispose();
+				}
+			}
+		}
+
+		private static void SetParents(Manifest m)
+		{
+			using (List<ComponentGroup>.Enumerator enumerator = m.ComponentGroups.GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					ComponentGroup componentGroup = enumerator.Current;
+					if ((int)componentGroup.Code <= 4)
+					{
+						componentGroup.IsAlwaysSelected = true;
+					}
+					else
+					{
+						bool flag = (int)componentGroup.Code >= 13;
+						if (flag)
+						{
+							componentGroup.IsSelected = false;
+						}
+					}
+					using (List<Component>.Enumerator enumerator2 = componentGroup.Components.GetEnumerator())
+					{
+						while (enumerator2.MoveNext())
+						{
+							Component component = enumerator2.Current;
+							component.ParentComponentGroup = componentGroup;
+							using (List<ComponentFile>.Enumerator enumerator3 = component.Files.GetEnumerator())
+							{
+								while (enumerator3.MoveNext())
+								{
+									ComponentFile componentFile = enumerator3.Current;
+									componentFile.ParentComponent = component;
+								}
+							}
+						}
+					}
+				}
+			}
+		}
+
+		public MemoryStream Save()
+		{
+			MemoryStream memoryStream = new MemoryStream();
+			Manifest.GetSerializer().Serialize(memoryStream, this);
+			return memoryStream;
+		}
+
+		public List<ComponentGroup> ComponentGroups = new List<ComponentGroup>();
+
+		public bool AreUpdatesAvailable;
+
+		private int _iManifestVersion;
+
+		private static XmlSerializer Serializer;
+	}
+}

@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+using lorriRo.GraphicsUtilities;
+
+public enum PopupLocation { Center, Bottom }
+
+public enum MyMessageBoxButtons { OK, OKCancel, YesNo }

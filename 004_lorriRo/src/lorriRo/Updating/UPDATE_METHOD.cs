@@ -1,0 +1,9 @@
+namespace lorriRo.Updating
+{
+    public enum UPDATE_METHOD
+    {
+        None,
+        Zip,
+        Internet
+    }
+}

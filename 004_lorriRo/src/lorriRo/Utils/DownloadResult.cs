@@ -1,0 +1,12 @@
+namespace lorriRo.Utils
+{
+	public enum DownloadResult
+	{
+		Success,
+		Failed,
+		FailedCRC,
+        FailedSameSizeFile,
+        Skipped,
+        Dupe
+	};
+}
