@@ -1,12 +1,19 @@
 using System;
 using lorriRo;
 using lorriRo.Utils;
-using lorriRo.IO;
 using System.IO;
 
 public class UpdaterConstants
 {
     public const string LicenseComponentName = "License";
+    // Group and component folder names that ManifestBuilder matches (the values 004's ManifestBuilder writes inline).
+    public const string WeatherGroupName = "weather";
+    public const string WeatherGroupName2 = "wxdata";
+    public const string SoftwareName = "navi";
+    public const string ImagesName = "images";
+    public const string DataName = "data";
+    public const string StaticDataName = "staticdata";
+    public const string StaticDataVersionFileName = "staticdataversion.txt";
     public static string LicenseFileRequestUrl;
     public static string ServerManifestRequestUrl;
     public static string DownloadUrl;

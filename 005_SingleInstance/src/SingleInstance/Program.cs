@@ -35,7 +35,7 @@ namespace SingleInstance
                 {
                     if (p.ProcessName.ToLower() == exeName.ToLower())
                     {
-                        Process theProcess = System.Diagnostics.Process.GetProcessById((int)p.Handle);
+                        System.Diagnostics.Process theProcess = System.Diagnostics.Process.GetProcessById((int)p.Handle);
                         WindowHandle = theProcess.MainWindowHandle;
                     }
                 }

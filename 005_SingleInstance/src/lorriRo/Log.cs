@@ -599,7 +599,7 @@ namespace lorriRo
 		}
 
 		private static bool s_LogsWrittenSinceLastFlush = false;
-		private static Time s_TimeForNextAutoFlush = null;
+		private static Time s_TimeForNextAutoFlush = Time.Null;
         public static Time TimeNow
         {
             get

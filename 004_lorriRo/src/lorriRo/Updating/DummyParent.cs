@@ -73,7 +73,9 @@ namespace lorriRo.Updating
             LaunchUpdateProcess();
             // LaunchUpdateProcess catches every exception, so the form always closes from its own
             // Load handler once the update ends or fails.
-            Close();
+            // (Posted, so the close comes once Load has returned: Mono disposes a form closed inside
+            // Load before Application.Run shows it, which throws.)
+            BeginInvoke(new MethodInvoker(Close));
         }
     }
 }

@@ -453,7 +453,7 @@ namespace lorriRo.Updating
 
                             // The relative name always comes from the low-res path, so a hi-res
                             // swap only changes the source file, never the name on the device.
-                            string fileNameToAdd = fi.FullName.Substring(startDirectory.Length);
+                            string fileNameToAdd = fi.FullName.Substring(startDirectory.Length).TrimStart('/'); // Mono joins "dir\" and a name with '/'
                             FileInfo fileInfoToAdd = fi;
 
                             if (useHiResFilesIfAvailable)

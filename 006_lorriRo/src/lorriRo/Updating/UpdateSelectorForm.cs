@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.DialogForms;
-using lorriRo.GraphicsUtilities;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
@@ -264,7 +263,7 @@ namespace lorriRo.Updating
         {
             if (File.Exists(UpdaterConstants.IgnoredUpdateListFilePath))
             {
-                string[] lines = Utils.ReadAllLines(UpdaterConstants.IgnoredUpdateListFilePath);
+                string[] lines = Utils.StreamUtility.ReadAllLines(UpdaterConstants.IgnoredUpdateListFilePath);
 
                 List<string> newLines = new List<string>();
 
@@ -287,7 +286,7 @@ namespace lorriRo.Updating
                     }
                 }
 
-                Utils.WriteAllLines(UpdaterConstants.IgnoredUpdateListFilePath, newLines.ToArray());
+                Utils.StreamUtility.WriteAllLines(UpdaterConstants.IgnoredUpdateListFilePath, newLines.ToArray());
             }
         }
 
@@ -901,7 +900,7 @@ namespace lorriRo.Updating
             butInstall.Enabled = count > 0;
         }
 
-        public void UpdateStatusMessage(string text, bool error)
+        public void UpdateStatusMessage(string text, bool error = false)
         {
             if (error)
             {

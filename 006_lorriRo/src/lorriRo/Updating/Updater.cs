@@ -707,7 +707,7 @@ namespace lorriRo.Updating
             }
             else
             {
-                if (serverLicense.ErrorCode != UserLicense.UserLicenseError.None)
+                if (serverLicense.ErrorCode != UserLicense.UserLicenseError.NoError)
                 {
                     if (serverLicense.ErrorCode == UserLicense.UserLicenseError.OnlineAccountNotFound)
                     {
@@ -754,7 +754,8 @@ namespace lorriRo.Updating
                     {
                         if (Constants.IsPC)
                         {
-                            MyMessageBox.ShowDialog(StatusForm, "Your data subscription expired on " + serverLicense.ExpDate.Value.ToShortDateString() + ". Would you like to renew now?", "Renew Subscription?", MyMessageBoxButtons.YesNo);
+                            if (MyMessageBox.ShowDialog(StatusForm, "Your data subscription expired on " + serverLicense.ExpDate.Value.ToShortDateString() + ". Would you like to renew now?", "Renew Subscription?", MyMessageBoxButtons.YesNo) == DialogResult.Yes)
+                                System.Diagnostics.Process.Start("https://shop.northwindavionics.example/shop-t136/subscriptions.aspx"); // as 004's desktop build
                         }
                         else
                         {

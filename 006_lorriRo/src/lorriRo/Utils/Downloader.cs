@@ -4,15 +4,12 @@ using System.Net;
 using System.Threading;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using lorriRo.DatabaseLogic;
-using lorriRo.DataSerialization;
 using lorriRo.Updating;
 using lorriRo.Core.Licensing;
 
 using ICSharpCode.SharpZipLib.Zip;
 using lorriRo.DialogForms;
 using System.Windows.Forms;
-using ICSharpCode.SharpZipLib.Checksums;
 using ICSharpCode.SharpZipLib.Core;
 
 
@@ -267,7 +264,7 @@ namespace lorriRo.Utils
         {
             try
             {
-                Updater.SelectorForm.UpdateStatusMessage("(a) " + filename);
+                Updating.Updater.SelectorForm.UpdateStatusMessage("(a) " + filename);
 
                 if (!Directory.Exists(targetFolder)) Directory.CreateDirectory(targetFolder);
                 string fullFilename = Path.Combine(targetFolder, filename);
@@ -302,13 +299,13 @@ namespace lorriRo.Utils
                         }
                     }
 
-                    Updater.SelectorForm.UpdateStatusMessage("(b) " + filename);
+                    Updating.Updater.SelectorForm.UpdateStatusMessage("(b) " + filename);
                     bool didDownload = _DownloadFile(url, fullFilename, DownloadBytesReceived, 0L);
                     if (didDownload)
                     {
                         if (filename.ToLower().EndsWith(".zip")) return DownloadResult.Success;
 
-                        Updater.SelectorForm.UpdateStatusMessage("(c) " + filename);
+                        Updating.Updater.SelectorForm.UpdateStatusMessage("(c) " + filename);
                         int? crc = GetFileCRC(fullFilename, 0);
                         //check filesize and crc is the same as the version file said
                         if (crc != null && serverCRC != null && crc.Value == serverCRC.Value) return DownloadResult.Success; // DOWNLOADED FINE
@@ -327,7 +324,7 @@ namespace lorriRo.Utils
             {
                 if (!Directory.Exists(targetFolder)) Directory.CreateDirectory(targetFolder);
 
-                Updater.SelectorForm.UpdateStatusMessage("(e) " + filename);
+                Updating.Updater.SelectorForm.UpdateStatusMessage("(e) " + filename);
 
                 HttpWebRequest webClient = null;
                 webClient = (HttpWebRequest)HttpWebRequest.Create(url);
@@ -537,7 +534,7 @@ namespace lorriRo.Utils
                 FileInfo fi = new FileInfo(fullFilename);
                 if (fi.Length > (int)1048576)
                 {
-                    if (Updater.SelectorForm != null) Updater.SelectorForm.UpdateStatusMessage("Resuming " + fi.Name);
+                    if (Updating.Updater.SelectorForm != null) Updating.Updater.SelectorForm.UpdateStatusMessage("Resuming " + fi.Name);
                     Thread.Sleep(5000);
                     return _DownloadFile(url, fullFilename, DownloadBytesReceived, fi.Length);
                 }
@@ -547,7 +544,7 @@ namespace lorriRo.Utils
 
         public static bool DownloadLocalFile(string localFolder, string targetFolder, ComponentFile file, Func<long, bool> DownloadBytesReceived)
         {
-            Updater.SelectorForm.UpdateStatusMessage("LOCAL: " + file.FileName);
+            Updating.Updater.SelectorForm.UpdateStatusMessage("LOCAL: " + file.FileName);
             if (!Directory.Exists(targetFolder)) Directory.CreateDirectory(targetFolder);
             string fullFilename = Path.Combine(targetFolder, file.FileName);
 

@@ -1,17 +1,4 @@
-/// <summary>
-/// Button sets for the custom message box.
-/// </summary>
-public enum MyMessageBoxButtons
-{
-    OK,
-    OKCancel,
-    YesNo
-}
-public enum PopupLocation
-{
-    Center,
-    Bottom
-}
+// MyMessageBoxButtons and PopupLocation: the copy in navi.exe (005 MyMessageBox.cs) is used, with navi.exe's MyMessageBox.
 namespace lorriRo.Updater.Launcher.DialogForms
 {
     /// <summary>
