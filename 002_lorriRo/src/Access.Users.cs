@@ -46,6 +46,18 @@ class SessionRecord
         }
     }
 
+    /// <summary>
+    /// The profile's e-mail address, or null for a placeholder profile (read by the activation
+    /// prompt in aaa.cs).
+    /// </summary>
+    public string aasc
+    {
+        get
+        {
+            return this.HasName ? this.Name : null;
+        }
+    }
+
     public bool IsPlaceholder
     {
         get
@@ -164,6 +176,21 @@ class SessionRecord
         set
         {
             this.server = value;
+            if (value != null)
+            {
+                value.Settings = this;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Devices the account may use, as the server sends it ("loc", kept in Threshold).
+    /// </summary>
+    public int DeviceLimit
+    {
+        get
+        {
+            return this.Threshold;
         }
     }
 

@@ -1,6 +1,6 @@
 using lorriRo;
 using lorriRo.Data;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System;
 using System.IO;
 using System.Net;

@@ -6,6 +6,7 @@ using lorriRo;
 using lorriRo.Adsb;
 using lorriRo.SerialDevices;
 using lorriRo.Application;
+using lorriRo.Core.IO;
 
 internal class AdsbSetupForm : FormBase
 {

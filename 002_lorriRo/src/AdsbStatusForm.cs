@@ -4,7 +4,7 @@ using lorriRo;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 using lorriRo.SerialDevices;
 
 internal class AdsbStatusForm : FormBase
@@ -319,7 +319,7 @@ internal class AdsbStatusForm : FormBase
 
     private StatusLevel GetMessageStatus()
     {
-        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.Disconnected)
+        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
         {
             return StatusLevel.None;
         }
@@ -350,7 +350,7 @@ internal class AdsbStatusForm : FormBase
 
     private StatusLevel GetPacketStatus()
     {
-        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.Disconnected)
+        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
         {
             return StatusLevel.None;
         }
@@ -470,7 +470,7 @@ internal class AdsbStatusForm : FormBase
         {
             return StatusLevel.None;
         }
-        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.Disconnected)
+        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
         {
             return StatusLevel.Warning;
         }
@@ -487,7 +487,7 @@ internal class AdsbStatusForm : FormBase
         // The connection text for a disconnected link depends on whether any device is selected.
         // For a connected link it names the detected receiver type and adds the UDP port or, for a
         // wired serial port, the baud rate.
-        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.Disconnected)
+        if (AdsbController.Instance.ConnectionStatus == AdsbController.ConnectionStatusENUM.NotConnected)
         {
             if (AppState.AppSettings.SelectedWifiDevice == Wifi.Brand.None)
             {

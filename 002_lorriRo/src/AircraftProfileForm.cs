@@ -8,7 +8,7 @@ using lorriRo.Forms;
 using lorriRo.MapLayers;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.FlightPlan;
+using static lorriRo.FlightPlan;
 
 using c = lorriRo.Constants;
 

@@ -1,3 +1,4 @@
+using lorriRo;
 internal class AircraftTypeDialog : FormBase
 {
     string originalText;

@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
-using lorriRo.MET;
+using static lorriRo.MET;
 
 internal class AirmetPanel : FormBase
 {

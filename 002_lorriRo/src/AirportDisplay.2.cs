@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using lorriRo;
 
 internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IForm, IAirportView
 {
@@ -270,7 +271,7 @@ AirportMarker.ActiveMarker = null;
 
 base.CanClose();
 
-FormBase.CloseForms(new FormBase[] { RouteForm.Current, PlateGroup.Current, AirspaceCheckForm.Current });
+FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current });
 
 return true;
 }

@@ -1,8 +1,8 @@
 using lorriRo;
 using lorriRo.Data;
-using lorriRo.NavDB;
-using lorriRo.Utilities;
-using lorriRo.Weather;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
+using static lorriRo.Weather;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

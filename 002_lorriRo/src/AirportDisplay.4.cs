@@ -1,9 +1,9 @@
 using lorriRo;
 using lorriRo.Data;
-using lorriRo.FBO;
+using static lorriRo.FBO;
 using lorriRo.MapLayers;
-using lorriRo.NavDB;
-using lorriRo.Utilities;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using lorriRo;
 
 internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IForm, IAirportView
 {
@@ -244,7 +245,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		{
 		    base.OnSizeChanged(a, b);
 		    if (this.zwy != null)
-		        this.zwy.__n2425f9a286d12ff2cd259a11(this, a, b);
+		        this.zwy.OnKeyUp(this, a, b);
 		    // Any resize makes this marker the active one, which runs the selection logic in
 		    // IsActive.
 		    this.IsActive = true;

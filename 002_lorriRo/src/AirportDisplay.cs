@@ -4,7 +4,7 @@ using System.Drawing;
 using lorriRo;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.NavDB.Find;
+using static lorriRo.NavDB.Find;
 
 internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IAirportView
 {

@@ -1,4 +1,5 @@
 using System;
+using lorriRo;
 
 internal partial class AirportMapLayer : FormBase
 {

@@ -188,7 +188,7 @@ internal partial class AirportMapLayer : FormBase {
         AppServices.AppSettings.fao(lorriRo.Charts.GeorefPlateLayer.PlateOverlay);
     }
     protected override bool OnLoaded() {
-        FormBase.msu(new FormBase[] { RouteForm.rrg, PlateGroup.sdj, AirspaceCheckForm.Current });
+        FormBase.msu(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
         UpdateBounds();
         msq();
         IsPanelOpen = true;

@@ -128,9 +128,9 @@ internal partial class AirportMapLayer : FormBase {
 
 //==============================================================
 
-	private List<List<Data.MetaDataResult>> GetAirspaceGroups(lorriRo.Coordinate a) {
+	private List<List<lorriRo.Data.MetaDataResult>> GetAirspaceGroups(lorriRo.Coordinate a) {
 		if (lorriRo.MET.Suas.ShowOnMap) {
-			List<List<Data.MetaDataResult>> uRawList = GroupMetaDataAt(a, lorriRo.MET.ActiveSuas.ClickableLayer);
+			List<List<lorriRo.Data.MetaDataResult>> uRawList = GroupMetaDataAt(a, lorriRo.MET.ActiveSuas.ClickableLayer);
 			// This is set before the null check and depends only on whether the SUA layer had
 			// hits.
 			this.IsCompactView = uRawList.Count > 0;
@@ -145,9 +145,9 @@ internal partial class AirportMapLayer : FormBase {
 
 //==============================================================
 
-	public static List<List<Data.MetaDataResult>> GroupMetaDataAt(lorriRo.Coordinate a, List<AviationMap.IClickableLayer> b) {
+	public static List<List<lorriRo.Data.MetaDataResult>> GroupMetaDataAt(lorriRo.Coordinate a, List<AviationMap.IClickableLayer> b) {
 		GeoRectangle rect = AppState.Map.CurrentMap.FindBoundingRectangle(a);
-		List<Data.MetaDataResult> uRawList = new List<Data.MetaDataResult>(AppState.Map.GetMetaData(rect, false, b).ToFlatList());
+		List<lorriRo.Data.MetaDataResult> uRawList = new List<lorriRo.Data.MetaDataResult>(AppState.Map.GetMetaData(rect, false, b).ToFlatList());
 		if (uRawList.Count > 0) {
 			// The loop walks backward so RemoveAt does not skip the next element.
 			for (int y = uRawList.Count - 1; y >= 0; --y) {
@@ -181,20 +181,20 @@ internal partial class AirportMapLayer : FormBase {
 			}
 		}
 
-		List<List<Data.MetaDataResult>> uResult = null;
+		List<List<lorriRo.Data.MetaDataResult>> uResult = null;
 
 		// Only the first layer's name is checked, so b must not be empty. For sectional layers
 		// each hit becomes its own group, with no merging by name.
 		if (b[0].ToString().Contains("Sectional")) {
-			uResult = new List<List<Data.MetaDataResult>>();
+			uResult = new List<List<lorriRo.Data.MetaDataResult>>();
 
 			foreach (var uData in uRawList) {
-				List<lorriRo.Data.MetaDataResult> uSortedList = new List<Data.MetaDataResult>();
+				List<lorriRo.Data.MetaDataResult> uSortedList = new List<lorriRo.Data.MetaDataResult>();
 				uSortedList.Add(uData);
 				uResult.Add(uSortedList);
 			}
 		} else {
-			Dictionary<string, List<Data.MetaDataResult>> uResultsByUniqueArea = new Dictionary<string, List<lorriRo.Data.MetaDataResult>>();
+			Dictionary<string, List<lorriRo.Data.MetaDataResult>> uResultsByUniqueArea = new Dictionary<string, List<lorriRo.Data.MetaDataResult>>();
 			foreach (var uData in uRawList) {
 				GeoShape uShape = uData.Shape;
 				if (string.IsNullOrEmpty(uShape.Name))	continue;
@@ -210,16 +210,16 @@ internal partial class AirportMapLayer : FormBase {
 				// Results are grouped by comparable name plus layer, so the same area from
 				// different layers stays separate. Shapes without a name are skipped.
 				string uComparableName = Airspace.DetermineComparableName(uShape.IdName) + "-" + uData.Layer.ToString() + "_";
-				List<Data.MetaDataResult> uDataList;
+				List<lorriRo.Data.MetaDataResult> uDataList;
 				if (!uResultsByUniqueArea.TryGetValue(uComparableName, out uDataList)) {
-					uDataList = new List<Data.MetaDataResult>();
+					uDataList = new List<lorriRo.Data.MetaDataResult>();
 					uResultsByUniqueArea.Add(uComparableName, uDataList);
 				}
 
 				uDataList.Add(uData);
 			}
 
-			uResult = new List<List<Data.MetaDataResult>>(uResultsByUniqueArea.Values);
+			uResult = new List<List<lorriRo.Data.MetaDataResult>>(uResultsByUniqueArea.Values);
 		}
 		return uResult;
 	} //	GroupMetaDataAt

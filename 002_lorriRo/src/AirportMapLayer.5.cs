@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using lorriRo;
-using lorriRo.Airport;
-using lorriRo.FBO;
+using static lorriRo.Airport;
+using static lorriRo.FBO;
 using lorriRo.MapLayers;
-using lorriRo.Weather;
+using static lorriRo.Weather;
+using Header = lorriRo.Airport.Header;
 
 internal partial class AirportMapLayer : FormBase
 {

@@ -2,8 +2,9 @@ using System;
 using System.Drawing;
 
 using lorriRo;
-using lorriRo.Weather;
-using lorriRo.Charts;
+using static lorriRo.Weather;
+using static lorriRo.Charts;
+using Controller = lorriRo.Charts.Controller;
 
 
 

@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using lorriRo;
 
 
 internal partial class AirportMapLayer : FormBase
 {
-    public partial class ActiveTool : ComponentBase
+    public partial class ActiveTool : OutlinedLayer
     {
-        public partial class OverlayRenderer : ComponentBase
+        public partial class OverlayRenderer : OutlinedLayer
         {
 			/// <summary>
 			/// This is the same drawing as DrawBearingMarker: a centered 20 px shaft with a tip dot

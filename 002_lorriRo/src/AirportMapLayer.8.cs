@@ -1,13 +1,13 @@
 using lorriRo;
-using lorriRo.Adsb.NOTAM;
-using lorriRo.Airport;
-using lorriRo.Airspace;
+using static lorriRo.Adsb.NOTAM;
+using static lorriRo.Airport;
+using static lorriRo.Airspace;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.Map;
+using static lorriRo.Map;
 using lorriRo.MapLayers;
-using lorriRo.MET;
-using lorriRo.NavDB;
+using static lorriRo.MET;
+using static lorriRo.NavDB;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -62,11 +62,11 @@ internal partial class AirportMapLayer : FormBase
                 this.LastText.IsActive = true;
                 this.LastText.LinkColor = iColors.UI.TextLink_Dark;
                 this.LastText.LinkFont = FontScaling.Font13BoldUnderline;
-                this.LastText.Clicked += new Action<ko, Point>(this.ShowAirportDetails);
+                this.LastText.Clicked += new Action<ControlBase, Point>(this.ShowAirportDetails);
             }
         }
 
-        private void ShowAirportDetails(ko a, Point b)
+        private void ShowAirportDetails(ControlBase a, Point b)
         {
             // An open airport display is closed before the details are opened.
             if (AirportDisplay.Instance != null)
@@ -77,7 +77,7 @@ internal partial class AirportMapLayer : FormBase
             AppServices.AppSettings.OpenAirportDetails(this.Owner.CurrentHeader, false, true);
         }
 
-        private void ShowAirportContextMenu(ko a, Point b)
+        private void ShowAirportContextMenu(ControlBase a, Point b)
         {
             PopupMenu popupMenu = null;
             Header location = this.Owner.CurrentHeader;
@@ -141,7 +141,7 @@ internal partial class AirportMapLayer : FormBase
             this.RefreshAirportInfo();
         }
 
-        private void OpenAirportPage(ko a, Point b)
+        private void OpenAirportPage(ControlBase a, Point b)
         {
             if (AirportDisplay.Instance != null)
                 this.Owner.CloseWindow();
@@ -151,7 +151,7 @@ internal partial class AirportMapLayer : FormBase
             AppServices.AppSettings.OpenAirportInfo(this.Owner.CurrentHeader);
         }
 
-        private void ViewChartPlates(ko a, Point b)
+        private void ViewChartPlates(ControlBase a, Point b)
         {
             // Here the click point is replaced by the popup's screen origin, not offset by it, so
             // the chart menu anchors at the popup's corner.
@@ -160,20 +160,20 @@ internal partial class AirportMapLayer : FormBase
             lorriRo.Charts.Menu.ViewPlates(b, this.Owner.CurrentHeader);
         }
 
-        private void ViewChartOptions(ko a, Point b)
+        private void ViewChartOptions(ControlBase a, Point b)
         {
             b.X = this.Owner.ScreenOrigin.X;
             b.Y = this.Owner.ScreenOrigin.Y;
             lorriRo.Charts.Menu.ViewPlateOptions(b, this.Owner.CurrentHeader);
         }
 
-        private void ZoomToAirportView(ko a, Point b)
+        private void ZoomToAirportView(ControlBase a, Point b)
         {
             this.Owner.CloseWindow();
             AppState.Instance2.ZoomToAirportView(this.Owner.CurrentHeader);
         }
 
-        private void ShowFlightPlanMenu(ko a, Point b)
+        private void ShowFlightPlanMenu(ControlBase a, Point b)
         {
             AirportMapLayer.DefaultView.ShowFlightPlanOptions(b, this.Owner, this.Owner.CurrentHeader);
         }
@@ -269,9 +269,9 @@ internal partial class AirportMapLayer : FormBase
             // Two buttons share one row, split evenly after a 16-pixel allowance.
             CellWidth = (InnerWidth - 16) / 2;
             num = 0;
-            this.severityPanel = this.AddButton(StringTable.Lookup(92413), ref num, ref height, new Action<ko, Point>(this.ShowAirspaceDetailsAt), true, 2);
+            this.severityPanel = this.AddButton(StringTable.Lookup(92413), ref num, ref height, new Action<ControlBase, Point>(this.ShowAirspaceDetailsAt), true, 2);
             this.severityPanel.Highlighted = true;
-            this.actionPanel = this.AddButton(this.BuildHeaderText(), ref num, ref height, new Action<ko, Point>(this.CycleAirspaceList), true, 2);
+            this.actionPanel = this.AddButton(this.BuildHeaderText(), ref num, ref height, new Action<ControlBase, Point>(this.CycleAirspaceList), true, 2);
             // Paging is offered only when more than one group exists; otherwise the button is
             // hidden.
             if (this.Owner.MetaDataGroups.Count > 1)

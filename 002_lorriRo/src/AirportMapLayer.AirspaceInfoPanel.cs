@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using lorriRo.Data;
+using lorriRo;
 
 internal partial class AirportMapLayer : FormBase
 {

@@ -4,10 +4,10 @@ using System.Drawing;
 using System.Runtime.CompilerServices;
 using lorriRo;
 using lorriRo.Adsb.Messages;
-using lorriRo.Airport;
+using static lorriRo.Airport;
 using lorriRo.Data;
-using lorriRo.NavDB;
-using lorriRo.Weather;
+using static lorriRo.NavDB;
+using static lorriRo.Weather;
 
 internal partial class AirportMapLayer : FormBase
 {

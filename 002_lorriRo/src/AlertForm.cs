@@ -4,6 +4,7 @@ using System.Drawing;
 
 using lorriRo.Adsb.Messages;
 using lorriRo.Alerting;
+using lorriRo;
 
 internal class AlertForm : FormBase
 {

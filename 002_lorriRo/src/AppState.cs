@@ -5,11 +5,11 @@ using System.Globalization;
 using System.Threading;
 
 using lorriRo;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Data;
 using lorriRo.MapControls;
 
-internal class AppState {
+internal partial class AppState {
 	public static bool IsReady = false;
 	public static bool IsLoading = false;
 

@@ -2,7 +2,7 @@ using System;
 using lorriRo;
 using lorriRo.Data;
 using lorriRo.SerialDevices;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Vision3D;
 using OpenTK;
 

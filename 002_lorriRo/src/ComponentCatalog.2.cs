@@ -1,6 +1,6 @@
 using lorriRo;
 using lorriRo.Forms;
-using lorriRo.iMessageBox;
+using static lorriRo.iMessageBox;
 using lorriRo.Updating;
 using System;
 using System.Collections.Generic;

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using lorriRo;
+using Application = lorriRo.Application;
 using lorriRo.Elevations;
 using lorriRo.Updating;
 using lorriRo.Vision3D;

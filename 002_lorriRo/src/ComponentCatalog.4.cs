@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using lorriRo;
 using lorriRo.Data;
 using lorriRo.Updating;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System.Drawing;
 using System.Drawing.Imaging;
 

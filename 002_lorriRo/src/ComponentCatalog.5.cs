@@ -1,3 +1,4 @@
+using lorriRo;
 internal partial class ComponentCatalog : FormBase {
 
 	internal partial class ChartPanel : OutlinedLayer {

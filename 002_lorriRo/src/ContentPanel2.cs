@@ -141,6 +141,37 @@ class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		return AttachElement(a) as T;
 	}
 
+	public T AddControl<T>(T a) where T : ControlBase {
+		return AttachElement(a) as T;
+	}
+
+	public T AddChild<T>(T a) where T : ControlBase { return AddControl(a); }
+	public bool KeypadShown { get; set; }
+
+	// Other names callers use for members above.
+	public T ixq<T>(T a) where T : ControlBase { return AddControl(a); }
+	public void iyt(string why) { RequestRedraw(why); }
+	public void NotifyChanged(string why) { RequestRedraw(why); }
+	public void iyq() { MarkIdleIfStopped(); }
+	public void iyv(bool force) { ApplyVisibility(force); }
+	public System.Drawing.Graphics ixl() { return BeginDraw(); }
+	public bool aaap { get { return NeedsRedraw; } set { NeedsRedraw = value; } }
+	public float iwf { get { return scrollVelocity; } }
+	public int aaam { get { return ViewportOffset; } set { ViewportOffset = value; } }
+	public int ScrollPosition { get { return ViewportOffset; } set { ViewportOffset = value; } }
+	public int ScrollbarWidth { get { return ScrollOffset; } }
+	public bool ScrollBarVisible { get { return IsScrollBarVisible; } set { IsScrollBarVisible = value; } }
+	public ImageScrollBar aaan { get { return Viewport; } }
+	public FormBase aaao { get { return OwnerView; } }
+	public FormBase iwq { get { return OwnerView; } }
+	public iColor BackgroundColor { get { return PanelColor; } set { PanelColor = value; } }
+	public iColor aaal { get { return PanelColor; } set { PanelColor = value; } }
+	public List<ControlBase> Controls { get { return Elements; } }
+	public List<ControlBase> aaaj { get { return Elements; } }
+	public int ivg { get { return HeaderHeight; } }
+	public T Add<T>(T a) where T : ControlBase { return AddControl(a); }
+	public T __ne26e8be10bed0b13f0e906aa<T>(T a) where T : ControlBase { return AddControl(a); }
+
 	public ControlBase AttachElement( ControlBase uiElement ) {
 		// lastElement is the element with the greatest zxo + 5, which becomes ContentBottom. On a
 		// tie, the earlier element is kept.
@@ -790,18 +821,18 @@ class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		Invalidate();
 	}
 
-	void FieldNotifier.__nf4fd3fc082dd12ae212f61d5( params ControlBase[] changed ) {
+	void FieldNotifier.NotifyHosts( params ControlBase[] changed ) {
 		RequestRedraw( StringTable.Lookup( 114987 ) );
 	}
 
-	void FieldNotifier.__n994cd444ab4e4fb9fbddbc30() {
+	void FieldNotifier.RequestRedraw() {
 		RequestRedraw( StringTable.Lookup( 116540 ) );
 	}
 
-	void FieldNotifier.__n975e9af3745c3aacf3f48ae9( ControlBase element, int x, int y ) {
+	void FieldNotifier.OnKeyFocus( ControlBase element, int x, int y ) {
 		OnElementPressed( element, x, y );
 		if ( ParentHost != null ) {
-			ParentHost.__n975e9af3745c3aacf3f48ae9( element, x, y );
+			ParentHost.OnKeyFocus( element, x, y );
 		}
 	}
 
@@ -813,10 +844,10 @@ class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 	public event Action<ControlBase, int, int> ElementPressed;
 
-	void FieldNotifier.__n9454a3b503171c0aef82f6a7( ControlBase element, int x, int y ) {
+	void FieldNotifier.OnKeyBlur( ControlBase element, int x, int y ) {
 		OnElementReleased( element, x, y );
 		if ( ParentHost != null ) {
-			ParentHost.__n9454a3b503171c0aef82f6a7( element, x, y );
+			ParentHost.OnKeyBlur( element, x, y );
 		}
 	}
 
@@ -828,10 +859,10 @@ class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 	public event Action<ControlBase, int, int> ElementReleased;
 
-	void FieldNotifier.__nfab1b845b43430d5b3727e2c( ControlBase element, int x, int y ) {
+	void FieldNotifier.OnKeyDrag( ControlBase element, int x, int y ) {
 		OnElementDragged( element, x, y );
 		if ( ParentHost != null ) {
-			ParentHost.__nfab1b845b43430d5b3727e2c( element, x, y );
+			ParentHost.OnKeyDrag( element, x, y );
 		}
 	}
 
@@ -843,10 +874,10 @@ class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 	public event Action<ControlBase, int, int> ElementDragged;
 
-	void FieldNotifier.__n2425f9a286d12ff2cd259a11( ControlBase element, int x, int y ) {
+	void FieldNotifier.OnKeyUp( ControlBase element, int x, int y ) {
 		OnElementClicked( element, x, y );
 		if ( ParentHost != null ) {
-			ParentHost.__n2425f9a286d12ff2cd259a11( element, x, y );
+			ParentHost.OnKeyUp( element, x, y );
 		}
 	}
 

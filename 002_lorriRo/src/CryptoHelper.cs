@@ -1,6 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 internal class CryptoHelper
 {

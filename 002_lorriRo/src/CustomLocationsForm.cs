@@ -4,7 +4,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using lorriRo.Data;
 using lorriRo.Application;
-using lorriRo.Data.CustomLocation;
+using static lorriRo.Data.CustomLocation;
+using Settings = lorriRo.Data.CustomLocation.Settings;
 using System.Windows.Forms;
 
 internal class CustomLocationsForm : FormBase

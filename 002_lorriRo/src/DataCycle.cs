@@ -164,6 +164,11 @@ internal class DataCycle
     public List<string> Identifiers = new List<string>(5);
 
     /// <summary>
+    /// The profile this subscription belongs to (set by SessionRecord.Server).
+    /// </summary>
+    public SessionRecord Settings;
+
+    /// <summary>
     /// Subscription records, indexed by platform
     /// </summary>
     private DataSubscription[] records = new DataSubscription[5];
@@ -634,6 +639,22 @@ internal class DataCycle
         DateTime now = CacheStore.GetUtcNow();
         // Positive while the date lies ahead, negative once it has passed.
         return date - now;
+    }
+
+    /// <summary>
+    /// Time left, under the name the activation prompt (aaa.cs) reads.
+    /// </summary>
+    public TimeSpan aaut
+    {
+        get { return Age; }
+    }
+
+    /// <summary>
+    /// The subscription is a draft (no dates yet): the activation prompt then shows no day count.
+    /// </summary>
+    public bool aaup
+    {
+        get { return IsDraft; }
     }
 
     public TimeSpan Age

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using lorriRo;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 /// <summary>
 /// Copies staging subfolders into local data folders, deleting local files missing from staging and

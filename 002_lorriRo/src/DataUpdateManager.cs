@@ -1,9 +1,9 @@
 using lorriRo;
-using lorriRo.AviationMap;
+using static lorriRo.AviationMap;
 using lorriRo.Data;
 using lorriRo.Unzip;
 using lorriRo.Updating;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -1066,9 +1066,9 @@ internal class DataUpdateManager : IStopRenderingSource
 
         try
         {
-            // A true result from OpenZipFile is treated as failure here. DecompressZipFile below
-            // follows the same rule.
-            if (zip.OpenZipFile(path))
+            // OpenZipFile and DecompressZipFile return true on success (as Radar and Manifest read
+            // them), so a false result is a failure.
+            if (!zip.OpenZipFile(path))
             {
                 Log.ErrorLimited(StringTable.Lookup(90204), path);
                 return false;
@@ -1093,7 +1093,7 @@ internal class DataUpdateManager : IStopRenderingSource
                     return false;
                 }
 
-                bool failed = zip.DecompressZipFile(header, Constants.TempDir, null, true, true);
+                bool failed = !zip.DecompressZipFile(header, Constants.TempDir, null, true, true);
 
                 // Short pause between entries on the UI thread.
                 if (!AppState.IsBackgroundThread)
@@ -1143,7 +1143,7 @@ internal class DataUpdateManager : IStopRenderingSource
 
         try
         {
-            if (zip.OpenZipFile(path))
+            if (!zip.OpenZipFile(path))
             {
                 Log.ErrorLimited(StringTable.Lookup(90204), path);
                 return false;
@@ -1183,7 +1183,7 @@ internal class DataUpdateManager : IStopRenderingSource
                     continue;
                 }
 
-                if (zip.DecompressZipFile(header, Constants.TempDir, null, true, true))
+                if (!zip.DecompressZipFile(header, Constants.TempDir, null, true, true))
                 {
                     Log.Error(StringTable.Lookup(90308), path, header.FileName);
                     return false;

@@ -1,7 +1,7 @@
 using lorriRo;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,6 +41,30 @@ internal class DeviceProfile
 	public int Height;
 
 	public String Tag;
+
+	/// <summary>
+	/// The device's token as the account screens call it: the Tag sent with the device's fields.
+	/// </summary>
+	public String DeviceToken
+	{
+		get { return Tag; }
+		set { Tag = value; }
+	}
+
+	/// <summary>
+	/// The account e-mail the device is activated with, the same Tag (aaa.cs sets it and sends it
+	/// with UpdateDevice; signing out clears it as DeviceToken).
+	/// </summary>
+	public String wdk
+	{
+		get { return Tag; }
+		set { Tag = value; }
+	}
+
+	/// <summary>
+	/// Starts of the app with this device profile (counted on the map's first tick).
+	/// </summary>
+	public int wdn;
 
 	private DataCycle location;
 

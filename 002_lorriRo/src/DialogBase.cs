@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Threading;
+using lorriRo;
 
 internal abstract class DialogBase : FormBase
 {

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Threading;
 
 using lorriRo;
-using lorriRo.FlightPlan;
+using static lorriRo.FlightPlan;
 
 class BriefingDialog : FormBase
 {
@@ -215,7 +215,7 @@ class BriefingDialog : FormBase
 
     protected override bool TryAccept()
     {
-        FormBase.CloseForms(new FormBase[] { RouteForm.Current, PlateGroup.Current, AirspaceCheckForm.Current });
+        FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current });
 
         AppState.MainForm.CenterAndMaximizeChildForm(this);
         Modal = true;

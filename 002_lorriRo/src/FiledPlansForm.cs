@@ -182,7 +182,7 @@ internal class FiledPlansForm : FormBase
     // fixed in size.
     FormBase.CloseForms(new FormBase[3]
     {
-      RouteForm.Current,
+      RouteForm.Instance,
       PlateGroup.Current,
       AirspaceCheckForm.Current
     });

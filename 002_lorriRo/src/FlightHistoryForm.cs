@@ -3,8 +3,8 @@ using System.IO;
 using System.Collections.Generic;
 using lorriRo;
 using System.Drawing;
-using lorriRo.Utilities;
-using lorriRo.GPS;
+using static lorriRo.Utilities;
+using static lorriRo.GPS;
 
 /// <summary>
 /// This is the list of recorded flight logs.

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
+using lorriRo;
 
 internal class FlightPlanPicker : FormBase
 {
@@ -370,7 +371,7 @@ internal class FlightPlanPicker : FormBase
 
 	protected override bool ValidateInitialState()
 	{
-		FormBase.msu(new FormBase[3] { RouteForm.rrg, PlateGroup.sdj, AirspaceCheckForm.Current });
+		FormBase.msu(new FormBase[3] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 		mpi = true;
 		mph = false;

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using lorriRo;
 
 partial class GpsStatusForm : FormBase
 {

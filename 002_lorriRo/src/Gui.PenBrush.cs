@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
 
-using lorriRo.Util;
 
 /// <summary>
 /// Holds a day pen and a night pen and hands out the one matching AppState.IsNightMode at the

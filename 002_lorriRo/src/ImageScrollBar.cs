@@ -56,6 +56,22 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 	public event Action<ImageScrollBar> DragStarted;
 	public event Action<ImageScrollBar> DragEnded;
 
+	/// <summary>
+	/// The scroll bar of a content panel: the full bar (active images) for mouse panels, the thin
+	/// touch bar otherwise.
+	/// </summary>
+	public ImageScrollBar(ContentPanel2 parent, bool touchDriven)
+	{
+		_parent = parent;
+		LoadImages(!touchDriven);
+		MouseDown += HandleMouseDown;
+		MouseUp += HandleMouseUp;
+		MouseMove += HandleMouseMove;
+		TouchDown += HandleTouchDown;
+		TouchUp += HandleTouchUp;
+		TouchMove += HandleTouchMove;
+	}
+
 	public bool IsActive
 	{
 		get { return _isActive; }

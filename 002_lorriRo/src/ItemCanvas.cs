@@ -1,3 +1,4 @@
+using lorriRo;
 internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable, Container2, FieldNotifier
 {
     public readonly object SyncRoot = new object();
@@ -152,6 +153,11 @@ internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable
     /// Adding an item that is already present does nothing; it is not added twice and its zwy is
     /// not set again. New items go on top and are hit-tested first.
     /// </summary>
+    public T AddControl<T>(T a) where T : ControlBase
+    {
+        return AddChild2(a);
+    }
+
     public T AddChild2<T>(T a) where T : ControlBase
     {
         if (!items.Contains(a))
@@ -831,6 +837,8 @@ internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable
         }
     }
 
+    public bool KeypadShown { get; set; }
+
     void FieldNotifier.NotifyHosts(params ControlBase[] a)
     {
         DrawItems(a);
@@ -1206,7 +1214,7 @@ internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable
                 {
                     if (ownerForm.aafy != null)
                     {
-                        ownerForm.aafy.aaan.jde();
+                        ownerForm.aafy.aaan.ScrollHalfPageUp();
                         return;
                     }
 
@@ -1217,7 +1225,7 @@ internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable
                 {
                     if (ownerForm.aafy != null)
                     {
-                        ownerForm.aafy.aaan.jdd();
+                        ownerForm.aafy.aaan.ScrollHalfPageDown();
                         return;
                     }
 

@@ -6,7 +6,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using lorriRo;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 using Paths = lorriRo.Utilities.Paths;
 

@@ -3,7 +3,7 @@ using System.Drawing;
 
 using lorriRo;
 using lorriRo.Application;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Data;
 using lorriRo.MapControls;
 using lorriRo.Sketching;
@@ -95,7 +95,7 @@ internal partial class MapOverlayManager
 		}
 		else if (tag is Sketch)
 		{
-			SketchModeManager.Instance.StartSketchMode(SketchMode.SketchPad, ((Sketch)tag).Name);
+			SketchModeManager.Instance.StartSketchMode(lorriRo.SketchMode.SketchPad, ((Sketch)tag).Name);
 		}
 	}
 

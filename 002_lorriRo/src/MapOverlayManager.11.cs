@@ -2,7 +2,7 @@ using System;
 using lorriRo;
 using lorriRo.Adsb;
 using lorriRo.Application;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
 

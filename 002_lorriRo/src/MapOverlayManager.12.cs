@@ -6,9 +6,9 @@ using lorriRo.Adsb;
 using lorriRo.Application;
 using lorriRo.Data;
 using lorriRo.Elevations;
-using lorriRo.IntegerFloats;
+using static lorriRo.IntegerFloats;
 using lorriRo.MapLayers;
-using lorriRo.MET;
+using static lorriRo.MET;
 using lorriRo.SerialDevices;
 
 internal partial class MapOverlayManager

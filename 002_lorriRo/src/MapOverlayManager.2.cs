@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using lorriRo;
 
 internal partial class MapOverlayManager {
     private void WarnIfElevationDataMissing() {

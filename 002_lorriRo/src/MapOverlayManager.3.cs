@@ -5,13 +5,13 @@ using System.Drawing.Imaging;
 using System.IO;
 using lorriRo;
 using lorriRo.Alerting;
-using lorriRo.AviationMap;
+using static lorriRo.AviationMap;
 using lorriRo.Data;
 using lorriRo.Forms;
-using lorriRo.ImageLayerManager;
+using static lorriRo.ImageLayerManager;
 using lorriRo.MapControls;
 using lorriRo.SerialDevices;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 internal partial class MapOverlayManager
 {

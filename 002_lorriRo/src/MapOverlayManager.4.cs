@@ -5,12 +5,12 @@ using System.Drawing;
 
 using lorriRo;
 using lorriRo.Application;
-using lorriRo.Airport;
-using lorriRo.Charts;
+using static lorriRo.Airport;
+using static lorriRo.Charts;
 using lorriRo.Data;
 using lorriRo.MapControls;
 using lorriRo.MapLayers;
-using lorriRo.Radar;
+using static lorriRo.Radar;
 using RadarLayer = lorriRo.Radar.MapLayer;
 
 internal partial class MapOverlayManager

@@ -6,95 +6,16 @@ using System.Threading;
 using lorriRo;
 using lorriRo.Application;
 using lorriRo.Forms;
-using lorriRo.Map;
+using static lorriRo.Map;
 using lorriRo.MapControls;
 using lorriRo.Sketching;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
 
 internal partial class MapOverlayManager
 {
-	public MapPictureBox ScaleButton;
-
-	private MapPictureBox LowerRightButton;
-
-	private MapPictureBox MiddleRightButton;
-
-	private MapPictureBox MainMapPicture;
-
-	private MapPictureBox AirportLayerBox;
-
-	public MapPictureBox ChartButton;
-
-	public MapPictureBox SketchToggleButton;
-
-	private MapPictureBox AirportViewButton;
-
-	private MapPictureBox RangeRingButton;
-
-	private MapPictureBox NorthUpButton;
-
-	private MapPictureBox TrackUpBox;
-
-	public MapPictureBox MapModeButton;
-
-	private MapPictureBox ZoomInButton;
-
-	private MapPictureBox HeadingBox;
-
-	private MapPictureBox CenterOwnButton;
-
-	private MapPictureBox PrevRouteButton;
-
-	private MapPictureBox AltitudeButton;
-
-	private MapPictureBox SketchPanelButton;
-
-	private MapPictureBox PenButton;
-
-	private MapPictureBox SecondPenButton;
-
-	private MapPictureBox HighlighterButton;
-
-	private MapPictureBox ShapeButton;
-
-	private MapPictureBox EraseButton;
-
-	private MapPictureBox EraseModeButton;
-
-	private MapPictureBox UndoButton;
-
-	private MapPictureBox ClearSketchButton;
-
-	private MapPictureBox RedoButton;
-
-	private MapPictureBox SketchExtraButton;
-
-	private MapPictureBox SketchSaveButton;
-
-	private MapPictureBox PanOnButton;
-
-	private MapPictureBox PanOffButton;
-
-	private MapPictureBox InstrumentTrackButton;
-
-	private TextControl RadarNoticeText;
-
-	private SimulationControl MapControl;
-
-	public TextControl StatusText;
-
-	private static Action<int> countChangedAction;
-
-	private AviationMap.MapMode LastMapMode;
-
-	private List<MapPictureBox> mapBoxes;
-
-	private int bottomMargin;
-
-	public int currentAlpha;
-
-	private static int DefaultTimeoutSeconds;
+	// The fields of this class are declared once, in MapOverlayManager.cs (and DefaultTimeoutSeconds in
+	// MapOverlayManager.12.cs); this part repeated them without their initial values.
 
 	public void HandleMapTouch(MapControl map, Point p)
 	{
@@ -257,7 +178,7 @@ internal partial class MapOverlayManager
 			SketchModeManager instance = SketchModeManager.Instance;
 			// The mode branches place buttons left to right from slot 0, so their order decides
 			// the on-screen order. The compact-portrait layout drops some buttons to save width.
-			bool sketching = instance.Mode != SketchMode.None;
+			bool sketching = instance.Mode != lorriRo.SketchMode.None;
 			if (sketching)
 			{
 				ShowAtSlot(SketchPanelButton, slot++);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using lorriRo;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.MapLayers;
 
 internal partial class MapOverlayManager

@@ -1,6 +1,6 @@
 using lorriRo;
 using lorriRo.Application;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Sketching;
 
 internal partial class MapOverlayManager

@@ -12,9 +12,9 @@ internal partial class MapOverlayManager
 	/// </summary>
 	public void CheckRouteAirspace()
 	{
-		lorriRo.Coordinate1 tolerance = default;
+		lorriRo.Angle tolerance = default;
 		lorriRo.Coordinate startLocation = default;
-		lorriRo.Coordinate1 zeroDistance = default;
+		lorriRo.Angle zeroDistance = default;
 		RouteCrossing crossing = default, pending = default;
 		string suffixLetter = default, suffix = default;
 		lorriRo.Forms.IAirspaceCheckForm existingForm = AppServices.AppSettings.AirspaceCheckForm;

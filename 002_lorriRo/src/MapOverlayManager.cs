@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 using System.Linq;
 using System.Web;
 using System.Runtime.InteropServices.ComTypes;
-using System.Data.SqlServerCe;
 using lorriRo;
 
 internal partial class MapOverlayManager

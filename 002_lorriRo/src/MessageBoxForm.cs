@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 
 using lorriRo;
-using lorriRo.iColors;
+using static lorriRo.iColors;
 
 internal class MessageBoxForm : FormBase
 {

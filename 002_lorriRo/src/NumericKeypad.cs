@@ -310,6 +310,8 @@ internal class NumericKeypad : OutlinedLayer, Container2, FieldNotifier
         }
     }
 
+    public bool KeypadShown { get; set; }
+
     public bool IsVisibleOnHost
     {
         get
@@ -676,7 +678,7 @@ internal class NumericKeypad : OutlinedLayer, Container2, FieldNotifier
         LastFocusedKey = null;
     }
 
-    public void OnKeyMoved(ControlBase control, int x, int y)
+    public void OnKeyDrag(ControlBase control, int x, int y)
     {
     }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using lorriRo;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 
 /// <summary>
 /// Represents a form that is used to control the opacity of the given <see cref="lorriRo.IHasOpacity"/> object

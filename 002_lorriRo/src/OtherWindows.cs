@@ -4,13 +4,12 @@ using System.IO;
 using System.Collections.Generic;
 using lorriRo;
 using lorriRo.Data;
-using lorriRo.Misc;
 using lorriRo.MapControls;
 using lorriRo.Application;
 using lorriRo.Adsb;
-using lorriRo.NavDB;
-using lorriRo.GPS;
-using lorriRo.Weather;
+using static lorriRo.NavDB;
+using static lorriRo.GPS;
+using static lorriRo.Weather;
 
 class FlightLogDialog : FormBase
 {

@@ -611,6 +611,11 @@ internal class PackageEntry
          get { return this.secondary; }
          private set { this.secondary = value; }
       }
+      public PackageEntry Product
+      {
+         get { return this.owner; }
+      }
+
       public Marker2(PackageEntry entry, DateTime time, string first, string second)
       {
          this.Owner = entry;

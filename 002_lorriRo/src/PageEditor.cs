@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
 using System.Threading;
+using lorriRo;
+using DeviceListRequest = lorriRo.AppCore.DeviceListRequest;
 
 internal partial class PageEditor : FormBase
 {

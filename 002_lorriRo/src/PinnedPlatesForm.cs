@@ -125,7 +125,7 @@ internal class PinnedPlatesForm : FormBase
 
 	protected override bool PrepareRoute()
 	{
-		FormBase.CloseForms(RoutePanel.Instance, RouteForm.Current, PlateGroup.Current, AirspaceCheckForm.Current, WindsForm.Current);
+		FormBase.CloseForms(RoutePanel.Instance, RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current, WindsForm.Current);
 
 		if (lorriRo.Winds.Database.IsReadyForUse)
 		{

@@ -296,7 +296,7 @@ internal class PlanEditorForm : DialogBase
       // message.
       if (iMessageBox.ShowModal(null, StringTable.Lookup(154565) + email + StringTable.Lookup(154157), StringTable.Lookup(154131), iMessageBox.Buttons.YesNo, StringTable.Lookup(154211), StringTable.Lookup(56644)) == iDialogResult.Yes)
       {
-         if (AccountApi.RequestPasswordReset(email))
+         if (AccountApi.RequestPasswordReset(email) == ServiceResult.Accepted)
          {
             iMessageBox.ShowModal(null, StringTable.Lookup(154355) + email + StringTable.Lookup(154322), StringTable.Lookup(148768), iMessageBox.Buttons.OK);
          }

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using lorriRo;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 
 class RangeMarker
 {

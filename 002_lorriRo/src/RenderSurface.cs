@@ -1,7 +1,7 @@
 using OpenTK;
 using OpenTK.Graphics.ES20;
 using System.Drawing;
-using lorriRo.Vision3D.OGL;
+using static lorriRo.Vision3D.OGL;
 using lorriRo;
 
 internal class RenderSurface

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using lorriRo;
-using lorriRo.ArincDB;
-using lorriRo.Charts;
+using static lorriRo.ArincDB;
+using static lorriRo.Charts;
 using lorriRo.Data;
 
 internal partial class RoutePanel : FormBase

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Collections.Generic;
 using lorriRo;
-using lorriRo.ArincDB;
+using static lorriRo.ArincDB;
 using lorriRo.Application;
 
 internal partial class RoutePanel : FormBase

@@ -2,9 +2,9 @@ using System;
 using System.Drawing;
 using lorriRo;
 using lorriRo.Application;
-using lorriRo.Charts;
-using lorriRo.NavDB;
-using lorriRo.ArincDB;
+using static lorriRo.Charts;
+using static lorriRo.NavDB;
+using static lorriRo.ArincDB;
 
 partial class RoutePanel : FormBase
 	{

@@ -27,7 +27,7 @@ internal partial class RoutePanel : FormBase
             }
         }
 
-        protected NavaidItem (lorriRo.Waypoint pWaypoint, kn pParent, int pIndex)
+        protected NavaidItem (lorriRo.Waypoint pWaypoint, FieldNotifier pParent, int pIndex)
         {
             // @WayDisplay.Constructor
             LoadImages();
@@ -63,9 +63,9 @@ internal partial class RoutePanel : FormBase
             bool hasProcedure = Procedure != null;
             if (IsPrimary)
             {
-                PlateHeaderLabel = iiu(new ks(StringTable.Lookup(132575), new Rectangle(indent + ColumnOffset, top, labelWidth, 26), 0, DisabledFill, null, zxg));
+                PlateHeaderLabel = iiu(new LabelLayer(StringTable.Lookup(132575), new Rectangle(indent + ColumnOffset, top, labelWidth, 26), 0, DisabledFill, null, zxg));
                 if (hasProcedure)
-                    MidLabel = iiu(new ks(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset, PlateHeaderLabel.zxo + 2, labelWidth, 40), 0, null, null, lorriRo.iColors.UI.TextLink_Dark));
+                    MidLabel = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset, PlateHeaderLabel.zxo + 2, labelWidth, 40), 0, null, null, lorriRo.iColors.UI.TextLink_Dark));
                 if (hasProcedure)
                 {
                     var plate = Procedure.Plate;
@@ -84,14 +84,14 @@ internal partial class RoutePanel : FormBase
             }
             // Route Name
             int nameWidth = labelWidth - 57;
-            put = iiu(new ks(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset + 7, top, nameWidth, nameHeight), 0, DescriptionFont, null, zxg));
+            put = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset + 7, top, nameWidth, nameHeight), 0, DescriptionFont, null, zxg));
             put.ief = 0.93f;
             put.ifu = false;
             top = put.zxo + 2;
-            ko lowest = put;
+            ControlBase lowest = put;
             if (Waypoint.HasDynamicLocation)
             {
-                ExtraLabel = iiu(new ks(StringTable.Lookup(132259), new Rectangle(indent + ColumnOffset + 7, top - 5, nameWidth, 30), 0, FontScaling.Font12Regular, null, lorriRo.iColors.Red_Dark));
+                ExtraLabel = iiu(new LabelLayer(StringTable.Lookup(132259), new Rectangle(indent + ColumnOffset + 7, top - 5, nameWidth, 30), 0, FontScaling.Font12Regular, null, lorriRo.iColors.Red_Dark));
                 top = ExtraLabel.zxo;
                 lowest = ExtraLabel;
             }
@@ -102,7 +102,7 @@ internal partial class RoutePanel : FormBase
                     top -= 8;
                 // The note is narrower when the dynamic-location label is present.
                 int noteWidth = (ExtraLabel != null) ? (nameWidth - 64) : (nameWidth - 20);
-                NoteLabel = iiu(new ks(altitudeText, new Rectangle(indent + ColumnOffset + 27, top, noteWidth, 30), 0, FontScaling.Font13Regular, null, lorriRo.iColors.UI.LabelText));
+                NoteLabel = iiu(new LabelLayer(altitudeText, new Rectangle(indent + ColumnOffset + 27, top, noteWidth, 30), 0, FontScaling.Font13Regular, null, lorriRo.iColors.UI.LabelText));
                 NoteLabel.ief = 0.93f;
                 NoteLabel.ifu = false;
                 top = NoteLabel.zxo;
@@ -241,7 +241,7 @@ internal partial class RoutePanel : FormBase
             }
         }
 
-        void OnPlateClicked (ko sender, System.Drawing.Point point)
+        void OnPlateClicked (ControlBase sender, System.Drawing.Point point)
         {
             // @WayDisplay.ShowChart
             var chart = sender.iet as lorriRo.Charts.FileSet;
@@ -279,7 +279,7 @@ internal partial class RoutePanel : FormBase
         public delegate void ItemChangedHandler (lorriRo.Waypoint pWaypoint);
         public delegate void WaypointCallback (lorriRo.Waypoint pWaypoint);
 
-        void ConfigureLink (ks label)
+        void ConfigureLink (LabelLayer label)
         {
             label.zwy = zwy;
             label.zxa = LinkFont;
@@ -292,7 +292,7 @@ internal partial class RoutePanel : FormBase
         /// Errors raised by the callback are logged and kept inside this handler, so a failing
         /// callback does not stop the click.
         /// </summary>
-        void InvokeCallback(ko sender, System.Drawing.Point point)
+        void InvokeCallback(ControlBase sender, System.Drawing.Point point)
         {
             try
             {
@@ -304,7 +304,7 @@ internal partial class RoutePanel : FormBase
             }
         }
 
-        void OnSelected (ko sender, System.Drawing.Point point)
+        void OnSelected (ControlBase sender, System.Drawing.Point point)
         {
             // @WayDisplay.ClickToCenterMap
             if (sender == put && point.X < put.zxm + 24)
@@ -342,14 +342,14 @@ internal partial class RoutePanel : FormBase
             AppServices.AppSettings.fcr(airport, true);
         }
 
-        private void OnCollapseClicked(ko a, System.Drawing.Point b)
+        private void OnCollapseClicked(ControlBase a, System.Drawing.Point b)
         {
             // Clearing the expanded path collapses every procedure, and then the panel is rebuilt.
             AppState.ActiveFlightPlan.ExpandedPath = null;
             RoutePanel.Instance.RefreshAfterPlanChange(StringTable.Lookup(132926));
         }
 
-        private void OnDetailsClicked(ko a, System.Drawing.Point b)
+        private void OnDetailsClicked(ControlBase a, System.Drawing.Point b)
         {
             RoutePanel.Instance.ExecuteDirectTo(Waypoint);
         }
@@ -387,7 +387,7 @@ internal partial class RoutePanel : FormBase
     public partial class RouteInfoPanel : ControlBase
     {
         RouteEntryList LeftColumn, HeaderRow, FooterRow;
-        static gq LabelFont = FontScaling.Font18Regular, ValueFont = FontScaling.Font18Bold, LinkFont = FontScaling.Font18Underline, UnitFont = FontScaling.Font11Regular;
+        static BitmapFont LabelFont = FontScaling.Font18Regular, ValueFont = FontScaling.Font18Bold, LinkFont = FontScaling.Font18Underline, UnitFont = FontScaling.Font11Regular;
         lorriRo.Waypoint Waypoint;
         static lorriRo.iColor SegmentColor = new lorriRo.iColor(lorriRo.iColors.ReddishBrown, lorriRo.iColors.AmberDarker);
 
@@ -502,15 +502,15 @@ internal partial class RoutePanel : FormBase
                         LeftColumn.AddEntry(this, StringTable.Lookup(47853), ValueFont, textColor, 0, ref column, top);
                         column = altitudeColumn;
                         string altitudeText = targetAltitude.ToPrettyString();
-                        ks altitudeLabel = LeftColumn.AddEntry(this, altitudeText, ValueFont, textColor, 0, ref column, top);
+                        LabelLayer altitudeLabel = LeftColumn.AddEntry(this, altitudeText, ValueFont, textColor, 0, ref column, top);
                         altitudeLabel.IsActive = true;
                         altitudeLabel.zyd += HandleClickAltitude;
-                        ks unitLabel = LeftColumn.AddEntry(this, StringTable.Lookup(120732), UnitFont, textColor, 2, ref column, top);
+                        LabelLayer unitLabel = LeftColumn.AddEntry(this, StringTable.Lookup(120732), UnitFont, textColor, 2, ref column, top);
                         unitLabel.IsActive = true;
                         unitLabel.zyd += HandleClickAltitude;
                     }
                     column = linkColumn;
-                    ks linkLabel = LeftColumn.AddEntry(this, StringTable.Lookup(132987), LinkFont, lorriRo.iColors.UI.TextLink, 0, ref column, top);
+                    LabelLayer linkLabel = LeftColumn.AddEntry(this, StringTable.Lookup(132987), LinkFont, lorriRo.iColors.UI.TextLink, 0, ref column, top);
                     linkLabel.IsActive = true;
                     linkLabel.zyd += HandleTapAltitude;
 

@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using System.Drawing;
 using lorriRo;
-using lorriRo.ArincDB;
-using lorriRo.NavDB;
+using static lorriRo.ArincDB;
+using static lorriRo.NavDB;
 
-using lorriRo.Winds;
+using static lorriRo.Winds;
 using lorriRo.Application;
 using lorriRo.Data;
 
@@ -412,7 +412,7 @@ partial class RoutePanel : FormBase
 		// These forms show route-dependent data and are closed so they do not go stale while the
 		// route is edited.
 		FormBase.CloseForms(
-			new FormBase[] { RouteForm.Current, PlateGroup.Current, AirspaceCheckForm.Current, WindsForm.Current }
+			new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current, WindsForm.Current }
 		);
 
 		if ( lorriRo.Winds.Database.IsReadyForUse )

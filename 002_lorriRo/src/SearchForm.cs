@@ -7,8 +7,8 @@ using System.Net;
 using lorriRo;
 using lorriRo.Application;
 using lorriRo.Forms;
-using lorriRo.NavDB;
-using lorriRo.Utilities;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 
@@ -815,7 +815,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	{
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 		Request = null;
-		FormBase.msu(new FormBase[] { RouteForm.rrg, PlateGroup.sdj, AirspaceCheckForm.Current });
+		FormBase.msu(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
 		msq();
 		return base.OnShown();
 	}

@@ -275,7 +275,7 @@ internal class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
         this.layoutDirty = true;
     }
 
-    protected override void OnLayoutRefresh(bool isFinal)
+    protected override void OnViewChanged(bool isFinal)
     {
         int oldsel = this.SelectedIndex;
         int oldc = this.items.Count;
@@ -287,7 +287,7 @@ internal class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
 
         this.LayoutItems();
 
-        base.OnLayoutRefresh(isFinal);
+        base.OnViewChanged(isFinal);
     }
 
     public int ItemHeight
@@ -389,19 +389,19 @@ internal class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
         }
     }
 
-    void FieldNotifier.__nf4fd3fc082dd12ae212f61d5(params ControlBase[] controls)
+    void FieldNotifier.NotifyHosts(params ControlBase[] controls)
     {
         this.iyt(StringTable.Lookup(116520));
     }
 
-    void FieldNotifier.__n994cd444ab4e4fb9fbddbc30()
+    void FieldNotifier.RequestRedraw()
     {
         this.iyt(StringTable.Lookup(116540));
     }
 
-    protected override void __nb50c70715eb4c08cb9cacfe3(Time time, int x, int y)
+    protected override void OnPressEnded(Time time, int x, int y)
     {
-        base.__nb50c70715eb4c08cb9cacfe3(time, x, y);
+        base.OnPressEnded(time, x, y);
 
         this.UpdateHover();
     }
@@ -428,9 +428,9 @@ internal class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
         this.iyt(StringTable.Lookup(116505));
     }
 
-    protected override void OnControlHover(ControlBase control, int x, int y)
+    protected override void OnElementPressed(ControlBase control, int x, int y)
     {
-        base.OnControlHover(control, x, y);
+        base.OnElementPressed(control, x, y);
 
         // Hovering over the selected row leaves its selection styling unchanged.
         if ((object)control == (object)this.SelectedCell)
@@ -442,21 +442,21 @@ internal class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
         this.hoveredControl = control;
     }
 
-    protected override void OnControlLeave(ControlBase control, int x, int y)
+    protected override void OnElementReleased(ControlBase control, int x, int y)
     {
-        base.OnControlLeave(control, x, y);
+        base.OnElementReleased(control, x, y);
     }
 
-    protected override void __nfab1b845b43430d5b3727e2c(ControlBase control, int x, int y)
+    protected override void OnElementDragged(ControlBase control, int x, int y)
     {
-        base.__nfab1b845b43430d5b3727e2c(control, x, y);
+        base.OnElementDragged(control, x, y);
     }
 
-    protected override void OnControlClick(ControlBase control, int x, int y)
+    protected override void OnElementClicked(ControlBase control, int x, int y)
     {
         LabelLayer layer = control as LabelLayer;
 
-        base.OnControlClick(control, x, y);
+        base.OnElementClicked(control, x, y);
 
         Entry2 entry;
         // Clicks on controls that were not created by LayoutItems are ignored.

@@ -5,7 +5,7 @@ using System.IO;
 using lorriRo;
 using lorriRo.Data;
 using lorriRo.Sketching;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 class SketchManagerForm : FormBase
 {

@@ -1,6 +1,6 @@
 using lorriRo;
 using lorriRo.Updating;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

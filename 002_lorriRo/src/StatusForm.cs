@@ -5,8 +5,9 @@ using System.Drawing;
 using System.IO;
 
 using lorriRo;
+using Application = lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 /// <summary>
 ///   Dialog showing the state of the data subscription and the devices

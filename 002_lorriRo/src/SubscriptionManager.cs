@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using lorriRo;
+using Application = lorriRo.Application;
 using lorriRo.Data;
 using lorriRo.Forms;
 

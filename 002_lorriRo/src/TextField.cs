@@ -40,7 +40,7 @@ internal partial class TextField : ControlBase
 
     public TextField NextField;
     public bool IsLocked;
-    public InputMode Decoration = InputMode.Normal;
+    public InputMode Decoration = InputMode.NormalMode;
 
     private System.Action<TextField> focusChanged;
     public event System.Action<TextField> FocusChanged
@@ -88,6 +88,11 @@ internal partial class TextField : ControlBase
 
     public TextField(string text, System.Drawing.Rectangle bounds, int textOffsetX, BitmapFont font) : this(text, bounds, textOffsetX, font, DefaultBrush, DefaultFontColor)
     {
+    }
+
+    public TextField(string text, System.Drawing.Rectangle bounds, int textOffsetX, BitmapFont font, ThemeBrush brush, lorriRo.iColor fontColor)
+    {
+        Initialize(text, bounds, textOffsetX, font, brush, fontColor);
     }
 
     /// <summary>
@@ -139,7 +144,7 @@ internal partial class TextField : ControlBase
             Platform.Instance.PlayClick();
 
             if (zwy != null) {
-                zwy.__nf4fd3fc082dd12ae212f61d5(this);
+                zwy.NotifyHosts(this);
             }
         }
     }

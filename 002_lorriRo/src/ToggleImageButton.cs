@@ -91,6 +91,11 @@ internal class ToggleImageButton : ControlBase
     }
 
     /// <summary>
+    /// The user-file folder this check stands for in the sync dialog (PageEditor).
+    /// </summary>
+    public lorriRo.AppCore.ServerPath SyncPath;
+
+    /// <summary>
     /// Gets or sets a value indicating whether this <see cref="ToggleImageButton"/> is checked.
     /// </summary>
     public bool IsChecked

@@ -2,7 +2,6 @@ using System.Drawing;
 using lorriRo;
 using lorriRo.Forms;
 using lorriRo.Data;
-using iExtensions;
 
 /// <summary>
 /// Release-notes dialog; when IsRequired it shows Close and Accept buttons, otherwise only Accept,

@@ -261,7 +261,7 @@ internal class ValidatedInputDialog : FormBase
 		// the minimum.
 		OkButton.Enabled = ScreenInfo.Text.Length >= MinimumLength;
 
-		FormBase.CloseOverlappingForms( new FormBase[] { RouteForm.Current, PlateGroup.Current, AirspaceCheckForm.Current } );
+		FormBase.CloseOverlappingForms( new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current } );
 
 		ActivateForm();
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using lorriRo;
-using lorriRo.IntegerFloats;
+using static lorriRo.IntegerFloats;
 
 partial class VerticalProfile2
 {

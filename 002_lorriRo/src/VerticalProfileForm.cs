@@ -1,8 +1,8 @@
 using lorriRo;
 using lorriRo.Application;
 using lorriRo.MapControls;
-using lorriRo.RouteData;
-using lorriRo.Utilities;
+using static lorriRo.RouteData;
+using static lorriRo.Utilities;
 using System;
 using System.Drawing;
 

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Threading;
 
 using lorriRo;
-using lorriRo.ArincDB;
+using static lorriRo.ArincDB;
 
 internal partial class RoutePanel : FormBase
   {

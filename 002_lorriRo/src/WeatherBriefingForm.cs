@@ -5,7 +5,7 @@ using System.Linq;
 
 using lorriRo;
 using lorriRo.Adsb;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using lorriRo.Application;
 
 internal partial class WeatherBriefingForm : InfoFormBase

@@ -1,4 +1,5 @@
 using System.Drawing;
+using lorriRo;
 
 internal class WindBarbLayer : OverlayLayer
 {

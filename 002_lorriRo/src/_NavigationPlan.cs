@@ -1,4 +1,5 @@
 using lorriRo;
+using Application = lorriRo.Application;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -108,6 +109,31 @@ internal abstract class DataSubscription
         this.Product = product;
         this.ValidFrom = validFrom;
         this.ValidTo = validTo;
+    }
+
+    /// <summary>
+    /// The end of the validity range, under the name DataCycle and DeviceProfile use.
+    /// </summary>
+    public DateTime EndDate
+    {
+        get { return this.ValidTo; }
+        set { this.ValidTo = value; }
+    }
+
+    /// <summary>
+    /// The name shown for the subscription (AboutForm reads it as Title).
+    /// </summary>
+    public string Title
+    {
+        get { return this.DisplayName; }
+    }
+
+    /// <summary>
+    /// A subscription may be replaced by a transferred one only while it is not active.
+    /// </summary>
+    public bool aard
+    {
+        get { return !this.IsActive; }
     }
 
     public bool IsActive

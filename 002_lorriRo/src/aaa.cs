@@ -134,7 +134,7 @@ internal class LicenseDialog : FormBase
             aauVar.SaveDefault();
             // A failed device update only shows a message; the method still returns true, and the
             // address stays saved locally.
-            if (!AccountApi.UpdateDevice(aauVar.CurrentAccount))
+            if (AccountApi.UpdateDevice(aauVar.CurrentAccount) != ServiceResult.Accepted)
                 iMessageBox.ShowModal(AppServices.AppSettings.ztu, StringTable.Lookup(194268), StringTable.Lookup(192770), iMessageBox.Buttons.OK);
             return true;
         }

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using lorriRo;
 
-internal partial class iList<T> : cm, ba, bc where T : class
+internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where T : class
 {
 	public iList(lorriRo.IForm a, int b, int c, int d, int e) : base(a, b, c, d, e)
 	{
@@ -13,7 +14,7 @@ internal partial class iList<T> : cm, ba, bc where T : class
 		vsa = ada.ypk;
 		vsb = new lorriRo.iColor(lorriRo.iColors.White, lorriRo.iColors.Gray_Lighter2);
 		vse = true;
-		vsf = new Dictionary<cd, iList<T>.Item>();
+		vsf = new Dictionary<ControlBase, iList<T>.Item>();
 		vsj = iList<T>.vsg;
 		vso = rb.obb;
 		vsi = lorriRo.Constants.IsCompactLayout ? tk.zsq : tk.zsu;
@@ -92,7 +93,7 @@ internal partial class iList<T> : cm, ba, bc where T : class
 			SelectedIndexChanged(this);
 	}
 
-	public cd SelectedControl
+	public ControlBase SelectedControl
 	{
 		get
 		{
@@ -272,12 +273,12 @@ internal partial class iList<T> : cm, ba, bc where T : class
 		}
 	}
 
-	void bc.__n9cc172b43c50670f45051a06(params cd[] a)
+	void FieldNotifier.NotifyHosts(params ControlBase[] a)
 	{
 		crl(afa.ywv(245702));
 	}
 
-	void bc.__nb50c70715eb4c08cb9cacfe3()
+	void FieldNotifier.RequestRedraw()
 	{
 		crl(afa.ywv(6344));
 	}
@@ -304,7 +305,7 @@ internal partial class iList<T> : cm, ba, bc where T : class
 		crl(afa.ywv(245714));
 	}
 
-	protected override void __nb15e3d43d3494d1ce469f8e0(cd a, int b, int c)
+	protected override void __nb15e3d43d3494d1ce469f8e0(ControlBase a, int b, int c)
 	{
 		base.__nb15e3d43d3494d1ce469f8e0(a, b, c);
 		if (a == SelectedControl)
@@ -314,17 +315,17 @@ internal partial class iList<T> : cm, ba, bc where T : class
 		vsl = a;
 	}
 
-	protected override void __ndd6b025d7072e87f6c1a2599(cd a, int b, int c)
+	protected override void __ndd6b025d7072e87f6c1a2599(ControlBase a, int b, int c)
 	{
 		base.__ndd6b025d7072e87f6c1a2599(a, b, c);
 	}
 
-	protected override void __n5aa1a393b2c00210e8d853e8(cd a, int b, int c)
+	protected override void __n5aa1a393b2c00210e8d853e8(ControlBase a, int b, int c)
 	{
 		base.__n5aa1a393b2c00210e8d853e8(a, b, c);
 	}
 
-	protected override void __n66572d33243b02085518d377(cd a, int b, int c)
+	protected override void __n66572d33243b02085518d377(ControlBase a, int b, int c)
 	{
 		var clicked = a as xs;
 		base.__n66572d33243b02085518d377(a, b, c);
@@ -357,7 +358,7 @@ internal partial class iList<T> : cm, ba, bc where T : class
 		SelectedValue = item.vtm;
 		lorriRo.Platform.Instance.PlayClick();
 
-		foreach (KeyValuePair<cd, iList<T>.Item> entry in vsf)
+		foreach (KeyValuePair<ControlBase, iList<T>.Item> entry in vsf)
 		{
 			if (entry.Key == a)
 				continue;
@@ -372,12 +373,12 @@ internal partial class iList<T> : cm, ba, bc where T : class
 		}
 	}
 
-	bool bc.__n56313129f482f5c0a3a00051
+	bool FieldNotifier.IsDisposed
 	{
 		get { return base.IsDisposed; }
 	}
 
-	bool bc.Visible
+	bool FieldNotifier.Visible
 	{
 		get { return base.Visible; }
 	}

@@ -289,7 +289,7 @@ internal partial class ComponentCatalog : FormBase
 		this.ShowsCloseButton = false;
 		FormBase.HideForms(new FormBase[]
 		{
-			RouteForm.Current,
+			RouteForm.Instance,
 			PlateGroup.Current,
 			AirspaceCheckForm.Current
 		});

@@ -7,7 +7,11 @@ using System.Collections.Generic;
 
 using lorriRo;
 using lorriRo.GraphicsUtilities;
-using lorriRo.GraphicsUtilities.Bitbank;
+using lorriRo.Core.Common;
+// 002 passes its Bitmaps.Bitbank where this file names Bitbank.BBbitmap (same fields).
+using BBbitmap = lorriRo.Bitmaps.Bitbank;
+
+namespace lorriRo;
 
 /// <summary>
 /// Performs image utility functions
@@ -24,7 +28,7 @@ using lorriRo.GraphicsUtilities.Bitbank;
 /// b.Save("test_image.bmp");
 /// </code>
 /// </example>
-public class ImageUtility
+public partial class ImageUtility
 {
     /// <summary>
     /// Block shape with additional scan/start info
@@ -412,7 +416,7 @@ public class ImageUtility
     /// <summary>
     /// 565 one-piece color
     /// </summary>
-    public struct Color565
+    public partial struct Color565
     {
         /// <summary>
         /// Red: Max value
@@ -655,8 +659,7 @@ public class ImageUtility
     /// <param name="rectangleCount"></param>
     /// <param name="blockSize"></param>
     /// <param name="color565"></param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void FillRectangles565(
+    public unsafe static partial void FillRectangles565(
         [In, Out] Int16* destPointer, int destDataStride, int destWidth,
         int destHeight, Int16* xyPositions, int rectangleCount, int blockSize,
         UInt16 color565);
@@ -672,8 +675,7 @@ public class ImageUtility
     /// <param name="rectangleCount"></param>
     /// <param name="blockData"></param>
     /// <param name="areTriangles">True: triangles, False: general polygon</param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void FillBlockShapes565(
+    public unsafe static partial void FillBlockShapes565(
         [In, Out] byte* destPointer, int destWidth, int destHeight,
         byte colorIndex, int rectangleCount, UInt32* blockData,
         bool areTriangles);
@@ -689,8 +691,7 @@ public class ImageUtility
     /// <param name="lineCount">Total integer pair count in pointData</param>
     /// <param name="pointData">Pairs of x,y integer values</param>
     /// <param name="isPolygon">True: Polygon (close the loop)</param>
-    [DllImport("cedll.dll")]
-    private unsafe static extern void DrawLinesWidth1(
+    private unsafe static partial void DrawLinesWidth1(
         [In, Out] Int16* destPointer, int destDataStride, int destWidth,
         int destHeight, UInt16 color565, int lineCount, Int32* pointData,
         bool isPolygon);
@@ -707,8 +708,7 @@ public class ImageUtility
     /// <param name="pointData">Pairs of x,y integer values</param>
     /// <param name="width">1, 2, 3 or 4 : Line width in pixels</param>
     /// <param name="isPolygon">True: Polygon (close the loop)</param>
-    [DllImport("cedll.dll")]
-    private unsafe static extern void DrawLines(
+    private unsafe static partial void DrawLines(
         [In, Out] Int16* destPointer, int destDataStride, int destWidth,
         int destHeight, UInt16 color565, int lineCount, Int32* pointData,
         int width, bool isPolygon);
@@ -728,8 +728,7 @@ public class ImageUtility
     /// <param name="destY">Destination Y origin</param>
     /// <param name="alphaPercent">Blend alpha percent: Source alpha percent with dest contribution percent = 100 - alpha</param>
     /// <param name="transparentColor">Transparent color merged into dest at source contribution percent = 100 - alpha</param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void BlendAlphaAndTransparency565(
+    public unsafe static partial void BlendAlphaAndTransparency565(
         [In, Out] Int16* destPointer, [In] Int16* srcPointer, int destDataStride,
         int srcDataStride, int destWidth, int destHeight, int srcWidth,
         int srcHeight, int destX, int destY, int alphaPercent, int transparentColor);
@@ -748,8 +747,7 @@ public class ImageUtility
     /// <param name="destX">Destination X origin</param>
     /// <param name="destY">Destination Y origin</param>
     /// <param name="alphaPercent">Blend alpha percent in range [0, 100] : 0 = opaque/source, 100 = transparent/dest</param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void BlendAlpha565(
+    public unsafe static partial void BlendAlpha565(
         [In, Out] Int16* destPointer, [In] Int16* srcPointer, int destDataStride,
         int srcDataStride, int destWidth, int destHeight, int srcWidth,
         int srcHeight, int destX, int destY, int alphaPercent);
@@ -770,8 +768,7 @@ public class ImageUtility
     /// <param name="destX">Destination X origin</param>
     /// <param name="destY">Destination Y origin</param>
     /// <param name="masterAlpha">Master alpha scale factor 0.. 256 (i.e., 0..255)</param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void BlendPerPixelAlpha565AB(
+    public unsafe static partial void BlendPerPixelAlpha565AB(
         [In, Out] Int16* destPointer, [In] Int16* srcPointer, [In] Int16* alphaPointer,
         int destDataStride, int srcDataStride, int alphaDataStride, int destWidth,
         int destHeight, int srcWidth, int srcHeight, int destX, int destY, int masterAlpha);
@@ -787,8 +784,7 @@ public class ImageUtility
     /// <param name="alphaFactor">Master alpha scale factor 0 .. 256 (i.e., 0 .. 255)</param>
     /// <param name="color1">Midpoint color</param>
     /// <param name="color2">Color2 color</param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void Blend3ColorPixels565(
+    public unsafe static partial void Blend3ColorPixels565(
         [In, Out] Int16* destPointer,[In] byte* srcPointer, int width, int height,
         int alphaFactor, UInt16 color1, UInt16 color2);
 
@@ -807,8 +803,7 @@ public class ImageUtility
     /// <param name="destX">Destination X origin</param>
     /// <param name="destY">Destination Y origin</param>
     /// <param name="masterAlpha">Master alpha scale factor 0.. 256 (i.e., 0..255)</param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void BlendPerPixelAlpha565(
+    public unsafe static partial void BlendPerPixelAlpha565(
         [In, Out] Int16* destPointer, [In] Int16* srcPointer, [In] Byte[,] alphaValues,
         int destDataStride, int srcDataStride, int destWidth, int destHeight,
         int srcWidth, int srcHeight, int destX, int destY, int masterAlpha);
@@ -826,8 +821,7 @@ public class ImageUtility
     /// <param name="srcHeight"></param>
     /// <param name="destX"></param>
     /// <param name="destY"></param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void Blit16BitMemcpy(
+    public unsafe static partial void Blit16BitMemcpy(
         [In, Out] char* destPointer, [In] char* srcPointer, int srcDataStride, int destDataStride,
         int destWidth, int destHeight, int srcWidth, int srcHeight, int destX, int destY);
 
@@ -844,8 +838,7 @@ public class ImageUtility
     /// <param name="srcHeight"></param>
     /// <param name="destX"></param>
     /// <param name="destY"></param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void Blit16Bit(
+    public unsafe static partial void Blit16Bit(
         [In, Out] char* destPointer, [In] char* srcPointer, int destDataStride, int srcDataStride,
         int destWidth, int destHeight, int srcWidth, int srcHeight, int destX, int destY);
 
@@ -866,8 +859,7 @@ public class ImageUtility
     /// <param name="srcY"></param>
     /// <param name="widthToCopy"></param>
     /// <param name="heightToCopy"></param>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void BlitSubset16Bit(
+    public unsafe static partial void BlitSubset16Bit(
         [In, Out] char* destPointer, [In] char* srcPointer, int srcDataStride, int destDataStride,
         int destWidth, int destHeight, int srcWidth, int srcHeight, int destX, int destY,
         int srcX, int srcY, int widthToCopy, int heightToCopy);
@@ -885,8 +877,7 @@ public class ImageUtility
     /// <param name="srcWidth"></param>
     /// <param name="srcHeight"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void StretchBlit16Bit(
+    public unsafe static partial void StretchBlit16Bit(
         [In, Out] Int16* destPointer,
         int destDataStride,
         int destWidth,
@@ -909,8 +900,7 @@ public class ImageUtility
     /// <param name="srcWidth"></param>
     /// <param name="srcHeight"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateNinetyRight16Bit(
+    public unsafe static partial void RotateNinetyRight16Bit(
         [In, Out] Int16* destPointer, [In] Int16* srcPointer,
         int destDataStride, int srcDataStride, int destWidth, int destHeight,
         int srcWidth, int srcHeight);
@@ -926,8 +916,7 @@ public class ImageUtility
     /// <param name="srcWidth"></param>
     /// <param name="srcHeight"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateNinetyLeft16Bit(
+    public unsafe static partial void RotateNinetyLeft16Bit(
         [In, Out] Int16* destPointer, [In] Int16* srcPointer,
         int destDataStride, int srcDataStride, int destWidth, int destHeight,
             int srcWidth, int srcHeight);
@@ -952,8 +941,7 @@ public class ImageUtility
     /// <param name="destStride"></param>
     /// <param name="dRadAngle"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateFromToIntAccHelper16Bit(
+    public unsafe static partial void RotateFromToIntAccHelper16Bit(
         Int16* srcPointer,
         int srcWidth, int srcHeight,
         int srcOriginX, int srcOriginY,
@@ -985,8 +973,7 @@ public class ImageUtility
     /// <param name="destStride"></param>
     /// <param name="dRadAngle"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateFromToIntAccHelper16BitAreaMapped(
+    public unsafe static partial void RotateFromToIntAccHelper16BitAreaMapped(
         Int16* srcPointer,
         int srcWidth, int srcHeight,
         int srcOriginX, int srcOriginY,
@@ -1019,8 +1006,7 @@ public class ImageUtility
     /// <param name="dRadAngle"></param>
     /// <param name="zoomFactor"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateFromToIntAccHelper16BitAreaMappedZoom(
+    public unsafe static partial void RotateFromToIntAccHelper16BitAreaMappedZoom(
         Int16* srcPointer,
         int srcWidth, int srcHeight,
         int srcOriginX, int srcOriginY,
@@ -1054,8 +1040,7 @@ public class ImageUtility
     /// <param name="dRadAngle"></param>
     /// <param name="zoomFactor"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateFromToIntAccHelper16BitZoom(
+    public unsafe static partial void RotateFromToIntAccHelper16BitZoom(
         Int16* srcPointer,
         int srcWidth, int srcHeight,
         int srcOriginX, int srcOriginY,
@@ -1090,8 +1075,7 @@ public class ImageUtility
     /// <param name="zoomFactor"></param>
     /// <param name="transparentColor"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateFromToIntAccHelper16BitZoomTransparency(
+    public unsafe static partial void RotateFromToIntAccHelper16BitZoomTransparency(
         Int16* srcPointer,
         int srcWidth, int srcHeight,
         int srcOriginX, int srcOriginY,
@@ -1128,8 +1112,7 @@ public class ImageUtility
     /// <param name="dRadAngle"></param>
     /// <param name="transparentColor"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void RotateFromTo16BitTransparent(
+    public unsafe static partial void RotateFromTo16BitTransparent(
         Int16* srcPointer,
         int srcWidth, int srcHeight,
         int srcOriginX, int srcOriginY,
@@ -1152,8 +1135,7 @@ public class ImageUtility
     /// <param name="height"></param>
     /// <param name="pitch"></param>
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern int JpegDecode(
+    public unsafe static partial int JpegDecode(
         [In] byte* jpegSourcePointer, int sourceSize,
         [In, Out] byte* decodeBuffer,
         int* width, int* height, int* pitch);
@@ -1175,7 +1157,7 @@ public class ImageUtility
         int rectangleCount = xyPositions.Length >> 1;
         bData = b.LockBits(new Rectangle(0, 0, b.Width, b.Height),
             System.Drawing.Imaging.ImageLockMode.ReadOnly,
-            System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         // The array is pinned so the native code gets a fixed address that the collector cannot
         // move.
@@ -1235,7 +1217,7 @@ public class ImageUtility
         {
             bData = b.LockBits(new Rectangle(0, 0, b.Width, b.Height),
                 System.Drawing.Imaging.ImageLockMode.ReadOnly,
-                System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                Bitmaps.PixelFormat);
 
             // A Point is laid out as X then Y ints, so the array can be passed as flat int pairs.
             // An empty array throws here; in this overload that is caught and logged.
@@ -1343,7 +1325,7 @@ public class ImageUtility
         {
             bData = b.LockBits(new Rectangle(0, 0, b.Width, b.Height),
                 System.Drawing.Imaging.ImageLockMode.ReadOnly,
-                System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                Bitmaps.PixelFormat);
             DrawVerticalProfileLines(
                 bData, safeColor.Value, warningColor.Value, criticalColor.Value,
                 samples, warningBandHeight, leftMargin);
@@ -1381,7 +1363,9 @@ public class ImageUtility
         int lastSafeY = int.MinValue;
         int destHeightM1 = imageData.Height - 1;
         int destWidth = imageData.Width;
-        UInt16* destPointer = (UInt16*)imageData.Scan0.ToPointer();
+        byte* destBytes = (byte*)imageData.Scan0.ToPointer();
+        int bpp = Bitmaps.PixelFormatByteSize;
+        uint safePixel = PixelFrom565(safeColor), warningPixel = PixelFrom565(warningColor), criticalPixel = PixelFrom565(criticalColor);
         int innerIndex, indexValue, outerIndex, pixelIndex;
 
         for (innerIndex = 0; innerIndex < sampleCount; innerIndex++)
@@ -1422,7 +1406,7 @@ public class ImageUtility
                     // Rows are indexed by image width, and leftMargin shifts every column to the
                     // right.
                     pixelIndex = (yValue - 1) * destWidth + indexValue + leftMargin;
-                    destPointer[pixelIndex] = 0;
+                    SetPixel(destBytes + (long)pixelIndex * bpp, bpp, 0);
                 }
 
                 pixelIndex = yValue * destWidth + indexValue + leftMargin;
@@ -1441,20 +1425,20 @@ public class ImageUtility
                         yellowSize = warningBandHeight;
                         for (int j = 0; j < orangeSize; j++)
                         {
-                            destPointer[pixelIndex] = criticalColor;
+                            SetPixel(destBytes + (long)pixelIndex * bpp, bpp, criticalPixel);
                             pixelIndex += destWidth;
                         }
                     }
                     for (int k = 0; k < yellowSize; k++)
                     {
-                        destPointer[pixelIndex] = warningColor;
+                        SetPixel(destBytes + (long)pixelIndex * bpp, bpp, warningPixel);
                         pixelIndex += destWidth;
                     }
                 }
                 // The remainder, down to the bottom row, gets the safe colour.
                 for (int n = 0; n < redSize; n++)
                 {
-                    destPointer[pixelIndex] = safeColor;
+                    SetPixel(destBytes + (long)pixelIndex * bpp, bpp, safePixel);
                     pixelIndex += destWidth;
                 }
                 // The last column snaps to the exact sample values, so truncated steps do not
@@ -1982,7 +1966,7 @@ public class ImageUtility
         // needed. Every lock must be paired with UnlockBits.
         return b.LockBits(new Rectangle(0, 0, b.Width, b.Height),
             System.Drawing.Imaging.ImageLockMode.ReadWrite,
-            System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
     }
 
     /// <summary>
@@ -2017,7 +2001,7 @@ public class ImageUtility
     {
         int width = sourceBitmap.Width;
         int height = sourceBitmap.Height;
-        Bitmap destImage = Bitmaps.Create(name, width, height, PixelFormat.Format16bppRgb565);
+        Bitmap destImage = Bitmaps.Create(name, width, height, Bitmaps.PixelFormat);
 
         BitmapData sourceData = LockBits(sourceBitmap);
         BitmapData destData = LockBits(destImage);
@@ -2054,7 +2038,7 @@ public class ImageUtility
     {
         int width = sourceBitmap.Width;
         int height = sourceBitmap.Height;
-        Bitmap destImage = Bitmaps.Create(name, width, height, PixelFormat.Format16bppRgb565);
+        Bitmap destImage = Bitmaps.Create(name, width, height, Bitmaps.PixelFormat);
 
         BitmapData sourceData = LockBits(sourceBitmap);
         BitmapData destData = LockBits(destImage);
@@ -2066,7 +2050,7 @@ public class ImageUtility
         int sourceIndex = 0;
         for (int row = 0; row < height; row++)
         {
-            for (int col = 0; col < width; col++)
+            for (int col = 0; col < width * Bitmaps.PixelFormatByteSize / 2; col++)
             {
                 // Flipping all 16 bits turns each channel value c into its maximum minus c; 0xF800
                 // becomes 0x07FF.
@@ -2093,7 +2077,7 @@ public class ImageUtility
         int index = 0;
         for (int row = 0; row < height; row++)
         {
-            for (int col = 0; col < width; col++)
+            for (int col = 0; col < width * Bitmaps.PixelFormatByteSize / 2; col++)
             {
                 pointer[index] = (Int16)(~pointer[index]);
                 index++;
@@ -2153,7 +2137,7 @@ public class ImageUtility
         // Darkening happens in place on the locked pixels.
         BitmapData bData = b.LockBits(new System.Drawing.Rectangle(0, 0, b.Width, b.Height),
             System.Drawing.Imaging.ImageLockMode.ReadOnly,
-            System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         Darken565ByFiftyPercent(
             (Int16*)bData.Scan0.ToPointer(), bData.Stride,
@@ -2177,8 +2161,7 @@ public class ImageUtility
     /// <summary>
     /// Darken 565 image data by 50%
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void Darken565ByFiftyPercent(
+    public unsafe static partial void Darken565ByFiftyPercent(
         [In, Out] Int16* destPointer, int destDataStride, int destWidth, int destHeight);
 
     /// <summary>
@@ -2189,7 +2172,7 @@ public class ImageUtility
     {
         BitmapData bData = b.LockBits(new System.Drawing.Rectangle(0, 0, b.Width, b.Height),
             System.Drawing.Imaging.ImageLockMode.ReadOnly,
-            System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         Darken565BySeventyFivePercent(
             (Int16*)bData.Scan0.ToPointer(), bData.Stride,
@@ -2212,8 +2195,7 @@ public class ImageUtility
     /// <summary>
     /// Darken 565 image data by 75%
     /// </summary>
-    [DllImport("cedll.dll")]
-    public unsafe static extern void Darken565BySeventyFivePercent(
+    public unsafe static partial void Darken565BySeventyFivePercent(
         [In, Out] Int16* destPointer, int destDataStride, int destWidth, int destHeight);
 
     /// <summary>
@@ -2225,11 +2207,11 @@ public class ImageUtility
     public static Bitmap BitbankToBitmap(string name, BBbitmap source)
     {
         Bitmap destImage = Bitmaps.Create(name, source.Width, source.Height,
-            PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         BitmapData bitmapData = destImage.LockBits(
             new Rectangle(0, 0, source.Width, source.Height),
-            ImageLockMode.ReadWrite, PixelFormat.Format16bppRgb565);
+            ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
 
         // --- Memory copy...
         uint imageSize = (uint)(source.Pitch * source.Height);
@@ -2270,7 +2252,7 @@ public class ImageUtility
     {
         Bitmap rgb565bitmap = null;
         rgb565bitmap = Bitmaps.Create(name,
-            sourceBitmap.Width, sourceBitmap.Height, PixelFormat.Format16bppRgb565);
+            sourceBitmap.Width, sourceBitmap.Height, Bitmaps.PixelFormat);
 
         // Drawing through Graphics converts any source pixel format into 565.
         Graphics graphics = Graphics.FromImage(rgb565bitmap);
@@ -2279,13 +2261,13 @@ public class ImageUtility
         graphics.Dispose();
         BitmapData destDataLock = rgb565bitmap.LockBits(
             new Rectangle(0, 0, rgb565bitmap.Width, rgb565bitmap.Height),
-            ImageLockMode.ReadOnly, PixelFormat.Format16bppRgb565);
+            ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
 
         BBbitmap destBBbitmap = new BBbitmap();
         destBBbitmap.Width = rgb565bitmap.Width;
         destBBbitmap.Height = rgb565bitmap.Height;
         destBBbitmap.Pitch = destDataLock.Stride;
-        destBBbitmap.BitsPerPixel = 16;
+        destBBbitmap.BitsPerPixel = Bitmaps.PixelFormatBitSize;
 
         // --- Memory...
         int byteCount = destDataLock.Height * destDataLock.Stride;
@@ -2316,12 +2298,12 @@ public class ImageUtility
         BitmapData srcData = srcB.LockBits(
             new Rectangle(0, 0, srcB.Width, srcB.Height),
             ImageLockMode.ReadOnly,
-            PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         BitmapData destData = destB.LockBits(
             new Rectangle(0, 0, destB.Width, destB.Height),
             ImageLockMode.ReadWrite,
-            PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         IntPtr destP = destData.Scan0;
         // The selected source region is stretched to cover the whole destination.
@@ -2347,7 +2329,7 @@ public class ImageUtility
         BitmapData srcData = srcB.LockBits(
             new Rectangle(0, 0, srcB.Width, srcB.Height),
             ImageLockMode.ReadOnly,
-            PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         IntPtr destP = destData.Scan0;
         // Here only destWidth by destHeight of the locked destination is covered, from its first
@@ -2416,12 +2398,12 @@ public class ImageUtility
         srcData = srcB.LockBits(
             new Rectangle(0, 0, srcB.Width, srcB.Height),
             ImageLockMode.ReadOnly,
-            PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         destData = destB.LockBits(
             new Rectangle(0, 0, destB.Width, destB.Height),
             ImageLockMode.ReadWrite,
-            PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
         IntPtr destP = destData.Scan0;
         // Strides are passed in bytes as GetBitmapData gives them.
@@ -2445,7 +2427,7 @@ public class ImageUtility
             srcData = srcB.LockBits(
             new Rectangle(0, 0, srcB.Width, srcB.Height),
             ImageLockMode.ReadOnly,
-            PixelFormat.Format16bppRgb565);
+            Bitmaps.PixelFormat);
 
             Blit16Bit(destB, destData, srcB, srcData, destX, destY);
         }
@@ -2489,7 +2471,7 @@ public class ImageUtility
     /// <returns>Rotated bitmap</returns>
     public unsafe static Bitmap RotateNinetyRight(string name, Bitmap srcB)
     {
-        Bitmap destB = Bitmaps.Create(name, srcB.Height, srcB.Width, PixelFormat.Format16bppRgb565);
+        Bitmap destB = Bitmaps.Create(name, srcB.Height, srcB.Width, Bitmaps.PixelFormat);
         // The new bitmap has swapped dimensions. The rotation runs only if they came back as
         // requested; otherwise the unrotated blank bitmap is returned.
         if ((destB.Width == srcB.Height) && (destB.Height == srcB.Width))
@@ -2497,12 +2479,12 @@ public class ImageUtility
             BitmapData destData = destB.LockBits(
                 new Rectangle(0, 0, destB.Width, destB.Height),
                 ImageLockMode.ReadWrite,
-                PixelFormat.Format16bppRgb565);
+                Bitmaps.PixelFormat);
 
             BitmapData srcData = srcB.LockBits(
                 new Rectangle(0, 0, srcB.Width, srcB.Height),
                 ImageLockMode.ReadOnly,
-                PixelFormat.Format16bppRgb565);
+                Bitmaps.PixelFormat);
 
             IntPtr destP = destData.Scan0;
             RotateNinetyRight16Bit((Int16*)destP.ToPointer(), (Int16*)srcData.Scan0.ToPointer(),
@@ -2522,18 +2504,18 @@ public class ImageUtility
     /// <returns>Rotated bitmap</returns>
     public unsafe static Bitmap RotateNinetyLeft(string name, Bitmap srcB)
     {
-        Bitmap destB = Bitmaps.Create(name, srcB.Height, srcB.Width, PixelFormat.Format16bppRgb565);
+        Bitmap destB = Bitmaps.Create(name, srcB.Height, srcB.Width, Bitmaps.PixelFormat);
         if ((destB.Width == srcB.Height) && (destB.Height == srcB.Width))
         {
             BitmapData destData = destB.LockBits(
                 new Rectangle(0, 0, destB.Width, destB.Height),
                 ImageLockMode.ReadWrite,
-                PixelFormat.Format16bppRgb565);
+                Bitmaps.PixelFormat);
 
             BitmapData srcData = srcB.LockBits(
                 new Rectangle(0, 0, srcB.Width, srcB.Height),
                 ImageLockMode.ReadOnly,
-                PixelFormat.Format16bppRgb565);
+                Bitmaps.PixelFormat);
 
             IntPtr destP = destData.Scan0;
             RotateNinetyLeft16Bit((Int16*)destP.ToPointer(), (Int16*)srcData.Scan0.ToPointer(),
@@ -2648,7 +2630,7 @@ public class ImageUtility
             bData = b.LockBits(
                 new Rectangle(0, 0, b.Width, b.Height),
                 ImageLockMode.ReadOnly,
-                PixelFormat.Format16bppRgb565);
+                Bitmaps.PixelFormat);
 
             BlitPixels(bData, positions, localImage, color565);
         }
@@ -2681,10 +2663,11 @@ public class ImageUtility
         int destWidth = imageData.Width;
         int destHeight = imageData.Height;
 
-        UInt16* destPointer = (UInt16*)imageData.Scan0.ToPointer();
+        byte* destBytes = (byte*)imageData.Scan0.ToPointer();
+        int bpp = Bitmaps.PixelFormatByteSize;
         SByte[] positionData = localImage.PositionData;
         int positionDataCount = positionData.Length;
-        UInt16 colorValue = color565.Value;
+        uint colorValue = PixelFrom565(color565.Value);
 
         foreach (Point p in positions)
         {
@@ -2701,7 +2684,7 @@ public class ImageUtility
                 int outerIndex = xo + (int)positionData[index++];
                 int indexValue = yo + (int)positionData[index++];
                 // Indexed by image width, so rows are taken to be width pixels long.
-                destPointer[indexValue * destWidth + outerIndex] = colorValue;
+                SetPixel(destBytes + ((long)indexValue * destWidth + outerIndex) * bpp, bpp, colorValue);
             }
         }
     }
@@ -2723,7 +2706,7 @@ public class ImageUtility
         int r = transparentColor.R >> 3;
         int g = transparentColor.G >> 2;
         int b = transparentColor.B >> 3;
-        int color = (r << 11) | (g << 5) | b;
+        int color = (Bitmaps.PixelFormatByteSize == 4) ? transparentColor.ToArgb() : (r << 11) | (g << 5) | b;
         // Converts a 0..256 factor into the 0..100 percent the native blend takes. 256 gives 100
         // and 128 gives 50.
         int masterAlpha = (int)(alphaFactor / 2.56);

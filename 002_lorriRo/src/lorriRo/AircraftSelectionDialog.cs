@@ -4,7 +4,7 @@ using System.Linq;
 using System.Drawing;
 
 using lorriRo.Data;
-using lorriRo.FlightPlan.AircraftType;
+using static lorriRo.FlightPlan.AircraftType;
 
 namespace lorriRo
 {
@@ -195,7 +195,7 @@ namespace lorriRo
 
 			FormBase[] array = new FormBase[]
 			{
-				RouteForm.rrg,
+				RouteForm.Instance,
 				PlateGroup.sdj,
 				AirspaceCheckForm.Current
 			};

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Drawing;
 
 using lorriRo.Data;
-using lorriRo.FlightPlan.AircraftType;
+using static lorriRo.FlightPlan.AircraftType;
 
 namespace lorriRo
 {

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 
-using Data;
+using lorriRo.Data;
 
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

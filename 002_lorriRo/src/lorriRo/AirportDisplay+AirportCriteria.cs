@@ -1,14 +1,14 @@
+using lorriRo;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using lorriRo.Data;
-using lorriRo.NavDB;
-using lorriRo.NavDB.Find;
+using static lorriRo.NavDB;
+using static lorriRo.NavDB.Find;
 
-namespace lorriRo
-{
+
 	internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportView
 	{
 		public partial struct AirportCriteria
@@ -599,6 +599,7 @@ namespace lorriRo
 			private Point location;
 		}
 
+		// AirportMarker's other fields are declared in AirportDisplay.5-7.cs; this part repeated them.
 		public partial class AirportMarker : ControlBase
 		{
 			public static AirportDisplay.AirportMarker Create(GeoSearchable geoSearchable, int x)
@@ -616,55 +617,9 @@ namespace lorriRo
 				}
 			}
 
-			private LabelLayer blankLabel;
-
 			private LabelLayer weatherButton;
 
-			private LabelLayer chartsButton;
-
-			private LabelLayer bottomLabel;
-
-			private OverlayLayer directButton;
-
-			private ShadedPaintLayer iconButton;
-
-			public WindBarbLayer MapLayer;
-
-			private static BitmapFont titleStyle;
-
-			private static BitmapFont subtitleStyle;
-
-			public static ThemedPen SelectedLine;
-
-			public static ThemedPen DefaultLine;
-
-			private static ThemeBrush[] gradientBrushes;
-
-			public static iColor BackgroundColor;
-
-			public static ThemeBrush HighlightFill;
-
-			public static ThemeBrush ShadowFill;
-
-			public static iColor FrameColor;
-
-			private int detailHeight;
-
 			private GeoSearchable searchable;
-
-			internal Airport.Header ActiveHeader;
-
-			internal AirportDisplay.AirportCriteria airportData;
-
-			public bool IsAirportType;
-
-			public bool IsVisible;
-
-			public static int MarkerSize = 0;
-
-			private PushButton titleBox;
-
-			private Time nextRefresh;
 
 			private static AlphaBitmap plainIcon;
 
@@ -678,19 +633,7 @@ namespace lorriRo
 
 			private static AlphaBitmap heavyIconAlt;
 
-			private static ThemedPen defaultPen;
-
-			private static ThemedPen hoverLine;
-
-			private static ThemedPen outlinePen;
-
-			private static ThemedPen outlineLine;
-
-			private static ThemedPen alternatePen;
-
 			protected Time NextRefreshTime;
 
-			private static AirportDisplay.AirportMarker activeInstance;
 		}
 	}
-}

@@ -10,7 +10,7 @@ namespace lorriRo
 	public partial class ArincDB
 	{
 
-	public partial class AirwayDef : lorriRo.Data.IDataFileItem<Header, AirwayDef>
+	public partial class AirwayDef : lorriRo.Data.IDataFileItem<AirwayDef.Header, AirwayDef>
 	{
 		public String5 ID;
 		public GeoRectangle Bounds;

@@ -4,8 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using lorriRo.NavDB.NavaidLayer;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {
@@ -255,6 +254,20 @@ namespace lorriRo
 		}
 
 		public AlphaBitmap(string name, int width, int height) : this(name, Bitmaps.Create(name, width, height, Bitmaps.PixelFormat)) { }
+
+		public AlphaBitmap(string name, Bitmap image)
+		{
+			bitmap = image;
+			transparentColor = iColors.DefaultTransparent;
+			Init(name);
+		}
+
+		public AlphaBitmap(string name, Bitmap image, Bitmap maskImage)
+		{
+			bitmap = image;
+			Init(name);
+			LoadImageMask(maskImage);
+		}
 
 		public AlphaBitmap(string filename) : this(filename, true)
 		{

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using lorriRo.Data;
-using NavDB;
+using static lorriRo.NavDB;
 
 namespace lorriRo {
   public partial class ArincDB {

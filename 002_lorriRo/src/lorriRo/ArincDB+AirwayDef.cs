@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
 using System.IO;
 

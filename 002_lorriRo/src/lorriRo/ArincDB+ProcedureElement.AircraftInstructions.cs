@@ -1,7 +1,6 @@
 using System;
-using NavDB;
-using RestfulMessages;
-using Utilities;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

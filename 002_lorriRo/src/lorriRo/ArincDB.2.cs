@@ -451,7 +451,7 @@ namespace lorriRo
                 IProcedure ArincDB.IProcedurePath.Procedure { get { return Procedure; } }
                 public Charts.FileSet Plate { get { return Procedure.Plate; } }
                 public Charts.Type PlateType { get { return Plate.ChartType; } }
-                public Set(string fullID, Procedure<T> proc, ProcedurePath<T> transition1, ProcedurePath<T> common, ProcedurePath<T> transition2)
+                public Set(string fullID, Procedure<T> proc, ProcedurePath<T> transition1, ProcedurePath<T> common, ProcedurePath<T> transition2 = null)
                 {
                     FullID = fullID;
                     Procedure = proc;

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using lorriRo.Data;
 using Google.Protobuf;
-using ExtensionMethods;
-using Core.Support;
 using System.Collections;
-using Core.Geometry;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using lorriRoAPI;
 using System.IO;
 using System.Resources;
 
@@ -39,7 +35,7 @@ namespace lorriRo
 
 #if !DATALOADER
 						// Finally, alert listeners that the plan has been changed
-						fp.RaiseChangedEvent(new FlightPlan.ChangeEvent(FlightPlan.ChangeEventType.ProcedureToggled));
+						fp.RaiseChangedEvent(new FlightPlan.ChangeEvent(FlightPlan.ChangeEventType.ProcedureToggled, null));
 #endif
 					}
 					finally

@@ -210,7 +210,7 @@ namespace lorriRo
         public partial class Airway : ILoadedRoutePath
         {
             public static int CurrentFormatVersion, DataFileFormatVersion;
-            public static readonly string DatabaseFilepath;
+            public static readonly string DatabaseFilepath = Constants.DataDir + "/Airways.db";
             public static Data.DataFile<AirwayDef.Header, AirwayDef> s_DataFile;
             public AirwayDef Definition;
             public int EntryIndex = -1;

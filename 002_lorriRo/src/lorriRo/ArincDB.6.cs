@@ -1,5 +1,4 @@
 using lorriRo.Data;
-using lorriRo.XPData;
 using System;
 using System.Collections.Generic;
 using System.IO;

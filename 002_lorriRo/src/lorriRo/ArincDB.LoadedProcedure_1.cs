@@ -246,7 +246,7 @@ namespace lorriRo
 								if (custom.ProcedureElementSeqNumber == 0)
 								{
 									custom.SetRoute(plan.Route);
-									plan.Route.dzu(index, custom);
+									plan.Route.Insert(index, custom);
 									Waypoints.Insert(insertPosition, custom);
 									break;
 								}

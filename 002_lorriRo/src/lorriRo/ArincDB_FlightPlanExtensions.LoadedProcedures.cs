@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace lorriRo
 {
-    using static lorriRo.Data.MetaData;
 
     public partial class ArincDB
     {

@@ -5,7 +5,6 @@ namespace lorriRo
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
-    using static lorriRo.Data.MetaData;
 
     public partial class ArincDB
     {
@@ -50,7 +49,8 @@ namespace lorriRo
             /// </summary>
             public Charts.FileSet Plate { get; set; }
 
-            public String5 AirportId { get; set; }
+            private String5 airportCode;
+            public String5 AirportId { get { return airportCode; } set { airportCode = value; } }
 
             /// <summary>
             /// 程序ID, 两种情况：

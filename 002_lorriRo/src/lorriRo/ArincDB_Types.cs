@@ -601,7 +601,7 @@ namespace lorriRo
 		/// <summary>
 		/// Describes a path in a procedure.
 		/// </summary>
-		public interface IProcedurePath
+		public interface IProcedurePath : IEnumerable<ProcedureElement>
 		{
 			IProcedure Procedure { get; }
 			Charts.FileSet Plate { get; }

@@ -1,14 +1,11 @@
 using lorriRo.Data;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using ImageUtility;
+using static lorriRo.ImageUtility;
 using lorriRo.MapLayers;
-using lorriRo.MapLayers.AviationCharts;
 using Google.Protobuf;
-using lorriRo.MapLayers.HTSR;
-using lorriRo.Rendering;
 
 namespace lorriRo
 {

@@ -1,11 +1,9 @@
 using lorriRo.Data;
-using lorriRo.Graphics.Rendering;
-using lorriRo.ERSActions.Routing;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System;
 using System.IO;
-using lorriRo.Platform;
+using static lorriRo.Platform;
 
 namespace lorriRo
 {

@@ -1,6 +1,5 @@
 using lorriRo.Data;
 using lorriRo.Forms;
-using lorriRo.Utility;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -4,7 +4,7 @@ using System.Drawing;
 using lorriRo.Application;
 using lorriRo.Forms;
 using lorriRo.MapLayers;
-using Weather;
+using static lorriRo.Weather;
 
 using ListSet = lorriRo.Data.MetaDataResult.ListSet;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using lorriRo.Application;
-using lorriRo.Utility;
 
 namespace lorriRo
 {

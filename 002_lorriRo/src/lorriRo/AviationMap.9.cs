@@ -6,13 +6,11 @@ using System.Threading;
 using System.Xml.Serialization;
 using lorriRo.Data;
 using lorriRo.Elevations;
-using lorriRo.Geometry;
 using OpenTK;
 using OpenTK.Graphics;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
-using lorriRo.Extensions;
 
 namespace lorriRo
 {

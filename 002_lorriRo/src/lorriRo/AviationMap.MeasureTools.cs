@@ -1,6 +1,6 @@
 using System;
 using System.Drawing;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
 namespace lorriRo
 {

@@ -10,7 +10,6 @@ using System.Drawing.Imaging;
 using lorriRo.Forms;
 using lorriRo.Controls;
 using lorriRo.Data;
-using lorriRo.Utility;
 using lorriRo.Application;
 
 namespace lorriRo

@@ -1,21 +1,12 @@
 using System.Collections.Generic;
 using lorriRo.Core;
-using lorriRo.Core.Model;
 using lorriRo.Data;
-using lorriRo.Data.LoadableFile;
-using lorriRo.Display.Map;
-using lorriRo.Helpers;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using System;
-using System.Data.SqlServerCe;
 using System.Drawing;
 using System.Threading;
-using lorriRo.Data.MetaDataResult;
-using lorriRo.Display.Airplane;
-using lorriRo.Display.MET;
-using lorriRo.Display.Restricted;
-using lorriRo.Core.Settings;
+using static lorriRo.Data.MetaDataResult;
 
 namespace lorriRo
 {

@@ -18,6 +18,12 @@ namespace lorriRo
             this.BottomColor = bottomColor;
         }
 
+        /// <summary>A gradient named after its direction.</summary>
+        public iGradientColor(System.Drawing.Drawing2D.LinearGradientMode mode, iColor topColor, iColor bottomColor)
+            : this(mode.ToString(), topColor, bottomColor)
+        {
+        }
+
         /// <summary>
         /// Derives a gradient around the base colour. With gradientFactor 0.2 the top uses factor
         /// 1.2 and the bottom 0.8, for both day and night.

@@ -1,21 +1,12 @@
 using lorriRo.Application;
-using lorriRo.Application.Graphics;
-using lorriRo.Application.Time;
-using lorriRo.ArincDB;
-using lorriRo.ArincDB.FixDatabase;
+using static lorriRo.ArincDB;
 using lorriRo.Data;
-using lorriRo.GLEngine;
-using lorriRo.Map;
-using lorriRo.Platform;
+using static lorriRo.Map;
+using static lorriRo.Platform;
 using System;
 using System.Drawing;
-using AviationMap = lorriRo.Map.AviationMap;
+using AviationMap = lorriRo.AviationMap;
 using VectorLayer = lorriRo.Map.VectorLayer;
-using lorriRo.Application.GraphicsSettings;
-using lorriRo.Application.Opacity;
-using lorriRo.ArincDB.Database;
-using lorriRo.ArincDB.DbModify;
-using lorriRo.Application.Preferences;
 
 namespace lorriRo
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using lorriRo.Application;
-using lorriRo.Map;
+using static lorriRo.Map;
 using lorriRo.MapLayers;
 
 namespace lorriRo

@@ -211,7 +211,7 @@ namespace lorriRo
 				var picks = new List<IHistoryItem>();
 				bool hasDataAccess = SubscriptionManager.Instance.HasDataAccess;
 				bool anyItems = false;
-				foreach (var x in AppState.MapEventRouter.LoadHistory)
+				foreach (var x in AppState.MapEventRouter.historyItems)
 				{
 					FileSet file = x as FileSet;
 					if (file == null) continue;

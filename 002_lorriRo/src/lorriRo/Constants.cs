@@ -9,8 +9,17 @@ using lorriRo.Application;
 using lorriRo.Elevations;
 
 namespace lorriRo {
-	public class Constants {
+	public partial class Constants {
 		public const bool IsWebDisabled = false;
+
+		// Text pieces of the alert descriptions; TFR date ranges swap the en dash for a hyphen.
+		public const string kEnDash = "\u2013";
+		public const string kEnDashSpaces = " \u2013 ";
+		public const string kHyphen = "-";
+		/// <summary>
+		/// Back image of the round gauges (altimeter).
+		/// </summary>
+		public const string CircleStencilName = "CircleStencil";
 		public static bool AutoInitializeDataFiles = true;
 
 		private static bool? hiRezHydroDataExists = null;
@@ -93,7 +102,7 @@ namespace lorriRo {
 							// 480..2000.
 							if (layout != StringTable.Lookup(100727)) {
 								var dimensions = layout.Split('x');
-								var w = MathUtil.Clamp(int.Parse(dimensions[0]), 480, 3000), h = MathUtil.Clamp(int.Parse(dimensions[1]), 480, 2000);
+								int w = MathUtil.Clamp(int.Parse(dimensions[0]), 480, 3000), h = MathUtil.Clamp(int.Parse(dimensions[1]), 480, 2000);
 								windowedModeSize = new Size(w, h);
 							}
 							file.Close();
@@ -369,16 +378,16 @@ namespace lorriRo {
 		/// Refresh the list of USB directories, if a certain amount of time has passed.
 		/// </summary>
 		public static void RefreshUsbDirsList() {
-			Time.UpdateApplicationTime();
+			lorriRo.Time.UpdateApplicationTime();
 			// Rescans at most once every 10 seconds while the last scan found something. An empty
 			// result rescans on every call.
 			if (usbDirs.Length != 0) {
-				var check = Time.Now - lastUsbDirsRefresh;
+				var check = lorriRo.Time.Now - lastUsbDirsRefresh;
 				if (!(check.TotalSeconds > 10)) {
 					return;
 				}
 			}
-			lastUsbDirsRefresh = Time.Now;
+			lastUsbDirsRefresh = lorriRo.Time.Now;
 			var results = new List<string>();
 			// A single option is resolved directly; with more options, the first one that exists
 			// is used. Removable drives always follow it in the list.

@@ -2,12 +2,10 @@ using guid = System.UInt16;
 using metaid = System.UInt16;
 using System;
 using System.IO;
-using Utilities;
+using static lorriRo.Utilities;
 using IndexList = System.UInt16;
 using OptionsIndex = System.String;
-using AircraftManagement;
-using MathUtil;
-using Xml;
+using static lorriRo.MathUtil;
 using System.Linq;
 using System.Xml.Serialization;
 
@@ -17,7 +15,7 @@ namespace lorriRo
     /// Represents a latitude and longitude.
     /// </summary>
     [Serializable]
-    public struct Coordinate : IBinSerializable
+    public partial struct Coordinate : IBinSerializable
     {
         /// <summary>
         /// The number of bytes contained in the structure.
@@ -531,7 +529,7 @@ namespace lorriRo
 
         #region Public Static Methods
 
-        public struct CoarseCoordinate
+        public partial struct CoarseCoordinate
         {
             public short LtMinutes;
             public short LgMinutes;

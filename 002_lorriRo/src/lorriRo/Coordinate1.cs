@@ -1,13 +1,15 @@
 using System;
 using System.Linq;
-using lorriRo.Resources.Strings;
-using lorriRo.Messaging;
 using System.Runtime.CompilerServices;
 
 namespace lorriRo
 {
+    /// <summary>
+    /// Angle and Coordinate1 are one value type: latitude/longitude parts of a Coordinate and
+    /// bearings alike. The name Coordinate1 stays usable through the alias in Angle.cs.
+    /// </summary>
     [Serializable]
-    public struct Coordinate1
+    public partial struct Angle
     {
         /// <summary>
         /// int.MaxValue is about 1092 degrees, far outside the normalized range. It serves as a
@@ -131,7 +133,7 @@ namespace lorriRo
                 BaseUnits -= BaseUnitsPer360Degrees;
         }
 
-        private Coordinate1(int a)
+        private Angle(int a)
         {
             this.BaseUnits = a;
         }

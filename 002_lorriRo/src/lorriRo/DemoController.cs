@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using lorriRo.Data;
 using lorriRo.MapControls;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Adsb;
 using lorriRo.Elevations;
 

@@ -1,13 +1,9 @@
 using lorriRo;
 using lorriRo.Data;
-using lorriRo.Data.Dispatches;
-using lorriRo.Data.Dispatches.Airports;
-using lorriRo.Module;
-using lorriRo.NavDB.Generated;
-using lorriRo.Rendering;
 using lorriRo.Vision3D;
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 
 namespace lorriRo
 {

@@ -1,5 +1,5 @@
 using lorriRo.Data;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
-using lorriRo.ArincDB;
+using static lorriRo.ArincDB;
 using lorriRo.Data;
-using LibRSC;
 using System;
 
 namespace lorriRo
@@ -501,7 +500,7 @@ namespace lorriRo
             /// <param name="searchText">Text to search for</param>
             /// <param name="fullText">If true, search for entire search text; otherwise use a (fuzzy) subset</param>
             /// <param name="searchArea">Optional area to constrain results to</param>
-            public static List<Airport.SearchResult> AirportsByText(string searchText, bool fullText, GeoRectangle? searchArea)
+            public static List<Airport.SearchResult> AirportsByText(string searchText, bool fullText, GeoRectangle? searchArea = null)
             {
                 StartDebugTimer();
                 var headerResults = Airport.DataFile.FindTextMatches(searchText, !fullText);

@@ -5,14 +5,12 @@ using System.Resources;
 using System.Threading;
 using System.Xml.Serialization;
 using lorriRo.Data;
-using lorriRo.Data.Weather;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
-using NavDB;
-using Utilities;
-using VectorMath;
-using Log = lorriRo.Data.Log;
-using Resources = lorriRo.Properties.Resources;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
+using Log = lorriRo.Log;
+using Resources = lorriRo.Res;
 
 namespace lorriRo
 {
@@ -226,7 +224,7 @@ namespace lorriRo
                     if ((AppState.ActiveFlightPlan == this))
                     {
                         // Any change to the active plan stops it from auto-accepting.
-                        this.StopAutoAcceptingFlightPlan();
+                        StopAutoAcceptingFlightPlan();
                     }
 
                     // Route data is refreshed for an Edited event unless the route has already

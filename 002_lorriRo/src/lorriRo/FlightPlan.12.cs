@@ -2,7 +2,7 @@ using lorriRo.Data;
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -5,11 +5,9 @@ using System.Xml.Serialization;
 using System.Windows.Forms;
 using System.Linq;
 
-using lorriRo.Util;
 
-using Geo;
-using NavDB;
-using NavDB.Procedures;
+using static lorriRo.Utilities.Geo;
+using static lorriRo.NavDB;
 
 namespace lorriRo
 {

@@ -1,8 +1,5 @@
 using lorriRo.Data;
-using lorriRo.NavDB.Airplane;
-using lorriRo.NavDB.RoutingRestrictions;
-using lorriRo.NavDB.NavaidLayer;
-using lorriRo.NavDB.RunwayLayer;
+using static lorriRo.NavDB.NavaidLayer;
 using System;
 using System.IO;
 using System.Linq;

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlServerCe;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Serialization;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Data;
-using lorriRo.MS.Win;
-using lorriRo.NOTAM;
-using lorriRo.Weather;
+using static lorriRo.Weather;
 using OpenTK;
 using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Windows.Forms;
-using lorriRo.Data.PDB;
-using lorriRo.Sim;
 using System.Xml.Serialization;
 using lorriRo;
 namespace lorriRo {

@@ -6,15 +6,14 @@ using System.Drawing;
 using System.IO;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using lorriRo.UI;
 using lorriRo.Data;
 using lorriRo.MapLayers;
 using lorriRo.Application;
-using NavDB;
+using static lorriRo.NavDB;
 using System.Web;
-using Charts;
+using static lorriRo.Charts;
 
-using Airspace = lorriRo.MapLayers.Airspace;
+using Airspace = lorriRo.Airspace;
 using System.Linq;
 
 #endregion

@@ -6,11 +6,9 @@ using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
 
-using ArincDB;
-using Util;
-using Util.Collision;
-using Charts;
-using Data;
+using static lorriRo.ArincDB;
+using static lorriRo.Charts;
+using lorriRo.Data;
 
 namespace lorriRo
 {

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using ArincDB.Approach;
+using static lorriRo.ArincDB.Approach;
 using lorriRo.Data;
-using lorriRo.NavDB;
-using lorriRo.NavDB.NavLink;
-using lorriRo.Widgets;
-using Q;
+using static lorriRo.NavDB;
 using Waypoint = lorriRo.Waypoint;
 
 namespace lorriRo
@@ -38,7 +35,7 @@ namespace lorriRo
             // If the text does not parse, val keeps its starting value 0, so the crossing altitude
             // becomes 0 feet rather than the call failing.
             int val = 0;
-            Utilities.TryParse(additionalData, out val);
+            Utilities.TryParse(additionalData, ref val);
 
             return ProcessCrossingAltitudeInstruction(this.LastAddedWaypoint, Altitude.FromFeet(val));
         }
@@ -90,11 +87,11 @@ namespace lorriRo
                 waypoint.IsTakeOffLocation = false;
 				if (addToEnd == true)
 				{
-					return (AppendRoutePoint(waypoint, isCoordinateValid: true,
+					return (AppendRoutePoint(waypoint, triggerChangedEvent: true,
 											 isFlyOver: isFlyOver));
 				}
 
-				return (InsertRoutePoint(waypoint, isCoordinateValid: true,
+				return (InsertRoutePoint(waypoint, triggerChangedEvent: true,
 										 isFlyOver: isFlyOver));
 			}
 
@@ -133,11 +130,11 @@ namespace lorriRo
 				newPoint.IsTakeOffLocation = true;
 				if (addToEnd == true)
 				{
-					return (AppendRoutePoint(newPoint, isCoordinateValid: true,
+					return (AppendRoutePoint(newPoint, triggerChangedEvent: true,
 											 isFlyOver: isFlyOver));
 				}
 
-				return (InsertRoutePoint(newPoint, isCoordinateValid: true,
+				return (InsertRoutePoint(newPoint, triggerChangedEvent: true,
 										 isFlyOver: isFlyOver));
 			}
 
@@ -159,11 +156,11 @@ namespace lorriRo
 
 				if (addToEnd == true)
 				{
-					return (AppendRoutePoint(newPoint, isCoordinateValid: true,
+					return (AppendRoutePoint(newPoint, triggerChangedEvent: true,
 											 isFlyOver: isFlyOver));
 				}
 
-				return (InsertRoutePoint(newPoint, isCoordinateValid: true,
+				return (InsertRoutePoint(newPoint, triggerChangedEvent: true,
 										 isFlyOver: isFlyOver));
 			}
 
@@ -181,7 +178,7 @@ namespace lorriRo
 					for (int sequence = default(int);
 						 (items.Length == 3) ==
 						 true && Utilities.TryParse(items[0],
-													out sequence) == true;)
+													ref sequence) == true;)
 					{
 						var pointName = items[1];
 						var sAlt = items[2];
@@ -218,7 +215,7 @@ namespace lorriRo
 
 						// Procedure points are always appended, whatever the caller would use for
 						// other point types.
-						return (AppendRoutePoint(waypoint, isCoordinateValid: true,
+						return (AppendRoutePoint(waypoint, triggerChangedEvent: true,
 												 isFlyOver: isFlyOver));
 					}
 				}
@@ -242,11 +239,11 @@ namespace lorriRo
 				newPoint.AssociateToFix(info);
 				if (addToEnd == true)
 				{
-					return (AppendRoutePoint(newPoint, isCoordinateValid: true,
+					return (AppendRoutePoint(newPoint, triggerChangedEvent: true,
 											 isFlyOver: isFlyOver));
 				}
 
-				return (InsertRoutePoint(newPoint, isCoordinateValid: true,
+				return (InsertRoutePoint(newPoint, triggerChangedEvent: true,
 										 isFlyOver: isFlyOver));
 			}
 
@@ -267,7 +264,7 @@ namespace lorriRo
                     // Both the outer and inner loops end by returning or breaking, so each runs
                     // once. A description without exactly one comma skips to the warning and
                     // returns null.
-                    for (Coordinate loc = Coordinate.Default;
+                    for (Coordinate loc = default(Coordinate);
                          (locParts.Length == 2) ==
                          true;)
                     {
@@ -310,11 +307,11 @@ namespace lorriRo
 
                             if (addToEnd == true)
                             {
-                                return (AppendRoutePoint(newPoint, isCoordinateValid: true,
+                                return (AppendRoutePoint(newPoint, triggerChangedEvent: true,
                                                          isFlyOver: isFlyOver));
                             }
 
-                            return (InsertRoutePoint(newPoint, isCoordinateValid: true,
+                            return (InsertRoutePoint(newPoint, triggerChangedEvent: true,
                                                      isFlyOver: isFlyOver));
                         }
 
@@ -371,11 +368,11 @@ namespace lorriRo
                                 newPoint.ConfigureAsNamedPoint(pointName, pointName, waypointLocation);
 								if (true == addToEnd)
 								{
-									return (AppendRoutePoint(newPoint, isCoordinateValid: true,
+									return (AppendRoutePoint(newPoint, triggerChangedEvent: true,
 															 isFlyOver: isFlyOver));
 								}
 
-								return (InsertRoutePoint(newPoint, isCoordinateValid: true,
+								return (InsertRoutePoint(newPoint, triggerChangedEvent: true,
 														 isFlyOver: isFlyOver));
 							}
 						}
@@ -438,11 +435,11 @@ namespace lorriRo
 			Waypoint newPoint = new Waypoint(Route, coord);
 			if (addToEnd == true)
 			{
-				return (AppendRoutePoint(newPoint, isCoordinateValid: true,
+				return (AppendRoutePoint(newPoint, triggerChangedEvent: true,
 										 isFlyOver: isFlyOver));
 			}
 
-			return (InsertRoutePoint(newPoint, isCoordinateValid: true,
+			return (InsertRoutePoint(newPoint, triggerChangedEvent: true,
 									 isFlyOver: isFlyOver));
 		}
 

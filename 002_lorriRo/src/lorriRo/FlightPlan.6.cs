@@ -36,7 +36,7 @@ namespace lorriRo
 				// adjusts it.
 				Altitude maxMinimumSafeAltitude = this.Route[0].GroundElevation + Altitude.FromFeet(2500);
 				maxMinimumSafeAltitude.RoundUp(Altitude.FromFeet(500));
-				maxMinimumSafeAltitude.Feet = this.GetLowestFRAltitudeFt(maxMinimumSafeAltitude.Feet, isNorthEast, !this.IsIFR);
+				maxMinimumSafeAltitude.Feet = GetLowestFRAltitudeFt(maxMinimumSafeAltitude.Feet, isNorthEast, !this.IsIFR);
 				this.SetWaypointAltitude(this.Route[0], maxMinimumSafeAltitude, ref changed);
 				this.Route.RefreshRoute(true);
 			}
@@ -88,7 +88,7 @@ namespace lorriRo
 								if (targetAltitudeSet.IsNull || segmentStart._TargetAltitudeSet < maxMinEleOnPath)
 								{
 									isNorthEast = Utilities.Geo.IsNorthEast(current.Location, segmentStart.Location);
-									newAltitude.Feet = this.GetLowestFRAltitudeFt(newAltitude.Feet, isNorthEast, !this.IsIFR);
+									newAltitude.Feet = GetLowestFRAltitudeFt(newAltitude.Feet, isNorthEast, !this.IsIFR);
 									Altitude toAirportAltitude = Altitude.Null;
 									bool reachedStart = false;
 									// Walks the route again from segmentStart up to, but not
@@ -148,7 +148,7 @@ namespace lorriRo
 																this.SetWaypointAltitude(inner, maximumAltitude, ref changed);
 																toAirportAltitude = newAltitude;
 																isNorthEast = Utilities.Geo.IsNorthEast(current.Location, inner.Location);
-																toAirportAltitude.Feet = this.GetLowestFRAltitudeFt(newAltitude.Feet, isNorthEast, !this.IsIFR);
+																toAirportAltitude.Feet = GetLowestFRAltitudeFt(newAltitude.Feet, isNorthEast, !this.IsIFR);
 																newAltitude = maximumAltitude;
 															}
 														}
@@ -246,7 +246,7 @@ namespace lorriRo
 						if (pathAltitude.IsValid && pathAltitude > firstWaypoint._TargetAltitudeSet)
 						{
 							isNorthEast = Utilities.Geo.IsNorthEast(firstPathWaypoint.Location, firstWaypoint.Location);
-							pathAltitude.Feet = this.GetLowestFRAltitudeFt(pathAltitude.Feet, isNorthEast, !this.IsIFR);
+							pathAltitude.Feet = GetLowestFRAltitudeFt(pathAltitude.Feet, isNorthEast, !this.IsIFR);
 							this.SetWaypointAltitude(this.Route.FirstWaypoint, pathAltitude, ref changed);
 						}
 					}

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Text;
 using lorriRo;
-using Charts;
-using ArincDB;
+using static lorriRo.Charts;
+using static lorriRo.ArincDB;
 using lorriRo.Data;
 namespace lorriRo{
 public partial class FlightPlan{

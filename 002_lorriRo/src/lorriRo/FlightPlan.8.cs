@@ -1,5 +1,5 @@
-using Charts;
-using NavDB;
+using static lorriRo.Charts;
+using static lorriRo.NavDB;
 using System.Collections.Generic;
 
 

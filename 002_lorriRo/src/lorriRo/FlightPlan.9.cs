@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 using System.ComponentModel.Design;
 using Microsoft.Win32;
 using lorriRo.Data;
-using ArincDB;
+using static lorriRo.ArincDB;
 
 namespace lorriRo
 {

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.Data;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 
 #endregion
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using OpenTK;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

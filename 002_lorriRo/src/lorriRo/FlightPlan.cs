@@ -8,15 +8,12 @@ using System.Reflection;
 using System.Text;
 using System.Linq;
 using System.Drawing;
-using Authentication;
 
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.Advisories;
 using lorriRo.MapLayers;
-using lorriRo.AircraftTracking;
-using NavDB;
-using ArincDB;
+using static lorriRo.NavDB;
+using static lorriRo.ArincDB;
 
 #endregion
 

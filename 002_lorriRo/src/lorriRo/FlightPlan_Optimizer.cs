@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
 using System.Linq;
-using lorriRo.iF;
-using lorriRo.Data.AIS;
 
 namespace lorriRo
 {

@@ -3,11 +3,11 @@ using System.Drawing;
 using System.Collections.Generic;
 
 using lorriRo.Application;
-using ArincDB;
-using NavDB;
+using static lorriRo.ArincDB;
+using static lorriRo.NavDB;
 using lorriRo.MapLayers;
 using lorriRo.Data;
-using Charts;
+using static lorriRo.Charts;
 
 namespace lorriRo
 {

@@ -1105,7 +1105,7 @@ namespace lorriRo
 
                 // With a rotating map, the held heading is kept for 120 s after stopping and then
                 // reset to zero. North-up maps and a zero heading skip this.
-                if (heading.Value._BaseUnits != 0 && AppState.AppSettings.MapOrientation != Orientation.NorthUp)
+                if (heading.Value._BaseUnits != 0 && AppState.AppSettings.MapOrientation != Map.OrientationMode.NorthUp)
                 {
                     var currentSpeed = this.Speed;
                     if (!currentSpeed.HasValue || currentSpeed.Value.Knots <= taxiSpeedThreshold)
@@ -2055,6 +2055,10 @@ namespace lorriRo
                 {
                     return Angle.FromBaseUnits(_course);
                 }
+                set
+                {
+                    _course = (short)MathUtil.Clamp(value.BaseUnits, -32768, 32767);
+                }
             }
 
             public Speed Speed
@@ -2063,6 +2067,19 @@ namespace lorriRo
                 {
                     return lorriRo.Speed.FromKnots((int)_speed);
                 }
+                set
+                {
+                    _speed = (ushort)MathUtil.Clamp(value.Knots, 0, 65535);
+                }
+            }
+
+            /// <summary>
+            /// SecondsOffset in milliseconds (whole seconds are kept).
+            /// </summary>
+            public int MsecOffset
+            {
+                get { return SecondsOffset * 1000; }
+                set { SecondsOffset = value / 1000; }
             }
 
             public DateTime GetTime(DateTime firstTime)
@@ -2753,7 +2770,7 @@ namespace lorriRo
             }
         }
 
-        public class Track
+        public partial class Track
         {
             public bool IsSaved;
             private bool _lastPointProvisional;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using lorriRo.ArincDB;
+using static lorriRo.ArincDB;
 
 namespace lorriRo
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using System.Windows;
 
 namespace lorriRo

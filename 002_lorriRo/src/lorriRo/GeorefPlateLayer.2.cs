@@ -1,7 +1,5 @@
-using Aero.Gui;
-using Geometry;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 using lorriRo.MapLayers;
 using System;
 using System.Collections.Generic;

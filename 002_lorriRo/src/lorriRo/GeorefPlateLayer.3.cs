@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Geometry;
 using lorriRo.Application;
 using lorriRo.MapLayers;
-using lorriRo.OpenGL;
 using Point = System.Drawing.Point;
 
 namespace lorriRo

@@ -2,7 +2,7 @@ using lorriRo.Data;
 using lorriRo.MapLayers;
 using System;
 using System.Drawing;
-using Airport = lorriRo.Data.Airport;
+using Airport = lorriRo.Airport;
 
 namespace lorriRo
 {

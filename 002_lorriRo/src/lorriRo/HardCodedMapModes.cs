@@ -5,13 +5,9 @@ using System.Windows.Forms;
 
 using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;
-using lorriRo.Helpers;
 
-using lorriRo.IntelLayer;
-using lorriRo.Layers;
 
 using System.Device.Location;
-using lorriRo.Geometry;
 
 namespace lorriRo
 {

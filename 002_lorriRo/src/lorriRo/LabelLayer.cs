@@ -79,7 +79,7 @@ namespace lorriRo
 			{
 				if (zwy != null)
 				{
-					zwy.__n994cd444ab4e4fb9fbddbc30();
+					zwy.RequestRedraw();
 				}
 			}
 		}

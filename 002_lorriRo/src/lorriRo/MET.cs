@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using lorriRo.MapLayers;
-using AviationMap;
-using lorriRo.Adsb.NOTAM;
+using static lorriRo.AviationMap;
+using static lorriRo.Adsb.NOTAM;
 using System.Linq;
-using lorriRo.Displays.Efb.Map;
 using lorriRo.Data;
 
 namespace lorriRo 

@@ -4,12 +4,10 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using lorriRo.Application;
-using lorriRo.Area;
-using lorriRo.Chart;
 using lorriRo.Data;
 using lorriRo.MapLayers;
-using lorriRo.NavDB;
-using NavDB;
+using static lorriRo.NavDB;
+using static lorriRo.NavDB;
 
 namespace lorriRo
 {
@@ -227,7 +225,7 @@ namespace lorriRo
                 // other than Normal.
                 if (text != null && MapModeType != AviationMap.ModeType.Preview)
                 {
-                    if(SketchModeManager.Instance.Mode == SketchModeManager.SketchMode.Normal)
+                    if(SketchModeManager.Instance.Mode == SketchMode.Normal)
                         AppState.MapEventRouter.MessageView.AddMessage(1.7, text);
                 }
             }

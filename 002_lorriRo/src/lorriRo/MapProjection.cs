@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.Data;
-using lorriRo.Data.MapData;
 using lorriRo.Forms;
-using lorriRo.Util;
 
 namespace lorriRo
 {

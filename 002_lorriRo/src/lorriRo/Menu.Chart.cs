@@ -1,5 +1,4 @@
-using Airport = NavDB.Airport;
-using Device;
+using Airport = lorriRo.Airport;
 using lorriRo.Application;
 using lorriRo.Data;
 
@@ -70,7 +69,7 @@ namespace lorriRo
                             {
                                 if (showOtherOptions)
                                     AddSubMenuItem(airportCodePrefix, menu, airportCharts.AirportDiagrams,
-                                                   Type.AirportDiagram,
+                                                   Type.Diagram,
                                                    StringTable.Lookup(44669),
                                                    GetChartMenuIcon(airportCharts.AirportDiagrams),
                                                    allowHighlighting, autoLoad);
@@ -158,7 +157,7 @@ namespace lorriRo
 
                 // Non-diagram entries show the chart count, for example a prefix, the plural text
                 // and 7 between the two lookup strings. Diagram entries show no count.
-                if (chartType != Type.AirportDiagram)
+                if (chartType != Type.Diagram)
                     menu.AddItem(prefix + pluralText + StringTable.Lookup(48355) + count + StringTable.Lookup(36853), imageFile, chartType,
                                  selectedMethod);
                 else
@@ -206,7 +205,7 @@ namespace lorriRo
 
             public static void SelectChartType(Coordinate clickCoord, Point clickPoint, Type chartType, bool autoLoad)
             {
-                if (chartType == Type.AirportDiagram)
+                if (chartType == Type.Diagram)
                 {
                     // The chart browser is closed before switching the map to the diagram. The
                     // diagram path passes false to the close call, unlike the plate path below.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using CondoFile;
+using static lorriRo.CondoFile;
 using lorriRo.Application;
 
 namespace lorriRo

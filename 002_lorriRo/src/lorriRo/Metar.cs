@@ -10,12 +10,24 @@ namespace lorriRo
 	static Metar()
 	{
 		// In Like patterns '#' matches one digit and '?' matches any one character.
-		LikePatternRegex = Microsoft.VisualBasic.CompilerServices.LikeOperator.CreateRegex("M?##/M?#");
-		AltLikePatternRegex = Microsoft.VisualBasic.CompilerServices.LikeOperator.CreateRegex("(1|2)##/M?#");
+		LikePatternRegex = CreateLikeRegex("M?##/M?#");
+		AltLikePatternRegex = CreateLikeRegex("(1|2)##/M?#");
 		IsInitialized = true;
 		DataFileFormatVersion = 1001;
 		DataLock = new object();
 		MetarsPath = Constants.WxDataDir + "\\Metars.dat";
+	}
+
+	/// <summary>
+	/// A Regex matching a whole string the way Visual Basic's Like operator does: '?' is any one
+	/// character, '#' one digit, '*' any run of characters; anything else matches itself.
+	/// </summary>
+	private static Regex CreateLikeRegex(string likePattern)
+	{
+		var sb = new System.Text.StringBuilder("^");
+		foreach (char c in likePattern)
+			sb.Append(c == '?' ? "." : c == '#' ? "\\d" : c == '*' ? ".*" : Regex.Escape(c.ToString()));
+		return new Regex(sb.Append('$').ToString());
 	}
 
 	public class ParsedVisibility

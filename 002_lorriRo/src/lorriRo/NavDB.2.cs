@@ -1,5 +1,4 @@
 using lorriRo.Data;
-using lorriRo.Plot3D;
 
 namespace lorriRo
 {

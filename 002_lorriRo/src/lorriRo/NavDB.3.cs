@@ -145,7 +145,7 @@ namespace lorriRo
 
             #region Nested Header Class
 
-            public struct Header : IDataFileHeader<Header, SuaInfo>
+            public struct Header : IDataFileHeader<Header, SuaInfo>, IHasBoundingRegion, IHasByteSize
             {
                 public int ID;
                 private int filePosition;

@@ -99,7 +99,8 @@ namespace lorriRo {
             /// byte range and AllTypes must stay last for the range check in the getter.
             /// </summary>
             public enum ResultsType : byte {
-                AllAirports, FilteredAirports, NavaidsVORs, Intersections, CustomWaypoints, Airways, AllTypes
+                AllAirports, FilteredAirports, NavaidsVORs, Intersections, CustomWaypoints, Airways, AllTypes,
+                AirportsOnlyUSLike = FilteredAirports, PreferredAirports = FilteredAirports, All = AllTypes, Nearest = AllTypes
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using lorriRo.Data;
-using lorriRo.Utilities.Color;
 
 namespace lorriRo
 {

@@ -1,9 +1,8 @@
-using GeoTools;
 using lorriRo.Data;
-using Map;
-using AviationMap;
+using static lorriRo.Map;
+using static lorriRo.AviationMap;
 using System.Collections.Generic;
-using MathUtil;
+using static lorriRo.MathUtil;
 using System.IO;
 
 namespace lorriRo

@@ -1,8 +1,7 @@
 using System;
-using GeoTools;
 using System.IO;
 using lorriRo.Data;
-using AviationMap;
+using static lorriRo.AviationMap;
 
 namespace lorriRo
 {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using Map;
-using Platform;
+using static lorriRo.Map;
+using static lorriRo.Platform;
 
 namespace lorriRo
 {

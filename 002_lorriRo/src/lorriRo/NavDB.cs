@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Drawing;
-using Utilities;
+using static lorriRo.Utilities;
 using System.Linq;
 using lorriRo.Forms;
 using lorriRo.Application;
-using lorriRo.Forms.Dialogs;
-using lorriRo.Forms.Menus;
 using System.IO.Compression;
-using Utilities.Web;
 using System.Xml.Schema;
 
 namespace lorriRo
@@ -229,12 +226,12 @@ namespace lorriRo
 		{
 			private static Action<GeoSearchable.ResultsList> selectionCallback;
 
-			public static Dictionary<string, Airport.Header> _airportHeaders;
+			public static Dictionary<string, Airport.Header> _airportHeaders = new Dictionary<string, Airport.Header>();
 			private static Airport.Header currentAirportHeader;
 			private static Airport.Header lastAirportHeader;
 			private static string lastAirportCode;
 
-			public static Distance AirportSearchMaxExtendedDistance = Distance.FromUnit(20, DistanceUnit.Miles);
+			public static Distance AirportSearchMaxExtendedDistance = Distance.FromMiles(20);
 
 			private static Dictionary<string, NavaidInfo> navaidCache = new Dictionary<string, NavaidInfo>();
 			private static Dictionary<string, FixInfo> fixCache = new Dictionary<string, FixInfo>();

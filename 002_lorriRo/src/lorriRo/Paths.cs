@@ -7,7 +7,6 @@ using System;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using MessageBox = System.Windows.Forms.MessageBox;
-using Ordered;
 namespace lorriRo
 {
 	public static partial class Utilities

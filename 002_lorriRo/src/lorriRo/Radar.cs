@@ -8,7 +8,7 @@ using System.Drawing.Imaging;
 using System.Threading;
 using lorriRo.MapLayers;
 using lorriRo.Unzip;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

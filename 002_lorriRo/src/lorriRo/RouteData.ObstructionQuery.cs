@@ -230,6 +230,10 @@ namespace lorriRo
 					return "{ Dist: " + NormalizedDistanceFromStart + ", " + Obstruction;
 				}
 
+				public bool IsEquivalentTo(IEquivalence otherItem) {
+					return otherItem is Entry && Obstruction != null && Obstruction.IsEqualTo(((Entry)otherItem).Obstruction);
+				}
+
 				/// <summary>
 				/// The distance is clamped to this leg (0..1024) before it is mapped into the whole
 				/// route as start + d × span / 1024.

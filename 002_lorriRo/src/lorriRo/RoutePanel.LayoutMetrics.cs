@@ -1,8 +1,8 @@
+using lorriRo;
 using System;
 using System.Linq;
 using System.Drawing;
-namespace lorriRo
-{
+
     partial class RoutePanel
     {
         public partial class LayoutMetrics : ControlBase
@@ -261,4 +261,3 @@ namespace lorriRo
             }
         }
     }
-}

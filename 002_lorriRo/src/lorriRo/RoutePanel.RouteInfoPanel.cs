@@ -1,8 +1,8 @@
+using lorriRo;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
-namespace lorriRo
-{
+
     partial class RoutePanel
     {
         public partial class RouteInfoPanel : ControlBase
@@ -119,4 +119,3 @@ namespace lorriRo
             }
         }
     }
-}

@@ -1,10 +1,10 @@
+using lorriRo;
 using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace lorriRo
-{
+
   internal partial class RoutePanel : FormBase
   {
     public partial class LayoutMetrics : ControlBase
@@ -219,4 +219,3 @@ namespace lorriRo
       Imported
     }
   }
-}

@@ -12,7 +12,7 @@ namespace lorriRo
   {
     #region Constant and Read-Only Fields
 
-    public static readonly string DataFolder = Constants.UserDir + "Sketches";
+    public static readonly string DataFolder = Constants.UserDir + "Sketches\\";
     public static string TemplatePath;
 
     public static readonly MapProjection BaseProjection;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using ArincDB;
+using static lorriRo.ArincDB;
 using lorriRo.Data;
-using lorriRo.ExtensionMethods;
-using lorriRo.TFC;
-using Weather;
+using static lorriRo.Weather;
 
 namespace lorriRo
 {
@@ -25,7 +23,7 @@ namespace lorriRo
 
             bool chkTypeFunc(NavaidInfo.Header h)
             {
-                if (vorsOnly && !h.IsVoR)
+                if (vorsOnly && !h.IsVor)
                     return false;
                 return true;
             }
@@ -40,7 +38,7 @@ namespace lorriRo
         }
 
         public static List<NavaidInfo.SearchResult> NavaidsByText(string searchText, bool fullText, 
-            GeoRectangle? searchArea)
+            GeoRectangle? searchArea = null)
         {
             StartDebugTimer();
             if (NavaidInfo.DataFile == null)

@@ -10,7 +10,6 @@ using System.IO;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
-using Ordered;
 
 
 namespace lorriRo

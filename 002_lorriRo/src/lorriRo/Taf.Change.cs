@@ -445,6 +445,25 @@ namespace lorriRo
                     {
                         get { return CurrentPhenomenon; }
                     }
+
+                    /// <summary>
+                    /// Made with state -2 it is a sequence: the first enumeration on the creating
+                    /// thread reuses this object, any other gets a fresh enumerator.
+                    /// </summary>
+                    IEnumerator<TafWeather> IEnumerable<TafWeather>.GetEnumerator()
+                    {
+                        if (State == -2 && ThreadId == Environment.CurrentManagedThreadId)
+                        {
+                            State = 0;
+                            return this;
+                        }
+                        return new TafWeatherEnumerator(0) { Owner = Owner };
+                    }
+
+                    IEnumerator IEnumerable.GetEnumerator()
+                    {
+                        return ((IEnumerable<TafWeather>)this).GetEnumerator();
+                    }
                 }
             }
         }

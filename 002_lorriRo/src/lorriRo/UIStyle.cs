@@ -5,11 +5,11 @@ namespace lorriRo
     public class UIStyle
     {
         public iColor TextColor;
-        internal MeasureStyle Layout;
+        internal ThemeBrush Layout;
         /// <summary>
         /// Internal constructor, so only code in this assembly can create a style.
         /// </summary>
-        internal UIStyle(BitmapFont theme, iColor textColor, MeasureStyle layout)
+        internal UIStyle(BitmapFont theme, iColor textColor, ThemeBrush layout)
         {
             Theme = theme;
             TextColor = textColor;

@@ -6,7 +6,7 @@ using lorriRo;
 namespace lorriRo
 {
     using System.Runtime.CompilerServices;
-    using CoordinateComponent = lorriRo.Coordinate;
+    using CoordinateComponent = lorriRo.Angle;
 
     /// <summary>
 	/// Summary description for Utilities.

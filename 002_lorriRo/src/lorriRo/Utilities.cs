@@ -17,7 +17,7 @@ using System.Windows.Media.Media3D;
 using System.Xml.Serialization;
 using lorriRo.Data;
 using Microsoft.CSharp;
-using NavDB;
+using static lorriRo.NavDB;
 using OpenTK;
 
 #endregion

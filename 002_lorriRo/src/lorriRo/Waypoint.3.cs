@@ -1,9 +1,8 @@
 using System;
 
-using ArincDB;
+using static lorriRo.ArincDB;
 
 using lorriRo.Data;
-using lorriRo.DatabaseCommon;
 
 namespace lorriRo
 {
@@ -125,7 +124,7 @@ namespace lorriRo
 		{
 			get
 			{
-				if (Type == Waypoint.WaypointType.CustomLocation)
+				if (Type == Waypoint.WaypointType.Custom)
 				{
 					Waypoint.WaypointTypeInfo.CustomLocationWaypointInfo customLocationWaypointInfo = TypeInfo as Waypoint.WaypointTypeInfo.CustomLocationWaypointInfo;
 					return customLocationWaypointInfo == null ? false : customLocationWaypointInfo.IsLanding;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

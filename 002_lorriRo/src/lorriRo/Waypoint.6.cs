@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using FSDataDB;
-using NavDB;
-using Utilities;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

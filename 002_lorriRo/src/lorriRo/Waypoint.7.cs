@@ -1,15 +1,12 @@
-using NavDB;
+using static lorriRo.NavDB;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
-using static NavDB.EnumParse;
 using System.Xml.Serialization;
 using System.Collections.Generic;
-using ArincDB;
+using static lorriRo.ArincDB;
 using lorriRo.Data;
 using lorriRo.Elevations;
-using lorriRo.FileDownloader;
-using lorriRo.Properties;
 
 namespace lorriRo
 {
@@ -20,22 +17,6 @@ namespace lorriRo
         {
             public partial class AirportWaypointInfo : WaypointTypeInfo
             {
-                /// <summary>
-                /// Yields at most three procedures in the order arrival, approach, departure,
-                /// skipping any that are null. It is re-evaluated on each enumeration.
-                /// </summary>
-                public IEnumerable<ILoadedProcedure> LoadedProcedures
-                {
-                    get
-                    {
-                        if (LoadedArrival != null)
-                            yield return LoadedArrival;
-                        if (LoadedApproach != null)
-                            yield return LoadedApproach;
-                        if (LoadedDeparture != null)
-                            yield return LoadedDeparture;
-                    }
-                }
             }
 
             public class NavaidWaypointInfo : WaypointTypeInfo

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-using Profiling;
 using InvariantCulture = System.Globalization.CultureInfo;
 using InvariantString = System.String;
 using StringSearch = System.StringComparison;
@@ -16,53 +15,7 @@ namespace lorriRo
 		{
 			public partial class Change : IHasByteSize
 			{
-				/// <summary>
-				/// Yields layers in order and stops at the first invalid one, so a valid layer
-				/// after an invalid slot is never returned. An invalid CeilingCloud yields an empty
-				/// sequence.
-				/// </summary>
-				public IEnumerable<Cloud> Clouds
-				{
-					get 
-					{
-						if (!CeilingCloud.IsValid) {
-							yield break;
-						}
-						yield return CeilingCloud;
-						if (!cloudLayer2.IsValid) {
-							yield break;
-						}
-						yield return cloudLayer2;
-						if (!cloudLayer3.IsValid) {
-							yield break;
-						}
-						yield return cloudLayer3;
-						if (!cloudLayer4.IsValid) {
-							yield break;
-						}
-						yield return cloudLayer4;
-					}
-				}
-				
-				
-				/// <summary>
-				/// Same early-stop rule as Clouds: the second temperature is only reached when the
-				/// first is valid.
-				/// </summary>
-				public IEnumerable<Temperature> Temperatures
-				{
-					get 
-					{
-						if (!firstTemperature.IsValid) {
-							yield break;
-						}
-						yield return firstTemperature;
-						if (!secondTemperature.IsValid) {
-							yield break;
-						}
-						yield return secondTemperature;
-					}
-				}
+				// Clouds and Temperatures are defined once, in Weather.2.cs.
 			}
 			
 			/// <summary>
@@ -115,7 +68,12 @@ namespace lorriRo
 				/// Unknown is marked by setting Light and Heavy together, so a test for Light or
 				/// Heavy alone also matches Unknown.
 				/// </summary>
-				Unknown = Light | Heavy
+				Unknown = Light | Heavy,
+
+				/// <summary>
+				/// An empty phenomenon slot: no weather bits.
+				/// </summary>
+				Null = None
 			}
 
 			public enum TafCloudAmount : byte
@@ -233,7 +191,8 @@ namespace lorriRo
 				Initial,
 				FromGroup,
 				Becoming,
-				Temporary
+				Temporary,
+				Persistent
 			}
 
 			public struct Temperature

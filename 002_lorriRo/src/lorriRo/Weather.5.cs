@@ -217,6 +217,22 @@ namespace lorriRo
 			}
 			#endregion
 
+			/// <summary>
+			/// Distance from QueryLocation to the nearest METAR, TAF or winds report (running the
+			/// searches); MaxValue when there is none.
+			/// </summary>
+			public Distance ClosestReportDistance()
+			{
+				Distance closest = Distance.MaxValue;
+				foreach (var m in Metars)
+					if (m.Location.FindDistance(QueryLocation) < closest) closest = m.Location.FindDistance(QueryLocation);
+				foreach (var t in TAFs)
+					if (t.Location.FindDistance(QueryLocation) < closest) closest = t.Location.FindDistance(QueryLocation);
+				foreach (var w in WindsAloft)
+					if (w.FindDistance(QueryLocation) < closest) closest = w.FindDistance(QueryLocation);
+				return closest;
+			}
+
 			#region Construction
 			// Create default
 			public SearchResults(Coordinate queryLocation)

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using lorriRo;
-using lorriRo.Database;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Data;
 
 namespace lorriRo

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -4,13 +4,9 @@ using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using Common.Shell;
-using lorriRo.ChartEngine;
 using lorriRo.Data;
 using lorriRo.MapLayers;
-using lorriRo.NavDB;
-using Universal;
-using lorriRo.Text;
+using static lorriRo.NavDB;
 
 namespace lorriRo
 {

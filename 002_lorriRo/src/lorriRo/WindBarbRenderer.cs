@@ -6,9 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 using lorriRo.Data;
-using FltTrack;
-using lorriRo.Database;
-using lorriRo.Platform;
+using static lorriRo.Platform;
 
 namespace lorriRo
 {

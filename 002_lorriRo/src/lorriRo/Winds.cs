@@ -10,7 +10,7 @@ namespace lorriRo
 
     using lorriRo.Unzip;
 
-	using Utilities;
+	using static lorriRo.Utilities;
 
 	public class Winds
 	{

@@ -108,7 +108,14 @@ namespace lorriRo
             VFR = 1,
             MVFR = 2,
             IFR = 3,
-            LIFR = 4
+            LIFR = 4,
+
+            // Names callers use: SVFR is drawn last, over IFR, as the worst rule (LIFR); NOTSET
+            // (also written Null) is a rule never set, kept apart from UNKNOWN and inside the
+            // 4 bits a packed TAF rule takes.
+            SVFR = LIFR,
+            NOTSET = 0xF,
+            Null = NOTSET
         }
     }
 }

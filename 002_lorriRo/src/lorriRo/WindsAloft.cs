@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using System.Linq;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing.Imaging;
-using lorriRo.GraphicsUtilities.Bitbank;
+using lorriRo;
+using static lorriRo.GraphicsUtilities.Bitbank;
 
 namespace GraphicsUtilities
 {

@@ -7,18 +7,15 @@ using System.Net.Sockets;
 using System.Net;
 using System.Threading;
 using System.Net.NetworkInformation;
-using Utilities;
+using static lorriRo.Utilities;
 using lorriRo.Adsb.Messages;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 using lorriRo.Data;
 using lorriRo.MapLayers;
 using lorriRo.MapControls;
-using Utilities.Geometry;
-using Utilities.Time;
-using Utilities.UnitValue;
-using Utilities.Measurement;
 using lorriRo.SerialDevices;
+using lorriRo.Core.IO;
 
 
 namespace lorriRo.Adsb
@@ -366,6 +363,14 @@ namespace lorriRo.Adsb
 		Time _nextTrafficPurge;
 
 		public static bool IsWifiResetInProgress;
+
+		/// <summary>
+		/// Ends a Wi-Fi module reset (the module itself is the host's).
+		/// </summary>
+		public static void EnableWifi()
+		{
+			IsWifiResetInProgress = false;
+		}
 		public enum BatteryChargeEnum { Unknown, NotCharging, Charging }
 
 		private static Time _lastWx = Time.Zero;
@@ -854,7 +859,7 @@ namespace lorriRo.Adsb
 
 					if (false == trafficObj.IsStale) { continue; }
 
-					tfcToBeRemoved.Add(trafficObj.ID.yye);
+					tfcToBeRemoved.Add(trafficObj.ID.packedValue);
 				}
 
 				if (tfcToBeRemoved.Count > 0)

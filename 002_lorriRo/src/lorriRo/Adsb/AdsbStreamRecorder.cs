@@ -142,6 +142,7 @@ namespace lorriRo.Adsb
         public int StartTicks;
         public int NextDeltaTicks;
         public bool IsDone;
+        public bool IsRunning { get { return !IsDone; } }
         public Application.Settings.Wifi.Brand WifiDevice;
 
         /// <summary>Play back the file N times faster</summary>

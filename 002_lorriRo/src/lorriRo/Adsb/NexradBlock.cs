@@ -1,6 +1,5 @@
 using System;
 using lorriRo.Data;
-using lorriRo.Misc;
 namespace lorriRo.Adsb
 {
 	/// <summary>

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
-using System.Data.SqlServerCe;
 using System.IO;
 using lorriRo.Data;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 namespace lorriRo.Adsb
 {
 	public class StringDictionary : Dictionary<string, string>, IBinSerializable

@@ -1,5 +1,5 @@
 using lorriRo.Data;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 namespace lorriRo.Adsb
 {
 	public struct TrafficReportIdentifier

@@ -6,9 +6,8 @@ using System.Collections.Generic;
 
 using Pair = System.Collections.Generic.KeyValuePair<string, string>;
 using lorriRo.Adsb;
-using lorriRo.Audio;
 using lorriRo.Application;
-using lorriRo.Application.Settings;
+using static lorriRo.Application.Settings;
 
 /// <summary>
 /// A single reused alert instance whose severity comes from the receiver signal state rather than

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using lorriRo.Data;
-using RouteData;
-using RouteData.AirspaceQuery;
+using static lorriRo.RouteData;
+using static lorriRo.RouteData.AirspaceQuery;
 
 namespace lorriRo.Alerting
 {

@@ -63,6 +63,13 @@ namespace lorriRo.Alerting
 
 			public static AirspeedAlert.Updater Instance { get; private set; }
 
+			public Updater()
+				: base(AlertType.Airspeed)
+			{
+				AlertInstance = new AirspeedAlert();
+				Instance = this;
+			}
+
 			protected override Alert CreateNewAlert(object activeAlertItem, object context)
 			{
 				throw new Exception(string.Format("Attempting to create a new Terrain Proximity Alert from item {0} with context {1}. This should not happen.", activeAlertItem, context));
@@ -75,7 +82,7 @@ namespace lorriRo.Alerting
 
 			protected override void UpdateActiveAlerts()
 			{
-				AlertInstance._UpdateActivation();
+				AlertInstance.UpdateSeverity();
 
 				var severity = AlertInstance.Severity;
 				if (severity > AlertSeverity.Ignore)

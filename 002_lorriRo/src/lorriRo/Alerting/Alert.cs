@@ -1,14 +1,9 @@
 using System;
 using System.Windows.Forms;
-using lorriRo.Alerting.AirTraffic;
-using lorriRo.Alerting.Display;
-using lorriRo.Data.SeedData;
 using System.Xml.Serialization;
 using System.Drawing;
 using lorriRo.Application;
 using lorriRo.Data;
-using lorriRo.Drawing;
-using lorriRo.Mapping;
 using lorriRo.MapLayers;
 
 namespace lorriRo.Alerting
@@ -359,8 +354,8 @@ namespace lorriRo.Alerting
             return _FindDistanceAndETA(this.Distance, this.ETA);
         }
 
-        protected string _FindDistanceAndETA(lorriRo.Mapping.Distance distance,
-            lorriRo.Mapping.Time eta)
+        protected string _FindDistanceAndETA(lorriRo.Distance distance,
+            lorriRo.Time eta)
         {
             string etaString;
             if (!distance.IsNull)

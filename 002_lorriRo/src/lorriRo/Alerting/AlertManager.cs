@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using lorriRo.Adsb;
 using lorriRo.Application;
-using lorriRo.Alerting.RouteData;
-using lorriRo.Alerting.Obstructions;
-using lorriRo.Alerting.Airports;
 
 namespace lorriRo.Alerting
 {
@@ -170,6 +167,7 @@ namespace lorriRo.Alerting
 				new TerrainAlert.Updater(gps, RouteData),
 				new TrafficAlert.Updater(adsbDevice),
 				new VSTAlert.Updater(),
+				new AirspeedAlert.Updater(),
 				new AirportZoneAlert.Updater(),
 				new AdsbAlert.Updater(),
 				new CountdownTimer.TimerAlert.TimerAlertUpdater(),
@@ -282,6 +280,11 @@ namespace lorriRo.Alerting
 		}
 
 		bool m_firstTime = false;
+
+		void HandleAlertUpdateTimerTick(object sender, EventArgs e)
+		{
+			HandleAlertUpdateTimerElapsed(System.Threading.Thread.CurrentThread.Name);
+		}
 
 		void HandleAlertUpdateTimerElapsed(string outerThreadName)
 		{

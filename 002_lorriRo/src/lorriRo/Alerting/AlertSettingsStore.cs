@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using lorriRo.Application.Settings;
-using lorriRo.Utilities;
+using static lorriRo.Application.Settings;
+using static lorriRo.Utilities;
 
 using Pair = System.Collections.Generic.KeyValuePair<string, string>;
 

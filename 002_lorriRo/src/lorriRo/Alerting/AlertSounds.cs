@@ -135,7 +135,7 @@ namespace lorriRo.Alerting
 
         private static Dictionary<int, SoundSequence> sounds;
 
-        private static readonly string baseDir = AppEnv.Instance.SoundsDir + "/";
+        private static readonly string baseDir = Constants.SoundsDir + "/";
 
         private List<SoundID> alertsSoundQueue = new List<SoundID>();
 

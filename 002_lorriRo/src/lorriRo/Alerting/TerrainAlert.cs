@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Device.Location;
 using System.Text;
 using lorriRo.Data;
-using lorriRo.Display;
-using lorriRo.Graphics;
 using lorriRo.MapLayers;
-using lorriRo.OpenGL;
 using OpenTK;
-using RouteData = lorriRo.RouteData.RouteData;
+using RouteData = lorriRo.RouteData;
 
 namespace lorriRo.Alerting
 {

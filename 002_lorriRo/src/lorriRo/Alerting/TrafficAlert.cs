@@ -5,7 +5,7 @@ namespace lorriRo.Alerting
     using System;
     using lorriRo.Adsb.Messages;
     using lorriRo.Data;
-    using Utilities;
+    using static lorriRo.Utilities;
     using lorriRo.MapLayers;
     using Adsb;
     using MapControls;

@@ -1,4 +1,4 @@
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using System;
 using System.Text;
 

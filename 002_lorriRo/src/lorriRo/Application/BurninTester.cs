@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using OpenTK;
 using lorriRo.Forms;
-using lorriRo.Platform;
-using lorriRo.Utility;
+using static lorriRo.Platform;
 using System.IO;
 using System.Xml.Serialization;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 
 namespace lorriRo.Application
 {

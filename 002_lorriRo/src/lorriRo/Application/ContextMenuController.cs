@@ -5,10 +5,8 @@ using System.Text;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
 using lorriRo.Data;
-using lorriRo.Layers.Main;
 using lorriRo.MapLayers;
-using lorriRo.Utilities;
-using Utilities.Map.Controller;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Application
 {

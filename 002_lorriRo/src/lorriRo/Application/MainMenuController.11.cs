@@ -3,7 +3,7 @@ namespace lorriRo.Application;
 using System;
 using System.Drawing;
 using Alerting;
-using Data;
+using lorriRo.Data;
 using static Data.CustomLocation;
 
 //**********************************************************************************************

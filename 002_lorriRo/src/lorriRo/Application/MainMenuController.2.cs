@@ -1,10 +1,10 @@
 using System;
 using lorriRo.Data;
-using lorriRo.GPS;
+using static lorriRo.GPS;
 using lorriRo.MapLayers;
-using NavDB;
+using static lorriRo.NavDB;
 using OpenTK;
-using Platform = lorriRo.Data.Platform;
+using Platform = lorriRo.Platform;
 
 namespace lorriRo.Application
 {

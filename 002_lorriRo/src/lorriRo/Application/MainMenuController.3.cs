@@ -1,8 +1,6 @@
 using lorriRo.Adsb.Messages;
 using lorriRo.Alerting;
 using lorriRo.Data;
-using lorriRo.PacketParser;
-using lorriRo.SectorSafety;
 using System;
 using System.Drawing;
 using System.Linq;
@@ -49,7 +47,7 @@ namespace lorriRo.Application
             iMessageBox.HighlightButtonIndex = 2;
             if (iMessageBox.ShowModal(null, warningMessage,
                     "Change Layout?", iMessageBox.Buttons.YesNo,
-                    "Change Resolution", "No Change") != Data.iDialogResult.Yes)
+                    "Change Resolution", "No Change") != iDialogResult.Yes)
                 return;
 
             // The size is applied only after an explicit Yes. Closing the dialog any other way
@@ -73,7 +71,7 @@ namespace lorriRo.Application
                 warningMessage += "Change the layout?";
                 if (iMessageBox.ShowModal(null, warningMessage,
                     "Change Layout?", iMessageBox.Buttons.YesNo,
-                    "Change Layout", "No Change") == Data.iDialogResult.Yes)
+                    "Change Layout", "No Change") == iDialogResult.Yes)
                 {
                     Constants.SetCompactLayout(isCompact);
                     // After a confirmed change this returns without reopening the display settings
@@ -111,7 +109,7 @@ namespace lorriRo.Application
                 if (iMessageBox.ShowModal(AppContext.MainForm,
                     "A restart is required to support the " + modeString + " orientation." +
                     Environment.NewLine + "Restart lorriRo?",
-                    "Restart required", iMessageBox.Buttons.OKCancel) != Data.iDialogResult.OK)
+                    "Restart required", iMessageBox.Buttons.OKCancel) != iDialogResult.OK)
                     return;
 
                 // The default enum value means follow the device. The pilot is told this before

@@ -1,9 +1,6 @@
 using System;
 using System.Drawing;
-using lorriRo.Geomath;
-using lorriRo.lorriRoMap;
 using lorriRo.Alerting;
-using lorriRo.Terrain;
 using lorriRo.Data;
 using lorriRo.Adsb.Messages;
 using lorriRo.MapControls;

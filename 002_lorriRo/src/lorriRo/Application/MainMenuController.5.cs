@@ -1,12 +1,5 @@
 using Google.Protobuf;
-using lorriRo.Data.GDB;
-using lorriRo.Database;
-using lorriRo.External.ADDS;
-using lorriRo.External.DataIngest;
-using lorriRo.Geographic;
 using lorriRo.SerialDevices;
-using lorriRo.Shapes;
-using lorriRo.SkyObject;
 using System;
 using System.Web;
 using System.IO;

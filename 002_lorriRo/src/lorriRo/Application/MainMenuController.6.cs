@@ -4,7 +4,6 @@ using System.Linq;
 using lorriRo.Alerting;
 using lorriRo.Data;
 using lorriRo.Forms;
-using lorriRo.Globalization;
 using lorriRo.MapLayers;
 using lorriRo.SerialDevices;
 using HighlightMode = lorriRo.MapLayers.ElevationHighlightsLayer.HighlightMode;
@@ -381,11 +380,11 @@ namespace lorriRo.Application
             {
                 // All() is true on an empty repository, so with no stored port settings Off is
                 // marked.
-                var isOff2 = NmeaSettingsRepository.GetAll().All(a => a.NmeaOutputMode == NmeaOutputMode.Off);
+                var isOff2 = NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Off);
                 // Normal and Extended are marked only when every port shares that mode. The
                 // !isOff2 guard keeps them from all being true when the repository is empty.
-                var isNormal = !isOff2 && NmeaSettingsRepository.GetAll().All(a => a.NmeaOutputMode == NmeaOutputMode.Normal);
-                var isExtended = !isOff2 && NmeaSettingsRepository.GetAll().All(a => a.NmeaOutputMode == NmeaOutputMode.Extended);
+                var isNormal = !isOff2 && NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Normal);
+                var isExtended = !isOff2 && NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Extended);
 
                 // Here isOff means the ports use a mix of modes. In that case the per-port item
                 // gets the radio mark instead.

@@ -4,12 +4,8 @@ using System.Windows.Forms;
 using OpenTK;
 
 using lorriRo.Data;
-using lorriRo.Device;
-using lorriRo.Database;
-using lorriRo.Geometry;
 using lorriRo.Elevations;
 using lorriRo.MapControls;
-using lorriRo.SimLink;
 using lorriRo.SerialDevices;
 
 namespace lorriRo.Application

@@ -6,7 +6,7 @@ using System.Drawing;
 using System.IO;
 
 using lorriRo.Data;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 
 #endregion
 

@@ -4,10 +4,8 @@ using System.Drawing;
 using System.IO;
 using lorriRo.SerialDevices;
 using lorriRo.Data;
-using lorriRo.Helpers;
-using lorriRo.Warnings;
-using lorriRo.Weather;
-using NavDB;
+using static lorriRo.Weather;
+using static lorriRo.NavDB;
 
 namespace lorriRo.Application
 {
@@ -342,7 +340,7 @@ namespace lorriRo.Application
 			string text2;
 			// The label reflects the connection status: when connected, one text; when
 			// disconnected, it depends on whether a Wi-Fi device is selected.
-			if (cs == AdsbController.ConnectionStatusENUM.Disconnected)
+			if (cs == AdsbController.ConnectionStatusENUM.NotConnected)
 			{
 				bool flag2 = settings.SelectedWifiDevice != Settings.Wifi.Brand.None;
 				if (flag2)

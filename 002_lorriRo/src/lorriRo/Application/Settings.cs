@@ -7,9 +7,9 @@ using System.Xml;
 using System.Xml.Serialization;
 using lorriRo.Alerting;
 using lorriRo.Data;
-using lorriRo.Geo;
+using static lorriRo.Utilities.Geo;
 using lorriRo.MapLayers;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Application
 {
@@ -1284,6 +1284,11 @@ namespace lorriRo.Application
 				Stratux,
 				Dynon_SkyView,
 				StratusIII,
+				// Named by the ADS-B setup and status screens.
+				Stratus,
+				Stratus_IIs,
+				BlueTooth,
+				SkyGuardTXP_VisionPro_ADSB_Exchange,
 				UnknownType = 99
 			}
 		}

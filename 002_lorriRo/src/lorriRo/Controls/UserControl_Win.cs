@@ -1,6 +1,4 @@
 using lorriRo.Data;
-using lorriRo.Drawing;
-using lorriRo.util;
 using System;
 using System.Windows;
 using System.Windows.Controls;

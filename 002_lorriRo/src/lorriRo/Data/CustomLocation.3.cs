@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Data;
 #pragma warning disable 8618, 8602,8600
@@ -417,30 +417,6 @@ public partial class CustomLocation : IBinSerializable, IComparable<CustomLocati
 					foreach (var loc in group.Locations) {
 						yield return loc;
 					}
-				}
-			}
-		}
-
-		/// <summary>
-		/// The temporary location comes first, then `first`, then the visible groups. `first` is
-		/// skipped inside the groups so it is not yielded twice.
-		/// </summary>
-		public IEnumerable<CustomLocation> GetAllVisible(bool includeTemp, CustomLocation first) {
-			if (includeTemp)
-				yield return TempCustomLocation.CustomLocation;
-
-			if (first != null) {
-				yield return first;
-			}
-
-			for (var i = 0; i < VisibleGroups.Count; i++) {
-				var group = VisibleGroups[i];
-
-				foreach (var loc in group.Locations) {
-					if (first == loc)
-						continue;
-
-					yield return loc;
 				}
 			}
 		}

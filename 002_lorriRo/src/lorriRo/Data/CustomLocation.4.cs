@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using Google.Protobuf;
 
-using NavDB.Data;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Data
 {

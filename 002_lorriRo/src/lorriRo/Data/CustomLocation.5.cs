@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Data
 {

@@ -1,8 +1,7 @@
 using System;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using System.Xml.Linq;
-using lorriRo.Utilities;
-using lorriRo.Utilities.Geom;
+using static lorriRo.Utilities;
 using System.Collections.Generic;
 using System.Drawing;
 using lorriRo.Controls;
@@ -13,8 +12,7 @@ using lorriRo.Controls;
 #else
     using System.Windows.Forms;
     using lorriRo.Application;
-    using lorriRo.Platform;
-    using H = lorriRo.Utilities.HelperMethods;
+    using static lorriRo.Platform;
 #endif
 
 namespace lorriRo.Data

@@ -4,8 +4,7 @@ using System.IO;
 using System.Text;
 using System.Drawing;
 
-using lorriRo.Utilities;
-using lorriRo.Database;
+using static lorriRo.Utilities;
 
 
 namespace lorriRo.Data

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
-using NavDB;
+using static lorriRo.NavDB;
 
 namespace lorriRo.Data
 {
@@ -190,7 +190,7 @@ namespace lorriRo.Data
 
 		#region Construction
 
-		public DataFile(string filepath, ISerializer<H> itemSerializer, IDataSerializer customData, int formatVersion, bool areHeaderSearchResultsAlwaysAccurate) : this(filepath, itemSerializer, customData, formatVersion, areHeaderSearchResultsAlwaysAccurate, null)
+		public DataFile(string filepath, ISerializer<H> itemSerializer, IDataSerializer customData, int formatVersion, bool areHeaderSearchResultsAlwaysAccurate = false) : this(filepath, itemSerializer, customData, formatVersion, areHeaderSearchResultsAlwaysAccurate, null)
 		{
 
 		}

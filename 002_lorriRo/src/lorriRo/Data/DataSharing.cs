@@ -1,7 +1,6 @@
 using System;
 using lorriRo.Application;
 using System.Net;
-using lorriRo.Application.Forms;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;

@@ -3,9 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Xml.Serialization;
 
-using Utilities.Geography;
-using Utilities.ThreadingTasks;
-using Utilities.Time;
 
 
 namespace lorriRo.Data

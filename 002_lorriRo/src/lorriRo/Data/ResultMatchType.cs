@@ -1,10 +1,24 @@
+global using ResultMatchType = lorriRo.Data.MatchType;
+
 namespace lorriRo.Data
 {
-	public enum ResultMatchType
+	/// <summary>
+	/// How well a record matches a search text. Callers compare values, so stronger matches have
+	/// higher values: None &lt; Partial &lt; StartsWith &lt; Exact_IgnoreCase &lt; Exact. The first
+	/// commit names this enum ResultMatchType in one file (kept as an alias above) and MatchType
+	/// everywhere else; NoMatch, Beginning and FullMatch are its other names for None, StartsWith
+	/// and Exact.
+	/// </summary>
+	public enum MatchType
 	{
 		None,
 		Partial,
+		StartsWith,
+		Exact_IgnoreCase,
 		Exact,
-		Exact_Altered
+		Exact_Altered,
+		NoMatch = None,
+		Beginning = StartsWith,
+		FullMatch = Exact
 	}
 }

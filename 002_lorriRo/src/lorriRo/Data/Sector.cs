@@ -1,4 +1,3 @@
-using Coldsteel;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,8 +5,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using Utilities;
-using Platform;
+using static lorriRo.Utilities;
+using static lorriRo.Platform;
 
 namespace lorriRo.Data
 {
@@ -397,7 +396,7 @@ namespace lorriRo.Data
 		/// duplicates are handed to duplicateItems rather than disposed, because other sectors may
 		/// still share them.
 		/// </summary>
-		public int Unload(bool unloadAll, Dictionary<ushort, T> duplicateItems)
+		public int Unload(bool unloadAll, Dictionary<ushort, T> duplicateItems = null)
 		{
 			int num2 = 1;
 			if (this._localContents != null)

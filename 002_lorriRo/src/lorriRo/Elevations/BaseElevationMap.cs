@@ -1,6 +1,6 @@
 using System;
 
-using IntegerFloats;
+using static lorriRo.IntegerFloats;
 
 namespace lorriRo.Elevations
 {

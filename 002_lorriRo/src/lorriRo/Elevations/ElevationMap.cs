@@ -2,8 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 
-using lorriRo.Database;
-using lorriRo.Map;
+using static lorriRo.Map;
 
 namespace lorriRo.Elevations
 {

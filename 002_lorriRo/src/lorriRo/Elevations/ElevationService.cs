@@ -1,7 +1,6 @@
 using System;
 using System.IO;
-using lorriRo.Util;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Elevations
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Drawing;
 using lorriRo.Data;
-using lorriRo.Data.MetaData;
-using lorriRo.Data.Xml;
-using lorriRo.Data.Xml.Config;
 using lorriRo.Forms;
 
 namespace lorriRo.MapControls

@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using lorriRo.Adsb.Messages;
 using lorriRo.Application;
-using Aircraft;
-using Aircraft.NavData;
 
 namespace lorriRo.MapControls
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Vixen.Resources;
 using lorriRo.Application;
 using lorriRo.SerialDevices;
 namespace lorriRo.MapControls {
@@ -160,10 +159,10 @@ namespace lorriRo.MapControls {
 					_topBar[1] = new Point(Location.X + Size.Width - 4, Location.Y + Size.Height - 4);
 					_bottomBar[0] = new Point(Location.X + Size.Width - 4, Location.Y + 4);
 					_bottomBar[1] = new Point(Location.X + 4, Location.Y + Size.Height - 4);
-					ImageUtility.DrawLines(screenPixels, lorriRo.Application.ImageUtility.Color565.Black, _topBar, 5, false);
-					ImageUtility.DrawLines(screenPixels, lorriRo.Application.ImageUtility.Color565.Black, _bottomBar, 5, false);
-					ImageUtility.DrawLines(screenPixels, lorriRo.Application.ImageUtility.Color565.Red, _topBar, 3, false);
-					ImageUtility.DrawLines(screenPixels, lorriRo.Application.ImageUtility.Color565.Red, _bottomBar, 3, false);
+					ImageUtility.DrawLines(screenPixels, ImageUtility.Color565.Black, _topBar, 5, false);
+					ImageUtility.DrawLines(screenPixels, ImageUtility.Color565.Black, _bottomBar, 5, false);
+					ImageUtility.DrawLines(screenPixels, ImageUtility.Color565.Red, _topBar, 3, false);
+					ImageUtility.DrawLines(screenPixels, ImageUtility.Color565.Red, _bottomBar, 3, false);
 				}
 				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(LabelText, FontScaling.Font11Bold, mapImage, iColors.Gray_Lighter3, new Rectangle(x, y + BarSize.Height - 17, Size.Width - 4, 20), true, 1f);
 			}
@@ -183,9 +182,9 @@ namespace lorriRo.MapControls {
 			reboundingBox[2].X = reboundingBox[3].X;
 			reboundingBox[2].Y = reboundingBox[1].Y;
 			if (IsSelected)
-				ImageUtility.DrawLines(screenPixels, lorriRo.Application.ImageUtility.Color565.Red, reboundingBox, 2, true);
+				ImageUtility.DrawLines(screenPixels, ImageUtility.Color565.Red, reboundingBox, 2, true);
 			else
-				ImageUtility.DrawLines(screenPixels, lorriRo.Application.ImageUtility.Color565.LightGray, reboundingBox, 1, true);
+				ImageUtility.DrawLines(screenPixels, ImageUtility.Color565.LightGray, reboundingBox, 1, true);
 			// wasRendered is never set, so this always returns false.
 			return wasRendered;
 		}

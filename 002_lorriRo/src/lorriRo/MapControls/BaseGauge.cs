@@ -3,11 +3,8 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
-using lorriRo.Database;
 using System.Drawing.Imaging;
-using lorriRo.Database.Abstract;
 using Point = System.Drawing.Point;
-using QuadTreeLib;
 
 namespace lorriRo.MapControls
 {

@@ -5,7 +5,6 @@ using System.Drawing.Text;
 using System.Drawing.Imaging;
 
 using lorriRo.Data;
-using lorriRo.Display;
 
 namespace lorriRo.MapControls {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Xml.Serialization;
 using lorriRo.Data;
-using BitmapLib;
 
 namespace lorriRo.MapControls
 {

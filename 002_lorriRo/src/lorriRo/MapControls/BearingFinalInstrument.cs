@@ -1,5 +1,5 @@
 using lorriRo.Application;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 namespace lorriRo.MapControls {
 	public class BearingFinalInstrument : InstrumentControl {
 		public override void GetInstrumentText(ref string text, ref string subText) {

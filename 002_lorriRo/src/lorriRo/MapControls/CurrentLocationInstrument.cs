@@ -1,5 +1,4 @@
 using System.Drawing;
-using lorriRo.Drawing;
 
 namespace lorriRo.MapControls
 {

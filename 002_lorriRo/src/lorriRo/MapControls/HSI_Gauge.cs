@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using lorriRo.Data;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.MapControls
 {

@@ -4,10 +4,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Linq.Expressions;
-using NavDB;
-using NavDB.NavaidLayer;
-using lorriRo.Data.AvdData;
-using lorriRo.Data.SQQData;
+using static lorriRo.NavDB;
+using static lorriRo.NavDB.NavaidLayer;
 using lorriRo.Vision3D;
 
 namespace lorriRo.MapControls

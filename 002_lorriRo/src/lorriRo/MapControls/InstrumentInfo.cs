@@ -478,7 +478,7 @@ namespace lorriRo.MapControls
             // Relies on Timer1 to Timer5 being consecutive enum values. For example, Timer3 gives
             // index 2 and the label "Timer 3".
             int i = (int)a - (int)InstrumentType.Timer1;
-            CountdownTimer T = CountdownTimer.TimerInstrument.Timers[i];
+            CountdownTimer T = CountdownTimer.TimerInstrument.SlotAssignments[i];
             // An empty timer slot still gets a numbered label, just without a name suffix.
             if (T != null)
                 return "Timer " + (i + 1) + " -" + T.Name;

@@ -1,8 +1,5 @@
 using System.Drawing;
 using lorriRo.Data;
-using lorriRo.Data.MetaData;
-using lorriRo.Data.Xml;
-using lorriRo.Data.Xml.Config;
 
 namespace lorriRo.MapControls
 {

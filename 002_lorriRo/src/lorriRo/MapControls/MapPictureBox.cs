@@ -1,4 +1,3 @@
-using MathLib;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;

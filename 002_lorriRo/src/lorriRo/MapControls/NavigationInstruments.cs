@@ -3,7 +3,7 @@ using System.Drawing;
 
 using lorriRo.Data;
 using lorriRo.Alerting;
-using Utilities = lorriRo.Utilities.Utilities;
+using Utilities = lorriRo.Utilities;
 
 namespace lorriRo.MapControls
 {
@@ -510,6 +510,23 @@ namespace lorriRo.MapControls
 
 	public class XTE_Instrument : InstrumentControl
 	{
+		/// <summary>
+		/// Distance off the course line (positive is right of it, as Utilities.Geo gives it) in
+		/// the display unit, with the side as L or R; dashes without an active leg.
+		/// </summary>
+		public override void GetInstrumentText(ref string text, ref string subText)
+		{
+			Distance xte = AppState.FlightInfo.CrossTrackError;
+			if (xte.IsNull)
+			{
+				text = @"---";
+				subText = "";
+				return;
+			}
+			text = Distance.FromFeet(Math.Abs(xte.Feet)).ToString("N2");
+			subText = xte.Feet > 0 ? "R" : xte.Feet < 0 ? "L" : "";
+		}
+
 		public override string InstrumentName
 		{
             get { return StringTable.Lookup(255115); }

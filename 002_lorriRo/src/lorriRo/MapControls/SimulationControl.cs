@@ -1,7 +1,6 @@
 namespace lorriRo.MapControls
 {
     using System;
-    using Util.OpenGL;
 
     /// <summary>
     /// Map control with nothing to draw; it only opens and closes a simulation window as its

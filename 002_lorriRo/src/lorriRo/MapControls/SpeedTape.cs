@@ -49,7 +49,7 @@ namespace lorriRo.MapControls
 
 			switch (Globals.Settings.DistanceDisplayMode)
 			{
-				case Distance.DisplayModeEnum.NonMetric:
+				case Distance.DisplayModeEnum.NauticalMiles:
 						_LowerText = "Knots";
 						return (_Render(nUnrounded, speed != null));
 				case Distance.DisplayModeEnum.Miles:

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using ArincDB;
+using static lorriRo.ArincDB;
 using lorriRo.Alerting;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;

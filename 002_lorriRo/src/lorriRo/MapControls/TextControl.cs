@@ -2,13 +2,12 @@ namespace lorriRo.MapControls
 {
     using System;
     using System.Drawing;
-    using Util.OpenGL;
 
     public class TextControl : MapControl
     {
         public iColor MouseDownForeColor = iColors.Black;
         public iColor MouseDownBackColor = iColors.White;
-        internal ShapeStyle outline;
+        internal ThemedPen outline;
         public iColor TextOutlineColor;
         private AlphaBitmap image;
         private string text;

@@ -6,7 +6,7 @@ using lorriRo.Adsb.Messages;
 using lorriRo.Alerting;
 using lorriRo.Application;
 using lorriRo.MapLayers;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.MapControls
 {

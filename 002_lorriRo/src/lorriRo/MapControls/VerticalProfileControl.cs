@@ -144,7 +144,7 @@ namespace lorriRo.MapControls
                 // With the same course, size and selection, redraws are paced by elapsed time.
                 if (!courseChanged && this.lastSize == this.vp.SizeRating && this.IsSelected == this.lastIsSelected)
                 {
-                    Time timeAvailable = this.vp.Overlay.TimeAxis.TimeSpanCovered;
+                    Time timeAvailable = this.vp.Overlay.Projection.TimeSpanCovered;
                     if (timeAvailable.IsValid)
                     {
                         if (timeAvailable.Milliseconds > 60000)

@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using Friends;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Data;
-using lorriRo.NavDB;
-using Utilities;
+using static lorriRo.NavDB;
+using static lorriRo.Utilities;
 
 namespace lorriRo.MapLayers
 {

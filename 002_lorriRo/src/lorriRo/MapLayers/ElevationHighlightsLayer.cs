@@ -1,13 +1,11 @@
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 using lorriRo.Elevations;
-using lorriRo.MapLocationProviders;
 using System;
-using Utilities.Geo;
-using Utilities.Geo.UI;
+using System.Drawing.Imaging;
+using static lorriRo.Utilities.Geo;
 using Color=System.Drawing.Color;
-using Utilities.UI;
-using Graphics = Utilities.UI.Graphics;
-using Image = Utilities.UI.Image;
+using Graphics = System.Drawing.Graphics;
+using Image = System.Drawing.Image;
 
 namespace lorriRo.MapLayers
 {
@@ -263,7 +261,7 @@ namespace lorriRo.MapLayers
                 // The movement threshold is two pixels' width, in coordinate base units, measured
                 // at the map center. It is only recomputed when the scale changes.
                 axisSampleDistanceUnits = 
-                    (2 * (int)(distancePerPixel.Feet / Geo.FeetPerCoordinateBaseUnit));
+                    (2 * (int)(distancePerPixel.Feet / Utilities.Geo.FeetPerCoordinateBaseUnit));
 
 				movementThreshold = Coordinate1.FromBaseUnits(axisSampleDistanceUnits);
 			}

@@ -373,7 +373,7 @@ namespace lorriRo.MapLayers
 
         public bool Contains(AirportRunway runway, AirportRunway.RunwayDirection direction)
         {
-            return Contains(direction == AirportRunway.RunwayDirection.Base ? runway.BaseDirection : runway.ReciprocalDirection);
+            return Contains(direction == AirportRunway.RunwayDirection.BaseToReciprocal ? runway.BaseDirection : runway.ReciprocalDirection);
         }
 
         public bool Contains(AirportRunway.DirectionalRunway directionalRunway)

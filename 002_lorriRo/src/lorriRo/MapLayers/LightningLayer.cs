@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using lorriRo.Data;
 using lorriRo.Adsb;
-using lorriRo.Properties;
 using System.Drawing;
 using System.Drawing.Imaging;
-using lorriRo.Maps;
-using lorriRo.ProggyTransparent30;
 
 namespace lorriRo.MapLayers
 {

@@ -163,7 +163,7 @@ namespace lorriRo.MapLayers
 		private void Init(string secName, MapStyleCatalog.StrokeStyle[] styles, bool isTransparent, bool ignoreReadOnlyForDirectory, bool isFillShape, SectorTreeSettings[] settings, string sectorFileDir, string[] resolutions, int[] resMaxScales, Func<GeoShape> constructorMethod, GeoShape.Database specificDatabase)
 		{
 			Type layerType = LayerType;
-			ShapeType = GeoShape.Type.Generic;
+			ShapeType = GeoShape.Type.Normal;
 			// Infer the shape type from which constructor delegate was passed. An unknown delegate
 			// is logged and leaves the type as Generic.
 			if (constructorMethod != GeoShape.ConstructorMethod)

@@ -1,18 +1,6 @@
 using System;
 using System.Linq;
-using lorriRo.SDK.Gdevice;
-using lorriRo.SDK.Airplane;
-using lorriRo.SDK.Communication;
-using lorriRo.Config.RunConfig;
-using lorriRo.MapLayers.Layout;
-using lorriRo.MapLayers.Layout.Primitives.Backgrounds;
-using lorriRo.SDK;
-using lorriRo.MapLayers.Layout.Primitives.Transforms;
-using lorriRo.MapLayers.ImageLayerManager;
-using EGM2008Geoid;
 using System.Drawing;
-using lorriRo.Data.Siapi.MapData;
-using lorriRo.MapLayers.CenteredOnAirplane;
 using Color= System.Drawing.Color;
 
 namespace lorriRo.MapLayers

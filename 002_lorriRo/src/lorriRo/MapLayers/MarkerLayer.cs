@@ -429,7 +429,7 @@ namespace lorriRo.MapLayers
                     ThemeBrush background = AppState.RefreshPending ? ColorPalette.Black : ColorPalette.White;
                     gfx.FillRectangle((SolidBrush)background, backgroundRect);
 
-                    Altitude elevAlt = lorriRo.Elevations.ElevationService.Instance.GetElevation(Elevation.AccuracyAllowed.NoNetwork, false, m.Location);
+                    Altitude elevAlt = lorriRo.Elevations.ElevationService.Instance.GetElevation(0, false, m.Location);
 
                     String major = null;
                     String label = null;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Utilities;
+using static lorriRo.Utilities;
 
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using Drawing=System.Drawing;
 using System;
-using Utilities;
-using lorriRo.Charts;
+using static lorriRo.Utilities;
+using static lorriRo.Charts;
 using lorriRo.Adsb;
 
 namespace lorriRo.MapLayers

@@ -11,7 +11,7 @@ using lorriRo.Application;
 using lorriRo.Data;
 using lorriRo.Forms;
 using lorriRo.MapLayers;
-using lorriRo.MapLayers.TileLayer2;
+using static lorriRo.MapLayers.TileLayer2;
 namespace lorriRo.Platforms
 {
 	public partial class Platform_iPad : Platform

@@ -8,7 +8,7 @@ using lorriRo.Data;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Dynon;
 using lorriRo.Application;
-using lorriRo.Weather.Download;
+using lorriRo.Core.IO;
 
 namespace lorriRo.SerialDevices
 {

@@ -2,6 +2,7 @@ using lorriRo.Adsb;
 using System;
 using System.IO.Ports;
 using System.Linq;
+using lorriRo.Core.IO;
 
 namespace lorriRo.SerialDevices
 {

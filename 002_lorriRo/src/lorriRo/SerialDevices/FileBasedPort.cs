@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using lorriRo.Application;
+using lorriRo.Core.IO;
 
 #endregion
 

@@ -6,9 +6,8 @@ using lorriRo.Adsb;
 using lorriRo.Application;
 using lorriRo.Data;
 using lorriRo.MapControls;
-using Platform;
-using lorriRo.SerialPortDeviceCards;
-using lorriRo.Utility;
+using static lorriRo.Platform;
+using lorriRo.Core.IO;
 
 namespace lorriRo.SerialDevices
 {
@@ -405,7 +404,7 @@ namespace lorriRo.SerialDevices
             if (this.UDPSerialPort == null)
             {
                 int portNumber;
-                if (AppState.AppSettings.SelectedWifiDevice == lorriRo.Application.Settings.Wifi.Brand.Levil)
+                if (AppState.AppSettings.SelectedWifiDevice == lorriRo.Application.Settings.Wifi.Brand.Levil_AHRS)
                 {
                     activeParser = new GyroParserLevil();
                     portNumber = lorriRo.Application.Settings.Wifi.GetUdpPortByBrand(AppState.AppSettings.SelectedWifiDevice);

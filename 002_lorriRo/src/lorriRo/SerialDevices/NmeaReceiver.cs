@@ -4,7 +4,8 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
-using lorriRo.UI;
+using lorriRo.Application;
+using lorriRo.Core.IO;
 
 namespace lorriRo.SerialDevices
 {

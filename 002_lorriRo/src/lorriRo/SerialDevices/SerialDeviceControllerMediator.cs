@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using lorriRo.Application;
 using lorriRo.Data;
+using lorriRo.Core.IO;
 
 namespace lorriRo.SerialDevices
 {

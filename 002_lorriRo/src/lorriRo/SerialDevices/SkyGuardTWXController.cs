@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Common.Structs;
 using lorriRo.Adsb;
 
 namespace lorriRo.SerialDevices {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.IO.Ports;
 using lorriRo.Data;
+using lorriRo.Core.IO;
 
 namespace lorriRo.SerialDevices {
     /// <summary>

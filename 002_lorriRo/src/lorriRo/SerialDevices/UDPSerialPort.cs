@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using lorriRo.Adsb;
 using lorriRo.Application;
+using lorriRo.Core.IO;
 
 #endregion
 

@@ -29,6 +29,13 @@ namespace lorriRo.Sketching
             Commands = new List<ISketchCommand>(capacity);
         }
 
+        public SketchCommandCluster(int mapScale, Coordinate centerLocation)
+            : this(4)
+        {
+            MapScale = mapScale;
+            CenterLocation = centerLocation;
+        }
+
         /// <summary>
         /// Returns a null rectangle when no command has bounds, and otherwise the union of all
         /// command bounds.

@@ -1,3 +1,4 @@
+using System.Drawing.Imaging;
 namespace lorriRo.Sketching
 {
     /// <summary>

@@ -5,14 +5,12 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using lorriRo.Charts;
+using static lorriRo.Charts;
 using lorriRo.Data;
 using lorriRo.Forms;
 using lorriRo.Platforms;
-using lorriRo.Serializer;
-using lorriRo.Platforms.WindowsDesktop;
 using Exception = System.Exception;
-using lorriRo.NavDB;
+using static lorriRo.NavDB;
 
 namespace lorriRo.Sketching
 {
@@ -86,8 +84,8 @@ namespace lorriRo.Sketching
         private Sketch _Sketch;
         private Time _theTime;
 
-        private MeasureStyle _FillBrush;
-        private ShapeStyle _BorderPen;
+        private ThemeBrush _FillBrush;
+        private ThemedPen _BorderPen;
         private int _LastScale;
         private List<ISketchCommand> _Targets = new List<ISketchCommand>();
 

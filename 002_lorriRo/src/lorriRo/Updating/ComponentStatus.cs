@@ -11,5 +11,7 @@ namespace lorriRo.Updating {
         UpdateAvailable,
         Current,
         NotOnServer,
+        // ComponentCatalog counts a component below this as not yet installed.
+        Installed = Current,
     }
 }

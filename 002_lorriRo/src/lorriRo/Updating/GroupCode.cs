@@ -21,5 +21,8 @@ namespace lorriRo.Updating {
         Weather,
         WeatherV8,
         WxData,
+        // ComponentGroup's names for the unrecognised group and the 60th enroute-high group.
+        EnrHigh60,
+        Unknown = _Unknown,
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
 using OpenTK;
+using System.Drawing.Imaging;
 
 namespace lorriRo.Vision3D
 {
@@ -601,7 +602,7 @@ namespace lorriRo.Vision3D
                 // Track-up angle is the negated facing, offset by a quarter turn (pi/2).
                 map.EfisTrackUpAngle = Angle.FromRadians(-1f * (c.Facing + 1.5707964f));
 
-                if (map.Orientation != ViewOrientation.NorthUp)
+                if (map.Orientation != Map.OrientationMode.NorthUp)
                 {
                     map.Rotation = map.EfisTrackUpAngle;
                 }
@@ -610,7 +611,7 @@ namespace lorriRo.Vision3D
                     EFIS.RotationSinceLastMapRender = 0;
                 }
 
-                if (map.Orientation != ViewOrientation.NorthUp)
+                if (map.Orientation != Map.OrientationMode.NorthUp)
                 {
                     if (map.TrackingAirplane)
                         map.SetModifiedCenterLocation(screenCenter);

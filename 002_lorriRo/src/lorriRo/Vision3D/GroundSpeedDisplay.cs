@@ -1,6 +1,5 @@
 using lorriRo.Controls;
 using lorriRo.Data;
-using lorriRo.Display;
 using OpenTK.Graphics;
 using OpenTK.Graphics.ES30;
 using OpenTK.Graphics.OpenGL;

@@ -1,5 +1,4 @@
 using lorriRo.Controls;
-using lorriRo.Display;
 using OpenTK.Graphics;
 using OpenTK.Graphics.ES30;
 using OpenTK.Graphics.OpenGL;

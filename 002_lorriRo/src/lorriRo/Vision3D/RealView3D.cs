@@ -5,12 +5,9 @@ using OpenTK;
 using OpenTK.Graphics.ES20;
 using System.Runtime.InteropServices;
 
-using Bitmaps;
-using lorriRo.DB;
-using Safe;
-using Log = Xp.Log;
+using static lorriRo.Bitmaps;
 using Color = System.Drawing.Color;
-using Coordinate = lorriRo.DB.Coordinate;
+using Coordinate = lorriRo.Coordinate;
 
 namespace lorriRo.Vision3D
 {

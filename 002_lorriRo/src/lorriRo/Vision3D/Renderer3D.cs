@@ -4,7 +4,7 @@ using System.Threading;
 using lorriRo.Adsb.Messages;
 using lorriRo.Data;
 using OpenTK.Graphics.ES20;
-using Utilities;
+using static lorriRo.Utilities;
 
 namespace lorriRo.Vision3D
 {
@@ -261,7 +261,7 @@ namespace lorriRo.Vision3D
 			RealView3D.OnDisposeAll();
 			Pathway3D.Batch.OnDisposeAll();
 			Route3D.OnDisposeAll();
-			Graphics2.TextureLoader.ReleaseTextures();
+			Graphics2.Instance.ReleaseTextures();
 		}
 
 		void _DisposeResources()
@@ -281,7 +281,7 @@ namespace lorriRo.Vision3D
 
 			OnDisposeAllContent();
 
-			Graphics2.TextureLoader.ReleaseTextures();
+			Graphics2.Instance.ReleaseTextures();
 		}
 
 		#endregion
@@ -1784,7 +1784,7 @@ namespace lorriRo.Vision3D
 
 					var time = Time.ApplicationTime;
 
-					Reports.AddRange(SystemInitializer.HostServices.AdsbHardware.Traffic.Values);
+					Reports.AddRange(SystemInitializer.Instance.AdsbHardware.Traffic.Values);
 					var minDecodedTime = time - Time.FromSeconds(60);
 
 					foreach (var t in Reports)
@@ -1820,7 +1820,7 @@ namespace lorriRo.Vision3D
 				}
 				catch (Exception ex)
 				{
-					Log.Warn(StringTable.Lookup(124475), SystemInitializer.HostServices.AdsbHardware.Traffic.Count, ex);
+					Log.Warn(StringTable.Lookup(124475), SystemInitializer.Instance.AdsbHardware.Traffic.Count, ex);
 				}
 			}
 

@@ -1,14 +1,12 @@
 #region
 
 using System;
-using System.Data.SqlServerCe;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using lorriRo.Application;
 using lorriRo.SerialDevices;
-using UIKitOpenGLCharts;
-using Utilities;
+using static lorriRo.Utilities;
 
 #endregion
 

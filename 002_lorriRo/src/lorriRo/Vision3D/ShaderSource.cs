@@ -1,6 +1,4 @@
 using OpenTK.Graphics.ES20;
-using Safe;
-using Log = Xp.Log;
 
 namespace lorriRo.Vision3D
 {

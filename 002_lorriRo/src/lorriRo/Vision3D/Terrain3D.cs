@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using lorriRo.Algorithms;
-using lorriRo.Controllers;
 using lorriRo.Data;
 using lorriRo.Elevations;
-using lorriRo.Resources;
-using lorriRo.Utilities;
+using static lorriRo.Utilities;
 using OpenTK;
 using OpenTK.Graphics.ES20;
 using GL = OpenTK.Graphics.ES20.GL;

@@ -359,7 +359,6 @@ namespace lorriRo.Vision3D
                 fontArea.X -= bmpOffsetX;
                 fontArea.Width -= bmpOffsetX;
             }
-            this.textBitmap.StayLocked = true;
 
             // Past this point the cell background is already filled; only the text is skipped when
             // the queue is full.
@@ -425,8 +424,8 @@ namespace lorriRo.Vision3D
         /// </summary>
         private void RunFontCommands()
         {
+            // System.Drawing's Bitmap has no StayLocked: each text draw locks and unlocks it.
             var image = textBitmap;
-            image.StayLocked = true;
 
             FontCommand renderCmd;
 
@@ -441,8 +440,6 @@ namespace lorriRo.Vision3D
             // reuse.
             this.renderFontCommandCount = 0;
 
-            textBitmap.StayLocked = false;
-            textBitmap.UnlockBits(null);
         }
         #endregion
 

@@ -1,3 +1,4 @@
+using System.Drawing.Imaging;
 namespace lorriRo.Vision3D
 {
     using System;
@@ -5,7 +6,6 @@ namespace lorriRo.Vision3D
 
     using lorriRo.MapControls;
     using lorriRo.Data;
-    using MapObjects;
 
     using OpenTK;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using lorriRo.Core.ObjectEnhancements;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Drawing;
@@ -94,6 +93,7 @@ namespace lorriRo.GraphicsUtilities {
 }
 
 #region IMAGE LAYER MANAGER
+namespace lorriRo {
 
 ////////////////////////////////////////////////////////////////////////////////////////////////////
 ///<summary>				IMAGE LAYER MANAGER CLASS
@@ -101,7 +101,7 @@ namespace lorriRo.GraphicsUtilities {
 ///It does the merges, and if needed, the fade management as well.
 ///</summary>
 ////////////////////////////////////////////////////////////////////////////////////////////////////
-public class ImageLayerManager : IDisposable {
+public partial class ImageLayerManager : IDisposable {
 
 	// Properties:
 	//		MergedImage -		the resulting image of the combination of all Overlays
@@ -274,9 +274,9 @@ public class ImageLayerManager : IDisposable {
 			_size = value;
 			// Both bitmaps are recreated in 16-bit 565 format, the same format that Combine uses
 			// when locking and blending them.
-			BaseImage = lorriRo.Bitmaps.Create("ImageLayerMgr.Base", _size.Width, _size.Height, PixelFormat.Format16bppRgb565);
+			BaseImage = lorriRo.Bitmaps.Create("ImageLayerMgr.Base", _size.Width, _size.Height, Bitmaps.PixelFormat);
 			_BaseImageG = Graphics.FromImage(BaseImage);
-			MergedImage = lorriRo.Bitmaps.Create("ImageLayerMgr.Merged", _size.Width, _size.Height, PixelFormat.Format16bppRgb565);
+			MergedImage = lorriRo.Bitmaps.Create("ImageLayerMgr.Merged", _size.Width, _size.Height, Bitmaps.PixelFormat);
 			IsDirty = true;
 		}
 	}
@@ -435,7 +435,8 @@ public class ImageLayerManager : IDisposable {
 	/// <returns>The bitmap instance that holds the combined images.</returns>
 	public Bitmap Combine(bool showCenterMark) {
 		lock (Lock) {
-			using (Graphics g = Graphics.FromImage(MergedImage)) {
+			Bitmap target = UseBackBuffer ? BackBuffer : MergedImage;
+			using (Graphics g = Graphics.FromImage(target)) {
 				// When nothing has been marked dirty, the cached MergedImage is returned
 				// unchanged. Any change to a layer's alpha, position, visibility or bitmap sets
 				// this flag through ImageLayer.IsDirty.
@@ -452,11 +453,11 @@ public class ImageLayerManager : IDisposable {
 					if (_baseImageZoom == 1.0) {
 						// In the case that an offset exists, then we only need to draw partial base image onto
 						// the merged image.
-						myImageData = MergedImage.LockBits(
+						myImageData = target.LockBits(
 						   new Rectangle(0, 0, BaseImage.Width, BaseImage.Height),
-						   ImageLockMode.ReadWrite, PixelFormat.Format16bppRgb565);
+						   ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
 
-						ImageUtility.Blit16Bit(MergedImage, myImageData,
+						ImageUtility.Blit16Bit(target, myImageData,
 							BaseImage, BaseImageOffsetX, BaseImageOffsetY);
 					} else {
 						Point centerPoint;
@@ -505,8 +506,8 @@ public class ImageLayerManager : IDisposable {
 						}
 
 						//Save in the BMP for later AlphaBled
-						myImageData = MergedImage.LockBits(new Rectangle(0, 0, BaseImage.Width, BaseImage.Height),
-							ImageLockMode.ReadWrite, PixelFormat.Format16bppRgb565);
+						myImageData = target.LockBits(new Rectangle(0, 0, BaseImage.Width, BaseImage.Height),
+							ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
 					}
 
 					try {
@@ -529,21 +530,21 @@ public class ImageLayerManager : IDisposable {
 								{
 									Bitmap bitmap = l.AlphaBitmap.Bitmap;
 									BitmapData bm = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
-										ImageLockMode.ReadOnly, PixelFormat.Format16bppRgb565);
+										ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
 									try {
 										//We have alpha factors, let's use those
 										if (alphaFactors != null) {
-											ImageUtility.AlphaBlend(MergedImage, myImageData, bitmap,
+											ImageUtility.AlphaBlend(target, myImageData, bitmap,
 												bm, l.X, l.Y, l.AlphaFactor, alphaFactors);
 										} else
 										{
 											//Check to see if we have a transparency color
 											if (l.AlphaBitmap.UsesTransparentColor) {
-												ImageUtility.AlphaBlend(MergedImage, myImageData, bitmap, bm, l.X, l.Y, l.AlphaFactor,
+												ImageUtility.AlphaBlend(target, myImageData, bitmap, bm, l.X, l.Y, l.AlphaFactor,
 													l.AlphaBitmap.TransparentColor);
 											} else {
 												//All we need is a hard copy
-												ImageUtility.Blit16Bit(MergedImage, myImageData, bitmap, bm, l.X, l.Y);
+												ImageUtility.Blit16Bit(target, myImageData, bitmap, bm, l.X, l.Y);
 											}
 										}
 									} finally {
@@ -559,20 +560,21 @@ public class ImageLayerManager : IDisposable {
 					} finally {
 
 						//Unlock the bitmap
-						MergedImage.UnlockBits(myImageData);
+						target.UnlockBits(myImageData);
 					}
 
 					// For debug usage, display center mark
 					if (showCenterMark) {
 						// Example: an 800x600 image gets a 4x4 mark whose corner is at (399,299).
-						int centerX = (MergedImage.Width >> 1) - 1;
-						int centerY = (MergedImage.Height >> 1) - 1;
+						int centerX = (target.Width >> 1) - 1;
+						int centerY = (target.Height >> 1) - 1;
 
 						g.DrawRectangle(_centerMarkPen, centerX, centerY, 4, 4);
 					}
 
 					//Mark as not dirty
 					_isDirty = false;
+					if (target != MergedImage) CopyBackBuffer();
 				}
 				return MergedImage;
 			}
@@ -875,4 +877,5 @@ public class ImageLayerManager : IDisposable {
 
 }
 
+}
 #endregion

@@ -9,8 +9,8 @@ using System.Threading;
 using lorriRo.Adsb.Messages;
 using lorriRo.Application;
 using lorriRo.SerialDevices;
-using lorriRo.Units;
 using Solrator;
+using lorriRo.Core.IO;
 
 namespace lorriRo.Adsb.Dynon
 {

@@ -2,8 +2,7 @@ namespace lorriRo.Adsb.Messages {
     using lorriRo.Alerting;
     using lorriRo.Data;
     using lorriRo.Elevations;
-    using lorriRo.Graphics;
-    using lorriRo.Utilities;
+    using static lorriRo.Utilities;
     using System;
     using System.Collections.Generic;
     using System.Drawing;

@@ -46,5 +46,13 @@ namespace lorriRo.Core.IO
         string ReadExisting();
         int BytesToRead();
         string ReadLine();
+        /// <summary>
+        /// True for a port that is a UDP socket rather than a serial line.
+        /// </summary>
+        bool IsUDP { get; }
+        /// <summary>
+        /// Hands the first bytes that arrive to callback, once.
+        /// </summary>
+        void ListenOnce(Action<byte[]> callback);
     }
 }

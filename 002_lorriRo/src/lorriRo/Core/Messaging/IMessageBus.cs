@@ -1,3 +1,5 @@
+using lorriRo.Adsb.Messages;
+
 namespace lorriRo.Core.Messaging
 {
     public interface IMessageBus

@@ -1,0 +1,251 @@
+using System;
+using lorriRo;
+using lorriRo.Controls;
+
+/// <summary>
+/// The app's service facade: AppServices.AppSettings (and Globals.AppSettings, the same object)
+/// creates the map control and timers and opens the shared dialogs. Each member joins the
+/// first-commit class that does the work (lorriRo.Application.Timer, AviationMapControl,
+/// MessageBoxForm, InputPromptDialog, AircraftProfileForm, AviationMap).
+/// </summary>
+internal static class AppServices
+{
+	private static readonly AppSettingsFacade appSettings = new AppSettingsFacade();
+
+	public static AppSettingsFacade AppSettings
+	{
+		get { return appSettings; }
+	}
+
+	/// <summary>
+	/// Runs an action on the UI thread at the next tick (the reason goes to the tick queue's
+	/// log). fed, InvokeOnUiThread and Schedule are the callers' three names for it.
+	/// </summary>
+	public static void fed(string reason, Action action)
+	{
+		Platform.Instance.ExecuteOnNextTick(reason, action);
+	}
+
+	public static void InvokeOnUiThread(string reason, Action action)
+	{
+		fed(reason, action);
+	}
+
+	public static void Schedule(string reason, Action action)
+	{
+		fed(reason, action);
+	}
+
+	/// <summary>
+	/// The user accepted the start-up disclaimer (aaa.DisclaimerAccepted); the start-up tasks
+	/// wait for it.
+	/// </summary>
+	public static bool ztw;
+
+	/// <summary>
+	/// Web access allowed: not disabled in this build and a network is up. Downloads and the
+	/// server version check skip when it is false.
+	/// </summary>
+	public static bool eyn
+	{
+		get { return !Constants.IsWebDisabled && Globals.IsOnline; }
+	}
+
+	/// <summary>
+	/// The services are up: the start-up has completed (AppState.IsReady).
+	/// </summary>
+	public static bool IsInitialized
+	{
+		get { return AppState.IsReady; }
+	}
+
+	/// <summary>
+	/// The map's WPF control exists and is loaded, so the render thread may draw.
+	/// </summary>
+	public static bool IsGraphicsReady
+	{
+		get { return AppState.Map != null && AppState.Map.Presentation != null && AppState.Map.Presentation.IsLoaded; }
+	}
+
+	/// <summary>
+	/// Portrait state as last applied by the main-screen controller, and the main window's form
+	/// orientation.
+	/// </summary>
+	public static bool eyo;
+	public static bool IsFormInPortraitMode;
+
+	/// <summary>
+	/// How often the orientation hint was shown (the menu adds 99 to stop it).
+	/// </summary>
+	public static int eyp;
+
+	public static int OrientationPromptCount
+	{
+		get { return eyp; }
+		set { eyp = value; }
+	}
+
+	/// <summary>
+	/// Set when an instrument asks for the approach plates to be shown.
+	/// </summary>
+	public static bool PlatesRequested;
+}
+
+internal partial class AppSettingsFacade
+{
+	/// <summary>
+	/// The main window, handed over once it is placed (MapOverlayManager.Initialize); the owner
+	/// of the dialogs opened without one.
+	/// </summary>
+	public IForm Owner { get; private set; }
+
+	public void fdu(IForm mainForm)
+	{
+		Owner = mainForm;
+	}
+
+	/// <summary>
+	/// A named timer of the shared master timer (lorriRo.Application.Timer), created disabled:
+	/// callers set Enabled.
+	/// </summary>
+	public ITimer CreateTimer(string name, int intervalMs, EventHandler tick)
+	{
+		ITimer timer = new lorriRo.Application.Timer(name, intervalMs, tick);
+		lock (createdTimers)
+			createdTimers.Add(timer);
+		return timer;
+	}
+
+	private readonly System.Collections.Generic.List<ITimer> createdTimers = new System.Collections.Generic.List<ITimer>();
+
+	/// <summary>
+	/// Stops every timer made through this facade (at shutdown, before rendering stops).
+	/// </summary>
+	public void DisableAllTimers()
+	{
+		lock (createdTimers)
+		{
+			foreach (ITimer timer in createdTimers)
+				timer.Enabled = false;
+		}
+	}
+
+	public ITimer fdl(string name, int intervalMs, EventHandler tick)
+	{
+		return CreateTimer(name, intervalMs, tick);
+	}
+
+	/// <summary>
+	/// The WPF control that presents the aviation map.
+	/// </summary>
+	public AviationMapControl CreateMapControl(AviationMap map)
+	{
+		return new AviationMapControl(map);
+	}
+
+	/// <summary>
+	/// Redraws the map's presentation.
+	/// </summary>
+	public void ezm()
+	{
+		if (AppState.Map != null)
+			AppState.Map.RefreshPresentation("AppSettings.ezm");
+	}
+
+	/// <summary>
+	/// While starting, savers and layout work wait (AppState.IsLoading); cleared after the first
+	/// paint.
+	/// </summary>
+	public void SetStartupMode(bool starting)
+	{
+		AppState.IsLoading = starting;
+	}
+
+	public bool IsPhone
+	{
+		get { return Constants.IsiPhone; }
+	}
+
+	/// <summary>
+	/// Whether the screen takes touch input (a tablet device is present).
+	/// </summary>
+	public bool IsTouchDevice
+	{
+		get { return System.Windows.Input.Tablet.TabletDevices.Count > 0; }
+	}
+
+	public iDialogResult ShowModalMessageBox(IForm parent, string msg, string caption, iMessageBox.Buttons buttons, iMessageBox.Location loc)
+	{
+		return MessageBoxForm.ShowAt(parent ?? Owner, msg, caption, buttons, loc);
+	}
+
+	public iDialogResult ShowModalMessageBox(IForm parent, string msg, string caption, iMessageBox.Buttons buttons, iMessageBox.Location loc, string okText, string cancelText)
+	{
+		return MessageBoxForm.ShowDialogCore(parent ?? Owner, msg, caption, buttons, loc, okText, cancelText);
+	}
+
+	public void ShowMessageBox(IForm parent, string msg, string caption, iMessageBox.Buttons buttons)
+	{
+		MessageBoxForm.ShowModeless(parent ?? Owner, msg, caption, buttons);
+	}
+
+	public void ShowMessageBox(IForm parent, string msg, string caption, iMessageBox.Buttons buttons, iMessageBox.Location loc)
+	{
+		MessageBoxForm.ShowModelessAt(parent ?? Owner, msg, caption, buttons, loc);
+	}
+
+	/// <summary>
+	/// Asks for a line of text (InputPromptDialog); null when cancelled.
+	/// </summary>
+	public string PromptForText(IForm parent, string title, string buttonText, string text)
+	{
+		return InputPromptDialog.ShowPromptDialogCore(parent ?? Owner, title, buttonText, text, false, false, 0, int.MaxValue, false);
+	}
+
+	public string PromptForText(IForm parent, string title, string buttonText, string text, bool allowEmpty, bool isMasked, int minChars, int maxChars, bool isMultiline)
+	{
+		return InputPromptDialog.ShowPromptDialogCore(parent ?? Owner, title, buttonText, text, allowEmpty, isMasked, minChars, maxChars, isMultiline);
+	}
+
+	/// <summary>
+	/// The aircraft profile screen; createNew starts a new profile.
+	/// </summary>
+	public void ShowForm(IForm parent, bool createNew)
+	{
+		AircraftProfileForm.ShowProfileDialog(parent ?? Owner, createNew);
+	}
+
+	/// <summary>
+	/// Brings a place into view on the map (centering it when asked even if it is visible).
+	/// </summary>
+	public void ShowOnMap(Coordinate location, object item, bool centerEvenIfInView)
+	{
+		if (AppState.Map != null)
+			AppState.Map.ShowOnMap(location, centerEvenIfInView);
+	}
+
+	/// <summary>
+	/// Centres the map on a traffic target (as ShowOnMap).
+	/// </summary>
+	public void CenterOnTraffic(Coordinate location, object report, bool centerEvenIfInView)
+	{
+		ShowOnMap(location, report, centerEvenIfInView);
+	}
+
+	/// <summary>
+	/// Asks for a text (the licence hex input); null when cancelled.
+	/// </summary>
+	public string ShowInputDialog(IForm parent, string title, string buttonText, string text)
+	{
+		return PromptForText(parent, title, buttonText, text);
+	}
+
+	/// <summary>
+	/// Screen brightness in percent (Platform.Backlight, which keeps it within 20..100).
+	/// </summary>
+	public int Backlight
+	{
+		get { return Platform.Backlight.CurrentBrightness; }
+		set { Platform.Backlight.CurrentBrightness = value; }
+	}
+}

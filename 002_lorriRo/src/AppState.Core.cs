@@ -1,0 +1,85 @@
+/// <summary>
+/// The names under which parts of the first commit reach AppState's objects. Each is the same
+/// object as the AppState member named in its comment, judged from the members the callers use.
+/// </summary>
+internal partial class AppState
+{
+	/// <summary>
+	/// Night mode: the flag the code keeps as RefreshPending (Map.IsNightMode reads it, and
+	/// ThrobbingOpacity256 picks the night opacity by it).
+	/// </summary>
+	public static bool IsNightMode
+	{
+		get { return RefreshPending; }
+		set { RefreshPending = value; }
+	}
+
+	public static bool NightModeEnabled
+	{
+		get { return RefreshPending; }
+	}
+
+	/// <summary>
+	/// The main-screen controller (callers use its historyItems): MapEventRouter.
+	/// </summary>
+	internal static MapOverlayManager FeatureFlags
+	{
+		get { return MapEventRouter; }
+	}
+
+	/// <summary>
+	/// The user settings (callers use MapSketchName and other settings fields): AppSettings.
+	/// </summary>
+	public static lorriRo.Application.Settings GpsConfiguration
+	{
+		get { return AppSettings; }
+	}
+
+	public static lorriRo.Application.Settings Settings
+	{
+		get { return AppSettings; }
+	}
+
+	/// <summary>
+	/// The aviation map (callers use ZoomToAirportView(Airport.Header)): Map.
+	/// </summary>
+	public static lorriRo.AviationMap Instance2
+	{
+		get { return Map; }
+	}
+
+	/// <summary>
+	/// The active flight plan (callers use CurrentTargetWaypoint, ExpandedPath).
+	/// </summary>
+	public static lorriRo.FlightPlan FlightPlanSource
+	{
+		get { return ActiveFlightPlan; }
+	}
+
+	/// <summary>
+	/// The display/app state kept in PersistentState2 (LastAcceptedSoftwareVersion).
+	/// </summary>
+	public static lorriRo.Data.PersistentState2 StateData
+	{
+		get { return DisplayState; }
+	}
+
+	/// <summary>
+	/// The main window as a form (callers use SetBusy).
+	/// </summary>
+	public static FormBase UIServices
+	{
+		get { return MainForm as FormBase; }
+	}
+}
+
+namespace lorriRo
+{
+	/// <summary>
+	/// The name the lorriRo-namespace files use for the global AppState: the same statics,
+	/// reached through the derived class name.
+	/// </summary>
+	internal class AppContext : AppState
+	{
+	}
+}

@@ -1,0 +1,772 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using lorriRo;
+
+/// <summary>
+/// Base of every drawn control: a rectangle in its parent's coordinates with text, font, colours
+/// and children. The parent (a FieldNotifier such as ContentPanel2 or ItemCanvas) hit-tests it,
+/// feeds it presses (iie), moves (iim) and releases (iif), and draws it into its bitmap (ihu).
+/// Several call sites name the same member differently; those names forward to one member here.
+/// </summary>
+internal class ControlBase : IDisposable
+{
+	/// <summary>Controls drawn since the parent last reset this counter before a frame.</summary>
+	public static int iec;
+
+	/// <summary>Bottom edge of the control most recently placed by Initialize.</summary>
+	public static int LastBottom;
+
+	/// <summary>The control most recently initialized.</summary>
+	public static ControlBase LastCreated;
+
+	public static iColor DefaultForeColor = iColors.UI.TextBoxFontColor;
+
+	protected BitmapFont theme;
+	private string text;
+	private bool selectable;
+	private bool isActive;
+	private bool requiresRedraw;
+	private Point pressPoint;
+
+	/// <summary>Bounds in the parent's coordinates.</summary>
+	public Rectangle zxi;
+	public Point Offset;
+	public Rectangle TextBounds;
+	public int TextPadding;
+	public int TextOffset;
+	public float Text_FontSize = 1f;
+	public bool Text_Antialiased;
+	public iColor Text_Color;
+	public iColor Text_DisabledColor = iColors.Gray;
+	public iColor Text_Shadow;
+	public bool Text_ShadowOffset;
+	public ThemeBrush Background;
+	public ThemeBrush DisabledBackground;
+	public BitmapFont ZoomFont;
+	public bool IsPressed;
+	public bool SuppressPressed;
+	public bool Enabled = true;
+	public bool Visible { get; set; } = true;
+	public bool InvisibleControl;
+	public bool CapturesDrag;
+	public bool TakesOverPress;
+	public bool HitTestCenter;
+	public bool ifn;
+	public bool AutoSize;
+	public bool WordWrap;
+	public bool SupportsPCClickClass;
+	public bool CapturesInput;
+	public bool RepeatEnabled;
+	public int RepeatDelay = 500;
+	public int RepeatInterval = 300;
+	public int RepeatAccelerationDelay = 300;
+	public int MinRepeatInterval = 100;
+	public bool IsHeld;
+	/// <summary>Whether a held press also repeats its click (off: only the held event repeats).</summary>
+	public bool ifi = true;
+	public int BorderWidth;
+	public bool Ellipsis;
+	public bool TextScrollEnabled;
+	public int ScrollOffset;
+	public iColor AccentColor;
+	public bool UseAccent;
+	public iColor idz;
+	public BitmapFont zxd;
+	public bool ifu, ifv, zxb, zwo;
+	public int ifs;
+
+	/// <summary>Extra drawing after the control's own paint: (control, graphics, bitmap, offset).</summary>
+	public Action<ControlBase, Graphics, Bitmap, Point> iez;
+
+	/// <summary>Raised on each repeat while the press is held, with the repeat count.</summary>
+	public event Action<ControlBase, int> zyg;
+
+	/// <summary>Raised when a press is released, click or not.</summary>
+	public event Action<ControlBase, Point> zyb;
+	public event Action<ControlBase, Point> PointerUp { add { zyb += value; } remove { zyb -= value; } }
+
+	/// <summary>Raised when the control is pressed.</summary>
+	public event Action<ControlBase, Point> PointerDown;
+	public object Tag;
+	public string Name;
+	public FieldNotifier zwy;
+	public List<ControlBase> zxv;
+	public Point idw;
+	public bool IsDisposed;
+
+	Action<ControlBase, Point> clickHandlers;
+	public event Action<ControlBase> zxz;
+
+	public ControlBase()
+	{
+	}
+
+	public ControlBase(Rectangle bounds)
+	{
+		zxi = bounds;
+	}
+
+	// ------------------------------------------------------------
+	// Setup
+
+	public void Initialize(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor)
+	{
+		this.text = text;
+		theme = font;
+		zxi = bounds;
+		Background = brush;
+		Text_Color = textColor ?? DefaultForeColor;
+		TextBounds = Rectangle.Empty;
+		OnInitialize();
+		LastBottom = bounds.Bottom;
+		LastCreated = this;
+	}
+
+	public void __n56b1b445ab45c1c1c7dfb72f(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
+	public void Register(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
+
+	protected virtual bool Initialize()
+	{
+		OnInitialize();
+		return true;
+	}
+
+	internal virtual void OnInitialize()
+	{
+		RepositionText();
+	}
+
+	internal virtual void UpdateLayout()
+	{
+		TextBounds = Rectangle.Empty;
+		OnInitialize();
+	}
+
+	/// <summary>
+	/// Lays the text out inside the bounds, centred vertically. Centred text (Text_Antialiased,
+	/// the renderer's centre flag) spans the full width; other text starts TextPadding in. Both
+	/// start TextOffset further right (room for an image).
+	/// </summary>
+	public void RepositionText()
+	{
+		Rectangle area = zxi;
+		int left = (Text_Antialiased ? 0 : TextPadding) + TextOffset;
+		int width = Math.Max(1, area.Width - left);
+		int height = area.Height;
+		if (theme != null && !string.IsNullOrEmpty(text)) {
+			height = Math.Min(theme.MeasureScaled(text, width, Text_FontSize).Height, area.Height);
+		}
+		int top = (area.Height - height) / 2;
+		TextBounds = new Rectangle(area.X + left, area.Y + top, width, Math.Max(1, area.Height - top));
+	}
+
+	public void __n5caa7590fe6c77b43b244ca8() { RepositionText(); }
+	public void LayoutText() { RepositionText(); }
+
+	/// <summary>Drops the text layout so the next paint lays it out again.</summary>
+	public void igp()
+	{
+		TextBounds = Rectangle.Empty;
+	}
+
+	/// <summary>Asks the parent to redraw this control.</summary>
+	public void igw()
+	{
+		if (zwy != null) {
+			zwy.NotifyHosts(this);
+		}
+	}
+
+	// ------------------------------------------------------------
+	// Text, font and colours
+
+	public virtual string Text
+	{
+		get { return text; }
+		set {
+			if (text == value) {
+				return;
+			}
+			text = value;
+			TextBounds = Rectangle.Empty;
+			if (zxz != null) {
+				zxz(this);
+			}
+			igw();
+		}
+	}
+
+	public string zwz { get { return Text; } set { Text = value; } }
+	public string Caption { get { return Text; } set { Text = value; } }
+
+	protected virtual string DisplayText
+	{
+		get { return Text; }
+	}
+
+	public virtual BitmapFont Theme
+	{
+		get { return theme; }
+		set {
+			theme = value;
+			TextBounds = Rectangle.Empty;
+		}
+	}
+
+	public BitmapFont Font { get { return Theme; } set { Theme = value; } }
+	public BitmapFont zxa { get { return Theme; } set { Theme = value; } }
+	public BitmapFont zxe { get { return Theme; } set { Theme = value; } }
+	public BitmapFont Text_Font { get { return Theme; } set { Theme = value; } }
+	public BitmapFont TextFont { get { return Theme; } set { Theme = value; } }
+
+	public ThemeBrush zxf { get { return Background; } set { Background = value; } }
+	public ThemeBrush BackBrush { get { return Background; } set { Background = value; } }
+	public ThemeBrush BackgroundBrush { get { return Background; } set { Background = value; } }
+	public ThemeBrush Brush { get { return Background; } set { Background = value; } }
+	public ThemeBrush FillBrush { get { return Background; } set { Background = value; } }
+
+	/// <summary>The background as one colour; setting it fills with that colour.</summary>
+	public iColor BackColor
+	{
+		get { return Background != null ? (iColor)Background.ActiveColor : null; }
+		set { Background = value == null ? null : ThemeBrush.GetOrCreateFromIColor(value); }
+	}
+
+	public iColor zxg { get { return Text_Color; } set { Text_Color = value; } }
+	public iColor TextColor { get { return Text_Color; } set { Text_Color = value; } }
+	public iColor ForeColor { get { return Text_Color; } set { Text_Color = value; } }
+	public iColor DisabledForeColor { get { return Text_DisabledColor; } set { Text_DisabledColor = value; } }
+	public iColor ier { get { return Text_Shadow; } set { Text_Shadow = value; } }
+	public bool ies { get { return Text_ShadowOffset; } set { Text_ShadowOffset = value; } }
+	public bool ift { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
+	public bool CenterText { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
+	public float ief { get { return Text_FontSize; } set { Text_FontSize = value; } }
+	public float LineSpacing { get { return Text_FontSize; } set { Text_FontSize = value; } }
+	public float FontScale { get { return Text_FontSize; } set { Text_FontSize = value; } }
+	public float TextScale { get { return Text_FontSize; } set { Text_FontSize = value; } }
+	public float TextSize { get { return Text_FontSize; } set { Text_FontSize = value; } }
+	public int ifr { get { return TextPadding; } set { TextPadding = value; } }
+	public int Padding { get { return TextPadding; } set { TextPadding = value; } }
+	public bool CaptionIsBold { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
+	public float TextAlign { get { return Text_FontSize; } set { Text_FontSize = value; } }
+
+	/// <summary>0 lays the text out from the left, any other value centres it.</summary>
+	public int Alignment { get { return Text_Antialiased ? 1 : 0; } set { Text_Antialiased = value != 0; } }
+	public Rectangle ifq { get { return TextBounds; } set { TextBounds = value; } }
+	public Rectangle TextArea { get { return TextBounds; } set { TextBounds = value; } }
+	public object iet { get { return Tag; } set { Tag = value; } }
+	public object UserData { get { return Tag; } set { Tag = value; } }
+	public object Data { get { return Tag; } set { Tag = value; } }
+	public string ieh { get { return Name; } set { Name = value; } }
+	public string Identifier { get { return Name; } set { Name = value; } }
+	public string Title { get { return Text; } set { Text = value; } }
+
+	// ------------------------------------------------------------
+	// Bounds
+
+	public virtual Rectangle Bounds
+	{
+		get { return zxi; }
+		set {
+			bool resized = value.Size != zxi.Size;
+			zxi = value;
+			TextBounds = Rectangle.Empty;
+			if (resized) {
+				OnResize();
+			}
+		}
+	}
+
+	public virtual Rectangle ContentBounds
+	{
+		get { return zxi; }
+	}
+
+	/// <summary>The area hit-tested by the parent.</summary>
+	public Rectangle zxs { get { return Bounds; } }
+	public Rectangle iev { get { return zxi; } }
+	public Rectangle ControlArea { get { return zxi; } }
+
+	/// <summary>Bounds as last drawn, with the draw offset applied.</summary>
+	public Rectangle DrawBounds
+	{
+		get { return new Rectangle(zxi.X + Offset.X, zxi.Y + Offset.Y, zxi.Width, zxi.Height); }
+	}
+
+	public Point zxw { get { return Offset; } set { Offset = value; } }
+	public Point ZoomOffset { get { return Offset; } set { Offset = value; } }
+	public Point DrawOffset { get { return Offset; } set { Offset = value; } }
+
+	public int Left { get { return zxi.X; } set { zxi.X = value; TextBounds = Rectangle.Empty; } }
+	public int Top { get { return zxi.Y; } set { zxi.Y = value; TextBounds = Rectangle.Empty; } }
+	public int X { get { return Left; } set { Left = value; } }
+	public int Y { get { return Top; } set { Top = value; } }
+	public int zxm { get { return Left; } set { Left = value; } }
+	public int zxl { get { return Top; } set { Top = value; } }
+
+	public virtual int Width
+	{
+		get { return zxi.Width; }
+		set {
+			if (zxi.Width == value) {
+				return;
+			}
+			zxi.Width = value;
+			TextBounds = Rectangle.Empty;
+			OnResize();
+		}
+	}
+
+	public virtual int Height
+	{
+		get { return zxi.Height; }
+		set {
+			if (zxi.Height == value) {
+				return;
+			}
+			zxi.Height = value;
+			TextBounds = Rectangle.Empty;
+			OnResize();
+		}
+	}
+
+	public int zxk { get { return Width; } set { Width = value; } }
+	public int ActualWidth { get { return Width; } }
+	public int Right { get { return zxi.Right; } }
+	public int Bottom { get { return zxi.Bottom; } }
+	public int zxn { get { return Right; } }
+	public int zxo { get { return Bottom; } }
+	public int BoundsRight { get { return Right; } }
+	public int BoundsTop { get { return Top; } }
+	public int BottomEdge { get { return Bottom; } }
+	public int RightEdge { get { return Right; } }
+	public int BoundsWidth { get { return Width; } set { Width = value; } }
+	public int BoundsBottom { get { return Bottom; } }
+	public int BoundsLeft { get { return Left; } set { Left = value; } }
+	public int ClientWidth { get { return Width; } }
+	public int InnerWidth { get { return Width - 2 * BorderWidth; } }
+	public int MarginTop { get { return Top; } set { Top = value; } }
+	public Point Position { get { return Location; } set { Location = value; } }
+
+	public Point Location
+	{
+		get { return zxi.Location; }
+		set { zxi.Location = value; TextBounds = Rectangle.Empty; }
+	}
+
+	public Point zxh { get { return Location; } set { Location = value; } }
+
+	public Size Size
+	{
+		get { return zxi.Size; }
+		set { Width = value.Width; Height = value.Height; }
+	}
+
+	void OnResize()
+	{
+		OnSizeChanged(this, zxi.Width, zxi.Height);
+	}
+
+	protected virtual void OnSizeChanged(ControlBase sender, int width, int height)
+	{
+	}
+
+	/// <summary>Moves the control (and so its children) by the given amount.</summary>
+	protected virtual void ApplyOffset(int x, int y)
+	{
+		zxi.Offset(x, y);
+		TextBounds = Rectangle.Empty;
+	}
+
+	// ------------------------------------------------------------
+	// State
+
+	public bool IsEnabled { get { return Enabled; } set { Enabled = value; } }
+	public bool ieb { get { return Enabled; } set { Enabled = value; } }
+	public bool Disabled { get { return !Enabled; } set { Enabled = !value; } }
+	public bool IsVisible { get { return Visible; } set { Visible = value; } }
+	public bool zxt { get { return IsPressed; } set { IsPressed = value; } }
+	public bool IsDown { get { return IsPressed; } }
+	public bool MouseDown { get { return IsPressed; } }
+	public bool SuppressPressedState { get { return SuppressPressed; } set { SuppressPressed = value; } }
+	public bool ifd { get { return CapturesDrag; } set { CapturesDrag = value; } }
+	public bool iee { get { return TakesOverPress; } set { TakesOverPress = value; } }
+	public bool ied { get { return HitTestCenter; } set { HitTestCenter = value; } }
+
+	/// <summary>Whether presses reach this control; on once a click handler is attached.</summary>
+	public virtual bool IsSelectable
+	{
+		get { return selectable; }
+		set { selectable = value; }
+	}
+
+	public bool zxr { get { return IsSelectable; } set { IsSelectable = value; } }
+
+	public virtual bool IsActive
+	{
+		get { return isActive; }
+		set { isActive = value; }
+	}
+
+	public virtual bool RequiresRedraw
+	{
+		get { return requiresRedraw; }
+		set { requiresRedraw = value; }
+	}
+
+	public virtual bool IsFixed
+	{
+		get { return false; }
+	}
+
+	public FieldNotifier Notifier { get { return zwy; } set { zwy = value; } }
+	public FieldNotifier Host { get { return zwy; } set { zwy = value; } }
+
+	/// <summary>Raised on a click; attaching a handler makes the control selectable.</summary>
+	public event Action<ControlBase, Point> Click
+	{
+		add { clickHandlers += value; selectable = true; }
+		remove { clickHandlers -= value; }
+	}
+
+	public event Action<ControlBase, Point> zyd { add { Click += value; } remove { Click -= value; } }
+	public event Action<ControlBase, Point> Clicked { add { Click += value; } remove { Click -= value; } }
+	public event Action<ControlBase, Point> Tapped { add { Click += value; } remove { Click -= value; } }
+	public event Action<ControlBase, Point> zya { add { Click += value; } remove { Click -= value; } }
+	public bool TextWrapEnabled { get { return WordWrap; } set { WordWrap = value; } }
+	public event Action<ControlBase, Point> Pressed { add { Click += value; } remove { Click -= value; } }
+	public bool Selectable { get { return IsSelectable; } set { IsSelectable = value; } }
+	public bool Clickable { get { return IsSelectable; } set { IsSelectable = value; } }
+	public bool Enable { get { return Enabled; } set { Enabled = value; } }
+
+	// ------------------------------------------------------------
+	// Children
+
+	public List<ControlBase> Children { get { return zxv; } set { zxv = value; } }
+
+	/// <summary>
+	/// Adds a child placed in this control's coordinates. The child notifies this control's
+	/// parent, so its redraws and presses reach the same panel.
+	/// </summary>
+	public T AddControl<T>(T control) where T : ControlBase
+	{
+		if (zxv == null) {
+			zxv = new List<ControlBase>();
+		}
+		zxv.Add(control);
+		control.zwy = zwy;
+		if (control.zxv != null) {
+			foreach (ControlBase child in control.zxv) {
+				child.zwy = zwy;
+			}
+		}
+		return control;
+	}
+
+	public T AddChild<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddChild2<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T Add<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T Attach<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddLabel<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T iiu<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T iiv<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T __ne26e8be10bed0b13f0e906aa<T>(T control) where T : ControlBase { return AddControl(control); }
+
+	// ------------------------------------------------------------
+	// Drawing
+
+	/// <summary>Draws the control and its children, offset by (dx, dy), if it is visible.</summary>
+	public void ihu(Graphics g, Bitmap target, int dx, int dy)
+	{
+		if (!Visible || IsDisposed) {
+			return;
+		}
+		iec++;
+		DrawBackground(g, target, dx, dy);
+		DrawContent(g, target, dx, dy);
+	}
+
+	public void __nc52c5cb159fd21bc7eede5ba(Graphics g, Bitmap target, int dx, int dy) { ihu(g, target, dx, dy); }
+
+	protected virtual void DrawBackground(Graphics g, Bitmap target, int dx, int dy)
+	{
+	}
+
+	/// <summary>
+	/// Runs the paint hooks and then draws the children, which sit in this control's coordinates.
+	/// </summary>
+	protected virtual void DrawContent(Graphics g, Bitmap target, int dx, int dy)
+	{
+		Offset = new Point(dx, dy);
+		OnPaint(g, target, dx, dy);
+		if (iez != null) {
+			iez(this, g, target, new Point(dx, dy));
+		}
+		OnDraw(g, target, dx, dy);
+		Draw(g, target, dx, dy);
+		PaintItem(g, target, dx, dy);
+		if (zxv != null) {
+			int x = dx + zxi.X;
+			int y = dy + zxi.Y;
+			for (int i = 0; i < zxv.Count; i++) {
+				zxv[i].ihu(g, target, x, y);
+			}
+		}
+		DrawFrame(g, target, dx, dy);
+	}
+
+	protected virtual void OnPaint(Graphics g, Bitmap target, int dx, int dy) { }
+	protected virtual void OnDraw(Graphics g, Bitmap target, int dx, int dy) { }
+	protected virtual void Draw(Graphics g, Bitmap target, int dx, int dy) { }
+	protected virtual void PaintItem(Graphics g, Bitmap target, int dx, int dy) { }
+	protected virtual void DrawFrame(Graphics g, Bitmap target, int dx, int dy) { }
+
+	// ------------------------------------------------------------
+	// Pointer
+
+	/// <summary>Press at (x, y), from the parent's hit test.</summary>
+	public void iie(int x, int y)
+	{
+		IsPressed = true;
+		IsHeld = false;
+		repeats = 0;
+		pressPoint = new Point(x, y);
+		if (RepeatEnabled || zyg != null) {
+			int press = ++pressCount;
+			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(RepeatDelay), () => Repeat(press, RepeatInterval, Environment.TickCount));
+		}
+		OnMouseDown(x, y);
+		OnPointerDown(x, y);
+		OnActivated(x, y);
+		OnPositionChanged(x, y);
+		OnMouseEnter(x, y);
+		if (PointerDown != null) {
+			PointerDown(this, new Point(x, y));
+		}
+		if (zwy != null) {
+			zwy.OnKeyFocus(this, x, y);
+			zwy.NotifyHosts(this);
+		}
+	}
+
+	/// <summary>
+	/// Move while pressed. Unless the control captures drags, moving further than twice the click
+	/// margin from the press point cancels the press, so the release is no click.
+	/// </summary>
+	public void iim(int x, int y)
+	{
+		OnMouseMove(x, y);
+		OnPointerMove(x, y);
+		OnMove(x, y);
+		if (zwy != null) {
+			zwy.OnKeyDrag(this, x, y);
+		}
+		if (IsPressed && !CapturesDrag) {
+			int limit = 2 * Constants.ClickMargin + 8;
+			if (Math.Abs(x - pressPoint.X) > limit || Math.Abs(y - pressPoint.Y) > limit) {
+				iin();
+			}
+		}
+	}
+
+	int pressCount;
+	int repeats;
+
+	/// <summary>
+	/// Auto-repeat of a held press: after RepeatDelay the control clicks every interval; once held
+	/// for RepeatAccelerationDelay more, each interval is a fifth shorter, down to MinRepeatInterval.
+	/// </summary>
+	void Repeat(int press, int interval, int firstTick)
+	{
+		if (press != pressCount || !IsPressed || !Enabled) {
+			return;
+		}
+		IsHeld = true;
+		repeats++;
+		if (zyg != null) {
+			zyg(this, repeats);
+		}
+		if (RepeatEnabled && ifi) {
+			PerformClick(pressPoint.X, pressPoint.Y);
+		}
+		if (Environment.TickCount - firstTick >= RepeatAccelerationDelay) {
+			interval = Math.Max(MinRepeatInterval, interval * 4 / 5);
+		}
+		Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(interval), () => Repeat(press, interval, firstTick));
+	}
+
+	/// <summary>
+	/// Release at (x, y): a press still held and enabled becomes a click, unless it already
+	/// repeated while held.
+	/// </summary>
+	public void iif(int x, int y)
+	{
+		bool wasPressed = IsPressed && !IsHeld;
+		IsPressed = false;
+		IsHeld = false;
+		pressCount++;
+		OnMouseUp(x, y);
+		OnDeactivated(x, y);
+		OnMouseLeave(x, y);
+		if (zwy != null) {
+			zwy.OnKeyBlur(this, x, y);
+		}
+		if (wasPressed && Enabled && Visible) {
+			PerformClick(x, y);
+		}
+		if (zyb != null) {
+			zyb(this, new Point(x, y));
+		}
+		if (zwy != null) {
+			zwy.NotifyHosts(this);
+		}
+	}
+
+	/// <summary>Cancels a press without clicking.</summary>
+	public void iin()
+	{
+		if (!IsPressed) {
+			return;
+		}
+		IsPressed = false;
+		IsHeld = false;
+		pressCount++;
+		if (zwy != null) {
+			zwy.NotifyHosts(this);
+		}
+	}
+
+	public void PerformClick(int x, int y)
+	{
+		OnClick(x, y);
+		if (zwy != null) {
+			zwy.OnKeyUp(this, x, y);
+		}
+	}
+
+	/// <summary>Raises the click hooks and the Click event.</summary>
+	protected virtual void OnClick(int x, int y)
+	{
+		OnSizeChanged(x, y);
+		OnMouseClick(x, y);
+		if (clickHandlers != null) {
+			clickHandlers(this, new Point(x, y));
+		}
+	}
+
+	protected virtual void OnMouseDown(int x, int y) { }
+	protected virtual void OnMouseMove(int x, int y) { }
+	protected virtual void OnMouseUp(int x, int y) { }
+	protected virtual void OnMouseClick(int x, int y) { }
+	protected virtual void OnMouseEnter(int x, int y) { }
+	protected virtual void OnMouseLeave(int x, int y) { }
+	protected virtual void OnPointerDown(int x, int y) { }
+	protected virtual void OnPointerMove(int x, int y) { }
+	protected virtual void OnActivated(int x, int y) { }
+	protected virtual void OnDeactivated(int x, int y) { }
+	protected virtual void OnPositionChanged(int x, int y) { }
+	protected virtual void OnSizeChanged(int x, int y) { }
+	protected virtual void OnMove(int x, int y) { }
+	protected virtual void OnLocationChanged(int x, int y) { }
+	protected virtual void OnClientSizeChanged(int x, int y) { }
+
+	// ------------------------------------------------------------
+	// Groups
+
+	static IEnumerable<ControlBase> Present(ControlBase[] controls)
+	{
+		foreach (ControlBase c in controls) {
+			if (c != null) {
+				yield return c;
+			}
+		}
+	}
+
+	/// <summary>Gives every control of the group the widest width among them.</summary>
+	public static void MatchWidths(params ControlBase[] controls)
+	{
+		int width = 0;
+		foreach (ControlBase c in Present(controls)) width = Math.Max(width, c.Width);
+		foreach (ControlBase c in Present(controls)) c.Width = width;
+	}
+
+	/// <summary>Gives every control of the group the tallest height among them.</summary>
+	public static void MatchHeights(params ControlBase[] controls)
+	{
+		int height = 0;
+		foreach (ControlBase c in Present(controls)) height = Math.Max(height, c.Height);
+		foreach (ControlBase c in Present(controls)) c.Height = height;
+	}
+
+	public static void MatchSizes(params ControlBase[] controls)
+	{
+		MatchWidths(controls);
+		MatchHeights(controls);
+	}
+
+	public static void AlignWidths(params ControlBase[] controls) { MatchWidths(controls); }
+	public static void EqualizeSizes(params ControlBase[] controls) { MatchSizes(controls); }
+
+	/// <summary>
+	/// Steps each control's font down until its text fits its width, then gives the whole group
+	/// the smallest of those fonts, so a row of buttons or labels reads at one size.
+	/// </summary>
+	public static void EqualizeFontSizes(params ControlBase[] controls)
+	{
+		BitmapFont smallest = null;
+		foreach (ControlBase c in Present(controls)) {
+			BitmapFont font = c.Theme;
+			if (font == null) {
+				continue;
+			}
+			if (!string.IsNullOrEmpty(c.Text)) {
+				int room = c.Width - 2 * c.TextPadding - c.TextOffset;
+				for (int i = 0; i < 8 && font.MeasureLine(c.Text).Width > room; i++) {
+					BitmapFont smaller = FontScaling.GetSmallerFont(font);
+					if (smaller == null || smaller == font) {
+						break;
+					}
+					font = smaller;
+				}
+			}
+			if (smallest == null || font.MeasureLine("M").Height < smallest.MeasureLine("M").Height) {
+				smallest = font;
+			}
+		}
+		if (smallest == null) {
+			return;
+		}
+		foreach (ControlBase c in Present(controls)) {
+			if (c.Theme != null) {
+				c.Theme = smallest;
+			}
+		}
+	}
+
+	public static void ija(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void LinkGroup(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void Group(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void GroupButtons(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void GroupControls(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void LinkAll(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void LinkSiblings(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void LinkControls(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void AlignGroup(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+	public static void AlignButtons(params ControlBase[] controls) { EqualizeFontSizes(controls); }
+
+	public static int zxp { get { return LastBottom; } set { LastBottom = value; } }
+	public static ControlBase zxq { get { return LastCreated; } set { LastCreated = value; } }
+	public static iColor idx { get { return DefaultForeColor; } }
+	public static iColor DefaultStyle { get { return DefaultForeColor; } }
+
+	public virtual void Dispose()
+	{
+		IsDisposed = true;
+		if (zxv != null) {
+			foreach (ControlBase child in zxv) {
+				child.Dispose();
+			}
+		}
+	}
+}

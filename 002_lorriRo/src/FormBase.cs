@@ -1,0 +1,1078 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using lorriRo;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Ui.Tests")]
+
+/// <summary>
+/// Base of every window and dialog. The form keeps its bounds, its own drawn controls (header,
+/// command buttons), its content panel and its dialog result; the WPF window that shows it
+/// (Window) is made only when the form is shown on a desktop that has WPF, so the layout, hit
+/// testing, clicks and results work without it. Several call sites name the same member
+/// differently; those names forward to one member here.
+/// </summary>
+internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
+{
+	/// <summary>Scale from logical (layout) units to WPF units and back.</summary>
+	public class Layout
+	{
+		public double m_sx = 1, m_sy = 1, m_sxInvese = 1, m_syInvese = 1;
+	}
+
+	public static Layout WindowLayout = new Layout();
+
+	/// <summary>A Windows Forms timer seen as an ITimer, so ticks arrive on the UI thread.</summary>
+	class FormTimer : System.Windows.Forms.Timer, ITimer
+	{
+		int ITimer.Interval
+		{
+			get { return Interval; }
+			set { Interval = value; }
+		}
+
+		event EventHandler ITimer.Tick
+		{
+			add { Tick += value; }
+			remove { Tick -= value; }
+		}
+	}
+
+	/// <summary>Records what the user did in a form, to the log.</summary>
+	public class FormActivityLog
+	{
+		readonly FormBase form;
+
+		public FormActivityLog(FormBase form)
+		{
+			this.form = form;
+		}
+
+		public void Record(string activity)
+		{
+			lorriRo.Log.Info("{0}: {1}", form.GetType().Name, activity);
+		}
+	}
+
+	/// <summary>Forms shown and not yet closed, in the order they were shown.</summary>
+	public static List<IForm> OpenForms = new List<IForm>();
+
+	/// <summary>The form most recently shown or activated.</summary>
+	public static IForm ActiveForm;
+
+	/// <summary>The modal dialog now showing; while set, other forms' panels ignore presses.</summary>
+	public static IForm aaft;
+
+	/// <summary>A form is being dragged by the user.</summary>
+	public static bool IsDragging;
+
+	/// <summary>The main window is moving the other forms along with itself.</summary>
+	public static bool IsMovingForms;
+
+	public static int DefaultHeaderHeight = 30;
+
+	/// <summary>Whether WPF can run here (it cannot under Mono); without it forms have no window.</summary>
+	public static readonly bool WpfAvailable = Type.GetType(
+		"System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
+
+	Rectangle bounds;
+	bool visible;
+	bool topMost;
+	FormWindow window;
+	IForm previousModal;
+	bool loaded;
+	bool shownOnce;
+
+	public IForm Owner { get; set; }
+	public string Title;
+	public ContentPanel2 ContentPanel;
+	public iDialogResult DialogResult = iDialogResult.None;
+	public bool IsClosed;
+	public bool IsDisposed { get; private set; }
+	public bool KeypadShown { get; set; }
+	public bool IsModal;
+	public bool EnableTransparency;
+	public bool ShowLogoPane = true;
+	public int HeaderHeight = DefaultHeaderHeight;
+	public FormHeader HeaderLabel;
+	public readonly List<ControlBase> Controls = new List<ControlBase>();
+	public readonly FormActivityLog ActivityLog;
+
+	public event Action<FormBase> Closed;
+	public event Action<FormBase> Shown;
+
+	protected FormBase()
+		: this(null)
+	{
+	}
+
+	public FormBase(IForm owner)
+	{
+		Owner = owner;
+		bounds = new Rectangle(0, 0, 480, 320);
+		ActivityLog = new FormActivityLog(this);
+	}
+
+	public FormBase(IForm owner, bool doNotShowLeftTopLogoPane)
+		: this(owner)
+	{
+		ShowLogoPane = !doNotShowLeftTopLogoPane;
+	}
+
+	public override string ToString()
+	{
+		return GetType().Name + " " + Title;
+	}
+
+	// ------------------------------------------------------------
+	// Static form management
+
+	/// <summary>The last shown form that is on top.</summary>
+	public static IForm TopMostForm
+	{
+		get {
+			for (int i = OpenForms.Count - 1; i >= 0; i--) {
+				if (OpenForms[i].TopMost && OpenForms[i].Visible) {
+					return OpenForms[i];
+				}
+			}
+			return OpenForms.Count > 0 ? OpenForms[OpenForms.Count - 1] : null;
+		}
+	}
+
+	/// <summary>Closes the given forms; null entries are skipped.</summary>
+	public static void CloseForms(params FormBase[] forms)
+	{
+		foreach (FormBase form in forms) {
+			if (form != null && !form.IsClosed) {
+				form.Close();
+			}
+		}
+	}
+
+	public static void msu(params FormBase[] forms) { CloseForms(forms); }
+
+	/// <summary>Closes every open form except the main window.</summary>
+	public static void CloseAllForms()
+	{
+		foreach (IForm form in OpenForms.ToArray()) {
+			if (form != AppState.MainForm) {
+				form.Close();
+			}
+		}
+	}
+
+	public static void CloseOpenForms() { CloseAllForms(); }
+
+	/// <summary>Closes the open forms, other than the main window and the given one, that overlap it.</summary>
+	public static void CloseOverlappingForms(FormBase keep)
+	{
+		foreach (IForm form in OpenForms.ToArray()) {
+			FormBase other = form as FormBase;
+			if (other == null || other == keep || form == AppState.MainForm) {
+				continue;
+			}
+			if (keep == null || other.Bounds.IntersectsWith(keep.Bounds)) {
+				other.Close();
+			}
+		}
+	}
+
+	/// <summary>Hides every open form except the main window.</summary>
+	public static void HideForms()
+	{
+		foreach (IForm form in OpenForms.ToArray()) {
+			if (form != AppState.MainForm) {
+				form.Visible = false;
+			}
+		}
+	}
+
+	// ------------------------------------------------------------
+	// Bounds
+
+	public Rectangle Bounds
+	{
+		get { return bounds; }
+		set {
+			bool resized = value.Size != bounds.Size;
+			bounds = value;
+			ApplyWindowBounds();
+			if (resized) {
+				OnBoundsChanged(null, bounds.Width, bounds.Height);
+				OnSizeChanged();
+				OnLayoutChanged();
+			}
+		}
+	}
+
+	public int Left { get { return bounds.X; } set { Bounds = new Rectangle(value, bounds.Y, bounds.Width, bounds.Height); } }
+	public int Top { get { return bounds.Y; } set { Bounds = new Rectangle(bounds.X, value, bounds.Width, bounds.Height); } }
+	public virtual int Width { get { return bounds.Width; } set { Bounds = new Rectangle(bounds.X, bounds.Y, value, bounds.Height); } }
+	public virtual int Height { get { return bounds.Height; } set { Bounds = new Rectangle(bounds.X, bounds.Y, bounds.Width, value); } }
+	public int Right { get { return bounds.Right; } }
+	public int Bottom { get { return bounds.Bottom; } }
+	public Size Size { get { return bounds.Size; } set { Bounds = new Rectangle(bounds.Location, value); } }
+	public Point Location { get { return bounds.Location; } set { Bounds = new Rectangle(value, bounds.Size); } }
+	public Point Position { get { return Location; } set { Location = value; } }
+	public Point aago { get { return Location; } set { Location = value; } }
+
+	/// <summary>The area below the header, in form coordinates.</summary>
+	public Rectangle ContentBounds
+	{
+		get { return new Rectangle(0, HeaderHeight, bounds.Width, Math.Max(0, bounds.Height - HeaderHeight)); }
+	}
+
+	public int aaga { get { return HeaderHeight; } set { HeaderHeight = value; } }
+	public int TitleBarHeight { get { return HeaderLabel != null ? HeaderLabel.Height : HeaderHeight; } }
+	public string aagb { get { return Title; } set { Title = value; } }
+	public string Text { get { return Title; } set { Title = value; } }
+	protected virtual string Caption { get { return Title; } set { Title = value; } }
+	public ContentPanel2 aafy { get { return ContentPanel; } set { ContentPanel = value; } }
+	public ContentPanel2 Content { get { return ContentPanel; } set { ContentPanel = value; } }
+	public iDialogResult m_DialogResult { get { return DialogResult; } set { DialogResult = value; } }
+	public iDialogResult dialogResult { get { return DialogResult; } set { DialogResult = value; } }
+	public iDialogResult Result { get { return DialogResult; } set { DialogResult = value; } }
+
+	/// <summary>While set, presses reach this form even when another modal dialog is showing.</summary>
+	public bool aafx;
+	public string aagm { get { return GetType().Name; } }
+	public Point ScreenLocation { get { return Location; } set { Location = value; } }
+
+	NumericKeypad keypad;
+
+	/// <summary>The form's on-screen keypad, when it has one; its Enter runs the form's submit hooks.</summary>
+	public NumericKeypad Keypad
+	{
+		get { return keypad; }
+		set {
+			if (keypad != null) {
+				keypad.Accepted -= OnKeypadAccepted;
+			}
+			keypad = value;
+			if (keypad != null) {
+				keypad.Accepted += OnKeypadAccepted;
+			}
+		}
+	}
+	public NumericKeypad ScreenInfo { get { return Keypad; } set { Keypad = value; } }
+	public NumericKeypad mor { get { return Keypad; } set { Keypad = value; } }
+
+	ItemCanvas canvas;
+
+	/// <summary>The form's item canvas (a WPF panel), made when first asked for.</summary>
+	public ItemCanvas ContentCanvas
+	{
+		get {
+			if (canvas == null) {
+				canvas = new ItemCanvas(this);
+			}
+			return canvas;
+		}
+		set { canvas = value; }
+	}
+
+	public ItemCanvas mox { get { return ContentCanvas; } set { ContentCanvas = value; } }
+	internal ItemCanvas CanvasIfMade { get { return canvas; } }
+
+	/// <summary>While set, the form's panels skip drawing.</summary>
+	public bool mow;
+	public iDialogResult aagl { get { return DialogResult; } set { DialogResult = value; } }
+
+	public void SetBounds(int x, int y, int width, int height)
+	{
+		Bounds = new Rectangle(x, y, width, height);
+	}
+
+	public void SetFormBounds(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
+	public Size ClientSize { get { return Size; } set { Size = value; } }
+	public Size mov { get { return Size; } set { Size = value; } }
+
+	/// <summary>Centres the form on the screen.</summary>
+	public void CenterForm()
+	{
+		Location = new Point((Constants.Width - Width) / 2, (Constants.Height - Height) / 2);
+	}
+
+	/// <summary>Centres a child form over this one.</summary>
+	public void CenterChildForm(IForm child)
+	{
+		child.Left = Left + (Width - child.Width) / 2;
+		child.Top = Top + (Height - child.Height) / 2;
+	}
+
+	/// <summary>Gives a child form this form's size and place, so it covers it.</summary>
+	public void CenterAndMaximizeChildForm(IForm child)
+	{
+		child.Size = new Size(Math.Min(child.Width > 0 ? Math.Max(child.Width, Width) : Width, Width), Height);
+		CenterChildForm(child);
+	}
+
+	protected virtual void OnBoundsChanged(ControlBase control, int width, int height)
+	{
+	}
+
+	protected virtual void OnSizeChanged()
+	{
+	}
+
+	// ------------------------------------------------------------
+	// Layout
+
+	/// <summary>
+	/// Sets the form's bounds and title and puts the title label at the top; the content starts
+	/// HeaderHeight below the top.
+	/// </summary>
+	public void AddFormBase(int x, int y, int width, int height, string title, bool movable)
+	{
+		ClearContent();
+		Title = title;
+		Bounds = new Rectangle(x, y, width, height);
+		HeaderLabel = AddControl(new FormHeader(title, new Rectangle(0, 0, width, HeaderHeight)));
+	}
+
+	public void AddFormBase(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void AddFormBase(int x, int y, int width, int height) { AddFormBase(x, y, width, height, null, true); }
+	public void mrq(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void mrq(int x, int y, int width, int height) { AddFormBase(x, y, width, height, null, true); }
+	public void mrr(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
+	public void SetupFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void InitializeForm(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void Initialize(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
+	public void InitializeWindow(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
+	public void InitializeWindow(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void SetFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public FormHeader HeaderMetrics { get { return LayoutMetrics; } }
+	public FormHeader mop { get { return LayoutMetrics; } }
+
+	/// <summary>Shows the title bar, making it first if the frame has none.</summary>
+	public void mrp() { LayoutMetrics.Visible = true; }
+
+	/// <summary>Points the on-screen keypad at the given field.</summary>
+	public void mta(TextField field)
+	{
+		if (Keypad != null) {
+			Keypad.CurrentEntry = field;
+		}
+	}
+
+	public void mtl() { BeginUpdate(); }
+	public void mtn() { EndUpdate(); }
+	public void BuildHeader() { mrp(); }
+	public int TitleHeight { get { return LayoutMetrics.Height; } }
+	public void CreateHeader(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void CreateHeader() { AddFormBase(Left, Top, Width, Height, Title, true); }
+
+	/// <summary>The title bar at the top of the form; content is laid out below its bottom.</summary>
+	public FormHeader LayoutMetrics
+	{
+		get {
+			if (HeaderLabel == null) {
+				HeaderLabel = AddControl(new FormHeader(Title, new Rectangle(0, 0, Width, HeaderHeight)));
+			}
+			return HeaderLabel;
+		}
+	}
+
+	/// <summary>Drops the form's controls and content panel.</summary>
+	public void ClearContent()
+	{
+		foreach (ControlBase c in Controls) {
+			c.Dispose();
+		}
+		Controls.Clear();
+		HeaderLabel = null;
+		if (ContentPanel != null) {
+			ContentPanel.ClearControls();
+		}
+	}
+
+	public void msi() { ClearContent(); }
+
+	/// <summary>Ends building the layout: lays out the controls' text and redraws.</summary>
+	public virtual void FinishLayout()
+	{
+		foreach (ControlBase c in Controls) {
+			c.RepositionText();
+		}
+		Invalidate();
+	}
+
+	public void __nddbbb6e3dcf507ff32652006() { FinishLayout(); }
+	public void CompleteLayout() { FinishLayout(); }
+
+	/// <summary>Starts building the layout again from an empty form.</summary>
+	public void BeginLayout() { ClearContent(); }
+	public virtual void EndLayout() { FinishLayout(); }
+	public virtual void UpdateLayout() { FinishLayout(); }
+
+	/// <summary>Adds a control drawn on the form itself, in form coordinates.</summary>
+	public T AddControl<T>(T control) where T : ControlBase
+	{
+		Controls.Add(control);
+		control.zwy = this;
+		if (control.zxv != null) {
+			foreach (ControlBase child in control.zxv) {
+				child.zwy = this;
+			}
+		}
+		return control;
+	}
+
+	public T AddChild<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T Add<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddComponent<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T __ne26e8be10bed0b13f0e906aa<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T addControl<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddChild2<T>(T control) where T : ControlBase { return AddControl(control); }
+
+	public void RemoveControl(ControlBase control)
+	{
+		if (Controls.Remove(control)) {
+			control.zwy = null;
+			Invalidate();
+		}
+	}
+
+	/// <summary>Adds a push button; a click runs the handler.</summary>
+	public PushButton AddButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick)
+	{
+		return AddControl(new PushButton(text, x, y, width, onClick));
+	}
+
+	public PushButton mtb(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
+	public PushButton CreateButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
+	public PushButton NewButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
+	public PushButton addButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
+	public PushButton AddToolbarButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
+	public PushButton AddGridImageTextButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
+
+	/// <summary>
+	/// Adds a command button. With a handler a click runs it; without one a click closes the
+	/// form with the button's Result as the dialog result.
+	/// </summary>
+	public PushButton AddCmdButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick)
+	{
+		PushButton button = AddControl(new PushButton(text, x, y, width));
+		if (onClick != null) {
+			button.Click += onClick;
+		} else {
+			button.Click += OnCommandButtonClick;
+		}
+		return button;
+	}
+
+	void OnCommandButtonClick(ControlBase sender, Point location)
+	{
+		PushButton button = sender as PushButton;
+		DialogResult = button != null ? button.Result : iDialogResult.None;
+		Close();
+	}
+
+	/// <summary>A repeating timer raising handler on the UI thread every interval ms.</summary>
+	public ITimer SetTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
+	public ITimer StartTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
+	public ITimer CreateTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
+
+	public ITimer msp(bool enabled, int interval, EventHandler handler)
+	{
+		ITimer timer = new FormTimer();
+		timer.Interval = interval;
+		timer.Tick += handler;
+		timer.Enabled = enabled;
+		return timer;
+	}
+
+	// ------------------------------------------------------------
+	// Hit testing and clicks on the form's own controls
+
+	/// <summary>The topmost visible, enabled, selectable control under (x, y) in form coordinates.</summary>
+	public ControlBase HitTest(int x, int y)
+	{
+		for (int i = Controls.Count - 1; i >= 0; i--) {
+			ControlBase hit = HitTest(Controls[i], x, y);
+			if (hit != null) {
+				return hit;
+			}
+		}
+		return null;
+	}
+
+	static ControlBase HitTest(ControlBase control, int x, int y)
+	{
+		if (!control.Visible) {
+			return null;
+		}
+		if (control.zxv != null && control.zxi.Contains(x, y)) {
+			for (int i = control.zxv.Count - 1; i >= 0; i--) {
+				ControlBase hit = HitTest(control.zxv[i], x - control.zxi.X, y - control.zxi.Y);
+				if (hit != null) {
+					return hit;
+				}
+			}
+		}
+		if (control.IsSelectable && control.Enabled && control.zxs.Contains(x, y)) {
+			return control;
+		}
+		return null;
+	}
+
+	ControlBase pressedControl;
+
+	/// <summary>Press at (x, y) in form coordinates; another modal dialog blocks it.</summary>
+	public void PressAt(int x, int y)
+	{
+		if (aaft != null && aaft != this && !aafx) {
+			return;
+		}
+		pressedControl = HitTest(x, y);
+		if (pressedControl != null) {
+			pressedControl.iie(x, y);
+		}
+		OnMouseDown(pressedControl, x, y);
+		OnMouseDown(x, y);
+	}
+
+	public void MoveTo(int x, int y)
+	{
+		if (pressedControl != null) {
+			pressedControl.iim(x, y);
+		}
+		OnMouseMove(pressedControl, x, y);
+	}
+
+	public void ReleaseAt(int x, int y)
+	{
+		ControlBase control = pressedControl;
+		pressedControl = null;
+		if (control != null) {
+			control.iif(x, y);
+		}
+		OnMouseUp(control, x, y);
+	}
+
+	/// <summary>Whether presses reach this form: no other modal dialog is in front of it.</summary>
+	public bool aagf
+	{
+		get { return !IsClosed && (aaft == null || aaft == this || aafx); }
+	}
+
+	/// <summary>Whether drags reach this form: input is allowed and no form is being dragged.</summary>
+	public bool aagg
+	{
+		get { return aagf && !IsDragging; }
+	}
+
+	// Pointer and key events from the form's item canvas.
+	public virtual void __n66572d33243b02085518d377(lorriRo.Forms.iMouseEventArgs e) { OnMouseDown(e); OnMouseDown(null, e.X, e.Y); OnMouseDown(e.X, e.Y); }
+	internal virtual void OnMouseDown(lorriRo.Forms.iMouseEventArgs e) { }
+	public virtual void __n80a294835fa1d2634c1ff310(lorriRo.Forms.iMouseEventArgs e) { OnMouseUp(null, e.X, e.Y); }
+	public virtual void __n2fa326703d749e088a65a5fb(lorriRo.Forms.iMouseEventArgs e) { OnMouseMove(null, e.X, e.Y); }
+	public virtual void __na89f8b7ed4a44a2fc474b443(System.Windows.Input.KeyEventArgs e) { }
+
+	protected virtual void OnMouseDown(ControlBase control, int x, int y) { }
+	protected virtual void OnMouseDown(int x, int y) { }
+	protected virtual void OnMouseMove(ControlBase control, int x, int y) { }
+	protected virtual void OnMouseUp(ControlBase control, int x, int y) { }
+	protected virtual void OnMouseWheel(ControlBase control, int x, int y) { }
+
+	// FieldNotifier: the form's own controls report here.
+
+	public void NotifyHosts(params ControlBase[] changed) { Invalidate(); }
+	public void RequestRedraw() { Invalidate(); }
+	void FieldNotifier.OnKeyFocus(ControlBase control, int x, int y) { }
+	void FieldNotifier.OnKeyBlur(ControlBase control, int x, int y) { }
+	void FieldNotifier.OnKeyDrag(ControlBase control, int x, int y) { }
+	void FieldNotifier.OnKeyUp(ControlBase control, int x, int y) { }
+
+	/// <summary>Draws the form's own controls into a bitmap of the form's size.</summary>
+	public void DrawControls(Graphics g, Bitmap target)
+	{
+		foreach (ControlBase c in Controls) {
+			c.ihu(g, target, 0, 0);
+		}
+	}
+
+	// ------------------------------------------------------------
+	// Life
+
+	public bool Visible
+	{
+		get { return visible; }
+		set {
+			if (visible == value) {
+				return;
+			}
+			if (!value) {
+				OnHiding();
+				OnHide();
+			}
+			visible = value;
+			if (window != null) {
+				SetWindowVisible(value);
+			}
+		}
+	}
+
+	public bool TopMost
+	{
+		get { return topMost; }
+		set {
+			topMost = value;
+			if (window != null) {
+				window.Topmost = value;
+			}
+		}
+	}
+
+	/// <summary>Shows the form: the first time it loads and builds its content.</summary>
+	public void Show()
+	{
+		if (IsClosed) {
+			return;
+		}
+		if (!loaded) {
+			loaded = true;
+			OnLoad();
+			OnFormLoad();
+			OnOpen();
+			TryAccept();
+			TryPrepareLayout();
+			PrepareRoute();
+			CenterAndStart();
+			OnFormShowing();
+			ValidateEntries();
+			ValidateInitialState();
+			OnAccepting();
+			OnAcceptingSelection();
+			CenterAndMaximize();
+			OnLoaded();
+			OnInitializedBase();
+			LoadFieldValues();
+			LoadPlanFiles();
+			ConfirmNonEmptyList();
+			RestoreSettings();
+			BuildContent();
+			OnInitialize();
+			ApplyLayout();
+			OnOpened();
+			OnFirstShow();
+			LoadValues();
+			OnAfterLoad();
+		}
+		OnBeginShow();
+		OnBeforeShow();
+		OnPositionForm();
+		RegisterInstance();
+		Visible = true;
+		if (!OpenForms.Contains(this)) {
+			OpenForms.Add(this);
+		}
+		SetActive(this);
+		if (WpfAvailable) {
+			ShowWindow();
+		}
+		if (!shownOnce) {
+			shownOnce = true;
+			OnShown();
+			if (Shown != null) {
+				Shown(this);
+			}
+		}
+		OnEnter();
+		OnFormShown();
+		OnActivated();
+		OnShowActivate();
+		OnShownBeginPolling();
+		OnFormEvent(EventArgs.Empty);
+		OnAfterPaint();
+	}
+
+	/// <summary>Makes the form active; the form that was active before is told it lost it.</summary>
+	static void SetActive(FormBase form)
+	{
+		FormBase previous = ActiveForm as FormBase;
+		ActiveForm = form;
+		if (previous != null && previous != form && !previous.IsClosed) {
+			previous.OnDeactivate();
+			previous.OnDeactivated();
+		}
+	}
+
+	/// <summary>Makes this the active form.</summary>
+	public void ActivateForm()
+	{
+		SetActive(this);
+		OnResume();
+		if (window != null) {
+			ActivateWindow();
+		}
+		OnActivated();
+	}
+
+	/// <summary>
+	/// Shows the form as a modal dialog and returns the result it was closed with. Where WPF
+	/// runs, the call waits in the window's modal loop; elsewhere it returns the result the form
+	/// has so far.
+	/// </summary>
+	public iDialogResult ShowDialog()
+	{
+		IsModal = true;
+		previousModal = aaft;
+		aaft = this;
+		KeepDialogOnTop();
+		Show();
+		if (!IsClosed && WpfAvailable) {
+			RunModalLoop();
+		}
+		return DialogResult;
+	}
+
+	protected virtual void KeepDialogOnTop()
+	{
+		TopMost = true;
+	}
+
+	/// <summary>Closes the form unless CanClose refuses.</summary>
+	public void Close()
+	{
+		if (IsClosed) {
+			return;
+		}
+		if (!CanClose()) {
+			return;
+		}
+		OnClosingDialog();
+		SaveCheckStates();
+		OnClosing();
+		__n5f4ccc7f5a249fe3e80d6add();
+		OnClose();
+		OnExit();
+		__n3114c4ff5dc468eb97abec67();
+		processWhenMadeDockable();
+		IsClosed = true;
+		visible = false;
+		OpenForms.Remove(this);
+		if (ActiveForm == this) {
+			ActiveForm = OpenForms.Count > 0 ? OpenForms[OpenForms.Count - 1] : null;
+		}
+		if (aaft == this) {
+			aaft = previousModal;
+		}
+		if (window != null) {
+			CloseWindow();
+		}
+		UnregisterInstance();
+		OnClosed();
+		OnFormClosed();
+		DoDispose();
+		ClearInstanceOnDestroy();
+		if (Closed != null) {
+			Closed(this);
+		}
+	}
+
+	public virtual void Dispose()
+	{
+		Dispose(true);
+	}
+
+	protected virtual void Dispose(bool disposing)
+	{
+		if (IsDisposed) {
+			return;
+		}
+		if (!IsClosed) {
+			Close();
+		}
+		IsDisposed = true;
+		DisposeManagedResources();
+		foreach (ControlBase c in Controls) {
+			c.Dispose();
+		}
+		if (ContentPanel != null) {
+			ContentPanel.Dispose();
+		}
+	}
+
+	public void Invalidate()
+	{
+		if (window != null && updateDepth == 0) {
+			InvalidateWindow();
+		}
+	}
+
+	public void RequestRefresh() { Refresh(); }
+	public void RefreshLayout() { FinishLayout(); }
+
+	int updateDepth;
+
+	/// <summary>Holds back redraws until the matching EndUpdate.</summary>
+	public void BeginUpdate()
+	{
+		updateDepth++;
+	}
+
+	public void EndUpdate()
+	{
+		if (updateDepth > 0 && --updateDepth == 0) {
+			Invalidate();
+		}
+	}
+
+	public virtual void Refresh()
+	{
+		OnRefresh();
+		RefreshControls();
+		RefreshPlates();
+		RefreshState();
+		UpdateControlStates();
+		OnRefreshRequested();
+		RefreshFields();
+		OnDataInvalidated();
+		OnRefreshed();
+		__na608d9f611917e51c13052da();
+		Invalidate();
+	}
+
+	/// <summary>A request to close (the back or close key): closes and tells whether it did.</summary>
+	public virtual bool __n1ffad09302ebe76872c58430()
+	{
+		Close();
+		return IsClosed;
+	}
+
+	protected virtual bool CanClose() { return true; }
+	protected virtual void OnLoad() { }
+	protected virtual void OnLoad(EventArgs e) { }
+	protected virtual bool OnFormLoad() { return true; }
+	protected virtual bool OnOpen() { return true; }
+	protected virtual void BuildContent() { }
+	protected virtual void OnBeforeShow() { }
+	protected virtual void OnShown() { }
+	protected virtual void OnActivated() { }
+	protected virtual void OnDeactivate() { }
+	protected virtual void OnClosing() { }
+	protected virtual void __n5f4ccc7f5a249fe3e80d6add() { }
+	protected virtual void OnClosed() { }
+	protected virtual void OnOpened() { }
+	protected virtual bool TryAccept() { return true; }
+	protected virtual bool TryPrepareLayout() { return true; }
+	protected virtual void RestoreSettings() { }
+	protected virtual bool OnBeginShow() { return true; }
+	protected virtual void RegisterInstance() { }
+	protected virtual void UnregisterInstance() { }
+	protected virtual void OnEnter() { }
+	protected virtual void OnDeactivated() { }
+	protected virtual void OnClose() { }
+	protected virtual void OnExit() { }
+	protected virtual void OnFormClosed() { }
+	protected virtual void OnRefresh() { }
+	protected virtual void __na608d9f611917e51c13052da() { }
+	protected virtual void OnReset() { }
+	protected virtual void ResetAndNotify() { }
+	protected virtual bool PrepareRoute() { return true; }
+	protected virtual bool CenterAndStart() { return true; }
+	protected virtual bool OnFormShowing() { return true; }
+	protected virtual bool ValidateEntries() { return true; }
+	protected virtual void LoadValues() { }
+	protected virtual void OnAfterLoad() { }
+	protected virtual void OnPositionForm() { }
+	protected virtual void OnShowActivate() { }
+	protected virtual void OnShownBeginPolling() { }
+	protected virtual void OnFormEvent(EventArgs e) { }
+	protected virtual void OnAfterPaint() { }
+	protected virtual void __n3114c4ff5dc468eb97abec67() { }
+	protected virtual void processWhenMadeDockable() { }
+	protected virtual void DoDispose() { }
+	protected virtual void OnInitialize() { }
+	protected virtual bool ValidateInitialState() { return true; }
+	protected virtual bool OnAccepting() { return true; }
+	protected virtual bool OnAcceptingSelection() { return true; }
+	protected virtual bool CenterAndMaximize() { return true; }
+	protected virtual bool OnLoaded() { return true; }
+	protected virtual void OnInitializedBase() { }
+	protected virtual void LoadFieldValues() { }
+	protected virtual void LoadPlanFiles() { }
+	protected virtual void ConfirmNonEmptyList() { }
+	protected virtual void ApplyLayout() { }
+	protected virtual void OnFirstShow() { }
+	protected virtual void OnFormShown() { }
+	protected virtual void OnResume() { }
+	protected virtual void OnClosingDialog() { }
+	protected virtual void SaveCheckStates() { }
+	protected virtual void OnRefreshRequested() { }
+	protected virtual void RefreshFields() { }
+	protected virtual void OnDataInvalidated() { }
+	protected virtual void OnRefreshed() { }
+	protected virtual void OnLayoutChanged() { }
+	protected virtual void __n8bb086125749b84f96ba5c06(System.Windows.Forms.KeyEventArgs e) { }
+
+	/// <summary>The remote's OK key (Enter) was pressed; true when the form handled it.</summary>
+	public virtual bool RemoteOK() { return false; }
+	protected virtual void ClearInstanceOnDestroy() { }
+	protected virtual void DisposeManagedResources() { }
+	protected virtual void RefreshState() { }
+	protected virtual void UpdateControlStates() { }
+	protected virtual void RefreshControls() { }
+	protected virtual void RefreshPlates() { }
+	protected virtual void OnHiding() { }
+	protected virtual void OnHide() { }
+	protected virtual bool OnPreRender() { return true; }
+	protected virtual void OnKeyDown(System.Windows.Forms.KeyEventArgs e) { }
+
+	/// <summary>Asks for the form to be drawn again, once OnPreRender has prepared it.</summary>
+	public void RequestRender()
+	{
+		if (OnPreRender()) {
+			Invalidate();
+		}
+	}
+
+	// Keypad submit (Enter): the forms name their handler differently.
+	protected virtual void OnKeypadItemSelected(NumericKeypad keypad) { }
+	protected virtual void OnSubmitNameRequested(NumericKeypad keypad) { }
+	protected virtual void OnSubmitRequested(NumericKeypad keypad) { }
+	protected virtual void OnConfirm(NumericKeypad keypad) { }
+	protected virtual void ApplyState(NumericKeypad keypad) { }
+
+	void OnKeypadAccepted(NumericKeypad keypad)
+	{
+		OnKeypadItemSelected(keypad);
+		OnSubmitNameRequested(keypad);
+		OnSubmitRequested(keypad);
+		OnConfirm(keypad);
+		ApplyState(keypad);
+	}
+
+	// ------------------------------------------------------------
+	// Keys and threads
+
+	/// <summary>Key pressed in one of the form's panels.</summary>
+	public void __nf581dfef8831c1633ffe6f53(System.Windows.Input.KeyEventArgs e)
+	{
+		var keyArgs = new System.Windows.Forms.KeyEventArgs((System.Windows.Forms.Keys)System.Windows.Input.KeyInterop.VirtualKeyFromKey(e.Key));
+		OnKeyDown(keyArgs);
+		__n8bb086125749b84f96ba5c06(keyArgs);
+		if (e.Key == System.Windows.Input.Key.Return && RemoteOK()) {
+			return;
+		}
+		if (e.Key == System.Windows.Input.Key.Escape) {
+			DialogResult = iDialogResult.Cancel;
+			Close();
+		}
+	}
+
+	public bool InvokeRequired
+	{
+		get { return !AppState.IsUiThread && AppState.UiThread != null; }
+	}
+
+	public object Invoke(string reason, Delegate method)
+	{
+		if (window != null) {
+			return InvokeOnWindow(method);
+		}
+		return method.DynamicInvoke();
+	}
+
+	public void SetBusy(bool busy)
+	{
+		Platform.Instance.SetWaitCursor(busy);
+	}
+
+	/// <summary>Takes the scale between logical and WPF units from the screen constants.</summary>
+	public void LoadWindowLayout()
+	{
+		if (Constants.ScreenScaleX_Inv > 0 && Constants.ScreenScaleY_Inv > 0) {
+			WindowLayout.m_sxInvese = Constants.ScreenScaleX_Inv;
+			WindowLayout.m_syInvese = Constants.ScreenScaleY_Inv;
+			WindowLayout.m_sx = 1 / Constants.ScreenScaleX_Inv;
+			WindowLayout.m_sy = 1 / Constants.ScreenScaleY_Inv;
+		}
+	}
+
+	// ------------------------------------------------------------
+	// The WPF window. Only these members touch WPF types, so the rest runs where WPF is absent.
+
+	public FormWindow Window
+	{
+		get {
+			if (window == null) {
+				window = new FormWindow(this);
+				ApplyWindowBounds();
+			}
+			return window;
+		}
+	}
+
+	public FormWindow mqd { get { return Window; } }
+
+	/// <summary>Whether drawing is held back while the window is not shown.</summary>
+	public bool mqq { get { return window == null || !visible; } }
+
+	void ApplyWindowBounds()
+	{
+		if (window != null) {
+			window.SetLogicalBounds(bounds);
+		}
+	}
+
+	void ShowWindow()
+	{
+		Window.Topmost = topMost;
+		Window.Show();
+	}
+
+	void RunModalLoop()
+	{
+		Window.RunModal();
+	}
+
+	void SetWindowVisible(bool value)
+	{
+		if (value) {
+			window.Show();
+		} else {
+			window.Hide();
+		}
+	}
+
+	void CloseWindow()
+	{
+		window.CloseFromForm();
+	}
+
+	void ActivateWindow()
+	{
+		window.Activate();
+	}
+
+	void InvalidateWindow()
+	{
+		window.InvalidateVisual();
+	}
+
+	object InvokeOnWindow(Delegate method)
+	{
+		return window.Dispatcher.Invoke(method, new object[0]);
+	}
+}
+
+/// <summary>The title bar of a form: the title centred on the header background.</summary>
+internal class FormHeader : LabelLayer
+{
+	public static ThemeBrush HeaderBrush = ThemeBrush.GetOrCreateFromIColor(iColors.UI.ButtonBackground);
+
+	public FormHeader(string title, Rectangle bounds)
+		: base(title, bounds, 0, FontScaling.Font16Bold, HeaderBrush, iColors.UI.ButtonText)
+	{
+		ift = true;
+	}
+
+	public int HeaderHeight { get { return Height; } }
+	public int TitleBarHeight { get { return Height; } }
+	public int TitleHeight { get { return Height; } }
+	public int HeaderBottom { get { return Bottom; } }
+	public int TopMargin { get { return Bottom + 2; } }
+}

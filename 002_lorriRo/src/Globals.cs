@@ -1,0 +1,74 @@
+using System;
+using lorriRo;
+
+/// <summary>
+/// Another set of names the first commit's map, alert and demo code uses for the app's shared
+/// objects; each member is the AppState object or service named in its comment.
+/// </summary>
+internal static class Globals
+{
+	/// <summary>
+	/// The service facade (AppServices.AppSettings).
+	/// </summary>
+	public static AppSettingsFacade AppSettings
+	{
+		get { return AppServices.AppSettings; }
+	}
+
+	/// <summary>
+	/// The own aircraft's state (AppState.AircraftStatus).
+	/// </summary>
+	public static lorriRo.Data.AircraftState Aircraft
+	{
+		get { return AppState.AircraftStatus; }
+	}
+
+	public static FlightPlan ActiveFlightPlan
+	{
+		get { return AppState.ActiveFlightPlan; }
+		set { AppState.ActiveFlightPlan = value; }
+	}
+
+	/// <summary>
+	/// Where the map is centred on the aircraft's last known place (AppState.StateStore's
+	/// CurrentLocation).
+	/// </summary>
+	public static lorriRo.Data.PersistentState LocationProvider
+	{
+		get { return AppState.StateStore; }
+	}
+
+	/// <summary>
+	/// The navigation state along the route (FlightData: CurrentRouteLine).
+	/// </summary>
+	public static lorriRo.Data.FlightData Navigator
+	{
+		get { return lorriRo.Data.FlightData.Instance; }
+	}
+
+	/// <summary>
+	/// True while the demo flight simulates the aircraft, so readings come from the simulation,
+	/// not from sensors (MapOverlayManager.IsDemoMode).
+	/// </summary>
+	public static bool IsEmulator
+	{
+		get { return MapOverlayManager.IsDemoMode; }
+	}
+
+	/// <summary>
+	/// Whether a network connection is up (the online time sync waits for one).
+	/// </summary>
+	public static bool IsOnline
+	{
+		get { return System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable(); }
+	}
+
+	/// <summary>
+	/// Runs a command on the UI thread at the next tick; the name goes to the log.
+	/// </summary>
+	public static void QueueCommand(string name, Action command)
+	{
+		Log.Info("QueueCommand: {0}", name);
+		Platform.Instance.ExecuteOnNextTick(name, command);
+	}
+}

@@ -1,0 +1,41 @@
+using lorriRo;
+using lorriRo.MapControls;
+
+/// <summary>
+/// Members of the main-screen controller that the first commit's callers use under other names.
+/// </summary>
+internal partial class MapOverlayManager
+{
+	/// <summary>
+	/// The on-map message bar (MessageView): every caller adds a timed text with AddMessage.
+	/// aawb, Messages, MessageBar, MessageBoxEx, StatusMessages, AppStatusControl and Notify are
+	/// the callers' names for it.
+	/// </summary>
+	public MessageControl aawb { get { return MessageView; } }
+	public MessageControl Messages { get { return MessageView; } }
+	public MessageControl MessageBar { get { return MessageView; } }
+	public MessageControl MessageBoxEx { get { return MessageView; } }
+	public MessageControl StatusMessages { get { return MessageView; } }
+	public MessageControl AppStatusControl { get { return MessageView; } }
+	public MessageControl Notify { get { return MessageView; } }
+
+	/// <summary>
+	/// Set once by the platform's shutdown so a second shutdown request returns at once.
+	/// </summary>
+	public bool IsShuttingDown { get; set; }
+
+	/// <summary>
+	/// The demo flight is on (the main menu's toggle sets it).
+	/// </summary>
+	public bool RestartFlight { get; set; }
+
+	/// <summary>
+	/// Application time when the controller was created.
+	/// </summary>
+	public Time StartTime { get; } = Time.ApplicationTime;
+
+	public Time TimeSinceStartup()
+	{
+		return Time.ApplicationTime - StartTime;
+	}
+}

@@ -1,0 +1,51 @@
+using System.Globalization;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Core.Tests")]
+
+/// <summary>
+/// The hidden-string tables. The first commit looks its user-visible and file-name strings up by
+/// number in tables whose text is not part of the sources. They stay hidden: each lookup returns a
+/// marker made from its key alone ("S" and the number, e.g. "S100439"), with no text and no
+/// decoding. StringTable, StringLookup and StringResources are the three names the callers use.
+/// </summary>
+internal static class StringTable
+{
+	public static string Lookup(int key)
+	{
+		return HiddenString.Marker(key);
+	}
+
+	public static string Get(int key)
+	{
+		return HiddenString.Marker(key);
+	}
+}
+
+internal static class StringLookup
+{
+	public static string Lookup(int key)
+	{
+		return HiddenString.Marker(key);
+	}
+
+	public static string Get(int key)
+	{
+		return HiddenString.Marker(key);
+	}
+}
+
+internal static class StringResources
+{
+	public static string Lookup(int key)
+	{
+		return HiddenString.Marker(key);
+	}
+}
+
+internal static class HiddenString
+{
+	public static string Marker(int key)
+	{
+		return "S" + key.ToString(CultureInfo.InvariantCulture);
+	}
+}

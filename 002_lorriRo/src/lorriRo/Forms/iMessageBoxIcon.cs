@@ -1,0 +1,10 @@
+namespace lorriRo.Forms
+{
+	/// <summary>
+	/// Icon shown beside a message.
+	/// </summary>
+	public enum iMessageBoxIcon
+	{
+		Information
+	}
+}

@@ -1,0 +1,93 @@
+using System.IO;
+using lorriRo;
+using Xunit;
+
+namespace Esectional.Account.Tests
+{
+	/// <summary>
+	/// Sign-in and cloud sync of user files through AccountApi against stubs/accountserver. The
+	/// code's settings (AppSettings.BaseDir) point at the stand-in.
+	/// </summary>
+	public class AccountJobTests
+	{
+		private static SessionRecord Register(StandIn server, string name, string key)
+		{
+			AppSettings.BaseDir = server.Url + "/";
+			AppSettings.VersionFolder = "";
+			SessionRecord record = new SessionRecord { Name = name };
+			record.SetKey(key);
+			Assert.Equal(ServiceResult.Accepted, AccountApi.RegisterUser(record));
+			return record;
+		}
+
+		[Fact]
+		public void SignInAcceptsTheKeyAndTellsAWrongKeyFromAnUnknownAccount()
+		{
+			using (StandIn server = new StandIn("accountserver/accountserver.py"))
+			{
+				SessionRecord record = Register(server, "pilot@example.com", "secret1");
+
+				SessionInfo session = AccountApi.Login(record.Name, record.Key, "");
+				Assert.True(session.HasOwner);
+				Assert.Equal("pilot@example.com", session.Owner.Name);
+
+				SessionInfo wrongKey = AccountApi.Login(record.Name, record.Key + "x", "");
+				Assert.False(wrongKey.HasOwner);
+				Assert.True(wrongKey.IsPending);
+
+				SessionInfo unknown = AccountApi.Login("nobody@example.com", record.Key, "");
+				Assert.False(unknown.HasOwner);
+				Assert.False(unknown.IsPending);
+				Assert.False(unknown.IsOperable);
+
+				// A second account under the same name is refused before it is sent.
+				Assert.Equal(ServiceResult.Rejected, AccountApi.RegisterUser(new SessionRecord { Name = record.Name }));
+			}
+		}
+
+		[Fact]
+		public void ActivationCodesAreRefused()
+		{
+			using (StandIn server = new StandIn("accountserver/accountserver.py"))
+			{
+				SessionRecord record = Register(server, "pilot@example.com", "secret1");
+				Assert.Equal(ServiceResult.Rejected, AccountApi.SubmitActivationCode(record, "123456").Result);
+			}
+		}
+
+		[Fact]
+		public void UserFilesGoUpAndComeBack()
+		{
+			using (StandIn server = new StandIn("accountserver/accountserver.py"))
+			{
+				SessionRecord record = Register(server, "pilot@example.com", "secret1");
+				string folder = AppCore.GetLocalFolder(AppCore.ServerPath.Plans);
+				Directory.CreateDirectory(folder);
+				string plan = Path.Combine(folder, "KSEA-KPDX.xml");
+				File.WriteAllText(plan, "<plan>/+?</plan>");
+				long date = File.GetLastWriteTimeUtc(plan).Ticks;
+
+				AppCore.UserFileRequest upload;
+				Assert.Equal(ServiceResult.Accepted, AccountApi.UploadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, date, "KSEA-KPDX.xml", out upload));
+
+				AppCore.UserManifestRequest manifest;
+				Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserManifest(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, out manifest));
+				AppCore.UserManifestRequest.ManifestFile listed = manifest.FindFile("KSEA-KPDX.xml");
+				Assert.NotNull(listed);
+				Assert.Equal(date, listed.Modified.Ticks);
+
+				AppCore.DeviceListRequest devices;
+				Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserDevices(record.Name, record.Key, out devices));
+				Assert.Equal("dev1", devices.Devices[0].DeviceId);
+
+				AppCore.UserFileRequest download;
+				Assert.Equal(ServiceResult.Accepted, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, "KSEA-KPDX.xml", out download));
+				Assert.Equal(File.ReadAllBytes(plan), download.Data);
+
+				AppCore.UserFileRequest delete;
+				Assert.Equal(ServiceResult.Accepted, AccountApi.DeleteUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, "KSEA-KPDX.xml", out delete));
+				Assert.Equal(ServiceResult.Rejected, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, "KSEA-KPDX.xml", out download));
+			}
+		}
+	}
+}

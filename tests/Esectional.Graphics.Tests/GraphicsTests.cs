@@ -1,0 +1,219 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using lorriRo;
+using Xunit;
+
+public class GraphicsTests
+{
+	public GraphicsTests()
+	{
+		// As MainWindow2 sets it through MapOverlayManager.SetPixelFormat.
+		Bitmaps.PixelFormat = PixelFormat.Format32bppRgb;
+		Bitmaps.PixelFormatBitSize = 32;
+	}
+
+	static Bitmap Solid(int w, int h, Color c)
+	{
+		Bitmap b = Bitmaps.Create("test", w, h);
+		using (Graphics g = Graphics.FromImage(b)) g.Clear(c);
+		return b;
+	}
+
+	static int Rgb(Bitmap b, int x, int y) => b.GetPixel(x, y).ToArgb() & 0xFFFFFF;
+
+	static Bitmaps.Bitbank Bank(int w, int h, uint fill)
+	{
+		var bank = new Bitmaps.Bitbank { Width = w, Height = h, Pitch = w * 4, BitsPerPixel = 32, pBits = Marshal.AllocHGlobal(w * h * 4) };
+		for (int i = 0; i < w * h; i++) Marshal.WriteInt32(bank.pBits, i * 4, (int)fill);
+		return bank;
+	}
+
+	static uint At(Bitmaps.Bitbank b, int x, int y) => (uint)Marshal.ReadInt32(b.pBits, y * b.Pitch + x * 4) & 0xFFFFFF;
+
+	[Fact]
+	public void Layers_ComposeWithOffsetsZOrderOpacityAndFade()
+	{
+		var ilm = new ImageLayerManager("test", 10, 10, true);
+		ilm.BaseImageG.Clear(Color.Red);
+		ImageLayerManager.ImageLayer blue = ilm.CreateOverlay("blue", new AlphaBitmap("blue", Solid(4, 4, Color.Blue)), 256, 2, 2);
+		ImageLayerManager.ImageLayer lime = ilm.CreateOverlay("lime", new AlphaBitmap("lime", Solid(4, 4, Color.Lime)), 256, 4, 4);
+		ilm.AddOverlays(blue, lime);
+		Bitmap m = ilm.Combine();
+		Assert.Equal(0xFF0000, Rgb(m, 0, 0));
+		Assert.Equal(0x0000FF, Rgb(m, 3, 3));
+		Assert.Equal(0x00FF00, Rgb(m, 5, 5));   // lime above blue
+		ilm.ZOrder_Down("lime");
+		ilm.SetDirty("z-order");
+		Assert.Equal(0x0000FF, Rgb(ilm.Combine(), 5, 5));
+		blue.AlphaFactor = 128;                  // half blue over red
+		Color half = ilm.Combine().GetPixel(2, 2);
+		Assert.InRange(half.R, 110, 145);
+		Assert.InRange(half.B, 110, 145);
+		blue.FadeTo(0);
+		for (int i = 0; i < 40 && blue.Visible; i++) Thread.Sleep(50);
+		Assert.False(blue.Visible);
+		Assert.Equal(0xFF0000, Rgb(ilm.Combine(), 2, 2));
+		ilm.SetBaseOffset("pan", 3, 0);          // base moves right; the uncovered strip is background
+		Bitmap panned = ilm.Combine();
+		Assert.Equal(0x000000, Rgb(panned, 1, 0));
+		Assert.Equal(0xFF0000, Rgb(panned, 3, 0));
+		// A forced recombine with a renderer drawing over the finished frame (the route overlay).
+		Bitmap routed = ilm.Combine(true, g => g.FillRectangle(Brushes.White, 9, 9, 1, 1));
+		Assert.Equal(0xFFFFFF, Rgb(routed, 9, 9));
+	}
+
+	[Fact]
+	public void AlphaImages_PerPixelMaskAndTransparentColour()
+	{
+		Bitmap dest = Solid(4, 1, Color.Black);
+		Bitmap src = Solid(4, 1, Color.White);
+		using (Graphics g = Graphics.FromImage(src)) g.FillRectangle(Brushes.Magenta, 3, 0, 1, 1);
+		var mask = new byte[1, 4] { { 255, 0, 128, 255 } };
+		var r = new Rectangle(0, 0, 4, 1);
+		BitmapData dd = dest.LockBits(r, ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		BitmapData sd = src.LockBits(r, ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
+		ImageUtility.AlphaBlend(dest, dd, src, sd, 0, 0, 256, mask);
+		dest.UnlockBits(dd);
+		Assert.Equal(0xFFFFFF, Rgb(dest, 0, 0));
+		Assert.Equal(0x000000, Rgb(dest, 1, 0));
+		Assert.InRange(dest.GetPixel(2, 0).G, 120, 135);
+		Bitmap dest2 = Solid(4, 1, Color.Black);
+		dd = dest2.LockBits(r, ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		ImageUtility.AlphaBlend(dest2, dd, src, sd, 0, 0, 256, Color.Magenta);
+		dest2.UnlockBits(dd);
+		Bitmap dest3 = Solid(4, 1, Color.Black);
+		dd = dest3.LockBits(r, ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		ImageUtility.AlphaBlend(dest3, dd, src, sd, 2, 0, 2, 1, 0, 0, 256, mask);   // source columns 2..3 at 0
+		dest3.UnlockBits(dd);
+		src.UnlockBits(sd);
+		Assert.InRange(dest3.GetPixel(0, 0).G, 120, 135);
+		Assert.Equal(0xFF00FF, Rgb(dest3, 1, 0));
+		Assert.Equal(0x000000, Rgb(dest3, 2, 0));
+		Assert.Equal(0xFFFFFF, Rgb(dest2, 2, 0));
+		Assert.Equal(0x000000, Rgb(dest2, 3, 0));   // the transparent colour leaves the destination
+		// An icon with a mask drawn into a control's bitmap.
+		var icon = new AlphaBitmap("icon", Solid(4, 1, Color.White)) { AlphaFactors = mask };
+		Bitmap target = Solid(6, 2, Color.Black);
+		using (Graphics g = Graphics.FromImage(target))
+			ImageUtility.DrawImage(icon, target, g, new Rectangle(2, 1, 4, 1));
+		Assert.Equal(0xFFFFFF, Rgb(target, 2, 1));
+		Assert.Equal(0x000000, Rgb(target, 3, 1));
+		Assert.Equal(0x000000, Rgb(target, 2, 0));
+	}
+
+	[Fact]
+	public void LinesShapesAndDots()
+	{
+		Bitmap b = Solid(20, 20, Color.Black);
+		ImageUtility.DrawLines(b, ImageUtility.Color565.Red, new[] { new Point(2, 10), new Point(17, 10) }, 3, false);
+		Assert.Equal(0xFF0000, Rgb(b, 2, 9));
+		Assert.Equal(0xFF0000, Rgb(b, 17, 11));
+		Assert.Equal(0x000000, Rgb(b, 10, 12));
+		BitmapData d = b.LockBits(new Rectangle(0, 0, 20, 20), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		ImageUtility.FillRectangle(d.Scan0, 20, 20, d.Stride, new Rectangle(15, 0, 10, 3), Color.Blue);
+		ImageUtility.Droid.FillPolygon(new[] { new Point(0, 14), new Point(6, 14), new Point(0, 20) }, d, ImageUtility.Droid.GetColorBuffer(Color.Lime));
+		ImageUtility.DrawTransparentDots(d, ImageUtility.Color565.White, new[] { new Point(10, 3) }, 2, null, false, 252, Color.Black, 1);
+		b.UnlockBits(d);
+		// A pixel-image pen stamped at each position (kept whole inside the image).
+		var pen = new ImageUtility.PixelImage(new sbyte[] { 0, 0, 1, 1 });
+		ImageUtility.BlitPixels(b, new System.Collections.Generic.List<Point> { new Point(16, 16), new Point(19, 19) }, pen, ImageUtility.Color565.Yellow);
+		Assert.Equal(0xFFFF00, Rgb(b, 17, 17));
+		Assert.Equal(0x000000, Rgb(b, 19, 19));
+		Assert.Equal(0x0000FF, Rgb(b, 19, 2));
+		Assert.Equal(0x000000, Rgb(b, 14, 2));
+		Assert.Equal(0x00FF00, Rgb(b, 1, 15));
+		Assert.Equal(0x000000, Rgb(b, 5, 19));    // outside the triangle's slanted edge
+		Assert.Equal(0xFFFFFF, Rgb(b, 10, 3));
+		Assert.Equal(0xFFFFFF, Rgb(b, 12, 3));    // radius 2
+		Assert.Equal(0x000000, Rgb(b, 12, 5));    // round, not square
+	}
+
+	[Fact]
+	public void BlitZoomAndRotate()
+	{
+		Bitmap src = Solid(2, 2, Color.Black);
+		src.SetPixel(0, 0, Color.Red);
+		Bitmap dest = Solid(6, 6, Color.Blue);
+		ImageUtility.Blit16Bit(dest, src, 4, 4);
+		Assert.Equal(0xFF0000, Rgb(dest, 4, 4));
+		Assert.Equal(0x000000, Rgb(dest, 5, 5));
+		Bitmap right = ImageUtility.RotateNinetyRight("r", src);
+		Assert.Equal(0xFF0000, Rgb(right, 1, 0));  // top-left goes to top-right
+		var a = Bank(4, 4, 0x000000);
+		Marshal.WriteInt32(a.pBits, 0, 0x00FF00);
+		var z = Bank(8, 8, 0x0000FF);
+		ImageUtility.FastBlitZoom(a.pBits, new Size(4, 4), 16, new Rectangle(0, 0, 4, 4), z.pBits, new Size(8, 8), 32, new Point(0, 0), 2.0);
+		Assert.Equal(0x00FF00u, At(z, 1, 1));
+		Assert.Equal(0x000000u, At(z, 2, 1));
+		// Half a turn about (2, 2): source (3, 3) lands on (1, 1); magenta source pixels are transparent.
+		var r = Bank(4, 4, 0x000000);
+		Marshal.WriteInt32(r.pBits, 3 * 16 + 3 * 4, 0x00FF00);
+		Marshal.WriteInt32(r.pBits, 1 * 16 + 1 * 4, unchecked((int)0xFFFF00FF));
+		var t = Bank(4, 4, 0xFFFFFF);
+		ImageUtility.RotateFromToIntAccHelper16BitZoomTransparency(r.pBits, 4, 4, 2, 2, 0, 3, 0, 3, 16, t.pBits, 4, 4, 2, 2, 16, Math.PI, 1.0, 0xFFFF00FFu);
+		Assert.Equal(0x00FF00u, At(t, 1, 1));
+		Assert.Equal(0x000000u, At(t, 2, 2));
+		Assert.Equal(0xFFFFFFu, At(t, 3, 3));
+		Assert.Equal(0xFFFFFFu, At(t, 0, 0));   // maps outside the source
+	}
+
+	[Fact]
+	public void DarkenInvertAndBrighten()
+	{
+		Bitmap b = Solid(2, 1, Color.FromArgb(200, 100, 50));
+		ImageUtility.DarkenBitmap50(b);
+		Assert.Equal(Color.FromArgb(100, 50, 25).ToArgb() & 0xFFFFFF, Rgb(b, 0, 0));
+		BitmapData d = b.LockBits(new Rectangle(0, 0, 2, 1), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		ImageUtility.InvertColors2(d, false);
+		b.UnlockBits(d);
+		Assert.Equal(Color.FromArgb(155, 205, 230).ToArgb() & 0xFFFFFF, Rgb(b, 1, 0));
+		Color c = ImageUtility.BrightenColor(Color.FromArgb(100, 200, 20), 1.5f, 0);
+		Assert.Equal(Color.FromArgb(150, 255, 30), c);
+	}
+
+	[Fact]
+	public void JpegTileDecodesIntoRendererFormat()
+	{
+		byte[] jpeg;
+		using (Bitmap tile = new Bitmap(16, 8, PixelFormat.Format24bppRgb))
+		using (MemoryStream ms = new MemoryStream())
+		{
+			using (Graphics g = Graphics.FromImage(tile)) { g.Clear(Color.Red); g.FillRectangle(Brushes.Blue, 8, 0, 8, 8); }
+			tile.Save(ms, ImageFormat.Jpeg);
+			jpeg = ms.ToArray();
+		}
+		IntPtr buffer = Marshal.AllocHGlobal(16 * 8 * 4);
+		int w = 0, h = 0, pitch = 0;
+		Assert.Equal(0, ImageUtility.JpegDecode(jpeg, buffer, ref w, ref h, ref pitch));
+		var bank = new Bitmaps.Bitbank { pBits = buffer, Width = w, Height = h, Pitch = pitch, BitsPerPixel = 32 };
+		Assert.Equal(new[] { 16, 8, 64 }, new[] { w, h, pitch });
+		Assert.True((At(bank, 2, 4) >> 16) > 200 && (At(bank, 2, 4) & 0xFF) < 60);
+		Assert.True((At(bank, 13, 4) & 0xFF) > 200 && (At(bank, 13, 4) >> 16) < 60);
+		Assert.NotEqual(0, ImageUtility.JpegDecode(new byte[] { 1, 2, 3, 4 }, buffer, ref w, ref h, ref pitch));
+	}
+
+	[Fact]
+	public unsafe void GeoPlateRendersRotatedWithOpacityMask()
+	{
+		var plate = Bank(4, 2, 0xFFFFFF);        // white paper ...
+		Marshal.WriteInt32(plate.pBits, 0, 0);   // ... with one black ink pixel at (0, 0)
+		byte* mask = (byte*)Marshal.AllocHGlobal(8);
+		ImageUtility.CreateGeoPlateOpacityMask((uint*)plate.pBits, mask, 4, 2);
+		Assert.Equal(255, mask[0]);
+		Assert.Equal(0, mask[1]);
+		var map = Bank(6, 6, 0x0000FF);
+		// A quarter turn clockwise about the plate's (2, 1), placed at the map's (3, 3).
+		ImageUtility.RenderGeoPlate(plate, 2, 1, new Rectangle(0, 0, 4, 2), map, 3, 3, Math.PI / 2, 1.0, 100, 0, 5, 0, 5, null);
+		Assert.Equal(0x000000u, At(map, 4, 1));  // plate (0, 0) rotated about (2, 1)
+		Assert.Equal(0xFFFFFFu, At(map, 3, 3));
+		Assert.Equal(0x0000FFu, At(map, 0, 3));  // outside the plate
+		var map2 = Bank(6, 6, 0x0000FF);
+		ImageUtility.RenderGeoPlate(plate, 2, 1, new Rectangle(0, 0, 4, 2), map2, 3, 3, Math.PI / 2, 1.0, 0, 0, 5, 0, 5, mask);
+		Assert.Equal(0x000000u, At(map2, 4, 1)); // ink stays opaque at opacity 0
+		Assert.Equal(0x0000FFu, At(map2, 3, 3)); // paper lets the map through
+	}
+}
