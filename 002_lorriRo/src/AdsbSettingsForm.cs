@@ -456,7 +456,7 @@ internal partial class AdsbSettingsForm : FormBase
 
         // This call runs after the try block, so it still happens when the refresh throws and the
         // error is only logged.
-        mox.jip(StringTable.Lookup(165202));
+        mox.RequestRender(StringTable.Lookup(165202));
     }
 
     /// <summary>

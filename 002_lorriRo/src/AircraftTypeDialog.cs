@@ -198,10 +198,10 @@ internal class AircraftTypeDialog : FormBase
         Close();
     }
 
-    protected override bool OnLoad()
+    protected override void OnLoad()
     {
         AppState.MainForm.CenterAndMaximizeChildForm(this);
-        return base.OnLoad();
+        base.OnLoad();
     }
 
     protected override void OnBoundsChanged

@@ -119,7 +119,7 @@ internal class AirmetPanel : FormBase
 
         // Set the display accordingly
         UpdateButton(a as PushButton);
-        mox.jip("Element Clicked");
+        mox.RequestRender("Element Clicked");
         lorriRo.AviationMap.Instance.SetMapChanged("Element Clicked");
     }
 
@@ -193,7 +193,7 @@ internal class AirmetPanel : FormBase
         if (Instance != null && Instance.Visible)
         {
             Instance.RefreshButtons();
-            Instance.mox.jip("update on use numbers");
+            Instance.mox.RequestRender("update on use numbers");
         }
     }
 

@@ -150,7 +150,7 @@ private void ResetAndSearch()
 {
 // The list returns to the top before it is rebuilt, so the scroll offset never points past the new
 // content.
-ContentPanel.ScrollOffset = 0;
+ContentPanel.ViewportOffset = 0;
 RunSearch();
 }
 

@@ -199,6 +199,10 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		}
 	}
 
+	lorriRo.Coordinate IAirportView.SearchLocation { get { return SearchCenter; } }
+
+	bool IAirportView.IncludeAirways { get { return SearchEnabled; } }
+
 	public lorriRo.Coordinate SearchCenter
 	{
 		get
@@ -248,7 +252,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 			this.middlePanel,
 			this.bottomPanel
 		});
-		AirportDisplay.__nddbbb6e3dcf507ff32652006();
+		this.__nddbbb6e3dcf507ff32652006();
 		// The map scale at open is kept in a static, so ScaleRestore-style handlers can return to
 		// it after the map is zoomed.
 		AirportDisplay.savedScale = lorriRo.AviationMap.Instance.Scale;

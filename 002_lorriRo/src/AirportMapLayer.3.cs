@@ -10,7 +10,7 @@ internal partial class AirportMapLayer : FormBase
     {
         // Every pixel conversion below divides by ScaleDistance.Feet, so the scale must be taken
         // at the tap position before any of them runs.
-        this.ScaleDistance = AppState.Map.ApproxDistancePerPixelX(this.Position);
+        ScaleDistance = AppState.Map.ApproxDistancePerPixelX(this.Position);
         int screenX;
         int screenY;
         MapProjection projection = AppState.Map.Projection;
@@ -78,7 +78,7 @@ internal partial class AirportMapLayer : FormBase
             // The search radius is the standard pixel radius in feet plus 300 ft of slack. For
             // example, at 10 ft per pixel with a 20-pixel standard radius it is 200 + 300 = 500
             // ft.
-            Distance searchDistance = Distance.FromFeet(this.ScaleDistance.Feet * PixelCount.Standard.Value);
+            Distance searchDistance = Distance.FromFeet(ScaleDistance.Feet * PixelCount.Standard.Value);
             searchDistance.Feet += 300;
             this.RoutePoint = AppState.ActiveFlightPlan.Route.FindClosestWaypoint(this.Position, searchDistance);
             if (this.RoutePoint != null)
@@ -89,7 +89,7 @@ internal partial class AirportMapLayer : FormBase
                 // count results. For example, a waypoint 800 ft away at 10 ft per pixel reports
                 // (800 - 600) / 10 = 20 pixels.
                 waypointDistance.Feet -= 600;
-                PixelCount waypointPixels = (waypointDistance.Feet <= 0) ? PixelCount.Zero : new PixelCount(waypointDistance.Feet / this.ScaleDistance.Feet);
+                PixelCount waypointPixels = (waypointDistance.Feet <= 0) ? PixelCount.Zero : new PixelCount(waypointDistance.Feet / ScaleDistance.Feet);
                 this.Callback.NearestWaypoint.Set(this.RoutePoint, waypointPixels);
                 // Snapping to the waypoint is skipped when a custom location already claimed the
                 // tap, so that position is kept.
@@ -107,13 +107,13 @@ internal partial class AirportMapLayer : FormBase
         else
         {
             // The pixel radius is turned into a distance with the scale taken at the tap.
-            lorriRo.Data.CustomLocation closestLocation = lorriRo.Data.CustomLocation.Controller.Instance.FindClosestInRangeSelected(this.Position, this.ScaleDistance * PixelCount.Standard.Value);
+            lorriRo.Data.CustomLocation closestLocation = lorriRo.Data.CustomLocation.Controller.Instance.FindClosestInRangeSelected(this.Position, ScaleDistance * PixelCount.Standard.Value);
             if (closestLocation != null)
             {
                 Distance closestDistance = closestLocation.Location.FindDistance(this.Position);
                 // Unlike the waypoint and airport cases, no slack is subtracted here, so this
                 // count is the raw distance divided by the scale.
-                PixelCount closestPixels = new PixelCount(closestDistance.Feet / this.ScaleDistance.Feet);
+                PixelCount closestPixels = new PixelCount(closestDistance.Feet / ScaleDistance.Feet);
                 this.Callback.NearestCustomLocation.Set(closestLocation, closestPixels);
             }
         }
@@ -141,7 +141,7 @@ internal partial class AirportMapLayer : FormBase
         }
         else
         {
-            this.Traffics = this.FindTrafficAtPoint(clickPoint, out this.Callback.NearestTraffic.Item, out this.Callback.NearestTraffic.PixelDistance);
+            this.Traffics = FindTrafficAtPoint(clickPoint, out this.Callback.NearestTraffic.Item, out this.Callback.NearestTraffic.PixelDistance);
         }
 
         this.Navaid = this.FindNearestNavaid(this.Position, out this.Callback.NearestNavaid.Item, out this.Callback.NearestNavaid.PixelDistance);
@@ -156,7 +156,7 @@ internal partial class AirportMapLayer : FormBase
             }
             else
             {
-                this.Fix = this.FindNearestFix(this.Position, out this.Callback.NearestFix.Item, out this.Callback.NearestFix.PixelDistance);
+                this.Fix = FindNearestFix(this.Position, out this.Callback.NearestFix.Item, out this.Callback.NearestFix.PixelDistance);
                 if (AppState.AppSettings.ShowFixesOnMap
                     && (this.Fix != null)
                     && (this.Callback.NearestFix.PixelDistance.Value <= PixelCount.Standard.Value)
@@ -168,7 +168,7 @@ internal partial class AirportMapLayer : FormBase
             }
         }
 
-        bool weatherRelevant = lorriRo.MapLayers.WeatherLayer.IsShownOnMap || this.IsSuppressed || lorriRo.Weather.IsManualForecastTime;
+        bool weatherRelevant = lorriRo.MapLayers.WeatherLayer.IsShownOnMap || IsSuppressed || lorriRo.Weather.IsManualForecastTime;
         bool chartAirportOnMap = false;
         lorriRo.Airport.Header nearestAirport = lorriRo.Airport.Header.Null;
         Distance nearestAirportDistance = Distance.MaxValue;
@@ -301,7 +301,7 @@ internal partial class AirportMapLayer : FormBase
                 // 1500 ft of slack makes airports easier to hit than waypoints (600 ft). A result
                 // at or under zero counts as zero pixels.
                 nearestAirportDistance.Feet -= 1500;
-                PixelCount airportPixels = (nearestAirportDistance.Feet <= 0) ? PixelCount.Zero : new PixelCount(nearestAirportDistance.Feet / this.ScaleDistance.Feet);
+                PixelCount airportPixels = (nearestAirportDistance.Feet <= 0) ? PixelCount.Zero : new PixelCount(nearestAirportDistance.Feet / ScaleDistance.Feet);
                 this.Callback.NearestAirport.Set(nearestAirport, airportPixels);
             }
             // Headers[0] is safe to read here because the count was checked above.
@@ -490,7 +490,7 @@ internal partial class AirportMapLayer : FormBase
         {
             // The weather tab is only remembered when the weather layer is shown or IsSuppressed
             // is set.
-            if (!lorriRo.MapLayers.WeatherLayer.IsShownOnMap && !this.IsSuppressed)
+            if (!lorriRo.MapLayers.WeatherLayer.IsShownOnMap && !IsSuppressed)
             {
                 return null;
             }

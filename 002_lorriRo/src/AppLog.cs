@@ -211,7 +211,7 @@ internal static class AppLog
     {
         // The buffer is emptied before the upload, so its content is lost when sending fails.
         string content = FlushLogBuffer().Replace("\tPath:", StringTable.Lookup(258025));
-        if (!AccountApi.SendLog(phone, content))
+        if (AccountApi.SendLog(phone, content) != ServiceResult.Accepted)
         {
             // A failed send returns true. A successful send logs the content as a warning and
             // returns false.

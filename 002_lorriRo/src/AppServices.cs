@@ -248,4 +248,278 @@ internal partial class AppSettingsFacade
 		get { return Platform.Backlight.CurrentBrightness; }
 		set { Platform.Backlight.CurrentBrightness = value; }
 	}
+
+	// ---- Screens opened through the facade (each is the first-commit form named) ----
+
+	/// <summary>
+	/// The weather briefing of the ADS-B receiver's data around a place (WeatherBriefingForm).
+	/// </summary>
+	public void ShowWeatherBriefing(IForm owner, lorriRo.Adsb.AdsbDevice device, Coordinate location)
+	{
+		WeatherBriefingForm.ShowWeatherDialog(owner ?? Owner, device, location);
+	}
+
+	/// <summary>
+	/// The user waypoint list of a group (CustomLocationsForm), with a location selected and
+	/// scrolled to when given. fcj is the callers' other name for it.
+	/// </summary>
+	public void ShowCustomLocationsDialog(IForm owner, lorriRo.Data.CustomLocation selected, string groupName)
+	{
+		CustomLocationsForm form = new CustomLocationsForm(owner ?? Owner, groupName);
+		form.PendingLocation = selected;
+		form.Show();
+	}
+
+	public void fcj(IForm owner, lorriRo.Data.CustomLocation selected, string groupName)
+	{
+		ShowCustomLocationsDialog(owner, selected, groupName);
+	}
+
+	/// <summary>
+	/// Text prompts under the callers' other names (plan name, group name, a numeric value).
+	/// </summary>
+	public string fcd(IForm owner, string title, string buttonText, string text)
+	{
+		return PromptForText(owner, title, buttonText, text);
+	}
+
+	public string GetNameOrInput(IForm owner, string title, string buttonText, string text)
+	{
+		return PromptForText(owner, title, buttonText, text);
+	}
+
+	public string PromptForValue(IForm owner, string title, string buttonText, string text)
+	{
+		return PromptForText(owner, title, buttonText, text);
+	}
+
+	/// <summary>
+	/// Settings of one NMEA output port (NmeaOutputDialog).
+	/// </summary>
+	public FormBase CreateNmeaPortSettingsForm(IForm owner, lorriRo.SerialDevices.NmeaOutputPortSettings settings)
+	{
+		return new NmeaOutputDialog(owner ?? Owner, settings);
+	}
+
+	/// <summary>
+	/// The emergency artificial horizon window the gauge opens (EmergencyHorizonForm).
+	/// </summary>
+	public lorriRo.Forms.IEmergencyArtificialHorizonForm CreateArtificialHorizonForm()
+	{
+		return new EmergencyHorizonForm();
+	}
+
+	/// <summary>
+	/// The obstructions around a place (ObstructionDialog).
+	/// </summary>
+	public void ShowObstructionDetails(IForm owner, Coordinate location)
+	{
+		ObstructionDialog.ShowForCoordinate(owner ?? Owner, location);
+	}
+
+	/// <summary>
+	/// Status of the connected ADS-B receiver (AdsbStatusForm).
+	/// </summary>
+	public void ShowConnectedDevicesDialog(IForm owner)
+	{
+		new AdsbStatusForm(owner ?? Owner).Show();
+	}
+
+	/// <summary>
+	/// The transponder (squawk, ident, mode) panel of an ADS-B transceiver (AdsbTransponderForm).
+	/// </summary>
+	public void ShowTransceiverControlPanel(IForm owner)
+	{
+		new AdsbTransponderForm(owner ?? Owner).Show();
+	}
+
+	/// <summary>
+	/// The ADS-B receiver setup (AdsbSetupForm).
+	/// </summary>
+	public void ShowSetupDialog(IForm owner)
+	{
+		new AdsbSetupForm(owner ?? Owner).ShowDialog();
+	}
+
+	/// <summary>
+	/// The instrument settings, opened on one instrument when given (InstrumentEditorForm).
+	/// OpenInstrumentSettings and fcn are the callers' other names for it.
+	/// </summary>
+	public void ShowInstrumentSettingsDialog(lorriRo.MapControls.InstrumentType? instrument)
+	{
+		new InstrumentEditorForm(instrument).ShowDialog();
+	}
+
+	public void OpenInstrumentSettings(lorriRo.MapControls.InstrumentType? instrument)
+	{
+		ShowInstrumentSettingsDialog(instrument);
+	}
+
+	public void fcn(lorriRo.MapControls.InstrumentType? instrument)
+	{
+		ShowInstrumentSettingsDialog(instrument);
+	}
+
+	/// <summary>
+	/// The GPS position and status window (GpsStatusForm's single instance).
+	/// </summary>
+	public GpsStatusForm GetPositionForm(IForm owner)
+	{
+		return GpsStatusForm.GetInstance(owner ?? Owner);
+	}
+
+	// ---- State and window housekeeping ----
+
+	/// <summary>
+	/// The app is shutting down (the main-screen controller's flag, set by the platform).
+	/// </summary>
+	public bool IsExiting
+	{
+		get { return AppState.MapEventRouter != null && AppState.MapEventRouter.IsShuttingDown; }
+	}
+
+	/// <summary>
+	/// A modal dialog is showing (FormBase's current modal form).
+	/// </summary>
+	public bool IsDialogOpen
+	{
+		get { return FormBase.aaft != null; }
+	}
+
+	/// <summary>
+	/// A popup menu is showing or being shown.
+	/// </summary>
+	public bool IsMenuOpen
+	{
+		get { return lorriRo.Application.PopupMenu.IsShowing; }
+	}
+
+	public void ClosePopups()
+	{
+		lorriRo.Application.PopupMenu.CloseActiveInstance();
+	}
+
+	/// <summary>
+	/// Closes every open panel and dialog except the main window.
+	/// </summary>
+	public void CloseAllPanels()
+	{
+		FormBase.CloseAllForms();
+	}
+
+	/// <summary>
+	/// Closes the map's info panel (AirportMapLayer) once it has opened another view.
+	/// </summary>
+	public void Close()
+	{
+		AirportMapLayer.RequestClose();
+	}
+
+	/// <summary>
+	/// Redraws the map; Refresh, Redraw and RefreshMap are the callers' names.
+	/// </summary>
+	public void Refresh()
+	{
+		ezm();
+	}
+
+	public void Redraw()
+	{
+		ezm();
+	}
+
+	public void RefreshMap()
+	{
+		ezm();
+	}
+
+	/// <summary>
+	/// Opens the map's info panel on a place and what lies there (AirportMapLayer.ShowPanel);
+	/// highlightOnRoute marks the route line it was picked from. ezw, GoTo and ShowLocation are
+	/// the callers' names for it.
+	/// </summary>
+	public void ezw(Coordinate location, object item, bool highlightOnRoute)
+	{
+		AirportMapLayer.ShowPanel(location, item, highlightOnRoute, true);
+	}
+
+	public void GoTo(Coordinate location, object item, bool highlightOnRoute)
+	{
+		ezw(location, item, highlightOnRoute);
+	}
+
+	public void ShowLocation(Coordinate location, object item, bool highlightOnRoute)
+	{
+		ezw(location, item, highlightOnRoute);
+	}
+
+	/// <summary>
+	/// The map's info panel (AirportMapLayer) is open: taps then go to the panel's session
+	/// instead of opening the context menu.
+	/// </summary>
+	public bool IsRunning
+	{
+		get { return AirportMapLayer.ActiveInstance != null && AirportMapLayer.ActiveInstance.Visible; }
+	}
+
+	/// <summary>
+	/// Ends the info panel's session (closes the panel).
+	/// </summary>
+	public void EndSession()
+	{
+		AirportMapLayer.RequestClose();
+	}
+
+	/// <summary>
+	/// Starts the GPS emulator (demo flight) at the last known position, unless it runs already.
+	/// StartSimulation is the simulation control's name for it.
+	/// </summary>
+	public void EnterDemoMode()
+	{
+		if (!GPS.Instance.IsDemoModeEnabled)
+			GPS.Instance.BeginDemoMode(AppState.StateStore.CurrentLocation);
+	}
+
+	public void StartSimulation()
+	{
+		EnterDemoMode();
+	}
+
+	/// <summary>
+	/// The alert list window (AlertForm) is showing.
+	/// </summary>
+	public bool IsAlertListOpen
+	{
+		get { return AlertForm.Instance != null && AlertForm.Instance.Visible; }
+	}
+
+	/// <summary>
+	/// The alert list window, when one exists (alerts repaint it when they change).
+	/// </summary>
+	public AlertForm AlertView
+	{
+		get { return AlertForm.Instance; }
+	}
+
+	/// <summary>
+	/// The airport view's wait for a fresh map render: set to the next render count when it
+	/// moves the map; its layer draws again once the map has rendered that far, then resets it
+	/// to 0. ezg is the drawing side's name for it.
+	/// </summary>
+	public int RedrawRenderCount { get; set; }
+
+	public int ezg
+	{
+		get { return RedrawRenderCount; }
+		set { RedrawRenderCount = value; }
+	}
+
+	/// <summary>
+	/// Opens the data and chart download catalog (ComponentCatalog): when data is missing or
+	/// an update is due, and again after a download setting changed.
+	/// </summary>
+	public void fbf()
+	{
+		ComponentCatalog.Create(Owner).Show();
+	}
 }

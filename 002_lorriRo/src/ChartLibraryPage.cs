@@ -144,7 +144,7 @@ internal class ChartLibraryPage : FormBase {
 			y += control.Height;
 		}
 		// Rows are stacked from the top, and the panel scrolls back to the top for each new list.
-		ContentPanel.ScrollOffset = 0;
+		ContentPanel.ViewportOffset = 0;
 	}
 
 	public static string ReadFirstLine(string path) {

@@ -12,7 +12,7 @@ internal partial class ComponentCatalog : FormBase {
 			int left = 2;
 			int top = 2;
 			BitmapFont optionFont = wide ? FontScaling.Font14Bold : FontScaling.Font16Bold;
-			ParentControl = ((Container2)Options).__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 430), BackgroundBrush));
+			ParentControl = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 430), BackgroundBrush));
 			ParentControl.ieh = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
 			int itemWidth = wide ? 300 : 450;
@@ -38,7 +38,7 @@ internal partial class ComponentCatalog : FormBase {
 			// height has to be final before the next box is added.
 			top = ParentControl.zxo + 10;
 			left = 2;
-			OutlinedLayer group = ((Container2)Options).__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 200), BackgroundBrush));
+			OutlinedLayer group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 200), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			y = 45;
@@ -65,14 +65,14 @@ internal partial class ComponentCatalog : FormBase {
 			group.Height = y + 70;
 			top = group.zxo + 15;
 			left = 2;
-			group = ((Container2)Options).__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 60), BackgroundBrush));
+			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 60), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			y = 5;
 			ToggleImageButton alwaysToggle = group.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(StringTable.Lookup(183583), FontScaling.Font16Regular, new System.Drawing.Rectangle(2, y, 440, 50), StringTable.Lookup(3404)));
 			alwaysToggle.IsChecked = ComponentCatalog.Current.IsDirty;
 			alwaysToggle.StateChanged += new System.Action<ToggleImageButton>(ApplyDownloadChoice);
 			top = group.zxo + 15;
-			group = ((Container2)Options).__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 185), BackgroundBrush));
+			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 185), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 5, 330, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			Layout = group.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 45, 455, 70), 5, FontScaling.Font14Bold));
@@ -82,9 +82,9 @@ internal partial class ComponentCatalog : FormBase {
 			ShowDiskInfo();
 			group.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183728), 10, Layout.zxo + 15, 455, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
 			top = group.zxo + 10;
-			Header = ((Container2)Options).__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(10, top, 240, 50)));
+			Header = ((Container2)Options).AddControl(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(10, top, 240, 50)));
 			Header.zyd += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
-			PushButton closeButton = ((Container2)Options).__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183721), new System.Drawing.Rectangle(270, top, 200, 50)));
+			PushButton closeButton = ((Container2)Options).AddControl(new PushButton(StringTable.Lookup(183721), new System.Drawing.Rectangle(270, top, 200, 50)));
 			closeButton.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnCloseRequested);
 			// The panel's own height ends 15 px below the close button, the last control added.
 			Height = closeButton.zxo + 15;

@@ -187,7 +187,7 @@ internal partial class ComponentCatalog : FormBase
 		mapView = mainPanel.AddChild(new ImageLayer2(new Rectangle(0, 0, mainBounds.Width, mainBounds.Height), ColorPalette.Blue));
 		mapView.Title = StringTable.Lookup(185088);
 		OverlayBitmap = Bitmaps.LoadFromFile(Constants.ImagesDir + StringTable.Lookup(185098));
-		mapView.ImageBitmap = OverlayBitmap.Clone();
+		mapView.ImageBitmap = (Bitmap)OverlayBitmap.Clone();
 		mapView.Background = null;
 		mapView.IsActive = true;
 		mapView.BorderPen = MapStyleCatalog.BlackPen1;

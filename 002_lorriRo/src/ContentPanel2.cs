@@ -169,6 +169,16 @@ class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public List<ControlBase> Controls { get { return Elements; } }
 	public List<ControlBase> aaaj { get { return Elements; } }
 	public int ivg { get { return HeaderHeight; } }
+
+	/// <summary>Adds a line of text below the panel's content and redraws.</summary>
+	public LabelLayer ShowMessage( string text ) {
+		int width = Width - 10;
+		int height = TextMeasurer.MeasureScaled( text, width, 1f ).Height + 4;
+		LabelLayer label = AddControl( new LabelLayer( text, new System.Drawing.Rectangle( 5, Math.Max( 5, ContentBottom + 5 ), width, height ),
+			0, TextMeasurer, (ThemeBrush)null, iColors.UI.ButtonText ) );
+		RequestRedraw( "ShowMessage" );
+		return label;
+	}
 	public T Add<T>(T a) where T : ControlBase { return AddControl(a); }
 	public T __ne26e8be10bed0b13f0e906aa<T>(T a) where T : ControlBase { return AddControl(a); }
 

@@ -9,7 +9,7 @@ using lorriRo;
 /// feeds it presses (iie), moves (iim) and releases (iif), and draws it into its bitmap (ihu).
 /// Several call sites name the same member differently; those names forward to one member here.
 /// </summary>
-internal class ControlBase : IDisposable
+internal class ControlBase : IDisposable, Container2
 {
 	/// <summary>Controls drawn since the parent last reset this counter before a frame.</summary>
 	public static int iec;
@@ -67,6 +67,8 @@ internal class ControlBase : IDisposable
 	public bool ifi = true;
 	public int BorderWidth;
 	public bool Ellipsis;
+	public bool ClipText;
+	public bool AutoFit;
 	public bool TextScrollEnabled;
 	public int ScrollOffset;
 	public iColor AccentColor;
@@ -438,7 +440,11 @@ internal class ControlBase : IDisposable
 	public event Action<ControlBase, Point> Pressed { add { Click += value; } remove { Click -= value; } }
 	public bool Selectable { get { return IsSelectable; } set { IsSelectable = value; } }
 	public bool Clickable { get { return IsSelectable; } set { IsSelectable = value; } }
+
+	/// <summary>A transparent control has no background fill.</summary>
+	public bool IsTransparent { get { return Background == null; } set { if (value) { Background = null; } } }
 	public bool Enable { get { return Enabled; } set { Enabled = value; } }
+	public bool Activated { get { return Enabled; } set { Enabled = value; } }
 
 	// ------------------------------------------------------------
 	// Children
@@ -469,6 +475,8 @@ internal class ControlBase : IDisposable
 	public T Add<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T Attach<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddLabel<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddItem<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T InsertItem<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T iiu<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T iiv<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T __ne26e8be10bed0b13f0e906aa<T>(T control) where T : ControlBase { return AddControl(control); }

@@ -989,7 +989,7 @@ internal partial class CountdownTimer
 
             Instance.RefreshRowsFor(timer);
             Instance.UpdateTimeFields();
-            Instance.ContentPanel.Invalidate(StringTable.Lookup(1778));
+            Instance.ContentPanel.RequestRedraw(StringTable.Lookup(1778));
         }
 
         public static void HidePanel()
@@ -1120,7 +1120,7 @@ internal partial class CountdownTimer
         public void Refresh()
         {
             if (UpdateTimeFields())
-                ContentPanel.Invalidate(StringTable.Lookup(316));
+                ContentPanel.RequestRedraw(StringTable.Lookup(316));
         }
 
         /// <summary>
@@ -1525,7 +1525,7 @@ internal partial class CountdownTimer
             RefreshRowsFor(timer);
             UpdateTimeFields();
             TimerInstrument.ReleaseInstruments();
-            ContentPanel.Invalidate(StringTable.Lookup(3139));
+            ContentPanel.RequestRedraw(StringTable.Lookup(3139));
         }
 
         private void OnSelectClick(ControlBase sender, Point point)
@@ -1617,7 +1617,7 @@ internal partial class CountdownTimer
             if (save)
                 CountdownTimer.SaveTimers();
             if (sender != null)
-                ContentPanel.Invalidate(StringTable.Lookup(3314));
+                ContentPanel.RequestRedraw(StringTable.Lookup(3314));
         }
 
         /// <summary>
@@ -1643,7 +1643,7 @@ internal partial class CountdownTimer
             }
 
             PopulateRows();
-            ContentPanel.Invalidate(StringTable.Lookup(3264));
+            ContentPanel.RequestRedraw(StringTable.Lookup(3264));
             if (resized)
                 StatusNotifier.RequestRepaint(StringTable.Lookup(3264));
         }

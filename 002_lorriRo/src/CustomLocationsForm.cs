@@ -104,7 +104,7 @@ internal class CustomLocationsForm : FormBase
 					Point position = locationList.SelectedEntry.cell.zxh;
 					// The scroll offset is kept between 0 and the scroll limit so the selected row
 					// stays visible without scrolling past either end.
-					locationList.aaam = MathUtil.Clamp(position.Y - locationList.ItemHeight, 0, locationList.aaan.aabc);
+					locationList.aaam = MathUtil.Clamp(position.Y - locationList.ItemHeight, 0, locationList.aaan.MaxScroll);
 				}
 				return;
 			}
@@ -148,7 +148,7 @@ internal class CustomLocationsForm : FormBase
 			locationList.SelectedIndex = locationList.IndexOf(PendingLocation);
 			if (locationList.SelectedEntry != null)
 			{
-				locationList.aaan.aabf = locationList.SelectedEntry.cell.zxl;
+				locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.zxl;
 			}
 		}
 		else
@@ -308,9 +308,9 @@ internal class CustomLocationsForm : FormBase
 					locationList.PositionItems();
 					// If the top of the selected row is above the current scroll offset, the list
 					// scrolls back so the row stays in view.
-					if (locationList.aaan.aabf > locationList.SelectedEntry.cell.zxl)
+					if (locationList.aaan.PendingOffset > locationList.SelectedEntry.cell.zxl)
 					{
-						locationList.aaan.aabf = locationList.SelectedEntry.cell.zxl;
+						locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.zxl;
 					}
 					locationList.iyt(StringTable.Lookup(186324));
 				}

@@ -43,22 +43,24 @@ internal class DeviceProfile
 	public String Tag;
 
 	/// <summary>
-	/// The device's token as the account screens call it: the Tag sent with the device's fields.
+	/// The account the device is attached to (its Vendor field, sent with the device's fields and
+	/// set to the profile name when the device joins a subscription), as the sign-out screen
+	/// calls it: signing out clears it, as StatusForm does with Vendor.
 	/// </summary>
 	public String DeviceToken
 	{
-		get { return Tag; }
-		set { Tag = value; }
+		get { return Vendor; }
+		set { Vendor = value; }
 	}
 
 	/// <summary>
-	/// The account e-mail the device is activated with, the same Tag (aaa.cs sets it and sends it
-	/// with UpdateDevice; signing out clears it as DeviceToken).
+	/// The same account e-mail as the activation prompt (aaa.cs) reads and sets it before
+	/// UpdateDevice.
 	/// </summary>
 	public String wdk
 	{
-		get { return Tag; }
-		set { Tag = value; }
+		get { return Vendor; }
+		set { Vendor = value; }
 	}
 
 	/// <summary>

@@ -329,7 +329,7 @@ internal class FlightPlanPicker : FormBase
 			// The active plan itself cannot be added; the dialog stays open after the message.
 			if (SelectedPlanName == AppState.ActiveFlightPlan.Name)
 			{
-				lorriRo.iMessageBox.ShowModal(this, StringTable.Lookup(159768), StringTable.Lookup(159920));
+				lorriRo.iMessageBox.ShowModal(this, StringTable.Lookup(159768), StringTable.Lookup(159920), lorriRo.iMessageBox.Buttons.OK);
 				return;
 			}
 			AppState.RecentPlans.Insert(0, SelectedPlanName);
@@ -385,7 +385,7 @@ internal class FlightPlanPicker : FormBase
 		{
 			lorriRo.Platform.Instance.ExecuteOnNextTick(delegate
 			{
-				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(160716), StringTable.Lookup(160284));
+				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(160716), StringTable.Lookup(160284), lorriRo.iMessageBox.Buttons.OK);
 			});
 			aagl = lorriRo.iDialogResult.Cancel;
 			return false;
@@ -399,7 +399,7 @@ internal class FlightPlanPicker : FormBase
 		base.ConfirmNonEmptyList();
 		if (planList.items.Count == 0)
 		{
-			lorriRo.iMessageBox.ShowModal(Owner, StringTable.Lookup(159994), StringTable.Lookup(159962));
+			lorriRo.iMessageBox.ShowModal(Owner, StringTable.Lookup(159994), StringTable.Lookup(159962), lorriRo.iMessageBox.Buttons.OK);
 			aagl = lorriRo.iDialogResult.Cancel;
 		}
 	}

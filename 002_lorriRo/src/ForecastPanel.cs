@@ -102,17 +102,18 @@ internal partial class ForecastPanel : FormBase
 		this.FinishLayout();
 	}
 
-	protected override void OnOpen()
+	protected override bool OnOpen()
 	{
 		if (ForecastPanel._instance != null && ForecastPanel._instance != this)
 		{
 			ForecastPanel._instance.Close();
 		}
 		ForecastPanel._instance = this;
-		base.OnOpen();
+		bool opened = base.OnOpen();
 		// Set after base.OnOpen so the slider exists and the map shows the initially selected hour
 		// at once.
 		lorriRo.Weather.ForecastTimeUTC = this.SelectedForecastTime();
+		return opened;
 	}
 
 	protected override void OnClose()

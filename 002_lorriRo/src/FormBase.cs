@@ -78,14 +78,21 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	Rectangle bounds;
 	bool visible;
 	bool topMost;
-	FormWindow window;
+	// WPF-typed objects are held as object so this class loads where WPF is absent (Mono);
+	// only the methods that touch them name their types.
+	object window;
+	object contentPanel;
 	IForm previousModal;
 	bool loaded;
 	bool shownOnce;
 
 	public IForm Owner { get; set; }
 	public string Title;
-	public ContentPanel2 ContentPanel;
+	public ContentPanel2 ContentPanel
+	{
+		get { return (ContentPanel2)contentPanel; }
+		set { contentPanel = value; }
+	}
 	public iDialogResult DialogResult = iDialogResult.None;
 	public bool IsClosed;
 	public bool IsDisposed { get; private set; }
@@ -93,12 +100,14 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public bool IsModal;
 	public bool EnableTransparency;
 	public bool ShowLogoPane = true;
+	public bool CapturesInput;
+	public bool ShowsCloseButton = true;
 	public int HeaderHeight = DefaultHeaderHeight;
 	public FormHeader HeaderLabel;
 	public readonly List<ControlBase> Controls = new List<ControlBase>();
 	public readonly FormActivityLog ActivityLog;
 
-	public event Action<FormBase> Closed;
+	public event EventHandler Closed;
 	public event Action<FormBase> Shown;
 
 	protected FormBase()
@@ -178,6 +187,16 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 	}
 
+	/// <summary>Hides the given forms; null entries are skipped.</summary>
+	public static void HideForms(params FormBase[] forms)
+	{
+		foreach (FormBase form in forms) {
+			if (form != null) {
+				form.Visible = false;
+			}
+		}
+	}
+
 	/// <summary>Hides every open form except the main window.</summary>
 	public static void HideForms()
 	{
@@ -233,6 +252,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public iDialogResult m_DialogResult { get { return DialogResult; } set { DialogResult = value; } }
 	public iDialogResult dialogResult { get { return DialogResult; } set { DialogResult = value; } }
 	public iDialogResult Result { get { return DialogResult; } set { DialogResult = value; } }
+	public iDialogResult DialogResultValue { get { return DialogResult; } set { DialogResult = value; } }
+
+	/// <summary>The form's position on the screen.</summary>
+	public Point ScreenOrigin { get { return Location; } }
+	public Point ScreenOffset { get { return Location; } }
 
 	/// <summary>While set, presses reach this form even when another modal dialog is showing.</summary>
 	public bool aafx;
@@ -258,7 +282,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public NumericKeypad ScreenInfo { get { return Keypad; } set { Keypad = value; } }
 	public NumericKeypad mor { get { return Keypad; } set { Keypad = value; } }
 
-	ItemCanvas canvas;
+	object canvas;
 
 	/// <summary>The form's item canvas (a WPF panel), made when first asked for.</summary>
 	public ItemCanvas ContentCanvas
@@ -267,13 +291,13 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			if (canvas == null) {
 				canvas = new ItemCanvas(this);
 			}
-			return canvas;
+			return (ItemCanvas)canvas;
 		}
 		set { canvas = value; }
 	}
 
 	public ItemCanvas mox { get { return ContentCanvas; } set { ContentCanvas = value; } }
-	internal ItemCanvas CanvasIfMade { get { return canvas; } }
+	internal ItemCanvas CanvasIfMade { get { return (ItemCanvas)canvas; } }
 
 	/// <summary>While set, the form's panels skip drawing.</summary>
 	public bool mow;
@@ -344,6 +368,17 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void SetFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public FormHeader HeaderMetrics { get { return LayoutMetrics; } }
 	public FormHeader mop { get { return LayoutMetrics; } }
+	public FormHeader TitleLabel { get { return LayoutMetrics; } }
+
+	/// <summary>The title, shown in the title bar.</summary>
+	public string TitleText
+	{
+		get { return Title; }
+		set {
+			Title = value;
+			LayoutMetrics.Text = value;
+		}
+	}
 
 	/// <summary>Shows the title bar, making it first if the frame has none.</summary>
 	public void mrp() { LayoutMetrics.Visible = true; }
@@ -382,8 +417,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 		Controls.Clear();
 		HeaderLabel = null;
-		if (ContentPanel != null) {
-			ContentPanel.ClearControls();
+		if (contentPanel != null) {
+			ClearContentPanel();
 		}
 	}
 
@@ -425,6 +460,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public T __ne26e8be10bed0b13f0e906aa<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T addControl<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddChild2<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T ControlCreate<T>(T control) where T : ControlBase { return AddControl(control); }
 
 	public void RemoveControl(ControlBase control)
 	{
@@ -518,6 +554,18 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	ControlBase pressedControl;
+	readonly List<ControlBase> dragHandles = new List<ControlBase>();
+	Point dragStart;
+	bool dragMoved;
+
+	/// <summary>Registers a control by which the user can drag the form (its title, its icon).</summary>
+	public void mtg(ControlBase control)
+	{
+		if (control != null && !dragHandles.Contains(control)) {
+			dragHandles.Add(control);
+			control.IsSelectable = true;
+		}
+	}
 
 	/// <summary>Press at (x, y) in form coordinates; another modal dialog blocks it.</summary>
 	public void PressAt(int x, int y)
@@ -526,6 +574,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			return;
 		}
 		pressedControl = HitTest(x, y);
+		dragStart = new Point(x, y);
+		dragMoved = false;
 		if (pressedControl != null) {
 			pressedControl.iie(x, y);
 		}
@@ -535,7 +585,16 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public void MoveTo(int x, int y)
 	{
-		if (pressedControl != null) {
+		// Dragging a handle moves the form so the handle stays under the pointer; the release
+		// is then no click.
+		if (pressedControl != null && dragHandles.Contains(pressedControl)) {
+			if (x != dragStart.X || y != dragStart.Y) {
+				IsDragging = true;
+				dragMoved = true;
+				pressedControl.iin();
+				Location = new Point(Left + x - dragStart.X, Top + y - dragStart.Y);
+			}
+		} else if (pressedControl != null) {
 			pressedControl.iim(x, y);
 		}
 		OnMouseMove(pressedControl, x, y);
@@ -545,6 +604,10 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	{
 		ControlBase control = pressedControl;
 		pressedControl = null;
+		if (dragMoved) {
+			IsDragging = false;
+			dragMoved = false;
+		}
 		if (control != null) {
 			control.iif(x, y);
 		}
@@ -568,7 +631,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	internal virtual void OnMouseDown(lorriRo.Forms.iMouseEventArgs e) { }
 	public virtual void __n80a294835fa1d2634c1ff310(lorriRo.Forms.iMouseEventArgs e) { OnMouseUp(null, e.X, e.Y); }
 	public virtual void __n2fa326703d749e088a65a5fb(lorriRo.Forms.iMouseEventArgs e) { OnMouseMove(null, e.X, e.Y); }
-	public virtual void __na89f8b7ed4a44a2fc474b443(System.Windows.Input.KeyEventArgs e) { }
+	public virtual void __na89f8b7ed4a44a2fc474b443(EventArgs e) { }
 
 	protected virtual void OnMouseDown(ControlBase control, int x, int y) { }
 	protected virtual void OnMouseDown(int x, int y) { }
@@ -620,7 +683,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		set {
 			topMost = value;
 			if (window != null) {
-				window.Topmost = value;
+				SetWindowTopmost(value);
 			}
 		}
 	}
@@ -634,6 +697,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		if (!loaded) {
 			loaded = true;
 			OnLoad();
+			Initialize();
 			OnFormLoad();
 			OnOpen();
 			TryAccept();
@@ -768,7 +832,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		DoDispose();
 		ClearInstanceOnDestroy();
 		if (Closed != null) {
-			Closed(this);
+			Closed(this, EventArgs.Empty);
 		}
 	}
 
@@ -790,8 +854,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		foreach (ControlBase c in Controls) {
 			c.Dispose();
 		}
-		if (ContentPanel != null) {
-			ContentPanel.Dispose();
+		if (contentPanel != null) {
+			DisposeContentPanel();
 		}
 	}
 
@@ -803,6 +867,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	public void RequestRefresh() { Refresh(); }
+	public void msq() { Refresh(); }
 	public void RefreshLayout() { FinishLayout(); }
 
 	int updateDepth;
@@ -848,7 +913,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	protected virtual bool OnFormLoad() { return true; }
 	protected virtual bool OnOpen() { return true; }
 	protected virtual void BuildContent() { }
-	protected virtual void OnBeforeShow() { }
+	protected virtual bool OnBeforeShow() { return true; }
 	protected virtual void OnShown() { }
 	protected virtual void OnActivated() { }
 	protected virtual void OnDeactivate() { }
@@ -886,6 +951,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	protected virtual void processWhenMadeDockable() { }
 	protected virtual void DoDispose() { }
 	protected virtual void OnInitialize() { }
+	protected virtual bool Initialize() { return true; }
 	protected virtual bool ValidateInitialState() { return true; }
 	protected virtual bool OnAccepting() { return true; }
 	protected virtual bool OnAcceptingSelection() { return true; }
@@ -1002,7 +1068,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 				window = new FormWindow(this);
 				ApplyWindowBounds();
 			}
-			return window;
+			return (FormWindow)window;
 		}
 	}
 
@@ -1014,8 +1080,28 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	void ApplyWindowBounds()
 	{
 		if (window != null) {
-			window.SetLogicalBounds(bounds);
+			SetWindowBounds();
 		}
+	}
+
+	void SetWindowTopmost(bool value)
+	{
+		Window.Topmost = value;
+	}
+
+	void SetWindowBounds()
+	{
+		Window.SetLogicalBounds(bounds);
+	}
+
+	void ClearContentPanel()
+	{
+		ContentPanel.ClearControls();
+	}
+
+	void DisposeContentPanel()
+	{
+		ContentPanel.Dispose();
 	}
 
 	void ShowWindow()
@@ -1032,30 +1118,30 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	void SetWindowVisible(bool value)
 	{
 		if (value) {
-			window.Show();
+			Window.Show();
 		} else {
-			window.Hide();
+			Window.Hide();
 		}
 	}
 
 	void CloseWindow()
 	{
-		window.CloseFromForm();
+		Window.CloseFromForm();
 	}
 
 	void ActivateWindow()
 	{
-		window.Activate();
+		Window.Activate();
 	}
 
 	void InvalidateWindow()
 	{
-		window.InvalidateVisual();
+		Window.InvalidateVisual();
 	}
 
 	object InvokeOnWindow(Delegate method)
 	{
-		return window.Dispatcher.Invoke(method, new object[0]);
+		return Window.Dispatcher.Invoke(method, new object[0]);
 	}
 }
 
@@ -1074,5 +1160,6 @@ internal class FormHeader : LabelLayer
 	public int TitleBarHeight { get { return Height; } }
 	public int TitleHeight { get { return Height; } }
 	public int HeaderBottom { get { return Bottom; } }
+	public int InstrumentTapeHeight { get { return Height; } }
 	public int TopMargin { get { return Bottom + 2; } }
 }

@@ -71,4 +71,29 @@ internal static class Globals
 		Log.Info("QueueCommand: {0}", name);
 		Platform.Instance.ExecuteOnNextTick(name, command);
 	}
+
+	/// <summary>
+	/// Shows the release notes (WhatsNewHandler builds the text of the newest versions).
+	/// </summary>
+	public static readonly ChangelogPresenter ChangelogHandler = new ChangelogPresenter();
+
+	internal class ChangelogPresenter
+	{
+		/// <summary>
+		/// Unseen changes need the user's Accept, which records the version as accepted
+		/// (UpdateNoticeForm); otherwise the notes are only shown.
+		/// </summary>
+		public void ShowRecentChanges(bool unseenChanges, string version, string text)
+		{
+			new UpdateNoticeForm(unseenChanges, version, text).ShowDialog();
+		}
+	}
+
+	/// <summary>
+	/// The alternative UI start (UIInitializer.Init): the same as MainProgram.RunProgram.
+	/// </summary>
+	public static void InitializeUserInterface()
+	{
+		lorriRo.Forms.MainProgram.RunProgram();
+	}
 }

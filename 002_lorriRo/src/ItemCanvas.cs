@@ -153,6 +153,11 @@ internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable
     /// Adding an item that is already present does nothing; it is not added twice and its zwy is
     /// not set again. New items go on top and are hit-tested first.
     /// </summary>
+    public void jip(string a)
+    {
+        RequestRender(a);
+    }
+
     public T AddControl<T>(T a) where T : ControlBase
     {
         return AddChild2(a);

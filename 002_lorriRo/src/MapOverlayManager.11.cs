@@ -18,7 +18,7 @@ internal partial class MapOverlayManager
         {
             // Visibility changes are held back until the finally block releases them, so the
             // panels are applied once per pass even if the body throws or returns early.
-            MapControl.DeferVisibilityChanges(true);
+            lorriRo.MapControl.DeferVisibilityChanges(true);
             if ((AviationMap.Instance.Mode != this.LastMapMode) || (this.WasZoomedAirportView != AviationMap.Instance.IsZoomedAirportView))
             {
                 this.WasZoomedAirportView = AviationMap.Instance.IsZoomedAirportView;
@@ -239,7 +239,7 @@ internal partial class MapOverlayManager
         {
             // Instrument visibility is applied only when releasing the deferral reports a pending
             // change; a failure here is logged on its own so the fade logic below still runs.
-            if (MapControl.DeferVisibilityChanges(false))
+            if (lorriRo.MapControl.DeferVisibilityChanges(false))
             {
                 try
                 {

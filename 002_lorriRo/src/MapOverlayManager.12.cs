@@ -113,7 +113,7 @@ internal partial class MapOverlayManager
 									lorriRo.Winds.Database.Instance.UpdateDataFiles();
 									lorriRo.Winds.Database.LastUpdateTime = Time.UtcNow;
 									Suas.LoadMets();
-									this.LastUpdateTime2 = Time.UtcNow;
+									LastUpdateTime2 = Time.UtcNow;
 								}
 								else
 								{

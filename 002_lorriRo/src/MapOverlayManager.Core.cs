@@ -38,4 +38,48 @@ internal partial class MapOverlayManager
 	{
 		return Time.ApplicationTime - StartTime;
 	}
+
+	/// <summary>
+	/// Redraws the map with its overlays; RequestRender and Invalidate are the callers' other
+	/// names for it.
+	/// </summary>
+	public void Refresh()
+	{
+		if (AppState.Map != null)
+			AppState.Map.RefreshPresentation("MapOverlayManager.Refresh");
+	}
+
+	public void RequestRender()
+	{
+		Refresh();
+	}
+
+	public void Invalidate()
+	{
+		Refresh();
+	}
+
+	/// <summary>
+	/// Lays the on-map buttons and instruments out again (after a size or mode change).
+	/// </summary>
+	public void RefreshLayout()
+	{
+		LayoutControls();
+	}
+
+	/// <summary>
+	/// Selects an instrument group by index (SetActiveInstrumentGroup; out-of-range wraps).
+	/// </summary>
+	public void yib(int index)
+	{
+		SetActiveInstrumentGroup(index);
+	}
+
+	/// <summary>
+	/// The alert list changed or closed: brings the map's alert indicator up to date.
+	/// </summary>
+	public void ygs()
+	{
+		UpdateAlertIndicator();
+	}
 }

@@ -66,7 +66,7 @@ internal partial class MapOverlayManager
     private lorriRo.MapControls.MapPictureBox InstrumentTrackButton = null;
     private lorriRo.MapControls.TextControl RadarNoticeText = null;
     private lorriRo.MapControls.MessageControl messageControl = null;
-    private lorriRo.MapControls.SimulationControl MapControl = null;
+    internal lorriRo.MapControls.SimulationControl MapControl = null;
     private lorriRo.MapControls.MapImageControl mapImageControl = null;
     public lorriRo.MapControls.TextControl StatusText;
     public bool IsStatusSuppressed = false;

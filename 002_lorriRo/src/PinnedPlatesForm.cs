@@ -156,7 +156,7 @@ internal class PinnedPlatesForm : FormBase
 		RequestRefresh();
 		// Scroll position is kept in a static field, so it survives between openings of the
 		// dialog.
-		Content.ScrollOffset = _SavedScrollOffset;
+		Content.ViewportOffset = _SavedScrollOffset;
 
 		return base.PrepareRoute();
 	}
@@ -169,7 +169,7 @@ internal class PinnedPlatesForm : FormBase
 	protected override void OnFormClosed()
 	{
 		// Saved before base teardown, while Content still holds the current offset.
-		_SavedScrollOffset = Content.ScrollOffset;
+		_SavedScrollOffset = Content.ViewportOffset;
 		base.OnFormClosed();
 		AppState.Map.StartRendering(this, StringTable.Lookup(157666));
 		lorriRo.Application.AutoTaxiController.NotifyFlightPlanFormClosed();

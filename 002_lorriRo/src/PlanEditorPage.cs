@@ -1325,13 +1325,13 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         AppState.AppSettings.Save();
     }
 
-    protected override bool OnActivated()
+    protected override void OnActivated()
     {
         // Active points to the most recently activated page. It is cleared on dispose only if it
         // still refers to this page.
         Active = this;
         UpdateLayout();
-        return base.OnActivated();
+        base.OnActivated();
     }
 
     protected override void Dispose(bool disposing)

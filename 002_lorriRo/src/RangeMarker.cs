@@ -130,7 +130,7 @@ class RangeMarker
 				// (30,40), Margin 10 and radius 20, delta is 50 and the line runs from (6,8) to
 				// (18,24).
 				float distFraction = 1f / delta;
-				var fractionPoint = new PointF(dx * distFraction, dy * distFraction);
+				var fractionPoint = new System.Drawing.PointF(dx * distFraction, dy * distFraction);
 
 				int p1 = Center.X + (int)(fractionPoint.X * Margin);
 				int pp1 = Center.Y + (int)(fractionPoint.Y * Margin);

@@ -407,7 +407,7 @@ partial class RoutePanel : FormBase
 
 	#region Render Methods
 	
-	protected override bool OnShown()
+	protected override void OnShown()
 	{
 		// These forms show route-dependent data and are closed so they do not go stale while the
 		// route is edited.
@@ -461,7 +461,7 @@ partial class RoutePanel : FormBase
 		StatusNotifier.Clear();
 		UpdateLayout();
 
-		return base.OnShown();
+		base.OnShown();
 	}
 
 	protected override void OnRefresh()
@@ -477,7 +477,7 @@ partial class RoutePanel : FormBase
 
 		if ( kwptFocusedWaypoint == null )
 		{
-			ContentPanel.ScrollOffset = savedIndex;
+			ContentPanel.ViewportOffset = savedIndex;
 			return;
 		}
 
@@ -511,7 +511,7 @@ partial class RoutePanel : FormBase
 			iVisiblePositionY = ContentPanel.ScrollRange.Maximum;
 		}
 
-		ContentPanel.ScrollOffset = iVisiblePositionY;
+		ContentPanel.ViewportOffset = iVisiblePositionY;
 	}
 
 	/// <summary>
@@ -545,7 +545,7 @@ partial class RoutePanel : FormBase
 	{
 		// Static, so the next panel instance reopens at the same scroll position when there is no
 		// new target to follow.
-		savedIndex = ContentPanel.ScrollOffset;
+		savedIndex = ContentPanel.ViewportOffset;
 
 		// The defaulted-landing flag on each waypoint is cleared so it does not outlive this
 		// panel.

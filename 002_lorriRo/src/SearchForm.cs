@@ -72,6 +72,12 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		BuildLayout();
 	}
 
+	GeoSearchable.ResultsList ISearchHost.results { get { return results; } }
+
+	SearchRequest ISearchHost.request { get { return Request; } }
+
+	string ISearchHost.searchText { get { return QueryText; } }
+
 	public SearchRequest Request
 	{
 		get { return request; }
@@ -339,8 +345,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			// Scroll is set now and again after 200 ms, since layout may change in the meantime.
-			aafy.aaam = aafy.aaan.aabc;
-			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { aafy.aaam = aafy.aaan.aabc; });
+			aafy.aaam = aafy.aaan.MaxScroll;
+			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { aafy.aaam = aafy.aaan.MaxScroll; });
 		}
 		else
 		{
@@ -492,7 +498,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			selectButton.ieb = enableSelect;
 			cancelButton.Highlighted = !enableSelect;
 			mor.ActiveKey.zwz = enableSelect ? StringTable.Lookup(1722) : StringTable.Lookup(56644);
-			mox.jim(new ControlBase[] { selectButton, cancelButton, mor.ActiveKey });
+			mox.DrawItems(new ControlBase[] { selectButton, cancelButton, mor.ActiveKey });
 		}
 
 		// Under 4 characters, Find is not offered as an address lookup and shows the other label
@@ -660,7 +666,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		results.Clear();
 		RunSearch();
 		aafy.iyt(StringTable.Lookup(163737));
-		mox.jip(StringTable.Lookup(163737));
+		mox.RequestRender(StringTable.Lookup(163737));
 	}
 
 	void OnRecentClicked(ControlBase sender, Point location)
@@ -690,7 +696,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		results.Clear();
 		QueryText = entry.SearchText;
 		queryField.zwz = QueryText;
-		mox.jip(StringTable.Lookup(163333));
+		mox.RequestRender(StringTable.Lookup(163333));
 		aafy.iyt(StringTable.Lookup(163378));
 	}
 
@@ -811,13 +817,13 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		Finish(keypad.ActiveKey.zwz == StringTable.Lookup(56644));
 	}
 
-	protected override bool OnShown()
+	protected override void OnShown()
 	{
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 		Request = null;
 		FormBase.msu(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
 		msq();
-		return base.OnShown();
+		base.OnShown();
 	}
 
 	protected override void OnSizeChanged(ControlBase sender, int width, int height)
@@ -825,7 +831,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		base.OnSizeChanged(sender, width, height);
 		if (Visible)
 		{
-			mox.jip(StringTable.Lookup(167459));
+			mox.RequestRender(StringTable.Lookup(167459));
 		}
 	}
 
@@ -1038,7 +1044,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 			SearchForm.Current.QueryText = query;
 			SearchForm.Current.queryField.zwz = SearchForm.Current.QueryText;
-			SearchForm.Current.mox.jip(StringTable.Lookup(163533));
+			SearchForm.Current.mox.RequestRender(StringTable.Lookup(163533));
 			SearchForm.Current.aafy.iyt(StringTable.Lookup(163533));
 		}
 

@@ -520,6 +520,7 @@ internal class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
     {
         private string text;
         public T Value;
+        public T iui { get { return Value; } set { Value = value; } }
         public FieldStyle style;
         public LabelLayer cell;
         public Action<ControlBase, System.Drawing.Graphics, System.Drawing.Bitmap, System.Drawing.Point> paintAction;

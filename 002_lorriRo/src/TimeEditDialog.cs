@@ -147,7 +147,7 @@ internal class TimeEditDialog: FormBase
 	private int ParseField(TextField a, int b, int c)
 	{
 		int result = b;
-		lorriRo.Utilities.TryParse(a.zwz, out result);
+		lorriRo.Utilities.TryParse(a.zwz, ref result);
 		result = lorriRo.MathUtil.Clamp(result, b, c);
 		return result;
 	}

@@ -338,7 +338,7 @@ internal class TrafficAlertPanel : FormBase
         return button;
     }
 
-    protected override void OnOpen()
+    protected override bool OnOpen()
     {
         // Opening a second panel closes the first, so Instance always refers to the most recently
         // opened one.
@@ -347,6 +347,6 @@ internal class TrafficAlertPanel : FormBase
             _instance.Close();
         }
         _instance = this;
-        base.OnOpen();
+        return base.OnOpen();
     }
 }

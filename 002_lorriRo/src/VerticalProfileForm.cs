@@ -176,11 +176,11 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
     }
   }
 
-  protected override bool OnLoad()
+  protected override void OnLoad()
   {
     VerticalProfileForm.Current = this;
     AppServices.AppSettings.TrackFormOpened();
-    return base.OnLoad();
+    base.OnLoad();
   }
 
   /// <summary>

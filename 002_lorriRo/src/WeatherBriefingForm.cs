@@ -166,7 +166,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         SelectedKey = tab.Text;
         Caption.Text = StringTable.Lookup(230402) + tab.Text + StringTable.Lookup(36248);
         statusRow.Text = GetStatusText();
-        ContentPanel.ScrollOffset = 0f;
+        ContentPanel.ViewportOffset = 0;
         SetVisibility(true);
     }
 

@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the account / subscription web service that esectional.exe (002, AccountApi.cs) talks to.
 
-AccountApi.HttpTransport.PostJson posts to AppSettings.BaseDir + VersionFolder + ... (any path is accepted here)
-a form body: a prefix, then the URL-encoded JSON request. The request names its type under the request key
+AccountApi.HttpTransport.PostJson posts (its method is the marker S4114) to AppSettings.BaseDir + VersionFolder + ...
+(any path is accepted here) a form body: a prefix, then the URL-encoded JSON request. The request names its type under the request key
 (ApiResponse.RequestKey) with a ServiceRequestType name. The answer is JSON with the result key
 (ApiResponse.ResultKey) set to a ServiceResult name and the "_CRC" item that JsonObject.HasValidChecksum checks
 (MD5 over the sorted items as JsonObject.BuildChecksumInput builds them). The keys the code builds from its hidden
@@ -47,6 +47,10 @@ def checksum(items):
 
 def encode_answer(items, lists=None):
     items = dict(items)
+    # An empty list reads back as an item with an empty value, which the checksum covers.
+    for name in [n for n, objs in (lists or {}).items() if not objs]:
+        items[name] = ''
+        del lists[name]
     items['_CRC'] = checksum(items)
     parts = [json.dumps(k) + ':' + json.dumps(v) for k, v in items.items()]
     # JsonObject's reader ends an object at the closing bracket of a list, so lists go last.
@@ -106,6 +110,10 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header('Content-Length', str(len(data)))
         self.end_headers()
         self.wfile.write(data)
+
+    # The code names its HTTP method through its hidden string table too (AccountApi.HttpTransport
+    # sets Method to that marker), so the marker is accepted as the post it stands for.
+    do_S4114 = do_POST
 
     def answer(self, kind, req):
         st = self.store

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Linq;
 using lorriRo;
+using lorriRo.Application;
 using Xunit;
 
 // Screens and their controls driven through FormBase's press and release, as the form's window
@@ -90,5 +91,20 @@ public class ScreenTests
 		}
 		Click(back, Button(back, 56644));
 		Assert.True(back.IsClosed);
+	}
+
+	[Fact]
+	public void PopupMenuItemRunsItsCommandAndCloses()
+	{
+		var menu = new PopupMenu("M", Coordinate.Null, new Point(10, 10), null);
+		string chosen = null;
+		menu.AddItem<string>("A", null, "a", (c, p, tag) => chosen = tag);
+		menu.AddItem<string>("B", null, "b", (c, p, tag) => chosen = tag);
+		menu.Show();
+		Assert.True(PopupMenu.IsShowing);
+		Click(menu.menuView, menu.menuView.Controls.OfType<PushButton>().First(b => b.Text == "B"));
+		Assert.Equal("b", chosen);
+		Assert.True(menu.menuView.IsClosed);
+		Assert.Null(DetailForm.aamp);
 	}
 }

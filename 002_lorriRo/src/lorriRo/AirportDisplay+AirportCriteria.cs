@@ -557,7 +557,7 @@ using static lorriRo.NavDB.Find;
 			/// </summary>
 			private ToggleImageButton CreateFilterCheck(Container2 container, string text, Rectangle r, bool value)
 			{
-				ToggleImageButton result = container.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(text, r));
+				ToggleImageButton result = container.AddControl<ToggleImageButton>(new ToggleImageButton(text, r));
 				if (value)
 				{
 					result.IsChecked = value;

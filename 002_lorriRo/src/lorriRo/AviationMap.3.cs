@@ -208,7 +208,7 @@ namespace lorriRo
             airportLayer.ShowIdentifier = Microsoft.VisualBasic.TriState.True;
             airportLayer.ShowName = Microsoft.VisualBasic.TriState.False;
             airportLayer.ShowRunwayID = Microsoft.VisualBasic.TriState.True;
-            AddVectorLayer(VectorLayerType.Airports, airportLayer);
+            AddVectorLayer(VectorLayerType.Airport, airportLayer);
             bootLog.Add("Airport Layer set.");
             var imageLayer = new MapLayers.ImageLayer(Airport.DataFile);
             AddVectorLayer(VectorLayerType.AirportImages, imageLayer);

@@ -560,7 +560,7 @@ namespace lorriRo
                 }
 
             }
-            GPS.Instance.Playback.Start(tracks, true);
+            GPS.Instance.Playback.Start(tracks);
 
             // tracks[0] throws if the plan produced no route lines.
             BeginDemoMode(tracks[0].Location);

@@ -122,7 +122,7 @@ namespace lorriRo
             {
                 this.RaiseChangedEvent(new ChangeEvent(ChangeEventType.Added, routeItem));
             }
-            AppState.MapEventRouter.OnWaypointChanged(routeItem);
+            AppState.MapEventRouter.OnWaypointChanged(null, routeItem);
             return routeItem;
         }
 

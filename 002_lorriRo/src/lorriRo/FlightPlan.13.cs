@@ -300,7 +300,7 @@ namespace lorriRo
 			{
 				get
 				{
-					return Time.CreateDateTime(DepartureTimeUTCTicks, DateTimeKind.Utc);
+					return DateTime.SpecifyKind(Time.CreateDateTime(DepartureTimeUTCTicks, "DepartureTimeUTC"), DateTimeKind.Utc);
 				}
 				set
 				{

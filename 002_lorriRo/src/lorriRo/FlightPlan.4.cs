@@ -207,7 +207,7 @@ namespace lorriRo
 						{
 							var alt = default(int);
 							if (Utilities.TryParse(sAlt,
-												   out alt) == true)
+												   ref alt) == true)
 							{
 								waypoint.TargetAltitude = Altitude.FromFeet(alt);
 							}

@@ -197,7 +197,7 @@ namespace lorriRo
 						for (int j = 0; j < routeSubSegments.Length; j++)
 						{
 							Waypoint.RouteSubSegment routeSubSegment = routeSubSegments[j];
-							if (routeSubSegment.AlertType == Waypoint.RouteSubSegment.AlertTypes.None)
+							if (routeSubSegment.AlertType == Waypoint.ElevationAlertType.None)
 							{
 								continue;
 							}

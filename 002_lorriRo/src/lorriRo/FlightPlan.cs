@@ -120,7 +120,7 @@ namespace lorriRo
             {
                 // This must run before DirectTo_BeforeApplied replaces the active plan, because it
                 // acts on the route edit of the plan being dropped.
-                AppState.ActiveFlightPlan.Route.Edited.OnEnded(true, false);
+                AppState.ActiveFlightPlan.Route.Edited.OnEnded(true, false, null);
                 cruiseAlt = AppState.MapEventRouter.TargetWaypointAltitude.Value;
                 // The chart is captured here because building the new plan can change what the
                 // plate overlay shows. It is put back at the end.

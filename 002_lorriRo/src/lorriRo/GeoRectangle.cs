@@ -7,7 +7,8 @@ namespace lorriRo
     /// <summary>
     /// A latitude/longitude bounding box from MinCoordinate (south-west corner) to MaxCoordinate
     /// (north-east corner), both inclusive, in the base units of Angle. The default value (both
-    /// corners zero) and Null are empty boxes that ExtendIfNeeded grows from the first point.
+    /// corners zero, as Coordinate.Null) is Null: an empty box that ExtendIfNeeded grows from the
+    /// first point.
     /// Not Elevations.GeoRect, the radians box that converts from this one.
     /// </summary>
     [Serializable]
@@ -31,14 +32,10 @@ namespace lorriRo
         public Coordinate MaxCoordinate;
 
         /// <summary>
-        /// An empty box: Min above Max, so it contains nothing and ExtendIfNeeded takes the first
-        /// point as it is.
+        /// The empty box: the default value, both corners zero like Coordinate.Null. A new
+        /// GeoRectangle() is Null, and ExtendIfNeeded takes the first point as it is.
         /// </summary>
-        public static readonly GeoRectangle Null = new GeoRectangle
-        {
-            MinCoordinate = Point(int.MaxValue, int.MaxValue),
-            MaxCoordinate = Point(int.MinValue, int.MinValue)
-        };
+        public static readonly GeoRectangle Null = new GeoRectangle();
 
         /// <summary>
         /// The whole earth, -90..90 latitude and -180..180 longitude.
@@ -110,13 +107,15 @@ namespace lorriRo
         }
 
         /// <summary>
-        /// True for Null and for any box whose minimum lies above its maximum.
+        /// True for Null (both corners zero) and for any box whose minimum lies above its
+        /// maximum.
         /// </summary>
         public bool IsNull
         {
             get
             {
-                return MinCoordinate.Latitude.BaseUnits > MaxCoordinate.Latitude.BaseUnits
+                return (MinCoordinate.IsNull && MaxCoordinate.IsNull)
+                    || MinCoordinate.Latitude.BaseUnits > MaxCoordinate.Latitude.BaseUnits
                     || MinCoordinate.Longitude.BaseUnits > MaxCoordinate.Longitude.BaseUnits;
             }
         }

@@ -50,6 +50,11 @@ namespace lorriRo
 			ifr = style;
 		}
 
+		public LabelLayer(string text, Rectangle bounds, int style, BitmapFont font)
+			: this(text, bounds, style, font, null, null)
+		{
+		}
+
 		public LabelLayer(string text, Rectangle bounds, int style, UIStyle uiStyle)
 			: this(text, bounds, style, uiStyle.Theme, uiStyle.Layout, uiStyle.TextColor)
 		{

@@ -1144,7 +1144,8 @@ namespace lorriRo
                 DebugProjection = 43,
                 SketchPad = 44,
                 SketchPlate = 45,
-                SketchMap = 46
+                SketchMap = 46,
+                Lightning = 47
             }
         }
 

@@ -82,7 +82,7 @@ namespace lorriRo
             #region Constructor
 
             public NavaidLayer(AviationMap.VectorLayerType layerType)
-                : base(Map.VectorLayer.Type.Navaid)
+                : base(Map.VectorLayer.Type.Navaids)
             {
                 MapLayerType = layerType;
                 this.MeasureRenderTime = true;

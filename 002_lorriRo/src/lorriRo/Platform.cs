@@ -17,7 +17,7 @@ using Point = System.Drawing.Point;
 
 namespace lorriRo
 {
-	public abstract class Platform
+	public abstract partial class Platform
 	{
 		public static Platform Instance;
 

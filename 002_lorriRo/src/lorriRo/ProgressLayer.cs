@@ -57,6 +57,12 @@ namespace lorriRo
 			}
 		}
 
+		public ProgressLayer(Rectangle bounds, BitmapFont font, ThemeBrush brush, iColor textColor, ThemeBrush fillBrush)
+		{
+			__n56b1b445ab45c1c1c7dfb72f(null, font, bounds, brush, textColor);
+			FillBrush = fillBrush;
+		}
+
 		public ProgressLayer(Rectangle bounds, BitmapFont font, ThemeBrush brush, iColor textColor, ThemeBrush fillBrush, int percent)
 			: this(bounds, font, brush, textColor, fillBrush)
 		{

@@ -93,7 +93,7 @@ using System.Drawing;
                     // A nonzero leftRight insets the label vertically by that amount on both top
                     // and bottom, so unit labels sit inside the row band. Width gets 2 or 3 pixels
                     // of padding beyond the measured text.
-                    var label = parent.AddChild<LabelLayer>(new LabelLayer(str, new Rectangle(left, top + leftRight, sz.Width + (leftRight > 0 ? 2 : 3), rowHeight - (2 * leftRight)), 0, font, null, color));
+                    var label = parent.AddControl<LabelLayer>(new LabelLayer(str, new Rectangle(left, top + leftRight, sz.Width + (leftRight > 0 ? 2 : 3), rowHeight - (2 * leftRight)), 0, font, null, color));
                     label.IsTransparent = true;
                     Add(label);
                     // Each entry overlaps the previous one by one pixel, because the next entry

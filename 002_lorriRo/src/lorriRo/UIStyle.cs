@@ -17,5 +17,9 @@ namespace lorriRo
         }
 
         internal BitmapFont Theme;
+
+        internal BitmapFont Font { get { return Theme; } }
+        internal ThemeBrush Brush { get { return Layout; } }
+        internal ThemeBrush Background { get { return Layout; } }
     }
 }

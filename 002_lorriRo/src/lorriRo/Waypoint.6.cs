@@ -478,7 +478,7 @@ namespace lorriRo
 
                     objectCode = loc.ToSmallString();
 
-                    longLabel = loc.ToLatDmsString() + ", " + loc.ToLonDmsString();
+                    longLabel = loc.ToDmsString();
                     shortName = objectCode;
                     uniqueID = objectCode;
                 }

@@ -537,7 +537,7 @@ namespace lorriRo
 							var taf = update.Value;
 							if (rect.ContainsCoord(taf.Location))
 							{
-								if (taf.PostedDate_UTC >= tafMaybeExpires)
+								if (taf.PostedDate_UTC.CodedValue >= tafMaybeExpires.CodedValue)
 								{
 									list.Add(taf);
 								}

@@ -417,7 +417,7 @@ namespace lorriRo.Alerting
                     MainMenuController.SettingsMenu_AirspaceAlerts(point);
                     break;
                 case AlertType.AirportZone:
-                    MainMenuController.CollisionAlerts_SetAirportZoneMode(Coordinate.Null, point);
+                    MainMenuController.CollisionAlerts_SetAirportZoneMode(Coordinate.Null, point, null);
                     break;
                 case AlertType.Timer:
                     CountdownTimer.OpenEditor(null);

@@ -274,7 +274,7 @@ namespace lorriRo.Application
 
 				//do an airport search
 				if (cycles % config.AirportGeosearchSeconds == 0)
-					Find.AirportsByLocation(AppState.StateStore.CurrentLocation, Distance.FromNauticalMiles(50), 26);
+					Find.AirportsByLocation(AppState.StateStore.CurrentLocation, Distance.FromNauticalMiles(50), 26, false, false);
 
 				//do a random text seach
 				if (cycles % config.AirportTextSearchSeconds == 0)

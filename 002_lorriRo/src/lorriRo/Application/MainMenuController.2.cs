@@ -141,7 +141,7 @@ namespace lorriRo.Application
 			}
 			else
 			{
-				if (type == Settings.DistanceRingsENUM.FixedRing)
+				if (type == Settings.DistanceRingsENUM.FixedRings)
 				{
 					return "50 NM Steps";
 				}

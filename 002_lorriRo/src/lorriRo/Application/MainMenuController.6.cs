@@ -163,7 +163,7 @@ namespace lorriRo.Application
                 ShowVstMenuAt(coord, point, null);
             };
 
-            menu.AddItem(StringTable.Lookup(301405) + modeText,
+            menu.AddItem<object>(StringTable.Lookup(301405) + modeText,
                 forwardImage,
                 null,
                 (coord, point, tag) =>

@@ -97,12 +97,12 @@ namespace lorriRo.Data
 				Close();
 			}
 
-			protected override void OnBeforeShow()
+			protected override bool OnBeforeShow()
 			{
 				// The launch point is kept in a static so the next dialog opens where the last one
 				// was launched.
 				MenuOrigin = LaunchPoint;
-				base.OnBeforeShow();
+				return base.OnBeforeShow();
 			}
 
 			protected override bool OnFormLoad()

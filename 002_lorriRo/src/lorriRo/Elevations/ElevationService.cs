@@ -81,7 +81,7 @@ namespace lorriRo.Elevations
 				return map;
 			}
 			isLoadingMap[detailLevel] = true;
-			map = ElevationMap.LoadFromDisk(detailLevel, filter: isFiltered);
+			map = ElevationMap.LoadFromDisk(detailLevel, isFiltered: isFiltered);
 			mapsByDetailLevel[detailLevel] = map;
 			return map;
 		}

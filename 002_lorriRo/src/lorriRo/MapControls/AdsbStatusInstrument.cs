@@ -146,7 +146,7 @@ namespace lorriRo.MapControls {
 			if (AppState.IsInstrumentConfigMode)
 				return;
 			if (connectedDeviceIsSkyGuardTX_VX) {
-				PopupMenu popupMenu = new PopupMenu("Squawk Popup Menu", Coordinate.Null, new System.Drawing.Point(x, y));
+				PopupMenu popupMenu = new PopupMenu("Squawk Popup Menu", Coordinate.Null, new System.Drawing.Point(x, y), AppState.MainForm);
 				// The squawk code is read when the menu is built, so the label shows the code at
 				// the moment of the click.
 				popupMenu.AddItem("Emergency Squawk " + SkyGuardTWXController.CurrentTransceiverState.SquawkCode + "?", null, "Yes", OnSquawkMenuItemSelected);

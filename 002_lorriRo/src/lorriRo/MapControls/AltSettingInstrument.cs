@@ -259,7 +259,7 @@ namespace lorriRo.MapControls
             if (within100Nm.Count > 20)
                 within100Nm.RemoveRange(20, within100Nm.Count - 20);
 
-            var menu = new PopupMenu("Manually select METAR:", Coordinate.Null, topLeft);
+            var menu = new PopupMenu("Manually select METAR:", Coordinate.Null, topLeft, AppState.MainForm);
             for (var i = 0; i < within100Nm.Count; ++i)
             {
                 var reading = within100Nm[i];
@@ -311,7 +311,7 @@ namespace lorriRo.MapControls
         private void OnResetAltimeterOverride(Coordinate location, Point topLeft, object tag)
         {
             ResetFallbackModeAndUpdate();
-            var menu = new PopupMenu("Select in minutes", location, topLeft);
+            var menu = new PopupMenu("Select in minutes", location, topLeft, AppState.MainForm);
             for (var minIndex = 0; minIndex < s_itemList.Length; ++minIndex)
             {
                 int minutes = s_itemList[minIndex];
@@ -453,7 +453,7 @@ namespace lorriRo.MapControls
 
         private void OnSetAltimeterWarningDelta(Coordinate location, Point topLeft, object tag)
         {
-            var menu = new PopupMenu("Select", location, topLeft);
+            var menu = new PopupMenu("Select", location, topLeft, AppState.MainForm);
             for (var index = 0; index < s_warningList.Length; ++index)
             {
                 double warnDelta = s_warningList[index];

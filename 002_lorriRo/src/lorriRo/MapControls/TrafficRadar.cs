@@ -1332,7 +1332,7 @@ namespace lorriRo.MapControls
 		ThemedPen nearPen = new ThemedPen(TrafficLayer.s_NearColor, 2.0F);
 		ThemedPen safePen = new ThemedPen(TrafficLayer.s_SafeColor, 2.0F);
 		ThemedPen groundedPen = new ThemedPen(TrafficLayer.s_GroundedColor, 2.0F);
-		ThemeBrush trackedBrush = TrafficLayer.TrackedPalette.FlashBrush;
+		ThemeBrush trackedBrush = TrafficLayer.TrackedPalette.FlickerBrush;
 		Color textColor = iColors.White;
 		Color borderColor = iColors.Gray;
 		int loadedSize = -1;

@@ -198,12 +198,12 @@ namespace lorriRo.MapControls
 
             // A change in the shared mouse-down state forces a redraw even when ShouldUpdate
             // declines one.
-            if (this.ShouldUpdate() || lastIsMouseDown != InstrumentControl.IsMouseDown)
+            if (this.ShouldUpdate() || lastIsMouseDown != this.IsMouseDown)
             {
-                this.lastIsMouseDown = InstrumentControl.IsMouseDown;
+                this.lastIsMouseDown = this.IsMouseDown;
                 this.vp.Render(false, false);
 
-                if (InstrumentControl.IsMouseDown)
+                if (this.IsMouseDown)
                     this.vp.Surface.DrawRectangle((Pen)MapStyleCatalog.RedPen5, 0, 0, Size.Width - 1, Size.Height - 1);
                 else
                     this.vp.Surface.DrawRectangle((Pen)MapStyleCatalog.BlackPen1, 0, 0, Size.Width - 1, Size.Height - 1);

@@ -136,7 +136,7 @@ namespace lorriRo.MapLayers
             AirportLayer.deferredLabels = new List<AirportLayer.DeferredLabel>();
         }
 
-        public AirportLayer() : base(Map.VectorLayer.Type.Airport)
+        public AirportLayer() : base(Map.VectorLayer.Type.Airports)
         {
             AirportLayer.ActiveInstance = this;
             this.runwayPen = new ThemedPen(new iColor(iColors.White, iColors.Gray_Light));

@@ -317,7 +317,7 @@ namespace lorriRo.MapLayers
         #region ImageLayer
 
         public ImageLayer(DataFile<Airport.Header, Airport.Details> airportsDB)
-            : base(Map.VectorLayer.Type.Image)
+            : base(Map.VectorLayer.Type.AirportImages)
         {
             Instance = this;
             _airportsDB = airportsDB;

@@ -13,7 +13,7 @@ namespace lorriRo.MapLayers
         public Waypoint Waypoint;
         public bool IsOnRouteLine;
         public DateTime ExpireTime;
-        public ImageLayer ImageLayer;
+        public ImageLayerManager.ImageLayer ImageLayer;
         public AlphaBitmap Image;
 
         public DistanceBearing DDToMarker;

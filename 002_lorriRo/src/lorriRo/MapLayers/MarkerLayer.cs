@@ -55,7 +55,7 @@ namespace lorriRo.MapLayers
         public MarkerLayer(
             ImageLayerManager imageLayerManager,
             ImageLayerManager frontmostImageLayerManager)
-            : base(Map.VectorLayer.Type.Marker)
+            : base(Map.VectorLayer.Type.Markers)
         {
         // The most recently constructed layer becomes the shared Instance.
         Instance = this;

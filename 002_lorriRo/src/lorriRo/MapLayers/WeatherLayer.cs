@@ -366,7 +366,7 @@ namespace lorriRo.MapLayers
             var arrowLength = 20000 / metersPerPixelX.Feet;
             arrowLength = MathUtil.Clamp(arrowLength, 35, 42);
             int rotation = (int)AviationMap.Instance.Rotation.Degrees;
-            int northUp = map.MapInfo.NorthUpAngle.Degrees;
+            int northUp = (int)map.MapInfo.TrueNorthOffset.Degrees;
             int gustSpeed = 0;
             var isTextVisible = map.MapInfo.ZoomLevel <= 17;
             var showOnlyForecast = Weather.IsManualForecastTime;

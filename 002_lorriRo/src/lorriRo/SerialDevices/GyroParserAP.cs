@@ -21,7 +21,7 @@ namespace lorriRo.SerialDevices {
                         var changePitch = line.Substring(start + 5, end0 - start - 5);
                         var x = line.Substring(end0 + 1, end1 - end0 - 1);
                         pitch = (Int32)Utilities.ParseDouble(x);
-                        roll = (Int32)-Utilities.ParseDouble(changePitch);
+                        roll = (Int32)(-Utilities.ParseDouble(changePitch));
                         return true;
                     }
                 }

@@ -35,12 +35,12 @@ namespace lorriRo.Vision3D
       // belongs to the buffer currently drawn.
       if (this.Buffer.IsInUse)
         this.Owner.OnRecycled(this);
-      this.Path.Path3D = (object) null;
+      this.Path.Path3D = null;
     }
 
     public void Dispose()
     {
-      this.Path.Path3D = (object) null;
+      this.Path.Path3D = null;
       this.Owner.OnDisposed(this);
     }
 

@@ -1751,7 +1751,7 @@ namespace lorriRo.Vision3D
 					// More than 7 targets slow updates to 2 s; faster render settings halve or
 					// quarter the delay.
 					var delayMs = Reports.Count > 7 ? 2000 : 400;
-					if (Settings3D.Instance.RenderSpeed > Settings3D.Speed.Normal)
+					if (Settings3D.Instance.RenderSpeed > Settings3D.Speed.Medium)
 					{
 						delayMs >>= Settings3D.Instance.RenderSpeed == Settings3D.Speed.Fastest ? 2 : 1;
 					}

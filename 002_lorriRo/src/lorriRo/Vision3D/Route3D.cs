@@ -326,7 +326,7 @@ namespace lorriRo.Vision3D
 
             // The shaded sides appear only in Full mode, while drop lines appear in any mode other
             // than None.
-            if (Settings3D.Instance.ShowRouteDropLines != Settings3D.DropLinesMode.Full)
+            if (Settings3D.Instance.ShowRouteDropLines != Settings3D.DropLinesMode.Shadows)
                 return;
 
             OGL.Uniform4(colorUniform, ref SideColor);

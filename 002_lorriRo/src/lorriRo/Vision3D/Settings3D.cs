@@ -450,7 +450,7 @@ namespace lorriRo.Vision3D {
             private static void ShowSettingsMenu(Point location) {
                 settingsMenuLocation = location;
                 var settings = Settings3D.Instance;
-                var menu = new PopupMenu("View 3D Settings", Coordinate.Null, location);
+                var menu = new PopupMenu("View 3D Settings", Coordinate.Null, location, AppState.MainForm);
                 // The overlay size shown and edited is the one for the display mode currently
                 // active, split or full screen.
                 var overlaySize = (EfisMode.IsModeFullScreen ? settings.OverlaySizeFull : settings.OverlaySizeSplit);
@@ -501,7 +501,7 @@ namespace lorriRo.Vision3D {
                 var settings = Settings3D.Instance;
 
                 string str;
-                var menu = new PopupMenu("View 3D Route Display", Coordinate.Null, location);
+                var menu = new PopupMenu("View 3D Route Display", Coordinate.Null, location, AppState.MainForm);
 
                 menu.AddItem("Show Rail Boxes", menu.CheckImage(settings.ShowRouteRails), ToggleRouteRails);
 
@@ -530,7 +530,7 @@ namespace lorriRo.Vision3D {
             }
 
             private static void EditBoxSpacing(Coordinate coord, Point mouseLoc, object tag) {
-                var menu = new PopupMenu("View 3D Route Box Spacing", coord, mouseLoc);
+                var menu = new PopupMenu("View 3D Route Box Spacing", coord, mouseLoc, AppState.MainForm);
 
                 AddSpacingItems(menu, Spacing.Closest,
                     Spacing.Close,
@@ -565,7 +565,7 @@ namespace lorriRo.Vision3D {
             }
 
             private static void EditRouteWidth(Coordinate coord, Point mouseLoc, object tag) {
-                var menu = new PopupMenu("View 3D Route Width", coord, mouseLoc);
+                var menu = new PopupMenu("View 3D Route Width", coord, mouseLoc, AppState.MainForm);
                 // Route widths show their distance in NM; line thickness, below, passes false and
                 // shows the name only.
                 AddWidthItems(menu, Settings3D.Instance.RouteWidthCruise, true, SetRouteWidth, Width.Narrowest, Width.Narrower, Width.Narrow, Width.Medium, Width.Wide,
@@ -574,7 +574,7 @@ namespace lorriRo.Vision3D {
             }
 
             private static void EditLineThickness(Coordinate coord, Point mouseLoc, object tag) {
-                var menu = new PopupMenu("View 3D Route Line Thickness", coord, mouseLoc);
+                var menu = new PopupMenu("View 3D Route Line Thickness", coord, mouseLoc, AppState.MainForm);
                 AddWidthItems(menu, Settings3D.Instance.RouteLineThickness, false, SetLineThickness, Width.Narrowest, Width.Narrower, Width.Narrow, Width.Medium, Width.Wide,
                     Width.Wider, Width.Widest);
                 menu.Show(ShowRouteMenu);
@@ -607,7 +607,7 @@ namespace lorriRo.Vision3D {
             }
 
             private static void EditDropLines(Coordinate coord, Point mouseLoc, object tag) {
-                var menu = new PopupMenu("View 3D Show Drop Lines", coord, mouseLoc);
+                var menu = new PopupMenu("View 3D Show Drop Lines", coord, mouseLoc, AppState.MainForm);
                 AddDropLineItems(menu, DropLinesMode.None, DropLinesMode.Lines, DropLinesMode.Shadows);
                 menu.Show(ShowRouteMenu);
             }
@@ -632,7 +632,7 @@ namespace lorriRo.Vision3D {
             }
 
             private static void ShowClearCalibrationMenu(Coordinate coord, Point mouseLoc, object tag) {
-                var menu = new PopupMenu("Clear AHRS Calibration?", Coordinate.Null, mouseLoc);
+                var menu = new PopupMenu("Clear AHRS Calibration?", Coordinate.Null, mouseLoc, AppState.MainForm);
                 menu.AddItem("Clear Current Calibration", null, lorriRo.Application.MainMenuController.RecalibrateAHRS);
                 menu.AddItem("Revert To Default Calibration", null, lorriRo.Application.MainMenuController.ClearCalibAHRS);
                 menu.Show();
@@ -655,7 +655,7 @@ namespace lorriRo.Vision3D {
             }
 
             public static void EditRenderSpeed(Coordinate coord, Point mouseLoc, object tag) {
-                var menu = new PopupMenu("3D Rendering Speed", Coordinate.Null, Platform.Instance.MousePosition);
+                var menu = new PopupMenu("3D Rendering Speed", Coordinate.Null, Platform.Instance.MousePosition, AppState.MainForm);
                 AddSpeedItems(menu, Settings3D.Instance.RenderSpeed, SetRenderSpeed);
                 menu.Show(ShowSettingsMenu);
             }
@@ -689,7 +689,7 @@ namespace lorriRo.Vision3D {
             public static void EditOverlaySize(Coordinate coord, Point mouseLoc, object tag) {
                 editMenuLocation = mouseLoc;
                 var current = EfisMode.IsModeFullScreen ? Settings3D.Instance.OverlaySizeFull : Settings3D.Instance.OverlaySizeSplit;
-                var menu = new PopupMenu("3D Overlay Size", Coordinate.Null, mouseLoc);
+                var menu = new PopupMenu("3D Overlay Size", Coordinate.Null, mouseLoc, AppState.MainForm);
                 // Huge is the largest offered, so all Size members are listed.
                 AddSizeItems(menu, current, SetOverlaySize, Size.Huge);
                 menu.Show(ShowSettingsMenu);
@@ -710,7 +710,7 @@ namespace lorriRo.Vision3D {
 
             public static void EditVerticalAmp(Coordinate coord, Point mouseLoc, object tag) {
                 editMenuLocation = mouseLoc;
-                var menu = new PopupMenu("3D Vertical Amplification", Coordinate.Null, mouseLoc);
+                var menu = new PopupMenu("3D Vertical Amplification", Coordinate.Null, mouseLoc, AppState.MainForm);
                 // The checks read Terrain3D.YScale, while the selection writes
                 // Settings3D.Instance.YScale.
                 menu.AddItem<float>("None", menu.RadioImage(Terrain3D.YScale == 1), 1, SetVerticalScale);
@@ -789,7 +789,7 @@ namespace lorriRo.Vision3D {
             private static void ShowTrafficMenu(Point location) {
                 subMenuLocation = location;
                 var settings = Settings3D.Instance;
-                var menu = new PopupMenu("3D Traffic Settings", Coordinate.Null, location);
+                var menu = new PopupMenu("3D Traffic Settings", Coordinate.Null, location, AppState.MainForm);
                 menu.AddItem("Traffic Size " + settings.TrafficSize + "...", null, EditTrafficSize);
                 menu.AddItem("Traffic Throbbing " + settings.TrafficThrob + "...", null, EditTrafficThrob);
                 menu.Show(ShowSettingsMenu);
@@ -801,7 +801,7 @@ namespace lorriRo.Vision3D {
 
             private static void EditTrafficSize(Coordinate coord, Point mouseLoc, object tag) {
                 var size = Settings3D.Instance.TrafficSize;
-                var menu = new PopupMenu("Traffic Size", Coordinate.Null, Platform.Instance.MousePosition);
+                var menu = new PopupMenu("Traffic Size", Coordinate.Null, Platform.Instance.MousePosition, AppState.MainForm);
                 AddSizeItems(menu, Settings3D.Instance.TrafficSize, SetTrafficSize, Size.Huge);
                 menu.Show(ShowTrafficMenu);
             }
@@ -838,7 +838,7 @@ namespace lorriRo.Vision3D {
 
             private static void EditTrafficThrob(Coordinate coord, Point mouseLoc, object tag) {
                 var size = Settings3D.Instance.TrafficSize;
-                var menu = new PopupMenu("Traffic Throb", Coordinate.Null, Platform.Instance.MousePosition);
+                var menu = new PopupMenu("Traffic Throb", Coordinate.Null, Platform.Instance.MousePosition, AppState.MainForm);
                 AddAmountItems(menu, Settings3D.Instance.TrafficThrob, SetTrafficThrob);
                 menu.Show(ShowTrafficMenu);
             }

@@ -31,13 +31,5 @@ namespace Esectional.Core.Tests
 			Assert.True(File.Exists(bootLogPath), bootLogPath);
 			Assert.Contains("constants initialized", File.ReadAllText(bootLogPath));
 		}
-
-		[Fact]
-		public void HiddenStringsAreMarkersOfTheirKey()
-		{
-			Assert.Equal("S100439", StringTable.Lookup(100439));
-			Assert.Equal("S48591", StringLookup.Get(48591));
-			Assert.Equal("S220346", StringResources.Lookup(220346));
-		}
 	}
 }

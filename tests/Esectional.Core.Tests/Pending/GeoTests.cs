@@ -1,0 +1,55 @@
+using lorriRo;
+using Xunit;
+
+namespace Esectional.Core.Tests
+{
+	/// <summary>
+	/// Angle, geo distance and bearing, rectangle intersection.
+	/// </summary>
+	public class GeoTests
+	{
+		[Fact]
+		public void AngleNormalizesAndMeasuresDifferences()
+		{
+			Assert.Equal(270, Angle.FromDegrees(-90.0).Degrees360);
+			Assert.Equal(20.0, Angle.AbsDifference(Angle.FromDegrees(350.0), Angle.FromDegrees(10.0)).Degrees, 3);
+			Assert.Equal("3 o'clock", Angle.FromDegrees(90.0).ToClockHour());
+			Assert.False(Angle.Null.IsValid);
+		}
+
+		[Fact]
+		public void GeoDistanceAndCourse()
+		{
+			Coordinate a = Coordinate.FromDegrees(0.0, 0.0);
+			Coordinate b = Coordinate.FromDegrees(1.0, 0.0);
+			Coordinate c = Coordinate.FromDegrees(0.0, 1.0);
+			// One degree of latitude is 60 nautical miles.
+			Assert.Equal(60.0, Utilities.Geo.FindDistance(a, b, true).InNauticalMiles, 0);
+			Assert.Equal(60.0, Utilities.Geo.FindDistance(a, b, false).InNauticalMiles, 0);
+			Assert.Equal(0, Utilities.Geo.FindCourse(a, b).Degrees360);
+			Assert.Equal(90, Utilities.Geo.FindCourse(a, c).Degrees360);
+			Coordinate there = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(a, Distance.FromNauticalMiles(60), Angle.FromDegrees(90.0));
+			Assert.Equal(1.0, there.Longitude.Degrees, 2);
+			Assert.True(Utilities.Geo.IsNorthEast(c, a));
+		}
+
+		[Fact]
+		public void RectanglesIntersectAndEnclose()
+		{
+			GeoRectangle r1 = new GeoRectangle(Coordinate.FromDegrees(40.0, -100.0), Coordinate.FromDegrees(42.0, -98.0));
+			GeoRectangle r2 = new GeoRectangle(Coordinate.FromDegrees(41.0, -99.0), Coordinate.FromDegrees(43.0, -97.0));
+			GeoRectangle r3 = new GeoRectangle(Coordinate.FromDegrees(50.0, -99.0), Coordinate.FromDegrees(51.0, -97.0));
+			Assert.True(r1.Intersects(r2));
+			Assert.False(r1.Intersects(r3));
+			GeoRectangle overlap;
+			Assert.True(GeoRectangle.FindIntersection(r1, r2, out overlap));
+			Assert.Equal(41.0, overlap.MinCoordinate.Latitude.Degrees, 4);
+			Assert.Equal(-98.0, overlap.MaxCoordinate.Longitude.Degrees, 4);
+			Assert.False(GeoRectangle.FindIntersection(r1, r3, out overlap));
+			Assert.True(r1.Encloses(new GeoRectangle(Coordinate.FromDegrees(41.0, -99.0), Coordinate.FromDegrees(42.0, -98.0))));
+			GeoRectangle.OutOfBoundsFlags flags;
+			Assert.False(r1.ContainsCoord(Coordinate.FromDegrees(45.0, -101.0), out flags));
+			Assert.Equal(GeoRectangle.OutOfBoundsFlags.North | GeoRectangle.OutOfBoundsFlags.West, flags);
+		}
+	}
+}
