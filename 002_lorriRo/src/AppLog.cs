@@ -163,8 +163,8 @@ internal static class AppLog
                 if (isNewLaunch)
                 {
                     isNewLaunch = false;
-                    sw.WriteLine("-- Constants.SoftwareVersion:" + Constants.SoftwareVersion + "\tLog.SoftwareVersion:" + Log.SoftwareVersion + "\t" + Application.DeviceType.Windows);
-                    sw.WriteLine("-- Time:" + Time.UtcNow + "\tOS:" + Application.DeviceType.Windows + "\tPath:" + Log.FilePath);
+                    sw.WriteLine("-- Constants.SoftwareVersion:" + Constants.SoftwareVersion + "\tLog.SoftwareVersion:" + Log.SoftwareVersion + "\t" + lorriRo.Application.DeviceType.Windows);
+                    sw.WriteLine("-- Time:" + Time.UtcNow + "\tOS:" + lorriRo.Application.DeviceType.Windows + "\tPath:" + Log.FilePath);
 
                     if (SubscriptionManager.Instance.CurrentProfile != null)
                     {

@@ -206,11 +206,11 @@ internal class CycleButton : ControlBase
         }
         else if (!Enabled)
         {
-            backgroundToUse = DisabledBackColor ?? BackColor;
+            backgroundToUse = base.DisabledBackground ?? base.Background;
         }
         else
         {
-            backgroundToUse = BackColor;
+            backgroundToUse = base.Background;
         }
 
         // When no brush is chosen, nothing is filled, but the outline below is still drawn.

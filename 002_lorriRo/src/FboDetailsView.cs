@@ -279,10 +279,10 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 	
 		return curItem2;
 	}
-	protected override bool OnEnter()
+	protected override void OnEnter()
 	{
 		Current = this;
-		return base.OnEnter();
+		base.OnEnter();
 	}
 	protected override void OnExit()
 	{

@@ -219,6 +219,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			ApplyWindowBounds();
 			if (resized) {
 				OnBoundsChanged(null, bounds.Width, bounds.Height);
+				OnSizeChanged(null, bounds.Width, bounds.Height);
 				OnSizeChanged();
 				OnLayoutChanged();
 			}
@@ -297,6 +298,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	public ItemCanvas mox { get { return ContentCanvas; } set { ContentCanvas = value; } }
+	public ItemCanvas StatusNotifier { get { return ContentCanvas; } }
 	internal ItemCanvas CanvasIfMade { get { return (ItemCanvas)canvas; } }
 
 	/// <summary>While set, the form's panels skip drawing.</summary>
@@ -353,6 +355,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		Title = title;
 		Bounds = new Rectangle(x, y, width, height);
 		HeaderLabel = AddControl(new FormHeader(title, new Rectangle(0, 0, width, HeaderHeight)));
+		IsMovable = movable;
 	}
 
 	public void AddFormBase(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
@@ -579,6 +582,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		if (pressedControl != null) {
 			pressedControl.iie(x, y);
 		}
+		OnPress(pressedControl, new Point(x, y));
 		OnMouseDown(pressedControl, x, y);
 		OnMouseDown(x, y);
 	}
@@ -587,7 +591,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	{
 		// Dragging a handle moves the form so the handle stays under the pointer; the release
 		// is then no click.
-		if (pressedControl != null && dragHandles.Contains(pressedControl)) {
+		if (pressedControl != null && dragHandles.Contains(pressedControl) && IsMovable) {
 			if (x != dragStart.X || y != dragStart.Y) {
 				IsDragging = true;
 				dragMoved = true;
@@ -643,10 +647,10 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public void NotifyHosts(params ControlBase[] changed) { Invalidate(); }
 	public void RequestRedraw() { Invalidate(); }
-	void FieldNotifier.OnKeyFocus(ControlBase control, int x, int y) { }
+	void FieldNotifier.OnKeyFocus(ControlBase control, int x, int y) { OnBeforeRefresh(control, x, y); }
 	void FieldNotifier.OnKeyBlur(ControlBase control, int x, int y) { }
 	void FieldNotifier.OnKeyDrag(ControlBase control, int x, int y) { }
-	void FieldNotifier.OnKeyUp(ControlBase control, int x, int y) { }
+	void FieldNotifier.OnKeyUp(ControlBase control, int x, int y) { OnChildSelected(control, x, y); }
 
 	/// <summary>Draws the form's own controls into a bitmap of the form's size.</summary>
 	public void DrawControls(Graphics g, Bitmap target)
@@ -698,6 +702,9 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			loaded = true;
 			OnLoad();
 			Initialize();
+			InitializeForm();
+			CreateControls();
+			__n18ee7070c1f0d51074705149();
 			OnFormLoad();
 			OnOpen();
 			TryAccept();
@@ -727,6 +734,9 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		OnBeginShow();
 		OnBeforeShow();
 		OnPositionForm();
+		RestoreLocation();
+		CaptureOpacity();
+		ShowCurrentPanel();
 		RegisterInstance();
 		Visible = true;
 		if (!OpenForms.Contains(this)) {
@@ -744,6 +754,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			}
 		}
 		OnEnter();
+		Activate();
 		OnFormShown();
 		OnActivated();
 		OnShowActivate();
@@ -809,6 +820,9 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		OnClosingDialog();
 		SaveCheckStates();
 		OnClosing();
+		OnSaving();
+		OnActivate();
+		ZoomToResults();
 		__n5f4ccc7f5a249fe3e80d6add();
 		OnClose();
 		OnExit();
@@ -828,6 +842,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 		UnregisterInstance();
 		OnClosed();
+		OnClosedCore();
 		OnFormClosed();
 		DoDispose();
 		ClearInstanceOnDestroy();
@@ -861,6 +876,9 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public void Invalidate()
 	{
+		if (updateDepth > 0) {
+			mqk = true;
+		}
 		if (window != null && updateDepth == 0) {
 			InvalidateWindow();
 		}
@@ -881,6 +899,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void EndUpdate()
 	{
 		if (updateDepth > 0 && --updateDepth == 0) {
+			mqk = false;
 			Invalidate();
 		}
 	}

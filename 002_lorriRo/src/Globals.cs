@@ -5,7 +5,7 @@ using lorriRo;
 /// Another set of names the first commit's map, alert and demo code uses for the app's shared
 /// objects; each member is the AppState object or service named in its comment.
 /// </summary>
-internal static class Globals
+internal static partial class Globals
 {
 	/// <summary>
 	/// The service facade (AppServices.AppSettings).

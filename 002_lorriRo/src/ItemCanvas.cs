@@ -1,5 +1,5 @@
 using lorriRo;
-internal class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable, Container2, FieldNotifier
+internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDisposable, Container2, FieldNotifier
 {
     public readonly object SyncRoot = new object();
     internal FieldNotifier parentHost = null;

@@ -137,7 +137,7 @@ internal class OrientationInstructionsForm : FormBase
 			// The flag is raised only for the duration of this call. The finally block clears it
 			// even if the call throws.
 			suppressInstructions = true;
-			Application.MainMenuController.SettingsMenu_ScreenOrientationInstructions();
+			lorriRo.Application.MainMenuController.SettingsMenu_ScreenOrientationInstructions();
 		}
 		finally
 		{

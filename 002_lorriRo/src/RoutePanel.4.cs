@@ -251,7 +251,7 @@ partial class RoutePanel : FormBase
 	void ShowAirportInfo(lorriRo.Coordinate pointOfInput, Point pointOfPopup, object passthru)
 		{
 		Waypoint waypointInfo = passthru as Waypoint;
-		Forms.AirportInfoDisplayResult result = Forms.AirportInfoDisplayResult.Closed;
+		lorriRo.Forms.AirportInfoDisplayResult result = lorriRo.Forms.AirportInfoDisplayResult.Closed;
 
 		Airport.Header hdr = NavDB.Find.AirportByCode(waypointInfo.ObjectCode);
 		if (hdr.IsValid)
@@ -260,7 +260,7 @@ partial class RoutePanel : FormBase
 			}
 
 		// Closing the panel only for these results lets the map or chart the user chose be seen.
-		if (result == Forms.AirportInfoDisplayResult.ShowOnMap || result == Forms.AirportInfoDisplayResult.ViewChart)
+		if (result == lorriRo.Forms.AirportInfoDisplayResult.ShowOnMap || result == lorriRo.Forms.AirportInfoDisplayResult.ViewChart)
 			{
 			CloseForm();
 			}

@@ -30,7 +30,7 @@ namespace lorriRo
 		{
 			bootLog.Add("Initializing Route Direct TO Layer");
 			var routeAlternatesLayer = new RouteLayerAlternates();
-			AddVectorLayer(VectorLayerType.RouteAlternates, routeAlternatesLayer);
+			AddVectorLayer(VectorLayerType.RouteAlt, routeAlternatesLayer);
 
 			var routeLayerR = new RouteLayer(VectorLayerType.Route);
 			AddVectorLayer(VectorLayerType.Route, routeLayerR);

@@ -85,7 +85,7 @@ namespace lorriRo
             bootLog.Add("MAP_SAVEDTRACKLAYER");
             // The active track and the saved track use different colours but the same black
             // outline pen, so they stay distinct and legible over the chart.
-            ActiveTrackLayer = new LinesLayer(Map.VectorLayer.Type.ActiveFlightHistory, MapStyleCatalog.PlaneIconGreenPen2, MapStyleCatalog.BlackPen4);
+            ActiveTrackLayer = new LinesLayer(Map.VectorLayer.Type.FlightHistory, MapStyleCatalog.PlaneIconGreenPen2, MapStyleCatalog.BlackPen4);
             AddVectorLayer(VectorLayerType.ActiveFlightHistory, ActiveTrackLayer);
             SavedTrackLayer = new LinesLayer(Map.VectorLayer.Type.SavedFlightHistory, MapStyleCatalog.SkyBluePen2, MapStyleCatalog.BlackPen4);
             AddVectorLayer(VectorLayerType.SavedFlightHistory, SavedTrackLayer);

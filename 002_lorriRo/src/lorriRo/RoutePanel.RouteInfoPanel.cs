@@ -39,7 +39,7 @@ using System.Drawing;
 
                 // A unit other than kg or pounds falls through to the last lookup, so any added
                 // fuel unit gets that label unless it is handled here.
-                var fuelUnits = (AppState.AppSettings.FuelingUnit == Application.Settings.FuelingUnits.kg ? StringTable.Lookup(133001) : AppState.AppSettings.FuelingUnit == Application.Settings.FuelingUnits.Pounds ? StringTable.Lookup(132997) : StringTable.Lookup(20159));
+                var fuelUnits = (AppState.AppSettings.FuelingUnit == lorriRo.Application.Settings.FuelingUnits.kg ? StringTable.Lookup(133001) : AppState.AppSettings.FuelingUnit == lorriRo.Application.Settings.FuelingUnits.Pounds ? StringTable.Lookup(132997) : StringTable.Lookup(20159));
                 // Fuel under 2 uses its own format string, separate from the format used for
                 // larger amounts.
                 var format = fuel < 2 ? StringTable.Lookup(133005) : StringTable.Lookup(43680);
@@ -75,7 +75,7 @@ using System.Drawing;
             }
             private void SetAltitude(Point location)
             {
-                Application.MainMenuController.SettingsMenu_SetAltitude(Coordinate.Null, location, Waypoint);
+                lorriRo.Application.MainMenuController.SettingsMenu_SetAltitude(Coordinate.Null, location, Waypoint);
             }
             protected override void OnPaint(Graphics g, Bitmap bitmap, int x, int y)
             {

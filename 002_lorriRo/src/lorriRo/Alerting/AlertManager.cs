@@ -70,7 +70,7 @@ namespace lorriRo.Alerting
 		/// <summary>
 		/// Gets the current route data that is being used for alerts.
 		/// </summary>
-		public readonly RouteData_CurrentProjection RouteData;
+		public readonly lorriRo.RouteData.RouteData_CurrentProjection RouteData;
 		
 		/// <summary>
 		/// A custom lock object to guard the lists etc.

@@ -1103,22 +1103,22 @@ namespace lorriRo.Application
 
             foreach(AirportRunway rw in d.Runways)
             {
-                bool isRunwayDisplayed = runwayLayer.Contains(rw, AirportRunway.RunwayDirection.BaseDir);
+                bool isRunwayDisplayed = runwayLayer.Contains(rw, AirportRunway.RunwayDirection.BaseToReciprocal);
 
                 // Each runway gives two items, one per end. The check image shows whether that
                 // direction is already drawn.
                 popup.AddItem<AirportRunway, AirportRunway.RunwayDirection>(rw.BaseEnd.ID,
                                                                             popup.CheckImage(isRunwayDisplayed),
                                                                             rw,
-                                                                            AirportRunway.RunwayDirection.BaseDir,
+                                                                            AirportRunway.RunwayDirection.BaseToReciprocal,
                                                                             Select_ToggleRunwayDirection);
 
-                isRunwayDisplayed = runwayLayer.Contains(rw, AirportRunway.RunwayDirection.RecipDir);
+                isRunwayDisplayed = runwayLayer.Contains(rw, AirportRunway.RunwayDirection.ReciprocalToBase);
 
                 popup.AddItem<AirportRunway, AirportRunway.RunwayDirection>(rw.ReciprocalEnd.ID,
                                                                             popup.CheckImage(isRunwayDisplayed),
                                                                             rw,
-                                                                            AirportRunway.RunwayDirection.RecipDir,
+                                                                            AirportRunway.RunwayDirection.ReciprocalToBase,
                                                                             Select_ToggleRunwayDirection);
             }
 
@@ -1131,7 +1131,7 @@ namespace lorriRo.Application
                                                   AirportRunway.RunwayDirection d)
         {
             AirportRunway.DirectionalRunway dr
-                = d == AirportRunway.RunwayDirection.BaseDir ? rw.BaseDirection : rw.ReciprocalDirection;
+                = d == AirportRunway.RunwayDirection.BaseToReciprocal ? rw.BaseDirection : rw.ReciprocalDirection;
 
             AppState.Map.ExtendedRunwayLayer.ToggleRunway(dr);
             AppState.Map.SetMapChanged(StringTable.Lookup(49220));

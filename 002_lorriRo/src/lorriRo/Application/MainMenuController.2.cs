@@ -154,7 +154,7 @@ namespace lorriRo.Application
 
 		static String GetCompassSettingNiceName()
 		{
-			if (AppState.AppSettings.CompassSetting == Settings.CompassSettingENUM.CompassBand)
+			if (AppState.AppSettings.CompassSetting == Settings.CompassSettingENUM.CourseLine)
 			{
 				return StringTable.Lookup(36862);
 			}

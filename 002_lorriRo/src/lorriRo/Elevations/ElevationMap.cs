@@ -912,8 +912,8 @@ namespace lorriRo.Elevations
                 this._DataFile_BinaryReader = new BinaryReader(this._DataFile);
 
                 // read coverage area and sample array size
-                GeoRect coverageArea = lorriRo.Serialization.Rectangle.Read(_DataFile_BinaryReader);
-                GeoAreaArraySize sampleArraySize = lorriRo.Serialization.ArraySize.Read(_DataFile_BinaryReader);
+                GeoRect coverageArea = Serialization.Rectangle.Read(_DataFile_BinaryReader);
+                GeoAreaArraySize sampleArraySize = Serialization.ArraySize.Read(_DataFile_BinaryReader);
                 // This must run before the offset loop, because it allocates
                 // superRegionFileOffsets and sets the region counts that the loop reads.
                 SetAreaAndArraySize(coverageArea, sampleArraySize, false);

@@ -120,7 +120,7 @@ namespace lorriRo.MapControls
             {
                 // Index 2 is the "No" button, so a reflexive tap does not discard the flight.
                 iMessageBox.HighlightButtonIndex = 2; // highlight "No"
-                result = iMessageBox.ShowModal(null, "Continue with your previous flight?", "Flight timer", Application.iMessageBox.Buttons.YesNo);
+                result = iMessageBox.ShowModal(null, "Continue with your previous flight?", "Flight timer", iMessageBox.Buttons.YesNo);
             }
 
             if (result == iDialogResult.Yes)
@@ -140,7 +140,7 @@ namespace lorriRo.MapControls
             if (FlightPhaseManager.Instance.CurrentFlightDuration.Milliseconds > 0)
             {
                 iMessageBox.HighlightButtonIndex = 2; // highlight "No"
-                result = iMessageBox.ShowModal(null, "Are you sure you want to reset the flight timer now?", "Flight timer", Application.iMessageBox.Buttons.YesNo);
+                result = iMessageBox.ShowModal(null, "Are you sure you want to reset the flight timer now?", "Flight timer", iMessageBox.Buttons.YesNo);
             }
             if (result == iDialogResult.Yes)
             {

@@ -1,0 +1,139 @@
+using System;
+using System.Drawing;
+using lorriRo;
+
+/// <summary>
+/// More of FormBase (issue 7): the names under which single screens reach the frame, layout,
+/// flags and hooks of the form. Most forward to one member in FormBase.cs.
+/// </summary>
+internal partial class FormBase
+{
+	// ------------------------------------------------------------
+	// Frame
+
+	public void SetupWindow(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void setForm(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void SetFormLocation(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void InitializeFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void InitializeBounds(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void Rect(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void mHookAPI(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
+	public void InitForm(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
+	public void mts(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
+
+	/// <summary>Gives the form a new height and title, keeping its place and width.</summary>
+	public void SetHeightAndTitle(int height, string title)
+	{
+		Height = height;
+		TitleText = title;
+	}
+
+	/// <summary>Whether the user may drag the form by its title bar or other drag handles.</summary>
+	public bool IsMovable = true;
+
+	/// <summary>Shows the title bar; movable tells whether the form can be dragged by it.</summary>
+	public void mro(bool movable)
+	{
+		IsMovable = movable;
+		mrp();
+	}
+
+	/// <summary>Lets the user drag the form by its title bar.</summary>
+	public void mHookCapture() { mtg(LayoutMetrics); }
+	public void TrackControl(ControlBase control) { mtg(control); }
+	public void AddTitleBox() { mrp(); }
+	public FormHeader HeaderBar { get { return HeaderLabel; } }
+	public int HeaderOffset { get { return HeaderHeight; } set { HeaderHeight = value; } }
+
+	/// <summary>Shows or hides the close button of the title bar.</summary>
+	public void ShowCloseButton(bool show) { ShowsCloseButton = show; }
+	public bool mpl { get { return ShowsCloseButton; } set { ShowsCloseButton = value; } }
+
+	public void Center() { CenterForm(); }
+	public int ClientWidth { get { return Width; } }
+	public int RightEdge { get { return Right; } }
+	public int BottomEdge { get { return Bottom; } }
+	public int aagp { get { return Right; } }
+	public Rectangle moq { get { return Bounds; } set { Bounds = value; } }
+	public Rectangle ScreenRect { get { return Bounds; } set { Bounds = value; } }
+	public Point ScreenPosition { get { return Location; } set { Location = value; } }
+	public Point FormLocation { get { return Location; } set { Location = value; } }
+
+	/// <summary>The form covers the whole screen.</summary>
+	public bool FillsScreen;
+
+	/// <summary>The form's place in the stacking order of the map's panels.</summary>
+	public int ZOrder;
+
+	/// <summary>The background of the form's window.</summary>
+	public Color aagn;
+
+	// ------------------------------------------------------------
+	// Layout
+
+	public void InitializeLayout() { ClearContent(); }
+	public void ClearControls() { ClearContent(); }
+	public void ClearComponents() { ClearContent(); }
+	public void BeginContentLayout() { BeginLayout(); }
+	public void EndContentLayout() { FinishLayout(); }
+	public void finishLayout() { FinishLayout(); }
+	public void FinishInitialization() { FinishLayout(); }
+	public void registerLabels(params ControlBase[] controls) { ControlBase.EqualizeFontSizes(controls); }
+	public T AddLayer<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddText<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T InitializeControl<T>(T control) where T : ControlBase { return AddControl(control); }
+	public PushButton Button(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddCmdButton(text, x, y, width, onClick); }
+	public void SetActiveEntry(TextField field) { mta(field); }
+	public void SetFocus(TextField field) { mta(field); }
+	public ITimer StartUpdateTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
+	public ITimer SetUpdateTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
+
+	// ------------------------------------------------------------
+	// State
+
+	public bool Modal { get { return IsModal; } set { IsModal = value; } }
+	public bool mpi { get { return Modal; } set { Modal = value; } }
+
+	/// <summary>Whether the form closes by itself; the dialogs turn it off.</summary>
+	public bool AutoClose;
+	public bool mph { get { return AutoClose; } set { AutoClose = value; } }
+
+	public iDialogResult ReturnValue { get { return DialogResult; } set { DialogResult = value; } }
+	public iDialogResult FinalResult { get { return DialogResult; } set { DialogResult = value; } }
+
+	/// <summary>Whether the form has been shown and is not closed.</summary>
+	public bool IsReady { get { return shownOnce && !IsClosed; } }
+
+	/// <summary>Redraws are held back (BeginUpdate) now.</summary>
+	public bool mqj { get { return updateDepth > 0; } }
+
+	/// <summary>A redraw was asked for while redraws were held back.</summary>
+	public bool mqk;
+
+	/// <summary>The modal dialog now showing.</summary>
+	public static IForm ActiveModalForm { get { return aaft; } }
+	public static IForm OpenPopup { get { return aaft; } }
+	public static IForm TopForm { get { return TopMostForm; } }
+
+	/// <summary>Closes the map's popup windows.</summary>
+	public static void DismissPopups() { AppServices.AppSettings.ClosePopups(); }
+
+	// ------------------------------------------------------------
+	// Hooks the screens override; FormBase.cs calls them in the form's life.
+
+	protected virtual bool __n18ee7070c1f0d51074705149() { return true; }
+	protected virtual void CreateControls() { }
+	protected virtual bool InitializeForm() { return true; }
+	protected virtual void RestoreLocation() { }
+	protected virtual void CaptureOpacity() { }
+	protected virtual bool ShowCurrentPanel() { return true; }
+	protected virtual void Activate() { }
+	protected virtual void ZoomToResults() { }
+	protected virtual void OnActivate() { }
+	protected virtual void OnSaving() { }
+	protected virtual void OnClosedCore() { }
+	protected virtual void OnSizeChanged(ControlBase control, int width, int height) { }
+	protected virtual void OnPress(ControlBase control, Point location) { }
+	protected virtual void OnBeforeRefresh(ControlBase control, int x, int y) { }
+	protected virtual void OnChildSelected(ControlBase control, int x, int y) { }
+}

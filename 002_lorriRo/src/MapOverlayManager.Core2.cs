@@ -1,0 +1,605 @@
+using System;
+using lorriRo;
+using lorriRo.MapControls;
+
+/// <summary>
+/// More members of the main-screen controller that the first commit's callers use (issue 6):
+/// the switches the callers read through AppState.FeatureFlags, the sketch input handler, the
+/// on-map pointer, and the data-update state of the download catalog.
+/// </summary>
+internal partial class MapOverlayManager
+{
+	// ---- Switches (AppState.FeatureFlags is this controller) ----
+
+	/// <summary>
+	/// The app is closing: device threads stop their loops.
+	/// </summary>
+	public bool ApplicationExiting
+	{
+		get { return IsShuttingDown; }
+	}
+
+	public bool IsClosing
+	{
+		get { return IsShuttingDown; }
+	}
+
+	/// <summary>
+	/// The app is in the background (paused) or its window minimised: the map skips rendering.
+	/// </summary>
+	public bool IsPaused { get; set; }
+	public bool IsMinimized { get; set; }
+	public bool IsSuspended
+	{
+		get { return IsPaused || IsMinimized; }
+	}
+
+	public void Resume()
+	{
+		IsPaused = false;
+		Refresh();
+	}
+
+	/// <summary>
+	/// Debug switches: no vertical-profile rendering, slower serial reads, no device search.
+	/// </summary>
+	public bool DebugNoRender { get; set; }
+	public bool DelaySerialRead { get; set; }
+	public bool DisableDeviceDetection { get; set; }
+
+	/// <summary>
+	/// Chart layers switched on by the user: enroute high charts and plates.
+	/// </summary>
+	public bool? EnrHighEnabled { get; set; }
+	public bool? PlatesEnabled { get; set; }
+
+	/// <summary>
+	/// The warning shown before a plate is first loaded; switched off once the user has seen it
+	/// (Save keeps the settings).
+	/// </summary>
+	public bool ShowWarnBeforeLoadPlate { get; set; } = true;
+
+	public void Save()
+	{
+		AppState.AppSettings.Save();
+	}
+
+	/// <summary>
+	/// A top bar (status bar) takes the top of the screen on phones.
+	/// </summary>
+	public bool HasTopBar
+	{
+		get { return Constants.IsiPhone; }
+	}
+
+	/// <summary>
+	/// The 3D view's first content update is running; the OpenGL icons must be rebuilt.
+	/// </summary>
+	public bool IsFirstContentUpdate { get; set; }
+	public bool IsOpenGLIconsDirty { get; set; }
+
+	/// <summary>
+	/// When the next software-update check may run.
+	/// </summary>
+	public Time NextUpdateCheck { get; set; }
+
+	/// <summary>
+	/// The device's version string sent with web requests (AccountApi's path, the time server's
+	/// query).
+	/// </summary>
+	public string ygb()
+	{
+		return LatestSoftwareVersion.ToString();
+	}
+
+	public string ServerQueryString()
+	{
+		return "v=" + ygb();
+	}
+
+	/// <summary>
+	/// Web and device traffic are held back (the app is leaving or in the background).
+	/// </summary>
+	public bool yce
+	{
+		get { return IsShuttingDown || IsPaused; }
+	}
+
+	/// <summary>
+	/// The catalog's first-opening hint is still due (cleared once shown).
+	/// </summary>
+	public bool yca { get; set; } = true;
+
+	/// <summary>
+	/// Device reads are paused while the demo flight runs.
+	/// </summary>
+	public bool ydx
+	{
+		get { return IsDemoMode; }
+	}
+
+	/// <summary>
+	/// The map's zoom-to-fit is pending (cleared once applied).
+	/// </summary>
+	public bool ydn { get; set; }
+
+	// ---- Sketching (SketchModeManager) ----
+
+	public lorriRo.SketchModeManager Sketch
+	{
+		get { return lorriRo.SketchModeManager.Instance; }
+	}
+
+	public lorriRo.SketchModeManager SketchHandler
+	{
+		get { return lorriRo.SketchModeManager.Instance; }
+	}
+
+	public lorriRo.SketchModeManager MouseHandler
+	{
+		get { return lorriRo.SketchModeManager.Instance; }
+	}
+
+	public lorriRo.SketchModeManager aavw
+	{
+		get { return lorriRo.SketchModeManager.Instance; }
+	}
+
+	// ---- The pointer at a place on the map ----
+
+	/// <summary>
+	/// A place the map points at (the highlighted goal of a range marker, the location a list
+	/// selected); setting it redraws the map. ycx, Highlight, Pointer, Notifier, MouseEvents and
+	/// Annotations are the callers' names for it.
+	/// </summary>
+	internal class MapPointer
+	{
+		private readonly MapOverlayManager owner;
+
+		public MapPointer(MapOverlayManager owner)
+		{
+			this.owner = owner;
+			Target = Coordinate.Null;
+		}
+
+		public Coordinate Target { get; private set; }
+		public string Label { get; private set; }
+
+		public void Set(Coordinate target, string label)
+		{
+			Target = target;
+			Label = label;
+			owner.Refresh();
+		}
+
+		public void ynt(Coordinate target, string label)
+		{
+			Set(target, label);
+		}
+
+		public void MoveTo(Coordinate target, string label)
+		{
+			Set(target, label);
+		}
+
+		public void Post(Coordinate target, string label)
+		{
+			Set(target, label);
+		}
+
+		public void OnClick(Coordinate target, string label)
+		{
+			Set(target, label);
+		}
+
+		public void ShowLabel(Coordinate target, string label)
+		{
+			Set(target, label);
+		}
+	}
+
+	private MapPointer pointer;
+
+	public MapPointer ycx
+	{
+		get { return pointer ?? (pointer = new MapPointer(this)); }
+	}
+
+	public MapPointer Highlight { get { return ycx; } }
+	public MapPointer Pointer { get { return ycx; } }
+	public MapPointer Notifier { get { return ycx; } }
+	public MapPointer MouseEvents { get { return ycx; } }
+	public MapPointer Annotations { get { return ycx; } }
+
+	// ---- Messages ----
+
+	/// <summary>
+	/// The on-map message bar (MessageView) under two more names.
+	/// </summary>
+	public MessageControl MessageLine { get { return MessageView; } }
+	public MessageControl Notifications { get { return MessageView; } }
+
+	/// <summary>
+	/// No chart covers the map here: the reason goes to the message bar once until the charts
+	/// change (SuppressChartWarnings).
+	/// </summary>
+	public bool SuppressChartWarnings { get; set; }
+
+	public void ReportNoChartsLoaded(string reason)
+	{
+		if (SuppressChartWarnings)
+			return;
+		SuppressChartWarnings = true;
+		MessageView.AddMessage(5.0, reason);
+	}
+
+	// ---- Data updates (ComponentCatalog) ----
+
+	/// <summary>
+	/// The data version of the installed files (as the update server counts them).
+	/// </summary>
+	public int DataVersion
+	{
+		get { return LatestSoftwareVersion; }
+	}
+
+	/// <summary>
+	/// A data reload waits for the catalog to close.
+	/// </summary>
+	public bool IsPending { get; set; }
+
+	/// <summary>
+	/// The data files are missing or not valid, so the catalog must offer an update.
+	/// </summary>
+	public bool IsUpdateRequired()
+	{
+		return !ValidateDataFiles();
+	}
+
+	public bool IsUpdating()
+	{
+		return IsBackgroundUpdateRunning;
+	}
+
+	public bool CanUpdate()
+	{
+		return !IsBackgroundUpdateRunning && AppServices.eyn;
+	}
+
+	/// <summary>
+	/// Reloads the data files after a download; false when they are not ready.
+	/// </summary>
+	public bool TryReload()
+	{
+		if (!AreDataFilesReady())
+			return false;
+		ReloadRoute();
+		RefreshSnapshot();
+		return true;
+	}
+
+	// ---- Map state ----
+
+	public bool IsDemoFlightActive
+	{
+		get { return IsDemoMode; }
+	}
+
+	public bool IsEnabled
+	{
+		get { return IsInitialized; }
+	}
+
+	public int GetScale()
+	{
+		return AppState.Map.Scale;
+	}
+
+	/// <summary>
+	/// The pinch zoom snapped to the chart layer's scales in the pinch's direction
+	/// (SnapScaleToChartLayer).
+	/// </summary>
+	public int yju(int scale, int direction)
+	{
+		return SnapScaleToChartLayer(scale, direction);
+	}
+
+	/// <summary>
+	/// The next zoom scale one step in a direction by a factor (ComputeNextZoomScale).
+	/// </summary>
+	public int StepScale(bool zoomIn, int direction, int currentScale, double factor)
+	{
+		return ComputeNextZoomScale(zoomIn, direction, currentScale, factor);
+	}
+
+	/// <summary>
+	/// The map changed: layers and overlays are brought up to date and redrawn.
+	/// </summary>
+	public void SetMapChanged()
+	{
+		UpdateMapOverlays();
+		Refresh();
+	}
+
+	/// <summary>
+	/// The route changed outside the plan's own events: the map's route line is rebuilt.
+	/// </summary>
+	public void RaiseRouteChanged()
+	{
+		ReloadRoute();
+		Refresh();
+	}
+
+	public void ToggleDisplayMode()
+	{
+		AppState.IsNightMode = !AppState.IsNightMode;
+		RefreshDisplayMode();
+	}
+
+	/// <summary>
+	/// The radar image has been drawn once (its animation may start).
+	/// </summary>
+	public bool RadarRendered { get; set; }
+
+	/// <summary>
+	/// A Nexrad frame arrived and waits to be drawn.
+	/// </summary>
+	public bool aawk { get; set; }
+
+	// ---- Rebuilding the on-map controls ----
+
+	/// <summary>
+	/// Builds the panel controls again (BuildMapControls) for the reason given; ReloadActivePanel,
+	/// ChangeEliteActivePanelIfNeeded, ConsolidateCommands and CheckOverlayStatus are the callers'
+	/// names.
+	/// </summary>
+	public void yhw(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
+	{
+		BuildMapControls(bootLog, firstPass, reason);
+	}
+
+	public void ReloadActivePanel(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
+	{
+		BuildMapControls(bootLog, firstPass, reason);
+	}
+
+	public void ChangeEliteActivePanelIfNeeded(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
+	{
+		BuildMapControls(bootLog, firstPass, reason);
+	}
+
+	public void ConsolidateCommands(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
+	{
+		BuildMapControls(bootLog, firstPass, reason);
+	}
+
+	public void CheckOverlayStatus(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
+	{
+		BuildMapControls(bootLog, firstPass, reason);
+	}
+
+	/// <summary>
+	/// The instrument group the panel shows (the saved active group).
+	/// </summary>
+	public int EliteActiveGroup
+	{
+		get { return AppState.StateStore.ActiveInstrumentGroup; }
+	}
+
+	/// <summary>
+	/// Settings changed: the layers take them and the map redraws.
+	/// </summary>
+	public void ylf()
+	{
+		ApplySettingsToLayers();
+		Refresh();
+	}
+
+	public void UpdateHudColorsToMatchPartnerID()
+	{
+		RefreshDisplayMode();
+	}
+
+	/// <summary>
+	/// The chart layer or a panel closed, or sketch panning changed: the controls are laid out
+	/// again. ylz, yii and yhs are the callers' names.
+	/// </summary>
+	public void ylz()
+	{
+		RefreshLayout();
+	}
+
+	public void yii()
+	{
+		RefreshLayout();
+	}
+
+	public void yhs()
+	{
+		RefreshLayout();
+	}
+
+	/// <summary>
+	/// A user waypoint was saved: the map's layers are rebuilt.
+	/// </summary>
+	public void ymt()
+	{
+		SetMapChanged();
+	}
+
+	/// <summary>
+	/// The controller's popup menu is open; ymb closes it before a map control takes the click.
+	/// </summary>
+	public bool ydo
+	{
+		get { return activeMenu != null; }
+	}
+
+	public void ymb()
+	{
+		lorriRo.Application.PopupMenu.CloseActiveInstance();
+		activeMenu = null;
+	}
+
+	/// <summary>
+	/// The controller is set up, so map zoom changes apply.
+	/// </summary>
+	public bool ycd
+	{
+		get { return IsInitialized; }
+	}
+
+	/// <summary>
+	/// ADS-B parsing pauses while the demo flight runs.
+	/// </summary>
+	public bool xzo
+	{
+		get { return IsDemoMode; }
+	}
+
+	/// <summary>
+	/// The overlay layer last chosen for the map (index of the overlay menu).
+	/// </summary>
+	public int ActiveOverlayLayer { get; private set; }
+
+	public void ymm(int overlayIndex)
+	{
+		ActiveOverlayLayer = overlayIndex;
+		UpdateMapOverlays();
+		Refresh();
+	}
+
+	public void ShowMapOverlayLayers(int overlayIndex)
+	{
+		ymm(overlayIndex);
+	}
+
+	/// <summary>
+	/// Shows or hides a chart layer: hiding leaves the chart view (LeaveChartView). ykc and
+	/// ShowActiveLayerInSplit are the callers' names.
+	/// </summary>
+	public void SetLayerVisible(lorriRo.Charts.GeorefPlateLayer layer, bool visible)
+	{
+		if (layer != null && !visible)
+			LeaveChartView(layer, false);
+		Refresh();
+	}
+
+	public void ykc(lorriRo.Charts.GeorefPlateLayer layer, bool visible)
+	{
+		SetLayerVisible(layer, visible);
+	}
+
+	public void ShowActiveLayerInSplit(lorriRo.Charts.GeorefPlateLayer layer, bool visible)
+	{
+		SetLayerVisible(layer, visible);
+	}
+
+	/// <summary>
+	/// A pinned plate comes to the front (shown on the map).
+	/// </summary>
+	public void BringPlateToFront(lorriRo.Charts.FileSet plate)
+	{
+		lorriRo.Charts.Controller.SetMapModeToChart(plate);
+	}
+
+	public void ZoomInOrCenter(object unused)
+	{
+		ZoomByStep(true);
+	}
+
+	// ---- State read by other parts ----
+
+	/// <summary>
+	/// Light around the device from 0 (night) to 1 (day): follows night mode.
+	/// </summary>
+	public float GetAmbientBrightness()
+	{
+		return AppState.IsNightMode ? 0f : 1f;
+	}
+
+	/// <summary>
+	/// The GPS as the map reads it: LastFix is its place while it has a fix, else
+	/// Coordinate.Null.
+	/// </summary>
+	internal class GpsView
+	{
+		public Coordinate LastFix
+		{
+			get { return GPS.Instance.HasFix ? GPS.Instance.Location : Coordinate.Null; }
+		}
+	}
+
+	private readonly GpsView gpsView = new GpsView();
+
+	public GpsView Gps
+	{
+		get { return gpsView; }
+	}
+
+	public lorriRo.Data.AircraftState UserAircraft
+	{
+		get { return AppState.AircraftStatus; }
+	}
+
+	/// <summary>
+	/// The target waypoint of the active plan and its altitude (TargetAltitudeInstrument).
+	/// </summary>
+	public TargetView TargetWaypoint
+	{
+		get
+		{
+			Waypoint target = AppState.ActiveFlightPlan != null ? AppState.ActiveFlightPlan.CurrentTargetWaypoint : null;
+			return target != null ? new TargetView(target) : null;
+		}
+	}
+
+	/// <summary>
+	/// The target waypoint with its identifier (the code a direct-to instruction ends with).
+	/// </summary>
+	internal class TargetView
+	{
+		public TargetView(Waypoint waypoint)
+		{
+			Waypoint = waypoint;
+		}
+
+		public Waypoint Waypoint { get; private set; }
+
+		public string ID
+		{
+			get { return Waypoint.ObjectCode; }
+		}
+
+		public Coordinate Location
+		{
+			get { return Waypoint.Location; }
+		}
+	}
+
+	public Altitude? TargetWaypointAltitude
+	{
+		get { return lorriRo.MapControls.TargetAltitudeInstrument.GetTargetAltitude(); }
+	}
+
+	/// <summary>
+	/// The place picked on the map with its altitude, used by the next direct-to.
+	/// </summary>
+	public Waypoint SelectedLocation { get; set; }
+	public Altitude? SelectedLocationAltitude { get; set; }
+
+	/// <summary>
+	/// The landing in progress at a user waypoint (cleared after landing).
+	/// </summary>
+	public object CurrentCustomLanding { get; set; }
+
+	/// <summary>
+	/// The GPS heading is used as is at low speed.
+	/// </summary>
+	public bool UseRawHeadingAtLowSpeed { get; set; }
+
+	/// <summary>
+	/// The world radar (GFW) layer is showing; the radar layer then skips.
+	/// </summary>
+	public bool IsGfwLayerShowing { get; set; }
+}
