@@ -353,7 +353,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
         foreach (string option in options)
             selected[count++] = AircraftProfile.Current.IsSpecialEquipSelected(option);
 
-        CheckListDialog dialog = new CheckListDialog(this, StringTable.Lookup(165880), options, selected);
+        FrmVisibilityOptions dialog = new FrmVisibilityOptions(this, StringTable.Lookup(165880), options, selected);
         dialog.ShowDialog();
 
         bool hasPbn = false;
@@ -675,7 +675,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
         foreach (string color in colorNames)
             selected[count++] = AircraftProfile.Current.IsColorSelected(color);
 
-        CheckListDialog colorDialog = new CheckListDialog(this, colorDialogTitle(), colorNames, selected);
+        FrmVisibilityOptions colorDialog = new FrmVisibilityOptions(this, colorDialogTitle(), colorNames, selected);
         // selectedColors is the profile's own list, so changes in the dialog apply at once and are
         // not rolled back on cancel.
         List<string> selectedColors = AircraftProfile.Current.AircraftColors;

@@ -736,17 +736,28 @@ internal partial class AppSettingsFacade
 	// ---- Settings file ----
 
 	/// <summary>
-	/// Reads the user settings from their file (Settings.Load); LoadStartupSettings and Reload
-	/// are the callers' names.
+	/// Reads the user settings again from their file (after another device synced them): the
+	/// loaded object is set up as at start (OnConstructed) and replaces the one in use, whose
+	/// font-size save hook is dropped.
 	/// </summary>
 	public void Reload()
 	{
-		AppState.AppSettings = lorriRo.Application.Settings.Load();
+		lorriRo.Application.Settings previous = AppState.AppSettings;
+		lorriRo.Application.Settings loaded = lorriRo.Application.Settings.Load();
+		if (previous != null)
+			FontSizes.SizeChanged -= previous.Save;
+		loaded.OnConstructed();
+		AppState.AppSettings = loaded;
+		ApplyPendingChanges();
 	}
 
+	/// <summary>
+	/// At the end of the start-up (the settings were loaded by MapOverlayManager.Initialize):
+	/// the map's layers take them.
+	/// </summary>
 	public void LoadStartupSettings()
 	{
-		Reload();
+		ApplyPendingChanges();
 	}
 
 	/// <summary>
@@ -963,5 +974,174 @@ internal partial class AppSettingsFacade
 	public void Reset()
 	{
 		Reload();
+	}
+
+	/// <summary>
+	/// Before the tracking checks: in flight, with "keep the aircraft centred" set, the map
+	/// follows the aircraft again.
+	/// </summary>
+	public void CheckTrackingState()
+	{
+		if (AppState.Map != null && AppState.AppSettings.KeepAircraftCenteredInFlight
+			&& AppState.AircraftStatus.FlightPhase > FlightPhase.OnGround)
+			AppState.Map.TrackingAirplane = true;
+	}
+
+	/// <summary>
+	/// The info panel on an airport after the map moved there; the tab key goes to the log
+	/// (the panel keeps its own last tab).
+	/// </summary>
+	public void OpenAirportPlatePanelForId(Coordinate location, string tabKey, bool highlightOnRoute)
+	{
+		Log.Info("OpenAirportPlatePanelForId {0} {1}", location, tabKey);
+		AirportMapLayer.ShowPanel(location, null, highlightOnRoute, true);
+	}
+
+	/// <summary>
+	/// The procedure charts of the plan's airports (the chart choices).
+	/// </summary>
+	public void ShowProcedures()
+	{
+		lorriRo.Charts.GeorefPlateLayer.ShowActiveChartOptions(Point.Empty, true);
+	}
+
+	/// <summary>
+	/// A window that covers the map opened: it goes to the log with the open-form count.
+	/// </summary>
+	public void TrackFormOpened()
+	{
+		OpenedFormCount++;
+		Log.Info("Form opened ({0})", OpenedFormCount);
+	}
+
+	public int OpenedFormCount { get; private set; }
+
+	/// <summary>
+	/// The database is damaged and the user agreed: the app restarts, which rebuilds it.
+	/// </summary>
+	public void RepairDatabase()
+	{
+		Log.Warn("RepairDatabase: restarting", null);
+		Platform.Instance.RestartApplication();
+	}
+
+	/// <summary>
+	/// The nearby search list around a place (AirportDisplay), which calls back with the
+	/// chosen result.
+	/// </summary>
+	public AirportDisplay CreateNearbySearchForm(IForm owner, Coordinate center, Action<IAirportView, iDialogResult> onCompleted, bool useSearch, lorriRo.NavDB.GeoSearchable.ResultsList results)
+	{
+		return AirportDisplay.Create(owner ?? Owner, center, onCompleted, useSearch, results);
+	}
+
+	/// <summary>
+	/// The vertical profile window (VerticalProfileForm), which its instrument opens and closes.
+	/// </summary>
+	public VerticalProfileForm SettingsForm
+	{
+		get { return VerticalProfileForm.Current; }
+	}
+
+	public void ShowSettingsForm(IForm owner)
+	{
+		VerticalProfileForm.Create(owner ?? Owner);
+	}
+
+	/// <summary>
+	/// The pinned plates window (PinnedPlatesForm); OpenChartForms lists it while it shows.
+	/// </summary>
+	public PinnedPlatesForm ChartForm
+	{
+		get { return PinnedPlatesForm.Current; }
+	}
+
+	public List<PinnedPlatesForm> OpenChartForms
+	{
+		get
+		{
+			List<PinnedPlatesForm> open = new List<PinnedPlatesForm>();
+			if (PinnedPlatesForm.Current != null && PinnedPlatesForm.Current.Visible)
+				open.Add(PinnedPlatesForm.Current);
+			return open;
+		}
+	}
+
+	public void ShowChartForm(bool modal)
+	{
+		PinnedPlatesForm form = PinnedPlatesForm.Create(Owner);
+		if (modal)
+			form.ShowDialog();
+		else
+			form.Show();
+	}
+
+	/// <summary>
+	/// A download's progress window while one shows (set by whoever opens it).
+	/// </summary>
+	public FormBase ProgressWindow { get; set; }
+
+	/// <summary>
+	/// The ADS-B receiver setup (ShowSetupDialog: the menu item's label is the setup form's
+	/// title).
+	/// </summary>
+	public void ShowServicePanel(IForm owner)
+	{
+		ShowSetupDialog(owner);
+	}
+
+	/// <summary>
+	/// The transceiver's settings, offered only with a SkyGuard transceiver (the transponder
+	/// panel).
+	/// </summary>
+	public void ShowSettings(string reason)
+	{
+		Log.Info("ShowSettings {0}", reason);
+		ShowTransceiverControlPanel(Owner);
+	}
+
+	/// <summary>
+	/// The setup menu's ADS-B device item (its label names the chosen Wi-Fi brand): the ADS-B
+	/// settings (AdsbSettingsForm).
+	/// </summary>
+	public void ShowOperations(IForm owner)
+	{
+		Show(owner);
+	}
+
+	/// <summary>
+	/// The airport's information on the map (the info panel); ShowOnMap when the panel is now
+	/// showing, Closed when it did not open.
+	/// </summary>
+	public lorriRo.Forms.AirportInfoDisplayResult ShowAirportInfo(Airport.Header airport)
+	{
+		OpenAirportInfo(airport);
+		return (AirportMapLayer.ActiveInstance != null && AirportMapLayer.ActiveInstance.Visible)
+			? lorriRo.Forms.AirportInfoDisplayResult.ShowOnMap
+			: lorriRo.Forms.AirportInfoDisplayResult.Closed;
+	}
+
+	/// <summary>
+	/// The altitudes along the route (the vertical profile window, VerticalProfileForm), opened
+	/// unless it shows already; the route's selected waypoint is the one edited.
+	/// </summary>
+	public void ShowAltitudeSettings(bool modal)
+	{
+		if (VerticalProfileForm.Current == null || !VerticalProfileForm.Current.Visible)
+			VerticalProfileForm.Create(Owner);
+	}
+
+	public void ShowAltitudeEditor(bool modal, Waypoint waypoint)
+	{
+		ShowAltitudeSettings(modal);
+	}
+
+	/// <summary>
+	/// The main menu's data item (its label is the download catalog's button): the download
+	/// catalog (fbf); the panel name goes to the log.
+	/// </summary>
+	public void ShowNamedPanel(string name)
+	{
+		Log.Info("ShowNamedPanel {0}", name);
+		fbf();
 	}
 }

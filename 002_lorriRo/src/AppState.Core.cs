@@ -65,11 +65,23 @@ internal partial class AppState
 	}
 
 	/// <summary>
-	/// The main window as a form (callers use SetBusy).
+	/// The UI services (callers use SetBusy: the wait cursor while an owner is busy, null when
+	/// done).
 	/// </summary>
-	public static FormBase UIServices
+	public static readonly UiServices UIServices = new UiServices();
+
+	internal class UiServices
 	{
-		get { return MainForm as FormBase; }
+		/// <summary>
+		/// Whoever is busy now (null: nobody); the platform's wait cursor shows while it is set.
+		/// </summary>
+		public object BusyOwner { get; private set; }
+
+		public void SetBusy(object busyOwner)
+		{
+			BusyOwner = busyOwner;
+			lorriRo.Platform.Instance.SetWaitCursor(busyOwner != null);
+		}
 	}
 }
 

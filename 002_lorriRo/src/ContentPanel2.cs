@@ -8,7 +8,7 @@ using System.Drawing;
 using lorriRo;
 using lorriRo.Controls;
 
-class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
+partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 {
 	public ContentPanel2( IForm parentForm, int rectX, int rectY, int width, int height)
 		:this( parentForm, rectX, rectY, width, height, DefaultBackColor ) {

@@ -87,6 +87,14 @@ internal class ControlBase : IDisposable, Container2
 	/// <summary>Raised when a press is released, click or not.</summary>
 	public event Action<ControlBase, Point> zyb;
 	public event Action<ControlBase, Point> PointerUp { add { zyb += value; } remove { zyb -= value; } }
+	public event Action<ControlBase, Point> DragEnded { add { zyb += value; } remove { zyb -= value; } }
+	public event Action<ControlBase, Point> ScrollEnded { add { zyb += value; } remove { zyb -= value; } }
+
+	/// <summary>Raised when the pointer moves while the control is pressed.</summary>
+	public event Action<ControlBase, Point> PointerMove;
+	public event Action<ControlBase, Point> Scrolling { add { PointerMove += value; } remove { PointerMove -= value; } }
+	public event Action<ControlBase, Point> MouseMoved { add { PointerMove += value; } remove { PointerMove -= value; } }
+	public event Action<ControlBase, Point> MouseLeft { add { zyb += value; } remove { zyb -= value; } }
 
 	/// <summary>Raised when the control is pressed.</summary>
 	public event Action<ControlBase, Point> PointerDown;
@@ -127,6 +135,7 @@ internal class ControlBase : IDisposable, Container2
 
 	public void __n56b1b445ab45c1c1c7dfb72f(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
 	public void Register(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
+	public void SetFrame(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
 
 	protected virtual bool Initialize()
 	{
@@ -257,12 +266,51 @@ internal class ControlBase : IDisposable, Container2
 	public int Alignment { get { return Text_Antialiased ? 1 : 0; } set { Text_Antialiased = value != 0; } }
 	public Rectangle ifq { get { return TextBounds; } set { TextBounds = value; } }
 	public Rectangle TextArea { get { return TextBounds; } set { TextBounds = value; } }
+	public Rectangle LabelBounds { get { return TextBounds; } set { TextBounds = value; } }
 	public object iet { get { return Tag; } set { Tag = value; } }
 	public object UserData { get { return Tag; } set { Tag = value; } }
 	public object Data { get { return Tag; } set { Tag = value; } }
 	public string ieh { get { return Name; } set { Name = value; } }
 	public string Identifier { get { return Name; } set { Name = value; } }
 	public string Title { get { return Text; } set { Text = value; } }
+	public string Label { get { return Text; } set { Text = value; } }
+	public object DataContext { get { return Tag; } set { Tag = value; } }
+	public iColor textColor { get { return Text_Color; } set { Text_Color = value; } }
+
+	/// <summary>The title of the help message a help button shows.</summary>
+	public string HelpTitle;
+	public iColor ColorScheme { get { return Text_Color; } set { Text_Color = value; } }
+	public iColor BackgroundColor { get { return BackColor; } set { BackColor = value; } }
+	public iColor ShadowColor { get { return Text_Shadow; } set { Text_Shadow = value; } }
+	public bool HasShadow { get { return Text_ShadowOffset; } set { Text_ShadowOffset = value; } }
+	public bool Shadow { get { return Text_ShadowOffset; } set { Text_ShadowOffset = value; } }
+	public int ShadowOffset { get { return Text_ShadowOffset ? 1 : 0; } set { Text_ShadowOffset = value != 0; } }
+	public bool Centered { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
+	public ThemeBrush Fill { get { return Background; } set { Background = value; } }
+	public ThemeBrush Style { get { return Background; } set { Background = value; } }
+	public BitmapFont RenderFont { get { return Theme; } set { Theme = value; } }
+	public int Margin { get { return TextPadding; } set { TextPadding = value; } }
+	public int InsetX { get { return TextPadding; } set { TextPadding = value; } }
+	public int TextIndent { get { return TextOffset; } set { TextOffset = value; } }
+	public bool AutoRepeat { get { return RepeatEnabled; } set { RepeatEnabled = value; } }
+	public bool CanTouchDrag { get { return CapturesDrag; } set { CapturesDrag = value; } }
+	public bool CanMouseDrag { get { return CapturesDrag; } set { CapturesDrag = value; } }
+
+	/// <summary>While set, presses pass through the control.</summary>
+	public bool IgnoreMouse { get { return !IsSelectable; } set { IsSelectable = !value; } }
+
+	/// <summary>The width of the text in the control's font.</summary>
+	public int TextWidth
+	{
+		get { return theme == null || string.IsNullOrEmpty(Text) ? 0 : theme.MeasureLine(Text).Width; }
+	}
+
+	/// <summary>Extra drawing after the control's own paint.</summary>
+	public Action<ControlBase, Graphics, Bitmap, Point> DrawImage { get { return iez; } set { iez = value; } }
+
+	public event Action<ControlBase> TextChanged { add { zxz += value; } remove { zxz -= value; } }
+	public void Invalidate() { igw(); }
+	public void RecalcLayout() { RepositionText(); }
 
 	// ------------------------------------------------------------
 	// Bounds
@@ -289,6 +337,7 @@ internal class ControlBase : IDisposable, Container2
 	public Rectangle zxs { get { return Bounds; } }
 	public Rectangle iev { get { return zxi; } }
 	public Rectangle ControlArea { get { return zxi; } }
+	public Rectangle Layout { get { return zxi; } }
 
 	/// <summary>Bounds as last drawn, with the draw offset applied.</summary>
 	public Rectangle DrawBounds
@@ -299,6 +348,9 @@ internal class ControlBase : IDisposable, Container2
 	public Point zxw { get { return Offset; } set { Offset = value; } }
 	public Point ZoomOffset { get { return Offset; } set { Offset = value; } }
 	public Point DrawOffset { get { return Offset; } set { Offset = value; } }
+	public Point UsefulLocation { get { return Offset; } set { Offset = value; } }
+	public Point LastDrawLocation { get { return Offset; } set { Offset = value; } }
+	public Rectangle Rect { get { return Bounds; } set { Bounds = value; } }
 
 	public int Left { get { return zxi.X; } set { zxi.X = value; TextBounds = Rectangle.Empty; } }
 	public int Top { get { return zxi.Y; } set { zxi.Y = value; TextBounds = Rectangle.Empty; } }
@@ -340,11 +392,15 @@ internal class ControlBase : IDisposable, Container2
 	public int zxn { get { return Right; } }
 	public int zxo { get { return Bottom; } }
 	public int BoundsRight { get { return Right; } }
-	public int BoundsTop { get { return Top; } }
+	public int BoundsTop { get { return Top; } set { Top = value; } }
 	public int BottomEdge { get { return Bottom; } }
 	public int RightEdge { get { return Right; } }
 	public int BoundsWidth { get { return Width; } set { Width = value; } }
 	public int BoundsBottom { get { return Bottom; } }
+	public int BottomY { get { return Bottom; } }
+	public int MaxX { get { return Right; } }
+	public int TopEdge { get { return Top; } set { Top = value; } }
+	public int ContentWidth { get { return Width; } set { Width = value; } }
 	public int BoundsLeft { get { return Left; } set { Left = value; } }
 	public int ClientWidth { get { return Width; } }
 	public int InnerWidth { get { return Width - 2 * BorderWidth; } }
@@ -390,6 +446,12 @@ internal class ControlBase : IDisposable, Container2
 	public bool IsVisible { get { return Visible; } set { Visible = value; } }
 	public bool zxt { get { return IsPressed; } set { IsPressed = value; } }
 	public bool IsDown { get { return IsPressed; } }
+	public bool IsHighlighted { get { return IsPressed; } }
+	public bool TracksDrag { get { return CapturesDrag; } set { CapturesDrag = value; } }
+	public bool TextFlagged { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
+	public BitmapFont ItemFont { get { return Theme; } set { Theme = value; } }
+	public Point ScreenLocation { get { return Location; } }
+	public void UpdateTextBounds() { RepositionText(); }
 	public bool MouseDown { get { return IsPressed; } }
 	public bool SuppressPressedState { get { return SuppressPressed; } set { SuppressPressed = value; } }
 	public bool ifd { get { return CapturesDrag; } set { CapturesDrag = value; } }
@@ -417,9 +479,12 @@ internal class ControlBase : IDisposable, Container2
 		set { requiresRedraw = value; }
 	}
 
+	bool isFixed;
+
 	public virtual bool IsFixed
 	{
-		get { return false; }
+		get { return isFixed; }
+		set { isFixed = value; }
 	}
 
 	public FieldNotifier Notifier { get { return zwy; } set { zwy = value; } }
@@ -440,11 +505,17 @@ internal class ControlBase : IDisposable, Container2
 	public event Action<ControlBase, Point> Pressed { add { Click += value; } remove { Click -= value; } }
 	public bool Selectable { get { return IsSelectable; } set { IsSelectable = value; } }
 	public bool Clickable { get { return IsSelectable; } set { IsSelectable = value; } }
+	public bool Interactive { get { return IsSelectable; } set { IsSelectable = value; } }
+	public bool Shown { get { return Visible; } set { Visible = value; } }
 
 	/// <summary>A transparent control has no background fill.</summary>
 	public bool IsTransparent { get { return Background == null; } set { if (value) { Background = null; } } }
 	public bool Enable { get { return Enabled; } set { Enabled = value; } }
 	public bool Activated { get { return Enabled; } set { Enabled = value; } }
+	public bool IsEnable { get { return Enabled; } set { Enabled = value; } }
+	public event Action<ControlBase, Point> OnTap { add { Click += value; } remove { Click -= value; } }
+	public event Action<ControlBase, Point> MouseClick { add { Click += value; } remove { Click -= value; } }
+	public event Action<ControlBase, Point> SelectItem { add { Click += value; } remove { Click -= value; } }
 
 	// ------------------------------------------------------------
 	// Children
@@ -480,6 +551,9 @@ internal class ControlBase : IDisposable, Container2
 	public T iiu<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T iiv<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T __ne26e8be10bed0b13f0e906aa<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddLayer<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddText<T>(T control) where T : ControlBase { return AddControl(control); }
+	public T AddButton<T>(T control) where T : ControlBase { return AddControl(control); }
 
 	// ------------------------------------------------------------
 	// Drawing
@@ -567,6 +641,9 @@ internal class ControlBase : IDisposable, Container2
 		OnMouseMove(x, y);
 		OnPointerMove(x, y);
 		OnMove(x, y);
+		if (PointerMove != null) {
+			PointerMove(this, new Point(x, y));
+		}
 		if (zwy != null) {
 			zwy.OnKeyDrag(this, x, y);
 		}

@@ -25,7 +25,7 @@ internal class CustomLocationsForm : FormBase
 	static Point lastPosition;
 	private string actionName, actionDescription, selectedValue;
 	private Action<CustomLocation> pendingAction;
-	private rh checkListForm;
+	private FrmVisibilityOptions checkListForm;
 	static ThemedPen focusPen = new ThemedPen(new iColor(iColors.Orange, iColors.Orange_Dark), 7f);
 	static MapProjection projection;
 
@@ -408,7 +408,7 @@ internal class CustomLocationsForm : FormBase
 			}
 			index++;
 		}
-		checkListForm = new rh(this, StringTable.Lookup(186108), StringTable.Lookup(186071), true, names, checks, StringTable.Lookup(186076), OnSelectByIconClicked);
+		checkListForm = new FrmVisibilityOptions(this, StringTable.Lookup(186108), StringTable.Lookup(186071), true, names, checks, StringTable.Lookup(186076), OnSelectByIconClicked);
 		checkListForm.ShowDialog();
 		// The previous batch selection is replaced by what was checked in the dialog, which stays
 		// modal until closed.
@@ -589,7 +589,7 @@ internal class CustomLocationsForm : FormBase
 			if (entry.iui.IconType.IconKey == iconKey)
 			{
 				checkListForm.ItemStates[index] = true;
-				checkListForm.CheckRows[index].zwp = true;
+				checkListForm.CheckRows[index].IsChecked = true;
 			}
 			index++;
 		}

@@ -41,6 +41,25 @@ internal class DetailForm : FormBase
 		get { return itemCount; }
 	}
 
+	/// <summary>The menu's item buttons, in the order they were added.</summary>
+	public IEnumerable<PushButton> Items
+	{
+		get {
+			foreach (ControlBase row in rows) {
+				PushButton button = row as PushButton;
+				if (button != null) {
+					yield return button;
+				}
+			}
+		}
+	}
+
+	public IEnumerable<PushButton> rab { get { return Items; } }
+
+	/// <summary>When set, the menu ends with a button of this text that closes it without a choice.</summary>
+	public string DoneText;
+	public string aamz { get { return DoneText; } set { DoneText = value; } }
+
 	/// <summary>Adds an item; choosing it closes the menu and calls the callback with the tag.</summary>
 	public PushButton CreateNewButton(string text, string iconFilename, object tag, PopupMenu.MenuItemSelectedDelegate callback)
 	{
@@ -108,6 +127,11 @@ internal class DetailForm : FormBase
 				BackMenuMethod(clickPoint);
 			};
 			all.Insert(0, back);
+		}
+		if (DoneText != null) {
+			PushButton done = new PushButton(DoneText, new Rectangle(0, 0, menu.RowWidth, menu.RowHeight));
+			done.Click += (sender, point) => Close();
+			all.Add(done);
 		}
 		int perColumn = Math.Max(1, Math.Min(menu.MAX_ITEMS_PER_COL, all.Count));
 		int columns = Math.Max(1, Math.Min(menu.MAX_COLUMNS, (all.Count + perColumn - 1) / perColumn));

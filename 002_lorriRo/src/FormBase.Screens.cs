@@ -20,6 +20,7 @@ internal partial class FormBase
 	public void mHookAPI(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void InitForm(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
 	public void mts(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
+	public void SetWindowBounds(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 
 	/// <summary>Gives the form a new height and title, keeping its place and width.</summary>
 	public void SetHeightAndTitle(int height, string title)
@@ -43,6 +44,7 @@ internal partial class FormBase
 	public void TrackControl(ControlBase control) { mtg(control); }
 	public void AddTitleBox() { mrp(); }
 	public FormHeader HeaderBar { get { return HeaderLabel; } }
+	public FormHeader _Label { get { return LayoutMetrics; } }
 	public int HeaderOffset { get { return HeaderHeight; } set { HeaderHeight = value; } }
 
 	/// <summary>Shows or hides the close button of the title bar.</summary>
@@ -50,6 +52,41 @@ internal partial class FormBase
 	public bool mpl { get { return ShowsCloseButton; } set { ShowsCloseButton = value; } }
 
 	public void Center() { CenterForm(); }
+	public void mtq() { ActivateForm(); }
+	public FormHeader headerBar { get { return LayoutMetrics; } }
+	public ItemCanvas statusPanel { get { return StatusNotifier; } }
+
+	/// <summary>Refreshes the form's list and redraws it.</summary>
+	public void RefreshRouteList() { Refresh(); }
+	public PushButton BuildButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
+	public T CreateChild<T>(T control) where T : ControlBase { return AddControl(control); }
+
+	/// <summary>The keypad's done key: runs the form's submit hooks.</summary>
+	protected void __na650c05bf75471b806053649(NumericKeypad keypad) { OnKeypadAccepted(keypad); }
+
+	/// <summary>Shows Title in the title bar.</summary>
+	public void UpdateTitle() { LayoutMetrics.Text = Title; }
+	public Rectangle WindowBounds { get { return Bounds; } set { Bounds = value; } }
+	public Point WindowLocation { get { return Location; } set { Location = value; } }
+	public Point CurrentLocation { get { return Location; } set { Location = value; } }
+	public void PlaceWindow(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
+	public void MoveWindow(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
+	public string DialogTitle { get { return TitleText; } set { TitleText = value; } }
+	public ItemCanvas Canvas { get { return ContentCanvas; } }
+	public ContentPanel2 DetailsPanel { get { return ContentPanel; } set { ContentPanel = value; } }
+	public T RegisterControl<T>(T control) where T : ControlBase { return AddControl(control); }
+
+	/// <summary>Adds the layer drawn behind the form's other controls; call it first.</summary>
+	public void SetBackground(ControlBase background) { AddControl(background); }
+
+	/// <summary>Adds the given controls to the form.</summary>
+	public void AddLayers(params ControlBase[] controls)
+	{
+		foreach (ControlBase c in controls) {
+			AddControl(c);
+		}
+	}
+	public void mty() { RequestRender(); }
 	public int ClientWidth { get { return Width; } }
 	public int RightEdge { get { return Right; } }
 	public int BottomEdge { get { return Bottom; } }
@@ -74,6 +111,7 @@ internal partial class FormBase
 	public void InitializeLayout() { ClearContent(); }
 	public void ClearControls() { ClearContent(); }
 	public void ClearComponents() { ClearContent(); }
+	public void ResetLayout() { ClearContent(); }
 	public void BeginContentLayout() { BeginLayout(); }
 	public void EndContentLayout() { FinishLayout(); }
 	public void finishLayout() { FinishLayout(); }
@@ -104,16 +142,19 @@ internal partial class FormBase
 	/// <summary>Whether the form has been shown and is not closed.</summary>
 	public bool IsReady { get { return shownOnce && !IsClosed; } }
 
-	/// <summary>Redraws are held back (BeginUpdate) now.</summary>
-	public bool mqj { get { return updateDepth > 0; } }
+	/// <summary>The form's own drawing is suspended.</summary>
+	public bool mqj;
 
-	/// <summary>A redraw was asked for while redraws were held back.</summary>
+	/// <summary>A drawing was asked for while it was suspended.</summary>
 	public bool mqk;
 
 	/// <summary>The modal dialog now showing.</summary>
 	public static IForm ActiveModalForm { get { return aaft; } }
 	public static IForm OpenPopup { get { return aaft; } }
 	public static IForm TopForm { get { return TopMostForm; } }
+
+	/// <summary>Closes the given forms that sit over the map; null entries are skipped.</summary>
+	public static void CloseOverlappingForms(FormBase[] forms) { CloseForms(forms); }
 
 	/// <summary>Closes the map's popup windows.</summary>
 	public static void DismissPopups() { AppServices.AppSettings.ClosePopups(); }

@@ -876,9 +876,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public void Invalidate()
 	{
-		if (updateDepth > 0) {
-			mqk = true;
-		}
 		if (window != null && updateDepth == 0) {
 			InvalidateWindow();
 		}
@@ -899,7 +896,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void EndUpdate()
 	{
 		if (updateDepth > 0 && --updateDepth == 0) {
-			mqk = false;
 			Invalidate();
 		}
 	}
@@ -1021,7 +1017,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	protected virtual void OnConfirm(NumericKeypad keypad) { }
 	protected virtual void ApplyState(NumericKeypad keypad) { }
 
-	void OnKeypadAccepted(NumericKeypad keypad)
+	protected void OnKeypadAccepted(NumericKeypad keypad)
 	{
 		OnKeypadItemSelected(keypad);
 		OnSubmitNameRequested(keypad);
@@ -1181,4 +1177,10 @@ internal class FormHeader : LabelLayer
 	public int HeaderBottom { get { return Bottom; } }
 	public int InstrumentTapeHeight { get { return Height; } }
 	public int TopMargin { get { return Bottom + 2; } }
+	public void SetCaption(string text) { Text = text; }
+	public int ContentTop { get { return Bottom; } }
+	public int MainMenuHeight { get { return Bottom; } }
+	public int ToolbarHeight { get { return Bottom; } }
+	public BitmapFont HeaderFont { get { return Theme; } set { Theme = value; } }
+	public BitmapFont TitleFont { get { return Theme; } set { Theme = value; } }
 }

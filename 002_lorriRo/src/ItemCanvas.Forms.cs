@@ -11,6 +11,7 @@ internal partial class ItemCanvas
     public void RequestRepaint(string a) { RequestRender(a); }
     public void RequestRedraw(string a) { RequestRender(a); }
     public void RefreshVoid(string a) { RequestRender(a); }
+    public void Invalidate(string a) { RequestRender(a); }
 
     /// <summary>Draws only the given items onto the canvas.</summary>
     public void Invalidate(ControlBase[] a) { DrawItems(a); }

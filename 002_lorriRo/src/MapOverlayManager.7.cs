@@ -384,7 +384,7 @@ internal partial class MapOverlayManager
     {
         PendingScrollX = 0;
         PendingRedrawCount = 0;
-        AppServices settings = AppServices.AppSettings;
+        AppSettingsFacade settings = AppServices.AppSettings;
         settings.ApplyPendingChanges();
         UpdateMapOverlays();
     }

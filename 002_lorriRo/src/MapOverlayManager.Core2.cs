@@ -602,4 +602,21 @@ internal partial class MapOverlayManager
 	/// The world radar (GFW) layer is showing; the radar layer then skips.
 	/// </summary>
 	public bool IsGfwLayerShowing { get; set; }
+
+	/// <summary>
+	/// A chart or sketch is put on the map: the on-map controls are laid out for it.
+	/// </summary>
+	public void ShowSketch(object chartOrSketch)
+	{
+		Log.Info("ShowSketch {0}", chartOrSketch);
+		RefreshLayout();
+	}
+
+	/// <summary>
+	/// A display setting of the map changed (flight trails): the layers take it.
+	/// </summary>
+	public void HideCenterHLineData()
+	{
+		ApplySettingsToLayers();
+	}
 }

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using lorriRo;
 
-internal class NumericKeypad : OutlinedLayer, Container2, FieldNotifier
+internal partial class NumericKeypad : OutlinedLayer, Container2, FieldNotifier
 {
     #region Enumerations
 

@@ -99,7 +99,7 @@ internal partial class PageEditor : FormBase
 		BuildLayout();
 	}
 
-	protected override void Dispose()
+	public override void Dispose()
 	{
 		// Clears the static only when it still points at this form, so a newer editor's reference
 		// survives.

@@ -9,7 +9,7 @@ using lorriRo;
 /// Button with gradient or solid background, borders, optional centred image and a label with
 /// optional shadow or outline; click handlers are wired through the constructors.
 /// </summary>
-internal class PushButton : ControlBase {
+internal partial class PushButton : ControlBase {
 	public static int DefaultSize = 50;
 	public iDialogResult Result;
 	public Point? ImageOffset;

@@ -6,7 +6,7 @@ using lorriRo;
 /// Vertical list of rows, one Entry2 per item. Row cells are rebuilt from the items list only by
 /// LayoutItems, and only when layoutDirty is set.
 /// </summary>
-internal class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
+internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotifier
     where T : class
 {
     public int? itemHeightOverride;

@@ -2725,8 +2725,8 @@ namespace lorriRo
                 var altitude = lorriRo.Altitude.FromFeet(Interpolate(_from.Value.Altitude.Feet, _to.Value.Altitude.Feet, fraction, remaining));
                 var speed = lorriRo.Speed.FromKnots(Interpolate(_from.Value.Speed.Knots, _to.Value.Speed.Knots, fraction, remaining));
 
-                int fromDegrees = _from.Value.Course.Degrees;
-                int toDegrees = _to.Value.Course.Degrees;
+                int fromDegrees = (int)_from.Value.Course.Degrees;
+                int toDegrees = (int)_to.Value.Course.Degrees;
                 // Courses are interpolated the short way around: 350 to 10 becomes 350 to 370, so
                 // the midpoint is 360.
                 if (Math.Abs(fromDegrees - toDegrees) > 180)
@@ -2819,7 +2819,7 @@ namespace lorriRo
                 Angle courseDifference = _lastKeyPoint.Value.Course - course;
                 if (courseDifference.Degrees < 0)
                 {
-                    courseDifference.Degrees = -courseDifference.Degrees;
+                    courseDifference = Angle.FromDegrees(-courseDifference.Degrees);
                 }
                 var altitudeDifference = lorriRo.Altitude.FromFeet(Math.Abs(_lastKeyPoint.Value.Altitude.Feet - altitude.Feet));
 

@@ -391,5 +391,29 @@ namespace lorriRo
         {
             return IsNull ? "[Null]" : "[" + MinCoordinate + " - " + MaxCoordinate + "]";
         }
+
+        /// <summary>
+        /// Two rectangles are equal when both corners are (an airway's bounds compared with
+        /// another's).
+        /// </summary>
+        public static bool operator ==(GeoRectangle lhs, GeoRectangle rhs)
+        {
+            return lhs.MinCoordinate == rhs.MinCoordinate && lhs.MaxCoordinate == rhs.MaxCoordinate;
+        }
+
+        public static bool operator !=(GeoRectangle lhs, GeoRectangle rhs)
+        {
+            return !(lhs == rhs);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is GeoRectangle && this == (GeoRectangle)obj;
+        }
+
+        public override int GetHashCode()
+        {
+            return MinCoordinate.GetHashCode() ^ (MaxCoordinate.GetHashCode() * 31);
+        }
     }
 }

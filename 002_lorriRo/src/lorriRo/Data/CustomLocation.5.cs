@@ -278,7 +278,7 @@ namespace lorriRo.Data
 
 					bool[] IncludeInCacheList = new bool[FileList.Length];
 
-					MultiSelectItemListWindow window = new MultiSelectItemListWindow(this, StringTable.Lookup(208454), StringTable.Lookup(208663), true, FileNames, IncludeInCacheList);
+					FrmVisibilityOptions window = new FrmVisibilityOptions(this, StringTable.Lookup(208454), StringTable.Lookup(208663), true, FileNames, IncludeInCacheList);
 					window.ShowDialog();
 
 					int IncludedCount = 0;
@@ -371,7 +371,7 @@ namespace lorriRo.Data
 
 					bool[] IncludeInCacheList = new bool[FileList.Length];
 
-					MultiSelectItemListWindow window = new MultiSelectItemListWindow(this, StringTable.Lookup(207142), StringTable.Lookup(178875), true, FileNames, IncludeInCacheList);
+					FrmVisibilityOptions window = new FrmVisibilityOptions(this, StringTable.Lookup(207142), StringTable.Lookup(178875), true, FileNames, IncludeInCacheList);
 					window.ShowDialog();
 
 					List<LocationRecord> RemovedRecords = new List<LocationRecord>();

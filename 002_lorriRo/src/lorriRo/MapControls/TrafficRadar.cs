@@ -83,7 +83,7 @@ namespace lorriRo.MapControls
 				if (alertPanelWasVisible)
 				{
 					TrafficAlertPanel.Create ();
-					AlertPanel.SavedLocation = alertPanelLocation;
+					AlertPanel.Location = alertPanelLocation;
 				}
 				return;
 			}
@@ -93,7 +93,7 @@ namespace lorriRo.MapControls
 			alertPanelWasVisible = AlertPanel != null && AlertPanel.Visible;
 			if (alertPanelWasVisible)
 			{
-				alertPanelLocation = AlertPanel.SavedLocation;
+				alertPanelLocation = AlertPanel.Location;
 			}
 			CloseAlertPanel ();
 			// Resetting the refresh time makes the map redraw its instruments at once, so the

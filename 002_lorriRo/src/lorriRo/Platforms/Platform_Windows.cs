@@ -239,7 +239,7 @@ public class Platform_Windows : Platform
     {
         if (isInvokeRequired)
         {
-            return GpsTime.UiInvoker.Invoke(reason, method);
+            return MainWindow2.Instance.Invoke(reason, method);
         }
         else
         {
@@ -290,7 +290,7 @@ public class Platform_Windows : Platform
     /// </summary>
     public override void RunExternalProcess(string spanProcessFilename, string spawnProcessCommandLineArgs)
     {
-        GpsTime.ForceExpireRtc = Time.Now;
+        MainWindow2.lastUpdateTime = Time.Now;
         DisplayOrientation.SetOrientation(DisplayOrientationMode.Landscape);
         System.Diagnostics.Process.Start(spanProcessFilename, spawnProcessCommandLineArgs);
     }
@@ -316,9 +316,9 @@ public class Platform_Windows : Platform
         {
             #region Shutdown Maps
 
-            if (AppRuntimeSettings.MapDisplay != null)
+            if (AppState.MapEventRouter != null)
             {
-                AppRuntimeSettings.MapDisplay.ShutdownIssued = true;
+                AppState.MapEventRouter.IsShuttingDown = true;
             }
 
             if (AviationMap.Instance != null)
@@ -336,7 +336,7 @@ public class Platform_Windows : Platform
             }
             #endregion
 
-            GpsTime.ForceExpireRtc = Time.Now;
+            MainWindow2.lastUpdateTime = Time.Now;
             Log.Info("Terminating process {0} {1}",
                 spawnProcessFilename, spawnProcessCommandLineArgs);
 
@@ -344,18 +344,18 @@ public class Platform_Windows : Platform
             Log.Flush();
 
             #region General Termination Messages
-            if (AppRuntimeSettings.Instance != null)
+            if (AppState.Gps != null)
             {
-                AppRuntimeSettings.Instance.OnApplicationShutdown();
+                AppState.Gps.OnApplicationShutdown();
             }
 
             FileResource lastResource = null;
             // Waits at most 42 × 100 ms = 4.2 s for GPS collection to finish, then carries on
             // regardless.
-            if (GpsInternal.IsReceiving)
+            if (EFIS.Instance.IsContextShowing)
             {
                 int waitLoops = 0;
-                while (GpsInternal.Instance.IsCollecting && waitLoops < 42)
+                while (EFIS.Instance.IsContextActive && waitLoops < 42)
                 {
                     waitLoops++;
                     System.Threading.Thread.Sleep(100);
@@ -442,9 +442,9 @@ public class Platform_Windows : Platform
             #region Destroy the Platform Instance (Critical Actions)
             // Closing the main form comes after all resources are released, since form teardown
             // may still run handlers.
-            if (AppRuntimeSettings.MainForm != null)
+            if (AppState.MainForm != null)
             {
-                AppRuntimeSettings.MainForm.Close();
+                AppState.MainForm.Close();
             }
             #endregion
 

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using lorriRo;
+
+// The names under which the screens reach their content panel (issue 7).
+partial class ContentPanel2
+{
+	/// <summary>Adds a line of text below the panel's content.</summary>
+	public LabelLayer ShowNotice( string text ) { return ShowMessage( text ); }
+	public LabelLayer ShowTip( string text ) { return ShowMessage( text ); }
+	public LabelLayer SetFooter( string text ) { return ShowMessage( text ); }
+
+	/// <summary>Draws the panel again; the argument names the reason.</summary>
+	public void Prepare( string why ) { RequestRedraw( why ); }
+	public void RecalculateLayout( string why ) { RequestRedraw( why ); }
+	public void RedrawAll( string why ) { RequestRedraw( why ); }
+	public void Redraw( string why ) { RequestRedraw( why ); }
+
+	public List<ControlBase> Items { get { return Elements; } }
+	public T AddChild2<T>( T a ) where T : ControlBase { return AddControl( a ); }
+	public bool ShowScrollBar { get { return IsScrollBarVisible; } set { IsScrollBarVisible = value; } }
+
+	/// <summary>The margin the panel keeps for its scroll bar.</summary>
+	public int LeftMargin { get { return GetMargin( IsTouchDriven ); } }
+
+	/// <summary>Stops a fling where it is.</summary>
+	public void StopScrolling() {
+		scrollVelocity = 0f;
+		isFlinging = false;
+	}
+
+	public event Action<ControlBase, int, int> ItemClicked { add { ElementClicked += value; } remove { ElementClicked -= value; } }
+
+	/// <summary>The Enter key was pressed in the panel.</summary>
+	public event Action aaau { add { EnterPressed += value; } remove { EnterPressed -= value; } }
+
+	/// <summary>Starts a batch of changes; the panel is drawn again when the batch is disposed.</summary>
+	public IDisposable BeginUpdate() { return new UpdateBatch( this ); }
+
+	sealed class UpdateBatch : IDisposable
+	{
+		readonly ContentPanel2 panel;
+
+		public UpdateBatch( ContentPanel2 panel ) {
+			this.panel = panel;
+		}
+
+		public void Dispose() {
+			panel.RequestRedraw( "EndUpdate" );
+		}
+	}
+}

@@ -1,0 +1,13 @@
+// The names under which the screens reach a push button (issue 7).
+internal partial class PushButton
+{
+	/// <summary>A checked button is shown highlighted.</summary>
+	public bool IsChecked { get { return Highlighted; } set { Highlighted = value; } }
+	public bool Checked { get { return Highlighted; } set { Highlighted = value; } }
+
+	/// <summary>The text that shows the state the button switches.</summary>
+	public string StateText { get { return Text; } set { Text = value; } }
+
+	/// <summary>The room left of the text for the image the button draws.</summary>
+	public int ImageWidth { get { return TextOffset; } set { TextOffset = value; } }
+}

@@ -1,0 +1,45 @@
+using lorriRo;
+using lorriRo.Alerting;
+using lorriRo.Data;
+using lorriRo.MapControls;
+using Xunit;
+
+namespace Esectional.Scene.Tests
+{
+	public class AlertAndPhaseTests
+	{
+		[Fact]
+		public void TerrainAlertSettingsDependOnFlightPhase()
+		{
+			AlertSettings.TerrainSettings cruise = null;
+			AlertSettings.TerrainSettings.EnsureComplete(ref cruise, BaselineMode.Moderate, FlightPhase.Cruise);
+			Assert.Equal(1000, cruise.AglInformThreshold.Feet);
+			Assert.Null(cruise.LowSinkThresholds);
+
+			// Fresh settings for the low takeoff phase keep the low-sink table but are off.
+			AlertSettings.TerrainSettings takeoff = null;
+			AlertSettings.TerrainSettings.EnsureComplete(ref takeoff, BaselineMode.Moderate, FlightPhase.Takeoff_Low);
+			Assert.Equal(3, takeoff.LowSinkThresholds.Length);
+			Assert.False(takeoff.IsEnabled);
+		}
+
+		[Fact]
+		public void WithoutGpsThePhaseFallsBackToUnknown()
+		{
+			var phase = FlightPhaseManager.Instance.DetermineNextPhase(FlightPhase.Cruise, true);
+			Assert.Equal(FlightPhase.Unknown, phase);
+			Assert.Equal("GPS data unavailable", FlightPhaseManager.Instance.ErrorMessage);
+		}
+
+		[Fact]
+		public void CrossTrackInstrumentShowsDistanceAndSide()
+		{
+			AppState.FlightInfo = new FlightData();
+			AppState.FlightInfo.CrossTrackError = Distance.FromNauticalMiles(-1.5);
+			string text = null, sub = null;
+			new XTE_Instrument().GetInstrumentText(ref text, ref sub);
+			Assert.Equal("L", sub);
+			Assert.StartsWith("1.50", text);
+		}
+	}
+}
