@@ -11,7 +11,7 @@ namespace lorriRo
 	/// file exists; after that each accepted line goes to one timestamped file, with repeated lines
 	/// folded and output capped near 100000 characters.
 	/// </summary>
-	public class Log
+	public partial class Log
 	{
 		//***********   Internally managed Startup data  *********************
 		public delegate void LogMessageHandler( string message );
@@ -47,7 +47,11 @@ namespace lorriRo
 		public static bool AlwaysFlush = false;
 		public static bool IsRunningInWebPlayer = false;
 		public static int EarlyMessageCount = -1;
-		public static readonly string LogFolderPath = Constants.UserDir + "#Logs\\";
+		// Read each time: esectional (which also compiles this file) logs before Constants.UserDir is set.
+		public static string LogFolderPath { get { return Constants.UserDir + "#Logs\\"; } }
+		public static string SoftwareVersion { get; private set; }
+		public static int MaxBytesNormal = 100000;
+		private static Time s_AlwaysFlushUntil = Time.Null;
 		private static object s_Lock = new object();
 
 		/// <summary>
@@ -177,10 +181,48 @@ namespace lorriRo
 		/// </summary>
 		public static string GetTimeStampedFilename( String prefix)
 		{
-			DateTime d = DateTime.Now;
+			return GetTimeStampedFilename( prefix, DateTime.Now );
+		}
+
+		public static string GetTimeStampedFilename( String prefix, DateTime d )
+		{
 			string filename = prefix + "_" + d.Year.ToString() + "_" + d.Month.ToString() + "_" + d.Day + "-" + d.Hour.ToString() + "." + d.Minute.ToString()
 				+ "." + d.Second + "." + d.Millisecond + ".txt";
 			return filename;
+		}
+
+		/// <summary>
+		/// Path of the running program: each program that compiles this file gives its own
+		/// (navi.exe: lorriRo/Log.Navi.cs; esectional.exe: 002's lorriRo/Log.cs).
+		/// </summary>
+		public static partial string GetRunningFilename();
+
+		/// <summary>
+		/// Called for each accepted line; esectional keeps its recent debug lines.
+		/// </summary>
+		static partial void OnLineLogged( LogLevel level, string message );
+
+		private static bool IsAlwaysFlushing
+		{
+			get { return AlwaysFlush || (s_AlwaysFlushUntil.Milliseconds != Time.Null.Milliseconds && TimeNow < s_AlwaysFlushUntil); }
+		}
+
+		/// <summary>
+		/// Index of a thread in the order threads first logged (the number shown as Thread#n);
+		/// a new thread gets the next index.
+		/// </summary>
+		public static int GetThreadIndex( Thread thread )
+		{
+			lock ( s_Threads )
+			{
+				int threadIndex = s_Threads.IndexOf(thread);
+				if ( threadIndex < 0) // for now we only print 1st based indexes based on order they first log a message...
+				{
+					threadIndex = s_Threads.Count;
+					s_Threads.Add( thread );
+				}
+				return threadIndex;
+			}
 		}
 
 		/// <summary>
@@ -205,7 +247,7 @@ namespace lorriRo
 			try
 			{
 				_EliminateExcessLogFiles();
-				string runningAppFilename = System.IO.Path.GetFileName( Process.GetRunningFilename() );
+				string runningAppFilename = System.IO.Path.GetFileName( GetRunningFilename() );
 
 				LogFileName = LogFolderPath + GetTimeStampedFilename( "log" ) ;
 
@@ -240,6 +282,7 @@ namespace lorriRo
 				{
 					softwareVersionStr = "ERR";
 				}
+				SoftwareVersion = softwareVersionStr;
 				s_LogWriter.WriteLine( "lorriRo - Application Debug Log, App Rev: " + softwareVersionStr );
 				s_LogWriter.Flush( );
 
@@ -461,13 +504,13 @@ namespace lorriRo
 		/// A given format string is logged at most four times, counts 1 to 4; the key is the
 		/// format, not the formatted text, and the dictionary is not locked.
 		/// </summary>
-		public static void WarnLimited( String formattedMessageWithArgs, params object[] args )
+		public static bool WarnLimited( String formattedMessageWithArgs, params object[] args )
 		{
 			int repeatCount;
 			if (_uniqueWarnings.TryGetValue( formattedMessageWithArgs, out repeatCount ))
 			{
 				if ( repeatCount > 3 )
-					return;
+					return false;
 				repeatCount++;
 			}
 			else
@@ -476,6 +519,7 @@ namespace lorriRo
 			}
 			_uniqueWarnings[formattedMessageWithArgs] = repeatCount;
 			Warn( true, formattedMessageWithArgs, args );
+			return true;
 		}
 		public static void Warn( string formattedMessageWithArgs, params object[] args )
 		{
@@ -489,16 +533,16 @@ namespace lorriRo
 		private static Dictionary<string, int> _uniqueErrors = new Dictionary<string, int>();
 		/// <summary>
 		/// At most three logs per format string, the third marked &lt;#FINAL#&gt;; later calls are
-		/// dropped.
+		/// dropped. Returns whether the message was logged.
 		/// </summary>
-		public static void ErrorLimited( string formattedMessageWithArgs, params object[] args )
+		public static bool ErrorLimited( string formattedMessageWithArgs, params object[] args )
 		{
 			int repeatCount;
 			if ( _uniqueErrors.TryGetValue( formattedMessageWithArgs, out repeatCount ) )
 			{
 				repeatCount++;
 				if ( repeatCount > 3 )
-					return;
+					return false;
 			}
 			else
 			{
@@ -513,6 +557,7 @@ namespace lorriRo
 			{
 				Error( formattedMessageWithArgs, args );
 			}
+			return true;
 		}
 		public static void Error( string formattedMessageWithArgs, params object[] args )
 		{
@@ -550,6 +595,7 @@ namespace lorriRo
 					message = "[ " + prefix + "] - " + message;
 			}
 			WriteLineToLogFile( level, message );
+			OnLineLogged( level, message );
 			if ( level <= LogLevel.Error )
 			{
 				try
@@ -708,7 +754,7 @@ namespace lorriRo
 		{
 			// Once about 100000 characters have been written, every later line is discarded for
 			// the rest of the run.
-			if ( s_BytesWritten > 99999 )
+			if ( s_BytesWritten >= MaxBytesNormal )
 				return;
 			lock ( s_Lock )
 			{
@@ -720,7 +766,7 @@ namespace lorriRo
 						s_LogWriter.WriteLine( output );
 						s_BytesWritten += output.Length;
 
-						if ( level <= LogLevel.Error || AlwaysFlush)
+						if ( level <= LogLevel.Error || IsAlwaysFlushing)
 							Flush();
 						else
 							s_LogsWrittenSinceLastFlush = true;
@@ -742,12 +788,7 @@ namespace lorriRo
 			if ( thread != s_LastThread )
 			{
 				// find thread
-				int threadIndex = s_Threads.IndexOf(thread);
-				if ( threadIndex < 0) // for now we only print 1st based indexes based on order they first log a message...
-				{
-					threadIndex = s_Threads.Count;
-					s_Threads.Add( thread );
-				}
+				int threadIndex = GetThreadIndex( thread ); // for now we only print 1st based indexes based on order they first log a message...
 				threadStr = "<<Thread#" + threadIndex + ":" + thread.Name + ">>";
             }
 			s_LastThread = thread;
