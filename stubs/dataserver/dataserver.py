@@ -15,13 +15,14 @@ Serves from --root:
                               and Radar.Client.DownloadURL point at http://127.0.0.1:PORT/...)
 Usage: dataserver.py --root FOLDER [--port 0]; prints "listening on 127.0.0.1:PORT".
 """
-import argparse
 import io
 import os
-import sys
 import zipfile
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import sys
 from urllib.parse import urlsplit, parse_qs
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), '..'))
+from folderhttp import FolderHandler, serve  # noqa: E402
 
 
 def checksum(path):
@@ -38,24 +39,8 @@ def checksum(path):
     return total
 
 
-class Handler(BaseHTTPRequestHandler):
-    root = '.'
-
-    def log_message(self, fmt, *args):
-        sys.stderr.write('dataserver: ' + (fmt % args) + '\n')
-
-    def send(self, code, body, ctype='application/octet-stream'):
-        self.send_response(code)
-        self.send_header('Content-Type', ctype)
-        self.send_header('Content-Length', str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
-    def local_path(self, *parts):
-        path = os.path.realpath(os.path.join(self.root, *[p.replace('\\', '/').lstrip('/') for p in parts]))
-        if not path.startswith(os.path.realpath(self.root) + os.sep):
-            return None
-        return path
+class Handler(FolderHandler):
+    name = 'dataserver'
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -87,16 +72,5 @@ class Handler(BaseHTTPRequestHandler):
                 self.send(404, b'File not found\r\n', 'text/plain')
 
 
-def main():
-    ap = argparse.ArgumentParser(description='data-update server stand-in')
-    ap.add_argument('--root', required=True, help='folder holding manifest.xml and the component folders')
-    ap.add_argument('--port', type=int, default=0)
-    args = ap.parse_args()
-    Handler.root = os.path.abspath(args.root)
-    server = ThreadingHTTPServer(('127.0.0.1', args.port), Handler)
-    print('listening on 127.0.0.1:%d' % server.server_address[1], flush=True)
-    server.serve_forever()
-
-
 if __name__ == '__main__':
-    main()
+    serve(Handler, 'data-update server stand-in', 'folder holding manifest.xml and the component folders', 0)

@@ -13,11 +13,12 @@ the requests that WebUpdateConstants.txt names:
   /license?serial=S                                 -> always refused (403): this stand-in grants no licence.
 Usage: updateserver.py --root FOLDER [--port 8765]; prints "listening on 127.0.0.1:PORT" (port 0 picks a free one).
 """
-import argparse
 import os
 import sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), '..'))
+from folderhttp import FolderHandler, serve  # noqa: E402
 
 
 def file_crc(path, length_to_check=0):
@@ -38,24 +39,8 @@ def file_crc(path, length_to_check=0):
     return crc
 
 
-class Handler(BaseHTTPRequestHandler):
-    root = '.'
-
-    def log_message(self, fmt, *args):
-        sys.stderr.write('updateserver: ' + (fmt % args) + '\n')
-
-    def send(self, code, body, ctype='application/octet-stream'):
-        self.send_response(code)
-        self.send_header('Content-Type', ctype)
-        self.send_header('Content-Length', str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
-    def local_path(self, *parts):
-        path = os.path.realpath(os.path.join(self.root, *[p.replace('\\', '/').lstrip('/') for p in parts]))
-        if not path.startswith(os.path.realpath(self.root) + os.sep):
-            return None
-        return path
+class Handler(FolderHandler):
+    name = 'updateserver'
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -86,16 +71,5 @@ class Handler(BaseHTTPRequestHandler):
             self.send(404, b'unknown request\r\n', 'text/plain')
 
 
-def main():
-    ap = argparse.ArgumentParser(description='update server stand-in')
-    ap.add_argument('--root', required=True, help='folder holding manifest2.xml and the component folders')
-    ap.add_argument('--port', type=int, default=8765)
-    args = ap.parse_args()
-    Handler.root = os.path.abspath(args.root)
-    server = ThreadingHTTPServer(('127.0.0.1', args.port), Handler)
-    print('listening on 127.0.0.1:%d' % server.server_address[1], flush=True)
-    server.serve_forever()
-
-
 if __name__ == '__main__':
-    main()
+    serve(Handler, 'update server stand-in', 'folder holding manifest2.xml and the component folders', 8765)

@@ -113,33 +113,7 @@ namespace lorriRo
 				/// </summary>
 				private int dtg(double date, double date1, int maxDegree1, double date2, int maxDegree2, int set)
 				{
-					double[] result = set == 3 ? gha : ghb;
-					double factor = (date - date1) / (date2 - date1);
-					int k, maxDegree;
-					if (maxDegree1 == maxDegree2)
-					{
-						k = maxDegree1 * (maxDegree1 + 2);
-						maxDegree = maxDegree1;
-					}
-					else if (maxDegree1 > maxDegree2)
-					{
-						k = maxDegree2 * (maxDegree2 + 2);
-						int l = maxDegree1 * (maxDegree1 + 2);
-						for (int ii = k + 1; ii <= l; ++ii)
-							result[ii] = gh1[ii];
-						maxDegree = maxDegree1;
-					}
-					else
-					{
-						k = maxDegree1 * (maxDegree1 + 2);
-						int l = maxDegree2 * (maxDegree2 + 2);
-						for (int ii = k + 1; ii <= l; ++ii)
-							result[ii] = factor * gh2[ii];
-						maxDegree = maxDegree2;
-					}
-					for (int ii = 1; ii <= k; ++ii)
-						result[ii] = gh1[ii] + factor * (gh2[ii] - gh1[ii]);
-					return maxDegree;
+					return Combine((date - date1) / (date2 - date1), maxDegree1, maxDegree2, set, true);
 				}
 
 				/// <summary>
@@ -148,8 +122,16 @@ namespace lorriRo
 				/// </summary>
 				private int dtf(double date, double epoch, int maxDegree1, int maxDegree2, int set)
 				{
+					return Combine(date - epoch, maxDegree1, maxDegree2, set, false);
+				}
+
+				/// <summary>
+				/// Set 1 plus factor times set 2 (or, between two models, times their difference) into
+				/// set 3 or 4, over the larger of the two degrees; returns that degree.
+				/// </summary>
+				private int Combine(double factor, int maxDegree1, int maxDegree2, int set, bool betweenModels)
+				{
 					double[] result = set == 3 ? gha : ghb;
-					double factor = date - epoch;
 					int k, maxDegree;
 					if (maxDegree1 == maxDegree2)
 					{
@@ -173,7 +155,7 @@ namespace lorriRo
 						maxDegree = maxDegree2;
 					}
 					for (int ii = 1; ii <= k; ++ii)
-						result[ii] = gh1[ii] + factor * gh2[ii];
+						result[ii] = gh1[ii] + factor * (betweenModels ? gh2[ii] - gh1[ii] : gh2[ii]);
 					return maxDegree;
 				}
 

@@ -136,81 +136,71 @@ namespace lorriRo
 		}
 
 		/// <summary>
-		/// Lighting of an obstruction, by its one-letter code in the obstacle data.
+		/// A value of the obstacle data named by a one-letter code; unknown codes give the Unknown value.
 		/// </summary>
-		public class LightingType
+		public abstract class CodedType<T> where T : CodedType<T>
 		{
-			private static readonly Dictionary<char, LightingType> s_types = new Dictionary<char, LightingType>();
-
-			public static readonly LightingType Red = Add('R', "Red");
-			public static readonly LightingType MediumIntensityWhiteStrobeAndRed = Add('D', "Medium intensity white strobe & red");
-			public static readonly LightingType HighIntensityWhiteStrobeAndRed = Add('H', "High intensity white strobe & red");
-			public static readonly LightingType MediumIntensityWhiteStrobe = Add('M', "Medium intensity white strobe");
-			public static readonly LightingType HighIntensityWhiteStrobe = Add('S', "High intensity white strobe");
-			public static readonly LightingType Flood = Add('F', "Flood");
-			public static readonly LightingType DualMediumCatenary = Add('C', "Dual medium catenary");
-			public static readonly LightingType SynchronizedRed = Add('W', "Synchronized red");
-			public static readonly LightingType Lighted = Add('L', "Lighted (type unknown)");
-			public static readonly LightingType None = Add('N', "None");
-			public static readonly LightingType Unknown = Add('U', "Unknown");
+			private static readonly Dictionary<char, T> s_types = new Dictionary<char, T>();
 
 			public readonly char Code;
 			public readonly string DisplayName;
 
-			private LightingType(char code, string displayName) { Code = code; DisplayName = displayName; }
-
-			private static LightingType Add(char code, string displayName)
+			protected CodedType(char code, string displayName)
 			{
-				var t = new LightingType(code, displayName);
-				s_types.Add(code, t);
-				return t;
+				Code = code;
+				DisplayName = displayName;
+				s_types.Add(code, (T)this);
 			}
 
-			public static LightingType FromCode(char code)
+			protected static T Lookup(char code, T unknown)
 			{
-				LightingType t;
-				return s_types.TryGetValue(code, out t) ? t : Unknown;
+				T t;
+				return s_types.TryGetValue(code, out t) ? t : unknown;
 			}
-
-			public bool IsLighted { get { return this != None && this != Unknown; } }
 
 			public override string ToString() { return DisplayName; }
 		}
 
 		/// <summary>
+		/// Lighting of an obstruction, by its one-letter code in the obstacle data.
+		/// </summary>
+		public class LightingType : CodedType<LightingType>
+		{
+			public static readonly LightingType Red = new LightingType('R', "Red");
+			public static readonly LightingType MediumIntensityWhiteStrobeAndRed = new LightingType('D', "Medium intensity white strobe & red");
+			public static readonly LightingType HighIntensityWhiteStrobeAndRed = new LightingType('H', "High intensity white strobe & red");
+			public static readonly LightingType MediumIntensityWhiteStrobe = new LightingType('M', "Medium intensity white strobe");
+			public static readonly LightingType HighIntensityWhiteStrobe = new LightingType('S', "High intensity white strobe");
+			public static readonly LightingType Flood = new LightingType('F', "Flood");
+			public static readonly LightingType DualMediumCatenary = new LightingType('C', "Dual medium catenary");
+			public static readonly LightingType SynchronizedRed = new LightingType('W', "Synchronized red");
+			public static readonly LightingType Lighted = new LightingType('L', "Lighted (type unknown)");
+			public static readonly LightingType None = new LightingType('N', "None");
+			public static readonly LightingType Unknown = new LightingType('U', "Unknown");
+
+			private LightingType(char code, string displayName) : base(code, displayName) { }
+
+			public static LightingType FromCode(char code) { return Lookup(code, Unknown); }
+
+			public bool IsLighted { get { return this != None && this != Unknown; } }
+		}
+
+		/// <summary>
 		/// Marking of an obstruction, by its one-letter code in the obstacle data.
 		/// </summary>
-		public class MarkingType
+		public class MarkingType : CodedType<MarkingType>
 		{
-			private static readonly Dictionary<char, MarkingType> s_types = new Dictionary<char, MarkingType>();
+			public static readonly MarkingType OrangeOrWhitePaint = new MarkingType('P', "Orange or orange & white paint");
+			public static readonly MarkingType WhitePaint = new MarkingType('W', "White paint only");
+			public static readonly MarkingType Marked = new MarkingType('M', "Marked");
+			public static readonly MarkingType FlagMarker = new MarkingType('F', "Flag marker");
+			public static readonly MarkingType SphericalMarker = new MarkingType('S', "Spherical marker");
+			public static readonly MarkingType None = new MarkingType('N', "None");
+			public static readonly MarkingType Unknown = new MarkingType('U', "Unknown");
 
-			public static readonly MarkingType OrangeOrWhitePaint = Add('P', "Orange or orange & white paint");
-			public static readonly MarkingType WhitePaint = Add('W', "White paint only");
-			public static readonly MarkingType Marked = Add('M', "Marked");
-			public static readonly MarkingType FlagMarker = Add('F', "Flag marker");
-			public static readonly MarkingType SphericalMarker = Add('S', "Spherical marker");
-			public static readonly MarkingType None = Add('N', "None");
-			public static readonly MarkingType Unknown = Add('U', "Unknown");
+			private MarkingType(char code, string displayName) : base(code, displayName) { }
 
-			public readonly char Code;
-			public readonly string DisplayName;
-
-			private MarkingType(char code, string displayName) { Code = code; DisplayName = displayName; }
-
-			private static MarkingType Add(char code, string displayName)
-			{
-				var t = new MarkingType(code, displayName);
-				s_types.Add(code, t);
-				return t;
-			}
-
-			public static MarkingType FromCode(char code)
-			{
-				MarkingType t;
-				return s_types.TryGetValue(code, out t) ? t : Unknown;
-			}
-
-			public override string ToString() { return DisplayName; }
+			public static MarkingType FromCode(char code) { return Lookup(code, Unknown); }
 		}
 		#endregion
 
