@@ -532,13 +532,19 @@ internal class ControlBase : IDisposable, Container2
 			zxv = new List<ControlBase>();
 		}
 		zxv.Add(control);
-		control.zwy = zwy;
-		if (control.zxv != null) {
-			foreach (ControlBase child in control.zxv) {
-				child.zwy = zwy;
+		control.AttachTo(zwy);
+		return control;
+	}
+
+	/// <summary>Hands the control, and the children it holds, to the notifier that redraws them.</summary>
+	internal void AttachTo(FieldNotifier notifier)
+	{
+		zwy = notifier;
+		if (zxv != null) {
+			foreach (ControlBase child in zxv) {
+				child.zwy = notifier;
 			}
 		}
-		return control;
 	}
 
 	public T AddChild<T>(T control) where T : ControlBase { return AddControl(control); }

@@ -448,12 +448,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public T AddControl<T>(T control) where T : ControlBase
 	{
 		Controls.Add(control);
-		control.zwy = this;
-		if (control.zxv != null) {
-			foreach (ControlBase child in control.zxv) {
-				child.zwy = this;
-			}
-		}
+		control.AttachTo(this);
 		return control;
 	}
 
