@@ -11,7 +11,13 @@ internal class MenuItem : ControlBase
 	public static AlphaBitmap ActiveBitmap;
 	public static AlphaBitmap InactiveBitmap;
 	AlphaBitmap currentBitmap;
+	/// <summary>This item's image while active, and the image it shows when it has nothing to offer.</summary>
+	public AlphaBitmap ActiveImage = ActiveBitmap;
+	public AlphaBitmap DisabledImage = InactiveBitmap;
 	public bool Enabled = true;
+	/// <summary>The caption takes the night variant of ForeColor while the night palette is on.</summary>
+	bool UsesNightModeForeColor => AppState.IsNightMode;
+	Color ForeColorNM => ForeColor.NightColor;
 	public static MenuGroup CreateGroup(string label) => new MenuGroup(label);
 	public bool IsActive => (Active) == true;
 	public void ActivateInGroup()
@@ -55,7 +61,7 @@ internal class MenuItem : ControlBase
 	}
 	private void UpdateBitmap()
 	{
-		currentBitmap = (IsActive) == true ? ActiveBitmap : InactiveBitmap;
+		currentBitmap = (IsActive) == true ? ActiveImage : InactiveBitmap;
 		// With Indent 4 and a 16-pixel icon, the caption starts 25 pixels in, leaving a 5-pixel
 		// gap.
 		TextOffset = (Indent + currentBitmap.Width) + 5;
@@ -81,7 +87,7 @@ internal class MenuItem : ControlBase
 		UpdateBitmap();
 		int offset = (Height - currentBitmap.Height) / 2;
 		bool pressed = (Disabled == false && MouseDown) == true;
-		AlphaBitmap image = (pressed) == true ? ActiveBitmap : currentBitmap;
+		AlphaBitmap image = (pressed) == true ? ActiveImage : currentBitmap;
 		if (IsActive == false && Group.HoveredItem != null && Group.HoveredItem != this)
 		{
 			if (Group.HoveredItem.Disabled == false)

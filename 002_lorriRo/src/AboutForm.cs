@@ -24,6 +24,7 @@ class AboutForm : FormBase
 		}
 
 		int windowSize = 460;
+		int heightForPreText = HeaderHeight;
 		int borderSpacing = 5;
 		float lineSpacing = 1.2f;
 		int contentWidth = width - borderSpacing * 2 - 2;

@@ -599,7 +599,7 @@ internal partial class AdsbSettingsForm : FormBase
     {
         // The ident call sends the current state itself rather than a copy, with a 10 as the final
         // argument, the same value the squawk changes pass.
-        bool oft = SetTransceiverState(SkyGuardTWXController.CurrentTransceiverState, true, 10);
+        bool oft = SkyGuardTWXController.UpdateTransceiver(SkyGuardTWXController.CurrentTransceiverState, true, 10, true);
         if (!oft)
         {
             iMessageBox.ShowModal(VisibleInstance, StringTable.Lookup(164908), StringTable.Lookup(43621), iMessageBox.Buttons.OK);
@@ -618,7 +618,7 @@ internal partial class AdsbSettingsForm : FormBase
         // A copy is changed so the current transceiver state is left as it is if the send fails.
         var sgts = SkyGuardTWXController.CurrentTransceiverState.Copy();
         sgts.SquawkCode = value.ToString();
-        bool rslt = SetTransceiverState(sgts, false, 10);
+        bool rslt = SkyGuardTWXController.UpdateTransceiver(sgts, false, 10, true);
 
         // This is the same test as VisibleInstance, taken once so the error box and the refresh
         // use one owner.
@@ -675,7 +675,7 @@ internal partial class AdsbSettingsForm : FormBase
             {
                 var sgts = SkyGuardTWXController.CurrentTransceiverState.Copy();
                 sgts.SquawkCode = code;
-                if (!SetTransceiverState(sgts, false, 10))
+                if (!SkyGuardTWXController.UpdateTransceiver(sgts, false, 10, true))
                 {
                     iMessageBox.ShowModal(VisibleInstance, StringTable.Lookup(170174), StringTable.Lookup(43621), iMessageBox.Buttons.OK);
                 }

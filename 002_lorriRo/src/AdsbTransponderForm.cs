@@ -48,7 +48,7 @@ internal partial class AdsbTransponderForm : FormBase
                 // caption contains the looked-up text, transmission is turned on, otherwise off.
                 // The caption therefore has to reflect the current state, which the refresh sets.
                 state.TransmitterEnabled = pbIdent.zwz.ToLower().Contains(StringTable.Lookup(170170)) ? true : false;
-                if(!TryUploadTransceiverSettings(state, false, 10))
+                if(!SkyGuardTWXController.UpdateTransceiver(state, false, 10, true))
                     iMessageBox.ShowModal(this, StringTable.Lookup(170174),
                 StringTable.Lookup(43621), iMessageBox.Buttons.OK);
                 UpdateTransceiverSettingValues();
@@ -74,7 +74,7 @@ internal partial class AdsbTransponderForm : FormBase
             nnum = nnum.ToUpper();
             var state = SkyGuardTWXController.CurrentTransceiverState.Copy();
             state.NNumber = nnum;
-            if (!TryUploadTransceiverSettings(state, false, 10))
+            if (!SkyGuardTWXController.UpdateTransceiver(state, false, 10, true))
                 iMessageBox.ShowModal(this, StringTable.Lookup(170174),
                     StringTable.Lookup(43621), iMessageBox.Buttons.OK);
             UpdateTransceiverSettingValues();
@@ -106,7 +106,7 @@ internal partial class AdsbTransponderForm : FormBase
 
                     var state = SkyGuardTWXController.CurrentTransceiverState.Copy();
                     state.TransponderCode = xpd;
-                    if (!TryUploadTransceiverSettings(state, false, 10))
+                    if (!SkyGuardTWXController.UpdateTransceiver(state, false, 10, true))
                         iMessageBox.ShowModal(this, StringTable.Lookup(170174),
                             StringTable.Lookup(43621), iMessageBox.Buttons.OK);
                     UpdateTransceiverSettingValues();

@@ -13,8 +13,8 @@ internal class AirmetPanel : FormBase
 
     public static AirmetPanel OpenWindow()
     {
-        // In NOTAM map mode the active layer is switched off before the SUA overlay is shown.
-        if (lorriRo.AviationMap.Instance.MapModeType == lorriRo.AviationMap.ModeType.NOTAM)
+        // In plate mode (NonGeorefPlates) the active layer is switched off before the SUA overlay is shown.
+        if (lorriRo.AviationMap.Instance.MapModeType == lorriRo.AviationMap.ModeType.NonGeorefPlates)
             AppState.MapEventRouter.ykc(lorriRo.Charts.Controller.ActiveLayer, false);
         lorriRo.MET.Suas.ShowOnMap = true;
         var dlg = new AirmetPanel();
@@ -72,8 +72,8 @@ internal class AirmetPanel : FormBase
         }
         // If the other form sits within 40 px of this panel's top, move it up to sit just above
         // this panel.
-        if (wm.aaot != null && System.Math.Abs(wm.aaot.Top - y) < 40)
-            wm.aaot.Top = y - wm.aaot.Height - 2; // We overlap so move the bottom form up.
+        if (OpacityForm.Current != null && System.Math.Abs(OpacityForm.Current.Top - y) < 40)
+            OpacityForm.Current.Top = y - OpacityForm.Current.Height - 2; // We overlap so move the bottom form up.
         mrq(x, y, width, height, "Body");
 
         LayoutMetrics.ifv = true;
@@ -91,7 +91,7 @@ internal class AirmetPanel : FormBase
         icingButton = AddClassButton("Icing", ref x, y, w1, h, ClassTypes.Ice);
         lightningButton = AddClassButton("Lightning", ref x, y, w1, h, ClassTypes.Lightning);
         ControlBase.ija(icingButton, ifrButton, lightningButton, turbulenceButton);
-        mox.jgg = true;
+        mox.HasExactHitTest = true;
 
         CompleteLayout();
     }

@@ -129,7 +129,7 @@ Close();
 // The display flag is reset 200 ms after the close instead of straight away.
 lorriRo.Platform.Instance.ExecuteDelayedAction(
 lorriRo.Time.FromMilliseconds(200),
-new System.Action(DelayedActions.Instance.ResetDisplayFlag));
+new System.Action(() => isWindowOpen = false));
 
 // pendingScale is recorded in CanClose only while the map is tracking the airplane. Restoring it
 // here also turns tracking back on.
@@ -158,15 +158,13 @@ private void OnFlightPlanSelected(ControlBase sender, System.Drawing.Point locat
 {
 DialogResult = lorriRo.iDialogResult.Cancel;
 
-var call = new SearchableCall();
-
-call.Searchable = SelectedResult;
+var searchable = SelectedResult;
 
 // The search at the selected result is queued only when a result is selected, and it runs 120 ms
 // after the panel closes.
-if (call.Searchable != null)
+if (searchable != null)
 {
-lorriRo.Platform.Instance.ExecuteDelayedAction(lorriRo.Time.FromMilliseconds(120), new System.Action(call.SearchAt));
+lorriRo.Platform.Instance.ExecuteDelayedAction(lorriRo.Time.FromMilliseconds(120), new System.Action(() => AirportMapLayer.ShowPanel(searchable.ObjectLocation, searchable, false, true)));
 }
 
 AirportMarker.ActiveMarker = null;
@@ -424,7 +422,7 @@ maxResultCount = (byte)lorriRo.NavDB.Find.Filter.ResultsType <= 1 ? 20 : 40;
 
 var reachedMax = false;
 
-rgb.Clear();
+markers.Clear();
 
 foreach (var result in SearchResults)
 {
@@ -451,7 +449,7 @@ if (!marker.IsVisible)
 continue;
 }
 
-marker.Owner = this;
+marker.Host = this;
 
 marker.Top = 2 + count * (marker.Height + 2);
 
@@ -461,7 +459,7 @@ count++;
 
 ContentPanel.Add(marker);
 
-rgb.Add(marker);
+markers.Add(marker);
 
 if (firstMarker == null)
 {
@@ -596,7 +594,7 @@ if (!marker.IsVisible)
 continue;
 }
 
-marker.Owner = this;
+marker.Host = this;
 
 marker.Top = 2 + index * (marker.Height + 2);
 

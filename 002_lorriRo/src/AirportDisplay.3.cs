@@ -44,7 +44,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
     protected static bool CanRefuel(AirportCriteria criteria, AircraftProfile profile) => profile.FuelType switch
     {
-        AircraftProfile.FuelTypeOption.INA => criteria.HasAvionics,
+        AircraftProfile.FuelTypeOption.Default_100LL => criteria.HasAvionics,
         AircraftProfile.FuelTypeOption.JetA => criteria.HasCustoms,
         _ => criteria.IsMilitary
     };
@@ -139,18 +139,13 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
     internal void ScheduleRedraw(Coordinate start, Coordinate location, int zoomLevel)
     {
-        DeferredDraw draw = new DeferredDraw();
-        draw.owner = this;
-        draw.FirstCoordinate = start;
-        draw.SecondCoordinate = location;
-        draw.segmentIndex = zoomLevel;
         // A pending close consumes this request and drops the draw.
         if (isClosing)
         {
             isClosing = false;
             return;
         }
-        Platform.Instance.ExecuteOnNextTick(new Action(draw.ApplySegment));
+        Platform.Instance.ExecuteOnNextTick(new Action(() => DrawPath(start, location, zoomLevel)));
     }
 
     private bool IsOnScreen(Coordinate location)
@@ -265,7 +260,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
             num8 = 0;
             num6 = 1.0;
         }
-        else if (val2 > 42000.0 && AviationMap.Instance.MapModeType >= MapModeEnum.Arc_360 && (num6 < 1.3 && num6 > 0.42))
+        else if (val2 > 42000.0 && AviationMap.Instance.MapModeType >= AviationMap.ModeType.Vector && (num6 < 1.3 && num6 > 0.42))
         {
             num6 = 1.0;
         }
@@ -329,7 +324,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
     static AirportDisplay()
     {
-        res = new iColor(iColors.Black, iColors.Gray_Light);
+        AccentColor = new iColor(iColors.Black, iColors.Gray_Light);
         coordinateCache = new Dictionary<int, Coordinate>();
         // The cache starts disabled with a limit of 300 entries.
         cacheLimit = 300;

@@ -109,7 +109,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 		}
 
 		bool showFuelPrices = hasHeader && FuelPriceLayer.Instance.Enabled && FuelPriceLayer.ShowFuelPrices;
-		return RouteRenderer.mya(layers, headerInfo, showFuelPrices);
+		return RouteRenderer.DrawAirportRange(layers, headerInfo, showFuelPrices);
 	}
 
 	private void ResetRouteState()
@@ -532,12 +532,12 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
 		public IEnumerable<LabelPair> EnumerateLabels()
 		{
-			return new LabelEnumerator(-2) { rlj = this };
+			return new LabelEnumerator(-2) { Criteria = this };
 		}
 
 		public IEnumerable<LabelPair> EnumerateRunwayLabels()
 		{
-			return new RunwayLabelEnumerator(-2) { rlq = this };
+			return new RunwayLabelEnumerator(-2) { Criteria = this };
 		}
 
 		private static LabelPair[,] BuildRunwayLabels(lorriRo.Airport.Header header, List<AirportRunway> runways, out int len, out LabelPair[,] extra, out uint baseBearing, out uint reciprocalBearing)

@@ -211,10 +211,8 @@ internal partial class AirportDisplay :
         /// in.
         /// </summary>
         private IEnumerable<Coordinate> CoordinateRing(MapProjection projection, IEnumerable<Point> projectedPoints) {
-            double lat, lon;
             foreach ( var point in projectedPoints ) {
-                projection.Unproject( point.X, point.Y, out lat, out lon );
-                yield return Coordinate.FromDegrees( lat, lon );
+                yield return projection.ScreenXYToCoord( point.X, point.Y );
             }
         }
 
@@ -384,7 +382,7 @@ internal partial class AirportDisplay :
                         // Nothing is added up to 30 degrees, then up to 0.4 radius at 90 degrees,
                         // and above 90 it rises by 1/35 radius per degree. At 60 degrees the
                         // factor is 0.2, and at 125 degrees it is 1.4.
-                        var turn = Math.Abs( relativeBearing.Degrees );
+                        var turn = (float)Math.Abs( relativeBearing.Degrees );
                         if ( turn > 30 ) {
                             float factor;
                             if ( turn > 90 )

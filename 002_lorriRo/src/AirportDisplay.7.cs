@@ -15,7 +15,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
         /// </summary>
         private void ResetState()
         {
-            ActiveMarker.ApplyColor(Color);
+            ActiveMarker.ApplyColor(zxg);
             titleBox.Highlighted = false;
             directButton.Visible = false;
             MapLayer.Visible = false;
@@ -93,6 +93,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 
         private void ApplyColor(iColor color)
         {
+            this.ApplyColorToAll(color, this.blankLabel, this.chartsButton, this.bottomLabel);
         }
 
         /// <summary>
@@ -105,7 +106,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
                 // Null layers in the list are skipped.
                 if (layer != null)
                 {
-                    layer.Color = color;
+                    layer.TextColor = color;
                 }
             }
         }

@@ -70,6 +70,45 @@ internal partial class AirportMapLayer : FormBase
             }
         }
 
+        private void DrawMetar()
+        {
+            int top = 1;
+            lorriRo.Weather.Metar.Stub stub = this.CurrentMetar;
+            lorriRo.Weather.Metar metar = lorriRo.Weather.Metar.Data.DeserializeItem(stub);
+            metar.Location = stub.Location;
+            metar.ParseDetails();
+            // The title is coloured by the report's flight rules, in the same slots as the TAF.
+            string title = string.Concat(StringTable.Lookup(36769), stub.FR, StringTable.Lookup(36771), stub.AirportID.Value, StringTable.Lookup(169797));
+            LabelLayer header = this.AddColoredRow(title, lorriRo.Weather.frStyles[1 + (int)stub.FR], OverlayBase.HeaderStyle.TextColor, OverlayBase.ValueStyle.Theme, ref top);
+            header.ier = lorriRo.iColors.Gray_Darker;
+            header.ies = true;
+            // Parts missing from the report get no row.
+            if (metar.Winds != null)
+            {
+                this.AddSection(StringTable.Lookup(11367), metar.Winds.DisplayString(false), ref top);
+            }
+            if (metar.Visibility != null)
+            {
+                this.AddSection(StringTable.Lookup(169742), metar.Visibility.DisplayString(), ref top);
+            }
+            if (metar.WeatherConditions != null)
+            {
+                this.AddSection(StringTable.Lookup(93355), metar.WeatherConditions.ToString(), ref top);
+            }
+            if (metar.SkyCondition != null)
+            {
+                this.AddSection(StringTable.Lookup(231384), string.Join(", ", metar.SkyCondition.GetDescriptions(false, false)), ref top);
+            }
+            if (metar.Temps != null)
+            {
+                this.AddSection(StringTable.Lookup(231391), metar.Temps.DisplayString(), ref top);
+            }
+            if (metar.Pressure != null)
+            {
+                this.AddSection(StringTable.Lookup(230949), metar.Pressure.DisplayString(true), ref top);
+            }
+        }
+
         private lorriRo.Distance DistanceToAirport(lorriRo.Airport.Header airport)
         {
             // An unknown location gives 1000 NM, which places it beyond any real nearby airport.
@@ -150,6 +189,32 @@ internal partial class AirportMapLayer : FormBase
         protected System.Collections.Generic.List<PushButton> Buttons;
 
         protected abstract void BuildContent();
+
+        /// <summary>
+        /// The page fills the tab bar's width. The layout values are the defaults each page
+        /// narrows or widens while it builds: labels as wide as the tallest row, rows between
+        /// the shortest and tallest row height, and a two-column button grid at the bottom.
+        /// </summary>
+        protected OverlayBase(AirportMapLayer owner, ThemeBrush textBrush)
+        {
+            this.Owner = owner;
+            this.TextBrush = textBrush;
+            this.InnerWidth = owner.ButtonBar.zxk;
+            this.Elements = new System.Collections.Generic.List<ControlBase>();
+            this.Buttons = new System.Collections.Generic.List<PushButton>();
+            this.OriginX = 2;
+            this.RowSpacing = 1;
+            this.LabelWidth = OverlayBase.MaxRowHeight;
+            this.MinLineHeight = OverlayBase.MinRowHeight;
+            this.MaxLineHeight = OverlayBase.MaxRowHeight;
+            this.CellHeight = PushButton.DefaultSize;
+            this.CellGap = 6;
+            this.RowGap = 4;
+            this.StartX = 5;
+            this.CellWidth = (this.InnerWidth - 16) / 2;
+            // Room for two button rows under the text, as the pages' own button grids use.
+            this.BottomMargin = 2 * (this.CellHeight + this.RowGap) + 6;
+        }
 
         protected int InnerWidth
         {

@@ -348,7 +348,7 @@ internal partial class AirportMapLayer : FormBase
         {
             if (lorriRo.Radar.MapLayer.IsAnimatingNow)
             {
-                this.mac = true;
+                this.IsTafLoaded = true;
             }
             else
             {

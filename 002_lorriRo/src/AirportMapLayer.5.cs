@@ -262,7 +262,7 @@ internal partial class AirportMapLayer : FormBase
                 if (EFIS.Instance.IsActive)
                 {
                     var rr = EFIS.Instance.GetMapArea();
-                    g.SetClipRegion(rr);
+                    g.SetClip(rr);
                 }
                 foreach (GeoShape s in LineShapeSectorLayer.HighlightedShapes)
                 {
@@ -289,7 +289,7 @@ internal partial class AirportMapLayer : FormBase
 
                 }
                 // Resets the clip to the full screen after any clip set for the EFIS map area.
-                g.SetClipRegion(new Rectangle(0, 0, Constants.Width, Constants.Height));
+                g.SetClip(new Rectangle(0, 0, Constants.Width, Constants.Height));
             }
         }
         ViewStateHolder.Draw(a, ActiveInstance.Position, 40, 4); // center

@@ -341,7 +341,7 @@ internal partial class AirportMapLayer : FormBase
                 lTextRunway.UsesNightModeBitmap = true;
                 // The wind arrow square sits right after the ID box. Its side equals the row
                 // height.
-                lTextRunway.ForeColor = Color.FromArgb(-2);
+                lTextRunway.ifs = -2;
 
                 windImageArea = new Rectangle(MarginX + bw + 2,
                                               imageOffsetY,

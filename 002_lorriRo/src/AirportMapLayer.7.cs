@@ -19,7 +19,7 @@ internal partial class AirportMapLayer : FormBase
 			{
 				if (bearing.IsNull)
 				{
-					FontRenderer.DrawTextFlagged(StringTable.Lookup(92597), FontScaling.Font13Bold, bitmap, lorriRo.iColors.Red_Dark, origin.X, origin.Y + 1, false, 1f);
+					BitmapFont.FontRenderer.DrawTextFlagged(StringTable.Lookup(92597), FontScaling.Font13Bold, bitmap, lorriRo.iColors.Red_Dark, origin.X, origin.Y + 1, false, 1f);
 					return;
 				}
 				lorriRo.Angle angle = bearing;
@@ -388,7 +388,7 @@ internal partial class AirportMapLayer : FormBase
         {
 			if (bearing.IsNull)
 			{
-				FontRenderer.DrawTextFlagged(StringTable.Lookup(92597), FontScaling.Font13Bold, bitmap, lorriRo.iColors.Red_Dark, origin.X, origin.Y + 1, false, 1f);
+				BitmapFont.FontRenderer.DrawTextFlagged(StringTable.Lookup(92597), FontScaling.Font13Bold, bitmap, lorriRo.iColors.Red_Dark, origin.X, origin.Y + 1, false, 1f);
 				return;
 			}
 			lorriRo.Angle angle = bearing;

@@ -234,7 +234,7 @@ internal partial class AirportMapLayer : FormBase
                 TitleLabel.iez = new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(DrawLocationImage);
                 // The title row is made at least as tall as the location icon plus 4 pixels, so
                 // DrawLocationImage has room to paint it.
-                int minHheight = c3.IconType.wgo.whu.Height + 4;
+                int minHheight = c3.IconType.Icon.Bitmap.Height + 4;
                 if (TitleLabel.Height < minHheight)
                 {
                     TitleLabel.Height = minHheight;
@@ -243,7 +243,7 @@ internal partial class AirportMapLayer : FormBase
                 TitleLabel.ifr = minHheight;
                 TitleLabel.ift = false;
                 TitleLabel.ier = lorriRo.iColors.Black;
-                AddSection(StringTable.Lookup(60998), c3.IconType.aavd, ref wd);
+                AddSection(StringTable.Lookup(60998), c3.IconType.DisplayName, ref wd);
                 // The group line is added only for short or missing descriptions, and never for
                 // the group whose name matches the excluded entry.
                 if ((c3.Description == null) || (c3.Description.Length < 40))
@@ -460,7 +460,7 @@ internal partial class AirportMapLayer : FormBase
 
         void DrawLocationImage(ControlBase a, Graphics b, Bitmap c, System.Drawing.Point d)
         {
-            var bc = Owner.Destination.IconType.wgo.whu.Bitmap;
+            var bc = Owner.Destination.IconType.Icon.Bitmap.Bitmap;
             System.Drawing.Rectangle dest = new System.Drawing.Rectangle(a.zxm + 3, a.zxl + 4, bc.Width, bc.Height);
             b.DrawImage(bc, dest);
         }

@@ -267,14 +267,14 @@ internal partial class AirportMapLayer : FormBase
 				// next panel can reopen on it.
 				if (ButtonBar.Selected == DefaultTab)
 				{
-					if (LastSelectedKey != ButtonBar.Selected.Key)
+					if (LastSelectedKey != ButtonBar.Selected.zwz)
 					{
 						LastSelectedKey = null;
 					}
 				}
 				else
 				{
-					LastSelectedKey = ButtonBar.Selected.Key;
+					LastSelectedKey = ButtonBar.Selected.zwz;
 				}
 				// Starts the 60 second window in which ShowPanel keeps LastSelectedKey.
 				NextAutoCloseTime = Time.ApplicationTime + Time.FromSeconds(60);
@@ -627,7 +627,7 @@ internal partial class AirportMapLayer : FormBase
 		{
 			TrySetSelection(FourthTab, LocationEditor.ActiveEditor.Visible);
 		}
-		UpdateTabs();
+		ResolveSelection();
 		if (ShowTerrain)
 		{
 			ButtonBar.Selected = SecondTab;
@@ -649,7 +649,7 @@ internal partial class AirportMapLayer : FormBase
 			NeedsRelayout = false;
 			LoadMetar();
 		}
-		ResumeUpdates();
+		FinishLayout();
 		// Refreshes once per second while the panel is visible.
 		SetTimer(true, 1000, OnVisibleChanged);
 	}

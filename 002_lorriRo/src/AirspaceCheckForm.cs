@@ -205,7 +205,7 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
                 // A lone stadium TFR entry with zero floor and ceiling and no ceiling type is
                 // given a surface-relative 3000 ft AGL ceiling. This writes into the shared entry,
                 // so later displays and the details text see the changed limits.
-                if (c.Airspace.HighAltitudeType == lorriRo.Airspace.AltitudeType.Unspecified && c.Airspace.HighAltitude.Feet == 0)
+                if (c.Airspace.HighAltitudeType == lorriRo.Airspace.AltitudeType.None && c.Airspace.HighAltitude.Feet == 0)
                 {
                     if (c.Airspace.LowAltitude.Feet == 0 &&
                     c.Airspace.MetaDatas.Count == 1 && ReferenceEquals(

@@ -89,6 +89,15 @@ internal static class AppServices
 	/// Set when an instrument asks for the approach plates to be shown.
 	/// </summary>
 	public static bool PlatesRequested;
+
+	/// <summary>
+	/// Full-quality map drawing may run: the start-up has completed. Until then the map overlay
+	/// draws in quick-draw mode.
+	/// </summary>
+	public static bool ztx
+	{
+		get { return IsInitialized; }
+	}
 }
 
 internal partial class AppSettingsFacade
@@ -521,5 +530,20 @@ internal partial class AppSettingsFacade
 	public void fbf()
 	{
 		ComponentCatalog.Create(Owner).Show();
+	}
+
+	/// <summary>
+	/// The form now in front (FormBase.ActiveForm); the background data and radar updates skip
+	/// while a form of the kind named by their lookup is in front. BaseImage is the radar's name
+	/// for it.
+	/// </summary>
+	public FormBase ztl
+	{
+		get { return FormBase.ActiveForm as FormBase; }
+	}
+
+	public FormBase BaseImage
+	{
+		get { return ztl; }
 	}
 }

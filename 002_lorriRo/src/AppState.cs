@@ -44,7 +44,7 @@ internal partial class AppState {
 
 	public static string CurrentView = "Default";
 	public static bool IsModeLocked = false;
-	public static AviationMap.ModeType MapMode = AviationMap.ModeType.Satellite;
+	public static AviationMap.ModeType MapMode = AviationMap.ModeType.Vector;
 
 	private static string settingPersistentStateLabel = null;
 
@@ -103,9 +103,9 @@ internal partial class AppState {
 		if (label == StringTable.Lookup(24946)) {
 			if (mode != AviationMap.ModeType.InstrumentsPanel) return;
 		} else if (label == "Default") {
-			// The Default view is recorded only for mode values at or above Satellite. It also
+			// The Default view is recorded only for the map modes (Vector and above). It also
 			// remembers that mode in MapMode.
-			if (mode < AviationMap.ModeType.Satellite) return;
+			if (mode < AviationMap.ModeType.Vector) return;
 			MapMode = mode;
 		} else if (label.StartsWith("LastKnownServer")) {
 			if (!AviationMap.Instance.IsDiagramOrRealviewShowing) return;
@@ -245,12 +245,12 @@ internal partial class AppState {
 
 			WasTracking = AppState.Map.TrackingAirplane;
 			Orientation = AppState.Map.Orientation;
-			Rotation = AppState.Map.Rotation.Degrees;
+			Rotation = (int)Math.Round(AppState.Map.Rotation.Degrees);
 
 			GeorefPlateLayer activeLayer = Controller.ActiveLayer;
 			Chart = null;
 
-			if (Mode >= AviationMap.ModeType.Plates) {
+			if (Mode >= AviationMap.ModeType.NonGeorefPlates) {
 				if (activeLayer != null && activeLayer.IsShowing)
 					if (activeLayer.CurrentChart != null && activeLayer.CurrentChart.ChartType != lorriRo.Charts.Type.Sketch)
 						Chart = activeLayer.CurrentChart;
@@ -268,13 +268,13 @@ internal partial class AppState {
 		}
 
 		public bool Restore() {
-			// A Plates snapshot without a chart has nothing to show, so it is refused.
-			if (Chart == null && Mode == AviationMap.ModeType.Plates) return false;
+			// A plate-mode snapshot without a chart has nothing to show, so it is refused.
+			if (Chart == null && Mode == AviationMap.ModeType.NonGeorefPlates) return false;
 
 			lorriRo.Application.MapModeController.SetMode(Mode, Center, new Point(0, 0), false);
 
 			if (Chart == null) {
-				if (AppState.ActiveChart != null && Mode >= AviationMap.ModeType.Satellite) Controller.PlateOverlay.ShowChart(null, false);
+				if (AppState.ActiveChart != null && Mode >= AviationMap.ModeType.Vector) Controller.PlateOverlay.ShowChart(null, false);
 			} else if (!Chart.IsDiagram && (Controller.PlateOverlay.CurrentChart != Chart) &&
 					(Chart.ChartType != lorriRo.Charts.Type.Sketch))
 				Controller.PlateOverlay.ShowChart(Chart, false);

@@ -47,6 +47,12 @@ internal class CameraFollower {
         }
     }
 
+    public CameraFollower(Renderer3D renderer) {
+        this.renderer = renderer;
+        captureAltitude = int.MinValue;
+        Instance = this;
+    }
+
     public void UpdateCameraState() {
         AviationMap map = AviationMap.Instance;
 

@@ -21,6 +21,11 @@ internal class ChartLibraryPage : FormBase {
 		private set { instance = value; }
 	}
 
+	public ChartLibraryPage(IForm owner) : base(owner) {
+		Current = this;
+		init();
+	}
+
 	protected override void OnClosed() {
 		ChartLibraryPage thisInstance = Current;
 		// Clear the shared reference only if it still points at this page, so a newer page's

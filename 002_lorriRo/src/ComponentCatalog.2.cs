@@ -248,7 +248,7 @@ internal partial class ComponentCatalog : FormBase
 			this.Session.Context.RequestCancel();
 			return;
 		}
-		if (MessageBoxForm.ShowDialogCore(this, "Installation of lorriRo Navaid/Airport Data package complete.", "lorriRoData Needed", Buttons.YesNo, Location.Center, "Ok", "Install Data Now") != iDialogResult.Yes)
+		if (MessageBoxForm.ShowDialogCore(this, "Installation of lorriRo Navaid/Airport Data package complete.", "lorriRoData Needed", Buttons.YesNo, iMessageBox.Location.Center, "Ok", "Install Data Now") != iDialogResult.Yes)
 		{
 			return;
 		}
@@ -475,7 +475,7 @@ internal partial class ComponentCatalog : FormBase
 		// deletes the completion marker and exits the application.
 		if (!lorriRo.NavDB.IsDatabaseInstalled && sender.Text == "Ok")
 		{
-			if (MessageBoxForm.ShowDialogCore(this, "Database not installed.", "Download Tool Required", Buttons.YesNo, Location.Center, "Ok", "Later") != iDialogResult.Yes)
+			if (MessageBoxForm.ShowDialogCore(this, "Database not installed.", "Download Tool Required", Buttons.YesNo, iMessageBox.Location.Center, "Ok", "Later") != iDialogResult.Yes)
 			{
 				return;
 			}

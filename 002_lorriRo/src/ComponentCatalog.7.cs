@@ -693,7 +693,7 @@ internal partial class ComponentCatalog : FormBase
 	}
 
 	[Serializable]
-	private sealed class CorruptedResourceWarner
+	internal sealed class CorruptedResourceWarner
 	{
 		public static readonly ComponentCatalog.CorruptedResourceWarner Instance = new ComponentCatalog.CorruptedResourceWarner();
 

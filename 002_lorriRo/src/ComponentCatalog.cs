@@ -51,7 +51,7 @@ internal partial class ComponentCatalog : FormBase
 	PushButton helpButton;
 	static Color DefaultColor = iColors.Gray_Dark;
 	static Color WarningColor = Color.FromArgb(unchecked((int)4291611852));
-	static Color CautionColor = iColors.Gray_DarkDisabled;
+	static Color CautionColor = iColors.Gray_Dim;
 	static Color OkColor = Color.FromArgb(unchecked((int)4291611852));
 	/// <summary>
 	/// There are 21 entries, one colour per state index: 0-4 use DefaultColor, 5-11 WarningColor,

@@ -8,7 +8,46 @@ partial class ContentPanel2
 	/// <summary>Adds a line of text below the panel's content.</summary>
 	public LabelLayer ShowNotice( string text ) { return ShowMessage( text ); }
 	public LabelLayer ShowTip( string text ) { return ShowMessage( text ); }
-	public LabelLayer SetFooter( string text ) { return ShowMessage( text ); }
+	/// <summary>Shows the text in the panel's footer line, made on first use; later calls change its text.</summary>
+	public LabelLayer SetFooter( string text ) {
+		if ( footer == null || !Elements.Contains( footer ) ) {
+			footer = ShowMessage( text );
+		} else {
+			footer.Text = text;
+			footer.Visible = true;
+			RequestRedraw( "SetFooter" );
+		}
+		return footer;
+	}
+	LabelLayer footer;
+
+	/// <summary>Whether the footer line set by SetFooter shows.</summary>
+	public bool FooterVisible {
+		get { return footer != null && footer.Visible; }
+		set {
+			if ( footer != null && footer.Visible != value ) {
+				footer.Visible = value;
+				RequestRedraw( "FooterVisible" );
+			}
+		}
+	}
+
+	/// <summary>Whether a 1-pixel frame is drawn round the panel.</summary>
+	public bool DrawBorder = true;
+	public bool aaag { get { return DrawBorder; } set { DrawBorder = value; } }
+
+	/// <summary>The panel's scroll bar, with its range and position.</summary>
+	public ImageScrollBar ScrollArea { get { return Viewport; } }
+	public ImageScrollBar ScrollRange { get { return Viewport; } }
+	public ImageScrollBar ScrollBar { get { return Viewport; } }
+
+	/// <summary>Whether the panel scrolls by itself: a long list starts scrolled and flings back.</summary>
+	public bool AutoScroll { get { return InertiaEnabled; } set { InertiaEnabled = value; } }
+
+	/// <summary>The width kept beside the panel for its scroll bar.</summary>
+	public int ExtraWidth { get { return ScrollOffset; } }
+
+	public iColor HeaderColor { get { return PanelColor; } set { PanelColor = value; } }
 
 	/// <summary>Draws the panel again; the argument names the reason.</summary>
 	public void Prepare( string why ) { RequestRedraw( why ); }

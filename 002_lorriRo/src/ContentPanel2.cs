@@ -1156,6 +1156,9 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 		
 		DrawBitmap( dc );
+		if ( DrawBorder ) {
+			dc.DrawRectangle( null, new System.Windows.Media.Pen( System.Windows.Media.Brushes.Black, 1 ), new Rect( 0.5, 0.5, Math.Max( 0, Width - 1 ), Math.Max( 0, Height - 1 ) ) );
+		}
 
 		base.OnRender( dc );
 	}

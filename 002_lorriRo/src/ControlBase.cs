@@ -75,14 +75,17 @@ internal class ControlBase : IDisposable, Container2
 	public bool UseAccent;
 	public iColor idz;
 	public BitmapFont zxd;
-	public bool ifu, ifv, zxb, zwo;
-	public int ifs;
+	public bool ifu, ifv, zxb, zwo, zxc;
+	public int ifs, ifx;
+	/// <summary>The container this control notifies.</summary>
+	public FieldNotifier Layer { get { return zwy; } set { zwy = value; } }
 
 	/// <summary>Extra drawing after the control's own paint: (control, graphics, bitmap, offset).</summary>
 	public Action<ControlBase, Graphics, Bitmap, Point> iez;
 
 	/// <summary>Raised on each repeat while the press is held, with the repeat count.</summary>
 	public event Action<ControlBase, int> zyg;
+	public event Action<ControlBase, int> RightClick { add { zyg += value; } remove { zyg -= value; } }
 
 	/// <summary>Raised when a press is released, click or not.</summary>
 	public event Action<ControlBase, Point> zyb;
@@ -403,6 +406,8 @@ internal class ControlBase : IDisposable, Container2
 	public int ContentWidth { get { return Width; } set { Width = value; } }
 	public int BoundsLeft { get { return Left; } set { Left = value; } }
 	public int ClientWidth { get { return Width; } }
+	/// <summary>The control's own area in the coordinates its children are placed in.</summary>
+	public Rectangle ClientBounds { get { return new Rectangle(0, 0, zxi.Width, zxi.Height); } }
 	public int InnerWidth { get { return Width - 2 * BorderWidth; } }
 	public int MarginTop { get { return Top; } set { Top = value; } }
 	public Point Position { get { return Location; } set { Location = value; } }
@@ -546,6 +551,16 @@ internal class ControlBase : IDisposable, Container2
 			}
 		}
 	}
+
+	/// <summary>Drops the children, so a rebuilt panel does not repeat them.</summary>
+	public void ClearChildren()
+	{
+		if (zxv != null) {
+			zxv.Clear();
+		}
+	}
+
+	public void iiw() { ClearChildren(); }
 
 	public T AddChild<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddChild2<T>(T control) where T : ControlBase { return AddControl(control); }

@@ -48,6 +48,19 @@ internal partial class CountdownTimer
     private static StringBuilder saveBuilder;
 
     /// <summary>
+    /// A new timer is idle with its full time remaining, unassigned, and has its own alert.
+    /// </summary>
+    public CountdownTimer(string name, int seconds)
+    {
+        Name = name;
+        TotalSeconds = seconds;
+        RemainingSeconds = seconds;
+        State = TimerState.Idle;
+        Alert = new TimerAlert(this);
+        UpdateDisplay();
+    }
+
+    /// <summary>
     /// Slot 0 counts as unassigned, the same as negative values. Slot 0 maps to the first timer
     /// instrument, which OnTimerSelected refuses to bind to a timer.
     /// </summary>

@@ -60,6 +60,17 @@ internal class DetailForm : FormBase
 	public string DoneText;
 	public string aamz { get { return DoneText; } set { DoneText = value; } }
 
+	/// <summary>Names the menu for the quick-menu handling.</summary>
+	public string QuickMenuContextString;
+
+	/// <summary>
+	/// When rah and raj are set, the menu starts with a button that switches between the two view
+	/// names rah and rai and calls raj on each switch.
+	/// </summary>
+	public string rah;
+	public string rai;
+	public Action raj;
+
 	/// <summary>Adds an item; choosing it closes the menu and calls the callback with the tag.</summary>
 	public PushButton CreateNewButton(string text, string iconFilename, object tag, PopupMenu.MenuItemSelectedDelegate callback)
 	{
@@ -127,6 +138,14 @@ internal class DetailForm : FormBase
 				BackMenuMethod(clickPoint);
 			};
 			all.Insert(0, back);
+		}
+		if (rah != null && raj != null) {
+			PushButton toggle = new PushButton(rah, new Rectangle(0, 0, menu.RowWidth, menu.RowHeight));
+			toggle.Click += (sender, point) => {
+				toggle.Text = toggle.Text == rah ? (rai ?? rah) : rah;
+				raj();
+			};
+			all.Insert(0, toggle);
 		}
 		if (DoneText != null) {
 			PushButton done = new PushButton(DoneText, new Rectangle(0, 0, menu.RowWidth, menu.RowHeight));

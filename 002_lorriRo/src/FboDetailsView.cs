@@ -65,7 +65,7 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		r.Height -= 6;
 		r.Width -= 10;
 		PushButton phoneButton = ContentPanel.Add(new PushButton("+1 " + this.m_FboInfo.FBOPhoneNumber, r));
-		phoneButton.Clicked += ImageRenderer.OnPhoneButtonClicked;
+		phoneButton.Clicked += OnPhoneButtonClicked;
 		phoneButton.OwnerForm = this;
 		phoneButton.Highlighted = true;
 		if (!string.IsNullOrEmpty(this.m_FboInfo.Unicom))
@@ -224,6 +224,14 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		y += YesIcon.Height + this.m_VerticalSpacing;
 		return tl;
 	}
+	/// <summary>Shows the number to call over the form the phone button belongs to.</summary>
+	private static void OnPhoneButtonClicked(ControlBase control, Point point)
+	{
+		PushButton button = control as PushButton;
+		FormBase owner = button != null ? button.OwnerForm : null;
+		iMessageBox.ShowModal(owner, control.Text, owner != null ? owner.Text : "", iMessageBox.Buttons.OK);
+	}
+
 	private void AddFuelPrice(string item,ushort fp,ref int y)
 	{
 		if (fp == 0) return;

@@ -29,3 +29,12 @@ internal interface FieldNotifier
 	/// <summary>Whether the on-screen keypad is showing in this container.</summary>
 	bool KeypadShown { get; set; }
 }
+
+internal static class FieldNotifierExtensions
+{
+	/// <summary>A child was chosen: the same as its click.</summary>
+	public static void OnChildSelected(this FieldNotifier notifier, ControlBase control, int x, int y)
+	{
+		notifier.OnKeyUp(control, x, y);
+	}
+}

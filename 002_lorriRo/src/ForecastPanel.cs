@@ -39,7 +39,7 @@ internal partial class ForecastPanel : FormBase
 	{
 		// The forecast view needs the normal map, so chart view is left and zoom is clamped to
 		// 17..23 before the panel appears.
-		if (lorriRo.AviationMap.Instance.MapModeType == lorriRo.AviationMap.ModeType.Chart)
+		if (lorriRo.AviationMap.Instance.MapModeType == lorriRo.AviationMap.ModeType.NonGeorefPlates)
 		{
 			AppState.MapEventRouter.LeaveChartView(lorriRo.Charts.Controller.ActiveLayer, false);
 		}
@@ -187,6 +187,14 @@ internal partial class ForecastPanel : FormBase
 			hours.Add(hour);
 		}
 		return hours.ToArray();
+	}
+
+	/// <summary>
+	/// Slider label of one entry: the hours ahead of the current hour, e.g. "+3".
+	/// </summary>
+	private string FormatHourOffset(int hourOffset)
+	{
+		return "+" + hourOffset.ToString(System.Globalization.CultureInfo.InvariantCulture);
 	}
 
 	private string FormatForecastTime()

@@ -95,6 +95,8 @@ internal partial class FormBase
 	public Rectangle ScreenRect { get { return Bounds; } set { Bounds = value; } }
 	public Point ScreenPosition { get { return Location; } set { Location = value; } }
 	public Point FormLocation { get { return Location; } set { Location = value; } }
+	/// <summary>Where the form was opened: its location.</summary>
+	public Point LaunchPoint { get { return Location; } set { Location = value; } }
 
 	/// <summary>The form covers the whole screen.</summary>
 	public bool FillsScreen;
@@ -177,4 +179,41 @@ internal partial class FormBase
 	protected virtual void OnPress(ControlBase control, Point location) { }
 	protected virtual void OnBeforeRefresh(ControlBase control, int x, int y) { }
 	protected virtual void OnChildSelected(ControlBase control, int x, int y) { }
+
+	/// <summary>Whether the form's fields are typed on the on-screen keypad.</summary>
+	public bool UsesOnScreenKeyboard;
+
+	/// <summary>The help page that belongs to this form.</summary>
+	public string HelpPath;
+
+	/// <summary>Whether the form covers its owner, and whether the user may resize it.</summary>
+	public bool IsMaximized;
+	public bool AllowResize = true;
+
+	/// <summary>Repaints the form's content panel in full in the current day or night palette.</summary>
+	protected void ApplyTheme()
+	{
+		if (ContentPanel != null) {
+			ContentPanel.PanelColor = ContentPanel.PanelColor;
+			ContentPanel.NeedsRedraw = true;
+		}
+	}
+
+	/// <summary>
+	/// Puts a square button of the given side at the top right of the container; pressing it
+	/// closes the form with the given result.
+	/// </summary>
+	protected PushButton AddHeaderButton(FieldNotifier panel, iDialogResult result, int size)
+	{
+		ContentPanel2 contentPanel = panel as ContentPanel2;
+		int width = contentPanel != null ? contentPanel.Width : Width;
+		PushButton button = new PushButton("X", new Rectangle(width - size - 2, 2, size, size));
+		button.Result = result;
+		button.Click += (control, point) => {
+			DialogResult = result;
+			Close();
+		};
+		Container2 container = panel as Container2;
+		return container != null ? container.AddControl(button) : AddControl(button);
+	}
 }

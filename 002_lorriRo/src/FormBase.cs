@@ -128,9 +128,21 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		ShowLogoPane = !doNotShowLeftTopLogoPane;
 	}
 
+	public FormBase(IForm owner, string title)
+		: this(owner)
+	{
+		Title = title;
+	}
+
 	public override string ToString()
 	{
 		return GetType().Name + " " + Title;
+	}
+
+	/// <summary>The name of the class this form's class derives from.</summary>
+	public string BaseTypeName
+	{
+		get { return GetType().BaseType.Name; }
 	}
 
 	// ------------------------------------------------------------
@@ -172,6 +184,23 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	public static void CloseOpenForms() { CloseAllForms(); }
+
+	/// <summary>
+	/// Closes every open form except the main window and the given ones; forms kept on top stay
+	/// open unless includeTopMost is set.
+	/// </summary>
+	public static void CloseAllForms(bool includeTopMost, params FormBase[] keep)
+	{
+		foreach (IForm form in OpenForms.ToArray()) {
+			if (form == AppState.MainForm || Array.IndexOf(keep, form as FormBase) >= 0) {
+				continue;
+			}
+			if (form.TopMost && !includeTopMost) {
+				continue;
+			}
+			form.Close();
+		}
+	}
 
 	/// <summary>Closes the open forms, other than the main window and the given one, that overlap it.</summary>
 	public static void CloseOverlappingForms(FormBase keep)
@@ -349,11 +378,14 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	/// Sets the form's bounds and title and puts the title label at the top; the content starts
 	/// HeaderHeight below the top.
 	/// </summary>
+	/// <summary>Pixels added to the height given when the frame is set up.</summary>
+	public int ExtraHeight;
+
 	public void AddFormBase(int x, int y, int width, int height, string title, bool movable)
 	{
 		ClearContent();
 		Title = title;
-		Bounds = new Rectangle(x, y, width, height);
+		Bounds = new Rectangle(x, y, width, height + ExtraHeight);
 		HeaderLabel = AddControl(new FormHeader(title, new Rectangle(0, 0, width, HeaderHeight)));
 		IsMovable = movable;
 	}
@@ -1178,4 +1210,10 @@ internal class FormHeader : LabelLayer
 	public int ToolbarHeight { get { return Bottom; } }
 	public BitmapFont HeaderFont { get { return Theme; } set { Theme = value; } }
 	public BitmapFont TitleFont { get { return Theme; } set { Theme = value; } }
+
+	/// <summary>Flags a form sets on its header: width fitted to the title, its own font, an open (expanded) header, a bold title.</summary>
+	public bool AutoWidth;
+	public bool UseCustomFont;
+	public bool IsOpen;
+	public bool BoldHeader;
 }

@@ -195,6 +195,48 @@ partial class GpsStatusForm : FormBase
         base.OnShown();
     }
 
+    /// <summary>
+    /// Shows the receiver's latest readings and redraws the sky plot: the background image with
+    /// one dot per satellite in view. Readings the receiver has not given are left blank.
+    /// </summary>
+    void UpdateStatus()
+    {
+        lorriRo.GPS gps = AppState.Gps;
+        if (gps == null)
+        {
+            return;
+        }
+        signalLabel.Text = gps.HorizontalAccuracy.HasValue ? DilutionRating(gps.HorizontalAccuracy.Value) : "";
+        headingLabel.Text = gps.Course.HasValue ? Math.Round(gps.Course.Value.Degrees360D).ToString() : "";
+        speedLabel.Text = gps.Speed.HasValue ? gps.Speed.Value.Knots.ToString() : "";
+        altitudeLabel.Text = gps.Altitude.HasValue ? gps.Altitude.Value.DisplayString(0) : "";
+        bool located = gps.HasFix && !gps.Location.IsNull;
+        latitudeLabel.Text = located ? gps.Location.ToLatMinutesStringNoSpaces(3) : "";
+        longitudeLabel.Text = located ? gps.Location.ToLonMinutesStringNoSpaces(3) : "";
+        // Without a fix the status shows a growing row of dots, so the form visibly keeps polling.
+        numStatusCounter++;
+        statusLabel.Text = gps.HasFix ? gps.FixQuality.ToString() : new string('.', 1 + numStatusCounter % 3);
+
+        if (satelliteView != null && backBuffer != null)
+        {
+            Bitmap plot = (Bitmap)backBuffer.Clone();
+            using (Graphics g = Graphics.FromImage(plot))
+            {
+                foreach (lorriRo.GPS.Satellite sat in new System.Collections.Generic.List<lorriRo.GPS.Satellite>(gps.Satellites.Values))
+                {
+                    DrawSatellite(sat, g);
+                }
+            }
+            Bitmap old = satelliteView.ImageBitmap;
+            satelliteView.ImageBitmap = plot;
+            if (old != null)
+            {
+                old.Dispose();
+            }
+        }
+        Refresh();
+    }
+
     void adsbToggle_StateChanged(ToggleImageButton sender)
     {
         // Saved immediately, so the preference survives a restart triggered from this screen.

@@ -205,6 +205,9 @@ internal class ImageGallery : ControlBase
 
 		public bool Enabled = true;
 
+		/// <summary>Whether moving the pointer over the entry selects it.</summary>
+		public bool HoverEnabled;
+
 		public GalleryEntry(ImageGallery Owner, string Text, Rectangle Rect, string ImagePath, iColor Color) : base(Rect, null)
 		{
 			this.Owner = Owner;
@@ -252,7 +255,7 @@ internal class ImageGallery : ControlBase
 
 			// Moving over a tab selects it as well, so selection follows the pointer without a
 			// click; the check avoids re-running the setter.
-			if (this.Owner.Selected != this)
+			if (this.HoverEnabled && this.Owner.Selected != this)
 			{
 				this.Owner.Selected = this;
 			}

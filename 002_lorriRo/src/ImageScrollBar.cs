@@ -86,6 +86,10 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 		get { return _maxScroll; }
 		private set { _maxScroll = value; }
 	}
+	public int MaxOffset { get { return MaxScroll; } }
+	public int Maximum { get { return MaxScroll; } }
+	public int Offset { get { return ScrollPosition; } set { ScrollPosition = value; } }
+	public int Value { get { return ScrollPosition; } set { ScrollPosition = value; } }
 	public bool IsOverscrolled
 	{
 		get { return _scrollPosition < 0 || _scrollPosition > MaxScroll; }

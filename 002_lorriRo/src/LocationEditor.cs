@@ -374,7 +374,7 @@ using lorriRo.Data;
 			{
 				CustomLocation.LocationRecord record = CustomLocation.LocationRecord.IconsByKey[entry.zwz];
 
-				entry.rcg = record.Icon.whu;
+				entry.rcg = record.Icon.Bitmap;
 				entry.rci = true;
 			}
 
@@ -496,7 +496,7 @@ using lorriRo.Data;
 				iconRecord = value;
 				editedLocation.IconType = value;
 				iconButton.zwz = iconRecord.IconKey;
-				AlphaBitmap icon=iconRecord.Icon.whu;
+				AlphaBitmap icon=iconRecord.Icon.Bitmap;
 				// Centres the icon vertically, and the same value is used as the left inset. For a
 				// 40 pixel button and a 24 pixel icon the padding is (40 - 24) / 2 = 8, giving a
 				// button 8 + 24 + 8 = 40 wide.
@@ -512,7 +512,7 @@ using lorriRo.Data;
 		{
 			// A zero height means the Category setter has not run yet, so there is nothing to
 			// draw.
-			if(iconBounds.Height!=0)graphics.DrawImage(iconRecord.Icon.whu.Bitmap,iconBounds);
+			if(iconBounds.Height!=0)graphics.DrawImage(iconRecord.Icon.Bitmap.Bitmap,iconBounds);
 		}
 
 		#region Position

@@ -27,7 +27,7 @@ internal partial class MapOverlayManager
                     this.LayoutControls();
                 }
             }
-            if (((this.RadarNoticeText != null) && this.RadarNoticeText.Visible) && ((Radar.IsShownOnMap == false) || AppState.Map.QuickDrawMode || (AppState.Map.MapModeType < AviationMap.ModeType.VectorLight)))
+            if (((this.RadarNoticeText != null) && this.RadarNoticeText.Visible) && ((Radar.IsShownOnMap == false) || AppState.Map.QuickDrawMode || (AppState.Map.MapModeType < AviationMap.ModeType.Vector)))
             {
                 this.RadarNoticeText.Visible = false;
             }
@@ -135,7 +135,7 @@ internal partial class MapOverlayManager
             if (AppState.IsInstrumentConfigMode || (AppState.Gps.SignalProblem && !AppState.Map.QuickDrawMode))
             {
                 bool changed = false;
-                bool hidden = this.IsStatusSuppressed || AppServices.AppSettings.ztj || (SketchModeManager.Instance.Mode != SketchModeManager.ModeType.None);
+                bool hidden = this.IsStatusSuppressed || AppServices.AppSettings.ztj || (SketchModeManager.Instance.Mode != lorriRo.SketchMode.None);
                 // Each branch rebuilds the banner only when its text differs or the banner was
                 // dismissed, so the image is not regenerated on every pass.
                 if (AppState.Gps.HasFix && ((this.StatusText.Text != StringTable.Lookup(315667)) || this.IsDismissed))

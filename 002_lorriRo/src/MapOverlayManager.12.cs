@@ -465,7 +465,7 @@ internal partial class MapOverlayManager
 		/// </summary>
 		internal void UpdateAltitudes()
 		{
-			Altitude elevation = ElevationService.Instance.GetElevation(ElevationServiceSamplingTypeENUM.PRECISE, true, AppState.Gps.Location);
+			Altitude elevation = ElevationService.Instance.GetElevation(0, true, AppState.Gps.Location);
 			AppState.Gps.SetAltitude(new Altitude?(elevation), Time.ApplicationTime);
 			AppState.AircraftStatus.Altitude = elevation;
 			AppState.AircraftStatus.Altitude_Displayed = elevation;

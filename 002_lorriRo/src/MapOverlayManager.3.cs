@@ -537,9 +537,9 @@ internal partial class MapOverlayManager
     {
         bool visible = false;
         // The notice shows only in radar style with radar on the map, at least one line, quick
-        // draw off and a mode at or above Radar.
+        // draw off and a map mode (Vector or above).
         if (radarStyle && Radar.IsShownOnMap && lineCount > 0 && !AppState.Map.QuickDrawMode)
-            visible = AppState.Map.MapModeType >= ModeType.Radar;
+            visible = AppState.Map.MapModeType >= ModeType.Vector;
 
         if (RadarNoticeText.Visible == visible && text == RadarNoticeText.Text)
             return;

@@ -386,7 +386,7 @@ internal partial class MapOverlayManager
 			// A newly added waypoint that is released within 500 ms counts as a tap on the route
 			// line, not as a move. The line index is the waypoint's position minus one, which is
 			// the leg leading into it.
-			bool quickTap = list.Edited.IsWaypointNew && list.Edited.EditDuration.TotalMilliseconds < 500;
+			bool quickTap = list.Edited.IsWaypointNew && list.Edited.EditDuration.Milliseconds < 500;
 			int index = quickTap ? (list.IndexOf(list.Edited.Waypoint) - 1) : (-1);
 			HandleWaypointEditEnded();
 			// Index -1 means either no tap or a waypoint at the start of the list, so no line

@@ -158,7 +158,7 @@ internal partial class MapOverlayManager
             return;
         }
 
-        // Pressing the already active pen hides the sketch toolbar.
+        // Pressing the already active pen opens its width and colour choices.
         GlobalItems.ShowSketchToolBar(false);
     }
     void ToggleHighlighterMode(lorriRo.MapControl sender)

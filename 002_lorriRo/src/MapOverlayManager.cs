@@ -150,7 +150,7 @@ internal partial class MapOverlayManager
     {
         get
         {
-            return lorriRo.SketchModeManager.Instance.Mode != lorriRo.SketchingMode.Inactive;
+            return lorriRo.SketchModeManager.Instance.Mode != lorriRo.SketchMode.Off;
         }
     }
     private lorriRo.IForm MainForm
@@ -325,7 +325,7 @@ internal partial class MapOverlayManager
                     // elapsed ms. Example: 10 degrees over 600 ms gives 10 * 60000 / 600 = 1000.
                     // Integer division truncates toward zero, and a negative course change gives a
                     // negative rate.
-                    int num2 = rhs.Degrees * 60000 / num;
+                    int num2 = (int)(rhs.Degrees * 60000 / num);
                     if (num2 != a.TurnRateDPM)
                     {
                         a.TurnRateDPM = num2;

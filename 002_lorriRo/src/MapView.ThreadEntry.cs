@@ -434,7 +434,7 @@ internal partial class MapOverlayManager
 	private void SetSketchModeState(bool zoomIn)
 	{
 		bool sketchPad = AviationMap.Instance.IsSketchMode
-			&& (SketchModeManager.Instance.Mode == SketchMode.SketchPad);
+			&& (SketchModeManager.Instance.Mode == lorriRo.SketchMode.SketchPad);
 
 		Coordinate previousPosition = Tracker.CurrentPosition;
 

@@ -10,4 +10,21 @@ internal partial class PushButton
 
 	/// <summary>The room left of the text for the image the button draws.</summary>
 	public int ImageWidth { get { return TextOffset; } set { TextOffset = value; } }
+
+	/// <summary>Whether a click plays the click sound.</summary>
+	public bool ClickSound = true;
+
+	/// <summary>The form the button belongs to, for handlers shared by several forms.</summary>
+	public FormBase OwnerForm;
+
+	public lorriRo.AlphaBitmap rcg { get { return Image; } set { Image = value; } }
+	public bool rci { get { return ShowImage; } set { ShowImage = value; } }
+
+	protected override void OnMouseClick(int x, int y)
+	{
+		if (ClickSound) {
+			lorriRo.Platform.Instance.PlayClick();
+		}
+		base.OnMouseClick(x, y);
+	}
 }

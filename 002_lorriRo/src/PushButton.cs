@@ -87,6 +87,13 @@ internal partial class PushButton : ControlBase {
 			}
 		}
 	}
+
+	/// <summary>Whether Image is drawn (set by assigning Image).</summary>
+	public bool ShowImage
+	{
+		get { return _hasImage; }
+		set { _hasImage = value; }
+	}
 	#endregion
 
 	public PushButton(string text, int x, int y, int width) : this(text, new Rectangle(x, y, width, DefaultSize), (Action<ControlBase, Point>)null)

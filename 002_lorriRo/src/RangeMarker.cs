@@ -28,6 +28,22 @@ class RangeMarker
 		DrawWithOptions(ilm, goalCoordinate, goalRadius, minGoalRadius, true, true);
 	}
 
+	/// <summary>
+	/// Rings the airport, with the leader line from Center, and remembers it. The ring's radius
+	/// is half the longest runway, so it encloses the runways; with fuel price tags shown it is at
+	/// least 20 pixels, wide enough to clear the airport's tag. An invalid airport draws nothing.
+	/// </summary>
+	public bool DrawAirportRange(ImageLayerManager ilm, lorriRo.Airport.Header airport, bool showFuelPrices)
+	{
+		if (!airport.IsValid)
+		{
+			return false;
+		}
+		header = airport;
+		DrawWithOptions(ilm, airport.Location, airport.MaxRunwayLengthFeet / 2, showFuelPrices ? 20 : 10, true, true);
+		return true;
+	}
+
 	public void DrawWithOptions(ImageLayerManager ilm, Coordinate goalCoordinate, int goalRadius, int minGoalRadius, bool drawCircle, bool drawLine)
 	{
 		int x, y;

@@ -3,6 +3,7 @@ using OpenTK.Graphics.ES20;
 using System.Drawing;
 using static lorriRo.Vision3D.OGL;
 using lorriRo;
+using lorriRo.Vision3D;
 
 internal class RenderSurface
 {

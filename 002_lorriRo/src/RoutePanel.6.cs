@@ -112,12 +112,12 @@ internal partial class RoutePanel : FormBase
             CreateIcon(8);
             if (IsPrimary)
             {
-                CollapseButton = iiv(new ki(StringTable.Lookup(132229), new Rectangle(zxk - ActiveIcon.Width - 9, 4, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
+                CollapseButton = iiv(new PushButton(StringTable.Lookup(132229), new Rectangle(zxk - ActiveIcon.Width - 9, 4, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
                 CollapseButton.Image = CollapseIcon;
                 CollapseButton.zyd += OnCollapseClicked;
                 CollapseButton.Highlighted = true;
             }
-            DetailsButton = iiv(new ki(StringTable.Lookup(132238), new Rectangle(zxk - ActiveIcon.Width - 9, CollapseIcon.Height + 12, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
+            DetailsButton = iiv(new PushButton(StringTable.Lookup(132238), new Rectangle(zxk - ActiveIcon.Width - 9, CollapseIcon.Height + 12, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
             DetailsButton.Image = ActiveIcon;
             DetailsButton.zyd += OnDetailsClicked;
             ConfigureLink(put);
@@ -234,8 +234,8 @@ internal partial class RoutePanel : FormBase
                 ApplyHeight();
             if (isCurrent)
             {
-                this.__ne26e8be10bed0b13f0e906aa(new kt(new Rectangle(zxm + 1, 2, 7, Height - 2), RoutePanel.LayoutMetrics.FrameBrush));
-                var outline = this.__ne26e8be10bed0b13f0e906aa(new kt(new Rectangle(zxm + 2, 2, zxk - 5 - zxm, Height - 5), null));
+                this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(zxm + 1, 2, 7, Height - 2), RoutePanel.LayoutMetrics.FrameBrush));
+                var outline = this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(zxm + 2, 2, zxk - 5 - zxm, Height - 5), null));
                 outline.OutlinePen = RoutePanel.LayoutMetrics.FramePen;
                 outline.zxi = new Rectangle(zxm + 1, 1, zxk - 3 - zxm, Height - 3);
             }

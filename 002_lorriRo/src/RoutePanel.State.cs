@@ -10,7 +10,7 @@ internal partial class RoutePanel : FormBase
 	int pow;
 
 	/// <summary>Text colour of the route labels.</summary>
-	iColor png;
+	static iColor png;
 
 	public partial class NavaidItem : ControlBase
 	{

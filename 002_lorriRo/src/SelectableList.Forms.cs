@@ -17,6 +17,9 @@ internal partial class SelectableList<T>
         set { this.IsDirty = value; }
     }
 
+    /// <summary>Whether row texts are kept within the row width.</summary>
+    public bool AlwaysLimitTextWidth;
+
     public int ActiveItemIndex
     {
         get { return this.SelectedIndex; }

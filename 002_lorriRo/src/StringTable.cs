@@ -1,6 +1,7 @@
 using System.Globalization;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Core.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Scene.Tests")]
 
 /// <summary>
 /// The hidden-string tables. The first commit looks its user-visible and file-name strings up by
@@ -18,6 +19,12 @@ internal static class StringTable
 	public static string Get(int key)
 	{
 		return HiddenString.Marker(key);
+	}
+
+	/// <summary>Lookup by name (the NMEA receiver's keys): the marker is the name itself.</summary>
+	public static string Get(string key)
+	{
+		return key;
 	}
 }
 

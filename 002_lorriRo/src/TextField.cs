@@ -187,7 +187,14 @@ internal partial class TextField : ControlBase
             rectQ.Y += y;
 
             if (!IsMasked) {
-                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(DisplayText, zxa, bitmap, zxg, rectQ, ift, ief);
+                if (MaxTextWidth > 0 && MaxTextWidth < rectQ.Width) { rectQ.Width = (int)MaxTextWidth; }
+                float scale = ief;
+                if (AutoShrinkText && zxa != null) {
+                    // Only a box one line high shrinks its text; a taller box wraps it instead.
+                    System.Drawing.Size line = zxa.MeasureScaled(DisplayText, -1, ief);
+                    if (line.Width > rectQ.Width && line.Height * 2 > rectQ.Height) { scale = ief * rectQ.Width / line.Width; }
+                }
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(DisplayText, zxa, bitmap, TextDrawColor, rectQ, ift, scale);
             }
             else {
                 string q_Show = "";
@@ -202,7 +209,7 @@ internal partial class TextField : ControlBase
                     q_Show += MaskChar;
                 }
 
-                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(q_Show, zxa, bitmap, zxg, rectQ, ift, ief);
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(q_Show, zxa, bitmap, TextDrawColor, rectQ, ift, ief);
             }
         }
 

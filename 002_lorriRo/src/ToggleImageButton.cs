@@ -65,6 +65,15 @@ internal class ToggleImageButton : ControlBase
     /// <summary>The space, in pixels, between the image and the text.</summary>
     public int imageGap = 5;
 
+    /// <summary>The space before the image (the image indent).</summary>
+    public int outerPadding { get { return imageIndent; } set { imageIndent = value; } }
+
+    /// <summary>The side of the drawn image; 0 draws it at its own size.</summary>
+    public int iconSize;
+
+    /// <summary>The caption's colour while the button is off; null keeps the normal colour.</summary>
+    public iColor TurnedOffColor;
+
     /// <summary>
     /// Initializes a new instance of the <see cref="ToggleImageButton"/> class.
     /// </summary>
@@ -189,7 +198,7 @@ internal class ToggleImageButton : ControlBase
             AlphaBitmap image = pressed ? images.Image : currentImage;
             if (image.Bitmap != null)
             {
-                ImageUtility.DrawImage(image, baseBitmap, g, new Rectangle(Left + scrollX + imageIndent, Top + scrollY + imageTop, currentImage.Width, currentImage.Height));
+                ImageUtility.DrawImage(image, baseBitmap, g, new Rectangle(Left + scrollX + imageIndent, Top + scrollY + imageTop, iconSize > 0 ? iconSize : currentImage.Width, iconSize > 0 ? iconSize : currentImage.Height));
             }
         }
         if (!string.IsNullOrEmpty(Text))
@@ -204,6 +213,10 @@ internal class ToggleImageButton : ControlBase
             textLocation.X += scrollX;
             textLocation.Y += scrollY;
             iColor textColor = Enabled ? ForeColor : DisabledForeColor;
+            if (Enabled && !isChecked && TurnedOffColor != null)
+            {
+                textColor = TurnedOffColor;
+            }
             BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, TextFont, baseBitmap, (Color)textColor, textLocation, CenterText, FontScale);
         }
         // The border starts after the image indent plus the inner padding and stays one pixel

@@ -50,7 +50,7 @@ class UpdateNoticeForm : FormBase
 
         InitForm(0, 0, dialogWidth, dialogHeight, StringTable.Lookup(229643), false);
 
-        InitButtons();
+        ClearContent();
 
         var Left = Padding;
         var buttonWidth = 180;

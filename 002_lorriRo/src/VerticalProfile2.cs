@@ -309,8 +309,8 @@ partial class VerticalProfile2
     int bufferPixels = (int)(AltitudeScale.Value * buffer.Feet + 0.5);
 
     ImageUtility.DrawVerticalProfileLines(this.Canvas,
-                                          darkSafe, clear,
-                                          elevation, collision, darkCollision,
+                                          clear,
+                                          elevation, collision,
                                           samples, bufferPixels,
                                           OriginX);
   }
@@ -710,6 +710,19 @@ partial class VerticalProfile2
     ThemedPen primaryPen, secondaryPen;
     ThemeBrush fillBrush;
     iColor textColor;
+
+    /// <summary>
+    /// Draws the aircraft, its climb and level lines and the distance markers over the profile of
+    /// the current projection, with the owner's label font and colours.
+    /// </summary>
+    public ProfileOverlay(VerticalProfile2 owner)
+    {
+      Owner = owner;
+      Projection = owner.Route as RouteData.RouteData_CurrentProjection;
+      TextStyle = FontScaling.Font14Bold;
+      textColor = owner.labelColors;
+      fillBrush = ColorPalette.White;
+    }
 
     public static void LoadIcon(string file)
     {

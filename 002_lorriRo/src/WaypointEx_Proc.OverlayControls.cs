@@ -217,7 +217,7 @@ internal partial class RoutePanel : FormBase
       // The route panel is closed before the airport information opens.
       if (RoutePanel.Instance != null)
         RoutePanel.Instance.Close();
-      AppSettings.ShowAirportInfo(header, true);
+      AppServices.AppSettings.ShowAirportInfo(header);
       }
 
     private void OnPathButtonClicked(ControlBase label, Point pt)

@@ -56,7 +56,7 @@ class WindsForm : FormBase
     public static WindsForm OpenWindow()
     {
         // Leaves chart view first, because the winds layer is drawn on the map view.
-        if (AviationMap.Instance.MapModeType == AviationMap.ModeType.Chart)
+        if (AviationMap.Instance.MapModeType == AviationMap.ModeType.NonGeorefPlates)
         {
             MapOverlayManager plates = AppState.MapEventRouter;
             Charts.GeorefPlateLayer plateLayer = Charts.Controller.ActiveLayer;
@@ -115,9 +115,9 @@ class WindsForm : FormBase
     {
         if (Current != null)
         {
-            // The form is shown only in Flight mode or any mode that ranks above it, and hidden in
+            // The form is shown only in the map modes (Vector or any mode that ranks above it), and hidden in
             // the rest.
-            bool visible = AviationMap.Instance.MapModeType >= AviationMap.ModeType.Flight;
+            bool visible = AviationMap.Instance.MapModeType >= AviationMap.ModeType.Vector;
             if (Current.Visible != visible)
                 Current.Visible = visible;
         }
@@ -242,9 +242,9 @@ class WindsForm : FormBase
         QueryMinutesAhead = Winds.Database.Instance.QueryMinutesAhead;
 
         int width = 270;
-        // Height is worked out from pos before pos is reduced by 12 below, so the order of these
+        // Height is worked out from HeaderHeight before it is reduced by 12 below, so the order of these
         // two lines matters.
-        int height = pos + 98 - 12;
+        int height = HeaderHeight + 98 - 12;
         int margin = 3;
         int y = lorriRo.Constants.Height - height;
         int x = lorriRo.Constants.Width - 60 - width;
@@ -257,7 +257,7 @@ class WindsForm : FormBase
             y = lastLocation.Value.Y;
         }
 
-        pos -= 12;
+        HeaderHeight -= 12;
 
         setForm(x, y, width, height, titleText);
         LayoutMetrics.AutoWidth = true;

@@ -411,6 +411,57 @@ public partial class ImageUtility
             }
             return points;
         }
+
+        /// <summary>Circle outline, radius 4, centred on 0,0</summary>
+        public static readonly PixelImage Circle_Radius4 = Circle(4, false);
+
+        /// <summary>Circle outline, radius 6</summary>
+        public static readonly PixelImage Circle_Radius6 = Circle(6, false);
+
+        /// <summary>Circle outline, radius 8</summary>
+        public static readonly PixelImage Circle_Radius8 = Circle(8, false);
+
+        /// <summary>Circle outline, radius 10</summary>
+        public static readonly PixelImage Circle_Radius10 = Circle(10, false);
+
+        /// <summary>Circle outline, radius 14</summary>
+        public static readonly PixelImage Circle_Radius14 = Circle(14, false);
+
+        /// <summary>Filled circle, radius 2</summary>
+        public static readonly PixelImage FilledCircle_Radius2 = Circle(2, true);
+
+        /// <summary>Filled circle, radius 4</summary>
+        public static readonly PixelImage FilledCircle_Radius4 = Circle(4, true);
+
+        /// <summary>Filled circle, radius 6</summary>
+        public static readonly PixelImage FilledCircle_Radius6 = Circle(6, true);
+
+        /// <summary>Filled circle, radius 8</summary>
+        public static readonly PixelImage FilledCircle_Radius8 = Circle(8, true);
+
+        /// <summary>
+        /// The pixels of a circle of the given radius centred on 0,0: the one-pixel ring whose
+        /// distance from the centre rounds to radius, or (filled) every pixel within radius + 0.5.
+        /// </summary>
+        static PixelImage Circle(int radius, bool filled)
+        {
+            List<sbyte> data = new List<sbyte>();
+            double outer = (radius + 0.5) * (radius + 0.5);
+            double inner = (radius - 0.5) * (radius - 0.5);
+            for (int y = -radius; y <= radius; y++)
+            {
+                for (int x = -radius; x <= radius; x++)
+                {
+                    int d = x * x + y * y;
+                    if (d <= outer && (filled || d >= inner))
+                    {
+                        data.Add((sbyte)x);
+                        data.Add((sbyte)y);
+                    }
+                }
+            }
+            return new PixelImage(data.ToArray());
+        }
     }
 
     /// <summary>
@@ -593,6 +644,17 @@ public partial class ImageUtility
         public override string ToString()
         {
             return "C565(" + R + "," + G + "," + B + ")";
+        }
+
+        /// <summary>
+        /// To the .NET Color (opaque): each channel widened to 8 bits by repeating its top bits,
+        /// so 0x1F gives 255 and 0 gives 0.
+        /// </summary>
+        /// <returns>.NET Color</returns>
+        public Color ToColor()
+        {
+            int r = R, g = G, b = B;
+            return Color.FromArgb((r << 3) | (r >> 2), (g << 2) | (g >> 4), (b << 3) | (b >> 2));
         }
 
         /// <summary>Red</summary>
@@ -1303,6 +1365,24 @@ public partial class ImageUtility
                     (Int16*)bBitmap.pBits.ToPointer(), bBitmap.Pitch, destWidth, bBitmap.Height,
                     color565.Value, points.Length, (Int32*)pConnectedPoints, width, isPolygon);
             }
+        }
+    }
+
+    /// <summary>
+    /// Draw polygonal lines in a pixel value as the bitmap stores it (e.g. 0xFFFF00FF)
+    /// </summary>
+    /// <param name="bBitmap">Bitbank bitmap</param>
+    /// <param name="pixel">Pixel value</param>
+    /// <param name="points">X, Y Points per line</param>
+    /// <param name="width">Width</param>
+    /// <param name="isPolygon">True: polygon (close the loop of points)</param>
+    public unsafe static void DrawLines(BBbitmap bBitmap, uint pixel, Point[] points,
+        int width, bool isPolygon)
+    {
+        fixed (Point* pConnectedPoints = &points[0]) // --- X first
+        {
+            DrawPolyline((byte*)bBitmap.pBits.ToPointer(), bBitmap.Pitch, bBitmap.Width, bBitmap.Height,
+                pixel, points.Length, (Int32*)pConnectedPoints, width, isPolygon);
         }
     }
 

@@ -8,6 +8,8 @@ namespace Esectional.Scene.Tests
 {
 	public class AlertAndPhaseTests
 	{
+		static AlertAndPhaseTests() { StartOrder.Ensure(); }
+
 		[Fact]
 		public void TerrainAlertSettingsDependOnFlightPhase()
 		{
@@ -34,7 +36,7 @@ namespace Esectional.Scene.Tests
 		[Fact]
 		public void CrossTrackInstrumentShowsDistanceAndSide()
 		{
-			AppState.FlightInfo = new FlightData();
+			AppState.FlightInfo = FlightData.Instance;
 			AppState.FlightInfo.CrossTrackError = Distance.FromNauticalMiles(-1.5);
 			string text = null, sub = null;
 			new XTE_Instrument().GetInstrumentText(ref text, ref sub);

@@ -7,6 +7,8 @@ namespace Esectional.Scene.Tests
 {
 	public class SketchTests
 	{
+		static SketchTests() { StartOrder.Ensure(); }
+
 		// A two-point pen stroke in the form a sketch file holds it.
 		static SketchCommand_Lines Stroke(double lat)
 		{

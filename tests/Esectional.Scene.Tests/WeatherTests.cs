@@ -5,6 +5,8 @@ namespace Esectional.Scene.Tests
 {
 	public class WeatherTests
 	{
+		static WeatherTests() { StartOrder.Ensure(); }
+
 		[Fact]
 		public void MetarTemperaturesAndAltimeterAreParsedAndRemoved()
 		{

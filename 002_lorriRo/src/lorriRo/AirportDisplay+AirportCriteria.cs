@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using lorriRo.Data;
+using lorriRo.Properties;
 using static lorriRo.NavDB;
 using static lorriRo.NavDB.Find;
 
@@ -158,7 +159,7 @@ using static lorriRo.NavDB.Find;
 
 			/// <summary>
 			/// A hand-written iterator that yields labels A, C and E. Then, only when
-			/// HasRunwayGeometry is false, it yields column 0 of the rij table row chosen by
+			/// HasRunwayGeometry is true, it yields column 0 of the extra labels kept for
 			/// Identifier. States: -2 means not yet enumerated, 0 to 3 are the fixed yields, 4
 			/// means inside the table, and -1 means finished or running.
 			/// </summary>
@@ -197,15 +198,14 @@ using static lorriRo.NavDB.Find;
 						return true;
 					case 3:
 						this.state = -1;
-						// When geometry is present, enumeration stops after the three fixed labels
+						// Without extra labels, enumeration stops after the three fixed labels
 						// and the table is never read.
-						if (this.criteria.HasRunwayGeometry)
+						if (!this.criteria.HasRunwayGeometry)
 						{
 							return false;
 						}
-						// Identifier must be a valid index into rij, or this line throws
-						// IndexOutOfRangeException.
-						this.pairs = AirportDisplay.AirportCriteria.rij[(int)this.criteria.Identifier];
+						// The extra labels were cached under Identifier when the criteria were built.
+						this.pairs = AirportDisplay.AirportCriteria.extraLabelCache[this.criteria.Identifier];
 						this.index = 0;
 						break;
 					case 4:
@@ -293,7 +293,7 @@ using static lorriRo.NavDB.Find;
 
 			/// <summary>
 			/// This mirrors LabelEnumerator but yields labels B, D and F, then column 1 of the same
-			/// rij row. The two enumerators together produce the two ends of each label pair.
+			/// cached row. The two enumerators together produce the two ends of each label pair.
 			/// </summary>
 			internal sealed class RunwayLabelEnumerator : IEnumerator, IDisposable, IEnumerable, IEnumerable<AirportDisplay.LabelPair>, IEnumerator<AirportDisplay.LabelPair>
 			{
@@ -330,11 +330,11 @@ using static lorriRo.NavDB.Find;
 						return true;
 					case 3:
 						this.state = -1;
-						if (this.criteria.HasRunwayGeometry)
+						if (!this.criteria.HasRunwayGeometry)
 						{
 							return false;
 						}
-						this.pairs = AirportDisplay.AirportCriteria.rij[(int)this.criteria.Identifier];
+						this.pairs = AirportDisplay.AirportCriteria.extraLabelCache[this.criteria.Identifier];
 						this.index = 0;
 						break;
 					case 4:
@@ -503,7 +503,7 @@ using static lorriRo.NavDB.Find;
 
 			private void BuildLayout()
 			{
-				this.mot = true;
+				this.TopMost = true;
 				this.aaga -= 5;
 				Point point = this.location;
 				this.mrq(point.X, point.Y, 420, 220, StringTable.Lookup(159342));

@@ -269,6 +269,13 @@ namespace lorriRo
 			LoadImageMask(maskImage);
 		}
 
+		public AlphaBitmap(string name, Bitmap image, string maskFilename)
+		{
+			bitmap = image;
+			Init(name);
+			LoadImageMask(maskFilename);
+		}
+
 		public AlphaBitmap(string filename) : this(filename, true)
 		{
 		}

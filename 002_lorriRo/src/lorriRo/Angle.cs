@@ -48,6 +48,11 @@ namespace lorriRo
             get { return BaseUnits != 0; }
         }
 
+        public bool IsZero
+        {
+            get { return BaseUnits == 0; }
+        }
+
         public double DegreesD
         {
             get { return Degrees; }
@@ -116,10 +121,16 @@ namespace lorriRo
         /// </summary>
         public string ToClockHour()
         {
+            return ToClockHour(true);
+        }
+
+        /// <summary>The clock position; without words it is the hour alone, e.g. "3".</summary>
+        public string ToClockHour(bool withWords)
+        {
             int hour = (int)Math.Round(Degrees360D / 30.0) % 12;
             if (hour == 0)
                 hour = 12;
-            return hour + " o'clock";
+            return withWords ? hour + " o'clock" : hour.ToString();
         }
 
         /// <summary>

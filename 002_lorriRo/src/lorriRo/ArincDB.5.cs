@@ -43,7 +43,7 @@ namespace lorriRo
                     if(NextElement != null && MagneticCourse.IsValid && NextElement.MagneticCourse.IsValid)
                     {
                         Angle turn = Angle.FromBaseUnits(MagneticCourse.BaseUnits - NextElement.MagneticCourse.BaseUnits);
-                        int turnDegrees = Math.Abs(turn.Degrees);
+                        int turnDegrees = Math.Abs((int)turn.Degrees);
                         if(turnDegrees > 20)
                         {
                             // Each degree of turn beyond 20 trims 3/8 of a percent off the

@@ -127,6 +127,9 @@ namespace lorriRo
       get { return AppContext.MapEventRouter.Sketch.Mode != 0 && !AppContext.MapEventRouter.Sketch.IsPanningOn; }
     }
 
+    // The zoom level of cachedScaleEquiv, worked out with it in UpdateZoomEquivalents.
+    int box;
+
     /// <summary>
     /// Zoom level matching the scale at the latitude of the map center.
     /// </summary>

@@ -675,7 +675,7 @@ namespace lorriRo
                     // The NorthAmerica layer is cast to LineShapeSectorLayer without a check, so
                     // it must be that type whenever it is present.
                     if (map.vectorLayers.TryGetValue(AviationMap.VectorLayerType.NorthAmerica, out c))
-                        ((LineShapeSectorLayer)c).baseColorBrush = b.Palette.BaseColorBrush;
+                        ((LineShapeSectorLayer)c).baseColorBrush = b.Palette.landBrush;
                 }
 
                 // Captured after any rebuild above, so the request holds the current layer set.

@@ -428,7 +428,7 @@ namespace lorriRo
 					// A failure loading the water layers falls back to the coastline layer below,
 					// because this flag is checked again right after.
 					Constants.UseHighResHydroData = false;
-					Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(30), () => aavi.Instance.bba());
+					Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(30), () => ComponentCatalog.CorruptedResourceWarner.Instance.WarnCorruptedResources());
 				}
 			}
 			if (!Constants.UseHighResHydroData)

@@ -515,9 +515,9 @@ namespace lorriRo
                         // Per-pixel alpha factors come first, then a transparent colour key, and a
                         // plain 16-bit copy only when neither is present.
                         if (alphaFactors != null)
-                            ImageUtility.AlphaBlend(currentBmp, ScreenPixels, src0, sBitmapData, m.X, m.Y, m.EffectiveAlpha, alphaFactors);
+                            ImageUtility.AlphaBlend(currentBmp, ScreenPixels, src0, sBitmapData, m.X, m.Y, m.AlphaFactor, alphaFactors);
                         else if (m.AlphaBitmap.UsesTransparentColor)
-                            ImageUtility.AlphaBlend(currentBmp, ScreenPixels, src0, sBitmapData, m.X, m.Y, m.EffectiveAlpha, m.AlphaBitmap.TransparentColor);
+                            ImageUtility.AlphaBlend(currentBmp, ScreenPixels, src0, sBitmapData, m.X, m.Y, m.AlphaFactor, m.AlphaBitmap.TransparentColor);
                         else
                             ImageUtility.Blit16Bit(currentBmp, ScreenPixels, src0, sBitmapData, m.X, m.Y);
                     }

@@ -18,7 +18,7 @@ namespace lorriRo
 				using (var g = Graphics.FromImage(b)) {
 					if (EFIS.Instance.IsActive) {
 						var mapArea = EFIS.Instance.GetMapArea();
-						g.SetClipRegion(mapArea);
+						g.SetClip(mapArea);
 					}
 
 					RefreshPoints();
@@ -98,7 +98,7 @@ namespace lorriRo
 					}
 					// Clipping is widened to the whole bitmap so the label can extend past the
 					// EFIS map area.
-					g.SetClipRegion(new Rectangle(0, 0, Constants.Width, Constants.Height));
+					g.SetClip(new Rectangle(0, 0, Constants.Width, Constants.Height));
 
 					if(!isQuickDraw) {
 						var font = FontScaling.isHighDensity ? FontScaling.Font16Bold : FontScaling.Font14Bold;

@@ -74,9 +74,9 @@ namespace lorriRo
 				speedMultiplier = speedBoost;
 				scaleEnabled = includeScale;
 
-				// Outside SEAMap mode, animation runs only when forced; otherwise the map jumps to
+				// Outside Vector mode, animation runs only when forced; otherwise the map jumps to
 				// the target.
-				if(Map.MapModeType != ModeType.SEAMap && !isForced) {
+				if(Map.MapModeType != ModeType.Vector && !isForced) {
 					// No animation: jump straight to the target.
 					Map.CenterLocation = targetLoc;
 					Map.SetScale(targetScale);
@@ -121,7 +121,7 @@ namespace lorriRo
 				if(!IsAnimating)
 					return;
 
-				if(Map.MapModeType != ModeType.SEAMap && !isForced) {
+				if(Map.MapModeType != ModeType.Vector && !isForced) {
 					Stop();
 					return;
 				}

@@ -68,6 +68,28 @@ namespace lorriRo
 		}
 
 		/// <summary>
+		/// Reads an image from a stream into a bitmap of its own (the stream may be closed after),
+		/// in the renderer's pixel format when toPixelFormat is set. The name identifies the bitmap
+		/// in logs.
+		/// </summary>
+		public static Bitmap Create(string name, Stream stream, bool toPixelFormat)
+		{
+			using (Image image = Image.FromStream(stream))
+			{
+				if (!toPixelFormat)
+				{
+					return new Bitmap(image);
+				}
+				Bitmap bitmap = Create(name, image.Width, image.Height, PixelFormat);
+				using (Graphics g = Graphics.FromImage(bitmap))
+				{
+					g.DrawImage(image, 0, 0, image.Width, image.Height);
+				}
+				return bitmap;
+			}
+		}
+
+		/// <summary>
 		/// A raw pixel buffer: Height rows of Pitch bytes at pBits, BitsPerPixel per pixel
 		/// (the field layout of Bitbank.BBbitmap).
 		/// </summary>

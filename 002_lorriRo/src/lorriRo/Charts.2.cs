@@ -413,9 +413,9 @@ namespace lorriRo
                     {
                         return;
                     }
-                    // Leaving a non-DrivingDiagram mode with PlateOverlay showing a diagram clears
+                    // Outside plate mode (NonGeorefPlates), leaving with PlateOverlay showing a diagram clears
                     // that chart, so a diagram does not stay on the plate layer.
-                    if (AviationMap.Instance.MapModeType != AviationMap.ModeType.DrivingDiagram)
+                    if (AviationMap.Instance.MapModeType != AviationMap.ModeType.NonGeorefPlates)
                     {
                         if (activeLayer != null && activeLayer.CurrentChart != null && activeLayer == PlateOverlay && activeLayer.CurrentChart.IsDiagram)
                         {

@@ -58,7 +58,7 @@ namespace lorriRo
                             // sizes.
                             imgCenter = new Point(Layer2.PlateBitbank.Width / 2,
                                 Layer2.PlateBitbank.Height / 2);
-                            rot = MapView.MapInfo.MapRotation;
+                            rot = MapView.MapInfo.Rotation;
                             scale = Layer2.ComputeScaleRatio(MapView);
                             mapRect = new Rectangle(0, 0,
                                 Layer2.PlateBitbank.Width,

@@ -135,6 +135,38 @@ namespace lorriRo
 					return result;
 				}
 
+				public static void WriteSharedData(byte[] data, string name, int maxBytes)
+				{
+					GCHandle pinned = GCHandle.Alloc(data, GCHandleType.Pinned);
+					try
+					{
+						WriteSharedData(pinned.AddrOfPinnedObject(), data.Length, name, maxBytes);
+					}
+					finally
+					{
+						pinned.Free();
+					}
+				}
+
+				// The payload as written by WriteSharedData: as many bytes as its length prefix
+				// says (none when the mapping is missing).
+				public static void ReadSharedData(string mapName, out byte[] data)
+				{
+					int length = GetSharedDataLength(mapName);
+					data = new byte[length];
+					if (length == 0)
+						return;
+					GCHandle pinned = GCHandle.Alloc(data, GCHandleType.Pinned);
+					try
+					{
+						ReadSharedData(mapName, pinned.AddrOfPinnedObject(), length);
+					}
+					finally
+					{
+						pinned.Free();
+					}
+				}
+
 				public static void ReadSharedData(string mapName, out string data)
 				{
 					byte[] charArray;

@@ -212,7 +212,7 @@ namespace lorriRo
                 // Georef mode allows a one-step range, e.g. 15..16; other modes allow four, e.g.
                 // 12..16.
                 int scaleRange = AviationMap.Instance.IsGeorefMode ? 1 : 4;
-                if (chart.ChartType == Type.Sketch && AviationMap.Instance.MapModeType >= AviationMap.ModeType.Diagram)
+                if (chart.ChartType == Type.Sketch && AviationMap.Instance.MapModeType >= AviationMap.ModeType.NonGeorefPlates)
                 {
                     if (AviationMap.Instance.IsZoomedAirportView)
                     {
@@ -340,7 +340,7 @@ namespace lorriRo
             private static void OnMapRenderCompleted()
             {
                 GeorefPlateLayer activeLayer = ActiveLayer;
-                if (AviationMap.Instance.MapModeType != AviationMap.ModeType.Georef)
+                if (AviationMap.Instance.MapModeType != AviationMap.ModeType.NonGeorefPlates)
                 {
                     return;
                 }

@@ -88,6 +88,10 @@ namespace lorriRo
             {
                 return BaseUnits * DegreesPerBaseUnit;
             }
+            set
+            {
+                BaseUnits = (int)Math.Round(value * BaseUnitsPerDegree);
+            }
         }
 
         public double Radians

@@ -415,7 +415,7 @@ namespace lorriRo
             int offset = rnd.Next(0, 180);
             offset -= 90;
 
-            offset += GPS.Instance.Course.Value.Degrees;
+            offset += (int)GPS.Instance.Course.Value.Degrees;
             if (offset < 0)
                 offset += 360;
             if (offset > 360)
@@ -563,7 +563,7 @@ namespace lorriRo
             GPS.Instance.Playback.Start(tracks);
 
             // tracks[0] throws if the plan produced no route lines.
-            BeginDemoMode(tracks[0].Location);
+            GPS.Instance.BeginDemoMode(tracks[0].Location);
         }
     }
 }

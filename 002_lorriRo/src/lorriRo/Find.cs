@@ -369,8 +369,8 @@ namespace lorriRo
             {
                 var mapMode = AviationMap.Instance.MapModeType;
 
-                // The visibility filter is only applied in PlateOnlySectional mode.
-                if (mapMode != AviationMap.ModeType.PlateOnlySectional)
+                // The visibility filter is only applied in VFR (sectional chart) mode.
+                if (mapMode != AviationMap.ModeType.VFR)
                     onlyVisible = false;
 
                 var searchDist = ConvertPixelsToDist(coord, pixelRadius);

@@ -177,7 +177,7 @@ namespace lorriRo {
                 // Only half of the course change between the inbound and outbound legs is counted.
                 // For example, a 90 degree change gives 45, so turnEtaSlack becomes 45 * 667 =
                 // 30015 ms.
-                int degreesOfTurnToAccount = Math.Abs(courseChangeNeeded.Degrees / 2);
+                int degreesOfTurnToAccount = Math.Abs((int)courseChangeNeeded.Degrees / 2);
 
                 turnEtaSlack = degreesOfTurnToAccount * 667;
 
@@ -251,7 +251,7 @@ namespace lorriRo {
               autoTargetExpiry = Time.ApplicationTime + Time.FromMilliseconds(etaSlackMs + futureExpiration);
               if (nextRealWaypoint.BearingFromPreviousWaypoint.HasValue) {
                 var e = nextRealWaypoint.BearingFromPreviousWaypoint.Value - AppState.AircraftStatus.Course;
-                var degreesTurn = Math.Abs(e.Degrees);
+                var degreesTurn = Math.Abs((int)e.Degrees);
                 // 333 ms per degree between the outgoing leg and the actual course. The VMG start
                 // uses the larger of this and the turn-based slack.
                 var extraTurnEta = 333 * degreesTurn;
@@ -283,7 +283,7 @@ namespace lorriRo {
             weightDueToMoreDistance = 7;
           }
           // 45 degrees is assumed when no valid turn is known.
-          int turnAngle = AppState.FlightInfo.Turn.IsValid ? Math.Abs(AppState.FlightInfo.Turn.Degrees) : 45;
+          int turnAngle = AppState.FlightInfo.Turn.IsValid ? Math.Abs((int)AppState.FlightInfo.Turn.Degrees) : 45;
 
           bool ignoreDirectToWaypointBehindUs = false;
           bool dontUseLeadingPoints = GPS.Instance.InDemoMode && currentTarget == null;
@@ -326,7 +326,7 @@ namespace lorriRo {
                 // We are within an acceptable turn time, only favor more direct (sooner) leading turns
                 Angle desiredCourse = Utilities.Geo.FindCourse(currentLocation, nextRealWaypoint.Location);
                 Angle differenceFromCurrentCourse = Angle.FromDegrees(desiredCourse.Degrees - currentCourse.Degrees);
-                int absDiff = Math.Abs(differenceFromCurrentCourse.Degrees);
+                int absDiff = Math.Abs((int)differenceFromCurrentCourse.Degrees);
 
                 // A leading point counts only if the course to it is within 15 degrees of our
                 // course and under half the turn angle.
@@ -473,9 +473,9 @@ namespace lorriRo {
                 // The base of 10 keeps nearby lines from scoring zero before the weights are
                 // applied.
                 int minNum = 10 + (distanceSquared >> 5);
-                var heading = currentCourse.Degrees;
+                var heading = (int)currentCourse.Degrees;
                 var courseAngle = routeLine.Course;
-                var absCourseDifference = Math.Abs(heading - courseAngle.Degrees);
+                var absCourseDifference = Math.Abs(heading - (int)courseAngle.Degrees);
 
                 // Folds the difference into 0..180 so that 350 versus 10 counts as 20.
                 if (absCourseDifference > 180) {

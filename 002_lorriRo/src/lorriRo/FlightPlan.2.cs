@@ -125,6 +125,31 @@ namespace lorriRo
             FitMapToCoordinates( coord );
         }
 
+        /// <summary>
+        /// Goes direct to a found object by its kind; anything else goes direct to the coordinate.
+        /// </summary>
+        public static void Menu_FlyDirectTo(Coordinate coord, Point point, object tag)
+        {
+            switch (tag)
+            {
+                case Airport.SearchResult airport:
+                    Menu_FlyDirectToAirport(coord, point, airport.Airport);
+                    break;
+                case NavaidInfo.SearchResult _:
+                    Menu_FlyDirectToNavaid(coord, point, tag);
+                    break;
+                case FixInfo.SearchResult _:
+                    Menu_FlyDirectToFix(coord, point, tag);
+                    break;
+                case CustomLocation _:
+                    Menu_FlyDirectToCustomLocation(coord, point, tag);
+                    break;
+                default:
+                    Menu_FlyDirectToCoordinate(coord, point, coord);
+                    break;
+            }
+        }
+
         public static void Select_SetTargetWaypoint(Coordinate coord, Point point, object tag)
         {
             Waypoint waypoint = tag as Waypoint;

@@ -99,7 +99,7 @@ namespace lorriRo
 					{
 						Plan.Route.SetAllUniformAltitude(candidate, true);
 						Plan.Route.AllowOptimization = true;
-						Plan.Route.dzw(true);
+						Plan.Route.RefreshRoute(true);
 
 						Time
 							routeTime = lastWaypoint.TimeOffsetFromStart;

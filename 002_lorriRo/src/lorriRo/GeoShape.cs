@@ -316,7 +316,7 @@ namespace lorriRo
             Box = new GeoRectangle(min, max);
             // Size is the length of the box's diagonal and is derived from Box, so the two change
             // together.
-            Size = Box.GetDiagonalLength();
+            Size = Coordinate1.FromMinutes(Box.GetDiagonalLength().InNauticalMiles);
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace lorriRo
             Coordinate min = Coordinate.FromDegrees(minLatitude, minLongitude);
             Coordinate max = Coordinate.FromDegrees(maxLatitude, maxLongitude);
             Box = new GeoRectangle(new Coordinate[] { min, max });
-            Size = Box.GetDiagonalLength();
+            Size = Coordinate1.FromMinutes(Box.GetDiagonalLength().InNauticalMiles);
             int numParts = br.ReadInt32();
             int numPoints = br.ReadInt32();
             // When the record has no parts or no points, it returns with the box set and no parts,
@@ -428,7 +428,7 @@ namespace lorriRo
             latitude = Coordinate1.FromDegrees(br.ReadDouble());
             Coordinate max = new Coordinate(latitude, longitude);
             Box = new GeoRectangle(new Coordinate[] { min, max });
-            Size = Box.GetDiagonalLength();
+            Size = Coordinate1.FromMinutes(Box.GetDiagonalLength().InNauticalMiles);
             int numParts = br.ReadInt32();
             int numPoints = br.ReadInt32();
             if (numParts <= 0 || numPoints <= 0)

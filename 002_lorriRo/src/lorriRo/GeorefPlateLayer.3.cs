@@ -11,6 +11,10 @@ namespace lorriRo
         #region GeorefPlateLayer
         public partial class GeorefPlateLayer : Map.VectorLayer, IHasOpacity
         {
+            // Whether the last procedure selection could list transitions in place (set by the
+            // selection code, false when it fell back to another menu).
+            static bool can;
+
             #region SelectProcedureToLoad
             public static void SelectProcedureToLoad(Coordinate coord, Point mouseLoc,
                 ArincDB.IProcedure proc, ArincDB.IProcedurePath procPath, Action<ArincDB.IProcedure, string, Point> callback, int autoSelectIncr)
@@ -437,7 +441,7 @@ namespace lorriRo
                     fullScreenChart = chart;
                     // Sketch charts keep the current view, and entering full screen from a sketch
                     // is not recorded as coming from realview.
-                    bool wasSketch = (chart != null) && (chart.ChartType == Type.Sketch);
+                    bool wasSketch = (chart != null) && (chart.ChartType == Charts.Type.Sketch);
                     WasFullScreenEnteredFromRealview = (AviationMap.Instance.IsDiagramOrRealviewShowing &&
                         !wasSketch);
                     if (!wasSketch)

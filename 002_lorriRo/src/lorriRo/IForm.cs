@@ -26,3 +26,16 @@ namespace lorriRo
 		void CenterAndMaximizeChildForm(IForm child);
 	}
 }
+
+namespace lorriRo
+{
+	internal static class IFormExtensions
+	{
+		/// <summary>Shows the form owned by the given window.</summary>
+		public static void Show(this IForm form, IForm owner)
+		{
+			form.Owner = owner;
+			form.Show();
+		}
+	}
+}

@@ -18,6 +18,11 @@ namespace lorriRo
 
 		public Angle RotationAngle = Angle.Zero;
 
+		/// <summary>Whether the plain bitmap is drawn stretched to the layer's bounds.</summary>
+		public bool Stretch;
+
+		public int ImageWidth { get { return Width; } set { Width = value; } }
+
 		public ImageLayer2(Rectangle bounds, ThemeBrush brush)
 		{
 			__n56b1b445ab45c1c1c7dfb72f(null, null, bounds, brush, null);
@@ -39,7 +44,7 @@ namespace lorriRo
 			}
 			else if (ImageBitmap != null)
 			{
-				g.DrawImage(ImageBitmap, zxm + dx, zxl + dy, ImageBitmap.Width, ImageBitmap.Height);
+				g.DrawImage(ImageBitmap, zxm + dx, zxl + dy, Stretch ? zxi.Width : ImageBitmap.Width, Stretch ? zxi.Height : ImageBitmap.Height);
 			}
 			else if (!BitbankImage.IsNull)
 			{

@@ -17,6 +17,29 @@ namespace lorriRo
 
 		private System.Nullable<Rectangle> cachedTextBounds;
 
+		/// <summary>The colour and font of a label shown as a link.</summary>
+		public iColor LinkColor { get { return TextColor; } set { TextColor = value; } }
+		public BitmapFont LinkFont { get { return Font; } set { Font = value; } }
+
+		/// <summary>Whether the frame is drawn; turning it on without a pen gives a thin black one.</summary>
+		public bool DrawsBorder
+		{
+			get { return BorderPen != null; }
+			set
+			{
+				if (!value)
+				{
+					BorderPen = null;
+				}
+				else if (BorderPen == null)
+				{
+					BorderPen = MapStyleCatalog.BlackPen1;
+				}
+			}
+		}
+
+		public bool UsesNightModeBitmap;
+
 		public ThemeBrush BackgroundBrush = DefaultActiveBrush;
 
 		public Color BackgroundColor = DefaultActiveTextColor;
@@ -48,6 +71,12 @@ namespace lorriRo
 		{
 			__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush, textColor);
 			ifr = style;
+		}
+
+		/// <summary>A row of the given height in the body font; bounds keep their place and width.</summary>
+		public LabelLayer(string text, Rectangle bounds, int height)
+			: this(text, new Rectangle(bounds.X, bounds.Y, bounds.Width, height), 0, FontScaling.PixelFontSet.BodyFont)
+		{
 		}
 
 		public LabelLayer(string text, Rectangle bounds, int style, BitmapFont font)

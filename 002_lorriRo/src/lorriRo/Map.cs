@@ -10,6 +10,8 @@ namespace lorriRo
     {
         private bool m_ShouldAbortRendering;
         public bool Rendering;
+        // Set by a layer that moved MapInfo.CenterLocation during a render, so the map is drawn again there.
+        public bool RequeryPending;
         public RenderInfo MapInfo;
         internal bool TactileResponse;
         public MapProjection Projection;
@@ -263,7 +265,7 @@ namespace lorriRo
                 }
                 // Course difference taken the short way round: 350 against 10 gives 340, which
                 // becomes 20.
-                int courseChange = Math.Abs(PreviousProjectionCourse.Degrees - course.Degrees);
+                int courseChange = (int)Math.Round(Math.Abs(PreviousProjectionCourse.Degrees - course.Degrees));
                 if (courseChange > 180)
                 {
                     courseChange = 360 - courseChange;
@@ -753,7 +755,9 @@ namespace lorriRo
         {
             NorthUp,
             TrackUp,
-            Custom
+            Custom,
+            // Stored by older settings files only; Settings.OnConstructed maps it to TrackUp.
+            GpsBased
         }
 
         public enum ProjectionType
@@ -788,6 +792,8 @@ namespace lorriRo
             public Angle TrueNorthOffset;
             public Map.Palette Palette;
             internal Angle TrueNorthRotation;
+            // The map's rotation for this render (the request's Rotation).
+            public Angle Rotation;
             public GeoPoly GeoPoly = new GeoPoly();
             public Angle GpsCourse = Angle.Zero;
             public double PixelsPerMeter = 3272.0;
@@ -1145,7 +1151,8 @@ namespace lorriRo
                 SketchPad = 44,
                 SketchPlate = 45,
                 SketchMap = 46,
-                Lightning = 47
+                Lightning = 47,
+                GeorefPlates = 48
             }
         }
 

@@ -138,7 +138,7 @@ namespace lorriRo {
 
             // The distances are measured from the aircraft's current GPS position, read once when
             // the dialog is shown, not from the selected point.
-            Coordinate gpsLocation = AppState.Map._map.MapInfo.GpsLocation;
+            Coordinate gpsLocation = AppState.Map.CurrentMap.MapInfo.GpsLocation;
 
             List<Obstruction> list = Obstruction.Layer.FindObstructionsAtMapLocation(this.SelectedCoordinate);
 

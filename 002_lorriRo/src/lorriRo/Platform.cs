@@ -1035,6 +1035,21 @@ namespace lorriRo
 				Platform.Instance.MemoryCopy(intPtr, sourcePointer, (uint)bytes);
 				return intPtr;
 			}
+
+			/// <summary>
+			/// The first bytes of source into block blockNumber; returns the block's address.
+			/// </summary>
+			public IntPtr CopyToBlock(byte[] source, int blockNumber, int bytes)
+			{
+				if (blockNumber < 0 || blockNumber >= this.blockCount)
+				{
+					throw new Exception("Requesting block greater than has been allocated.");
+				}
+
+				IntPtr intPtr = GetBlockPointer(blockNumber);
+				System.Runtime.InteropServices.Marshal.Copy(source, 0, intPtr, bytes);
+				return intPtr;
+			}
 			
 			public IntPtr GetBlockPointer(int blockNumber)
 			{

@@ -425,6 +425,52 @@ namespace lorriRo
                 Thread.Sleep(10);
             }
 
+            /// <summary>
+            /// Inflates the first file of the zip archive read from zipStream into targetFolder
+            /// as fileName, then drops a ".tmp" ending from the name, so a half-written frame never
+            /// carries the name the loader looks for. False when the archive holds no file or
+            /// anything fails.
+            /// </summary>
+            internal static bool InflateDownloadToFile(Stream zipStream, string targetFolder, string fileName)
+            {
+                InflateZipFile zip = new InflateZipFile();
+                try
+                {
+                    Stream source = zipStream;
+                    if (!source.CanSeek)
+                    {
+                        // The archive directory sits at the end, so the download is read whole.
+                        source = new MemoryStream();
+                        zipStream.CopyTo(source);
+                        zipStream.Close();
+                        source.Position = 0;
+                    }
+                    if (!zip.AttachToStream(source))
+                        return false;
+                    FileHeader entry = zip.ZipDir.Find(h => !h.FileName.EndsWith("/"));
+                    if (entry == null || !zip.DecompressZipFile(entry, targetFolder, fileName, true, true))
+                        return false;
+                    string written = Path.Combine(targetFolder, fileName);
+                    if (written.EndsWith(".tmp"))
+                    {
+                        string final = written.Substring(0, written.Length - 4);
+                        if (File.Exists(final))
+                            File.Delete(final);
+                        File.Move(written, final);
+                    }
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    Log.Warn("Radar.Region.InflateDownloadToFile: {0} {1}", fileName, ex);
+                    return false;
+                }
+                finally
+                {
+                    zip.CloseZipFile();
+                }
+            }
+
             public static void ResetStats()
             {
                 FailedUnzipCount = 0;
@@ -737,6 +783,34 @@ namespace lorriRo
                 }
             }
 
+            /// <summary>
+            /// Writes the image into the frame's Bitbank, allocated (again when the size changed)
+            /// at the image size: ints holds the ARGB pixels row by row, 0 being transparent; pixels
+            /// past its end stay transparent.
+            /// </summary>
+            public unsafe void ToFrameBitBank(ImageSet.Frame frame)
+            {
+                if (frame.Bitmap.IsNull || frame.Bitmap.Width != Size.Width || frame.Bitmap.Height != Size.Height)
+                {
+                    frame.Bitmap.Deallocate();
+                    frame.Bitmap = new Bitmaps.Bitbank(Name, Size.Width, Size.Height);
+                }
+                int bpp = Bitmaps.PixelFormatByteSize;
+                int index = 0;
+                for (int y = 0; y < Size.Height; y++)
+                {
+                    byte* row = (byte*)frame.Bitmap.pBits + y * frame.Bitmap.Pitch;
+                    for (int x = 0; x < Size.Width; x++, index++)
+                    {
+                        uint argb = index < ints.Length ? (uint)ints[index] : 0u;
+                        if (bpp == 4)
+                            ((uint*)row)[x] = argb;
+                        else
+                            ((ushort*)row)[x] = argb == 0 ? (ushort)0 : (ushort)AlphaBitmap.BitmapPixels.ConvertColorToRgb565(Color.FromArgb((int)argb));
+                    }
+                }
+            }
+
             public Bitmap ToBitmap(ImageSet.Frame frame)
             {
                 this.ToFrameBitBank(frame);
@@ -1041,6 +1115,18 @@ namespace lorriRo
                 }
             }
             bool isOccludedByRadar;
+
+            /// <summary>
+            /// One view per radar region; the animation timer ticks every 300 ms once enabled.
+            /// </summary>
+            public MapLayer() : base(Map.VectorLayer.Type.Radar)
+            {
+                Instance = this;
+                Views = new List<View>();
+                foreach (Radar.Region region in Radar.Client.Regions)
+                    Views.Add(new View(this, region));
+                timer = new lorriRo.Application.Timer("RadarAnimate", 300, new EventHandler(timer_onTimer));
+            }
 
             public bool CanInvertColors => false;
 

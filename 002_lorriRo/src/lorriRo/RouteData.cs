@@ -98,6 +98,19 @@ namespace lorriRo
 		public readonly bool AreThresholdsVariable;
 		private Time lastUpdateTime;
 
+		/// <summary>
+		/// Only the flight plan's thresholds vary per sample (its SafeElevations); the projection
+		/// uses one pair for the whole path.
+		/// </summary>
+		protected RouteData(RouteType type, int sampleCount) {
+			Type = type;
+			SampleCount = sampleCount;
+			AreThresholdsVariable = type == RouteType.FlightPlan;
+			Elevations = new ElevationData(this, Waypoint.UseFilteredElevationData);
+			Airspaces = new AirspaceQuery();
+			Obstructions = new ObstructionQuery();
+		}
+
 		public void Dispose() {
 			OnDisposed();
 		}
@@ -327,7 +340,7 @@ namespace lorriRo
 
 				MapLayers.LineShapeSectorLayer lineShapeLayer = resultsLayer.Layer as MapLayers.LineShapeSectorLayer;
 				entry.drawColor = (lineShapeLayer == null) ? ColorPalette.BlueDarker : lineShapeLayer.FillBrush;
-				entry.IsVisible = (lineShapeLayer == null) || (lineShapeLayer.DrawMode != MapLayers.LineShapeSectorLayer.AragonRenderMode.None);
+				entry.IsVisible = (lineShapeLayer == null) || (lineShapeLayer.DrawMode != MapLayers.LineShapeSectorLayer.ShadeMode.None);
 
 				if (resultsLayer.Layer.LayerType == VectorLayer.Type.TFRs) {
 					Airspace.TFR tfr = airspace as Airspace.TFR;

@@ -7,6 +7,20 @@ using System.Drawing;
     {
         public partial class RouteInfoPanel : ControlBase
         {
+            /// <summary>
+            /// The right edge of the panel's rows, in the parent's coordinates; the panel's own
+            /// right edge while it has no rows.
+            /// </summary>
+            public int ContentRight
+            {
+                get
+                {
+                    if (zxv == null || zxv.Count == 0)
+                        return Right;
+                    return Left + zxv.Max(c => c.Right);
+                }
+            }
+
             private void FillDetails(bool forPortrait)
             {
                 // In portrait the footer columns shift right so the 384-wide block stays
@@ -37,9 +51,9 @@ using System.Drawing;
                 row.AddEntry(this, timeText, font, color, 0, ref left, top);
                 row.AddEntry(this, timeUnits, UnitFont, color, 2, ref left, top);
 
-                // A unit other than kg or pounds falls through to the last lookup, so any added
+                // A unit other than liters or pounds falls through to the last lookup, so any added
                 // fuel unit gets that label unless it is handled here.
-                var fuelUnits = (AppState.AppSettings.FuelingUnit == lorriRo.Application.Settings.FuelingUnits.kg ? StringTable.Lookup(133001) : AppState.AppSettings.FuelingUnit == lorriRo.Application.Settings.FuelingUnits.Pounds ? StringTable.Lookup(132997) : StringTable.Lookup(20159));
+                var fuelUnits = (AppState.AppSettings.FuelingUnit == lorriRo.Application.Settings.FuelingUnits.Liters ? StringTable.Lookup(133001) : AppState.AppSettings.FuelingUnit == lorriRo.Application.Settings.FuelingUnits.Pounds ? StringTable.Lookup(132997) : StringTable.Lookup(20159));
                 // Fuel under 2 uses its own format string, separate from the format used for
                 // larger amounts.
                 var format = fuel < 2 ? StringTable.Lookup(133005) : StringTable.Lookup(43680);

@@ -216,6 +216,8 @@ using System.Windows.Forms;
     {
       Default,
       Manual,
-      Imported
+      Imported,
+      AviationMap,
+      AirportMap
     }
   }

@@ -6,7 +6,7 @@ namespace lorriRo
     /// <summary>
     /// Defines a userlicense structure and its error states.
     /// </summary>
-    public class UserLicense
+    public partial class UserLicense
     {
         /// <summary>
         /// Error states for a licence lookup. Gaps leave room between ranges: 1-2 account lookups,

@@ -464,7 +464,7 @@ namespace lorriRo
 
                 // Turn amount is forced positive for right turns and negative for left, so 350->10
                 // right gives +20 and 10->350 left gives -20.
-                int turnAmount = endCourse.Degrees - startCourse.Degrees;
+                int turnAmount = (int)endCourse.Degrees - (int)startCourse.Degrees;
                 if (this.IsRightTurn)
                 {
                     if (turnAmount < 0)
@@ -575,7 +575,7 @@ namespace lorriRo
 		        first.Degrees = first.Degrees + (this.IsRightTurn ? 90 : -90);
 		        first.Normalize();
 
-		        angleDiff = first.Degrees - this.StartCourse.Degrees;
+		        angleDiff = (int)first.Degrees - (int)this.StartCourse.Degrees;
 
 		        if (this.IsRightTurn)
 		        {

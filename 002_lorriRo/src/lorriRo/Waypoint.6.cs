@@ -474,7 +474,7 @@ namespace lorriRo
                     var loc = Location;
                     // Geo waypoints take every name from their coordinates, so the short name and
                     // unique ID are the same small coordinate string.
-                    baseName = loc.ToMinutesStringNoSpaces();
+                    baseName = loc.ToMinutesStringNoSpaces(0);
 
                     objectCode = loc.ToSmallString();
 

@@ -105,7 +105,7 @@ namespace lorriRo
                 /// before this body runs, so a null argument throws before CustomLocation is set.
                 /// </summary>
                 public CustomLocationWaypointInfo(Waypoint owner, CustomLocation cl)
-                    : this(owner, cl.Name, cl.IconType.Name, cl.GroupName, cl.Location)
+                    : this(owner, cl.Name, cl.IconType.IconKey, cl.GroupName, cl.Location)
                 {
                     CustomLocation = cl;
                 }

@@ -362,6 +362,16 @@ namespace lorriRo
             }
 
             /// <summary>
+            /// Recomputes the distance needed from InitialAltitude to TargetAltitude, and whether it
+            /// overflows the leg from the previous waypoint
+            /// </summary>
+            public void Recalculate()
+            {
+                DistanceRequiredToChangeAltitude = CalculateDistanceRequiredToChangeAltitude(WaypointOwner, InitialAltitude, ChangeInAltitude, IsAscent);
+                IsDistanceRequiredToChangeAltitudeOverflow = DistanceRequiredToChangeAltitude > WaypointOwner.DistanceFromPreviousWaypoint;
+            }
+
+            /// <summary>
             /// Distance required to change altitude
             /// </summary>
             public Distance _distanceRequiredToChangeAltitude = Distance.Null;

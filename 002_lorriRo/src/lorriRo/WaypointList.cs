@@ -354,6 +354,15 @@ namespace lorriRo
 			NotifyRouteChanged();
 		}
 
+		/// <summary>
+		/// Recalculates the route on the next tick, so the edits made in this pass are taken in
+		/// one recalculation.
+		/// </summary>
+		internal void RecalculateLater(bool fullUpdate)
+		{
+			Platform.Instance.ExecuteOnNextTick(() => RecalculateRoute(fullUpdate, false));
+		}
+
 		internal void RecalculateRoute(bool fullUpdate, bool removeProceduralPoints)
 		{
 			if (Count == 0)  return;

@@ -907,6 +907,19 @@ namespace lorriRo
 			private Coordinate gridOrigin;
 			private List<Wind> previousSamples;
 
+			/// <summary>
+			/// The winds-aloft barb layer; the forecast database is opened from dataFolder on first
+			/// use. Barbs are kept at least 40 pixels apart.
+			/// </summary>
+			public Layer(string dataFolder) : base(Map.VectorLayer.Type.Winds)
+			{
+				Winds.Database.DataFolder = dataFolder;
+				samples = new List<Wind>();
+				previousSamples = new List<Wind>();
+				minSpacingPixels = 40;
+				Instance = this;
+			}
+
 			public static Layer Instance
 			{
 				get

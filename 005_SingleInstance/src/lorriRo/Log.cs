@@ -521,6 +521,19 @@ namespace lorriRo
 			Warn( true, formattedMessageWithArgs, args );
 			return true;
 		}
+		/// <summary>
+		/// As above, but a given format string is logged at most maxCount times.
+		/// </summary>
+		public static bool WarnLimited( int maxCount, String formattedMessageWithArgs, params object[] args )
+		{
+			int repeatCount;
+			_uniqueWarnings.TryGetValue( formattedMessageWithArgs, out repeatCount );
+			if ( repeatCount >= maxCount )
+				return false;
+			_uniqueWarnings[formattedMessageWithArgs] = repeatCount + 1;
+			Warn( true, formattedMessageWithArgs, args );
+			return true;
+		}
 		public static void Warn( string formattedMessageWithArgs, params object[] args )
 		{
 			Warn( true, formattedMessageWithArgs, args );

@@ -63,6 +63,23 @@ namespace lorriRo.Alerting
         {
         }
 
+        /// <summary>
+        /// Alerts activate when first reported, go stale 2 s after the last report and are
+        /// dropped 10 s later. Inhibition changes of this type's alerts keep InhibitedAlerts
+        /// current.
+        /// </summary>
+        public AlertUpdater(AlertType type, bool onlyAlertWhileInFlight)
+        {
+            AlertType = type;
+            OnlyAlertWhileInFlight = onlyAlertWhileInFlight;
+            ActiveAlerts = new List<Alert>();
+            InhibitedAlerts = new List<Alert>();
+            ActivationDelay = Time.Zero;
+            StaleTimeout = Time.FromSeconds(2);
+            DropTimeout = Time.FromSeconds(10);
+            Alert.AlertInhibitionChanged += AddToPendingAlertList;
+        }
+
         public void Update()
         {
             // Runs first so alerts reported this frame get a fresh LastActiveTime before the stale

@@ -453,7 +453,7 @@ namespace lorriRo.Alerting
                 else if (AlertInstance.Severity == AlertSeverity.Inform)
                     alertLevel = 1;
 
-                AppContext.Instance2._map.TerrainAlertLevel = alertLevel;
+                AppContext.Instance2.CurrentMap.TerrainAlertLevel = alertLevel;
             }
 
             #endregion
@@ -518,6 +518,21 @@ namespace lorriRo.Alerting
         private StringBuilder _sb;
 
         #endregion
+
+        /// <summary>
+        /// The one terrain alert, fed by the updater from the projected route; the callout lists
+        /// hold one slot per CalloutClass from Standard to DontSink.
+        /// </summary>
+        public TerrainAlert(RouteData.RouteData_CurrentProjection routeData) : base(null, AlertType.Terrain)
+        {
+            RouteData = routeData;
+            Lock = new object();
+            AlertPoints = new List<AlertPoint>();
+            _commitAlertList = new AlertSeverity[4];
+            _omitAlertList = new bool[4];
+            _sb = new StringBuilder();
+            Callouts = new CalloutProcessor(this);
+        }
 
         /// <summary>
         /// Disabling collision popups both inhibits and acknowledges the alert.

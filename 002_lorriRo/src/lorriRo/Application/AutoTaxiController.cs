@@ -77,6 +77,15 @@ namespace lorriRo.Application
 		}
 
 		/// <summary>
+		/// The user went back to following the aircraft: the close-up may show again.
+		/// </summary>
+		public void Reenable()
+		{
+			IsDisabledByUser = false;
+			Update();
+		}
+
+		/// <summary>
 		/// A flight plan form covered the map; once it closes the close-up is shown again if it
 		/// should be.
 		/// </summary>

@@ -293,7 +293,7 @@ public partial class MainMenuController
       /// </summary>
       public static int ComputeThrobbingOpacity()
       {
-         return (int)Math.Round(AppState.Map._map.ThrobbingOpacity256*50/256.0);
+         return (int)Math.Round(AppState.Map.CurrentMap.ThrobbingOpacity256*50/256.0);
       }
 
       public bool CanInvertColors => false;
@@ -323,12 +323,12 @@ public partial class MainMenuController
          float op = opacity * 0.02f;
          // The alpha factor comes from the night table while a refresh is pending and from the day
          // table otherwise, and only the first entry is used.
-         int alertFactorThrobbing = AppState.RefreshPending ? AppState.Map._map.ThrobbingFactorsNight[0] : AppState.Map._map.ThrobbingFactors[0];
+         int alertFactorThrobbing = AppState.RefreshPending ? AppState.Map.CurrentMap.ThrobbingFactorsNight[0] : AppState.Map.CurrentMap.ThrobbingFactors[0];
 
-         AppState.Map._map.ThrobbingOpacity256 = (int)(op*256.0f);
+         AppState.Map.CurrentMap.ThrobbingOpacity256 = (int)(op*256.0f);
          // The elevation overlay alpha scales with the same op, so at op 1.0 it equals the chosen
          // throbbing factor.
-         AppState.Map._map.ElevationsOverlayLayer.AlphaFactor = (int)Math.Round(op*alertFactorThrobbing);
+         AppState.Map.CurrentMap.ElevationsOverlayLayer.AlphaFactor = (int)Math.Round(op*alertFactorThrobbing);
 
          AppState.Map.SetMapChanged(StringTable.Lookup(42650));
       }

@@ -389,7 +389,7 @@ namespace lorriRo.Application
                 popup.AddItem(string.Concat(StringTable.Lookup(296889), AppState.AppSettings.SUA_LowAltThreshold.Feet, StringTable.Lookup(43839)), popup.CheckImage(true), new PopupMenu.MenuItemSelectedDelegate(ShowLowAltitudeMenu));
             }
 
-            var o = AppState.Map._map.TransOverlayLayer.Opacity;
+            var o = (AppState.Map.CurrentMap.TransOverlayLayer.AlphaFactor * 100) >> 8; // percent of the 0..256 alpha
             popup.AddItem(string.Concat(StringTable.Lookup(173598), o, StringTable.Lookup(54950)), (string)null, new PopupMenu.MenuItemSelectedDelegate(ToggleTransparencyOverlay));
 
             // Closing hands control back to whichever menu opened this one.
@@ -399,7 +399,7 @@ namespace lorriRo.Application
         private static void ToggleTransparencyOverlay(Coordinate coord, System.Drawing.Point point, object tag)
         {
             AppState.MapEventRouter.ShowMapOverlayLayers(3);
-            AppServices.AppSettings.ConfigureOverlayLayer(AppState.Map._map.TransOverlayLayer);
+            AppServices.AppSettings.ConfigureOverlayLayer(AppState.Map.CurrentMap.TransOverlayLayer);
         }
 
         private static void ShowLowAltitudeMenu(Coordinate coord, System.Drawing.Point point, object tag)

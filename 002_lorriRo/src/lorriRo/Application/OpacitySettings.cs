@@ -29,7 +29,7 @@ namespace lorriRo.Application
 
 		public OpacitySettingsForMode GetSettings(AviationMap.ModeType mt)
 		{
-			if (mt == AviationMap.ModeType.Sectional || mt == AviationMap.ModeType.Wac)
+			if (mt == AviationMap.ModeType.VFR)
 			{
 				// The night variant is chosen while AppState.RefreshPending is true.
 				return AppState.RefreshPending ? VFR_Night : VFR_Day;

@@ -195,7 +195,7 @@ namespace lorriRo.Application
                     if (Constants.Width > 700 && Constants.Width < 800) width = (Constants.Width / 2 >> 1 << 1) - 4;
                 }
             }
-            else if (FontScaling.IsDayMode && (int)FontSizes.DeviceClass > 7)
+            else if (FontScaling.IsDayMode && (int)FontSizes.Rating > 7)
             {
                 width = 500;
                 height = 80;
@@ -220,6 +220,10 @@ namespace lorriRo.Application
         public int MAX_COLUMNS = 3;
         public PopupMenu(string headerText, Coordinate clickCoord, Point clickPoint, IForm owner)
             : this(headerText, clickCoord, clickPoint, owner, DefaultRowHeight, DefaultTextIndex)
+        {
+        }
+        public PopupMenu(string headerText, Coordinate clickCoord, Point clickPoint)
+            : this(headerText, clickCoord, clickPoint, null)
         {
         }
         public PopupMenu(string headerText, Coordinate clickCoord, Point clickPoint, IForm owner, int rowHeight, int textIndent)

@@ -278,11 +278,11 @@ namespace lorriRo.Application
 		public void OnConstructed()
 		{
 			// GpsBased is no longer accepted as a stored orientation and is mapped to
-			// TrackUpAlways. The property setter also pushes the new value to the live map.
+			// TrackUp. The property setter also pushes the new value to the live map.
 			switch (MapOrientation)
 			{
 				case Map.OrientationMode.GpsBased:
-					MapOrientation = Map.OrientationMode.TrackUpAlways;
+					MapOrientation = Map.OrientationMode.TrackUp;
 					break;
 			}
 

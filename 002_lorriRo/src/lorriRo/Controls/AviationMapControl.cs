@@ -52,8 +52,8 @@ namespace lorriRo.Controls
 		{
 			Location = new System.Drawing.Point(0, 0);
 			Name = "AviationMapControl";
-			MainWindow2.Instance.HostWindow.Content = this;
-			MainWindow2.Instance.HostWindow.SizeToContent = SizeToContent.WidthAndHeight;
+			MainWindow2.Instance.Window.Content = this;
+			MainWindow2.Instance.Window.SizeToContent = SizeToContent.WidthAndHeight;
 		}
 
 		private List<Point> _currentMouseSketchTouches = new List<Point>();

@@ -426,6 +426,23 @@ namespace lorriRo.Data
 
         public enum FuelTypeOption { Default_100LL, JetA, Any }
 
+        /// <summary>
+        /// Equipment codes, fuel names and runway surface names used by the profile. The RNAV code
+        /// is the one the profile form toggles when a PBN code is chosen.
+        /// </summary>
+        private static class Aircraft
+        {
+            public static readonly string RNAV_Navigation_Eligible = StringTable.Lookup(46216);
+            public const string RNAV_Navigation_Prefix = "PBN";
+            public const string FuelType_68 = "100LL";
+            public const string FuelType_4 = "Jet A";
+            public const string FuelType_3 = "Any";
+            public const string SURFACE_PAVED = "Hard";
+            public const string SURFACE_SOFT = "Soft";
+            public const string SURFACE_SNOW = "Frozen";
+            public const string SURFACE_WATER = "Water";
+        }
+
 
 
         /// <summary>

@@ -37,14 +37,15 @@ namespace lorriRo
 		/// Size of a list whose items it owns; with itemsHaveByteSize each item is measured by its own
 		/// GetByteSize, otherwise only the references count.
 		/// </summary>
-		public static long OfListOwned(ICollection list, bool itemsHaveByteSize)
+		public static long OfListOwned(IEnumerable list, bool itemsHaveByteSize)
 		{
 			if (list == null)
 				return 0;
-			long size = ObjectOverhead + 16 + 4L * list.Count;
-			if (itemsHaveByteSize)
+			long size = ObjectOverhead + 16;
+			foreach (object item in list)
 			{
-				foreach (object item in list)
+				size += 4;
+				if (itemsHaveByteSize)
 				{
 					var sized = item as IHasByteSize;
 					if (sized != null)

@@ -185,7 +185,7 @@ namespace lorriRo.Data
 				// The entry's Tag is the record, so the placeholder row added with a null record
 				// on an empty list would fail here if it is painted with this action; only real
 				// records get DrawLocationItem.
-				Bitmap SourceBitmap = (ctrl.Tag as SelectableList<LocationRecord>.Entry2).Tag.Icon.Bitmap.Bitmap;
+				Bitmap SourceBitmap = (ctrl.Tag as SelectableList<LocationRecord>.Entry2).Value.Icon.Bitmap.Bitmap;
 				// Centers the icon vertically and uses the same offset horizontally, e.g. a
 				// 40-pixel row with a 24-pixel icon gives (40 - 24) >> 1 = 8 pixels of inset on
 				// both axes.

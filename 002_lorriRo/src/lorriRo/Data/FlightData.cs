@@ -277,13 +277,13 @@ namespace lorriRo.Data
                                 mWai = 1500;
                             }
 
-                            int absDif = Math.Abs(crsDif.Degrees);
+                            int absDif = Math.Abs((int)crsDif.Degrees);
                             if (absDif > 2)
                             {
                                 // The allowance grows as the waypoint nears: at 20 s it is about 2
                                 // degrees (atan(700/20000)), at 1.5 s about 25 degrees.
                                 Angle max = Angle.FromRadians(Math.Atan(700d / mWai));
-                                int used = Math.Abs(max.Degrees) - 2;
+                                int used = Math.Abs((int)max.Degrees) - 2;
                                 if (used > 0)
                                 {
                                     // The reduction is capped so at least 2 degrees of the course
@@ -315,7 +315,7 @@ namespace lorriRo.Data
             if (this.CurrentRouteLineCourse.IsValid && this.CurrentBearing != null)
             {
                 Angle angle3 = this.CurrentBearing.Value;
-                int angle4 = Math.Abs(angle3.Degrees - this.CurrentRouteLineCourse.Degrees);
+                int angle4 = Math.Abs((int)angle3.Degrees - (int)this.CurrentRouteLineCourse.Degrees);
                 // Off course needs both a 5 degree mismatch and more than 1000 ft to go, so the
                 // warning does not fire while turning at the waypoint.
                 this.IsOffCourse = angle4 >= 5 && this.DistanceToNextWaypoint.Feet > 1000;

@@ -397,7 +397,7 @@ namespace lorriRo.Data
                 
                 if( isNonGeorefPlatesMode )
                 {
-                    Charts.LayerBase chartLayer = Charts.Controller.ActiveLayer;
+                    Charts.GeorefPlateLayer chartLayer = Charts.Controller.ActiveLayer;
                     
                     Charts.FileSet chartSet = (chartLayer == null || chartLayer.CurrentChart == null)?
                                               Charts.Controller.LastChartShown:

@@ -85,9 +85,9 @@ namespace lorriRo.Elevations
 
                     // The corrupt flag is saved straight away so that it persists beyond this
                     // session. Processing continues with the mismatched spacing anyway.
-                    AppContext.Settings.IsGeographicDatabaseCorrupted = true;
+                    AppContext.DisplayState.IsGeographicDatabaseCorrupted = true;
 
-                    AppContext.Settings.Save();
+                    AppContext.DisplayState.Save();
                 }
             }
 

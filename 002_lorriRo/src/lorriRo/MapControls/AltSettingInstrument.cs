@@ -285,7 +285,7 @@ namespace lorriRo.MapControls
             ResetFallbackModeAndUpdate();
             m_activeAltPressureLabel = tag.Metar.AirportID;
             m_userSetAltimeter = tag;
-            AirportMapLayer.TrackedAirplane = AviationMap.Instance.TrackingAirplane;
+            AirportMapLayer.IsDrawPending = AviationMap.Instance.TrackingAirplane;
             AppServices.AppSettings.OnButtonSelected(tag.Metar.Location, tag.Metar, false, false);
         }
 

@@ -107,6 +107,12 @@ namespace lorriRo.MapControls
 
         GaugeLayout s_Settings;
 
+        /// <summary>The gauge loads its own images in OnInitialize, so it has no back image.</summary>
+        private HSI_Gauge() : base(null, InstrumentType.HSI)
+        {
+            m_Heading = AnalogValue.CreateAccelerated("HSI Heading", 0.42, 0.001);
+        }
+
         protected override void OnInitialize()
         {
 	        // Sizes above MaxSize fall back to Small (0) rather than Large, so the later
@@ -190,6 +196,21 @@ namespace lorriRo.MapControls
             // Adds the rose's current animated rotation so the CDI turns together with the
             // background.
             m_TrueTrack = trueTrack + Angle.FromRadians(m_Heading.CurrentValue);
+        }
+
+        /// <summary>
+        /// Aims the rose's rotation at minus the current course (magnetic when bearings are shown
+        /// magnetic), taking the whole turn nearest the rose's present rotation, so the rose never
+        /// swings the long way round through north.
+        /// </summary>
+        void UpdateHeading()
+        {
+            Angle course = AppContext.StateStore.CurrentCourse;
+            if (AppContext.AppSettings.MagneticBearings)
+                course = Utilities.Geo.ConvertTrueToMagnetic(course, AppContext.StateStore.CurrentLocation);
+            double target = -course.InRadians();
+            target += Math.Round((m_Heading.CurrentValue - target) / (2 * Math.PI)) * 2 * Math.PI;
+            m_Heading.TargetValue = target;
         }
 
 		protected override void OnRender()

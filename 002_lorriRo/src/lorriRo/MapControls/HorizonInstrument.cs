@@ -27,6 +27,16 @@ namespace lorriRo.MapControls
             }
         }
 
+        /// <summary>
+        /// The back image name is chosen by size in InitializeControl. Pitch and roll ease toward
+        /// the gyro's values, in angle base units.
+        /// </summary>
+        protected HorizonInstrument() : base(null, InstrumentType.ArtificialHorizon)
+        {
+            m_BallAngle = AnalogValue.CreateAccelerated("Horizon Pitch", 0.42, 1);
+            m_RollAngle = AnalogValue.CreateAccelerated("Horizon Roll", 0.42, 1);
+        }
+
         #endregion Instance methods
         #region Properties
 

@@ -20,7 +20,7 @@ namespace lorriRo.MapControls
             int degrees;
             if (!AppState.FlightInfo.Turn.IsNull)
             {
-                _Degrees = AppState.FlightInfo.Turn.Degrees;
+                _Degrees = (int)Math.Round(AppState.FlightInfo.Turn.Degrees);
                 degrees = Math.Abs(_Degrees);
 
                 // The turn timer takes over when the angle is under 4°, or while a recent takeover

@@ -81,6 +81,35 @@ namespace lorriRo.MapLayers
 		const int       MIN_ALPHA_FACTOR = 64;
 		int             m_CourseLineKnots;
 
+		/// <summary>
+		/// The airplane layer: icon from iconFolder/iconBaseFilename (see SetupIcon), fixed rings
+		/// at the distances fixedRingDistances gives for each zoom level.
+		/// </summary>
+		public AirplaneLayer(string iconFolder, string iconBaseFilename, Dictionary<int, int[]> fixedRingDistances) : base(Map.VectorLayer.Type.AirplaneLayer)
+		{
+			m_FixedRingDistances = fixedRingDistances;
+			m_FixedRingPenA = new ThemedPen(iColors.Map.DistanceRingFill, 2f);
+			m_FixedRingPenB = new ThemedPen(iColors.Map.DistanceRingOutline, 4f);
+			m_FixedRingPenC = new ThemedPen(iColors.Map.DistanceRingFill, 2f);
+			m_BearingDotPen = new ThemedPen(iColors.Map.DistanceRingOutline, 2f);
+			m_NorthArrowPen = new ThemedPen(iColors.Map.CompassRoseOutline, 2f);
+			m_DynamicDrawLinePenE = new ThemedPen(iColors.Map.CompassRoseInner, 2f);
+			m_RoseOutlinePen = new ThemedPen(iColors.Map.CompassRoseInner, 5f);
+			m_RosePen = new ThemedPen(iColors.Map.CompassRoseOutline, 3f);
+			m_DynamicRingPen = BreadCrumbPen;
+			m_DynamicDrawLinePenI = new ThemedPen(iColors.Map.DynamicDistanceRing, 2f);
+			m_FlagOutlinePen = new ThemedPen(iColors.Map.DistanceRingOutline);
+			m_LabelBrush = ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.White, iColors.Gray_Dark));
+			m_ArrowTextColor = new iColor(iColors.Black, iColors.White);
+			m_DotBrush = ThemeBrush.GetOrCreateFromIColor(iColors.Map.CompassBall);
+			m_RoseTextColor = iColors.Map.CompassRoseOutline;
+			m_RoseTextColorVfr = (iColor)iColors.White;
+			m_RoseNorthColor = (iColor)iColors.Red;
+			// One label per 30 degrees, clockwise from north.
+			m_RoseLabels = new string[] { "N", "3", "6", "E", "12", "15", "S", "21", "24", "W", "30", "33" };
+			SetupIcon(iconFolder, iconBaseFilename);
+		}
+
 		void InvalidateIcon()
 		{
 			m_IconDirty = true;

@@ -18,6 +18,16 @@ namespace lorriRo.MapLayers
         internal ThemedPen AtcPen;
         internal ThemedPen NonAtcPen;
         internal BitmapFont LabelStyler;
+
+        public AirportDrawingLayer() : base(Map.VectorLayer.Type.AirportDrawing)
+        {
+            Airports = new List<Airport.Header>();
+            RunwayPen = new ThemedPen(new iColor(iColors.White, iColors.Gray_Light));
+            AtcPen = new ThemedPen(new iColor(iColors.Blue, iColors.Blue_Dark));
+            NonAtcPen = new ThemedPen(new iColor(iColors.Purple, iColors.Purple));
+            LabelStyler = FontScaling.Font12Bold;
+            OutlineWidth = 2;
+        }
         /// <summary>
         /// Draws every airport inside the map bounds in four passes per airport: pen-colored
         /// outlines, runway lines on top, pattern indicators, then end labels. The order matters

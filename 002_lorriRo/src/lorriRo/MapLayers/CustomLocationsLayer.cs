@@ -102,7 +102,7 @@ namespace lorriRo.MapLayers
 					// for a different name.
 					if (item.IsRenderedLabelDirty || item.RenderedLabel == null || item.Name != item.RenderedName)
 					{
-						RenderLabel(item, item.Size.aavg, map);
+						RenderLabel(item, item.Size.Template, map);
 					}
 					if (item.RenderedLabel != null)
 					{
@@ -256,17 +256,17 @@ namespace lorriRo.MapLayers
 					overlapRect.Y += 3;
 					overlapRect.Width -= 2;
 					overlapRect.Height -= 2;
-					map.ImageManager.BaseImageG.FillRectangle(item2.Overlapped.Color.wim, overlapRect);
-					map.mapGraphics.FillRectangle(item2.Overlapped.Color.wim, overlapRect);
-					map.ImageManager.BaseImageG.DrawRectangle(item2.Overlapped.Color.win, overlapRect);
+					map.ImageManager.BaseImageG.FillRectangle(item2.Overlapped.Color.Tint, overlapRect);
+					map.mapGraphics.FillRectangle(item2.Overlapped.Color.Tint, overlapRect);
+					map.ImageManager.BaseImageG.DrawRectangle(item2.Overlapped.Color.Outline, overlapRect);
 				}
-				map.ImageManager.BaseImageG.FillPolygon(item2.Color.wim, leaderPolygon);
-				map.mapGraphics.FillPolygon(item2.Color.wim, leaderPolygon);
-				map.ImageManager.BaseImageG.DrawPolygon(item2.Color.win, leaderPolygon);
+				map.ImageManager.BaseImageG.FillPolygon(item2.Color.Tint, leaderPolygon);
+				map.mapGraphics.FillPolygon(item2.Color.Tint, leaderPolygon);
+				map.ImageManager.BaseImageG.DrawPolygon(item2.Color.Outline, leaderPolygon);
 				dotRect.X = screenPt.X - dotRadius;
 				dotRect.Y = screenPt.Y - dotRadius;
-				map.ImageManager.BaseImageG.FillEllipse(item2.Color.wim, dotRect);
-				map.ImageManager.BaseImageG.DrawEllipse(item2.Color.win, dotRect);
+				map.ImageManager.BaseImageG.FillEllipse(item2.Color.Tint, dotRect);
+				map.ImageManager.BaseImageG.DrawEllipse(item2.Color.Outline, dotRect);
 			}
 			// Label bitmaps are drawn under Lock, the same lock RenderLabel holds while it
 			// rebuilds them.
@@ -283,8 +283,8 @@ namespace lorriRo.MapLayers
 					// the map through DeferredDrawAction.
 					if (customLocation != curhighlight)
 					{
-						map.ImageManager.BaseImageG.DrawLine(customLocation.Color.wio, customLocation.RenderedErasePt1.X, customLocation.RenderedErasePt1.Y, customLocation.RenderedErasePt2.X, customLocation.RenderedErasePt2.Y);
-						map.mapGraphics.DrawLine(customLocation.Color.wio, customLocation.RenderedErasePt1.X, customLocation.RenderedErasePt1.Y, customLocation.RenderedErasePt2.X, customLocation.RenderedErasePt2.Y);
+						map.ImageManager.BaseImageG.DrawLine(customLocation.Color.Brush, customLocation.RenderedErasePt1.X, customLocation.RenderedErasePt1.Y, customLocation.RenderedErasePt2.X, customLocation.RenderedErasePt2.Y);
+						map.mapGraphics.DrawLine(customLocation.Color.Brush, customLocation.RenderedErasePt1.X, customLocation.RenderedErasePt1.Y, customLocation.RenderedErasePt2.X, customLocation.RenderedErasePt2.Y);
 					}
 					else
 					{
@@ -368,7 +368,7 @@ namespace lorriRo.MapLayers
 			lorriRo.Lock.Execute(Lock, StringTable.Lookup(250056), delegate
 			{
 				lorriRo.Data.CustomLocation.Group group = location.GetGroup();
-				AlphaBitmap icon = group.ShowIcon ? location.IconType.wgo.whu : null;
+				AlphaBitmap icon = group.ShowIcon ? location.IconType.Icon.Bitmap : null;
 				int iconY = 1;
 				bool hasIcon = icon != null;
 				// When the group hides text, the name is replaced by an empty string, which
@@ -381,7 +381,7 @@ namespace lorriRo.MapLayers
 				{
 					textSize = font.MeasureLine(text);
 					textSize.Height += 1;
-					if (location.Size.wig <= 15)
+					if (location.Size.Size <= 15)
 					{
 						// Width is rounded down to an even number; text 37 wide gives (37+4)>>1<<1
 						// = 40. The smaller sizes trim 2 pixels off the height.
@@ -428,17 +428,17 @@ namespace lorriRo.MapLayers
 				location.IsNightMode = AppState.RefreshPending;
 				using (Graphics graphics = Graphics.FromImage(location.RenderedLabel))
 				{
-					graphics.FillRectangle(location.Color.wim, 0, 0, size.Width, size.Height);
-					textX = location.Size.wig >> 4;
+					graphics.FillRectangle(location.Color.Tint, 0, 0, size.Width, size.Height);
+					textX = location.Size.Size >> 4;
 					// Text is offset by size-dependent amounts: X by wig>>4, and Y up by
 					// (wig-2)>>3 from centre.
-					BitmapFont.FontRenderer.DrawTextInBox(text, font, location.RenderedLabel, location.Color.wip, textX, ((size.Height - textSize.Height) >> 1) - ((location.Size.wig - 2) >> 3), textSize.Width + 2, textSize.Height, 0.84f);
+					BitmapFont.FontRenderer.DrawTextInBox(text, font, location.RenderedLabel, location.Color.Highlight, textX, ((size.Height - textSize.Height) >> 1) - ((location.Size.Size - 2) >> 3), textSize.Width + 2, textSize.Height, 0.84f);
 					if (hasIcon)
 					{
 						Rectangle iconRect = new Rectangle(size.Width - icon.Width - 1, iconY, icon.Width, icon.Height);
 						graphics.DrawImage(icon.Bitmap, iconRect);
 					}
-					graphics.DrawRectangle(location.Color.win, 0, 0, size.Width - 1, size.Height - 1);
+					graphics.DrawRectangle(location.Color.Outline, 0, 0, size.Width - 1, size.Height - 1);
 				}
 			});
 		}

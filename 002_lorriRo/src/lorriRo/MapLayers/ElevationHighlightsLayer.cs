@@ -209,7 +209,7 @@ namespace lorriRo.MapLayers
 					
 					if(!thresholdExceeded)
 					{
-						if(map.MapInfo.gii == lastRotation)
+						if(map.MapInfo.Rotation == lastRotation)
 						{
 							var distanceLt = Math.Abs(centerLocation.Latitude.BaseUnits - lastCenterLocation.Latitude.BaseUnits);
 							var distanceLg = Math.Abs(centerLocation.Longitude.BaseUnits - lastCenterLocation.Longitude.BaseUnits);
@@ -247,7 +247,7 @@ namespace lorriRo.MapLayers
 			lastIsBeingEdited = isBeingEdited;
 			lastAltitude = referenceAltitude;
 			lastInformBuffer = ElevationHighlightsLayer.ElevationHighlightsSettings.Instance.InformBuffer;
-			lastRotation = map.MapInfo.gii;
+			lastRotation = map.MapInfo.Rotation;
 			lastCenterLocation = centerLocation;
 			lastCenteredOnGpsFix = centeredOnGpsFix;
 			
@@ -361,6 +361,20 @@ namespace lorriRo.MapLayers
 
 			public uint Color0, Color1, Color2;
 			public IntPtr ColorIndices;
+
+			/// <summary>
+			/// One colour index byte per pixel, all 0 (nothing drawn); index 1 blends Color1
+			/// (yellow), index 2 Color2 (red).
+			/// </summary>
+			public Bitmap3(int height, int width)
+			{
+				Height = height;
+				Width = width;
+				ColorIndices = Platform.MemoryManager.AllocatePermanent(height * width, "elevation highlight indices");
+				Color1 = ImageUtility.PixelFromColor(iColors.Yellow);
+				Color2 = ImageUtility.PixelFromColor(iColors.Red);
+				Clear();
+			}
 
 			/// <summary>
 			/// Zeroes one index byte per pixel, and only when something was drawn since the last
@@ -1127,8 +1141,8 @@ namespace lorriRo.MapLayers
 					geoRectangle.GetDiagonalDistances(out distance, out distance1);
 
 					// The target spacing is the view diagonal split into 128 samples, or 96 when
-					// gii is nonzero.
-					int count = map.MapInfo.gii.IsZero ? 128 : 96;
+					// Rotation is nonzero.
+					int count = map.MapInfo.Rotation.IsZero ? 128 : 96;
 					
 					distance1._QuarterFeet /= count;
 
@@ -1413,6 +1427,44 @@ namespace lorriRo.MapLayers
 							{
 								altitudes[row, column] = altitude;
 							}
+						}
+					}
+				}
+			}
+
+			/// <summary>
+			/// Rates the cells MarkRange reached by their sampled elevation, as
+			/// GetAreaProfileThresholds does: Low at or below the cell's marked (inform) altitude,
+			/// High at or above the warn altitude WarnBuffer under the reference, Medium between.
+			/// Unmarked cells stay Low.
+			/// </summary>
+			private void uhh()
+			{
+				int rowCount = layer.latitudeSampleCount;
+				int columnCount = layer.longitudeSampleCount;
+				int warnOffset = layer.settings.InformBuffer.Feet - layer.settings.WarnBuffer.Feet;
+
+				for(int r = 0; r < rowCount; r++)
+				{
+					for(int c = 0; c < columnCount; c++)
+					{
+						int lowFeet = altitudes[r, c];
+						if(lowFeet == short.MaxValue)
+						{
+							continue;
+						}
+						int elevationFeet = samples[r, c];
+						if(elevationFeet <= lowFeet)
+						{
+							ratings[r, c] = ElevationRating.Low;
+						}
+						else if(elevationFeet < lowFeet + warnOffset)
+						{
+							ratings[r, c] = ElevationRating.Medium;
+						}
+						else
+						{
+							ratings[r, c] = ElevationRating.High;
 						}
 					}
 				}

@@ -57,6 +57,18 @@ namespace lorriRo.MapLayers
 
             private Dictionary<string, CondoFile.SearchableIndex> _condoFileCache; //keep it open in here
             #endregion
+
+            /// <summary>
+            /// A cache of up to cacheSize decoded images, each in its own memory block big enough
+            /// for maxWidth x maxHeight pixels.
+            /// </summary>
+            public BitmapCache2(int maxWidth, int maxHeight, int cacheSize)
+            {
+                _bitmapCacheSize = cacheSize;
+                _bitmapCache = new Dictionary<string, BitmapCacheItem>(cacheSize);
+                _condoFileCache = new Dictionary<string, CondoFile.SearchableIndex>();
+                _memoryManager = new Platform.MemoryManager((uint)(Bitmaps.PixelFormatByteSize * maxWidth * maxHeight), cacheSize);
+            }
             private BitmapCacheItem DeleteLastUsed()
             {
                 if (_bitmapCache.Count >= _bitmapCacheSize)
@@ -86,7 +98,7 @@ namespace lorriRo.MapLayers
             {
                 // The darken factor is part of the key, so the darkened and normal versions of one
                 // image are cached as separate entries.
-                var filenameKey = darkenFactor + condoFile.CondoFilename + filenamePart;
+                var filenameKey = darkenFactor + condoFile.CondoFilename.Filepath + filenamePart;
                 BitmapCacheItem bitmapCacheItem = null;
                 var wasCached = isCached;
                 Lock.Execute(LockObject, "ImageLayer.BitmapGet", delegate
@@ -468,7 +480,7 @@ namespace lorriRo.MapLayers
         }
         private void LoadRealviewAndRotateAndStickOnTopOfBaseImage(Map map, Airport.Header airportHeader, Airport.Details airport)
         {
-            double theta = map.MapInfo.gii.InRadians();
+            double theta = map.MapInfo.Rotation.InRadians();
 
             // The image is loaded again when the airport changes, when the refresh-pending state
             // flips (which changes the darken factor), or after a data update finished.

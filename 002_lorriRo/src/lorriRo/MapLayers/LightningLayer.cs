@@ -132,7 +132,7 @@ namespace lorriRo.MapLayers
             BitmapData[] dischargeData = GetBitmapData(dischargeResources);
             BitmapData[] negativeDischargeData = GetBitmapData(negativeDischargeResources);
 
-            GeoRectangle currentArea = AviationMap.Instance._map.MapInfo.ExtendedGeoMbr;
+            GeoRectangle currentArea = AviationMap.Instance.CurrentMap.MapInfo.ExtendedGeoMbr;
             Graphics gr = map.ImageManager.BaseImageG;
             Bitmap img = map.ImageManager.BaseImage;
             // Locked for the whole render; the finally block unlocks it along with the source

@@ -160,7 +160,7 @@ namespace lorriRo.MapLayers
 		{
             Distance aDistancePerPixelX = AppState.Map.ApproxDistancePerPixelX(coord);
             Distance distance = aDistancePerPixelX * pixelRadius.Value;
-            GeoRectangle extendedGeoMbr = AppState.Map._map.MapInfo.ExtendedGeoMbr;
+            GeoRectangle extendedGeoMbr = AppState.Map.CurrentMap.MapInfo.ExtendedGeoMbr;
             Marker marker = null;
             // Starting the running best at the search radius means only markers inside the radius
             // can ever be returned; with none inside, the result is null and pixelsAway stays at

@@ -33,6 +33,18 @@ namespace lorriRo.MapLayers
         private bool? _LastUseConus;
 
         /// <summary>
+        /// The layer over the device's regional and CONUS NEXRAD frames; the regional set is drawn
+        /// until Render picks otherwise.
+        /// </summary>
+        public NexradLayer(AdsbDevice regionalNexrad) : base(Map.VectorLayer.Type.Nexrad)
+        {
+            _RegionalNexrad = regionalNexrad;
+            _CurrentImageManager_Regional = new ImageManager(regionalNexrad, false);
+            _CurrentImageManager_Conus = new ImageManager(regionalNexrad, true);
+            _CurrentImageManager = _CurrentImageManager_Regional;
+        }
+
+        /// <summary>
         /// true iff <see cref="Settings.ShowNexradOnMap"/>.
         /// </summary>
         public static bool ShowOnMap
@@ -411,9 +423,9 @@ namespace lorriRo.MapLayers
             if (_LastUseConus.HasValue == false || _LastUseConus.Value != use_conus)
             {
                 _LastUseConus = use_conus;
-                AppState.MapEventRouter.aawb.AddMessage (5.0, use_conus ?
+                AppState.MapEventRouter.aawb.AddMessage (use_conus ?
                     "Using NEXRAD and Radar Returns for Aircraft Surroundings" :
-                    "Using NEXRAD for Local Aircraft Weather", NavDB.NavigationDB.NavigationMessageType.Information);
+                    "Using NEXRAD for Local Aircraft Weather", lorriRo.Forms.iMessageBoxIcon.Information, 5.0);
             }
 
             Lock.Execute(CurrentImage.Lock, "Drawing", new Action(RenderImageOverlay));
@@ -472,7 +484,7 @@ namespace lorriRo.MapLayers
                 Rectangle   source = new Rectangle (0, 0, width, height);
                 Point   sourceCenter = new Point (width / 2, height / 2);
                 Point   destination = new Point (centerX, centerY);
-                double   angle = map.MapInfo.gii.InRadians();
+                double   angle = map.MapInfo.Rotation.InRadians();
 
                 // During animation, opacity is raised by 20 and capped at 80: 50 becomes 70, and
                 // 70 or more becomes 80.

@@ -21,8 +21,8 @@ namespace lorriRo.MapLayers
         {
             public string Name;
             public string fill;
-            public ThemedPen pLine;
-            public ThemedPen pLineAprch;
+            internal ThemedPen pLine;
+            internal ThemedPen pLineAprch;
 
             public RouteEntry(string name, iColor color)
             {

@@ -539,6 +539,214 @@ namespace lorriRo.MapLayers
 			LastRenderedMode = CurrentMode;
 		}
 
+		/// <summary>
+		/// One raster render: (re)loads the chart tables when the map mode changed, then draws the
+		/// charts front to back through the screen coverage mask, so a chart only fills the
+		/// pixels that the charts drawn before it left open. When the view has barely moved the
+		/// charts of the last render are drawn again in their order; otherwise the top chart and
+		/// the charts in scope (DetermineChartsInScope) are drawn, the top chart first.
+		/// </summary>
+		private void _DrawWithMask(Map map)
+		{
+			_lastMap = map;
+			// IsVisible: the tiles were drawn in the latest map render (or the one before).
+			s_RenderedLayerIndex = AppState.Map.RenderGisMapCount;
+			if(ChartsTable == null || _lastModeType != AviationMap.Instance.MapModeType)
+				_FindTopMostChartSectionalFromMap();
+			if(ChartsTable == null || _coverageMask == null)
+				return;
+
+			tileBounds = map.MapInfo.GeoPoly.GeoMbr;
+			Array.Clear(_coverageMask, 0, _coverageMask.Length);
+			_coveredBits = 0;
+			_coverageSufficient = false;
+			m_ChartsDrawn.Clear();
+			m_ChartsOnScreen.Clear();
+			m_ChartTypesOnScreen.Clear();
+
+			// The charts of the last render are kept only at the same scale; a zoom can change
+			// the chart type.
+			int variance = 0;
+			bool sameScale = map.MapInfo.Scale == _lastRenderedScale;
+			_lastRenderedScale = map.MapInfo.Scale;
+			if(!sameScale || !_UpdateScopePrioritization(map, ref variance))
+			{
+				Array.Clear(_coverageMask, 0, _coverageMask.Length);
+				m_ChartsDrawn.Clear();
+				m_ChartsOnScreen.Clear();
+				m_ChartTypesOnScreen.Clear();
+				ChartInfoM topMost = DetermineChartsInScope(m_ChartsOnScreen, m_ChartTypesOnScreen, map.MapInfo.ZoomLevelEquiv, map.MapInfo.Scale, map.Projection);
+				TopMostChart = topMost;
+				if(topMost != null)
+				{
+					m_ChartsOnScreen.Remove(topMost);
+					m_ChartsOnScreen.Insert(0, topMost);
+				}
+				foreach(ChartInfoM chart in m_ChartsOnScreen)
+				{
+					if(map.AbortRendering)
+						break;
+					_FindDelimitingWindossClippedDisplayAreaHorizAndVert(map, chart);
+				}
+				_CheckCoverage(map);
+			}
+
+			ChartsInScope = new List<ChartInfoM>(m_ChartsOnScreen);
+			ChartsRendered = new List<ChartInfoM>(m_ChartsDrawn);
+			_lastRenderedCenter = map.MapInfo.CenterLocation;
+			_lastRenderedRotation = map.MapInfo.Rotation;
+			_CheckForMissingCharts(map);
+		}
+
+		/// <summary>
+		/// The best of the given charts: among charts that hold the point of interest
+		/// (holdsPoint) the top chart if it is one of them, else the first of the current mode,
+		/// else the first; otherwise the chart that covers the most of the view.
+		/// </summary>
+		private ChartInfoM _BurnChart(List<ChartInfoM> charts, bool holdsPoint)
+		{
+			if(charts == null || charts.Count == 0)
+				return null;
+			if(!holdsPoint)
+				return _GetMapScope(new List<ChartInfoM>(charts), -1, false);
+			if(TopMostChart != null && charts.Contains(TopMostChart))
+				return TopMostChart;
+			foreach(ChartInfoM chart in charts)
+			{
+				if(chart.TypeValue == CurrentMode)
+					return chart;
+			}
+			return charts[0];
+		}
+
+		/// <summary>
+		/// The name of a tile in a chart's archive: zoom level, then column and row of the
+		/// 256-pixel tile.
+		/// </summary>
+		private static string _TileName(int zoomLevel, int x, int y)
+		{
+			return zoomLevel + "/" + x + "_" + y + ".jpg";
+		}
+
+		Bitmaps.Bitbank _chartScratch;
+		int _lastRenderedScale;
+
+		/// <summary>
+		/// Draws the chart's tiles of one zoom level, rotated with the map and scaled by
+		/// pixelScale, into a scratch image, then copies its pixels onto the base image where the
+		/// coverage mask is still open, marking them covered. True when any tile was drawn.
+		/// </summary>
+		private unsafe bool _DrawChart(Map map, ChartInfoM chart, int zoomLevel, double pixelScale)
+		{
+			CondoFile.BinFileIndex condo = BitmapCache.GetCondoFile(chart.ComboDirectory, chart.ComboFilename);
+			MapProjection.Mercator2 projection = map.Projection as MapProjection.Mercator2;
+			if(condo == null || projection == null)
+				return false;
+
+			Bitmaps.Bitbank baseBank = _GetBaseBitbank(map);
+			if(_chartScratch.IsNull || _chartScratch.Width != baseBank.Width || _chartScratch.Height != baseBank.Height)
+			{
+				_chartScratch = default(Bitmaps.Bitbank);
+				_chartScratch.Width = baseBank.Width;
+				_chartScratch.Height = baseBank.Height;
+				_chartScratch.Pitch = baseBank.Width * Bitmaps.PixelFormatByteSize;
+				_chartScratch.BitsPerPixel = Bitmaps.PixelFormatBitSize;
+				_chartScratch.pBits = Platform.MemoryManager.AllocatePermanent(_chartScratch.Pitch * _chartScratch.Height, "TileLayer2 chart scratch");
+			}
+			uint transparent = ImageUtility.PixelFromColor(Color.FromArgb(255, 0, 255));
+			ImageUtility.ClearImage(_chartScratch.pBits, new Size(_chartScratch.Width, _chartScratch.Height), Color.FromArgb(255, 0, 255));
+
+			double factor = chart.ZoomLevelFactors[zoomLevel];
+			int levelWidth = (int)Math.Round(chart.ImageWidth * factor);
+			int levelHeight = (int)Math.Round(chart.ImageHeight * factor);
+			int originX, originY;
+			projection.CoordToScreenXY_Precise(chart.TopLeftLatLon, out originX, out originY);
+			Point origin = new Point(originX, originY);
+			Point LL, UR;
+			_FindScreenBoundsFromMapProjection(map, origin, c_TileSize * pixelScale, levelWidth, levelHeight, out LL, out UR);
+
+			double angle = projection.Rotation.InRadians();
+			double cos = Math.Cos(angle) * pixelScale;
+			double sin = Math.Sin(angle) * pixelScale;
+			int darkenFactor = AppState.RefreshPending ? 50 : 0;
+			int bpp = Bitmaps.PixelFormatByteSize;
+			bool drawn = false;
+			for(int ty = LL.Y; ty <= UR.Y; ty++)
+			{
+				for(int tx = LL.X; tx <= UR.X; tx++)
+				{
+					if(map.AbortRendering)
+						return drawn;
+					// The tile's screen box: its four corners turned with the map around the
+					// chart's top-left corner.
+					int u0 = tx * c_TileSize, v0 = ty * c_TileSize;
+					for(int n = 0; n < 4; n++)
+					{
+						int u = u0 + ((n == 1 || n == 2) ? c_TileSize : 0);
+						int v = v0 + (n >= 2 ? c_TileSize : 0);
+						_corners[n] = new Point(originX + (int)Math.Round(u * cos - v * sin), originY + (int)Math.Round(u * sin + v * cos));
+					}
+					Rectangle box = FindEnclosingRectangle(_corners[0], _corners[1], _corners[2], _corners[3]);
+					box.Inflate(1, 1);
+					box.Intersect(new Rectangle(0, 0, _chartScratch.Width, _chartScratch.Height));
+					if(box.Width <= 0 || box.Height <= 0)
+						continue;
+
+					bool isCached = false;
+					BitmapCache.TileData tile = BitmapCache.BitmapGet(condo, _TileName(zoomLevel, tx, ty), false, ref isCached, darkenFactor);
+					if(tile.Image.pBits == IntPtr.Zero || tile.Image.pBits == BitmapCache.LoadingBBbitmap.pBits)
+						continue;
+
+					// Only the box is handed to the rotation, so it walks the tile's pixels alone.
+					Bitmaps.Bitbank dest = _chartScratch;
+					dest.pBits = _chartScratch.pBits + box.Y * _chartScratch.Pitch + box.X * bpp;
+					dest.Width = box.Width;
+					dest.Height = box.Height;
+					Point destOrigin = new Point(_corners[0].X - box.X, _corners[0].Y - box.Y);
+					ImageUtility.RotateFromToWrapper(tile.Image, new Point(0, 0), new Rectangle(0, 0, tile.Image.Width, tile.Image.Height), dest, destOrigin, angle, pixelScale, transparent);
+					drawn = true;
+				}
+			}
+			if(drawn)
+				_MergeThroughCoverage(baseBank, _chartScratch, transparent);
+			return drawn;
+		}
+
+		/// <summary>
+		/// Copies the non-transparent pixels of src onto dest where the coverage mask bit is
+		/// clear, setting the bit; the mask's last word counts the covered bits.
+		/// </summary>
+		private unsafe void _MergeThroughCoverage(Bitmaps.Bitbank dest, Bitmaps.Bitbank src, uint transparent)
+		{
+			int bpp = Bitmaps.PixelFormatByteSize;
+			int width = Math.Min(dest.Width, Constants.Width);
+			int height = Math.Min(dest.Height, Constants.Height);
+			uint count = _coverageMask[_coverageMask.Length - 1];
+			for(int y = 0; y < height; y++)
+			{
+				byte* s = (byte*)src.pBits + y * src.Pitch;
+				byte* d = (byte*)dest.pBits + y * dest.Pitch;
+				int bit = y * Constants.Width;
+				for(int x = 0; x < width; x++, s += bpp, d += bpp, bit++)
+				{
+					uint pixel = bpp == 4 ? *(uint*)s : *(ushort*)s;
+					if(pixel == transparent)
+						continue;
+					uint flag = 1u << (bit & 31);
+					if((_coverageMask[bit >> 5] & flag) != 0)
+						continue;
+					_coverageMask[bit >> 5] |= flag;
+					count++;
+					if(bpp == 4)
+						*(uint*)d = pixel;
+					else
+						*(ushort*)d = (ushort)pixel;
+				}
+			}
+			_coverageMask[_coverageMask.Length - 1] = count;
+			_coveredBits = count;
+		}
+
 		private static string _GetChartMapSetStorageIndexAsString(AviationMap.ModeType type)
 		{
 			string key;

@@ -73,7 +73,7 @@ void main()
 ";
     
     public BillboardSpriteShader() :
-        base("NavUiImages", BillboardSpriteAttributes, "Navigation UI Images", "NavDisplay\\Shaders\\NavUiImages")
+        base("NavUiImages", BillboardSpriteAttributes, BillboardSpriteVertexSource, BillboardSpriteFragmentSource)
     {
         // Catches a drift between the numeric and text instance counts.
         if (int.Parse(InstanceCountText) != InstanceCount)

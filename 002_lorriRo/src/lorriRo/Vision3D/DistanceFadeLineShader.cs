@@ -79,7 +79,7 @@ void main()
 ";
 
     public DistanceFadeLineShader() :
-        base("NavDistanceFadeLine", DistanceFadeLineAttributes, "Navigation Distance Fade Line", "NavDisplay\\Shaders\\NavDistanceFadeLine")
+        base("NavDistanceFadeLine", DistanceFadeLineAttributes, DistanceFadeLineVertexSource, DistanceFadeLineFragmentSource)
     {
     }
 

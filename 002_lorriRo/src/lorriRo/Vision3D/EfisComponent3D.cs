@@ -127,6 +127,31 @@ namespace lorriRo.Vision3D
 			scaleUniform = OGL.GetUniformLocation(Shader.Id, StringTable.Lookup(128346));
         }
 
+		/// <summary>
+		/// Builds this piece's vertices and appends them to the shared buffer memory, which
+		/// OnBeforeRender uploads; Render then draws the piece's range.
+		/// </summary>
+		protected unsafe void Initialize()
+		{
+			InitOnce();
+			CreateVertices();
+
+			if (usedVertexCount + Count > MaxVertexCount)
+			{
+				Log.WarnLimited("EFIS vertex buffer full", Count);
+				Count = 0;
+				return;
+			}
+
+			offset = usedVertexCount;
+			offsetInBuffer = offset * Vertex.Stride;
+			Vertex* dst = (Vertex*)memoryInUse;
+			for (int i = 0; i < Count; i++)
+				dst[i] = vertices[i];
+			memoryInUse += Count * Vertex.Stride;
+			usedVertexCount += Count;
+		}
+
 		public static void UpdateParameters(float pitch, float roll)
 		{
             // Roll is negated so rotating pieces turn against the aircraft's roll, keeping them

@@ -54,7 +54,7 @@ void main()
 ";
 
     public FadingColorLineShader() :
-        base("NavFadingColorLine", FadingColorLineAttributes, "Navigation Fading Color Line", "NavDisplay\\Shaders\\NavFadingColorLine")
+        base("NavFadingColorLine", FadingColorLineAttributes, FadingColorLineVertexSource, FadingColorLineFragmentSource)
     {
     }
 

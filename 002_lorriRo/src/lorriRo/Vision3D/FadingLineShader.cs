@@ -62,7 +62,7 @@ void main()
     /// Registers under the name "NavUiLine" with the single attribute "vertexPos".
     /// </summary>
     public FadingLineShader() :
-        base("NavUiLine", FadingLineAttributes, "Navigation UI Line", "NavDisplay\\Shaders\\NavUiLine")
+        base("NavUiLine", FadingLineAttributes, FadingLineVertexSource, FadingLineFragmentSource)
     {
     }
 

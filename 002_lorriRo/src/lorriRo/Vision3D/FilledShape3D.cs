@@ -67,6 +67,58 @@ namespace lorriRo.Vision3D
             return $"Shape with {Path.Points.Length} points";
         }
 
+        /// <summary>
+        /// Writes this shape's world points into the owner's vertex buffer, its triangle indices
+        /// (shifted to the shape's vertex start) into the index buffer and, with outlines, one
+        /// line per edge into the outline buffer.
+        /// </summary>
+        private unsafe void WriteBuffers(GeoShape.Part path, List<Vector3> points, bool usesOutlines)
+        {
+            var owner = Owner;
+            int count = points.Count;
+            int before = owner.BuffMgr.VertexCount;
+            var vertPtr = owner.BuffMgr.GetCopyToBufferPtr((uint) count, ref Buffer);
+            int reserved = owner.BuffMgr.VertexCount - before;
+            var dstVerts = (Vector3*) vertPtr;
+            for (int i = 0; i < reserved; i++)
+            {
+                dstVerts[i] = points[i];
+            }
+
+            int indexCount = Invalid ? 0 : IndexCount;
+            var indices = new ushort[Math.Max(indexCount, 0)];
+            if (indexCount > 0)
+            {
+                fixed (ushort* pIdx = indices)
+                {
+                    CompressedTriangulationData.CopyIndices(count, Buffer.StartIndex, CTD, (IntPtr) pIdx);
+                }
+            }
+            CopyIndicesTo(owner.IndexBuffMgr, indices, ref IndexBuffer);
+
+            if (usesOutlines)
+            {
+                var lines = new ushort[count > 1 ? 2 * (count - 1) : 0];
+                for (int i = 0, j = 0; i < count - 1; i++)
+                {
+                    lines[j++] = (ushort) (Buffer.StartIndex + i);
+                    lines[j++] = (ushort) (Buffer.StartIndex + i + 1);
+                }
+                CopyIndicesTo(owner.OutlineBuffMgr, lines, ref OutlineBuffer);
+            }
+        }
+
+        private static unsafe void CopyIndicesTo(BufferDef.Manager mgr, ushort[] indices, ref BufferDef def)
+        {
+            int before = mgr.VertexCount;
+            var dst = (ushort*) mgr.GetCopyToBufferPtr((uint) indices.Length, ref def);
+            int reserved = mgr.VertexCount - before;
+            for (int i = 0; i < reserved; i++)
+            {
+                dst[i] = indices[i];
+            }
+        }
+
         public void Recycle()
         {
             if (Buffer.IsInUse)
@@ -604,6 +656,26 @@ namespace lorriRo.Vision3D
                 return new FilledShape3D(ID);
             }
 
+            /// <summary>
+            /// Returns the part's shape while it is clean; otherwise a new shape is configured from
+            /// the part, reusing the triangulation data left on it (or on its old shape). Either
+            /// way the shape is drawn in this cycle.
+            /// </summary>
+            public FilledShape3D GetOrCreate(GeoShape.Part part)
+            {
+                var ret = part.Path3D as FilledShape3D;
+                if (ret == null || ret.IsDirty)
+                {
+                    var ctd = ret != null ? ret.CTD : part.Path3D as CompressedTriangulationData;
+                    ret = Create();
+                    var points = UpdateBufWithWorldXYZs(part, ctd);
+                    ret.Configure(part, points, ctd);
+                    points.Clear();
+                }
+                CurrentShapes.Add(ret);
+                return ret;
+            }
+
             public void OnContentComplete()
             {
                 var batches = new List<FilledShape3D>();
@@ -892,6 +964,18 @@ namespace lorriRo.Vision3D
                 // Resetting the matrix location forces uniforms to be looked up again once a new
                 // shader exists.
                 uMatrix = -1;
+            }
+
+            private void LocateUniforms()
+            {
+                uMatrix = OGL.GetUniformLocation(Shader.Id, "MVP");
+                uCamLoc = OGL.GetUniformLocation(Shader.Id, "CamPosWorld");
+                uPerpendicular = OGL.GetUniformLocation(Shader.Id, "CamForward");
+                uColor = OGL.GetUniformLocation(Shader.Id, "LineColor");
+                uNearColor = OGL.GetUniformLocation(Shader.Id, "NearColor");
+                uFadeDist = OGL.GetUniformLocation(Shader.Id, "ColorFadeDist");
+                uFadeOut = OGL.GetUniformLocation(Shader.Id, "Fadeout");
+                uInnerOuter = OGL.GetUniformLocation(Shader.Id, "Bias");
             }
 
             public void SetupForRender(Matrix4 mvp, Vector3 camLoc, Vector2 fadeOut)

@@ -167,6 +167,83 @@ namespace lorriRo.Vision3D
 				InstanceCount = 0;
 			}
 
+			private static int s_uScale = -1, s_uUVMap, s_uVertexData, s_uInstancesPos, s_uInstancesScaleImg;
+
+			/// <summary>
+			/// Draws the glyph quads in screen space, MaxShaderInstances per pass; each pass
+			/// uploads that many positions and scale/image pairs into the shader arrays.
+			/// </summary>
+			public unsafe void Render()
+			{
+				if (InstanceCount == 0)
+					return;
+				if (s_indexAry == null)
+					QueryBufferSizes();
+				if (s_indexBufferID == -1)
+				{
+					OGL.GenBuffers("font indices", 1, out s_indexBufferID);
+					OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ElementArrayBuffer, s_indexBufferID);
+					fixed (ushort* pi = s_indexAry)
+						OpenTK.Graphics.ES20.GL.BufferData(OGL.BufferTarget.ElementArrayBuffer, (IntPtr)s_indexAryBytes, (IntPtr)pi, OGL.BufferUsageHint.StaticDraw);
+					s_indexAryCount = s_indexAry.Length;
+				}
+				if (s_vertexBufferID == -1)
+				{
+					OGL.GenBuffers("font vertices", 1, out s_vertexBufferID);
+					OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ArrayBuffer, s_vertexBufferID);
+					fixed (OpenTK.Vector2* pv = s_vertexAry)
+						OpenTK.Graphics.ES20.GL.BufferData(OGL.BufferTarget.ArrayBuffer, (IntPtr)s_vertexAryBytes, (IntPtr)pv, OGL.BufferUsageHint.StaticDraw);
+					s_vertexAryCount = s_vertexAry.Length;
+				}
+				if (s_uScale == -1)
+				{
+					s_uScale = OGL.GetUniformLocation(Shader.Id, "Scale");
+					s_uUVMap = OGL.GetUniformLocation(Shader.Id, "UVMap");
+					s_uVertexData = OGL.GetUniformLocation(Shader.Id, "VertexData");
+					s_uInstancesPos = OGL.GetUniformLocation(Shader.Id, "InstancesPos");
+					s_uInstancesScaleImg = OGL.GetUniformLocation(Shader.Id, "InstancesScaleImg");
+				}
+				if (m_texture.ID < 0)
+					m_texture.EnsureLoaded();
+
+				OpenTK.Graphics.ES20.GL.UseProgram(Shader.Id);
+				OGL.EnableBlend();
+				OpenTK.Graphics.ES20.GL.Disable(OGL.EnableCap.DepthTest);
+				OGL.Uniform2(s_uScale, Scale);
+				fixed (UVMap* puv = UVMaps)
+					OpenTK.Graphics.ES20.GL.Uniform2(s_uUVMap, Math.Min(UVMaps.Length, 80), (float*)puv);
+				fixed (float* pd = s_vertexDef)
+					OpenTK.Graphics.ES20.GL.Uniform2(s_uVertexData, BaseVertexCount, pd);
+				OpenTK.Graphics.ES20.GL.BindTexture(OGL.TextureTarget.Texture2D, m_texture.ID);
+				OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ArrayBuffer, s_vertexBufferID);
+				OpenTK.Graphics.ES20.GL.VertexAttribPointer(0, 2, OGL.VertexAttribPointerType.Float, false, Vertex.Stride, IntPtr.Zero);
+				OpenTK.Graphics.ES20.GL.EnableVertexAttribArray(0);
+				OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ElementArrayBuffer, s_indexBufferID);
+
+				// Positions are held three floats apart but the shader takes x and y only.
+				float* pos = stackalloc float[2 * MaxShaderInstances];
+				fixed (OpenTK.Vector2* pScale = InstancesScaleImg)
+				{
+					for (int first = 0; first < InstanceCount; first += MaxShaderInstances)
+					{
+						int n = Math.Min(MaxShaderInstances, InstanceCount - first);
+						for (int i = 0; i < n; i++)
+						{
+							pos[2 * i] = InstancesPos[3 * (first + i)];
+							pos[2 * i + 1] = InstancesPos[3 * (first + i) + 1];
+						}
+						OpenTK.Graphics.ES20.GL.Uniform2(s_uInstancesPos, n, pos);
+						OpenTK.Graphics.ES20.GL.Uniform2(s_uInstancesScaleImg, n, (float*)(pScale + first));
+						OpenTK.Graphics.ES20.GL.DrawElements(OGL.PrimitiveType.Triangles, n * BaseIndexCount, OGL.DrawElementsType.UnsignedShort, IntPtr.Zero);
+					}
+				}
+
+				IsDirty = false;
+				OpenTK.Graphics.ES20.GL.Enable(OGL.EnableCap.DepthTest);
+				OGL.DisableBlend();
+				OpenTK.Graphics.ES20.GL.UseProgram(Terrain3D.TerrainShader.Id);
+			}
+
 			static Batch()
 			{
 				// -1 marks a buffer or count as not yet created.

@@ -79,7 +79,7 @@ void main()
 ";
     
     public GradientLineShader() :
-        base("NavLine", GradientLineAttributes, "Navigation Line", "NavDisplay\\Shaders\\NavLine")
+        base("NavLine", GradientLineAttributes, GradientLineVertexSource, GradientLineFragmentSource)
     {
     }
 

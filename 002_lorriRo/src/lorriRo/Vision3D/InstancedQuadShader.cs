@@ -64,7 +64,7 @@ void main()
 ";
     
     public InstancedQuadShader() :
-        base("NavUiPoints", InstancedQuadAttributes, "Navigation UI Points", "NavDisplay\\Shaders\\NavUiPoints")
+        base("NavUiPoints", InstancedQuadAttributes, InstancedQuadVertexSource, InstancedQuadFragmentSource)
     {
         // The numeric and text counts are kept by hand, so a mismatch is logged at construction
         // rather than failing later inside the shader.

@@ -64,7 +64,7 @@ void main()
 ";
     
     public InstancedSpriteShader() :
-        base("NavUiRadial", InstancedSpriteAttributes, "Navigation UI Points", "NavDisplay\\Shaders\\NavUiPoints")
+        base("NavUiRadial", InstancedSpriteAttributes, InstancedSpriteVertexSource, InstancedSpriteFragmentSource)
     {
         // Logs a critical message if the two copies of the instance count drift apart.
         if (int.Parse(InstanceCountText) != InstanceCount)

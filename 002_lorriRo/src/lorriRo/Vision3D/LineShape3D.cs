@@ -237,6 +237,35 @@ namespace lorriRo.Vision3D
                 GL.Enable(OGL.EnableCap.DepthTest);
         }
 
+        /// <summary>
+        /// Appends this shape's vertices to the shared pool after those written so far, uploads
+        /// that range and remembers where it starts. A shape that no longer fits draws nothing.
+        /// </summary>
+        unsafe void RecalculateVertexData()
+        {
+            AllocateAndBindBuffers();
+
+            int count = _vertexData.Length;
+            int firstIdx = (int)((_shapePoolCurrentPtr - _shapePoolMemory) / Vertex.Stride);
+            if (firstIdx + count > MaxVertexCount)
+            {
+                _bufferVertexCount = 0;
+                return;
+            }
+
+            Vector2* dst = (Vector2*)_shapePoolCurrentPtr;
+            for (int i = 0; i < count; i++)
+                dst[i] = _vertexData[i];
+
+            GL.BufferSubData(BufferTarget.ArrayBuffer, (System.IntPtr)(firstIdx * Vertex.Stride), (System.IntPtr)(count * Vertex.Stride), (System.IntPtr)_shapePoolCurrentPtr);
+            _shapePoolCurrentPtr += count * Vertex.Stride;
+
+            _bufferFirstIdx = firstIdx;
+            _bufferVertexCount = count;
+            _bufferCount++;
+            _isBufferDirty = true;
+            _recalc = true;
+        }
 
         readonly static ushort[] _outlineIdx = { 0, 1, 2, 3, 0 };
 

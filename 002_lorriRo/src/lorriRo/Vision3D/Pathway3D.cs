@@ -61,6 +61,27 @@ namespace lorriRo.Vision3D
             Owner.OnDisposed(this);
         }
 
+        /// <summary>
+        /// Writes the ground points into the owner's current vertex buffer and links this path to
+        /// the part, so the next cycle can reuse it while it stays clean.
+        /// </summary>
+        private unsafe void BuildVertices(GeoShape.Part path, List<Vector3> points)
+        {
+            Path = path;
+            path.Path3D = this;
+            IsDirty = false;
+            int count = Math.Min(points.Count, MaxPointsPerPath);
+            BufferDef.Manager mgr = Owner.BuffMgr;
+            int before = mgr.VertexCount;
+            Vertex* dst = (Vertex*) mgr.GetCopyToBufferPtr((uint) count, ref Buffer);
+            int reserved = mgr.VertexCount - before;
+            for (int i = 0; i < reserved; i++)
+            {
+                dst[i] = new Vertex(points[i]);
+            }
+            Buffer.Count = (ushort) reserved;
+        }
+
 
 
         public partial class Batch
@@ -368,6 +389,15 @@ namespace lorriRo.Vision3D
             {
                 OGL.DeleteShader(ref Shader);
                 mvpLocation = -1;
+            }
+
+            private void BindUniformLocations()
+            {
+                mvpLocation = OGL.GetUniformLocation(Shader.Id, "MVP");
+                camLocLocation = OGL.GetUniformLocation(Shader.Id, "CamPosWorld");
+                colorLocation = OGL.GetUniformLocation(Shader.Id, "LineColor");
+                thresholdsLocation = OGL.GetUniformLocation(Shader.Id, "Bias");
+                fadeOutLocation = OGL.GetUniformLocation(Shader.Id, "Fadeout");
             }
 
             public void Initialize()

@@ -44,6 +44,25 @@ namespace lorriRo.Vision3D
       this.Owner.OnDisposed(this);
     }
 
+    /// <summary>
+    /// Writes the ground points into the owner's current vertex buffer and links this path to the
+    /// part, so it is reused while it stays clean.
+    /// </summary>
+    private unsafe void SetPoints(GeoShape.Part path, List<Vector3> points)
+    {
+      this.Path = path;
+      path.Path3D = this;
+      this.IsDirty = false;
+      int count = Math.Min(points.Count, MaxPointsPerPath);
+      BufferDef.Manager mgr = this.Owner.BuffMgr;
+      int before = mgr.VertexCount;
+      Pathway3DGradient.Vertex* dst = (Pathway3DGradient.Vertex*) mgr.GetCopyToBufferPtr((uint) count, ref this.Buffer);
+      int reserved = mgr.VertexCount - before;
+      for (int index = 0; index < reserved; ++index)
+        dst[index] = new Pathway3DGradient.Vertex(points[index]);
+      this.Buffer.Count = (ushort) reserved;
+    }
+
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
     public struct Vertex
     {
@@ -328,6 +347,19 @@ namespace lorriRo.Vision3D
       {
         OGL.DeleteShader(ref Pathway3DGradient.Batch.Shader);
         Pathway3DGradient.Batch.sMvpLocation = -1;
+      }
+
+      private void InitShader()
+      {
+        int id = Pathway3DGradient.Batch.Shader.Id;
+        Pathway3DGradient.Batch.sMvpLocation = OGL.GetUniformLocation(id, "MVP");
+        Pathway3DGradient.Batch.sCamLocation = OGL.GetUniformLocation(id, "CamPosWorld");
+        Pathway3DGradient.Batch.sSunLocation = OGL.GetUniformLocation(id, "CamForward");
+        Pathway3DGradient.Batch.sColorLocation = OGL.GetUniformLocation(id, "LineColor");
+        Pathway3DGradient.Batch.sNearColorLocation = OGL.GetUniformLocation(id, "NearColor");
+        Pathway3DGradient.Batch.sColorFadeLocation = OGL.GetUniformLocation(id, "ColorFadeDist");
+        Pathway3DGradient.Batch.sLineParamsLocation = OGL.GetUniformLocation(id, "Bias");
+        Pathway3DGradient.Batch.sFadeOutLocation = OGL.GetUniformLocation(id, "Fadeout");
       }
 
       public void Initialize()

@@ -60,7 +60,7 @@ void main()
 ";
 
     public PitchRollQuadShader() :
-        base("NavPitchRollQuad", PitchRollQuadAttributes, "Navigation Pitch Roll Quad", "NavDisplay\\Shaders\\NavPitchRollQuad")
+        base("NavPitchRollQuad", PitchRollQuadAttributes, PitchRollQuadVertexSource, PitchRollQuadFragmentSource)
     {
     }
 

@@ -158,6 +158,7 @@ namespace lorriRo.Vision3D
 			OGL.DeleteShader(ref Shader);
 
 			OGL.DeleteBuffer(ref staticIndicecount);
+			uMvp = -1;
 		}
 
 		private Vector3 Point_TopRight(float x, float z)
@@ -205,6 +206,58 @@ namespace lorriRo.Vision3D
 			vertices[1] = new Vertex(topLeft, 1, 1);
 			vertices[2] = new Vertex(bottomRight, 0, 0);
 			vertices[3] = new Vertex(topRight, 1, 0);
+		}
+
+		private static int uMvp = -1;
+
+		/// <summary>
+		/// Draws the plate as one textured quad. The first call after SetAirport builds and uploads
+		/// its four corners and its texture; the four-index strip is shared by all plates.
+		/// </summary>
+		public unsafe void Render(Matrix4 mvp, Vector3 camPos)
+		{
+			if (isDispose || !isValid) return;
+
+			if (staticIndicecount == -1)
+			{
+				_indicesS = new ushort[] { 0, 1, 2, 3 };
+				staticIndexSize = _indicesS.Length;
+				OGL.GenBuffers("realview indices", 1, out staticIndicecount);
+				GL.BindBuffer(BufferTarget.ElementArrayBuffer, staticIndicecount);
+				fixed (ushort* pi = _indicesS)
+					GL.BufferData(BufferTarget.ElementArrayBuffer, (IntPtr)(2 * staticIndexSize), (IntPtr)pi, BufferUsageHint.StaticDraw);
+			}
+
+			if (isDirty)
+			{
+				isDirty = false;
+				if (vertices == null) vertices = new Vertex[4];
+				InitVertexData();
+
+				if (vboId == -1) OGL.GenBuffers("realview", 1, out vboId);
+				GL.BindBuffer(BufferTarget.ArrayBuffer, vboId);
+				fixed (Vertex* pv = vertices)
+					GL.BufferData(BufferTarget.ArrayBuffer, (IntPtr)(vertices.Length * Vertex.Stride), (IntPtr)pv, BufferUsageHint.StaticDraw);
+
+				GL.BindTexture(TextureTarget.Texture2D, textureId);
+				OGL.TexImage2D(textureSize.Width, textureSize.Height, texBmp.pBits);
+			}
+
+			GL.UseProgram(Shader.Id);
+			if (uMvp == -1) uMvp = OGL.GetUniformLocation(Shader.Id, "MVP");
+			OGL.UniformMatrix4(uMvp, false, ref mvp);
+
+			GL.BindTexture(TextureTarget.Texture2D, textureId);
+			GL.BindBuffer(BufferTarget.ArrayBuffer, vboId);
+			GL.VertexAttribPointer(0, 3, VertexAttribPointerType.Float, false, Vertex.Stride, IntPtr.Zero);
+			GL.EnableVertexAttribArray(0);
+			GL.VertexAttribPointer(1, 2, VertexAttribPointerType.Float, false, Vertex.Stride, new IntPtr(12));
+			GL.EnableVertexAttribArray(1);
+			GL.BindBuffer(BufferTarget.ElementArrayBuffer, staticIndicecount);
+			GL.DrawElements(PrimitiveType.TriangleStrip, staticIndexSize, DrawElementsType.UnsignedShort, IntPtr.Zero);
+			GL.DisableVertexAttribArray(1);
+
+			GL.UseProgram(Terrain3D.TerrainShader.Id);
 		}
 
 		private void LoadTexture()

@@ -670,7 +670,7 @@ namespace lorriRo.Vision3D
 				}
 				else
 				{
-					m_SearchResult_TextStyle = ColorPalette.DarkBrush;
+					m_SearchResult_TextStyle = ColorPalette.GrayDark;
 					m_NearbyPoint_TextStyle = ColorPalette.GrayLighter;
 				}
 
@@ -1472,9 +1472,9 @@ namespace lorriRo.Vision3D
 						var position = Terrain3D.Instance.GetPos3D_Ground(location.Location);
 						position.Y += m_LabelBias;
 
-						m_CustomLocationsLabel.AddText(position, 100, FontScaling.Font28Regular, location.Color.TextColor,
-							location.Color.Brush, location.Name, MapStyleCatalog.WhitePen6, MapStyleCatalog.RedPen4,
-							location.IconType.Symbol.Bitmap);
+						m_CustomLocationsLabel.AddText(position, 100, FontScaling.Font28Regular, location.Color.Highlight,
+							location.Color.Tint, location.Name, MapStyleCatalog.WhitePen6, MapStyleCatalog.RedPen4,
+							location.IconType.Icon.Bitmap);
 					}
 				}
 

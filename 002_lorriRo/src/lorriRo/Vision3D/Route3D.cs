@@ -145,6 +145,7 @@ namespace lorriRo.Vision3D
 
             Plan = fp;
             hasMesh = true;
+            buffersStale = true;
             pointCount = l.Count;
 
             // 3 floats per point: x, y, z
@@ -208,6 +209,123 @@ namespace lorriRo.Vision3D
             OGL.DeleteShader(ref Shader);
             mvpUniform = -1;
         }
+
+        #region Buffers
+
+        private bool buffersStale; // Whether the mesh changed since it was last uploaded
+
+        /// <summary>
+        /// Allocates memory and GL buffers sized for MaxPoints route points: the vertices, the two
+        /// edge line strips, the drop lines and the side triangles.
+        /// </summary>
+        private void CreateBuffers()
+        {
+            int maxMeshPoints = MeshPointsPerRoutePoint * MaxPoints;
+            int maxGroups = maxMeshPoints / 4;
+
+            vertices = new Vertex[maxMeshPoints];
+            vertexMemorySize = Vertex.Stride * maxMeshPoints;
+            OGL.AllocateMemory("route3d vertices", vertexMemorySize, ref vertexMemory);
+            OGL.GenBuffers("route3d vertices", 1, out vertexBuffer);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, vertexBuffer);
+            GL.BufferData(BufferTarget.ArrayBuffer, (IntPtr)vertexMemorySize, vertexMemory, BufferUsageHint.DynamicDraw);
+
+            // One size serves the line and side index blocks, so that Dispose releases them alike.
+            sideIndexCapacity = 12 * maxGroups;
+            sideIndices = new ushort[sideIndexCapacity];
+            indexMemorySize = 2 * sideIndexCapacity;
+            dropLineMemorySize = 2 * 2 * maxGroups;
+
+            CreateIndexBuffer("route3d line 1", indexMemorySize, ref firstLineIndexMemory, out firstLineIndexBuffer);
+            CreateIndexBuffer("route3d line 2", indexMemorySize, ref secondLineIndexMemory, out secondLineIndexBuffer);
+            CreateIndexBuffer("route3d drop lines", dropLineMemorySize, ref dropLineMemory, out dropLineIndexBuffer);
+            CreateIndexBuffer("route3d sides", indexMemorySize, ref sideIndexMemory, out sideIndexBuffer);
+
+            if (mvpUniform == -1)
+            {
+                InitUniforms();
+            }
+        }
+
+        private static void CreateIndexBuffer(string reason, int byteSize, ref IntPtr memory, out int buffer)
+        {
+            OGL.AllocateMemory(reason, byteSize, ref memory);
+            OGL.GenBuffers(reason, 1, out buffer);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, buffer);
+            GL.BufferData(BufferTarget.ElementArrayBuffer, (IntPtr)byteSize, memory, BufferUsageHint.DynamicDraw);
+        }
+
+        /// <summary>
+        /// Binds the vertex buffer for drawing and, after a Configure, uploads the new mesh and its
+        /// indices. Mesh points come in groups of four: centre, right edge, left edge, drop foot.
+        /// </summary>
+        private unsafe void UpdateBuffers()
+        {
+            if (mvpUniform == -1)
+            {
+                InitUniforms();
+            }
+
+            GL.BindBuffer(BufferTarget.ArrayBuffer, vertexBuffer);
+            GL.VertexAttribPointer(0, 3, VertexAttribPointerType.Float, false, Vertex.Stride, IntPtr.Zero);
+            GL.EnableVertexAttribArray(0);
+
+            if (!buffersStale)
+                return;
+            buffersStale = false;
+
+            Vertex* v = (Vertex*)vertexMemory;
+            for (int i = 0; i < pointCount; i++)
+                v[i] = vertices[i];
+            GL.BufferSubData(BufferTarget.ArrayBuffer, IntPtr.Zero, (IntPtr)vertexBufferSize, vertexMemory);
+
+            ushort* right = (ushort*)firstLineIndexMemory;
+            ushort* left = (ushort*)secondLineIndexMemory;
+            ushort* drop = (ushort*)dropLineMemory;
+            for (int g = 0; g < lineIndexCount; g++)
+            {
+                int b = 4 * g;
+                right[g] = (ushort)(b + 1);
+                left[g] = (ushort)(b + 2);
+                drop[2 * g] = (ushort)b;
+                drop[2 * g + 1] = (ushort)(b + 3);
+            }
+
+            // Each segment gets two walls, from the right and the left edge down to the drop feet.
+            int k = 0;
+            for (int g = 0; g < lineIndexCount - 1 && k + 12 <= sideIndexCapacity; g++)
+            {
+                int b = 4 * g, n = b + 4;
+                for (int edge = 1; edge <= 2; edge++)
+                {
+                    sideIndices[k++] = (ushort)(b + edge);
+                    sideIndices[k++] = (ushort)(n + edge);
+                    sideIndices[k++] = (ushort)(n + 3);
+                    sideIndices[k++] = (ushort)(b + edge);
+                    sideIndices[k++] = (ushort)(n + 3);
+                    sideIndices[k++] = (ushort)(b + 3);
+                }
+            }
+            ushort* side = (ushort*)sideIndexMemory;
+            for (int i = 0; i < k; i++)
+                side[i] = sideIndices[i];
+
+            int lineBytes = 2 * lineIndexCount;
+            UploadIndices(firstLineIndexBuffer, lineBytes, firstLineIndexMemory);
+            UploadIndices(secondLineIndexBuffer, lineBytes, secondLineIndexMemory);
+            UploadIndices(dropLineIndexBuffer, 2 * dropLineIndexCount, dropLineMemory);
+            UploadIndices(sideIndexBuffer, 2 * k, sideIndexMemory);
+        }
+
+        private static void UploadIndices(int buffer, int byteCount, IntPtr memory)
+        {
+            if (byteCount <= 0)
+                return;
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, buffer);
+            GL.BufferSubData(BufferTarget.ElementArrayBuffer, IntPtr.Zero, (IntPtr)byteCount, memory);
+        }
+
+        #endregion
 
         #region Render
 

@@ -172,6 +172,63 @@ namespace lorriRo.Vision3D
             VertexData[11] = new Vertex(baseOuterRight, borderScale * wCol2, midPoint, 0.45f, 0.05f, 1f);
         }
 
+        /// <summary>
+        /// Builds the index buffer shared by all runways: two triangles for each of the three
+        /// four-vertex strips (paving, left border, right border).
+        /// </summary>
+        private static unsafe void InitIndexBuffer()
+        {
+            Indices = new ushort[18];
+            int k = 0;
+            for (ushort q = 0; q < VertexCount; q += 4)
+            {
+                Indices[k++] = q;
+                Indices[k++] = (ushort)(q + 1);
+                Indices[k++] = (ushort)(q + 2);
+                Indices[k++] = (ushort)(q + 2);
+                Indices[k++] = (ushort)(q + 1);
+                Indices[k++] = (ushort)(q + 3);
+            }
+            IndicesCount = k;
+
+            OGL.AllocateMemory("runway indices", 2 * IndicesCount, ref PinnedIndices);
+            ushort* dst = (ushort*)PinnedIndices;
+            for (int i = 0; i < IndicesCount; i++)
+                dst[i] = Indices[i];
+            OGL.GenBuffers("runway indices", 1, out IndexBufferID);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, IndexBufferID);
+            GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(2 * IndicesCount), PinnedIndices, BufferUsageHint.StaticDraw);
+        }
+
+        /// <summary>
+        /// Draws this runway between SetupForRender and CleanupRender. The vertices are built and
+        /// uploaded on the first draw after Init.
+        /// </summary>
+        public unsafe void Render()
+        {
+            if (MustInitTexture)
+            {
+                MustInitTexture = false;
+                if (VertexData == null)
+                    VertexData = new Vertex[VertexCount];
+                InitBuffers();
+                if (BufferID == -1)
+                    OGL.GenBuffers("runway", 1, out BufferID);
+                GL.BindBuffer(BufferTarget.ArrayBuffer, BufferID);
+                fixed (Vertex* pv = VertexData)
+                    GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(VertexCount * Vertex.Stride), (IntPtr)pv, BufferUsageHint.StaticDraw);
+            }
+
+            // Attribute pointers follow the bound array buffer, so they are set again per runway.
+            GL.BindBuffer(BufferTarget.ArrayBuffer, BufferID);
+            GL.VertexAttribPointer(0, 3, OGL.VertexAttribPointerType.Float, false, Vertex.Stride, IntPtr.Zero);
+            GL.VertexAttribPointer(1, 2, OGL.VertexAttribPointerType.Float, false, Vertex.Stride, new IntPtr(12));
+            GL.VertexAttribPointer(2, 2, OGL.VertexAttribPointerType.Float, false, Vertex.Stride, new IntPtr(20));
+            GL.VertexAttribPointer(3, 3, OGL.VertexAttribPointerType.Float, false, Vertex.Stride, new IntPtr(28));
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, IndexBufferID);
+            GL.DrawElements(PrimitiveType.Triangles, IndicesCount, DrawElementsType.UnsignedShort, IntPtr.Zero);
+        }
+
         public static void SetupForRender(Matrix4 mvp, Vector3 camLoc)
         {
             // Index buffer and uniform locations are created lazily on the first render after

@@ -57,7 +57,7 @@ void main()
 ";
 
     	public RunwayWidenShader() :
-        base("NavRunway", RunwayWidenAttributes, "Navigation Runway", "NavDisplay\\Shaders\\NavRunway")
+        base("NavRunway", RunwayWidenAttributes, RunwayWidenVertexSource, RunwayWidenFragmentSource)
 		{
 		}
 		

@@ -91,7 +91,7 @@ void main()
 ";
     
     public ScaledBillboardShader() :
-        base("NavUiModels", ScaledBillboardAttributes, "Navigation UI Models", "NavDisplay\\Shaders\\NavUiModels")
+        base("NavUiModels", ScaledBillboardAttributes, ScaledBillboardVertexSource, ScaledBillboardFragmentSource)
     {
     }
     

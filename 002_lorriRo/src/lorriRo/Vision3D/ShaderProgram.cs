@@ -171,6 +171,26 @@ namespace lorriRo.Vision3D
             return true;
         }
 
+        /// <summary>
+        /// Compiles one stage; a stage that compiles cleanly is kept for linking, otherwise it is
+        /// deleted and the log message is handed back.
+        /// </summary>
+        private bool Compile(OGL.ShaderType shaderType, out int id, string src, out string msg)
+        {
+            id = GL.CreateShader((ShaderType)shaderType);
+            GL.ShaderSource(id, src);
+            GL.CompileShader(id);
+            msg = OGL.ValidateShader(id);
+            if (msg != null)
+            {
+                Log.Error("Shader {0} {1}: {2}", Name, shaderType, msg);
+                GL.DeleteShader(id);
+                return false;
+            }
+            _linkedShaders.Add(id);
+            return true;
+        }
+
         private bool Compile(OGL.ShaderType shaderType, string src)
         {
             int id;

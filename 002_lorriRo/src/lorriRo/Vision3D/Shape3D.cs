@@ -286,6 +286,92 @@ namespace lorriRo.Vision3D
             {
                 this.InstanceCount = 0;
             }
+
+            private static int mvpUniformLocation = -1;
+            private static int camPosUniformLocation = -1;
+
+            /// <summary>
+            /// Draws every instance of the shape, MaxShaderInstances per pass. Each triangle corner
+            /// carries its position index and the instance slot; instances are moved on by their
+            /// velocity for the time since TimeOfLastUpdate.
+            /// </summary>
+            public unsafe void Render(Matrix4 mvp, Vector3 camPos)
+            {
+                if (this.InstanceCount == 0)
+                    return;
+
+                int cornerCount = this.BaseIndices.Length;
+                if (this.vertexBuffer == -1)
+                {
+                    this.instanceVertices = new Vector2[cornerCount * MaxShaderInstances];
+                    this.instanceIndices = new ushort[cornerCount * MaxShaderInstances];
+                    for (int i = 0, k = 0; i < MaxShaderInstances; i++)
+                    {
+                        for (int c = 0; c < cornerCount; c++, k++)
+                        {
+                            this.instanceVertices[k] = new Shape3D.Vertex(this.BaseVertexData[c], i).Value;
+                            this.instanceIndices[k] = (ushort)(this.BaseIndices[c] + i * cornerCount);
+                        }
+                    }
+                    this.vertexMemorySize = this.instanceVertices.Length * Shape3D.Vertex.Stride;
+                    this.indexMemorySize = this.instanceIndices.Length * 2;
+                    OGL.GenBuffers("shape3d vertices", 1, out this.vertexBuffer);
+                    OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ArrayBuffer, this.vertexBuffer);
+                    fixed (Vector2* pv = this.instanceVertices)
+                        OpenTK.Graphics.ES20.GL.BufferData(OGL.BufferTarget.ArrayBuffer, (IntPtr)this.vertexMemorySize, (IntPtr)pv, OGL.BufferUsageHint.StaticDraw);
+                    OGL.GenBuffers("shape3d indices", 1, out this.indexBuffer);
+                    OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ElementArrayBuffer, this.indexBuffer);
+                    fixed (ushort* pi = this.instanceIndices)
+                        OpenTK.Graphics.ES20.GL.BufferData(OGL.BufferTarget.ElementArrayBuffer, (IntPtr)this.indexMemorySize, (IntPtr)pi, OGL.BufferUsageHint.StaticDraw);
+                }
+
+                if (instanceUniformLocation == -1)
+                {
+                    mvpUniformLocation = OGL.GetUniformLocation(Shader.Id, "MVP");
+                    camPosUniformLocation = OGL.GetUniformLocation(Shader.Id, "CamPosWorld");
+                    sizeUniformLocation = OGL.GetUniformLocation(Shader.Id, "Scaling");
+                    instanceUniformLocation = OGL.GetUniformLocation(Shader.Id, "InstanceData");
+                    positionLocation = OGL.GetUniformLocation(Shader.Id, "VertexPositions");
+                    uvLocation = OGL.GetUniformLocation(Shader.Id, "VertexUVs");
+                    textureUniformLocation = OGL.GetUniformLocation(Shader.Id, "ColorScaling");
+                }
+                if (this.texture.ID < 0)
+                    this.texture.EnsureLoaded();
+
+                OpenTK.Graphics.ES20.GL.UseProgram(Shader.Id);
+                OGL.UniformMatrix4(mvpUniformLocation, false, ref mvp);
+                OGL.Uniform3(camPosUniformLocation, ref camPos);
+                OGL.Uniform2(sizeUniformLocation, this.Sizes[Math.Min((int)this.Size, this.Sizes.Length - 1)]);
+                OpenTK.Graphics.ES20.GL.Uniform1(textureUniformLocation, this.ThrobFactor);
+                fixed (Vector3* pp = this.BaseVertexPositions)
+                    OpenTK.Graphics.ES20.GL.Uniform3(positionLocation, Math.Min(this.BaseVertexPositions.Length, 16), (float*)pp);
+                fixed (Shape3D.UVMap* pu = this.BaseVertexUV)
+                    OpenTK.Graphics.ES20.GL.Uniform2(uvLocation, Math.Min(this.BaseVertexUV.Length, 16), (float*)pu);
+                OpenTK.Graphics.ES20.GL.BindTexture(OGL.TextureTarget.Texture2D, this.texture.ID);
+
+                OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ArrayBuffer, this.vertexBuffer);
+                OpenTK.Graphics.ES20.GL.VertexAttribPointer(0, 2, OGL.VertexAttribPointerType.Float, false, Shape3D.Vertex.Stride, IntPtr.Zero);
+                OpenTK.Graphics.ES20.GL.EnableVertexAttribArray(0);
+                OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ElementArrayBuffer, this.indexBuffer);
+
+                float age = this.TimeOfLastUpdate.Milliseconds <= 0 ? 0f : Time.ApplicationTime.Milliseconds - this.TimeOfLastUpdate.Milliseconds;
+                Vector4[] moved = new Vector4[MaxShaderInstances];
+                for (int first = 0; first < this.InstanceCount; first += MaxShaderInstances)
+                {
+                    int n = Math.Min(MaxShaderInstances, this.InstanceCount - first);
+                    for (int i = 0; i < n; i++)
+                    {
+                        Vector4 py = this.AllInstancesPosYaw[first + i];
+                        moved[i] = new Vector4(py.Xyz + age * this.AllInstancesVelocity[first + i], py.W);
+                    }
+                    fixed (Vector4* pm = moved)
+                        OpenTK.Graphics.ES20.GL.Uniform4(instanceUniformLocation, n, (float*)pm);
+                    OpenTK.Graphics.ES20.GL.DrawElements(OGL.PrimitiveType.Triangles, n * cornerCount, OGL.DrawElementsType.UnsignedShort, IntPtr.Zero);
+                }
+
+                this.IsDirty = false;
+                OpenTK.Graphics.ES20.GL.UseProgram(Terrain3D.TerrainShader.Id);
+            }
         }
     }
 }

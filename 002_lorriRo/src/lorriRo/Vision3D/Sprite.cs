@@ -306,6 +306,81 @@ namespace lorriRo.Vision3D
             {
                 this.InstanceCount = 0;
             }
+
+            private static int uMvp = -1;
+            private static int uUVMap = -1;
+            private static int uVertexData = -1;
+            private static int uInstancesPos = -1;
+            private static int uInstancesScaleImg = -1;
+
+            /// <summary>
+            /// Draws the batched sprites as camera-facing quads, MaxShaderInstances at a time: each
+            /// pass uploads that many positions and scale/image pairs into the shader arrays.
+            /// </summary>
+            public unsafe void Render(OpenTK.Matrix4 mvp, OpenTK.Vector3 camPos)
+            {
+                if (this.InstanceCount == 0)
+                    return;
+                ShaderProgram.GetOrCreate(this.ShaderName, ref Shader);
+                if (Batch.baseIndices == null)
+                    this.BuildSharedGeometry();
+                if (sharedIndexBuffer == -1)
+                {
+                    OGL.GenBuffers("sprite indices", 1, out sharedIndexBuffer);
+                    OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ElementArrayBuffer, sharedIndexBuffer);
+                    fixed (ushort* pi = Batch.baseIndices)
+                        OpenTK.Graphics.ES20.GL.BufferData(OGL.BufferTarget.ElementArrayBuffer, (System.IntPtr)indexBufferSize, (System.IntPtr)pi, OGL.BufferUsageHint.StaticDraw);
+                    lastBoundIndexBuffer = -1;
+                }
+                if (sharedVertexOffsetBuffer == -1)
+                {
+                    OGL.GenBuffers("sprite vertices", 1, out sharedVertexOffsetBuffer);
+                    OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ArrayBuffer, sharedVertexOffsetBuffer);
+                    fixed (OpenTK.Vector2* pv = Batch.baseVertices)
+                        OpenTK.Graphics.ES20.GL.BufferData(OGL.BufferTarget.ArrayBuffer, (System.IntPtr)vertexBufferSize, (System.IntPtr)pv, OGL.BufferUsageHint.StaticDraw);
+                }
+                if (uMvp == -1)
+                {
+                    uMvp = OGL.GetUniformLocation(Shader.Id, "MVP");
+                    uUVMap = OGL.GetUniformLocation(Shader.Id, "UVMap");
+                    uVertexData = OGL.GetUniformLocation(Shader.Id, "VertexData");
+                    uInstancesPos = OGL.GetUniformLocation(Shader.Id, "InstancesPos");
+                    uInstancesScaleImg = OGL.GetUniformLocation(Shader.Id, "InstancesScaleImg");
+                }
+                if (this.texture.ID < 0)
+                    this.texture.EnsureLoaded();
+
+                OpenTK.Graphics.ES20.GL.UseProgram(Shader.Id);
+                OGL.EnableBlend();
+                OGL.UniformMatrix4(uMvp, false, ref mvp);
+                fixed (Sprite.UVMap* puv = this.UVMaps)
+                    OpenTK.Graphics.ES20.GL.Uniform2(uUVMap, System.Math.Min(this.UVMaps.Length, 80), (float*)puv);
+                fixed (float* pc = Batch.quadCorners)
+                    OpenTK.Graphics.ES20.GL.Uniform2(uVertexData, BaseVertexCount, pc);
+                OpenTK.Graphics.ES20.GL.BindTexture(OGL.TextureTarget.Texture2D, this.texture.ID);
+
+                OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ArrayBuffer, sharedVertexOffsetBuffer);
+                OpenTK.Graphics.ES20.GL.VertexAttribPointer(0, 2, OGL.VertexAttribPointerType.Float, false, Sprite.Vertex.Stride, System.IntPtr.Zero);
+                OpenTK.Graphics.ES20.GL.EnableVertexAttribArray(0);
+                OpenTK.Graphics.ES20.GL.BindBuffer(OGL.BufferTarget.ElementArrayBuffer, sharedIndexBuffer);
+                lastBoundIndexBuffer = sharedIndexBuffer;
+
+                fixed (float* pPos = this.InstancesPos)
+                fixed (OpenTK.Vector2* pScale = this.InstancesScaleImg)
+                {
+                    for (int first = 0; first < this.InstanceCount; first += MaxShaderInstances)
+                    {
+                        int n = System.Math.Min(MaxShaderInstances, this.InstanceCount - first);
+                        OpenTK.Graphics.ES20.GL.Uniform3(uInstancesPos, n, pPos + 3 * first);
+                        OpenTK.Graphics.ES20.GL.Uniform2(uInstancesScaleImg, n, (float*)(pScale + first));
+                        OpenTK.Graphics.ES20.GL.DrawElements(OGL.PrimitiveType.Triangles, n * BaseIndexCount, OGL.DrawElementsType.UnsignedShort, System.IntPtr.Zero);
+                    }
+                }
+
+                this.IsDirty = false;
+                OGL.DisableBlend();
+                OpenTK.Graphics.ES20.GL.UseProgram(Terrain3D.TerrainShader.Id);
+            }
         }
 
         /// <summary>

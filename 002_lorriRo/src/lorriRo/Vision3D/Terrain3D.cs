@@ -1372,6 +1372,48 @@ namespace lorriRo.Vision3D
 				renderable = rend;
 			}
 
+			TileRenderable(int lod)
+			{
+				LOD = lod;
+				ID = ++_test;
+				_vertexVboID = -1;
+				_indexCount = _idxBuffs[lod].Length;
+				Shader = Terrain3D.TerrainShader;
+				IsEnabled = true;
+			}
+
+			/// <summary>
+			/// Uploads each LOD's shared index list once, and again after ClearCache deleted the
+			/// index buffers.
+			/// </summary>
+			public static unsafe void EnsurePrepared()
+			{
+				for (int l = 0; l < _idxBuffs.Length; l++)
+				{
+					if (_idxVboIDs[l] > 0)
+					{
+						continue;
+					}
+
+					ushort[] indices = _idxBuffs[l];
+					int byteLength = indices.Length * sizeof(ushort);
+					if (!_written)
+					{
+						_idxBuffHandles[l] = Platform.MemoryManager.AllocatePermanent(byteLength, "Terrain indices");
+						fixed (ushort* p = indices)
+						{
+							Platform.Instance.MemoryCopy(_idxBuffHandles[l], new IntPtr(p), (uint)byteLength);
+						}
+					}
+
+					OGL.GenBuffers("Terrain indices", 1, out _idxVboIDs[l]);
+					GL.BindBuffer(BufferTarget.ElementArrayBuffer, _idxVboIDs[l]);
+					GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(byteLength), _idxBuffHandles[l], BufferUsageHint.StaticDraw);
+				}
+
+				_written = true;
+			}
+
 			public static void ClearCache()
 			{
 				var pools = _reusePools;

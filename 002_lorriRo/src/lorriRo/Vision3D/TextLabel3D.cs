@@ -234,6 +234,126 @@ namespace lorriRo.Vision3D
 
             UpdateScreenSize();
         }
+        static int mvpUni = -1;
+        static int camPosUni = -1;
+        static int vertexDataUni = -1;
+        static int instanceSpatialUni = -1;
+        static int instanceUvUni = -1;
+        Vector2 screenSize;
+
+        /// <summary>
+        /// loads the shared billboard shader, fills the eight corner definitions (label quad then
+        /// the stem down to the labelled point) and uploads the shared vertex and index buffers
+        /// </summary>
+        private unsafe void InitializeShader()
+        {
+            ShaderProgram.GetOrCreate(StringTable.Lookup(123016), ref Shader);
+
+            ffGlobalVertices = new float[BaseVertexCount * 4];
+            AppendVertexDefs(
+                new VertexDef(-0.5f, -1f, 0f, 0f),
+                new VertexDef(0.5f, -1f, 1f, 0f),
+                new VertexDef(-0.5f, 0f, 0f, 1f),
+                new VertexDef(0.5f, 0f, 1f, 1f),
+                new VertexDef(-0.5f, 0f, 0.5f, 0.95f),
+                new VertexDef(0.5f, 0f, 0.5f, 0.95f),
+                new VertexDef(-0.5f, 0f, 0.5f, 0.95f),
+                new VertexDef(0.5f, 0f, 0.5f, 0.95f));
+
+            OGL.AllocateMemory("label vertices", vertexDataSize, ref localVertexMemory);
+            Vector2* pv = (Vector2*)localVertexMemory;
+            for (int i = 0; i < vertexAry.Length; i++)
+                pv[i] = vertexAry[i];
+            OGL.GenBuffers("label vertices", 1, out indexLocalBufferId);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, indexLocalBufferId);
+            GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(vertexDataSize), localVertexMemory, BufferUsageHint.StaticDraw);
+
+            OGL.AllocateMemory("label indices", localIndexSize, ref localIndexMemory);
+            ushort* pi = (ushort*)localIndexMemory;
+            for (int i = 0; i < elementAry.Length; i++)
+                pi[i] = elementAry[i];
+            OGL.GenBuffers("label indices", 1, out indexBufferId);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, indexBufferId);
+            GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(localIndexSize), localIndexMemory, BufferUsageHint.StaticDraw);
+
+            mvpUni = OGL.GetUniformLocation(Shader.Id, "MVP");
+            camPosUni = OGL.GetUniformLocation(Shader.Id, "CamPosWorld");
+            vertexDataUni = OGL.GetUniformLocation(Shader.Id, "VertexData");
+            instanceSpatialUni = OGL.GetUniformLocation(Shader.Id, "InstanceSpatial");
+            instanceUvUni = OGL.GetUniformLocation(Shader.Id, "InstanceUV");
+        }
+
+        /// <summary>
+        /// takes the current viewport size; it is passed to the shader with the size factor on
+        /// the next render
+        /// </summary>
+        private void UpdateScreenSize()
+        {
+            Rectangle viewport = EfisRenderHost.Instance.Viewport;
+            screenSize = new Vector2(viewport.Width, viewport.Height);
+        }
+
+        /// <summary>
+        /// draws all queued labels. The first call sets up the buffers and the text bitmap; after
+        /// labels were added, their text is drawn into the bitmap and the texture is rebuilt.
+        /// </summary>
+        public unsafe void Render(Matrix4 mvp, Vector3 camPos)
+        {
+            if (vertexAry == null || vertexAry.Length < MaxInstances * BaseVertexCount)
+            {
+                OGL.DeleteBuffer(ref indexBufferId);
+                OGL.DeleteBuffer(ref indexLocalBufferId);
+                OGL.ReleaseMemory(vertexDataSize, ref localVertexMemory);
+                OGL.ReleaseMemory(localIndexSize, ref localIndexMemory);
+                Allocate();
+            }
+            if (localInstanceObj == IntPtr.Zero || indexBufferId == -1)
+                Initialize();
+
+            if (textDrawTarget == null || textureId == -1)
+            {
+                OGL.DeleteTexture(ref textureId);
+                textureId = UpdateTextATexture();
+                shouldSetupTextureMemStore = true;
+            }
+
+            if (InstanceCount == 0)
+                return;
+
+            if (IsDirty)
+            {
+                RunFontCommands();
+                OGL.DeleteTexture(ref textureId);
+                textureId = UpdateTextATexture();
+                updateAnyIndexBuffer = false;
+                IsDirty = false;
+            }
+
+            GL.UseProgram(Shader.Id);
+            OGL.EnableBlend();
+            OGL.UniformMatrix4(mvpUni, false, ref mvp);
+            OGL.Uniform3(camPosUni, ref camPos);
+            OGL.Uniform2(uvTransformIndexUni, uvTransformer);
+            OGL.Uniform2(screenSizeIndexUni, screenSize);
+            GL.Uniform1(screenScaleIndexUni, sizeScreen);
+            fixed (float* pv = ffGlobalVertices)
+                GL.Uniform4(vertexDataUni, BaseVertexCount, pv);
+            fixed (float* pInst = Instances)
+                GL.Uniform4(instanceSpatialUni, InstanceCount, pInst);
+            fixed (float* pUv = InstancesUV)
+                GL.Uniform2(instanceUvUni, InstanceCount, pUv);
+
+            GL.BindTexture(TextureTarget.Texture2D, textureId);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, indexLocalBufferId);
+            GL.VertexAttribPointer(0, 2, OGL.VertexAttribPointerType.Float, false, Vertex.Stride, IntPtr.Zero);
+            GL.EnableVertexAttribArray(0);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, indexBufferId);
+            GL.DrawElements(PrimitiveType.Triangles, InstanceCount * BaseIndexCount, DrawElementsType.UnsignedShort, IntPtr.Zero);
+
+            OGL.DisableBlend();
+            GL.UseProgram(Terrain3D.TerrainShader.Id);
+        }
+
         /// <summary>
         /// reports an error code to the renderer
         /// </summary>

@@ -40,7 +40,7 @@ void main()
     
 
     public TexturedShader() :
-        base("NavUiSky", TexturedAttributes, "Navigation UI Sky", "NavDisplay\\Shaders\\NavUiSky")
+        base("NavUiSky", TexturedAttributes, TexturedVertexSource, TexturedFragmentSource)
     {
     }
     

@@ -55,7 +55,7 @@ void main()
 ";
 
     public YawRotatedShader() :
-        base("NavUiShapes", YawRotatedAttributes, "Navigation UI Shapes", "NavDisplay\\Shaders\\NavUiShapes")
+        base("NavUiShapes", YawRotatedAttributes, YawRotatedVertexSource, YawRotatedFragmentSource)
     {
     }
 
