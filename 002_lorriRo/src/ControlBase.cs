@@ -448,7 +448,8 @@ internal class ControlBase : IDisposable, Container2
 	public bool IsEnabled { get { return Enabled; } set { Enabled = value; } }
 	public bool ieb { get { return Enabled; } set { Enabled = value; } }
 	public bool Disabled { get { return !Enabled; } set { Enabled = !value; } }
-	public bool IsVisible { get { return Visible; } set { Visible = value; } }
+	/// <summary>Whether the control takes presses (PushButton sets it, so every button, keypad keys too, can be hit).</summary>
+	public bool IsVisible { get { return IsSelectable; } set { IsSelectable = value; } }
 	public bool zxt { get { return IsPressed; } set { IsPressed = value; } }
 	public bool IsDown { get { return IsPressed; } }
 	public bool IsHighlighted { get { return IsPressed; } }

@@ -71,9 +71,12 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public static int DefaultHeaderHeight = 30;
 
-	/// <summary>Whether WPF can run here (it cannot under Mono); without it forms have no window.</summary>
+	/// <summary>
+	/// Whether WPF can show windows here: its Win32 host (HwndSource) is there. It is not under Mono,
+	/// nor with the windowless WPF stand-in of stubs/wpf; without it forms are not put on the screen.
+	/// </summary>
 	public static readonly bool WpfAvailable = Type.GetType(
-		"System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
+		"System.Windows.Interop.HwndSource, PresentationCore, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
 
 	Rectangle bounds;
 	bool visible;

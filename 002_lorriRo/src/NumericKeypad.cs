@@ -221,9 +221,9 @@ internal partial class NumericKeypad : OutlinedLayer, Container2, FieldNotifier
                 return;
             }
             this.text = this.Sanitize(value);
-            if (this.CurrentEntry != null && this.CurrentEntry.Caption != this.text && !this.CurrentEntry.IsLocked)
+            if (this.CurrentEntry != null && this.CurrentEntry.Text != this.text && !this.CurrentEntry.IsLocked)
             {
-                this.CurrentEntry.Caption = this.text;
+                this.CurrentEntry.Text = this.text;
             }
             if (this.Changed != null)
             {
@@ -260,7 +260,7 @@ internal partial class NumericKeypad : OutlinedLayer, Container2, FieldNotifier
                 this.BlinkCaret(false);
                 this.entry.RequiresRedraw = true;
                 this.entry.SetCaretState(true);
-                this.Text = this.Sanitize(this.entry.Caption);
+                this.Text = this.Sanitize(this.entry.Text);
                 if (this.entry.MaxLength > 0)
                 {
                     this.MaxLength = this.entry.MaxLength;

@@ -2,6 +2,7 @@ using System.Globalization;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Core.Tests")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Scene.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Data.Tests")]
 
 /// <summary>
 /// The hidden-string tables. The first commit looks its user-visible and file-name strings up by

@@ -316,8 +316,8 @@ public partial class ImageUtility
     /// Without a mask (a pen) the pixel takes the colour. With a mask (a highlighter, one entry
     /// per pixel) each pixel is painted once per mask clearing: it is left alone where it has
     /// the mode colour (text: black by day, white in dark mode), takes the colour where it is
-    /// background (all channels at or above the threshold by day, at or below 255 - threshold in
-    /// dark mode), and elsewhere is mixed with it (multiplied by day, screened in dark mode).
+    /// background (all channels at or above the threshold by day, at or below it in dark mode),
+    /// and elsewhere is mixed with it (multiplied by day, screened in dark mode).
     /// </summary>
     private static unsafe void PaintSketchPixel(BitmapData data, int x, int y, uint pixel, uint[] mask,
         bool isDarkMode, uint threshold, Color modeColor)
@@ -338,7 +338,7 @@ public partial class ImageUtility
         Color ink = ColorFromPixel(pixel);
         int min = Math.Min(under.R, Math.Min(under.G, under.B)), max = Math.Max(under.R, Math.Max(under.G, under.B));
         Color result;
-        if (!isDarkMode && min >= threshold || isDarkMode && max <= 255 - threshold)
+        if (!isDarkMode && min >= threshold || isDarkMode && max <= threshold)
             result = ink;
         else if (!isDarkMode)
             result = Color.FromArgb(under.R * ink.R / 255, under.G * ink.G / 255, under.B * ink.B / 255);

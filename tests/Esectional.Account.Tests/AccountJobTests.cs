@@ -5,9 +5,11 @@ using Xunit;
 namespace Esectional.Account.Tests
 {
 	/// <summary>
-	/// Sign-in and cloud sync of user files through AccountApi against stubs/accountserver. The
-	/// code's settings (AppSettings.BaseDir) point at the stand-in.
+	/// Sign-in, account creation, device registration, subscription status and cloud sync of user
+	/// files through AccountApi and SubscriptionManager against stubs/accountserver. The code's
+	/// settings (AppSettings.BaseDir) point at the stand-in.
 	/// </summary>
+	[Collection("device")]
 	public class AccountJobTests
 	{
 		private static SessionRecord Register(StandIn server, string name, string key)
@@ -46,12 +48,24 @@ namespace Esectional.Account.Tests
 		}
 
 		[Fact]
-		public void ActivationCodesAreRefused()
+		public void AnUnknownDeviceIsRegisteredAndNoSubscriptionIsGranted()
 		{
 			using (StandIn server = new StandIn("accountserver/accountserver.py"))
 			{
 				SessionRecord record = Register(server, "pilot@example.com", "secret1");
+
+				// The device lookup finds nothing on the server, so the device registers itself.
+				SubscriptionManager manager = SubscriptionManager.Instance;
+				Assert.Equal(ServiceResult.Accepted, manager.ResolveSubscription());
+				DeviceProfile registered;
+				Assert.Equal(ServiceResult.Accepted, AccountApi.GetDevice(DeviceProfile.LoadMacAddress(), out registered));
+				Assert.Equal(manager.CurrentAccount.MacAddress, registered.MacAddress);
+
+				// Subscription status: the stand-in grants none, so the trial limits stay in force.
 				Assert.Equal(ServiceResult.Rejected, AccountApi.SubmitActivationCode(record, "123456").Result);
+				Assert.Null(manager.Subscription);
+				Assert.False(manager.HasDataAccess);
+				Assert.True(manager.IsFreeTrial);
 			}
 		}
 

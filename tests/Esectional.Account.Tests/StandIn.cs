@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using lorriRo;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -9,26 +12,42 @@ namespace Esectional.Account.Tests
 {
 	/// <summary>
 	/// A server stand-in of stubs/ (a Python script) on a free port of 127.0.0.1, serving a fresh
-	/// folder; and a fresh device folder that Constants points at.
+	/// folder. The first one also brings the program up as MainWindow2 does before its window:
+	/// Constants' folders in a device folder, then the main-screen controller
+	/// (AppState.MapEventRouter), the platform (TryInitialize's first step) and the user settings. Constants.Initialize itself can't run under Mono: it reads the
+	/// screen from WPF's SystemParameters (PresentationFramework is missing), so the folders that
+	/// its reconfigureDataDirs sets are set here.
 	/// </summary>
 	public sealed class StandIn : IDisposable
 	{
+		public static readonly string Device = Path.Combine(Path.GetTempPath(), "account-device-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
 		public readonly string Root;
 		public readonly string Url;
-		public readonly string Device;
 		private readonly Process process;
 
-		public StandIn(string script)
+		static StandIn()
 		{
-			string folder = Path.Combine(Path.GetTempPath(), "account-test-" + Guid.NewGuid().ToString("N"));
-			Root = Path.Combine(folder, "server");
-			Device = Path.Combine(folder, "device") + Path.DirectorySeparatorChar;
+			Constants.SDCard = Constants.BaseDataDir = Device;
+			Constants.DataDir = Device + "data" + Path.DirectorySeparatorChar;
+			Constants.WxDataDir = Device + "wx" + Path.DirectorySeparatorChar;
+			Constants.TempDir = Device + "temp" + Path.DirectorySeparatorChar;
+			Constants.UserDir = Device + "user" + Path.DirectorySeparatorChar;
+			foreach (string dir in new[] { Constants.DataDir, Constants.WxDataDir, Constants.TempDir, Constants.UserDir })
+				Directory.CreateDirectory(dir);
+			Constants.DataUpdateCompleteFile = Constants.UserDir + "complete";
+			CacheStore.CacheDirectory = Constants.UserDir;
+			AppState.MapEventRouter = new MapOverlayManager();
+			Platform.Instance = new lorriRo.Platforms.Platform_iPad();
+			// The status line the downloads report to (made with the map's controls, which need the window).
+			typeof(MapOverlayManager).GetProperty("MessageView").GetSetMethod(true).Invoke(AppState.MapEventRouter, new object[] { new lorriRo.MapControls.MessageControl() });
+			AppState.AppSettings = lorriRo.Application.Settings.Load();
+		}
+
+		public StandIn(string script, bool servesFolder = true)
+		{
+			Root = Path.Combine(Path.GetTempPath(), "account-server-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Root);
-			Directory.CreateDirectory(Device + "temp");
-			Directory.CreateDirectory(Device + "user");
-			lorriRo.Constants.TempDir = Device + "temp" + Path.DirectorySeparatorChar;
-			lorriRo.Constants.UserDir = Device + "user" + Path.DirectorySeparatorChar;
-			var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(FindStubs(), script) + "\" --port 0 --root \"" + Root + "\"")
+			var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs(), script) + "\" --port 0" + (servesFolder ? " --root \"" + Root + "\"" : ""))
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
@@ -39,22 +58,39 @@ namespace Esectional.Account.Tests
 			Url = "http://127.0.0.1:" + line.Substring(line.LastIndexOf(':') + 1);
 		}
 
-		private static string FindStubs()
+		// A zip file of one entry, as the servers send their data files.
+		public static void Zip(string path, string entryName, byte[] content)
 		{
-			for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-			{
-				string stubs = Path.Combine(dir.FullName, "stubs");
-				if (Directory.Exists(Path.Combine(stubs, "accountserver")))
-					return stubs;
-			}
-			throw new DirectoryNotFoundException("stubs/");
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			using (ZipArchive archive = ZipFile.Open(path, ZipArchiveMode.Create))
+			using (Stream entry = archive.CreateEntry(entryName).Open())
+				entry.Write(content, 0, content.Length);
+		}
+
+		// The build writes its output outside the tree (BUILD_SLOT), so stubs/ is found from this source file.
+		public static string Stubs([CallerFilePath] string source = "")
+		{
+			return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "../../stubs"));
 		}
 
 		public void Dispose()
 		{
 			if (!process.HasExited)
 				process.Kill();
-			Directory.Delete(Path.GetDirectoryName(Root), true);
+			process.WaitForExit();
+			Directory.Delete(Root, true);
+		}
+	}
+
+	/// <summary>
+	/// The test classes share the device folder; it goes when the last of them is done.
+	/// </summary>
+	[CollectionDefinition("device")]
+	public sealed class DeviceFolder : IDisposable, ICollectionFixture<DeviceFolder>
+	{
+		public void Dispose()
+		{
+			Directory.Delete(StandIn.Device, true);
 		}
 	}
 }

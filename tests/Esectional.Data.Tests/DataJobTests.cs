@@ -42,6 +42,36 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void CustomLocationIsFoundByTextAndNearby()
+		{
+			// Filed in the user's Default group as the location editor does, and saved.
+			var controller = lorriRo.Data.CustomLocation.Controller.Instance;
+			if (!controller.All.Any(l => l.Name == "HOME STRIP"))
+				new lorriRo.Data.CustomLocation { Name = "HOME STRIP", Location = Coordinate.FromDegrees(47.5000, -122.3000) }.SetGroup("Default", true);
+			Assert.Equal("HOME STRIP", controller.GetByText("home", null).Single().ObjectName);
+			Assert.Empty(controller.GetByText("home", new GeoRectangle(NavData.Everett, Distance.FromNauticalMiles(5))));
+			Assert.Single(controller.GetByLocation(NavData.BoeingField, Distance.FromNauticalMiles(5), 10, false));
+			Assert.Empty(controller.GetByLocation(NavData.Everett, Distance.FromNauticalMiles(5), 10, false));
+		}
+
+		[Fact]
+		public void ObstructionsAroundAPlaceComeFromTheFinestTree()
+		{
+			// What the obstruction list shows around a point: the finest tree's items in the area.
+			var found = new List<Obstruction>();
+			var tree = new Obstruction.Database(NavData.Open()).HiRezData;
+			tree.Search(new GeoRectangle(NavData.PortlandTower, Distance.FromNauticalMiles(2)), ref found);
+			Assert.Equal(new[] { "TOWER", "STACK" }, found.Select(o => o.Type.DisplayName).ToArray());
+			Obstruction tower = found[0];
+			Assert.Equal(new[] { 980, 1020, 1520 }, new[] { tower.AGL_Min.Feet, tower.AGL_Max.Feet, tower.MSL_Max.Feet });
+			Assert.Equal(500, found[1].MSL_Max.Feet);   // accuracy unknown: 50 ft assumed
+			Assert.True(tower.Lighting.IsLighted && !found[1].Lighting.IsLighted);
+			found.Clear();
+			tree.Search(new GeoRectangle(NavData.Seatac, Distance.FromNauticalMiles(2)), ref found);
+			Assert.Empty(found);
+		}
+
+		[Fact]
 		public void AirportInformationComesFromTheDetailsRecord()
 		{
 			Airport.Header sea = NavDB.Find.AirportByCode("KSEA");
@@ -65,13 +95,43 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
-		public void AirwayIsReadWithItsWaypoints()
+		public void AirwayLoadsIntoTheRoute()
 		{
-			var file = ArincDB.Airway.DataFile;
-			ArincDB.AirwayDef.Header header = file.FindTextMatches("V23", true).Single();
-			ArincDB.AirwayDef airway = file.DeserializeItem(header);
-			Assert.Equal(new[] { "SEA", "PAE" }, airway.WaypointDefs.Select(w => w.ID.Value).ToArray());
-			Assert.Empty(file.FindTextMatches("V4", true));
+			// KSEA to KPAE; the airway goes in between, as the route panel inserts it.
+			var plan = new FlightPlan();
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KSEA", false).Single()));
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KPAE", false).Single()));
+			ArincDB.AirwayDef.Header header = ArincDB.Airway.DataFile.FindTextMatches("V23", true).Single();
+			int index = 1;
+			new ArincDB.Airway(plan, header).LoadToFlightPlan(ref index);
+			Assert.Equal(new[] { "KSEA", "SEA", "PAE", "KPAE" }, plan.Route.Where(w => !w.IsPseudoWaypoint).Select(w => w.ObjectShortName).ToArray());
+			Assert.Empty(ArincDB.Airway.DataFile.FindTextMatches("V4", true));
+			// The airways near a place are found by their stored bounds and path.
+			Assert.Equal("V23", NavDB.Find.AirwayHeadersByLocation(NavData.BoeingField, 10, null).Single().ID.Value);
+			Assert.Empty(NavDB.Find.AirwayHeadersByLocation(Coordinate.FromDegrees(46.0, -120.0), 10, null));
+		}
+
+		[Fact]
+		public void DepartureLoadsIntoTheRouteAfterItsAirport()
+		{
+			var plan = new FlightPlan();
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KSEA", false).Single()));
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KPAE", false).Single()));
+			ArincDB.Departure departure = ArincDB.Instance.GetProceduresForAirport(NavDB.Find.AirportByCode("KSEA")).Departures.Single();
+			// Its plate, as a route's saved plates list gives it (code, state, type, name).
+			departure.Plate = Charts.FileSet.FromSerializedString(null, "KSEA\tWA\t" + (byte)Charts.Type.Departure + "\tSUMMA ONE");
+			Assert.NotNull(departure.GetPath("ALKIA").LoadToFlightPlan(plan));
+			var named = new[] { "KSEA", "SUMMA", "ALKIA", "KPAE" };
+			Assert.Equal(named, plan.Route.Select(w => w.ObjectShortName).Where(named.Contains).ToArray());
+		}
+
+		[Fact]
+		public void PlatesOfAnAirportComeFromTheRegionIndex()
+		{
+			CondoFile index = Charts.AirportCharts.GetCachedStateCondo("US", Constants.PlatesDir, "", false);
+			Assert.Equal(new[] { "KSEA_SUMMA1.png", "KSEA_ILS16L.png" }, index.GetFileList("KSEA").ToArray());
+			Charts.AirportCharts charts = Charts.AirportCharts.Create("KSEA", "WA");
+			Assert.False(charts.ArePlatesMissing);
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace Esectional.Data.Tests
 {
 	/// <summary>
 	/// The small navigation data set shipped in 002_lorriRo/data/navdb (three airports with runways
-	/// and frequencies, navaids, fixes, an airway), written with the
+	/// and frequencies, navaids, fixes, an airway, a departure, a plates index), written with the
 	/// code's own serializers; the tests open a copy of it.
 	/// </summary>
 	public static class NavData
@@ -18,13 +18,17 @@ namespace Esectional.Data.Tests
 
 		public const string AirwaysFile = "Airways.db";
 		public const string ProceduresFile = "Procedures.db";
+		/// <summary>The plates index of the US region (AirportCharts opens "US" plus the index extension).</summary>
+		public static string PlatesIndexFile { get { return "US" + CondoFile.SearchableIndex.Extension; } }
 		static readonly object openLock = new object();
 		static string openDir;
+
+		static string TestDir { get { return Path.GetDirectoryName(typeof(NavData).Assembly.Location) + Path.DirectorySeparatorChar; } }
 
 		/// <summary>The shipped data (002_lorriRo/data/navdb), copied beside the tests.</summary>
 		public static string ShippedDir
 		{
-			get { return Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "navdb") + Path.DirectorySeparatorChar; }
+			get { return Path.Combine(TestDir, "navdb") + Path.DirectorySeparatorChar; }
 		}
 
 		/// <summary>Copies the shipped set into a fresh data folder once per run and opens it there.</summary>
@@ -40,6 +44,31 @@ namespace Esectional.Data.Tests
 				// Nothing in the code sets the path separators the file helpers split on.
 				if (Utilities.Paths.DirectorySeparatorChars == null)
 					Utilities.Paths.DirectorySeparatorChars = new[] { '/', '\\' };
+				// As the program starts: time first, the user folder (Constants.Initialize needs the
+				// host's drive C mount), the user settings, the map controller the window creates, and
+				// what InitializeApplication sets: the stored state, the flight data, the screen size.
+				System.GC.KeepAlive(Time.ApplicationTime);
+				Constants.UserDir = NewFolder();
+				// The fonts beside the exe, as determineAppDir and reconfigureDataDirs place FontsDir,
+				// and an images folder with the custom-location icons' subfolder (no icons).
+				Constants.FontsDir = TestDir + StringTable.Lookup(101231) + StringTable.Lookup(100978) + StringTable.Lookup(100866);
+				Constants.ImagesDir = NewFolder();
+				Directory.CreateDirectory(Constants.ImagesDir + StringTable.Lookup(206698));
+				Constants.WasInitialized = true;
+				AppState.AppSettings = lorriRo.Application.Settings.Load();
+				AppState.AppSettings.OnConstructed();
+				AppState.MapEventRouter = new MapOverlayManager();
+				// The map's settings object (AviationMap.Instance, read by the route's line drawing):
+				// its WPF control can't load under Mono, so it is made without its constructor (which
+				// creates that control) and no map is shown (AppState.Map stays unset).
+				var map = (AviationMap)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(AviationMap));
+				typeof(AviationMap).GetProperty("Instance").SetValue(null, map);
+				AppState.StateStore = lorriRo.Data.PersistentState.Load(Constants.UserDir + "state");
+				AppState.FlightInfo = FlightData.Instance;
+				Constants.SetScreenDimensions(800, 480);
+				// As MainWindow2 sets it through MapOverlayManager.SetPixelFormat.
+				Bitmaps.PixelFormat = System.Drawing.Imaging.PixelFormat.Format32bppRgb;
+				Bitmaps.PixelFormatBitSize = 32;
 				Constants.AutoInitializeDataFiles = false;
 				// As the map window's start does before any data file is read.
 				NavDB.StaticString.Initialize();
@@ -48,6 +77,7 @@ namespace Esectional.Data.Tests
 					File.Copy(file, dir + Path.GetFileName(file));
 				Constants.NavDBDir = dir;
 				Constants.DataDir = dir;
+				Constants.PlatesDir = dir;
 				Airport.DataFilePath = dir + "airport.dat";
 				Airport.Initialize(true);
 				NavDB.NavaidInfo.DataFilePath = dir + NavDB.NAVAID_DB;
@@ -108,6 +138,69 @@ namespace Esectional.Data.Tests
 			procs.Runways.Add("RW16L", new ArincDB.ArincRunway { ID = new String5("RW16L"), Location = Coordinate.FromDegrees(47.4638, -122.3081), ThresholdElevation = 429, Length = 11901 });
 			DataFile<ArincDB.AirportProcedures.Header, ArincDB.AirportProcedures>.CreateFromData(dir + ProceduresFile, new ArincDB.AirportProcedures.Header.Serializer(), ArincDB.DataFileFormatVersion, null,
 				new List<ArincDB.AirportProcedures> { procs }, true).Disable();
+
+			WritePlates(dir);
+			WriteObstructions(dir);
+		}
+
+		/// <summary>A tower and a stack near Portland (trees hold latitudes below 46.5N, see the report).</summary>
+		public static readonly Coordinate PortlandTower = Coordinate.FromDegrees(45.5220, -122.7330);
+
+		/// <summary>
+		/// The finest obstruction tree (Obstruction_HiRez.dat) as SectorTree reads it: format, bounds,
+		/// settings and the kind names (Obstruction.Database), the header table's place, the top
+		/// sector with its items, then the header table. The code has the parts' serializers only.
+		/// </summary>
+		static void WriteObstructions(string dir)
+		{
+			Obstruction.ObstructionType.NameList = new List<string>();
+			var items = new[]
+			{
+				new Obstruction { Location = PortlandTower, Type = Obstruction.ObstructionType.FromName("TOWER"), Lighting = Obstruction.LightingType.Red,
+					Marking = Obstruction.MarkingType.OrangeOrWhitePaint, AglFt = 1000, MslFt = 1500, AltitudeErrorFt = 20 },
+				new Obstruction { Location = Coordinate.FromDegrees(45.5300, -122.7200), Type = Obstruction.ObstructionType.FromName("STACK"),
+					Lighting = Obstruction.LightingType.None, Marking = Obstruction.MarkingType.None, Quantity = 2, AglFt = 200, MslFt = 450, AltitudeErrorFt = -1 },
+			};
+			var database = new Obstruction.Database(dir + "none" + Path.DirectorySeparatorChar);
+			using (var w = new BinaryWriter(File.Create(dir + Obstruction.Database.DetailNames[0] + ".dat")))
+			{
+				w.Write(database.SerializationFormat);
+				// Tree-local frame (origin at the world's minimum corner), 136 degrees square.
+				var side = Angle.FromBaseUnits_DontNormalize(136 * Angle.BaseUnitsPerDegree);
+				new GeoRectangle { MinCoordinate = Coordinate.Null, MaxCoordinate = new Coordinate(side, side) }.Serialize(w);
+				new lorriRo.Data.SectorTreeSettings().Serialize(w);
+				database.Serialize(w);
+				long headerPositionAt = w.BaseStream.Position;
+				w.Write(0u);
+				uint topSector = (uint)w.BaseStream.Position;
+				w.Write((ushort)0);
+				new lorriRo.Data.Sector<Obstruction>.HeaderRecordSet(0, 0).Serialize(w);
+				w.Write((ushort)items.Length);
+				var serializer = new Obstruction.SectorSerializer();
+				foreach (Obstruction o in items)
+				{
+					w.Write(ushort.MaxValue);
+					w.Write((ushort)0);
+					serializer.Serialize(o, w);
+				}
+				w.Write((ushort)0);
+				uint headerPosition = (uint)w.BaseStream.Position;
+				lorriRo.Data.Sector<Obstruction>.HeaderRecord.WriteHeaders(w, new[] { new lorriRo.Data.Sector<Obstruction>.HeaderRecord(0, topSector) });
+				w.BaseStream.Position = headerPositionAt;
+				w.Write(headerPosition);
+			}
+		}
+
+		static void WritePlates(string dir)
+		{
+			// Two KSEA plate pages and a KBFI diagram, each a blank page image.
+			var blank = new byte[] { 0x89, 0x50, 0x4E, 0x47 };
+			CondoFile.Write(dir + PlatesIndexFile, new List<KeyValuePair<string, byte[]>>
+			{
+				new KeyValuePair<string, byte[]>("KSEA_SUMMA1.png", blank),
+				new KeyValuePair<string, byte[]>("KSEA_ILS16L.png", blank),
+				new KeyValuePair<string, byte[]>("KBFI_APD.png", blank),
+			});
 		}
 
 		static Airport.Details AirportDetails(string code, string name, string city, Coordinate loc, int elevation, bool tower, params AirportRunway[] runways)

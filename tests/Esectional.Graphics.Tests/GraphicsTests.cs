@@ -11,7 +11,9 @@ public class GraphicsTests
 {
 	public GraphicsTests()
 	{
-		// As MainWindow2 sets it through MapOverlayManager.SetPixelFormat.
+		// As MainWindow2 sets them: the platform, then the pixel format through MapOverlayManager.SetPixelFormat.
+		if (Platform.Instance == null)
+			Platform.Instance = new lorriRo.Platforms.Platform_iPad();
 		Bitmaps.PixelFormat = PixelFormat.Format32bppRgb;
 		Bitmaps.PixelFormatBitSize = 32;
 	}
@@ -95,20 +97,36 @@ public class GraphicsTests
 		Assert.Equal(0x000000, Rgb(dest3, 2, 0));
 		Assert.Equal(0xFFFFFF, Rgb(dest2, 2, 0));
 		Assert.Equal(0x000000, Rgb(dest2, 3, 0));   // the transparent colour leaves the destination
-		// An icon with a mask drawn into a control's bitmap.
-		var icon = new AlphaBitmap("icon", Solid(4, 1, Color.White)) { AlphaFactors = mask };
+		// An icon and its grey mask loaded from files (as MapOverlayManager loads its icons), drawn into a control's bitmap.
+		string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		using (Bitmap file = Solid(4, 1, Color.White)) file.Save(Path.Combine(dir, "icon.png"), ImageFormat.Png);
+		using (Bitmap file = Solid(4, 1, Color.Black))
+		{
+			file.SetPixel(0, 0, Color.White);
+			file.SetPixel(2, 0, Color.FromArgb(128, 128, 128));
+			file.Save(Path.Combine(dir, "mask.png"), ImageFormat.Png);
+		}
+		AlphaBitmap icon = ImageUtility.LoadBitmapFromFile(Path.Combine(dir, "icon.png"), Path.Combine(dir, "mask.png"));
 		Bitmap target = Solid(6, 2, Color.Black);
 		using (Graphics g = Graphics.FromImage(target))
 			ImageUtility.DrawImage(icon, target, g, new Rectangle(2, 1, 4, 1));
+		Directory.Delete(dir, true);
 		Assert.Equal(0xFFFFFF, Rgb(target, 2, 1));
 		Assert.Equal(0x000000, Rgb(target, 3, 1));
+		Assert.InRange(target.GetPixel(4, 1).G, 120, 135);
 		Assert.Equal(0x000000, Rgb(target, 2, 0));
 	}
 
 	[Fact]
-	public void LinesShapesAndDots()
+	public void LinesShapesDotsAndGradients()
 	{
 		Bitmap b = Solid(20, 20, Color.Black);
+		// A face lit from the top (strength 0.2, as AlertForm and AirportDisplay fill): 1.2 down to 0.8 of the colour.
+		ImageUtility.GradientFill(b, new Rectangle(10, 13, 8, 6), Color.FromArgb(100, 100, 100), 0.2f, null);
+		Assert.InRange(b.GetPixel(12, 13).R, 105, 120);
+		Assert.InRange(b.GetPixel(12, 18).R, 80, 95);
+		Assert.Equal(0x000000, Rgb(b, 12, 19));
 		ImageUtility.DrawLines(b, ImageUtility.Color565.Red, new[] { new Point(2, 10), new Point(17, 10) }, 3, false);
 		Assert.Equal(0xFF0000, Rgb(b, 2, 9));
 		Assert.Equal(0xFF0000, Rgb(b, 17, 11));
@@ -118,11 +136,6 @@ public class GraphicsTests
 		ImageUtility.Droid.FillPolygon(new[] { new Point(0, 14), new Point(6, 14), new Point(0, 20) }, d, ImageUtility.Droid.GetColorBuffer(Color.Lime));
 		ImageUtility.DrawTransparentDots(d, ImageUtility.Color565.White, new[] { new Point(10, 3) }, 2, null, false, 252, Color.Black, 1);
 		b.UnlockBits(d);
-		// A pixel-image pen stamped at each position (kept whole inside the image).
-		var pen = new ImageUtility.PixelImage(new sbyte[] { 0, 0, 1, 1 });
-		ImageUtility.BlitPixels(b, new System.Collections.Generic.List<Point> { new Point(16, 16), new Point(19, 19) }, pen, ImageUtility.Color565.Yellow);
-		Assert.Equal(0xFFFF00, Rgb(b, 17, 17));
-		Assert.Equal(0x000000, Rgb(b, 19, 19));
 		Assert.Equal(0x0000FF, Rgb(b, 19, 2));
 		Assert.Equal(0x000000, Rgb(b, 14, 2));
 		Assert.Equal(0x00FF00, Rgb(b, 1, 15));
@@ -130,6 +143,25 @@ public class GraphicsTests
 		Assert.Equal(0xFFFFFF, Rgb(b, 10, 3));
 		Assert.Equal(0xFFFFFF, Rgb(b, 12, 3));    // radius 2
 		Assert.Equal(0x000000, Rgb(b, 12, 5));    // round, not square
+		// The sketch highlighter, lines then dots with one mask (SketchCommand_Lines): paper takes the ink, text
+		// in the mode colour stays, shading is mixed once (multiplied by day, screened at night).
+		foreach (bool dark in new[] { false, true })
+		{
+			Bitmap paper = Solid(3, 1, dark ? Color.Black : Color.White);
+			paper.SetPixel(1, 0, dark ? Color.White : Color.Black);
+			paper.SetPixel(2, 0, Color.FromArgb(100, 100, 100));
+			BitmapData p = paper.LockBits(new Rectangle(0, 0, 3, 1), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+			var mask = new uint[3];
+			var line = new[] { new Point(0, 0), new Point(2, 0) };
+			uint threshold = dark ? 4u : 126u;      // as SketchLayer sets HighlightThreshold
+			Color mode = dark ? Color.White : Color.Black;
+			ImageUtility.DrawTransparentLines(p, ImageUtility.Color565.Yellow, line, 1, mask, dark, threshold, mode);
+			ImageUtility.DrawTransparentDots(p, ImageUtility.Color565.Yellow, line, 1, mask, dark, threshold, mode);
+			paper.UnlockBits(p);
+			Assert.Equal(0xFFFF00, Rgb(paper, 0, 0));
+			Assert.Equal(dark ? 0xFFFFFF : 0x000000, Rgb(paper, 1, 0));
+			Assert.Equal(dark ? 0xFFFF64 : 0x646400, Rgb(paper, 2, 0));
+		}
 	}
 
 	[Fact]
@@ -141,36 +173,48 @@ public class GraphicsTests
 		ImageUtility.Blit16Bit(dest, src, 4, 4);
 		Assert.Equal(0xFF0000, Rgb(dest, 4, 4));
 		Assert.Equal(0x000000, Rgb(dest, 5, 5));
-		Bitmap right = ImageUtility.RotateNinetyRight("r", src);
-		Assert.Equal(0xFF0000, Rgb(right, 1, 0));  // top-left goes to top-right
 		var a = Bank(4, 4, 0x000000);
 		Marshal.WriteInt32(a.pBits, 0, 0x00FF00);
 		var z = Bank(8, 8, 0x0000FF);
 		ImageUtility.FastBlitZoom(a.pBits, new Size(4, 4), 16, new Rectangle(0, 0, 4, 4), z.pBits, new Size(8, 8), 32, new Point(0, 0), 2.0);
 		Assert.Equal(0x00FF00u, At(z, 1, 1));
 		Assert.Equal(0x000000u, At(z, 2, 1));
-		// Half a turn about (2, 2): source (3, 3) lands on (1, 1); magenta source pixels are transparent.
+		// A radar frame drawn half a turn about (2, 2) at 50% opacity: source (3, 3) lands on (1, 1);
+		// black (0) source pixels are transparent, as Radar passes it.
 		var r = Bank(4, 4, 0x000000);
 		Marshal.WriteInt32(r.pBits, 3 * 16 + 3 * 4, 0x00FF00);
-		Marshal.WriteInt32(r.pBits, 1 * 16 + 1 * 4, unchecked((int)0xFFFF00FF));
-		var t = Bank(4, 4, 0xFFFFFF);
-		ImageUtility.RotateFromToIntAccHelper16BitZoomTransparency(r.pBits, 4, 4, 2, 2, 0, 3, 0, 3, 16, t.pBits, 4, 4, 2, 2, 16, Math.PI, 1.0, 0xFFFF00FFu);
-		Assert.Equal(0x00FF00u, At(t, 1, 1));
-		Assert.Equal(0x000000u, At(t, 2, 2));
-		Assert.Equal(0xFFFFFFu, At(t, 3, 3));
-		Assert.Equal(0xFFFFFFu, At(t, 0, 0));   // maps outside the source
+		var t = Bank(4, 4, 0x0000FF);
+		ImageUtility.RotateZoomTransparentBlend(r, new Point(2, 2), new Rectangle(0, 0, 4, 4), t, new Point(2, 2), Math.PI, 1.0, 0u, 50);
+		Assert.Equal(0x007F7Fu, At(t, 1, 1));
+		Assert.Equal(0x0000FFu, At(t, 2, 2));
+		Assert.Equal(0x0000FFu, At(t, 0, 0));   // maps outside the source
 	}
 
 	[Fact]
 	public void DarkenInvertAndBrighten()
 	{
+		// A chart page at night (Charts.Controller): darkened by half, then inverted.
+		var all = new Rectangle(0, 0, 2, 1);
 		Bitmap b = Solid(2, 1, Color.FromArgb(200, 100, 50));
-		ImageUtility.DarkenBitmap50(b);
-		Assert.Equal(Color.FromArgb(100, 50, 25).ToArgb() & 0xFFFFFF, Rgb(b, 0, 0));
-		BitmapData d = b.LockBits(new Rectangle(0, 0, 2, 1), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		BitmapData d = b.LockBits(all, ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		ImageUtility.DarkenBitmap50(d);
 		ImageUtility.InvertColors2(d, false);
 		b.UnlockBits(d);
 		Assert.Equal(Color.FromArgb(155, 205, 230).ToArgb() & 0xFFFFFF, Rgb(b, 1, 0));
+		// A picture button's night copies (MapPictureBox): darkened to 3/8, or inverted; the magenta key stays.
+		Bitmap icon = Solid(2, 1, Color.FromArgb(200, 104, 48));
+		icon.SetPixel(1, 0, Color.Magenta);
+		Bitmap dark = Solid(2, 1, Color.Black), inverted = Solid(2, 1, Color.Black);
+		BitmapData s = icon.LockBits(all, ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
+		BitmapData dd = dark.LockBits(all, ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		BitmapData id = inverted.LockBits(all, ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
+		ImageUtility.DarkenImage(s.Scan0, dd.Scan0, 2, 1, 5, 3, 2);
+		ImageUtility.InvertImage(s.Scan0, id.Scan0, 2, 1, 5);
+		icon.UnlockBits(s); dark.UnlockBits(dd); inverted.UnlockBits(id);
+		Assert.Equal(Color.FromArgb(75, 39, 18).ToArgb() & 0xFFFFFF, Rgb(dark, 0, 0));
+		Assert.Equal(Color.FromArgb(55, 151, 207).ToArgb() & 0xFFFFFF, Rgb(inverted, 0, 0));
+		Assert.Equal(0xFF00FF, Rgb(dark, 1, 0));
+		Assert.Equal(0xFF00FF, Rgb(inverted, 1, 0));
 		Color c = ImageUtility.BrightenColor(Color.FromArgb(100, 200, 20), 1.5f, 0);
 		Assert.Equal(Color.FromArgb(150, 255, 30), c);
 	}

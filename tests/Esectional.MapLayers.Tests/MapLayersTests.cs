@@ -21,14 +21,15 @@ public class MapLayersTests
 	[Fact]
 	public void WeatherDot_BlitsTheRingOfItsRadiusOnly()
 	{
-		// WeatherLayer blits its station dots with the radius 4 ring.
+		// WeatherLayer blits its station dots with the radius 4 ring; a dot that doesn't fit whole is left out.
 		Bitmap b = Bitmaps.Create("dots", 20, 20);
 		using (Graphics g = Graphics.FromImage(b)) g.Clear(Color.Black);
-		ImageUtility.BlitPixels(b, new List<Point> { new Point(10, 10) }, ImageUtility.PixelImage.Circle_Radius4, ImageUtility.Color565.Red);
+		ImageUtility.BlitPixels(b, new List<Point> { new Point(10, 10), new Point(10, 17) }, ImageUtility.PixelImage.Circle_Radius4, ImageUtility.Color565.Red);
 		Assert.NotEqual(0, Rgb(b, 14, 10));   // on the ring
 		Assert.NotEqual(0, Rgb(b, 10, 6));
 		Assert.Equal(0, Rgb(b, 10, 10));      // centre open
 		Assert.Equal(0, Rgb(b, 16, 10));      // outside
+		Assert.Equal(0, Rgb(b, 10, 13));      // the ring at (10, 17) would cross the bottom edge
 	}
 
 	[Fact]

@@ -1,3 +1,4 @@
+using System.IO;
 using lorriRo;
 using Xunit;
 
@@ -39,6 +40,37 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(230, winds.Forcasts[1].Direction);
 			Assert.Equal(105, winds.Forcasts[1].Speed);
 			Assert.Equal(-12, winds.Forcasts[1].DegreesCelsius);
+		}
+
+		[Fact]
+		public void TafChangesAreSplitAndRatedByCeilingAndVisibility()
+		{
+			// The station's place comes from the reporting-stations file (no 3-letter entries,
+			// one 4-letter entry), as the data update installs it.
+			using (var writer = new BinaryWriter(File.Create(Constants.DataDir + StringTable.Lookup(16055))))
+			{
+				writer.Write(0);
+				writer.Write(1);
+				writer.Write(new String5("KOKC").EncodedValue);
+				Coordinate.FromDegrees(35.39, -97.60).SerializeBaseUnits(writer);
+			}
+
+			// Visibility in metres: the statute-mile suffixes are hidden strings here.
+			var taf = new Weather.Taf.Parser().Parse(
+				"KOKC 121130Z 1212/1312 18012G22KT 7000 BKN008 TEMPO 1214/1218 -TSRA BKN030CB FM130000 20008KT 9000 SCT040=");
+
+			Assert.NotNull(taf);
+			Assert.Equal(3, taf.Changes.Length);
+			var initial = taf.Changes[0];
+			Assert.Equal(Weather.Taf.ChangeKind.Initial, initial.Kind);
+			Assert.Equal(12, initial.WindSpeed);
+			Assert.Equal(22, initial.WindGusts);
+			Assert.Equal(Weather.FRType.IFR, initial.FR);
+			// The temporary change keeps the visibility before it and has a 3000 ft ceiling.
+			Assert.Equal(Weather.Taf.ChangeKind.Temporary, taf.Changes[1].Kind);
+			Assert.Equal(Weather.FRType.MVFR, taf.Changes[1].FR);
+			Assert.Equal(Weather.Taf.ChangeKind.FromGroup, taf.Changes[2].Kind);
+			Assert.Equal(Weather.FRType.VFR, taf.Changes[2].FR);
 		}
 	}
 }

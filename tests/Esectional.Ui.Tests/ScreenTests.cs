@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using lorriRo;
 using lorriRo.Application;
@@ -8,6 +10,31 @@ using Xunit;
 // would, without the WPF window (WPF does not run under Mono).
 public class ScreenTests
 {
+	static ScreenTests()
+	{
+		// The program's start, as far as it runs here: the constants into a device folder (the fonts
+		// beside esectional.exe), the platform MainWindow2 makes, the screen size.
+		string device = Path.Combine(Path.GetTempPath(), "esectional-ui-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+		Directory.CreateDirectory(device);
+		try {
+			Constants.Initialize(device);
+		} catch (NullReferenceException) {
+			// The default disk mount (drive C:) can't be made here, so the start stops after the
+			// folders (FontsDir among them) and before the screen size, which is set below.
+		}
+		AppState.AppSettings = Settings.Load();
+		AppState.AppSettings.OnConstructed();
+		Platform.Instance = new lorriRo.Platforms.Platform_iPad();
+		Constants.SetScreenDimensions(800, 480);
+		// The main window (MainWindow2) is WPF's and can't open here; a bare form, shown, stands in
+		// its place as the owner the dialogs centre on. The map and the start-up loader are made as
+		// MainWindow2 and MapOverlayManager make them.
+		AppState.MainForm = new FormBase(null);
+		((FormBase)AppState.MainForm).Show();
+		AppState.Map = new AviationMap();
+		new SystemInitializer();
+	}
+
 	class Prompt : InputPromptDialog
 	{
 		public Prompt(bool allowEmpty) : base(null, "T", allowEmpty, false) { }
@@ -23,6 +50,15 @@ public class ScreenTests
 	static PushButton Button(FormBase form, int key)
 	{
 		return form.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(key));
+	}
+
+	[Fact]
+	public void FontMissingFromTheSetFallsBackToTheNextSmaller()
+	{
+		// The set's fonts load from their files beside esectional.exe; a face with no file steps
+		// down to the set's next smaller size (this recursed without end when no font file was there).
+		Assert.True(FontScaling.Font14Bold.IsLoaded);
+		Assert.Same(FontScaling.Font14Bold, BitmapFont.FontCache.Load("Arial", 15, FontStyle.Bold));
 	}
 
 	[Fact]
@@ -94,17 +130,35 @@ public class ScreenTests
 	}
 
 	[Fact]
-	public void PopupMenuItemRunsItsCommandAndCloses()
+	public void MessageBoxClosesWithTheAnswerPressed()
 	{
-		var menu = new PopupMenu("M", Coordinate.Null, new Point(10, 10), null);
-		string chosen = null;
-		menu.AddItem<string>("A", null, "a", (c, p, tag) => chosen = tag);
-		menu.AddItem<string>("B", null, "b", (c, p, tag) => chosen = tag);
-		menu.Show();
+		// Without WPF's modal loop ShowDialog returns at once; the box stays open for the press.
+		MessageBoxForm.Show(AppState.MainForm, "Delete?", "T", iMessageBox.Buttons.YesNo);
+		var box = (MessageBoxForm)FormBase.OpenForms.Last();
+		Assert.NotNull(box.ContentPanel);
+		Assert.Equal(StringTable.Lookup(160340), box.PrimaryButton.Text);
+		Click(box, box.PrimaryButton);
+		Assert.Equal(iDialogResult.No, box.DialogResult);
+		Assert.True(box.IsClosed);
+
+		MessageBoxForm.Show(AppState.MainForm, "Done", "T", iMessageBox.Buttons.OK);
+		box = (MessageBoxForm)FormBase.OpenForms.Last();
+		Assert.Null(box.PrimaryButton);
+		Click(box, box.SecondaryButton);
+		Assert.Equal(iDialogResult.OK, box.DialogResult);
+	}
+
+	[Fact]
+	public void MenuItemRunsItsCommandAndCloses()
+	{
+		// The collision-alerts menu of the settings menus: its first item toggles the alert popups.
+		bool before = AppState.AppSettings.CollisionAlertPopupsEnabled;
+		MainMenuController.SettingsMenu_CollisionAlerts(new Point(10, 10));
 		Assert.True(PopupMenu.IsShowing);
-		Click(menu.menuView, menu.menuView.Controls.OfType<PushButton>().First(b => b.Text == "B"));
-		Assert.Equal("b", chosen);
-		Assert.True(menu.menuView.IsClosed);
+		var view = (DetailForm)FormBase.OpenForms.Last();
+		Click(view, view.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(300265)));
+		Assert.NotEqual(before, AppState.AppSettings.CollisionAlertPopupsEnabled);
+		Assert.True(view.IsClosed);
 		Assert.Null(DetailForm.aamp);
 	}
 }

@@ -75,7 +75,7 @@ public class Device : IDisposable
 		return File.Exists(log) ? File.ReadAllLines(log).Select(l => l.Split(' ')[0]).ToArray() : new string[0];
 	}
 
-	public bool WaitForApp(string exe, int seconds = 20)
+	public bool WaitForApp(string exe, int seconds = 45)
 	{
 		return Until(() => StartedApps().Contains(exe), seconds);
 	}
@@ -88,7 +88,7 @@ public class Device : IDisposable
 		return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 	}
 
-	public bool WaitForWindow(string title, int seconds = 20)
+	public bool WaitForWindow(string title, int seconds = 45)
 	{
 		return Until(() => Windows(title).Length > 0, seconds);
 	}

@@ -375,8 +375,8 @@ namespace lorriRo
         /// </summary>
         public void Serialize(BinaryWriter writer)
         {
-            MinCoordinate.BinSerialize(writer);
-            MaxCoordinate.BinSerialize(writer);
+            MinCoordinate.SerializeBaseUnits(writer);
+            MaxCoordinate.SerializeBaseUnits(writer);
         }
 
         public static GeoRectangle Deserialize(BinaryReader reader)

@@ -436,7 +436,7 @@ namespace lorriRo
             /// with the current configuration.
             /// </summary>
             public static bool RelativeToSDCardByDefault;
-            public static char[] DirectorySeparatorChars;
+            public static char[] DirectorySeparatorChars = new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
 
             /// <summary>
             /// When this flag is enabled, it converts space char in URL to "+"

@@ -93,7 +93,8 @@ namespace lorriRo
 			public void UpdateDataFiles()
 			{
 				bool wasTimeStampChanged = false;
-				string unzipPath = folderPath + "UnzipTemp";
+				// Ends with a separator: the file paths below are built by concatenation.
+				string unzipPath = folderPath + "UnzipTemp" + Path.DirectorySeparatorChar;
 
 				try
 				{
@@ -278,7 +279,9 @@ namespace lorriRo
 
 				try
 				{
-					if (xzipfile.OpenZipFile(zipFilename))
+					// OpenZipFile and DecompressZipFile return true on success (as Radar, Manifest and
+					// DataUpdateManager read them), so a false result is a failure.
+					if (!xzipfile.OpenZipFile(zipFilename))
 					{
 						Log.ErrorLimited("Cannot decompress zipfile '{0}'.", zipFilename);
 						return;
@@ -294,7 +297,7 @@ namespace lorriRo
 							Log.Error("Skipping zip entry '{0}' outside of '{1}'.", fheader.FileName, unzipPath);
 							continue;
 						}
-						if (xzipfile.DecompressZipFile(fheader, unzipPath, null, true, true))
+						if (!xzipfile.DecompressZipFile(fheader, unzipPath, null, true, true))
 							Log.Error("Failed to unzip file '{0}'.", fheader.FileName);
 					}
 				}

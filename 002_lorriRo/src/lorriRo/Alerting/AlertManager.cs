@@ -140,6 +140,14 @@ namespace lorriRo.Alerting
 			private set;
 		}
 
+		AlertManager()
+		{
+			RouteData = (lorriRo.RouteData.RouteData_CurrentProjection)lorriRo.RouteData.GetExisting(lorriRo.RouteData.RouteType.CurrentProjection);
+			m_newActiveAlerts = new List<Alert>();
+			m_oldSildentForIDs = new bool[Enum.GetValues(typeof(AlertSounds.SoundID)).Length];
+			FlightPhaseManager.Instance.CurrentPhaseChanged += HandleFlightPhaseChanged;
+		}
+
 		#region Implementation
 		void HandleFlightPhaseChanged(FlightPhase a, FlightPhase b)
 		{
@@ -293,6 +301,7 @@ namespace lorriRo.Alerting
 			if (AppState.MapEventRouter.IsSuspended)
 				return;
 
+			Alert.CurrentTime = Time.ApplicationTime;
 			RouteData.EnsureUpdatedRecently(Time.FromMilliseconds(3000));
 			Alert.UpdateAlertStore();
 			m_newActiveAlerts.Clear();

@@ -60,11 +60,17 @@ namespace lorriRo.Application
 			if (IsEnabled || IsDisabledByUser || airport.IsNull)
 				return;
 
-			var map = AviationMap.Instance;
-			if (map == null)
-				return;
+			IsEnabled = ZoomToAirport(airport);
+		}
 
-			IsEnabled = map.ZoomToAirportView(airport);
+		/// <summary>
+		/// The map (a WPF control) is reached only here, so the rules above also run where WPF
+		/// can't load.
+		/// </summary>
+		private static bool ZoomToAirport(Airport.Header airport)
+		{
+			var map = AviationMap.Instance;
+			return map != null && map.ZoomToAirportView(airport);
 		}
 
 		/// <summary>

@@ -6,6 +6,8 @@ using lorriRo.Application;
 using lorriRo.Data;
 using lorriRo.Core.IO;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Devices.Tests")]
+
 namespace lorriRo.SerialDevices
 {
     /// <summary>

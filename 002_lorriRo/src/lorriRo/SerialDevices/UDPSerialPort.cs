@@ -135,8 +135,10 @@ namespace lorriRo.SerialDevices {
     public bool IsOpen { get { return serialSocket != null; } }
 
     public void Close() {
-      // Only drops the references; the socket is closed by the listener loop or CloseSocket, and
-      // the loop ends because IsOpen turns false.
+      // Closes the socket (a pending Receive then fails) and drops the references; the listener
+      // loop ends because IsOpen turns false. Left open, a released port stayed bound and took
+      // datagrams meant for the next port opened on the same number.
+      CloseSocket();
       serialSocket = null;
       socketListenTimeoutThread = null;
     }

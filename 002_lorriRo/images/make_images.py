@@ -1,0 +1,36 @@
+#!/usr/bin/env python3
+"""Writes the scroll bar images of esectional's content panels as blank placeholders.
+
+The images are not in the first commit. ImageScrollBar.LoadImages reads five images from
+Constants.ImagesDir (AppDir + S101231 + S100978 + S100906) + S114972 (the full bar, with the S20237
+prefix) or S114960 (the thin touch bar), each name followed by S114953 at night, then S45478. Under
+the hidden-string markers each is one file name beside esectional.exe. The bar is as wide as the
+margin ContentPanel2 keeps for it (42 full, 9 thin); the images are transparent PNGs of that width.
+Run: python3 make_images.py [outdir]
+"""
+import os
+import struct
+import sys
+import zlib
+
+PREFIX = "S101231" + "S100978" + "S100906"
+NAMES = {"S115019": "cap", "S115064": "cap", "S115010": "flippercap", "S115027": "flippercap", "S115052": "flipper"}
+BARS = {("S114972", "S20237"): 42, ("S114960", ""): 9}
+
+
+def png(width, height):
+	def chunk(kind, data):
+		return struct.pack(">I", len(data)) + kind + data + struct.pack(">I", zlib.crc32(kind + data) & 0xFFFFFFFF)
+	rows = b"".join(b"\0" + b"\0\0\0\0" * width for _ in range(height))
+	return (b"\x89PNG\r\n\x1a\n" + chunk(b"IHDR", struct.pack(">IIBBBBB", width, height, 8, 6, 0, 0, 0))
+		+ chunk(b"IDAT", zlib.compress(rows, 9)) + chunk(b"IEND", b""))
+
+
+if __name__ == "__main__":
+	folder = sys.argv[1] if len(sys.argv) > 1 else os.path.dirname(os.path.abspath(__file__))
+	for (bar, prefix), width in BARS.items():
+		heights = {"cap": width, "flippercap": max(4, width // 5), "flipper": max(16, width // 2)}
+		for name, kind in NAMES.items():
+			for night in ("", "S114953"):
+				with open(os.path.join(folder, PREFIX + bar + prefix + name + night + "S45478"), "wb") as f:
+					f.write(png(width, heights[kind]))

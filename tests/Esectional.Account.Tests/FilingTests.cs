@@ -1,0 +1,43 @@
+using lorriRo;
+using Xunit;
+
+namespace Esectional.Account.Tests
+{
+	/// <summary>
+	/// Filing, amending and closing a flight plan through FlightPlan.Filing against
+	/// stubs/filingserver; the filing address (Filing.BaseURL_LM) points at the stand-in.
+	/// </summary>
+	[Collection("device")]
+	public class FilingTests
+	{
+		[Fact]
+		public void APlanIsFiledAmendedAndClosedAndThenRefused()
+		{
+			using (StandIn server = new StandIn("filingserver/filingserver.py", false))
+			{
+				FlightPlan.Filing.BaseURL_LM = server.Url + "/";
+				FlightPlan.Filing.ProxyEnabled = false;
+				FlightPlan plan = AppState.ActiveFlightPlan;
+				FlightPlan.FiledPlan filed = new FlightPlan.FiledPlan { DeparturePoint = "KSEA", Destination = "KPDX", AircraftID = "N123", AircraftType = "C172", CruiseAltitudeFeet = 4500, Route = "V23", SpecialEquip = "G", SurveilEquip = "S" };
+
+				Assert.True(FlightPlan.Filing.FileFlightPlan(filed, plan, 1));
+				Assert.Equal("F1", filed.FlightID);
+				Assert.Equal("1", filed.VersionStamp);
+				Assert.Equal(FlightPlan.FiledPlanState.Filed, filed.State);
+
+				filed.Route = "V23 V165";
+				Assert.True(FlightPlan.Filing.AmendFlightPlan(filed, plan, 1));
+				Assert.Equal("2", filed.VersionStamp);
+				Assert.Contains("V23 V165", filed.LastDataString);
+
+				// Closed on the server. (Its local save afterwards re-initialises the plan from
+				// AircraftProfile, whose set-up reaches the WPF map type that can't load under
+				// Mono, so its return value isn't checked here.)
+				FlightPlan.Filing.CloseFlightPlan(filed, plan, 1);
+				Assert.Equal(FlightPlan.FiledPlanState.Closed, filed.State);
+				// The server has ended the flight: a further amendment is refused.
+				Assert.False(FlightPlan.Filing.AmendFlightPlan(filed, plan, 1));
+			}
+		}
+	}
+}

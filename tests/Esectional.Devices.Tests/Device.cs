@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using lorriRo;
+using lorriRo.SerialDevices;
+using Xunit;
+
+// The program's device objects are singletons (one ADS-B device, one GPS): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Esectional.Devices.Tests
+{
+	/// <summary>
+	/// The program's start past the WPF window: Constants in a temp device folder, the settings,
+	/// the main-screen controller, SystemInitializer.InitializeServices (GPS, ADS-B device and
+	/// controller, gyro, NMEA output and input) and the port mediator over those controllers, as
+	/// MapOverlayManager.Initialize joins them. The message bar the map controls would add is
+	/// created on its own.
+	/// </summary>
+	static class Device
+	{
+		static readonly object gate = new object();
+		static SystemInitializer services;
+
+		public static SystemInitializer Services
+		{
+			get
+			{
+				lock (gate)
+				{
+					if (services == null)
+						services = Start();
+					return services;
+				}
+			}
+		}
+
+		static SystemInitializer Start()
+		{
+			GC.KeepAlive(Time.ApplicationTime);
+			string dir = Path.Combine(Path.GetTempPath(), "esectional-devices-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+			Directory.CreateDirectory(dir);
+			// Constants.Initialize reads the screen through WPF, which Mono lacks: the folders it
+			// sets are set here instead, as on a network-capable desktop.
+			Constants.SDCard = Constants.AppDir = dir;
+			Constants.DataDir = Constants.WxDataDir = dir + "data" + Path.DirectorySeparatorChar;
+			Constants.UserDir = dir + "user" + Path.DirectorySeparatorChar;
+			Directory.CreateDirectory(Constants.DataDir);
+			Directory.CreateDirectory(Constants.UserDir);
+			Constants.IsNetworkCapable = true;
+			if (Platform.Instance == null)
+				Platform.Instance = new lorriRo.Platforms.Platform_iPad();
+			if (Utilities.Paths.DirectorySeparatorChars == null)
+				Utilities.Paths.DirectorySeparatorChars = new[] { '/', '\\' };
+			new lorriRo.Application.BootLog(lorriRo.Forms.Program.BootLogFileName);
+			AppState.AppSettings = lorriRo.Application.Settings.Load();
+			AppState.AppSettings.OnConstructed();
+			AppState.MapEventRouter = new MapOverlayManager();
+			// MapOverlayManager.Initialize's steps before InitializeServices.
+			AppState.DisplayState = lorriRo.Data.PersistentState2.Load();
+			AppState.DisplayState.OnConstructed();
+			AppState.StateStore = new lorriRo.Data.PersistentState();
+			// The map (MainWindow2 makes it): the aircraft's place the devices' consumers read.
+			Constants.SetScreenDimensions(800, 480);
+			AppState.Map = new AviationMap();
+			// The aircraft's state, as each map frame takes it.
+			AppState.MapEventRouter.RefreshSnapshot();
+
+			var s = new SystemInitializer();
+			s.InitializeServices();
+			AppState.Gps = s.GpsSource;
+			typeof(MapOverlayManager).GetProperty("MessageView").GetSetMethod(true).Invoke(AppState.MapEventRouter, new object[] { new lorriRo.MapControls.MessageControl() });
+			var controllers = new List<ISerialDeviceController> { s.AdsbSerialController, s.Gyro, s.NmeaOutput, s.NmeaInput };
+			new SerialDeviceControllerMediator(s.AdsbSerialController, controllers);
+			return s;
+		}
+
+		/// <summary>Waits (briefly) until the code has done what the test fed it.</summary>
+		public static bool Within(int milliseconds, Func<bool> done)
+		{
+			var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+			while (!done())
+			{
+				if (DateTime.UtcNow > end)
+					return false;
+				Thread.Sleep(20);
+			}
+			return true;
+		}
+
+		/// <summary>Hands the ADS-B device back: stops its decode loop and closes its port.</summary>
+		public static void ReleaseAdsb()
+		{
+			Services.AdsbSerialController.ReleasePort("test done", "test");
+		}
+	}
+}

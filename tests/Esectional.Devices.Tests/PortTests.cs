@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using lorriRo;
+using lorriRo.SerialDevices;
+using Xunit;
+
+namespace Esectional.Devices.Tests
+{
+	/// <summary>
+	/// The serial ports the mediator and NMEA output open, each a pseudo-terminal the test plays
+	/// the device on.
+	/// </summary>
+	public class PortTests
+	{
+		/// <summary>
+		/// The scan opens a new port at each rule's line settings, samples it and hands it to the
+		/// controller whose rule accepts the bytes: an ADS-B receiver's frames go to the ADS-B
+		/// controller, which starts the device on it at the first rule's speed.
+		/// </summary>
+		[Fact]
+		public void ScanHandsAReceiverPortToTheAdsbController()
+		{
+			var services = Device.Services;
+			var mediator = SerialDeviceControllerMediator.Instance;
+			using (var pty = new Pty())
+			{
+				var sending = true;
+				var device = new Thread(() => { while (sending) { pty.Send(AdsbTransportTests.Stream(0x30405)); Thread.Sleep(250); } });
+				device.Start();
+				try
+				{
+					// What the scan loop does with the ports it finds unclaimed (the pty is not a
+					// name the system's port list gives).
+					typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
+						.Invoke(mediator, new object[] { new List<string> { pty.Name } });
+
+					Assert.Contains(pty.Name, mediator.ClaimedPorts);
+					Assert.Contains(services.AdsbSerialController, mediator.AttachedControllers);
+					Assert.Equal(pty.Name, services.AdsbHardware.SerialPort.PortName);
+					Assert.Equal(230400, services.AdsbHardware.SerialPort.BaudRate);
+					Assert.True(services.AdsbHardware.IsRunning);
+				}
+				finally
+				{
+					sending = false;
+					device.Join();
+					Device.ReleaseAdsb();
+					mediator.ClaimedPorts.Remove(pty.Name);
+				}
+			}
+		}
+
+		/// <summary>
+		/// A port set to send NMEA gets the GPS's position once a second as checksummed sentences.
+		/// </summary>
+		[Fact]
+		public void NmeaOutputWritesThePositionToItsPort()
+		{
+			var services = Device.Services;
+			using (var pty = new Pty())
+			{
+				var settings = NmeaOutputPortSettings.GetDefaultSettings(pty.Name);
+				settings.Mode = NmeaOutputMode.Normal;
+				services.NmeaSettingsRepository.Save(settings);
+				services.GpsSource.SetLocation(Coordinate.FromDegrees(47.5, -122.25));
+				services.GpsSource.SetFix(true, "test");
+				try
+				{
+					services.NmeaOutput.Configure();
+					string text = pty.ReadUntil("$GPGSA", 3000);
+
+					int start = text.IndexOf("$GPGGA");
+					Assert.True(start >= 0, text);
+					string gga = text.Substring(start, text.IndexOf('\n', start) - start).TrimEnd('\r');
+					Assert.Contains(",4730.0", gga);
+					Assert.Contains(",N,12215.0", gga);
+					string body = gga.Substring(1, gga.IndexOf('*') - 1);
+					Assert.Equal(GPS.NMEAHelper.GetChecksum(body), gga.Substring(gga.IndexOf('*') + 1));
+					Assert.Contains("$GPRMC", text);
+				}
+				finally
+				{
+					services.NmeaSettingsRepository.Delete(settings);
+					services.NmeaOutput.Configure();
+				}
+			}
+		}
+	}
+}
