@@ -56,6 +56,9 @@ namespace Esectional.Devices.Tests
 			new lorriRo.Application.BootLog(lorriRo.Forms.Program.BootLogFileName);
 			AppState.AppSettings = lorriRo.Application.Settings.Load();
 			AppState.AppSettings.OnConstructed();
+			// The main window (MainWindow2) is WPF's: a bare form stands in its place, with no UI
+			// thread set, so device threads call the form's work directly.
+			AppState.MainForm = new FormBase(null);
 			AppState.MapEventRouter = new MapOverlayManager();
 			// MapOverlayManager.Initialize's steps before InitializeServices.
 			AppState.DisplayState = lorriRo.Data.PersistentState2.Load();

@@ -14,8 +14,8 @@ namespace Esectional.Devices.Tests
 {
 	/// <summary>
 	/// Dynon SkyView over its Wi-Fi link: the code pushes its stream configuration to the
-	/// display's transaction server (TCP 64099) and takes GPS and GDL90 traffic from the display's
-	/// broadcasts (UDP 8384). The display is the test, on 127.0.0.1 (the address setting).
+	/// display's transaction server (TCP 64099) and takes GPS, attitude and GDL90 traffic from the
+	/// display's broadcasts (UDP 8384). The display is the test, on 127.0.0.1 (the address setting).
 	/// </summary>
 	public class DynonTests
 	{
@@ -56,18 +56,22 @@ namespace Esectional.Devices.Tests
 				SerialDeviceControllerMediator.Instance.OnPortHandled(port, services.AdsbSerialController);
 
 				var gps = new PB_BcastMsg { MsgType = PB_BcastMsgType.BcastMsgTypeDataGps, DataGps = new PB_Data_GPS { Valid = true, Geo = new PB_Data_GeoPoint { Lat = 45.5f, Lon = -122.75f }, AltM = 1000, GndSpdKts = 100, GndTrkDegt = 270 } }.ToByteArray();
+				var attitude = new PB_BcastMsg { MsgType = PB_BcastMsgType.BcastMsgTypeDataAdahrs, DataAdahrs = new PB_Data_ADAHRS { PitchValid = true, PitchDeg = 4.2f, RollValid = true, RollDeg = 10.4f } }.ToByteArray();
 				var adsb = new PB_BcastMsg { MsgType = PB_BcastMsgType.BcastMsgTypeDataAdsb, DataAdsb = new PB_Data_ADSB { RawData = ByteString.CopyFrom(Gdl90.Frame(Gdl90.Report(20, 0x40506, 45.6, -122.8, 3000, 90, 0, "DYN1"))) } }.ToByteArray();
 				using (var udp = new UdpClient())
 				{
 					Assert.True(Device.Within(6000, () =>
 					{
 						udp.Send(gps, gps.Length, "127.0.0.1", DynonController.DynonUdpPort);
+						udp.Send(attitude, attitude.Length, "127.0.0.1", DynonController.DynonUdpPort);
 						udp.Send(adsb, adsb.Length, "127.0.0.1", DynonController.DynonUdpPort);
-						return Device.Within(300, () => TrafficReport.ExistingReports.ContainsKey(0x40506) && Math.Abs(OwnshipReport.Current.Location.Latitude.Degrees - 45.5) < 1e-3);
+						return Device.Within(300, () => TrafficReport.ExistingReports.ContainsKey(0x40506) && Math.Abs(OwnshipReport.Current.Location.Latitude.Degrees - 45.5) < 1e-3 && services.Gyro.Pitch == 4);
 					}), "SkyView broadcasts not decoded");
 				}
 				Assert.Equal(-122.75, OwnshipReport.Current.Location.Longitude.Degrees, 3);
 				Assert.Equal(45.6, TrafficReport.ExistingReports[0x40506].Location.Latitude.Degrees, 3);
+				// The display's roll is stored with the opposite sign.
+				Assert.Equal(-10, services.Gyro.Roll);
 				Assert.True(display.Join(3000));
 				Assert.NotNull(pushed);
 				Assert.Equal(5f, pushed.AdahrsFreqHz);

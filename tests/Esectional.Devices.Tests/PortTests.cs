@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using lorriRo;
 using lorriRo.SerialDevices;
@@ -14,39 +15,53 @@ namespace Esectional.Devices.Tests
 	public class PortTests
 	{
 		/// <summary>
-		/// The scan opens a new port at each rule's line settings, samples it and hands it to the
-		/// controller whose rule accepts the bytes: an ADS-B receiver's frames go to the ADS-B
-		/// controller, which starts the device on it at the first rule's speed.
+		/// The scan opens each new port at each rule's line settings, samples it and hands it to
+		/// the controller whose rule accepts the bytes: an ADS-B receiver's frames go to the ADS-B
+		/// controller, which starts the device on it; an AHRS's attitude sentences go to the gyro,
+		/// which reads pitch and roll from it from then on.
 		/// </summary>
 		[Fact]
-		public void ScanHandsAReceiverPortToTheAdsbController()
+		public void ScanHandsEachPortToItsController()
 		{
 			var services = Device.Services;
 			var mediator = SerialDeviceControllerMediator.Instance;
-			using (var pty = new Pty())
+			using (var receiver = new Pty())
+			using (var ahrs = new Pty())
 			{
 				var sending = true;
-				var device = new Thread(() => { while (sending) { pty.Send(AdsbTransportTests.Stream(0x30405)); Thread.Sleep(250); } });
-				device.Start();
+				var devices = new Thread(() =>
+				{
+					while (sending)
+					{
+						receiver.Send(AdsbTransportTests.Stream(0x30405));
+						// Levil AHRS: roll then pitch in tenths of a degree.
+						ahrs.Send(Encoding.ASCII.GetBytes("!XDR,-123,87,\r\n"));
+						Thread.Sleep(250);
+					}
+				});
+				devices.Start();
 				try
 				{
-					// What the scan loop does with the ports it finds unclaimed (the pty is not a
+					// What the scan loop does with the ports it finds unclaimed (a pty is not a
 					// name the system's port list gives).
 					typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
-						.Invoke(mediator, new object[] { new List<string> { pty.Name } });
+						.Invoke(mediator, new object[] { new List<string> { receiver.Name, ahrs.Name } });
 
-					Assert.Contains(pty.Name, mediator.ClaimedPorts);
-					Assert.Contains(services.AdsbSerialController, mediator.AttachedControllers);
-					Assert.Equal(pty.Name, services.AdsbHardware.SerialPort.PortName);
+					Assert.Contains(receiver.Name, mediator.ClaimedPorts);
+					Assert.Contains(ahrs.Name, mediator.ClaimedPorts);
+					Assert.Equal(receiver.Name, services.AdsbHardware.SerialPort.PortName);
 					Assert.Equal(230400, services.AdsbHardware.SerialPort.BaudRate);
 					Assert.True(services.AdsbHardware.IsRunning);
+					Assert.True(Device.Within(2000, () => services.Gyro.Pitch == 8 && services.Gyro.Roll == 12), "no attitude from the AHRS port");
 				}
 				finally
 				{
 					sending = false;
-					device.Join();
+					devices.Join();
 					Device.ReleaseAdsb();
-					mediator.ClaimedPorts.Remove(pty.Name);
+					services.Gyro.ReleasePort("test done", ahrs.Name);
+					mediator.ClaimedPorts.Remove(receiver.Name);
+					mediator.ClaimedPorts.Remove(ahrs.Name);
 				}
 			}
 		}

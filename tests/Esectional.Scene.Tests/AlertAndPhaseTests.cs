@@ -25,9 +25,8 @@ namespace Esectional.Scene.Tests
 			Assert.False(takeoff.IsEnabled);
 		}
 
-		// Making an instrument loads its fonts; with no font files here BitmapFont.CreateFont and
-		// FontScaling.GetFont call each other until the stack overflows, which ends the test run.
-		[Fact(Skip = "needs the fonts: without font files BitmapFont.CreateFont recurses without end")]
+		// Making an instrument loads its fonts (beside esectional.exe).
+		[Fact]
 		public void CrossTrackInstrumentShowsDistanceAndSide()
 		{
 			AppState.FlightInfo = FlightData.Instance;

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using lorriRo;
 using lorriRo.Sketching;
@@ -65,6 +66,33 @@ namespace Esectional.Scene.Tests
 			sketch.UndoLastCommand();
 			Assert.False(stroke.IsErased);
 			Assert.True(sketch.CommandClusters[0].HasCommandsToBeSerialized());
+		}
+
+		[Fact]
+		public void StrokeDrawsOnTheMapThroughTheRenderPass()
+		{
+			StartOrder.Services();
+			// As SketchManagerForm draws a thumbnail: a 120-pixel map without transparent layers,
+			// the pad layer as the icon renderer, one render of the map.
+			var map = new Map(120, 120, null, false);
+			var sketch = new Sketch("scene-draw", SketchMode.SketchPad);
+			sketch.AddCommand(4000000, Coordinate.FromDegrees(40, -100), Stroke(40.0));
+			var layer = new SketchLayer(Map.VectorLayer.Type.SketchPad) { IsIconRenderer = true, Enabled = true, CurrentSketch = sketch };
+			var request = new Map.RenderRequest { CenterLocation = Coordinate.FromDegrees(40, -99.75), Scale = 4000000 };
+			request.VectorLayers = new Map.VectorLayer[] { layer };
+			var paper = new iColor(Color.FromArgb(242, 239, 233), Color.FromArgb(10, 10, 10));
+			request.Palette = new Map.Palette(paper, paper, iColors.Map.AirportText, iColors.Map.AirportTextOutline, (iColor)Color.White, (iColor)Color.DarkBlue);
+			Bitmap image = map.Render(request).Image;
+
+			// The stroke runs west to east along 40N, in the pen's blue, over the paper.
+			int x1, y1, x2, y2;
+			map.Projection.CoordToScreenXY(Coordinate.FromDegrees(40.0, -100.0), out x1, out y1);
+			map.Projection.CoordToScreenXY(Coordinate.FromDegrees(40.0, -99.5), out x2, out y2);
+			Assert.Equal(y1, y2);
+			Assert.InRange(x2 - x1, 30, 60);
+			Color on = image.GetPixel((x1 + x2) / 2, y1), off = image.GetPixel((x1 + x2) / 2, y1 + 20);
+			Assert.True(on.B > on.R + 64, on.ToString());
+			Assert.Equal(Color.FromArgb(242, 239, 233).ToArgb(), off.ToArgb());
 		}
 	}
 }

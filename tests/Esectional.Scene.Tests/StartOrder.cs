@@ -31,12 +31,10 @@ namespace Esectional.Scene.Tests
 			{
 				Constants.Initialize(device);
 			}
-			catch (FileNotFoundException)
+			catch (NullReferenceException)
 			{
-				// Under Mono Initialize can't be compiled while it reads WPF's SystemParameters for
-				// the screen size (the start's own issue); the folders these tests use are set.
-				Constants.WasInitialized = true;
-				Constants.SDCard = Constants.BaseDataDir = Constants.DataDir = Constants.UserDir = device;
+				// The default disk mount (drive C:) can't be made here, so the start stops after the
+				// folders (the fonts beside esectional.exe among them); the tests need no more of it.
 			}
 			AppState.AppSettings = Settings.Load();
 			AppState.AppSettings.OnConstructed();
@@ -45,8 +43,9 @@ namespace Esectional.Scene.Tests
 		static GPS gps;
 
 		// The start's later steps (MainWindow2, SystemInitializer, MapOverlayManager) without the
-		// window: the platform, the main-screen controller, the GPS, the aircraft state snapshot,
-		// the alert manager with its updaters, and auto-taxi.
+		// window: the platform, the main-screen controller with the pixel format MainWindow2 sets
+		// (libgdiplus can't draw on Bitmaps' 16-bit default), the map, the GPS, the aircraft state
+		// snapshot, the alert manager with its updaters, and auto-taxi.
 		internal static GPS Services()
 		{
 			Ensure();
@@ -55,6 +54,9 @@ namespace Esectional.Scene.Tests
 			if (Platform.Instance == null)
 				Platform.Instance = new lorriRo.Platforms.Platform_iPad();
 			AppState.MapEventRouter = new MapOverlayManager();
+			AppState.MapEventRouter.SetPixelFormat(System.Drawing.Imaging.PixelFormat.Format32bppRgb, 32);
+			if (AppState.Map == null)
+				AppState.Map = new AviationMap();
 			gps = new GPS();
 			gps.Initialize();
 			AppState.Gps = gps;

@@ -32,7 +32,17 @@ public class ScreenTests
 		AppState.MainForm = new FormBase(null);
 		((FormBase)AppState.MainForm).Show();
 		AppState.Map = new AviationMap();
-		new SystemInitializer();
+		// MainWindow2.OnWindowLoaded's map controller, then MapOverlayManager.Initialize's steps up to
+		// the services (the ADS-B controller the setup menu reads among them).
+		AppState.MapEventRouter = new MapOverlayManager();
+		AppState.MapEventRouter.SetPixelFormat(System.Drawing.Imaging.PixelFormat.Format32bppRgb, 32);
+		AppState.DisplayState = lorriRo.Data.PersistentState2.Load();
+		AppState.DisplayState.OnConstructed();
+		AppState.StateStore = new lorriRo.Data.PersistentState();
+		new BootLog(lorriRo.Forms.Program.BootLogFileName);
+		new SystemInitializer().InitializeServices();
+		// The end of MapOverlayManager's start: message boxes now open at once instead of later.
+		AppState.IsReady = true;
 	}
 
 	class Prompt : InputPromptDialog
@@ -160,5 +170,73 @@ public class ScreenTests
 		Assert.NotEqual(before, AppState.AppSettings.CollisionAlertPopupsEnabled);
 		Assert.True(view.IsClosed);
 		Assert.Null(DetailForm.aamp);
+	}
+
+	// Runs the program's own master tick (Platform.CreateMasterTimer) until the handler's
+	// ExecuteOnNextTick work has opened the screen.
+	static T NextTick<T>(Func<T> opened) where T : class
+	{
+		var timer = Platform.Instance.CreateMasterTimer();
+		timer.Interval = 1;
+		timer.Enabled = true;
+		try {
+			for (DateTime end = DateTime.UtcNow.AddSeconds(5); opened() == null && DateTime.UtcNow < end; )
+				System.Windows.Forms.Application.DoEvents();
+		} finally {
+			timer.Dispose();
+		}
+		return opened();
+	}
+
+	static FormBase MenuItem(int key)
+	{
+		var view = (DetailForm)FormBase.OpenForms.Last();
+		Click(view, view.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(StringLookup.Lookup(key))));
+		return view;
+	}
+
+	[Fact]
+	public void SketchListOpensAndItsModeButtonSwitches()
+	{
+		// The main menu's sketch item and the map's sketch button call this; the main menu itself
+		// needs the map's marker layer, which only the chart data load makes.
+		SketchManagerForm.OpenSketchManager();
+		var list = SketchManagerForm.Instance;
+		Assert.False(list.IsClosed);
+		Assert.NotEmpty(list.ContentPanel.Controls);
+		// No sketches yet: the view switch is off, so a press leaves the new-sketch tiles.
+		var mode = Button(list, 229878);
+		Assert.False(mode.Enabled);
+		Click(list, mode);
+		Assert.False(list.NightMode);
+		// The add button answers with a notice box.
+		Click(list, Button(list, 229872));
+		var box = (MessageBoxForm)FormBase.OpenForms.Last();
+		Click(box, box.SecondaryButton);
+		Assert.Equal(iDialogResult.OK, box.DialogResult);
+		Click(list, Button(list, 59037));
+		Assert.True(list.IsClosed);
+	}
+
+	[Fact]
+	public void SetupMenuOpensTheTimerPanelOnTheNextTickAndItsAddButtonOffersPresets()
+	{
+		MainMenuController.OpenSetupMenu(new Point(10, 10));
+		MenuItem(222508);
+		var panel = NextTick(() => CountdownTimer.TimerPanel.Instance);
+		Assert.NotNull(panel);
+		Click(panel, Button(panel, 1748));
+		Assert.True(PopupMenu.IsShowing);
+		var menu = (DetailForm)FormBase.OpenForms.Last();
+		Assert.Contains(menu.Controls.OfType<PushButton>(), b => b.Text == StringTable.Lookup(4051));
+	}
+
+	[Fact]
+	public void SetupMenuOpensTheAircraftProfileFormWithItsFields()
+	{
+		MainMenuController.OpenSetupMenu(new Point(10, 10));
+		MenuItem(136118);
+		var form = AircraftProfileForm.Current ?? (AircraftProfileForm)FormBase.OpenForms.Last(f => f is AircraftProfileForm);
+		Assert.NotEmpty(form.ContentPanel.Controls);
 	}
 }

@@ -261,9 +261,13 @@ namespace lorriRo
 
 			public int _Units;
 
-			public Scalar14(double value)
+			/// <summary>
+			/// From units, as the map projection's fixed-point code builds it (screen pixels times
+			/// 16384): new Scalar14(16384) is 1.0.
+			/// </summary>
+			public Scalar14(int units)
 			{
-				_Units = ToUnits(value, UnitsPerOne);
+				_Units = units;
 			}
 
 			public double Value
@@ -273,7 +277,7 @@ namespace lorriRo
 			}
 
 			public static explicit operator double(Scalar14 scalar) { return scalar.Value; }
-			public static explicit operator Scalar14(double value) { return new Scalar14(value); }
+			public static explicit operator Scalar14(double value) { return new Scalar14 { Value = value }; }
 			public static bool operator <(Scalar14 a, Scalar14 b) { return a._Units < b._Units; }
 			public static bool operator >(Scalar14 a, Scalar14 b) { return a._Units > b._Units; }
 			public static bool operator <=(Scalar14 a, Scalar14 b) { return a._Units <= b._Units; }

@@ -42,6 +42,16 @@ namespace lorriRo.SerialDevices
         public bool IsMuted = false;
         private bool isReading;                 // Is the SerialPortThread currently running
 
+        /// <summary>
+        /// The one gyro controller (Instance, which the instruments and the Dynon link read), with
+        /// the AHRS sentence parsers a sampled serial port is tried with.
+        /// </summary>
+        public GyroController()
+        {
+            Instance = this;
+            this.parsers = new List<IGyroParser> { new GyroParserLevil(), new GyroParserFYAHRS(), new GyroParserAP() };
+        }
+
         public static void RenderInstrument()
         {
             // Zero means the render timer is idle. It is armed 300 ms out when the gauge becomes
