@@ -60,6 +60,13 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	/// <summary>The form most recently shown or activated.</summary>
 	public static IForm ActiveForm;
 
+	static FormBase()
+	{
+		// The app-wide refresh (AppState.RefreshRequested) reaches each open form's hook; Refresh
+		// doesn't call it, as a form's hook may call Refresh itself.
+		AppState.RefreshRequested += () => { foreach (IForm form in OpenForms.ToArray()) (form as FormBase)?.OnRefreshRequested(); };
+	}
+
 	/// <summary>The modal dialog now showing; while set, other forms' panels ignore presses.</summary>
 	public static IForm aaft;
 
@@ -734,18 +741,26 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			Initialize();
 			InitializeForm();
 			CreateControls();
-			__n18ee7070c1f0d51074705149();
+			// A screen that finds nothing to show refuses to open by returning false from its start
+			// hook (each names it differently: RouteForm, FiledPlansForm, FileFlightPlan,
+			// FlightHistoryForm, FlightPlanPicker, the log and instrument pickers); it isn't shown.
+			if (!__n18ee7070c1f0d51074705149()) {
+				return;
+			}
 			OnFormLoad();
-			OnOpen();
-			TryAccept();
+			if (!OnOpen() || !TryAccept()) {
+				return;
+			}
 			TryPrepareLayout();
 			PrepareRoute();
-			CenterAndStart();
+			if (!CenterAndStart()) {
+				return;
+			}
 			OnFormShowing();
 			ValidateEntries();
-			ValidateInitialState();
-			OnAccepting();
-			OnAcceptingSelection();
+			if (!ValidateInitialState() || !OnAccepting() || !OnAcceptingSelection()) {
+				return;
+			}
 			CenterAndMaximize();
 			OnLoaded();
 			OnInitializedBase();
@@ -827,6 +842,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		aaft = this;
 		KeepDialogOnTop();
 		Show();
+		if (!OpenForms.Contains(this)) {
+			// It refused to open: nothing to wait for.
+			aaft = previousModal;
+			return DialogResult;
+		}
 		if (!IsClosed && WpfAvailable) {
 			RunModalLoop();
 		}
@@ -937,7 +957,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		RefreshPlates();
 		RefreshState();
 		UpdateControlStates();
-		OnRefreshRequested();
 		RefreshFields();
 		OnDataInvalidated();
 		OnRefreshed();

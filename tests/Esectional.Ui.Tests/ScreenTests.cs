@@ -22,6 +22,11 @@ public class ScreenTests
 			// The default disk mount (drive C:) can't be made here, so the start stops after the
 			// folders (FontsDir among them) and before the screen size, which is set below.
 		}
+		// The data and user folders it would set next, in the device folder (as the other start tests do).
+		Constants.DataDir = Constants.WxDataDir = device + "data" + Path.DirectorySeparatorChar;
+		Constants.UserDir = device + "user" + Path.DirectorySeparatorChar;
+		Directory.CreateDirectory(Constants.DataDir);
+		Directory.CreateDirectory(Constants.UserDir);
 		AppState.AppSettings = Settings.Load();
 		AppState.AppSettings.OnConstructed();
 		Platform.Instance = new lorriRo.Platforms.Platform_iPad();
@@ -39,8 +44,17 @@ public class ScreenTests
 		AppState.DisplayState = lorriRo.Data.PersistentState2.Load();
 		AppState.DisplayState.OnConstructed();
 		AppState.StateStore = new lorriRo.Data.PersistentState();
+		AppState.AircraftStatus = lorriRo.Data.AircraftState.Current;
+		AppState.FlightInfo = lorriRo.Data.FlightData.Instance;
 		new BootLog(lorriRo.Forms.Program.BootLogFileName);
 		new SystemInitializer().InitializeServices();
+		// MapOverlayManager's GPS step: the receiver and its log folder.
+		AppState.Gps = SystemInitializer.Instance.GpsSource;
+		AppState.Gps.LogFolder = Utilities.Paths.RenameFolder(Constants.UserDir + StringTable.Lookup(304786), Constants.UserDir + StringTable.Lookup(304792), false);
+		Utilities.Paths.EnsureDirectoryExists(AppState.Gps.LogFolder, false);
+		// The aircraft icon the map's airplane layer loads with the chart data (absent here): a blank one.
+		lorriRo.MapLayers.AirplaneLayer.Icon = new AlphaBitmap("IconBitmap", new Bitmap(48, 48));
+		lorriRo.MapLayers.AirplaneLayer.IconMask = new Bitmap(48, 48);
 		// The end of MapOverlayManager's start: message boxes now open at once instead of later.
 		AppState.IsReady = true;
 	}
@@ -196,14 +210,14 @@ public class ScreenTests
 	}
 
 	[Fact]
-	public void SketchListOpensAndItsModeButtonSwitches()
+	public void SketchListOpensWithItsNewSketchTilesAndAnswersItsButtons()
 	{
 		// The main menu's sketch item and the map's sketch button call this; the main menu itself
 		// needs the map's marker layer, which only the chart data load makes.
 		SketchManagerForm.OpenSketchManager();
 		var list = SketchManagerForm.Instance;
 		Assert.False(list.IsClosed);
-		Assert.NotEmpty(list.ContentPanel.Controls);
+		Assert.Equal(4, list.ContentPanel.Controls.SelectMany(Descendants).OfType<PushButton>().Count(b => b.UserData is string));
 		// No sketches yet: the view switch is off, so a press leaves the new-sketch tiles.
 		var mode = Button(list, 229878);
 		Assert.False(mode.Enabled);
@@ -225,18 +239,101 @@ public class ScreenTests
 		MenuItem(222508);
 		var panel = NextTick(() => CountdownTimer.TimerPanel.Instance);
 		Assert.NotNull(panel);
-		Click(panel, Button(panel, 1748));
+		// No timers yet: add is the highlighted button and delete is off.
+		var add = Button(panel, 1748);
+		Assert.True(add.Highlighted);
+		Assert.False(Button(panel, 303).Enabled);
+		Click(panel, add);
 		Assert.True(PopupMenu.IsShowing);
 		var menu = (DetailForm)FormBase.OpenForms.Last();
 		Assert.Contains(menu.Controls.OfType<PushButton>(), b => b.Text == StringTable.Lookup(4051));
+		menu.Close();
+		Click(panel, Button(panel, 59037));
+		Assert.True(panel.IsClosed);
 	}
 
 	[Fact]
-	public void SetupMenuOpensTheAircraftProfileFormWithItsFields()
+	public void SetupMenuOpensTheAircraftProfileFormWhichTracksChangesAndClosesWithOk()
 	{
+		// With one profile the setup menu's profile item opens the profile's own form.
 		MainMenuController.OpenSetupMenu(new Point(10, 10));
 		MenuItem(136118);
-		var form = AircraftProfileForm.Current ?? (AircraftProfileForm)FormBase.OpenForms.Last(f => f is AircraftProfileForm);
-		Assert.NotEmpty(form.ContentPanel.Controls);
+		var form = (AircraftProfileForm)FormBase.OpenForms.Last(f => f is AircraftProfileForm);
+		Assert.True(form.ContentPanel.Controls.SelectMany(Descendants).OfType<TextField>().Count() > 10);
+		var ok = Button(form, 59037);
+		Assert.False(Button(form, 165814).IsEnabled);
+
+		// An edit shows as "save" on the OK button and enables the revert button.
+		form.Profile.CruiseSpeedKnots += 10;
+		form.Refresh();
+		Assert.Equal(StringTable.Lookup(164042), ok.Text);
+		Assert.True(Button(form, 165814).IsEnabled);
+		form.Profile.CruiseSpeedKnots -= 10;
+		form.Refresh();
+		Assert.Equal(StringTable.Lookup(59037), ok.Text);
+
+		// Unchanged, OK closes the form, and closing saves the profiles.
+		Click(form, ok);
+		Assert.True(form.IsClosed);
+		Assert.True(File.Exists(Constants.UserDir + "AircraftProfiles.config"));
+	}
+
+	static System.Collections.Generic.IEnumerable<ControlBase> Descendants(ControlBase c)
+	{
+		foreach (ControlBase child in c.Children ?? new System.Collections.Generic.List<ControlBase>())
+		{
+			yield return child;
+			foreach (ControlBase d in Descendants(child))
+				yield return d;
+		}
+	}
+
+	[Fact]
+	public void PastFlightsSaysThereAreNoneOrListsTheLogsToPick()
+	{
+		// The handler of the map's history menu item (the menu itself needs the map's layers, which
+		// the chart data load makes): the log list opens on the next tick; with no logs it doesn't
+		// open and a notice box says so.
+		MainMenuController.SettingsMenu_PastFlights(Coordinate.Null, Point.Empty, null);
+		var notice = NextTick(() => FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault());
+		Assert.NotNull(notice);
+		Assert.DoesNotContain(FormBase.OpenForms, f => f is FlightHistoryForm);
+		Click(notice, notice.SecondaryButton);
+
+		// One log: its row is listed; a tap selects it and turns load on; cancel closes the list.
+		string log = Path.Combine(AppState.Gps.LogFolder, StringTable.Lookup(98386));
+		File.WriteAllText(log, "x\n");
+		try {
+			MainMenuController.SettingsMenu_PastFlights(Coordinate.Null, Point.Empty, null);
+			var form = NextTick(() => FormBase.OpenForms.OfType<FlightHistoryForm>().LastOrDefault());
+			var row = Assert.Single(form.ContentPanel.Controls.OfType<LabelLayer>(), c => c.Text.StartsWith(StringTable.Lookup(98386)));
+			var load = Button(form, 160006);
+			Assert.False(load.Enabled);
+			// The list's panel hands a tap to the row's cell as ControlBase.PerformClick.
+			row.PerformClick(1, 1);
+			Assert.Equal(log, form.SelectedEntry.FilePath);
+			Assert.True(load.Enabled);
+			Assert.False(form.IsClosed);
+			// (A second tap opens the log onto the map's trail layer, which the chart data load makes.)
+			Click(form, Button(form, 59037));
+			Assert.True(form.IsClosed);
+			Assert.Equal(iDialogResult.Cancel, form.DialogResult);
+		} finally {
+			File.Delete(log);
+		}
+	}
+
+	[Fact]
+	public void PlanPickerWithNoSavedPlansRefusesToOpenAndLeavesNoModal()
+	{
+		// The route menu's plans item (FlightPlan.ShowOptionsDialog): the picker's start hook finds
+		// no plans, so the dialog returns Cancel without opening, and a notice follows on the next tick.
+		var picker = AppServices.AppSettings.CreateOptionsForm(null, false);
+		Assert.Equal(iDialogResult.Cancel, picker.ShowDialog());
+		Assert.DoesNotContain(picker, FormBase.OpenForms);
+		Assert.Null(FormBase.aaft);
+		var notice = NextTick(() => FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault());
+		Click(notice, notice.SecondaryButton);
+		Assert.Equal(iDialogResult.OK, notice.DialogResult);
 	}
 }
