@@ -1,0 +1,81 @@
+using lorriRo;
+using lorriRo.Adsb.Messages;
+using lorriRo.Alerting;
+using lorriRo.Data;
+using lorriRo.MapLayers;
+using Xunit;
+
+namespace Esectional.Scene.Tests
+{
+	public class TrafficAlertTests
+	{
+		static TrafficAlertTests() { StartOrder.Ensure(); }
+
+		// Cruising at 5000 ft, heading east; the map keeps the aircraft's place, height and course.
+		// (The state store's setters would also centre the map, which needs its zoom table: that is
+		// made by the map's Initialize, a later start step.)
+		static void Cruise(GPS gps)
+		{
+			for (int i = 0; i < 4; i++)
+			{
+				Time.ApplicationTime += Time.FromSeconds(2);
+				gps.IsConnected = true;
+				gps.SetHorizontalAccuracy(1, "test");
+				gps.SetFix(true, "test");
+				gps.SetLocation(Coordinate.FromDegrees(35.4, -97.6));
+				gps.SetSpeed(Speed.FromKnots(120));
+				gps.SetAltitude(Altitude.FromFeet(5000), Time.ApplicationTime);
+				AircraftState.Current.Location = gps.Location;
+				AircraftState.Current.Speed = Speed.FromKnots(120);
+				AircraftState.Current.AGL = Altitude.FromFeet(3700);
+				AppState.Map.SetAirplaneLocation(gps.Location);
+				AppState.Map.SetAirplaneAltitude(Altitude.FromFeet(5000));
+				AppState.Map.AirplaneCourse = Angle.FromDegrees(90);
+				FlightPhaseManager.Instance.Update(null, null, Distance.Null, null, Distance.Null);
+			}
+			Assert.Equal(FlightPhase.Cruise, FlightPhaseManager.Instance.CurrentPhase);
+		}
+
+		static TrafficReport Target(double lat, double lon, int feet)
+		{
+			var report = new TrafficReport { IsAltitudeValid = true, IsAirborne = true, IsHorizontalVelocityAvailable = true, HorizontalVelocityKnots = 110 };
+			report.ReportedLocation = Coordinate.FromDegrees(lat, lon);
+			report.ReportedAltitude = Altitude.FromFeet(feet);
+			report.OnDecoded(false);
+			report.OnDecoded(false);
+			return report;
+		}
+
+		// A target seen twice within two miles and near the aircraft's height raises a warning;
+		// 3500 ft higher it is only near (outside the warning band), 4500 ft higher no factor.
+		[Fact]
+		public void NearbyTrafficAtOurHeightRaisesAWarning()
+		{
+			var gps = StartOrder.Services();
+			// As MapOverlayManager's step 3 makes it; it reads the aircraft's state from the map.
+			if (AppState.StateStore == null)
+				AppState.StateStore = new PersistentState();
+			Cruise(gps);
+			// Traffic alerts are on in the user's settings for cruise.
+			var cruise = AppState.AppSettings.Alerts.Cruise;
+			cruise.AirTraffic = new AlertSettings.AirTrafficSettings();
+			AlertSettings.AirTrafficSettings.EnsureComplete(ref cruise.AirTraffic, BaselineMode.Moderate, FlightPhase.Cruise);
+			Alert.UpdateAlertStore();
+
+			var near = Target(35.41, -97.6, 5300);
+			var above = Target(35.40, -97.59, 8500);
+			var high = Target(35.40, -97.59, 9500);
+			TrafficLayer.Reports = new System.Collections.Generic.List<TrafficReport> { high, above, near };
+
+			var updater = new TrafficAlert.Updater(null);
+			Alert.CurrentTime = Time.ApplicationTime;
+			updater.Update();
+			var alert = Assert.Single(updater.ActiveAlerts);
+			Assert.Equal(AlertSeverity.Warning, alert.Severity);
+			Assert.Same(near, TrafficAlert.Updater.AlertInstance.WorstReport);
+			Assert.Equal(TrafficReport.AlertStateEnum.Danger, near.AlertState);
+			Assert.Equal(TrafficReport.AlertStateEnum.Near, above.AlertState);
+			Assert.Equal(TrafficReport.AlertStateEnum.NoFactor, high.AlertState);
+		}
+	}
+}
