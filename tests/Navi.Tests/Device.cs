@@ -17,7 +17,8 @@ public class Display : IDisposable
 
 	public Display()
 	{
-		int n = Enumerable.Range(40, 30).First(i => !File.Exists("/tmp/.X" + i + "-lock"));
+		// A lock left by a killed server names a process that is gone; Xvfb replaces such a lock.
+		int n = Enumerable.Range(40, 30).First(i => !File.Exists("/tmp/.X" + i + "-lock") || !Directory.Exists("/proc/" + File.ReadAllText("/tmp/.X" + i + "-lock").Trim()));
 		Name = ":" + n;
 		xvfb = Proc.Start(new ProcessStartInfo("Xvfb", Name + " -screen 0 800x600x24 -nolisten tcp") { UseShellExecute = false });
 		for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n); i++) Thread.Sleep(100);
