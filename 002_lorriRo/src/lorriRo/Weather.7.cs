@@ -150,12 +150,12 @@ namespace lorriRo
 				public Coordinate Center;
 				public Distance Radius;
 
-				internal WindsAloftDistanceRecord<WindsAloft, Distance> ToDistanceEntry(WindsAloft wind)
+				internal WindsAloftDistanceEntry<WindsAloft, Distance> ToDistanceEntry(WindsAloft wind)
 				{
-					return new WindsAloftDistanceRecord<WindsAloft, Distance>(wind, Distance.BetweenCoords(wind.Location, this.Center));
+					return new WindsAloftDistanceEntry<WindsAloft, Distance>(wind, Distance.BetweenCoords(wind.Location, this.Center));
 				}
 
-				internal bool IsWithinRadius(WindsAloftDistanceRecord<WindsAloft, Distance> a)
+				internal bool IsWithinRadius(WindsAloftDistanceEntry<WindsAloft, Distance> a)
 				{
 					return a.dist < this.Radius;
 				}

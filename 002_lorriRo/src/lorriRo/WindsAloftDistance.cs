@@ -16,21 +16,6 @@ namespace lorriRo
 	}
 
 	/// <summary>
-	/// A winds-aloft report with its distance from a search centre.
-	/// </summary>
-	internal struct WindsAloftDistanceRecord<TItem, TDistance>
-	{
-		public readonly TItem item;
-		public readonly TDistance dist;
-
-		public WindsAloftDistanceRecord(TItem item, TDistance dist)
-		{
-			this.item = item;
-			this.dist = dist;
-		}
-	}
-
-	/// <summary>
 	/// Line filter of the ADS-B winds parser: keeps the lines that hold text.
 	/// </summary>
 	internal sealed class NonEmptyFilter
