@@ -100,7 +100,8 @@ internal class ControlBase : IDisposable, Container2
 	public event Action<ControlBase, Point> MouseLeft { add { zyb += value; } remove { zyb -= value; } }
 
 	/// <summary>Raised when the control is pressed.</summary>
-	public event Action<ControlBase, Point> PointerDown;
+	Action<ControlBase, Point> pointerDown;
+	public event Action<ControlBase, Point> PointerDown { add { pointerDown += value; selectable = true; } remove { pointerDown -= value; } }
 	public object Tag;
 	public string Name;
 	public FieldNotifier zwy;
@@ -130,8 +131,8 @@ internal class ControlBase : IDisposable, Container2
 		zxi = bounds;
 		Background = brush;
 		Text_Color = textColor ?? DefaultForeColor;
+		// The text is laid out when first drawn (a derived control sets its own state after this).
 		TextBounds = Rectangle.Empty;
-		OnInitialize();
 		LastBottom = bounds.Bottom;
 		LastCreated = this;
 	}
@@ -197,7 +198,7 @@ internal class ControlBase : IDisposable, Container2
 
 	public virtual string Text
 	{
-		get { return text; }
+		get { return text ?? ""; }
 		set {
 			if (text == value) {
 				return;
@@ -464,7 +465,7 @@ internal class ControlBase : IDisposable, Container2
 	public bool iee { get { return TakesOverPress; } set { TakesOverPress = value; } }
 	public bool ied { get { return HitTestCenter; } set { HitTestCenter = value; } }
 
-	/// <summary>Whether presses reach this control; on once a click handler is attached.</summary>
+	/// <summary>Whether presses reach this control; on once a click or press handler is attached.</summary>
 	public virtual bool IsSelectable
 	{
 		get { return selectable; }
@@ -645,8 +646,8 @@ internal class ControlBase : IDisposable, Container2
 		OnActivated(x, y);
 		OnPositionChanged(x, y);
 		OnMouseEnter(x, y);
-		if (PointerDown != null) {
-			PointerDown(this, new Point(x, y));
+		if (pointerDown != null) {
+			pointerDown(this, new Point(x, y));
 		}
 		if (zwy != null) {
 			zwy.OnKeyFocus(this, x, y);

@@ -11,7 +11,7 @@ internal class FieldEditor : FormBase
 {
 	readonly TextField target;
 	readonly Action<ControlBase, bool> onChanged;
-	LabelLayer preview;
+	TextField preview;
 	bool accepted;
 
 	FieldEditor(IForm owner, string title, TextField target, Action<ControlBase, bool> onChanged)
@@ -42,31 +42,22 @@ internal class FieldEditor : FormBase
 		InitializeFrame(0, Math.Max(0, Constants.Height - height), width, height, title);
 
 		int y = LayoutMetrics.Bottom + 5;
-		preview = AddControl(new LabelLayer(target.Text, new Rectangle(margin, y, width - 2 * margin, fieldHeight), 5,
-			FontScaling.Font14Bold, TextField.DefaultBrush, (iColor)null));
-		preview.BorderPen = MapStyleCatalog.BlackPen1;
+		preview = AddControl(new TextField(target.Text, new Rectangle(margin, y, width - 2 * margin, fieldHeight), 5, FontScaling.Font14Bold));
+		preview.Decoration = target.Decoration;
+		preview.MaxLength = target.MaxLength;
 
 		y = preview.Bottom + 5;
 		Keypad = AddControl(NumericKeypad.Create(new Rectangle(margin, y, width - 2 * margin, keypadHeight), rows, ColorPalette.Gray));
 		Keypad.IsEditable = true;
 		Keypad.Visible = true;
-		if (target.MaxLength > 0) {
-			Keypad.MaxLength = target.MaxLength;
-		}
-		Keypad.ApplyLayout(target.Decoration);
-		Keypad.Text = target.Text;
-		Keypad.Changed += OnKeypadChanged;
+		// The keypad types into the preview field (its cursor, layout and length); Done copies it back.
+		Keypad.CurrentEntry = preview;
 
 		int buttonWidth = (width - 3 * margin) / 2;
 		y = Keypad.Bottom + 10;
 		AddButton(StringTable.Lookup(56644), margin, y, buttonWidth, OnCancelClick);
 		AddButton(StringTable.Lookup(1722), margin * 2 + buttonWidth, y, buttonWidth, OnDoneClick).Highlighted = true;
 		FinishLayout();
-	}
-
-	void OnKeypadChanged()
-	{
-		preview.Text = Keypad.Text;
 	}
 
 	protected override void OnKeypadItemSelected(NumericKeypad keypad)

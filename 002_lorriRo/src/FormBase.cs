@@ -62,9 +62,9 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	static FormBase()
 	{
-		// The app-wide refresh (AppState.RefreshRequested) reaches each open form's hook; Refresh
-		// doesn't call it, as a form's hook may call Refresh itself.
-		AppState.RefreshRequested += () => { foreach (IForm form in OpenForms.ToArray()) (form as FormBase)?.OnRefreshRequested(); };
+		// The app-wide refresh (AppState.RefreshRequested) reaches each open form's hook (named
+		// OnRefreshRequested or OnRefreshed); Refresh doesn't call it, as a form's hook may call Refresh itself.
+		AppState.RefreshRequested += () => { foreach (IForm form in OpenForms.ToArray()) { (form as FormBase)?.OnRefreshRequested(); (form as FormBase)?.OnRefreshed(); } };
 	}
 
 	/// <summary>The modal dialog now showing; while set, other forms' panels ignore presses.</summary>
@@ -319,7 +319,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			}
 		}
 	}
-	public NumericKeypad ScreenInfo { get { return Keypad; } set { Keypad = value; } }
+	/// <summary>The keypad a dialog types its fields on: made at the form's foot (five key rows) when the dialog first asks for it.</summary>
+	public NumericKeypad ScreenInfo { get { return Keypad ?? (Keypad = AddControl(NumericKeypad.CreateWithDefaultColors(new Rectangle(5, Height - NumericKeypad.GetKeyWidth(5) - 5, Width - 10, 0), 5))); } set { Keypad = value; } }
 	public NumericKeypad mor { get { return Keypad; } set { Keypad = value; } }
 
 	object canvas;
@@ -431,9 +432,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	/// <summary>Points the on-screen keypad at the given field.</summary>
 	public void mta(TextField field)
 	{
-		if (Keypad != null) {
-			Keypad.CurrentEntry = field;
-		}
+		ScreenInfo.CurrentEntry = field;
 	}
 
 	public void mtl() { BeginUpdate(); }
@@ -462,6 +461,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 		Controls.Clear();
 		HeaderLabel = null;
+		Keypad = null;
 		if (contentPanel != null) {
 			ClearContentPanel();
 		}
@@ -867,6 +867,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		if (!CanClose()) {
 			return;
 		}
+		// Closed from here on, so a hook that disposes the form doesn't close it again.
+		IsClosed = true;
 		OnClosingDialog();
 		SaveCheckStates();
 		OnClosing();
@@ -878,7 +880,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		OnExit();
 		__n3114c4ff5dc468eb97abec67();
 		processWhenMadeDockable();
-		IsClosed = true;
 		visible = false;
 		OpenForms.Remove(this);
 		if (ActiveForm == this) {
@@ -959,7 +960,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		UpdateControlStates();
 		RefreshFields();
 		OnDataInvalidated();
-		OnRefreshed();
 		__na608d9f611917e51c13052da();
 		Invalidate();
 	}

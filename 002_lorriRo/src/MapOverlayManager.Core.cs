@@ -25,9 +25,9 @@ internal partial class MapOverlayManager
 	public bool IsShuttingDown { get; set; }
 
 	/// <summary>
-	/// The demo flight is on (the main menu's toggle sets it).
+	/// The demo flight is on (the main menu's toggle sets it): the demo mode that starts and stops it.
 	/// </summary>
-	public bool RestartFlight { get; set; }
+	public bool RestartFlight { get { return DemoMode; } set { DemoMode = value; } }
 
 	/// <summary>
 	/// Application time when the controller was created.

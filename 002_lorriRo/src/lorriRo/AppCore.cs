@@ -93,11 +93,27 @@ namespace lorriRo
 		}
 
 		/// <summary>
-		/// This device's local folder of a synced path, under the user folder.
+		/// The folder where this device keeps the files of a synced path: the custom locations'
+		/// folder, the saved and the filed plans, the sketches, the GPS logs; the settings, the
+		/// instrument layouts and the rest in the user folder.
 		/// </summary>
 		public static string GetLocalFolder(ServerPath path)
 		{
-			return Path.Combine(Constants.UserDir ?? "", GetPathName(path));
+			switch (path)
+			{
+				case ServerPath.Plans:
+					return FlightPlan.SaveFolder;
+				case ServerPath.CustomWaypoints:
+					return CustomLocation.FolderPath ?? MapOverlayManager.StatusText5 ?? Constants.UserDir + "Navigraph";
+				case ServerPath.Sketches:
+					return SketchModeManager.DataFolder;
+				case ServerPath.Filed:
+					return FlightPlan.FiledPlan.BaseFilepath;
+				case ServerPath.Logs:
+					return AppState.Gps != null ? AppState.Gps.LogFolder : null;
+				default:
+					return Constants.UserDir;
+			}
 		}
 
 		/// <summary>

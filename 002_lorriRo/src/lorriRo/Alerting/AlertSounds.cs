@@ -135,7 +135,8 @@ namespace lorriRo.Alerting
 
         private static Dictionary<int, SoundSequence> sounds;
 
-        private static readonly string baseDir = Constants.SoundsDir + "/";
+        // Sound itself looks its file up in Constants.SoundsDir.
+        private static readonly string baseDir = "";
 
         private List<SoundID> alertsSoundQueue = new List<SoundID>();
 

@@ -11,11 +11,12 @@ namespace lorriRo.Application
 	public partial class MainMenuController
 	{
 		/// <summary>
-		/// Restarts the GPS receiver's connection (GPS.Reset).
+		/// The account and subscription page (StatusForm), queued under the same name as the
+		/// subscription reminder's.
 		/// </summary>
 		static void ResetDriver()
 		{
-			GPS.Instance.Reset();
+			AppServices.AppSettings.OpenSubscriptionPage();
 		}
 
 		/// <summary>
