@@ -75,18 +75,18 @@ namespace Esectional.Account.Tests
 			using (StandIn server = new StandIn("accountserver/accountserver.py"))
 			{
 				SessionRecord record = Register(server, "pilot@example.com", "secret1");
-				string folder = AppCore.GetLocalFolder(AppCore.ServerPath.Plans);
+				string folder = AppCore.GetLocalFolder(AppCore.ServerPath.CustomWaypoints);
 				Directory.CreateDirectory(folder);
-				string plan = Path.Combine(folder, "KSEA-KPDX.xml");
-				File.WriteAllText(plan, "<plan>/+?</plan>");
-				long date = File.GetLastWriteTimeUtc(plan).Ticks;
+				string file = Path.Combine(folder, "Airstrips.icw");
+				File.WriteAllText(file, "<plan>/+?</plan>");
+				long date = File.GetLastWriteTimeUtc(file).Ticks;
 
 				AppCore.UserFileRequest upload;
-				Assert.Equal(ServiceResult.Accepted, AccountApi.UploadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, date, "KSEA-KPDX.xml", out upload));
+				Assert.Equal(ServiceResult.Accepted, AccountApi.UploadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, date, "Airstrips.icw", out upload));
 
 				AppCore.UserManifestRequest manifest;
-				Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserManifest(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, out manifest));
-				AppCore.UserManifestRequest.ManifestFile listed = manifest.FindFile("KSEA-KPDX.xml");
+				Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserManifest(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, out manifest));
+				AppCore.UserManifestRequest.ManifestFile listed = manifest.FindFile("Airstrips.icw");
 				Assert.NotNull(listed);
 				Assert.Equal(date, listed.Modified.Ticks);
 
@@ -95,12 +95,12 @@ namespace Esectional.Account.Tests
 				Assert.Equal("dev1", devices.Devices[0].DeviceId);
 
 				AppCore.UserFileRequest download;
-				Assert.Equal(ServiceResult.Accepted, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, "KSEA-KPDX.xml", out download));
-				Assert.Equal(File.ReadAllBytes(plan), download.Data);
+				Assert.Equal(ServiceResult.Accepted, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Airstrips.icw", out download));
+				Assert.Equal(File.ReadAllBytes(file), download.Data);
 
 				AppCore.UserFileRequest delete;
-				Assert.Equal(ServiceResult.Accepted, AccountApi.DeleteUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, "KSEA-KPDX.xml", out delete));
-				Assert.Equal(ServiceResult.Rejected, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.Plans, "KSEA-KPDX.xml", out download));
+				Assert.Equal(ServiceResult.Accepted, AccountApi.DeleteUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Airstrips.icw", out delete));
+				Assert.Equal(ServiceResult.Rejected, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Airstrips.icw", out download));
 			}
 		}
 	}
