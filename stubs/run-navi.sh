@@ -16,9 +16,10 @@ if [ ! -e "$dev/SDMMCDisk/navi/$exe" ]; then
 	"$stubs/device/prepare.sh" "$dev" $extra
 fi
 cd "$dev"
+# navi.exe runs on the runtime in the card's navi folder (navi/mono, or the runtime named as the launcher).
 case "$exe" in
-navi.exe) set -- mono SDMMCDisk/navi/navi.exe "$@";;
-*) set -- ".host/$exe" "SDMMCDisk/navi/$exe" "$@";;
+navi.exe) set -- SDMMCDisk/navi/mono SDMMCDisk/navi/navi.exe "$@";;
+*) set -- "SDMMCDisk/navi/$exe" SDMMCDisk/navi/navi.exe "$@";;
 esac
 set -- env LD_PRELOAD="$PWD/.host/libhostfs.so" "$@"
 [ -n "$DISPLAY" ] || set -- xvfb-run -a "$@"

@@ -1,14 +1,15 @@
 #!/bin/sh
 # Prepares a device folder from stubs/ for navi.exe (005_SingleInstance), laid out as the device:
 #   SDMMCDisk/navi/            navi.exe and its DLLs, navi.exe.config (stubs/ce: dllmaps), the CE
-#                              stand-ins libtoolhelp.so and libcoredll.so (stubs/ce), and stand-ins
-#                              esectional.exe and updater.exe (stubs/device/standin.cs)
+#                              stand-ins libtoolhelp.so and libcoredll.so (stubs/ce), stand-ins
+#                              esectional.exe and updater.exe (stubs/device/standin.cs), and the
+#                              host's Mono runtime (mono, and under each launcher name, below)
 #   SDMMCDisk/lorriRoStreets/  lorriRoStreets.exe (stand-in), SYS.txt, license/ (empty: no licence)
 #   USB Disk/, ResidentFlash/APPs/
 #   .host/                     host things, not the device's: the path library libhostfs.so
-#                              (stubs/hostfs) and the Mono runtimes named as launchers (below)
+#                              (stubs/hostfs)
 # Usage: prepare.sh <device-dir> [navia.exe|navis.exe|naviu.exe ...]
-# Each extra name is a copy of navi.exe under the name that picks its app. navi.exe is taken
+# Each extra name is a launcher under the name that picks its app. navi.exe is taken
 # from $NAVI_BIN, by default from the build output (of $BUILD_SLOT when that is set).
 # Needs gcc, mcs and mono.
 set -e
@@ -29,17 +30,18 @@ cp "$stubs/ce/navi.exe.config" "$navi/"
 gcc -shared -fPIC -O2 -o "$navi/libtoolhelp.so" "$stubs/ce/toolhelp.c"
 gcc -shared -fPIC -O2 -o "$navi/libcoredll.so" "$stubs/ce/coredll.c" -ldl
 gcc -shared -fPIC -O2 -o "$dev/.host/libhostfs.so" "$stubs/hostfs/hostfs.c" -ldl
+# The runtime that run-navi.sh starts navi.exe with lives in the card's navi folder, so the apps that
+# navi.exe starts (Mono starts them on its own runtime) run from there as on the device: updater.exe
+# finds WebUpdateConstants.txt beside its running program.
+cp "$(readlink -f "$(command -v mono)")" "$navi/mono"
 
 mcs -nologo -r:System.Windows.Forms -r:System.Drawing -out:"$navi/esectional.exe" "$stubs/device/standin.cs"
 cp "$navi/esectional.exe" "$navi/updater.exe"
 cp "$navi/esectional.exe" "$streets/lorriRoStreets.exe"
 [ -f "$streets/SYS.txt" ] || printf '[gps]\r\nport = 3\r\nbaud = 4800\r\n' > "$streets/SYS.txt"
 
-# A launcher under another name: a copy of navi.exe (with its config), as on a device, and the
-# host's Mono runtime under the same name in .host/, which run-navi.sh starts it with, so that
-# the running program's main module is that name.
+# A launcher under another name: the runtime under that name in the card's navi folder, which
+# run-navi.sh starts navi.exe with, so that the running program's main module is that name.
 for name in "$@"; do
-	cp "$navi/navi.exe" "$navi/$name"
-	cp "$navi/navi.exe.config" "$navi/$name.config"
-	cp "$(readlink -f "$(command -v mono)")" "$dev/.host/$name"
+	cp "$navi/mono" "$navi/$name"
 done

@@ -141,7 +141,7 @@ static const char *map(const char *path, char *out)
 			/* \sdmmcdisk\... : the device's root is the current folder */
 			strcat(cwd, "/");
 			walk(cwd, tmp, out);
-		} else if (strncmp(tmp, cwd, cl) == 0 && tmp[cl] == '/' && cl > 1) {
+		} else if (strncasecmp(tmp, cwd, cl) == 0 && tmp[cl] == '/' && cl > 1) {
 			/* <cwd>/tmp/dev/... : a host path from / that lost its leading / */
 			int l2 = walk("/", tmp + cl, alt);
 			if (l2 >= 0 && l2 < left)

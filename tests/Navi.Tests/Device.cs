@@ -32,7 +32,8 @@ public class Display : IDisposable
 
 public class Device : IDisposable
 {
-	public readonly string Root = Path.Combine(Path.GetTempPath(), "navi-test-" + Guid.NewGuid().ToString("N"));
+	// Capitals in the folder's name, as a user's folder may have: the launcher lower-cases its own folder.
+	public readonly string Root = Path.Combine(Path.GetTempPath(), "Navi-Test-" + Guid.NewGuid().ToString("N"));
 	public string Navi { get { return Path.Combine(Root, "SDMMCDisk/navi"); } }
 	public string Streets { get { return Path.Combine(Root, "SDMMCDisk/lorriRoStreets"); } }
 	readonly string stubs, display;
