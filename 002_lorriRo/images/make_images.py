@@ -6,6 +6,11 @@ Constants.ImagesDir (AppDir + S101231 + S100978 + S100906) + S114972 (the full b
 prefix) or S114960 (the thin touch bar), each name followed by S114953 at night, then S45478. Under
 the hidden-string markers each is one file name beside esectional.exe. The bar is as wide as the
 margin ContentPanel2 keeps for it (42 full, 9 thin); the images are transparent PNGs of that width.
+The route panel's rows (RoutePanel.LayoutMetrics, ChartImageFactory, the route path items) show an
+icon at their left, day and night (whole file names under the markers: S133014/S133089 for a waypoint row, S132579/S132591 for an
+airway or procedure row); the rows are 56 high, and the icons are 48 x 48 placeholders. The route
+panel's plan button carries an icon with its alpha image (S135525, S135494), whose height is the
+height of the panel's title row: 48 x 48 as well.
 Run: python3 make_images.py [outdir]
 """
 import os
@@ -16,6 +21,7 @@ import zlib
 PREFIX = "S101231" + "S100978" + "S100906"
 NAMES = {"S115019": "cap", "S115064": "cap", "S115010": "flippercap", "S115027": "flippercap", "S115052": "flipper"}
 BARS = {("S114972", "S20237"): 42, ("S114960", ""): 9}
+ROW_ICONS = ("S133014", "S133089", "S132579", "S132591", "S135525", "S135494")
 
 
 def png(width, height):
@@ -34,3 +40,6 @@ if __name__ == "__main__":
 			for night in ("", "S114953"):
 				with open(os.path.join(folder, PREFIX + bar + prefix + name + night + "S45478"), "wb") as f:
 					f.write(png(width, heights[kind]))
+	for name in ROW_ICONS:
+		with open(os.path.join(folder, PREFIX + name), "wb") as f:
+			f.write(png(48, 48))

@@ -748,7 +748,7 @@ internal partial class AppSettingsFacade
 			FontSizes.SizeChanged -= previous.Save;
 		loaded.OnConstructed();
 		AppState.AppSettings = loaded;
-		ApplyPendingChanges();
+		ApplySettingsToMap();
 	}
 
 	/// <summary>
@@ -757,7 +757,7 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public void LoadStartupSettings()
 	{
-		ApplyPendingChanges();
+		ApplySettingsToMap();
 	}
 
 	/// <summary>
@@ -774,9 +774,9 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// Settings changed from a map control: the layers take them and the map redraws.
+	/// Settings changed: the layers take them and the map redraws.
 	/// </summary>
-	public void ApplyPendingChanges()
+	void ApplySettingsToMap()
 	{
 		if (AppState.MapEventRouter != null)
 			AppState.MapEventRouter.ApplySettingsToLayers();
@@ -784,11 +784,20 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// The fuel unit changed: the layers and the map follow (as ApplyPendingChanges).
+	/// The map's navigation button (btnNav, MapOverlayManager.ProcessMapAction, which updates the
+	/// overlays after it): the route panel (RoutePanel) with the active plan's route.
+	/// </summary>
+	public void ApplyPendingChanges()
+	{
+		RoutePanel.Create(Owner).ShowAndGetResult();
+	}
+
+	/// <summary>
+	/// The fuel unit changed: the layers and the map follow (as ApplySettingsToMap).
 	/// </summary>
 	public void faq(IForm owner, bool reopenMenu)
 	{
-		ApplyPendingChanges();
+		ApplySettingsToMap();
 	}
 
 	// ---- Data and chart downloads ----
@@ -1048,31 +1057,29 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// The pinned plates window (PinnedPlatesForm); OpenChartForms lists it while it shows.
+	/// The alert list window (AlertForm), which the map's alert bell (the button whose icon
+	/// MapOverlayManager.UpdateAlertIndicator sets) opens and closes; OpenChartForms lists it while
+	/// it shows.
 	/// </summary>
-	public PinnedPlatesForm ChartForm
+	public AlertForm ChartForm
 	{
-		get { return PinnedPlatesForm.Current; }
+		get { return AlertForm.Instance; }
 	}
 
-	public List<PinnedPlatesForm> OpenChartForms
+	public List<AlertForm> OpenChartForms
 	{
 		get
 		{
-			List<PinnedPlatesForm> open = new List<PinnedPlatesForm>();
-			if (PinnedPlatesForm.Current != null && PinnedPlatesForm.Current.Visible)
-				open.Add(PinnedPlatesForm.Current);
+			List<AlertForm> open = new List<AlertForm>();
+			if (AlertForm.Instance != null && AlertForm.Instance.Visible)
+				open.Add(AlertForm.Instance);
 			return open;
 		}
 	}
 
-	public void ShowChartForm(bool modal)
+	public void ShowChartForm(bool expand)
 	{
-		PinnedPlatesForm form = PinnedPlatesForm.Create(Owner);
-		if (modal)
-			form.ShowDialog();
-		else
-			form.Show();
+		AlertForm.ShowAlertWindow(expand);
 	}
 
 	/// <summary>
@@ -1121,13 +1128,14 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// The altitudes along the route (the vertical profile window, VerticalProfileForm), opened
-	/// unless it shows already; the route's selected waypoint is the one edited.
+	/// The altitudes along the route: the route altitude panel (RouteForm), opened from the map
+	/// over the aircraft's position unless it shows already. It edits the route's selected
+	/// waypoint, and seeds a first altitude when the route has none.
 	/// </summary>
 	public void ShowAltitudeSettings(bool modal)
 	{
-		if (VerticalProfileForm.Current == null || !VerticalProfileForm.Current.Visible)
-			VerticalProfileForm.Create(Owner);
+		if (RouteForm.Instance == null || !RouteForm.Instance.Visible)
+			RouteForm.Open(Owner, true, AppState.AircraftStatus.Location);
 	}
 
 	public void ShowAltitudeEditor(bool modal, Waypoint waypoint)
