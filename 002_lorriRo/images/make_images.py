@@ -1,11 +1,15 @@
 #!/usr/bin/env python3
-"""Writes the scroll bar images of esectional's content panels as blank placeholders.
+"""Writes the images esectional loads at its start and in its screens as blank placeholders.
 
 The images are not in the first commit. ImageScrollBar.LoadImages reads five images from
 Constants.ImagesDir (AppDir + S101231 + S100978 + S100906) + S114972 (the full bar, with the S20237
 prefix) or S114960 (the thin touch bar), each name followed by S114953 at night, then S45478. Under
 the hidden-string markers each is one file name beside esectional.exe. The bar is as wide as the
 margin ContentPanel2 keeps for it (42 full, 9 thin); the images are transparent PNGs of that width.
+
+IMAGES below: the other images, each named as its caller builds the name under ImagesDir (a name
+part after a backslash is a folder; stubs/hostfs turns the backslash into a folder separator),
+with the size the caller implies (see each entry). Masks (.bmp) are black BMPs.
 Run: python3 make_images.py [outdir]
 """
 import os
@@ -16,6 +20,40 @@ import zlib
 PREFIX = "S101231" + "S100978" + "S100906"
 NAMES = {"S115019": "cap", "S115064": "cap", "S115010": "flippercap", "S115027": "flippercap", "S115052": "flipper"}
 BARS = {("S114972", "S20237"): 42, ("S114960", ""): 9}
+
+
+# (name under ImagesDir, width, height): what InitializeApplication loads.
+IMAGES = [
+	# AirplaneLayer.SetupIcon: the position icon and its mask, in AviationMap.CreateAirplaneLayer's
+	# folder; S102550 is the fall-back icon name. The map draws it centred on the position.
+	("\\NavData\\sectional_layer.010\\S102550.png", 48, 48),
+	("\\NavData\\sectional_layer.010\\S102550-Mask.bmp", 48, 48),
+	# MapPictureBox.ConfigureImage: the click overlay, as high as the map buttons.
+	("NightVisionOverlay.png", 76, 76),
+] + [
+	# MapOverlayManager.CreateButton: the map buttons, 76 x 76 (S45478 ends the image name).
+	(name + "S45478", 76, 76) for name in (
+		"btnControlPanelOff", "btnDiagramOn", "btnMapZoomIn", "btnMapZoomOut", "btnControlPanelOn", "btnNav",
+		"btnDiagramPreview", "btnDiagramFullscreen", "btnDiagramZoomOut", "btnDiagramZoomIn", "btnDiagramPrevious",
+		"btnDiagramNext", "btnPanControlOn", "btnPanControlOff", "btnRPZSelectedOn", "btnNextWeather", "btnPlayWeather",
+		"btnTFR", "btnWaypoint", "btnAircraft", "btnAircraftLandscape", "btnGearDownLit", "btnPERFOn", "btnPERFOff",
+		"btnRouteOn", "btnRouteOff", "btnMultiOn", "btnMultiOff", "btnLandingOn", "btnGearDownDim", "btnFlapExtendLit",
+		"btnFlapRetractLit", "btnFlapRetractDim", "btnGPSOn", "btnGPSOff")
+]
+
+
+def bmp(width, height):
+	row = (width * 3 + 3) // 4 * 4
+	size = 54 + row * height
+	return (b"BM" + struct.pack("<IHHI", size, 0, 0, 54) + struct.pack("<IiiHHIIiiII", 40, width, height, 1, 24, 0, row * height, 2835, 2835, 0, 0)
+		+ b"\0" * (row * height))
+
+
+def write(folder, name, data):
+	path = os.path.join(folder, *name.split("\\"))
+	os.makedirs(os.path.dirname(path), exist_ok=True)
+	with open(path, "wb") as f:
+		f.write(data)
 
 
 def png(width, height):
@@ -34,3 +72,5 @@ if __name__ == "__main__":
 			for night in ("", "S114953"):
 				with open(os.path.join(folder, PREFIX + bar + prefix + name + night + "S45478"), "wb") as f:
 					f.write(png(width, heights[kind]))
+	for name, width, height in IMAGES:
+		write(folder, PREFIX + name, bmp(width, height) if name.endswith(".bmp") else png(width, height))

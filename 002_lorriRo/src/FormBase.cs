@@ -793,9 +793,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 		if (!shownOnce) {
 			shownOnce = true;
-			OnShown();
-			if (Shown != null) {
-				Shown(this);
+			// A window's Loaded comes before its form's Shown (the main window starts up in Loaded).
+			if (window != null && !IsWindowLoaded()) {
+				RaiseShownWhenLoaded();
+			} else {
+				RaiseShown();
 			}
 		}
 		OnEnter();
@@ -806,6 +808,14 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		OnShownBeginPolling();
 		OnFormEvent(EventArgs.Empty);
 		OnAfterPaint();
+	}
+
+	void RaiseShown()
+	{
+		OnShown();
+		if (Shown != null) {
+			Shown(this);
+		}
 	}
 
 	/// <summary>Makes the form active; the form that was active before is told it lost it.</summary>
@@ -1108,7 +1118,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public void SetBusy(bool busy)
 	{
-		Platform.Instance.SetWaitCursor(busy);
+		// The main window's constructor clears it before TryInitialize makes the platform: no wait
+		// cursor is up then.
+		if (Platform.Instance != null) {
+			Platform.Instance.SetWaitCursor(busy);
+		}
 	}
 
 	/// <summary>Takes the scale between logical and WPF units from the screen constants.</summary>
@@ -1172,6 +1186,21 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	{
 		Window.Topmost = topMost;
 		Window.Show();
+	}
+
+	bool IsWindowLoaded()
+	{
+		return Window.IsLoaded;
+	}
+
+	void RaiseShownWhenLoaded()
+	{
+		System.Windows.RoutedEventHandler loaded = null;
+		loaded = (s, e) => {
+			Window.Loaded -= loaded;
+			RaiseShown();
+		};
+		Window.Loaded += loaded;
 	}
 
 	void RunModalLoop()

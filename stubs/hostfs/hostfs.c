@@ -11,6 +11,9 @@
  *     from / (a file:/// CodeBase with its leading / cut off, made absolute again);
  *   - mkdir first creates missing parent folders (CE's CreateDirectory of \a\b\ on a host where
  *     Mono sees "\a\b\" as one name).
+ * Windows' drive C (the desktop build's default disk, asked for by DriveInfo("C")) is the device
+ * folder: the mount table Mono reads for its drives (/proc/self/mountinfo) gets a line for a drive
+ * "C", and statfs/statvfs of that name look at the current folder.
  * Build: gcc -shared -fPIC -O2 -o libhostfs.so hostfs.c -ldl
  */
 #define _GNU_SOURCE
@@ -25,6 +28,8 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/stat.h>
+#include <sys/statfs.h>
+#include <sys/statvfs.h>
 #include <sys/syscall.h>
 #include <sys/types.h>
 #include <unistd.h>
@@ -178,6 +183,27 @@ static int open_mode(int flags, va_list ap)
 	return (flags & O_CREAT) || (flags & __O_TMPFILE) == __O_TMPFILE ? va_arg(ap, int) : 0;
 }
 
+/* The host's mount table with the device's drive C added (Mono lists drives from it). */
+static int open_mounts(int fd)
+{
+	static const char line[] = "9999 1 0:0 / C rw - ext4 /dev/C rw\n";
+	char d[4096];
+	ssize_t n;
+	int out = syscall(SYS_memfd_create, "mountinfo", 0);
+	if (out < 0)
+		return fd;
+	while ((n = read(fd, d, sizeof d)) > 0)
+		if (write(out, d, n) != n)
+			break;
+	if (write(out, line, sizeof line - 1) < 0 || lseek(out, 0, SEEK_SET) < 0) {
+		close(out);
+		lseek(fd, 0, SEEK_SET);
+		return fd;
+	}
+	close(fd);
+	return out;
+}
+
 int open(const char *p, int flags, ...)
 {
 	char b[BUF];
@@ -186,7 +212,10 @@ int open(const char *p, int flags, ...)
 	int mode = open_mode(flags, ap);
 	va_end(ap);
 	REAL(int, "open", const char *, int, int);
-	return real(map(p, b), flags, mode);
+	int fd = real(map(p, b), flags, mode);
+	if (fd >= 0 && strcmp(p, "/proc/self/mountinfo") == 0)
+		return open_mounts(fd);
+	return fd;
 }
 
 int open64(const char *p, int flags, ...)
@@ -300,6 +329,28 @@ int faccessat(int fd, const char *p, int mode, int flags)
 	char b[BUF];
 	REAL(int, "faccessat", int, const char *, int, int);
 	return real(fd, fd == AT_FDCWD ? map(p, b) : p, mode, flags);
+}
+
+/* drive C (a bare "C" not in the current folder) is the current folder */
+static const char *drive(const char *p, char *b)
+{
+	if (p && (p[0] == 'C' || p[0] == 'c') && p[1] == 0 && !exists(p))
+		return ".";
+	return map(p, b);
+}
+
+int statfs(const char *p, struct statfs *st)
+{
+	char b[BUF];
+	REAL(int, "statfs", const char *, struct statfs *);
+	return real(drive(p, b), st);
+}
+
+int statvfs(const char *p, struct statvfs *st)
+{
+	char b[BUF];
+	REAL(int, "statvfs", const char *, struct statvfs *);
+	return real(drive(p, b), st);
 }
 
 PATH0(int, rmdir)

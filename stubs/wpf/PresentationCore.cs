@@ -18,6 +18,8 @@ namespace System.Windows
 		public bool Handled { get; set; }
 	}
 
+	public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+
 	public class SizeChangedInfo
 	{
 		public Size NewSize { get; set; }
@@ -68,6 +70,7 @@ namespace System.Windows.Media
 
 		/// <summary>No screen here: screen and element coordinates are the same.</summary>
 		public Point PointFromScreen(Point point) { return point; }
+		public Point PointToScreen(Point point) { return point; }
 	}
 
 	public abstract class Brush { }

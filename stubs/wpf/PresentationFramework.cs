@@ -41,6 +41,19 @@ namespace System.Windows
 		public Thickness Margin { get; set; }
 		public string Name { get; set; }
 		public DependencyObject Parent { get; set; }
+		public bool IsLoaded { get; protected set; }
+
+		public event RoutedEventHandler Loaded;
+
+		/// <summary>Raises Loaded once, the first time the element is put up (a window's Show).</summary>
+		protected void RaiseLoaded()
+		{
+			if (IsLoaded)
+				return;
+			IsLoaded = true;
+			if (Loaded != null)
+				Loaded(this, new RoutedEventArgs());
+		}
 
 		protected virtual void OnRenderSizeChanged(SizeChangedInfo sizeInfo) { }
 	}
@@ -68,8 +81,15 @@ namespace System.Windows
 		public SizeToContent SizeToContent { get; set; }
 
 		public event System.ComponentModel.CancelEventHandler Closing;
+		public event EventHandler Activated;
+		public event EventHandler LocationChanged;
 
-		public void Show() { Visibility = Visibility.Visible; }
+		/// <summary>Shown: visible, and loaded the first time (as WPF raises Loaded after Show).</summary>
+		public void Show()
+		{
+			Visibility = Visibility.Visible;
+			RaiseLoaded();
+		}
 		public void Hide() { Visibility = Visibility.Hidden; }
 		public bool Activate() { return true; }
 
@@ -81,6 +101,30 @@ namespace System.Windows
 			if (!e.Cancel)
 				Visibility = Visibility.Collapsed;
 		}
+	}
+}
+
+namespace System.Windows
+{
+	public enum ShutdownMode { OnLastWindowClose, OnMainWindowClose, OnExplicitShutdown }
+
+	/// <summary>The WPF application: the one made first is Current; Shutdown only records the call.</summary>
+	public class Application
+	{
+		public Application()
+		{
+			if (Current == null)
+				Current = this;
+		}
+
+		public static Application Current { get; private set; }
+		public ShutdownMode ShutdownMode { get; set; }
+		public Window MainWindow { get; set; }
+		public bool IsShutDown { get; private set; }
+
+		public event Threading.DispatcherUnhandledExceptionEventHandler DispatcherUnhandledException;
+
+		public void Shutdown() { IsShutDown = true; }
 	}
 }
 
