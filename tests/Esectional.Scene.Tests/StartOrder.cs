@@ -12,59 +12,21 @@ namespace Esectional.Scene.Tests
 {
 	static class StartOrder
 	{
-		static bool started;
-
-		// Time first: it brings up AppState, the flight plan and then the flight phase manager. A
-		// test that reached FlightPhaseManager first would meet the flight plan's set-up asking
-		// for the manager while it is being built. Then, as the program starts: the constants
-		// into a device folder, and the user settings (MapOverlayManager's step 2).
+		// The program's own start (tests/Shared/ProgramStart.cs) on a fresh device folder: the
+		// constants, the user settings, the main window, MapOverlayManager's start and
+		// InitializeApplication (the map, the GPS, the aircraft state, the alert manager with its
+		// updaters, auto-taxi).
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void Ensure()
 		{
-			GC.KeepAlive(Time.ApplicationTime);
-			if (started)
-				return;
-			started = true;
-			string device = Path.Combine(Path.GetTempPath(), "esectional-scene-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-			Directory.CreateDirectory(device);
-			try
-			{
-				Constants.Initialize(device);
-			}
-			catch (NullReferenceException)
-			{
-				// The default disk mount (drive C:) can't be made here, so the start stops after the
-				// folders (the fonts beside esectional.exe among them); the tests need no more of it.
-			}
-			AppState.AppSettings = Settings.Load();
-			AppState.AppSettings.OnConstructed();
+			GC.KeepAlive(ProgramStart.Window);
 		}
 
-		static GPS gps;
-
-		// The start's later steps (MainWindow2, SystemInitializer, MapOverlayManager) without the
-		// window: the platform, the main-screen controller with the pixel format MainWindow2 sets
-		// (libgdiplus can't draw on Bitmaps' 16-bit default), the map, the GPS, the aircraft state
-		// snapshot, the alert manager with its updaters, and auto-taxi.
+		// The GPS the start made the position source.
 		internal static GPS Services()
 		{
 			Ensure();
-			if (gps != null)
-				return gps;
-			if (Platform.Instance == null)
-				Platform.Instance = new lorriRo.Platforms.Platform_iPad();
-			AppState.MapEventRouter = new MapOverlayManager();
-			AppState.MapEventRouter.SetPixelFormat(System.Drawing.Imaging.PixelFormat.Format32bppRgb, 32);
-			if (AppState.Map == null)
-				AppState.Map = new AviationMap();
-			gps = new GPS();
-			gps.Initialize();
-			AppState.Gps = gps;
-			AppState.AircraftStatus = lorriRo.Data.AircraftState.Current;
-			AppState.FlightInfo = lorriRo.Data.FlightData.Instance;
-			lorriRo.Alerting.AlertManager.Instance.Configure(null, gps, null);
-			AutoTaxiController.Instance.Initialize();
-			return gps;
+			return AppState.Gps;
 		}
 	}
 }

@@ -52,14 +52,8 @@ namespace Esectional.Scene.Tests
 		public void NearbyTrafficAtOurHeightRaisesAWarning()
 		{
 			var gps = StartOrder.Services();
-			// As MapOverlayManager's step 3 makes it; it reads the aircraft's state from the map.
-			if (AppState.StateStore == null)
-				AppState.StateStore = new PersistentState();
 			Cruise(gps);
-			// Traffic alerts are on in the user's settings for cruise.
-			var cruise = AppState.AppSettings.Alerts.Cruise;
-			cruise.AirTraffic = new AlertSettings.AirTrafficSettings();
-			AlertSettings.AirTrafficSettings.EnsureComplete(ref cruise.AirTraffic, BaselineMode.Moderate, FlightPhase.Cruise);
+			// The user's settings took the shipped baseline alert store, where traffic alerts are on.
 			Alert.UpdateAlertStore();
 
 			var near = Target(35.41, -97.6, 5300);
