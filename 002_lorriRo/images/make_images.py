@@ -30,6 +30,9 @@ IMAGES = [
 	("\\NavData\\sectional_layer.010\\S102550-Mask.bmp", 48, 48),
 	# MapPictureBox.ConfigureImage: the click overlay, as high as the map buttons.
 	("NightVisionOverlay.png", 76, 76),
+	# CustomLocation.LocationRecord: the custom-location icon folder (S206698) with its fall-back
+	# icon wp_star, a map waypoint symbol.
+	("S206698\\wp_star.png", 24, 24),
 ] + [
 	# MapOverlayManager.CreateButton: the map buttons, 76 x 76 (S45478 ends the image name).
 	(name + "S45478", 76, 76) for name in (

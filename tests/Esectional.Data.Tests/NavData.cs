@@ -31,61 +31,32 @@ namespace Esectional.Data.Tests
 			get { return Path.Combine(TestDir, "navdb") + Path.DirectorySeparatorChar; }
 		}
 
-		/// <summary>Copies the shipped set into a fresh data folder once per run and opens it there.</summary>
+		/// <summary>
+		/// The program's own start on a fresh device folder (tests/Shared/ProgramStart.cs) with the
+		/// shipped set installed where the program reads its data (its data and plates folders), as a
+		/// data update leaves it. Once per run.
+		/// </summary>
 		public static string Open()
 		{
 			lock (openLock)
 			{
 				if (openDir != null)
 					return openDir;
-				// The platform the desktop window starts with (managed memory blocks).
-				if (Platform.Instance == null)
-					Platform.Instance = new lorriRo.Platforms.Platform_iPad();
-				// Nothing in the code sets the path separators the file helpers split on.
-				if (Utilities.Paths.DirectorySeparatorChars == null)
-					Utilities.Paths.DirectorySeparatorChars = new[] { '/', '\\' };
-				// As the program starts: time first, the user folder (Constants.Initialize needs the
-				// host's drive C mount), the user settings, the map controller the window creates, and
-				// what InitializeApplication sets: the stored state, the flight data, the screen size.
-				System.GC.KeepAlive(Time.ApplicationTime);
-				Constants.UserDir = NewFolder();
-				// The fonts beside the exe, as determineAppDir and reconfigureDataDirs place FontsDir,
-				// and an images folder with the custom-location icons' subfolder (no icons).
-				Constants.FontsDir = TestDir + StringTable.Lookup(101231) + StringTable.Lookup(100978) + StringTable.Lookup(100866);
-				Constants.ImagesDir = NewFolder();
-				Directory.CreateDirectory(Constants.ImagesDir + StringTable.Lookup(206698));
-				Constants.WasInitialized = true;
-				AppState.AppSettings = lorriRo.Application.Settings.Load();
-				AppState.AppSettings.OnConstructed();
-				AppState.MapEventRouter = new MapOverlayManager();
-				// The map's settings object (AviationMap.Instance, read by the route's line drawing):
-				// its WPF control can't load under Mono, so it is made without its constructor (which
-				// creates that control) and no map is shown (AppState.Map stays unset).
-				var map = (AviationMap)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(AviationMap));
-				typeof(AviationMap).GetProperty("Instance").SetValue(null, map);
-				AppState.StateStore = lorriRo.Data.PersistentState.Load(Constants.UserDir + "state");
-				AppState.FlightInfo = FlightData.Instance;
-				Constants.SetScreenDimensions(800, 480);
-				// As MainWindow2 sets it through MapOverlayManager.SetPixelFormat.
-				Bitmaps.PixelFormat = System.Drawing.Imaging.PixelFormat.Format32bppRgb;
-				Bitmaps.PixelFormatBitSize = 32;
-				Constants.AutoInitializeDataFiles = false;
-				// As the map window's start does before any data file is read.
-				NavDB.StaticString.Initialize();
-				string dir = NewFolder();
-				foreach (string file in Directory.GetFiles(ShippedDir))
-					File.Copy(file, dir + Path.GetFileName(file));
-				Constants.NavDBDir = dir;
-				Constants.DataDir = dir;
-				Constants.PlatesDir = dir;
-				Airport.DataFilePath = dir + "airport.dat";
-				Airport.Initialize(true);
-				NavDB.NavaidInfo.DataFilePath = dir + NavDB.NAVAID_DB;
-				NavDB.NavaidInfo.Initialize(true);
-				NavDB.FixInfo.DataFilePath = dir + "fix3.dat";
-				NavDB.FixInfo.Initialize(true);
-				openDir = dir;
-				return dir;
+				ProgramStart.InstallData = () => {
+					// The code names its files as NavDBDir + name (airport.dat), DataDir + "/" + name
+					// (Airways.db) and Path.Combine(PlatesDir, name) (the plates index); the hidden folder
+					// names end in no separator, so these are three places here.
+					foreach (string file in Directory.GetFiles(ShippedDir))
+					{
+						string name = Path.GetFileName(file);
+						File.Copy(file, Constants.NavDBDir + name, true);
+						File.Copy(file, Path.Combine(Constants.DataDir, name), true);
+						File.Copy(file, Path.Combine(Constants.PlatesDir, name), true);
+					}
+				};
+				System.GC.KeepAlive(ProgramStart.Window);
+				openDir = Constants.NavDBDir;
+				return openDir;
 			}
 		}
 

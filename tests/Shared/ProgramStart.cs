@@ -15,6 +15,13 @@ static class ProgramStart
 {
 	static MainWindow2 window;
 
+	/// <summary>
+	/// What a fixture puts on the device before the window starts: run right after
+	/// Program.PrepareStart (Constants.Initialize, where a staged data update is applied), with the
+	/// program's data folders known and nothing opened yet. Set it before the first Window.
+	/// </summary>
+	internal static Action InstallData;
+
 	/// <summary>The device folder the start ran in.</summary>
 	public static string Device { get; private set; }
 
@@ -36,6 +43,8 @@ static class ProgramStart
 		// Program.Main up to its message loop: the constants and boot log, the WPF application, then
 		// MainProgram.RunProgram → MainWindow2.StartApplication (the window, shown).
 		lorriRo.Forms.Program.PrepareStart();
+		if (InstallData != null)
+			InstallData();
 		new System.Windows.Application().ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
 		lorriRo.Forms.MainProgram.RunProgram();
 		window = MainWindow2.Instance;
