@@ -12,28 +12,73 @@ using Xunit;
 namespace Updater.Tests
 {
     /// <summary>
-    /// The test's device: a fresh SD card folder that Constants points at, and the update server stand-in
-    /// (stubs/updateserver) serving a folder of its own. Paths inside the updater keep their backslashes;
-    /// stubs/hostfs, preloaded into the test host, maps them.
+    /// A job run in the updater's own process, started by the README's start command
+    /// (stubs/updateserver/start-updater.sh) on a device folder of the test's own: the build in the card's navi
+    /// folder, run there on the runtime copy beside it, the update-server stand-in serving the test's folder.
+    /// The job (a static method of the test class) runs in place of updater.exe's Main, from the step the
+    /// program would reach, and reads what the program reads: the card it finds, the addresses in
+    /// WebUpdateConstants.txt beside it.
     /// </summary>
-    public sealed class Device : IDisposable
+    public static class Job
     {
-        public readonly string Card;
-        public readonly string Server;
-        private System.Diagnostics.Process _server;
-
-        public Device()
+        public static void Run(Action job)
         {
             string root = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
-            Card = root + "/card/";
-            Server = root + "/server/";
-            Directory.CreateDirectory(Card + "temp");
-            Directory.CreateDirectory(Card + "user");
-            Directory.CreateDirectory(Server);
-            global::Constants.SDCard = Card;
-            global::Constants.TempDir = Card + "temp/";
-            global::Constants.UserDir = Card + "user/";
+            string stubs = Environment.GetEnvironmentVariable("UPDATER_TEST_STUBS"); // set by the run settings the build writes
+            var psi = new ProcessStartInfo("sh", "\"" + Path.Combine(stubs, "updateserver/start-updater.sh") + "\" \"" +
+                typeof(Job).Assembly.Location + "\" " + job.Method.DeclaringType.FullName + " " + job.Method.Name)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            psi.EnvironmentVariables["UPDATER_DEVICE"] = root + "/device";
+            psi.EnvironmentVariables["UPDATER_FILES"] = root + "/server/";
+            Directory.CreateDirectory(root + "/server");
+            try
+            {
+                using (var run = System.Diagnostics.Process.Start(psi))
+                {
+                    var output = run.StandardOutput.ReadToEndAsync();
+                    var errors = run.StandardError.ReadToEndAsync();
+                    bool ended = run.WaitForExit(300000);
+                    if (!ended)
+                        run.Kill();
+                    Assert.True(ended && run.ExitCode == 0, job.Method.Name + " failed:\n" + output.Result + errors.Result);
+                }
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
         }
+
+        /// <summary>The updater's process: runs the job named by the arguments.</summary>
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            try
+            {
+                Private.Call(typeof(Job).Assembly.GetType(args[0]), args[1]);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e);
+                Environment.Exit(1);
+            }
+            Environment.Exit(0);
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// The test's device, from inside the updater's process: the card the program found, and the folder the
+    /// update-server stand-in serves.
+    /// </summary>
+    public static class Device
+    {
+        public static string Card { get { return global::Constants.SDCard; } }
+        public static readonly string Server = Environment.GetEnvironmentVariable("UPDATER_FILES");
 
         public static string Write(string folder, string relativePath, string text)
         {
@@ -41,31 +86,6 @@ namespace Updater.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
-        }
-
-        /// <summary>Starts stubs/updateserver on a free port and points UpdaterConstants at it.</summary>
-        public void StartServer()
-        {
-            string stubs = Environment.GetEnvironmentVariable("UPDATER_TEST_STUBS"); // set by the run settings the build writes
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(stubs, "updateserver/updateserver.py") + "\" --port 0 --root \"" + Server + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            psi.EnvironmentVariables.Remove("LD_PRELOAD");
-            _server = System.Diagnostics.Process.Start(psi);
-            string line = _server.StandardOutput.ReadLine();
-            string url = "http://127.0.0.1:" + line.Substring(line.LastIndexOf(':') + 1);
-            UpdaterConstants.LicenseFileRequestUrl = url + "/license?serial=[serial]";
-            UpdaterConstants.ServerManifestRequestUrl = url + "/manifest";
-            UpdaterConstants.DownloadUrl = url + "/download?group=[groupname]&dir=[componentdir]&file=[filename]";
-        }
-
-        public void Dispose()
-        {
-            if (_server != null && !_server.HasExited)
-                _server.Kill();
-            Directory.Delete(Path.GetDirectoryName(Card.TrimEnd('/')), true);
         }
     }
 
@@ -78,7 +98,7 @@ namespace Updater.Tests
             var m = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .First(x => x.Name == method && x.GetParameters().Length == args.Length);
             try { return m.Invoke(target is Type ? null : target, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
         public static void Set(object target, string field, object value)

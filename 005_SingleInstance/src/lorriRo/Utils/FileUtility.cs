@@ -56,7 +56,15 @@ namespace lorriRo.Utils
 
         public static bool IsPathOnRemovableDrive(string path)
         {
-            return false;
+            // The desktop build answers from the drive's type, as the moving map's copy does.
+            try
+            {
+                return new DriveInfo(new DirectoryInfo(path).Root.Name).DriveType == DriveType.Removable;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>

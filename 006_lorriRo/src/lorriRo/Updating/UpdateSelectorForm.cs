@@ -167,11 +167,11 @@ namespace lorriRo.Updating
 
             lstUpdates.Items.Clear();
 
-            LoadIgnoredUpdatesList();
-
-            // This must run after the ignore list is loaded and before items are added, so that
+            // This must run before the ignore list is loaded and items are added, so that
             // ShouldIgnoreUpdate sees the converted names.
             ConvertIngoredListFromV8ToV9();
+
+            LoadIgnoredUpdatesList();
 
             bool includeUsHigh = false;
             bool includeAkHigh = false;

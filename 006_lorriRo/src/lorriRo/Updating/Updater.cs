@@ -315,7 +315,7 @@ namespace lorriRo.Updating
                 {
                     if (ExtractZipFileEntry(entry, zf, Constants.TempDir) || ExtractZipFileEntry(entry, zf, Constants.TempDir) || ExtractZipFileEntry(entry, zf, Constants.TempDir))
                     {
-                        string targetPath = GetTargetPathFromManifest(localManifest, entry.Name).ToLower();
+                        string targetPath = GetTargetPathFromManifest(localManifest, entry.Name).Replace('/', '\\').ToLower(); // Mono's Path.Combine joins with '/'
                         if (!String.IsNullOrEmpty(targetPath) && (
                             targetPath.Contains("\\sectionals\\") || targetPath.Contains("\\charts\\") || targetPath.Contains("\\lowenroute\\") || targetPath.Contains("\\tac\\") || targetPath.Contains("\\wac\\") ||
                             targetPath.Contains("\\aptdiagrams\\") || targetPath.Contains("\\aptimages\\") ||
@@ -440,10 +440,11 @@ namespace lorriRo.Updating
 
         private static bool IsPathInsideFolder(string path, string folder)
         {
-            string baseFull = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
+            // '\' separates names on the device, and the host's path library resolves it too.
+            string baseFull = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder.Replace('\\', Path.DirectorySeparatorChar));
             if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 baseFull += Path.DirectorySeparatorChar;
-            string full = Path.GetFullPath(path);
+            string full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
             return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
         }
 

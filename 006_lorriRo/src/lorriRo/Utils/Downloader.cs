@@ -375,10 +375,11 @@ namespace lorriRo.Utils
 
         private static bool IsInsideFolder(string folder, string path)
         {
-            string baseFull = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
+            // '\' separates names on the device, and the host's path library resolves it too.
+            string baseFull = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder.Replace('\\', Path.DirectorySeparatorChar));
             if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 baseFull += Path.DirectorySeparatorChar;
-            string full = Path.GetFullPath(path);
+            string full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
             return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -512,6 +513,7 @@ namespace lorriRo.Utils
                         }
                         if (DownloadBytesReceived != null && !DownloadBytesReceived(statusSize)) return false; //user aborted
                     }
+                    else throw new IOException("Connection closed before the end of the file"); // resumed below
                 }
                 if (outputStream != null) { outputStream.Close(); outputStream.Dispose(); }
                 if (inputStream != null) { inputStream.Close(); inputStream.Dispose(); }
