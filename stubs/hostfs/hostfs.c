@@ -7,8 +7,9 @@
  *   - where the exact path is missing, each name part is matched ignoring case;
  *   - a rooted path whose first part is not in the host's / is taken under the current folder
  *     (Mono's Process.Start hands \sdmmcdisk\x.exe on as /sdmmcdisk/x.exe);
- *   - a missing path under the current folder that continues with a host path from / is taken
- *     from / (a file:/// CodeBase with its leading / cut off, made absolute again);
+ *   - a missing path under the current folder (its name matched ignoring case, as a program that
+ *     lower-cases its own folder names it) that continues with a host path from / is taken from /
+ *     (a file:/// CodeBase with its leading / cut off, made absolute again);
  *   - mkdir first creates missing parent folders (CE's CreateDirectory of \a\b\ on a host where
  *     Mono sees "\a\b\" as one name).
  * Build: gcc -shared -fPIC -O2 -o libhostfs.so hostfs.c -ldl
