@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -45,6 +46,24 @@ namespace Esectional.Core.Tests
 
 			// The watchdog watches.
 			Assert.True(lorriRo.Application.WatchDog._watchdogThread.IsAlive);
+		}
+
+		[Fact]
+		public void SavedSettingsAreReadBackWithTheVolume()
+		{
+			GC.KeepAlive(ProgramStart.Window);
+			lorriRo.Application.Settings settings = AppState.AppSettings;
+			settings.SoundVolume = 0.5f;
+			bool nexrad = settings.ShowNexradOnMap = !settings.ShowNexradOnMap;
+			// Written as Save writes them on the program's worker thread (elsewhere it waits for the
+			// next tick).
+			using (var file = new System.IO.FileStream(lorriRo.Application.Settings.FilePath, System.IO.FileMode.Create))
+				lorriRo.Application.Settings.Serializer.Serialize(file, settings);
+			// Reading them sets the platform's volume (winmm's, stubs/esectionalhost); a failure
+			// there would give the defaults.
+			lorriRo.Application.Settings loaded = lorriRo.Application.Settings.Load();
+			Assert.Equal(nexrad, loaded.ShowNexradOnMap);
+			Assert.Equal(0.5f, loaded.SoundVolume, 3);
 		}
 	}
 }

@@ -691,8 +691,9 @@ namespace lorriRo {
 			userSettingsDir = UserDir + StringTable.Lookup(101046);
 
 			ensureDirectoriesExist(false, BaseDataDir, DataDir, StaticDataDir, SectionalsDir, PlatesDir, AptDiagramsDir, LowEnrouteDir, HighEnrouteDir, TacDir, WacDir, TempDir, WxDataDir);
-			// UserDir is ensured with the flag set, unlike the data folders.
-			ensureDirectoriesExist(true, UserDir);
+			// UserDir is ensured with the flag set, unlike the data folders. The display state
+			// (PersistentState2) is kept in its Sceneries folder.
+			ensureDirectoriesExist(true, UserDir, UserDir + @"/Sceneries");
 			UsbDir = StringTable.Lookup(101015);
 			FlashDir = StringTable.Lookup(100994);
 			Utilities.Paths.EnsureDirectoryExists(UserDir);
