@@ -31,7 +31,8 @@ namespace Esectional.Core.Tests
 			Assert.Same(services.GpsSource, AppState.Gps);
 			Assert.NotNull(services.AdsbHardware);
 			Assert.NotNull(AppState.ActiveFlightPlan);
-			Assert.NotNull(AppState.InstrumentOptions);
+			// The screen's instruments, from the shipped default layout.
+			Assert.NotEmpty(AppState.InstrumentOptions.InstrumentGroups[0].InstrumentInfos);
 
 			// Its timers are enabled on the master timer (started, or queued to start on its next
 			// tick): the update (1 s) and refresh (7 s) timers, the log timer, and the alert
