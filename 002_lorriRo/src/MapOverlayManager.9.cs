@@ -12,9 +12,9 @@ internal partial class MapOverlayManager
 	/// </summary>
 	public void CheckRouteAirspace()
 	{
-		lorriRo.Angle tolerance = default;
+		lorriRo.Coordinate1 tolerance = default;
 		lorriRo.Coordinate startLocation = default;
-		lorriRo.Angle zeroDistance = default;
+		lorriRo.Coordinate1 zeroDistance = default;
 		RouteCrossing crossing = default, pending = default;
 		string suffixLetter = default, suffix = default;
 		lorriRo.Forms.IAirspaceCheckForm existingForm = AppServices.AppSettings.AirspaceCheckForm;

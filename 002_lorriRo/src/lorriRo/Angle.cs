@@ -1,30 +1,43 @@
-global using Coordinate1 = lorriRo.Angle;
-
 using System;
 
 namespace lorriRo
 {
     /// <summary>
-    /// The members of Angle that its callers use beyond those in Coordinate1.cs (the same
-    /// struct: the first commit names it Coordinate1 in the coordinate code and Angle in the
-    /// bearing/heading code).
+    /// A bearing, heading, course or turn, in 1/16 degree: the unit its callers build it from
+    /// (a wind direction's (code &lt;&lt; 1) * 16, the 16 compass points 360 apart, 90 * 16 for a
+    /// quarter turn, 2880 for the opposite course, 5760 for a full circle). Latitudes and
+    /// longitudes are Coordinate1s (1/32768 minute); the two convert into each other, so an angle
+    /// reaches the trigonometry and the coordinate code unchanged.
     /// </summary>
-    public partial struct Angle
+    [Serializable]
+    public struct Angle
     {
-        /// <summary>
-        /// "No value" sentinel. MinValue and MaxValue already take int.MinValue and int.MaxValue
-        /// as clamp bounds, so the sentinel sits one above MinValue, far outside any normalized
-        /// angle.
-        /// </summary>
+        public const int BaseUnitsPerDegree = 16;
+        public const int BaseUnitsPer90Degrees = 90 * BaseUnitsPerDegree;
+        public const int BaseUnitsPer180Degrees = 180 * BaseUnitsPerDegree;
+        public const int BaseUnitsPer360Degrees = 360 * BaseUnitsPerDegree;
+        public const double RadiansPerDegree = Math.PI / 180.0;
+        public const double DegreesPerRadian = 180.0 / Math.PI;
+
+        /// <summary>Coordinate1 units in one angle unit (122,880).</summary>
+        private const int CoordinateUnitsPerBaseUnit = Coordinate1.BaseUnitsPerDegree / BaseUnitsPerDegree;
+
+        /// <summary>"No value" sentinel, one above MinValue, far outside any normalized angle.</summary>
         private const int NullBaseUnits = int.MinValue + 1;
 
+        public static readonly Angle MaxValue = new Angle(int.MaxValue);
+        public static readonly Angle MinValue = new Angle(int.MinValue);
+        public static readonly Angle Zero = new Angle(0);
         public static readonly Angle Null = new Angle(NullBaseUnits);
         public static readonly Angle RightAngle = new Angle(BaseUnitsPer90Degrees);
         public static readonly Angle StraightAngle = new Angle(BaseUnitsPer180Degrees);
 
-        public static double Degrees2Radians(double degrees)
+        /// <summary>The only stored state, in 1/16 degree.</summary>
+        public int BaseUnits;
+
+        private Angle(int baseUnits)
         {
-            return degrees * RadiansPerDegree;
+            BaseUnits = baseUnits;
         }
 
         public int _BaseUnits
@@ -33,48 +46,34 @@ namespace lorriRo
             set { BaseUnits = value; }
         }
 
-        public bool IsNull
+        public bool IsNull { get { return BaseUnits == NullBaseUnits; } }
+        public bool IsValid { get { return BaseUnits != NullBaseUnits; } }
+        public bool IsZero { get { return BaseUnits == 0; } }
+        public bool IsNotZero { get { return BaseUnits != 0; } }
+
+        public double Degrees
         {
-            get { return BaseUnits == NullBaseUnits; }
+            get { return BaseUnits / (double)BaseUnitsPerDegree; }
+            set { BaseUnits = (int)Math.Round(value * BaseUnitsPerDegree); }
         }
 
-        public bool IsValid
-        {
-            get { return BaseUnits != NullBaseUnits; }
-        }
+        public double DegreesD { get { return Degrees; } }
 
-        public bool IsNotZero
-        {
-            get { return BaseUnits != 0; }
-        }
+        public double Radians { get { return Degrees * RadiansPerDegree; } }
 
-        public bool IsZero
-        {
-            get { return BaseUnits == 0; }
-        }
+        public double InRadians() { return Radians; }
 
-        public double DegreesD
-        {
-            get { return Degrees; }
-        }
-
-        /// <summary>
-        /// The angle as a compass value in [0, 360) degrees.
-        /// </summary>
+        /// <summary>The angle as a compass value in [0, 360) degrees.</summary>
         public double Degrees360D
         {
             get
             {
                 double degrees = Degrees % 360.0;
-                if (degrees < 0)
-                    degrees += 360.0;
-                return degrees;
+                return degrees < 0 ? degrees + 360.0 : degrees;
             }
         }
 
-        /// <summary>
-        /// Whole compass degrees 0..359; 359.6 rounds to 0, not 360.
-        /// </summary>
+        /// <summary>Whole compass degrees 0..359; 359.6 rounds to 0, not 360.</summary>
         public int Degrees360
         {
             get
@@ -84,15 +83,71 @@ namespace lorriRo
             }
         }
 
-        public double InRadians()
+        public static double Degrees2Radians(double degrees)
         {
-            return Radians;
+            return degrees * RadiansPerDegree;
+        }
+
+        /// <summary>Brings the angle into [-180, 180] degrees in place.</summary>
+        public void Normalize()
+        {
+            while (BaseUnits < -BaseUnitsPer180Degrees)
+                BaseUnits += BaseUnitsPer360Degrees;
+            while (BaseUnits > BaseUnitsPer180Degrees)
+                BaseUnits -= BaseUnitsPer360Degrees;
+        }
+
+        /// <summary>A negative angle becomes the same direction in [0, 360).</summary>
+        public void ShiftToPositiveAngle()
+        {
+            if (BaseUnits < 0)
+                BaseUnits += BaseUnitsPer360Degrees;
+        }
+
+        /// <summary>Undoes one overshoot past +180 degrees.</summary>
+        public void ShiftBackToNormalized()
+        {
+            if (BaseUnits > BaseUnitsPer180Degrees)
+                BaseUnits -= BaseUnitsPer360Degrees;
+        }
+
+        public static Angle FromBaseUnits_DontNormalize(int baseUnits)
+        {
+            return new Angle(baseUnits);
+        }
+
+        /// <summary>Wraps into [-180, +180): exactly +180 degrees comes back as -180.</summary>
+        public static Angle FromBaseUnits(long baseUnits)
+        {
+            long wrapped = (baseUnits + BaseUnitsPer180Degrees) % BaseUnitsPer360Degrees;
+            if (wrapped < 0)
+                wrapped += BaseUnitsPer360Degrees;
+            return new Angle((int)(wrapped - BaseUnitsPer180Degrees));
+        }
+
+        public static Angle FromBaseUnits(int baseUnits)
+        {
+            return FromBaseUnits((long)baseUnits);
+        }
+
+        public static Angle FromDegrees(double degrees)
+        {
+            return FromBaseUnits((long)Math.Round(degrees * BaseUnitsPerDegree));
+        }
+
+        public static Angle FromDegrees(int degrees)
+        {
+            return FromBaseUnits((long)degrees * BaseUnitsPerDegree);
+        }
+
+        public static Angle FromRadians(double radians)
+        {
+            return FromDegrees(radians * DegreesPerRadian);
         }
 
         /// <summary>
         /// Turns this angle by the given degrees in place, wrapped into [-180, 180), and returns
-        /// the result, so both "a.AddDegrees(90);" and "b = a.AddDegrees(90);" see the turned
-        /// angle.
+        /// the result, so both "a.AddDegrees(90);" and "b = a.AddDegrees(90);" see the turned angle.
         /// </summary>
         public Angle AddDegrees(double degrees)
         {
@@ -105,15 +160,10 @@ namespace lorriRo
             return FromBaseUnits(-(long)BaseUnits);
         }
 
-        public int SinOf_s25()
-        {
-            return MathUtil.TrigMath.SinOf_s25(this);
-        }
-
-        public int CosOf_s25()
-        {
-            return MathUtil.TrigMath.CosOf_s25(this);
-        }
+        public double SinOf() { return MathUtil.TrigMath.SinOf((Coordinate1)this); }
+        public double CosOf() { return MathUtil.TrigMath.CosOf((Coordinate1)this); }
+        public int SinOf_s25() { return MathUtil.TrigMath.SinOf_s25((Coordinate1)this); }
+        public int CosOf_s25() { return MathUtil.TrigMath.CosOf_s25((Coordinate1)this); }
 
         /// <summary>
         /// A relative bearing as a clock position, 12 o'clock straight ahead: 90 degrees is 3
@@ -147,40 +197,30 @@ namespace lorriRo
             return new Angle((int)diff);
         }
 
-        public static bool operator ==(Angle left, Angle right)
+        /// <summary>The same direction as a Coordinate1 (exact).</summary>
+        public static implicit operator Coordinate1(Angle angle)
         {
-            return left.BaseUnits == right.BaseUnits;
+            long units = (long)angle.BaseUnits * CoordinateUnitsPerBaseUnit;
+            return Coordinate1.FromBaseUnits_DontNormalize((int)Math.Max(int.MinValue, Math.Min(int.MaxValue, units)));
         }
 
-        public static bool operator !=(Angle left, Angle right)
+        /// <summary>The same direction as an Angle, to the nearest 1/16 degree.</summary>
+        public static implicit operator Angle(Coordinate1 value)
         {
-            return left.BaseUnits != right.BaseUnits;
+            return new Angle((int)Math.Round(value.BaseUnits / (double)CoordinateUnitsPerBaseUnit));
         }
 
-        public static bool operator <(Angle left, Angle right)
-        {
-            return left.BaseUnits < right.BaseUnits;
-        }
-
-        public static bool operator >(Angle left, Angle right)
-        {
-            return left.BaseUnits > right.BaseUnits;
-        }
-
-        public static bool operator <=(Angle left, Angle right)
-        {
-            return left.BaseUnits <= right.BaseUnits;
-        }
-
-        public static bool operator >=(Angle left, Angle right)
-        {
-            return left.BaseUnits >= right.BaseUnits;
-        }
-
-        public static Angle operator -(Angle value)
-        {
-            return new Angle(-value.BaseUnits);
-        }
+        /// <summary>No wrapping here; callers normalize sums.</summary>
+        public static Angle operator +(Angle left, Angle right) { return new Angle(left.BaseUnits + right.BaseUnits); }
+        public static Angle operator -(Angle left, Angle right) { return new Angle(left.BaseUnits - right.BaseUnits); }
+        public static Angle operator -(Angle value) { return new Angle(-value.BaseUnits); }
+        public static double operator /(Angle top, Angle bottom) { return (double)top.BaseUnits / bottom.BaseUnits; }
+        public static bool operator ==(Angle left, Angle right) { return left.BaseUnits == right.BaseUnits; }
+        public static bool operator !=(Angle left, Angle right) { return left.BaseUnits != right.BaseUnits; }
+        public static bool operator <(Angle left, Angle right) { return left.BaseUnits < right.BaseUnits; }
+        public static bool operator >(Angle left, Angle right) { return left.BaseUnits > right.BaseUnits; }
+        public static bool operator <=(Angle left, Angle right) { return left.BaseUnits <= right.BaseUnits; }
+        public static bool operator >=(Angle left, Angle right) { return left.BaseUnits >= right.BaseUnits; }
 
         public override bool Equals(object obj)
         {
@@ -190,6 +230,12 @@ namespace lorriRo
         public override int GetHashCode()
         {
             return BaseUnits;
+        }
+
+        /// <summary>Degrees with six decimal places, as a Coordinate1 writes itself.</summary>
+        public override string ToString()
+        {
+            return Degrees.ToString("f6");
         }
     }
 }

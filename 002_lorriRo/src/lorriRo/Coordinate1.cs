@@ -5,11 +5,11 @@ using System.Runtime.CompilerServices;
 namespace lorriRo
 {
     /// <summary>
-    /// Angle and Coordinate1 are one value type: latitude/longitude parts of a Coordinate and
-    /// bearings alike. The name Coordinate1 stays usable through the alias in Angle.cs.
+    /// A latitude or longitude (a part of a Coordinate), in 1/32768 minute. Bearings and
+    /// headings are Angles, in their own unit (Angle.cs).
     /// </summary>
     [Serializable]
-    public partial struct Angle
+    public partial struct Coordinate1
     {
         /// <summary>
         /// int.MaxValue is about 1092 degrees, far outside the normalized range. It serves as a
@@ -137,7 +137,7 @@ namespace lorriRo
                 BaseUnits -= BaseUnitsPer360Degrees;
         }
 
-        private Angle(int a)
+        private Coordinate1(int a)
         {
             this.BaseUnits = a;
         }

@@ -32,8 +32,8 @@ namespace lorriRo
 			{
 				long latD = (long)to.Latitude.BaseUnits - from.Latitude.BaseUnits;
 				int midLatitude = (int)(((long)to.Latitude.BaseUnits + from.Latitude.BaseUnits) / 2);
-				double cosLat = MathUtil.TrigMath.CosOf(Angle.FromBaseUnits_DontNormalize(midLatitude));
-				long lonD = (long)(Angle.FindShortestLongitudeBaseUnitDifference(from.Longitude, to.Longitude) * cosLat);
+				double cosLat = MathUtil.TrigMath.CosOf(Coordinate1.FromBaseUnits_DontNormalize(midLatitude));
+				long lonD = (long)(Coordinate1.FindShortestLongitudeBaseUnitDifference(from.Longitude, to.Longitude) * cosLat);
 				return latD * latD + lonD * lonD;
 			}
 
@@ -50,7 +50,7 @@ namespace lorriRo
 			{
 				double lat1 = from.Latitude.Radians;
 				double lat2 = to.Latitude.Radians;
-				double dLon = Angle.FindShortestLongitudeBaseUnitDifference(from.Longitude, to.Longitude) * (Math.PI / Angle.BaseUnitsPer180Degrees);
+				double dLon = Coordinate1.FindShortestLongitudeBaseUnitDifference(from.Longitude, to.Longitude) * (Math.PI / Coordinate1.BaseUnitsPer180Degrees);
 				double y = Math.Sin(dLon) * Math.Cos(lat2);
 				double x = Math.Cos(lat1) * Math.Sin(lat2) - Math.Sin(lat1) * Math.Cos(lat2) * Math.Cos(dLon);
 				if (x == 0 && y == 0)
@@ -101,11 +101,11 @@ namespace lorriRo
 				double dLat = baseUnits * bearing.CosOf();
 				int latitude = (int)Math.Round(start.Latitude.BaseUnits + dLat);
 				int middle = (int)Math.Round(start.Latitude.BaseUnits + dLat / 2);
-				double cosLat = MathUtil.TrigMath.CosOf(Angle.FromBaseUnits_DontNormalize(middle));
+				double cosLat = MathUtil.TrigMath.CosOf(Coordinate1.FromBaseUnits_DontNormalize(middle));
 				if (Math.Abs(cosLat) < 1e-9)
 					cosLat = 1e-9;
 				double dLon = baseUnits * bearing.SinOf() / cosLat;
-				return new Coordinate(Angle.FromBaseUnits_DontNormalize(latitude), Angle.FromBaseUnits((long)Math.Round(start.Longitude.BaseUnits + dLon)));
+				return new Coordinate(Coordinate1.FromBaseUnits_DontNormalize(latitude), Coordinate1.FromBaseUnits((long)Math.Round(start.Longitude.BaseUnits + dLon)));
 			}
 
 			/// <summary>
@@ -119,7 +119,7 @@ namespace lorriRo
 				double course = bearing.Radians;
 				double lat2 = Math.Asin(Math.Sin(lat1) * Math.Cos(d) + Math.Cos(lat1) * Math.Sin(d) * Math.Cos(course));
 				double lon2 = lon1 + Math.Atan2(Math.Sin(course) * Math.Sin(d) * Math.Cos(lat1), Math.Cos(d) - Math.Sin(lat1) * Math.Sin(lat2));
-				return new Coordinate(Angle.FromRadians(lat2), Angle.FromRadians(lon2));
+				return new Coordinate(Coordinate1.FromRadians(lat2), Coordinate1.FromRadians(lon2));
 			}
 
 			/// <summary>
@@ -150,7 +150,7 @@ namespace lorriRo
 				double d13 = Math.Atan2(Math.Sin(d12) * Math.Sin(alpha1) * Math.Sin(alpha2), Math.Cos(alpha2) + Math.Cos(alpha1) * cosAlpha3);
 				double lat3 = Math.Asin(Math.Sin(lat1) * Math.Cos(d13) + Math.Cos(lat1) * Math.Sin(d13) * Math.Cos(course1.Radians));
 				double lon3 = lon1 + Math.Atan2(Math.Sin(course1.Radians) * Math.Sin(d13) * Math.Cos(lat1), Math.Cos(d13) - Math.Sin(lat1) * Math.Sin(lat3));
-				return new Coordinate(Angle.FromRadians(lat3), Angle.FromRadians(lon3));
+				return new Coordinate(Coordinate1.FromRadians(lat3), Coordinate1.FromRadians(lon3));
 			}
 
 			private static double NormalizeRadians(double radians)
@@ -180,9 +180,9 @@ namespace lorriRo
 			public static Distance DistanceFromRoute(Coordinate a, Coordinate b, Coordinate point)
 			{
 				double cosLat = MathUtil.TrigMath.CosOf(point.Latitude);
-				double bx = Angle.FindShortestLongitudeBaseUnitDifference(a.Longitude, b.Longitude) * cosLat;
+				double bx = Coordinate1.FindShortestLongitudeBaseUnitDifference(a.Longitude, b.Longitude) * cosLat;
 				double by = (double)b.Latitude.BaseUnits - a.Latitude.BaseUnits;
-				double px = Angle.FindShortestLongitudeBaseUnitDifference(a.Longitude, point.Longitude) * cosLat;
+				double px = Coordinate1.FindShortestLongitudeBaseUnitDifference(a.Longitude, point.Longitude) * cosLat;
 				double py = (double)point.Latitude.BaseUnits - a.Latitude.BaseUnits;
 				double lengthSquared = bx * bx + by * by;
 				double t = lengthSquared > 0 ? (px * bx + py * by) / lengthSquared : 0;

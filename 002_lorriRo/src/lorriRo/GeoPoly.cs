@@ -32,10 +32,10 @@ namespace lorriRo
         /// <param name="coordinates">The points that will define the polygon</param>
         public GeoPoly(List<Coordinate> coordinates)
         {
-            Angle latNorth = Angle.MaxValue;
-            Angle latSouth = Angle.MaxValue;
-            Angle latMax = Angle.MinValue;
-            Angle latMin = Angle.MinValue;
+            Coordinate1 latNorth = Coordinate1.MaxValue;
+            Coordinate1 latSouth = Coordinate1.MaxValue;
+            Coordinate1 latMax = Coordinate1.MinValue;
+            Coordinate1 latMin = Coordinate1.MinValue;
 
             for (int p = coordinates.Count - 1; p >= 0; p--)
             {

@@ -6,7 +6,7 @@ namespace lorriRo
 {
     /// <summary>
     /// A latitude/longitude bounding box from MinCoordinate (south-west corner) to MaxCoordinate
-    /// (north-east corner), both inclusive, in the base units of Angle. The default value (both
+    /// (north-east corner), both inclusive, in the base units of Coordinate1. The default value (both
     /// corners zero, as Coordinate.Null) is Null: an empty box that ExtendIfNeeded grows from the
     /// first point.
     /// Not Elevations.GeoRect, the radians box that converts from this one.
@@ -42,8 +42,8 @@ namespace lorriRo
         /// </summary>
         public static readonly GeoRectangle FullBoundingArea = new GeoRectangle
         {
-            MinCoordinate = new Coordinate(Angle.FromBaseUnits_DontNormalize(-Angle.BaseUnitsPer90Degrees), Angle.FromBaseUnits_DontNormalize(-Angle.BaseUnitsPer180Degrees)),
-            MaxCoordinate = new Coordinate(Angle.FromBaseUnits_DontNormalize(Angle.BaseUnitsPer90Degrees), Angle.FromBaseUnits_DontNormalize(Angle.BaseUnitsPer180Degrees))
+            MinCoordinate = new Coordinate(Coordinate1.FromBaseUnits_DontNormalize(-Coordinate1.BaseUnitsPer90Degrees), Coordinate1.FromBaseUnits_DontNormalize(-Coordinate1.BaseUnitsPer180Degrees)),
+            MaxCoordinate = new Coordinate(Coordinate1.FromBaseUnits_DontNormalize(Coordinate1.BaseUnitsPer90Degrees), Coordinate1.FromBaseUnits_DontNormalize(Coordinate1.BaseUnitsPer180Degrees))
         };
 
         /// <summary>
@@ -64,8 +64,8 @@ namespace lorriRo
         /// </summary>
         public GeoRectangle(Coordinate center, Distance radius)
         {
-            Angle latSpan = Angle.FromDistanceLatitude(radius);
-            Angle lonSpan = Angle.FromDistanceLongitude(radius, center.Latitude);
+            Coordinate1 latSpan = Coordinate1.FromDistanceLatitude(radius);
+            Coordinate1 lonSpan = Coordinate1.FromDistanceLongitude(radius, center.Latitude);
             MinCoordinate = Point(center.Latitude.BaseUnits - latSpan.BaseUnits, center.Longitude.BaseUnits - lonSpan.BaseUnits);
             MaxCoordinate = Point(center.Latitude.BaseUnits + latSpan.BaseUnits, center.Longitude.BaseUnits + lonSpan.BaseUnits);
         }
@@ -87,7 +87,7 @@ namespace lorriRo
         /// </summary>
         private static Coordinate Point(long latitudeBaseUnits, long longitudeBaseUnits)
         {
-            return new Coordinate(Angle.FromBaseUnits_DontNormalize((int)latitudeBaseUnits), Angle.FromBaseUnits_DontNormalize((int)longitudeBaseUnits));
+            return new Coordinate(Coordinate1.FromBaseUnits_DontNormalize((int)latitudeBaseUnits), Coordinate1.FromBaseUnits_DontNormalize((int)longitudeBaseUnits));
         }
 
         public static GeoRectangle FromPoints(params Coordinate[] points)
@@ -174,14 +174,14 @@ namespace lorriRo
             return new Coordinate(GetHeight(), GetWidth());
         }
 
-        public Angle GetWidth()
+        public Coordinate1 GetWidth()
         {
-            return Angle.FromBaseUnits_DontNormalize(MaxCoordinate.Longitude.BaseUnits - MinCoordinate.Longitude.BaseUnits);
+            return Coordinate1.FromBaseUnits_DontNormalize(MaxCoordinate.Longitude.BaseUnits - MinCoordinate.Longitude.BaseUnits);
         }
 
-        public Angle GetHeight()
+        public Coordinate1 GetHeight()
         {
-            return Angle.FromBaseUnits_DontNormalize(MaxCoordinate.Latitude.BaseUnits - MinCoordinate.Latitude.BaseUnits);
+            return Coordinate1.FromBaseUnits_DontNormalize(MaxCoordinate.Latitude.BaseUnits - MinCoordinate.Latitude.BaseUnits);
         }
 
         /// <summary>

@@ -593,7 +593,7 @@ namespace lorriRo
             /// </summary>
             public const double AngleIncrementRadians = Math.PI / 2 / (90 * 15);
             public const int BaseUnitShiftsToTrigAngleUnit = 23;
-            public static double SinOf(lorriRo.Angle coord1)
+            public static double SinOf(lorriRo.Coordinate1 coord1)
             {
                 return SinOf_s25(coord1) * InversePrecisionFactor;
             }

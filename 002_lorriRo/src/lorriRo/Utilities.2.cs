@@ -6,7 +6,7 @@ using lorriRo;
 namespace lorriRo
 {
     using System.Runtime.CompilerServices;
-    using CoordinateComponent = lorriRo.Angle;
+    using CoordinateComponent = lorriRo.Coordinate1;
 
     /// <summary>
 	/// Summary description for Utilities.
