@@ -128,7 +128,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public FormBase(IForm owner)
 	{
 		Owner = owner;
-		bounds = new Rectangle(0, 0, 480, 320);
+		// A form covers the screen until it sets its own bounds.
+		bounds = new Rectangle(0, 0, Constants.Width, Constants.Height);
 		ActivityLog = new FormActivityLog(this);
 	}
 

@@ -14,6 +14,9 @@ public class FrameworkJobTests
 	static FrameworkJobTests()
 	{
 		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ScreenTests).TypeHandle);
+		// MainWindow2.TryInitialize's step after the platform: the evaluation timer the account
+		// screens stop and restart.
+		SubscriptionManager.StartEvaluationTimer();
 	}
 
 	static void Click(FormBase form, ControlBase c)
@@ -75,5 +78,86 @@ public class FrameworkJobTests
 		{
 			form.Close();
 		}
+	}
+
+	static NumericKeypad.KeyButton TypingKey(NumericKeypad keypad)
+	{
+		return keypad.Children.OfType<NumericKeypad.KeyButton>().First(k => char.IsLetterOrDigit(k.KeyChar));
+	}
+
+	[Fact]
+	public void SignInScreenOpensWithItsKeypadTypingIntoTheFocusedField()
+	{
+		// The account menu's sign-in item (and the subscription reminder) open it so.
+		AppServices.AppSettings.OpenRegistrationPage();
+		var signIn = (PlanEditorForm)FormBase.OpenForms.Last(f => f is PlanEditorForm);
+		try
+		{
+			Assert.Contains(signIn.ScreenInfo, signIn.Controls);
+			TextField field = signIn.ScreenInfo.CurrentEntry;
+			Assert.NotNull(field);
+			string before = field.Text;
+			var key = TypingKey(signIn.ScreenInfo);
+			PressKey(signIn, signIn.ScreenInfo, key);
+			Assert.Equal(before + key.KeyChar, field.Text);
+		}
+		finally
+		{
+			signIn.Close();
+		}
+	}
+
+	[Fact]
+	public void CreateAccountScreenOpensWithTheDepartureFieldOnItsKeypad()
+	{
+		// The sign-in screen switches to it (DialogBase.SwitchTo), which shows the factory's form.
+		var form = RouteEditorForm.Create();
+		form.ShowDialog();
+		try
+		{
+			Assert.False(form.IsClosed);
+			TextField field = form.ScreenInfo.CurrentEntry;
+			Assert.NotNull(field);
+			var key = TypingKey(form.ScreenInfo);
+			PressKey(form, form.ScreenInfo, key);
+			Assert.EndsWith(key.KeyChar.ToString(), field.Text);
+		}
+		finally
+		{
+			form.Close();
+			FormBase.aaft = null;
+		}
+	}
+
+	[Fact]
+	public void NamePromptTakesTheTypedNameAndClosesWithOk()
+	{
+		// As the instrument editor asks for a layout's name (without WPF's modal loop the call
+		// returns at once and the prompt stays open for the presses).
+		ValidatedInputDialog.ShowInputDialog(AppState.MainForm, "T", null, "", 1);
+		var prompt = (ValidatedInputDialog)FormBase.OpenForms.Last(f => f is ValidatedInputDialog);
+		Assert.False(prompt.OkButton.Enabled);
+		var key = TypingKey(prompt.ScreenInfo);
+		PressKey(prompt, prompt.ScreenInfo, key);
+		// Letters come in lower case until shifted.
+		Assert.Equal(key.KeyChar.ToString(), prompt.InputText, true);
+		Assert.Equal(prompt.InputText, prompt.InputBox.Text);
+		Assert.True(prompt.OkButton.Enabled);
+		Click(prompt, prompt.OkButton);
+		Assert.Equal(iDialogResult.OK, prompt.DialogResult);
+		Assert.True(prompt.IsClosed);
+		FormBase.aaft = null;
+	}
+
+	[Fact]
+	public void VerticalProfileClosesOnceWithItsCloseButton()
+	{
+		AppServices.AppSettings.ShowSettingsForm(AppState.MainForm);
+		var profile = VerticalProfileForm.Current;
+		Assert.NotNull(profile);
+		Click(profile, Button(profile, 59037));
+		Assert.True(profile.IsClosed);
+		Assert.True(profile.IsDisposed);
+		Assert.Null(VerticalProfileForm.Current);
 	}
 }
