@@ -103,5 +103,34 @@ namespace Esectional.Account.Tests
 				Assert.Equal(ServiceResult.Rejected, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Airstrips.icw", out download));
 			}
 		}
+
+		[Fact]
+		public void SyncSendsTheFiledPlansFromTheFolderTheyAreSavedIn()
+		{
+			using (StandIn server = new StandIn("accountserver/accountserver.py"))
+			{
+				SessionRecord record = Register(server, "sync@example.com", "secret1");
+				// A filed plan's record, saved by its own writer.
+				FlightPlan.FiledPlan filed = new FlightPlan.FiledPlan { DeparturePoint = "KSEA", Destination = "KPDX", AircraftID = "N123", State = FlightPlan.FiledPlanState.Filed };
+				filed.SaveRecord();
+				Assert.True(File.Exists(filed.Filepath));
+
+				// Signed in, the session's owner is the current profile (as the sign-in screen keeps it).
+				SubscriptionManager.Instance.CurrentProfile = AccountApi.Login(record.Name, record.Key, "").Owner;
+				try
+				{
+					string device = DeviceProfile.LoadMacAddress();
+					AppCore.Sync(device, false, new[] { AppCore.ServerPath.Filed }, null, null);
+					Assert.Equal(0, AppCore.FailedDownloadCount);
+					AppCore.UserManifestRequest manifest;
+					Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserManifest(record.Name, record.Key, device, AppCore.ServerPath.Filed, out manifest));
+					Assert.NotNull(manifest.FindFile(Path.GetFileName(filed.Filepath)));
+				}
+				finally
+				{
+					SubscriptionManager.Instance.CurrentProfile = null;
+				}
+			}
+		}
 	}
 }

@@ -160,4 +160,29 @@ public class FrameworkJobTests
 		Assert.True(profile.IsDisposed);
 		Assert.Null(VerticalProfileForm.Current);
 	}
+
+	[Fact]
+	public void SyncDialogListsTheUserFolderChecksWhichToggleWhenTapped()
+	{
+		// The device list's handler opens it for another device's files (this machine has no
+		// network adapter to name this device by).
+		PageEditor.ShowEditor((FormBase)AppState.MainForm, "a1b2c3d4e5f6", true);
+		var editor = PageEditor.Instance;
+		try
+		{
+			var checks = Descendants(editor.ContentPanel.Controls).OfType<ToggleImageButton>().ToList();
+			Assert.Equal(7, checks.Count);
+			// Shared data starts checked; filed plans don't.
+			Assert.True(checks.Single(c => c.SyncPath == AppCore.ServerPath.Plans).IsChecked);
+			var filed = checks.Single(c => c.SyncPath == AppCore.ServerPath.Filed);
+			Assert.False(filed.IsChecked);
+			filed.PerformClick(1, 1);
+			Assert.True(filed.IsChecked);
+		}
+		finally
+		{
+			editor.Close();
+			FormBase.aaft = null;
+		}
+	}
 }

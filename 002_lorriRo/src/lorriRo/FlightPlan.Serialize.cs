@@ -270,7 +270,8 @@ namespace lorriRo
                         // enforce capilization
                         string sLegacyDir = Constants.UserDir + "myfiledplans";
                         string sNewDir = Constants.UserDir + "MyFiledPlans";
-                        cachedBaseFilepath = Paths.RenameFolder(sLegacyDir, sNewDir);
+                        // The folder, with the separator its file names are appended after.
+                        cachedBaseFilepath = Paths.RenameFolder(sLegacyDir, sNewDir) + System.IO.Path.DirectorySeparatorChar;
                     }
 
                     return cachedBaseFilepath;
