@@ -94,7 +94,7 @@ internal partial class ComponentCatalog : FormBase
 				EFIS.Instance.Deactivate();
 			}
 			Log.Info(StringTable.Lookup(181378), new object[0]);
-			AppSettings.OverrideFile = AppSettings.SharedFolder;
+			string overrideFile = AppSettings.OverrideFile;
 			SessionRecord profile = SubscriptionManager.Instance.CurrentProfile;
 			if (profile != null && profile.Name == StringTable.Lookup(181399))
 			{
@@ -116,9 +116,9 @@ internal partial class ComponentCatalog : FormBase
 				}
 			}
 			this.cacheResult = this.Session.Context.PrepareDownload(false, false, 5);
-			// Resets the override after preparation, because it may have been pointed at the tag
-			// file just above.
-			AppSettings.OverrideFile = AppSettings.SharedFolder;
+			// Restores the configured override after preparation, because it may have been
+			// pointed at the tag file just above.
+			AppSettings.OverrideFile = overrideFile;
 			if (!this.Session.Context.IsSilent)
 			{
 				lorriRo.NavDB.Cache.Clear();

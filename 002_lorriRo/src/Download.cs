@@ -139,7 +139,7 @@ internal class AppSettings
                 {
                     // Keys are trimmed and compared case-insensitively. Values are only trimmed.
                     var left = line.Substring(0, eqPos).Trim().ToLower();
-                    var right = line.Substring(eqPos + 1).Trim();
+                    var right = line.Substring(eqPos + StringTable.Lookup(14087).Length).Trim();
                     // If a key appears more than once, the last line wins.
                     if (left == StringTable.Lookup(90082).ToLower())
                     {

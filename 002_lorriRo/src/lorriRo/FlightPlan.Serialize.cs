@@ -268,8 +268,8 @@ namespace lorriRo
                     if (cachedBaseFilepath == null)
                     {
                         // enforce capilization
-                        string sLegacyDir = Constants.UserDir + "myfiledplans";
-                        string sNewDir = Constants.UserDir + "MyFiledPlans";
+                        string sLegacyDir = Constants.UserDir + "myfiledplans/";
+                        string sNewDir = Constants.UserDir + "MyFiledPlans/";
                         cachedBaseFilepath = Paths.RenameFolder(sLegacyDir, sNewDir);
                     }
 

@@ -43,7 +43,7 @@ namespace lorriRo
 		public bool parse(ref string rawText)
 		{
 			Metar._EnsureSpace(ref rawText);
-			Match match = Regex.Match(rawText, "((\\s|^)([\\d\\/]+(SM|NM|KM)))\\s+", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			Match match = Regex.Match(rawText, "((\\s|^)((?<quantity>[\\d\\/]+)(?<units>SM|NM|KM)))\\s+", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 			if (match != null && match.Success)
 			{
 				this.Visibility = ParseVisibilityValue(match.Groups["quantity"].Value);
@@ -70,7 +70,7 @@ namespace lorriRo
 				rawText = rawText.Remove(match.Index, match.Length);
 				return true;
 			}
-			Match match2 = Regex.Match(rawText, "((\\s|^)(\\d\\d\\d\\d)\\s+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			Match match2 = Regex.Match(rawText, "((\\s|^)(?<quantity>\\d\\d\\d\\d)\\s+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 			if (match2.Success)
 			{
 				int num5 = int.Parse(match2.Groups["quantity"].Value);
@@ -225,7 +225,7 @@ namespace lorriRo
 
 		public bool Parse(ref string rawtext)
 		{
-			Match match = Regex.Match(rawtext, "((\\s|^)(VRB|[\\d]{3})(P?\\d+)(G\\d+)?(MPS|KT|KMH))", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			Match match = Regex.Match(rawtext, "((\\s|^)(?<Dir>VRB|[\\d]{3})P?(?<Speed>\\d+)(G(?<Gust>\\d+))?(?<Units>MPS|KT|KMH))", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 			if (match == null || !match.Success)
 			{
 				return false;
@@ -265,13 +265,13 @@ namespace lorriRo
 			// Text up to the end of the wind group is consumed, so the variable-direction search
 			// only looks after it.
 			rawtext = rawtext.Substring(match.Index + match.Length);
-			match = Regex.Match(rawtext, "((\\s|^)(\\d\\d\\d)V(\\d\\d\\d)\\s+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			match = Regex.Match(rawtext, "((\\s|^)(?<Dir>\\d\\d\\d)V(?<Dir2>\\d\\d\\d)\\s+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 			if (match == null || !match.Success)
 			{
 				return true;
 			}
 			this.VarWindDir1 = Angle.FromDegrees(int.Parse(match.Groups["Dir"].Value));
-			this.VarWindDir2 = Angle.FromDegrees(int.Parse(match.Groups["Dir"].Value));
+			this.VarWindDir2 = Angle.FromDegrees(int.Parse(match.Groups["Dir2"].Value));
 			rawtext = rawtext.Substring(match.Index + match.Length);
 			return true;
 		}

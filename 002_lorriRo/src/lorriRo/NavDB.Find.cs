@@ -24,7 +24,7 @@ namespace lorriRo
 				// A two-character text matches too much worldwide, so it is limited to 100 nm
 				// around loc.
 				if (limitToSearchArea || searchText.Length == 2) searchArea = new GeoRectangle(loc, Distance.FromNauticalMiles(100));
-				if (!searchForAllNavaids) { searchType = ResultsType.NavaidsVORs; searchAll = false; }
+				if (searchForAllNavaids) { searchType = ResultsType.NavaidsVORs; searchAll = false; }
 
 				if (searchAll || searchType <= ResultsType.AirportsOnlyUSLike)
 				{
@@ -227,7 +227,7 @@ namespace lorriRo
 				{
 					var resultsBeforeCodeSort = results.ToArray();
 					PruneByObjectCode(results, searchText);
-					// When only navaids are searched, results dropped by pruning are appended
+					// Outside the navaids-only search, results dropped by pruning are appended
 					// again after the code matches, so pruning reorders rather than removes. The
 					// loop stops after the list passes maxItems.
 					if (!searchForAllNavaids)

@@ -131,10 +131,9 @@ namespace lorriRo.Application
 		private static void ShowDistanceRingsMenu(System.Drawing.Point point)
 		{
 			PopupMenu menu = new PopupMenu("Distance Rings", Coordinate.Null, GetMousePosition(), AppState.MainForm);
-			// These values end with a trailing '*', unlike the other values built in this file.
-			menu.AddItem<string>("None", RadioImage((AppState.AppSettings.DistanceRings == Settings.DistanceRingsENUM.None)), "Distance Rings*None*", ApplyMapDisplayOption);
-			menu.AddItem<string>("Dynamic Rings", RadioImage((AppState.AppSettings.DistanceRings == Settings.DistanceRingsENUM.DynamicRing)), "Distance Rings*DynamicRing*", ApplyMapDisplayOption);
-			menu.AddItem<string>("Fixed Rings", RadioImage((AppState.AppSettings.DistanceRings == Settings.DistanceRingsENUM.FixedRings)), "Distance Rings*FixedRings*", ApplyMapDisplayOption);
+			menu.AddItem<string>("None", RadioImage((AppState.AppSettings.DistanceRings == Settings.DistanceRingsENUM.None)), "None", ApplyMapDisplayOption);
+			menu.AddItem<string>("Dynamic Rings", RadioImage((AppState.AppSettings.DistanceRings == Settings.DistanceRingsENUM.DynamicRing)), "Dynamic Ring", ApplyMapDisplayOption);
+			menu.AddItem<string>("Fixed Rings", RadioImage((AppState.AppSettings.DistanceRings == Settings.DistanceRingsENUM.FixedRings)), "Fixed Rings", ApplyMapDisplayOption);
 			menu.AddItem<System.Drawing.Point>("Show Timestamp", CheckImage((AppState.AppSettings.ShowTimeOnDistanceRings)), point, ToggleDistanceRingTime);
 			// This highlights the Show Timestamp entry, the last item added.
 			menu.HighlightLastItem();

@@ -270,10 +270,10 @@ namespace lorriRo.Application
 			// its value in the label.
 			bool flag6 = !flag && !flag2 && !flag3 && !flag4;
 			string text = flag6 ? " (" + x + "%)" : "";
-			popupMenu.AddItem<string>("On", RadioImage(flag), "FullVisibility", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
-			popupMenu.AddItem<string>("50%", RadioImage(flag2), "HalfVisibility", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
-			popupMenu.AddItem<string>("25%", RadioImage(flag3), "QuarterVisibility", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
-			popupMenu.AddItem<string>("10%", RadioImage(flag4), "TenthVisibility", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<string>("On", RadioImage(flag), "Opaque", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<string>("50%", RadioImage(flag2), "Translucent", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<string>("25%", RadioImage(flag3), "Visible", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<string>("10%", RadioImage(flag4), "Clear", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
 			popupMenu.AddItem<int>("Custom" + text, RadioImage(flag6), x, new Action<Coordinate, Point, int>(SetFadedAlpha));
 			popupMenu.Show(new Action<Point>(ShowDisplaySettingsMenu));
 		}

@@ -135,7 +135,7 @@ namespace lorriRo.Data
 
             public string Filepath {
                 get {
-                    return CustomLocation.FolderPath + this.Name + ".txt";
+                    return CustomLocation.FolderPath + "/" + this.Name + ".kml";
                 }
             }
 
@@ -270,7 +270,7 @@ namespace lorriRo.Data
             public bool Load()
             {
                 bool success = false;
-                string filepath = FolderPath + Name + ".txt";
+                string filepath = Filepath;
                 if (File.Exists(filepath))
                 {
                     StreamReader reader = new StreamReader(filepath);

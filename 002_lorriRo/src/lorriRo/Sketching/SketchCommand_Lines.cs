@@ -22,7 +22,7 @@ namespace lorriRo.Sketching
 		public byte PenColorIndex;
 		public byte PenOpacity;
 		public byte PathCount;
-		Coordinate[] points;
+		Coordinate[] points = new Coordinate[MaxPathPoints];
 
 		// Transients:
 		public byte ScaledPenWidth;

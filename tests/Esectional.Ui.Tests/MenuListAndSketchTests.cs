@@ -1,0 +1,80 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using lorriRo;
+using lorriRo.Application;
+using Xunit;
+
+// The screens share the program's one set of open forms, so the test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Map display menus and the filed-plan list, each from the handler that opens it, on the start
+// ScreenTests brings up.
+public class MenuListAndSketchTests
+{
+	static MenuListAndSketchTests()
+	{
+		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ScreenTests).TypeHandle);
+	}
+
+	static void Click(FormBase form, ControlBase c)
+	{
+		form.PressAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
+		form.ReleaseAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
+	}
+
+	// Presses the item of the menu showing now whose label starts with text.
+	static void Pick(string text)
+	{
+		var menu = (DetailForm)FormBase.OpenForms.Last();
+		Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(text)));
+	}
+
+	[Fact]
+	public void DistanceRingAndInterfaceOpacityChoicesApplyFromTheirMenus()
+	{
+		// Setup menu, map display, distance rings, fixed rings.
+		AppState.AppSettings.DistanceRings = Settings.DistanceRingsENUM.None;
+		MainMenuController.OpenSetupMenu(new Point(10, 10));
+		Pick(StringLookup.Lookup(222580));
+		Pick(StringTable.Lookup(222363));
+		Pick("Fixed Rings");
+		Assert.Equal(Settings.DistanceRingsENUM.FixedRings, AppState.AppSettings.DistanceRings);
+		FormBase.OpenForms.Last().Close();
+
+		// Setup menu, display, interface opacity, 25%: an alpha of 64.
+		AppState.AppSettings.FadedAlpha = 255;
+		MainMenuController.OpenSetupMenu(new Point(10, 10));
+		Pick(StringLookup.Lookup(222700));
+		Pick(StringTable.Lookup(221431));
+		Pick("25%");
+		Assert.Equal(64, AppState.AppSettings.FadedAlpha);
+		FormBase.OpenForms.Last().Close();
+	}
+
+	[Fact]
+	public void FiledPlanRecordIsListedByTheFiledPlansScreen()
+	{
+		// A closed flight plan, saved as closing it with the filing service saves it
+		// (FiledPlan.SaveRecord); the list shows past plans, not the open one.
+		var filed = new FlightPlan.FiledPlan { DeparturePoint = "KSEA", Destination = "KPAE", AircraftID = "N123", State = FlightPlan.FiledPlanState.Closed,
+			DepartureTimeUTCTicks = new DateTime(2020, 6, 1, 17, 30, 0, DateTimeKind.Utc).Ticks };
+		filed.SaveRecord();
+		try {
+			// The plan editor's "filed plans" item opens the list as a dialog.
+			var form = new FiledPlansForm(null);
+			form.ShowDialog();
+			Assert.Contains(form, FormBase.OpenForms);
+			// One row, the plan's (laid out on the list's first view); a tap selects its file.
+			object panel = form.ContentPanel;
+			panel.GetType().GetMethod("RequestRedraw").Invoke(panel, new object[] { "shown" });
+			var row = Assert.Single(form.ContentPanel.Controls.OfType<LabelLayer>());
+			row.PerformClick(1, 1);
+			Assert.Equal(filed.Filepath, form.SelectedFile);
+			form.Close();
+		} finally {
+			File.Delete(filed.Filepath);
+		}
+	}
+}
