@@ -48,7 +48,7 @@ namespace Esectional.Account.Tests
 		}
 
 		[Fact]
-		public void AnUnknownDeviceIsRegisteredAndNoSubscriptionIsGranted()
+		public void AnUnknownDeviceIsRegisteredAndItsSubscriptionIsUnpaid()
 		{
 			using (StandIn server = new StandIn("accountserver/accountserver.py"))
 			{
@@ -61,10 +61,11 @@ namespace Esectional.Account.Tests
 				Assert.Equal(ServiceResult.Accepted, AccountApi.GetDevice(DeviceProfile.LoadMacAddress(), out registered));
 				Assert.Equal(manager.CurrentAccount.MacAddress, registered.MacAddress);
 
-				// Subscription status: the stand-in grants none, so the trial limits stay in force.
+				// Subscription status: the stand-in grants none and answers the device's status
+				// unpaid (the empty range), so the trial limits stay in force.
 				Assert.Equal(ServiceResult.Rejected, AccountApi.SubmitActivationCode(record, "123456").Result);
-				Assert.Null(manager.Subscription);
-				Assert.False(manager.HasDataAccess);
+				Assert.False(manager.Subscription.IsUsable);
+				Assert.True(manager.Subscription.PrimaryRecord.IsCurrent);
 				Assert.True(manager.IsFreeTrial);
 			}
 		}
