@@ -378,6 +378,7 @@ namespace lorriRo
                                 this.CurrentMap.UpdateThrobbingLayer();
                                 DebugTimer.StartEvent("RenderAviationMap");
                                 result.results = this.CurrentMap.Render(result.context.renderRequest);
+                                this.RenderGisMapCount++;
                                 DebugTimer.EndEvent("RenderAviationMap");
                                 QuadTreeInstanceRegistry.CleanCaches();
                                 SectorTreeRegistry.CleanCaches();
