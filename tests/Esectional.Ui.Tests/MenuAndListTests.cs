@@ -11,9 +11,9 @@ using Xunit;
 
 // Map display menus and the filed-plan list, each from the handler that opens it, on the start
 // ScreenTests brings up.
-public class MenuListAndSketchTests
+public class MenuAndListTests
 {
-	static MenuListAndSketchTests()
+	static MenuAndListTests()
 	{
 		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ScreenTests).TypeHandle);
 	}
