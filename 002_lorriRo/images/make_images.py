@@ -43,10 +43,13 @@ IMAGES = [
 		"btnRouteOn", "btnRouteOff", "btnMultiOn", "btnMultiOff", "btnLandingOn", "btnGearDownDim", "btnFlapExtendLit",
 		"btnFlapRetractLit", "btnFlapRetractDim", "btnGPSOn", "btnGPSOff")
 ] + [
-	# RoutePanel: the rows' icon at their left, day and night (S133014/S133089 a waypoint row,
-	# S132579/S132591 an airway or procedure row), in rows 56 high; and the plan button's icon with
-	# its alpha image (S135525, S135494), whose height is the panel's title row.
-	(name, 48, 48) for name in ("S133014", "S133089", "S132579", "S132591", "S135525", "S135494")
+	# RoutePanel: the row button icons; the plan button's icon with its alpha image (S135525,
+	# S135494), whose height is the panel's title row.
+	("S132579", 32, 32), ("S132591", 32, 32), ("S133014", 32, 32), ("S133089", 32, 32),
+	("S135525", 48, 48), ("S135494", 48, 48),
+	# MapOverlayManager.UpdateAlertIndicator: the alert bell, idle and per severity (32 px).
+	("Bells\\alert_32px.png", 32, 32), ("Bells\\BlinkingGreen\\alert_32px.png", 32, 32),
+	("Bells\\BlinkingYellow\\alert_32px.png", 32, 32), ("Bells\\BlinkingRed\\alert_32px.png", 32, 32),
 ]
 
 

@@ -768,7 +768,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			LoadFieldValues();
 			LoadPlanFiles();
 			ConfirmNonEmptyList();
-			RestoreSettings();
 			BuildContent();
 			OnInitialize();
 			ApplyLayout();
@@ -887,6 +886,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		OnActivate();
 		ZoomToResults();
 		__n5f4ccc7f5a249fe3e80d6add();
+		// A screen puts back what it changed while open (RouteForm, WindsForm) as it closes.
+		RestoreSettings();
 		OnClose();
 		OnExit();
 		__n3114c4ff5dc468eb97abec67();
