@@ -611,7 +611,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	/// <summary>Press at (x, y) in form coordinates; another modal dialog blocks it.</summary>
 	public void PressAt(int x, int y)
 	{
-		if (aaft != null && aaft != this && !aafx) {
+		if (!aagf) {
 			return;
 		}
 		pressedControl = HitTest(x, y);
@@ -656,10 +656,16 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		OnMouseUp(control, x, y);
 	}
 
-	/// <summary>Whether presses reach this form: no other modal dialog is in front of it.</summary>
+	/// <summary>
+	/// Whether presses reach this form: no other modal dialog is in front of it. A form opened
+	/// over the modal dialog (its popup menus, the dialogs it opens) is in front of it.
+	/// </summary>
 	public bool aagf
 	{
-		get { return !IsClosed && (aaft == null || aaft == this || aafx); }
+		get {
+			return !IsClosed && (aaft == null || aaft == this || aafx
+				|| OpenForms.Contains(aaft) && OpenForms.IndexOf(this) > OpenForms.IndexOf(aaft));
+		}
 	}
 
 	/// <summary>Whether drags reach this form: input is allowed and no form is being dragged.</summary>

@@ -51,9 +51,20 @@ public class OpenerTests
 		Assert.NotNull(panel);
 		Assert.False(panel.IsClosed);
 
-		// The button beside the plan's name reverses the route; the clear button empties it.
+		// The button beside the plan's name reverses the route.
 		Click(panel, Button(panel, 135612));
 		Assert.Equal(first, route.LastWaypoint.Location);
+
+		// The file button's menu, over the panel, takes presses: its save item asks for the name.
+		Click(panel, Button(panel, 135583));
+		var menu = (DetailForm)FormBase.OpenForms.Last();
+		Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(138532)));
+		var prompt = (InputPromptDialog)FormBase.OpenForms.Last();
+		Assert.Same(prompt, FormBase.aaft);
+		Click(prompt, Button(prompt, 56644));
+		Assert.True(prompt.IsClosed);
+
+		// The clear button empties the route.
 		Click(panel, Button(panel, 9195));
 		Assert.Equal(0, AppState.ActiveFlightPlan.Route.Count);
 
