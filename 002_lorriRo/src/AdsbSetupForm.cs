@@ -55,6 +55,8 @@ internal class AdsbSetupForm : FormBase
 
       AdvancedButton = AddButton(StringTable.Lookup(172829), left, top, 240, ShowAdvanced);
       CloseButton = AddButton(StringTable.Lookup(59037), AdvancedButton.Right + 20, top, 110, OnCloseClicked);
+      // The GPS port chooser, under its own title.
+      WifiScanPortsButton = AddButton(StringTable.Lookup(172674), left, AdvancedButton.Bottom + 8, 240, ShowGpsPorts);
       ControlBase.MatchSizes(new ControlBase[] { AdvancedButton, WifiScanPortsButton, CloseButton });
 
       StartTimer(true, 2000, OnTimerTick);
@@ -335,6 +337,10 @@ internal class AdsbSetupForm : FormBase
       }
       // self may be null when no setup form is open, and ChangeDevice then skips the list refresh.
       ChangeDevice(newBrand, self);
+      // Switching to the recorded brand released the port: the recorded brand is bound at once, as
+      // SelectPlaybackLog binds the selected one, rather than waiting for a device to answer.
+      if (AdsbController.Instance.UDPSerialPort == null)
+         AdsbController.Instance.BindToDevice(AppState.AppSettings.SelectedWifiDevice);
       RebindToStreamPlayback();
    }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Drawing;
 using lorriRo;
 using lorriRo.Adsb;
@@ -77,7 +78,11 @@ internal class AdsbStatusForm : FormBase
         string filepath = Constants.ImagesDir + arrowFileName;
         try
         {
-            return Bitmaps.LoadFromFile(filepath);
+            Bitmap bitmap = Bitmaps.LoadFromFile(filepath);
+            // LoadFromFile answers a missing or unreadable file with null: that is the failure handled below.
+            if (bitmap == null)
+                throw new FileNotFoundException(filepath);
+            return bitmap;
         }
         catch (Exception ex)
         {

@@ -103,8 +103,21 @@ internal class GpsPortForm : FormBase
         UpdateSelection();
     }
 
+    /// <summary>
+    /// A picked port that isn't the GPS's becomes its port: the GPS reconnects on it and the port
+    /// is kept for the next start (as NmeaReceiver moves the GPS to a better receiver).
+    /// </summary>
     void portGroup_SelectionChanged(MenuItem item)
     {
+        string selected = funToggleList1.SelectedItem;
+        if (item == null || item == currentPortItem || string.IsNullOrEmpty(selected))
+            return;
+        AppState.Gps.Disconnect();
+        AppState.Gps.PortName = selected;
+        AppState.Gps.Connect();
+        AppState.DisplayState.GpsPort = selected;
+        AppState.DisplayState.Save();
+        currentPortItem.ActivateInGroup();
     }
 
     private void RefreshPorts()

@@ -111,11 +111,11 @@ internal partial class MapOverlayManager
 	public bool yca { get; set; } = true;
 
 	/// <summary>
-	/// Device reads are paused while the demo flight runs.
+	/// The app is closing: the port scans stop and ADS-B bytes are no longer decoded.
 	/// </summary>
 	public bool ydx
 	{
-		get { return IsDemoMode; }
+		get { return IsShuttingDown; }
 	}
 
 	/// <summary>

@@ -55,7 +55,7 @@ def report(msg_id, address, lat, lon, alt_ft, knots, track_deg, callsign, vs_fpm
     m = bytearray(28)
     m[0] = msg_id
     m[1] = 0x00  # alert status 0, address type 0 (ADS-B with ICAO address)
-    m[2:5] = bytes([address & 0xFF, (address >> 8) & 0xFF, (address >> 16) & 0xFF])  # as the decoder reads it
+    m[2:5] = bytes([(address >> 16) & 0xFF, (address >> 8) & 0xFF, address & 0xFF])  # most significant byte first
     la, lo = latlon24(lat), latlon24(lon)
     m[5:8] = la.to_bytes(3, 'big')
     m[8:11] = lo.to_bytes(3, 'big')

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using lorriRo;
 using lorriRo.SerialDevices;
@@ -41,14 +43,20 @@ namespace Esectional.Devices.Tests
 			GC.KeepAlive(Time.ApplicationTime);
 			string dir = Path.Combine(Path.GetTempPath(), "esectional-devices-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
 			Directory.CreateDirectory(dir);
-			// Constants.Initialize reads the screen through WPF, which Mono lacks: the folders it
-			// sets are set here instead, as on a network-capable desktop.
-			Constants.SDCard = Constants.AppDir = dir;
+			try
+			{
+				Constants.Initialize(dir);
+			}
+			catch (NullReferenceException)
+			{
+				// The default disk mount (drive C:) can't be made here, so the start stops after the
+				// device kind (network, battery) and the folders; the user folders it would set next
+				// are set below, in the device folder.
+			}
 			Constants.DataDir = Constants.WxDataDir = dir + "data" + Path.DirectorySeparatorChar;
 			Constants.UserDir = dir + "user" + Path.DirectorySeparatorChar;
 			Directory.CreateDirectory(Constants.DataDir);
 			Directory.CreateDirectory(Constants.UserDir);
-			Constants.IsNetworkCapable = true;
 			if (Platform.Instance == null)
 				Platform.Instance = new lorriRo.Platforms.Platform_iPad();
 			if (Utilities.Paths.DirectorySeparatorChars == null)
@@ -90,6 +98,24 @@ namespace Esectional.Devices.Tests
 				Thread.Sleep(20);
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// Starts a device stand-in from stubs/device (a Python script) with its arguments; the
+		/// build writes its output outside the tree (BUILD_SLOT), so stubs/ is found from this file.
+		/// </summary>
+		public static Process StandIn(string script, string arguments, [CallerFilePath] string source = "")
+		{
+			string path = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "../../stubs/device", script));
+			return Process.Start(new ProcessStartInfo("python3", "\"" + path + "\" " + arguments) { UseShellExecute = false });
+		}
+
+		/// <summary>Ends a stand-in the test started.</summary>
+		public static void Stop(Process standIn)
+		{
+			if (!standIn.HasExited)
+				standIn.Kill();
+			standIn.WaitForExit();
 		}
 
 		/// <summary>Hands the ADS-B device back: stops its decode loop and closes its port.</summary>

@@ -37,7 +37,7 @@ namespace Esectional.Devices.Tests
         {
             var m = new byte[28];
             m[0] = id;
-            m[2] = (byte)address; m[3] = (byte)(address >> 8); m[4] = (byte)(address >> 16);
+            m[2] = (byte)(address >> 16); m[3] = (byte)(address >> 8); m[4] = (byte)address;
             int la = (int)Math.Round(lat / (180.0 / (1 << 23))) & 0xFFFFFF, lo = (int)Math.Round(lon / (180.0 / (1 << 23))) & 0xFFFFFF;
             m[5] = (byte)(la >> 16); m[6] = (byte)(la >> 8); m[7] = (byte)la;
             m[8] = (byte)(lo >> 16); m[9] = (byte)(lo >> 8); m[10] = (byte)lo;

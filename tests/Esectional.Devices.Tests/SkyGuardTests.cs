@@ -3,7 +3,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using lorriRo;
 using lorriRo.Adsb;
+using lorriRo.Application;
 using lorriRo.SerialDevices;
 using Xunit;
 
@@ -11,16 +13,16 @@ namespace Esectional.Devices.Tests
 {
 	/// <summary>
 	/// The SkyGuard transceiver reports its state (registration, squawk, code) in its ADS-B stream;
-	/// a squawk change goes to it over UDP once it reports in, and it answers with an ACK and its
-	/// new state. The transceiver is the test, on 127.0.0.1 (TransceiverAddress).
+	/// an update from its control panel goes to it over UDP once it reports in, and it answers with an ACK and its
+	/// new state. The transceiver is the test, on 127.0.0.1 (the transceiver address setting).
 	/// </summary>
 	public class SkyGuardTests
 	{
-		static byte[] Status(string squawk)
+		static byte[] Status(string squawk, bool transmitting)
 		{
 			var m = new byte[25];
 			m[0] = (byte)MessageType.SkyGuardTWX;
-			m[7] = 1;
+			m[7] = (byte)(transmitting ? 1 : 0);
 			Encoding.ASCII.GetBytes("N12345  ").CopyTo(m, 10);
 			Encoding.ASCII.GetBytes(squawk).CopyTo(m, 18);
 			m[22] = 0xA1; m[23] = 0xB2; m[24] = 0xC3;
@@ -28,12 +30,14 @@ namespace Esectional.Devices.Tests
 		}
 
 		[Fact]
-		public void TransceiverStatusIsDecodedAndASquawkChangeIsSentAndAcknowledged()
+		public void TransceiverStatusIsDecodedAndAnUpdateIsSentToItsAddressSettingAndAcknowledged()
 		{
 			var services = Device.Services;
-			var adsbPort = new UDPSerialPort(43211);
-			SerialDeviceControllerMediator.Instance.OnPortHandled(adsbPort, services.AdsbSerialController);
-			SkyGuardTWXController.TransceiverAddress = "127.0.0.1";
+			// The user's device choice, and the transceiver's address setting: this machine plays
+			// the transceiver. The mediator's first scan then has the controller bind the brand's port.
+			AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.SkyGuardTWX_VisionPro_Transceiver;
+			AppState.AppSettings.SkyGuardTransceiverAddress = "127.0.0.1";
+			services.AdsbSerialController.OnSystemReadyForData();
 			string received = null;
 			var done = false;
 			var transceiver = new Thread(() =>
@@ -42,17 +46,18 @@ namespace Esectional.Devices.Tests
 				using (var stream = new UdpClient())
 				{
 					updates.Client.ReceiveTimeout = 100;
-					string squawk = "1200";
+					bool transmitting = true;
 					while (!done)
 					{
-						var status = Status(squawk);
+						var status = Status("1200", transmitting);
 						stream.Send(status, status.Length, "127.0.0.1", 43211);
 						try
 						{
 							var remote = new IPEndPoint(IPAddress.Any, 0);
 							var update = updates.Receive(ref remote);
 							received = Encoding.ASCII.GetString(update);
-							squawk = received.Substring(14, 4);
+							// Flag, then the update: transmit-enable at 17.
+							transmitting = update[18] == 1;
 							var ack = Gdl90.Frame((byte)MessageType.SkyGuardTWXACK, 0, 0, 0);
 							stream.Send(ack, ack.Length, "127.0.0.1", 43211);
 						}
@@ -66,18 +71,25 @@ namespace Esectional.Devices.Tests
 				Assert.True(Device.Within(3000, () => SkyGuardTWXController.CurrentTransceiverState.SquawkCode == "1200"), "no status decoded");
 				Assert.Equal("N12345", SkyGuardTWXController.CurrentTransceiverState.NNumber.Trim());
 				Assert.Equal("A1B2C3", SkyGuardTWXController.CurrentTransceiverState.TransponderCode);
+				Assert.True(SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled);
 
+				// What the control panel's transmit button sends (AdsbTransponderForm: a copy of
+				// the state with the transmitter switched). The panel's own path,
+				// SkyGuardTWXController.UpdateTransceiver, first stops the map's rendering, which
+				// the WPF stand-in can't do (its elements have no Dispatcher under Mono), so the
+				// standard method it runs is called here.
 				var wanted = SkyGuardTWXController.CurrentTransceiverState.Copy();
-				wanted.SquawkCode = "4321";
+				wanted.TransmitterEnabled = false;
 				Assert.True(SkyGuardTWXController.UpdateTransceiverStandardMethod(wanted, false));
-				Assert.Contains("N12345  4321", received);
-				Assert.True(Device.Within(2000, () => SkyGuardTWXController.CurrentTransceiverState.SquawkCode == "4321"));
+				Assert.Contains("N12345  1200", received);
+				Assert.True(Device.Within(2000, () => !SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled), "transceiver not updated");
 			}
 			finally
 			{
 				done = true;
 				transceiver.Join();
 				Device.ReleaseAdsb();
+				AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.AutoDetect;
 			}
 		}
 	}

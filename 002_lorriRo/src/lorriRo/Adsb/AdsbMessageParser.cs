@@ -132,6 +132,7 @@ namespace lorriRo.Adsb
             var message = bytes.ToArray();
             if (Crc16.Compute(message) != crc)
             {
+                AdsbDevice.Stats.BadCRC++;
                 lock (_badCrcCounts)
                 {
                     int bad;
@@ -140,6 +141,7 @@ namespace lorriRo.Adsb
                 }
                 return null;
             }
+            AdsbDevice.Stats.GoodCRC++;
             return message;
         }
     }

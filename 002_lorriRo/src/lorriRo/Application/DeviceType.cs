@@ -7,6 +7,8 @@ namespace lorriRo.Application
     /// </summary>
     public enum DeviceType
     {
+        // Not yet known: the default, which Constants.initializeInternal treats as no network and no battery.
+        Unknown,
         Windows,
         lorriRo700,
         lorriRo720,

@@ -1153,6 +1153,11 @@ namespace lorriRo.Application
 			}
 		}
 
+		/// <summary>
+		/// The SkyGuard transceiver's address on its own Wi-Fi network, where transponder updates go.
+		/// </summary>
+		public string SkyGuardTransceiverAddress = "192.168.4.1";
+
 		public Wifi.Brand SelectedWifiDevice
 		{
 			get { 

@@ -11,11 +11,6 @@ namespace lorriRo.SerialDevices {
      public enum UpdateStateENUM { Step0_NoUpdatePending, Step1_UpdateInitiated, Step2_DeviceIndicatedReadyForUpdate, Step3_UpdatedDataSent, Step4_DeviceAcknowledgedUpdateSuccess };
      public static UpdateStateENUM UpdateState;
      public static Time LastUpdateStatusChange;
-     /// <summary>
-     /// The transceiver's address on its own Wi-Fi network; a setting, so a run or test points it
-     /// at a stand-in (127.0.0.1).
-     /// </summary>
-     public static string TransceiverAddress = "192.168.4.1";
      private static IPEndPoint _transceiverEndpoint = null;
      private static Socket _transceiverConnection = null;
      private static Time _ackTimeout;
@@ -150,7 +145,7 @@ namespace lorriRo.SerialDevices {
        // The socket is created once and reused until CloseNetworkSockets clears the endpoint.
        // Nothing is opened in serial mode.
        if (!_useSerialPort && _transceiverEndpoint == null) {
-         _transceiverEndpoint = new IPEndPoint(IPAddress.Parse(TransceiverAddress), 2000);
+         _transceiverEndpoint = new IPEndPoint(IPAddress.Parse(AppState.AppSettings.SkyGuardTransceiverAddress), 2000);
          _transceiverConnection = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
        }
      }

@@ -404,9 +404,9 @@ namespace lorriRo.Adsb.Messages {
                 Log.WarnLimited("Traffic message too short, length {0}", new object[]{bytes == null ? 0 : bytes.Length});
                 return null;
             }
-            // The 24-bit address is assembled least significant byte first from bytes 2-4, while
-            // the position fields below are read most significant byte first.
-            uint address = (uint)(bytes[2] | bytes[3] << 8 | bytes[4] << 16);
+            // The 24-bit address in bytes 2-4 is sent most significant byte first, as the position
+            // fields below are.
+            uint address = (uint)(bytes[2] << 16 | bytes[3] << 8 | bytes[4]);
             int num2 = bytes[1] & 15;
             AddressType addressType = (AddressType)num2;
             TrafficReportIdentifier id = new TrafficReportIdentifier(address, addressType);
