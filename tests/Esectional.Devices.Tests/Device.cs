@@ -68,6 +68,8 @@ namespace Esectional.Devices.Tests
 			// thread set, so device threads call the form's work directly.
 			AppState.MainForm = new FormBase(null);
 			AppState.MapEventRouter = new MapOverlayManager();
+			// The pixel format MainWindow2 sets (libgdiplus can't draw on Bitmaps' 16-bit default).
+			AppState.MapEventRouter.SetPixelFormat(System.Drawing.Imaging.PixelFormat.Format32bppRgb, 32);
 			// MapOverlayManager.Initialize's steps before InitializeServices.
 			AppState.DisplayState = lorriRo.Data.PersistentState2.Load();
 			AppState.DisplayState.OnConstructed();

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using lorriRo;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace Esectional.Devices.Tests
 {
@@ -14,6 +17,7 @@ namespace Esectional.Devices.Tests
 	/// tells apart (RMC, GGA, GSA, GSV) are hidden strings whose markers never equal a real type,
 	/// so no fix is decoded from NMEA; the test checks what arrives, not a fix.
 	/// </summary>
+	[TestCaseOrderer("Esectional.Devices.Tests.GpsTests+ByName", "Esectional.Devices.Tests")]
 	public class GpsTests
 	{
 		[Fact]
@@ -44,6 +48,51 @@ namespace Esectional.Devices.Tests
 				gps.GpsDataReceived -= onData;
 				GPS.RawPlaybackFile = null;
 				File.Delete(file);
+			}
+		}
+
+		/// <summary>
+		/// The port chooser (the ADS-B setup screen's button opens it) lists the system's serial
+		/// ports; the one picked becomes the GPS's port and the port the display state keeps (saved
+		/// on the next tick) for the next start.
+		/// </summary>
+		[Fact]
+		public void PickedPortBecomesTheGpsPort()
+		{
+			var services = Device.Services;
+			// As the setup screen's button (AdsbSetupForm.ShowGpsPorts) makes it; its modal wait
+			// returns at once here, so the form is shown on its own to be picked from.
+			var form = new GpsPortForm(AppState.MainForm);
+			form.Show();
+			try
+			{
+				// The port list (a SelectableList, a WPF canvas the tests don't reference): the
+				// last port is picked, as a tap on it selects it.
+				dynamic list = form.ContentPanel;
+				int count = list.items.Count;
+				Assert.True(count > 0, "no serial port on this machine");
+				string port = list.items[count - 1].Value;
+				list.SelectedIndex = count - 1;
+
+				Assert.Equal(port, services.GpsSource.PortName);
+				Assert.Equal(port, AppState.DisplayState.GpsPort);
+			}
+			finally
+			{
+				form.Close();
+				services.GpsSource.Disconnect();
+			}
+		}
+
+		/// <summary>
+		/// The playback port reads only while the GPS has never had a serial port, so the port
+		/// chooser's test comes second.
+		/// </summary>
+		public class ByName : ITestCaseOrderer
+		{
+			public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+			{
+				return testCases.OrderBy(t => t.TestMethod.Method.Name);
 			}
 		}
 	}

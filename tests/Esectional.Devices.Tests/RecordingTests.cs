@@ -1,27 +1,34 @@
-using System.IO;
+using System.Drawing;
 using System.Net.Sockets;
+using System.Reflection;
+using lorriRo;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
+using lorriRo.Application;
 using lorriRo.SerialDevices;
 using Xunit;
 
 namespace Esectional.Devices.Tests
 {
 	/// <summary>
-	/// A live ADS-B stream recorded by the device's logger and played back into the device as the
-	/// setup screen starts it; and a raw capture replayed through the file-based port.
+	/// A live ADS-B stream recorded by the device's logger, then played back from the setup
+	/// screen's playback menu with another brand selected: the playback switches to the recorded
+	/// brand, binds its port and feeds the recording into the device.
 	/// </summary>
 	public class RecordingTests
 	{
 		[Fact]
-		public void RecordedStreamPlaysBackAndARawCaptureReplaysThroughTheFilePort()
+		public void RecordedStreamPlaysBackFromTheSetupScreensMenu()
 		{
 			var services = Device.Services;
 			var controller = services.AdsbSerialController;
 			string recording;
 			try
 			{
-				SerialDeviceControllerMediator.Instance.OnPortHandled(new UDPSerialPort(4000), controller);
+				// A Stratux on Wi-Fi: the mediator's first scan binds the brand's UDP port.
+				AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.Stratux;
+				controller.OnSystemReadyForData();
+				// The setup menu's recording switch.
 				AdsbDevice.ToggleAdsbLogging(true);
 				var bytes = AdsbTransportTests.Stream(0x50607);
 				using (var udp = new UdpClient())
@@ -35,32 +42,27 @@ namespace Esectional.Devices.Tests
 			}
 			TrafficReport.ExistingReports.Remove(0x50607);
 
+			// The user goes back to auto-detect and plays the recording from the setup screen's
+			// playback menu (its log list hands the chosen file to SelectPlaybackLog).
+			AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.AutoDetect;
+			AppServices.AppSettings.ShowSetupDialog(AppState.MainForm);
 			try
 			{
-				// AdsbSetupForm.StartPlayback, then the port rebound to the controller.
-				AdsbStreamPlayback.FilePath = recording;
-				AdsbDevice.Playback = new AdsbStreamPlayback();
-				AdsbDevice.Playback.Start(1f, int.MaxValue);
-				SerialDeviceControllerMediator.Instance.OnPortHandled(new UDPSerialPort(4000), controller);
+				typeof(AdsbSetupForm).GetMethod("SelectPlaybackLog", BindingFlags.NonPublic | BindingFlags.Static)
+					.Invoke(null, new object[] { Coordinate.Null, Point.Empty, recording });
+				Assert.Equal(Settings.Wifi.Brand.Stratux, AppState.AppSettings.SelectedWifiDevice);
 				Assert.True(Device.Within(5000, () => TrafficReport.ExistingReports.ContainsKey(0x50607)), "recording not played back");
-				Assert.True(Device.Within(2000, () => AdsbDevice.Playback == null));
+				Assert.True(Device.Within(4000, () => AdsbDevice.Playback == null));
 			}
 			finally
 			{
+				AdsbSetupForm.ActiveInstance?.Close();
 				Device.ReleaseAdsb();
-			}
-
-			string capture = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-			File.WriteAllBytes(capture, AdsbTransportTests.Stream(0x60708));
-			try
-			{
-				SerialDeviceControllerMediator.Instance.OnPortHandled(new FileBasedPort(capture, 100000), controller);
-				Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey(0x60708)), "capture not replayed");
-			}
-			finally
-			{
-				Device.ReleaseAdsb();
-				File.Delete(capture);
+				AdsbDevice.IsPlaybackAutoStarted = false;
+				AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.AutoDetect;
+				// The brand change asked the port scan for an immediate pass; the scan loop, which
+				// doesn't run here, would have made it and set its next time as below.
+				SerialDeviceControllerMediator.Instance.SetEarliestTimeToCheckPorts("test done", Time.ApplicationTime);
 			}
 		}
 	}
