@@ -17,9 +17,6 @@ namespace Esectional.Data.Tests
 		{
 			// The search screen's call for typed text (SearchForm.RunSearch), near Seattle. (The
 			// screen itself loads its scroll bar images, which the data tests don't ship.)
-			// The map MainWindow2 makes (its aircraft position orders the results).
-			if (AppState.Map == null)
-				AppState.Map = new AviationMap();
 			var results = new NavDB.GeoSearchable.ResultsList();
 			NavDB.Find.FilteredSearchByText("KSEA", false, NavData.Seatac, Coordinate.Null, results, true);
 			Assert.Contains(results, r => r.ObjectCode == "KSEA");
