@@ -450,11 +450,11 @@ internal partial class MapOverlayManager
 	}
 
 	/// <summary>
-	/// ADS-B parsing pauses while the demo flight runs.
+	/// ADS-B parsing pauses while the demo flight (the main menu's toggle) runs.
 	/// </summary>
 	public bool xzo
 	{
-		get { return IsDemoMode; }
+		get { return DemoMode; }
 	}
 
 	/// <summary>

@@ -86,6 +86,9 @@ namespace Esectional.Devices.Tests
 			typeof(MapOverlayManager).GetProperty("MessageView").GetSetMethod(true).Invoke(AppState.MapEventRouter, new object[] { new lorriRo.MapControls.MessageControl() });
 			var controllers = new List<ISerialDeviceController> { s.AdsbSerialController, s.Gyro, s.NmeaOutput, s.NmeaInput };
 			new SerialDeviceControllerMediator(s.AdsbSerialController, controllers);
+			// MainWindow2's start of the location sensor: there is none here, so the sensor's
+			// watcher reports it disabled (MapOverlayManager.IsDemoMode), as on a PC without one.
+			lorriRo.Application.GpsWatcher.Startup();
 			return s;
 		}
 
