@@ -33,6 +33,38 @@ IMAGES = [
 	# CustomLocation.LocationRecord: the custom-location icon folder (S206698) with its fall-back
 	# icon wp_star, a map waypoint symbol.
 	("S206698\\wp_star.png", 24, 24),
+	# GpsStatusForm: the sky plot, as large as its view (210 x 225).
+	("S155655", 210, 225),
+	# The data-setup workspace's state map and base images (lorriRo.ControlException: its map view,
+	# 748 x 530) and the component catalog's (476 x 333).
+	("S184973", 748, 530), ("S185058", 748, 530), ("S185084", 748, 530),
+	("S185098", 476, 333), ("S185184", 476, 333), ("S185211", 476, 333),
+	# RoutePanel: the rows' active and collapse icons with their masks, and the row button icons.
+	("S50966", 32, 32), ("S132894", 32, 32), ("S54857", 32, 32), ("S132880", 32, 32),
+	("S132579", 32, 32), ("S132591", 32, 32), ("S133014", 32, 32), ("S133089", 32, 32),
+	# MapOverlayManager.UpdateAlertIndicator: the alert bell, idle and per severity (32 px).
+	("Bells\\alert_32px.png", 32, 32), ("Bells\\BlinkingGreen\\alert_32px.png", 32, 32),
+	("Bells\\BlinkingYellow\\alert_32px.png", 32, 32), ("Bells\\BlinkingRed\\alert_32px.png", 32, 32),
+] + [
+	# AdsbStatusForm: the status lights (its fall-back is 42 x 42).
+	(name, 42, 42) for name in ("S171956", "S171965", "S171910", "S171920", "S171930")
+] + [
+	# MarkerLayer.ConfigureImages: the marker pin, normal (S3404) and high density (S48821), with
+	# and without the refresh mark (S172039); the sizes hold its background and button rectangles.
+	("S253434" + refresh + "S54255" + density + "S45478", width, height)
+	for refresh in ("", "S172039") for density, width, height in (("S3404", 171, 92), ("S48821", 212, 113))
+] + [
+	# ToggleImageButton: the checked (S121855) and unchecked (S121800) images of each image name the
+	# callers give ("", S3404, S160006).
+	("S121846" + name + state + "S45478", 32, 32) for name in ("", "S3404", "S160006") for state in ("S121855", "S121800")
+] + [
+	# InstrumentControl.CreateBackgroundBitmap: the text tiles' backgrounds per colour, small (90 x 48)
+	# and large (S240463; "_2" in the compact layout), 180 x 96.
+	("Instrument_Back_" + large + "S54255" + colour + compact + ".png", 180 if large else 90, 96 if large else 48)
+	for colour in ("Green", "Yellow", "White") for large, compact in (("", ""), ("S240463", ""), ("S240463", "_2"))
+] + [
+	# TrafficRadar.ReloadImages: the radar face of each size 0-5 (the instrument takes its size).
+	("S98958S253601" + str(size) + "S45478", 120 + 40 * size, 120 + 40 * size) for size in range(6)
 ] + [
 	# MapOverlayManager.CreateButton: the map buttons, 76 x 76 (S45478 ends the image name).
 	(name + "S45478", 76, 76) for name in (
