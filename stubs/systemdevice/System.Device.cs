@@ -1,6 +1,6 @@
 // Stand-in for System.Device under Mono (see System.Device.csproj): GeoCoordinateWatcher and the
-// types it hands out. A host without a location sensor: starting the watcher leaves it Disabled,
-// with an unknown position, as Windows reports when no sensor is present.
+// types it hands out. A host without a location sensor: the watcher reports no data and an
+// unknown position, as Windows does when no sensor is present.
 using System;
 
 [assembly: System.Reflection.AssemblyVersion("4.0.0.0")]
@@ -63,10 +63,10 @@ namespace System.Device.Location
 		public event EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>> PositionChanged;
 		public event EventHandler<GeoPositionStatusChangedEventArgs> StatusChanged;
 
-		/// <summary>No sensor: the watcher goes to Disabled.</summary>
+		/// <summary>No sensor: no data comes.</summary>
 		public void Start(bool suppressPermissionPrompt)
 		{
-			SetStatus(GeoPositionStatus.Disabled);
+			SetStatus(GeoPositionStatus.NoData);
 		}
 
 		public void Stop()
