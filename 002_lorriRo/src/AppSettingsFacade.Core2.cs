@@ -753,11 +753,13 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// At the end of the start-up (the settings were loaded by MapOverlayManager.Initialize):
-	/// the map's layers take them.
+	/// the map's layers take them, and once the map has painted the disclaimer is put to the
+	/// user; its acceptance runs the controller's first tick (the trial check, the start-up tasks).
 	/// </summary>
 	public void LoadStartupSettings()
 	{
 		ApplyPendingChanges();
+		AppState.Map.ExecuteAfterNextPaint(() => LicenseDialog.ShowDisclaimer(false));
 	}
 
 	/// <summary>
