@@ -63,6 +63,19 @@ IMAGES = [
 	("Instrument_Back_" + large + "S54255" + colour + compact + ".png", 180 if large else 90, 96 if large else 48)
 	for colour in ("Green", "Yellow", "White") for large, compact in (("", ""), ("S240463", ""), ("S240463", "_2"))
 ] + [
+	# HorizonInstrument (and EmergencyHorizonGauge): the horizon ball of each size (BaseGauge.LoadImage
+	# reads Gauges/ + the name + .png; the dial takes the image's size: about the panel layout's dial
+	# slots, 246, 216 and 190).
+	("Gauges/HorizonBall\\horizon_ball" + size + ".png", side, side) for size, side in (("_large", 246), ("_medium", 216), ("", 190))
+] + [
+	# HSI_Gauge: the heading dial and its overlays, small, medium and large (the dial's size).
+	(part + size + ".png", side, side) for part in ("HeadingIndicator", "CDI_Horizontal", "CDI_Vertical", "HeadingLabel")
+	for size, side in (("_Small", 190), ("_Medium", 216), ("", 246))
+] + [
+	# The other dials: their back images (BaseGauge, named by the instrument) and faces.
+	(name, 190, 190) for name in ("Gauges/Vertical Speedometer.png", "VerticalSpeed.png", "Gauges/Ground Speed Instrument.png",
+		"\\HorizonBall\\groundspeed.png", "Gauges/Turn Indicator.png", "TurnIndicator.png")
+] + [
 	# TrafficRadar.ReloadImages: the radar face of each size 0-5 (the instrument takes its size).
 	("S98958S253601" + str(size) + "S45478", 120 + 40 * size, 120 + 40 * size) for size in range(6)
 ] + [
@@ -85,7 +98,7 @@ def bmp(width, height):
 
 
 def write(folder, name, data):
-	path = os.path.join(folder, *name.split("\\"))
+	path = os.path.join(folder, *name.replace("/", "\\").split("\\"))
 	os.makedirs(os.path.dirname(path), exist_ok=True)
 	with open(path, "wb") as f:
 		f.write(data)
