@@ -10,6 +10,11 @@ margin ContentPanel2 keeps for it (42 full, 9 thin); the images are transparent 
 IMAGES below: the other images, each named as its caller builds the name under ImagesDir (a name
 part after a backslash is a folder; stubs/hostfs turns the backslash into a folder separator),
 with the size the caller implies (see each entry). Masks (.bmp) are black BMPs.
+The route panel's rows (RoutePanel.LayoutMetrics, ChartImageFactory, the route path items) show an
+icon at their left, day and night (whole file names under the markers: S133014/S133089 for a waypoint row, S132579/S132591 for an
+airway or procedure row); the rows are 56 high, and the icons are 48 x 48 placeholders. The route
+panel's plan button carries an icon with its alpha image (S135525, S135494), whose height is the
+height of the panel's title row: 48 x 48 as well.
 Run: python3 make_images.py [outdir]
 """
 import os
@@ -20,6 +25,7 @@ import zlib
 PREFIX = "S101231" + "S100978" + "S100906"
 NAMES = {"S115019": "cap", "S115064": "cap", "S115010": "flippercap", "S115027": "flippercap", "S115052": "flipper"}
 BARS = {("S114972", "S20237"): 42, ("S114960", ""): 9}
+ROW_ICONS = ("S133014", "S133089", "S132579", "S132591", "S135525", "S135494")
 
 
 # (name under ImagesDir, width, height): what InitializeApplication loads.
@@ -39,9 +45,8 @@ IMAGES = [
 	# 748 x 530) and the component catalog's (476 x 333).
 	("S184973", 748, 530), ("S185058", 748, 530), ("S185084", 748, 530),
 	("S185098", 476, 333), ("S185184", 476, 333), ("S185211", 476, 333),
-	# RoutePanel: the rows' active and collapse icons with their masks, and the row button icons.
+	# RoutePanel: the rows' active and collapse icons with their masks (the row icons are ROW_ICONS).
 	("S50966", 32, 32), ("S132894", 32, 32), ("S54857", 32, 32), ("S132880", 32, 32),
-	("S132579", 32, 32), ("S132591", 32, 32), ("S133014", 32, 32), ("S133089", 32, 32),
 	# MapOverlayManager.UpdateAlertIndicator: the alert bell, idle and per severity (32 px).
 	("Bells\\alert_32px.png", 32, 32), ("Bells\\BlinkingGreen\\alert_32px.png", 32, 32),
 	("Bells\\BlinkingYellow\\alert_32px.png", 32, 32), ("Bells\\BlinkingRed\\alert_32px.png", 32, 32),
@@ -122,3 +127,6 @@ if __name__ == "__main__":
 					f.write(png(width, heights[kind]))
 	for name, width, height in IMAGES:
 		write(folder, PREFIX + name, bmp(width, height) if name.endswith(".bmp") else png(width, height))
+	for name in ROW_ICONS:
+		with open(os.path.join(folder, PREFIX + name), "wb") as f:
+			f.write(png(48, 48))
