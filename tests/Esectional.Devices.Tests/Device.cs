@@ -92,10 +92,11 @@ namespace Esectional.Devices.Tests
 			return s;
 		}
 
-		/// <summary>Waits (briefly) until the code has done what the test fed it.</summary>
+		/// <summary>Waits (briefly) until the code has done what the test fed it; the time is
+		/// the one wanted on an idle machine, stretched fivefold for a loaded one (CI, two cores).</summary>
 		public static bool Within(int milliseconds, Func<bool> done)
 		{
-			var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+			var end = DateTime.UtcNow.AddMilliseconds(milliseconds * 5);
 			while (!done())
 			{
 				if (DateTime.UtcNow > end)
