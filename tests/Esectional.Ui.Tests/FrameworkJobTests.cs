@@ -14,9 +14,6 @@ public class FrameworkJobTests
 	static FrameworkJobTests()
 	{
 		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ScreenTests).TypeHandle);
-		// MainWindow2.TryInitialize's step after the platform: the evaluation timer the account
-		// screens stop and restart.
-		SubscriptionManager.StartEvaluationTimer();
 	}
 
 	static void Click(FormBase form, ControlBase c)
@@ -125,7 +122,6 @@ public class FrameworkJobTests
 		finally
 		{
 			form.Close();
-			FormBase.aaft = null;
 		}
 	}
 
@@ -146,7 +142,6 @@ public class FrameworkJobTests
 		Click(prompt, prompt.OkButton);
 		Assert.Equal(iDialogResult.OK, prompt.DialogResult);
 		Assert.True(prompt.IsClosed);
-		FormBase.aaft = null;
 	}
 
 	[Fact]
@@ -182,7 +177,6 @@ public class FrameworkJobTests
 		finally
 		{
 			editor.Close();
-			FormBase.aaft = null;
 		}
 	}
 }

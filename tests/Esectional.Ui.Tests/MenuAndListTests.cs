@@ -34,8 +34,7 @@ public class MenuAndListTests
 	[Fact]
 	public void DistanceRingAndInterfaceOpacityChoicesApplyFromTheirMenus()
 	{
-		// Setup menu, map display, distance rings, fixed rings.
-		AppState.AppSettings.DistanceRings = Settings.DistanceRingsENUM.None;
+		// Setup menu, map display, distance rings, fixed rings (a fresh device shows the dynamic ring).
 		MainMenuController.OpenSetupMenu(new Point(10, 10));
 		Pick(StringLookup.Lookup(222580));
 		Pick(StringTable.Lookup(222363));
@@ -43,8 +42,7 @@ public class MenuAndListTests
 		Assert.Equal(Settings.DistanceRingsENUM.FixedRings, AppState.AppSettings.DistanceRings);
 		FormBase.OpenForms.Last().Close();
 
-		// Setup menu, display, interface opacity, 25%: an alpha of 64.
-		AppState.AppSettings.FadedAlpha = 255;
+		// Setup menu, display, interface opacity, 25%: an alpha of 64 (a fresh device's is 128).
 		MainMenuController.OpenSetupMenu(new Point(10, 10));
 		Pick(StringLookup.Lookup(222700));
 		Pick(StringTable.Lookup(221431));

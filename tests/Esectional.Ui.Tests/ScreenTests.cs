@@ -7,56 +7,46 @@ using lorriRo.Application;
 using Xunit;
 
 // Screens and their controls driven through FormBase's press and release, as the form's window
-// would, without the WPF window (WPF does not run under Mono).
+// would, on the program's own start (tests/Shared/ProgramStart.cs; WPF does not run under Mono).
 public class ScreenTests
 {
+	// The tests begin on the program, started (before a test's screens load their fonts). The start
+	// queues its expiry check for its first tick; the tests run no tick (past 2020-10-31 the check
+	// ends the program) and begin behind the check: that tick's next step marks the start complete,
+	// from when on message boxes open at once.
 	static ScreenTests()
 	{
-		// The program's start, as far as it runs here: the constants into a device folder (the fonts
-		// beside esectional.exe), the platform MainWindow2 makes, the screen size.
-		string device = Path.Combine(Path.GetTempPath(), "esectional-ui-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-		Directory.CreateDirectory(device);
-		try {
-			Constants.Initialize(device);
-		} catch (NullReferenceException) {
-			// The default disk mount (drive C:) can't be made here, so the start stops after the
-			// folders (FontsDir among them) and before the screen size, which is set below.
-		}
-		// The data and user folders it would set next, in the device folder (as the other start tests do).
-		Constants.DataDir = Constants.WxDataDir = device + "data" + Path.DirectorySeparatorChar;
-		Constants.UserDir = device + "user" + Path.DirectorySeparatorChar;
-		Directory.CreateDirectory(Constants.DataDir);
-		Directory.CreateDirectory(Constants.UserDir);
-		AppState.AppSettings = Settings.Load();
-		AppState.AppSettings.OnConstructed();
-		Platform.Instance = new lorriRo.Platforms.Platform_iPad();
-		Constants.SetScreenDimensions(800, 480);
-		// The main window (MainWindow2) is WPF's and can't open here; a bare form, shown, stands in
-		// its place as the owner the dialogs centre on. The map and the start-up loader are made as
-		// MainWindow2 and MapOverlayManager make them.
-		AppState.MainForm = new FormBase(null);
-		((FormBase)AppState.MainForm).Show();
-		AppState.Map = new AviationMap();
-		// MainWindow2.OnWindowLoaded's map controller, then MapOverlayManager.Initialize's steps up to
-		// the services (the ADS-B controller the setup menu reads among them).
-		AppState.MapEventRouter = new MapOverlayManager();
-		AppState.MapEventRouter.SetPixelFormat(System.Drawing.Imaging.PixelFormat.Format32bppRgb, 32);
-		AppState.DisplayState = lorriRo.Data.PersistentState2.Load();
-		AppState.DisplayState.OnConstructed();
-		AppState.StateStore = new lorriRo.Data.PersistentState();
-		AppState.AircraftStatus = lorriRo.Data.AircraftState.Current;
-		AppState.FlightInfo = lorriRo.Data.FlightData.Instance;
-		new BootLog(lorriRo.Forms.Program.BootLogFileName);
-		new SystemInitializer().InitializeServices();
-		// MapOverlayManager's GPS step: the receiver and its log folder.
-		AppState.Gps = SystemInitializer.Instance.GpsSource;
-		AppState.Gps.LogFolder = Utilities.Paths.RenameFolder(Constants.UserDir + StringTable.Lookup(304786), Constants.UserDir + StringTable.Lookup(304792), false);
-		Utilities.Paths.EnsureDirectoryExists(AppState.Gps.LogFolder, false);
-		// The aircraft icon the map's airplane layer loads with the chart data (absent here): a blank one.
-		lorriRo.MapLayers.AirplaneLayer.Icon = new AlphaBitmap("IconBitmap", new Bitmap(48, 48));
-		lorriRo.MapLayers.AirplaneLayer.IconMask = new Bitmap(48, 48);
-		// The end of MapOverlayManager's start: message boxes now open at once instead of later.
-		AppState.IsReady = true;
+		GC.KeepAlive(ProgramStart.Window);
+		var queue = TickQueue();
+		for (int i = 0; i < queue.Count; i++)
+			if (Take(queue, i).Method.Name == "MarkStartupComplete")
+				Take(queue, i--, true)();
+	}
+
+	// The platform's queue of work for its next tick (Platform.ExecuteOnNextTick).
+	static System.Collections.IList TickQueue()
+	{
+		var field = typeof(Platform).GetField("currentQueue", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+		return (System.Collections.IList)field.GetValue(Platform.Instance);
+	}
+
+	static Action Take(System.Collections.IList queue, int i, bool remove = false)
+	{
+		object action = queue[i];
+		if (remove)
+			queue.RemoveAt(i);
+		return (Action)action.GetType().GetField("Method").GetValue(action);
+	}
+
+	// The work a handler queues for the next tick, run as that tick runs it, without the tick
+	// itself (see the static constructor): only what the handler queued, in order.
+	internal static void RunQueuedBy(Action handler)
+	{
+		var queue = TickQueue();
+		int mark = queue.Count;
+		handler();
+		while (queue.Count > mark)
+			Take(queue, mark, true)();
 	}
 
 	class Prompt : InputPromptDialog
@@ -141,14 +131,12 @@ public class ScreenTests
 	{
 		var back = new Prompt(false);
 		back.Show();
+		// Without WPF's modal loop ShowDialog returns at once; the dialog stays open, modal.
 		var front = new Prompt(false);
-		FormBase.aaft = front;
-		try {
-			Click(back, Button(back, 56644));
-			Assert.False(back.IsClosed);
-		} finally {
-			FormBase.aaft = null;
-		}
+		front.ShowDialog();
+		Click(back, Button(back, 56644));
+		Assert.False(back.IsClosed);
+		front.Close();
 		Click(back, Button(back, 56644));
 		Assert.True(back.IsClosed);
 	}
@@ -186,22 +174,6 @@ public class ScreenTests
 		Assert.Null(DetailForm.aamp);
 	}
 
-	// Runs the program's own master tick (Platform.CreateMasterTimer) until the handler's
-	// ExecuteOnNextTick work has opened the screen.
-	static T NextTick<T>(Func<T> opened) where T : class
-	{
-		var timer = Platform.Instance.CreateMasterTimer();
-		timer.Interval = 1;
-		timer.Enabled = true;
-		try {
-			for (DateTime end = DateTime.UtcNow.AddSeconds(5); opened() == null && DateTime.UtcNow < end; )
-				System.Windows.Forms.Application.DoEvents();
-		} finally {
-			timer.Dispose();
-		}
-		return opened();
-	}
-
 	static FormBase MenuItem(int key)
 	{
 		var view = (DetailForm)FormBase.OpenForms.Last();
@@ -236,8 +208,8 @@ public class ScreenTests
 	public void SetupMenuOpensTheTimerPanelOnTheNextTickAndItsAddButtonOffersPresets()
 	{
 		MainMenuController.OpenSetupMenu(new Point(10, 10));
-		MenuItem(222508);
-		var panel = NextTick(() => CountdownTimer.TimerPanel.Instance);
+		RunQueuedBy(() => MenuItem(222508));
+		var panel = CountdownTimer.TimerPanel.Instance;
 		Assert.NotNull(panel);
 		// No timers yet: add is the highlighted button and delete is off.
 		var add = Button(panel, 1748);
@@ -294,8 +266,8 @@ public class ScreenTests
 		// The handler of the map's history menu item (the menu itself needs the map's layers, which
 		// the chart data load makes): the log list opens on the next tick; with no logs it doesn't
 		// open and a notice box says so.
-		MainMenuController.SettingsMenu_PastFlights(Coordinate.Null, Point.Empty, null);
-		var notice = NextTick(() => FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault());
+		RunQueuedBy(() => MainMenuController.SettingsMenu_PastFlights(Coordinate.Null, Point.Empty, null));
+		var notice = FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault();
 		Assert.NotNull(notice);
 		Assert.DoesNotContain(FormBase.OpenForms, f => f is FlightHistoryForm);
 		Click(notice, notice.SecondaryButton);
@@ -304,8 +276,8 @@ public class ScreenTests
 		string log = Path.Combine(AppState.Gps.LogFolder, StringTable.Lookup(98386));
 		File.WriteAllText(log, "x\n");
 		try {
-			MainMenuController.SettingsMenu_PastFlights(Coordinate.Null, Point.Empty, null);
-			var form = NextTick(() => FormBase.OpenForms.OfType<FlightHistoryForm>().LastOrDefault());
+			RunQueuedBy(() => MainMenuController.SettingsMenu_PastFlights(Coordinate.Null, Point.Empty, null));
+			var form = FormBase.OpenForms.OfType<FlightHistoryForm>().LastOrDefault();
 			var row = Assert.Single(form.ContentPanel.Controls.OfType<LabelLayer>(), c => c.Text.StartsWith(StringTable.Lookup(98386)));
 			var load = Button(form, 160006);
 			Assert.False(load.Enabled);
@@ -329,10 +301,12 @@ public class ScreenTests
 		// The route menu's plans item (FlightPlan.ShowOptionsDialog): the picker's start hook finds
 		// no plans, so the dialog returns Cancel without opening, and a notice follows on the next tick.
 		var picker = AppServices.AppSettings.CreateOptionsForm(null, false);
-		Assert.Equal(iDialogResult.Cancel, picker.ShowDialog());
-		Assert.DoesNotContain(picker, FormBase.OpenForms);
-		Assert.Null(FormBase.aaft);
-		var notice = NextTick(() => FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault());
+		RunQueuedBy(() => {
+			Assert.Equal(iDialogResult.Cancel, picker.ShowDialog());
+			Assert.DoesNotContain(picker, FormBase.OpenForms);
+			Assert.Null(FormBase.aaft);
+		});
+		var notice = FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault();
 		Click(notice, notice.SecondaryButton);
 		Assert.Equal(iDialogResult.OK, notice.DialogResult);
 	}
