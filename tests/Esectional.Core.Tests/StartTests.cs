@@ -49,6 +49,35 @@ namespace Esectional.Core.Tests
 			Assert.True(lorriRo.Application.WatchDog._watchdogThread.IsAlive);
 		}
 
+		// The work queued for after the map's next paint.
+		static List<Action> AfterPaint()
+		{
+			return (List<Action>)typeof(AviationMap).GetField("deferredActions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppState.Map);
+		}
+
+		[Fact]
+		public void AcceptedDisclaimerRunsTheFirstTickWhoseTrialCheckFindsNoSubscription()
+		{
+			GC.KeepAlive(ProgramStart.Window);
+			// Behind the expiry check (the first platform tick's, which the tests never run): the
+			// disclaimer's acceptance (LicenseDialog.ShowDisclaimer, after the map's first paint)
+			// calls CheckActivation, which runs the main-screen controller's first tick.
+			Func<int> evaluationChecks = () => AfterPaint().Count(a => a.Method.DeclaringType == typeof(SubscriptionManager) && a.Method.Name == "StartEvaluationCheckThread");
+			Assert.Equal(0, evaluationChecks());
+			typeof(LicenseDialog).GetMethod("CheckActivation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+			// The tick's trial check (SubscriptionManager.CheckTrialStatus) ran to its end, which
+			// schedules the evaluation check for after the next paint. The fresh device has no
+			// subscription, and the check gave it none.
+			Assert.Equal(1, evaluationChecks());
+			Assert.Null(SubscriptionManager.Instance.Subscription);
+			Assert.False(SubscriptionManager.Instance.HasActiveSubscription);
+
+			// Only the first tick runs it.
+			AppState.MapEventRouter.Tick();
+			Assert.Equal(1, evaluationChecks());
+		}
+
 		[Fact]
 		public void SavedSettingsAreReadBackWithTheVolume()
 		{
