@@ -10,9 +10,10 @@ namespace Esectional.Account.Tests
 	/// The data update against stubs/dataserver: the manifest download (zipped, as the server sends
 	/// it), then DataUpdateManager's download of the selected groups with the checksum check, the
 	/// inflate of a zipped component file and its install into the data folder; and a cancelled
-	/// run. The code's settings (AppSettings.OverrideFile, which the settings file beside the exe
-	/// overrides) point at the stand-in. RefreshManifest's subscription filter stays in force: the
-	/// test begins behind it, with the manifest it would have filtered.
+	/// run. The addresses are the program's own: the settings file shipped beside the exe
+	/// (stubs/dataserver/S89995) points them at the stand-in on 127.0.0.1, on the port it names.
+	/// RefreshManifest's subscription filter stays in force: the test begins behind it, with the
+	/// manifest address RefreshManifest takes and the manifest it would have filtered.
 	/// </summary>
 	[Collection("device")]
 	public class DataUpdateTests
@@ -20,7 +21,7 @@ namespace Esectional.Account.Tests
 		[Fact]
 		public void SelectedGroupsAreDownloadedInflatedAndInstalledUnlessCancelled()
 		{
-			using (StandIn server = new StandIn("dataserver/dataserver.py"))
+			using (StandIn server = new StandIn("dataserver/dataserver.py", port: new Uri(AppSettings.ProcessFile).Port))
 			{
 				// Published: one component "navi" whose file is a zip holding dataversion.txt, large
 				// and random enough that the download checks the server's checksum.
@@ -36,14 +37,18 @@ namespace Esectional.Account.Tests
 				published.ComponentGroups.Add(group);
 				published.Save(Path.Combine(server.Root, "manifest.xml"));
 
+				// The one folder given here: the program's temporary folder is named by hidden
+				// strings without the separator the code's "TempDir + name" joins assume, and the
+				// update refuses (IsInsideDirectory) files named so as outside it.
+				string tempDir = Constants.TempDir;
+				Constants.TempDir = Path.Combine(ProgramStart.Device, "temp") + Path.DirectorySeparatorChar;
 				bool online;
-				Manifest manifest = Manifest.DownloadManifestFromServer(server.Url + "/manifest?v=", out online);
+				Manifest manifest = Manifest.DownloadManifestFromServer(AppSettings.ProcessFile, out online);
 				Assert.True(online);
 				Component received = manifest.ComponentGroups[0].Components[0];
 				Assert.Same(manifest.ComponentGroups[0], received.ParentComponentGroup);
 				Assert.Equal("2020.10.1", received.Version);
 
-				AppSettings.OverrideFile = server.Url + "/file?dir=" + StringTable.Lookup(90425) + "&file=" + StringTable.Lookup(11197) + "&group=" + StringTable.Lookup(90413) + "&v=";
 				string installed = Path.Combine(Constants.BaseDataDir, "navi", "dataversion.txt");
 				File.Delete(installed);
 
@@ -57,6 +62,7 @@ namespace Esectional.Account.Tests
 				Assert.True(manager.DownloadGroups(manifest, 1));
 				Assert.Equal(content, File.ReadAllBytes(installed));
 				Assert.Equal(100, manager.Percent);
+				Constants.TempDir = tempDir;
 			}
 		}
 	}

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using lorriRo;
 using Xunit;
 
@@ -30,13 +32,14 @@ namespace Esectional.Account.Tests
 				Assert.Equal("2", filed.VersionStamp);
 				Assert.Contains("V23 V165", filed.LastDataString);
 
-				// Closed on the server. (Its local save afterwards re-initialises the plan from
-				// AircraftProfile, whose set-up reaches the WPF map type that can't load under
-				// Mono, so its return value isn't checked here.)
-				FlightPlan.Filing.CloseFlightPlan(filed, plan, 1);
-				Assert.Equal(FlightPlan.FiledPlanState.Closed, filed.State);
+				// Closed on the server, and kept as a record; the plan then starts afresh from the
+				// aircraft profile.
+				string flight = filed.FlightID;
+				Assert.True(FlightPlan.Filing.CloseFlightPlan(filed, plan, 1));
+				FlightPlan.FiledPlan record = Directory.GetFiles(Path.GetDirectoryName(filed.Filepath)).Select(FlightPlan.FiledPlan.LoadRecord).Single(r => r.FlightID == flight);
+				Assert.Equal(FlightPlan.FiledPlanState.Closed, record.State);
 				// The server has ended the flight: a further amendment is refused.
-				Assert.False(FlightPlan.Filing.AmendFlightPlan(filed, plan, 1));
+				Assert.False(FlightPlan.Filing.AmendFlightPlan(record, plan, 1));
 			}
 		}
 	}

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using lorriRo;
 using Xunit;
@@ -12,35 +13,33 @@ namespace Esectional.Account.Tests
 	[Collection("device")]
 	public class StagedUpdateTests
 	{
+		public StagedUpdateTests()
+		{
+			GC.KeepAlive(ProgramStart.Window);
+		}
+
 		[Fact]
 		public void AStagedUpdateIsMirroredIntoTheDataFoldersOnceAtStartup()
 		{
-			string current = Directory.GetCurrentDirectory();
-			string device = StandIn.Device;
-			try
-			{
-				// The staging root is a fixed drive path; here it resolves under the device folder.
-				Directory.SetCurrentDirectory(device);
-				string staged = Path.Combine(device, DataSynchronizer.DataRootDir, "AirportData");
-				Directory.CreateDirectory(staged);
-				File.WriteAllText(Path.Combine(staged, "airports.dat"), "new");
-				File.WriteAllText(Constants.DataDir + "obsolete.dat", "old");
-				string marker = Constants.UserDir + "cache.dat";
+			// The staging root is a fixed drive path; it resolves under the device folder, which the
+			// program's start made the current folder (Windows' drive C).
+			string staged = Path.Combine(ProgramStart.Device, DataSynchronizer.DataRootDir, "AirportData");
+			Directory.CreateDirectory(staged);
+			File.WriteAllText(Path.Combine(staged, "airports.dat"), "new");
+			// The data folder as the mirror names it (the folder, then the file).
+			Directory.CreateDirectory(Constants.DataDir);
+			File.WriteAllText(Path.Combine(Constants.DataDir, "obsolete.dat"), "old");
+			string marker = Constants.UserDir + "cache.dat";
 
-				Assert.False(DataSynchronizer.VerifyUpdateState());
+			Assert.False(DataSynchronizer.VerifyUpdateState());
 
-				File.WriteAllText(marker, "");
-				Assert.True(DataSynchronizer.VerifyUpdateState());
-				Assert.False(File.Exists(marker));
-				Assert.Equal("new", File.ReadAllText(Constants.DataDir + "airports.dat"));
-				Assert.False(File.Exists(Constants.DataDir + "obsolete.dat"));
-				Assert.True(DataSynchronizer.UpdateRequired);
-				Assert.Equal(1, DataSynchronizer.FilesAdded);
-			}
-			finally
-			{
-				Directory.SetCurrentDirectory(current);
-			}
+			File.WriteAllText(marker, "");
+			Assert.True(DataSynchronizer.VerifyUpdateState());
+			Assert.False(File.Exists(marker));
+			Assert.Equal("new", File.ReadAllText(Path.Combine(Constants.DataDir, "airports.dat")));
+			Assert.False(File.Exists(Path.Combine(Constants.DataDir, "obsolete.dat")));
+			Assert.True(DataSynchronizer.UpdateRequired);
+			Assert.Equal(1, DataSynchronizer.FilesAdded);
 		}
 	}
 }

@@ -11,50 +11,40 @@ using Xunit;
 namespace Esectional.Account.Tests
 {
 	/// <summary>
-	/// A server stand-in of stubs/ (a Python script) on a free port of 127.0.0.1, serving a fresh
-	/// folder. The first one also brings the program up as MainWindow2 does before its window:
-	/// Constants' folders in a device folder, then the main-screen controller
-	/// (AppState.MapEventRouter), the platform (TryInitialize's first step) and the user settings. Constants.Initialize itself can't run under Mono: it reads the
-	/// screen from WPF's SystemParameters (PresentationFramework is missing), so the folders that
-	/// its reconfigureDataDirs sets are set here.
+	/// A server stand-in of stubs/ (a Python script) on 127.0.0.1, serving a fresh folder: on a free
+	/// port, or on the port the program's own settings name. The program itself is up first, from
+	/// its own start (tests/Shared/ProgramStart.cs) on a fresh device folder.
 	/// </summary>
 	public sealed class StandIn : IDisposable
 	{
-		public static readonly string Device = Path.Combine(Path.GetTempPath(), "account-device-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
 		public readonly string Root;
 		public readonly string Url;
 		private readonly Process process;
 
 		static StandIn()
 		{
-			Constants.SDCard = Constants.BaseDataDir = Device;
-			Constants.DataDir = Device + "data" + Path.DirectorySeparatorChar;
-			Constants.WxDataDir = Device + "wx" + Path.DirectorySeparatorChar;
-			Constants.TempDir = Device + "temp" + Path.DirectorySeparatorChar;
-			Constants.UserDir = Device + "user" + Path.DirectorySeparatorChar;
-			foreach (string dir in new[] { Constants.DataDir, Constants.WxDataDir, Constants.TempDir, Constants.UserDir })
-				Directory.CreateDirectory(dir);
-			Constants.DataUpdateCompleteFile = Constants.UserDir + "complete";
-			CacheStore.CacheDirectory = Constants.UserDir;
-			AppState.MapEventRouter = new MapOverlayManager();
-			Platform.Instance = new lorriRo.Platforms.Platform_iPad();
-			// The status line the downloads report to (made with the map's controls, which need the window).
-			typeof(MapOverlayManager).GetProperty("MessageView").GetSetMethod(true).Invoke(AppState.MapEventRouter, new object[] { new lorriRo.MapControls.MessageControl() });
-			AppState.AppSettings = lorriRo.Application.Settings.Load();
+			GC.KeepAlive(ProgramStart.Window);
 		}
 
-		public StandIn(string script, bool servesFolder = true)
+		public StandIn(string script, bool servesFolder = true, int port = 0)
 		{
 			Root = Path.Combine(Path.GetTempPath(), "account-server-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Root);
-			var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs(), script) + "\" --port 0" + (servesFolder ? " --root \"" + Root + "\"" : ""))
+			var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs(), script) + "\" --port " + port + (servesFolder ? " --root \"" + Root + "\"" : ""))
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
 			};
 			psi.EnvironmentVariables.Remove("LD_PRELOAD");
-			process = Process.Start(psi);
-			string line = process.StandardOutput.ReadLine();
+			// A fixed port another run holds is waited for (a minute at most).
+			string line = null;
+			for (int tries = 0; line == null && tries < 60; tries++)
+			{
+				if (tries > 0)
+					System.Threading.Thread.Sleep(1000);
+				process = Process.Start(psi);
+				line = process.StandardOutput.ReadLine();
+			}
 			Url = "http://127.0.0.1:" + line.Substring(line.LastIndexOf(':') + 1);
 		}
 
@@ -90,7 +80,7 @@ namespace Esectional.Account.Tests
 	{
 		public void Dispose()
 		{
-			Directory.Delete(StandIn.Device, true);
+			Directory.Delete(ProgramStart.Device, true);
 		}
 	}
 }
