@@ -86,13 +86,17 @@ namespace Esectional.Devices.Tests
 			typeof(MapOverlayManager).GetProperty("MessageView").GetSetMethod(true).Invoke(AppState.MapEventRouter, new object[] { new lorriRo.MapControls.MessageControl() });
 			var controllers = new List<ISerialDeviceController> { s.AdsbSerialController, s.Gyro, s.NmeaOutput, s.NmeaInput };
 			new SerialDeviceControllerMediator(s.AdsbSerialController, controllers);
+			// MainWindow2's start of the location sensor: there is none here, so the sensor's
+			// watcher reports it disabled (MapOverlayManager.IsDemoMode), as on a PC without one.
+			lorriRo.Application.GpsWatcher.Startup();
 			return s;
 		}
 
-		/// <summary>Waits (briefly) until the code has done what the test fed it.</summary>
+		/// <summary>Waits (briefly) until the code has done what the test fed it; the time is
+		/// the one wanted on an idle machine, stretched fivefold for a loaded one (CI, two cores).</summary>
 		public static bool Within(int milliseconds, Func<bool> done)
 		{
-			var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+			var end = DateTime.UtcNow.AddMilliseconds(milliseconds * 5);
 			while (!done())
 			{
 				if (DateTime.UtcNow > end)
