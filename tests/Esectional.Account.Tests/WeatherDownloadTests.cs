@@ -26,7 +26,6 @@ namespace Esectional.Account.Tests
 				File.WriteAllText(Path.Combine(server.Root, "windswinds.index"), "*var/winsI\n" + stamp.ToString("yyyyMMddHHmmss") + "\n1\nw1:H\n");
 				StandIn.Zip(Path.Combine(server.Root, "windsw1.zip"), "w1_a.wx.dat", Encoding.ASCII.GetBytes("winds"));
 				Winds.Database.DownloadURL = server.Url + "/winds%Ext%/";
-				Winds.Database.DataFolder = Constants.WxDataDir + "winds" + Path.DirectorySeparatorChar;
 
 				Winds.Database database = Winds.Database.Instance;
 				database.UpdateDataFiles();
