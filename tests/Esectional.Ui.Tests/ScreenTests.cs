@@ -43,10 +43,17 @@ public class ScreenTests
 	internal static void RunQueuedBy(Action handler)
 	{
 		var queue = TickQueue();
+		// Other threads queue work too, under the platform's lock.
+		object root = typeof(Platform).GetField("syncRoot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Platform.Instance);
 		int mark = queue.Count;
 		handler();
-		while (queue.Count > mark)
-			Take(queue, mark, true)();
+		for (Action next = null; ; next())
+			lock (root)
+			{
+				if (queue.Count <= mark)
+					return;
+				next = Take(queue, mark, true);
+			}
 	}
 
 	class Prompt : InputPromptDialog
