@@ -32,7 +32,7 @@ public class MenuAndListTests
 	}
 
 	[Fact]
-	public void DistanceRingAndInterfaceOpacityChoicesApplyFromTheirMenus()
+	public void DistanceRingOpacityUnitAndBearingChoicesApplyFromTheirMenus()
 	{
 		// Setup menu, map display, distance rings, fixed rings.
 		AppState.AppSettings.DistanceRings = Settings.DistanceRingsENUM.None;
@@ -50,6 +50,19 @@ public class MenuAndListTests
 		Pick(StringTable.Lookup(221431));
 		Pick("25%");
 		Assert.Equal(64, AppState.AppSettings.FadedAlpha);
+		FormBase.OpenForms.Last().Close();
+
+		// Setup menu, main menu, measurement units, kilometers; then octal headings, magnetic.
+		AppState.AppSettings.DistanceDisplayMode = Distance.DisplayModeEnum.NauticalMiles;
+		AppState.AppSettings.MagneticBearings = false;
+		MainMenuController.OpenSetupMenu(new Point(10, 10));
+		Pick(StringLookup.Lookup(222654));
+		Pick("Measurement Units");
+		Pick("Kilometers");
+		Assert.Equal(Distance.DisplayModeEnum.Kilometers, AppState.AppSettings.DistanceDisplayMode);
+		Pick("Octal Headings");
+		Pick("Magnetic Bearings");
+		Assert.True(AppState.AppSettings.MagneticBearings);
 		FormBase.OpenForms.Last().Close();
 	}
 

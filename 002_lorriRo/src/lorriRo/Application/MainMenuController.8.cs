@@ -116,10 +116,9 @@ namespace lorriRo.Application
 		private static void ShowBlinkingSuaMenu(Coordinate coordinate, System.Drawing.Point point, Object value)
 		{
 			PopupMenu menu = new PopupMenu("BlinkingThingsMenu", Coordinate.Null, GetMousePosition(), AppState.MainForm);
-			// Both entries share a label and are told apart only by the radio image and the On/Off
-			// suffix in the value.
-			menu.AddItem<string>("Blinking SUA's", RadioImage((AppState.AppSettings.BlinkingSUAs)), "xrn*Blinking SUA's*On", ApplyMapDisplayOption);
-			menu.AddItem<string>("Blinking SUA's", RadioImage((!AppState.AppSettings.BlinkingSUAs)), ("xrn*Blinking SUA's*Off"), ApplyMapDisplayOption);
+			// Both entries share a label and are told apart only by the radio image and the value.
+			menu.AddItem<string>("Blinking SUA's", RadioImage((AppState.AppSettings.BlinkingSUAs)), "Show", ApplyMapDisplayOption);
+			menu.AddItem<string>("Blinking SUA's", RadioImage((!AppState.AppSettings.BlinkingSUAs)), ("Hide"), ApplyMapDisplayOption);
 			menu.Show();
 		}
 
@@ -154,9 +153,9 @@ namespace lorriRo.Application
 		private static void ShowDistanceDisplayMenu(Coordinate coordinate, System.Drawing.Point point, Object value)
 		{
 			PopupMenu menu = new PopupMenu("DistanceUnitsMenu", Coordinate.Null, GetMousePosition(), AppState.MainForm);
-			menu.AddItem<string>("Nautical Miles", RadioImage((AppState.AppSettings.DistanceDisplayMode == Distance.DisplayModeEnum.NauticalMiles)), "Distance Units*NauticalMiles", ApplyMapDisplayOption);
-			menu.AddItem<string>("Miles", RadioImage((AppState.AppSettings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)), ("Distance Units*Miles"), ApplyMapDisplayOption);
-			menu.AddItem<string>("Kilometers", RadioImage((AppState.AppSettings.DistanceDisplayMode == Distance.DisplayModeEnum.Kilometers)), ("Distance Units*Kilometers"), ApplyMapDisplayOption);
+			menu.AddItem<string>("Nautical Miles", RadioImage((AppState.AppSettings.DistanceDisplayMode == Distance.DisplayModeEnum.NauticalMiles)), "Nautical Miles", ApplyMapDisplayOption);
+			menu.AddItem<string>("Miles", RadioImage((AppState.AppSettings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)), ("Miles"), ApplyMapDisplayOption);
+			menu.AddItem<string>("Kilometers", RadioImage((AppState.AppSettings.DistanceDisplayMode == Distance.DisplayModeEnum.Kilometers)), ("Kilometers"), ApplyMapDisplayOption);
 			menu.Show(ShowMainMenu);
 		}
 
@@ -215,8 +214,8 @@ namespace lorriRo.Application
 		private static void ShowMagneticBearingsMenu(Coordinate coordinate, System.Drawing.Point point, Object value)
 		{
 			PopupMenu menu = new PopupMenu("MagneticBearingsMenu", Coordinate.Null, GetMousePosition(), AppState.MainForm);
-			menu.AddItem<string>("True Bearings", RadioImage((!AppState.AppSettings.MagneticBearings)), "Magnetic Bearings*False", ApplyMapDisplayOption);
-			menu.AddItem<string>("Magnetic Bearings", RadioImage((AppState.AppSettings.MagneticBearings)), ("Magnetic Bearings*True"), ApplyMapDisplayOption);
+			menu.AddItem<string>("True Bearings", RadioImage((!AppState.AppSettings.MagneticBearings)), "True", ApplyMapDisplayOption);
+			menu.AddItem<string>("Magnetic Bearings", RadioImage((AppState.AppSettings.MagneticBearings)), ("Magnetic"), ApplyMapDisplayOption);
 			menu.Show(ShowMainMenu);
 		}
 
