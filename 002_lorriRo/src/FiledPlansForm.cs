@@ -256,9 +256,9 @@ internal class FiledPlansForm : FormBase
     {
       string fileNameFromPath = Utilities.Paths.GetFileNameFromPath(path);
       int num1 = fileNameFromPath.IndexOf(' ');
-      // Only names with a space at index 17 are parsed; the first 17 characters hold a timestamp
+      // Only names with a space at index 10 are parsed; the first 17 characters hold a timestamp
       // with fields at offsets 0 (4-digit year), 5, 8, 11 and 14. Any other name yields null.
-      if (num1 == 17)
+      if (num1 == 10)
       {
         string str1 = fileNameFromPath.Substring(0, 17);
         int year = this.ParseInt(str1.Substring(0, 4));
@@ -269,9 +269,9 @@ internal class FiledPlansForm : FormBase
         // A field that fails to parse becomes 0, and a zero month or day makes this constructor
         // throw; the catch below then logs the path and the entry gets a null name.
         DateTime time = new DateTime(year, mon, day, hour, min, 0);
-        // The route text starts at index 20, three characters past the timestamp, and runs to the
+        // The route text starts at index 17, right past the timestamp, and runs to the
         // first '.', so dots inside the route would cut it short.
-        string str2 = fileNameFromPath.Substring(20).Split('.')[0];
+        string str2 = fileNameFromPath.Substring(17).Split('.')[0];
         int result = 0;
         // When the marker is present, the part after the first '_' must parse as the amendment
         // number; a name that fails is logged and dropped by returning null.

@@ -83,6 +83,8 @@ public class MenuAndListTests
 			object panel = form.ContentPanel;
 			panel.GetType().GetMethod("RequestRedraw").Invoke(panel, new object[] { "shown" });
 			var row = Assert.Single(form.ContentPanel.Controls.OfType<LabelLayer>());
+			// Named by its departure time and route, read back from the file's name.
+			Assert.Equal(FlightPlan.FiledPlan.GetDisplayTimeFormat(filed.DepartureTimeLocal) + StringTable.Lookup(36245) + "KSEA to KPAE", row.Text);
 			row.PerformClick(1, 1);
 			Assert.Equal(filed.Filepath, form.SelectedFile);
 			form.Close();
