@@ -32,7 +32,7 @@ public class MenuAndListTests
 	}
 
 	[Fact]
-	public void DistanceRingAndInterfaceOpacityChoicesApplyFromTheirMenus()
+	public void DistanceRingOpacityUnitAndBearingChoicesApplyFromTheirMenus()
 	{
 		// Setup menu, map display, distance rings, fixed rings (a fresh device shows the dynamic ring).
 		MainMenuController.OpenSetupMenu(new Point(10, 10));
@@ -48,6 +48,19 @@ public class MenuAndListTests
 		Pick(StringTable.Lookup(221431));
 		Pick("25%");
 		Assert.Equal(64, AppState.AppSettings.FadedAlpha);
+		FormBase.OpenForms.Last().Close();
+
+		// Setup menu, main menu, measurement units, kilometers; then octal headings, magnetic.
+		AppState.AppSettings.DistanceDisplayMode = Distance.DisplayModeEnum.NauticalMiles;
+		AppState.AppSettings.MagneticBearings = false;
+		MainMenuController.OpenSetupMenu(new Point(10, 10));
+		Pick(StringLookup.Lookup(222654));
+		Pick("Measurement Units");
+		Pick("Kilometers");
+		Assert.Equal(Distance.DisplayModeEnum.Kilometers, AppState.AppSettings.DistanceDisplayMode);
+		Pick("Octal Headings");
+		Pick("Magnetic Bearings");
+		Assert.True(AppState.AppSettings.MagneticBearings);
 		FormBase.OpenForms.Last().Close();
 	}
 
@@ -68,6 +81,8 @@ public class MenuAndListTests
 			object panel = form.ContentPanel;
 			panel.GetType().GetMethod("RequestRedraw").Invoke(panel, new object[] { "shown" });
 			var row = Assert.Single(form.ContentPanel.Controls.OfType<LabelLayer>());
+			// Named by its departure time and route, read back from the file's name.
+			Assert.Equal(FlightPlan.FiledPlan.GetDisplayTimeFormat(filed.DepartureTimeLocal) + StringTable.Lookup(36245) + "KSEA to KPAE", row.Text);
 			row.PerformClick(1, 1);
 			Assert.Equal(filed.Filepath, form.SelectedFile);
 			form.Close();
