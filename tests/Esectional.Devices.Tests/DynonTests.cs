@@ -15,7 +15,8 @@ namespace Esectional.Devices.Tests
 	/// <summary>
 	/// Dynon SkyView over its Wi-Fi link: the code pushes its stream configuration to the
 	/// display's transaction server (TCP 64099) and takes GPS, attitude and GDL90 traffic from the
-	/// display's broadcasts (UDP 8384). The display is the test, on 127.0.0.1 (the address setting).
+	/// display's broadcasts (UDP 8384). The display is the test, on 127.0.0.1; the code takes its address
+	/// from the first broadcast's sender.
 	/// </summary>
 	public class DynonTests
 	{
@@ -48,7 +49,6 @@ namespace Esectional.Devices.Tests
 				catch (SocketException) { }
 			});
 			display.Start();
-			DynonController.DynonIpAddress = "127.0.0.1";
 			try
 			{
 				// As AdsbController.BindToDevice does for a SkyView.

@@ -76,6 +76,8 @@ namespace lorriRo.Adsb.Dynon
 				}
 
 				returnValue = PB_BcastMsg.Parser.ParseFrom(bytes_in);
+				// The sender the receive thread recorded (the parameter of the same name hid it).
+				remoteEP = this.remoteEP;
 
 				if (DynonController.DynonIpAddress == null)
 				{
