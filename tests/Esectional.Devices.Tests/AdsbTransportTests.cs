@@ -1,9 +1,9 @@
 using System.Collections.Generic;
-using System.IO.Ports;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
-using lorriRo.Core.IO;
 using lorriRo.SerialDevices;
 using Xunit;
 
@@ -39,29 +39,40 @@ namespace Esectional.Devices.Tests
 			Pty pty = null;
 			try
 			{
-				ISmartSerialPort port;
+				var bytes = Stream(address);
 				if (transport == "serial")
 				{
 					pty = new Pty();
-					var serial = new SmartSerialPort(pty.Name);
-					serial.Open(115200, Parity.None, 8, StopBits.One);
-					Assert.True(serial.IsOpen);
-					port = serial;
+					var sending = true;
+					var receiver = new Thread(() => { while (sending) { pty.Send(bytes); Thread.Sleep(250); } });
+					receiver.Start();
+					try
+					{
+						// What the scan loop does with a port it finds unclaimed (a pty is not a name
+						// the system's port list gives): it samples the port and hands it on.
+						typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
+							.Invoke(SerialDeviceControllerMediator.Instance, new object[] { new List<string> { pty.Name } });
+						Assert.Equal(pty.Name, device.SerialPort.PortName);
+						Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey((uint)address) && texts.Count > 0), "serial: nothing decoded");
+					}
+					finally
+					{
+						sending = false;
+						receiver.Join();
+						SerialDeviceControllerMediator.Instance.ClaimedPorts.Remove(pty.Name);
+					}
 				}
 				else
-					port = new UDPSerialPort(4000);
-				// As AdsbController.HandleAdsbDataReceived hands over a port that answered.
-				SerialDeviceControllerMediator.Instance.OnPortHandled(port, services.AdsbSerialController);
-				Assert.Same(port, device.SerialPort);
-
-				var bytes = Stream(address);
-				if (pty != null)
-					pty.Send(bytes);
-				else
+				{
+					// A new install's brand, auto-detect: the controller listens on each receiver's
+					// UDP port and takes the one whose bytes parse.
+					Device.RestartAdsb();
 					using (var udp = new UdpClient())
 					{
-						Device.Within(2000, () => { udp.Send(bytes, bytes.Length, "127.0.0.1", 4000); return Device.Within(300, () => TrafficReport.ExistingReports.ContainsKey((uint)address)); });
+						Device.Within(4000, () => { udp.Send(bytes, bytes.Length, "127.0.0.1", 4000); return Device.Within(300, () => TrafficReport.ExistingReports.ContainsKey((uint)address)); });
 					}
+					Assert.Equal(4000, AdsbDevice.ActivePortNumber);
+				}
 
 				Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey((uint)address) && texts.Count > 0), transport + ": nothing decoded; last decode error: " + AdsbDevice.Stats.LastException);
 				var traffic = TrafficReport.ExistingReports[(uint)address];

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using lorriRo;
@@ -80,6 +81,8 @@ namespace Esectional.Devices.Tests
 			// The aircraft's state, as each map frame takes it.
 			AppState.MapEventRouter.RefreshSnapshot();
 
+			// The program's clock, as the map's first frame moves it on.
+			Time.UpdateApplicationTime();
 			var s = new SystemInitializer();
 			s.InitializeServices();
 			AppState.Gps = s.GpsSource;
@@ -122,6 +125,35 @@ namespace Esectional.Devices.Tests
 			if (!standIn.HasExited)
 				standIn.Kill();
 			standIn.WaitForExit();
+		}
+
+		/// <summary>
+		/// The program's restart of the ADS-B device (AdsbDevice.RestartConnection's next tick: the
+		/// port released, the controller queued with the port mediator), then one pass of the
+		/// mediator's scan loop (its thread starts on a platform tick, which doesn't run here): the
+		/// pass tells the queued controller the system is ready for data, and the controller binds
+		/// the port of the brand chosen (auto-detect: the receiver that answers).
+		/// </summary>
+		public static void RestartAdsb()
+		{
+			var mediator = SerialDeviceControllerMediator.Instance;
+			Services.AdsbSerialController.ReleasePort("test start", null);
+			mediator.ReinitializeController(Services.AdsbSerialController);
+			// The program's own loop may be in a pass already (code that pumps the message loop,
+			// such as the SkyGuard update, runs the platform tick that starts it); passes never
+			// overlap, so this one waits for it. On a machine whose system port list holds a serial
+			// port with nothing behind it (/dev/ttyS0 in a container), the loop's pass never ends:
+			// its sample of the port is a zero-length read, which Mono blocks on until a byte comes.
+			// What the pass would do for the queued controller, and the next time its end would
+			// set, are then done here.
+			var scanning = typeof(SerialDeviceControllerMediator).GetField("retargetingControllerRunning", BindingFlags.NonPublic | BindingFlags.Instance);
+			if (Within(2000, () => !(bool)scanning.GetValue(mediator)))
+				typeof(SerialDeviceControllerMediator).GetMethod("CheckForUsbDevices", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mediator, null);
+			else
+			{
+				Services.AdsbSerialController.OnSystemReadyForData();
+				mediator.SetEarliestTimeToCheckPorts("pass done", Time.ApplicationTime);
+			}
 		}
 
 		/// <summary>Hands the ADS-B device back: stops its decode loop and closes its port.</summary>

@@ -51,9 +51,9 @@ namespace Esectional.Devices.Tests
 			display.Start();
 			try
 			{
-				// As AdsbController.BindToDevice does for a SkyView.
-				var port = new DynonController.DynonSerialPort();
-				SerialDeviceControllerMediator.Instance.OnPortHandled(port, services.AdsbSerialController);
+				// A new install's brand, auto-detect: the controller listens for the display's
+				// broadcasts among the receivers' ports and takes the display's once one parses.
+				Device.RestartAdsb();
 
 				var gps = new PB_BcastMsg { MsgType = PB_BcastMsgType.BcastMsgTypeDataGps, DataGps = new PB_Data_GPS { Valid = true, Geo = new PB_Data_GeoPoint { Lat = 45.5f, Lon = -122.75f }, AltM = 1000, GndSpdKts = 100, GndTrkDegt = 270 } }.ToByteArray();
 				var attitude = new PB_BcastMsg { MsgType = PB_BcastMsgType.BcastMsgTypeDataAdahrs, DataAdahrs = new PB_Data_ADAHRS { PitchValid = true, PitchDeg = 4.2f, RollValid = true, RollDeg = 10.4f } }.ToByteArray();

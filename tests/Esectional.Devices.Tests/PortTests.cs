@@ -78,7 +78,9 @@ namespace Esectional.Devices.Tests
 				var settings = NmeaOutputPortSettings.GetDefaultSettings(pty.Name);
 				settings.Mode = NmeaOutputMode.Normal;
 				services.NmeaSettingsRepository.Save(settings);
-				services.GpsSource.SetLocation(Coordinate.FromDegrees(47.5, -122.25));
+				// A GPS reports its place each second; the GPS takes a far jump once it persists.
+				for (int i = 0; i < 3; i++)
+					services.GpsSource.SetLocation(Coordinate.FromDegrees(47.5, -122.25));
 				services.GpsSource.SetFix(true, "test");
 				try
 				{

@@ -25,9 +25,9 @@ namespace Esectional.Devices.Tests
 			string recording;
 			try
 			{
-				// A Stratux on Wi-Fi: the mediator's first scan binds the brand's UDP port.
+				// A Stratux on Wi-Fi: the mediator's scan has the controller bind the brand's UDP port.
 				AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.Stratux;
-				controller.OnSystemReadyForData();
+				Device.RestartAdsb();
 				// The setup menu's recording switch.
 				AdsbDevice.ToggleAdsbLogging(true);
 				var bytes = AdsbTransportTests.Stream(0x50607);

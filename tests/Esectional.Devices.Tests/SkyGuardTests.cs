@@ -34,10 +34,10 @@ namespace Esectional.Devices.Tests
 		{
 			var services = Device.Services;
 			// The user's device choice, and the transceiver's address setting: this machine plays
-			// the transceiver. The mediator's first scan then has the controller bind the brand's port.
+			// the transceiver. The mediator's scan then has the controller bind the brand's port.
 			AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.SkyGuardTWX_VisionPro_Transceiver;
 			AppState.AppSettings.SkyGuardTransceiverAddress = "127.0.0.1";
-			services.AdsbSerialController.OnSystemReadyForData();
+			Device.RestartAdsb();
 			string received = null;
 			var done = false;
 			var transceiver = new Thread(() =>

@@ -22,7 +22,7 @@ namespace Esectional.Devices.Tests
 			try
 			{
 				// Auto-detect (a new install's brand) finds the receiver on UDP 4000.
-				services.AdsbSerialController.OnSystemReadyForData();
+				Device.RestartAdsb();
 				var bytes = AdsbTransportTests.Stream(0x70809);
 				using (var udp = new UdpClient())
 				{
@@ -38,8 +38,11 @@ namespace Esectional.Devices.Tests
 					var green = (Bitmap)typeof(AdsbStatusForm).GetField("greenBitmap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 					var packets = (ImageLayer2)typeof(AdsbStatusForm).GetField("_indicatorPackets", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 					Assert.NotNull(green);
-					// The screen's 250 ms timer redraws the lights; its ticks come through the message loop.
-					Assert.True(Device.Within(3000, () => { Platform.Instance.DoEvents("status screen"); return packets.ImageBitmap == green; }), "packet light not green");
+					// The screen's 250 ms timer redraws the lights. Its ticks come through the message
+					// loop, which would also run the master timer's tick (the program's other timers),
+					// so what the screen's tick calls is called here.
+					var tick = typeof(AdsbStatusForm).GetMethod("OnTimerTick", BindingFlags.NonPublic | BindingFlags.Instance);
+					Assert.True(Device.Within(3000, () => { tick.Invoke(form, new object[] { null, EventArgs.Empty }); return packets.ImageBitmap == green; }), "packet light not green");
 				}
 				finally
 				{

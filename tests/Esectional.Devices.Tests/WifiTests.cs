@@ -17,9 +17,7 @@ namespace Esectional.Devices.Tests
 			var receiver = Device.StandIn("gdl90_device.py", "--udp 127.0.0.1:4000 --seconds 30");
 			try
 			{
-				// What the port mediator's first scan does: tell the ADS-B controller the system
-				// is ready for data.
-				services.AdsbSerialController.OnSystemReadyForData();
+				Device.RestartAdsb();
 				Assert.True(Device.Within(10000, () => TrafficReport.ExistingReports.ContainsKey(0xAB0000)), "no receiver found over Wi-Fi");
 				Assert.Equal(AdsbController.ConnectionStatusENUM.UDP, services.AdsbSerialController.ConnectionStatus);
 				Assert.Equal(4000, lorriRo.Adsb.AdsbDevice.ActivePortNumber);
