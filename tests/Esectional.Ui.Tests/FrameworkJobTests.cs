@@ -16,23 +16,12 @@ public class FrameworkJobTests
 		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ScreenTests).TypeHandle);
 	}
 
-	static void Click(FormBase form, ControlBase c)
-	{
-		form.PressAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
-		form.ReleaseAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
-	}
-
 	// A key of the form's keypad: keys sit in the keypad's coordinates.
 	static void PressKey(FormBase form, NumericKeypad keypad, NumericKeypad.KeyButton key)
 	{
 		Point p = new Point(keypad.Left + key.Left + key.Width / 2, keypad.Top + key.Top + key.Height / 2);
 		form.PressAt(p.X, p.Y);
 		form.ReleaseAt(p.X, p.Y);
-	}
-
-	static PushButton Button(FormBase form, int key)
-	{
-		return form.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(key));
 	}
 
 	static IEnumerable<ControlBase> Descendants(IEnumerable<ControlBase> controls)
@@ -49,7 +38,7 @@ public class FrameworkJobTests
 	{
 		MainMenuController.OpenSetupMenu(new Point(10, 10));
 		var menu = (DetailForm)FormBase.OpenForms.Last();
-		Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(StringLookup.Lookup(136118))));
+		ScreenTests.Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(StringLookup.Lookup(136118))));
 		return (AircraftProfileForm)FormBase.OpenForms.Last(f => f is AircraftProfileForm);
 	}
 
@@ -67,7 +56,7 @@ public class FrameworkJobTests
 			var key = editor.Keypad.Children.OfType<NumericKeypad.KeyButton>().First(k => char.IsDigit(k.KeyChar));
 			PressKey(editor, editor.Keypad, key);
 			Assert.Equal(ceiling + key.KeyChar, editor.Keypad.Text);
-			Click(editor, Button(editor, 1722));
+			ScreenTests.Click(editor, ScreenTests.Button(editor, 1722));
 			Assert.True(editor.IsClosed);
 			Assert.Equal(ceiling + key.KeyChar, field.Text);
 		}
@@ -139,7 +128,7 @@ public class FrameworkJobTests
 		Assert.Equal(key.KeyChar.ToString(), prompt.InputText, true);
 		Assert.Equal(prompt.InputText, prompt.InputBox.Text);
 		Assert.True(prompt.OkButton.Enabled);
-		Click(prompt, prompt.OkButton);
+		ScreenTests.Click(prompt, prompt.OkButton);
 		Assert.Equal(iDialogResult.OK, prompt.DialogResult);
 		Assert.True(prompt.IsClosed);
 	}
@@ -150,7 +139,7 @@ public class FrameworkJobTests
 		AppServices.AppSettings.ShowSettingsForm(AppState.MainForm);
 		var profile = VerticalProfileForm.Current;
 		Assert.NotNull(profile);
-		Click(profile, Button(profile, 59037));
+		ScreenTests.Click(profile, ScreenTests.Button(profile, 59037));
 		Assert.True(profile.IsClosed);
 		Assert.True(profile.IsDisposed);
 		Assert.Null(VerticalProfileForm.Current);

@@ -18,17 +18,11 @@ public class MenuAndListTests
 		System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ScreenTests).TypeHandle);
 	}
 
-	static void Click(FormBase form, ControlBase c)
-	{
-		form.PressAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
-		form.ReleaseAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
-	}
-
 	// Presses the item of the menu showing now whose label starts with text.
 	static void Pick(string text)
 	{
 		var menu = (DetailForm)FormBase.OpenForms.Last();
-		Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(text)));
+		ScreenTests.Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(text)));
 	}
 
 	[Fact]

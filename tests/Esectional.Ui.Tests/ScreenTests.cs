@@ -61,14 +61,14 @@ public class ScreenTests
 		public Prompt(bool allowEmpty) : base(null, "T", allowEmpty, false) { }
 	}
 
-	static void Click(FormBase form, ControlBase c)
+	internal static void Click(FormBase form, ControlBase c)
 	{
 		Point p = new Point(c.Left + c.Width / 2, c.Top + c.Height / 2);
 		form.PressAt(p.X, p.Y);
 		form.ReleaseAt(p.X, p.Y);
 	}
 
-	static PushButton Button(FormBase form, int key)
+	internal static PushButton Button(FormBase form, int key)
 	{
 		return form.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(key));
 	}

@@ -120,27 +120,10 @@ namespace lorriRo
             return ToClockHour(true);
         }
 
-        /// <summary>The clock position; without words it is the hour alone, e.g. "3".</summary>
+        /// <summary>The clock position; without words it is the hour alone, e.g. "3" (as Angle's).</summary>
         public string ToClockHour(bool withWords)
         {
-            int hour = (int)Math.Round(Degrees360D / 30.0) % 12;
-            if (hour == 0)
-                hour = 12;
-            return withWords ? hour + " o'clock" : hour.ToString();
-        }
-
-        /// <summary>
-        /// The smaller unsigned difference between two directions, 0..180 degrees: 350 and 10
-        /// degrees differ by 20.
-        /// </summary>
-        public static Coordinate1 AbsDifference(Coordinate1 a, Coordinate1 b)
-        {
-            long diff = ((long)a.BaseUnits - b.BaseUnits) % BaseUnitsPer360Degrees;
-            if (diff < 0)
-                diff += BaseUnitsPer360Degrees;
-            if (diff > BaseUnitsPer180Degrees)
-                diff = BaseUnitsPer360Degrees - diff;
-            return new Coordinate1((int)diff);
+            return ((Angle)this).ToClockHour(withWords);
         }
 
         public static bool operator ==(Coordinate1 left, Coordinate1 right)
