@@ -30,66 +30,69 @@ namespace Esectional.Devices.Tests
 		[InlineData("udp")]
 		public void DeviceDecodesTrafficOwnshipAndUplinkFromThePort(string transport)
 		{
-			var services = Device.Services;
-			var device = services.AdsbHardware;
-			var texts = new List<string>();
-			device.DlacReceived += t => { lock (texts) texts.Add(t); };
-			int address = transport == "serial" ? 0x10203 : 0x20304;
-			int frames = AdsbDevice.Stats.FramesReceived;
-			Pty pty = null;
-			try
+			Device.OnUiThread(() =>
 			{
-				var bytes = Stream(address);
-				if (transport == "serial")
+				var services = Device.Services;
+				var device = services.AdsbHardware;
+				var texts = new List<string>();
+				device.DlacReceived += t => { lock (texts) texts.Add(t); };
+				int address = transport == "serial" ? 0x10203 : 0x20304;
+				int frames = AdsbDevice.Stats.FramesReceived;
+				Pty pty = null;
+				try
 				{
-					pty = new Pty();
-					var sending = true;
-					var receiver = new Thread(() => { while (sending) { pty.Send(bytes); Thread.Sleep(250); } });
-					receiver.Start();
-					try
+					var bytes = Stream(address);
+					if (transport == "serial")
 					{
-						// What the scan loop does with a port it finds unclaimed (a pty is not a name
-						// the system's port list gives): it samples the port and hands it on.
-						typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
-							.Invoke(SerialDeviceControllerMediator.Instance, new object[] { new List<string> { pty.Name } });
-						Assert.Equal(pty.Name, device.SerialPort.PortName);
-						Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey((uint)address) && texts.Count > 0), "serial: nothing decoded");
+						pty = new Pty();
+						var sending = true;
+						var receiver = new Thread(() => { while (sending) { pty.Send(bytes); Thread.Sleep(250); } });
+						receiver.Start();
+						try
+						{
+							// What the scan loop does with a port it finds unclaimed (a pty is not a name
+							// the system's port list gives): it samples the port and hands it on.
+							typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
+								.Invoke(SerialDeviceControllerMediator.Instance, new object[] { new List<string> { pty.Name } });
+							Assert.Equal(pty.Name, device.SerialPort.PortName);
+							Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey((uint)address) && texts.Count > 0), "serial: nothing decoded");
+						}
+						finally
+						{
+							sending = false;
+							receiver.Join();
+							SerialDeviceControllerMediator.Instance.ClaimedPorts.Remove(pty.Name);
+						}
 					}
-					finally
+					else
 					{
-						sending = false;
-						receiver.Join();
-						SerialDeviceControllerMediator.Instance.ClaimedPorts.Remove(pty.Name);
+						// A new install's brand, auto-detect: the controller listens on each receiver's
+						// UDP port and takes the one whose bytes parse.
+						Device.RestartAdsb();
+						using (var udp = new UdpClient())
+						{
+							Device.Within(4000, () => { udp.Send(bytes, bytes.Length, "127.0.0.1", 4000); return Device.Within(300, () => TrafficReport.ExistingReports.ContainsKey((uint)address)); });
+						}
+						Assert.Equal(4000, AdsbDevice.ActivePortNumber);
 					}
-				}
-				else
-				{
-					// A new install's brand, auto-detect: the controller listens on each receiver's
-					// UDP port and takes the one whose bytes parse.
-					Device.RestartAdsb();
-					using (var udp = new UdpClient())
-					{
-						Device.Within(4000, () => { udp.Send(bytes, bytes.Length, "127.0.0.1", 4000); return Device.Within(300, () => TrafficReport.ExistingReports.ContainsKey((uint)address)); });
-					}
-					Assert.Equal(4000, AdsbDevice.ActivePortNumber);
-				}
 
-				Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey((uint)address) && texts.Count > 0), transport + ": nothing decoded; last decode error: " + AdsbDevice.Stats.LastException);
-				var traffic = TrafficReport.ExistingReports[(uint)address];
-				Assert.Equal(47.6, traffic.Location.Latitude.Degrees, 3);
-				Assert.Equal(-122.3, traffic.Location.Longitude.Degrees, 3);
-				Assert.Equal(47.5, OwnshipReport.Current.Location.Latitude.Degrees, 3);
-				Assert.Equal(-122.25, OwnshipReport.Current.Location.Longitude.Degrees, 3);
-				Assert.True(AdsbDevice.Stats.FramesReceived > frames);
-				lock (texts)
-					Assert.StartsWith("METAR KSEA 121253Z 18010KT", texts[0]);
-			}
-			finally
-			{
-				Device.ReleaseAdsb();
-				if (pty != null)
-					pty.Dispose();
-			}
+					Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey((uint)address) && texts.Count > 0), transport + ": nothing decoded; last decode error: " + AdsbDevice.Stats.LastException);
+					var traffic = TrafficReport.ExistingReports[(uint)address];
+					Assert.Equal(47.6, traffic.Location.Latitude.Degrees, 3);
+					Assert.Equal(-122.3, traffic.Location.Longitude.Degrees, 3);
+					Assert.Equal(47.5, OwnshipReport.Current.Location.Latitude.Degrees, 3);
+					Assert.Equal(-122.25, OwnshipReport.Current.Location.Longitude.Degrees, 3);
+					Assert.True(AdsbDevice.Stats.FramesReceived > frames);
+					lock (texts)
+						Assert.StartsWith("METAR KSEA 121253Z 18010KT", texts[0]);
+				}
+				finally
+				{
+					Device.ReleaseAdsb();
+					if (pty != null)
+						pty.Dispose();
+				}
+			});
 		}
 	}
 }

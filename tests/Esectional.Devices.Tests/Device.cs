@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using lorriRo;
 using lorriRo.SerialDevices;
@@ -15,16 +17,19 @@ using Xunit;
 namespace Esectional.Devices.Tests
 {
 	/// <summary>
-	/// The program's start past the WPF window: Constants in a temp device folder, the settings,
-	/// the main-screen controller, SystemInitializer.InitializeServices (GPS, ADS-B device and
-	/// controller, gyro, NMEA output and input) and the port mediator over those controllers, as
-	/// MapOverlayManager.Initialize joins them. The message bar the map controls would add is
-	/// created on its own.
+	/// The program's own start (tests/Shared/ProgramStart.cs: Program.PrepareStart, MainWindow2, its Show
+	/// and Loaded → TryInitialize → MapOverlayManager.Initialize → InitializeApplication) on a fresh
+	/// device folder, run on a thread of its own that stays the program's UI thread: the one the main
+	/// window was made on. Its services (SystemInitializer.Instance: GPS, ADS-B device and controller,
+	/// gyro, NMEA output and input) and the port mediator over their controllers are the program's.
+	/// A test's steps, which a user's taps would run on the UI thread, run there too (OnUiThread).
+	/// The message loop isn't run: its master tick's first run is the expiry check.
 	/// </summary>
 	static class Device
 	{
 		static readonly object gate = new object();
 		static SystemInitializer services;
+		static readonly BlockingCollection<Action> steps = new BlockingCollection<Action>();
 
 		public static SystemInitializer Services
 		{
@@ -41,58 +46,68 @@ namespace Esectional.Devices.Tests
 
 		static SystemInitializer Start()
 		{
-			GC.KeepAlive(Time.ApplicationTime);
-			string dir = Path.Combine(Path.GetTempPath(), "esectional-devices-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-			Directory.CreateDirectory(dir);
-			try
+			// The GPS's file-based port: with a playback file named before the start (GPS.RawPlaybackFile,
+			// which nothing in the program sets: a launch option), the start's connect of the GPS
+			// (ConfigureGps) opens the file in place of the GPS's serial port, and each map render reads
+			// the lines whose time has come. It holds the sentences GpsTests looks for.
+			ProgramStart.InstallData = () =>
 			{
-				Constants.Initialize(dir);
-			}
-			catch (NullReferenceException)
+				string playback = Path.Combine(ProgramStart.Device, "gps-playback.txt");
+				File.WriteAllLines(playback, Array.ConvertAll(GpsTests.Sentences, line => "0:" + line));
+				GPS.RawPlaybackFile = playback;
+			};
+			Exception failed = null;
+			var started = new ManualResetEventSlim();
+			var ui = new Thread(() =>
 			{
-				// The default disk mount (drive C:) can't be made here, so the start stops after the
-				// device kind (network, battery) and the folders; the user folders it would set next
-				// are set below, in the device folder.
-			}
-			Constants.DataDir = Constants.WxDataDir = dir + "data" + Path.DirectorySeparatorChar;
-			Constants.UserDir = dir + "user" + Path.DirectorySeparatorChar;
-			Directory.CreateDirectory(Constants.DataDir);
-			Directory.CreateDirectory(Constants.UserDir);
-			if (Platform.Instance == null)
-				Platform.Instance = new lorriRo.Platforms.Platform_iPad();
-			if (Utilities.Paths.DirectorySeparatorChars == null)
-				Utilities.Paths.DirectorySeparatorChars = new[] { '/', '\\' };
-			new lorriRo.Application.BootLog(lorriRo.Forms.Program.BootLogFileName);
-			AppState.AppSettings = lorriRo.Application.Settings.Load();
-			AppState.AppSettings.OnConstructed();
-			// The main window (MainWindow2) is WPF's: a bare form stands in its place, with no UI
-			// thread set, so device threads call the form's work directly.
-			AppState.MainForm = new FormBase(null);
-			AppState.MapEventRouter = new MapOverlayManager();
-			// The pixel format MainWindow2 sets (libgdiplus can't draw on Bitmaps' 16-bit default).
-			AppState.MapEventRouter.SetPixelFormat(System.Drawing.Imaging.PixelFormat.Format32bppRgb, 32);
-			// MapOverlayManager.Initialize's steps before InitializeServices.
-			AppState.DisplayState = lorriRo.Data.PersistentState2.Load();
-			AppState.DisplayState.OnConstructed();
-			AppState.StateStore = new lorriRo.Data.PersistentState();
-			// The map (MainWindow2 makes it): the aircraft's place the devices' consumers read.
-			Constants.SetScreenDimensions(800, 480);
-			AppState.Map = new AviationMap();
-			// The aircraft's state, as each map frame takes it.
-			AppState.MapEventRouter.RefreshSnapshot();
+				try
+				{
+					GC.KeepAlive(ProgramStart.Window);
+					// The program's clock, as the map's first frame moves it on.
+					Time.UpdateApplicationTime();
+				}
+				catch (Exception e)
+				{
+					failed = e;
+				}
+				started.Set();
+				foreach (var step in steps.GetConsumingEnumerable())
+					step();
+			}) { IsBackground = true, Name = "UI" };
+			ui.Start();
+			started.Wait();
+			if (failed != null)
+				throw new InvalidOperationException("the program's start failed", failed);
+			return SystemInitializer.Instance;
+		}
 
-			// The program's clock, as the map's first frame moves it on.
-			Time.UpdateApplicationTime();
-			var s = new SystemInitializer();
-			s.InitializeServices();
-			AppState.Gps = s.GpsSource;
-			typeof(MapOverlayManager).GetProperty("MessageView").GetSetMethod(true).Invoke(AppState.MapEventRouter, new object[] { new lorriRo.MapControls.MessageControl() });
-			var controllers = new List<ISerialDeviceController> { s.AdsbSerialController, s.Gyro, s.NmeaOutput, s.NmeaInput };
-			new SerialDeviceControllerMediator(s.AdsbSerialController, controllers);
-			// MainWindow2's start of the location sensor: there is none here, so the sensor's
-			// watcher reports it disabled (MapOverlayManager.IsDemoMode), as on a PC without one.
-			lorriRo.Application.GpsWatcher.Startup();
-			return s;
+		/// <summary>
+		/// Runs a test's steps on the program's UI thread, as the user's taps run, and waits for them.
+		/// (Under Mono the window's dispatcher can't take work from another thread: its Invoke is not
+		/// implemented.)
+		/// </summary>
+		public static void OnUiThread(Action test)
+		{
+			GC.KeepAlive(Services);
+			ExceptionDispatchInfo error = null;
+			using (var done = new ManualResetEventSlim())
+			{
+				steps.Add(() =>
+				{
+					try
+					{
+						test();
+					}
+					catch (Exception e)
+					{
+						error = ExceptionDispatchInfo.Capture(e);
+					}
+					done.Set();
+				});
+				done.Wait();
+			}
+			if (error != null)
+				error.Throw();
 		}
 
 		/// <summary>Waits (briefly) until the code has done what the test fed it; the time is

@@ -23,47 +23,50 @@ namespace Esectional.Devices.Tests
 		[Fact]
 		public void ScanHandsEachPortToItsController()
 		{
-			var services = Device.Services;
-			var mediator = SerialDeviceControllerMediator.Instance;
-			using (var receiver = new Pty())
-			using (var ahrs = new Pty())
+			Device.OnUiThread(() =>
 			{
-				var sending = true;
-				var devices = new Thread(() =>
+				var services = Device.Services;
+				var mediator = SerialDeviceControllerMediator.Instance;
+				using (var receiver = new Pty())
+				using (var ahrs = new Pty())
 				{
-					while (sending)
+					var sending = true;
+					var devices = new Thread(() =>
 					{
-						receiver.Send(AdsbTransportTests.Stream(0x30405));
-						// Levil AHRS: roll then pitch in tenths of a degree.
-						ahrs.Send(Encoding.ASCII.GetBytes("!XDR,-123,87,\r\n"));
-						Thread.Sleep(250);
-					}
-				});
-				devices.Start();
-				try
-				{
-					// What the scan loop does with the ports it finds unclaimed (a pty is not a
-					// name the system's port list gives).
-					typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
-						.Invoke(mediator, new object[] { new List<string> { receiver.Name, ahrs.Name } });
+						while (sending)
+						{
+							receiver.Send(AdsbTransportTests.Stream(0x30405));
+							// Levil AHRS: roll then pitch in tenths of a degree.
+							ahrs.Send(Encoding.ASCII.GetBytes("!XDR,-123,87,\r\n"));
+							Thread.Sleep(250);
+						}
+					});
+					devices.Start();
+					try
+					{
+						// What the scan loop does with the ports it finds unclaimed (a pty is not a
+						// name the system's port list gives).
+						typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
+							.Invoke(mediator, new object[] { new List<string> { receiver.Name, ahrs.Name } });
 
-					Assert.Contains(receiver.Name, mediator.ClaimedPorts);
-					Assert.Contains(ahrs.Name, mediator.ClaimedPorts);
-					Assert.Equal(receiver.Name, services.AdsbHardware.SerialPort.PortName);
-					Assert.Equal(230400, services.AdsbHardware.SerialPort.BaudRate);
-					Assert.True(services.AdsbHardware.IsRunning);
-					Assert.True(Device.Within(2000, () => services.Gyro.Pitch == 8 && services.Gyro.Roll == 12), "no attitude from the AHRS port");
+						Assert.Contains(receiver.Name, mediator.ClaimedPorts);
+						Assert.Contains(ahrs.Name, mediator.ClaimedPorts);
+						Assert.Equal(receiver.Name, services.AdsbHardware.SerialPort.PortName);
+						Assert.Equal(230400, services.AdsbHardware.SerialPort.BaudRate);
+						Assert.True(services.AdsbHardware.IsRunning);
+						Assert.True(Device.Within(2000, () => services.Gyro.Pitch == 8 && services.Gyro.Roll == 12), "no attitude from the AHRS port");
+					}
+					finally
+					{
+						sending = false;
+						devices.Join();
+						Device.ReleaseAdsb();
+						services.Gyro.ReleasePort("test done", ahrs.Name);
+						mediator.ClaimedPorts.Remove(receiver.Name);
+						mediator.ClaimedPorts.Remove(ahrs.Name);
+					}
 				}
-				finally
-				{
-					sending = false;
-					devices.Join();
-					Device.ReleaseAdsb();
-					services.Gyro.ReleasePort("test done", ahrs.Name);
-					mediator.ClaimedPorts.Remove(receiver.Name);
-					mediator.ClaimedPorts.Remove(ahrs.Name);
-				}
-			}
+			});
 		}
 
 		/// <summary>
@@ -72,36 +75,39 @@ namespace Esectional.Devices.Tests
 		[Fact]
 		public void NmeaOutputWritesThePositionToItsPort()
 		{
-			var services = Device.Services;
-			using (var pty = new Pty())
+			Device.OnUiThread(() =>
 			{
-				var settings = NmeaOutputPortSettings.GetDefaultSettings(pty.Name);
-				settings.Mode = NmeaOutputMode.Normal;
-				services.NmeaSettingsRepository.Save(settings);
-				// A GPS reports its place each second; the GPS takes a far jump once it persists.
-				for (int i = 0; i < 3; i++)
-					services.GpsSource.SetLocation(Coordinate.FromDegrees(47.5, -122.25));
-				services.GpsSource.SetFix(true, "test");
-				try
+				var services = Device.Services;
+				using (var pty = new Pty())
 				{
-					services.NmeaOutput.Configure();
-					string text = pty.ReadUntil("$GPGSA", 3000);
+					var settings = NmeaOutputPortSettings.GetDefaultSettings(pty.Name);
+					settings.Mode = NmeaOutputMode.Normal;
+					services.NmeaSettingsRepository.Save(settings);
+					// A GPS reports its place each second; the GPS takes a far jump once it persists.
+					for (int i = 0; i < 3; i++)
+						services.GpsSource.SetLocation(Coordinate.FromDegrees(47.5, -122.25));
+					services.GpsSource.SetFix(true, "test");
+					try
+					{
+						services.NmeaOutput.Configure();
+						string text = pty.ReadUntil("$GPGSA", 3000);
 
-					int start = text.IndexOf("$GPGGA");
-					Assert.True(start >= 0, text);
-					string gga = text.Substring(start, text.IndexOf('\n', start) - start).TrimEnd('\r');
-					Assert.Contains(",4730.0", gga);
-					Assert.Contains(",N,12215.0", gga);
-					string body = gga.Substring(1, gga.IndexOf('*') - 1);
-					Assert.Equal(GPS.NMEAHelper.GetChecksum(body), gga.Substring(gga.IndexOf('*') + 1));
-					Assert.Contains("$GPRMC", text);
+						int start = text.IndexOf("$GPGGA");
+						Assert.True(start >= 0, text);
+						string gga = text.Substring(start, text.IndexOf('\n', start) - start).TrimEnd('\r');
+						Assert.Contains(",4730.0", gga);
+						Assert.Contains(",N,12215.0", gga);
+						string body = gga.Substring(1, gga.IndexOf('*') - 1);
+						Assert.Equal(GPS.NMEAHelper.GetChecksum(body), gga.Substring(gga.IndexOf('*') + 1));
+						Assert.Contains("$GPRMC", text);
+					}
+					finally
+					{
+						services.NmeaSettingsRepository.Delete(settings);
+						services.NmeaOutput.Configure();
+					}
 				}
-				finally
-				{
-					services.NmeaSettingsRepository.Delete(settings);
-					services.NmeaOutput.Configure();
-				}
-			}
+			});
 		}
 	}
 }

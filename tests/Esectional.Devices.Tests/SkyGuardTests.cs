@@ -32,65 +32,75 @@ namespace Esectional.Devices.Tests
 		[Fact]
 		public void TransceiverStatusIsDecodedAndAnUpdateIsSentToItsAddressSettingAndAcknowledged()
 		{
-			var services = Device.Services;
-			// The user's device choice, and the transceiver's address setting: this machine plays
-			// the transceiver. The mediator's scan then has the controller bind the brand's port.
-			AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.SkyGuardTWX_VisionPro_Transceiver;
-			AppState.AppSettings.SkyGuardTransceiverAddress = "127.0.0.1";
-			Device.RestartAdsb();
-			string received = null;
-			var done = false;
-			var transceiver = new Thread(() =>
+			Device.OnUiThread(() =>
 			{
-				using (var updates = new UdpClient(new IPEndPoint(IPAddress.Loopback, 2000)))
-				using (var stream = new UdpClient())
+				var services = Device.Services;
+				// The user's device choice, and the transceiver's address setting: this machine plays
+				// the transceiver. The mediator's scan then has the controller bind the brand's port.
+				AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.SkyGuardTWX_VisionPro_Transceiver;
+				AppState.AppSettings.SkyGuardTransceiverAddress = "127.0.0.1";
+				Device.RestartAdsb();
+				string received = null;
+				var done = false;
+				var transceiver = new Thread(() =>
 				{
-					updates.Client.ReceiveTimeout = 100;
-					bool transmitting = true;
-					while (!done)
+					using (var updates = new UdpClient(new IPEndPoint(IPAddress.Loopback, 2000)))
+					using (var stream = new UdpClient())
 					{
-						var status = Status("1200", transmitting);
-						stream.Send(status, status.Length, "127.0.0.1", 43211);
-						try
+						updates.Client.ReceiveTimeout = 100;
+						bool transmitting = true;
+						while (!done)
 						{
-							var remote = new IPEndPoint(IPAddress.Any, 0);
-							var update = updates.Receive(ref remote);
-							received = Encoding.ASCII.GetString(update);
-							// Flag, then the update: transmit-enable at 17.
-							transmitting = update[18] == 1;
-							var ack = Gdl90.Frame((byte)MessageType.SkyGuardTWXACK, 0, 0, 0);
-							stream.Send(ack, ack.Length, "127.0.0.1", 43211);
+							var status = Status("1200", transmitting);
+							stream.Send(status, status.Length, "127.0.0.1", 43211);
+							try
+							{
+								var remote = new IPEndPoint(IPAddress.Any, 0);
+								var update = updates.Receive(ref remote);
+								received = Encoding.ASCII.GetString(update);
+								// Flag, then the update: transmit-enable at 17.
+								transmitting = update[18] == 1;
+								var ack = Gdl90.Frame((byte)MessageType.SkyGuardTWXACK, 0, 0, 0);
+								stream.Send(ack, ack.Length, "127.0.0.1", 43211);
+							}
+							catch (SocketException) { }
 						}
-						catch (SocketException) { }
 					}
+				});
+				transceiver.Start();
+				try
+				{
+					Assert.True(Device.Within(3000, () => SkyGuardTWXController.CurrentTransceiverState.SquawkCode == "1200"), "no status decoded");
+					Assert.Equal("N12345", SkyGuardTWXController.CurrentTransceiverState.NNumber.Trim());
+					Assert.Equal("A1B2C3", SkyGuardTWXController.CurrentTransceiverState.TransponderCode);
+					Assert.True(SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled);
+
+					// What the control panel's transmit button sends (AdsbTransponderForm: a copy of
+					// the state with the transmitter switched). The panel's own path,
+					// SkyGuardTWXController.UpdateTransceiver, first stops the map's rendering, which
+					// the WPF stand-in can't do (its elements have no Dispatcher under Mono), so the
+					// standard method it runs is called here.
+					var wanted = SkyGuardTWXController.CurrentTransceiverState.Copy();
+					wanted.TransmitterEnabled = false;
+					// While it waits for the ACK it pumps the message loop, which on the UI thread would
+					// also run the master timer's tick (its first run is the expiry check): it runs on a
+					// thread of its own here.
+					bool sent = false;
+					var update = new Thread(() => sent = SkyGuardTWXController.UpdateTransceiverStandardMethod(wanted, false));
+					update.Start();
+					update.Join();
+					Assert.True(sent);
+					Assert.Contains("N12345  1200", received);
+					Assert.True(Device.Within(2000, () => !SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled), "transceiver not updated");
+				}
+				finally
+				{
+					done = true;
+					transceiver.Join();
+					Device.ReleaseAdsb();
+					AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.AutoDetect;
 				}
 			});
-			transceiver.Start();
-			try
-			{
-				Assert.True(Device.Within(3000, () => SkyGuardTWXController.CurrentTransceiverState.SquawkCode == "1200"), "no status decoded");
-				Assert.Equal("N12345", SkyGuardTWXController.CurrentTransceiverState.NNumber.Trim());
-				Assert.Equal("A1B2C3", SkyGuardTWXController.CurrentTransceiverState.TransponderCode);
-				Assert.True(SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled);
-
-				// What the control panel's transmit button sends (AdsbTransponderForm: a copy of
-				// the state with the transmitter switched). The panel's own path,
-				// SkyGuardTWXController.UpdateTransceiver, first stops the map's rendering, which
-				// the WPF stand-in can't do (its elements have no Dispatcher under Mono), so the
-				// standard method it runs is called here.
-				var wanted = SkyGuardTWXController.CurrentTransceiverState.Copy();
-				wanted.TransmitterEnabled = false;
-				Assert.True(SkyGuardTWXController.UpdateTransceiverStandardMethod(wanted, false));
-				Assert.Contains("N12345  1200", received);
-				Assert.True(Device.Within(2000, () => !SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled), "transceiver not updated");
-			}
-			finally
-			{
-				done = true;
-				transceiver.Join();
-				Device.ReleaseAdsb();
-				AppState.AppSettings.SelectedWifiDevice = Settings.Wifi.Brand.AutoDetect;
-			}
 		}
 	}
 }

@@ -18,41 +18,44 @@ namespace Esectional.Devices.Tests
 		[Fact]
 		public void PacketLightTurnsGreenOnGoodFrames()
 		{
-			var services = Device.Services;
-			try
+			Device.OnUiThread(() =>
 			{
-				// Auto-detect (a new install's brand) finds the receiver on UDP 4000.
-				Device.RestartAdsb();
-				var bytes = AdsbTransportTests.Stream(0x70809);
-				using (var udp = new UdpClient())
-				{
-					Assert.True(Device.Within(8000, () => { udp.Send(bytes, bytes.Length, "127.0.0.1", 4000); return Device.Within(300, () => lorriRo.Adsb.Messages.TrafficReport.ExistingReports.ContainsKey(0x70809)); }), "receiver not found");
-					for (int i = 0; i < 12; i++)
-						udp.Send(bytes, bytes.Length, "127.0.0.1", 4000);
-				}
-
-				new AdsbStatusInstrument().OnClick("test", null, 10, 10);
-				var form = FormBase.OpenForms.OfType<AdsbStatusForm>().Single();
+				var services = Device.Services;
 				try
 				{
-					var green = (Bitmap)typeof(AdsbStatusForm).GetField("greenBitmap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-					var packets = (ImageLayer2)typeof(AdsbStatusForm).GetField("_indicatorPackets", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-					Assert.NotNull(green);
-					// The screen's 250 ms timer redraws the lights. Its ticks come through the message
-					// loop, which would also run the master timer's tick (the program's other timers),
-					// so what the screen's tick calls is called here.
-					var tick = typeof(AdsbStatusForm).GetMethod("OnTimerTick", BindingFlags.NonPublic | BindingFlags.Instance);
-					Assert.True(Device.Within(3000, () => { tick.Invoke(form, new object[] { null, EventArgs.Empty }); return packets.ImageBitmap == green; }), "packet light not green");
+					// Auto-detect (a new install's brand) finds the receiver on UDP 4000.
+					Device.RestartAdsb();
+					var bytes = AdsbTransportTests.Stream(0x70809);
+					using (var udp = new UdpClient())
+					{
+						Assert.True(Device.Within(8000, () => { udp.Send(bytes, bytes.Length, "127.0.0.1", 4000); return Device.Within(300, () => lorriRo.Adsb.Messages.TrafficReport.ExistingReports.ContainsKey(0x70809)); }), "receiver not found");
+						for (int i = 0; i < 12; i++)
+							udp.Send(bytes, bytes.Length, "127.0.0.1", 4000);
+					}
+
+					new AdsbStatusInstrument().OnClick("test", null, 10, 10);
+					var form = FormBase.OpenForms.OfType<AdsbStatusForm>().Single();
+					try
+					{
+						var green = (Bitmap)typeof(AdsbStatusForm).GetField("greenBitmap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+						var packets = (ImageLayer2)typeof(AdsbStatusForm).GetField("_indicatorPackets", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+						Assert.NotNull(green);
+						// The screen's 250 ms timer redraws the lights. Its ticks come through the message
+						// loop, which would also run the master timer's tick (the program's other timers),
+						// so what the screen's tick calls is called here.
+						var tick = typeof(AdsbStatusForm).GetMethod("OnTimerTick", BindingFlags.NonPublic | BindingFlags.Instance);
+						Assert.True(Device.Within(3000, () => { tick.Invoke(form, new object[] { null, EventArgs.Empty }); return packets.ImageBitmap == green; }), "packet light not green");
+					}
+					finally
+					{
+						form.Close();
+					}
 				}
 				finally
 				{
-					form.Close();
+					Device.ReleaseAdsb();
 				}
-			}
-			finally
-			{
-				Device.ReleaseAdsb();
-			}
+			});
 		}
 	}
 }

@@ -13,20 +13,23 @@ namespace Esectional.Devices.Tests
 		[Fact]
 		public void AutoDetectOpensTheUdpReceiversAndTakesTheOneThatAnswers()
 		{
-			var services = Device.Services;
-			var receiver = Device.StandIn("gdl90_device.py", "--udp 127.0.0.1:4000 --seconds 30");
-			try
+			Device.OnUiThread(() =>
 			{
-				Device.RestartAdsb();
-				Assert.True(Device.Within(10000, () => TrafficReport.ExistingReports.ContainsKey(0xAB0000)), "no receiver found over Wi-Fi");
-				Assert.Equal(AdsbController.ConnectionStatusENUM.UDP, services.AdsbSerialController.ConnectionStatus);
-				Assert.Equal(4000, lorriRo.Adsb.AdsbDevice.ActivePortNumber);
-			}
-			finally
-			{
-				Device.Stop(receiver);
-				Device.ReleaseAdsb();
-			}
+				var services = Device.Services;
+				var receiver = Device.StandIn("gdl90_device.py", "--udp 127.0.0.1:4000 --seconds 30");
+				try
+				{
+					Device.RestartAdsb();
+					Assert.True(Device.Within(10000, () => TrafficReport.ExistingReports.ContainsKey(0xAB0000)), "no receiver found over Wi-Fi");
+					Assert.Equal(AdsbController.ConnectionStatusENUM.UDP, services.AdsbSerialController.ConnectionStatus);
+					Assert.Equal(4000, lorriRo.Adsb.AdsbDevice.ActivePortNumber);
+				}
+				finally
+				{
+					Device.Stop(receiver);
+					Device.ReleaseAdsb();
+				}
+			});
 		}
 	}
 }
