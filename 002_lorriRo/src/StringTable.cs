@@ -3,6 +3,8 @@ using System.Globalization;
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Core.Tests")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Scene.Tests")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Data.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.Graphics.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Esectional.MapLayers.Tests")]
 
 /// <summary>
 /// The hidden-string tables. The first commit looks its user-visible and file-name strings up by

@@ -9,13 +9,11 @@ using Xunit;
 
 public class GraphicsTests
 {
+	// Each test draws on the program, started (tests/Shared/ProgramStart.cs): its platform, and the 32 bpp
+	// pixel format TryInitialize sets through MapOverlayManager.SetPixelFormat.
 	public GraphicsTests()
 	{
-		// As MainWindow2 sets them: the platform, then the pixel format through MapOverlayManager.SetPixelFormat.
-		if (Platform.Instance == null)
-			Platform.Instance = new lorriRo.Platforms.Platform_iPad();
-		Bitmaps.PixelFormat = PixelFormat.Format32bppRgb;
-		Bitmaps.PixelFormatBitSize = 32;
+		GC.KeepAlive(ProgramStart.Window);
 	}
 
 	static Bitmap Solid(int w, int h, Color c)

@@ -1,19 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using lorriRo;
 using Xunit;
 
 public class MapLayersTests
 {
+	// Each test draws on the program, started (tests/Shared/ProgramStart.cs): its platform, and the 32 bpp
+	// pixel format TryInitialize sets through MapOverlayManager.SetPixelFormat.
 	public MapLayersTests()
 	{
-		// As MainWindow2 sets it through MapOverlayManager.SetPixelFormat.
-		Bitmaps.PixelFormat = PixelFormat.Format32bppRgb;
-		Bitmaps.PixelFormatBitSize = 32;
-		if (Platform.Instance == null)
-			Platform.Instance = new lorriRo.Platforms.Platform_iPad();
+		GC.KeepAlive(ProgramStart.Window);
 	}
 
 	static int Rgb(Bitmap b, int x, int y) => b.GetPixel(x, y).ToArgb() & 0xFFFFFF;
