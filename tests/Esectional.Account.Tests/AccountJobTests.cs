@@ -1,5 +1,6 @@
 using System.IO;
 using lorriRo;
+using lorriRo.Data;
 using Xunit;
 
 namespace Esectional.Account.Tests
@@ -76,18 +77,18 @@ namespace Esectional.Account.Tests
 			using (StandIn server = new StandIn("accountserver/accountserver.py"))
 			{
 				SessionRecord record = Register(server, "pilot@example.com", "secret1");
-				string folder = AppCore.GetLocalFolder(AppCore.ServerPath.CustomWaypoints);
-				Directory.CreateDirectory(folder);
-				string file = Path.Combine(folder, "Airstrips.icw");
-				File.WriteAllText(file, "<plan>/+?</plan>");
+				// A location filed in the Default group as the location editor does, saved by the group into
+				// the custom locations' folder (which their controller makes).
+				new CustomLocation { Name = "HOME STRIP", Location = Coordinate.FromDegrees(47.5000, -122.3000) }.SetGroup("Default", true);
+				string file = Path.Combine(AppCore.GetLocalFolder(AppCore.ServerPath.CustomWaypoints), "Default.kml");
 				long date = File.GetLastWriteTimeUtc(file).Ticks;
 
 				AppCore.UserFileRequest upload;
-				Assert.Equal(ServiceResult.Accepted, AccountApi.UploadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, date, "Airstrips.icw", out upload));
+				Assert.Equal(ServiceResult.Accepted, AccountApi.UploadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, date, "Default.kml", out upload));
 
 				AppCore.UserManifestRequest manifest;
 				Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserManifest(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, out manifest));
-				AppCore.UserManifestRequest.ManifestFile listed = manifest.FindFile("Airstrips.icw");
+				AppCore.UserManifestRequest.ManifestFile listed = manifest.FindFile("Default.kml");
 				Assert.NotNull(listed);
 				Assert.Equal(date, listed.Modified.Ticks);
 
@@ -96,12 +97,12 @@ namespace Esectional.Account.Tests
 				Assert.Equal("dev1", devices.Devices[0].DeviceId);
 
 				AppCore.UserFileRequest download;
-				Assert.Equal(ServiceResult.Accepted, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Airstrips.icw", out download));
+				Assert.Equal(ServiceResult.Accepted, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Default.kml", out download));
 				Assert.Equal(File.ReadAllBytes(file), download.Data);
 
 				AppCore.UserFileRequest delete;
-				Assert.Equal(ServiceResult.Accepted, AccountApi.DeleteUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Airstrips.icw", out delete));
-				Assert.Equal(ServiceResult.Rejected, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Airstrips.icw", out download));
+				Assert.Equal(ServiceResult.Accepted, AccountApi.DeleteUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Default.kml", out delete));
+				Assert.Equal(ServiceResult.Rejected, AccountApi.DownloadUserFile(record.Name, record.Key, "dev1", AppCore.ServerPath.CustomWaypoints, "Default.kml", out download));
 			}
 		}
 

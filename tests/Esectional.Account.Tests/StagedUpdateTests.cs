@@ -27,7 +27,6 @@ namespace Esectional.Account.Tests
 			Directory.CreateDirectory(staged);
 			File.WriteAllText(Path.Combine(staged, "airports.dat"), "new");
 			// The data folder as the mirror names it (the folder, then the file).
-			Directory.CreateDirectory(Constants.DataDir);
 			File.WriteAllText(Path.Combine(Constants.DataDir, "obsolete.dat"), "old");
 			string marker = Constants.UserDir + "cache.dat";
 

@@ -60,7 +60,6 @@ namespace Esectional.Core.Tests
 			finally
 			{
 				page.Close();
-				FormBase.aaft = null;
 			}
 		}
 	}

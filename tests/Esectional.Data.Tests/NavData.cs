@@ -124,7 +124,6 @@ namespace Esectional.Data.Tests
 		/// </summary>
 		static void WriteObstructions(string dir)
 		{
-			Obstruction.ObstructionType.NameList = new List<string>();
 			var items = new[]
 			{
 				new Obstruction { Location = PortlandTower, Type = Obstruction.ObstructionType.FromName("TOWER"), Lighting = Obstruction.LightingType.Red,

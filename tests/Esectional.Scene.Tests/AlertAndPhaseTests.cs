@@ -1,6 +1,5 @@
 using lorriRo;
 using lorriRo.Alerting;
-using lorriRo.Data;
 using lorriRo.MapControls;
 using Xunit;
 
@@ -25,11 +24,11 @@ namespace Esectional.Scene.Tests
 			Assert.False(takeoff.IsEnabled);
 		}
 
-		// Making an instrument loads its fonts (beside esectional.exe).
+		// Making an instrument loads its fonts (beside esectional.exe); the flight data it reads is the one
+		// MapOverlayManager's start made current.
 		[Fact]
 		public void CrossTrackInstrumentShowsDistanceAndSide()
 		{
-			AppState.FlightInfo = FlightData.Instance;
 			AppState.FlightInfo.CrossTrackError = Distance.FromNauticalMiles(-1.5);
 			string text = null, sub = null;
 			new XTE_Instrument().GetInstrumentText(ref text, ref sub);
