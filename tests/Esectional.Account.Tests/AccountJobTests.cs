@@ -1,7 +1,11 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using lorriRo;
 using lorriRo.Data;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace Esectional.Account.Tests
 {
@@ -11,6 +15,7 @@ namespace Esectional.Account.Tests
 	/// settings (AppSettings.BaseDir) point at the stand-in.
 	/// </summary>
 	[Collection("device")]
+	[TestCaseOrderer("Esectional.Account.Tests.AccountJobTests+ByName", "Esectional.Account.Tests")]
 	public class AccountJobTests
 	{
 		private static SessionRecord Register(StandIn server, string name, string key)
@@ -117,21 +122,38 @@ namespace Esectional.Account.Tests
 				filed.SaveRecord();
 				Assert.True(File.Exists(filed.Filepath));
 
-				// Signed in, the session's owner is the current profile (as the sign-in screen keeps it).
-				SubscriptionManager.Instance.CurrentProfile = AccountApi.Login(record.Name, record.Key, "").Owner;
-				try
-				{
-					string device = DeviceProfile.LoadMacAddress();
-					AppCore.Sync(device, false, new[] { AppCore.ServerPath.Filed }, null, null);
-					Assert.Equal(0, AppCore.FailedDownloadCount);
-					AppCore.UserManifestRequest manifest;
-					Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserManifest(record.Name, record.Key, device, AppCore.ServerPath.Filed, out manifest));
-					Assert.NotNull(manifest.FindFile(Path.GetFileName(filed.Filepath)));
-				}
-				finally
-				{
-					SubscriptionManager.Instance.CurrentProfile = null;
-				}
+				// Signed in as the user does: the account menu's sign-in screen, the address and
+				// password typed into its two fields, its sign-in button pressed.
+				AppServices.AppSettings.OpenRegistrationPage();
+				PlanEditorForm signIn = PlanEditorForm.Instance;
+				TextField[] fields = signIn.Controls.OfType<TextField>().ToArray();
+				fields[0].Text = record.Name;
+				fields[1].Text = "secret1";
+				signIn.Refresh();
+				PushButton button = signIn.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(16837));
+				Assert.True(button.Enabled);
+				signIn.PressAt(button.Left + button.Width / 2, button.Top + button.Height / 2);
+				signIn.ReleaseAt(button.Left + button.Width / 2, button.Top + button.Height / 2);
+				Assert.Equal(record.Name, SubscriptionManager.Instance.CurrentProfile.Name);
+
+				string device = DeviceProfile.LoadMacAddress();
+				AppCore.Sync(device, false, new[] { AppCore.ServerPath.Filed }, null, null);
+				Assert.Equal(0, AppCore.FailedDownloadCount);
+				AppCore.UserManifestRequest manifest;
+				Assert.Equal(ServiceResult.Accepted, AccountApi.GetUserManifest(record.Name, record.Key, device, AppCore.ServerPath.Filed, out manifest));
+				Assert.NotNull(manifest.FindFile(Path.GetFileName(filed.Filepath)));
+			}
+		}
+
+		/// <summary>
+		/// Signing in keeps the device's record (its Location) for the rest of the process, and the
+		/// device-registration test needs a device the server has never seen: it comes first.
+		/// </summary>
+		public class ByName : ITestCaseOrderer
+		{
+			public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+			{
+				return testCases.OrderBy(t => t.TestMethod.Method.Name);
 			}
 		}
 	}
