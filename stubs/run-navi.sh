@@ -3,6 +3,7 @@
 # when it has no launcher of that name yet (stubs/device/prepare.sh). The device folder is the
 # current folder, so \sdmmcdisk\ names <device-dir>/SDMMCDisk/; the path library stubs/hostfs
 # maps the CE paths. Without $DISPLAY the launcher runs under xvfb-run.
+# With $UPDATER_BIN (a build of updater.csproj) a new device folder gets the real updater.exe.
 # Usage: run-navi.sh <device-dir> [navi.exe|navia.exe|navis.exe|naviu.exe] [navi arguments...]
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)

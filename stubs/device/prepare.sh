@@ -2,8 +2,9 @@
 # Prepares a device folder from stubs/ for navi.exe (005_SingleInstance), laid out as the device:
 #   SDMMCDisk/navi/            navi.exe and its DLLs, navi.exe.config (stubs/ce: dllmaps), the CE
 #                              stand-ins libtoolhelp.so and libcoredll.so (stubs/ce), stand-ins
-#                              esectional.exe and updater.exe (stubs/device/standin.cs), and the
-#                              host's Mono runtime (mono, and under each launcher name, below)
+#                              esectional.exe and updater.exe (stubs/device/standin.cs; the real
+#                              updater with $UPDATER_BIN, below), and the host's Mono runtime
+#                              (mono, and under each launcher name, below)
 #   SDMMCDisk/lorriRoStreets/  lorriRoStreets.exe (stand-in), SYS.txt, license/ (empty: no licence)
 #   USB Disk/, ResidentFlash/APPs/
 #   .host/                     host things, not the device's: the path library libhostfs.so
@@ -11,6 +12,8 @@
 # Usage: prepare.sh <device-dir> [navia.exe|navis.exe|naviu.exe ...]
 # Each extra name is a launcher under the name that picks its app. navi.exe is taken
 # from $NAVI_BIN, by default from the build output (of $BUILD_SLOT when that is set).
+# With $UPDATER_BIN (a build of 004_lorriRo/updater.csproj), the real updater.exe is put on the card
+# in place of the stand-in: that build's files beside navi.exe, navi's own files and config kept.
 # Needs gcc, mcs and mono.
 set -e
 stubs=$(cd "$(dirname "$0")/.." && pwd)
@@ -25,6 +28,7 @@ navi=$dev/SDMMCDisk/navi
 streets=$dev/SDMMCDisk/lorriRoStreets
 mkdir -p "$navi" "$streets/license" "$dev/USB Disk" "$dev/ResidentFlash/APPs" "$dev/.host"
 
+[ -z "$UPDATER_BIN" ] || cp -r "$UPDATER_BIN"/. "$navi/"
 cp "$NAVI_BIN"/navi.exe "$NAVI_BIN"/*.dll "$navi/"
 cp "$stubs/ce/navi.exe.config" "$navi/"
 gcc -shared -fPIC -O2 -o "$navi/libtoolhelp.so" "$stubs/ce/toolhelp.c"
@@ -36,7 +40,7 @@ gcc -shared -fPIC -O2 -o "$dev/.host/libhostfs.so" "$stubs/hostfs/hostfs.c" -ldl
 cp "$(readlink -f "$(command -v mono)")" "$navi/mono"
 
 mcs -nologo -r:System.Windows.Forms -r:System.Drawing -out:"$navi/esectional.exe" "$stubs/device/standin.cs"
-cp "$navi/esectional.exe" "$navi/updater.exe"
+[ -n "$UPDATER_BIN" ] || cp "$navi/esectional.exe" "$navi/updater.exe"
 cp "$navi/esectional.exe" "$streets/lorriRoStreets.exe"
 [ -f "$streets/SYS.txt" ] || printf '[gps]\r\nport = 3\r\nbaud = 4800\r\n' > "$streets/SYS.txt"
 

@@ -418,11 +418,20 @@ int utimensat(int fd, const char *p, const struct timespec t[2], int flags)
 	return real(fd, fd == AT_FDCWD ? map(p, b) : p, t, flags);
 }
 
+/* A program that Mono starts on its runtime (runtime \sdmmcdisk\navi\x.exe) is handed on by its host
+ * path, so the runtime takes the program's folder (where its assemblies are) from it. */
 int execve(const char *p, char *const argv[], char *const envp[])
 {
-	char b[BUF];
+	char b[BUF], b1[BUF];
 	REAL(int, "execve", const char *, char *const *, char *const *);
-	return real(map(p, b), argv, envp);
+	int n = 0;
+	while (argv[n])
+		n++;
+	char *args[n + 1];
+	memcpy(args, argv, (n + 1) * sizeof *args);
+	if (n > 1 && strchr(args[1], '\\') && map(args[1], b1) == b1 && exists(b1))
+		args[1] = b1;
+	return real(map(p, b), args, envp);
 }
 
 int execv(const char *p, char *const argv[])

@@ -36,12 +36,15 @@ public class Device : IDisposable
 	public readonly string Root = Path.Combine(Path.GetTempPath(), "Navi-Test-" + Guid.NewGuid().ToString("N"));
 	public string Navi { get { return Path.Combine(Root, "SDMMCDisk/navi"); } }
 	public string Streets { get { return Path.Combine(Root, "SDMMCDisk/lorriRoStreets"); } }
-	readonly string stubs, display;
+	readonly string stubs, display, updater;
 	readonly List<Proc> started = new List<Proc>();
 
-	public Device(Display display, string[] launcherNames, [CallerFilePath] string source = "")
+	// realUpdater: the card gets the real updater build (UPDATER_BIN, from the run settings) in
+	// place of the stand-in.
+	public Device(Display display, string[] launcherNames, bool realUpdater = false, [CallerFilePath] string source = "")
 	{
 		this.display = display.Name;
+		updater = realUpdater ? Environment.GetEnvironmentVariable("UPDATER_BIN") : "";
 		stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "../../stubs"));
 		var prepare = Start(Path.Combine(stubs, "device/prepare.sh"), Root + " " + string.Join(" ", launcherNames));
 		prepare.WaitForExit();
@@ -53,6 +56,7 @@ public class Device : IDisposable
 		var info = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = dir ?? "", RedirectStandardOutput = output };
 		info.EnvironmentVariables["DISPLAY"] = display;
 		info.EnvironmentVariables["NAVI_BIN"] = AppDomain.CurrentDomain.BaseDirectory;
+		info.EnvironmentVariables["UPDATER_BIN"] = updater;
 		var p = Proc.Start(info);
 		started.Add(p);
 		return p;
@@ -75,6 +79,16 @@ public class Device : IDisposable
 	{
 		string log = Path.Combine(Root, "started.log");
 		return File.Exists(log) ? File.ReadAllLines(log).Select(l => l.Split(' ')[0]).ToArray() : new string[0];
+	}
+
+	// The processes running this program of the device folder (a runtime is handed its host path).
+	public int[] Running(string program)
+	{
+		return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(pid => pid.All(char.IsDigit)).Where(pid =>
+		{
+			try { return File.ReadAllText("/proc/" + pid + "/cmdline").Split('\0').Contains(Path.Combine(Root, program)); }
+			catch (Exception) { return false; }
+		}).Select(int.Parse).ToArray();
 	}
 
 	public bool WaitForApp(string exe, int seconds = 45)
@@ -129,6 +143,8 @@ public class Device : IDisposable
 				try { Proc.GetProcessById(int.Parse(line.Split(' ')[1])).Kill(); } catch (Exception) { }
 			File.Delete(log);
 		}
+		foreach (int pid in Running("SDMMCDisk/navi/updater.exe"))
+			try { Proc.GetProcessById(pid).Kill(); } catch (Exception) { }
 		foreach (var p in started)
 			try { if (!p.HasExited) p.Kill(); p.WaitForExit(); } catch (Exception) { }
 		started.Clear();

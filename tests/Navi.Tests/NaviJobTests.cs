@@ -54,15 +54,20 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 3: a launcher named naviu.exe starts the updater directly (the picker never offers it).
+	// Job 3: a launcher named naviu.exe starts the updater directly (the picker never offers it): the
+	// real updater build, beside navi.exe on the card, runs to its licence step (no licence is made),
+	// and OK ends it.
 	[Fact]
 	public void LauncherNameStartsThatApp()
 	{
-		using (var device = Prepare("naviu.exe"))
+		using (var device = new Device(display, new[] { "naviu.exe" }, true))
 		{
 			device.Run("naviu.exe");
-			Assert.True(device.WaitForApp("updater.exe"));
+			Assert.True(device.WaitForWindow("Unable to load device license, please contact Northwind Avionics support for assistance"));
 			Assert.Empty(device.Windows("Select Application"));
+			Assert.NotEmpty(device.Running("SDMMCDisk/navi/updater.exe"));
+			device.Click("OK");
+			Assert.True(Device.Until(() => device.Running("SDMMCDisk/navi/updater.exe").Length == 0, 15));
 		}
 	}
 
