@@ -317,6 +317,7 @@ internal partial class MapOverlayManager
 	/// </summary>
 	public void SetMapChanged()
 	{
+		ApplySettingsToLayers();
 		UpdateMapOverlays();
 		Refresh();
 	}

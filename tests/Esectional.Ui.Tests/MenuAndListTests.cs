@@ -34,6 +34,8 @@ public class MenuAndListTests
 		Pick(StringTable.Lookup(222363));
 		Pick("Fixed Rings");
 		Assert.Equal(Settings.DistanceRingsENUM.FixedRings, AppState.AppSettings.DistanceRings);
+		Assert.True(AppState.Map.AirplaneLayer.ShowFixedDistanceRings);
+		Assert.False(AppState.Map.AirplaneLayer.ShowDynamicDistanceRings);
 		FormBase.OpenForms.Last().Close();
 
 		// Setup menu, display, interface opacity, 25%: an alpha of 64 (a fresh device's is 128).
@@ -56,6 +58,16 @@ public class MenuAndListTests
 		Pick("Magnetic Bearings");
 		Assert.True(AppState.AppSettings.MagneticBearings);
 		FormBase.OpenForms.Last().Close();
+	}
+
+	[Fact]
+	public void ShowTerrainOnMapIsSavedFromTheElevationHighlightsMenu()
+	{
+		bool shown = AppState.AppSettings.ShowTerrainOnMap;
+		MainMenuController.SettingsMenu_ElevationHighlights(new Point(10, 10));
+		ScreenTests.RunQueuedBy(() => Pick("Show Terrain On Map"));
+		// The settings file, read back as the next start reads it, holds the new value.
+		Assert.Equal(!shown, Settings.Load().ShowTerrainOnMap);
 	}
 
 	[Fact]

@@ -371,6 +371,7 @@ namespace lorriRo.Application
         private static void ToggleTerrainOnMap(Coordinate coord, System.Drawing.Point clickPoint, object tag)
         {
             AppContext.AppSettings.ShowTerrainOnMap = !AppContext.AppSettings.ShowTerrainOnMap;
+            AppContext.AppSettings.Save();
         }
 
         public static void SettingsMenu_ElevationHighlightsOpacity(Coordinate clickCoord, System.Drawing.Point clickpoint, object tag)
