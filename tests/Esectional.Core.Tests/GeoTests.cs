@@ -34,6 +34,19 @@ namespace Esectional.Core.Tests
 		}
 
 		[Fact]
+		public void NmeaPositionReadsBackThroughTheGpsReader()
+		{
+			// Longitudes of two and three digits, minutes under and over ten. (The hemisphere letters
+			// the reader compares with are hidden strings, so only the magnitudes are compared.)
+			foreach (Coordinate c in new[] { Coordinate.FromDegrees(42.3656, -71.0096), Coordinate.FromDegrees(5.1, 123.75) })
+			{
+				string[] f = c.ToNMEAString().Split(',');
+				Assert.Equal(System.Math.Abs(c.Latitude.InRadians()), System.Math.Abs(GPS.NMEAHelper.RadiansFromNMEA(f[0], f[1])), 6);
+				Assert.Equal(System.Math.Abs(c.Longitude.InRadians()), System.Math.Abs(GPS.NMEAHelper.RadiansFromNMEA(f[2], f[3])), 6);
+			}
+		}
+
+		[Fact]
 		public void RectanglesIntersectAndEnclose()
 		{
 			GeoRectangle r1 = new GeoRectangle(Coordinate.FromDegrees(40.0, -100.0), Coordinate.FromDegrees(42.0, -98.0));

@@ -446,10 +446,10 @@ namespace lorriRo
             // NMEA writes degrees followed directly by decimal minutes with no separator, so
             // seconds are folded back into fractional minutes.
             tMinutes = minutes + seconds / 60;
-            var returnValue = degrees.ToString(Formats.Minutes) + tMinutes.ToString("f8") + "," + ltPole + ",";
+            var returnValue = degrees.ToString(Formats.Minutes) + tMinutes.ToString("00.00000000") + "," + ltPole + ",";
             ToDegreesMinutesSeconds(Longitude.Degrees, out degrees, out minutes, out seconds);
             tMinutes = minutes + seconds / 60;
-            returnValue = returnValue + degrees.ToString("f4") + tMinutes.ToString("f8") + "," + lgPole;
+            returnValue = returnValue + degrees.ToString("000") + tMinutes.ToString("00.00000000") + "," + lgPole;
             return returnValue;
         }
 
