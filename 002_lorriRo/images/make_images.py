@@ -75,6 +75,10 @@ IMAGES = [
 	(name, 190, 190) for name in ("Gauges/Vertical Speedometer.png", "VerticalSpeed.png", "Gauges/Ground Speed Instrument.png",
 		"\\HorizonBall\\groundspeed.png", "Gauges/Turn Indicator.png", "TurnIndicator.png")
 ] + [
+	# HorizonInstrument.OnRender: the mask drawn over the gauge while the gyro is attached, centred
+	# on the gauge, as large as the small horizon ball.
+	("\\HorizonBall\\mechanical_mask.png", 190, 190),
+] + [
 	# BaseTapeInstr.CreateBar: the tapes' tick strip (S246034), value box (S246040) and bug (S246044),
 	# left (S20159) and right (S46216), full and short (S247540), in their folder (S246023). The bar
 	# is 50 wide (SpeedTape): the strip is narrower, one tile high; the box spans the bar.
@@ -82,8 +86,9 @@ IMAGES = [
 	for name, width, height in (("S246034", 14, 40), ("S246040", 50, 30), ("S246044", 14, 14))
 	for side in ("S20159", "S46216") for short in ("", "S247540")
 ] + [
-	# TrafficRadar.ReloadImages: the radar face of each size 0-5 (the instrument takes its size).
-	("S98958S253601" + str(size) + "S45478", 120 + 40 * size, 120 + 40 * size) for size in range(6)
+	# TrafficRadar.ReloadImages: the radar face of each size 0-5 (the instrument takes its size),
+	# as wide as TrafficRadar.ScreenSizes gives that size.
+	("S98958S253601" + str(size) + "S45478", side, side) for size, side in enumerate((120, 160, 240, 300, 360, 480))
 ] + [
 	# MapOverlayManager.CreateButton: the map buttons, 76 x 76 (S45478 ends the image name).
 	(name + "S45478", 76, 76) for name in (

@@ -35,5 +35,21 @@ namespace Esectional.Scene.Tests
 			Assert.Equal("L", sub);
 			Assert.StartsWith("1.50", text);
 		}
+
+		// An AHRS reading from the ADS-B receiver (as the receiver hands it on) attaches the gyro;
+		// the artificial horizon, as the instrument panel makes and places it, then renders with
+		// the gyro's mask over it.
+		[Fact]
+		public void ArtificialHorizonRendersWithTheGyroAttached()
+		{
+			var level = new byte[10];
+			level[0] = (byte)lorriRo.Adsb.MessageType.XGPS190;
+			SystemInitializer.Instance.AdsbHardware.AHRSReceived(lorriRo.Adsb.MessageType.XGPS190, level);
+			Assert.True(lorriRo.SerialDevices.GyroController.Instance.IsAttached);
+			var horizon = InstrumentControl.CreateByType(InstrumentType.ArtificialHorizon);
+			horizon.Info = new InstrumentInfo(InstrumentType.ArtificialHorizon, 0, 0);
+			AppState.Map.AddMapControl("InstrumentArtificialHorizon", horizon);
+			Assert.True(horizon.Render());
+		}
 	}
 }

@@ -71,5 +71,25 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(TrafficReport.AlertStateEnum.Near, above.AlertState);
 			Assert.Equal(TrafficReport.AlertStateEnum.NoFactor, high.AlertState);
 		}
+
+		// The radar, as the instrument panel makes and places it, always visible (sizes 0-3) and
+		// shown for alerts (2-5), resized as the alert panel's size menu does: each size's image
+		// makes the radar the width the size stands for.
+		[Fact]
+		public void TrafficRadarTakesTheSizeOfEachOfItsImages()
+		{
+			var radar = (lorriRo.MapControls.TrafficRadar)lorriRo.MapControls.InstrumentControl.CreateByType(lorriRo.MapControls.InstrumentType.TrafficInstrument);
+			foreach (string mode in new[] { "A3", "T3" })
+			{
+				radar.Info = new lorriRo.MapControls.InstrumentInfo(lorriRo.MapControls.InstrumentType.TrafficInstrument, 0, 0) { Configuration = mode };
+				AppState.Map.AddMapControl("InstrumentTrafficInstrument", radar);
+				for (int size = mode == "A3" ? 0 : 2; size <= (mode == "A3" ? 3 : radar.MaxSize); size++)
+				{
+					radar.AdjustSize(size);
+					int side = lorriRo.MapControls.TrafficRadar.ScreenSizes[size];
+					Assert.Equal(new System.Drawing.Size(side, side), radar.Size);
+				}
+			}
+		}
 	}
 }
