@@ -69,7 +69,7 @@ internal static partial class Globals
 	internal class SettingsAccess
 	{
 		/// <summary>
-		/// Indicated airspeed is shown (and its loss alerted) instead of ground speed.
+		/// Indicated airspeed is shown instead of ground speed.
 		/// </summary>
 		public bool SupportAirspeed { get; set; }
 

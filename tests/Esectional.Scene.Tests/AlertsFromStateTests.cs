@@ -18,22 +18,6 @@ namespace Esectional.Scene.Tests
 		}
 
 		[Fact]
-		public void LosingTheAirspeedReadingRaisesACriticalAlert()
-		{
-			StartOrder.Services();
-			var updater = AirspeedAlert.Updater.Instance;
-			Globals.Settings.SupportAirspeed = true;
-
-			Globals.Flight.IndicatedAirspeed = Speed.FromKnots(90);
-			Pass(updater);
-			Assert.Empty(updater.ActiveAlerts);
-
-			Globals.Flight.IndicatedAirspeed = null;
-			Pass(updater);
-			Assert.Equal(AlertSeverity.Critical, Assert.Single(updater.ActiveAlerts).Severity);
-		}
-
-		[Fact]
 		public void TheDescentAlertLatchesForItsTargetUntilTheTargetChanges()
 		{
 			StartOrder.Services();

@@ -175,7 +175,6 @@ namespace lorriRo.Alerting
 				new TerrainAlert.Updater(gps, RouteData),
 				new TrafficAlert.Updater(adsbDevice),
 				new VSTAlert.Updater(),
-				new AirspeedAlert.Updater(),
 				new AirportZoneAlert.Updater(),
 				new AdsbAlert.Updater(),
 				new CountdownTimer.TimerAlert.TimerAlertUpdater(),
