@@ -79,6 +79,10 @@ IMAGES = [
 	# on the gauge, as large as the small horizon ball.
 	("\\HorizonBall\\mechanical_mask.png", 190, 190),
 ] + [
+	# HorizonInstrument.OnInitialize: the pitch ball of each size, rotated about its centre; its half
+	# width and height are the size's iMASK_X and iMASK_Y (a 275-pixel-wide ball gives 137).
+	("\\HorizonBall\\pitch" + size + ".png", 2 * x + 1, 2 * y + 1) for size, x, y in (("_large", 137, 138), ("_medium", 191, 193), ("", 231, 235))
+] + [
 	# BaseTapeInstr.CreateBar: the tapes' tick strip (S246034), value box (S246040) and bug (S246044),
 	# left (S20159) and right (S46216), full and short (S247540), in their folder (S246023). The bar
 	# is 50 wide (SpeedTape): the strip is narrower, one tile high; the box spans the bar.
