@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using lorriRo.Adsb;
 using lorriRo.Adsb.Messages;
-using lorriRo.SerialDevices;
 using Xunit;
 
 namespace Esectional.Devices.Tests
@@ -50,18 +48,15 @@ namespace Esectional.Devices.Tests
 						receiver.Start();
 						try
 						{
-							// What the scan loop does with a port it finds unclaimed (a pty is not a name
-							// the system's port list gives): it samples the port and hands it on.
-							typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
-								.Invoke(SerialDeviceControllerMediator.Instance, new object[] { new List<string> { pty.Name } });
-							Assert.Equal(pty.Name, device.SerialPort.PortName);
+							// The receiver plugged in (a USB serial port): the scan samples it and hands it on.
+							Device.RestartAdsb(pty);
+							Assert.Equal("/dev/ttyUSB0", device.SerialPort.PortName);
 							Assert.True(Device.Within(3000, () => TrafficReport.ExistingReports.ContainsKey((uint)address) && texts.Count > 0), "serial: nothing decoded");
 						}
 						finally
 						{
 							sending = false;
 							receiver.Join();
-							SerialDeviceControllerMediator.Instance.ClaimedPorts.Remove(pty.Name);
 						}
 					}
 					else

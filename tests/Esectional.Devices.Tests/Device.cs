@@ -6,6 +6,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using lorriRo;
 using lorriRo.SerialDevices;
@@ -147,9 +148,11 @@ namespace Esectional.Devices.Tests
 		/// port released, the controller queued with the port mediator), then one pass of the
 		/// mediator's scan loop (its thread starts on a platform tick, which doesn't run here): the
 		/// pass tells the queued controller the system is ready for data, and the controller binds
-		/// the port of the brand chosen (auto-detect: the receiver that answers).
+		/// the port of the brand chosen (auto-detect: the receiver that answers). The queued
+		/// controller's zero check time makes that pass drop its ports unopened; with devices given,
+		/// the loop's next pass scans them (Scan).
 		/// </summary>
-		public static void RestartAdsb()
+		public static void RestartAdsb(params Pty[] devices)
 		{
 			var mediator = SerialDeviceControllerMediator.Instance;
 			Services.AdsbSerialController.ReleasePort("test start", null);
@@ -168,6 +171,40 @@ namespace Esectional.Devices.Tests
 			{
 				Services.AdsbSerialController.OnSystemReadyForData();
 				mediator.SetEarliestTimeToCheckPorts("pass done", Time.ApplicationTime);
+			}
+			if (devices.Length > 0)
+				Scan(devices);
+		}
+
+		[DllImport("libc")] static extern int symlink(string target, string name);
+		[DllImport("libc")] static extern int rename(string from, string to);
+
+		/// <summary>
+		/// The scan loop's next pass with the test's devices plugged in as USB serial adapters: each
+		/// pty linked as /dev/ttyUSB0, 1, ..., names the system's port list (Mono's: /dev/ttyS*,
+		/// ttyUSB*, ttyACM*) gives. The machine's own /dev/ttyS* ports are set aside for the pass
+		/// (renamed /dev/.ttyS*): the pass samples each port it opens with a zero-length read, which
+		/// Mono blocks on until a byte comes, so an idle one (a VM's console port) would hold it for
+		/// good. Both are undone after; the loop's next pass drops the unplugged names from the ports
+		/// it counts as claimed.
+		/// </summary>
+		static void Scan(Pty[] devices)
+		{
+			var builtin = Directory.GetFiles("/dev", "ttyS*");
+			try
+			{
+				foreach (var port in builtin)
+					rename(port, port.Replace("/tty", "/.tty"));
+				for (int i = 0; i < devices.Length; i++)
+					symlink(devices[i].Name, "/dev/ttyUSB" + i);
+				typeof(SerialDeviceControllerMediator).GetMethod("CheckForUsbDevices", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(SerialDeviceControllerMediator.Instance, null);
+			}
+			finally
+			{
+				for (int i = 0; i < devices.Length; i++)
+					File.Delete("/dev/ttyUSB" + i);
+				foreach (var port in builtin)
+					rename(port.Replace("/tty", "/.tty"), port);
 			}
 		}
 

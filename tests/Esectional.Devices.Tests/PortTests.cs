@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using lorriRo;
@@ -44,14 +42,12 @@ namespace Esectional.Devices.Tests
 					devices.Start();
 					try
 					{
-						// What the scan loop does with the ports it finds unclaimed (a pty is not a
-						// name the system's port list gives).
-						typeof(SerialDeviceControllerMediator).GetMethod("HandleNewPorts", BindingFlags.NonPublic | BindingFlags.Instance)
-							.Invoke(mediator, new object[] { new List<string> { receiver.Name, ahrs.Name } });
+						// Both plugged in (USB serial ports, /dev/ttyUSB0 and 1) for the scan.
+						Device.RestartAdsb(receiver, ahrs);
 
-						Assert.Contains(receiver.Name, mediator.ClaimedPorts);
-						Assert.Contains(ahrs.Name, mediator.ClaimedPorts);
-						Assert.Equal(receiver.Name, services.AdsbHardware.SerialPort.PortName);
+						Assert.Contains("/dev/ttyUSB0", mediator.ClaimedPorts);
+						Assert.Contains("/dev/ttyUSB1", mediator.ClaimedPorts);
+						Assert.Equal("/dev/ttyUSB0", services.AdsbHardware.SerialPort.PortName);
 						Assert.Equal(230400, services.AdsbHardware.SerialPort.BaudRate);
 						Assert.True(services.AdsbHardware.IsRunning);
 						Assert.True(Device.Within(2000, () => services.Gyro.Pitch == 8 && services.Gyro.Roll == 12), "no attitude from the AHRS port");
@@ -61,9 +57,7 @@ namespace Esectional.Devices.Tests
 						sending = false;
 						devices.Join();
 						Device.ReleaseAdsb();
-						services.Gyro.ReleasePort("test done", ahrs.Name);
-						mediator.ClaimedPorts.Remove(receiver.Name);
-						mediator.ClaimedPorts.Remove(ahrs.Name);
+						services.Gyro.ReleasePort("test done", "/dev/ttyUSB1");
 					}
 				}
 			});
