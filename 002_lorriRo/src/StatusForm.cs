@@ -96,7 +96,7 @@ internal class StatusForm:
     DataCycle cycle = pendingCycle ?? manager.Subscription;
 
     // Header
-    bool canRegister = CanRegisterDevice(cycle, true);
+    bool canRegister = cycle != null && CanRegisterDevice(cycle, true);
     SessionRecord profile = manager.CurrentProfile;
     top = 5;
     label = container.AddControl<LabelLayer>(new LabelLayer(
@@ -123,8 +123,8 @@ internal class StatusForm:
     top = label.Bottom + 5;
     int textWidth = box.InnerWidth - left * 2;
 
-    // Without a cycle only the warning label is added. The devices section is skipped, and the
-    // code that follows still reads cycle.IsDraft and cycle.Identifiers.
+    // Without a cycle only the warning label is added; the devices section is skipped, and the
+    // buttons below read no cycle.
     if (cycle == null)
     {
       label = box.AddLabel(new LabelLayer(
@@ -316,13 +316,13 @@ internal class StatusForm:
     activateButton.Height += 20;
     activateButton.Clicked += new Action<ControlBase, Point>(OnActivateClicked);
     left += step;
-    if (cycle.IsDraft)
+    if (cycle != null && cycle.IsDraft)
       activateButton.Highlighted = true;
 
     PushButton devicesButton = null;
     if (!profile.IsPinned)
     {
-      string devicesText = cycle.Identifiers.Count == 1
+      string devicesText = cycle != null && cycle.Identifiers.Count == 1
         ? string.Concat(
             StringTable.Lookup(131956), separator.ToString(), StringTable.Lookup(131912))
         : string.Concat(

@@ -14,8 +14,8 @@ Does the real work of a sign-in service, with users and user files kept in --roo
   GetUserManifest, UploadUserFile, DownloadUserFile, DeleteUserFile  (AppCore's user-file cloud sync)
   SendLog, ErrorReport                                               (appended to --root/reports.log)
 Refuses every licence, subscription and purchase request (SubmitActivationCode, Subscription*, Purchase*,
-Debug*): this stand-in grants no subscription, and a signed-in user has none. A device's answer carries its
-subscription status as the code reads it (the range key, DeviceProfile.Location) with the empty range: unpaid.
+Debug*): this stand-in grants no subscription, and a signed-in user has none. A device's record carries no
+subscription range (the key DeviceProfile reads into its Location): the device is unpaid, with no subscription.
 Usage: accountserver.py --root FOLDER [--port 0]; prints "listening on 127.0.0.1:PORT".
 """
 import argparse
@@ -33,8 +33,6 @@ REQUEST_KEY = 'S254488'      # ApiResponse.RequestKey
 RESULT_KEY = 'S254565'       # ApiResponse.ResultKey
 CRC_SEPARATOR = 'S34939'     # JsonObject.BuildChecksumInput separator
 UNKNOWN_ACCOUNT = 'S254086'  # error code AccountApi.PerformLogin reads as "no such account"
-SUBSCRIPTION_RANGE = 'S211724'  # DeviceProfile's subscription range key (read into DeviceProfile.Location)
-NO_SUBSCRIPTION = 'S46263'      # the empty range, as DeviceProfile writes it for a device with no subscription
 REFUSED = ('SubmitActivationCode', 'SubscriptionTransfer', 'SubscriptionAttachDevice', 'SubscriptionRemoveDevice',
            'PurchaseValidate', 'PurchaseApprove', 'DebugSetDate', 'DebugReset')
 lock = threading.Lock()
@@ -144,7 +142,6 @@ class Handler(BaseHTTPRequestHandler):
                 dev = devices['devices'].get(mac)
                 return (dict(ok, **dev) if dev else no), None
             fields = {k: v for k, v in req.items() if k not in (REQUEST_KEY, '_CRC')}
-            fields[SUBSCRIPTION_RANGE] = NO_SUBSCRIPTION
             devices['devices'][mac] = fields
             st.save_user('_devices', devices)
             return dict(ok, **fields), None

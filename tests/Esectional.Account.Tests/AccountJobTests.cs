@@ -1,7 +1,11 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using lorriRo;
+using lorriRo.Application;
 using lorriRo.Data;
 using Xunit;
 using Xunit.Abstractions;
@@ -53,6 +57,30 @@ namespace Esectional.Account.Tests
 			}
 		}
 
+		// An opener of the account status screen, and the work it queues for the next tick run as
+		// that tick runs it (the tick itself, whose first run is the expiry check, never runs): the
+		// screen opens without a subscription, showing its no-subscription warning.
+		private static void OpensTheStatusScreenWithItsWarning(Action opener)
+		{
+			StatusForm before = StatusForm.Current;
+			IList queue = (IList)typeof(Platform).GetField("currentQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Platform.Instance);
+			// Other threads queue work too, under the platform's lock.
+			object root = typeof(Platform).GetField("syncRoot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Platform.Instance);
+			int mark = queue.Count;
+			opener();
+			for (Action next = null; queue.Count > mark; next())
+				lock (root)
+				{
+					next = (Action)queue[mark].GetType().GetField("Method").GetValue(queue[mark]);
+					queue.RemoveAt(mark);
+				}
+			StatusForm form = StatusForm.Current;
+			Assert.NotSame(before, form);
+			Assert.False(form.IsClosed);
+			Assert.Contains(form.ContentPanel.Controls.OfType<OutlinedLayer>().Single().Children.OfType<LabelLayer>(), l => l.Text == StringTable.Lookup(131491));
+			form.Close();
+		}
+
 		[Fact]
 		public void AnUnknownDeviceIsRegisteredAndItsSubscriptionIsUnpaid()
 		{
@@ -67,12 +95,25 @@ namespace Esectional.Account.Tests
 				Assert.Equal(ServiceResult.Accepted, AccountApi.GetDevice(DeviceProfile.LoadMacAddress(), out registered));
 				Assert.Equal(manager.CurrentAccount.MacAddress, registered.MacAddress);
 
-				// Subscription status: the stand-in grants none and answers the device's status
-				// unpaid (the empty range), so the trial limits stay in force.
+				// Subscription status: the stand-in grants none and the device's record carries no
+				// subscription, so the device has no data access and the trial limits stay in force.
 				Assert.Equal(ServiceResult.Rejected, AccountApi.SubmitActivationCode(record, "123456").Result);
-				Assert.False(manager.Subscription.IsUsable);
-				Assert.True(manager.Subscription.PrimaryRecord.IsCurrent);
+				Assert.Null(manager.Subscription);
+				Assert.False(manager.HasDataAccess);
+				Assert.False(manager.HasActiveSubscription);
 				Assert.True(manager.IsFreeTrial);
+
+				// The status screen opens from the subscription page's opener and from the main
+				// menu's item that the unpaid user is offered.
+				OpensTheStatusScreenWithItsWarning(AppServices.AppSettings.OpenSubscriptionPage);
+				OpensTheStatusScreenWithItsWarning(() =>
+				{
+					MainMenuController.OpenPopupMenu();
+					DetailForm menu = (DetailForm)FormBase.OpenForms.Last();
+					PushButton item = menu.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(StringLookup.Lookup(228212)));
+					menu.PressAt(item.Left + item.Width / 2, item.Top + item.Height / 2);
+					menu.ReleaseAt(item.Left + item.Width / 2, item.Top + item.Height / 2);
+				});
 			}
 		}
 
@@ -132,8 +173,12 @@ namespace Esectional.Account.Tests
 				signIn.Refresh();
 				PushButton button = signIn.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(16837));
 				Assert.True(button.Enabled);
-				signIn.PressAt(button.Left + button.Width / 2, button.Top + button.Height / 2);
-				signIn.ReleaseAt(button.Left + button.Width / 2, button.Top + button.Height / 2);
+				// The sign-in switches to the account status screen (the device is unpaid).
+				OpensTheStatusScreenWithItsWarning(() =>
+				{
+					signIn.PressAt(button.Left + button.Width / 2, button.Top + button.Height / 2);
+					signIn.ReleaseAt(button.Left + button.Width / 2, button.Top + button.Height / 2);
+				});
 				Assert.Equal(record.Name, SubscriptionManager.Instance.CurrentProfile.Name);
 
 				string device = DeviceProfile.LoadMacAddress();

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using lorriRo;
@@ -6,12 +7,18 @@ using Xunit;
 namespace Esectional.Account.Tests
 {
 	/// <summary>
-	/// Filing, amending and closing a flight plan through FlightPlan.Filing against
+	/// Filing, amending, briefing and closing a flight plan through FlightPlan.Filing against
 	/// stubs/filingserver; the filing address (Filing.BaseURL_LM) points at the stand-in.
 	/// </summary>
 	[Collection("device")]
 	public class FilingTests
 	{
+		private static void Press(FormBase form, ControlBase c)
+		{
+			form.PressAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
+			form.ReleaseAt(c.Left + c.Width / 2, c.Top + c.Height / 2);
+		}
+
 		[Fact]
 		public void APlanIsFiledAmendedAndClosedAndThenRefused()
 		{
@@ -20,7 +27,7 @@ namespace Esectional.Account.Tests
 				FlightPlan.Filing.BaseURL_LM = server.Url + "/";
 				FlightPlan.Filing.ProxyEnabled = false;
 				FlightPlan plan = AppState.ActiveFlightPlan;
-				FlightPlan.FiledPlan filed = new FlightPlan.FiledPlan { DeparturePoint = "KSEA", Destination = "KPDX", AircraftID = "N123", AircraftType = "C172", CruiseAltitudeFeet = 4500, Route = "V23", SpecialEquip = "G", SurveilEquip = "S" };
+				FlightPlan.FiledPlan filed = new FlightPlan.FiledPlan { DeparturePoint = "KSEA", Destination = "KPDX", AircraftID = "N123", AircraftType = "C172", CruiseAltitudeFeet = 4500, Route = "V23", SpecialEquip = "G", SurveilEquip = "S", DepartureTimeUTCTicks = DateTime.UtcNow.AddHours(1).Ticks };
 
 				Assert.True(FlightPlan.Filing.FileFlightPlan(filed, plan, 1));
 				Assert.Equal("F1", filed.FlightID);
@@ -31,6 +38,19 @@ namespace Esectional.Account.Tests
 				Assert.True(FlightPlan.Filing.AmendFlightPlan(filed, plan, 1));
 				Assert.Equal("2", filed.VersionStamp);
 				Assert.Contains("V23 V165", filed.LastDataString);
+
+				// The briefing, opened from the plan's filing page (its plan button, then the plan
+				// menu's briefing item), shows the sections the service composed from the plan.
+				PlanEditorPage page = new PlanEditorPage(null, filed);
+				page.ShowDialog();
+				Press(page, page.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(165869)));
+				DetailForm menu = (DetailForm)FormBase.OpenForms.Last();
+				Press(menu, menu.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(StringTable.Lookup(188509))));
+				BriefingDialog briefing = FormBase.OpenForms.OfType<BriefingDialog>().Single();
+				object sections = briefing.ContentPanel;
+				Assert.Contains(((SelectableList<FlightPlan.Briefing.Section>)sections).items, i => i.Text == "ROUTE" && i.Value.Text.Contains("V23 V165"));
+				briefing.Close();
+				page.Close();
 
 				// Closed on the server, and kept as a record; the plan then starts afresh from the
 				// aircraft profile.
