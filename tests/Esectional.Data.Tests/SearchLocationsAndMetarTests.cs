@@ -13,7 +13,7 @@ namespace Esectional.Data.Tests
 		public SearchLocationsAndMetarTests() { NavData.Open(); }
 
 		[Fact]
-		public void TextSearchOfTheSearchScreenFindsAirports()
+		public void TextSearchOfTheSearchScreenFindsAirportsAndFixes()
 		{
 			// The search screen's call for typed text (SearchForm.RunSearch), near Seattle. (The
 			// screen itself loads its scroll bar images, which the data tests don't ship.)
@@ -27,6 +27,10 @@ namespace Esectional.Data.Tests
 				results.Clear();
 				NavDB.Find.FilteredSearchByText("KPAE", false, NavData.Seatac, Coordinate.Null, results, true);
 				Assert.Contains(results, r => r.ObjectCode == "KPAE");
+				// A fix by its name (the screen's fixes are a full-text search).
+				results.Clear();
+				NavDB.Find.FilteredSearchByText("ALKIA", false, NavData.Seatac, Coordinate.Null, results, true);
+				Assert.Contains(results, r => r.ObjectCode == "ALKIA");
 			} finally {
 				NavDB.Find.Filter.ResultsType = filter;
 			}
