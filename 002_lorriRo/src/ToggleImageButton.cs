@@ -88,6 +88,7 @@ internal class ToggleImageButton : ControlBase
         base.Register(text, font, bounds, null, null);
         CenterText = false;
         InvisibleControl = true;
+        IsSelectable = true; // takes presses with no click handler: OnClick flips it
         // The cache is keyed only by the checked image name, so a later button with the same name
         // but a different hover name or mask setting reuses the first button's images.
         if (!imageCache.TryGetValue(imageName, out images))

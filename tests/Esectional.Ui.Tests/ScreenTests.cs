@@ -181,6 +181,27 @@ public class ScreenTests
 		Assert.Null(DetailForm.aamp);
 	}
 
+	[Fact]
+	public void AirportCriteriaToggleSwitchesWhenPressedAndSearchClosesWithOk()
+	{
+		// The search screen as the main menu's direct-to opens it; its filter menu's all-airports
+		// pick opens the airport criteria over it.
+		NavDB.Find.ObjectsByText(AppState.MainForm, "", false, false, null, true, false, AppState.StateStore.CurrentLocation, Coordinate.Null);
+		var search = SearchForm.Current;
+		Click(search, search.Controls.OfType<PushButton>().First(b => b.Text.StartsWith(StringTable.Lookup(163259))));
+		var menu = (DetailForm)FormBase.OpenForms.Last();
+		Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(159693)));
+		var criteria = FormBase.OpenForms.OfType<AirportDisplay.AirportSearchDialog>().Last();
+		var fuel = criteria.Controls.OfType<ToggleImageButton>().Single(t => t.Text == StringTable.Lookup(159423));
+		bool was = fuel.IsChecked;
+		Click(criteria, fuel);
+		Assert.Equal(!was, fuel.IsChecked);
+		Click(criteria, Button(criteria, 1722));
+		Assert.Equal(iDialogResult.OK, criteria.DialogResult);
+		Assert.Equal(!was, NavDB.Find.Filter.FilterAirportsByFuel);
+		search.Close();
+	}
+
 	static FormBase MenuItem(int key)
 	{
 		var view = (DetailForm)FormBase.OpenForms.Last();
