@@ -129,6 +129,14 @@ namespace System.Windows.Input
 
 	public class TouchDevice { }
 
+	/// <summary>The tablets (touch screens) attached: none here, as no input arrives from a device.</summary>
+	public static class Tablet
+	{
+		public static TabletDeviceCollection TabletDevices { get; } = new TabletDeviceCollection();
+	}
+
+	public class TabletDeviceCollection : List<TouchDevice> { }
+
 	public class TouchPoint
 	{
 		public TouchPoint(Point position) { Position = position; }

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using lorriRo;
 using lorriRo.Sketching;
 using Xunit;
@@ -47,6 +48,48 @@ namespace Esectional.Scene.Tests
 			Assert.Single(opened.CommandClusters);
 			Assert.Equal(2, opened.CommandClusters[0].Commands.Count);
 			Assert.False(opened.GetBounds().IsNull);
+		}
+
+		[Fact]
+		public void TwoDragsOnASketchPadAreTwoStrokesAndUndoTakesAWholeOne()
+		{
+			StartOrder.Services();
+			// The sketch list's blank pad tile starts sketching on a new pad.
+			SketchManagerForm.OpenSketchManager();
+			var tiles = SketchManagerForm.Instance.ContentPanel.Controls.SelectMany(c => c.Children ?? new System.Collections.Generic.List<ControlBase>());
+			tiles.OfType<PushButton>().First(b => (b.UserData as string) == StringTable.Lookup(229792)).PerformClick(1, 1);
+			Sketch sketch = SketchModeManager.Instance.CurrentSketch;
+			try {
+				// Each drag is what the map's window hands the map, begun at once (the map, not
+				// rendering on a fresh device, takes presses only while a render is held off); the
+				// second begins well after the first's release (a quick second touch would go on
+				// with the first stroke).
+				Drag(100);
+				System.Threading.Thread.Sleep(100);
+				Drag(200);
+				var strokes = Strokes(sketch).ToList();
+				Assert.Equal(2, strokes.Count);
+				SketchModeManager.Instance.UndoLastCommand();
+				Assert.Same(strokes[0], Strokes(sketch).Single());
+				Assert.True(strokes[0].PathCount >= 2);
+			} finally {
+				SketchModeManager.Instance.EndSketchMode();
+			}
+		}
+
+		static System.Collections.Generic.IEnumerable<SketchCommand_Lines> Strokes(Sketch sketch)
+		{
+			return sketch.CommandClusters.SelectMany(c => c.Commands).OfType<SketchCommand_Lines>();
+		}
+
+		// A press, a move every 20 pixels to the right (and down), then the release.
+		static void Drag(int y)
+		{
+			AviationMap map = AviationMap.Instance;
+			map.OnMouseDown("test", new lorriRo.Forms.iMouseEventArgs(100, y));
+			for (int x = 120; x <= 300; x += 20)
+				map.OnMouseMove(new lorriRo.Forms.iMouseEventArgs(x, y + x / 4));
+			map.OnMouseUp("test", new lorriRo.Forms.iMouseEventArgs(300, y + 75));
 		}
 
 		[Fact]

@@ -29,7 +29,7 @@ namespace lorriRo.Sketching
 		public byte ScaledDotWidth;
 		static Coordinate[] sharedPoints = new Coordinate[MaxPathPoints];
 		Point[] screenPoints;
-		List<Coordinate> pendingPoints;
+		List<Coordinate> pendingPoints = new List<Coordinate>();
 
 		// Rendering settings:
 		public static bool IsDarkMode = false;

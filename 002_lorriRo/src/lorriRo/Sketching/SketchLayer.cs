@@ -982,10 +982,10 @@ namespace lorriRo.Sketching
                 this._FindLineWidths(AviationMap.Instance.Scale);
             }
 
-            // When AddPathPoint returns true the stroke is full. It is then closed and a new
+            // When AddPathPoint returns false the stroke is full. It is then closed and a new
             // stroke is started at its final point, so the line continues with no gap, and the
             // current point is added to the new stroke.
-            if (CurrentLinesCommand.AddPathPoint(co))
+            if (!CurrentLinesCommand.AddPathPoint(co))
             {
                 CurrentLinesCommand.OnCommandCompleted();
 
