@@ -135,7 +135,9 @@ namespace System.Windows.Input
 		public static TabletDeviceCollection TabletDevices { get; } = new TabletDeviceCollection();
 	}
 
-	public class TabletDeviceCollection : List<TouchDevice> { }
+	public class TabletDevice { }
+
+	public class TabletDeviceCollection : List<TabletDevice> { }
 
 	public class TouchPoint
 	{
