@@ -49,7 +49,14 @@ namespace Esectional.Scene.Tests
 			var horizon = InstrumentControl.CreateByType(InstrumentType.ArtificialHorizon);
 			horizon.Info = new InstrumentInfo(InstrumentType.ArtificialHorizon, 0, 0);
 			AppState.Map.AddMapControl("InstrumentArtificialHorizon", horizon);
-			Assert.True(horizon.Render());
+			// Rendered as the map's control pass renders it: into the merged image's locked pixels.
+			var merged = AppState.Map.ImageManager.MergedImage;
+			AppState.Map.ScreenPixels = AppState.Map.ImageManager._MergedData;
+			try {
+				Assert.True(horizon.Render());
+			} finally {
+				merged.UnlockBits(AppState.Map.ScreenPixels);
+			}
 		}
 	}
 }
