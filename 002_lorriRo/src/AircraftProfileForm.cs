@@ -1067,13 +1067,15 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
 
     void aircraftIdResponse(ControlBase v, bool isDone)
     {
+        string previousId = Profile.AircraftID;
         removeUnsupportedChars(v, ref Profile.AircraftID);
 
-        // An ID must start with a letter. Otherwise the field is cleared, but the value already
-        // stored in the profile is kept.
+        // An ID must start with a letter. Otherwise the field is cleared and the previous ID is
+        // restored in the profile.
         if (v.Text.Length > 0 && !char.IsLetter(v.Text[0]))
         {
             iMessageBox.ShowModal(null, StringTable.Lookup(164457), StringTable.Lookup(164514), iMessageBox.Buttons.OK);
+            Profile.AircraftID = previousId;
             v.Text = "";
         }
     }
