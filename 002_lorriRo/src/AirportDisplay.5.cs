@@ -372,7 +372,7 @@ internal partial class AirportDisplay :
                             Coordinate drifted = aircraft.Location;
                             drifted.Latitude.BaseUnits += drift.Latitude.BaseUnits;
                             drifted.Longitude.BaseUnits += drift.Longitude.BaseUnits;
-                            required = lorriRo.Utilities.Geo.FindDistance( drifted, ActiveHeader.Location, false );
+                            required = lorriRo.Utilities.Geo.FindDistance( drifted, Target.ObjectLocation, false );
                         }
 
                         Distance turnRadius = profile.FindTurnRadius();
