@@ -462,9 +462,9 @@ internal partial class AirportMapLayer : FormBase
                 // if it is skipped afterwards.
                 int pixels = (int)lorriRo.MathUtil.FindPointDistance(this.Query.ClickPoint, entry.Value.LastRenderedScreenPosition);
                 lorriRo.Adsb.Messages.TrafficReport report = entry.Value;
-                // When IncludeGround is true, reports on the ground are skipped and their
+                // When IncludeGround is false, reports on the ground are skipped and their
                 // PixelsFromClickPoint is left unchanged.
-                if (this.Query.IncludeGround && report.IsOnGround)
+                if (!this.Query.IncludeGround && report.IsOnGround)
                 {
                     continue;
                 }
