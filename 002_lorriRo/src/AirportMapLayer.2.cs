@@ -35,9 +35,9 @@ internal partial class AirportMapLayer : FormBase {
         Slot0.Layout();
         AppState.Map.SetMapChanged(StringTable.Lookup(94021));
         // The airspace highlight reads MetaDataGroups[RefreshCount][0], so RefreshCount must index
-        // a group and that group must hold at least one result; the Count check alone does not
-        // guarantee either.
-        if ((Slot0 == Slot4 && MetaDataGroups.Count > 0)) {
+        // a group and that group must hold at least one result; both are checked before reading
+        // it.
+        if ((Slot0 == Slot4 && MetaDataGroups.Count > 0 && RefreshCount < MetaDataGroups.Count && MetaDataGroups[RefreshCount].Count > 0)) {
             lorriRo.Data.MetaDataResult first = MetaDataGroups[RefreshCount][0];
             lorriRo.MapLayers.LineShapeSectorLayer.HighlightedAirspaceName = first.Shape.IdName;
             lorriRo.MapLayers.LineShapeSectorLayer.HighlightedAirspaceType = first.Layer.LayerType;
