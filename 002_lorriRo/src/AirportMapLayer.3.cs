@@ -294,7 +294,7 @@ internal partial class AirportMapLayer : FormBase
             if (nearestAirport.IsValid)
             {
                 lorriRo.Charts.GeorefPlateLayer activeLayer = lorriRo.Charts.Controller.ActiveLayer;
-                if ((activeLayer != null) && activeLayer.IsShowing && ((string)activeLayer.CurrentChart.Airport.AirportCode != (string)nearestAirport.AirportCode))
+                if ((activeLayer != null) && activeLayer.IsShowing && (activeLayer.CurrentChart != null) && ((string)activeLayer.CurrentChart.Airport.AirportCode != (string)nearestAirport.AirportCode))
                 {
                     nearestAirport = activeLayer.CurrentChart.Airport;
                 }
