@@ -158,7 +158,7 @@ internal partial class AirportMapLayer : FormBase
 			int top = this.RowSpacing;
 			lorriRo.Airport.Header header = Owner.CurrentHeader;
 			// Only METARs within 3 NM of the airport count, and the first result is used. When
-			// none is found, both METAR fields keep whatever they held before.
+			// none is found, both METAR fields are cleared.
 			List<lorriRo.Weather.Metar.Stub> list = AppState.WeatherController.MetarsGeoSearch(header.Location, lorriRo.Distance.FromNauticalMiles(3.0));
 			if (list.Count > 0)
 			{
@@ -169,6 +169,11 @@ internal partial class AirportMapLayer : FormBase
 				// the station position.
 				this.ParsedMetar.Parse(this.ParsedMetar.Text);
 				this.ParsedMetar.ParseDetails();
+			}
+			else
+			{
+				this.MetarStub = lorriRo.Weather.Metar.Stub.Null;
+				this.ParsedMetar = null;
 			}
 			lorriRo.Charts.AirportCharts airportCharts = lorriRo.Charts.AirportCharts.Create((string)header.AirportCode, header.State);
 			if (this.ChartButton != null)
@@ -266,7 +271,16 @@ internal partial class AirportMapLayer : FormBase
                 // the base end is kept. Wind 090 against base 270 gives -180, so the reciprocal
                 // end is shown.
                 lorriRo.Angle difference = windDirection - runway.BaseDirection.TrueAngle;
-                if (Math.Abs(difference.Degrees) < 90.0)
+                double differenceDegrees = difference.Degrees % 360.0;
+                if (differenceDegrees > 180.0)
+                {
+                    differenceDegrees -= 360.0;
+                }
+                else if (differenceDegrees < -180.0)
+                {
+                    differenceDegrees += 360.0;
+                }
+                if (Math.Abs(differenceDegrees) < 90.0)
                 {
                     direction = runway.BaseDirection;
                 }
