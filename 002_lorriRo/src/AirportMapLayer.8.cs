@@ -326,8 +326,8 @@ internal partial class AirportMapLayer : FormBase
             }
             // Reached when the shape has no MetClass case that returns; uses the same
             // severe/normal pair as turbulence. If currentShape is not an IMetShape, metShape is
-            // null here and this dereference throws.
-            return metShape.IsMoreSevere ? StringTable.Lookup(92957) : StringTable.Lookup(92942);
+            // null here and the normal entry is used.
+            return metShape != null && metShape.IsMoreSevere ? StringTable.Lookup(92957) : StringTable.Lookup(92942);
         }
 
         private void UpdateShapeInfo()
