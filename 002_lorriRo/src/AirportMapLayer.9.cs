@@ -339,6 +339,9 @@ internal partial class AirportMapLayer : FormBase
 
         private void RefreshReport()
         {
+            if (selectedReportIndex >= Owner.Traffics.Count)
+                selectedReportIndex = 0;
+
             // Any failure while filling the labels is swallowed, so the page and track buttons and
             // the canvas redraw below still run.
             try
@@ -395,10 +398,13 @@ internal partial class AirportMapLayer : FormBase
             {
             }
 
-            // These run outside the try block and would throw if the buttons were never built, as
+            // These run outside the try block and are skipped if the buttons were never built, as
             // happens when the list was empty at build time.
-            pageButton.Text = GetPageText();
-            trackButton.Text = GetTrackText();
+            if (pageButton != null && trackButton != null)
+            {
+                pageButton.Text = GetPageText();
+                trackButton.Text = GetTrackText();
+            }
             Owner.Canvas.Invalidate(StringTable.Lookup(169109));
         }
     }
