@@ -470,9 +470,9 @@ internal partial class AirportMapLayer : FormBase
             base.OnClosed();
             // Refreshes bearing and geohash after closing, so the labels match the latest
             // position. UpdateGeohash needs GridLabel and PhraseLabel, which exist only when
-            // phrases were on at build time.
+            // phrases were on at build time and the panel was not pinned.
             this.UpdateBearingText();
-            if (AppState.AppSettings.GeoHashPhrasesOn)
+            if (AppState.AppSettings.GeoHashPhrasesOn && GridLabel != null && PhraseLabel != null)
             {
                 this.UpdateGeohash();
             }
@@ -507,15 +507,15 @@ internal partial class AirportMapLayer : FormBase
         void OnNavaidClicked(ControlBase a, System.Drawing.Point b)
         {
             bool isNavaid = a.iet is lorriRo.NavDB.NavaidInfo;
-            // The clicked row's attached object decides between navaid and fix, but the coordinate
-            // is read from the owner's current selection.
-            lorriRo.Coordinate coordinate = isNavaid ? this.SelectedNavaid.Location : this.SelectedFix.Location;
+            // The clicked row's attached object decides between navaid and fix, and the coordinate
+            // is read from that object.
+            lorriRo.Coordinate coordinate = isNavaid ? ((lorriRo.NavDB.NavaidInfo)a.iet).Location : ((lorriRo.NavDB.FixInfo)a.iet).Location;
             lorriRo.AviationMap.Instance.CenterLocation = coordinate;
             Owner.Position = coordinate;
 
             if (!isNavaid)
             {
-                lorriRo.NavDB.NavaidLayer.HighlightedFix = this.SelectedFix;
+                lorriRo.NavDB.NavaidLayer.HighlightedFix = (lorriRo.NavDB.FixInfo)a.iet;
             }
             this.RefreshPanel();
         }
