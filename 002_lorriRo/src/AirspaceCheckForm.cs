@@ -176,17 +176,20 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
         CurrentIndex = MathUtil.Clamp(CurrentIndex, 0, _Checkpoints.Count - 1);
         CheckPoint c = _Checkpoints[CurrentIndex];
 
-        AppState.Map.TrackingAirplane = false;
-        AppState.MapEventRouter.MapControl.Visible = true;
-        AppState.Map.CenterLocation = c.Location;
-        AppState.Map.SetMapChanged(StringTable.Lookup(177292));
+        if (AppState.Map != null)
+        {
+            AppState.Map.TrackingAirplane = false;
+            AppState.MapEventRouter.MapControl.Visible = true;
+            AppState.Map.CenterLocation = c.Location;
+            AppState.Map.SetMapChanged(StringTable.Lookup(177292));
+        }
 
         if (c.Airspace != null)
         {
             string t = "";
             // Only the first metadata entry decides how the limits are worded; an entry with no
-            // metadata would throw here.
-            GeoShape shape = c.Airspace.MetaDatas[0].Shape;
+            // metadata has no shape.
+            GeoShape shape = c.Airspace.MetaDatas.Count > 0 ? c.Airspace.MetaDatas[0].Shape : null;
 
             if (shape is lorriRo.Airspace.SUA)
             {
@@ -259,7 +262,7 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
         // Any failure while restoring the map is swallowed so the form still closes.
         try
         {
-            if (AppState.Map != null)
+            if (AppState.Map != null && !_MapCenter.IsNull)
             {
                 AppState.Map.CenterLocation = _MapCenter;
 
@@ -310,8 +313,10 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
             return;
         }
 
-        // This indexes the list directly, so it needs at least one checkpoint and a valid index.
-        var ckp = _Checkpoints[CurrentIndex];
+        // Nothing is shown unless there is a current checkpoint.
+        var ckp = CurrentCheckPoint;
+        if (ckp == null)
+            return;
         StringBuilder sb = new StringBuilder(1000);
         if (ckp.Airspace != null && ckp.Airspace.MetaDatas.Count > 0)
         {
