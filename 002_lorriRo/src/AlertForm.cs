@@ -473,6 +473,7 @@ internal class AlertForm : FormBase
         {
             this.AddTrafficReport(left, ref top, width, font, report);
         }
+        contentHeight = top;
     }
 
     private void AddTrafficReport(int left, ref int top, int width, BitmapFont font, TrafficReport report)
