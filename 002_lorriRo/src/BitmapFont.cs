@@ -491,7 +491,12 @@ internal class BitmapFont : IEnumerable<BitmapFont.Glyph>, lorriRo.IHasByteSize
                     // The advance added below is that of the character at the break point. It
                     // starts the next line's width even though that character stays on the line
                     // just drawn.
-                    glyph = font.glyphs[text[index]];
+                    char wrapped = text[index];
+                    if (wrapped >= font.glyphs.Length)
+                    {
+                        wrapped = '_';
+                    }
+                    glyph = font.glyphs[wrapped];
                     advance = glyph.Advance;
                 }
                 lineWidth += advance;
@@ -1075,6 +1080,10 @@ internal class BitmapFont : IEnumerable<BitmapFont.Glyph>, lorriRo.IHasByteSize
                 if (quoted)
                 {
                     end = line.IndexOf(separator, quoteEnd + 1);
+                    if (end == -1)
+                    {
+                        end = line.Length;
+                    }
                 }
                 parts.Add(line.Substring(start + 1, end - start - 1));
                 if (quoted)
