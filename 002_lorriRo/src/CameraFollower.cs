@@ -247,7 +247,7 @@ internal class CameraFollower {
         } else {
             // if the MouseWheel timer has gone off AND we are not panning the map somewhere, then 
             // reset to tracking-ownship mode
-            if (pendingReturnTime.Milliseconds != 0) {
+            if (pendingReturnTime.Milliseconds != 0 && Time.ApplicationTime > pendingReturnTime) {
                 if (!AviationMap.Instance.IsMouseDownOnEFIS) {
                     Camera.AutoUpdatePitchYaw = true;
                 }
