@@ -60,8 +60,12 @@ internal partial class ComponentCatalog : FormBase
         bool visible = pendingSize + downloadedSize <= 0;
         Overlay.Visible = visible;
         // totalSize is the divisor for every bar width; when read, downloaded and free all round
-        // to zero KiB this divides by zero and throws.
+        // to zero KiB it is set to one so the division stays defined.
         long totalSize = readSize + downloadedSize + freeSize;
+        if (totalSize == 0L)
+        {
+            totalSize = 1L;
+        }
         int barWidth = mapView.zxk - 20;
         if (Constants.IsCompactLayout && Constants.IsPortraitMode)
         {
