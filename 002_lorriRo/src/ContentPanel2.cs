@@ -704,6 +704,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 				// global refresh repaints.
 				animationTimer = OwnerView.msp( true, 10, OnAnimationTimer );
 			}
+			animationTimer.Enabled = true;
 			ActiveInstance = this;
 			return;
 		}
