@@ -296,7 +296,12 @@ internal partial class CountdownTimer
             // A paused timer resumes at takeoff only if it is enabled. Otherwise it stays paused
             // and reports no change.
             if (IsEnabled & tookOff)
-                Start();
+            {
+                if (RemainingSeconds <= 0)
+                    Restart();
+                else
+                    Start();
+            }
             else
                 return false;
         }
