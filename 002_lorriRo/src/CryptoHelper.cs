@@ -20,13 +20,18 @@ internal class CryptoHelper
     {
         MemoryStream memoryStream = new MemoryStream((int)(input.Length * 1.1));
         Encrypt(key, input, memoryStream);
-        return memoryStream;
+        byte[] data = memoryStream.ToArray();
+        MemoryStream result = new MemoryStream(data.Length);
+        result.Write(data, 0, data.Length);
+        result.Position = 0;
+        return result;
     }
 
     public static MemoryStream DecryptToStream(byte[] key, Stream input)
     {
         MemoryStream memoryStream = new MemoryStream((int)(input.Length * 1.1));
         Decrypt(key, input, memoryStream);
+        memoryStream.Position = 0;
         return memoryStream;
     }
 
