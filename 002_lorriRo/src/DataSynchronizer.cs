@@ -61,7 +61,7 @@ internal static class DataSynchronizer
 			{
 				try
 				{
-					_NavigraphCacheDir = "D:/Users/user/SyncCache/";
+					_NavigraphCacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SyncCache").Replace('\\', '/') + "/";
 				}
 				catch (Exception ex)
 				{
