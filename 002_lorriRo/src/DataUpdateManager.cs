@@ -704,6 +704,8 @@ internal class DataUpdateManager : IStopRenderingSource
             }
             catch (Exception)
             {
+                DeleteTempFiles();
+                return new List<object>(1) { componentGroup };
             }
         }
 
@@ -844,6 +846,13 @@ internal class DataUpdateManager : IStopRenderingSource
             }
             catch (Exception)
             {
+                DeleteTempFiles();
+
+                if (failed == null)
+                    failed = new List<object>(8);
+
+                if (!failed.Contains(component))
+                    failed.Add(component);
             }
         }
 
