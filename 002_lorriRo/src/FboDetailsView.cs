@@ -118,7 +118,7 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		AddFuelPrice(StringTable.Lookup(235558), fp.FullJETA, ref height);
 		AddFuelPrice(StringTable.Lookup(235952), fp.SelfJETAPRIST, ref height);
 		AddFuelPrice(StringTable.Lookup(235981), fp.FullJETAPRIST, ref height);
-		AddFuelPrice(StringTable.Lookup(235941), fp.Self100LL, ref height);
+		AddFuelPrice(StringTable.Lookup(235941), fp.Self8087, ref height);
 		AddFuelPrice(StringTable.Lookup(235934), fp.Full8087, ref height);
 		AddFuelPrice(StringTable.Lookup(235969), fp.SelfMOGAS, ref height);
 		AddFuelPrice(StringTable.Lookup(236009), fp.FullMOGAS, ref height);
