@@ -284,8 +284,8 @@ internal partial class RoutePanel : FormBase
 
     private void LoadPlanByName(Coordinate coordinate, Point point, object tag)
     {
-        // The tag is ignored; recent-plan items also end up reloading the active plan's name.
-        string name = AppState.ActiveFlightPlan.Name;
+        // Recent-plan items pass the plan name as the tag; without one the active plan is reloaded.
+        string name = tag as string ?? AppState.ActiveFlightPlan.Name;
         FlightPlan plan = FlightPlan.LoadByName(name, false);
         // The refresh runs only when loading and preparing both succeed; otherwise the failure is
         // logged and reported.
