@@ -86,6 +86,7 @@ internal static class FontSizes
 		InitializeTables();
 		// High-density screens start two levels above Normal.
 		rating = FontScaling.isHighDensity ? lorriRo.FontSizeRating.Large : lorriRo.FontSizeRating.Normal;
+		UpdateCurrentSize();
 		// Small screens may not go below Small.
 		MinRating = lorriRo.Constants.IsSmallScreen ? lorriRo.FontSizeRating.Small : lorriRo.FontSizeRating.Smallest;
 	}
@@ -350,8 +351,8 @@ internal static class FontSizes
 			this.Rating = rating;
 			this.PointSize = pointSize;
 
-			// The first entry with a given ratio owns the byScale slot. Only owners get refreshed
-			// in OnSizeChanged. NotSpecified (1) comes after Normal (1), so Normal keeps that
+			// The first entry with a given ratio owns the byScale slot. Only owners and NotSpecified
+			// get refreshed in OnSizeChanged. NotSpecified (1) comes after Normal (1), so Normal keeps that
 			// slot, and no warning is logged for it.
 			if(!byScale.ContainsKey(PointSize))
 				byScale.Add(PointSize, this);
@@ -426,6 +427,7 @@ internal static class FontSizes
 			FontSizes.UpdateCurrentSize();
 			foreach(var entry in byScale.Values)
 				entry.UpdateScaledSize();
+			NotSpecified.UpdateScaledSize();
 		}
 
 
