@@ -162,9 +162,9 @@ internal class InputPromptDialog : FormBase
 	{
 		InputBox.Text = ScreenInfo.Text;
 
-		// An empty field counts as valid here, so OK stays enabled when the field is cleared even
-		// if the minimum is above zero; the check in OnFormLoad does not allow this.
-		OkButton.Enabled = ScreenInfo.Text.Length == 0 || ScreenInfo.Text.Length >= MinimumLength;
+		// OK is enabled only when the text meets the minimum length, matching the check in
+		// OnFormLoad.
+		OkButton.Enabled = ScreenInfo.Text.Length >= MinimumLength;
 	}
 
 	private void OnClearClicked( ControlBase control, Point point )
