@@ -561,6 +561,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
         try
         {
+            lock (SyncRoot)
+            {
             EnsureBackBuffer();
             using (var c = System.Drawing.Graphics.FromImage(backBuffer))
             {
@@ -572,6 +574,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 {
                     a[i].__nc52c5cb159fd21bc7eede5ba(c, backBuffer, 0, 0);
                 }
+            }
             }
 
             AppServices.fed(StringTable.Lookup(117867), new System.Action(InvalidateCanvas));
@@ -763,6 +766,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 backgroundBrush = ThemeBrush.GetOrCreateFromIColor(BackColor);
             }
 
+            lock (SyncRoot)
+            {
             EnsureBackBuffer();
             lorriRo.DebugTimer.StartEvent(StringTable.Lookup(116471));
             using (var e = System.Drawing.Graphics.FromImage(backBuffer))
@@ -801,6 +806,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 }
 
                 lorriRo.DebugTimer.EndEvent(StringTable.Lookup(117901));
+            }
             }
 
             AppServices.fed(StringTable.Lookup(117919), new System.Action(InvalidateCanvas));
