@@ -109,7 +109,7 @@ where T : struct
                     // so the assignment below only runs when that mapping did not land on the
                     // requested value.
                     this.SetScrollPosition(num, false);
-                    if (value != this.selectedIndex && this.IsHighlighted)
+                    if (value != this.selectedIndex && this.IsHighlighted && value >= 0 && value <= this.MaxIndex)
                     {
                            this.selectedIndex = value;
                     }
