@@ -133,12 +133,11 @@ using lorriRo.Data;
 			}
 			else
 			{
-				// The default name comes from the group passed in, while the assigned Group is the
-				// last edited one; these can differ for a new location.
+				// The default name and the assigned Group both come from the group passed in.
 				Name = group.GetDefaultLocationName();
 				Location = AviationMap.Instance.ModifiedCenterLocation;
 				Description = "";
-				Group = CustomLocation.Controller.Instance.GetOrCreateGroup(CustomLocation.Group.LastEditedGroupName);
+				Group = group;
 
 				// Reassigning the current defaults re-runs the setters so the buttons, the icon
 				// bounds and the preview location match them.
