@@ -227,7 +227,7 @@ internal partial class MapOverlayManager
 			}
 			else
 			{
-				y += DefaultTimeoutSeconds;
+				y -= DefaultTimeoutSeconds;
 			}
 		}
 
