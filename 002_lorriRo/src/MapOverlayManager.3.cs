@@ -203,6 +203,8 @@ internal partial class MapOverlayManager
                 // The destination is the source path with every ".old" removed; a path containing
                 // no ".old" maps to itself.
                 string destination = @out.Replace(".old", "");
+                if (string.Equals(destination, @out, StringComparison.OrdinalIgnoreCase))
+                    continue;
                 if (File.Exists(destination))
                 {
                     // An existing destination is deleted first because File.Move throws when the
