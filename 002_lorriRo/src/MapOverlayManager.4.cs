@@ -132,7 +132,7 @@ internal partial class MapOverlayManager
             // This is reached only when b is true. If isActive was false, b came either from a
             // non-null plate or from the diagram checks, and in the diagram case a may still be
             // null here.
-            if (isActive == false && a.CurrentChart != null && a.CurrentChart.IsDiagram == false)
+            if (isActive == false && a != null && a.CurrentChart != null && a.CurrentChart.IsDiagram == false)
             {
                 isActive = true;
             }
