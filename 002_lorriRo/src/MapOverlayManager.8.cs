@@ -232,7 +232,7 @@ internal partial class MapOverlayManager
 
         if (smm.CanUndo)
         {
-            menu.AddItem(StringTable.Lookup(317223), StringTable.Lookup(317233), OnEraserMenuSelected);
+            menu.AddItem(StringTable.Lookup(317223), StringTable.Lookup(317233), OnUndoMenuSelected);
         }
         if (smm.CanRedo)
         {
