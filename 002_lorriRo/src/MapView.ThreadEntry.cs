@@ -411,6 +411,10 @@ internal partial class MapOverlayManager
 					{
 						MissedApproachAltitude = new Altitude?(toCheck.DefaultAltitude);
 					}
+					else
+					{
+						MissedApproachAltitude = null;
+					}
 				}
 			}
 		}
