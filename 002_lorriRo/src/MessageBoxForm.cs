@@ -93,6 +93,7 @@ internal class MessageBoxForm : FormBase
 		// through ExecuteOnMainThread and returns None at once.
 		if (AppState.IsBackgroundThread) {
 			var dlg = new MessageBoxForm (parent, msg, title, buttons, loc);
+			dlg.LoadControls ();
 			dlg.Show ();
 		} else {
 			AppState.Map.ExecuteOnMainThread (() => {
