@@ -162,9 +162,9 @@ class FlightLogDialog : FormBase
 			List<string> ldgd_files = new List<string>(Directory.GetFiles(Log.LogFolderPath, "*_" + Strings.EXT_FULL_LDGD));
 			foreach (string ldgd in ldgd_files)
 				flt_files.Insert(0, ldgd);
-			// Counts down from Count - 2, so the entry at the end of the list is never shown;
+			// Counts down from Count - 1, so every entry is shown;
 			// walking backwards shows the files in reverse of the order they were collected in.
-			for (int i = flt_files.Count - 2; i >= 0; i--)
+			for (int i = flt_files.Count - 1; i >= 0; i--)
 			{
 				#region Make list of flight files
 
