@@ -310,9 +310,9 @@ internal class PlanEditorForm : DialogBase
    protected override void RefreshState()
    {
       base.RefreshState();
-      // Only reacts when email validity differs from the button state, then posts the notification
+      // Only reacts when record equality differs from the button state, then posts the notification
       // on the next tick instead of during this refresh.
-      if (IsFirstRecordValid() != submitButton.ieb)
+      if (AreRecordsEqual() != submitButton.ieb)
       {
          submitButton.ieb = AreRecordsEqual();
          Platform.Instance.ExecuteOnNextTick(new Action(NotifyStateChanged));
@@ -371,7 +371,7 @@ internal class PlanEditorForm : DialogBase
 
       // Runs on both branches above; when the account's stored value differs from the entered
       // email, it is updated and the device record is sent again.
-      if (SubscriptionManager.Instance.CurrentAccount.Vendor != CurrentRecord.zwz)
+      if (SubscriptionManager.Instance.CurrentAccount != null && SubscriptionManager.Instance.CurrentAccount.Vendor != CurrentRecord.zwz)
       {
          SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.zwz;
          AccountApi.UpdateDevice(SubscriptionManager.Instance.CurrentAccount);
