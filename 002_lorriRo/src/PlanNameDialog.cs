@@ -51,6 +51,7 @@ internal class PlanNameDialog : DialogBase
       Size messageSize = FontScaling.ScaleFont(textFont).MeasureWrapped(message, width - 20);
       top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, width, messageSize.Height + 10), 0, textFont, null, null)).zxo + 15;
       this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(144851), new Rectangle(left, top, width, rowHeight), 0, headerFont, null, null)).zxc = true;
+      top += rowHeight;
 
       CurrentRecord = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(manager.ProfileLabel, new Rectangle(left, top, width, rowHeight), 5, textFont, null, null));
       CurrentRecord.RequiresRedraw = true;
@@ -116,7 +117,10 @@ internal class PlanNameDialog : DialogBase
       // Profile name and account value are set to the same text before SaveDefault, so the saved
       // default carries the new name.
       SubscriptionManager.Instance.CurrentProfile.Name = CurrentRecord.zwz;
-      SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.zwz;
+      if (SubscriptionManager.Instance.CurrentAccount != null)
+      {
+         SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.zwz;
+      }
       SubscriptionManager.Instance.SaveDefault();
       DeviceProfile profile;
       // The returned device profile is not used here; the success message is shown after the call
