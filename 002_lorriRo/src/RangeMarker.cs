@@ -112,7 +112,7 @@ class RangeMarker
 		if (ilm.BaseImageZoom != 1d)
 		{
 			drawLine = false;
-			if (AppState.MapEventRouter.Highlight.Target.IsNull)
+			if (!AppState.MapEventRouter.Highlight.Target.IsNull)
 			{
 				int goalOffsetX = x - ilm.BaseImageZoomCenterPoint.X;
 				int goalOffsetY = y - ilm.BaseImageZoomCenterPoint.Y;
