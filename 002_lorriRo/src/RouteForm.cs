@@ -583,8 +583,7 @@ class RouteForm : FormBase
                     textColor = System.Drawing.Color.FromArgb(210, 0, 0);
             }
 
-            // On this path the placeholder text is shown and displayedAltitude is not updated, so
-            // StepAltitude keeps using the last value that was shown.
+            // On this path the placeholder text is shown and displayedAltitude is not updated.
             if (!altitudeDownButton.ieb)
             {
                 altitudeField.zwz = StringTable.Lookup(158251);
@@ -842,9 +841,15 @@ class RouteForm : FormBase
         int stepFeet = Math.Abs(stepCount) <= 5 ? 60 : 300;
         int roundFeet = Math.Abs(stepCount) <= 5 ? 100 : 500;
 
-        // The step is taken from displayedAltitude, the last value shown in the field, not from
-        // the stored waypoint altitude.
-        Altitude altitude = Altitude.FromFeet(displayedAltitude.Feet + direction * stepFeet);
+        // The step is taken from the current waypoint's actual altitude, or from its ground
+        // elevation when it has none (zero when that is unknown too).
+        Altitude baseAltitude = GetActualAltitude();
+        if (baseAltitude.IsNull)
+            baseAltitude = CurrentWaypoint.GroundElevation;
+        if (baseAltitude.IsNull)
+            baseAltitude = Altitude.Zero;
+
+        Altitude altitude = Altitude.FromFeet(baseAltitude.Feet + direction * stepFeet);
         altitude.Round(Altitude.FromFeet(roundFeet));
 
         SetAltitude(altitude.Feet);
