@@ -179,9 +179,10 @@ internal partial class RoutePanel : FormBase
             // current altitude is added, so it is never shown twice.
             if (text.Contains(StringTable.Lookup(20895)))
             {
-                // If the separator is missing, LastIndexOf returns -1 and Substring throws.
+                // If the separator is missing, the text is left as it is.
                 int cut = text.LastIndexOf(StringTable.Lookup(48355));
-                text = text.Substring(0, cut);
+                if (cut >= 0)
+                    text = text.Substring(0, cut);
             }
             if (altitude.IsValid)
             {
@@ -265,9 +266,8 @@ internal partial class RoutePanel : FormBase
             }
             else if (pathElement.SpecifiesMaxAltitude)
             {
-                // This branch builds the text from the minimum altitude even though only a maximum
-                // is specified.
-                result = StringTable.Lookup(132322) + pathElement.GetMinimumAltitude();
+                // This branch builds the text from the maximum altitude, the only one specified.
+                result = StringTable.Lookup(132322) + pathElement.GetMaximumAltitude();
             }
             else
             {
