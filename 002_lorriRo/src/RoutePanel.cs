@@ -334,7 +334,7 @@ partial class RoutePanel : FormBase
 		FlightPlan	fpPlan = AppState.ActiveFlightPlan;
 
 		// Restore data switches the alternates button into a restore action and highlights it.
-		bool	bHasRestoreData = fpPlan.RestorePlanData != null;
+		bool	bHasRestoreData = fpPlan != null && fpPlan.RestorePlanData != null;
 
 		AlternatesButton.Text =
 			bHasRestoreData
@@ -342,10 +342,10 @@ partial class RoutePanel : FormBase
 				: StringTable.Lookup( 9195 );
 		AlternatesButton.Highlighted = bHasRestoreData;
 		// With neither restore data nor waypoints there is nothing to clear or restore.
-		AlternatesButton.Enabled = bHasRestoreData || fpPlan.Route.Count > 0;
+		AlternatesButton.Enabled = bHasRestoreData || ( fpPlan != null && fpPlan.Route.Count > 0 );
 
 		// Reversing needs at least two waypoints.
-		MenuButton.Enabled = fpPlan.Route.Count > 1;
+		MenuButton.Enabled = fpPlan != null && fpPlan.Route.Count > 1;
 	}
 
 	private PushButton CreateButton(
@@ -449,6 +449,8 @@ partial class RoutePanel : FormBase
 			{
 				AppState.ActiveFlightPlan.AppendRoutePoint ( wptDeparture, true );
 			}
+
+			UpdatePlanInfo();
 		}
 
 		RouteWaypoints.UpdateRouteData();
