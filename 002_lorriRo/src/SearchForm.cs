@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -485,7 +486,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// The value runs to the next newline; with no newline the length goes negative and
 		// Substring throws, which the caller's catch handles.
 		int length = text.IndexOf('\n', index) - index;
-		return double.Parse(text.Substring(index, length).Replace(StringTable.Lookup(36466), ""));
+		return double.Parse(text.Substring(index, length).Replace(StringTable.Lookup(36466), ""), CultureInfo.InvariantCulture);
 	}
 
 	public void UpdateButtons()
