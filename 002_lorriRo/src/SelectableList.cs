@@ -239,10 +239,11 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
         {
             Text = text,
             Value = value,
-            style = null
+            style = null,
+            Height = this.ItemHeight
         };
 
-        this.items.Insert(0, entry);
+        this.items.Insert(index, entry);
         this.layoutDirty = true;
         // Like AddItem, this clears the selection silently by writing the field directly.
         this.selectedIndex = -1;
