@@ -92,10 +92,10 @@ internal class SliderTrack : ControlBase {
             return roundedValue;
         }
         set {
-            // Rounds to the nearest multiple of five, with the upward switch at a remainder of 2
-            // rather than 2.5: 7 becomes 5, 8 becomes 10. Integer division truncates toward zero,
-            // so negative values do not follow the same rule.
-            value = (value + 3) / 5 * 5;
+            // Rounds to the nearest multiple of five, switching upward at a remainder of 3: 7
+            // becomes 5, 8 becomes 10. Integer division truncates toward zero, so negative values
+            // do not follow the same rule.
+            value = (value + 2) / 5 * 5;
             if (value == roundedValue) {
                 return;
             }
