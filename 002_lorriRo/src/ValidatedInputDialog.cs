@@ -185,7 +185,8 @@ internal class ValidatedInputDialog : FormBase
 
 		ScreenInfo.CurrentEntry  = InputBox;
 		ScreenInfo.Visible       = true;
-		// Handlers are attached to the shared keypad and are not detached in this class.
+		// Handlers are attached to this dialog's own keypad (FormBase.ScreenInfo), which closes with
+		// the dialog, so they are not detached in this class.
 		ScreenInfo.Changed      += OnTextChanged;
 		ScreenInfo.ItemSelected += OnItemSelected;
 
@@ -228,7 +229,8 @@ internal class ValidatedInputDialog : FormBase
 
 	private void OnItemSelected( NumericKeypad keypad )
 	{
-		SendText();
+		if ( InputText.Length >= MinimumLength )
+			SendText();
 	}
 
 	private void OnOkClicked( ControlBase control, Point point )
