@@ -232,7 +232,7 @@ partial class VerticalProfile2
     // Feet are divided by 1024 before scaling so the product stays within int. The result is
     // pixels per 1024 ft in 16.16 fixed point. Example: PlotWidth 1000 over 1,024,000 ft gives
     // (1000<<16)/1000 = 65536, which is one pixel per 1024 ft.
-    distanceScale = new Scalar16 { _Units = (PlotWidth << 16) / (CoveredDistance.Feet >> 10) };
+    distanceScale = new Scalar16 { _Units = (PlotWidth << 16) / Math.Max(1, CoveredDistance.Feet >> 10) };
 
     samples.Clear();
 
