@@ -227,9 +227,9 @@ internal partial class RoutePanel : FormBase
 
     private void SelectWaypoint(Waypoint waypoint)
       {
-      // Uses PathWaypoints[0], so the list must not be empty here. BuildLayout also adds the path
-      // button when only RoutePath is non-empty.
-      AppState.FlightPlanSource.ExpandedPath = PathWaypoints[0].PathOwner;
+      // Uses PathWaypoints[0] when the list has entries. BuildLayout also adds the path
+      // button when only RoutePath is non-empty; that path is expanded then.
+      AppState.FlightPlanSource.ExpandedPath = PathWaypoints.Length != 0 ? PathWaypoints[0].PathOwner : RoutePath;
       RoutePanel.Instance.planState = this;
       RoutePanel.Instance.selectedWaypoint = waypoint;
       RoutePanel.Instance.RefreshAfterPlanChange(StringTable.Lookup(132172));
