@@ -471,6 +471,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
 
     void QuerySigmet()
     {
+        if (adsbinstance == null) { ShowMessage(StringTable.Lookup(229676), 0); return; }
         // The report collection is locked while it is read and rendered.
         Lock.Execute(adsbinstance.Pireps, StringTable.Lookup(231271), new Action(RenderPireps));
     }
