@@ -92,7 +92,10 @@ internal static class WebDownloader
 		{
 			httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 			httpWebRequest.Timeout = 10000;
-			using (WebResponse webResponse = httpWebRequest.GetResponse())
+			WebResponse webResponse = httpWebRequest.GetResponse();
+			// The response stays open only when its stream is handed to the caller, who closes it.
+			bool handedOver = false;
+			try
 			{
 				Stream stream = webResponse.GetResponseStream();
 				if (stream == null)
@@ -114,9 +117,17 @@ internal static class WebDownloader
 				}
 				if (!copySteamToMemory)
 				{
+					handedOver = true;
 					return stream;
 				}
 				return lorriRo.Utilities.Streams.ReadAllToMemoryStream(stream, output_file_size);
+			}
+			finally
+			{
+				if (!handedOver)
+				{
+					webResponse.Close();
+				}
 			}
 		}
 		catch (Exception ex)
@@ -350,7 +361,7 @@ internal static class WebDownloader
 			{
 				fileStream = new FileStream(filename, FileMode.Append, FileAccess.Write, FileShare.None, 1048576);
 			}
-			while (num3 < contentLength)
+			while (contentLength < 0 || num3 < contentLength)
 			{
 				int num4 = stream.Read(array, num2, 1024);
 				if (AppState.FeatureFlags.yce)
@@ -372,6 +383,10 @@ internal static class WebDownloader
 						Log.Warn("Download is unexpectedly stopped due to progress '{0}' returning false", url);
 						return false;
 					}
+				}
+				else if (contentLength < 0)
+				{
+					break;
 				}
 				else
 				{
@@ -415,7 +430,7 @@ internal static class WebDownloader
 		if (File.Exists(filename))
 		{
 			FileInfo fileInfo = new FileInfo(filename);
-			if (fileInfo.Length > 1048576)
+			if (fileInfo.Length > 1048576 && fileInfo.Length > offset)
 			{
 				Thread.Sleep(3000);
 				return HttpFileDownload(url, filename, OnProgress, fileInfo.Length, showException: false);
