@@ -26,6 +26,7 @@ internal class WheelScroller
     private ScrollSettings settings = new ScrollSettings();
     private int stillSince = -1;
     private int startTime = -1;
+    private int lastTickTime = -1;
 
     public WheelScroller()
     {
@@ -59,6 +60,7 @@ internal class WheelScroller
         Velocity = 0;
 
         startTime = System.Environment.TickCount;
+        lastTickTime = -1;
         startStep = settings.InitialStep;
     }
 
@@ -82,14 +84,14 @@ internal class WheelScroller
         int now = System.Environment.TickCount;
         int elapsed = now - lastTime;
 
-        // Two moves in the same tick: elapsed falls back to lastTime to avoid dividing by zero,
+        // Two moves in the same tick: elapsed falls back to lastElapsed to avoid dividing by zero,
         // and deltas are added.
         if (elapsed == 0) {
-            elapsed = lastTime;
+            elapsed = Math.Max(lastElapsed, 1);
             delta = lastDelta + delta;
         }
 
-        int speed = CalculateSpeed(y, lastY, elapsed);
+        int speed = CalculateSpeed(lastY + delta, lastY, elapsed);
 
         // Velocity drops to zero only after the pointer stays still for more than 100 ms.
         if (speed == 0 && Velocity != 0) {
@@ -170,16 +172,20 @@ internal class WheelScroller
             // velocity is scaled by 0.25 normally.
             double decayBase = settings.UseFastDecay ? 0.012 : 0.5;
             isAnimating = true;
-            int elapsed = Environment.TickCount - startTime;
+            int tickNow = Environment.TickCount;
+            int elapsed = tickNow - startTime;
 
             // No elapsed time means no movement; this also skips a zero exponent.
             if (elapsed == 0) {
                 return;
             }
 
+            int tickElapsed = lastTickTime == -1 ? elapsed : tickNow - lastTickTime;
+            lastTickTime = tickNow;
+
             int distance = (int)Math.Round(elapsed * this.Velocity / 1000F);
             Offset = settings.TargetOffset - distance;
-            float decay = (float)Math.Pow(decayBase, elapsed / 400.0);
+            float decay = (float)Math.Pow(decayBase, tickElapsed / 400.0);
             Velocity *= decay;
 
             if (!isPointerDown) {
