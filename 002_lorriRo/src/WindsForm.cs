@@ -380,7 +380,9 @@ class WindsForm : FormBase
     {
         // Reads the feet from metaData by index, so the slider items must stay in the same order
         // as metaData.AltitudesFeet; Database_DatabaseUpdated refreshes both together.
-        Altitude altitude = Altitude.FromFeet(metaData.AltitudesFeet[index]);
+        Altitude altitude = metaData.AltitudesFeet.Count > 0
+            ? Altitude.FromFeet(metaData.AltitudesFeet[index])
+            : AlitudeBox.SelectedItem;
 
         Winds.Database.Instance.QueryAltitude = altitude;
         AviationMap.Instance.SetMapChanged(StringTable.Lookup(235169));
