@@ -164,7 +164,8 @@ internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where
 		item.Text = text;
 		item.vtm = value;
 		item.vtn = null;
-		vrv.Insert(0, item);
+		item.Height = ItemHeight;
+		vrv.Insert(index, item);
 		vse = true;
 		vrw = -1;
 		return item;
