@@ -504,6 +504,7 @@ namespace lorriRo.Adsb
                         continue;
 
                     var r = GetNotam(n.FullID, n, text);
+                    n = null;
                     if (r == null)
                         continue;
 
@@ -591,6 +592,7 @@ namespace lorriRo.Adsb
                             GraphicOverlay overlay = ProcessShape(notam, fullText);
                             if (overlay != null)
                                 overlay.GenerateRenderedShape(notam);
+                            notam.Shape = overlay;
                             gltemp = new GraphicOverlay.REF(overlay);
                             ListShapes.Add(notam.ReportNumber, gltemp);
                         }
@@ -814,7 +816,7 @@ namespace lorriRo.Adsb
                     return false;
                 notam.Shape = overlay;
 
-                if (graphicFD3 > 1)
+                if (graphicFD3 > 1 && text.Length >= graphicFD3 + "GRAPHIC FD3".Length + 1 + 6 + 6)
                 {
                     startTag = text.Substring(graphicFD3 + "GRAPHIC FD3".Length, 6);
                     endTag = text.Substring(graphicFD3 + "GRAPHIC FD3".Length + 1 + 6, 6); // + 1 for space
@@ -953,6 +955,7 @@ namespace lorriRo.Adsb
                     if (!check.EndsWith("AIRSPACE"))
                         return false;
 
+                    check = text.Substring(0, iend - "AIRSPACE".Length).TrimEnd();
                     int endOfWhitespace = check.LastIndexOf(' ');
                     if (endOfWhitespace < 0)
                         return false;
