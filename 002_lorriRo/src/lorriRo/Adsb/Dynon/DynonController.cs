@@ -497,12 +497,17 @@ namespace lorriRo.Adsb.Dynon
 				Log.Error("The UDP listener for Dynon crashed: {0}", ex);
 			}
 			// Every exit from the listen loop, whether by return, break or exception, ends here.
-			// The UDP client is closed and cleared and the stream-config flag is reset, so the
-			// next ConfigureOnce reopens the port and pushes the configuration again.
+			// Unless a newer listener thread has replaced this one, the UDP client is closed and
+			// cleared and the stream-config flag is reset, so the next ConfigureOnce reopens the
+			// port and pushes the configuration again.
 			Log.Warn("Outer AC-I-1017 - please record when you see this log entry");
-			m_UdpClient.Close();
-			m_UdpClient = null;
-            m_StreamConfigurationPushed = false;
+			var current = m_UdpListenThread;
+			if (current == null || current == Thread.CurrentThread)
+			{
+				m_UdpClient.Close();
+				m_UdpClient = null;
+				m_StreamConfigurationPushed = false;
+			}
 		}
 
 		/// <summary>
