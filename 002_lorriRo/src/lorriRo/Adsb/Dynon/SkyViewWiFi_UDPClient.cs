@@ -82,7 +82,7 @@ namespace lorriRo.Adsb.Dynon
 				if (DynonController.DynonIpAddress == null)
 				{
 					// Keeps only the address part of "address:port".
-					DynonController.DynonIpAddress = (remoteEP.ToString().Split(':'))[0];
+					DynonController.DynonIpAddress = (this.remoteEP.ToString().Split(':'))[0];
 					DynonController.ConfigureDynon();
 				}
 				
