@@ -175,21 +175,21 @@ namespace lorriRo.Adsb
             return result;
         }
         /// <summary>
-        /// Swaps the two dictionaries and clears slot 0 of every old record. Records that still
-        /// have a nonzero slot are carried into the fresh Strikes. The change made by Reset is
-        /// applied to a copy of the struct and is not stored back.
+        /// Advances CurrentIndex, swaps the two dictionaries and clears the slot at the new index
+        /// of every old record. Records that still have a nonzero slot are carried into the fresh
+        /// Strikes. The record cleared by Reset is the one stored.
         /// </summary>
         public void IncrementIndex()
         {
-            this.CurrentIndex = 0;
+            this.CurrentIndex = (this.CurrentIndex + 1) % LightningRecordValues.RecordCount;
             var temp = Strikes;
             Strikes = StrikesNext;
             StrikesNext = temp;
             foreach (var kvp in temp)
             {
-                var record = kvp.Value.Values;
-                if (record.Reset(CurrentIndex)) continue;
-                Strikes.Add(kvp.Key, kvp.Value);
+                var record = kvp.Value;
+                if (record.Values.Reset(CurrentIndex)) continue;
+                Strikes.Add(kvp.Key, record);
             }
             temp.Clear();
         }
