@@ -124,6 +124,7 @@ namespace lorriRo.Adsb.Messages
         public byte[] Serialize()
         {
             byte[] result = new byte[6];
+            result[0] = (byte)this.MessageType;
             // The division truncates. For example, 1003 ft becomes 200 and reads back as 1000 ft.
             ushort num = (ushort)((double)this.AltitudeFeet / 5.0);
             result[2] = (byte)(num >> 8);
