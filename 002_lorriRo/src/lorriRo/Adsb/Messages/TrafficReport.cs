@@ -613,10 +613,6 @@ namespace lorriRo.Adsb.Messages {
             Altitude currentAltitude = AppState.StateStore.CurrentAltitude;
             AlertSeverity alertSeverity = TrafficAlert.DetermineReportSeverity(this);
             AlertSeverity = alertSeverity;
-            // Any alert level of Low or above is suppressed to Ignore outside the cruise phase.
-            if (AlertSeverity >= AlertSeverity.Low && FlightPhaseManager.Instance.CurrentPhase != FlightPhase.Cruise) {
-                AlertSeverity = AlertSeverity.Ignore;
-            }
             // The relative course and altitude are recomputed only for forced updates, alerting
             // traffic and the selected report. Other reports keep the values set by
             // UpdateRelativePosition.
