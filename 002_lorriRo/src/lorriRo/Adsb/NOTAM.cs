@@ -729,7 +729,7 @@ namespace lorriRo.Adsb
             string t = Text.GetStringValue();
             const int maxChars = 65;
 
-            if (Text.ByteCount <= maxChars)
+            if (Text.ByteCount <= maxChars || t.Length <= maxChars)
                 return t;
 
             string b = string.Empty;
