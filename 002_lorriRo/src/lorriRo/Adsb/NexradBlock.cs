@@ -131,9 +131,9 @@ namespace lorriRo.Adsb
 				lng.BaseUnits += BaseUnitsPerRevolution;
 				neg = true;
 			}
-			// Below a quarter revolution of absolute latitude, blocks use the narrow bin width.
-			// Above it they use the wide width.
-			int bw = absLat.BaseUnits < (BaseUnitsPerRevolution >> 2) ?
+			// Below latitude index 900 (one sixth of a revolution), blocks use the narrow bin width.
+			// From there on they use the wide width.
+			int bw = (absLat.BaseUnits >> BlockHeightBaseUnitShifts) < 900 ?
 				BinWidthBaseUnitsLo * 32 : BinWidthBaseUnitsHi * 32;
 			ushort lngIndex = (ushort) (lng.BaseUnits / bw);
 			ushort ltIndex = (ushort) (absLat.BaseUnits >> BlockHeightBaseUnitShifts);
