@@ -245,7 +245,7 @@ namespace lorriRo.Adsb
                         airspeed = (airspeed - 1) * 4 + 1;
                     }
                     // Heading
-                    heading = ((data[6] & 3) << 8) | data[7];
+                    heading = (((data[6] & 3) << 8) | data[7]) * 360.0 / 1024.0;
 
                     break;
                 default:
