@@ -75,14 +75,6 @@ namespace lorriRo
 
 			LabelLayer item = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(35568), new Rectangle(num, rectangle.Y, DetailLeft - num - 5, 25), 0, arialNarrowBold, null, ButtonColors));
 
-			LabelLayer item2 = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(num + DetailLeft, rectangle.Y, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
-
-			ControlBase.ija(new ControlBase[]
-			{
-				item,
-				item2
-			});
-
 			rectangle.Y += 28;
 
 			int contentWidth = Constants.Width - 2 * rectangle.X;
@@ -94,6 +86,14 @@ namespace lorriRo
 			// The description column is what the panel leaves after the code column and a 7 px
 			// margin. For example, a width of 500 gives 500 - 120 - 7 = 373.
 			DetailWidth = ContentPanel.Width - DetailLeft - 7;
+
+			LabelLayer item2 = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(num + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
+
+			ControlBase.ija(new ControlBase[]
+			{
+				item,
+				item2
+			});
 
 			this.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new Rectangle(rectangle.X - 1, rectangle.Y - 2, ContentPanel.Width + 42 - 1, ContentPanel.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen1;
 
