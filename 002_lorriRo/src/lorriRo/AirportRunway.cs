@@ -1375,6 +1375,7 @@ public class AirportRunway
 					return;
 				}
 				Angle angle = this._airplane.Course - this.Runway.TrueAngle;
+				angle.Normalize();
 				if (angle.BaseUnits < 0)
 				{
 					angle._BaseUnits = angle._BaseUnits * -1;
