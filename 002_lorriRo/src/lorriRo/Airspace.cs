@@ -420,7 +420,7 @@ namespace lorriRo
                     {
                         // A null entry fails IsValid, and tfr.Name is then read on a null
                         // reference here. Callers are expected to pass only TFR shapes.
-                        if (unprocessedTfrNameList.ContainsKey (tfr.Name) == false)
+                        if ((tfr.Name != null) && (unprocessedTfrNameList.ContainsKey (tfr.Name) == false))
                         {
                             if ((tfr.Name != null) && (tfr.Name.Contains ("#Notam") == false))
                                 Log.Info ("Note: New TFR's have arrived. TFR is: ", tfr.Name,
@@ -641,17 +641,17 @@ namespace lorriRo
             {
                 if (this.mDatesHaveBeenParsed == false)
                 {
-                    // Both prefixed forms are accepted only when the whole text is exactly 21
-                    // characters long.
-                    if ((Active.StartsWith ("TFR period ")) && (Active.Length == 21))
+                    // Both prefixed forms are accepted only when exactly 15 characters follow the
+                    // prefix.
+                    if ((Active.StartsWith ("TFR period ")) && (Active.Length == "TFR period ".Length + 15))
                     {
-                        TfrStartDate = TFR.ReplaceDate (Active, 6);
-                        DateRange = "Effective: " + Active.Substring (6);
+                        TfrStartDate = TFR.ReplaceDate (Active, "TFR period ".Length);
+                        DateRange = "Effective: " + Active.Substring ("TFR period ".Length);
                     }
-                    else if ((Active.StartsWith ("Temporary Flight Restriction ")) && (Active.Length == 21))
+                    else if ((Active.StartsWith ("Temporary Flight Restriction ")) && (Active.Length == "Temporary Flight Restriction ".Length + 15))
                     {
-                        TfrEndDate = TFR.ReplaceDate (Active, 6);
-                        DateRange = "Expires: " + Active.Substring (6);
+                        TfrEndDate = TFR.ReplaceDate (Active, "Temporary Flight Restriction ".Length);
+                        DateRange = "Expires: " + Active.Substring ("Temporary Flight Restriction ".Length);
                     }
                     else if ((Active.Length == 33) && (Active[2] == '/'))
                     {
@@ -890,7 +890,7 @@ namespace lorriRo
                     xmlDoc.XmlResolver = null;
                     xmlDoc.Load (new StringReader (xml));
 
-                    foreach (XmlNode childNode in xmlDoc.ChildNodes[0])
+                    foreach (XmlNode childNode in xmlDoc.DocumentElement)
                     {
                         if (childNode.SelectSingleNode ("ID") != null)
                         {
@@ -1468,7 +1468,7 @@ namespace lorriRo
                             foundMatch = arcRegex.Match (boundaryData);
                             Coordinate arcCenterPoint = new Coordinate (ParseLatLong (foundMatch.Groups["Lat"].Value), ParseLatLong (foundMatch.Groups["Lon"].Value));
                             Coordinate arcStartPoint = new Coordinate (ParseLatLong (foundMatch.Groups["BeginLat"].Value), ParseLatLong (foundMatch.Groups["BeginLon"].Value));
-                            segment = new BoundaryArc (arcCenterPoint, arcStartPoint, foundMatch.Groups["Orientation"].Value == "CLOCK");
+                            segment = new BoundaryArc (arcCenterPoint, arcStartPoint, foundMatch.Groups["Orientation"].Value == "COUNTERWISE");
                         }
                         else if (lineRegex.IsMatch (boundaryData))
                         {
