@@ -246,10 +246,11 @@ namespace lorriRo {
             if (!testEarliest)
             {
                 Distance distAlong = Distance.Zero;
+                int testIndex = EntryIndex;
                 while (true)
                 {   // Continue to the very next airway beacon or two, as long as we are making reasonable progress
                     Distance distStart, distTotal;
-                    int testIndex = (EntryIndex + travelDir);
+                    testIndex += travelDir;
                     if (testIndex < 0 || testIndex >= Definition.WaypointDefs.Length)
                         break;
                     AirwayWaypointDef testWaypoint = Definition.WaypointDefs[testIndex];
@@ -285,6 +286,7 @@ namespace lorriRo {
                         // the original nearest entry.
                         if (distStart.Feet > distToPleasant.Feet)
                             break;
+                        prevLocation = testWaypoint.Location;
                     }
                 }
             }
