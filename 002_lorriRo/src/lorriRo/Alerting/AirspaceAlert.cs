@@ -178,7 +178,8 @@ namespace lorriRo.Alerting
             else if (this.IsInside == false)
             { inOut = "Departing from"; }
             else
-            { inOut = (this.IsAboveOrBelow ? "above" : "below"); }
+            { inOut = (this.IsAboveOrBelow == false ? "inside"
+                : (AppContext.Map.AirplaneAltitude.Feet > this.AirspaceEntry.MaxMSL.Feet ? "above" : "below")); }
 
             string s = this.AirspaceEntry.AirspaceType
                 + Constants.kEnDashSpaces + inOut 
@@ -846,6 +847,8 @@ namespace lorriRo.Alerting
                 AirspaceAlert al = baseAlert as AirspaceAlert;
                 AirspaceAlert.AlertParameters parameters = (AirspaceAlert.AlertParameters)context;
                 al.UpdateETA(parameters, this.m_routeData);
+                if (al.GroupOwner != null)
+                { al.GroupOwner.OnMemberUpdated(al); }
             }
 
             private Distance _GetAlertingDistance()
