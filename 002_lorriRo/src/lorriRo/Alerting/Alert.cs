@@ -366,14 +366,14 @@ namespace lorriRo.Alerting
                 // built, but the returns format the distance again.
                 if (eta.IsValid && !this.IsStale)
                 {
-                    // Examples: 45.0 becomes "45.0 (hrs)", 5.25 becomes "05.3 (hrs)", and 0.5
-                    // becomes "30secs". The value is in minutes despite the "(hrs)" label.
+                    // Examples: 45.0 becomes "45.0 (mins)", 5.25 becomes "05.3 (mins)", and 0.5
+                    // becomes "30secs". The value is in minutes.
                     double timeMins = eta.ToMinutes();
 
                     if (timeMins >= 30)
-                        etaString = timeMins.ToString("0.0") + " (hrs)";
+                        etaString = timeMins.ToString("0.0") + " (mins)";
                     else if (timeMins >= 1)
-                        etaString = timeMins.ToString("00.0") + " (hrs)";
+                        etaString = timeMins.ToString("00.0") + " (mins)";
                     else
                         etaString = ((int)(timeMins * 60)).ToString() + "secs";
 
