@@ -33,8 +33,8 @@ namespace lorriRo.Alerting
 			Inform = new AlertPriority(AlertSeverity.Inform);
 			Warning = new AlertPriority(AlertSeverity.Warning);
 			Critical = new AlertPriority(AlertSeverity.Critical);
-			// Deadly is built with Critical severity, so its Level equals Critical's.
-			Deadly = new AlertPriority(AlertSeverity.Critical);
+			// Deadly has its own severity, so its Level ranks above Critical's.
+			Deadly = new AlertPriority(AlertSeverity.Deadly);
 		}
 
 		public int Level
