@@ -569,6 +569,8 @@ namespace lorriRo.Alerting
 					// example, with Distance at 1000 quarter-feet and a unit of 300 quarter-feet,
 					// (1000 + 150) / 300 gives 3.
 					var normalizedUnitCount = ( Distance.QuarterFeet + ( distPerNormalizedUnit.QuarterFeet / 2 ) ) / distPerNormalizedUnit.QuarterFeet;
+					if ( normalizedUnitCount == 0 )
+						normalizedUnitCount = 1;
 
 					var deltaWidth = EndWidth - StartWidth;
 
