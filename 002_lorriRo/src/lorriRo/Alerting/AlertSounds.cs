@@ -227,6 +227,7 @@ namespace lorriRo.Alerting
                 // the next Update.
                 if (maxReplayCount < 0)
                 {
+                    CurrentSound = null;
                     updated = false;
                     return;
                 }
