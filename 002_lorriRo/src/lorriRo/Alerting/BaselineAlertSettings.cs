@@ -31,6 +31,7 @@ namespace lorriRo.Alerting
 			//----------------------------------------------------------------
 
 			AlertSettingsStore result = null;
+			bool loadFailed = false;
 
 			var filepath = AlertSettingsStore.GetBaselineFilePath(baseline);
 
@@ -43,6 +44,7 @@ namespace lorriRo.Alerting
 			catch (Exception ex)
 			{
 				Log.Error("Failed to load/deserialize baseline "+baseline+ ". Attempting to load '"+filepath+"'", ex);
+				loadFailed = true;
 			}
 
 			if (result != null)
@@ -71,7 +73,10 @@ namespace lorriRo.Alerting
 			// Write to file
 			//----------------------------------------------------------------
 
-			result.Save(filepath);
+			if (!loadFailed || !IOFile.Exists(filepath))
+			{
+				result.Save(filepath);
+			}
 
 			return result;
 		}
