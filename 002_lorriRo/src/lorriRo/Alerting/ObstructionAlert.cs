@@ -249,7 +249,7 @@ namespace lorriRo.Alerting
                      }
                      else if (offCourse > ObstructionSettings.Warning.StartWidth)
                      {
-                        severity = severity >= AlertSeverity.Warning ? AlertSeverity.Inform : AlertSeverity.Warning;
+                        severity = AlertSeverity.Inform;
                      }
                      else if (severity == AlertSeverity.Critical && offCourse > ObstructionSettings.Critical.StartWidth)
                      {
