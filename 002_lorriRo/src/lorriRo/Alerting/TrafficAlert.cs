@@ -294,19 +294,22 @@ namespace lorriRo.Alerting
             });
 
             int x;
-            // Iterating backwards keeps indices valid across RemoveAt. This pass runs outside
+            // Iterating backwards keeps indices valid across RemoveAt. This pass runs under
             // ReportsLock.
-            for (x = Reports.Count - 1; x >= 0; x--)
+            Lock.Execute(ReportsLock, "TrafficAlert.Update", () =>
             {
-                var report = Reports[x];
-                report.IsStale = report.DecodedTime < cutoffDecodedTime;
-
-                if (report.IsStale)
+                for (x = Reports.Count - 1; x >= 0; x--)
                 {
-                    Log.Info("Stale report detected from -- ", report.CallSign);
-                    Reports.RemoveAt(x);
+                    var report = Reports[x];
+                    report.IsStale = report.DecodedTime < cutoffDecodedTime;
+
+                    if (report.IsStale)
+                    {
+                        Log.Info("Stale report detected from -- ", report.CallSign);
+                        Reports.RemoveAt(x);
+                    }
                 }
-            }
+            });
 
             // With popups disabled, the alert is forced to Ignore with no worst report, whatever
             // was found.
