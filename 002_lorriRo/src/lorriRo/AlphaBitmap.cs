@@ -32,6 +32,7 @@ namespace lorriRo
 		private bool ownsBitmap;
 		private int id;
 		private static int currentBitmapId = 1;
+		private static readonly object registryLock = new object();
 		private bool NightModeDataSource = true;
 
 		public static AlphaBitmap CreateWithMask(string filepath)
@@ -67,9 +68,9 @@ namespace lorriRo
 				// The Bitmap is built from the pixel data the first time it is read.
 				if (bitmap == null)
 				{
-					if (BitmapData != null)
+					if (BitmapDataValue != null)
 					{
-						bitmap = BitmapData.GenerateBitmap(Name);
+						bitmap = BitmapDataValue.GenerateBitmap(Name);
 					}
 				}
 				// In night mode this returns NightModeBitmap instead of the day image.
@@ -214,6 +215,8 @@ namespace lorriRo
 			}
 			id = currentBitmapId++;
 			this.name = name + " id " + id.ToString();
+			lock (registryLock)
+			{
 			if (bitmap != null)
 			{
 				Width = bitmap.Width;
@@ -238,6 +241,7 @@ namespace lorriRo
 				ActiveBitmaps.Add(id, ToString());
 				ActivePixelCount += pixelCount;
 				return;
+			}
 			}
 
 			if(BitmapData != null)
@@ -639,14 +643,18 @@ namespace lorriRo
 			NightModeDataSource = true;
 			if(sourceMap.BitmapData != null)
 			{
+				if (bitmap == null && BitmapDataValue != null)
+				{
+					bitmap = BitmapDataValue.GenerateBitmap(Name);
+				}
 				BitmapData bData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, Width, Height),
 					System.Drawing.Imaging.ImageLockMode.ReadWrite, lorriRo.Bitmaps.PixelFormat);
 				try
 				{
 					// The null selects the byte[,] overload. With masterAlpha 256 and no mask,
-					// this copies sourceMap's pixels from (x, y) onto this bitmap's top-left,
-					// clipped to this bitmap.
-					sourceMap.BitmapData.BlendToBitmap(bData, x, y, 0, 0, 256, null);
+					// this copies the width x height region of sourceMap at (x, y) onto this
+					// bitmap's top-left, clipped to this bitmap.
+					sourceMap.BitmapData.BlendToBitmap(bData, x, x + width - 1, y, y + height - 1, 0, 0, 256, null);
 				}
 				finally
 				{
@@ -701,6 +709,8 @@ namespace lorriRo
 		{
 			try
 			{
+				lock (registryLock)
+				{
 				if (ActiveBitmaps.ContainsKey(id))
 				{
 					ActiveBitmaps.Remove(id);
@@ -725,6 +735,7 @@ namespace lorriRo
 						}
 						bitmap = null;
 					}
+				}
 				}
 			}
 			catch (Exception e)
@@ -1218,6 +1229,10 @@ namespace lorriRo
 					uint* curData = (uint*)destDataStart.ToPointer();
 
 					byte[] bytes = reader.ReadBytes(bytesToRead);
+					if (bytes.Length < bytesToRead)
+					{
+						throw new EndOfStreamException("Pixel cache file is shorter than its header states");
+					}
 					// An empty image makes &bytes[0] throw; the exception is caught and null is
 					// returned.
 					fixed( byte *readBytePtr = &bytes[0])
