@@ -81,7 +81,7 @@ namespace lorriRo.Application
 		   writer.Write(" ");
 		   // Each line holds the step number, timer milliseconds, available memory in KB, managed
 		   // heap bytes and the text.
-		   writer.Write(memory.ToString("80000"));
+		   writer.Write(memory.ToString("00000"));
 		   writer.Write(" ");
 		   long mem = GC.GetTotalMemory(false);
 		   writer.Write(mem.ToString());
