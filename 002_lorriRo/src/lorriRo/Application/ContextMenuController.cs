@@ -60,7 +60,9 @@ namespace lorriRo.Application
                 // pixels' worth of ground distance at the clicked spot. For example, at 200 ft per
                 // pixel the radius is 9,000 ft.
                 Distance searchRadius = Distance.FromFeet(maxDist.Feet * 45);
-                waypoint = AppState.ActiveFlightPlan.Route.FindClosestWaypoint(coord, searchRadius);
+                waypoint = AppState.ActiveFlightPlan != null && AppState.ActiveFlightPlan.Route != null
+                           ? AppState.ActiveFlightPlan.Route.FindClosestWaypoint(coord, searchRadius)
+                           : null;
             }
 
             popup.AddItem(StringTable.Lookup(51079),
@@ -68,9 +70,11 @@ namespace lorriRo.Application
                           FlightPlan.FlyDirectToOptions);
 
             // The insertion index is computed before the null checks on ActiveFlightPlan and Route
-            // below, so those checks do not guard this call.
+            // below, so it checks them itself and uses -1 when either is missing.
             int waypointInsertIndex
-                = AppState.ActiveFlightPlan.DetermineWaypointInsertionIndex(waypoint, coord);
+                = AppState.ActiveFlightPlan != null && AppState.ActiveFlightPlan.Route != null
+                  ? AppState.ActiveFlightPlan.DetermineWaypointInsertionIndex(waypoint, coord)
+                  : -1;
 
             if(AppState.ActiveFlightPlan != null)
             {
