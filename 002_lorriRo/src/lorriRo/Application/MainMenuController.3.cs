@@ -211,7 +211,7 @@ namespace lorriRo.Application
                  .AddItem<AirspaceType>("> Restricted " + warningModeSelectString(AirspaceType.Restricted), _backImage, AirspaceType.Restricted, warningModeSelectMethod)
                  .AddItem<AirspaceType>("> MOA " + warningModeSelectString(AirspaceType.MOA), _backImage, AirspaceType.MOA, warningModeSelectMethod)
                  .AddItem<AirspaceType>("> TFR Areas " + warningModeSelectString(AirspaceType.TFR), _backImage, AirspaceType.TFR, warningModeSelectMethod)
-                 .AddItem<AirspaceType>("> TFR Stadium " + warningModeSelectString(AirspaceType.TFR), _backImage, AirspaceType.TFRStadium, warningModeSelectMethod)
+                 .AddItem<AirspaceType>("> TFR Stadium " + warningModeSelectString(AirspaceType.TFRStadium), _backImage, AirspaceType.TFRStadium, warningModeSelectMethod)
                  .AddItem<AirspaceType>("> Other SUAs " + warningModeSelectString(AirspaceType.OtherSUA), _backImage, AirspaceType.OtherSUA, warningModeSelectMethod)
                  .Show(SettingsMenu_AirspaceAlerts);
         }
