@@ -255,9 +255,9 @@ namespace lorriRo.Application
 						{
 							airwayPoints.Add(fromRoute_wp);
 						}
-						// The waypoint is converted a second time here, so the appended object is
-						// not the one stored in airwayPoints.
-						AppContext.ActiveFlightPlan.AppendRoutePoint(FlightPlan.SelectedObjectToWaypoint(route, _object), true);
+						// The same waypoint object is appended, so the one stored in airwayPoints
+						// carries its route index.
+						AppContext.ActiveFlightPlan.AppendRoutePoint(fromRoute_wp, true);
 					}
 				}
 				foreach (Waypoint wp in airwayPoints)
