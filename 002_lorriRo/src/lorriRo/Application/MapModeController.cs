@@ -178,7 +178,8 @@ namespace lorriRo.Application
 			if (AppState.StateStore.IsEfisActive && !EFIS.Instance.IsActive)
 			{
 				EFIS.Instance.Activate(true);
-				me.CenterLocation = coord;
+				if (!coord.Equals(Coordinate.Null))
+					me.CenterLocation = coord;
 			}
 		}
 
