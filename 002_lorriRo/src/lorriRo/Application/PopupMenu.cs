@@ -34,6 +34,7 @@ namespace lorriRo.Application
         private static Time nextShowTime;
         private static string lastShownHeader;
         private static bool isShowingNow;
+        private static PopupMenu shownInstance;
 
         public event Action<PopupMenu> OptionSelected
         {
@@ -358,8 +359,9 @@ namespace lorriRo.Application
 
             // Only one menu is kept visible. A different visible menu is closed before this one
             // opens.
-            if (IsShowing && ActiveInstance.menuView != menuView)
-                ActiveInstance.menuView.Close();
+            if (shownInstance != null && shownInstance != this && !shownInstance.menuView.IsClosed && shownInstance.menuView.Visible)
+                shownInstance.menuView.Close();
+            shownInstance = this;
 
             Log.Info(StringTable.Lookup(307731), HeaderText);
 
