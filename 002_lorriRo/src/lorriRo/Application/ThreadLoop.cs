@@ -260,6 +260,7 @@ namespace lorriRo.Application
 			   catch (Exception ex)
 			   {
 				   Log.ErrorLimited("Thread {0} failed: {1}", Name, ex);
+				   Thread.Sleep(MillisecondDelay);
 			   }
 			} //while
 		}
