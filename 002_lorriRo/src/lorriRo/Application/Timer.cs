@@ -337,6 +337,7 @@ namespace lorriRo.Application
 
 		void StopTimer()
 		{
+			_startedTimers.RemoveAll(t => t == this);
 			if (!_tempTimers.Contains(this))
 			{
 				_tempTimers.Add(this);
