@@ -332,7 +332,7 @@ namespace lorriRo
 						{
 							dist = targetLoc.FindApproxNauticalMilesTo(pte);
 							int newExit = ExitIndex - dir;
-							if (newExit < 0 || newExit >= pts.Length)
+							if (newExit < 0 || newExit >= pts.Length || (ExitIndex - EntryIndex) * dir <= 0)
 								break;
 							var pt2 = pts[newExit];
 							int toExit = targetLoc.FindApproxNauticalMilesTo(pt2);
