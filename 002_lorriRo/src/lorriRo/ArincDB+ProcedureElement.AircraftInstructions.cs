@@ -212,7 +212,7 @@ namespace lorriRo
                         return Coordinate.Null;
 
                     distance = Distance.FromNauticalMiles(1);
-                    return Geo.FindCoordinateAtDistanceAndBearing(waypoint.Location, distance, MagneticCourse);
+                    return Geo.FindCoordinateAtDistanceAndBearing(waypoint.Location, distance, this.TrueCourse);
                 }
 
                 // Angle base units are 16 per degree, so 1440 is 90° and 2880 is 180°. The limit
