@@ -29,6 +29,7 @@ namespace lorriRo
                         // itself, not at the runway.
                         Altitude originalAlt = Elevations.ElevationService.Instance.GetElevation(1, true, wp.Location);
                         Altitude minExpectedAlt = Altitude.FromFeet(originalAlt.Feet + 700);
+                        alt = inheritedAlt;
                         if (inheritedAlt.Feet < minExpectedAlt.Feet && alt > wp._TargetAltitudeSet && alt > wp.ExpectedAltitude)
                             alt = minExpectedAlt;
                     }
@@ -130,7 +131,7 @@ namespace lorriRo
             {
                 get
                 {
-                    Altitude alt = Altitude2;
+                    Altitude alt = Altitude1;
                     if (alt.Feet <= 0)
                         return false;
                     switch (AltitudeDescription)
