@@ -99,7 +99,7 @@ namespace lorriRo
                                     WaypointList.WindSample sample = route.Winds[sampleIndex];
                                     if(sample == null) break;
                                     double percentAlongLeg = range.Feet / totalDistance.FeetDouble;
-                                    Altitude legAltitude = altitude + Altitude.FromFeet(altitude.Feet + (int)(index * percentAlongLeg));
+                                    Altitude legAltitude = altitude + Altitude.FromFeet((int)(index * percentAlongLeg));
                                     int altIndex = metaData.FindAltIndex(legAltitude.Feet);
                                     int tailWind;
                                     Angle? legCourse = leg.BearingFromPreviousWaypoint;
@@ -326,8 +326,8 @@ namespace lorriRo
                 if(FirstWaypoint == null || LastWaypoint == null) return true;
                 if(EntryIndex < 0 || ExitIndex < 0) return true;
 
-                // legIndex starts one before FirstWaypoint. defIndex steps by one toward ExitIndex
-                // in the direction of flight.
+                // legIndex starts at FirstWaypoint: Index counts from 1, so its route position is
+                // one less. defIndex steps by one toward ExitIndex in the direction of flight.
                 int legIndex = FirstWaypoint.Index - 1, defIndex = EntryIndex, step = IsForwardPath ? 1 : -1;
                 for(;;)
                 {
