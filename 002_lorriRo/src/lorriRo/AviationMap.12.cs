@@ -82,7 +82,7 @@ namespace lorriRo
             AirplaneLocation.Location = Coordinate.Reference.DefaultLocation;
           airplaneLoc = AirplaneLocation.Location;
         }
-        Log.Warn("Shouldn't happen anymore in ValidateAirplaneMapOffset, set the _centerLocation to the default location {0}", AirplaneLocation.Location);
+        Log.Warn("Shouldn't happen anymore in ValidateAirplaneMapOffset, set the _centerLocation to the default location {0}", airplaneLoc);
         centerCoordinate = airplaneLoc;
       }
     }
