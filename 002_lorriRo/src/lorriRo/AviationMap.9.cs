@@ -234,13 +234,24 @@ namespace lorriRo
             Log.Info("InvokeOnMainThread() for", reason);
             try
             {
+                if (Platform.Instance == null)
+                {
+                    Log.Warn("AviationMap.InvokeOnMainThread() failed for {0}: {1}", reason, "no platform");
+                    return;
+                }
                 var processed = false;
                 ExecuteOnNextTick(delegate
                 {
-                    method();
-                    processed = true;
+                    try
+                    {
+                        method();
+                    }
+                    finally
+                    {
+                        Volatile.Write(ref processed, true);
+                    }
                 });
-                while (!processed)
+                while (!Volatile.Read(ref processed))
                 {
                     Thread.Sleep(40);
                 }
