@@ -241,7 +241,7 @@ namespace lorriRo
 					// rest of the animation.
 					if(!scaleSettled && slowZoomFlag) {
 						if(scale > TargetScale)
-							scale = (int)(Map.Scale * (1f + 0.04f * VisualScalingFactor));
+							scale = (int)(Map.Scale / (1f + 0.04f * VisualScalingFactor));
 						else
 							scale = (int)(Map.Scale * (1f + 0.15f * VisualScalingFactor));
 					} else {
