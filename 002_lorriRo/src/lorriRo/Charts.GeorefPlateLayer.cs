@@ -105,6 +105,7 @@ namespace lorriRo
 						if (ptrName != IntPtr.Zero)
 						{
 							WinLibrary.MemoryCopy(targetLocation, ptrName + 4, (uint)length);
+							WinLibrary.UnmapViewOfFile(ptrName);
 						}
 
 						WinLibrary.CloseHandle(hMap);
@@ -276,7 +277,8 @@ namespace lorriRo
 					}
 
 					byte[] data;
-					using (MemoryStream ms = index.GetFile(filename, out data))
+					// The bitmap reads from the stream for its whole life, so the stream stays open.
+					MemoryStream ms = index.GetFile(filename, out data);
 					{
 						return new Bitmap(ms);
 					}
