@@ -95,18 +95,13 @@ namespace lorriRo
 
         /// <summary>
         /// The minute field is 11 bits wide, so a positive add can go past 59 without spilling into
-        /// the hour bits. That overflow is then folded into the hour field.
+        /// the hour bits. That overflow is then carried into the hour, day, month and year fields.
         /// </summary>
         public void AddMinutes(int minAdd)
         {
             if (minAdd > 0)
             {
-                this.CodedValue = (uint)(this.CodedValue + minAdd);
-                if ((CodedValue & 0x7FF) >= 60)
-                {
-                    CodedValue -= 60;
-                    CodedValue += 0x800; // Add an hour
-                }
+                this.CodedValue = Compute(this.GetFullDateTime().AddMinutes(minAdd));
                 return;
             }
 
@@ -118,12 +113,15 @@ namespace lorriRo
                 return;
             }
 
-            // Borrows an hour. The day bits are kept, and an hour that is already 0 stays at 0.
-            minutes += 60;
+            // Borrows hours. The day bits are kept, and an hour that is already 0 stays at 0.
             var hours = CodedValue >> 11 & 0x1F;
-            if (hours > 0)
+            while (minutes < 0)
             {
-                hours--;
+                minutes += 60;
+                if (hours > 0)
+                {
+                    hours--;
+                }
             }
             // Clears both hour and minute before they are rewritten.
             this.CodedValue &= 0xFFFF0000;
