@@ -186,7 +186,7 @@ namespace lorriRo {
 		/// Runs once; later calls return with isCompact unchanged. The override file's name depends
 		/// on the size-derived default, so each default has its own saved choice. A file whose
 		/// first line lacks the known prefix flips the default instead of naming a mode explicitly.
-		/// An empty file makes ReadLine return null, which StartsWith cannot handle.
+		/// An empty file counts as lacking the prefix.
 		/// </summary>
 		public static void InitializeCompactLayout(ref bool isCompact) {
 			if (compactModeFilePath != null) {
@@ -201,7 +201,7 @@ namespace lorriRo {
 			if (Utilities.Paths.FileExists(compactModeFilePath)) {
 				using (var file = new FileStream(compactModeFilePath, FileMode.Open)) {
 					var text = new StreamReader(file).ReadLine();
-					if (text.StartsWith(StringTable.Lookup(3644))) {
+					if (text != null && text.StartsWith(StringTable.Lookup(3644))) {
 						isCompact = text.StartsWith(StringTable.Lookup(100817));
 					} else {
 						isCompact = !isCompact;
