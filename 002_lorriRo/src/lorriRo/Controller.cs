@@ -68,9 +68,8 @@ namespace lorriRo
 
                 changed = changed || (distance.Feet > 0);
                 int zoomLevel = AppState.StateStore.ZoomLevel;
-                // CurrentChart is dereferenced here, so a null chart reaching this point would
-                // throw.
-                bool georefDiagram = this.CurrentChart.IsDiagram && this.CurrentChart.HasGeorefInfo;
+                // A null CurrentChart counts as not being a georeferenced diagram.
+                bool georefDiagram = (this.CurrentChart != null) && this.CurrentChart.IsDiagram && this.CurrentChart.HasGeorefInfo;
                 if ((this == GeoDiagramOverlay) || georefDiagram)
                 {
                     if (zoomToAirport && georefDiagram)
