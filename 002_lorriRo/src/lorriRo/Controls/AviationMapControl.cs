@@ -73,9 +73,9 @@ namespace lorriRo.Controls
 
 		void OnMouseWheel(object sender, MouseWheelEventArgs e)
 		{
-			// The wheel is handled only while AppState.IsLoading is true. In any other state the
-			// method returns at once.
-			if (!AppState.IsLoading)
+			// The wheel is ignored while AppState.IsLoading is true. In that state the method
+			// returns at once.
+			if (AppState.IsLoading)
 				return;
 
 			var tracker = AppState.MapEventRouter.Tracker;
