@@ -23,8 +23,8 @@ namespace lorriRo.Controls
 		public void AddChild(System.Windows.UIElement child, int x, int y)
 		{
 			base.Children.Add(child);
-			Canvas.SetLeft(child, 0.0);
-			Canvas.SetTop(child, 0.0);
+			Canvas.SetLeft(child, (double)x * FormBase.WindowLayout.m_sx);
+			Canvas.SetTop(child, (double)y * FormBase.WindowLayout.m_sy);
 		}
 
 		public virtual void ClearControls()
@@ -34,7 +34,7 @@ namespace lorriRo.Controls
 			while (num >= 0)
 			{
 				System.Windows.Media.Visual visualChild = base.GetVisualChild(num);
-				base.RemoveVisualChild(visualChild);
+				base.Children.Remove(visualChild as System.Windows.UIElement);
 				num--;
 			}
 		}
