@@ -401,7 +401,8 @@ namespace lorriRo.Core.IO
                 // The buffer is sized to the byte count at the moment of the call, so data
                 // arriving later waits for the next read.
                 var buffer = new byte[InternalPort.BytesToRead];
-                InternalPort.Read(buffer, 0, buffer.Length);
+                var bytesRead = InternalPort.Read(buffer, 0, buffer.Length);
+                Array.Resize(ref buffer, bytesRead);
                 return buffer;
             }
 
