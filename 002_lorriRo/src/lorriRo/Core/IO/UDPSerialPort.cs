@@ -51,10 +51,19 @@ namespace lorriRo.Core.IO
             {
                 byte[] bytes;
 
-                do
+                try
                 {
-                    bytes = ReadExistingBytes();
-                } while (bytes == null || bytes.Length <= 0);
+                    do
+                    {
+                        if (!IsOpen) { _listenThread = null; return; }
+                        bytes = ReadExistingBytes();
+                    } while (bytes == null || bytes.Length <= 0);
+                }
+                catch (Exception)
+                {
+                    _listenThread = null;
+                    return;
+                }
                
 
                 _listenThread = null;
@@ -170,7 +179,7 @@ namespace lorriRo.Core.IO
         }
         public void WriteBytes(byte[] data)
         {
-            _udpClient.Send(data, data.Length);
+            _sendingSocket.SendTo(data, _hostEndPoint);
         }
         void ISmartSerialPort.WriteLine(string line)
         {
