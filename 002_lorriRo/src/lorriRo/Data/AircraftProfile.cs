@@ -256,10 +256,9 @@ namespace lorriRo.Data
                         string code = value.Substring(index, slash - index);
                         if (!code.StartsWith(Aircraft.RNAV_Navigation_Prefix))
                             SpecialEquipList.Add(code);
-                        // The scan resumes three characters past the slash, so the two characters
-                        // after each slash are not part of the next code. For "A/xxB/C" the codes
-                        // read are "A" and "B/C".
-                        index = slash + 3;
+                        // The scan resumes just past the slash, so each code runs up to the next
+                        // slash. For "A/B/C" the codes read are "A", "B" and "C".
+                        index = slash + 1;
                     }
                 }
             }
@@ -596,7 +595,7 @@ namespace lorriRo.Data
             {
                 AircraftID = "",
                 AircraftColor = source.AircraftColor,
-                AircraftDescription = source.AircraftDescription,
+                AircraftDescription = new FlightPlan.AircraftType.Info(source.AircraftDescription.ICAOCode, source.AircraftDescription.Manufacturer, source.AircraftDescription.Model),
                 SpecialEquip = source.SpecialEquip,
                 SpecialEquip_PBN = source.SpecialEquip_PBN,
                 SurveilEquip = source.SurveilEquip,
