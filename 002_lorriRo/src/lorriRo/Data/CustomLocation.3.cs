@@ -327,7 +327,7 @@ public partial class CustomLocation : IBinSerializable, IComparable<CustomLocati
 				return;
 
 			// The Default group can never be removed, and empty names are ignored.
-			var isDefault = groupName == "Default";
+			var isDefault = NormalizeCase(groupName) == NormalizeCase("Default");
 
 			if (isDefault)
 				return;
@@ -337,7 +337,7 @@ public partial class CustomLocation : IBinSerializable, IComparable<CustomLocati
 			if (group is null)
 				return;
 
-			groupsByName.Remove(groupName);
+			groupsByName.Remove(group.Name);
 
 			groupsByKey.Remove(NormalizeCase(groupName));
 
