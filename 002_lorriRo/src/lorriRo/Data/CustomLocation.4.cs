@@ -70,6 +70,14 @@ namespace lorriRo.Data
                             searchResult.DistanceDirectionTo = new DistanceBearing(currentLocation.Location, searchPoint);
                             queryResult.Add(searchResult);
                         }
+                queryResult.Sort((a, b) =>
+                {
+                    var distanceA = Geo.FindDistance(a.ObjectLocation, searchPoint, false);
+                    var distanceB = Geo.FindDistance(b.ObjectLocation, searchPoint, false);
+                    return distanceA <= distanceB ? (distanceB <= distanceA ? 0 : -1) : 1;
+                });
+                if (maxResults > 0 && queryResult.Count > maxResults)
+                    queryResult.RemoveRange(maxResults, queryResult.Count - maxResults);
                 return queryResult;
             }
 
