@@ -1,6 +1,7 @@
 using lorriRo.Application;
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 
 namespace lorriRo.Data
@@ -209,8 +210,8 @@ namespace lorriRo.Data
                      try
                      {
                         var coordParts = coordinates.Split(new char[] { ',' });
-                        var longitude = double.Parse(coordParts[0]);
-                        var pos = Coordinate.FromDegrees(double.Parse(coordParts[1]), longitude);
+                        var longitude = double.Parse(coordParts[0], CultureInfo.InvariantCulture);
+                        var pos = Coordinate.FromDegrees(double.Parse(coordParts[1], CultureInfo.InvariantCulture), longitude);
                         Settings.ColorScheme color = null;
                         if (string.IsNullOrEmpty(settingName) == false)
                            Settings.ColorSchemesByKey.TryGetValue(settingName, out color);
