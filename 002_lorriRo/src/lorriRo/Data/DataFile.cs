@@ -417,7 +417,7 @@ namespace lorriRo.Data
 					D item = DeserializeItem(hdr);
 					// A header match is only a candidate; the item itself must match at least
 					// Exact_IgnoreCase.
-					if (item.IsTextMatch(idBytes, true, MatchType.Exact) >= MatchType.Exact_IgnoreCase)
+					if (item != null && item.IsTextMatch(idBytes, true, MatchType.Exact) >= MatchType.Exact_IgnoreCase)
 						list.Add(item);
 				}
 			}
@@ -440,7 +440,7 @@ namespace lorriRo.Data
 						D item = DeserializeItem(hdr);
 						// Items that pass the header test but fail the stricter item test are
 						// skipped before the distance is measured.
-						if (item.IsTextMatch(idBytes, true, MatchType.Exact) < MatchType.Exact_IgnoreCase)
+						if (item == null || item.IsTextMatch(idBytes, true, MatchType.Exact) < MatchType.Exact_IgnoreCase)
 							continue;
 						// Squared distances are compared, which keeps the same order as true
 						// distances.
@@ -500,7 +500,7 @@ namespace lorriRo.Data
 					if (hdr.IsTextMatch(idBytes, true) >= MatchType.Partial)
 					{
 						currentMatch = DeserializeItem(hdr);
-						if (currentMatch.IsTextMatch(idBytes, true, MatchType.Exact) < MatchType.Exact_IgnoreCase)
+						if (currentMatch == null || currentMatch.IsTextMatch(idBytes, true, MatchType.Exact) < MatchType.Exact_IgnoreCase)
 							continue;
 						if (gotMatch)
 							return false;
@@ -534,7 +534,7 @@ namespace lorriRo.Data
 					if (hdr.IsTextMatch(idBytes, true) >= MatchType.Partial)
 					{
 						item = DeserializeItem(hdr);
-						if (item.IsTextMatch(idBytes, true, MatchType.Exact) >= MatchType.Exact_IgnoreCase)
+						if (item != null && item.IsTextMatch(idBytes, true, MatchType.Exact) >= MatchType.Exact_IgnoreCase)
 						{
 							return item;
 						}
