@@ -68,13 +68,12 @@ namespace lorriRo.Data
                     _udpClient = new UdpClient(PortNumber);
                     string macAddress = DeviceProfile.LoadMacAddress();
                     _deviceIdString = JsonObject.ComputeMd5Hex(macAddress, StringTable.Lookup(207674));
+                    IsInitialized = true;
                 }
                 catch (Exception ex)
                 {
                     Log.Error("When using Data Sharing, the network socket was unable to bind.  This means that Data Sharing is disabled.", ex);
                 }
-
-                IsInitialized = true;
             }
         }
 
@@ -226,9 +225,9 @@ namespace lorriRo.Data
                 }
                 catch (Exception ex)
                 {
-                    lastPacketFailureTime = Time.ApplicationTime;
-                    if (lastPacketFailureTime.Milliseconds > 40000)
+                    if (lastPacketFailureTime + Time.FromSeconds(40) < Time.ApplicationTime)
                         broadcastErrorCount = 0;
+                    lastPacketFailureTime = Time.ApplicationTime;
 
                     broadcastErrorCount++;
                     Log.WarnLimited("UDP Listener", broadcastErrorCount, ex);
