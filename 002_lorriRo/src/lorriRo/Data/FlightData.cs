@@ -41,8 +41,7 @@ namespace lorriRo.Data
             {
                 if (!object.ReferenceEquals(this.currentWaypoint, value))
                 {
-                    // The approach is updated before the field changes, because
-                    // UpdateActiveApproach reads the old waypoint.
+                    // The approach is updated from the new waypoint before the field changes.
                     this.UpdateActiveApproach(value);
                     this.currentWaypoint = value;
                 }
@@ -132,7 +131,7 @@ namespace lorriRo.Data
                 return;
             }
 
-            if (this.currentWaypoint == null)
+            if (newWaypoint == null)
             {
                 return;
             }
@@ -322,9 +321,9 @@ namespace lorriRo.Data
             }
             else
             {
-                // With no route-line course or no bearing, the aircraft is always reported off
+                // With no route-line course or no bearing, the aircraft is never reported off
                 // course.
-                this.IsOffCourse = true;
+                this.IsOffCourse = false;
             }
 
             return Turn;
@@ -449,7 +448,7 @@ namespace lorriRo.Data
                     }
 
                     this.NextLandingPoint = validDestination;
-                    if (this.NextLandingPoint != null && distanceToLandAnywhere.IsValid)
+                    if (this.NextLandingPoint != null && distanceToLandAnywhere.IsValid && distanceToLandAnywhere.Feet >= 0)
                     {
                         // Compensate for deceleration
                         distanceToLandAnywhere.Feet -= 3000;
@@ -459,9 +458,9 @@ namespace lorriRo.Data
                         }
                     }
 
-                    // This tests the summed route distance, not the landing distance, so a landing
-                    // distance left at -1 nm when no point was found is passed through unchanged.
-                    this.DistanceToNextLandingPoint = distanceToNextWaypoint.Feet < 0 ? Distance.Null : distanceToLandAnywhere;
+                    // A landing distance left at -1 nm when no point was found is published as
+                    // null.
+                    this.DistanceToNextLandingPoint = distanceToLandAnywhere.Feet < 0 ? Distance.Null : distanceToLandAnywhere;
 
                     // Find closest previous takeoff point
                     measur = fp.CurrentDepartureWaypoint;
