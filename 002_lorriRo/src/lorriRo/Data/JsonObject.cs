@@ -465,7 +465,10 @@ namespace lorriRo.Data
                         name
                       });
                     }
-                    return result;
+                    if (next != 44) //comma
+                    {
+                      return result;
+                    }
                   }
                 }
                 handled = true;
