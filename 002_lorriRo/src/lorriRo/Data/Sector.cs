@@ -484,7 +484,6 @@ namespace lorriRo.Data
 			{
 				num = 0;
 			}
-			else
 			{
 				if (num3 > 3)
 				{
@@ -495,7 +494,6 @@ namespace lorriRo.Data
 			{
 				num2 = 0;
 			}
-			else
 			{
 				if (num4 > 3)
 				{
@@ -1771,8 +1769,8 @@ namespace lorriRo.Data
 		}
 		/// <summary>
 		/// Yields only items already in memory; unloaded large items are skipped and nothing is
-		/// read from the file. A fresh duplicate dictionary for each child means duplicates are
-		/// only skipped within one sector, not across the tree.
+		/// read from the file. The duplicate dictionary is shared with every child, so duplicates
+		/// are skipped across the whole subtree.
 		/// </summary>
 		private class ContentEnumerable : IEnumerable<T>
 		{
@@ -1825,7 +1823,7 @@ namespace lorriRo.Data
 						Sector<T> subSector = subSectors[k];
 						if (subSector != null)
 						{
-							foreach (T item in subSector.EnumerateAllContent(this._includeSmallItems, this._includeLargeItems))
+							foreach (T item in new ContentEnumerable(subSector, this._duplicatesFound, this._includeSmallItems, this._includeLargeItems))
 							{
 								yield return item;
 							}
