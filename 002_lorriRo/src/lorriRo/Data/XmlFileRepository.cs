@@ -45,8 +45,9 @@ namespace lorriRo.Data
                     // Fallback to starting from scratch.
                     items = new List<TEntity>();
 
-                    // Attempt to create the blank file for future use.
-                    WriteChanges();
+                    // Attempt to create the blank file for future use when no existing file would be overwritten.
+                    if (!File.Exists(path))
+                        WriteChanges();
                 }
             }
             else
