@@ -60,7 +60,7 @@ namespace lorriRo.Elevations
                 IntegerFloats.Scalar3 mb = default(IntegerFloats.Scalar3);
                 // Adding 0x10000, half of 1 << 17, rounds to the nearest step. For example,
                 // 3145728 bytes gives (3145728 + 65536) >> 17 = 24 units.
-                mb._Units = unchecked((this.Bytes + 0x10000) >> 17);
+                mb._Units = unchecked((Int32)(((Int64)this.Bytes + 0x10000) >> 17));
                 return mb;
             }
         }
