@@ -86,10 +86,10 @@ namespace lorriRo {
 
       // Avoid changing the target waypoint if we move less than 300 feet.  The goal here is
       // to avoid spasms when we recalculate the target even though the locale hasn't changed.
-      if (anchorCoordinate.IsValid) {
+      if (anchorCoordinate.IsValid && !routeChanged && !forced) {
         var distanceMoved = anchorCoordinate.FindDistance(desiredLocale);
         // Moves of under 300 feet since the last evaluation keep the target. The anchor moves only
-        // when this check passes or no anchor exists yet.
+        // when this check passes, is skipped for a route change or forced call, or no anchor exists yet.
         if (distanceMoved.Feet < 300) {
           return;
         }
