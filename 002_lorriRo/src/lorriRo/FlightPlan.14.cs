@@ -279,7 +279,7 @@ namespace lorriRo
 				
 				// No space at index 1 or beyond (including the "" returned for empty input) means
 				// there is no code prefix to strip.
-				if (slash <= 0)
+				if (slash <= 0 || slash + 3 > meaning.Length)
 					return meaning;
 				
 				return meaning.Substring(slash + 3);
@@ -344,9 +344,11 @@ namespace lorriRo
 						}
 						else if (code == "ADSB-NACv_1")
 						{
+							currentSetting = currentSetting.Replace(
+								"ADSB-NACv_2", "");
 							canonical = "ADSB-NUC_3";
 						}
-						else if (code.EndsWith("v_1"))
+						else if (code.EndsWith("_1"))
 						{
 							// Other codes are paired by swapping the digits 1 and 2, e.g.
 							// "ADSB-NACv_1" pairs with "ADSB-NACv_2".
