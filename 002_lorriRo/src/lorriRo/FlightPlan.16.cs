@@ -518,7 +518,7 @@ public partial class FlightPlan
 				int end = text.IndexOf("</metadata>", start + 1);
 				if (end > 0)
 				{
-					string value = input.Substring(start + 4, end - start - 4);
+					string value = input.Substring(start, end - start);
 					input = input.Replace(value, "");
 				}
 			}
