@@ -43,6 +43,7 @@ public partial class FlightPlan {
                 if (route.trkseg == null) continue;
 
                 foreach (var trkSeg in route.trkseg) {
+                    if (trkSeg.trkpt == null) continue;
                     foreach (var point in trkSeg.trkpt) {
                         // The check runs before each add and only leaves the innermost loop, so up
                         // to 101 points are kept. Once the count is over 100, every later segment
@@ -69,6 +70,7 @@ public partial class FlightPlan {
 
                 // Route boundaries are not kept; consecutive routes become one continuous run of
                 // waypoints.
+                if (route.rtept == null) continue;
                 wpts.AddRange(ParseWaypoints(route.rtept));
             }
             return wpts;
