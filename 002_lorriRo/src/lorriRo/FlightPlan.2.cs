@@ -316,9 +316,9 @@ namespace lorriRo
             string oldName = Name;
             Name = newName;
             Save();
-            // The old file is deleted only after the new one is saved, so a failed save does not
-            // lose the old plan. Saving under the same name keeps the file.
-            if (newName != oldName)
+            // The old file is deleted only once the new one exists on disk, so a deferred or failed
+            // save does not lose the old plan. Saving under the same name keeps the file.
+            if (newName != oldName && FindByName(newName))
             {
                 DeletePlanByName(oldName);
             }
