@@ -189,9 +189,6 @@ namespace lorriRo
                         ProcessInstructionElement(s, "");
                 }
 
-                // Events stay suppressed if an instruction throws, because this reset is inside
-                // the try block; the batch change event is still raised below.
-                EventsSuppressed = false;
             }
             catch (Exception e)
             {
@@ -200,6 +197,9 @@ namespace lorriRo
             finally
             {
                 this.Route.IsLoadingInProgress = false;
+                // Events are re-enabled even if an instruction throws; the batch change event is
+                // still raised below.
+                EventsSuppressed = false;
             }
 
             RaiseChangedEvent(new ChangeEvent(ChangeEventType.BatchChange, null));
@@ -566,7 +566,10 @@ namespace lorriRo
                 }
 
                 if (wpt.IsFuelStop)
+                {
                     buf.Append("!fuel:");
+                    buf.Append(";");
+                }
             }
 
             CurrentAirway = null;
