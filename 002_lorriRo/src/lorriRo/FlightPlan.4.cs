@@ -512,7 +512,7 @@ namespace lorriRo
 			{
 				String sFileLine;
 				using (var oRead =
-					new StreamReader(new System.IO.FileStream(fileName, System.IO.FileMode.Open)))
+					new StreamReader(new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read)))
 				{
 					sFileLine = oRead.ReadToEnd();
 					// Lines starting with the looked-up marker are replaced by a placeholder
@@ -523,7 +523,12 @@ namespace lorriRo
 						var isFound = false;
 						StringBuilder outputText = new StringBuilder(sFileLine.Length); //  over estimate
 						oRead.BaseStream.Position = 0;
+						oRead.DiscardBufferedData();
 						sFileLine = oRead.ReadLine();
+						if (sFileLine != null)
+						{
+							sFileLine = sFileLine.TrimStart('\uFEFF');
+						}
 						while (sFileLine != null)
 						{
 							if (sFileLine.StartsWith(StringTable.Lookup(51551)) == true)
@@ -580,10 +585,10 @@ namespace lorriRo
 						{
 							try
 							{
-								// KML order is longitude, latitude[, altitude]. Parsing uses the
-								// current culture, and the altitude is parsed only to check it.
-								lon = double.Parse(slices[0]);
-								lat = double.Parse(slices[1]);
+								// KML order is longitude, latitude[, altitude]. Longitude and latitude
+								// use the invariant culture, and the altitude is parsed only to check it.
+								lon = double.Parse(slices[0], System.Globalization.CultureInfo.InvariantCulture);
+								lat = double.Parse(slices[1], System.Globalization.CultureInfo.InvariantCulture);
 								if (slices.Length >= 3)
 								{
 									double.Parse(slices[2]); //  altitude, not necessary
