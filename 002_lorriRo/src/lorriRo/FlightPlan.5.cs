@@ -223,12 +223,9 @@ namespace lorriRo
 
         public static int GetLowestFRAltitudeFt(int minAltFt, Waypoint wp, out bool isNE)
         {
-            // This never triggers, because DetermineIfWaypointIsNE returns isNE and the early
-            // exits return true.
-            if (!DetermineIfWaypointIsNE(wp, out var isApproach, out isNE))
-            {
-                return minAltFt;
-            }
+            // DetermineIfWaypointIsNE returns isNE (true on its early exits), so its result only
+            // gives the direction and westbound legs still get a flight-rule altitude.
+            DetermineIfWaypointIsNE(wp, out var isApproach, out isNE);
             return GetLowestFRAltitudeFt(minAltFt, wp, isApproach, isNE);
         }
 
