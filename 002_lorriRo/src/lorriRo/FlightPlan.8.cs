@@ -172,8 +172,9 @@ namespace lorriRo
                 return null;
             }
 
-            // The scan starts at the takeoff waypoint itself, so that waypoint, being a takeoff
-            // location, matches first.
+            // Waypoint.Index is one past the waypoint's place in the list, so the scan starts
+            // just after the takeoff waypoint and the next landing or takeoff location matches
+            // first.
             for (int i = takeOffAirport.Index; i < routeList.Count; ++i)
             {
                 Waypoint rw = routeList[i];
