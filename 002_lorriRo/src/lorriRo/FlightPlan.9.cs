@@ -29,6 +29,9 @@ namespace lorriRo
 			if (prevWP == null)
 				return Coordinate.Null;
 
+			if (prevWP.PreviousWaypoint == null)
+				return prevWP.Location;
+
 			// The loop overshot by one leg. Adding its length back makes dist the offset from the
 			// previous waypoint, for example 5 nm left after a 3 nm and a 4 nm leg gives -2 + 4 =
 			// 2 nm into the second leg.
