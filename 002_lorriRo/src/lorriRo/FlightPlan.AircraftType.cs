@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 namespace lorriRo {
@@ -183,7 +184,7 @@ namespace lorriRo {
 				public static Double? ParseDouble(String text) {
 					// Blank gives null; non-numeric text throws, which FromString turns into a
 					// null result.
-					return text.Trim() == "" ? (Double?)null : Double.Parse(text);
+					return text.Trim() == "" ? (Double?)null : Double.Parse(text, CultureInfo.InvariantCulture);
 				}
 				public static int? ParseInt(String text) {
 					return text.Trim() == "" ? (int?)null : int.Parse(text);
