@@ -71,7 +71,7 @@ namespace lorriRo {
 					}
 				}
 				if(caption.StartsWith("FA ")) {
-					caption = caption.Substring(4);
+					caption = caption.Substring(3);
 				}
 
 				line = reader.ReadLine();
