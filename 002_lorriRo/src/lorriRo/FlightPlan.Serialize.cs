@@ -27,9 +27,10 @@ namespace lorriRo
                 bool bIsFirstProceduralWPToAdd = false;
                 string sLastDescr = null;
 
-                // Index 0 and the last recorded waypoint are never visited: the loop stops two
-                // places before the landing airport, or before the route's last waypoint when
-                // there is none.
+                // Waypoint.Index is one past the waypoint's place in the route, so iwpLast is the
+                // landing airport's place. Index 0 and the last recorded waypoint are never
+                // visited: the loop stops just before the landing airport, or before the route's
+                // last waypoint when there is none.
                 for (int iwp = 1; iwp < iwpLast; iwp++)
                 {
                     Waypoint wp = plan.Route[iwp];
@@ -64,8 +65,8 @@ namespace lorriRo
                             if (airway != null)
                             {
                                 // An airway is written as entry, airway ID and exit, e.g. "ABC J5
-                                // XYZ", using the airway's own end points rather than the ones on
-                                // this route.
+                                // XYZ", using the first and last waypoints of the airway as loaded
+                                // into this plan, which are where the route joins and leaves it.
                                 AppendSegment(strb, airway.FirstWaypoint.ObjectShortName, ref sLastDescr);
                                 AppendSegment(strb, airway.ID.Value, ref sLastDescr);
                                 AppendSegment(strb, airway.LastWaypoint.ObjectShortName, ref sLastDescr);
@@ -139,16 +140,16 @@ namespace lorriRo
 
                 c.GetLatitudeDMRounded(ref degs, ref min);
 
-                // Latitude degrees are not padded, while longitude degrees get at least two
-                // digits. For example, 45°30'N 122°40'W gives "4530N12240W", and 5°07'S 8°03'E
-                // gives "507S0803E".
-                sLat = Math.Abs(degs).ToString("0") + min.ToString("00") +
+                // Latitude degrees are padded to two digits and longitude degrees to three.
+                // For example, 45°30'N 122°40'W gives "4530N12240W", and 5°07'S 8°03'E
+                // gives "0507S00803E".
+                sLat = Math.Abs(degs).ToString("00") + min.ToString("00") +
                     (c.Latitude.BaseUnits >= 0 ? "N" : "S");
 
                 c.GetLongitudeDMRounded(ref degs, ref min);
                 int degsAbs = Math.Abs(degs);
 
-                string sLon = degsAbs.ToString("00") + min.ToString("00") +
+                string sLon = degsAbs.ToString("000") + min.ToString("00") +
                     (c.Longitude.BaseUnits >= 0 ? "E" : "W");
 
                 return sLat + sLon;
