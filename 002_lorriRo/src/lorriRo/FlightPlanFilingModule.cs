@@ -121,7 +121,7 @@ namespace lorriRo
 				try
 				{
 					string localDataString =
-						GetFiledPlanDataString(ffp, default(DateTime));
+						GetFiledPlanDataString(ffp, ffp.DepartureTimeUTC);
 					string dataString =
 						Filing.BuildVersionKey(ffp)
 						+ "&lorriroEFB_version=" + localDataString;
@@ -129,9 +129,8 @@ namespace lorriRo
 						ffp.FlightID + "/amend", true, dataString);
 					if (response.ReturnStatus == false)
 					{
-						// The local data is stored even on failure, so NeedsToBeAmended stops
+						// The local data is not stored on failure, so NeedsToBeAmended keeps
 						// reporting this same change.
-						ffp.LastDataString = localDataString;
 						Filing.ShowFilingError(ffp, response,
 							StringTable.Lookup(58823), dataString);
 						return false;
@@ -193,9 +192,9 @@ namespace lorriRo
 					ffp.LastErrorMessage = null;
 					ffp.SaveRecord();
 					Filing.SyncRecordFile(ffp);
-					// Deadline = local departure + flight duration + 30 minutes; e.g. 10:00
+					// Deadline = UTC departure + flight duration + 30 minutes; e.g. 10:00
 					// departure with a 90-minute flight gives 12:00.
-					DateTime departureTimeout = ffp.DepartureTimeLocal
+					DateTime departureTimeout = ffp.DepartureTimeUTC
 						+ TimeSpan.FromMilliseconds(ffp.FlightDurationMsec)
 						+ TimeSpan.FromMinutes(30.0);
 					iMessageBox.ShowModal(null, "Be sure to activate your"
