@@ -432,6 +432,9 @@ namespace lorriRo
 					i++;
 				}
 
+				if (start < nodes.Length - 1)
+					changes.Add(new AltitudeAssignment { Index = start, Altitude = ResolveSegmentAltitude(start, nodes.Length - 1, nodes, candidateAltitudes) });
+
 				return changes;
 			}
 
