@@ -1376,7 +1376,8 @@ namespace lorriRo
             Waypoint currentWaypoint = null;
             string reason = "EmulatorReset";
 
-            currentFlight.SetCurrentTargetWaypoint(currentWaypoint, reason);
+            if (currentFlight != null)
+                currentFlight.SetCurrentTargetWaypoint(currentWaypoint, reason);
         }
 
         public void EndDemoMode()
@@ -1418,7 +1419,7 @@ namespace lorriRo
 
             int lastTick = Environment.TickCount;
 
-            while (!_demoStopRequested)
+            while (!_demoStopRequested && Thread.CurrentThread == _demoThread)
             {
                 _demoTick++;
 
@@ -1916,7 +1917,7 @@ namespace lorriRo
                     }
                 }
 
-                vdopText = words[vdopIndex];
+                vdopText = words[vdopIndex].Split('*')[0];
                 if (!string.IsNullOrEmpty(vdopText))
                 {
                     // A VDOP text that failed to parse before is refused again without retrying
