@@ -370,7 +370,7 @@ namespace lorriRo
 				// midpoints to even.
 				lookup.Latitude = Math.Round((point.Latitude.Degrees*4))/4;
 				lookup.Longitude = Math.Round((point.Longitude.Degrees*4))/4;
-				lookup.LookupKey = lookup.Latitude.ToString() + lookup.Longitude.ToString();
+				lookup.LookupKey = lookup.Latitude.ToString() + "," + lookup.Longitude.ToString();
 				// Zero is what the method returns if ResolveVariation leaves the value unset.
 				lookup.Variation2 = Angle.Zero;
 				Lock.Execute(varStorage, "Utilities.Geo.Variation", new Action(lookup.ResolveVariation));
@@ -434,7 +434,7 @@ namespace lorriRo
 				}
 
 				/// <summary>
-				/// Returns null when the file is missing, so callers must check the result.
+				/// Returns null when the file is missing or holds no usable model, so callers must check the result.
 				/// </summary>
 				public static GeomagneticModel Open(string path) {
 					if (!Paths.FileExists(path)) {
@@ -443,7 +443,7 @@ namespace lorriRo
 					} else {
 						GeomagneticModel model = new GeomagneticModel();
 						model.Load(path);
-						return model;
+						return model.modelCount > 0 ? model : null;
 					}
 				}
 
@@ -472,6 +472,8 @@ namespace lorriRo
 							if (line.Length != 80) {
 								reader.Close();
 								Log.Error("Failed to get 80 char line in magmod file {0} at char {1} at {2}", this.dsh, this.recordPosition, AppContext.StateStore.CurrentLocation);
+								index = -1;
+								break;
 							}
 
 							if (line.StartsWith("$")) {
@@ -510,9 +512,12 @@ namespace lorriRo
 						}
 					} catch (Exception ex) {
 						Log.Error("Failed to find file when reading magvar file.", ex);
+						index = -1;
+						if (this.stream != null) {
+							this.stream.Close();
+						}
 					}
-					// Stays 0 when no header was read. After an exception it counts only the
-					// headers parsed before the failure.
+					// Stays 0 when no header was read or the file could not be read in full.
 					this.modelCount = index + 1;
 				}
 
