@@ -75,6 +75,7 @@ namespace lorriRo
                 clone.Coords = new Coordinate[Coords.Length];
             for (int j = Coords.Length - 1; j >= 0; j--)
                 clone.Coords[j] = Coords[j];
+            clone.GeoMbr = GeoMbr;
             return clone;
         }
         public bool ContainsGeoPoint(Coordinate testPoint)
@@ -121,6 +122,11 @@ namespace lorriRo
             Coordinate q2 = Coordinate.Null, q1;
             if (region.IsNull || region.ContainsCoord(p))
             {
+                q2 = p;
+                int yDistance = region.MaxCoordinate.Latitude.BaseUnits - region.MinCoordinate.Latitude.BaseUnits;
+                if (p.Latitude.BaseUnits < 0)
+                    yDistance = -yDistance;
+                q2.Latitude.BaseUnits -= yDistance;
                 for(int i = 0; i < points.Length;)
                 {
                     Coordinate q0 = points[i];
@@ -203,7 +209,7 @@ namespace lorriRo
                 // if the polys intersect on their boundaries before doing any checks, then its true
                 if (!hasIntersection)
                     // no intersections found, maybe one polygon engulfs another? check at least one point in each polygon
-                    hasIntersection = geoPoly.GeoMbr.ContainsCoord(Coords[0]);
+                    hasIntersection = geoPoly.ContainsGeoPoint(Coords[0]);
                 if (hasIntersection)
                     return hasIntersection;
 
