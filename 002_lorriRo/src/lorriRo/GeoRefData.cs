@@ -40,7 +40,7 @@ namespace lorriRo
                               (gp1.Location.Longitude.Degrees);
                 var newLatitude = (((offsetY * LATITUDE_DEGREE) - (gp1.Yoffset * LATITUDE_DEGREE)) / latRate) +
                                   (gp1.Location.Latitude.Degrees);
-                return Coordinate.FromDegrees(0, 0);
+                return Coordinate.FromDegrees(newLatitude, newLong);
             }
 
             /// <summary>
