@@ -17,17 +17,16 @@ namespace lorriRo {
                     string s1 = g1.ObjectCode;
                     string s2 = g2.ObjectCode;
                     if ( s1 == s2 ) {
-                        // Equal codes alone do not make two results equal; only Equals returns 0,
-                        // so distinct objects sharing a code keep a stable, deterministic relative
-                        // order.
+                        // Equal codes alone do not make two results equal; Equals returns 0, and
+                        // otherwise the object types decide the relative order.
                         if ( g1.Equals( g2 ) )
                             return 0;
 
-                        // If both sides are runways with the same code but are not Equal, g1
-                        // always wins, so such a pair compares -1 both ways round.
-                        if ( g1.ObjectType == "Runway" )
+                        // If both sides are runways with the same code but are not Equal, the
+                        // type comparison below returns 0, so the ordering stays consistent.
+                        if ( g1.ObjectType == "Runway" && g2.ObjectType != "Runway" )
                             return -1;
-                        if ( g2.ObjectType == "Runway" )
+                        if ( g2.ObjectType == "Runway" && g1.ObjectType != "Runway" )
                             return 1;
 
                         return g1.ObjectType.CompareTo( g2.ObjectType );
