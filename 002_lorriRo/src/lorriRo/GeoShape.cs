@@ -573,14 +573,17 @@ namespace lorriRo
 
             protected override int _AdditionalByteSize()
             {
-                // Looks only at Part1 when sizing. If the shape has no parts, Part1 is null and
-                // reading Path3D throws.
-                Vision3D.FilledShape3D.CompressedTriangulationData compressedTriangulationData = this.Part1.Path3D as Vision3D.FilledShape3D.CompressedTriangulationData;
-                if (compressedTriangulationData != null)
+                // Adds up the triangulation data held by every part. A shape with no parts gives 0.
+                int total = 0;
+                foreach (GeoShape.Part part in this.Parts)
                 {
-                    return 16 + compressedTriangulationData.Data.Length;
+                    Vision3D.FilledShape3D.CompressedTriangulationData compressedTriangulationData = part.Path3D as Vision3D.FilledShape3D.CompressedTriangulationData;
+                    if (compressedTriangulationData != null)
+                    {
+                        total += 16 + compressedTriangulationData.Data.Length;
+                    }
                 }
-                return 0;
+                return total;
             }
 
             protected override object OnDeserialize(ushort serializationFormat, BinaryReader reader)
@@ -1018,16 +1021,16 @@ namespace lorriRo
 
             public void Serialize(BinaryWriter writer)
             {
-                int count = (Points != null) ? this.Points.Length : 0;
-                // The point count is written as a ushort, so parts over 65535 points would wrap
-                // around. An empty part writes only a count of 0.
+                int count = (Points != null) ? Math.Min(this.Points.Length, (int)ushort.MaxValue) : 0;
+                // The point count is written as a ushort, so only the first 65535 points of a
+                // larger part are written. An empty part writes only a count of 0.
                 writer.Write((ushort)count);
                 if (count <= 0)
                 {
                     return;
                 }
                 Coordinate[] points = Points;
-                for (int i = 0; i < points.Length; i++)
+                for (int i = 0; i < count; i++)
                 {
                     Coordinate point = points[i];
                     point.SerializeBaseUnits(writer);
