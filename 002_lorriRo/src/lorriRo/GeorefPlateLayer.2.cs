@@ -303,6 +303,7 @@ namespace lorriRo
 
                     if (appr.Count + others.Count == 0)
                         return;
+                    appr.AddRange(others);
 
                     bool hidePin = false;
                     bool wasTrying = Charts.Controller.ActiveLayer != null ? Charts.Controller.ActiveLayer.IsTryingToShow : false;
