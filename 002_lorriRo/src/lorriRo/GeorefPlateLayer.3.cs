@@ -48,7 +48,7 @@ namespace lorriRo
                     return;
                 }
                 AppContext.ActiveFlightPlan.GetLoadedPlateProcedure(proc.Plate);
-                string path = procPath.FullID;
+                string path = procPath?.FullID ?? string.Empty;
 
                 PopupMenu menu = null;
                 if (!autoSelect)
