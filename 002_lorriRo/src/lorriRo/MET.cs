@@ -265,13 +265,13 @@ namespace lorriRo
 
                 lock (AllMets)
                 {
-                    // Cleared inside the lock, so a LoadMets that sets it during the rebuild still
-                    // triggers another rebuild.
+                    // Cleared before the rebuild, so a filter change that sets it during the
+                    // rebuild still triggers another rebuild.
                     IsMetShapeListDirty = false;
                     // Snapshot taken so expired items can be removed from AllMets while iterating.
                     // The snapshot still holds them, and AddMatchingItems skips them again.
                     aa = new List<MetShape>(AllMets);
-                    this.GeoShapes.Clear();
+                    List<GeoShape> shapes = new List<GeoShape>();
                     foreach (var met in aa)
                     {
                         if (met.IsExpired == true )
@@ -280,14 +280,17 @@ namespace lorriRo
                     // Count restarts on every rebuild. It includes items whose class is hidden, so
                     // MetCount is not the number drawn.
                     _metCount = 0;
-                    AddMatchingItems(aa, AppContext.AppSettings.SUA_LowAltThreshold,
+                    AddMatchingItems(shapes, aa, AppContext.AppSettings.SUA_LowAltThreshold,
                         ClassTypes.Turbulence, ClassTypes.IFR, ClassTypes.Ice, ClassTypes.Lightning, ClassTypes.SIGMET);
+                    // The new list replaces the old one only once complete, so other threads
+                    // keep the previous, complete list until then.
+                    this.GeoShapes = shapes;
                 }
 
                 return this.GeoShapes;
             }
 
-            void AddMatchingItems(List<MetShape> aa, Altitude lowAltitude, params ClassTypes[] classes)
+            void AddMatchingItems(List<GeoShape> shapes, List<MetShape> aa, Altitude lowAltitude, params ClassTypes[] classes)
             {
                 // A null or non-positive threshold turns the altitude filter off. Otherwise, items
                 // whose MinMSL is below it are left out.
@@ -311,7 +314,7 @@ namespace lorriRo
                         _metCount++;
 
                         if (isShown)
-                            this.GeoShapes.Add(item);
+                            shapes.Add(item);
                     }
                 }
             }
