@@ -189,7 +189,8 @@ namespace lorriRo.MapControls {
 			return wasRendered;
 		}
 		public override void GetInstrumentText(ref string text, ref string subText) {
-			GetSpeedText(AppState.Gps.Speed, ref text, ref subText);
+			text = currentVal.ToString();
+			subText = LabelText;
 		}
 		public override string InstrumentName => "Angle Of Attack";
 		public override bool IsRelevant => true;
