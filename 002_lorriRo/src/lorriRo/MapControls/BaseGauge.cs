@@ -221,9 +221,9 @@ namespace lorriRo.MapControls
             int srcImgRealHeightPixels = srcImg.Height;
 
             uint _colorKeyColor565 = 0xFFFFFF00;
-            // Clipping is measured from the gauge's Location, not from destStartX and destStartY,
-            // so it only keeps a region starting at Location inside the screen.
-            System.Drawing.Point destPoint = Location;
+            // Clipping is measured from destStartX and destStartY, so the clipped region
+            // starting there stays inside the screen.
+            System.Drawing.Point destPoint = new System.Drawing.Point(destStartX, destStartY);
 
             #region #1 Weird Hack Constraints.
             // The clip width and height shrink so that drawing never runs past the right or bottom
