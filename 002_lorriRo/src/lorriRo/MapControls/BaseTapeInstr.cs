@@ -308,10 +308,16 @@ namespace lorriRo.MapControls {
             if (isValid != _validState) {
                 if (isValid) {
                     _startDigits = 3;
-                    InitVal(_startVal, val);
+                    int interval = _roundInterval;
+                    _roundInterval = 0;
+                    InitVal(_startVal, _startVal);
+                    _roundInterval = interval;
                     _scrollDir = 0;
                 } else {
                     _startDigits = 3;
+                    _scrollDir = 0;
+                    _scrollOffset = 0;
+                    _scrollingDigits = 0;
                     for (int j2 = 0; j2 < MaxScrollDigits; j2++) {
                         _scrollVal[j2].newChar = '-';
                     }
