@@ -155,7 +155,7 @@ namespace lorriRo.MapControls
                 iconBitbank.Pitch,
                 bitbank.pBits, bitbank.Width, bitbank.Height, bitbank.Pitch);
             // The charging overlay is skipped until GetBackgroundBitmap has cached a local bitmap.
-            // The charging bitmap is locked using the local bitmap's size.
+            // The charging bitmap is locked using its own size.
             if (Battery.Charging && _localBitmap != null)
             {
                 BitmapData LocalData = null;
@@ -167,7 +167,7 @@ namespace lorriRo.MapControls
                         new Rectangle(0, 0, _localBitmap.Width, _localBitmap.Height),
                         ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
                     TempData = _chargingBitmap.LockBits(
-                        new Rectangle(0, 0, _localBitmap.Width, _localBitmap.Height),
+                        new Rectangle(0, 0, _chargingBitmap.Width, _chargingBitmap.Height),
                         ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
                     // Blend with _chargin bitmap
                     ImageUtility.AlphaBlend(_finalImage.Bitmap, LocalData, _chargingBitmap, TempData,
