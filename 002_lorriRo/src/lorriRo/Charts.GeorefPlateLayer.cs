@@ -128,6 +128,7 @@ namespace lorriRo
 							buffer = new byte[4];
 							Marshal.Copy(bufferLocation, buffer, 0, 4);
 							result = BitConverter.ToInt32(buffer, 0);
+							WinLibrary.UnmapViewOfFile(bufferLocation);
 						}
 
 						WinLibrary.CloseHandle(tryOpenMapping);
