@@ -65,5 +65,25 @@ namespace Esectional.Scene.Tests
 			Assert.False(AutoTaxiController.Instance.IsDisabledByUser);
 			Assert.False(AutoTaxiController.Instance.IsEnabled);
 		}
+
+		// The demo flight turned on (the main menu's toggle, after its Yes) and straight off again:
+		// its GPS emulator thread ends rather than feeding positions on.
+		[Fact]
+		public void DemoFlightTurnedOffAtOnceStopsItsGps()
+		{
+			StartOrder.Ensure();
+			AppState.MapEventRouter.RestartFlight = true;
+			System.Threading.Thread emulator = null;
+			for (int i = 0; i < 100 && emulator == null; i++)
+			{
+				System.Threading.Thread.Sleep(20);
+				foreach (WatchDog.Entry e in WatchDog.WatchList.ToArray())
+					if (e.Name == "gps_emulator_loop")
+						emulator = e.Thread;
+			}
+			Assert.NotNull(emulator);
+			AppState.MapEventRouter.RestartFlight = false;
+			Assert.True(emulator.Join(5000));
+		}
 	}
 }
