@@ -134,6 +134,47 @@ public class FrameworkJobTests
 	}
 
 	[Fact]
+	public void NamePromptTakesASpaceTypedOnTheKeyboard()
+	{
+		// Keys of a keyboard reach the prompt's keypad as NumericKeypad.OnKeyDown.
+		ValidatedInputDialog.ShowInputDialog(AppState.MainForm, "T", null, "", 1);
+		var prompt = (ValidatedInputDialog)FormBase.OpenForms.Last(f => f is ValidatedInputDialog);
+		try
+		{
+			foreach (char c in "AB CD")
+				prompt.ScreenInfo.OnKeyDown(c, false);
+			Assert.Equal("ab cd", prompt.InputText, true);
+			Assert.Same(prompt.InputBox, prompt.ScreenInfo.CurrentEntry);
+		}
+		finally
+		{
+			prompt.Close();
+		}
+	}
+
+	[Fact]
+	public void NamePromptsEnterKeyWaitsForTheShortestName()
+	{
+		// Enter on a keyboard (key code 13) with no name typed leaves the prompt open, as its
+		// disabled OK button does; with a name it closes with OK.
+		ValidatedInputDialog.ShowInputDialog(AppState.MainForm, "T", null, "", 1);
+		var prompt = (ValidatedInputDialog)FormBase.OpenForms.Last(f => f is ValidatedInputDialog);
+		try
+		{
+			prompt.ScreenInfo.OnKeyDown(13, false);
+			Assert.False(prompt.IsClosed);
+			prompt.ScreenInfo.OnKeyDown('A', false);
+			prompt.ScreenInfo.OnKeyDown(13, false);
+			Assert.True(prompt.IsClosed);
+			Assert.Equal(iDialogResult.OK, prompt.DialogResult);
+		}
+		finally
+		{
+			prompt.Close();
+		}
+	}
+
+	[Fact]
 	public void VerticalProfileClosesOnceWithItsCloseButton()
 	{
 		AppServices.AppSettings.ShowSettingsForm(AppState.MainForm);

@@ -324,6 +324,44 @@ public class ScreenTests
 	}
 
 	[Fact]
+	public void FlightLogsListTheOnlyRecordedFlight()
+	{
+		// The report panel's flight logs (AppSettings.ShowReportPanel) with one flight recorded: the
+		// list opens with it (a list with nothing to show is refused, with a notice).
+		string flight = Log.LogFolderPath + "20240102_" + Strings.EXT_FULL_FLP;
+		File.WriteAllText(flight, "x\n");
+		FlightLogDialog dialog = null;
+		try {
+			AppServices.AppSettings.ShowReportPanel();
+			dialog = FormBase.OpenForms.OfType<FlightLogDialog>().LastOrDefault();
+			Assert.NotNull(dialog);
+			Assert.False(dialog.IsClosed);
+		} finally {
+			if (dialog != null)
+				dialog.Close();
+			File.Delete(flight);
+		}
+	}
+
+	[Fact]
+	public void NewLocationIsSavedInTheGroupItWasAddedTo()
+	{
+		// The locations list's add button opens the editor for the group shown
+		// (AppSettings.fce with its name), which needn't be the group edited last.
+		var controller = lorriRo.Data.CustomLocation.Controller.Instance;
+		if (!controller.DoesGroupExist("Fishing"))
+			controller.AddGroup("Fishing");
+		lorriRo.Data.CustomLocation.Group.LastEditedGroupName = "Default";
+		var fishing = controller.GetGroupByName("Fishing");
+		int count = fishing.Locations.Count;
+		AppServices.AppSettings.fce(null, Coordinate.FromDegrees(47.7, -122.2), null, "Fishing", true);
+		var editor = (FormBase)FormBase.OpenForms.Last(f => f is LocationEditor);
+		Click(editor, Button(editor, 164042));
+		Assert.True(editor.IsClosed);
+		Assert.Equal(count + 1, fishing.Locations.Count);
+	}
+
+	[Fact]
 	public void PlanPickerWithNoSavedPlansRefusesToOpenAndLeavesNoModal()
 	{
 		// The route menu's plans item (FlightPlan.ShowOptionsDialog): the picker's start hook finds
