@@ -52,7 +52,7 @@ internal partial class TextField : ControlBase
     public bool ShowBorder = false;
     public bool IsRightAligned = false;
     public string Prompt;
-    public bool AllowSpaces = true;
+    public bool AllowSpaces = false;
     public int TextOffsetX = 2;
 
     public ThemedPen NormalPen = new ThemedPen(lorriRo.iColors.Gray_Deep);
