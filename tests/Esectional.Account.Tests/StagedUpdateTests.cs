@@ -21,8 +21,8 @@ namespace Esectional.Account.Tests
 		[Fact]
 		public void AStagedUpdateIsMirroredIntoTheDataFoldersOnceAtStartup()
 		{
-			// The staging root is a fixed drive path; it resolves under the device folder, which the
-			// program's start made the current folder (Windows' drive C).
+			// The staging root is the user's documents folder, a rooted path, so Path.Combine keeps
+			// it as the code names it.
 			string staged = Path.Combine(ProgramStart.Device, DataSynchronizer.DataRootDir, "AirportData");
 			Directory.CreateDirectory(staged);
 			File.WriteAllText(Path.Combine(staged, "airports.dat"), "new");
