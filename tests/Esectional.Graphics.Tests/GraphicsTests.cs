@@ -258,4 +258,18 @@ public class GraphicsTests
 		Assert.Equal(0x000000u, At(map2, 4, 1)); // ink stays opaque at opacity 0
 		Assert.Equal(0x0000FFu, At(map2, 3, 3)); // paper lets the map through
 	}
+
+	// Wrapped text whose line breaks right after a character past the font's glyph table (a
+	// typographic apostrophe, as in "O\u2019Hare") draws: the break measures that character as
+	// the rest of the wrap does, as '_'.
+	[Fact]
+	public void WrappedTextBreakingAfterACharacterPastTheFontDraws()
+	{
+		BitmapFont font = FontScaling.Font14Bold;
+		// The box holds "WWWW" and the apostrophe; the next 'W' overflows it, and with no space
+		// in the word the line breaks right after the apostrophe.
+		int width = 4 * font['W'].Advance + font['_'].Advance + 1;
+		Bitmap b = Solid(200, 100, Color.White);
+		BitmapFont.FontRenderer.DrawTextInRectangle("WWWW\u2019WWWW", font, b, Color.Black, new Rectangle(0, 0, width, 100), 1f);
+	}
 }
