@@ -66,6 +66,32 @@ public class FrameworkJobTests
 		}
 	}
 
+	[Fact]
+	public void ProfileIdStartingWithADigitIsRefusedAndTheProfileKeepsItsId()
+	{
+		var form = OpenProfileForm();
+		try
+		{
+			string id = form.Profile.AircraftID;
+			// The ID is the profile's first field. An ID must start with a letter: the field is
+			// cleared after the message, and the profile keeps the ID it had.
+			var field = Descendants(form.ContentPanel.Controls).OfType<TextField>().First();
+			field.PerformClick(1, 1);
+			var editor = (FieldEditor)FormBase.OpenForms.Last(f => f is FieldEditor);
+			editor.Keypad.Text = "";
+			PressKey(editor, editor.Keypad, editor.Keypad.Children.OfType<NumericKeypad.KeyButton>().First(k => char.IsDigit(k.KeyChar)));
+			ScreenTests.Click(editor, ScreenTests.Button(editor, 1722));
+			var notice = FormBase.OpenForms.OfType<MessageBoxForm>().Last();
+			ScreenTests.Click(notice, notice.SecondaryButton);
+			Assert.Equal("", field.Text);
+			Assert.Equal(id, form.Profile.AircraftID);
+		}
+		finally
+		{
+			form.Close();
+		}
+	}
+
 	static NumericKeypad.KeyButton TypingKey(NumericKeypad keypad)
 	{
 		return keypad.Children.OfType<NumericKeypad.KeyButton>().First(k => char.IsLetterOrDigit(k.KeyChar));
