@@ -545,7 +545,8 @@ namespace lorriRo.SerialDevices {
 			    // Reads only the bytes already buffered; the result is empty when nothing is
 			    // waiting.
 			    var buff = new byte[InternalPort.BytesToRead];
-				InternalPort.Read(buff, 0, buff.Length);
+				var bytesRead = InternalPort.Read(buff, 0, buff.Length);
+				Array.Resize(ref buff, bytesRead);
 			    tLastBytesWritten = Time.ApplicationTime;
 				return buff;
 			}
