@@ -16,6 +16,12 @@ namespace Esectional.Scene.Tests
 		// made by the map's Initialize, a later start step.)
 		static void Cruise(GPS gps)
 		{
+			Fly(gps, 120, 5000, Altitude.FromFeet(3700));
+			Assert.Equal(FlightPhase.Cruise, FlightPhaseManager.Instance.CurrentPhase);
+		}
+
+		static void Fly(GPS gps, int knots, int feet, Altitude agl)
+		{
 			for (int i = 0; i < 4; i++)
 			{
 				Time.ApplicationTime += Time.FromSeconds(2);
@@ -23,17 +29,16 @@ namespace Esectional.Scene.Tests
 				gps.SetHorizontalAccuracy(1, "test");
 				gps.SetFix(true, "test");
 				gps.SetLocation(Coordinate.FromDegrees(35.4, -97.6));
-				gps.SetSpeed(Speed.FromKnots(120));
-				gps.SetAltitude(Altitude.FromFeet(5000), Time.ApplicationTime);
+				gps.SetSpeed(Speed.FromKnots(knots));
+				gps.SetAltitude(Altitude.FromFeet(feet), Time.ApplicationTime);
 				AircraftState.Current.Location = gps.Location;
-				AircraftState.Current.Speed = Speed.FromKnots(120);
-				AircraftState.Current.AGL = Altitude.FromFeet(3700);
+				AircraftState.Current.Speed = Speed.FromKnots(knots);
+				AircraftState.Current.AGL = agl;
 				AppState.Map.SetAirplaneLocation(gps.Location);
-				AppState.Map.SetAirplaneAltitude(Altitude.FromFeet(5000));
+				AppState.Map.SetAirplaneAltitude(Altitude.FromFeet(feet));
 				AppState.Map.AirplaneCourse = Angle.FromDegrees(90);
 				FlightPhaseManager.Instance.Update(null, null, Distance.Null, null, Distance.Null);
 			}
-			Assert.Equal(FlightPhase.Cruise, FlightPhaseManager.Instance.CurrentPhase);
 		}
 
 		static TrafficReport Target(double lat, double lon, int feet)
@@ -70,6 +75,35 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(TrafficReport.AlertStateEnum.Danger, near.AlertState);
 			Assert.Equal(TrafficReport.AlertStateEnum.Near, above.AlertState);
 			Assert.Equal(TrafficReport.AlertStateEnum.NoFactor, high.AlertState);
+		}
+
+		// Outside cruise the same traffic still warns: here the aircraft is rolling for take-off
+		// (on the ground at 25 kt) with a target 300 ft above, 0.6 NM ahead.
+		[Fact]
+		public void NearbyTrafficWarnsOutsideCruiseToo()
+		{
+			var gps = StartOrder.Services();
+			Fly(gps, 25, 1300, Altitude.Null);
+			try
+			{
+				Assert.Equal(FlightPhase.OnGround, FlightPhaseManager.Instance.CurrentPhase);
+				Alert.UpdateAlertStore();
+
+				var near = Target(35.41, -97.6, 1600);
+				TrafficLayer.Reports = new System.Collections.Generic.List<TrafficReport> { near };
+
+				var updater = new TrafficAlert.Updater(null);
+				Alert.CurrentTime = Time.ApplicationTime;
+				updater.Update();
+				var alert = Assert.Single(updater.ActiveAlerts);
+				Assert.Equal(AlertSeverity.Warning, alert.Severity);
+				Assert.Same(near, TrafficAlert.Updater.AlertInstance.WorstReport);
+			}
+			finally
+			{
+				// Back in the air, so the other tests find the aircraft where they left it.
+				Cruise(gps);
+			}
 		}
 
 		// The radar, as the instrument panel makes and places it, always visible (sizes 0-3) and
