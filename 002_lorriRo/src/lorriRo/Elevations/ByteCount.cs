@@ -35,9 +35,8 @@ namespace lorriRo.Elevations
             {
                 IntegerFloats.Scalar3 kb = default(IntegerFloats.Scalar3);
                 // Adding 0x40, half of 1 << 7, before the shift rounds to the nearest step instead
-                // of truncating. For example, 2048 bytes gives (2048 + 64) >> 7 = 16 units. Values
-                // within 64 of Int32.MaxValue wrap negative here.
-                kb._Units = unchecked((this.Bytes + 0x40) >> 7);
+                // of truncating. For example, 2048 bytes gives (2048 + 64) >> 7 = 16 units.
+                kb._Units = unchecked((Int32)(((Int64)this.Bytes + 0x40) >> 7));
                 return kb;
             }
 
