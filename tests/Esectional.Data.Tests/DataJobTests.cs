@@ -103,8 +103,11 @@ namespace Esectional.Data.Tests
 			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KPAE", false).Single()));
 			ArincDB.AirwayDef.Header header = ArincDB.Airway.DataFile.FindTextMatches("V23", true).Single();
 			int index = 1;
-			new ArincDB.Airway(plan, header).LoadToFlightPlan(ref index);
+			var airway = new ArincDB.Airway(plan, header);
+			airway.LoadToFlightPlan(ref index);
 			Assert.Equal(new[] { "KSEA", "SEA", "PAE", "KPAE" }, plan.Route.Where(w => !w.IsPseudoWaypoint).Select(w => w.ObjectShortName).ToArray());
+			// Loaded as stored, it is no custom path (the route panel and the plan's save ask this).
+			Assert.False(airway.IsCustomPath());
 			Assert.Empty(ArincDB.Airway.DataFile.FindTextMatches("V4", true));
 			// The airways near a place are found by their stored bounds and path.
 			Assert.Equal("V23", NavDB.Find.AirwayHeadersByLocation(NavData.BoeingField, 10, null).Single().ID.Value);
