@@ -1,0 +1,39 @@
+using System.Threading;
+using lorriRo;
+using Xunit;
+
+namespace Esectional.Scene.Tests
+{
+	public class MapViewTests
+	{
+		static MapViewTests() { StartOrder.Ensure(); }
+
+		// The map's animated move to a far place at a quarter of its scale (as its fit-to-area
+		// views start it); each frame is the update the map's next render runs. The scale goes
+		// toward the target, never away from it.
+		[Fact]
+		public void AnimatedMoveToAFarPlaceOnlyScalesTowardTheTarget()
+		{
+			AviationMap map = AppState.Map;
+			int before = map.Scale;
+			Coordinate center = map.CenterLocation;
+			try {
+				map.SetScale(20000000);
+				int start = map.Scale;
+				var far = Coordinate.FromDegrees(center.Latitude.Degrees + 3, center.Longitude.Degrees + 3);
+				map.ZPAnimator.Start(far, start / 4, true, true, 1f);
+				for (int frame = 0; frame < 100 && map.ZPAnimator.IsAnimating; frame++) {
+					Thread.Sleep(40);
+					map.ZPAnimator.Update();
+					Assert.InRange(map.Scale, 1, start);
+				}
+				Assert.False(map.ZPAnimator.IsAnimating);
+				Assert.Equal(start / 4, map.Scale);
+			} finally {
+				map.ZPAnimator.Stop();
+				map.SetScale(before);
+				map.CenterLocation = center;
+			}
+		}
+	}
+}
