@@ -468,7 +468,7 @@ namespace lorriRo.Data
 					if (hdr.IsTextMatch(idBytes, true) >= MatchType.Partial)
 					{
 						D item = DeserializeItem(hdr);
-						if (item.IsTextMatch(idBytes, true, MatchType.Exact) < MatchType.Exact_IgnoreCase)
+						if (item == null || item.IsTextMatch(idBytes, true, MatchType.Exact) < MatchType.Exact_IgnoreCase)
 							continue;
 						if (!filterMethod(item))
 							continue;
