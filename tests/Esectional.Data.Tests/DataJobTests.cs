@@ -115,6 +115,25 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void AFiledPlanGoesFromItsTakeoffToItsLandingAirportByTheFixesBetween()
+		{
+			// The filing form takes its airports and route from the plan (FiledPlan.ApplyFlightPlan).
+			string[] Filed(params NavDB.GeoSearchable[] points)
+			{
+				var plan = new FlightPlan();
+				foreach (NavDB.GeoSearchable point in points)
+					plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, point));
+				var filed = new FlightPlan.FiledPlan();
+				filed.ApplyFlightPlan(plan);
+				return new[] { filed.DeparturePoint, filed.Destination, filed.Route };
+			}
+			var sea = NavDB.Find.AirportsByText("KSEA", false).Single();
+			var pae = NavDB.Find.AirportsByText("KPAE", false).Single();
+			Assert.Equal(new[] { "KSEA", "KPAE", "" }, Filed(sea, pae));
+			Assert.Equal(new[] { "KSEA", "KPAE", "ALKIA" }, Filed(sea, NavDB.Find.FixesByText("ALKIA", false, null).Single(), pae));
+		}
+
+		[Fact]
 		public void DepartureLoadsIntoTheRouteAfterItsAirport()
 		{
 			var plan = new FlightPlan();
