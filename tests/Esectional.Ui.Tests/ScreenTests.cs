@@ -278,6 +278,42 @@ public class ScreenTests
 		Assert.True(File.Exists(Constants.UserDir + "AircraftProfiles.config"));
 	}
 
+	[Fact]
+	public void AProfileWithTwoEquipmentCodesIsReadBackWhole()
+	{
+		// Written and read as SaveProfiles and LoadProfiles do, one profile at a time.
+		var profile = new lorriRo.Data.AircraftProfile { AircraftID = "N12", CruiseSpeedKnots = 140, WakeTurbulence = "L" };
+		profile.ToggleSpecialEquip("G");
+		profile.ToggleSpecialEquip("R");
+		var saved = new StringWriter();
+		profile.Serialize(saved);
+		var read = lorriRo.Data.AircraftProfile.Deserialize(new StringReader(saved.ToString()), lorriRo.Data.AircraftProfile.FormatVersion);
+		Assert.Equal(new object[] { "G/R", 140, "L" }, new object[] { read.SpecialEquip, read.CruiseSpeedKnots, read.WakeTurbulence });
+	}
+
+	[Fact]
+	public void ANewProfileStartsWithTheCurrentTypeAsItsOwn()
+	{
+		var source = lorriRo.Data.AircraftProfile.Current;
+		var type = source.AircraftDescription;
+		source.AircraftDescription = new FlightPlan.AircraftType.Info("C172", "CESSNA", "172 Skyhawk");
+		lorriRo.Data.AircraftProfile.AddNewProfile();
+		var copy = lorriRo.Data.AircraftProfile.Current;
+		try
+		{
+			Assert.Equal("C172", copy.AircraftType);
+			copy.AircraftType = "PA28";
+			Assert.Equal("C172", source.AircraftType);
+		}
+		finally
+		{
+			lorriRo.Data.AircraftProfile.Profiles.Remove(copy);
+			lorriRo.Data.AircraftProfile.Current = source;
+			source.AircraftDescription = type;
+			lorriRo.Data.AircraftProfile.SaveProfiles();
+		}
+	}
+
 	static System.Collections.Generic.IEnumerable<ControlBase> Descendants(ControlBase c)
 	{
 		foreach (ControlBase child in c.Children ?? new System.Collections.Generic.List<ControlBase>())
