@@ -64,14 +64,7 @@ namespace Esectional.Scene.Tests
 			var near = Target(35.41, -97.6, 5300);
 			var above = Target(35.40, -97.59, 8500);
 			var high = Target(35.40, -97.59, 9500);
-			TrafficLayer.Reports = new System.Collections.Generic.List<TrafficReport> { high, above, near };
-
-			var updater = new TrafficAlert.Updater(null);
-			Alert.CurrentTime = Time.ApplicationTime;
-			updater.Update();
-			var alert = Assert.Single(updater.ActiveAlerts);
-			Assert.Equal(AlertSeverity.Warning, alert.Severity);
-			Assert.Same(near, TrafficAlert.Updater.AlertInstance.WorstReport);
+			AssertOneWarning(near, high, above, near);
 			Assert.Equal(TrafficReport.AlertStateEnum.Danger, near.AlertState);
 			Assert.Equal(TrafficReport.AlertStateEnum.Near, above.AlertState);
 			Assert.Equal(TrafficReport.AlertStateEnum.NoFactor, high.AlertState);
@@ -90,20 +83,26 @@ namespace Esectional.Scene.Tests
 				Alert.UpdateAlertStore();
 
 				var near = Target(35.41, -97.6, 1600);
-				TrafficLayer.Reports = new System.Collections.Generic.List<TrafficReport> { near };
-
-				var updater = new TrafficAlert.Updater(null);
-				Alert.CurrentTime = Time.ApplicationTime;
-				updater.Update();
-				var alert = Assert.Single(updater.ActiveAlerts);
-				Assert.Equal(AlertSeverity.Warning, alert.Severity);
-				Assert.Same(near, TrafficAlert.Updater.AlertInstance.WorstReport);
+				AssertOneWarning(near, near);
 			}
 			finally
 			{
 				// Back in the air, so the other tests find the aircraft where they left it.
 				Cruise(gps);
 			}
+		}
+
+		// The traffic layer holds the reports and the alert's updater runs once: a single Warning,
+		// with worst as its worst report.
+		static void AssertOneWarning(TrafficReport worst, params TrafficReport[] reports)
+		{
+			TrafficLayer.Reports = new System.Collections.Generic.List<TrafficReport>(reports);
+			var updater = new TrafficAlert.Updater(null);
+			Alert.CurrentTime = Time.ApplicationTime;
+			updater.Update();
+			var alert = Assert.Single(updater.ActiveAlerts);
+			Assert.Equal(AlertSeverity.Warning, alert.Severity);
+			Assert.Same(worst, TrafficAlert.Updater.AlertInstance.WorstReport);
 		}
 
 		// The radar, as the instrument panel makes and places it, always visible (sizes 0-3) and

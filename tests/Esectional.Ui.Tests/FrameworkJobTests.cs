@@ -163,19 +163,13 @@ public class FrameworkJobTests
 	public void NamePromptTakesASpaceTypedOnTheKeyboard()
 	{
 		// Keys of a keyboard reach the prompt's keypad as NumericKeypad.OnKeyDown.
-		ValidatedInputDialog.ShowInputDialog(AppState.MainForm, "T", null, "", 1);
-		var prompt = (ValidatedInputDialog)FormBase.OpenForms.Last(f => f is ValidatedInputDialog);
-		try
+		InNamePrompt(prompt =>
 		{
 			foreach (char c in "AB CD")
 				prompt.ScreenInfo.OnKeyDown(c, false);
 			Assert.Equal("ab cd", prompt.InputText, true);
 			Assert.Same(prompt.InputBox, prompt.ScreenInfo.CurrentEntry);
-		}
-		finally
-		{
-			prompt.Close();
-		}
+		});
 	}
 
 	[Fact]
@@ -183,9 +177,7 @@ public class FrameworkJobTests
 	{
 		// Enter on a keyboard (key code 13) with no name typed leaves the prompt open, as its
 		// disabled OK button does; with a name it closes with OK.
-		ValidatedInputDialog.ShowInputDialog(AppState.MainForm, "T", null, "", 1);
-		var prompt = (ValidatedInputDialog)FormBase.OpenForms.Last(f => f is ValidatedInputDialog);
-		try
+		InNamePrompt(prompt =>
 		{
 			prompt.ScreenInfo.OnKeyDown(13, false);
 			Assert.False(prompt.IsClosed);
@@ -193,6 +185,17 @@ public class FrameworkJobTests
 			prompt.ScreenInfo.OnKeyDown(13, false);
 			Assert.True(prompt.IsClosed);
 			Assert.Equal(iDialogResult.OK, prompt.DialogResult);
+		});
+	}
+
+	// Opens the name prompt as the instrument editor does, hands it to the keys, and closes it.
+	static void InNamePrompt(Action<ValidatedInputDialog> keys)
+	{
+		ValidatedInputDialog.ShowInputDialog(AppState.MainForm, "T", null, "", 1);
+		var prompt = (ValidatedInputDialog)FormBase.OpenForms.Last(f => f is ValidatedInputDialog);
+		try
+		{
+			keys(prompt);
 		}
 		finally
 		{
