@@ -3,9 +3,9 @@ using static lorriRo.Utilities;
 namespace lorriRo.MapControls {
 	public class BearingFinalInstrument : InstrumentControl {
 		public override void GetInstrumentText(ref string text, ref string subText) {
-			// The check is on CurrentBearing, but the text comes from BearingFinal.Value, which
+			// The check is on BearingFinal, as the text comes from BearingFinal.Value, which
 			// will throw if BearingFinal is null.
-			if (AppState.FlightInfo.CurrentBearing != null) {
+			if (AppState.FlightInfo.BearingFinal != null) {
 				text = Geo.NiceDirection(AppState.FlightInfo.BearingFinal.Value, AppState.StateStore.CurrentLocation, AppState.AppSettings.MagneticBearings);
 				subText = AppState.AppSettings.MagneticBearings ? "magnetic" : "true";
 			}
