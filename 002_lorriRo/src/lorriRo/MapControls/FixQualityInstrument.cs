@@ -223,6 +223,7 @@ namespace lorriRo.MapControls
             }
 
             Bitmaps.Bitbank src = CacheImage();
+            InitializeIcons();
             Dictionary<QualityIcons, Bitmaps.Bitbank> icons = AppState.IsNightMode ? _nightQualityIcons : _qualityIcons;
 
             // Covers a mode switch since InitializeControl, when the set for the new mode has not
