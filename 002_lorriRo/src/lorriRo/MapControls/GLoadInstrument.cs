@@ -36,10 +36,8 @@ namespace lorriRo.MapControls
 			if (Globals.Flight.MaxGLoad != null)
 			{
 				text = "Max G-Force to " + Globals.Flight.MaxGLoad.Value.ToString("0.00G") + ".\r\n";
-				if (Globals.Flight.MinGLoad != null && Globals.Flight.MinGLoad < 0)
+				if (Globals.Flight.MinGLoad != null)
 					text += "Min G-Force to " + Globals.Flight.MinGLoad.Value.ToString("0.00G") + ".\r\n";
-				else
-					text += "Min G-Force to " + Globals.Flight.MaxGLoad.Value.ToString("0.00G") + ".\r\n";
 			}
 
 			iMessageBox.ShowModal(null, text, "Reset G-Meter", iMessageBox.Buttons.OK);
