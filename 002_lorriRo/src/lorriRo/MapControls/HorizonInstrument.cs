@@ -163,7 +163,7 @@ namespace lorriRo.MapControls
 
         private AlphaBitmap m_MaskImage;
         private ImageUtility.Color565 _50Color;
-        private Point[] Points;
+        private Point[] Points = new Point[2];
 
         protected override void OnBeforeRender()
         {
@@ -195,8 +195,7 @@ namespace lorriRo.MapControls
                 double H2 = m_Offsets.dBallRollAdj;
                 R1.X = Mid.X + (int)(H2 * sin);
                 R1.Y = Mid.Y - (int)(H2 * cos);
-                // Points is used without being set in the code here; a null or short array throws
-                // and is caught below, so no marker is drawn.
+                // Points holds the two end points of the roll marker.
                 Point[] MaskP = Points;
                 MaskP[0] = R1;
                 H2 = m_Offsets.dBallPitchAdj;
