@@ -32,6 +32,8 @@ namespace lorriRo.MapControls
         private static InstrumentSettings defaultPanel;
         private static InstrumentSettings defaultEfis;
         private static InstrumentSettings defaultEfisFullScreen;
+        private static InstrumentSettings defaultEfisPanel;
+        private static InstrumentSettings defaultEfisFullScreenPanel;
         public string ConfiguredScreenSize { get => configuredScreenSize; set => configuredScreenSize = value; }
         private static XmlSerializer serializer;
 
@@ -88,10 +90,10 @@ namespace lorriRo.MapControls
             var filename = Constants.AssetsDir + "Widgets\\" + GetSavedFilename(isInstrPanel, EFIS.Instance.IsActive);
 
             InstrumentSettings settings;
-            // Each of the four mode combinations keeps its own cached default, so switching modes
+            // Each panel, map and EFIS mode combination keeps its own cached default, so switching modes
             // never hands back a layout meant for another mode.
             if (EFIS.Instance.IsActive)
-                settings = EFIS.Instance.IsFullScreen ? LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultEfisFullScreen, true) : LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultEfis, true);
+                settings = EFIS.Instance.IsFullScreen ? (isInstrPanel ? LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultEfisFullScreenPanel, true) : LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultEfisFullScreen, true)) : (isInstrPanel ? LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultEfisPanel, true) : LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultEfis, true));
             else
                 settings = isInstrPanel ? LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultPanel, true) : LoadSettingsFromFile(filename, isInstrPanel, EFIS.Instance.IsActive, ref defaultMap, true);
 
@@ -504,9 +506,11 @@ namespace lorriRo.MapControls
                 }
             }
             // The layout is shifted once and saved with the new size, so the next load matches at
-            // once and is not shifted a second time.
+            // once and is not shifted a second time. Only the current mode's own file is saved;
+            // another mode's file, read by the reset menu, stays as stored.
             settings.AdjustToScreen(widthheight, def, isInstrPanel, EFIS.Instance.IsActive);
-            settings.Save();
+            if (filepath == GetSavedFilePath(out _))
+                settings.Save();
             return settings;
         }
         public void Save()
