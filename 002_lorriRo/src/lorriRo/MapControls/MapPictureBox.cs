@@ -166,9 +166,9 @@ namespace lorriRo.MapControls
 			DefaultImage = defaultImage;
 			clickImage = new AlphaBitmap(defaultImage.Name + ".ClickImage", defaultImage.Width, defaultImage.Height);
 			clickImage.AlphaFactors = defaultImage.AlphaFactors;
-			// The overlay is copied row by row with no size check beyond height, so on a mismatch
-			// the click image is left blank.
-			if (nightVisionOverlay.Height != clickImage.Height)
+			// The overlay is copied row by row, so on a size mismatch the click image is left
+			// blank.
+			if (nightVisionOverlay.Height != clickImage.Height || nightVisionOverlay.Width != clickImage.Width)
 			{
 				return;
 			}
