@@ -42,6 +42,8 @@ namespace lorriRo.MapControls
             set
             {
                 this.text = value;
+                this.needsRedraw = true;
+                this.IsDirty = true;
                 this.blinking = false;
                 // Setting text stops blinking and makes the label fully visible; 256 tells
                 // listeners blinking ended, since real alpha values stay within 0 to 255.
@@ -217,7 +219,7 @@ namespace lorriRo.MapControls
         
         public override bool Render()
         {
-            // Redraws on a press change or when night mode differs from the last drawn image.
+            // Redraws on a press or text change or when night mode differs from the last drawn image.
             if (!this.needsRedraw && this.renderedNightMode == lorriRo.AppContext.IsNightMode)
             {
                 return false;
