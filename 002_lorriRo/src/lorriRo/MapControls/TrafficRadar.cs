@@ -1124,12 +1124,12 @@ namespace lorriRo.MapControls
 					// Filter out uninteresting reports
 					if (!t.IsAltitudeOutOfRange)
 					{
-						// Picks the closest fresh, non-ghost target whose severity is at least the
-						// highest seen so far. Because the list is walked once, a closer target
-						// seen earlier can still lose to a later one of higher severity.
-						if (t.DecodedTime >= timeCutOff && t.GhostDetectCounter <= 0 && t.Distance.Feet < lowestDistance)
+						// Picks the fresh, non-ghost target of highest severity, and the closest
+						// one among targets of equal severity.
+						if (t.DecodedTime >= timeCutOff && t.GhostDetectCounter <= 0)
 						{
-							if (t.AlertSeverity >= highestSeverity)
+							if (t.AlertSeverity > highestSeverity ||
+								(t.AlertSeverity == highestSeverity && t.Distance.Feet < lowestDistance))
 							{
 								lowestDistance = t.Distance.Feet;
 								highestSeverity = t.AlertSeverity;
