@@ -447,7 +447,7 @@ namespace lorriRo.MapLayers
                             while (runwayEnumerator.MoveNext()) {
                                 AirportRunway.Info runway = runwayEnumerator.Current;
                                 if (runway.ReciprocalEndRunwayStart.IsValid && runway.BaseEndRunwayStart.IsValid) {
-                                    runwayWidth = runway.Width.Feet / metersPerPixel;
+                                    runwayWidth = runway.Width.Feet * 0.3048 / metersPerPixel;
                                     screenPoint = Map.Drawing.CoordToScreenPoint_Precise(runway.ReciprocalEndRunwayStart, map.Projection);
                                     endPoint = Map.Drawing.CoordToScreenPoint_Precise(runway.BaseEndRunwayStart, map.Projection);
                                     // The nudge keeps the two ends from coinciding, so runLength
@@ -492,7 +492,7 @@ namespace lorriRo.MapLayers
                             if (runway.ReciprocalEndRunwayStart.IsValid && runway.BaseEndRunwayStart.IsValid) {
                                 screenPoint = Map.Drawing.CoordToScreenPoint_Precise(runway.ReciprocalEndRunwayStart, map.Projection);
                                 endPoint = Map.Drawing.CoordToScreenPoint_Precise(runway.BaseEndRunwayStart, map.Projection);
-                                runwayWidth = runway.Width.Feet / metersPerPixel;
+                                runwayWidth = runway.Width.Feet * 0.3048 / metersPerPixel;
                                 labelY = Math.Max(screenPoint.Y, labelY);
                                 labelY = Math.Max(endPoint.Y, labelY);
                                 // Runways narrower than half a pixel are not drawn and get no IDs.
