@@ -168,10 +168,10 @@ namespace lorriRo.MapLayers
             }
             else if (chartFilenameUC.StartsWith("kneeboarda"))
             {
-                // The page number is the two characters at offset 9; a name shorter than 11
+                // The page number is the two characters at offset 10; a name shorter than 12
                 // characters throws here.
                 int page = -1;
-                if (Utilities.TryParse(chartFilenameUC.Substring(9, 2), ref page))
+                if (Utilities.TryParse(chartFilenameUC.Substring(10, 2), ref page))
                 {
                     result.Add("LEGKNEEBOARD" + page.ToString("00"));
                     // Pages come in pairs: an even page adds the one before it, an odd page the
