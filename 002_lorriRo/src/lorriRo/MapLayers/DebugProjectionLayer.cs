@@ -88,11 +88,11 @@ namespace lorriRo.MapLayers
             {
                 {
                     Point[] pts;
-                    // The lock is read-only, yet DrawLines writes through the same data. The
+                    // The lock is read-write, since DrawLines writes through the same data. The
                     // finally block releases the lock even if drawing throws.
                     data = bitmap.LockBits(
                         new Rectangle(0, 0, bitmap.Width, bitmap.Height),
-                        System.Drawing.Imaging.ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
+                        System.Drawing.Imaging.ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
                     {
                         pts = new Point[maxY + 1];
                         for (var x = 0; x <= maxX; x++)
