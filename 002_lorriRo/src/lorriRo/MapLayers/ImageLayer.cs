@@ -306,6 +306,7 @@ namespace lorriRo.MapLayers
         bool _isRendering = false;
         private Bitmaps.Bitbank _bit;
         private Bitmap _lockedBitmap;
+        private BitmapData _lockedData;
         private int _currentAirportMapscale;
         double _scale;
 
@@ -507,7 +508,15 @@ namespace lorriRo.MapLayers
                 var dst = new System.Drawing.Point(xi, yi);
 
                 Bitmaps.Bitbank b = GetBitmapLayer(map);
-                ImageUtility.RotateFromToWrapper(_bitbankryExtended, pivot, src, b, dst, theta, scale, TransparentColor);
+                try
+                {
+                    ImageUtility.RotateFromToWrapper(_bitbankryExtended, pivot, src, b, dst, theta, scale, TransparentColor);
+                }
+                finally
+                {
+                    _lockedBitmap.UnlockBits(_lockedData);
+                    _lockedBitmap = null;
+                }
                 #region Draw the lines
                 var runways = airport.Runways;
                 foreach (var runway in runways)
@@ -791,10 +800,9 @@ namespace lorriRo.MapLayers
             _bit.Height = data.Height;
             _bit.Pitch = data.Stride;
             _bit.BitsPerPixel = Bitmaps.PixelFormatBitSize;
-            // The pointer and size in _bit stay cached after UnlockBits; later calls reuse them
-            // for as long as the same bitmap is the target, so the layer is locked only once per
-            // bitmap.
-            _lockedBitmap.UnlockBits(data);
+            // The bits stay locked until the caller has finished drawing and calls UnlockBits
+            // with _lockedData.
+            _lockedData = data;
             return _bit;
         }
         #endregion
