@@ -51,10 +51,10 @@ namespace lorriRo.MapLayers
             {
                 _DischargeResources = new Bitmap[2][];
                 _DischargeResources[0] = _ImagesChangeWithBrightness("");                
-                _DischargeResources[1] = _ImagesChangeWithBrightness("_negative");
+                _DischargeResources[1] = _ImagesChangeWithBrightness("_brightness10");
 
                 _NegativeDischargeResources = new Bitmap[2][];
-                _NegativeDischargeResources[0] = _ImagesChangeWithBrightness("_brightness10");
+                _NegativeDischargeResources[0] = _ImagesChangeWithBrightness("_negative");
                 _NegativeDischargeResources[1] = _ImagesChangeWithBrightness("_negative_brightness10");
             }
 
