@@ -388,7 +388,7 @@ namespace lorriRo.MapLayers
 				try
 				{
 					if (!onlyFillRectangle)
-						bmpData = currentLayer.LockBits(new Rectangle(0, 0, currentLayer.Width, currentLayer.Height), ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
+						bmpData = currentLayer.LockBits(new Rectangle(0, 0, currentLayer.Width, currentLayer.Height), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
 					ThemedPen pen = null;
 					ImageUtility.Color565 outlineColorDefault = OutlineColor != null
 						 ? ImageUtility.Color565.FromColor(OutlineColor.CurrentColor)
@@ -538,7 +538,7 @@ namespace lorriRo.MapLayers
 					 : map.ImageManager.BaseImage;
 			try
 			{
-				fillData = ducks.LockBits(new Rectangle(0, 0, ducks.Width, ducks.Height), ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
+				fillData = ducks.LockBits(new Rectangle(0, 0, ducks.Width, ducks.Height), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
 				foreach (GeoShape shape in _Cache)
 				{
 					bool isAHiglight = false;
@@ -702,6 +702,9 @@ namespace lorriRo.MapLayers
 			MathUtil.DistanceFromLineCalculator calc = dfl;
 			bool sideState = false;
 			bool lineHit = false;
+			// Reset once per shape so the nearest crossing over all parts is kept. bestCoord is
+			// only replaced when a smaller progress value is found.
+			bestProg = new IntegerFloats.Scalar10 { _Units = 9999999 };
 			foreach (GeoShape.Part part in a.Parts)
 			{
 				Coordinate[] coordinates = part.Points;
@@ -709,9 +712,6 @@ namespace lorriRo.MapLayers
 				// first is tested as well. This also primes sideState before the loop runs.
 				Coordinate lineStart = coordinates[coordinates.Length - 1];
 				calc.IsLineIntersection(lineStart, ref sideState);
-				// Reset per part so each part looks for its own nearest crossing. bestCoord is
-				// still only replaced when a smaller progress value is found.
-				bestProg = new IntegerFloats.Scalar10 { _Units = 9999999 };
 
 				for (int coordIndex = 0; coordIndex < coordinates.Length; coordIndex++)
 				{
