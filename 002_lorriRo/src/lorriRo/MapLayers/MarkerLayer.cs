@@ -403,13 +403,13 @@ namespace lorriRo.MapLayers
 
             using (Graphics gfx = Graphics.FromImage(m.Image.Bitmap))
             {
-                // With no valid GPS fix the panel shows a notice and false is returned, so Render
-                // removes every marker until a fix is available.
+                // With no valid GPS fix the panel shows a notice and the marker is kept until a
+                // fix is available.
                 if (!currentMap.MapInfo.GpsLocation.IsValid)
                 {
                     gfx.FillRectangle((SolidBrush)ColorPalette.White, backgroundRect);
                     BitmapFont.FontRenderer.DrawText(StringTable.Lookup(252934), labelFont, bmp, iColors.Black, shadow, 3, 1f);
-                    return false;
+                    return true;
                 }
 
                 // The text is redrawn only for visible markers whose distance and bearing need
