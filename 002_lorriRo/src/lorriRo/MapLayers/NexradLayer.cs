@@ -411,7 +411,7 @@ namespace lorriRo.MapLayers
 
             // The conversion only runs on a decoded bitmap. A just-loaded image is decoded in
             // RenderImageOverlay below, so it changes colour from the next render.
-            CurrentImage.ConfigureForNightMode (AppState.RefreshPending);
+            Lock.Execute(CurrentImage.Lock, "Night Mode", new Action(() => CurrentImage.ConfigureForNightMode (AppState.RefreshPending)));
 
             // Coverage is taken from the current frame only when not animating. This way, older
             // frames shown during animation do not move the area used above to choose the source.
@@ -470,8 +470,8 @@ namespace lorriRo.MapLayers
                     Math.Sqrt((double)(width * width + height * height));
 
                 Bitmap   baseImage = map.ImageManager.BaseImage;
-                // The lock is taken only to read the buffer address and stride into a Bitbank for
-                // the blend below.
+                // The lock is held while the blend below writes through the buffer address and
+                // stride copied into a Bitbank.
                 BitmapData   baseData = baseImage.LockBits(new Rectangle(0, 0, baseImage.Width, baseImage.Height), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
                 Bitmaps.Bitbank   target = new Bitmaps.Bitbank();
                 target.pBits = baseData.Scan0;
@@ -479,7 +479,6 @@ namespace lorriRo.MapLayers
                 target.Height = baseData.Height;
                 target.Pitch = baseData.Stride;
                 target.BitsPerPixel = Bitmaps.PixelFormatBitSize;
-                baseImage.UnlockBits(baseData);
 
                 Rectangle   source = new Rectangle (0, 0, width, height);
                 Point   sourceCenter = new Point (width / 2, height / 2);
@@ -490,8 +489,15 @@ namespace lorriRo.MapLayers
                 // 70 or more becomes 80.
                 uint   alpha = (uint) Radar.MapLayer.Opacity;
                 if (IsAnimatingNow) alpha = (uint) MathUtil.Clamp ((long)(alpha + 20u), 0L, 80L);
-                ImageUtility.RotateZoomTransparentBlend (CurrentImage.Bitmap, sourceCenter, source, target, destination,
-                    angle, zoom, 0u, alpha);
+                try
+                {
+                    ImageUtility.RotateZoomTransparentBlend (CurrentImage.Bitmap, sourceCenter, source, target, destination,
+                        angle, zoom, 0u, alpha);
+                }
+                finally
+                {
+                    baseImage.UnlockBits(baseData);
+                }
 
                 #region  Document the information to the mouse tooltip.
 
@@ -987,6 +993,8 @@ namespace lorriRo.MapLayers
                 int       optimal_alloc = -1;
                 int       smallest_ac = Int32.MaxValue;
 
+                lock (_AllocationPile)
+                {
                 for (int i2 = _AllocationPile.Count - 1; i2 >= 0; i2--)
                 {
                     BitmapPoolEntry    r = _AllocationPile[i2];
@@ -1011,6 +1019,7 @@ namespace lorriRo.MapLayers
                     Log.Info("{#}, {#} bytes. Using Optimal({#}), {#} bytes.", z2.allocationSize, approx_byte_size, z2.allocationSize - approx_byte_size,
                         _ReusedAllocations, _AllocationPile.Count, optimal_alloc, bmp_width, bmp_height);
                     return b;
+                }
                 }
 
                 _MissedAllocations++;
@@ -1257,10 +1266,15 @@ namespace lorriRo.MapLayers
                     // The loop ends only through this check.
                     if (AppState.MapEventRouter.yce) return;
 
-                    if (_Images.Count == 0) continue;
+                    NexradImageData next;
+                    lock (_ImageQueueLock)
+                    {
+                        if (_Images.Count == 0) continue;
+                        next = _Images.Dequeue();
+                    }
 
                     DebugTimer.StartEvent (StringTable.Lookup(251494));
-                    ProcessImage(_Images.Dequeue());
+                    ProcessImage(next);
                     DebugTimer.EndEvent (StringTable.Lookup(251494));
                 }
 			}
@@ -1324,10 +1338,9 @@ namespace lorriRo.MapLayers
                     lorriRo.Lock.Execute(image.Lock, StringTable.Lookup(251530), new Action(CacheBitmap));
                     DebugTimer.StartEvent(StringTable.Lookup(251550));
 
-                    // On an update, the frame found by timestamp may be marked as night while the
-                    // new bitmap is in day colours. Clearing the flag lets the next render darken
-                    // it.
-                    if (isIncremental) image.IsNightMode = false;
+                    // The frame found or reused may be marked as night while the new bitmap is in
+                    // day colours. Clearing the flag lets the next render darken it.
+                    image.IsNightMode = false;
 
                     // _BinData now holds the encoding of this frame only. Save writes a copy of
                     // it.
@@ -1602,6 +1615,7 @@ namespace lorriRo.MapLayers
                     {
                         if (image.Bitmap.pBits != IntPtr.Zero)
                         {
+                            lock (_AllocationPile)
                             _AllocationPile.Add(new BitmapPoolEntry
                             {
                                 allocation = image.Bitmap.pBits,
@@ -1677,12 +1691,12 @@ namespace lorriRo.MapLayers
             /// </summary>
             private void HandleDeviceOnConusBlocksUpdated(NexradImageData data)
             {
-                _Images.Enqueue(data);
+                lock (_ImageQueueLock) _Images.Enqueue(data);
             }
 
             private void HandleDeviceOnNexradBlocksUpdated(NexradImageData data)
             {
-                _Images.Enqueue(data);
+                lock (_ImageQueueLock) _Images.Enqueue(data);
             }
 
             #endregion
