@@ -2041,6 +2041,9 @@ namespace lorriRo.MapLayers
 				// neighbour lookups at dx or dy of -1 and +1 stay inside the row. A 256-wide tile
 				// gives 3 + 64 = 67 bytes per mask row.
 				int maskPitch = 3 + (width >> 2);
+				int maskBytes = maskPitch * (3 + (height >> 2));
+				for(int m = 0; m < maskBytes; m++)
+					mask[m] = 0;
 				for(int y = 0; y < height; y++)
 				{
 					// Offsets by one cell row and one column so the border stays empty and the 3x3
