@@ -103,10 +103,10 @@ namespace lorriRo
 			var mp = MapParameters;
 
 
-			// Width, height and zoom level are not compared, so changing only those with the same
-			// centre, scale, rotation and pixel density keeps the old precomputed state.
+			// Nothing is recomputed when every parameter matches the last precomputed state.
 			if (rotation == mp.Rotation && center == mp.Center && scale == mp.Scale &&
-			    pixelsPerMeter == mp.PixelsPerMeter)
+			    pixelsPerMeter == mp.PixelsPerMeter && width == mp.Width && height == mp.Height &&
+			    zoomLevel == mp.ZoomLevel)
 				return;
 			MapParameters = new PreComputeParams
 			{
@@ -326,8 +326,10 @@ namespace lorriRo
 				scale *= 3.3;
 				var rebuildFastMath = false;
 				// Compared before currentScale and Rotation are overwritten below; the fast grid
-				// is rebuilt only when the view actually moved, and never under ForcePrecise.
-				if (center != previouscenter || currentScale != scale || rotation != Rotation)
+				// is rebuilt only when the view actually moved or was resized, and never under
+				// ForcePrecise.
+				if (center != previouscenter || currentScale != scale || rotation != Rotation ||
+				    width != _screenWidth || height != _screenHeight)
 					rebuildFastMath = !ForcePrecise;
 
 				zoom = zoomLevel;
@@ -504,8 +506,7 @@ namespace lorriRo
 
 			public override MapProjection Clone(bool forcePrecise)
 			{
-				// Shallow copy: a non-precise clone shares the same FastProjector object as the
-				// source, so rebuilding one grid rebuilds the other.
+				// Shallow copy: a non-precise clone gets its own FastProjector bound to the clone.
 				var m2copy = (Mercator2) MemberwiseClone();
 				m2copy.ForcePrecise = forcePrecise;
 
@@ -513,6 +514,10 @@ namespace lorriRo
 				{
 					m2copy.FastProjector = null;
 					m2copy.IsMain = false;
+				}
+				else
+				{
+					m2copy.FastProjector = new FastMath(m2copy);
 				}
 
 				return m2copy;
@@ -855,8 +860,8 @@ namespace lorriRo
 
 					var maxLimit = Coordinate1.FromDegrees(80);
 
-					// The band is cut to 80° north and raised to 5° north; points outside it are
-					// extrapolated.
+					// The band is cut to 80° north and raised toward 5° north while at least one
+					// row remains; points outside it are extrapolated.
 					while (maxLat.BaseUnits > maxLimit.BaseUnits)
 					{
 						maxRow--;
@@ -864,7 +869,7 @@ namespace lorriRo
 					}
 
 					var minLimit = Coordinate1.FromDegrees(5);
-					while (minLat.BaseUnits < minLimit.BaseUnits)
+					while (minLat.BaseUnits < minLimit.BaseUnits && minRow < maxRow - 1)
 					{
 						minRow++;
 						minLat.BaseUnits += count;
