@@ -239,7 +239,7 @@ namespace lorriRo
                 bottomRight.Y = Math.Max(p.Y, bottomRight.Y);
                 bottomRight.X = Math.Max(p.X, bottomRight.X);
             }
-            if (testPoint.X >= topLeft.X && testPoint.X <= bottomRight.X && testPoint.Y >= topLeft.Y && testPoint.Y <= bottomRight.Y)
+            if (testPoint.X < topLeft.X || testPoint.X > bottomRight.X || testPoint.Y < topLeft.Y || testPoint.Y > bottomRight.Y)
             {
                 return false;
             }
@@ -352,12 +352,12 @@ namespace lorriRo
             if (m1 == 0)
             {
                 y = Line1Start.Y;
-                x = (b2 - Line1Start.Y) / m2;
+                x = (Line1Start.Y - b2) / m2;
             }
             else if (m2 == 0)
             {
                 y = Line2Start.Y;
-                x = (b2 - Line2Start.Y) / m1;
+                x = (Line2Start.Y - b1) / m1;
             }
             else
             {
@@ -977,6 +977,7 @@ namespace lorriRo
                     MajorAxisSpan = inverse.IsMajorAxisLatitude ? endOffset.Latitude : endOffset.Longitude,
                     MajorAxisOffsetBitShifts = inverse.MajorAxisOffsetBitShifts
                 };
+                inverted.MajorAxisSpan.BaseUnits >>= inverted.MajorAxisOffsetBitShifts;
                 return inverted;
             }
             private DistanceFromLineCalculator() { }
