@@ -74,11 +74,18 @@ namespace lorriRo
 				{
 					Monitor.Enter(array, ref gotLock);
 
-					sourceStream.Read(buffer, 0, length);
-					// The stream spans the whole buffer, so with the shared buffer it is
-					// SharedBufferSize long, not length; any bytes past length are left from
-					// earlier reads.
-					ms = new MemoryStream(buffer);
+					int total = 0;
+					while (total < length)
+					{
+						int read = sourceStream.Read(buffer, total, length - total);
+						if (read <= 0)
+						{
+							break;
+						}
+						total += read;
+					}
+					// The stream spans only the first length bytes of the buffer.
+					ms = new MemoryStream(buffer, 0, length);
 
 					if (buffer == sharedBuffer)
 					{
