@@ -131,9 +131,9 @@ namespace lorriRo
                         }
                         else
                         {
-                            // Runs only when the group holds three digits, so "//" never reaches
+                            // Any slashes in the group are removed before it reaches
                             // int.Parse.
-                            VerticalVisibility = int.Parse(match.Groups["Alt"].Value) * 100;
+                            VerticalVisibility = int.Parse(match.Groups["Alt"].Value.Replace("/", "")) * 100;
                         }
 
                         SetFR();
@@ -236,7 +236,7 @@ namespace lorriRo
                     string altSuffix = "";
 
                     if (Condition == SkyCondition.CLR)
-                        yield return coverageSuffix + "Clear";
+                        yield return skyPrefix + "Clear";
                     else if (Condition == SkyCondition.NSC)
                         yield return useAbbrev ? "NSC" : "No Significant Clouds";
                     else if (Condition == SkyCondition.SKC)
