@@ -307,6 +307,9 @@ namespace lorriRo
 						if (searchText.Length != 3)
 							continue;
 
+						if (bestMatchIsAirport)
+							continue;
+
 						if (!bestMatchIsAirport)
 						{
 							if (!containsAt) continue;
