@@ -138,7 +138,7 @@ namespace lorriRo
 						// Only the second failure is rethrown; the first exception is just logged.
 						if (throwException)
 							throw innerEx;
-						Log.Info("Tried deleting \"{0}\"; failed with first try: {1}; failed with second try: {2}.", filePath, ex);
+						Log.Info("Tried deleting \"{0}\"; failed with first try: {1}; failed with second try: {2}.", filePath, ex, innerEx);
 						return false;
 					}
 				}
