@@ -485,7 +485,7 @@ public class Platform_Windows : Platform
         }
         catch (Exception e)
         {
-            Log.Warn("error aborting {0} Thread{1}:Exception:{2} ", name, e);
+            Log.Warn("error aborting {0} Thread{1}:Exception:{2} ", name, thread, e);
         }
     }
 
