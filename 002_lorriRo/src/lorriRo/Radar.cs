@@ -371,6 +371,11 @@ namespace lorriRo
                                                    region.MinCoord = coord1;
                                                    region.MaxCoord = coord2;
                                                    region.FindCenter();
+                                                   foreach (var oldFrame in region.Images.Frames)
+                                                   {
+                                                       if (!frames.Contains(oldFrame))
+                                                           oldFrame.Bitmap.Deallocate();
+                                                   }
                                                    region.Images.Frames.Clear();
                                                    region.Images.Frames = frames;
                                                });
@@ -417,8 +422,9 @@ namespace lorriRo
             /// </summary>
             private static void DecompressRadarImages(Stream zipStream, string targetFolder, string fileName, int percentage)
             {
-                if (percentage == 0)
+                if (percentage == 0 && Region.FailedUnzipCount > 0 && !mitigationShown)
                 {
+                    mitigationShown = true;
                     AppContext.MapEventRouter.Messages.AddMessage(5.0, "We are having issues getting radar information delivered to you. You can restart the app, but once it has been connected to the server, periodic issues delivering radar may occur if other network applications are simultaneously active.  To mitigate use of radar and other data from the server, we suggest you click the checkbox for the use exclusively of cached data.");
                 }
                 Region.DecompressRadarImagesLocked(zipStream, targetFolder, fileName);
@@ -471,8 +477,11 @@ namespace lorriRo
                 }
             }
 
+            private static bool mitigationShown;
+
             public static void ResetStats()
             {
+                mitigationShown = false;
                 FailedUnzipCount = 0;
                 CompletedUnzipCount = 0;
                 IssuesReported = false;
@@ -1066,7 +1075,12 @@ namespace lorriRo
                     }
 
 
-                    if (!WebDownloader.RefreshCachedFile(baseUrl.Replace("/Data/NEXRAD/", subFolder.ToLower() + filename), targetFolder, filename, null, null, false))
+                    // An address ending in "/Data/NEXRAD/" has it swapped, as in
+                    // DownloadFromZipStreamFromServer; a folder address that goes on past it (the
+                    // conus folder) is cut there and gets the subfolder after a slash.
+                    int markerIndex = baseUrl.IndexOf("/Data/NEXRAD/");
+                    string url = markerIndex >= 0 && !baseUrl.EndsWith("/Data/NEXRAD/") ? baseUrl.Substring(0, markerIndex) + "/" + subFolder.ToLower() + filename : baseUrl.Replace("/Data/NEXRAD/", subFolder.ToLower() + filename);
+                    if (!WebDownloader.RefreshCachedFile(url, targetFolder, filename, null, null, false))
                         Log.Warn("Radar.Client.DownloadFromServer: failed: {0}", filename);
                     else
                         return true;
@@ -1516,8 +1530,8 @@ namespace lorriRo
                             topLeft.FindDistance(Region.MaxCoord);
 
                             Bitmap baseImage = map.ImageManager.BaseImage;
-                            // Only the pointer and stride are kept; the pixels are written after
-                            // UnlockBits through that pointer.
+                            // Only the pointer and stride are kept; the pixels are written through
+                            // that pointer before UnlockBits.
                             BitmapData data = baseImage.LockBits(new Rectangle(0, 0, baseImage.Width, baseImage.Height), ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
                             var target = default(Bitmaps.Bitbank);
                             target.pBits = data.Scan0;
@@ -1525,7 +1539,6 @@ namespace lorriRo
                             target.Height = data.Height;
                             target.Pitch = data.Stride;
                             target.BitsPerPixel = Bitmaps.PixelFormatBitSize;
-                            baseImage.UnlockBits(data);
 
                             var sourceRect = new Rectangle(0, 0, width, height);
                             var sourceCenter = new Point(width / 2, height / 2);
@@ -1543,6 +1556,7 @@ namespace lorriRo
 
                                 ImageUtility.RotateZoomTransparentBlend(frame.Bitmap, sourceCenter, sourceRect, target, targetCenter, rotation, scale, 0u, opacity);
                             }
+                            baseImage.UnlockBits(data);
                         }
 
                         string caption = (Radar.MapLayer.IsAnimatingNow
