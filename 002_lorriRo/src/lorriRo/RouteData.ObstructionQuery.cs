@@ -174,7 +174,7 @@ namespace lorriRo
 					Entry entry = FilteredList[j];
 
 					if ((anchor.NormalizedDistanceFromStart._Units - entry.NormalizedDistanceFromStart._Units) > onSpacing) {
-						anchor = peak;
+						anchor = entry;
 						peak = entry;
 						peakIndex = j;
 						continue;
