@@ -295,7 +295,7 @@ namespace lorriRo
 				short maxElev = -1000;
 				int end = BackwardPaddingSampleCount + rt;
 				if (end >= this.Elevations.MaxElevations.Length) {
-					end = this.Elevations.MaxElevations.Length - 1;
+					end = this.Elevations.MaxElevations.Length;
 				}
 
 				for (int i = BackwardPaddingSampleCount; i < end; ++i) {
@@ -305,7 +305,7 @@ namespace lorriRo
 					}
 				}
 
-				Airplane.MinAGL_Projected = Altitude.FromFeet(Airplane.Altitude.Feet - maxElev);
+				Airplane.MinAGL_Projected = Altitude.FromFeet(Points.StartingAltitude.Feet - maxElev);
 
 				if (Airplane.AGL < Airplane.MinAGL_Projected) {
 					Airplane.MinAGL_Projected = Airplane.AGL;
@@ -531,14 +531,14 @@ namespace lorriRo
 
 						yield return currentSample;
 
-						// Every fourth point, the step's latitude component is rescaled by the
+						// Every fourth point, the step's longitude component is rescaled by the
 						// change in cos(latitude) since it was last adjusted.
 						if ((i & 3) == 0) {
 							int cos = MathUtil.TrigMath.CosOf_s25(currentSample.Location.Latitude);
 
 							if (cos != cosLatitude) {
-								double scale = (cos < cosLatitude) ? (double)cos / cosLatitude : (double)cosLatitude / cos;
-								step.Latitude.BaseUnits = (int)Math.Round(step.Latitude.BaseUnits * scale);
+								double scale = (double)cosLatitude / cos;
+								step.Longitude.BaseUnits = (int)Math.Round(step.Longitude.BaseUnits * scale);
 								cosLatitude = cos;
 							}
 						}
