@@ -120,12 +120,10 @@ namespace lorriRo
 								// For each sample, keeps the safe elevation from the sub-sample
 								// that is hardest to clear, meaning the one with the largest
 								// terrain-minus-safe difference.
-								if (safeElevation < climbSafeElevation) {
-									var climb = elevation - safeElevation;
-									if (climb > maxClimb) {
-										maxClimb = climb;
-										climbSafeElevation = safeElevation;
-									}
+								var climb = elevation - safeElevation;
+								if (climb > maxClimb) {
+									maxClimb = climb;
+									climbSafeElevation = safeElevation;
 								}
 							}
 
