@@ -49,7 +49,7 @@ namespace lorriRo.SerialDevices
                 var fields = sentence.Split(StringTable.Get("GPS_COMMA").ToCharArray());
                 // Field 16 must exist and be non-empty. Splitting on the comma needs at least 17
                 // fields.
-                if (fields.GetUpperBound(0) > 16 && !string.IsNullOrEmpty(fields[16]))
+                if (fields.GetUpperBound(0) >= 16 && !string.IsNullOrEmpty(fields[16]))
                 {
                     double latErr = double.Parse(fields[16], provider);
 
