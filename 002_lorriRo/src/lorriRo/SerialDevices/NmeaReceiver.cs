@@ -78,7 +78,11 @@ namespace lorriRo.SerialDevices
             // that port rather than through the wrapper.
             GpsConnectionHolder conn = new GpsConnectionHolder(((SmartSerialPort.BclSerialPortWrapper)((SmartSerialPort)serialPort).InternalPort).InternalPort);
             conn.DataArrived += new DataArrived(DataArrived);
-            possibleGpsConnections.Add(conn);
+            Lock.Execute(locker, "Add GPS Candidate", new Action(
+            delegate ()
+            {
+                possibleGpsConnections.Add(conn);
+            }));
         }
 
         /// <summary>
