@@ -292,6 +292,10 @@ namespace lorriRo.SerialDevices
                                 if (EarliestTimeToCheckPorts.Milliseconds == 0)
                                 {
                                     Log.Warn($"Port selected was rechecked, so we are aborting this retargeting process since it closed. {ReOpenComPortName}");
+                                    foreach (var openedPort in ports.Where(p => p.IsOpen).ToList())
+                                    {
+                                        openedPort.Close();
+                                    }
                                     return;
                                 }
                             }
