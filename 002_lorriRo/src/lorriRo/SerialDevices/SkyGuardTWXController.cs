@@ -81,6 +81,7 @@ namespace lorriRo.SerialDevices {
          }
          updateCompleted = false;
          System.Threading.Thread.Sleep(50);
+         Platform.Instance.DoEvents("timerCheckForSkyGuardStatus_Tick");
        }
 
        bool isReceived = UpdateState == UpdateStateENUM.Step4_DeviceAcknowledgedUpdateSuccess || (CurrentTransceiverState.ToString() == state.ToString() && !sendIdent);
@@ -162,12 +163,12 @@ namespace lorriRo.SerialDevices {
      public static void SendUpdateMessage(bool logIt) {
        if (_useSerialPort) {
          AdsbController skyguard = AdsbController.GetActiveDevice();
+         ChangeUpdateState(UpdateStateENUM.Step3_UpdatedDataSent, logIt);
          skyguard._adsbDevice.SerialPort.WriteBytes(_updateBytes);
          return;
        }
        OpenNetworkSockets();
-       // Only the UDP path reaches Step3. On the serial path the method returns first, so an ACK
-       // cannot move the state to Step4 and success rests on the reported state matching.
+       // Both the serial and the UDP path reach Step3, so an ACK can move the state to Step4.
        ChangeUpdateState(UpdateStateENUM.Step3_UpdatedDataSent, logIt);
        _transceiverConnection.SendTo(_updateBytes, _updateBytes.Length, SocketFlags.None, _transceiverEndpoint);
      }
@@ -204,9 +205,9 @@ namespace lorriRo.SerialDevices {
          // Offsets 10..17 hold the registration (8 ASCII chars), 18..21 the squawk (4 ASCII chars)
          // and 22..24 the raw bytes of the transponder code.
          CurrentTransceiverState.SquawkCode = System.Text.Encoding.ASCII.GetString(bytes, 18, 4);
-         // Each byte is rendered with "X" and no padding, so a byte below 0x10 gives one hex
-         // digit. For example 0x0A,0xBC,0x01 becomes "ABC1", not "0ABC01".
-         CurrentTransceiverState.TransponderCode = bytes[22].ToString("X") + bytes[23].ToString("X") + bytes[24].ToString("X");
+         // Each byte is rendered with "X2", so every byte gives two hex digits. For example
+         // 0x0A,0xBC,0x01 becomes "0ABC01".
+         CurrentTransceiverState.TransponderCode = bytes[22].ToString("X2") + bytes[23].ToString("X2") + bytes[24].ToString("X2");
          if (TxEnable > 1) {
            Log.WarnLimited(StringLookup.Lookup(239335), TxEnable, msgID, CommFail,
              Ident, Emergency, CurrentTransceiverState.NNumber, CurrentTransceiverState.SquawkCode, CurrentTransceiverState.TransponderCode);
