@@ -575,9 +575,16 @@ namespace lorriRo.SerialDevices {
 
             public string ReadLine() {
 				if ( IsOpen ) {
-					var line = InternalPort.ReadLine();
-					tLastBytesWritten = Time.ApplicationTime;
-					return line;
+					// Reads use the same timeout as writes so a device that stops mid-line
+					// cannot block the caller indefinitely.
+					InternalPort.ReadTimeout = InternalPort.WriteTimeout;
+					try {
+						var line = InternalPort.ReadLine();
+						tLastBytesWritten = Time.ApplicationTime;
+						return line;
+					} catch ( TimeoutException ) {
+						return "";
+					}
 				}
                 return "";
             }
