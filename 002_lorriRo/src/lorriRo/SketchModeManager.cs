@@ -145,6 +145,8 @@ namespace lorriRo
         {
           PenMode = PenMode.Pen;
           CurrentWidth = PenWidth;
+          CurrentColorIndex = PenColorIndex;
+          CurrentOpacity = 255;
         }
       }
     }
@@ -263,9 +265,10 @@ namespace lorriRo
 
     public void EndSketchMode()
     {
-      // Any pending restore is dropped on exit, even when sketch mode is already off.
+      // Any pending restore and redo history are dropped on exit, even when sketch mode is already off.
       clearCommand = null;
       clearedSketch = null;
+      redoCommands.Clear();
       if (Mode == SketchMode.Off)
       {
         PrevAirportZoom = null;
