@@ -529,11 +529,11 @@ namespace lorriRo.Sketching
                 for (int i = 0; i < files.Length; i++)
                 {
                     string fileNameFromPath = Utilities.Paths.GetFileNameFromPath(files[i]);
-                    // The number is taken from between the first '-' and the first '.' in the file
+                    // The number is taken from between the last '#' and the last '.' in the file
                     // name. Only text made of digits alone counts, and the result is one more than
                     // the largest number found.
-                    int startIndex = fileNameFromPath.IndexOf('-');
-                    int len = fileNameFromPath.IndexOf('.') - startIndex - 1;
+                    int startIndex = fileNameFromPath.LastIndexOf('#');
+                    int len = fileNameFromPath.LastIndexOf('.') - startIndex - 1;
                     string text = fileNameFromPath.Substring(startIndex + 1, len);
 
                     bool isNumber = true;
