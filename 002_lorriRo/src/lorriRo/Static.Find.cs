@@ -185,7 +185,7 @@ namespace lorriRo
                                 else if (prevLngDist < maxMinutesDist || nextLngDist < maxMinutesDist)
                                     checkLine = true;
                             }
-                            if (!checkLine && crossesLat)
+                            if (!checkLine && crossesLng)
                             {
                                 int prevLatDist = Math.Abs(testC.LtMinutes - prev.LtMinutes);
                                 int nextLatDist = Math.Abs(testC.LtMinutes - next.LtMinutes);
