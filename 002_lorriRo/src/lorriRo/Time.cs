@@ -336,7 +336,7 @@ namespace lorriRo
             if (Milliseconds < 0)
             {
                 sign = "-";
-                Milliseconds = -Milliseconds;   // Make the number positive.  The negative is saved in sign.
+                return sign + new Time(-Milliseconds).DisplayHHMMSS(stopAtMinutes, shorten);   // Format a positive copy.  The negative is saved in sign.
             }
 
             if (Milliseconds < MillisecondsPerSecond)                          // Less than a second -> return something like "nnnms"
