@@ -95,7 +95,8 @@ namespace lorriRo
                 Coordinate thePoint = centerPoint;
                 Coordinate thatPoint = startPoint;
                 RadianDistanceCourse(thePoint, thatPoint, out distance, out courseStart);
-                RadianDistanceCourse(centerPoint, endPoint, out distance, out courseEnd);
+                double endDistance;
+                RadianDistanceCourse(centerPoint, endPoint, out endDistance, out courseEnd);
                 {
                     double crsBeg = courseStart.InRadians();
                     double crsEnd = courseEnd.InRadians();
@@ -142,7 +143,8 @@ namespace lorriRo
                 Coordinate thePoint = centerPoint;
                 Coordinate thatPoint = startPoint;
                 RadianDistanceCourse(thePoint, thatPoint, out distance, out courseStart);
-                RadianDistanceCourse(centerPoint, endPoint, out distance, out courseEnd);
+                double endDistance;
+                RadianDistanceCourse(centerPoint, endPoint, out endDistance, out courseEnd);
                 {
                     double crsBeg = courseStart.InRadians();
                     double crsEnd = courseEnd.InRadians();
