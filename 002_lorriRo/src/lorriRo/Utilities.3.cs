@@ -72,7 +72,8 @@ namespace lorriRo
                 // yields an empty word that fails the lookup.
                 string[] words = geohashPhrase.ToUpper().Split(' ');
                 // Sized by the number of phrase dictionaries; a phrase with more words than that
-                // makes ReversePhraseDictionaries[i] or mnemonics[i] go out of range.
+                // is not recognised.
+                if (words.Length > PhraseLengths.Count) return null;
                 string[] mnemonics = new string[PhraseLengths.Count];
                 for (int i = 0; i < words.Length; i++)
                 {
