@@ -488,9 +488,9 @@ namespace lorriRo
             /// </summary>
             public static void FixPath(ref string path)
             {
-                // Unlike the other overload, this checks > 0, so a path whose only backslash is
-                // the first character is left unchanged.
-                if (path.IndexOf('\\') > 0)
+                // Like the other overload, this converts any path containing a backslash,
+                // including one whose first character is a backslash.
+                if (path.IndexOf('\\') >= 0)
                 {
                     path = FixPath(path);
                 }
@@ -555,10 +555,11 @@ namespace lorriRo
 
                 path = path.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-                // The escaped colon is restored so drive letters such as C: survive.
+                // The escaped colon and slashes are restored so drive letters such as C: and the
+                // path separators survive.
                 // EscapeUriString leaves spaces and plus signs readable, while EscapeDataString
                 // encodes every reserved character.
-                return (EscapeSpaceInUrlAsPlusSign ? System.Uri.EscapeUriString(path) : System.Uri.EscapeDataString(path)).Replace("%3A", ":");
+                return (EscapeSpaceInUrlAsPlusSign ? System.Uri.EscapeUriString(path) : System.Uri.EscapeDataString(path)).Replace("%3A", ":").Replace("%2F", "/");
             }
 
             /// <summary>
