@@ -193,14 +193,15 @@ namespace lorriRo
             {
                 byte[] data;
                 long l = TryGetLength(source);
+                if (l > 0)
+                    l -= source.Position;
                 // A length of zero also takes the copy path, so an empty seekable stream yields an
                 // empty array.
                 if (l > 0)
                 {
                     data = AllocateBytes("read all bytes", l);
-                    // Reads exactly l bytes from the current position, which assumes the position
-                    // is at the start. If the stream is already partly read, fewer bytes remain
-                    // than the array needs.
+                    // Reads exactly l bytes from the current position, which are the bytes that
+                    // remain after any part of the stream already read.
                     StreamUtils.ReadFully(source, data);
                     return data;
                 }
