@@ -266,6 +266,10 @@ namespace lorriRo.Vision3D
             public unsafe int CopyIndicesFromPrevBuffer(int indexOffset, ushort startIndex, ushort count)
             {
                 var count2 = VertexCount - startIndex;
+                if (count > MaxVertexCount - VertexCount)
+                {
+                    count = (ushort) (MaxVertexCount - VertexCount);
+                }
                 var num = startIndex * VertexByteSize;
                 IntPtr srcPtr = new IntPtr(swapNativePtr + num);
                 var ptr = (ushort*) (void*) (IntPtr) srcPtr;
