@@ -355,7 +355,9 @@ namespace lorriRo.Vision3D
 
         public void Deactivate()
         {
-            if (AviationMap.Instance.IsGeorefMode)
+            if (!AviationMap.Instance.IsGeorefMode)
+                AppState.MapEventRouter.SetLayerVisible(Charts.Controller.ActiveLayer, true);
+            else
                 AppState.StateStore.IsEfisActive = false;
             AviationMap.Instance.EfisTrackUpAngle = Angle.Null;
             if (!FlightPhaseManager.Instance.IsInFlight)
