@@ -31,8 +31,9 @@ void main()
 	//float camDist = length(camHorizOffset);
 	opacity = 1.0 - smoothstep(Fadeout.x, Fadeout.y, camDist);
 
-	float depthBias = Bias.y + ((camDist > 2000.0) ? 0.0 : (20.0 / (80.0 + camDist)));
-	depthBias = depthBias + (Bias.x / camDist); // fixed amount offset
+	float biasDist = max(camDist, 1.0);
+	float depthBias = Bias.y + ((biasDist > 2000.0) ? 0.0 : (20.0 / (80.0 + biasDist)));
+	depthBias = depthBias + (Bias.x / biasDist); // fixed amount offset
 
    vec3 depthOffset = depthBias * camOffset;
 
