@@ -447,11 +447,17 @@ namespace lorriRo.Vision3D
             {
                 int a = pointCount - 3;
                 var ptrToIndices = (ushort*)ptr;
-                // Shapes needing more than 40 fan triangles get a warning, and no indices are
-                // written for them.
+                // Shapes needing more than 40 fan triangles get a warning, and their fan indices
+                // are computed directly instead of read from the table.
                 if (a > TableCountOfSizeSeventyThree)
                 {
                     Log.WarnLimited("Default index table too small: {0} triangles requested, {1} indices available", a, MaxValue);
+                    for (int i = 0; i < a; i++)
+                    {
+                        *ptrToIndices++ = indexOffset;
+                        *ptrToIndices++ = (ushort) (indexOffset + i + 2);
+                        *ptrToIndices++ = (ushort) (indexOffset + i + 1);
+                    }
                     return;
                 }
                 int tableIndex = 0;
