@@ -385,13 +385,13 @@ namespace lorriRo.Vision3D
             int i;
 
             // Pooled shapes are taken from the end of the list so RemoveAt does not shift the
-            // other entries; a reused shape keeps its earlier vertex data and only gets the
-            // current colour set.
+            // other entries; a reused shape is reconfigured with the current vertex data and
+            // colour set.
             if (InstancePool.Count > 0)
             {
                 i = InstancePool.Count - 1;
                 s = InstancePool[i];
-                s.InstanceScaleColors = colors;
+                s.Configure(outlineVertices, colors);
                 InstancePool.RemoveAt(i);
             }
             else
