@@ -141,7 +141,10 @@ namespace lorriRo.Vision3D
                     ptr = list[num];
                     list.RemoveAt(num);
                 }
-                memoryPool.Remove(byteCount);
+                if (list.Count == 0)
+                {
+                    memoryPool.Remove(byteCount);
+                }
                 return;
             }
             ptr = MemoryManager.AllocatePermanent(byteCount, reason);
@@ -167,7 +170,10 @@ namespace lorriRo.Vision3D
                     intPtr = list[num];
                     list.RemoveAt(num);
                 }
-                memoryPool.Remove(byteCount);
+                if (list.Count == 0)
+                {
+                    memoryPool.Remove(byteCount);
+                }
             }
             else
             {
