@@ -119,6 +119,7 @@ namespace lorriRo.Vision3D
 
 			// Setting -1 makes LoadTexture create and configure a fresh texture object for this
 			// airport.
+			OGL.DeleteTexture(ref textureId);
 			textureId = -1;
 
 			LoadTexture();
@@ -263,6 +264,13 @@ namespace lorriRo.Vision3D
 		private void LoadTexture()
 		{
 			LoadTexBmp();
+
+			if (texBmp.pBits == IntPtr.Zero)
+			{
+				isValid = false;
+
+				return;
+			}
 
 			if (textureId == -1)
 			{
