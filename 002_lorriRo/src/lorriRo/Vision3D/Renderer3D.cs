@@ -1547,6 +1547,7 @@ namespace lorriRo.Vision3D
 							if (m_Realview != null)
 							{
 								m_Realview.Recycle();
+								m_Realview = null;
 							}
 
 							if (Settings3D.Instance.ShowRealviews)
