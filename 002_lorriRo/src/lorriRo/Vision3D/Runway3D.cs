@@ -102,6 +102,8 @@ namespace lorriRo.Vision3D
             OGL.DeleteShader(ref Shader);
             OGL.DeleteBuffer(ref IndexBufferID);
             Texture = null;
+            UniformMVP = -1;
+            UniformEye = -1;
         }
         
         private void InitBuffers()
