@@ -104,6 +104,8 @@ namespace lorriRo.Vision3D
                     if (sp.IsCompiled)
                         s.Compile();
                     sp._id = s._id;
+                    delayedCreation.Remove(s);
+                    delayedCreation.Add(sp);
                 }
             }
             delayedCreation.Add(this);
