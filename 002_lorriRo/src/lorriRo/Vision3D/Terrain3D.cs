@@ -401,14 +401,14 @@ namespace lorriRo.Vision3D
 			// Indices count samples, not tiles, from the south-west corner of the full bounding
 			// area. A tile spans BaseGridDim (28) samples, so neighbouring tile IDs differ by 28.
 			// The cast to ushort assumes the offset fits in 16 bits after the shift.
-			ushort ltIndex = (ushort)(latOffset >> BaseSampleSizeBitShifts);
-			ushort lgIndex = (ushort)(lonOffset >> BaseSampleSizeBitShifts);
+			ushort ltIndex = (ushort)((latOffset >> BaseSampleSizeBitShifts) - halfSize * BaseGridDim - BaseGridDim / 2);
+			ushort lgIndex = (ushort)((lonOffset >> BaseSampleSizeBitShifts) - halfSize * BaseGridDim - BaseGridDim / 2);
 			TileID bottomLeftID = new TileID(ltIndex, lgIndex);
 
 			CenterID = bottomLeftID;
-			// The snapped location is the bottom-left tile's corner. The centre tile sits
-			// ArraySize/2 tiles further north and east, so with ArraySize 5 both indices grow by 2
-			// * 28 = 56.
+			// The bottom-left tile starts ArraySize/2 tiles and half a tile south-west of the
+			// snapped location. The centre tile sits ArraySize/2 tiles further north and east, so
+			// with ArraySize 5 both indices grow by 2 * 28 = 56.
 			CenterID.LtIndex = (ushort)(CenterID.LtIndex + halfSize * BaseGridDim);
 			CenterID.LgIndex = (ushort)(CenterID.LgIndex + halfSize * BaseGridDim);
 			// CenterLoc moves to the centre tile's south-west corner. Every 3D position is
