@@ -405,11 +405,10 @@ namespace lorriRo.Vision3D
                 return;
             }
 
-            // The instance slot is reserved before the atlas checks below, so InstanceCount also
-            // counts labels that return early.
+            // The instance slot is reserved after the atlas checks below, so labels refused there
+            // are not counted.
             int instanceMemOffsetIn = this.InstanceCount * 4;
             int instanceUvMemOffsetIn = this.InstanceCount * 2;
-            this.InstanceCount += 1;
 
             int maxLengthOfOutput = BaseIndexCount;
             // Labels are limited to 12 characters; BaseIndexCount happens to be the limit used
@@ -444,8 +443,10 @@ namespace lorriRo.Vision3D
                 {
                     textLabelManager3dRenderer = false;
                     this.renderCurrentRowOffset = 0;
+                    return;
                 }
             }
+            this.InstanceCount += 1;
             
             var column = this.renderCurrentOffset;
             var row = this.renderCurrentRowOffset;
@@ -571,6 +572,7 @@ namespace lorriRo.Vision3D
             // Atlas pixels are not erased here; each new label's FillRectangle paints over the old
             // content of its cell.
             this.InstanceCount = 0;
+            this.renderFontCommandCount = 0;
             renderCurrentOffset = 0;
             renderCurrentRowOffset = 0;
             this.textLabelManager3dRenderer = true;
