@@ -376,7 +376,7 @@ namespace lorriRo
             // This value is the fraction of a section covered by each sample. Samples are 6000 ft
             // apart while changing altitude and 15000 ft apart otherwise. Example: a 300,000 ft
             // section with 6000 ft samples gives 0.02 per sample.
-            vVelWhenNoTarget = (changingAlt ? 6000.0 : 15000.0) / step.Feet;
+            vVelWhenNoTarget = step.Feet > 0 ? (changingAlt ? 6000.0 : 15000.0) / step.Feet : 1.0;
             steps = 0;
             clContent = step.Feet * vVelWhenNoTarget;
             stepSpaceing = Distance.FromFeet(clContent);
@@ -481,7 +481,7 @@ namespace lorriRo
 
                     steps += vVelWhenNoTarget;
 
-                    double hplus = dsFromStart > dsToFastCruise ? cruiseFlightTime : flightTime;
+                    double hplus = dsFromStart >= dsToFastCruise ? flightTime : cruiseFlightTime;
 
                     hrsAhead += hplus;
 
