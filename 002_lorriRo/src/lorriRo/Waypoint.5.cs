@@ -92,6 +92,7 @@ namespace lorriRo
                         seg.EndAltitude);
                     
                     this.RouteLines.Add(wpl);
+                    curAlt = seg.EndAltitude;
 
                     seg = this.FindRouteSegment(ref curRouteSeg);
 
@@ -143,7 +144,7 @@ namespace lorriRo
 
             TurnInfo ti = this.NextWaypoint.TurnConfig;
 
-            int numLines = ti.NumberOfIncrements + 1;
+            int numLines = ti.NumberOfIncrements;
             this.RouteLines = new List<WaypointList.RouteLine>(numLines);
 
             Coordinate lastArcPoint = Coordinate.Null;
