@@ -390,8 +390,8 @@ namespace lorriRo
 
             /// <summary>
             /// Order matters: takeoff and landing get a 120 ft allowance below ground before any
-            /// buffer check. Both buffer checks return None, so above ground the result is None and
-            /// the Warning value is never returned here.
+            /// buffer check. Above the warning buffer the result is None, and between the two
+            /// buffers it is Warning.
             /// </summary>
             internal static ElevationAlertType DetermineAlertType(RouteSegment seg, Altitude relAlt, AltitudeSegmentType segType, Waypoint wpt)
             {
@@ -420,7 +420,7 @@ namespace lorriRo
                     return ElevationAlertType.None;
 
                 if (relAlt > CriticalBuffer)
-                    return ElevationAlertType.None;
+                    return ElevationAlertType.Warning;
 
                 // allow negative altitude between -120 to 0 feet for takeoff and landing
                 if (relAlt > Altitude.Zero || isTakeOffOrLanding)
