@@ -425,7 +425,7 @@ public int IdNumber;
 
         public static int FuelBurnR(bool isAscension)
         {
-            return isAscension ? Profile.ClimbSpeedKnots : Profile.DescendSpeedKnots;
+            return (int)(isAscension ? Profile.ClimbBurnRate : Profile.DescentBurnRate);
         }
     }
 
