@@ -646,6 +646,7 @@ namespace lorriRo
 				}
 			}
 
+			int selected = SelectedIndex;
 			if (index >= 0)  BaseRemoveAt(index);
 
 			m_RemovingWaypoint = null;
@@ -677,10 +678,10 @@ namespace lorriRo
 
 			UpdateRouteData();
 
-			if (SelectedIndex == index)
+			if (selected == index)
 				SelectedIndex = -1;
-			else if (SelectedIndex > index)
-				SelectedIndex = SelectedIndex - 1;
+			else if (selected > index)
+				SelectedIndex = selected - 1;
 		}
 
 		public void Reverse()
@@ -1187,7 +1188,7 @@ namespace lorriRo
 				next = this[index + offset];
 			}
 
-			ArincDB.ProcedureElement nextElement = next.ProcedureElement;
+			ArincDB.ProcedureElement nextElement = next?.ProcedureElement;
 			if (locationFailed || nextElement == null)  return false;
 
 			ArincDB.ProcedureElement prevElement = previous.ProcedureElement;
