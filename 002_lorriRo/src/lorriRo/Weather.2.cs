@@ -540,11 +540,13 @@ namespace lorriRo
                     }
                     else if (this.Kind == ChangeKind.Persistent)
                     {
-                        // Only the start is printed, but both bounds must be present.
+                        // Both bounds are printed, and both must be present.
                         if (this.ValidStart_UTC.HasValue && this.ValidEnd_UTC.HasValue)
                         {
                             s.Append(frBegin + "Between ");
                             s.Append(FormatDayTime(start, initialDay));
+                            s.Append(" and ");
+                            s.Append(FormatDayTime(end, start.Day));
                         }
                     }
                     else if (this.Kind == ChangeKind.FromGroup)
