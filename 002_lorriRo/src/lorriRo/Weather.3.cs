@@ -180,9 +180,8 @@ namespace lorriRo
 				public void Deserialize(System.IO.BinaryReader reader)
 				{
 					Amount = (TafCloudAmount)reader.ReadByte();
-					// Goes through the Height setter, so a stored height of 0 is read back as 1
-					// and the cloud becomes valid.
-					Height = reader.ReadUInt16();
+					// Bypasses the Height setter, so a stored height of 0 stays the null marker.
+					heightValue = reader.ReadUInt16();
 				}
 			}
 
