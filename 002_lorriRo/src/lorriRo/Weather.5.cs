@@ -453,7 +453,8 @@ namespace lorriRo
 
 							// The key is the airport argument, not the parsed station code, so
 							// both should name the same station.
-							metarsByAirport[(String5)airport] = stub;
+							Lock.Execute(metarsByAirport, "WeatherLocals->Controller.MetarUpdate",
+								() => { metarsByAirport[(String5)airport] = stub; });
 
 							// The full report is kept alongside the stub so DeserializeItem can
 							// return it for stubs with no file position.
@@ -524,6 +525,7 @@ namespace lorriRo
 					}
 
 				var list = new List<Taf.Stub>();
+				list.AddRange(tafBuffer);
 
 				// Reports posted more than TAF_EXPIRE_HRS before now are left out; with a value of
 				// 6, a forecast posted 7 hours ago is skipped.
@@ -575,7 +577,8 @@ namespace lorriRo
 						// The posted time is set on arrival, and that time is what the expiry
 						// filter in TafsGeoSearch compares against.
 						taf.PostedDate_UTC = Time.CoarseUtcNow;
-						tafsByAirport[(String5)airport] = taf.ToStub(true);
+						Lock.Execute(tafsByAirport, "WeatherLocals->Controller.TafUpdate",
+							() => { tafsByAirport[(String5)airport] = taf.ToStub(true); });
 						Taf.Stub.TafUpdates[new String5(airport)] = taf;
 					}
 				}
