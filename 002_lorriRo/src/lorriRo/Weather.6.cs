@@ -235,6 +235,8 @@ namespace lorriRo
                         continue;
 
                     Metar metar = Metar.Data.DeserializeItem(m);
+                    if (metar == null)
+                        continue;
                     metar.Location = m.Location;
 
                     Metar.ParsedPressure pressure = new Metar.ParsedPressure();
