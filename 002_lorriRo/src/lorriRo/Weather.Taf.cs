@@ -361,6 +361,7 @@ namespace lorriRo
                         if (token.EndsWith(StringTable.Lookup(14379)))
                         {
                             mult = 0.621371;
+                            unit = StringTable.Lookup(14379).Length;
                         }
                         else
                         {
@@ -368,9 +369,9 @@ namespace lorriRo
                             {
                                 mult = 1.15078;
                                 // The unit value is the length of the suffix that is stripped
-                                // before parsing. A suffix matched by the first branch keeps a
-                                // unit of 0, so it is not stripped, and the parse below then finds
-                                // no whole number.
+                                // before parsing. A suffix matched by the first branch sets the
+                                // unit to its own length, so it is stripped as well, and the parse
+                                // below finds the whole number.
                                 unit = 3;
                             }
                             else
