@@ -268,8 +268,9 @@ namespace lorriRo
         {
             switch (frType)
             {
-                // NOTSET and UNKNOWN leave textColor as it already was.
+                // NOTSET, UNKNOWN and VFR leave textColor as it already was.
                 case FRType.NOTSET:
+                case FRType.VFR:
                 case FRType.UNKNOWN:
                     break;
                 case FRType.MVFR:
