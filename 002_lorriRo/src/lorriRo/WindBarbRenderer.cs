@@ -158,7 +158,7 @@ namespace lorriRo
 					DrawBarbs(sc, gustPen, flgBrush, gustShadePen, tip, step, fullBarb, halfBarb, prevailingGust, prevailingSpeedKts, true, false);
 
 				if (prevailingSpeedKts >= 3)
-					DrawBarbs(sc, featherPen, flgBrush, shadePen, tip, step, fullBarb, halfBarb, prevailingSpeedKts, 0, prevailingGust < 8, prevailingGust >= 48);
+					DrawBarbs(sc, featherPen, flgBrush, shadePen, tip, step, fullBarb, halfBarb, prevailingSpeedKts, 0, prevailingGust < 8, prevailingGust >= 48 && prevailingGust > prevailingSpeedKts + 4);
 			}
 
 			/// <summary>
