@@ -43,6 +43,11 @@ namespace lorriRo
                         {
                             dir = 0;
                             speed = 0;
+                            // temperatures at these altitudes are always below zero
+                            if (alt >= 30000)
+                            {
+                                degrees = -degrees;
+                            }
                         }
                         else
                         {
