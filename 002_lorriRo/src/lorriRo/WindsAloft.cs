@@ -230,7 +230,7 @@ namespace lorriRo
 					{
 						WindsAloft winds = new WindsAloft();
 
-						DateTime date = DateTime.Today;
+						DateTime date = DateTime.UtcNow.Date;
 						// Strips the header prefix and drops blank lines, so indexes below count
 						// only non-empty lines.
 						var lines = text.Replace("__TEL\r\nDATA BASED ON ", "").Split(lineSeparators).Where(NonEmptyFilter.Instance.IsNonEmpty).ToArray();
@@ -246,6 +246,10 @@ namespace lorriRo
 						int hour = int.Parse(dayHourMin.Substring(0, 2));
 						int day = int.Parse(dayHourMin.Substring(2, 2));
 						int min = int.Parse(dayHourMin.Substring(4, 2));
+						// hour holds the first two digits, the day of the month that BuildUtcDateTime
+						// is given; a day past today's is from last month.
+						if (hour > date.Day)
+							date = date.AddMonths(-1);
 						winds.DateReported_UTC = BuildUtcDateTime(date.Year, date.Month, hour, day, min);
 
 						int pos = 3;
