@@ -47,8 +47,7 @@ namespace lorriRo
 				foreach (IProcedurePathSet prodSet in GetAllPaths())
 				{
 					// For a departure the path's last waypoint joins the route, for arrivals and
-					// approaches its first; the previous candidate's join waypoint is passed on as
-					// the reference.
+					// approaches its first; the route waypoint is passed on as the reference.
 					Waypoint commonWP = ((PlateType == Charts.Type.Departure) ? prodSet.LastWaypoint : prodSet.FirstWaypoint).CreateWaypoint(prodSet, fp, wp);
 
 					var toWPDistance   = commonWP != null ? Utilities.Geo.FindDistance(geoStart, commonWP.Location, false) : Distance.Zero;
@@ -74,9 +73,9 @@ namespace lorriRo
 						shortestPath = prodSet;
 					}
 
-					// Each candidate is measured from the previous candidate's join waypoint, so
-					// the result depends on the order GetAllPaths returns.
-					wp = commonWP;
+					// Each candidate is measured from the route waypoint, so the result does not
+					// depend on the order GetAllPaths returns.
+					wp = wp0;
 				}
 
 				// When every candidate is equal to MaxValue, a set built on CommonPath alone is
@@ -121,13 +120,19 @@ namespace lorriRo
 					if (!String.IsNullOrEmpty(pathID))
 					{
 						var dotIndex = pathID.IndexOf('.');
+						var sepLength = 1;
+						if (dotIndex < 0)
+						{
+							dotIndex = pathID.IndexOf(" and ");
+							sepLength = 5;
+						}
 						if (dotIndex >= 0)
 						{
 							id1 = new String5(pathID.Substring(0, dotIndex));
-							id2 = new String5(pathID.Substring(dotIndex + 1));
+							id2 = new String5(pathID.Substring(dotIndex + sepLength));
 
-							// True only for a dotted "T1.T2" ID; a plain ID fills id1 alone and
-							// returns false.
+							// True only for a "T1.T2" or "T1 and T2" ID; a plain ID fills id1
+							// alone and returns false.
 							return true;
 						}
 						else
