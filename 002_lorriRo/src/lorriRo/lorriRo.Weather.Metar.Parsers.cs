@@ -45,7 +45,7 @@ namespace lorriRo
 
                     // Each code must follow whitespace, so codes inside longer tokens are not
                     // picked up. IgnoreCase lets lowercase reports match too.
-                    var matches = Regex.Matches(raw, @"\s(\-|\+|VC)?(NSW|TS|MI|SH|BC|PR|DR|BR|DU|FG|FZ|FU|RA|SN|PE|PL|SG|HZ|TS|GS|VC|VA|SA|UP|PO|SQ|FC|DS)(NSW|TS|MI|SH|BC|PR|DR|BR|DU|FG|FZ|FU|RA|SN|PE|PL|SG|HZ|TS|GS|VC|VA|SA|UP|PO|SQ|FC|DS)?", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    var matches = Regex.Matches(raw, @"\s(?<Qualifier>\-|\+|VC)?(?:(?<DescriptorTwo>MI|BC|PR|DR|BL|SH|TS|FZ)(?<Phenomenon>NSW|DZ|RA|SN|SG|IC|PE|PL|GR|GS|UP|BR|FG|FU|DU|SA|HZ|PY|VA|PO|SQ|FC|SS|DS)?|(?<Phenomenon>NSW|DZ|RA|SN|SG|IC|PE|PL|GR|GS|UP|BR|FG|FU|DU|SA|HZ|PY|VA|PO|SQ|FC|SS|DS))", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                     if (matches.Count > 0)
                     {
                         foreach (Match match in matches)
@@ -265,7 +265,7 @@ namespace lorriRo
 
                 public string DisplayString()
                 {
-                    return Temperature.ToString() + " In Celsius / " + Dewpoint.ToString() + " In Fahrenheit";
+                    return Temperature.ToString() + " In Celsius / " + Dewpoint.ToString() + " In Celsius";
                 }
             }
 
@@ -318,7 +318,7 @@ namespace lorriRo
                         // inHg.
                         Value = Utilities.ParseDouble(dValue) * 0.01;
                     }
-                    else if (unit == "A")
+                    else if (unit == "Q")
                     {
                         IsValid = true;
                         Units = PressureUnits.InchesMercury;
