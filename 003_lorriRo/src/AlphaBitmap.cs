@@ -119,6 +119,7 @@ public class AlphaBitmap : IDisposable
     bool _ownsBitmap = false;
 
     private static int s_NextID = 1;
+    private static readonly object s_Lock = new object();
     private int _id;
 
     /// <summary>
@@ -132,6 +133,7 @@ public class AlphaBitmap : IDisposable
             name = name.Substring(lastPathIndex + 1);
         }
 
+        lock (s_Lock) {
         // A second call is logged and ignored, so the instance keeps its first _id and Name.
         if (_id > 0) {
             Log.Error("AlphaBitmap.OnConstruct() - called more than once: {0}", name);
@@ -165,6 +167,7 @@ public class AlphaBitmap : IDisposable
         } else if (BitmapData != null) {
             Height = BitmapData.Height;
             Width = BitmapData.Width;
+        }
         }
     }
 
@@ -235,7 +238,7 @@ public class AlphaBitmap : IDisposable
     void _OnLoadImageMask() {
         // GetLength(0) is rows and GetLength(1) columns, so the mask must be Height by Width.
         // Otherwise this instance is left with no factors.
-        if ((_alphaFactors.GetLength(1) != this.Width) || (_alphaFactors.GetLength(0) != this.Height)) {
+        if ((_alphaFactors != null) && ((_alphaFactors.GetLength(1) != this.Width) || (_alphaFactors.GetLength(0) != this.Height))) {
             Log.Error("Mask-bitmap does not match bitmap size: {0} != {1}x{2}, {3}", _alphaFactors, this.Height, this.Width, this);
             _alphaFactors = null;
         }
@@ -318,6 +321,10 @@ public class AlphaBitmap : IDisposable
             alphaFactors = LoadAlphaMask(maskFilename);
             if (alphaFactors == null) {
                 Bitmap maskBitmap = lorriRo.Bitmaps.LoadFromFile(maskFilename);
+                if (maskBitmap == null) {
+                    Log.Error("Failed to load image mask: {0}", maskFilename);
+                    return null;
+                }
                 alphaFactors = LoadImageMaskFromBitmap(maskBitmap);
                 // cache the alpha mask for the next load operation 
                 SaveAlphaMask(maskFilename, alphaFactors);
@@ -529,6 +536,14 @@ public class AlphaBitmap : IDisposable
     public void Dispose() 
     {
         try {
+            lock (s_Lock) {
+
+            // A shared instance holds its owner's _id, so it only drops its reference and leaves
+            // the owner's entries in place.
+            if (!_ownsBitmap && Bitmaps.ContainsValue(_id)) {
+                _bitmap = null;
+                return;
+            }
 
             // Each step checks first, so a repeated call, such as the finalizer's after an
             // explicit Dispose, finds nothing left to do.
@@ -552,11 +567,15 @@ public class AlphaBitmap : IDisposable
                         if (Bitmaps.ContainsKey(_bitmap)) {
                             Bitmaps.Remove(_bitmap);
                         }
+                    } else if (!Bitmaps.ContainsKey(_bitmap)) {
+                        // A bitmap generated from BitmapData belongs to this instance alone.
+                        _bitmap.Dispose();
                     }
                     // Clearing _bitmap leaves BitmapData, so reading Bitmap afterwards can
                     // generate a new one from the data.
                     _bitmap = null;
                 }
+            }
             }
         } catch (Exception ex) {
             Log.Error("AlphaBitmap.Dispose() - failed with exception: {0}, {1}", Name, ex);
@@ -708,7 +727,7 @@ public class AlphaBitmap : IDisposable
 
             if (destStartX < 0) {
                 srcStartX += -destStartX;
-                srcStartWidth = srcStartX;
+                srcStartWidth += -destStartX;
                 destStartX = 0;
             }
 
@@ -782,7 +801,7 @@ public class AlphaBitmap : IDisposable
             unsafe {
 
                 ushort* pDestPixel = (ushort*)bData.Scan0.ToPointer();
-                pDestPixel += destStartX + bData.Width * destStartY;
+                pDestPixel += destStartX + (bData.Stride >> 1) * destStartY;
 
                 ushort* pSourcePtr = (ushort*)PixelsPtr;
                 pSourcePtr += srcStartX + Width * srcStartY;
@@ -907,7 +926,7 @@ public class AlphaBitmap : IDisposable
             ushort transparent565 = transparentColor.Value;
 
             ushort* pDestPixel = (ushort*)bData.Scan0.ToPointer();
-            pDestPixel += destStartX + bData.Width * destStartY;
+            pDestPixel += destStartX + (bData.Stride >> 1) * destStartY;
 
             ushort* pSourcePtr = (ushort*)PixelsPtr;
             pSourcePtr += srcStartX + Width * srcStartY;
@@ -957,7 +976,7 @@ public class AlphaBitmap : IDisposable
             unsafe {
 
                 ushort* pDestPixel = (ushort*)bData.Scan0.ToPointer();
-                pDestPixel += destStartX + bData.Width*destStartY;
+                pDestPixel += destStartX + (bData.Stride >> 1)*destStartY;
 
                 ushort* pSourceIndex = (ushort*)PixelsPtr;
                 pSourceIndex += srcStartX + Width*srcStartY;
@@ -1088,6 +1107,9 @@ public class AlphaBitmap : IDisposable
 
                     int bytes = width * height * 2;
                     byte[] pixelData = fileReader.ReadBytes(bytes);
+                    if (pixelData.Length < bytes) {
+                        throw new EndOfStreamException();
+                    }
 
                     // A zero-sized image leaves pixelData empty. Taking &pixelData[0] then throws,
                     // which is caught and logged as a failure.
