@@ -679,7 +679,7 @@ public partial class ImageUtility
         public readonly static Color565 White = new Color565() { Value = 0xFFFF };
 
         /// <summary>Gray</summary>
-        public readonly static Color565 Gray = new Color565() { Value = 0x7FFF };
+        public readonly static Color565 Gray = new Color565() { Value = 0x7BEF };
 
         /// <summary>Black</summary>
         public readonly static Color565 Black = new Color565() { Value = 0x0000 };
@@ -2083,10 +2083,11 @@ public partial class ImageUtility
         int height = sourceBitmap.Height;
         Bitmap destImage = Bitmaps.Create(name, width, height, Bitmaps.PixelFormat);
 
-        BitmapData sourceData = LockBits(sourceBitmap);
+        BitmapData sourceData = sourceBitmap.LockBits(new Rectangle(0, 0, width, height),
+            ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         BitmapData destData = LockBits(destImage);
         PixelData* sourcePointer = (PixelData*)sourceData.Scan0.ToPointer();
-        PixelData* destPointer = (PixelData*)destData.Scan0.ToPointer();
+        UInt16* destPointer = (UInt16*)destData.Scan0.ToPointer();
 
         int sourceIndex = 0;
         for (int row = 0; row < height; row++)
@@ -2095,10 +2096,8 @@ public partial class ImageUtility
             {
                 // The source alpha is copied into all three colour channels, scaled by the factor,
                 // so the mask appears as grey. Alpha 200 at a factor of 0.5 gives 100.
-                destPointer[sourceIndex].Alpha = 255;
-                destPointer[sourceIndex].Red = (byte)(sourcePointer[sourceIndex].Alpha * transparancyFactor);
-                destPointer[sourceIndex].Green = (byte)(sourcePointer[sourceIndex].Alpha * transparancyFactor);
-                destPointer[sourceIndex].Blue = (byte)(sourcePointer[sourceIndex].Alpha * transparancyFactor);
+                int maskValue = (byte)(sourcePointer[sourceIndex].Alpha * transparancyFactor);
+                destPointer[sourceIndex] = Color565.FromRGB565Values(maskValue >> 3, maskValue >> 2, maskValue >> 3).Value;
                 sourceIndex++;
             }
         }
@@ -2412,10 +2411,10 @@ public partial class ImageUtility
             Bitmaps.PixelFormat);
 
         IntPtr destP = destData.Scan0;
-        // Here only destWidth by destHeight of the locked destination is covered, from its first
-        // pixel.
+        // Here only destWidth by destHeight of the locked destination is covered, from destX,
+        // destY.
         StretchBlit16Bit(
-            (Int16*)destP.ToPointer(), destData.Stride,
+            (Int16*)destP.ToPointer() + destX + destY * (destData.Stride >> 1), destData.Stride,
             destWidth, destHeight,
             (Int16*)srcData.Scan0.ToPointer(),
             srcData.Stride,
@@ -3065,7 +3064,7 @@ public partial class ImageUtility
             srcHeightCount += destY;
         }
 
-        int destPosition = destX + destY * destDataStride / 2;
+        int destPosition = Math.Max(destX, 0) + Math.Max(destY, 0) * destDataStride / 2;
         // After each row, the row increment skips the pixels past the copied width so the next row
         // starts in the same column.
         int srcRowIncrement = srcDataStride / 2 - srcWidthCount;
@@ -3086,7 +3085,7 @@ public partial class ImageUtility
                     int val1 = otherAlpha * (((srcPixel & 0x1F)) + ((srcPixel & 0x7E0) << 5) + ((srcPixel & 0xF800) << 10));
                     int val2 = alpha * (((destPixel & 0x1F)) + ((destPixel & 0x7E0) << 5) + ((destPixel & 0xF800) << 10));
                     int val = val1 + val2;
-                    destPointer[destPosition] = (UInt16)(((val >> 5) & 0x1F) | ((val >> 10) & 0x7e0) | ((val >> 15) & 0xf800));
+                    destPointer[destPosition] = (UInt16)(((val >> 4) & 0x1F) | ((val >> 9) & 0x7e0) | ((val >> 14) & 0xf800));
                 }
                 srcPosition++;
                 destPosition++;
