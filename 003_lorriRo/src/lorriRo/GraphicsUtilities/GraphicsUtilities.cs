@@ -380,6 +380,7 @@ public partial class ImageLayerManager : IDisposable {
 				_order.Remove(name);
 				//Re-insert it between the next guy and the guy after the next guy
 				_order.Insert(i + 1, name);
+				_isDirty = true;
 			}
 		}
 	}
@@ -401,6 +402,7 @@ public partial class ImageLayerManager : IDisposable {
 				_order.Remove(name);
 				//Re-insert it before the previous guy
 				_order.Insert(i - 1, name);
+				_isDirty = true;
 			}
 		}
 	}
@@ -414,6 +416,7 @@ public partial class ImageLayerManager : IDisposable {
 			// Removing a layer whose name is not present leaves both collections unchanged.
 			_overlays.Remove(overlay.Name);
 			_order.Remove(overlay.Name);
+			_isDirty = true;
 		}
 	}
 
