@@ -195,6 +195,8 @@ public class Keyboard_Control : UserControl
     private void AddNumberKeys()
     {
         // get rid of all old buttons
+        for (int i = Controls.Count - 1; i >= 0; i--)
+            Controls[i].Dispose();
         Controls.Clear();
 
         int xPos = 0;
@@ -244,6 +246,8 @@ public class Keyboard_Control : UserControl
     private void AddFullKeys()
     {
         // get rid of all old buttons
+        for (int i = Controls.Count - 1; i >= 0; i--)
+            Controls[i].Dispose();
         Controls.Clear();
 
         //    1234567890B
@@ -398,6 +402,15 @@ public class Keyboard_Control : UserControl
         {
             if (TypedText.Length > 0)
                 TypedText = TypedText.Substring(0, TypedText.Length - 1);
+        }
+        else if (buttonValue == "+")
+        {
+            if (TypedText.StartsWith("-"))
+                TypedText = TypedText.Substring(1);
+            else if (TypedText.Length < MaxLength)
+                TypedText = "-" + TypedText;
+            else
+                Interaction.Beep();
         }
         else if (TypedText.Length < MaxLength)
         {
