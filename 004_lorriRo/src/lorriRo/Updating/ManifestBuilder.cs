@@ -57,7 +57,7 @@ namespace lorriRo.Updating
             excludedFiles.Add("updater.exe");
             excludedFiles.Add("updater.pdb");
             excludedFiles.Add("updater.xml");
-            excludedFiles.Add("ICSharpCode.SharpZipLib.dll");
+            excludedFiles.Add("icsharpcode.sharpziplib.dll");
 
             var manifestBuilder = new ManifestBuilder(manifestVersion);
             manifestBuilder.ManifestFilePath = filePathToSaveManifest;
@@ -130,7 +130,7 @@ namespace lorriRo.Updating
             excludedFiles.Add("updater.exe");
             excludedFiles.Add("updater.pdb");
             excludedFiles.Add("updater.xml");
-            excludedFiles.Add("ICSharpCode.SharpZipLib.dll");
+            excludedFiles.Add("icsharpcode.sharpziplib.dll");
 
             // The version is fixed at 3 here, not taken from manifestVersion.
             var manifestBuilder = new ManifestBuilder(3);
