@@ -164,6 +164,8 @@ namespace lorriRo.Updating
                     {
                         //Just try agian in a 500 ms
                         System.Threading.Thread.Sleep(500);
+                        if (DateTime.Now > tryuntil)
+                            throw;
                     }
 
                 } while (returnobj == null & !(DateTime.Now > tryuntil));
