@@ -850,6 +850,11 @@ namespace lorriRo.Updating
                 manifestRequestUrl += "&noradar=1";
             bool isDefaultManifest;
             Manifest serverManifest = Manifest.DownloadManifestFromServer(manifestRequestUrl, out isDefaultManifest);
+            if (serverManifest == null)
+            {
+                NotifyUser("Failed to get available updates list from the server.", "Internet Update Check Failed");
+                return false;
+            }
             Manifest updateManifest = GetChangesManifestForV9Upgrade(localManifest, serverManifest);
 
             StatusForm.SetStatusText("Preparing to perform update");
