@@ -81,13 +81,15 @@ namespace lorriRo.Utils
             try
             {
                 request = WebRequest.Create(url);
-                using (var response = request.GetResponse())
+                var response = request.GetResponse();
+                var keepResponse = false;
+                try
                 {
                     var stream = response.GetResponseStream();
                     if (stream == null)
                         return null;
 		
-                    var len = request.ContentLength;
+                    var len = response.ContentLength;
                     if (len >= 0)
                     {                                                
                         if (len == 0)
@@ -102,7 +104,13 @@ namespace lorriRo.Utils
                     if( downloadIntoMemoryStream )
                         return StreamUtility.ReadAllToMemoryStream(stream, length);
 				
+                    keepResponse = true;
                     return stream;
+                }
+                finally
+                {
+                    if (!keepResponse)
+                        response.Close();
                 }
             }
             catch (Exception wex)
@@ -418,6 +426,12 @@ namespace lorriRo.Utils
                 string extractFileDir = Path.GetFullPath(Path.Combine(folder, fileName));
                 if (!extractFileDir.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("Zip entry '" + fileName + "' in " + zipName + " lies outside the target folder.");
+                if (theEntry.IsDirectory)
+                {
+                    Directory.CreateDirectory(extractFileDir);
+                    theEntry = s.GetNextEntry();
+                    continue;
+                }
                 string extractFile = Path.GetDirectoryName(extractFileDir);
                 if (extractFile.Length > 0)
                 {
@@ -507,7 +521,9 @@ namespace lorriRo.Utils
                 oHttpWebRequest = null;
                 oHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(url);
                 oHttpWebRequest.Timeout = 10000;
-                using (var response = oHttpWebRequest.GetResponse())
+                var response = oHttpWebRequest.GetResponse();
+                var keepResponse = false;
+                try
                 {
                     var stream = response.GetResponseStream();
                     if (stream == null)
@@ -523,8 +539,14 @@ namespace lorriRo.Utils
                                                                " which is larger than max 2GB download size currently supported.");
 
                         length = (int)len;
+                        keepResponse = true;
                         return stream;
                     }
+                }
+                finally
+                {
+                    if (!keepResponse)
+                        response.Close();
                 }
             }
             catch (Exception wex)
@@ -607,6 +629,10 @@ namespace lorriRo.Utils
                                 return false;
                             }
                         }
+                    }
+                    else
+                    {
+                        throw new IOException("Connection closed before the full content was received.");
                     }
                 }
 
