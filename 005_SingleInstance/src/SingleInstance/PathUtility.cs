@@ -94,9 +94,9 @@ namespace SingleInstance
                 // "/mnt/rom/system". Need the path equivalent of a NavigationInformation.Url.AbsolutePath.
                 return filePath.Substring(0, lastDir);
             }
-            // With no separator the input is returned as-is, so a bare file name comes back as its
-            // own "directory".
-            return filePath;
+            // With no separator there is no directory portion, so a bare file name gives an
+            // empty string.
+            return string.Empty;
         }
 
         public static string GetFileNameFromStream(Stream stream)
@@ -162,7 +162,7 @@ namespace SingleInstance
             // Stripping only the scheme leaves forward slashes and any escaped characters in the
             // CodeBase; GetAbsolutePath later normalises the separators.
             if (localDirectory.StartsWith("file:///")) // Code base starts with "file:///" on Windows when installed
-                localDirectory = localDirectory.Remove(0, "file:///".Length);
+                localDirectory = localDirectory.Remove(0, Path.DirectorySeparatorChar == '\\' ? "file:///".Length : "file://".Length);
             return localDirectory;
         }
 
@@ -282,7 +282,7 @@ namespace SingleInstance
                     // on File.Delete(). File.Exists() better mimics the behavior of File.Delete() and Directory.Delete(). The verifyExists
                     // parameter is designed for when the caller knows and has done Directory.Exists(Path.GetDirectoryName(filePath)) 
                     // && File.Exists(filePath).
-                    if (!Directory.Exists(Path.GetDirectoryName(filePath)) || !File.Exists(filePath))
+                    if ((Path.GetDirectoryName(filePath) != string.Empty && !Directory.Exists(Path.GetDirectoryName(filePath))) || !File.Exists(filePath))
                         return true;
                 }
                 // File.Delete does not throw when the file is missing, so verifyExists=false still
@@ -311,9 +311,8 @@ namespace SingleInstance
         }
         public static bool TryDeleteDirectory(string directoryPath)
         {
-            // File and directory "deletion" are the same operation on platforms we run on, can validate
-            // the path as either a file or directory in the same operatation.
-            return TryDeleteFile(directoryPath);
+            // Verifies the directory exists before deleting it.
+            return TryDeleteDirectory(directoryPath, true);
         }
         public static bool TryDeleteDirectory(string directoryPath, bool verifyExists)
         {
@@ -507,10 +506,9 @@ namespace SingleInstance
         // Assumes no spaces and tabs and {} around the parameter.
         public static bool HasExtension(string path)
         {
-            // True only if a dot appears after the last... first separator; IndexOf finds the
-            // first separator, so "a.b\c" is also true, and a path with no separator but a dot is
-            // true.
-            return path != null && path.IndexOf('.') > path.IndexOf(Path.DirectorySeparatorChar);
+            // True only if a dot appears after the last separator; a path with no separator but a
+            // dot is true.
+            return path != null && path.LastIndexOf('.') > path.LastIndexOf(Path.DirectorySeparatorChar);
         }
         public static string EnsureTrailingSlash(string path)
         {
