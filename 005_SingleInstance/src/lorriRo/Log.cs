@@ -718,6 +718,7 @@ namespace lorriRo
 					if ( s_DuplicateLines == 1 ) // first duplicate
 					{
 						s_TimeToReportDuplicateLines = Environment.TickCount + 2000;
+						return;
 					}
 					else
 					{
@@ -798,6 +799,8 @@ namespace lorriRo
 			Thread thread = Thread.CurrentThread;
 			// The thread tag is printed only when the logging thread changes from the last one;
 			// indices start at 0 in order of each thread's first message.
+			lock ( s_Lock )
+			{
 			if ( thread != s_LastThread )
 			{
 				// find thread
@@ -805,6 +808,7 @@ namespace lorriRo
 				threadStr = "<<Thread#" + threadIndex + ":" + thread.Name + ">>";
             }
 			s_LastThread = thread;
+			}
 			try
 			{
 				string output = threadStr + string.Format( formattedMessageWithArgs, args );
