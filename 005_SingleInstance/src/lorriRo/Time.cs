@@ -143,9 +143,9 @@ namespace lorriRo
 	        // For negative values Milliseconds is below 1000 so this branch is never reached;
 	        // negStr only shows in the msec branch, where the number already carries its own sign.
 	        var sec = (int) (Milliseconds / MillisecondsPerSecond);
-	        // msec is not zero-padded: 1005 ms shows as "1.5 sec".
+	        // msec is zero-padded: 1005 ms shows as "1.005 sec".
 	        var msec = (int) (Milliseconds - (1000 * sec));
-		    return "Time(" + negStr + sec + "." + msec + " sec)";
+		    return "Time(" + negStr + sec + "." + msec.ToString("D3") + " sec)";
 	    }
 
 		public static Time FromMilliseconds(long milliseconds)
