@@ -162,13 +162,20 @@ namespace lorriRo.Utils
             string dirPath = assembly.GetName().CodeBase;  // In Xap file, this returns an unknown unicode string like ".x.y.z"
             if (dirPath.StartsWith("file:///"))
             {
-                dirPath = dirPath.Remove(0, "file:///".Length);
+                dirPath = dirPath.Remove(0, (Path.DirectorySeparatorChar == '/' ? "file://" : "file:///").Length);
             }
             return dirPath;
         }
 
         public static bool EnsureDirectoryExistsForFilePath(string filePath)
         {
+            if (!string.IsNullOrEmpty(filePath) && filePath.IndexOfAny(new char[] { '\\', '/' }) < 0)
+            {
+                // A bare file name lives in the current folder, which already exists. '\' separates
+                // names on the device, so a device path is never bare, also on a host where it is
+                // not a separator.
+                return true;
+            }
             string directoryPath = GetDirectoryForFilePath(filePath);
             return EnsureDirectoryExists(directoryPath);
         }
@@ -264,7 +271,8 @@ namespace lorriRo.Utils
                 {
                     // Checking the folder first avoids File.Exists on a path whose parent is
                     // missing, and a missing file counts as success.
-                    if (!Directory.Exists(Path.GetDirectoryName(filePath)) || !File.Exists(filePath))
+                    string parentDir = Path.GetDirectoryName(filePath);
+                    if ((!string.IsNullOrEmpty(parentDir) && !Directory.Exists(parentDir)) || !File.Exists(filePath))
                     {
                         return true;
                     }
@@ -491,10 +499,10 @@ namespace lorriRo.Utils
         {
             if (path == null) return false;
 
-            // IndexOf finds the first separator, not the last, so any dot after the first
-            // separator counts. "C:\a.b\c" therefore reports an extension.
-            var lastDirectoryDelimiter = path.IndexOf(Path.DirectorySeparatorChar);
-            var firstExtensionDelimiter = path.IndexOf('.');
+            // LastIndexOf finds the last separator, so only a dot in the final segment
+            // counts. "C:\a.b\c" therefore reports no extension.
+            var lastDirectoryDelimiter = path.LastIndexOf(Path.DirectorySeparatorChar);
+            var firstExtensionDelimiter = path.LastIndexOf('.');
             return (firstExtensionDelimiter > lastDirectoryDelimiter);
         }
 
