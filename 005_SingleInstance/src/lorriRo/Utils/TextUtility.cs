@@ -34,9 +34,8 @@ namespace lorriRo.Utils
 
         public static string DateStringForMetadata(DateTime date)
         {
-            // Formatting uses the current culture, while ParseDate always uses en-US, so the date
-            // separator may differ between the two.
-            return date.ToString(DefaultDateInFileFormat);
+            // Formatting uses en-US, matching ParseDate, so the date separator is the same in both.
+            return date.ToString(DefaultDateInFileFormat, _usCulture);
         }
 
         public static bool ParseStartDateFromMetadataFile(string filePath, out DateTime date)
@@ -67,9 +66,11 @@ namespace lorriRo.Utils
             }
             if (labelIndex >= 0)
             {
-                // A value only counts if a "\r\n" follows it, so a label on a final line with no
-                // line ending is never parsed.
+                // A value runs up to the next "\r\n", or to the end of the text on a final line
+                // with no line ending.
                 int lineEnd = content.IndexOf(NewLine, labelIndex+1);
+                if (lineEnd < 0)
+                    lineEnd = content.Length;
                 if (lineEnd > 0)
                 {
                     int labelLength = foundLabel.Length;
