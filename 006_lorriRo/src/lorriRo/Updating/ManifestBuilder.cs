@@ -58,7 +58,7 @@ namespace lorriRo.Updating
         private static Manifest BuildManifestForServer_legacy(string filePathToSaveManifest, string updatesRootDirectoryPath, bool saveToStream, out MemoryStream resultStream, bool useHiResFilesIfAvailable, int manifestVersion, bool excludeRadar)
         {
             // Names are compared against the lower-cased file name, so entries must be lower case
-            // to match; "ICSharpCode.SharpZipLib.dll" as written never equals a lower-cased name.
+            // to match.
             List<string> excludedFiles = new List<string>();
             excludedFiles.Add("help.exe");
             excludedFiles.Add("help2.exe");
@@ -68,7 +68,7 @@ namespace lorriRo.Updating
             excludedFiles.Add("updater.exe");
             excludedFiles.Add("updater.pdb");
             excludedFiles.Add("updater.xml");
-            excludedFiles.Add("ICSharpCode.SharpZipLib.dll");
+            excludedFiles.Add("icsharpcode.sharpziplib.dll");
 
 
             var manBuild = new ManifestBuilder(manifestVersion);
@@ -154,7 +154,7 @@ namespace lorriRo.Updating
             excludedFiles.Add("updater.exe");
             excludedFiles.Add("updater.pdb");
             excludedFiles.Add("updater.xml");
-            excludedFiles.Add("ICSharpCode.SharpZipLib.dll");
+            excludedFiles.Add("icsharpcode.sharpziplib.dll");
 
 
             var manBuild = new ManifestBuilder(3);
@@ -339,8 +339,8 @@ namespace lorriRo.Updating
         /// <param name="manifest">in/out manifest</param>
         private static void SetManifestComponentDates(Manifest manifest)
         {
-            // Only components in the first branches get a version file name, and only the final
-            // else reads file dates, so those named components keep their existing DatePublished.
+            // Only components in the first branches get a version file name; for those, only that
+            // file's date is used as DatePublished.
             foreach (ComponentGroup group in manifest.ComponentGroups)
             {
                 foreach (Component component in group.Components)
@@ -378,13 +378,13 @@ namespace lorriRo.Updating
                     {
                         filenameOfVersionFile = UpdaterConstants.StaticDataVersionFileName;
                     }
-                    else
+
                     {
                         // find the max date that any component file says it was published
                         foreach (ComponentFile file in component.Files)
                         {
-                            // filenameOfVersionFile is always empty in this branch, so every file
-                            // counts and the latest file date wins.
+                            // When filenameOfVersionFile is empty, every file counts and the
+                            // latest file date wins.
                             if (string.IsNullOrEmpty(filenameOfVersionFile) || string.Compare(file.FileName, filenameOfVersionFile, true) == 0)
                             {
                                 if (file.FileDateTime > component.DatePublished)
