@@ -987,6 +987,11 @@ namespace lorriRo.Updating
 
             bool serverConnected;
             Manifest serverManifest = Manifest.DownloadManifestFromServer(manifestUrl, out serverConnected);
+            if (serverManifest == null)
+            {
+                NotifyUser("Failed to get available updates list from the server.", "Internet Update Check Failed");
+                return false;
+            }
 
             Manifest changesManifest = GetChangesManifestForV9Upgrade(localManifest, serverManifest);
 
