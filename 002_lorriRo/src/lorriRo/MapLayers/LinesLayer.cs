@@ -115,7 +115,7 @@ Bitmap bm=map.ImageManager.BaseImage;
 List<Point> points=new List<Point>(Lines.Count);
 BitmapData data=null;
 try{
-    data=bm.LockBits(new Rectangle(0,0,bm.Width,bm.Height),ImageLockMode.ReadOnly,Bitmaps.PixelFormat);
+    data=bm.LockBits(new Rectangle(0,0,bm.Width,bm.Height),ImageLockMode.ReadWrite,Bitmaps.PixelFormat);
 foreach(var x in Lines){
 if(x.Count>=2){
 if(OutlinePen!=null)
