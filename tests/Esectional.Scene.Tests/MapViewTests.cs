@@ -35,5 +35,20 @@ namespace Esectional.Scene.Tests
 				map.CenterLocation = center;
 			}
 		}
+
+		// A picture of the same place drawn first small, then at a larger size (as the airport
+		// pictures are projected): the place stays at the middle of the new size.
+		[Fact]
+		public void ProjectingTheSameViewAtANewSizeUsesTheNewSize()
+		{
+			MapProjection projection = AppState.Map.Projection.Clone(true);
+			var place = Coordinate.FromDegrees(47.45, -122.3);
+			double pixelsPerMeter = projection.MapParameters.PixelsPerMeter;
+			projection.PreCompute(17, place, 200, 150, pixelsPerMeter, 10000.0, Angle.Zero);
+			projection.PreCompute(17, place, 800, 600, pixelsPerMeter, 10000.0, Angle.Zero);
+			int x, y;
+			projection.CoordToScreenXY(place, out x, out y);
+			Assert.Equal(new[] { 400, 300 }, new[] { x, y });
+		}
 	}
 }
