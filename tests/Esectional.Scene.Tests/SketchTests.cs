@@ -77,6 +77,28 @@ namespace Esectional.Scene.Tests
 			}
 		}
 
+		[Fact]
+		public void RedoInAnotherSketchDoesNotBringBackTheFirstSketchsStroke()
+		{
+			StartOrder.Services();
+			// A stroke on one pad, undone; sketching left, another pad opened (as the sketch list
+			// opens one by name), then redo.
+			SketchModeManager manager = SketchModeManager.Instance;
+			manager.StartSketchMode(SketchMode.SketchPad, "scene-redo-a");
+			try {
+				Drag(100);
+				manager.UndoLastCommand();
+				manager.EndSketchMode();
+				manager.StartSketchMode(SketchMode.SketchPad, "scene-redo-b");
+				manager.RedoNextCommand();
+				Assert.Empty(Strokes(manager.CurrentSketch));
+			} finally {
+				manager.EndSketchMode();
+				File.Delete(SketchLayer.PadLayer.GetPathForName("scene-redo-a"));
+				File.Delete(SketchLayer.PadLayer.GetPathForName("scene-redo-b"));
+			}
+		}
+
 		static System.Collections.Generic.IEnumerable<SketchCommand_Lines> Strokes(Sketch sketch)
 		{
 			return sketch.CommandClusters.SelectMany(c => c.Commands).OfType<SketchCommand_Lines>();
