@@ -35,6 +35,23 @@ namespace Esectional.Scene.Tests
 			}
 		}
 
+		[Fact]
+		public void NewPadNameTakesTheNumberAfterTheHighestOnFile()
+		{
+			// The grid pad and its copy #2 are on file: the name offered for the next one is #3.
+			string name = StringTable.Lookup(229804);
+			SketchLayer layer = SketchLayer.PadLayer;
+			string[] onFile = { layer.GetPathForName(name), layer.GetPathForName(name + " #2") };
+			try {
+				foreach (string path in onFile)
+					File.WriteAllText(path, "");
+				Assert.Equal(name + " #3", layer.GetDefaultName(name, out string newPath, out bool isFirst));
+			} finally {
+				foreach (string path in onFile)
+					File.Delete(path);
+			}
+		}
+
 		static IEnumerable<ControlBase> Descendants(ControlBase c)
 		{
 			foreach (ControlBase child in c.Children ?? new List<ControlBase>())
