@@ -204,6 +204,7 @@ namespace lorriRo.Vision3D
                 OGL.DeleteShader(ref Shader);
                 OGL.DeleteBuffer(ref sharedIndexBuffer);
                 lastBoundIndexBuffer = -1;
+                uMvp = -1;
             }
 
             /// <summary>
