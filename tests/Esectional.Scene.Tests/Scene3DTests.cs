@@ -37,5 +37,18 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(0f, vel.Z, 3);
 			Assert.True(vel.Y > 0);
 		}
+
+		// Loading the terrain grid at a point builds the tiles around it: the point lies in the
+		// centre tile, where the camera is put, not in the bottom-left tile.
+		[Fact]
+		public void TerrainGridIsBuiltAroundTheRequestedPoint()
+		{
+			var terrain = new Terrain3D(null);
+			var centre = Coordinate.FromDegrees(35.4, -97.6);
+			terrain.SetCenter(centre);
+			terrain.BuildTerrainPages();
+
+			Assert.True(terrain.GetCenterTile().GeoArea.ContainsCoord(centre));
+		}
 	}
 }
