@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Runtime.InteropServices;
 using lorriRo;
 using lorriRo.Vision3D;
 using Xunit;
@@ -49,6 +51,27 @@ namespace Esectional.Scene.Tests
 			terrain.BuildTerrainPages();
 
 			Assert.True(terrain.GetCenterTile().GeoArea.ContainsCoord(centre));
+		}
+
+		// A filled shape without stored triangulation is drawn as a fan from its first point, also
+		// when it has more points than the default index table covers.
+		[Fact]
+		public void LargeShapesGetFanIndices()
+		{
+			int count = FilledShape3D.CompressedTriangulationData.GetIndexCount(50, null);
+			var mem = Marshal.AllocHGlobal(count * 2);
+			try
+			{
+				FilledShape3D.CompressedTriangulationData.CopyDefaultIndices(50, 100, mem);
+				var indices = new short[count];
+				Marshal.Copy(mem, indices, 0, count);
+				Assert.Equal(new short[] { 100, 102, 101 }, indices.Take(3));
+				Assert.Equal(new short[] { 100, 148, 147 }, indices.Skip(count - 3));
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(mem);
+			}
 		}
 	}
 }
