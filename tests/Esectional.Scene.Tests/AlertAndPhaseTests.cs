@@ -24,6 +24,19 @@ namespace Esectional.Scene.Tests
 			Assert.False(takeoff.IsEnabled);
 		}
 
+		// A level leg of the route (as ComputeSubSegments marks it against the sampled ground) flown
+		// between the warning and the critical heights above the ground.
+		[Fact]
+		public void RouteLegBetweenTheTerrainBuffersIsAWarning()
+		{
+			var next = new Waypoint(AppState.ActiveFlightPlan.Route, Coordinate.FromDegrees(35.6, -97.4));
+			var ground = Altitude.FromFeet(3000);
+			var cruise = Altitude.FromFeet(ground.Feet + (Waypoint.RouteSubSegment.WarningBuffer.Feet + Waypoint.RouteSubSegment.CriticalBuffer.Feet) / 2);
+			var leg = new Waypoint.RouteSegment(next, Coordinate.FromDegrees(35.5, -97.5), cruise, Distance.Zero, next.Location, cruise, false, false, Waypoint.AltitudeSegmentType.Level);
+			var part = new Waypoint.RouteSubSegment(leg, Distance.Zero, cruise, ground, Waypoint.AltitudeSegmentType.Level, next);
+			Assert.Equal(Waypoint.ElevationAlertType.Warning, part.AlertType);
+		}
+
 		// Making an instrument loads its fonts (beside esectional.exe); the flight data it reads is the one
 		// MapOverlayManager's start made current.
 		[Fact]
