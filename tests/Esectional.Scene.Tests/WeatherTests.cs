@@ -25,6 +25,25 @@ namespace Esectional.Scene.Tests
 		}
 
 		[Fact]
+		public void MetarWeatherAndHectopascalPressureAreDecoded()
+		{
+			string raw = "EGLL 121750Z 24015KT 4000 +TSRA BKN012CB 12/10 Q1013";
+
+			var weather = new Weather.Metar.ParsedWeather();
+			Assert.True(weather.Parse(ref raw));
+			var storm = Assert.Single(weather.Phenomena);
+			Assert.Equal(Weather.Metar.WeatherPhenomenon.WeatherQualifier.Heavy, storm.Qualifier);
+			Assert.Equal(Weather.Metar.WeatherPhenomenon.WeatherDescriptor.Thunderstorm, storm.Descriptor);
+			Assert.Equal(Weather.Metar.WeatherPhenomenon.WeatherCondition.Rain, storm.Condition);
+
+			// Hectopascals are turned into inches of mercury.
+			var pressure = new Weather.Metar.ParsedPressure();
+			Assert.True(pressure.Parse(ref raw, true));
+			Assert.True(pressure.IsValid);
+			Assert.Equal(29.92, pressure.Value, 2);
+		}
+
+		[Fact]
 		public void AdsbWindsAloftLevelsKeepDirectionSpeedAndTemperature()
 		{
 			// Station, issue time, then the levels and their wind/temperature groups.
