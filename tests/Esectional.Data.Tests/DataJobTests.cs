@@ -115,6 +115,22 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void RemovingAWaypointKeepsTheSelectedOneOrClearsItWhenItIsTheOneRemoved()
+		{
+			var plan = new FlightPlan();
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KSEA", false).Single()));
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.FixesByText("ALKIA", false, null).Single()));
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KPAE", false).Single()));
+			Waypoint paine = plan.Route.LastWaypoint;
+			plan.Route.SelectedWaypoint = paine;
+
+			plan.Route.RemoveAt(1);
+			Assert.Same(paine, plan.Route.SelectedWaypoint);
+			plan.Route.RemoveAt(1);
+			Assert.Null(plan.Route.SelectedWaypoint);
+		}
+
+		[Fact]
 		public void AFiledPlanGoesFromItsTakeoffToItsLandingAirportByTheFixesBetween()
 		{
 			// The filing form takes its airports and route from the plan (FiledPlan.ApplyFlightPlan).
