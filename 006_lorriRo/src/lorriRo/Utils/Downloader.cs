@@ -90,12 +90,14 @@ namespace lorriRo.Utils
             try
             {
                 request = HttpWebRequest.Create(url);
-                using (WebResponse response2 = request.GetResponse())
+                WebResponse response2 = request.GetResponse();
+                bool keepResponse = false;
+                try
                 {
                     Stream originalStream = response2.GetResponseStream();
                     if (originalStream == null) return null;
 
-                    long lengthLong = request.ContentLength;
+                    long lengthLong = response2.ContentLength;
                     if (lengthLong >= 0)
                     {
                         if (lengthLong == 0) return null; // not chunked, but no size/content?
@@ -114,8 +116,13 @@ namespace lorriRo.Utils
                     }
                     else
                     {
+                        keepResponse = true;
                         return originalStream;
                     }
+                }
+                finally
+                {
+                    if (!keepResponse) response2.Close();
                 }
             }
             catch (Exception ex)
@@ -360,6 +367,11 @@ namespace lorriRo.Utils
                 string parentFolder = Path.GetDirectoryName(fileFullPath);
                 if (parentFolder.Length > 0)
                     Directory.CreateDirectory(parentFolder);
+                if (entry.IsDirectory)
+                {
+                    entry = s.GetNextEntry();
+                    continue;
+                }
 
                 //Create file and write it out
                 using (FileStream streamWriter = File.Create(fileFullPath))
@@ -435,7 +447,9 @@ namespace lorriRo.Utils
                 request = (HttpWebRequest)HttpWebRequest.Create(url);
                 request.Timeout = 10000; //ten seconds
 
-                using (WebResponse response = request.GetResponse())
+                WebResponse response = request.GetResponse();
+                bool keepResponse = false;
+                try
                 {
                     Stream originalStream = response.GetResponseStream();
                     if (originalStream == null) return null;
@@ -451,8 +465,13 @@ namespace lorriRo.Utils
                             throw new IndexOutOfRangeException("Length is " + lengthLong + " which is larger than max 2GB download size currently supported.");
                         }
                         length = (int)lengthLong;
+                        keepResponse = true;
                         return originalStream;
                     }
+                }
+                finally
+                {
+                    if (!keepResponse) response.Close();
                 }
             }
             catch (Exception ex)
