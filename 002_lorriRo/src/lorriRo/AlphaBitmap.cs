@@ -865,7 +865,7 @@ namespace lorriRo
 				if (destStartX < 0)
 				{
 					srcStartX += -destStartX;
-					startingSrcEndX = srcStartX;
+					startingSrcEndX += -destStartX;
 					destStartX = 0;
 				}
 
