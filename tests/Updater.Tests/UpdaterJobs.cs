@@ -132,6 +132,26 @@ namespace Updater.Tests
             }
         }
 
+        // A weather zip that holds a folder entry unzips whole: the folder is made and the file under it written.
+        [Fact]
+        public void J1_Download_UnzipsAZipWithAFolderEntry()
+        {
+            Job.Run(J1_Download_UnzipsAZipWithAFolderEntry_Job);
+        }
+
+        private static void J1_Download_UnzipsAZipWithAFolderEntry_Job()
+        {
+            WriteZip(Device.Server + "wxdata/weather.zip", "radar/", "", "radar/tiles.bin", "RADAR");
+            string url = UpdaterConstants.DownloadUrl.Replace("[groupname]", "wxdata").Replace("[filename]", "weather.zip").Replace("[componentdir]", "wxdata");
+            List<string> unzipped;
+            lorriRo.Updating.Updater.SelectorForm = (UpdateSelectorForm)Activator.CreateInstance(typeof(UpdateSelectorForm), true);
+            var result = lorriRo.Utils.Downloader.DownloadAndUnzipFile(url, Device.Card + "wxdata", "weather.zip", "", out unzipped, b => true);
+            lorriRo.Updating.Updater.SelectorForm.Dispose();
+            lorriRo.Updating.Updater.SelectorForm = null;
+            Assert.Equal(lorriRo.Utils.DownloadResult.Success, result);
+            Assert.Equal("RADAR", File.ReadAllText(Device.Card + "wxdata/radar/tiles.bin"));
+        }
+
         [Fact]
         public void J1_Selector_SavesTheIgnoreList_SelectsAll_Cancels_AndInstallsWeatherOnly()
         {
