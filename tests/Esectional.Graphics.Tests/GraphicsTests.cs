@@ -67,6 +67,18 @@ public class GraphicsTests
 	}
 
 	[Fact]
+	public void Layers_RemovedOverlayIsGoneFromTheNextCombine()
+	{
+		var ilm = new ImageLayerManager("test", 10, 10, true);
+		ilm.BaseImageG.Clear(Color.Red);
+		ImageLayerManager.ImageLayer blue = ilm.CreateOverlay("blue", new AlphaBitmap("blue", Solid(4, 4, Color.Blue)), 256, 2, 2);
+		ilm.AddOverlays(blue);
+		Assert.Equal(0x0000FF, Rgb(ilm.Combine(), 3, 3));
+		ilm.RemoveOverlay(blue);
+		Assert.Equal(0xFF0000, Rgb(ilm.Combine(), 3, 3));
+	}
+
+	[Fact]
 	public void AlphaImages_PerPixelMaskAndTransparentColour()
 	{
 		Bitmap dest = Solid(4, 1, Color.Black);
