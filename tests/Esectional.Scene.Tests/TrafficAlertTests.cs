@@ -68,6 +68,22 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(TrafficReport.AlertStateEnum.Danger, near.AlertState);
 			Assert.Equal(TrafficReport.AlertStateEnum.Near, above.AlertState);
 			Assert.Equal(TrafficReport.AlertStateEnum.NoFactor, high.AlertState);
+
+			// The radar's worst report (the one the traffic instrument shows), from the device's
+			// traffic: the target in danger 0.6 NM off, not the closer one 0.5 NM off that is only near.
+			var traffic = TrafficReport.ExistingReports;
+			try
+			{
+				traffic.Add(9001, near);
+				traffic.Add(9002, above);
+				var radar = (lorriRo.MapControls.TrafficRadar)lorriRo.MapControls.InstrumentControl.CreateByType(lorriRo.MapControls.InstrumentType.TrafficInstrument);
+				Assert.Same(near, radar.GetWorstReport());
+			}
+			finally
+			{
+				traffic.Remove(9001);
+				traffic.Remove(9002);
+			}
 		}
 
 		// Outside cruise the same traffic still warns: here the aircraft is rolling for take-off
@@ -89,34 +105,6 @@ namespace Esectional.Scene.Tests
 			{
 				// Back in the air, so the other tests find the aircraft where they left it.
 				Cruise(gps);
-			}
-		}
-
-		// The radar's worst report (the one the traffic instrument shows), from the device's
-		// traffic: the target in danger 0.6 NM off, not the closer one 0.5 NM off that is only
-		// near and is looked at first.
-		[Fact]
-		public void RadarsWorstReportIsTheTargetInDangerNotACloserNearOne()
-		{
-			var gps = StartOrder.Services();
-			Cruise(gps);
-			Alert.UpdateAlertStore();
-
-			var near = Target(35.41, -97.6, 5300);
-			var above = Target(35.40, -97.59, 8500);
-			AssertOneWarning(near, near, above);
-			var traffic = TrafficReport.ExistingReports;
-			try
-			{
-				traffic.Add(9001, near);
-				traffic.Add(9002, above);
-				var radar = (lorriRo.MapControls.TrafficRadar)lorriRo.MapControls.InstrumentControl.CreateByType(lorriRo.MapControls.InstrumentType.TrafficInstrument);
-				Assert.Same(near, radar.GetWorstReport());
-			}
-			finally
-			{
-				traffic.Remove(9001);
-				traffic.Remove(9002);
 			}
 		}
 
