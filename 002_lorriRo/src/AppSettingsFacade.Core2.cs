@@ -4,7 +4,7 @@ using System.Drawing;
 using lorriRo;
 using lorriRo.Data;
 
-// More of the service facade (issue 6): the display options the map layers read, the map's
+// More of the service facade: the display options the map layers read, the map's
 // touch and panel state, and the screens the callers open by name. Each member names the
 // first-commit code it joins; the option flags are the facade's own state (nothing in the
 // first commit stores them elsewhere).

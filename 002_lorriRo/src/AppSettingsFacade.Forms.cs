@@ -2,7 +2,7 @@ using System.Drawing;
 using lorriRo;
 using lorriRo.Application;
 
-// The facade's factories of UI windows (issue 7): popup menu windows, the airspace check
+// The facade's factories of UI windows: popup menu windows, the airspace check
 // window and the search dialog, and the modal form that blocks input.
 internal partial class AppSettingsFacade
 {

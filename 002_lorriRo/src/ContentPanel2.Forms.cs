@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using lorriRo;
 
-// The names under which the screens reach their content panel (issue 7).
+// The names under which the screens reach their content panel.
 partial class ContentPanel2
 {
 	/// <summary>Adds a line of text below the panel's content.</summary>

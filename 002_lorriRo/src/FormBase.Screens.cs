@@ -3,7 +3,7 @@ using System.Drawing;
 using lorriRo;
 
 /// <summary>
-/// More of FormBase (issue 7): the names under which single screens reach the frame, layout,
+/// More of FormBase: the names under which single screens reach the frame, layout,
 /// flags and hooks of the form. Most forward to one member in FormBase.cs.
 /// </summary>
 internal partial class FormBase

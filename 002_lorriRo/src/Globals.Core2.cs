@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using lorriRo;
 
-// More of the shared objects (issue 6) that the instruments, alerts and the main menu reach
+// More of the shared objects that the instruments, alerts and the main menu reach
 // through Globals: the flight readings, the settings access of the main menu, and the main
 // menu's recent click points.
 internal static partial class Globals

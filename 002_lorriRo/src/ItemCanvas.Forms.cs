@@ -1,6 +1,6 @@
 using lorriRo;
 
-// The names under which the forms reach their item canvas (FormBase.StatusNotifier, issue 7).
+// The names under which the forms reach their item canvas (FormBase.StatusNotifier).
 internal partial class ItemCanvas
 {
     /// <summary>Draws the whole canvas again; the argument names the reason, for the log.</summary>

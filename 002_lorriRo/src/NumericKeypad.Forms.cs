@@ -1,4 +1,4 @@
-// The names under which the dialogs reach the on-screen keypad (issue 7).
+// The names under which the dialogs reach the on-screen keypad.
 internal partial class NumericKeypad
 {
     /// <summary>The text being typed.</summary>

@@ -1,4 +1,4 @@
-// The names under which the screens reach a push button (issue 7).
+// The names under which the screens reach a push button.
 internal partial class PushButton
 {
 	/// <summary>A checked button is shown highlighted.</summary>

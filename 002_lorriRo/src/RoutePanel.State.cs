@@ -1,6 +1,6 @@
 using lorriRo;
 
-// Layout state of the route panel that its partial files use and no file declares (issue 7).
+// Layout state of the route panel that its partial files use and no file declares.
 internal partial class RoutePanel : FormBase
 {
 	/// <summary>Top of the next control added down the panel.</summary>
@@ -19,7 +19,7 @@ internal partial class RoutePanel : FormBase
 	}
 }
 
-// Deactivation count of the airport map layer (issue 7).
+// Deactivation count of the airport map layer.
 internal partial class AirportMapLayer : FormBase
 {
 	/// <summary>How many times the layer was deactivated; the log turns to limited warnings from the third.</summary>

@@ -1,7 +1,7 @@
 using System;
 using lorriRo;
 
-// The names under which the screens reach their lists (issue 7).
+// The names under which the screens reach their lists.
 internal partial class SelectableList<T>
 {
     /// <summary>Set to rebuild the rows from the items at the next layout.</summary>

@@ -1,4 +1,4 @@
-// The names under which the screens reach a text field (issue 7).
+// The names under which the screens reach a text field.
 internal partial class TextField
 {
     /// <summary>Whether the user may change the text; a locked field keeps it.</summary>

@@ -4,7 +4,7 @@ using System.Linq;
 using lorriRo;
 using Xunit;
 
-// Screens that only a map button or a route menu item of the program opens (issue 19), opened from
+// Screens that only a map button or a route menu item of the program opens, opened from
 // there on the state the program's own start built (tests/Shared/ProgramStart.cs).
 public class OpenerTests
 {

@@ -7,7 +7,7 @@ using lorriRo;
 using lorriRo.Application;
 using Xunit;
 
-// Screens that the window and control framework stopped (issue 17), opened by their own handlers
+// Screens that the window and control framework stopped, opened by their own handlers
 // on the state the start built (ScreenTests' start), and driven through FormBase's press and release.
 public class FrameworkJobTests
 {

@@ -4,7 +4,7 @@ using System.IO;
 using Xunit;
 using Proc = System.Diagnostics.Process;
 
-// One test per job of navi.exe (issue 3), each through stubs/run-navi.sh in its own device folder.
+// One test per job of navi.exe, each through stubs/run-navi.sh in its own device folder.
 public class NaviJobTests : IClassFixture<Display>
 {
 	readonly Display display;
@@ -19,7 +19,7 @@ public class NaviJobTests : IClassFixture<Display>
 		return new Device(display, launcherNames);
 	}
 
-	// Job 1: a second navi.exe exits while one runs.
+	// A second navi.exe exits while one runs.
 	[Fact]
 	public void SecondLauncherExitsWhileOneRuns()
 	{
@@ -35,7 +35,7 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 2: Updater_NEW.exe replaces Updater.exe, and the old OS image files are deleted.
+	// Updater_NEW.exe replaces Updater.exe, and the old OS image files are deleted.
 	[Fact]
 	public void TidiesUpAfterAnUpdate()
 	{
@@ -54,7 +54,7 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 3: a launcher named naviu.exe starts the updater directly (the picker never offers it): the
+	// A launcher named naviu.exe starts the updater directly (the picker never offers it): the
 	// real updater build, beside navi.exe on the card, runs to its licence step (no licence is made),
 	// and OK ends it.
 	[Fact]
@@ -71,7 +71,7 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 4: an update package in a USB folder asks whether to run the updater; noupdatecheck
+	// An update package in a USB folder asks whether to run the updater; noupdatecheck
 	// skips the question.
 	[Fact]
 	public void UpdatePackageAsksToRunTheUpdater()
@@ -91,7 +91,7 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 5: with no app installed the user is told; with one it starts; with two the picker
+	// With no app installed the user is told; with one it starts; with two the picker
 	// opens and the chosen one starts.
 	[Fact]
 	public void StartsTheInstalledApp()
@@ -120,7 +120,7 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 6: while an updater runs, the launch waits (3 s), then refuses with its message.
+	// While an updater runs, the launch waits (3 s), then refuses with its message.
 	[Fact]
 	public void WaitsThenRefusesWhileTheUpdaterRuns()
 	{
@@ -139,7 +139,7 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 7: without a .lyc licence file the streets app is not started (the licence check stays
+	// Without a .lyc licence file the streets app is not started (the licence check stays
 	// in force, so no licence is made); behind the check, SYS.txt's GPS port and baud are set for
 	// the device.
 	[Fact]
@@ -172,7 +172,7 @@ public class NaviJobTests : IClassFixture<Display>
 		}
 	}
 
-	// Job 8: the aviation app shows the splash and starts esectional.exe.
+	// The aviation app shows the splash and starts esectional.exe.
 	[Fact]
 	public void AviationShowsTheSplashAndStarts()
 	{

@@ -49,12 +49,12 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void J1_InternetUpdate_InstallsWhatDiffersFromTheServer()
+        public void InternetUpdate_InstallsWhatDiffersFromTheServer()
         {
-            Job.Run(J1_InternetUpdate_InstallsWhatDiffersFromTheServer_Job);
+            Job.Run(InternetUpdate_InstallsWhatDiffersFromTheServer_Job);
         }
 
-        private static void J1_InternetUpdate_InstallsWhatDiffersFromTheServer_Job()
+        private static void InternetUpdate_InstallsWhatDiffersFromTheServer_Job()
         {
             Device.Write(Device.Card, "navi/softwareversion.txt", "9.0");
             Device.Write(Device.Card, "data/dataversion.txt", "2020-01");
@@ -91,7 +91,7 @@ namespace Updater.Tests
     
         // A download whose connection drops part way resumes from what was written, with startpos.
         [Fact]
-        public void J1_Download_ResumesAfterADroppedConnection()
+        public void Download_ResumesAfterADroppedConnection()
         {
             byte[] file = new byte[3000000];
             new Random(1).NextBytes(file);
@@ -134,12 +134,12 @@ namespace Updater.Tests
 
         // A weather zip that holds a folder entry unzips whole: the folder is made and the file under it written.
         [Fact]
-        public void J1_Download_UnzipsAZipWithAFolderEntry()
+        public void Download_UnzipsAZipWithAFolderEntry()
         {
-            Job.Run(J1_Download_UnzipsAZipWithAFolderEntry_Job);
+            Job.Run(Download_UnzipsAZipWithAFolderEntry_Job);
         }
 
-        private static void J1_Download_UnzipsAZipWithAFolderEntry_Job()
+        private static void Download_UnzipsAZipWithAFolderEntry_Job()
         {
             WriteZip(Device.Server + "wxdata/weather.zip", "radar/", "", "radar/tiles.bin", "RADAR");
             string url = UpdaterConstants.DownloadUrl.Replace("[groupname]", "wxdata").Replace("[filename]", "weather.zip").Replace("[componentdir]", "wxdata");
@@ -153,12 +153,12 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void J1_Selector_SavesTheIgnoreList_SelectsAll_Cancels_AndInstallsWeatherOnly()
+        public void Selector_SavesTheIgnoreList_SelectsAll_Cancels_AndInstallsWeatherOnly()
         {
-            Job.Run(J1_Selector_SavesTheIgnoreList_SelectsAll_Cancels_AndInstallsWeatherOnly_Job);
+            Job.Run(Selector_SavesTheIgnoreList_SelectsAll_Cancels_AndInstallsWeatherOnly_Job);
         }
 
-        private static void J1_Selector_SavesTheIgnoreList_SelectsAll_Cancels_AndInstallsWeatherOnly_Job()
+        private static void Selector_SavesTheIgnoreList_SelectsAll_Cancels_AndInstallsWeatherOnly_Job()
         {
             Device.Write(Device.Card, "navi/softwareversion.txt", "9.0");
             Directory.CreateDirectory(Device.Card + "user"); // a card in use has its user folder
@@ -212,12 +212,12 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void J2_V8Card_IsUpgradedToTheV9Layout()
+        public void V8Card_IsUpgradedToTheV9Layout()
         {
-            Job.Run(J2_V8Card_IsUpgradedToTheV9Layout_Job);
+            Job.Run(V8Card_IsUpgradedToTheV9Layout_Job);
         }
 
-        private static void J2_V8Card_IsUpgradedToTheV9Layout_Job()
+        private static void V8Card_IsUpgradedToTheV9Layout_Job()
         {
             Device.Write(Device.Card, "navi/softwareversion.txt", "8.5");
             Device.Write(Device.Card, "sectionals/denver_north.tif", "old chart");
@@ -255,12 +255,12 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void J3_UpdatePackageOnTheCard_IsRefusedWithoutItsLicence_AndItsGuardedInstallDeploysIt()
+        public void UpdatePackageOnTheCard_IsRefusedWithoutItsLicence_AndItsGuardedInstallDeploysIt()
         {
-            Job.Run(J3_UpdatePackageOnTheCard_IsRefusedWithoutItsLicence_AndItsGuardedInstallDeploysIt_Job);
+            Job.Run(UpdatePackageOnTheCard_IsRefusedWithoutItsLicence_AndItsGuardedInstallDeploysIt_Job);
         }
 
-        private static void J3_UpdatePackageOnTheCard_IsRefusedWithoutItsLicence_AndItsGuardedInstallDeploysIt_Job()
+        private static void UpdatePackageOnTheCard_IsRefusedWithoutItsLicence_AndItsGuardedInstallDeploysIt_Job()
         {
             Device.Write(Device.Server, "data/dataversion.txt", "2021-05");
             MemoryStream manifest;
@@ -294,7 +294,7 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void J4_Eject_LocksDismountsAndEjectsTheCardsDrive()
+        public void Eject_LocksDismountsAndEjectsTheCardsDrive()
         {
             string log = Path.GetTempFileName();
             Environment.SetEnvironmentVariable("USBEJECT_LOG", log);
@@ -312,12 +312,12 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void J5_ManifestIsBuiltFromAFolderTree_AndAnOldStylePackageIsMade()
+        public void ManifestIsBuiltFromAFolderTree_AndAnOldStylePackageIsMade()
         {
-            Job.Run(J5_ManifestIsBuiltFromAFolderTree_AndAnOldStylePackageIsMade_Job);
+            Job.Run(ManifestIsBuiltFromAFolderTree_AndAnOldStylePackageIsMade_Job);
         }
 
-        private static void J5_ManifestIsBuiltFromAFolderTree_AndAnOldStylePackageIsMade_Job()
+        private static void ManifestIsBuiltFromAFolderTree_AndAnOldStylePackageIsMade_Job()
         {
             Device.Write(Device.Server, "navi/softwareversion.txt", "9.2");
             Device.Write(Device.Server, "navi/help2.exe", "never listed");
@@ -346,12 +346,12 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public void J6_LicenceRules_AndTheLicenceServerRefuses()
+        public void LicenceRules_AndTheLicenceServerRefuses()
         {
-            Job.Run(J6_LicenceRules_AndTheLicenceServerRefuses_Job);
+            Job.Run(LicenceRules_AndTheLicenceServerRefuses_Job);
         }
 
-        private static void J6_LicenceRules_AndTheLicenceServerRefuses_Job()
+        private static void LicenceRules_AndTheLicenceServerRefuses_Job()
         {
             var now = new DateTime(2021, 6, 1);
             var vfr = new UserLicense { SerialNumber = "FL1230612", VfrExpDate = now.AddDays(-1), ServerDateUTC = now };

@@ -3,7 +3,7 @@ using System.Threading;
 namespace lorriRo
 {
 	/// <summary>
-	/// The map's render work as the Windows platform's shutdown stops it (issue 6): Abort makes the
+	/// The map's render work as the Windows platform's shutdown stops it: Abort makes the
 	/// render in progress give up (AviationMap.AbortInProgressRender), WaitForIdle waits until the
 	/// current map no longer renders.
 	/// </summary>

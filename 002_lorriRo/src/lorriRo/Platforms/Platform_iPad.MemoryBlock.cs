@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace lorriRo.Platforms
 {
-	// The rest of the iPad platform's managed memory blocks (issue 6): VirtualAlloc hands out
+	// The rest of the iPad platform's managed memory blocks: VirtualAlloc hands out
 	// addresses inside pinned byte arrays, and ValidateMemoryPointer checks that an address lies
 	// in one of them.
 	public partial class Platform_iPad
