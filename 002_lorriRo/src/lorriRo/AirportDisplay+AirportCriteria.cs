@@ -599,7 +599,7 @@ using static lorriRo.NavDB.Find;
 			private Point location;
 		}
 
-		// AirportMarker's other fields are declared in AirportDisplay.5-7.cs; this part repeated them.
+		// AirportMarker's other fields are declared in AirportDisplay.AirportMarker*.cs; this part repeated them.
 		public partial class AirportMarker : ControlBase
 		{
 			public static AirportDisplay.AirportMarker Create(GeoSearchable geoSearchable, int x)
