@@ -15,7 +15,7 @@ using lorriRo.Data;
 internal partial class MapOverlayManager
 {
 	// The fields of this class are declared once, in MapOverlayManager.cs (and DefaultTimeoutSeconds in
-	// MapOverlayManager.12.cs); this part repeated them without their initial values.
+	// MapOverlayManager.PeriodicUpdate.cs); this part repeated them without their initial values.
 
 	public void HandleMapTouch(MapControl map, Point p)
 	{
