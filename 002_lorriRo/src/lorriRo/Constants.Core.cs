@@ -52,7 +52,7 @@ namespace lorriRo
 		public const string DialogCaption = "lorriRo";
 
 		/// <summary>
-		/// Set by unit tests to skip work that needs a running map (AviationMap.10).
+		/// Set by unit tests to skip work that needs a running map (AviationMap.RenderingState.cs).
 		/// </summary>
 		public static bool UnitTest = false;
 
