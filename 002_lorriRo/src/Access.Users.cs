@@ -48,7 +48,7 @@ class SessionRecord
 
     /// <summary>
     /// The profile's e-mail address, or null for a placeholder profile (read by the activation
-    /// prompt in aaa.cs).
+    /// prompt in LicenseDialog.cs).
     /// </summary>
     public string aasc
     {

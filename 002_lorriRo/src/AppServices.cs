@@ -37,7 +37,7 @@ internal static class AppServices
 	}
 
 	/// <summary>
-	/// The user accepted the start-up disclaimer (aaa.DisclaimerAccepted); the start-up tasks
+	/// The user accepted the start-up disclaimer (LicenseDialog.DisclaimerAccepted); the start-up tasks
 	/// wait for it.
 	/// </summary>
 	public static bool ztw;

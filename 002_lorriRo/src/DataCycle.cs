@@ -642,7 +642,7 @@ internal class DataCycle
     }
 
     /// <summary>
-    /// Time left, under the name the activation prompt (aaa.cs) reads.
+    /// Time left, under the name the activation prompt (LicenseDialog.cs) reads.
     /// </summary>
     public TimeSpan aaut
     {

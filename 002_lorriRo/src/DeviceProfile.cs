@@ -54,7 +54,7 @@ internal class DeviceProfile
 	}
 
 	/// <summary>
-	/// The same account e-mail as the activation prompt (aaa.cs) reads and sets it before
+	/// The same account e-mail as the activation prompt (LicenseDialog.cs) reads and sets it before
 	/// UpdateDevice.
 	/// </summary>
 	public String wdk
