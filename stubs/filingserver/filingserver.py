@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the flight-plan filing service that esectional.exe (002, FlightPlan.Filing in FlightPlan.15.cs,
+"""Stand-in for the flight-plan filing service that esectional.exe (002, FlightPlan.Filing in FlightPlan.Filing.cs,
 FlightPlanFiling.cs, FlightPlanFilingModule.cs) talks to. FlightPlan.Filing.BaseURL_LM (direct) and BaseURL_APProxy
 (proxy: ?method=M&isPost=..&timeout=..) point here. Answers are the JSON the code reads (FlightPlan.Filing.Response:
 "success", "flightid", "version", "error").
