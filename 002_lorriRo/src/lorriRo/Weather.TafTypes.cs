@@ -15,7 +15,7 @@ namespace lorriRo
 		{
 			public partial class Change : IHasByteSize
 			{
-				// Clouds and Temperatures are defined once, in Weather.2.cs.
+				// Clouds and Temperatures are defined once, in Weather.TafChange.cs.
 			}
 			
 			/// <summary>
