@@ -336,7 +336,7 @@ namespace lorriRo
 
 			/// <summary>
 			/// One cached variation lookup: the quarter-degree point, its cache key and the
-			/// result. ResolveVariation (Utilities.4.cs) fills Variation2.
+			/// result. ResolveVariation (Utilities.Paths.cs) fills Variation2.
 			/// </summary>
 			internal sealed partial class MagneticVariationLookup
 			{
