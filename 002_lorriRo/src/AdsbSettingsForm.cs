@@ -310,7 +310,7 @@ internal partial class AdsbSettingsForm : FormBase
 
     private void SetStateText(string str)
     {
-        this.stateLabel.zwz = StringTable.Lookup(170690) + str;
+        this.stateLabel.Text = StringTable.Lookup(170690) + str;
     }
 
     private void RefreshState()
@@ -322,20 +322,20 @@ internal partial class AdsbSettingsForm : FormBase
 
             if (cobj == null)
             {
-                deviceText.zwz = StringTable.Lookup(170711);
-                statusText.zwz = string.Empty;
+                deviceText.Text = StringTable.Lookup(170711);
+                statusText.Text = string.Empty;
                 this.SetStateText(StringTable.Lookup(165171));
-                tailNumberText.zwz = StringTable.Lookup(165171);
-                transponderCodeText.zwz = StringTable.Lookup(165171);
-                squawkText.zwz = StringTable.Lookup(165171);
+                tailNumberText.Text = StringTable.Lookup(165171);
+                transponderCodeText.Text = StringTable.Lookup(165171);
+                squawkText.Text = StringTable.Lookup(165171);
                 identButton.ieb = false;
                 squawkButton.ieb = false;
                 transponderButton.ieb = false;
             }
             else
             {
-                deviceText.zwz = cobj.ToString();
-                statusText.zwz = cobj.GetStatusText();
+                deviceText.Text = cobj.ToString();
+                statusText.Text = cobj.GetStatusText();
 
                 if (cobj._adsbDevice.IsSkyguard)
                 {
@@ -344,9 +344,9 @@ internal partial class AdsbSettingsForm : FormBase
                     // placeholder and the transponder buttons are disabled.
                     if (string.IsNullOrEmpty(SkyGuardTWXController.CurrentTransceiverState.SquawkCode))
                     {
-                        tailNumberText.zwz = StringTable.Lookup(165175);
-                        transponderCodeText.zwz = StringTable.Lookup(165175);
-                        squawkText.zwz = StringTable.Lookup(165124);
+                        tailNumberText.Text = StringTable.Lookup(165175);
+                        transponderCodeText.Text = StringTable.Lookup(165175);
+                        squawkText.Text = StringTable.Lookup(165124);
                         this.SetStateText(StringTable.Lookup(165175));
                         identButton.ieb = false;
                         squawkButton.ieb = false;
@@ -357,9 +357,9 @@ internal partial class AdsbSettingsForm : FormBase
                         identButton.ieb = true;
                         squawkButton.ieb = true;
                         transponderButton.ieb = true;
-                        tailNumberText.zwz = SkyGuardTWXController.CurrentTransceiverState.NNumber;
-                        transponderCodeText.zwz = SkyGuardTWXController.CurrentTransceiverState.TransponderCode;
-                        squawkText.zwz = SkyGuardTWXController.CurrentTransceiverState.SquawkCode;
+                        tailNumberText.Text = SkyGuardTWXController.CurrentTransceiverState.NNumber;
+                        transponderCodeText.Text = SkyGuardTWXController.CurrentTransceiverState.TransponderCode;
+                        squawkText.Text = SkyGuardTWXController.CurrentTransceiverState.SquawkCode;
 
                         // iet carries the time at which the ident display ends. StartIdent sets it
                         // to now plus 10 seconds, and until then the squawk is shown wrapped in
@@ -369,7 +369,7 @@ internal partial class AdsbSettingsForm : FormBase
                             DateTime ctt = (DateTime)squawkText.iet;
                             if (Time.Now < ctt)
                             {
-                                squawkText.zwz = StringTable.Lookup(165129) + squawkText.zwz + StringTable.Lookup(165129);
+                                squawkText.Text = StringTable.Lookup(165129) + squawkText.Text + StringTable.Lookup(165129);
                             }
                         }
 
@@ -386,8 +386,8 @@ internal partial class AdsbSettingsForm : FormBase
                 else
                 {
                     this.SetStateText(StringTable.Lookup(63355));
-                    tailNumberText.zwz = StringTable.Lookup(63355);
-                    transponderCodeText.zwz = StringTable.Lookup(63355);
+                    tailNumberText.Text = StringTable.Lookup(63355);
+                    transponderCodeText.Text = StringTable.Lookup(63355);
                     identButton.ieb = false;
                     squawkButton.ieb = false;
                     transponderButton.ieb = false;
@@ -402,9 +402,9 @@ internal partial class AdsbSettingsForm : FormBase
                 int squawk = 0;
                 try
                 {
-                    if (squawkText.zwz != this.lastSquawkText)
+                    if (squawkText.Text != this.lastSquawkText)
                     {
-                        this.lastSquawkText = squawkText.zwz;
+                        this.lastSquawkText = squawkText.Text;
                         // Parsing only when the displayed text changes means a squawk that failed
                         // to parse once is not parsed again on the next tick, and lastSquawk stays
                         // as the catch block left it (0) until the text changes.
@@ -433,7 +433,7 @@ internal partial class AdsbSettingsForm : FormBase
                         {
                             squawkText.zxf = reservedBrush;
                         }
-                        else if (squawkText.zwz.Length == 4)
+                        else if (squawkText.Text.Length == 4)
                         {
                             squawkText.zxf = discreteBrush;
                         }

@@ -47,7 +47,7 @@ internal partial class AdsbTransponderForm : FormBase
                 // The new transmit state comes from the button's own caption. If the lowercased
                 // caption contains the looked-up text, transmission is turned on, otherwise off.
                 // The caption therefore has to reflect the current state, which the refresh sets.
-                state.TransmitterEnabled = pbIdent.zwz.ToLower().Contains(StringTable.Lookup(170170)) ? true : false;
+                state.TransmitterEnabled = pbIdent.Text.ToLower().Contains(StringTable.Lookup(170170)) ? true : false;
                 if(!SkyGuardTWXController.UpdateTransceiver(state, false, 10, true))
                     iMessageBox.ShowModal(this, StringTable.Lookup(170174),
                 StringTable.Lookup(43621), iMessageBox.Buttons.OK);
@@ -192,13 +192,13 @@ internal partial class AdsbTransponderForm : FormBase
             {
                 if (SkyGuardTWXController.CurrentTransceiverState.TransmitterEnabled)
                 {
-                    lblTransceiverCurrentSettings.zwz = StringTable.Lookup(170875);
-                    pbIdent.zwz = StringTable.Lookup(170829);
+                    lblTransceiverCurrentSettings.Text = StringTable.Lookup(170875);
+                    pbIdent.Text = StringTable.Lookup(170829);
                 }
                 else
                 {
-                    lblTransceiverCurrentSettings.zwz = StringTable.Lookup(170838);
-                    pbIdent.zwz = StringTable.Lookup(170921);
+                    lblTransceiverCurrentSettings.Text = StringTable.Lookup(170838);
+                    pbIdent.Text = StringTable.Lookup(170921);
                 }
             }
             else
@@ -208,8 +208,8 @@ internal partial class AdsbTransponderForm : FormBase
                 return;
             }
 
-            lblNNumber.zwz = StringTable.Lookup(170929) + SkyGuardTWXController.CurrentTransceiverState.NNumber;
-            lblTransponderCode.zwz = StringTable.Lookup(170940) + SkyGuardTWXController.CurrentTransceiverState.TransponderCode;
+            lblNNumber.Text = StringTable.Lookup(170929) + SkyGuardTWXController.CurrentTransceiverState.NNumber;
+            lblTransponderCode.Text = StringTable.Lookup(170940) + SkyGuardTWXController.CurrentTransceiverState.TransponderCode;
         }
         catch (Exception ex)
         {

@@ -135,7 +135,7 @@ internal class AirmetPanel : FormBase
     {
         var c = (lorriRo.MET.ClassTypes) a.iet;
 
-        var txt = a.zwz;
+        var txt = a.Text;
         // Keep only the first line of the label so the count line is rebuilt, not appended. A
         // label that starts with '\n' is left whole, because n is 0.
         int n = txt.IndexOf('\n');
@@ -145,8 +145,8 @@ internal class AirmetPanel : FormBase
         // For example "Icing\n3 Warning".
         var txt1 = txt + "\n" + lorriRo.MET.ActiveSuas.GetAirmetClassCount(c) + " Warning";
         // Assign only on change, to avoid needless redraws.
-        if (a.zwz != txt1)
-            a.zwz = txt1;
+        if (a.Text != txt1)
+            a.Text = txt1;
 
         if ((lorriRo.MET.Suas.ClassesShown & c) == 0) // class not shown
         {

@@ -274,7 +274,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 
 		        string baseBearing = lorriRo.NavDB.StaticString.ConvertUint32ToString(this.airportData.RunwayBaseBearing);
 		        string reciprocalBearing = lorriRo.NavDB.StaticString.ConvertUint32ToString(this.airportData.RunwayReciprocalBearing);
-		        this.blankLabel.zwz = baseBearing + StringTable.Lookup(61571) + reciprocalBearing + StringTable.Lookup(36245) + this.airportData.ApproachAltitude + StringTable.Lookup(43839);
+		        this.blankLabel.Text = baseBearing + StringTable.Lookup(61571) + reciprocalBearing + StringTable.Lookup(36245) + this.airportData.ApproachAltitude + StringTable.Lookup(43839);
 		    }
 
 		    lorriRo.Coordinate location = this.ActiveHeader.IsValid ? this.airportData.WeatherLocation : this.Target.ObjectLocation;
@@ -343,33 +343,33 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		    // The frequency and type text is filled in lazily, only while the button still holds
 		    // the placeholder string. Setting it to empty or to a composed text stops it from
 		    // running again.
-		    if (this.chartsButton.zwz == StringTable.Lookup(47022))
+		    if (this.chartsButton.Text == StringTable.Lookup(47022))
 		    {
 		        if (this.IsAirportType)
 		        {
 		            if (this.airportData.PrimaryCommType == default(lorriRo.Airport.Details.CommFreqType))
-		                this.chartsButton.zwz = "";
+		                this.chartsButton.Text = "";
 		            else if (this.airportData.SecondaryCommType == default(lorriRo.Airport.Details.CommFreqType))
-		                this.chartsButton.zwz = this.FormatCommFreq(this.airportData.PrimaryCommType) + StringTable.Lookup(47022) + this.airportData.PrimaryCommFrequency;
+		                this.chartsButton.Text = this.FormatCommFreq(this.airportData.PrimaryCommType) + StringTable.Lookup(47022) + this.airportData.PrimaryCommFrequency;
 		            else
 		            {
-		                this.chartsButton.zwz = this.FormatCommFreq(this.airportData.PrimaryCommType) + StringTable.Lookup(47022) + this.airportData.PrimaryCommFrequency;
-		                this.bottomLabel.zwz = this.FormatCommFreq(this.airportData.SecondaryCommType) + StringTable.Lookup(47022) + this.airportData.SecondaryCommFrequency;
+		                this.chartsButton.Text = this.FormatCommFreq(this.airportData.PrimaryCommType) + StringTable.Lookup(47022) + this.airportData.PrimaryCommFrequency;
+		                this.bottomLabel.Text = this.FormatCommFreq(this.airportData.SecondaryCommType) + StringTable.Lookup(47022) + this.airportData.SecondaryCommFrequency;
 		            }
 		        }
 		        else if (this.Target.ObjectType == StringTable.Lookup(6224))
 		        {
 		            if (lorriRo.Constants.IsCompactLayout && lorriRo.Constants.IsPortraitMode)
-		                this.chartsButton.zwz = StringTable.Lookup(158123);
+		                this.chartsButton.Text = StringTable.Lookup(158123);
 		            else
-		                this.chartsButton.zwz = StringTable.Lookup(158133);
+		                this.chartsButton.Text = StringTable.Lookup(158133);
 		        }
 		        else
 		        {
-		            this.chartsButton.zwz = this.Target.ObjectType;
+		            this.chartsButton.Text = this.Target.ObjectType;
 		            lorriRo.NavDB.NavaidInfo.SearchResult navaid = this.Target as lorriRo.NavDB.NavaidInfo.SearchResult;
 		            if (this.bottomLabel != null && navaid != null)
-		                this.bottomLabel.zwz = StringTable.Lookup(158085) + navaid.Navaid.Frequency + StringTable.Lookup(36853);
+		                this.bottomLabel.Text = StringTable.Lookup(158085) + navaid.Navaid.Frequency + StringTable.Lookup(36853);
 		        }
 		    }
 

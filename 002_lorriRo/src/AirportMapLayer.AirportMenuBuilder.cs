@@ -244,7 +244,7 @@ internal partial class AirportMapLayer : FormBase
             {
                 runway = details.LongestRunway;
                 string summary = string.Concat(new object[] { runway.RunwayIDPair, StringTable.Lookup(36245), runway.SurfaceType1, StringTable.Lookup(35801), runway.Length.Feet, StringTable.Lookup(92589), runway.Width.Feet, StringTable.Lookup(20059) });
-                block.zwz = summary;
+                block.Text = summary;
                 return;
             }
             winds = this.ParsedMetar.Winds;
@@ -255,7 +255,7 @@ internal partial class AirportMapLayer : FormBase
             {
                 windDirection = lorriRo.Angle.Null;
             }
-            this.LastText.zwz = null;
+            this.LastText.Text = null;
             // The block's text is cleared and replaced by a button that opens the METAR view.
             this.LastText.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(92272), new Rectangle(3, 3, this.LastText.zxk - 6, this.LastText.Height - 6))).zyd += new Action<ControlBase, Point>(this.OnMetarClicked);
             runway = details.GetBestRunway(windDirection, lorriRo.Data.AircraftProfile.Current);

@@ -454,8 +454,8 @@ internal partial class AirportMapLayer : FormBase
             // The cell height is measured between the bottom-left and top-left corners of the
             // geohash cell.
             lorriRo.Distance cellSize = lorriRo.Utilities.Geo.FindDistance(gbPhraseInfo.BottomLeft, gbPhraseInfo.TopLeft, false);
-            GridLabel.zwz = gbPhraseInfo.GeohashCode + StringTable.Lookup(48355) + cellSize.ToString() + StringTable.Lookup(36853);
-            PhraseLabel.zwz = gbPhraseInfo.GeohashPhrase;
+            GridLabel.Text = gbPhraseInfo.GeohashCode + StringTable.Lookup(48355) + cellSize.ToString() + StringTable.Lookup(36853);
+            PhraseLabel.Text = gbPhraseInfo.GeohashPhrase;
         }
 
         void DrawLocationImage(ControlBase a, Graphics b, Bitmap c, System.Drawing.Point d)
@@ -550,18 +550,18 @@ internal partial class AirportMapLayer : FormBase
                 // Labels are null-checked because each mode creates only some of them.
                 if (PrimaryLabel != null)
                 {
-                    PrimaryLabel.zwz = distanceText + StringTable.Lookup(47022) + unitText + StringTable.Lookup(47853) + direction;
+                    PrimaryLabel.Text = distanceText + StringTable.Lookup(47022) + unitText + StringTable.Lookup(47853) + direction;
                 }
             }
             else
             {
                 if (PrimaryLabel != null)
                 {
-                    PrimaryLabel.zwz = distanceText + StringTable.Lookup(47022) + unitText;
+                    PrimaryLabel.Text = distanceText + StringTable.Lookup(47022) + unitText;
                 }
                 if (SecondaryLabel != null)
                 {
-                    SecondaryLabel.zwz = direction;
+                    SecondaryLabel.Text = direction;
                 }
             }
         }

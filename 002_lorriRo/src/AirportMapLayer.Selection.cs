@@ -23,7 +23,7 @@ internal partial class AirportMapLayer : FormBase {
         get { return Slot0; }
     }
     protected void ApplySelection(ImageGallery.GalleryEntry entry) {
-        lorriRo.MapLayers.RouteLayer.ShowRouteAltitudes = (entry.zwz == StringTable.Lookup(93368));
+        lorriRo.MapLayers.RouteLayer.ShowRouteAltitudes = (entry.Text == StringTable.Lookup(93368));
         // The old mode is kept so it can be notified only when the selection actually changes to a
         // different mode.
         AirportMapLayer.OverlayBase previous = Slot0;
@@ -114,7 +114,7 @@ internal partial class AirportMapLayer : FormBase {
     /// unmatched key falls through to the default view, so the result is never null.
     /// </summary>
     private AirportMapLayer.OverlayBase ResolveMode(ImageGallery.GalleryEntry entry) {
-        string key = entry.zwz;
+        string key = entry.Text;
         if ((key == StringTable.Lookup(6220))) {
             return GetOrCreateMode(ref Slot1, new Func<AirportMapLayer, AirportMapLayer.OverlayBase>(AirportMapLayer.AirportMenuBuilder.Create));
         }

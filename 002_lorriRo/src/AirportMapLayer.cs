@@ -267,14 +267,14 @@ internal partial class AirportMapLayer : FormBase
 				// next panel can reopen on it.
 				if (ButtonBar.Selected == DefaultTab)
 				{
-					if (LastSelectedKey != ButtonBar.Selected.zwz)
+					if (LastSelectedKey != ButtonBar.Selected.Text)
 					{
 						LastSelectedKey = null;
 					}
 				}
 				else
 				{
-					LastSelectedKey = ButtonBar.Selected.zwz;
+					LastSelectedKey = ButtonBar.Selected.Text;
 				}
 				// Starts the 60 second window in which ShowPanel keeps LastSelectedKey.
 				NextAutoCloseTime = Time.ApplicationTime + Time.FromSeconds(60);

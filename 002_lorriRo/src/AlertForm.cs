@@ -668,9 +668,9 @@ internal class AlertForm : FormBase
                 : counter + currentAlert.GetHeaderText();
             // The header is rebuilt and repainted only when its text changes. A severity change
             // with identical text keeps the old colour until the text differs.
-            if (this.headerText.zwz != header)
+            if (this.headerText.Text != header)
             {
-                this.headerText.zwz = header;
+                this.headerText.Text = header;
                 this.headerText.zxg = (currentAlert.Severity >= lorriRo.Alerting.AlertSeverity.Critical) ? warningColor : lorriRo.iColors.UI.TextBoxFontColor;
                 this.headerText.igw();
                 this.headerText.igp();
@@ -738,7 +738,7 @@ internal class AlertForm : FormBase
         if (this.IsExpanded)
         {
             int number = currentIndex + 1;
-            this.counterLabel.zwz = StringTable.Lookup(177747) + number.ToString() + StringTable.Lookup(1870) + AlertCount.ToString();
+            this.counterLabel.Text = StringTable.Lookup(177747) + number.ToString() + StringTable.Lookup(1870) + AlertCount.ToString();
         }
         this.UpdateButtons();
         StatusNotifier.jip(StringTable.Lookup(164572));
@@ -790,7 +790,7 @@ internal class AlertForm : FormBase
             {
                 if (currentAlert.IsAcknowledged || currentAlert.IsStale)
                 {
-                    acknowledgeButton.zwz = StringTable.Lookup(177319);
+                    acknowledgeButton.Text = StringTable.Lookup(177319);
                     // For an acknowledged or stale alert, the button reads as the next-step label.
                     // It is disabled when there is no other alert to go to.
                     if (AlertCount < 2)
@@ -798,22 +798,22 @@ internal class AlertForm : FormBase
                 }
                 else
                 {
-                    acknowledgeButton.zwz = StringTable.Lookup(61469);
+                    acknowledgeButton.Text = StringTable.Lookup(61469);
                 }
 
                 // Where muting makes no sense, the options button becomes the close label.
                 // OnOptionsClicked checks that text to decide whether to close.
                 if (currentAlert.IsAcknowledged || currentAlert.IsInhibited || currentAlert.IsStale || !currentAlert.CanBeInhibited)
                 {
-                    this.optionsButton.zwz = StringTable.Lookup(59037);
+                    this.optionsButton.Text = StringTable.Lookup(59037);
                     this.optionsButton.zwo = true;
-                    this.settingsButton.zwz = currentAlert.IsInhibited ? StringTable.Lookup(177754) : StringTable.Lookup(117309);
+                    this.settingsButton.Text = currentAlert.IsInhibited ? StringTable.Lookup(177754) : StringTable.Lookup(117309);
                 }
                 else
                 {
-                    this.optionsButton.zwz = StringTable.Lookup(178094);
+                    this.optionsButton.Text = StringTable.Lookup(178094);
                     this.optionsButton.zwo = false;
-                    this.settingsButton.zwz = StringTable.Lookup(117309);
+                    this.settingsButton.Text = StringTable.Lookup(117309);
                 }
                 if (currentAlert.Type == AlertType.Adsb)
                     this.settingsButton.ieb = false;
@@ -897,7 +897,7 @@ internal class AlertForm : FormBase
             this.ContentPanel.Visible = true;
             this.ContentPanel.aaan.Visible = true;
             UpdateView();
-            this.expandButton.zwz = StringTable.Lookup(177811);
+            this.expandButton.Text = StringTable.Lookup(177811);
 
             // Move up if the expanded window would run off the bottom of the screen.
             int overflow = 1 + Top + this.expandedHeight - lorriRo.Constants.Height;
@@ -915,7 +915,7 @@ internal class AlertForm : FormBase
         {
             this.ContentPanel.Visible = false;
             this.ContentPanel.aaan.Visible = false;
-            this.expandButton.zwz = StringTable.Lookup(178102);
+            this.expandButton.Text = StringTable.Lookup(178102);
             if (this.restoreTop.HasValue)
             {
                 this.pendingTop = this.restoreTop;
@@ -957,11 +957,11 @@ internal class AlertForm : FormBase
 
         // The action is chosen by comparing the button text with table strings, so it must match
         // the strings UpdateButtons assigns.
-        if (this.acknowledgeButton.zwz == StringTable.Lookup(59037))
+        if (this.acknowledgeButton.Text == StringTable.Lookup(59037))
         {
             Close();
         }
-        else if (this.acknowledgeButton.zwz == StringTable.Lookup(177319) && !currentAlert.IsStale)
+        else if (this.acknowledgeButton.Text == StringTable.Lookup(177319) && !currentAlert.IsStale)
         {
             this.MoveSelection(1);
         }
@@ -978,7 +978,7 @@ internal class AlertForm : FormBase
         if (currentAlert == null)
             return;
 
-        if (this.optionsButton.zwz == StringTable.Lookup(59037))
+        if (this.optionsButton.Text == StringTable.Lookup(59037))
         {
             Close();
             return;

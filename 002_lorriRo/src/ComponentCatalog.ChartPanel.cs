@@ -167,7 +167,7 @@ internal partial class ComponentCatalog : FormBase {
 			lorriRo.Application.DiskMountManager.DiskMount mount = lorriRo.Application.DiskMountManager.CurrentDataMount;
 			// The return value is ignored, and the text shows DisplayName and DisplaySize only.
 			mount.GetFreeSpaceMB();
-			Layout.zwz = mount.DisplayName + StringTable.Lookup(186320) + mount.DisplaySize;
+			Layout.Text = mount.DisplayName + StringTable.Lookup(186320) + mount.DisplaySize;
 		}
 
 		private void ShowMountDialog(ControlBase sender, System.Drawing.Point point) {

@@ -110,17 +110,17 @@ internal partial class ComponentCatalog : FormBase
         TotalBar.zxk = fourthWidth;
         TotalBar.CaptionText = StringTable.Lookup(47022);
         string startText = FormatSize(startSize);
-        CaptionLabel.zwz = StringTable.Lookup(181034) + startText;
+        CaptionLabel.Text = StringTable.Lookup(181034) + startText;
         // Once nothing is left to download, the button caption is switched and the complete marker
         // is written.
-        if (startSize == 0L && FirstButton.zwz.Contains(StringTable.Lookup(180996)))
+        if (startSize == 0L && FirstButton.Text.Contains(StringTable.Lookup(180996)))
         {
-            FirstButton.zwz = StringTable.Lookup(56644);
+            FirstButton.Text = StringTable.Lookup(56644);
             DataUpdateManager.WriteCompleteMarker();
         }
-        NearLabel.zwz = StringTable.Lookup(44544) + FormatSize(readSize) + StringTable.Lookup(36853);
-        MidLabel.zwz = StringTable.Lookup(44544) + FormatSize(downloadedSize) + StringTable.Lookup(36853);
-        FarLabel.zwz = StringTable.Lookup(44544) + FormatSize(freeSize) + StringTable.Lookup(36853);
+        NearLabel.Text = StringTable.Lookup(44544) + FormatSize(readSize) + StringTable.Lookup(36853);
+        MidLabel.Text = StringTable.Lookup(44544) + FormatSize(downloadedSize) + StringTable.Lookup(36853);
+        FarLabel.Text = StringTable.Lookup(44544) + FormatSize(freeSize) + StringTable.Lookup(36853);
         if (freeSize <= 0)
         {
             FarLabel.zxg = (iColor)iColors.Red_Dark;
@@ -138,7 +138,7 @@ internal partial class ComponentCatalog : FormBase
         Route.GetOverallState();
         InfoHeader.ieb = true;
         RefreshButtonStates();
-        InfoHeader.zwz = StringTable.Lookup(181001) + startText + StringTable.Lookup(36853);
+        InfoHeader.Text = StringTable.Lookup(181001) + startText + StringTable.Lookup(36853);
         // The header is visible while data remains to download or the first button is disabled,
         // and the button is highlighted exactly when the header is hidden.
         InfoHeader.ieb = startSize > 0 || !FirstButton.ieb;

@@ -212,7 +212,6 @@ internal class ControlBase : IDisposable, Container2
 		}
 	}
 
-	public string zwz { get { return Text; } set { Text = value; } }
 	public string Caption { get { return Text; } set { Text = value; } }
 
 	protected virtual string DisplayText

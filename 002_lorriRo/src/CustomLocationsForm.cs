@@ -288,7 +288,7 @@ internal class CustomLocationsForm : FormBase
 				{
 					SelectableList<CustomLocation>.Entry2 previous = locationList.items[lastExpandedIndex];
 					previous.Height = 0;
-					previous.cell.zwz = previous.iui.GetDisplayText();
+					previous.cell.Text = previous.iui.GetDisplayText();
 					previous.cell.Height = locationList.ItemHeight;
 					previous.cell.igp();
 				}

@@ -61,7 +61,7 @@ internal abstract class DialogBase : FormBase
 			}
 			if (text != null)
 			{
-				CurrentRecord.zwz = text;
+				CurrentRecord.Text = text;
 				if (mor != null && mor.aacp == CurrentRecord)
 				{
 					mor.aaco = text;
@@ -80,13 +80,13 @@ internal abstract class DialogBase : FormBase
 	protected override void LoadValues()
 	{
 		// An empty account field does not overwrite the remembered path.
-		if (CurrentRecord != null && !string.IsNullOrEmpty(CurrentRecord.zwz))
+		if (CurrentRecord != null && !string.IsNullOrEmpty(CurrentRecord.Text))
 		{
-			CurrentPath = CurrentRecord.zwz;
+			CurrentPath = CurrentRecord.Text;
 		}
 		if (CompareRecord != null)
 		{
-			ComparePath = CompareRecord.zwz;
+			ComparePath = CompareRecord.Text;
 		}
 		base.LoadValues();
 		SubscriptionManager.ApplyEvaluationTimer(false, 0);
@@ -94,17 +94,17 @@ internal abstract class DialogBase : FormBase
 
 	protected bool AreRecordsEqual()
 	{
-		return CurrentRecord != null && CompareRecord != null && AccountApi.IsValidAccount(CurrentRecord.zwz, CompareRecord.zwz);
+		return CurrentRecord != null && CompareRecord != null && AccountApi.IsValidAccount(CurrentRecord.Text, CompareRecord.Text);
 	}
 
 	protected bool IsSecondRecordValid()
 	{
-		return CompareRecord != null && AccountApi.IsValidPassword(CompareRecord.zwz);
+		return CompareRecord != null && AccountApi.IsValidPassword(CompareRecord.Text);
 	}
 
 	protected bool IsFirstRecordValid()
 	{
-		return CurrentRecord != null && AccountApi.IsValidEmail(CurrentRecord.zwz);
+		return CurrentRecord != null && AccountApi.IsValidEmail(CurrentRecord.Text);
 	}
 
 	public override bool __n1ffad09302ebe76872c58430()
@@ -122,7 +122,7 @@ internal abstract class DialogBase : FormBase
 	{
 		// When the selected button's text starts with this string, the dialog opens the status
 		// screen for a licensed profile and the plan editor otherwise, instead of closing with OK.
-		if (currentItem != null && currentItem.zwz.StartsWith(StringTable.Lookup(183721)))
+		if (currentItem != null && currentItem.Text.StartsWith(StringTable.Lookup(183721)))
 		{
 			if (SubscriptionManager.Instance.IsLicensedProfile)
 			{
@@ -184,10 +184,10 @@ internal abstract class DialogBase : FormBase
 		SubscriptionManager manager = SubscriptionManager.Instance;
 		return manager.IsLicensedProfile
 			&& CurrentRecord != null
-			&& CurrentRecord.zwz == manager.CurrentProfile.DisplayName
+			&& CurrentRecord.Text == manager.CurrentProfile.DisplayName
 			&& manager.CurrentProfile.Key != ""
 			&& CompareRecord != null
-			&& SessionRecord.EncodeKey(CompareRecord.zwz) == manager.CurrentProfile.Key;
+			&& SessionRecord.EncodeKey(CompareRecord.Text) == manager.CurrentProfile.Key;
 	}
 
 	protected bool TrySelectRecord(bool interactive)
@@ -215,13 +215,13 @@ internal abstract class DialogBase : FormBase
 		{
 			return true;
 		}
-		string account = CurrentRecord.zwz;
+		string account = CurrentRecord.Text;
 		if (!AreRecordsEqual())
 		{
 			return false;
 		}
 		// The password is sent only in encoded form.
-		lookupResult = AccountApi.Login(CurrentRecord.zwz, SessionRecord.EncodeKey(CompareRecord.zwz), "");
+		lookupResult = AccountApi.Login(CurrentRecord.Text, SessionRecord.EncodeKey(CompareRecord.Text), "");
 		if (lookupResult.IsOperable)
 		{
 			if (interactive)

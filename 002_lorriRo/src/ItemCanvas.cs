@@ -332,7 +332,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             // field, but only when there is no selection; its panel is then told to refresh.
             if (IsLocked == true && c != null)
             {
-                if (c is NumericKeypad.KeyButton && c.zwz.Length == 1)
+                if (c is NumericKeypad.KeyButton && c.Text.Length == 1)
                 {
                     var e = (ownerForm.mor != null ? ownerForm.mor.CurrentEntry : null);
                     if (e != null && !ownerForm.mor.HasSelection)
@@ -601,7 +601,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
         if (h != null)
         {
-            if (h.zwz == StringTable.Lookup(117943))
+            if (h.Text == StringTable.Lookup(117943))
             {
                 return;
             }
@@ -667,7 +667,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         var q = (AppState.IsNightMode == true ? MapStyleCatalog.LighterGrayBluePen4 : MapStyleCatalog.BlackPen4);
         a.FillPolygon(p, g);
         a.DrawPolygon(q, g);
-        var r = h.zwz;
+        var r = h.Text;
         var s = h.zxe;
         if (r.Length == 1)
             s = FontScaling.GetLargerFont(s);

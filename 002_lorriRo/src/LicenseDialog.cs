@@ -105,8 +105,8 @@ internal class LicenseDialog : FormBase
             udVar.Validator = ValidateAccount;
             udVar.CompletionCheck = IsProfileEmailMissing;
             udVar.MinimumLength = 0;
-            udVar.OkButton.zwz = StringTable.Lookup(194254);
-            udVar.CancelButton.zwz = StringTable.Lookup(194261);
+            udVar.OkButton.Text = StringTable.Lookup(194254);
+            udVar.CancelButton.Text = StringTable.Lookup(194261);
             udVar.ShowDialog();
         }
 

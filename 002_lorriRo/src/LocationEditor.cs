@@ -333,7 +333,7 @@ using lorriRo.Data;
 
 		void OnLayoutButtonClicked(ControlBase sender,Point position)
 		{
-			PopupMenu.CreateStringListSelectionMenu(this,StringTable.Lookup(195527),CustomLocation.Settings.LayoutPresetsByKey.Keys,layoutButton.zwz,Platform.Instance.MousePosition,OnLayoutSelected).Show();
+			PopupMenu.CreateStringListSelectionMenu(this,StringTable.Lookup(195527),CustomLocation.Settings.LayoutPresetsByKey.Keys,layoutButton.Text,Platform.Instance.MousePosition,OnLayoutSelected).Show();
 		}
 		void OnLayoutSelected(Coordinate coordinate,Point position,string key)
 		{
@@ -345,7 +345,7 @@ using lorriRo.Data;
 
 		void OnColorButtonClicked(ControlBase sender,Point position)
 		{
-			PopupMenu.CreateStringListSelectionMenu(this,StringTable.Lookup(195548),CustomLocation.Settings.ColorSchemesByKey.Keys,colorButton.zwz,Platform.Instance.MousePosition,OnColorSelected).Show();
+			PopupMenu.CreateStringListSelectionMenu(this,StringTable.Lookup(195548),CustomLocation.Settings.ColorSchemesByKey.Keys,colorButton.Text,Platform.Instance.MousePosition,OnColorSelected).Show();
 		}
 		void OnColorSelected(Coordinate coordinate,Point position,string key)
 		{
@@ -366,12 +366,12 @@ using lorriRo.Data;
 
 		void OnIconButtonClicked(ControlBase sender,Point position)
 		{
-			PopupMenu menu = PopupMenu.CreateStringListSelectionMenu(this,StringTable.Lookup(195135),CustomLocation.LocationRecord.IconsByKey.Keys,iconButton.zwz,Platform.Instance.MousePosition,OnIconSelected);
+			PopupMenu menu = PopupMenu.CreateStringListSelectionMenu(this,StringTable.Lookup(195135),CustomLocation.LocationRecord.IconsByKey.Keys,iconButton.Text,Platform.Instance.MousePosition,OnIconSelected);
 
 			// Each menu entry's text is an icon key; the matching icon is shown next to it.
 			foreach(var entry in menu.menuView.rab)
 			{
-				CustomLocation.LocationRecord record = CustomLocation.LocationRecord.IconsByKey[entry.zwz];
+				CustomLocation.LocationRecord record = CustomLocation.LocationRecord.IconsByKey[entry.Text];
 
 				entry.rcg = record.Icon.Bitmap;
 				entry.rci = true;
@@ -408,10 +408,10 @@ using lorriRo.Data;
 			{
 				coordinate = value;
 				editedLocation.Location = value;
-				latitudeDecimalLabel.zwz=coordinate.Latitude.Degrees.ToString(StringTable.Lookup(26648));
-				latitudeDmsLabel.zwz=coordinate.ToLatDmsString(StringTable.Lookup(55957));
-				longitudeDecimalLabel.zwz=coordinate.Longitude.Degrees.ToString(StringTable.Lookup(26648));
-				longitudeDmsLabel.zwz=coordinate.ToLonDmsString(StringTable.Lookup(55957));
+				latitudeDecimalLabel.Text=coordinate.Latitude.Degrees.ToString(StringTable.Lookup(26648));
+				latitudeDmsLabel.Text=coordinate.ToLatDmsString(StringTable.Lookup(55957));
+				longitudeDecimalLabel.Text=coordinate.Longitude.Degrees.ToString(StringTable.Lookup(26648));
+				longitudeDmsLabel.Text=coordinate.ToLonDmsString(StringTable.Lookup(55957));
 				NotifyChanged(StringTable.Lookup(195184));
 			}
 		}
@@ -423,7 +423,7 @@ using lorriRo.Data;
 			{
 				locationName = value;
 				editedLocation.Name = value;
-				nameField.zwz=locationName;
+				nameField.Text=locationName;
 			}
 		}
 
@@ -437,7 +437,7 @@ using lorriRo.Data;
 				if(selectedGroup==value)return;
 
 				selectedGroup = value;
-				groupField.zwz=selectedGroup.Name;
+				groupField.Text=selectedGroup.Name;
 				editedLocation.GroupName=selectedGroup.Name;
 			}
 		}
@@ -448,7 +448,7 @@ using lorriRo.Data;
 			set 
 			{
 				description = value; 
-				descriptionField.zwz=description; 
+				descriptionField.Text=description; 
 			}
 		}
 
@@ -462,7 +462,7 @@ using lorriRo.Data;
 				// This also changes the shared default layout at once, even if the dialog is later
 				// canceled.
 				CustomLocation.Settings.ActiveLayout = value;
-				layoutButton.zwz = layoutPreset.Key;
+				layoutButton.Text = layoutPreset.Key;
 			}
 		}
 
@@ -476,7 +476,7 @@ using lorriRo.Data;
 				CustomLocation.Settings.ActiveColors = value;
 				colorScheme = value;
 				editedLocation.Color = value;
-				colorButton.zwz = colorScheme.Key;
+				colorButton.Text = colorScheme.Key;
 				colorButton.BackgroundGradient = colorScheme.Gradient;
 				colorButton.zxg = colorScheme.Highlight;
 			}
@@ -494,7 +494,7 @@ using lorriRo.Data;
 				CustomLocation.LocationRecord.ActiveDefault = value;
 				iconRecord = value;
 				editedLocation.IconType = value;
-				iconButton.zwz = iconRecord.IconKey;
+				iconButton.Text = iconRecord.IconKey;
 				AlphaBitmap icon=iconRecord.Icon.Bitmap;
 				// Centres the icon vertically, and the same value is used as the left inset. For a
 				// 40 pixel button and a 24 pixel icon the padding is (40 - 24) / 2 = 8, giving a

@@ -282,7 +282,7 @@ internal class NmeaOutputDialog : FormBase
 
 	private static NmeaSentenceType ToSentenceType(ToggleImageButton h)
 	{
-		return (NmeaSentenceType)Enum.Parse(typeof(NmeaSentenceType), h.zwz, ignoreCase: true);
+		return (NmeaSentenceType)Enum.Parse(typeof(NmeaSentenceType), h.Text, ignoreCase: true);
 	}
 
 	/// <summary>
@@ -291,7 +291,7 @@ internal class NmeaOutputDialog : FormBase
 	/// </summary>
 	private void UpdateSentenceToggles(IEnumerable<NmeaSentenceType> types, bool init)
 	{
-		// Toggles whose zwz is one of these two names are hidden instead of synced, and are never
+		// Toggles whose Text is one of these two names are hidden instead of synced, and are never
 		// passed to ToSentenceType here.
 		List<string> list = new List<string>
 		{
@@ -300,9 +300,9 @@ internal class NmeaOutputDialog : FormBase
 		};
 		foreach (ToggleImageButton item in StatusNotifier.aabq.OfType<ToggleImageButton>())
 		{
-			if (!list.Contains(item.zwz))
+			if (!list.Contains(item.Text))
 			{
-				// Each toggle's zwz must parse (case-insensitively) as a NmeaSentenceType name,
+				// Each toggle's Text must parse (case-insensitively) as a NmeaSentenceType name,
 				// otherwise Enum.Parse throws.
 				item.IsChecked = types.Contains(ToSentenceType(item));
 				item.ieb = init;

@@ -110,7 +110,7 @@ internal class OrientationInstructionsForm : FormBase
 					mox.BackColor = ((countdown % 2 == 0) ? iColors.Red_Pale : iColors.Red_Paler);
 					// Two ticks make one second. For example, countdown 9 shows 4 and countdown 2
 					// shows 1.
-					closeButton.zwz = StringTable.Lookup(234813) + countdown / 2 + StringTable.Lookup(36853);
+					closeButton.Text = StringTable.Lookup(234813) + countdown / 2 + StringTable.Lookup(36853);
 					mox.RequestRender(StringTable.Lookup(234796));
 					Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(500L), OnCountdownTick);
 				}

@@ -170,7 +170,7 @@ internal class PlanEditorForm : DialogBase
       CurrentRecord.ieb = !AllowOverwrite;
       if (SubscriptionManager.Instance != null && SubscriptionManager.Instance.CurrentAccount != null)
       {
-         CurrentRecord.zwz = SubscriptionManager.Instance.CurrentAccount.Vendor;
+         CurrentRecord.Text = SubscriptionManager.Instance.CurrentAccount.Vendor;
       }
 
       // A placeholder profile has no stored key, so the password field starts empty instead of
@@ -243,7 +243,7 @@ internal class PlanEditorForm : DialogBase
       }
       else
       {
-         CompareRecord.zwz = "";
+         CompareRecord.Text = "";
       }
 
       submitButton.ieb = AreRecordsEqual();
@@ -272,7 +272,7 @@ internal class PlanEditorForm : DialogBase
 
    private void OnResetPasswordClick(ControlBase control, Point clickPoint)
    {
-      string email = CurrentRecord.zwz;
+      string email = CurrentRecord.Text;
       if (!IsFirstRecordValid())
       {
          iMessageBox.ShowModal(null, StringTable.Lookup(153690) + email + StringTable.Lookup(153794), StringTable.Lookup(154401), iMessageBox.Buttons.OK);
@@ -333,9 +333,9 @@ internal class PlanEditorForm : DialogBase
    {
       // An email ending in the session suffix marker clears the field and closes without signing
       // in.
-      if (CurrentRecord.zwz.EndsWith(SessionRecord.SuffixMarker))
+      if (CurrentRecord.Text.EndsWith(SessionRecord.SuffixMarker))
       {
-         CurrentRecord.zwz = "";
+         CurrentRecord.Text = "";
          Close();
          return;
       }
@@ -371,9 +371,9 @@ internal class PlanEditorForm : DialogBase
 
       // Runs on both branches above; when the account's stored value differs from the entered
       // email, it is updated and the device record is sent again.
-      if (SubscriptionManager.Instance.CurrentAccount != null && SubscriptionManager.Instance.CurrentAccount.Vendor != CurrentRecord.zwz)
+      if (SubscriptionManager.Instance.CurrentAccount != null && SubscriptionManager.Instance.CurrentAccount.Vendor != CurrentRecord.Text)
       {
-         SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.zwz;
+         SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.Text;
          AccountApi.UpdateDevice(SubscriptionManager.Instance.CurrentAccount);
       }
    }

@@ -60,7 +60,7 @@ internal class PlanNameDialog : DialogBase
       CurrentRecord.Decoration = InputMode.EmailMode;
       if (SubscriptionManager.Instance != null && SubscriptionManager.Instance.CurrentAccount != null)
       {
-         CurrentRecord.zwz = SubscriptionManager.Instance.CurrentAccount.Vendor;
+         CurrentRecord.Text = SubscriptionManager.Instance.CurrentAccount.Vendor;
       }
 
       top = CurrentRecord.zxo + 12;
@@ -70,7 +70,7 @@ internal class PlanNameDialog : DialogBase
       submitButton.Height = buttonHeight;
       // Submit starts enabled only for a prefilled name longer than 3 characters; RefreshControls
       // then keeps it in line with IsFirstRecordValid.
-      submitButton.ieb = CurrentRecord.zwz.Length > 3;
+      submitButton.ieb = CurrentRecord.Text.Length > 3;
       submitButton.Highlighted = true;
 
       PushButton otherButton = mtb(StringTable.Lookup(144435), left + (buttonWidth + 10), top, buttonWidth, new Action<ControlBase, Point>(OnItemDoubleClick));
@@ -116,10 +116,10 @@ internal class PlanNameDialog : DialogBase
 
       // Profile name and account value are set to the same text before SaveDefault, so the saved
       // default carries the new name.
-      SubscriptionManager.Instance.CurrentProfile.Name = CurrentRecord.zwz;
+      SubscriptionManager.Instance.CurrentProfile.Name = CurrentRecord.Text;
       if (SubscriptionManager.Instance.CurrentAccount != null)
       {
-         SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.zwz;
+         SubscriptionManager.Instance.CurrentAccount.Vendor = CurrentRecord.Text;
       }
       SubscriptionManager.Instance.SaveDefault();
       DeviceProfile profile;

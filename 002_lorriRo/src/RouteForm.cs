@@ -541,21 +541,21 @@ class RouteForm : FormBase
         {
             groundCaptionLabel.Visible = false;
             groundElevationLabel.Visible = false;
-            altitudeCaptionLabel.zwz = StringTable.Lookup(190049);
+            altitudeCaptionLabel.Text = StringTable.Lookup(190049);
         }
         else
         {
             groundCaptionLabel.Visible = true;
             groundElevationLabel.Visible = true;
-            groundElevationLabel.zwz = waypoint.GroundElevation.DisplayString(20);
-            altitudeCaptionLabel.zwz = StringTable.Lookup(33629);
+            groundElevationLabel.Text = waypoint.GroundElevation.DisplayString(20);
+            altitudeCaptionLabel.Text = StringTable.Lookup(33629);
         }
 
         Altitude actualTargetAltitude = Route.GetActualWaypointAltitude(waypoint);
 
         if (actualTargetAltitude.IsNull)
         {
-            altitudeField.zwz = StringTable.Lookup(158241);
+            altitudeField.Text = StringTable.Lookup(158241);
             altitudeField.idz = (iColor)iColors.Gray_Dark;
             altitudeField.zxa = normalFont;
             groundElevationLabel.idz = (iColor)iColors.Black;
@@ -586,13 +586,13 @@ class RouteForm : FormBase
             // On this path the placeholder text is shown and displayedAltitude is not updated.
             if (!altitudeDownButton.ieb)
             {
-                altitudeField.zwz = StringTable.Lookup(158251);
+                altitudeField.Text = StringTable.Lookup(158251);
                 font = normalFont;
                 textColor = iColors.Gray_Dark;
             }
             else
             {
-                altitudeField.zwz = actualTargetAltitude.DisplayString(1);
+                altitudeField.Text = actualTargetAltitude.DisplayString(1);
                 displayedAltitude = actualTargetAltitude;
             }
 

@@ -194,7 +194,7 @@ internal partial class RoutePanel : FormBase
                 if (element.IsFAF)
                     text += StringTable.Lookup(132101);
             }
-            put.zwz = text;
+            put.Text = text;
             System.Drawing.Size textSize = FontScaling.ScaleFont(put.zxd).MeasureWrapped(text, put.zxk);
             // The name label grows to fit its wrapped text. The note below it moves down by the
             // same amount so the two do not overlap.

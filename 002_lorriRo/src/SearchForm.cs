@@ -229,24 +229,24 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		string replacement = null;
 		// Editing the text here makes this method return at once; the keypad change is expected to
 		// call the search again with the cleaned text.
-		if (queryField.zwz.StartsWith(StringTable.Lookup(47022)))
+		if (queryField.Text.StartsWith(StringTable.Lookup(47022)))
 		{
-			replacement = queryField.zwz.Substring(1);
+			replacement = queryField.Text.Substring(1);
 		}
 
-		if (queryField.zwz.Contains(StringTable.Lookup(61573)))
+		if (queryField.Text.Contains(StringTable.Lookup(61573)))
 		{
-			replacement = queryField.zwz.Replace(StringTable.Lookup(61573), StringTable.Lookup(47022));
+			replacement = queryField.Text.Replace(StringTable.Lookup(61573), StringTable.Lookup(47022));
 		}
 
 		if (replacement != null)
 		{
-			queryField.zwz = replacement;
+			queryField.Text = replacement;
 			mor.Text = replacement;
 			return;
 		}
 
-		var text = queryField.zwz;
+		var text = queryField.Text;
 		GeohashPhraseEncoder.GeohashPhraseInfo geohash = null;
 		// Phrase decoding is tried only when enabled and on 3 or more characters; a match is put
 		// first in the results.
@@ -280,14 +280,14 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		{
 			results.Clear();
 			// A single character searches airways only; general search starts at two characters.
-			if (searchAirways && queryField.zwz.Length == 1)
+			if (searchAirways && queryField.Text.Length == 1)
 			{
-				Find.AirwaysByText(queryField.zwz, nearLocation, secondaryLocation, results);
+				Find.AirwaysByText(queryField.Text, nearLocation, secondaryLocation, results);
 			}
 
-			if (queryField.zwz.Length >= 2)
+			if (queryField.Text.Length >= 2)
 			{
-				Find.FilteredSearchByText(queryField.zwz, searchAirways, nearLocation, secondaryLocation, results, true);
+				Find.FilteredSearchByText(queryField.Text, searchAirways, nearLocation, secondaryLocation, results, true);
 				// With hints on, a spaced query that finds nothing is retried as a code list from
 				// index 0.
 				if (showHints && results.Count == 0 && text.Contains(' '))
@@ -316,13 +316,13 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		int rowIndex = 0;
 		int count = 0;
 		airportInResults = false;
-		if (queryField.zwz.Length < 2 && results.Count <= 0)
+		if (queryField.Text.Length < 2 && results.Count <= 0)
 		{
 			AddHintLabels();
 		}
 		else if (results.Count == 0)
 		{
-			aafy.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(36769) + queryField.zwz + StringTable.Lookup(163287), new Rectangle(10, 5, 350, 40), 0, FontScaling.Font12Bold, null, null));
+			aafy.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(36769) + queryField.Text + StringTable.Lookup(163287), new Rectangle(10, 5, 350, 40), 0, FontScaling.Font12Bold, null, null));
 		}
 		else if (results.IsMultiEntry)
 		{
@@ -389,8 +389,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			findButton.ieb = false;
 			// Remembered before the request so UpdateButtons can disable Find for the same text
 			// even if the lookup fails.
-			lastLookupText = queryField.zwz;
-			string query = Uri.EscapeDataString(queryField.zwz.TrimEnd());
+			lastLookupText = queryField.Text;
+			string query = Uri.EscapeDataString(queryField.Text.TrimEnd());
 			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(new Uri(StringTable.Lookup(162868) + query + StringTable.Lookup(162907)));
 			webRequest.Method = StringTable.Lookup(4114);
 			// 5000 ms timeout; a timeout throws and ends up in the catch.
@@ -498,30 +498,30 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			selectButton.Highlighted = enableSelect;
 			selectButton.ieb = enableSelect;
 			cancelButton.Highlighted = !enableSelect;
-			mor.ActiveKey.zwz = enableSelect ? StringTable.Lookup(1722) : StringTable.Lookup(56644);
+			mor.ActiveKey.Text = enableSelect ? StringTable.Lookup(1722) : StringTable.Lookup(56644);
 			mox.DrawItems(new ControlBase[] { selectButton, cancelButton, mor.ActiveKey });
 		}
 
 		// Under 4 characters, Find is not offered as an address lookup and shows the other label
 		// instead.
-		if (queryField.zwz.Length < 4)
+		if (queryField.Text.Length < 4)
 		{
-			findButton.zwz = StringTable.Lookup(163721);
+			findButton.Text = StringTable.Lookup(163721);
 			findButton.Highlighted = false;
 			return;
 		}
 
-		findButton.zwz = StringTable.Lookup(163714);
+		findButton.Text = StringTable.Lookup(163714);
 		// Find is disabled for the text already looked up; lastLookupText is then cleared, so the
 		// next UpdateButtons with the same text turns it back on.
-		bool enableFind = queryField.zwz != lastLookupText;
+		bool enableFind = queryField.Text != lastLookupText;
 		findButton.ieb = enableFind;
 		if (!enableFind)
 		{
 			lastLookupText = null;
 		}
 
-		findButton.Highlighted = findButton.ieb && ((results.Count == 0 && queryField.zwz.Length >= 5) || queryField.zwz.Contains(',') || airportInResults);
+		findButton.Highlighted = findButton.ieb && ((results.Count == 0 && queryField.Text.Length >= 5) || queryField.Text.Contains(',') || airportInResults);
 	}
 
 	protected override void __n5f4ccc7f5a249fe3e80d6add()
@@ -529,7 +529,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		base.__n5f4ccc7f5a249fe3e80d6add();
 		// Any close with text is saved to history, not only OK; multi-entry closes reset the
 		// filter to all types.
-		if (aagl == iDialogResult.OK || queryField.zwz.Length >= 1)
+		if (aagl == iDialogResult.OK || queryField.Text.Length >= 1)
 		{
 			Request = CreateRequest();
 			AddToHistory(Request);
@@ -637,7 +637,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 	void OnKeypadChanged()
 	{
-		queryField.zwz = mor.Text;
+		queryField.Text = mor.Text;
 		aafy.iyt(StringTable.Lookup(163728));
 	}
 
@@ -654,7 +654,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	void ApplyFilter(Find.ResultsType type)
 	{
 		Find.Filter.ResultsType = type;
-		filterButton.zwz = StringTable.Lookup(163259) + filterNames[(int)type] + StringTable.Lookup(43839);
+		filterButton.Text = StringTable.Lookup(163259) + filterNames[(int)type] + StringTable.Lookup(43839);
 		// The airport filter opens its own options dialog before the search is rerun.
 		if (type == Find.ResultsType.AllAirports)
 		{
@@ -696,7 +696,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		multiCodeMode = false;
 		results.Clear();
 		QueryText = entry.SearchText;
-		queryField.zwz = QueryText;
+		queryField.Text = QueryText;
 		mox.RequestRender(StringTable.Lookup(163333));
 		aafy.iyt(StringTable.Lookup(163378));
 	}
@@ -708,7 +708,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 	void OnFindClicked(ControlBase sender, Point location)
 	{
-		if (findButton.zwz == StringTable.Lookup(163714))
+		if (findButton.Text == StringTable.Lookup(163714))
 		{
 			LookupAddress();
 			return;
@@ -747,29 +747,29 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	{
 		// Certain exact texts switch diagnostic logging or the geohash setting when the form
 		// closes.
-		if (queryField.zwz == StringTable.Lookup(5864))
+		if (queryField.Text == StringTable.Lookup(5864))
 		{
 			Time interval = Time.FromMilliseconds(200);
 			Log.TickInterval = interval;
 			AppState.MapEventRouter.aawb.AddMessage(7.0, StringTable.Lookup(163356));
 		}
-		else if (queryField.zwz == StringTable.Lookup(163440))
+		else if (queryField.Text == StringTable.Lookup(163440))
 		{
 			GPS.VerboseSpeedLogging = true;
 			AppState.MapEventRouter.aawb.AddMessage(7.0, StringTable.Lookup(163445));
 		}
-		else if (queryField.zwz == StringTable.Lookup(163406))
+		else if (queryField.Text == StringTable.Lookup(163406))
 		{
 			GPS.VerbosePositionLogging = true;
 			AppState.MapEventRouter.aawb.AddMessage(7.0, StringTable.Lookup(163411));
 		}
-		else if (queryField.zwz.StartsWith(StringTable.Lookup(163491)))
+		else if (queryField.Text.StartsWith(StringTable.Lookup(163491)))
 		{
-			if (queryField.zwz.EndsWith(StringTable.Lookup(165132)))
+			if (queryField.Text.EndsWith(StringTable.Lookup(165132)))
 			{
 				AppState.AppSettings.GeoHashPhrasesOn = true;
 			}
-			else if (queryField.zwz.EndsWith(StringTable.Lookup(165136)))
+			else if (queryField.Text.EndsWith(StringTable.Lookup(165136)))
 			{
 				AppState.AppSettings.GeoHashPhrasesOn = false;
 			}
@@ -779,7 +779,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		}
 
 		// Accepting needs text plus a selected row or a multi-entry list.
-		if (!cancel && queryField.zwz.Length >= 1 && (ResultItem.Selected != null || results.IsMultiEntry))
+		if (!cancel && queryField.Text.Length >= 1 && (ResultItem.Selected != null || results.IsMultiEntry))
 		{
 			if (results.IsMultiEntry)
 			{
@@ -815,7 +815,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	{
 		// The keypad's action key is Cancel unless its label was switched to Select in
 		// UpdateButtons.
-		Finish(keypad.ActiveKey.zwz == StringTable.Lookup(56644));
+		Finish(keypad.ActiveKey.Text == StringTable.Lookup(56644));
 	}
 
 	protected override void OnShown()
@@ -945,25 +945,25 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 			if (target.ObjectType == StringTable.Lookup(6220))
 			{
-				zwz = prefix + StringTable.Lookup(36769) + target.ObjectCode + StringTable.Lookup(36771) + target.ObjectName + StringTable.Lookup(36245) + target.ObjectCityState + StringTable.Lookup(48355) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
+				Text = prefix + StringTable.Lookup(36769) + target.ObjectCode + StringTable.Lookup(36771) + target.ObjectName + StringTable.Lookup(36245) + target.ObjectCityState + StringTable.Lookup(48355) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
 			}
 			else if (target.ObjectType == StringTable.Lookup(6224))
 			{
-				zwz = prefix + target.ObjectName + StringTable.Lookup(163486) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
+				Text = prefix + target.ObjectName + StringTable.Lookup(163486) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
 			}
 			else if (target.ObjectType == StringTable.Lookup(34924))
 			{
-				zwz = prefix + StringTable.Lookup(36769) + target.ObjectCode + StringTable.Lookup(163563);
+				Text = prefix + StringTable.Lookup(36769) + target.ObjectCode + StringTable.Lookup(163563);
 			}
 			else if (target.ObjectType == StringTable.Lookup(50816))
 			{
 				if (target.DistanceDirectionTo.Distance.Feet > 0)
 				{
-					zwz = prefix + target.ObjectName + StringTable.Lookup(48355) + target.ObjectType + StringTable.Lookup(163522) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
+					Text = prefix + target.ObjectName + StringTable.Lookup(48355) + target.ObjectType + StringTable.Lookup(163522) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
 				}
 				else
 				{
-					zwz = prefix + target.ObjectName + StringTable.Lookup(48355) + target.ObjectType + StringTable.Lookup(36853);
+					Text = prefix + target.ObjectName + StringTable.Lookup(48355) + target.ObjectType + StringTable.Lookup(36853);
 				}
 			}
 			else
@@ -985,11 +985,11 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 				if (target.ObjectCode != target.ObjectName)
 				{
-					zwz = prefix + StringTable.Lookup(36769) + target.ObjectCode + StringTable.Lookup(36771) + target.ObjectName + StringTable.Lookup(48355) + name + StringTable.Lookup(21140) + target.ObjectCityState + StringTable.Lookup(48355) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
+					Text = prefix + StringTable.Lookup(36769) + target.ObjectCode + StringTable.Lookup(36771) + target.ObjectName + StringTable.Lookup(48355) + name + StringTable.Lookup(21140) + target.ObjectCityState + StringTable.Lookup(48355) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
 				}
 				else
 				{
-					zwz = prefix + target.ObjectName + StringTable.Lookup(48355) + name + StringTable.Lookup(21140) + target.ObjectCityState + StringTable.Lookup(48355) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
+					Text = prefix + target.ObjectName + StringTable.Lookup(48355) + name + StringTable.Lookup(21140) + target.ObjectCityState + StringTable.Lookup(48355) + target.DistanceDirectionTo.Distance.ToStringNM() + StringTable.Lookup(36853);
 				}
 			}
 		}
@@ -1044,7 +1044,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			SearchForm.Current.QueryText = query;
-			SearchForm.Current.queryField.zwz = SearchForm.Current.QueryText;
+			SearchForm.Current.queryField.Text = SearchForm.Current.QueryText;
 			SearchForm.Current.mox.RequestRender(StringTable.Lookup(163533));
 			SearchForm.Current.aafy.iyt(StringTable.Lookup(163533));
 		}

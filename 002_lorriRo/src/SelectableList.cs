@@ -537,7 +537,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 if (this.cell == null)
                     return this.text;
 
-                return this.cell.zwz;
+                return this.cell.Text;
             }
 
             set
@@ -545,7 +545,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 this.text = value;
 
                 if (this.cell != null)
-                    this.cell.zwz = this.text;
+                    this.cell.Text = this.text;
             }
         }
 

@@ -7,7 +7,7 @@ internal partial class TextField : ControlBase
 {
     public override string ToString()
     {
-        return StringTable.Lookup(115879) + zwz + StringTable.Lookup(36248);
+        return StringTable.Lookup(115879) + Text + StringTable.Lookup(36248);
     }
 
     // ------------------------------------------------------------
@@ -134,7 +134,7 @@ internal partial class TextField : ControlBase
         // Screen x is turned into a text-relative x by removing the field offsets and a 5 pixel
         // margin.
         var pointerX = x - zxm - 5 - ifr;
-        var index = CharIndexAtX(pointerX, zwz, zxe);
+        var index = CharIndexAtX(pointerX, Text, zxe);
 
         // The click sound and the notify call run only when the index really changes, so repeated
         // events at the same spot stay silent.
@@ -174,12 +174,12 @@ internal partial class TextField : ControlBase
 
         // An empty unfocused field draws no text at all, while an empty focused one still draws so
         // the caret shows.
-        if (!string.IsNullOrEmpty(zwz) || IsFocused) {
+        if (!string.IsNullOrEmpty(Text) || IsFocused) {
             if (ifq.Height == 0) {
                 __n5caa7590fe6c77b43b244ca8();
             }
 
-            if (string.IsNullOrEmpty(zwz)) { UpdateTextBounds(graphics); }
+            if (string.IsNullOrEmpty(Text)) { UpdateTextBounds(graphics); }
 
             var rectQ = ifq;
 
@@ -200,7 +200,7 @@ internal partial class TextField : ControlBase
                 string q_Show = "";
                 // One masking glyph per character, so the drawn length matches the real text
                 // length.
-                for (int i = 0; i < zwz.Length; i++) {
+                for (int i = 0; i < Text.Length; i++) {
                     q_Show += StringTable.Lookup(38036);
                 }
 
@@ -226,7 +226,7 @@ internal partial class TextField : ControlBase
     {
         get { return cursorPosition; }
         // Same rule as SetCursorClamped: positions at or beyond the text length become -1.
-        set { cursorPosition = value >= zwz.Length ? -1 : value; }
+        set { cursorPosition = value >= Text.Length ? -1 : value; }
     }
 
     /// <summary>
@@ -272,7 +272,7 @@ internal partial class TextField : ControlBase
                 ? ""
                 : StringTable.Lookup(48355) + Caption + StringTable.Lookup(36853);
 
-            string text = IsMasked ? new string('*', zwz.Length) : zwz;
+            string text = IsMasked ? new string('*', Text.Length) : Text;
 
             if (IsFocused && !IsLocked && IsCaretVisible) {
                 // A cursor of -1 means the caret sits after the last character.
@@ -289,7 +289,7 @@ internal partial class TextField : ControlBase
     private void MeasureTextBounds(Graphics graphics)
     {
         System.Drawing.Rectangle rect2;
-        var size = zxa.MeasureScaled(zwz, zxi.Width, ief);
+        var size = zxa.MeasureScaled(Text, zxi.Width, ief);
 
         rect2 = zxi;
 

@@ -115,14 +115,14 @@ internal class TimeEditDialog: FormBase
 		// hours splits into 2 hours and 30 minutes.
 		lorriRo.Time time = current - lorriRo.Time.FromHours(num);
 		int num2 = (int)time.ToMinutes();
-		this.hoursField.zwz = num.ToString();
-		this.minutesField.zwz = num2.ToString(StringTable.Lookup(55957));
+		this.hoursField.Text = num.ToString();
+		this.minutesField.Text = num2.ToString(StringTable.Lookup(55957));
 		// With no field selected yet, keypad input goes to the hours field.
 		if (this.mor.CurrentEntry == null)
 		{
 			this.mor.CurrentEntry = this.hoursField;
 		}
-		this.mor.Text = this.mor.CurrentEntry.zwz;
+		this.mor.Text = this.mor.CurrentEntry.Text;
 	}
 
 	private void OnKeypadChanged()
@@ -133,12 +133,12 @@ internal class TimeEditDialog: FormBase
 			// reset to the cut value. For example, "1234" typed into hours becomes "123".
 			if (this.mor.Text.Length > this.mor.CurrentEntry.MaxLength)
 			{
-				this.mor.CurrentEntry.zwz = this.mor.Text.Substring(0, this.mor.CurrentEntry.MaxLength);
-				this.mor.Text = this.mor.CurrentEntry.zwz;
+				this.mor.CurrentEntry.Text = this.mor.Text.Substring(0, this.mor.CurrentEntry.MaxLength);
+				this.mor.Text = this.mor.CurrentEntry.Text;
 			}
 			else
 			{
-				this.mor.CurrentEntry.zwz = this.mor.Text;
+				this.mor.CurrentEntry.Text = this.mor.Text;
 			}
 		}
 		this.mox.jip(StringTable.Lookup(1676));
@@ -147,7 +147,7 @@ internal class TimeEditDialog: FormBase
 	private int ParseField(TextField a, int b, int c)
 	{
 		int result = b;
-		lorriRo.Utilities.TryParse(a.zwz, ref result);
+		lorriRo.Utilities.TryParse(a.Text, ref result);
 		result = lorriRo.MathUtil.Clamp(result, b, c);
 		return result;
 	}

@@ -548,7 +548,7 @@ using static lorriRo.NavDB.Find;
 				{
 					text = StringTable.Lookup(43839) + AircraftProfile.Current.AircraftID + StringTable.Lookup(43839);
 				}
-				this.runwayLengthCheck.zwz = StringTable.Lookup(159386) + text;
+				this.runwayLengthCheck.Text = StringTable.Lookup(159386) + text;
 			}
 
 			/// <summary>

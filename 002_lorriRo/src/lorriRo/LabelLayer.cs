@@ -160,7 +160,7 @@ namespace lorriRo
 			{
 				g.DrawRectangle(BorderPen, rectangle);
 			}
-			if (!string.IsNullOrEmpty(zwz))
+			if (!string.IsNullOrEmpty(Text))
 			{
 				// A zero height means the text layout has not been computed yet.
 				if (ifq.Height == 0)
@@ -179,36 +179,36 @@ namespace lorriRo
 					{
 						shadowRect.X -= 1;
 						shadowRect.Y -= 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.X += 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.Y += 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.X -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.X -= 1;
 						shadowRect.Y -= 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.X += 4;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.X -= 2;
 						shadowRect.Y -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.Y += 4;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 					}
 					else
 					{
 						shadowRect.X += 1;
 						shadowRect.Y += 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 						shadowRect.X -= 2;
 						shadowRect.Y -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
 					}
 				}
 				// The main text is drawn last so it sits on top of its shadow or outline.
-				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, color, textRect, ift, ief);
+				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, color, textRect, ift, ief);
 			}
 			// Children are drawn after the label, over its fill and text.
 			base.DrawContent(g, target, dx, dy);
@@ -216,7 +216,7 @@ namespace lorriRo
 
 		private void MeasureText(Graphics g)
 		{
-			Size size = zxa.MeasureScaled(zwz, zxi.Width, ief);
+			Size size = zxa.MeasureScaled(Text, zxi.Width, ief);
 			Rectangle rectangle = zxi;
 			// The width only narrows to the text, never widens beyond the layout.
 			if (size.Width < rectangle.Width)

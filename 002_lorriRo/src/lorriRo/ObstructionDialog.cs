@@ -142,7 +142,7 @@ namespace lorriRo {
 
             List<Obstruction> list = Obstruction.Layer.FindObstructionsAtMapLocation(this.SelectedCoordinate);
 
-            this.Caption.zwz = string.Concat(StringTable.Lookup(163545), list.Count, StringTable.Lookup(162094));
+            this.Caption.Text = string.Concat(StringTable.Lookup(163545), list.Count, StringTable.Lookup(162094));
 
             // With no obstructions, a single line naming the point is shown and no rows are built.
             // The caption above still shows the count of zero.

@@ -88,13 +88,13 @@ namespace lorriRo
 				int w = Value * total / MaxValue;
 				int h = Height;
 				g.FillRectangle((SolidBrush)FillBrush, new Rectangle(zxm + dx, zxl + dy, w, h));
-				zwz = Percent.ToString() + StringTable.Lookup(55646);
+				Text = Percent.ToString() + StringTable.Lookup(55646);
 			}
 			else
 			{
 				// A zero or negative value, or no fill brush, shows this fixed text instead of a
 				// percentage.
-				zwz = StringTable.Lookup(116129);
+				Text = StringTable.Lookup(116129);
 			}
 			if (ValuePen != null)
 			{
@@ -103,9 +103,9 @@ namespace lorriRo
 			if (!string.IsNullOrEmpty(CaptionText))
 			{
 				// A caption, when set, replaces the percentage text.
-				zwz = CaptionText;
+				Text = CaptionText;
 			}
-			if (!string.IsNullOrEmpty(zwz) && zxa != null)
+			if (!string.IsNullOrEmpty(Text) && zxa != null)
 			{
 				if (ifq.Height == 0)
 				{
@@ -114,7 +114,7 @@ namespace lorriRo
 				Rectangle rect = ifq;
 				rect.X += dx;
 				rect.Y += dy;
-				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(zwz, zxa, target, zxg, rect, ift, ief);
+				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, zxg, rect, ift, ief);
 			}
 			base.DrawContent(g, target, dx, dy);
 		}
