@@ -170,7 +170,7 @@ internal partial class AdsbSettingsForm : FormBase
         ty = panel.zxo + 10;
 
         networkButton = mtb(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
-        networkButton.ieb = false;
+        networkButton.Enabled = false;
         okButton = mtb(StringTable.Lookup(59037), networkButton.zxn + 20, ty, hbw, this.OkButtonClicked);
 
         okButton.Result = iDialogResult.OK;
@@ -255,7 +255,7 @@ internal partial class AdsbSettingsForm : FormBase
         ty = panel.zxo + 10;
 
         networkButton = mtb(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
-        networkButton.ieb = false;
+        networkButton.Enabled = false;
         okButton = mtb(StringTable.Lookup(59037), networkButton.zxn + 20, ty, hbw, this.OkButtonClicked);
         okButton.Result = iDialogResult.OK;
         okButton.Highlighted = true;
@@ -328,9 +328,9 @@ internal partial class AdsbSettingsForm : FormBase
                 tailNumberText.Text = StringTable.Lookup(165171);
                 transponderCodeText.Text = StringTable.Lookup(165171);
                 squawkText.Text = StringTable.Lookup(165171);
-                identButton.ieb = false;
-                squawkButton.ieb = false;
-                transponderButton.ieb = false;
+                identButton.Enabled = false;
+                squawkButton.Enabled = false;
+                transponderButton.Enabled = false;
             }
             else
             {
@@ -348,15 +348,15 @@ internal partial class AdsbSettingsForm : FormBase
                         transponderCodeText.Text = StringTable.Lookup(165175);
                         squawkText.Text = StringTable.Lookup(165124);
                         this.SetStateText(StringTable.Lookup(165175));
-                        identButton.ieb = false;
-                        squawkButton.ieb = false;
-                        transponderButton.ieb = false;
+                        identButton.Enabled = false;
+                        squawkButton.Enabled = false;
+                        transponderButton.Enabled = false;
                     }
                     else
                     {
-                        identButton.ieb = true;
-                        squawkButton.ieb = true;
-                        transponderButton.ieb = true;
+                        identButton.Enabled = true;
+                        squawkButton.Enabled = true;
+                        transponderButton.Enabled = true;
                         tailNumberText.Text = SkyGuardTWXController.CurrentTransceiverState.NNumber;
                         transponderCodeText.Text = SkyGuardTWXController.CurrentTransceiverState.TransponderCode;
                         squawkText.Text = SkyGuardTWXController.CurrentTransceiverState.SquawkCode;
@@ -388,16 +388,16 @@ internal partial class AdsbSettingsForm : FormBase
                     this.SetStateText(StringTable.Lookup(63355));
                     tailNumberText.Text = StringTable.Lookup(63355);
                     transponderCodeText.Text = StringTable.Lookup(63355);
-                    identButton.ieb = false;
-                    squawkButton.ieb = false;
-                    transponderButton.ieb = false;
+                    identButton.Enabled = false;
+                    squawkButton.Enabled = false;
+                    transponderButton.Enabled = false;
                 }
             }
 
-            // The squawk colouring depends on squawkButton.ieb, which the branches above set true
+            // The squawk colouring depends on squawkButton.Enabled, which the branches above set true
             // only when a Skyguard device reports a non-empty squawk code; in every other case the
             // default brush is used.
-            if (squawkButton.ieb)
+            if (squawkButton.Enabled)
             {
                 int squawk = 0;
                 try

@@ -110,20 +110,20 @@ internal partial class AirportDisplay :
                 directButton = this.__ne26e8be10bed0b13f0e906aa( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawNavaidIcon ) ) );
             directButton.zxr = true;
             directButton.zyd += OnAirportInfo;
-            directButton.ieb = false;
+            directButton.Enabled = false;
 
             top = 23;
             left = directButton.zxn + 2;
             iconButton = this.__ne26e8be10bed0b13f0e906aa( new ShadedPaintLayer( new Rectangle( left, top, 45, 55 ), null, new Action<ControlBase, Graphics, Bitmap, Point>( DrawMarker ) ) );
             iconButton.zxr = true;
             iconButton.zyd += UpdateVisibility;
-            iconButton.ieb = false;
+            iconButton.Enabled = false;
 
             left = iconButton.zxn + 3;
             MapLayer = this.__ne26e8be10bed0b13f0e906aa( new WindBarbLayer( new Rectangle( left, top, 80, 55 ), PushButton.BackgroundBrush, 9, 18 ) );
             MapLayer.zxr = true;
             MapLayer.zyd += OnPrimaryClick;
-            MapLayer.ieb = false;
+            MapLayer.Enabled = false;
 
             left = MapLayer.zxn + 3;
             titleBox = new PushButton( StringTable.Lookup( 132238 ), new Rectangle( left, top, 54, 55 ) );

@@ -179,7 +179,7 @@ internal partial class AirportMapLayer : FormBase
 			if (this.ChartButton != null)
 			{
 				// This is true when plates or diagrams are missing or any chart exists.
-				this.ChartButton.ieb = airportCharts.ArePlatesMissing || airportCharts.AreDiagramsMissing || (airportCharts.AllCharts.Count != 0);
+				this.ChartButton.Enabled = airportCharts.ArePlatesMissing || airportCharts.AreDiagramsMissing || (airportCharts.AllCharts.Count != 0);
 			}
 			// Zeroing these timers makes the next closest-airport and plate checks due at once for
 			// the new airport.

@@ -410,7 +410,7 @@ internal partial class AirportMapLayer : FormBase
             if (!enabled)
             {
                 // Disabled buttons are still placed and wired, so the grid keeps its positions.
-                button.ieb = false;
+                button.Enabled = false;
             }
             column++;
             // After the last column, the row wraps and top advances by one cell plus RowGap, so

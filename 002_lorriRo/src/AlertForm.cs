@@ -816,11 +816,11 @@ internal class AlertForm : FormBase
                     this.settingsButton.Text = StringTable.Lookup(117309);
                 }
                 if (currentAlert.Type == AlertType.Adsb)
-                    this.settingsButton.ieb = false;
+                    this.settingsButton.Enabled = false;
                 else
-                    this.settingsButton.ieb = true;
+                    this.settingsButton.Enabled = true;
             }
-            acknowledgeButton.ieb = acknowledgeEnabled;
+            acknowledgeButton.Enabled = acknowledgeEnabled;
 
             if (currentAlert == null)
             {

@@ -368,7 +368,7 @@ internal partial class ComponentCatalog : FormBase {
 			confirmButton = mtb(StringTable.Lookup(184307), 2 * margin + buttonWidth, top, buttonWidth, new System.Action<ControlBase, System.Drawing.Point>(OnConfirmClicked));
 			// Confirm starts disabled and is enabled only when a mount other than the current one
 			// is selected.
-			confirmButton.ieb = false;
+			confirmButton.Enabled = false;
 			mountGroup.SelectedItem = selected;
 			int height = confirmButton.zxo + 20;
 			// The dialog is centered on the screen using the height worked out from the last
@@ -381,7 +381,7 @@ internal partial class ComponentCatalog : FormBase {
 
 		private void OnMountSelected(MenuItem item) {
 			lorriRo.Application.DiskMountManager.DiskMount mount = SelectedMount;
-			confirmButton.ieb = (object)mount != (object)lorriRo.Application.DiskMountManager.CurrentDataMount;
+			confirmButton.Enabled = (object)mount != (object)lorriRo.Application.DiskMountManager.CurrentDataMount;
 		}
 
 		private void OnConfirmClicked(ControlBase sender, System.Drawing.Point point) {

@@ -136,19 +136,19 @@ internal partial class ComponentCatalog : FormBase
             FarLabel.BorderPen = null;
         }
         Route.GetOverallState();
-        InfoHeader.ieb = true;
+        InfoHeader.Enabled = true;
         RefreshButtonStates();
         InfoHeader.Text = StringTable.Lookup(181001) + startText + StringTable.Lookup(36853);
         // The header is visible while data remains to download or the first button is disabled,
         // and the button is highlighted exactly when the header is hidden.
-        InfoHeader.ieb = startSize > 0 || !FirstButton.ieb;
-        FirstButton.Highlighted = !InfoHeader.ieb;
+        InfoHeader.Enabled = startSize > 0 || !FirstButton.Enabled;
+        FirstButton.Highlighted = !InfoHeader.Enabled;
         // IsPending is a one-shot flag, cleared before the message box so the notice is shown at
         // most once.
         if (IsPending)
         {
             IsPending = false;
-            if (AppState.FeatureFlags.yca && !InfoHeader.ieb)
+            if (AppState.FeatureFlags.yca && !InfoHeader.Enabled)
             {
                 AppState.FeatureFlags.yca = false;
                 MarkDataUpdated();

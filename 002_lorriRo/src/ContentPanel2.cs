@@ -751,7 +751,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 
 		// Children are tested first, in coordinates relative to the parent's zxi origin. The
-		// parent itself counts only when zxr and ieb hold and it is visible.
+		// parent itself counts only when zxr and Enabled hold and it is visible.
 		if ( element.zxv != null && element.zxv.Count > 0 ) {
 			System.Drawing.Rectangle bounds = element.zxs;
 			if ( bounds.IntersectsWith( rect ) ) {
@@ -768,7 +768,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			}
 		}
 
-		if ( !element.zxr || !element.ieb || !element.Visible ) {
+		if ( !element.zxr || !element.Enabled || !element.Visible ) {
 			return null;
 		}
 		System.Drawing.Rectangle elementBounds = element.zxs;

@@ -446,7 +446,6 @@ internal class ControlBase : IDisposable, Container2
 	// State
 
 	public bool IsEnabled { get { return Enabled; } set { Enabled = value; } }
-	public bool ieb { get { return Enabled; } set { Enabled = value; } }
 	public bool Disabled { get { return !Enabled; } set { Enabled = !value; } }
 	/// <summary>Whether the control takes presses (PushButton sets it, so every button, keypad keys too, can be hit).</summary>
 	public bool IsVisible { get { return IsSelectable; } set { IsSelectable = value; } }

@@ -64,15 +64,15 @@ internal class FlightPlanPicker : FormBase
 		ContentPanel = planList;
 		val = ContentPanel.Bottom + 10;
 		deleteButton = mtb(StringTable.Lookup(178875), num, val, num2, OnDeleteClicked);
-		deleteButton.ieb = flag;
+		deleteButton.Enabled = flag;
 		num = deleteButton.zxn + margin;
 		openButton = mtb(StringTable.Lookup(160063), num, val, num2, OnSaveAsClicked);
-		openButton.ieb = flag;
+		openButton.Enabled = flag;
 		num = Width - 2 * (margin + num2);
 		cancelButton = mtb(StringTable.Lookup(56644), num, val, num2, OnCancelClicked);
 		num += num2 + margin;
 		okButton = mtb(StringTable.Lookup(160006), num, val, num2, OnOkClicked);
-		okButton.ieb = flag;
+		okButton.Enabled = flag;
 		__nddbbb6e3dcf507ff32652006();
 	}
 
@@ -88,9 +88,9 @@ internal class FlightPlanPicker : FormBase
 			bool flag = SelectedPlanName != null;
 			bool flag2 = lorriRo.FlightPlan.FindByName(SelectedPlanName);
 			// Delete and save-as need the plan to exist in storage; OK needs only a selection.
-			deleteButton.ieb = flag2;
-			openButton.ieb = flag2;
-			okButton.ieb = flag;
+			deleteButton.Enabled = flag2;
+			openButton.Enabled = flag2;
+			okButton.Enabled = flag;
 			okButton.Highlighted = flag;
 			if (planList.items.Count > 0)
 			{
@@ -376,7 +376,7 @@ internal class FlightPlanPicker : FormBase
 		mpi = true;
 		mph = false;
 		planList.SelectedItem = null;
-		okButton.ieb = false;
+		okButton.Enabled = false;
 		base.ValidateInitialState();
 		msq();
 		// With nothing to list, the dialog cancels instead of opening, and the message waits for

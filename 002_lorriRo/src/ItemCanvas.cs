@@ -438,7 +438,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
     /// <summary>
     /// Items are searched from the top of the list down, so the item drawn last wins. Disabled
-    /// (ieb) or hidden items are skipped, along with their children.
+    /// (Enabled) or hidden items are skipped, along with their children.
     /// </summary>
     private ControlBase FindItemAt(int a, int b)
     {
@@ -446,7 +446,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         for (int i = items.Count - 1; i >= 0; i--)
         {
             var e = items[i];
-            if (e.ieb == false || e.Visible == false)
+            if (e.Enabled == false || e.Visible == false)
             {
                 continue;
             }
@@ -517,8 +517,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         }
 
         // A parent is returned only when no child matched and the parent itself has
-        // RequiresRedraw, ieb and Visible set.
-        if (a.RequiresRedraw == true && a.ieb == true && a.Visible == true)
+        // RequiresRedraw, Enabled and Visible set.
+        if (a.RequiresRedraw == true && a.Enabled == true && a.Visible == true)
         {
             var e = a.ContentBounds;
             if (e.IntersectsWith(b) == true)

@@ -287,7 +287,7 @@ internal class NmeaOutputDialog : FormBase
 
 	/// <summary>
 	/// Normal and Extended pass init false and custom passes true, and that value is written to
-	/// each toggle's ieb flag, so the flag differs between the fixed sets and the custom set.
+	/// each toggle's Enabled flag, so the flag differs between the fixed sets and the custom set.
 	/// </summary>
 	private void UpdateSentenceToggles(IEnumerable<NmeaSentenceType> types, bool init)
 	{
@@ -305,7 +305,7 @@ internal class NmeaOutputDialog : FormBase
 				// Each toggle's Text must parse (case-insensitively) as a NmeaSentenceType name,
 				// otherwise Enum.Parse throws.
 				item.IsChecked = types.Contains(ToSentenceType(item));
-				item.ieb = init;
+				item.Enabled = init;
 			}
 			else
 			{

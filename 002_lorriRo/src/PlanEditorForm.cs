@@ -167,7 +167,7 @@ internal class PlanEditorForm : DialogBase
       CurrentRecord.Prompt = StringTable.Lookup(16837);
       CurrentRecord.Decoration = InputMode.EmailMode;
       // The email field is read-only in overwrite mode.
-      CurrentRecord.ieb = !AllowOverwrite;
+      CurrentRecord.Enabled = !AllowOverwrite;
       if (SubscriptionManager.Instance != null && SubscriptionManager.Instance.CurrentAccount != null)
       {
          CurrentRecord.Text = SubscriptionManager.Instance.CurrentAccount.Vendor;
@@ -246,7 +246,7 @@ internal class PlanEditorForm : DialogBase
          CompareRecord.Text = "";
       }
 
-      submitButton.ieb = AreRecordsEqual();
+      submitButton.Enabled = AreRecordsEqual();
       __nddbbb6e3dcf507ff32652006();
    }
 
@@ -312,9 +312,9 @@ internal class PlanEditorForm : DialogBase
       base.RefreshState();
       // Only reacts when record equality differs from the button state, then posts the notification
       // on the next tick instead of during this refresh.
-      if (AreRecordsEqual() != submitButton.ieb)
+      if (AreRecordsEqual() != submitButton.Enabled)
       {
-         submitButton.ieb = AreRecordsEqual();
+         submitButton.Enabled = AreRecordsEqual();
          Platform.Instance.ExecuteOnNextTick(new Action(NotifyStateChanged));
       }
    }

@@ -70,7 +70,7 @@ internal class PlanNameDialog : DialogBase
       submitButton.Height = buttonHeight;
       // Submit starts enabled only for a prefilled name longer than 3 characters; RefreshControls
       // then keeps it in line with IsFirstRecordValid.
-      submitButton.ieb = CurrentRecord.Text.Length > 3;
+      submitButton.Enabled = CurrentRecord.Text.Length > 3;
       submitButton.Highlighted = true;
 
       PushButton otherButton = mtb(StringTable.Lookup(144435), left + (buttonWidth + 10), top, buttonWidth, new Action<ControlBase, Point>(OnItemDoubleClick));
@@ -89,9 +89,9 @@ internal class PlanNameDialog : DialogBase
       base.RefreshControls();
       bool valid = IsFirstRecordValid();
       // Only changes post the notification, so it fires once per validity flip, on the next tick.
-      if (submitButton.ieb != valid)
+      if (submitButton.Enabled != valid)
       {
-         submitButton.ieb = valid;
+         submitButton.Enabled = valid;
          Platform.Instance.ExecuteOnNextTick(new Action(NotifyStateChanged));
       }
    }

@@ -584,7 +584,7 @@ class RouteForm : FormBase
             }
 
             // On this path the placeholder text is shown and displayedAltitude is not updated.
-            if (!altitudeDownButton.ieb)
+            if (!altitudeDownButton.Enabled)
             {
                 altitudeField.Text = StringTable.Lookup(158251);
                 font = normalFont;

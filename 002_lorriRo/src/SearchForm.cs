@@ -151,7 +151,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// With no history there is nothing to offer, so Recent starts disabled.
 		if (searchHistory.Count == 0)
 		{
-			recentButton.ieb = false;
+			recentButton.Enabled = false;
 		}
 
 		r.Y += buttonStep;
@@ -164,7 +164,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		cancelButton.Highlighted = true;
 		r.Y += buttonStep;
 		selectButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(1722), r));
-		selectButton.ieb = false;
+		selectButton.Enabled = false;
 		selectButton.zyd += OnSelectClicked;
 		int keypadWidth = Width - 6;
 		top = Height - keypadHeight - 2;
@@ -386,7 +386,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	{
 		try
 		{
-			findButton.ieb = false;
+			findButton.Enabled = false;
 			// Remembered before the request so UpdateButtons can disable Find for the same text
 			// even if the lookup fails.
 			lastLookupText = queryField.Text;
@@ -496,7 +496,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		if (selectButton.Highlighted != enableSelect)
 		{
 			selectButton.Highlighted = enableSelect;
-			selectButton.ieb = enableSelect;
+			selectButton.Enabled = enableSelect;
 			cancelButton.Highlighted = !enableSelect;
 			mor.ActiveKey.Text = enableSelect ? StringTable.Lookup(1722) : StringTable.Lookup(56644);
 			mox.DrawItems(new ControlBase[] { selectButton, cancelButton, mor.ActiveKey });
@@ -515,13 +515,13 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// Find is disabled for the text already looked up; lastLookupText is then cleared, so the
 		// next UpdateButtons with the same text turns it back on.
 		bool enableFind = queryField.Text != lastLookupText;
-		findButton.ieb = enableFind;
+		findButton.Enabled = enableFind;
 		if (!enableFind)
 		{
 			lastLookupText = null;
 		}
 
-		findButton.Highlighted = findButton.ieb && ((results.Count == 0 && queryField.Text.Length >= 5) || queryField.Text.Contains(',') || airportInResults);
+		findButton.Highlighted = findButton.Enabled && ((results.Count == 0 && queryField.Text.Length >= 5) || queryField.Text.Contains(',') || airportInResults);
 	}
 
 	protected override void __n5f4ccc7f5a249fe3e80d6add()

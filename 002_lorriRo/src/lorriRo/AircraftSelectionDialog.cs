@@ -189,7 +189,7 @@ namespace lorriRo
 
 			// OK stays disabled until a row is picked. PopulateList may preselect a row without
 			// enabling OK.
-			this.OkButton.ieb = false;
+			this.OkButton.Enabled = false;
 
 			base.InitializeForm();
 
@@ -233,7 +233,7 @@ namespace lorriRo
 				}
 				else
 				{
-					this.OkButton.ieb = true;
+					this.OkButton.Enabled = true;
 
 					StatusNotifier.jip(StringTable.Lookup(167459));
 				}

@@ -55,7 +55,7 @@ namespace lorriRo
 			zxw = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(iev.X + dx, iev.Y + dy, iev.Width, iev.Height);
 			Bitmap bitmap = null;
-			if (ieb)
+			if (Enabled)
 			{
 				bitmap = DisabledBitmap;
 			}

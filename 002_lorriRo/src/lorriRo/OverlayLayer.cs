@@ -19,9 +19,9 @@ namespace lorriRo
 
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
 		{
-			// The button's own drawing runs only when ieb or IsHidden is set. Otherwise only the
+			// The button's own drawing runs only when Enabled or IsHidden is set. Otherwise only the
 			// handler paints.
-			if (ieb || IsHidden)
+			if (Enabled || IsHidden)
 			{
 				base.DrawContent(g, target, dx, dy);
 			}
