@@ -137,7 +137,7 @@ internal partial class AdsbSettingsForm : FormBase
         ty = 0;
 
         stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.zxk - 20, tbh), 0, FontScaling.Font16Bold, null, null));
-        stateLabel.ift = true;
+        stateLabel.Text_Antialiased = true;
         ty += sp;
 
         var lbTail = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170616), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
@@ -227,7 +227,7 @@ internal partial class AdsbSettingsForm : FormBase
         ty = 0;
 
         stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.zxk - 20, tbh), 0, FontScaling.Font16Bold, null, null));
-        stateLabel.ift = true;
+        stateLabel.Text_Antialiased = true;
         ty += sp;
 
         panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170616), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));

@@ -101,7 +101,7 @@ internal class AirmetPanel : FormBase
         var b = AddControl<PushButton>(new PushButton(txt, new Rectangle(x, y, w, h)));
         b.zyd += Button_Click;
         b.iet = d;
-        b.ief = 0.93f;
+        b.Text_FontSize = 0.93f;
         UpdateButton(b);
         // Step past this button plus the same 2 px gap used for the widths above.
         x += w + 2;
@@ -150,17 +150,17 @@ internal class AirmetPanel : FormBase
 
         if ((lorriRo.MET.Suas.ClassesShown & c) == 0) // class not shown
         {
-            a.ier = null;
+            a.Text_Shadow = null;
             a.BackgroundGradient = unselectedGradient;
             // Text is dimmer while a refresh is pending, both when shown and when hidden.
-            a.zxg = AppState.RefreshPending ? lorriRo.iColors.Gray_Light : lorriRo.iColors.Gray_Darker;
+            a.Text_Color = AppState.RefreshPending ? lorriRo.iColors.Gray_Light : lorriRo.iColors.Gray_Darker;
         }
         else // a class button that is selected
         {
-            a.ier = blackColor;
-            a.ies = true;
+            a.Text_Shadow = blackColor;
+            a.Text_ShadowOffset = true;
             a.BackgroundGradient = GradientFor(c);
-            a.zxg = (lorriRo.iColor) (AppState.RefreshPending ? lorriRo.iColors.Gray_Lighter2 : lorriRo.iColors.White);
+            a.Text_Color = (lorriRo.iColor) (AppState.RefreshPending ? lorriRo.iColors.Gray_Lighter2 : lorriRo.iColors.White);
         }
     }
     static readonly lorriRo.iColor blackColor = new lorriRo.iColor(lorriRo.iColors.Black);

@@ -447,7 +447,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 					this.ResetState();
 				}
 
-				lorriRo.iColor iColor = value ? BackgroundColor : this.zxg;
+				lorriRo.iColor iColor = value ? BackgroundColor : this.Text_Color;
 				this.ApplyColor(iColor);
 			}
 		}

@@ -157,7 +157,7 @@ internal partial class AirportDisplay :
             bottomLabel = this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
             ControlBase.ija( new ControlBase[] { chartsButton, bottomLabel } );
 
-            zxg = new iColor( iColors.Black, iColors.Gray );
+            Text_Color = new iColor( iColors.Black, iColors.Gray );
             var last = gradientBrushes.Length - 1;
             // The fill alternates across the brush array like a triangle wave as zoom rises. With
             // two brushes, last is 1, so even zoom picks brush 0 and odd zoom picks brush 1.

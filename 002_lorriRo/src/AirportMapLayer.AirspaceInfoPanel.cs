@@ -230,7 +230,7 @@ internal partial class AirportMapLayer : FormBase
                 LabelWidth = MaxRowHeight - 16;
                 lorriRo.Data.CustomLocation c3 = Owner.Destination;
                 TitleLabel = AddColoredRow(c3.Name, AlertBrush, HeaderStyle.TextColor, ValueStyle.ffh, ref wd);
-                TitleLabel.ift = true;
+                TitleLabel.Text_Antialiased = true;
                 TitleLabel.iez = new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(DrawLocationImage);
                 // The title row is made at least as tall as the location icon plus 4 pixels, so
                 // DrawLocationImage has room to paint it.
@@ -240,9 +240,9 @@ internal partial class AirportMapLayer : FormBase
                     TitleLabel.Height = minHheight;
                 }
                 wd = TitleLabel.zxo;
-                TitleLabel.ifr = minHheight;
-                TitleLabel.ift = false;
-                TitleLabel.ier = lorriRo.iColors.Black;
+                TitleLabel.TextPadding = minHheight;
+                TitleLabel.Text_Antialiased = false;
+                TitleLabel.Text_Shadow = lorriRo.iColors.Black;
                 AddSection(StringTable.Lookup(60998), c3.IconType.DisplayName, ref wd);
                 // The group line is added only for short or missing descriptions, and never for
                 // the group whose name matches the excluded entry.
@@ -257,8 +257,8 @@ internal partial class AirportMapLayer : FormBase
             else
             {
                 TitleLabel = AddColoredRow((Owner.Position).ToDmsString(), AlertBrush, HeaderStyle.TextColor, ValueStyle.ffh, ref wd);
-                TitleLabel.ift = true;
-                TitleLabel.ier = lorriRo.iColors.Black;
+                TitleLabel.Text_Antialiased = true;
+                TitleLabel.Text_Shadow = lorriRo.iColors.Black;
                 if (bSelected)
                 {
                     string s = ftWaypoint.ObjectShortName;
@@ -343,7 +343,7 @@ internal partial class AirportMapLayer : FormBase
                             if (row != null)
                             {
                                 row.iet = Owner.Destination;
-                                row.zxg = lorriRo.iColors.UI.TextLink_Dark;
+                                row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                 row.IsActive = true;
                                 row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnLocationClicked);
                                 row.zxd = FontScaling.Font14BoldUnderline;
@@ -363,7 +363,7 @@ internal partial class AirportMapLayer : FormBase
                                 if (Owner.Position != lastnavaid.Location)
                                 {
                                     row.iet = lastnavaid;
-                                    row.zxg = lorriRo.iColors.UI.TextLink_Dark;
+                                    row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                     row.IsActive = true;
                                     row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
                                     row.zxd = FontScaling.Font14BoldUnderline;
@@ -383,7 +383,7 @@ internal partial class AirportMapLayer : FormBase
                             {
                                 if (onFix == false) {
                                     row.iet = lastfix;
-                                    row.zxg = lorriRo.iColors.UI.TextLink_Dark;
+                                    row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                     row.IsActive = true;
                                     row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
                                     row.zxd = FontScaling.Font14BoldUnderline;

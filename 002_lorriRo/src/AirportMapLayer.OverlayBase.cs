@@ -54,8 +54,8 @@ internal partial class AirportMapLayer : FormBase
             // to 1 + FR.
             ThemeBrush style = lorriRo.Weather.frStyles[1 + (int)change.FR];
             LabelLayer header = this.AddColoredRow(title, style, OverlayBase.HeaderStyle.TextColor, OverlayBase.ValueStyle.Theme, ref top);
-            header.ier = lorriRo.iColors.Gray_Darker;
-            header.ies = true;
+            header.Text_Shadow = lorriRo.iColors.Gray_Darker;
+            header.Text_ShadowOffset = true;
             this.AddSection(StringTable.Lookup(93951), change.WindsDescription(true), ref top);
             this.AddSection(StringTable.Lookup(169742), change.VisibilityDescription(), ref top);
             // Only the first solid layer is shown. A suffix is appended when more layers exist.
@@ -80,8 +80,8 @@ internal partial class AirportMapLayer : FormBase
             // The title is coloured by the report's flight rules, in the same slots as the TAF.
             string title = string.Concat(StringTable.Lookup(36769), stub.FR, StringTable.Lookup(36771), stub.AirportID.Value, StringTable.Lookup(169797));
             LabelLayer header = this.AddColoredRow(title, lorriRo.Weather.frStyles[1 + (int)stub.FR], OverlayBase.HeaderStyle.TextColor, OverlayBase.ValueStyle.Theme, ref top);
-            header.ier = lorriRo.iColors.Gray_Darker;
-            header.ies = true;
+            header.Text_Shadow = lorriRo.iColors.Gray_Darker;
+            header.Text_ShadowOffset = true;
             // Parts missing from the report get no row.
             if (metar.Winds != null)
             {
@@ -323,7 +323,7 @@ internal partial class AirportMapLayer : FormBase
         {
             LabelLayer labelLayer = this.AddText(new LabelLayer(label, new System.Drawing.Rectangle(this.OriginX, top, this.LabelWidth, height), 3, OverlayBase.HeaderStyle));
             labelLayer.zxf = this.TextBrush;
-            labelLayer.ier = lorriRo.iColors.Black;
+            labelLayer.Text_Shadow = lorriRo.iColors.Black;
             if (this.AlertBrush != null)
             {
                 // A non-null alert brush replaces the normal text brush for the label.
@@ -366,7 +366,7 @@ internal partial class AirportMapLayer : FormBase
             // first build.
             this.Elements.Add(this.LastText);
             LabelLayer valueLayer = this.AddText(new LabelLayer(value, new System.Drawing.Rectangle(this.OriginX + this.LabelWidth, top, this.ValueColumnWidth, height), 3, OverlayBase.ValueStyle));
-            valueLayer.ief = 0.77f;
+            valueLayer.Text_FontSize = 0.77f;
             top += height;
             return valueLayer;
         }

@@ -158,7 +158,7 @@ internal partial class AirportMapLayer : FormBase {
     }
     private ToggleImageButton CreateRow(string text, int x, ref int y, Action<ToggleImageButton> onChanged) {
         ToggleImageButton row = ContentPanel.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(text, new System.Drawing.Rectangle(x, y, 290, PushButton.DefaultSize)));
-        row.ifr = 0;
+        row.TextPadding = 0;
         row.imageGap = 0;
         row.StateChanged += onChanged;
         // Advances the caller's y below the new row with a 5-pixel gap so successive rows stack

@@ -671,7 +671,7 @@ internal class AlertForm : FormBase
             if (this.headerText.Text != header)
             {
                 this.headerText.Text = header;
-                this.headerText.zxg = (currentAlert.Severity >= lorriRo.Alerting.AlertSeverity.Critical) ? warningColor : lorriRo.iColors.UI.TextBoxFontColor;
+                this.headerText.Text_Color = (currentAlert.Severity >= lorriRo.Alerting.AlertSeverity.Critical) ? warningColor : lorriRo.iColors.UI.TextBoxFontColor;
                 this.headerText.igw();
                 this.headerText.igp();
             }

@@ -76,7 +76,7 @@ internal partial class ComponentCatalog : FormBase {
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 5, 330, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			Layout = group.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 45, 455, 70), 5, FontScaling.Font14Bold));
-			Layout.ief = 1.4f;
+			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
 			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
@@ -136,7 +136,7 @@ internal partial class ComponentCatalog : FormBase {
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 10, 330, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			Layout = group.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 55, 330, 70), 5, FontScaling.Font16Bold));
-			Layout.ief = 1.4f;
+			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
 			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
@@ -357,7 +357,7 @@ internal partial class ComponentCatalog : FormBase {
 				if ((object)mount == (object)lorriRo.Application.DiskMountManager.CurrentDataMount) {
 					selected = item;
 				}
-				item.ief = 0.93f;
+				item.Text_FontSize = 0.93f;
 				item.iet = mount;
 				__ne26e8be10bed0b13f0e906aa(item);
 				top = item.zxo + 10;

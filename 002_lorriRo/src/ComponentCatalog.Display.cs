@@ -123,14 +123,14 @@ internal partial class ComponentCatalog : FormBase
         FarLabel.Text = StringTable.Lookup(44544) + FormatSize(freeSize) + StringTable.Lookup(36853);
         if (freeSize <= 0)
         {
-            FarLabel.zxg = (iColor)iColors.Red_Dark;
+            FarLabel.Text_Color = (iColor)iColors.Red_Dark;
             FarLabel.zxa = FontScaling.Font16Bold;
             FarLabel.zxf = ColorPalette.YellowPale;
             FarLabel.BorderPen = MapStyleCatalog.BlackPen1;
         }
         else
         {
-            FarLabel.zxg = NearLabel.zxg;
+            FarLabel.Text_Color = NearLabel.Text_Color;
             FarLabel.zxa = NearLabel.Theme;
             FarLabel.zxf = null;
             FarLabel.BorderPen = null;

@@ -247,27 +247,20 @@ internal class ControlBase : IDisposable, Container2
 		set { Background = value == null ? null : ThemeBrush.GetOrCreateFromIColor(value); }
 	}
 
-	public iColor zxg { get { return Text_Color; } set { Text_Color = value; } }
 	public iColor TextColor { get { return Text_Color; } set { Text_Color = value; } }
 	public iColor ForeColor { get { return Text_Color; } set { Text_Color = value; } }
 	public iColor DisabledForeColor { get { return Text_DisabledColor; } set { Text_DisabledColor = value; } }
-	public iColor ier { get { return Text_Shadow; } set { Text_Shadow = value; } }
-	public bool ies { get { return Text_ShadowOffset; } set { Text_ShadowOffset = value; } }
-	public bool ift { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
 	public bool CenterText { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
-	public float ief { get { return Text_FontSize; } set { Text_FontSize = value; } }
 	public float LineSpacing { get { return Text_FontSize; } set { Text_FontSize = value; } }
 	public float FontScale { get { return Text_FontSize; } set { Text_FontSize = value; } }
 	public float TextScale { get { return Text_FontSize; } set { Text_FontSize = value; } }
 	public float TextSize { get { return Text_FontSize; } set { Text_FontSize = value; } }
-	public int ifr { get { return TextPadding; } set { TextPadding = value; } }
 	public int Padding { get { return TextPadding; } set { TextPadding = value; } }
 	public bool CaptionIsBold { get { return Text_Antialiased; } set { Text_Antialiased = value; } }
 	public float TextAlign { get { return Text_FontSize; } set { Text_FontSize = value; } }
 
 	/// <summary>0 lays the text out from the left, any other value centres it.</summary>
 	public int Alignment { get { return Text_Antialiased ? 1 : 0; } set { Text_Antialiased = value != 0; } }
-	public Rectangle ifq { get { return TextBounds; } set { TextBounds = value; } }
 	public Rectangle TextArea { get { return TextBounds; } set { TextBounds = value; } }
 	public Rectangle LabelBounds { get { return TextBounds; } set { TextBounds = value; } }
 	public object iet { get { return Tag; } set { Tag = value; } }

@@ -1254,7 +1254,7 @@ internal class FormHeader : LabelLayer
 	public FormHeader(string title, Rectangle bounds)
 		: base(title, bounds, 0, FontScaling.Font16Bold, HeaderBrush, iColors.UI.ButtonText)
 	{
-		ift = true;
+		Text_Antialiased = true;
 	}
 
 	public int HeaderHeight { get { return Height; } }

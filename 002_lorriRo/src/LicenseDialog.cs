@@ -153,7 +153,7 @@ internal class LicenseDialog : FormBase
             int num = (int)Math.Round(FontScaling.zoomScale * (Constants.IsCompactLayout ? 30 : 40));
             BitmapFont hgaliik = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font22Bold;
             LabelLayer title = __ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(196221), new Rectangle(3, 3, Width - 6, num), 0, hgaliik, ColorPalette.White, (iColor)iColors.Red_Dark));
-            title.ift = true;
+            title.Text_Antialiased = true;
             mtg(title);
             StatusNotifier.jgk = MapStyleCatalog.RedPen3;
             StatusNotifier.BackColor = (iColor)iColors.Gray_Dark;
@@ -163,11 +163,11 @@ internal class LicenseDialog : FormBase
             string text = StringTable.Lookup(193012);
             BitmapFont textFont = Constants.IsCompactLayout ? FontScaling.Font14Regular : FontScaling.Font20Regular;
             int num2 = Width - 42 - 15;
-            // Text is measured at the same 0.94 scale later assigned to ief, so the label bounds
+            // Text is measured at the same 0.94 scale later assigned to Text_FontSize, so the label bounds
             // match the rendered size.
             Size size = FontScaling.ScaleFont(textFont).MeasureScaled(text, num2 + 2, 0.94f);
             textLabel = (LabelLayer)ContentPanel.ixq(new LabelLayer(text, new Rectangle(5, 2, size.Width, size.Height + 5), 0, textFont, (ThemeBrush)null, (iColor)null));
-            textLabel.ief = 0.94f;
+            textLabel.Text_FontSize = 0.94f;
             textLabel.ifu = false;
             textLabel.ifx = 0;
             // Buttons are placed from the screen height, Constants.Height, not the form height.

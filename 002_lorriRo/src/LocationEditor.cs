@@ -264,8 +264,8 @@ using lorriRo.Data;
 				iconButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195333), new Rectangle(x, label.zxo + 1, groupField.zxk, rowHeight)));
 				// A starting width for the icon; the Category setter later widens it to fit the
 				// icon with equal padding.
-				iconButton.ifr = PushButton.DefaultSize;
-				iconButton.ift = false;
+				iconButton.TextPadding = PushButton.DefaultSize;
+				iconButton.Text_Antialiased = false;
 				iconButton.iez = new Action<ControlBase, Graphics, Bitmap, Point>(DrawIcon);
 				iconButton.zyd += new Action<ControlBase, Point>(OnIconButtonClicked);
 				ControlBase.ija(new ControlBase[] { layoutButton, colorButton, iconButton });
@@ -478,7 +478,7 @@ using lorriRo.Data;
 				editedLocation.Color = value;
 				colorButton.Text = colorScheme.Key;
 				colorButton.BackgroundGradient = colorScheme.Gradient;
-				colorButton.zxg = colorScheme.Highlight;
+				colorButton.Text_Color = colorScheme.Highlight;
 			}
 		}
 
@@ -501,7 +501,7 @@ using lorriRo.Data;
 				// button 8 + 24 + 8 = 40 wide.
 				int padding=(iconButton.Height - icon.Height) / 2;
 				iconBounds= new Rectangle(iconButton.zxm+padding,iconButton.zxl+padding,icon.Width,icon.Height);
-				iconButton.ifr = 2*padding+icon.Width;
+				iconButton.TextPadding = 2*padding+icon.Width;
 			}
 		}
 

@@ -119,7 +119,7 @@ class RouteForm : FormBase
     private void LayoutStandardControl(LabelLayer label)
     {
         mtg(label);
-        label.BackgroundColor = (System.Drawing.Color)label.zxg;
+        label.BackgroundColor = (System.Drawing.Color)label.Text_Color;
         label.BackgroundBrush = label.zxf;
     }
 
@@ -163,7 +163,7 @@ class RouteForm : FormBase
         Y += SmallRowHeight - 10;
 
         groundElevationLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(55245), new Rectangle(X, Y, ButtonWidthNarrow, ButtonHeightStd - 10), 0, FontScaling.Font16Regular, null, null));
-        groundElevationLabel.ift = true;
+        groundElevationLabel.Text_Antialiased = true;
         LayoutStandardControl(groundElevationLabel);
 
         Y += SmallRowHeight + 5;

@@ -63,7 +63,7 @@ internal partial class RoutePanel : FormBase
             bool hasProcedure = Procedure != null;
             if (IsPrimary)
             {
-                PlateHeaderLabel = iiu(new LabelLayer(StringTable.Lookup(132575), new Rectangle(indent + ColumnOffset, top, labelWidth, 26), 0, DisabledFill, null, zxg));
+                PlateHeaderLabel = iiu(new LabelLayer(StringTable.Lookup(132575), new Rectangle(indent + ColumnOffset, top, labelWidth, 26), 0, DisabledFill, null, Text_Color));
                 if (hasProcedure)
                     MidLabel = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset, PlateHeaderLabel.zxo + 2, labelWidth, 40), 0, null, null, lorriRo.iColors.UI.TextLink_Dark));
                 if (hasProcedure)
@@ -84,8 +84,8 @@ internal partial class RoutePanel : FormBase
             }
             // Route Name
             int nameWidth = labelWidth - 57;
-            put = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset + 7, top, nameWidth, nameHeight), 0, DescriptionFont, null, zxg));
-            put.ief = 0.93f;
+            put = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset + 7, top, nameWidth, nameHeight), 0, DescriptionFont, null, Text_Color));
+            put.Text_FontSize = 0.93f;
             put.ifu = false;
             top = put.zxo + 2;
             ControlBase lowest = put;
@@ -103,7 +103,7 @@ internal partial class RoutePanel : FormBase
                 // The note is narrower when the dynamic-location label is present.
                 int noteWidth = (ExtraLabel != null) ? (nameWidth - 64) : (nameWidth - 20);
                 NoteLabel = iiu(new LabelLayer(altitudeText, new Rectangle(indent + ColumnOffset + 27, top, noteWidth, 30), 0, FontScaling.Font13Regular, null, lorriRo.iColors.UI.LabelText));
-                NoteLabel.ief = 0.93f;
+                NoteLabel.Text_FontSize = 0.93f;
                 NoteLabel.ifu = false;
                 top = NoteLabel.zxo;
                 lowest = NoteLabel;
@@ -216,7 +216,7 @@ internal partial class RoutePanel : FormBase
                 if (RoutePanel.ActiveLabel == null)
                     RoutePanel.ActiveLabel = this;
 
-                put.zxg = RoutePanel.LayoutMetrics.TextHighlight;
+                put.Text_Color = RoutePanel.LayoutMetrics.TextHighlight;
                 zxf = RoutePanel.LayoutMetrics.BackgroundBrush;
             }
             else if (AppState.RefreshPending)
@@ -283,7 +283,7 @@ internal partial class RoutePanel : FormBase
         {
             label.zwy = zwy;
             label.zxa = LinkFont;
-            label.zxg = lorriRo.iColors.UI.TextLink;
+            label.Text_Color = lorriRo.iColors.UI.TextLink;
             label.IsHighlighted = true;
             label.zyd += OnSelected;
         }

@@ -124,7 +124,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// px gap comes off the field.
 		fieldWidth -= filterButton.zxk + 5;
 		queryField = __ne26e8be10bed0b13f0e906aa(new TextField("", new Rectangle(filterButton.zxn + 5, top, fieldWidth, PushButton.DefaultSize), 5, font));
-		queryField.zxg = queryFieldColor;
+		queryField.Text_Color = queryFieldColor;
 		queryField.ShowBorder = false;
 		queryField.Prompt = StringTable.Lookup(56644);
 		((ControlBase)queryField).zxz += OnQueryChanged;
@@ -146,7 +146,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		clearButton.zyd += OnClearClicked;
 		r.Y += buttonStep;
 		recentButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183001) + suffix, r));
-		recentButton.ief = 10.0f;
+		recentButton.Text_FontSize = 10.0f;
 		recentButton.zyd += OnRecentClicked;
 		// With no history there is nothing to offer, so Recent starts disabled.
 		if (searchHistory.Count == 0)
@@ -156,7 +156,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 		r.Y += buttonStep;
 		findButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(7054) + suffix, r));
-		findButton.ief = 10.0f;
+		findButton.Text_FontSize = 10.0f;
 		findButton.zyd += OnFindClicked;
 		r.Y += buttonStep;
 		cancelButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(56644), r));
@@ -912,7 +912,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			zxf = rowBrush;
-			zxg = (isHighlighted ? highlightedTextColor : textColor);
+			Text_Color = (isHighlighted ? highlightedTextColor : textColor);
 			string iconFile;
 			if (target.ObjectType == StringTable.Lookup(6220))
 			{
@@ -1062,13 +1062,13 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		void ApplySelectedColors()
 		{
 			zxf = selectedBrush;
-			zxg = selectedColors;
+			Text_Color = selectedColors;
 		}
 
 		void RestoreColors()
 		{
 			zxf = rowBrush;
-			zxg = (isHighlighted ? highlightedTextColor : textColor);
+			Text_Color = (isHighlighted ? highlightedTextColor : textColor);
 		}
 	}
 }

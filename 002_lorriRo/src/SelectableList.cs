@@ -112,14 +112,14 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                     layer.zxf = style != null && style.Brush != null ? style.Brush : null;
 
                     if (style != null && style.Colors != null)
-                        layer.zxg = (iColor)style.Colors.CurrentColor;
+                        layer.Text_Color = (iColor)style.Colors.CurrentColor;
                     else
-                        layer.zxg = this.defaultTextColor;
+                        layer.Text_Color = this.defaultTextColor;
                 }
                 else
                 {
                     layer.zxf = selectedStyle;
-                    layer.zxg = this.backColor;
+                    layer.Text_Color = this.backColor;
                 }
             }
             else
@@ -131,9 +131,9 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 layer.zxf = style != null && style.Brush != null ? style.Brush : null;
 
                 if (style != null && style.Colors != null)
-                    layer.zxg = (iColor)style.Colors.CurrentColor;
+                    layer.Text_Color = (iColor)style.Colors.CurrentColor;
                 else
-                    layer.zxg = this.defaultTextColor;
+                    layer.Text_Color = this.defaultTextColor;
             }
         }
     }
@@ -347,7 +347,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
 
             // -1 means no index was assigned, so the cell keeps its own value.
             if (entry.cellIndex >= 0)
-                entry.cell.ifr = entry.cellIndex;
+                entry.cell.TextPadding = entry.cellIndex;
 
             layer.IsActive = true;
             layer.ifi = false;
@@ -419,7 +419,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
         FieldStyle style = (this.hoveredControl.iet as Entry2).style;
 
         this.hoveredControl.zxf = style != null ? style.Brush : null;
-        this.hoveredControl.zxg = style != null && style.Colors != null ? style.Colors : this.defaultTextColor;
+        this.hoveredControl.Text_Color = style != null && style.Colors != null ? style.Colors : this.defaultTextColor;
 
         this.hoveredControl = null;
 
@@ -438,7 +438,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             return;
 
         control.zxf = this.placeholderFont;
-        control.zxg = this.placeholderColor;
+        control.Text_Color = this.placeholderColor;
 
         this.hoveredControl = control;
     }
@@ -489,7 +489,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             else
             {
                 control.zxf = selectedStyle;
-                control.zxg = this.backColor;
+                control.Text_Color = this.backColor;
             }
         }
 
@@ -513,7 +513,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             if (other.zxf != null)
                 other.zxf = style != null && style.Brush != null ? style.Brush : null;
 
-            other.zxg = style != null && style.Colors != null ? style.Colors : DefaultItemTextColor;
+            other.Text_Color = style != null && style.Colors != null ? style.Colors : DefaultItemTextColor;
         }
     }
 

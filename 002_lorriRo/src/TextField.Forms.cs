@@ -18,7 +18,7 @@ internal partial class TextField
         {
             textBrush = value;
             if (value != null) {
-                zxg = new lorriRo.iColor(value.DayBrush.Color, value.NightBrush.Color);
+                Text_Color = new lorriRo.iColor(value.DayBrush.Color, value.NightBrush.Color);
             }
         }
     }
@@ -28,7 +28,7 @@ internal partial class TextField
 
     System.Drawing.Color TextDrawColor
     {
-        get { return IsFocused && HighlightTextBrush != null ? HighlightTextBrush.ActiveColor : (System.Drawing.Color)zxg; }
+        get { return IsFocused && HighlightTextBrush != null ? HighlightTextBrush.ActiveColor : (System.Drawing.Color)Text_Color; }
     }
 
     /// <summary>Whether a text too wide for a one-line field is drawn smaller to fit.</summary>

@@ -133,7 +133,7 @@ internal partial class TextField : ControlBase
 
         // Screen x is turned into a text-relative x by removing the field offsets and a 5 pixel
         // margin.
-        var pointerX = x - zxm - 5 - ifr;
+        var pointerX = x - zxm - 5 - TextPadding;
         var index = CharIndexAtX(pointerX, Text, zxe);
 
         // The click sound and the notify call run only when the index really changes, so repeated
@@ -175,26 +175,26 @@ internal partial class TextField : ControlBase
         // An empty unfocused field draws no text at all, while an empty focused one still draws so
         // the caret shows.
         if (!string.IsNullOrEmpty(Text) || IsFocused) {
-            if (ifq.Height == 0) {
+            if (TextBounds.Height == 0) {
                 __n5caa7590fe6c77b43b244ca8();
             }
 
             if (string.IsNullOrEmpty(Text)) { UpdateTextBounds(graphics); }
 
-            var rectQ = ifq;
+            var rectQ = TextBounds;
 
             rectQ.X += x + TextOffsetX;
             rectQ.Y += y;
 
             if (!IsMasked) {
                 if (MaxTextWidth > 0 && MaxTextWidth < rectQ.Width) { rectQ.Width = (int)MaxTextWidth; }
-                float scale = ief;
+                float scale = Text_FontSize;
                 if (AutoShrinkText && zxa != null) {
                     // Only a box one line high shrinks its text; a taller box wraps it instead.
-                    System.Drawing.Size line = zxa.MeasureScaled(DisplayText, -1, ief);
-                    if (line.Width > rectQ.Width && line.Height * 2 > rectQ.Height) { scale = ief * rectQ.Width / line.Width; }
+                    System.Drawing.Size line = zxa.MeasureScaled(DisplayText, -1, Text_FontSize);
+                    if (line.Width > rectQ.Width && line.Height * 2 > rectQ.Height) { scale = Text_FontSize * rectQ.Width / line.Width; }
                 }
-                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(DisplayText, zxa, bitmap, TextDrawColor, rectQ, ift, scale);
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(DisplayText, zxa, bitmap, TextDrawColor, rectQ, Text_Antialiased, scale);
             }
             else {
                 string q_Show = "";
@@ -209,7 +209,7 @@ internal partial class TextField : ControlBase
                     q_Show += MaskChar;
                 }
 
-                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(q_Show, zxa, bitmap, TextDrawColor, rectQ, ift, ief);
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(q_Show, zxa, bitmap, TextDrawColor, rectQ, Text_Antialiased, Text_FontSize);
             }
         }
 
@@ -289,7 +289,7 @@ internal partial class TextField : ControlBase
     private void MeasureTextBounds(Graphics graphics)
     {
         System.Drawing.Rectangle rect2;
-        var size = zxa.MeasureScaled(Text, zxi.Width, ief);
+        var size = zxa.MeasureScaled(Text, zxi.Width, Text_FontSize);
 
         rect2 = zxi;
 
@@ -305,15 +305,15 @@ internal partial class TextField : ControlBase
         if (zxa == null) { return; }
 
         System.Drawing.Size textSize;
-        int offsetX = ifr;
+        int offsetX = TextPadding;
         // With the flag set, the text spans the full width and no left offset applies.
-        if (ift) {
-            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width, ief);
+        if (Text_Antialiased) {
+            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width, Text_FontSize);
             textSize.Width = iev.Width;
             offsetX = 0;
         }
         else {
-            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width - ifr, ief);
+            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width - TextPadding, Text_FontSize);
         }
 
         if (textSize.Height > zxi.Height) { textSize.Height = zxi.Height; }
@@ -321,7 +321,7 @@ internal partial class TextField : ControlBase
         // Centres the text vertically; a 20 high area with 12 high text gives offset 4.
         var offsetY = (iev.Height - textSize.Height) / 2;
 
-        ifq = new System.Drawing.Rectangle(iev.X + offsetX, iev.Y + offsetY, iev.Width - offsetX, iev.Height - offsetY);
+        TextBounds = new System.Drawing.Rectangle(iev.X + offsetX, iev.Y + offsetY, iev.Width - offsetX, iev.Height - offsetY);
     }
 
     public override bool RequiresRedraw

@@ -97,7 +97,7 @@ namespace lorriRo
 
 				int num2 = (int)(FontScaling.baseScale * ((!FontScaling.isHighDensity) ? 40 : 50));
 
-				this.zxg = new iColor(iColors.Black, iColors.Gray);
+				this.Text_Color = new iColor(iColors.Black, iColors.Gray);
 
 				// The index bounces back and forth across the brush table instead of wrapping.
 				// With 2 brushes the rows go 0,1,0,1. With 3 brushes they would go 0,1,2,1,0.
@@ -126,13 +126,13 @@ namespace lorriRo
 					num2 = (int)Math.Round((double)num2 * num5);
 				}
 
-				this.codeLabel = this.iiu(new LabelLayer(a.ICAOCode, new Rectangle(0, num, AircraftSelectionDialog.DetailLeft - 10, num2), 5, AircraftTypeTile.boldFont, null, this.zxg));
+				this.codeLabel = this.iiu(new LabelLayer(a.ICAOCode, new Rectangle(0, num, AircraftSelectionDialog.DetailLeft - 10, num2), 5, AircraftTypeTile.boldFont, null, this.Text_Color));
 
 				// When the manufacturer equals that looked-up string, only the model is shown.
 				// Otherwise the manufacturer, a separator and the model are joined.
 				string icaoString = (a.Manufacturer == StringTable.Lookup(63355)) ? a.Model : (a.Manufacturer + StringTable.Lookup(47022) + a.Model);
 
-				this.descriptionLabel = this.iiu(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, num, AircraftSelectionDialog.DetailWidth, num2), 0, AircraftTypeTile.boldFont, null, this.zxg));
+				this.descriptionLabel = this.iiu(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, num, AircraftSelectionDialog.DetailWidth, num2), 0, AircraftTypeTile.boldFont, null, this.Text_Color));
 
 				this.zxk = AircraftSelectionDialog.DetailLeft + AircraftSelectionDialog.DetailWidth;
 
@@ -170,7 +170,7 @@ namespace lorriRo
 				// A selected row keeps its selected text color when the pointer leaves.
 				if (!this.IsSelected)
 				{
-					this.SetTextColor(this.zxg);
+					this.SetTextColor(this.Text_Color);
 				}
 			}
 
@@ -235,7 +235,7 @@ namespace lorriRo
 						// only this tile is recolored below.
 						if (previous != null && previous != this)
 						{
-							previous.SetTextColor(this.zxg);
+							previous.SetTextColor(this.Text_Color);
 						}
 
 						AircraftTypeTile.Selected = this;
@@ -245,7 +245,7 @@ namespace lorriRo
 						Platform.Instance.PlayClick();
 					}
 
-					iColor a = value ? AircraftTypeTile.SelectedColor : this.zxg;
+					iColor a = value ? AircraftTypeTile.SelectedColor : this.Text_Color;
 
 					this.SetTextColor(a);
 				}
@@ -276,7 +276,7 @@ namespace lorriRo
 						// not throw.
 						if (label != null)
 						{
-							label.zxg = a;
+							label.Text_Color = a;
 						}
 
 						num++;

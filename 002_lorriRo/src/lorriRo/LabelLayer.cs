@@ -70,7 +70,7 @@ namespace lorriRo
 		private void Setup(string text, Rectangle bounds, int style, BitmapFont font, ThemeBrush brush, iColor textColor)
 		{
 			__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush, textColor);
-			ifr = style;
+			TextPadding = style;
 		}
 
 		/// <summary>A row of the given height in the body font; bounds keep their place and width.</summary>
@@ -92,14 +92,14 @@ namespace lorriRo
 		public LabelLayer(string text, Rectangle bounds, int style, BitmapFont font, ThemeBrush brush, iColor textColor)
 		{
 			__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush, textColor);
-			ifr = style;
+			TextPadding = style;
 		}
 
 		public LabelLayer(string text, Rectangle bounds, int style, ThemeBrush brush, iColor textColor, bool option, BitmapFont[] fonts)
 		{
 			// Only the first font is used, so the array must hold at least one element.
 			BitmapFont font = fonts[0];
-			Size size = font.MeasureScaled(text, bounds.Width, ief);
+			Size size = font.MeasureScaled(text, bounds.Width, Text_FontSize);
 			// The height only grows to fit the wrapped text. For example, bounds of height 20 with
 			// text measuring 34 becomes 34. Text measuring 12 keeps 20.
 			bounds.Height = System.Math.Max(size.Height, bounds.Height);
@@ -129,7 +129,7 @@ namespace lorriRo
 			zxw = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
 			ThemeBrush brush = zxf;
-			Color color = zxg;
+			Color color = Text_Color;
 			// On hover, the hover brush and colour replace the normal ones.
 			if (zxt && BackgroundBrush != null)
 			{
@@ -163,52 +163,52 @@ namespace lorriRo
 			if (!string.IsNullOrEmpty(Text))
 			{
 				// A zero height means the text layout has not been computed yet.
-				if (ifq.Height == 0)
+				if (TextBounds.Height == 0)
 				{
 					__n5caa7590fe6c77b43b244ca8();
 				}
-				Rectangle textRect = ifq;
+				Rectangle textRect = TextBounds;
 				textRect.X += dx;
 				textRect.Y += dy;
-				if (ier != null)
+				if (Text_Shadow != null)
 				{
 					Rectangle shadowRect = textRect;
 					// Outline mode draws the shadow colour at all eight 1-pixel neighbours.
 					// Otherwise a shadow is drawn only at the two diagonals (+1,+1) and (-1,-1).
-					if (ies)
+					if (Text_ShadowOffset)
 					{
 						shadowRect.X -= 1;
 						shadowRect.Y -= 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X += 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.Y += 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 1;
 						shadowRect.Y -= 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X += 4;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 2;
 						shadowRect.Y -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.Y += 4;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 					}
 					else
 					{
 						shadowRect.X += 1;
 						shadowRect.Y += 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 2;
 						shadowRect.Y -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, ier, shadowRect, ift, ief);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 					}
 				}
 				// The main text is drawn last so it sits on top of its shadow or outline.
-				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, color, textRect, ift, ief);
+				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, color, textRect, Text_Antialiased, Text_FontSize);
 			}
 			// Children are drawn after the label, over its fill and text.
 			base.DrawContent(g, target, dx, dy);
@@ -216,7 +216,7 @@ namespace lorriRo
 
 		private void MeasureText(Graphics g)
 		{
-			Size size = zxa.MeasureScaled(Text, zxi.Width, ief);
+			Size size = zxa.MeasureScaled(Text, zxi.Width, Text_FontSize);
 			Rectangle rectangle = zxi;
 			// The width only narrows to the text, never widens beyond the layout.
 			if (size.Width < rectangle.Width)

@@ -107,14 +107,14 @@ namespace lorriRo
 			}
 			if (!string.IsNullOrEmpty(Text) && zxa != null)
 			{
-				if (ifq.Height == 0)
+				if (TextBounds.Height == 0)
 				{
 					__n5caa7590fe6c77b43b244ca8();
 				}
-				Rectangle rect = ifq;
+				Rectangle rect = TextBounds;
 				rect.X += dx;
 				rect.Y += dy;
-				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, zxg, rect, ift, ief);
+				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Color, rect, Text_Antialiased, Text_FontSize);
 			}
 			base.DrawContent(g, target, dx, dy);
 		}
