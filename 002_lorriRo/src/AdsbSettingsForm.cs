@@ -426,27 +426,27 @@ internal partial class AdsbSettingsForm : FormBase
                 {
                     case 1200:
                     case 1201:
-                        squawkText.zxf = vfrBrush;
+                        squawkText.Background = vfrBrush;
                         break;
                     default:
                         if (this.IsReservedSquawk(squawk))
                         {
-                            squawkText.zxf = reservedBrush;
+                            squawkText.Background = reservedBrush;
                         }
                         else if (squawkText.Text.Length == 4)
                         {
-                            squawkText.zxf = discreteBrush;
+                            squawkText.Background = discreteBrush;
                         }
                         else
                         {
-                            squawkText.zxf = reservedBrush;
+                            squawkText.Background = reservedBrush;
                         }
                         break;
                 }
             }
             else
             {
-                squawkText.zxf = TextField.DefaultBrush;
+                squawkText.Background = TextField.DefaultBrush;
             }
         }
         catch (Exception exception)

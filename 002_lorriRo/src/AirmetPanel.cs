@@ -78,7 +78,7 @@ internal class AirmetPanel : FormBase
 
         LayoutMetrics.ifv = true;
         LayoutMetrics.zxb = true;
-        LayoutMetrics.zxa = FontScaling.Font14Bold;
+        LayoutMetrics.Theme = FontScaling.Font14Bold;
         y = LayoutMetrics.zxo + 2;
         x = 4;
 

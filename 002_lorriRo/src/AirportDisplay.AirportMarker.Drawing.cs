@@ -315,7 +315,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		    if (this.IsActive)
 		        g.FillRectangle((System.Drawing.SolidBrush) HighlightFill, rect);
 		    else
-		        g.FillRectangle((System.Drawing.SolidBrush) this.zxf, rect);
+		        g.FillRectangle((System.Drawing.SolidBrush) this.Background, rect);
 
 		    if (this.IsActive)
 		    {

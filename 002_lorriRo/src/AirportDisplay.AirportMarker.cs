@@ -165,7 +165,7 @@ internal partial class AirportDisplay :
             if ( ind > last ) {
                 ind = 2 * last - ind;
             }
-            zxf = gradientBrushes[ ind ];
+            Background = gradientBrushes[ ind ];
             return true;
         }
 

@@ -396,7 +396,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		Filter.ResultsType = ResultsType.AllAirports;
 		AirportDisplay.cacheEnabled = true;
 		this.SearchCenter = lorriRo.Coordinate.Null;
-		this.resultsList.zxf = (AppState.RefreshPending ? ColorPalette.RedDark : ColorPalette.RedPaler);
+		this.resultsList.Background = (AppState.RefreshPending ? ColorPalette.RedDark : ColorPalette.RedPaler);
 		this.ScheduleRefresh();
 	}
 

@@ -322,12 +322,12 @@ internal partial class AirportMapLayer : FormBase
         protected void AddLine(string label, string value, ref int top, int height)
         {
             LabelLayer labelLayer = this.AddText(new LabelLayer(label, new System.Drawing.Rectangle(this.OriginX, top, this.LabelWidth, height), 3, OverlayBase.HeaderStyle));
-            labelLayer.zxf = this.TextBrush;
+            labelLayer.Background = this.TextBrush;
             labelLayer.Text_Shadow = lorriRo.iColors.Black;
             if (this.AlertBrush != null)
             {
                 // A non-null alert brush replaces the normal text brush for the label.
-                labelLayer.zxf = this.AlertBrush;
+                labelLayer.Background = this.AlertBrush;
             }
             this.AddText(new LabelLayer(value, new System.Drawing.Rectangle(this.OriginX + this.LabelWidth, top, this.ValueColumnWidth, height), 3, OverlayBase.DataStyle));
             top += height;

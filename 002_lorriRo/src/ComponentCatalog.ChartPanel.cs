@@ -44,7 +44,7 @@ internal partial class ComponentCatalog : FormBase {
 			y = 45;
 			Formatter = MenuItem.CreateGroup(StringTable.Lookup(183586));
 			MenuItem fullItem = group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(5, y, itemWidth, 45)));
-			fullItem.zxa = optionFont;
+			fullItem.Theme = optionFont;
 			// Wide places the low-resolution option to the right of the full option on the same
 			// row. Narrow places it 60 px lower.
 			if (wide) {
@@ -53,7 +53,7 @@ internal partial class ComponentCatalog : FormBase {
 				y = y + 60;
 			}
 			MenuItem lowItem = group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(left, y, itemWidth, 45)));
-			lowItem.zxa = optionFont;
+			lowItem.Theme = optionFont;
 			// The selection is set before the handler is attached, so the initial value does not
 			// start the resolution prompt.
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
@@ -118,9 +118,9 @@ internal partial class ComponentCatalog : FormBase {
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			y = 50;
 			Formatter = MenuItem.CreateGroup(StringTable.Lookup(183586));
-			group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(10, y, 330, 50))).zxa = FontScaling.Font16Bold;
+			group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
 			y = y + 60;
-			group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(10, y, 330, 50))).zxa = FontScaling.Font16Bold;
+			group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
 			Formatter.SelectionChanged += new System.Action<MenuItem>(ToggleLowResolutionDownload);
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(48, y + 34, 340, 30), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
@@ -267,12 +267,12 @@ internal partial class ComponentCatalog : FormBase {
 			BitmapFont font = width > 320 ? FontScaling.Font16Bold : FontScaling.Font14Bold;
 			int height = width > 320 ? 55 : 65;
 			ToggleImageButton item = ParentControl.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(text, font, new System.Drawing.Rectangle(x, y, width, height), StringTable.Lookup(3404)));
-			item.zxf = ColorPalette.Yellow;
+			item.Background = ColorPalette.Yellow;
 			item.showBorder = true;
 			item.iet = code;
 			Items.Add(item);
 			if (!available) {
-				item.zxa = FontScaling.Font14Regular;
+				item.Theme = FontScaling.Font14Regular;
 			}
 			item.IsChecked = isChecked;
 			item.zyd += new System.Action<ControlBase, System.Drawing.Point>(oqo);

@@ -124,15 +124,15 @@ internal partial class ComponentCatalog : FormBase
         if (freeSize <= 0)
         {
             FarLabel.Text_Color = (iColor)iColors.Red_Dark;
-            FarLabel.zxa = FontScaling.Font16Bold;
-            FarLabel.zxf = ColorPalette.YellowPale;
+            FarLabel.Theme = FontScaling.Font16Bold;
+            FarLabel.Background = ColorPalette.YellowPale;
             FarLabel.BorderPen = MapStyleCatalog.BlackPen1;
         }
         else
         {
             FarLabel.Text_Color = NearLabel.Text_Color;
-            FarLabel.zxa = NearLabel.Theme;
-            FarLabel.zxf = null;
+            FarLabel.Theme = NearLabel.Theme;
+            FarLabel.Background = null;
             FarLabel.BorderPen = null;
         }
         Route.GetOverallState();

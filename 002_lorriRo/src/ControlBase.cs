@@ -229,12 +229,9 @@ internal class ControlBase : IDisposable, Container2
 	}
 
 	public BitmapFont Font { get { return Theme; } set { Theme = value; } }
-	public BitmapFont zxa { get { return Theme; } set { Theme = value; } }
-	public BitmapFont zxe { get { return Theme; } set { Theme = value; } }
 	public BitmapFont Text_Font { get { return Theme; } set { Theme = value; } }
 	public BitmapFont TextFont { get { return Theme; } set { Theme = value; } }
 
-	public ThemeBrush zxf { get { return Background; } set { Background = value; } }
 	public ThemeBrush BackBrush { get { return Background; } set { Background = value; } }
 	public ThemeBrush BackgroundBrush { get { return Background; } set { Background = value; } }
 	public ThemeBrush Brush { get { return Background; } set { Background = value; } }

@@ -668,7 +668,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         a.FillPolygon(p, g);
         a.DrawPolygon(q, g);
         var r = h.Text;
-        var s = h.zxe;
+        var s = h.Theme;
         if (r.Length == 1)
             s = FontScaling.GetLargerFont(s);
         var t = s.MeasureLine(r);

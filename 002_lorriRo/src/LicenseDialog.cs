@@ -175,11 +175,11 @@ internal class LicenseDialog : FormBase
             BitmapFont buttonFont = Constants.IsCompactLayout ? FontScaling.Font13Bold : FontScaling.Font20Bold;
             acceptButton = mtb(StringTable.Lookup(196174), 10, num3, Width - 200, OnAcceptClick);
             acceptButton.Height += 25;
-            acceptButton.zxa = buttonFont;
+            acceptButton.Theme = buttonFont;
             // The decline button sits 10 px right of the accept button's zxn edge with a fixed
             // width of 170.
             declineButton = mtb(StringTable.Lookup(185005), acceptButton.zxn + 10, num3, 170, OnDeclineClick);
-            declineButton.zxa = buttonFont;
+            declineButton.Theme = buttonFont;
             declineButton.Height += 25;
             __nddbbb6e3dcf507ff32652006();
         }

@@ -120,7 +120,7 @@ class RouteForm : FormBase
     {
         mtg(label);
         label.BackgroundColor = (System.Drawing.Color)label.Text_Color;
-        label.BackgroundBrush = label.zxf;
+        label.BackgroundBrush = label.Background;
     }
 
 
@@ -557,9 +557,9 @@ class RouteForm : FormBase
         {
             altitudeField.Text = StringTable.Lookup(158241);
             altitudeField.idz = (iColor)iColors.Gray_Dark;
-            altitudeField.zxa = normalFont;
+            altitudeField.Theme = normalFont;
             groundElevationLabel.idz = (iColor)iColors.Black;
-            groundElevationLabel.zxa = normalFont;
+            groundElevationLabel.Theme = normalFont;
         }
         else
         {
@@ -596,9 +596,9 @@ class RouteForm : FormBase
                 displayedAltitude = actualTargetAltitude;
             }
 
-            altitudeField.zxa = font;
+            altitudeField.Theme = font;
             altitudeField.idz = (iColor)textColor;
-            groundElevationLabel.zxa = font;
+            groundElevationLabel.Theme = font;
             groundElevationLabel.idz = (iColor)textColor;
         }
 

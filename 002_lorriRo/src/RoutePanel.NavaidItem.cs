@@ -217,12 +217,12 @@ internal partial class RoutePanel : FormBase
                     RoutePanel.ActiveLabel = this;
 
                 put.Text_Color = RoutePanel.LayoutMetrics.TextHighlight;
-                zxf = RoutePanel.LayoutMetrics.BackgroundBrush;
+                Background = RoutePanel.LayoutMetrics.BackgroundBrush;
             }
             else if (AppState.RefreshPending)
-                zxf = ColorPalette.GrayDarker;
+                Background = ColorPalette.GrayDarker;
             else
-                zxf = ColorPalette.GrayLighter2;
+                Background = ColorPalette.GrayLighter2;
             // The item height follows the lowest label, with a floor of 60.
             int bottom = lowest.zxo + 6;
             if (bottom < 60)
@@ -282,7 +282,7 @@ internal partial class RoutePanel : FormBase
         void ConfigureLink (LabelLayer label)
         {
             label.zwy = zwy;
-            label.zxa = LinkFont;
+            label.Theme = LinkFont;
             label.Text_Color = lorriRo.iColors.UI.TextLink;
             label.IsHighlighted = true;
             label.zyd += OnSelected;
@@ -359,8 +359,8 @@ internal partial class RoutePanel : FormBase
             var bounds = new System.Drawing.Rectangle(c + iev.Left + 1, d + iev.Top, iev.Width - 2, iev.Height - 1);
             // A null fill falls back to the panel frame style. Both brushes are cast to
             // SolidBrush.
-            if (zxf != null)
-                a.FillRectangle((SolidBrush)zxf, bounds);
+            if (Background != null)
+                a.FillRectangle((SolidBrush)Background, bounds);
             else
                 a.FillRectangle((SolidBrush)RoutePanel.FrameStyle, bounds);
             a.DrawRectangle(RoutePanel.Background, bounds);

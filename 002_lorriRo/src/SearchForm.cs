@@ -911,7 +911,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 				rowBrush = (rowIndex % 2) == 0 ? evenRowBrush : oddRowBrush;
 			}
 
-			zxf = rowBrush;
+			Background = rowBrush;
 			Text_Color = (isHighlighted ? highlightedTextColor : textColor);
 			string iconFile;
 			if (target.ObjectType == StringTable.Lookup(6220))
@@ -1061,13 +1061,13 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 		void ApplySelectedColors()
 		{
-			zxf = selectedBrush;
+			Background = selectedBrush;
 			Text_Color = selectedColors;
 		}
 
 		void RestoreColors()
 		{
-			zxf = rowBrush;
+			Background = rowBrush;
 			Text_Color = (isHighlighted ? highlightedTextColor : textColor);
 		}
 	}

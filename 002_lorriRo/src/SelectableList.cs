@@ -109,7 +109,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                     layer.BorderPen = this.focusBorder;
 
                     FieldStyle style = (layer.iet as Entry2).style;
-                    layer.zxf = style != null && style.Brush != null ? style.Brush : null;
+                    layer.Background = style != null && style.Brush != null ? style.Brush : null;
 
                     if (style != null && style.Colors != null)
                         layer.Text_Color = (iColor)style.Colors.CurrentColor;
@@ -118,7 +118,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 }
                 else
                 {
-                    layer.zxf = selectedStyle;
+                    layer.Background = selectedStyle;
                     layer.Text_Color = this.backColor;
                 }
             }
@@ -128,7 +128,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                     layer.BorderPen = this.defaultBorder;
 
                 FieldStyle style = (layer.iet as Entry2).style;
-                layer.zxf = style != null && style.Brush != null ? style.Brush : null;
+                layer.Background = style != null && style.Brush != null ? style.Brush : null;
 
                 if (style != null && style.Colors != null)
                     layer.Text_Color = (iColor)style.Colors.CurrentColor;
@@ -418,7 +418,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
 
         FieldStyle style = (this.hoveredControl.iet as Entry2).style;
 
-        this.hoveredControl.zxf = style != null ? style.Brush : null;
+        this.hoveredControl.Background = style != null ? style.Brush : null;
         this.hoveredControl.Text_Color = style != null && style.Colors != null ? style.Colors : this.defaultTextColor;
 
         this.hoveredControl = null;
@@ -437,7 +437,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
         if ((object)control == (object)this.SelectedCell)
             return;
 
-        control.zxf = this.placeholderFont;
+        control.Background = this.placeholderFont;
         control.Text_Color = this.placeholderColor;
 
         this.hoveredControl = control;
@@ -488,7 +488,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             }
             else
             {
-                control.zxf = selectedStyle;
+                control.Background = selectedStyle;
                 control.Text_Color = this.backColor;
             }
         }
@@ -510,8 +510,8 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             if (this.focusBorder != null)
                 other.BorderPen = style != null && style.Pen != null ? style.Pen : this.defaultBorder;
 
-            if (other.zxf != null)
-                other.zxf = style != null && style.Brush != null ? style.Brush : null;
+            if (other.Background != null)
+                other.Background = style != null && style.Brush != null ? style.Brush : null;
 
             other.Text_Color = style != null && style.Colors != null ? style.Colors : DefaultItemTextColor;
         }

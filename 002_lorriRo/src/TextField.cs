@@ -134,7 +134,7 @@ internal partial class TextField : ControlBase
         // Screen x is turned into a text-relative x by removing the field offsets and a 5 pixel
         // margin.
         var pointerX = x - zxm - 5 - TextPadding;
-        var index = CharIndexAtX(pointerX, Text, zxe);
+        var index = CharIndexAtX(pointerX, Text, Theme);
 
         // The click sound and the notify call run only when the index really changes, so repeated
         // events at the same spot stay silent.
@@ -163,7 +163,7 @@ internal partial class TextField : ControlBase
         System.Drawing.Rectangle lv = new System.Drawing.Rectangle(X, Y, zxi.Width, zxi.Height);
 
         // Unfocused fields paint with their own brush; a null brush leaves the box unfilled.
-        ThemeBrush fmBushMain = IsFocused ? ActiveBrush : zxf;
+        ThemeBrush fmBushMain = IsFocused ? ActiveBrush : Background;
         if (fmBushMain != null) { graphics.FillRectangle(fmBushMain, lv); }
 
         ThemedPen penBorder;
@@ -189,12 +189,12 @@ internal partial class TextField : ControlBase
             if (!IsMasked) {
                 if (MaxTextWidth > 0 && MaxTextWidth < rectQ.Width) { rectQ.Width = (int)MaxTextWidth; }
                 float scale = Text_FontSize;
-                if (AutoShrinkText && zxa != null) {
+                if (AutoShrinkText && Theme != null) {
                     // Only a box one line high shrinks its text; a taller box wraps it instead.
-                    System.Drawing.Size line = zxa.MeasureScaled(DisplayText, -1, Text_FontSize);
+                    System.Drawing.Size line = Theme.MeasureScaled(DisplayText, -1, Text_FontSize);
                     if (line.Width > rectQ.Width && line.Height * 2 > rectQ.Height) { scale = Text_FontSize * rectQ.Width / line.Width; }
                 }
-                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(DisplayText, zxa, bitmap, TextDrawColor, rectQ, Text_Antialiased, scale);
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(DisplayText, Theme, bitmap, TextDrawColor, rectQ, Text_Antialiased, scale);
             }
             else {
                 string q_Show = "";
@@ -209,7 +209,7 @@ internal partial class TextField : ControlBase
                     q_Show += MaskChar;
                 }
 
-                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(q_Show, zxa, bitmap, TextDrawColor, rectQ, Text_Antialiased, Text_FontSize);
+                BitmapFont.FontRenderer.DrawTextInRectangleFlagged(q_Show, Theme, bitmap, TextDrawColor, rectQ, Text_Antialiased, Text_FontSize);
             }
         }
 
@@ -289,7 +289,7 @@ internal partial class TextField : ControlBase
     private void MeasureTextBounds(Graphics graphics)
     {
         System.Drawing.Rectangle rect2;
-        var size = zxa.MeasureScaled(Text, zxi.Width, Text_FontSize);
+        var size = Theme.MeasureScaled(Text, zxi.Width, Text_FontSize);
 
         rect2 = zxi;
 
@@ -302,18 +302,18 @@ internal partial class TextField : ControlBase
 
     private void UpdateTextBounds(Graphics graphics)
     {
-        if (zxa == null) { return; }
+        if (Theme == null) { return; }
 
         System.Drawing.Size textSize;
         int offsetX = TextPadding;
         // With the flag set, the text spans the full width and no left offset applies.
         if (Text_Antialiased) {
-            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width, Text_FontSize);
+            textSize = Theme.MeasureScaled(StringTable.Lookup(54255), iev.Width, Text_FontSize);
             textSize.Width = iev.Width;
             offsetX = 0;
         }
         else {
-            textSize = zxa.MeasureScaled(StringTable.Lookup(54255), iev.Width - TextPadding, Text_FontSize);
+            textSize = Theme.MeasureScaled(StringTable.Lookup(54255), iev.Width - TextPadding, Text_FontSize);
         }
 
         if (textSize.Height > zxi.Height) { textSize.Height = zxi.Height; }

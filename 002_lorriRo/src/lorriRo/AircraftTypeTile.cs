@@ -110,7 +110,7 @@ namespace lorriRo
 					num4 = 2 * num3 - num4;
 				}
 
-				this.zxf = AircraftTypeTile.rowBrushes[num4];
+				this.Background = AircraftTypeTile.rowBrushes[num4];
 
 				Size size = FontScaling.ScaleFont(AircraftTypeTile.boldFont).MeasureLine(a.Model);
 
@@ -199,7 +199,7 @@ namespace lorriRo
 					}
 					else
 					{
-						a.FillRectangle(this.zxf, rect);
+						a.FillRectangle(this.Background, rect);
 					}
 				}
 

@@ -32,9 +32,9 @@ namespace lorriRo
 		{
 			zxw = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
-			if (zxf != null)
+			if (Background != null)
 			{
-				g.FillRectangle((SolidBrush)zxf, rectangle);
+				g.FillRectangle((SolidBrush)Background, rectangle);
 			}
 			// Only one image source is drawn, in priority order: alpha image, then plain bitmap,
 			// then raw bitbank.

@@ -128,7 +128,7 @@ namespace lorriRo
 			}
 			zxw = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
-			ThemeBrush brush = zxf;
+			ThemeBrush brush = Background;
 			Color color = Text_Color;
 			// On hover, the hover brush and colour replace the normal ones.
 			if (zxt && BackgroundBrush != null)
@@ -179,36 +179,36 @@ namespace lorriRo
 					{
 						shadowRect.X -= 1;
 						shadowRect.Y -= 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X += 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.Y += 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 1;
 						shadowRect.Y -= 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X += 4;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 2;
 						shadowRect.Y -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.Y += 4;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 					}
 					else
 					{
 						shadowRect.X += 1;
 						shadowRect.Y += 1;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 						shadowRect.X -= 2;
 						shadowRect.Y -= 2;
-						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
+						BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Shadow, shadowRect, Text_Antialiased, Text_FontSize);
 					}
 				}
 				// The main text is drawn last so it sits on top of its shadow or outline.
-				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, color, textRect, Text_Antialiased, Text_FontSize);
+				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, color, textRect, Text_Antialiased, Text_FontSize);
 			}
 			// Children are drawn after the label, over its fill and text.
 			base.DrawContent(g, target, dx, dy);
@@ -216,7 +216,7 @@ namespace lorriRo
 
 		private void MeasureText(Graphics g)
 		{
-			Size size = zxa.MeasureScaled(Text, zxi.Width, Text_FontSize);
+			Size size = Theme.MeasureScaled(Text, zxi.Width, Text_FontSize);
 			Rectangle rectangle = zxi;
 			// The width only narrows to the text, never widens beyond the layout.
 			if (size.Width < rectangle.Width)

@@ -35,9 +35,9 @@ namespace lorriRo
 		{
 			zxw = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
-			if (zxf != null)
+			if (Background != null)
 			{
-				g.FillRectangle((SolidBrush)zxf, rectangle);
+				g.FillRectangle((SolidBrush)Background, rectangle);
 			}
 			// The outline is drawn after the children, so they cannot cover it.
 			base.DrawContent(g, target, dx, dy);

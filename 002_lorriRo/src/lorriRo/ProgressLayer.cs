@@ -75,7 +75,7 @@ namespace lorriRo
 		{
 			zxw = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
-			ThemeBrush brush = zxf;
+			ThemeBrush brush = Background;
 			if (brush != null)
 			{
 				g.FillRectangle((SolidBrush)brush, rectangle);
@@ -105,7 +105,7 @@ namespace lorriRo
 				// A caption, when set, replaces the percentage text.
 				Text = CaptionText;
 			}
-			if (!string.IsNullOrEmpty(Text) && zxa != null)
+			if (!string.IsNullOrEmpty(Text) && Theme != null)
 			{
 				if (TextBounds.Height == 0)
 				{
@@ -114,7 +114,7 @@ namespace lorriRo
 				Rectangle rect = TextBounds;
 				rect.X += dx;
 				rect.Y += dy;
-				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, zxa, target, Text_Color, rect, Text_Antialiased, Text_FontSize);
+				BitmapFont.FontRenderer.DrawTextInRectangleFlagged(Text, Theme, target, Text_Color, rect, Text_Antialiased, Text_FontSize);
 			}
 			base.DrawContent(g, target, dx, dy);
 		}

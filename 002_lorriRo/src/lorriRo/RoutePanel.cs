@@ -62,9 +62,9 @@ using System.Windows.Forms;
         // the outline drawn over it stays inside the item bounds.
         var frame = new Rectangle(x + this.iev.Left + RoutePanel.LayoutMetrics.BorderWidth, y + this.iev.Top, this.iev.Width - RoutePanel.LayoutMetrics.BorderWidth - 1, this.iev.Height - 1);
         // A per-item brush overrides the shared frame style.
-        if (this.zxf != null)
+        if (this.Background != null)
         {
-          g.FillRectangle((SolidBrush)this.zxf, frame);
+          g.FillRectangle((SolidBrush)this.Background, frame);
         }
         else
         {

@@ -23,12 +23,12 @@ namespace lorriRo
 			// Children and the handler receive this origin: the layer's position shifted by the
 			// parent offset.
 			Point point = new Point(zxm + dx, zxl + dy);
-			if (zxf != null)
+			if (Background != null)
 			{
 				Rectangle rectangle = new Rectangle(point.X, point.Y, iev.Width, iev.Height);
 				// The fill comes before the handler, so custom painting lands on top of the
 				// background.
-				g.FillRectangle((SolidBrush)zxf, rectangle);
+				g.FillRectangle((SolidBrush)Background, rectangle);
 			}
 			if (PaintHandler != null)
 			{
