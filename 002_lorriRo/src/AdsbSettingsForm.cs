@@ -107,7 +107,7 @@ internal partial class AdsbSettingsForm : FormBase
         int ssw = 140; // 短输入框宽度
         int scbs = sib + ssw + 20; // 次列按钮左边
         int scbw = 155; // 次列按钮宽度
-        int ty = 5 + LayoutMetrics.zxo;
+        int ty = 5 + LayoutMetrics.Bottom;
         int cbh = PushButton.DefaultSize; // 按钮高度
 
         //
@@ -115,11 +115,11 @@ internal partial class AdsbSettingsForm : FormBase
         //
         this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170609), new Rectangle(fcbs + 5, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
         deviceText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170072), new Rectangle(sib, ty, siw, cbh), 5, FontScaling.Font14Regular));
-        ty = deviceText.zxo + 5;
+        ty = deviceText.Bottom + 5;
 
         this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(33218), new Rectangle(fcbs + 5, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
         statusText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170519), new Rectangle(sib, ty, siw, 220), 5, FontScaling.Font14Regular, null, null));
-        ty = statusText.zxo + 5;
+        ty = statusText.Bottom + 5;
 
         //
         // 转发器状态
@@ -136,7 +136,7 @@ internal partial class AdsbSettingsForm : FormBase
         // Positions from here on are relative to the panel, so the row count starts again at 0.
         ty = 0;
 
-        stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.zxk - 20, tbh), 0, FontScaling.Font16Bold, null, null));
+        stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.Width - 20, tbh), 0, FontScaling.Font16Bold, null, null));
         stateLabel.Text_Antialiased = true;
         ty += sp;
 
@@ -154,10 +154,10 @@ internal partial class AdsbSettingsForm : FormBase
 
         ControlBase.ija(new ControlBase[] { lbTail, lbCode, lbSquawk });
 
-        ty = squawkText.zxo + 7;
+        ty = squawkText.Bottom + 7;
         // Two buttons with a 20-pixel gap fill the panel width less 40; for example a panel width
         // of 436 gives (436−40)/2 = 198.
-        int hbw = (panel.zxk - 40) / 2; // 半宽按钮宽度
+        int hbw = (panel.Width - 40) / 2; // 半宽按钮宽度
 
         identButton = panel.iiv(new PushButton(StringTable.Lookup(170589), fcbs, ty, hbw, this.IdentButtonClicked));
         identButton.Height -= 5;
@@ -167,11 +167,11 @@ internal partial class AdsbSettingsForm : FormBase
         //
         // 底部按钮
         //
-        ty = panel.zxo + 10;
+        ty = panel.Bottom + 10;
 
         networkButton = mtb(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
         networkButton.Enabled = false;
-        okButton = mtb(StringTable.Lookup(59037), networkButton.zxn + 20, ty, hbw, this.OkButtonClicked);
+        okButton = mtb(StringTable.Lookup(59037), networkButton.Right + 20, ty, hbw, this.OkButtonClicked);
 
         okButton.Result = iDialogResult.OK;
         okButton.Highlighted = true;
@@ -196,7 +196,7 @@ internal partial class AdsbSettingsForm : FormBase
         int sib = fcbs + lbw + 10; // 输入框左边
         int pw = 300; // 左侧面板宽度
         int siw = 110; // 输入框宽度
-        int ty = 5 + LayoutMetrics.zxo;
+        int ty = 5 + LayoutMetrics.Bottom;
         int rsp = 55; // 编码行间距
         int cbh = PushButton.DefaultSize; // 按钮高度
 
@@ -206,9 +206,9 @@ internal partial class AdsbSettingsForm : FormBase
         this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170609), new Rectangle(fcbs, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
         ty += cbh;
         deviceText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170072), new Rectangle(fcbs, ty, pw, cbh), 5, FontScaling.Font14Regular));
-        int rcl = deviceText.zxn + 5; // 右侧左边
+        int rcl = deviceText.Right + 5; // 右侧左边
 
-        ty = LayoutMetrics.zxo + 5;
+        ty = LayoutMetrics.Bottom + 5;
         this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(33218), new Rectangle(rcl, ty, Width - rcl - 5, cbh), 0, FontScaling.Font14Regular, null, null));
         ty += cbh;
         statusText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170519), new Rectangle(rcl, ty, Width - rcl - 5, Height - ty - 10), 5, FontScaling.Font14Regular, null, null));
@@ -216,7 +216,7 @@ internal partial class AdsbSettingsForm : FormBase
         //
         // 转发器状态
         //
-        ty = deviceText.zxo + 10;
+        ty = deviceText.Bottom + 10;
         var panel = this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(fcbs, ty, pw, 225), ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Gray_Lighter2, iColors.Gray_Darker3))));
         panel.OutlinePen = new ThemedPen(new iColor(iColors.Black, iColors.Gray_Lighter), 2f);
         int tbh = 35; // 使用标签作为文本框的地方，所需的高度
@@ -226,14 +226,14 @@ internal partial class AdsbSettingsForm : FormBase
         sib -= 5;
         ty = 0;
 
-        stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.zxk - 20, tbh), 0, FontScaling.Font16Bold, null, null));
+        stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.Width - 20, tbh), 0, FontScaling.Font16Bold, null, null));
         stateLabel.Text_Antialiased = true;
         ty += sp;
 
         panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170616), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
         tailNumberText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font14Regular, null, null));
-        int tbl = tailNumberText.zxn + 5; // 转发器按钮左边
-        transponderButton = panel.iiv(new PushButton(StringTable.Lookup(170561), tbl, ty, panel.zxk - tbl - 5, this.TransponderButtonClicked));
+        int tbl = tailNumberText.Right + 5; // 转发器按钮左边
+        transponderButton = panel.iiv(new PushButton(StringTable.Lookup(170561), tbl, ty, panel.Width - tbl - 5, this.TransponderButtonClicked));
 
         ty += sp;
         panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170647), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
@@ -241,10 +241,10 @@ internal partial class AdsbSettingsForm : FormBase
 
         ty += sp;
         panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170675), new Rectangle(fcbs, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
-        squawkText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170682), new Rectangle(sib, ty, panel.zxk - sib - 5, cbh), 5, FontScaling.Font24Bold, null, null));
+        squawkText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170682), new Rectangle(sib, ty, panel.Width - sib - 5, cbh), 5, FontScaling.Font24Bold, null, null));
 
         ty += rsp;
-        int hbw = (panel.zxk - 40) / 2; // 半宽按钮宽度
+        int hbw = (panel.Width - 40) / 2; // 半宽按钮宽度
 
         identButton = panel.iiv(new PushButton(StringTable.Lookup(170589), fcbs, ty, hbw, this.IdentButtonClicked));
         squawkButton = panel.iiv(new PushButton(StringTable.Lookup(170664), fcbs + hbw + 20, ty, hbw, this.SquawkButtonClicked));
@@ -252,11 +252,11 @@ internal partial class AdsbSettingsForm : FormBase
         //
         // 底部按钮
         //
-        ty = panel.zxo + 10;
+        ty = panel.Bottom + 10;
 
         networkButton = mtb(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
         networkButton.Enabled = false;
-        okButton = mtb(StringTable.Lookup(59037), networkButton.zxn + 20, ty, hbw, this.OkButtonClicked);
+        okButton = mtb(StringTable.Lookup(59037), networkButton.Right + 20, ty, hbw, this.OkButtonClicked);
         okButton.Result = iDialogResult.OK;
         okButton.Highlighted = true;
 

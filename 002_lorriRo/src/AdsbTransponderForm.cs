@@ -27,7 +27,7 @@ internal partial class AdsbTransponderForm : FormBase
         mrq(20, 20, 400, 460, StringTable.Lookup(170102));
         mrp();
 
-        var y = LayoutMetrics.zxo + 5;
+        var y = LayoutMetrics.Bottom + 5;
         var x = 10;
 
         var lbh = 40;

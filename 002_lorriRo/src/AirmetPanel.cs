@@ -79,7 +79,7 @@ internal class AirmetPanel : FormBase
         LayoutMetrics.ifv = true;
         LayoutMetrics.zxb = true;
         LayoutMetrics.Theme = FontScaling.Font14Bold;
-        y = LayoutMetrics.zxo + 2;
+        y = LayoutMetrics.Bottom + 2;
         x = 4;
 
         int s = 2;

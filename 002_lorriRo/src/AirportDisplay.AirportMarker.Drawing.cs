@@ -14,7 +14,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		/// </summary>
 		public static void DrawDistanceMarker(ControlBase control, lorriRo.Angle bearing, lorriRo.Distance distance, System.Drawing.Point point, System.Drawing.Bitmap bitmap, System.Drawing.Graphics g)
 		{
-		    g.DrawRectangle((System.Drawing.Pen) MapStyleCatalog.GrayPen1, new System.Drawing.Rectangle(point.X, point.Y + 1, control.zxk, control.Height - 2));
+		    g.DrawRectangle((System.Drawing.Pen) MapStyleCatalog.GrayPen1, new System.Drawing.Rectangle(point.X, point.Y + 1, control.Width, control.Height - 2));
 
 		    lorriRo.Angle angle = bearing;
 		    System.Drawing.Point tickXY = lorriRo.MathUtil.Rotate(0d, 20d, angle);
@@ -90,7 +90,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		    lorriRo.AlphaBitmap icon = lorriRo.NavDB.NavaidInfo.GetNavaidIcon(lorriRo.NavDB.NavaidInfo.ParseNavaidTypeCode(this.Target.ObjectType));
 		    // Shifting right by one halves the free width to center the icon. If the icon is wider
 		    // than the card, this gives a negative offset.
-		    int x = (control.zxk - icon.Width) >> 1;
+		    int x = (control.Width - icon.Width) >> 1;
 		    lorriRo.ImageUtility.DrawImage(icon, bitmap, g, new System.Drawing.Rectangle(point.X + x, point.Y + 8, icon.Width, icon.Height));
 
 		    string code = this.Target.ObjectCode;
@@ -107,7 +107,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 
 		    System.Drawing.Size textSize = font.MeasureWrapped(code, 9999);
 		    int width = textSize.Width;
-		    int textX = (control.zxk - width) / 2 - 1;
+		    int textX = (control.Width - width) / 2 - 1;
 		    BitmapFont.FontRenderer.DrawText(code, font, bitmap, (System.Drawing.Color) lorriRo.iColors.UI.ButtonText, point.X + textX, point.Y + 50, 1f);
 		}
 
@@ -212,7 +212,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		    string identifierText = airportData.Identifier.StringValue;
 		    System.Drawing.Size identifierSize = identifierFont.MeasureWrapped(identifierText, 9999);
 		    int width = identifierSize.Width;
-		    int textIndex = (control.zxk - width) / 2 - 2;
+		    int textIndex = (control.Width - width) / 2 - 2;
 
 		    // The outlined identifier is used only in day mode when the tower image was drawn.
 		    // Otherwise plain text is drawn one pixel lower.

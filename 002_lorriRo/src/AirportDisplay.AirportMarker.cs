@@ -113,27 +113,27 @@ internal partial class AirportDisplay :
             directButton.Enabled = false;
 
             top = 23;
-            left = directButton.zxn + 2;
+            left = directButton.Right + 2;
             iconButton = this.__ne26e8be10bed0b13f0e906aa( new ShadedPaintLayer( new Rectangle( left, top, 45, 55 ), null, new Action<ControlBase, Graphics, Bitmap, Point>( DrawMarker ) ) );
             iconButton.zxr = true;
             iconButton.zyd += UpdateVisibility;
             iconButton.Enabled = false;
 
-            left = iconButton.zxn + 3;
+            left = iconButton.Right + 3;
             MapLayer = this.__ne26e8be10bed0b13f0e906aa( new WindBarbLayer( new Rectangle( left, top, 80, 55 ), PushButton.BackgroundBrush, 9, 18 ) );
             MapLayer.zxr = true;
             MapLayer.zyd += OnPrimaryClick;
             MapLayer.Enabled = false;
 
-            left = MapLayer.zxn + 3;
+            left = MapLayer.Right + 3;
             titleBox = new PushButton( StringTable.Lookup( 132238 ), new Rectangle( left, top, 54, 55 ) );
             titleBox.Image = new AlphaBitmap( lorriRo.Constants.ImagesDir + StringTable.Lookup( 50966 ), lorriRo.Constants.ImagesDir + StringTable.Lookup( 132894 ) );
             titleBox.zyd += OnFlyDirect;
             this.__ne26e8be10bed0b13f0e906aa( titleBox );
 
-            left = directButton.zxn + 2;
+            left = directButton.Right + 2;
             top = 0;
-            var titleWidth = titleBox.zxn - left;
+            var titleWidth = titleBox.Right - left;
             var maxLength = 19;
             string title;
             // Names longer than 19 characters are cut to 17 and given a suffix from the string
@@ -145,15 +145,15 @@ internal partial class AirportDisplay :
             this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( title, new Rectangle( left, top, titleWidth, 24 ), 0, FontScaling.Font14Regular, null, null ) );
 
             top = 2;
-            left = titleBox.zxn + 2;
-            var detailWidth = zxk - left;
+            left = titleBox.Right + 2;
+            var detailWidth = Width - left;
             var detailFont = FontScaling.Font11Bold;
             if ( IsAirportType )
                 blankLabel = this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( string.Empty, new Rectangle( left, top, detailWidth, 22 ), 0, detailFont, null, null ) );
 
-            top = titleBox.zxl + 5;
+            top = titleBox.Top + 5;
             chartsButton = this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
-            top = chartsButton.zxo + 1;
+            top = chartsButton.Bottom + 1;
             bottomLabel = this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
             ControlBase.ija( new ControlBase[] { chartsButton, bottomLabel } );
 
@@ -320,7 +320,7 @@ internal partial class AirportDisplay :
         }
 
         private void DrawMarker( ControlBase sender, Graphics graphics, Bitmap bitmap, Point offset ) {
-            var fillRect = new Rectangle( offset.X + 1, offset.Y + 2, sender.zxk - 1, sender.Height - 2 );
+            var fillRect = new Rectangle( offset.X + 1, offset.Y + 2, sender.Width - 1, sender.Height - 2 );
             // Distance and bearing to the target are refreshed at most once a second, not on every
             // repaint; between refreshes the last stored value is drawn.
             if ( Time.ApplicationTime > nextRefresh ) {

@@ -313,11 +313,11 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 						if (marker.Target.DistanceDirectionTo.Distance < previous.Target.DistanceDirectionTo.Distance)
 						{
 							swapped = true;
-							// The zxl values are swapped along with the list entries, so each slot
-							// keeps its own zxl while the marker in it changes.
-							int zxl = previous.zxl;
-							previous.zxl = marker.zxl;
-							marker.zxl = zxl;
+							// The Top values are swapped along with the list entries, so each slot
+							// keeps its own Top while the marker in it changes.
+							int top = previous.Top;
+							previous.Top = marker.Top;
+							marker.Top = top;
 							this.markers[i] = previous;
 							this.markers[i - 1] = marker;
 						}
@@ -352,16 +352,16 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		BitmapLayer menuIcon = this.__ne26e8be10bed0b13f0e906aa<BitmapLayer>(new BitmapLayer(StringTable.Lookup(158910), StringTable.Lookup(158853) + this.regionName, left, top));
 		menuIcon.IsToggled = true;
 		menuIcon.zyd += new Action<ControlBase, Point>(this.OnFilterMenuClick);
-		left = menuIcon.zxn + 2;
+		left = menuIcon.Right + 2;
 		this.resultsList = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(AirportDisplay.resultTypeLabels[(int)Filter.ResultsType], new Rectangle(left, top, 226, height - 1), 2, FontScaling.Font16Bold));
 		this.resultsList.RequiresRedraw = true;
 		this.resultsList.IsLocked = true;
 		this.resultsList.zyd += new Action<ControlBase, Point>(this.OnFilterMenuClick);
-		left = this.resultsList.zxn + 2;
+		left = this.resultsList.Right + 2;
 		this.filterField = this.__ne26e8be10bed0b13f0e906aa<BitmapLayer>(new BitmapLayer(StringTable.Lookup(158867), StringTable.Lookup(158877) + this.regionName, left, top));
 		this.filterField.IsToggled = true;
 		this.filterField.zyd += new Action<ControlBase, Point>(this.OnResultsTypeSelected);
-		top = this.resultsList.zxo + 4;
+		top = this.resultsList.Bottom + 4;
 		int buttonHeight = PushButton.DefaultSize + 12;
 		// The content panel fills the space between the header row and the button row, leaving an
 		// 8 px margin plus one button height.

@@ -25,7 +25,7 @@ internal partial class AirportMapLayer : FormBase
 				lorriRo.Angle angle = bearing;
 				Point offset = lorriRo.MathUtil.Rotate(0.0, 10.0, angle);
 				Pen pen = (Pen)MapStyleCatalog.DarkerBluePen2;
-				Point center = new Point(origin.X + (control.zxk >> 1), origin.Y + (control.Height >> 1));
+				Point center = new Point(origin.X + (control.Width >> 1), origin.Y + (control.Height >> 1));
 				Point tail = new Point(center.X - offset.X, center.Y - offset.Y);
 				Point tip = new Point(center.X + offset.X, center.Y + offset.Y);
 				graphics.DrawLine(pen, tail.X, tail.Y, tip.X, tip.Y);
@@ -257,7 +257,7 @@ internal partial class AirportMapLayer : FormBase
             }
             this.LastText.Text = null;
             // The block's text is cleared and replaced by a button that opens the METAR view.
-            this.LastText.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(92272), new Rectangle(3, 3, this.LastText.zxk - 6, this.LastText.Height - 6))).zyd += new Action<ControlBase, Point>(this.OnMetarClicked);
+            this.LastText.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(92272), new Rectangle(3, 3, this.LastText.Width - 6, this.LastText.Height - 6))).zyd += new Action<ControlBase, Point>(this.OnMetarClicked);
             runway = details.GetBestRunway(windDirection, lorriRo.Data.AircraftProfile.Current);
             lorriRo.AirportRunway.DirectionalRunway direction;
             if (windDirection.IsNull)
@@ -408,7 +408,7 @@ internal partial class AirportMapLayer : FormBase
 			lorriRo.Angle angle = bearing;
 			Point offset = lorriRo.MathUtil.Rotate(0.0, 10.0, angle);
 			Pen pen = (Pen)MapStyleCatalog.DarkerBluePen2;
-			Point center = new Point(origin.X + (control.zxk >> 1), origin.Y + (control.Height >> 1));
+			Point center = new Point(origin.X + (control.Width >> 1), origin.Y + (control.Height >> 1));
 			// The shaft runs from center minus offset to center plus offset, so the arrow is
 			// centered on the control.
 			Point tail = new Point(center.X - offset.X, center.Y - offset.Y);

@@ -239,7 +239,7 @@ internal partial class AirportMapLayer : FormBase
                 {
                     TitleLabel.Height = minHheight;
                 }
-                wd = TitleLabel.zxo;
+                wd = TitleLabel.Bottom;
                 TitleLabel.TextPadding = minHheight;
                 TitleLabel.Text_Antialiased = false;
                 TitleLabel.Text_Shadow = lorriRo.iColors.Black;
@@ -290,8 +290,8 @@ internal partial class AirportMapLayer : FormBase
                     PrimaryLabel = this.AddSection(StringTable.Lookup(92724), "", ref wd);
                     GridLabel = this.AddSection(StringTable.Lookup(92730), "", ref wd);
                     PhraseLabel = base.AddWrappedBlock("", "", ref wd, 70, 70);
-                    PhraseLabel.zxk += PhraseLabel.zxm;
-                    PhraseLabel.zxm = 0;
+                    PhraseLabel.Width += PhraseLabel.Left;
+                    PhraseLabel.Left = 0;
                     UpdateBearingText();
                     UpdateGeohash();
                 }
@@ -461,7 +461,7 @@ internal partial class AirportMapLayer : FormBase
         void DrawLocationImage(ControlBase a, Graphics b, Bitmap c, System.Drawing.Point d)
         {
             var bc = Owner.Destination.IconType.Icon.Bitmap.Bitmap;
-            System.Drawing.Rectangle dest = new System.Drawing.Rectangle(a.zxm + 3, a.zxl + 4, bc.Width, bc.Height);
+            System.Drawing.Rectangle dest = new System.Drawing.Rectangle(a.Left + 3, a.Top + 4, bc.Width, bc.Height);
             b.DrawImage(bc, dest);
         }
 

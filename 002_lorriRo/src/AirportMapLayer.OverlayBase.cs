@@ -199,7 +199,7 @@ internal partial class AirportMapLayer : FormBase
         {
             this.Owner = owner;
             this.TextBrush = textBrush;
-            this.InnerWidth = owner.ButtonBar.zxk;
+            this.InnerWidth = owner.ButtonBar.Width;
             this.Elements = new System.Collections.Generic.List<ControlBase>();
             this.Buttons = new System.Collections.Generic.List<PushButton>();
             this.OriginX = 2;
@@ -254,7 +254,7 @@ internal partial class AirportMapLayer : FormBase
             // instead of rebuilding it.
             if (this.contentPanel == null)
             {
-                this.contentPanel = gallery.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new System.Drawing.Rectangle(0, 0, gallery.zxk, gallery.Height), null));
+                this.contentPanel = gallery.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new System.Drawing.Rectangle(0, 0, gallery.Width, gallery.Height), null));
                 this.activePanel = this.contentPanel;
                 this.BuildContent();
                 // This is skipped when nothing was recorded, so ija never receives an empty array.

@@ -163,13 +163,13 @@ internal partial class AirportMapLayer : FormBase {
         row.StateChanged += onChanged;
         // Advances the caller's y below the new row with a 5-pixel gap so successive rows stack
         // downward.
-        y = row.zxo + 5;
+        y = row.Bottom + 5;
         return row;
     }
     private PushButton CreateButton(string text, ToggleImageButton row, Action<ControlBase, System.Drawing.Point> onClick) {
         int x = 300;
         // Buttons sit at x 300, right of the 290-wide rows, and align with their row's top.
-        int y = row.zxh.Y;
+        int y = row.Location.Y;
         PushButton button = ContentPanel.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(text, x, y, 120));
         button.zyd += onClick;
         return button;

@@ -152,13 +152,13 @@ internal class AlertForm : FormBase
         this.severityIcon = this.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
         mtg(severityIcon);
 
-        left = severityIcon.zxn + 5;
+        left = severityIcon.Right + 5;
         int headerWidth = Width - 5 - left;
         this.headerText = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
         mtg(headerText);
         headerText.zyd += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
-        top = headerText.zxo + 5;
+        top = headerText.Bottom + 5;
         left = 4;
         #endregion
 
@@ -167,15 +167,15 @@ internal class AlertForm : FormBase
         int buttonWidth = 110;
         int acknowledgeWidth = 128;
         this.expandButton = mtb(StringTable.Lookup(178102), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnExpandClicked));
-        left = expandButton.zxn + spacing;
+        left = expandButton.Right + spacing;
         this.settingsButton = mtb(StringTable.Lookup(117309), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnSettingsClicked));
-        left = settingsButton.zxn + spacing;
+        left = settingsButton.Right + spacing;
         this.optionsButton = mtb(StringTable.Lookup(178094), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnOptionsClicked));
-        left = optionsButton.zxn + spacing;
+        left = optionsButton.Right + spacing;
         this.acknowledgeButton = mtb(StringTable.Lookup(61469), left, top, acknowledgeWidth, new System.Action<ControlBase, Point>(OnAcknowledgeClicked));
         acknowledgeButton.zwo = true;
 
-        collapsedHeight = acknowledgeButton.zxo + 5;
+        collapsedHeight = acknowledgeButton.Bottom + 5;
         ControlBase.ija(new ControlBase[] { expandButton, optionsButton, acknowledgeButton });
         Height = collapsedHeight;
         #endregion
@@ -183,20 +183,20 @@ internal class AlertForm : FormBase
         #region Details
 
         left = 7;
-        top = acknowledgeButton.zxo + 7;
+        top = acknowledgeButton.Bottom + 7;
         this.ContentPanel = new ContentPanel2(this, left, top, Width - 2 * left, 200);
         OutlinedLayer frame = this.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new Rectangle(left - 2, top - 2, ContentPanel.Width + 42 + 3, ContentPanel.Height + 4), null));
         frame.OutlinePen = MapStyleCatalog.BlackPen2;
-        top = frame.zxo + 3;
+        top = frame.Bottom + 3;
 
         this.counterLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(178071), new Rectangle(left, top, 150, labelHeight), 0, FontScaling.Font13Bold, null, null));
 
         const int pageButtonWidth = 100;
         left = Width - 5 - pageButtonWidth;
         this.nextButton = mtb(StringTable.Lookup(178053), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnNextClicked));
-        left = nextButton.zxm - 5 - pageButtonWidth;
+        left = nextButton.Left - 5 - pageButtonWidth;
         this.previousButton = mtb(StringTable.Lookup(178109), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnPreviousClicked));
-        expandedHeight = nextButton.zxo + 5;
+        expandedHeight = nextButton.Bottom + 5;
         #endregion
 
         severityIcon.ImageBitmap = acknowledgedIcons[0];
@@ -232,13 +232,13 @@ internal class AlertForm : FormBase
         this.severityIcon = this.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
         mtg(severityIcon);
 
-        left = severityIcon.zxn + 5;
+        left = severityIcon.Right + 5;
         int headerWidth = Width - 5 - left;
         this.headerText = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
         mtg(headerText);
         headerText.zyd += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
-        top = headerText.zxo + 5;
+        top = headerText.Bottom + 5;
         left = 4;
         #endregion
 
@@ -247,35 +247,35 @@ internal class AlertForm : FormBase
         int buttonWidth = FontScaling.isHighDensity ? 166 : 144;
         int acknowledgeWidth = FontScaling.isHighDensity ? 171 : 147;
         this.expandButton = mtb(StringTable.Lookup(178102), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnExpandClicked));
-        left = expandButton.zxn + spacing;
+        left = expandButton.Right + spacing;
         this.settingsButton = mtb(StringTable.Lookup(117309), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnSettingsClicked));
-        left = settingsButton.zxn + spacing;
+        left = settingsButton.Right + spacing;
         this.optionsButton = mtb(StringTable.Lookup(178094), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnOptionsClicked));
-        left = optionsButton.zxn + spacing;
+        left = optionsButton.Right + spacing;
         this.acknowledgeButton = mtb(StringTable.Lookup(61469), left, top, acknowledgeWidth, new System.Action<ControlBase, Point>(OnAcknowledgeClicked));
         acknowledgeButton.zwo = true;
 
-        collapsedHeight = acknowledgeButton.zxo + 5;
+        collapsedHeight = acknowledgeButton.Bottom + 5;
         Height = collapsedHeight;
         #endregion
 
         #region Details
 
         left = 7;
-        top = acknowledgeButton.zxo + 7;
+        top = acknowledgeButton.Bottom + 7;
         this.ContentPanel = new ContentPanel2(this, left, top, Width - 2 * left, 200);
         OutlinedLayer frame = this.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new Rectangle(left - 2, top - 2, ContentPanel.Width + 42 + 3, ContentPanel.Height + 4), null));
         frame.OutlinePen = MapStyleCatalog.BlackPen2;
-        top = frame.zxo + 3;
+        top = frame.Bottom + 3;
 
         this.counterLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(178071), new Rectangle(left, top, 150, labelHeight), 0, FontScaling.Font16Bold, null, null));
 
         const int pageButtonWidth = 100;
         left = Width - 5 - pageButtonWidth;
         this.nextButton = mtb(StringTable.Lookup(178053), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnNextClicked));
-        left = nextButton.zxm - 5 - pageButtonWidth;
+        left = nextButton.Left - 5 - pageButtonWidth;
         this.previousButton = mtb(StringTable.Lookup(178109), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnPreviousClicked));
-        expandedHeight = nextButton.zxo + 3;
+        expandedHeight = nextButton.Bottom + 3;
         #endregion
 
         severityIcon.ImageBitmap = acknowledgedIcons[0];
@@ -484,7 +484,7 @@ internal class AlertForm : FormBase
         ShadedPaintLayer marker = panel.__ne26e8be10bed0b13f0e906aa<ShadedPaintLayer>(new ShadedPaintLayer(new Rectangle(left, top, 45, 55), null, new System.Action<ControlBase, Graphics, Bitmap, Point>(PaintTrafficMarker)));
         marker.zxr = true;
         marker.zyd += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
-        int markerWidth = marker.zxk + 5;
+        int markerWidth = marker.Width + 5;
         left += markerWidth;
         width -= markerWidth;
 
@@ -541,14 +541,14 @@ internal class AlertForm : FormBase
         string details = StringTable.Lookup(177688) + report.Heading.Degrees + StringTable.Lookup(13961) + horizontalVelocityText + verticalVelocityText;
 
         LabelLayer detailLabel = panel.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(details, new Rectangle(left, top, width, rowHeight), 0, FontScaling.Font13Bold, null, null));
-        top = detailLabel.zxo + 7;
+        top = detailLabel.Bottom + 7;
     }
 
     private void PaintTrafficMarker(ControlBase control, Graphics graphics, Bitmap bitmap, Point origin)
     {
         // The report is reached through marker to label to report, as linked in AddTrafficReport.
         TrafficReport report = (control.iet as LabelLayer).iet as TrafficReport;
-        Rectangle bounds = new Rectangle(origin.X, origin.Y, control.zxk, control.Height);
+        Rectangle bounds = new Rectangle(origin.X, origin.Y, control.Width, control.Height);
 
         bool alerting = report.AlertSeverity >= lorriRo.Alerting.AlertSeverity.Warning;
         if (alerting)

@@ -8,11 +8,11 @@ internal partial class ComponentCatalog : FormBase {
 		protected void BuildLayout() {
 			// The two-column form is used only when the panel is wider than 620 px and the font
 			// rating is 7 or below. Otherwise everything stacks in one column.
-			bool wide = zxk > 620 && (int)FontSizes.Rating <= 7;
+			bool wide = Width > 620 && (int)FontSizes.Rating <= 7;
 			int left = 2;
 			int top = 2;
 			BitmapFont optionFont = wide ? FontScaling.Font14Bold : FontScaling.Font16Bold;
-			ParentControl = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 430), BackgroundBrush));
+			ParentControl = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 430), BackgroundBrush));
 			ParentControl.ieh = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
 			int itemWidth = wide ? 300 : 450;
@@ -34,11 +34,11 @@ internal partial class ComponentCatalog : FormBase {
 			AddGroupItem(StringTable.Lookup(180975), lorriRo.Updating.GroupCode.EnrHigh, ref y, itemWidth, left);
 			AddGroupItem(StringTable.Lookup(43413), lorriRo.Updating.GroupCode.Plates, ref y, itemWidth, left);
 			y += 5;
-			// Each following box is placed from the bottom (zxo) of the one before it. Its own
+			// Each following box is placed from the bottom (Bottom) of the one before it. Its own
 			// height has to be final before the next box is added.
-			top = ParentControl.zxo + 10;
+			top = ParentControl.Bottom + 10;
 			left = 2;
-			OutlinedLayer group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 200), BackgroundBrush));
+			OutlinedLayer group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 200), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			y = 45;
@@ -48,7 +48,7 @@ internal partial class ComponentCatalog : FormBase {
 			// Wide places the low-resolution option to the right of the full option on the same
 			// row. Narrow places it 60 px lower.
 			if (wide) {
-				left = fullItem.zxn + 10;
+				left = fullItem.Right + 10;
 			} else {
 				y = y + 60;
 			}
@@ -63,16 +63,16 @@ internal partial class ComponentCatalog : FormBase {
 			// The box height follows y, so the narrow layout gets a box 60 px taller than the wide
 			// one.
 			group.Height = y + 70;
-			top = group.zxo + 15;
+			top = group.Bottom + 15;
 			left = 2;
-			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 60), BackgroundBrush));
+			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 60), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			y = 5;
 			ToggleImageButton alwaysToggle = group.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(StringTable.Lookup(183583), FontScaling.Font16Regular, new System.Drawing.Rectangle(2, y, 440, 50), StringTable.Lookup(3404)));
 			alwaysToggle.IsChecked = ComponentCatalog.Current.IsDirty;
 			alwaysToggle.StateChanged += new System.Action<ToggleImageButton>(ApplyDownloadChoice);
-			top = group.zxo + 15;
-			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, zxk - 4, 185), BackgroundBrush));
+			top = group.Bottom + 15;
+			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 185), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 5, 330, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			Layout = group.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 45, 455, 70), 5, FontScaling.Font14Bold));
@@ -80,14 +80,14 @@ internal partial class ComponentCatalog : FormBase {
 			Layout.RequiresRedraw = true;
 			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
-			group.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183728), 10, Layout.zxo + 15, 455, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
-			top = group.zxo + 10;
+			group.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 455, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
+			top = group.Bottom + 10;
 			Header = ((Container2)Options).AddControl(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(10, top, 240, 50)));
 			Header.zyd += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
 			PushButton closeButton = ((Container2)Options).AddControl(new PushButton(StringTable.Lookup(183721), new System.Drawing.Rectangle(270, top, 200, 50)));
 			closeButton.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnCloseRequested);
 			// The panel's own height ends 15 px below the close button, the last control added.
-			Height = closeButton.zxo + 15;
+			Height = closeButton.Bottom + 15;
 		}
 
 		protected void BuildAlternateLayout() {
@@ -112,7 +112,7 @@ internal partial class ComponentCatalog : FormBase {
 			// close button in this layout.
 			Header = ParentControl.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(15, y, 330, 50)));
 			Header.zyd += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
-			left = ParentControl.zxn + 15;
+			left = ParentControl.Right + 15;
 			OutlinedLayer group = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 190), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
@@ -124,14 +124,14 @@ internal partial class ComponentCatalog : FormBase {
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
 			Formatter.SelectionChanged += new System.Action<MenuItem>(ToggleLowResolutionDownload);
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(48, y + 34, 340, 30), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
-			top = group.zxo + 15;
+			top = group.Bottom + 15;
 			group = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 80), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			y = 12;
 			ToggleImageButton alwaysToggle = group.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(StringTable.Lookup(183583), FontScaling.Font16Regular, new System.Drawing.Rectangle(10, y, 340, 50), StringTable.Lookup(3404)));
 			alwaysToggle.IsChecked = ComponentCatalog.Current.IsDirty;
 			alwaysToggle.StateChanged += new System.Action<ToggleImageButton>(ApplyDownloadChoice);
-			top = group.zxo + 15;
+			top = group.Bottom + 15;
 			group = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 205), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 10, 330, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
@@ -140,7 +140,7 @@ internal partial class ComponentCatalog : FormBase {
 			Layout.RequiresRedraw = true;
 			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
-			group.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183728), 10, Layout.zxo + 15, 330, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
+			group.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 330, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
 		}
 
 		private void OnCloseRequested(ControlBase sender, System.Drawing.Point point) {
@@ -347,7 +347,7 @@ internal partial class ComponentCatalog : FormBase {
 			mountGroup = MenuItem.CreateGroup(StringTable.Lookup(184220));
 			mountGroup.SelectionChanged += new System.Action<MenuItem>(OnMountSelected);
 			int margin = 20;
-			int top = LayoutMetrics.zxo + 10;
+			int top = LayoutMetrics.Bottom + 10;
 			int itemWidth = Width - 2 * margin;
 			MenuItem selected = null;
 			foreach (lorriRo.Application.DiskMountManager.DiskMount mount in lorriRo.Application.DiskMountManager.AvailableMounts) {
@@ -360,7 +360,7 @@ internal partial class ComponentCatalog : FormBase {
 				item.Text_FontSize = 0.93f;
 				item.iet = mount;
 				__ne26e8be10bed0b13f0e906aa(item);
-				top = item.zxo + 10;
+				top = item.Bottom + 10;
 			}
 			top = top + 15;
 			int buttonWidth = (Width - 3 * margin) / 2;
@@ -370,7 +370,7 @@ internal partial class ComponentCatalog : FormBase {
 			// is selected.
 			confirmButton.Enabled = false;
 			mountGroup.SelectedItem = selected;
-			int height = confirmButton.zxo + 20;
+			int height = confirmButton.Bottom + 20;
 			// The dialog is centered on the screen using the height worked out from the last
 			// button.
 			int x = (lorriRo.Constants.Width - Width) / 2;

@@ -66,7 +66,7 @@ internal partial class ComponentCatalog : FormBase
         {
             totalSize = 1L;
         }
-        int barWidth = mapView.zxk - 20;
+        int barWidth = mapView.Width - 20;
         if (Constants.IsCompactLayout && Constants.IsPortraitMode)
         {
             barWidth -= 150;
@@ -97,17 +97,17 @@ internal partial class ComponentCatalog : FormBase
         {
             fourthWidth = 0;
         }
-        NearBar.zxk = firstWidth;
+        NearBar.Width = firstWidth;
         NearBar.CaptionText = StringTable.Lookup(47022);
         // Each bar starts where the previous one ends, so the assignment order matters.
-        MidBar.zxm = NearBar.zxm + NearBar.zxk;
-        MidBar.zxk = secondWidth;
+        MidBar.Left = NearBar.Left + NearBar.Width;
+        MidBar.Width = secondWidth;
         MidBar.CaptionText = StringTable.Lookup(47022);
-        old.zxm = MidBar.zxm + MidBar.zxk;
-        old.zxk = thirdWidth;
+        old.Left = MidBar.Left + MidBar.Width;
+        old.Width = thirdWidth;
         old.CaptionText = StringTable.Lookup(47022);
-        TotalBar.zxm = old.zxm + old.zxk;
-        TotalBar.zxk = fourthWidth;
+        TotalBar.Left = old.Left + old.Width;
+        TotalBar.Width = fourthWidth;
         TotalBar.CaptionText = StringTable.Lookup(47022);
         string startText = FormatSize(startSize);
         CaptionLabel.Text = StringTable.Lookup(181034) + startText;

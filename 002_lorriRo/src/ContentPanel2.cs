@@ -74,7 +74,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	int ContentBottom {
 		get {
 			if ( lastElement != null ) {
-				return lastElement.zxo+5;
+				return lastElement.Bottom+5;
 			}
 
 			// -1 when the panel holds no elements.
@@ -183,9 +183,9 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public T __ne26e8be10bed0b13f0e906aa<T>(T a) where T : ControlBase { return AddControl(a); }
 
 	public ControlBase AttachElement( ControlBase uiElement ) {
-		// lastElement is the element with the greatest zxo + 5, which becomes ContentBottom. On a
+		// lastElement is the element with the greatest Bottom + 5, which becomes ContentBottom. On a
 		// tie, the earlier element is kept.
-		int n = uiElement.zxo + 5;
+		int n = uiElement.Bottom + 5;
 		int controlStartValue = ContentBottom;
 		if ( controlStartValue < n ) {
 			lastElement = uiElement;

@@ -349,8 +349,6 @@ internal class ControlBase : IDisposable, Container2
 	public int Top { get { return zxi.Y; } set { zxi.Y = value; TextBounds = Rectangle.Empty; } }
 	public int X { get { return Left; } set { Left = value; } }
 	public int Y { get { return Top; } set { Top = value; } }
-	public int zxm { get { return Left; } set { Left = value; } }
-	public int zxl { get { return Top; } set { Top = value; } }
 
 	public virtual int Width
 	{
@@ -378,12 +376,9 @@ internal class ControlBase : IDisposable, Container2
 		}
 	}
 
-	public int zxk { get { return Width; } set { Width = value; } }
 	public int ActualWidth { get { return Width; } }
 	public int Right { get { return zxi.Right; } }
 	public int Bottom { get { return zxi.Bottom; } }
-	public int zxn { get { return Right; } }
-	public int zxo { get { return Bottom; } }
 	public int BoundsRight { get { return Right; } }
 	public int BoundsTop { get { return Top; } set { Top = value; } }
 	public int BottomEdge { get { return Bottom; } }
@@ -408,7 +403,6 @@ internal class ControlBase : IDisposable, Container2
 		set { zxi.Location = value; TextBounds = Rectangle.Empty; }
 	}
 
-	public Point zxh { get { return Location; } set { Location = value; } }
 
 	public Size Size
 	{

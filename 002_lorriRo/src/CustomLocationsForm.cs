@@ -59,16 +59,16 @@ internal class CustomLocationsForm : FormBase
 		int gap = 9;
 		int width = (480 - gap * 3) / 2;
 		newButton = mtb(StringTable.Lookup(50199), left, top, width, OnNewClicked);
-		left = newButton.zxn + gap;
+		left = newButton.Right + gap;
 		editButton = mtb(StringTable.Lookup(186222), left, top, width, OnEditClicked);
-		left = newButton.zxm;
-		top = newButton.zxo + 6;
+		left = newButton.Left;
+		top = newButton.Bottom + 6;
 		optionsButton = mtb(StringTable.Lookup(165869), left, top, width, ShowOptionsMenu);
-		left = optionsButton.zxn + gap;
+		left = optionsButton.Right + gap;
 		PushButton closeButton = mtb(StringTable.Lookup(59037), left, top, width, OnCloseClicked);
 		closeButton.Highlighted = true;
 		ControlBase.ija(new ControlBase[] { closeButton, optionsButton, newButton, editButton });
-		locationList = new SelectableList<CustomLocation>(this, 5, LayoutMetrics.zxo + 2, Width - 10, listBottom - LayoutMetrics.zxo - 2);
+		locationList = new SelectableList<CustomLocation>(this, 5, LayoutMetrics.Bottom + 2, Width - 10, listBottom - LayoutMetrics.Bottom - 2);
 		locationList.focusBorder = focusPen;
 		locationList.ContentChanged += OnContentChanged;
 		locationList.SelectionChanged += OnSelectionChanged;
@@ -101,7 +101,7 @@ internal class CustomLocationsForm : FormBase
 				e.Handled = true;
 				if (locationList.SelectedEntry != null)
 				{
-					Point position = locationList.SelectedEntry.cell.zxh;
+					Point position = locationList.SelectedEntry.cell.Location;
 					// The scroll offset is kept between 0 and the scroll limit so the selected row
 					// stays visible without scrolling past either end.
 					locationList.aaam = MathUtil.Clamp(position.Y - locationList.ItemHeight, 0, locationList.aaan.MaxScroll);
@@ -119,7 +119,7 @@ internal class CustomLocationsForm : FormBase
 				{
 					if (entry.Text[0] == letter)
 					{
-						locationList.aaam = entry.cell.zxh.Y;
+						locationList.aaam = entry.cell.Location.Y;
 						locationList.SelectedIndex = index;
 						locationList.iyt(StringTable.Lookup(186227));
 						return;
@@ -148,7 +148,7 @@ internal class CustomLocationsForm : FormBase
 			locationList.SelectedIndex = locationList.IndexOf(PendingLocation);
 			if (locationList.SelectedEntry != null)
 			{
-				locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.zxl;
+				locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.Top;
 			}
 		}
 		else
@@ -253,8 +253,8 @@ internal class CustomLocationsForm : FormBase
 		// The margin is half the spare row height, computed as (Height - icon height) shifted
 		// right by one; for a row of 40 and an icon of 24 it is 8.
 		int margin = control.Height - icon.Height >> 1;
-		int x = control.zxm + offset.X + margin;
-		int y = control.zxl + offset.Y + margin;
+		int x = control.Left + offset.X + margin;
+		int y = control.Top + offset.Y + margin;
 		graphics.DrawImage(icon, new Rectangle(x, y, icon.Width, icon.Height));
 	}
 
@@ -300,7 +300,7 @@ internal class CustomLocationsForm : FormBase
 					string description = string.IsNullOrEmpty(location.Description) ? null : StringTable.Lookup(186320) + location.Description;
 					string text = location.GetDisplayText() + description;
 					locationList.SelectedEntry.Text = text;
-					Size size = locationList.SelectedCell.Theme.fks(text, locationList.SelectedCell.zxk);
+					Size size = locationList.SelectedCell.Theme.fks(text, locationList.SelectedCell.Width);
 					// The expanded row is at least one normal row high and at most 300, so a long
 					// description cannot take over the list.
 					int height = MathUtil.Clamp(size.Height + 10, locationList.ItemHeight, 300);
@@ -308,9 +308,9 @@ internal class CustomLocationsForm : FormBase
 					locationList.PositionItems();
 					// If the top of the selected row is above the current scroll offset, the list
 					// scrolls back so the row stays in view.
-					if (locationList.aaan.PendingOffset > locationList.SelectedEntry.cell.zxl)
+					if (locationList.aaan.PendingOffset > locationList.SelectedEntry.cell.Top)
 					{
-						locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.zxl;
+						locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.Top;
 					}
 					locationList.iyt(StringTable.Lookup(186324));
 				}

@@ -65,7 +65,7 @@ internal class FlightPlanPicker : FormBase
 		val = ContentPanel.Bottom + 10;
 		deleteButton = mtb(StringTable.Lookup(178875), num, val, num2, OnDeleteClicked);
 		deleteButton.Enabled = flag;
-		num = deleteButton.zxn + margin;
+		num = deleteButton.Right + margin;
 		openButton = mtb(StringTable.Lookup(160063), num, val, num2, OnSaveAsClicked);
 		openButton.Enabled = flag;
 		num = Width - 2 * (margin + num2);
@@ -114,7 +114,7 @@ internal class FlightPlanPicker : FormBase
 					expandedIndex = planList.SelectedIndex;
 					string text = BuildPlanSummary(flightPlan);
 					planList.SelectedEntry.Text = text;
-					Size size = planList.SelectedCell.Theme.fks(text, planList.SelectedCell.zxk);
+					Size size = planList.SelectedCell.Theme.fks(text, planList.SelectedCell.Width);
 					// Measured text height plus 10 pixels of padding, e.g. 48 pixels of text gives
 					// a 58-pixel entry.
 					planList.SelectedEntry.Height = size.Height + 10;

@@ -451,7 +451,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 continue;
             }
 
-            e.idw = e.zxh;
+            e.idw = e.Location;
             var f = HitTest(e, c);
             if (f != null)
             {
@@ -493,7 +493,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 if (e.IntersectsWith(b) == true)
                 {
                     // The hit rectangle is moved into the child's frame by the parent's zxi
-                    // offset. Each child's idw is rebuilt from zxh plus the parent's idw before
+                    // offset. Each child's idw is rebuilt from Location plus the parent's idw before
                     // recursing, so nesting adds up the offsets.
                     var g = a.zxi;
                     System.Drawing.Rectangle h;
@@ -503,7 +503,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                     for (int i = a.zxv.Count - 1; i >= 0; i--)
                     {
                         var j = a.zxv[i];
-                        j.idw = j.zxh;
+                        j.idw = j.Location;
                         j.idw.X += a.idw.X;
                         j.idw.Y += a.idw.Y;
                         var k = HitTest(j, h);
@@ -618,8 +618,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             a.DrawImage(tooltipBackup, backupRect);
         }
 
-        // The callout is skipped for keys whose zxk value is 150 or more.
-        if (h == null || h.zxk >= 150)
+        // The callout is skipped for keys whose Width value is 150 or more.
+        if (h == null || h.Width >= 150)
         {
             return;
         }
@@ -629,8 +629,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         // The callout box is the key rectangle moved by the keypad offset and grown by 24 across
         // and 2 down, so it sits above the key. For example, a 40x30 key at keypad offset (100,
         // 200) and key position (10, 5) gives a box at (98, 172) sized 64x32.
-        k.X += (l.zxh.X - 12);
-        k.Y += (l.zxh.Y - 3 - k.Height);
+        k.X += (l.Location.X - 12);
+        k.Y += (l.Location.Y - 3 - k.Height);
         k.Width += (24);
         k.Height += (2);
         // Backup bitmaps are cached in a shared table keyed by width and height and never freed,

@@ -159,7 +159,7 @@ internal class LicenseDialog : FormBase
             StatusNotifier.BackColor = (iColor)iColors.Gray_Dark;
             // The content panel starts 2 px below the title and leaves room at the bottom for the
             // buttons plus 40 px.
-            ContentPanel = new ContentPanel2(this, 4, title.zxo + 2, Width - 8, Height - title.zxo - PushButton.DefaultSize - 40);
+            ContentPanel = new ContentPanel2(this, 4, title.Bottom + 2, Width - 8, Height - title.Bottom - PushButton.DefaultSize - 40);
             string text = StringTable.Lookup(193012);
             BitmapFont textFont = Constants.IsCompactLayout ? FontScaling.Font14Regular : FontScaling.Font20Regular;
             int num2 = Width - 42 - 15;
@@ -176,9 +176,9 @@ internal class LicenseDialog : FormBase
             acceptButton = mtb(StringTable.Lookup(196174), 10, num3, Width - 200, OnAcceptClick);
             acceptButton.Height += 25;
             acceptButton.Theme = buttonFont;
-            // The decline button sits 10 px right of the accept button's zxn edge with a fixed
+            // The decline button sits 10 px right of the accept button's Right edge with a fixed
             // width of 170.
-            declineButton = mtb(StringTable.Lookup(185005), acceptButton.zxn + 10, num3, 170, OnDeclineClick);
+            declineButton = mtb(StringTable.Lookup(185005), acceptButton.Right + 10, num3, 170, OnDeclineClick);
             declineButton.Theme = buttonFont;
             declineButton.Height += 25;
             __nddbbb6e3dcf507ff32652006();
@@ -244,7 +244,7 @@ internal class ContentPanel3 : FormBase
             mrr(0, 0, width, height, title, true);
             mrp();
             int x = mar;
-            int y = LayoutMetrics.zxo + 2;
+            int y = LayoutMetrics.Bottom + 2;
             ContentPanel = new ContentPanel2(this, x - 1, y, panelWidth, panelHeight);
             // topOffsetProvider must be set before BuildLayout runs; it is invoked with no null
             // check and its result positions the close button.
@@ -282,7 +282,7 @@ internal class ContentPanel3 : FormBase
             sysImgBox.AlphaImage = sysImg;
             ContentPanel.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(sysImgBox);
             // Images get 4 px more spacing below them than labels do.
-            marginTop = sysImgBox.zxo + itemSpacing + 4;
+            marginTop = sysImgBox.Bottom + itemSpacing + 4;
             return sysImgBox;
         }
         public LabelLayer AddLabel(BitmapFont font, iColor color, ref int marginTop,string s)
@@ -292,7 +292,7 @@ internal class ContentPanel3 : FormBase
             Rectangle bounds = new Rectangle(leftMargin,marginTop,width,size.Height);
             var helpText = new LabelLayer(s, bounds, 0, font, (ThemeBrush)null, color);
             ContentPanel.__ne26e8be10bed0b13f0e906aa<LabelLayer>(helpText);
-            marginTop = helpText.zxo + itemSpacing;
+            marginTop = helpText.Bottom + itemSpacing;
             return helpText;
         }
     }

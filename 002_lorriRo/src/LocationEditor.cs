@@ -213,7 +213,7 @@ using lorriRo.Data;
             int top = lastPosition.Y;
             mrq(left, top, 480, height, existingLocation == null ? StringTable.Lookup(49212) : StringTable.Lookup(195376));
 
-            int margin = 5, x = margin, y = LayoutMetrics.zxo, rowHeight = PushButton.DefaultSize;
+            int margin = 5, x = margin, y = LayoutMetrics.Bottom, rowHeight = PushButton.DefaultSize;
 			int labelHeight = Constants.IsCompactLayout ? 16 : 20;
 
             BitmapFont labelFont = FontScaling.Font11Regular, descriptionFont = FontScaling.Font13Bold, valueFont = FontScaling.Font16Bold;
@@ -221,47 +221,47 @@ using lorriRo.Data;
 			{ // name
 				LabelLayer label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195348), new Rectangle(x, y, 200, labelHeight), 0, labelFont));
 
-				y = label.zxo + 1;
+				y = label.Bottom + 1;
 				nameField = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(167556), new Rectangle(x, y, 260, rowHeight), 5, valueFont));
 				nameField.RequiresRedraw = true;
 				nameField.zyd += new Action<ControlBase, Point>(OnNameClicked);
-				x = nameField.zxn + 10;
-				y = label.zxl;
+				x = nameField.Right + 10;
+				y = label.Top;
 
 				this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195427), new Rectangle(x, y, 85, labelHeight), 0, labelFont));
-				y = nameField.zxl;
+				y = nameField.Top;
 				groupField = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(195340), new Rectangle(x, y, 200, rowHeight), 5, valueFont));
 				groupField.RequiresRedraw = true;
 				groupField.zyd += new Action<ControlBase, Point>(OnGroupButtonClicked);
 			}
 
 			{ // description
-				y = groupField.zxo + 2;
+				y = groupField.Bottom + 2;
 				x = margin;
-				y = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195470), new Rectangle(x, y, 145, labelHeight), 0, labelFont)).zxo + 1;
-				descriptionField = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(195483), new Rectangle(x, y, groupField.zxn - x, 2 * rowHeight + 10), 5, descriptionFont));
+				y = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195470), new Rectangle(x, y, 145, labelHeight), 0, labelFont)).Bottom + 1;
+				descriptionField = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(195483), new Rectangle(x, y, groupField.Right - x, 2 * rowHeight + 10), 5, descriptionFont));
 				descriptionField.RequiresRedraw = true;
 				descriptionField.ifu = false;
 				descriptionField.zyd += new Action<ControlBase, Point>(OnDescriptionClicked);
 			}
 
 			{ // marker
-				y = descriptionField.zxo + 2;
+				y = descriptionField.Bottom + 2;
 				x = margin;
 				LabelLayer label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195457), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
-				layoutButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195463), new Rectangle(x, label.zxo + 1, 105, rowHeight)));
+				layoutButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195463), new Rectangle(x, label.Bottom + 1, 105, rowHeight)));
 				layoutButton.zyd += new Action<ControlBase, Point>(OnLayoutButtonClicked);
 
-				x = layoutButton.zxn + 10;
+				x = layoutButton.Right + 10;
 				label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195401), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
-				colorButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195408), new Rectangle(x, label.zxo + 1, 145, rowHeight)));
+				colorButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195408), new Rectangle(x, label.Bottom + 1, 145, rowHeight)));
 				colorButton.zyd += new Action<ControlBase, Point>(OnColorButtonClicked);
 
 				// The icon column lines up with the left edge of the group field and takes its
 				// width, so the marker row matches the name row.
-				x = groupField.zxm;
+				x = groupField.Left;
 				label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195416), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
-				iconButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195333), new Rectangle(x, label.zxo + 1, groupField.zxk, rowHeight)));
+				iconButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195333), new Rectangle(x, label.Bottom + 1, groupField.Width, rowHeight)));
 				// A starting width for the icon; the Category setter later widens it to fit the
 				// icon with equal padding.
 				iconButton.TextPadding = PushButton.DefaultSize;
@@ -272,7 +272,7 @@ using lorriRo.Data;
 			}
 
 			{ // position
-				y = iconButton.zxo + 16;
+				y = iconButton.Bottom + 16;
 				x = margin;
 				this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(x, y, Width - 2 * x, 140), frameBrush)).OutlinePen = MapStyleCatalog.BlackPen2;
 				x += 10;
@@ -280,11 +280,11 @@ using lorriRo.Data;
 				rowHeight = 30;
 
 				int valueWidth = 180;
-				x = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195565), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).zxn + 5;
+				x = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195565), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).Right + 5;
 				latitudeDecimalLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195570), new Rectangle(x, y, valueWidth, rowHeight), 0, valueFont));
 				latitudeDmsLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195506), new Rectangle(x, y + rowHeight, valueWidth, rowHeight), 0, valueFont));
-				x = latitudeDecimalLabel.zxn + 10;
-				x = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195516), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).zxn + 5;
+				x = latitudeDecimalLabel.Right + 10;
+				x = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195516), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).Right + 5;
 				longitudeDecimalLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195422), new Rectangle(x, y, valueWidth, rowHeight), 0, valueFont));
 				longitudeDmsLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195496), new Rectangle(x, y + rowHeight, valueWidth, rowHeight), 0, valueFont));
 				// Moves below both coordinate rows: 2 × 30 + 10 = 70 pixels.
@@ -315,13 +315,13 @@ using lorriRo.Data;
 				if (editing)
 				{
 					deleteButton = mtb(StringTable.Lookup(178875), x, y, buttonWidth, OnDeleteClicked);
-					x = deleteButton.zxn + 10;
+					x = deleteButton.Right + 10;
 				}
 				cancelButton = mtb(StringTable.Lookup(56644), x, y, buttonWidth, null);
 				// Cancel has no click handler; its dialog result alone closes the form, leaving
 				// savedLocation null.
 				cancelButton.Result = iDialogResult.Cancel;
-				x = cancelButton.zxn + 10;
+				x = cancelButton.Right + 10;
 				okButton = mtb(StringTable.Lookup(164042), x, y, buttonWidth, OnOkClicked);
 				okButton.Highlighted = true;
 			}
@@ -500,7 +500,7 @@ using lorriRo.Data;
 				// 40 pixel button and a 24 pixel icon the padding is (40 - 24) / 2 = 8, giving a
 				// button 8 + 24 + 8 = 40 wide.
 				int padding=(iconButton.Height - icon.Height) / 2;
-				iconBounds= new Rectangle(iconButton.zxm+padding,iconButton.zxl+padding,icon.Width,icon.Height);
+				iconBounds= new Rectangle(iconButton.Left+padding,iconButton.Top+padding,icon.Width,icon.Height);
 				iconButton.TextPadding = 2*padding+icon.Width;
 			}
 		}

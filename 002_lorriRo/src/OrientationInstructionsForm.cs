@@ -58,10 +58,10 @@ internal class OrientationInstructionsForm : FormBase
 		int xn = 5;
 		int y = 5;
 		titleLabel = AddChild2(new LabelLayer(StringTable.Lookup(234785) + modeName, new Rectangle(xn, y - 4, base.Width - 190, PushButton.DefaultSize + 21), 0, Constants.IsCompactLayout ? FontScaling.Font14Bold : FontScaling.Font16Bold, null, null));
-		xn = titleLabel.zxn + 3;
+		xn = titleLabel.Right + 3;
 		instructionsButton = mtb(StringTable.Lookup(163923), xn, y, 70, OnInstructionsClicked);
 		instructionsButton.Height += 13;
-		xn = instructionsButton.zxn + 5;
+		xn = instructionsButton.Right + 5;
 		closeButton = mtb(StringTable.Lookup(158423), xn, y, 100, OnCloseClicked);
 		closeButton.Height += 13;
 		ControlBase.ija(new ControlBase[] { instructionsButton, closeButton });

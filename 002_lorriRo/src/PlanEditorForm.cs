@@ -56,7 +56,7 @@ internal class PlanEditorForm : DialogBase
       // cleared so the next form opens normally.
       AllowOverwrite = PendingReset;
       PendingReset = false;
-      int top = LayoutMetrics.zxo + spacing;
+      int top = LayoutMetrics.Bottom + spacing;
       int left = 10;
       BitmapFont textFont = Constants.IsCompactLayout ? FontScaling.Font13Regular : FontScaling.Font14Regular;
       BitmapFont scaledFont = FontScaling.ScaleFont(textFont);
@@ -93,7 +93,7 @@ internal class PlanEditorForm : DialogBase
          if (!compact)
          {
             messageHeight = scaledFont.MeasureWrapped(message, Width - 20).Height;
-            top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).zxo + 5 + spacing;
+            top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).Bottom + 5 + spacing;
             message = "";
          }
          else
@@ -131,7 +131,7 @@ internal class PlanEditorForm : DialogBase
          messageHeight = MathUtil.Clamp(messageHeight, 0, 44);
       }
 
-      top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).zxo + 5 + spacing;
+      top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).Bottom + 5 + spacing;
 
       int labelHeight = FontScaling.isHighDensity ? 36 : 30;
       int fieldHeight = FontScaling.isHighDensity ? 55 : 45;
@@ -193,7 +193,7 @@ internal class PlanEditorForm : DialogBase
       {
          // In the narrow layout the button sits below the links row, which takes labelHeight plus
          // a gap under the fields.
-         top = CompareRecord.zxo + 20 + labelHeight;
+         top = CompareRecord.Bottom + 20 + labelHeight;
          submitButton = mtb(StringTable.Lookup(16837), left, top, Width - 2 * left, new Action<ControlBase, Point>(OnSubmitClick));
          submitButton.Height = buttonHeight;
       }
@@ -206,7 +206,7 @@ internal class PlanEditorForm : DialogBase
       submitButton.Highlighted = true;
 
       // The links row sits just under the input fields, left under email and right under password.
-      top = CurrentRecord.zxo + 5;
+      top = CurrentRecord.Bottom + 5;
       LabelLayer createLink = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(153723), new Rectangle(left, top, passwordWidth - 10, labelHeight + spacing), 5, FontScaling.Font16Underline, null, iColors.UI.TextLink));
       createLink.IsHighlighted = true;
       createLink.ifu = false;
@@ -220,10 +220,10 @@ internal class PlanEditorForm : DialogBase
       TextField focusField = IsFirstRecordValid() ? CompareRecord : CurrentRecord;
       mta(focusField);
 
-      top = ScreenInfo.zxl - buttonHeight - 5 - spacing;
+      top = ScreenInfo.Top - buttonHeight - 5 - spacing;
       if (AllowOverwrite)
       {
-         currentItem = mtb(StringTable.Lookup(56644), submitButton.zxm, top, submitButton.zxk, new Action<ControlBase, Point>(OnItemClick));
+         currentItem = mtb(StringTable.Lookup(56644), submitButton.Left, top, submitButton.Width, new Action<ControlBase, Point>(OnItemClick));
          currentItem.Height = buttonHeight;
       }
       else

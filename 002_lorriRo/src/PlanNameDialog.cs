@@ -40,7 +40,7 @@ internal class PlanNameDialog : DialogBase
       SubscriptionManager manager = SubscriptionManager.Instance;
       aagb = StringTable.Lookup(149475);
       mro(false);
-      int top = LayoutMetrics.zxo + 5;
+      int top = LayoutMetrics.Bottom + 5;
       int left = 10;
       BitmapFont textFont = FontScaling.Font14Regular;
       BitmapFont headerFont = FontScaling.Font14Bold;
@@ -49,7 +49,7 @@ internal class PlanNameDialog : DialogBase
       int width = Width - 2 * margin;
       string message = StringTable.Lookup(149441);
       Size messageSize = FontScaling.ScaleFont(textFont).MeasureWrapped(message, width - 20);
-      top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, width, messageSize.Height + 10), 0, textFont, null, null)).zxo + 15;
+      top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, width, messageSize.Height + 10), 0, textFont, null, null)).Bottom + 15;
       this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(144851), new Rectangle(left, top, width, rowHeight), 0, headerFont, null, null)).zxc = true;
       top += rowHeight;
 
@@ -63,7 +63,7 @@ internal class PlanNameDialog : DialogBase
          CurrentRecord.Text = SubscriptionManager.Instance.CurrentAccount.Vendor;
       }
 
-      top = CurrentRecord.zxo + 12;
+      top = CurrentRecord.Bottom + 12;
       int buttonHeight = PushButton.DefaultSize + 10;
       int buttonWidth = (Width - 30) / 2;
       submitButton = mtb(StringTable.Lookup(149070), left, top, buttonWidth, new Action<ControlBase, Point>(OnSubmitClick));
@@ -75,7 +75,7 @@ internal class PlanNameDialog : DialogBase
 
       PushButton otherButton = mtb(StringTable.Lookup(144435), left + (buttonWidth + 10), top, buttonWidth, new Action<ControlBase, Point>(OnItemDoubleClick));
       otherButton.Height = buttonHeight;
-      top = otherButton.zxo + 25;
+      top = otherButton.Bottom + 25;
 
       optionToggle = this.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(149097), new Rectangle(left, top, width, 50)));
       // The option starts checked each time the dialog opens.

@@ -65,7 +65,7 @@ internal partial class RoutePanel : FormBase
             {
                 PlateHeaderLabel = iiu(new LabelLayer(StringTable.Lookup(132575), new Rectangle(indent + ColumnOffset, top, labelWidth, 26), 0, DisabledFill, null, Text_Color));
                 if (hasProcedure)
-                    MidLabel = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset, PlateHeaderLabel.zxo + 2, labelWidth, 40), 0, null, null, lorriRo.iColors.UI.TextLink_Dark));
+                    MidLabel = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset, PlateHeaderLabel.Bottom + 2, labelWidth, 40), 0, null, null, lorriRo.iColors.UI.TextLink_Dark));
                 if (hasProcedure)
                 {
                     var plate = Procedure.Plate;
@@ -74,12 +74,12 @@ internal partial class RoutePanel : FormBase
                     RoutePanel.ChartImageFactory.ConfigureLabel(this, PlateHeaderLabel, plate, icaoCode + StringTable.Lookup(132150) + Procedure.PlateType, labelWidth, false, OnPlateClicked);
                     RoutePanel.ChartImageFactory.ConfigureLabel(this, MidLabel, plate, plate.NiceName, labelWidth, true, OnPlateClicked);
                     MidLabel.ifu = false;
-                    top = MidLabel.zxo + 5;
+                    top = MidLabel.Bottom + 5;
                 }
                 else
                 {
                     RoutePanel.ChartImageFactory.ConfigureLabel(this, PlateHeaderLabel, Airway, StringTable.Lookup(132141) + (string)Airway.ID, labelWidth, false, OnPlateClicked);
-                    top = PlateHeaderLabel.zxo + 5;
+                    top = PlateHeaderLabel.Bottom + 5;
                 }
             }
             // Route Name
@@ -87,12 +87,12 @@ internal partial class RoutePanel : FormBase
             put = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset + 7, top, nameWidth, nameHeight), 0, DescriptionFont, null, Text_Color));
             put.Text_FontSize = 0.93f;
             put.ifu = false;
-            top = put.zxo + 2;
+            top = put.Bottom + 2;
             ControlBase lowest = put;
             if (Waypoint.HasDynamicLocation)
             {
                 ExtraLabel = iiu(new LabelLayer(StringTable.Lookup(132259), new Rectangle(indent + ColumnOffset + 7, top - 5, nameWidth, 30), 0, FontScaling.Font12Regular, null, lorriRo.iColors.Red_Dark));
-                top = ExtraLabel.zxo;
+                top = ExtraLabel.Bottom;
                 lowest = ExtraLabel;
             }
             if (altitudeText != null)
@@ -105,19 +105,19 @@ internal partial class RoutePanel : FormBase
                 NoteLabel = iiu(new LabelLayer(altitudeText, new Rectangle(indent + ColumnOffset + 27, top, noteWidth, 30), 0, FontScaling.Font13Regular, null, lorriRo.iColors.UI.LabelText));
                 NoteLabel.Text_FontSize = 0.93f;
                 NoteLabel.ifu = false;
-                top = NoteLabel.zxo;
+                top = NoteLabel.Bottom;
                 lowest = NoteLabel;
             }
 
             CreateIcon(8);
             if (IsPrimary)
             {
-                CollapseButton = iiv(new PushButton(StringTable.Lookup(132229), new Rectangle(zxk - ActiveIcon.Width - 9, 4, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
+                CollapseButton = iiv(new PushButton(StringTable.Lookup(132229), new Rectangle(Width - ActiveIcon.Width - 9, 4, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
                 CollapseButton.Image = CollapseIcon;
                 CollapseButton.zyd += OnCollapseClicked;
                 CollapseButton.Highlighted = true;
             }
-            DetailsButton = iiv(new PushButton(StringTable.Lookup(132238), new Rectangle(zxk - ActiveIcon.Width - 9, CollapseIcon.Height + 12, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
+            DetailsButton = iiv(new PushButton(StringTable.Lookup(132238), new Rectangle(Width - ActiveIcon.Width - 9, CollapseIcon.Height + 12, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
             DetailsButton.Image = ActiveIcon;
             DetailsButton.zyd += OnDetailsClicked;
             ConfigureLink(put);
@@ -136,7 +136,7 @@ internal partial class RoutePanel : FormBase
             // width: 10 on high-density screens, 9 otherwise. A width of 270 allows 30 characters
             // on a normal screen. Longer names are cut to maxLength - 2 characters before the
             // suffix is added.
-            int maxLength = (int)Math.Round((double)(put.zxk / (FontScaling.isHighDensity ? 10f : 9f)));
+            int maxLength = (int)Math.Round((double)(put.Width / (FontScaling.isHighDensity ? 10f : 9f)));
             if (text.Length > maxLength)
                 text = text.Substring(0, maxLength - 2) + StringTable.Lookup(43433);
 
@@ -195,7 +195,7 @@ internal partial class RoutePanel : FormBase
                     text += StringTable.Lookup(132101);
             }
             put.Text = text;
-            System.Drawing.Size textSize = FontScaling.ScaleFont(put.zxd).MeasureWrapped(text, put.zxk);
+            System.Drawing.Size textSize = FontScaling.ScaleFont(put.zxd).MeasureWrapped(text, put.Width);
             // The name label grows to fit its wrapped text. The note below it moves down by the
             // same amount so the two do not overlap.
             int extra = textSize.Height + 5 - put.Height;
@@ -203,7 +203,7 @@ internal partial class RoutePanel : FormBase
             {
                 put.Height += extra;
                 if (NoteLabel != null)
-                    NoteLabel.zxl += extra;
+                    NoteLabel.Top += extra;
             }
 
             // With no current target, the flight info is updated before the item finishes.
@@ -224,7 +224,7 @@ internal partial class RoutePanel : FormBase
             else
                 Background = ColorPalette.GrayLighter2;
             // The item height follows the lowest label, with a floor of 60.
-            int bottom = lowest.zxo + 6;
+            int bottom = lowest.Bottom + 6;
             if (bottom < 60)
                 bottom = 60;
             // When the height is unchanged, the setter is not used, so ApplyHeight is called
@@ -235,10 +235,10 @@ internal partial class RoutePanel : FormBase
                 ApplyHeight();
             if (isCurrent)
             {
-                this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(zxm + 1, 2, 7, Height - 2), RoutePanel.LayoutMetrics.FrameBrush));
-                var outline = this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(zxm + 2, 2, zxk - 5 - zxm, Height - 5), null));
+                this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(Left + 1, 2, 7, Height - 2), RoutePanel.LayoutMetrics.FrameBrush));
+                var outline = this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(Left + 2, 2, Width - 5 - Left, Height - 5), null));
                 outline.OutlinePen = RoutePanel.LayoutMetrics.FramePen;
-                outline.zxi = new Rectangle(zxm + 1, 1, zxk - 3 - zxm, Height - 3);
+                outline.zxi = new Rectangle(Left + 1, 1, Width - 3 - Left, Height - 3);
             }
         }
 
@@ -307,7 +307,7 @@ internal partial class RoutePanel : FormBase
         void OnSelected (ControlBase sender, System.Drawing.Point point)
         {
             // @WayDisplay.ClickToCenterMap
-            if (sender == put && point.X < put.zxm + 24)
+            if (sender == put && point.X < put.Left + 24)
             {
                 InvokeCallback(ClickTarget, point);
                 return;

@@ -254,7 +254,7 @@ internal partial class RoutePanel : FormBase
 
 	/// <summary>
 	/// Null controls are skipped. The whole group is shifted by one offset so that its span, from
-	/// the smallest zxl to the largest zxo, is centred within height.
+	/// the smallest Top to the largest Bottom, is centred within height.
 	/// </summary>
 	private static void ArrangeControls(int height, params ControlBase[] controls)
 	{
@@ -264,11 +264,11 @@ internal partial class RoutePanel : FormBase
 		{
 			if (control != null)
 			{
-				if (first == null || control.zxl < first.zxl)
+				if (first == null || control.Top < first.Top)
 				{
 					first = control;
 				}
-				if (last == null || control.zxo > last.zxo)
+				if (last == null || control.Bottom > last.Bottom)
 				{
 					last = control;
 				}
@@ -278,12 +278,12 @@ internal partial class RoutePanel : FormBase
 		{
 			return;
 		}
-		int offset = ComputeCenteredOffset(height, first.zxl, last.zxo);
+		int offset = ComputeCenteredOffset(height, first.Top, last.Bottom);
 		foreach (ControlBase control2 in controls)
 		{
 			if (control2 != null)
 			{
-				control2.zxl += offset;
+				control2.Top += offset;
 			}
 		}
 	}

@@ -20,10 +20,10 @@ internal partial class RoutePanel : FormBase
             int available = LabelSpacing;
             // The row wraps once the next label would pass LabelSpacing; wrapping moves down to 10
             // below the previous label and keeps x at the left margin of 5.
-            if (CurrentLabel.zxn + 10 + width <= available)
-                x = CurrentLabel.zxn + 10;
+            if (CurrentLabel.Right + 10 + width <= available)
+                x = CurrentLabel.Right + 10;
             else
-                pop = CurrentLabel.zxo + 10;
+                pop = CurrentLabel.Bottom + 10;
         }
 
         // CurrentLabel advances to the new label, so the next call places itself after this one.
@@ -151,7 +151,7 @@ internal partial class RoutePanel : FormBase
         RouteInfoPanel panel = RouteInfoPanel.Create(wpt, departure, arrival, isNarrow);
 
         panel.ieh = StringTable.Lookup(137238) + sequence.ToString();
-        panel.zxh = new Point(x, y);
+        panel.Location = new Point(x, y);
         ContentPanel.ixq(panel);
         return panel;
     }
@@ -165,7 +165,7 @@ internal partial class RoutePanel : FormBase
         // InstanceCount holds the height of the item just created and is used to advance y.
         InstanceCount = bounds.Height;
         tag.ieh = StringTable.Lookup(137326) + sequence.ToString();
-        tag.zxh = new Point(x, y);
+        tag.Location = new Point(x, y);
         tag.Activated += ShowWaypointMenu;
         ContentPanel.ixq(tag);
         // The next item overlaps this one by one pixel, so adjacent borders share a line.
@@ -183,7 +183,7 @@ internal partial class RoutePanel : FormBase
         Rectangle bounds = item.zxi;
         InstanceCount = bounds.Height;
         item.ieh = StringTable.Lookup(137289) + sequence.ToString();
-        item.zxh = new Point(x, y);
+        item.Location = new Point(x, y);
         item.Changed += ShowWaypointMenu;
         ContentPanel.ixq(item);
         y = y + (InstanceCount - 1);
@@ -197,7 +197,7 @@ internal partial class RoutePanel : FormBase
         Rectangle bounds = item.zxi;
         InstanceCount = bounds.Height;
         item.ieh = StringTable.Lookup(137381) + sequence.ToString();
-        item.zxh = new Point(x, y);
+        item.Location = new Point(x, y);
         item.Clicked += ShowRouteMenu;
         ContentPanel.ixq(item);
         // Route items are followed by a 2-pixel gap. Waypoint and navaid items instead overlap by

@@ -122,14 +122,14 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		filterButton.zyd += OnFilterClicked;
 		// The filter button sits left of the query field on the same row, so its width plus the 5
 		// px gap comes off the field.
-		fieldWidth -= filterButton.zxk + 5;
-		queryField = __ne26e8be10bed0b13f0e906aa(new TextField("", new Rectangle(filterButton.zxn + 5, top, fieldWidth, PushButton.DefaultSize), 5, font));
+		fieldWidth -= filterButton.Width + 5;
+		queryField = __ne26e8be10bed0b13f0e906aa(new TextField("", new Rectangle(filterButton.Right + 5, top, fieldWidth, PushButton.DefaultSize), 5, font));
 		queryField.Text_Color = queryFieldColor;
 		queryField.ShowBorder = false;
 		queryField.Prompt = StringTable.Lookup(56644);
 		((ControlBase)queryField).zxz += OnQueryChanged;
 		left = 7;
-		top = queryField.zxo + 7;
+		top = queryField.Bottom + 7;
 		// Panel height is what is left below the field after the keypad and an 8 px margin.
 		aafy = new ContentPanel2(this, left, top, panelWidth, Constants.Height - top - keypadHeight - 8, true);
 		AddHintLabels();
@@ -139,7 +139,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// the top.
 		if (!sideBySide)
 		{
-			r.Y = queryField.zxo + 6;
+			r.Y = queryField.Bottom + 6;
 		}
 
 		clearButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(9195), r));
@@ -1001,7 +1001,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			{
 				// Centers the icon in the 50 px body, under any header.
 				var offset = (Height - 50) >> 1;
-				ImageUtility.DrawImage(icon, bitmap, graphics, new Rectangle(this.zxm + x, this.zxl + y + offset - 2, icon.Width, icon.Height));
+				ImageUtility.DrawImage(icon, bitmap, graphics, new Rectangle(this.Left + x, this.Top + y + offset - 2, icon.Width, icon.Height));
 			}
 		}
 

@@ -373,9 +373,9 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
         foreach (Entry2 entry in this.items)
         {
             // A cell is moved and refreshed only when its Y actually changes.
-            if (entry.cell.zxl != y)
+            if (entry.cell.Top != y)
             {
-                entry.cell.zxl = y;
+                entry.cell.Top = y;
                 entry.cell.igp();
             }
 

@@ -31,13 +31,13 @@ internal class SharedDeviceDialog : FormBase
         this.mrp();
 
         int x = 10;
-        int y = LayoutMetrics.zxo + 5;
+        int y = LayoutMetrics.Bottom + 5;
 
-        // The label is 120 high, and the next control starts 10 below the label's zxo rather than
+        // The label is 120 high, and the next control starts 10 below the label's Bottom rather than
         // at a fixed offset.
         LabelLayer label = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(135459) + deviceName + StringTable.Lookup(43156), new Rectangle(x, y, Width - 20, 120), 0, FontScaling.Font16Regular, (ThemeBrush)null, (iColor)null));
         label.ifu = false;
-        y = label.zxo + 10;
+        y = label.Bottom + 10;
 
         rememberToggle = this.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(136956), new Rectangle(x, y, 400, 50)));
         rememberToggle.IsChecked = rememberChoice;

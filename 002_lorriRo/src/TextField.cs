@@ -133,7 +133,7 @@ internal partial class TextField : ControlBase
 
         // Screen x is turned into a text-relative x by removing the field offsets and a 5 pixel
         // margin.
-        var pointerX = x - zxm - 5 - TextPadding;
+        var pointerX = x - Left - 5 - TextPadding;
         var index = CharIndexAtX(pointerX, Text, Theme);
 
         // The click sound and the notify call run only when the index really changes, so repeated
@@ -245,7 +245,7 @@ internal partial class TextField : ControlBase
         if (x >= textWidth) { return -1; }
         // When text is wider than the field, points within 60 pixels of the right edge count as
         // past the end.
-        if (textWidth > zxk) { if (x > zxk - 60) { return -1; } }
+        if (textWidth > Width) { if (x > Width - 60) { return -1; } }
 
         prevWidth = 0;
         for (var i = 0; i < text.Length; i++) {

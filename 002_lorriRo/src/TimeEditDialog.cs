@@ -55,7 +55,7 @@ internal class TimeEditDialog: FormBase
 		int height = this.aaga + 5 + keyWidth + 10 + PushButton.DefaultSize + 10;
 		this.mrq(0, 0, 475, height, this.Caption);
 		int left = 10;
-		int num = this.mop.zxo + 5;
+		int num = this.mop.Bottom + 5;
 		this.mor = this.__ne26e8be10bed0b13f0e906aa<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
 		this.mor.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
 		this.mor.MaxLength = 2;
@@ -68,9 +68,9 @@ internal class TimeEditDialog: FormBase
 		this.hoursField.MaxLength = 3;
 		this.minutesField = this.AddField(StringTable.Lookup(194756), ref num);
 		int buttonWidth = (base.Width - 40) / 2;
-		num = this.mor.zxo + 10;
+		num = this.mor.Bottom + 10;
 		this.resetButton = this.mtb(StringTable.Lookup(1670), left, num, buttonWidth, new Action<ControlBase, Point>(this.OnReset));
-		this.okButton = this.mtb(StringTable.Lookup(1722), this.resetButton.zxn + 20, num, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
+		this.okButton = this.mtb(StringTable.Lookup(1722), this.resetButton.Right + 20, num, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
 		this.UpdateFields();
 		this.__nddbbb6e3dcf507ff32652006();
 	}
@@ -78,7 +78,7 @@ internal class TimeEditDialog: FormBase
 	private TextField AddField(string a, ref int b)
 	{
 		int height = 43;
-		Rectangle rect = new Rectangle(this.mor.zxn + 10, b, 90, height);
+		Rectangle rect = new Rectangle(this.mor.Right + 10, b, 90, height);
 		TextField field = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField("", rect, 5, FontScaling.SmallLabelFont, null, null));
 		field.RequiresRedraw = true;
 		field.MaxLength = 2;
@@ -93,7 +93,7 @@ internal class TimeEditDialog: FormBase
 			this.lastField.NextField = field;
 		}
 		this.lastField = field;
-		rect.X = field.zxn + 10;
+		rect.X = field.Right + 10;
 		rect.Width = base.Width - rect.X - 10;
 		this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(a, rect, 0, FontScaling.SmallLabelFont, null, null));
 		// Advancing the shared y position puts the next field 6 pixels below this one.

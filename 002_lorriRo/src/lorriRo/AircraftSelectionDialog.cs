@@ -286,7 +286,7 @@ namespace lorriRo
 
 					tile.zwy = this;
 
-					tile.zxl = num2;
+					tile.Top = num2;
 
 					if (current2.IsEqualTo(aircraftDescription))
 					{

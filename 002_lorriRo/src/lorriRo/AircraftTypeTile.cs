@@ -134,7 +134,7 @@ namespace lorriRo
 
 				this.descriptionLabel = this.iiu(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, num, AircraftSelectionDialog.DetailWidth, num2), 0, AircraftTypeTile.boldFont, null, this.Text_Color));
 
-				this.zxk = AircraftSelectionDialog.DetailLeft + AircraftSelectionDialog.DetailWidth;
+				this.Width = AircraftSelectionDialog.DetailLeft + AircraftSelectionDialog.DetailWidth;
 
 				// The row height is the label height plus the 4 px inset above and below. For
 				// example, 40 + 8 = 48.

@@ -510,7 +510,7 @@ using static lorriRo.NavDB.Find;
 				StatusNotifier.BackColor = (iColor)Resources.oam.ActiveColor;
 				int margin = 5;
 				int left = margin - 5;
-				int top = LayoutMetrics.zxo;
+				int top = LayoutMetrics.Bottom;
 				_ = FontScaling.Font14Bold;
 				int rowHeight = 44;
 				int rowStep = rowHeight;
@@ -613,7 +613,7 @@ using static lorriRo.NavDB.Find;
 				{
 					// The vertical centre is calculated with integer halving, so an odd height
 					// rounds down.
-					return this.zxl + (this.Height >> 1);
+					return this.Top + (this.Height >> 1);
 				}
 			}
 

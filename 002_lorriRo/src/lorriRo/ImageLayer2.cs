@@ -40,11 +40,11 @@ namespace lorriRo
 			// then raw bitbank.
 			if (AlphaImage != null)
 			{
-				ImageUtility.DrawImage(AlphaImage, target, g, new Rectangle(zxm + dx, zxl + dy, AlphaImage.Width, AlphaImage.Height));
+				ImageUtility.DrawImage(AlphaImage, target, g, new Rectangle(Left + dx, Top + dy, AlphaImage.Width, AlphaImage.Height));
 			}
 			else if (ImageBitmap != null)
 			{
-				g.DrawImage(ImageBitmap, zxm + dx, zxl + dy, Stretch ? zxi.Width : ImageBitmap.Width, Stretch ? zxi.Height : ImageBitmap.Height);
+				g.DrawImage(ImageBitmap, Left + dx, Top + dy, Stretch ? zxi.Width : ImageBitmap.Width, Stretch ? zxi.Height : ImageBitmap.Height);
 			}
 			else if (!BitbankImage.IsNull)
 			{
@@ -57,7 +57,7 @@ namespace lorriRo
 				{
 					// The source is rotated around RotationCenter. That point lands at the layer
 					// origin plus the same offset. Scale is 1.0.
-					ImageUtility.RotateFromToIntAccHelper16BitZoomTransparency(bitbank.pBits, bitbank.Width, bitbank.Height, point.X, point.Y, 0, bitbank.Width - 1, 0, bitbank.Height - 1, bitbank.Pitch, lockData.Scan0, lockData.Width, lockData.Height, zxm + dx + point.X, zxl + dy + point.Y, lockData.Stride, RotationAngle.InRadians(), 1.0, 4294902015u);
+					ImageUtility.RotateFromToIntAccHelper16BitZoomTransparency(bitbank.pBits, bitbank.Width, bitbank.Height, point.X, point.Y, 0, bitbank.Width - 1, 0, bitbank.Height - 1, bitbank.Pitch, lockData.Scan0, lockData.Width, lockData.Height, Left + dx + point.X, Top + dy + point.Y, lockData.Stride, RotationAngle.InRadians(), 1.0, 4294902015u);
 				}
 				finally
 				{

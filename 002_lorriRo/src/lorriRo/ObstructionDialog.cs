@@ -79,7 +79,7 @@ namespace lorriRo {
 
             // In landscape the content sits below the caption with a 5 px gap. Otherwise 129 px
             // are held back for the button row, and portrait gives 20 px of that back.
-            var iHeight = Height - (bIsLandscapeMode ? Caption.zxo + 5 : 129);
+            var iHeight = Height - (bIsLandscapeMode ? Caption.Bottom + 5 : 129);
             if (bIsPortraitMode)
                 iHeight += 20;
             this.ContentPanel = new ContentPanel2(this, 0, 50, iWidth, iHeight);

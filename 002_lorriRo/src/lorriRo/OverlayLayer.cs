@@ -25,7 +25,7 @@ namespace lorriRo
 			{
 				base.DrawContent(g, target, dx, dy);
 			}
-			Point point = new Point(zxm + dx, zxl + dy);
+			Point point = new Point(Left + dx, Top + dy);
 			// There is no null check here. A handler must be supplied, or every draw throws.
 			OverlayHandler(this, g, target, point);
 		}

@@ -82,12 +82,12 @@ namespace lorriRo
 			}
 			if (FillBrush != null && Value > 0)
 			{
-				int total = zxk;
-				// The fill width is proportional to zxk. For example, Value 50 of 100 across 200
+				int total = Width;
+				// The fill width is proportional to Width. For example, Value 50 of 100 across 200
 				// fills 100 pixels.
 				int w = Value * total / MaxValue;
 				int h = Height;
-				g.FillRectangle((SolidBrush)FillBrush, new Rectangle(zxm + dx, zxl + dy, w, h));
+				g.FillRectangle((SolidBrush)FillBrush, new Rectangle(Left + dx, Top + dy, w, h));
 				Text = Percent.ToString() + StringTable.Lookup(55646);
 			}
 			else

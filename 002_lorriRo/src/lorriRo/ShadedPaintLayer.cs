@@ -22,7 +22,7 @@ namespace lorriRo
 			base.DrawContent(g, target, dx, dy);
 			// Children and the handler receive this origin: the layer's position shifted by the
 			// parent offset.
-			Point point = new Point(zxm + dx, zxl + dy);
+			Point point = new Point(Left + dx, Top + dy);
 			if (Background != null)
 			{
 				Rectangle rectangle = new Rectangle(point.X, point.Y, iev.Width, iev.Height);
