@@ -80,7 +80,7 @@ internal partial class AirportDisplay :
         ) {
             Target = thisEntry;
             detailHeight = zoom;
-            zxr = true;
+            IsSelectable = true;
             // The airport check compares the object type with a string-table entry, so anything
             // else is handled as a navaid.
             IsAirportType = Target.ObjectType == StringTable.Lookup( 6220 );
@@ -108,20 +108,20 @@ internal partial class AirportDisplay :
                 directButton = this.__ne26e8be10bed0b13f0e906aa( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawAirportIcon ) ) );
             else
                 directButton = this.__ne26e8be10bed0b13f0e906aa( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawNavaidIcon ) ) );
-            directButton.zxr = true;
+            directButton.IsSelectable = true;
             directButton.zyd += OnAirportInfo;
             directButton.Enabled = false;
 
             top = 23;
             left = directButton.Right + 2;
             iconButton = this.__ne26e8be10bed0b13f0e906aa( new ShadedPaintLayer( new Rectangle( left, top, 45, 55 ), null, new Action<ControlBase, Graphics, Bitmap, Point>( DrawMarker ) ) );
-            iconButton.zxr = true;
+            iconButton.IsSelectable = true;
             iconButton.zyd += UpdateVisibility;
             iconButton.Enabled = false;
 
             left = iconButton.Right + 3;
             MapLayer = this.__ne26e8be10bed0b13f0e906aa( new WindBarbLayer( new Rectangle( left, top, 80, 55 ), PushButton.BackgroundBrush, 9, 18 ) );
-            MapLayer.zxr = true;
+            MapLayer.IsSelectable = true;
             MapLayer.zyd += OnPrimaryClick;
             MapLayer.Enabled = false;
 
@@ -406,7 +406,7 @@ internal partial class AirportDisplay :
                     }
                 }
 
-                if ( !sender.zxt )
+                if ( !sender.IsPressed )
                     ImageUtility.GradientFill( bitmap, fillRect, fill, 0.2f, null );
             }
 

@@ -482,7 +482,7 @@ internal class AlertForm : FormBase
         int rowHeight = FontScaling.isHighDensity ? 30 : 28;
 
         ShadedPaintLayer marker = panel.__ne26e8be10bed0b13f0e906aa<ShadedPaintLayer>(new ShadedPaintLayer(new Rectangle(left, top, 45, 55), null, new System.Action<ControlBase, Graphics, Bitmap, Point>(PaintTrafficMarker)));
-        marker.zxr = true;
+        marker.IsSelectable = true;
         marker.zyd += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
         int markerWidth = marker.Width + 5;
         left += markerWidth;

@@ -743,17 +743,17 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	}
 
 	private ControlBase HitTest( ControlBase element, System.Drawing.Rectangle rect ) {
-		// Elements with ied are tested only at the centre point of the box.
-		if ( element.ied ) {
+		// Elements with HitTestCenter are tested only at the centre point of the box.
+		if ( element.HitTestCenter ) {
 			int centerX = rect.X + ( rect.Width >> 1 );
 			int centerY = rect.Y + ( rect.Height >> 1 );
 			rect = new System.Drawing.Rectangle( centerX, centerY, 1, 1 );
 		}
 
 		// Children are tested first, in coordinates relative to the parent's zxi origin. The
-		// parent itself counts only when zxr and Enabled hold and it is visible.
+		// parent itself counts only when IsSelectable and Enabled hold and it is visible.
 		if ( element.zxv != null && element.zxv.Count > 0 ) {
-			System.Drawing.Rectangle bounds = element.zxs;
+			System.Drawing.Rectangle bounds = element.Bounds;
 			if ( bounds.IntersectsWith( rect ) ) {
 				System.Drawing.Rectangle origin = element.zxi;
 				System.Drawing.Rectangle local = rect;
@@ -768,10 +768,10 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			}
 		}
 
-		if ( !element.zxr || !element.Enabled || !element.Visible ) {
+		if ( !element.IsSelectable || !element.Enabled || !element.Visible ) {
 			return null;
 		}
-		System.Drawing.Rectangle elementBounds = element.zxs;
+		System.Drawing.Rectangle elementBounds = element.Bounds;
 		if ( elementBounds.IntersectsWith( rect ) ) {
 			return element;
 		}

@@ -327,7 +327,6 @@ internal class ControlBase : IDisposable, Container2
 	}
 
 	/// <summary>The area hit-tested by the parent.</summary>
-	public Rectangle zxs { get { return Bounds; } }
 	public Rectangle iev { get { return zxi; } }
 	public Rectangle ControlArea { get { return zxi; } }
 	public Rectangle Layout { get { return zxi; } }
@@ -338,7 +337,6 @@ internal class ControlBase : IDisposable, Container2
 		get { return new Rectangle(zxi.X + Offset.X, zxi.Y + Offset.Y, zxi.Width, zxi.Height); }
 	}
 
-	public Point zxw { get { return Offset; } set { Offset = value; } }
 	public Point ZoomOffset { get { return Offset; } set { Offset = value; } }
 	public Point DrawOffset { get { return Offset; } set { Offset = value; } }
 	public Point UsefulLocation { get { return Offset; } set { Offset = value; } }
@@ -433,7 +431,6 @@ internal class ControlBase : IDisposable, Container2
 	public bool Disabled { get { return !Enabled; } set { Enabled = !value; } }
 	/// <summary>Whether the control takes presses (PushButton sets it, so every button, keypad keys too, can be hit).</summary>
 	public bool IsVisible { get { return IsSelectable; } set { IsSelectable = value; } }
-	public bool zxt { get { return IsPressed; } set { IsPressed = value; } }
 	public bool IsDown { get { return IsPressed; } }
 	public bool IsHighlighted { get { return IsPressed; } }
 	public bool TracksDrag { get { return CapturesDrag; } set { CapturesDrag = value; } }
@@ -443,9 +440,6 @@ internal class ControlBase : IDisposable, Container2
 	public void UpdateTextBounds() { RepositionText(); }
 	public bool MouseDown { get { return IsPressed; } }
 	public bool SuppressPressedState { get { return SuppressPressed; } set { SuppressPressed = value; } }
-	public bool ifd { get { return CapturesDrag; } set { CapturesDrag = value; } }
-	public bool iee { get { return TakesOverPress; } set { TakesOverPress = value; } }
-	public bool ied { get { return HitTestCenter; } set { HitTestCenter = value; } }
 
 	/// <summary>Whether presses reach this control; on once a click or press handler is attached.</summary>
 	public virtual bool IsSelectable
@@ -454,7 +448,6 @@ internal class ControlBase : IDisposable, Container2
 		set { selectable = value; }
 	}
 
-	public bool zxr { get { return IsSelectable; } set { IsSelectable = value; } }
 
 	public virtual bool IsActive
 	{

@@ -588,7 +588,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 				}
 			}
 		}
-		if (control.IsSelectable && control.Enabled && control.zxs.Contains(x, y)) {
+		if (control.IsSelectable && control.Enabled && control.Bounds.Contains(x, y)) {
 			return control;
 		}
 		return null;

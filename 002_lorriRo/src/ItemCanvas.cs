@@ -252,7 +252,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
     /// <summary>
     /// Hit-tests the point and makes the found item active. When the third argument is false, an
-    /// item with iee unset is not taken over. If nothing is taken over, the previous active item
+    /// item with TakesOverPress unset is not taken over. If nothing is taken over, the previous active item
     /// stays; if there was none, the canvas enters dragging mode, so moves are forwarded with no
     /// item.
     /// </summary>
@@ -261,7 +261,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         var d = activeItem;
         activeItem = FindItemAt(a, b);
         var e = activeItem;
-        if (e == null || (c == false && e.iee == false))
+        if (e == null || (c == false && e.TakesOverPress == false))
         {
             activeItem = d;
             if (d == null)
@@ -403,10 +403,10 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 }
             }
 
-            // With drag lock on and an item whose ifd flag is set, the press stays on that item
+            // With drag lock on and an item whose CapturesDrag flag is set, the press stays on that item
             // only while the pointer is still over it. Once the pointer leaves, the press may pass
-            // to the item now under it, but only to an item with iee set.
-            if (IsDragLocked == true && activeItem != null && activeItem.ifd == true)
+            // to the item now under it, but only to an item with TakesOverPress set.
+            if (IsDragLocked == true && activeItem != null && activeItem.CapturesDrag == true)
             {
                 var f = GetHitRectangle(a, b);
                 var e = activeItem.ContentBounds;
@@ -475,9 +475,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
     private ControlBase HitTest(ControlBase a, System.Drawing.Rectangle b)
     {
-        // Items with ied set are hit-tested only with the centre pixel of the rectangle, never
+        // Items with HitTestCenter set are hit-tested only with the centre pixel of the rectangle, never
         // with the margin.
-        if (a.ied == true)
+        if (a.HitTestCenter == true)
         {
             int c = b.X + (b.Width >> 1);
             int d = b.Y + (b.Height >> 1);

@@ -156,7 +156,7 @@ internal partial class TextField : ControlBase
             MeasureTextBounds(graphics);
         }
 
-        zxw = new System.Drawing.Point(x, y);
+        Offset = new System.Drawing.Point(x, y);
 
         var X = x + zxi.X;
         var Y = y + zxi.Y;

@@ -193,7 +193,7 @@ namespace lorriRo
 				}
 				else
 				{
-					if (this.zxt)
+					if (this.IsPressed)
 					{
 						a.FillRectangle(AircraftTypeTile.HighlightBrush, rect);
 					}

@@ -52,14 +52,14 @@ namespace lorriRo
 
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
 		{
-			zxw = new Point(dx, dy);
+			Offset = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(iev.X + dx, iev.Y + dy, iev.Width, iev.Height);
 			Bitmap bitmap = null;
 			if (Enabled)
 			{
 				bitmap = DisabledBitmap;
 			}
-			else if (zxt)
+			else if (IsPressed)
 			{
 				bitmap = HoverBitmap;
 			}
@@ -76,7 +76,7 @@ namespace lorriRo
 			g.DrawImage(bitmap, zxi);
 			// The selection frame is inset 2 pixels on each side. For example, a 40x30 image gets
 			// a 36x26 frame.
-			if (IsToggled && SelectionPen != null && zxt && !ifn)
+			if (IsToggled && SelectionPen != null && IsPressed && !ifn)
 			{
 				Rectangle rectangle2 = rectangle;
 				rectangle2.X += 2;

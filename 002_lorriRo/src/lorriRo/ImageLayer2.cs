@@ -30,7 +30,7 @@ namespace lorriRo
 
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
 		{
-			zxw = new Point(dx, dy);
+			Offset = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
 			if (Background != null)
 			{

@@ -126,12 +126,12 @@ namespace lorriRo
 			{
 				MeasureText(g);
 			}
-			zxw = new Point(dx, dy);
+			Offset = new Point(dx, dy);
 			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
 			ThemeBrush brush = Background;
 			Color color = Text_Color;
 			// On hover, the hover brush and colour replace the normal ones.
-			if (zxt && BackgroundBrush != null)
+			if (IsPressed && BackgroundBrush != null)
 			{
 				brush = BackgroundBrush;
 				color = BackgroundColor;
@@ -139,7 +139,7 @@ namespace lorriRo
 			if (brush != null)
 			{
 				// The gradient is skipped while hovered, so the hover fill stays flat.
-				if ((GradientStrength != 0f || GradientColors != null) && !zxt)
+				if ((GradientStrength != 0f || GradientColors != null) && !IsPressed)
 				{
 					if (AppState.IsNightMode)
 					{
