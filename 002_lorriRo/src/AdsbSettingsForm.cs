@@ -361,12 +361,12 @@ internal partial class AdsbSettingsForm : FormBase
                         transponderCodeText.Text = SkyGuardTWXController.CurrentTransceiverState.TransponderCode;
                         squawkText.Text = SkyGuardTWXController.CurrentTransceiverState.SquawkCode;
 
-                        // iet carries the time at which the ident display ends. StartIdent sets it
+                        // Tag carries the time at which the ident display ends. StartIdent sets it
                         // to now plus 10 seconds, and until then the squawk is shown wrapped in
                         // the marker string on each side.
-                        if (squawkText.iet != null)
+                        if (squawkText.Tag != null)
                         {
-                            DateTime ctt = (DateTime)squawkText.iet;
+                            DateTime ctt = (DateTime)squawkText.Tag;
                             if (Time.Now < ctt)
                             {
                                 squawkText.Text = StringTable.Lookup(165129) + squawkText.Text + StringTable.Lookup(165129);
@@ -608,7 +608,7 @@ internal partial class AdsbSettingsForm : FormBase
         {
             // The ident marker is set only when the send succeeds and a window is visible; with no
             // visible window, there is nothing to show the marker.
-            VisibleInstance.squawkText.iet = Time.Now.AddSeconds(10.0d);
+            VisibleInstance.squawkText.Tag = Time.Now.AddSeconds(10.0d);
         }
         RefreshVisibleInstance();
     }

@@ -100,7 +100,7 @@ internal class AirmetPanel : FormBase
     {
         var b = AddControl<PushButton>(new PushButton(txt, new Rectangle(x, y, w, h)));
         b.zyd += Button_Click;
-        b.iet = d;
+        b.Tag = d;
         b.Text_FontSize = 0.93f;
         UpdateButton(b);
         // Step past this button plus the same 2 px gap used for the widths above.
@@ -110,7 +110,7 @@ internal class AirmetPanel : FormBase
 
     void Button_Click(ControlBase a, Point p)
     {
-        var c = (lorriRo.MET.ClassTypes) a.iet;
+        var c = (lorriRo.MET.ClassTypes) a.Tag;
         // toggle the class
         if ((lorriRo.MET.Suas.ClassesShown & c) != 0)
             lorriRo.MET.Suas.ClassesShown -= c;
@@ -133,7 +133,7 @@ internal class AirmetPanel : FormBase
 
     void UpdateButton(PushButton a)
     {
-        var c = (lorriRo.MET.ClassTypes) a.iet;
+        var c = (lorriRo.MET.ClassTypes) a.Tag;
 
         var txt = a.Text;
         // Keep only the first line of the label so the count line is rebuilt, not appended. A

@@ -307,7 +307,7 @@ internal partial class AirportMapLayer : FormBase
             Rectangle arrowRect = new Rectangle(2 + idWidth + 2, 2, idRect.Height, idRect.Height);
             this.WindArrow = block.__ne26e8be10bed0b13f0e906aa<ShadedPaintLayer>(new ShadedPaintLayer(arrowRect, null, new Action<ControlBase, Graphics, Bitmap, Point>(this.DrawWindIndicator)));
             // DrawWindIndicator reads this directional runway back to get the heading.
-            this.WindArrow.iet = direction;
+            this.WindArrow.Tag = direction;
             Rectangle detailRect = idRect;
             detailRect.Y = idRect.Bottom + 4;
             // The detail line sits 4 px below the ID box at a fixed 177 px width.
@@ -368,7 +368,7 @@ internal partial class AirportMapLayer : FormBase
             {
                 return;
             }
-            lorriRo.Angle runwayAngle = (control.iet as lorriRo.AirportRunway.DirectionalRunway).TrueAngle;
+            lorriRo.Angle runwayAngle = (control.Tag as lorriRo.AirportRunway.DirectionalRunway).TrueAngle;
             lorriRo.Angle windAngle = this.ParsedMetar.Winds.Winddir;
             if (windAngle.IsValid)
             {

@@ -342,7 +342,7 @@ internal partial class AirportMapLayer : FormBase
                             var row = AddWrappedBlock(StringTable.Lookup(92696), txt, ref wd, mnmhgt, MinLineHeight);
                             if (row != null)
                             {
-                                row.iet = Owner.Destination;
+                                row.Tag = Owner.Destination;
                                 row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                 row.IsActive = true;
                                 row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnLocationClicked);
@@ -362,7 +362,7 @@ internal partial class AirportMapLayer : FormBase
                                 // because clicking would recenter on the same place.
                                 if (Owner.Position != lastnavaid.Location)
                                 {
-                                    row.iet = lastnavaid;
+                                    row.Tag = lastnavaid;
                                     row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                     row.IsActive = true;
                                     row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
@@ -382,7 +382,7 @@ internal partial class AirportMapLayer : FormBase
                             if (row != null)
                             {
                                 if (onFix == false) {
-                                    row.iet = lastfix;
+                                    row.Tag = lastfix;
                                     row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                     row.IsActive = true;
                                     row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
@@ -506,16 +506,16 @@ internal partial class AirportMapLayer : FormBase
 
         void OnNavaidClicked(ControlBase a, System.Drawing.Point b)
         {
-            bool isNavaid = a.iet is lorriRo.NavDB.NavaidInfo;
+            bool isNavaid = a.Tag is lorriRo.NavDB.NavaidInfo;
             // The clicked row's attached object decides between navaid and fix, and the coordinate
             // is read from that object.
-            lorriRo.Coordinate coordinate = isNavaid ? ((lorriRo.NavDB.NavaidInfo)a.iet).Location : ((lorriRo.NavDB.FixInfo)a.iet).Location;
+            lorriRo.Coordinate coordinate = isNavaid ? ((lorriRo.NavDB.NavaidInfo)a.Tag).Location : ((lorriRo.NavDB.FixInfo)a.Tag).Location;
             lorriRo.AviationMap.Instance.CenterLocation = coordinate;
             Owner.Position = coordinate;
 
             if (!isNavaid)
             {
-                lorriRo.NavDB.NavaidLayer.HighlightedFix = (lorriRo.NavDB.FixInfo)a.iet;
+                lorriRo.NavDB.NavaidLayer.HighlightedFix = (lorriRo.NavDB.FixInfo)a.Tag;
             }
             this.RefreshPanel();
         }

@@ -512,8 +512,8 @@ internal class AlertForm : FormBase
         summaryLabel.zyd += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
         // Chain for click and paint: the marker points to its summary label, and the label points
         // to the report. PaintTrafficMarker and OnTrafficReportClicked both follow this chain.
-        marker.iet = summaryLabel;
-        summaryLabel.iet = report;
+        marker.Tag = summaryLabel;
+        summaryLabel.Tag = report;
 
         top = top + (rowHeight - 2);
 
@@ -547,7 +547,7 @@ internal class AlertForm : FormBase
     private void PaintTrafficMarker(ControlBase control, Graphics graphics, Bitmap bitmap, Point origin)
     {
         // The report is reached through marker to label to report, as linked in AddTrafficReport.
-        TrafficReport report = (control.iet as LabelLayer).iet as TrafficReport;
+        TrafficReport report = (control.Tag as LabelLayer).Tag as TrafficReport;
         Rectangle bounds = new Rectangle(origin.X, origin.Y, control.Width, control.Height);
 
         bool alerting = report.AlertSeverity >= lorriRo.Alerting.AlertSeverity.Warning;
@@ -569,14 +569,14 @@ internal class AlertForm : FormBase
 
     /// <summary>
     /// The click can come from the label itself or from its marker. For a marker, the label is
-    /// taken from iet.
+    /// taken from Tag.
     /// </summary>
     private void OnTrafficReportClicked(ControlBase sender, Point location)
     {
         LabelLayer label = sender as LabelLayer;
         if (label == null)
         {
-            label = sender.iet as LabelLayer;
+            label = sender.Tag as LabelLayer;
         }
 
         if (this.selectedReportLabel != null)
@@ -585,7 +585,7 @@ internal class AlertForm : FormBase
         }
         this.selectedReportLabel = label;
         label.BorderPen = MapStyleCatalog.DarkRedPen4;
-        TrafficReport trafficReport = label.iet as TrafficReport;
+        TrafficReport trafficReport = label.Tag as TrafficReport;
         this.selectedReportId = trafficReport.ReportID;
         TrafficReport.ShowTrafficInfo(trafficReport);
         AppServices.AppSettings.ezw(trafficReport.Location, trafficReport, false);

@@ -13,7 +13,7 @@ internal partial class ComponentCatalog : FormBase {
 			int top = 2;
 			BitmapFont optionFont = wide ? FontScaling.Font14Bold : FontScaling.Font16Bold;
 			ParentControl = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 430), BackgroundBrush));
-			ParentControl.ieh = StringTable.Lookup(180848);
+			ParentControl.Name = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
 			int itemWidth = wide ? 300 : 450;
 			ParentControl.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
@@ -96,7 +96,7 @@ internal partial class ComponentCatalog : FormBase {
 			// The alternate layout places the groups in a fixed 360 px left column that fills the
 			// panel height, with the other boxes in a 350 px column to its right.
 			ParentControl = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 360, Height - 20), BackgroundBrush));
-			ParentControl.ieh = StringTable.Lookup(180848);
+			ParentControl.Name = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
 			ParentControl.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			int y = 50;
@@ -269,7 +269,7 @@ internal partial class ComponentCatalog : FormBase {
 			ToggleImageButton item = ParentControl.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(text, font, new System.Drawing.Rectangle(x, y, width, height), StringTable.Lookup(3404)));
 			item.Background = ColorPalette.Yellow;
 			item.showBorder = true;
-			item.iet = code;
+			item.Tag = code;
 			Items.Add(item);
 			if (!available) {
 				item.Theme = FontScaling.Font14Regular;
@@ -333,7 +333,7 @@ internal partial class ComponentCatalog : FormBase {
 
 		public lorriRo.Application.DiskMountManager.DiskMount SelectedMount {
 			get {
-				return mountGroup.SelectedItem.iet as lorriRo.Application.DiskMountManager.DiskMount;
+				return mountGroup.SelectedItem.Tag as lorriRo.Application.DiskMountManager.DiskMount;
 			}
 		}
 
@@ -358,7 +358,7 @@ internal partial class ComponentCatalog : FormBase {
 					selected = item;
 				}
 				item.Text_FontSize = 0.93f;
-				item.iet = mount;
+				item.Tag = mount;
 				__ne26e8be10bed0b13f0e906aa(item);
 				top = item.Bottom + 10;
 			}

@@ -55,11 +55,11 @@ internal partial class ComponentCatalog
 		private void oqo(ControlBase sender, Point point)
 		{
 			ToggleImageButton item = sender as ToggleImageButton;
-			if (item == null || !(item.iet is GroupCode))
+			if (item == null || !(item.Tag is GroupCode))
 			{
 				return;
 			}
-			GroupCode code = (GroupCode)item.iet;
+			GroupCode code = (GroupCode)item.Tag;
 			bool restricted = code == GroupCode.Plates || code == GroupCode.EnrLow || code == GroupCode.EnrHigh;
 			if (restricted && !HasPendingChanges2)
 			{

@@ -260,10 +260,8 @@ internal class ControlBase : IDisposable, Container2
 	public int Alignment { get { return Text_Antialiased ? 1 : 0; } set { Text_Antialiased = value != 0; } }
 	public Rectangle TextArea { get { return TextBounds; } set { TextBounds = value; } }
 	public Rectangle LabelBounds { get { return TextBounds; } set { TextBounds = value; } }
-	public object iet { get { return Tag; } set { Tag = value; } }
 	public object UserData { get { return Tag; } set { Tag = value; } }
 	public object Data { get { return Tag; } set { Tag = value; } }
-	public string ieh { get { return Name; } set { Name = value; } }
 	public string Identifier { get { return Name; } set { Name = value; } }
 	public string Title { get { return Text; } set { Text = value; } }
 	public string Label { get { return Text; } set { Text = value; } }
@@ -838,9 +836,6 @@ internal class ControlBase : IDisposable, Container2
 	public static void AlignGroup(params ControlBase[] controls) { EqualizeFontSizes(controls); }
 	public static void AlignButtons(params ControlBase[] controls) { EqualizeFontSizes(controls); }
 
-	public static int zxp { get { return LastBottom; } set { LastBottom = value; } }
-	public static ControlBase zxq { get { return LastCreated; } set { LastCreated = value; } }
-	public static iColor idx { get { return DefaultForeColor; } }
 	public static iColor DefaultStyle { get { return DefaultForeColor; } }
 
 	public virtual void Dispose()

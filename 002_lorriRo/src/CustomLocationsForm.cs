@@ -249,7 +249,7 @@ internal class CustomLocationsForm : FormBase
 	{
 		// The entry item is expected to be a location; the placeholder row has no paint action, so
 		// this is not run for it.
-		Bitmap icon = (control.iet as SelectableList<CustomLocation>.Entry2).iui.IconType.Icon.Bitmap.Bitmap;
+		Bitmap icon = (control.Tag as SelectableList<CustomLocation>.Entry2).iui.IconType.Icon.Bitmap.Bitmap;
 		// The margin is half the spare row height, computed as (Height - icon height) shifted
 		// right by one; for a row of 40 and an icon of 24 it is 8.
 		int margin = control.Height - icon.Height >> 1;

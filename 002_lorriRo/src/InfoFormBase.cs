@@ -185,7 +185,7 @@ InfoFormBase: FormBase
 		visibilityChanged= true;
 
 		ContentPanel.iyv(a);
-		ControlBase.zxq= null;
+		ControlBase.LastCreated= null;
 		OnBeforeShow();
 		ContentPanel.Invalidate();
 
@@ -251,7 +251,7 @@ InfoFormBase: FormBase
 						text_data,
 						false,
 						0,
-						ControlBase.zxp+ 1,
+						ControlBase.LastBottom+ 1,
 						LabelWidth,
 						ContentWidth,
 						extra_height
@@ -259,11 +259,11 @@ InfoFormBase: FormBase
 	}
 	protected LabelLayer CreateItem(string text_label, string text_data)
 	{
-		return CreateItemPair(text_label, text_data, false, 0, ControlBase.zxp+ 1, LabelWidth, ContentWidth, 0);
+		return CreateItemPair(text_label, text_data, false, 0, ControlBase.LastBottom+ 1, LabelWidth, ContentWidth, 0);
 	}
 	protected LabelLayer CreateCheckedItem(string text_label, string text_data, bool _wordWrap)
 	{
-		return CreateItemPair(text_label, text_data, _wordWrap, 0, ControlBase.zxp+ 1, LabelWidth, ContentWidth, 0);
+		return CreateItemPair(text_label, text_data, _wordWrap, 0, ControlBase.LastBottom+ 1, LabelWidth, ContentWidth, 0);
 	}
 	protected LabelLayer CreateItemWithLayout(
 					string text_label,

@@ -158,7 +158,7 @@ internal class NmeaOutputDialog : FormBase
 		Size size = FontScaling.Font12Bold.MeasureLine(text);
 		int width = 42 + size.Width;
 		MenuItem p = new MenuItem(group, text, new Rectangle(xpos, ypos, width, 30), FontScaling.Font11Bold) {
-			iet = value
+			Tag = value
 		};
 		this.__ne26e8be10bed0b13f0e906aa<MenuItem>(p);
 		xpos += width + 20;

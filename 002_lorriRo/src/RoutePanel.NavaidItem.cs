@@ -209,7 +209,7 @@ internal partial class RoutePanel : FormBase
             // With no current target, the flight info is updated before the item finishes.
             if (AppState.ActiveFlightPlan.CurrentTargetWaypoint == null)
                 AppState.FlightInfo.EnsureUpdated();
-            DetailsButton.iet = Waypoint;
+            DetailsButton.Tag = Waypoint;
 
             if (isCurrent)
             {
@@ -245,7 +245,7 @@ internal partial class RoutePanel : FormBase
         void OnPlateClicked (ControlBase sender, System.Drawing.Point point)
         {
             // @WayDisplay.ShowChart
-            var chart = sender.iet as lorriRo.Charts.FileSet;
+            var chart = sender.Tag as lorriRo.Charts.FileSet;
             lorriRo.Charts.Menu.SelectChart(lorriRo.Coordinate.Null, lorriRo.Platform.Instance.MousePosition, chart);
         }
 
@@ -427,7 +427,7 @@ internal partial class RoutePanel : FormBase
                 // next point cannot be shown without it; the panel is then left with no rows.
                 if ((!legDistance.IsNull) == false)
                     return;
-                lorriRo.iColor textColor = ControlBase.idx, footerColor = SegmentColor;
+                lorriRo.iColor textColor = ControlBase.DefaultForeColor, footerColor = SegmentColor;
                 if (pFadeIn)
                 {
                     // Only the first panel built while no label is active becomes the active one;

@@ -150,7 +150,7 @@ internal partial class RoutePanel : FormBase
     {
         RouteInfoPanel panel = RouteInfoPanel.Create(wpt, departure, arrival, isNarrow);
 
-        panel.ieh = StringTable.Lookup(137238) + sequence.ToString();
+        panel.Name = StringTable.Lookup(137238) + sequence.ToString();
         panel.Location = new Point(x, y);
         ContentPanel.ixq(panel);
         return panel;
@@ -164,7 +164,7 @@ internal partial class RoutePanel : FormBase
         Rectangle bounds = tag.zxi;
         // InstanceCount holds the height of the item just created and is used to advance y.
         InstanceCount = bounds.Height;
-        tag.ieh = StringTable.Lookup(137326) + sequence.ToString();
+        tag.Name = StringTable.Lookup(137326) + sequence.ToString();
         tag.Location = new Point(x, y);
         tag.Activated += ShowWaypointMenu;
         ContentPanel.ixq(tag);
@@ -182,7 +182,7 @@ internal partial class RoutePanel : FormBase
         pow = pow + 1;
         Rectangle bounds = item.zxi;
         InstanceCount = bounds.Height;
-        item.ieh = StringTable.Lookup(137289) + sequence.ToString();
+        item.Name = StringTable.Lookup(137289) + sequence.ToString();
         item.Location = new Point(x, y);
         item.Changed += ShowWaypointMenu;
         ContentPanel.ixq(item);
@@ -196,7 +196,7 @@ internal partial class RoutePanel : FormBase
 
         Rectangle bounds = item.zxi;
         InstanceCount = bounds.Height;
-        item.ieh = StringTable.Lookup(137381) + sequence.ToString();
+        item.Name = StringTable.Lookup(137381) + sequence.ToString();
         item.Location = new Point(x, y);
         item.Clicked += ShowRouteMenu;
         ContentPanel.ixq(item);

@@ -108,7 +108,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 {
                     layer.BorderPen = this.focusBorder;
 
-                    FieldStyle style = (layer.iet as Entry2).style;
+                    FieldStyle style = (layer.Tag as Entry2).style;
                     layer.Background = style != null && style.Brush != null ? style.Brush : null;
 
                     if (style != null && style.Colors != null)
@@ -127,7 +127,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 if (this.focusBorder != null)
                     layer.BorderPen = this.defaultBorder;
 
-                FieldStyle style = (layer.iet as Entry2).style;
+                FieldStyle style = (layer.Tag as Entry2).style;
                 layer.Background = style != null && style.Brush != null ? style.Brush : null;
 
                 if (style != null && style.Colors != null)
@@ -343,7 +343,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             LabelLayer layer = new LabelLayer(entry.Text, r, 4, font, brush, color);
             entry.cell = layer;
             entry.cell.iez = entry.paintAction;
-            entry.cell.iet = entry;
+            entry.cell.Tag = entry;
 
             // -1 means no index was assigned, so the cell keeps its own value.
             if (entry.cellIndex >= 0)
@@ -416,7 +416,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
         if ((object)this.hoveredControl == (object)this.SelectedCell)
             return;
 
-        FieldStyle style = (this.hoveredControl.iet as Entry2).style;
+        FieldStyle style = (this.hoveredControl.Tag as Entry2).style;
 
         this.hoveredControl.Background = style != null ? style.Brush : null;
         this.hoveredControl.Text_Color = style != null && style.Colors != null ? style.Colors : this.defaultTextColor;
@@ -505,7 +505,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 continue;
 
             LabelLayer other = pair.Key as LabelLayer;
-            FieldStyle style = (other.iet as Entry2).style;
+            FieldStyle style = (other.Tag as Entry2).style;
 
             if (this.focusBorder != null)
                 other.BorderPen = style != null && style.Pen != null ? style.Pen : this.defaultBorder;

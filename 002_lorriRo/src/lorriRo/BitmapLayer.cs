@@ -18,7 +18,7 @@ namespace lorriRo
 
 		public BitmapLayer(string name, string imageName, int x, int y)
 		{
-			ieh = name;
+			Name = name;
 			IsActive = true;
 			IsToggled = false;
 			string text = Constants.ImagesDir + imageName;

@@ -279,9 +279,9 @@ namespace lorriRo {
             // shorter or empty.
             int num = Math.Max(strSize.Height, base.ScaledPadding);
 
-            // Each block is placed one pixel below the value returned by ControlBase.zxp and spans
+            // Each block is placed one pixel below the value returned by ControlBase.LastBottom and spans
             // the full width of the content panel.
-            Rectangle bounds = new Rectangle(0, ControlBase.zxp + 1, this.ContentPanel.Width, num);
+            Rectangle bounds = new Rectangle(0, ControlBase.LastBottom + 1, this.ContentPanel.Width, num);
 
             this.ResolveElement(new LabelLayer(sMsg, bounds, 0, this.HintStyle, specifiedTextColor, warningTextColor));
         }

@@ -24,7 +24,7 @@ namespace lorriRo
 			return string.Concat(new object[]
 			{
 				StringTable.Lookup(116043),
-				ieh,
+				Name,
 				StringTable.Lookup(116051),
 				(zxv == null) ? 0 : zxv.Count,
 				StringTable.Lookup(36248)
