@@ -113,18 +113,18 @@ internal partial class AdsbSettingsForm : FormBase
         //
         // 设备与状态
         //
-        this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170609), new Rectangle(fcbs + 5, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
-        deviceText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170072), new Rectangle(sib, ty, siw, cbh), 5, FontScaling.Font14Regular));
+        this.AddControl(new LabelLayer(StringTable.Lookup(170609), new Rectangle(fcbs + 5, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
+        deviceText = this.AddControl(new TextField(StringTable.Lookup(170072), new Rectangle(sib, ty, siw, cbh), 5, FontScaling.Font14Regular));
         ty = deviceText.Bottom + 5;
 
-        this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(33218), new Rectangle(fcbs + 5, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
-        statusText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170519), new Rectangle(sib, ty, siw, 220), 5, FontScaling.Font14Regular, null, null));
+        this.AddControl(new LabelLayer(StringTable.Lookup(33218), new Rectangle(fcbs + 5, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
+        statusText = this.AddControl(new TextField(StringTable.Lookup(170519), new Rectangle(sib, ty, siw, 220), 5, FontScaling.Font14Regular, null, null));
         ty = statusText.Bottom + 5;
 
         //
         // 转发器状态
         //
-        var panel = this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(5, ty, Width - 10, 215), ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Gray_Lighter2, iColors.Gray_Darker3))));
+        var panel = this.AddControl(new OutlinedLayer(new Rectangle(5, ty, Width - 10, 215), ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Gray_Lighter2, iColors.Gray_Darker3))));
         panel.OutlinePen = new ThemedPen(new iColor(iColors.Black, iColors.Gray_Lighter), 2f);
         int tbh = 35; // 使用标签作为文本框的地方，所需的高度
 
@@ -136,21 +136,21 @@ internal partial class AdsbSettingsForm : FormBase
         // Positions from here on are relative to the panel, so the row count starts again at 0.
         ty = 0;
 
-        stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.Width - 20, tbh), 0, FontScaling.Font16Bold, null, null));
+        stateLabel = panel.AddControl(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.Width - 20, tbh), 0, FontScaling.Font16Bold, null, null));
         stateLabel.Text_Antialiased = true;
         ty += sp;
 
-        var lbTail = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170616), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
-        tailNumberText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, ssw, tbh), 5, FontScaling.Font14Regular, null, null));
-        transponderButton = panel.iiv(new PushButton(StringTable.Lookup(170561), scbs - 5, ty + 12, scbw, this.TransponderButtonClicked));
+        var lbTail = panel.AddControl(new LabelLayer(StringTable.Lookup(170616), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
+        tailNumberText = panel.AddControl(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, ssw, tbh), 5, FontScaling.Font14Regular, null, null));
+        transponderButton = panel.AddControl(new PushButton(StringTable.Lookup(170561), scbs - 5, ty + 12, scbw, this.TransponderButtonClicked));
 
         ty += sp;
-        var lbCode = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170567), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
-        transponderCodeText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, ssw, tbh), 5, FontScaling.Font14Regular, null, null));
+        var lbCode = panel.AddControl(new LabelLayer(StringTable.Lookup(170567), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
+        transponderCodeText = panel.AddControl(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, ssw, tbh), 5, FontScaling.Font14Regular, null, null));
 
         ty += sp;
-        var lbSquawk = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170675), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
-        squawkText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170682), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font24Bold, null, null));
+        var lbSquawk = panel.AddControl(new LabelLayer(StringTable.Lookup(170675), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
+        squawkText = panel.AddControl(new TextField(StringTable.Lookup(170682), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font24Bold, null, null));
 
         ControlBase.ija(new ControlBase[] { lbTail, lbCode, lbSquawk });
 
@@ -159,9 +159,9 @@ internal partial class AdsbSettingsForm : FormBase
         // of 436 gives (436−40)/2 = 198.
         int hbw = (panel.Width - 40) / 2; // 半宽按钮宽度
 
-        identButton = panel.iiv(new PushButton(StringTable.Lookup(170589), fcbs, ty, hbw, this.IdentButtonClicked));
+        identButton = panel.AddControl(new PushButton(StringTable.Lookup(170589), fcbs, ty, hbw, this.IdentButtonClicked));
         identButton.Height -= 5;
-        squawkButton = panel.iiv(new PushButton(StringTable.Lookup(170664), fcbs + hbw + 20, ty, hbw, this.SquawkButtonClicked));
+        squawkButton = panel.AddControl(new PushButton(StringTable.Lookup(170664), fcbs + hbw + 20, ty, hbw, this.SquawkButtonClicked));
         squawkButton.Height -= 5;
 
         //
@@ -203,21 +203,21 @@ internal partial class AdsbSettingsForm : FormBase
         //
         // 设备与状态
         //
-        this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170609), new Rectangle(fcbs, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
+        this.AddControl(new LabelLayer(StringTable.Lookup(170609), new Rectangle(fcbs, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
         ty += cbh;
-        deviceText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170072), new Rectangle(fcbs, ty, pw, cbh), 5, FontScaling.Font14Regular));
+        deviceText = this.AddControl(new TextField(StringTable.Lookup(170072), new Rectangle(fcbs, ty, pw, cbh), 5, FontScaling.Font14Regular));
         int rcl = deviceText.Right + 5; // 右侧左边
 
         ty = LayoutMetrics.Bottom + 5;
-        this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(33218), new Rectangle(rcl, ty, Width - rcl - 5, cbh), 0, FontScaling.Font14Regular, null, null));
+        this.AddControl(new LabelLayer(StringTable.Lookup(33218), new Rectangle(rcl, ty, Width - rcl - 5, cbh), 0, FontScaling.Font14Regular, null, null));
         ty += cbh;
-        statusText = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170519), new Rectangle(rcl, ty, Width - rcl - 5, Height - ty - 10), 5, FontScaling.Font14Regular, null, null));
+        statusText = this.AddControl(new TextField(StringTable.Lookup(170519), new Rectangle(rcl, ty, Width - rcl - 5, Height - ty - 10), 5, FontScaling.Font14Regular, null, null));
 
         //
         // 转发器状态
         //
         ty = deviceText.Bottom + 10;
-        var panel = this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(fcbs, ty, pw, 225), ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Gray_Lighter2, iColors.Gray_Darker3))));
+        var panel = this.AddControl(new OutlinedLayer(new Rectangle(fcbs, ty, pw, 225), ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Gray_Lighter2, iColors.Gray_Darker3))));
         panel.OutlinePen = new ThemedPen(new iColor(iColors.Black, iColors.Gray_Lighter), 2f);
         int tbh = 35; // 使用标签作为文本框的地方，所需的高度
 
@@ -226,28 +226,28 @@ internal partial class AdsbSettingsForm : FormBase
         sib -= 5;
         ty = 0;
 
-        stateLabel = panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.Width - 20, tbh), 0, FontScaling.Font16Bold, null, null));
+        stateLabel = panel.AddControl(new LabelLayer(StringTable.Lookup(170687), new Rectangle(fcbs, ty, panel.Width - 20, tbh), 0, FontScaling.Font16Bold, null, null));
         stateLabel.Text_Antialiased = true;
         ty += sp;
 
-        panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170616), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
-        tailNumberText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font14Regular, null, null));
+        panel.AddControl(new LabelLayer(StringTable.Lookup(170616), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
+        tailNumberText = panel.AddControl(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font14Regular, null, null));
         int tbl = tailNumberText.Right + 5; // 转发器按钮左边
-        transponderButton = panel.iiv(new PushButton(StringTable.Lookup(170561), tbl, ty, panel.Width - tbl - 5, this.TransponderButtonClicked));
+        transponderButton = panel.AddControl(new PushButton(StringTable.Lookup(170561), tbl, ty, panel.Width - tbl - 5, this.TransponderButtonClicked));
 
         ty += sp;
-        panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170647), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
-        transponderCodeText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font14Regular, null, null));
+        panel.AddControl(new LabelLayer(StringTable.Lookup(170647), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
+        transponderCodeText = panel.AddControl(new TextField(StringTable.Lookup(2132), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font14Regular, null, null));
 
         ty += sp;
-        panel.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(170675), new Rectangle(fcbs, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
-        squawkText = panel.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(170682), new Rectangle(sib, ty, panel.Width - sib - 5, cbh), 5, FontScaling.Font24Bold, null, null));
+        panel.AddControl(new LabelLayer(StringTable.Lookup(170675), new Rectangle(fcbs, ty, lbw, cbh), 0, FontScaling.Font14Regular, null, null));
+        squawkText = panel.AddControl(new TextField(StringTable.Lookup(170682), new Rectangle(sib, ty, panel.Width - sib - 5, cbh), 5, FontScaling.Font24Bold, null, null));
 
         ty += rsp;
         int hbw = (panel.Width - 40) / 2; // 半宽按钮宽度
 
-        identButton = panel.iiv(new PushButton(StringTable.Lookup(170589), fcbs, ty, hbw, this.IdentButtonClicked));
-        squawkButton = panel.iiv(new PushButton(StringTable.Lookup(170664), fcbs + hbw + 20, ty, hbw, this.SquawkButtonClicked));
+        identButton = panel.AddControl(new PushButton(StringTable.Lookup(170589), fcbs, ty, hbw, this.IdentButtonClicked));
+        squawkButton = panel.AddControl(new PushButton(StringTable.Lookup(170664), fcbs + hbw + 20, ty, hbw, this.SquawkButtonClicked));
 
         //
         // 底部按钮

@@ -34,7 +34,7 @@ internal partial class AdsbTransponderForm : FormBase
         var pbw = 150;
         var pbh = 70;
 
-        lblTransceiverCurrentSettings = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(StringTable.Lookup(170072),
+        lblTransceiverCurrentSettings = this.AddControl<TextField>(new TextField(StringTable.Lookup(170072),
             new Rectangle(x, y, Width - 2 * x, lbh), 5, FontScaling.Font14Regular));
         y += lbh + 5;
 
@@ -56,7 +56,7 @@ internal partial class AdsbTransponderForm : FormBase
 
         y += pbh;
 
-        lblNNumber = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(StringTable.Lookup(170072),
+        lblNNumber = this.AddControl<TextField>(new TextField(StringTable.Lookup(170072),
             new Rectangle(x, y, Width - 2 * x, lbh), 5, FontScaling.Font14Regular));
         y += lbh + 5;
 
@@ -82,7 +82,7 @@ internal partial class AdsbTransponderForm : FormBase
         });
         y += pbh;
 
-        lblTransponderCode = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(StringTable.Lookup(170072),
+        lblTransponderCode = this.AddControl<TextField>(new TextField(StringTable.Lookup(170072),
             new Rectangle(x, y, Width - 2 * x, lbh), 5, FontScaling.Font14Regular));
         y += lbh + 5;
 

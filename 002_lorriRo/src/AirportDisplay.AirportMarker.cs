@@ -105,22 +105,22 @@ internal partial class AirportDisplay :
             var top = 4;
             var buttonRect = new Rectangle( left, top, 56, buttonHeight );
             if ( IsAirportType )
-                directButton = this.__ne26e8be10bed0b13f0e906aa( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawAirportIcon ) ) );
+                directButton = this.AddControl( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawAirportIcon ) ) );
             else
-                directButton = this.__ne26e8be10bed0b13f0e906aa( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawNavaidIcon ) ) );
+                directButton = this.AddControl( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawNavaidIcon ) ) );
             directButton.IsSelectable = true;
             directButton.zyd += OnAirportInfo;
             directButton.Enabled = false;
 
             top = 23;
             left = directButton.Right + 2;
-            iconButton = this.__ne26e8be10bed0b13f0e906aa( new ShadedPaintLayer( new Rectangle( left, top, 45, 55 ), null, new Action<ControlBase, Graphics, Bitmap, Point>( DrawMarker ) ) );
+            iconButton = this.AddControl( new ShadedPaintLayer( new Rectangle( left, top, 45, 55 ), null, new Action<ControlBase, Graphics, Bitmap, Point>( DrawMarker ) ) );
             iconButton.IsSelectable = true;
             iconButton.zyd += UpdateVisibility;
             iconButton.Enabled = false;
 
             left = iconButton.Right + 3;
-            MapLayer = this.__ne26e8be10bed0b13f0e906aa( new WindBarbLayer( new Rectangle( left, top, 80, 55 ), PushButton.BackgroundBrush, 9, 18 ) );
+            MapLayer = this.AddControl( new WindBarbLayer( new Rectangle( left, top, 80, 55 ), PushButton.BackgroundBrush, 9, 18 ) );
             MapLayer.IsSelectable = true;
             MapLayer.zyd += OnPrimaryClick;
             MapLayer.Enabled = false;
@@ -129,7 +129,7 @@ internal partial class AirportDisplay :
             titleBox = new PushButton( StringTable.Lookup( 132238 ), new Rectangle( left, top, 54, 55 ) );
             titleBox.Image = new AlphaBitmap( lorriRo.Constants.ImagesDir + StringTable.Lookup( 50966 ), lorriRo.Constants.ImagesDir + StringTable.Lookup( 132894 ) );
             titleBox.zyd += OnFlyDirect;
-            this.__ne26e8be10bed0b13f0e906aa( titleBox );
+            this.AddControl( titleBox );
 
             left = directButton.Right + 2;
             top = 0;
@@ -142,19 +142,19 @@ internal partial class AirportDisplay :
                 title = Target.ObjectName.Substring( 0, maxLength - 2 ) + StringTable.Lookup( 49659 );
             else
                 title = Target.ObjectName;
-            this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( title, new Rectangle( left, top, titleWidth, 24 ), 0, FontScaling.Font14Regular, null, null ) );
+            this.AddControl( new LabelLayer( title, new Rectangle( left, top, titleWidth, 24 ), 0, FontScaling.Font14Regular, null, null ) );
 
             top = 2;
             left = titleBox.Right + 2;
             var detailWidth = Width - left;
             var detailFont = FontScaling.Font11Bold;
             if ( IsAirportType )
-                blankLabel = this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( string.Empty, new Rectangle( left, top, detailWidth, 22 ), 0, detailFont, null, null ) );
+                blankLabel = this.AddControl( new LabelLayer( string.Empty, new Rectangle( left, top, detailWidth, 22 ), 0, detailFont, null, null ) );
 
             top = titleBox.Top + 5;
-            chartsButton = this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
+            chartsButton = this.AddControl( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
             top = chartsButton.Bottom + 1;
-            bottomLabel = this.__ne26e8be10bed0b13f0e906aa( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
+            bottomLabel = this.AddControl( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
             ControlBase.ija( new ControlBase[] { chartsButton, bottomLabel } );
 
             Text_Color = new iColor( iColors.Black, iColors.Gray );

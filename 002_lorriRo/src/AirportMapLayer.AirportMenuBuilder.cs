@@ -68,7 +68,7 @@ internal partial class AirportMapLayer : FormBase
             {
                 label.ifv = true;
                 label.zxb = true;
-                parent.__ne26e8be10bed0b13f0e906aa<LabelLayer>(label);
+                parent.AddControl<LabelLayer>(label);
                 return label;
             }
         }
@@ -257,7 +257,7 @@ internal partial class AirportMapLayer : FormBase
             }
             this.LastText.Text = null;
             // The block's text is cleared and replaced by a button that opens the METAR view.
-            this.LastText.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(92272), new Rectangle(3, 3, this.LastText.Width - 6, this.LastText.Height - 6))).zyd += new Action<ControlBase, Point>(this.OnMetarClicked);
+            this.LastText.AddControl<PushButton>(new PushButton(StringTable.Lookup(92272), new Rectangle(3, 3, this.LastText.Width - 6, this.LastText.Height - 6))).zyd += new Action<ControlBase, Point>(this.OnMetarClicked);
             runway = details.GetBestRunway(windDirection, lorriRo.Data.AircraftProfile.Current);
             lorriRo.AirportRunway.DirectionalRunway direction;
             if (windDirection.IsNull)
@@ -298,14 +298,14 @@ internal partial class AirportMapLayer : FormBase
             BitmapFont detailFont = FontScaling.Font16Bold;
             BitmapFont unitFont = FontScaling.Font11Regular;
             Rectangle idRect = new Rectangle(2, 2, idWidth, this.MinLineHeight - 2);
-            LabelLayer idLabel = block.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(runwayId, idRect, 0, FontScaling.Font18Bold, LabelStyle2, lorriRo.iColors.Black));
+            LabelLayer idLabel = block.AddControl<LabelLayer>(new LabelLayer(runwayId, idRect, 0, FontScaling.Font18Bold, LabelStyle2, lorriRo.iColors.Black));
             idLabel.BorderPen = MapStyleCatalog.BlackPen1;
             idLabel.zxb = true;
             idLabel.ifv = true;
             idLabel.ifs = -2;
             // The arrow sits in a square as tall as the ID box, 2 px to its right.
             Rectangle arrowRect = new Rectangle(2 + idWidth + 2, 2, idRect.Height, idRect.Height);
-            this.WindArrow = block.__ne26e8be10bed0b13f0e906aa<ShadedPaintLayer>(new ShadedPaintLayer(arrowRect, null, new Action<ControlBase, Graphics, Bitmap, Point>(this.DrawWindIndicator)));
+            this.WindArrow = block.AddControl<ShadedPaintLayer>(new ShadedPaintLayer(arrowRect, null, new Action<ControlBase, Graphics, Bitmap, Point>(this.DrawWindIndicator)));
             // DrawWindIndicator reads this directional runway back to get the heading.
             this.WindArrow.Tag = direction;
             Rectangle detailRect = idRect;
@@ -356,7 +356,7 @@ internal partial class AirportMapLayer : FormBase
         {
             label.ifv = true;
             label.zxb = true;
-            parent.__ne26e8be10bed0b13f0e906aa<LabelLayer>(label);
+            parent.AddControl<LabelLayer>(label);
             return label;
         }
 		

@@ -254,7 +254,7 @@ internal partial class AirportMapLayer : FormBase
             // instead of rebuilding it.
             if (this.contentPanel == null)
             {
-                this.contentPanel = gallery.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new System.Drawing.Rectangle(0, 0, gallery.Width, gallery.Height), null));
+                this.contentPanel = gallery.AddControl<OutlinedLayer>(new OutlinedLayer(new System.Drawing.Rectangle(0, 0, gallery.Width, gallery.Height), null));
                 this.activePanel = this.contentPanel;
                 this.BuildContent();
                 // This is skipped when nothing was recorded, so ija never receives an empty array.
@@ -265,7 +265,7 @@ internal partial class AirportMapLayer : FormBase
             }
             else
             {
-                gallery.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(this.contentPanel);
+                gallery.AddControl<OutlinedLayer>(this.contentPanel);
             }
             // The frame is inset by 2 px on each side. The extra bottom margin gives a height of
             // OwnerHeight - 9.
@@ -294,7 +294,7 @@ internal partial class AirportMapLayer : FormBase
             {
                 this.Owner.mtg(element);
             }
-            return this.activePanel.__ne26e8be10bed0b13f0e906aa<T0>(element);
+            return this.activePanel.AddControl<T0>(element);
         }
 
         protected LabelLayer AddText(LabelLayer text)

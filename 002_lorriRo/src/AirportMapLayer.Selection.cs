@@ -150,14 +150,14 @@ internal partial class AirportMapLayer : FormBase {
     }
     private ImageGallery.GalleryEntry CreateStyledItem(string text) {
         ImageGallery.GalleryEntry entry = ButtonBar.AddEntry(text, (System.Drawing.Color)GetDefaultColor(text));
-        this.__ne26e8be10bed0b13f0e906aa<ImageGallery.GalleryEntry>(entry);
+        this.AddControl<ImageGallery.GalleryEntry>(entry);
         return entry;
     }
     private lorriRo.iColor GetDefaultColor(string text) {
         return AirportMapLayer.WeatherPanel.AccentColor;
     }
     private ToggleImageButton CreateRow(string text, int x, ref int y, Action<ToggleImageButton> onChanged) {
-        ToggleImageButton row = ContentPanel.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(text, new System.Drawing.Rectangle(x, y, 290, PushButton.DefaultSize)));
+        ToggleImageButton row = ContentPanel.AddControl<ToggleImageButton>(new ToggleImageButton(text, new System.Drawing.Rectangle(x, y, 290, PushButton.DefaultSize)));
         row.TextPadding = 0;
         row.imageGap = 0;
         row.StateChanged += onChanged;
@@ -170,7 +170,7 @@ internal partial class AirportMapLayer : FormBase {
         int x = 300;
         // Buttons sit at x 300, right of the 290-wide rows, and align with their row's top.
         int y = row.Location.Y;
-        PushButton button = ContentPanel.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(text, x, y, 120));
+        PushButton button = ContentPanel.AddControl<PushButton>(new PushButton(text, x, y, 120));
         button.zyd += onClick;
         return button;
     }

@@ -149,12 +149,12 @@ internal class AlertForm : FormBase
         int top = 5;
         const int iconSize = 45;
         int labelHeight = PushButton.DefaultSize;
-        this.severityIcon = this.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
+        this.severityIcon = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
         mtg(severityIcon);
 
         left = severityIcon.Right + 5;
         int headerWidth = Width - 5 - left;
-        this.headerText = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
+        this.headerText = this.AddControl<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
         mtg(headerText);
         headerText.zyd += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
@@ -185,11 +185,11 @@ internal class AlertForm : FormBase
         left = 7;
         top = acknowledgeButton.Bottom + 7;
         this.ContentPanel = new ContentPanel2(this, left, top, Width - 2 * left, 200);
-        OutlinedLayer frame = this.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new Rectangle(left - 2, top - 2, ContentPanel.Width + 42 + 3, ContentPanel.Height + 4), null));
+        OutlinedLayer frame = this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(left - 2, top - 2, ContentPanel.Width + 42 + 3, ContentPanel.Height + 4), null));
         frame.OutlinePen = MapStyleCatalog.BlackPen2;
         top = frame.Bottom + 3;
 
-        this.counterLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(178071), new Rectangle(left, top, 150, labelHeight), 0, FontScaling.Font13Bold, null, null));
+        this.counterLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(178071), new Rectangle(left, top, 150, labelHeight), 0, FontScaling.Font13Bold, null, null));
 
         const int pageButtonWidth = 100;
         left = Width - 5 - pageButtonWidth;
@@ -229,12 +229,12 @@ internal class AlertForm : FormBase
         int top = 5;
         const int iconSize = 45;
         int labelHeight = PushButton.DefaultSize;
-        this.severityIcon = this.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
+        this.severityIcon = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
         mtg(severityIcon);
 
         left = severityIcon.Right + 5;
         int headerWidth = Width - 5 - left;
-        this.headerText = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
+        this.headerText = this.AddControl<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
         mtg(headerText);
         headerText.zyd += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
@@ -264,11 +264,11 @@ internal class AlertForm : FormBase
         left = 7;
         top = acknowledgeButton.Bottom + 7;
         this.ContentPanel = new ContentPanel2(this, left, top, Width - 2 * left, 200);
-        OutlinedLayer frame = this.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new Rectangle(left - 2, top - 2, ContentPanel.Width + 42 + 3, ContentPanel.Height + 4), null));
+        OutlinedLayer frame = this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(left - 2, top - 2, ContentPanel.Width + 42 + 3, ContentPanel.Height + 4), null));
         frame.OutlinePen = MapStyleCatalog.BlackPen2;
         top = frame.Bottom + 3;
 
-        this.counterLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(178071), new Rectangle(left, top, 150, labelHeight), 0, FontScaling.Font16Bold, null, null));
+        this.counterLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(178071), new Rectangle(left, top, 150, labelHeight), 0, FontScaling.Font16Bold, null, null));
 
         const int pageButtonWidth = 100;
         left = Width - 5 - pageButtonWidth;
@@ -465,7 +465,7 @@ internal class AlertForm : FormBase
 
         if (reports.Count > 1)
         {
-            this.ContentPanel.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(178175) + reports.Count, new Rectangle(left, top, width, 30), 0, font, null, null));
+            this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(178175) + reports.Count, new Rectangle(left, top, width, 30), 0, font, null, null));
             top += 35;
         }
 
@@ -481,7 +481,7 @@ internal class AlertForm : FormBase
         ContentPanel2 panel = ContentPanel;
         int rowHeight = FontScaling.isHighDensity ? 30 : 28;
 
-        ShadedPaintLayer marker = panel.__ne26e8be10bed0b13f0e906aa<ShadedPaintLayer>(new ShadedPaintLayer(new Rectangle(left, top, 45, 55), null, new System.Action<ControlBase, Graphics, Bitmap, Point>(PaintTrafficMarker)));
+        ShadedPaintLayer marker = panel.AddControl<ShadedPaintLayer>(new ShadedPaintLayer(new Rectangle(left, top, 45, 55), null, new System.Action<ControlBase, Graphics, Bitmap, Point>(PaintTrafficMarker)));
         marker.IsSelectable = true;
         marker.zyd += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
         int markerWidth = marker.Width + 5;
@@ -499,7 +499,7 @@ internal class AlertForm : FormBase
         BitmapFont summaryFont = FontScaling.Font16BoldUnderline;
         lorriRo.iColor textColor = report.AlertSeverity >= lorriRo.Alerting.AlertSeverity.Warning ? warningColor : lorriRo.iColors.UI.TextLink;
 
-        LabelLayer summaryLabel = panel.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(summary, new Rectangle(left, top, width, rowHeight), 0, summaryFont, null, textColor));
+        LabelLayer summaryLabel = panel.AddControl<LabelLayer>(new LabelLayer(summary, new Rectangle(left, top, width, rowHeight), 0, summaryFont, null, textColor));
         // The border follows the report ID across rebuilds, so the selection survives the periodic
         // refresh.
         if (report.ReportID == this.selectedReportId)
@@ -540,7 +540,7 @@ internal class AlertForm : FormBase
         }
         string details = StringTable.Lookup(177688) + report.Heading.Degrees + StringTable.Lookup(13961) + horizontalVelocityText + verticalVelocityText;
 
-        LabelLayer detailLabel = panel.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(details, new Rectangle(left, top, width, rowHeight), 0, FontScaling.Font13Bold, null, null));
+        LabelLayer detailLabel = panel.AddControl<LabelLayer>(new LabelLayer(details, new Rectangle(left, top, width, rowHeight), 0, FontScaling.Font13Bold, null, null));
         top = detailLabel.Bottom + 7;
     }
 

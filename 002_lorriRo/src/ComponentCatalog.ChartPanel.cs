@@ -16,7 +16,7 @@ internal partial class ComponentCatalog : FormBase {
 			ParentControl.Name = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
 			int itemWidth = wide ? 300 : 450;
-			ParentControl.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			ParentControl.AddControl(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			int y = 45;
 			AddGroupItem(StringTable.Lookup(179252), lorriRo.Updating.GroupCode.VfrSec, ref y, itemWidth, left);
 			AddGroupItem(StringTable.Lookup(180815), lorriRo.Updating.GroupCode.VfrTac, ref y, itemWidth, left);
@@ -40,10 +40,10 @@ internal partial class ComponentCatalog : FormBase {
 			left = 2;
 			OutlinedLayer group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 200), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			y = 45;
 			Formatter = MenuItem.CreateGroup(StringTable.Lookup(183586));
-			MenuItem fullItem = group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(5, y, itemWidth, 45)));
+			MenuItem fullItem = group.AddControl(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(5, y, itemWidth, 45)));
 			fullItem.Theme = optionFont;
 			// Wide places the low-resolution option to the right of the full option on the same
 			// row. Narrow places it 60 px lower.
@@ -52,14 +52,14 @@ internal partial class ComponentCatalog : FormBase {
 			} else {
 				y = y + 60;
 			}
-			MenuItem lowItem = group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(left, y, itemWidth, 45)));
+			MenuItem lowItem = group.AddControl(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(left, y, itemWidth, 45)));
 			lowItem.Theme = optionFont;
 			// The selection is set before the handler is attached, so the initial value does not
 			// start the resolution prompt.
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
 			Formatter.SelectionChanged += new System.Action<MenuItem>(ToggleLowResolutionDownload);
 			ControlBase.ija(new ControlBase[] { fullItem, lowItem });
-			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(left + 42, y + 34, itemWidth, 28), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(left + 42, y + 34, itemWidth, 28), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
 			// The box height follows y, so the narrow layout gets a box 60 px taller than the wide
 			// one.
 			group.Height = y + 70;
@@ -68,19 +68,19 @@ internal partial class ComponentCatalog : FormBase {
 			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 60), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			y = 5;
-			ToggleImageButton alwaysToggle = group.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(StringTable.Lookup(183583), FontScaling.Font16Regular, new System.Drawing.Rectangle(2, y, 440, 50), StringTable.Lookup(3404)));
+			ToggleImageButton alwaysToggle = group.AddControl(new ToggleImageButton(StringTable.Lookup(183583), FontScaling.Font16Regular, new System.Drawing.Rectangle(2, y, 440, 50), StringTable.Lookup(3404)));
 			alwaysToggle.IsChecked = ComponentCatalog.Current.IsDirty;
 			alwaysToggle.StateChanged += new System.Action<ToggleImageButton>(ApplyDownloadChoice);
 			top = group.Bottom + 15;
 			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 185), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 5, 330, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
-			Layout = group.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 45, 455, 70), 5, FontScaling.Font14Bold));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 5, 330, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			Layout = group.AddControl(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 45, 455, 70), 5, FontScaling.Font14Bold));
 			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
 			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
-			group.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 455, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
+			group.AddControl(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 455, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
 			top = group.Bottom + 10;
 			Header = ((Container2)Options).AddControl(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(10, top, 240, 50)));
 			Header.zyd += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
@@ -95,10 +95,10 @@ internal partial class ComponentCatalog : FormBase {
 			int top = 10;
 			// The alternate layout places the groups in a fixed 360 px left column that fills the
 			// panel height, with the other boxes in a 350 px column to its right.
-			ParentControl = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 360, Height - 20), BackgroundBrush));
+			ParentControl = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 360, Height - 20), BackgroundBrush));
 			ParentControl.Name = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
-			ParentControl.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			ParentControl.AddControl(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			int y = 50;
 			AddGroupItem(StringTable.Lookup(179252), lorriRo.Updating.GroupCode.VfrSec, ref y, 350, 5);
 			AddGroupItem(StringTable.Lookup(180815), lorriRo.Updating.GroupCode.VfrTac, ref y, 350, 5);
@@ -110,37 +110,37 @@ internal partial class ComponentCatalog : FormBase {
 			y = y + 5;
 			// Here the 114520 button sits inside the group box below the last group. There is no
 			// close button in this layout.
-			Header = ParentControl.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(15, y, 330, 50)));
+			Header = ParentControl.AddControl(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(15, y, 330, 50)));
 			Header.zyd += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
 			left = ParentControl.Right + 15;
-			OutlinedLayer group = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 190), BackgroundBrush));
+			OutlinedLayer group = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 190), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
 			y = 50;
 			Formatter = MenuItem.CreateGroup(StringTable.Lookup(183586));
-			group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
+			group.AddControl(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
 			y = y + 60;
-			group.__ne26e8be10bed0b13f0e906aa(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
+			group.AddControl(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
 			Formatter.SelectionChanged += new System.Action<MenuItem>(ToggleLowResolutionDownload);
-			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(48, y + 34, 340, 30), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(48, y + 34, 340, 30), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
 			top = group.Bottom + 15;
-			group = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 80), BackgroundBrush));
+			group = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 80), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
 			y = 12;
-			ToggleImageButton alwaysToggle = group.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(StringTable.Lookup(183583), FontScaling.Font16Regular, new System.Drawing.Rectangle(10, y, 340, 50), StringTable.Lookup(3404)));
+			ToggleImageButton alwaysToggle = group.AddControl(new ToggleImageButton(StringTable.Lookup(183583), FontScaling.Font16Regular, new System.Drawing.Rectangle(10, y, 340, 50), StringTable.Lookup(3404)));
 			alwaysToggle.IsChecked = ComponentCatalog.Current.IsDirty;
 			alwaysToggle.StateChanged += new System.Action<ToggleImageButton>(ApplyDownloadChoice);
 			top = group.Bottom + 15;
-			group = __ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 205), BackgroundBrush));
+			group = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 205), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 10, 330, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
-			Layout = group.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 55, 330, 70), 5, FontScaling.Font16Bold));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 10, 330, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			Layout = group.AddControl(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 55, 330, 70), 5, FontScaling.Font16Bold));
 			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
 			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
-			group.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 330, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
+			group.AddControl(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 330, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
 		}
 
 		private void OnCloseRequested(ControlBase sender, System.Drawing.Point point) {
@@ -266,7 +266,7 @@ internal partial class ComponentCatalog : FormBase {
 			// and the 300 px wide-layout column gets 65 px rows for the wrapped text.
 			BitmapFont font = width > 320 ? FontScaling.Font16Bold : FontScaling.Font14Bold;
 			int height = width > 320 ? 55 : 65;
-			ToggleImageButton item = ParentControl.__ne26e8be10bed0b13f0e906aa(new ToggleImageButton(text, font, new System.Drawing.Rectangle(x, y, width, height), StringTable.Lookup(3404)));
+			ToggleImageButton item = ParentControl.AddControl(new ToggleImageButton(text, font, new System.Drawing.Rectangle(x, y, width, height), StringTable.Lookup(3404)));
 			item.Background = ColorPalette.Yellow;
 			item.showBorder = true;
 			item.Tag = code;
@@ -359,7 +359,7 @@ internal partial class ComponentCatalog : FormBase {
 				}
 				item.Text_FontSize = 0.93f;
 				item.Tag = mount;
-				__ne26e8be10bed0b13f0e906aa(item);
+				AddControl(item);
 				top = item.Bottom + 10;
 			}
 			top = top + 15;

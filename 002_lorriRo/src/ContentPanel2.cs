@@ -180,7 +180,6 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		return label;
 	}
 	public T Add<T>(T a) where T : ControlBase { return AddControl(a); }
-	public T __ne26e8be10bed0b13f0e906aa<T>(T a) where T : ControlBase { return AddControl(a); }
 
 	public ControlBase AttachElement( ControlBase uiElement ) {
 		// lastElement is the element with the greatest Bottom + 5, which becomes ContentBottom. On a

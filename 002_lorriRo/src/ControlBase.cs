@@ -544,9 +544,6 @@ internal class ControlBase : IDisposable, Container2
 	public T AddLabel<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddItem<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T InsertItem<T>(T control) where T : ControlBase { return AddControl(control); }
-	public T iiu<T>(T control) where T : ControlBase { return AddControl(control); }
-	public T iiv<T>(T control) where T : ControlBase { return AddControl(control); }
-	public T __ne26e8be10bed0b13f0e906aa<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddLayer<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddText<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddButton<T>(T control) where T : ControlBase { return AddControl(control); }

@@ -56,7 +56,7 @@ internal class FlightPlanPicker : FormBase
 		}
 		bool flag = false;
 		string val2 = (IsSaveMode ? StringTable.Lookup(160036) : StringTable.Lookup(161483));
-		this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(val2, new Rectangle(num, val - 3, Width - 2 * num, 30), 0, FontScaling.Font14Bold, null, null));
+		this.AddControl<LabelLayer>(new LabelLayer(val2, new Rectangle(num, val - 3, Width - 2 * num, 30), 0, FontScaling.Font14Bold, null, null));
 		int num3 = ((lorriRo.Constants.IsCompactLayout && lorriRo.Constants.IsLandscapeMode) ? (Height - 112) : (Height - 140));
 		planList = new SelectableList<string>(this, 2, 42, Width - 4, num3);
 		planList.ContentChanged += UpdateSelectionDetails;

@@ -498,7 +498,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public T AddChild<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T Add<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddComponent<T>(T control) where T : ControlBase { return AddControl(control); }
-	public T __ne26e8be10bed0b13f0e906aa<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T addControl<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddChild2<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T ControlCreate<T>(T control) where T : ControlBase { return AddControl(control); }

@@ -156,7 +156,7 @@ InfoFormBase: FormBase
 			ret.zyd+= paction;
 		}
 
-		this.__ne26e8be10bed0b13f0e906aa<PushButton>(ret);
+		this.AddControl<PushButton>(ret);
 
 		AdvancePosition(ref x, ref y, ref i);
 

@@ -152,7 +152,7 @@ internal class LicenseDialog : FormBase
             // 45 in compact (30 × 1.5).
             int num = (int)Math.Round(FontScaling.zoomScale * (Constants.IsCompactLayout ? 30 : 40));
             BitmapFont hgaliik = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font22Bold;
-            LabelLayer title = __ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(196221), new Rectangle(3, 3, Width - 6, num), 0, hgaliik, ColorPalette.White, (iColor)iColors.Red_Dark));
+            LabelLayer title = AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(196221), new Rectangle(3, 3, Width - 6, num), 0, hgaliik, ColorPalette.White, (iColor)iColors.Red_Dark));
             title.Text_Antialiased = true;
             mtg(title);
             StatusNotifier.jgk = MapStyleCatalog.RedPen3;
@@ -253,7 +253,7 @@ internal class ContentPanel3 : FormBase
             int buttonWidth = 200;
             // The 200 px close button is centred in the panel, e.g. panel width 600 gives x = 200.
             x = (ContentPanel.Width - buttonWidth) / 2;
-            PushButton item = ContentPanel.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(59037), x, y, buttonWidth));
+            PushButton item = ContentPanel.AddControl<PushButton>(new PushButton(StringTable.Lookup(59037), x, y, buttonWidth));
             item.zyd += OnCloseClick;
             __nddbbb6e3dcf507ff32652006();
         }
@@ -280,7 +280,7 @@ internal class ContentPanel3 : FormBase
             int num = (ContentPanel.Width - leftMargin - sysImg.Width) / 2 ;
             ImageLayer2 sysImgBox = new ImageLayer2(new Rectangle(num, marginTop, sysImg.Width, sysImg.Height), null);
             sysImgBox.AlphaImage = sysImg;
-            ContentPanel.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(sysImgBox);
+            ContentPanel.AddControl<ImageLayer2>(sysImgBox);
             // Images get 4 px more spacing below them than labels do.
             marginTop = sysImgBox.Bottom + itemSpacing + 4;
             return sysImgBox;
@@ -291,7 +291,7 @@ internal class ContentPanel3 : FormBase
             Size size = font.MeasureScaled(s,width, textScale);
             Rectangle bounds = new Rectangle(leftMargin,marginTop,width,size.Height);
             var helpText = new LabelLayer(s, bounds, 0, font, (ThemeBrush)null, color);
-            ContentPanel.__ne26e8be10bed0b13f0e906aa<LabelLayer>(helpText);
+            ContentPanel.AddControl<LabelLayer>(helpText);
             marginTop = helpText.Bottom + itemSpacing;
             return helpText;
         }

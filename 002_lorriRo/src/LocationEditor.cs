@@ -219,18 +219,18 @@ using lorriRo.Data;
             BitmapFont labelFont = FontScaling.Font11Regular, descriptionFont = FontScaling.Font13Bold, valueFont = FontScaling.Font16Bold;
 
 			{ // name
-				LabelLayer label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195348), new Rectangle(x, y, 200, labelHeight), 0, labelFont));
+				LabelLayer label = this.AddControl(new LabelLayer(StringTable.Lookup(195348), new Rectangle(x, y, 200, labelHeight), 0, labelFont));
 
 				y = label.Bottom + 1;
-				nameField = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(167556), new Rectangle(x, y, 260, rowHeight), 5, valueFont));
+				nameField = this.AddControl(new TextField(StringTable.Lookup(167556), new Rectangle(x, y, 260, rowHeight), 5, valueFont));
 				nameField.RequiresRedraw = true;
 				nameField.zyd += new Action<ControlBase, Point>(OnNameClicked);
 				x = nameField.Right + 10;
 				y = label.Top;
 
-				this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195427), new Rectangle(x, y, 85, labelHeight), 0, labelFont));
+				this.AddControl(new LabelLayer(StringTable.Lookup(195427), new Rectangle(x, y, 85, labelHeight), 0, labelFont));
 				y = nameField.Top;
-				groupField = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(195340), new Rectangle(x, y, 200, rowHeight), 5, valueFont));
+				groupField = this.AddControl(new TextField(StringTable.Lookup(195340), new Rectangle(x, y, 200, rowHeight), 5, valueFont));
 				groupField.RequiresRedraw = true;
 				groupField.zyd += new Action<ControlBase, Point>(OnGroupButtonClicked);
 			}
@@ -238,8 +238,8 @@ using lorriRo.Data;
 			{ // description
 				y = groupField.Bottom + 2;
 				x = margin;
-				y = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195470), new Rectangle(x, y, 145, labelHeight), 0, labelFont)).Bottom + 1;
-				descriptionField = this.__ne26e8be10bed0b13f0e906aa(new TextField(StringTable.Lookup(195483), new Rectangle(x, y, groupField.Right - x, 2 * rowHeight + 10), 5, descriptionFont));
+				y = this.AddControl(new LabelLayer(StringTable.Lookup(195470), new Rectangle(x, y, 145, labelHeight), 0, labelFont)).Bottom + 1;
+				descriptionField = this.AddControl(new TextField(StringTable.Lookup(195483), new Rectangle(x, y, groupField.Right - x, 2 * rowHeight + 10), 5, descriptionFont));
 				descriptionField.RequiresRedraw = true;
 				descriptionField.ifu = false;
 				descriptionField.zyd += new Action<ControlBase, Point>(OnDescriptionClicked);
@@ -248,20 +248,20 @@ using lorriRo.Data;
 			{ // marker
 				y = descriptionField.Bottom + 2;
 				x = margin;
-				LabelLayer label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195457), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
-				layoutButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195463), new Rectangle(x, label.Bottom + 1, 105, rowHeight)));
+				LabelLayer label = this.AddControl(new LabelLayer(StringTable.Lookup(195457), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
+				layoutButton = this.AddControl(new PushButton(StringTable.Lookup(195463), new Rectangle(x, label.Bottom + 1, 105, rowHeight)));
 				layoutButton.zyd += new Action<ControlBase, Point>(OnLayoutButtonClicked);
 
 				x = layoutButton.Right + 10;
-				label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195401), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
-				colorButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195408), new Rectangle(x, label.Bottom + 1, 145, rowHeight)));
+				label = this.AddControl(new LabelLayer(StringTable.Lookup(195401), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
+				colorButton = this.AddControl(new PushButton(StringTable.Lookup(195408), new Rectangle(x, label.Bottom + 1, 145, rowHeight)));
 				colorButton.zyd += new Action<ControlBase, Point>(OnColorButtonClicked);
 
 				// The icon column lines up with the left edge of the group field and takes its
 				// width, so the marker row matches the name row.
 				x = groupField.Left;
-				label = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195416), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
-				iconButton = this.__ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(195333), new Rectangle(x, label.Bottom + 1, groupField.Width, rowHeight)));
+				label = this.AddControl(new LabelLayer(StringTable.Lookup(195416), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
+				iconButton = this.AddControl(new PushButton(StringTable.Lookup(195333), new Rectangle(x, label.Bottom + 1, groupField.Width, rowHeight)));
 				// A starting width for the icon; the Category setter later widens it to fit the
 				// icon with equal padding.
 				iconButton.TextPadding = PushButton.DefaultSize;
@@ -274,19 +274,19 @@ using lorriRo.Data;
 			{ // position
 				y = iconButton.Bottom + 16;
 				x = margin;
-				this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(x, y, Width - 2 * x, 140), frameBrush)).OutlinePen = MapStyleCatalog.BlackPen2;
+				this.AddControl(new OutlinedLayer(new Rectangle(x, y, Width - 2 * x, 140), frameBrush)).OutlinePen = MapStyleCatalog.BlackPen2;
 				x += 10;
 				y += 10;
 				rowHeight = 30;
 
 				int valueWidth = 180;
-				x = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195565), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).Right + 5;
-				latitudeDecimalLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195570), new Rectangle(x, y, valueWidth, rowHeight), 0, valueFont));
-				latitudeDmsLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195506), new Rectangle(x, y + rowHeight, valueWidth, rowHeight), 0, valueFont));
+				x = this.AddControl(new LabelLayer(StringTable.Lookup(195565), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).Right + 5;
+				latitudeDecimalLabel = this.AddControl(new LabelLayer(StringTable.Lookup(195570), new Rectangle(x, y, valueWidth, rowHeight), 0, valueFont));
+				latitudeDmsLabel = this.AddControl(new LabelLayer(StringTable.Lookup(195506), new Rectangle(x, y + rowHeight, valueWidth, rowHeight), 0, valueFont));
 				x = latitudeDecimalLabel.Right + 10;
-				x = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195516), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).Right + 5;
-				longitudeDecimalLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195422), new Rectangle(x, y, valueWidth, rowHeight), 0, valueFont));
-				longitudeDmsLabel = this.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(195496), new Rectangle(x, y + rowHeight, valueWidth, rowHeight), 0, valueFont));
+				x = this.AddControl(new LabelLayer(StringTable.Lookup(195516), new Rectangle(x, y, 40, rowHeight), 0, labelFont)).Right + 5;
+				longitudeDecimalLabel = this.AddControl(new LabelLayer(StringTable.Lookup(195422), new Rectangle(x, y, valueWidth, rowHeight), 0, valueFont));
+				longitudeDmsLabel = this.AddControl(new LabelLayer(StringTable.Lookup(195496), new Rectangle(x, y + rowHeight, valueWidth, rowHeight), 0, valueFont));
 				// Moves below both coordinate rows: 2 × 30 + 10 = 70 pixels.
 				y += 2 * rowHeight + 10;
 

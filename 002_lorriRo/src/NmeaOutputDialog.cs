@@ -87,7 +87,7 @@ internal class NmeaOutputDialog : FormBase
 		int num = left;
 		int num2 = LayoutMetrics.Bottom + 5;
 		BitmapFont font = FontScaling.Font14Bold;
-		LabelLayer label = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(163126), new Rectangle(num, num2, 300, 35), 0, font, null, null));
+		LabelLayer label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(163126), new Rectangle(num, num2, 300, 35), 0, font, null, null));
 		this.portGroup = MenuItem.CreateGroup(StringTable.Lookup(163080));
 		this.portGroup.SelectionChanged += this.OnPortChanged;
 		num2 = label.Bottom;
@@ -97,7 +97,7 @@ internal class NmeaOutputDialog : FormBase
 		this.baud9600Option = this.AddOption(this.portGroup, StringTable.Lookup(160467), 9600, ref num, num2);
 		this.baud19200Option = this.AddOption(this.portGroup, StringTable.Lookup(163171), 19200, ref num, num2);
 		num2 += 50;
-		num2 = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(160391), new Rectangle(left, num2, 450, 35), 0, font, null, null)).Bottom;
+		num2 = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(160391), new Rectangle(left, num2, 450, 35), 0, font, null, null)).Bottom;
 		this.modeGroup = MenuItem.CreateGroup(StringTable.Lookup(160483));
 		this.modeGroup.SelectionChanged += this.OnModeChanged;
 		num = left + 10;
@@ -142,7 +142,7 @@ internal class NmeaOutputDialog : FormBase
 	private ToggleImageButton AddSentenceToggle(string text, ref int xStep, ref int yStep) {
 		int x = 10 + xStep * 115;
 		ToggleImageButton toggle = new ToggleImageButton(text, FontScaling.Font12Regular, new Rectangle(x, yStep, 115, 30), StringTable.Lookup(3404));
-		this.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(toggle);
+		this.AddControl<ToggleImageButton>(toggle);
 		if (++xStep >= 4) {
 			xStep = 0;
 			yStep += 40;
@@ -160,7 +160,7 @@ internal class NmeaOutputDialog : FormBase
 		MenuItem p = new MenuItem(group, text, new Rectangle(xpos, ypos, width, 30), FontScaling.Font11Bold) {
 			Tag = value
 		};
-		this.__ne26e8be10bed0b13f0e906aa<MenuItem>(p);
+		this.AddControl<MenuItem>(p);
 		xpos += width + 20;
 		return p;
 	}

@@ -93,7 +93,7 @@ internal class PlanEditorForm : DialogBase
          if (!compact)
          {
             messageHeight = scaledFont.MeasureWrapped(message, Width - 20).Height;
-            top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).Bottom + 5 + spacing;
+            top = this.AddControl<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).Bottom + 5 + spacing;
             message = "";
          }
          else
@@ -131,7 +131,7 @@ internal class PlanEditorForm : DialogBase
          messageHeight = MathUtil.Clamp(messageHeight, 0, 44);
       }
 
-      top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).Bottom + 5 + spacing;
+      top = this.AddControl<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, Width - 20, messageHeight), 0, textFont, null, null)).Bottom + 5 + spacing;
 
       int labelHeight = FontScaling.isHighDensity ? 36 : 30;
       int fieldHeight = FontScaling.isHighDensity ? 55 : 45;
@@ -157,11 +157,11 @@ internal class PlanEditorForm : DialogBase
       int passwordLeft = left + emailWidth + 10;
       int buttonLeft = passwordLeft + passwordWidth + 10;
 
-      this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(144889), new Rectangle(left, top, emailWidth, labelHeight), 5, headerFont, null, null));
-      this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(144799), new Rectangle(passwordLeft, top, passwordWidth, labelHeight), 5, headerFont, null, null));
+      this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(144889), new Rectangle(left, top, emailWidth, labelHeight), 5, headerFont, null, null));
+      this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(144799), new Rectangle(passwordLeft, top, passwordWidth, labelHeight), 5, headerFont, null, null));
       top += labelHeight;
 
-      CurrentRecord = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(manager.ProfileLabel, new Rectangle(left, top, emailWidth, fieldHeight), 5, textFont, null, null));
+      CurrentRecord = this.AddControl<TextField>(new TextField(manager.ProfileLabel, new Rectangle(left, top, emailWidth, fieldHeight), 5, textFont, null, null));
       CurrentRecord.RequiresRedraw = true;
       CurrentRecord.MaxLength = 100;
       CurrentRecord.Prompt = StringTable.Lookup(16837);
@@ -176,7 +176,7 @@ internal class PlanEditorForm : DialogBase
       // A placeholder profile has no stored key, so the password field starts empty instead of
       // decoding one.
       string password = manager.CurrentProfile.IsPlaceholder ? "" : SessionRecord.Decode(manager.CurrentProfile.Key);
-      CompareRecord = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(password, new Rectangle(passwordLeft, top, passwordWidth, fieldHeight), 5, textFont, null, null));
+      CompareRecord = this.AddControl<TextField>(new TextField(password, new Rectangle(passwordLeft, top, passwordWidth, fieldHeight), 5, textFont, null, null));
       CompareRecord.RequiresRedraw = true;
       CompareRecord.IsMasked = true;
       CompareRecord.MaxLength = 20;
@@ -207,11 +207,11 @@ internal class PlanEditorForm : DialogBase
 
       // The links row sits just under the input fields, left under email and right under password.
       top = CurrentRecord.Bottom + 5;
-      LabelLayer createLink = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(153723), new Rectangle(left, top, passwordWidth - 10, labelHeight + spacing), 5, FontScaling.Font16Underline, null, iColors.UI.TextLink));
+      LabelLayer createLink = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(153723), new Rectangle(left, top, passwordWidth - 10, labelHeight + spacing), 5, FontScaling.Font16Underline, null, iColors.UI.TextLink));
       createLink.IsHighlighted = true;
       createLink.ifu = false;
       createLink.zyd += new Action<ControlBase, Point>(OnItemDoubleClick);
-      LabelLayer resetLink = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(153674), new Rectangle(passwordLeft, top, passwordWidth, labelHeight + spacing), 5, FontScaling.Font16Underline, null, iColors.UI.TextLink));
+      LabelLayer resetLink = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(153674), new Rectangle(passwordLeft, top, passwordWidth, labelHeight + spacing), 5, FontScaling.Font16Underline, null, iColors.UI.TextLink));
       resetLink.IsHighlighted = true;
       resetLink.ifu = false;
       resetLink.zyd += new Action<ControlBase, Point>(OnResetPasswordClick);

@@ -49,11 +49,11 @@ internal class PlanNameDialog : DialogBase
       int width = Width - 2 * margin;
       string message = StringTable.Lookup(149441);
       Size messageSize = FontScaling.ScaleFont(textFont).MeasureWrapped(message, width - 20);
-      top = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, width, messageSize.Height + 10), 0, textFont, null, null)).Bottom + 15;
-      this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(144851), new Rectangle(left, top, width, rowHeight), 0, headerFont, null, null)).zxc = true;
+      top = this.AddControl<LabelLayer>(new LabelLayer(message, new Rectangle(left, top, width, messageSize.Height + 10), 0, textFont, null, null)).Bottom + 15;
+      this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(144851), new Rectangle(left, top, width, rowHeight), 0, headerFont, null, null)).zxc = true;
       top += rowHeight;
 
-      CurrentRecord = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField(manager.ProfileLabel, new Rectangle(left, top, width, rowHeight), 5, textFont, null, null));
+      CurrentRecord = this.AddControl<TextField>(new TextField(manager.ProfileLabel, new Rectangle(left, top, width, rowHeight), 5, textFont, null, null));
       CurrentRecord.RequiresRedraw = true;
       CurrentRecord.MaxLength = 100;
       CurrentRecord.Prompt = StringTable.Lookup(149500);
@@ -77,7 +77,7 @@ internal class PlanNameDialog : DialogBase
       otherButton.Height = buttonHeight;
       top = otherButton.Bottom + 25;
 
-      optionToggle = this.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(149097), new Rectangle(left, top, width, 50)));
+      optionToggle = this.AddControl<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(149097), new Rectangle(left, top, width, 50)));
       // The option starts checked each time the dialog opens.
       optionToggle.IsChecked = true;
       mta(CurrentRecord);

@@ -143,26 +143,26 @@ class RouteForm : FormBase
         var SmallRowHeight = ButtonHeightAdjusted + 5;
 
         // Altitude caption.
-        altitudeCaptionLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(190049), new Rectangle(X, Y + 10, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
+        altitudeCaptionLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(190049), new Rectangle(X, Y + 10, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(altitudeCaptionLabel);
 
         Y += SmallRowHeight - 10;
 
-        LabelLayer tTopLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(158502), new Rectangle(X, Y + 5, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
+        LabelLayer tTopLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(158502), new Rectangle(X, Y + 5, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(tTopLabel);
 
-        LabelLayer tBottomLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer("", new Rectangle(X, Y + ButtonHeightAdjusted, ButtonWidthStd, RowHeight - ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
+        LabelLayer tBottomLabel = this.AddControl<LabelLayer>(new LabelLayer("", new Rectangle(X, Y + ButtonHeightAdjusted, ButtonWidthStd, RowHeight - ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(tBottomLabel);
 
         Y += RowHeight;
 
         // Ground elevation caption and value.
-        groundCaptionLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(158516), new Rectangle(X, Y, ButtonWidthStd, PushButton.DefaultSize), 0, FontScaling.Font14Bold, null, null));
+        groundCaptionLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(158516), new Rectangle(X, Y, ButtonWidthStd, PushButton.DefaultSize), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(groundCaptionLabel);
 
         Y += SmallRowHeight - 10;
 
-        groundElevationLabel = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(55245), new Rectangle(X, Y, ButtonWidthNarrow, ButtonHeightStd - 10), 0, FontScaling.Font16Regular, null, null));
+        groundElevationLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(55245), new Rectangle(X, Y, ButtonWidthNarrow, ButtonHeightStd - 10), 0, FontScaling.Font16Regular, null, null));
         groundElevationLabel.Text_Antialiased = true;
         LayoutStandardControl(groundElevationLabel);
 
@@ -185,7 +185,7 @@ class RouteForm : FormBase
         altitudeUpButton.zyb += handleClick_Reanalyze;
 
         Y += RowHeight;
-        altitudeField = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField("", new Rectangle(X + 1, Y, ButtonWidthNarrow - 1, ButtonHeightAdjusted), 3, FontScaling.Font16Regular));
+        altitudeField = this.AddControl<TextField>(new TextField("", new Rectangle(X + 1, Y, ButtonWidthNarrow - 1, ButtonHeightAdjusted), 3, FontScaling.Font16Regular));
 
         Y += SmallRowHeight;
         altitudeDownButton = mtb(StringTable.Lookup(158473), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeDownSmall));

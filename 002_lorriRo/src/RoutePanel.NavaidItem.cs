@@ -63,9 +63,9 @@ internal partial class RoutePanel : FormBase
             bool hasProcedure = Procedure != null;
             if (IsPrimary)
             {
-                PlateHeaderLabel = iiu(new LabelLayer(StringTable.Lookup(132575), new Rectangle(indent + ColumnOffset, top, labelWidth, 26), 0, DisabledFill, null, Text_Color));
+                PlateHeaderLabel = AddControl(new LabelLayer(StringTable.Lookup(132575), new Rectangle(indent + ColumnOffset, top, labelWidth, 26), 0, DisabledFill, null, Text_Color));
                 if (hasProcedure)
-                    MidLabel = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset, PlateHeaderLabel.Bottom + 2, labelWidth, 40), 0, null, null, lorriRo.iColors.UI.TextLink_Dark));
+                    MidLabel = AddControl(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset, PlateHeaderLabel.Bottom + 2, labelWidth, 40), 0, null, null, lorriRo.iColors.UI.TextLink_Dark));
                 if (hasProcedure)
                 {
                     var plate = Procedure.Plate;
@@ -84,14 +84,14 @@ internal partial class RoutePanel : FormBase
             }
             // Route Name
             int nameWidth = labelWidth - 57;
-            put = iiu(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset + 7, top, nameWidth, nameHeight), 0, DescriptionFont, null, Text_Color));
+            put = AddControl(new LabelLayer(StringTable.Lookup(132134), new Rectangle(indent + ColumnOffset + 7, top, nameWidth, nameHeight), 0, DescriptionFont, null, Text_Color));
             put.Text_FontSize = 0.93f;
             put.ifu = false;
             top = put.Bottom + 2;
             ControlBase lowest = put;
             if (Waypoint.HasDynamicLocation)
             {
-                ExtraLabel = iiu(new LabelLayer(StringTable.Lookup(132259), new Rectangle(indent + ColumnOffset + 7, top - 5, nameWidth, 30), 0, FontScaling.Font12Regular, null, lorriRo.iColors.Red_Dark));
+                ExtraLabel = AddControl(new LabelLayer(StringTable.Lookup(132259), new Rectangle(indent + ColumnOffset + 7, top - 5, nameWidth, 30), 0, FontScaling.Font12Regular, null, lorriRo.iColors.Red_Dark));
                 top = ExtraLabel.Bottom;
                 lowest = ExtraLabel;
             }
@@ -102,7 +102,7 @@ internal partial class RoutePanel : FormBase
                     top -= 8;
                 // The note is narrower when the dynamic-location label is present.
                 int noteWidth = (ExtraLabel != null) ? (nameWidth - 64) : (nameWidth - 20);
-                NoteLabel = iiu(new LabelLayer(altitudeText, new Rectangle(indent + ColumnOffset + 27, top, noteWidth, 30), 0, FontScaling.Font13Regular, null, lorriRo.iColors.UI.LabelText));
+                NoteLabel = AddControl(new LabelLayer(altitudeText, new Rectangle(indent + ColumnOffset + 27, top, noteWidth, 30), 0, FontScaling.Font13Regular, null, lorriRo.iColors.UI.LabelText));
                 NoteLabel.Text_FontSize = 0.93f;
                 NoteLabel.ifu = false;
                 top = NoteLabel.Bottom;
@@ -112,12 +112,12 @@ internal partial class RoutePanel : FormBase
             CreateIcon(8);
             if (IsPrimary)
             {
-                CollapseButton = iiv(new PushButton(StringTable.Lookup(132229), new Rectangle(Width - ActiveIcon.Width - 9, 4, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
+                CollapseButton = AddControl(new PushButton(StringTable.Lookup(132229), new Rectangle(Width - ActiveIcon.Width - 9, 4, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
                 CollapseButton.Image = CollapseIcon;
                 CollapseButton.zyd += OnCollapseClicked;
                 CollapseButton.Highlighted = true;
             }
-            DetailsButton = iiv(new PushButton(StringTable.Lookup(132238), new Rectangle(Width - ActiveIcon.Width - 9, CollapseIcon.Height + 12, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
+            DetailsButton = AddControl(new PushButton(StringTable.Lookup(132238), new Rectangle(Width - ActiveIcon.Width - 9, CollapseIcon.Height + 12, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
             DetailsButton.Image = ActiveIcon;
             DetailsButton.zyd += OnDetailsClicked;
             ConfigureLink(put);
@@ -235,8 +235,8 @@ internal partial class RoutePanel : FormBase
                 ApplyHeight();
             if (isCurrent)
             {
-                this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(Left + 1, 2, 7, Height - 2), RoutePanel.LayoutMetrics.FrameBrush));
-                var outline = this.__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(Left + 2, 2, Width - 5 - Left, Height - 5), null));
+                this.AddControl(new OutlinedLayer(new Rectangle(Left + 1, 2, 7, Height - 2), RoutePanel.LayoutMetrics.FrameBrush));
+                var outline = this.AddControl(new OutlinedLayer(new Rectangle(Left + 2, 2, Width - 5 - Left, Height - 5), null));
                 outline.OutlinePen = RoutePanel.LayoutMetrics.FramePen;
                 outline.zxi = new Rectangle(Left + 1, 1, Width - 3 - Left, Height - 3);
             }

@@ -393,7 +393,7 @@ internal partial class RoutePanel : FormBase
 			Bitmap bitmap = AppState.RefreshPending ? HighlightIcon : ButtonImage;
 			int left = 2;
 			Rectangle bounds = new Rectangle(left, top, bitmap.Width, bitmap.Height);
-			iconControl = this.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(new ImageLayer2(bounds, null));
+			iconControl = this.AddControl<ImageLayer2>(new ImageLayer2(bounds, null));
 			iconControl.ImageBitmap = bitmap;
 			iconControl.IsSelectable = true;
 			iconControl.zyd += OnChartClicked;

@@ -115,16 +115,16 @@ internal partial class RoutePanel : FormBase
         // Values start 2 to the right of the label column, e.g. 2 + 95 + 2 = 99 at normal density.
         int valueX = x + labelWidth + 2;
 
-        ControlBase time = frame.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(
+        ControlBase time = frame.AddControl<LabelLayer>(new LabelLayer(
             prefix + StringTable.Lookup(137232), new Rectangle(x, y, labelWidth, rowHeight), 0, TextFont, null, png));
-        ControlBase fuel = frame.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(
+        ControlBase fuel = frame.AddControl<LabelLayer>(new LabelLayer(
             prefix + StringTable.Lookup(137226), new Rectangle(x, y + rowHeight, labelWidth, rowHeight), 0, TextFont, null, png));
-        ControlBase distance = frame.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(
+        ControlBase distance = frame.AddControl<LabelLayer>(new LabelLayer(
             prefix + StringTable.Lookup(137220), new Rectangle(x, y + 2 * rowHeight, labelWidth, rowHeight), 0, TextFont, null, png));
         ControlBase.ija(new ControlBase[] { time, fuel, distance });
 
         string timeText = RouteWaypoints.LastWaypoint.TimeOffsetFromStart.DisplayHHMMSS(true, true);
-        time = frame.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(
+        time = frame.AddControl<LabelLayer>(new LabelLayer(
             timeText, new Rectangle(valueX, y, valueWidth, rowHeight), 0, SmallTextFont, null, png));
 
         double fuelBurned = RouteWaypoints.LastWaypoint.FuelBurnedSinceStart;
@@ -135,10 +135,10 @@ internal partial class RoutePanel : FormBase
         else
             fuelFormat = StringTable.Lookup(26410);
 
-        fuel = frame.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(
+        fuel = frame.AddControl<LabelLayer>(new LabelLayer(
             fuelBurned.ToString(fuelFormat) + StringTable.Lookup(47022) + AppState.AppSettings.FuelUnitAbbrev,
             new Rectangle(valueX, y + rowHeight, valueWidth, rowHeight), 0, SmallTextFont, null, png));
-        distance = frame.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(
+        distance = frame.AddControl<LabelLayer>(new LabelLayer(
             trackDistance.ToString(StringTable.Lookup(26410)),
             new Rectangle(valueX, y + 2 * rowHeight, valueWidth, rowHeight), 0, SmallTextFont, null, png));
         ControlBase.ija(new ControlBase[] { time, fuel, distance });

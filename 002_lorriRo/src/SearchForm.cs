@@ -118,12 +118,12 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			panelWidth += 4;
 		}
 
-		filterButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(163259) + filterNames[(int)Find.Filter.ResultsType] + StringTable.Lookup(43839), new Rectangle(left, top, 165, PushButton.DefaultSize)));
+		filterButton = AddControl(new PushButton(StringTable.Lookup(163259) + filterNames[(int)Find.Filter.ResultsType] + StringTable.Lookup(43839), new Rectangle(left, top, 165, PushButton.DefaultSize)));
 		filterButton.zyd += OnFilterClicked;
 		// The filter button sits left of the query field on the same row, so its width plus the 5
 		// px gap comes off the field.
 		fieldWidth -= filterButton.Width + 5;
-		queryField = __ne26e8be10bed0b13f0e906aa(new TextField("", new Rectangle(filterButton.Right + 5, top, fieldWidth, PushButton.DefaultSize), 5, font));
+		queryField = AddControl(new TextField("", new Rectangle(filterButton.Right + 5, top, fieldWidth, PushButton.DefaultSize), 5, font));
 		queryField.Text_Color = queryFieldColor;
 		queryField.ShowBorder = false;
 		queryField.Prompt = StringTable.Lookup(56644);
@@ -133,7 +133,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// Panel height is what is left below the field after the keypad and an 8 px margin.
 		aafy = new ContentPanel2(this, left, top, panelWidth, Constants.Height - top - keypadHeight - 8, true);
 		AddHintLabels();
-		__ne26e8be10bed0b13f0e906aa(new OutlinedLayer(new Rectangle(left - 3, top - 2, aafy.Width + 9 + 5, aafy.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen2;
+		AddControl(new OutlinedLayer(new Rectangle(left - 3, top - 2, aafy.Width + 9 + 5, aafy.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen2;
 		var r = new Rectangle(buttonX, 3, buttonWidth, buttonHeight);
 		// When not side by side, the button column starts just under the query field instead of at
 		// the top.
@@ -142,10 +142,10 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			r.Y = queryField.Bottom + 6;
 		}
 
-		clearButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(9195), r));
+		clearButton = AddControl(new PushButton(StringTable.Lookup(9195), r));
 		clearButton.zyd += OnClearClicked;
 		r.Y += buttonStep;
-		recentButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(183001) + suffix, r));
+		recentButton = AddControl(new PushButton(StringTable.Lookup(183001) + suffix, r));
 		recentButton.Text_FontSize = 10.0f;
 		recentButton.zyd += OnRecentClicked;
 		// With no history there is nothing to offer, so Recent starts disabled.
@@ -155,22 +155,22 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		}
 
 		r.Y += buttonStep;
-		findButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(7054) + suffix, r));
+		findButton = AddControl(new PushButton(StringTable.Lookup(7054) + suffix, r));
 		findButton.Text_FontSize = 10.0f;
 		findButton.zyd += OnFindClicked;
 		r.Y += buttonStep;
-		cancelButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(56644), r));
+		cancelButton = AddControl(new PushButton(StringTable.Lookup(56644), r));
 		cancelButton.zyd += OnCancelClicked;
 		cancelButton.Highlighted = true;
 		r.Y += buttonStep;
-		selectButton = __ne26e8be10bed0b13f0e906aa(new PushButton(StringTable.Lookup(1722), r));
+		selectButton = AddControl(new PushButton(StringTable.Lookup(1722), r));
 		selectButton.Enabled = false;
 		selectButton.zyd += OnSelectClicked;
 		int keypadWidth = Width - 6;
 		top = Height - keypadHeight - 2;
 		// The keypad is created last because assigning QueryText below writes through mor, which
 		// must already exist.
-		mor = __ne26e8be10bed0b13f0e906aa(NumericKeypad.CreateWithDefaultColors(new Rectangle(3, top, keypadWidth, 100), 5));
+		mor = AddControl(NumericKeypad.CreateWithDefaultColors(new Rectangle(3, top, keypadWidth, 100), 5));
 		mor.Changed += OnKeypadChanged;
 		mor.CurrentEntry = queryField;
 		mor.ItemSelected += OnKeypadItemSelected;
@@ -183,10 +183,10 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	void AddHintLabels()
 	{
 		int width = aafy.Width - 20;
-		aafy.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(163204), new Rectangle(10, 5, width, 40), 0, FontScaling.Font13Regular, null, null));
+		aafy.AddControl(new LabelLayer(StringTable.Lookup(163204), new Rectangle(10, 5, width, 40), 0, FontScaling.Font13Regular, null, null));
 		if (showHints)
 		{
-			aafy.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(163307), new Rectangle(10, 50, width, 40), 0, FontScaling.Font13Regular, null, (iColor)iColors.Red_Dark));
+			aafy.AddControl(new LabelLayer(StringTable.Lookup(163307), new Rectangle(10, 50, width, 40), 0, FontScaling.Font13Regular, null, (iColor)iColors.Red_Dark));
 		}
 	}
 
@@ -322,7 +322,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		}
 		else if (results.Count == 0)
 		{
-			aafy.__ne26e8be10bed0b13f0e906aa(new LabelLayer(StringTable.Lookup(36769) + queryField.Text + StringTable.Lookup(163287), new Rectangle(10, 5, 350, 40), 0, FontScaling.Font12Bold, null, null));
+			aafy.AddControl(new LabelLayer(StringTable.Lookup(36769) + queryField.Text + StringTable.Lookup(163287), new Rectangle(10, 5, 350, 40), 0, FontScaling.Font12Bold, null, null));
 		}
 		else if (results.IsMultiEntry)
 		{
@@ -338,7 +338,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 				var prefix = first ? "" : header;
 				first = false;
-				aafy.__ne26e8be10bed0b13f0e906aa(new ResultItem(rowIndex++, true, entry, prefix, extraHeight, count, new Rectangle(2, top, width, rowHeight)));
+				aafy.AddControl(new ResultItem(rowIndex++, true, entry, prefix, extraHeight, count, new Rectangle(2, top, width, rowHeight)));
 				// Every row after the first gets a header prefix and 18 px more height.
 				extraHeight = 18;
 				top += rowHeight;
@@ -357,7 +357,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 				// can be less than results.Count.
 				if (AirportDisplay.MatchesFilter(entry))
 				{
-					aafy.__ne26e8be10bed0b13f0e906aa(new ResultItem(rowIndex++, false, entry, "", 0, count, new Rectangle(2, top, width, rowHeight)));
+					aafy.AddControl(new ResultItem(rowIndex++, false, entry, "", 0, count, new Rectangle(2, top, width, rowHeight)));
 					top += rowHeight;
 					count++;
 				}

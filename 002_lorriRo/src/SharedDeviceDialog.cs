@@ -35,11 +35,11 @@ internal class SharedDeviceDialog : FormBase
 
         // The label is 120 high, and the next control starts 10 below the label's Bottom rather than
         // at a fixed offset.
-        LabelLayer label = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(135459) + deviceName + StringTable.Lookup(43156), new Rectangle(x, y, Width - 20, 120), 0, FontScaling.Font16Regular, (ThemeBrush)null, (iColor)null));
+        LabelLayer label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(135459) + deviceName + StringTable.Lookup(43156), new Rectangle(x, y, Width - 20, 120), 0, FontScaling.Font16Regular, (ThemeBrush)null, (iColor)null));
         label.ifu = false;
         y = label.Bottom + 10;
 
-        rememberToggle = this.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(136956), new Rectangle(x, y, 400, 50)));
+        rememberToggle = this.AddControl<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(136956), new Rectangle(x, y, 400, 50)));
         rememberToggle.IsChecked = rememberChoice;
 
         y += 70;

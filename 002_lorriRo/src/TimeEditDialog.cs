@@ -56,7 +56,7 @@ internal class TimeEditDialog: FormBase
 		this.mrq(0, 0, 475, height, this.Caption);
 		int left = 10;
 		int num = this.mop.Bottom + 5;
-		this.mor = this.__ne26e8be10bed0b13f0e906aa<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
+		this.mor = this.AddControl<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
 		this.mor.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
 		this.mor.MaxLength = 2;
 		this.mor.Visible = true;
@@ -79,7 +79,7 @@ internal class TimeEditDialog: FormBase
 	{
 		int height = 43;
 		Rectangle rect = new Rectangle(this.mor.Right + 10, b, 90, height);
-		TextField field = this.__ne26e8be10bed0b13f0e906aa<TextField>(new TextField("", rect, 5, FontScaling.SmallLabelFont, null, null));
+		TextField field = this.AddControl<TextField>(new TextField("", rect, 5, FontScaling.SmallLabelFont, null, null));
 		field.RequiresRedraw = true;
 		field.MaxLength = 2;
 		field.Decoration = (InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey);
@@ -95,7 +95,7 @@ internal class TimeEditDialog: FormBase
 		this.lastField = field;
 		rect.X = field.Right + 10;
 		rect.Width = base.Width - rect.X - 10;
-		this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(a, rect, 0, FontScaling.SmallLabelFont, null, null));
+		this.AddControl<LabelLayer>(new LabelLayer(a, rect, 0, FontScaling.SmallLabelFont, null, null));
 		// Advancing the shared y position puts the next field 6 pixels below this one.
 		b += height + 6;
 		return field;

@@ -73,7 +73,7 @@ namespace lorriRo
 
 			rectangle.Y -= 3;
 
-			LabelLayer item = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(35568), new Rectangle(num, rectangle.Y, DetailLeft - num - 5, 25), 0, arialNarrowBold, null, ButtonColors));
+			LabelLayer item = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(35568), new Rectangle(num, rectangle.Y, DetailLeft - num - 5, 25), 0, arialNarrowBold, null, ButtonColors));
 
 			rectangle.Y += 28;
 
@@ -87,7 +87,7 @@ namespace lorriRo
 			// margin. For example, a width of 500 gives 500 - 120 - 7 = 373.
 			DetailWidth = ContentPanel.Width - DetailLeft - 7;
 
-			LabelLayer item2 = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(num + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
+			LabelLayer item2 = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(num + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
 
 			ControlBase.ija(new ControlBase[]
 			{
@@ -95,13 +95,13 @@ namespace lorriRo
 				item2
 			});
 
-			this.__ne26e8be10bed0b13f0e906aa<OutlinedLayer>(new OutlinedLayer(new Rectangle(rectangle.X - 1, rectangle.Y - 2, ContentPanel.Width + 42 - 1, ContentPanel.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen1;
+			this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(rectangle.X - 1, rectangle.Y - 2, ContentPanel.Width + 42 - 1, ContentPanel.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen1;
 
 			rectangle.Y += ContentPanel.Height + 10;
 
 			rectangle.Width += 20;
 
-			RetryButton = this.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(167432), rectangle));
+			RetryButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(167432), rectangle));
 
 			RetryButton.zyd += new Action<ControlBase, Point>(this.OnRetryClicked);
 
@@ -111,13 +111,13 @@ namespace lorriRo
 			// narrower than the base width.
 			rectangle.Width -= 30;
 
-			CancelButton = this.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(56644), rectangle));
+			CancelButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(56644), rectangle));
 
 			CancelButton.zyd += new Action<ControlBase, Point>(this.OnCancelClicked);
 
 			rectangle.X += rectangle.Width + 10;
 
-			OkButton = this.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(167446), rectangle));
+			OkButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(167446), rectangle));
 
 			OkButton.Highlighted = true;
 

@@ -126,13 +126,13 @@ namespace lorriRo
 					num2 = (int)Math.Round((double)num2 * num5);
 				}
 
-				this.codeLabel = this.iiu(new LabelLayer(a.ICAOCode, new Rectangle(0, num, AircraftSelectionDialog.DetailLeft - 10, num2), 5, AircraftTypeTile.boldFont, null, this.Text_Color));
+				this.codeLabel = this.AddControl(new LabelLayer(a.ICAOCode, new Rectangle(0, num, AircraftSelectionDialog.DetailLeft - 10, num2), 5, AircraftTypeTile.boldFont, null, this.Text_Color));
 
 				// When the manufacturer equals that looked-up string, only the model is shown.
 				// Otherwise the manufacturer, a separator and the model are joined.
 				string icaoString = (a.Manufacturer == StringTable.Lookup(63355)) ? a.Model : (a.Manufacturer + StringTable.Lookup(47022) + a.Model);
 
-				this.descriptionLabel = this.iiu(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, num, AircraftSelectionDialog.DetailWidth, num2), 0, AircraftTypeTile.boldFont, null, this.Text_Color));
+				this.descriptionLabel = this.AddControl(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, num, AircraftSelectionDialog.DetailWidth, num2), 0, AircraftTypeTile.boldFont, null, this.Text_Color));
 
 				this.Width = AircraftSelectionDialog.DetailLeft + AircraftSelectionDialog.DetailWidth;
 

@@ -518,7 +518,7 @@ using static lorriRo.NavDB.Find;
 				Bitmap image = AppState.RefreshPending ? Resources.oax : Resources.oaw;
 				this.runwayLengthCheck = this.CreateFilterCheck(this, StringTable.Lookup(159301), new Rectangle(left, top, this.Width - 70 - margin, rowHeight), Filter.FilterAirportsByRunwayLengthType);
 				this.UpdateAircraftLabel();
-				ImageLayer2 profileImage = this.__ne26e8be10bed0b13f0e906aa<ImageLayer2>(new ImageLayer2(new Rectangle(this.Width - 70, top, image.Width, image.Height), null));
+				ImageLayer2 profileImage = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(this.Width - 70, top, image.Width, image.Height), null));
 				profileImage.ImageBitmap = image;
 				profileImage.IsActive = true;
 				profileImage.zyd += new Action<ControlBase, Point>(this.OnHelpClicked);
@@ -534,7 +534,7 @@ using static lorriRo.NavDB.Find;
 				// lower one.
 				top = this.Height - 2 * buttonHeight - 20;
 				top += buttonHeight + 10;
-				PushButton searchButton = this.__ne26e8be10bed0b13f0e906aa<PushButton>(new PushButton(StringTable.Lookup(1722), new Rectangle(buttonLeft, top, 90, buttonHeight), (Action<ControlBase, Point>)null));
+				PushButton searchButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(1722), new Rectangle(buttonLeft, top, 90, buttonHeight), (Action<ControlBase, Point>)null));
 				searchButton.Highlighted = true;
 				searchButton.zyd += new Action<ControlBase, Point>(this.OnSearchClicked);
 				ControlBase.ija(new ControlBase[] { this.fuelCheck, this.platesCheck, this.lightedRunwayCheck, this.runwayLengthCheck });

@@ -75,7 +75,7 @@ namespace lorriRo {
                 iWidth = Constants.Width - (ButtonWidth + 10);
             }
 
-            this.Caption = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(167556), new Rectangle(0, 1, Width, 46), 5, FontScaling.Font16Bold, ColorPalette.White, (iColor)iColors.Black));
+            this.Caption = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(167556), new Rectangle(0, 1, Width, 46), 5, FontScaling.Font16Bold, ColorPalette.White, (iColor)iColors.Black));
 
             // In landscape the content sits below the caption with a 5 px gap. Otherwise 129 px
             // are held back for the button row, and portrait gives 20 px of that back.

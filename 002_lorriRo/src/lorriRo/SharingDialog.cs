@@ -23,10 +23,10 @@ namespace lorriRo
       var left = 10;
       // Content starts 5 pixels below the title bar's bottom edge.
       var top = this.mop.Bottom + 5;
-      var label = this.__ne26e8be10bed0b13f0e906aa<LabelLayer>(new LabelLayer(StringTable.Lookup(132736), new Rectangle(left, top, base.Width - 20, 60), 0, FontScaling.Font16Regular, (ThemeBrush)null, (iColor)null));
+      var label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(132736), new Rectangle(left, top, base.Width - 20, 60), 0, FontScaling.Font16Regular, (ThemeBrush)null, (iColor)null));
       label.ifu = false;
       top = label.Bottom + 10;
-      this.shareToggle = this.__ne26e8be10bed0b13f0e906aa<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(132781), new Rectangle(left, top, 400, 50)));
+      this.shareToggle = this.AddControl<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(132781), new Rectangle(left, top, 400, 50)));
       this.shareToggle.IsChecked = SharingDialog.shareToOtherDevices;
       top += 70;
       // Two equal buttons fill the width with 10-pixel margins and a 10-pixel gap: 460 wide gives
