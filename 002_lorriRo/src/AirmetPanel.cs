@@ -99,7 +99,7 @@ internal class AirmetPanel : FormBase
     PushButton AddClassButton(string txt, ref int x, int y, int w, int h, lorriRo.MET.ClassTypes d)
     {
         var b = AddControl<PushButton>(new PushButton(txt, new Rectangle(x, y, w, h)));
-        b.zyd += Button_Click;
+        b.Click += Button_Click;
         b.Tag = d;
         b.Text_FontSize = 0.93f;
         UpdateButton(b);

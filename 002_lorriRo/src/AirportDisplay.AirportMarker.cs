@@ -89,7 +89,7 @@ internal partial class AirportDisplay :
         private bool BuildMarkerUi(
           int zoom
         ) {
-            base.zyd += UpdateVisibility;
+            base.Click += UpdateVisibility;
 
             if ( IsAirportType ) {
                 ActiveHeader = lorriRo.NavDB.Find.AirportByCode( Target.ObjectCode );
@@ -109,26 +109,26 @@ internal partial class AirportDisplay :
             else
                 directButton = this.AddControl( new OverlayLayer( buttonRect, PushButton.BackgroundBrush, new Action<ControlBase, Graphics, Bitmap, Point>( DrawNavaidIcon ) ) );
             directButton.IsSelectable = true;
-            directButton.zyd += OnAirportInfo;
+            directButton.Click += OnAirportInfo;
             directButton.Enabled = false;
 
             top = 23;
             left = directButton.Right + 2;
             iconButton = this.AddControl( new ShadedPaintLayer( new Rectangle( left, top, 45, 55 ), null, new Action<ControlBase, Graphics, Bitmap, Point>( DrawMarker ) ) );
             iconButton.IsSelectable = true;
-            iconButton.zyd += UpdateVisibility;
+            iconButton.Click += UpdateVisibility;
             iconButton.Enabled = false;
 
             left = iconButton.Right + 3;
             MapLayer = this.AddControl( new WindBarbLayer( new Rectangle( left, top, 80, 55 ), PushButton.BackgroundBrush, 9, 18 ) );
             MapLayer.IsSelectable = true;
-            MapLayer.zyd += OnPrimaryClick;
+            MapLayer.Click += OnPrimaryClick;
             MapLayer.Enabled = false;
 
             left = MapLayer.Right + 3;
             titleBox = new PushButton( StringTable.Lookup( 132238 ), new Rectangle( left, top, 54, 55 ) );
             titleBox.Image = new AlphaBitmap( lorriRo.Constants.ImagesDir + StringTable.Lookup( 50966 ), lorriRo.Constants.ImagesDir + StringTable.Lookup( 132894 ) );
-            titleBox.zyd += OnFlyDirect;
+            titleBox.Click += OnFlyDirect;
             this.AddControl( titleBox );
 
             left = directButton.Right + 2;

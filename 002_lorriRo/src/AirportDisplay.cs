@@ -351,16 +351,16 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		int height = 58;
 		BitmapLayer menuIcon = this.AddControl<BitmapLayer>(new BitmapLayer(StringTable.Lookup(158910), StringTable.Lookup(158853) + this.regionName, left, top));
 		menuIcon.IsToggled = true;
-		menuIcon.zyd += new Action<ControlBase, Point>(this.OnFilterMenuClick);
+		menuIcon.Click += new Action<ControlBase, Point>(this.OnFilterMenuClick);
 		left = menuIcon.Right + 2;
 		this.resultsList = this.AddControl<TextField>(new TextField(AirportDisplay.resultTypeLabels[(int)Filter.ResultsType], new Rectangle(left, top, 226, height - 1), 2, FontScaling.Font16Bold));
 		this.resultsList.RequiresRedraw = true;
 		this.resultsList.IsLocked = true;
-		this.resultsList.zyd += new Action<ControlBase, Point>(this.OnFilterMenuClick);
+		this.resultsList.Click += new Action<ControlBase, Point>(this.OnFilterMenuClick);
 		left = this.resultsList.Right + 2;
 		this.filterField = this.AddControl<BitmapLayer>(new BitmapLayer(StringTable.Lookup(158867), StringTable.Lookup(158877) + this.regionName, left, top));
 		this.filterField.IsToggled = true;
-		this.filterField.zyd += new Action<ControlBase, Point>(this.OnResultsTypeSelected);
+		this.filterField.Click += new Action<ControlBase, Point>(this.OnResultsTypeSelected);
 		top = this.resultsList.Bottom + 4;
 		int buttonHeight = PushButton.DefaultSize + 12;
 		// The content panel fills the space between the header row and the button row, leaving an
@@ -374,18 +374,18 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		Rectangle rectangle = new Rectangle(5, this.ContentPanel.Bottom + 4, buttonWidth, buttonHeight);
 		this.gotoButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(158898), rectangle));
 		this.gotoButton.Text_FontSize = fontScale;
-		this.gotoButton.zyd += new Action<ControlBase, Point>(this.OnRetryClicked);
+		this.gotoButton.Click += new Action<ControlBase, Point>(this.OnRetryClicked);
 		rectangle.X += step;
 		this.middlePanel = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(158965), rectangle));
 		this.middlePanel.Text_FontSize = fontScale;
-		this.middlePanel.zyd += new Action<ControlBase, Point>(this.OnShowFlightPlanOptions);
+		this.middlePanel.Click += new Action<ControlBase, Point>(this.OnShowFlightPlanOptions);
 		rectangle.X += step;
 		this.bottomPanel = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(158954), rectangle));
 		this.bottomPanel.Text_FontSize = fontScale;
-		this.bottomPanel.zyd += new Action<ControlBase, Point>(this.OnFlightPlanSelected);
+		this.bottomPanel.Click += new Action<ControlBase, Point>(this.OnFlightPlanSelected);
 		rectangle.X += step;
 		this.footerPanel = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(1722), rectangle));
-		this.footerPanel.zyd += new Action<ControlBase, Point>(this.OnScaleRestore);
+		this.footerPanel.Click += new Action<ControlBase, Point>(this.OnScaleRestore);
 		this.footerPanel.Highlighted = true;
 	}
 
@@ -434,7 +434,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 				{
 					ki.Highlighted = true;
 				}
-				ki.zyd += new Action<ControlBase, Point>(AirportDisplay.OnFilteredAirportsClicked);
+				ki.Click += new Action<ControlBase, Point>(AirportDisplay.OnFilteredAirportsClicked);
 				popupMenu.AddControlToLastItem(ki);
 			}
 		}

@@ -257,7 +257,7 @@ internal partial class AirportMapLayer : FormBase
             }
             this.LastText.Text = null;
             // The block's text is cleared and replaced by a button that opens the METAR view.
-            this.LastText.AddControl<PushButton>(new PushButton(StringTable.Lookup(92272), new Rectangle(3, 3, this.LastText.Width - 6, this.LastText.Height - 6))).zyd += new Action<ControlBase, Point>(this.OnMetarClicked);
+            this.LastText.AddControl<PushButton>(new PushButton(StringTable.Lookup(92272), new Rectangle(3, 3, this.LastText.Width - 6, this.LastText.Height - 6))).Click += new Action<ControlBase, Point>(this.OnMetarClicked);
             runway = details.GetBestRunway(windDirection, lorriRo.Data.AircraftProfile.Current);
             lorriRo.AirportRunway.DirectionalRunway direction;
             if (windDirection.IsNull)
@@ -292,7 +292,7 @@ internal partial class AirportMapLayer : FormBase
             string runwayId = direction.ID;
             // The ID box grows 16 px per character plus 4 px; "27L" gives 4 + 48 = 52.
             int idWidth = 4 + 16 * runwayId.Length;
-            block.zyd += new Action<ControlBase, Point>(this.OnMetarClicked);
+            block.Click += new Action<ControlBase, Point>(this.OnMetarClicked);
             block.IsActive = true;
             this.Owner.mtg(block);
             BitmapFont detailFont = FontScaling.Font16Bold;

@@ -345,7 +345,7 @@ internal partial class AirportMapLayer : FormBase
                                 row.Tag = Owner.Destination;
                                 row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                 row.IsActive = true;
-                                row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnLocationClicked);
+                                row.Click += new System.Action<ControlBase, System.Drawing.Point>(OnLocationClicked);
                                 row.zxd = FontScaling.Font14BoldUnderline;
                             }
                         }
@@ -365,7 +365,7 @@ internal partial class AirportMapLayer : FormBase
                                     row.Tag = lastnavaid;
                                     row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                     row.IsActive = true;
-                                    row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
+                                    row.Click += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
                                     row.zxd = FontScaling.Font14BoldUnderline;
                                 }
                             }
@@ -385,7 +385,7 @@ internal partial class AirportMapLayer : FormBase
                                     row.Tag = lastfix;
                                     row.Text_Color = lorriRo.iColors.UI.TextLink_Dark;
                                     row.IsActive = true;
-                                    row.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
+                                    row.Click += new System.Action<ControlBase, System.Drawing.Point>(OnNavaidClicked);
                                     row.zxd = FontScaling.Font14BoldUnderline;
                                 }
                             }

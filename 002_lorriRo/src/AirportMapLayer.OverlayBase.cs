@@ -406,7 +406,7 @@ internal partial class AirportMapLayer : FormBase
             // 2, left is 216.
             int left = this.StartX + column * (this.CellWidth + this.CellGap);
             PushButton button = this.AddElement<PushButton>(new PushButton(text, new System.Drawing.Rectangle(left, top, this.CellWidth, this.CellHeight)));
-            button.zyd += click;
+            button.Click += click;
             if (!enabled)
             {
                 // Disabled buttons are still placed and wired, so the grid keeps its positions.

@@ -171,7 +171,7 @@ internal partial class AirportMapLayer : FormBase {
         // Buttons sit at x 300, right of the 290-wide rows, and align with their row's top.
         int y = row.Location.Y;
         PushButton button = ContentPanel.AddControl<PushButton>(new PushButton(text, x, y, 120));
-        button.zyd += onClick;
+        button.Click += onClick;
         return button;
     }
     private void ShowRadarLayer(ControlBase control, System.Drawing.Point point) {

@@ -156,7 +156,7 @@ internal class AlertForm : FormBase
         int headerWidth = Width - 5 - left;
         this.headerText = this.AddControl<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
         mtg(headerText);
-        headerText.zyd += new System.Action<ControlBase, Point>(OnExpandClicked);
+        headerText.Click += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
         top = headerText.Bottom + 5;
         left = 4;
@@ -236,7 +236,7 @@ internal class AlertForm : FormBase
         int headerWidth = Width - 5 - left;
         this.headerText = this.AddControl<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
         mtg(headerText);
-        headerText.zyd += new System.Action<ControlBase, Point>(OnExpandClicked);
+        headerText.Click += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
         top = headerText.Bottom + 5;
         left = 4;
@@ -483,7 +483,7 @@ internal class AlertForm : FormBase
 
         ShadedPaintLayer marker = panel.AddControl<ShadedPaintLayer>(new ShadedPaintLayer(new Rectangle(left, top, 45, 55), null, new System.Action<ControlBase, Graphics, Bitmap, Point>(PaintTrafficMarker)));
         marker.IsSelectable = true;
-        marker.zyd += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
+        marker.Click += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
         int markerWidth = marker.Width + 5;
         left += markerWidth;
         width -= markerWidth;
@@ -509,7 +509,7 @@ internal class AlertForm : FormBase
         }
 
         summaryLabel.IsActive = true;
-        summaryLabel.zyd += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
+        summaryLabel.Click += new System.Action<ControlBase, Point>(OnTrafficReportClicked);
         // Chain for click and paint: the marker points to its summary label, and the label points
         // to the report. PaintTrafficMarker and OnTrafficReportClicked both follow this chain.
         marker.Tag = summaryLabel;

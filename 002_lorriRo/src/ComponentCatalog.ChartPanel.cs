@@ -78,14 +78,14 @@ internal partial class ComponentCatalog : FormBase {
 			Layout = group.AddControl(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 45, 455, 70), 5, FontScaling.Font14Bold));
 			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
-			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
+			Layout.Click += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
 			group.AddControl(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 455, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
 			top = group.Bottom + 10;
 			Header = ((Container2)Options).AddControl(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(10, top, 240, 50)));
-			Header.zyd += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
+			Header.Click += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
 			PushButton closeButton = ((Container2)Options).AddControl(new PushButton(StringTable.Lookup(183721), new System.Drawing.Rectangle(270, top, 200, 50)));
-			closeButton.zyd += new System.Action<ControlBase, System.Drawing.Point>(OnCloseRequested);
+			closeButton.Click += new System.Action<ControlBase, System.Drawing.Point>(OnCloseRequested);
 			// The panel's own height ends 15 px below the close button, the last control added.
 			Height = closeButton.Bottom + 15;
 		}
@@ -111,7 +111,7 @@ internal partial class ComponentCatalog : FormBase {
 			// Here the 114520 button sits inside the group box below the last group. There is no
 			// close button in this layout.
 			Header = ParentControl.AddControl(new PushButton(StringTable.Lookup(114520), new System.Drawing.Rectangle(15, y, 330, 50)));
-			Header.zyd += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
+			Header.Click += new System.Action<ControlBase, System.Drawing.Point>(ScheduleFirstAction);
 			left = ParentControl.Right + 15;
 			OutlinedLayer group = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 190), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
@@ -138,7 +138,7 @@ internal partial class ComponentCatalog : FormBase {
 			Layout = group.AddControl(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 55, 330, 70), 5, FontScaling.Font16Bold));
 			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
-			Layout.zyd += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
+			Layout.Click += new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog);
 			ShowDiskInfo();
 			group.AddControl(new PushButton(StringTable.Lookup(183728), 10, Layout.Bottom + 15, 330, new System.Action<ControlBase, System.Drawing.Point>(ShowMountDialog)));
 		}
@@ -275,7 +275,7 @@ internal partial class ComponentCatalog : FormBase {
 				item.Theme = FontScaling.Font14Regular;
 			}
 			item.IsChecked = isChecked;
-			item.zyd += new System.Action<ControlBase, System.Drawing.Point>(oqo);
+			item.Click += new System.Action<ControlBase, System.Drawing.Point>(oqo);
 			// y moves past this row so the next call stacks below it, which is why the callers
 			// pass it by ref.
 			y = y + height;

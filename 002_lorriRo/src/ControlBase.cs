@@ -477,10 +477,8 @@ internal class ControlBase : IDisposable, Container2
 		remove { clickHandlers -= value; }
 	}
 
-	public event Action<ControlBase, Point> zyd { add { Click += value; } remove { Click -= value; } }
 	public event Action<ControlBase, Point> Clicked { add { Click += value; } remove { Click -= value; } }
 	public event Action<ControlBase, Point> Tapped { add { Click += value; } remove { Click -= value; } }
-	public event Action<ControlBase, Point> zya { add { Click += value; } remove { Click -= value; } }
 	public bool TextWrapEnabled { get { return WordWrap; } set { WordWrap = value; } }
 	public event Action<ControlBase, Point> Pressed { add { Click += value; } remove { Click -= value; } }
 	public bool Selectable { get { return IsSelectable; } set { IsSelectable = value; } }

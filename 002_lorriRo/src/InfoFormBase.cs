@@ -153,7 +153,7 @@ InfoFormBase: FormBase
 
 		if (paction != null)
 		{
-			ret.zyd+= paction;
+			ret.Click+= paction;
 		}
 
 		this.AddControl<PushButton>(ret);

@@ -98,7 +98,7 @@ internal class LicenseDialog : FormBase
             else text = string.Format(StringTable.Lookup(194509), (int)aauVar.Subscription.aaut.TotalDays);
             string description = StringTable.Lookup(194144) + text + StringTable.Lookup(194174);
             ValidatedInputDialog udVar = new ValidatedInputDialog(null, InputMode.EmailMode, 100, true, StringTable.Lookup(194282), description, StringTable.Lookup(194300));
-            udVar.LinkLabel.zyd += OnLinkClick;
+            udVar.LinkLabel.Click += OnLinkClick;
             udVar.InputText = aauVar.CurrentProfile.aasc;
             // The account is written and saved only for input that passes the e-mail check; an
             // empty or malformed entry shows a message and returns false.
@@ -254,7 +254,7 @@ internal class ContentPanel3 : FormBase
             // The 200 px close button is centred in the panel, e.g. panel width 600 gives x = 200.
             x = (ContentPanel.Width - buttonWidth) / 2;
             PushButton item = ContentPanel.AddControl<PushButton>(new PushButton(StringTable.Lookup(59037), x, y, buttonWidth));
-            item.zyd += OnCloseClick;
+            item.Click += OnCloseClick;
             __nddbbb6e3dcf507ff32652006();
         }
 

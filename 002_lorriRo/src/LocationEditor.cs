@@ -224,7 +224,7 @@ using lorriRo.Data;
 				y = label.Bottom + 1;
 				nameField = this.AddControl(new TextField(StringTable.Lookup(167556), new Rectangle(x, y, 260, rowHeight), 5, valueFont));
 				nameField.RequiresRedraw = true;
-				nameField.zyd += new Action<ControlBase, Point>(OnNameClicked);
+				nameField.Click += new Action<ControlBase, Point>(OnNameClicked);
 				x = nameField.Right + 10;
 				y = label.Top;
 
@@ -232,7 +232,7 @@ using lorriRo.Data;
 				y = nameField.Top;
 				groupField = this.AddControl(new TextField(StringTable.Lookup(195340), new Rectangle(x, y, 200, rowHeight), 5, valueFont));
 				groupField.RequiresRedraw = true;
-				groupField.zyd += new Action<ControlBase, Point>(OnGroupButtonClicked);
+				groupField.Click += new Action<ControlBase, Point>(OnGroupButtonClicked);
 			}
 
 			{ // description
@@ -242,7 +242,7 @@ using lorriRo.Data;
 				descriptionField = this.AddControl(new TextField(StringTable.Lookup(195483), new Rectangle(x, y, groupField.Right - x, 2 * rowHeight + 10), 5, descriptionFont));
 				descriptionField.RequiresRedraw = true;
 				descriptionField.ifu = false;
-				descriptionField.zyd += new Action<ControlBase, Point>(OnDescriptionClicked);
+				descriptionField.Click += new Action<ControlBase, Point>(OnDescriptionClicked);
 			}
 
 			{ // marker
@@ -250,12 +250,12 @@ using lorriRo.Data;
 				x = margin;
 				LabelLayer label = this.AddControl(new LabelLayer(StringTable.Lookup(195457), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
 				layoutButton = this.AddControl(new PushButton(StringTable.Lookup(195463), new Rectangle(x, label.Bottom + 1, 105, rowHeight)));
-				layoutButton.zyd += new Action<ControlBase, Point>(OnLayoutButtonClicked);
+				layoutButton.Click += new Action<ControlBase, Point>(OnLayoutButtonClicked);
 
 				x = layoutButton.Right + 10;
 				label = this.AddControl(new LabelLayer(StringTable.Lookup(195401), new Rectangle(x, y, 145, labelHeight), 0, labelFont));
 				colorButton = this.AddControl(new PushButton(StringTable.Lookup(195408), new Rectangle(x, label.Bottom + 1, 145, rowHeight)));
-				colorButton.zyd += new Action<ControlBase, Point>(OnColorButtonClicked);
+				colorButton.Click += new Action<ControlBase, Point>(OnColorButtonClicked);
 
 				// The icon column lines up with the left edge of the group field and takes its
 				// width, so the marker row matches the name row.
@@ -267,7 +267,7 @@ using lorriRo.Data;
 				iconButton.TextPadding = PushButton.DefaultSize;
 				iconButton.Text_Antialiased = false;
 				iconButton.iez = new Action<ControlBase, Graphics, Bitmap, Point>(DrawIcon);
-				iconButton.zyd += new Action<ControlBase, Point>(OnIconButtonClicked);
+				iconButton.Click += new Action<ControlBase, Point>(OnIconButtonClicked);
 				ControlBase.ija(new ControlBase[] { layoutButton, colorButton, iconButton });
 			}
 

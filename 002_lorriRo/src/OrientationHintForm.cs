@@ -39,7 +39,7 @@ internal class OrientationHintForm : FormBase
 		mrq(x, y, num, num2);
 		hintImage = AddChild2(new ImageLayer2(new Rectangle(0, 0, num, num2), null));
 		hintImage.IsActive = true;
-		hintImage.zya += OnImageClicked;
+		hintImage.Click += OnImageClicked;
 		string path = Constants.ImagesDir + StringTable.Lookup(234816) + (isLandscapeHelp ? StringTable.Lookup(234837) : StringTable.Lookup(234833)) + StringTable.Lookup(45478);
 		hintImage.ImageBitmap = Bitmaps.LoadFromFile(path);
 		__nddbbb6e3dcf507ff32652006();

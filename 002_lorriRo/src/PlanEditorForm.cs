@@ -210,11 +210,11 @@ internal class PlanEditorForm : DialogBase
       LabelLayer createLink = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(153723), new Rectangle(left, top, passwordWidth - 10, labelHeight + spacing), 5, FontScaling.Font16Underline, null, iColors.UI.TextLink));
       createLink.IsHighlighted = true;
       createLink.ifu = false;
-      createLink.zyd += new Action<ControlBase, Point>(OnItemDoubleClick);
+      createLink.Click += new Action<ControlBase, Point>(OnItemDoubleClick);
       LabelLayer resetLink = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(153674), new Rectangle(passwordLeft, top, passwordWidth, labelHeight + spacing), 5, FontScaling.Font16Underline, null, iColors.UI.TextLink));
       resetLink.IsHighlighted = true;
       resetLink.ifu = false;
-      resetLink.zyd += new Action<ControlBase, Point>(OnResetPasswordClick);
+      resetLink.Click += new Action<ControlBase, Point>(OnResetPasswordClick);
 
       // Focus goes to the password when the email already validates, otherwise to the email.
       TextField focusField = IsFirstRecordValid() ? CompareRecord : CurrentRecord;

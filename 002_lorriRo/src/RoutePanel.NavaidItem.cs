@@ -114,12 +114,12 @@ internal partial class RoutePanel : FormBase
             {
                 CollapseButton = AddControl(new PushButton(StringTable.Lookup(132229), new Rectangle(Width - ActiveIcon.Width - 9, 4, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
                 CollapseButton.Image = CollapseIcon;
-                CollapseButton.zyd += OnCollapseClicked;
+                CollapseButton.Click += OnCollapseClicked;
                 CollapseButton.Highlighted = true;
             }
             DetailsButton = AddControl(new PushButton(StringTable.Lookup(132238), new Rectangle(Width - ActiveIcon.Width - 9, CollapseIcon.Height + 12, ActiveIcon.Width + 4, ActiveIcon.Height + 4), null));
             DetailsButton.Image = ActiveIcon;
-            DetailsButton.zyd += OnDetailsClicked;
+            DetailsButton.Click += OnDetailsClicked;
             ConfigureLink(put);
             string text = Waypoint.DisplayName;
             if (text.StartsWith(StringTable.Lookup(22470)))
@@ -285,7 +285,7 @@ internal partial class RoutePanel : FormBase
             label.Theme = LinkFont;
             label.Text_Color = lorriRo.iColors.UI.TextLink;
             label.IsHighlighted = true;
-            label.zyd += OnSelected;
+            label.Click += OnSelected;
         }
 
         /// <summary>
@@ -504,15 +504,15 @@ internal partial class RoutePanel : FormBase
                         string altitudeText = targetAltitude.ToPrettyString();
                         LabelLayer altitudeLabel = LeftColumn.AddEntry(this, altitudeText, ValueFont, textColor, 0, ref column, top);
                         altitudeLabel.IsActive = true;
-                        altitudeLabel.zyd += HandleClickAltitude;
+                        altitudeLabel.Click += HandleClickAltitude;
                         LabelLayer unitLabel = LeftColumn.AddEntry(this, StringTable.Lookup(120732), UnitFont, textColor, 2, ref column, top);
                         unitLabel.IsActive = true;
-                        unitLabel.zyd += HandleClickAltitude;
+                        unitLabel.Click += HandleClickAltitude;
                     }
                     column = linkColumn;
                     LabelLayer linkLabel = LeftColumn.AddEntry(this, StringTable.Lookup(132987), LinkFont, lorriRo.iColors.UI.TextLink, 0, ref column, top);
                     linkLabel.IsActive = true;
-                    linkLabel.zyd += HandleTapAltitude;
+                    linkLabel.Click += HandleTapAltitude;
 
                     column = left;
                     top += RowHeight + 6;

@@ -396,7 +396,7 @@ internal partial class RoutePanel : FormBase
 			iconControl = this.AddControl<ImageLayer2>(new ImageLayer2(bounds, null));
 			iconControl.ImageBitmap = bitmap;
 			iconControl.IsSelectable = true;
-			iconControl.zyd += OnChartClicked;
+			iconControl.Click += OnChartClicked;
 			return iconControl;
 		}
 

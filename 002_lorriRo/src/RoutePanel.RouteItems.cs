@@ -29,7 +29,7 @@ internal partial class RoutePanel : FormBase
         // CurrentLabel advances to the new label, so the next call places itself after this one.
         CurrentLabel = RegisterControl(new PushButton(text, x, pop, width)) as PushButton;
         CurrentLabel.Highlighted = highlighted;
-        CurrentLabel.zyd += onClick;
+        CurrentLabel.Click += onClick;
         // Height grows by 10 after placement, so a wrapped row starts 10 below this enlarged
         // bottom edge.
         CurrentLabel.Height += 10;

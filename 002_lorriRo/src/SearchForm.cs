@@ -119,7 +119,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		}
 
 		filterButton = AddControl(new PushButton(StringTable.Lookup(163259) + filterNames[(int)Find.Filter.ResultsType] + StringTable.Lookup(43839), new Rectangle(left, top, 165, PushButton.DefaultSize)));
-		filterButton.zyd += OnFilterClicked;
+		filterButton.Click += OnFilterClicked;
 		// The filter button sits left of the query field on the same row, so its width plus the 5
 		// px gap comes off the field.
 		fieldWidth -= filterButton.Width + 5;
@@ -143,11 +143,11 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		}
 
 		clearButton = AddControl(new PushButton(StringTable.Lookup(9195), r));
-		clearButton.zyd += OnClearClicked;
+		clearButton.Click += OnClearClicked;
 		r.Y += buttonStep;
 		recentButton = AddControl(new PushButton(StringTable.Lookup(183001) + suffix, r));
 		recentButton.Text_FontSize = 10.0f;
-		recentButton.zyd += OnRecentClicked;
+		recentButton.Click += OnRecentClicked;
 		// With no history there is nothing to offer, so Recent starts disabled.
 		if (searchHistory.Count == 0)
 		{
@@ -157,15 +157,15 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		r.Y += buttonStep;
 		findButton = AddControl(new PushButton(StringTable.Lookup(7054) + suffix, r));
 		findButton.Text_FontSize = 10.0f;
-		findButton.zyd += OnFindClicked;
+		findButton.Click += OnFindClicked;
 		r.Y += buttonStep;
 		cancelButton = AddControl(new PushButton(StringTable.Lookup(56644), r));
-		cancelButton.zyd += OnCancelClicked;
+		cancelButton.Click += OnCancelClicked;
 		cancelButton.Highlighted = true;
 		r.Y += buttonStep;
 		selectButton = AddControl(new PushButton(StringTable.Lookup(1722), r));
 		selectButton.Enabled = false;
-		selectButton.zyd += OnSelectClicked;
+		selectButton.Click += OnSelectClicked;
 		int keypadWidth = Width - 6;
 		top = Height - keypadHeight - 2;
 		// The keypad is created last because assigning QueryText below writes through mor, which

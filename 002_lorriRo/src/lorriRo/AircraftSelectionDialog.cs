@@ -103,7 +103,7 @@ namespace lorriRo
 
 			RetryButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(167432), rectangle));
 
-			RetryButton.zyd += new Action<ControlBase, Point>(this.OnRetryClicked);
+			RetryButton.Click += new Action<ControlBase, Point>(this.OnRetryClicked);
 
 			rectangle.X += rectangle.Width + 10;
 
@@ -113,7 +113,7 @@ namespace lorriRo
 
 			CancelButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(56644), rectangle));
 
-			CancelButton.zyd += new Action<ControlBase, Point>(this.OnCancelClicked);
+			CancelButton.Click += new Action<ControlBase, Point>(this.OnCancelClicked);
 
 			rectangle.X += rectangle.Width + 10;
 
@@ -121,7 +121,7 @@ namespace lorriRo
 
 			OkButton.Highlighted = true;
 
-			OkButton.zyd += new Action<ControlBase, Point>(this.OnOkClicked);
+			OkButton.Click += new Action<ControlBase, Point>(this.OnOkClicked);
 
 			rectangle.X += rectangle.Width + 10;
 

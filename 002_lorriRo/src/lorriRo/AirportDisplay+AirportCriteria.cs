@@ -521,7 +521,7 @@ using static lorriRo.NavDB.Find;
 				ImageLayer2 profileImage = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(this.Width - 70, top, image.Width, image.Height), null));
 				profileImage.ImageBitmap = image;
 				profileImage.IsActive = true;
-				profileImage.zyd += new Action<ControlBase, Point>(this.OnHelpClicked);
+				profileImage.Click += new Action<ControlBase, Point>(this.OnHelpClicked);
 				top += rowStep;
 				this.fuelCheck = this.CreateFilterCheck(this, StringTable.Lookup(159423), new Rectangle(left, top, checkWidth, rowHeight), Filter.FilterAirportsByFuel);
 				top += rowStep;
@@ -536,7 +536,7 @@ using static lorriRo.NavDB.Find;
 				top += buttonHeight + 10;
 				PushButton searchButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(1722), new Rectangle(buttonLeft, top, 90, buttonHeight), (Action<ControlBase, Point>)null));
 				searchButton.Highlighted = true;
-				searchButton.zyd += new Action<ControlBase, Point>(this.OnSearchClicked);
+				searchButton.Click += new Action<ControlBase, Point>(this.OnSearchClicked);
 				ControlBase.ija(new ControlBase[] { this.fuelCheck, this.platesCheck, this.lightedRunwayCheck, this.runwayLengthCheck });
 				base.__nddbbb6e3dcf507ff32652006();
 			}
