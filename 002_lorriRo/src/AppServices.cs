@@ -19,21 +19,16 @@ internal static class AppServices
 
 	/// <summary>
 	/// Runs an action on the UI thread at the next tick (the reason goes to the tick queue's
-	/// log). fed, InvokeOnUiThread and Schedule are the callers' three names for it.
+	/// log). InvokeOnUiThread and Schedule are the callers' two names for it.
 	/// </summary>
-	public static void fed(string reason, Action action)
+	public static void InvokeOnUiThread(string reason, Action action)
 	{
 		Platform.Instance.ExecuteOnNextTick(reason, action);
 	}
 
-	public static void InvokeOnUiThread(string reason, Action action)
-	{
-		fed(reason, action);
-	}
-
 	public static void Schedule(string reason, Action action)
 	{
-		fed(reason, action);
+		InvokeOnUiThread(reason, action);
 	}
 
 	/// <summary>

@@ -1250,7 +1250,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			}
 			// After drawing, InvalidateRender is handed on so WPF repaints from the updated
 			// bitmap.
-			AppServices.fed( StringTable.Lookup( 115000 ), Owner.InvalidateRender );
+			AppServices.InvokeOnUiThread( StringTable.Lookup( 115000 ), Owner.InvalidateRender );
 		}
 	}
 }

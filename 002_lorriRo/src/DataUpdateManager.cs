@@ -665,7 +665,7 @@ internal class DataUpdateManager : IStopRenderingSource
                                 }
                                 else
                                 {
-                                    AppServices.fed(StringTable.Lookup(91798), () =>
+                                    AppServices.InvokeOnUiThread(StringTable.Lookup(91798), () =>
                                     {
                                         bool knownError = WebDownloader.LastException != null && WebDownloader.LastException.Message.Contains(StringTable.Lookup(90674));
 
@@ -807,7 +807,7 @@ internal class DataUpdateManager : IStopRenderingSource
                                 }
                                 else
                                 {
-                                    AppServices.fed(StringTable.Lookup(91842), () =>
+                                    AppServices.InvokeOnUiThread(StringTable.Lookup(91842), () =>
                                     {
                                         if (iMessageBox.ShowModal(null, StringTable.Lookup(93662), StringTable.Lookup(93266), iMessageBox.Buttons.OKCancel, StringTable.Lookup(58094), StringTable.Lookup(93649)) == iDialogResult.OK)
                                             attempts = 0;

@@ -367,7 +367,7 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 			}
 		}
 		// This call is made even when nothing was redrawn.
-		AppServices.fed(StringTable.Lookup(115114), new Action(AfterRedraw));
+		AppServices.InvokeOnUiThread(StringTable.Lookup(115114), new Action(AfterRedraw));
 	}
 	private void DrawThumbDelta()
 	{

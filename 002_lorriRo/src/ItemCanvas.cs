@@ -577,7 +577,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             }
             }
 
-            AppServices.fed(StringTable.Lookup(117867), new System.Action(InvalidateCanvas));
+            AppServices.InvokeOnUiThread(StringTable.Lookup(117867), new System.Action(InvalidateCanvas));
             RenderCount++;
         }
         catch (System.Exception e)
@@ -809,7 +809,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             }
             }
 
-            AppServices.fed(StringTable.Lookup(117919), new System.Action(InvalidateCanvas));
+            AppServices.InvokeOnUiThread(StringTable.Lookup(117919), new System.Action(InvalidateCanvas));
             RenderCount++;
             // Records this canvas as the one whose buffer matches the screen, which DrawItems
             // requires before it will do a partial redraw.

@@ -719,7 +719,7 @@ using lorriRo.Data;
 
 		void OnMapRendered()
 		{
-			AppServices.fed(StringTable.Lookup(194777),ShowConflicts);
+			AppServices.InvokeOnUiThread(StringTable.Lookup(194777),ShowConflicts);
 		}
 
 		void ShowConflicts()
