@@ -8,10 +8,9 @@ internal partial class MapOverlayManager
 {
 	/// <summary>
 	/// The on-map message bar (MessageView): every caller adds a timed text with AddMessage.
-	/// aawb, Messages, MessageBar, MessageBoxEx, StatusMessages, AppStatusControl and Notify are
+	/// Messages, MessageBar, MessageBoxEx, StatusMessages, AppStatusControl and Notify are
 	/// the callers' names for it.
 	/// </summary>
-	public MessageControl aawb { get { return MessageView; } }
 	public MessageControl Messages { get { return MessageView; } }
 	public MessageControl MessageBar { get { return MessageView; } }
 	public MessageControl MessageBoxEx { get { return MessageView; } }

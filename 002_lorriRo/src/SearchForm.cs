@@ -751,17 +751,17 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		{
 			Time interval = Time.FromMilliseconds(200);
 			Log.TickInterval = interval;
-			AppState.MapEventRouter.aawb.AddMessage(7.0, StringTable.Lookup(163356));
+			AppState.MapEventRouter.MessageView.AddMessage(7.0, StringTable.Lookup(163356));
 		}
 		else if (queryField.Text == StringTable.Lookup(163440))
 		{
 			GPS.VerboseSpeedLogging = true;
-			AppState.MapEventRouter.aawb.AddMessage(7.0, StringTable.Lookup(163445));
+			AppState.MapEventRouter.MessageView.AddMessage(7.0, StringTable.Lookup(163445));
 		}
 		else if (queryField.Text == StringTable.Lookup(163406))
 		{
 			GPS.VerbosePositionLogging = true;
-			AppState.MapEventRouter.aawb.AddMessage(7.0, StringTable.Lookup(163411));
+			AppState.MapEventRouter.MessageView.AddMessage(7.0, StringTable.Lookup(163411));
 		}
 		else if (queryField.Text.StartsWith(StringTable.Lookup(163491)))
 		{
@@ -775,7 +775,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			AppState.AppSettings.Save();
-			AppState.MapEventRouter.aawb.AddMessage(5.0, StringTable.Lookup(163506) + AppState.AppSettings.GeoHashPhrasesOn.ToString());
+			AppState.MapEventRouter.MessageView.AddMessage(5.0, StringTable.Lookup(163506) + AppState.AppSettings.GeoHashPhrasesOn.ToString());
 		}
 
 		// Accepting needs text plus a selected row or a multi-entry list.

@@ -487,7 +487,7 @@ namespace lorriRo
                 }
                 else
                 {
-                    AppState.MapEventRouter.aawb.AddMessage(5, coordinate.ToSmallString() + " Denying edit due to close turn proximity: displayedPointOnLine:" + MouseDownClosestPointOnRoute.ToSmallString());
+                    AppState.MapEventRouter.MessageView.AddMessage(5, coordinate.ToSmallString() + " Denying edit due to close turn proximity: displayedPointOnLine:" + MouseDownClosestPointOnRoute.ToSmallString());
                     newWaypoint = new Waypoint(MouseDownClosestWaypoint.Route, MouseDownClosestPointOnRoute);
                     MouseDownClosestWaypoint.Route.Edited.OnStarted(newWaypoint, MouseDownClosestWaypoint.Index, Platform.Instance.MousePosition);
                 }

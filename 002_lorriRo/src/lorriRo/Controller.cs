@@ -357,7 +357,7 @@ namespace lorriRo
             {
                 if (this.CurrentChart != null)
                 {
-                    AppState.MapEventRouter.aawb.AddMessage(3.0, this.CurrentChart.NiceName);
+                    AppState.MapEventRouter.MessageView.AddMessage(3.0, this.CurrentChart.NiceName);
                 }
             }
 

@@ -1139,7 +1139,7 @@ namespace lorriRo
 					// Results are shown after a delay of 2 seconds.
 					Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(2), () =>
 					{
-						AppState.MapEventRouter.aawb.AddMessage(str, iMessageBoxIcon.Information, 4);
+						AppState.MapEventRouter.MessageView.AddMessage(str, iMessageBoxIcon.Information, 4);
 					});
 				}
 

@@ -405,7 +405,7 @@ namespace lorriRo.Adsb
 				{
 					Recorder.Close();
 					Recorder = null;
-					AppState.MapEventRouter.aawb.AddMessage(10, StringTable.Lookup(158205));
+					AppState.MapEventRouter.MessageView.AddMessage(10, StringTable.Lookup(158205));
 				}
 			}
 
@@ -428,7 +428,7 @@ namespace lorriRo.Adsb
 			Recorder.StartRecording();
 			Log.MaxBytesNormal = 1000000;
 			HasRawDataLoggingStarted = true;
-			AppState.MapEventRouter.aawb.AddMessage(10, "Harvesting messages from ADSB device");
+			AppState.MapEventRouter.MessageView.AddMessage(10, "Harvesting messages from ADSB device");
 		}
 
 		public static void OnResumeApplication()
@@ -1194,7 +1194,7 @@ namespace lorriRo.Adsb
 				if (!Playback.ReadBytes(out received))
 				{
 					Playback = null;
-					AppState.MapEventRouter.aawb.AddMessage(10, "Playback loop finished");
+					AppState.MapEventRouter.MessageView.AddMessage(10, "Playback loop finished");
 				}
 			}
 			else

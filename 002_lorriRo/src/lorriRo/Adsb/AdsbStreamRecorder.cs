@@ -176,7 +176,7 @@ namespace lorriRo.Adsb
             {
                 if (AdsbDevice.Stats.HeartbeatCount > HeartBeatsToSlowDown)
                 {
-                    AppState.MapEventRouter.aawb.AddMessage(7d, "Slow down!!!!");
+                    AppState.MapEventRouter.MessageView.AddMessage(7d, "Slow down!!!!");
                     // Shifting StartTicks back by (speed - 1) * elapsed keeps the timeline
                     // continuous at speed 1; with speed 4 and 500 ms elapsed it moves back 1500
                     // ms, so the offset stays 2000.

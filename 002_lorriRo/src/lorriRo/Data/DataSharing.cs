@@ -373,7 +373,7 @@ namespace lorriRo.Data
                         if (isSharingDetectedFromAnotherDevice || AppServices.AppSettings.ztm)
                             AppServices.AppSettings.fbl();
                         else
-                            AppState.MapEventRouter.aawb.AddMessage(4, "The Google Earth device is receiving a data transfer");
+                            AppState.MapEventRouter.MessageView.AddMessage(4, "The Google Earth device is receiving a data transfer");
                     }
                     else
                     {

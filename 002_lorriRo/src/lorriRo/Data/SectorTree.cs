@@ -236,9 +236,9 @@ namespace lorriRo.Data
                     Log.Error("There was an exception trying to prepare Sector Tree for use, removing repository.", Name, y);
                     if (y is OverflowException)
                         Log.EncounteredOverflowException = Name;
-                    if (AppState.MapEventRouter.aawb != null)
+                    if (AppState.MapEventRouter.MessageView != null)
                     {
-                        AppState.MapEventRouter.aawb.AddMessage(7, "Corrupted SectorTree " + Name);
+                        AppState.MapEventRouter.MessageView.AddMessage(7, "Corrupted SectorTree " + Name);
                     }
                     // Marking the tree corrupt makes every later search return an empty, filtered
                     // list instead of touching the stream again.
@@ -490,8 +490,8 @@ namespace lorriRo.Data
                         this.IsCorrupt = true;
                         Log.Error("Search error condition is persisting, breaking out.", this.Name);
 
-                        if (AppState.MapEventRouter.aawb != null)
-                            AppState.MapEventRouter.aawb.AddMessage(7, "SectorTree search exception! See info.txt. " + this.Name);
+                        if (AppState.MapEventRouter.MessageView != null)
+                            AppState.MapEventRouter.MessageView.AddMessage(7, "SectorTree search exception! See info.txt. " + this.Name);
                     }
                 }
 

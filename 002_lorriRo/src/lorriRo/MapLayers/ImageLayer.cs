@@ -664,7 +664,7 @@ namespace lorriRo.MapLayers
             {
                 if (FlightPhaseManager.Instance.IsInFlight || EFIS.Instance.IsShowingAtHighAltitude)
                 {
-                    AppState.MapEventRouter.aawb.AddMessage(5d, airport.AirportCode + StringTable.Lookup(239804));
+                    AppState.MapEventRouter.MessageView.AddMessage(5d, airport.AirportCode + StringTable.Lookup(239804));
                     return;
                 }
                 var result = iMessageBox.ShowModal((IForm)null, airport.AirportCode + StringTable.Lookup(239772), "Is this Reallly Happenning", iMessageBox.Buttons.YesNo, "Yes", "No");

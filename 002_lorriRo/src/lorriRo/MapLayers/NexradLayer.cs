@@ -423,7 +423,7 @@ namespace lorriRo.MapLayers
             if (_LastUseConus.HasValue == false || _LastUseConus.Value != use_conus)
             {
                 _LastUseConus = use_conus;
-                AppState.MapEventRouter.aawb.AddMessage (use_conus ?
+                AppState.MapEventRouter.MessageView.AddMessage (use_conus ?
                     "Using NEXRAD and Radar Returns for Aircraft Surroundings" :
                     "Using NEXRAD for Local Aircraft Weather", lorriRo.Forms.iMessageBoxIcon.Information, 5.0);
             }

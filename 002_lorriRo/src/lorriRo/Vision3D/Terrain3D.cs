@@ -116,7 +116,7 @@ namespace lorriRo.Vision3D
 			{
 				Platform.Instance.ExecuteOnNextTick(() =>
 				{
-					AppState.MapEventRouter.aawb.AddMessage(10d, StringTable.Lookup(126172));
+					AppState.MapEventRouter.MessageView.AddMessage(10d, StringTable.Lookup(126172));
 					iMessageBox.ShowModal((IForm)null, StringTable.Lookup(117398), StringTable.Lookup(128355), iMessageBox.Buttons.OK);
 				});
 				return;
