@@ -148,15 +148,6 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// Redraws the map's presentation.
-	/// </summary>
-	public void ezm()
-	{
-		if (AppState.Map != null)
-			AppState.Map.RefreshPresentation("AppSettings.ezm");
-	}
-
-	/// <summary>
 	/// While starting, savers and layout work wait (AppState.IsLoading); cleared after the first
 	/// paint.
 	/// </summary>
@@ -424,17 +415,18 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public void Refresh()
 	{
-		ezm();
+		if (AppState.Map != null)
+			AppState.Map.RefreshPresentation("AppSettings.Refresh");
 	}
 
 	public void Redraw()
 	{
-		ezm();
+		Refresh();
 	}
 
 	public void RefreshMap()
 	{
-		ezm();
+		Refresh();
 	}
 
 	/// <summary>

@@ -57,7 +57,7 @@ internal partial class AppSettingsFacade
 		bool on;
 		toggledSettings.TryGetValue(key, out on);
 		toggledSettings[key] = !on;
-		ezm();
+		Refresh();
 	}
 
 	public bool IsSettingOn(string key)
@@ -234,7 +234,7 @@ internal partial class AppSettingsFacade
 	public void ShowMap()
 	{
 		IsMapHidden = false;
-		ezm();
+		Refresh();
 	}
 
 	// ---- Opacity of a layer (OpacityForm) ----
@@ -289,7 +289,7 @@ internal partial class AppSettingsFacade
 		public void SetOpacity(int opacity)
 		{
 			layer.AlphaFactor = opacity;
-			AppServices.AppSettings.ezm();
+			AppServices.AppSettings.Refresh();
 		}
 
 		public void InvertColors()
@@ -435,7 +435,7 @@ internal partial class AppSettingsFacade
 		IsChartBrowserVisible = false;
 		ClosePopups();
 		if (restoreMap)
-			ezm();
+			Refresh();
 	}
 
 	public void ResetChartBrowser()
@@ -551,7 +551,7 @@ internal partial class AppSettingsFacade
 	{
 		if (centerMap)
 			ShowOnMap(location, marker, centerEvenIfInView);
-		ezm();
+		Refresh();
 	}
 
 	/// <summary>
@@ -782,7 +782,7 @@ internal partial class AppSettingsFacade
 	{
 		if (AppState.MapEventRouter != null)
 			AppState.MapEventRouter.ApplySettingsToLayers();
-		ezm();
+		Refresh();
 	}
 
 	/// <summary>
@@ -908,13 +908,13 @@ internal partial class AppSettingsFacade
 
 	public void faf()
 	{
-		ezm();
+		Refresh();
 	}
 
 	public void ClearTrafficFocus()
 	{
 		TrafficFocusEnabled = false;
-		ezm();
+		Refresh();
 	}
 
 	/// <summary>

@@ -274,7 +274,7 @@ internal partial class MapOverlayManager {
 
     private void TryRefreshMap() {
         try {
-            AppServices.AppSettings.ezm();
+            AppServices.AppSettings.Refresh();
         } catch (Exception ex) {
             lorriRo.Log.Error(StringTable.Lookup(303544), new object[]{ex});
         }
