@@ -335,7 +335,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// A chart shown beside the map (split view) rather than over it.
 	/// </summary>
-	public bool ztj { get; private set; }
+	public bool IsSplitView { get; private set; }
 
 	/// <summary>
 	/// Shows a chart on the map (Charts.Controller.SetMapModeToChart); without one, the chart
@@ -392,7 +392,7 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public void ShowChartAsSplit(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
 	{
-		ztj = true;
+		IsSplitView = true;
 		ShowChart(airport, chartType, chart, autoLoad, allowFullscreen);
 		if (AppState.MapEventRouter != null)
 			AppState.MapEventRouter.RefreshLayout();
@@ -403,7 +403,7 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public void fak()
 	{
-		ztj = false;
+		IsSplitView = false;
 		if (AppState.MapEventRouter != null)
 			AppState.MapEventRouter.RefreshLayout();
 	}
@@ -415,7 +415,7 @@ internal partial class AppSettingsFacade
 	public void fai(bool returnToMap)
 	{
 		CloseChartBrowser(returnToMap);
-		if (returnToMap && ztj)
+		if (returnToMap && IsSplitView)
 			fak();
 	}
 

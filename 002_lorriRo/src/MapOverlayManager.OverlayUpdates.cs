@@ -73,7 +73,7 @@ internal partial class MapOverlayManager
             this.AirportLayerBox.Visible = showLayerBox;
             this.SetPlatePictureVisibility(this.CompassBox.Enabled);
             bool autoTaxiBlocked = AppState.Map.TrackingAirplane && EFIS.Instance.AutoUpdatePitchYaw && (!AppState.AppSettings.AutoDisplayAirportsWhenOnGround || AutoTaxiController.Instance.IsEnabled || !FlightPhaseManager.Instance.IsOnGround);
-            bool showThrobber = !autoTaxiBlocked && !this.InstrumentPanelActive && !AppServices.AppSettings.ztj && (AppState.Map.MapModeType != AviationMap.ModeType.NonGeorefPlates) && !AviationMap.Instance.IsSketchMode;
+            bool showThrobber = !autoTaxiBlocked && !this.InstrumentPanelActive && !AppServices.AppSettings.IsSplitView && (AppState.Map.MapModeType != AviationMap.ModeType.NonGeorefPlates) && !AviationMap.Instance.IsSketchMode;
             this.SetPlateThrobberState(showThrobber);
             GeorefPlateLayer plateLayer = Controller.ActiveLayer;
             this.RefreshPlateButtonState(plateLayer);
@@ -135,7 +135,7 @@ internal partial class MapOverlayManager
             if (AppState.IsInstrumentConfigMode || (AppState.Gps.SignalProblem && !AppState.Map.QuickDrawMode))
             {
                 bool changed = false;
-                bool hidden = this.IsStatusSuppressed || AppServices.AppSettings.ztj || (SketchModeManager.Instance.Mode != lorriRo.SketchMode.None);
+                bool hidden = this.IsStatusSuppressed || AppServices.AppSettings.IsSplitView || (SketchModeManager.Instance.Mode != lorriRo.SketchMode.None);
                 // Each branch rebuilds the banner only when its text differs or the banner was
                 // dismissed, so the image is not regenerated on every pass.
                 if (AppState.Gps.HasFix && ((this.StatusText.Text != StringTable.Lookup(315667)) || this.IsDismissed))
@@ -225,7 +225,7 @@ internal partial class MapOverlayManager
             bool showZoom = !this.InstrumentPanelActive;
             this.MiddleRightButton.SetVisibleAndEnabled(showZoom, AppState.Map.CanZoomIn);
             this.LowerRightButton.SetVisibleAndEnabled(showZoom, AppState.Map.CanZoomOut);
-            if (!AppServices.AppSettings.ztj)
+            if (!AppServices.AppSettings.IsSplitView)
             {
                 AppState.Map.Orientation = AppState.AppSettings.MapOrientation;
             }

@@ -374,7 +374,7 @@ namespace lorriRo
 			// Before EarliestTimeToZoomPanAnimate, changes snap instead of animating.
 			if (!snapIt && Time.ApplicationTime < EarliestTimeToZoomPanAnimate)
 				snapIt = true;
-            double vpad = Globals.AppSettings.ztj ? 70 : 20;
+            double vpad = Globals.AppSettings.IsSplitView ? 70 : 20;
             bool flipAngles = true;
             // These checks mix Degrees and Degrees360, so 270 counts as both course-down and
             // north-up.
@@ -382,7 +382,7 @@ namespace lorriRo
             bool isNorthUp = Rotation.Degrees == 180 || Rotation.Degrees360 == 270;
             if (Constants.IsLandscapeMode)
             {
-                if (Globals.AppSettings.ztj)
+                if (Globals.AppSettings.IsSplitView)
                 {
                     vpad = isCourseDown ? MapModeType == ModeType.NonGeorefPlates ? 60 : 40 : 170;
                     if (MapModeType == ModeType.NonGeorefPlates && !isCourseDown)
@@ -419,7 +419,7 @@ namespace lorriRo
             double scaleMult = sizeRatio * (ratLat > ratLon ? ratLat : ratLon);
             if (Constants.IsLandscapeMode && !isCourseDown)
             {
-                if (Globals.AppSettings.ztj)
+                if (Globals.AppSettings.IsSplitView)
                 {
                     GeoRectangle wholeArea = fullArea;
                     if (wholeArea.GetWidth().BaseUnits > wholeArea.GetHeight().BaseUnits)

@@ -327,7 +327,7 @@ namespace lorriRo
                     // The projection is replaced only after the pixels are in place, so
                     // screen-to-coordinate lookups match the image now shown.
                     mapProjection = results.Projection;
-                    if (!AppServices.AppSettings.ztj && (TrackingAirplane || results.ForcedLocationChange))
+                    if (!AppServices.AppSettings.IsSplitView && (TrackingAirplane || results.ForcedLocationChange))
                     {
                         Coordinate center = results.CenterLocation;
                         // The return value is discarded; the call is kept only for whatever it

@@ -413,7 +413,7 @@ namespace lorriRo
 
             public void UpdatePoints(bool isFirstUpdate, System.Drawing.Point p1, System.Drawing.Point p2)
             {
-                if (AppServices.AppSettings.ztj || AviationMap.Instance.IsSketchMode)
+                if (AppServices.AppSettings.IsSplitView || AviationMap.Instance.IsSketchMode)
                 {
                     TimeToActivate = Time.Zero;
                     return;

@@ -115,7 +115,7 @@ namespace lorriRo
                         }
                     }
                 }
-                else if (zoomToAirport && !AppServices.AppSettings.ztj)
+                else if (zoomToAirport && !AppServices.AppSettings.IsSplitView)
                 {
                     AppState.MapSnapshot.ResetScaleCache();
                     // Non-georeferenced charts clamp the scale to 16..19 after the cached scales
@@ -176,7 +176,7 @@ namespace lorriRo
                 // path below.
                 if (!isSketchMode && AppState.TryRestoreSnapshot(chart.UniqueID))
                 {
-                    if (!AppServices.AppSettings.ztj)
+                    if (!AppServices.AppSettings.IsSplitView)
                     {
                         Coordinate center;
                         // The last rendered area is preferred as the centre; the airport location
@@ -225,11 +225,11 @@ namespace lorriRo
                 // Plate mode is forced after any view change above, so that change cannot override
                 // it.
                 MapModeController.SetMode(AviationMap.ModeType.NonGeorefPlates, Coordinate.Null, new System.Drawing.Point(), false);
-                if (!AppServices.AppSettings.ztj)
+                if (!AppServices.AppSettings.IsSplitView)
                 {
                     AppState.AppSettings.MapOrientation = Map.OrientationMode.NorthUp;
                 }
-                if (!AppServices.AppSettings.ztj && !AviationMap.Instance.IsSketchMode)
+                if (!AppServices.AppSettings.IsSplitView && !AviationMap.Instance.IsSketchMode)
                 {
                     if (chart.IsDiagram && chart.HasGeorefInfo)
                     {
@@ -323,7 +323,7 @@ namespace lorriRo
                 }
                 else
                 {
-                    if ((ActiveLayer != null) && (ActiveLayer.CurrentChart != null) && (ActiveLayer.ScreenCoverageRatio == 0f) && !AppServices.AppSettings.ztj)
+                    if ((ActiveLayer != null) && (ActiveLayer.CurrentChart != null) && (ActiveLayer.ScreenCoverageRatio == 0f) && !AppServices.AppSettings.IsSplitView)
                     {
                         Airport.Header airport = plate.Airport;
                         map.CenterLocation = airport.Location;

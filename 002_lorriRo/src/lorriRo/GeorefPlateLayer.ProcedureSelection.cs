@@ -333,10 +333,10 @@ namespace lorriRo
                 proc.GetPath(procPath).LoadToFlightPlan(AppContext.ActiveFlightPlan);
 
                 AviationMap.Instance.SetMapChanged(StringLookup.Lookup(53733));
-                // The menu is reopened only when ztj is false and the active layer is trying to
+                // The menu is reopened only when IsSplitView is false and the active layer is trying to
                 // show.
                 Globals.AppSettings.fbk();
-                if (Globals.AppSettings.ztj)
+                if (Globals.AppSettings.IsSplitView)
                     return;
                 if (ActiveLayer != null && ActiveLayer.IsTryingToShow)
                     ActiveLayer.ShowChartOptions(mouseLoc, Airport.Header.Null, true);
@@ -352,7 +352,7 @@ namespace lorriRo
                     Controller.SetAirportDiagramVisibility(c.AirportCode, false);
                 }
                 AppContext.ActiveFlightPlan.TogglePlatePinning(CurrentChart, false);
-                if (Globals.AppSettings.ztj)
+                if (Globals.AppSettings.IsSplitView)
                     Globals.AppSettings.fak();
                 ShowActiveChartOptions(c, LastMouseLocation, Airport.Header.Null, true);
             }
