@@ -514,7 +514,7 @@ internal partial class AppSettingsFacade
 	/// Opens the data and chart download catalog (ComponentCatalog): when data is missing or
 	/// an update is due, and again after a download setting changed.
 	/// </summary>
-	public void fbf()
+	public void ShowDownloadCatalog()
 	{
 		ComponentCatalog.Create(Owner).Show();
 	}

@@ -805,17 +805,17 @@ internal partial class AppSettingsFacade
 	// ---- Data and chart downloads ----
 
 	/// <summary>
-	/// The download catalog (fbf); StartChartDownload and CheckForUpdate are the callers'
+	/// The download catalog (ShowDownloadCatalog); StartChartDownload and CheckForUpdate are the callers'
 	/// names.
 	/// </summary>
 	public void StartChartDownload()
 	{
-		fbf();
+		ShowDownloadCatalog();
 	}
 
 	public void CheckForUpdate()
 	{
-		fbf();
+		ShowDownloadCatalog();
 	}
 
 	public bool IsDownloadInProgress
@@ -1147,11 +1147,11 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The main menu's data item (its label is the download catalog's button): the download
-	/// catalog (fbf); the panel name goes to the log.
+	/// catalog (ShowDownloadCatalog); the panel name goes to the log.
 	/// </summary>
 	public void ShowNamedPanel(string name)
 	{
 		Log.Info("ShowNamedPanel {0}", name);
-		fbf();
+		ShowDownloadCatalog();
 	}
 }

@@ -200,7 +200,7 @@ internal partial class ComponentCatalog : FormBase {
 				AppState.AppSettings.Save();
 				CloseOwnerForm();
 				ComponentCatalog.Current.Close();
-				lorriRo.Platform.Instance.ExecuteOnNextTick(() => AppServices.AppSettings.fbf());
+				lorriRo.Platform.Instance.ExecuteOnNextTick(() => AppServices.AppSettings.ShowDownloadCatalog());
 				return;
 			}
 			// On Cancel the index is flipped back to the previous choice. That re-enters this

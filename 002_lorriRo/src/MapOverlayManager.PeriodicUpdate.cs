@@ -332,7 +332,7 @@ internal partial class MapOverlayManager
 
 	/// <summary>
 	/// The two prompts appear only when there is no subscription or the subscription is paid and
-	/// active. The second prompt is shown only after Yes to the first. fbf runs in every case.
+	/// active. The second prompt is shown only after Yes to the first. ShowDownloadCatalog runs in every case.
 	/// </summary>
 	private void ConfirmShutdown()
 	{
@@ -348,7 +348,7 @@ internal partial class MapOverlayManager
 				this.SecondPromptAnswer = new bool?(iDialogResult == iDialogResult.Yes);
 			}
 		}
-		AppServices.AppSettings.fbf();
+		AppServices.AppSettings.ShowDownloadCatalog();
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ internal partial class MapOverlayManager
 
 		internal void ResetWorkspace()
 		{
-			AppServices.AppSettings.fbf();
+			AppServices.AppSettings.ShowDownloadCatalog();
 		}
 
 		internal void SynchronizeClock()
@@ -536,7 +536,7 @@ internal partial class MapOverlayManager
 		public string ContextName;
 
 		/// <summary>
-		/// Yes clears anyDirectoryDeleted and runs fbf; No switches the map to vector mode.
+		/// Yes clears anyDirectoryDeleted and runs ShowDownloadCatalog; No switches the map to vector mode.
 		/// </summary>
 		internal void PromptVectorMode()
 		{
@@ -545,7 +545,7 @@ internal partial class MapOverlayManager
 			if (iMessageBox.ShowModal(null, str + StringTable.Lookup(317948), text, iMessageBox.Buttons.YesNo, StringTable.Lookup(317578), StringTable.Lookup(136912)) == iDialogResult.Yes)
 			{
 				this.Owner.anyDirectoryDeleted = false;
-				AppServices.AppSettings.fbf();
+				AppServices.AppSettings.ShowDownloadCatalog();
 			}
 			else
 			{

@@ -85,7 +85,7 @@ internal partial class MapOverlayManager {
         lorriRo.iDialogResult result = lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(54121) + reason + StringTable.Lookup(304319), StringTable.Lookup(305061), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(305085), StringTable.Lookup(305032));
         IsDataUpdatePending = true;
         if (result == lorriRo.iDialogResult.Yes) {
-            AppServices.AppSettings.fbf();
+            AppServices.AppSettings.ShowDownloadCatalog();
         }
     }
 

@@ -669,7 +669,7 @@ namespace lorriRo.MapLayers
                 }
                 var result = iMessageBox.ShowModal((IForm)null, airport.AirportCode + StringTable.Lookup(239772), "Is this Reallly Happenning", iMessageBox.Buttons.YesNo, "Yes", "No");
                 if (result == iDialogResult.Yes)
-                    AppServices.AppSettings.fbf();
+                    AppServices.AppSettings.ShowDownloadCatalog();
             }
             finally
             {
