@@ -67,7 +67,7 @@ internal partial class AirportMapLayer : FormBase {
             lorriRo.AviationMap.Instance.ShowOnMap(Position, false);
         }
 
-        AppState.MapEventRouter.ycx.ynt(Position, StringTable.Lookup(94127));
+        AppState.MapEventRouter.Pointer.Set(Position, StringTable.Lookup(94127));
         AppState.Map.SetMapChanged(StringTable.Lookup(94138));
         lorriRo.Log.Info(StringTable.Lookup(94094), new object[] {Position, Target});
     }
@@ -85,7 +85,7 @@ internal partial class AirportMapLayer : FormBase {
         // Records whether the weather mode was open at deactivation before the weather focus is
         // cleared below.
         IsSuppressed = Slot0 == Slot3;
-        AppState.MapEventRouter.ycx.ynt(lorriRo.Coordinate.Null, StringTable.Lookup(93704));
+        AppState.MapEventRouter.Pointer.Set(lorriRo.Coordinate.Null, StringTable.Lookup(93704));
         // Must run before base.OnDeactivated so the panel position is saved while the window state
         // still exists.
         RefreshSelection();

@@ -164,7 +164,7 @@ internal class CustomLocationsForm : FormBase
 			Current = null;
 		}
 		base.OnClosed();
-		AppState.MapEventRouter.ycx.ynt(Coordinate.Null, StringTable.Lookup(186284));
+		AppState.MapEventRouter.Pointer.Set(Coordinate.Null, StringTable.Lookup(186284));
 		AviationMap.Instance.SetMapChanged(StringTable.Lookup(186203));
 	}
 
@@ -654,6 +654,6 @@ internal class CustomLocationsForm : FormBase
 		// from the centre set next.
 		map.TrackingAirplane = false;
 		map.CenterLocation = newCenter;
-		AppState.MapEventRouter.ycx.ynt(location.Location, StringTable.Lookup(184519));
+		AppState.MapEventRouter.Pointer.Set(location.Location, StringTable.Lookup(184519));
 	}
 }

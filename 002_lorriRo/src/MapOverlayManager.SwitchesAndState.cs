@@ -149,7 +149,7 @@ internal partial class MapOverlayManager
 
 	/// <summary>
 	/// A place the map points at (the highlighted goal of a range marker, the location a list
-	/// selected); setting it redraws the map. ycx, Highlight, Pointer, Notifier, MouseEvents and
+	/// selected); setting it redraws the map. Highlight, Pointer, Notifier, MouseEvents and
 	/// Annotations are the callers' names for it.
 	/// </summary>
 	internal class MapPointer
@@ -170,11 +170,6 @@ internal partial class MapOverlayManager
 			Target = target;
 			Label = label;
 			owner.Refresh();
-		}
-
-		public void ynt(Coordinate target, string label)
-		{
-			Set(target, label);
 		}
 
 		public void MoveTo(Coordinate target, string label)
@@ -200,16 +195,15 @@ internal partial class MapOverlayManager
 
 	private MapPointer pointer;
 
-	public MapPointer ycx
+	public MapPointer Pointer
 	{
 		get { return pointer ?? (pointer = new MapPointer(this)); }
 	}
 
-	public MapPointer Highlight { get { return ycx; } }
-	public MapPointer Pointer { get { return ycx; } }
-	public MapPointer Notifier { get { return ycx; } }
-	public MapPointer MouseEvents { get { return ycx; } }
-	public MapPointer Annotations { get { return ycx; } }
+	public MapPointer Highlight { get { return Pointer; } }
+	public MapPointer Notifier { get { return Pointer; } }
+	public MapPointer MouseEvents { get { return Pointer; } }
+	public MapPointer Annotations { get { return Pointer; } }
 
 	// ---- Messages ----
 

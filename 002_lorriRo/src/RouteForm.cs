@@ -414,7 +414,7 @@ class RouteForm : FormBase
 
         lorriRo.Winds.Layer.Enabled = false;
 
-        AppState.MapEventRouter.ycx.ynt(Coordinate.Null, StringTable.Lookup(158605));
+        AppState.MapEventRouter.Pointer.Set(Coordinate.Null, StringTable.Lookup(158605));
 
         base.__n5f4ccc7f5a249fe3e80d6add();
     }
@@ -657,7 +657,7 @@ class RouteForm : FormBase
 
         lastAnnouncedWaypoint = CurrentWaypoint;
 
-        AppState.MapEventRouter.ycx.ynt(CurrentWaypoint.Location, StringTable.Lookup(158266));
+        AppState.MapEventRouter.Pointer.Set(CurrentWaypoint.Location, StringTable.Lookup(158266));
 
         AppState.Map.SetMapChanged(StringTable.Lookup(158218));
     }
@@ -676,7 +676,7 @@ class RouteForm : FormBase
 
         lastCenter = location;
 
-        AppState.MapEventRouter.ycx.ynt(location, StringTable.Lookup(158317));
+        AppState.MapEventRouter.Pointer.Set(location, StringTable.Lookup(158317));
     }
 
     #endregion //Control Refreshes
