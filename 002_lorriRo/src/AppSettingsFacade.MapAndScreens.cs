@@ -317,7 +317,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The layer went away: its opacity slider closes.
 	/// </summary>
-	public void fan(IHasOpacity layer)
+	public void CloseOpacitySlider(IHasOpacity layer)
 	{
 		OpacityForm.CloseForTarget(layer);
 	}

@@ -386,7 +386,7 @@ namespace lorriRo
                     Controller.SetAirportDiagramVisibility(layer.CurrentChart.AirportCode, false);
                 if (CurrentChart != null && CurrentChart.HasGeorefInfoAndNotFullscreen == false)
                     AviationMap.Instance.EnsureNormalMapMode();
-                Globals.AppSettings.fan(this);
+                Globals.AppSettings.CloseOpacitySlider(this);
                 AppContext.Map.SetMapChanged(StringLookup.Lookup(53749));
             }
             public static void _ShowDiagram_Smart(Coordinate coord, Point mouseLoc, Airport.Details airportDetails)
@@ -451,7 +451,7 @@ namespace lorriRo
                         else if (AviationMap.Instance.IsZoomedAirportView)
                             AppContext.ChangeView(StringLookup.Lookup(46755) + (string)AviationMap.Instance.ZoomedAirportInView.Value.AirportCode);
                     }
-                    Globals.AppSettings.fan(controller.Layer);
+                    Globals.AppSettings.CloseOpacitySlider(controller.Layer);
 
                     // A null chart still switches the layer but shows nothing.
                     if (chart != null)

@@ -105,7 +105,7 @@ namespace lorriRo
                     {
                         IsShowSuppressed = false;
 
-                        AppServices.AppSettings.fan(this);
+                        AppServices.AppSettings.CloseOpacitySlider(this);
                         return;
                     }
                 }
@@ -131,7 +131,7 @@ namespace lorriRo
                         IsShowSuppressed = false;
 
                         if (AppServices.AppSettings.ztk)
-                            AppServices.AppSettings.fan(this);
+                            AppServices.AppSettings.CloseOpacitySlider(this);
                         return;
                     }
 
@@ -159,7 +159,7 @@ namespace lorriRo
                             {
                                 IsShowSuppressed = false;
                                 CurrentChart = null;
-                                AppServices.AppSettings.fan(this);
+                                AppServices.AppSettings.CloseOpacitySlider(this);
                                 AppServices.AppSettings.fai(true);
                                 AppState.MapEventRouter.ylz();
                             }
