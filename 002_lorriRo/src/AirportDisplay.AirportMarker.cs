@@ -294,7 +294,7 @@ internal partial class AirportDisplay :
                 AppServices.AppSettings.fcq( ActiveHeader );
                 return;
             }
-            AppServices.AppSettings.ezw( Target.ObjectLocation, StringTable.Lookup( 6388 ), false );
+            AppServices.AppSettings.ShowLocation( Target.ObjectLocation, StringTable.Lookup( 6388 ), false );
         }
 
         private void AccumulateWind( ref Coordinate offset, Altitude altitude, Coordinate location ) {

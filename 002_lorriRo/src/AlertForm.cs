@@ -588,7 +588,7 @@ internal class AlertForm : FormBase
         TrafficReport trafficReport = label.Tag as TrafficReport;
         this.selectedReportId = trafficReport.ReportID;
         TrafficReport.ShowTrafficInfo(trafficReport);
-        AppServices.AppSettings.ezw(trafficReport.Location, trafficReport, false);
+        AppServices.AppSettings.ShowLocation(trafficReport.Location, trafficReport, false);
         ContentPanel.iyt(StringTable.Lookup(177761));
     }
 

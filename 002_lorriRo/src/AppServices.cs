@@ -431,22 +431,17 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// Opens the map's info panel on a place and what lies there (AirportMapLayer.ShowPanel);
-	/// highlightOnRoute marks the route line it was picked from. ezw, GoTo and ShowLocation are
+	/// highlightOnRoute marks the route line it was picked from. GoTo and ShowLocation are
 	/// the callers' names for it.
 	/// </summary>
-	public void ezw(Coordinate location, object item, bool highlightOnRoute)
+	public void ShowLocation(Coordinate location, object item, bool highlightOnRoute)
 	{
 		AirportMapLayer.ShowPanel(location, item, highlightOnRoute, true);
 	}
 
 	public void GoTo(Coordinate location, object item, bool highlightOnRoute)
 	{
-		ezw(location, item, highlightOnRoute);
-	}
-
-	public void ShowLocation(Coordinate location, object item, bool highlightOnRoute)
-	{
-		ezw(location, item, highlightOnRoute);
+		ShowLocation(location, item, highlightOnRoute);
 	}
 
 	/// <summary>

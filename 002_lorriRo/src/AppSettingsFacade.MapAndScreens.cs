@@ -521,17 +521,17 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public void ShowMoreOptions(Coordinate location, object item, bool highlightOnRoute)
 	{
-		ezw(location, item, highlightOnRoute);
+		ShowLocation(location, item, highlightOnRoute);
 	}
 
 	public void ShowQuickView(Coordinate location, object item, bool highlightOnRoute)
 	{
-		ezw(location, item, highlightOnRoute);
+		ShowLocation(location, item, highlightOnRoute);
 	}
 
 	public void CommitWaypoint(Coordinate location, object item, bool highlightOnRoute)
 	{
-		ezw(location, item, highlightOnRoute);
+		ShowLocation(location, item, highlightOnRoute);
 	}
 
 	public void ResetQuickView()

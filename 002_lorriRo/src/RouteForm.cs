@@ -277,7 +277,7 @@ class RouteForm : FormBase
         AnnounceCurrentWaypoint();
         RefreshCurrentWaypoint();
 
-        AppServices.AppSettings.ezw(CurrentWaypoint.Location, CurrentWaypoint, false);
+        AppServices.AppSettings.ShowLocation(CurrentWaypoint.Location, CurrentWaypoint, false);
     }
 
 

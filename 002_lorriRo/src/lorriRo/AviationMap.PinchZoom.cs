@@ -86,7 +86,7 @@ namespace lorriRo
 				{
 					AppServices.AppSettings.ezz();
 				}
-				AppServices.AppSettings.ezw(location, waypoint, flag);
+				AppServices.AppSettings.ShowLocation(location, waypoint, flag);
 				// Dragging is held off for 200 ms after a tap so the same touch is not also read
 				// as a map drag.
 				NextAllowedDragTime = Time.ApplicationTime + Time.FromMilliseconds(200L);

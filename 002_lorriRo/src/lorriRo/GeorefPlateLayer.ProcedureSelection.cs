@@ -372,7 +372,7 @@ namespace lorriRo
             private void ShowAirportLocation(Coordinate coord, Point mouseLoc, Airport.Header airportForPlatesIndex)
             {
                 Globals.AppSettings.fai(true);
-                Globals.AppSettings.ezw(airportForPlatesIndex.Location, airportForPlatesIndex, false);
+                Globals.AppSettings.ShowLocation(airportForPlatesIndex.Location, airportForPlatesIndex, false);
             }
             public void _HideDiagram(Coordinate coord, Point mouseLoc, object tag)
             {

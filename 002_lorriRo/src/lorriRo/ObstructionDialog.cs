@@ -30,7 +30,7 @@ namespace lorriRo {
             // other result discards it.
             if (ObstructionDialog.CurrentDialog.ShowDialog() != iDialogResult.Yes) return;
 
-            AppServices.AppSettings.ezw(location, null, false);
+            AppServices.AppSettings.ShowLocation(location, null, false);
 
         }
 
