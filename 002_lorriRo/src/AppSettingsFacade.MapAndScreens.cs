@@ -556,11 +556,11 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The editor of a user waypoint (LocationEditor): an existing one, or a new one at the
-	/// place in the group named (the last edited group when none). fce, ShowCustomLocationEditor,
+	/// place in the group named (the last edited group when none). ShowCustomLocationEditor,
 	/// ShowEditLocation, ShowLocationInfo, ShowRouteTo, OnShowButtonMenu and AddCustomWaypoint
 	/// are the callers' names.
 	/// </summary>
-	public void fce(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
+	public void ShowCustomLocationEditor(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
 	{
 		CustomLocation existingLocation = existing as CustomLocation;
 		CustomLocation.Group group = CustomLocation.Controller.Instance.GetOrCreateGroup(
@@ -571,34 +571,29 @@ internal partial class AppSettingsFacade
 		editor.Show();
 	}
 
-	public void ShowCustomLocationEditor(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
-	{
-		fce(owner, location, existing, groupName, isNew);
-	}
-
 	public void ShowEditLocation(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
 	{
-		fce(owner, location, existing, groupName, isNew);
+		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
 	}
 
 	public void ShowLocationInfo(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
 	{
-		fce(owner, location, existing, groupName, isNew);
+		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
 	}
 
 	public void ShowRouteTo(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
 	{
-		fce(owner, location, existing, groupName, isNew);
+		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
 	}
 
 	public void OnShowButtonMenu(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
 	{
-		fce(owner, location, existing, groupName, isNew);
+		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
 	}
 
 	public void AddCustomWaypoint(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
 	{
-		fce(owner, location, existing, groupName, isNew);
+		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
 	}
 
 	/// <summary>

@@ -174,7 +174,7 @@ internal class CustomLocationsForm : FormBase
 	void OnNewClicked(ControlBase sender, Point point)
 	{
 		Close();
-		Platform.Instance.ExecuteOnNextTick(() => { AppServices.AppSettings.fce(null, AviationMap.Instance.CenterLocation, null, CurrentGroup.Name, true); });
+		Platform.Instance.ExecuteOnNextTick(() => { AppServices.AppSettings.ShowCustomLocationEditor(null, AviationMap.Instance.CenterLocation, null, CurrentGroup.Name, true); });
 	}
 
 	void OnEditClicked(ControlBase sender, Point point)

@@ -383,14 +383,14 @@ public class ScreenTests
 	public void NewLocationIsSavedInTheGroupItWasAddedTo()
 	{
 		// The locations list's add button opens the editor for the group shown
-		// (AppSettings.fce with its name), which needn't be the group edited last.
+		// (AppSettings.ShowCustomLocationEditor with its name), which needn't be the group edited last.
 		var controller = lorriRo.Data.CustomLocation.Controller.Instance;
 		if (!controller.DoesGroupExist("Fishing"))
 			controller.AddGroup("Fishing");
 		lorriRo.Data.CustomLocation.Group.LastEditedGroupName = "Default";
 		var fishing = controller.GetGroupByName("Fishing");
 		int count = fishing.Locations.Count;
-		AppServices.AppSettings.fce(null, Coordinate.FromDegrees(47.7, -122.2), null, "Fishing", true);
+		AppServices.AppSettings.ShowCustomLocationEditor(null, Coordinate.FromDegrees(47.7, -122.2), null, "Fishing", true);
 		var editor = (FormBase)FormBase.OpenForms.Last(f => f is LocationEditor);
 		Click(editor, Button(editor, 164042));
 		Assert.True(editor.IsClosed);
