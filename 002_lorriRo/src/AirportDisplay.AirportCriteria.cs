@@ -12,7 +12,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 {
 	private bool RenderAirportLayer(ImageLayerManager layers)
 	{
-		if (AppServices.AppSettings.zth)
+		if (AppServices.AppSettings.IsRunning)
 		{
 			return false;
 		}

@@ -128,19 +128,6 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// The map's info panel is open (IsRunning); a tap then closes it first (ezz).
-	/// </summary>
-	public bool zth
-	{
-		get { return IsRunning; }
-	}
-
-	public void ezz()
-	{
-		EndSession();
-	}
-
-	/// <summary>
 	/// Opens the info panel on a place (AirportMapLayer.ShowPanel); the last flag is unused by
 	/// the panel. OnButtonSelected is the instruments' name for it.
 	/// </summary>

@@ -185,7 +185,7 @@ using lorriRo.Data;
 
 		protected override void __n5f4ccc7f5a249fe3e80d6add()
 		{
-			AppServices.AppSettings.ezz();
+			AppServices.AppSettings.EndSession();
 			ActiveEditor = null;
 			base.__n5f4ccc7f5a249fe3e80d6add();
 			// The closing position is kept in a static field so that the next editor opens at the

@@ -36,7 +36,7 @@ namespace lorriRo
 				}
 				// These modes override every earlier rule: no auto re-centre in zoomed airport,
 				// non-georeferenced plates, sketch or instrument panel views.
-				if (IsZoomedAirportView || IsNonGeorefPlatesMode || IsSketchMode || IsInstrumentPanelMode || AppServices.AppSettings.zth)
+				if (IsZoomedAirportView || IsNonGeorefPlatesMode || IsSketchMode || IsInstrumentPanelMode || AppServices.AppSettings.IsRunning)
 				{
 					flag3 = false;
 				}

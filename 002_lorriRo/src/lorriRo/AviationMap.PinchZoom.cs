@@ -82,9 +82,9 @@ namespace lorriRo
 			{
 				IsMapChangePending = true;
 				Log.Info(StringTable.Lookup(48932), location, waypoint, flag);
-				if (AppServices.AppSettings.zth)
+				if (AppServices.AppSettings.IsRunning)
 				{
-					AppServices.AppSettings.ezz();
+					AppServices.AppSettings.EndSession();
 				}
 				AppServices.AppSettings.ShowLocation(location, waypoint, flag);
 				// Dragging is held off for 200 ms after a tap so the same touch is not also read
@@ -100,15 +100,15 @@ namespace lorriRo
 			if (AppState.AppSettings.SimpleMarkerTap)
 			{
 				Log.Info("OnMarkerSecondarySingleTap - {0}, {1}, {2}", location, waypoint, flag);
-				AppServices.AppSettings.ezz();
+				AppServices.AppSettings.EndSession();
 				MarkerLayer.Instance.AddTempMarker(location, waypoint, flag);
 			}
 			else
 			{
-				Log.Info("OnMarkerSecondarySingleTap - {0}, {1}, {2}, {3}", location, waypoint, flag, AppServices.AppSettings.zth);
-				if (AppServices.AppSettings.zth)
+				Log.Info("OnMarkerSecondarySingleTap - {0}, {1}, {2}, {3}", location, waypoint, flag, AppServices.AppSettings.IsRunning);
+				if (AppServices.AppSettings.IsRunning)
 				{
-					AppServices.AppSettings.ezz();
+					AppServices.AppSettings.EndSession();
 				}
 				else
 				{
@@ -165,7 +165,7 @@ namespace lorriRo
 			isWaypointDragging = false;
 			lastPinchEventArgs = e;
 			IsPinchInProgress = true;
-			if (!AppServices.AppSettings.zth)
+			if (!AppServices.AppSettings.IsRunning)
 			{
 				AppServices.AppSettings.fac(false);
 			}
@@ -196,7 +196,7 @@ namespace lorriRo
 			lorriRo.MapLayers.TileLayer2.DisableSnap = false;
 			IsPinchInProgress = false;
 			AppServices.AppSettings.fab(true);
-			if (!AppServices.AppSettings.zth)
+			if (!AppServices.AppSettings.IsRunning)
 			{
 				AppServices.AppSettings.fac(true);
 			}
@@ -338,7 +338,7 @@ namespace lorriRo
 		{
 			lastPinchEventArgs = e;
 			IsPinchInProgress = true;
-			if (!AppServices.AppSettings.zth)
+			if (!AppServices.AppSettings.IsRunning)
 			{
 				AppServices.AppSettings.fac(false);
 			}

@@ -562,7 +562,7 @@ namespace lorriRo.MapControls
         }
         public static void SettingsMenu_Instruments(Coordinate coord, System.Drawing.Point point, object tag, Action<System.Drawing.Point> backMenuMethod)
         {
-            AppServices.AppSettings.ezz();
+            AppServices.AppSettings.EndSession();
             var menu = new lorriRo.Application.PopupMenu("Layout Choices", Coordinate.Null, point, AppState.MainForm);
 
             if (InstrumentEditorForm.Active != null)

@@ -58,7 +58,7 @@ namespace lorriRo.MapLayers
 			{
 				curhighlight = LocationEditor.ActiveEditor.EditedLocation;
 			}
-			else if (AppServices.AppSettings.zth)
+			else if (AppServices.AppSettings.IsRunning)
 			{
 				AirportMapLayer airportLayer = AirportMapLayer.ActiveInstance;
 				lorriRo.Data.CustomLocation target = airportLayer.Target as lorriRo.Data.CustomLocation;
