@@ -22,26 +22,26 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 			return false;
 		}
 
-		// While ezg is positive, drawing waits for zoom 1 and enough renders. Once both are met it
+		// While RedrawRenderCount is positive, drawing waits for zoom 1 and enough renders. Once both are met it
 		// is reset to 0, so later render-count checks always pass.
-		if (AppServices.AppSettings.ezg > 0)
+		if (AppServices.AppSettings.RedrawRenderCount > 0)
 		{
 			if (layers.BaseImageZoom != 1d)
 			{
 				return false;
 			}
 
-			if (AviationMap.Instance.CurrentMap.RenderCount < AppServices.AppSettings.ezg)
+			if (AviationMap.Instance.CurrentMap.RenderCount < AppServices.AppSettings.RedrawRenderCount)
 			{
 				return false;
 			}
 
-			AppServices.AppSettings.ezg = 0;
+			AppServices.AppSettings.RedrawRenderCount = 0;
 		}
 
 		Coordinate searchCenter = Instance.SearchCenter;
 
-		if (searchCenter.IsValid && AviationMap.Instance.CurrentMap.RenderCount >= AppServices.AppSettings.ezg)
+		if (searchCenter.IsValid && AviationMap.Instance.CurrentMap.RenderCount >= AppServices.AppSettings.RedrawRenderCount)
 		{
 			RouteRenderer.Draw(layers, Instance.SearchCenter, 40, 10);
 		}
@@ -84,7 +84,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
 		if (CurrentAirport.IsNull)
 		{
-			if (AviationMap.Instance.CurrentMap.RenderCount >= AppServices.AppSettings.ezg)
+			if (AviationMap.Instance.CurrentMap.RenderCount >= AppServices.AppSettings.RedrawRenderCount)
 			{
 				RouteRenderer.Draw(layers, Instance.SelectedResult.ObjectLocation, 40, 7);
 			}

@@ -495,15 +495,9 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The airport view's wait for a fresh map render: set to the next render count when it
 	/// moves the map; its layer draws again once the map has rendered that far, then resets it
-	/// to 0. ezg is the drawing side's name for it.
+	/// to 0.
 	/// </summary>
 	public int RedrawRenderCount { get; set; }
-
-	public int ezg
-	{
-		get { return RedrawRenderCount; }
-		set { RedrawRenderCount = value; }
-	}
 
 	/// <summary>
 	/// Opens the data and chart download catalog (ComponentCatalog): when data is missing or
