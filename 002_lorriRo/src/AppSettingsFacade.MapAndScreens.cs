@@ -163,7 +163,7 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public bool MapButtonsEnabled { get; private set; } = true;
 
-	public void fac(bool enabled)
+	public void SetMapButtonsEnabled(bool enabled)
 	{
 		MapButtonsEnabled = enabled;
 		if (AppState.MapEventRouter != null)

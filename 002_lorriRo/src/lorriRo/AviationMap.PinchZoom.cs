@@ -167,7 +167,7 @@ namespace lorriRo
 			IsPinchInProgress = true;
 			if (!AppServices.AppSettings.IsRunning)
 			{
-				AppServices.AppSettings.fac(false);
+				AppServices.AppSettings.SetMapButtonsEnabled(false);
 			}
 			AppServices.AppSettings.fab(false);
 			cachedCenter = mapProjection.ScreenXYToCoord(e.CenterPosition.X - ImageManager.BaseImageOffsetX, e.CenterPosition.Y - ImageManager.BaseImageOffsetY);
@@ -198,7 +198,7 @@ namespace lorriRo
 			AppServices.AppSettings.fab(true);
 			if (!AppServices.AppSettings.IsRunning)
 			{
-				AppServices.AppSettings.fac(true);
+				AppServices.AppSettings.SetMapButtonsEnabled(true);
 			}
 			if (deferredZoom.HasValue)
 			{
@@ -340,7 +340,7 @@ namespace lorriRo
 			IsPinchInProgress = true;
 			if (!AppServices.AppSettings.IsRunning)
 			{
-				AppServices.AppSettings.fac(false);
+				AppServices.AppSettings.SetMapButtonsEnabled(false);
 			}
 			AppServices.AppSettings.fab(false);
 			ApplyPinchZoom();
