@@ -176,16 +176,16 @@ internal partial class AirportMapLayer : FormBase {
     }
     private void ShowRadarLayer(ControlBase control, System.Drawing.Point point) {
         CloseWindow();
-        AppServices.AppSettings.fao(lorriRo.Radar.MapLayer.Instance);
+        AppServices.AppSettings.ConfigureOverlayLayer(lorriRo.Radar.MapLayer.Instance);
     }
     private void ShowTransOverlay(ControlBase control, System.Drawing.Point point) {
         AppState.MapEventRouter.ymm(3);
-        AppServices.AppSettings.fao(AppState.Map.CurrentMap.TransOverlayLayer);
+        AppServices.AppSettings.ConfigureOverlayLayer(AppState.Map.CurrentMap.TransOverlayLayer);
         CloseWindow();
     }
     private void ShowPlateOverlay(ControlBase control, System.Drawing.Point point) {
         CloseWindow();
-        AppServices.AppSettings.fao(lorriRo.Charts.GeorefPlateLayer.PlateOverlay);
+        AppServices.AppSettings.ConfigureOverlayLayer(lorriRo.Charts.GeorefPlateLayer.PlateOverlay);
     }
     protected override bool OnLoaded() {
         FormBase.msu(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });

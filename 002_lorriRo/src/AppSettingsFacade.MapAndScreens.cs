@@ -227,14 +227,9 @@ internal partial class AppSettingsFacade
 	// ---- Opacity of a layer (OpacityForm) ----
 
 	/// <summary>
-	/// Opens the opacity slider for a layer; fao, ConfigureOverlayLayer and ShowControl are the
+	/// Opens the opacity slider for a layer; ConfigureOverlayLayer and ShowControl are the
 	/// callers' names.
 	/// </summary>
-	public void fao(IHasOpacity layer)
-	{
-		OpacityForm.ShowFor(layer);
-	}
-
 	public void ConfigureOverlayLayer(IHasOpacity layer)
 	{
 		OpacityForm.ShowFor(layer);
@@ -243,14 +238,9 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The slider for a bitmap overlay of the map (the transparent airspace overlay).
 	/// </summary>
-	public void fao(ImageLayerManager.ImageLayer layer)
-	{
-		OpacityForm.ShowFor(new ImageLayerOpacity(layer));
-	}
-
 	public void ConfigureOverlayLayer(ImageLayerManager.ImageLayer layer)
 	{
-		fao(layer);
+		OpacityForm.ShowFor(new ImageLayerOpacity(layer));
 	}
 
 	/// <summary>

@@ -418,7 +418,7 @@ namespace lorriRo
 				if (ActiveLayer != null && ActiveLayer.CurrentChart != null)
 				{
 					OpacityFormChartClass = ActiveLayer.CurrentChart.ChartClassNamePlural;
-					Globals.AppSettings.fao(ActiveLayer);
+					Globals.AppSettings.ConfigureOverlayLayer(ActiveLayer);
 
 					if (ActiveLayer.CurrentChart.IsDiagram)
 					{
