@@ -256,18 +256,13 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The user waypoint list of a group (CustomLocationsForm), with a location selected and
-	/// scrolled to when given. fcj is the callers' other name for it.
+	/// scrolled to when given.
 	/// </summary>
 	public void ShowCustomLocationsDialog(IForm owner, lorriRo.Data.CustomLocation selected, string groupName)
 	{
 		CustomLocationsForm form = new CustomLocationsForm(owner ?? Owner, groupName);
 		form.PendingLocation = selected;
 		form.Show();
-	}
-
-	public void fcj(IForm owner, lorriRo.Data.CustomLocation selected, string groupName)
-	{
-		ShowCustomLocationsDialog(owner, selected, groupName);
 	}
 
 	/// <summary>

@@ -360,7 +360,7 @@ internal class CustomLocationsForm : FormBase
 	void OnGroupChosen(Coordinate coordinate, Point point, string groupName)
 	{
 		PopupMenu.CloseActiveInstance();
-		AppServices.AppSettings.fcj(null, null, groupName);
+		AppServices.AppSettings.ShowCustomLocationsDialog(null, null, groupName);
 	}
 
 	void ShowDisplayModeMenu(Coordinate coordinate, Point point, object tag)

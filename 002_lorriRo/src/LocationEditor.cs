@@ -556,7 +556,7 @@ using lorriRo.Data;
 		{
 			savedLocation = null;
 			Close();
-			Platform.Instance.ExecuteOnNextTick(()=>AppServices.AppSettings.fcj(AppState.MainForm,null,StringTable.Lookup(61993)));
+			Platform.Instance.ExecuteOnNextTick(()=>AppServices.AppSettings.ShowCustomLocationsDialog(AppState.MainForm,null,StringTable.Lookup(61993)));
 		}
 
 		#endregion
@@ -711,7 +711,7 @@ using lorriRo.Data;
 		)
 		{
 			PopupMenu.CloseActiveInstance();
-			AppServices.AppSettings.fcj(AppState.MainForm, null, Group.Name);
+			AppServices.AppSettings.ShowCustomLocationsDialog(AppState.MainForm, null, Group.Name);
 		}
 		#endregion
 
@@ -724,7 +724,7 @@ using lorriRo.Data;
 
 		void ShowConflicts()
 		{
-			AppServices.AppSettings.fcj(null, existingLocation, CustomLocation.Group.LastEditedGroupName);
+			AppServices.AppSettings.ShowCustomLocationsDialog(null, existingLocation, CustomLocation.Group.LastEditedGroupName);
 		}
 
 		void

@@ -300,7 +300,7 @@ namespace lorriRo.Data
                   errMsg += "\n" + placemarkErrCount;
                iMessageBox.ShowModal(null, "Imported " + count + " locations into group:" + group.GetDisplayName() + "\n" + errMsg, "Import", iMessageBox.Buttons.OK);
 
-               AppServices.AppSettings.fcj(AppState.MainForm, null, group.Name);
+               AppServices.AppSettings.ShowCustomLocationsDialog(AppState.MainForm, null, group.Name);
             }
             catch (System.Exception ex)
             {
