@@ -12,12 +12,6 @@ internal partial class AppSettingsFacade
 		return new DetailForm(menu, headerText, clickCoord, clickPoint, owner);
 	}
 
-	/// <summary>The modal dialog now showing, which blocks presses on other forms.</summary>
-	public IForm ztu
-	{
-		get { return FormBase.aaft; }
-	}
-
 	/// <summary>The airspace check window now open.</summary>
 	public lorriRo.Forms.IAirspaceCheckForm AirspaceCheckForm
 	{

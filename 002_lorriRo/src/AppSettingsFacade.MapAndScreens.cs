@@ -661,7 +661,8 @@ internal partial class AppSettingsFacade
 	// ---- Open screens tracked by the facade ----
 
 	/// <summary>
-	/// The open modal dialog (FormBase's current one); CloseOpenDialog closes it.
+	/// The open modal dialog (FormBase's current one), which blocks presses on other forms;
+	/// CloseOpenDialog closes it.
 	/// </summary>
 	public IForm OpenDialog
 	{

@@ -116,7 +116,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
             if (ownerForm.aafx == false)
             {
-                lorriRo.IForm a = AppServices.AppSettings.ztu;
+                lorriRo.IForm a = AppServices.AppSettings.OpenDialog;
                 if (a != null && ownerForm != a)
                 {
                     return true;

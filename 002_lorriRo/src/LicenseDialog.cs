@@ -125,7 +125,7 @@ internal class LicenseDialog : FormBase
         {
             if (string.IsNullOrEmpty(o) || !AccountApi.IsValidEmail(o))
             {
-                iMessageBox.ShowModal(AppServices.AppSettings.ztu, StringTable.Lookup(192787), StringTable.Lookup(192926), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(AppServices.AppSettings.OpenDialog, StringTable.Lookup(192787), StringTable.Lookup(192926), iMessageBox.Buttons.OK);
                 return false;
             }
             SubscriptionManager aauVar = SubscriptionManager.Instance;
@@ -135,7 +135,7 @@ internal class LicenseDialog : FormBase
             // A failed device update only shows a message; the method still returns true, and the
             // address stays saved locally.
             if (AccountApi.UpdateDevice(aauVar.CurrentAccount) != ServiceResult.Accepted)
-                iMessageBox.ShowModal(AppServices.AppSettings.ztu, StringTable.Lookup(194268), StringTable.Lookup(192770), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(AppServices.AppSettings.OpenDialog, StringTable.Lookup(194268), StringTable.Lookup(192770), iMessageBox.Buttons.OK);
             return true;
         }
 

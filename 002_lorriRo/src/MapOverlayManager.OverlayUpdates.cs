@@ -371,7 +371,7 @@ internal partial class MapOverlayManager
         invoker.Owner = this;
         invoker.ModeIndex = modeIndex;
         bool renderIdle = this.IsRenderStalled || !AppState.Map.IsRendering;
-        if ((!this.IsPhaseOverridden && (AppServices.AppSettings.ztu == null)) && renderIdle && !AppState.Map.IsPinchInProgress)
+        if ((!this.IsPhaseOverridden && (AppServices.AppSettings.OpenDialog == null)) && renderIdle && !AppState.Map.IsPinchInProgress)
         {
             invoker.ModeIndex++;
             // On the 8th idle check, rendering is forced to start. The 9th clears the stalled

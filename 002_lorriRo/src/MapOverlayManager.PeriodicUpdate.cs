@@ -79,7 +79,7 @@ internal partial class MapOverlayManager
 					// link check; otherwise either of them ends the tick before any update work.
 					if (!this.IsAutoRefreshPending)
 					{
-						if (AppServices.AppSettings.ztu != null && AppServices.AppSettings.ztu.Visible)
+						if (AppServices.AppSettings.OpenDialog != null && AppServices.AppSettings.OpenDialog.Visible)
 						{
 							return;
 						}

@@ -48,7 +48,7 @@ internal partial class MapOverlayManager {
     }
 
     private void CheckDataUpdateAge() {
-        if (AppServices.AppSettings.ztu != null) {
+        if (AppServices.AppSettings.OpenDialog != null) {
             lorriRo.Platform.Instance.ExecuteDelayedAction(lorriRo.Time.FromSeconds(2), new Action(CheckDataUpdateAge));
             return;
         }
