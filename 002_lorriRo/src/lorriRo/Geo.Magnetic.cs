@@ -12,26 +12,26 @@ namespace lorriRo
 			/// The state and routines of the spherical-harmonic magnetic model that Geo.cs's Load
 			/// and CalculateVariation use (the standard geomag model-file format: "$" header lines
 			/// followed by 80-character coefficient lines "n m g h gdot hdot").
-			/// Header fields per model: dsj name, dsn epoch, dsb main-field degree, dsc secular
-			/// degree, dsd acceleration degree, dso first year, dsp last year, dss/dst altitude
-			/// range in km, dsg byte offset of the model's first coefficient line. dsq/dsr are the
-			/// years the whole file covers; dsh the file path.
+			/// Header fields per model: modelNames name, modelEpochs epoch, mainFieldDegrees main-field degree, secularDegrees secular
+			/// degree, accelerationDegrees acceleration degree, modelFirstYears first year, modelLastYears last year, minAltitudesKm/maxAltitudesKm altitude
+			/// range in km, coefficientOffsets byte offset of the model's first coefficient line. firstYear/lastYear are the
+			/// years the whole file covers; filePath the file path.
 			/// </summary>
 			internal partial class GeomagneticModel
 			{
-				private string dsh;
-				private readonly int[] dsg = new int[MaxModels + 1];
-				private readonly string[] dsj = new string[MaxModels + 1];
-				private readonly double[] dsn = new double[MaxModels + 1];
-				private readonly int[] dsb = new int[MaxModels + 1];
-				private readonly int[] dsc = new int[MaxModels + 1];
-				private readonly int[] dsd = new int[MaxModels + 1];
-				private readonly double[] dso = new double[MaxModels + 1];
-				private readonly double[] dsp = new double[MaxModels + 1];
-				private readonly double[] dss = new double[MaxModels + 1];
-				private readonly double[] dst = new double[MaxModels + 1];
-				private double dsq;
-				private double dsr;
+				private string filePath;
+				private readonly int[] coefficientOffsets = new int[MaxModels + 1];
+				private readonly string[] modelNames = new string[MaxModels + 1];
+				private readonly double[] modelEpochs = new double[MaxModels + 1];
+				private readonly int[] mainFieldDegrees = new int[MaxModels + 1];
+				private readonly int[] secularDegrees = new int[MaxModels + 1];
+				private readonly int[] accelerationDegrees = new int[MaxModels + 1];
+				private readonly double[] modelFirstYears = new double[MaxModels + 1];
+				private readonly double[] modelLastYears = new double[MaxModels + 1];
+				private readonly double[] minAltitudesKm = new double[MaxModels + 1];
+				private readonly double[] maxAltitudesKm = new double[MaxModels + 1];
+				private double firstYear;
+				private double lastYear;
 
 				// Coefficient sets: main field (1), secular variation or second model (2), and the
 				// sets evaluated at the date (3) and a year later (4), indexed from 1.
@@ -47,7 +47,7 @@ namespace lorriRo
 				{
 					GeomagneticModel model = Open(path);
 					if (model != null)
-						model.dsh = path;
+						model.filePath = path;
 					return model;
 				}
 
@@ -65,7 +65,7 @@ namespace lorriRo
 				/// <summary>
 				/// Decimal year of a date: 1 July 2020 is about 2020.5.
 				/// </summary>
-				private static double dtd(int month, int day, int year)
+				private static double DecimalYear(int month, int day, int year)
 				{
 					int[] daysBeforeMonth = { 0, 31, 59, 90, 120, 151, 181, 212, 243, 273, 304, 334, 365 };
 					int leapYear = ((year % 4) == 0 && ((year % 100) != 0 || (year % 400) == 0)) ? 1 : 0;
@@ -78,7 +78,7 @@ namespace lorriRo
 				/// or 2. mainField: columns 3-4 (g, h), otherwise columns 5-6 (rates). Returns 0,
 				/// or -2 when the n/m sequence in the file does not match.
 				/// </summary>
-				private int dtc(Stream file, int mainField, int offset, int maxDegree, int set)
+				private int ReadCoefficients(Stream file, int mainField, int offset, int maxDegree, int set)
 				{
 					double[] target = set == 1 ? gh1 : gh2;
 					file.Seek(offset, SeekOrigin.Begin);
@@ -111,7 +111,7 @@ namespace lorriRo
 				/// Interpolates linearly between two models (sets 1 and 2) to the date into set 3
 				/// or 4; returns the degree of the result.
 				/// </summary>
-				private int dtg(double date, double date1, int maxDegree1, double date2, int maxDegree2, int set)
+				private int Interpolate(double date, double date1, int maxDegree1, double date2, int maxDegree2, int set)
 				{
 					return Combine((date - date1) / (date2 - date1), maxDegree1, maxDegree2, set, true);
 				}
@@ -120,7 +120,7 @@ namespace lorriRo
 				/// Extrapolates the main field (set 1) with its yearly rates (set 2) from the
 				/// epoch to the date into set 3 or 4; returns the degree of the result.
 				/// </summary>
-				private int dtf(double date, double epoch, int maxDegree1, int maxDegree2, int set)
+				private int Extrapolate(double date, double epoch, int maxDegree1, int maxDegree2, int set)
 				{
 					return Combine(date - epoch, maxDegree1, maxDegree2, set, false);
 				}
@@ -165,7 +165,7 @@ namespace lorriRo
 				/// takes the latitude as geodetic (WGS84) and the elevation in km above the
 				/// ellipsoid. The external-field terms are not used by this model file.
 				/// </summary>
-				private int dth(int geodetic, double latitude, double longitude, double elevation, int maxDegree, int set, int external, double ext1, double ext2, double ext3)
+				private int CalculateFieldComponents(int geodetic, double latitude, double longitude, double elevation, int maxDegree, int set, int external, double ext1, double ext2, double ext3)
 				{
 					const double earthsRadius = 6371.2;
 					const double dtr = 0.01745329;
@@ -291,7 +291,7 @@ namespace lorriRo
 				/// Declination, inclination (radians), horizontal and total intensity from the
 				/// components of set 3 (into declination...) or 4 (into next*).
 				/// </summary>
-				private int dti(int set)
+				private int CalculateFieldElements(int set)
 				{
 					const double sn = 0.0001;
 					double x = set == 3 ? this.northComponent : this.nextNorthComponent;

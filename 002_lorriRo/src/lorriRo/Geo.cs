@@ -449,7 +449,7 @@ namespace lorriRo
 
 				/// <summary>
 				/// Header lines start with "$". The offset after each header assumes two-byte line
-				/// ends (CRLF) and one byte per character, so dsg holds the byte position of the
+				/// ends (CRLF) and one byte per character, so coefficientOffsets holds the byte position of the
 				/// line after that header.
 				/// </summary>
 				private void Load(string path) {
@@ -471,7 +471,7 @@ namespace lorriRo
 
 							if (line.Length != 80) {
 								reader.Close();
-								Log.Error("Failed to get 80 char line in magmod file {0} at char {1} at {2}", this.dsh, this.recordPosition, AppContext.StateStore.CurrentLocation);
+								Log.Error("Failed to get 80 char line in magmod file {0} at char {1} at {2}", this.filePath, this.recordPosition, AppContext.StateStore.CurrentLocation);
 								index = -1;
 								break;
 							}
@@ -479,33 +479,33 @@ namespace lorriRo
 							if (line.StartsWith("$")) {
 								if (++index > 30) {
 									reader.Close();
-									Log.Error("Too many points in magmod file {0} at char {1} at {2}", this.dsh, this.recordPosition, AppContext.StateStore.CurrentLocation);
+									Log.Error("Too many points in magmod file {0} at char {1} at {2}", this.filePath, this.recordPosition, AppContext.StateStore.CurrentLocation);
 								}
 
-								this.dsg[index] = offset;
+								this.coefficientOffsets[index] = offset;
 								
 								SplitFields(' ', line, fields);
-								this.dsj[index] = fields[0];
-								this.dsn[index] = double.Parse(fields[1], this.culture);
-								this.dsb[index] = int.Parse(fields[2], this.culture);
-								this.dsc[index] = int.Parse(fields[3], this.culture);
-								this.dsd[index] = int.Parse(fields[4], this.culture);
-								this.dso[index] = double.Parse(fields[5], this.culture);
-								this.dsp[index] = double.Parse(fields[6], this.culture);
-								this.dss[index] = double.Parse(fields[7], this.culture);
-								this.dst[index] = double.Parse(fields[8], this.culture);
+								this.modelNames[index] = fields[0];
+								this.modelEpochs[index] = double.Parse(fields[1], this.culture);
+								this.mainFieldDegrees[index] = int.Parse(fields[2], this.culture);
+								this.secularDegrees[index] = int.Parse(fields[3], this.culture);
+								this.accelerationDegrees[index] = int.Parse(fields[4], this.culture);
+								this.modelFirstYears[index] = double.Parse(fields[5], this.culture);
+								this.modelLastYears[index] = double.Parse(fields[6], this.culture);
+								this.minAltitudesKm[index] = double.Parse(fields[7], this.culture);
+								this.maxAltitudesKm[index] = double.Parse(fields[8], this.culture);
 
 								if (index == 0) {
-									this.dsq = this.dso[0];
-									this.dsr = this.dsp[0];
+									this.firstYear = this.modelFirstYears[0];
+									this.lastYear = this.modelLastYears[0];
 								} else {
-									// Keeps the smallest dso and the largest dsp seen over all
+									// Keeps the smallest modelFirstYears and the largest modelLastYears seen over all
 									// headers.
-									if (this.dso[index] < this.dsq) {
-										this.dsq = this.dso[index];
+									if (this.modelFirstYears[index] < this.firstYear) {
+										this.firstYear = this.modelFirstYears[index];
 									}
-									if (this.dsp[index] > this.dsr) {
-										this.dsr = this.dsp[index];
+									if (this.modelLastYears[index] > this.lastYear) {
+										this.lastYear = this.modelLastYears[index];
 									}
 								}
 							}
@@ -522,12 +522,12 @@ namespace lorriRo
 				}
 
 				public double CalculateVariation(DateTime date, double latitude, double longitude, double altitude) {
-					double decimalDate = dtd(date.Month, date.Day, date.Year);
+					double decimalDate = DecimalYear(date.Month, date.Day, date.Year);
 					int model;
-					// Picks the first model whose dsp is later than the date. A date past every
+					// Picks the first model whose modelLastYears is later than the date. A date past every
 					// entry uses the last model.
 					for (model = 0; model < this.modelCount; model++) {
-						if (decimalDate < this.dsp[model]) {
+						if (decimalDate < this.modelLastYears[model]) {
 							break;
 						}
 					}
@@ -535,30 +535,30 @@ namespace lorriRo
 						model--;
 					}
 
-					this.minAltitude = this.dss[model] * 1000;
-					this.maxAltitude = this.dst[model] * 1000;
+					this.minAltitude = this.minAltitudesKm[model] * 1000;
+					this.maxAltitude = this.maxAltitudesKm[model] * 1000;
 					altitude *= 0.001;
 
 					// This branch also reads the next model's records, so it relies on model + 1
 					// existing.
-					if (this.dsc[model] == 0) {
-						dtc(this.stream, 1, this.dsg[model], this.dsb[model], 1);
-						dtc(this.stream, 1, this.dsg[model + 1], this.dsb[model + 1], 2);
-						this.expansionDegree = dtg(decimalDate, this.dso[model], this.dsb[model], this.dso[model + 1], this.dsb[model + 1], 3);
+					if (this.secularDegrees[model] == 0) {
+						ReadCoefficients(this.stream, 1, this.coefficientOffsets[model], this.mainFieldDegrees[model], 1);
+						ReadCoefficients(this.stream, 1, this.coefficientOffsets[model + 1], this.mainFieldDegrees[model + 1], 2);
+						this.expansionDegree = Interpolate(decimalDate, this.modelFirstYears[model], this.mainFieldDegrees[model], this.modelFirstYears[model + 1], this.mainFieldDegrees[model + 1], 3);
 						// A second set is evaluated at decimalDate + 1 into slot 4, alongside slot
 						// 3 for the date itself.
-						this.expansionDegree = dtg(decimalDate + 1, this.dso[model], this.dsb[model], this.dso[model + 1], this.dsb[model + 1], 4);
+						this.expansionDegree = Interpolate(decimalDate + 1, this.modelFirstYears[model], this.mainFieldDegrees[model], this.modelFirstYears[model + 1], this.mainFieldDegrees[model + 1], 4);
 					} else {
-						dtc(this.stream, 1, this.dsg[model], this.dsb[model], 1);
-						dtc(this.stream, 0, this.dsg[model], this.dsc[model], 2);
-						this.expansionDegree = dtf(decimalDate, this.dsn[model], this.dsb[model], this.dsc[model], 3);
-						this.expansionDegree = dtf(decimalDate + 1, this.dsn[model], this.dsb[model], this.dsc[model], 4);
+						ReadCoefficients(this.stream, 1, this.coefficientOffsets[model], this.mainFieldDegrees[model], 1);
+						ReadCoefficients(this.stream, 0, this.coefficientOffsets[model], this.secularDegrees[model], 2);
+						this.expansionDegree = Extrapolate(decimalDate, this.modelEpochs[model], this.mainFieldDegrees[model], this.secularDegrees[model], 3);
+						this.expansionDegree = Extrapolate(decimalDate + 1, this.modelEpochs[model], this.mainFieldDegrees[model], this.secularDegrees[model], 4);
 					}
 
-					dth(1, latitude, longitude, altitude, this.expansionDegree, 3, 0, 0.0, 0.0, 0.0);
-					dti(3);
-					dth(1, latitude, longitude, altitude, this.expansionDegree, 4, 0, 0.0, 0.0, 0.0);
-					dti(4);
+					CalculateFieldComponents(1, latitude, longitude, altitude, this.expansionDegree, 3, 0, 0.0, 0.0, 0.0);
+					CalculateFieldElements(3);
+					CalculateFieldComponents(1, latitude, longitude, altitude, this.expansionDegree, 4, 0, 0.0, 0.0, 0.0);
+					CalculateFieldElements(4);
 
 					// Declination and inclination come out in radians and are returned in degrees.
 					this.declination *= DegreesPerRadian;
