@@ -194,7 +194,7 @@ internal partial class AirportMapLayer : FormBase
 			// lines.
 			if (header.IsNull)
 			{
-				this.AddColoredRow(StringTable.Lookup(92621), OverlayBase.ValueStyle.ffi, OverlayBase.ValueStyle.TextColor, OverlayBase.ValueStyle.ffh, ref top);
+				this.AddColoredRow(StringTable.Lookup(92621), OverlayBase.ValueStyle.Layout, OverlayBase.ValueStyle.TextColor, OverlayBase.ValueStyle.Theme, ref top);
 				return;
 			}
 			lorriRo.Airport.Details moreInfo = header.MoreInfo;

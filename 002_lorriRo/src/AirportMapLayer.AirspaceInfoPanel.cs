@@ -229,7 +229,7 @@ internal partial class AirportMapLayer : FormBase
             {
                 LabelWidth = MaxRowHeight - 16;
                 lorriRo.Data.CustomLocation c3 = Owner.Destination;
-                TitleLabel = AddColoredRow(c3.Name, AlertBrush, HeaderStyle.TextColor, ValueStyle.ffh, ref wd);
+                TitleLabel = AddColoredRow(c3.Name, AlertBrush, HeaderStyle.TextColor, ValueStyle.Theme, ref wd);
                 TitleLabel.Text_Antialiased = true;
                 TitleLabel.iez = new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(DrawLocationImage);
                 // The title row is made at least as tall as the location icon plus 4 pixels, so
@@ -256,7 +256,7 @@ internal partial class AirportMapLayer : FormBase
             }
             else
             {
-                TitleLabel = AddColoredRow((Owner.Position).ToDmsString(), AlertBrush, HeaderStyle.TextColor, ValueStyle.ffh, ref wd);
+                TitleLabel = AddColoredRow((Owner.Position).ToDmsString(), AlertBrush, HeaderStyle.TextColor, ValueStyle.Theme, ref wd);
                 TitleLabel.Text_Antialiased = true;
                 TitleLabel.Text_Shadow = lorriRo.iColors.Black;
                 if (bSelected)

@@ -21,7 +21,5 @@ namespace lorriRo
         internal BitmapFont Font { get { return Theme; } }
         internal ThemeBrush Brush { get { return Layout; } }
         internal ThemeBrush Background { get { return Layout; } }
-        internal BitmapFont ffh { get { return Theme; } }
-        internal ThemeBrush ffi { get { return Layout; } }
     }
 }
