@@ -593,8 +593,8 @@ namespace lorriRo
                     var next = priceOffsets[currentIndex++];
                     int bit = (next & 0x000f); // keep first 4 bits
                     t |= (FuelType)(1 << bit);
-                    ushort mmy = (ushort)(next >> 4); // price
-                    getValues((FuelType)(1 << bit), mmy, ref price);
+                    ushort priceValue = (ushort)(next >> 4); // price
+                    getValues((FuelType)(1 << bit), priceValue, ref price);
                 }
                 price.TypesAvailable = t;
                 return price;
@@ -1191,8 +1191,8 @@ namespace lorriRo
             private string loading_constructFilepath(DetailLevel v, string baseDataPath, out string localName)
             {
                 localName = this.Name + "." + this.FuelType + "." + v;
-                string umm = localName + ".dat";
-                return Path.Combine(baseDataPath, umm);
+                string fileName = localName + ".dat";
+                return Path.Combine(baseDataPath, fileName);
             }
 
             private SectorTree<FBO.DisplayedPrice> loading_constructTree(string localName, string filePath)
