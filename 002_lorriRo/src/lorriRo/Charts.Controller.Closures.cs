@@ -14,7 +14,7 @@ namespace lorriRo
             /// </summary>
             private sealed class ChartRequestState
             {
-                public Controller owner2;
+                public Controller owner;
                 public FileSet sourceChart;
                 public FileSet targetChart;
                 public Airport.Header airport;
@@ -23,25 +23,25 @@ namespace lorriRo
 
                 internal void ApplyLoad()
                 {
-                    targetChart = owner2.FindMatchingPlate(targetChart, airport);
+                    targetChart = owner.FindMatchingPlate(targetChart, airport);
                     if (targetChart.CondoFile == null || targetChart.Filenames.Count == 0)
                     {
                         targetChart = null;
                         return;
                     }
-                    owner2.LoadPeers(targetChart);
+                    owner.LoadPeers(targetChart);
 
                     // Page is the zero-based index of the page shown.
                     int page = (targetChart.Page >= 0 && targetChart.Page < targetChart.Filenames.Count) ? targetChart.Page : 0;
-                    bool colorsInverted = owner2.Layer.AreColorsInverted;
-                    Bitmaps.Bitbank bitbank = owner2.LoadChartBitbank(targetChart.CondoFile.CondoFilename.Filename,
+                    bool colorsInverted = owner.Layer.AreColorsInverted;
+                    Bitmaps.Bitbank bitbank = owner.LoadChartBitbank(targetChart.CondoFile.CondoFilename.Filename,
                         targetChart.Filenames[page].Filename, nightMode, !targetChart.HasGeorefInfoAndNotFullscreen, colorsInverted);
                     if (bitbank.IsNull)
                     {
                         targetChart = null;
                         return;
                     }
-                    owner2.Layer.PlateBitbank = bitbank;
+                    owner.Layer.PlateBitbank = bitbank;
 
                     // The layer reloads the chart when the map's night mode or its own colour
                     // inversion no longer match what the image was made with.

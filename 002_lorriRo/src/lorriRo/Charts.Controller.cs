@@ -41,7 +41,7 @@ namespace lorriRo
             {
                 var state =
                     new ChartRequestState();
-                state.owner2 = this;
+                state.owner = this;
                 state.sourceChart = chart;
                 state.airport = airport;
                 state.nightMode = nightMode;

@@ -259,7 +259,7 @@ namespace lorriRo
 				var proc = path as ArincDB.ILoadedProcedure;
 				if (proc == null) return;
 				// Only loaded procedures have a plate to open; other route paths are ignored.
-				var opener = new ChartOpener { Chart2 = proc.Plate };
+				var opener = new ChartOpener { Chart = proc.Plate };
 				Platform.Instance.ExecuteOnNextTick(opener.Show);
 			}
 

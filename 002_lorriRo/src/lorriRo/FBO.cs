@@ -1506,12 +1506,12 @@ namespace lorriRo
             internal struct PriceMarker
             {
                 public System.Drawing.Point ScreenPoint;
-                public DisplayedPrice Price2;
+                public DisplayedPrice Price;
 
                 public PriceMarker(System.Drawing.Point screenPoint, DisplayedPrice price)
                 {
                     this.ScreenPoint = screenPoint;
-                    this.Price2 = price;
+                    this.Price = price;
                 }
             }
 
@@ -1589,7 +1589,7 @@ namespace lorriRo
                         // The text rectangle is moved 2 px in from the left border.
                         rct.Width = rct.Width - (2);
                     }
-                    var value = FBO.FuelPrice.FormatPrice(marker.Price2.Price);
+                    var value = FBO.FuelPrice.FormatPrice(marker.Price.Price);
                     if (!quickDraw)
                     { // draw shadow
                         // In full-draw mode, the black shadow is drawn at +1,+1 and at -1,-1, and

@@ -22,7 +22,7 @@ namespace lorriRo {
 
     public void UpdateLineStyles() {
       var warnings = new AltitudeWarnings();
-      warnings.Plan5 = this;
+      warnings.Plan = this;
       AppState.FlightInfo.QueueUpdateFlightPlanStats(250);
       if (AppState.AppSettings.Alerts != null) {
         var ta = AppState.AppSettings.Alerts.Cruise.Terrain;

@@ -12,13 +12,13 @@ namespace lorriRo
 		/// </summary>
 		private sealed class AltitudeWarnings
 		{
-			public FlightPlan Plan5;
+			public FlightPlan Plan;
 			public Altitude MinimumAltitude;
 			public Altitude WarningAltitude;
 
 			internal void MarkAltitudeWarnings()
 			{
-				foreach (Waypoint waypoint in Plan5.Route)
+				foreach (Waypoint waypoint in Plan.Route)
 				{
 					Waypoint.RouteLineFlags flags = waypoint.LineTypeToThisLocation & ~Waypoint.RouteLineFlags.AnyAltitudeIssue;
 					Waypoint previous = waypoint.PreviousWaypoint;

@@ -483,17 +483,17 @@ namespace lorriRo
 			internal sealed class AirportPair
 			{
 				public Airport.Header Origin;
-				public Airport.Header Destination2;
+				public Airport.Header Destination;
 
 				/// <summary>
-				/// Both Origin and Destination2 must be set before this is called, since their
+				/// Both Origin and Destination must be set before this is called, since their
 				/// codes are read directly.
 				/// </summary>
 				internal void ShowAirportPairWarning()
 				{
 					iMessageBox.ShowModal(null,
 						StringTable.Lookup(64014) + Origin.AirportCode
-						+ StringTable.Lookup(64127) + Destination2.AirportCode
+						+ StringTable.Lookup(64127) + Destination.AirportCode
 						+ StringTable.Lookup(64177),
 						StringTable.Lookup(64204), iMessageBox.Buttons.OK);
 				}

@@ -467,13 +467,13 @@ namespace lorriRo
 
                 internal void RunLookup()
                 {
-                    this.Succeeded = FlightPlan.Filing.TryLoadBriefing(this.Arguments.Plan2, this.Arguments.Index, out this.ResultText);
+                    this.Succeeded = FlightPlan.Filing.TryLoadBriefing(this.Arguments.Plan, this.Arguments.Index, out this.ResultText);
                 }
             }
 
             internal sealed class BriefingRequest
             {
-                public FlightPlan.FiledPlan Plan2;
+                public FlightPlan.FiledPlan Plan;
                 public int Index;
             }
 

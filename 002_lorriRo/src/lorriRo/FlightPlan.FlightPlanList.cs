@@ -457,15 +457,15 @@ namespace lorriRo
 					return plan;
 
 				var pair = new AirportPair();
-				pair.Destination2 = point.GetAssociatedAirport(false);
+				pair.Destination = point.GetAssociatedAirport(false);
 				pair.Origin = NavDB.Find.AirportByCode(plan.DeparturePoint);
-				if (!pair.Destination2.IsValid || !pair.Origin.IsValid)
+				if (!pair.Destination.IsValid || !pair.Origin.IsValid)
 					return plan;
 
 				// No airport-pair warning is shown for a round trip, or when the same origin has
 				// already been warned about. LastFilepath holds the last warned origin code, not a
 				// path.
-				if (pair.Destination2.AirportCode.StringValue == pair.Origin.AirportCode.StringValue)
+				if (pair.Destination.AirportCode.StringValue == pair.Origin.AirportCode.StringValue)
 					return plan;
 
 				if (pair.Origin.AirportCode.StringValue == LastFilepath)

@@ -336,7 +336,7 @@ namespace lorriRo
 
 			/// <summary>
 			/// One cached variation lookup: the quarter-degree point, its cache key and the
-			/// result. ResolveVariation (Utilities.Paths.cs) fills Variation2.
+			/// result. ResolveVariation (Utilities.Paths.cs) fills Variation.
 			/// </summary>
 			internal sealed partial class MagneticVariationLookup
 			{
@@ -346,7 +346,7 @@ namespace lorriRo
 				public double Latitude;
 				public double Longitude;
 				public string LookupKey;
-				public Angle Variation2;
+				public Angle Variation;
 			}
 		}
 	}

@@ -372,10 +372,10 @@ namespace lorriRo
 				lookup.Longitude = Math.Round((point.Longitude.Degrees*4))/4;
 				lookup.LookupKey = lookup.Latitude.ToString() + "," + lookup.Longitude.ToString();
 				// Zero is what the method returns if ResolveVariation leaves the value unset.
-				lookup.Variation2 = Angle.Zero;
+				lookup.Variation = Angle.Zero;
 				Lock.Execute(varStorage, "Utilities.Geo.Variation", new Action(lookup.ResolveVariation));
 
-				return lookup.Variation2;
+				return lookup.Variation;
 			}
 
 			internal partial class GeomagneticModel {

@@ -6,13 +6,13 @@ namespace lorriRo
         {
             internal sealed class ChartOpener
             {
-                public Charts.FileSet Chart2;
+                public Charts.FileSet Chart;
 
                 internal void Show()
                 {
-                    // Opens the chosen chart with its own airport and chart type; Chart2 must be
+                    // Opens the chosen chart with its own airport and chart type; Chart must be
                     // set first.
-                    AppServices.AppSettings.fag(Chart2.Airport, Chart2.ChartType, Chart2, false, true);
+                    AppServices.AppSettings.fag(Chart.Airport, Chart.ChartType, Chart, false, true);
                 }
             }
         }

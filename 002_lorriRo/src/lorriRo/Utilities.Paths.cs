@@ -33,7 +33,7 @@ namespace lorriRo
                     // keys already cached.
                     if (m_windData.ContainsKey(LookupKey))
                     {
-                        Variation2 = Angle.FromDegrees(m_windData[LookupKey]);
+                        Variation = Angle.FromDegrees(m_windData[LookupKey]);
                         return;
                     }
                     // The path is filled in once on first use and kept, so a path set before the
@@ -45,7 +45,7 @@ namespace lorriRo
                     GeomagneticModel m_wnd = GeomagneticModel.LoadWndFile(cachedDataPath);
                     if (m_wnd == null)
                     {
-                        Variation2 = Angle.Zero;
+                        Variation = Angle.Zero;
                         return;
                     }
                     // Rounds the direction to the nearest quarter degree before caching, e.g.
@@ -55,7 +55,7 @@ namespace lorriRo
                     // Only successful loads are cached under LookupKey, so a missing or unreadable
                     // file is retried on every call and yields Angle.Zero each time.
                     m_windData.Add(LookupKey, d);
-                    Variation2 = Angle.FromDegrees(d);
+                    Variation = Angle.FromDegrees(d);
                 }
             }
         }

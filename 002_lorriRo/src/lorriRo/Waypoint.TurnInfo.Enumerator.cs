@@ -17,7 +17,7 @@ namespace lorriRo
 				private readonly int initialThreadId;
 
 				/// <summary>The turn whose arc is enumerated.</summary>
-				public TurnInfo Owner2;
+				public TurnInfo Owner;
 				/// <summary>The last point, given when the enumerable is made.</summary>
 				public Coordinate FinalLocation;
 

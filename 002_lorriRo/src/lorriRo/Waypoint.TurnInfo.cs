@@ -28,9 +28,9 @@ namespace lorriRo
                             // The radius angle is 90° off the start course, on the side away from
                             // the turn. It is advanced by one increment first, so the first arc
                             // point is not the start point again.
-                            arcAngle = Angle.FromDegrees(Owner2.StartCourse.Degrees + (Owner2.IsRightTurn ? -90 : 90));
-                            arcAngle.BaseUnits += Owner2.ArcIncrement.BaseUnits;
-                            current = Owner2.StartLoc;
+                            arcAngle = Angle.FromDegrees(Owner.StartCourse.Degrees + (Owner.IsRightTurn ? -90 : 90));
+                            arcAngle.BaseUnits += Owner.ArcIncrement.BaseUnits;
+                            current = Owner.StartLoc;
                             state = 1;
                             return true;
                         case 1:
@@ -50,18 +50,18 @@ namespace lorriRo
 
                     // Increments run for indices 1 to NumberOfIncrements−1; the last step yields
                     // arcPoint instead of computing it.
-                    if (arcIndex < Owner2.NumberOfIncrements)
+                    if (arcIndex < Owner.NumberOfIncrements)
                     {
                         // Sin and cos are scaled down by 2^9 before multiplying by the radius and
                         // then by 2^10, which keeps the fixed-point product within int range.
                         int cos = arcAngle.CosOf_s25() >> 9;
-                        int latOffset = Owner2.scaledRadiusLat * cos >> 10;
+                        int latOffset = Owner.scaledRadiusLat * cos >> 10;
                         int sin = arcAngle.SinOf_s25() >> 9;
-                        int lonOffset = Owner2.scaledRadiusLon * sin >> 10;
-                        Coordinate point = Owner2.Center;
+                        int lonOffset = Owner.scaledRadiusLon * sin >> 10;
+                        Coordinate point = Owner.Center;
                         point.Latitude.BaseUnits += latOffset;
                         point.Longitude.BaseUnits += lonOffset;
-                        arcAngle.BaseUnits += Owner2.ArcIncrement.BaseUnits;
+                        arcAngle.BaseUnits += Owner.ArcIncrement.BaseUnits;
                         current = point;
                         state = 2;
                         return true;
@@ -110,7 +110,7 @@ namespace lorriRo
                     else
                     {
                         enumerator = new ArcCoordinateEnumerator(0);
-                        enumerator.Owner2 = Owner2;
+                        enumerator.Owner = Owner;
                     }
                     // The final location is copied when enumeration starts, so it is fixed for
                     // that pass.

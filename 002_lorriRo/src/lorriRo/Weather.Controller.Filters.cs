@@ -67,7 +67,7 @@ namespace lorriRo
 				/// This is compared directly against the pair distance, so the caller must give it
 				/// in the same units as Distance.BetweenCoords.
 				/// </summary>
-				public Distance MaxDistance2;
+				public Distance MaxDistance;
 
 				internal WindsAloftDistanceEntry<WindsAloft, Distance> ToDistancePair(WindsAloft wind)
 				{
@@ -76,7 +76,7 @@ namespace lorriRo
 
 				internal bool IsWithinRange(WindsAloftDistanceEntry<WindsAloft, Distance> a)
 				{
-					return a.dist < this.MaxDistance2;
+					return a.dist < this.MaxDistance;
 				}
 			}
 
@@ -169,12 +169,12 @@ namespace lorriRo
 
 			internal sealed class WindsParseState
 			{
-				public WindsAloft Winds2;
+				public WindsAloft Winds;
 				public AirportKeyContext Context;
 
 				internal void StoreWinds()
 				{
-					this.Context.Owner.windsByAirport[this.Context.Key] = this.Winds2;
+					this.Context.Owner.windsByAirport[this.Context.Key] = this.Winds;
 				}
 			}
 
