@@ -303,12 +303,12 @@ namespace lorriRo
                 public void Serialize(BinaryWriter writer)
                 {
                     writer.Write((byte)Kind);
-                    writer.Write(Probability2);
+                    writer.Write(VisibilityCode);
                     writer.Write(WindSpeedCode);
                     writer.Write(WindGustCode);
                     writer.Write(WindDirectionCode);
                     writer.Write(IsWindDirectionVariable);
-                    writer.Write(VisibilityMeters);
+                    writer.Write(AltimeterValue);
                     writer.Write((Byte)WeatherPhenomenaCount);
                     foreach (TafWeather i in WeatherPhenomena)
                         writer.Write((UInt32)i);
@@ -333,12 +333,12 @@ namespace lorriRo
                 public void Deserialize(BinaryReader reader)
                 {
                     Kind = (ChangeKind)reader.ReadByte();
-                    Probability2 = reader.ReadByte();
+                    VisibilityCode = reader.ReadByte();
                     WindSpeedCode = reader.ReadByte();
                     WindGustCode = reader.ReadByte();
                     WindDirectionCode = reader.ReadByte();
                     IsWindDirectionVariable = reader.ReadBoolean();
-                    VisibilityMeters = reader.ReadInt16();
+                    AltimeterValue = reader.ReadInt16();
 
                     Int32 nWeatherEntries = reader.ReadByte();
 

@@ -104,7 +104,7 @@ namespace lorriRo
                 /// <summary>
                 /// Holds the visibility code, 0 meaning none. It also stays 0 when nothing was set.
                 /// </summary>
-                byte Probability2;
+                byte VisibilityCode;
                 /// <summary>
                 /// These codes use 255 for "not set". A setter given null throws on value.Value, so
                 /// null cannot be stored back through the properties.
@@ -115,7 +115,7 @@ namespace lorriRo
                 /// <summary>
                 /// short.MinValue means "not set" for the value exposed as Altimeter.
                 /// </summary>
-                private short VisibilityMeters = short.MinValue;
+                private short AltimeterValue = short.MinValue;
                 private byte ChangeFlags = 255;
                 public CoarseDate FromDateTime_UTC;
                 public CoarseDate ValidStart_UTC;
@@ -124,16 +124,16 @@ namespace lorriRo
                 public Visibility Visibility
                 {
                     // Exposed through the Visibility struct's twentieth-of-a-mile code held in
-                    // Probability2.
-                    get { return new Visibility { Miles20 = this.Probability2 }; }
-                    set { this.Probability2 = value.Miles20; }
+                    // VisibilityCode.
+                    get { return new Visibility { Miles20 = this.VisibilityCode }; }
+                    set { this.VisibilityCode = value.Miles20; }
                 }
                 public double VisibilityMiles
                 {
-                    get { return new Visibility { Miles20 = this.Probability2 }.Miles; }
+                    get { return new Visibility { Miles20 = this.VisibilityCode }.Miles; }
                     // Goes through FromMiles, so the miles read back are the rounded step, not the
                     // value given.
-                    set { this.Probability2 = Visibility.FromMiles(value).Miles20; }
+                    set { this.VisibilityCode = Visibility.FromMiles(value).Miles20; }
                 }
                 public int? WindGusts
                 {
@@ -161,7 +161,7 @@ namespace lorriRo
                 /// Stored as a short, so values outside -32767..32767 are truncated by the cast.
                 /// short.MinValue reads as null.
                 /// </summary>
-                public int? Altimeter { get { return this.VisibilityMeters == short.MinValue ? (int?)null : this.VisibilityMeters; } set { this.VisibilityMeters = (short)value.Value; } }
+                public int? Altimeter { get { return this.AltimeterValue == short.MinValue ? (int?)null : this.AltimeterValue; } set { this.AltimeterValue = (short)value.Value; } }
 
                 public int? Probability { get { return this.ChangeFlags == byte.MaxValue ? (int?)null : (int)this.ChangeFlags; } set { this.ChangeFlags = (byte)value.Value; } }
 
