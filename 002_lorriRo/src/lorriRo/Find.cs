@@ -447,7 +447,7 @@ namespace lorriRo
                     results = Airport.DataFile.FindByLocation<Airport.SearchResult>(
                         searchPoint,
                         distance,
-                        filter.Matches2,
+                        filter.Matches,
                         maxResults,
                         Airport.SearchResult.Create);
 
@@ -479,7 +479,7 @@ namespace lorriRo
                     // The result cap is fixed at 200 in area searches; maxResults is not used.
                     results = Airport.DataFile.FindByArea<Airport.SearchResult>(
                         searchArea,
-                        filter.Matches3,
+                        filter.Matches,
                         200,
                         Airport.SearchResult.Create);
 

@@ -26,7 +26,7 @@ namespace lorriRo
 				public bool RequireLighted;
 				public bool RequireWeather;
 
-				public bool Matches2(Airport.Header airport)
+				public bool Matches(Airport.Header airport)
 				{
 					if (RequireLighted && !airport.IsLighted)
 						return false;
@@ -45,7 +45,7 @@ namespace lorriRo
 				public bool RequireLightedRunway;
 				public bool RequireWeatherRunway;
 
-				public bool Matches3(Airport.Header airport)
+				public bool Matches(Airport.Header airport)
 				{
 					if (RequireLightedRunway && !airport.IsLighted)
 						return false;

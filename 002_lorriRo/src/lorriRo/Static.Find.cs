@@ -403,7 +403,7 @@ namespace lorriRo
             bool isFourLetter = icaoCode.Length == 4;
             if (isFourLetter)
             {
-                retVal = Weather.ReportingStationsKludge.GetLocation4(icaoCode);
+                retVal = Weather.ReportingStationsKludge.GetLocationByFourLetterCode(icaoCode);
                 if (retVal.IsNull)
                     retVal = GetCoordinateByIcao(icaoCode);
             }
@@ -411,7 +411,7 @@ namespace lorriRo
                 return retVal;
 
             if (!isFourLetter)
-                retVal = Weather.ReportingStationsKludge.GetLocation3(icaoCode);
+                retVal = Weather.ReportingStationsKludge.GetLocationByThreeLetterCode(icaoCode);
             if (!retVal.IsNull)
                 return retVal;
 
@@ -422,7 +422,7 @@ namespace lorriRo
             // A four-letter code is also tried against the three-letter station table as a last
             // resort, and a shorter code against the ICAO airport table.
             if (isFourLetter)
-                return Weather.ReportingStationsKludge.GetLocation3(icaoCode);
+                return Weather.ReportingStationsKludge.GetLocationByThreeLetterCode(icaoCode);
             else
                 return GetCoordinateByIcao(icaoCode);
         }

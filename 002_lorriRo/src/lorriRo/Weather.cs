@@ -31,7 +31,7 @@ namespace lorriRo
             static Coordinate[] entryLocations;
 
             /// <returns>Coordinate.Null if not found.</returns>
-            public static Coordinate GetLocation4(string code)
+            public static Coordinate GetLocationByFourLetterCode(string code)
             {
                 if (code.Length != 4)
                     return Coordinate.Null;
@@ -52,7 +52,7 @@ namespace lorriRo
             }
 
             /// <returns>Coordinate.Null if not found.</returns>
-            public static Coordinate GetLocation3(string code)
+            public static Coordinate GetLocationByThreeLetterCode(string code)
             {
                 bool checkLatitude;
                 char junk;

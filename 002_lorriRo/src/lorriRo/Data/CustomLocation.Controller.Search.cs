@@ -112,7 +112,7 @@ namespace lorriRo.Data
             private PushButton MoreButton;
             private bool IsListEmpty;
 
-            public static LocationDialog Instance5
+            public static LocationDialog Instance
             {
                 get { return instance; }
                 private set { instance = value; }
@@ -130,8 +130,8 @@ namespace lorriRo.Data
 
                 // Only one dialog is kept open at a time, so an existing one is closed before a
                 // new one is shown.
-                if (Instance5 != null)
-                    Instance5.Close();
+                if (Instance != null)
+                    Instance.Close();
 
                 LocationDialog dialog = new LocationDialog(null);
                 dialog.ShowDialog();

@@ -132,7 +132,7 @@ public partial class CustomLocation : IBinSerializable, IComparable<CustomLocati
 					}
 				}
 
-				LocationRecord.Initialize3();
+				LocationRecord.Initialize();
 
 				var filePaths = Directory.GetFiles(FolderPath, @"*.kml");
 				// Capacity is one more than the file count, leaving room for a Default entry that

@@ -90,7 +90,7 @@ namespace lorriRo.Data
             private void BuildControls()
             {
                 int height = 40 + PushButton.DefaultSize * 2 + TitleBarHeight;
-                string title = Location2 == null ? StringTable.Lookup(207267) : StringTable.Lookup(207177);
+                string title = EditedRecord == null ? StringTable.Lookup(207267) : StringTable.Lookup(207177);
                 SetupWindow(lastClickLocation.X, lastClickLocation.Y, 480, height, title);
 
                 int margin = 5;
@@ -125,7 +125,7 @@ namespace lorriRo.Data
                 SaveButton.SelectItem += new Action<ControlBase, Point>(ShowCodeMenu);
 
                 y = Height - PushButton.DefaultSize - 7;
-                bool includeDelete = Location2 != null;
+                bool includeDelete = EditedRecord != null;
                 x = 10;
                 int buttonWidth = includeDelete ? (Width - 40) / 3 : (Width - 30) / 2;
                 if (includeDelete)
@@ -173,21 +173,21 @@ namespace lorriRo.Data
 
             private void ConfirmDelete(ControlBase sender, Point location)
             {
-                if (Location2 == null)
+                if (EditedRecord == null)
                     return;
                 iMessageBox.HighlightButtonIndex = 2;
-                iDialogResult r = iMessageBox.ShowModal(this, "Are you sure you want to delete group " + Location2.IconKey + "?", "Are you sure?", iMessageBox.Buttons.YesNo, StringTable.Lookup(164826), StringTable.Lookup(56644));
+                iDialogResult r = iMessageBox.ShowModal(this, "Are you sure you want to delete group " + EditedRecord.IconKey + "?", "Are you sure?", iMessageBox.Buttons.YesNo, StringTable.Lookup(164826), StringTable.Lookup(56644));
                 if (r == iDialogResult.Yes)
                 {
-                    LocationRecord.IconsByKey.Remove(Location2.IconKey);
-                    LocationRecord.AllIcons.Remove(Location2);
+                    LocationRecord.IconsByKey.Remove(EditedRecord.IconKey);
+                    LocationRecord.AllIcons.Remove(EditedRecord);
                     LocationRecord.SaveIconFile();
                     foreach (Group group in Controller.Instance.AllGroups)
                     {
                         bool changed = false;
                         foreach (CustomLocation loc in group.Locations)
                         {
-                            if (loc.IconType != Location2)
+                            if (loc.IconType != EditedRecord)
                                 continue;
                             changed = true;
                             loc.IconType = LocationRecord.DefaultIcon;
@@ -196,7 +196,7 @@ namespace lorriRo.Data
                             group.Save();
                     }
                 }
-                Location2 = null;
+                EditedRecord = null;
                 RefreshAndClose();
             }
 
@@ -209,29 +209,29 @@ namespace lorriRo.Data
                         iMessageBox.ShowModal(this, "Group name cannot be empty.", "Error", iMessageBox.Buttons.OK);
                         return;
                     }
-                    if (Location2 == null)
+                    if (EditedRecord == null)
                     {
-                        if (!LocationRecord.IconsByKey.TryGetValue(LocationName, out Location2))
+                        if (!LocationRecord.IconsByKey.TryGetValue(LocationName, out EditedRecord))
                         {
-                            Location2 = new LocationRecord(LocationName);
-                            LocationRecord.AllIcons.Add(Location2);
-                            LocationRecord.IconsByKey.Add(Location2.IconKey, Location2);
+                            EditedRecord = new LocationRecord(LocationName);
+                            LocationRecord.AllIcons.Add(EditedRecord);
+                            LocationRecord.IconsByKey.Add(EditedRecord.IconKey, EditedRecord);
                         }
                     }
-                    else if (Location2.IconKey != LocationName)
+                    else if (EditedRecord.IconKey != LocationName)
                     {
                         if (LocationRecord.IconsByKey.ContainsKey(LocationName))
                         {
                             iMessageBox.ShowModal(null, "Group '" + LocationName + "' already exists.", "Error", iMessageBox.Buttons.OK);
                             return;
                         }
-                        LocationRecord.IconsByKey.Remove(Location2.IconKey);
-                        LocationRecord.IconsByKey.Add(LocationName, Location2);
-                        Location2.IconKey = LocationName;
+                        LocationRecord.IconsByKey.Remove(EditedRecord.IconKey);
+                        LocationRecord.IconsByKey.Add(LocationName, EditedRecord);
+                        EditedRecord.IconKey = LocationName;
                     }
-                    Location2.Icon = originalImage;
+                    EditedRecord.Icon = originalImage;
                     LocationRecord.SaveIconFile();
-                    LocationRecord.ActiveDefault = Location2;
+                    LocationRecord.ActiveDefault = EditedRecord;
                     RefreshAndClose();
                 }
                 catch (Exception ex)
@@ -264,7 +264,7 @@ namespace lorriRo.Data
 
             private void OpenEditor()
             {
-                new LocationDialog(null) { SelectedGroup = Location2 }.Show();
+                new LocationDialog(null) { SelectedGroup = EditedRecord }.Show();
             }
 
             private void PromptRename()

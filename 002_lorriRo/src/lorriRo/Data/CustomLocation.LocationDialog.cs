@@ -62,7 +62,7 @@ namespace lorriRo.Data
 
 			protected override void RegisterInstance()
 			{
-				Instance5 = this;
+				Instance = this;
 				base.RegisterInstance();
 			}
 
@@ -70,9 +70,9 @@ namespace lorriRo.Data
 			{
 				// Only clears the shared slot if it still points at this form, so a newer dialog
 				// registered in the meantime is not unregistered by an older one closing.
-				if(Instance5 == this)
+				if(Instance == this)
 				{
-					Instance5 = null;
+					Instance = null;
 				}
 
 				base.UnregisterInstance();
@@ -81,7 +81,7 @@ namespace lorriRo.Data
 			private void CloseAndOpenEditor(ControlBase sender, Point mouse_point)
 			{
 				// The editor is created on the next tick, after this dialog has closed, because
-				// the editor's load closes this dialog through Instance5.
+				// the editor's load closes this dialog through Instance.
 				Close();
 				Platform.Instance.ExecuteOnNextTick(() => { new DataSession(null, null).Show(); });
 			}
@@ -490,7 +490,7 @@ namespace lorriRo.Data
 			private PushButton CancelButton;
 			private PushButton BrowseButton;
 			private PushButton ClearButton;
-			public LocationRecord Location2;
+			public LocationRecord EditedRecord;
 			private string locationName;
 			private LocationRecord.IconEntry originalImage;
 			public bool IsNewLocation = true;
@@ -503,9 +503,9 @@ namespace lorriRo.Data
 
 			public static void ShowEditorFor(LocationRecord record)
 			{
-				if(LocationDialog.Instance5 != null)
+				if(LocationDialog.Instance != null)
 				{
-					LocationDialog.Instance5.Close();
+					LocationDialog.Instance.Close();
 				}
 
 				if(ActiveEditor != null)
@@ -519,7 +519,7 @@ namespace lorriRo.Data
 
 			public DataSession(IForm owner, LocationRecord record) : base(owner ?? AppState.MainForm)
 			{
-				Location2 = record;
+				EditedRecord = record;
 				BuildControls();
 
 				if(record != null)
@@ -540,11 +540,11 @@ namespace lorriRo.Data
 
 			protected override bool OnFormLoad()
 			{
-				FormBase.CloseForms(new FormBase[]{LocationDialog.Instance5, LocationEditor.ActiveEditor, CustomLocationsForm.Current});
+				FormBase.CloseForms(new FormBase[]{LocationDialog.Instance, LocationEditor.ActiveEditor, CustomLocationsForm.Current});
 
-				if(LocationDialog.Instance5 != null)
+				if(LocationDialog.Instance != null)
 				{
-					LocationDialog.Instance5.Close();
+					LocationDialog.Instance.Close();
 				}
 
 				// The editor closes any other editor, but never itself, since RegisterInstance may

@@ -435,7 +435,7 @@ namespace lorriRo.Data
             /// image. If the index is missing or unreadable, the list is rebuilt from the images
             /// and saved.
             /// </summary>
-            public static void Initialize3()
+            public static void Initialize()
             {
                 indexFilePath = CustomLocation.FolderPath + StringTable.Lookup(206655);
 
