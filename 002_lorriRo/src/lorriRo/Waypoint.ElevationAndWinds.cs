@@ -528,12 +528,12 @@ namespace lorriRo
         {
             get
             {
-                return Route2;
+                return route;
             }
 
             private set
             {
-                Route2 = value;
+                route = value;
             }
         }
 
@@ -554,12 +554,12 @@ namespace lorriRo
         {
             get
             {
-                return RouteSubSegments2;
+                return routeSubSegments;
             }
 
             private set
             {
-                RouteSubSegments2 = value;
+                routeSubSegments = value;
             }
         }
 
@@ -568,11 +568,11 @@ namespace lorriRo
         {
             get
             {
-                return WorstAlertStatus2;
+                return worstAlertStatus;
             }
             private set
             {
-                WorstAlertStatus2 = value;
+                worstAlertStatus = value;
             }
         }
 
@@ -584,12 +584,12 @@ namespace lorriRo
         {
             get
             {
-                return GroundElevationSpacing2;
+                return groundElevationSpacing;
             }
 
             private set
             {
-                GroundElevationSpacing2 = value;
+                groundElevationSpacing = value;
             }
         }
 
@@ -743,13 +743,13 @@ namespace lorriRo
         {
             get
             {
-                if (PathElement2 != null)
-                    return PathElement2;
+                if (pathElement != null)
+                    return pathElement;
 
                 if (CurrentProcedureElement != null)
                 {
-                    PathElement2 = CurrentProcedureElement;
-                    return PathElement2;
+                    pathElement = CurrentProcedureElement;
+                    return pathElement;
                 }
 
                 if (Airway != null)
@@ -803,7 +803,7 @@ namespace lorriRo
                 CurrentProcedureElement = value;
                 // Changing the procedure element also replaces the cached path element, so
                 // PathElement follows it.
-                PathElement2 = value;
+                pathElement = value;
 
                 if (CurrentProcedureElement != null)
                 {

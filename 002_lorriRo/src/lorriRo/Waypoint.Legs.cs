@@ -34,8 +34,8 @@ namespace lorriRo {
         }
 
         public AltitudeChangeCalculations AltitudeChange {
-            get { return AltitudeChange2; }
-            internal set { AltitudeChange2 = value; }
+            get { return altitudeChange; }
+            internal set { altitudeChange = value; }
         }
 
         /// <summary>

@@ -19,12 +19,12 @@ namespace lorriRo
         /// <summary>The amount of time that has elapsed since the origin waypoint before reaching this Waypoint</summary>
         public Time TimeOffsetFromStart;
 
-        private WaypointList Route2;
+        private WaypointList route;
         #region Route Analysis Members
         public RouteSegment[] RouteSegments;
-        private RouteSubSegment[] RouteSubSegments2;
-        private ElevationAlertType WorstAlertStatus2 = ElevationAlertType.None;
-        private Distance GroundElevationSpacing2;
+        private RouteSubSegment[] routeSubSegments;
+        private ElevationAlertType worstAlertStatus = ElevationAlertType.None;
+        private Distance groundElevationSpacing;
         private Altitude AnalysisAltitude;
 
         public Altitude MinElevationToNextWaypoint;
@@ -51,7 +51,7 @@ public int IdNumber;
         ArincDB.ILoadedRoutePath LoadedRoutePath;
         ArincDB.ILoadedProcedure LoadedProcedure;
        
-        ArincDB.IPathElement PathElement2;
+        ArincDB.IPathElement pathElement;
 
         ArincDB.ProcedureElement CurrentProcedureElement;
         bool IsAnalysisPending;
@@ -114,7 +114,7 @@ public int IdNumber;
         public bool IsGrounded;
         public bool IsInFlightOrigin;
         bool IsClimbPhase;
-        private AltitudeChangeCalculations AltitudeChange2;
+        private AltitudeChangeCalculations altitudeChange;
         #region "Elevation Alert"
         public static Waypoint LastAltitudeAdjustedWaypoint;
         public static bool UseFilteredElevationData = true;
