@@ -18,7 +18,7 @@ namespace lorriRo
                 /// projected geographic centre. Nothing is drawn when there is no current chart or
                 /// no GeoRef.
                 /// </summary>
-                internal unsafe void Render2()
+                internal unsafe void Render()
                 {
                     #region Statics
 
@@ -37,64 +37,64 @@ namespace lorriRo
 
                     #endregion
 
-                    if (Layer2.CurrentChart != null)
+                    if (Layer.CurrentChart != null)
                     {
-                        if (Layer2.GeoRef != null)
+                        if (Layer.GeoRef != null)
                         {
                             // The zoom level is shown again only when the active layer switches to
                             // this one.
-                            if (ActiveLayer != Layer2)
+                            if (ActiveLayer != Layer)
                             {
-                                ActiveLayer = Layer2;
+                                ActiveLayer = Layer;
 
                                 AviationMap.Instance.ShowZoomLevel();
                             }
 
                             int centerX, centerY;
-                            MapView.Projection.CoordToScreenXY_Precise(Layer2.GeoRef.CenterLocation, out centerX, out centerY);
+                            MapView.Projection.CoordToScreenXY_Precise(Layer.GeoRef.CenterLocation, out centerX, out centerY);
                             center = new Point(centerX, centerY);
 
                             // Image centre in plate pixels; integer division rounds down for odd
                             // sizes.
-                            imgCenter = new Point(Layer2.PlateBitbank.Width / 2,
-                                Layer2.PlateBitbank.Height / 2);
+                            imgCenter = new Point(Layer.PlateBitbank.Width / 2,
+                                Layer.PlateBitbank.Height / 2);
                             rot = MapView.MapInfo.Rotation;
-                            scale = Layer2.ComputeScaleRatio(MapView);
+                            scale = Layer.ComputeScaleRatio(MapView);
                             mapRect = new Rectangle(0, 0,
-                                Layer2.PlateBitbank.Width,
-                                Layer2.PlateBitbank.Height);
+                                Layer.PlateBitbank.Width,
+                                Layer.PlateBitbank.Height);
 
                             // Plate rotation is added to the map rotation only for a multiple of
                             // 90 degrees or outside non-georef plate mode, so a skewed georef
                             // plate is drawn upright in non-georef mode.
-                            if (Layer2.GeoRef.Rotation._BaseUnits != 0)
+                            if (Layer.GeoRef.Rotation._BaseUnits != 0)
                             {
-                                if (Layer2.GeoRef.Rotation.Degrees % 90 == 0 || AviationMap.Instance.MapModeType != AviationMap.ModeType.NonGeorefPlates)
+                                if (Layer.GeoRef.Rotation.Degrees % 90 == 0 || AviationMap.Instance.MapModeType != AviationMap.ModeType.NonGeorefPlates)
                                 {
-                                    rot.BaseUnits += Layer2.GeoRef.Rotation.BaseUnits;
+                                    rot.BaseUnits += Layer.GeoRef.Rotation.BaseUnits;
                                 }
                             }
 
                             //Render chart
 
-                            Layer2.UpdateChartCorners(MapView, center, imgCenter, scale, rot);
+                            Layer.UpdateChartCorners(MapView, center, imgCenter, scale, rot);
 
                             // The opacity mask is used only while the map is still, the pixel
-                            // filter is off and Scale2 is at most 92; otherwise null is passed and
+                            // filter is off and Opacity is at most 92; otherwise null is passed and
                             // the plate is drawn without it.
-                            byte* opacityMask = !MapView.isPanningMap && !Layer2.Controller.PixelFilterEnabled && Scale2 <= 92u ? Layer2.Controller.OpacityMaskBuffer : null;
+                            byte* opacityMask = !MapView.isPanningMap && !Layer.Controller.PixelFilterEnabled && Opacity <= 92u ? Layer.Controller.OpacityMaskBuffer : null;
 
-                            bitbank = Layer2.LockBaseImageBits(MapView);
+                            bitbank = Layer.LockBaseImageBits(MapView);
 
-                            ImageUtility.RenderGeoPlate(Layer2.PlateBitbank,
+                            ImageUtility.RenderGeoPlate(Layer.PlateBitbank,
                                 imgCenter.X, imgCenter.Y,
                                 mapRect, bitbank,
                                 center.X, center.Y,
-                                rot.InRadians(), scale, Scale2,
+                                rot.InRadians(), scale, Opacity,
                                 0, bitbank.Width - 1, 0, bitbank.Height - 1,
                                 opacityMask);
 
-                            if (Layer2.IsFlaggedForRedraw)
+                            if (Layer.IsFlaggedForRedraw)
                             {
                                 //Sizes
 
@@ -104,17 +104,17 @@ namespace lorriRo
                                 // Bounding box of the plate rotated by rot, scaled to screen
                                 // pixels. Example: a 1000x600 plate at 90 degrees and scale 0.5
                                 // gives width 300 and height 500.
-                                width = (int)((Math.Abs(Layer2.PlateBitbank.Width * cos) + Math.Abs(Layer2.PlateBitbank.Height * sin)) * scale);
-                                height = (int)((Math.Abs(Layer2.PlateBitbank.Width * sin) + Math.Abs(Layer2.PlateBitbank.Height * cos)) * scale);
+                                width = (int)((Math.Abs(Layer.PlateBitbank.Width * cos) + Math.Abs(Layer.PlateBitbank.Height * sin)) * scale);
+                                height = (int)((Math.Abs(Layer.PlateBitbank.Width * sin) + Math.Abs(Layer.PlateBitbank.Height * cos)) * scale);
 
                                 currRect = new Rectangle(center.X - width / 2, center.Y - height / 2, width, height);
 
                                 // When the plate's screen rectangle no longer meets the layer
                                 // bounds, the map is recentred on the plate and a requery is
                                 // requested so it is drawn again.
-                                if (!Layer2.bounds.IntersectsWith(currRect))
+                                if (!Layer.bounds.IntersectsWith(currRect))
                                 {
-                                    MapView.MapInfo.CenterLocation = Layer2.GeoRef.CenterLocation;
+                                    MapView.MapInfo.CenterLocation = Layer.GeoRef.CenterLocation;
 
                                     //Check requery
                                     MapView.RequeryPending = true;
@@ -122,7 +122,7 @@ namespace lorriRo
 
                                 // Cleared here so the off-screen check runs once per redraw
                                 // request, not on every frame.
-                                Layer2.IsFlaggedForRedraw = false;
+                                Layer.IsFlaggedForRedraw = false;
                             }
                         }
                     }

@@ -526,8 +526,8 @@ namespace lorriRo
 			internal sealed partial class GeorefPlateRenderer
 			{
 				public Map MapView;
-				public uint Scale2;
-				public Charts.GeorefPlateLayer Layer2;
+				public uint Opacity;
+				public Charts.GeorefPlateLayer Layer;
 			}
 		} //GeorefPlateLayer
 	}

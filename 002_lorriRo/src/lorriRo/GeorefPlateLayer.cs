@@ -257,18 +257,18 @@ namespace lorriRo
             private void DrawChartLocked(Map map, uint opacity)
             {
                 var renderer = new GeorefPlateRenderer();
-                renderer.Layer2 = this;
+                renderer.Layer = this;
                 renderer.MapView = map;
-                renderer.Scale2 = opacity;
+                renderer.Opacity = opacity;
 
                 // With zero opacity and ztk set, no renderer runs at all.
-                if (renderer.Scale2 == 0 && AppServices.AppSettings.ztk)
+                if (renderer.Opacity == 0 && AppServices.AppSettings.ztk)
                     return;
 
                 // The diagram overlay is not drawn while HideAptDiagram is set; the plate overlay
                 // ignores that flag.
                 if (!HideAptDiagram || this != GeoDiagramOverlay)
-                    Lock.Execute(Controller.LockTarget, StringTable.Lookup(54501), renderer.Render2);
+                    Lock.Execute(Controller.LockTarget, StringTable.Lookup(54501), renderer.Render);
             }
 
             public static void ShowActiveChartOptions(System.Drawing.Point mouseLoc, bool wasPlatesButtonClicked) => ShowActiveChartOptions(mouseLoc, Airport.Header.Null, wasPlatesButtonClicked, false);
