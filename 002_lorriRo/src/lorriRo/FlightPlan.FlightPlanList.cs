@@ -147,7 +147,7 @@ namespace lorriRo
 				}
 			}
 
-			public static void MigrateFromOldFormat2()
+			public static void MigrateFromOldFormat()
 			{
 				if (!Paths.FileExists(OldSavePath))
 					return;

@@ -248,12 +248,12 @@ namespace lorriRo
 
                 case 517278592:
                     if (element == StringTable.Lookup(52255))
-                        return this.ProcessAddCustomLocationInstruction2(additionalData, true, false /* isOVER */);
+                        return this.ProcessAddCustomLocationInstruction(additionalData, true, false /* isOVER */);
                     break;
 
                 case 534056211:
                     if (element == StringTable.Lookup(52322))
-                        return this.ProcessAddCustomLocationInstruction2(additionalData, true, true /* isOVER */);
+                        return this.ProcessAddCustomLocationInstruction(additionalData, true, true /* isOVER */);
                     break;
 
                 case 550833830:

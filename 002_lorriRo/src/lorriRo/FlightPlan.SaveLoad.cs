@@ -422,7 +422,7 @@ namespace lorriRo
             {
                 Utilities.Paths.EnsureDirectoryExists(MapOverlayManager.StatusText3);
                 initialized = false;
-                FlightPlanList.MigrateFromOldFormat2();
+                FlightPlanList.MigrateFromOldFormat();
             }
 
             FlightPlan fp = ReadFromFile(ActiveSavePath);

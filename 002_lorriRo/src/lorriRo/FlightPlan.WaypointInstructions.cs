@@ -252,7 +252,7 @@ namespace lorriRo
 			return (null);
 		}
 
-        public Waypoint ProcessAddCustomLocationInstruction2(string description, bool addToEnd, bool isLanding)
+        public Waypoint ProcessAddCustomLocationInstruction(string description, bool addToEnd, bool isLanding)
         {
                 bool isFlyOver = StripPlusPrefix(ref description);
 
