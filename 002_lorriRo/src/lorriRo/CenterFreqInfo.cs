@@ -17,10 +17,10 @@ namespace lorriRo
             public bool IsLow, IsHigh, IsUltraHigh;
             public bool IsMilitary;
             /// <summary>
-            /// Reads fields in exactly the order Serialize2 writes them; changing either side alone
+            /// Reads fields in exactly the order Serialize writes them; changing either side alone
             /// breaks existing files.
             /// </summary>
-            internal static CenterFreq Deserialize2(BinaryReader reader) => new CenterFreq()
+            internal static CenterFreq Deserialize(BinaryReader reader) => new CenterFreq()
             {
                 Frequency = reader.ReadString(),
                 IsLow = reader.ReadBoolean(),
@@ -30,7 +30,7 @@ namespace lorriRo
                 IsMilitary = reader.ReadBoolean()
             };
 
-            internal void Serialize2(BinaryWriter writer)
+            internal void Serialize(BinaryWriter writer)
             {
                 writer.Write(Frequency);
                 writer.Write(IsLow);

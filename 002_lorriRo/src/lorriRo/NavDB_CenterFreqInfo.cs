@@ -316,7 +316,7 @@ namespace lorriRo
                 result.Frequencies = new List<NavDB.CenterFreq>(count);
                 for (int i = 0; i < count; i++)
                 {
-                    result.Frequencies.Add(NavDB.CenterFreq.Deserialize2(reader));
+                    result.Frequencies.Add(NavDB.CenterFreq.Deserialize(reader));
                 }
                 return result;
             }
@@ -338,7 +338,7 @@ namespace lorriRo
                 {
                     while (enumerator.MoveNext())
                     {
-                        enumerator.Current.Serialize2(writer);
+                        enumerator.Current.Serialize(writer);
                     }
                 }
                 finally
