@@ -701,11 +701,6 @@ namespace lorriRo.Elevations
 			return Altitude.FromFeet((int)((1d - latFraction) * lower + latFraction * upper));
 		}
 
-		public Altitude GetInterpolatedElevation2(Coordinate coord)
-		{
-			return GetInterpolatedElevation(coord);
-		}
-
 		/// <summary>
 		/// Uncached single-sample read used by interpolation. It does not touch the
 		/// GetElevationAtIndex caches, and it uses the wider -1400..30000 ft validity range.
