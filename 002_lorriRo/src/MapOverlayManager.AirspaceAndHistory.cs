@@ -148,7 +148,7 @@ internal partial class MapOverlayManager
 		PendingScrollX = 0;
 		PendingRedrawCount = 0;
 		AppState.Map.OnTouched();
-		lorriRo.MapLayers.TileLayer2 tileLayer = AppState.Map.CurrentTileLayer2;
+		lorriRo.MapLayers.TileLayer2 tileLayer = AppState.Map.CurrentTileLayer;
 		if (tileLayer is not null)
 		{
 			tileLayer.UserSelectMap();

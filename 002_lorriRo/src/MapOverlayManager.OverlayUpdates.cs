@@ -69,7 +69,7 @@ internal partial class MapOverlayManager
                 // per-control rules below and by UpdateMapBoxVisibility.
                 box.Visible = true;
             }
-            bool showLayerBox = !hideLayerBox && !this.InstrumentPanelActive && (AviationMap.Instance.IsVFRorIFR || ((AppState.Map.CurrentTileLayer2 != null) && (AviationMap.Instance.MapModeType != AviationMap.ModeType.Custom)));
+            bool showLayerBox = !hideLayerBox && !this.InstrumentPanelActive && (AviationMap.Instance.IsVFRorIFR || ((AppState.Map.CurrentTileLayer != null) && (AviationMap.Instance.MapModeType != AviationMap.ModeType.Custom)));
             this.AirportLayerBox.Visible = showLayerBox;
             this.SetPlatePictureVisibility(this.CompassBox.Enabled);
             bool autoTaxiBlocked = AppState.Map.TrackingAirplane && EFIS.Instance.AutoUpdatePitchYaw && (!AppState.AppSettings.AutoDisplayAirportsWhenOnGround || AutoTaxiController.Instance.IsEnabled || !FlightPhaseManager.Instance.IsOnGround);

@@ -160,7 +160,7 @@ internal partial class MapOverlayManager
             factor = Math.Pow(factor, 0.33333333);
             newScale = (int)(currentScale * factor);
         }
-        TileLayer2 tileLayer = map.CurrentTileLayer2;
+        TileLayer2 tileLayer = map.CurrentTileLayer;
         if (tileLayer == null || !TileLayer2.IsVisible || TileLayer2.DisableSnap)
         {
             // With snapping off or no visible tile layer this can return 0 when coverage is below
@@ -228,7 +228,7 @@ internal partial class MapOverlayManager
         int closestZoomLevel = chart.FindClosestZoomLevel(Coordinate1.FromBaseUnits((int)projection.PixelSizeLg_BU));
         if (closestZoomLevel != lastZoomLevel || !ReferenceEquals(chart, topChart))
         {
-            int snappedScale = map.CurrentTileLayer2.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, newScale);
+            int snappedScale = map.CurrentTileLayer.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, newScale);
             // A snap is accepted only if it still moves in the requested direction. Otherwise the
             // unsnapped scale stands.
             if ((zoomIn && snappedScale < currentScale) || (!zoomIn && snappedScale > currentScale))
@@ -242,12 +242,12 @@ internal partial class MapOverlayManager
                     if (zoomIn && change > 0.25 && closestZoomLevel >= 1)
                     {
                         closestZoomLevel--;
-                        snappedScale = map.CurrentTileLayer2.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, newScale);
+                        snappedScale = map.CurrentTileLayer.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, newScale);
                     }
                     else if (!zoomIn && change < -0.2 && closestZoomLevel < 2)
                     {
                         closestZoomLevel++;
-                        snappedScale = map.CurrentTileLayer2.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, newScale);
+                        snappedScale = map.CurrentTileLayer.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, newScale);
                     }
                 }
                 newScale = snappedScale;
@@ -270,7 +270,7 @@ internal partial class MapOverlayManager
         {
             return scale;
         }
-        TileLayer2 tileLayer = map.CurrentTileLayer2;
+        TileLayer2 tileLayer = map.CurrentTileLayer;
         if (tileLayer == null || !TileLayer2.IsVisible)
         {
             return scale;
@@ -293,7 +293,7 @@ internal partial class MapOverlayManager
             return scale;
         }
         int closestZoomLevel = chart.FindClosestZoomLevel(Coordinate1.FromBaseUnits((int)projection.PixelSizeLg_BU));
-        int snappedScale = map.CurrentTileLayer2.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, scale);
+        int snappedScale = map.CurrentTileLayer.SnapScaleToBestZoomLevel(closestZoomLevel, chart, projection, scale);
         // At zoom level 0, a snap that enlarges the scale by more than 42% is dropped. With scale
         // 10000 snapped to 15000 the change is 0.5, so 10000 is kept.
         if (closestZoomLevel == 0 && snappedScale > scale && (double)(snappedScale - scale) / (double)scale > 0.42)

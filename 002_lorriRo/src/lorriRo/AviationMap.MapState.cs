@@ -311,7 +311,7 @@ namespace lorriRo
     /// <summary>
     /// Returns the currently showing tile layer.
     /// </summary>
-    public TileLayer2 CurrentTileLayer2
+    public TileLayer2 CurrentTileLayer
     {
       get { return activeRenderRequest != null ? activeRenderRequest.RasterLayer : null; }
     }

@@ -159,7 +159,7 @@ namespace lorriRo
                 fileSet = currentlyShowingChart;
 
                 imageLayer = ImageLayer.Instance;
-                ChartInfoM tileLayer = CurrentTileLayer2 == null || !TileLayer2.IsVisible ? null : CurrentTileLayer2.TopMostChart;
+                ChartInfoM tileLayer = CurrentTileLayer == null || !TileLayer2.IsVisible ? null : CurrentTileLayer.TopMostChart;
                 text = null;
 
                 if (fileSet != null)

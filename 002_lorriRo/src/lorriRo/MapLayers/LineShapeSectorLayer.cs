@@ -265,7 +265,7 @@ namespace lorriRo.MapLayers
 			_SuaLowAltThreshold = AppState.AppSettings.SUA_LowAltThreshold;
 			bool isVectorMode = AviationMap.Instance.MapModeType == AviationMap.ModeType.Vector;
 			int scale = map.MapInfo.ScaleEquiv / 1000;
-			bool useOverlayBitmap = IsWaterLandLayer && AviationMap.Instance.CurrentTileLayer2 != null;
+			bool useOverlayBitmap = IsWaterLandLayer && AviationMap.Instance.CurrentTileLayer != null;
 			bool scaleOutOfRange = scale < _MinLevel || scale > _MaxLevel;
 			if (scaleOutOfRange)
 			{
