@@ -458,7 +458,7 @@ namespace lorriRo
         [Serializable]
         private sealed class FilterCache
         {
-            public static readonly FilterCache Instance4 = new FilterCache();
+            public static readonly FilterCache Instance = new FilterCache();
             public static Action modalAction;
             public static Func<GeoShape, bool> shapeFilter;
 

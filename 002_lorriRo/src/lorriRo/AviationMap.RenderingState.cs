@@ -353,7 +353,7 @@ namespace lorriRo
 			layer.OutlineColor = iColors.Map.AirspaceTFR_OutlineEdge;
 			layer.IsPolygonal = true;
 			layer.Enabled = false;
-			layer.UseAlternateFillColor = new Func<GeoShape, bool>(FilterCache.Instance4.AcceptShape);
+			layer.UseAlternateFillColor = new Func<GeoShape, bool>(FilterCache.Instance.AcceptShape);
 			layer.GetAlternateFillColor = new Func<GeoShape, ImageUtility.Color565>(GetMetShapeColor);
 			layer.ZoomLevelForThinOutline = 24;
 			AddLayerInternal(type, layer, true, false);
