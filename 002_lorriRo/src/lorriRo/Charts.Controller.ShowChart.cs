@@ -237,7 +237,7 @@ namespace lorriRo
             {
                 this.Name = name;
                 Layer = layer;
-                if (layer.LayerType2 == AviationMap.VectorLayerType.PlateOverlay)
+                if (layer.MapLayerType == AviationMap.VectorLayerType.PlateOverlay)
                 {
                     PlateOverlay = this;
                 }

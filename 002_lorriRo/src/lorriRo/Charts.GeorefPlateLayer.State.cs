@@ -28,7 +28,7 @@ namespace lorriRo
             internal int CachedScale;
             Bitmaps.Bitbank overlayBitbank;
             System.Drawing.Bitmap baseBitmap;
-            internal AviationMap.VectorLayerType LayerType2;
+            internal AviationMap.VectorLayerType MapLayerType;
             static bool hideAptDiagram = true;
             static GeorefPlateLayer activeLayer;
             internal bool IsChartVisible;
@@ -438,7 +438,7 @@ namespace lorriRo
 
             public GeorefPlateLayer(AviationMap.VectorLayerType type, int width, int height) : base(VectorLayer.Type.GeorefPlates)
             {
-                LayerType2 = type;
+                MapLayerType = type;
                 if (type == AviationMap.VectorLayerType.AirportDiagrams)
                 {
                     // The last-built AirportDiagrams layer becomes GeoDiagramOverlay and the
