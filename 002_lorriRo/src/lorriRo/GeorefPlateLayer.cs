@@ -245,10 +245,10 @@ namespace lorriRo
             {
                 var coord = new Coordinate(lat, lon);
 
-                return CoordToScreenPoint2(map, coord);
+                return CoordToScreenPoint(map, coord);
             }
 
-            private System.Drawing.Point CoordToScreenPoint2(Map map, Coordinate coord)
+            private System.Drawing.Point CoordToScreenPoint(Map map, Coordinate coord)
             {
                 map.Projection.CoordToScreenXY_Precise(coord, out int x1, out int y1);
 

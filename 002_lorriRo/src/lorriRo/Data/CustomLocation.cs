@@ -363,7 +363,7 @@ namespace lorriRo.Data
 
         internal partial class LocationRecord : IComparable<LocationRecord>
         {
-            public const string FormatVersion2 = "1002";
+            public const string FormatVersion = "1002";
 
             private string iconKey;
             public IconEntry Icon;
