@@ -331,7 +331,7 @@ namespace lorriRo
 
             PendingFix request = _receivedGpsUpdateRequest.Value;
             _receivedGpsUpdateRequest = null;
-            ApplyUpdateRequest(request.Timestamp, request.Location3, request.Altitude2, request.Speed2, request.Heading);
+            ApplyUpdateRequest(request.Timestamp, request.Location, request.Altitude, request.Speed, request.Heading);
             IsConnected = true;
             RouteData.RouteData_CurrentProjection.AirplaneStateUpdater(AppState.AircraftStatus);
             return true;
@@ -1139,10 +1139,10 @@ namespace lorriRo
             // faster than the timer replace one another.
             var request = new PendingFix();
             request.Timestamp = Time.ApplicationTime;
-            request.Location3 = location;
-            request.Altitude2 = altitude;
+            request.Location = location;
+            request.Altitude = altitude;
             request.Heading = heading;
-            request.Speed2 = speed;
+            request.Speed = speed;
             _receivedGpsUpdateRequest = request;
         }
 
@@ -3009,10 +3009,10 @@ namespace lorriRo
         private struct PendingFix
         {
             public Time Timestamp;
-            public Coordinate Location3;
-            public Altitude Altitude2;
+            public Coordinate Location;
+            public Altitude Altitude;
             public Angle? Heading;
-            public Speed? Speed2;
+            public Speed? Speed;
         }
     }
 }
