@@ -58,7 +58,7 @@ namespace lorriRo
 			{
 				if (!SkipRemoval)
 				{
-					Insertion.Plan4.RemoveDirectToInsertions(0);
+					Insertion.Plan.RemoveDirectToInsertions(0);
 				}
 				Insertion.ApplyInsertion();
 			}
@@ -69,7 +69,7 @@ namespace lorriRo
 			/// <summary>Puts End (the present position) just before Start in the route.</summary>
 			internal void ApplyInsertion()
 			{
-				WaypointList route = Plan4.Route;
+				WaypointList route = Plan.Route;
 				route.Insert(route.IndexOf(Start), End);
 			}
 		}

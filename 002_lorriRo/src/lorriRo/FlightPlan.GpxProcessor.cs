@@ -1181,7 +1181,7 @@ public partial class FlightPlan {
 
 		public Waypoint End;
 
-		public lorriRo.FlightPlan Plan4;
+		public lorriRo.FlightPlan Plan;
 	}
 }
 }

@@ -256,7 +256,7 @@ namespace lorriRo
 		public Waypoint ExecuteDirectTo(Waypoint targetWaypoint)
 		{
 			DirectToContext context = new DirectToContext();
-			context.Plan4 = this;
+			context.Plan = this;
 			context.Start = targetWaypoint;
 
 			if (context.Start == null)
