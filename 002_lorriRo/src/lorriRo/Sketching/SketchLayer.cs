@@ -401,10 +401,10 @@ namespace lorriRo.Sketching
 
             // This subscribes each time a map is drawn, so the handler runs once per draw call
             // that reaches here.
-            map.DeferredDrawAction += _Defer2;
+            map.DeferredDrawAction += _DeferFinishedStrokes;
         }
 
-        void _Defer2()
+        void _DeferFinishedStrokes()
         {
             // After the draw, finished pen strokes move to the deferred list so that live redraws
             // during input can repaint them. The active stroke is kept in the render list so that
