@@ -9,9 +9,9 @@ namespace lorriRo
         #region Sin/Cos tables
 
         public static Dictionary<int, double> _CosCache = new Dictionary<int, double>();
-        public static Dictionary<int, double> _CosCache2 = new Dictionary<int, double>();
+        public static Dictionary<int, double> _CosCacheTenths = new Dictionary<int, double>();
         public static Dictionary<int, double> _SinCache = new Dictionary<int, double>();
-        public static Dictionary<int, double> _SinCache2 = new Dictionary<int, double>();
+        public static Dictionary<int, double> _SinCacheTenths = new Dictionary<int, double>();
 
         #endregion
 
@@ -35,8 +35,8 @@ namespace lorriRo
             for (int i = 0; i <= 3599; i++)
             {
                 double deg = i * 0.0017453292519943296;
-                _SinCache2.Add(i, Math.Sin(deg));
-                _CosCache2.Add(i, Math.Cos(deg));
+                _SinCacheTenths.Add(i, Math.Sin(deg));
+                _CosCacheTenths.Add(i, Math.Cos(deg));
             }
         }
 
@@ -282,7 +282,7 @@ namespace lorriRo
             {
                 index += 3600;
             }
-            return _CosCache2[index];
+            return _CosCacheTenths[index];
         }
         public static double CosDegrees(double degrees)
         {
@@ -293,7 +293,7 @@ namespace lorriRo
             {
                 radians += 3600;
             }
-            return _CosCache2[radians];
+            return _CosCacheTenths[radians];
         }
         public static double CosDegrees(int degrees)
         {
@@ -381,7 +381,7 @@ namespace lorriRo
             {
                 index += 3600;
             }
-            return _SinCache2[index];
+            return _SinCacheTenths[index];
         }
         public static double SinDegrees(double degrees)
         {
@@ -392,7 +392,7 @@ namespace lorriRo
             {
                 radians += 3600;
             }
-            return _SinCache2[radians];
+            return _SinCacheTenths[radians];
         }
         public static double SinDegrees(int degrees)
         {
