@@ -922,26 +922,26 @@ namespace lorriRo.Updating
 
         private static bool TestInternetConnection(out Exception thrownEx)
         {
-            bool incorrectP;
+            bool gotUnexpectedResult;
 
             //Try 1 second
-            if (TestInternetConnection(1000, out thrownEx, out incorrectP))
+            if (TestInternetConnection(1000, out thrownEx, out gotUnexpectedResult))
                 return true;
 
             //Try 2 seconds
-            if (TestInternetConnection(2000, out thrownEx, out incorrectP))
+            if (TestInternetConnection(2000, out thrownEx, out gotUnexpectedResult))
                 return true;
 
             //Try 5 seconds
-            if (TestInternetConnection(5000, out thrownEx, out incorrectP))
+            if (TestInternetConnection(5000, out thrownEx, out gotUnexpectedResult))
                 return true;
 
             //Unexpected page content, return instantly, sort out browser stuff before testing again
-            if (thrownEx == null && incorrectP)
+            if (thrownEx == null && gotUnexpectedResult)
                 return false;
 
             //Try bigger window for sloooooow connections
-            if (TestInternetConnection(10000, out thrownEx, out incorrectP))
+            if (TestInternetConnection(10000, out thrownEx, out gotUnexpectedResult))
                 return true;
 
             return false;
