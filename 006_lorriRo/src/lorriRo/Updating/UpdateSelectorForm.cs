@@ -884,11 +884,11 @@ namespace lorriRo.Updating
                     count++;
                     if (item.Tag is Component)
                     {
-                        size += (decimal)((Component)item.Tag).Size;
+                        size += ((Component)item.Tag).Size;
                     }
                     else if (item.Tag is ComponentGroup)
                     {
-                        size += (decimal)((ComponentGroup)item.Tag).Size;
+                        size += ((ComponentGroup)item.Tag).Size;
                     }
                 }
             }

@@ -102,7 +102,7 @@ namespace lorriRo.Utils
                     {
                         if (lengthLong == 0) return null; // not chunked, but no size/content?
 
-                        if (lengthLong > (long)int.MaxValue)
+                        if (lengthLong > int.MaxValue)
                         {
                             throw new IndexOutOfRangeException("Length is " + lengthLong + " which is larger than max 2GB download size currently supported.");
                         }
@@ -460,7 +460,7 @@ namespace lorriRo.Utils
                     {
                         if (lengthLong == 0) return null; // not chunked, but no size/content?
 
-                        if (lengthLong > (long)int.MaxValue)
+                        if (lengthLong > int.MaxValue)
                         {
                             throw new IndexOutOfRangeException("Length is " + lengthLong + " which is larger than max 2GB download size currently supported.");
                         }
@@ -502,7 +502,7 @@ namespace lorriRo.Utils
 
                 webResponse = (HttpWebResponse)webRequest.GetResponse();
 
-                Byte[] buffer = new Byte[(int)1048576];
+                Byte[] buffer = new Byte[1048576];
 
                 long bytesReceived = 0;
                 int bufferIndex = 0;
@@ -553,7 +553,7 @@ namespace lorriRo.Utils
             if (File.Exists(fullFilename))
             {
                 FileInfo fi = new FileInfo(fullFilename);
-                if (fi.Length > (int)1048576)
+                if (fi.Length > 1048576)
                 {
                     if (Updating.Updater.SelectorForm != null) Updating.Updater.SelectorForm.UpdateStatusMessage("Resuming " + fi.Name);
                     Thread.Sleep(5000);

@@ -239,7 +239,7 @@ namespace lorriRo.Updater.Launcher.DialogForms
 					_moving = true;
 					// delta is the negated new scroll offset, for example at Value 40 a 10 pixel
 					// downward drag gives -30 and scrolls back to 30.
-					int delta = (int)(-vScrollBar1.Value + (e.Y - _mouseMoveLastY));
+					int delta = -vScrollBar1.Value + (e.Y - _mouseMoveLastY);
 					_mouseMoveLastY = e.Y;
 					// Clamp so the last row stays at the bottom edge and the first row never goes
 					// below the top.
