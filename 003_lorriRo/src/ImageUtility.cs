@@ -1446,55 +1446,55 @@ public partial class ImageUtility
         byte* destBytes = (byte*)imageData.Scan0.ToPointer();
         int bpp = Bitmaps.PixelFormatByteSize;
         uint safePixel = PixelFrom565(safeColor), warningPixel = PixelFrom565(warningColor), criticalPixel = PixelFrom565(criticalColor);
-        int innerIndex, indexValue, outerIndex, pixelIndex;
+        int sampleIndex, columnX, sampleX, pixelIndex;
 
-        for (innerIndex = 0; innerIndex < sampleCount; innerIndex++)
+        for (sampleIndex = 0; sampleIndex < sampleCount; sampleIndex++)
         {
-            ProfileLineSample sample = samples[innerIndex];
-            outerIndex = sample.X;
+            ProfileLineSample sample = samples[sampleIndex];
+            sampleX = sample.X;
             int boundedMaxY = sample.MaxY;
             int boundedSafeY = sample.SafeY;
             int yValue = boundedMaxY;
-            int zValue = boundedSafeY;
+            int safeYValue = boundedSafeY;
             int yIncrement = 0;
-            int zIncrement = 0;
+            int safeYIncrement = 0;
             // Between two samples the tops are interpolated across the skipped columns. The first
             // sample has nothing to start from, so its values fill columns 0 through its X
             // unchanged.
-            if ((lastMaxY != int.MinValue) && (outerIndex > lastX))
+            if ((lastMaxY != int.MinValue) && (sampleX > lastX))
             {
                 if ((boundedMaxY != lastMaxY) || (boundedSafeY != lastSafeY))
                 {
                     // Integer steps truncate toward zero. From X = 9 to X = 13 (lastX = 10) with
                     // tops 20 then 28, stepCount is 4 and the step is 2. Columns 10-12 get 22, 24
                     // and 26, and column 13 gets exactly 28.
-                    int stepCount = 1 + outerIndex - lastX;
+                    int stepCount = 1 + sampleX - lastX;
                     yIncrement = (boundedMaxY - lastMaxY) / stepCount;
-                    zIncrement = (boundedSafeY - lastSafeY) / stepCount;
+                    safeYIncrement = (boundedSafeY - lastSafeY) / stepCount;
                     yValue = lastMaxY + yIncrement;
-                    zValue = lastSafeY + zIncrement;
+                    safeYValue = lastSafeY + safeYIncrement;
                 }
             }
 
             // Columns are drawn from just after the previous sample through this one. A sample
             // whose X is less than lastX draws nothing.
-            for (indexValue = lastX; indexValue <= outerIndex; indexValue++)
+            for (columnX = lastX; columnX <= sampleX; columnX++)
             {
                 // --- Black pixel just above the top edge...
                 if ((yValue > 1) && (yValue < destHeightM1))
                 {
                     // Rows are indexed by image width, and leftMargin shifts every column to the
                     // right.
-                    pixelIndex = (yValue - 1) * destWidth + indexValue + leftMargin;
+                    pixelIndex = (yValue - 1) * destWidth + columnX + leftMargin;
                     SetPixel(destBytes + (long)pixelIndex * bpp, bpp, 0);
                 }
 
-                pixelIndex = yValue * destWidth + indexValue + leftMargin;
+                pixelIndex = yValue * destWidth + columnX + leftMargin;
                 // The column is filled from its top to the last row. This is the full length
                 // before the upper bands are taken out.
                 int redSize = 1 + destHeightM1 - yValue;
                 // The upper band exists only when the safe position lies below the top.
-                int yellowSize = zValue - yValue;
+                int yellowSize = safeYValue - yValue;
                 if (yellowSize > 0)
                 {
                     redSize -= yellowSize;
@@ -1523,20 +1523,20 @@ public partial class ImageUtility
                 }
                 // The last column snaps to the exact sample values, so truncated steps do not
                 // build up error.
-                if (indexValue == outerIndex)
+                if (columnX == sampleX)
                 {
                     yValue = boundedMaxY;
-                    zValue = boundedSafeY;
+                    safeYValue = boundedSafeY;
                 }
                 else
                 {
                     yValue += yIncrement;
-                    zValue += zIncrement;
+                    safeYValue += safeYIncrement;
                 }
             }
 
             // The next sample starts one column to the right of this one.
-            lastX = outerIndex + 1;
+            lastX = sampleX + 1;
             lastMaxY = boundedMaxY;
             lastSafeY = boundedSafeY;
         }
