@@ -2760,10 +2760,10 @@ public partial class ImageUtility
             for (int index = 0; index < positionDataCount; )
             {
                 // --- Plot the same pixel image at the new locations...
-                int outerIndex = xo + (int)positionData[index++];
-                int indexValue = yo + (int)positionData[index++];
+                int x = xo + positionData[index++];
+                int y = yo + positionData[index++];
                 // Indexed by image width, so rows are taken to be width pixels long.
-                SetPixel(destBytes + ((long)indexValue * destWidth + outerIndex) * bpp, bpp, colorValue);
+                SetPixel(destBytes + ((long)y * destWidth + x) * bpp, bpp, colorValue);
             }
         }
     }
