@@ -2916,22 +2916,22 @@ public partial class ImageUtility
     {
         UInt16* pDestPixel = (UInt16*)bData.Scan0.ToPointer();
         // The source is read as one linear array of srcWidth pixels per row.
-        int srcPixelValue = srcStartX + (srcWidth * srcStartY);
-        int destPixelValue = destIndexStart;
+        int srcIndex = srcStartX + (srcWidth * srcStartY);
+        int destIndex = destIndexStart;
 
         for (int rowValue = srcStartY; rowValue <= srcEndY; rowValue++)
         {
             for (int colValue = srcStartX; colValue <= srcEndX; colValue++)
             {
-                UInt16 pixel = getPixel(srcPixelValue);
-                pDestPixel[destPixelValue] = pixel;
+                UInt16 pixel = getPixel(srcIndex);
+                pDestPixel[destIndex] = pixel;
 
-                destPixelValue++;
-                srcPixelValue++;
+                destIndex++;
+                srcIndex++;
             }
             // Skips the source columns outside the clipped range.
-            srcPixelValue += srcRowIncrement;   // because end-of-row values are skipped
-            destPixelValue += destRowIncrement; // dest is one big array
+            srcIndex += srcRowIncrement;   // because end-of-row values are skipped
+            destIndex += destRowIncrement; // dest is one big array
         }
     }
 
@@ -2945,8 +2945,8 @@ public partial class ImageUtility
     {
         UInt16* pDestPixel = (UInt16*)bData.Scan0.ToPointer();
 
-        int destPixelValue = destStartX + ((bData.Stride >> 1) * destStartY);
-        int srcPixelValue = srcStartX + (srcWidth * srcStartY);
+        int destIndex = destStartX + ((bData.Stride >> 1) * destStartY);
+        int srcIndex = srcStartX + (srcWidth * srcStartY);
 
         for (int rowValue = srcStartY; rowValue <= srcEndY; rowValue++)
         {
@@ -2963,7 +2963,7 @@ public partial class ImageUtility
                 else
                 {
                     // get the source pixel
-                    UInt16 srcPixel = getPixel.Invoke(srcPixelValue);
+                    UInt16 srcPixel = getPixel.Invoke(srcIndex);
                     if (masterAlpha != 256)
                     {
                         // The master alpha scales the pixel alpha out of 256. Pixel alpha 200 at
@@ -2980,23 +2980,23 @@ public partial class ImageUtility
                         if (alphaFactor == 255)
                         {
                             // Straight copy of the source pixel to the destPixel
-                            pDestPixel[destPixelValue] = srcPixel;
+                            pDestPixel[destIndex] = srcPixel;
                         }
                         else
                         {
                             // need to blend the source pixel into the dest pixel
-                            UInt16 destPixel = pDestPixel[destPixelValue];
+                            UInt16 destPixel = pDestPixel[destIndex];
                             UInt16 outPixel = BlendPixel(srcPixel, destPixel, alphaFactor);
-                            pDestPixel[destPixelValue] = outPixel;
+                            pDestPixel[destIndex] = outPixel;
                         }
                     }
                 }
 
-                destPixelValue++;
-                srcPixelValue++;
+                destIndex++;
+                srcIndex++;
             }
-            srcPixelValue += srcRowIncrement;   // because end-of-row values are skipped
-            destPixelValue += destRowIncrement; // dest is one big array
+            srcIndex += srcRowIncrement;   // because end-of-row values are skipped
+            destIndex += destRowIncrement; // dest is one big array
         }
     }
 
