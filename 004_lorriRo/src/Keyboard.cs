@@ -31,14 +31,14 @@ public partial class Keyboard : System.Windows.Forms.Form
     {
         // Closed is hooked before InitializeComponent, and the other handlers after it, because
         // those need the controls to exist.
-        Closed += ObjectSearch_Enter_Closed;
+        Closed += Keyboard_Closed;
         InitializeComponent();
         base.Owner = owner;
         pnlText.Paint += pnlText_Paint;
         Keyboard_Control1.TypedTextChanged += Keyboard_Control1_TypedTextChanged;
         butClose.Click += butClose_Click;
-        Load += ObjectSearch_Enter_Load;
-        butClear.Click += butClear_Click_1;
+        Load += Keyboard_Load;
+        butClear.Click += butClear_Click;
     }
 
     public static string GetInput(string promptText)
@@ -118,7 +118,7 @@ public partial class Keyboard : System.Windows.Forms.Form
         Close();
     }
 
-    private void ObjectSearch_Enter_Closed(object sender, System.EventArgs e)
+    private void Keyboard_Closed(object sender, System.EventArgs e)
     {
         if (_graphics != null)
         {
@@ -127,14 +127,14 @@ public partial class Keyboard : System.Windows.Forms.Form
         }
     }
 
-    private void ObjectSearch_Enter_Load(object sender, System.EventArgs e)
+    private void Keyboard_Load(object sender, System.EventArgs e)
     {
         CenterToScreen();
         // The height is set on load, after centering, so it overrides the designer's client size.
         Height = 475;
     }
 
-    private void butClear_Click_1(object sender, System.EventArgs e)
+    private void butClear_Click(object sender, System.EventArgs e)
     {
         TypedText = "";
     }
