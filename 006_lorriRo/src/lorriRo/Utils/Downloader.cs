@@ -672,8 +672,7 @@ namespace lorriRo.Utils
 
             ConnectionState state = ConnectionState.INTERNET_CONNECTION_OFFLINE;
 
-            int Description = 0;
-            InternetGetConnectedState(ref state, Description);
+            InternetGetConnectedState(ref state, 0);
 
             if ((state & ConnectionState.INTERNET_RAS_INSTALLED) == 0)
             {
