@@ -100,7 +100,7 @@ internal partial class MapOverlayManager
 	/// <summary>
 	/// Web and device traffic are held back (the app is leaving or in the background).
 	/// </summary>
-	public bool yce
+	public bool IsTrafficHeld
 	{
 		get { return IsShuttingDown || IsPaused; }
 	}

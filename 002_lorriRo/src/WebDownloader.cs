@@ -345,7 +345,7 @@ internal static class WebDownloader
 			int num2 = 0;
 			long contentLength = httpWebResponse.ContentLength;
 			stream = httpWebResponse.GetResponseStream();
-			if (AppState.FeatureFlags.yce)
+			if (AppState.FeatureFlags.IsTrafficHeld)
 			{
 				return false;
 			}
@@ -364,7 +364,7 @@ internal static class WebDownloader
 			while (contentLength < 0 || num3 < contentLength)
 			{
 				int num4 = stream.Read(array, num2, 1024);
-				if (AppState.FeatureFlags.yce)
+				if (AppState.FeatureFlags.IsTrafficHeld)
 				{
 					return false;
 				}
@@ -422,7 +422,7 @@ internal static class WebDownloader
 			stream = null;
 			httpWebResponse = null;
 			httpWebRequest = null;
-			if (AppState.FeatureFlags.yce)
+			if (AppState.FeatureFlags.IsTrafficHeld)
 			{
 				lorriRo.Utilities.Paths.TryDeleteFile(filename);
 			}

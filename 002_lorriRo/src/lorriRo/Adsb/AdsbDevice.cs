@@ -716,7 +716,7 @@ namespace lorriRo.Adsb
 			int playbackIterations = 0;
 			do
 			{
-				if (AppState.MapEventRouter.yce) { return; }
+				if (AppState.MapEventRouter.IsTrafficHeld) { return; }
 
 				Time prevTime = Time.ApplicationTime;
 

@@ -1264,7 +1264,7 @@ namespace lorriRo.MapLayers
                     System.Threading.Thread.Sleep(1000);
 
                     // The loop ends only through this check.
-                    if (AppState.MapEventRouter.yce) return;
+                    if (AppState.MapEventRouter.IsTrafficHeld) return;
 
                     NexradImageData next;
                     lock (_ImageQueueLock)
