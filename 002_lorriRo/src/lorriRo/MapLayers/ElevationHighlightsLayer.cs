@@ -1329,7 +1329,7 @@ namespace lorriRo.MapLayers
 
 				MarkRange(layer.gpsLocation, informAltitude, setupDistance);
 
-				uhh();
+				RateMarkedCells();
 
 				return ratings;
 			}
@@ -1438,7 +1438,7 @@ namespace lorriRo.MapLayers
 			/// High at or above the warn altitude WarnBuffer under the reference, Medium between.
 			/// Unmarked cells stay Low.
 			/// </summary>
-			private void uhh()
+			private void RateMarkedCells()
 			{
 				int rowCount = layer.latitudeSampleCount;
 				int columnCount = layer.longitudeSampleCount;
