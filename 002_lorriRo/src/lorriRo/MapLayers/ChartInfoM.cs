@@ -43,7 +43,7 @@ namespace lorriRo.MapLayers
         public double[] ZoomLevelPixelSizesBU;
         public Coordinate1[] ZoomLevelPixelSizesLg;
         public double[] ZoomLevelPixelSizesLgBU;
-        private static int trn = 10000;
+        private static int nextUniqueKey = 10000;
 
         public int FindClosestZoomLevel(Coordinate1 screenPixelSizeLg)
         {
@@ -274,7 +274,7 @@ namespace lorriRo.MapLayers
                     c.TypeValue = (int)type;
                     // Keys are handed out from 10000 upward by a static counter that is not
                     // locked.
-                    c.UniqueKey = trn++;
+                    c.UniqueKey = nextUniqueKey++;
 
                     // The last four characters are dropped, assuming a three-letter extension such
                     // as ".txt".
