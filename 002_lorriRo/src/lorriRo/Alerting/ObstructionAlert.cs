@@ -322,7 +322,7 @@ namespace lorriRo.Alerting
             {
                // Sort order is severity descending, then distance ascending. Reports[0] supplies
                // the alert's Distance and ETA.
-               Reports.Sort(new Comparison<ObstructionReport>(__evil_method));
+               Reports.Sort(new Comparison<ObstructionReport>(CompareBySeverityThenDistance));
             }
             catch (Exception e)
             {
@@ -380,7 +380,7 @@ namespace lorriRo.Alerting
          return -1;
       }
 
-      private int __evil_method(ObstructionReport a, ObstructionReport b)
+      private int CompareBySeverityThenDistance(ObstructionReport a, ObstructionReport b)
       {
          // A null report sorts after a non-null one.
          if (a is null) return 1;
