@@ -24,7 +24,7 @@ namespace lorriRo.Alerting
 
       private StringBuilder _infoTextBuilder = new StringBuilder();
       private bool _tooSlow;
-      private static bool __evil;
+      private static bool _sortFailureLogged;
 
       public ObstructionAlert(GPS gps, RouteData.RouteData_CurrentProjection routeData)
          : base(null, AlertType.Obstruction)
@@ -330,9 +330,9 @@ namespace lorriRo.Alerting
 
                // The report dump is logged only on the first sort failure in the process, because
                // the flag is static.
-               if (__evil == false)
+               if (_sortFailureLogged == false)
                {
-                  __evil = true;
+                  _sortFailureLogged = true;
 
                   foreach (var report in Reports)
                   {
