@@ -132,7 +132,7 @@ namespace lorriRo.MapLayers
 		private int[] _MaxRenderedPointCount;
 		private GeoShape.Database _FullResDatabase;
 		GeoShape.ShapeList _Cache = new GeoShape.ShapeList();
-		float ohgiveme = 1f;
+		float lastMetersPerPixel = 1f;
 		public int ZoomLevelForThinOutline = 22;
 		public GeoRectangle LastQueryRectangle;
 		List<Rectangle> croppedAreas = new List<Rectangle>();
@@ -316,14 +316,14 @@ namespace lorriRo.MapLayers
 			float metersPerPixel = (float)map.ApproxDistancePerPixelX(map.MapInfo.CenterLocation).InMeters;
 			// Recompute pen widths only when the metres-per-pixel value moves more than 5% from
 			// the last value used. This avoids rounding every style on each frame.
-			if (System.Math.Abs(metersPerPixel - ohgiveme) / ohgiveme > 0.05)
+			if (System.Math.Abs(metersPerPixel - lastMetersPerPixel) / lastMetersPerPixel > 0.05)
 			{
-				ohgiveme = metersPerPixel;
+				lastMetersPerPixel = metersPerPixel;
 				MapStyleCatalog.StrokeStyle[] styles = CategoryStyleArray;
 				for (int styleIndex = 0; styleIndex < styles.Length; styleIndex++)
 				{
 					MapStyleCatalog.StrokeStyle style = styles[styleIndex];
-					float scaledWidth = style.Range / ohgiveme;
+					float scaledWidth = style.Range / lastMetersPerPixel;
 					if (style.Transform != null)
 						scaledWidth = style.Transform(scaledWidth);
 					// Clamp the scaled width between style.Priority as the lower bound and
