@@ -81,8 +81,8 @@ namespace lorriRo.MapLayers
 			set { _DrawMode = value; }
 		}
 		private ShadeMode _DrawMode;
-		ThemeBrush __SOLIDSHADE1, __VAIRSPACESHADE;
-		internal ThemeBrush OutlineBrush { get { return __SOLIDSHADE1; } set { __SOLIDSHADE1 = value; } }
+		ThemeBrush outlineBrush, __VAIRSPACESHADE;
+		internal ThemeBrush OutlineBrush { get { return outlineBrush; } set { outlineBrush = value; } }
 		internal ThemeBrush GetFillBrush(GeoShape shape)
 		{
 			if (UseAlternateFillColor != null && UseAlternateFillColor(shape))
