@@ -97,8 +97,8 @@ namespace lorriRo.MapLayers
 				return OutlineBrush;
 		}
 
-		internal ThemeBrush FillBrush { get { return __SOLIDSHADE2; } set { __SOLIDSHADE2 = value; } }
-		ThemeBrush __SOLIDSHADE2;
+		internal ThemeBrush FillBrush { get { return fillBrush; } set { fillBrush = value; } }
+		ThemeBrush fillBrush;
 		internal ThemeBrush baseColorBrush;
 		public iColor OutlineColor;
 
