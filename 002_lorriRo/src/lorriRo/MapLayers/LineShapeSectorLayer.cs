@@ -81,7 +81,7 @@ namespace lorriRo.MapLayers
 			set { _DrawMode = value; }
 		}
 		private ShadeMode _DrawMode;
-		ThemeBrush outlineBrush, __VAIRSPACESHADE;
+		ThemeBrush outlineBrush, alternateFillBrush;
 		internal ThemeBrush OutlineBrush { get { return outlineBrush; } set { outlineBrush = value; } }
 		internal ThemeBrush GetFillBrush(GeoShape shape)
 		{
@@ -89,9 +89,9 @@ namespace lorriRo.MapLayers
 			{
 				// The alternate brush is created from the first shape that asks for it and is then
 				// reused for all later shapes.
-				if (__VAIRSPACESHADE == null)
-					__VAIRSPACESHADE = ThemeBrush.GetOrCreateFromColor(GetAlternateFillColor(shape).ToColor());
-				return __VAIRSPACESHADE;
+				if (alternateFillBrush == null)
+					alternateFillBrush = ThemeBrush.GetOrCreateFromColor(GetAlternateFillColor(shape).ToColor());
+				return alternateFillBrush;
 			}
 			else
 				return OutlineBrush;
