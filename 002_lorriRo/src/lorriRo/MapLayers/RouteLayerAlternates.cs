@@ -184,7 +184,7 @@ namespace lorriRo.MapLayers
 
                 // The line drawer always returns true, so the marker drawer is never reached from
                 // here.
-                if (!_anotheronerouterenderingoperation(map, bm, wpl, useSemiTransparency))
+                if (!_DrawRouteLegs(map, bm, wpl, useSemiTransparency))
                 {
                     _actualOldRouteRenderingOperation(map, bm, wpl, useSemiTransparency);
                 }
@@ -209,7 +209,7 @@ namespace lorriRo.MapLayers
         /// Draws the route one leg at a time. coords acts as a two-point sliding window: one point
         /// is removed after each leg so the next waypoint pairs with the current one.
         /// </summary>
-        private bool _anotheronerouterenderingoperation(Map map, Map.Drawing.BitmapGraphics obj, WaypointList wpl, bool isNight)
+        private bool _DrawRouteLegs(Map map, Map.Drawing.BitmapGraphics obj, WaypointList wpl, bool isNight)
         {
             int halfLen = 0;
 
