@@ -186,7 +186,7 @@ namespace lorriRo.MapLayers
                 // here.
                 if (!_DrawRouteLegs(map, bm, wpl, useSemiTransparency))
                 {
-                    _actualOldRouteRenderingOperation(map, bm, wpl, useSemiTransparency);
+                    _DrawWaypointMarkers(map, bm, wpl, useSemiTransparency);
                 }
             }
         }
@@ -260,7 +260,7 @@ namespace lorriRo.MapLayers
             return true;
         }
 
-        private bool _actualOldRouteRenderingOperation(Map map, Map.Drawing.BitmapGraphics obj, WaypointList wpl, bool isNight)
+        private bool _DrawWaypointMarkers(Map map, Map.Drawing.BitmapGraphics obj, WaypointList wpl, bool isNight)
         {
             var pixelRadius = 4;
             // Shrinks the radius by 11/16: 4 * 11 = 44, shifted right by 4 gives 2.
