@@ -335,13 +335,13 @@ namespace lorriRo.Adsb
 			// decoded position is kept.
 			if (nlEven != nlOdd) return; //latitude zone same check
 
-			double ok, oj;
-			ok = oddFrame != 0 ? rLat1 : rLat0; //input lat_o or lat_e depends on flags
+			double latitude, dLon;
+			latitude = oddFrame != 0 ? rLat1 : rLat0; //input lat_o or lat_e depends on flags
 			// The odd frame uses one fewer longitude zone. Clamping to 1 near the poles avoids a
 			// division by zero and a zero modulus.
 			int i = oddFrame != 0 ? nlOdd - 1 : nlEven;
 			if (i < 1) i = 1;
-			oj = 360.0 / (double)i;
+			dLon = 360.0 / (double)i;
 
 			int bigM;
 			bigM = oddFrame == 1 ? nlOdd : nlEven;
@@ -350,7 +350,7 @@ namespace lorriRo.Adsb
 			int latwLONG = oddFrame == 1 ? (int)squitter.Longitude_Odd : (int)squitter.Longitude_Even;
 
 			double longi;
-			longi = oj * (Modulo(m, i) + latwLONG / Math.Pow(2, 17));
+			longi = dLon * (Modulo(m, i) + latwLONG / Math.Pow(2, 17));
 
 			// The longitude is computed in 0..360 and mapped into -180..180; for example 350
 			// becomes -10.
@@ -364,7 +364,7 @@ namespace lorriRo.Adsb
 			squitter.LatitudeOld = squitter.Latitude;
 			squitter.LongitudeOld = squitter.Longitude;
 			squitter.Longitude = longi;
-			squitter.Latitude = ok;
+			squitter.Latitude = latitude;
 
 			#endregion
 
