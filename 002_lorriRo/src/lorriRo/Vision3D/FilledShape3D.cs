@@ -868,7 +868,7 @@ namespace lorriRo.Vision3D
             {
                 // Each stored or looked-up elevation is paired with the point at the same
                 // position, so both sequences must have the same length.
-                Terrain3D darp = Terrain3D.Instance;
+                Terrain3D terrain = Terrain3D.Instance;
                 int cor = part.Points.Length;
                 reusableTransformedPoints.Clear();
                 int ctr = 0;
@@ -876,7 +876,7 @@ namespace lorriRo.Vision3D
                 {
                     Vector3 worldXYZ;
                     var thisCoordGeo = (Coordinate) part.Points[ctr++];
-                    worldXYZ = darp.GetPos3D_GroundPrecise(thisCoordGeo, elev);
+                    worldXYZ = terrain.GetPos3D_GroundPrecise(thisCoordGeo, elev);
                     reusableTransformedPoints.Add(worldXYZ);
                 }
 
@@ -885,7 +885,7 @@ namespace lorriRo.Vision3D
 
             private void AddTwoPoints(Coordinate p1, Coordinate p2)
             {
-                var darp = Terrain3D.Instance;
+                var terrain = Terrain3D.Instance;
                 int latDelta = p2.Latitude.BaseUnits - p1.Latitude.BaseUnits;
                 int lonDelta = p2.Longitude.BaseUnits - p1.Longitude.BaseUnits;
                 int largest = Math.Max(Math.Abs(latDelta), Math.Abs(lonDelta));
@@ -903,11 +903,11 @@ namespace lorriRo.Vision3D
                     {
                         circleNode.Latitude.BaseUnits += latDeltaFrac;
                         circleNode.Longitude.BaseUnits += lonDeltaFrac;
-                        reusableTransformedPoints.Add(darp.GetPos3D_Ground(circleNode));
+                        reusableTransformedPoints.Add(terrain.GetPos3D_Ground(circleNode));
                     }
                 }
 
-                reusableTransformedPoints.Add(darp.GetPos3D_Ground(p2));
+                reusableTransformedPoints.Add(terrain.GetPos3D_Ground(p2));
             }
 
             public void SetAllDirty()
