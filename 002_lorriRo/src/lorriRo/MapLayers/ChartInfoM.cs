@@ -53,11 +53,11 @@ namespace lorriRo.MapLayers
                 sizeErr = 0,
                 minSizeErr = int.MaxValue;
 
-            for (var zlz = 0; zlz < ZoomLevelSizesI.Length; zlz++)
+            for (var zoomLevel = 0; zoomLevel < ZoomLevelSizesI.Length; zoomLevel++)
             {
                 // Both sizes are longitude spans per pixel (the "Lg" arrays), so the screen size
                 // passed in must be measured the same way.
-                sizeErr = screenPixelSizeLg.BaseUnits - ZoomLevelPixelSizesLg[zlz].BaseUnits;
+                sizeErr = screenPixelSizeLg.BaseUnits - ZoomLevelPixelSizesLg[zoomLevel].BaseUnits;
 
                 // A positive error means the screen pixel covers more ground than the level's
                 // pixel, so doubling it makes the search favour the level that is slightly too
@@ -70,7 +70,7 @@ namespace lorriRo.MapLayers
                 if (absoluteSizeErr < minSizeErr)
                 {
                     minSizeErr = absoluteSizeErr;
-                    indexOfClosestZoomLevelSize = zlz;
+                    indexOfClosestZoomLevelSize = zoomLevel;
                 }
             }
 
