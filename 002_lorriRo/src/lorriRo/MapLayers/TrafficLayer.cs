@@ -85,7 +85,7 @@ namespace lorriRo.MapLayers
         private ThemedPen _oldOutline = new ThemedPen(new iColor(iColors.Black, iColors.Gray_Lighter), 1);
         private ThemedPen _oldOutline2 = new ThemedPen(new iColor(iColors.Black, iColors.Gray_Lighter), 2);
         private ThemedPen _listerningCone = new ThemedPen((iColor)iColors.White, 2);
-        private Point[] s_reuse_reg1 = new Point[4];
+        private Point[] s_reuse_symbolOutline = new Point[4];
         private Point[] s_reuse_reg2 = new Point[3];
         private Point[] s_reuse_velocityTriForAltText = new Point[3];
         private static bool s_flickering = false;
@@ -308,23 +308,23 @@ namespace lorriRo.MapLayers
         {
             if (isStationary)
             {
-                s_reuse_reg1[0] = new Point(c.X, c.Y + (int)(0.3f * symbolSize));
-                s_reuse_reg1[1] = new Point(c.X + (int)(-0.3f * symbolSize), c.Y);
-                s_reuse_reg1[2] = new Point(c.X, c.Y + (int)(-0.3f * symbolSize));
-                s_reuse_reg1[3] = new Point(c.X + (int)(0.3f * symbolSize), c.Y);
+                s_reuse_symbolOutline[0] = new Point(c.X, c.Y + (int)(0.3f * symbolSize));
+                s_reuse_symbolOutline[1] = new Point(c.X + (int)(-0.3f * symbolSize), c.Y);
+                s_reuse_symbolOutline[2] = new Point(c.X, c.Y + (int)(-0.3f * symbolSize));
+                s_reuse_symbolOutline[3] = new Point(c.X + (int)(0.3f * symbolSize), c.Y);
                 alt = new Point(c.X, c.Y + 1 + (int)(0.3f * symbolSize));
                 vel = new Point(c.X, c.Y - 1 - (int)(0.3f * symbolSize));
-                return s_reuse_reg1;
+                return s_reuse_symbolOutline;
             }
 
             // The nose is at the origin and the tail extends +Y to 1.0*symbolSize, with a notch at
             // 0.85. The outline is rotated by heading, then moved to the screen point.
-            s_reuse_reg1[0] = new Point(0, 0);
-            s_reuse_reg1[1] = new Point((int)(-0.33f * symbolSize), (int)(1.00f * symbolSize));
-            s_reuse_reg1[2] = new Point(0, (int)(0.85f * symbolSize));
-            s_reuse_reg1[3] = new Point((int)(0.33f * symbolSize), (int)(1.00f * symbolSize));
+            s_reuse_symbolOutline[0] = new Point(0, 0);
+            s_reuse_symbolOutline[1] = new Point((int)(-0.33f * symbolSize), (int)(1.00f * symbolSize));
+            s_reuse_symbolOutline[2] = new Point(0, (int)(0.85f * symbolSize));
+            s_reuse_symbolOutline[3] = new Point((int)(0.33f * symbolSize), (int)(1.00f * symbolSize));
 
-            Point[] retVal = s_reuse_reg1.Select(x => Offset(OrientByAngle(x, angle), c.X, c.Y)).ToArray();
+            Point[] retVal = s_reuse_symbolOutline.Select(x => Offset(OrientByAngle(x, angle), c.X, c.Y)).ToArray();
             int xMin = int.MaxValue;
             int xMax = int.MinValue;
             int yMax = int.MinValue;
