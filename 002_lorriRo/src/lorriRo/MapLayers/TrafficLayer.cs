@@ -86,7 +86,7 @@ namespace lorriRo.MapLayers
         private ThemedPen _oldOutline2 = new ThemedPen(new iColor(iColors.Black, iColors.Gray_Lighter), 2);
         private ThemedPen _listerningCone = new ThemedPen((iColor)iColors.White, 2);
         private Point[] s_reuse_symbolOutline = new Point[4];
-        private Point[] s_reuse_reg2 = new Point[3];
+        private Point[] s_reuse_tailTriangle = new Point[3];
         private Point[] s_reuse_velocityTriForAltText = new Point[3];
         private static bool s_flickering = false;
         private static Time s_timeToNextFlicker = Time.Zero;
@@ -351,11 +351,11 @@ namespace lorriRo.MapLayers
         /// </summary>
         private Point[] DrawableFromWater(Point c, Angle angle, int symbolSize)
         {
-            s_reuse_reg2[0] = new Point(0, (int)(0.86f * symbolSize));
-            s_reuse_reg2[1] = new Point((int)(-0.18f * symbolSize), (int)(0.57f * symbolSize));
-            s_reuse_reg2[2] = new Point((int)(0.18f * symbolSize), (int)(0.57f * symbolSize));
+            s_reuse_tailTriangle[0] = new Point(0, (int)(0.86f * symbolSize));
+            s_reuse_tailTriangle[1] = new Point((int)(-0.18f * symbolSize), (int)(0.57f * symbolSize));
+            s_reuse_tailTriangle[2] = new Point((int)(0.18f * symbolSize), (int)(0.57f * symbolSize));
             
-            Point[] retVal = s_reuse_reg2.Select(x => Offset(OrientByAngle(x, angle), c.X, c.Y)).ToArray();
+            Point[] retVal = s_reuse_tailTriangle.Select(x => Offset(OrientByAngle(x, angle), c.X, c.Y)).ToArray();
             return retVal;
         }
 
