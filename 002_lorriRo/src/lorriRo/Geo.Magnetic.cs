@@ -55,7 +55,7 @@ namespace lorriRo
 				/// Magnetic variation (declination) in degrees east at a place and date; altitude
 				/// in meters. NaN near the poles.
 				/// </summary>
-				public double GetWindDirection(DateTime date, double latitude, double longitude, double altitude)
+				public double GetVariation(DateTime date, double latitude, double longitude, double altitude)
 				{
 					if (this.modelCount == 0)
 						return 0.0;
@@ -340,7 +340,7 @@ namespace lorriRo
 			/// </summary>
 			internal sealed partial class MagneticVariationLookup
 			{
-				private static readonly Dictionary<string, double> m_windData = new Dictionary<string, double>();
+				private static readonly Dictionary<string, double> m_variationCache = new Dictionary<string, double>();
 				private static string cachedDataPath;
 
 				public double Latitude;

@@ -31,9 +31,9 @@ namespace lorriRo
                     // Cache hit returns the stored quarter-degree value without touching the file.
                     // Entries are never refreshed, so a newer forecast file is not picked up for
                     // keys already cached.
-                    if (m_windData.ContainsKey(LookupKey))
+                    if (m_variationCache.ContainsKey(LookupKey))
                     {
-                        Variation = Angle.FromDegrees(m_windData[LookupKey]);
+                        Variation = Angle.FromDegrees(m_variationCache[LookupKey]);
                         return;
                     }
                     // The path is filled in once on first use and kept, so a path set before the
@@ -42,8 +42,8 @@ namespace lorriRo
                     {
                         cachedDataPath = Constants.AssetsDir + @"TurnPlanes\Wind_Files\current_wind_forecast.tbswnd";
                     }
-                    GeomagneticModel m_wnd = GeomagneticModel.LoadWndFile(cachedDataPath);
-                    if (m_wnd == null)
+                    GeomagneticModel model = GeomagneticModel.LoadWndFile(cachedDataPath);
+                    if (model == null)
                     {
                         Variation = Angle.Zero;
                         return;
@@ -51,10 +51,10 @@ namespace lorriRo
                     // Rounds the direction to the nearest quarter degree before caching, e.g.
                     // 123.37 * 4 = 493.48, rounded to 493, divided by 4 gives 123.25. The forecast
                     // is always sampled at the current time and the fixed level argument 30.
-                    double d = (Math.Round(m_wnd.GetWindDirection(Time.Now, Latitude, Longitude, 30) * 4)) / 4;
+                    double d = (Math.Round(model.GetVariation(Time.Now, Latitude, Longitude, 30) * 4)) / 4;
                     // Only successful loads are cached under LookupKey, so a missing or unreadable
                     // file is retried on every call and yields Angle.Zero each time.
-                    m_windData.Add(LookupKey, d);
+                    m_variationCache.Add(LookupKey, d);
                     Variation = Angle.FromDegrees(d);
                 }
             }
