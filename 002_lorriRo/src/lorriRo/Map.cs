@@ -117,13 +117,13 @@ namespace lorriRo
             for (int i = -180; i <= 180; i++)
             {
                 angle.Degrees = i;
-                double num2 = angle.SinOf();
-                double num3 = angle.CosOf();
+                double sin = angle.SinOf();
+                double cos = angle.CosOf();
                 // Rotated box size |w cos| + |h sin|: an 800x480 screen at 90 degrees gives
                 // 480x800.
-                int num4 = (int) (0.5 + Math.Abs((double) (width * num3)) + Math.Abs((double) (height * num2)));
-                int num5 = (int) (0.5 + Math.Abs((double) (width * num2)) + Math.Abs((double) (height * num3)));
-                this.TrackOffsets.Add(i, new Size(num4, num5));
+                int boxWidth = (int) (0.5 + Math.Abs((double) (width * cos)) + Math.Abs((double) (height * sin)));
+                int boxHeight = (int) (0.5 + Math.Abs((double) (width * sin)) + Math.Abs((double) (height * cos)));
+                this.TrackOffsets.Add(i, new Size(boxWidth, boxHeight));
             }
         }
 
@@ -134,15 +134,15 @@ namespace lorriRo
 
         public GeoRectangle FindBoundingRectangle(Coordinate center, Point halfSpan)
         {
-            int num4;
-            this.Projection.CoordToScreenXY(center, out num4, out int num5);
+            int centerX;
+            this.Projection.CoordToScreenXY(center, out centerX, out int centerY);
             // Corners are taken around the projected centre, with the Y axis pointing down the
             // screen.
-            Coordinate arg = this.ScreenXYToCoord(num4 - halfSpan.X, num5 + halfSpan.Y);
-            Coordinate coord = this.ScreenXYToCoord(num4 - halfSpan.X, num5 - halfSpan.Y);
-            Coordinate coordinate3 = this.ScreenXYToCoord(num4 + halfSpan.X, num5 - halfSpan.Y);
-            Coordinate coordinate4 = this.ScreenXYToCoord(num4 + halfSpan.X, num5 + halfSpan.Y);
-            return new GeoRectangle(new Coordinate[] { coordinate3, coord, coordinate4, arg });
+            Coordinate bottomLeft = this.ScreenXYToCoord(centerX - halfSpan.X, centerY + halfSpan.Y);
+            Coordinate topLeft = this.ScreenXYToCoord(centerX - halfSpan.X, centerY - halfSpan.Y);
+            Coordinate topRight = this.ScreenXYToCoord(centerX + halfSpan.X, centerY - halfSpan.Y);
+            Coordinate bottomRight = this.ScreenXYToCoord(centerX + halfSpan.X, centerY + halfSpan.Y);
+            return new GeoRectangle(new Coordinate[] { topRight, topLeft, bottomRight, bottomLeft });
         }
 
         private Coordinate ScreenXYToCoord(int xPixel, int yPixel)
@@ -562,30 +562,30 @@ namespace lorriRo
                 this.lastThrobbingAlertLevel = this.TerrainAlertLevel;
                 this.ThrobbingAlertLevelChangeLimit = Time.ApplicationTime + Time.FromMilliseconds(700L);
                 this.ThrobbingCycleIndex = index;
-                int[] numArray = this.IsNightMode ? this.ThrobbingFactorsNight : this.ThrobbingFactors;
+                int[] factors = this.IsNightMode ? this.ThrobbingFactorsNight : this.ThrobbingFactors;
                 // Running past the end of the table restarts the cycle at step 0.
-                if (this.ThrobbingCycleIndex >= numArray.Length)
+                if (this.ThrobbingCycleIndex >= factors.Length)
                 {
                     this.ThrobbingCycleStartTime = Time.ApplicationTime;
                     this.ThrobbingCycleIndex = 0;
                 }
-                int num2 = numArray[this.ThrobbingCycleIndex];
+                int pulse = factors[this.ThrobbingCycleIndex];
                 // Alert level 0, or being inside the airport zone by day, halves the pulse; level
                 // 1 uses three quarters of it.
                 if ((this.TerrainAlertLevel == 0) || (FlightPhaseManager.Instance.Logic.IsInsideCurrentAirportZone && !this.IsNightMode))
                 {
-                    num2 = num2 >> 1;
+                    pulse = pulse >> 1;
                 }
                 else if (this.TerrainAlertLevel == 1)
                 {
-                    num2 = (num2 * 3) >> 2;
+                    pulse = (pulse * 3) >> 2;
                 }
                 if (this.ThrobbingOpacity256 != 0x100)
                 {
                     // Scaled by opacity out of 256: a pulse of 120 at opacity 128 gives 60.
-                    num2 = (num2 * this.ThrobbingOpacity256) >> 8;
+                    pulse = (pulse * this.ThrobbingOpacity256) >> 8;
                 }
-                this.ElevationsOverlayLayer.AlphaFactor = num2;
+                this.ElevationsOverlayLayer.AlphaFactor = pulse;
             }
             // True only when the alpha changed, so the caller recombines layers only then.
             return (alphaFactor != this.ElevationsOverlayLayer.AlphaFactor);
@@ -1242,14 +1242,14 @@ namespace lorriRo
 
             public static Point CoordToScreenPoint_Precise(Coordinate coord, MapProjection projection)
             {
-                projection.CoordToScreenXY_Precise(coord, out int num, out int num2);
-                return new Point(num, num2);
+                projection.CoordToScreenXY_Precise(coord, out int x, out int y);
+                return new Point(x, y);
             }
 
             public static Point CoordToScreenPoint(Coordinate point, MapProjection projection)
             {
-                projection.CoordToScreenXY(point, out int num, out int num2);
-                return new Point(num, num2);
+                projection.CoordToScreenXY(point, out int x, out int y);
+                return new Point(x, y);
             }
 
             public static void CoordToScreenPoint(Coordinate point, MapProjection projection, out int x, out int y)
@@ -1261,8 +1261,8 @@ namespace lorriRo
 
             public static Point FastCoordToScreenPoint(Coordinate coord, MapProjection projection)
             {
-                projection.CoordToScreenXY(coord, out int num, out int num2);
-                return new Point(num, num2);
+                projection.CoordToScreenXY(coord, out int x, out int y);
+                return new Point(x, y);
             }
 
             /// <summary>
@@ -1388,8 +1388,8 @@ namespace lorriRo
 
             public static void GreatCirclePointsCreate(List<Point> points, Coordinate point1, Coordinate point2, int steps, MapProjection projection)
             {
-                int num2;
-                int num3;
+                int x;
+                int y;
                 points.Clear();
                 List<Coordinate> list = new List<Coordinate>(FindGreatCircleCoordinates(point1, point2, steps, false));
                 foreach (Coordinate coordinate in list)
@@ -1398,13 +1398,13 @@ namespace lorriRo
                     // keep long paths cheap.
                     if (projection.RequiresPreciseScreenXY && (list.Count < 20))
                     {
-                        projection.CoordToScreenXY_Precise(coordinate, out num2, out num3);
+                        projection.CoordToScreenXY_Precise(coordinate, out x, out y);
                     }
                     else
                     {
-                        projection.CoordToScreenXY(coordinate, out num2, out num3, true);
+                        projection.CoordToScreenXY(coordinate, out x, out y, true);
                     }
-                    Point item = new Point(num2, num3);
+                    Point item = new Point(x, y);
                     points.Add(item);
                 }
             }
@@ -1425,38 +1425,38 @@ namespace lorriRo
                     if (turnInfo != null)
                     {
                         int numberOfIncrements = turnInfo.NumberOfIncrements;
-                        int num3 = 0;
-                        foreach (Coordinate coordinate3 in turnInfo.GetArcCoordinates(points[points.Count - 1]))
+                        int arcIndex = 0;
+                        foreach (Coordinate arcPoint in turnInfo.GetArcCoordinates(points[points.Count - 1]))
                         {
-                            int num;
-                            int num2;
-                            if ((num3 == 0) || (num3 == numberOfIncrements))
+                            int x;
+                            int y;
+                            if ((arcIndex == 0) || (arcIndex == numberOfIncrements))
                             {
-                                projection.CoordToScreenXY_Precise(coordinate3, out num, out num2);
+                                projection.CoordToScreenXY_Precise(arcPoint, out x, out y);
                             }
                             else
                             {
-                                projection.CoordToScreenXY_Precise(coordinate3, out num, out num2);
+                                projection.CoordToScreenXY_Precise(arcPoint, out x, out y);
                             }
-                            Point item = new Point(num, num2);
+                            Point item = new Point(x, y);
                             list.Add(item);
-                            num3++;
+                            arcIndex++;
                         }
                     }
                     else
                     {
                         for (int i = 0; i <= (points.Count - 2); i++)
                         {
-                            Coordinate coordinate = points[i];
-                            Coordinate arg = points[i + 1];
+                            Coordinate from = points[i];
+                            Coordinate to = points[i + 1];
                             // Identical consecutive coordinates are skipped, since a zero-length
                             // great-circle segment has nothing to draw.
-                            if ((coordinate.Latitude.BaseUnits == arg.Latitude.BaseUnits) && (coordinate.Longitude.BaseUnits == arg.Longitude.BaseUnits))
+                            if ((from.Latitude.BaseUnits == to.Latitude.BaseUnits) && (from.Longitude.BaseUnits == to.Longitude.BaseUnits))
                             {
                                 continue;
                             }
                             List<Point> collection = new List<Point>();
-                            GreatCirclePointsCreate(collection, coordinate, arg, curvedPointSteps, projection);
+                            GreatCirclePointsCreate(collection, from, to, curvedPointSteps, projection);
                             list.AddRange(collection);
                             if (i == (points.Count - 2))
                             {
@@ -1528,8 +1528,8 @@ namespace lorriRo
                     double latitude = Math.Asin((startZ * Math.Cos(fraction)) + (zHat * Math.Sin(fraction)));
                     double longitude = Math.Atan2(y, x);
                     Coordinate curvedPathPoint = Coordinate.FromRadians(latitude, longitude);
-                    projection.CoordToScreenXY_Precise(curvedPathPoint, out int num17, out int num18);
-                    screenPoints[i] = new Point(num17, num18);
+                    projection.CoordToScreenXY_Precise(curvedPathPoint, out int screenX, out int screenY);
+                    screenPoints[i] = new Point(screenX, screenY);
                 }
                 // Nothing is drawn when the first and last screen points coincide, as for a path
                 // shorter than a pixel.
@@ -1541,17 +1541,17 @@ namespace lorriRo
 
             internal static void DrawGeoRectangleOutline(ThemedPen pen, GeoRectangle mbr, MapProjection projection, Graphics graphics)
             {
-                projection.CoordToScreenXY(mbr.MinCoordinate, out int num, out int num2);
-                projection.CoordToScreenXY(mbr.MaxCoordinate, out int num3, out int num4);
-                Rectangle rect = Rectangle.FromLTRB(Math.Min(num, num3), Math.Min(num2, num4), Math.Max(num, num3), Math.Max(num2, num4));
+                projection.CoordToScreenXY(mbr.MinCoordinate, out int x1, out int y1);
+                projection.CoordToScreenXY(mbr.MaxCoordinate, out int x2, out int y2);
+                Rectangle rect = Rectangle.FromLTRB(Math.Min(x1, x2), Math.Min(y1, y2), Math.Max(x1, x2), Math.Max(y1, y2));
                 graphics.DrawRectangle((Pen) pen, rect);
             }
 
             internal static Rectangle FillGeoRectangle(ThemeBrush brush, GeoRectangle mbr, MapProjection projection, Graphics graphics)
             {
-                projection.CoordToScreenXY(mbr.MinCoordinate, out int num, out int num2);
-                projection.CoordToScreenXY(mbr.MaxCoordinate, out int num3, out int num4);
-                Rectangle rect = Rectangle.FromLTRB(Math.Min(num, num3), Math.Min(num2, num4), Math.Max(num, num3), Math.Max(num2, num4));
+                projection.CoordToScreenXY(mbr.MinCoordinate, out int x1, out int y1);
+                projection.CoordToScreenXY(mbr.MaxCoordinate, out int x2, out int y2);
+                Rectangle rect = Rectangle.FromLTRB(Math.Min(x1, x2), Math.Min(y1, y2), Math.Max(x1, x2), Math.Max(y1, y2));
                 graphics.FillRectangle((SolidBrush) brush, rect);
                 return rect;
             }
@@ -1590,17 +1590,17 @@ namespace lorriRo
                     {
                         longitude = centerLoc.Longitude.Radians;
                     }
-                    projection.CoordToScreenXY_Precise(Coordinate.FromRadians(latitude, longitude), out int num10, out int num11);
-                    Point point = new Point(num10, num11);
+                    projection.CoordToScreenXY_Precise(Coordinate.FromRadians(latitude, longitude), out int screenX, out int screenY);
+                    Point point = new Point(screenX, screenY);
                     // Factors are in 1/1024 units, so 1024 leaves a point as is; 512 halves its
                     // distance from centerPoint on that axis.
                     if ((xFactor1024 != 1024) || (yFactor1024 != 1024))
                     {
                         int x = point.X - centerPoint.X;
                         int y = point.Y - centerPoint.Y;
-                        int num14 = (x * xFactor1024) >> 10;
-                        int num15 = (y * yFactor1024) >> 10;
-                        point = new Point(centerPoint.X + num14, centerPoint.Y + num15);
+                        int scaledX = (x * xFactor1024) >> 10;
+                        int scaledY = (y * yFactor1024) >> 10;
+                        point = new Point(centerPoint.X + scaledX, centerPoint.Y + scaledY);
                     }
                     points[index] = point;
                 }
@@ -1610,10 +1610,10 @@ namespace lorriRo
 
             public static Coordinate FindOffsetLatLon(Coordinate startPoint, Point XYoffset, MapProjection projection)
             {
-                projection.CoordToScreenXY_Precise(startPoint, out int num, out int num2);
-                num2 += XYoffset.Y;
-                num += XYoffset.X;
-                return projection.ScreenXYToCoord(num, num2);
+                projection.CoordToScreenXY_Precise(startPoint, out int x, out int y);
+                y += XYoffset.Y;
+                x += XYoffset.X;
+                return projection.ScreenXYToCoord(x, y);
             }
 
             public static void FastGeopointArraytoPointArray(Coordinate[] coords, ref Point[] points, MapProjection projection)
@@ -1704,9 +1704,9 @@ namespace lorriRo
                     }
                 }
 
-                internal void DrawLine(ThemedPen pen, int x, int y, int num, int num2)
+                internal void DrawLine(ThemedPen pen, int x, int y, int endX, int endY)
                 {
-                    this.Graphics.DrawLine((Pen) pen, x, y, num, num2);
+                    this.Graphics.DrawLine((Pen) pen, x, y, endX, endY);
                 }
             }
         }
@@ -1760,8 +1760,8 @@ namespace lorriRo
                     long longitudeUnits = offset.Longitude.BaseUnits;
                     // Summed in long because squaring offsets near the linear limit would overflow
                     // int.
-                    long num20 = (latitudeUnits * latitudeUnits) + (longitudeUnits * longitudeUnits);
-                    this.AngularDistance = Coordinate1.FromBaseUnits((int) Math.Sqrt((double) num20));
+                    long distanceSquared = (latitudeUnits * latitudeUnits) + (longitudeUnits * longitudeUnits);
+                    this.AngularDistance = Coordinate1.FromBaseUnits((int) Math.Sqrt((double) distanceSquared));
                     return;
                 }
                 this.UseLinearInterpolation = false;
@@ -1783,18 +1783,18 @@ namespace lorriRo
                 this.endX = cosEndLongitude * cosEndLatitude;
                 this.endY = sinEndLongitude * cosEndLatitude;
                 this.endZ = sinEndLatitude;
-                double num18 = (this.startX * this.endX) + (this.startY * this.endY) + (this.startZ * this.endZ);
-                this.AngularDistance = Coordinate1.FromRadians(Math.Acos(num18));
+                double dotProduct = (this.startX * this.endX) + (this.startY * this.endY) + (this.startZ * this.endZ);
+                this.AngularDistance = Coordinate1.FromRadians(Math.Acos(dotProduct));
                 // Acos of a dot product that rounding pushes just outside [-1, 1] gives NaN, which
                 // the conversion turns into int.MinValue; the near-1 and near-minus-1 cases get
                 // fixed small and near-half-circle distances instead.
                 if (this.AngularDistance.BaseUnits == int.MinValue)
                 {
-                    if (num18 > 1.0)
+                    if (dotProduct > 1.0)
                     {
                         this.AngularDistance = Coordinate1.FromBaseUnits(64);
                     }
-                    else if (num18 < -1.0)
+                    else if (dotProduct < -1.0)
                     {
                         this.AngularDistance = Coordinate1.FromBaseUnits(353894336);
                     }
@@ -1803,10 +1803,10 @@ namespace lorriRo
                 double sinDistance = MathUtil.TrigMath.SinOf(this.AngularDistance);
                 // For an angular distance of exactly zero or exactly a half circle this divisor is
                 // infinite, and the unit vectors below are not finite.
-                double num19 = 1.0 / sinDistance;
-                this.xHat = (this.endX - (this.startX * cosDistance)) * num19;
-                this.yHat = (this.endY - (this.startY * cosDistance)) * num19;
-                this.zHat = (this.endZ - (this.startZ * cosDistance)) * num19;
+                double inverseSinDistance = 1.0 / sinDistance;
+                this.xHat = (this.endX - (this.startX * cosDistance)) * inverseSinDistance;
+                this.yHat = (this.endY - (this.startY * cosDistance)) * inverseSinDistance;
+                this.zHat = (this.endZ - (this.startZ * cosDistance)) * inverseSinDistance;
             }
 
             public Coordinate FindPoint(double lerpAmount)
@@ -1831,13 +1831,13 @@ namespace lorriRo
                 {
                     return this.FindPointSimple(phi);
                 }
-                double num = MathUtil.TrigMath.CosOf(phi);
-                double num2 = MathUtil.TrigMath.SinOf(phi);
-                double num3 = (this.startX * num) + (this.xHat * num2);
-                double num4 = (this.startY * num) + (this.yHat * num2);
-                double arg = Math.Asin((this.startZ * num) + (this.zHat * num2));
-                double num7 = Math.Atan2(num4, num3);
-                return Coordinate.FromRadians(arg, num7);
+                double cos = MathUtil.TrigMath.CosOf(phi);
+                double sin = MathUtil.TrigMath.SinOf(phi);
+                double x = (this.startX * cos) + (this.xHat * sin);
+                double y = (this.startY * cos) + (this.yHat * sin);
+                double latitude = Math.Asin((this.startZ * cos) + (this.zHat * sin));
+                double longitude = Math.Atan2(y, x);
+                return Coordinate.FromRadians(latitude, longitude);
             }
 
             private Coordinate FindPointSimple(Coordinate1 phi)
@@ -1847,13 +1847,13 @@ namespace lorriRo
                 {
                     return this.StartPoint;
                 }
-                IntegerFloats.Scalar12 _12 = new IntegerFloats.Scalar12();
+                IntegerFloats.Scalar12 fraction = new IntegerFloats.Scalar12();
                 // Fraction of the path as a 12-bit fixed-point value: phi at half the distance
                 // gives 2048, and each offset is scaled by 2048 >> 12, which is one half.
-                _12._Units = (phi.BaseUnits << 12) / this.AngularDistance.BaseUnits;
-                int baseUnits = this.StartPoint.Latitude.BaseUnits + ((this.EndPointOffset.Latitude.BaseUnits * _12._Units) >> 12);
-                int num2 = this.StartPoint.Longitude.BaseUnits + ((this.EndPointOffset.Longitude.BaseUnits * _12._Units) >> 12);
-                return Coordinate.FromBaseUnits(baseUnits, num2);
+                fraction._Units = (phi.BaseUnits << 12) / this.AngularDistance.BaseUnits;
+                int latitudeUnits = this.StartPoint.Latitude.BaseUnits + ((this.EndPointOffset.Latitude.BaseUnits * fraction._Units) >> 12);
+                int longitudeUnits = this.StartPoint.Longitude.BaseUnits + ((this.EndPointOffset.Longitude.BaseUnits * fraction._Units) >> 12);
+                return Coordinate.FromBaseUnits(latitudeUnits, longitudeUnits);
             }
 
             public IEnumerable<Coordinate> FindPoints(int steps, bool skipFirstPoint)
@@ -1889,10 +1889,10 @@ namespace lorriRo
                     {
                         double cos = MathUtil.TrigMath.CosOf(phi);
                         double sin = MathUtil.TrigMath.SinOf(phi);
-                        double num3 = (this.startX * cos) + (this.xHat * sin);
-                        double num4 = (this.startY * cos) + (this.yHat * sin);
+                        double x = (this.startX * cos) + (this.xHat * sin);
+                        double y = (this.startY * cos) + (this.yHat * sin);
                         double latitude = Math.Asin((this.startZ * cos) + (this.zHat * sin));
-                        double longitude = Math.Atan2(num4, num3);
+                        double longitude = Math.Atan2(y, x);
                         point = Coordinate.FromRadians(latitude, longitude);
                     }
                     yield return point;
