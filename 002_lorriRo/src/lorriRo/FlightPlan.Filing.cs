@@ -87,93 +87,93 @@ namespace lorriRo
 
                 // Cruise altitude in hundreds of feet, rounded: 4500 ft gives 45 and 17960 ft
                 // gives 180, which switches the altitude prefix from "A" to "F".
-                int num = (int)Math.Round(0.01 * (double)ffp.CruiseAltitudeFeet);
-                string str1 = "";
+                int cruiseHundreds = (int)Math.Round(0.01 * (double)ffp.CruiseAltitudeFeet);
+                string departureTimeField = "";
 
                 // A default DateTime has zero ticks, so an unset departure time leaves the "/D"
                 // field out entirely.
                 if (departureTime.Ticks > 0L)
                 {
                     string fssTimeFormat = FlightPlan.FiledPlan.GetFssTimeFormat(departureTime);
-                    str1 = "/D" + fssTimeFormat;
+                    departureTimeField = "/D" + fssTimeFormat;
                 }
 
-                string fssDurationFormat1 = FlightPlan.FiledPlan.GetFssDurationFormat(Time.FromMilliseconds(ffp.FlightDurationMsec));
-                string str2 = "A";
+                string fssDurationFormat = FlightPlan.FiledPlan.GetFssDurationFormat(Time.FromMilliseconds(ffp.FlightDurationMsec));
+                string altitudePrefix = "A";
 
-                if (num >= 180)
-                    str2 = "F";
+                if (cruiseHundreds >= 180)
+                    altitudePrefix = "F";
 
-                string str3 = (string.IsNullOrEmpty(ffp.Route) ? "/R DCT" : "/R " + ffp.Route);
-                string str4 = (string.IsNullOrEmpty(ffp.PilotAccountName) ? "" : "NAME: " + ffp.PilotAccountName);
-                string str5 = "";
-                string str6 = ffp.DeparturePoint;
+                string routeField = (string.IsNullOrEmpty(ffp.Route) ? "/R DCT" : "/R " + ffp.Route);
+                string pilotNameField = (string.IsNullOrEmpty(ffp.PilotAccountName) ? "" : "NAME: " + ffp.PilotAccountName);
+                string remarks = "";
+                string departure = ffp.DeparturePoint;
                 // Only points longer than three characters that start with "K" go in the location
                 // fields; any other departure is sent as ZZZZ and its real name moves into the
                 // "-D" remarks as "DEP".
-                bool flag1 = str6.Length > 3 && str6.StartsWith("K");
-                string str7 = ffp.Destination;
-                int num1 = str7.Length > 3 && str7.StartsWith("K") ? 1 : 0;
+                bool isDepartureK = departure.Length > 3 && departure.StartsWith("K");
+                string destination = ffp.Destination;
+                int isDestinationK = destination.Length > 3 && destination.StartsWith("K") ? 1 : 0;
 
                 // Build order matters: DEP comes before DEST, then the "-D" prefix is added once,
                 // then PBN and SPECIAL follow with "///" separators. "EGLL" to "KJFK" gives
                 // "-D//DEP EGLL".
-                if (!flag1)
+                if (!isDepartureK)
                 {
-                    str5 = "//DEP " + str6;
-                    str6 = "ZZZZ";
+                    remarks = "//DEP " + departure;
+                    departure = "ZZZZ";
                 }
 
                 // A destination that fails the "K" test also becomes ZZZZ. With both replaced the
                 // result is "-D//DEP x///DEST y".
-                if (num1 == 0)
+                if (isDestinationK == 0)
                 {
-                    if (str5.Length > 0)
-                        str5 += "///";
+                    if (remarks.Length > 0)
+                        remarks += "///";
 
-                    str5 = str5 + "DEST " + str7;
-                    str7 = "ZZZZ";
+                    remarks = remarks + "DEST " + destination;
+                    destination = "ZZZZ";
                 }
 
                 // The "-D" prefix is added only when DEP or DEST text exists, so the PBN and
                 // SPECIAL blocks below test for an empty string to decide whether they must open
                 // the block themselves.
-                if (str5.Length > 0)
-                    str5 = "-D" + str5;
+                if (remarks.Length > 0)
+                    remarks = "-D" + remarks;
 
                 if (!string.IsNullOrEmpty(ffp.SpecialEquip_PBN))
                 {
-                    string str8;
-                    if (str5.Length == 0)
+                    string separator;
+                    if (remarks.Length == 0)
                     {
-                        str8 = "-D";
+                        separator = "-D";
                     }
                     else
                     {
-                        str8 = "///";
+                        separator = "///";
                     }
-                    str5 = str5 + str8 + "PBN " + ffp.SpecialEquip_PBN;
+                    remarks = remarks + separator + "PBN " + ffp.SpecialEquip_PBN;
                 }
 
                 // Whether SPECIAL is written depends on the list count, but the text comes from
                 // SpecialHandling, so the two have to agree.
                 if (ffp.SpecialHandlingList.Count > 0)
                 {
-                    string str8;
-                    if (str5.Length == 0)
+                    string separator;
+                    if (remarks.Length == 0)
                     {
-                        str8 = "-D";
+                        separator = "-D";
                     }
                     else
                     {
-                        str8 = "///";
+                        separator = "///";
                     }
-                    str5 = str5 + str8 + "SPECIAL " + ffp.SpecialHandling;
+                    remarks = remarks + separator + "SPECIAL " + ffp.SpecialHandling;
                 }
 
                 // The format string from the table takes nine positional arguments in this order;
                 // changing the order or number of arguments shifts every field of the plan text.
-                return string.Format(StringTable.Lookup(6101) + str4 + StringTable.Lookup(6111) + str3 + str5, ffp.Type, ffp.AircraftID, str6, str7, str1, fssDurationFormat1, str2, num, ffp.FlightType);
+                return string.Format(StringTable.Lookup(6101) + pilotNameField + StringTable.Lookup(6111) + routeField + remarks, ffp.Type, ffp.AircraftID, departure, destination, departureTimeField, fssDurationFormat, altitudePrefix, cruiseHundreds, ffp.FlightType);
             }
 
             public static string GetFiledPlanDataString(FlightPlan.FiledPlan ffp, DateTime departureTime)
@@ -182,17 +182,17 @@ namespace lorriRo
                 // adds alternates, equipment, endurance and pilot details.
                 string filedPlanDataString = FlightPlan.Filing.GetBaseDataString(ffp, departureTime);
                 string fssDurationFormat = FlightPlan.FiledPlan.GetFssDurationFormat(Time.FromMilliseconds(ffp.FuelOnBoardMsec));
-                string str1 = string.IsNullOrEmpty(ffp.Remarks) ? "" : " REMARKS:" + ffp.Remarks;
-                string str2 = ffp.PilotName + " PHONE " + ffp.PilotPhoneNumber + " ADDRESS" + ffp.PilotAddress + " HOME BASE " + ffp.PilotHomeBase;
-                string str3 = string.IsNullOrEmpty(ffp.AlternateAirport1) ? "" : ", ALTN " + ffp.AlternateAirport1;
-                string str4 = string.IsNullOrEmpty(ffp.AlternateAirport2) ? "" : ", " + ffp.AlternateAirport2;
+                string remarksField = string.IsNullOrEmpty(ffp.Remarks) ? "" : " REMARKS:" + ffp.Remarks;
+                string pilotDetails = ffp.PilotName + " PHONE " + ffp.PilotPhoneNumber + " ADDRESS" + ffp.PilotAddress + " HOME BASE " + ffp.PilotHomeBase;
+                string alternate1Field = string.IsNullOrEmpty(ffp.AlternateAirport1) ? "" : ", ALTN " + ffp.AlternateAirport1;
+                string alternate2Field = string.IsNullOrEmpty(ffp.AlternateAirport2) ? "" : ", " + ffp.AlternateAirport2;
                 string wakeTurbulence = ffp.WakeTurbulence;
                 // Only when no wake category is given does a type starting with "B4" get "J"; an
                 // explicit value is always kept.
                 if (string.IsNullOrEmpty(wakeTurbulence) && ffp.AircraftType.StartsWith("B4"))
                     wakeTurbulence = "J";
-                string str5 = string.IsNullOrEmpty(wakeTurbulence) ? "" : " AIRCRAFT WAKE " + wakeTurbulence;
-                string str6;
+                string wakeField = string.IsNullOrEmpty(wakeTurbulence) ? "" : " AIRCRAFT WAKE " + wakeTurbulence;
+                string specialEquip;
                 // When the equipment string contains "///", spaces (32) and plus signs (43) are
                 // removed so the field has no separators inside it. Without "///" the string goes
                 // through unchanged.
@@ -205,13 +205,13 @@ namespace lorriRo
                         if (ch != 32 && ch != 43)
                             stringBuilder.Append(ch);
                     }
-                    str6 = stringBuilder.ToString();
+                    specialEquip = stringBuilder.ToString();
                 }
                 else
-                    str6 = ffp.SpecialEquip;
+                    specialEquip = ffp.SpecialEquip;
                 // The fields are joined in a fixed order after the base string; "ADDRESS" has no
                 // trailing space, so the address runs straight on from it.
-                return filedPlanDataString + str3 + str4 + " OPR " + ffp.AircraftType + "/-???????-" + str6 + "//" + ffp.SurveilEquip + " TAS " + ffp.AirspeedKnots + " ENDUR " + fssDurationFormat + " POB " + ffp.NumberAboard + " COL " + ffp.AircraftColor + " " + str2 + str5 + str1;
+                return filedPlanDataString + alternate1Field + alternate2Field + " OPR " + ffp.AircraftType + "/-???????-" + specialEquip + "//" + ffp.SurveilEquip + " TAS " + ffp.AirspeedKnots + " ENDUR " + fssDurationFormat + " POB " + ffp.NumberAboard + " COL " + ffp.AircraftColor + " " + pilotDetails + wakeField + remarksField;
             }
 
             private static FlightPlan.Filing.Response SubmitFiling(string requestMethod, bool isPostRequest, string dataToFile)
@@ -232,19 +232,19 @@ namespace lorriRo
                 FlightPlan.Filing.Response response = null;
                 try
                 {
-                    bool flag1 = false;
+                    bool useProxy = false;
 
                     // PendingRequestCount is a budget of calls that go to the proxy first. Each
                     // such call uses one, so after a direct failure the next five calls try the
                     // proxy first.
                     if (ProxyEnabled && PendingRequestCount > 0)
                     {
-                        flag1 = true;
+                        useProxy = true;
                         --PendingRequestCount;
                     }
 
                     FlightPlan.Filing.Response mdResponse;
-                    bool succeeded = TryReadResponse(requestMethod, isPostRequest, dataToFile, timeout, flag1, out mdResponse);
+                    bool succeeded = TryReadResponse(requestMethod, isPostRequest, dataToFile, timeout, useProxy, out mdResponse);
                     Log.Info(StringTable.Lookup(4420), (object)succeeded, (object)requestMethod, (object)isPostRequest, (object)timeout, (object)dataToFile);
 
                     if (!succeeded && ProxyEnabled)
@@ -252,13 +252,13 @@ namespace lorriRo
                         // If the first try went direct and failed, five proxy-first calls are
                         // allowed. If it went through the proxy and failed, the count is reset so
                         // direct is used first again.
-                        PendingRequestCount = flag1 ? 0 : 5;
+                        PendingRequestCount = useProxy ? 0 : 5;
                         FlightPlan.Filing.Response proxyResponse;
                         // The second try uses the other path. When it succeeds its response is
                         // returned; when both fail, the first path's error response is kept below.
-                        if (TryReadResponse(requestMethod, isPostRequest, dataToFile, timeout, !flag1, out proxyResponse))
+                        if (TryReadResponse(requestMethod, isPostRequest, dataToFile, timeout, !useProxy, out proxyResponse))
                         {
-                            Log.Warn("Proxy Failed - Switching back to LM Server: failFromProxy={0}, ProxyCounter={1}, PlatformID={2}", (object)flag1, (object)PendingRequestCount, (object)dataToFile);
+                            Log.Warn("Proxy Failed - Switching back to LM Server: failFromProxy={0}, ProxyCounter={1}, PlatformID={2}", (object)useProxy, (object)PendingRequestCount, (object)dataToFile);
                             return proxyResponse;
                         }
 
@@ -282,10 +282,10 @@ namespace lorriRo
 
             private static WebResponse SendDirect(string requestMethod, bool isPostRequest, string dataToFile, int timeout)
             {
-                string str = "GET";
+                string method = "GET";
 
                 if (isPostRequest)
-                    str = "POST";
+                    method = "POST";
 
                 string url = BaseURL_LM + requestMethod;
 
@@ -295,19 +295,19 @@ namespace lorriRo
                     url = url + "?json=" + dataToFile;
 
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
-                string s = "YOUR_USERNAME";
-                string str1 = "YOUR_PASSWORD";
+                string userName = "YOUR_USERNAME";
+                string password = "YOUR_PASSWORD";
                 // Basic authentication: the user and password joined with ":", converted to ASCII
                 // bytes, then Base64.
-                string base64String = Convert.ToBase64String(Encoding.ASCII.GetBytes(s + ":" + str1));
+                string base64String = Convert.ToBase64String(Encoding.ASCII.GetBytes(userName + ":" + password));
                 httpWebRequest.Timeout = timeout;
                 httpWebRequest.Headers.Add("Authorization", "Basic " + base64String);
-                httpWebRequest.Method = str;
+                httpWebRequest.Method = method;
 
                 if (isPostRequest)
                 {
                     httpWebRequest.ContentType = "application/x-www-form-urlencoded";
-                    // ContentLength is the UTF-8 byte count, so it must match the writer's
+                    // ContentLength is the UTF-8 byte count, so it must match the writer'userName
                     // encoding. StreamWriter's default is UTF-8; the byte order mark is not
                     // written to a network stream.
                     httpWebRequest.ContentLength = (long)Encoding.UTF8.GetByteCount(dataToFile);
@@ -349,7 +349,7 @@ namespace lorriRo
 
             private static bool TryReadResponse(string requestMethod, bool isPostRequest, string dataToFile, int timeout, bool useProxy, out FlightPlan.Filing.Response response)
             {
-                bool flag1 = false;
+                bool succeeded = false;
                 WebResponse webResponse = (WebResponse)null;
 
                 try
@@ -364,30 +364,30 @@ namespace lorriRo
                     streamReader.Close();
                     // The body is HTML-decoded before parsing. An empty decoded body counts as a
                     // failure, so the caller falls back to the other path.
-                    string str = HttpUtility.HtmlDecode(jsonString);
+                    string decoded = HttpUtility.HtmlDecode(jsonString);
 
-                    if (string.IsNullOrEmpty(str))
+                    if (string.IsNullOrEmpty(decoded))
                     {
                         response = FlightPlan.Filing.Response.CreateError("No data returned from filing request.");
-                        flag1 = false;
+                        succeeded = false;
                     }
                     else
                     {
-                        response = new FlightPlan.Filing.Response(str);
-                        flag1 = true;
+                        response = new FlightPlan.Filing.Response(decoded);
+                        succeeded = true;
                     }
                 }
                 catch (WebException ex)
                 {
                     Log.Warn("LMSERVER response was NOT successful: PlatformID={0}, WebException={1}", (object)dataToFile, (object)ex);
                     response = FlightPlan.Filing.Response.CreateError("Error filing request: " + ex.Message);
-                    flag1 = false;
+                    succeeded = false;
                 }
                 catch (System.Exception ex)
                 {
                     Log.Error("LMSERVER Response Exception: PlatformID={0}, Exception={1}", (object)dataToFile, (object)ex);
                     response = FlightPlan.Filing.Response.CreateError("Error filing request: " + ex.Message);
-                    flag1 = false;
+                    succeeded = false;
                 }
                 finally
                 {
@@ -397,7 +397,7 @@ namespace lorriRo
                         webResponse.Close();
                 }
 
-                return flag1;
+                return succeeded;
             }
 
             public class Response
