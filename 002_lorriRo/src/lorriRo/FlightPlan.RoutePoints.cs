@@ -141,15 +141,15 @@ namespace lorriRo
                     CurrentAirway.FirstWaypoint = wp;
                 }
             }
-            int num = this.DetermineWaypointInsertionIndex(wp, wp.Location);
-            if (num < 0)
+            int insertIndex = this.DetermineWaypointInsertionIndex(wp, wp.Location);
+            if (insertIndex < 0)
             {
                 return this.AppendRoutePoint(wp, triggerChangedEvent, isFlyOver);
             }
             // The index is the position X should take, and the other overload inserts after
             // insertAfter, so one is subtracted. An index of 0 becomes -1, which is below Count -
             // 1 and inserts at the front.
-            return this.InsertRoutePoint(wp, num - 1, triggerChangedEvent, isFlyOver);
+            return this.InsertRoutePoint(wp, insertIndex - 1, triggerChangedEvent, isFlyOver);
         }
 
         /// <summary>
@@ -160,14 +160,14 @@ namespace lorriRo
         /// </summary>
         public int DetermineWaypointInsertionIndex(Waypoint waypoint, Coordinate location)
         {
-            int num = this.Route.Count;
-            if (num < 2) return -1;
+            int routeCount = this.Route.Count;
+            if (routeCount < 2) return -1;
             bool found = false;
             int maybeInsert = -1;
             Distance indexDistance = Distance.MaxValue;
             // Only the points before a match are collected, but a match returns early, so when the
             // loop finishes this holds every route location in order.
-            List<Coordinate> coordinates = new List<Coordinate>(num);
+            List<Coordinate> coordinates = new List<Coordinate>(routeCount);
             foreach (Waypoint waypoint2 in this.Route)
             {
                 coordinates.Add(waypoint2.Location);
@@ -336,60 +336,60 @@ namespace lorriRo
         public static Waypoint SelectedObjectToWaypoint(WaypointList route, NavDB.GeoSearchable o)
         {
             Waypoint waypointInstance = new Waypoint(route);
-            Airport.SearchResult result = o as Airport.SearchResult;
-            if ( result != null )
+            Airport.SearchResult airportResult = o as Airport.SearchResult;
+            if ( airportResult != null )
             {
                 waypointInstance.AssociateToAirport(((Airport.SearchResult) o).Airport);
             }
             else
             {
-                NavaidInfo.SearchResult result2 = o as NavaidInfo.SearchResult;
-                if (result2 != null)
+                NavaidInfo.SearchResult navaidResult = o as NavaidInfo.SearchResult;
+                if (navaidResult != null)
                 {
                     waypointInstance.AssociateToNavaid(((NavaidInfo.SearchResult) o).Navaid);
                 }
                 else
                 {
-                    FixInfo.SearchResult result3 = o as FixInfo.SearchResult;
-                    if (result3 != null)
+                    FixInfo.SearchResult fixResult = o as FixInfo.SearchResult;
+                    if (fixResult != null)
                     {
                         waypointInstance.AssociateToFix(((FixInfo.SearchResult) o).Fix);
                     }
                     else
                     {
-                        CustomLocation.SearchResult result4 = o as CustomLocation.SearchResult;
-                        if (result4 != null)
+                        CustomLocation.SearchResult customLocationResult = o as CustomLocation.SearchResult;
+                        if (customLocationResult != null)
                         {
-                            waypointInstance.AssociateToCustomLocation(result4.CustomLocation);
+                            waypointInstance.AssociateToCustomLocation(customLocationResult.CustomLocation);
                         }
                         else
                         {
-                            Find.LatLonSearchResult result5 = o as Find.LatLonSearchResult;
-                            if (result5 != null)
+                            Find.LatLonSearchResult latLonResult = o as Find.LatLonSearchResult;
+                            if (latLonResult != null)
                             {
-                                waypointInstance.AssociateToCoordinate(result5.ObjectLocation);
+                                waypointInstance.AssociateToCoordinate(latLonResult.ObjectLocation);
                             }
                             else
                             {
-                                GeohashPhraseEncoder.GeohashPhraseInfo result6 = o as GeohashPhraseEncoder.GeohashPhraseInfo;
-                                if (result6 != null)
+                                GeohashPhraseEncoder.GeohashPhraseInfo geohashResult = o as GeohashPhraseEncoder.GeohashPhraseInfo;
+                                if (geohashResult != null)
                                 {
-                                    waypointInstance.AssociateToCoordinate(result6.ObjectLocation);
+                                    waypointInstance.AssociateToCoordinate(geohashResult.ObjectLocation);
                                 }
                                 else
                                 {
-                                    ArincDB.AirwayDef.SearchResult result7 = o as ArincDB.AirwayDef.SearchResult;
-                                    if ( result7 != null )
+                                    ArincDB.AirwayDef.SearchResult airwayResult = o as ArincDB.AirwayDef.SearchResult;
+                                    if ( airwayResult != null )
                                     {
-                                        waypointInstance.AssociateToCoordinate(result7.ObjectLocation);
-                                        waypointInstance.PathOwner = new ArincDB.Airway(route.Plan, result7.Airway);
+                                        waypointInstance.AssociateToCoordinate(airwayResult.ObjectLocation);
+                                        waypointInstance.PathOwner = new ArincDB.Airway(route.Plan, airwayResult.Airway);
                                     }
                                     else
                                     {
-                                        NavDB.LocationResult result8 = o as NavDB.LocationResult;
-                                        if (result8 != null)
+                                        NavDB.LocationResult locationResult = o as NavDB.LocationResult;
+                                        if (locationResult != null)
                                         {
-                                            waypointInstance.AssociateToCoordinate(result8.ObjectLocation);
+                                            waypointInstance.AssociateToCoordinate(locationResult.ObjectLocation);
                                         }
                                         else
                                             throw new Exception("Unknown location type");
