@@ -549,9 +549,9 @@ namespace lorriRo
 					x = cx;
 				}
 
-				var num1 = (halfWidth - x) * unitsPerPixel;
-				var num2 = (halfHeight - y) * unitsPerPixel;
-				MercatorToRadians(centerXTrunc - num1, centerYTrunc + num2, out var lat, out var lng);
+				var offsetX = (halfWidth - x) * unitsPerPixel;
+				var offsetY = (halfHeight - y) * unitsPerPixel;
+				MercatorToRadians(centerXTrunc - offsetX, centerYTrunc + offsetY, out var lat, out var lng);
 				return Coordinate.FromRadians(lat, lng);
 			}
 
@@ -565,11 +565,11 @@ namespace lorriRo
 				x = longitude * 6378136.999112156;
 
 				var n = Math.Sin(latitude);
-				var num = 0.08181919092890692 * n;
-				num = Math.Pow((1.0 - num) / (1.0 + num), 0.04090959546445346);
-				var num2 = Math.Tan(0.5 * (1.5707963267948966 - latitude)) / num;
-				var num3 = -6378137.0 * Math.Log(num2);
-				y = num3;
+				var eccentricityFactor = 0.08181919092890692 * n;
+				eccentricityFactor = Math.Pow((1.0 - eccentricityFactor) / (1.0 + eccentricityFactor), 0.04090959546445346);
+				var tangentRatio = Math.Tan(0.5 * (1.5707963267948966 - latitude)) / eccentricityFactor;
+				var northing = -6378137.0 * Math.Log(tangentRatio);
+				y = northing;
 			}
 
 			private static void CoordToMercator(Coordinate a, out int x, out int y)
@@ -582,34 +582,34 @@ namespace lorriRo
 				// Ellipsoidal correction (WGS84 eccentricity) on the conformal latitude before the
 				// log.
 				sinLat = Math.Pow((1.0 - sinLat) / (1.0 + sinLat), 0.04090959546445346);
-				var num2 = Math.Tan(0.5 * (1.5707963267948966 - a.Latitude.Radians)) / sinLat;
-				var num3 = (int) Math.Round(-6378137.0 * Math.Log(num2));
-				y = num3;
+				var tangentRatio = Math.Tan(0.5 * (1.5707963267948966 - a.Latitude.Radians)) / sinLat;
+				var northing = (int) Math.Round(-6378137.0 * Math.Log(tangentRatio));
+				y = northing;
 			}
 
 			private static void MercatorToRadians(double x, double y, out double latitude, out double longitude)
 			{
-				var num = 1.5678559431056452E-07 * x;
-				longitude = num;
+				var lonRadians = 1.5678559431056452E-07 * x;
+				longitude = lonRadians;
 				var exp = Math.Exp(-y / 6378137.0);
-				var num3 = 1.5707963267948966 - 2.0 * Math.Atan(exp);
+				var latitudeEstimate = 1.5707963267948966 - 2.0 * Math.Atan(exp);
 
 
 				// Fixed-point iteration for the ellipsoidal inverse latitude: stops once a step is
 				// below 1e-7 rad, or after 15 passes.
-				for (double num4 = 1.0, num5 = 0.0;
-					Math.Abs(num4) > 1E-07 && num5 < 15.0;
-					num3 += num4, num5 += 1.0)
+				for (double step = 1.0, iteration = 0.0;
+					Math.Abs(step) > 1E-07 && iteration < 15.0;
+					latitudeEstimate += step, iteration += 1.0)
 				{
-					var num6 = 0.08181919092890692 * Math.Sin(num3);
-					num6 = 1.5707963267948966 - 2.0 * Math.Atan(exp *
-					                                            Math.Pow((1.0 - num6) / (1.0 + num6),
+					var nextLatitude = 0.08181919092890692 * Math.Sin(latitudeEstimate);
+					nextLatitude = 1.5707963267948966 - 2.0 * Math.Atan(exp *
+					                                            Math.Pow((1.0 - nextLatitude) / (1.0 + nextLatitude),
 						                                            0.04090959546445346));
 
-					num4 = num6 - num3;
+					step = nextLatitude - latitudeEstimate;
 				}
 
-				latitude = num3;
+				latitude = latitudeEstimate;
 			}
 
 			public double wrap_longitude(double lon)
@@ -831,8 +831,8 @@ namespace lorriRo
 
 					// About 30 rows over the view height, 40 at zoom 21 and above, rounded up to a
 					// power of two so indices can be found by shifting.
-					var num = Projection.zoom >= 21 ? 40 : 30;
-					var idealSpacing = Coordinate1.FromBaseUnits(hh.BaseUnits / num);
+					var rowCount = Projection.zoom >= 21 ? 40 : 30;
+					var idealSpacing = Coordinate1.FromBaseUnits(hh.BaseUnits / rowCount);
 					var count = 1;
 					SampleSpacingPow2 = 0;
 					while (count < idealSpacing.BaseUnits)
@@ -900,9 +900,9 @@ namespace lorriRo
 					var x = new IntegerFloats.Scalar14(p1.X._Units - p0.X._Units);
 					lonStepY = (double) y.Value / width.BaseUnits;
 					lonStepX = (double) x.Value / width.BaseUnits;
-					var num3 = width.BaseUnits >> SampleSpacingPow2;
-					y._Units = y._Units / num3;
-					x._Units = x._Units / num3;
+					var lonSampleCount = width.BaseUnits >> SampleSpacingPow2;
+					y._Units = y._Units / lonSampleCount;
+					x._Units = x._Units / lonSampleCount;
 					lonSampleStep = new PointI(x, y);
 					if (y._Units == 0 && x._Units != 0)
 					{
@@ -1009,13 +1009,13 @@ namespace lorriRo
 
 				private double MaxAbs(double a, params double[] values)
 				{
-					var num = 0;
-					while (num < values.Length)
+					var index = 0;
+					while (index < values.Length)
 					{
-						var d = Math.Abs(values[num]);
+						var d = Math.Abs(values[index]);
 						if (d > a)
 							a = d;
-						num++;
+						index++;
 					}
 
 					return a;
@@ -1201,17 +1201,17 @@ namespace lorriRo
 						}
 					}
 
-					long num1 = Environment.TickCount - startTick;
+					long elapsedMs = Environment.TickCount - startTick;
 
 					// Nanoseconds per call: ticks are milliseconds, so ms × 10^6 / iterations.
-					var num2 = (int) (1000000L * num1 / numIteration);
-					Log.Info(string.Format(StringTable.Lookup(7782), precise, num1, numIteration, num2));
+					var nanosecondsPerCall = (int) (1000000L * elapsedMs / numIteration);
+					Log.Info(string.Format(StringTable.Lookup(7782), precise, elapsedMs, numIteration, nanosecondsPerCall));
 
 					if (numIteration < 1000)
 						return "";
 
 
-					return precise.ToString() + StringTable.Lookup(34939) + num2;
+					return precise.ToString() + StringTable.Lookup(34939) + nanosecondsPerCall;
 				}
 			}
 		}
