@@ -136,10 +136,10 @@ public class AirportRunway
 			}
 			else
 			{
-				short num = (short)(child.Latitude.BaseUnits - parent.Latitude.BaseUnits >> 5);
-				short value = (short)(child.Longitude.BaseUnits - parent.Longitude.BaseUnits >> 5);
-				writer.Write(num);
-				writer.Write(value);
+				short latitudeOffset = (short)(child.Latitude.BaseUnits - parent.Latitude.BaseUnits >> 5);
+				short longitudeOffset = (short)(child.Longitude.BaseUnits - parent.Longitude.BaseUnits >> 5);
+				writer.Write(latitudeOffset);
+				writer.Write(longitudeOffset);
 			}
 		}
 
@@ -147,17 +147,17 @@ public class AirportRunway
 		{
 			// Both shorts are always consumed before any early return, so the stream stays aligned
 			// for the next field even when the airport location is null.
-			short num = reader.ReadInt16();
-			short num2 = reader.ReadInt16();
+			short latitudeOffset = reader.ReadInt16();
+			short longitudeOffset = reader.ReadInt16();
 			if (parent.IsNull)
 			{
 				return Coordinate.Null;
 			}
-			if (num == -32768 && num2 == -32768)
+			if (latitudeOffset == -32768 && longitudeOffset == -32768)
 			{
 				return Coordinate.Null;
 			}
-			return Coordinate.FromBaseUnits(parent.Latitude.BaseUnits + (num << 5), parent.Longitude.BaseUnits + (num2 << 5));
+			return Coordinate.FromBaseUnits(parent.Latitude.BaseUnits + (latitudeOffset << 5), parent.Longitude.BaseUnits + (longitudeOffset << 5));
 		}
 
 		/// <summary>
@@ -582,8 +582,8 @@ public class AirportRunway
 
 			public static AirportRunway.RunwayLength FromCategory(AirportRunway.RunwayLength.Category category)
 			{
-                int num = (int)category;
-				return AirportRunway.RunwayLength._values[num];
+                int index = (int)category;
+				return AirportRunway.RunwayLength._values[index];
 			}
 
 			/// <summary>
@@ -615,8 +615,8 @@ public class AirportRunway
 
 			public static string GetCategoryDesccription(AirportRunway.RunwayLength.Category category)
 			{
-                int num = (int)category;
-				return AirportRunway.RunwayLength._descriptions[num];
+                int index = (int)category;
+				return AirportRunway.RunwayLength._descriptions[index];
 			}
 		}
 
@@ -1103,24 +1103,24 @@ public class AirportRunway
 			/// </summary>
 			private void ValidatePhase()
 			{
-				int num = 0;
+				int retry = 0;
 				List<AirportRunway.RunwayCandidateResult.CandidatePhase> list = new List<AirportRunway.RunwayCandidateResult.CandidatePhase>();
-				bool flag = true;
+				bool isCandidate = true;
 				list.Add(this.PreviousPhase);
 				list.Add(this.ResolvedPhase);
-				while (flag && num < 3)
+				while (isCandidate && retry < 3)
 				{
-					flag = this.UpdateAlignmentsAndProximity();
-					if (flag)
+					isCandidate = this.UpdateAlignmentsAndProximity();
+					if (isCandidate)
 					{
 						list.Add(this.ResolvedPhase);
 					}
-					num++;
+					retry++;
 				}
-				if (flag)
+				if (isCandidate)
 				{
 					// The list always has at least three entries here, because the loop added one
-					// on each pass where the flag stayed true.
+					// on each pass where the isCandidate stayed true.
 					Log.WarnLimited(StringTable.Lookup(20304), new object[]
 					{
 						list[0],
@@ -1232,7 +1232,7 @@ public class AirportRunway
                 // looser limits than a new one needs to acquire it. Bearing needs Good instead of
                 // Best, heading Worst instead of Medium, and glide slope Bad instead of Medium.
                 // This stops the phase from flickering at the edges.
-                bool flag = this.ResolvedPhase == AirportRunway.RunwayCandidateResult.CandidatePhase.Approaching;
+                bool wasApproaching = this.ResolvedPhase == AirportRunway.RunwayCandidateResult.CandidatePhase.Approaching;
                 this.CalculateDistanceAlongExtendedCandidateRunway();
                 this.UpdateProximity();
                 if(this.Proximity.Rating <= 0)
@@ -1249,13 +1249,13 @@ public class AirportRunway
                     return AirportRunway.RunwayCandidateResult.CandidatePhase.NotAssociated;
                 }
                 this.UpdateBearingAlignment();
-                AirportRunway.RunwayCandidateResult.AlignmentRating alignmentRating = flag ? AirportRunway.RunwayCandidateResult.AlignmentRating.Good : AirportRunway.RunwayCandidateResult.AlignmentRating.Best;
+                AirportRunway.RunwayCandidateResult.AlignmentRating alignmentRating = wasApproaching ? AirportRunway.RunwayCandidateResult.AlignmentRating.Good : AirportRunway.RunwayCandidateResult.AlignmentRating.Best;
                 if (this.BearingAlignment.Rating < alignmentRating)
                 {                  
                     return AirportRunway.RunwayCandidateResult.CandidatePhase.NotAssociated;
                 }
                 this.UpdateLandingHeadingAlignment();
-                AirportRunway.RunwayCandidateResult.AlignmentRating alignmentRating2 = flag ? AirportRunway.RunwayCandidateResult.AlignmentRating.Worst : AirportRunway.RunwayCandidateResult.AlignmentRating.Medium;
+                AirportRunway.RunwayCandidateResult.AlignmentRating alignmentRating2 = wasApproaching ? AirportRunway.RunwayCandidateResult.AlignmentRating.Worst : AirportRunway.RunwayCandidateResult.AlignmentRating.Medium;
                 // When the landing heading fails, the takeoff heading is tried against the same
                 // limit. A reversed course that lines up well means the aircraft is leaving along
                 // this runway.
@@ -1268,7 +1268,7 @@ public class AirportRunway
                     return AirportRunway.RunwayCandidateResult.CandidatePhase.NotAssociated;
                 }
                 this.UpdateGlideSlopeAlignment();
-                AirportRunway.RunwayCandidateResult.AlignmentRating alignmentRating3 = flag ? AirportRunway.RunwayCandidateResult.AlignmentRating.Bad : AirportRunway.RunwayCandidateResult.AlignmentRating.Medium;
+                AirportRunway.RunwayCandidateResult.AlignmentRating alignmentRating3 = wasApproaching ? AirportRunway.RunwayCandidateResult.AlignmentRating.Bad : AirportRunway.RunwayCandidateResult.AlignmentRating.Medium;
                 if (this.GlideSlopeAlignment.Rating < alignmentRating3)
                 {
                     return AirportRunway.RunwayCandidateResult.CandidatePhase.NotAssociated;
@@ -1438,8 +1438,8 @@ public class AirportRunway
             {
                 AirportRunway.RunwayCandidateResult.DistanceFromPathToleranceOverRunway = distanceFromPathTolerance;
                 Distance d = Distance.FromFeet(AirportRunway.RunwayCandidateResult.DistanceFromPathToleranceOverRunway.Feet + 100);
-                long num = (long)(d.Feet / Utilities.Geo.FeetPerCoordinateBaseUnit);
-                AirportRunway.RunwayCandidateResult.MaxDistanceFromPathOvertopRunway_UnitsSquared = num * num;
+                long maxUnits = (long)(d.Feet / Utilities.Geo.FeetPerCoordinateBaseUnit);
+                AirportRunway.RunwayCandidateResult.MaxDistanceFromPathOvertopRunway_UnitsSquared = maxUnits * maxUnits;
                 AirportRunway.RunwayCandidateResult.MaxDistanceFromPathAtRunwayEnd_UnitsSquared = 2L * AirportRunway.RunwayCandidateResult.MaxDistanceFromPathOvertopRunway_UnitsSquared;
             }
         }
@@ -1965,21 +1965,21 @@ public class AirportRunway
 
             public void Serialize(BinaryWriter writer)
             {
-                // One flag covers both coordinates. If either is valid, both are written, so
+                // One hasRunwayStarts covers both coordinates. If either is valid, both are written, so
                 // readers always get them as a pair.
-                bool flag = this.ReciprocalEndRunwayStart.IsValid || this.BaseEndRunwayStart.IsValid;
-                writer.Write(flag);
-                if (flag)
+                bool hasRunwayStarts = this.ReciprocalEndRunwayStart.IsValid || this.BaseEndRunwayStart.IsValid;
+                writer.Write(hasRunwayStarts);
+                if (hasRunwayStarts)
                 {
                     this.ReciprocalEndRunwayStart.SerializeBaseUnits(writer);
                     this.BaseEndRunwayStart.SerializeBaseUnits(writer);
                 }
                 // Sizes are clamped into the 16-bit range before writing, so oversize values are
                 // stored as 65535 ft.
-                ushort value2 = (ushort)MathUtil.Clamp(this.Length.Feet, 0, 65535);
-                ushort value3 = (ushort)MathUtil.Clamp(this.Width.Feet, 0, 65535);
-                writer.Write(value2);
-                writer.Write(value3);
+                ushort lengthFeet = (ushort)MathUtil.Clamp(this.Length.Feet, 0, 65535);
+                ushort widthFeet = (ushort)MathUtil.Clamp(this.Width.Feet, 0, 65535);
+                writer.Write(lengthFeet);
+                writer.Write(widthFeet);
                 writer.Write(this.ReciprocalEndID);
                 writer.Write(this.BaseEndID);
             }
@@ -2037,9 +2037,9 @@ public class AirportRunway
 			/// normalized start and end values.
 			/// </summary>
 			public static void CreatePair(AirportRunway runway, out AirportRunway.DirectionalRunway baseRunway, out AirportRunway.DirectionalRunway reciprocalRunway) {
-                bool flag = runway.BaseEnd.Threshold.IsValid;
+                bool hasBaseThreshold = runway.BaseEnd.Threshold.IsValid;
 				Coordinate location;
-				if(flag)
+				if(hasBaseThreshold)
                 {
 					location = runway.BaseEnd.Threshold;
                 }
@@ -2047,10 +2047,10 @@ public class AirportRunway
                 {
 					location = runway.BaseEnd.Location;
 				}
-				Coordinate coordinate = location;
-				bool flag2 = runway.ReciprocalEnd.Threshold.IsValid;
+				Coordinate baseStart = location;
+				bool hasReciprocalThreshold = runway.ReciprocalEnd.Threshold.IsValid;
 				Coordinate location2;
-				if(flag2)
+				if(hasReciprocalThreshold)
                 {
 					location2 = runway.ReciprocalEnd.Threshold;
                 }
@@ -2058,17 +2058,17 @@ public class AirportRunway
                 {
 					location2 = runway.ReciprocalEnd.Location;
 				}
-				Coordinate coordinate2 = location2;	
+				Coordinate reciprocalStart = location2;	
 
-				Utilities.Geo.FindDistanceCourse(coordinate, coordinate2, out Distance distance, out Angle angle);
+				Utilities.Geo.FindDistanceCourse(baseStart, reciprocalStart, out Distance distance, out Angle angle);
 				angle.Normalize();
 
 				Angle course = angle;
-				Angle course2 = course;
-				course2.AddDegrees(180);
+				Angle reciprocalCourse = course;
+				reciprocalCourse.AddDegrees(180);
 
-				Coordinate coordinate3 = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(coordinate, runway.ExtendedRunwayLength, course2);
-				Coordinate coordinate4 = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(coordinate2, runway.ExtendedRunwayLength, course);
+				Coordinate extendedStart = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(baseStart, runway.ExtendedRunwayLength, reciprocalCourse);
+				Coordinate extendedEnd = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(reciprocalStart, runway.ExtendedRunwayLength, course);
 				Distance totalLength = runway.Length + runway.ExtendedRunwayLength + runway.ExtendedRunwayLength;
 				// For example, a 10000 ft runway with 5 NM (about 30380 ft) extensions gives a
 				// total of about 70761 ft. The start is at about 0.429 (440 of 1024 units), and
@@ -2085,11 +2085,11 @@ public class AirportRunway
 				// this much on each side.
 				IntegerFloats.Scalar10 normalizedVisualDistance = new IntegerFloats.Scalar10(){_Units = VisualDistance._QuarterFeet * 1024 / totalLength._QuarterFeet};
 				Distance halfWidth = Distance.FromQuarterFeet(runway.Width.QuarterFeet >> 1);
-                MathUtil.DistanceFromLineCalculator distanceFromLineCalculator = new MathUtil.DistanceFromLineCalculator(coordinate3, coordinate4, Coordinate1.FromMinutes(10.0), true);
+                MathUtil.DistanceFromLineCalculator distanceFromLineCalculator = new MathUtil.DistanceFromLineCalculator(extendedStart, extendedEnd, Coordinate1.FromMinutes(10.0), true);
                
-				MathUtil.DistanceFromLineCalculator distanceFromLineCalculator2 = MathUtil.DistanceFromLineCalculator.InverseOf(distanceFromLineCalculator);
-				reciprocalRunway = new AirportRunway.DirectionalRunway(runway, AirportRunway.RunwayDirection.ReciprocalToBase, runway.ReciprocalEnd.ID, course2, coordinate2, distanceFromLineCalculator2, normalizedDistanceToRunwayStart, normalizedDistanceToRunwayEnd, distancePerNormalizedUnit, halfWidth, normalizedVisualDistance, runway.ReciprocalEnd.HasRightTraffic);
-				baseRunway = new AirportRunway.DirectionalRunway(runway, AirportRunway.RunwayDirection.BaseToReciprocal, runway.BaseEnd.ID, course, coordinate, distanceFromLineCalculator, normalizedDistanceToRunwayStart, normalizedDistanceToRunwayEnd, distancePerNormalizedUnit, halfWidth, normalizedVisualDistance, runway.BaseEnd.HasRightTraffic);
+				MathUtil.DistanceFromLineCalculator reciprocalLineCalculator = MathUtil.DistanceFromLineCalculator.InverseOf(distanceFromLineCalculator);
+				reciprocalRunway = new AirportRunway.DirectionalRunway(runway, AirportRunway.RunwayDirection.ReciprocalToBase, runway.ReciprocalEnd.ID, reciprocalCourse, reciprocalStart, reciprocalLineCalculator, normalizedDistanceToRunwayStart, normalizedDistanceToRunwayEnd, distancePerNormalizedUnit, halfWidth, normalizedVisualDistance, runway.ReciprocalEnd.HasRightTraffic);
+				baseRunway = new AirportRunway.DirectionalRunway(runway, AirportRunway.RunwayDirection.BaseToReciprocal, runway.BaseEnd.ID, course, baseStart, distanceFromLineCalculator, normalizedDistanceToRunwayStart, normalizedDistanceToRunwayEnd, distancePerNormalizedUnit, halfWidth, normalizedVisualDistance, runway.BaseEnd.HasRightTraffic);
 			}
 
 			public AirportRunway.RunwayEndInfo StartingEnd

@@ -214,9 +214,9 @@ namespace lorriRo
 
         public override string ToString()
         {
-            bool flag = string.IsNullOrEmpty(Name);
+            bool hasNoName = string.IsNullOrEmpty(Name);
             string namePart;
-            if (flag)
+            if (hasNoName)
             {
                 namePart = "";
             }
@@ -653,16 +653,16 @@ namespace lorriRo
                 ff.HeaderNumberOfRecords = reader.ReadInt32();
                 ff.HeaderNumberOfBytesInHeader = reader.ReadInt16();
                 ff.HeaderNumberOfBytesInRecord = reader.ReadInt16();
-                int num = 0;
+                int index = 0;
                 GeoShape.DBF.DBFField dBFField;
                 ff.Fields = new List<GeoShape.DBF.DBFField>();
                 while (true)
                 {
-                    num++;
+                    index++;
                     // Each field descriptor is 32 bytes long and starts after the 32-byte file
                     // header. A 13 (carriage return) at the start of a descriptor slot marks the
                     // end of the field list.
-                    fileStream.Seek((long)(num * 32), SeekOrigin.Begin);
+                    fileStream.Seek((long)(index * 32), SeekOrigin.Begin);
                     if (reader.PeekChar() == 13)
                     {
                         break;
@@ -705,12 +705,12 @@ namespace lorriRo
                 // stops a corrupt record count from allocating a huge list, and Math.Max(1, …)
                 // avoids dividing by zero.
                 ff.Records.Capacity = (int)Math.Max(0L, Math.Min((long)ff.HeaderNumberOfRecords, fileStream.Length / Math.Max(1, (int)ff.HeaderNumberOfBytesInRecord)));
-                for (num = 1; num <= ff.HeaderNumberOfRecords; num++)
+                for (index = 1; index <= ff.HeaderNumberOfRecords; index++)
                 {
                     try
                     {
                         // The +1 skips each record's one-byte deletion flag.
-                        fileStream.Seek((long)(ff.HeaderNumberOfBytesInHeader + 1 + (num - 1) * ff.HeaderNumberOfBytesInRecord), SeekOrigin.Begin);
+                        fileStream.Seek((long)(ff.HeaderNumberOfBytesInHeader + 1 + (index - 1) * ff.HeaderNumberOfBytesInRecord), SeekOrigin.Begin);
                         GeoShape.DBF.DBFRecord item = new GeoShape.DBF.DBFRecord();
                         ff.Records.Add(item);
                         item.Values = new List<string>();
@@ -733,11 +733,11 @@ namespace lorriRo
             private static string CharsToString(char[] a)
             {
                 StringBuilder stringBuilder = new StringBuilder(a.Length);
-                int num = 0;
-                while (num < a.Length)
+                int index = 0;
+                while (index < a.Length)
                 {
-                    stringBuilder.Append(a[num]);
-                    num++;
+                    stringBuilder.Append(a[index]);
+                    index++;
                 }
                 return stringBuilder.ToString();
             }
@@ -788,21 +788,21 @@ namespace lorriRo
 
                 long IHasByteSize.GetByteSize()
                 {
-                    long num = 16L;
+                    long size = 16L;
                     if (Values == null)
                     {
-                        return num;
+                        return size;
                     }
-                    num += 8L;
+                    size += 8L;
                     using (List<string>.Enumerator enumerator = this.Values.GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
                             string current = enumerator.Current;
-                            num += ByteSize.OfString(current);
+                            size += ByteSize.OfString(current);
                         }
                     }
-                    return num;
+                    return size;
                 }
             }
 
@@ -1040,13 +1040,13 @@ namespace lorriRo
             public static GeoShape.Part Deserialize(BinaryReader reader)
             {
                 GeoShape.Part part = new GeoShape.Part();
-                ushort num = reader.ReadUInt16();
+                ushort count = reader.ReadUInt16();
                 // A count of 0 gives null Points, not an empty array. GeoShape.Deserialize relies
                 // on this when it drops empty parts.
-                part.Points = ((num > 0) ? new Coordinate[(int)num] : null);
-                for (int num2 = 0; num2 < (int)num; num2++)
+                part.Points = ((count > 0) ? new Coordinate[(int)count] : null);
+                for (int index = 0; index < (int)count; index++)
                 {
-                    part.Points[num2] = Coordinate.FromDeserialization(reader);
+                    part.Points[index] = Coordinate.FromDeserialization(reader);
                 }
                 return part;
             }
@@ -1060,7 +1060,7 @@ namespace lorriRo
         {
             long IHasByteSize.GetByteSize()
             {
-                long num = 12L;
+                long size = 12L;
                 using (List<GeoShape>.Enumerator enumerator = base.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
@@ -1068,16 +1068,16 @@ namespace lorriRo
                         GeoShape current = enumerator.Current;
                         if (current != null)
                         {
-                            num += ((IHasByteSize)current).GetByteSize();
+                            size += ((IHasByteSize)current).GetByteSize();
                         }
                         else
                         {
                             // A null entry is counted as 4 bytes for its reference slot.
-                            num += 4L;
+                            size += 4L;
                         }
                     }
                 }
-                return num;
+                return size;
             }
 
             public ShapeList() : base()
@@ -1196,28 +1196,28 @@ namespace lorriRo
                     // guarantees for shapes that were added.
                     if (keepDBF && dBFieldsToKeep != null)
                     {
-                        List<int> list = new List<int>();
-                        int num3 = 0;
+                        List<int> indicesToRemove = new List<int>();
+                        int fieldIndex = 0;
                         foreach (GeoShape.DBF.DBFField dBFField in shapeData.DbfFields)
                         {
                             // Field names are upper-cased before the lookup, so dBFieldsToKeep
                             // must hold upper-case names.
                             if (!dBFieldsToKeep.Contains(dBFField.FieldName.ToUpper()))
                             {
-                                list.Add(num3);
+                                indicesToRemove.Add(fieldIndex);
                             }
-                            num3++;
+                            fieldIndex++;
                         }
                         // Indices are removed from the highest down, so each RemoveAt leaves the
                         // positions still to be removed unchanged. For example, removing 1 and
                         // then 3 in ascending order would delete the wrong column.
-                        list.Reverse();
-                        foreach (int num4 in list)
+                        indicesToRemove.Reverse();
+                        foreach (int index in indicesToRemove)
                         {
-                            shapeData.DbfFields.RemoveAt(num4);
+                            shapeData.DbfFields.RemoveAt(index);
                             foreach (GeoShape current in shapeData.Shapes)
                             {
-                                current.Record.Values.RemoveAt(num4);
+                                current.Record.Values.RemoveAt(index);
                             }
                         }
                     }
