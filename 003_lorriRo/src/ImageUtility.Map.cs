@@ -450,7 +450,7 @@ public partial class ImageUtility
                 {
                     Point a = points[i], b = points[j];
                     if ((a.Y <= cy) != (b.Y <= cy))
-                        xs[count++] = a.X + (cy - a.Y) * (b.X - a.X) / (double)(b.Y - a.Y);
+                        xs[count++] = a.X + (cy - a.Y) * (b.X - a.X) / (b.Y - a.Y);
                 }
                 Array.Sort(xs, 0, count);
                 byte* row = (byte*)data.Scan0 + (long)y * data.Stride;
