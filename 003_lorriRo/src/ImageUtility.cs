@@ -1492,31 +1492,31 @@ public partial class ImageUtility
                 pixelIndex = yValue * destWidth + columnX + leftMargin;
                 // The column is filled from its top to the last row. This is the full length
                 // before the upper bands are taken out.
-                int redSize = 1 + destHeightM1 - yValue;
+                int safeSize = 1 + destHeightM1 - yValue;
                 // The upper band exists only when the safe position lies below the top.
-                int yellowSize = safeYValue - yValue;
-                if (yellowSize > 0)
+                int warningSize = safeYValue - yValue;
+                if (warningSize > 0)
                 {
-                    redSize -= yellowSize;
+                    safeSize -= warningSize;
                     // --- Split the band into critical (top) and warning (bottom)...
-                    int orangeSize = yellowSize - warningBandHeight;
-                    if (orangeSize > 0)
+                    int criticalSize = warningSize - warningBandHeight;
+                    if (criticalSize > 0)
                     {
-                        yellowSize = warningBandHeight;
-                        for (int j = 0; j < orangeSize; j++)
+                        warningSize = warningBandHeight;
+                        for (int j = 0; j < criticalSize; j++)
                         {
                             SetPixel(destBytes + (long)pixelIndex * bpp, bpp, criticalPixel);
                             pixelIndex += destWidth;
                         }
                     }
-                    for (int k = 0; k < yellowSize; k++)
+                    for (int k = 0; k < warningSize; k++)
                     {
                         SetPixel(destBytes + (long)pixelIndex * bpp, bpp, warningPixel);
                         pixelIndex += destWidth;
                     }
                 }
                 // The remainder, down to the bottom row, gets the safe colour.
-                for (int n = 0; n < redSize; n++)
+                for (int n = 0; n < safeSize; n++)
                 {
                     SetPixel(destBytes + (long)pixelIndex * bpp, bpp, safePixel);
                     pixelIndex += destWidth;
