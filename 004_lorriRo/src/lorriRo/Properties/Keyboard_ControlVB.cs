@@ -313,8 +313,7 @@ public class Keyboard_Control : UserControl
 
             if (!skipIt)
             {
-                KeyboardKey newKey = default(KeyboardKey);
-                newKey = new KeyboardKey();
+                KeyboardKey newKey = new KeyboardKey();
 
                 Rectangle tempRect = default(Rectangle);
                 if (previousKey != null)
@@ -395,9 +394,7 @@ public class Keyboard_Control : UserControl
 
     private void ProcessButton()
     {
-        string buttonValue = null;
-
-        buttonValue = _activeButton.Value;
+        string buttonValue = _activeButton.Value;
         if (buttonValue == "back")
         {
             if (TypedText.Length > 0)
