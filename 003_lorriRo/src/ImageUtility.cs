@@ -2329,8 +2329,7 @@ public partial class ImageUtility
     /// <returns>Bitbank image</returns>
     public static BBbitmap BitmapToBitbank(string name, Bitmap sourceBitmap)
     {
-        Bitmap rgb565bitmap = null;
-        rgb565bitmap = Bitmaps.Create(name,
+        Bitmap rgb565bitmap = Bitmaps.Create(name,
             sourceBitmap.Width, sourceBitmap.Height, Bitmaps.PixelFormat);
 
         // Drawing through Graphics converts any source pixel format into 565.

@@ -333,8 +333,7 @@ namespace lorriRo.Utils
 
                 Updating.Updater.SelectorForm.UpdateStatusMessage("(e) " + filename);
 
-                HttpWebRequest webClient = null;
-                webClient = (HttpWebRequest)HttpWebRequest.Create(url);
+                HttpWebRequest webClient = (HttpWebRequest)HttpWebRequest.Create(url);
                 webClient.Timeout = 10000;
                 using (WebResponse myWebResponse = webClient.GetResponse())
                 {
