@@ -152,7 +152,7 @@ internal partial class AdsbSettingsForm : FormBase
         var lbSquawk = panel.AddControl(new LabelLayer(StringTable.Lookup(170675), new Rectangle(fcbs, ty, lbw, tbh), 0, FontScaling.Font14Regular, null, null));
         squawkText = panel.AddControl(new TextField(StringTable.Lookup(170682), new Rectangle(sib, ty, siw, tbh), 5, FontScaling.Font24Bold, null, null));
 
-        ControlBase.ija(new ControlBase[] { lbTail, lbCode, lbSquawk });
+        ControlBase.EqualizeFontSizes(new ControlBase[] { lbTail, lbCode, lbSquawk });
 
         ty = squawkText.Bottom + 7;
         // Two buttons with a 20-pixel gap fill the panel width less 40; for example a panel width
@@ -176,7 +176,7 @@ internal partial class AdsbSettingsForm : FormBase
         okButton.Result = iDialogResult.OK;
         okButton.Highlighted = true;
 
-        ControlBase.ija(new ControlBase[] { transponderButton, identButton, squawkButton, networkButton, okButton });
+        ControlBase.EqualizeFontSizes(new ControlBase[] { transponderButton, identButton, squawkButton, networkButton, okButton });
 
         // The refresh runs once a second while the form is open, so changes in the transceiver
         // state appear without user action.

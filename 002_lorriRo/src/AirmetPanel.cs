@@ -90,7 +90,7 @@ internal class AirmetPanel : FormBase
         ifrButton = AddClassButton("IFR", ref x, y, w1, h, ClassTypes.IFR);
         icingButton = AddClassButton("Icing", ref x, y, w1, h, ClassTypes.Ice);
         lightningButton = AddClassButton("Lightning", ref x, y, w1, h, ClassTypes.Lightning);
-        ControlBase.ija(icingButton, ifrButton, lightningButton, turbulenceButton);
+        ControlBase.EqualizeFontSizes(icingButton, ifrButton, lightningButton, turbulenceButton);
         mox.HasExactHitTest = true;
 
         CompleteLayout();

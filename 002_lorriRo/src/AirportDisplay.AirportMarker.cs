@@ -100,7 +100,7 @@ internal partial class AirportDisplay :
             }
 
             var buttonHeight = MarkerSize - 6;
-            __n56b1b445ab45c1c1c7dfb72f( null, null, new Rectangle( 1, 1, 380, MarkerSize ), null, null );
+            Initialize( null, null, new Rectangle( 1, 1, 380, MarkerSize ), null, null );
             var left = 4;
             var top = 4;
             var buttonRect = new Rectangle( left, top, 56, buttonHeight );
@@ -155,7 +155,7 @@ internal partial class AirportDisplay :
             chartsButton = this.AddControl( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
             top = chartsButton.Bottom + 1;
             bottomLabel = this.AddControl( new LabelLayer( StringTable.Lookup( 47022 ), new Rectangle( left, top, detailWidth, 18 ), 0, detailFont, null, null ) );
-            ControlBase.ija( new ControlBase[] { chartsButton, bottomLabel } );
+            ControlBase.EqualizeFontSizes( new ControlBase[] { chartsButton, bottomLabel } );
 
             Text_Color = new iColor( iColors.Black, iColors.Gray );
             var last = gradientBrushes.Length - 1;

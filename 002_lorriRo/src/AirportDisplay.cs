@@ -245,7 +245,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		{
 			this.BuildLayout();
 		}
-		ControlBase.ija(new ControlBase[]
+		ControlBase.EqualizeFontSizes(new ControlBase[]
 		{
 			this.gotoButton,
 			this.footerPanel,

@@ -428,7 +428,7 @@ internal partial class AirportMapLayer : FormBase
                 pointButton.Highlighted = true;
             }
 
-            ControlBase.ija(new ControlBase[] { planButton, markerButton, searchButton, pointButton });
+            ControlBase.EqualizeFontSizes(new ControlBase[] { planButton, markerButton, searchButton, pointButton });
         }
 
         void UpdateGeohash()
@@ -524,12 +524,12 @@ internal partial class AirportMapLayer : FormBase
         {
             // Old elements are cleared before rebuilding so rows are not duplicated. Refreshing is
             // skipped when the rebuild adds nothing.
-            activePanel.iiw();
+            activePanel.ClearChildren();
             this.Elements.Clear();
             this.BuildContent();
             if (this.Elements.Count > 0)
             {
-                ControlBase.ija(this.Elements.ToArray());
+                ControlBase.EqualizeFontSizes(this.Elements.ToArray());
             }
         }
 

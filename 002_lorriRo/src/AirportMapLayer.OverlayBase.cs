@@ -257,10 +257,10 @@ internal partial class AirportMapLayer : FormBase
                 this.contentPanel = gallery.AddControl<OutlinedLayer>(new OutlinedLayer(new System.Drawing.Rectangle(0, 0, gallery.Width, gallery.Height), null));
                 this.activePanel = this.contentPanel;
                 this.BuildContent();
-                // This is skipped when nothing was recorded, so ija never receives an empty array.
+                // This is skipped when nothing was recorded, so EqualizeFontSizes never receives an empty array.
                 if (this.Elements.Count > 0)
                 {
-                    ControlBase.ija(this.Elements.ToArray());
+                    ControlBase.EqualizeFontSizes(this.Elements.ToArray());
                 }
             }
             else
@@ -274,7 +274,7 @@ internal partial class AirportMapLayer : FormBase
             // This runs only when there is more than one button.
             if (this.Buttons.Count > 1)
             {
-                ControlBase.ija(this.Buttons.ToArray());
+                ControlBase.EqualizeFontSizes(this.Buttons.ToArray());
             }
             this.NeedsRedraw = true;
         }
@@ -362,7 +362,7 @@ internal partial class AirportMapLayer : FormBase
                 height = available;
             }
             this.LastText = this.AddText(new LabelLayer(label, new System.Drawing.Rectangle(this.OriginX, top, this.LabelWidth, height), 3, OverlayBase.LabelStyle));
-            // Only the label is recorded in Elements. Those are the items passed to ija after the
+            // Only the label is recorded in Elements. Those are the items passed to EqualizeFontSizes after the
             // first build.
             this.Elements.Add(this.LastText);
             LabelLayer valueLayer = this.AddText(new LabelLayer(value, new System.Drawing.Rectangle(this.OriginX + this.LabelWidth, top, this.ValueColumnWidth, height), 3, OverlayBase.ValueStyle));

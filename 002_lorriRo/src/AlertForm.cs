@@ -134,7 +134,7 @@ internal class AlertForm : FormBase
         else
             BuildStandardLayout();
 
-        ControlBase.ija(new ControlBase[] { acknowledgeButton, optionsButton, settingsButton, expandButton });
+        ControlBase.EqualizeFontSizes(new ControlBase[] { acknowledgeButton, optionsButton, settingsButton, expandButton });
     }
 
     private void BuildCompactLayout()
@@ -176,7 +176,7 @@ internal class AlertForm : FormBase
         acknowledgeButton.zwo = true;
 
         collapsedHeight = acknowledgeButton.Bottom + 5;
-        ControlBase.ija(new ControlBase[] { expandButton, optionsButton, acknowledgeButton });
+        ControlBase.EqualizeFontSizes(new ControlBase[] { expandButton, optionsButton, acknowledgeButton });
         Height = collapsedHeight;
         #endregion
 

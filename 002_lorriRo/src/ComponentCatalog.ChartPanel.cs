@@ -58,7 +58,7 @@ internal partial class ComponentCatalog : FormBase {
 			// start the resolution prompt.
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
 			Formatter.SelectionChanged += new System.Action<MenuItem>(ToggleLowResolutionDownload);
-			ControlBase.ija(new ControlBase[] { fullItem, lowItem });
+			ControlBase.EqualizeFontSizes(new ControlBase[] { fullItem, lowItem });
 			group.AddControl(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(left + 42, y + 34, itemWidth, 28), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
 			// The box height follows y, so the narrow layout gets a box 60 px taller than the wide
 			// one.

@@ -459,7 +459,7 @@ internal partial class ComponentCatalog : FormBase
             }
             // Items is handed over and then set to null, so it must not be used after
             // construction.
-            ControlBase.ija(this.Items.ToArray());
+            ControlBase.EqualizeFontSizes(this.Items.ToArray());
             this.Items = null;
         }
     }

@@ -137,7 +137,6 @@ internal class ControlBase : IDisposable, Container2
 		LastCreated = this;
 	}
 
-	public void __n56b1b445ab45c1c1c7dfb72f(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
 	public void Register(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
 	public void SetFrame(string text, BitmapFont font, Rectangle bounds, ThemeBrush brush, iColor textColor) { Initialize(text, font, bounds, brush, textColor); }
 
@@ -176,7 +175,6 @@ internal class ControlBase : IDisposable, Container2
 		TextBounds = new Rectangle(area.X + left, area.Y + top, width, Math.Max(1, area.Height - top));
 	}
 
-	public void __n5caa7590fe6c77b43b244ca8() { RepositionText(); }
 	public void LayoutText() { RepositionText(); }
 
 	/// <summary>Drops the text layout so the next paint lays it out again.</summary>
@@ -533,7 +531,6 @@ internal class ControlBase : IDisposable, Container2
 		}
 	}
 
-	public void iiw() { ClearChildren(); }
 
 	public T AddChild<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddChild2<T>(T control) where T : ControlBase { return AddControl(control); }
@@ -820,7 +817,6 @@ internal class ControlBase : IDisposable, Container2
 		}
 	}
 
-	public static void ija(params ControlBase[] controls) { EqualizeFontSizes(controls); }
 	public static void LinkGroup(params ControlBase[] controls) { EqualizeFontSizes(controls); }
 	public static void Group(params ControlBase[] controls) { EqualizeFontSizes(controls); }
 	public static void GroupButtons(params ControlBase[] controls) { EqualizeFontSizes(controls); }

@@ -67,7 +67,7 @@ internal class CustomLocationsForm : FormBase
 		left = optionsButton.Right + gap;
 		PushButton closeButton = mtb(StringTable.Lookup(59037), left, top, width, OnCloseClicked);
 		closeButton.Highlighted = true;
-		ControlBase.ija(new ControlBase[] { closeButton, optionsButton, newButton, editButton });
+		ControlBase.EqualizeFontSizes(new ControlBase[] { closeButton, optionsButton, newButton, editButton });
 		locationList = new SelectableList<CustomLocation>(this, 5, LayoutMetrics.Bottom + 2, Width - 10, listBottom - LayoutMetrics.Bottom - 2);
 		locationList.focusBorder = focusPen;
 		locationList.ContentChanged += OnContentChanged;

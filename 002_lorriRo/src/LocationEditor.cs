@@ -268,7 +268,7 @@ using lorriRo.Data;
 				iconButton.Text_Antialiased = false;
 				iconButton.iez = new Action<ControlBase, Graphics, Bitmap, Point>(DrawIcon);
 				iconButton.Click += new Action<ControlBase, Point>(OnIconButtonClicked);
-				ControlBase.ija(new ControlBase[] { layoutButton, colorButton, iconButton });
+				ControlBase.EqualizeFontSizes(new ControlBase[] { layoutButton, colorButton, iconButton });
 			}
 
 			{ // position
@@ -299,7 +299,7 @@ using lorriRo.Data;
 				// same extra 15.
 				x += buttonStep + 15;
 				mapCenterButton = mtb(StringTable.Lookup(195580), x, y, buttonWidth, OnMapCenterClicked);
-				ControlBase.ija(new ControlBase[] { enterCoordinatesButton, currentPositionButton, mapCenterButton });
+				ControlBase.EqualizeFontSizes(new ControlBase[] { enterCoordinatesButton, currentPositionButton, mapCenterButton });
 			}
 
 			// Action buttons

@@ -64,7 +64,7 @@ internal class OrientationInstructionsForm : FormBase
 		xn = instructionsButton.Right + 5;
 		closeButton = mtb(StringTable.Lookup(158423), xn, y, 100, OnCloseClicked);
 		closeButton.Height += 13;
-		ControlBase.ija(new ControlBase[] { instructionsButton, closeButton });
+		ControlBase.EqualizeFontSizes(new ControlBase[] { instructionsButton, closeButton });
 		__nddbbb6e3dcf507ff32652006();
 	}
 

@@ -55,7 +55,7 @@ internal partial class RoutePanel : FormBase
             int width = RoutePanel.detailWidth;
             int nameHeight = IsPrimary ? 40 : 30;
             int top = 4;
-            __n56b1b445ab45c1c1c7dfb72f(null, null, new Rectangle(1, 1, width, itemHeight), null, null);
+            Initialize(null, null, new Rectangle(1, 1, width, itemHeight), null, null);
             int labelWidth = width - 57;
             // The columns start just to the right of the base image. This replaces the static
             // default of 53.
@@ -440,7 +440,7 @@ internal partial class RoutePanel : FormBase
                 }
                 int panelWidth = RoutePanel.secondaryWidth;
                 int panelHeight = (pWaypoint.ProcedureOwner != null) ? 66 : 92;
-                __n56b1b445ab45c1c1c7dfb72f(null, null, new System.Drawing.Rectangle(1, 1, panelWidth - 2, panelHeight), null, null);
+                Initialize(null, null, new System.Drawing.Rectangle(1, 1, panelWidth - 2, panelHeight), null, null);
                 RowHeight = 30;
 
                 // The direct-to indent is detailWidth - 384. For example, a detailWidth of 500

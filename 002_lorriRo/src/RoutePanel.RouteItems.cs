@@ -121,7 +121,7 @@ internal partial class RoutePanel : FormBase
             prefix + StringTable.Lookup(137226), new Rectangle(x, y + rowHeight, labelWidth, rowHeight), 0, TextFont, null, png));
         ControlBase distance = frame.AddControl<LabelLayer>(new LabelLayer(
             prefix + StringTable.Lookup(137220), new Rectangle(x, y + 2 * rowHeight, labelWidth, rowHeight), 0, TextFont, null, png));
-        ControlBase.ija(new ControlBase[] { time, fuel, distance });
+        ControlBase.EqualizeFontSizes(new ControlBase[] { time, fuel, distance });
 
         string timeText = RouteWaypoints.LastWaypoint.TimeOffsetFromStart.DisplayHHMMSS(true, true);
         time = frame.AddControl<LabelLayer>(new LabelLayer(
@@ -141,7 +141,7 @@ internal partial class RoutePanel : FormBase
         distance = frame.AddControl<LabelLayer>(new LabelLayer(
             trackDistance.ToString(StringTable.Lookup(26410)),
             new Rectangle(valueX, y + 2 * rowHeight, valueWidth, rowHeight), 0, SmallTextFont, null, png));
-        ControlBase.ija(new ControlBase[] { time, fuel, distance });
+        ControlBase.EqualizeFontSizes(new ControlBase[] { time, fuel, distance });
 
         return frame;
     }

@@ -176,7 +176,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		mor.ItemSelected += OnKeypadItemSelected;
 		// Setting the text here may fire OnKeypadChanged, which copies it into the query field.
 		QueryText = initialText;
-		ControlBase.ija(new ControlBase[] { clearButton, recentButton, filterButton, findButton, selectButton, cancelButton });
+		ControlBase.EqualizeFontSizes(new ControlBase[] { clearButton, recentButton, filterButton, findButton, selectButton, cancelButton });
 		base.__nddbbb6e3dcf507ff32652006();
 	}
 

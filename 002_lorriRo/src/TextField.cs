@@ -79,7 +79,7 @@ internal partial class TextField : ControlBase
     private void Initialize(string text, System.Drawing.Rectangle bounds, int textOffsetX, BitmapFont font, ThemeBrush brush, lorriRo.iColor fontColor)
     {
         // Null brush or font colour falls back to the class defaults before the base setup runs.
-        base.__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush ?? DefaultBrush, fontColor ?? DefaultFontColor);
+        base.Initialize(text, font, bounds, brush ?? DefaultBrush, fontColor ?? DefaultFontColor);
 
         // The brush used while focused is always the focused one, whatever brush was passed in.
         ActiveBrush = FocusedBrush;
@@ -176,7 +176,7 @@ internal partial class TextField : ControlBase
         // the caret shows.
         if (!string.IsNullOrEmpty(Text) || IsFocused) {
             if (TextBounds.Height == 0) {
-                __n5caa7590fe6c77b43b244ca8();
+                RepositionText();
             }
 
             if (string.IsNullOrEmpty(Text)) { UpdateTextBounds(graphics); }

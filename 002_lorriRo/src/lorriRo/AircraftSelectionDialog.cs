@@ -89,7 +89,7 @@ namespace lorriRo
 
 			LabelLayer item2 = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(num + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
 
-			ControlBase.ija(new ControlBase[]
+			ControlBase.EqualizeFontSizes(new ControlBase[]
 			{
 				item,
 				item2
@@ -125,7 +125,7 @@ namespace lorriRo
 
 			rectangle.X += rectangle.Width + 10;
 
-			ControlBase.ija(new ControlBase[]
+			ControlBase.EqualizeFontSizes(new ControlBase[]
 			{
 				RetryButton,
 				CancelButton,

@@ -91,7 +91,7 @@ namespace lorriRo
 
 				int height = (int)(FontScaling.baseScale * (Constants.IsCompactLayout ? 50 : 64));
 
-				this.__n56b1b445ab45c1c1c7dfb72f(null, null, new Rectangle(1, 1, 238, height), null, null);
+				this.Initialize(null, null, new Rectangle(1, 1, 238, height), null, null);
 
 				int num = 4;
 

@@ -537,7 +537,7 @@ using static lorriRo.NavDB.Find;
 				PushButton searchButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(1722), new Rectangle(buttonLeft, top, 90, buttonHeight), (Action<ControlBase, Point>)null));
 				searchButton.Highlighted = true;
 				searchButton.Click += new Action<ControlBase, Point>(this.OnSearchClicked);
-				ControlBase.ija(new ControlBase[] { this.fuelCheck, this.platesCheck, this.lightedRunwayCheck, this.runwayLengthCheck });
+				ControlBase.EqualizeFontSizes(new ControlBase[] { this.fuelCheck, this.platesCheck, this.lightedRunwayCheck, this.runwayLengthCheck });
 				base.__nddbbb6e3dcf507ff32652006();
 			}
 

@@ -47,7 +47,7 @@ namespace lorriRo
 				HoverBitmap = Bitmaps.LoadFromFile(s2);
 			}
 			Rectangle rectangle = new Rectangle(x, y, NormalBitmap.Width, NormalBitmap.Height);
-			base.__n56b1b445ab45c1c1c7dfb72f(null, null, rectangle, null, null);
+			base.Initialize(null, null, rectangle, null, null);
 		}
 
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)

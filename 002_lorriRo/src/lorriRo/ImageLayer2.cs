@@ -25,7 +25,7 @@ namespace lorriRo
 
 		public ImageLayer2(Rectangle bounds, ThemeBrush brush)
 		{
-			__n56b1b445ab45c1c1c7dfb72f(null, null, bounds, brush, null);
+			Initialize(null, null, bounds, brush, null);
 		}
 
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)

@@ -69,7 +69,7 @@ namespace lorriRo
 
 		private void Setup(string text, Rectangle bounds, int style, BitmapFont font, ThemeBrush brush, iColor textColor)
 		{
-			__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush, textColor);
+			Initialize(text, font, bounds, brush, textColor);
 			TextPadding = style;
 		}
 
@@ -91,7 +91,7 @@ namespace lorriRo
 
 		public LabelLayer(string text, Rectangle bounds, int style, BitmapFont font, ThemeBrush brush, iColor textColor)
 		{
-			__n56b1b445ab45c1c1c7dfb72f(text, font, bounds, brush, textColor);
+			Initialize(text, font, bounds, brush, textColor);
 			TextPadding = style;
 		}
 
@@ -165,7 +165,7 @@ namespace lorriRo
 				// A zero height means the text layout has not been computed yet.
 				if (TextBounds.Height == 0)
 				{
-					__n5caa7590fe6c77b43b244ca8();
+					RepositionText();
 				}
 				Rectangle textRect = TextBounds;
 				textRect.X += dx;

@@ -98,7 +98,7 @@ namespace lorriRo {
             int iLblTop = 0;
             this.OkButton = CreateButton(StringTable.Lookup(59037), ref iLeft, ref iTop, ref iLblTop, new Action<ControlBase, Point>(this.OnItemSelected));
             this.OkButton.Highlighted = true;
-            ControlBase.ija(new ControlBase[] { this.ControlsPanel, this.OkButton });
+            ControlBase.EqualizeFontSizes(new ControlBase[] { this.ControlsPanel, this.OkButton });
 
             base.InitializeComponents();
         }

@@ -16,7 +16,7 @@ namespace lorriRo
 
 		public OutlinedLayer(Rectangle bounds, ThemeBrush brush)
 		{
-			__n56b1b445ab45c1c1c7dfb72f(null, null, bounds, brush, null);
+			Initialize(null, null, bounds, brush, null);
 		}
 
 		public override string ToString()

@@ -14,7 +14,7 @@ namespace lorriRo
 			: base(null, bounds)
 		{
 			OverlayHandler = handler;
-			__n56b1b445ab45c1c1c7dfb72f(null, null, bounds, brush, null);
+			Initialize(null, null, bounds, brush, null);
 		}
 
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)

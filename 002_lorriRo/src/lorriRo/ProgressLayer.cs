@@ -59,7 +59,7 @@ namespace lorriRo
 
 		public ProgressLayer(Rectangle bounds, BitmapFont font, ThemeBrush brush, iColor textColor, ThemeBrush fillBrush)
 		{
-			__n56b1b445ab45c1c1c7dfb72f(null, font, bounds, brush, textColor);
+			Initialize(null, font, bounds, brush, textColor);
 			FillBrush = fillBrush;
 		}
 
@@ -109,7 +109,7 @@ namespace lorriRo
 			{
 				if (TextBounds.Height == 0)
 				{
-					__n5caa7590fe6c77b43b244ca8();
+					RepositionText();
 				}
 				Rectangle rect = TextBounds;
 				rect.X += dx;
