@@ -310,7 +310,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 
 		protected override void PaintItem(System.Drawing.Graphics g, System.Drawing.Bitmap bitmap, int offsetX, int offsetY)
 		{
-		    System.Drawing.Rectangle rect = new System.Drawing.Rectangle(offsetX + this.iev.Left, offsetY + this.iev.Top, this.iev.Width, this.iev.Height);
+		    System.Drawing.Rectangle rect = new System.Drawing.Rectangle(offsetX + this.Area.Left, offsetY + this.Area.Top, this.Area.Width, this.Area.Height);
 
 		    if (this.IsActive)
 		        g.FillRectangle((System.Drawing.SolidBrush) HighlightFill, rect);
@@ -330,14 +330,14 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		        if (this.IsOverlapped)
 		            g.DrawLine((System.Drawing.Pen) SelectedLine, rect.X, rect.Y, rect.Right - 1, rect.Y);
 
-		        int lineY = offsetY + this.iev.Top;
+		        int lineY = offsetY + this.Area.Top;
 		        // Only the first card, where detailHeight is 0, draws a top line. The other cards
 		        // rely on the bottom line of the card above them.
 		        if (this.detailHeight == 0)
-		            g.DrawLine((System.Drawing.Pen) DefaultLine, offsetX + this.iev.Left, lineY, offsetX + this.iev.Right, lineY);
+		            g.DrawLine((System.Drawing.Pen) DefaultLine, offsetX + this.Area.Left, lineY, offsetX + this.Area.Right, lineY);
 
-		        lineY = offsetY + this.iev.Bottom;
-		        g.DrawLine((System.Drawing.Pen) DefaultLine, offsetX + this.iev.Left, lineY, offsetX + this.iev.Right, lineY);
+		        lineY = offsetY + this.Area.Bottom;
+		        g.DrawLine((System.Drawing.Pen) DefaultLine, offsetX + this.Area.Left, lineY, offsetX + this.Area.Right, lineY);
 		    }
 
 		    // The frequency and type text is filled in lazily, only while the button still holds

@@ -749,12 +749,12 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			rect = new System.Drawing.Rectangle( centerX, centerY, 1, 1 );
 		}
 
-		// Children are tested first, in coordinates relative to the parent's zxi origin. The
+		// Children are tested first, in coordinates relative to the parent's Area origin. The
 		// parent itself counts only when IsSelectable and Enabled hold and it is visible.
 		if ( element.zxv != null && element.zxv.Count > 0 ) {
 			System.Drawing.Rectangle bounds = element.Bounds;
 			if ( bounds.IntersectsWith( rect ) ) {
-				System.Drawing.Rectangle origin = element.zxi;
+				System.Drawing.Rectangle origin = element.Area;
 				System.Drawing.Rectangle local = rect;
 				local.X -= origin.Left;
 				local.Y -= origin.Top;
@@ -1225,7 +1225,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 					ControlBase.iec = 0;
 
 					foreach ( var ctrl in Owner.elements ) {
-						System.Drawing.Rectangle ctrlRect = ctrl.zxi;
+						System.Drawing.Rectangle ctrlRect = ctrl.Area;
 
 						if ( ctrlRect.Y >= i ) {
 							continue;

@@ -30,7 +30,7 @@ internal class ControlBase : IDisposable, Container2
 	private Point pressPoint;
 
 	/// <summary>Bounds in the parent's coordinates.</summary>
-	public Rectangle zxi;
+	public Rectangle Area;
 	public Point Offset;
 	public Rectangle TextBounds;
 	public int TextPadding;
@@ -118,7 +118,7 @@ internal class ControlBase : IDisposable, Container2
 
 	public ControlBase(Rectangle bounds)
 	{
-		zxi = bounds;
+		Area = bounds;
 	}
 
 	// ------------------------------------------------------------
@@ -128,7 +128,7 @@ internal class ControlBase : IDisposable, Container2
 	{
 		this.text = text;
 		theme = font;
-		zxi = bounds;
+		Area = bounds;
 		Background = brush;
 		Text_Color = textColor ?? DefaultForeColor;
 		// The text is laid out when first drawn (a derived control sets its own state after this).
@@ -164,7 +164,7 @@ internal class ControlBase : IDisposable, Container2
 	/// </summary>
 	public void RepositionText()
 	{
-		Rectangle area = zxi;
+		Rectangle area = Area;
 		int left = (Text_Antialiased ? 0 : TextPadding) + TextOffset;
 		int width = Math.Max(1, area.Width - left);
 		int height = area.Height;
@@ -306,10 +306,10 @@ internal class ControlBase : IDisposable, Container2
 
 	public virtual Rectangle Bounds
 	{
-		get { return zxi; }
+		get { return Area; }
 		set {
-			bool resized = value.Size != zxi.Size;
-			zxi = value;
+			bool resized = value.Size != Area.Size;
+			Area = value;
 			TextBounds = Rectangle.Empty;
 			if (resized) {
 				OnResize();
@@ -319,18 +319,17 @@ internal class ControlBase : IDisposable, Container2
 
 	public virtual Rectangle ContentBounds
 	{
-		get { return zxi; }
+		get { return Area; }
 	}
 
 	/// <summary>The area hit-tested by the parent.</summary>
-	public Rectangle iev { get { return zxi; } }
-	public Rectangle ControlArea { get { return zxi; } }
-	public Rectangle Layout { get { return zxi; } }
+	public Rectangle ControlArea { get { return Area; } }
+	public Rectangle Layout { get { return Area; } }
 
 	/// <summary>Bounds as last drawn, with the draw offset applied.</summary>
 	public Rectangle DrawBounds
 	{
-		get { return new Rectangle(zxi.X + Offset.X, zxi.Y + Offset.Y, zxi.Width, zxi.Height); }
+		get { return new Rectangle(Area.X + Offset.X, Area.Y + Offset.Y, Area.Width, Area.Height); }
 	}
 
 	public Point ZoomOffset { get { return Offset; } set { Offset = value; } }
@@ -339,19 +338,19 @@ internal class ControlBase : IDisposable, Container2
 	public Point LastDrawLocation { get { return Offset; } set { Offset = value; } }
 	public Rectangle Rect { get { return Bounds; } set { Bounds = value; } }
 
-	public int Left { get { return zxi.X; } set { zxi.X = value; TextBounds = Rectangle.Empty; } }
-	public int Top { get { return zxi.Y; } set { zxi.Y = value; TextBounds = Rectangle.Empty; } }
+	public int Left { get { return Area.X; } set { Area.X = value; TextBounds = Rectangle.Empty; } }
+	public int Top { get { return Area.Y; } set { Area.Y = value; TextBounds = Rectangle.Empty; } }
 	public int X { get { return Left; } set { Left = value; } }
 	public int Y { get { return Top; } set { Top = value; } }
 
 	public virtual int Width
 	{
-		get { return zxi.Width; }
+		get { return Area.Width; }
 		set {
-			if (zxi.Width == value) {
+			if (Area.Width == value) {
 				return;
 			}
-			zxi.Width = value;
+			Area.Width = value;
 			TextBounds = Rectangle.Empty;
 			OnResize();
 		}
@@ -359,20 +358,20 @@ internal class ControlBase : IDisposable, Container2
 
 	public virtual int Height
 	{
-		get { return zxi.Height; }
+		get { return Area.Height; }
 		set {
-			if (zxi.Height == value) {
+			if (Area.Height == value) {
 				return;
 			}
-			zxi.Height = value;
+			Area.Height = value;
 			TextBounds = Rectangle.Empty;
 			OnResize();
 		}
 	}
 
 	public int ActualWidth { get { return Width; } }
-	public int Right { get { return zxi.Right; } }
-	public int Bottom { get { return zxi.Bottom; } }
+	public int Right { get { return Area.Right; } }
+	public int Bottom { get { return Area.Bottom; } }
 	public int BoundsRight { get { return Right; } }
 	public int BoundsTop { get { return Top; } set { Top = value; } }
 	public int BottomEdge { get { return Bottom; } }
@@ -386,27 +385,27 @@ internal class ControlBase : IDisposable, Container2
 	public int BoundsLeft { get { return Left; } set { Left = value; } }
 	public int ClientWidth { get { return Width; } }
 	/// <summary>The control's own area in the coordinates its children are placed in.</summary>
-	public Rectangle ClientBounds { get { return new Rectangle(0, 0, zxi.Width, zxi.Height); } }
+	public Rectangle ClientBounds { get { return new Rectangle(0, 0, Area.Width, Area.Height); } }
 	public int InnerWidth { get { return Width - 2 * BorderWidth; } }
 	public int MarginTop { get { return Top; } set { Top = value; } }
 	public Point Position { get { return Location; } set { Location = value; } }
 
 	public Point Location
 	{
-		get { return zxi.Location; }
-		set { zxi.Location = value; TextBounds = Rectangle.Empty; }
+		get { return Area.Location; }
+		set { Area.Location = value; TextBounds = Rectangle.Empty; }
 	}
 
 
 	public Size Size
 	{
-		get { return zxi.Size; }
+		get { return Area.Size; }
 		set { Width = value.Width; Height = value.Height; }
 	}
 
 	void OnResize()
 	{
-		OnSizeChanged(this, zxi.Width, zxi.Height);
+		OnSizeChanged(this, Area.Width, Area.Height);
 	}
 
 	protected virtual void OnSizeChanged(ControlBase sender, int width, int height)
@@ -416,7 +415,7 @@ internal class ControlBase : IDisposable, Container2
 	/// <summary>Moves the control (and so its children) by the given amount.</summary>
 	protected virtual void ApplyOffset(int x, int y)
 	{
-		zxi.Offset(x, y);
+		Area.Offset(x, y);
 		TextBounds = Rectangle.Empty;
 	}
 
@@ -577,8 +576,8 @@ internal class ControlBase : IDisposable, Container2
 		Draw(g, target, dx, dy);
 		PaintItem(g, target, dx, dy);
 		if (zxv != null) {
-			int x = dx + zxi.X;
-			int y = dy + zxi.Y;
+			int x = dx + Area.X;
+			int y = dy + Area.Y;
 			for (int i = 0; i < zxv.Count; i++) {
 				zxv[i].ihu(g, target, x, y);
 			}

@@ -492,10 +492,10 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 var e = a.ContentBounds;
                 if (e.IntersectsWith(b) == true)
                 {
-                    // The hit rectangle is moved into the child's frame by the parent's zxi
+                    // The hit rectangle is moved into the child's frame by the parent's Area
                     // offset. Each child's idw is rebuilt from Location plus the parent's idw before
                     // recursing, so nesting adds up the offsets.
-                    var g = a.zxi;
+                    var g = a.Area;
                     System.Drawing.Rectangle h;
                     h = b;
                     h.X -= g.Left;
@@ -624,7 +624,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             return;
         }
 
-        var k = h.zxi;
+        var k = h.Area;
         var l = h.zwy as NumericKeypad;
         // The callout box is the key rectangle moved by the keypad offset and grown by 24 across
         // and 2 down, so it sits above the key. For example, a 40x30 key at keypad offset (100,
@@ -789,7 +789,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 for (int i = 0; i < items.Count; i++)
                 {
                     var k = items[i];
-                    var l = k.zxi;
+                    var l = k.Area;
                     // Items lying fully below or above the visible height are skipped; horizontal
                     // overflow is not checked.
                     if (l.Y >= h)

@@ -238,7 +238,7 @@ internal partial class RoutePanel : FormBase
                 this.AddControl(new OutlinedLayer(new Rectangle(Left + 1, 2, 7, Height - 2), RoutePanel.LayoutMetrics.FrameBrush));
                 var outline = this.AddControl(new OutlinedLayer(new Rectangle(Left + 2, 2, Width - 5 - Left, Height - 5), null));
                 outline.OutlinePen = RoutePanel.LayoutMetrics.FramePen;
-                outline.zxi = new Rectangle(Left + 1, 1, Width - 3 - Left, Height - 3);
+                outline.Area = new Rectangle(Left + 1, 1, Width - 3 - Left, Height - 3);
             }
         }
 
@@ -356,7 +356,7 @@ internal partial class RoutePanel : FormBase
 
         protected override void DrawBackground (Graphics a, Bitmap b, int c, int d)
         {
-            var bounds = new System.Drawing.Rectangle(c + iev.Left + 1, d + iev.Top, iev.Width - 2, iev.Height - 1);
+            var bounds = new System.Drawing.Rectangle(c + Area.Left + 1, d + Area.Top, Area.Width - 2, Area.Height - 1);
             // A null fill falls back to the panel frame style. Both brushes are cast to
             // SolidBrush.
             if (Background != null)
@@ -397,7 +397,7 @@ internal partial class RoutePanel : FormBase
         }
 
         public override bool IsSelectable { get => false; set { } }
-        public override string ToString () => StringTable.Lookup(132976) + zxi + StringTable.Lookup(36248);
+        public override string ToString () => StringTable.Lookup(132976) + Area + StringTable.Lookup(36248);
 
         bool IsLastWaypoint;
         private int RowHeight = 28;

@@ -485,7 +485,7 @@ internal partial class RoutePanel : FormBase
 
 		public override string ToString()
 		{
-			return StringTable.Lookup(132545) + Procedure + StringTable.Lookup(36245) + zxi + StringTable.Lookup(36248);
+			return StringTable.Lookup(132545) + Procedure + StringTable.Lookup(36245) + Area + StringTable.Lookup(36248);
 		}
 	}
 }

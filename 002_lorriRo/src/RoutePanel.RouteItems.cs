@@ -161,7 +161,7 @@ internal partial class RoutePanel : FormBase
         int indent = isNarrow ? 0 : 92;
         LayoutMetrics tag = LayoutMetrics.Create(wpt, this, indent);
 
-        Rectangle bounds = tag.zxi;
+        Rectangle bounds = tag.Area;
         // InstanceCount holds the height of the item just created and is used to advance y.
         InstanceCount = bounds.Height;
         tag.Name = StringTable.Lookup(137326) + sequence.ToString();
@@ -180,7 +180,7 @@ internal partial class RoutePanel : FormBase
         // pow is passed to each new navaid item and then increases, so navaid items get
         // consecutive values in creation order.
         pow = pow + 1;
-        Rectangle bounds = item.zxi;
+        Rectangle bounds = item.Area;
         InstanceCount = bounds.Height;
         item.Name = StringTable.Lookup(137289) + sequence.ToString();
         item.Location = new Point(x, y);
@@ -194,7 +194,7 @@ internal partial class RoutePanel : FormBase
     {
         ChartImageFactory item = ChartImageFactory.Create(path, waypoints, this);
 
-        Rectangle bounds = item.zxi;
+        Rectangle bounds = item.Area;
         InstanceCount = bounds.Height;
         item.Name = StringTable.Lookup(137381) + sequence.ToString();
         item.Location = new Point(x, y);

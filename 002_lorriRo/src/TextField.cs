@@ -158,9 +158,9 @@ internal partial class TextField : ControlBase
 
         Offset = new System.Drawing.Point(x, y);
 
-        var X = x + zxi.X;
-        var Y = y + zxi.Y;
-        System.Drawing.Rectangle lv = new System.Drawing.Rectangle(X, Y, zxi.Width, zxi.Height);
+        var X = x + Area.X;
+        var Y = y + Area.Y;
+        System.Drawing.Rectangle lv = new System.Drawing.Rectangle(X, Y, Area.Width, Area.Height);
 
         // Unfocused fields paint with their own brush; a null brush leaves the box unfilled.
         ThemeBrush fmBushMain = IsFocused ? ActiveBrush : Background;
@@ -289,9 +289,9 @@ internal partial class TextField : ControlBase
     private void MeasureTextBounds(Graphics graphics)
     {
         System.Drawing.Rectangle rect2;
-        var size = Theme.MeasureScaled(Text, zxi.Width, Text_FontSize);
+        var size = Theme.MeasureScaled(Text, Area.Width, Text_FontSize);
 
-        rect2 = zxi;
+        rect2 = Area;
 
         // The cached width is the smaller of text width and box width; height stays the box
         // height.
@@ -308,20 +308,20 @@ internal partial class TextField : ControlBase
         int offsetX = TextPadding;
         // With the flag set, the text spans the full width and no left offset applies.
         if (Text_Antialiased) {
-            textSize = Theme.MeasureScaled(StringTable.Lookup(54255), iev.Width, Text_FontSize);
-            textSize.Width = iev.Width;
+            textSize = Theme.MeasureScaled(StringTable.Lookup(54255), Area.Width, Text_FontSize);
+            textSize.Width = Area.Width;
             offsetX = 0;
         }
         else {
-            textSize = Theme.MeasureScaled(StringTable.Lookup(54255), iev.Width - TextPadding, Text_FontSize);
+            textSize = Theme.MeasureScaled(StringTable.Lookup(54255), Area.Width - TextPadding, Text_FontSize);
         }
 
-        if (textSize.Height > zxi.Height) { textSize.Height = zxi.Height; }
+        if (textSize.Height > Area.Height) { textSize.Height = Area.Height; }
 
         // Centres the text vertically; a 20 high area with 12 high text gives offset 4.
-        var offsetY = (iev.Height - textSize.Height) / 2;
+        var offsetY = (Area.Height - textSize.Height) / 2;
 
-        TextBounds = new System.Drawing.Rectangle(iev.X + offsetX, iev.Y + offsetY, iev.Width - offsetX, iev.Height - offsetY);
+        TextBounds = new System.Drawing.Rectangle(Area.X + offsetX, Area.Y + offsetY, Area.Width - offsetX, Area.Height - offsetY);
     }
 
     public override bool RequiresRedraw
@@ -337,7 +337,7 @@ internal partial class TextField : ControlBase
         {
             // Until measured, the whole box is reported as the content area.
             if (!measuredBounds.HasValue) {
-                return zxi;
+                return Area;
             }
 
             return measuredBounds.Value;

@@ -176,13 +176,13 @@ namespace lorriRo
 
 			protected override void OnPaint(Graphics a, Bitmap b, int c, int d)
 			{
-				int x = c + this.iev.Left;
+				int x = c + this.Area.Left;
 
-				int y = d + this.iev.Top;
+				int y = d + this.Area.Top;
 
-				int width = this.iev.Width;
+				int width = this.Area.Width;
 
-				int height = this.iev.Height;
+				int height = this.Area.Height;
 
 				Rectangle rect = new Rectangle(x, y, width, height);
 

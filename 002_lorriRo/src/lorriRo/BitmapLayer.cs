@@ -53,7 +53,7 @@ namespace lorriRo
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
 		{
 			Offset = new Point(dx, dy);
-			Rectangle rectangle = new Rectangle(iev.X + dx, iev.Y + dy, iev.Width, iev.Height);
+			Rectangle rectangle = new Rectangle(Area.X + dx, Area.Y + dy, Area.Width, Area.Height);
 			Bitmap bitmap = null;
 			if (Enabled)
 			{
@@ -73,7 +73,7 @@ namespace lorriRo
 				bitmap = NormalBitmap;
 			}
 
-			g.DrawImage(bitmap, zxi);
+			g.DrawImage(bitmap, Area);
 			// The selection frame is inset 2 pixels on each side. For example, a 40x30 image gets
 			// a 36x26 frame.
 			if (IsToggled && SelectionPen != null && IsPressed && !ifn)

@@ -31,7 +31,7 @@ namespace lorriRo
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
 		{
 			Offset = new Point(dx, dy);
-			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
+			Rectangle rectangle = new Rectangle(Area.X + dx, Area.Y + dy, Area.Width, Area.Height);
 			if (Background != null)
 			{
 				g.FillRectangle((SolidBrush)Background, rectangle);
@@ -44,7 +44,7 @@ namespace lorriRo
 			}
 			else if (ImageBitmap != null)
 			{
-				g.DrawImage(ImageBitmap, Left + dx, Top + dy, Stretch ? zxi.Width : ImageBitmap.Width, Stretch ? zxi.Height : ImageBitmap.Height);
+				g.DrawImage(ImageBitmap, Left + dx, Top + dy, Stretch ? Area.Width : ImageBitmap.Width, Stretch ? Area.Height : ImageBitmap.Height);
 			}
 			else if (!BitbankImage.IsNull)
 			{

@@ -61,7 +61,7 @@ namespace lorriRo
 				// Until the text is measured, the full layout rectangle is reported.
 				if (!cachedTextBounds.HasValue)
 				{
-					return zxi;
+					return Area;
 				}
 				return cachedTextBounds.Value;
 			}
@@ -127,7 +127,7 @@ namespace lorriRo
 				MeasureText(g);
 			}
 			Offset = new Point(dx, dy);
-			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
+			Rectangle rectangle = new Rectangle(Area.X + dx, Area.Y + dy, Area.Width, Area.Height);
 			ThemeBrush brush = Background;
 			Color color = Text_Color;
 			// On hover, the hover brush and colour replace the normal ones.
@@ -216,8 +216,8 @@ namespace lorriRo
 
 		private void MeasureText(Graphics g)
 		{
-			Size size = Theme.MeasureScaled(Text, zxi.Width, Text_FontSize);
-			Rectangle rectangle = zxi;
+			Size size = Theme.MeasureScaled(Text, Area.Width, Text_FontSize);
+			Rectangle rectangle = Area;
 			// The width only narrows to the text, never widens beyond the layout.
 			if (size.Width < rectangle.Width)
 			{

@@ -74,7 +74,7 @@ namespace lorriRo
 		protected override void DrawContent(Graphics g, Bitmap target, int dx, int dy)
 		{
 			Offset = new Point(dx, dy);
-			Rectangle rectangle = new Rectangle(zxi.X + dx, zxi.Y + dy, zxi.Width, zxi.Height);
+			Rectangle rectangle = new Rectangle(Area.X + dx, Area.Y + dy, Area.Width, Area.Height);
 			ThemeBrush brush = Background;
 			if (brush != null)
 			{

@@ -60,7 +60,7 @@ using System.Windows.Forms;
       {
         // The fill starts BorderWidth in from the left and is one pixel short on each far edge so
         // the outline drawn over it stays inside the item bounds.
-        var frame = new Rectangle(x + this.iev.Left + RoutePanel.LayoutMetrics.BorderWidth, y + this.iev.Top, this.iev.Width - RoutePanel.LayoutMetrics.BorderWidth - 1, this.iev.Height - 1);
+        var frame = new Rectangle(x + this.Area.Left + RoutePanel.LayoutMetrics.BorderWidth, y + this.Area.Top, this.Area.Width - RoutePanel.LayoutMetrics.BorderWidth - 1, this.Area.Height - 1);
         // A per-item brush overrides the shared frame style.
         if (this.Background != null)
         {

@@ -25,7 +25,7 @@ namespace lorriRo
 			Point point = new Point(Left + dx, Top + dy);
 			if (Background != null)
 			{
-				Rectangle rectangle = new Rectangle(point.X, point.Y, iev.Width, iev.Height);
+				Rectangle rectangle = new Rectangle(point.X, point.Y, Area.Width, Area.Height);
 				// The fill comes before the handler, so custom painting lands on top of the
 				// background.
 				g.FillRectangle((SolidBrush)Background, rectangle);
