@@ -244,8 +244,8 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		protected override void OnSizeChanged(int a, int b)
 		{
 		    base.OnSizeChanged(a, b);
-		    if (this.zwy != null)
-		        this.zwy.OnKeyUp(this, a, b);
+		    if (this.Parent != null)
+		        this.Parent.OnKeyUp(this, a, b);
 		    // Any resize makes this marker the active one, which runs the selection logic in
 		    // IsActive.
 		    this.IsActive = true;

@@ -192,7 +192,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 
 		elements.Add( uiElement );
-		uiElement.zwy = this;
+		uiElement.Parent = this;
 		return uiElement;
 	}
 

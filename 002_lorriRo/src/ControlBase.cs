@@ -78,7 +78,7 @@ internal class ControlBase : IDisposable, Container2
 	public bool ifu, ifv, zxb, zwo, zxc;
 	public int ifs, ifx;
 	/// <summary>The container this control notifies.</summary>
-	public FieldNotifier Layer { get { return zwy; } set { zwy = value; } }
+	public FieldNotifier Layer { get { return Parent; } set { Parent = value; } }
 
 	/// <summary>Extra drawing after the control's own paint: (control, graphics, bitmap, offset).</summary>
 	public Action<ControlBase, Graphics, Bitmap, Point> iez;
@@ -104,7 +104,7 @@ internal class ControlBase : IDisposable, Container2
 	public event Action<ControlBase, Point> PointerDown { add { pointerDown += value; selectable = true; } remove { pointerDown -= value; } }
 	public object Tag;
 	public string Name;
-	public FieldNotifier zwy;
+	public FieldNotifier Parent;
 	public List<ControlBase> zxv;
 	public Point idw;
 	public bool IsDisposed;
@@ -186,8 +186,8 @@ internal class ControlBase : IDisposable, Container2
 	/// <summary>Asks the parent to redraw this control.</summary>
 	public void igw()
 	{
-		if (zwy != null) {
-			zwy.NotifyHosts(this);
+		if (Parent != null) {
+			Parent.NotifyHosts(this);
 		}
 	}
 
@@ -464,8 +464,8 @@ internal class ControlBase : IDisposable, Container2
 		set { isFixed = value; }
 	}
 
-	public FieldNotifier Notifier { get { return zwy; } set { zwy = value; } }
-	public FieldNotifier Host { get { return zwy; } set { zwy = value; } }
+	public FieldNotifier Notifier { get { return Parent; } set { Parent = value; } }
+	public FieldNotifier Host { get { return Parent; } set { Parent = value; } }
 
 	/// <summary>Raised on a click; attaching a handler makes the control selectable.</summary>
 	public event Action<ControlBase, Point> Click
@@ -507,17 +507,17 @@ internal class ControlBase : IDisposable, Container2
 			zxv = new List<ControlBase>();
 		}
 		zxv.Add(control);
-		control.AttachTo(zwy);
+		control.AttachTo(Parent);
 		return control;
 	}
 
 	/// <summary>Hands the control, and the children it holds, to the notifier that redraws them.</summary>
 	internal void AttachTo(FieldNotifier notifier)
 	{
-		zwy = notifier;
+		Parent = notifier;
 		if (zxv != null) {
 			foreach (ControlBase child in zxv) {
-				child.zwy = notifier;
+				child.Parent = notifier;
 			}
 		}
 	}
@@ -613,9 +613,9 @@ internal class ControlBase : IDisposable, Container2
 		if (pointerDown != null) {
 			pointerDown(this, new Point(x, y));
 		}
-		if (zwy != null) {
-			zwy.OnKeyFocus(this, x, y);
-			zwy.NotifyHosts(this);
+		if (Parent != null) {
+			Parent.OnKeyFocus(this, x, y);
+			Parent.NotifyHosts(this);
 		}
 	}
 
@@ -631,8 +631,8 @@ internal class ControlBase : IDisposable, Container2
 		if (PointerMove != null) {
 			PointerMove(this, new Point(x, y));
 		}
-		if (zwy != null) {
-			zwy.OnKeyDrag(this, x, y);
+		if (Parent != null) {
+			Parent.OnKeyDrag(this, x, y);
 		}
 		if (IsPressed && !CapturesDrag) {
 			int limit = 2 * Constants.ClickMargin + 8;
@@ -681,8 +681,8 @@ internal class ControlBase : IDisposable, Container2
 		OnMouseUp(x, y);
 		OnDeactivated(x, y);
 		OnMouseLeave(x, y);
-		if (zwy != null) {
-			zwy.OnKeyBlur(this, x, y);
+		if (Parent != null) {
+			Parent.OnKeyBlur(this, x, y);
 		}
 		if (wasPressed && Enabled && Visible) {
 			PerformClick(x, y);
@@ -690,8 +690,8 @@ internal class ControlBase : IDisposable, Container2
 		if (zyb != null) {
 			zyb(this, new Point(x, y));
 		}
-		if (zwy != null) {
-			zwy.NotifyHosts(this);
+		if (Parent != null) {
+			Parent.NotifyHosts(this);
 		}
 	}
 
@@ -704,16 +704,16 @@ internal class ControlBase : IDisposable, Container2
 		IsPressed = false;
 		IsHeld = false;
 		pressCount++;
-		if (zwy != null) {
-			zwy.NotifyHosts(this);
+		if (Parent != null) {
+			Parent.NotifyHosts(this);
 		}
 	}
 
 	public void PerformClick(int x, int y)
 	{
 		OnClick(x, y);
-		if (zwy != null) {
-			zwy.OnKeyUp(this, x, y);
+		if (Parent != null) {
+			Parent.OnKeyUp(this, x, y);
 		}
 	}
 

@@ -505,7 +505,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void RemoveControl(ControlBase control)
 	{
 		if (Controls.Remove(control)) {
-			control.zwy = null;
+			control.Parent = null;
 			Invalidate();
 		}
 	}

@@ -150,7 +150,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     }
 
     /// <summary>
-    /// Adding an item that is already present does nothing; it is not added twice and its zwy is
+    /// Adding an item that is already present does nothing; it is not added twice and its Parent is
     /// not set again. New items go on top and are hit-tested first.
     /// </summary>
     public void jip(string a)
@@ -167,7 +167,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     {
         if (!items.Contains(a))
         {
-            a.zwy = this;
+            a.Parent = this;
             items.Add(a);
         }
 
@@ -175,16 +175,16 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     }
 
     /// <summary>
-    /// zwy is cleared only when it still points at this canvas, so an item that has already moved
+    /// Parent is cleared only when it still points at this canvas, so an item that has already moved
     /// to another container keeps its link.
     /// </summary>
     public void RemoveChild(ControlBase a)
     {
         if (items.Contains(a))
         {
-            if (a.zwy == this)
+            if (a.Parent == this)
             {
-                a.zwy = null;
+                a.Parent = null;
             }
 
             items.Remove(a);
@@ -201,10 +201,10 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         {
             var a = items[i];
             items.RemoveAt(i);
-            var b = a.zwy;
+            var b = a.Parent;
             if (b == this)
             {
-                a.zwy = null;
+                a.Parent = null;
             }
         }
     }
@@ -338,7 +338,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                     if (e != null && !ownerForm.mor.HasSelection)
                     {
                         DrawItems(new ControlBase[] { c, e });
-                        var f = e.zwy as ContentPanel2;
+                        var f = e.Parent as ContentPanel2;
                         if (f != null)
                         {
                             f.iyt(StringTable.Lookup(118162));
@@ -625,7 +625,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         }
 
         var k = h.Area;
-        var l = h.zwy as NumericKeypad;
+        var l = h.Parent as NumericKeypad;
         // The callout box is the key rectangle moved by the keypad offset and grown by 24 across
         // and 2 down, so it sits above the key. For example, a 40x30 key at keypad offset (100,
         // 200) and key position (10, 5) gives a box at (98, 172) sized 64x32.

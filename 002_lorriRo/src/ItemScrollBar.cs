@@ -223,7 +223,7 @@ where T : struct
                 {
                     return;
                 }
-                this.zwy.NotifyHosts(new ControlBase[] {this});
+                this.Parent.NotifyHosts(new ControlBase[] {this});
                 return;
             }
             // The same rule at the right edge pins the value to the maximum.
@@ -236,7 +236,7 @@ where T : struct
                 {
                     return;
                 }
-                this.zwy.NotifyHosts(new ControlBase[] {this});
+                this.Parent.NotifyHosts(new ControlBase[] {this});
                 return;
             }
             // 3072 is 12 << 8, so stepping only applies while one index is narrower than

@@ -45,7 +45,7 @@ internal partial class RoutePanel : FormBase
                 CurrentAltitude = lorriRo.Altitude.Null;
             }
             IsPrimary = pIndex == 0;
-            zwy = pParent;
+            Parent = pParent;
             string altitudeText = BuildAltitudeText();
             int indent = 7; // Horizontal indent
             int itemHeight = GetDefaultCount();
@@ -281,7 +281,7 @@ internal partial class RoutePanel : FormBase
 
         void ConfigureLink (LabelLayer label)
         {
-            label.zwy = zwy;
+            label.Parent = Parent;
             label.Theme = LinkFont;
             label.Text_Color = lorriRo.iColors.UI.TextLink;
             label.IsHighlighted = true;

@@ -414,7 +414,7 @@ internal partial class RoutePanel : FormBase
 			Airway = routePath as lorriRo.ArincDB.Airway;
 			Procedure = routePath as lorriRo.ArincDB.ILoadedProcedure;
 			PathWaypoints = waypoints.ToArray();
-			zwy = notifier;
+			Parent = notifier;
 		}
 
 		public override int Height

@@ -351,7 +351,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
 
             layer.IsActive = true;
             layer.ifi = false;
-            layer.zwy = this;
+            layer.Parent = this;
             layer.BorderPen = pen;
             // Rows with a non-null Value get the placeholder background. Rows with a null Value
             // use the style brush and text colour instead.

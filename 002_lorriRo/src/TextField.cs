@@ -143,8 +143,8 @@ internal partial class TextField : ControlBase
 
             Platform.Instance.PlayClick();
 
-            if (zwy != null) {
-                zwy.NotifyHosts(this);
+            if (Parent != null) {
+                Parent.NotifyHosts(this);
             }
         }
     }

@@ -284,7 +284,7 @@ namespace lorriRo
 					// current aircraft is always row 0.
 					tile = AircraftTypeTile.Create(current2, num);
 
-					tile.zwy = this;
+					tile.Parent = this;
 
 					tile.Top = num2;
 

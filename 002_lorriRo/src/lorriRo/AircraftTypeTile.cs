@@ -147,9 +147,9 @@ namespace lorriRo
 				// click from a repeat click.
 				base.OnClick(a, b);
 
-				if (this.zwy != null)
+				if (this.Parent != null)
 				{
-					this.zwy.OnChildSelected(this, a, b);
+					this.Parent.OnChildSelected(this, a, b);
 				}
 
 				// This runs after the parent handler, which may already have closed the dialog.

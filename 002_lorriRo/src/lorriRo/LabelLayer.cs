@@ -111,9 +111,9 @@ namespace lorriRo
 			base.ApplyOffset(x, y);
 			if (BackgroundBrush != null)
 			{
-				if (zwy != null)
+				if (Parent != null)
 				{
-					zwy.RequestRedraw();
+					Parent.RequestRedraw();
 				}
 			}
 		}
