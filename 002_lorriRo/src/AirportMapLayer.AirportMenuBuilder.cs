@@ -142,16 +142,16 @@ internal partial class AirportMapLayer : FormBase
 		
         private void RefreshAirportInfo()
         {
-			if (this.contentPanel.zxv != null)
+			if (this.contentPanel.Children != null)
 			{
 				// This walks backwards so RemoveAt does not shift unvisited entries. Only label
 				// children are removed; other children stay.
-				for (int index = this.contentPanel.zxv.Count - 1; index >= 0; index--)
+				for (int index = this.contentPanel.Children.Count - 1; index >= 0; index--)
 				{
-					LabelLayer label = this.contentPanel.zxv[index] as LabelLayer;
+					LabelLayer label = this.contentPanel.Children[index] as LabelLayer;
 					if (label != null)
 					{
-						this.contentPanel.zxv.RemoveAt(index);
+						this.contentPanel.Children.RemoveAt(index);
 					}
 				}
 			}

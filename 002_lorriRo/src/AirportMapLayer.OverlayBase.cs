@@ -246,9 +246,9 @@ internal partial class AirportMapLayer : FormBase
             // complete.
             this.NeedsRedraw = false;
             ImageGallery gallery = this.Owner.ButtonBar;
-            if (gallery.zxv != null)
+            if (gallery.Children != null)
             {
-                gallery.zxv.Clear();
+                gallery.Children.Clear();
             }
             // Content is built once on the first layout. Later calls re-add the existing panel
             // instead of rebuilding it.

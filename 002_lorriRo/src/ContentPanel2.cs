@@ -751,15 +751,15 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 		// Children are tested first, in coordinates relative to the parent's Area origin. The
 		// parent itself counts only when IsSelectable and Enabled hold and it is visible.
-		if ( element.zxv != null && element.zxv.Count > 0 ) {
+		if ( element.Children != null && element.Children.Count > 0 ) {
 			System.Drawing.Rectangle bounds = element.Bounds;
 			if ( bounds.IntersectsWith( rect ) ) {
 				System.Drawing.Rectangle origin = element.Area;
 				System.Drawing.Rectangle local = rect;
 				local.X -= origin.Left;
 				local.Y -= origin.Top;
-				for ( int i = element.zxv.Count - 1; i >= 0; i-- ) {
-					ControlBase hit = HitTest( element.zxv[i], local );
+				for ( int i = element.Children.Count - 1; i >= 0; i-- ) {
+					ControlBase hit = HitTest( element.Children[i], local );
 					if ( hit != null ) {
 						return hit;
 					}

@@ -105,7 +105,7 @@ internal class ControlBase : IDisposable, Container2
 	public object Tag;
 	public string Name;
 	public FieldNotifier Parent;
-	public List<ControlBase> zxv;
+	public List<ControlBase> children;
 	public Point idw;
 	public bool IsDisposed;
 
@@ -495,7 +495,7 @@ internal class ControlBase : IDisposable, Container2
 	// ------------------------------------------------------------
 	// Children
 
-	public List<ControlBase> Children { get { return zxv; } set { zxv = value; } }
+	public List<ControlBase> Children { get { return children; } set { children = value; } }
 
 	/// <summary>
 	/// Adds a child placed in this control's coordinates. The child notifies this control's
@@ -503,10 +503,10 @@ internal class ControlBase : IDisposable, Container2
 	/// </summary>
 	public T AddControl<T>(T control) where T : ControlBase
 	{
-		if (zxv == null) {
-			zxv = new List<ControlBase>();
+		if (children == null) {
+			children = new List<ControlBase>();
 		}
-		zxv.Add(control);
+		children.Add(control);
 		control.AttachTo(Parent);
 		return control;
 	}
@@ -515,8 +515,8 @@ internal class ControlBase : IDisposable, Container2
 	internal void AttachTo(FieldNotifier notifier)
 	{
 		Parent = notifier;
-		if (zxv != null) {
-			foreach (ControlBase child in zxv) {
+		if (children != null) {
+			foreach (ControlBase child in children) {
 				child.Parent = notifier;
 			}
 		}
@@ -525,8 +525,8 @@ internal class ControlBase : IDisposable, Container2
 	/// <summary>Drops the children, so a rebuilt panel does not repeat them.</summary>
 	public void ClearChildren()
 	{
-		if (zxv != null) {
-			zxv.Clear();
+		if (children != null) {
+			children.Clear();
 		}
 	}
 
@@ -575,11 +575,11 @@ internal class ControlBase : IDisposable, Container2
 		OnDraw(g, target, dx, dy);
 		Draw(g, target, dx, dy);
 		PaintItem(g, target, dx, dy);
-		if (zxv != null) {
+		if (children != null) {
 			int x = dx + Area.X;
 			int y = dy + Area.Y;
-			for (int i = 0; i < zxv.Count; i++) {
-				zxv[i].ihu(g, target, x, y);
+			for (int i = 0; i < children.Count; i++) {
+				children[i].ihu(g, target, x, y);
 			}
 		}
 		DrawFrame(g, target, dx, dy);
@@ -831,8 +831,8 @@ internal class ControlBase : IDisposable, Container2
 	public virtual void Dispose()
 	{
 		IsDisposed = true;
-		if (zxv != null) {
-			foreach (ControlBase child in zxv) {
+		if (children != null) {
+			foreach (ControlBase child in children) {
 				child.Dispose();
 			}
 		}

@@ -579,9 +579,9 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		if (!control.Visible) {
 			return null;
 		}
-		if (control.zxv != null && control.Area.Contains(x, y)) {
-			for (int i = control.zxv.Count - 1; i >= 0; i--) {
-				ControlBase hit = HitTest(control.zxv[i], x - control.Area.X, y - control.Area.Y);
+		if (control.Children != null && control.Area.Contains(x, y)) {
+			for (int i = control.Children.Count - 1; i >= 0; i--) {
+				ControlBase hit = HitTest(control.Children[i], x - control.Area.X, y - control.Area.Y);
 				if (hit != null) {
 					return hit;
 				}

@@ -485,9 +485,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             b = f;
         }
 
-        if (a.zxv != null)
+        if (a.Children != null)
         {
-            if (a.zxv.Count > 0)
+            if (a.Children.Count > 0)
             {
                 var e = a.ContentBounds;
                 if (e.IntersectsWith(b) == true)
@@ -500,9 +500,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                     h = b;
                     h.X -= g.Left;
                     h.Y -= g.Top;
-                    for (int i = a.zxv.Count - 1; i >= 0; i--)
+                    for (int i = a.Children.Count - 1; i >= 0; i--)
                     {
-                        var j = a.zxv[i];
+                        var j = a.Children[i];
                         j.idw = j.Location;
                         j.idw.X += a.idw.X;
                         j.idw.Y += a.idw.Y;

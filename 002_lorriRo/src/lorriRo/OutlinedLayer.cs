@@ -26,7 +26,7 @@ namespace lorriRo
 				StringTable.Lookup(116043),
 				Name,
 				StringTable.Lookup(116051),
-				(zxv == null) ? 0 : zxv.Count,
+				(Children == null) ? 0 : Children.Count,
 				StringTable.Lookup(36248)
 			});
 		}

@@ -15,9 +15,9 @@ using System.Drawing;
             {
                 get
                 {
-                    if (zxv == null || zxv.Count == 0)
+                    if (Children == null || Children.Count == 0)
                         return Right;
-                    return Left + zxv.Max(c => c.Right);
+                    return Left + Children.Max(c => c.Right);
                 }
             }
 
