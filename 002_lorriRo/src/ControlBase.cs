@@ -84,20 +84,20 @@ internal class ControlBase : IDisposable, Container2
 	public Action<ControlBase, Graphics, Bitmap, Point> iez;
 
 	/// <summary>Raised on each repeat while the press is held, with the repeat count.</summary>
-	public event Action<ControlBase, int> zyg;
-	public event Action<ControlBase, int> RightClick { add { zyg += value; } remove { zyg -= value; } }
+	public event Action<ControlBase, int> HeldRepeat;
+	public event Action<ControlBase, int> RightClick { add { HeldRepeat += value; } remove { HeldRepeat -= value; } }
 
 	/// <summary>Raised when a press is released, click or not.</summary>
-	public event Action<ControlBase, Point> zyb;
-	public event Action<ControlBase, Point> PointerUp { add { zyb += value; } remove { zyb -= value; } }
-	public event Action<ControlBase, Point> DragEnded { add { zyb += value; } remove { zyb -= value; } }
-	public event Action<ControlBase, Point> ScrollEnded { add { zyb += value; } remove { zyb -= value; } }
+	public event Action<ControlBase, Point> Released;
+	public event Action<ControlBase, Point> PointerUp { add { Released += value; } remove { Released -= value; } }
+	public event Action<ControlBase, Point> DragEnded { add { Released += value; } remove { Released -= value; } }
+	public event Action<ControlBase, Point> ScrollEnded { add { Released += value; } remove { Released -= value; } }
 
 	/// <summary>Raised when the pointer moves while the control is pressed.</summary>
 	public event Action<ControlBase, Point> PointerMove;
 	public event Action<ControlBase, Point> Scrolling { add { PointerMove += value; } remove { PointerMove -= value; } }
 	public event Action<ControlBase, Point> MouseMoved { add { PointerMove += value; } remove { PointerMove -= value; } }
-	public event Action<ControlBase, Point> MouseLeft { add { zyb += value; } remove { zyb -= value; } }
+	public event Action<ControlBase, Point> MouseLeft { add { Released += value; } remove { Released -= value; } }
 
 	/// <summary>Raised when the control is pressed.</summary>
 	Action<ControlBase, Point> pointerDown;
@@ -601,7 +601,7 @@ internal class ControlBase : IDisposable, Container2
 		IsHeld = false;
 		repeats = 0;
 		pressPoint = new Point(x, y);
-		if (RepeatEnabled || zyg != null) {
+		if (RepeatEnabled || HeldRepeat != null) {
 			int press = ++pressCount;
 			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(RepeatDelay), () => Repeat(press, RepeatInterval, Environment.TickCount));
 		}
@@ -656,8 +656,8 @@ internal class ControlBase : IDisposable, Container2
 		}
 		IsHeld = true;
 		repeats++;
-		if (zyg != null) {
-			zyg(this, repeats);
+		if (HeldRepeat != null) {
+			HeldRepeat(this, repeats);
 		}
 		if (RepeatEnabled && ifi) {
 			PerformClick(pressPoint.X, pressPoint.Y);
@@ -687,8 +687,8 @@ internal class ControlBase : IDisposable, Container2
 		if (wasPressed && Enabled && Visible) {
 			PerformClick(x, y);
 		}
-		if (zyb != null) {
-			zyb(this, new Point(x, y));
+		if (Released != null) {
+			Released(this, new Point(x, y));
 		}
 		if (Parent != null) {
 			Parent.NotifyHosts(this);

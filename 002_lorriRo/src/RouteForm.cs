@@ -181,8 +181,8 @@ class RouteForm : FormBase
 
         altitudeUpButton = mtb(StringTable.Lookup(158465), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeUpSmall));
         altitudeUpButton.ifi = false;
-        altitudeUpButton.zyg += handleClick_AltitudeUp;
-        altitudeUpButton.zyb += handleClick_Reanalyze;
+        altitudeUpButton.HeldRepeat += handleClick_AltitudeUp;
+        altitudeUpButton.Released += handleClick_Reanalyze;
 
         Y += RowHeight;
         altitudeField = this.AddControl<TextField>(new TextField("", new Rectangle(X + 1, Y, ButtonWidthNarrow - 1, ButtonHeightAdjusted), 3, FontScaling.Font16Regular));
@@ -190,8 +190,8 @@ class RouteForm : FormBase
         Y += SmallRowHeight;
         altitudeDownButton = mtb(StringTable.Lookup(158473), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeDownSmall));
         altitudeDownButton.ifi = false;
-        altitudeDownButton.zyg += handleClick_decreaseAltitude;
-        altitudeDownButton.zyb += handleClick_Reanalyze;
+        altitudeDownButton.HeldRepeat += handleClick_decreaseAltitude;
+        altitudeDownButton.Released += handleClick_Reanalyze;
 
         #endregion //Altitude Adjustment Buttons
 
