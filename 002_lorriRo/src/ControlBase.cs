@@ -110,7 +110,7 @@ internal class ControlBase : IDisposable, Container2
 	public bool IsDisposed;
 
 	Action<ControlBase, Point> clickHandlers;
-	public event Action<ControlBase> zxz;
+	public event Action<ControlBase> textChanged;
 
 	public ControlBase()
 	{
@@ -203,8 +203,8 @@ internal class ControlBase : IDisposable, Container2
 			}
 			text = value;
 			TextBounds = Rectangle.Empty;
-			if (zxz != null) {
-				zxz(this);
+			if (textChanged != null) {
+				textChanged(this);
 			}
 			igw();
 		}
@@ -297,7 +297,7 @@ internal class ControlBase : IDisposable, Container2
 	/// <summary>Extra drawing after the control's own paint.</summary>
 	public Action<ControlBase, Graphics, Bitmap, Point> DrawImage { get { return iez; } set { iez = value; } }
 
-	public event Action<ControlBase> TextChanged { add { zxz += value; } remove { zxz -= value; } }
+	public event Action<ControlBase> TextChanged { add { textChanged += value; } remove { textChanged -= value; } }
 	public void Invalidate() { igw(); }
 	public void RecalcLayout() { RepositionText(); }
 

@@ -127,7 +127,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		queryField.Text_Color = queryFieldColor;
 		queryField.ShowBorder = false;
 		queryField.Prompt = StringTable.Lookup(56644);
-		((ControlBase)queryField).zxz += OnQueryChanged;
+		((ControlBase)queryField).TextChanged += OnQueryChanged;
 		left = 7;
 		top = queryField.Bottom + 7;
 		// Panel height is what is left below the field after the keypad and an 8 px margin.
