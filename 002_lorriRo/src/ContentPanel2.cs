@@ -434,7 +434,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		if ( pressedElement != null ) {
 			ControlBase element = pressedElement;
 			pressedElement = null;
-			element.iif( nX, nY );
+			element.ReleaseAt( nX, nY );
 		}
 
 		// A release with velocity left to the animation timer does not redraw here.
@@ -458,7 +458,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 
 		if ( pressedElement != null ) {
-			pressedElement.iim( nX, nY );
+			pressedElement.MoveTo( nX, nY );
 		}
 		if ( !dragging && pressedElement == null ) {
 			return;
@@ -493,7 +493,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		if ( dist < nRequiredDistance ) {
 			pressedElement = FindElementAt( q.StartX, q.StartY );
 			if ( pressedElement != null ) {
-				pressedElement.iie( q.StartX, q.StartY );
+				pressedElement.PressAt( q.StartX, q.StartY );
 				RequestRedraw( "GestureCouldBeFlick" );
 			}
 		}

@@ -6,7 +6,7 @@ using lorriRo;
 /// <summary>
 /// Base of every drawn control: a rectangle in its parent's coordinates with text, font, colours
 /// and children. The parent (a FieldNotifier such as ContentPanel2 or ItemCanvas) hit-tests it,
-/// feeds it presses (iie), moves (iim) and releases (iif), and draws it into its bitmap (ihu).
+/// feeds it presses (PressAt), moves (MoveTo) and releases (ReleaseAt), and draws it into its bitmap (ihu).
 /// Several call sites name the same member differently; those names forward to one member here.
 /// </summary>
 internal class ControlBase : IDisposable, Container2
@@ -595,7 +595,7 @@ internal class ControlBase : IDisposable, Container2
 	// Pointer
 
 	/// <summary>Press at (x, y), from the parent's hit test.</summary>
-	public void iie(int x, int y)
+	public void PressAt(int x, int y)
 	{
 		IsPressed = true;
 		IsHeld = false;
@@ -623,7 +623,7 @@ internal class ControlBase : IDisposable, Container2
 	/// Move while pressed. Unless the control captures drags, moving further than twice the click
 	/// margin from the press point cancels the press, so the release is no click.
 	/// </summary>
-	public void iim(int x, int y)
+	public void MoveTo(int x, int y)
 	{
 		OnMouseMove(x, y);
 		OnPointerMove(x, y);
@@ -637,7 +637,7 @@ internal class ControlBase : IDisposable, Container2
 		if (IsPressed && !CapturesDrag) {
 			int limit = 2 * Constants.ClickMargin + 8;
 			if (Math.Abs(x - pressPoint.X) > limit || Math.Abs(y - pressPoint.Y) > limit) {
-				iin();
+				CancelPress();
 			}
 		}
 	}
@@ -672,7 +672,7 @@ internal class ControlBase : IDisposable, Container2
 	/// Release at (x, y): a press still held and enabled becomes a click, unless it already
 	/// repeated while held.
 	/// </summary>
-	public void iif(int x, int y)
+	public void ReleaseAt(int x, int y)
 	{
 		bool wasPressed = IsPressed && !IsHeld;
 		IsPressed = false;
@@ -696,7 +696,7 @@ internal class ControlBase : IDisposable, Container2
 	}
 
 	/// <summary>Cancels a press without clicking.</summary>
-	public void iin()
+	public void CancelPress()
 	{
 		if (!IsPressed) {
 			return;

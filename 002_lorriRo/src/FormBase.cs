@@ -617,7 +617,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		dragStart = new Point(x, y);
 		dragMoved = false;
 		if (pressedControl != null) {
-			pressedControl.iie(x, y);
+			pressedControl.PressAt(x, y);
 		}
 		OnPress(pressedControl, new Point(x, y));
 		OnMouseDown(pressedControl, x, y);
@@ -632,11 +632,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			if (x != dragStart.X || y != dragStart.Y) {
 				IsDragging = true;
 				dragMoved = true;
-				pressedControl.iin();
+				pressedControl.CancelPress();
 				Location = new Point(Left + x - dragStart.X, Top + y - dragStart.Y);
 			}
 		} else if (pressedControl != null) {
-			pressedControl.iim(x, y);
+			pressedControl.MoveTo(x, y);
 		}
 		OnMouseMove(pressedControl, x, y);
 	}
@@ -650,7 +650,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			dragMoved = false;
 		}
 		if (control != null) {
-			control.iif(x, y);
+			control.ReleaseAt(x, y);
 		}
 		OnMouseUp(control, x, y);
 	}

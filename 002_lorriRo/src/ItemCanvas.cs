@@ -272,15 +272,15 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             return;
         }
 
-        // The item that loses the press is told first through iin and then iif, before the new
-        // item gets iie.
+        // The item that loses the press is told first through CancelPress and then ReleaseAt, before the new
+        // item gets PressAt.
         if (d != null && e != d)
         {
-            d.iin();
-            d.iif(a, b);
+            d.CancelPress();
+            d.ReleaseAt(a, b);
         }
 
-        e.iie(a, b);
+        e.PressAt(a, b);
         // While the canvas is locked, only the pressed item is redrawn; otherwise the whole canvas
         // is rendered.
         if (IsLocked == true)
@@ -315,7 +315,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             var c = activeItem;
             if (activeItem != null)
             {
-                activeItem.iif(a, b);
+                activeItem.ReleaseAt(a, b);
                 activeItem = null;
             }
 
@@ -412,7 +412,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 var e = activeItem.ContentBounds;
                 if (e.IntersectsWith(f) == true)
                 {
-                    activeItem.iim(a, b);
+                    activeItem.MoveTo(a, b);
                 }
                 else
                 {
@@ -423,7 +423,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             {
                 if (activeItem != null)
                 {
-                    activeItem.iim(a, b);
+                    activeItem.MoveTo(a, b);
                 }
             }
 
