@@ -41,7 +41,7 @@ internal static class AppServices
 	/// Web access allowed: not disabled in this build and a network is up. Downloads and the
 	/// server version check skip when it is false.
 	/// </summary>
-	public static bool eyn
+	public static bool IsWebAccessAllowed
 	{
 		get { return !Constants.IsWebDisabled && Globals.IsOnline; }
 	}

@@ -132,7 +132,7 @@ internal partial class MapOverlayManager {
 
     private void FetchServerVersionInfo() {
         try {
-            if (lorriRo.Constants.IsNetworkCapable && AppServices.eyn) {
+            if (lorriRo.Constants.IsNetworkCapable && AppServices.IsWebAccessAllowed) {
                 lorriRo.Log.Info(StringTable.Lookup(305040), new object[0]);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(StringTable.Lookup(305142) + NextRequestNumber());
                 request.Timeout = 7000;

@@ -257,7 +257,7 @@ internal partial class MapOverlayManager
 
 	public bool CanUpdate()
 	{
-		return !IsBackgroundUpdateRunning && AppServices.eyn;
+		return !IsBackgroundUpdateRunning && AppServices.IsWebAccessAllowed;
 	}
 
 	/// <summary>

@@ -84,7 +84,7 @@ internal static class WebDownloader
 	{
 		HttpWebRequest httpWebRequest = null;
 		output_file_size = -1;
-		if (!AppServices.eyn)
+		if (!AppServices.IsWebAccessAllowed)
 		{
 			return null;
 		}
@@ -319,7 +319,7 @@ internal static class WebDownloader
 
 	private static bool HttpFileDownload(string url, string filename, Func<long, bool> OnProgress, long offset, bool showException)
 	{
-		if (!AppServices.eyn)
+		if (!AppServices.IsWebAccessAllowed)
 		{
 			return false;
 		}
@@ -501,7 +501,7 @@ internal static class WebDownloader
 
 	public static string DownloadString(string url)
 	{
-		if (!AppServices.eyn)
+		if (!AppServices.IsWebAccessAllowed)
 		{
 			return null;
 		}
