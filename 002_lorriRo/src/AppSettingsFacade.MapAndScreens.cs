@@ -181,7 +181,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The controller's layout tick: lays the on-map controls out again.
 	/// </summary>
-	public void fax()
+	public void RefreshMapLayout()
 	{
 		if (AppState.MapEventRouter != null)
 			AppState.MapEventRouter.RefreshLayout();
@@ -378,7 +378,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// Leaves the split view.
 	/// </summary>
-	public void fak()
+	public void LeaveSplitView()
 	{
 		IsSplitView = false;
 		if (AppState.MapEventRouter != null)
@@ -386,20 +386,14 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// The chart layer was hidden: the split and chart choices close (fai), and the layout
-	/// follows (fbk).
+	/// The chart layer was hidden: the split and chart choices close (CloseChartView), and the
+	/// layout follows (RefreshMapLayout).
 	/// </summary>
-	public void fai(bool returnToMap)
+	public void CloseChartView(bool returnToMap)
 	{
 		CloseChartBrowser(returnToMap);
 		if (returnToMap && IsSplitView)
-			fak();
-	}
-
-	public void fbk()
-	{
-		if (AppState.MapEventRouter != null)
-			AppState.MapEventRouter.RefreshLayout();
+			LeaveSplitView();
 	}
 
 	/// <summary>

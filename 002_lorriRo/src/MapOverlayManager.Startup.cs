@@ -362,7 +362,7 @@ internal partial class MapOverlayManager {
     }
 
     private void OnLayoutRefreshTick(object sender, EventArgs e) {
-        AppServices.AppSettings.fax();
+        AppServices.AppSettings.RefreshMapLayout();
     }
 
     private void DisableMapRedraw() {

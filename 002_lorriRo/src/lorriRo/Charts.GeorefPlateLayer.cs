@@ -401,7 +401,7 @@ namespace lorriRo
 				// even if the redraw fails.
 				AppContext.AppSettings.ShowPlatesOnMap = false;
 				AppContext.AppSettings.Save();
-				Globals.AppSettings.fai(true);
+				Globals.AppSettings.CloseChartView(true);
 				AppContext.Map.SetMapChanged(StringLookup.Lookup(53277));
 			}
 

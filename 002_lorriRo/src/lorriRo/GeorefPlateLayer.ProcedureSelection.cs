@@ -335,7 +335,7 @@ namespace lorriRo
                 AviationMap.Instance.SetMapChanged(StringLookup.Lookup(53733));
                 // The menu is reopened only when IsSplitView is false and the active layer is trying to
                 // show.
-                Globals.AppSettings.fbk();
+                Globals.AppSettings.RefreshMapLayout();
                 if (Globals.AppSettings.IsSplitView)
                     return;
                 if (ActiveLayer != null && ActiveLayer.IsTryingToShow)
@@ -353,7 +353,7 @@ namespace lorriRo
                 }
                 AppContext.ActiveFlightPlan.TogglePlatePinning(CurrentChart, false);
                 if (Globals.AppSettings.IsSplitView)
-                    Globals.AppSettings.fak();
+                    Globals.AppSettings.LeaveSplitView();
                 ShowActiveChartOptions(c, LastMouseLocation, Airport.Header.Null, true);
             }
             private static void SwitchToMapFromDiagram(Coordinate a, Point b, object c)
@@ -371,7 +371,7 @@ namespace lorriRo
             }
             private void ShowAirportLocation(Coordinate coord, Point mouseLoc, Airport.Header airportForPlatesIndex)
             {
-                Globals.AppSettings.fai(true);
+                Globals.AppSettings.CloseChartView(true);
                 Globals.AppSettings.ShowLocation(airportForPlatesIndex.Location, airportForPlatesIndex, false);
             }
             public void _HideDiagram(Coordinate coord, Point mouseLoc, object tag)

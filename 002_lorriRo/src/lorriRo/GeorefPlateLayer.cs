@@ -160,7 +160,7 @@ namespace lorriRo
                                 IsShowSuppressed = false;
                                 CurrentChart = null;
                                 AppServices.AppSettings.CloseOpacitySlider(this);
-                                AppServices.AppSettings.fai(true);
+                                AppServices.AppSettings.CloseChartView(true);
                                 AppState.MapEventRouter.ylz();
                             }
                             return;
