@@ -134,11 +134,6 @@ internal partial class AppSettingsFacade
 		}
 	}
 
-	public ITimer fdl(string name, int intervalMs, EventHandler tick)
-	{
-		return CreateTimer(name, intervalMs, tick);
-	}
-
 	/// <summary>
 	/// The WPF control that presents the aviation map.
 	/// </summary>

@@ -108,7 +108,7 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 		// Three extra pixels separate the up cap's hit zone from the track; _downCapOffset uses
 		// the same margin.
 		_upCapOffset = _tUpCap.Height + 3;
-		_timer = AppServices.AppSettings.fdl(StringTable.Lookup(115039), 250, new EventHandler(OnTimerTick));
+		_timer = AppServices.AppSettings.CreateTimer(StringTable.Lookup(115039), 250, new EventHandler(OnTimerTick));
 	}
 	public void ResetState()
 	{ }

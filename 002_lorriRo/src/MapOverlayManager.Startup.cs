@@ -249,12 +249,12 @@ internal partial class MapOverlayManager {
             return false;
         }
         lorriRo.Platform.Instance.Tick += new Action(lorriRo.MapControls.AnalogValue.UpdateAllInstances);
-        AppServices.AppSettings.fdl(StringTable.Lookup(303445), 1000, new EventHandler(OnUpdateTimerTick)).Enabled = true;
+        AppServices.AppSettings.CreateTimer(StringTable.Lookup(303445), 1000, new EventHandler(OnUpdateTimerTick)).Enabled = true;
         bottomMargin = lorriRo.Constants.IsPortraitMode ? (lorriRo.Constants.IsCompactLayout ? 50 : 66) : (lorriRo.Constants.IsCompactLayout ? 160 : 180);
         lorriRo.Application.WatchDog.Start();
         TryRefreshMap();
         if (refreshTimer == null) {
-            refreshTimer = AppServices.AppSettings.fdl(StringTable.Lookup(303528), 7000, new EventHandler(OnUpdateTimerElapsed));
+            refreshTimer = AppServices.AppSettings.CreateTimer(StringTable.Lookup(303528), 7000, new EventHandler(OnUpdateTimerElapsed));
             refreshTimer.Enabled = true;
             lorriRo.FlightPhaseManager.Instance.Updated += new Action(OnFlightPhaseUpdated);
             lorriRo.MapControl.AnyClick += new Action<lorriRo.MapControl, System.Drawing.Point>(HandleMapTouch);
@@ -341,7 +341,7 @@ internal partial class MapOverlayManager {
             lorriRo.Application.BootLog.Instance.Add(StringTable.Lookup(1722));
             lorriRo.Time.IsStartupComplete = true;
             AppState.Map.ExecuteAfterNextPaint(new Action(DisableMapRedraw));
-            AppServices.AppSettings.fdl(StringTable.Lookup(176881), 200, new EventHandler(OnLogTick)).Enabled = true;
+            AppServices.AppSettings.CreateTimer(StringTable.Lookup(176881), 200, new EventHandler(OnLogTick)).Enabled = true;
             lorriRo.Log.Info(StringTable.Lookup(176838), new object[0]);
             ScheduleLayoutRefresh();
             return true;
@@ -358,7 +358,7 @@ internal partial class MapOverlayManager {
     }
 
     private void ScheduleLayoutRefresh() {
-        AppServices.AppSettings.fdl(StringTable.Lookup(303281), 10, new EventHandler(OnLayoutRefreshTick)).Enabled = true;
+        AppServices.AppSettings.CreateTimer(StringTable.Lookup(303281), 10, new EventHandler(OnLayoutRefreshTick)).Enabled = true;
     }
 
     private void OnLayoutRefreshTick(object sender, EventArgs e) {
