@@ -153,11 +153,6 @@ internal partial class AppSettingsFacade
 			AppState.Map.FreezeMap = !enabled;
 	}
 
-	public void fab(bool enabled)
-	{
-		SetUpdatesEnabled(enabled);
-	}
-
 	/// <summary>
 	/// The on-map buttons show (off while a pinch runs with no info panel open).
 	/// </summary>
@@ -168,14 +163,6 @@ internal partial class AppSettingsFacade
 		MapButtonsEnabled = enabled;
 		if (AppState.MapEventRouter != null)
 			AppState.MapEventRouter.RefreshLayout();
-	}
-
-	/// <summary>
-	/// Redraw switched off/on (the controller's DisableMapRedraw).
-	/// </summary>
-	public void fdo(bool enabled)
-	{
-		SetUpdatesEnabled(enabled);
 	}
 
 	/// <summary>

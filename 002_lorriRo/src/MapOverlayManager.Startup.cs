@@ -366,7 +366,7 @@ internal partial class MapOverlayManager {
     }
 
     private void DisableMapRedraw() {
-        AppServices.AppSettings.fdo(false);
+        AppServices.AppSettings.SetUpdatesEnabled(false);
     }
 
     public void OnShutdown() {

@@ -169,7 +169,7 @@ namespace lorriRo
 			{
 				AppServices.AppSettings.SetMapButtonsEnabled(false);
 			}
-			AppServices.AppSettings.fab(false);
+			AppServices.AppSettings.SetUpdatesEnabled(false);
 			cachedCenter = mapProjection.ScreenXYToCoord(e.CenterPosition.X - ImageManager.BaseImageOffsetX, e.CenterPosition.Y - ImageManager.BaseImageOffsetY);
 			// Rendering is stopped and any in-progress render is aborted, so frames are not drawn
 			// while the scale changes under the gesture; OnPinchEnded restarts rendering.
@@ -195,7 +195,7 @@ namespace lorriRo
 			lorriRo.MapLayers.TileLayer2.SnapErrorThreshold = 0.05;
 			lorriRo.MapLayers.TileLayer2.DisableSnap = false;
 			IsPinchInProgress = false;
-			AppServices.AppSettings.fab(true);
+			AppServices.AppSettings.SetUpdatesEnabled(true);
 			if (!AppServices.AppSettings.IsRunning)
 			{
 				AppServices.AppSettings.SetMapButtonsEnabled(true);
@@ -342,7 +342,7 @@ namespace lorriRo
 			{
 				AppServices.AppSettings.SetMapButtonsEnabled(false);
 			}
-			AppServices.AppSettings.fab(false);
+			AppServices.AppSettings.SetUpdatesEnabled(false);
 			ApplyPinchZoom();
 		}
 
