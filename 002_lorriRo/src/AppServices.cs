@@ -63,21 +63,21 @@ internal static class AppServices
 	}
 
 	/// <summary>
-	/// Portrait state as last applied by the main-screen controller, and the main window's form
-	/// orientation.
+	/// Whether the orientation last applied by the main-screen controller differs from the
+	/// screen's, and the main window's form orientation.
 	/// </summary>
-	public static bool eyo;
+	public static bool OrientationDiffers;
 	public static bool IsFormInPortraitMode;
 
 	/// <summary>
 	/// How often the orientation hint was shown (the menu adds 99 to stop it).
 	/// </summary>
-	public static int eyp;
+	public static int orientationPromptCount;
 
 	public static int OrientationPromptCount
 	{
-		get { return eyp; }
-		set { eyp = value; }
+		get { return orientationPromptCount; }
+		set { orientationPromptCount = value; }
 	}
 
 	/// <summary>

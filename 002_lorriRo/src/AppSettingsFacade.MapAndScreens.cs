@@ -190,7 +190,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// Stores the display orientation the user chose (DisplayState.DeviceOrientation).
 	/// </summary>
-	public void fdj(DisplayOrientationMode mode)
+	public void SaveDisplayOrientation(DisplayOrientationMode mode)
 	{
 		AppState.DisplayState.DeviceOrientation = mode;
 		AppState.DisplayState.Save();

@@ -245,13 +245,13 @@ internal partial class MapOverlayManager
         {
             if (a == lorriRo.DisplayOrientationMode.Landscape)
             {
-                AppServices.eyo = lorriRo.Constants.IsPortraitMode;
+                AppServices.OrientationDiffers = lorriRo.Constants.IsPortraitMode;
                 // The mode is persisted only when requested and the flag just read is true.
                 if (b)
                 {
-                    if (AppServices.eyo)
+                    if (AppServices.OrientationDiffers)
                     {
-                        AppServices.AppSettings.fdj(a);
+                        AppServices.AppSettings.SaveDisplayOrientation(a);
                     }
                 }
             }
@@ -259,12 +259,12 @@ internal partial class MapOverlayManager
         else
         {
             bool isLandscapeMode = lorriRo.Constants.IsLandscapeMode;
-            AppServices.eyo = isLandscapeMode;
+            AppServices.OrientationDiffers = isLandscapeMode;
             if (b)
             {
-                if (AppServices.eyo)
+                if (AppServices.OrientationDiffers)
                 {
-                    AppServices.AppSettings.fdj(a);
+                    AppServices.AppSettings.SaveDisplayOrientation(a);
                 }
             }
         }

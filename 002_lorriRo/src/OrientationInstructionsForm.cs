@@ -70,7 +70,7 @@ internal class OrientationInstructionsForm : FormBase
 
 	protected override void OnShown()
 	{
-		AppServices.eyp++;
+		AppServices.OrientationPromptCount++;
 		CurrentForm = this;
 		base.OnShown();
 		// The countdown runs on 500 ms ticks. Each tick schedules the next one itself.
@@ -124,13 +124,13 @@ internal class OrientationInstructionsForm : FormBase
 
 	private void OnCloseClicked(ControlBase bg, Point xy)
 	{
-		AppServices.eyp += 2;
+		AppServices.OrientationPromptCount += 2;
 		Close();
 	}
 
 	private void OnInstructionsClicked(ControlBase bg, Point xy)
 	{
-		AppServices.eyp += 2;
+		AppServices.OrientationPromptCount += 2;
 		Close();
 		try
 		{
