@@ -84,15 +84,6 @@ internal static class AppServices
 	/// Set when an instrument asks for the approach plates to be shown.
 	/// </summary>
 	public static bool PlatesRequested;
-
-	/// <summary>
-	/// Full-quality map drawing may run: the start-up has completed. Until then the map overlay
-	/// draws in quick-draw mode.
-	/// </summary>
-	public static bool ztx
-	{
-		get { return IsInitialized; }
-	}
 }
 
 internal partial class AppSettingsFacade

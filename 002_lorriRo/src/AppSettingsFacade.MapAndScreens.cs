@@ -120,14 +120,6 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// Map taps are ignored (markers then do nothing): LockMapInteraction.
-	/// </summary>
-	public bool ztf
-	{
-		get { return LockMapInteraction; }
-	}
-
-	/// <summary>
 	/// Opens the info panel on a place (AirportMapLayer.ShowPanel); the last flag is unused by
 	/// the panel. OnButtonSelected is the instruments' name for it.
 	/// </summary>

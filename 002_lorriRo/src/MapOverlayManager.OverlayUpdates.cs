@@ -41,7 +41,7 @@ internal partial class MapOverlayManager
             }
             // Quick-draw applies while the map is being dragged, pressed, animated, scrolled or
             // redrawn. Instrument panel and sketch modes never use it.
-            bool quickDraw = (this.IsMouseDragging || AppState.Map.MouseIsDown || AppState.Map.IsRouteDragging || this.MapSuppressed || AppState.Map.IsPanZoomAnimating) || ((this.PendingScrollX != 0) || (this.PendingRedrawCount != 0) || !AppServices.ztx);
+            bool quickDraw = (this.IsMouseDragging || AppState.Map.MouseIsDown || AppState.Map.IsRouteDragging || this.MapSuppressed || AppState.Map.IsPanZoomAnimating) || ((this.PendingScrollX != 0) || (this.PendingRedrawCount != 0) || !AppServices.IsInitialized);
             quickDraw = quickDraw && !AppState.Map.IsInstrumentPanelMode && !AppState.Map.IsSketchMode;
             if (AppState.Map.QuickDrawMode != quickDraw)
             {

@@ -54,7 +54,7 @@ namespace lorriRo
 
 		private void HandleMarkerTap(Coordinate location, Waypoint waypoint, bool flag)
 		{
-			if (AppServices.AppSettings.ztf || IsSketchMode)
+			if (AppServices.AppSettings.LockMapInteraction || IsSketchMode)
 			{
 				return;
 			}
