@@ -67,7 +67,7 @@ static class AccountApi
             // offered before the usual retry prompt.
             if ((count == 3) && (iMessageBox.ShowModal(null, StringTable.Lookup(255646), StringTable.Lookup(254260), iMessageBox.Buttons.YesNo) == iDialogResult.Yes))
             {
-                AppServices.AppSettings.fau(StringTable.Lookup(255617));
+                AppServices.AppSettings.Launch(StringTable.Lookup(255617));
             }
 
             if (iMessageBox.ShowModal(null, StringTable.Lookup(254237) + tryAgainExplanationWindowTitle + StringTable.Lookup(254276) + DeviceProfile.DefaultSource.ToString() + StringTable.Lookup(254299), StringTable.Lookup(255617), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)

@@ -254,11 +254,6 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// Text prompts under the callers' other names (plan name, group name, a numeric value).
 	/// </summary>
-	public string fcd(IForm owner, string title, string buttonText, string text)
-	{
-		return PromptForText(owner, title, buttonText, text);
-	}
-
 	public string GetNameOrInput(IForm owner, string title, string buttonText, string text)
 	{
 		return PromptForText(owner, title, buttonText, text);
@@ -319,7 +314,7 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The instrument settings, opened on one instrument when given (InstrumentEditorForm).
-	/// OpenInstrumentSettings and fcn are the callers' other names for it.
+	/// OpenInstrumentSettings is the callers' other name for it.
 	/// </summary>
 	public void ShowInstrumentSettingsDialog(lorriRo.MapControls.InstrumentType? instrument)
 	{
@@ -327,11 +322,6 @@ internal partial class AppSettingsFacade
 	}
 
 	public void OpenInstrumentSettings(lorriRo.MapControls.InstrumentType? instrument)
-	{
-		ShowInstrumentSettingsDialog(instrument);
-	}
-
-	public void fcn(lorriRo.MapControls.InstrumentType? instrument)
 	{
 		ShowInstrumentSettingsDialog(instrument);
 	}

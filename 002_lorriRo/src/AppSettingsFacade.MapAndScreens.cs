@@ -829,7 +829,7 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The route, a selection or a place on the map is about to change: the info panel and
-	/// popups close. ResetMapSelection, Validate, faf and Prepare are the callers' names.
+	/// popups close. ResetMapSelection, Validate and Prepare are the callers' names.
 	/// </summary>
 	public void PrepareRouteChange()
 	{
@@ -850,11 +850,6 @@ internal partial class AppSettingsFacade
 	public void Prepare()
 	{
 		PrepareRouteChange();
-	}
-
-	public void faf()
-	{
-		Refresh();
 	}
 
 	public void ClearTrafficFocus()
@@ -915,14 +910,6 @@ internal partial class AppSettingsFacade
 	public void Launch(string target)
 	{
 		Platform.Instance.RunExternalProcess(target, "");
-	}
-
-	/// <summary>
-	/// Opens a web page or document the catalog and the account prompts name (Launch).
-	/// </summary>
-	public void fau(string target)
-	{
-		Launch(target);
 	}
 
 	/// <summary>

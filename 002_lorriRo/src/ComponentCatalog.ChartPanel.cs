@@ -160,7 +160,7 @@ internal partial class ComponentCatalog : FormBase {
 
 		private void ScheduleFirstAction(ControlBase sender, System.Drawing.Point point) {
 			// The call is deferred to the next tick so it runs after this click handler returns.
-			lorriRo.Platform.Instance.ExecuteOnNextTick(() => AppServices.AppSettings.fau(StringTable.Lookup(184130)));
+			lorriRo.Platform.Instance.ExecuteOnNextTick(() => AppServices.AppSettings.Launch(StringTable.Lookup(184130)));
 		}
 
 		private void ShowDiskInfo() {

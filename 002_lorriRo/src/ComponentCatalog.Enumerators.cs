@@ -719,7 +719,7 @@ internal partial class ComponentCatalog : FormBase
 			// the settings untouched.
 			if (iMessageBox.ShowModal(null, StringTable.Lookup(182859), StringTable.Lookup(182939), iMessageBox.Buttons.YesNo, StringTable.Lookup(114520), StringTable.Lookup(2132)) == iDialogResult.Yes)
 			{
-				AppServices.AppSettings.fau(StringTable.Lookup(183026));
+				AppServices.AppSettings.Launch(StringTable.Lookup(183026));
 			}
 		}
 	}

@@ -179,7 +179,7 @@ internal class FlightPlanPicker : FormBase
 		{
 			if (plan != null)
 			{
-				string text = AppServices.AppSettings.fcd(owner, StringTable.Lookup(160115), StringTable.Lookup(160063), plan.Name);
+				string text = AppServices.AppSettings.PromptForText(owner, StringTable.Lookup(160115), StringTable.Lookup(160063), plan.Name);
 				if (!string.IsNullOrEmpty(text))
 				{
 					plan.ApplyDataString(false, false);

@@ -86,7 +86,7 @@ internal partial class RoutePanel : FormBase
 	private void CloseWindow(ControlBase sender, Point point)
 	{
 		Close();
-		AppServices.AppSettings.faf();
+		AppServices.AppSettings.Refresh();
 	}
 
 	private void ShowRecentPlansMenu(ControlBase sender, Point point)

@@ -607,7 +607,7 @@ namespace lorriRo.MapControls
 
         private static void MenuView_Action()
         {
-            AppServices.AppSettings.fcn(default(InstrumentType?));
+            AppServices.AppSettings.ShowInstrumentSettingsDialog(default(InstrumentType?));
         }
 
         private static void ResetDefaults_Selected(Coordinate coord, System.Drawing.Point point, object tag)
