@@ -221,7 +221,7 @@ internal partial class AirportDisplay :
           Point point
         ) {
             if ( IsActive ) {
-                AppServices.AppSettings.fcu( null, lorriRo.Adsb.AdsbDevice.ActiveInstance, Target.ObjectLocation );
+                AppServices.AppSettings.ShowWeatherBriefing( null, lorriRo.Adsb.AdsbDevice.ActiveInstance, Target.ObjectLocation );
                 return;
             }
             IsActive = true;
@@ -291,7 +291,7 @@ internal partial class AirportDisplay :
             }
 
             if ( ActiveHeader.IsValid ) {
-                AppServices.AppSettings.fcq( ActiveHeader );
+                AppServices.AppSettings.OpenAirportInfo( ActiveHeader );
                 return;
             }
             AppServices.AppSettings.ShowLocation( Target.ObjectLocation, StringTable.Lookup( 6388 ), false );

@@ -23,7 +23,7 @@ internal partial class AirportMapLayer : FormBase
                 coordinate = this.CurrentTaf.Location;
                 WeatherBriefingForm.SelectedKey = StringTable.Lookup(169193);
             }
-            AppServices.AppSettings.fcu(null, SystemInitializer.Instance.AdsbHardware, coordinate);
+            AppServices.AppSettings.ShowWeatherBriefing(null, SystemInitializer.Instance.AdsbHardware, coordinate);
         }
 
         private void HandleClose(ControlBase sender, System.Drawing.Point location)

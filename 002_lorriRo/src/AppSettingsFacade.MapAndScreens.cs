@@ -295,7 +295,7 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// Shows a chart on the map (Charts.Controller.SetMapModeToChart); without one, the chart
-	/// choices of the airport (GeorefPlateLayer.ShowActiveChartOptions). fag, OpenChart,
+	/// choices of the airport (GeorefPlateLayer.ShowActiveChartOptions). OpenChart,
 	/// ShowChartBrowser, SetMapModeToPlateChart, DetectFavoriteFolder and LoadAirportPlate are
 	/// the callers' names for it.
 	/// </summary>
@@ -311,11 +311,6 @@ internal partial class AppSettingsFacade
 			lorriRo.Charts.GeorefPlateLayer.ShowActiveChartOptions(Point.Empty, airport, true, autoLoad);
 			IsChartBrowserVisible = true;
 		}
-	}
-
-	public void fag(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
-	{
-		ShowChart(airport, chartType, chart, autoLoad, allowFullscreen);
 	}
 
 	public void OpenChart(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
@@ -431,7 +426,7 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The info panel of an airport (AirportMapLayer.ShowPanel on its place). ShowAirport,
-	/// OpenAirport, OpenAirportDetails, fcq and fcr are the callers' names.
+	/// OpenAirport and OpenAirportDetails are the callers' names.
 	/// </summary>
 	public void OpenAirportInfo(Airport.Header airport)
 	{
@@ -447,16 +442,6 @@ internal partial class AppSettingsFacade
 	{
 		if (centerMap)
 			ShowOnMap(airport.Location, airport, false);
-		OpenAirportInfo(airport);
-	}
-
-	public void fcr(Airport.Header airport, bool centerMap)
-	{
-		OpenAirport(airport, centerMap);
-	}
-
-	public void fcq(Airport.Header airport)
-	{
 		OpenAirportInfo(airport);
 	}
 
@@ -547,14 +532,9 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// The weather briefing around a place (ShowWeatherBriefing); fcu, SetLocation and
+	/// The weather briefing around a place (ShowWeatherBriefing); SetLocation and
 	/// ShowWhatsHere are the callers' names.
 	/// </summary>
-	public void fcu(IForm owner, lorriRo.Adsb.AdsbDevice device, Coordinate location)
-	{
-		ShowWeatherBriefing(owner, device, location);
-	}
-
 	public void SetLocation(IForm owner, lorriRo.Adsb.AdsbDevice device, Coordinate location)
 	{
 		ShowWeatherBriefing(owner, device, location);

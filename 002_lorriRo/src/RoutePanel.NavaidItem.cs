@@ -339,7 +339,7 @@ internal partial class RoutePanel : FormBase
             var panel = RoutePanel.Instance;
             if (panel != null)
                 RoutePanel.Instance.Close();
-            AppServices.AppSettings.fcr(airport, true);
+            AppServices.AppSettings.OpenAirport(airport, true);
         }
 
         private void OnCollapseClicked(ControlBase a, System.Drawing.Point b)

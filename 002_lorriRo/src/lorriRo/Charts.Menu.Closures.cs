@@ -11,7 +11,7 @@ namespace lorriRo
 
                 internal void Open()
                 {
-                    AppServices.AppSettings.fag(Selection.Airport, Selection.ChartType, Selection.Chart, false, true);
+                    AppServices.AppSettings.ShowChart(Selection.Airport, Selection.ChartType, Selection.Chart, false, true);
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace lorriRo
                 {
                     // Opens the chosen chart with its own airport and chart type; Chart must be
                     // set first.
-                    AppServices.AppSettings.fag(Chart.Airport, Chart.ChartType, Chart, false, true);
+                    AppServices.AppSettings.ShowChart(Chart.Airport, Chart.ChartType, Chart, false, true);
                 }
             }
         }
