@@ -672,8 +672,8 @@ internal class AlertForm : FormBase
             {
                 this.headerText.Text = header;
                 this.headerText.Text_Color = (currentAlert.Severity >= lorriRo.Alerting.AlertSeverity.Critical) ? warningColor : lorriRo.iColors.UI.TextBoxFontColor;
-                this.headerText.igw();
-                this.headerText.igp();
+                this.headerText.Redraw();
+                this.headerText.ResetTextLayout();
             }
 
             if (!this.IsExpanded)

@@ -1234,7 +1234,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 							continue;
 						}
 
-						ctrl.ihu( graphics0, Owner.renderBitmap, 0, -Gap );
+						ctrl.DrawAt( graphics0, Owner.renderBitmap, 0, -Gap );
 					}
 
 					if ( Owner.IsSnapping ) {

@@ -6,7 +6,7 @@ using lorriRo;
 /// <summary>
 /// Base of every drawn control: a rectangle in its parent's coordinates with text, font, colours
 /// and children. The parent (a FieldNotifier such as ContentPanel2 or ItemCanvas) hit-tests it,
-/// feeds it presses (PressAt), moves (MoveTo) and releases (ReleaseAt), and draws it into its bitmap (ihu).
+/// feeds it presses (PressAt), moves (MoveTo) and releases (ReleaseAt), and draws it into its bitmap (DrawAt).
 /// Several call sites name the same member differently; those names forward to one member here.
 /// </summary>
 internal class ControlBase : IDisposable, Container2
@@ -178,13 +178,13 @@ internal class ControlBase : IDisposable, Container2
 	public void LayoutText() { RepositionText(); }
 
 	/// <summary>Drops the text layout so the next paint lays it out again.</summary>
-	public void igp()
+	public void ResetTextLayout()
 	{
 		TextBounds = Rectangle.Empty;
 	}
 
 	/// <summary>Asks the parent to redraw this control.</summary>
-	public void igw()
+	public void Redraw()
 	{
 		if (Parent != null) {
 			Parent.NotifyHosts(this);
@@ -206,7 +206,7 @@ internal class ControlBase : IDisposable, Container2
 			if (textChanged != null) {
 				textChanged(this);
 			}
-			igw();
+			Redraw();
 		}
 	}
 
@@ -298,7 +298,7 @@ internal class ControlBase : IDisposable, Container2
 	public Action<ControlBase, Graphics, Bitmap, Point> DrawImage { get { return iez; } set { iez = value; } }
 
 	public event Action<ControlBase> TextChanged { add { textChanged += value; } remove { textChanged -= value; } }
-	public void Invalidate() { igw(); }
+	public void Invalidate() { Redraw(); }
 	public void RecalcLayout() { RepositionText(); }
 
 	// ------------------------------------------------------------
@@ -546,7 +546,7 @@ internal class ControlBase : IDisposable, Container2
 	// Drawing
 
 	/// <summary>Draws the control and its children, offset by (dx, dy), if it is visible.</summary>
-	public void ihu(Graphics g, Bitmap target, int dx, int dy)
+	public void DrawAt(Graphics g, Bitmap target, int dx, int dy)
 	{
 		if (!Visible || IsDisposed) {
 			return;
@@ -556,7 +556,6 @@ internal class ControlBase : IDisposable, Container2
 		DrawContent(g, target, dx, dy);
 	}
 
-	public void __nc52c5cb159fd21bc7eede5ba(Graphics g, Bitmap target, int dx, int dy) { ihu(g, target, dx, dy); }
 
 	protected virtual void DrawBackground(Graphics g, Bitmap target, int dx, int dy)
 	{
@@ -579,7 +578,7 @@ internal class ControlBase : IDisposable, Container2
 			int x = dx + Area.X;
 			int y = dy + Area.Y;
 			for (int i = 0; i < children.Count; i++) {
-				children[i].ihu(g, target, x, y);
+				children[i].DrawAt(g, target, x, y);
 			}
 		}
 		DrawFrame(g, target, dx, dy);

@@ -290,7 +290,7 @@ internal class CustomLocationsForm : FormBase
 					previous.Height = 0;
 					previous.cell.Text = previous.iui.GetDisplayText();
 					previous.cell.Height = locationList.ItemHeight;
-					previous.cell.igp();
+					previous.cell.ResetTextLayout();
 				}
 				CustomLocation location = SelectedLocation;
 				if (location != null)

@@ -102,7 +102,7 @@ internal class FlightPlanPicker : FormBase
 					entry.Height = 0;
 					entry.cell.Text = entry.iui;
 					entry.cell.Height = planList.ItemHeight;
-					entry.cell.igp();
+					entry.cell.ResetTextLayout();
 				}
 				lorriRo.FlightPlan flightPlan = LoadSelectedPlan();
 				if (flightPlan != null)

@@ -699,7 +699,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void DrawControls(Graphics g, Bitmap target)
 	{
 		foreach (ControlBase c in Controls) {
-			c.ihu(g, target, 0, 0);
+			c.DrawAt(g, target, 0, 0);
 		}
 	}
 

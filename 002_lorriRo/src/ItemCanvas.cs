@@ -572,7 +572,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 DrawKeyTooltip(c);
                 for (int i = 0; i < a.Length; i++)
                 {
-                    a[i].__nc52c5cb159fd21bc7eede5ba(c, backBuffer, 0, 0);
+                    a[i].DrawAt(c, backBuffer, 0, 0);
                 }
             }
             }
@@ -802,7 +802,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                         continue;
                     }
 
-                    k.ihu(e, backBuffer, 0, 0);
+                    k.DrawAt(e, backBuffer, 0, 0);
                 }
 
                 lorriRo.DebugTimer.EndEvent(StringTable.Lookup(117901));

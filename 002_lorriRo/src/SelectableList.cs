@@ -376,7 +376,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             if (entry.cell.Top != y)
             {
                 entry.cell.Top = y;
-                entry.cell.igp();
+                entry.cell.ResetTextLayout();
             }
 
             y += entry.cell.Height;

@@ -103,8 +103,8 @@ internal partial class TextField : ControlBase
         IsCaretVisible = visible;
         IsFocused = visible;
 
-        igp();
-        igw();
+        ResetTextLayout();
+        Redraw();
     }
 
     protected override void OnPositionChanged(int x, int y)
