@@ -231,7 +231,7 @@ internal partial class AirportMapLayer : FormBase
                 lorriRo.Data.CustomLocation c3 = Owner.Destination;
                 TitleLabel = AddColoredRow(c3.Name, AlertBrush, HeaderStyle.TextColor, ValueStyle.Theme, ref wd);
                 TitleLabel.Text_Antialiased = true;
-                TitleLabel.iez = new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(DrawLocationImage);
+                TitleLabel.DrawImage = new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(DrawLocationImage);
                 // The title row is made at least as tall as the location icon plus 4 pixels, so
                 // DrawLocationImage has room to paint it.
                 int minHheight = c3.IconType.Icon.Bitmap.Height + 4;

@@ -1222,7 +1222,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 					// overlapping 870..900 are drawn.
 					int i = a + FillHeight + Gap;
 					a += Gap;
-					ControlBase.iec = 0;
+					ControlBase.DrawCount = 0;
 
 					foreach ( var ctrl in Owner.elements ) {
 						System.Drawing.Rectangle ctrlRect = ctrl.Area;

@@ -12,7 +12,7 @@ using lorriRo;
 internal class ControlBase : IDisposable, Container2
 {
 	/// <summary>Controls drawn since the parent last reset this counter before a frame.</summary>
-	public static int iec;
+	public static int DrawCount;
 
 	/// <summary>Bottom edge of the control most recently placed by Initialize.</summary>
 	public static int LastBottom;
@@ -64,7 +64,7 @@ internal class ControlBase : IDisposable, Container2
 	public int MinRepeatInterval = 100;
 	public bool IsHeld;
 	/// <summary>Whether a held press also repeats its click (off: only the held event repeats).</summary>
-	public bool ifi = true;
+	public bool RepeatClicks = true;
 	public int BorderWidth;
 	public bool Ellipsis;
 	public bool ClipText;
@@ -81,7 +81,7 @@ internal class ControlBase : IDisposable, Container2
 	public FieldNotifier Layer { get { return Parent; } set { Parent = value; } }
 
 	/// <summary>Extra drawing after the control's own paint: (control, graphics, bitmap, offset).</summary>
-	public Action<ControlBase, Graphics, Bitmap, Point> iez;
+	public Action<ControlBase, Graphics, Bitmap, Point> drawImage;
 
 	/// <summary>Raised on each repeat while the press is held, with the repeat count.</summary>
 	public event Action<ControlBase, int> HeldRepeat;
@@ -106,7 +106,7 @@ internal class ControlBase : IDisposable, Container2
 	public string Name;
 	public FieldNotifier Parent;
 	public List<ControlBase> children;
-	public Point idw;
+	public Point CanvasLocation;
 	public bool IsDisposed;
 
 	Action<ControlBase, Point> clickHandlers;
@@ -295,7 +295,7 @@ internal class ControlBase : IDisposable, Container2
 	}
 
 	/// <summary>Extra drawing after the control's own paint.</summary>
-	public Action<ControlBase, Graphics, Bitmap, Point> DrawImage { get { return iez; } set { iez = value; } }
+	public Action<ControlBase, Graphics, Bitmap, Point> DrawImage { get { return drawImage; } set { drawImage = value; } }
 
 	public event Action<ControlBase> TextChanged { add { textChanged += value; } remove { textChanged -= value; } }
 	public void Invalidate() { Redraw(); }
@@ -551,7 +551,7 @@ internal class ControlBase : IDisposable, Container2
 		if (!Visible || IsDisposed) {
 			return;
 		}
-		iec++;
+		DrawCount++;
 		DrawBackground(g, target, dx, dy);
 		DrawContent(g, target, dx, dy);
 	}
@@ -568,8 +568,8 @@ internal class ControlBase : IDisposable, Container2
 	{
 		Offset = new Point(dx, dy);
 		OnPaint(g, target, dx, dy);
-		if (iez != null) {
-			iez(this, g, target, new Point(dx, dy));
+		if (drawImage != null) {
+			drawImage(this, g, target, new Point(dx, dy));
 		}
 		OnDraw(g, target, dx, dy);
 		Draw(g, target, dx, dy);
@@ -658,7 +658,7 @@ internal class ControlBase : IDisposable, Container2
 		if (HeldRepeat != null) {
 			HeldRepeat(this, repeats);
 		}
-		if (RepeatEnabled && ifi) {
+		if (RepeatEnabled && RepeatClicks) {
 			PerformClick(pressPoint.X, pressPoint.Y);
 		}
 		if (Environment.TickCount - firstTick >= RepeatAccelerationDelay) {

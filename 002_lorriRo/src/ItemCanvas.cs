@@ -451,7 +451,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 continue;
             }
 
-            e.idw = e.Location;
+            e.CanvasLocation = e.Location;
             var f = HitTest(e, c);
             if (f != null)
             {
@@ -493,7 +493,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 if (e.IntersectsWith(b) == true)
                 {
                     // The hit rectangle is moved into the child's frame by the parent's Area
-                    // offset. Each child's idw is rebuilt from Location plus the parent's idw before
+                    // offset. Each child's CanvasLocation is rebuilt from Location plus the parent's CanvasLocation before
                     // recursing, so nesting adds up the offsets.
                     var g = a.Area;
                     System.Drawing.Rectangle h;
@@ -503,9 +503,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                     for (int i = a.Children.Count - 1; i >= 0; i--)
                     {
                         var j = a.Children[i];
-                        j.idw = j.Location;
-                        j.idw.X += a.idw.X;
-                        j.idw.Y += a.idw.Y;
+                        j.CanvasLocation = j.Location;
+                        j.CanvasLocation.X += a.CanvasLocation.X;
+                        j.CanvasLocation.Y += a.CanvasLocation.Y;
                         var k = HitTest(j, h);
                         if (k != null)
                         {
@@ -785,7 +785,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 }
 
                 var h = Height;
-                ControlBase.iec = 0;
+                ControlBase.DrawCount = 0;
                 for (int i = 0; i < items.Count; i++)
                 {
                     var k = items[i];

@@ -266,7 +266,7 @@ using lorriRo.Data;
 				// icon with equal padding.
 				iconButton.TextPadding = PushButton.DefaultSize;
 				iconButton.Text_Antialiased = false;
-				iconButton.iez = new Action<ControlBase, Graphics, Bitmap, Point>(DrawIcon);
+				iconButton.DrawImage = new Action<ControlBase, Graphics, Bitmap, Point>(DrawIcon);
 				iconButton.Click += new Action<ControlBase, Point>(OnIconButtonClicked);
 				ControlBase.EqualizeFontSizes(new ControlBase[] { layoutButton, colorButton, iconButton });
 			}

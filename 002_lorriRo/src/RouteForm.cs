@@ -180,7 +180,7 @@ class RouteForm : FormBase
         Y = 5;
 
         altitudeUpButton = mtb(StringTable.Lookup(158465), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeUpSmall));
-        altitudeUpButton.ifi = false;
+        altitudeUpButton.RepeatClicks = false;
         altitudeUpButton.HeldRepeat += handleClick_AltitudeUp;
         altitudeUpButton.Released += handleClick_Reanalyze;
 
@@ -189,7 +189,7 @@ class RouteForm : FormBase
 
         Y += SmallRowHeight;
         altitudeDownButton = mtb(StringTable.Lookup(158473), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeDownSmall));
-        altitudeDownButton.ifi = false;
+        altitudeDownButton.RepeatClicks = false;
         altitudeDownButton.HeldRepeat += handleClick_decreaseAltitude;
         altitudeDownButton.Released += handleClick_Reanalyze;
 

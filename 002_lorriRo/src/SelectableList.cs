@@ -342,7 +342,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
 
             LabelLayer layer = new LabelLayer(entry.Text, r, 4, font, brush, color);
             entry.cell = layer;
-            entry.cell.iez = entry.paintAction;
+            entry.cell.DrawImage = entry.paintAction;
             entry.cell.Tag = entry;
 
             // -1 means no index was assigned, so the cell keeps its own value.
@@ -350,7 +350,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
                 entry.cell.TextPadding = entry.cellIndex;
 
             layer.IsActive = true;
-            layer.ifi = false;
+            layer.RepeatClicks = false;
             layer.Parent = this;
             layer.BorderPen = pen;
             // Rows with a non-null Value get the placeholder background. Rows with a null Value

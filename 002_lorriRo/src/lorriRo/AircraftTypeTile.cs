@@ -87,7 +87,7 @@ namespace lorriRo
 
 				this.IsActive = true;
 
-				this.ifi = false;
+				this.RepeatClicks = false;
 
 				int height = (int)(FontScaling.baseScale * (Constants.IsCompactLayout ? 50 : 64));
 
