@@ -98,7 +98,7 @@ internal partial class AdsbSettingsForm : FormBase
 
     protected void BuildLandscapeLayout()
     {
-        mrq(0, 0, 446, 620, StringTable.Lookup(170499));
+        AddFormBase(0, 0, 446, 620, StringTable.Lookup(170499));
 
         int fcbs = 5; // 首列左边
         int lbw = 100; // 标签宽度
@@ -169,9 +169,9 @@ internal partial class AdsbSettingsForm : FormBase
         //
         ty = panel.Bottom + 10;
 
-        networkButton = mtb(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
+        networkButton = AddButton(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
         networkButton.Enabled = false;
-        okButton = mtb(StringTable.Lookup(59037), networkButton.Right + 20, ty, hbw, this.OkButtonClicked);
+        okButton = AddButton(StringTable.Lookup(59037), networkButton.Right + 20, ty, hbw, this.OkButtonClicked);
 
         okButton.Result = iDialogResult.OK;
         okButton.Highlighted = true;
@@ -181,7 +181,7 @@ internal partial class AdsbSettingsForm : FormBase
         // The refresh runs once a second while the form is open, so changes in the transceiver
         // state appear without user action.
         refreshTimer = msp(true, 1000, new EventHandler(this.RefreshTimerTick));
-        __nddbbb6e3dcf507ff32652006();
+        FinishLayout();
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ internal partial class AdsbSettingsForm : FormBase
     /// </summary>
     protected void BuildPortraitLayout()
     {
-        mrq(0, 0, 640, 430, StringTable.Lookup(170499));
+        AddFormBase(0, 0, 640, 430, StringTable.Lookup(170499));
 
         int fcbs = 5; // 首列左边
         int lbw = 100; // 标签宽度
@@ -254,14 +254,14 @@ internal partial class AdsbSettingsForm : FormBase
         //
         ty = panel.Bottom + 10;
 
-        networkButton = mtb(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
+        networkButton = AddButton(StringTable.Lookup(170578), fcbs + 5, ty, hbw, this.NetworkButtonClicked);
         networkButton.Enabled = false;
-        okButton = mtb(StringTable.Lookup(59037), networkButton.Right + 20, ty, hbw, this.OkButtonClicked);
+        okButton = AddButton(StringTable.Lookup(59037), networkButton.Right + 20, ty, hbw, this.OkButtonClicked);
         okButton.Result = iDialogResult.OK;
         okButton.Highlighted = true;
 
         refreshTimer = msp(true, 1000, new EventHandler(this.RefreshTimerTick));
-        __nddbbb6e3dcf507ff32652006();
+        FinishLayout();
     }
 
     protected override void OnInitialize()

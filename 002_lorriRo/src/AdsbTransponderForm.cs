@@ -24,7 +24,7 @@ internal partial class AdsbTransponderForm : FormBase
 
     protected void InitializeLayout()
     {
-        mrq(20, 20, 400, 460, StringTable.Lookup(170102));
+        AddFormBase(20, 20, 400, 460, StringTable.Lookup(170102));
         mrp();
 
         var y = LayoutMetrics.Bottom + 5;
@@ -38,7 +38,7 @@ internal partial class AdsbTransponderForm : FormBase
             new Rectangle(x, y, Width - 2 * x, lbh), 5, FontScaling.Font14Regular));
         y += lbh + 5;
 
-        pbIdent = mtb(StringTable.Lookup(170148), x, y, pbw,
+        pbIdent = AddButton(StringTable.Lookup(170148), x, y, pbw,
             (e, p) =>
             {
                 // The change is made on a copy, so the shared state is changed only through the
@@ -60,7 +60,7 @@ internal partial class AdsbTransponderForm : FormBase
             new Rectangle(x, y, Width - 2 * x, lbh), 5, FontScaling.Font14Regular));
         y += lbh + 5;
 
-        btNnumber = mtb(StringTable.Lookup(170065), x, y, pbw, (e, p) =>
+        btNnumber = AddButton(StringTable.Lookup(170065), x, y, pbw, (e, p) =>
         {
             // This field is prefilled with the stored registration, trimmed. An empty or cancelled
             // entry uploads nothing.
@@ -86,7 +86,7 @@ internal partial class AdsbTransponderForm : FormBase
             new Rectangle(x, y, Width - 2 * x, lbh), 5, FontScaling.Font14Regular));
         y += lbh + 5;
 
-        btTransponderCode = mtb(StringTable.Lookup(170065), x, y, pbw, (e, p) =>
+        btTransponderCode = AddButton(StringTable.Lookup(170065), x, y, pbw, (e, p) =>
         {
             // The pilot gets at most three entries. Each one starts again from the stored code,
             // not from the rejected text, and an empty or cancelled entry leaves the loop at once.
@@ -123,13 +123,13 @@ internal partial class AdsbTransponderForm : FormBase
         });
         y += pbh;
 
-        btClose = mtb(StringTable.Lookup(59037), x, y, Width - x * 2,
+        btClose = AddButton(StringTable.Lookup(59037), x, y, Width - x * 2,
             (e, p) => Close());
         btClose.Highlighted = true;
 
         // The handler is repeated every 2000 ms, which gives the periodic refresh.
         msp(true, 2000, TransceiverButtonReleasedHandler);
-        __nddbbb6e3dcf507ff32652006();
+        FinishLayout();
     }
 
     private void TransceiverButtonReleasedHandler(object sender, EventArgs e)

@@ -55,14 +55,14 @@ internal class AirmetPanel : FormBase
     //   |=|=|=|=|=|=|=|=| Body Builder'
     void BuildDialog()
     {
-        aaga -= 12;
+        HeaderHeight -= 12;
         int x, y,
             width = 254, height, // Size of the dialog
             h;  // standard height for buttons
 
         // Position the dialog
         h = PushButton.DefaultSize + 2;
-        height = aaga + h + 8;
+        height = HeaderHeight + h + 8;
         y = lorriRo.Constants.Height - 2 - height;
         x = lorriRo.Constants.Width - 2 - width;
         if (savedLocation != null) // set by OnClosed
@@ -74,7 +74,7 @@ internal class AirmetPanel : FormBase
         // this panel.
         if (OpacityForm.Current != null && System.Math.Abs(OpacityForm.Current.Top - y) < 40)
             OpacityForm.Current.Top = y - OpacityForm.Current.Height - 2; // We overlap so move the bottom form up.
-        mrq(x, y, width, height, "Body");
+        AddFormBase(x, y, width, height, "Body");
 
         LayoutMetrics.ifv = true;
         LayoutMetrics.zxb = true;

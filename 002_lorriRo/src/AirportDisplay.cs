@@ -252,7 +252,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 			this.middlePanel,
 			this.bottomPanel
 		});
-		this.__nddbbb6e3dcf507ff32652006();
+		this.FinishLayout();
 		// The map scale at open is kept in a static, so ScaleRestore-style handlers can return to
 		// it after the map is zoomed.
 		AirportDisplay.savedScale = lorriRo.AviationMap.Instance.Scale;
@@ -345,7 +345,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		// use a fixed 434 px.
 		this.formHeight = ((lorriRo.Constants.Height >= 590) ? (lorriRo.Constants.Height - 158) : 434);
 		this.formWidth = 394;
-		base.mrq(0, 0, this.formWidth, this.formHeight, null);
+		base.AddFormBase(0, 0, this.formWidth, this.formHeight, null);
 		int left = 5;
 		int top = 4;
 		int height = 58;

@@ -139,9 +139,9 @@ internal class AlertForm : FormBase
 
     private void BuildCompactLayout()
     {
-        mrq(0, 0, 480, 110, null);
+        AddFormBase(0, 0, 480, 110, null);
         StatusNotifier.jgl = true;
-        mpl = false;
+        ShowsCloseButton = false;
 
         #region Header
 
@@ -166,13 +166,13 @@ internal class AlertForm : FormBase
 
         int buttonWidth = 110;
         int acknowledgeWidth = 128;
-        this.expandButton = mtb(StringTable.Lookup(178102), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnExpandClicked));
+        this.expandButton = AddButton(StringTable.Lookup(178102), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnExpandClicked));
         left = expandButton.Right + spacing;
-        this.settingsButton = mtb(StringTable.Lookup(117309), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnSettingsClicked));
+        this.settingsButton = AddButton(StringTable.Lookup(117309), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnSettingsClicked));
         left = settingsButton.Right + spacing;
-        this.optionsButton = mtb(StringTable.Lookup(178094), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnOptionsClicked));
+        this.optionsButton = AddButton(StringTable.Lookup(178094), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnOptionsClicked));
         left = optionsButton.Right + spacing;
-        this.acknowledgeButton = mtb(StringTable.Lookup(61469), left, top, acknowledgeWidth, new System.Action<ControlBase, Point>(OnAcknowledgeClicked));
+        this.acknowledgeButton = AddButton(StringTable.Lookup(61469), left, top, acknowledgeWidth, new System.Action<ControlBase, Point>(OnAcknowledgeClicked));
         acknowledgeButton.zwo = true;
 
         collapsedHeight = acknowledgeButton.Bottom + 5;
@@ -193,9 +193,9 @@ internal class AlertForm : FormBase
 
         const int pageButtonWidth = 100;
         left = Width - 5 - pageButtonWidth;
-        this.nextButton = mtb(StringTable.Lookup(178053), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnNextClicked));
+        this.nextButton = AddButton(StringTable.Lookup(178053), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnNextClicked));
         left = nextButton.Left - 5 - pageButtonWidth;
-        this.previousButton = mtb(StringTable.Lookup(178109), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnPreviousClicked));
+        this.previousButton = AddButton(StringTable.Lookup(178109), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnPreviousClicked));
         expandedHeight = nextButton.Bottom + 5;
         #endregion
 
@@ -211,7 +211,7 @@ internal class AlertForm : FormBase
 
         AppState.Map.RenderComplete += OnRenderComplete;
         mqd.mvb = true;
-        __nddbbb6e3dcf507ff32652006();
+        FinishLayout();
         UpdateTopMost();
         aafx = true;
     }
@@ -219,9 +219,9 @@ internal class AlertForm : FormBase
     private void BuildStandardLayout()
     {
         int width = FontScaling.isHighDensity ? 690 : 600;
-        mrq(0, 0, width, 110, null);
+        AddFormBase(0, 0, width, 110, null);
         StatusNotifier.jgl = true;
-        mpl = false;
+        ShowsCloseButton = false;
 
         #region Header
 
@@ -246,13 +246,13 @@ internal class AlertForm : FormBase
 
         int buttonWidth = FontScaling.isHighDensity ? 166 : 144;
         int acknowledgeWidth = FontScaling.isHighDensity ? 171 : 147;
-        this.expandButton = mtb(StringTable.Lookup(178102), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnExpandClicked));
+        this.expandButton = AddButton(StringTable.Lookup(178102), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnExpandClicked));
         left = expandButton.Right + spacing;
-        this.settingsButton = mtb(StringTable.Lookup(117309), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnSettingsClicked));
+        this.settingsButton = AddButton(StringTable.Lookup(117309), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnSettingsClicked));
         left = settingsButton.Right + spacing;
-        this.optionsButton = mtb(StringTable.Lookup(178094), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnOptionsClicked));
+        this.optionsButton = AddButton(StringTable.Lookup(178094), left, top, buttonWidth, new System.Action<ControlBase, Point>(OnOptionsClicked));
         left = optionsButton.Right + spacing;
-        this.acknowledgeButton = mtb(StringTable.Lookup(61469), left, top, acknowledgeWidth, new System.Action<ControlBase, Point>(OnAcknowledgeClicked));
+        this.acknowledgeButton = AddButton(StringTable.Lookup(61469), left, top, acknowledgeWidth, new System.Action<ControlBase, Point>(OnAcknowledgeClicked));
         acknowledgeButton.zwo = true;
 
         collapsedHeight = acknowledgeButton.Bottom + 5;
@@ -272,9 +272,9 @@ internal class AlertForm : FormBase
 
         const int pageButtonWidth = 100;
         left = Width - 5 - pageButtonWidth;
-        this.nextButton = mtb(StringTable.Lookup(178053), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnNextClicked));
+        this.nextButton = AddButton(StringTable.Lookup(178053), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnNextClicked));
         left = nextButton.Left - 5 - pageButtonWidth;
-        this.previousButton = mtb(StringTable.Lookup(178109), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnPreviousClicked));
+        this.previousButton = AddButton(StringTable.Lookup(178109), left, top, pageButtonWidth, new System.Action<ControlBase, Point>(OnPreviousClicked));
         expandedHeight = nextButton.Bottom + 3;
         #endregion
 
@@ -290,7 +290,7 @@ internal class AlertForm : FormBase
 
         AppState.Map.RenderComplete += OnRenderComplete;
         mqd.mvb = true;
-        __nddbbb6e3dcf507ff32652006();
+        FinishLayout();
         UpdateTopMost();
         aafx = true;
     }
@@ -923,7 +923,7 @@ internal class AlertForm : FormBase
             }
         }
 
-        mts(this.Left, this.Top, this.Width, this.Height);
+        SetBounds(this.Left, this.Top, this.Width, this.Height);
         RequestRedraw();
     }
 

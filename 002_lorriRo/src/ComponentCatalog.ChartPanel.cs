@@ -314,14 +314,14 @@ internal partial class ComponentCatalog : FormBase {
 		}
 
 		private void BuildLayout() {
-			msi();
+			ClearContent();
 			aagb = StringTable.Lookup(184144);
-			aafy = new ContentPanel2((lorriRo.IForm)this, 0, aaga + 2, Width + 42, Height - aaga - 3);
+			aafy = new ContentPanel2((lorriRo.IForm)this, 0, HeaderHeight + 2, Width + 42, Height - HeaderHeight - 3);
 			aafy.aaal = StatusNotifier.BackColor;
 			aafy.aaag = false;
 			// The panel starts 1 px high. Its own height is set when BuildLayout finishes.
 			chartPanel = new ComponentCatalog.ChartPanel(new System.Drawing.Rectangle(0, 0, Width - 2, 1), ColorPalette.GrayDark, aafy);
-			base.__nddbbb6e3dcf507ff32652006();
+			base.FinishLayout();
 		}
 	}
 
@@ -343,7 +343,7 @@ internal partial class ComponentCatalog : FormBase {
 		}
 
 		private void BuildControls() {
-			mrq(0, 0, 480, 460, StringTable.Lookup(184196));
+			AddFormBase(0, 0, 480, 460, StringTable.Lookup(184196));
 			mountGroup = MenuItem.CreateGroup(StringTable.Lookup(184220));
 			mountGroup.SelectionChanged += new System.Action<MenuItem>(OnMountSelected);
 			int margin = 20;
@@ -364,8 +364,8 @@ internal partial class ComponentCatalog : FormBase {
 			}
 			top = top + 15;
 			int buttonWidth = (Width - 3 * margin) / 2;
-			mtb(StringTable.Lookup(56644), margin, top, buttonWidth, new System.Action<ControlBase, System.Drawing.Point>(OnCancelClicked));
-			confirmButton = mtb(StringTable.Lookup(184307), 2 * margin + buttonWidth, top, buttonWidth, new System.Action<ControlBase, System.Drawing.Point>(OnConfirmClicked));
+			AddButton(StringTable.Lookup(56644), margin, top, buttonWidth, new System.Action<ControlBase, System.Drawing.Point>(OnCancelClicked));
+			confirmButton = AddButton(StringTable.Lookup(184307), 2 * margin + buttonWidth, top, buttonWidth, new System.Action<ControlBase, System.Drawing.Point>(OnConfirmClicked));
 			// Confirm starts disabled and is enabled only when a mount other than the current one
 			// is selected.
 			confirmButton.Enabled = false;
@@ -375,8 +375,8 @@ internal partial class ComponentCatalog : FormBase {
 			// button.
 			int x = (lorriRo.Constants.Width - Width) / 2;
 			int y = (lorriRo.Constants.Height - height) / 2;
-			mts(x, y, Width, height);
-			__nddbbb6e3dcf507ff32652006();
+			SetBounds(x, y, Width, height);
+			FinishLayout();
 		}
 
 		private void OnMountSelected(MenuItem item) {

@@ -20,9 +20,9 @@ internal partial class ComponentCatalog : FormBase
         BytesRead = 0L;
         DownloadedBytes = 0L;
         StartTicks = 0L;
-        // mtl and mtn bracket the size computation; the finally block guarantees mtn runs even if
+        // BeginUpdate and EndUpdate bracket the size computation; the finally block guarantees EndUpdate runs even if
         // UpdateStateMaps or ComputeDownloadSizes throws.
-        mtl();
+        BeginUpdate();
         try
         {
             Route.UpdateStateMaps();
@@ -36,7 +36,7 @@ internal partial class ComponentCatalog : FormBase
         }
         finally
         {
-            mtn();
+            EndUpdate();
         }
         // Region entries are indexed 0 to 54 inclusive, so StateEntries must hold at least 55
         // items.

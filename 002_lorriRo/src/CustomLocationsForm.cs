@@ -51,21 +51,21 @@ internal class CustomLocationsForm : FormBase
 	{
 		int x = lastPosition.X;
 		int y = lastPosition.Y;
-		aaga += 10;
-		mrq(x, y, 480, 480, GetTitle());
+		HeaderHeight += 10;
+		AddFormBase(x, y, 480, 480, GetTitle());
 		int top = Height - 2 * (PushButton.DefaultSize + 6);
 		int listBottom = top - 5;
 		int left = 10;
 		int gap = 9;
 		int width = (480 - gap * 3) / 2;
-		newButton = mtb(StringTable.Lookup(50199), left, top, width, OnNewClicked);
+		newButton = AddButton(StringTable.Lookup(50199), left, top, width, OnNewClicked);
 		left = newButton.Right + gap;
-		editButton = mtb(StringTable.Lookup(186222), left, top, width, OnEditClicked);
+		editButton = AddButton(StringTable.Lookup(186222), left, top, width, OnEditClicked);
 		left = newButton.Left;
 		top = newButton.Bottom + 6;
-		optionsButton = mtb(StringTable.Lookup(165869), left, top, width, ShowOptionsMenu);
+		optionsButton = AddButton(StringTable.Lookup(165869), left, top, width, ShowOptionsMenu);
 		left = optionsButton.Right + gap;
-		PushButton closeButton = mtb(StringTable.Lookup(59037), left, top, width, OnCloseClicked);
+		PushButton closeButton = AddButton(StringTable.Lookup(59037), left, top, width, OnCloseClicked);
 		closeButton.Highlighted = true;
 		ControlBase.EqualizeFontSizes(new ControlBase[] { closeButton, optionsButton, newButton, editButton });
 		locationList = new SelectableList<CustomLocation>(this, 5, LayoutMetrics.Bottom + 2, Width - 10, listBottom - LayoutMetrics.Bottom - 2);
@@ -73,7 +73,7 @@ internal class CustomLocationsForm : FormBase
 		locationList.ContentChanged += OnContentChanged;
 		locationList.SelectionChanged += OnSelectionChanged;
 		ContentPanel = locationList;
-		__nddbbb6e3dcf507ff32652006();
+		FinishLayout();
 	}
 
 	protected override void OnKeyDown(KeyEventArgs e)

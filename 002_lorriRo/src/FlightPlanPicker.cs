@@ -45,7 +45,7 @@ internal class FlightPlanPicker : FormBase
 	protected void BuildLayout(bool saveMode)
 	{
 		IsSaveMode = saveMode;
-		msi();
+		ClearContent();
 		int margin = 10;
 		int num = margin;
 		int val = 10;
@@ -63,17 +63,17 @@ internal class FlightPlanPicker : FormBase
 		planList.SelectionChanged += OnSelectionChanged;
 		ContentPanel = planList;
 		val = ContentPanel.Bottom + 10;
-		deleteButton = mtb(StringTable.Lookup(178875), num, val, num2, OnDeleteClicked);
+		deleteButton = AddButton(StringTable.Lookup(178875), num, val, num2, OnDeleteClicked);
 		deleteButton.Enabled = flag;
 		num = deleteButton.Right + margin;
-		openButton = mtb(StringTable.Lookup(160063), num, val, num2, OnSaveAsClicked);
+		openButton = AddButton(StringTable.Lookup(160063), num, val, num2, OnSaveAsClicked);
 		openButton.Enabled = flag;
 		num = Width - 2 * (margin + num2);
-		cancelButton = mtb(StringTable.Lookup(56644), num, val, num2, OnCancelClicked);
+		cancelButton = AddButton(StringTable.Lookup(56644), num, val, num2, OnCancelClicked);
 		num += num2 + margin;
-		okButton = mtb(StringTable.Lookup(160006), num, val, num2, OnOkClicked);
+		okButton = AddButton(StringTable.Lookup(160006), num, val, num2, OnOkClicked);
 		okButton.Enabled = flag;
-		__nddbbb6e3dcf507ff32652006();
+		FinishLayout();
 	}
 
 	private void OnSelectionChanged(SelectableList<string> list)

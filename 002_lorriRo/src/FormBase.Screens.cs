@@ -19,7 +19,6 @@ internal partial class FormBase
 	public void Rect(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void mHookAPI(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void InitForm(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
-	public void mts(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
 	public void SetWindowBounds(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 
 	/// <summary>Gives the form a new height and title, keeping its place and width.</summary>
@@ -49,7 +48,6 @@ internal partial class FormBase
 
 	/// <summary>Shows or hides the close button of the title bar.</summary>
 	public void ShowCloseButton(bool show) { ShowsCloseButton = show; }
-	public bool mpl { get { return ShowsCloseButton; } set { ShowsCloseButton = value; } }
 
 	public void Center() { CenterForm(); }
 	public void mtq() { ActivateForm(); }

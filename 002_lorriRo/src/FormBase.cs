@@ -283,7 +283,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		get { return new Rectangle(0, HeaderHeight, bounds.Width, Math.Max(0, bounds.Height - HeaderHeight)); }
 	}
 
-	public int aaga { get { return HeaderHeight; } set { HeaderHeight = value; } }
 	public int TitleBarHeight { get { return HeaderLabel != null ? HeaderLabel.Height : HeaderHeight; } }
 	public string aagb { get { return Title; } set { Title = value; } }
 	public string Text { get { return Title; } set { Title = value; } }
@@ -404,9 +403,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public void AddFormBase(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void AddFormBase(int x, int y, int width, int height) { AddFormBase(x, y, width, height, null, true); }
-	public void mrq(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void mrq(int x, int y, int width, int height) { AddFormBase(x, y, width, height, null, true); }
-	public void mrr(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
 	public void SetupFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void InitializeForm(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void Initialize(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
@@ -414,7 +410,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void InitializeWindow(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void SetFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public FormHeader HeaderMetrics { get { return LayoutMetrics; } }
-	public FormHeader mop { get { return LayoutMetrics; } }
 	public FormHeader TitleLabel { get { return LayoutMetrics; } }
 
 	/// <summary>The title, shown in the title bar.</summary>
@@ -436,8 +431,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		ScreenInfo.CurrentEntry = field;
 	}
 
-	public void mtl() { BeginUpdate(); }
-	public void mtn() { EndUpdate(); }
 	public void BuildHeader() { mrp(); }
 	public int TitleHeight { get { return LayoutMetrics.Height; } }
 	public void CreateHeader(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
@@ -468,7 +461,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 	}
 
-	public void msi() { ClearContent(); }
 
 	/// <summary>Ends building the layout: lays out the controls' text and redraws.</summary>
 	public virtual void FinishLayout()
@@ -479,7 +471,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		Invalidate();
 	}
 
-	public void __nddbbb6e3dcf507ff32652006() { FinishLayout(); }
 	public void CompleteLayout() { FinishLayout(); }
 
 	/// <summary>Starts building the layout again from an empty form.</summary>
@@ -516,7 +507,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		return AddControl(new PushButton(text, x, y, width, onClick));
 	}
 
-	public PushButton mtb(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
 	public PushButton CreateButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
 	public PushButton NewButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
 	public PushButton addButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }

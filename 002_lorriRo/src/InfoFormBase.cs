@@ -27,7 +27,7 @@ InfoFormBase: FormBase
 		BodyStyle= FontScaling.ScaleFont(BaseStyle);
 		TitleStyle= FontScaling.ScaleFont(SecondaryStyle);
 		ButtonStyle= FontScaling.ScaleFont(PrimaryStyle);
-		__nddbbb6e3dcf507ff32652006();
+		FinishLayout();
 	}
 
 	protected override void Dispose(bool disposing)

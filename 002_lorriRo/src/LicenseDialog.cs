@@ -147,7 +147,7 @@ internal class LicenseDialog : FormBase
 
         private void InitializeLayout()
         {
-            msi();
+            ClearContent();
             // Title height scales with zoom, e.g. zoomScale 1.5 gives 45 px on the full layout and
             // 45 in compact (30 × 1.5).
             int num = (int)Math.Round(FontScaling.zoomScale * (Constants.IsCompactLayout ? 30 : 40));
@@ -173,15 +173,15 @@ internal class LicenseDialog : FormBase
             // Buttons are placed from the screen height, Constants.Height, not the form height.
             int num3 = Constants.Height - 30 - PushButton.DefaultSize;
             BitmapFont buttonFont = Constants.IsCompactLayout ? FontScaling.Font13Bold : FontScaling.Font20Bold;
-            acceptButton = mtb(StringTable.Lookup(196174), 10, num3, Width - 200, OnAcceptClick);
+            acceptButton = AddButton(StringTable.Lookup(196174), 10, num3, Width - 200, OnAcceptClick);
             acceptButton.Height += 25;
             acceptButton.Theme = buttonFont;
             // The decline button sits 10 px right of the accept button's Right edge with a fixed
             // width of 170.
-            declineButton = mtb(StringTable.Lookup(185005), acceptButton.Right + 10, num3, 170, OnDeclineClick);
+            declineButton = AddButton(StringTable.Lookup(185005), acceptButton.Right + 10, num3, 170, OnDeclineClick);
             declineButton.Theme = buttonFont;
             declineButton.Height += 25;
-            __nddbbb6e3dcf507ff32652006();
+            FinishLayout();
         }
 
         private void OnAcceptClick(ControlBase kkVar, Point point)
@@ -239,9 +239,9 @@ internal class ContentPanel3 : FormBase
             int panelWidth = width - 2 * mar - 2;
             FontScaling.ScaleFont(FontScaling.Font14Regular);
             FontScaling.ScaleFont(FontScaling.Font13Underline);
-            // The panel fills the form height minus aaga and a 7 px margin.
-            int panelHeight = height - aaga - 7;
-            mrr(0, 0, width, height, title, true);
+            // The panel fills the form height minus HeaderHeight and a 7 px margin.
+            int panelHeight = height - HeaderHeight - 7;
+            AddFormBase(0, 0, width, height, title, true);
             mrp();
             int x = mar;
             int y = LayoutMetrics.Bottom + 2;
@@ -255,7 +255,7 @@ internal class ContentPanel3 : FormBase
             x = (ContentPanel.Width - buttonWidth) / 2;
             PushButton item = ContentPanel.AddControl<PushButton>(new PushButton(StringTable.Lookup(59037), x, y, buttonWidth));
             item.Click += OnCloseClick;
-            __nddbbb6e3dcf507ff32652006();
+            FinishLayout();
         }
 
         private void OnCloseClick(ControlBase kkVar, Point point)

@@ -211,7 +211,7 @@ using lorriRo.Data;
             int height = Constants.IsCompactLayout ? 480 : 550;
             int left = lastPosition.X;
             int top = lastPosition.Y;
-            mrq(left, top, 480, height, existingLocation == null ? StringTable.Lookup(49212) : StringTable.Lookup(195376));
+            AddFormBase(left, top, 480, height, existingLocation == null ? StringTable.Lookup(49212) : StringTable.Lookup(195376));
 
             int margin = 5, x = margin, y = LayoutMetrics.Bottom, rowHeight = PushButton.DefaultSize;
 			int labelHeight = Constants.IsCompactLayout ? 16 : 20;
@@ -292,13 +292,13 @@ using lorriRo.Data;
 
 				x = 10;
 				int buttonWidth = 141, buttonStep = buttonWidth + 10;
-				enterCoordinatesButton = mtb(StringTable.Lookup(195434), x, y, buttonWidth, OnEnterCoordinatesClicked);
+				enterCoordinatesButton = AddButton(StringTable.Lookup(195434), x, y, buttonWidth, OnEnterCoordinatesClicked);
 				x += buttonStep;
-				currentPositionButton = mtb(StringTable.Lookup(195448), x, y, buttonWidth + 15, OnCurrentPositionClicked);
+				currentPositionButton = AddButton(StringTable.Lookup(195448), x, y, buttonWidth + 15, OnCurrentPositionClicked);
 				// The current position button is 15 pixels wider, so the next button shifts by the
 				// same extra 15.
 				x += buttonStep + 15;
-				mapCenterButton = mtb(StringTable.Lookup(195580), x, y, buttonWidth, OnMapCenterClicked);
+				mapCenterButton = AddButton(StringTable.Lookup(195580), x, y, buttonWidth, OnMapCenterClicked);
 				ControlBase.EqualizeFontSizes(new ControlBase[] { enterCoordinatesButton, currentPositionButton, mapCenterButton });
 			}
 
@@ -314,19 +314,19 @@ using lorriRo.Data;
                 int buttonWidth = editing ? (Width - 40) / 3 : (Width - 30) / 2;
 				if (editing)
 				{
-					deleteButton = mtb(StringTable.Lookup(178875), x, y, buttonWidth, OnDeleteClicked);
+					deleteButton = AddButton(StringTable.Lookup(178875), x, y, buttonWidth, OnDeleteClicked);
 					x = deleteButton.Right + 10;
 				}
-				cancelButton = mtb(StringTable.Lookup(56644), x, y, buttonWidth, null);
+				cancelButton = AddButton(StringTable.Lookup(56644), x, y, buttonWidth, null);
 				// Cancel has no click handler; its dialog result alone closes the form, leaving
 				// savedLocation null.
 				cancelButton.Result = iDialogResult.Cancel;
 				x = cancelButton.Right + 10;
-				okButton = mtb(StringTable.Lookup(164042), x, y, buttonWidth, OnOkClicked);
+				okButton = AddButton(StringTable.Lookup(164042), x, y, buttonWidth, OnOkClicked);
 				okButton.Highlighted = true;
 			}
 
-			__nddbbb6e3dcf507ff32652006();
+			FinishLayout();
 		}
 
 		#endregion

@@ -81,7 +81,7 @@ internal class NmeaOutputDialog : FormBase
 	}
 
 	private void BuildLayout() {
-		this.mrq(0, 0, 480, 460, StringTable.Lookup(160424));
+		this.AddFormBase(0, 0, 480, 460, StringTable.Lookup(160424));
 		this.mrp();
 		int left = 10;
 		int num = left;
@@ -124,15 +124,15 @@ internal class NmeaOutputDialog : FormBase
 		this.sentenceToggle16 = this.AddSentenceToggle(StringTable.Lookup(163101), ref column, ref num2);
 		int num3 = this.Height - 50;
 		num = this.Width - 260;
-		this.mtb(StringTable.Lookup(56644), num, num3, 120, this.OnCancelClicked);
+		this.AddButton(StringTable.Lookup(56644), num, num3, 120, this.OnCancelClicked);
 		num += 130;
-		this.mtb(StringTable.Lookup(88770), num, num3, 120, this.OnOkClicked);
+		this.AddButton(StringTable.Lookup(88770), num, num3, 120, this.OnOkClicked);
 		// Groups are selected only after all options and toggles exist, since UpdateSelection
 		// reads the options and updates the toggles.
 		this.portGroup.SelectedItem = this.GetSelectedBaudOption();
 		this.modeGroup.SelectedItem = this.GetSelectedModeOption();
 		this.UpdateSelection();
-		this.__nddbbb6e3dcf507ff32652006();
+		this.FinishLayout();
 	}
 
 	/// <summary>

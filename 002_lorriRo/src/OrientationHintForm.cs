@@ -36,13 +36,13 @@ internal class OrientationHintForm : FormBase
 		// with a 1 px margin.
 		int x = (isLandscapeHelp ? 1 : (Constants.Width - num - 1));
 		int y = (Constants.Height - num2) / 2;
-		mrq(x, y, num, num2);
+		AddFormBase(x, y, num, num2);
 		hintImage = AddChild2(new ImageLayer2(new Rectangle(0, 0, num, num2), null));
 		hintImage.IsActive = true;
 		hintImage.Click += OnImageClicked;
 		string path = Constants.ImagesDir + StringTable.Lookup(234816) + (isLandscapeHelp ? StringTable.Lookup(234837) : StringTable.Lookup(234833)) + StringTable.Lookup(45478);
 		hintImage.ImageBitmap = Bitmaps.LoadFromFile(path);
-		__nddbbb6e3dcf507ff32652006();
+		FinishLayout();
 	}
 
 	private void OnImageClicked(ControlBase bg, Point xy)

@@ -53,19 +53,19 @@ internal class OrientationInstructionsForm : FormBase
 		int num2 = 200;
 		int num3 = 320;
 		int num4 = PushButton.DefaultSize + 25;
-		mrq(num, num2, num3, num4);
+		AddFormBase(num, num2, num3, num4);
 		mox.BackColor = iColors.Red_Pale;
 		int xn = 5;
 		int y = 5;
 		titleLabel = AddChild2(new LabelLayer(StringTable.Lookup(234785) + modeName, new Rectangle(xn, y - 4, base.Width - 190, PushButton.DefaultSize + 21), 0, Constants.IsCompactLayout ? FontScaling.Font14Bold : FontScaling.Font16Bold, null, null));
 		xn = titleLabel.Right + 3;
-		instructionsButton = mtb(StringTable.Lookup(163923), xn, y, 70, OnInstructionsClicked);
+		instructionsButton = AddButton(StringTable.Lookup(163923), xn, y, 70, OnInstructionsClicked);
 		instructionsButton.Height += 13;
 		xn = instructionsButton.Right + 5;
-		closeButton = mtb(StringTable.Lookup(158423), xn, y, 100, OnCloseClicked);
+		closeButton = AddButton(StringTable.Lookup(158423), xn, y, 100, OnCloseClicked);
 		closeButton.Height += 13;
 		ControlBase.EqualizeFontSizes(new ControlBase[] { instructionsButton, closeButton });
-		__nddbbb6e3dcf507ff32652006();
+		FinishLayout();
 	}
 
 	protected override void OnShown()

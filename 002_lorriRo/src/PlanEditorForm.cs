@@ -46,7 +46,7 @@ internal class PlanEditorForm : DialogBase
    {
       // Set before any layout so the static Instance reflects the form being built.
       Instance = this;
-      msi();
+      ClearContent();
       aagb = StringTable.Lookup(155320);
       // Compact when the screen is at most 600 high, or narrower than 550 and under 740 high;
       // compact drops the vertical spacing to 0.
@@ -194,12 +194,12 @@ internal class PlanEditorForm : DialogBase
          // In the narrow layout the button sits below the links row, which takes labelHeight plus
          // a gap under the fields.
          top = CompareRecord.Bottom + 20 + labelHeight;
-         submitButton = mtb(StringTable.Lookup(16837), left, top, Width - 2 * left, new Action<ControlBase, Point>(OnSubmitClick));
+         submitButton = AddButton(StringTable.Lookup(16837), left, top, Width - 2 * left, new Action<ControlBase, Point>(OnSubmitClick));
          submitButton.Height = buttonHeight;
       }
       else
       {
-         submitButton = mtb(StringTable.Lookup(16837), buttonLeft, top, buttonWidth, new Action<ControlBase, Point>(OnSubmitClick));
+         submitButton = AddButton(StringTable.Lookup(16837), buttonLeft, top, buttonWidth, new Action<ControlBase, Point>(OnSubmitClick));
          submitButton.Height = fieldHeight;
       }
 
@@ -223,7 +223,7 @@ internal class PlanEditorForm : DialogBase
       top = ScreenInfo.Top - buttonHeight - 5 - spacing;
       if (AllowOverwrite)
       {
-         currentItem = mtb(StringTable.Lookup(56644), submitButton.Left, top, submitButton.Width, new Action<ControlBase, Point>(OnItemClick));
+         currentItem = AddButton(StringTable.Lookup(56644), submitButton.Left, top, submitButton.Width, new Action<ControlBase, Point>(OnItemClick));
          currentItem.Height = buttonHeight;
       }
       else
@@ -231,7 +231,7 @@ internal class PlanEditorForm : DialogBase
          // Three equal columns with 20-pixel gaps; the cancel button takes the third. Example:
          // Width 600 gives (600 - 60) / 3 = 180, placed at 10 + 2 * 200 = 410.
          int cancelWidth = (Width - 60) / 3;
-         currentItem = mtb(StringTable.Lookup(56644), left + 2 * (cancelWidth + 20), top, cancelWidth, new Action<ControlBase, Point>(OnItemClick));
+         currentItem = AddButton(StringTable.Lookup(56644), left + 2 * (cancelWidth + 20), top, cancelWidth, new Action<ControlBase, Point>(OnItemClick));
          currentItem.Height = buttonHeight;
       }
 
@@ -247,7 +247,7 @@ internal class PlanEditorForm : DialogBase
       }
 
       submitButton.Enabled = AreRecordsEqual();
-      __nddbbb6e3dcf507ff32652006();
+      FinishLayout();
    }
 
    protected override void OnAfterLoad()

@@ -36,7 +36,7 @@ internal class PlanNameDialog : DialogBase
    protected override void InitializeComponents()
    {
       CurrentDialog = this;
-      msi();
+      ClearContent();
       SubscriptionManager manager = SubscriptionManager.Instance;
       aagb = StringTable.Lookup(149475);
       mro(false);
@@ -66,14 +66,14 @@ internal class PlanNameDialog : DialogBase
       top = CurrentRecord.Bottom + 12;
       int buttonHeight = PushButton.DefaultSize + 10;
       int buttonWidth = (Width - 30) / 2;
-      submitButton = mtb(StringTable.Lookup(149070), left, top, buttonWidth, new Action<ControlBase, Point>(OnSubmitClick));
+      submitButton = AddButton(StringTable.Lookup(149070), left, top, buttonWidth, new Action<ControlBase, Point>(OnSubmitClick));
       submitButton.Height = buttonHeight;
       // Submit starts enabled only for a prefilled name longer than 3 characters; RefreshControls
       // then keeps it in line with IsFirstRecordValid.
       submitButton.Enabled = CurrentRecord.Text.Length > 3;
       submitButton.Highlighted = true;
 
-      PushButton otherButton = mtb(StringTable.Lookup(144435), left + (buttonWidth + 10), top, buttonWidth, new Action<ControlBase, Point>(OnItemDoubleClick));
+      PushButton otherButton = AddButton(StringTable.Lookup(144435), left + (buttonWidth + 10), top, buttonWidth, new Action<ControlBase, Point>(OnItemDoubleClick));
       otherButton.Height = buttonHeight;
       top = otherButton.Bottom + 25;
 
@@ -81,7 +81,7 @@ internal class PlanNameDialog : DialogBase
       // The option starts checked each time the dialog opens.
       optionToggle.IsChecked = true;
       mta(CurrentRecord);
-      __nddbbb6e3dcf507ff32652006();
+      FinishLayout();
    }
 
    protected override void RefreshControls()

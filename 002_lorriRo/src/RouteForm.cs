@@ -129,7 +129,7 @@ class RouteForm : FormBase
         // The panel is 270 px wide and sits against the right edge of the screen; compact layouts
         // make it 195 px tall instead of 215.
         var PageHeight = Constants.IsCompactLayout ? 195 : 215;
-        mrq(Constants.Width - 270, 0, 270, PageHeight, null);
+        AddFormBase(Constants.Width - 270, 0, 270, PageHeight, null);
 
         var X = 5;
         var Y = 0;
@@ -170,7 +170,7 @@ class RouteForm : FormBase
 
         // The charts button is 145 + 5 + 110 = 260 px wide, so it spans both the caption column
         // and the button column.
-        mtb(StringTable.Lookup(59037), X, Y, ButtonWidthStd + 5 + ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_SetCharts));
+        AddButton(StringTable.Lookup(59037), X, Y, ButtonWidthStd + 5 + ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_SetCharts));
 
         #region Altitude Adjustment Buttons
 
@@ -179,7 +179,7 @@ class RouteForm : FormBase
         X += ButtonWidthStd + 5;
         Y = 5;
 
-        altitudeUpButton = mtb(StringTable.Lookup(158465), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeUpSmall));
+        altitudeUpButton = AddButton(StringTable.Lookup(158465), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeUpSmall));
         altitudeUpButton.RepeatClicks = false;
         altitudeUpButton.HeldRepeat += handleClick_AltitudeUp;
         altitudeUpButton.Released += handleClick_Reanalyze;
@@ -188,14 +188,14 @@ class RouteForm : FormBase
         altitudeField = this.AddControl<TextField>(new TextField("", new Rectangle(X + 1, Y, ButtonWidthNarrow - 1, ButtonHeightAdjusted), 3, FontScaling.Font16Regular));
 
         Y += SmallRowHeight;
-        altitudeDownButton = mtb(StringTable.Lookup(158473), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeDownSmall));
+        altitudeDownButton = AddButton(StringTable.Lookup(158473), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeDownSmall));
         altitudeDownButton.RepeatClicks = false;
         altitudeDownButton.HeldRepeat += handleClick_decreaseAltitude;
         altitudeDownButton.Released += handleClick_Reanalyze;
 
         #endregion //Altitude Adjustment Buttons
 
-        __nddbbb6e3dcf507ff32652006();
+        FinishLayout();
     }
 
 

@@ -96,7 +96,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// The keypad is as tall as one key is wide, and both the results panel height and the
 		// keypad top are taken from this value.
 		int keypadHeight = NumericKeypad.GetKeyWidth(5);
-		msi();
+		ClearContent();
 		bool compact = Constants.IsPortraitMode && Constants.IsCompactLayout;
 		bool sideBySide = !Constants.IsPortraitMode && Constants.IsCompactLayout;
 		int buttonWidth = compact ? 88 : 125;
@@ -177,7 +177,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// Setting the text here may fire OnKeypadChanged, which copies it into the query field.
 		QueryText = initialText;
 		ControlBase.EqualizeFontSizes(new ControlBase[] { clearButton, recentButton, filterButton, findButton, selectButton, cancelButton });
-		base.__nddbbb6e3dcf507ff32652006();
+		base.FinishLayout();
 	}
 
 	void AddHintLabels()

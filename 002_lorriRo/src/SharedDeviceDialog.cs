@@ -27,7 +27,7 @@ internal class SharedDeviceDialog : FormBase
 
     private void InitializeLayout()
     {
-        this.mrq(0, 0, 460, 325, StringTable.Lookup(136936));
+        this.AddFormBase(0, 0, 460, 325, StringTable.Lookup(136936));
         this.mrp();
 
         int x = 10;
@@ -47,11 +47,11 @@ internal class SharedDeviceDialog : FormBase
         // each is 215.
         int buttonWidth = (Width - 30) / 2;
 
-        mtb(StringTable.Lookup(136912), x, y, buttonWidth, new Action<ControlBase, Point>(OnCancelClicked));
+        AddButton(StringTable.Lookup(136912), x, y, buttonWidth, new Action<ControlBase, Point>(OnCancelClicked));
         x += buttonWidth + 10;
-        mtb(StringTable.Lookup(136919), x, y, buttonWidth, new Action<ControlBase, Point>(OnOkClicked)).zwo = true;
+        AddButton(StringTable.Lookup(136919), x, y, buttonWidth, new Action<ControlBase, Point>(OnOkClicked)).zwo = true;
 
-        base.__nddbbb6e3dcf507ff32652006();
+        base.FinishLayout();
     }
 
 

@@ -52,10 +52,10 @@ internal class TimeEditDialog: FormBase
 	protected void BuildControls()
 	{
 		int keyWidth = NumericKeypad.GetKeyWidth(5);
-		int height = this.aaga + 5 + keyWidth + 10 + PushButton.DefaultSize + 10;
-		this.mrq(0, 0, 475, height, this.Caption);
+		int height = this.HeaderHeight + 5 + keyWidth + 10 + PushButton.DefaultSize + 10;
+		this.AddFormBase(0, 0, 475, height, this.Caption);
 		int left = 10;
-		int num = this.mop.Bottom + 5;
+		int num = this.LayoutMetrics.Bottom + 5;
 		this.mor = this.AddControl<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
 		this.mor.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
 		this.mor.MaxLength = 2;
@@ -69,10 +69,10 @@ internal class TimeEditDialog: FormBase
 		this.minutesField = this.AddField(StringTable.Lookup(194756), ref num);
 		int buttonWidth = (base.Width - 40) / 2;
 		num = this.mor.Bottom + 10;
-		this.resetButton = this.mtb(StringTable.Lookup(1670), left, num, buttonWidth, new Action<ControlBase, Point>(this.OnReset));
-		this.okButton = this.mtb(StringTable.Lookup(1722), this.resetButton.Right + 20, num, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
+		this.resetButton = this.AddButton(StringTable.Lookup(1670), left, num, buttonWidth, new Action<ControlBase, Point>(this.OnReset));
+		this.okButton = this.AddButton(StringTable.Lookup(1722), this.resetButton.Right + 20, num, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
 		this.UpdateFields();
-		this.__nddbbb6e3dcf507ff32652006();
+		this.FinishLayout();
 	}
 
 	private TextField AddField(string a, ref int b)

@@ -49,7 +49,7 @@ namespace lorriRo
 		{
 			System.Drawing.Rectangle rectangle;
 
-			this.msi();
+			this.ClearContent();
 
 			DetailLeft = 120;
 
@@ -132,7 +132,7 @@ namespace lorriRo
 				OkButton
 			});
 
-			this.__nddbbb6e3dcf507ff32652006();
+			this.FinishLayout();
 		}
 
 		private void OnRetryClicked(ControlBase a, Point b)
@@ -245,7 +245,7 @@ namespace lorriRo
 			// The finally block makes the closing call run even if building a tile throws.
 			try
 			{
-				this.mtl();
+				this.BeginUpdate();
 
 				this.ContentPanel.ClearControls();
 
@@ -304,7 +304,7 @@ namespace lorriRo
 			}
 			finally
 			{
-				this.mtn();
+				this.EndUpdate();
 			}
 
 			AppState.Map.SetMapChanged(StringTable.Lookup(167496));

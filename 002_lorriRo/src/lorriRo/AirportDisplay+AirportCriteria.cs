@@ -504,9 +504,9 @@ using static lorriRo.NavDB.Find;
 			private void BuildLayout()
 			{
 				this.TopMost = true;
-				this.aaga -= 5;
+				this.HeaderHeight -= 5;
 				Point point = this.location;
-				this.mrq(point.X, point.Y, 420, 220, StringTable.Lookup(159342));
+				this.AddFormBase(point.X, point.Y, 420, 220, StringTable.Lookup(159342));
 				StatusNotifier.BackColor = (iColor)Resources.oam.ActiveColor;
 				int margin = 5;
 				int left = margin - 5;
@@ -538,7 +538,7 @@ using static lorriRo.NavDB.Find;
 				searchButton.Highlighted = true;
 				searchButton.Click += new Action<ControlBase, Point>(this.OnSearchClicked);
 				ControlBase.EqualizeFontSizes(new ControlBase[] { this.fuelCheck, this.platesCheck, this.lightedRunwayCheck, this.runwayLengthCheck });
-				base.__nddbbb6e3dcf507ff32652006();
+				base.FinishLayout();
 			}
 
 			private void UpdateAircraftLabel()

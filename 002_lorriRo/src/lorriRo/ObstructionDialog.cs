@@ -57,7 +57,7 @@ namespace lorriRo {
             bool bIsCompactLayout = Constants.IsCompactLayout;
             bool bIsPortraitMode = bIsCompactLayout && Constants.IsPortraitMode;
 
-            this.msi();
+            this.ClearContent();
 
             if (Constants.IsCompactLayout)
                 this.ButtonHeight = 42;

@@ -18,11 +18,11 @@ namespace lorriRo
     }
     private void BuildLayout()
     {
-      this.mrq(0, 0, 460, 265, StringTable.Lookup(132698));
+      this.AddFormBase(0, 0, 460, 265, StringTable.Lookup(132698));
       this.mrp();
       var left = 10;
       // Content starts 5 pixels below the title bar's bottom edge.
-      var top = this.mop.Bottom + 5;
+      var top = this.LayoutMetrics.Bottom + 5;
       var label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(132736), new Rectangle(left, top, base.Width - 20, 60), 0, FontScaling.Font16Regular, (ThemeBrush)null, (iColor)null));
       label.ifu = false;
       top = label.Bottom + 10;
@@ -32,10 +32,10 @@ namespace lorriRo
       // Two equal buttons fill the width with 10-pixel margins and a 10-pixel gap: 460 wide gives
       // 215 each.
       var width = (base.Width - 30) / 2;
-      this.mtb(StringTable.Lookup(56644), left, top, width, new System.Action<ControlBase, Point>(this.OnCancelClicked));
+      this.AddButton(StringTable.Lookup(56644), left, top, width, new System.Action<ControlBase, Point>(this.OnCancelClicked));
       left = left + (width + 10);
-      this.mtb(StringTable.Lookup(132805), left, top, width, new System.Action<ControlBase, Point>(this.OnShareClicked)).zwo = true;
-      base.__nddbbb6e3dcf507ff32652006();
+      this.AddButton(StringTable.Lookup(132805), left, top, width, new System.Action<ControlBase, Point>(this.OnShareClicked)).zwo = true;
+      base.FinishLayout();
     }
     private void OnShareClicked(ControlBase sender, Point point)
     {
