@@ -35,7 +35,7 @@ internal static class AppServices
 	/// The user accepted the start-up disclaimer (LicenseDialog.DisclaimerAccepted); the start-up tasks
 	/// wait for it.
 	/// </summary>
-	public static bool ztw;
+	public static bool DisclaimerAccepted;
 
 	/// <summary>
 	/// Web access allowed: not disabled in this build and a network is up. Downloads and the

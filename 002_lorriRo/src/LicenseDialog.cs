@@ -12,8 +12,8 @@ internal class LicenseDialog : FormBase
 
         public static bool DisclaimerAccepted
         {
-            get { return AppServices.ztw; }
-            set { AppServices.ztw = value; }
+            get { return AppServices.DisclaimerAccepted; }
+            set { AppServices.DisclaimerAccepted = value; }
         }
 
         /// <summary>

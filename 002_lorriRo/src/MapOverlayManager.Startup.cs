@@ -28,7 +28,7 @@ internal partial class MapOverlayManager {
     }
 
     private void ScheduleStartupTasks() {
-        if (!AppServices.ztw) {
+        if (!AppServices.DisclaimerAccepted) {
             lorriRo.Platform.Instance.ExecuteDelayedAction(lorriRo.Time.FromSeconds(2), new Action(ScheduleStartupTasks));
             return;
         }
