@@ -94,7 +94,7 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public IForm Owner { get; private set; }
 
-	public void fdu(IForm mainForm)
+	public void SetOwner(IForm mainForm)
 	{
 		Owner = mainForm;
 	}

@@ -169,7 +169,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// Before the first render: the start-up is over, so savers and layout work may go on.
 	/// </summary>
-	public void fay()
+	public void EndStartupMode()
 	{
 		SetStartupMode(false);
 	}
@@ -177,7 +177,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// Set false when the controller builds the map controls (the controls are not laid out yet).
 	/// </summary>
-	public bool ztv { get; set; }
+	public bool AreControlsLaidOut { get; set; }
 
 	/// <summary>
 	/// Stores the display orientation the user chose (DisplayState.DeviceOrientation).

@@ -207,7 +207,7 @@ internal partial class MapOverlayManager {
             lorriRo.EFIS.Instance.Initialize();
             AppState.InstrumentOptions = lorriRo.MapControls.InstrumentSettings.Load();
             AppState.ActiveFlightPlan = new lorriRo.FlightPlan();
-            AppServices.AppSettings.ztv = false;
+            AppServices.AppSettings.AreControlsLaidOut = false;
             bootLog.Add(StringTable.Lookup(304871));
             BuildMapControls(bootLog, false, StringTable.Lookup(304840));
             bootLog.Add(StringTable.Lookup(303373));
@@ -333,7 +333,7 @@ internal partial class MapOverlayManager {
             if (!InitializeApplication()) {
                 return false;
             }
-            AppServices.AppSettings.fay();
+            AppServices.AppSettings.EndStartupMode();
             AppState.Map.StartRendering(this, StringTable.Lookup(176891));
             AppState.Map.ImagePainted += new Action(lorriRo.SerialDevices.GyroController.RenderInstrument);
             ApplyDisplayMode(false);

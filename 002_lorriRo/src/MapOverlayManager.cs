@@ -499,7 +499,7 @@ internal partial class MapOverlayManager
             this.MainForm.Left = left;
             this.MainForm.Top = top;
             instance.Add(StringTable.Lookup(310978));
-            AppServices.AppSettings.fdu(AppState.MainForm);
+            AppServices.AppSettings.SetOwner(AppState.MainForm);
             instance.Add("STEP 19:  MainWVM Loading Complete..");
         }
         catch (Exception ex)
