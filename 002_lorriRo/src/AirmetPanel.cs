@@ -15,7 +15,7 @@ internal class AirmetPanel : FormBase
     {
         // In plate mode (NonGeorefPlates) the active layer is switched off before the SUA overlay is shown.
         if (lorriRo.AviationMap.Instance.MapModeType == lorriRo.AviationMap.ModeType.NonGeorefPlates)
-            AppState.MapEventRouter.ykc(lorriRo.Charts.Controller.ActiveLayer, false);
+            AppState.MapEventRouter.SetLayerVisible(lorriRo.Charts.Controller.ActiveLayer, false);
         lorriRo.MET.Suas.ShowOnMap = true;
         var dlg = new AirmetPanel();
         dlg.Show();

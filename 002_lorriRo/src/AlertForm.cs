@@ -323,7 +323,7 @@ internal class AlertForm : FormBase
     /// </summary>
     protected override bool CanClose()
     {
-        AppState.MapEventRouter.ygs();
+        AppState.MapEventRouter.UpdateAlertIndicator();
         UpdateTopMost();
         StatusNotifier.jja();
         currentIndex = 0;
@@ -415,7 +415,7 @@ internal class AlertForm : FormBase
             AlertForm.alertManager.RaiseAlertsUpdated();
         }
 
-        AppState.MapEventRouter.ygs();
+        AppState.MapEventRouter.UpdateAlertIndicator();
         if (DetailForm.aamp != null)
         {
             if (DetailForm.aamp.Visible)

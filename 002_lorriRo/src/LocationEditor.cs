@@ -652,7 +652,7 @@ using lorriRo.Data;
 			// savedLocation is set here only, so it is null for any close that does not pass
 			// through Finish.
 			savedLocation = existingLocation;
-			AppState.MapEventRouter.ymt();
+			AppState.MapEventRouter.SetMapChanged();
             aagl = iDialogResult.OK;
 			Close();
 		}

@@ -65,20 +65,4 @@ internal partial class MapOverlayManager
 	{
 		LayoutControls();
 	}
-
-	/// <summary>
-	/// Selects an instrument group by index (SetActiveInstrumentGroup; out-of-range wraps).
-	/// </summary>
-	public void yib(int index)
-	{
-		SetActiveInstrumentGroup(index);
-	}
-
-	/// <summary>
-	/// The alert list changed or closed: brings the map's alert indicator up to date.
-	/// </summary>
-	public void ygs()
-	{
-		UpdateAlertIndicator();
-	}
 }

@@ -111,14 +111,6 @@ internal partial class MapOverlayManager
 	public bool yca { get; set; } = true;
 
 	/// <summary>
-	/// The app is closing: the port scans stop and ADS-B bytes are no longer decoded.
-	/// </summary>
-	public bool ydx
-	{
-		get { return IsShuttingDown; }
-	}
-
-	/// <summary>
 	/// The map's zoom-to-fit is pending (cleared once applied).
 	/// </summary>
 	public bool ydn { get; set; }
@@ -136,11 +128,6 @@ internal partial class MapOverlayManager
 	}
 
 	public lorriRo.SketchModeManager MouseHandler
-	{
-		get { return lorriRo.SketchModeManager.Instance; }
-	}
-
-	public lorriRo.SketchModeManager aavw
 	{
 		get { return lorriRo.SketchModeManager.Instance; }
 	}
@@ -290,15 +277,6 @@ internal partial class MapOverlayManager
 	}
 
 	/// <summary>
-	/// The pinch zoom snapped to the chart layer's scales in the pinch's direction
-	/// (SnapScaleToChartLayer).
-	/// </summary>
-	public int yju(int scale, int direction)
-	{
-		return SnapScaleToChartLayer(scale, direction);
-	}
-
-	/// <summary>
 	/// The next zoom scale one step in a direction by a factor (ComputeNextZoomScale).
 	/// </summary>
 	public int StepScale(bool zoomIn, int direction, int currentScale, double factor)
@@ -348,11 +326,6 @@ internal partial class MapOverlayManager
 	/// ChangeEliteActivePanelIfNeeded, ConsolidateCommands and CheckOverlayStatus are the callers'
 	/// names.
 	/// </summary>
-	public void yhw(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
-	{
-		BuildMapControls(bootLog, firstPass, reason);
-	}
-
 	public void ReloadActivePanel(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
 	{
 		BuildMapControls(bootLog, firstPass, reason);
@@ -396,32 +369,6 @@ internal partial class MapOverlayManager
 	}
 
 	/// <summary>
-	/// The chart layer or a panel closed, or sketch panning changed: the controls are laid out
-	/// again. ylz, yii and yhs are the callers' names.
-	/// </summary>
-	public void ylz()
-	{
-		RefreshLayout();
-	}
-
-	public void yii()
-	{
-		RefreshLayout();
-	}
-
-	public void yhs()
-	{
-		RefreshLayout();
-	}
-
-	/// <summary>
-	/// A user waypoint was saved: the map's layers are rebuilt.
-	/// </summary>
-	public void ymt()
-	{
-		SetMapChanged();
-	}
-
 	/// <summary>
 	/// The controller's popup menu is open; ymb closes it before a map control takes the click.
 	/// </summary>
@@ -434,22 +381,6 @@ internal partial class MapOverlayManager
 	{
 		lorriRo.Application.PopupMenu.CloseActiveInstance();
 		activeMenu = null;
-	}
-
-	/// <summary>
-	/// The controller is set up, so map zoom changes apply.
-	/// </summary>
-	public bool ycd
-	{
-		get { return IsInitialized; }
-	}
-
-	/// <summary>
-	/// ADS-B parsing pauses while the demo flight (the main menu's toggle) runs.
-	/// </summary>
-	public bool xzo
-	{
-		get { return DemoMode; }
 	}
 
 	/// <summary>
@@ -470,19 +401,14 @@ internal partial class MapOverlayManager
 	}
 
 	/// <summary>
-	/// Shows or hides a chart layer: hiding leaves the chart view (LeaveChartView). ykc and
-	/// ShowActiveLayerInSplit are the callers' names.
+	/// Shows or hides a chart layer: hiding leaves the chart view (LeaveChartView).
+	/// ShowActiveLayerInSplit is the callers' other name.
 	/// </summary>
 	public void SetLayerVisible(lorriRo.Charts.GeorefPlateLayer layer, bool visible)
 	{
 		if (layer != null && !visible)
 			LeaveChartView(layer, false);
 		Refresh();
-	}
-
-	public void ykc(lorriRo.Charts.GeorefPlateLayer layer, bool visible)
-	{
-		SetLayerVisible(layer, visible);
 	}
 
 	public void ShowActiveLayerInSplit(lorriRo.Charts.GeorefPlateLayer layer, bool visible)

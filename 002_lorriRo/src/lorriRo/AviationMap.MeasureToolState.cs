@@ -109,7 +109,7 @@ namespace lorriRo
 					}
 				}
 			}
-			if (AppState.MapEventRouter.ycd)
+			if (AppState.MapEventRouter.IsInitialized)
 			{
 				return;
 			}

@@ -145,8 +145,8 @@ namespace lorriRo
 				isMapZoomEnabled = value;
 				if (IsSketchMode)
 				{
-					AppState.MapEventRouter.aavw.IsPanningOn = isMapZoomEnabled;
-					AppState.MapEventRouter.yii();
+					AppState.MapEventRouter.Sketch.IsPanningOn = isMapZoomEnabled;
+					AppState.MapEventRouter.RefreshLayout();
 					AllowFastRenderInSketchMode();
 				}
 			}
@@ -254,7 +254,7 @@ namespace lorriRo
 				int zoom = (int)((float)cachedZoomLevel / pinchEventArgs.Scale);
 				ClampToZoomRange(ref zoom);
 				int direction = (pinchEventArgs.Scale > 1f) ? (-1) : 1;
-				int nextZoom = AppState.MapEventRouter.yju(zoom, direction);
+				int nextZoom = AppState.MapEventRouter.SnapScaleToChartLayer(zoom, direction);
 				if (nextZoom != 0 && nextZoom != zoom)
 				{
 					if (nextZoom != lastPinchZoom)

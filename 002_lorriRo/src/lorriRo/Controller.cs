@@ -257,7 +257,7 @@ namespace lorriRo
                 {
                     QueueFitFullScreenPlateToScreen(chart, true);
                 }
-                AppState.MapEventRouter.yhw(null, false, StringTable.Lookup(54101));
+                AppState.MapEventRouter.BuildMapControls(null, false, StringTable.Lookup(54101));
                 AppState.Map.TrackingAirplane = false;
                 return true;
             }

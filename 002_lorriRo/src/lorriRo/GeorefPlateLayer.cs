@@ -161,7 +161,7 @@ namespace lorriRo
                                 CurrentChart = null;
                                 AppServices.AppSettings.CloseOpacitySlider(this);
                                 AppServices.AppSettings.CloseChartView(true);
-                                AppState.MapEventRouter.ylz();
+                                AppState.MapEventRouter.RefreshLayout();
                             }
                             return;
                         }
@@ -169,7 +169,7 @@ namespace lorriRo
                         if (newPlateChart != CurrentChart)
                         {
                             Controller.ShowChart(newPlateChart, false);
-                            AppState.MapEventRouter.ylz();
+                            AppState.MapEventRouter.RefreshLayout();
                             Controller.NotifyUserOfPlate();
                         }
                     }

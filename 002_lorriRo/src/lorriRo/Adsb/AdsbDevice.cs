@@ -1171,7 +1171,7 @@ namespace lorriRo.Adsb
 
 		private bool ParseAdsbMessages()
 		{
-			if (AppState.MapEventRouter.xzo)
+			if (AppState.MapEventRouter.DemoMode)
 			{
 				_timeOfLastBytesReceived = Time.ApplicationTime;
 				return false;
@@ -1227,7 +1227,7 @@ namespace lorriRo.Adsb
 			{ if (received.Length != 0) { if (!HasRawDataLoggingStarted) { StartAdsbLoggerNow(); } if (Recorder != null) { Recorder.RecordBytes(received); } } }
 
 
-			if (AppState.MapEventRouter.ydx) { return false; }
+			if (AppState.MapEventRouter.IsShuttingDown) { return false; }
 
 
 			// Any non-empty read extends the 60 s transmission window.

@@ -670,7 +670,7 @@ namespace lorriRo.MapControls
                                 old.InstrumentInfos.Add(g.Clone());
                         }
                         AppState.InstrumentOptions.Save();
-                        AppState.MapEventRouter.yhw(null, false, "SettingsMenu");
+                        AppState.MapEventRouter.BuildMapControls(null, false, "SettingsMenu");
                         AviationMap.Instance.SetMapChanged("SettingsMenu");
                     }
                     break;
@@ -697,7 +697,7 @@ namespace lorriRo.MapControls
                 // The clone is added at the end, so its index is Count - 1, and that index is
                 // selected.
                 AppState.InstrumentOptions.InstrumentGroups.Add(igclone);
-                AppState.MapEventRouter.yib(AppState.InstrumentOptions.InstrumentGroups.Count - 1);
+                AppState.MapEventRouter.SetActiveInstrumentGroup(AppState.InstrumentOptions.InstrumentGroups.Count - 1);
                 AppState.InstrumentOptions.Save();
             }
             else
@@ -714,13 +714,13 @@ namespace lorriRo.MapControls
                 // Replaces every group with a copy of the default and selects group 0, which the
                 // default always has.
                 AppState.InstrumentOptions = GetDefault().Clone();
-                AppState.MapEventRouter.yib(0);
+                AppState.MapEventRouter.SetActiveInstrumentGroup(0);
                 AppState.InstrumentOptions.Save();
             }
         }
         private static void SelectGroup_Selected(Coordinate coord, System.Drawing.Point point, object tag)
         {
-            AppState.MapEventRouter.yib(Convert.ToInt32(tag));
+            AppState.MapEventRouter.SetActiveInstrumentGroup(Convert.ToInt32(tag));
         }
     }
 }

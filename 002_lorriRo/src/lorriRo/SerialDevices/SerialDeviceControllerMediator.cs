@@ -103,7 +103,7 @@ namespace lorriRo.SerialDevices
                 return;
             }
 
-            if (AppState.FeatureFlags.ydx)
+            if (AppState.FeatureFlags.IsShuttingDown)
             {
                 return;
             }
