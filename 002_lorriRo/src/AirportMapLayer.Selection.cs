@@ -179,7 +179,7 @@ internal partial class AirportMapLayer : FormBase {
         AppServices.AppSettings.ConfigureOverlayLayer(lorriRo.Radar.MapLayer.Instance);
     }
     private void ShowTransOverlay(ControlBase control, System.Drawing.Point point) {
-        AppState.MapEventRouter.ymm(3);
+        AppState.MapEventRouter.ShowMapOverlayLayers(3);
         AppServices.AppSettings.ConfigureOverlayLayer(AppState.Map.CurrentMap.TransOverlayLayer);
         CloseWindow();
     }

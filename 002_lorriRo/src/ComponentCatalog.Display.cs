@@ -148,9 +148,9 @@ internal partial class ComponentCatalog : FormBase
         if (IsPending)
         {
             IsPending = false;
-            if (AppState.FeatureFlags.yca && !InfoHeader.Enabled)
+            if (AppState.FeatureFlags.IsCatalogHintDue && !InfoHeader.Enabled)
             {
-                AppState.FeatureFlags.yca = false;
+                AppState.FeatureFlags.IsCatalogHintDue = false;
                 MarkDataUpdated();
                 lorriRo.iMessageBox.ShowModal(this, StringTable.Lookup(181018), StringTable.Lookup(181172), lorriRo.iMessageBox.Buttons.OK);
             }

@@ -87,14 +87,14 @@ internal partial class MapOverlayManager
 	/// The device's version string sent with web requests (AccountApi's path, the time server's
 	/// query).
 	/// </summary>
-	public string ygb()
+	public string GetVersionString()
 	{
 		return LatestSoftwareVersion.ToString();
 	}
 
 	public string ServerQueryString()
 	{
-		return "v=" + ygb();
+		return "v=" + GetVersionString();
 	}
 
 	/// <summary>
@@ -108,12 +108,12 @@ internal partial class MapOverlayManager
 	/// <summary>
 	/// The catalog's first-opening hint is still due (cleared once shown).
 	/// </summary>
-	public bool yca { get; set; } = true;
+	public bool IsCatalogHintDue { get; set; } = true;
 
 	/// <summary>
 	/// The map's zoom-to-fit is pending (cleared once applied).
 	/// </summary>
-	public bool ydn { get; set; }
+	public bool IsZoomToFitPending { get; set; }
 
 	// ---- Sketching (SketchModeManager) ----
 
@@ -317,7 +317,7 @@ internal partial class MapOverlayManager
 	/// <summary>
 	/// A Nexrad frame arrived and waits to be drawn.
 	/// </summary>
-	public bool aawk { get; set; }
+	public bool IsNexradFramePending { get; set; }
 
 	// ---- Rebuilding the on-map controls ----
 
@@ -357,7 +357,7 @@ internal partial class MapOverlayManager
 	/// <summary>
 	/// Settings changed: the layers take them and the map redraws.
 	/// </summary>
-	public void ylf()
+	public void ApplySettingsAndRedraw()
 	{
 		ApplySettingsToLayers();
 		Refresh();
@@ -370,14 +370,14 @@ internal partial class MapOverlayManager
 
 	/// <summary>
 	/// <summary>
-	/// The controller's popup menu is open; ymb closes it before a map control takes the click.
+	/// The controller's popup menu is open; ClosePopupMenu closes it before a map control takes the click.
 	/// </summary>
-	public bool ydo
+	public bool IsPopupMenuOpen
 	{
 		get { return activeMenu != null; }
 	}
 
-	public void ymb()
+	public void ClosePopupMenu()
 	{
 		lorriRo.Application.PopupMenu.CloseActiveInstance();
 		activeMenu = null;
@@ -388,16 +388,11 @@ internal partial class MapOverlayManager
 	/// </summary>
 	public int ActiveOverlayLayer { get; private set; }
 
-	public void ymm(int overlayIndex)
+	public void ShowMapOverlayLayers(int overlayIndex)
 	{
 		ActiveOverlayLayer = overlayIndex;
 		UpdateMapOverlays();
 		Refresh();
-	}
-
-	public void ShowMapOverlayLayers(int overlayIndex)
-	{
-		ymm(overlayIndex);
 	}
 
 	/// <summary>

@@ -492,7 +492,7 @@ namespace lorriRo
                 if (Math.Abs(c2.Latitude.BaseUnits) < 2000 &&
                     Math.Abs(c2.Longitude.BaseUnits) < 2000)
                 {
-                    AppContext.FeatureFlags.ydn = false;
+                    AppContext.FeatureFlags.IsZoomToFitPending = false;
                     ClearEarliestTimeForNextRender("Same location");
                     QuickDrawMode = false;
                     ImageManager.EarliestTimeToCombine = Time.Zero;
@@ -506,7 +506,7 @@ namespace lorriRo
                     DisableNextFastZoom = true;
                     SetModifiedCenterLocation(center, zlRat);
                     QuickDrawMode = false;
-                    AppContext.FeatureFlags.ydn = false;
+                    AppContext.FeatureFlags.IsZoomToFitPending = false;
                     ImageManager.EarliestTimeToCombine = Time.Zero;
                     ClearEarliestTimeForNextRender("Snap to rc");
                     SetMapChanged("Quickview2Landscape");

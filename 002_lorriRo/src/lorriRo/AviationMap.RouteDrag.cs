@@ -293,8 +293,8 @@ namespace lorriRo
                     // beneath them can be reached.
                     if (Layer.IsFrontMost && AppState.IsInstrumentConfigMode)
                         continue;
-                    if (AppState.MapEventRouter.ydo)
-                        AppState.MapEventRouter.ymb();
+                    if (AppState.MapEventRouter.IsPopupMenuOpen)
+                        AppState.MapEventRouter.ClosePopupMenu();
                     ActiveMapControl = Layer;
                     // Records where the control was at press time; mouse-up compares against it to
                     // detect whether the control moved.

@@ -106,7 +106,7 @@ namespace lorriRo.Application
 			}
 
 			AppState.AppSettings.Save();
-			AppState.MapEventRouter.ylf();
+			AppState.MapEventRouter.ApplySettingsAndRedraw();
 			point.X -= 100;
 			if (point.X < 0)
 				point.X = 0;
@@ -143,7 +143,7 @@ namespace lorriRo.Application
 		{
 			AppState.AppSettings.ShowTimeOnDistanceRings = !AppState.AppSettings.ShowTimeOnDistanceRings;
 			AppState.AppSettings.Save();
-			AppState.MapEventRouter.ylf();
+			AppState.MapEventRouter.ApplySettingsAndRedraw();
 			AppState.Map.SetMapChanged("Distance Rings");
 			// The map display menu is reopened at the point that was handed in as the item value,
 			// not at the tap point.
@@ -303,7 +303,7 @@ namespace lorriRo.Application
 				// reads the new value.
 				AppState.AppSettings.AutoDisplayAirportsWhenOnGround = !AppState.AppSettings.AutoDisplayAirportsWhenOnGround;
 				AppState.AppSettings.Save();
-				AppState.MapEventRouter.ylf();
+				AppState.MapEventRouter.ApplySettingsAndRedraw();
 				AppState.Map.SetMapChanged("Toggle Airport Display");
 			}
 
@@ -349,7 +349,7 @@ namespace lorriRo.Application
 				// level.
 				AppState.AppSettings.AutoTaxiExitZoom = 0;
 				AppState.AppSettings.Save();
-				AppState.MapEventRouter.ylf();
+				AppState.MapEventRouter.ApplySettingsAndRedraw();
 				AppState.Map.SetMapChanged("Toggle Airport Display");
 			}
 			ShowMapDisplayMenu(AutoDisplayMenuPoint);
@@ -359,7 +359,7 @@ namespace lorriRo.Application
 		{
 			AppState.AppSettings.AutoDisplayAirportsWhenOnGround = false;
 			AppState.AppSettings.Save();
-			AppState.MapEventRouter.ylf();
+			AppState.MapEventRouter.ApplySettingsAndRedraw();
 			AppState.Map.SetMapChanged("Toggle Airport Display");
 			System.Drawing.Point z = AutoDisplayMenuPoint;
 			ShowMapDisplayMenu(z);

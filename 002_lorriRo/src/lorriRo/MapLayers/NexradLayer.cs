@@ -501,7 +501,7 @@ namespace lorriRo.MapLayers
 
                 #region  Document the information to the mouse tooltip.
 
-                AppState.MapEventRouter.aawk = true;
+                AppState.MapEventRouter.IsNexradFramePending = true;
 
                 int   towers = lorriRo.Adsb.AdsbDevice.TowerCount;
                 // Tooltip text: the tower count, an animation hint when more than one image
