@@ -349,7 +349,7 @@ internal partial class AirportMapLayer : FormBase
         {
             // Relayout is flagged before the METAR view opens.
             AirportMapLayer.NeedsRelayout = true;
-            AppServices.AppSettings.ezy(this.Owner.Position, this.MetarStub, false, false, false);
+            AppServices.AppSettings.ShowInfoPanel(this.Owner.Position, this.MetarStub, false, false, false);
         }
 		
         private LabelLayer AddOverlay(ControlBase parent, LabelLayer label)

@@ -484,13 +484,13 @@ internal partial class AppSettingsFacade
 	/// while a form of the kind named by their lookup is in front. BaseImage is the radar's name
 	/// for it.
 	/// </summary>
-	public FormBase ztl
+	public FormBase ActiveForm
 	{
 		get { return FormBase.ActiveForm as FormBase; }
 	}
 
 	public FormBase BaseImage
 	{
-		get { return ztl; }
+		get { return ActiveForm; }
 	}
 }

@@ -93,7 +93,7 @@ internal partial class AppSettingsFacade
 	/// Asks whether to take the flight plan another device shares on the LAN
 	/// (SharedDeviceDialog); OK takes it.
 	/// </summary>
-	public iDialogResult fbn(string name, string planText, string sourceDevice)
+	public iDialogResult AskToTakeSharedPlan(string name, string planText, string sourceDevice)
 	{
 		SharedDeviceDialog dialog = new SharedDeviceDialog(name, planText, sourceDevice);
 		return dialog.ShowDialog();

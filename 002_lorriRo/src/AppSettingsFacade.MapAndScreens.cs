@@ -123,7 +123,7 @@ internal partial class AppSettingsFacade
 	/// Opens the info panel on a place (AirportMapLayer.ShowPanel); the last flag is unused by
 	/// the panel. OnButtonSelected is the instruments' name for it.
 	/// </summary>
-	public void ezy(Coordinate location, object item, bool highlightOnRoute, bool canAddToFlightPlan, bool unused)
+	public void ShowInfoPanel(Coordinate location, object item, bool highlightOnRoute, bool canAddToFlightPlan, bool unused)
 	{
 		AirportMapLayer.ShowPanel(location, item, highlightOnRoute, canAddToFlightPlan);
 	}
@@ -281,7 +281,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The opacity slider is open.
 	/// </summary>
-	public bool ztk
+	public bool IsOpacitySliderOpen
 	{
 		get { return OpacityForm.Current != null; }
 	}
@@ -723,7 +723,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The fuel unit changed: the layers and the map follow (as ApplySettingsToMap).
 	/// </summary>
-	public void faq(IForm owner, bool reopenMenu)
+	public void OnFuelUnitChanged(IForm owner, bool reopenMenu)
 	{
 		ApplySettingsToMap();
 	}
@@ -757,12 +757,12 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// A shared data transfer from another device arrived: the user files are synced.
 	/// </summary>
-	public bool ztm
+	public bool IsDeviceSyncEnabled
 	{
 		get { return !AppState.AppSettings.IsDeviceSyncingDisabled && AppCore.IsSignedIn(); }
 	}
 
-	public void fbl()
+	public void SyncSharedData()
 	{
 		StartSync("DataSharing");
 	}

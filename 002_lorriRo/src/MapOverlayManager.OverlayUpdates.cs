@@ -459,7 +459,7 @@ internal partial class MapOverlayManager
         {
             return;
         }
-        if ((AppServices.AppSettings.ztl != null) && (AppServices.AppSettings.ztl.BaseTypeName == StringTable.Lookup(32649)))
+        if ((AppServices.AppSettings.ActiveForm != null) && (AppServices.AppSettings.ActiveForm.BaseTypeName == StringTable.Lookup(32649)))
         {
             return;
         }

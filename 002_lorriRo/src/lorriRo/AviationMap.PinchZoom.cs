@@ -112,7 +112,7 @@ namespace lorriRo
 				}
 				else
 				{
-					AppServices.AppSettings.ezy(location, waypoint, flag, true, true);
+					AppServices.AppSettings.ShowInfoPanel(location, waypoint, flag, true, true);
 				}
 			}
 			NextAllowedDragTime = Time.ApplicationTime + Time.FromMilliseconds(200L);

@@ -130,7 +130,7 @@ namespace lorriRo
                     {
                         IsShowSuppressed = false;
 
-                        if (AppServices.AppSettings.ztk)
+                        if (AppServices.AppSettings.IsOpacitySliderOpen)
                             AppServices.AppSettings.CloseOpacitySlider(this);
                         return;
                     }
@@ -261,8 +261,8 @@ namespace lorriRo
                 renderer.MapView = map;
                 renderer.Opacity = opacity;
 
-                // With zero opacity and ztk set, no renderer runs at all.
-                if (renderer.Opacity == 0 && AppServices.AppSettings.ztk)
+                // With zero opacity and IsOpacitySliderOpen set, no renderer runs at all.
+                if (renderer.Opacity == 0 && AppServices.AppSettings.IsOpacitySliderOpen)
                     return;
 
                 // The diagram overlay is not drawn while HideAptDiagram is set; the plate overlay

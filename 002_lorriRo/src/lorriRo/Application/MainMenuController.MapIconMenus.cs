@@ -202,7 +202,7 @@ namespace lorriRo.Application
 					AppState.AppSettings.FuelingUnit = units;
 					Settings settings = AppState.AppSettings;
 					settings.Save();
-					AppServices.AppSettings.faq(null, false);
+					AppServices.AppSettings.OnFuelUnitChanged(null, false);
 					// A confirmed change returns without reopening the main menu. A declined
 					// change falls through and reopens it.
 					return;

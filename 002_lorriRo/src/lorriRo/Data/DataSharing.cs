@@ -345,7 +345,7 @@ namespace lorriRo.Data
                                     }
 
                         // Ask if the user wants to accept the plan from another device
-                        result = AppServices.AppSettings.fbn(name, planText, dataString);
+                        result = AppServices.AppSettings.AskToTakeSharedPlan(name, planText, dataString);
                     }
 
                     _earliestTimeToAskForUserApprovalOfLastSwappedDevice = Time.ApplicationTime + Time.FromMinutes(3);
@@ -370,8 +370,8 @@ namespace lorriRo.Data
                             FlightPlan.IsAutoUpdatingToSharedFlightPlanInProgress = false;
                         }
 
-                        if (isSharingDetectedFromAnotherDevice || AppServices.AppSettings.ztm)
-                            AppServices.AppSettings.fbl();
+                        if (isSharingDetectedFromAnotherDevice || AppServices.AppSettings.IsDeviceSyncEnabled)
+                            AppServices.AppSettings.SyncSharedData();
                         else
                             AppState.MapEventRouter.MessageView.AddMessage(4, "The Google Earth device is receiving a data transfer");
                     }
