@@ -102,9 +102,9 @@ namespace lorriRo
             if (otherSUA == null)
                 return (false);
 
-            Airspace obj1 = otherSUA;
-            Airspace obj2 = this;
-            if ((object) obj1 == (object) obj2)
+            Airspace other = otherSUA;
+            Airspace self = this;
+            if ((object) other == (object) self)
                 return (true);
 
             if (IdName != otherSUA.IdName)

@@ -171,7 +171,7 @@ namespace lorriRo
                     String5 t1 = new String5();
 
                     var count = this.PathCount;
-                    for (var num = 0; num < count; ++num)
+                    for (var index = 0; index < count; ++index)
                     {
                         string name = "";
                         if (this.Transitions1 != null && this.Transitions1.Count > 0)
@@ -236,20 +236,20 @@ namespace lorriRo
                 // GetAllPaths so that the IDs and the paths line up.
                 var suffix = withSuffix ? ArincDB.Suffix : "/";
 
-                for (var num = 0; num < count; ++num)
+                for (var index = 0; index < count; ++index)
                 {
                     string name = "";
                     if (this.Transitions1 != null)
                     {
                         // The first transition varies fastest. For example, with 3 first and 2
-                        // second transitions, num 4 gives first index 1 and second index 2.
-                        name = this.Transitions1.ElementAt(num % this.Transitions1.Count).Key.Value;
+                        // second transitions, index 4 gives first index 1 and second index 2.
+                        name = this.Transitions1.ElementAt(index % this.Transitions1.Count).Key.Value;
                     }
                     if (this.Transitions2 != null)
                     {
                         if (this.Transitions1 != null)
                             name += suffix;
-                        name += this.Transitions2.ElementAt(num / (this.Transitions1 != null ? this.Transitions1.Count : 1)).Key.Value;
+                        name += this.Transitions2.ElementAt(index / (this.Transitions1 != null ? this.Transitions1.Count : 1)).Key.Value;
                     }
                     yield return name;
                 }

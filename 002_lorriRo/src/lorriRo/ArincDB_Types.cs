@@ -189,16 +189,16 @@ namespace lorriRo
 			/// </summary>
 			public Altitude GetMinimumAltitude()
 			{
-				int num;
+				int direction;
 				if (this.IsForwardPath)
 				{
-					num = 0;
+					direction = 0;
 				}
 				else
 				{
-					num = 1;
+					direction = 1;
 				}
-				return (num == 0) ? this.Waypoint.MinAltitude : this.Waypoint.MinAltitude2;
+				return (direction == 0) ? this.Waypoint.MinAltitude : this.Waypoint.MinAltitude2;
 			}
 			/// <summary>
 			/// The maximum applies in both directions; only the minimum depends on direction.

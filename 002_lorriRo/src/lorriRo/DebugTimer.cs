@@ -99,14 +99,14 @@ namespace lorriRo
 			DebugTimer.TimedEventsItem timedEventsItem = DebugTimer.TimedEvents[name];
 			// TickCount difference stays correct across its wrap as long as the interval is under
 			// about 24.8 days.
-			int num = Environment.TickCount - timedEventsItem.StartTime;
-			timedEventsItem.values[timedEventsItem.Index] = num;
+			int elapsedMs = Environment.TickCount - timedEventsItem.StartTime;
+			timedEventsItem.values[timedEventsItem.Index] = elapsedMs;
 			// Index is never incremented here, so this reset does not trigger from the shown code.
 			if (timedEventsItem.Index > 5)
 			{
 				timedEventsItem.Index = 0;
 			}
-			return num;
+			return elapsedMs;
 		}
 
 		/// <summary>
@@ -127,10 +127,10 @@ namespace lorriRo
 		{
 			// Time since the last ResetLogMsg, e.g. reset at 1000 ticks and append at 1250 gives
 			// "name = 250".
-			int num = Environment.TickCount - DebugTimer.logStartTicks;
+			int elapsedMs = Environment.TickCount - DebugTimer.logStartTicks;
 			if (string.IsNullOrEmpty(DebugTimer.LogMsg))
 			{
-				DebugTimer.LogMsg = msgAdd + " = " + num;
+				DebugTimer.LogMsg = msgAdd + " = " + elapsedMs;
 			}
 			else
 			{
@@ -140,7 +140,7 @@ namespace lorriRo
 					"\r\n",
 					msgAdd,
 					" = ",
-					num
+					elapsedMs
 				});
 			}
 			// Keeps only the last 120 characters, so the oldest text is cut, possibly mid-line.

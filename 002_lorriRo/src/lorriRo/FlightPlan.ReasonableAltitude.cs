@@ -262,18 +262,18 @@ namespace lorriRo
         /// </summary>
         private static int ComputeLowestFRAltitudeFt(int minAltFt, bool isNE, bool isVFR, int big)
         {
-            var num = isNE ? 1000 : 2000;
+            var altitudeFeet = isNE ? 1000 : 2000;
             if (isVFR)
             {
-                num += 500;
+                altitudeFeet += 500;
             }
             // A minAltFt at or below the base returns the base unchanged; zero or negative
             // minimums never lower it.
-            while (num < minAltFt)
+            while (altitudeFeet < minAltFt)
             {
-                num += big;
+                altitudeFeet += big;
             }
-            return num;
+            return altitudeFeet;
         }
 
         public void OnAltitudeUserAdjusted(Waypoint wp)

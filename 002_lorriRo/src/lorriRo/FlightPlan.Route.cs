@@ -457,15 +457,15 @@ namespace lorriRo
 			if (currentTarget == null)
 				return;
 
-			int num = Route.IndexOf(currentTarget);
-			if (num <= 0)
+			int targetIndex = Route.IndexOf(currentTarget);
+			if (targetIndex <= 0)
 				return;
 
-			currentDeparture = Route[num - 1];
+			currentDeparture = Route[targetIndex - 1];
 			// Skips a take-off end point directly before the target when an earlier waypoint
 			// exists.
-			if (currentDeparture.IsTakeOffEndPoint && num > 1)
-				currentDeparture = Route[num - 2];
+			if (currentDeparture.IsTakeOffEndPoint && targetIndex > 1)
+				currentDeparture = Route[targetIndex - 2];
 		}
 	}
 }

@@ -483,7 +483,7 @@ namespace lorriRo
         {
             List<Vertex> intersections = new List<Vertex>();
             Vertex currentPoint = null;
-            bool flag = false;
+            bool onClipPolygon = false;
             if (!InsertIntersections(intersectPoly, clippingPoly))
                 return null;
 
@@ -493,7 +493,7 @@ namespace lorriRo
             {
                 // Going backwards along the clip polygon keeps the part of the subject that lies
                 // outside the clip area.
-                if (flag)
+                if (onClipPolygon)
                     currentPoint = GetPreviousPoint(clippingPoly, intersections[intersections.Count - 1]);
                 else
                     currentPoint = GetNextPoint(intersectPoly, intersections[intersections.Count - 1]);
@@ -503,7 +503,7 @@ namespace lorriRo
                     return intersections;
                 intersections.Add(currentPoint);
                 if (currentPoint.IsShared)
-                    flag = !flag;
+                    onClipPolygon = !onClipPolygon;
             }
         }
 
@@ -657,9 +657,9 @@ namespace lorriRo
         /// </summary>
         static double CalcDistance(Vertex p1, Vertex p2)
         {
-            double num = Math.Pow(p1.GPoint.Longitude.Radians - p2.GPoint.Longitude.Radians, 2.0);
-            double num2 = Math.Pow(p1.GPoint.Latitude.Radians - p2.GPoint.Latitude.Radians, 2.0);
-            return Math.Sqrt(num + num2);
+            double longitudeSquared = Math.Pow(p1.GPoint.Longitude.Radians - p2.GPoint.Longitude.Radians, 2.0);
+            double latitudeSquared = Math.Pow(p1.GPoint.Latitude.Radians - p2.GPoint.Latitude.Radians, 2.0);
+            return Math.Sqrt(longitudeSquared + latitudeSquared);
         }
 
         /// <summary>
@@ -668,12 +668,12 @@ namespace lorriRo
         /// </summary>
         private static Vertex GetNextPoint(List<Vertex> initialList, Vertex point)
         {
-            int num = 0;
-            while (initialList[num] != point)
-                num++;
-            num++;
-            if (num < initialList.Count)
-                return initialList[num];
+            int index = 0;
+            while (initialList[index] != point)
+                index++;
+            index++;
+            if (index < initialList.Count)
+                return initialList[index];
             return initialList[0];
         }
         /// <summary>

@@ -1042,25 +1042,25 @@ namespace lorriRo
             }
             public long FindDistanceToLine(Coordinate point)
             {
-                long num = (long)(Slope * point.Longitude.BaseUnits) - point.Latitude.BaseUnits + Offset;
-                if (num < 0)
+                long signedDistance = (long)(Slope * point.Longitude.BaseUnits) - point.Latitude.BaseUnits + Offset;
+                if (signedDistance < 0)
                 {
-                    return -num;
+                    return -signedDistance;
                 }
                 else
                 {
-                    return num;
+                    return signedDistance;
                 }
             }
 
             public long FindDistanceToLine(Coordinate point, out bool isNegative)
             {
-                long num = (long)(Slope * point.Longitude.BaseUnits) - point.Latitude.BaseUnits + Offset;
-                if (isNegative = (num < 0))
+                long signedDistance = (long)(Slope * point.Longitude.BaseUnits) - point.Latitude.BaseUnits + Offset;
+                if (isNegative = (signedDistance < 0))
                 {
-                    return -num;
+                    return -signedDistance;
                 }
-                return num;
+                return signedDistance;
             }
 
             public IntegerFloats.Scalar10 FindNormalizedDistanceToLine(Coordinate point)

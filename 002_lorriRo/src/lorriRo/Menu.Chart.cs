@@ -257,8 +257,8 @@ namespace lorriRo
 
             private static void SelectPlatesFromSearchResults(NavDB.GeoSearchable.ResultsList resultsList)
             {
-                int num = resultsList.Count;
-                for (int i = 0; i < num; i++)
+                int count = resultsList.Count;
+                for (int i = 0; i < count; i++)
                 {
                     // Only the first result is ever examined: the loop body always breaks on its
                     // first pass, so an empty list does nothing and a non-airport first result is

@@ -73,10 +73,10 @@ namespace lorriRo
 			Match match2 = Regex.Match(rawText, "((\\s|^)(?<quantity>\\d\\d\\d\\d)\\s+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 			if (match2.Success)
 			{
-				int num5 = int.Parse(match2.Groups["quantity"].Value);
+				int meters = int.Parse(match2.Groups["quantity"].Value);
 				// Converts metres to statute miles and rounds to a whole mile, so 8000 m gives
 				// 4.97, shown as 5 SM.
-				this.Visibility = (int)Math.Round((double)num5 * 0.0006215040397762585);
+				this.Visibility = (int)Math.Round((double)meters * 0.0006215040397762585);
 				this.VisibilityUnits = DistanceUnit.Miles;
 				this.DeriveFlightRules();
 				rawText = rawText.Remove(match2.Index + 1, 4);
@@ -99,16 +99,16 @@ namespace lorriRo
 			double result = 0.0;
 			// Space-separated parts are summed, so "1 1/2" gives 1 + 0.5 = 1.5.
 			string[] array = quantity.Trim().Split(' ');
-			for (int num = 0; num < array.Length; num++)
+			for (int index = 0; index < array.Length; index++)
 			{
-				string text = array[num];
+				string text = array[index];
 				try
 				{
 					if (text.IndexOf("/") != -1)
 					{
-						double num3 = Utilities.ParseDouble(text.Substring(0, text.IndexOf("/")));
-						double num4 = Utilities.ParseDouble(text.Substring(text.IndexOf("/") + 1));
-						result = num3 / num4;
+						double numerator = Utilities.ParseDouble(text.Substring(0, text.IndexOf("/")));
+						double denominator = Utilities.ParseDouble(text.Substring(text.IndexOf("/") + 1));
+						result = numerator / denominator;
 					}
 					else if (text.Length == 0)
 					{
@@ -137,42 +137,42 @@ namespace lorriRo
 		/// </summary>
 		private void DeriveFlightRules()
 		{
-			double num = 0.0;
+			double statuteMiles = 0.0;
 			if (this.Visibility > 0.0)
 			{
 				switch (this.VisibilityUnits)
 				{
 				case DistanceUnit.Miles:
-					num = this.Visibility;
+					statuteMiles = this.Visibility;
 					break;
 				case DistanceUnit.NauticalMiles:
 					// Nautical to statute miles, so 3 NM gives about 3.45 SM.
-					num = this.Visibility / 0.8689927583936801;
+					statuteMiles = this.Visibility / 0.8689927583936801;
 					break;
 				case DistanceUnit.Meters:
-					num = this.Visibility / 1609.344;
+					statuteMiles = this.Visibility / 1609.344;
 					break;
 				case DistanceUnit.Kilometers:
 					// Kilometres to statute miles, so 5 km gives about 3.11 SM, which is MVFR.
-					num = 1000.0 * this.Visibility / 1609.344;
+					statuteMiles = 1000.0 * this.Visibility / 1609.344;
 					break;
 				}
 			}
 			else
 			{
-				num = this.Visibility;
+				statuteMiles = this.Visibility;
 			}
 			// Limits in statute miles: 5 and up is VFR, 3 up to 5 is MVFR, 0.5 up to 3 is IFR, and
 			// anything lower is LIFR.
-			if (num >= 5.0)
+			if (statuteMiles >= 5.0)
 			{
 				this.FR = FRType.VFR;
 			}
-			else if (num >= 3.0)
+			else if (statuteMiles >= 3.0)
 			{
 				this.FR = FRType.MVFR;
 			}
-			else if (num >= 0.5)
+			else if (statuteMiles >= 0.5)
 			{
 				this.FR = FRType.IFR;
 			}
@@ -244,23 +244,23 @@ namespace lorriRo
 			{
 				this.GustSpeed = int.Parse(match.Groups["Gust"].Value);
 			}
-			double num3 = 1.0;
+			double toKnots = 1.0;
 			string value = match.Groups["Units"].Value;
 			if (value == "MPS")
 			{
 				// Knots per metre per second, so 10 MPS gives 19 kt. KMH uses 0.539957, so 20 km/h
 				// gives 11 kt.
-				num3 = 1.94384;
+				toKnots = 1.94384;
 			}
 			else if (value == "KMH")
 			{
-				num3 = 0.539957;
+				toKnots = 0.539957;
 			}
 			// Gust is scaled as well. A missing gust stays 0 after the scaling.
-			if (num3 != 1.0)
+			if (toKnots != 1.0)
 			{
-				this.WindSpeed = (int)Math.Round(num3 * (double)this.WindSpeed);
-				this.GustSpeed = (int)Math.Round(num3 * (double)this.GustSpeed);
+				this.WindSpeed = (int)Math.Round(toKnots * (double)this.WindSpeed);
+				this.GustSpeed = (int)Math.Round(toKnots * (double)this.GustSpeed);
 			}
 			// Text up to the end of the wind group is consumed, so the variable-direction search
 			// only looks after it.

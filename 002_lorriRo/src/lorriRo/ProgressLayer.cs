@@ -27,8 +27,8 @@ namespace lorriRo
 			}
 			set
 			{
-				bool flag = value == currentValue;
-				if (!flag)
+				bool isUnchanged = value == currentValue;
+				if (!isUnchanged)
 				{
 					currentValue = value;
 					// Integer division truncates, and a MaxValue of zero throws. For example, 37
@@ -46,8 +46,8 @@ namespace lorriRo
 			}
 			set
 			{
-				bool flag = value == currentPercent;
-				if (!flag)
+				bool isUnchanged = value == currentPercent;
+				if (!isUnchanged)
 				{
 					currentPercent = value;
 					// The product is an integer before dividing, then Math.Round rounds half to

@@ -290,9 +290,9 @@ namespace lorriRo
                     // Only the first frame that decodes is loaded into memory here; later frames
                     // only need to exist on disk and are loaded on demand by LoadAllFrames.
                     bool startFromZero = true;
-                    for (int num1 = 0; num1 < files.Length; num1++)
+                    for (int fileIndex = 0; fileIndex < files.Length; fileIndex++)
                     {
-                        string file = files[num1];
+                        string file = files[fileIndex];
                         if (string.IsNullOrEmpty(file))
                             continue;
 
@@ -1817,12 +1817,12 @@ namespace lorriRo
                 uint* numPtr = (uint*)src.pBits;
                 for (int index = 0; index < height; ++index)
                 {
-                    int num = index * width;
+                    int pixelIndex = index * width;
                     for (int index1 = 0; index1 < width; ++index1)
                     {
-                        if ((int)numPtr[num] == black)
-                            numPtr[num] = 0U;
-                        ++num;
+                        if ((int)numPtr[pixelIndex] == black)
+                            numPtr[pixelIndex] = 0U;
+                        ++pixelIndex;
                     }
                 }
             }
@@ -1844,25 +1844,25 @@ namespace lorriRo
                 uint* numPtr = (uint*)src.pBits;
                 for (int index = 0; index < height; ++index)
                 {
-                    int num1 = index * width;
+                    int pixelIndex = index * width;
                     for (int index1 = 0; index1 < width; ++index1)
                     {
-                        uint num2 = numPtr[num1];
-                        if (num2 != 0U)
+                        uint pixel = numPtr[pixelIndex];
+                        if (pixel != 0U)
                         {
-                            Color color = Color.FromArgb((int)num2);
+                            Color color = Color.FromArgb((int)pixel);
                             if (color.B > 160 && (color.R < 100 || color.G > 100))
                             {
-                                numPtr[num1] = 0U;
+                                numPtr[pixelIndex] = 0U;
                             }
                             else if (color.B >= 99)
                             {
-                                if (num2 == grey || num2 == olive || num2 == paleYellow ||
-                                    num2 == darkPurple || num2 == purple || num2 == lightPurple)
-                                    numPtr[num1] = 0U;
+                                if (pixel == grey || pixel == olive || pixel == paleYellow ||
+                                    pixel == darkPurple || pixel == purple || pixel == lightPurple)
+                                    numPtr[pixelIndex] = 0U;
                             }
                         }
-                        ++num1;
+                        ++pixelIndex;
                     }
                 }
             }
@@ -1883,15 +1883,15 @@ namespace lorriRo
                 {
                     int width = src.Width;
                     int height = src.Height;
-                    int num3 = width * height;
+                    int pixelCount = width * height;
                     // The block only grows; it is reallocated at 1.5 times the pixel count, e.g.
                     // 1000x800 pixels gives room for 1,200,000, so slightly larger frames reuse
                     // it.
-                    if ((defaultsMemBlock == IntPtr.Zero) || (defaultsMemBlockSize < num3))
+                    if ((defaultsMemBlock == IntPtr.Zero) || (defaultsMemBlockSize < pixelCount))
                     {
                         if (!(defaultsMemBlock == IntPtr.Zero))
                             Platform.MemoryManager.DeAllocateMemBlock(defaultsMemBlock, defaultsMemBlockSize);
-                        defaultsMemBlockSize = (int)(num3 * 1.5);
+                        defaultsMemBlockSize = (int)(pixelCount * 1.5);
                         defaultsMemBlock = Platform.MemoryManager.VirtualAllocAndLockWrap(defaultsMemBlockSize * Bitmaps.PixelFormatByteSize, "BlurImage");
                     }
                     BlurImage(src.pBits, defaultsMemBlock, height, width);

@@ -17,7 +17,7 @@ using System.Windows.Forms;
       {
         Distance distance;
         // Captured before the direct-to call, which can change the plan's current target.
-        var flag = this.currentWaypoint == AppState.ActiveFlightPlan.CurrentTargetWaypoint;
+        var wasCurrentTarget = this.currentWaypoint == AppState.ActiveFlightPlan.CurrentTargetWaypoint;
         // A route with a single waypoint at index 1 has nothing to fly direct from, so the
         // aircraft position is inserted as a new point instead.
         if (this.currentWaypoint.Index == 1 && this.currentWaypoint.Route.Count == 1)
@@ -47,7 +47,7 @@ using System.Windows.Forms;
         AppState.Map.SetMapChanged(StringTable.Lookup(137907));
         // Flying direct to the waypoint that was already the active target closes the panel rather
         // than refreshing it.
-        if (flag && RoutePanel.Instance != null)
+        if (wasCurrentTarget && RoutePanel.Instance != null)
         {
           RoutePanel.Instance.Close();
           return;
