@@ -89,11 +89,11 @@ namespace lorriRo.Data
 			Coordinate result = default(Coordinate);
 			// Half a sector: the sector spans four cells of 2^shift base units, so the midpoint is
 			// 2^(shift+1) from the minimum.
-			int num = 1 << (int)(this.BitShiftSubSectorIndex + 1);
+			int halfSector = 1 << (int)(this.BitShiftSubSectorIndex + 1);
 			result = this.MinimumCoordinate + baseOffset;
-			result.Latitude.BaseUnits += num;
-			int num2 = result.Longitude.BaseUnits + num;
-			result.Longitude.BaseUnits = num2;
+			result.Latitude.BaseUnits += halfSector;
+			int centerLongitudeUnits = result.Longitude.BaseUnits + halfSector;
+			result.Longitude.BaseUnits = centerLongitudeUnits;
 			return result;
 		}
 		public Coordinate MinimumCoordinate
@@ -220,13 +220,13 @@ namespace lorriRo.Data
 			}
 			internal static LargeItemEntry Deserialize(BinaryReader reader)
 			{
-				ushort num = reader.ReadUInt16();
+				ushort subSectorMask = reader.ReadUInt16();
 				ushort duplicateID = reader.ReadUInt16();
 				uint dataPosition = reader.ReadUInt32();
 				GeoRectangle boundingArea = GeoRectangle.Deserialize(reader);
 				return new LargeItemEntry
 				{
-					SubSectorMask = num,
+					SubSectorMask = subSectorMask,
 					DuplicateID = duplicateID,
 					DataPosition = dataPosition,
 					BoundingArea = boundingArea
@@ -347,8 +347,8 @@ namespace lorriRo.Data
 			GeoRectangle geoRectangle = item.GetBoundingRegion();
 			Coordinate minimumCoordinate = tree.Settings.MinCoordinate;
 			GeoRectangle.AdjustAreaToLocalizedCoordinates(ref geoRectangle, minimumCoordinate);
-			ushort num = this.CalculateSubSectorBits(ref geoRectangle);
-			if (num == 0)
+			ushort subSectorBits = this.CalculateSubSectorBits(ref geoRectangle);
+			if (subSectorBits == 0)
 			{
 				Log.Error(StringResources.Lookup(220199), new object[]
 				{
@@ -369,7 +369,7 @@ namespace lorriRo.Data
 			ItemEntry value = new ItemEntry
 			{
 				Item = item,
-				SubSectorMask = num,
+				SubSectorMask = subSectorBits,
 				DuplicateID = duplicateID
 			};
 			this._localContents[this.LocalContentCount - 1] = value;
@@ -398,7 +398,7 @@ namespace lorriRo.Data
 		/// </summary>
 		public int Unload(bool unloadAll, Dictionary<ushort, T> duplicateItems = null)
 		{
-			int num2 = 1;
+			int unloadCount = 1;
 			if (this._localContents != null)
 			{
 				ItemEntry[] localContents = this._localContents;
@@ -422,11 +422,11 @@ namespace lorriRo.Data
 			this.LocalContentCount = 0;
 			this.UnloadSubSectors(delegate(Sector<T> subSector)
 			{
-				num2 += subSector.Unload(unloadAll, duplicateItems);
+				unloadCount += subSector.Unload(unloadAll, duplicateItems);
 			});
 			this._subSectors = null;
 			this._loadedSectorMask = 0;
-			return num2;
+			return unloadCount;
 		}
 		public void Trim()
 		{
@@ -456,16 +456,16 @@ namespace lorriRo.Data
 		{
 			ItemEntry[] localContents = this._localContents;
 			this._localContents = ((count > 0) ? new ItemEntry[count] : null);
-			int num = (localContents != null) ? localContents.Length : 0;
-			if (num <= 0 || count <= 0)
+			int copyCount = (localContents != null) ? localContents.Length : 0;
+			if (copyCount <= 0 || count <= 0)
 			{
 				return;
 			}
-			if (num >= count)
+			if (copyCount >= count)
 			{
-				num = count;
+				copyCount = count;
 			}
-			Array.Copy(localContents, this._localContents, num);
+			Array.Copy(localContents, this._localContents, copyCount);
 		}
 		/// <summary>
 		/// Turns the search area into cell rows and columns of this sector's 4×4 grid. The two
@@ -474,45 +474,45 @@ namespace lorriRo.Data
 		/// </summary>
 		private bool SectorResidesWithinArea(ref GeoRectangle searchArea, out int minXSubSector, out int minYSubSector)
 		{
-			int num = (searchArea.MinCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
-			int num2 = (searchArea.MinCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
-			int num3 = (searchArea.MaxCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
-			int num4 = (searchArea.MaxCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
+			int minRow = (searchArea.MinCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
+			int minColumn = (searchArea.MinCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
+			int maxRow = (searchArea.MaxCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
+			int maxColumn = (searchArea.MaxCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
 			// Only the side that overhangs is clamped, so an area that misses the grid entirely
 			// still gives an inverted range and returns false.
-			if (num < 0)
+			if (minRow < 0)
 			{
-				num = 0;
+				minRow = 0;
 			}
 			{
-				if (num3 > 3)
+				if (maxRow > 3)
 				{
-					num3 = 3;
+					maxRow = 3;
 				}
 			}
-			if (num2 < 0)
+			if (minColumn < 0)
 			{
-				num2 = 0;
+				minColumn = 0;
 			}
 			{
-				if (num4 > 3)
+				if (maxColumn > 3)
 				{
-					num4 = 3;
+					maxColumn = 3;
 				}
 			}
-			minXSubSector = (num << 2) + num2;
-			minYSubSector = (num3 << 2) + num4;
-			if (num3 < num)
+			minXSubSector = (minRow << 2) + minColumn;
+			minYSubSector = (maxRow << 2) + maxColumn;
+			if (maxRow < minRow)
 			{
 				return false;
 			}
-			return num4 >= num2;
+			return maxColumn >= minColumn;
 		}
 		private ushort CalculateSubSectorBits(ref GeoRectangle c)
 		{
-			int num;
-			int num2;
-			return this.CalculateSubSectorBits(ref c, out num, out num2);
+			int minCell;
+			int maxCell;
+			return this.CalculateSubSectorBits(ref c, out minCell, out maxCell);
 		}
 		/// <summary>
 		/// Gives the mask of every cell a rectangle covers; zero means it does not overlap this
@@ -549,68 +549,68 @@ namespace lorriRo.Data
 		{
 			ushort partialMask = 0;
 			ushort fullMask = 0;
-			int num = c.MinCoordinate.Longitude.BaseUnits;
-			int num2 = c.MaxCoordinate.Longitude.BaseUnits;
+			int minLongitude = c.MinCoordinate.Longitude.BaseUnits;
+			int maxLongitude = c.MaxCoordinate.Longitude.BaseUnits;
 			// A min longitude above max means the area wraps the longitude seam, so min is moved
 			// back by one full circle in base units. This writes to the caller's rectangle because
 			// it is passed by ref.
-			if (num > num2)
+			if (minLongitude > maxLongitude)
 			{
-				c.MinCoordinate.Longitude.BaseUnits = num - 707788800;
+				c.MinCoordinate.Longitude.BaseUnits = minLongitude - 707788800;
 			}
-			int num3 = (c.MinCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
-			int num4 = (c.MinCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
-			int num5 = (c.MaxCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
-			int num6 = (c.MaxCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
-			int num7 = num3 + 1;
-			int num8 = num4 + 1;
-			int num9 = num5 - 1;
-			int num10 = num6 - 1;
-			if (num3 < 0)
+			int minRow = (c.MinCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
+			int minColumn = (c.MinCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
+			int maxRow = (c.MaxCoordinate.Latitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLatitude;
+			int maxColumn = (c.MaxCoordinate.Longitude.BaseUnits >> (int)this.BitShiftSubSectorIndex) - this._minCoordLongitude;
+			int innerMinRow = minRow + 1;
+			int innerMinColumn = minColumn + 1;
+			int innerMaxRow = maxRow - 1;
+			int innerMaxColumn = maxColumn - 1;
+			if (minRow < 0)
 			{
-				if (num5 < 0)
+				if (maxRow < 0)
 				{
 					return SubSectorMask.Zero;
 				}
-				num3 = 0;
-				num7 = 0;
+				minRow = 0;
+				innerMinRow = 0;
 			}
-			if (num4 < 0)
+			if (minColumn < 0)
 			{
-				if (num6 < 0)
+				if (maxColumn < 0)
 				{
 					return SubSectorMask.Zero;
 				}
-				num4 = 0;
-				num8 = 0;
+				minColumn = 0;
+				innerMinColumn = 0;
 			}
-			if (num5 > 3)
+			if (maxRow > 3)
 			{
-				if (num3 > 3)
+				if (minRow > 3)
 				{
 					return SubSectorMask.Zero;
 				}
-				num5 = 3;
-				num9 = 3;
+				maxRow = 3;
+				innerMaxRow = 3;
 			}
-			if (num6 > 3)
+			if (maxColumn > 3)
 			{
-				if (num4 > 3)
+				if (minColumn > 3)
 				{
 					return SubSectorMask.Zero;
 				}
-				num6 = 3;
-				num10 = 3;
+				maxColumn = 3;
+				innerMaxColumn = 3;
 			}
-			int num11 = (num3 << 2) + num4;
-			int num12 = (num5 << 2) + num6;
-			partialMask = (ushort)(Sector<T>.SubSectorIndexBasicMask[num11] & Sector<T>.SectorIndexFullMask[num12]);
+			int minCell = (minRow << 2) + minColumn;
+			int maxCell = (maxRow << 2) + maxColumn;
+			partialMask = (ushort)(Sector<T>.SubSectorIndexBasicMask[minCell] & Sector<T>.SectorIndexFullMask[maxCell]);
 			// Areas one or two cells wide have no inner cells, so Full stays zero.
-			if (num9 >= num7 && num10 >= num8)
+			if (innerMaxRow >= innerMinRow && innerMaxColumn >= innerMinColumn)
 			{
-				int num13 = (num7 << 2) + num8;
-				int num14 = (num9 << 2) + num10;
-				fullMask = (ushort)(Sector<T>.SubSectorIndexBasicMask[num13] & Sector<T>.SectorIndexFullMask[num14]);
+				int innerMinCell = (innerMinRow << 2) + innerMinColumn;
+				int innerMaxCell = (innerMaxRow << 2) + innerMaxColumn;
+				fullMask = (ushort)(Sector<T>.SubSectorIndexBasicMask[innerMinCell] & Sector<T>.SectorIndexFullMask[innerMaxCell]);
 			}
 			return new SubSectorMask(partialMask, fullMask);
 		}
@@ -642,47 +642,47 @@ namespace lorriRo.Data
 			{
 				return 0;
 			}
-			int num = this.KeepLoaded ? 0 : 1;
+			int count = this.KeepLoaded ? 0 : 1;
 			this.KeepLoaded = true;
 			if ((this._loadedSectorMask & subSectorMask.Partial) == 0)
 			{
-				return num;
+				return count;
 			}
-			int num2 = -1;
+			int slot = -1;
 			for (int i = 0; i < 16; i++)
 			{
-				int num3 = 1 << i;
+				int bit = 1 << i;
 				// The mask is a ushort, so no later bits can be set once one bit exceeds it.
-				if (num3 > this._loadedSectorMask)
+				if (bit > this._loadedSectorMask)
 				{
 					break;
 				}
-				if ((this._loadedSectorFullMask & num3) == 0)
+				if ((this._loadedSectorFullMask & bit) == 0)
 				{
 					continue;
 				}
-				num2++;
-				if ((this._loadedSectorMask & num3) == 0 || (num3 & subSectorMask.Partial) == 0)
+				slot++;
+				if ((this._loadedSectorMask & bit) == 0 || (bit & subSectorMask.Partial) == 0)
 				{
 					continue;
 				}
 				// Slot numbering comes from the full mask; children here are only reached when
 				// their loaded bit is set.
-				Sector<T> sector = this._subSectors[num2];
+				Sector<T> sector = this._subSectors[slot];
 				if (sector == null)
 				{
 					continue;
 				}
-				if ((num3 & subSectorMask.Full) != 0)
+				if ((bit & subSectorMask.Full) != 0)
 				{
-					num += sector.MarkAllLoadedSectors(true);
+					count += sector.MarkAllLoadedSectors(true);
 				}
 				else
 				{
-					num += sector.MarkLoadedSectorsInArea(ref searchArea);
+					count += sector.MarkLoadedSectorsInArea(ref searchArea);
 				}
 			}
-			return num;
+			return count;
 		}
 		/// <summary>
 		/// With keepIt false every visited sector is counted; with true only those that were not
@@ -690,14 +690,14 @@ namespace lorriRo.Data
 		/// </summary>
 		public int MarkAllLoadedSectors(bool keepIt)
 		{
-			int num = (!keepIt || !this.KeepLoaded) ? 1 : 0;
+			int count = (!keepIt || !this.KeepLoaded) ? 1 : 0;
 			this.KeepLoaded = keepIt;
 			this.UnloadSubSectors(delegate(Sector<T> subSector)
 			{
 				subSector.KeepLoaded = keepIt;
-				num += subSector.MarkAllLoadedSectors(keepIt);
+				count += subSector.MarkAllLoadedSectors(keepIt);
 			});
-			return num;
+			return count;
 		}
 		/// <summary>
 		/// A sector not kept unloads itself and its whole subtree. Children that end up not kept
@@ -709,7 +709,7 @@ namespace lorriRo.Data
 			{
 				return this.Unload(false, duplicateItems);
 			}
-			int num = 0;
+			int count = 0;
 			if (this._subSectors != null)
 			{
 				for (int i = 0; i < this._subSectors.Length; i++)
@@ -717,7 +717,7 @@ namespace lorriRo.Data
 					Sector<T> sector = this._subSectors[i];
 					if (sector != null)
 					{
-						num += sector.UnloadExpiredSectors(duplicateItems);
+						count += sector.UnloadExpiredSectors(duplicateItems);
 						if (!sector.KeepLoaded)
 						{
 							SubSectorIndex localSectorIndex = sector.LocalSectorIndex;
@@ -733,7 +733,7 @@ namespace lorriRo.Data
 					this._subSectors = null;
 				}
 			}
-			return num;
+			return count;
 		}
 		/// <summary>
 		/// Removes from the list any duplicate id still held by a loaded descendant, leaving only
@@ -750,19 +750,19 @@ namespace lorriRo.Data
 			{
 				return;
 			}
-			int num = 0;
-			while (num < this._subSectors.Length)
+			int index = 0;
+			while (index < this._subSectors.Length)
 			{
-				Sector<T> sector = this._subSectors[num];
+				Sector<T> sector = this._subSectors[index];
 				if (sector != null)
 				{
 					ItemEntry[] localContents = sector.LocalContents;
 					if (localContents != null)
 					{
-						ItemEntry[] array = localContents;
-						for (int i = 0; i < array.Length; i++)
+						ItemEntry[] localItems = localContents;
+						for (int i = 0; i < localItems.Length; i++)
 						{
-							ItemEntry itemEntry = array[i];
+							ItemEntry itemEntry = localItems[i];
 							if (itemEntry.IsDuplicate)
 							{
 								if (duplicateItems.ContainsKey(itemEntry.DuplicateID))
@@ -775,10 +775,10 @@ namespace lorriRo.Data
 					LargeItemEntry[] largeContents = sector.LargeContents;
 					if (largeContents != null)
 					{
-						LargeItemEntry[] array2 = largeContents;
-						for (int j = 0; j < array2.Length; j++)
+						LargeItemEntry[] largeItems = largeContents;
+						for (int j = 0; j < largeItems.Length; j++)
 						{
-							LargeItemEntry itemEntry2 = array2[j];
+							LargeItemEntry itemEntry2 = largeItems[j];
 							if (itemEntry2.IsDuplicate)
 							{
 								if (duplicateItems.ContainsKey(itemEntry2.DuplicateID))
@@ -790,7 +790,7 @@ namespace lorriRo.Data
 					}
 					sector.RemoveLoadedDuplicatesFromList(duplicateItems);
 				}
-				num++;
+				index++;
 			}
 		}
 		private void AddMatch(T item, SearchResult result, SectorTree<T> tree, bool largeEntry)
@@ -822,19 +822,19 @@ namespace lorriRo.Data
 		}
 		public long GetLoadedContentByteSize(bool includedSmallItems, bool includeLargeItems)
 		{
-			long num = 0L;
-			int num2 = 0;
+			long size = 0L;
+			int count = 0;
 			foreach (T current in this.EnumerateAllContent(includedSmallItems, includeLargeItems))
 			{
 				long byteSize = current.GetByteSize();
-				num += byteSize;
-				num2++;
+				size += byteSize;
+				count++;
 			}
-			return num;
+			return size;
 		}
 		public int GetNonLoadedLargeItemCount()
 		{
-			int num = 0;
+			int count = 0;
 			if (this._localLargeContents != null)
 			{
 				LargeItemEntry[] localLargeContents = this._localLargeContents;
@@ -843,7 +843,7 @@ namespace lorriRo.Data
 					LargeItemEntry largeItemEntry = localLargeContents[i];
 					if (largeItemEntry.Item == null)
 					{
-						num++;
+						count++;
 					}
 				}
 			}
@@ -855,26 +855,26 @@ namespace lorriRo.Data
 					Sector<T> sector = subSectors[i];
 					if (sector != null)
 					{
-						num += sector.GetNonLoadedLargeItemCount();
+						count += sector.GetNonLoadedLargeItemCount();
 					}
 				}
 			}
-			return num;
+			return count;
 		}
 		public long GetLocalContentByteSize()
 		{
-			long num = 0L;
-			for (int num2 = 0; num2 < this.LocalContentCount; num2++)
+			long size = 0L;
+			for (int index = 0; index < this.LocalContentCount; index++)
 			{
-				ItemEntry itemEntry = this._localContents[num2];
+				ItemEntry itemEntry = this._localContents[index];
 				long byteSize = itemEntry.Item.GetByteSize();
-				num += byteSize;
+				size += byteSize;
 			}
-			return num + this.GetLocalLargeContentByteSize();
+			return size + this.GetLocalLargeContentByteSize();
 		}
 		public long GetLocalLargeContentByteSize()
 		{
-			long num = 0L;
+			long size = 0L;
 			if (this._localLargeContents != null)
 			{
 				LargeItemEntry[] localLargeContents = this._localLargeContents;
@@ -884,23 +884,23 @@ namespace lorriRo.Data
 					if (largeItemEntry.Item != null)
 					{
 						long byteSize = largeItemEntry.Item.GetByteSize();
-						num += byteSize;
+						size += byteSize;
 					}
 				}
 			}
-			return num;
+			return size;
 		}
 		public int GetLoadedItemCount()
 		{
-			int num;
-			int num2;
-			int result;
-			this.GetLoadedContentCounts(out num, out num2, out result);
-			return num2 + result;
+			int sectorCount;
+			int itemCount;
+			int largeItemCount;
+			this.GetLoadedContentCounts(out sectorCount, out itemCount, out largeItemCount);
+			return itemCount + largeItemCount;
 		}
 		public int GetLocalLargeItemCount()
 		{
-			int num = 0;
+			int count = 0;
 			if (this._localLargeContents != null)
 			{
 				LargeItemEntry[] localLargeContents = this._localLargeContents;
@@ -909,27 +909,27 @@ namespace lorriRo.Data
 					LargeItemEntry largeItemEntry = localLargeContents[i];
 					if (largeItemEntry.Item != null)
 					{
-						num++;
+						count++;
 					}
 				}
 			}
-			return num;
+			return count;
 		}
 		public int GetLoadedLargeItemCount()
 		{
-			int num;
-			int num2;
-			int result;
-			this.GetLoadedContentCounts(out num, out num2, out result);
-			return result;
+			int sectorCount;
+			int itemCount;
+			int largeItemCount;
+			this.GetLoadedContentCounts(out sectorCount, out itemCount, out largeItemCount);
+			return largeItemCount;
 		}
 		public int GetLoadedSectorCount()
 		{
-			int result;
-			int num;
-			int num2;
-			this.GetLoadedContentCounts(out result, out num, out num2);
-			return result;
+			int sectorCount;
+			int itemCount;
+			int largeItemCount;
+			this.GetLoadedContentCounts(out sectorCount, out itemCount, out largeItemCount);
+			return sectorCount;
 		}
 		public void GetLoadedContentCounts(out int sectorCount, out int itemCount, out int largeItemCount)
 		{
@@ -996,42 +996,42 @@ namespace lorriRo.Data
 			{
 				return;
 			}
-			int num = -1;
+			int slot = -1;
 			// With relativeDepth below zero the depth never reaches zero, so the walk runs to the
 			// bottom of the tree.
-			int num4 = relativeDepth - 1;
-			int num2 = 0;
-			while (num2 < 16)
+			int childDepth = relativeDepth - 1;
+			int bitIndex = 0;
+			while (bitIndex < 16)
 			{
-				int num3 = 1 << num2;
-				if (num3 > this._loadedSectorFullMask)
+				int bit = 1 << bitIndex;
+				if (bit > this._loadedSectorFullMask)
 				{
 					break;
 				}
-				if ((this._loadedSectorFullMask & num3) != 0)
+				if ((this._loadedSectorFullMask & bit) != 0)
 				{
-					num++;
-					if ((num3 & subSectorMask.Partial) != 0)
+					slot++;
+					if ((bit & subSectorMask.Partial) != 0)
 					{
-						HeaderRecord record = this._headerRecordSet.GetRecord(num, tree.Headers);
-						bool flag = (num3 & subSectorMask.Full) != 0;
-						this.GetOrLoadSubSector(num, record, tree, flag);
-						Sector<T> sector = this._subSectors[num];
-						if (flag)
+						HeaderRecord record = this._headerRecordSet.GetRecord(slot, tree.Headers);
+						bool isFull = (bit & subSectorMask.Full) != 0;
+						this.GetOrLoadSubSector(slot, record, tree, isFull);
+						Sector<T> sector = this._subSectors[slot];
+						if (isFull)
 						{
-							sector.GetFullSectors(num4, tree, results);
+							sector.GetFullSectors(childDepth, tree, results);
 						}
-						else if (num4 == 0)
+						else if (childDepth == 0)
 						{
 							results.PartialLeafSectorsFound.Add(sector);
 						}
 						else
 						{
-							sector.GetSectors(num4, ref searchArea, tree, results);
+							sector.GetSectors(childDepth, ref searchArea, tree, results);
 						}
 					}
 				}
-				num2++;
+				bitIndex++;
 			}
 		}
 		/// <summary>
@@ -1077,29 +1077,29 @@ namespace lorriRo.Data
 			{
 				return;
 			}
-			int num = -1;
-			// num tracks the array slot: it only advances on bits present in the full mask.
+			int slot = -1;
+			// slot counts the array slots: it only advances on bits present in the full mask.
 			for (int i = 0; i < 16; i++)
 			{
-				int num2 = 1 << i;
-				if (num2 > this._loadedSectorFullMask)
+				int bit = 1 << i;
+				if (bit > this._loadedSectorFullMask)
 				{
 					break;
 				}
-				if ((this._loadedSectorFullMask & num2) == 0)
+				if ((this._loadedSectorFullMask & bit) == 0)
 				{
 					continue;
 				}
-				num++;
-				if ((num2 & searchMask.Partial) == 0)
+				slot++;
+				if ((bit & searchMask.Partial) == 0)
 				{
 					continue;
 				}
-				HeaderRecord record = this._headerRecordSet.GetRecord(num, tree.Headers);
-				bool flag = (num2 & searchMask.Full) != 0;
-				this.GetOrLoadSubSector(num, record, tree, flag);
-				Sector<T> sector = this._subSectors[num];
-				if (flag)
+				HeaderRecord record = this._headerRecordSet.GetRecord(slot, tree.Headers);
+				bool isFull = (bit & searchMask.Full) != 0;
+				this.GetOrLoadSubSector(slot, record, tree, isFull);
+				Sector<T> sector = this._subSectors[slot];
+				if (isFull)
 				{
 					sector.GetAllContent(result, tree, true);
 				}
@@ -1146,8 +1146,8 @@ namespace lorriRo.Data
 				}
 				this.AddMatch(itemEntry.Item, result, tree, false);
 			}
-			int num = (this._localLargeContents != null) ? this._localLargeContents.Length : 0;
-			for (int j = 0; j < num; j++)
+			int largeCount = (this._localLargeContents != null) ? this._localLargeContents.Length : 0;
+			for (int j = 0; j < largeCount; j++)
 			{
 				LargeItemEntry largeItemEntry = this._localLargeContents[j];
 				ushort subSectorMask2 = largeItemEntry.SubSectorMask;
@@ -1188,17 +1188,17 @@ namespace lorriRo.Data
 			{
 				return true;
 			}
-			bool flag = false;
+			bool reusedDuplicate = false;
 			if (largeItemEntry.IsDuplicate)
 			{
 				SectorTree<T>.DuplicateEntry duplicateEntry;
 				if (tree.DuplicatesLoaded.TryGetValue(largeItemEntry.DuplicateID, out duplicateEntry))
 				{
-					flag = true;
+					reusedDuplicate = true;
 					largeItemEntry.Item = duplicateEntry.Item;
 				}
 			}
-			if (!flag)
+			if (!reusedDuplicate)
 			{
 				ISerializer<T> serializer = tree.Serializer;
 				BinaryReader reader = serializer.Reader;
@@ -1222,7 +1222,7 @@ namespace lorriRo.Data
 			// The entry is a struct copy, so it is written back to keep the loaded item in the
 			// array.
 			this._localLargeContents[index] = largeItemEntry;
-			return flag;
+			return reusedDuplicate;
 		}
 		public void GetAllContent(SearchResult result, SectorTree<T> tree, bool getNestedContent)
 		{
@@ -1249,14 +1249,14 @@ namespace lorriRo.Data
 			}
 			if (this._localLargeContents != null && this._localLargeContents.Length != 0)
 			{
-				bool flag = true;
+				bool seekToDataPosition = true;
 				for (int j = 0; j < this._localLargeContents.Length; j++)
 				{
 					LargeItemEntry largeItemEntry = this._localLargeContents[j];
-					// The flag carries forward: after an item was read in place the next one is
+					// The seekToDataPosition carries forward: after an item was read in place the next one is
 					// also read without seeking, and after a duplicate was reused from the tree
 					// cache the next one seeks to its own DataPosition.
-					flag = this.LoadLargeItem(ref largeItemEntry, j, tree, flag);
+					seekToDataPosition = this.LoadLargeItem(ref largeItemEntry, j, tree, seekToDataPosition);
 					if (largeItemEntry.IsDuplicate)
 					{
 						if (result.DuplicatesFound.IsIncluded(largeItemEntry.DuplicateID))
@@ -1287,16 +1287,16 @@ namespace lorriRo.Data
 				return;
 			}
 			this.EnsureSubSectorArrayCreated();
-			int num = -1;
+			int slot = -1;
 			using (IEnumerator<HeaderRecord> enumerator = this._headerRecordSet.GetRecords(tree.Headers).GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
 					HeaderRecord current = enumerator.Current;
-					num++;
-					if (this._subSectors[num] == null)
+					slot++;
+					if (this._subSectors[slot] == null)
 					{
-						this._subSectors[num] = this.DeserializeSubSector(current, tree, true);
+						this._subSectors[slot] = this.DeserializeSubSector(current, tree, true);
 					}
 				}
 			}
@@ -1316,15 +1316,15 @@ namespace lorriRo.Data
 			}
 			// Counts bits of the loaded mask, not the full mask, so this slot can differ from
 			// arrayIndex while some children are unloaded.
-			int num = 0;
+			int slot = 0;
 			for (int i = 0; i < headerRecord.SubSectorIndex; i++)
 			{
 				if ((this._loadedSectorMask & (1 << i)) != 0)
 				{
-					num++;
+					slot++;
 				}
 			}
-			return this._subSectors[num];
+			return this._subSectors[slot];
 		}
 		private Sector<T> LoadSubSector(int arrayIndex, HeaderRecord headerRecord, SectorTree<T> tree, bool getNestedContent)
 		{
@@ -1347,9 +1347,9 @@ namespace lorriRo.Data
 		}
 		private Coordinate GetSubSectorMinimumCoordinate(SubSectorIndex subSectorIndex)
 		{
-			int num = 1 << (int)this.BitShiftSubSectorIndex;
-			Coordinate1 latitude = Coordinate1.FromBaseUnits(this.MinimumCoordinate.Latitude.BaseUnits + subSectorIndex.LatitudeIndex * num);
-			Coordinate1 longitude = Coordinate1.FromBaseUnits(this.MinimumCoordinate.Longitude.BaseUnits + subSectorIndex.LongitudeIndex * num);
+			int cellSize = 1 << (int)this.BitShiftSubSectorIndex;
+			Coordinate1 latitude = Coordinate1.FromBaseUnits(this.MinimumCoordinate.Latitude.BaseUnits + subSectorIndex.LatitudeIndex * cellSize);
+			Coordinate1 longitude = Coordinate1.FromBaseUnits(this.MinimumCoordinate.Longitude.BaseUnits + subSectorIndex.LongitudeIndex * cellSize);
 			return new Coordinate(latitude, longitude);
 		}
 		public static Sector<T> Deserialize(Sector<T> parent, SectorTree<T> tree, HeaderRecord header, byte bitShiftBaseUnits, Coordinate minCoordinate, bool getNestedContent)
@@ -1411,11 +1411,11 @@ namespace lorriRo.Data
 			ISerializer<T> serializer = tree.Serializer;
 			BinaryReader br = serializer.Reader;
 			Dictionary<ushort, SectorTree<T>.DuplicateEntry> duplicatesLoaded = tree.DuplicatesLoaded;
-			int num = br.ReadUInt16();
-			if (num > 0)
+			int localCount = br.ReadUInt16();
+			if (localCount > 0)
 			{
-				result._localContents = new ItemEntry[num];
-				for (int i = 0; i < num; i++)
+				result._localContents = new ItemEntry[localCount];
+				for (int i = 0; i < localCount; i++)
 				{
 					ushort subSectorMask = br.ReadUInt16();
 					ushort duplicateID = br.ReadUInt16();
@@ -1468,38 +1468,38 @@ namespace lorriRo.Data
 					};
 				}
 				// The count came from a ushort, so the cast cannot lose anything here.
-				result.LocalContentCount = (ushort)num;
+				result.LocalContentCount = (ushort)localCount;
 			}
-			ushort num2 = br.ReadUInt16();
-			if (num2 > 0)
+			ushort largeCount = br.ReadUInt16();
+			if (largeCount > 0)
 			{
-				result._localLargeContents = new LargeItemEntry[(int)num2];
-				for (int j = 0; j < num2; j++)
+				result._localLargeContents = new LargeItemEntry[(int)largeCount];
+				for (int j = 0; j < largeCount; j++)
 				{
 					result._localLargeContents[j] = LargeItemEntry.Deserialize(br);
 				}
 			}
 			// This end position is read before any large item is loaded, because loading items
 			// moves the stream.
-			uint num3 = (num2 > 0) ? br.ReadUInt32() : 0u;
-			bool flag = true;
+			uint endPosition = (largeCount > 0) ? br.ReadUInt32() : 0u;
+			bool seekToDataPosition = true;
 			if (getNestedContent)
 			{
 				// Starts false so the first large item is read from the current position, which
 				// directly follows the end position; after that each call's result decides whether
 				// the next must seek.
-				flag = false;
-				for (int k = 0; k < num2; k++)
+				seekToDataPosition = false;
+				for (int k = 0; k < largeCount; k++)
 				{
 					LargeItemEntry largeItemEntry = result._localLargeContents[k];
-					flag = result.LoadLargeItem(ref largeItemEntry, k, tree, flag);
+					seekToDataPosition = result.LoadLargeItem(ref largeItemEntry, k, tree, seekToDataPosition);
 				}
 			}
 			// Jumps past large item data so the stream sits at the next record whenever the items
 			// were not read in sequence, or not read at all.
-			if (num2 > 0 && flag)
+			if (largeCount > 0 && seekToDataPosition)
 			{
-				br.BaseStream.Position = (long)num3;
+				br.BaseStream.Position = (long)endPosition;
 			}
 		}
 		/// <summary>
@@ -1508,12 +1508,12 @@ namespace lorriRo.Data
 		/// </summary>
 		private int EnsureSubSectorArrayCreated()
 		{
-			int num = this._headerRecordSet.Count;
-			if (this._subSectors == null || this._subSectors.Length != num)
+			int count = this._headerRecordSet.Count;
+			if (this._subSectors == null || this._subSectors.Length != count)
 			{
-				this._subSectors = new Sector<T>[num];
+				this._subSectors = new Sector<T>[count];
 			}
-			return num;
+			return count;
 		}
 		/// <summary>
 		/// For each packed cell index k: SubSectorIndexBasicMask[k] has every cell at or after its
@@ -1648,8 +1648,8 @@ namespace lorriRo.Data
 			}
 			public HeaderRecord GetRecord(int subSectorOffset, HeaderRecord[] records)
 			{
-				int num = this.Index + subSectorOffset;
-				return records[num];
+				int recordIndex = this.Index + subSectorOffset;
+				return records[recordIndex];
 			}
 			public IEnumerable<HeaderRecord> GetRecords(HeaderRecord[] records)
 			{
@@ -1874,12 +1874,12 @@ namespace lorriRo.Data
 			{
 				get
 				{
-					long num = 0L;
+					long size = 0L;
 					foreach (T current in this.ItemsFound)
 					{
-						num += current.GetByteSize();
+						size += current.GetByteSize();
 					}
-					return num;
+					return size;
 				}
 			}
 		}
