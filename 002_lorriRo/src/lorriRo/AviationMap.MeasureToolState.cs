@@ -13,37 +13,37 @@ namespace lorriRo
 				int autoTrackMsec = AutoTrackIntervalMsec;
 				// Motion means ground speed above 12 knots; at 12 or below the aircraft counts as
 				// stationary.
-				bool flag2 = airplaneSpeed.Knots > 12;
-				bool flag3;
+				bool isMoving = airplaneSpeed.Knots > 12;
+				bool shouldTrack;
 				if (AutoTracking == AviationMap.AutoTrackMode.Enabled)
 				{
-					flag3 = true;
+					shouldTrack = true;
 				}
-				else if (!flag2)
+				else if (!isMoving)
 				{
-					flag3 = false;
+					shouldTrack = false;
 				}
 				else
 				{
-					flag3 = AutoTracking == AviationMap.AutoTrackMode.EnabledWhenInMotion;
+					shouldTrack = AutoTracking == AviationMap.AutoTrackMode.EnabledWhenInMotion;
 				}
 				// Track-up orientation forces re-centring while moving, but only when the aircraft
 				// lies inside the current map's extended bounds, so the view never jumps to a
 				// location the chart cannot show.
-				if (flag2 && AppState.AppSettings.MapOrientation == Map.OrientationMode.TrackUp && CurrentMap.MapInfo.ExtendedGeoMbr.ContainsCoord(AppState.AircraftStatus.Location))
+				if (isMoving && AppState.AppSettings.MapOrientation == Map.OrientationMode.TrackUp && CurrentMap.MapInfo.ExtendedGeoMbr.ContainsCoord(AppState.AircraftStatus.Location))
 				{
-					flag3 = true;
+					shouldTrack = true;
 				}
 				// These modes override every earlier rule: no auto re-centre in zoomed airport,
 				// non-georeferenced plates, sketch or instrument panel views.
 				if (IsZoomedAirportView || IsNonGeorefPlatesMode || IsSketchMode || IsInstrumentPanelMode || AppServices.AppSettings.IsRunning)
 				{
-					flag3 = false;
+					shouldTrack = false;
 				}
 				// TimeSpan-style Milliseconds here is read as a component, so the idle check
-				// compares against the interval only when flag3 already allows tracking; touch
+				// compares against the interval only when shouldTrack already allows tracking; touch
 				// activity within AutoTrackIntervalMsec keeps the map from snapping back.
-				if (flag3 && (Time.ApplicationTime - LastTouchTime).Milliseconds > autoTrackMsec)
+				if (shouldTrack && (Time.ApplicationTime - LastTouchTime).Milliseconds > autoTrackMsec)
 				{
 					if (IsGeorefMode)
 					{
@@ -62,8 +62,8 @@ namespace lorriRo
 				// Pushing the deadline forward before queuing means the periodic refresh fires at
 				// most once per AutoRefreshMsec.
 				moveStartTime = Time.ApplicationTime + Time.FromMilliseconds(AutoRefreshMsec);
-				bool flag4 = MapChanged;
-				string evt = flag4 ? StringTable.Lookup(41478) : StringTable.Lookup(41530);
+				bool mapChanged = MapChanged;
+				string evt = mapChanged ? StringTable.Lookup(41478) : StringTable.Lookup(41530);
 				this.QueueRender(evt);
 				DebugTimer.EndEvent(StringTable.Lookup(41951));
 			}
@@ -73,20 +73,20 @@ namespace lorriRo
 			{
 				return;
 			}
-			bool flag5 = lorriRo.Adsb.AdsbDevice.IsTransmissionActive;
-			if (flag5 != isAdsbTransmitting)
+			bool isTransmitting = lorriRo.Adsb.AdsbDevice.IsTransmissionActive;
+			if (isTransmitting != isAdsbTransmitting)
 			{
-				isAdsbTransmitting = flag5;
+				isAdsbTransmitting = isTransmitting;
 			}
-			ImageLayerManager.IsAdsbTransmissionActive = flag5;
+			ImageLayerManager.IsAdsbTransmissionActive = isTransmitting;
 			DebugTimer.StartEvent(StringTable.Lookup(41489));
 			// Reset each frame; set again below only if some visible panel draws straight to the
 			// screen.
 			ShowRouteOverlay = false;
 			MapControl.UpdateFlicker();
-			for (int num = 0; num < this.MapControls.Count; num++)
+			for (int index = 0; index < this.MapControls.Count; index++)
 			{
-				MapControl mapControl = this.MapControls[num];
+				MapControl mapControl = this.MapControls[index];
 				if (mapControl != null && mapControl.Visible)
 				{
 					if (forceDirtyOnRender)
@@ -120,8 +120,8 @@ namespace lorriRo
 			}
 			// The overlay alone triggers a recomposite at most every 200 ms (see nextRenderTime
 			// below), limiting redraw cost while nothing else is dirty.
-			bool flag6 = ShowRouteOverlay && Time.ApplicationTime > nextRenderTime;
-			if (!ImageManager.IsDirty && !flag6 && !IsRouteDragging)
+			bool routeOverlayDue = ShowRouteOverlay && Time.ApplicationTime > nextRenderTime;
+			if (!ImageManager.IsDirty && !routeOverlayDue && !IsRouteDragging)
 			{
 				return;
 			}
@@ -228,8 +228,8 @@ namespace lorriRo
                     {
                         return isActiveState;
                     }
-                    bool flag = Time.ApplicationTime > TimeToActivate;
-                    if (!flag || AppState.Map.IsInstrumentPanelMode)
+                    bool isActivationDue = Time.ApplicationTime > TimeToActivate;
+                    if (!isActivationDue || AppState.Map.IsInstrumentPanelMode)
                     {
                         return isActiveState;
                     }
@@ -404,11 +404,11 @@ namespace lorriRo
             /// </summary>
             private bool IsWithinHitRadius(System.Drawing.Point a, System.Drawing.Point b)
             {
-                int num = a.X - b.X;
-                int num2 = a.Y - b.Y;
-                int num3 = num * num + num2 * num2;
-                int num4 = (!Constants.IsSmallScreen) ? 1500 : 2500;
-                return num3 <= num4;
+                int dx = a.X - b.X;
+                int dy = a.Y - b.Y;
+                int distanceSquared = dx * dx + dy * dy;
+                int radiusSquared = (!Constants.IsSmallScreen) ? 1500 : 2500;
+                return distanceSquared <= radiusSquared;
             }
 
             public void UpdatePoints(bool isFirstUpdate, System.Drawing.Point p1, System.Drawing.Point p2)
@@ -492,14 +492,14 @@ namespace lorriRo
 			/// </summary>
 			public void RefreshPoints()
             {
-                int num;
-                int num2;
-                AviationMap.Instance.CurrentMap.Projection.CoordToScreenXY_Precise(this.Coord1, out num, out num2);
-                int num3;
-                int num4;
-                AviationMap.Instance.CurrentMap.Projection.CoordToScreenXY_Precise(this.Coord2, out num3, out num4);
-                this.Point1 = new System.Drawing.Point(num, num2);
-                this.Point2 = new System.Drawing.Point(num3, num4);
+                int x1;
+                int y1;
+                AviationMap.Instance.CurrentMap.Projection.CoordToScreenXY_Precise(this.Coord1, out x1, out y1);
+                int x2;
+                int y2;
+                AviationMap.Instance.CurrentMap.Projection.CoordToScreenXY_Precise(this.Coord2, out x2, out y2);
+                this.Point1 = new System.Drawing.Point(x1, y1);
+                this.Point2 = new System.Drawing.Point(x2, y2);
             }
         }
     }

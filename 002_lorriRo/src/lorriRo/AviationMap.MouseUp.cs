@@ -74,14 +74,14 @@ namespace lorriRo
 			this.MouseDownPoint = mousePositionInitial;
 			// This is the time since the last touch, in milliseconds. It is only written to the
 			// log.
-			int num = (int)(applicationTime.Milliseconds - this.LastTouchTime.Milliseconds);
+			int msSinceLastTouch = (int)(applicationTime.Milliseconds - this.LastTouchTime.Milliseconds);
 			// A tap-and-hold whose animation has completed counts as a right click.
 			if (this._tapHoldAnimator.IsAnimating && this._tapHoldAnimator.IsCompleted)
 			{
 				Log.Info(StringLookup.Get(48604), new object[]
 				{
 					mousePositionInitial,
-					num
+					msSinceLastTouch
 				});
 				this.RaiseMapRightClicked();
 			}
@@ -90,7 +90,7 @@ namespace lorriRo
 				Log.Info(StringLookup.Get(48135), new object[]
 				{
 					mousePositionInitial,
-					num,
+					msSinceLastTouch,
 					reason,
 					this.ActiveMapControl
 				});
@@ -112,27 +112,27 @@ namespace lorriRo
 				{
 					this.MarkerLayer.RemoveTempMarker();
 				}
-				bool flag = false;
+				bool wasDragged = false;
 				if (this.SelectedWaypoint != null)
 				{
 					// A real drag of the selected route waypoint takes priority over click
 					// handling. The drag is still ended even when the pointer did not move.
-					flag = this.routeWaypoints.Edited.WasDragged(Platform.Instance.MousePosition);
-					if (flag)
+					wasDragged = this.routeWaypoints.Edited.WasDragged(Platform.Instance.MousePosition);
+					if (wasDragged)
 					{
 						this.SetMouseStateUp();
 						this.SetMapChanged(StringLookup.Get(48238));
 					}
 					this.routeWaypoints.Edited.OnDragEnded(Platform.Instance.MousePosition);
 				}
-				if (!flag)
+				if (!wasDragged)
 				{
 					Point mousePosition = Platform.Instance.MousePosition;
 					Coordinate coordinate = this.mapProjection.ScreenXYToCoord(mousePosition.X, mousePosition.Y);
 					// This is true during the 160 ms window set further down on non-touch devices.
 					// A second release inside that window neither opens the click handling nor
 					// restarts the window.
-					bool flag2 = !AppServices.AppSettings.IsTouchDevice && Time.ApplicationTime < this.holdStartTime;
+					bool isInReleaseWindow = !AppServices.AppSettings.IsTouchDevice && Time.ApplicationTime < this.holdStartTime;
 					if (AppServices.AppSettings.IsProcedureEditMode)
 					{
 						if (!this.HasPanned)
@@ -140,7 +140,7 @@ namespace lorriRo
 							this.ShowContextPopup();
 						}
 					}
-					else if (!flag2 && (this._tapHoldAnimator.IsAnimating || this.IsMouseDownOverRoute) && ContextMenuEnabled)
+					else if (!isInReleaseWindow && (this._tapHoldAnimator.IsAnimating || this.IsMouseDownOverRoute) && ContextMenuEnabled)
 					{
 						if (this.routeWaypoints != null)
 						{
@@ -157,7 +157,7 @@ namespace lorriRo
 							}
 						}
 						bool wasCancelled = e.WasCancelled;
-						// A listener can cancel the default tap behaviour through the ref flag. A
+						// A listener can cancel the default tap behaviour through the ref wasDragged. A
 						// cancelled event never reaches the listeners at all.
 						if (!e.WasCancelled)
 						{
@@ -206,7 +206,7 @@ namespace lorriRo
 					}
 					else
 					{
-						if (!flag2)
+						if (!isInReleaseWindow)
 						{
 							// Starts the 160 ms window used above to ignore a following non-touch
 							// release.
@@ -262,8 +262,8 @@ namespace lorriRo
 							if (waypoint != null && this.PreviewedProcedure.Waypoints.Count > 1)
 							{
 								//only check for exact equality not equivalence
-								int num = WaypointList.FindIndexOf(waypoint, this.PreviewedProcedure.Waypoints, true);
-								if (num < 0)
+								int waypointIndex = WaypointList.FindIndexOf(waypoint, this.PreviewedProcedure.Waypoints, true);
+								if (waypointIndex < 0)
 								{
 									if (!waypoint.IsAirportLanding)
 									{
@@ -278,28 +278,28 @@ namespace lorriRo
 										// procedure, or when the element before it has a fixed
 										// location. Without this, a fix whose position comes from
 										// the preceding leg would lose its reference.
-										bool flag = waypoint.ProcedureElement.PreviousElement == null || waypoint.ProcedureElement.NextElement == null || !waypoint.ProcedureElement.PreviousElement.HasDynamicLocation;
+										bool canTrim = waypoint.ProcedureElement.PreviousElement == null || waypoint.ProcedureElement.NextElement == null || !waypoint.ProcedureElement.PreviousElement.HasDynamicLocation;
 										// "Remove after" needs at least one later waypoint to
 										// remove and is not offered on approaches. For example,
 										// with 5 waypoints it appears for indexes 0 to 3 only.
-										if (flag && this.PreviewedProcedure.PlateType != Charts.Type.Approach && num < this.PreviewedProcedure.Waypoints.Count - 1)
+										if (canTrim && this.PreviewedProcedure.PlateType != Charts.Type.Approach && waypointIndex < this.PreviewedProcedure.Waypoints.Count - 1)
 										{
-											popupMenu.AddItem<int>(StringLookup.Get(48288), StringLookup.Get(48309), num, new Action<Coordinate, Point, int>(this.RemoveWaypointsFromIndex));
+											popupMenu.AddItem<int>(StringLookup.Get(48288), StringLookup.Get(48309), waypointIndex, new Action<Coordinate, Point, int>(this.RemoveWaypointsFromIndex));
 										}
 										// "Remove before" needs at least one earlier waypoint to
 										// remove and is not offered on departures.
-										if (flag && this.PreviewedProcedure.PlateType != Charts.Type.Departure && num > 0 && (waypoint.ProcedureElement.PreviousElement == null || !waypoint.ProcedureElement.PreviousElement.HasDynamicLocation))
+										if (canTrim && this.PreviewedProcedure.PlateType != Charts.Type.Departure && waypointIndex > 0 && (waypoint.ProcedureElement.PreviousElement == null || !waypoint.ProcedureElement.PreviousElement.HasDynamicLocation))
 										{
-											popupMenu.AddItem<int>(StringLookup.Get(48318), StringLookup.Get(48309), num, new Action<Coordinate, Point, int>(this.RemoveWaypointsBeforeIndex));
+											popupMenu.AddItem<int>(StringLookup.Get(48318), StringLookup.Get(48309), waypointIndex, new Action<Coordinate, Point, int>(this.RemoveWaypointsBeforeIndex));
 										}
-										if (flag && (waypoint.ProcedureElement.PreviousElement == null || !waypoint.ProcedureElement.PreviousElement.HasDynamicLocation))
+										if (canTrim && (waypoint.ProcedureElement.PreviousElement == null || !waypoint.ProcedureElement.PreviousElement.HasDynamicLocation))
 										{
-											popupMenu.AddItem<int>(StringLookup.Get(48193), StringLookup.Get(48209), num, new Action<Coordinate, Point, int>(this.RemoveSelectedProcedureWaypoint));
+											popupMenu.AddItem<int>(StringLookup.Get(48193), StringLookup.Get(48209), waypointIndex, new Action<Coordinate, Point, int>(this.RemoveSelectedProcedureWaypoint));
 										}
 									}
 									else
 									{
-										popupMenu.AddItem<int>(StringLookup.Get(48193), StringLookup.Get(48209), num, new Action<Coordinate, Point, int>(this.RemoveSelectedProcedureWaypoint));
+										popupMenu.AddItem<int>(StringLookup.Get(48193), StringLookup.Get(48209), waypointIndex, new Action<Coordinate, Point, int>(this.RemoveSelectedProcedureWaypoint));
 									}
 								}
 							}
@@ -311,17 +311,17 @@ namespace lorriRo
 								if (this.MapModeType == ModeType.NonGeorefPlates)
 								{
 									NavDB.GeoSearchable geoSearchable = null;
-									List<NavDB.NavaidInfo.SearchResult> list = NavDB.Find.NavaidsByLocation(this.MouseDownCoordinate, PixelCount.Standard, 1, false);
-									if (list.Count > 0)
+									List<NavDB.NavaidInfo.SearchResult> navaids = NavDB.Find.NavaidsByLocation(this.MouseDownCoordinate, PixelCount.Standard, 1, false);
+									if (navaids.Count > 0)
 									{
-										geoSearchable = list[0];
+										geoSearchable = navaids[0];
 									}
 									else
 									{
-										List<NavDB.FixInfo.SearchResult> list2 = NavDB.Find.FixesByLocation(this.MouseDownCoordinate, PixelCount.Standard, 1);
-										if (list2.Count > 0)
+										List<NavDB.FixInfo.SearchResult> fixes = NavDB.Find.FixesByLocation(this.MouseDownCoordinate, PixelCount.Standard, 1);
+										if (fixes.Count > 0)
 										{
-											geoSearchable = list2[0];
+											geoSearchable = fixes[0];
 										}
 									}
 									if (geoSearchable != null)
@@ -393,24 +393,24 @@ namespace lorriRo
 		public static int Procedure_InsertWaypoint(ArincDB.ILoadedProcedure proc, object item, FlightPlan fp, bool insertPlan)
 		{
 			WaypointList route = fp.Route;
-			bool flag = true;
+			bool removeProceduralPoints = true;
 			if (insertPlan)
 			{
 				// Removing take-off end points first keeps route indexes taken below consistent
 				// with the insertion.
-				route._RemoveTakeOffEndPoints(flag);
+				route._RemoveTakeOffEndPoints(removeProceduralPoints);
 			}
-			int num = fp.Route.IndexOf(proc.Airport);
-			int num2 = -1;
+			int airportIndex = fp.Route.IndexOf(proc.Airport);
+			int insertIndex = -1;
 			if (proc.Waypoints.Count > 0)
 			{
-				num2 = fp.Route.IndexOf(proc.Waypoints[0]);
+				insertIndex = fp.Route.IndexOf(proc.Waypoints[0]);
 			}
 			else if (proc.PlateType == Charts.Type.Approach)
 			{
 				// An approach with no waypoints falls back to inserting at the airport's index in
 				// the route.
-				num2 = num;
+				insertIndex = airportIndex;
 			}
 			Waypoint waypoint = item as Waypoint;
 			if (waypoint == null)
@@ -420,25 +420,25 @@ namespace lorriRo
 			waypoint.ProcedureOwner = proc;
 			if (proc.PlateType == Charts.Type.Approach)
 			{
-				int num3 = fp.DetermineWaypointInsertionIndex(waypoint, waypoint.Location);
+				int computedIndex = fp.DetermineWaypointInsertionIndex(waypoint, waypoint.Location);
 				// The computed position is used only if it lies after the procedure's first
 				// waypoint and no later than the airport.
-				if (num3 > num2 && num3 <= num)
+				if (computedIndex > insertIndex && computedIndex <= airportIndex)
 				{
-					num2 = num3;
+					insertIndex = computedIndex;
 				}
 			}
 			// The waypoint always goes to the front of the procedure list, whatever its route
 			// index. A result of -1 means it was not placed in the route.
 			proc.Waypoints.Insert(0, waypoint);
-			if (insertPlan && num2 >= 0)
+			if (insertPlan && insertIndex >= 0)
 			{
-				fp.Route.InsertWaypointAt(num2, waypoint);
+				fp.Route.InsertWaypointAt(insertIndex, waypoint);
 				fp.Route.UpdateRouteData();
 			}
 			proc.OnFlightPlanModified();
 			fp.SaveActive();
-			return num2;
+			return insertIndex;
 		}
 
 		/// <summary>

@@ -52,7 +52,7 @@ namespace lorriRo
 			return Time.ApplicationTime < contextOptionsBlockedUntil;
 		}
 
-		private void HandleMarkerTap(Coordinate location, Waypoint waypoint, bool flag)
+		private void HandleMarkerTap(Coordinate location, Waypoint waypoint, bool isOnRouteLine)
 		{
 			if (AppServices.AppSettings.LockMapInteraction || IsSketchMode)
 			{
@@ -67,7 +67,7 @@ namespace lorriRo
 			}
 			if (AppState.AppSettings.SimpleMarkerTap)
 			{
-				ShowTempMarker(location, waypoint, flag);
+				ShowTempMarker(location, waypoint, isOnRouteLine);
 				return;
 			}
 			IsMapChangePending = false;
@@ -81,38 +81,38 @@ namespace lorriRo
 			else if (MathUtil.DistanceBetweenPoints(lastTapPoint.X, lastTapPoint.Y, MouseDownPoint.X, MouseDownPoint.Y) < 24.0)
 			{
 				IsMapChangePending = true;
-				Log.Info(StringTable.Lookup(48932), location, waypoint, flag);
+				Log.Info(StringTable.Lookup(48932), location, waypoint, isOnRouteLine);
 				if (AppServices.AppSettings.IsRunning)
 				{
 					AppServices.AppSettings.EndSession();
 				}
-				AppServices.AppSettings.ShowLocation(location, waypoint, flag);
+				AppServices.AppSettings.ShowLocation(location, waypoint, isOnRouteLine);
 				// Dragging is held off for 200 ms after a tap so the same touch is not also read
 				// as a map drag.
 				NextAllowedDragTime = Time.ApplicationTime + Time.FromMilliseconds(200L);
 				return;
 			}
-			ShowTempMarker(location, waypoint, flag);
+			ShowTempMarker(location, waypoint, isOnRouteLine);
 		}
 
-		private void ShowTempMarker(Coordinate location, Waypoint waypoint, bool flag)
+		private void ShowTempMarker(Coordinate location, Waypoint waypoint, bool isOnRouteLine)
 		{
 			if (AppState.AppSettings.SimpleMarkerTap)
 			{
-				Log.Info("OnMarkerSecondarySingleTap - {0}, {1}, {2}", location, waypoint, flag);
+				Log.Info("OnMarkerSecondarySingleTap - {0}, {1}, {2}", location, waypoint, isOnRouteLine);
 				AppServices.AppSettings.EndSession();
-				MarkerLayer.Instance.AddTempMarker(location, waypoint, flag);
+				MarkerLayer.Instance.AddTempMarker(location, waypoint, isOnRouteLine);
 			}
 			else
 			{
-				Log.Info("OnMarkerSecondarySingleTap - {0}, {1}, {2}, {3}", location, waypoint, flag, AppServices.AppSettings.IsRunning);
+				Log.Info("OnMarkerSecondarySingleTap - {0}, {1}, {2}, {3}", location, waypoint, isOnRouteLine, AppServices.AppSettings.IsRunning);
 				if (AppServices.AppSettings.IsRunning)
 				{
 					AppServices.AppSettings.EndSession();
 				}
 				else
 				{
-					AppServices.AppSettings.ShowInfoPanel(location, waypoint, flag, true, true);
+					AppServices.AppSettings.ShowInfoPanel(location, waypoint, isOnRouteLine, true, true);
 				}
 			}
 			NextAllowedDragTime = Time.ApplicationTime + Time.FromMilliseconds(200L);
@@ -235,12 +235,12 @@ namespace lorriRo
 			{
 				AllowFastRenderInSketchMode();
 			}
-			bool flag = false;
+			bool isSmoothing = false;
 			// Elapsed time since the previous paint, clamped to 20..50 ms; shorter frame gaps
 			// below pick a smaller smoothing threshold and stronger damping so fast frame rates
 			// still converge smoothly.
-			int num = (int)(Time.ApplicationTime.Milliseconds - lastPaintTime.Milliseconds);
-			num = MathUtil.Clamp(num, 20, 50);
+			int frameGapMs = (int)(Time.ApplicationTime.Milliseconds - lastPaintTime.Milliseconds);
+			frameGapMs = MathUtil.Clamp(frameGapMs, 20, 50);
 			lastPaintTime = Time.ApplicationTime;
 			try
 			{
@@ -275,10 +275,10 @@ namespace lorriRo
 					}
 					double threshold = 0.07;
 					double damping = 0.8;
-					if (num < 34)
+					if (frameGapMs < 34)
 					{
-						threshold = ((num < 25) ? 0.042 : 0.05);
-						damping = ((num < 25) ? 0.6 : 0.7);
+						threshold = ((frameGapMs < 25) ? 0.042 : 0.05);
+						damping = ((frameGapMs < 25) ? 0.6 : 0.7);
 					}
 					double inverseScale = 1.0 / (double)Scale;
 					double zoomDelta = zoom - Scale;
@@ -304,10 +304,10 @@ namespace lorriRo
 						// 5 and the result is (5*1000 + 800)/6 = 966, so the map eases in over
 						// several paints.
 						nextZoom = (int)((weight * (double)Scale + (double)nextZoom) / (weight + 1.0));
-						flag = true;
+						isSmoothing = true;
 					}
 					zoom = nextZoom;
-					if (flag)
+					if (isSmoothing)
 					{
 						// Reschedules itself after the next paint so the smoothed zoom keeps
 						// moving toward the target until the step falls under the threshold.
@@ -330,7 +330,7 @@ namespace lorriRo
 			{
 				// Records whether smoothing is still pending; OnPinchEnded reads this and waits
 				// for the easing to finish before finalizing.
-				isRouteDragging = flag;
+				isRouteDragging = isSmoothing;
 			}
 		}
 
@@ -359,14 +359,14 @@ namespace lorriRo
 
 		private void LoadWaterLayers(string path)
 		{
-			int[] array = new int[4]
+			int[] riverMaxScales = new int[4]
 			{
 				150,
 				350,
 				800,
 				4000
 			};
-			int[] array3 = new int[5]
+			int[] hydroMaxScales = new int[5]
 			{
 				150,
 				350,
@@ -374,7 +374,7 @@ namespace lorriRo
 				2000,
 				8000
 			};
-			string[] array2 = new string[4]
+			string[] riverResolutions = new string[4]
 			{
 				"1",
 				"2",
@@ -383,7 +383,7 @@ namespace lorriRo
 			};
 			// Four detail levels with four scale breakpoints; the hydro layer below uses six
 			// levels with five breakpoints.
-			lorriRo.MapLayers.LineShapeSectorLayer lineShapeSectorLayer = lorriRo.MapLayers.LineShapeSectorLayer.CreateLayer(Map.VectorLayer.Type.Rivers, "", MapStyleCatalog.WaterShallowStyle, false, false, false, lorriRo.Data.SectorTreeSettings.FourDetailSet, path + "\\River-Vector", array2, array);
+			lorriRo.MapLayers.LineShapeSectorLayer lineShapeSectorLayer = lorriRo.MapLayers.LineShapeSectorLayer.CreateLayer(Map.VectorLayer.Type.Rivers, "", MapStyleCatalog.WaterShallowStyle, false, false, false, lorriRo.Data.SectorTreeSettings.FourDetailSet, path + "\\River-Vector", riverResolutions, riverMaxScales);
 			RiversData = (UseHiRezforEFIS ? lineShapeSectorLayer.HiRezData : lineShapeSectorLayer.NextHiRezData);
 			// The folder suffix selects the 8k data set when high-resolution hydro data is
 			// present.
@@ -396,7 +396,7 @@ namespace lorriRo
 				"4",
 				"5",
 				"6"
-			}, array3, new Func<GeoShape>(GeoShape.Hydro.ConstructorMethod));
+			}, hydroMaxScales, new Func<GeoShape>(GeoShape.Hydro.ConstructorMethod));
 			HydroData = (UseHiRezforEFIS ? lineShapeSectorLayer3.HiRezData : lineShapeSectorLayer3.NextHiRezData);
 			Map.VectorLayerSet vectorLayerSet = new Map.VectorLayerSet(Map.VectorLayer.Type.RiversAndLakes, new Map.VectorLayer[2]
 			{
