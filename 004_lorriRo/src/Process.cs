@@ -111,15 +111,6 @@ public class Process
 	}
 
 
-    public int BaseAddess
-    {
-        get
-        {
-            return baseAddress;
-        }
-    }
-
-
 	
 	public void Kill()
 	{

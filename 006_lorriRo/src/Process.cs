@@ -267,11 +267,6 @@ public class Process
 			return processName;
 		}
 	}
-	public int BaseAddess{
-		get{
-			return baseAddress;
-		}
-	}
 
 	
 
