@@ -185,10 +185,10 @@ public partial class ImageUtility
         {
             // Signs are split off so the smoothing below works on magnitudes and is then mirrored
             // back to the side the line points to.
-            bool isxd = (dx < 0);
-            bool isyd = (dy < 0);
-            int absDx = (isxd ? -dx : dx);
-            int absDy = (isyd ? -dy : dy);
+            bool isDxNegative = (dx < 0);
+            bool isDyNegative = (dy < 0);
+            int absDx = (isDxNegative ? -dx : dx);
+            int absDy = (isDyNegative ? -dy : dy);
             // Ties go to the y axis, so an exact 45-degree line is stepped down the rows.
             bool isYMajorAxis = (absDy >= absDx);
 
@@ -198,10 +198,10 @@ public partial class ImageUtility
 
             // --- Do some "smoothing" to aid aliasting and avoid long line
             // corrections at the top of ~80 degree lines...
-            int xOriginAdjust = 0;
             int xDeltaAdjust = 0;
-            int yOriginAdjust = 0;
+            int xOriginAdjust = 0;
             int yDeltaAdjust = 0;
+            int yOriginAdjust = 0;
             if (isYMajorAxis)
             {
                 // The minor axis gets extra length only when the slope is steep enough. It gets 1
@@ -210,18 +210,18 @@ public partial class ImageUtility
                 {
                     if (absDx > (absDy >> 1))
                     {
-                        xOriginAdjust = 2;
-                        xDeltaAdjust = 1;
+                        xDeltaAdjust = 2;
+                        xOriginAdjust = 1;
                     }
                     else
                     {
-                        xOriginAdjust = 1;
+                        xDeltaAdjust = 1;
                     }
                 }
                 // The major axis is always lengthened by 2 pixels, and its origin is pulled back 1
                 // pixel to stay centred.
-                yOriginAdjust = 2;
-                yDeltaAdjust = 1;
+                yDeltaAdjust = 2;
+                yOriginAdjust = 1;
             }
             else
             {
@@ -229,33 +229,33 @@ public partial class ImageUtility
                 {
                     if (absDy > (absDx >> 1))
                     {
-                        yOriginAdjust = 2;
-                        yDeltaAdjust = 1;
+                        yDeltaAdjust = 2;
+                        yOriginAdjust = 1;
                     }
                     else
                     {
-                        yOriginAdjust = 1;
+                        yDeltaAdjust = 1;
                     }
                 }
-                xOriginAdjust = 2;
-                xDeltaAdjust = 1;
+                xDeltaAdjust = 2;
+                xOriginAdjust = 1;
             }
-            if (isxd)
+            if (isDxNegative)
             {
-                xOriginAdjust = -xOriginAdjust;
                 xDeltaAdjust = -xDeltaAdjust;
+                xOriginAdjust = -xOriginAdjust;
             }
             // Example: dx = 10, dy = -3 is x-major. dy exceeds 10 >> 2 but not 10 >> 1, so y gains
             // 1 pixel and x gains 2. The result is dx = 12, xOrigin one less, and dy = -4.
-            dx = dx + xOriginAdjust;
-            xOrigin = xOrigin - xDeltaAdjust;
-            if (isyd)
+            dx = dx + xDeltaAdjust;
+            xOrigin = xOrigin - xOriginAdjust;
+            if (isDyNegative)
             {
-                yOriginAdjust = -yOriginAdjust;
                 yDeltaAdjust = -yDeltaAdjust;
+                yOriginAdjust = -yOriginAdjust;
             }
-            dy = dy + yOriginAdjust;
-            yOrigin = yOrigin - yDeltaAdjust;
+            dy = dy + yDeltaAdjust;
+            yOrigin = yOrigin - yOriginAdjust;
 
             // --- Pack...
             PackedValue = (ushort)((isYMajorAxis ? BM_IsYMajorAxis : 0) +
