@@ -95,8 +95,8 @@ static class AccountApi
     public static ServiceResult GetUserDevices(string username, string password, out AppCore.DeviceListRequest response)
     {
         AppCore.DeviceListRequest temp = new AppCore.DeviceListRequest();
-        temp.lqf = username;
-        temp.lqg = password;
+        temp.UserName = username;
+        temp.Password = password;
 
         // The out record is assigned before the offline check, so callers get the request object
         // even when nothing was sent.
@@ -107,16 +107,16 @@ static class AccountApi
             return NoResponseFromServer(StringTable.Lookup(254417));
         }
 
-        return HttpTransport.SendWithCallbacks(ServiceRequestType.GetUserDevices, temp.lqj, temp.lqk, true).Result;
+        return HttpTransport.SendWithCallbacks(ServiceRequestType.GetUserDevices, temp.WriteRequest, temp.ReadResponse, true).Result;
     }
 
     public static ServiceResult GetUserManifest(string username, string password, string python, AppCore.ServerPath spath, out AppCore.UserManifestRequest response)
     {
         AppCore.UserManifestRequest temp = new AppCore.UserManifestRequest();
-        temp.lqp = username;
-        temp.lqq = password;
-        temp.lqr = python;
-        temp.lqs = spath;
+        temp.UserName = username;
+        temp.Password = password;
+        temp.DeviceId = python;
+        temp.Folder = spath;
 
         response = temp;
 
@@ -125,18 +125,18 @@ static class AccountApi
             return NoResponseFromServer(StringTable.Lookup(253986));
         }
 
-        return HttpTransport.SendWithCallbacks(ServiceRequestType.GetUserManifest, temp.lqw, temp.lqx, true).Result;
+        return HttpTransport.SendWithCallbacks(ServiceRequestType.GetUserManifest, temp.WriteRequest, temp.ReadResponse, true).Result;
     }
 
     public static ServiceResult UploadUserFile(string username, string password, string python, AppCore.ServerPath spath, long filedate, string filename, out AppCore.UserFileRequest response)
     {
         AppCore.UserFileRequest temp = new AppCore.UserFileRequest();
-        temp.lrd = username;
-        temp.lre = password;
-        temp.lrf = python;
-        temp.lrg = spath;
-        temp.lrh = filedate;
-        temp.lri = filename;
+        temp.UserName = username;
+        temp.Password = password;
+        temp.DeviceId = python;
+        temp.Folder = spath;
+        temp.FileDate = filedate;
+        temp.FileName = filename;
 
         response = temp;
 
@@ -145,17 +145,17 @@ static class AccountApi
             return NoResponseFromServer(StringTable.Lookup(254004));
         }
 
-        return HttpTransport.SendWithCallbacks(ServiceRequestType.UploadUserFile, temp.lrk, temp.lrl, true).Result;
+        return HttpTransport.SendWithCallbacks(ServiceRequestType.UploadUserFile, temp.WriteRequest, temp.ReadResponse, true).Result;
     }
 
     public static ServiceResult DownloadUserFile(string username, string password, string python, AppCore.ServerPath spath, string filename, out AppCore.UserFileRequest response)
     {
         AppCore.UserFileRequest temp = new AppCore.UserFileRequest();
-        temp.lrd = username;
-        temp.lre = password;
-        temp.lrf = python;
-        temp.lrg = spath;
-        temp.lri = filename;
+        temp.UserName = username;
+        temp.Password = password;
+        temp.DeviceId = python;
+        temp.Folder = spath;
+        temp.FileName = filename;
 
         response = temp;
 
@@ -164,17 +164,17 @@ static class AccountApi
             return NoResponseFromServer(StringTable.Lookup(253955));
         }
 
-        return HttpTransport.SendWithCallbacks(ServiceRequestType.DownloadUserFile, temp.lrk, temp.lrl, true).Result;
+        return HttpTransport.SendWithCallbacks(ServiceRequestType.DownloadUserFile, temp.WriteRequest, temp.ReadResponse, true).Result;
     }
 
     public static ServiceResult DeleteUserFile(string username, string password, string python, AppCore.ServerPath spath, string filename, out AppCore.UserFileRequest response)
     {
         AppCore.UserFileRequest temp = new AppCore.UserFileRequest();
-        temp.lrd = username;
-        temp.lre = password;
-        temp.lrf = python;
-        temp.lrg = spath;
-        temp.lri = filename;
+        temp.UserName = username;
+        temp.Password = password;
+        temp.DeviceId = python;
+        temp.Folder = spath;
+        temp.FileName = filename;
 
         response = temp;
 
@@ -183,7 +183,7 @@ static class AccountApi
             return NoResponseFromServer(StringTable.Lookup(253955));
         }
 
-        return HttpTransport.SendWithCallbacks(ServiceRequestType.DeleteUserFile, temp.lrk, null, true).Result;
+        return HttpTransport.SendWithCallbacks(ServiceRequestType.DeleteUserFile, temp.WriteRequest, null, true).Result;
     }
 
     public static ServiceResult GetDevice(string deviceid, out DeviceProfile response)

@@ -69,7 +69,7 @@ internal partial class MapOverlayManager
 				if (this.isPortrait)
 				{
 					this.isPortrait = false;
-					AppCore.lpb(true);
+					AppCore.SetPortraitSync(true);
 				}
 				// Compares only the Milliseconds part of the elapsed time against 12000, so this
 				// branch depends on how GetElapsedTime reports that component.
@@ -109,7 +109,7 @@ internal partial class MapOverlayManager
 								if (flag)
 								{
 									Time.TrySynchOnlineUtcTime(1);
-									AppCore.lpb(false);
+									AppCore.SetPortraitSync(false);
 									lorriRo.Winds.Database.Instance.UpdateDataFiles();
 									lorriRo.Winds.Database.LastUpdateTime = Time.UtcNow;
 									Suas.LoadMets();

@@ -21,14 +21,6 @@ namespace lorriRo
 			get { return AppState.IsLoading; }
 		}
 
-		/// <summary>
-		/// The app has finished starting (AppState.IsReady), so layouts may be written.
-		/// </summary>
-		public static bool aaef
-		{
-			get { return AppState.IsReady; }
-		}
-
 		private static volatile bool isSyncRunning;
 
 		/// <summary>
@@ -70,7 +62,7 @@ namespace lorriRo
 		/// Records the flag the periodic refresh passes (true when it leaves portrait, false after a
 		/// data refresh). Nothing in 002 reads it back.
 		/// </summary>
-		public static void lpb(bool value)
+		public static void SetPortraitSync(bool value)
 		{
 			isPortraitSync = value;
 		}
@@ -316,24 +308,24 @@ namespace lorriRo
 		}
 
 		/// <summary>
-		/// The devices of a user: request fields lqf (user), lqg (key); lqj writes the request,
-		/// lqk reads the answer.
+		/// The devices of a user: request fields UserName and Password; WriteRequest writes the
+		/// request, ReadResponse reads the answer.
 		/// </summary>
 		public class DeviceListRequest
 		{
-			public string lqf;
+			public string UserName;
 
-			public string lqg;
+			public string Password;
 
 			public List<Waypoint2> Devices = new List<Waypoint2>();
 
-			public void lqj(JsonObject json)
+			public void WriteRequest(JsonObject json)
 			{
-				json.Add("id", lqf);
-				json.Add("cfg", lqg);
+				json.Add("id", UserName);
+				json.Add("cfg", Password);
 			}
 
-			public void lqk(JsonObject json)
+			public void ReadResponse(JsonObject json)
 			{
 				Devices.Clear();
 				foreach (JsonObject item in GetList(json, "devices"))
@@ -358,30 +350,30 @@ namespace lorriRo
 		}
 
 		/// <summary>
-		/// The files a device keeps under one path: lqp (user), lqq (key), lqr (device), lqs
-		/// (path); lqw writes the request, lqx reads the answer.
+		/// The files a device keeps under one path: UserName, Password, DeviceId, Folder (the path);
+		/// WriteRequest writes the request, ReadResponse reads the answer.
 		/// </summary>
 		public class UserManifestRequest
 		{
-			public string lqp;
+			public string UserName;
 
-			public string lqq;
+			public string Password;
 
-			public string lqr;
+			public string DeviceId;
 
-			public ServerPath lqs;
+			public ServerPath Folder;
 
 			public List<ManifestFile> Files = new List<ManifestFile>();
 
-			public void lqw(JsonObject json)
+			public void WriteRequest(JsonObject json)
 			{
-				json.Add("id", lqp);
-				json.Add("cfg", lqq);
-				json.Add("dev", lqr);
-				json.Add("path", lqs.ToString());
+				json.Add("id", UserName);
+				json.Add("cfg", Password);
+				json.Add("dev", DeviceId);
+				json.Add("path", Folder.ToString());
 			}
 
-			public void lqx(JsonObject json)
+			public void ReadResponse(JsonObject json)
 			{
 				Files.Clear();
 				foreach (JsonObject item in GetList(json, "files"))
@@ -421,43 +413,43 @@ namespace lorriRo
 		}
 
 		/// <summary>
-		/// One user file: lrd (user), lre (key), lrf (device), lrg (path), lrh (file date, UTC
-		/// ticks), lri (file name); lrk writes the request (with the file's content for an
-		/// upload), lrl reads the answer (the content of a download into Data).
+		/// One user file: UserName, Password, DeviceId, Folder (the path), FileDate (UTC ticks),
+		/// FileName; WriteRequest writes the request (with the file's content for an upload),
+		/// ReadResponse reads the answer (the content of a download into Data).
 		/// </summary>
 		public class UserFileRequest
 		{
-			public string lrd;
+			public string UserName;
 
-			public string lre;
+			public string Password;
 
-			public string lrf;
+			public string DeviceId;
 
-			public ServerPath lrg;
+			public ServerPath Folder;
 
-			public long lrh;
+			public long FileDate;
 
-			public string lri;
+			public string FileName;
 
 			public byte[] Data;
 
-			public void lrk(JsonObject json)
+			public void WriteRequest(JsonObject json)
 			{
-				json.Add("id", lrd);
-				json.Add("cfg", lre);
-				json.Add("dev", lrf);
-				json.Add("path", lrg.ToString());
-				json.Add("name", lri);
-				if (lrh != 0)
+				json.Add("id", UserName);
+				json.Add("cfg", Password);
+				json.Add("dev", DeviceId);
+				json.Add("path", Folder.ToString());
+				json.Add("name", FileName);
+				if (FileDate != 0)
 				{
-					json.Add("date", lrh.ToString(CultureInfo.InvariantCulture));
-					string localPath = Path.Combine(GetLocalFolder(lrg), lri);
+					json.Add("date", FileDate.ToString(CultureInfo.InvariantCulture));
+					string localPath = Path.Combine(GetLocalFolder(Folder), FileName);
 					// URL-safe base64: the JSON writer of JsonObject does not write '/' as it is.
 					json.Add("data", Convert.ToBase64String(File.ReadAllBytes(localPath)).Replace('+', '-').Replace('/', '_'));
 				}
 			}
 
-			public void lrl(JsonObject json)
+			public void ReadResponse(JsonObject json)
 			{
 				string data = GetItem(json, "data");
 				Data = data != null ? Convert.FromBase64String(data.Replace('-', '+').Replace('_', '/')) : null;

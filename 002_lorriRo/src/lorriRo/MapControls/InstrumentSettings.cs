@@ -517,7 +517,7 @@ namespace lorriRo.MapControls
         {
             if (IsDefault) return;
             // Until the app flag is set, saving is retried every second and no file is written.
-            if (AppCore.aaef == false)
+            if (AppState.IsReady == false)
             {
                 Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(1), this.Save);
                 return;
