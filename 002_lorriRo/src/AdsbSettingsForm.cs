@@ -456,7 +456,7 @@ internal partial class AdsbSettingsForm : FormBase
 
         // This call runs after the try block, so it still happens when the refresh throws and the
         // error is only logged.
-        mox.RequestRender(StringTable.Lookup(165202));
+        ContentCanvas.RequestRender(StringTable.Lookup(165202));
     }
 
     /// <summary>
@@ -565,7 +565,7 @@ internal partial class AdsbSettingsForm : FormBase
 
     private void OkButtonClicked(ControlBase co, Point oc)
     {
-        this.aagl = iDialogResult.OK;
+        this.DialogResult = iDialogResult.OK;
         this.Close();
     }
 
@@ -696,7 +696,7 @@ internal partial class AdsbSettingsForm : FormBase
         if (VisibleInstance != null)
         {
             VisibleInstance.refreshTimer.Enabled = fg;
-            VisibleInstance.mox.Enabled = fg;
+            VisibleInstance.ContentCanvas.Enabled = fg;
         }
     }
 

@@ -49,7 +49,7 @@ internal class AirmetPanel : FormBase
             lorriRo.AviationMap.Instance.SetMapChanged("Closing SUA Dialog");
         }
         // The next panel opens at this position instead of the default bottom-right corner.
-        savedLocation = aago;
+        savedLocation = Location;
         base.OnClosed();
     }
     //   |=|=|=|=|=|=|=|=| Body Builder'
@@ -91,7 +91,7 @@ internal class AirmetPanel : FormBase
         icingButton = AddClassButton("Icing", ref x, y, w1, h, ClassTypes.Ice);
         lightningButton = AddClassButton("Lightning", ref x, y, w1, h, ClassTypes.Lightning);
         ControlBase.EqualizeFontSizes(icingButton, ifrButton, lightningButton, turbulenceButton);
-        mox.HasExactHitTest = true;
+        ContentCanvas.HasExactHitTest = true;
 
         CompleteLayout();
     }
@@ -119,7 +119,7 @@ internal class AirmetPanel : FormBase
 
         // Set the display accordingly
         UpdateButton(a as PushButton);
-        mox.RequestRender("Element Clicked");
+        ContentCanvas.RequestRender("Element Clicked");
         lorriRo.AviationMap.Instance.SetMapChanged("Element Clicked");
     }
 
@@ -193,7 +193,7 @@ internal class AirmetPanel : FormBase
         if (Instance != null && Instance.Visible)
         {
             Instance.RefreshButtons();
-            Instance.mox.RequestRender("update on use numbers");
+            Instance.ContentCanvas.RequestRender("update on use numbers");
         }
     }
 

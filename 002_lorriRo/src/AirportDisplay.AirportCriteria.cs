@@ -60,13 +60,13 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
 		int halfWidth = Width >> 1;
 		int halfHeight = Height >> 1;
-		int x = aago.X + halfWidth;
-		int y = aago.Y + halfHeight;
+		int x = Location.X + halfWidth;
+		int y = Location.Y + halfHeight;
 
 		if (Constants.IsLandscapeMode)
 		{
-			x = aagp - 10;
-			y = aago.Y + AirportMarker.ActiveMarker.CenterY - ContentPanel.aaam;
+			x = Right - 10;
+			y = Location.Y + AirportMarker.ActiveMarker.CenterY - ContentPanel.aaam;
 			// Keeps the marker's vertical position within the control in landscape layout.
 			y = MathUtil.Clamp(y, 0, Height);
 		}
@@ -128,7 +128,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
 	private void RaiseCompleted()
 	{
-		Completed(this, aagl);
+		Completed(this, DialogResult);
 	}
 
 	public partial struct AirportCriteria

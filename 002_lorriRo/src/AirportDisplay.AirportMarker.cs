@@ -180,7 +180,7 @@ internal partial class AirportDisplay :
             // The screen rectangle is widened by a margin (7 compact, 12 otherwise) and sampled
             // into a ring. Unprojecting the ring gives geographic bounds that still hold under a
             // non-linear projection.
-            IEnumerable<Point> ring = RingPoints( display.Top - margin, display.Top + display.Height + margin, display.Left - margin, display.aagp + margin );
+            IEnumerable<Point> ring = RingPoints( display.Top - margin, display.Top + display.Height + margin, display.Left - margin, display.Right + margin );
             return new GeoRectangle( CoordinateRing( projection, ring ) );
         }
 

@@ -481,7 +481,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		}
 		if (forceDialog)
 		{
-			new AirportSearchDialog(this.aago).ShowDialog();
+			new AirportSearchDialog(this.Location).ShowDialog();
 		}
 		// The refresh goes to the current Instance, which may not be this window if the dialog
 		// replaced it.

@@ -477,7 +477,7 @@ internal partial class AirportMapLayer : FormBase
                 this.UpdateGeohash();
             }
 
-            Owner.mox.RequestRender(StringTable.Lookup(92860));
+            Owner.ContentCanvas.RequestRender(StringTable.Lookup(92860));
         }
 
         void OnLocationClicked(ControlBase a, System.Drawing.Point b)

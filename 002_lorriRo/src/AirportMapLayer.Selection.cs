@@ -105,7 +105,7 @@ internal partial class AirportMapLayer : FormBase {
     private void RefreshSelection() {
         // Saves the position only when the panel was moved from its origin and no drag is in
         // progress.
-        if ((aago != Origin && DragOverlay == null)) {
+        if ((Location != Origin && DragOverlay == null)) {
             SavePanelPosition();
         }
     }

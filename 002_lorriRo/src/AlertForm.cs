@@ -93,7 +93,7 @@ internal class AlertForm : FormBase
         Point location = AppState.StateStore.AlertFormLocation;
         if (location.Y < lorriRo.Constants.Height - 100 && location.X > -10)
         {
-            AlertForm.Instance.aago = location;
+            AlertForm.Instance.Location = location;
             AlertForm.Instance.mtq();
         }
         else
@@ -210,7 +210,7 @@ internal class AlertForm : FormBase
         };
 
         AppState.Map.RenderComplete += OnRenderComplete;
-        mqd.mvb = true;
+        Window.mvb = true;
         FinishLayout();
         UpdateTopMost();
         aafx = true;
@@ -289,7 +289,7 @@ internal class AlertForm : FormBase
         };
 
         AppState.Map.RenderComplete += OnRenderComplete;
-        mqd.mvb = true;
+        Window.mvb = true;
         FinishLayout();
         UpdateTopMost();
         aafx = true;
@@ -358,16 +358,16 @@ internal class AlertForm : FormBase
 
         if (offScreen)
         {
-            aago = new Point(10 + ((lorriRo.Constants.Width - Size.Width) >> 1), lorriRo.Constants.Height - collapsedHeight - 72);
+            Location = new Point(10 + ((lorriRo.Constants.Width - Size.Width) >> 1), lorriRo.Constants.Height - collapsedHeight - 72);
         }
         else
         {
-            aago = point;
+            Location = point;
         }
 
-        moq = new Rectangle(aago.X, aago.Y, Width, Height);
+        Bounds = new Rectangle(Location.X, Location.Y, Width, Height);
 
-        lastLocation = aago;
+        lastLocation = Location;
         UpdateView();
 
         return base.CanClose();
@@ -381,7 +381,7 @@ internal class AlertForm : FormBase
     {
         base.__n5f4ccc7f5a249fe3e80d6add();
 
-        Point point = this.aago;
+        Point point = this.Location;
 
         if (this.restoreTop.HasValue)
         {
@@ -604,20 +604,20 @@ internal class AlertForm : FormBase
 
         if (this.pendingTop.HasValue)
         {
-            Point point = this.aago;
-            this.aago = new Point(point.X, this.pendingTop.Value);
-            lastLocation = aago;
+            Point point = this.Location;
+            this.Location = new Point(point.X, this.pendingTop.Value);
+            lastLocation = Location;
             this.pendingTop = null;
         }
-        if (lastLocation != this.aago)
+        if (lastLocation != this.Location)
         {
-            lastLocation = aago;
+            lastLocation = Location;
             ClearRestoreTop();
         }
-        if (this.aago != savedLocation)
+        if (this.Location != savedLocation)
         {
-            AppState.StateStore.AlertFormLocation = this.aago;
-            savedLocation = this.aago;
+            AppState.StateStore.AlertFormLocation = this.Location;
+            savedLocation = this.Location;
         }
         SelectCurrent();
 
@@ -904,7 +904,7 @@ internal class AlertForm : FormBase
             if (overflow > 0 && Top <= lorriRo.Constants.Height + 20)
             {
                 this.pendingTop = Top - overflow;
-                this.restoreTop = aago.Y;
+                this.restoreTop = Location.Y;
             }
             else
             {

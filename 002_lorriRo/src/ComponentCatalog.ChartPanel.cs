@@ -315,12 +315,12 @@ internal partial class ComponentCatalog : FormBase {
 
 		private void BuildLayout() {
 			ClearContent();
-			aagb = StringTable.Lookup(184144);
-			aafy = new ContentPanel2((lorriRo.IForm)this, 0, HeaderHeight + 2, Width + 42, Height - HeaderHeight - 3);
-			aafy.aaal = StatusNotifier.BackColor;
-			aafy.aaag = false;
+			Title = StringTable.Lookup(184144);
+			ContentPanel = new ContentPanel2((lorriRo.IForm)this, 0, HeaderHeight + 2, Width + 42, Height - HeaderHeight - 3);
+			ContentPanel.aaal = StatusNotifier.BackColor;
+			ContentPanel.aaag = false;
 			// The panel starts 1 px high. Its own height is set when BuildLayout finishes.
-			chartPanel = new ComponentCatalog.ChartPanel(new System.Drawing.Rectangle(0, 0, Width - 2, 1), ColorPalette.GrayDark, aafy);
+			chartPanel = new ComponentCatalog.ChartPanel(new System.Drawing.Rectangle(0, 0, Width - 2, 1), ColorPalette.GrayDark, ContentPanel);
 			base.FinishLayout();
 		}
 	}
@@ -389,7 +389,7 @@ internal partial class ComponentCatalog : FormBase {
 		}
 
 		private void OnCancelClicked(ControlBase sender, System.Drawing.Point point) {
-			aagl = lorriRo.iDialogResult.Cancel;
+			DialogResult = lorriRo.iDialogResult.Cancel;
 			Close();
 		}
 

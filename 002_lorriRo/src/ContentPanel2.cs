@@ -901,7 +901,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 	void HookEvents() {
 		if ( OwnerView != null ) {
-			OwnerView.mqd.KeyDown += HandleOwnerKeyDown;
+			OwnerView.Window.KeyDown += HandleOwnerKeyDown;
 		}
 
 		InitializeComponent();

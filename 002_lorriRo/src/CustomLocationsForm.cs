@@ -184,13 +184,13 @@ internal class CustomLocationsForm : FormBase
 
 	void OnCloseClicked(ControlBase sender, Point point)
 	{
-		aagl = iDialogResult.Cancel;
+		DialogResult = iDialogResult.Cancel;
 		Close();
 	}
 
 	protected override void __n5f4ccc7f5a249fe3e80d6add()
 	{
-		lastPosition = aago;
+		lastPosition = Location;
 		base.__n5f4ccc7f5a249fe3e80d6add();
 	}
 

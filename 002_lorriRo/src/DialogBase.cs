@@ -62,9 +62,9 @@ internal abstract class DialogBase : FormBase
 			if (text != null)
 			{
 				CurrentRecord.Text = text;
-				if (mor != null && mor.aacp == CurrentRecord)
+				if (Keypad != null && Keypad.aacp == CurrentRecord)
 				{
-					mor.aaco = text;
+					Keypad.aaco = text;
 				}
 			}
 		}
@@ -134,7 +134,7 @@ internal abstract class DialogBase : FormBase
 			}
 			return;
 		}
-		aagl = lorriRo.iDialogResult.OK;
+		DialogResult = lorriRo.iDialogResult.OK;
 		Close();
 	}
 
@@ -250,8 +250,8 @@ internal abstract class DialogBase : FormBase
 				RetryDelay += 500;
 				// Focus moves to the password field and its text is cleared, so the next attempt
 				// starts from an empty password.
-				mor.aacp = CompareRecord;
-				mor.aaco = "";
+				Keypad.aacp = CompareRecord;
+				Keypad.aaco = "";
 				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(145526), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.OK);
 				return false;
 			}

@@ -260,7 +260,7 @@ internal class FlightPlanPicker : FormBase
 
 	private void OnCancelClicked(ControlBase sender, Point location)
 	{
-		aagl = lorriRo.iDialogResult.Cancel;
+		DialogResult = lorriRo.iDialogResult.Cancel;
 		planList.SelectedItem = null;
 		Close();
 	}
@@ -357,7 +357,7 @@ internal class FlightPlanPicker : FormBase
 		{
 			lorriRo.Log.ErrorLimited(StringTable.Lookup(185893), new object[1] { ex });
 		}
-		aagl = lorriRo.iDialogResult.OK;
+		DialogResult = lorriRo.iDialogResult.OK;
 		Close();
 		if (SelectedPlanName != null)
 		{
@@ -373,8 +373,8 @@ internal class FlightPlanPicker : FormBase
 	{
 		FormBase.msu(new FormBase[3] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
-		mpi = true;
-		mph = false;
+		IsModal = true;
+		AutoClose = false;
 		planList.SelectedItem = null;
 		okButton.Enabled = false;
 		base.ValidateInitialState();
@@ -387,7 +387,7 @@ internal class FlightPlanPicker : FormBase
 			{
 				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(160716), StringTable.Lookup(160284), lorriRo.iMessageBox.Buttons.OK);
 			});
-			aagl = lorriRo.iDialogResult.Cancel;
+			DialogResult = lorriRo.iDialogResult.Cancel;
 			return false;
 		}
 		ContentPanel.iyt(StringTable.Lookup(159898));
@@ -400,7 +400,7 @@ internal class FlightPlanPicker : FormBase
 		if (planList.items.Count == 0)
 		{
 			lorriRo.iMessageBox.ShowModal(Owner, StringTable.Lookup(159994), StringTable.Lookup(159962), lorriRo.iMessageBox.Buttons.OK);
-			aagl = lorriRo.iDialogResult.Cancel;
+			DialogResult = lorriRo.iDialogResult.Cancel;
 		}
 	}
 

@@ -88,8 +88,6 @@ internal partial class FormBase
 	public int ClientWidth { get { return Width; } }
 	public int RightEdge { get { return Right; } }
 	public int BottomEdge { get { return Bottom; } }
-	public int aagp { get { return Right; } }
-	public Rectangle moq { get { return Bounds; } set { Bounds = value; } }
 	public Rectangle ScreenRect { get { return Bounds; } set { Bounds = value; } }
 	public Point ScreenPosition { get { return Location; } set { Location = value; } }
 	public Point FormLocation { get { return Location; } set { Location = value; } }
@@ -130,11 +128,9 @@ internal partial class FormBase
 	// State
 
 	public bool Modal { get { return IsModal; } set { IsModal = value; } }
-	public bool mpi { get { return Modal; } set { Modal = value; } }
 
 	/// <summary>Whether the form closes by itself; the dialogs turn it off.</summary>
 	public bool AutoClose;
-	public bool mph { get { return AutoClose; } set { AutoClose = value; } }
 
 	public iDialogResult ReturnValue { get { return DialogResult; } set { DialogResult = value; } }
 	public iDialogResult FinalResult { get { return DialogResult; } set { DialogResult = value; } }

@@ -275,7 +275,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public Size Size { get { return bounds.Size; } set { Bounds = new Rectangle(bounds.Location, value); } }
 	public Point Location { get { return bounds.Location; } set { Bounds = new Rectangle(value, bounds.Size); } }
 	public Point Position { get { return Location; } set { Location = value; } }
-	public Point aago { get { return Location; } set { Location = value; } }
 
 	/// <summary>The area below the header, in form coordinates.</summary>
 	public Rectangle ContentBounds
@@ -284,10 +283,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	public int TitleBarHeight { get { return HeaderLabel != null ? HeaderLabel.Height : HeaderHeight; } }
-	public string aagb { get { return Title; } set { Title = value; } }
 	public string Text { get { return Title; } set { Title = value; } }
 	protected virtual string Caption { get { return Title; } set { Title = value; } }
-	public ContentPanel2 aafy { get { return ContentPanel; } set { ContentPanel = value; } }
 	public ContentPanel2 Content { get { return ContentPanel; } set { ContentPanel = value; } }
 	public iDialogResult m_DialogResult { get { return DialogResult; } set { DialogResult = value; } }
 	public iDialogResult dialogResult { get { return DialogResult; } set { DialogResult = value; } }
@@ -321,7 +318,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 	/// <summary>The keypad a dialog types its fields on: made at the form's foot (five key rows) when the dialog first asks for it.</summary>
 	public NumericKeypad ScreenInfo { get { return Keypad ?? (Keypad = AddControl(NumericKeypad.CreateWithDefaultColors(new Rectangle(5, Height - NumericKeypad.GetKeyWidth(5) - 5, Width - 10, 0), 5))); } set { Keypad = value; } }
-	public NumericKeypad mor { get { return Keypad; } set { Keypad = value; } }
 
 	object canvas;
 
@@ -337,13 +333,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		set { canvas = value; }
 	}
 
-	public ItemCanvas mox { get { return ContentCanvas; } set { ContentCanvas = value; } }
 	public ItemCanvas StatusNotifier { get { return ContentCanvas; } }
 	internal ItemCanvas CanvasIfMade { get { return (ItemCanvas)canvas; } }
 
 	/// <summary>While set, the form's panels skip drawing.</summary>
 	public bool mow;
-	public iDialogResult aagl { get { return DialogResult; } set { DialogResult = value; } }
 
 	public void SetBounds(int x, int y, int width, int height)
 	{
@@ -352,7 +346,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	public void SetFormBounds(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
 	public Size ClientSize { get { return Size; } set { Size = value; } }
-	public Size mov { get { return Size; } set { Size = value; } }
 
 	/// <summary>Centres the form on the screen.</summary>
 	public void CenterForm()
@@ -1147,7 +1140,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 	}
 
-	public FormWindow mqd { get { return Window; } }
 
 	/// <summary>Whether drawing is held back while the window is not shown.</summary>
 	public bool mqq { get { return window == null || !visible; } }

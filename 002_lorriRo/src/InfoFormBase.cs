@@ -87,11 +87,11 @@ InfoFormBase: FormBase
 		SetVisibility(true);
 		// The stored size is applied only when its height is at least 50, so an unset or tiny size
 		// never shrinks the window.
-		if (mov.Height >= 50)
+		if (Size.Height >= 50)
 		{
-			if (ClientSize != mov)
+			if (ClientSize != Size)
 			{
-				ClientSize = mov;
+				ClientSize = Size;
 			}
 		}
 

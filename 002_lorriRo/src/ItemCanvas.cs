@@ -334,8 +334,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             {
                 if (c is NumericKeypad.KeyButton && c.Text.Length == 1)
                 {
-                    var e = (ownerForm.mor != null ? ownerForm.mor.CurrentEntry : null);
-                    if (e != null && !ownerForm.mor.HasSelection)
+                    var e = (ownerForm.Keypad != null ? ownerForm.Keypad.CurrentEntry : null);
+                    if (e != null && !ownerForm.Keypad.HasSelection)
                     {
                         DrawItems(new ControlBase[] { c, e });
                         var f = e.Parent as ContentPanel2;
@@ -352,18 +352,18 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 else
                 {
                     RequestRender(StringTable.Lookup(118172));
-                    if (ownerForm.aafy != null)
+                    if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.aafy.iyt(StringTable.Lookup(118172));
+                        ownerForm.ContentPanel.iyt(StringTable.Lookup(118172));
                     }
                 }
             }
             else
             {
                 RequestRender(StringTable.Lookup(116256));
-                if (ownerForm.aafy != null)
+                if (ownerForm.ContentPanel != null)
                 {
-                    ownerForm.aafy.iyt(StringTable.Lookup(118172));
+                    ownerForm.ContentPanel.iyt(StringTable.Lookup(118172));
                 }
             }
         }
@@ -980,7 +980,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     {
         if (ownerForm != null)
         {
-            ownerForm.mqd.KeyDown += new System.Windows.Input.KeyEventHandler(HandleKeyDown);
+            ownerForm.Window.KeyDown += new System.Windows.Input.KeyEventHandler(HandleKeyDown);
         }
 
         this.MouseMove += new System.Windows.Input.MouseEventHandler(HandleMouseMove);
@@ -1223,9 +1223,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         {
             case global::System.Windows.Input.Key.NumPad8:
                 {
-                    if (ownerForm.aafy != null)
+                    if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.aafy.aaan.ScrollHalfPageUp();
+                        ownerForm.ContentPanel.aaan.ScrollHalfPageUp();
                         return;
                     }
 
@@ -1234,9 +1234,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
             case global::System.Windows.Input.Key.NumPad2:
                 {
-                    if (ownerForm.aafy != null)
+                    if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.aafy.aaan.ScrollHalfPageDown();
+                        ownerForm.ContentPanel.aaan.ScrollHalfPageDown();
                         return;
                     }
 

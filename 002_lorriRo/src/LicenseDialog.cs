@@ -186,13 +186,13 @@ internal class LicenseDialog : FormBase
 
         private void OnAcceptClick(ControlBase kkVar, Point point)
         {
-            aagl = iDialogResult.OK;
+            DialogResult = iDialogResult.OK;
             Close();
         }
 
         private void OnDeclineClick(ControlBase kkVar, Point point)
         {
-            aagl = iDialogResult.Cancel;
+            DialogResult = iDialogResult.Cancel;
             Close();
         }
 

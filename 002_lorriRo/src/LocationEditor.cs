@@ -190,7 +190,7 @@ using lorriRo.Data;
 			base.__n5f4ccc7f5a249fe3e80d6add();
 			// The closing position is kept in a static field so that the next editor opens at the
 			// same place on screen.
-			lastPosition = aago;
+			lastPosition = base.Location;
 		}
 
 		protected override void OnActivated()
@@ -653,7 +653,7 @@ using lorriRo.Data;
 			// through Finish.
 			savedLocation = existingLocation;
 			AppState.MapEventRouter.SetMapChanged();
-            aagl = iDialogResult.OK;
+            DialogResult = iDialogResult.OK;
 			Close();
 		}
 		#endregion

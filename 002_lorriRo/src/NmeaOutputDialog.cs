@@ -207,7 +207,7 @@ internal class NmeaOutputDialog : FormBase
 	}
 
 	private void OnCancelClicked(ControlBase a, Point b) {
-		this.aagl = iDialogResult.Cancel;
+		this.DialogResult = iDialogResult.Cancel;
 		this.Close();
 	}
 
@@ -223,7 +223,7 @@ internal class NmeaOutputDialog : FormBase
 		NmeaOutputMode mode = this.mode;
 		nmeaOutputPortSettings.BaudRate = baudRate;
 		nmeaOutputPortSettings.Mode = mode;
-		this.aagl = iDialogResult.OK;
+		this.DialogResult = iDialogResult.OK;
 		this.Close();
 	}
 

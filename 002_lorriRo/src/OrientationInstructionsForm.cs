@@ -54,7 +54,7 @@ internal class OrientationInstructionsForm : FormBase
 		int num3 = 320;
 		int num4 = PushButton.DefaultSize + 25;
 		AddFormBase(num, num2, num3, num4);
-		mox.BackColor = iColors.Red_Pale;
+		ContentCanvas.BackColor = iColors.Red_Pale;
 		int xn = 5;
 		int y = 5;
 		titleLabel = AddChild2(new LabelLayer(StringTable.Lookup(234785) + modeName, new Rectangle(xn, y - 4, base.Width - 190, PushButton.DefaultSize + 21), 0, Constants.IsCompactLayout ? FontScaling.Font14Bold : FontScaling.Font16Bold, null, null));
@@ -107,11 +107,11 @@ internal class OrientationInstructionsForm : FormBase
 				{
 					// The background switches between two shades on every tick, so it blinks once
 					// per second.
-					mox.BackColor = ((countdown % 2 == 0) ? iColors.Red_Pale : iColors.Red_Paler);
+					ContentCanvas.BackColor = ((countdown % 2 == 0) ? iColors.Red_Pale : iColors.Red_Paler);
 					// Two ticks make one second. For example, countdown 9 shows 4 and countdown 2
 					// shows 1.
 					closeButton.Text = StringTable.Lookup(234813) + countdown / 2 + StringTable.Lookup(36853);
-					mox.RequestRender(StringTable.Lookup(234796));
+					ContentCanvas.RequestRender(StringTable.Lookup(234796));
 					Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(500L), OnCountdownTick);
 				}
 			}

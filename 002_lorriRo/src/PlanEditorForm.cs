@@ -47,7 +47,7 @@ internal class PlanEditorForm : DialogBase
       // Set before any layout so the static Instance reflects the form being built.
       Instance = this;
       ClearContent();
-      aagb = StringTable.Lookup(155320);
+      Title = StringTable.Lookup(155320);
       // Compact when the screen is at most 600 high, or narrower than 550 and under 740 high;
       // compact drops the vertical spacing to 0.
       bool compact = Constants.Height <= 600 || Constants.Width < 550 && Constants.Height < 740;

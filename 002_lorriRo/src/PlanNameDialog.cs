@@ -38,7 +38,7 @@ internal class PlanNameDialog : DialogBase
       CurrentDialog = this;
       ClearContent();
       SubscriptionManager manager = SubscriptionManager.Instance;
-      aagb = StringTable.Lookup(149475);
+      Title = StringTable.Lookup(149475);
       mro(false);
       int top = LayoutMetrics.Bottom + 5;
       int left = 10;

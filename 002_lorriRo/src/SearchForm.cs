@@ -87,8 +87,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 	public string QueryText
 	{
-		get { return mor.Text; }
-		set { mor.Text = value; }
+		get { return Keypad.Text; }
+		set { Keypad.Text = value; }
 	}
 
 	void BuildLayout()
@@ -131,9 +131,9 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		left = 7;
 		top = queryField.Bottom + 7;
 		// Panel height is what is left below the field after the keypad and an 8 px margin.
-		aafy = new ContentPanel2(this, left, top, panelWidth, Constants.Height - top - keypadHeight - 8, true);
+		ContentPanel = new ContentPanel2(this, left, top, panelWidth, Constants.Height - top - keypadHeight - 8, true);
 		AddHintLabels();
-		AddControl(new OutlinedLayer(new Rectangle(left - 3, top - 2, aafy.Width + 9 + 5, aafy.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen2;
+		AddControl(new OutlinedLayer(new Rectangle(left - 3, top - 2, ContentPanel.Width + 9 + 5, ContentPanel.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen2;
 		var r = new Rectangle(buttonX, 3, buttonWidth, buttonHeight);
 		// When not side by side, the button column starts just under the query field instead of at
 		// the top.
@@ -168,12 +168,12 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		selectButton.Click += OnSelectClicked;
 		int keypadWidth = Width - 6;
 		top = Height - keypadHeight - 2;
-		// The keypad is created last because assigning QueryText below writes through mor, which
+		// The keypad is created last because assigning QueryText below writes through Keypad, which
 		// must already exist.
-		mor = AddControl(NumericKeypad.CreateWithDefaultColors(new Rectangle(3, top, keypadWidth, 100), 5));
-		mor.Changed += OnKeypadChanged;
-		mor.CurrentEntry = queryField;
-		mor.ItemSelected += OnKeypadItemSelected;
+		Keypad = AddControl(NumericKeypad.CreateWithDefaultColors(new Rectangle(3, top, keypadWidth, 100), 5));
+		Keypad.Changed += OnKeypadChanged;
+		Keypad.CurrentEntry = queryField;
+		Keypad.ItemSelected += OnKeypadItemSelected;
 		// Setting the text here may fire OnKeypadChanged, which copies it into the query field.
 		QueryText = initialText;
 		ControlBase.EqualizeFontSizes(new ControlBase[] { clearButton, recentButton, filterButton, findButton, selectButton, cancelButton });
@@ -182,11 +182,11 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 	void AddHintLabels()
 	{
-		int width = aafy.Width - 20;
-		aafy.AddControl(new LabelLayer(StringTable.Lookup(163204), new Rectangle(10, 5, width, 40), 0, FontScaling.Font13Regular, null, null));
+		int width = ContentPanel.Width - 20;
+		ContentPanel.AddControl(new LabelLayer(StringTable.Lookup(163204), new Rectangle(10, 5, width, 40), 0, FontScaling.Font13Regular, null, null));
 		if (showHints)
 		{
-			aafy.AddControl(new LabelLayer(StringTable.Lookup(163307), new Rectangle(10, 50, width, 40), 0, FontScaling.Font13Regular, null, (iColor)iColors.Red_Dark));
+			ContentPanel.AddControl(new LabelLayer(StringTable.Lookup(163307), new Rectangle(10, 50, width, 40), 0, FontScaling.Font13Regular, null, (iColor)iColors.Red_Dark));
 		}
 	}
 
@@ -216,7 +216,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	{
 		// A cursor past the start means the text was edited, so old results are dropped before the
 		// new search.
-		if (mor.CurrentEntry.CursorPosition > 0)
+		if (Keypad.CurrentEntry.CursorPosition > 0)
 		{
 			results.Clear();
 		}
@@ -242,7 +242,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		if (replacement != null)
 		{
 			queryField.Text = replacement;
-			mor.Text = replacement;
+			Keypad.Text = replacement;
 			return;
 		}
 
@@ -308,9 +308,9 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	void ShowResults(bool refresh)
 	{
 		ResultItem.Selected = null;
-		aafy.ClearControls();
+		ContentPanel.ClearControls();
 		int top = 0;
-		int width = aafy.Width - 1;
+		int width = ContentPanel.Width - 1;
 		// Narrow panels get taller rows, 60 px instead of 50, for wrapped text.
 		int rowHeight = width < 400 ? 60 : 50;
 		int rowIndex = 0;
@@ -322,7 +322,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		}
 		else if (results.Count == 0)
 		{
-			aafy.AddControl(new LabelLayer(StringTable.Lookup(36769) + queryField.Text + StringTable.Lookup(163287), new Rectangle(10, 5, 350, 40), 0, FontScaling.Font12Bold, null, null));
+			ContentPanel.AddControl(new LabelLayer(StringTable.Lookup(36769) + queryField.Text + StringTable.Lookup(163287), new Rectangle(10, 5, 350, 40), 0, FontScaling.Font12Bold, null, null));
 		}
 		else if (results.IsMultiEntry)
 		{
@@ -338,7 +338,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 				var prefix = first ? "" : header;
 				first = false;
-				aafy.AddControl(new ResultItem(rowIndex++, true, entry, prefix, extraHeight, count, new Rectangle(2, top, width, rowHeight)));
+				ContentPanel.AddControl(new ResultItem(rowIndex++, true, entry, prefix, extraHeight, count, new Rectangle(2, top, width, rowHeight)));
 				// Every row after the first gets a header prefix and 18 px more height.
 				extraHeight = 18;
 				top += rowHeight;
@@ -346,8 +346,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			// Scroll is set now and again after 200 ms, since layout may change in the meantime.
-			aafy.aaam = aafy.aaan.MaxScroll;
-			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { aafy.aaam = aafy.aaan.MaxScroll; });
+			ContentPanel.aaam = ContentPanel.aaan.MaxScroll;
+			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { ContentPanel.aaam = ContentPanel.aaan.MaxScroll; });
 		}
 		else
 		{
@@ -357,7 +357,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 				// can be less than results.Count.
 				if (AirportDisplay.MatchesFilter(entry))
 				{
-					aafy.AddControl(new ResultItem(rowIndex++, false, entry, "", 0, count, new Rectangle(2, top, width, rowHeight)));
+					ContentPanel.AddControl(new ResultItem(rowIndex++, false, entry, "", 0, count, new Rectangle(2, top, width, rowHeight)));
 					top += rowHeight;
 					count++;
 				}
@@ -367,7 +367,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// Single mode selects the top row; multi mode starts with nothing selected.
 		if (count > 0 && !results.IsMultiEntry)
 		{
-			ResultItem.Selected = aafy.aaaj[0] as ResultItem;
+			ResultItem.Selected = ContentPanel.aaaj[0] as ResultItem;
 		}
 		else
 		{
@@ -498,8 +498,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			selectButton.Highlighted = enableSelect;
 			selectButton.Enabled = enableSelect;
 			cancelButton.Highlighted = !enableSelect;
-			mor.ActiveKey.Text = enableSelect ? StringTable.Lookup(1722) : StringTable.Lookup(56644);
-			mox.DrawItems(new ControlBase[] { selectButton, cancelButton, mor.ActiveKey });
+			Keypad.ActiveKey.Text = enableSelect ? StringTable.Lookup(1722) : StringTable.Lookup(56644);
+			ContentCanvas.DrawItems(new ControlBase[] { selectButton, cancelButton, Keypad.ActiveKey });
 		}
 
 		// Under 4 characters, Find is not offered as an address lookup and shows the other label
@@ -529,7 +529,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		base.__n5f4ccc7f5a249fe3e80d6add();
 		// Any close with text is saved to history, not only OK; multi-entry closes reset the
 		// filter to all types.
-		if (aagl == iDialogResult.OK || queryField.Text.Length >= 1)
+		if (DialogResult == iDialogResult.OK || queryField.Text.Length >= 1)
 		{
 			Request = CreateRequest();
 			AddToHistory(Request);
@@ -606,7 +606,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 	public SearchRequest CreateRequest()
 	{
-		return new SearchRequest { SearchText = mor.Text };
+		return new SearchRequest { SearchText = Keypad.Text };
 	}
 
 	void AddToHistory(SearchRequest entry)
@@ -614,7 +614,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		int index = -1;
 		for (var c = 0; c < searchHistory.Count; c++)
 		{
-			// Compares with the current QueryText, not entry.SearchText; both come from mor.Text
+			// Compares with the current QueryText, not entry.SearchText; both come from Keypad.Text
 			// at close time.
 			if (searchHistory[c].SearchText == QueryText)
 			{
@@ -637,8 +637,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 	void OnKeypadChanged()
 	{
-		queryField.Text = mor.Text;
-		aafy.iyt(StringTable.Lookup(163728));
+		queryField.Text = Keypad.Text;
+		ContentPanel.iyt(StringTable.Lookup(163728));
 	}
 
 	void OnFilterClicked(ControlBase sender, Point location)
@@ -658,7 +658,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// The airport filter opens its own options dialog before the search is rerun.
 		if (type == Find.ResultsType.AllAirports)
 		{
-			var dialog = new AirportDisplay.AirportSearchDialog(aago);
+			var dialog = new AirportDisplay.AirportSearchDialog(Location);
 			dialog.ShowDialog();
 		}
 
@@ -666,8 +666,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		pendingText = null;
 		results.Clear();
 		RunSearch();
-		aafy.iyt(StringTable.Lookup(163737));
-		mox.RequestRender(StringTable.Lookup(163737));
+		ContentPanel.iyt(StringTable.Lookup(163737));
+		ContentCanvas.RequestRender(StringTable.Lookup(163737));
 	}
 
 	void OnRecentClicked(ControlBase sender, Point location)
@@ -697,13 +697,13 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		results.Clear();
 		QueryText = entry.SearchText;
 		queryField.Text = QueryText;
-		mox.RequestRender(StringTable.Lookup(163333));
-		aafy.iyt(StringTable.Lookup(163378));
+		ContentCanvas.RequestRender(StringTable.Lookup(163333));
+		ContentPanel.iyt(StringTable.Lookup(163378));
 	}
 
 	void OnClearClicked(ControlBase sender, Point location)
 	{
-		mor.Text = "";
+		Keypad.Text = "";
 	}
 
 	void OnFindClicked(ControlBase sender, Point location)
@@ -714,7 +714,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			return;
 		}
 
-		this.aagl = iDialogResult.Retry;
+		this.DialogResult = iDialogResult.Retry;
 		Close();
 	}
 
@@ -795,12 +795,12 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 				results.Add(ResultItem.Selected.geoTarget);
 			}
 
-			this.aagl = iDialogResult.OK;
+			this.DialogResult = iDialogResult.OK;
 		}
 		else
 		{
 			results.Clear();
-			this.aagl = iDialogResult.Cancel;
+			this.DialogResult = iDialogResult.Cancel;
 			if (showNearestOnClose)
 			{
 				// Nearest results are shown on the next tick, after this form has closed.
@@ -832,7 +832,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		base.OnSizeChanged(sender, width, height);
 		if (Visible)
 		{
-			mox.RequestRender(StringTable.Lookup(167459));
+			ContentCanvas.RequestRender(StringTable.Lookup(167459));
 		}
 	}
 
@@ -1045,8 +1045,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 			SearchForm.Current.QueryText = query;
 			SearchForm.Current.queryField.Text = SearchForm.Current.QueryText;
-			SearchForm.Current.mox.RequestRender(StringTable.Lookup(163533));
-			SearchForm.Current.aafy.iyt(StringTable.Lookup(163533));
+			SearchForm.Current.ContentCanvas.RequestRender(StringTable.Lookup(163533));
+			SearchForm.Current.ContentPanel.iyt(StringTable.Lookup(163533));
 		}
 
 		protected override void OnMouseDown(int x, int y)

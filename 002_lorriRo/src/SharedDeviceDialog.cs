@@ -61,14 +61,14 @@ internal class SharedDeviceDialog : FormBase
         // Checked stores deviceKey as the shared source; unchecked sets it to null, so OK with the
         // toggle off also drops any source saved earlier.
         FlightPlan.SharedFlightPlanSourceDevice = this.rememberChoice ? this.deviceKey : null;
-        this.aagl = iDialogResult.OK;
+        this.DialogResult = iDialogResult.OK;
         this.Close();
     }
 
     private void OnCancelClicked(ControlBase sender, Point location)
     {
         // Cancel leaves SharedFlightPlanSourceDevice unchanged.
-        this.aagl = iDialogResult.Cancel;
+        this.DialogResult = iDialogResult.Cancel;
         this.Close();
     }
 }

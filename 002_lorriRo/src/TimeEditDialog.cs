@@ -56,19 +56,19 @@ internal class TimeEditDialog: FormBase
 		this.AddFormBase(0, 0, 475, height, this.Caption);
 		int left = 10;
 		int num = this.LayoutMetrics.Bottom + 5;
-		this.mor = this.AddControl<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
-		this.mor.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
-		this.mor.MaxLength = 2;
-		this.mor.Visible = true;
-		this.mor.ItemSelected += new Action<NumericKeypad>(this.__na650c05bf75471b806053649);
-		this.mor.ApplyLayout(InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey);
-		this.mor.EntryChanged += new Action<NumericKeypad>(this.OnEntryChanged);
+		this.Keypad = this.AddControl<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
+		this.Keypad.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
+		this.Keypad.MaxLength = 2;
+		this.Keypad.Visible = true;
+		this.Keypad.ItemSelected += new Action<NumericKeypad>(this.__na650c05bf75471b806053649);
+		this.Keypad.ApplyLayout(InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey);
+		this.Keypad.EntryChanged += new Action<NumericKeypad>(this.OnEntryChanged);
 		this.hoursField = this.AddField(StringTable.Lookup(194815), ref num);
 		// AddField defaults to two digits, but hours need three to reach 999.
 		this.hoursField.MaxLength = 3;
 		this.minutesField = this.AddField(StringTable.Lookup(194756), ref num);
 		int buttonWidth = (base.Width - 40) / 2;
-		num = this.mor.Bottom + 10;
+		num = this.Keypad.Bottom + 10;
 		this.resetButton = this.AddButton(StringTable.Lookup(1670), left, num, buttonWidth, new Action<ControlBase, Point>(this.OnReset));
 		this.okButton = this.AddButton(StringTable.Lookup(1722), this.resetButton.Right + 20, num, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
 		this.UpdateFields();
@@ -78,7 +78,7 @@ internal class TimeEditDialog: FormBase
 	private TextField AddField(string a, ref int b)
 	{
 		int height = 43;
-		Rectangle rect = new Rectangle(this.mor.Right + 10, b, 90, height);
+		Rectangle rect = new Rectangle(this.Keypad.Right + 10, b, 90, height);
 		TextField field = this.AddControl<TextField>(new TextField("", rect, 5, FontScaling.SmallLabelFont, null, null));
 		field.RequiresRedraw = true;
 		field.MaxLength = 2;
@@ -118,30 +118,30 @@ internal class TimeEditDialog: FormBase
 		this.hoursField.Text = num.ToString();
 		this.minutesField.Text = num2.ToString(StringTable.Lookup(55957));
 		// With no field selected yet, keypad input goes to the hours field.
-		if (this.mor.CurrentEntry == null)
+		if (this.Keypad.CurrentEntry == null)
 		{
-			this.mor.CurrentEntry = this.hoursField;
+			this.Keypad.CurrentEntry = this.hoursField;
 		}
-		this.mor.Text = this.mor.CurrentEntry.Text;
+		this.Keypad.Text = this.Keypad.CurrentEntry.Text;
 	}
 
 	private void OnKeypadChanged()
 	{
-		if (this.mor.CurrentEntry != null)
+		if (this.Keypad.CurrentEntry != null)
 		{
 			// Keypad text longer than the current field allows is cut to fit, and the keypad is
 			// reset to the cut value. For example, "1234" typed into hours becomes "123".
-			if (this.mor.Text.Length > this.mor.CurrentEntry.MaxLength)
+			if (this.Keypad.Text.Length > this.Keypad.CurrentEntry.MaxLength)
 			{
-				this.mor.CurrentEntry.Text = this.mor.Text.Substring(0, this.mor.CurrentEntry.MaxLength);
-				this.mor.Text = this.mor.CurrentEntry.Text;
+				this.Keypad.CurrentEntry.Text = this.Keypad.Text.Substring(0, this.Keypad.CurrentEntry.MaxLength);
+				this.Keypad.Text = this.Keypad.CurrentEntry.Text;
 			}
 			else
 			{
-				this.mor.CurrentEntry.Text = this.mor.Text;
+				this.Keypad.CurrentEntry.Text = this.Keypad.Text;
 			}
 		}
-		this.mox.jip(StringTable.Lookup(1676));
+		this.ContentCanvas.jip(StringTable.Lookup(1676));
 	}
 
 	private int ParseField(TextField a, int b, int c)
@@ -156,14 +156,14 @@ internal class TimeEditDialog: FormBase
 	{
 		this.CurrentTime = this.originalTime;
 		this.UpdateFields();
-		this.mox.jip(StringTable.Lookup(1764));
+		this.ContentCanvas.jip(StringTable.Lookup(1764));
 	}
 
 	private void OnOk(ControlBase a, Point b)
 	{
 		// Fields are read before the result is set, so CurrentTime matches what was entered.
 		this.ReadFields();
-		this.aagl = lorriRo.iDialogResult.OK;
+		this.DialogResult = lorriRo.iDialogResult.OK;
 		this.Close();
 	}
 

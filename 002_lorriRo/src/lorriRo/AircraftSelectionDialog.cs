@@ -137,7 +137,7 @@ namespace lorriRo
 
 		private void OnRetryClicked(ControlBase a, Point b)
 		{
-			this.aagl = iDialogResult.Retry;
+			this.DialogResult = iDialogResult.Retry;
 
 			// The selection is static and outlives this dialog, so it is cleared here. After
 			// closing without OK, SelectedAircraft returns null.
@@ -148,7 +148,7 @@ namespace lorriRo
 
 		private void OnCancelClicked(ControlBase a, Point b)
 		{
-			this.aagl = iDialogResult.Cancel;
+			this.DialogResult = iDialogResult.Cancel;
 
 			AircraftTypeTile.Selected = null;
 
@@ -170,7 +170,7 @@ namespace lorriRo
 				return;
 			}
 
-			this.aagl = iDialogResult.OK;
+			this.DialogResult = iDialogResult.OK;
 
 			this.Close();
 		}
@@ -179,9 +179,9 @@ namespace lorriRo
 		{
 			AppState.MainForm.CenterAndMaximizeChildForm(this);
 
-			this.mpi = true;
+			this.IsModal = true;
 
-			this.mph = false;
+			this.AutoClose = false;
 
 			// A tile from an earlier dialog may still be held in the static selection. It is reset
 			// before the new list is built.

@@ -567,7 +567,7 @@ using static lorriRo.NavDB.Find;
 
 			private void OnCancelClicked(ControlBase owner, Point pt)
 			{
-				this.aagl = iDialogResult.Cancel;
+				this.DialogResult = iDialogResult.Cancel;
 				this.Close();
 			}
 
@@ -575,7 +575,7 @@ using static lorriRo.NavDB.Find;
 			{
 				// Search closes with OK only when the saved filters actually changed, so callers
 				// can skip a rerun when nothing differs.
-				this.aagl = this.ApplyFilters() ? iDialogResult.OK : iDialogResult.Cancel;
+				this.DialogResult = this.ApplyFilters() ? iDialogResult.OK : iDialogResult.Cancel;
 				this.Close();
 			}
 

@@ -123,7 +123,7 @@ namespace lorriRo {
 
             // The Yes result must be set before Close, because the caller checks it after
             // ShowDialog returns.
-            this.aagl = iDialogResult.Yes;
+            this.DialogResult = iDialogResult.Yes;
             this.Close();
         }
 

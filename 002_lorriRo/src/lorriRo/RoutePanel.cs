@@ -33,8 +33,8 @@ using System.Windows.Forms;
           var aircraftWaypoint = new Waypoint(this.currentWaypoint.Route, AppState.AircraftStatus.Location);
           AppState.ActiveFlightPlan.InsertRoutePoint(aircraftWaypoint, -1, true, false);
           RoutePanel.Instance.msq();
-          RoutePanel.Instance.mox.jip(StringTable.Lookup(137888));
-          RoutePanel.Instance.aafy.iyt(StringTable.Lookup(137888));
+          RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
+          RoutePanel.Instance.ContentPanel.iyt(StringTable.Lookup(137888));
           return;
         }
         // A null result means the direct-to was not carried out; map tracking and the panel are
@@ -53,8 +53,8 @@ using System.Windows.Forms;
           return;
         }
         RoutePanel.Instance.msq();
-        RoutePanel.Instance.mox.jip(StringTable.Lookup(137888));
-        RoutePanel.Instance.aafy.iyt(StringTable.Lookup(137888));
+        RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
+        RoutePanel.Instance.ContentPanel.iyt(StringTable.Lookup(137888));
       }
       protected override void DrawFrame(Graphics g, Bitmap bitmap, int x, int y)
       {
@@ -108,7 +108,7 @@ using System.Windows.Forms;
       public RoutePanel Owner;
       internal void Apply()
       {
-        this.Owner.aafy.aaam += this.Offset;
+        this.Owner.ContentPanel.aaam += this.Offset;
       }
     }
     private sealed class ChangeHandler

@@ -39,7 +39,7 @@ namespace lorriRo
     }
     private void OnShareClicked(ControlBase sender, Point point)
     {
-      this.aagl = lorriRo.iDialogResult.OK;
+      this.DialogResult = lorriRo.iDialogResult.OK;
       SharingDialog.shareToOtherDevices = this.shareToggle.IsChecked;
       // Set before sharing so the share call sees the pilot's current choice.
       lorriRo.FlightPlan.IsSharingToOtherDevicesNow = this.shareToggle.IsChecked;
@@ -48,7 +48,7 @@ namespace lorriRo
     }
     private void OnCancelClicked(ControlBase sender, Point point)
     {
-      this.aagl = lorriRo.iDialogResult.Cancel;
+      this.DialogResult = lorriRo.iDialogResult.Cancel;
       // Cancel turns off live sharing but leaves the remembered toggle state unchanged.
       lorriRo.FlightPlan.IsSharingToOtherDevicesNow = false;
       this.Close();
