@@ -188,9 +188,9 @@ internal partial class AirportMapLayer : FormBase {
         AppServices.AppSettings.ConfigureOverlayLayer(lorriRo.Charts.GeorefPlateLayer.PlateOverlay);
     }
     protected override bool OnLoaded() {
-        FormBase.msu(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
+        FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
         UpdateBounds();
-        msq();
+        Refresh();
         IsPanelOpen = true;
         base.OnLoaded();
         return true;

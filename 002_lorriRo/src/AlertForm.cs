@@ -94,7 +94,7 @@ internal class AlertForm : FormBase
         if (location.Y < lorriRo.Constants.Height - 100 && location.X > -10)
         {
             AlertForm.Instance.Location = location;
-            AlertForm.Instance.mtq();
+            AlertForm.Instance.ActivateForm();
         }
         else
         {

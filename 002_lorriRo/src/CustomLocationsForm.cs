@@ -200,7 +200,7 @@ internal class CustomLocationsForm : FormBase
 	/// </summary>
 	protected override bool OnFormShowing()
 	{
-		FormBase.msu(new FormBase[] { DataSession.ActiveEditor, LocationDialog.Instance, LocationEditor.ActiveEditor });
+		FormBase.CloseForms(new FormBase[] { DataSession.ActiveEditor, LocationDialog.Instance, LocationEditor.ActiveEditor });
 		try
 		{
 			AppState.MainForm.CenterChildForm(this);

@@ -168,7 +168,7 @@ internal class FlightPlanPicker : FormBase
 	{
 		if (!string.IsNullOrEmpty(SelectedPlanName) && FlightPlanPicker.ConfirmSavePlan(LoadSelectedPlan(), this))
 		{
-			msq();
+			Refresh();
 			ContentPanel.iyt(StringTable.Lookup(160096));
 		}
 	}
@@ -248,7 +248,7 @@ internal class FlightPlanPicker : FormBase
 					AppState.ActiveFlightPlan.IsSavedToList = false;
 				}
 				planList.SelectedItem = null;
-				msq();
+				Refresh();
 				ContentPanel.iyt(StringTable.Lookup(160216));
 			}
 		}
@@ -371,14 +371,14 @@ internal class FlightPlanPicker : FormBase
 
 	protected override bool ValidateInitialState()
 	{
-		FormBase.msu(new FormBase[3] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
+		FormBase.CloseForms(new FormBase[3] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 		IsModal = true;
 		AutoClose = false;
 		planList.SelectedItem = null;
 		okButton.Enabled = false;
 		base.ValidateInitialState();
-		msq();
+		Refresh();
 		// With nothing to list, the dialog cancels instead of opening, and the message waits for
 		// the next tick.
 		if (planList.items.Count == 0)

@@ -50,7 +50,6 @@ internal partial class FormBase
 	public void ShowCloseButton(bool show) { ShowsCloseButton = show; }
 
 	public void Center() { CenterForm(); }
-	public void mtq() { ActivateForm(); }
 	public FormHeader headerBar { get { return LayoutMetrics; } }
 	public ItemCanvas statusPanel { get { return StatusNotifier; } }
 
@@ -60,7 +59,6 @@ internal partial class FormBase
 	public T CreateChild<T>(T control) where T : ControlBase { return AddControl(control); }
 
 	/// <summary>The keypad's done key: runs the form's submit hooks.</summary>
-	protected void __na650c05bf75471b806053649(NumericKeypad keypad) { OnKeypadAccepted(keypad); }
 
 	/// <summary>Shows Title in the title bar.</summary>
 	public void UpdateTitle() { LayoutMetrics.Text = Title; }
@@ -84,7 +82,6 @@ internal partial class FormBase
 			AddControl(c);
 		}
 	}
-	public void mty() { RequestRender(); }
 	public int ClientWidth { get { return Width; } }
 	public int RightEdge { get { return Right; } }
 	public int BottomEdge { get { return Bottom; } }

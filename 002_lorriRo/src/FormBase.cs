@@ -182,7 +182,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		}
 	}
 
-	public static void msu(params FormBase[] forms) { CloseForms(forms); }
 
 	/// <summary>Closes every open form except the main window.</summary>
 	public static void CloseAllForms()
@@ -933,7 +932,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	public void RequestRefresh() { Refresh(); }
-	public void msq() { Refresh(); }
 	public void RefreshLayout() { FinishLayout(); }
 
 	int updateDepth;

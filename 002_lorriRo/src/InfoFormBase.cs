@@ -76,7 +76,7 @@ InfoFormBase: FormBase
 			}
 
 			Invalidate();
-			mty();
+			RequestRender();
 		}
 		catch (Exception ex)
 		{

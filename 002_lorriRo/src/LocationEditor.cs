@@ -170,7 +170,7 @@ using lorriRo.Data;
 		{
 			// Other location editors and lists are closed before this dialog closes, and any other
 			// open instance of this editor is closed too, so only one edits at a time.
-			FormBase.msu(new FormBase[] { CustomLocation.DataSession.ActiveEditor, CustomLocation.LocationDialog.Instance, CustomLocationsForm.Current });
+			FormBase.CloseForms(new FormBase[] { CustomLocation.DataSession.ActiveEditor, CustomLocation.LocationDialog.Instance, CustomLocationsForm.Current });
             if (ActiveEditor != null && ActiveEditor != this)
                 ActiveEditor.Close();
 			return base.CanClose();

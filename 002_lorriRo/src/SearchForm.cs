@@ -822,8 +822,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	{
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 		Request = null;
-		FormBase.msu(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
-		msq();
+		FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
+		Refresh();
 		base.OnShown();
 	}
 

@@ -60,7 +60,7 @@ internal class TimeEditDialog: FormBase
 		this.Keypad.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
 		this.Keypad.MaxLength = 2;
 		this.Keypad.Visible = true;
-		this.Keypad.ItemSelected += new Action<NumericKeypad>(this.__na650c05bf75471b806053649);
+		this.Keypad.ItemSelected += new Action<NumericKeypad>(this.OnKeypadAccepted);
 		this.Keypad.ApplyLayout(InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey);
 		this.Keypad.EntryChanged += new Action<NumericKeypad>(this.OnEntryChanged);
 		this.hoursField = this.AddField(StringTable.Lookup(194815), ref num);

@@ -200,7 +200,7 @@ namespace lorriRo
 				AirspaceCheckForm.Current
 			};
 
-			FormBase.msu(array);
+			FormBase.CloseForms(array);
 
 			this.PopulateList();
 

@@ -32,7 +32,7 @@ using System.Windows.Forms;
           }
           var aircraftWaypoint = new Waypoint(this.currentWaypoint.Route, AppState.AircraftStatus.Location);
           AppState.ActiveFlightPlan.InsertRoutePoint(aircraftWaypoint, -1, true, false);
-          RoutePanel.Instance.msq();
+          RoutePanel.Instance.Refresh();
           RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
           RoutePanel.Instance.ContentPanel.iyt(StringTable.Lookup(137888));
           return;
@@ -52,7 +52,7 @@ using System.Windows.Forms;
           RoutePanel.Instance.Close();
           return;
         }
-        RoutePanel.Instance.msq();
+        RoutePanel.Instance.Refresh();
         RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
         RoutePanel.Instance.ContentPanel.iyt(StringTable.Lookup(137888));
       }
