@@ -53,7 +53,7 @@ namespace lorriRo
 
 			DetailLeft = 120;
 
-			int num = 10;
+			int left = 10;
 
 			if (Constants.ExtraWidth > 0)
 			{
@@ -61,19 +61,19 @@ namespace lorriRo
 				{
 					// Wide, non-compact screens shift the layout right by half the extra width.
 					// For example, an ExtraWidth of 100 gives a left edge of 60 instead of 10.
-					num += Constants.ExtraWidth / 2;
+					left += Constants.ExtraWidth / 2;
 				}
 			}
 
 			int width = Constants.IsCompactLayout ? 0x92 : 0xdc;
 
-			rectangle = new Rectangle(num, 10, width, PushButton.DefaultSize);
+			rectangle = new Rectangle(left, 10, width, PushButton.DefaultSize);
 
 			BitmapFont arialNarrowBold = FontScaling.Font13Bold;
 
 			rectangle.Y -= 3;
 
-			LabelLayer item = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(35568), new Rectangle(num, rectangle.Y, DetailLeft - num - 5, 25), 0, arialNarrowBold, null, ButtonColors));
+			LabelLayer item = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(35568), new Rectangle(left, rectangle.Y, DetailLeft - left - 5, 25), 0, arialNarrowBold, null, ButtonColors));
 
 			rectangle.Y += 28;
 
@@ -87,7 +87,7 @@ namespace lorriRo
 			// margin. For example, a width of 500 gives 500 - 120 - 7 = 373.
 			DetailWidth = ContentPanel.Width - DetailLeft - 7;
 
-			LabelLayer item2 = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(num + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
+			LabelLayer item2 = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(left + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
 
 			ControlBase.EqualizeFontSizes(new ControlBase[]
 			{
@@ -249,9 +249,9 @@ namespace lorriRo
 
 				this.ContentPanel.ClearControls();
 
-				int num = 0;
+				int rowIndex = 0;
 
-				int num2 = 2;
+				int top = 2;
 
 				AircraftTypeTile tile = null;
 
@@ -282,22 +282,22 @@ namespace lorriRo
 				{
 					// The running index sets each row's background shade. After the move, the
 					// current aircraft is always row 0.
-					tile = AircraftTypeTile.Create(current2, num);
+					tile = AircraftTypeTile.Create(current2, rowIndex);
 
 					tile.Parent = this;
 
-					tile.Top = num2;
+					tile.Top = top;
 
 					if (current2.IsEqualTo(aircraftDescription))
 					{
 						tile.IsSelected = true;
 					}
 
-					num++;
+					rowIndex++;
 
 					// Rows are stacked by adding each tile's own height, starting 2 px from the
 					// top. Tall rows push later rows down.
-					num2 += tile.Height;
+					top += tile.Height;
 
 					this.ContentPanel.ixq(tile);
 				}

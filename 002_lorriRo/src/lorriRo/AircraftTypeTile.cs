@@ -93,24 +93,24 @@ namespace lorriRo
 
 				this.Initialize(null, null, new Rectangle(1, 1, 238, height), null, null);
 
-				int num = 4;
+				int margin = 4;
 
-				int num2 = (int)(FontScaling.baseScale * ((!FontScaling.isHighDensity) ? 40 : 50));
+				int rowHeight = (int)(FontScaling.baseScale * ((!FontScaling.isHighDensity) ? 40 : 50));
 
 				this.Text_Color = new iColor(iColors.Black, iColors.Gray);
 
 				// The index bounces back and forth across the brush table instead of wrapping.
 				// With 2 brushes the rows go 0,1,0,1. With 3 brushes they would go 0,1,2,1,0.
-				int num3 = AircraftTypeTile.rowBrushes.Length - 1;
+				int lastBrushIndex = AircraftTypeTile.rowBrushes.Length - 1;
 
-				int num4 = b % (2 * num3);
+				int brushIndex = b % (2 * lastBrushIndex);
 
-				if (num4 > num3)
+				if (brushIndex > lastBrushIndex)
 				{
-					num4 = 2 * num3 - num4;
+					brushIndex = 2 * lastBrushIndex - brushIndex;
 				}
 
-				this.Background = AircraftTypeTile.rowBrushes[num4];
+				this.Background = AircraftTypeTile.rowBrushes[brushIndex];
 
 				Size size = FontScaling.ScaleFont(AircraftTypeTile.boldFont).MeasureLine(a.Model);
 
@@ -121,24 +121,24 @@ namespace lorriRo
 				// gives a factor of 2^0.7 ≈ 1.62, so 40 becomes 65.
 				if (width > AircraftSelectionDialog.DetailWidth)
 				{
-					double num5 = Math.Pow((double)width / (double)AircraftSelectionDialog.DetailWidth, 0.7);
+					double widthScale = Math.Pow((double)width / (double)AircraftSelectionDialog.DetailWidth, 0.7);
 
-					num2 = (int)Math.Round((double)num2 * num5);
+					rowHeight = (int)Math.Round((double)rowHeight * widthScale);
 				}
 
-				this.codeLabel = this.AddControl(new LabelLayer(a.ICAOCode, new Rectangle(0, num, AircraftSelectionDialog.DetailLeft - 10, num2), 5, AircraftTypeTile.boldFont, null, this.Text_Color));
+				this.codeLabel = this.AddControl(new LabelLayer(a.ICAOCode, new Rectangle(0, margin, AircraftSelectionDialog.DetailLeft - 10, rowHeight), 5, AircraftTypeTile.boldFont, null, this.Text_Color));
 
 				// When the manufacturer equals that looked-up string, only the model is shown.
 				// Otherwise the manufacturer, a separator and the model are joined.
 				string icaoString = (a.Manufacturer == StringTable.Lookup(63355)) ? a.Model : (a.Manufacturer + StringTable.Lookup(47022) + a.Model);
 
-				this.descriptionLabel = this.AddControl(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, num, AircraftSelectionDialog.DetailWidth, num2), 0, AircraftTypeTile.boldFont, null, this.Text_Color));
+				this.descriptionLabel = this.AddControl(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, margin, AircraftSelectionDialog.DetailWidth, rowHeight), 0, AircraftTypeTile.boldFont, null, this.Text_Color));
 
 				this.Width = AircraftSelectionDialog.DetailLeft + AircraftSelectionDialog.DetailWidth;
 
 				// The row height is the label height plus the 4 px inset above and below. For
 				// example, 40 + 8 = 48.
-				this.Height = num2 + 2 * num;
+				this.Height = rowHeight + 2 * margin;
 			}
 
 			protected override void OnClick(int a, int b)
@@ -264,13 +264,13 @@ namespace lorriRo
 			{
 				LabelLayer[] array = b;
 
-				int num = 0;
+				int index = 0;
 
 				while (true)
 				{
-					if (num < array.Length)
+					if (index < array.Length)
 					{
-						LabelLayer label = array[num];
+						LabelLayer label = array[index];
 
 						// Null entries are skipped, so recoloring before both labels exist does
 						// not throw.
@@ -279,7 +279,7 @@ namespace lorriRo
 							label.Text_Color = a;
 						}
 
-						num++;
+						index++;
 
 						continue;
 					}

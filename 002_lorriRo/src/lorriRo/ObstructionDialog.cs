@@ -180,23 +180,23 @@ namespace lorriRo {
             // block even if building a row throws. The loop itself never uses it.
             Graphics graphics = this.ContentPanel.ixl();
             try {
-                int num = 0;
+                int obstructionNumber = 0;
                 foreach (ObstructionEntry value in sortedList.Values) {
-                    num++;
+                    obstructionNumber++;
                     Obstruction obs = value.Obstruction;
                     bool hasAltitudeError = obs.HasAltitudeError;
                     // When an altitude error is recorded, the summary line shows the upper AGL
                     // bound rather than the nominal AGL, so the headline never understates the
                     // height.
                     Altitude local = hasAltitudeError ? obs.AGL_Max : obs.AGL;
-                    double num2 = value.Distance.InNauticalMiles;
+                    double distanceNm = value.Distance.InNauticalMiles;
                     string format = StringTable.Lookup(28413);
 
                     // The distance format string is picked by range: below 2 NM, from 2 up to but
                     // not including 20 NM, and 20 NM or more. The same format is reused for the
                     // distance row below, so the two always match.
-                    if (num2 >= 2) {
-                        if (num2 >= 20)
+                    if (distanceNm >= 2) {
+                        if (distanceNm >= 20)
                             format = StringTable.Lookup(38031);
                         else
                             format = StringTable.Lookup(45384);
@@ -204,7 +204,7 @@ namespace lorriRo {
 
                     // The running number prefix is only added when more than one obstruction is
                     // listed, so a single result carries no index.
-                    string text = list.Count > 1 ? string.Concat(StringTable.Lookup(36769), num, StringTable.Lookup(36771)) : "";
+                    string text = list.Count > 1 ? string.Concat(StringTable.Lookup(36769), obstructionNumber, StringTable.Lookup(36771)) : "";
 
                     string sMsg = string.Concat(new object[] {
                         text,
@@ -214,30 +214,30 @@ namespace lorriRo {
                         StringTable.Lookup(102962),
                         local.Feet,
                         StringTable.Lookup(102954),
-                        num2.ToString(format),
+                        distanceNm.ToString(format),
                         StringTable.Lookup(162071)
                     });
                     AddTextLine(sMsg);
 
                     CreateItem(StringTable.Lookup(60998), obs.Type.DisplayName);
 
-                    bool flag2 = obs.IsAltitudeErrorUknown;
+                    bool isAltitudeUnknown = obs.IsAltitudeErrorUknown;
 
                     if (hasAltitudeError) {
-                        string string_ = flag2 ? StringTable.Lookup(53466) : "";
-                        string text4 = string.Concat(new object[] { obs.AGL, StringTable.Lookup(45483), string_, StringTable.Lookup(162145), obs.AGL_Min.Feet, StringTable.Lookup(52129), obs.AGL_Max, StringTable.Lookup(36248) });
-                        CreateItem(StringTable.Lookup(46308), text4);
-                        string text5 = string.Concat(new object[] { obs.MSL, StringTable.Lookup(162153), obs.MSL_Min.Feet, StringTable.Lookup(52129), obs.MSL_Max, StringTable.Lookup(36248) });
-                        CreateItem(StringTable.Lookup(46312), text5);
+                        string unknownSuffix = isAltitudeUnknown ? StringTable.Lookup(53466) : "";
+                        string aglText = string.Concat(new object[] { obs.AGL, StringTable.Lookup(45483), unknownSuffix, StringTable.Lookup(162145), obs.AGL_Min.Feet, StringTable.Lookup(52129), obs.AGL_Max, StringTable.Lookup(36248) });
+                        CreateItem(StringTable.Lookup(46308), aglText);
+                        string mslText = string.Concat(new object[] { obs.MSL, StringTable.Lookup(162153), obs.MSL_Min.Feet, StringTable.Lookup(52129), obs.MSL_Max, StringTable.Lookup(36248) });
+                        CreateItem(StringTable.Lookup(46312), mslText);
                     } else {
                         CreateItem(StringTable.Lookup(46308), local.ToString());
-                        string text8 = StringTable.Lookup(46312);
-                        string text9 = obs.MSL_Max.ToString();
-                        CreateItem(text8, text9);
+                        string mslLabel = StringTable.Lookup(46312);
+                        string mslMaxText = obs.MSL_Max.ToString();
+                        CreateItem(mslLabel, mslMaxText);
                     }
 
                     string tag = StringTable.Lookup(162164);
-                    CreateItem(tag, num2.ToString(format) + StringTable.Lookup(162173) + obs.Location.ToDmsString());
+                    CreateItem(tag, distanceNm.ToString(format) + StringTable.Lookup(162173) + obs.Location.ToDmsString());
 
                     string tag3 = StringTable.Lookup(177536);
                     Obstruction.LightingType lighting = obs.Lighting;
@@ -277,11 +277,11 @@ namespace lorriRo {
 
             // A block is never shorter than the scaled padding, even when the measured text is
             // shorter or empty.
-            int num = Math.Max(strSize.Height, base.ScaledPadding);
+            int height = Math.Max(strSize.Height, base.ScaledPadding);
 
             // Each block is placed one pixel below the value returned by ControlBase.LastBottom and spans
             // the full width of the content panel.
-            Rectangle bounds = new Rectangle(0, ControlBase.LastBottom + 1, this.ContentPanel.Width, num);
+            Rectangle bounds = new Rectangle(0, ControlBase.LastBottom + 1, this.ContentPanel.Width, height);
 
             this.ResolveElement(new LabelLayer(sMsg, bounds, 0, this.HintStyle, specifiedTextColor, warningTextColor));
         }
