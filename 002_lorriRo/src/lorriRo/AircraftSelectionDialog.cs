@@ -73,7 +73,7 @@ namespace lorriRo
 
 			rectangle.Y -= 3;
 
-			LabelLayer item = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(35568), new Rectangle(left, rectangle.Y, DetailLeft - left - 5, 25), 0, arialNarrowBold, null, ButtonColors));
+			LabelLayer codeHeader = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(35568), new Rectangle(left, rectangle.Y, DetailLeft - left - 5, 25), 0, arialNarrowBold, null, ButtonColors));
 
 			rectangle.Y += 28;
 
@@ -87,12 +87,12 @@ namespace lorriRo
 			// margin. For example, a width of 500 gives 500 - 120 - 7 = 373.
 			DetailWidth = ContentPanel.Width - DetailLeft - 7;
 
-			LabelLayer item2 = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(left + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
+			LabelLayer descriptionHeader = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(167475), new Rectangle(left + DetailLeft, rectangle.Y - 28, DetailWidth, 25), 0, arialNarrowBold, null, ButtonColors));
 
 			ControlBase.EqualizeFontSizes(new ControlBase[]
 			{
-				item,
-				item2
+				codeHeader,
+				descriptionHeader
 			});
 
 			this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(rectangle.X - 1, rectangle.Y - 2, ContentPanel.Width + 42 - 1, ContentPanel.Height + 4), null)).OutlinePen = MapStyleCatalog.BlackPen1;
@@ -278,17 +278,17 @@ namespace lorriRo
 					this.AircraftTypes.Insert(0, info);
 				}
 
-				foreach (Info current2 in this.AircraftTypes)
+				foreach (Info aircraftType in this.AircraftTypes)
 				{
 					// The running index sets each row's background shade. After the move, the
 					// current aircraft is always row 0.
-					tile = AircraftTypeTile.Create(current2, rowIndex);
+					tile = AircraftTypeTile.Create(aircraftType, rowIndex);
 
 					tile.Parent = this;
 
 					tile.Top = top;
 
-					if (current2.IsEqualTo(aircraftDescription))
+					if (aircraftType.IsEqualTo(aircraftDescription))
 					{
 						tile.IsSelected = true;
 					}

@@ -18,7 +18,7 @@ namespace lorriRo
                 if(waypoint == null) return Coordinate.Null;
 
                 #region Climb
-                bool flag = waypoint.IsProceduralRunway,
+                bool isRunway = waypoint.IsProceduralRunway,
                         departure = (PlateType == Charts.Type.Departure);
                 Altitude altitude = departure ? startAltitude : waypoint.ExpectedAltitude;
                 int index = 0;
@@ -38,7 +38,7 @@ namespace lorriRo
                 // The vertical rate is raised to at least the minimum for this speed, which also
                 // keeps the division below away from a rate that is too low.
                 if (climbRateFPM < minVertSpeedFPM) climbRateFPM = minVertSpeedFPM;
-                if(flag)
+                if(isRunway)
                 {
                     if(NextElement != null && MagneticCourse.IsValid && NextElement.MagneticCourse.IsValid)
                     {

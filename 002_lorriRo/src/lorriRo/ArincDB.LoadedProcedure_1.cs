@@ -418,32 +418,32 @@ namespace lorriRo
 					val = current.FixID;
 					list.Add(current);
 				}
-				int num = 0;
+				int elementIndex = 0;
 				string text = null;
-				foreach (Waypoint current2 in Waypoints)
+				foreach (Waypoint waypoint in Waypoints)
 				{
-					if (current2.ObjectShortName == text)
+					if (waypoint.ObjectShortName == text)
 					{
 						continue;
 					}
-					ProcedureElement procedureElement = list[num];
-					if (current2.IsPseudoWaypoint || current2.HasDynamicLocation || current2.IsProceduralRunway)
+					ProcedureElement procedureElement = list[elementIndex];
+					if (waypoint.IsPseudoWaypoint || waypoint.HasDynamicLocation || waypoint.IsProceduralRunway)
 					{
 						continue;
 					}
-					if (current2.ObjectShortName != procedureElement.FixID.Value)
+					if (waypoint.ObjectShortName != procedureElement.FixID.Value)
 					{
 						return true;
 					}
-					text = current2.ObjectShortName;
-					num++;
+					text = waypoint.ObjectShortName;
+					elementIndex++;
 					// Any loaded fix beyond the expected count counts as custom.
-					if (num >= list.Count)
+					if (elementIndex >= list.Count)
 					{
 						return true;
 					}
 				}
-				return num != list.Count;
+				return elementIndex != list.Count;
 			}
 
 			public void OnLoadingComplete(FlightPlan fp)

@@ -401,16 +401,16 @@ namespace lorriRo
 
         public bool IsValidMode(ModeType mt)
         {
-            bool flag = false;
-            if (modeEnabledFlags.TryGetValue(mt, out flag))
+            bool isEnabled = false;
+            if (modeEnabledFlags.TryGetValue(mt, out isEnabled))
             {
-                return flag;
+                return isEnabled;
             }
             // Modes that are not IFR are always valid. IFR modes also need data access and at
             // least one matching file in their enroute folder.
             if (!IsIfrModeType(mt))
             {
-                flag = true;
+                isEnabled = true;
             }
             else if (SubscriptionManager.Instance.HasDataAccess)
             {
@@ -418,14 +418,14 @@ namespace lorriRo
                 if (Directory.Exists(url))
                 {
                     string[] files = Directory.GetFiles(url, StringTable.Lookup(41861));
-                    flag = files != null && files.Length != 0;
+                    isEnabled = files != null && files.Length != 0;
                 }
             }
 
             // Each result is cached on first use, so a mode whose data appears later keeps its
             // first answer while the cache holds it.
-            modeEnabledFlags.Add(mt, flag);
-            return flag;
+            modeEnabledFlags.Add(mt, isEnabled);
+            return isEnabled;
         }
 
         private void ResetZoomLevel()

@@ -556,14 +556,14 @@ namespace lorriRo
                     {
                         return null;
                     }
-                    var num =
+                    var markerIndex =
                         dataLine.IndexOf(StringTable.Lookup(53938));
                     // The line is cut at the marker only when the marker is found after position
                     // 1. A marker at index 0 or 1 leaves the line whole.
-                    if (num > 1)
+                    if (markerIndex > 1)
                     {
                         dataLine =
-                            dataLine.Substring(0, num);
+                            dataLine.Substring(0, markerIndex);
                     }
                     for (var index = 0; index < pairs.Length; index++)
                     {

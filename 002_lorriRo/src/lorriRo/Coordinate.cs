@@ -521,9 +521,9 @@ namespace lorriRo
             degrees = (int)Math.Round(Math.Floor(value));
             // Minutes are rounded to 4 places before splitting, so values like 29.99999 become 30
             // instead of 29 minutes and 59.9999 seconds.
-            var num = Math.Round((value - degrees)*60, 4);
-            minutes = (int)Math.Round(Math.Floor(num));
-            seconds = (num - minutes) * 60;
+            var totalMinutes = Math.Round((value - degrees)*60, 4);
+            minutes = (int)Math.Round(Math.Floor(totalMinutes));
+            seconds = (totalMinutes - minutes) * 60;
         }
         #endregion
 

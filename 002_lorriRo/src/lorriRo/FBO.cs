@@ -872,14 +872,14 @@ namespace lorriRo
             {
                 get
                 {
-                    var num = 1;
+                    var count = 1;
                     var next = this;
                     while (next.NextFBO != null)
                     {
                         next = next.NextFBO;
-                        num++;
+                        count++;
                     }
-                    return num;
+                    return count;
                 }
             }
 

@@ -427,10 +427,10 @@ namespace lorriRo {
 				// We've already got an awesome fix, let's use it
 				bool canUseAGL = Aircraft.AGL.IsNull || Aircraft.AGL.Feet < 320;
 				const int slowSpeedKnotHeli = 8;
-				int slowSpeedKnot_ = FlightPhaseManager.IsHelicopterIcon ? slowSpeedKnotHeli : 35;
+				int slowSpeedKnots = FlightPhaseManager.IsHelicopterIcon ? slowSpeedKnotHeli : 35;
 
 				if (canUseAGL) {
-					if (Aircraft.Speed.Knots < slowSpeedKnot_)
+					if (Aircraft.Speed.Knots < slowSpeedKnots)
 						return FlightPhase.OnGround;
 				}
 				else {
@@ -468,7 +468,7 @@ namespace lorriRo {
 
 				// see whether we are in the zone or not
 				if (this.IsInsideCurrentAirportZone) {
-					if (Aircraft.Speed.Knots < slowSpeedKnot_ && canUseAGL) {
+					if (Aircraft.Speed.Knots < slowSpeedKnots && canUseAGL) {
 						return FlightPhase.OnGround;
 					}
 					if (this.IsApproachingCurrentAirport) {

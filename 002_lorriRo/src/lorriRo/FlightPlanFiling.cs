@@ -365,8 +365,8 @@ namespace lorriRo
                                 // When the two formatted values differ they are joined into one
                                 // line with part of the first removed; when equal, the single
                                 // value is shown once.
-                                var value2 = (ds != value) ? (ds.Replace(StringTable.Lookup(61172), "") + StringTable.Lookup(44962) + value) : ds;
-                                AppendLabeledLine(StringTable.Lookup(61176), value2, resultBuilder);
+                                var shownValue = (ds != value) ? (ds.Replace(StringTable.Lookup(61172), "") + StringTable.Lookup(44962) + value) : ds;
+                                AppendLabeledLine(StringTable.Lookup(61176), shownValue, resultBuilder);
                                 AppendTruncatedField(StringTable.Lookup(61121), StringTable.Lookup(61126), resultBuilder, obj.Items, false);
                                 resultBuilder.AppendLine();
                             }
@@ -411,7 +411,7 @@ namespace lorriRo
             {
                 if (!values.TryGetValue(key, out var value))
                     return StringTable.Lookup(59773);
-                double num;
+                double nauticalMiles;
                 if (skipZeros)
                 {
                     try
@@ -422,8 +422,8 @@ namespace lorriRo
                             // The factor converts metres to nautical miles (1 / 1852), so 3704
                             // parses to 2.0 before formatting; only values that parse as numbers
                             // are converted, others pass through unchanged.
-                            num = result * 0.0005399568034557236;
-                            value = num.ToString(StringTable.Lookup(59723));
+                            nauticalMiles = result * 0.0005399568034557236;
+                            value = nauticalMiles.ToString(StringTable.Lookup(59723));
                             // A formatted result equal to the format string itself is replaced by
                             // a fixed text, so that case never reaches the briefing as a literal
                             // pattern.

@@ -319,8 +319,8 @@ namespace lorriRo
                             {
                                 if (!File.Exists(localFilepath))
                                 {
-                                    string local_ = local + ".tmp";
-                                    Stream localZipStream = Client.DownloadFromZipStreamFromServer(Client.DownloadURL, localRegionFolder, region.Prefix + "/", local_, 0L);
+                                    string tempPath = local + ".tmp";
+                                    Stream localZipStream = Client.DownloadFromZipStreamFromServer(Client.DownloadURL, localRegionFolder, region.Prefix + "/", tempPath, 0L);
                                     if (localZipStream != null)
                                     {
                                         // Stops without touching the region if the app is closing
@@ -328,7 +328,7 @@ namespace lorriRo
                                         if (AppContext.MapEventRouter.IsShuttingDown)
                                             return null;
 
-                                        DecompressRadarImages(localZipStream, localRegionFolder, local_, percentage);
+                                        DecompressRadarImages(localZipStream, localRegionFolder, tempPath, percentage);
                                     }
                                 }
                             }

@@ -259,8 +259,8 @@ namespace lorriRo
       // corner by moving the map centre by the same offset.
       Coordinate coord1 = sketchProjection.ScreenXYToCoord(5, 5);
       Coordinate offset = new Coordinate(sketchArea.MaxCoordinate.Latitude, sketchArea.MinCoordinate.Longitude) - coord1;
-      Coordinate coordinate2 = AviationMap.Instance.CenterLocation + offset;
-      AviationMap.Instance.SetCenterLocation(coordinate2, false, "Sketch Save");
+      Coordinate newCenter = AviationMap.Instance.CenterLocation + offset;
+      AviationMap.Instance.SetCenterLocation(newCenter, false, "Sketch Save");
     }
 
     public void EndSketchMode()

@@ -201,15 +201,15 @@ namespace lorriRo.Data
                             {
                                 while (enumerator.MoveNext())
                                 {
-                                    WaypointList.RouteLine current2 = enumerator.Current;
-                                    IntegerFloats.Scalar10 scalar = current2.DistanceCalculator.FindNormalizedDistanceFromStartLocation(toCoordinate, out Coordinate closestPoint2);
+                                    WaypointList.RouteLine candidateLine = enumerator.Current;
+                                    IntegerFloats.Scalar10 scalar = candidateLine.DistanceCalculator.FindNormalizedDistanceFromStartLocation(toCoordinate, out Coordinate closestPoint2);
                                     // A normalized position from 0 to 1024 means the aircraft
                                     // projects onto this segment between its ends; the first such
                                     // segment from the previous real waypoint up to the target
                                     // wins.
                                     if (scalar._Units >= 0 && scalar._Units <= 1024)
                                     {
-                                        this.SetCurrentRouteLine(current2, toCoordinate, closestPoint2, scalar);
+                                        this.SetCurrentRouteLine(candidateLine, toCoordinate, closestPoint2, scalar);
                                         hitOne = true;
                                         break;
                                     }

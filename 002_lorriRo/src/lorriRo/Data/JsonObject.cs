@@ -308,9 +308,9 @@ namespace lorriRo.Data
 
       private int ReadChar(ref int numLinesRead)
       {
-        int num = Reader.Read();
+        int ch = Reader.Read();
         numLinesRead++;
-        return num;
+        return ch;
       }
 
       /// <summary>

@@ -176,9 +176,9 @@ namespace lorriRo.Elevations
 			Time oldestAllowed = Time.ApplicationTime - ageThreshold;
 			ByteCount byteCount = ByteCount.Zero;
 			ElevationMap[] array = mapsByDetailLevel;
-			for (int num = 0; num < array.Length; num++)
+			for (int index = 0; index < array.Length; index++)
 			{
-				ElevationMap elevationMap = array[num];
+				ElevationMap elevationMap = array[index];
 				if (elevationMap != null)
 				{
 					byteCount += elevationMap.CleanCache(oldestAllowed);

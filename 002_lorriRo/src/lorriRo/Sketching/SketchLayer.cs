@@ -500,7 +500,7 @@ namespace lorriRo.Sketching
         {
             // Numbering starts at 2, because the bare prefix counts as the first name. The search
             // only begins once the bare prefix file already exists.
-            int num = 2;
+            int nextNumber = 2;
             string defaultName;
             isFirst = false;
 
@@ -546,13 +546,13 @@ namespace lorriRo.Sketching
                             isNumber = false;
                         }
                     }
-                    if (isNumber && Utilities.TryParse(text, ref digitsAsInt) && digitsAsInt >= num)
+                    if (isNumber && Utilities.TryParse(text, ref digitsAsInt) && digitsAsInt >= nextNumber)
                     {
-                        num = digitsAsInt + 1;
+                        nextNumber = digitsAsInt + 1;
                     }
                 }
 
-                defaultName = prefix + " #" + num;
+                defaultName = prefix + " #" + nextNumber;
                 defaultPath = GetPathForName(defaultName);
             }
             catch (Exception exception2)
