@@ -24,29 +24,29 @@ namespace lorriRo
                 // it only if the field still holds the list read earlier; if another thread
                 // swapped it in between, the loop retries with the newer value. This keeps
                 // concurrent subscribers from losing each other without a lock.
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.imagePainting;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Combine(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Combine(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.imagePainting, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.imagePainting, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
             remove
             {
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.imagePainting;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Remove(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Remove(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.imagePainting, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.imagePainting, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
         }
 
@@ -54,29 +54,29 @@ namespace lorriRo
         {
             add
             {
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.imagePainted;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Combine(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Combine(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.imagePainted, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.imagePainted, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
             remove
             {
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.imagePainted;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Remove(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Remove(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.imagePainted, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.imagePainted, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
         }
 
@@ -494,29 +494,29 @@ namespace lorriRo
         {
             add
             {
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.drawCompleteCallback;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Combine(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Combine(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.drawCompleteCallback, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.drawCompleteCallback, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
             remove
             {
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.drawCompleteCallback;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Remove(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Remove(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.drawCompleteCallback, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.drawCompleteCallback, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
         }
 
@@ -524,29 +524,29 @@ namespace lorriRo
         {
             add
             {
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.drawFailedCallback;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Combine(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Combine(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.drawFailedCallback, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.drawFailedCallback, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
             remove
             {
-                Action action9;
-                Action action8;
+                Action updated;
+                Action snapshot;
                 Action oldCombinedEventHandler = this.drawFailedCallback;
                 do
                 {
-                    action8 = oldCombinedEventHandler;
-                    action9 = (Action)Delegate.Remove(action8, value);
+                    snapshot = oldCombinedEventHandler;
+                    updated = (Action)Delegate.Remove(snapshot, value);
                     oldCombinedEventHandler = Interlocked.CompareExchange<Action>(
-                        ref this.drawFailedCallback, action9, action8);
-                } while (oldCombinedEventHandler != action8);
+                        ref this.drawFailedCallback, updated, snapshot);
+                } while (oldCombinedEventHandler != snapshot);
             }
         }
 

@@ -273,8 +273,8 @@ namespace lorriRo
 
         public Bitmap ReBlitLastMapResultToScreen()
         {
-            Rectangle rectangle3 =  new Rectangle(0, 0, Width, Height);
-            return ReBlitLastMapResultToScreen(rectangle3, rectangle3, 1.0, true, false, true);
+            Rectangle fullScreen =  new Rectangle(0, 0, Width, Height);
+            return ReBlitLastMapResultToScreen(fullScreen, fullScreen, 1.0, true, false, true);
         }
 
         public Bitmap ReBlitLastMapResultToScreen(Rectangle srcRect, Rectangle destRect, double zoomFactor,
@@ -290,22 +290,22 @@ namespace lorriRo
                 return mergedImage;
             }
 
-            BitmapData bitmapData = null;
-            BitmapData bitmapData2 = null;
+            BitmapData mergedData = null;
+            BitmapData baseData = null;
             try
             {
-                bitmapData = mergedImage.LockBits(new Rectangle(0, 0, mergedImage.Width, mergedImage.Height),
+                mergedData = mergedImage.LockBits(new Rectangle(0, 0, mergedImage.Width, mergedImage.Height),
                     ImageLockMode.WriteOnly, Bitmaps.PixelFormat);
-                IntPtr scan02 = bitmapData.Scan0;
-                bitmapData2 = baseImage.LockBits(new Rectangle(0, 0, baseImage.Width, baseImage.Height),
+                IntPtr mergedScan0 = mergedData.Scan0;
+                baseData = baseImage.LockBits(new Rectangle(0, 0, baseImage.Width, baseImage.Height),
                     ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
-                IntPtr scan0 = bitmapData2.Scan0;
+                IntPtr baseScan0 = baseData.Scan0;
 
                 // A non-zoom blit clears first because rotation or offset can leave areas the
                 // source does not cover.
                 if (clearImage || !isZooming)
                 {
-                    ImageUtility.ClearImage(scan02, mergedImage.Size,
+                    ImageUtility.ClearImage(mergedScan0, mergedImage.Size,
                         (System.Drawing.Color) ImageManager.BackgroundColor);
                 }
                 if (doIt)
@@ -321,7 +321,7 @@ namespace lorriRo
                     // tracked centre or the focal point.
                     if (isZooming || rotation == 0.0)
                     {
-                        ImageUtility.FastBlitZoom(scan0, baseImage.Size, baseImage.Width * Bitmaps.PixelFormatByteSize, srcRect, scan02, mergedImage.Size, mergedImage.Width * Bitmaps.PixelFormatByteSize, destRect.Location, zoomFactor);
+                        ImageUtility.FastBlitZoom(baseScan0, baseImage.Size, baseImage.Width * Bitmaps.PixelFormatByteSize, srcRect, mergedScan0, mergedImage.Size, mergedImage.Width * Bitmaps.PixelFormatByteSize, destRect.Location, zoomFactor);
                     }
                     else
                     {
@@ -342,9 +342,9 @@ namespace lorriRo
                             point = new System.Drawing.Point(x, y);
                         }
 
-                        ImageUtility.RotateFromToIntAccHelper16BitAreaMappedZoom(scan0, bitmapData2.Width,
-                            bitmapData2.Height, point.X, point.Y, 0, srcRect.Width, 0, srcRect.Height,
-                            srcRect.Width * Bitmaps.PixelFormatByteSize, scan02, mergedImage.Width,
+                        ImageUtility.RotateFromToIntAccHelper16BitAreaMappedZoom(baseScan0, baseData.Width,
+                            baseData.Height, point.X, point.Y, 0, srcRect.Width, 0, srcRect.Height,
+                            srcRect.Width * Bitmaps.PixelFormatByteSize, mergedScan0, mergedImage.Width,
                             mergedImage.Height, point.X, point.Y, mergedImage.Width * Bitmaps.PixelFormatByteSize,
                             rotation, 1.0, !EFIS.Instance.IsMouseDown);
                         // The applied rotation and pivot are recorded so later drawing can match
@@ -356,13 +356,13 @@ namespace lorriRo
             }
             finally
             {
-                if (bitmapData != null)
+                if (mergedData != null)
                 {
-                    mergedImage.UnlockBits(bitmapData);
+                    mergedImage.UnlockBits(mergedData);
                 }
-                if (bitmapData2 != null)
+                if (baseData != null)
                 {
-                    baseImage.UnlockBits(bitmapData2);
+                    baseImage.UnlockBits(baseData);
                 }
             }
             return mergedImage;
@@ -493,27 +493,27 @@ namespace lorriRo
             string text = StringTable.Lookup(41924);
             DebugTimer.StartEvent(text);
             bool drawDrag = QuickDrawMode && !IsMouseDownOverRoute && IsMouseDown && !IsMouseDownOnEFIS;
-            Bitmap map2 = ImageManager.Combine(drawDrag, RouteOverlayRenderer);
+            Bitmap combinedImage = ImageManager.Combine(drawDrag, RouteOverlayRenderer);
             DebugTimer.EndEvent(text);
-            Action action2 = this.PostRenderCallback;
-            if (action2 != null)
+            Action postRenderCallback = this.PostRenderCallback;
+            if (postRenderCallback != null)
             {
-                action2.Invoke();
+                postRenderCallback.Invoke();
             }
 
             // The post-render callback has already run by this point even when the render was
             // aborted or produced no image. Only the screen refresh and finish callback are
             // skipped.
-            if (this._abortInProgressRender || map2 == null)
+            if (this._abortInProgressRender || combinedImage == null)
             {
                 return;
             }
             Presentation.RefreshScreen(StringTable.Lookup(41936));
 
-            Action action3 = this.FinishRenderCallback;
-            if (action3 != null)
+            Action finishRenderCallback = this.FinishRenderCallback;
+            if (finishRenderCallback != null)
             {
-                action3.Invoke();
+                finishRenderCallback.Invoke();
             }
         }
 

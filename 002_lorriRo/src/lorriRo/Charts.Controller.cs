@@ -105,7 +105,7 @@ namespace lorriRo
                     Log.Warn(StringTable.Lookup(53861), condoFilename, filename, bitmap);
                     return default(Bitmaps.Bitbank);
                 }
-                Bitmap bitmap2 =
+                Bitmap converted =
                     Bitmaps.Create(filename + StringTable.Lookup(53766), bitmap.Width, bitmap.Height, Bitmaps.PixelFormat);
                 // This is half the border pen width, so a 4.0f pen gives 2. The outline is inset
                 // by this much so the whole stroke stays inside the bitmap.
@@ -119,7 +119,7 @@ namespace lorriRo
                     new System.Drawing.Point(necessaryWidth, necessaryWidth);
 
                 var newPoint =
-                    new System.Drawing.Point(bitmap2.Width - necessaryWidth, bitmap2.Height - necessaryWidth);
+                    new System.Drawing.Point(converted.Width - necessaryWidth, converted.Height - necessaryWidth);
 
                 // For a 100 x 80 bitmap with an inset of 2, the points are (0,2), (98,2), (98,78),
                 // (2,78), (2,0). Both ends reach the edge, so the top and left sides are open at
@@ -136,9 +136,9 @@ namespace lorriRo
                 point.Y = 0;
                 array[4] = point;
 
-                using (var graphics = Graphics.FromImage(bitmap2))
+                using (var graphics = Graphics.FromImage(converted))
                 {
-                    graphics.DrawImage(bitmap, 0, 0, bitmap2.Width, bitmap2.Height);
+                    graphics.DrawImage(bitmap, 0, 0, converted.Width, converted.Height);
                     // This thin black outline is drawn before the pixel operations, so it is
                     // shaded or inverted along with the diagram.
                     graphics.DrawLines((Pen) MapStyleCatalog.BlackPen1, array);
@@ -146,8 +146,8 @@ namespace lorriRo
                 }
 
                 var bitmapData =
-                    bitmap2.LockBits(
-                        new Rectangle(0, 0, bitmap2.Width, bitmap2.Height),
+                    converted.LockBits(
+                        new Rectangle(0, 0, converted.Width, converted.Height),
                         ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
                 try
                 {
@@ -175,7 +175,7 @@ namespace lorriRo
                 }
                 finally
                 {
-                    bitmap2.UnlockBits(bitmapData);
+                    converted.UnlockBits(bitmapData);
                 }
 
                 // The coloured border and a fresh black outline are drawn after shading and
@@ -183,36 +183,36 @@ namespace lorriRo
                 // both.
                 if (paramsValue.Width > 0f)
                 {
-                    using (var graphics2 = Graphics.FromImage(bitmap2))
+                    using (var convertedGraphics = Graphics.FromImage(converted))
                     {
-                        graphics2.DrawLines((Pen) paramsValue, array);
-                        graphics2.DrawLines((Pen) MapStyleCatalog.BlackPen1, array);
+                        convertedGraphics.DrawLines((Pen) paramsValue, array);
+                        convertedGraphics.DrawLines((Pen) MapStyleCatalog.BlackPen1, array);
                     }
                 }
 
                 // The byte count is width * height * bytes per pixel, and exactly this many bytes
                 // are copied from Scan0 into the allocated buffer.
                 var length =
-                    bitmap2.Width * bitmap2.Height * Bitmaps.PixelFormatByteSize;
+                    converted.Width * converted.Height * Bitmaps.PixelFormatByteSize;
                 var buffer =
                     Platform.MemoryManager.VirtualAllocAndLockWrap(length, StringTable.Lookup(53777));
-                BitmapData bitmapData2 =
+                BitmapData convertedData =
                     null;
                 try
                 {
-                    bitmapData2 = bitmap2.LockBits(new Rectangle(0, 0, bitmap2.Width, bitmap2.Height),
+                    convertedData = converted.LockBits(new Rectangle(0, 0, converted.Width, converted.Height),
                         ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
-                    Platform.Instance.MemoryCopy(buffer, bitmapData2.Scan0,
+                    Platform.Instance.MemoryCopy(buffer, convertedData.Scan0,
                         (uint) length);
                     // The returned Bitbank points at the allocated buffer and not at the bitmap's
                     // own memory, so it stays valid after the unlock in finally.
                     return new Bitmaps.Bitbank
                     {
-                        Height = bitmap2.Height,
+                        Height = converted.Height,
                         pBits = buffer,
-                        Pitch = bitmapData2.Stride,
+                        Pitch = convertedData.Stride,
                         BitsPerPixel = Bitmaps.PixelFormatBitSize,
-                        Width = bitmap2.Width,
+                        Width = converted.Width,
                     };
                 }
                 catch (Exception exception)
@@ -225,8 +225,8 @@ namespace lorriRo
                 }
                 finally
                 {
-                    if (bitmapData2 != null)
-                        bitmap2.UnlockBits(bitmapData2);
+                    if (convertedData != null)
+                        converted.UnlockBits(convertedData);
                 }
             }
 

@@ -76,27 +76,27 @@ namespace lorriRo
 					// Lock-free subscribe: combine with the snapshot and publish only if no other
 					// thread changed the field in between, otherwise retry with the newer value.
 					// This keeps concurrent add and remove from losing a handler.
-					Action<FileSet> comparand, value2, comparand2 = selectionHandlers;
+					Action<FileSet> snapshot, updated, current = selectionHandlers;
 					do
 					{
-						comparand = comparand2;
-						value2 = (Action<FileSet>)Delegate.Combine(comparand, value);
-						comparand2 = System.Threading.Interlocked.CompareExchange(ref selectionHandlers, value2, comparand);
+						snapshot = current;
+						updated = (Action<FileSet>)Delegate.Combine(snapshot, value);
+						current = System.Threading.Interlocked.CompareExchange(ref selectionHandlers, updated, snapshot);
 					}
-					while ((object)comparand != (object)comparand2);
+					while ((object)snapshot != (object)current);
 				}
 				remove
 				{
 					// Same compare-and-swap loop as add; removing a handler that was never added
 					// leaves the list unchanged.
-					Action<FileSet> comparand, value2, comparand2 = selectionHandlers;
+					Action<FileSet> snapshot, updated, current = selectionHandlers;
 					do
 					{
-						comparand = comparand2;
-						value2 = (Action<FileSet>)Delegate.Remove(comparand, value);
-						comparand2 = System.Threading.Interlocked.CompareExchange(ref selectionHandlers, value2, comparand);
+						snapshot = current;
+						updated = (Action<FileSet>)Delegate.Remove(snapshot, value);
+						current = System.Threading.Interlocked.CompareExchange(ref selectionHandlers, updated, snapshot);
 					}
-					while ((object)comparand != (object)comparand2);
+					while ((object)snapshot != (object)current);
 				}
 			}
 

@@ -139,32 +139,32 @@ namespace lorriRo
         public static bool DetermineIfWaypointIsNE(Waypoint wp, out bool isApproach, out bool isNE)
         {
             var planRoute = wp.Route.Plan.Route;
-            var wp2 = wp.NextRealWaypoint;
+            var otherWaypoint = wp.NextRealWaypoint;
             // The defaults make the last waypoint, or one with no next real waypoint, count as
             // eastbound and not an approach, and the method returns true.
             isNE = true;
             isApproach = false;
-            if (wp == planRoute.LastWaypoint || wp2 == null)
+            if (wp == planRoute.LastWaypoint || otherWaypoint == null)
             {
                 return true;
             }
 
-            isApproach = wp2.ProcedureOwner != null && wp2.ProcedureOwner.PlateType == Charts.Type.Approach;
-            var isDepartureOrTakeoff = wp.IsTakeOffLocation || (wp.AltitudeChange != null && wp.AltitudeChange.ChangeInAltitude.Feet != 0 && wp.AltitudeChange.IsPartOfTakeOffOrLanding) || wp2.IsTakeOffLocation;
+            isApproach = otherWaypoint.ProcedureOwner != null && otherWaypoint.ProcedureOwner.PlateType == Charts.Type.Approach;
+            var isDepartureOrTakeoff = wp.IsTakeOffLocation || (wp.AltitudeChange != null && wp.AltitudeChange.ChangeInAltitude.Feet != 0 && wp.AltitudeChange.IsPartOfTakeOffOrLanding) || otherWaypoint.IsTakeOffLocation;
             var isForward = true;
             if (!isApproach && isDepartureOrTakeoff)
             {
                 // Climbing out of a takeoff walks forward past the climb legs of the procedure;
                 // otherwise the search walks back past the descent legs, so the test uses the
                 // cruise leg rather than a climb or descent.
-                if (wp.IsTakeOffLocation || (!wp2.IsTakeOffLocation && wp.AltitudeChange != null && wp.AltitudeChange.IsAscent))
+                if (wp.IsTakeOffLocation || (!otherWaypoint.IsTakeOffLocation && wp.AltitudeChange != null && wp.AltitudeChange.IsAscent))
                 {
-                    while (!wp2.IsTakeOffLocation && wp2.NextWaypoint != null && wp2.AltitudeChange != null)
+                    while (!otherWaypoint.IsTakeOffLocation && otherWaypoint.NextWaypoint != null && otherWaypoint.AltitudeChange != null)
                     {
-                        var changeInAltitude = wp2.AltitudeChange.ChangeInAltitude;
-                        if (changeInAltitude.Feet > 0 && wp2.AltitudeChange.IsPartOfTakeOffOrLanding)
+                        var changeInAltitude = otherWaypoint.AltitudeChange.ChangeInAltitude;
+                        if (changeInAltitude.Feet > 0 && otherWaypoint.AltitudeChange.IsPartOfTakeOffOrLanding)
                         {
-                            wp2 = wp2.NextWaypoint;
+                            otherWaypoint = otherWaypoint.NextWaypoint;
                         }
                         else
                         {
@@ -177,13 +177,13 @@ namespace lorriRo
                     // A backward search starts at wp itself, so the bearing is taken from the leg
                     // arriving at the cruise waypoint.
                     isForward = false;
-                    wp2 = wp;
-                    while (!wp2.IsTakeOffLocation && wp2.PreviousWaypoint != null && wp2.AltitudeChange != null)
+                    otherWaypoint = wp;
+                    while (!otherWaypoint.IsTakeOffLocation && otherWaypoint.PreviousWaypoint != null && otherWaypoint.AltitudeChange != null)
                     {
-                        var changeInAltitude2 = wp2.AltitudeChange.ChangeInAltitude;
-                        if (changeInAltitude2.Feet < 0 && wp2.AltitudeChange.IsPartOfTakeOffOrLanding)
+                        var changeInAltitude2 = otherWaypoint.AltitudeChange.ChangeInAltitude;
+                        if (changeInAltitude2.Feet < 0 && otherWaypoint.AltitudeChange.IsPartOfTakeOffOrLanding)
                         {
-                            wp2 = wp2.PreviousWaypoint;
+                            otherWaypoint = otherWaypoint.PreviousWaypoint;
                         }
                         else
                         {
@@ -193,22 +193,22 @@ namespace lorriRo
                 }
             }
 
-            var previousWaypoint = wp2.PreviousWaypoint;
+            var previousWaypoint = otherWaypoint.PreviousWaypoint;
             // Two consecutive waypoints with the same short name give no usable leg bearing, so
             // the next or previous real waypoint is used instead, depending on the search
             // direction.
-            if (previousWaypoint != null && wp2 != null && wp2.ObjectShortName == previousWaypoint.ObjectShortName)
+            if (previousWaypoint != null && otherWaypoint != null && otherWaypoint.ObjectShortName == previousWaypoint.ObjectShortName)
             {
-                wp2 = isForward ? wp2.NextRealWaypoint : wp2.PreviousRealWaypoint;
+                otherWaypoint = isForward ? otherWaypoint.NextRealWaypoint : otherWaypoint.PreviousRealWaypoint;
             }
-            if (wp == planRoute.LastWaypoint || wp2 == null)
+            if (wp == planRoute.LastWaypoint || otherWaypoint == null)
             {
                 return true;
             }
 
-            var variation = Utilities.Geo.Variation(wp2.Location);
-            var bearing = wp2.BearingFromPreviousWaypoint.Value;
-            // Variation is taken at wp2's location and subtracted from the bearing so the
+            var variation = Utilities.Geo.Variation(otherWaypoint.Location);
+            var bearing = otherWaypoint.BearingFromPreviousWaypoint.Value;
+            // Variation is taken at otherWaypoint's location and subtracted from the bearing so the
             // east/west test uses the magnetic course.
             bearing._BaseUnits -= variation._BaseUnits;
             bearing.Normalize();
@@ -231,9 +231,9 @@ namespace lorriRo
 
         public static int GetLowestFRAltitudeFt(int minAltFt, Waypoint wp)
         {
-            var wp2 = wp.Route.Plan;
+            var plan = wp.Route.Plan;
             var nextRealWaypoint = wp.NextRealWaypoint;
-            if (wp == wp2.Route.LastWaypoint || nextRealWaypoint == null)
+            if (wp == plan.Route.LastWaypoint || nextRealWaypoint == null)
             {
                 return minAltFt;
             }

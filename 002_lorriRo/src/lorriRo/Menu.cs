@@ -317,9 +317,9 @@ namespace lorriRo
                 {
                     // The georef variant is used only if that file exists on disk; otherwise the
                     // plain icon is kept.
-                    string icon2 = icon.Replace(".png", " Georef.png");
-                    if (Utilities.Paths.FileExists(icon2))
-                        icon = icon2;
+                    string georefIcon = icon.Replace(".png", " Georef.png");
+                    if (Utilities.Paths.FileExists(georefIcon))
+                        icon = georefIcon;
                 }
                 return icon;
             }

@@ -70,16 +70,16 @@ namespace lorriRo
 				rawText = rawText.Remove(match.Index, match.Length);
 				return true;
 			}
-			Match match2 = Regex.Match(rawText, "((\\s|^)(?<quantity>\\d\\d\\d\\d)\\s+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-			if (match2.Success)
+			Match metersMatch = Regex.Match(rawText, "((\\s|^)(?<quantity>\\d\\d\\d\\d)\\s+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			if (metersMatch.Success)
 			{
-				int meters = int.Parse(match2.Groups["quantity"].Value);
+				int meters = int.Parse(metersMatch.Groups["quantity"].Value);
 				// Converts metres to statute miles and rounds to a whole mile, so 8000 m gives
 				// 4.97, shown as 5 SM.
 				this.Visibility = (int)Math.Round((double)meters * 0.0006215040397762585);
 				this.VisibilityUnits = DistanceUnit.Miles;
 				this.DeriveFlightRules();
-				rawText = rawText.Remove(match2.Index + 1, 4);
+				rawText = rawText.Remove(metersMatch.Index + 1, 4);
 				return true;
 			}
 			// CAVOK leaves Visibility and its units untouched and sets the category straight to

@@ -302,15 +302,15 @@ namespace lorriRo.Data
             var endOrig = dfl.LineEnd;
             var end = Coordinate.FromBaseUnits(endOrig.Latitude.BaseUnits - Settings.MinCoordinate.Latitude.BaseUnits,
                 endOrig.Longitude.BaseUnits - Settings.MinCoordinate.Longitude.BaseUnits);
-            var searchArea2 = new GeoRectangle(begin, end);
+            var lineArea = new GeoRectangle(begin, end);
             // The box is widened by the allowed distance plus 0.71 of a leaf side, about half a
             // leaf diagonal (sqrt(2)/2), so a leaf whose center lies just outside the line
             // distance but whose corner lies inside is still found.
             var maxDistance = dfl.MaxDistanceFromLine.BaseUnits + (int) (0.71 * LeafSize.Latitude.BaseUnits);
-            searchArea2.MinCoordinate.Latitude.BaseUnits -= maxDistance;
-            searchArea2.MaxCoordinate.Latitude.BaseUnits += maxDistance;
-            searchArea2.MinCoordinate.Longitude.BaseUnits -= maxDistance;
-            searchArea2.MaxCoordinate.Longitude.BaseUnits += maxDistance;
+            lineArea.MinCoordinate.Latitude.BaseUnits -= maxDistance;
+            lineArea.MaxCoordinate.Latitude.BaseUnits += maxDistance;
+            lineArea.MinCoordinate.Longitude.BaseUnits -= maxDistance;
+            lineArea.MaxCoordinate.Longitude.BaseUnits += maxDistance;
             // The same half-diagonal margin is computed from the leaf bit shift, so it is in the
             // units IsSectorWithinDistance works in. For example, a shift of 10 gives 0.71 * 1024
             // = 727 units added.
@@ -347,11 +347,11 @@ namespace lorriRo.Data
 
                     // The query is recorded in the tree's local frame, the same frame the cache
                     // later uses to mark sectors it keeps loaded.
-                    _cache.RecordQuery(searchArea2);
+                    _cache.RecordQuery(lineArea);
 
                     var sectorResults = new Sector<T>.SectorResults();
 
-                    TopSector.GetSectors(MaxDepth, ref searchArea2, this, sectorResults);
+                    TopSector.GetSectors(MaxDepth, ref lineArea, this, sectorResults);
 
                     // Parent sectors wholly inside the box return all their content with no
                     // distance test. Partial parents are searched through their local mask.
@@ -361,7 +361,7 @@ namespace lorriRo.Data
                     }
                     foreach (var containingSector in sectorResults.PartialParentSectorsFound)
                     {
-                        containingSector.Sector.SearchLocalItems(ref searchArea2, search, this,
+                        containingSector.Sector.SearchLocalItems(ref lineArea, search, this,
                                            containingSector.LocalSearchMask);
                     }
                     // Only leaf sectors are checked against the line distance, because only they
@@ -379,7 +379,7 @@ namespace lorriRo.Data
                         // Check the distance agains the distance/angle calculator
                         if (this.IsSectorWithinDistance(ref dfl, leafSector, maxDistanceTimesDenominator))
                         {
-                            leafSector.Search(ref searchArea2, search, this);
+                            leafSector.Search(ref lineArea, search, this);
                         }
                     }
                     if (Filter != null)

@@ -1091,12 +1091,12 @@ namespace lorriRo.Sketching
             {
                 foreach (ISketchCommand cmd in CurrentSketch.CommandClusters[i].Commands)
                 {
-                    var cmd2 = cmd as SketchCommand_Lines;
-                    if (cmd2 != null)
+                    var linesCommand = cmd as SketchCommand_Lines;
+                    if (linesCommand != null)
                     {
-                        if (!cmd2.IsErased)
+                        if (!linesCommand.IsErased)
                         {
-                            var actualDistance = cmd2.FindDistanceBaseUnitsSquared(tc, scaleShift, ptSize);
+                            var actualDistance = linesCommand.FindDistanceBaseUnitsSquared(tc, scaleShift, ptSize);
 
                             // Strict less-than keeps the first line found at a given distance, and
                             // a line only wins if it beats the search radius squared, so a touch
@@ -1105,7 +1105,7 @@ namespace lorriRo.Sketching
                             if (actualDistance < worstDistance)
                             {
                                 worstDistance = actualDistance;
-                                toReturn = cmd2;
+                                toReturn = linesCommand;
                             }
                         }
                     }
