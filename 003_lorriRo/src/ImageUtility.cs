@@ -1560,7 +1560,7 @@ public partial class ImageUtility
         int majorFactor, minorFactor, majorLimit, minorLimit;
         int majorOrigin, minorOrigin, majorDelta, minorDelta;
         int destIndex, lineMinorDelta, lineMajorDelta;
-        int maxrc = 0;
+        int boundsMargin = 0;
         int dataIndex = 0;
         // A rectangle count larger than half the words in blockData reads past the end of the
         // data.
@@ -1634,18 +1634,18 @@ public partial class ImageUtility
             bool isInside = true;
             // The margin is taken from the first shape only and reused for every later shape in
             // this call.
-            if (maxrc == 0)
+            if (boundsMargin == 0)
             {
                 // --- 3/2 x max length
-                maxrc = Math.Abs(majorDelta) + Math.Abs(lineMinorDelta);
+                boundsMargin = Math.Abs(majorDelta) + Math.Abs(lineMinorDelta);
                 // One and a half times the summed extents. For a major delta of 40 and a line
                 // delta of 20 the margin is 60 * 3 / 2 = 90 pixels.
-                maxrc = maxrc * 3 >> 1;
+                boundsMargin = boundsMargin * 3 >> 1;
             }
 
             // --- Check whether bounds checks can be skipped
-            if ((majorOrigin < maxrc) || (majorOrigin >= (majorLimit - maxrc)) ||
-                (minorOrigin < maxrc) || (minorOrigin >= (minorLimit - maxrc)))
+            if ((majorOrigin < boundsMargin) || (majorOrigin >= (majorLimit - boundsMargin)) ||
+                (minorOrigin < boundsMargin) || (minorOrigin >= (minorLimit - boundsMargin)))
                 isInside = false;
 
             // Positions are kept as fixed-point sums, scaled by 2^blockShift, with half a unit
