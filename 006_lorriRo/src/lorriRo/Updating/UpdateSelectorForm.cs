@@ -422,17 +422,17 @@ namespace lorriRo.Updating
                 selected = true;
             }
 
-            ListViewItem lvi3 = new ListViewItem(displayName);
+            ListViewItem listViewItem = new ListViewItem(displayName);
 
-            ListViewItem.ListViewSubItem lvi3NewVersion = new ListViewItem.ListViewSubItem();
-            lvi3NewVersion.Text = newVersion;
-            lvi3.SubItems.Add(lvi3NewVersion);
+            ListViewItem.ListViewSubItem newVersionSubItem = new ListViewItem.ListViewSubItem();
+            newVersionSubItem.Text = newVersion;
+            listViewItem.SubItems.Add(newVersionSubItem);
 
-            lvi3.Selected = selected;
+            listViewItem.Selected = selected;
 
-            ListViewItem.ListViewSubItem lvi3OldVersion = new ListViewItem.ListViewSubItem();
-            lvi3OldVersion.Text = oldVersion;
-            lvi3.SubItems.Add(lvi3OldVersion);
+            ListViewItem.ListViewSubItem oldVersionSubItem = new ListViewItem.ListViewSubItem();
+            oldVersionSubItem.Text = oldVersion;
+            listViewItem.SubItems.Add(oldVersionSubItem);
 
             if (component != null)
             {
@@ -443,7 +443,7 @@ namespace lorriRo.Updating
                 lstUpdates.AddItem(displayName, oldVersion, newVersion, componentGroup, selected, required);
             }
 
-            return lvi3;
+            return listViewItem;
         }
 
 
