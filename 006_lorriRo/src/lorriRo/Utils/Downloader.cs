@@ -90,14 +90,14 @@ namespace lorriRo.Utils
             try
             {
                 request = HttpWebRequest.Create(url);
-                WebResponse response2 = request.GetResponse();
+                WebResponse response = request.GetResponse();
                 bool keepResponse = false;
                 try
                 {
-                    Stream originalStream = response2.GetResponseStream();
+                    Stream originalStream = response.GetResponseStream();
                     if (originalStream == null) return null;
 
-                    long lengthLong = response2.ContentLength;
+                    long lengthLong = response.ContentLength;
                     if (lengthLong >= 0)
                     {
                         if (lengthLong == 0) return null; // not chunked, but no size/content?
@@ -122,7 +122,7 @@ namespace lorriRo.Utils
                 }
                 finally
                 {
-                    if (!keepResponse) response2.Close();
+                    if (!keepResponse) response.Close();
                 }
             }
             catch (Exception ex)
