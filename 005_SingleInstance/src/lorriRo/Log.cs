@@ -854,25 +854,25 @@ namespace lorriRo
 					s_NextDebugHandle *= -1;
 				s_NextDebugHandle %= 1000000;
 			}
-			int out_val = s_NextDebugHandle++;
-			s_DebugHandles.Add( obj, out_val );
+			int handle = s_NextDebugHandle++;
+			s_DebugHandles.Add( obj, handle );
 			if ( Verbosity >= LogLevel.Verbose )
 			{
-				Debug( "AssignNextDebugHandle() = {0}, for object: {1}", out_val, obj );
+				Debug( "AssignNextDebugHandle() = {0}, for object: {1}", handle, obj );
 			}
-			return out_val;
+			return handle;
 
 		}
 		public static int GetDebugHandle( object obj )
 		{
 			if (s_DebugHandles == null)
 				s_DebugHandles = new Dictionary<object, int>( );
-			int out_val;
-			if ( ! s_DebugHandles.TryGetValue( obj, out out_val ))
+			int handle;
+			if ( ! s_DebugHandles.TryGetValue( obj, out handle ))
 			{
-				out_val = AssignNextDebugHandle( obj );
+				handle = AssignNextDebugHandle( obj );
 			}
-			return out_val;
+			return handle;
 
 		}
 		public static string GetDebugHandleSuffix( object obj )
