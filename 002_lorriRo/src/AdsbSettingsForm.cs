@@ -707,9 +707,9 @@ internal partial class AdsbSettingsForm : FormBase
 
     private void RefreshTimerTick(object sdr, EventArgs ea)
     {
-        // When another form is set in FormBase.aaft, the tick is skipped so this window does not
+        // When another form is set in FormBase.ModalForm, the tick is skipped so this window does not
         // refresh while that form has the focus; the timer keeps running.
-        if (FormBase.aaft != null && !ReferenceEquals(FormBase.aaft, this))
+        if (FormBase.ModalForm != null && !ReferenceEquals(FormBase.ModalForm, this))
         {
             return;
         }

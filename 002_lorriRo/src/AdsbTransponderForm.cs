@@ -136,7 +136,7 @@ internal partial class AdsbTransponderForm : FormBase
     {
         // This skips the refresh while some other form is the active one, so the unsupported
         // device warning cannot pop up over it.
-        if (FormBase.aaft != null && FormBase.aaft != this)
+        if (FormBase.ModalForm != null && FormBase.ModalForm != this)
             return;
 
         UpdateTransceiverSettingValues();

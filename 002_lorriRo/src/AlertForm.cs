@@ -72,7 +72,7 @@ internal class AlertForm : FormBase
     /// </summary>
     public static void ShowAlertWindow(bool expand)
     {
-        if (FormBase.aaft != null)
+        if (FormBase.ModalForm != null)
         {
             AppState.Map.ExecuteAfterNextPaint(delegate
             {
@@ -213,7 +213,7 @@ internal class AlertForm : FormBase
         Window.mvb = true;
         FinishLayout();
         UpdateTopMost();
-        aafx = true;
+        AlwaysAcceptsInput = true;
     }
 
     private void BuildStandardLayout()
@@ -292,13 +292,13 @@ internal class AlertForm : FormBase
         Window.mvb = true;
         FinishLayout();
         UpdateTopMost();
-        aafx = true;
+        AlwaysAcceptsInput = true;
     }
 
     private void UpdateTopMost()
     {
         // If splash screen showing allow the alerts window to go behind it
-        if (!(FormBase.aaft is MessageBoxForm))
+        if (!(FormBase.ModalForm is MessageBoxForm))
         {
             TopMost = true;
         }
@@ -599,7 +599,7 @@ internal class AlertForm : FormBase
     /// </summary>
     private void UpdateView()
     {
-        if (mow)
+        if (SuppressDrawing)
             return;
 
         if (this.pendingTop.HasValue)
@@ -1084,12 +1084,12 @@ internal class AlertForm : FormBase
     /// </summary>
     public void RequestRedraw()
     {
-        if (mow)
+        if (SuppressDrawing)
             return;
 
-        if (mqj)
+        if (DrawingSuspended)
         {
-            mqk = true;
+            RedrawPending = true;
             return;
         }
 
@@ -1258,7 +1258,7 @@ internal class AlertForm : FormBase
         {
             if (AlertForm.Instance != null)
             {
-                AlertForm.Instance.mqj = value;
+                AlertForm.Instance.DrawingSuspended = value;
             }
         }
     }

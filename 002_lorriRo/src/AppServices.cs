@@ -349,7 +349,7 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public bool IsDialogOpen
 	{
-		get { return FormBase.aaft != null; }
+		get { return FormBase.ModalForm != null; }
 	}
 
 	/// <summary>

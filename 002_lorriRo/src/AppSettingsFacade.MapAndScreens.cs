@@ -619,7 +619,7 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public IForm OpenDialog
 	{
-		get { return FormBase.aaft; }
+		get { return FormBase.ModalForm; }
 	}
 
 	public void CloseOpenDialog()

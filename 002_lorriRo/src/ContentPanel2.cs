@@ -374,7 +374,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	bool isMultiTouch;
 
 	protected virtual void OnPressStarted( int nX, int nY ) {
-		IForm activeForm = FormBase.aaft;
+		IForm activeForm = FormBase.ModalForm;
 		if ( activeForm != null && OwnerView != activeForm ) {
 			return;
 		}
@@ -1151,7 +1151,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	}
 
 	protected override void OnRender( System.Windows.Media.DrawingContext dc ) {
-		if ( OwnerView == null || OwnerView.mqq ) {
+		if ( OwnerView == null || OwnerView.IsHidden ) {
 			return;
 		}
 		

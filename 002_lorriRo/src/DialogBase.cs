@@ -281,7 +281,7 @@ internal abstract class DialogBase : FormBase
 	{
 		// While a message box is the top form, this re-queues itself every 0.4 seconds, so the
 		// status screen opens only once the box is dismissed.
-		if (FormBase.aaft is MessageBoxForm)
+		if (FormBase.ModalForm is MessageBoxForm)
 		{
 			lorriRo.Platform.Instance.ExecuteDelayedAction(lorriRo.Time.FromSeconds(0.4), ShowStatusWhenReady);
 			return;

@@ -136,14 +136,14 @@ internal partial class FormBase
 	public bool IsReady { get { return shownOnce && !IsClosed; } }
 
 	/// <summary>The form's own drawing is suspended.</summary>
-	public bool mqj;
+	public bool DrawingSuspended;
 
 	/// <summary>A drawing was asked for while it was suspended.</summary>
-	public bool mqk;
+	public bool RedrawPending;
 
 	/// <summary>The modal dialog now showing.</summary>
-	public static IForm ActiveModalForm { get { return aaft; } }
-	public static IForm OpenPopup { get { return aaft; } }
+	public static IForm ActiveModalForm { get { return ModalForm; } }
+	public static IForm OpenPopup { get { return ModalForm; } }
 	public static IForm TopForm { get { return TopMostForm; } }
 
 	/// <summary>Closes the given forms that sit over the map; null entries are skipped.</summary>

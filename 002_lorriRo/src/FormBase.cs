@@ -68,7 +68,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	/// <summary>The modal dialog now showing; while set, other forms' panels ignore presses.</summary>
-	public static IForm aaft;
+	public static IForm ModalForm;
 
 	/// <summary>A form is being dragged by the user.</summary>
 	public static bool IsDragging;
@@ -295,7 +295,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public Point ScreenOffset { get { return Location; } }
 
 	/// <summary>While set, presses reach this form even when another modal dialog is showing.</summary>
-	public bool aafx;
+	public bool AlwaysAcceptsInput;
 	public string aagm { get { return GetType().Name; } }
 	public Point ScreenLocation { get { return Location; } set { Location = value; } }
 
@@ -336,7 +336,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	internal ItemCanvas CanvasIfMade { get { return (ItemCanvas)canvas; } }
 
 	/// <summary>While set, the form's panels skip drawing.</summary>
-	public bool mow;
+	public bool SuppressDrawing;
 
 	public void SetBounds(int x, int y, int width, int height)
 	{
@@ -592,7 +592,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	/// <summary>Press at (x, y) in form coordinates; another modal dialog blocks it.</summary>
 	public void PressAt(int x, int y)
 	{
-		if (!aagf) {
+		if (!AcceptsInput) {
 			return;
 		}
 		pressedControl = HitTest(x, y);
@@ -641,18 +641,18 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	/// Whether presses reach this form: no other modal dialog is in front of it. A form opened
 	/// over the modal dialog (its popup menus, the dialogs it opens) is in front of it.
 	/// </summary>
-	public bool aagf
+	public bool AcceptsInput
 	{
 		get {
-			return !IsClosed && (aaft == null || aaft == this || aafx
-				|| OpenForms.Contains(aaft) && OpenForms.IndexOf(this) > OpenForms.IndexOf(aaft));
+			return !IsClosed && (ModalForm == null || ModalForm == this || AlwaysAcceptsInput
+				|| OpenForms.Contains(ModalForm) && OpenForms.IndexOf(this) > OpenForms.IndexOf(ModalForm));
 		}
 	}
 
 	/// <summary>Whether drags reach this form: input is allowed and no form is being dragged.</summary>
-	public bool aagg
+	public bool AcceptsDrag
 	{
-		get { return aagf && !IsDragging; }
+		get { return AcceptsInput && !IsDragging; }
 	}
 
 	// Pointer and key events from the form's item canvas.
@@ -835,13 +835,13 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public iDialogResult ShowDialog()
 	{
 		IsModal = true;
-		previousModal = aaft;
-		aaft = this;
+		previousModal = ModalForm;
+		ModalForm = this;
 		KeepDialogOnTop();
 		Show();
 		if (!OpenForms.Contains(this)) {
 			// It refused to open: nothing to wait for.
-			aaft = previousModal;
+			ModalForm = previousModal;
 			return DialogResult;
 		}
 		if (!IsClosed && WpfAvailable) {
@@ -884,8 +884,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		if (ActiveForm == this) {
 			ActiveForm = OpenForms.Count > 0 ? OpenForms[OpenForms.Count - 1] : null;
 		}
-		if (aaft == this) {
-			aaft = previousModal;
+		if (ModalForm == this) {
+			ModalForm = previousModal;
 		}
 		if (window != null) {
 			CloseWindow();
@@ -1140,7 +1140,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 
 	/// <summary>Whether drawing is held back while the window is not shown.</summary>
-	public bool mqq { get { return window == null || !visible; } }
+	public bool IsHidden { get { return window == null || !visible; } }
 
 	void ApplyWindowBounds()
 	{

@@ -512,7 +512,7 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 	protected override void OnRender(DrawingContext dc)
 	{
 		FormBase form = _parent.aaao;
-		if (form == null || _parent.aaao.mqq)
+		if (form == null || _parent.aaao.IsHidden)
 			return;
 		Redraw(false);
 		DrawBuffer(dc);

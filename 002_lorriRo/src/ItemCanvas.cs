@@ -103,7 +103,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// <summary>
     /// Despite its name, this returns true when input must be ignored. That happens when input is
     /// blocked, the canvas is disabled, or a different form is set as the active form in the app
-    /// settings and the owner's aafx flag is unset.
+    /// settings and the owner's AlwaysAcceptsInput flag is unset.
     /// </summary>
     public bool IsInteractive
     {
@@ -114,7 +114,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 return true;
             }
 
-            if (ownerForm.aafx == false)
+            if (ownerForm.AlwaysAcceptsInput == false)
             {
                 lorriRo.IForm a = AppServices.AppSettings.OpenDialog;
                 if (a != null && ownerForm != a)
@@ -730,7 +730,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     }
 
     /// <summary>
-    /// Any pending flag is cleared on entry. Nothing is drawn while the owner's mow flag is set. A
+    /// Any pending flag is cleared on entry. Nothing is drawn while the owner's SuppressDrawing flag is set. A
     /// call made off the background thread is queued for the next map tick and re-enters on that
     /// thread.
     /// </summary>
@@ -741,7 +741,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             IsRenderPending = false;
         }
 
-        if (ownerForm.mow == true)
+        if (ownerForm.SuppressDrawing == true)
         {
             return;
         }
@@ -864,7 +864,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     {
         get
         {
-            return ownerForm.aagf;
+            return ownerForm.AcceptsInput;
         }
     }
 
@@ -872,7 +872,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     {
         get
         {
-            return ownerForm.aagg;
+            return ownerForm.AcceptsDrag;
         }
     }
 
@@ -1257,12 +1257,12 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     }
 
     /// <summary>
-    /// Paints nothing, not even the base content, while the owner form has no flag set or its mqq
+    /// Paints nothing, not even the base content, while the owner form has no flag set or its IsHidden
     /// flag is set; otherwise the back buffer is blitted first and the base render runs afterwards.
     /// </summary>
     protected override void OnRender(System.Windows.Media.DrawingContext dc)
     {
-        if (ownerForm != null && ownerForm.mqq == false)
+        if (ownerForm != null && ownerForm.IsHidden == false)
         {
             DrawBackBuffer(dc);
         }

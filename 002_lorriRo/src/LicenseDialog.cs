@@ -72,9 +72,9 @@ internal class LicenseDialog : FormBase
 
         private static void PromptActivation()
         {
-            // While aaft is non-null the prompt is rescheduled every 2 seconds, so it never opens
+            // While ModalForm is non-null the prompt is rescheduled every 2 seconds, so it never opens
             // on top of it; this repeats with no limit.
-            if (FormBase.aaft != null)
+            if (FormBase.ModalForm != null)
             {
                 Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(2), new Action(PromptActivation));
                 return;

@@ -60,7 +60,7 @@ public class OpenerTests
 		var menu = (DetailForm)FormBase.OpenForms.Last();
 		Click(menu, menu.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(138532)));
 		var prompt = (InputPromptDialog)FormBase.OpenForms.Last();
-		Assert.Same(prompt, FormBase.aaft);
+		Assert.Same(prompt, FormBase.ModalForm);
 		Click(prompt, Button(prompt, 56644));
 		Assert.True(prompt.IsClosed);
 
@@ -72,7 +72,7 @@ public class OpenerTests
 		// there are none, so the picker doesn't open (its notice waits for the next tick).
 		Click(panel, Button(panel, 135583));
 		Assert.DoesNotContain(FormBase.OpenForms, f => f is FlightPlanPicker);
-		Assert.Same(panel, FormBase.aaft);
+		Assert.Same(panel, FormBase.ModalForm);
 
 		Click(panel, Button(panel, 59037));
 		Assert.True(panel.IsClosed);

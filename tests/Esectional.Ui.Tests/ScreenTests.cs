@@ -406,7 +406,7 @@ public class ScreenTests
 		RunQueuedBy(() => {
 			Assert.Equal(iDialogResult.Cancel, picker.ShowDialog());
 			Assert.DoesNotContain(picker, FormBase.OpenForms);
-			Assert.Null(FormBase.aaft);
+			Assert.Null(FormBase.ModalForm);
 		});
 		var notice = FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault();
 		Click(notice, notice.SecondaryButton);
