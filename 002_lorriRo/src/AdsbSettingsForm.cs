@@ -180,7 +180,7 @@ internal partial class AdsbSettingsForm : FormBase
 
         // The refresh runs once a second while the form is open, so changes in the transceiver
         // state appear without user action.
-        refreshTimer = msp(true, 1000, new EventHandler(this.RefreshTimerTick));
+        refreshTimer = MakeTimer(true, 1000, new EventHandler(this.RefreshTimerTick));
         FinishLayout();
     }
 
@@ -260,7 +260,7 @@ internal partial class AdsbSettingsForm : FormBase
         okButton.Result = iDialogResult.OK;
         okButton.Highlighted = true;
 
-        refreshTimer = msp(true, 1000, new EventHandler(this.RefreshTimerTick));
+        refreshTimer = MakeTimer(true, 1000, new EventHandler(this.RefreshTimerTick));
         FinishLayout();
     }
 

@@ -25,7 +25,7 @@ internal partial class AdsbTransponderForm : FormBase
     protected void InitializeLayout()
     {
         AddFormBase(20, 20, 400, 460, StringTable.Lookup(170102));
-        mrp();
+        ShowTitleBar();
 
         var y = LayoutMetrics.Bottom + 5;
         var x = 10;
@@ -128,7 +128,7 @@ internal partial class AdsbTransponderForm : FormBase
         btClose.Highlighted = true;
 
         // The handler is repeated every 2000 ms, which gives the periodic refresh.
-        msp(true, 2000, TransceiverButtonReleasedHandler);
+        MakeTimer(true, 2000, TransceiverButtonReleasedHandler);
         FinishLayout();
     }
 

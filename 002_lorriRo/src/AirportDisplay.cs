@@ -258,7 +258,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		AirportDisplay.savedScale = lorriRo.AviationMap.Instance.Scale;
 		// Refresh ticks run every 2000 ms; the actual re-sort is further gated by the 15 s
 		// position check.
-		this.refreshTimer = base.msp(true, 2000, new EventHandler(this.OnRefreshTick));
+		this.refreshTimer = base.MakeTimer(true, 2000, new EventHandler(this.OnRefreshTick));
 	}
 
 	private void OnRefreshTick(object sender, EventArgs e)

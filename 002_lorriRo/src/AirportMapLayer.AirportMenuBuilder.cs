@@ -294,7 +294,7 @@ internal partial class AirportMapLayer : FormBase
             int idWidth = 4 + 16 * runwayId.Length;
             block.Click += new Action<ControlBase, Point>(this.OnMetarClicked);
             block.IsActive = true;
-            this.Owner.mtg(block);
+            this.Owner.AddDragHandle(block);
             BitmapFont detailFont = FontScaling.Font16Bold;
             BitmapFont unitFont = FontScaling.Font11Regular;
             Rectangle idRect = new Rectangle(2, 2, idWidth, this.MinLineHeight - 2);

@@ -292,7 +292,7 @@ internal partial class AirportMapLayer : FormBase
             // Active elements are also registered with the owner before being placed on the panel.
             if (element.IsActive)
             {
-                this.Owner.mtg(element);
+                this.Owner.AddDragHandle(element);
             }
             return this.activePanel.AddControl<T0>(element);
         }

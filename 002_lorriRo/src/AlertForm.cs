@@ -150,12 +150,12 @@ internal class AlertForm : FormBase
         const int iconSize = 45;
         int labelHeight = PushButton.DefaultSize;
         this.severityIcon = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
-        mtg(severityIcon);
+        AddDragHandle(severityIcon);
 
         left = severityIcon.Right + 5;
         int headerWidth = Width - 5 - left;
         this.headerText = this.AddControl<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
-        mtg(headerText);
+        AddDragHandle(headerText);
         headerText.Click += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
         top = headerText.Bottom + 5;
@@ -230,12 +230,12 @@ internal class AlertForm : FormBase
         const int iconSize = 45;
         int labelHeight = PushButton.DefaultSize;
         this.severityIcon = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(left, top, iconSize, iconSize), null));
-        mtg(severityIcon);
+        AddDragHandle(severityIcon);
 
         left = severityIcon.Right + 5;
         int headerWidth = Width - 5 - left;
         this.headerText = this.AddControl<TextField>(new TextField(StringTable.Lookup(178061), new Rectangle(left, top, headerWidth, iconSize), 5, FontScaling.Font14Bold));
-        mtg(headerText);
+        AddDragHandle(headerText);
         headerText.Click += new System.Action<ControlBase, Point>(OnExpandClicked);
         const int spacing = 4;
         top = headerText.Bottom + 5;
@@ -825,14 +825,14 @@ internal class AlertForm : FormBase
             if (currentAlert == null)
             {
                 StatusNotifier.BackColor = this.severityColors[1];
-                aagn = (Color)this.severityColors[1];
+                WindowBackColor = (Color)this.severityColors[1];
                 bitmap = acknowledgedIcons[0];
             }
             else
             {
                 int severity = (int)currentAlert.Severity;
                 StatusNotifier.BackColor = this.severityColors[severity];
-                aagn = (Color)this.severityColors[severity];
+                WindowBackColor = (Color)this.severityColors[severity];
                 if (currentAlert.IsStale)
                     bitmap = staleIcon;
                 else if (currentAlert.IsAcknowledged)

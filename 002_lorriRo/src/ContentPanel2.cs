@@ -701,7 +701,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			if ( animationTimer == null ) {
 				// The timer is created once, at 10 ms. The enabled panel becomes the one the
 				// global refresh repaints.
-				animationTimer = OwnerView.msp( true, 10, OnAnimationTimer );
+				animationTimer = OwnerView.MakeTimer( true, 10, OnAnimationTimer );
 			}
 			animationTimer.Enabled = true;
 			ActiveInstance = this;

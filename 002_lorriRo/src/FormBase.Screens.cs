@@ -32,16 +32,16 @@ internal partial class FormBase
 	public bool IsMovable = true;
 
 	/// <summary>Shows the title bar; movable tells whether the form can be dragged by it.</summary>
-	public void mro(bool movable)
+	public void ShowTitleBar(bool movable)
 	{
 		IsMovable = movable;
-		mrp();
+		ShowTitleBar();
 	}
 
 	/// <summary>Lets the user drag the form by its title bar.</summary>
-	public void mHookCapture() { mtg(LayoutMetrics); }
-	public void TrackControl(ControlBase control) { mtg(control); }
-	public void AddTitleBox() { mrp(); }
+	public void mHookCapture() { AddDragHandle(LayoutMetrics); }
+	public void TrackControl(ControlBase control) { AddDragHandle(control); }
+	public void AddTitleBox() { ShowTitleBar(); }
 	public FormHeader HeaderBar { get { return HeaderLabel; } }
 	public FormHeader _Label { get { return LayoutMetrics; } }
 	public int HeaderOffset { get { return HeaderHeight; } set { HeaderHeight = value; } }
@@ -98,7 +98,7 @@ internal partial class FormBase
 	public int ZOrder;
 
 	/// <summary>The background of the form's window.</summary>
-	public Color aagn;
+	public Color WindowBackColor;
 
 	// ------------------------------------------------------------
 	// Layout
@@ -116,10 +116,10 @@ internal partial class FormBase
 	public T AddText<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T InitializeControl<T>(T control) where T : ControlBase { return AddControl(control); }
 	public PushButton Button(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddCmdButton(text, x, y, width, onClick); }
-	public void SetActiveEntry(TextField field) { mta(field); }
-	public void SetFocus(TextField field) { mta(field); }
-	public ITimer StartUpdateTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
-	public ITimer SetUpdateTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
+	public void SetActiveEntry(TextField field) { SetKeypadEntry(field); }
+	public void SetFocus(TextField field) { SetKeypadEntry(field); }
+	public ITimer StartUpdateTimer(bool enabled, int interval, EventHandler handler) { return MakeTimer(enabled, interval, handler); }
+	public ITimer SetUpdateTimer(bool enabled, int interval, EventHandler handler) { return MakeTimer(enabled, interval, handler); }
 
 	// ------------------------------------------------------------
 	// State

@@ -296,7 +296,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	/// <summary>While set, presses reach this form even when another modal dialog is showing.</summary>
 	public bool AlwaysAcceptsInput;
-	public string aagm { get { return GetType().Name; } }
+	public string TypeName { get { return GetType().Name; } }
 	public Point ScreenLocation { get { return Location; } set { Location = value; } }
 
 	NumericKeypad keypad;
@@ -415,15 +415,15 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	/// <summary>Shows the title bar, making it first if the frame has none.</summary>
-	public void mrp() { LayoutMetrics.Visible = true; }
+	public void ShowTitleBar() { LayoutMetrics.Visible = true; }
 
 	/// <summary>Points the on-screen keypad at the given field.</summary>
-	public void mta(TextField field)
+	public void SetKeypadEntry(TextField field)
 	{
 		ScreenInfo.CurrentEntry = field;
 	}
 
-	public void BuildHeader() { mrp(); }
+	public void BuildHeader() { ShowTitleBar(); }
 	public int TitleHeight { get { return LayoutMetrics.Height; } }
 	public void CreateHeader(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void CreateHeader() { AddFormBase(Left, Top, Width, Height, Title, true); }
@@ -528,11 +528,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	/// <summary>A repeating timer raising handler on the UI thread every interval ms.</summary>
-	public ITimer SetTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
-	public ITimer StartTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
-	public ITimer CreateTimer(bool enabled, int interval, EventHandler handler) { return msp(enabled, interval, handler); }
+	public ITimer SetTimer(bool enabled, int interval, EventHandler handler) { return MakeTimer(enabled, interval, handler); }
+	public ITimer StartTimer(bool enabled, int interval, EventHandler handler) { return MakeTimer(enabled, interval, handler); }
+	public ITimer CreateTimer(bool enabled, int interval, EventHandler handler) { return MakeTimer(enabled, interval, handler); }
 
-	public ITimer msp(bool enabled, int interval, EventHandler handler)
+	public ITimer MakeTimer(bool enabled, int interval, EventHandler handler)
 	{
 		ITimer timer = new FormTimer();
 		timer.Interval = interval;
@@ -581,7 +581,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	bool dragMoved;
 
 	/// <summary>Registers a control by which the user can drag the form (its title, its icon).</summary>
-	public void mtg(ControlBase control)
+	public void AddDragHandle(ControlBase control)
 	{
 		if (control != null && !dragHandles.Contains(control)) {
 			dragHandles.Add(control);

@@ -125,7 +125,7 @@ InfoFormBase: FormBase
             }
             catch (Exception ex)
             {
-                lorriRo.Log.Error(StringTable.Lookup(169983), aagm, form.aagm, ex);
+                lorriRo.Log.Error(StringTable.Lookup(169983), TypeName, form.TypeName, ex);
             }
 		}
 	}

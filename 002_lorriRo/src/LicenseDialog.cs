@@ -154,7 +154,7 @@ internal class LicenseDialog : FormBase
             BitmapFont hgaliik = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font22Bold;
             LabelLayer title = AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(196221), new Rectangle(3, 3, Width - 6, num), 0, hgaliik, ColorPalette.White, (iColor)iColors.Red_Dark));
             title.Text_Antialiased = true;
-            mtg(title);
+            AddDragHandle(title);
             StatusNotifier.jgk = MapStyleCatalog.RedPen3;
             StatusNotifier.BackColor = (iColor)iColors.Gray_Dark;
             // The content panel starts 2 px below the title and leaves room at the bottom for the
@@ -242,7 +242,7 @@ internal class ContentPanel3 : FormBase
             // The panel fills the form height minus HeaderHeight and a 7 px margin.
             int panelHeight = height - HeaderHeight - 7;
             AddFormBase(0, 0, width, height, title, true);
-            mrp();
+            ShowTitleBar();
             int x = mar;
             int y = LayoutMetrics.Bottom + 2;
             ContentPanel = new ContentPanel2(this, x - 1, y, panelWidth, panelHeight);

@@ -82,7 +82,7 @@ internal class NmeaOutputDialog : FormBase
 
 	private void BuildLayout() {
 		this.AddFormBase(0, 0, 480, 460, StringTable.Lookup(160424));
-		this.mrp();
+		this.ShowTitleBar();
 		int left = 10;
 		int num = left;
 		int num2 = LayoutMetrics.Bottom + 5;

@@ -218,7 +218,7 @@ internal class PlanEditorForm : DialogBase
 
       // Focus goes to the password when the email already validates, otherwise to the email.
       TextField focusField = IsFirstRecordValid() ? CompareRecord : CurrentRecord;
-      mta(focusField);
+      SetKeypadEntry(focusField);
 
       top = ScreenInfo.Top - buttonHeight - 5 - spacing;
       if (AllowOverwrite)

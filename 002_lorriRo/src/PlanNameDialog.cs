@@ -39,7 +39,7 @@ internal class PlanNameDialog : DialogBase
       ClearContent();
       SubscriptionManager manager = SubscriptionManager.Instance;
       Title = StringTable.Lookup(149475);
-      mro(false);
+      ShowTitleBar(false);
       int top = LayoutMetrics.Bottom + 5;
       int left = 10;
       BitmapFont textFont = FontScaling.Font14Regular;
@@ -80,7 +80,7 @@ internal class PlanNameDialog : DialogBase
       optionToggle = this.AddControl<ToggleImageButton>(new ToggleImageButton(StringTable.Lookup(149097), new Rectangle(left, top, width, 50)));
       // The option starts checked each time the dialog opens.
       optionToggle.IsChecked = true;
-      mta(CurrentRecord);
+      SetKeypadEntry(CurrentRecord);
       FinishLayout();
    }
 

@@ -118,7 +118,7 @@ class RouteForm : FormBase
 
     private void LayoutStandardControl(LabelLayer label)
     {
-        mtg(label);
+        AddDragHandle(label);
         label.BackgroundColor = (System.Drawing.Color)label.Text_Color;
         label.BackgroundBrush = label.Background;
     }

@@ -28,7 +28,7 @@ internal class SharedDeviceDialog : FormBase
     private void InitializeLayout()
     {
         this.AddFormBase(0, 0, 460, 325, StringTable.Lookup(136936));
-        this.mrp();
+        this.ShowTitleBar();
 
         int x = 10;
         int y = LayoutMetrics.Bottom + 5;

@@ -19,7 +19,7 @@ namespace lorriRo
     private void BuildLayout()
     {
       this.AddFormBase(0, 0, 460, 265, StringTable.Lookup(132698));
-      this.mrp();
+      this.ShowTitleBar();
       var left = 10;
       // Content starts 5 pixels below the title bar's bottom edge.
       var top = this.LayoutMetrics.Bottom + 5;
