@@ -279,9 +279,9 @@ internal partial class AdsbSettingsForm : FormBase
         return true;
     }
 
-    protected override void __n5f4ccc7f5a249fe3e80d6add()
+    protected override void OnFormClosing()
     {
-        base.__n5f4ccc7f5a249fe3e80d6add();
+        base.OnFormClosing();
     }
 
     protected override void OnDeactivate()

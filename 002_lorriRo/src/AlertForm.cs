@@ -377,9 +377,9 @@ internal class AlertForm : FormBase
     /// When the position is saved, any remembered pre-expand top is used instead, so the store
     /// holds the collapsed position. It is written and flushed only when it differs.
     /// </summary>
-    protected override void __n5f4ccc7f5a249fe3e80d6add()
+    protected override void OnFormClosing()
     {
-        base.__n5f4ccc7f5a249fe3e80d6add();
+        base.OnFormClosing();
 
         Point point = this.Location;
 
@@ -430,9 +430,9 @@ internal class AlertForm : FormBase
         base.OnShown();
     }
 
-    protected override void __na608d9f611917e51c13052da()
+    protected override void OnAfterRefresh()
     {
-        base.__na608d9f611917e51c13052da();
+        base.OnAfterRefresh();
         UpdateView();
     }
 

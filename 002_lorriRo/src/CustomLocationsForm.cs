@@ -188,10 +188,10 @@ internal class CustomLocationsForm : FormBase
 		Close();
 	}
 
-	protected override void __n5f4ccc7f5a249fe3e80d6add()
+	protected override void OnFormClosing()
 	{
 		lastPosition = Location;
-		base.__n5f4ccc7f5a249fe3e80d6add();
+		base.OnFormClosing();
 	}
 
 	/// <summary>

@@ -107,7 +107,7 @@ internal abstract class DialogBase : FormBase
 		return CurrentRecord != null && AccountApi.IsValidEmail(CurrentRecord.Text);
 	}
 
-	public override bool __n1ffad09302ebe76872c58430()
+	public override bool TryClose()
 	{
 		ConfirmSelection();
 		return true;

@@ -155,7 +155,7 @@ internal partial class FormBase
 	// ------------------------------------------------------------
 	// Hooks the screens override; FormBase.cs calls them in the form's life.
 
-	protected virtual bool __n18ee7070c1f0d51074705149() { return true; }
+	protected virtual bool OnStarting() { return true; }
 	protected virtual void CreateControls() { }
 	protected virtual bool InitializeForm() { return true; }
 	protected virtual void RestoreLocation() { }

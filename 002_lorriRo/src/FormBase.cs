@@ -732,7 +732,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			// A screen that finds nothing to show refuses to open by returning false from its start
 			// hook (each names it differently: RouteForm, FiledPlansForm, FileFlightPlan,
 			// FlightHistoryForm, FlightPlanPicker, the log and instrument pickers); it isn't shown.
-			if (!__n18ee7070c1f0d51074705149()) {
+			if (!OnStarting()) {
 				return;
 			}
 			OnFormLoad();
@@ -872,12 +872,12 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		OnSaving();
 		OnActivate();
 		ZoomToResults();
-		__n5f4ccc7f5a249fe3e80d6add();
+		OnFormClosing();
 		// A screen puts back what it changed while open (RouteForm, WindsForm) as it closes.
 		RestoreSettings();
 		OnClose();
 		OnExit();
-		__n3114c4ff5dc468eb97abec67();
+		OnCloseCleanup();
 		processWhenMadeDockable();
 		visible = false;
 		OpenForms.Remove(this);
@@ -958,12 +958,12 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		UpdateControlStates();
 		RefreshFields();
 		OnDataInvalidated();
-		__na608d9f611917e51c13052da();
+		OnAfterRefresh();
 		Invalidate();
 	}
 
 	/// <summary>A request to close (the back or close key): closes and tells whether it did.</summary>
-	public virtual bool __n1ffad09302ebe76872c58430()
+	public virtual bool TryClose()
 	{
 		Close();
 		return IsClosed;
@@ -980,7 +980,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	protected virtual void OnActivated() { }
 	protected virtual void OnDeactivate() { }
 	protected virtual void OnClosing() { }
-	protected virtual void __n5f4ccc7f5a249fe3e80d6add() { }
+	protected virtual void OnFormClosing() { }
 	protected virtual void OnClosed() { }
 	protected virtual void OnOpened() { }
 	protected virtual bool TryAccept() { return true; }
@@ -995,7 +995,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	protected virtual void OnExit() { }
 	protected virtual void OnFormClosed() { }
 	protected virtual void OnRefresh() { }
-	protected virtual void __na608d9f611917e51c13052da() { }
+	protected virtual void OnAfterRefresh() { }
 	protected virtual void OnReset() { }
 	protected virtual void ResetAndNotify() { }
 	protected virtual bool PrepareRoute() { return true; }
@@ -1009,7 +1009,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	protected virtual void OnShownBeginPolling() { }
 	protected virtual void OnFormEvent(EventArgs e) { }
 	protected virtual void OnAfterPaint() { }
-	protected virtual void __n3114c4ff5dc468eb97abec67() { }
+	protected virtual void OnCloseCleanup() { }
 	protected virtual void processWhenMadeDockable() { }
 	protected virtual void DoDispose() { }
 	protected virtual void OnInitialize() { }

@@ -206,11 +206,11 @@ InfoFormBase: FormBase
 		}
 	}
 
-	protected override void __n3114c4ff5dc468eb97abec67()
+	protected override void OnCloseCleanup()
 	{
 		// The title click handler attached in _initFormTitle is detached here so the panel keeps
 		// no reference to this form.
-		base.__n3114c4ff5dc468eb97abec67();
+		base.OnCloseCleanup();
 		if (ContentPanel != null)
 		{
 			ContentPanel.aaau -= _onFormTitleClick;

@@ -183,11 +183,11 @@ using lorriRo.Data;
 			base.OnOpened();
 		}
 
-		protected override void __n5f4ccc7f5a249fe3e80d6add()
+		protected override void OnFormClosing()
 		{
 			AppServices.AppSettings.EndSession();
 			ActiveEditor = null;
-			base.__n5f4ccc7f5a249fe3e80d6add();
+			base.OnFormClosing();
 			// The closing position is kept in a static field so that the next editor opens at the
 			// same place on screen.
 			lastPosition = base.Location;

@@ -80,12 +80,12 @@ internal class OrientationHintForm : FormBase
 		base.OnShown();
 	}
 
-	protected override void __n5f4ccc7f5a249fe3e80d6add()
+	protected override void OnFormClosing()
 	{
 		if (CurrentHint == this)
 		{
 			CurrentHint = null;
 		}
-		base.__n5f4ccc7f5a249fe3e80d6add();
+		base.OnFormClosing();
 	}
 }

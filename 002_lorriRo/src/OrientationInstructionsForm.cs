@@ -77,13 +77,13 @@ internal class OrientationInstructionsForm : FormBase
 		Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(500L), OnCountdownTick);
 	}
 
-	protected override void __n5f4ccc7f5a249fe3e80d6add()
+	protected override void OnFormClosing()
 	{
 		if (CurrentForm == this)
 		{
 			CurrentForm = null;
 		}
-		base.__n5f4ccc7f5a249fe3e80d6add();
+		base.OnFormClosing();
 	}
 
 	/// <summary>

@@ -405,7 +405,7 @@ class RouteForm : FormBase
         ElevationHighlightsLayer.IsShowForced = true;
     }
 
-    protected override void __n5f4ccc7f5a249fe3e80d6add()
+    protected override void OnFormClosing()
     {
         ElevationHighlightsLayer.IsShowForced = false;
 
@@ -416,10 +416,10 @@ class RouteForm : FormBase
 
         AppState.MapEventRouter.Pointer.Set(Coordinate.Null, StringTable.Lookup(158605));
 
-        base.__n5f4ccc7f5a249fe3e80d6add();
+        base.OnFormClosing();
     }
 
-    protected override bool __n18ee7070c1f0d51074705149()
+    protected override bool OnStarting()
     {
         Instance = this;
 
@@ -488,16 +488,16 @@ class RouteForm : FormBase
 
         UpdateAltitudeDisplay();
 
-        return base.__n18ee7070c1f0d51074705149();
+        return base.OnStarting();
     }
 
     #endregion //Closure Operations
 
     #region Control Refreshes
 
-    protected override void __na608d9f611917e51c13052da()
+    protected override void OnAfterRefresh()
     {
-        base.__na608d9f611917e51c13052da();
+        base.OnAfterRefresh();
 
         UpdateAltitudeDisplay();
     }
@@ -612,9 +612,9 @@ class RouteForm : FormBase
         PlateGroup.sgn(AppState.MainForm, openedFromMap);
     }
 
-    public override bool __n1ffad09302ebe76872c58430()
+    public override bool TryClose()
     {
-        var handled = base.__n1ffad09302ebe76872c58430();
+        var handled = base.TryClose();
 
         if (!handled)
             return false;

@@ -524,9 +524,9 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		findButton.Highlighted = findButton.Enabled && ((results.Count == 0 && queryField.Text.Length >= 5) || queryField.Text.Contains(',') || airportInResults);
 	}
 
-	protected override void __n5f4ccc7f5a249fe3e80d6add()
+	protected override void OnFormClosing()
 	{
-		base.__n5f4ccc7f5a249fe3e80d6add();
+		base.OnFormClosing();
 		// Any close with text is saved to history, not only OK; multi-entry closes reset the
 		// filter to all types.
 		if (DialogResult == iDialogResult.OK || queryField.Text.Length >= 1)
@@ -718,9 +718,9 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		Close();
 	}
 
-	public override bool __n1ffad09302ebe76872c58430()
+	public override bool TryClose()
 	{
-		if (base.__n1ffad09302ebe76872c58430())
+		if (base.TryClose())
 		{
 			if (showNearestOnClose)
 			{
