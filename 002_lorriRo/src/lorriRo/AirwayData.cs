@@ -36,15 +36,15 @@ namespace lorriRo
 			var wps = this.WaypointDefs;
 			for (int i = 0; i < wps.Length; i++)
 			{
-				var w2 = wps[i];
-				if (w2.ID.EncodedValue != id.EncodedValue)
+				var waypointDef = wps[i];
+				if (waypointDef.ID.EncodedValue != id.EncodedValue)
 				{
 					w++;
 					continue;
 				}
 				// Only the first waypoint with a matching ID is checked; if it is too far away,
 				// later waypoints with the same ID are never tried.
-				if (w2.Location == loc || Utilities.Geo.FindDistance_SquaredUnits(w2.Location, loc) < 107374182400)
+				if (waypointDef.Location == loc || Utilities.Geo.FindDistance_SquaredUnits(waypointDef.Location, loc) < 107374182400)
 					return w;
 				return -1;
 			}
@@ -115,14 +115,14 @@ namespace lorriRo
 			int maxCoord = 127 * scaleFactor;
 			int index = 0;
 
-			foreach (var wd2 in WaypointDefs.Skip(1))
+			foreach (var waypointDef in WaypointDefs.Skip(1))
 			{
-				var loc2 = new Coordinate.CoarseCoordinate(wd2.Location);
-				int deltaLatMinutes = loc2.LtMinutes - lastLoc.LtMinutes;
+				var location = new Coordinate.CoarseCoordinate(waypointDef.Location);
+				int deltaLatMinutes = location.LtMinutes - lastLoc.LtMinutes;
 				// Latitude is stored as the change from the previous latitude delta, longitude as
 				// the offset from the running longitude sum.
 				int extraLatMinutes = deltaLatMinutes - lastLatMinutes;
-				int deltaLonMinutes = loc2.LgMinutes - lastLoc.LgMinutes - lastLngMinutes;
+				int deltaLonMinutes = location.LgMinutes - lastLoc.LgMinutes - lastLngMinutes;
 				if (Math.Abs(extraLatMinutes) > maxCoord)
 				{
 					isValid = false;

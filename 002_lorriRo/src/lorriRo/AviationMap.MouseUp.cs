@@ -451,17 +451,17 @@ namespace lorriRo
 		private static Waypoint CreateWaypointFromSearch(NavDB.GeoSearchable item, FlightPlan plan, ArincDB.ILoadedProcedure procedure)
 		{
 			Waypoint waypoint = new Waypoint(plan.Route, item.ObjectLocation);
-			NavDB.FixInfo.SearchResult searchResult = item as NavDB.FixInfo.SearchResult;
-			if (searchResult != null)
+			NavDB.FixInfo.SearchResult fixResult = item as NavDB.FixInfo.SearchResult;
+			if (fixResult != null)
 			{
-				waypoint.AssociateToFix(searchResult.Fix);
+				waypoint.AssociateToFix(fixResult.Fix);
 			}
 			else
 			{
-				NavDB.NavaidInfo.SearchResult searchResult2 = item as NavDB.NavaidInfo.SearchResult;
-				if (searchResult2 != null)
+				NavDB.NavaidInfo.SearchResult navaidResult = item as NavDB.NavaidInfo.SearchResult;
+				if (navaidResult != null)
 				{
-					waypoint.AssociateToNavaid(searchResult2.Navaid);
+					waypoint.AssociateToNavaid(navaidResult.Navaid);
 				}
 			}
 			waypoint.ProcedureOwner = procedure;

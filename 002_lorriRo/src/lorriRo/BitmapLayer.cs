@@ -78,12 +78,12 @@ namespace lorriRo
 			// a 36x26 frame.
 			if (IsToggled && SelectionPen != null && IsPressed && !ifn)
 			{
-				Rectangle rectangle2 = rectangle;
-				rectangle2.X += 2;
-				rectangle2.Height -= 4;
-				rectangle2.Width -= 4;
-				rectangle2.Y += 2;
-				g.DrawRectangle(SelectionPen, rectangle2);
+				Rectangle frame = rectangle;
+				frame.X += 2;
+				frame.Height -= 4;
+				frame.Width -= 4;
+				frame.Y += 2;
+				g.DrawRectangle(SelectionPen, frame);
 			}
 		}
 

@@ -236,16 +236,16 @@ namespace lorriRo {
                         CreateItem(mslLabel, mslMaxText);
                     }
 
-                    string tag = StringTable.Lookup(162164);
-                    CreateItem(tag, distanceNm.ToString(format) + StringTable.Lookup(162173) + obs.Location.ToDmsString());
+                    string locationLabel = StringTable.Lookup(162164);
+                    CreateItem(locationLabel, distanceNm.ToString(format) + StringTable.Lookup(162173) + obs.Location.ToDmsString());
 
-                    string tag3 = StringTable.Lookup(177536);
+                    string lightingLabel = StringTable.Lookup(177536);
                     Obstruction.LightingType lighting = obs.Lighting;
-                    CreateItem(tag3, lighting.DisplayName);
+                    CreateItem(lightingLabel, lighting.DisplayName);
 
-                    string tag2 = StringTable.Lookup(162115);
+                    string markingLabel = StringTable.Lookup(162115);
                     Obstruction.MarkingType marking = obs.Marking;
-                    CreateItem(tag2, marking.DisplayName);
+                    CreateItem(markingLabel, marking.DisplayName);
 
                     // The quantity row is left out for a count of one or less, so only groups of
                     // obstructions show a count.
@@ -253,9 +253,9 @@ namespace lorriRo {
                         continue;
                     }
 
-                    string tag4 = StringTable.Lookup(162123);
+                    string quantityLabel = StringTable.Lookup(162123);
                     int quantity = obs.Quantity;
-                    CreateItem(tag4, quantity.ToString());
+                    CreateItem(quantityLabel, quantity.ToString());
                 }
 
             } finally {

@@ -74,13 +74,13 @@ namespace lorriRo
 				{
 					if (File.Exists(filePath))
 					{
-						bool exists1 = File.Exists(newFilePath);
-						if (exists1)
+						bool targetExists = File.Exists(newFilePath);
+						if (targetExists)
 						{
 							// File.Move throws if the destination exists, so the old target must
 							// go first.
-							bool success2 = TryDeleteFile(newFilePath);
-							if (!success2)
+							bool deleted = TryDeleteFile(newFilePath);
+							if (!deleted)
 							{
 								Log.Warn("Could not move file \"{0}\" to \"{1}\" because the new File already exists and could not be deleted.", filePath, newFilePath);
 								return false;

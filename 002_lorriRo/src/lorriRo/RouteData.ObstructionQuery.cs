@@ -104,8 +104,8 @@ namespace lorriRo
 					// Keyed by whole distance; when two obstructions share a distance, only the
 					// taller one is kept.
 					if (UnfilteredList.ContainsKey(distU10)) {
-						var entry2 = UnfilteredList[distU10];
-						if (entry2.Obstruction.MSL_Max < entry.Obstruction.MSL_Max) {
+						var existing = UnfilteredList[distU10];
+						if (existing.Obstruction.MSL_Max < entry.Obstruction.MSL_Max) {
 							UnfilteredList.Remove(distU10);
 							UnfilteredList.Add(distU10, entry);
 						}
@@ -120,22 +120,22 @@ namespace lorriRo
 					FilteredList.AddRange(UnfilteredList.Values);
 				} else {
 					foreach (var pair in UnfilteredList.Values) {
-						var entry1 = pair;
+						var candidate = pair;
 
-						if (entry1.NormalizedDistanceFromStart._Units < 0) {
+						if (candidate.NormalizedDistanceFromStart._Units < 0) {
 							continue;
 						}
 
 						// Obstructions seen past the end of the previous leg are removed from that
 						// leg and re-added at their position on this leg, so each appears once.
 						for (int i = filteredListNotUnique.Count - 1; i >= 0; --i) {
-							var entry2 = filteredListNotUnique[i];
+							var previousLegEntry = filteredListNotUnique[i];
 
-							if (entry2.Obstruction.IsEqualTo(entry1.Obstruction)) {
+							if (previousLegEntry.Obstruction.IsEqualTo(candidate.Obstruction)) {
 								for (int j = 0; j < FilteredList.Count; ++j) {
-									var entry3 = FilteredList[j];
+									var filteredEntry = FilteredList[j];
 
-									if (entry3.Obstruction.IsEqualTo(entry2.Obstruction)) {
+									if (filteredEntry.Obstruction.IsEqualTo(previousLegEntry.Obstruction)) {
 										FilteredList.RemoveAt(j);
 										filteredListNotUnique.RemoveAt(i);
 										break;
@@ -146,12 +146,12 @@ namespace lorriRo
 							}
 						}
 
-						if (entry1.NormalizedDistanceFromStart._Units > 1024) {
-							this.filteredListNotUnique.Add(entry1);
+						if (candidate.NormalizedDistanceFromStart._Units > 1024) {
+							this.filteredListNotUnique.Add(candidate);
 						}
 						
-						entry1.TransformDistanceFromStart(normalizedStartDistance, normalizedDistanceSpan);
-						FilteredList.Add(entry1);
+						candidate.TransformDistanceFromStart(normalizedStartDistance, normalizedDistanceSpan);
+						FilteredList.Add(candidate);
 					}
 				}
 

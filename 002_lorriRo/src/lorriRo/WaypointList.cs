@@ -412,43 +412,43 @@ namespace lorriRo
 
 			// The indexer returns null outside the list, so newIndex ± 1 at either end needs no
 			// bounds check. Take-off end points are stepped over to reach the real neighbours.
-			Waypoint prev2 = this[newIndex-1];
-			if ( prev2 != null
-			  && prev2.IsTakeOffEndPoint )
+			Waypoint previous = this[newIndex-1];
+			if ( previous != null
+			  && previous.IsTakeOffEndPoint )
 			{
-				prev2 = prev2.PreviousWaypoint;
+				previous = previous.PreviousWaypoint;
 			}
-			Waypoint next2 = this[newIndex+1];
-			if ( next2 != null
-			  && next2.IsTakeOffEndPoint )
+			Waypoint next = this[newIndex+1];
+			if ( next != null
+			  && next.IsTakeOffEndPoint )
 			{
-				next2 = next2.NextWaypoint;
+				next = next.NextWaypoint;
 			}
 
 			bool include = false;
-			if (prev2 != null)
+			if (previous != null)
 			{
-				if (prev2.AirwayOwner != null
-					&& prev2.ObjectShortName.Length < 6
+				if (previous.AirwayOwner != null
+					&& previous.ObjectShortName.Length < 6
 				   )
 				{
 					bool different = newWaypoint.AirwayOwner != null
-								  && newWaypoint.AirwayOwner != prev2.AirwayOwner;
-					if (prev2.ObjectShortName != newWaypoint.ObjectShortName)
+								  && newWaypoint.AirwayOwner != previous.AirwayOwner;
+					if (previous.ObjectShortName != newWaypoint.ObjectShortName)
 					{
 						// The airway decides whether the new point is included. That result is
 						// passed on to the next neighbour's airway.
-						include = prev2.AirwayOwner.OnInsertAdjacentWaypoint(newWaypoint, different);
+						include = previous.AirwayOwner.OnInsertAdjacentWaypoint(newWaypoint, different);
 					}
 				}
 			}
 
-			if (next2 != null
-			 && next2.AirwayOwner != null)
+			if (next != null
+			 && next.AirwayOwner != null)
 			{
 				bool different = newWaypoint.AirwayOwner != null
-							  && newWaypoint.AirwayOwner != next2.AirwayOwner;
-				next2.AirwayOwner.OnInsertAdjacentWaypoint( newWaypoint, include || different );
+							  && newWaypoint.AirwayOwner != next.AirwayOwner;
+				next.AirwayOwner.OnInsertAdjacentWaypoint( newWaypoint, include || different );
 			}
 		}
 

@@ -128,18 +128,18 @@ namespace lorriRo
 						var windsaloftToLook = this.Owner.windsByAirport.Values.ToArray();
 						for (int i = 0; i < windsaloftToLook.Length; i++)
 						{
-							var winds2 = windsaloftToLook[i];
-							if (!this.Bounds.ContainsCoord(winds2.Location))
+							var winds = windsaloftToLook[i];
+							if (!this.Bounds.ContainsCoord(winds.Location))
 								continue;
 							// Entries with a null forecast list, as read from a -1 count, are
 							// skipped.
-							if (winds2.Forcasts == null)
+							if (winds.Forcasts == null)
 								continue;
 
-							if (!DisableReportExpiration && winds2.DateReported_UTC <= this.CutoffTime)
+							if (!DisableReportExpiration && winds.DateReported_UTC <= this.CutoffTime)
 								continue;
 
-							this.KeptWinds.Add(winds2);
+							this.KeptWinds.Add(winds);
 						}
 					}
 				}

@@ -371,10 +371,10 @@ namespace lorriRo
 					// entry per line up to a blank line or the end.
 					string magic = reader.ReadLine();
 					string timeStampStr = reader.ReadLine();
-					DateTime timestamp2 = DateTime.ParseExact(timeStampStr, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+					DateTime parsedTimestamp = DateTime.ParseExact(timeStampStr, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 					// Timestamp is set before the header check, so a caller still gets it when the
 					// header does not match.
-					timestamp = timestamp2;
+					timestamp = parsedTimestamp;
 					if (magic != indexHeader)
 					{
 						Log.WarnLimited("Wind datafile header = '{0}' != '{1}' - forcing update.", magic, indexHeader);
@@ -1534,9 +1534,9 @@ namespace lorriRo
 					data.HoursAhead.Add(reader.ReadInt32());
 
 				// Get Elevs List.
-				int count2 = reader.ReadInt32();
+				int altitudeCount = reader.ReadInt32();
 				data.AltitudesFeet = new List<int>();
-				for (int ix = 0; ix < count2; ++ix)
+				for (int ix = 0; ix < altitudeCount; ++ix)
 					data.AltitudesFeet.Add(reader.ReadInt32());
 
 				data.DataStartPosition = reader.ReadInt32();
