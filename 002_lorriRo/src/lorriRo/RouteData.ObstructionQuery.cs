@@ -78,11 +78,11 @@ namespace lorriRo
 					}
 
 					Coordinate nearestRoutePoint;
-					IntegerFloats.Scalar10 distFynd = dfl.FindNormalizedDistanceFromStartLocation(obstr.Location, out nearestRoutePoint);
+					IntegerFloats.Scalar10 normalizedDistance = dfl.FindNormalizedDistanceFromStartLocation(obstr.Location, out nearestRoutePoint);
 
 					// Once earlier legs have filled the list, obstructions behind this leg's start
 					// are skipped because the previous leg already covered them.
-					if (hadFilteredEntries && distFynd._Units < 0) {
+					if (hadFilteredEntries && normalizedDistance._Units < 0) {
 						continue;
 					}
 
@@ -95,11 +95,11 @@ namespace lorriRo
 
 					Entry entry = new Entry();
 					entry.Obstruction = obstr;
-					entry.NormalizedDistanceFromStart = distFynd;
+					entry.NormalizedDistanceFromStart = normalizedDistance;
 					entry.ClosestRoutePoint = nearestRoutePoint;
 					entry.MSL_Base = baseElev;
 
-					int distU10 = distFynd._Units;
+					int distU10 = normalizedDistance._Units;
 
 					// Keyed by whole distance; when two obstructions share a distance, only the
 					// taller one is kept.
