@@ -12,9 +12,9 @@ namespace lorriRo
 	{
 		public static iColor ButtonColors;
 
-		public static AircraftSelectionDialog Create(IForm a)
+		public static AircraftSelectionDialog Create(IForm owner)
 		{
-			return new AircraftSelectionDialog(a);
+			return new AircraftSelectionDialog(owner);
 		}
 
 		protected PushButton RetryButton;
@@ -29,7 +29,7 @@ namespace lorriRo
 
 		private List<Info> aircraftTypes;
 
-		protected AircraftSelectionDialog(IForm a) : base(a, true)
+		protected AircraftSelectionDialog(IForm owner) : base(owner, true)
 		{
 			BuildLayout();
 		}
@@ -135,7 +135,7 @@ namespace lorriRo
 			this.FinishLayout();
 		}
 
-		private void OnRetryClicked(ControlBase a, Point b)
+		private void OnRetryClicked(ControlBase sender, Point location)
 		{
 			this.DialogResult = iDialogResult.Retry;
 
@@ -146,7 +146,7 @@ namespace lorriRo
 			this.Close();
 		}
 
-		private void OnCancelClicked(ControlBase a, Point b)
+		private void OnCancelClicked(ControlBase sender, Point location)
 		{
 			this.DialogResult = iDialogResult.Cancel;
 
@@ -155,7 +155,7 @@ namespace lorriRo
 			this.Close();
 		}
 
-		private void OnOkClicked(ControlBase a, Point b)
+		private void OnOkClicked(ControlBase sender, Point location)
 		{
 			this.Confirm();
 		}
@@ -209,18 +209,18 @@ namespace lorriRo
 			return true;
 		}
 
-		protected override void OnBeforeRefresh(ControlBase a, int b, int c)
+		protected override void OnBeforeRefresh(ControlBase control, int x, int y)
 		{
 			this.ContentPanel.iyq();
 
-			base.OnBeforeRefresh(a, b, c);
+			base.OnBeforeRefresh(control, x, y);
 		}
 
-		protected override void OnChildSelected(ControlBase a, int b, int c)
+		protected override void OnChildSelected(ControlBase control, int x, int y)
 		{
-			base.OnChildSelected(a, b, c);
+			base.OnChildSelected(control, x, y);
 
-			AircraftTypeTile tile = a as AircraftTypeTile;
+			AircraftTypeTile tile = control as AircraftTypeTile;
 
 			if (tile != null)
 			{

@@ -35,9 +35,9 @@ namespace lorriRo
 
 			internal static AircraftTypeTile Selected;
 
-			public static AircraftTypeTile Create(Info a, int b)
+			public static AircraftTypeTile Create(Info aircraft, int rowIndex)
 			{
-				return new AircraftTypeTile(a, b);
+				return new AircraftTypeTile(aircraft, rowIndex);
 			}
 
 			static AircraftTypeTile()
@@ -81,9 +81,9 @@ namespace lorriRo
 				}
 			}
 
-			protected AircraftTypeTile(Info a, int b)
+			protected AircraftTypeTile(Info aircraft, int rowIndex)
 			{
-				this.Aircraft = a;
+				this.Aircraft = aircraft;
 
 				this.IsActive = true;
 
@@ -103,7 +103,7 @@ namespace lorriRo
 				// With 2 brushes the rows go 0,1,0,1. With 3 brushes they would go 0,1,2,1,0.
 				int lastBrushIndex = AircraftTypeTile.rowBrushes.Length - 1;
 
-				int brushIndex = b % (2 * lastBrushIndex);
+				int brushIndex = rowIndex % (2 * lastBrushIndex);
 
 				if (brushIndex > lastBrushIndex)
 				{
@@ -112,7 +112,7 @@ namespace lorriRo
 
 				this.Background = AircraftTypeTile.rowBrushes[brushIndex];
 
-				Size size = FontScaling.ScaleFont(AircraftTypeTile.boldFont).MeasureLine(a.Model);
+				Size size = FontScaling.ScaleFont(AircraftTypeTile.boldFont).MeasureLine(aircraft.Model);
 
 				int width = size.Width;
 
@@ -126,11 +126,11 @@ namespace lorriRo
 					rowHeight = (int)Math.Round((double)rowHeight * widthScale);
 				}
 
-				this.codeLabel = this.AddControl(new LabelLayer(a.ICAOCode, new Rectangle(0, margin, AircraftSelectionDialog.DetailLeft - 10, rowHeight), 5, AircraftTypeTile.boldFont, null, this.Text_Color));
+				this.codeLabel = this.AddControl(new LabelLayer(aircraft.ICAOCode, new Rectangle(0, margin, AircraftSelectionDialog.DetailLeft - 10, rowHeight), 5, AircraftTypeTile.boldFont, null, this.Text_Color));
 
 				// When the manufacturer equals that looked-up string, only the model is shown.
 				// Otherwise the manufacturer, a separator and the model are joined.
-				string icaoString = (a.Manufacturer == StringTable.Lookup(63355)) ? a.Model : (a.Manufacturer + StringTable.Lookup(47022) + a.Model);
+				string icaoString = (aircraft.Manufacturer == StringTable.Lookup(63355)) ? aircraft.Model : (aircraft.Manufacturer + StringTable.Lookup(47022) + aircraft.Model);
 
 				this.descriptionLabel = this.AddControl(new LabelLayer(icaoString, new Rectangle(AircraftSelectionDialog.DetailLeft, margin, AircraftSelectionDialog.DetailWidth, rowHeight), 0, AircraftTypeTile.boldFont, null, this.Text_Color));
 
@@ -174,11 +174,11 @@ namespace lorriRo
 				}
 			}
 
-			protected override void OnPaint(Graphics a, Bitmap b, int c, int d)
+			protected override void OnPaint(Graphics g, Bitmap target, int dx, int dy)
 			{
-				int x = c + this.Area.Left;
+				int x = dx + this.Area.Left;
 
-				int y = d + this.Area.Top;
+				int y = dy + this.Area.Top;
 
 				int width = this.Area.Width;
 
@@ -189,23 +189,23 @@ namespace lorriRo
 				// The selected fill takes precedence over both other fills.
 				if (this.IsSelected)
 				{
-					a.FillRectangle(AircraftTypeTile.UnavailableBrush, rect);
+					g.FillRectangle(AircraftTypeTile.UnavailableBrush, rect);
 				}
 				else
 				{
 					if (this.IsPressed)
 					{
-						a.FillRectangle(AircraftTypeTile.HighlightBrush, rect);
+						g.FillRectangle(AircraftTypeTile.HighlightBrush, rect);
 					}
 					else
 					{
-						a.FillRectangle(this.Background, rect);
+						g.FillRectangle(this.Background, rect);
 					}
 				}
 
-				a.DrawRectangle(AircraftTypeTile.BorderPen, rect);
+				g.DrawRectangle(AircraftTypeTile.BorderPen, rect);
 
-				base.OnPaint(a, b, c, d);
+				base.OnPaint(g, target, dx, dy);
 			}
 
 			/// <summary>
@@ -251,18 +251,18 @@ namespace lorriRo
 				}
 			}
 
-			private void SetTextColor(iColor a)
+			private void SetTextColor(iColor color)
 			{
-				this.ApplyTextColor(a, new LabelLayer[]
+				this.ApplyTextColor(color, new LabelLayer[]
 				{
 					this.codeLabel,
 					this.descriptionLabel
 				});
 			}
 
-			private void ApplyTextColor(iColor a, params LabelLayer[] b)
+			private void ApplyTextColor(iColor color, params LabelLayer[] labels)
 			{
-				LabelLayer[] array = b;
+				LabelLayer[] array = labels;
 
 				int index = 0;
 
@@ -276,7 +276,7 @@ namespace lorriRo
 						// not throw.
 						if (label != null)
 						{
-							label.Text_Color = a;
+							label.Text_Color = color;
 						}
 
 						index++;
