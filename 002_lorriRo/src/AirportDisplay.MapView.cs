@@ -87,8 +87,8 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
     {
         Coordinate b = AppState.StateStore.CurrentLocation;
         Distance c = Geo.FindDistance(b, location, false);
-        bool flag = IsOnScreen(b);
-        bool flag2 = IsOnScreen(location);
+        bool startOnScreen = IsOnScreen(b);
+        bool locationOnScreen = IsOnScreen(location);
         // After a reset, the map only pans so the location sits at the label point, at the current
         // scale.
         if (isReset)
@@ -100,18 +100,18 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
         }
         // The view is recentred when state is dirty and the target is over 3 NM away, or when
         // neither point is visible and the map is zoomed out beyond twice zLevel.
-        if ((isDirty && c.InNauticalMiles > 3.0) || (!flag && !flag2 && AviationMap.Instance.Scale > zLevel * 2))
+        if ((isDirty && c.InNauticalMiles > 3.0) || (!startOnScreen && !locationOnScreen && AviationMap.Instance.Scale > zLevel * 2))
         {
             Coordinate center = SearchCenter;
             if (center.IsValid)
             {
                 b = center;
-                flag = IsOnScreen(b);
+                startOnScreen = IsOnScreen(b);
             }
             else
             {
                 b = location;
-                flag = flag2;
+                startOnScreen = locationOnScreen;
                 // Without a search centre, the start is shifted by 8192 base units along the axis
                 // the panel lies on.
                 if (Constants.IsPortraitMode)
@@ -128,7 +128,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
         int val = Math.Min(AviationMap.Instance.Scale, zLevel);
         // When neither point is visible and the view is not paused, no redraw is scheduled and the
         // closing flag is cleared.
-        if (!isPaused && !flag && !flag2)
+        if (!isPaused && !startOnScreen && !locationOnScreen)
         {
             isClosing = false;
             return;
@@ -205,114 +205,114 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
         // The span is twice the straight-line separation in base units, measured from absolute
         // lat/long differences, so argument order does not change it.
         Coordinate b = Coordinate.FromBaseUnits(Math.Abs(location.Latitude.BaseUnits - thisPage.Latitude.BaseUnits), Math.Abs(location.Longitude.BaseUnits - thisPage.Longitude.BaseUnits));
-        double val2 = 2.0 * Math.Sqrt((double)b.Latitude.BaseUnits * (double)b.Latitude.BaseUnits + (double)b.Longitude.BaseUnits * (double)b.Longitude.BaseUnits);
+        double wantedSpan = 2.0 * Math.Sqrt((double)b.Latitude.BaseUnits * (double)b.Latitude.BaseUnits + (double)b.Longitude.BaseUnits * (double)b.Longitude.BaseUnits);
         AviationMap map = AviationMap.Instance;
         Distance distance = AppState.AircraftStatus.Location.FindDistance(location);
-        int num = (int)distance.InNauticalMiles;
+        int distanceNm = (int)distance.InNauticalMiles;
         int zoomIndex;
         // Aircraft-to-target distance picks the minimum zoom index: 17 under 100 NM, 18 under 250,
         // 20 over 700, otherwise 19.
-        if (num < 100)
+        if (distanceNm < 100)
             zoomIndex = 17;
-        else if (num < 250)
+        else if (distanceNm < 250)
             zoomIndex = 18;
-        else if (num > 700)
+        else if (distanceNm > 700)
             zoomIndex = 20;
         else
             zoomIndex = 19;
         zoomLevel = Math.Min(zoomLevel, AviationMap.ScalesPerZoomLevel[zoomIndex]);
-        Coordinate coordinate = map.Projection.ScreenXYToCoord(plateBounds.X, plateBounds.Y);
-        Coordinate coordinate2 = map.Projection.ScreenXYToCoord(plateBounds.Right, plateBounds.Bottom);
-        Coordinate coordinate3 = Coordinate.FromBaseUnits(coordinate2.Latitude.BaseUnits - coordinate.Latitude.BaseUnits, coordinate2.Longitude.BaseUnits - coordinate.Longitude.BaseUnits);
-        double num4 = Math.Sqrt((double)coordinate3.Latitude.BaseUnits * (double)coordinate3.Latitude.BaseUnits + (double)coordinate3.Longitude.BaseUnits * (double)coordinate3.Longitude.BaseUnits);
+        Coordinate topLeft = map.Projection.ScreenXYToCoord(plateBounds.X, plateBounds.Y);
+        Coordinate bottomRight = map.Projection.ScreenXYToCoord(plateBounds.Right, plateBounds.Bottom);
+        Coordinate fitExtent = Coordinate.FromBaseUnits(bottomRight.Latitude.BaseUnits - topLeft.Latitude.BaseUnits, bottomRight.Longitude.BaseUnits - topLeft.Longitude.BaseUnits);
+        double fitSpan = Math.Sqrt((double)fitExtent.Latitude.BaseUnits * (double)fitExtent.Latitude.BaseUnits + (double)fitExtent.Longitude.BaseUnits * (double)fitExtent.Longitude.BaseUnits);
         // This is the ratio of the wanted span to the span the fit rectangle covers at the current
         // scale. For example, a span of 20000 against 40000 gives 0.5, and 2.5 times that is 1.25.
-        double num5 = val2 / num4;
+        double spanRatio = wantedSpan / fitSpan;
         // The floor keeps two nearly identical points from driving the multiplier, and so the
         // scale, towards zero.
-        if (num5 < 0.01)
+        if (spanRatio < 0.01)
         {
-            num5 = 0.01;
+            spanRatio = 0.01;
         }
-        double num6 = 2.5 * num5;
-        int num7 = (int)(map.Scale * num6);
-        int num8 = 0;
+        double scaleMultiplier = 2.5 * spanRatio;
+        int newScale = (int)(map.Scale * scaleMultiplier);
+        int clampedScale = 0;
         // When the new scale falls below the distance-based minimum, or above the largest scale in
-        // ScalesPerZoomLevel, the multiplier is rescaled to match. num8 then records the clamped
+        // ScalesPerZoomLevel, the multiplier is rescaled to match. clampedScale then records the clamped
         // scale to use directly.
-        if (num7 < zoomLevel)
+        if (newScale < zoomLevel)
         {
-            num6 *= (double)zoomLevel / (double)num7;
-            num8 = zoomLevel;
+            scaleMultiplier *= (double)zoomLevel / (double)newScale;
+            clampedScale = zoomLevel;
         }
         else
         {
-            int num9 = AviationMap.ScalesPerZoomLevel[AviationMap.ScalesPerZoomLevel.Length - 1];
-            if (num7 > num9)
+            int largestScale = AviationMap.ScalesPerZoomLevel[AviationMap.ScalesPerZoomLevel.Length - 1];
+            if (newScale > largestScale)
             {
-                num6 *= (double)num9 / (double)num7;
-                num8 = num9;
+                scaleMultiplier *= (double)largestScale / (double)newScale;
+                clampedScale = largestScale;
             }
         }
         // With fitToPlate false, the map keeps its current scale and only pans.
         if (!fitToPlate)
         {
-            num8 = 0;
-            num6 = 1.0;
+            clampedScale = 0;
+            scaleMultiplier = 1.0;
         }
-        else if (val2 > 42000.0 && AviationMap.Instance.MapModeType >= AviationMap.ModeType.Vector && (num6 < 1.3 && num6 > 0.42))
+        else if (wantedSpan > 42000.0 && AviationMap.Instance.MapModeType >= AviationMap.ModeType.Vector && (scaleMultiplier < 1.3 && scaleMultiplier > 0.42))
         {
-            num6 = 1.0;
+            scaleMultiplier = 1.0;
         }
-        if (num8 != 0)
+        if (clampedScale != 0)
         {
-            num7 = num8;
+            newScale = clampedScale;
         }
         else
         {
-            num7 = (int)(map.Scale * num6);
-            if (num6 != 1.0)
+            newScale = (int)(map.Scale * scaleMultiplier);
+            if (scaleMultiplier != 1.0)
             {
-                double ratio = num6;
-                bool flag = num6 < 1.0;
-                int direction = flag ? -1 : 1;
-                int num12 = map.Scale;
+                double ratio = scaleMultiplier;
+                bool zoomingIn = scaleMultiplier < 1.0;
+                int direction = zoomingIn ? -1 : 1;
+                int steppedScale = map.Scale;
                 // The loop steps the scale through StepScale for at most 12 tries. It accepts the
                 // first scale whose ratio to the target lies strictly between 0.6 and 1.69. If
-                // none qualifies, num7 keeps the raw product.
+                // none qualifies, newScale keeps the raw product.
                 for (int attempt = 0; attempt < 12; attempt++)
                 {
-                    double step = flag ? ratio : (1.0 / ratio);
-                    num12 = AppState.MapEventRouter.StepScale(flag, direction, num12, step);
-                    ratio = (double)num7 / (double)num12;
+                    double step = zoomingIn ? ratio : (1.0 / ratio);
+                    steppedScale = AppState.MapEventRouter.StepScale(zoomingIn, direction, steppedScale, step);
+                    ratio = (double)newScale / (double)steppedScale;
                     if (ratio > 0.6 && ratio < 1.69)
                     {
-                        num7 = num12;
+                        newScale = steppedScale;
                         break;
                     }
                 }
             }
         }
-        PanAndZoom(popupPoint, thisPage, num6, num7);
+        PanAndZoom(popupPoint, thisPage, scaleMultiplier, newScale);
     }
 
     private static void PanAndZoom(Point popupPoint, Coordinate location, double scaleMultiplier, int scale)
     {
         AviationMap instance = AviationMap.Instance;
         Coordinate centerLocation = instance.CenterLocation;
-        Coordinate coordinate = instance.Projection.ScreenXYToCoord(popupPoint.X, popupPoint.Y);
+        Coordinate popupLocation = instance.Projection.ScreenXYToCoord(popupPoint.X, popupPoint.Y);
         // The offset from the popup point to the map centre is scaled by the multiplier and added
         // to the location, so the location lands under the popup point after the zoom. With a
         // multiplier of 1.0 this is a pure pan.
-        Coordinate coordinate2 = Coordinate.FromBaseUnits(centerLocation.Latitude.BaseUnits - coordinate.Latitude.BaseUnits, centerLocation.Longitude.BaseUnits - coordinate.Longitude.BaseUnits);
-        coordinate2.Latitude = Coordinate1.FromBaseUnits((long)(scaleMultiplier * (double)coordinate2.Latitude.BaseUnits));
-        coordinate2.Longitude = Coordinate1.FromBaseUnits((long)(scaleMultiplier * (double)coordinate2.Longitude.BaseUnits));
-        Coordinate coordinate3 = location + coordinate2;
+        Coordinate offset = Coordinate.FromBaseUnits(centerLocation.Latitude.BaseUnits - popupLocation.Latitude.BaseUnits, centerLocation.Longitude.BaseUnits - popupLocation.Longitude.BaseUnits);
+        offset.Latitude = Coordinate1.FromBaseUnits((long)(scaleMultiplier * (double)offset.Latitude.BaseUnits));
+        offset.Longitude = Coordinate1.FromBaseUnits((long)(scaleMultiplier * (double)offset.Longitude.BaseUnits));
+        Coordinate newCenter = location + offset;
         // Tracking is switched off before the centre is set, so the new centre is not replaced by
         // the aircraft position.
         instance.SetScale(scale);
         instance.TrackingAirplane = false;
-        instance.CenterLocation = coordinate3;
+        instance.CenterLocation = newCenter;
     }
 
     private void ToggleFilterFlag(Coordinate location, Point point, int flag)
@@ -344,16 +344,16 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
         AirportDisplay instance = Instance;
         if (instance != null)
         {
-            AviationMap instance2 = AviationMap.Instance;
+            AviationMap map = AviationMap.Instance;
             // Drawing is skipped during a pinch gesture.
-            if (instance2.IsPinchInProgress)
+            if (map.IsPinchInProgress)
             {
                 return;
             }
             // Range scaling is taken at the active marker if there is one, otherwise at the search
             // centre.
             Coordinate c = (AirportMarker.ActiveMarker != null) ? AirportMarker.ActiveMarker.Target.ObjectLocation : Instance.SearchCenter;
-            RangeMarker.ScaleDistance = instance2.ApproxDistancePerPixelX(c);
+            RangeMarker.ScaleDistance = map.ApproxDistancePerPixelX(c);
             Instance.RenderAirportLayer(v);
         }
     }
