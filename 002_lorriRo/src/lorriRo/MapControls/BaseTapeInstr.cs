@@ -156,17 +156,17 @@ namespace lorriRo.MapControls {
             _barShortImages = _shortImages;
         }
 
-        Bitmap GetCachedNumber(int num) {
-            // Counts below the minimum share the minimum-size bitmap. num indexes a 7-slot cache,
+        Bitmap GetCachedNumber(int digitCount) {
+            // Counts below the minimum share the minimum-size bitmap. digitCount indexes a 7-slot cache,
             // so it must not exceed 6.
-            if (num < _minDigits) return GetCachedNumber(_minDigits); // clamp at minimum digits
+            if (digitCount < _minDigits) return GetCachedNumber(_minDigits); // clamp at minimum digits
 
-            Bitmap bmp = _numCache[num];
+            Bitmap bmp = _numCache[digitCount];
             if (bmp != null) return bmp;
 
-            // The first Math.Min(num, _smallFontDigits) digits are sized at _smallFontWidth, the
+            // The first Math.Min(digitCount, _smallFontDigits) digits are sized at _smallFontWidth, the
             // rest at _bigFontWidth, plus 4 pixels of border.
-            int large = Math.Min(num, _smallFontDigits), small = num - large;
+            int large = Math.Min(digitCount, _smallFontDigits), small = digitCount - large;
 
             bmp = new Bitmap(4 /*border*/ + small * _bigFontWidth + large * _smallFontWidth, _valBox.Height);
             Graphics g = Graphics.FromImage(bmp);
@@ -186,7 +186,7 @@ namespace lorriRo.MapControls {
                 if (g != null) ((IDisposable)g).Dispose();
             }
 
-            _numCache[num] = bmp;
+            _numCache[digitCount] = bmp;
             return bmp;
         }
 
@@ -318,8 +318,8 @@ namespace lorriRo.MapControls {
                     _scrollDir = 0;
                     _scrollOffset = 0;
                     _scrollingDigits = 0;
-                    for (int j2 = 0; j2 < MaxScrollDigits; j2++) {
-                        _scrollVal[j2].newChar = '-';
+                    for (int cell = 0; cell < MaxScrollDigits; cell++) {
+                        _scrollVal[cell].newChar = '-';
                     }
                 }
                 _validState = isValid;
@@ -366,22 +366,22 @@ namespace lorriRo.MapControls {
             // Shifts by half the bar height in value units, given 10*_gapSize pixels per chunk.
             // With chunk 10, height 100 and gap 4, that is 10*100/80 = 12.
             int yval = yy + _chunkSize * BarSize.Height / (10 * _gapSize * 2);
-            // Rounds up to the next chunk boundary. With value 0: yval 12, num 2, yval2 20.
-            int num = (yval + _chunkSize - 1) / _chunkSize;
-            int yval2 = num * _chunkSize;
+            // Rounds up to the next chunk boundary. With value 0: yval 12, topChunk 2, topChunkValue 20.
+            int topChunk = (yval + _chunkSize - 1) / _chunkSize;
+            int topChunkValue = topChunk * _chunkSize;
 
             int endY = Location.Y + BarSize.Height;
             // Pixel nudge of 4 when the bar height is a multiple of 8, otherwise 2.
             int m4 = (BarSize.Height == (BarSize.Height >> 3 << 3)) ? 4 : 2;
             // Pixel offset of the tile grid into the first tile. It is wrapped below into 0..tile
             // height, adjusting the top label number to match.
-            int yFrac = 10 * _gapSize * (yval2 - yval) / _chunkSize + m4;
+            int yFrac = 10 * _gapSize * (topChunkValue - yval) / _chunkSize + m4;
             if (yFrac >= _up.Height) {
                 yFrac -= _up.Height;
-                num--;
+                topChunk--;
             } else if (yFrac < 0) {
                 yFrac += _up.Height;
-                num++;
+                topChunk++;
             }
             _shownDigits = Math.Max(_startDigits, _stopDigits);
             if (_shownDigits < _minDigits) _shownDigits = _minDigits;
@@ -404,119 +404,119 @@ namespace lorriRo.MapControls {
                 // Tape drawing: a partial first tile starting at yFrac, then whole tiles, then a
                 // clipped remainder, so the tape exactly fills BarSize.Height.
                 ImageUtility.AlphaBlend(screen, screenData, _bar, barData, 0, yFrac, _bar.Width, _bar.Height - yFrac, alphaBmpScreenX, yval, _valBoxBlitAlphaFactor, Color.Magenta);
-                int x2 = _isRightSide ? leftX : tapeX;
-                ImageUtility.AlphaBlend(screen, screenData, _up.Bitmap, upData, 0, yFrac, _up.Width, _up.Height - yFrac, x2, yval, 256, _up.AlphaFactors);
+                int upTileX = _isRightSide ? leftX : tapeX;
+                ImageUtility.AlphaBlend(screen, screenData, _up.Bitmap, upData, 0, yFrac, _up.Width, _up.Height - yFrac, upTileX, yval, 256, _up.AlphaFactors);
                 ImageUtility.AlphaBlend(screen, screenData, _bottom, botData, leftX, yval + BarSize.Height + BottomGap, _valBoxBlitAlphaFactor, Color.Magenta);
                 yval = whereY + (_up.Height - yFrac);
                 int calcEndY = yval + _up.Height;
                 while (calcEndY < endY) {
                     ImageUtility.AlphaBlend(screen, screenData, _bar, barData, alphaBmpScreenX, yval, _valBoxBlitAlphaFactor, Color.Magenta);
-                    ImageUtility.AlphaBlend(screen, screenData, _up.Bitmap, upData, x2, yval, 256, _up.AlphaFactors);
+                    ImageUtility.AlphaBlend(screen, screenData, _up.Bitmap, upData, upTileX, yval, 256, _up.AlphaFactors);
                     yval += _up.Height;
                     calcEndY = yval + _up.Height;
                 }
                 int remainder = endY - yval;
                 ImageUtility.AlphaBlend(screen, screenData, _bar, barData, 0, 0, _bar.Width, remainder, alphaBmpScreenX, yval, _valBoxBlitAlphaFactor, Color.Magenta);
-                ImageUtility.AlphaBlend(screen, screenData, _up.Bitmap, upData, 0, 0, _up.Width, remainder, x2, yval, 256, _up.AlphaFactors);
+                ImageUtility.AlphaBlend(screen, screenData, _up.Bitmap, upData, 0, 0, _up.Width, remainder, upTileX, yval, 256, _up.AlphaFactors);
 
                 /* Markers */
-                int num2 = num;
+                int labelChunk = topChunk;
                 // One label per tile, with values decreasing downward. The -7 roughly centres the
                 // text on its tick.
                 yval = whereY - yFrac - 7;
                 while (yval < endY) {
-                    int m5 = 0;
+                    int signShift = 0;
                     // Negative labels are shifted 4 pixels to make room for the minus sign.
-                    if (num2 < 0)
-                        m5 = 4;
-                    int num9 = (num2 * _chunkSize);
-                    var ss = num9.ToString();
+                    if (labelChunk < 0)
+                        signShift = 4;
+                    int labelValue = (labelChunk * _chunkSize);
+                    var ss = labelValue.ToString();
                     int xes = 1 + ss.Length * 10;
-                    int x3 = _isRightSide ? alphaBmpScreenX + 2 - m5 : rightX - xes + m5;
+                    int labelX = _isRightSide ? alphaBmpScreenX + 2 - signShift : rightX - xes + signShift;
                     int height = endY - yval;
-                    string text5 = ss;
+                    string label = ss;
                     BitmapFont effectiveDrawTarget = labelFont;
                     BitmapData pixelTarget = screenData;
                     Color colour = iColors.White;
-                    int offsetX = x3;
+                    int offsetX = labelX;
                     int offsetY = yval;
                     int x = 100;
                     int maxY = height;
                     bool draw50PercentGray = false;
                     float desaturationFraction = 1f;
                     int top = this.Location.Y;
-                    BitmapFont.FontRenderer.RenderGlyphs(text5, effectiveDrawTarget, pixelTarget, colour, offsetX, offsetY, x, maxY, draw50PercentGray, desaturationFraction, top);
+                    BitmapFont.FontRenderer.RenderGlyphs(label, effectiveDrawTarget, pixelTarget, colour, offsetX, offsetY, x, maxY, draw50PercentGray, desaturationFraction, top);
 
-                    num2--;
+                    labelChunk--;
                     yval += _up.Height;
                 }
 
-                int num15 = whereY + _valBoxMYPos;
-                int num16 = 0;
+                int valBoxY = whereY + _valBoxMYPos;
+                int valBoxShift = 0;
                 if (_moveValBox) {
                     // In moving-box mode the box is offset from the centre by the value in pixels,
                     // clamped so it stays within the bar plus 4 pixels.
-                    num16 = (val - yy) * _up.Height / _chunkSize;
+                    valBoxShift = (val - yy) * _up.Height / _chunkSize;
                     m4 = 4 + ((BarSize.Height - _valBox.Height) >> 1); // max shift
-                    num16 = MathUtil.Clamp(num16, -m4, m4);
-                    num15 -= num16;
+                    valBoxShift = MathUtil.Clamp(valBoxShift, -m4, m4);
+                    valBoxY -= valBoxShift;
                 }
                 if (_usesBug) {
                     if (_isBugShown) {
-                        int num35;
+                        int bugOffset;
                         if (_moveValBox) {
-                            num35 = -_bugValue * (_gapSize * 10) / _chunkSize;
+                            bugOffset = -_bugValue * (_gapSize * 10) / _chunkSize;
                         } else {
-                            num35 = (val - _bugValue) * (_gapSize * 10) / _chunkSize;
+                            bugOffset = (val - _bugValue) * (_gapSize * 10) / _chunkSize;
                         }
                         int level = _isRightSide ? -2 : Size.Width - _bug.Width + 2;
                         int yyyy = _bug.Height;
                         int point = _valBoxMYPos + 22;
                         // The bug is kept just beyond the box travel range. Past the ends its
                         // image is cropped from the bottom or the top rather than moved further.
-                        num35 = MathUtil.Clamp(num35, -point, point);
+                        bugOffset = MathUtil.Clamp(bugOffset, -point, point);
                         int toY = 0;
-                        if (num35 > _valBoxMYPos) {
-                            yyyy -= (num35 - _valBoxMYPos);
-                        } else if (num35 < -_valBoxMYPos) {
-                            int sY = -_valBoxMYPos - num35;
+                        if (bugOffset > _valBoxMYPos) {
+                            yyyy -= (bugOffset - _valBoxMYPos);
+                        } else if (bugOffset < -_valBoxMYPos) {
+                            int sY = -_valBoxMYPos - bugOffset;
                             yyyy -= sY;
                             toY = sY;
-                            num35 += sY;
+                            bugOffset += sY;
                         }
                         ImageUtility.AlphaBlend(
                             screen, screenData, _bug.Bitmap, bugData,
                             0, toY,
                             _bug.Width, yyyy,
                             leftX + level,
-                            whereY + _valBoxMYPos + num35,
+                            whereY + _valBoxMYPos + bugOffset,
                             256, Color.Magenta);
                     }
                 }
 
-                int num19 = (_isRightSide) ? leftX + 2 : this.Location.X + Size.Width - 10;
-                ImageUtility.AlphaBlend(screen, screenData, _valBox.Bitmap, valData, num19, num15, 256, _valBox.AlphaFactors);
+                int valBoxX = (_isRightSide) ? leftX + 2 : this.Location.X + Size.Width - 10;
+                ImageUtility.AlphaBlend(screen, screenData, _valBox.Bitmap, valData, valBoxX, valBoxY, 256, _valBox.AlphaFactors);
                 // The digit strip attaches to the box on its inner side.
-                int num20 = (_isRightSide) ? num19 + _valBox.Width : num19 - numCache.Width;
-                ImageUtility.Blit16Bit(screen, screenData, numCache, numData, num20, num15);
-                int num21 = num15 + 1;
+                int digitStripX = (_isRightSide) ? valBoxX + _valBox.Width : valBoxX - numCache.Width;
+                ImageUtility.Blit16Bit(screen, screenData, numCache, numData, digitStripX, valBoxY);
+                int digitsY = valBoxY + 1;
 
                 int offset = 0;
                 if (_isRightSide) {
                     // When more digits are shown than the minimum, they are shifted right so the
                     // number stays right-aligned against the box.
                     if (_shownDigits > _minDigits) {
-                        int num22 = (_shownDigits > _smallFontDigits) ? _bigFontWidth : _smallFontWidth;
-                        offset = (_shownDigits - _minDigits) * num22;
+                        int digitWidth = (_shownDigits > _smallFontDigits) ? _bigFontWidth : _smallFontWidth;
+                        offset = (_shownDigits - _minDigits) * digitWidth;
                     }
                 }
                 if (_scrollDir != 0) {
-                    int num23 = num15 + 2;
+                    int clipTop = valBoxY + 2;
                     // The incoming digit starts one digit height away, opposite the scroll
                     // direction, and slides in as _scrollOffset grows. The current digit slides
                     // out by the same amount.
-                    int num24 = num21 - _scrollDir * _valBoxHeight + _scrollOffset;
-                    int num25 = num21 + _scrollOffset;
+                    int incomingDigitY = digitsY - _scrollDir * _valBoxHeight + _scrollOffset;
+                    int outgoingDigitY = digitsY + _scrollOffset;
                     for (int l = 0; l < _scrollingDigits; l++) {
                         BitmapFont font = digitFont;
                         int digitOffset = 0;
@@ -528,30 +528,30 @@ namespace lorriRo.MapControls {
                         if (l < _stopDigits) {
                             // The clip height keeps the sliding glyphs inside the box on the side
                             // they are leaving.
-                            int height2 = (_scrollDir < 0) ? (_valBox.Height - (_valBoxHeight + _scrollOffset + digitOffset) - 3) : _valBox.Height;
+                            int clipHeight = (_scrollDir < 0) ? (_valBox.Height - (_valBoxHeight + _scrollOffset + digitOffset) - 3) : _valBox.Height;
                             // Dashes are narrower than digits and are shifted 4 pixels.
                             int rectLeft = offset + ((sv.oldChar == '-') ? 4 : 0);
-                            BitmapFont.FontRenderer.DrawTextLocked(sv.oldChar.ToString(), font, screen, iColors.White, sv.xPosition + rectLeft, num24 + digitOffset, 999, height2, false, 1f, num23);
+                            BitmapFont.FontRenderer.DrawTextLocked(sv.oldChar.ToString(), font, screen, iColors.White, sv.xPosition + rectLeft, incomingDigitY + digitOffset, 999, clipHeight, false, 1f, clipTop);
                         }
                         if (l < _startDigits) {
                             int maxY = (_scrollDir > 0) ? _valBox.Height - _scrollOffset - digitOffset - 3 : _valBox.Height;
                             int rectLeft = offset + ((sv.newChar == '-') ? 4 : 0);
-                            BitmapFont.FontRenderer.DrawTextLocked(sv.newChar.ToString(), font, screen, iColors.White, sv.xPosition + rectLeft, num25 + digitOffset, 999, maxY, false, 1f, num23);
+                            BitmapFont.FontRenderer.DrawTextLocked(sv.newChar.ToString(), font, screen, iColors.White, sv.xPosition + rectLeft, outgoingDigitY + digitOffset, 999, maxY, false, 1f, clipTop);
                         }
                     }
                 }
                 // Digits above the rolling ones are drawn static. With no roll, this draws all of
                 // them.
-                for (int m3 = _scrollingDigits; m3 < _startDigits; m3++) {
+                for (int cell = _scrollingDigits; cell < _startDigits; cell++) {
                     BitmapFont font = digitFont;
-                    int yAdjust2 = 0;
-                    if (m3 < _smallFontDigits) {
+                    int yAdjust = 0;
+                    if (cell < _smallFontDigits) {
                         font = smallDigitFont;
-                        yAdjust2 = _smallFontYOffset;
+                        yAdjust = _smallFontYOffset;
                     }
-                    DigitCell sv = _scrollVal[m3];
+                    DigitCell sv = _scrollVal[cell];
                     int rectLeft = offset + ((sv.newChar == '-') ? 4 : 0);
-                    BitmapFont.FontRenderer.RenderGlyphs(sv.newChar.ToString(), font, screenData, iColors.White, sv.xPosition + rectLeft, num21 + yAdjust2, 999, 999, false, 1f, 0);
+                    BitmapFont.FontRenderer.RenderGlyphs(sv.newChar.ToString(), font, screenData, iColors.White, sv.xPosition + rectLeft, digitsY + yAdjust, 999, 999, false, 1f, 0);
                 }
 
                 BitmapFont.FontRenderer.DrawTextInRectangleFlagged(LabelText, FontScaling.Font11Bold,
