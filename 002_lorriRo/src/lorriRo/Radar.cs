@@ -1815,10 +1815,10 @@ namespace lorriRo
                 int width = src.Width;
                 int height = src.Height;
                 uint* numPtr = (uint*)src.pBits;
-                for (int index = 0; index < height; ++index)
+                for (int row = 0; row < height; ++row)
                 {
-                    int pixelIndex = index * width;
-                    for (int index1 = 0; index1 < width; ++index1)
+                    int pixelIndex = row * width;
+                    for (int column = 0; column < width; ++column)
                     {
                         if ((int)numPtr[pixelIndex] == black)
                             numPtr[pixelIndex] = 0U;
@@ -1842,10 +1842,10 @@ namespace lorriRo
                 uint purple = (uint)Color.FromArgb(153, 102, 153).ToArgb();
                 uint lightPurple = (uint)Color.FromArgb(204, 153, 204).ToArgb();
                 uint* numPtr = (uint*)src.pBits;
-                for (int index = 0; index < height; ++index)
+                for (int row = 0; row < height; ++row)
                 {
-                    int pixelIndex = index * width;
-                    for (int index1 = 0; index1 < width; ++index1)
+                    int pixelIndex = row * width;
+                    for (int column = 0; column < width; ++column)
                     {
                         uint pixel = numPtr[pixelIndex];
                         if (pixel != 0U)
@@ -1921,9 +1921,9 @@ namespace lorriRo
                         if (sp[idx] != 0)
                         {
                             // Index of the top-left neighbour of the 3x3 block; average reads rows
-                            // idx2, idx2+width and idx2+2*width.
-                            int idx2 = idx - width - 1;
-                            color = average(sp, idx2, width);
+                            // topLeftIdx, topLeftIdx+width and topLeftIdx+2*width.
+                            int topLeftIdx = idx - width - 1;
+                            color = average(sp, topLeftIdx, width);
                         }
 
                         tp[idx] = color;
@@ -1953,19 +1953,19 @@ namespace lorriRo
             /// </summary>
             private static unsafe uint average(uint* bmp, int idx, int rowSize)
             {
-                Color clr1 = Color.FromArgb((int)bmp[idx]);
-                Color clr2 = Color.FromArgb((int)bmp[idx + 1]);
-                Color clr3 = Color.FromArgb((int)bmp[idx + 2]);
+                Color topLeft = Color.FromArgb((int)bmp[idx]);
+                Color top = Color.FromArgb((int)bmp[idx + 1]);
+                Color topRight = Color.FromArgb((int)bmp[idx + 2]);
 
                 idx += rowSize;
-                Color clr4 = Color.FromArgb((int)bmp[idx]);
+                Color left = Color.FromArgb((int)bmp[idx]);
                 Color avg = Color.FromArgb((int)bmp[idx + 1]);
-                Color clr5 = Color.FromArgb((int)bmp[idx + 2]);
+                Color right = Color.FromArgb((int)bmp[idx + 2]);
 
                 idx += rowSize;
-                Color clr6 = Color.FromArgb((int)bmp[idx]);
-                Color clr7 = Color.FromArgb((int)bmp[idx + 1]);
-                Color clr8 = Color.FromArgb((int)bmp[idx + 2]);
+                Color bottomLeft = Color.FromArgb((int)bmp[idx]);
+                Color bottom = Color.FromArgb((int)bmp[idx + 1]);
+                Color bottomRight = Color.FromArgb((int)bmp[idx + 2]);
 
                 // Bright green centres get up to 29 taken off green and up to 23 added to blue, so
                 // output is not deterministic; two runs over the same frame can differ.
@@ -1987,116 +1987,116 @@ namespace lorriRo
                     if (avg.G > 100 && avg.B < 60)
                     {
                         newRed = (
-                                   (12 * clr1.R)
-                                 + (16 * clr2.R)
-                                 + (12 * clr3.R)
-                                 + (16 * clr4.R)
+                                   (12 * topLeft.R)
+                                 + (16 * top.R)
+                                 + (12 * topRight.R)
+                                 + (16 * left.R)
                                  + (400 * avg.R)
-                                 + (16 * clr5.R)
-                                 + (12 * clr6.R)
-                                 + (16 * clr7.R)
-                                 + (12 * clr8.R)
+                                 + (16 * right.R)
+                                 + (12 * bottomLeft.R)
+                                 + (16 * bottom.R)
+                                 + (12 * bottomRight.R)
                                  ) >> 9;
 
                         newGreen = (
-                                     (12 * clr1.G)
-                                   + (16 * clr2.G)
-                                   + (12 * clr3.G)
-                                   + (16 * clr4.G)
+                                     (12 * topLeft.G)
+                                   + (16 * top.G)
+                                   + (12 * topRight.G)
+                                   + (16 * left.G)
                                    + (144 * avg.G)
-                                   + (16 * clr5.G)
-                                   + (12 * clr6.G)
-                                   + (16 * clr7.G)
-                                   + (12 * clr8.G)
+                                   + (16 * right.G)
+                                   + (12 * bottomLeft.G)
+                                   + (16 * bottom.G)
+                                   + (12 * bottomRight.G)
                                    ) >> 8;
 
                         newBlue = (
-                                    (12 * clr1.B)
-                                  + (16 * clr2.B)
-                                  + (12 * clr3.B)
-                                  + (16 * clr4.B)
+                                    (12 * topLeft.B)
+                                  + (16 * top.B)
+                                  + (12 * topRight.B)
+                                  + (16 * left.B)
                                   + (144 * avg.B)
-                                  + (16 * clr5.B)
-                                  + (12 * clr6.B)
-                                  + (16 * clr7.B)
-                                  + (12 * clr8.B)
+                                  + (16 * right.B)
+                                  + (12 * bottomLeft.B)
+                                  + (16 * bottom.B)
+                                  + (12 * bottomRight.B)
                                   ) >> 8;
                     }
                     else
                     {
                         newRed = (
-                                   (9 * clr1.R)
-                                 + (12 * clr2.R)
-                                 + (9 * clr3.R)
-                                 + (12 * clr4.R)
+                                   (9 * topLeft.R)
+                                 + (12 * top.R)
+                                 + (9 * topRight.R)
+                                 + (12 * left.R)
                                  + (428 * avg.R)
-                                 + (12 * clr5.R)
-                                 + (9 * clr6.R)
-                                 + (12 * clr7.R)
-                                 + (9 * clr8.R)
+                                 + (12 * right.R)
+                                 + (9 * bottomLeft.R)
+                                 + (12 * bottom.R)
+                                 + (9 * bottomRight.R)
                                  ) >> 9;
 
                         newGreen = (
-                                     (9 * clr1.G)
-                                   + (12 * clr2.G)
-                                   + (9 * clr3.G)
-                                   + (12 * clr4.G)
+                                     (9 * topLeft.G)
+                                   + (12 * top.G)
+                                   + (9 * topRight.G)
+                                   + (12 * left.G)
                                    + (428 * avg.G)
-                                   + (12 * clr5.G)
-                                   + (9 * clr6.G)
-                                   + (12 * clr7.G)
-                                   + (9 * clr8.G)
+                                   + (12 * right.G)
+                                   + (9 * bottomLeft.G)
+                                   + (12 * bottom.G)
+                                   + (9 * bottomRight.G)
                                    ) >> 9;
 
                         newBlue = (
-                                    (9 * clr1.B)
-                                  + (12 * clr2.B)
-                                  + (9 * clr3.B)
-                                  + (12 * clr4.B)
+                                    (9 * topLeft.B)
+                                  + (12 * top.B)
+                                  + (9 * topRight.B)
+                                  + (12 * left.B)
                                   + (428 * avg.B)
-                                  + (12 * clr5.B)
-                                  + (9 * clr6.B)
-                                  + (12 * clr7.B)
-                                  + (9 * clr8.B)
+                                  + (12 * right.B)
+                                  + (9 * bottomLeft.B)
+                                  + (12 * bottom.B)
+                                  + (9 * bottomRight.B)
                                   ) >> 9;
                     }
                 }
                 else
                 {
                     newRed = (
-                               (24 * clr1.R)
-                             + (32 * clr2.R)
-                             + (24 * clr3.R)
-                             + (32 * clr4.R)
+                               (24 * topLeft.R)
+                             + (32 * top.R)
+                             + (24 * topRight.R)
+                             + (32 * left.R)
                              + (32 * avg.R)
-                             + (32 * clr5.R)
-                             + (24 * clr6.R)
-                             + (32 * clr7.R)
-                             + (24 * clr8.R)
+                             + (32 * right.R)
+                             + (24 * bottomLeft.R)
+                             + (32 * bottom.R)
+                             + (24 * bottomRight.R)
                              ) >> 8;
 
                     newGreen = (
-                                 (18 * clr1.G)
-                               + (24 * clr2.G)
-                               + (18 * clr3.G)
-                               + (24 * clr4.G)
+                                 (18 * topLeft.G)
+                               + (24 * top.G)
+                               + (18 * topRight.G)
+                               + (24 * left.G)
                                + (88 * avg.G)
-                               + (24 * clr5.G)
-                               + (18 * clr6.G)
-                               + (24 * clr7.G)
-                               + (18 * clr8.G)
+                               + (24 * right.G)
+                               + (18 * bottomLeft.G)
+                               + (24 * bottom.G)
+                               + (18 * bottomRight.G)
                                ) >> 8;
 
                     newBlue = (
-                                (24 * clr1.B)
-                              + (32 * clr2.B)
-                              + (24 * clr3.B)
-                              + (32 * clr4.B)
+                                (24 * topLeft.B)
+                              + (32 * top.B)
+                              + (24 * topRight.B)
+                              + (32 * left.B)
                               + (32 * avg.B)
-                              + (32 * clr5.B)
-                              + (24 * clr6.B)
-                              + (32 * clr7.B)
-                              + (24 * clr8.B)
+                              + (32 * right.B)
+                              + (24 * bottomLeft.B)
+                              + (32 * bottom.B)
+                              + (24 * bottomRight.B)
                               ) >> 8;
 
                     // A very dark result is lifted to green 96 so a faint echo does not turn into
