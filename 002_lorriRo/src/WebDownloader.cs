@@ -195,7 +195,7 @@ internal static class WebDownloader
 	public static bool RefreshCachedFile(string url, string target_dir, string filename, string checksum_filename, Func<long, bool> OnProgress, bool verifyMd5)
 	{
 		string fullFilename = "";
-		for (int num = 3; num > 0; num--)
+		for (int attemptsLeft = 3; attemptsLeft > 0; attemptsLeft--)
 		{
 			try
 			{
@@ -208,8 +208,8 @@ internal static class WebDownloader
 				{
 					File.Delete(fullFilename);
 				}
-				int? num2 = verifyMd5 ? DownloadChecksum(url, fullFilename) : new int?(0);
-				if (num2.HasValue)
+				int? expectedChecksum = verifyMd5 ? DownloadChecksum(url, fullFilename) : new int?(0);
+				if (expectedChecksum.HasValue)
 				{
 					FileResource resourceFile = lorriRo.Utilities.Paths.FileExists(checksum_filename) ? FileResource.GetFileResource(checksum_filename) : null;
 					if (resourceFile != null)
@@ -224,12 +224,12 @@ internal static class WebDownloader
 						{
 							resourceFile.DisableUsage();
 						}
-						int? num3 = verifyMd5 ? ComputeFileChecksum(checksum_filename, 0) : new int?(0);
+						int? cachedChecksum = verifyMd5 ? ComputeFileChecksum(checksum_filename, 0) : new int?(0);
 						if (wasEnabled)
 						{
 							resourceFile.EnableUsage();
 						}
-						if (verifyMd5 && num3.HasValue && num3.Value == num2.Value)
+						if (verifyMd5 && cachedChecksum.HasValue && cachedChecksum.Value == expectedChecksum.Value)
 						{
 							if (OnProgress != null)
 							{
@@ -245,12 +245,12 @@ internal static class WebDownloader
 						{
 							FileResource.CorruptedResourceFiles.Remove(filename);
 						}
-						int? num4 = verifyMd5 ? ComputeFileChecksum(fullFilename, 0) : new int?(0);
-						if (!verifyMd5 || (num4.HasValue && num4.Value == num2.Value))
+						int? downloadedChecksum = verifyMd5 ? ComputeFileChecksum(fullFilename, 0) : new int?(0);
+						if (!verifyMd5 || (downloadedChecksum.HasValue && downloadedChecksum.Value == expectedChecksum.Value))
 						{
 							return true;
 						}
-						Log.Warn("MD5 checksum headerdiffers '{0}': {1} != {2}", filename, num4, num2.Value);
+						Log.Warn("MD5 checksum headerdiffers '{0}': {1} != {2}", filename, downloadedChecksum, expectedChecksum.Value);
 					}
 					else
 					{
@@ -340,9 +340,9 @@ internal static class WebDownloader
 			httpWebRequest.ReadWriteTimeout = 10000;
 			httpWebRequest.Proxy = null;
 			httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-			byte[] array = new byte[1048576];
-			long num3 = 0L;
-			int num2 = 0;
+			byte[] buffer = new byte[1048576];
+			long totalRead = 0L;
+			int buffered = 0;
 			long contentLength = httpWebResponse.ContentLength;
 			stream = httpWebResponse.GetResponseStream();
 			if (AppState.FeatureFlags.IsTrafficHeld)
@@ -361,24 +361,24 @@ internal static class WebDownloader
 			{
 				fileStream = new FileStream(filename, FileMode.Append, FileAccess.Write, FileShare.None, 1048576);
 			}
-			while (contentLength < 0 || num3 < contentLength)
+			while (contentLength < 0 || totalRead < contentLength)
 			{
-				int num4 = stream.Read(array, num2, 1024);
+				int bytesRead = stream.Read(buffer, buffered, 1024);
 				if (AppState.FeatureFlags.IsTrafficHeld)
 				{
 					return false;
 				}
-				if (num4 > 0)
+				if (bytesRead > 0)
 				{
-					num3 += num4;
-					num2 += num4;
-					if (num2 > array.Length - 1024 || num3 >= contentLength)
+					totalRead += bytesRead;
+					buffered += bytesRead;
+					if (buffered > buffer.Length - 1024 || totalRead >= contentLength)
 					{
-						fileStream.Write(array, 0, num2);
+						fileStream.Write(buffer, 0, buffered);
 						fileStream.Flush();
-						num2 = 0;
+						buffered = 0;
 					}
-					if (OnProgress != null && !OnProgress(num4))
+					if (OnProgress != null && !OnProgress(bytesRead))
 					{
 						Log.Warn("Download is unexpectedly stopped due to progress '{0}' returning false", url);
 						return false;
@@ -445,52 +445,52 @@ internal static class WebDownloader
 		{
 			return null;
 		}
-		int num3 = 0;
-		int num = 1024;
-		byte[] buffer = new byte[num];
-		long num2 = new FileInfo(filename).Length;
-		if (verifySize > 0 && verifySize <= num2)
+		int checksum = 0;
+		int blockSize = 1024;
+		byte[] buffer = new byte[blockSize];
+		long bytesLeft = new FileInfo(filename).Length;
+		if (verifySize > 0 && verifySize <= bytesLeft)
 		{
-			num2 = verifySize;
+			bytesLeft = verifySize;
 		}
 		using (FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read, 2048))
 		{
-			while (num2 > 0)
+			while (bytesLeft > 0)
 			{
-				int num4 = num;
-				if (num2 < num4)
+				int chunkSize = blockSize;
+				if (bytesLeft < chunkSize)
 				{
-					num4 = (int)num2;
+					chunkSize = (int)bytesLeft;
 				}
-				fileStream.Read(buffer, 0, num4);
-				for (int i = 0; i < num4; i++)
+				fileStream.Read(buffer, 0, chunkSize);
+				for (int i = 0; i < chunkSize; i++)
 				{
-					num3 += buffer[i];
+					checksum += buffer[i];
 				}
-				if (num3 > 1000000000)
+				if (checksum > 1000000000)
 				{
-					num3 -= 2000000000;
+					checksum -= 2000000000;
 				}
-				num2 -= num4;
+				bytesLeft -= chunkSize;
 			}
 		}
-		return num3;
+		return checksum;
 	}
 
 	internal static bool SyncComponentFile(string urlPath, string localPath, ComponentFile file, Func<long, bool> OnProgress)
 	{
 		lorriRo.Utilities.Paths.EnsureDirectoryExists(localPath, false);
-		string text = Path.Combine(Path.Combine(urlPath, file.ParentComponent.ComponentDir), file.FileName);
-		string text2 = Path.Combine(localPath, file.FileName);
-		if (File.Exists(text))
+		string sourcePath = Path.Combine(Path.Combine(urlPath, file.ParentComponent.ComponentDir), file.FileName);
+		string targetPath = Path.Combine(localPath, file.FileName);
+		if (File.Exists(sourcePath))
 		{
-			FileInfo fileInfo = new FileInfo(text);
+			FileInfo fileInfo = new FileInfo(sourcePath);
 			if (fileInfo.Length == file.Filesize)
 			{
 				TimeSpan timeSpan = fileInfo.LastWriteTime - file.FileDateTime;
 				if (Math.Abs(timeSpan.TotalMinutes) <= 60.0)
 				{
-					File.Copy(text, text2);
+					File.Copy(sourcePath, targetPath);
 					OnProgress?.Invoke(fileInfo.Length);
 					return true;
 				}
