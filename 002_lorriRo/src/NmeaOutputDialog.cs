@@ -84,49 +84,49 @@ internal class NmeaOutputDialog : FormBase
 		this.AddFormBase(0, 0, 480, 460, StringTable.Lookup(160424));
 		this.ShowTitleBar();
 		int left = 10;
-		int num = left;
-		int num2 = LayoutMetrics.Bottom + 5;
+		int x = left;
+		int y = LayoutMetrics.Bottom + 5;
 		BitmapFont font = FontScaling.Font14Bold;
-		LabelLayer label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(163126), new Rectangle(num, num2, 300, 35), 0, font, null, null));
+		LabelLayer label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(163126), new Rectangle(x, y, 300, 35), 0, font, null, null));
 		this.portGroup = MenuItem.CreateGroup(StringTable.Lookup(163080));
 		this.portGroup.SelectionChanged += this.OnPortChanged;
-		num2 = label.Bottom;
-		num = left + 10;
-		this.offOption = this.AddOption(this.portGroup, StringTable.Lookup(163137), 0, ref num, num2);
-		this.baud4800Option = this.AddOption(this.portGroup, StringTable.Lookup(160462), 4800, ref num, num2);
-		this.baud9600Option = this.AddOption(this.portGroup, StringTable.Lookup(160467), 9600, ref num, num2);
-		this.baud19200Option = this.AddOption(this.portGroup, StringTable.Lookup(163171), 19200, ref num, num2);
-		num2 += 50;
-		num2 = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(160391), new Rectangle(left, num2, 450, 35), 0, font, null, null)).Bottom;
+		y = label.Bottom;
+		x = left + 10;
+		this.offOption = this.AddOption(this.portGroup, StringTable.Lookup(163137), 0, ref x, y);
+		this.baud4800Option = this.AddOption(this.portGroup, StringTable.Lookup(160462), 4800, ref x, y);
+		this.baud9600Option = this.AddOption(this.portGroup, StringTable.Lookup(160467), 9600, ref x, y);
+		this.baud19200Option = this.AddOption(this.portGroup, StringTable.Lookup(163171), 19200, ref x, y);
+		y += 50;
+		y = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(160391), new Rectangle(left, y, 450, 35), 0, font, null, null)).Bottom;
 		this.modeGroup = MenuItem.CreateGroup(StringTable.Lookup(160483));
 		this.modeGroup.SelectionChanged += this.OnModeChanged;
-		num = left + 10;
-		this.normalOption = this.AddOption(this.modeGroup, StringTable.Lookup(160472), null, ref num, num2);
-		this.extendedOption = this.AddOption(this.modeGroup, StringTable.Lookup(163105), null, ref num, num2);
-		this.customOption = this.AddOption(this.modeGroup, StringTable.Lookup(41397), null, ref num, num2);
-		num2 += 50;
+		x = left + 10;
+		this.normalOption = this.AddOption(this.modeGroup, StringTable.Lookup(160472), null, ref x, y);
+		this.extendedOption = this.AddOption(this.modeGroup, StringTable.Lookup(163105), null, ref x, y);
+		this.customOption = this.AddOption(this.modeGroup, StringTable.Lookup(41397), null, ref x, y);
+		y += 50;
 		int column = 0;
-		this.sentenceToggle1 = this.AddSentenceToggle(StringTable.Lookup(163153), ref column, ref num2);
-		this.sentenceToggle2 = this.AddSentenceToggle(StringTable.Lookup(163159), ref column, ref num2);
-		this.sentenceToggle3 = this.AddSentenceToggle(StringTable.Lookup(163189), ref column, ref num2);
-		this.sentenceToggle4 = this.AddSentenceToggle(StringTable.Lookup(163195), ref column, ref num2);
-		this.sentenceToggle5 = this.AddSentenceToggle(StringTable.Lookup(163141), ref column, ref num2);
-		this.sentenceToggle6 = this.AddSentenceToggle(StringTable.Lookup(163147), ref column, ref num2);
-		this.sentenceToggle7 = this.AddSentenceToggle(StringTable.Lookup(163114), ref column, ref num2);
-		this.sentenceToggle8 = this.AddSentenceToggle(StringTable.Lookup(163120), ref column, ref num2);
-		this.sentenceToggle9 = this.AddSentenceToggle(StringTable.Lookup(163177), ref column, ref num2);
-		this.sentenceToggle10 = this.AddSentenceToggle(StringTable.Lookup(163183), ref column, ref num2);
-		this.sentenceToggle11 = this.AddSentenceToggle(StringTable.Lookup(160450), ref column, ref num2);
-		this.sentenceToggle12 = this.AddSentenceToggle(StringTable.Lookup(160456), ref column, ref num2);
-		this.sentenceToggle13 = this.AddSentenceToggle(StringTable.Lookup(160502), ref column, ref num2);
-		this.sentenceToggle14 = this.AddSentenceToggle(StringTable.Lookup(160508), ref column, ref num2);
-		this.sentenceToggle15 = this.AddSentenceToggle(StringTable.Lookup(163095), ref column, ref num2);
-		this.sentenceToggle16 = this.AddSentenceToggle(StringTable.Lookup(163101), ref column, ref num2);
-		int num3 = this.Height - 50;
-		num = this.Width - 260;
-		this.AddButton(StringTable.Lookup(56644), num, num3, 120, this.OnCancelClicked);
-		num += 130;
-		this.AddButton(StringTable.Lookup(88770), num, num3, 120, this.OnOkClicked);
+		this.sentenceToggle1 = this.AddSentenceToggle(StringTable.Lookup(163153), ref column, ref y);
+		this.sentenceToggle2 = this.AddSentenceToggle(StringTable.Lookup(163159), ref column, ref y);
+		this.sentenceToggle3 = this.AddSentenceToggle(StringTable.Lookup(163189), ref column, ref y);
+		this.sentenceToggle4 = this.AddSentenceToggle(StringTable.Lookup(163195), ref column, ref y);
+		this.sentenceToggle5 = this.AddSentenceToggle(StringTable.Lookup(163141), ref column, ref y);
+		this.sentenceToggle6 = this.AddSentenceToggle(StringTable.Lookup(163147), ref column, ref y);
+		this.sentenceToggle7 = this.AddSentenceToggle(StringTable.Lookup(163114), ref column, ref y);
+		this.sentenceToggle8 = this.AddSentenceToggle(StringTable.Lookup(163120), ref column, ref y);
+		this.sentenceToggle9 = this.AddSentenceToggle(StringTable.Lookup(163177), ref column, ref y);
+		this.sentenceToggle10 = this.AddSentenceToggle(StringTable.Lookup(163183), ref column, ref y);
+		this.sentenceToggle11 = this.AddSentenceToggle(StringTable.Lookup(160450), ref column, ref y);
+		this.sentenceToggle12 = this.AddSentenceToggle(StringTable.Lookup(160456), ref column, ref y);
+		this.sentenceToggle13 = this.AddSentenceToggle(StringTable.Lookup(160502), ref column, ref y);
+		this.sentenceToggle14 = this.AddSentenceToggle(StringTable.Lookup(160508), ref column, ref y);
+		this.sentenceToggle15 = this.AddSentenceToggle(StringTable.Lookup(163095), ref column, ref y);
+		this.sentenceToggle16 = this.AddSentenceToggle(StringTable.Lookup(163101), ref column, ref y);
+		int buttonY = this.Height - 50;
+		x = this.Width - 260;
+		this.AddButton(StringTable.Lookup(56644), x, buttonY, 120, this.OnCancelClicked);
+		x += 130;
+		this.AddButton(StringTable.Lookup(88770), x, buttonY, 120, this.OnOkClicked);
 		// Groups are selected only after all options and toggles exist, since UpdateSelection
 		// reads the options and updates the toggles.
 		this.portGroup.SelectedItem = this.GetSelectedBaudOption();
@@ -175,14 +175,14 @@ internal class NmeaOutputDialog : FormBase
 		{
 			return this.offOption;
 		}
-		int num = this.baudRate;
-		if (num != 4800)
+		int baud = this.baudRate;
+		if (baud != 4800)
 		{
-			if (num == 9600)
+			if (baud == 9600)
 			{
 				return this.baud9600Option;
 			}
-			if (num == 19200)
+			if (baud == 19200)
 			{
 				return this.baud19200Option;
 			}
