@@ -104,11 +104,11 @@ where T : struct
                {
                     // Index to pixel offset: multiply by the 8.8 factor, add 128 to round, shift
                     // back. Index 3 at 5688 gives (17064 + 128) >> 8 = 67.
-                    int num = value * this.pixelsPerIndex + 128 >> 8;
+                    int position = value * this.pixelsPerIndex + 128 >> 8;
                     // The position setter recomputes selectedIndex and raises ValueChanged itself,
                     // so the assignment below only runs when that mapping did not land on the
                     // requested value.
-                    this.SetScrollPosition(num, false);
+                    this.SetScrollPosition(position, false);
                     if (value != this.selectedIndex && this.IsHighlighted && value >= 0 && value <= this.MaxIndex)
                     {
                            this.selectedIndex = value;
@@ -139,28 +139,28 @@ where T : struct
                this.scrollPosition = MathUtil.Clamp(position, 0, this.MaxScroll);
                // Inverse of the index-to-pixel mapping, rounded by adding half a unit (128). For
                // example, with 5688 per index, position 67 gives (17152 + 128) / 5688 = 3.
-               int num1 = ((this.scrollPosition << 8) + 128) / this.pixelsPerIndex;
-               num1 = MathUtil.Clamp(num1, 0, this.MaxIndex);
+               int index = ((this.scrollPosition << 8) + 128) / this.pixelsPerIndex;
+               index = MathUtil.Clamp(index, 0, this.MaxIndex);
                if (snapToStep)
                {
                    // With snapping, a move shorter than one Step keeps the current index, and
                    // longer moves are truncated to a whole multiple of Step away from the current
                    // index.
-                   int num = (num1 - this.selectedIndex) / this.Step;
-                   if (Math.Abs(num) < 1)
+                   int steps = (index - this.selectedIndex) / this.Step;
+                   if (Math.Abs(steps) < 1)
                    {
-                       num1 = this.selectedIndex;
+                       index = this.selectedIndex;
                    }
                    else
                    {
-                       num1 = this.selectedIndex + num * this.Step;
+                       index = this.selectedIndex + steps * this.Step;
                    }
                }
                // Repaint and notify only on an actual change, so repeated moves within one index
                // cost nothing.
-               if (num1 != this.selectedIndex)
+               if (index != this.selectedIndex)
                {
-                   this.selectedIndex = num1;
+                   this.selectedIndex = index;
                    this.Invalidate();
                    if (this.ValueChanged != null)
                    {
@@ -211,10 +211,10 @@ where T : struct
         protected override void OnMouseMove(int x, int y)
         {
             base.OnMouseMove(x, y);
-            int num3 = x - this.lastMouseX;
+            int deltaX = x - this.lastMouseX;
             // A fast move within 15 pixels of the left edge pins the value to the minimum and
             // starts a touch slide unless a drag is already running.
-            if (x <= this.ScreenLocation.X + 15 && Math.Abs(num3) > 8)
+            if (x <= this.ScreenLocation.X + 15 && Math.Abs(deltaX) > 8)
             {
                 this.SetScrollPosition(this.MinScroll, false);
                 this.lastMouseX = x;
@@ -227,7 +227,7 @@ where T : struct
                 return;
             }
             // The same rule at the right edge pins the value to the maximum.
-            if (x > this.Width + this.ScreenLocation.X - 15 && Math.Abs(num3) > 8)
+            if (x > this.Width + this.ScreenLocation.X - 15 && Math.Abs(deltaX) > 8)
             {
                 this.SetScrollPosition(this.MaxScroll, false);
                 this.lastMouseX = x;
@@ -242,20 +242,20 @@ where T : struct
             // 3072 is 12 << 8, so stepping only applies while one index is narrower than
             // StepPixels. Then moving toward the inside of the thumb changes the value by whole
             // items instead of tracking the pixel position.
-            bool stepping = this.pixelsPerIndex < 3072 && (num3 > 0 && x < this.thumbRight || num3 < 0 && x > this.thumbLeft);
+            bool stepping = this.pixelsPerIndex < 3072 && (deltaX > 0 && x < this.thumbRight || deltaX < 0 && x > this.thumbLeft);
             if (stepping)
             {
                 this.isStepping = true;
                 // One item per 12 pixels of travel. Leftover pixels stay pending because
                 // lastMouseX only advances by the consumed amount.
-                int num5 = num3 / 12;
-                if (num5 == 0)
+                int itemSteps = deltaX / 12;
+                if (itemSteps == 0)
                 {
                     return;
                 }
                 this.Invalidate();
-                this.SelectedIndex += num5;
-                this.lastMouseX += num5 * 12;
+                this.SelectedIndex += itemSteps;
+                this.lastMouseX += itemSteps * 12;
                 this.dragStartPosition = this.ScrollPosition;
                 return;
             }
@@ -270,12 +270,12 @@ where T : struct
             }
             // Free drag is measured from where the drag started, not from the last event, and is
             // kept within MinScroll to MaxScroll.
-            int num6 = MathUtil.Clamp(this.dragStartPosition + num3, this.MinScroll, this.MaxScroll);
-            if (this.ScrollPosition == num6)
+            int newPosition = MathUtil.Clamp(this.dragStartPosition + deltaX, this.MinScroll, this.MaxScroll);
+            if (this.ScrollPosition == newPosition)
             {
                 return;
             }
-            this.SetScrollPosition(num6, true);
+            this.SetScrollPosition(newPosition, true);
             this.lastMouseX = x;
             this.dragStartPosition = this.ScrollPosition;
         }
@@ -301,24 +301,24 @@ where T : struct
             this.BorderPen = null;
             if (this.Binding != null && this.ScrollPosition >= 0)
             {
-                int num2 = this.Top + y + 2;
+                int trackTop = this.Top + y + 2;
                 this.trackX = this.Left + x + 4;
                 // On the last item the fill is forced to MaxScroll, so rounding cannot leave the
                 // thumb short of the end.
-                int num4 = this.pixelsPerIndex * this.SelectedIndex + 128 >> 8;
+                int fillWidth = this.pixelsPerIndex * this.SelectedIndex + 128 >> 8;
                 if (this.SelectedIndex == this.MaxIndex)
                 {
-                    num4 = this.MaxScroll;
+                    fillWidth = this.MaxScroll;
                 }
-                int ind = 20;
-                int ind2 = 12;
-                ImageUtility.GradientFill(bitmap, new Rectangle(this.trackX, num2 + ind2, this.trackWidth, ind), ItemScrollBar<T>.frameGradient);
-                Rectangle rectangle = new Rectangle(this.trackX - 1, num2 + ind2 + 1, num4 + 1, ind - 2);
+                int trackHeight = 20;
+                int trackOffsetY = 12;
+                ImageUtility.GradientFill(bitmap, new Rectangle(this.trackX, trackTop + trackOffsetY, this.trackWidth, trackHeight), ItemScrollBar<T>.frameGradient);
+                Rectangle rectangle = new Rectangle(this.trackX - 1, trackTop + trackOffsetY + 1, fillWidth + 1, trackHeight - 2);
                 ImageUtility.GradientFill(bitmap, rectangle, (iColor)this.Binding.ActiveBrush.Color, 0f, ItemScrollBar<T>.fillGradient);
-                ImageUtility.GradientFill(bitmap, new Rectangle(this.trackX - 3, num2, 3, 42), ItemScrollBar<T>.frameGradient);
-                ImageUtility.GradientFill(bitmap, new Rectangle(this.trackX + this.trackWidth - 1, num2, 3, 42), ItemScrollBar<T>.frameGradient);
-                this.thumbX = this.Left + x + num4 + 2;
-                ImageUtility.DrawImage(ItemScrollBar<T>.ThumbBitmap, bitmap, g, new Rectangle(this.thumbX, num2 - 1, ItemScrollBar<T>.ThumbBitmap.Width, ItemScrollBar<T>.ThumbBitmap.Height));
+                ImageUtility.GradientFill(bitmap, new Rectangle(this.trackX - 3, trackTop, 3, 42), ItemScrollBar<T>.frameGradient);
+                ImageUtility.GradientFill(bitmap, new Rectangle(this.trackX + this.trackWidth - 1, trackTop, 3, 42), ItemScrollBar<T>.frameGradient);
+                this.thumbX = this.Left + x + fillWidth + 2;
+                ImageUtility.DrawImage(ItemScrollBar<T>.ThumbBitmap, bitmap, g, new Rectangle(this.thumbX, trackTop - 1, ItemScrollBar<T>.ThumbBitmap.Width, ItemScrollBar<T>.ThumbBitmap.Height));
                 // Hit bounds for clicks and stepping are stored from the latest paint, so input
                 // before the first paint sees zeros.
                 this.thumbLeft = this.thumbX + 3;
@@ -339,8 +339,8 @@ where T : struct
                 Size size = font.MeasureLine(text);
                 // Centres the label in a 76-pixel area of the thumb. Wider text gets a negative
                 // offset.
-                int num5 = (76 - size.Width) / 2;
-                BitmapFont.FontRenderer.DrawText(text, font, bitmap, (Color)color, this.thumbX + 8 + num5, num2 + 9, 1f);
+                int labelOffset = (76 - size.Width) / 2;
+                BitmapFont.FontRenderer.DrawText(text, font, bitmap, (Color)color, this.thumbX + 8 + labelOffset, trackTop + 9, 1f);
             }
             if (this.BorderPen != null)
             {
