@@ -18,16 +18,16 @@ internal partial class ComponentCatalog : FormBase
 		if (this.ElapsedTicks <= 1000L)
 		{
 			// Shifting right by 10 turns bytes into KiB before formatting.
-			string str = this.FormatSize(this.StartTicks >> 10);
-			string str3 = this.FormatSize((this.ElapsedTicks + this.StartTicks) >> 10);
-			string str2 = this.FormatSize(this.DownloadedBytes >> 10);
-			string str4 = "";
+			string startSizeText = this.FormatSize(this.StartTicks >> 10);
+			string totalSizeText = this.FormatSize((this.ElapsedTicks + this.StartTicks) >> 10);
+			string downloadedText = this.FormatSize(this.DownloadedBytes >> 10);
+			string downloadedNote = "";
 			// Extra wording about downloaded data appears only above 10 MiB.
 			if (this.DownloadedBytes > 10485760L)
 			{
-				str4 = StringTable.Lookup(186521) + str2 + StringTable.Lookup(186605);
+				downloadedNote = StringTable.Lookup(186521) + downloadedText + StringTable.Lookup(186605);
 			}
-			if (iMessageBox.ShowModal(null, StringTable.Lookup(187181) + str3 + StringTable.Lookup(187145) + str + StringTable.Lookup(187203) + str4 + StringTable.Lookup(187352), StringTable.Lookup(187056), iMessageBox.Buttons.YesNo, StringTable.Lookup(187014), StringTable.Lookup(187030)) == iDialogResult.Yes)
+			if (iMessageBox.ShowModal(null, StringTable.Lookup(187181) + totalSizeText + StringTable.Lookup(187145) + startSizeText + StringTable.Lookup(187203) + downloadedNote + StringTable.Lookup(187352), StringTable.Lookup(187056), iMessageBox.Buttons.YesNo, StringTable.Lookup(187014), StringTable.Lookup(187030)) == iDialogResult.Yes)
 			{
 				return;
 			}
@@ -48,12 +48,12 @@ internal partial class ComponentCatalog : FormBase
 		{
 			// Size in MB, rounded. A value of 1000 or more is shown in tenths of a thousand: 1500
 			// becomes round(15) * 0.1 = 1.5.
-			int num = (int)Math.Round(this.Session.CurrentManifest.SelectedDownloadSize / 1048576.0);
-			string value = num.ToString(StringTable.Lookup(181504)) + StringTable.Lookup(179099);
-			if (num >= 1000)
+			int sizeMb = (int)Math.Round(this.Session.CurrentManifest.SelectedDownloadSize / 1048576.0);
+			string value = sizeMb.ToString(StringTable.Lookup(181504)) + StringTable.Lookup(179099);
+			if (sizeMb >= 1000)
 			{
-				double num2 = Math.Round((double)num * 0.01) * 0.1;
-				value = num2.ToString(StringTable.Lookup(181520)) + StringTable.Lookup(181526);
+				double sizeGb = Math.Round((double)sizeMb * 0.01) * 0.1;
+				value = sizeGb.ToString(StringTable.Lookup(181520)) + StringTable.Lookup(181526);
 			}
 			iMessageBox.HighlightButtonIndex = 2;
 			if (iMessageBox.ShowModal(null, StringTable.Lookup(181530) + value + StringTable.Lookup(181598), StringTable.Lookup(181371) + value + StringTable.Lookup(181337), iMessageBox.Buttons.OKCancel, StringTable.Lookup(184926), StringTable.Lookup(56644)) == iDialogResult.Cancel)
@@ -208,17 +208,17 @@ internal partial class ComponentCatalog : FormBase
 
 	private void RefreshButtonStates()
 	{
-		bool flag;
+		bool mouseReleased;
 		if (this.isMouseDown)
 		{
-			flag = false;
+			mouseReleased = false;
 		}
 		else
 		{
-			flag = true;
+			mouseReleased = true;
 		}
 		// Buttons are enabled only when no worker is running and no download is in progress.
-		bool hips_only = flag && !this.IsReady;
+		bool hips_only = mouseReleased && !this.IsReady;
 		this.SetButtonsEnabled(hips_only);
 	}
 
@@ -290,10 +290,10 @@ internal partial class ComponentCatalog : FormBase
 		this.SetButtonsEnabled(true);
 		this.dialogPanel.Visible = false;
 		this.CheckGpsFix();
-		bool flag3 = AppState.DisplayState.IsGeographicDatabaseCorrupted;
+		bool databaseCorrupted = AppState.DisplayState.IsGeographicDatabaseCorrupted;
 		// Corrupt geographic data, or missing high-resolution hydro data, forces both databases to
 		// download in full.
-		if (flag3 || !Constants.DoesHiRezHydroDataExist)
+		if (databaseCorrupted || !Constants.DoesHiRezHydroDataExist)
 		{
 			this.ResetGeographicData();
 		}
@@ -323,23 +323,23 @@ internal partial class ComponentCatalog : FormBase
 
 	private long ComputeAvailableSpace()
 	{
-		long num = this.DownloadedBytes + this.BytesRead - this.StartTicks;
+		long netBytes = this.DownloadedBytes + this.BytesRead - this.StartTicks;
 		// 16 GiB less the net bytes in play, less a 40 MiB reserve. For example, 1 GiB net leaves
 		// 17179869184 - 1073741824 - 41943040 = 16064184320 bytes.
-		return 17179869184L - num - 41943040L;
+		return 17179869184L - netBytes - 41943040L;
 	}
 
 	private void UpdateProgressDisplay()
 	{
 		int tickCount = Environment.TickCount;
-		int num = tickCount - this.lastReportTicks;
+		int intervalMs = tickCount - this.lastReportTicks;
 		this.lastReportTicks = tickCount;
 		long bytesDownloaded = this.Session.Context.BytesDownloaded;
 		// Clamped at zero so a counter that moves backwards never gives a negative speed.
-		int num3 = (int)(bytesDownloaded - this.lastSampleBytes);
-		if (num3 < 0)
+		int newBytes = (int)(bytesDownloaded - this.lastSampleBytes);
+		if (newBytes < 0)
 		{
-			num3 = 0;
+			newBytes = 0;
 		}
 		bool stalled = false;
 		// Stall detection runs only once some bytes have arrived, so a slow start is never flagged
@@ -358,26 +358,26 @@ internal partial class ComponentCatalog : FormBase
 		}
 		// Samples over intervals of 100 ms or less are skipped, so short timer gaps don't cause
 		// speed spikes.
-		if (num > 100)
+		if (intervalMs > 100)
 		{
 			// Bytes per second: the byte delta scaled from the elapsed milliseconds.
-			double num4 = 1000.0 * num3 / num;
+			double sampleSpeed = 1000.0 * newBytes / intervalMs;
 			// Moving average that keeps 80% of the old speed and 20% of the new sample. For
 			// example, old 1000 B/s and sample 2000 B/s give 1200 B/s.
-			this.averageSpeed = 0.2 * (4.0 * this.averageSpeed + num4);
+			this.averageSpeed = 0.2 * (4.0 * this.averageSpeed + sampleSpeed);
 		}
-		double num5;
+		double percentDone;
 		if (this.Session.Context.TotalBytes > 0L)
 		{
 			// Without a known total the bar shows full, clamped to 99 below.
-			num5 = this.Session.Context.BytesDownloaded * 100.0 / this.Session.Context.TotalBytes;
+			percentDone = this.Session.Context.BytesDownloaded * 100.0 / this.Session.Context.TotalBytes;
 		}
 		else
 		{
-			num5 = 100.0;
+			percentDone = 100.0;
 		}
 		// Capped at 99 so the bar never shows complete while the update is still running.
-		this.middleProgressBar.Percent = lorriRo.MathUtil.Clamp((int)num5, 0, 99);
+		this.middleProgressBar.Percent = lorriRo.MathUtil.Clamp((int)percentDone, 0, 99);
 		this.nameLabel.Text = (string.IsNullOrEmpty(this.Session.Context.CurrentGroupName) ? StringTable.Lookup(180566) : this.Session.Context.CurrentGroupName);
 		this.SetSizeLabel(this.downloadedLabel, this.Session.Context.SessionBytes, this.Session.Context.CurrentGroupSize);
 		this.SetSizeLabel(this.sizeLabel, this.Session.Context.BytesDownloaded, this.Session.Context.TotalBytes);
@@ -388,13 +388,13 @@ internal partial class ComponentCatalog : FormBase
 			int percent = (int)(this.Session.Context.SessionBytes * 100L / this.Session.Context.CurrentGroupSize);
 			this.secondaryProgress.Percent = lorriRo.MathUtil.Clamp(percent, 0, 99);
 		}
-		int num6 = tickCount - this.pageIndex;
+		int elapsedMs = tickCount - this.pageIndex;
 		// averageSpeed is in bytes per second, and this converts it to thousands per second for
 		// display.
-		int num7 = (int)Math.Round(this.averageSpeed * 0.001);
-		if (!this.IsReady && num6 > 0)
+		int speedK = (int)Math.Round(this.averageSpeed * 0.001);
+		if (!this.IsReady && elapsedMs > 0)
 		{
-			this.etaLabel.Text = StringTable.Lookup(180658) + num7 + StringTable.Lookup(180665);
+			this.etaLabel.Text = StringTable.Lookup(180658) + speedK + StringTable.Lookup(180665);
 		}
 		else
 		{
@@ -410,26 +410,26 @@ internal partial class ComponentCatalog : FormBase
 			// Speed is reset during a stall, so the next average starts again from fresh samples.
 			this.averageSpeed = 0.0;
 		}
-		else if (num7 > 0 && num5 > 0.0)
+		else if (speedK > 0 && percentDone > 0.0)
 		{
 			// Remaining time scales elapsed time by the ratio of remaining to done. At 25% after
 			// 60 s, 60 * 3 = 180 s remain.
-			double num8 = (100.0 - num5) / num5;
-			int num9 = (int)((double)num6 * num8 * 0.001);
+			double remainingRatio = (100.0 - percentDone) / percentDone;
+			int remainingSeconds = (int)((double)elapsedMs * remainingRatio * 0.001);
 			// Under 100 s the label shows whole seconds, with a floor of 1. Otherwise it shows
 			// minutes to one decimal, so 150 s shows as 2.5.
-			if (num9 < 100)
+			if (remainingSeconds < 100)
 			{
-				if (num9 < 1)
+				if (remainingSeconds < 1)
 				{
-					num9 = 1;
+					remainingSeconds = 1;
 				}
-				this.etaLabel.Text = string.Concat(new object[] { this.etaLabel.Text, StringTable.Lookup(180712), num9, StringTable.Lookup(109136) });
+				this.etaLabel.Text = string.Concat(new object[] { this.etaLabel.Text, StringTable.Lookup(180712), remainingSeconds, StringTable.Lookup(109136) });
 			}
 			else
 			{
-				double num10 = Math.Round((double)num9 / 60.0, 1);
-				this.etaLabel.Text = string.Concat(new object[] { this.etaLabel.Text, StringTable.Lookup(180712), num10, StringTable.Lookup(62216) });
+				double remainingMinutes = Math.Round((double)remainingSeconds / 60.0, 1);
+				this.etaLabel.Text = string.Concat(new object[] { this.etaLabel.Text, StringTable.Lookup(180712), remainingMinutes, StringTable.Lookup(62216) });
 			}
 		}
 		this.StatusNotifier.Notify(StringTable.Lookup(180727));
