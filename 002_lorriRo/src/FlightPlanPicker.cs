@@ -47,32 +47,32 @@ internal class FlightPlanPicker : FormBase
 		IsSaveMode = saveMode;
 		ClearContent();
 		int margin = 10;
-		int num = margin;
+		int x = margin;
 		int val = 10;
-		int num2 = 160;
+		int buttonWidth = 160;
 		if (lorriRo.Constants.IsCompactLayout && lorriRo.Constants.Width < 700)
 		{
-			num2 = 108;
+			buttonWidth = 108;
 		}
-		bool flag = false;
-		string val2 = (IsSaveMode ? StringTable.Lookup(160036) : StringTable.Lookup(161483));
-		this.AddControl<LabelLayer>(new LabelLayer(val2, new Rectangle(num, val - 3, Width - 2 * num, 30), 0, FontScaling.Font14Bold, null, null));
-		int num3 = ((lorriRo.Constants.IsCompactLayout && lorriRo.Constants.IsLandscapeMode) ? (Height - 112) : (Height - 140));
-		planList = new SelectableList<string>(this, 2, 42, Width - 4, num3);
+		bool hasSelection = false;
+		string title = (IsSaveMode ? StringTable.Lookup(160036) : StringTable.Lookup(161483));
+		this.AddControl<LabelLayer>(new LabelLayer(title, new Rectangle(x, val - 3, Width - 2 * x, 30), 0, FontScaling.Font14Bold, null, null));
+		int listHeight = ((lorriRo.Constants.IsCompactLayout && lorriRo.Constants.IsLandscapeMode) ? (Height - 112) : (Height - 140));
+		planList = new SelectableList<string>(this, 2, 42, Width - 4, listHeight);
 		planList.ContentChanged += UpdateSelectionDetails;
 		planList.SelectionChanged += OnSelectionChanged;
 		ContentPanel = planList;
 		val = ContentPanel.Bottom + 10;
-		deleteButton = AddButton(StringTable.Lookup(178875), num, val, num2, OnDeleteClicked);
-		deleteButton.Enabled = flag;
-		num = deleteButton.Right + margin;
-		openButton = AddButton(StringTable.Lookup(160063), num, val, num2, OnSaveAsClicked);
-		openButton.Enabled = flag;
-		num = Width - 2 * (margin + num2);
-		cancelButton = AddButton(StringTable.Lookup(56644), num, val, num2, OnCancelClicked);
-		num += num2 + margin;
-		okButton = AddButton(StringTable.Lookup(160006), num, val, num2, OnOkClicked);
-		okButton.Enabled = flag;
+		deleteButton = AddButton(StringTable.Lookup(178875), x, val, buttonWidth, OnDeleteClicked);
+		deleteButton.Enabled = hasSelection;
+		x = deleteButton.Right + margin;
+		openButton = AddButton(StringTable.Lookup(160063), x, val, buttonWidth, OnSaveAsClicked);
+		openButton.Enabled = hasSelection;
+		x = Width - 2 * (margin + buttonWidth);
+		cancelButton = AddButton(StringTable.Lookup(56644), x, val, buttonWidth, OnCancelClicked);
+		x += buttonWidth + margin;
+		okButton = AddButton(StringTable.Lookup(160006), x, val, buttonWidth, OnOkClicked);
+		okButton.Enabled = hasSelection;
 		FinishLayout();
 	}
 
@@ -85,13 +85,13 @@ internal class FlightPlanPicker : FormBase
 	{
 		try
 		{
-			bool flag = SelectedPlanName != null;
-			bool flag2 = lorriRo.FlightPlan.FindByName(SelectedPlanName);
+			bool hasSelection = SelectedPlanName != null;
+			bool planExists = lorriRo.FlightPlan.FindByName(SelectedPlanName);
 			// Delete and save-as need the plan to exist in storage; OK needs only a selection.
-			deleteButton.Enabled = flag2;
-			openButton.Enabled = flag2;
-			okButton.Enabled = flag;
-			okButton.Highlighted = flag;
+			deleteButton.Enabled = planExists;
+			openButton.Enabled = planExists;
+			okButton.Enabled = hasSelection;
+			okButton.Highlighted = hasSelection;
 			if (planList.items.Count > 0)
 			{
 				// Collapses the entry expanded by the previous selection back to the normal item
@@ -134,7 +134,7 @@ internal class FlightPlanPicker : FormBase
 	{
 		// Tracks the first real waypoint so the separator goes only between names, never before
 		// the first.
-		bool flag = true;
+		bool isFirst = true;
 		// The builder is reused between calls, so it is cleared before each summary.
 		summaryBuilder.Length = 0;
 		summaryBuilder.Append(plan.Name);
@@ -144,13 +144,13 @@ internal class FlightPlanPicker : FormBase
 			// Pseudo waypoints are left out of the route preview.
 			if (!item.IsPseudoWaypoint)
 			{
-				if (!flag)
+				if (!isFirst)
 				{
 					summaryBuilder.Append(StringTable.Lookup(15395));
 				}
 				else
 				{
-					flag = false;
+					isFirst = false;
 				}
 				summaryBuilder.Append(item.ObjectShortName);
 			}
@@ -284,18 +284,18 @@ internal class FlightPlanPicker : FormBase
 			lorriRo.FlightPlan flightPlan = new lorriRo.FlightPlan();
 			flightPlan.ProcessInstructionString(source.Name, source.DataString, source.PlatesData, true, false);
 			flightPlan.IsAlternate = source.IsAlternate;
-			bool flag = false;
+			bool removedDirectTo = false;
 			// Walks backwards so removing an entry does not shift the indexes still to be visited.
-			for (int num = flightPlan.Route.Count - 1; num >= 0; num--)
+			for (int index = flightPlan.Route.Count - 1; index >= 0; index--)
 			{
-				if (flightPlan.Route[num].IsDirectToInsertion)
+				if (flightPlan.Route[index].IsDirectToInsertion)
 				{
-					flag = true;
-					flightPlan.Route.BaseRemoveAt(num);
+					removedDirectTo = true;
+					flightPlan.Route.BaseRemoveAt(index);
 				}
 			}
 			// Route data is recomputed only when something was removed.
-			if (flag)
+			if (removedDirectTo)
 			{
 				flightPlan.Route.UpdateRouteData();
 			}
@@ -319,11 +319,11 @@ internal class FlightPlanPicker : FormBase
 		{
 			// In save mode the chosen name is moved to the front of the recent list; every earlier
 			// copy is removed first so it appears once.
-			for (int num = AppState.RecentPlans.Count - 1; num >= 0; num--)
+			for (int index = AppState.RecentPlans.Count - 1; index >= 0; index--)
 			{
-				if (AppState.RecentPlans[num] == SelectedPlanName)
+				if (AppState.RecentPlans[index] == SelectedPlanName)
 				{
-					AppState.RecentPlans.RemoveAt(num);
+					AppState.RecentPlans.RemoveAt(index);
 				}
 			}
 			// The active plan itself cannot be added; the dialog stays open after the message.
@@ -415,10 +415,10 @@ internal class FlightPlanPicker : FormBase
 			// Only plans from the save folder go into planNames; externally found files are added
 			// to the list but not tracked here.
 			planNames = new List<string>(files.Length);
-			string[] array = files;
-			for (int i = 0; i < array.Length; i++)
+			string[] planFiles = files;
+			for (int i = 0; i < planFiles.Length; i++)
 			{
-				string text = lorriRo.Utilities.Paths.GetFileNameFromPath(array[i]).Replace(StringTable.Lookup(50133), "");
+				string text = lorriRo.Utilities.Paths.GetFileNameFromPath(planFiles[i]).Replace(StringTable.Lookup(50133), "");
 				planNames.Add(text);
 			}
 			foreach (string item in planNames)
@@ -468,8 +468,8 @@ internal class FlightPlanPicker : FormBase
 			DriveInfo[] drives = DriveInfo.GetDrives();
 			for (int i = 0; i < drives.Length; i++)
 			{
-				DriveInfo driveInfo2 = drives[i];
-				AddSearchFolder(Path.Combine(driveInfo2.Name, StringTable.Lookup(160620)), list);
+				DriveInfo drive = drives[i];
+				AddSearchFolder(Path.Combine(drive.Name, StringTable.Lookup(160620)), list);
 			}
 			foreach (string item in list)
 			{
@@ -477,29 +477,29 @@ internal class FlightPlanPicker : FormBase
 				{
 					if (Directory.Exists(item))
 					{
-						List<string> list2 = new List<string>();
-						list2.AddRange(Directory.GetFiles(item, StringTable.Lookup(160580)));
-						list2.AddRange(Directory.GetFiles(item, StringTable.Lookup(160586)));
-						LogVerbose(StringTable.Lookup(160629) + item + StringTable.Lookup(36245) + list2.Count);
-						foreach (string item2 in list2)
+						List<string> planFiles = new List<string>();
+						planFiles.AddRange(Directory.GetFiles(item, StringTable.Lookup(160580)));
+						planFiles.AddRange(Directory.GetFiles(item, StringTable.Lookup(160586)));
+						LogVerbose(StringTable.Lookup(160629) + item + StringTable.Lookup(36245) + planFiles.Count);
+						foreach (string planFile in planFiles)
 						{
-							FileInfo fileInfo = new FileInfo(item2);
-							planList.Add(fileInfo.Name, item2);
+							FileInfo fileInfo = new FileInfo(planFile);
+							planList.Add(fileInfo.Name, planFile);
 						}
-						if (list2.Count > 0)
+						if (planFiles.Count > 0)
 						{
-							lorriRo.Log.Info(StringTable.Lookup(160592), list2.Count, item);
+							lorriRo.Log.Info(StringTable.Lookup(160592), planFiles.Count, item);
 							// Stops at the first folder that yields any plan files, so later
 							// drives are never searched once one folder has matches.
 							return;
 						}
 						if (!quietScan)
 						{
-							list2.AddRange(Directory.GetFiles(item));
-							LogVerbose(StringTable.Lookup(160694) + list2.Count);
-							if (list2.Count > 0)
+							planFiles.AddRange(Directory.GetFiles(item));
+							LogVerbose(StringTable.Lookup(160694) + planFiles.Count);
+							if (planFiles.Count > 0)
 							{
-								LogVerbose(StringTable.Lookup(160737) + list2[0]);
+								LogVerbose(StringTable.Lookup(160737) + planFiles[0]);
 							}
 						}
 					}
