@@ -159,14 +159,14 @@ namespace lorriRo.SerialDevices
         private bool CanHandleSample(SerialPortSample sample)
         {
             bool result = false;
-            int num = 0;
-            int num2 = 0;
+            int pitch = 0;
+            int roll = 0;
             using (List<IGyroParser>.Enumerator enumerator = this.parsers.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
                     IGyroParser item = enumerator.Current;
-                    if (item.Parse(sample.Text, out num, out num2))
+                    if (item.Parse(sample.Text, out pitch, out roll))
                     {
                         result = true;
                         this.activeParser = item;
@@ -206,11 +206,11 @@ namespace lorriRo.SerialDevices
                 }
                 this.GyroController_SetPitchAndRollFormat();
             }
-            int num;
-            int num2;
-            if (this.activeParser.ParseBytes(bytes, out num, out num2))
+            int pitch;
+            int roll;
+            if (this.activeParser.ParseBytes(bytes, out pitch, out roll))
             {
-                this.SetPitchAndRoll(this.activeParser.Name, num, num2);
+                this.SetPitchAndRoll(this.activeParser.Name, pitch, roll);
             }
         }
 
@@ -221,11 +221,11 @@ namespace lorriRo.SerialDevices
                 this.activeParser = new GyroParserPathfinder();
                 this.GyroController_SetPitchAndRollFormat();
             }
-            int num;
-            int num2;
-            if (this.activeParser.ParseBytes(bytes, out num, out num2))
+            int pitch;
+            int roll;
+            if (this.activeParser.ParseBytes(bytes, out pitch, out roll))
             {
-                this.SetPitchAndRoll("PATHFINDER", num, num2);
+                this.SetPitchAndRoll("PATHFINDER", pitch, roll);
             }
         }
 
@@ -254,11 +254,11 @@ namespace lorriRo.SerialDevices
                     this.AoaExpiration = Time.ApplicationTime + Time.FromMilliseconds(5000L);
                     return;
                 }
-                int num;
-                int num2;
-                if (this.iLevilParser.ParseBytes(bytes, out num, out num2))
+                int pitch;
+                int roll;
+                if (this.iLevilParser.ParseBytes(bytes, out pitch, out roll))
                 {
-                    this.SetPitchAndRoll("LEVIL", num, num2);
+                    this.SetPitchAndRoll("LEVIL", pitch, roll);
                 }
             }
         }
@@ -270,11 +270,11 @@ namespace lorriRo.SerialDevices
                 this.activeParser = new GyroParserLevil();
                 this.GyroController_SetPitchAndRollFormat();
             }
-            int num;
-            int num2;
-            if (this.activeParser.ParseBytes(bytes, out num, out num2))
+            int pitch;
+            int roll;
+            if (this.activeParser.ParseBytes(bytes, out pitch, out roll))
             {
-                this.SetPitchAndRoll("LEVIL AHRS", num, num2);
+                this.SetPitchAndRoll("LEVIL AHRS", pitch, roll);
             }
         }
 
@@ -490,13 +490,13 @@ namespace lorriRo.SerialDevices
                     do
                     {
                         byte[] bytes = this.serialPort.ReadExistingBytes();
-                        int num;
-                        int num2;
-                        // The out arguments come back pitch first, as num2, then roll, as num,
+                        int roll;
+                        int pitch;
+                        // The out arguments come back pitch first, as pitch, then roll, as roll,
                         // which is the order SetPitchAndRoll expects.
-                        if (bytes != null && this.activeParser.ParseBytes(bytes, out num2, out num))
+                        if (bytes != null && this.activeParser.ParseBytes(bytes, out pitch, out roll))
                         {
-                            this.SetPitchAndRoll("SERIALPORT", num2, num);
+                            this.SetPitchAndRoll("SERIALPORT", pitch, roll);
                         }
                         System.Threading.Thread.Sleep(30);
                     }
