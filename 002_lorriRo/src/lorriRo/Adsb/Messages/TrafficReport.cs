@@ -204,11 +204,11 @@ namespace lorriRo.Adsb.Messages {
                     nextGroundCheckTime = Time.ApplicationTime + Time.FromSeconds(12);
                     Altitude elevation = ElevationService.Instance.GetElevation(0, false, Location);
                     Altitude altitude = this.Altitude;
-                    int num = altitude.Feet - elevation.Feet;
+                    int heightAboveTerrain = altitude.Feet - elevation.Feet;
                     // A target less than 120 ft above the terrain elevation at its location counts
                     // as on the ground. For example, 1150 ft over terrain at 1100 ft is 50 ft, so
                     // it is on the ground.
-                    isOnGround = num < 120;
+                    isOnGround = heightAboveTerrain < 120;
                 } else {
                     isOnGround = !IsAirborne;
                 }
@@ -407,19 +407,19 @@ namespace lorriRo.Adsb.Messages {
             // The 24-bit address in bytes 2-4 is sent most significant byte first, as the position
             // fields below are.
             uint address = (uint)(bytes[2] << 16 | bytes[3] << 8 | bytes[4]);
-            int num2 = bytes[1] & 15;
-            AddressType addressType = (AddressType)num2;
+            int addressTypeBits = bytes[1] & 15;
+            AddressType addressType = (AddressType)addressTypeBits;
             TrafficReportIdentifier id = new TrafficReportIdentifier(address, addressType);
             // Latitude is a 24-bit two's-complement value in bytes 5-7, most significant byte
             // first; when bit 7 of byte 5 is set, the top byte is filled with ones so the int is
             // negative. Each unit is 180/2^23 degrees, so 0x400000 gives 90 degrees and 0xC00000
             // gives -90 degrees.
-            int num3 = (int)((((bytes[5] & 128) == 128) ? 4278190080u : 0u) | (uint)((bytes[5] << 16) | (bytes[6] << 8)) | bytes[7]);
-            double latRad = Geo.DegreesToRadians(num3 * 2.1457672119140625E-05);
+            int rawLatitude = (int)((((bytes[5] & 128) == 128) ? 4278190080u : 0u) | (uint)((bytes[5] << 16) | (bytes[6] << 8)) | bytes[7]);
+            double latRad = Geo.DegreesToRadians(rawLatitude * 2.1457672119140625E-05);
             // Longitude uses the same 24-bit signed layout and scale in bytes 8-10, so 0x800000
             // sign-extends to -8388608 and gives -180 degrees.
-            int num4 = (int)((((bytes[8] & 128) == 128) ? 4278190080u : 0u) | (uint)((bytes[8] << 16) | (bytes[9] << 8)) | bytes[10]);
-            double lonRad = Geo.DegreesToRadians(num4 * 2.1457672119140625E-05);
+            int rawLongitude = (int)((((bytes[8] & 128) == 128) ? 4278190080u : 0u) | (uint)((bytes[8] << 16) | (bytes[9] << 8)) | bytes[10]);
+            double lonRad = Geo.DegreesToRadians(rawLongitude * 2.1457672119140625E-05);
             Coordinate location = Coordinate.FromRadians(latRad, lonRad);
             if (location.IsNull) {
                 Log.WarnLimited("Invalid coordinate for traffic message {0}", new object[]{address});
@@ -434,9 +434,9 @@ namespace lorriRo.Adsb.Messages {
 
             // Offset 12: Airborne (bit 3), Report Extrapolated (bit 2), Heading Type (bits 1-0)
             byte miscFlags = (byte)(bytes[12] & 0x0F);
-            bool bit3 = (miscFlags & 0x08) != 0; // Airborne
+            bool isAirborne = (miscFlags & 0x08) != 0; // Airborne
             HeadingType headingType = (HeadingType)(miscFlags & 0x03); // bits 1-0
-            bool bit2 = (miscFlags & 0x04) != 0; // Report Extrapolated
+            bool isExtrapolated = (miscFlags & 0x04) != 0; // Report Extrapolated
 
             bool isNewTraffic = false;
             TrafficReport report;
@@ -466,16 +466,16 @@ namespace lorriRo.Adsb.Messages {
             // unavailable, and the setter then clears it to 0 because it exceeds 4000.
             ushort speed12 = (ushort)((bytes[14] << 4) | (bytes[15] >> 4));
             report.IsHorizontalVelocityAvailable = speed12 != 0x0FFF;
-            report.IsAirborne = bit3;
+            report.IsAirborne = isAirborne;
             // Vertical rate is a 12-bit signed value: the low three bits of byte 15 and byte 16
             // form the magnitude, and bit 3 of byte 15 is the sign. With the sign bit set and a
             // zero magnitude the result is -2048, which marks the rate as unavailable.
-            int num9 = (bytes[15] & 7) << 8 | bytes[16];
+            int rawVerticalRate = (bytes[15] & 7) << 8 | bytes[16];
             if ((bytes[15] & 8) == 8) {
-                num9 = -2048 + num9;
+                rawVerticalRate = -2048 + rawVerticalRate;
             }
-            report.IsVerticalVelocityAvailable = num9 != -2048;
-            report.IsReportExtrapolated = bit2;
+            report.IsVerticalVelocityAvailable = rawVerticalRate != -2048;
+            report.IsReportExtrapolated = isExtrapolated;
             report.Accuracy = (byte)(bytes[13] & 15);
             report.Integrity = (byte)(bytes[13] >> 4);
             report.HorizontalVelocityKnots = speed12;
@@ -483,8 +483,8 @@ namespace lorriRo.Adsb.Messages {
                 // The raw value is scaled by 1.28, rounded, then multiplied by 50, so the rate is
                 // always a multiple of 50 fpm. For example, a raw value of 10 gives round(12.8) =
                 // 13, which is 650 fpm.
-                int num12 = 50 * (int)Math.Round(num9 * 1.28);
-                report.VerticalVelocityFeetPerMinute = VerticalSpeed.FromFPM(num12);
+                int verticalRateFpm = 50 * (int)Math.Round(rawVerticalRate * 1.28);
+                report.VerticalVelocityFeetPerMinute = VerticalSpeed.FromFPM(verticalRateFpm);
             } else {
                 report.VerticalVelocityFeetPerMinute = VerticalSpeed.Null;
             }
@@ -494,12 +494,12 @@ namespace lorriRo.Adsb.Messages {
             // is cut off, so a field that starts with NUL becomes empty even if later bytes hold
             // text.
             report.CallSign = Encoding.ASCII.GetString(bytes, 19, 8).Trim();
-            int num14 = report.CallSign.IndexOf('\0');
-            if (num14 >= 0) {
-                if (num14 == 0) {
+            int nulIndex = report.CallSign.IndexOf('\0');
+            if (nulIndex >= 0) {
+                if (nulIndex == 0) {
                     report.CallSign = "";
                 } else {
-                    report.CallSign = report.CallSign.Substring(0, num14).Trim();
+                    report.CallSign = report.CallSign.Substring(0, nulIndex).Trim();
                 }
             }
             string s;
@@ -538,33 +538,33 @@ namespace lorriRo.Adsb.Messages {
 
         private void CheckGhostTraffic() {
             UpdateRelativePosition();
-            bool flag = false;
+            bool isGhost = false;
             if (AppState.AppSettings.DetectGhostTraffic) {
                 string aircraftID = AircraftProfile.Current.AircraftID;
                 // A callsign equal to the own aircraft ID, ignoring case, marks a ghost only when
                 // it is at least 5 characters long, so short or empty IDs cannot match.
                 if (CallSign.Length >= 5 && CallSign.Length == aircraftID.Length && CallSign.Equals(aircraftID, StringComparison.OrdinalIgnoreCase)) {
-                    flag = true;
+                    isGhost = true;
                 }
                 // Close traffic within 3000 ft counts as a ghost on its first update. After that,
                 // it counts as a ghost when its heading and speed track the own aircraft. The
                 // tolerances grow with turn rate (a quarter of the rate in degrees per minute) and
                 // with speed (GPS knots / 16); at 160 kt the speed tolerance is 12 + 10 = 22 kt.
-                if (!flag && this.Distance.Feet < 3000) {
+                if (!isGhost && this.Distance.Feet < 3000) {
                     if (UpdateCounter < 2) {
-                        flag = true;
+                        isGhost = true;
                     } else {
                         Speed? gpsSpeed = AppState.Gps.Speed;
                         if (gpsSpeed.HasValue && Heading._BaseUnits != 0 && IsHorizontalVelocityAvailable && HorizontalVelocityKnots > 0) {
-                            int num = Math.Abs(AppState.AircraftStatus.TurnRateDPM) >> 2;
+                            int courseTolerance = Math.Abs(AppState.AircraftStatus.TurnRateDPM) >> 2;
                             Angle course = Geo.CourseDifference(Heading, AppState.StateStore.CurrentCourse);
                             double speedDifference = HorizontalVelocityKnots - gpsSpeed.Value.Knots;
-                            int num2 = gpsSpeed.Value.Knots >> 4;
-                            if (Math.Abs(course.Degrees) < 30 + num && Math.Abs(speedDifference) < 12 + num2) {
-                                flag = true;
+                            int speedTolerance = gpsSpeed.Value.Knots >> 4;
+                            if (Math.Abs(course.Degrees) < 30 + courseTolerance && Math.Abs(speedDifference) < 12 + speedTolerance) {
+                                isGhost = true;
                             }
                         } else if (this.Distance.Feet <= 700) {
-                            flag = true;
+                            isGhost = true;
                         }
                     }
                 }
@@ -574,7 +574,7 @@ namespace lorriRo.Adsb.Messages {
             // The counter goes up on each ghost match and down on each clear report, so isolated
             // matches cancel out. Log lines are written only when the counter becomes 1, while it
             // is at most 20 with raw logging on, and when it drops back to 0.
-            if (flag) {
+            if (isGhost) {
                 GhostDetectCounter++;
                 if (GhostDetectCounter == 1) {
                     Log.Info("Ghost traffic candidate {0} {1} {2} after {3} reports", new object[]{ID.packedValue, CallSign, this, UpdateCounter});
@@ -599,8 +599,8 @@ namespace lorriRo.Adsb.Messages {
             if (currentAltitude.IsValid) {
                 Altitude altitude = this.Altitude;
                 if (altitude.IsValid) {
-                    int num = Math.Abs(currentAltitude.Feet - this.Altitude.Feet);
-                    RelativeAltitudeAbs = Altitude.FromFeet(num);
+                    int altitudeDifference = Math.Abs(currentAltitude.Feet - this.Altitude.Feet);
+                    RelativeAltitudeAbs = Altitude.FromFeet(altitudeDifference);
                     return;
                 }
             }
