@@ -26,39 +26,39 @@ internal partial class AirportMapLayer : FormBase
 
         private void BuildFrequencyLines(Details a, ref int b)
         {
-            int num1 = 0;
-            int num2 = 0;
+            int maxCut = 0;
+            int cutAt = 0;
             List<Details.CommFrequency> commFrequencies = new List<Details.CommFrequency>(a.GetCommFrequencies());
             // With more than two frequencies each block is 4 pixels shorter, so the list fits.
-            int index = commFrequencies.Count > 2 ? MinLineHeight - 4 : MinLineHeight;
-            bool flag1 = false;
+            int lineHeight = commFrequencies.Count > 2 ? MinLineHeight - 4 : MinLineHeight;
+            bool wrapped = false;
             foreach (Details.CommFrequency current in commFrequencies)
             {
-                int num3 = index;
+                int blockHeight = lineHeight;
                 string str = current.Frequency;
                 // Once a long entry has wrapped, later entries are cut much shorter (19 instead of
                 // 69 characters).
-                int limit = flag1 ? 19 : 69;
+                int limit = wrapped ? 19 : 69;
                 if (str.Length > limit - 5)
                 {
-                    num1 = MathUtil.Min(str.Length - 1, limit);
+                    maxCut = MathUtil.Min(str.Length - 1, limit);
                     // Prefers to break at a space found from limit-8 onward. If the space is
-                    // before limit-9 or past num1, the text is cut at num1 instead. E.g. with
+                    // before limit-9 or past maxCut, the text is cut at maxCut instead. E.g. with
                     // limit 69 the cut falls around 61 to 68.
-                    num2 = str.IndexOf(' ', limit - 8);
-                    if (num2 < limit - 9 || num2 > num1)
-                        num2 = num1;
-                    if (num2 < str.Length - 1)
-                        str = str.Substring(0, num2) + StringTable.Lookup(49659);
+                    cutAt = str.IndexOf(' ', limit - 8);
+                    if (cutAt < limit - 9 || cutAt > maxCut)
+                        cutAt = maxCut;
+                    if (cutAt < str.Length - 1)
+                        str = str.Substring(0, cutAt) + StringTable.Lookup(49659);
                     // Only the first entry that stays longer than 19 characters gets extra height
-                    // (index - 12) for its second line.
-                    if (!flag1 && str.Length > 19)
+                    // (lineHeight - 12) for its second line.
+                    if (!wrapped && str.Length > 19)
                     {
-                        flag1 = true;
-                        num3 += index - 12;
+                        wrapped = true;
+                        blockHeight += lineHeight - 12;
                     }
                 }
-                AddWrappedBlock(current.Type.ToString(), str, ref b, num3, num3);
+                AddWrappedBlock(current.Type.ToString(), str, ref b, blockHeight, blockHeight);
                 this.LastText.IsActive = true;
                 this.LastText.LinkColor = iColors.UI.TextLink_Dark;
                 this.LastText.LinkFont = FontScaling.Font13BoldUnderline;
@@ -342,7 +342,7 @@ internal partial class AirportMapLayer : FormBase
                 List<MetaDataResult> metaDataResultList = this.LoadShapeMetData();
                 MetaDataResult metaDataResult = metaDataResultList[0];
                 this.infoPanel.BackBrush = this.GetShapeStyle(metaDataResult);
-                bool flag = this.currentShape is NotamShape || this.currentShape is MetShape || (this.currentShape is TFR && ((TFR) this.currentShape).Notam != null);
+                bool isNotam = this.currentShape is NotamShape || this.currentShape is MetShape || (this.currentShape is TFR && ((TFR) this.currentShape).Notam != null);
                 if (this.currentShape.Name.Contains(StringTable.Lookup(93776)))
                     this.currentShape.Name = this.currentShape.Name.Replace(StringTable.Lookup(93776), StringTable.Lookup(103185));
                 LineShapeSectorLayer.HighlightedAirspaceName = this.currentShape.IdName;
@@ -387,12 +387,12 @@ internal partial class AirportMapLayer : FormBase
                 this.detailPanel.Text = this.infoText.ToString();
                 // Ellipsis is turned off for NOTAM, MET and NOTAM-backed TFR shapes because their
                 // full text is reached through the severity button.
-                this.detailPanel.Ellipsis = !flag;
+                this.detailPanel.Ellipsis = !isNotam;
                 Size size = this.detailPanel.Font.MeasureWrapped(this.detailPanel.Text, this.detailPanel.Width - 7);
                 // The severity button shows when the wrapped text is at least as tall as the panel
                 // (the text is clipped), or when the shape is a NOTAM, MET or NOTAM-backed TFR,
                 // which always get it.
-                this.severityPanel.Visible = size.Height >= this.detailPanel.Height | flag;
+                this.severityPanel.Visible = size.Height >= this.detailPanel.Height | isNotam;
                 this.infoText.Length = 0;
             }
             catch (Exception)
