@@ -405,21 +405,21 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 			// Units of 50 ft of the longest runway. For example, 6000 ft gives 120. Values over
 			// 160 stay only when the runway is at least 8070 ft, and they are capped at 255 for
 			// the byte. So HasHighApproach is true only for runways of 8070 ft or more.
-			int num = longestRunway / 50;
+			int runwayUnits = longestRunway / 50;
 
-			if (num > 160)
+			if (runwayUnits > 160)
 			{
 				if (longestRunway < 8070)
 				{
-					num = 160;
+					runwayUnits = 160;
 				}
-				else if (num > 255)
+				else if (runwayUnits > 255)
 				{
-					num = 255;
+					runwayUnits = 255;
 				}
 			}
 
-			AltitudeUnits = (byte)num;
+			AltitudeUnits = (byte)runwayUnits;
 			HasRunwayGeometry = (extraLabels != null);
 
 			if (HasRunwayGeometry && !extraLabelCache.ContainsKey(header.AirportCode))
@@ -446,24 +446,24 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 			SetFuelFlags(moreInfo);
 			ApplyRunwaySurfaces(moreInfo);
 
-			int num = 0;
+			int frequencyIndex = 0;
 
 			// Only the first two frequencies are kept; the rest are ignored.
 			foreach (lorriRo.Airport.Details.CommFrequency current in moreInfo.GetCommFrequencies())
 			{
-				if (num == 0)
+				if (frequencyIndex == 0)
 				{
 					PrimaryCommType = current.Type;
 					PrimaryCommIndex = GetFrequencyIndex(current.Frequency);
 				}
-				else if (num == 1)
+				else if (frequencyIndex == 1)
 				{
 					SecondaryCommType = current.Type;
 					SecondaryCommIndex = GetFrequencyIndex(current.Frequency);
 					break;
 				}
 
-				num++;
+				frequencyIndex++;
 			}
 		}
 
@@ -493,38 +493,38 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 		{
 			// The cut point starts at a comma, or at the looked-up separator. An earlier '(' or
 			// space wins if it lies past position 2.
-			int num = freq.IndexOf(',');
+			int cut = freq.IndexOf(',');
 
-			if (num < 0)
+			if (cut < 0)
 			{
-				num = freq.IndexOf(StringTable.Lookup(159339));
+				cut = freq.IndexOf(StringTable.Lookup(159339));
 			}
 
-			int num2 = freq.IndexOf('(');
+			int parenIndex = freq.IndexOf('(');
 
-			if (num2 < num && num2 > 2)
+			if (parenIndex < cut && parenIndex > 2)
 			{
-				num = num2;
+				cut = parenIndex;
 			}
 
-			int num3 = freq.IndexOf(' ');
+			int spaceIndex = freq.IndexOf(' ');
 
-			if (num3 < num && num3 > 2)
+			if (spaceIndex < cut && spaceIndex > 2)
 			{
-				num = num3;
+				cut = spaceIndex;
 			}
 
 			// Strings longer than 10 with no usable cut point, or one past 10, are truncated to 10
 			// characters.
-			if (freq.Length > 10 && (num > 10 || num <= 2))
+			if (freq.Length > 10 && (cut > 10 || cut <= 2))
 			{
-				num = 10;
+				cut = 10;
 			}
 
 			// Cut points of 2 or less are ignored and the whole string is returned.
-			if (num > 2)
+			if (cut > 2)
 			{
-				return freq.Substring(0, num);
+				return freq.Substring(0, cut);
 			}
 
 			return freq;
@@ -569,29 +569,29 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 					longestRunway = current;
 				}
 
-				Coordinate c;
-				Coordinate c2;
+				Coordinate baseOffset;
+				Coordinate reciprocalOffset;
 
 				if (current.BaseEnd.Location.IsValid)
 				{
-					c = current.BaseEnd.Location - header.Location;
-					c2 = current.ReciprocalEnd.Location - header.Location;
+					baseOffset = current.BaseEnd.Location - header.Location;
+					reciprocalOffset = current.ReciprocalEnd.Location - header.Location;
 				}
 				else
 				{
-					c = Geo.FindCoordinateAtDistanceAndBearing(header.Location, current.Length, current.BaseDirection.TrueAngle) - header.Location;
-					c2 = Geo.FindCoordinateAtDistanceAndBearing(header.Location, current.Length, current.ReciprocalDirection.TrueAngle) - header.Location;
+					baseOffset = Geo.FindCoordinateAtDistanceAndBearing(header.Location, current.Length, current.BaseDirection.TrueAngle) - header.Location;
+					reciprocalOffset = Geo.FindCoordinateAtDistanceAndBearing(header.Location, current.Length, current.ReciprocalDirection.TrueAngle) - header.Location;
 				}
 
 				Coordinate location = header.Location;
 				// Longitude offsets are scaled by cos(latitude) so east-west distances match
 				// north-south ones before projection.
 				double cosLatitude = location.Latitude.CosOf();
-				c.Longitude.BaseUnits = (int)(cosLatitude * c.Longitude.BaseUnits);
-				c2.Longitude.BaseUnits = (int)(cosLatitude * c2.Longitude.BaseUnits);
-				Point point = ProjectCoordinate(c, ref scale);
-				Point point2 = ProjectCoordinate(c2, ref scale);
-				runwayPoints.Add(new PointPair(point, point2));
+				baseOffset.Longitude.BaseUnits = (int)(cosLatitude * baseOffset.Longitude.BaseUnits);
+				reciprocalOffset.Longitude.BaseUnits = (int)(cosLatitude * reciprocalOffset.Longitude.BaseUnits);
+				Point basePoint = ProjectCoordinate(baseOffset, ref scale);
+				Point reciprocalPoint = ProjectCoordinate(reciprocalOffset, ref scale);
+				runwayPoints.Add(new PointPair(basePoint, reciprocalPoint));
 			}
 
 			if (longestRunway != null)
