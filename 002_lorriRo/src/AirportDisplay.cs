@@ -222,11 +222,11 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		AircraftProfile current = AircraftProfile.Current;
 		// Without a best-glide speed, falls back to three quarters of the descend speed: (d<<1)+d
 		// is 3d, and >>2 quarters it, so 120 kt gives 360>>2 = 90 kt.
-		int num = (current.BestGlideSpeedKnots > 0) ? current.BestGlideSpeedKnots : ((current.DescendSpeedKnots << 1) + current.DescendSpeedKnots >> 2);
+		int glideSpeed = (current.BestGlideSpeedKnots > 0) ? current.BestGlideSpeedKnots : ((current.DescendSpeedKnots << 1) + current.DescendSpeedKnots >> 2);
 		// A GlideRatio of zero yields an infinite or NaN quotient here, and the int cast below
 		// then gives an undefined limit.
-		double num2 = num / current.GlideRatio;
-		double num3 = 299.99999400000013 / num2;
+		double sinkRate = glideSpeed / current.GlideRatio;
+		double num3 = 299.99999400000013 / sinkRate;
 		// The limit is derived from the aircraft's glide speed and glide ratio, so it changes
 		// whenever AircraftProfile.Current changes; the expiry set above makes the cache rebuild
 		// two minutes later even if nothing else resets it.
