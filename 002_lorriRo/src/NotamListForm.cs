@@ -52,25 +52,25 @@ internal class NotamListForm : FormBase, IDisposable, lorriRo.IForm, lorriRo.For
     this.HeaderMetrics.Height += 15;
     // Row height follows font scaling; at a base scale of 1.5 it is round(39.0) = 39.
     this.rowHeight = (int) System.Math.Round((double) (26f * FontScaling.baseScale));
-    int x1 = 2;
-    int y1 = this.LayoutMetrics.TitleHeight + 2;
-    int num1 = this.Height - y1 - 20 - PushButton.DefaultSize;
-    this.ContentPanel = new ContentPanel2((IForm) this, x1, y1, this.Width - 2 * x1, num1);
+    int panelX = 2;
+    int panelY = this.LayoutMetrics.TitleHeight + 2;
+    int panelHeight = this.Height - panelY - 20 - PushButton.DefaultSize;
+    this.ContentPanel = new ContentPanel2((IForm) this, panelX, panelY, this.Width - 2 * panelX, panelHeight);
     int index = 0;
-    int y2 = 0;
+    int labelY = 0;
     // NOTAMs are numbered from 1 in list order, and each label shows its number and validity dates
     // before the text on a new line.
     foreach (lorriRo.Adsb.NOTAM.REF @ref in this.notams)
     {
       ++index;
-      this.AddNotamLabel(StringTable.Lookup(36769) + index + StringTable.Lookup(36771) + @ref.Notam.DateRange(false) + Environment.NewLine + @ref.Notam.Text.GetDisplayText(this.airport, @ref.Notam.IndexOfDateStamp), ref y2);
+      this.AddNotamLabel(StringTable.Lookup(36769) + index + StringTable.Lookup(36771) + @ref.Notam.DateRange(false) + Environment.NewLine + @ref.Notam.Text.GetDisplayText(this.airport, @ref.Notam.IndexOfDateStamp), ref labelY);
     }
     if (AppState.RefreshPending)
       this.ContentPanel.BackgroundColor = (iColor) iColors.Gray_Darker2;
-    int num3 = this.Width - 20;
-    int y3 = this.ContentPanel.Bottom + 10;
-    int x2 = 10;
-    this.AddButton(StringTable.Lookup(183721), x2, y3, num3, new Action<ControlBase, Point>(this.OnCloseClicked)).Highlighted = true;
+    int buttonWidth = this.Width - 20;
+    int buttonY = this.ContentPanel.Bottom + 10;
+    int buttonX = 10;
+    this.AddButton(StringTable.Lookup(183721), buttonX, buttonY, buttonWidth, new Action<ControlBase, Point>(this.OnCloseClicked)).Highlighted = true;
     this.EndLayout();
   }
 
@@ -79,32 +79,32 @@ internal class NotamListForm : FormBase, IDisposable, lorriRo.IForm, lorriRo.For
     this.Close();
   }
 
-  private TextField AddNotamLabel(string text, ref int Height)
+  private TextField AddNotamLabel(string text, ref int y)
   {
     int x = 5;
-    int num2 = this.ContentPanel.Width - 2 * x;
+    int labelWidth = this.ContentPanel.Width - 2 * x;
     BitmapFont font = NotamListForm.boldFont;
     // The wrap width is 10 pixels narrower than the field so text clears the border; 5 pixels are
     // added to the measured height.
-    Size size = font.MeasureWrapped(text, num2 - 10);
+    Size size = font.MeasureWrapped(text, labelWidth - 10);
     int height = size.Height + 5;
-    // Labels are stacked from top to bottom; Height is the running y position, advanced by each
+    // Labels are stacked from top to bottom; y is the running y position, advanced by each
     // label's height plus spacing.
-    TextField obj1 = this.ContentPanel.AddControl<TextField>(new TextField(text, new Rectangle(x, Height, num2, height), 3, font));
-    obj1.BackgroundBrush = ColorPalette.White;
-    obj1.FillBrush = ColorPalette.White;
-    obj1.Enabled = false;
-    obj1.RequiresRedraw = false;
+    TextField label = this.ContentPanel.AddControl<TextField>(new TextField(text, new Rectangle(x, y, labelWidth, height), 3, font));
+    label.BackgroundBrush = ColorPalette.White;
+    label.FillBrush = ColorPalette.White;
+    label.Enabled = false;
+    label.RequiresRedraw = false;
     // While a refresh is pending, labels and panel turn grey to show that the data may be stale.
     if (AppState.RefreshPending)
     {
-      obj1.ForeColor = (iColor) iColors.Gray_Light;
-      obj1.FillBrush = NotamListForm.darkerGrayBrush;
+      label.ForeColor = (iColor) iColors.Gray_Light;
+      label.FillBrush = NotamListForm.darkerGrayBrush;
     }
-    obj1.NormalPen = !AppState.RefreshPending ? MapStyleCatalog.BlackPen1 : MapStyleCatalog.LighterGrayPen;
-    obj1.ShowBorder = true;
-    Height += height + this.spacing;
-    return obj1;
+    label.NormalPen = !AppState.RefreshPending ? MapStyleCatalog.BlackPen1 : MapStyleCatalog.LighterGrayPen;
+    label.ShowBorder = true;
+    y += height + this.spacing;
+    return label;
   }
 
   protected override bool OnOpen()
