@@ -30,14 +30,14 @@ internal class OrientationHintForm : FormBase
 
 	private void BuildLayout()
 	{
-		int num = 474;
-		int num2 = 470;
+		int width = 474;
+		int height = 470;
 		// The landscape hint sits at the left edge and the portrait hint at the right edge, each
 		// with a 1 px margin.
-		int x = (isLandscapeHelp ? 1 : (Constants.Width - num - 1));
-		int y = (Constants.Height - num2) / 2;
-		AddFormBase(x, y, num, num2);
-		hintImage = AddChild2(new ImageLayer2(new Rectangle(0, 0, num, num2), null));
+		int x = (isLandscapeHelp ? 1 : (Constants.Width - width - 1));
+		int y = (Constants.Height - height) / 2;
+		AddFormBase(x, y, width, height);
+		hintImage = AddChild2(new ImageLayer2(new Rectangle(0, 0, width, height), null));
 		hintImage.IsActive = true;
 		hintImage.Click += OnImageClicked;
 		string path = Constants.ImagesDir + StringTable.Lookup(234816) + (isLandscapeHelp ? StringTable.Lookup(234837) : StringTable.Lookup(234833)) + StringTable.Lookup(45478);
@@ -47,26 +47,26 @@ internal class OrientationHintForm : FormBase
 
 	private void OnImageClicked(ControlBase bg, Point xy)
 	{
-		int num = xy.X;
-		int num2 = xy.Y;
+		int x = xy.X;
+		int y = xy.Y;
 		// The landscape picture is laid out mirrored, so its touch zones are measured from the
 		// opposite corner.
 		if (isLandscapeHelp)
 		{
-			num2 = base.Height - num2;
-			num = base.Width - num;
+			y = base.Height - y;
+			x = base.Width - x;
 		}
 		// Only a 50 px strip along one edge reacts. Taps elsewhere, or in the 20 px gap between
 		// the zones, are ignored.
-		if (num <= 50)
+		if (x <= 50)
 		{
-			if (num2 > 44 && num2 < 224)
+			if (y > 44 && y < 224)
 			{
 				Close();
 				return;
 			}
 			// The lower zone closes the hint before restarting the application.
-			if (num2 > 244 && num2 < 424)
+			if (y > 244 && y < 424)
 			{
 				Close();
 				Platform.Instance.RestartApplication();
