@@ -39,21 +39,21 @@ internal class OrientationInstructionsForm : FormBase
 		modeName = this.instructionsType.ToString();
 		// Keeps only the text before the first underscore of the mode name, so "Portrait_Flipped"
 		// would show as "Portrait". A name starting with an underscore stays whole.
-		int num = modeName.IndexOf('_');
-		if (num > 0)
+		int underscoreIndex = modeName.IndexOf('_');
+		if (underscoreIndex > 0)
 		{
-			modeName = modeName.Substring(0, num);
+			modeName = modeName.Substring(0, underscoreIndex);
 		}
 		BuildLayout();
 	}
 
 	private void BuildLayout()
 	{
-		int num = 80;
-		int num2 = 200;
-		int num3 = 320;
-		int num4 = PushButton.DefaultSize + 25;
-		AddFormBase(num, num2, num3, num4);
+		int formX = 80;
+		int formY = 200;
+		int formWidth = 320;
+		int formHeight = PushButton.DefaultSize + 25;
+		AddFormBase(formX, formY, formWidth, formHeight);
 		ContentCanvas.BackColor = iColors.Red_Pale;
 		int xn = 5;
 		int y = 5;
