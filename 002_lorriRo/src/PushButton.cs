@@ -238,33 +238,33 @@ internal partial class PushButton : ControlBase {
 		}
 		if (_hasImage)
 		{
-			var x1 = rect.X;
-			int x2;
+			var left = rect.X;
+			int offsetX;
 			if (!ImageOffset.HasValue)
 			{
 				// Centres the image, e.g. width 48 and bitmap 32 gives 8. ImageOffset, when set,
 				// is relative to the same rect.
-				x2 = (rect.Width - _AlphaBitmap.Width)/2;
+				offsetX = (rect.Width - _AlphaBitmap.Width)/2;
 			}
 			else
 			{
 				var point = ImageOffset.Value;
-				x2 = point.X;
+				offsetX = point.X;
 			}
-			var num1 = x1 + x2;
-			var y1 = rect.Y;
-			int y2;
+			var imageX = left + offsetX;
+			var top = rect.Y;
+			int offsetY;
 			if (!ImageOffset.HasValue)
 			{
-				y2 = (rect.Height - _AlphaBitmap.Height)/2;
+				offsetY = (rect.Height - _AlphaBitmap.Height)/2;
 			}
 			else
 			{
 				var point = ImageOffset.Value;
-				y2 = point.Y;
+				offsetY = point.Y;
 			}
-			var num2 = y1 + y2;
-			var dest = new Rectangle(num1, num2, _AlphaBitmap.Width, _AlphaBitmap.Height);
+			var imageY = top + offsetY;
+			var dest = new Rectangle(imageX, imageY, _AlphaBitmap.Width, _AlphaBitmap.Height);
 			ImageUtility.DrawImage(_AlphaBitmap, background, graphics, dest);
 		}
 		if (ShowText && !string.IsNullOrEmpty(Text))
