@@ -55,22 +55,22 @@ internal class TimeEditDialog: FormBase
 		int height = this.HeaderHeight + 5 + keyWidth + 10 + PushButton.DefaultSize + 10;
 		this.AddFormBase(0, 0, 475, height, this.Caption);
 		int left = 10;
-		int num = this.LayoutMetrics.Bottom + 5;
-		this.Keypad = this.AddControl<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, num, 245, keyWidth), 5, ColorPalette.Gray));
+		int keypadTop = this.LayoutMetrics.Bottom + 5;
+		this.Keypad = this.AddControl<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, keypadTop, 245, keyWidth), 5, ColorPalette.Gray));
 		this.Keypad.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
 		this.Keypad.MaxLength = 2;
 		this.Keypad.Visible = true;
 		this.Keypad.ItemSelected += new Action<NumericKeypad>(this.OnKeypadAccepted);
 		this.Keypad.ApplyLayout(InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey);
 		this.Keypad.EntryChanged += new Action<NumericKeypad>(this.OnEntryChanged);
-		this.hoursField = this.AddField(StringTable.Lookup(194815), ref num);
+		this.hoursField = this.AddField(StringTable.Lookup(194815), ref keypadTop);
 		// AddField defaults to two digits, but hours need three to reach 999.
 		this.hoursField.MaxLength = 3;
-		this.minutesField = this.AddField(StringTable.Lookup(194756), ref num);
+		this.minutesField = this.AddField(StringTable.Lookup(194756), ref keypadTop);
 		int buttonWidth = (base.Width - 40) / 2;
-		num = this.Keypad.Bottom + 10;
-		this.resetButton = this.AddButton(StringTable.Lookup(1670), left, num, buttonWidth, new Action<ControlBase, Point>(this.OnReset));
-		this.okButton = this.AddButton(StringTable.Lookup(1722), this.resetButton.Right + 20, num, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
+		keypadTop = this.Keypad.Bottom + 10;
+		this.resetButton = this.AddButton(StringTable.Lookup(1670), left, keypadTop, buttonWidth, new Action<ControlBase, Point>(this.OnReset));
+		this.okButton = this.AddButton(StringTable.Lookup(1722), this.resetButton.Right + 20, keypadTop, buttonWidth, new Action<ControlBase, Point>(this.OnOk));
 		this.UpdateFields();
 		this.FinishLayout();
 	}
@@ -110,13 +110,13 @@ internal class TimeEditDialog: FormBase
 	private void UpdateFields()
 	{
 		lorriRo.Time current = this.CurrentTime;
-		int num = (int)current.ToHours();
+		int hours = (int)current.ToHours();
 		// Whole hours are subtracted so that only the leftover minutes remain. For example, 2.5
 		// hours splits into 2 hours and 30 minutes.
-		lorriRo.Time time = current - lorriRo.Time.FromHours(num);
-		int num2 = (int)time.ToMinutes();
-		this.hoursField.Text = num.ToString();
-		this.minutesField.Text = num2.ToString(StringTable.Lookup(55957));
+		lorriRo.Time time = current - lorriRo.Time.FromHours(hours);
+		int minutes = (int)time.ToMinutes();
+		this.hoursField.Text = hours.ToString();
+		this.minutesField.Text = minutes.ToString(StringTable.Lookup(55957));
 		// With no field selected yet, keypad input goes to the hours field.
 		if (this.Keypad.CurrentEntry == null)
 		{
@@ -171,9 +171,9 @@ internal class TimeEditDialog: FormBase
 	{
 		// Hours are clamped to 0..999 and minutes to 0..59, so whatever the parse leaves in the
 		// result, CurrentTime stays in range. For example, a minutes entry of 75 is stored as 59.
-		int a = this.ParseField(this.hoursField, 0, 999);
-		int num = this.ParseField(this.minutesField, 0, 59);
-		this.CurrentTime = lorriRo.Time.FromHours(a) + lorriRo.Time.FromMinutes(num);
+		int hours = this.ParseField(this.hoursField, 0, 999);
+		int minutes = this.ParseField(this.minutesField, 0, 59);
+		this.CurrentTime = lorriRo.Time.FromHours(hours) + lorriRo.Time.FromMinutes(minutes);
 	}
 
 	private void OnEntryChanged(NumericKeypad a)
