@@ -71,12 +71,12 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
   private void OnProfileClick(ControlBase button, Point position)
   {
     Coordinate target = new Coordinate();
-    double num = position.X - this.profileLayer.X - VerticalProfileForm.routeProjection.PaddingPixels;
+    double tapX = position.X - this.profileLayer.X - VerticalProfileForm.routeProjection.PaddingPixels;
     Size viewSize = VerticalProfileForm.routeProjection.ViewSize;
     // Tap X relative to the canvas, minus padding, as a fraction of view width scales the covered
     // distance. Example: 300 px of a 600 px view covering 40 NM gives 20 NM ahead. A tap inside
     // the left padding gives a negative distance, which points behind ownship.
-    Distance distance = Distance.FromNauticalMiles(num / viewSize.Width * VerticalProfileForm.routeProjection.CoveredDistance.InNauticalMiles);
+    Distance distance = Distance.FromNauticalMiles(tapX / viewSize.Width * VerticalProfileForm.routeProjection.CoveredDistance.InNauticalMiles);
     // The target is projected along the current course from the current location, so it matches
     // the profile only while the flight path is a straight projection.
     target = Geo.FindCoordinateAtDistanceAndBearing(AppState.StateStore.CurrentLocation, distance, AppState.StateStore.CurrentCourse);
@@ -145,14 +145,14 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
 
   private void ChangeZoom(int value)
   {
-    int num1 = this.CurrentProjection.ZoomIndex;
-    this.CurrentProjection.ZoomIndex = num1 + value;
-    int num2 = num1;
+    int oldZoomIndex = this.CurrentProjection.ZoomIndex;
+    this.CurrentProjection.ZoomIndex = oldZoomIndex + value;
+    int previousZoomIndex = oldZoomIndex;
     // The setter may clamp or reject the new index, so the value is read back. The click sounds
     // only when the zoom actually changed, which keeps held repeat buttons silent at the limits.
     RouteData_CurrentProjection routeProjection = this.CurrentProjection;
     int zoomIndex = routeProjection.ZoomIndex;
-    if (num2 == zoomIndex)
+    if (previousZoomIndex == zoomIndex)
       return;
     Platform.Instance.PlayClick();
   }
@@ -267,9 +267,9 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
   {
     if (VerticalProfileForm.routeProjection == null)
       return;
-    int num1 = Environment.TickCount;
+    int startTicks = Environment.TickCount;
     VerticalProfileForm.routeProjection.Render(true, false);
-    int elapsed = Environment.TickCount - num1;
+    int elapsed = Environment.TickCount - startTicks;
     DebugTimer.SetEventResult(StringTable.Lookup(237475), elapsed);
   }
 
