@@ -578,14 +578,14 @@ partial class VerticalProfile2
     Size size = this.ViewSize;
     int height = size.Height;
     // The result is clamped to the canvas, so out-of-range altitudes sit on the top or bottom row.
-    int num = (altitude.Feet - this.floor.Feet) * this.AltitudeScale._Units >> 16;
-    int num2 = height - num;
-    if (num2 >= height)
-      num2 = height - 1;
-    else if (num2 < 0)
-      num2 = 0;
+    int heightAboveFloor = (altitude.Feet - this.floor.Feet) * this.AltitudeScale._Units >> 16;
+    int y = height - heightAboveFloor;
+    if (y >= height)
+      y = height - 1;
+    else if (y < 0)
+      y = 0;
 
-    return num2;
+    return y;
   }
 
   public Altitude YToAltitude(int result)
