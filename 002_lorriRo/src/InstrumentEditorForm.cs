@@ -122,15 +122,15 @@ internal class InstrumentEditorForm : FormBase
 			AppState.IsInstrumentConfigMode = true;
 			AppState.Map.FreezeMap = true;
 			List<lorriRo.MapControls.InstrumentInfo> instrumentInfos = InstrumentEditorForm.CurrentGroup.InstrumentInfos;
-			int num = lorriRo.Constants.Width - 12;
-			int num2 = lorriRo.Constants.Height - 12;
+			int maxX = lorriRo.Constants.Width - 12;
+			int maxY = lorriRo.Constants.Height - 12;
 			foreach (lorriRo.MapControls.InstrumentInfo info in instrumentInfos)
 			{
 				// Saved positions are clamped to 12 pixels inside the current screen. A layout
 				// saved on a larger screen then cannot leave an instrument unreachable, and the
 				// clamped values are written back straight away.
-				info.X = lorriRo.MathUtil.Clamp(info.X, 0, num);
-				info.Y = lorriRo.MathUtil.Clamp(info.Y, 0, num2);
+				info.X = lorriRo.MathUtil.Clamp(info.X, 0, maxX);
+				info.Y = lorriRo.MathUtil.Clamp(info.Y, 0, maxY);
 			}
 			InstrumentEditorForm.Settings.Save();
 			this.RefreshState();
