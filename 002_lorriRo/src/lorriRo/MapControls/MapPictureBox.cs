@@ -208,28 +208,28 @@ namespace lorriRo.MapControls
 		/// Source and destination are walked in step as 32-bit pixels, so both must share width,
 		/// height and pixel format.
 		/// </summary>
-		private unsafe void ApplyOverlay(System.IntPtr a, System.IntPtr b, int c, int d)
+		private unsafe void ApplyOverlay(System.IntPtr source, System.IntPtr target, int width, int height)
 		{
-			uint* ptr = (uint*)(void*)a;
-			uint* ptr2 = (uint*)(void*)b;
-			int num = d - 1;
-			while (num >= 0)
+			uint* src = (uint*)(void*)source;
+			uint* dst = (uint*)(void*)target;
+			int row = height - 1;
+			while (row >= 0)
 			{
-				int num2 = c - 1;
-				while (num2 >= 0)
+				int column = width - 1;
+				while (column >= 0)
 				{
-					uint num3 = *ptr;
+					uint pixel = *src;
 					// This colour is treated as transparent: those pixels keep what the
 					// destination already held.
-					if (num3 != 0xFFFF00FFu)
+					if (pixel != 0xFFFF00FFu)
 					{
-						*ptr2 = num3;
+						*dst = pixel;
 					}
-					ptr2++;
-					ptr++;
-					num2--;
+					dst++;
+					src++;
+					column--;
 				}
-				num--;
+				row--;
 			}
 		}
 
