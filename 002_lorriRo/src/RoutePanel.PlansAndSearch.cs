@@ -50,8 +50,8 @@ internal partial class RoutePanel : FormBase
 		}
 		// Results are inserted at the front in the order they arrive. With three results the route
 		// begins result0, result1, result2, followed by whatever it already held.
-		int num = 0;
-		List<lorriRo.Waypoint> list = new List<lorriRo.Waypoint>();
+		int insertAt = 0;
+		List<lorriRo.Waypoint> airwayPlaceholders = new List<lorriRo.Waypoint>();
 		foreach (lorriRo.NavDB.GeoSearchable current in results)
 		{
 			lorriRo.Waypoint waypoint = lorriRo.FlightPlan.SelectedObjectToWaypoint(RouteWaypoints, current);
@@ -59,20 +59,20 @@ internal partial class RoutePanel : FormBase
 			{
 				if (waypoint.AirwayOwner != null)
 				{
-					list.Add(waypoint);
+					airwayPlaceholders.Add(waypoint);
 				}
-				RouteWaypoints.Insert(num, waypoint);
-				num++;
+				RouteWaypoints.Insert(insertAt, waypoint);
+				insertAt++;
 			}
 		}
-		foreach (lorriRo.Waypoint current2 in list)
+		foreach (lorriRo.Waypoint placeholder in airwayPlaceholders)
 		{
 			RouteWaypoints._RemoveTakeOffEndPoints(false);
 			// Each placeholder is removed at Index - 1 and its airway is then loaded starting at
 			// that same index, so the expanded segment takes the slot the placeholder had.
-			int index = current2.Index - 1;
+			int index = placeholder.Index - 1;
 			RouteWaypoints.RemoveAt(index);
-			current2.AirwayOwner.LoadToFlightPlan(ref index);
+			placeholder.AirwayOwner.LoadToFlightPlan(ref index);
 		}
 		RefreshAfterPlanChange(StringTable.Lookup(137967));
 		// On the ground with no GPS fix, the first route waypoint becomes the current location, so
@@ -167,8 +167,8 @@ internal partial class RoutePanel : FormBase
 		{
 			location = RouteWaypoints[RouteWaypoints.Count - 1].Location;
 		}
-		bool flag = RouteWaypoints.Count > 0;
-		lorriRo.NavDB.Find.ObjectsByText(this, "", false, false, InsertSearchResults, true, flag, location, lorriRo.Coordinate.Null);
+		bool hasRoute = RouteWaypoints.Count > 0;
+		lorriRo.NavDB.Find.ObjectsByText(this, "", false, false, InsertSearchResults, true, hasRoute, location, lorriRo.Coordinate.Null);
 	}
 
 	private void InsertSearchResults(lorriRo.NavDB.GeoSearchable.ResultsList results)
@@ -194,12 +194,12 @@ internal partial class RoutePanel : FormBase
 				// A negative insertion index means there is no place inside the route, so the
 				// waypoint is appended without asking. Otherwise the user chooses between
 				// appending and inserting at that index.
-				bool flag = insertionIndex < 0;
-				if (!flag)
+				bool append = insertionIndex < 0;
+				if (!append)
 				{
-					flag = lorriRo.iMessageBox.ShowModal(this, StringTable.Lookup(132408), StringTable.Lookup(132433), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(132521), StringTable.Lookup(132532)) == lorriRo.iDialogResult.Yes;
+					append = lorriRo.iMessageBox.ShowModal(this, StringTable.Lookup(132408), StringTable.Lookup(132433), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(132521), StringTable.Lookup(132532)) == lorriRo.iDialogResult.Yes;
 				}
-				if (flag)
+				if (append)
 				{
 					RouteWaypoints.Add(waypoint);
 				}
@@ -213,30 +213,30 @@ internal partial class RoutePanel : FormBase
 		{
 			// With several results, every one is appended first. Airway results are added as
 			// single placeholder waypoints and expanded in the loop below.
-			List<lorriRo.Waypoint> list = new List<lorriRo.Waypoint>();
+			List<lorriRo.Waypoint> airwayPlaceholders = new List<lorriRo.Waypoint>();
 			foreach (lorriRo.NavDB.GeoSearchable current in results)
 			{
 				if (current.ObjectType == StringTable.Lookup(50816))
 				{
 					lorriRo.ArincDB.AirwayDef.SearchResult airwayResult = current as lorriRo.ArincDB.AirwayDef.SearchResult;
-					lorriRo.Waypoint waypoint2 = new lorriRo.Waypoint(RouteWaypoints);
-					waypoint2.AssociateToCoordinate(airwayResult.ObjectLocation);
-					waypoint2.PathOwner = new lorriRo.ArincDB.Airway(RouteWaypoints.Plan, airwayResult.Airway);
-					RouteWaypoints.Add(waypoint2);
-					list.Add(waypoint2);
+					lorriRo.Waypoint placeholder = new lorriRo.Waypoint(RouteWaypoints);
+					placeholder.AssociateToCoordinate(airwayResult.ObjectLocation);
+					placeholder.PathOwner = new lorriRo.ArincDB.Airway(RouteWaypoints.Plan, airwayResult.Airway);
+					RouteWaypoints.Add(placeholder);
+					airwayPlaceholders.Add(placeholder);
 				}
 				else
 				{
 					RouteWaypoints.Add(lorriRo.FlightPlan.SelectedObjectToWaypoint(RouteWaypoints, current));
 				}
 			}
-			foreach (lorriRo.Waypoint current2 in list)
+			foreach (lorriRo.Waypoint placeholder in airwayPlaceholders)
 			{
 				// This works the same way as in AddSearchResultsToPlan: the placeholder's slot
 				// becomes the start index for the airway's own waypoints.
-				int index = current2.Index - 1;
-				RouteWaypoints.RemoveAt(current2.Index - 1);
-				current2.AirwayOwner.LoadToFlightPlan(ref index);
+				int index = placeholder.Index - 1;
+				RouteWaypoints.RemoveAt(placeholder.Index - 1);
+				placeholder.AirwayOwner.LoadToFlightPlan(ref index);
 			}
 		}
 		flightPlan.RaiseChangedEvent(new lorriRo.FlightPlan.ChangeEvent(lorriRo.FlightPlan.ChangeEventType.Added, null));
@@ -279,11 +279,11 @@ internal partial class RoutePanel : FormBase
 			return;
 		}
 		int offset = ComputeCenteredOffset(height, first.Top, last.Bottom);
-		foreach (ControlBase control2 in controls)
+		foreach (ControlBase control in controls)
 		{
-			if (control2 != null)
+			if (control != null)
 			{
-				control2.Top += offset;
+				control.Top += offset;
 			}
 		}
 	}
@@ -294,8 +294,8 @@ internal partial class RoutePanel : FormBase
 	/// </summary>
 	private static int ComputeCenteredOffset(int available, int start, int end)
 	{
-		int num = end - start;
-		return (available - num) / 2 - start;
+		int span = end - start;
+		return (available - span) / 2 - start;
 	}
 
 	private void ClearRoute()
