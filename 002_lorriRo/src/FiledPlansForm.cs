@@ -34,9 +34,9 @@ internal class FiledPlansForm : FormBase
     this.BeginLayout();
     int gap = 10;
     int left = gap;
-    int num1 = 160;
+    int buttonWidth = 160;
     if (Constants.IsCompactLayout && Constants.Width < 700)
-      num1 = 120;
+      buttonWidth = 120;
     this.Title = StringTable.Lookup(236319);
     this.LayoutMetrics.TitleFont = (Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold);
     int top = this.LayoutMetrics.TitleHeight + 5;
@@ -48,16 +48,16 @@ internal class FiledPlansForm : FormBase
     this.planList.SelectionChanged += new Action<SelectableList<string>>(this.OnSelectionChanged);
     this.ContentPanel = this.planList;
     top = this.ContentPanel.Bottom + 10;
-    this.deleteButton = this.AddButton(StringTable.Lookup(178875), left, top, num1, new Action<ControlBase, Point>(this.OnDeleteClicked));
+    this.deleteButton = this.AddButton(StringTable.Lookup(178875), left, top, buttonWidth, new Action<ControlBase, Point>(this.OnDeleteClicked));
     this.deleteButton.Enabled = false;
-    // Open and Close sit against the right edge, each num1 wide with a gap after it; Delete stays
+    // Open and Close sit against the right edge, each buttonWidth wide with a gap after it; Delete stays
     // at the left.
-    int x = this.Width - 2 * (gap + num1);
-    this.openButton = this.AddButton(StringTable.Lookup(188504), x, top, num1, new Action<ControlBase, Point>(this.OnOpenClicked));
+    int x = this.Width - 2 * (gap + buttonWidth);
+    this.openButton = this.AddButton(StringTable.Lookup(188504), x, top, buttonWidth, new Action<ControlBase, Point>(this.OnOpenClicked));
     this.openButton.Highlighted = true;
     this.openButton.Enabled = false;
-    int x1 = x + (num1 + gap);
-    this.closeButton = this.AddButton(StringTable.Lookup(59037), x1, top, num1, new Action<ControlBase, Point>(this.OnCloseClicked));
+    int closeX = x + (buttonWidth + gap);
+    this.closeButton = this.AddButton(StringTable.Lookup(59037), closeX, top, buttonWidth, new Action<ControlBase, Point>(this.OnCloseClicked));
     this.LoadPlans();
     this.EndLayout();
   }
@@ -72,13 +72,13 @@ internal class FiledPlansForm : FormBase
   {
     try
     {
-      bool flag = this.SelectedFile != null;
+      bool hasSelection = this.SelectedFile != null;
       // Buttons and the status message change only when the selection state flips, so repeated
       // content changes with the same state do nothing.
-      if (flag != this.deleteButton.Enabled)
+      if (hasSelection != this.deleteButton.Enabled)
       {
-        this.deleteButton.Enabled = flag;
-        this.openButton.Enabled = flag;
+        this.deleteButton.Enabled = hasSelection;
+        this.openButton.Enabled = hasSelection;
         this.StatusNotifier.ShowMessage(StringTable.Lookup(160011));
       }
     }
@@ -255,42 +255,42 @@ internal class FiledPlansForm : FormBase
     try
     {
       string fileNameFromPath = Utilities.Paths.GetFileNameFromPath(path);
-      int num1 = fileNameFromPath.IndexOf(' ');
+      int spaceIndex = fileNameFromPath.IndexOf(' ');
       // Only names with a space at index 10 are parsed; the first 17 characters hold a timestamp
       // with fields at offsets 0 (4-digit year), 5, 8, 11 and 14. Any other name yields null.
-      if (num1 == 10)
+      if (spaceIndex == 10)
       {
-        string str1 = fileNameFromPath.Substring(0, 17);
-        int year = this.ParseInt(str1.Substring(0, 4));
-        int mon = this.ParseInt(str1.Substring(5, 2));
-        int day = this.ParseInt(str1.Substring(8, 2));
-        int hour = this.ParseInt(str1.Substring(11, 2));
-        int min = this.ParseInt(str1.Substring(14, 2));
+        string timestamp = fileNameFromPath.Substring(0, 17);
+        int year = this.ParseInt(timestamp.Substring(0, 4));
+        int mon = this.ParseInt(timestamp.Substring(5, 2));
+        int day = this.ParseInt(timestamp.Substring(8, 2));
+        int hour = this.ParseInt(timestamp.Substring(11, 2));
+        int min = this.ParseInt(timestamp.Substring(14, 2));
         // A field that fails to parse becomes 0, and a zero month or day makes this constructor
         // throw; the catch below then logs the path and the entry gets a null name.
         DateTime time = new DateTime(year, mon, day, hour, min, 0);
         // The route text starts at index 17, right past the timestamp, and runs to the
         // first '.', so dots inside the route would cut it short.
-        string str2 = fileNameFromPath.Substring(17).Split('.')[0];
+        string route = fileNameFromPath.Substring(17).Split('.')[0];
         int result = 0;
         // When the marker is present, the part after the first '_' must parse as the amendment
         // number; a name that fails is logged and dropped by returning null.
-        if (str2.Contains(StringTable.Lookup(54255)))
+        if (route.Contains(StringTable.Lookup(54255)))
         {
-          string[] strArray = str2.Split('_');
-          str2 = strArray[0];
+          string[] strArray = route.Split('_');
+          route = strArray[0];
           if (!Utilities.TryParse(strArray[1], ref result))
           {
-            Log.Error(StringTable.Lookup(230744), (object) strArray[1], (object) str2);
+            Log.Error(StringTable.Lookup(230744), (object) strArray[1], (object) route);
             return (string) null;
           }
         }
-        string str3 = FlightPlan.FiledPlan.GetDisplayTimeFormat(time) + StringTable.Lookup(36245) + str2;
+        string displayName = FlightPlan.FiledPlan.GetDisplayTimeFormat(time) + StringTable.Lookup(36245) + route;
         // An amendment suffix is shown only for numbers above 1, so a plain name and amendment 1
         // both show date and route alone.
         if (result > 1)
-          str3 = str3 + StringTable.Lookup(36769) + result + StringTable.Lookup(36248);
-        return str3;
+          displayName = displayName + StringTable.Lookup(36769) + result + StringTable.Lookup(36248);
+        return displayName;
       }
     }
     catch (Exception ex)
