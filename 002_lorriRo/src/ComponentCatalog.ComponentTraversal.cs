@@ -76,17 +76,17 @@ internal partial class ComponentCatalog : FormBase
 
 		public void SetMapDataState(lorriRo.Forms.MapDataState dataState, params lorriRo.Updating.StateCode[] states)
 		{
-			for (int num = 0; num < states.Length; num++)
+			for (int i = 0; i < states.Length; i++)
 			{
-				StateEntries[(byte)states[num]].DataState = dataState;
+				StateEntries[(byte)states[i]].DataState = dataState;
 			}
 		}
 
 		public void ToggleStates(params lorriRo.Updating.StateCode[] states)
 		{
-			for (int num = 0; num < states.Length; num++)
+			for (int i = 0; i < states.Length; i++)
 			{
-				StateEntries[(byte)states[num]].IsVisible = !StateEntries[(byte)states[num]].IsVisible;
+				StateEntries[(byte)states[i]].IsVisible = !StateEntries[(byte)states[i]].IsVisible;
 				// Selections are reapplied after each state here, unlike ApplyStateFlags, which
 				// reapplies once after the whole batch.
 				ApplyStateSelections();
@@ -95,18 +95,18 @@ internal partial class ComponentCatalog : FormBase
 
 		public void SetStatesEnabled(bool enabled, params lorriRo.Updating.StateCode[] states)
 		{
-			for (int num = 0; num < states.Length; num++)
+			for (int i = 0; i < states.Length; i++)
 			{
-				StateEntries[(byte)states[num]].IsVisible = enabled;
+				StateEntries[(byte)states[i]].IsVisible = enabled;
 				ApplyStateSelections();
 			}
 		}
 
 		public void ApplyStateFlags(bool enabled, params lorriRo.Updating.StateCode[] states)
 		{
-			for (int num = 0; num < states.Length; num++)
+			for (int i = 0; i < states.Length; i++)
 			{
-				StateEntries[(byte)states[num]].IsVisible = enabled;
+				StateEntries[(byte)states[i]].IsVisible = enabled;
 			}
 			ApplyStateSelections();
 		}
@@ -173,13 +173,13 @@ internal partial class ComponentCatalog : FormBase
 				{
 					continue;
 				}
-				foreach (lorriRo.Updating.Component current2 in component.Components)
+				foreach (lorriRo.Updating.Component member in component.Components)
 				{
 					// A file is removed when either its group or the component itself is
 					// deselected, and only if a local copy exists.
-					if (!(component.IsSelected && current2.IsSelected) && current2.LocalSize != 0L)
+					if (!(component.IsSelected && member.IsSelected) && member.LocalSize != 0L)
 					{
-						current2.RemoveLocalFile();
+						member.RemoveLocalFile();
 					}
 				}
 			}
@@ -197,22 +197,22 @@ internal partial class ComponentCatalog : FormBase
 					removableBytes += current.LocalSize;
 					continue;
 				}
-				foreach (lorriRo.Updating.Component current2 in current.Components)
+				foreach (lorriRo.Updating.Component component in current.Components)
 				{
-					if (current2.IsSelected)
+					if (component.IsSelected)
 					{
-						if (current2.IsDownloadPossible)
+						if (component.IsDownloadPossible)
 						{
 							downloadCount++;
-							downloadBytes += current2.Size;
+							downloadBytes += component.Size;
 						}
 						// The size of every selected component counts toward the selected total,
 						// even when it has nothing to download.
-						selectedBytes += current2.Size;
+						selectedBytes += component.Size;
 					}
 					else
 					{
-						removableBytes += current2.LocalSize;
+						removableBytes += component.LocalSize;
 					}
 				}
 			}
@@ -227,17 +227,17 @@ internal partial class ComponentCatalog : FormBase
 		{
 			foreach (lorriRo.Updating.ComponentGroup item in ComponentManifest.ComponentGroups)
 			{
-				foreach (lorriRo.Updating.Component current2 in item.Components)
+				foreach (lorriRo.Updating.Component component in item.Components)
 				{
 					bool selected = false;
 					// A component listed under several states is selected when any of those states
 					// is visible. Otherwise its single state decides.
-					if (current2.StateMemberships != null)
+					if (component.StateMemberships != null)
 					{
-						lorriRo.Updating.StateCode[] stateMemberships = current2.StateMemberships;
-						for (int num = 0; num < stateMemberships.Length; num++)
+						lorriRo.Updating.StateCode[] stateMemberships = component.StateMemberships;
+						for (int i = 0; i < stateMemberships.Length; i++)
 						{
-							if (StateEntries[(byte)stateMemberships[num]].IsVisible)
+							if (StateEntries[(byte)stateMemberships[i]].IsVisible)
 							{
 								selected = true;
 								break;
@@ -246,11 +246,11 @@ internal partial class ComponentCatalog : FormBase
 					}
 					else
 					{
-						selected = StateEntries[(byte)current2.SingleStateMembership].IsVisible;
+						selected = StateEntries[(byte)component.SingleStateMembership].IsVisible;
 					}
-					if (current2.IsSelected != selected)
+					if (component.IsSelected != selected)
 					{
-						current2.IsSelected = selected;
+						component.IsSelected = selected;
 					}
 				}
 			}
@@ -262,31 +262,31 @@ internal partial class ComponentCatalog : FormBase
 			// Visits every state index from 54 down to 0, matching the 55 entries of StateFlags.
 			// Each state takes the highest data state among components of selected groups,
 			// starting from Current.
-			for (int num = 54; num >= 0; num--)
+			for (int stateIndex = 54; stateIndex >= 0; stateIndex--)
 			{
-				System.Collections.Generic.List<lorriRo.Updating.Component> list = StateMembershipMap.ComponentsBySingleState[num];
-				if (list == null)
+				System.Collections.Generic.List<lorriRo.Updating.Component> stateComponents = StateMembershipMap.ComponentsBySingleState[stateIndex];
+				if (stateComponents == null)
 				{
 					continue;
 				}
-				lorriRo.Forms.MapDataState mapDataState2 = lorriRo.Forms.MapDataState.Current;
-				foreach (lorriRo.Updating.Component current2 in list)
+				lorriRo.Forms.MapDataState highestState = lorriRo.Forms.MapDataState.Current;
+				foreach (lorriRo.Updating.Component component in stateComponents)
 				{
-					if (!current2.ParentComponentGroup.IsSelected)
+					if (!component.ParentComponentGroup.IsSelected)
 					{
 						continue;
 					}
 					// The component status indexes mapDataStates, so status must stay within 0 to
 					// 6.
-					lorriRo.Forms.MapDataState mapDataState = mapDataStates[(int)current2.Status];
-					if (mapDataState > mapDataState2)
+					lorriRo.Forms.MapDataState mapDataState = mapDataStates[(int)component.Status];
+					if (mapDataState > highestState)
 					{
-						mapDataState2 = mapDataState;
+						highestState = mapDataState;
 					}
 				}
-				if (StateEntries[num].DataState != mapDataState2)
+				if (StateEntries[stateIndex].DataState != highestState)
 				{
-					StateEntries[num].DataState = mapDataState2;
+					StateEntries[stateIndex].DataState = highestState;
 				}
 			}
 		}
@@ -318,17 +318,17 @@ internal partial class ComponentCatalog : FormBase
 			componentGroup.IsSelected = selected;
 			// Keeps deselectedGroups free of duplicates: a group code is added only when it is
 			// missing and removed only when it is present.
-			int num = deselectedGroups.IndexOf(groupCode);
+			int deselectedIndex = deselectedGroups.IndexOf(groupCode);
 			if (!componentGroup.IsSelected)
 			{
-				if (num < 0)
+				if (deselectedIndex < 0)
 				{
 					deselectedGroups.Add(groupCode);
 				}
 			}
-			else if (num >= 0)
+			else if (deselectedIndex >= 0)
 			{
-				deselectedGroups.RemoveAt(num);
+				deselectedGroups.RemoveAt(deselectedIndex);
 			}
 		}
 
