@@ -53,22 +53,22 @@ internal partial class AirportMapLayer : FormBase
             _ = FontScaling.Font18Bold;
             int item_width = 80;
             int w = 278;
-            int x2 = 1 + size.X;
-            int x3 = x2 + item_width;
-            int y2 = 5;
+            int labelX = 1 + size.X;
+            int valueX = labelX + item_width;
+            int rowY = 5;
             int item_height = 28;
-            int y = item_height + 2;
+            int rowStep = item_height + 2;
             OutlinedLayer background = this.Add<OutlinedLayer>(new OutlinedLayer(size, ColorPalette.Black));
             background.OutlinePen = MapStyleCatalog.BlackPen2;
             this.Layer.RegisterControl(background);
-            LabelLayer code_label = this.Add<LabelLayer>(new LabelLayer(this.Airport.AirportCode.StringValue, new Rectangle(x2, y2, item_width, item_height), 0, CodeStyle));
+            LabelLayer code_label = this.Add<LabelLayer>(new LabelLayer(this.Airport.AirportCode.StringValue, new Rectangle(labelX, rowY, item_width, item_height), 0, CodeStyle));
             // The identifier style reflects whether the airport has ATC.
             code_label.Style = info.HasATC == Bool3.Yes ? AirportMenuBuilder.AtcStyle : AirportMenuBuilder.NoAtcStyle;
             code_label.TextColor = (iColor)iColors.Black;
-            Rectangle inside_rect = new Rectangle(x3, y2, w - 30, item_height);
+            Rectangle inside_rect = new Rectangle(valueX, rowY, w - 30, item_height);
             this.Add<LabelLayer>(new LabelLayer(this.Airport.AirportName, inside_rect, 0, DataStyle));
-            this.Add<PushButton>(new PushButton(StringTable.Lookup(36803), new Rectangle((inside_rect.Right - 1), (y2 - 1), (32), (item_height + 2)))).Clicked += OnInfoClicked;
-            y2 += y;
+            this.Add<PushButton>(new PushButton(StringTable.Lookup(36803), new Rectangle((inside_rect.Right - 1), (rowY - 1), (32), (item_height + 2)))).Clicked += OnInfoClicked;
+            rowY += rowStep;
             Altitude a = Altitude.FromFeet(info.Elevation + info.PatternAltitude);
             string patt_alt;
             // The pattern altitude is shown as field elevation plus pattern height, and only when
@@ -78,30 +78,30 @@ internal partial class AirportMapLayer : FormBase
                 patt_alt = a.Feet + StringTable.Lookup(93921);
             else
                 patt_alt = StringTable.Lookup(93932);
-            this.Add<LabelLayer>(new LabelLayer(StringTable.Lookup(122564), new Rectangle(x2, y2, item_width, item_height), 0, LabelStyle));
-            this.Add<LabelLayer>(new LabelLayer(patt_alt, new Rectangle(x3, y2, w, item_height), 0, ValueStyle));
-            y2 += y;
+            this.Add<LabelLayer>(new LabelLayer(StringTable.Lookup(122564), new Rectangle(labelX, rowY, item_width, item_height), 0, LabelStyle));
+            this.Add<LabelLayer>(new LabelLayer(patt_alt, new Rectangle(valueX, rowY, w, item_height), 0, ValueStyle));
+            rowY += rowStep;
             var latest_winds = this.Weather.Winds;
             // The gust is shown only when it exceeds the steady wind speed.
             string wind_speed_str = latest_winds.GustSpeed > latest_winds.WindSpeed ?
                 latest_winds.WindSpeed + StringTable.Lookup(44962) + latest_winds.GustSpeed + StringTable.Lookup(93946) :
                 latest_winds.WindSpeed + StringTable.Lookup(93946);
-            this.Add<LabelLayer>(new LabelLayer(StringTable.Lookup(93951), new Rectangle(x2, y2, item_width, item_height), 0, LabelStyle));
+            this.Add<LabelLayer>(new LabelLayer(StringTable.Lookup(93951), new Rectangle(labelX, rowY, item_width, item_height), 0, LabelStyle));
             // A null wind direction gets a fixed prefix in place of degrees.
             if (latest_winds.Winddir.IsNull)
-                this.Add<LabelLayer>(new LabelLayer(StringTable.Lookup(93892) + wind_speed_str, new Rectangle(x3, y2, w, item_height), 0, ValueStyle));
+                this.Add<LabelLayer>(new LabelLayer(StringTable.Lookup(93892) + wind_speed_str, new Rectangle(valueX, rowY, w, item_height), 0, ValueStyle));
             else
-                this.Add<LabelLayer>(new LabelLayer(latest_winds.Winddir.Degrees360 + StringTable.Lookup(93899) + wind_speed_str, new Rectangle(x3, y2, w, item_height), 0, ValueStyle));
-            // y2 restarts at 0 for the runway rows added to the details panel. Each
+                this.Add<LabelLayer>(new LabelLayer(latest_winds.Winddir.Degrees360 + StringTable.Lookup(93899) + wind_speed_str, new Rectangle(valueX, rowY, w, item_height), 0, ValueStyle));
+            // rowY restarts at 0 for the runway rows added to the details panel. Each
             // CreateForRunway call advances it through ref.
-            y2 = 0;
+            rowY = 0;
             int type1 = 0;
             foreach (AirportRunway ar in info.SortRunwaysForBestHeadwind(latest_winds.Winddir))
             {
                 // A runway is listed when it has a reciprocal ID or is at least 150 ft long.
                 if (!string.IsNullOrEmpty(ar.ReciprocalDirection.ID) || ar.Length.Feet >= 150)
                 {
-                    var rd = OverlayRenderer.CreateForRunway(ar, this.Weather, type1, ref y2);
+                    var rd = OverlayRenderer.CreateForRunway(ar, this.Weather, type1, ref rowY);
                     fbo_group.Add<OverlayRenderer>(rd);
                 }
             }
@@ -159,15 +159,15 @@ internal partial class AirportMapLayer : FormBase
         ImageGallery.GalleryEntry selected = ButtonBar.Selected;
         ViewStateHolder.UseHighlight = AppState.Map.QuickDrawMode;
         // Center of the layer in screen space; the margin is a quarter of the width. A width of
-        // 800 gives a1 = 400 and a margin of 200.
-        int a1 = Width >> 1;
-        int b1 = Height >> 1;
+        // 800 gives halfWidth = 400 and a margin of 200.
+        int halfWidth = Width >> 1;
+        int halfHeight = Height >> 1;
         Point xy_00 = this.Origin;
-        int x1 = xy_00.X + a1;
+        int centerX = xy_00.X + halfWidth;
         xy_00 = this.Origin;
-        int y1 = xy_00.Y + b1;
-        ViewStateHolder.Center = new Point(x1, y1);
-        ViewStateHolder.Margin = a1 >> 1;
+        int centerY = xy_00.Y + halfHeight;
+        ViewStateHolder.Center = new Point(centerX, centerY);
+        ViewStateHolder.Margin = halfWidth >> 1;
 
         if (selected == FirstTab)
         {
@@ -370,17 +370,17 @@ internal partial class AirportMapLayer : FormBase
         if (pts != null)
         {
             var rect = MathUtil.FindBoundingRectangle(pts);
-            int c1 = rect.Width >> 1;
-            int c4 = rect.Height >> 1;
-            int c2 = rect.X + c1;
-            int c3 = rect.Y + c4;
+            int halfWidth = rect.Width >> 1;
+            int halfHeight = rect.Height >> 1;
+            int centerX = rect.X + halfWidth;
+            int centerY = rect.Y + halfHeight;
             // Ring radius is the half-diagonal of the outline's bounding box plus 7. For a 60x80
             // box the halves are 30 and 40, so the radius is 50 + 7 = 57, centered on the box's
             // middle.
-            zoom = (int)Math.Sqrt((c1) * (c1) + (c4) * (c4));
+            zoom = (int)Math.Sqrt((halfWidth) * (halfWidth) + (halfHeight) * (halfHeight));
             zoom += 7;
-            screen_x = c2;
-            screen_y = c3;
+            screen_x = centerX;
+            screen_y = centerY;
         }
         else
             AppState.Map.CurrentMap.Projection.CoordToScreenXY(report.Location, out screen_x, out screen_y);
