@@ -108,10 +108,10 @@ namespace lorriRo.Vision3D
                 bufferID[0] = BufferID;
             }
 
-            private bool CheckError(int num)
+            private bool CheckError(int errorCode)
             {
-                // Checks from this class are reported as 300 plus num.
-                return Renderer3D.WarnError(num + 300);
+                // Checks from this class are reported as 300 plus errorCode.
+                return Renderer3D.WarnError(errorCode + 300);
             }
 
             /// <summary>
@@ -222,13 +222,13 @@ namespace lorriRo.Vision3D
                 def.StartIndex = VertexCount;
                 def.IsInUse = true;
                 var count = def.Count;
-                var flag = VertexCount + count;
-                if (flag > MaxVertexCount)
+                var newVertexCount = VertexCount + count;
+                if (newVertexCount > MaxVertexCount)
                 {
                     // For example, with MaxVertexCount 1000, VertexCount 990 and count 20, the
                     // overflow is 10, so only 10 are reserved.
-                    var num = flag - MaxVertexCount;
-                    if (num >= count)
+                    var overflow = newVertexCount - MaxVertexCount;
+                    if (overflow >= count)
                     {
                         Log.WarnLimited("buffer full", new object[]
                         {
@@ -238,8 +238,8 @@ namespace lorriRo.Vision3D
                         return IntPtr.Zero;
                     }
 
-                    count = (ushort) (count - num);
-                    flag = VertexCount + count;
+                    count = (ushort) (count - overflow);
+                    newVertexCount = VertexCount + count;
                 }
 
                 var totalCegBytes = (uint) (count * VertexByteSize);
@@ -253,8 +253,8 @@ namespace lorriRo.Vision3D
             {
                 // Computed from this frame's VertexCount before the copy.
                 var count = VertexCount - startIndex;
-                var num = startIndex * VertexByteSize;
-                IntPtr srcPtr = new IntPtr(swapNativePtr + num);
+                var byteOffset = startIndex * VertexByteSize;
+                IntPtr srcPtr = new IntPtr(swapNativePtr + byteOffset);
                 CopyToBuffer(srcPtr, vertCount);
                 return count;
             }
@@ -265,30 +265,30 @@ namespace lorriRo.Vision3D
             /// </summary>
             public unsafe int CopyIndicesFromPrevBuffer(int indexOffset, ushort startIndex, ushort count)
             {
-                var count2 = VertexCount - startIndex;
+                var countAfterStart = VertexCount - startIndex;
                 if (count > MaxVertexCount - VertexCount)
                 {
                     count = (ushort) (MaxVertexCount - VertexCount);
                 }
                 var num = startIndex * VertexByteSize;
                 IntPtr srcPtr = new IntPtr(swapNativePtr + num);
-                var ptr = (ushort*) (void*) (IntPtr) srcPtr;
-                IntPtr ptr2 = new IntPtr(CopyPtr);
-                var ptr3 = (ushort*) (void*) (IntPtr) ptr2;
+                var src = (ushort*) (void*) (IntPtr) srcPtr;
+                IntPtr dstPtr = new IntPtr(CopyPtr);
+                var dst = (ushort*) (void*) (IntPtr) dstPtr;
                 var result = 0;
                 while (result < count)
                 {
-                    var num2 = (ushort) (*ptr + indexOffset);
-                    *ptr3 = num2;
-                    ptr++;
-                    ptr3++;
+                    var shiftedIndex = (ushort) (*src + indexOffset);
+                    *dst = shiftedIndex;
+                    src++;
+                    dst++;
                     result++;
                 }
 
                 num = (uint) (count * VertexByteSize);
                 CopyPtr += (int) num;
                 VertexCount += count;
-                return count2;
+                return countAfterStart;
             }
 
             /// <summary>
@@ -297,11 +297,11 @@ namespace lorriRo.Vision3D
             /// </summary>
             public void CopyToBuffer(IntPtr srcPtr, ushort vertCount)
             {
-                var num = VertexCount + vertCount;
-                var num2 = num - MaxVertexCount;
-                if (num2 > 0)
+                var newVertexCount = VertexCount + vertCount;
+                var overflow = newVertexCount - MaxVertexCount;
+                if (overflow > 0)
                 {
-                    if (num2 >= vertCount)
+                    if (overflow >= vertCount)
                     {
                         Log.WarnLimited("buffer full", new object[]
                         {
@@ -311,8 +311,8 @@ namespace lorriRo.Vision3D
                         return;
                     }
 
-                    vertCount = (ushort) (vertCount - num2);
-                    num = VertexCount + vertCount;
+                    vertCount = (ushort) (vertCount - overflow);
+                    newVertexCount = VertexCount + vertCount;
                 }
 
                 var totalBytes = (uint) (vertCount * VertexByteSize);
