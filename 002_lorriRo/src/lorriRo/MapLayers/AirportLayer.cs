@@ -615,19 +615,19 @@ namespace lorriRo.MapLayers
                     List<AirportLayer.PlacedLabel>.Enumerator enumerator = this.placedLabels.GetEnumerator();
                     AirportLayer.PlacedLabel label = this.placedLabels[i];
                     Rectangle rectangle = label.Bounds;
-                    bool flag = false;
+                    bool overlapped = false;
                     while (enumerator.MoveNext()) {
                         AirportLayer.PlacedLabel other = enumerator.Current;
                         // Labels with the same code never push each other, which also skips
                         // comparing a label with itself. Each overlap moves the working rectangle
                         // in turn, in one pass without repeating.
                         if (rectangle.IntersectsWith(other.Bounds) && label.AirportCode != other.AirportCode) {
-                            flag = true;
+                            overlapped = true;
                             MathUtil.ResolveRectangleOverlap(ref rectangle, other.Bounds);
                         }
                     }
                     // Only moved labels are written back, because PlacedLabel is a struct copy.
-                    if (flag) {
+                    if (overlapped) {
                         label.Bounds = rectangle;
                         this.placedLabels[i] = label;
                     }
@@ -681,8 +681,8 @@ namespace lorriRo.MapLayers
         {
             // Below scale 69000 the ID is also queued for the outlined pass and is drawn outlined
             // now. With deferOnly set, only the queued copy is drawn.
-            bool flag = map.MapInfo.Scale < 69000;
-            if (flag) {
+            bool outlined = map.MapInfo.Scale < 69000;
+            if (outlined) {
                 AirportLayer.DeferredLabel label = default(AirportLayer.DeferredLabel);
                 label.Text = runwayId;
                 label.X = x;
@@ -690,7 +690,7 @@ namespace lorriRo.MapLayers
                 AirportLayer.deferredLabels.Add(label);
             }
             if (!deferOnly) {
-                this.DrawRunwayIdText(map, runwayId, x, y, flag);
+                this.DrawRunwayIdText(map, runwayId, x, y, outlined);
             }
         }
 
@@ -777,26 +777,26 @@ namespace lorriRo.MapLayers
             int e;
             int g;
             string text = "";
-            bool flag;
-            bool flag2;
+            bool showName;
+            bool showIdentifier;
             if (airport.IsPublic) {
                 if (airport.HasAtc == Bool3.Yes) {
-                    flag = (map.MapInfo.Scale < 900000);
-                    flag2 = (map.MapInfo.Scale < 1200000);
+                    showName = (map.MapInfo.Scale < 900000);
+                    showIdentifier = (map.MapInfo.Scale < 1200000);
                 } else {
-                    flag2 = (map.MapInfo.Scale < 800000);
-                    flag = (map.MapInfo.Scale < 600000);
+                    showIdentifier = (map.MapInfo.Scale < 800000);
+                    showName = (map.MapInfo.Scale < 600000);
                 }
             } else {
-                flag2 = (map.MapInfo.Scale < 300000);
-                flag = (map.MapInfo.Scale < 250000);
+                showIdentifier = (map.MapInfo.Scale < 300000);
+                showName = (map.MapInfo.Scale < 250000);
             }
-            flag2 = (flag2 && this.ShowIdentifier != TriState.False);
-            flag = (flag && this.ShowName != TriState.False);
+            showIdentifier = (showIdentifier && this.ShowIdentifier != TriState.False);
+            showName = (showName && this.ShowName != TriState.False);
             // Only the identifier becomes text. With just the name flag on, an empty-text label is
             // still placed.
-            if (flag2 || flag) {
-                if (flag2) {
+            if (showIdentifier || showName) {
+                if (showIdentifier) {
                     text = airport.AirportCode;
                 }
                 g = (int)Math.Round(24575.999959621615);
