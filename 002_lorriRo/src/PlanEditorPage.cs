@@ -149,15 +149,15 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         this.FlightTypeField = this.CreateField(StringTable.Lookup(190071), "", action, false, ref top, false);
         this.SpecialHandlingField = this.CreateField(StringTable.Lookup(190019), "", action, false, ref top, false);
 
-        Action<ControlBase, bool> action2 = new Action<ControlBase, bool>(this.OnMenuFieldChanged);
+        Action<ControlBase, bool> menuFieldChanged = new Action<ControlBase, bool>(this.OnMenuFieldChanged);
         // The aircraft picker is turned off once the plan is past Filed or cannot be edited. The
         // profile button depends on the same condition.
         if (!this.canEdit || this.Plan.State > FiledPlanState.Filed)
         {
-            action2 = null;
+            menuFieldChanged = null;
         }
 
-        this.AircraftIdField = this.CreateField(StringTable.Lookup(165004), this.Plan.AircraftID, action2, false, ref top, false);
+        this.AircraftIdField = this.CreateField(StringTable.Lookup(165004), this.Plan.AircraftID, menuFieldChanged, false, ref top, false);
         // On narrow screens, aircraft type gets its own row. On wide screens it is folded into the
         // aircraft ID text in LoadAircraftFields.
         if (!this.isWideLayout)
@@ -167,7 +167,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
 
         if (this.canEdit)
         {
-            if (action2 != null)
+            if (menuFieldChanged != null)
             {
                 // The profile button takes 80 pixels on screens narrower than 600, or 120
                 // otherwise. The aircraft ID field shrinks by the button width plus a 10-pixel
@@ -185,20 +185,20 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         // Only the part of the special equipment before its first space is used. With no space, or
         // a space at index 0, an empty string is used.
         int spaceIndex = string.IsNullOrEmpty(this.Plan.SpecialEquip) ? -1 : this.Plan.SpecialEquip.IndexOf(' ');
-        string text4;
-        string text5;
-        FiledPlan.SpecialEquip_BindTextBox(spaceIndex > 0 ? this.Plan.SpecialEquip.Substring(0, spaceIndex) : "", this.Plan.SpecialEquip_PBN, out text4, out text5);
-        this.EquipmentField = this.CreateField(StringTable.Lookup(190112), text4, null, false, ref top, false);
-        this.EquipmentField.Caption = text5;
-        FiledPlan.Surveillance_BindTextBox(this.Plan.SurveilEquip, out text4, out text5);
-        this.SurveillanceField = this.CreateField(StringTable.Lookup(165856), text4, null, false, ref top, false);
-        this.SurveillanceField.Caption = text5;
+        string fieldText;
+        string caption;
+        FiledPlan.SpecialEquip_BindTextBox(spaceIndex > 0 ? this.Plan.SpecialEquip.Substring(0, spaceIndex) : "", this.Plan.SpecialEquip_PBN, out fieldText, out caption);
+        this.EquipmentField = this.CreateField(StringTable.Lookup(190112), fieldText, null, false, ref top, false);
+        this.EquipmentField.Caption = caption;
+        FiledPlan.Surveillance_BindTextBox(this.Plan.SurveilEquip, out fieldText, out caption);
+        this.SurveillanceField = this.CreateField(StringTable.Lookup(165856), fieldText, null, false, ref top, false);
+        this.SurveillanceField.Caption = caption;
         // The wake turbulence row exists only when the plan has a value. Later code checks the
         // field for null.
         if (!string.IsNullOrEmpty(this.Plan.WakeTurbulence))
         {
-            FiledPlan.Surveillance_BindTextBox(this.Plan.WakeTurbulence, out text4, out text5);
-            this.WakeTurbulenceField = this.CreateField(StringTable.Lookup(165768), text4, null, false, ref top, false);
+            FiledPlan.Surveillance_BindTextBox(this.Plan.WakeTurbulence, out fieldText, out caption);
+            this.WakeTurbulenceField = this.CreateField(StringTable.Lookup(165768), fieldText, null, false, ref top, false);
         }
         // The field first shows raw knots. LoadAircraftFields later rewrites it with the cruise
         // speed conversion factor applied.
@@ -207,14 +207,14 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         this.DeparturePointField = this.CreateField(StringTable.Lookup(190136), "", this.OnDeparturePointChanged, false, ref top, true);
         this.DeparturePointField.ShowBorder = false;
         this.DeparturePointField.MaxLength = 7;
-        Action<ControlBase, bool> action3 = new Action<ControlBase, bool>(this.OnDepartureTimeChanged);
+        Action<ControlBase, bool> departureTimeChanged = new Action<ControlBase, bool>(this.OnDepartureTimeChanged);
         if (!this.Plan.CanEditDepartureInstant())
         {
-            action3 = null;
+            departureTimeChanged = null;
         }
         // The departure time is changed only through the time dialog, and only while the plan
         // allows it. The field itself is locked against typing.
-        this.DepartureTimeField = this.CreateField(StringTable.Lookup(190088), StringTable.Lookup(46263), action3, false, ref top, false);
+        this.DepartureTimeField = this.CreateField(StringTable.Lookup(190088), StringTable.Lookup(46263), departureTimeChanged, false, ref top, false);
         this.DepartureTimeField.IsLocked = true;
         // The time-to-departure row is shown only for plans that are neither completed nor
         // expired. Later updates check it for null.
@@ -255,12 +255,12 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         this.Alternate2Field.MaxLength = 7;
 
         bool accountEditable = !this.Plan.WasFiled;
-        Action<ControlBase, bool> action4 = new Action<ControlBase, bool>(this.OnPilotAccountChanged);
+        Action<ControlBase, bool> pilotAccountChanged = new Action<ControlBase, bool>(this.OnPilotAccountChanged);
         if (!accountEditable)
         {
-            action4 = null;
+            pilotAccountChanged = null;
         }
-        this.PilotAccountField = this.CreateField(StringTable.Lookup(188776), this.Plan.PilotAccountName, action4, false, ref top, accountEditable);
+        this.PilotAccountField = this.CreateField(StringTable.Lookup(188776), this.Plan.PilotAccountName, pilotAccountChanged, false, ref top, accountEditable);
         this.PilotAccountField.Decoration = InputMode.EmailMode;
         this.PilotNameField = this.CreateField(StringTable.Lookup(188754), this.Plan.PilotName, this.OnPilotNameChanged, false, ref top, true);
         this.PilotNameField.IsRightAligned = true;
@@ -953,13 +953,13 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         {
             // The code and airport name together are limited to 20 characters. For a 4-character
             // code, a name longer than 16 is cut to 14 characters plus a suffix.
-            int num = 20 - text.Length;
-            string text2 = (string)header.AirportName;
-            if (text2.Length > num)
+            int maxNameLength = 20 - text.Length;
+            string airportName = (string)header.AirportName;
+            if (airportName.Length > maxNameLength)
             {
-                text2 = text2.Substring(0, num - 2) + StringTable.Lookup(43433);
+                airportName = airportName.Substring(0, maxNameLength - 2) + StringTable.Lookup(43433);
             }
-            field.Caption = text2;
+            field.Caption = airportName;
         }
         else
         {
@@ -1005,13 +1005,13 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         {
             return;
         }
-        string value = FiledPlan.GetWaypointCode(flightPlan.Route.FirstWaypoint, true);
-        string value2 = FiledPlan.GetWaypointCode(flightPlan.Route.LastWaypoint, false);
-        if (this.Plan.DeparturePoint != value)
+        string departureCode = FiledPlan.GetWaypointCode(flightPlan.Route.FirstWaypoint, true);
+        string destinationCode = FiledPlan.GetWaypointCode(flightPlan.Route.LastWaypoint, false);
+        if (this.Plan.DeparturePoint != departureCode)
         {
             return;
         }
-        if (this.Plan.Destination != value2)
+        if (this.Plan.Destination != destinationCode)
         {
             return;
         }
