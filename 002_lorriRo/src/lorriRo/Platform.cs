@@ -33,8 +33,8 @@ namespace lorriRo
 				do
 				{
 					action = action2;
-					Action value2 = (Action)Delegate.Combine(action, value);
-					action2 = Interlocked.CompareExchange<Action>(ref this.tickHandlers, value2, action);
+					Action combined = (Action)Delegate.Combine(action, value);
+					action2 = Interlocked.CompareExchange<Action>(ref this.tickHandlers, combined, action);
 				}
 				while (action2 != action);
 			}
@@ -47,8 +47,8 @@ namespace lorriRo
 				do
 				{
 					action = action2;
-					Action value2 = (Action)Delegate.Remove(action, value);
-					action2 = Interlocked.CompareExchange<Action>(ref this.tickHandlers, value2, action);
+					Action remaining = (Action)Delegate.Remove(action, value);
+					action2 = Interlocked.CompareExchange<Action>(ref this.tickHandlers, remaining, action);
 				}
 				while (action2 != action);
 			}
@@ -196,16 +196,16 @@ namespace lorriRo
 
 			this.nextDelayedCheck = Time.ApplicationTime + Time.FromMilliseconds(40L);
 			List<Platform.DelayedAction> list = this.pendingDelayedActions;
-			bool flag = false;
+			bool lockTaken = false;
 			try
 			{
-				Monitor.Enter(list, ref flag);
+				Monitor.Enter(list, ref lockTaken);
 				this.delayedActions.AddRange(this.pendingDelayedActions);
 				this.pendingDelayedActions.Clear();
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(list);
 				}
@@ -252,15 +252,15 @@ namespace lorriRo
 
 			Platform.DelayedAction delayedAction = new Platform.DelayedAction(delay, action);
 			List<Platform.DelayedAction> list = this.pendingDelayedActions;
-			bool flag = false;
+			bool lockTaken = false;
 			try
 			{
-				Monitor.Enter(list, ref flag);
+				Monitor.Enter(list, ref lockTaken);
 				this.pendingDelayedActions.Add(delayedAction);
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(list);
 				}
@@ -411,11 +411,11 @@ namespace lorriRo
 				if (hookedWindow.Callbacks.ContainsKey(msg))
 				{
 					Platform.WndProcHooker.WndProcCallback callback = hookedWindow.Callbacks[msg];
-					bool flag = false;
-					int num = callback(hwnd, msg, wParam, lParam, ref flag);
-					if (flag)
+					bool handled = false;
+					int result = callback(hwnd, msg, wParam, lParam, ref handled);
+					if (handled)
 					{
-						return num;
+						return result;
 					}
 				}
 
@@ -659,10 +659,10 @@ namespace lorriRo
 						Arguments = arguments,
 						UseShellExecute = false
 					});
-					bool flag = false;
-					while (!flag)
+					bool exited = false;
+					while (!exited)
 					{
-						flag = process.WaitForExit(1000);
+						exited = process.WaitForExit(1000);
 						Platform.Instance.DoEvents("LaunchApp");
 					}
 				}
@@ -682,9 +682,9 @@ namespace lorriRo
 							select a.Split(new char[] { '~' }) into a
 							where a.Length > 1
 							select a;
-						foreach (object obj in enumerable)
+						foreach (object parts in enumerable)
 						{
-							string[] array = (string[])obj;
+							string[] array = (string[])parts;
 							// A repeated key makes Dictionary.Add throw; the catch below logs it,
 							// and the pairs read so far are still returned.
 							dictionary.Add(array[0], array[1]);
@@ -966,17 +966,17 @@ namespace lorriRo
 			/// </summary>
 			public static bool DeAllocateMemBlock(IntPtr lp, int numBytes)
 			{
-				bool flag = true;
+				bool released = true;
 				if ((long)lp > 0L)
 				{
-					flag = Platform.Instance.VirtualFree(lp, numBytes, 16384);
-					if (flag)
+					released = Platform.Instance.VirtualFree(lp, numBytes, 16384);
+					if (released)
 					{
-						flag = Platform.Instance.VirtualFree(lp, 0, 32768);
+						released = Platform.Instance.VirtualFree(lp, 0, 32768);
 					}
 				}
 
-				return flag;
+				return released;
 			}
 			
 			/// <summary>
@@ -988,11 +988,11 @@ namespace lorriRo
 			{
 				this.blockCount = blockCount;
 				this.blockSize = blockSizeBytes;
-				int num = (int)((long)blockSizeBytes * blockCount);
+				int totalBytes = (int)((long)blockSizeBytes * blockCount);
 				try
 				{
-					this.blockPointer = Platform.Instance.VirtualAlloc(IntPtr.Zero, num, 8192, 1);
-					if (this.blockPointer.ToInt64() > 0L && Platform.Instance.VirtualAlloc(this.blockPointer, num, 4096, 4) == IntPtr.Zero)
+					this.blockPointer = Platform.Instance.VirtualAlloc(IntPtr.Zero, totalBytes, 8192, 1);
+					if (this.blockPointer.ToInt64() > 0L && Platform.Instance.VirtualAlloc(this.blockPointer, totalBytes, 4096, 4) == IntPtr.Zero)
 					{
 						throw new Exception("Failed to allocate virtual memory");
 					}
@@ -1003,7 +1003,7 @@ namespace lorriRo
 					{
 						blockSizeBytes,
 						blockCount,
-						num,
+						totalBytes,
 						this.blockPointer,
 						ex
 					});
@@ -1077,10 +1077,10 @@ namespace lorriRo
 					return Platform.MemoryManager.VirtualAllocAndLockWrap(dwSize, reason);
 				}
 
-				int num = Platform.MemoryManager.permanentBlockOffset + dwSize + 3 >> 2 << 2;
+				int newOffset = Platform.MemoryManager.permanentBlockOffset + dwSize + 3 >> 2 << 2;
 				// When the next end would reach 2 MiB, a fresh block is taken and the tail of the
 				// old one is left unused.
-				if (Platform.MemoryManager.permanentBlock == IntPtr.Zero || num >= 2097152)
+				if (Platform.MemoryManager.permanentBlock == IntPtr.Zero || newOffset >= 2097152)
 				{
 					Platform.MemoryManager.permanentBlock = Platform.MemoryManager.VirtualAllocAndLockWrap(2097152, "PermanentBlock-" + reason);
 					Platform.MemoryManager.permanentBlockCount++;
@@ -1090,12 +1090,12 @@ namespace lorriRo
 						return IntPtr.Zero;
 					}
 
-					num = dwSize + 3 >> 2 << 2;
+					newOffset = dwSize + 3 >> 2 << 2;
 					Platform.MemoryManager.permanentBlockOffset = 0;
 				}
 
 				IntPtr intPtr = Utilities.AddToIntPtr(Platform.MemoryManager.permanentBlock, Platform.MemoryManager.permanentBlockOffset);
-				Platform.MemoryManager.permanentBlockOffset = num;
+				Platform.MemoryManager.permanentBlockOffset = newOffset;
 				return intPtr;
 			}
 			/// <summary>
@@ -1208,13 +1208,13 @@ namespace lorriRo
 			
 			public static DisplayOrientationMode GetOrientation()
 			{
-				int num = 0;
-				if (!Platform.DisplayOrientation.QueryDisplaySettings(8388608, 2, ref num))
+				int currentMode = 0;
+				if (!Platform.DisplayOrientation.QueryDisplaySettings(8388608, 2, ref currentMode))
 				{
 					throw new Exception("Failed to query orientation, error: ");
 				}
 
-				return (DisplayOrientationMode)num;
+				return (DisplayOrientationMode)currentMode;
 			}
 			
 			public static void SetOrientation(DisplayOrientationMode displayOrientation)
@@ -1223,13 +1223,13 @@ namespace lorriRo
 			
 			public static DisplayOrientationMode GetSupportedOrientation()
 			{
-				int num = 0;
-				if (!Platform.DisplayOrientation.QueryDisplaySettings(16777216, 2, ref num))
+				int supported = 0;
+				if (!Platform.DisplayOrientation.QueryDisplaySettings(16777216, 2, ref supported))
 				{
 					throw new Exception("Failed to query orientation, error: ");
 				}
 
-				return (DisplayOrientationMode)num;
+				return (DisplayOrientationMode)supported;
 			}
 
 			/// <summary>
@@ -1237,15 +1237,15 @@ namespace lorriRo
 			/// Size must hold the struct size for the call to read the struct. The value comes back
 			/// in DisplayOrientation2, and 0 from the call means success.
 			/// </summary>
-			private static bool QueryDisplaySettings(int mode, int flag, ref int current)
+			private static bool QueryDisplaySettings(int mode, int flags, ref int current)
 			{
 				Platform.DisplayOrientation.DeviceMode deviceMode = default(Platform.DisplayOrientation.DeviceMode);
 				deviceMode.Size = (short)Marshal.SizeOf<Platform.DisplayOrientation.DeviceMode>(deviceMode);
 				deviceMode.Fields = mode;
 				deviceMode.DisplayOrientation2 = current;
-				int num = ChangeDisplaySettingsEx(null, ref deviceMode, IntPtr.Zero, flag, IntPtr.Zero);
+				int result = ChangeDisplaySettingsEx(null, ref deviceMode, IntPtr.Zero, flags, IntPtr.Zero);
 				current = deviceMode.DisplayOrientation2;
-				return num == 0;
+				return result == 0;
 			}
 
 			
