@@ -93,23 +93,23 @@ namespace lorriRo.Application
 		private static void ShowFontSizeMenu(Coordinate coord, Point mouseLoc, object tag)
 		{
 			PopupMenu popupMenu = new PopupMenu("Settings", Coordinate.Null, GetMousePosition(), AppState.MainForm);
-			FontSizeRating flag = FontSizes.Rating;
+			FontSizeRating rating = FontSizes.Rating;
 			// The smallest two sizes are left off small-screen and compact layouts, and Largest is
 			// left off compact layouts.
 			if (!Constants.IsSmallScreen && !Constants.IsCompactLayout)
 			{
-				popupMenu.AddItem<FontSizeRating>("Smallest", RadioImage(flag == FontSizeRating.Smallest), FontSizeRating.Smallest, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
-				popupMenu.AddItem<FontSizeRating>("Smaller", RadioImage(flag == FontSizeRating.Smaller), FontSizeRating.Smaller, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
+				popupMenu.AddItem<FontSizeRating>("Smallest", RadioImage(rating == FontSizeRating.Smallest), FontSizeRating.Smallest, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
+				popupMenu.AddItem<FontSizeRating>("Smaller", RadioImage(rating == FontSizeRating.Smaller), FontSizeRating.Smaller, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
 			}
-			popupMenu.AddItem<FontSizeRating>("Small (Pre iOS 6 Layout)", RadioImage(flag == FontSizeRating.Small), FontSizeRating.Small, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
+			popupMenu.AddItem<FontSizeRating>("Small (Pre iOS 6 Layout)", RadioImage(rating == FontSizeRating.Small), FontSizeRating.Small, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
 			// Ratings 4 to 6 all show Normal as selected, though choosing it stores only
 			// FontSizeRating.Normal.
-			popupMenu.AddItem<FontSizeRating>("Normal (iOS 6)", RadioImage((int) flag >= 4 && (int) flag <= 6), FontSizeRating.Normal, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
-			popupMenu.AddItem<FontSizeRating>("Large (iOS 7)", RadioImage(flag == FontSizeRating.Large), FontSizeRating.Large, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
-			popupMenu.AddItem<FontSizeRating>("Huge (Large iOS Accessibility)", RadioImage(flag == FontSizeRating.Larger), FontSizeRating.Larger, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
+			popupMenu.AddItem<FontSizeRating>("Normal (iOS 6)", RadioImage((int) rating >= 4 && (int) rating <= 6), FontSizeRating.Normal, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
+			popupMenu.AddItem<FontSizeRating>("Large (iOS 7)", RadioImage(rating == FontSizeRating.Large), FontSizeRating.Large, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
+			popupMenu.AddItem<FontSizeRating>("Huge (Large iOS Accessibility)", RadioImage(rating == FontSizeRating.Larger), FontSizeRating.Larger, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
 			if (!Constants.IsCompactLayout)
 			{
-				popupMenu.AddItem<FontSizeRating>("Largest (Largest iOS Accessibility)", RadioImage(flag == FontSizeRating.Largest), FontSizeRating.Largest, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
+				popupMenu.AddItem<FontSizeRating>("Largest (Largest iOS Accessibility)", RadioImage(rating == FontSizeRating.Largest), FontSizeRating.Largest, new Action<Coordinate, Point, FontSizeRating>(SetFontSize));
 			}
 			popupMenu.Show(new Action<Point>(ShowDisplaySettingsMenu));
 		}
@@ -160,18 +160,18 @@ namespace lorriRo.Application
 					// Entering an altitude turns off the plan's ignore-all-altitudes flag so the
 					// new value takes effect.
 					waypoint.Route.Plan.IgnoreAllAltitudes = new bool?(false);
-					int num = int.Parse(text);
+					int feet = int.Parse(text);
 					// Entries are clamped to 0-55000 feet; text that does not parse throws and is
 					// logged by the catch.
-					num = MathUtil.Clamp(num, 0, 55000);
+					feet = MathUtil.Clamp(feet, 0, 55000);
 					tgtAltSet = waypoint._TargetAltitudeSet;
 					// Re-read after the prompt; setting the same value again returns without
 					// marking the route changed.
-					if (tgtAltSet.IsValid && tgtAltSet.Feet == num)
+					if (tgtAltSet.IsValid && tgtAltSet.Feet == feet)
 					{
 						return;
 					}
-					Altitude altitude = Altitude.FromFeet(num);
+					Altitude altitude = Altitude.FromFeet(feet);
 					waypoint.UserSetTargetAltitude(altitude);
 					tgtAltSet = waypoint.Route.FirstWaypoint._TargetAltitudeSet;
 					// The first waypoint gets this altitude too when it has none of its own.
@@ -262,19 +262,19 @@ namespace lorriRo.Application
 			// FadedAlpha is stored as 0-255 opacity but shown as percent faded, e.g. alpha 128
 			// gives round(127*100/255) = 50.
 			int x = (int)Math.Round((255.0 - (double)AppState.AppSettings.FadedAlpha) * 100.0 / 255.0);
-			bool flag = x == 0;
-			bool flag2 = x == 50;
-			bool flag3 = x == 75;
-			bool flag4 = x == 90;
+			bool isOpaque = x == 0;
+			bool isTranslucent = x == 50;
+			bool isVisible = x == 75;
+			bool isClear = x == 90;
 			// Any percent that matches none of the four presets marks Custom as selected and shows
 			// its value in the label.
-			bool flag6 = !flag && !flag2 && !flag3 && !flag4;
-			string text = flag6 ? " (" + x + "%)" : "";
-			popupMenu.AddItem<string>("On", RadioImage(flag), "Opaque", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
-			popupMenu.AddItem<string>("50%", RadioImage(flag2), "Translucent", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
-			popupMenu.AddItem<string>("25%", RadioImage(flag3), "Visible", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
-			popupMenu.AddItem<string>("10%", RadioImage(flag4), "Clear", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
-			popupMenu.AddItem<int>("Custom" + text, RadioImage(flag6), x, new Action<Coordinate, Point, int>(SetFadedAlpha));
+			bool isCustom = !isOpaque && !isTranslucent && !isVisible && !isClear;
+			string text = isCustom ? " (" + x + "%)" : "";
+			popupMenu.AddItem<string>("On", RadioImage(isOpaque), "Opaque", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<string>("50%", RadioImage(isTranslucent), "Translucent", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<string>("25%", RadioImage(isVisible), "Visible", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<string>("10%", RadioImage(isClear), "Clear", new Action<Coordinate, Point, string>(ApplyMapDisplayOption));
+			popupMenu.AddItem<int>("Custom" + text, RadioImage(isCustom), x, new Action<Coordinate, Point, int>(SetFadedAlpha));
 			popupMenu.Show(new Action<Point>(ShowDisplaySettingsMenu));
 		}
 
@@ -302,20 +302,20 @@ namespace lorriRo.Application
 			try
 			{
 				string s = AppServices.AppSettings.PromptForValue(null, "Interface Opacity", "Percent: visible", percent.ToString());
-				int num = percent;
-				bool flag = Utilities.TryParse(s, ref num);
-				if (flag)
+				int newPercent = percent;
+				bool parsed = Utilities.TryParse(s, ref newPercent);
+				if (parsed)
 				{
 					// Values above 95 are clamped down, so the interface can never be faded out
 					// completely.
-					num = MathUtil.Clamp(num, 0, 95);
+					newPercent = MathUtil.Clamp(newPercent, 0, 95);
 					// An unchanged value skips the save and layout refresh; the menu is still
 					// shown again below.
-					if (num != percent)
+					if (newPercent != percent)
 					{
 						// Converts percent back to alpha, e.g. 75 gives 255 - round(191.25) = 64,
 						// so round trips can differ by one percent.
-						AppState.AppSettings.FadedAlpha = 255 - (int)Math.Round(2.55 * (double)num);
+						AppState.AppSettings.FadedAlpha = 255 - (int)Math.Round(2.55 * (double)newPercent);
 						AppState.AppSettings.Save();
 						AppState.MapEventRouter.RefreshLayout();
 					}
@@ -357,27 +357,27 @@ namespace lorriRo.Application
 		{
 			for (int i = 0; i < lengths.Length; i++)
 			{
-				int num3 = lengths[i];
+				int length = lengths[i];
 				string description;
 				// Lengths of 1000 and above are encoded as 1000 plus a count with a looked-up
 				// suffix, e.g. 1020 is labelled with 20; below 1000 the value is nautical miles.
-				if (num3 >= 1000)
+				if (length >= 1000)
 				{
-					int num5 = num3 - 1000;
-					description = num5.ToString() + StringTable.Lookup(103545);
+					int count = length - 1000;
+					description = count.ToString() + StringTable.Lookup(103545);
 				}
-				else if (num3 == 0)
+				else if (length == 0)
 				{
 					description = "None";
 				}
 				else
 				{
-					description = num3.ToString() + " Nautical Mile Lines";
+					description = length.ToString() + " Nautical Mile Lines";
 				}
 				// An item is selected only while course lines are the active compass mode, so a
 				// stored length alone does not mark it.
-				bool value = num3 == AppState.AppSettings.CourseLineEteLength && AppState.AppSettings.CompassSetting == Settings.CompassSettingENUM.CourseLine;
-				menu.AddItem<int>(description, menu.RadioImage(value), num3, new Action<Coordinate, Point, int>(SetCourseLineLength));
+				bool value = length == AppState.AppSettings.CourseLineEteLength && AppState.AppSettings.CompassSetting == Settings.CompassSettingENUM.CourseLine;
+				menu.AddItem<int>(description, menu.RadioImage(value), length, new Action<Coordinate, Point, int>(SetCourseLineLength));
 			}
 		}
 

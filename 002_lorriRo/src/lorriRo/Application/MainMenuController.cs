@@ -37,8 +37,8 @@ namespace lorriRo.Application
 			main_menu.AddItem(StringLookup.Lookup(228165), Constants.ImagesDir + StringLookup.Lookup(50966), new PopupMenu.MenuItemSelectedDelegate(DirectToSelected));
 			if (Constants.IsPortraitMode)
 			{
-				bool flag = Constants.IsCompactLayout;
-				if (flag)
+				bool isCompactLayout = Constants.IsCompactLayout;
+				if (isCompactLayout)
 				{
 					main_menu.AddItem(StringLookup.Lookup(228179), Constants.ImagesDir + StringLookup.Lookup(44726), new PopupMenu.MenuItemSelectedDelegate(ToggleDisplayOption));
 				}
@@ -51,19 +51,19 @@ namespace lorriRo.Application
 			}
 			main_menu.AddItem(StringLookup.Lookup(170561), Constants.ImagesDir + StringLookup.Lookup(54953), new PopupMenu.MenuItemSelectedDelegate(OpenSetupFromMenu));
 			// The clear-markers item appears only when at least one map marker exists.
-			bool flag2 = AppContext.Map.MarkerLayer.MarkerCount > 0;
-			if (flag2)
+			bool hasMarkers = AppContext.Map.MarkerLayer.MarkerCount > 0;
+			if (hasMarkers)
 			{
 				main_menu.AddItem(StringLookup.Lookup(228278), Constants.ImagesDir + StringLookup.Lookup(179138), new PopupMenu.MenuItemSelectedDelegate(ClearMapMarkers));
 			}
 			// The chart-file submenu is offered only when this marker file exists in the app
 			// folder, and only when at least one matching file is found.
-			bool flag3 = File.Exists(Constants.AppDir + StringLookup.Lookup(228233));
-			if (flag3)
+			bool hasMarkerFile = File.Exists(Constants.AppDir + StringLookup.Lookup(228233));
+			if (hasMarkerFile)
 			{
 				List<KeyValuePair<string, string>> list = CollectFileEntries();
-				bool flag4 = list.Count > 0;
-				if (flag4)
+				bool hasFiles = list.Count > 0;
+				if (hasFiles)
 				{
 					main_menu.AddItem(StringLookup.Lookup(228247), main_menu.ForwardImgPath, list, new Action<Coordinate, Point, List<KeyValuePair<string, string>>>(ShowPdfListMenu));
 				}
@@ -71,9 +71,9 @@ namespace lorriRo.Application
 			main_menu.AddItem(StringLookup.Lookup(228328), Constants.ImagesDir + StringLookup.Lookup(260888), new PopupMenu.MenuItemSelectedDelegate(Select_CheckForUpdates));
 			// These two receiver brands show the receiver item even when the device does not
 			// report itself as Skyguard.
-			bool flag5 = AppContext.AppSettings.SelectedWifiDevice == Settings.Wifi.Brand.SkyGuardTWX_Receiver || AppContext.AppSettings.SelectedWifiDevice == Settings.Wifi.Brand.SkyGuardTWX_VisionPro_Transceiver;
+			bool isSkyguardBrand = AppContext.AppSettings.SelectedWifiDevice == Settings.Wifi.Brand.SkyGuardTWX_Receiver || AppContext.AppSettings.SelectedWifiDevice == Settings.Wifi.Brand.SkyGuardTWX_VisionPro_Transceiver;
 			AdsbController active_device = AdsbController.GetActiveDevice();
-			if (flag5)
+			if (isSkyguardBrand)
 			{
 				// Logging runs only for the two brands above; active_device may be null here,
 				// which the null-conditional access allows for.
@@ -85,16 +85,16 @@ namespace lorriRo.Application
 			}
 			if (active_device != null)
 			{
-				bool flag7 = active_device._adsbDevice != null;
-				if (flag7)
+				bool hasAdsbDevice = active_device._adsbDevice != null;
+				if (hasAdsbDevice)
 				{
-					bool flag8 = active_device._adsbDevice != null;
-					if (flag8)
+					bool adsbDeviceSet = active_device._adsbDevice != null;
+					if (adsbDeviceSet)
 					{
 						// The item needs an active device with a non-null _adsbDevice, even when
-						// flag5 alone would allow it.
-						bool flag9 = flag5 || active_device._adsbDevice.IsSkyguard;
-						if (flag9)
+						// isSkyguardBrand alone would allow it.
+						bool showReceiverItem = isSkyguardBrand || active_device._adsbDevice.IsSkyguard;
+						if (showReceiverItem)
 						{
 							main_menu.AddItem(StringLookup.Lookup(228296), Constants.ImagesDir + StringLookup.Lookup(170334), new PopupMenu.MenuItemSelectedDelegate(RunFcmAction));
 						}
@@ -134,8 +134,8 @@ namespace lorriRo.Application
 		{
 			try
 			{
-				bool flag = Directory.Exists(folder);
-				if (flag)
+				bool folderExists = Directory.Exists(folder);
+				if (folderExists)
 				{
 					// Entries are appended to the caller's list, so the list keeps the order of
 					// the calls.
@@ -168,8 +168,8 @@ namespace lorriRo.Application
 			expert_menu.AddItem(StringLookup.Lookup(227861), StringLookup.Lookup(59037), new PopupMenu.MenuItemSelectedDelegate(SaveAndExit));
 			AdsbController activeDevice = AdsbController.GetActiveDevice();
 			// The details item appears only when the active device reports itself as Stratux.
-			bool flag = activeDevice != null && activeDevice._adsbDevice != null && activeDevice._adsbDevice.IsStratux;
-			if (flag)
+			bool isStratux = activeDevice != null && activeDevice._adsbDevice != null && activeDevice._adsbDevice.IsStratux;
+			if (isStratux)
 			{
 				expert_menu.AddItem(StringLookup.Lookup(227946), null, new PopupMenu.MenuItemSelectedDelegate(ShowAdsbDetails));
 			}
@@ -226,11 +226,11 @@ namespace lorriRo.Application
 			// DirectTo_BeforeApplied runs only once a result exists, so cancelling leaves the plan
 			// unchanged.
 			FlightPlan.DirectTo_BeforeApplied();
-			bool flag = list.Count == 1;
+			bool singleResult = list.Count == 1;
 			List<Waypoint> airwayPoints;
 			// With one result the route starts at a guessed departure point and runs direct to the
 			// chosen object.
-			if (flag)
+			if (singleResult)
 			{
 				Waypoint departure = FlightPlan.GuessDeparturePoint(AppContext.ActiveFlightPlan.Route, AppContext.Gps.Speed, AppContext.StateStore.CurrentLocation);
 				AppContext.ActiveFlightPlan.AppendRoutePoint(departure, false);
@@ -250,8 +250,8 @@ namespace lorriRo.Application
 					// appended.
 					if (fromRoute_wp != null)
 					{
-						bool flag2 = fromRoute_wp.AirwayOwner != null;
-						if (flag2)
+						bool onAirway = fromRoute_wp.AirwayOwner != null;
+						if (onAirway)
 						{
 							airwayPoints.Add(fromRoute_wp);
 						}
@@ -317,9 +317,9 @@ namespace lorriRo.Application
 			setup_menu.AddItem(StringLookup.Lookup(222508), StringLookup.Lookup(3227), new PopupMenu.MenuItemSelectedDelegate(ExecuteDjbAction));
 			// With more than one profile the item offers switching; otherwise it opens settings.
 			// SelectAircraftProfile uses the same test.
-			bool flag = AircraftProfile.Profiles.Count > 1;
+			bool hasSeveralProfiles = AircraftProfile.Profiles.Count > 1;
 			string menu_change_profiles_txt;
-			if (flag)
+			if (hasSeveralProfiles)
 			{
 				menu_change_profiles_txt = StringLookup.Lookup(136071);
 			}
@@ -337,26 +337,26 @@ namespace lorriRo.Application
 			setup_menu.AddItem(StringLookup.Lookup(222529), StringLookup.Lookup(84610), new PopupMenu.MenuItemSelectedDelegate(ShowInstrumentPanel));
 			setup_menu.AddItem(StringLookup.Lookup(222607), setup_menu.ForwardImgPath, new PopupMenu.MenuItemSelectedDelegate(ShowNmeaOutputMenu));
 			AdsbController.ConnectionStatusENUM cs = AdsbController.Instance.ConnectionStatus;
-			string text2;
+			string statusText;
 			// The label reflects the connection status: when connected, one text; when
 			// disconnected, it depends on whether a Wi-Fi device is selected.
 			if (cs == AdsbController.ConnectionStatusENUM.NotConnected)
 			{
-				bool flag2 = settings.SelectedWifiDevice != Settings.Wifi.Brand.None;
-				if (flag2)
+				bool hasWifiDevice = settings.SelectedWifiDevice != Settings.Wifi.Brand.None;
+				if (hasWifiDevice)
 				{
-					text2 = StringLookup.Lookup(222619);
+					statusText = StringLookup.Lookup(222619);
 				}
 				else
 				{
-					text2 = StringLookup.Lookup(163137);
+					statusText = StringLookup.Lookup(163137);
 				}
 			}
 			else
 			{
-				text2 = StringLookup.Lookup(193660);
+				statusText = StringLookup.Lookup(193660);
 			}
-			setup_menu.AddItem(StringLookup.Lookup(222691) + text2 + StringLookup.Lookup(36853), Constants.ImagesDir + StringLookup.Lookup(170334), new PopupMenu.MenuItemSelectedDelegate(RunFcaAction));
+			setup_menu.AddItem(StringLookup.Lookup(222691) + statusText + StringLookup.Lookup(36853), Constants.ImagesDir + StringLookup.Lookup(170334), new PopupMenu.MenuItemSelectedDelegate(RunFcaAction));
 			string text = StringLookup.Lookup(222700);
 			setup_menu.AddItem(text, StringLookup.Lookup(222658), new PopupMenu.MenuItemSelectedDelegate(OnDisplaySettingsMenuSelected));
 			if (AppCore.IsDesktopMode())
@@ -369,8 +369,8 @@ namespace lorriRo.Application
 
 		private static void SelectAircraftProfile(Coordinate location, Point point, object tag)
 		{
-			bool flag = AircraftProfile.Profiles.Count > 1;
-			if (flag)
+			bool hasSeveralProfiles = AircraftProfile.Profiles.Count > 1;
+			if (hasSeveralProfiles)
 			{
 				AircraftProfile.UserSelectFromMenu(null, null);
 			}
