@@ -55,10 +55,10 @@ namespace lorriRo.Updating
 				return null;
 			}
 			InflateZipFile inflateZipFile = new InflateZipFile();
-			bool flag = inflateZipFile.AttachToStream(stream);
+			bool attached = inflateZipFile.AttachToStream(stream);
 			checked
 			{
-				if (!flag)
+				if (!attached)
 				{
 					Log.Error("Could not attach to manifest stream: {0}", new object[]
 					{
@@ -72,8 +72,8 @@ namespace lorriRo.Updating
 					while (enumerator.MoveNext())
 					{
 						FileHeader current = enumerator.Current;
-						bool flag2 = !inflateZipFile.DecompressZipFile(current, Constants.TempDir, null, true, true);
-						if (flag2)
+						bool decompressFailed = !inflateZipFile.DecompressZipFile(current, Constants.TempDir, null, true, true);
+						if (decompressFailed)
 						{
 							return null;
 						}
@@ -94,8 +94,8 @@ namespace lorriRo.Updating
 				while (enumerator.MoveNext())
 				{
 					Component current = enumerator.Current;
-					bool flag = false;
-					current.IsSelected = flag;
+					bool selected = false;
+					current.IsSelected = selected;
 				}
 			}
 			finally
@@ -136,23 +136,23 @@ namespace lorriRo.Updating
 		{
 			get
 			{
-				long num = 0L;
+				long total = 0L;
 				IEnumerator<Component> enumerator = AllComponents().GetEnumerator();
 				try
 				{
 					while (enumerator.MoveNext())
 					{
 						Component current = enumerator.Current;
-						bool flag = !current.ParentComponentGroup.IsSelected;
-						if (!flag)
+						bool groupNotSelected = !current.ParentComponentGroup.IsSelected;
+						if (!groupNotSelected)
 						{
-							bool flag2 = !current.IsDownloadPossible;
-							if (!flag2)
+							bool notDownloadable = !current.IsDownloadPossible;
+							if (!notDownloadable)
 							{
-								bool flag3 = !current.IsSelected;
-								if (!flag3)
+								bool notSelected = !current.IsSelected;
+								if (!notSelected)
 								{
-									num = checked(num + current.Size);
+									total = checked(total + current.Size);
 								}
 							}
 						}
@@ -165,7 +165,7 @@ namespace lorriRo.Updating
 						enumerator.Dispose();
 					}
 				}
-				return num;
+				return total;
 			}
 		}
 
@@ -173,7 +173,7 @@ namespace lorriRo.Updating
 		{
 			get
 			{
-				long num = 0L;
+				long total = 0L;
 				checked
 				{
 					using (List<ComponentGroup>.Enumerator enumerator = ComponentGroups.GetEnumerator())
@@ -181,10 +181,10 @@ namespace lorriRo.Updating
 						while (enumerator.MoveNext())
 						{
 							ComponentGroup current = enumerator.Current;
-							num += current.Size;
+							total += current.Size;
 						}
 					}
-					return num;
+					return total;
 				}
 			}
 		}
@@ -196,8 +196,8 @@ namespace lorriRo.Updating
 				while (enumerator.MoveNext())
 				{
 					ComponentGroup current = enumerator.Current;
-					bool flag = current.Code == code;
-					if (flag)
+					bool isMatch = current.Code == code;
+					if (isMatch)
 					{
 						return current;
 					}
@@ -216,8 +216,8 @@ namespace lorriRo.Updating
 				while (enumerator.MoveNext())
 				{
 					ComponentGroup current = enumerator.Current;
-					bool flag = current.GroupName != groupName;
-					if (!flag)
+					bool nameDiffers = current.GroupName != groupName;
+					if (!nameDiffers)
 					{
 						return current;
 					}
@@ -233,8 +233,8 @@ namespace lorriRo.Updating
 				while (enumerator.MoveNext())
 				{
 					ComponentGroup current = enumerator.Current;
-					bool flag = current.Code != code;
-					if (!flag)
+					bool codeDiffers = current.Code != code;
+					if (!codeDiffers)
 					{
 						return current;
 					}
@@ -258,8 +258,8 @@ namespace lorriRo.Updating
 								while (enumerator3.MoveNext())
 								{
 									ComponentFile current = enumerator3.Current;
-									bool flag = fileName.Equals(current.FileName, StringComparison.OrdinalIgnoreCase);
-									if (flag)
+									bool isMatch = fileName.Equals(current.FileName, StringComparison.OrdinalIgnoreCase);
+									if (isMatch)
 									{
 										return current;
 									}
@@ -274,8 +274,8 @@ namespace lorriRo.Updating
 
 		public static XmlSerializer GetSerializer()
 		{
-			bool flag = Manifest.Serializer == null;
-			if (flag)
+			bool notCreated = Manifest.Serializer == null;
+			if (notCreated)
 			{
 				Manifest.Serializer = new XmlSerializer(typeof(Manifest));
 			}
@@ -352,8 +352,8 @@ namespace lorriRo.Updating
 					}
 					else
 					{
-						bool flag = (int)componentGroup.Code >= 13;
-						if (flag)
+						bool startsDeselected = (int)componentGroup.Code >= 13;
+						if (startsDeselected)
 						{
 							componentGroup.IsSelected = false;
 						}
