@@ -30,10 +30,10 @@ namespace lorriRo.Platforms
 				this.userVolume = value;
 				// The curve makes the slider feel even to the ear; 0.5 gives about 0.31 of full
 				// scale, roughly 20179 of 65535.
-				float num = (float)Math.Pow((double)this.userVolume, 1.7) * 65535f;
+				float level = (float)Math.Pow((double)this.userVolume, 1.7) * 65535f;
 				// waveOutSetVolume packs left volume in the low 16 bits and right in the high 16,
 				// so both channels get the same level.
-				uint dwVolume = (uint)((int)num & 65535 | (int)num << 16);
+				uint dwVolume = (uint)((int)level & 65535 | (int)level << 16);
 				Platform_iPad.waveOutSetVolume(IntPtr.Zero, dwVolume);
 			}
 		}
@@ -305,18 +305,18 @@ namespace lorriRo.Platforms
 				FileResource value = null;
 				// One counter is shared by both waits, so together they wait at most 42 × 100 ms,
 				// about 4.2 s.
-				int num = 0;
+				int waitCount = 0;
 				if (EFIS.Instance.IsContextShowing)
 				{
-					while (EFIS.Instance.IsContextActive && num < 42)
+					while (EFIS.Instance.IsContextActive && waitCount < 42)
 					{
-						num++;
+						waitCount++;
 						Thread.Sleep(100);
 					}
 				}
-				while (AppCore.IsBusy && num < 42)
+				while (AppCore.IsBusy && waitCount < 42)
 				{
-					num++;
+					waitCount++;
 					Thread.Sleep(100);
 				}
 				foreach (KeyValuePair<string, FileResource> current in FileResource.RegisteredFileResources)
@@ -359,12 +359,12 @@ namespace lorriRo.Platforms
 				foreach (KeyValuePair<IntPtr, int> current2 in dictionary)
 				{
 					IntPtr key = current2.Key;
-					int value2 = current2.Value;
+					int size = current2.Value;
 					try
 					{
-						if (key != IntPtr.Zero && value2 > 0)
+						if (key != IntPtr.Zero && size > 0)
 						{
-							Platform.MemoryManager.DeAllocateMemBlock(key, value2);
+							Platform.MemoryManager.DeAllocateMemBlock(key, size);
 						}
 					}
 					catch (Exception ex3)
@@ -372,7 +372,7 @@ namespace lorriRo.Platforms
 						Log.Warn("Exception Deallocating MemBlock (out of scope?)", new object[]
 						{
 							key,
-							value2,
+							size,
 							ex3
 						});
 					}
@@ -381,10 +381,10 @@ namespace lorriRo.Platforms
 				// a fixed set.
 				WatchDog.Entry[] array = WatchDog.WatchList.ToArray();
 				this.AbortThread("watchdog thread", WatchDog._watchdogThread);
-				WatchDog.Entry[] array2 = array;
-				for (int i = 0; i < array2.Length; i++)
+				WatchDog.Entry[] entries = array;
+				for (int i = 0; i < entries.Length; i++)
 				{
-					WatchDog.Entry entry = array2[i];
+					WatchDog.Entry entry = entries[i];
 					this.AbortThread(entry.Name, entry.Thread);
 				}
 				foreach (KeyValuePair<Thread, Action> current3 in ThreadHandler.OtherThreads)
@@ -519,11 +519,11 @@ namespace lorriRo.Platforms
 				if (!this.IsCommitted)
 				{
 					// Percent used, rounded by integer division; 25600 free of 102400 gives 75.
-					int num = 100 - this.FreeBytes * 100 / this.Data.Length;
+					int percentUsed = 100 - this.FreeBytes * 100 / this.Data.Length;
 					return string.Concat(new object[]
 					{
 						"MemBlock(In Use) ",
-						num,
+						percentUsed,
 						" percent used, ",
 						this.UsedBytes,
 						" total bytes used in this block"
