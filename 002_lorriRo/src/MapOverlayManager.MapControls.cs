@@ -405,7 +405,7 @@ internal partial class MapOverlayManager
     /// </summary>
     public void ToggleRadarAnimation()
     {
-        var flag = false;
+        var animationStarted = false;
 
         while (true)
         {
@@ -420,7 +420,7 @@ internal partial class MapOverlayManager
                         while (NexradLayer.Instance.CanAnimate)
                         {
                             NexradLayer.Instance.Animate(9999);
-                            flag = true;
+                            animationStarted = true;
                             break;
                         }
                     }
@@ -439,7 +439,7 @@ internal partial class MapOverlayManager
                 while (RadarLayer.Instance.CanAnimate() == true)
                 {
                     RadarLayer.Instance.Animate(9999);
-                    flag = true;
+                    animationStarted = true;
                     break;
                 }
             }
@@ -451,7 +451,7 @@ internal partial class MapOverlayManager
             break;
         }
 
-        ApplyRadarLabelStyle(flag);
+        ApplyRadarLabelStyle(animationStarted);
     }
 
     /// <summary>

@@ -96,7 +96,7 @@ internal partial class MapOverlayManager
 							this.isInitialized = false;
 						}
 						bool managedWindsLoadWasUpdated = false;
-						bool flag = false;
+						bool dataFilesUpdated = false;
 						try
 						{
                             this.IsBusy = true;
@@ -105,8 +105,8 @@ internal partial class MapOverlayManager
 							// failed refresh is not retried until it is flagged again.
 							if (this.IsDatabaseUpdatePending)
 							{
-								flag = this.RefreshDataFiles(ref managedWindsLoadWasUpdated);
-								if (flag)
+								dataFilesUpdated = this.RefreshDataFiles(ref managedWindsLoadWasUpdated);
+								if (dataFilesUpdated)
 								{
 									Time.TrySynchOnlineUtcTime(1);
 									AppCore.SetPortraitSync(false);
@@ -138,7 +138,7 @@ internal partial class MapOverlayManager
 							}
 							// The next weather-layer query is forced only when data files or radar
 							// images actually changed.
-							if (flag || radarLoadWasUpdated)
+							if (dataFilesUpdated || radarLoadWasUpdated)
 							{
 								WeatherLayer.Instance.TimeForNextQuery = Time.Zero;
 								// The delay message is chosen from the two flags: only the winds

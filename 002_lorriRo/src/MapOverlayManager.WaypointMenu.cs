@@ -29,7 +29,7 @@ internal partial class MapOverlayManager
 			}
 		}
 
-		string text3 = lorriRo.Constants.ImagesDir + (isLastWaypoint ? StringTable.Lookup(50338) : StringTable.Lookup(48358));
+		string iconPath = lorriRo.Constants.ImagesDir + (isLastWaypoint ? StringTable.Lookup(50338) : StringTable.Lookup(48358));
 		lorriRo.Coordinate fromCoord = lorriRo.AviationMap.MeasureTool.Instance.IsVisible ? lorriRo.AviationMap.MeasureTool.Instance.Coord1 : AppState.AircraftStatus.Location;
 		string fromLabel = lorriRo.AviationMap.MeasureTool.Instance.IsVisible ? StringTable.Lookup(305909) : StringTable.Lookup(50325);
 		lorriRo.Distance distance = lorriRo.Utilities.Geo.FindDistance(fromCoord, mouseCoord, true);
@@ -51,7 +51,7 @@ internal partial class MapOverlayManager
 					airportAssociation.Context = locationAssociation;
 					airportAssociation.AirportResult = (lorriRo.Airport.SearchResult)geoSearchable;
 					airportName = (string)airportAssociation.AirportResult.Airport.AirportName;
-					popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(50285) + (string)airportAssociation.AirportResult.Airport.AirportCode + StringTable.Lookup(48355) + airportName + StringTable.Lookup(36853), text3, airportAssociation.Context.Association.TargetWaypoint, new Action(airportAssociation.AssociateAirport), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
+					popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(50285) + (string)airportAssociation.AirportResult.Airport.AirportCode + StringTable.Lookup(48355) + airportName + StringTable.Lookup(36853), iconPath, airportAssociation.Context.Association.TargetWaypoint, new Action(airportAssociation.AssociateAirport), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
 					continue;
 				}
 
@@ -61,7 +61,7 @@ internal partial class MapOverlayManager
 					navaidAssociation.Context = locationAssociation;
 					navaidAssociation.NavaidResult = (lorriRo.NavDB.NavaidInfo.SearchResult)geoSearchable;
 					navaidLabel = string.Concat(navaidAssociation.NavaidResult.Navaid.Name, StringTable.Lookup(47022), navaidAssociation.NavaidResult.Navaid.TypeCode);
-					popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(49993) + navaidAssociation.NavaidResult.Navaid.FacilityId + StringTable.Lookup(48355) + navaidLabel + StringTable.Lookup(36853), text3, navaidAssociation.Context.Association.TargetWaypoint, new Action(navaidAssociation.AssociateNavaid), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
+					popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(49993) + navaidAssociation.NavaidResult.Navaid.FacilityId + StringTable.Lookup(48355) + navaidLabel + StringTable.Lookup(36853), iconPath, navaidAssociation.Context.Association.TargetWaypoint, new Action(navaidAssociation.AssociateNavaid), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
 					if (matchedWaypoint == null)
 					{
 						matchedWaypoint = flightPlan.FindWaypointByName(navaidAssociation.NavaidResult.ObjectShortName);
@@ -72,7 +72,7 @@ internal partial class MapOverlayManager
 					FixAssociation fixAssociation = new FixAssociation();
 					fixAssociation.Context = locationAssociation;
 					fixAssociation.FixResult = (lorriRo.NavDB.FixInfo.SearchResult)geoSearchable;
-					popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(50299) + (string)fixAssociation.FixResult.Fix.FixName, text3, fixAssociation.Context.Association.TargetWaypoint, new Action(fixAssociation.AssociateFix), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
+					popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(50299) + (string)fixAssociation.FixResult.Fix.FixName, iconPath, fixAssociation.Context.Association.TargetWaypoint, new Action(fixAssociation.AssociateFix), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
 					if (matchedWaypoint == null)
 					{
 						matchedWaypoint = flightPlan.FindWaypointByName(fixAssociation.FixResult.ObjectShortName);
@@ -89,7 +89,7 @@ internal partial class MapOverlayManager
 
 		if (association.TargetWaypoint != null)
 		{
-			popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(50264) + mouseCoord.ToSmallString(), text3, association.TargetWaypoint, new Action(association.DisassociateWaypoint), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
+			popupMenu.AddItem<lorriRo.Waypoint, Action>(StringTable.Lookup(50264) + mouseCoord.ToSmallString(), iconPath, association.TargetWaypoint, new Action(association.DisassociateWaypoint), new Action<lorriRo.Coordinate, System.Drawing.Point, lorriRo.Waypoint, Action>(this.CommitWaypointInsertion));
 
 			if (lorriRo.AviationMap.Instance.IsIFRMode && association.TargetWaypoint.ProcedureOwner == null)
 			{
@@ -230,7 +230,7 @@ internal partial class MapOverlayManager
 
 	private bool MergeAirways(List<lorriRo.ArincDB.AirwayDef.SearchResult> candidates, List<lorriRo.ArincDB.AirwayDef.SearchResult> airways)
 	{
-		bool flag = false;
+		bool appended = false;
 		foreach (lorriRo.ArincDB.AirwayDef.SearchResult current in candidates)
 		{
 			lorriRo.String5 airwayId = current.Airway.ID;
@@ -265,11 +265,11 @@ internal partial class MapOverlayManager
 			{
 				// Only an append sets the result flag. In-place replacements do not, so the caller
 				// re-sorts only when the list grew.
-				flag = true;
+				appended = true;
 				airways.Add(current);
 			}
 		}
-		return flag;
+		return appended;
 	}
 
 	private void ShowAirwayGroupMenu(lorriRo.Coordinate coordinate, System.Drawing.Point screenPoint, List<lorriRo.ArincDB.AirwayDef.SearchResult> airways)

@@ -315,20 +315,20 @@ internal partial class MapOverlayManager
                 Angle rhs = a.Course - a.LastTurnRateCourseReading;
                 // The elapsed milliseconds are cast to int, so an interval longer than
                 // int.MaxValue ms would overflow.
-                int num = (int)(lorriRo.Time.ApplicationTime - a.LastTurnRateUpdateTime).Milliseconds;
+                int elapsedMs = (int)(lorriRo.Time.ApplicationTime - a.LastTurnRateUpdateTime).Milliseconds;
                 // The rate is recomputed only after at least 420 ms have passed. Until then the
                 // last reading is kept, so short intervals do not inflate the rate through a small
                 // divisor.
-                if (num >= 420)
+                if (elapsedMs >= 420)
                 {
                     // Degrees per minute: course change times 60000 ms per minute divided by
                     // elapsed ms. Example: 10 degrees over 600 ms gives 10 * 60000 / 600 = 1000.
                     // Integer division truncates toward zero, and a negative course change gives a
                     // negative rate.
-                    int num2 = (int)(rhs.Degrees * 60000 / num);
-                    if (num2 != a.TurnRateDPM)
+                    int turnRate = (int)(rhs.Degrees * 60000 / elapsedMs);
+                    if (turnRate != a.TurnRateDPM)
                     {
-                        a.TurnRateDPM = num2;
+                        a.TurnRateDPM = turnRate;
                     }
                     // The time and course reference move forward only when a new rate was
                     // computed, so the next delta is measured from this reading.
@@ -365,8 +365,8 @@ internal partial class MapOverlayManager
             // Altitude error in feet is 20 plus 20 per rounded unit of GPS vertical accuracy, or
             // 50 when accuracy is unknown. Example: accuracy 2.4 rounds to 2, giving 20 + 40 = 60
             // ft.
-            int num3 = (verticalAccuracy.HasValue ? (20 + 20 * (int)Math.Round(verticalAccuracy.Value)) : 50);
-            a.Altitude_Error = lorriRo.Altitude.FromFeet(num3);
+            int errorFeet = (verticalAccuracy.HasValue ? (20 + 20 * (int)Math.Round(verticalAccuracy.Value)) : 50);
+            a.Altitude_Error = lorriRo.Altitude.FromFeet(errorFeet);
             a.Altitude_Error.RoundUp(lorriRo.Altitude.FromFeet(10L));
             // The above-ground error adds 30 ft to the altitude error.
             a.AGL_Error = lorriRo.Altitude.FromFeet(a.Altitude_Error.Feet + 30);
@@ -514,8 +514,8 @@ internal partial class MapOverlayManager
         // Zone data must have a log at or after the given stamp, and static data must also be
         // ready.
         bool zonesInvalid = !this.IsLogCurrent(System.IO.Path.Combine(lorriRo.Constants.DataDir, "zones_w_bathy_current"), 20120726);
-        bool flag = !this.StaticDataReady;
-        return !zonesInvalid && !flag;
+        bool staticNotReady = !this.StaticDataReady;
+        return !zonesInvalid && !staticNotReady;
     }
     public bool ValidateDataFiles()
     {
@@ -574,17 +574,17 @@ internal partial class MapOverlayManager
                 return false;
             }
             this.staticDataChecked = true;
-            string text2 = text + ".zip";
+            string zipPath = text + ".zip";
             // Recovery needs the .zip to exist and the target to be absent. Otherwise this is
             // reported as a missing file.
-            if (!lorriRo.Utilities.Paths.FileExists(text2) || lorriRo.Utilities.Paths.FileExists(text))
+            if (!lorriRo.Utilities.Paths.FileExists(zipPath) || lorriRo.Utilities.Paths.FileExists(text))
             {
                 lorriRo.Log.Warn("File is missing: {0}", new Object[] { text });
                 return false;
             }
-            lorriRo.Log.Warn(StringTable.Lookup(309350), new Object[] { text2 });
+            lorriRo.Log.Warn(StringTable.Lookup(309350), new Object[] { zipPath });
             // The move result is not checked, so success is reported even if the move fails.
-            lorriRo.Utilities.Paths.TryMoveFile(text2, text);
+            lorriRo.Utilities.Paths.TryMoveFile(zipPath, text);
             return true;
         }
     }
