@@ -30,12 +30,12 @@ namespace lorriRo.Controls
 		public virtual void ClearControls()
 		{
 			// Walks from the last index down so each removal leaves the lower indices in place.
-			int num = base.VisualChildrenCount - 1;
-			while (num >= 0)
+			int index = base.VisualChildrenCount - 1;
+			while (index >= 0)
 			{
-				System.Windows.Media.Visual visualChild = base.GetVisualChild(num);
+				System.Windows.Media.Visual visualChild = base.GetVisualChild(index);
 				base.Children.Remove(visualChild as System.Windows.UIElement);
-				num--;
+				index--;
 			}
 		}
 
@@ -87,9 +87,9 @@ namespace lorriRo.Controls
 		{
 			// Logical screen coordinates are scaled up before PointFromScreen and scaled back
 			// after; with m_sx 1.5, X 100 becomes 150 first.
-			double num = (double)screenPoint.X * FormBase.WindowLayout.m_sx;
-			double num2 = (double)screenPoint.Y * FormBase.WindowLayout.m_sy;
-			System.Windows.Point p = new System.Windows.Point(num, num2);
+			double scaledX = (double)screenPoint.X * FormBase.WindowLayout.m_sx;
+			double scaledY = (double)screenPoint.Y * FormBase.WindowLayout.m_sy;
+			System.Windows.Point p = new System.Windows.Point(scaledX, scaledY);
 			p = base.PointFromScreen(p);
 			return new System.Drawing.Point((int)(p.X * FormBase.WindowLayout.m_sxInvese), (int)(p.Y * FormBase.WindowLayout.m_syInvese));
 		}
