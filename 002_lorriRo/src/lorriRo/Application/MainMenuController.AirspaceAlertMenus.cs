@@ -32,7 +32,7 @@ namespace lorriRo.Application
                 popup.HighlightLastItem();
         }
 
-        static void ConfirmWindowedSize(Coordinate coord, Point point, Size obj)
+        static void ConfirmWindowedSize(Coordinate coord, Point point, Size size)
         {
             var warningMessage = "Currently, available resolutions were limited by geographic data fidelity or licensing." +
                 Environment.NewLine +
@@ -52,7 +52,7 @@ namespace lorriRo.Application
 
             // The size is applied only after an explicit Yes. Closing the dialog any other way
             // leaves the current size unchanged.
-            Constants.SetIsWindowedMode(true, obj.Width, obj.Height);
+            Constants.SetIsWindowedMode(true, size.Width, size.Height);
         }
 
         static void ConfirmCompactLayout(Coordinate coord, Point point, bool isCompact)
@@ -332,24 +332,24 @@ namespace lorriRo.Application
             menu.AddItem("Ignore Ghost/Low-Power Traffic", CheckImage(AppContext.AppSettings.DetectGhostTraffic), clickpoint, ToggleGhostTrafficDetection);
             menu.AddItem("Relative Altitude Display (requires >= 2NM in range)", CheckImage(AppContext.AppSettings.TrafficRelativeAltitudesShown), clickpoint, ToggleTrafficIndicatedAltitudes);
 
-            string str1, str2;
+            string rangeLabel, alertLabel;
 
             // This indexes AltRangesDisplay by the clearance-range enum's integer value, with no
             // empty-string fallback, unlike the two map-range items below.
-            str2 = "> " + AppContext.AppSettings.TrafficAlertDistanceNM + " NM (" +
+            alertLabel = "> " + AppContext.AppSettings.TrafficAlertDistanceNM + " NM (" +
                 TrafficReport.AltRangesDisplay[(int)AppContext.AppSettings.TrafficAlertClearanceRange] + ")";
-            menu.AddItem("Clear/Loss Of Contour " + str2, "Images/forward.png", true, SettingsMenu_SelectTrafficThresholds);
+            menu.AddItem("Clear/Loss Of Contour " + alertLabel, "Images/forward.png", true, SettingsMenu_SelectTrafficThresholds);
 
-            str1 = TrafficReport.DistRangesDisplay[(int)AppContext.AppSettings.TrafficMapDistanceThreshold];
+            rangeLabel = TrafficReport.DistRangesDisplay[(int)AppContext.AppSettings.TrafficMapDistanceThreshold];
             // A missing or empty label falls back to the enum name of the threshold.
-            menu.AddItem("Map Display Range (" + (string.IsNullOrEmpty(str1) ? AppContext.AppSettings.TrafficMapDistanceThreshold.ToString() : str1) + ")",
+            menu.AddItem("Map Display Range (" + (string.IsNullOrEmpty(rangeLabel) ? AppContext.AppSettings.TrafficMapDistanceThreshold.ToString() : rangeLabel) + ")",
                     menu.ForwardImgPath, new PopupMenu.MenuItemSelectedDelegate(ShowTrafficMapDistanceMenu));
 
             // Each label is looked up by the enum's integer value, so
             // TrafficReport.AltRangesDisplay needs an entry for every TrafficMapAltitudeThreshold
             // value or the index goes out of range. An empty entry falls back to the enum name.
-            str1 = TrafficReport.AltRangesDisplay[(int)AppContext.AppSettings.TrafficMapAltitudeThreshold];
-            menu.AddItem("Map Alt-Range (± " + (string.IsNullOrEmpty(str1) ? AppContext.AppSettings.TrafficMapAltitudeThreshold.ToString() : str1) + ")",
+            rangeLabel = TrafficReport.AltRangesDisplay[(int)AppContext.AppSettings.TrafficMapAltitudeThreshold];
+            menu.AddItem("Map Alt-Range (± " + (string.IsNullOrEmpty(rangeLabel) ? AppContext.AppSettings.TrafficMapAltitudeThreshold.ToString() : rangeLabel) + ")",
                     menu.ForwardImgPath, new Action<Point>(SettingsMenu_TrafficAlerts), SettingsMenu_SelectTrafficMapAltitudeRange);
 
             menu.Show(backMenuMethod);

@@ -325,7 +325,7 @@ namespace lorriRo.Application
 			popup.Show(OpenSetupMenu);
 		}
 
-		static void ShowVolumeMenu(Coordinate coordinate, System.Drawing.Point point, object obj)
+		static void ShowVolumeMenu(Coordinate coordinate, System.Drawing.Point point, object data)
 		{
 			int volume = 0;
 			PopupMenu popup;
@@ -387,7 +387,7 @@ namespace lorriRo.Application
 			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(1600), handler.OpenMenuAtLastClick);
 		}
 
-		static void ShowLayoutMenu(Coordinate coordinate, System.Drawing.Point point, object obj)
+		static void ShowLayoutMenu(Coordinate coordinate, System.Drawing.Point point, object data)
 		{
 			PopupMenu popup;
 			popup = new PopupMenu("Single Column Layout", coordinate, point, AppState.MainForm);
@@ -405,13 +405,13 @@ namespace lorriRo.Application
 			popup.Show(ShowDisplaySettingsMenu);
 		}
 
-		static void ToggleWindowedMode(Coordinate coordinate, System.Drawing.Point point, object obj)
+		static void ToggleWindowedMode(Coordinate coordinate, System.Drawing.Point point, object data)
 		{
 			// Turning windowed mode on goes through the size menu so a size is chosen; turning it
 			// off asks for confirmation first and does nothing on No.
 			if (!Constants.IsWindowedMode)
 			{
-				ShowWindowSizeMenu(coordinate, point, obj);
+				ShowWindowSizeMenu(coordinate, point, data);
 			}
 			else if (iMessageBox.ShowModal(null, StringTable.Lookup(222159), StringTable.Lookup(221764), iMessageBox.Buttons.YesNo, StringTable.Lookup(221864), StringTable.Lookup(56644)) == iDialogResult.Yes)
 			{
@@ -420,7 +420,7 @@ namespace lorriRo.Application
 			}
 		}
 
-	    static void ShowWindowSizeMenu (Coordinate coordinate, System.Drawing.Point point, object obj)
+	    static void ShowWindowSizeMenu (Coordinate coordinate, System.Drawing.Point point, object data)
 	    {
 			bool isWindowedFullScreen = Constants.IsWindowedModeFullScreen;
             PopupMenu menu = new PopupMenu("Set Window Size", Coordinate.Null, point, null);

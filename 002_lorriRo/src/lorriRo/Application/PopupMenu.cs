@@ -281,7 +281,7 @@ namespace lorriRo.Application
             // With a null callback the item is still added, but it has no handler.
             MenuItemSelectedDelegate handler = null;
             if (callback != null)
-                handler = delegate(Coordinate coord, Point clickLoc, object obj) { callback(coord, clickLoc, tag1); };
+                handler = delegate(Coordinate coord, Point clickLoc, object data) { callback(coord, clickLoc, tag1); };
 
             if (iconFilename == null)
                 iconFilename = forwardImgPath;
@@ -311,14 +311,14 @@ namespace lorriRo.Application
         {
             MenuItemSelectedDelegate handler = null;
             if (callback != null)
-                handler = delegate(Coordinate coord, Point clickLoc, object obj) { callback(coord, clickLoc, tag1, tag2); };
+                handler = delegate(Coordinate coord, Point clickLoc, object data) { callback(coord, clickLoc, tag1, tag2); };
 
             menuView.CreateNewButton(text, iconFilename, null, handler);
 
             return this;
         }
 
-        public delegate void MenuItemSelectedDelegate(Coordinate coord, Point clickLoc, object obj); // shared delegate for all menu items
+        public delegate void MenuItemSelectedDelegate(Coordinate coord, Point clickLoc, object data); // shared delegate for all menu items
 
 
         public Action<Point> BackMenuMethod
