@@ -605,10 +605,10 @@ namespace lorriRo {
 
 		public static bool IsMac { get { return false; } }
 
-		private static void ensureDirectoriesExist(bool flag, params string[] dirs) {
+		private static void ensureDirectoriesExist(bool mayContainUserFiles, params string[] dirs) {
 			for (var i = 0; i < dirs.Length; i++) {
 				try {
-					Utilities.Paths.EnsureDirectoryExists(dirs[i], flag);
+					Utilities.Paths.EnsureDirectoryExists(dirs[i], mayContainUserFiles);
 				}
 				catch (Exception e) {
 					Log.Error(StringTable.Lookup(101212), dirs[i], e);
