@@ -5,7 +5,7 @@ using lorriRo.Controls;
 /// <summary>
 /// The app's service facade: AppServices.AppSettings (and Globals.AppSettings, the same object)
 /// creates the map control and timers and opens the shared dialogs. Each member joins the
-/// first-commit class that does the work (lorriRo.Application.Timer, AviationMapControl,
+/// class that does the work (lorriRo.Application.Timer, AviationMapControl,
 /// MessageBoxForm, InputPromptDialog, AircraftProfileForm, AviationMap).
 /// </summary>
 internal static class AppServices
@@ -230,7 +230,7 @@ internal partial class AppSettingsFacade
 		set { Platform.Backlight.CurrentBrightness = value; }
 	}
 
-	// ---- Screens opened through the facade (each is the first-commit form named) ----
+	// ---- Screens opened through the facade (each is the form named) ----
 
 	/// <summary>
 	/// The weather briefing of the ADS-B receiver's data around a place (WeatherBriefingForm).

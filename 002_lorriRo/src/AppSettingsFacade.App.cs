@@ -1,7 +1,7 @@
 using lorriRo;
 
 // The facade's factories of the screens the menus open (the panels menu, the route panel's
-// plan menu); each is the first-commit form named.
+// plan menu); each creates the form named.
 internal partial class AppSettingsFacade
 {
 	/// <summary>

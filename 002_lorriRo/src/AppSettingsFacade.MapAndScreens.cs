@@ -6,8 +6,8 @@ using lorriRo.Data;
 
 // More of the service facade: the display options the map layers read, the map's
 // touch and panel state, and the screens the callers open by name. Each member names the
-// first-commit code it joins; the option flags are the facade's own state (nothing in the
-// first commit stores them elsewhere).
+// code it joins; the option flags are the facade's own state (nothing else in the program
+// stores them).
 internal partial class AppSettingsFacade
 {
 	// ---- Display options read by the map layers (default: off) ----

@@ -1,5 +1,5 @@
 /// <summary>
-/// The names under which parts of the first commit reach AppState's objects. Each is the same
+/// Other names under which callers reach AppState's objects. Each is the same
 /// object as the AppState member named in its comment, judged from the members the callers use.
 /// </summary>
 internal partial class AppState

@@ -2,7 +2,7 @@ using System;
 using lorriRo;
 
 /// <summary>
-/// Another set of names the first commit's map, alert and demo code uses for the app's shared
+/// Another set of names the map, alert and demo code uses for the app's shared
 /// objects; each member is the AppState object or service named in its comment.
 /// </summary>
 internal static partial class Globals

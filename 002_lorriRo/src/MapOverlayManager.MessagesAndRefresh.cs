@@ -2,7 +2,7 @@ using lorriRo;
 using lorriRo.MapControls;
 
 /// <summary>
-/// Members of the main-screen controller that the first commit's callers use under other names.
+/// Members of the main-screen controller that its callers use under other names.
 /// </summary>
 internal partial class MapOverlayManager
 {

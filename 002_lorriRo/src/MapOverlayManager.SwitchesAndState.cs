@@ -3,7 +3,7 @@ using lorriRo;
 using lorriRo.MapControls;
 
 /// <summary>
-/// More members of the main-screen controller that the first commit's callers use:
+/// More members of the main-screen controller that its callers use:
 /// the switches the callers read through AppState.FeatureFlags, the sketch input handler, the
 /// on-map pointer, and the data-update state of the download catalog.
 /// </summary>

@@ -3,7 +3,7 @@ using System.IO;
 namespace lorriRo
 {
 	/// <summary>
-	/// Constants the first commit's callers use that Constants.cs does not declare.
+	/// Constants its callers use that Constants.cs does not declare.
 	/// </summary>
 	public partial class Constants
 	{

@@ -5,7 +5,7 @@ namespace lorriRo.Forms
 	/// <summary>
 	/// esectional.exe's entry point. navi.exe starts it with no arguments; a data folder may be
 	/// given with the switch that Constants.Initialize looks up. The steps follow the start the
-	/// first commit's classes expect: Constants first (paths, screen, pending data update), then
+	/// program's classes expect: Constants first (paths, screen, pending data update), then
 	/// the boot log in the user folder (MainWindow2 and TryInitialize write to
 	/// BootLog.Instance), then the WPF application (MainWindow2.StartApplication hooks
 	/// Application.Current, and its dispatcher pumps the WinForms timers), then the main window
