@@ -384,14 +384,14 @@ internal partial class MapOverlayManager
                     // 101 ft per knot is roughly the feet flown in one minute (1 kt is about 101.3
                     // ft/min). This gives horizontal feet per minute to set against vertical feet
                     // per minute.
-                    Distance distance2 = lorriRo.Distance.FromFeet(a.Speed.Knots * 101);
+                    Distance distancePerMinute = lorriRo.Distance.FromFeet(a.Speed.Knots * 101);
                     // Glide slope is vertical speed over horizontal distance per minute, stored
                     // scaled by 1024 in a short. Example: -500 fpm at 100 kt gives -500 * 1024 /
                     // 10100, about -50. A steep descent at low speed can exceed the short range
                     // when cast.
                     a.GlideSlope = new lorriRo.IntegerFloats.Scalar10
                     {
-                        _Units = (short)((double)(a.VerticalSpeed.FPM * 1024) / distance2.Feet)
+                        _Units = (short)((double)(a.VerticalSpeed.FPM * 1024) / distancePerMinute.Feet)
                     };
                 }
                 else

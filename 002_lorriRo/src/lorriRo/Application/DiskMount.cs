@@ -323,9 +323,9 @@ namespace lorriRo.Application
                         }
                     case DriveType.Removable:
                         //Important: Mount Letter is the letter on the MountRoot
-                        char l2 = drive.RootDirectory.Name[0];
-                        if (l2 != DefaultMount.DriveLetter)
-                            AddDataMountIfWriteable(new DiskMount(DiskMountType.Removable, l2));
+                        char driveLetter = drive.RootDirectory.Name[0];
+                        if (driveLetter != DefaultMount.DriveLetter)
+                            AddDataMountIfWriteable(new DiskMount(DiskMountType.Removable, driveLetter));
                         break;
                 }
             }

@@ -380,17 +380,17 @@ namespace lorriRo.Application
             {
                 // All() is true on an empty repository, so with no stored port settings Off is
                 // marked.
-                var isOff2 = NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Off);
+                var allOff = NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Off);
                 // Normal and Extended are marked only when every port shares that mode. The
-                // !isOff2 guard keeps them from all being true when the repository is empty.
-                var isNormal = !isOff2 && NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Normal);
-                var isExtended = !isOff2 && NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Extended);
+                // !allOff guard keeps them from all being true when the repository is empty.
+                var isNormal = !allOff && NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Normal);
+                var isExtended = !allOff && NmeaSettingsRepository.GetAll().All(a => a.Mode == NmeaOutputMode.Extended);
 
                 // Here isOff means the ports use a mix of modes. In that case the per-port item
                 // gets the radio mark instead.
-                isOff = !(isNormal || isExtended || isOff2);
+                isOff = !(isNormal || isExtended || allOff);
 
-                menu.AddItem(StringTable.Lookup(163137), RadioImage(isOff2), NmeaOutputMode.Off,
+                menu.AddItem(StringTable.Lookup(163137), RadioImage(allOff), NmeaOutputMode.Off,
                     ApplyNmeaOutputMode);
 
                 menu.AddItem(StringTable.Lookup(301846), RadioImage(isNormal), NmeaOutputMode.Normal,

@@ -88,11 +88,11 @@ namespace lorriRo.Application
 			// The point is remembered so ApplyRouteSelection can reopen this menu at the same
 			// place after a route is chosen.
 			ReturnMenuPoint = point;
-			var menu2 = new PopupMenu("Set Route Overlay", Coordinate.Null, point, null);
-			AddRouteMenuItem(menu2, StringTable.Lookup(223171));
-			AddRouteMenuItem(menu2, StringTable.Lookup(237934));
-			AddRouteMenuItem(menu2, StringTable.Lookup(237947));
-			menu2.Show();
+			var menu = new PopupMenu("Set Route Overlay", Coordinate.Null, point, null);
+			AddRouteMenuItem(menu, StringTable.Lookup(223171));
+			AddRouteMenuItem(menu, StringTable.Lookup(237934));
+			AddRouteMenuItem(menu, StringTable.Lookup(237947));
+			menu.Show();
 		}
 
 		static void AddRouteMenuItem(PopupMenu menu, string id)

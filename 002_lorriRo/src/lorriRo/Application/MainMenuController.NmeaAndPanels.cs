@@ -53,17 +53,17 @@ namespace lorriRo.Application
             // Add items for each serial port, creating default settings where none exist.
             for (int i = 0; i < comPortNames.Length; i++)
             {
-                // The lambda captures c1, a copy made for each pass, rather than the loop index.
-                var c1 = comPortNames[i]; // get the string at index i and will be closured
+                // The lambda captures portName, a copy made for each pass, rather than the loop index.
+                var portName = comPortNames[i]; // get the string at index i and will be closured
 
                 // Get existing settings for this port.
-                var portSettings = existingPortSettings.SingleOrDefault(o => o.PortName == c1);
+                var portSettings = existingPortSettings.SingleOrDefault(o => o.PortName == portName);
                 // The same default row is created for each listed port, so choosing any item edits
                 // a saved record.
                 if (portSettings == null)
                 {
                     // No settings found for this port -- one has to be created with the default settings.
-                    portSettings = NmeaOutputPortSettings.GetDefaultSettings(c1);
+                    portSettings = NmeaOutputPortSettings.GetDefaultSettings(portName);
                     NmeaSettingsRepository.Save(portSettings);
                 }
 

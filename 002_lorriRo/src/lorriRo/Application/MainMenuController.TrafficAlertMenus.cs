@@ -353,13 +353,13 @@ namespace lorriRo.Application
             filterBackMethod(obstructionsMenuLocation);
         }
 
-        static void ToggleEnlargedObstructionIcons(Coordinate clickCoord, Point clickpoint, Point clickpoint2)
+        static void ToggleEnlargedObstructionIcons(Coordinate clickCoord, Point clickpoint, Point collisionMenuPoint)
         {
             AppState.AppSettings.EnlargedObstructionIcons = !AppState.AppSettings.EnlargedObstructionIcons;
             AppState.AppSettings.Save();
             // Reopens at the point captured when the collision menu was built, which is passed as
             // the item argument.
-            SettingsMenu_CollisionAlerts(clickpoint2);
+            SettingsMenu_CollisionAlerts(collisionMenuPoint);
         }
 
         private static void ShowBaselineMenu(Coordinate clickCoord, Point clickpoint, Object args)
