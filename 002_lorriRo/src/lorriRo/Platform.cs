@@ -29,28 +29,28 @@ namespace lorriRo
 			add
 			{
 				Action action;
-				Action action2 = this.tickHandlers;
+				Action observed = this.tickHandlers;
 				do
 				{
-					action = action2;
+					action = observed;
 					Action combined = (Action)Delegate.Combine(action, value);
-					action2 = Interlocked.CompareExchange<Action>(ref this.tickHandlers, combined, action);
+					observed = Interlocked.CompareExchange<Action>(ref this.tickHandlers, combined, action);
 				}
-				while (action2 != action);
+				while (observed != action);
 			}
 			// Same compare-and-swap retry as add, so concurrent unsubscribes do not lose each
 			// other's changes.
 			remove
 			{
 				Action action;
-				Action action2 = this.tickHandlers;
+				Action observed = this.tickHandlers;
 				do
 				{
-					action = action2;
+					action = observed;
 					Action remaining = (Action)Delegate.Remove(action, value);
-					action2 = Interlocked.CompareExchange<Action>(ref this.tickHandlers, remaining, action);
+					observed = Interlocked.CompareExchange<Action>(ref this.tickHandlers, remaining, action);
 				}
-				while (action2 != action);
+				while (observed != action);
 			}
 		}
 
@@ -145,9 +145,9 @@ namespace lorriRo
 			{
 				this.ProcessDelayedActions();
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Log.Error("Exception while invoking Invoke callbacks.", new object[] { ex2 });
+				Log.Error("Exception while invoking Invoke callbacks.", new object[] { ex });
 			}
 
 			// Each queued action gets its own try/catch, so one failure is logged and the rest
@@ -165,9 +165,9 @@ namespace lorriRo
 						{
 							tickAction.Method();
 						}
-						catch (Exception ex3)
+						catch (Exception ex)
 						{
-							Log.Error("Exception while invoking {0}", new object[] { tickAction, ex3 });
+							Log.Error("Exception while invoking {0}", new object[] { tickAction, ex });
 						}
 					}
 
@@ -176,9 +176,9 @@ namespace lorriRo
 
 				context.Queue.IsPending = false;
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				Log.Error("Exception while invoking ExecuteOnNextTick callbacks.", new object[] { ex4 });
+				Log.Error("Exception while invoking ExecuteOnNextTick callbacks.", new object[] { ex });
 			}
 		}
 
@@ -547,7 +547,7 @@ namespace lorriRo
 				private Control control;
 			}
 
-			public delegate int WndProcCallback(IntPtr p0, uint p1, uint p2, int p3, ref bool p4);
+			public delegate int WndProcCallback(IntPtr hwnd, uint msg, uint wParam, int lParam, ref bool handled);
 
 			public interface IIsWinControl
 			{
@@ -580,11 +580,11 @@ namespace lorriRo
 		{
 			
 			[DllImport("coredll", EntryPoint = "GlobalMemoryStatus")]
-			private static extern void GlobalMemoryStatus(ref Platform.Memory.MemoryStatus p0);
+			private static extern void GlobalMemoryStatus(ref Platform.Memory.MemoryStatus memoryStatus);
 
 			
 			[DllImport("coredll", EntryPoint = "GetSystemMemoryDivision")]
-			private static extern int GetSystemMemoryDivision(ref uint p0, ref uint p1, ref uint p2);
+			private static extern int GetSystemMemoryDivision(ref uint storePages, ref uint ramPages, ref uint pageSize);
 
 			
 			/// <summary>
@@ -691,9 +691,9 @@ namespace lorriRo
 						}
 					}
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					Log.Exceptions.Log(Strings.ExceptionReadingResponseFile, ex2);
+					Log.Exceptions.Log(Strings.ExceptionReadingResponseFile, ex);
 				}
 
 				Utilities.DeleteFile(text);
@@ -875,7 +875,7 @@ namespace lorriRo
 				
 			}
 
-			public delegate int WndProc(IntPtr p0, uint p1, uint p2, int p3);
+			public delegate int WndProc(IntPtr hwnd, uint msg, uint wParam, int lParam);
 		}
 
 		public class SendKeys
@@ -1203,7 +1203,7 @@ namespace lorriRo
 			
 			[global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "ChangeDisplaySettingsEx")]
 			
-			private static extern int ChangeDisplaySettingsEx(string p0, ref Platform.DisplayOrientation.DeviceMode p1, IntPtr p2, int p3, IntPtr p4);
+			private static extern int ChangeDisplaySettingsEx(string deviceName, ref Platform.DisplayOrientation.DeviceMode deviceMode, IntPtr hwnd, int flags, IntPtr param);
 
 			
 			public static DisplayOrientationMode GetOrientation()
