@@ -108,20 +108,20 @@ namespace lorriRo.Platforms
 		{
 			IntPtr result = IntPtr.Zero;
 			Platform_iPad.MemoryBlock memBlock = null;
-			foreach (Platform_iPad.MemoryBlock memBlock2 in this.sharedBlocks)
+			foreach (Platform_iPad.MemoryBlock candidate in this.sharedBlocks)
 			{
-				if (memBlock2.FreeBytes < dwSize)
+				if (candidate.FreeBytes < dwSize)
 				{
 					continue;
 				}
-				memBlock = memBlock2;
-				result = memBlock2.GetAddress(dwSize);
+				memBlock = candidate;
+				result = candidate.GetAddress(dwSize);
 				// A block left with under 51200 free bytes moves to the full list and is never
 				// searched again.
-				if (memBlock2.FreeBytes < 51200)
+				if (candidate.FreeBytes < 51200)
 				{
-					this.sharedBlocks.Remove(memBlock2);
-					this.fullSharedBlocks.Add(memBlock2);
+					this.sharedBlocks.Remove(candidate);
+					this.fullSharedBlocks.Add(candidate);
 				}
 				break;
 			}
@@ -346,20 +346,20 @@ namespace lorriRo.Platforms
 						ImageLayer.BitmapCache._memoryManager.Dispose();
 					}
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
 					Log.Error("Scvmw_BitmapCacheExceptionOnDispose", new object[]
 					{
-						ex2
+						ex
 					});
 				}
 				// Copied first because deallocating changes the live allocation table while it is
 				// being walked.
 				Dictionary<IntPtr, int> dictionary = new Dictionary<IntPtr, int>(Platform.MemoryManager._Allocations);
-				foreach (KeyValuePair<IntPtr, int> current2 in dictionary)
+				foreach (KeyValuePair<IntPtr, int> allocation in dictionary)
 				{
-					IntPtr key = current2.Key;
-					int size = current2.Value;
+					IntPtr key = allocation.Key;
+					int size = allocation.Value;
 					try
 					{
 						if (key != IntPtr.Zero && size > 0)
@@ -367,13 +367,13 @@ namespace lorriRo.Platforms
 							Platform.MemoryManager.DeAllocateMemBlock(key, size);
 						}
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
 						Log.Warn("Exception Deallocating MemBlock (out of scope?)", new object[]
 						{
 							key,
 							size,
-							ex3
+							ex
 						});
 					}
 				}
@@ -387,18 +387,18 @@ namespace lorriRo.Platforms
 					WatchDog.Entry entry = entries[i];
 					this.AbortThread(entry.Name, entry.Thread);
 				}
-				foreach (KeyValuePair<Thread, Action> current3 in ThreadHandler.OtherThreads)
+				foreach (KeyValuePair<Thread, Action> otherThread in ThreadHandler.OtherThreads)
 				{
 					try
 					{
 						// Each thread's cleanup action runs before the thread is aborted; a
 						// failing cleanup does not stop the abort.
-						current3.Value();
+						otherThread.Value();
 					}
 					catch
 					{
 					}
-					this.AbortThread(current3.Key.Name, current3.Key);
+					this.AbortThread(otherThread.Key.Name, otherThread.Key);
 				}
 				if (AppState.MainForm != null)
 				{
@@ -406,11 +406,11 @@ namespace lorriRo.Platforms
 				}
 				Log.OnShutdown();
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
 				Log.Error("Scvmw_ExceptionOnShutdown", new object[]
 				{
-					ex4
+					ex
 				});
 			}
 			finally
