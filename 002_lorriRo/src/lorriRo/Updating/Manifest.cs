@@ -80,9 +80,9 @@ namespace lorriRo.Updating
 						stream = new FileStream(Constants.TempDir + current.FileName, FileMode.Open);
 					}
 				}
-				Manifest result2 = Manifest.Load(stream);
+				Manifest manifest = Manifest.Load(stream);
 				stream.Close();
-				return result2;
+				return manifest;
 			}
 		}
 
@@ -249,15 +249,15 @@ namespace lorriRo.Updating
 			{
 				while (enumerator.MoveNext())
 				{
-					using (List<Component>.Enumerator enumerator2 = enumerator.Current.Components.GetEnumerator())
+					using (List<Component>.Enumerator componentEnumerator = enumerator.Current.Components.GetEnumerator())
 					{
-						while (enumerator2.MoveNext())
+						while (componentEnumerator.MoveNext())
 						{
-							using (List<ComponentFile>.Enumerator enumerator3 = enumerator2.Current.Files.GetEnumerator())
+							using (List<ComponentFile>.Enumerator fileEnumerator = componentEnumerator.Current.Files.GetEnumerator())
 							{
-								while (enumerator3.MoveNext())
+								while (fileEnumerator.MoveNext())
 								{
-									ComponentFile current = enumerator3.Current;
+									ComponentFile current = fileEnumerator.Current;
 									bool isMatch = fileName.Equals(current.FileName, StringComparison.OrdinalIgnoreCase);
 									if (isMatch)
 									{
@@ -358,17 +358,17 @@ namespace lorriRo.Updating
 							componentGroup.IsSelected = false;
 						}
 					}
-					using (List<Component>.Enumerator enumerator2 = componentGroup.Components.GetEnumerator())
+					using (List<Component>.Enumerator componentEnumerator = componentGroup.Components.GetEnumerator())
 					{
-						while (enumerator2.MoveNext())
+						while (componentEnumerator.MoveNext())
 						{
-							Component component = enumerator2.Current;
+							Component component = componentEnumerator.Current;
 							component.ParentComponentGroup = componentGroup;
-							using (List<ComponentFile>.Enumerator enumerator3 = component.Files.GetEnumerator())
+							using (List<ComponentFile>.Enumerator fileEnumerator = component.Files.GetEnumerator())
 							{
-								while (enumerator3.MoveNext())
+								while (fileEnumerator.MoveNext())
 								{
-									ComponentFile componentFile = enumerator3.Current;
+									ComponentFile componentFile = fileEnumerator.Current;
 									componentFile.ParentComponent = component;
 								}
 							}
