@@ -648,9 +648,9 @@ namespace lorriRo
 			/// </summary>
 			public static Dictionary<string, string> LaunchApp(string appFilename, string arguments, bool createNoWindow)
 			{
-				string text = appFilename + "Response.txt";
+				string responseFile = appFilename + "Response.txt";
 				Dictionary<string, string> dictionary = new Dictionary<string, string>();
-				Utilities.DeleteFile(text);
+				Utilities.DeleteFile(responseFile);
 				try
 				{
 					Process process = Process.Start(new ProcessStartInfo
@@ -673,21 +673,21 @@ namespace lorriRo
 
 				try
 				{
-					if (Utilities.Paths.FileExists(text))
+					if (Utilities.Paths.FileExists(responseFile))
 					{
 						// Splits on '\r' and '\n' separately, so blank pieces appear. They, and
 						// any line without '~', are dropped by the Length > 1 test. "a~b~c" yields
 						// key "a" and value "b".
-						IEnumerable<object> enumerable = from a in Utilities.ReadTextFile(text).Split("\r\n".ToCharArray())
+						IEnumerable<object> enumerable = from a in Utilities.ReadTextFile(responseFile).Split("\r\n".ToCharArray())
 							select a.Split(new char[] { '~' }) into a
 							where a.Length > 1
 							select a;
-						foreach (object parts in enumerable)
+						foreach (object item in enumerable)
 						{
-							string[] array = (string[])parts;
+							string[] parts = (string[])item;
 							// A repeated key makes Dictionary.Add throw; the catch below logs it,
 							// and the pairs read so far are still returned.
-							dictionary.Add(array[0], array[1]);
+							dictionary.Add(parts[0], parts[1]);
 						}
 					}
 				}
@@ -696,7 +696,7 @@ namespace lorriRo
 					Log.Exceptions.Log(Strings.ExceptionReadingResponseFile, ex);
 				}
 
-				Utilities.DeleteFile(text);
+				Utilities.DeleteFile(responseFile);
 				return dictionary;
 			}
 			
@@ -723,9 +723,9 @@ namespace lorriRo
 				{
 					using (StreamWriter streamWriter = new StreamWriter(filename))
 					{
-						foreach (string text in Platform.AppLauncher.responses)
+						foreach (string response in Platform.AppLauncher.responses)
 						{
-							streamWriter.WriteLine(text);
+							streamWriter.WriteLine(response);
 						}
 					}
 				}
@@ -1067,9 +1067,9 @@ namespace lorriRo
 			{
 				if (dwSize > 64000 || Platform.MemoryManager.KBytesAllocated > Platform.MemoryManager.NextMemoryInfoLog)
 				{
-					string text = "Allocating big memory {0} bytes, total {1}Kb, {2}";
-					object[] array = new object[] { dwSize, Platform.MemoryManager.KBytesAllocated, reason };
-					Log.Info(text, array);
+					string format = "Allocating big memory {0} bytes, total {1}Kb, {2}";
+					object[] args = new object[] { dwSize, Platform.MemoryManager.KBytesAllocated, reason };
+					Log.Info(format, args);
 				}
 
 				if (dwSize >= 1048576)
@@ -1111,15 +1111,15 @@ namespace lorriRo
 					Platform.MemoryManager.KBytesAllocated += dwSize >> 10;
 					if (dwSize > 64000 || Platform.MemoryManager.KBytesAllocated > Platform.MemoryManager.NextMemoryInfoLog)
 					{
-						string text = "Allocate memory wrapper: {0}, {1} bytes, total {2}Kb, {3}";
-						object[] array = new object[]
+						string format = "Allocate memory wrapper: {0}, {1} bytes, total {2}Kb, {3}";
+						object[] args = new object[]
 						{
 							Platform.MemoryManager.AllocationCount,
 							dwSize >> 10,
 							Platform.MemoryManager.KBytesAllocated,
 							reason
 						};
-						Log.Info(text, array);
+						Log.Info(format, args);
 						Platform.MemoryManager.NextMemoryInfoLog = Platform.MemoryManager.KBytesAllocated + 2048;
 					}
 
