@@ -304,7 +304,7 @@ internal class AlertForm : FormBase
         }
     }
 
-    protected override void __n8bb086125749b84f96ba5c06(System.Windows.Forms.KeyEventArgs a)
+    protected override void OnFormKeyDown(System.Windows.Forms.KeyEventArgs a)
     {
         if (a.KeyCode == System.Windows.Forms.Keys.Enter)
         {
@@ -312,7 +312,7 @@ internal class AlertForm : FormBase
                 AcknowledgeCurrent();
         }
 
-        base.__n8bb086125749b84f96ba5c06(a);
+        base.OnFormKeyDown(a);
     }
 
     /// <summary>

@@ -1041,7 +1041,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		base.OnPreviewKeyDown( e );
 
 		if ( OwnerView != null ) {
-			OwnerView.__nf581dfef8831c1633ffe6f53( e );
+			OwnerView.ProcessKeyDown( e );
 		}
 	}
 

@@ -656,11 +656,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	// Pointer and key events from the form's item canvas.
-	public virtual void __n66572d33243b02085518d377(lorriRo.Forms.iMouseEventArgs e) { OnMouseDown(e); OnMouseDown(null, e.X, e.Y); OnMouseDown(e.X, e.Y); }
+	public virtual void OnCanvasMouseDown(lorriRo.Forms.iMouseEventArgs e) { OnMouseDown(e); OnMouseDown(null, e.X, e.Y); OnMouseDown(e.X, e.Y); }
 	internal virtual void OnMouseDown(lorriRo.Forms.iMouseEventArgs e) { }
-	public virtual void __n80a294835fa1d2634c1ff310(lorriRo.Forms.iMouseEventArgs e) { OnMouseUp(null, e.X, e.Y); }
-	public virtual void __n2fa326703d749e088a65a5fb(lorriRo.Forms.iMouseEventArgs e) { OnMouseMove(null, e.X, e.Y); }
-	public virtual void __na89f8b7ed4a44a2fc474b443(EventArgs e) { }
+	public virtual void OnCanvasMouseUp(lorriRo.Forms.iMouseEventArgs e) { OnMouseUp(null, e.X, e.Y); }
+	public virtual void OnCanvasMouseMove(lorriRo.Forms.iMouseEventArgs e) { OnMouseMove(null, e.X, e.Y); }
+	public virtual void OnCanvasKeyUp(EventArgs e) { }
 
 	protected virtual void OnMouseDown(ControlBase control, int x, int y) { }
 	protected virtual void OnMouseDown(int x, int y) { }
@@ -1034,7 +1034,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	protected virtual void OnDataInvalidated() { }
 	protected virtual void OnRefreshed() { }
 	protected virtual void OnLayoutChanged() { }
-	protected virtual void __n8bb086125749b84f96ba5c06(System.Windows.Forms.KeyEventArgs e) { }
+	protected virtual void OnFormKeyDown(System.Windows.Forms.KeyEventArgs e) { }
 
 	/// <summary>The remote's OK key (Enter) was pressed; true when the form handled it.</summary>
 	public virtual bool RemoteOK() { return false; }
@@ -1077,11 +1077,11 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	// Keys and threads
 
 	/// <summary>Key pressed in one of the form's panels.</summary>
-	public void __nf581dfef8831c1633ffe6f53(System.Windows.Input.KeyEventArgs e)
+	public void ProcessKeyDown(System.Windows.Input.KeyEventArgs e)
 	{
 		var keyArgs = new System.Windows.Forms.KeyEventArgs((System.Windows.Forms.Keys)System.Windows.Input.KeyInterop.VirtualKeyFromKey(e.Key));
 		OnKeyDown(keyArgs);
-		__n8bb086125749b84f96ba5c06(keyArgs);
+		OnFormKeyDown(keyArgs);
 		if (e.Key == System.Windows.Input.Key.Return && RemoteOK()) {
 			return;
 		}

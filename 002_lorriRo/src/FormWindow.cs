@@ -38,7 +38,7 @@ internal class FormWindow : System.Windows.Window
 		MouseDown += (s, e) => { var p = ToLogical(e.GetPosition(this)); form.PressAt(p.X, p.Y); };
 		MouseMove += (s, e) => { var p = ToLogical(e.GetPosition(this)); form.MoveTo(p.X, p.Y); };
 		MouseUp += (s, e) => { var p = ToLogical(e.GetPosition(this)); form.ReleaseAt(p.X, p.Y); };
-		KeyDown += (s, e) => form.__nf581dfef8831c1633ffe6f53(e);
+		KeyDown += (s, e) => form.ProcessKeyDown(e);
 	}
 
 	static System.Drawing.Point ToLogical(System.Windows.Point p)

@@ -457,7 +457,7 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 	{
 		base.OnPreviewKeyDown(e);
 		if (_parent.aaao != null)
-			_parent.aaao.__nf581dfef8831c1633ffe6f53(e);
+			_parent.aaao.ProcessKeyDown(e);
 	}
 	private void AfterRedraw()
 	{ }

@@ -242,7 +242,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
             UpdateActiveItem(a, b, true);
             var c = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
-            ownerForm.__n66572d33243b02085518d377(c);
+            ownerForm.OnCanvasMouseDown(c);
         }
         catch (System.Exception d)
         {
@@ -327,7 +327,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
             lorriRo.Forms.iMouseEventArgs d;
             d = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
-            ownerForm.__n80a294835fa1d2634c1ff310(d);
+            ownerForm.OnCanvasMouseUp(d);
             // The partial redraw for a one-character keypad key also redraws the current entry
             // field, but only when there is no selection; its panel is then told to refresh.
             if (IsLocked == true && c != null)
@@ -428,7 +428,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             }
 
             var g = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
-            ownerForm.__n2fa326703d749e088a65a5fb(g);
+            ownerForm.OnCanvasMouseMove(g);
         }
         catch (System.Exception c)
         {
@@ -1105,7 +1105,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         base.OnPreviewKeyUp(e);
         if (ownerForm != null)
         {
-            ownerForm.__na89f8b7ed4a44a2fc474b443(e);
+            ownerForm.OnCanvasKeyUp(e);
         }
     }
 
@@ -1114,7 +1114,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         base.OnPreviewKeyDown(e);
         if (ownerForm != null)
         {
-            ownerForm.__nf581dfef8831c1633ffe6f53(e);
+            ownerForm.ProcessKeyDown(e);
         }
     }
 
