@@ -66,7 +66,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 		if (Constants.IsLandscapeMode)
 		{
 			x = Right - 10;
-			y = Location.Y + AirportMarker.ActiveMarker.CenterY - ContentPanel.aaam;
+			y = Location.Y + AirportMarker.ActiveMarker.CenterY - ContentPanel.ViewportOffset;
 			// Keeps the marker's vertical position within the control in landscape layout.
 			y = MathUtil.Clamp(y, 0, Height);
 		}
@@ -116,14 +116,14 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 	{
 		RunSearch();
 		FinishSearch();
-		ContentPanel.iyt(StringTable.Lookup(159244));
+		ContentPanel.RequestRedraw(StringTable.Lookup(159244));
 	}
 
 	private void ResetRouteStateOnce()
 	{
 		RunSearch();
 		FinishSearch();
-		ContentPanel.iyt(StringTable.Lookup(159244));
+		ContentPanel.RequestRedraw(StringTable.Lookup(159244));
 	}
 
 	private void RaiseCompleted()

@@ -408,7 +408,7 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 				{
 					// True when the card just before this one is active. Any failure in the
 					// lookup, such as a bad index or a null entry, is treated as false.
-					return this.detailHeight > 0 && (AirportDisplay.Instance.ContentPanel.aaaj[detailHeight - 1] as AirportDisplay.AirportMarker).IsActive;
+					return this.detailHeight > 0 && (AirportDisplay.Instance.ContentPanel.Elements[detailHeight - 1] as AirportDisplay.AirportMarker).IsActive;
 				}
 				catch
 				{

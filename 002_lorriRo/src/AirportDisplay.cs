@@ -176,14 +176,14 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		this.isActive = false;
 		this.isDirty = true;
 		this.isBusy = false;
-		this.ContentPanel.aaaj.Clear();
+		this.ContentPanel.Elements.Clear();
 		LabelLayer label = new LabelLayer(StringTable.Lookup(158831), new Rectangle(10, 10, 250, 30), 0, FontScaling.Font14Bold, (ThemeBrush)null, (iColor)null);
-		this.ContentPanel.ixq(label);
+		this.ContentPanel.AddControl(label);
 		// FinishSearch runs before the new deadline is stored, so it sees the cleared results and
 		// the flags set just above.
 		this.FinishSearch();
 		this.searchDeadline = Time.ApplicationTime + Time.FromMilliseconds(500L);
-		this.ContentPanel.iyt(StringTable.Lookup(158793));
+		this.ContentPanel.RequestRedraw(StringTable.Lookup(158793));
 		this.ScheduleRefresh();
 	}
 
@@ -332,10 +332,10 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 				}
 			}
 		}
-		this.ContentPanel.iyq();
-		if (this.ContentPanel.aaap)
+		this.ContentPanel.MarkIdleIfStopped();
+		if (this.ContentPanel.NeedsRedraw)
 		{
-			this.ContentPanel.iyt(StringTable.Lookup(158888));
+			this.ContentPanel.RequestRedraw(StringTable.Lookup(158888));
 		}
 	}
 

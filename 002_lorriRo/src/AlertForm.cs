@@ -112,7 +112,7 @@ internal class AlertForm : FormBase
 
     private ImageScrollBar ScrollBar
     {
-        get { return ContentPanel.aaan; }
+        get { return ContentPanel.Viewport; }
     }
 
     private BitmapFont detailFont = FontScaling.Font13Bold;
@@ -589,7 +589,7 @@ internal class AlertForm : FormBase
         this.selectedReportId = trafficReport.ReportID;
         TrafficReport.ShowTrafficInfo(trafficReport);
         AppServices.AppSettings.ShowLocation(trafficReport.Location, trafficReport, false);
-        ContentPanel.iyt(StringTable.Lookup(177761));
+        ContentPanel.RequestRedraw(StringTable.Lookup(177761));
     }
 
     /// <summary>
@@ -680,12 +680,12 @@ internal class AlertForm : FormBase
             {
                 this.detailAlert = null;
             }
-            else if (!(currentAlert == detailAlert && (lorriRo.Time.ApplicationTime <= detailRefreshTime || this.ContentPanel.aaam > 10)))
+            else if (!(currentAlert == detailAlert && (lorriRo.Time.ApplicationTime <= detailRefreshTime || this.ContentPanel.ViewportOffset > 10)))
             {
                 this.detailAlert = currentAlert;
 
                 int contentHeight = 0;
-                int scrollOffset = ContentPanel.aaam;
+                int scrollOffset = ContentPanel.ViewportOffset;
                 ContentPanel.ClearControls();
                 int contentWidth = ContentPanel.Width - 3;
                 int gap = FontScaling.isHighDensity ? 30 : 22;
@@ -719,7 +719,7 @@ internal class AlertForm : FormBase
                             int lineHeight = size.Height;
                             LabelLayer lineLabel = new LabelLayer(line, new Rectangle(0, contentHeight, contentWidth, lineHeight), 0, detailFont, null, null);
                             contentHeight += lineHeight + 5;
-                            ContentPanel.ixq(lineLabel);
+                            ContentPanel.AddControl(lineLabel);
                         }
                     }
                     contentHeight += gap / 2;
@@ -730,8 +730,8 @@ internal class AlertForm : FormBase
                 ScrollBar.stepHeight = ScrollBar.pageHeight / 3;
                 // The scroll offset is saved before ClearControls and restored after the rebuild,
                 // so a periodic refresh keeps the reading position.
-                ContentPanel.aaam = scrollOffset;
-                ContentPanel.iyt(StringTable.Lookup(177791));
+                ContentPanel.ViewportOffset = scrollOffset;
+                ContentPanel.RequestRedraw(StringTable.Lookup(177791));
             }
         }
 
@@ -895,7 +895,7 @@ internal class AlertForm : FormBase
         if (this.isExpanded)
         {
             this.ContentPanel.Visible = true;
-            this.ContentPanel.aaan.Visible = true;
+            this.ContentPanel.Viewport.Visible = true;
             UpdateView();
             this.expandButton.Text = StringTable.Lookup(177811);
 
@@ -914,7 +914,7 @@ internal class AlertForm : FormBase
         else
         {
             this.ContentPanel.Visible = false;
-            this.ContentPanel.aaan.Visible = false;
+            this.ContentPanel.Viewport.Visible = false;
             this.expandButton.Text = StringTable.Lookup(178102);
             if (this.restoreTop.HasValue)
             {

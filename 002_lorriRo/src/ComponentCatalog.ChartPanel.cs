@@ -152,7 +152,7 @@ internal partial class ComponentCatalog : FormBase {
 			if (panel == null) {
 				return;
 			}
-			lorriRo.IForm form = panel.iwq as lorriRo.IForm;
+			lorriRo.IForm form = panel.OwnerView as lorriRo.IForm;
 			if (form != null) {
 				form.Close();
 			}
@@ -317,8 +317,8 @@ internal partial class ComponentCatalog : FormBase {
 			ClearContent();
 			Title = StringTable.Lookup(184144);
 			ContentPanel = new ContentPanel2((lorriRo.IForm)this, 0, HeaderHeight + 2, Width + 42, Height - HeaderHeight - 3);
-			ContentPanel.aaal = StatusNotifier.BackColor;
-			ContentPanel.aaag = false;
+			ContentPanel.PanelColor = StatusNotifier.BackColor;
+			ContentPanel.DrawBorder = false;
 			// The panel starts 1 px high. Its own height is set when BuildLayout finishes.
 			chartPanel = new ComponentCatalog.ChartPanel(new System.Drawing.Rectangle(0, 0, Width - 2, 1), ColorPalette.GrayDark, ContentPanel);
 			base.FinishLayout();

@@ -34,7 +34,6 @@ partial class ContentPanel2
 
 	/// <summary>Whether a 1-pixel frame is drawn round the panel.</summary>
 	public bool DrawBorder = true;
-	public bool aaag { get { return DrawBorder; } set { DrawBorder = value; } }
 
 	/// <summary>The panel's scroll bar, with its range and position.</summary>
 	public ImageScrollBar ScrollArea { get { return Viewport; } }
@@ -71,7 +70,6 @@ partial class ContentPanel2
 	public event Action<ControlBase, int, int> ItemClicked { add { ElementClicked += value; } remove { ElementClicked -= value; } }
 
 	/// <summary>The Enter key was pressed in the panel.</summary>
-	public event Action aaau { add { EnterPressed += value; } remove { EnterPressed -= value; } }
 
 	/// <summary>Starts a batch of changes; the panel is drawn again when the batch is disposed.</summary>
 	public IDisposable BeginUpdate() { return new UpdateBatch( this ); }

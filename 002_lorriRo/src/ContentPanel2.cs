@@ -149,26 +149,13 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public bool KeypadShown { get; set; }
 
 	// Other names callers use for members above.
-	public T ixq<T>(T a) where T : ControlBase { return AddControl(a); }
-	public void iyt(string why) { RequestRedraw(why); }
 	public void NotifyChanged(string why) { RequestRedraw(why); }
-	public void iyq() { MarkIdleIfStopped(); }
-	public void iyv(bool force) { ApplyVisibility(force); }
-	public System.Drawing.Graphics ixl() { return BeginDraw(); }
-	public bool aaap { get { return NeedsRedraw; } set { NeedsRedraw = value; } }
-	public float iwf { get { return scrollVelocity; } }
-	public int aaam { get { return ViewportOffset; } set { ViewportOffset = value; } }
+	public float ScrollVelocity { get { return scrollVelocity; } }
 	public int ScrollPosition { get { return ViewportOffset; } set { ViewportOffset = value; } }
 	public int ScrollbarWidth { get { return ScrollOffset; } }
 	public bool ScrollBarVisible { get { return IsScrollBarVisible; } set { IsScrollBarVisible = value; } }
-	public ImageScrollBar aaan { get { return Viewport; } }
-	public FormBase aaao { get { return OwnerView; } }
-	public FormBase iwq { get { return OwnerView; } }
 	public iColor BackgroundColor { get { return PanelColor; } set { PanelColor = value; } }
-	public iColor aaal { get { return PanelColor; } set { PanelColor = value; } }
 	public List<ControlBase> Controls { get { return Elements; } }
-	public List<ControlBase> aaaj { get { return Elements; } }
-	public int ivg { get { return HeaderHeight; } }
 
 	/// <summary>Adds a line of text below the panel's content and redraws.</summary>
 	public LabelLayer ShowMessage( string text ) {

@@ -104,7 +104,7 @@ internal class CustomLocationsForm : FormBase
 					Point position = locationList.SelectedEntry.cell.Location;
 					// The scroll offset is kept between 0 and the scroll limit so the selected row
 					// stays visible without scrolling past either end.
-					locationList.aaam = MathUtil.Clamp(position.Y - locationList.ItemHeight, 0, locationList.aaan.MaxScroll);
+					locationList.ViewportOffset = MathUtil.Clamp(position.Y - locationList.ItemHeight, 0, locationList.Viewport.MaxScroll);
 				}
 				return;
 			}
@@ -119,9 +119,9 @@ internal class CustomLocationsForm : FormBase
 				{
 					if (entry.Text[0] == letter)
 					{
-						locationList.aaam = entry.cell.Location.Y;
+						locationList.ViewportOffset = entry.cell.Location.Y;
 						locationList.SelectedIndex = index;
-						locationList.iyt(StringTable.Lookup(186227));
+						locationList.RequestRedraw(StringTable.Lookup(186227));
 						return;
 					}
 					index++;
@@ -148,7 +148,7 @@ internal class CustomLocationsForm : FormBase
 			locationList.SelectedIndex = locationList.IndexOf(PendingLocation);
 			if (locationList.SelectedEntry != null)
 			{
-				locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.Top;
+				locationList.Viewport.PendingOffset = locationList.SelectedEntry.cell.Top;
 			}
 		}
 		else
@@ -308,11 +308,11 @@ internal class CustomLocationsForm : FormBase
 					locationList.PositionItems();
 					// If the top of the selected row is above the current scroll offset, the list
 					// scrolls back so the row stays in view.
-					if (locationList.aaan.PendingOffset > locationList.SelectedEntry.cell.Top)
+					if (locationList.Viewport.PendingOffset > locationList.SelectedEntry.cell.Top)
 					{
-						locationList.aaan.PendingOffset = locationList.SelectedEntry.cell.Top;
+						locationList.Viewport.PendingOffset = locationList.SelectedEntry.cell.Top;
 					}
-					locationList.iyt(StringTable.Lookup(186324));
+					locationList.RequestRedraw(StringTable.Lookup(186324));
 				}
 			}
 		}
@@ -451,8 +451,8 @@ internal class CustomLocationsForm : FormBase
 		// that may have been deleted or moved away.
 		locationList.SelectedItem = null;
 		LoadLocations();
-		locationList.aaap = true;
-		locationList.iyt(StringTable.Lookup(184742));
+		locationList.NeedsRedraw = true;
+		locationList.RequestRedraw(StringTable.Lookup(184742));
 	}
 
 	/// <summary>
@@ -593,7 +593,7 @@ internal class CustomLocationsForm : FormBase
 			}
 			index++;
 		}
-		checkListForm.ContentPanel.iyt(StringTable.Lookup(184392));
+		checkListForm.ContentPanel.RequestRedraw(StringTable.Lookup(184392));
 	}
 
 	/// <summary>

@@ -119,7 +119,7 @@ internal class FlightPlanPicker : FormBase
 					// a 58-pixel entry.
 					planList.SelectedEntry.Height = size.Height + 10;
 					planList.PositionItems();
-					planList.iyt(StringTable.Lookup(186324));
+					planList.RequestRedraw(StringTable.Lookup(186324));
 				}
 			}
 			StatusNotifier.jip(StringTable.Lookup(160011));
@@ -169,7 +169,7 @@ internal class FlightPlanPicker : FormBase
 		if (!string.IsNullOrEmpty(SelectedPlanName) && FlightPlanPicker.ConfirmSavePlan(LoadSelectedPlan(), this))
 		{
 			Refresh();
-			ContentPanel.iyt(StringTable.Lookup(160096));
+			ContentPanel.RequestRedraw(StringTable.Lookup(160096));
 		}
 	}
 
@@ -249,7 +249,7 @@ internal class FlightPlanPicker : FormBase
 				}
 				planList.SelectedItem = null;
 				Refresh();
-				ContentPanel.iyt(StringTable.Lookup(160216));
+				ContentPanel.RequestRedraw(StringTable.Lookup(160216));
 			}
 		}
 		catch (Exception ex)
@@ -390,7 +390,7 @@ internal class FlightPlanPicker : FormBase
 			DialogResult = lorriRo.iDialogResult.Cancel;
 			return false;
 		}
-		ContentPanel.iyt(StringTable.Lookup(159898));
+		ContentPanel.RequestRedraw(StringTable.Lookup(159898));
 		return true;
 	}
 

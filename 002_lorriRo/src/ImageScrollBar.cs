@@ -79,7 +79,7 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 	}
 	private IForm OwnerForm
 	{
-		get { return _parent.aaao; }
+		get { return _parent.OwnerView; }
 	}
 	public int MaxScroll
 	{
@@ -353,7 +353,7 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 				// thumb nor the caps.
 				if (MaxScroll <= 0)
 				{
-					g.Clear((Color)_parent.aaal);
+					g.Clear((Color)_parent.PanelColor);
 				}
 				else
 				{
@@ -456,8 +456,8 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 	protected override void OnPreviewKeyDown(KeyEventArgs e)
 	{
 		base.OnPreviewKeyDown(e);
-		if (_parent.aaao != null)
-			_parent.aaao.ProcessKeyDown(e);
+		if (_parent.OwnerView != null)
+			_parent.OwnerView.ProcessKeyDown(e);
 	}
 	private void AfterRedraw()
 	{ }
@@ -511,8 +511,8 @@ internal class ImageScrollBar : lorriRo.Controls.UserControl_Win
 	}
 	protected override void OnRender(DrawingContext dc)
 	{
-		FormBase form = _parent.aaao;
-		if (form == null || _parent.aaao.IsHidden)
+		FormBase form = _parent.OwnerView;
+		if (form == null || _parent.OwnerView.IsHidden)
 			return;
 		Redraw(false);
 		DrawBuffer(dc);

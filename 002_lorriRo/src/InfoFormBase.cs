@@ -45,7 +45,7 @@ InfoFormBase: FormBase
 	{
 		if (ContentPanel != null)
 		{
-			ContentPanel.iyt(StringTable.Lookup(169804));
+			ContentPanel.RequestRedraw(StringTable.Lookup(169804));
 		}
 	}
 
@@ -99,7 +99,7 @@ InfoFormBase: FormBase
 		Owner.CenterChildForm(this);
 		if (ContentPanel != null)
 		{
-			ContentPanel.iyt(StringTable.Lookup(169952));
+			ContentPanel.RequestRedraw(StringTable.Lookup(169952));
 		}
 
 		return base.TryPrepareLayout();
@@ -184,7 +184,7 @@ InfoFormBase: FormBase
 
 		visibilityChanged= true;
 
-		ContentPanel.iyv(a);
+		ContentPanel.ApplyVisibility(a);
 		ControlBase.LastCreated= null;
 		OnBeforeShow();
 		ContentPanel.Invalidate();
@@ -202,7 +202,7 @@ InfoFormBase: FormBase
 	{
 		if (ContentPanel != null)
 		{
-			ContentPanel.aaau += _onFormTitleClick;
+			ContentPanel.EnterPressed += _onFormTitleClick;
 		}
 	}
 
@@ -213,7 +213,7 @@ InfoFormBase: FormBase
 		base.OnCloseCleanup();
 		if (ContentPanel != null)
 		{
-			ContentPanel.aaau -= _onFormTitleClick;
+			ContentPanel.EnterPressed -= _onFormTitleClick;
 		}
 	}
 	protected void OnScrollUp(ControlBase a, Point b)
@@ -373,13 +373,13 @@ InfoFormBase: FormBase
 	protected LabelLayer HintControl;
 	protected ControlBase ResolveElement(ControlBase a)
 	{
-		return ContentPanel.ixq(a);
+		return ContentPanel.AddControl(a);
 	}
 	protected int ScaledPadding
 	{
 		get
 		{
-			return (int)Math.Round((double)(FontScaling.HeaderScale * ContentPanel.ivg));
+			return (int)Math.Round((double)(FontScaling.HeaderScale * ContentPanel.HeaderHeight));
 		}
 	}
 	protected int LabelWidth

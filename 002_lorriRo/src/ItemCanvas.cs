@@ -341,7 +341,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                         var f = e.Parent as ContentPanel2;
                         if (f != null)
                         {
-                            f.iyt(StringTable.Lookup(118162));
+                            f.RequestRedraw(StringTable.Lookup(118162));
                         }
                     }
                     else
@@ -354,7 +354,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                     RequestRender(StringTable.Lookup(118172));
                     if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.ContentPanel.iyt(StringTable.Lookup(118172));
+                        ownerForm.ContentPanel.RequestRedraw(StringTable.Lookup(118172));
                     }
                 }
             }
@@ -363,7 +363,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 RequestRender(StringTable.Lookup(116256));
                 if (ownerForm.ContentPanel != null)
                 {
-                    ownerForm.ContentPanel.iyt(StringTable.Lookup(118172));
+                    ownerForm.ContentPanel.RequestRedraw(StringTable.Lookup(118172));
                 }
             }
         }
@@ -1225,7 +1225,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 {
                     if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.ContentPanel.aaan.ScrollHalfPageUp();
+                        ownerForm.ContentPanel.Viewport.ScrollHalfPageUp();
                         return;
                     }
 
@@ -1236,7 +1236,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 {
                     if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.ContentPanel.aaan.ScrollHalfPageDown();
+                        ownerForm.ContentPanel.Viewport.ScrollHalfPageDown();
                         return;
                     }
 

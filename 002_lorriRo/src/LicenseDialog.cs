@@ -166,7 +166,7 @@ internal class LicenseDialog : FormBase
             // Text is measured at the same 0.94 scale later assigned to Text_FontSize, so the label bounds
             // match the rendered size.
             Size size = FontScaling.ScaleFont(textFont).MeasureScaled(text, num2 + 2, 0.94f);
-            textLabel = (LabelLayer)ContentPanel.ixq(new LabelLayer(text, new Rectangle(5, 2, size.Width, size.Height + 5), 0, textFont, (ThemeBrush)null, (iColor)null));
+            textLabel = (LabelLayer)ContentPanel.AddControl(new LabelLayer(text, new Rectangle(5, 2, size.Width, size.Height + 5), 0, textFont, (ThemeBrush)null, (iColor)null));
             textLabel.Text_FontSize = 0.94f;
             textLabel.ifu = false;
             textLabel.ifx = 0;

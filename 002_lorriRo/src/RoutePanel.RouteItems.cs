@@ -38,7 +38,7 @@ internal partial class RoutePanel : FormBase
 
     private ControlBase RegisterControl(ControlBase control)
     {
-        ContentPanel.ixq(control);
+        ContentPanel.AddControl(control);
         return control;
     }
 
@@ -152,7 +152,7 @@ internal partial class RoutePanel : FormBase
 
         panel.Name = StringTable.Lookup(137238) + sequence.ToString();
         panel.Location = new Point(x, y);
-        ContentPanel.ixq(panel);
+        ContentPanel.AddControl(panel);
         return panel;
     }
 
@@ -167,7 +167,7 @@ internal partial class RoutePanel : FormBase
         tag.Name = StringTable.Lookup(137326) + sequence.ToString();
         tag.Location = new Point(x, y);
         tag.Activated += ShowWaypointMenu;
-        ContentPanel.ixq(tag);
+        ContentPanel.AddControl(tag);
         // The next item overlaps this one by one pixel, so adjacent borders share a line.
         y = y + (InstanceCount - 1);
         return tag;
@@ -185,7 +185,7 @@ internal partial class RoutePanel : FormBase
         item.Name = StringTable.Lookup(137289) + sequence.ToString();
         item.Location = new Point(x, y);
         item.Changed += ShowWaypointMenu;
-        ContentPanel.ixq(item);
+        ContentPanel.AddControl(item);
         y = y + (InstanceCount - 1);
         return item;
     }
@@ -199,7 +199,7 @@ internal partial class RoutePanel : FormBase
         item.Name = StringTable.Lookup(137381) + sequence.ToString();
         item.Location = new Point(x, y);
         item.Clicked += ShowRouteMenu;
-        ContentPanel.ixq(item);
+        ContentPanel.AddControl(item);
         // Route items are followed by a 2-pixel gap. Waypoint and navaid items instead overlap by
         // 1.
         y = y + (InstanceCount + 2);

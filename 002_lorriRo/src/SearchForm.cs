@@ -346,8 +346,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			// Scroll is set now and again after 200 ms, since layout may change in the meantime.
-			ContentPanel.aaam = ContentPanel.aaan.MaxScroll;
-			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { ContentPanel.aaam = ContentPanel.aaan.MaxScroll; });
+			ContentPanel.ViewportOffset = ContentPanel.Viewport.MaxScroll;
+			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { ContentPanel.ViewportOffset = ContentPanel.Viewport.MaxScroll; });
 		}
 		else
 		{
@@ -367,7 +367,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		// Single mode selects the top row; multi mode starts with nothing selected.
 		if (count > 0 && !results.IsMultiEntry)
 		{
-			ResultItem.Selected = ContentPanel.aaaj[0] as ResultItem;
+			ResultItem.Selected = ContentPanel.Elements[0] as ResultItem;
 		}
 		else
 		{
@@ -638,7 +638,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	void OnKeypadChanged()
 	{
 		queryField.Text = Keypad.Text;
-		ContentPanel.iyt(StringTable.Lookup(163728));
+		ContentPanel.RequestRedraw(StringTable.Lookup(163728));
 	}
 
 	void OnFilterClicked(ControlBase sender, Point location)
@@ -666,7 +666,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		pendingText = null;
 		results.Clear();
 		RunSearch();
-		ContentPanel.iyt(StringTable.Lookup(163737));
+		ContentPanel.RequestRedraw(StringTable.Lookup(163737));
 		ContentCanvas.RequestRender(StringTable.Lookup(163737));
 	}
 
@@ -698,7 +698,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 		QueryText = entry.SearchText;
 		queryField.Text = QueryText;
 		ContentCanvas.RequestRender(StringTable.Lookup(163333));
-		ContentPanel.iyt(StringTable.Lookup(163378));
+		ContentPanel.RequestRedraw(StringTable.Lookup(163378));
 	}
 
 	void OnClearClicked(ControlBase sender, Point location)
@@ -1046,7 +1046,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			SearchForm.Current.QueryText = query;
 			SearchForm.Current.queryField.Text = SearchForm.Current.QueryText;
 			SearchForm.Current.ContentCanvas.RequestRender(StringTable.Lookup(163533));
-			SearchForm.Current.ContentPanel.iyt(StringTable.Lookup(163533));
+			SearchForm.Current.ContentPanel.RequestRedraw(StringTable.Lookup(163533));
 		}
 
 		protected override void OnMouseDown(int x, int y)

@@ -95,9 +95,9 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
 
     public void RefreshItemStyles()
     {
-        for (int i = 0; i < this.aaaj.Count; i++)
+        for (int i = 0; i < this.Elements.Count; i++)
         {
-            LabelLayer layer = this.aaaj[i] as LabelLayer;
+            LabelLayer layer = this.Elements[i] as LabelLayer;
 
             // A selected index counts only while it points at a row with a non-null Value.
             if (i == this.selectedIndex && (object)this.SelectedItem != null)
@@ -159,10 +159,10 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             int s = this.selectedIndex;
             // The index is checked against the cell list, which can lag behind items until the
             // next layout.
-            if (s < 0 || s >= this.aaaj.Count)
+            if (s < 0 || s >= this.Elements.Count)
                 return null;
 
-            return this.aaaj[s];
+            return this.Elements[s];
         }
     }
 
@@ -358,7 +358,7 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
             layer.BackgroundBrush = (object)entry.Value != null ? this.placeholderFont : brush;
             layer.BackgroundColor = (System.Drawing.Color)((object)entry.Value != null ? this.placeholderColor : color);
 
-            this.ixq(layer);
+            this.AddControl(layer);
             r.Y += r.Height;
 
             this.entriesByControl.Add(layer, entry);
@@ -392,12 +392,12 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
 
     void FieldNotifier.NotifyHosts(params ControlBase[] controls)
     {
-        this.iyt(StringTable.Lookup(116520));
+        this.RequestRedraw(StringTable.Lookup(116520));
     }
 
     void FieldNotifier.RequestRedraw()
     {
-        this.iyt(StringTable.Lookup(116540));
+        this.RequestRedraw(StringTable.Lookup(116540));
     }
 
     protected override void OnPressEnded(Time time, int x, int y)
@@ -423,10 +423,10 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
 
         this.hoveredControl = null;
 
-        if (this.iwf == 0f)
-            this.aaap = true;
+        if (this.ScrollVelocity == 0f)
+            this.NeedsRedraw = true;
 
-        this.iyt(StringTable.Lookup(116505));
+        this.RequestRedraw(StringTable.Lookup(116505));
     }
 
     protected override void OnElementPressed(ControlBase control, int x, int y)

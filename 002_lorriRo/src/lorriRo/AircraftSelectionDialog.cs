@@ -204,14 +204,14 @@ namespace lorriRo
 
 			this.PopulateList();
 
-			this.ContentPanel.iyt(StringTable.Lookup(167453));
+			this.ContentPanel.RequestRedraw(StringTable.Lookup(167453));
 
 			return true;
 		}
 
 		protected override void OnBeforeRefresh(ControlBase control, int x, int y)
 		{
-			this.ContentPanel.iyq();
+			this.ContentPanel.MarkIdleIfStopped();
 
 			base.OnBeforeRefresh(control, x, y);
 		}
@@ -299,7 +299,7 @@ namespace lorriRo
 					// top. Tall rows push later rows down.
 					top += tile.Height;
 
-					this.ContentPanel.ixq(tile);
+					this.ContentPanel.AddControl(tile);
 				}
 			}
 			finally

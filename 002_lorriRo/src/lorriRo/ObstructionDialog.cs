@@ -178,7 +178,7 @@ namespace lorriRo {
 
             // This Graphics object comes from the content panel and is disposed in the finally
             // block even if building a row throws. The loop itself never uses it.
-            Graphics graphics = this.ContentPanel.ixl();
+            Graphics graphics = this.ContentPanel.BeginDraw();
             try {
                 int obstructionNumber = 0;
                 foreach (ObstructionEntry value in sortedList.Values) {

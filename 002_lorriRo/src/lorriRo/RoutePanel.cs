@@ -34,7 +34,7 @@ using System.Windows.Forms;
           AppState.ActiveFlightPlan.InsertRoutePoint(aircraftWaypoint, -1, true, false);
           RoutePanel.Instance.Refresh();
           RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
-          RoutePanel.Instance.ContentPanel.iyt(StringTable.Lookup(137888));
+          RoutePanel.Instance.ContentPanel.RequestRedraw(StringTable.Lookup(137888));
           return;
         }
         // A null result means the direct-to was not carried out; map tracking and the panel are
@@ -54,7 +54,7 @@ using System.Windows.Forms;
         }
         RoutePanel.Instance.Refresh();
         RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
-        RoutePanel.Instance.ContentPanel.iyt(StringTable.Lookup(137888));
+        RoutePanel.Instance.ContentPanel.RequestRedraw(StringTable.Lookup(137888));
       }
       protected override void DrawFrame(Graphics g, Bitmap bitmap, int x, int y)
       {
@@ -108,7 +108,7 @@ using System.Windows.Forms;
       public RoutePanel Owner;
       internal void Apply()
       {
-        this.Owner.ContentPanel.aaam += this.Offset;
+        this.Owner.ContentPanel.ViewportOffset += this.Offset;
       }
     }
     private sealed class ChangeHandler
