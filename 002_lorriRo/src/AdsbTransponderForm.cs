@@ -140,7 +140,7 @@ internal partial class AdsbTransponderForm : FormBase
             return;
 
         UpdateTransceiverSettingValues();
-        StatusNotifier.jip(StringTable.Lookup(170157));
+        StatusNotifier.RequestRender(StringTable.Lookup(170157));
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ internal partial class AdsbTransponderForm : FormBase
         // is replaced at once.
         UpdateTransceiverSettingValues();
         base.OnFormShown();
-        StatusNotifier.jip(StringTable.Lookup(170543));
+        StatusNotifier.RequestRender(StringTable.Lookup(170543));
     }
 
     protected override bool CanClose()

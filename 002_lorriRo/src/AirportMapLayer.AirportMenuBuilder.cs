@@ -223,7 +223,7 @@ internal partial class AirportMapLayer : FormBase
 			// The header text is updated only while the panel is open.
 			if (Owner.IsPanelOpen)
 			{
-				this.Owner.ContentCanvas.jip(StringTable.Lookup(92185));
+				this.Owner.ContentCanvas.RequestRender(StringTable.Lookup(92185));
 			}
 		}
 		

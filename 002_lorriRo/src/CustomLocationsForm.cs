@@ -265,7 +265,7 @@ internal class CustomLocationsForm : FormBase
 		{
 			editButton.Highlighted = hasSelection;
 			newButton.Highlighted = isEmpty;
-			StatusNotifier.jip(StringTable.Lookup(186361));
+			StatusNotifier.RequestRender(StringTable.Lookup(186361));
 		}
 	}
 

@@ -122,7 +122,7 @@ internal class FlightPlanPicker : FormBase
 					planList.RequestRedraw(StringTable.Lookup(186324));
 				}
 			}
-			StatusNotifier.jip(StringTable.Lookup(160011));
+			StatusNotifier.RequestRender(StringTable.Lookup(160011));
 		}
 		catch (Exception ex)
 		{
@@ -230,7 +230,7 @@ internal class FlightPlanPicker : FormBase
 		string text = SelectedPlanName;
 		if (text == null)
 		{
-			StatusNotifier.jip(StringTable.Lookup(160138));
+			StatusNotifier.RequestRender(StringTable.Lookup(160138));
 			return;
 		}
 		try

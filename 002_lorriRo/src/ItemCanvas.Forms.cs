@@ -17,21 +17,17 @@ internal partial class ItemCanvas
     public void Invalidate(ControlBase[] a) { DrawItems(a); }
 
     /// <summary>Ignores presses for a moment, so the press that opened the form does not reach it.</summary>
-    public void jja() { ArmClickWindow(); }
     public void Reset() { ArmClickWindow(); }
     public void Clear() { ArmClickWindow(); }
 
-    public ThemedPen jgk { get { return BorderPen; } set { BorderPen = value; } }
     public ThemedPen FramePen { get { return BorderPen; } set { BorderPen = value; } }
     public ThemedPen HighlightPen { get { return BorderPen; } set { BorderPen = value; } }
 
     /// <summary>While set, a press redraws only the pressed item.</summary>
-    public bool jgl { get { return IsLocked; } set { IsLocked = value; } }
 
     /// <summary>While set, the canvas follows the size of its form.</summary>
     public bool LayoutChanged { get { return KeepSize; } set { KeepSize = value; } }
 
     /// <summary>The item being pressed.</summary>
     public ControlBase FocusedControl { get { return activeItem; } }
-    public System.Collections.Generic.List<ControlBase> aabq { get { return Items; } }
 }

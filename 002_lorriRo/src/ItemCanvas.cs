@@ -153,11 +153,6 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// Adding an item that is already present does nothing; it is not added twice and its Parent is
     /// not set again. New items go on top and are hit-tested first.
     /// </summary>
-    public void jip(string a)
-    {
-        RequestRender(a);
-    }
-
     public T AddControl<T>(T a) where T : ControlBase
     {
         return AddChild2(a);

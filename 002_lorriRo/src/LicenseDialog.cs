@@ -155,7 +155,7 @@ internal class LicenseDialog : FormBase
             LabelLayer title = AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(196221), new Rectangle(3, 3, Width - 6, num), 0, hgaliik, ColorPalette.White, (iColor)iColors.Red_Dark));
             title.Text_Antialiased = true;
             AddDragHandle(title);
-            StatusNotifier.jgk = MapStyleCatalog.RedPen3;
+            StatusNotifier.BorderPen = MapStyleCatalog.RedPen3;
             StatusNotifier.BackColor = (iColor)iColors.Gray_Dark;
             // The content panel starts 2 px below the title and leaves room at the bottom for the
             // buttons plus 40 px.

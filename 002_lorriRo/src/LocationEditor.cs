@@ -359,7 +359,7 @@ using lorriRo.Data;
 			// before OK is pressed.
 			editedLocation.OnEdited();
 
-			StatusNotifier.jip(reason);
+			StatusNotifier.RequestRender(reason);
 
 			AviationMap.Instance.SetMapChanged(reason);
 		}

@@ -298,7 +298,7 @@ internal class NmeaOutputDialog : FormBase
 			"Nmea_TA",
 			"Nmea_TX"
 		};
-		foreach (ToggleImageButton item in StatusNotifier.aabq.OfType<ToggleImageButton>())
+		foreach (ToggleImageButton item in StatusNotifier.Items.OfType<ToggleImageButton>())
 		{
 			if (!list.Contains(item.Text))
 			{
@@ -315,12 +315,12 @@ internal class NmeaOutputDialog : FormBase
 	}
 
 	/// <summary>
-	/// Collects every checked toggle, in the order returned by aabq. The result is always a new
+	/// Collects every checked toggle, in the order returned by Items. The result is always a new
 	/// list, empty if nothing is checked.
 	/// </summary>
 	private List<NmeaSentenceType> GetCheckedSentenceTypes()
 	{
-		return StatusNotifier.aabq.OfType<ToggleImageButton>().Where((ToggleImageButton h) => h.IsChecked).Select(ToSentenceType)
+		return StatusNotifier.Items.OfType<ToggleImageButton>().Where((ToggleImageButton h) => h.IsChecked).Select(ToSentenceType)
 			.ToList();
 	}
 }

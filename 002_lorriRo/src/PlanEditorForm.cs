@@ -380,6 +380,6 @@ internal class PlanEditorForm : DialogBase
 
    private void NotifyStateChanged()
    {
-      StatusNotifier.jip(StringTable.Lookup(149386));
+      StatusNotifier.RequestRender(StringTable.Lookup(149386));
    }
 }

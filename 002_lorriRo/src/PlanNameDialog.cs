@@ -132,6 +132,6 @@ internal class PlanNameDialog : DialogBase
 
    private void NotifyStateChanged()
    {
-      StatusNotifier.jip(StringTable.Lookup(147149));
+      StatusNotifier.RequestRender(StringTable.Lookup(147149));
    }
 }

@@ -314,7 +314,7 @@ class RouteForm : FormBase
 
         UpdateAltitudeDisplay();
 
-        StatusNotifier.jip(StringTable.Lookup(158481));
+        StatusNotifier.RequestRender(StringTable.Lookup(158481));
     }
 
 
@@ -602,7 +602,7 @@ class RouteForm : FormBase
             groundElevationLabel.idz = (iColor)textColor;
         }
 
-        StatusNotifier.jip(StringTable.Lookup(158257));
+        StatusNotifier.RequestRender(StringTable.Lookup(158257));
     }
 
     private void handleClick_SetCharts(ControlBase b, Point offset)

@@ -141,7 +141,7 @@ internal class TimeEditDialog: FormBase
 				this.Keypad.CurrentEntry.Text = this.Keypad.Text;
 			}
 		}
-		this.ContentCanvas.jip(StringTable.Lookup(1676));
+		this.ContentCanvas.RequestRender(StringTable.Lookup(1676));
 	}
 
 	private int ParseField(TextField a, int b, int c)
@@ -156,7 +156,7 @@ internal class TimeEditDialog: FormBase
 	{
 		this.CurrentTime = this.originalTime;
 		this.UpdateFields();
-		this.ContentCanvas.jip(StringTable.Lookup(1764));
+		this.ContentCanvas.RequestRender(StringTable.Lookup(1764));
 	}
 
 	private void OnOk(ControlBase a, Point b)

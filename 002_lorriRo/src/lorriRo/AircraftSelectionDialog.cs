@@ -235,7 +235,7 @@ namespace lorriRo
 				{
 					this.OkButton.Enabled = true;
 
-					StatusNotifier.jip(StringTable.Lookup(167459));
+					StatusNotifier.RequestRender(StringTable.Lookup(167459));
 				}
 			}
 		}

@@ -33,7 +33,7 @@ using System.Windows.Forms;
           var aircraftWaypoint = new Waypoint(this.currentWaypoint.Route, AppState.AircraftStatus.Location);
           AppState.ActiveFlightPlan.InsertRoutePoint(aircraftWaypoint, -1, true, false);
           RoutePanel.Instance.Refresh();
-          RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
+          RoutePanel.Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
           RoutePanel.Instance.ContentPanel.RequestRedraw(StringTable.Lookup(137888));
           return;
         }
@@ -53,7 +53,7 @@ using System.Windows.Forms;
           return;
         }
         RoutePanel.Instance.Refresh();
-        RoutePanel.Instance.ContentCanvas.jip(StringTable.Lookup(137888));
+        RoutePanel.Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
         RoutePanel.Instance.ContentPanel.RequestRedraw(StringTable.Lookup(137888));
       }
       protected override void DrawFrame(Graphics g, Bitmap bitmap, int x, int y)
