@@ -23,8 +23,6 @@ internal partial class ItemCanvas
     public ThemedPen FramePen { get { return BorderPen; } set { BorderPen = value; } }
     public ThemedPen HighlightPen { get { return BorderPen; } set { BorderPen = value; } }
 
-    /// <summary>While set, a press redraws only the pressed item.</summary>
-
     /// <summary>While set, the canvas follows the size of its form.</summary>
     public bool LayoutChanged { get { return KeepSize; } set { KeepSize = value; } }
 

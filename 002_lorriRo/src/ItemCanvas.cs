@@ -12,6 +12,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     private lorriRo.Time clickWindowEnd = default(lorriRo.Time);
     private bool multiTouchActive = false;
     private System.Drawing.Point lastInputPoint;
+    /// <summary>While set, a press redraws only the pressed item.</summary>
     public bool IsLocked = false;
     public bool IsDragLocked = false;
     public bool HasExactHitTest = false;
