@@ -69,8 +69,6 @@ partial class ContentPanel2
 
 	public event Action<ControlBase, int, int> ItemClicked { add { ElementClicked += value; } remove { ElementClicked -= value; } }
 
-	/// <summary>The Enter key was pressed in the panel.</summary>
-
 	/// <summary>Starts a batch of changes; the panel is drawn again when the batch is disposed.</summary>
 	public IDisposable BeginUpdate() { return new UpdateBatch( this ); }
 

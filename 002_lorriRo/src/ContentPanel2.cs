@@ -486,6 +486,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 	}
 
+	/// <summary>The Enter key was pressed in the panel.</summary>
 	public event Action EnterPressed;
 
 	private void TrackVelocity( lorriRo.Time e, int nX, int nY ) {
