@@ -249,7 +249,7 @@ internal class CustomLocationsForm : FormBase
 	{
 		// The entry item is expected to be a location; the placeholder row has no paint action, so
 		// this is not run for it.
-		Bitmap icon = (control.Tag as SelectableList<CustomLocation>.Entry2).iui.IconType.Icon.Bitmap.Bitmap;
+		Bitmap icon = (control.Tag as SelectableList<CustomLocation>.Entry2).Value.IconType.Icon.Bitmap.Bitmap;
 		// The margin is half the spare row height, computed as (Height - icon height) shifted
 		// right by one; for a row of 40 and an icon of 24 it is 8.
 		int margin = control.Height - icon.Height >> 1;
@@ -288,7 +288,7 @@ internal class CustomLocationsForm : FormBase
 				{
 					SelectableList<CustomLocation>.Entry2 previous = locationList.items[lastExpandedIndex];
 					previous.Height = 0;
-					previous.cell.Text = previous.iui.GetDisplayText();
+					previous.cell.Text = previous.Value.GetDisplayText();
 					previous.cell.Height = locationList.ItemHeight;
 					previous.cell.ResetTextLayout();
 				}
@@ -402,7 +402,7 @@ internal class CustomLocationsForm : FormBase
 		foreach (SelectableList<CustomLocation>.Entry2 entry in locationList.items)
 		{
 			names[index] = entry.Text;
-			if (selectedLocations.Contains(entry.iui))
+			if (selectedLocations.Contains(entry.Value))
 			{
 				checks[index] = true;
 			}
@@ -417,7 +417,7 @@ internal class CustomLocationsForm : FormBase
 		{
 			if (checks[i])
 			{
-				selectedLocations.Add(locationList.items[i].iui);
+				selectedLocations.Add(locationList.items[i].Value);
 			}
 		}
 		if (selectedLocations.Count > 0)
@@ -586,7 +586,7 @@ internal class CustomLocationsForm : FormBase
 		int index = 0;
 		foreach (SelectableList<CustomLocation>.Entry2 entry in locationList.items)
 		{
-			if (entry.iui.IconType.IconKey == iconKey)
+			if (entry.Value.IconType.IconKey == iconKey)
 			{
 				checkListForm.ItemStates[index] = true;
 				checkListForm.CheckRows[index].IsChecked = true;

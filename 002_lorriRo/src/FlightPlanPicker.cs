@@ -100,7 +100,7 @@ internal class FlightPlanPicker : FormBase
 				{
 					SelectableList<string>.Entry2 entry = planList.items[expandedIndex];
 					entry.Height = 0;
-					entry.cell.Text = entry.iui;
+					entry.cell.Text = entry.Value;
 					entry.cell.Height = planList.ItemHeight;
 					entry.cell.ResetTextLayout();
 				}

@@ -373,8 +373,8 @@ using lorriRo.Data;
 			{
 				CustomLocation.LocationRecord record = CustomLocation.LocationRecord.IconsByKey[entry.Text];
 
-				entry.rcg = record.Icon.Bitmap;
-				entry.rci = true;
+				entry.Image = record.Icon.Bitmap;
+				entry.ShowImage = true;
 			}
 
 			menu.AddItem(StringTable.Lookup(195092), null, OnManageIconsSelected);

@@ -17,8 +17,6 @@ internal partial class PushButton
 	/// <summary>The form the button belongs to, for handlers shared by several forms.</summary>
 	public FormBase OwnerForm;
 
-	public lorriRo.AlphaBitmap rcg { get { return Image; } set { Image = value; } }
-	public bool rci { get { return ShowImage; } set { ShowImage = value; } }
 
 	protected override void OnMouseClick(int x, int y)
 	{

@@ -521,7 +521,6 @@ internal partial class SelectableList<T> : ContentPanel2, Container2, FieldNotif
     {
         private string text;
         public T Value;
-        public T iui { get { return Value; } set { Value = value; } }
         public T Tag { get { return Value; } set { Value = value; } }
         public FieldStyle style;
         public LabelLayer cell;
