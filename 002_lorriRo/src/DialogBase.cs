@@ -62,9 +62,9 @@ internal abstract class DialogBase : FormBase
 			if (text != null)
 			{
 				CurrentRecord.Text = text;
-				if (Keypad != null && Keypad.aacp == CurrentRecord)
+				if (Keypad != null && Keypad.CurrentEntry == CurrentRecord)
 				{
-					Keypad.aaco = text;
+					Keypad.Text = text;
 				}
 			}
 		}
@@ -250,8 +250,8 @@ internal abstract class DialogBase : FormBase
 				RetryDelay += 500;
 				// Focus moves to the password field and its text is cleared, so the next attempt
 				// starts from an empty password.
-				Keypad.aacp = CompareRecord;
-				Keypad.aaco = "";
+				Keypad.CurrentEntry = CompareRecord;
+				Keypad.Text = "";
 				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(145526), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.OK);
 				return false;
 			}
