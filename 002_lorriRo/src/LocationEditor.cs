@@ -523,7 +523,7 @@ using lorriRo.Data;
 				Coordinate entered;
 				// The location only changes when the entered coordinate is valid; any other result
 				// leaves the current one.
-				if((entered=sw.pfk(StringTable.Lookup(195136)+Name+StringTable.Lookup(195159),Location)).IsValid)Location=entered;
+				if((entered=CoordinatePrompt.Ask(StringTable.Lookup(195136)+Name+StringTable.Lookup(195159),Location)).IsValid)Location=entered;
 			}
 			catch(Exception d){Log.ErrorLimited(StringTable.Lookup(195162),d);}
 		}

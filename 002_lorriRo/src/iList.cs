@@ -66,8 +66,8 @@ internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where
 				{
 					control.uef = vsn;
 					var selectedStyle = (control.cdy as iList<T>.Item).vtn;
-					control.yzz = selectedStyle == null ? null : selectedStyle.vrt;
-					control.zaa = selectedStyle != null && selectedStyle.vrs != null ? (lorriRo.iColor)selectedStyle.vrs.CurrentColor : vrx;
+					control.yzz = selectedStyle == null ? null : selectedStyle.Background;
+					control.zaa = selectedStyle != null && selectedStyle.TextColor != null ? (lorriRo.iColor)selectedStyle.TextColor.CurrentColor : vrx;
 				}
 				else
 				{
@@ -80,8 +80,8 @@ internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where
 			if (vsn != null)
 				control.uef = vso;
 			var style = (control.cdy as iList<T>.Item).vtn;
-			control.yzz = style == null ? null : style.vrt;
-			control.zaa = style != null && style.vrs != null ? (lorriRo.iColor)style.vrs.CurrentColor : vrx;
+			control.yzz = style == null ? null : style.Background;
+			control.zaa = style != null && style.TextColor != null ? (lorriRo.iColor)style.TextColor.CurrentColor : vrx;
 		}
 	}
 
@@ -145,7 +145,7 @@ internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where
 		return Add(text, value, null);
 	}
 
-	public iList<T>.Item Add(string text, T value, zv style)
+	public iList<T>.Item Add(string text, T value, ListItemStyle style)
 	{
 		iList<T>.Item item = new iList<T>.Item();
 		item.Text = text;
@@ -231,9 +231,9 @@ internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where
 			if (item.vtn != null)
 			{
 				font = item.vtn.vrr ?? font;
-				background = item.vtn.vrt;
-				color = item.vtn.vrs ?? color;
-				border = item.vtn.vru ?? border;
+				background = item.vtn.Background;
+				color = item.vtn.TextColor ?? color;
+				border = item.vtn.Border ?? border;
 			}
 			bounds.Height = item.Height;
 			xs control = new xs(item.Text, bounds, 4, font, background, color);
@@ -298,8 +298,8 @@ internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where
 			return;
 
 		var style = (vsl.cdy as iList<T>.Item).vtn;
-		vsl.yzz = style == null ? null : style.vrt;
-		vsl.zaa = style == null || style.vrs == null ? vrx : style.vrs;
+		vsl.yzz = style == null ? null : style.Background;
+		vsl.zaa = style == null || style.TextColor == null ? vrx : style.TextColor;
 		vsl = null;
 		if (cok == 0f)
 			zbz = true;
@@ -367,10 +367,10 @@ internal partial class iList<T> : ContentPanel2, Container2, FieldNotifier where
 			xs other = entry.Key as xs;
 			var style = (other.cdy as iList<T>.Item).vtn;
 			if (vsn != null)
-				other.uef = style == null || style.vru == null ? vso : style.vru;
+				other.uef = style == null || style.Border == null ? vso : style.Border;
 			if (other.yzz != null)
-				other.yzz = style == null ? null : style.vrt;
-			other.zaa = style == null || style.vrs == null ? iList<T>.vsg : style.vrs;
+				other.yzz = style == null ? null : style.Background;
+			other.zaa = style == null || style.TextColor == null ? iList<T>.vsg : style.TextColor;
 		}
 	}
 

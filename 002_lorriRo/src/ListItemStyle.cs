@@ -4,14 +4,14 @@ using lorriRo;
 /// Look of one iList item: text colour, background and border; a null member keeps the list's
 /// default for it.
 /// </summary>
-internal class zv
+internal class ListItemStyle
 {
 	/// <summary>Text colour.</summary>
-	public iColor vrs;
+	public iColor TextColor;
 
 	/// <summary>Background fill.</summary>
-	public ThemeBrush vrt;
+	public ThemeBrush Background;
 
 	/// <summary>Border pen.</summary>
-	public ThemedPen vru;
+	public ThemedPen Border;
 }

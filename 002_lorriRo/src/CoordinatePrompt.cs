@@ -7,14 +7,14 @@ using lorriRo;
 /// Asks for a coordinate in the field editor, typed as decimal degrees "latitude, longitude"
 /// (south and west negative).
 /// </summary>
-internal static class sw
+internal static class CoordinatePrompt
 {
 	/// <summary>
 	/// Shows the editor with the given title, starting from the given coordinate. Returns the
 	/// typed coordinate, or Coordinate.Null when the editor is cancelled or the text is not a
 	/// coordinate.
 	/// </summary>
-	public static Coordinate pfk(string title, Coordinate initial)
+	public static Coordinate Ask(string title, Coordinate initial)
 	{
 		string text = initial.IsValid
 			? initial.Latitude.Degrees.ToString("0.00000", CultureInfo.InvariantCulture) + ", " + initial.Longitude.Degrees.ToString("0.00000", CultureInfo.InvariantCulture)
