@@ -1322,7 +1322,6 @@ internal class BitmapFont : IEnumerable<BitmapFont.Glyph>, lorriRo.IHasByteSize
         return this.LayoutText(text, width, 0, text.Length - 1, 1f);
     }
 
-    public Size fks(string text, int width) { return MeasureWrapped(text, width); }
 
     public Size MeasureScaled(string text, int width, float scale)
     {

@@ -300,7 +300,7 @@ internal class CustomLocationsForm : FormBase
 					string description = string.IsNullOrEmpty(location.Description) ? null : StringTable.Lookup(186320) + location.Description;
 					string text = location.GetDisplayText() + description;
 					locationList.SelectedEntry.Text = text;
-					Size size = locationList.SelectedCell.Theme.fks(text, locationList.SelectedCell.Width);
+					Size size = locationList.SelectedCell.Theme.MeasureWrapped(text, locationList.SelectedCell.Width);
 					// The expanded row is at least one normal row high and at most 300, so a long
 					// description cannot take over the list.
 					int height = MathUtil.Clamp(size.Height + 10, locationList.ItemHeight, 300);

@@ -114,7 +114,7 @@ internal class FlightPlanPicker : FormBase
 					expandedIndex = planList.SelectedIndex;
 					string text = BuildPlanSummary(flightPlan);
 					planList.SelectedEntry.Text = text;
-					Size size = planList.SelectedCell.Theme.fks(text, planList.SelectedCell.Width);
+					Size size = planList.SelectedCell.Theme.MeasureWrapped(text, planList.SelectedCell.Width);
 					// Measured text height plus 10 pixels of padding, e.g. 48 pixels of text gives
 					// a 58-pixel entry.
 					planList.SelectedEntry.Height = size.Height + 10;

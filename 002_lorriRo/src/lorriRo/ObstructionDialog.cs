@@ -273,7 +273,7 @@ namespace lorriRo {
         }
 
         public void AddTextBlock(string sMsg, ThemeBrush specifiedTextColor, iColor warningTextColor) {
-            Size strSize = this.ButtonStyle.fks(sMsg, this.ContentPanel.Width);
+            Size strSize = this.ButtonStyle.MeasureWrapped(sMsg, this.ContentPanel.Width);
 
             // A block is never shorter than the scaled padding, even when the measured text is
             // shorter or empty.
