@@ -241,7 +241,7 @@ namespace lorriRo
                 AppState.FeatureFlags.Save();
             }
 
-            static void SetChartMapMode( Coordinate a, Point b, object c )
+            static void SetChartMapMode( Coordinate coord, Point point, object tag )
             {
                 Charts.Controller.SetMapModeToChart(PlateOverlay.LastChart);
             }

@@ -221,39 +221,39 @@ namespace lorriRo
                     menu.Show();
                 }
             }
-            private static void ShowChartPageMenu(Coordinate a, Point b, FileSet c)
+            private static void ShowChartPageMenu(Coordinate coord, Point point, FileSet chart)
             {
-                var menu = new PopupMenu(StringLookup.Lookup(53678) + c.ChartType,
-                    a, b, null);
-                for (int i = 1; i <= c.Filenames.Count; ++i)
+                var menu = new PopupMenu(StringLookup.Lookup(53678) + chart.ChartType,
+                    coord, point, null);
+                for (int i = 1; i <= chart.Filenames.Count; ++i)
                 {
                     menu.AddItem(StringLookup.Lookup(53616) + i, (string)null, i, SelectPage);
                     // Page is zero-based while menu items are one-based.
-                    if (i == c.Page + 1)
+                    if (i == chart.Page + 1)
                         menu.HighlightLastItem();
                 }
                 menu.Show();
             }
-            private static void SelectPage(Coordinate a, Point b, int page)
+            private static void SelectPage(Coordinate coord, Point point, int page)
             {
                 // The page argument is one-based; GoToPage takes a zero-based index.
                 if (lastChartSet != null && page <= lastChartSet.Filenames.Count)
                     AppContext.MapEventRouter.GoToPage(page - 1);
             }
-            private static void SelectTransition(Coordinate a, Point b, string c)
+            private static void SelectTransition(Coordinate coord, Point point, string airportCode)
             {
-                ShowTransitionMenu(a, b, c, 0);
+                ShowTransitionMenu(coord, point, airportCode, 0);
             }
-            private static void ShowTransitionMenu(Coordinate a, Point b, string c, int autoSelectIncr)
+            private static void ShowTransitionMenu(Coordinate coord, Point point, string airportCode, int autoSelectIncr)
             {
                 ArincDB.IProcedure proc = activeProcedure;
                 bool showMenu = autoSelectIncr == 0;
 
                 PopupMenu menu = null;
                 if (showMenu)
-                    menu = new PopupMenu(StringLookup.Lookup(53693), a, b, null);
-                String5 sidAirport = new String5(c);
-                if (showMenu && c != StringLookup.Lookup(55245))
+                    menu = new PopupMenu(StringLookup.Lookup(53693), coord, point, null);
+                String5 sidAirport = new String5(airportCode);
+                if (showMenu && airportCode != StringLookup.Lookup(55245))
                 {
                     menu.AddItem(StringLookup.Lookup(53653), StringLookup.Lookup(54857), new String5(StringLookup.Lookup(55245)), LoadTransitionPath);
                     menu.HighlightLastItem();
@@ -282,7 +282,7 @@ namespace lorriRo
                         can = false;
                         if (getNextPlate)
                         {
-                            LoadTransitionPath(a, b, tran1);
+                            LoadTransitionPath(coord, point, tran1);
                             return;
                         }
 
@@ -294,7 +294,7 @@ namespace lorriRo
                             }
                             else if (lastTran1.EncodedValue != 0)
                             {
-                                LoadTransitionPath(a, b, lastTran1);
+                                LoadTransitionPath(coord, point, lastTran1);
                                 return;
                             }
                         }
@@ -305,7 +305,7 @@ namespace lorriRo
                 if (showMenu)
                     menu.Show();
                 else
-                    LoadTransitionPath(a, b, autoSelectIncr > 0 ? firstTran1 : lastTran1);
+                    LoadTransitionPath(coord, point, autoSelectIncr > 0 ? firstTran1 : lastTran1);
             }
             private static void LoadTransitionPath(Coordinate coord,
                 Point mouseLoc, String5 titleToUse)
@@ -342,21 +342,21 @@ namespace lorriRo
                     ActiveLayer.ShowChartOptions(mouseLoc, Airport.Header.Null, true);
             }
             #endregion
-            private void TogglePinnedChart(Coordinate a, Point b, FileSet c)
+            private void TogglePinnedChart(Coordinate coord, Point point, FileSet chart)
             {
                 // Unpinning a pinned diagram also hides the airport diagram, so it does not stay
                 // on screen after the pin is removed.
-                if (c.IsDiagram && c.IsPinned)
+                if (chart.IsDiagram && chart.IsPinned)
                 {
                     HideAptDiagram = true;
-                    Controller.SetAirportDiagramVisibility(c.AirportCode, false);
+                    Controller.SetAirportDiagramVisibility(chart.AirportCode, false);
                 }
                 AppContext.ActiveFlightPlan.TogglePlatePinning(CurrentChart, false);
                 if (Globals.AppSettings.IsSplitView)
                     Globals.AppSettings.LeaveSplitView();
-                ShowActiveChartOptions(c, LastMouseLocation, Airport.Header.Null, true);
+                ShowActiveChartOptions(chart, LastMouseLocation, Airport.Header.Null, true);
             }
-            private static void SwitchToMapFromDiagram(Coordinate a, Point b, object c)
+            private static void SwitchToMapFromDiagram(Coordinate coord, Point point, object tag)
             {
                 FileSet.DefaultDiagramsToFullscreen = false;
                 ShowActiveLayer(true);

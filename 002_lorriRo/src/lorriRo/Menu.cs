@@ -141,14 +141,14 @@ namespace lorriRo
                 menu.Show();
             }
 
-            private static void OnAirportClicked(Coordinate a, Point b, Airport.Header c)
+            private static void OnAirportClicked(Coordinate coord, Point point, Airport.Header airport)
             {
                 // When the setting is on and a chart is already open, the new airport opens
                 // straight to the same chart type and the plate selection menu is skipped.
                 if (AppServices.AppSettings.KeepChartTypeForNewAirport && GeorefPlateLayer.ActiveLayer != null && GeorefPlateLayer.ActiveLayer.CurrentChart != null)
-                    AppServices.AppSettings.SetMapModeToPlateChart(c, GeorefPlateLayer.ActiveLayer.CurrentChart.ChartType, null, false, false);
+                    AppServices.AppSettings.SetMapModeToPlateChart(airport, GeorefPlateLayer.ActiveLayer.CurrentChart.ChartType, null, false, false);
                 else
-                    SelectPlatesForAirport_View(c.Location, b, c);
+                    SelectPlatesForAirport_View(airport.Location, point, airport);
             }
 
             #region Dependency injection methods used by SelectPlatesForAirport_View
@@ -222,9 +222,9 @@ namespace lorriRo
                 }
             }
 
-            private static void ShowChartListAt(Coordinate a, System.Drawing.Point b, ChartList c)
+            private static void ShowChartListAt(Coordinate coord, System.Drawing.Point point, ChartList chartList)
             {
-                ShowChartList(a, b, c, AppState.MainForm);
+                ShowChartList(coord, point, chartList, AppState.MainForm);
             }
 
             /// <summary>
@@ -301,9 +301,9 @@ namespace lorriRo
 
             /// <summary> 
             /// Gets the icon path for a single chart.</summary>
-            public static string GetChartMenuIcon(FileSet c)
+            public static string GetChartMenuIcon(FileSet chart)
             {
-                return GetChartMenuIcon(c.ChartType, c.HasGeorefInfo);
+                return GetChartMenuIcon(chart.ChartType, chart.HasGeorefInfo);
             }
 
             public static string GetChartMenuIcon(Type chartType, bool hasGeoRef)
@@ -433,13 +433,13 @@ namespace lorriRo
                 ShowLegendMenu(coord, mouseLoc, toShow);
             }
 
-            static void ShowLegendMenu(Coordinate a, System.Drawing.Point b, TextFileIndex.MapLegend shared)
+            static void ShowLegendMenu(Coordinate coord, System.Drawing.Point point, TextFileIndex.MapLegend shared)
             {
                 TextFileIndex l = LegendIndex;
                 l.LegendCurrentlySelected = shared;
 
                 string sourceExternalChartsMenuTitle = shared != null ? MapLayers.ChartInfoM.NiceNameFromFilename(shared.MapKey) : AviationMap.Instance.Mode.ModeName;
-                PopupMenu menu = new PopupMenu("Legends for " + sourceExternalChartsMenuTitle + "...", a, b, null);
+                PopupMenu menu = new PopupMenu("Legends for " + sourceExternalChartsMenuTitle + "...", coord, point, null);
 
                 AddLegendItems(menu, shared, 0);
 
@@ -464,7 +464,7 @@ namespace lorriRo
                 }
             }
 
-            static void SelectLegendItem(Coordinate a, System.Drawing.Point b, int page)
+            static void SelectLegendItem(Coordinate coord, System.Drawing.Point point, int page)
             {
                 TextFileIndex l = LegendIndex;
                 l.ImageIndexCurrentlySelected = page;
