@@ -375,9 +375,9 @@ namespace lorriRo
             menu.Show();
         }
 
-        private static void ShowChartFromFileSet(Coordinate a, Point b, Charts.FileSet c)
+        private static void ShowChartFromFileSet(Coordinate coord, Point point, Charts.FileSet chart)
         {
-            AppServices.AppSettings.DetectFavoriteFolder(c.Airport, c.ChartType, c, false, false);
+            AppServices.AppSettings.DetectFavoriteFolder(chart.Airport, chart.ChartType, chart, false, false);
         }
         #endregion
 
