@@ -263,8 +263,8 @@ class SketchManagerForm : FormBase
             p.RightClick += HndlGrp_RightClick;
             p.UserData = i;
 
-            string s2 = i.Name;
-            LabelLayer tLayer = this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(s2, new Rectangle(XCurrent, YCurrent + 120 + 2, 120, 46), 0, FontScaling.SmallLabelFont, null, null));
+            string name = i.Name;
+            LabelLayer tLayer = this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(name, new Rectangle(XCurrent, YCurrent + 120 + 2, 120, 46), 0, FontScaling.SmallLabelFont, null, null));
             tLayer.UserData = i;
             tLayer.IsActive = true;
             tLayer.Click += HandlBt_Click;
@@ -279,13 +279,13 @@ class SketchManagerForm : FormBase
                 FileInfo fi = new FileInfo(i.Filepath);
                 DateTime lastmod = fi.LastWriteTime;
 
-                DateTime dtm3 = Time.Now;
+                DateTime now = Time.Now;
 
                 string labelText;
 
                 // A date in the current year uses the month format plus the day. Older dates are
                 // numeric with a two-digit year, so 2023 shows as 23.
-                if (dtm3.Year == lastmod.Year)
+                if (now.Year == lastmod.Year)
                 {
                     labelText = StringTable.Lookup(44544) + lastmod.ToString(StringTable.Lookup(172291)) + StringTable.Lookup(47022)
                         + lastmod.Day.ToString(StringTable.Lookup(55957)) + StringTable.Lookup(36853);
@@ -300,8 +300,8 @@ class SketchManagerForm : FormBase
                 // The date colour follows the app-wide night mode, not this dialog's NightMode
                 // flag.
                 ThemeBrush dateBrush = AppState.IsNightMode ? ColorPalette.Gray : ColorPalette.GrayLighter;
-                LabelLayer labelDate1 = this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(labelText, new Rectangle(XCurrent, YCurrent + 120 - 25, 120, 24), 0, FontScaling.Font12Regular, dateBrush, null));
-                labelDate1.WordWrap = true;
+                LabelLayer dateLabel = this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(labelText, new Rectangle(XCurrent, YCurrent + 120 - 25, 120, 24), 0, FontScaling.Font12Regular, dateBrush, null));
+                dateLabel.WordWrap = true;
             }
             catch (Exception m)
             {
@@ -310,9 +310,9 @@ class SketchManagerForm : FormBase
 
             if (i.Mode == SketchMode.Map)
             {
-                LabelLayer s4 = this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(232884), new Rectangle(XCurrent + 10, YCurrent + 25, 100, 70), 0, FontScaling.Font32Underline, null, (iColor)iColors.Gray_Dark));
-                s4.TextColor = (iColor)iColors.Black;
-                s4.WordWrap = true;
+                LabelLayer mapLabel = this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(232884), new Rectangle(XCurrent + 10, YCurrent + 25, 100, 70), 0, FontScaling.Font32Underline, null, (iColor)iColors.Gray_Dark));
+                mapLabel.TextColor = (iColor)iColors.Black;
+                mapLabel.WordWrap = true;
             }
 
             XCurrent += 120 + 10;
