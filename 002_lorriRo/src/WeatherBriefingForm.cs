@@ -234,7 +234,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         }
 
         int x = 0, y = 1;
-        int hh1 = Constants.IsCompactLayout ? 30 : 46;
+        int titleHeight = Constants.IsCompactLayout ? 30 : 46;
         BitmapFont tit_fnt = isportraitmode ? FontScaling.Font14Bold : FontScaling.Font16Bold;
         BitmapFont prefnt = isportraitmode ? FontScaling.Font11Bold : FontScaling.Font14Bold;
 
@@ -242,12 +242,12 @@ internal partial class WeatherBriefingForm : InfoFormBase
         if (string.IsNullOrEmpty(SelectedKey)) { SelectedKey = StringTable.Lookup(169193); }
 
         Caption = this.AddControl(new LabelLayer(StringTable.Lookup(230402) + SelectedKey + StringTable.Lookup(36248),
-            new Rectangle(x, y, Width, hh1), 5, tit_fnt, bkgd, (iColor)iColors.Black));
+            new Rectangle(x, y, Width, titleHeight), 5, tit_fnt, bkgd, (iColor)iColors.Black));
 
         int tafl = isportraitmode ? 240 : 390;
 
         statusRow = this.AddControl(new LabelLayer(GetStatusText(),
-            new Rectangle(tafl, y, Width - tafl, hh1), 5,
+            new Rectangle(tafl, y, Width - tafl, titleHeight), 5,
             prefnt, (ThemeBrush)null, (iColor)iColors.Blue_Darker));
 
         y += Caption.Height + 3;
@@ -255,7 +255,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         int lblw = landscape ? contentWidth + 5 : 65;
         x = lblw;
 
-        int hh2 = Constants.IsCompactLayout ? 40 : 55;
+        int buttonHeight = Constants.IsCompactLayout ? 40 : 55;
         if (isportraitmode) { x = 5; ButtonWidth = 108; }
 
         // Each search returns at most 5 stations. METARs and TAFs use a 50 NM radius, winds aloft
@@ -272,7 +272,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         SelectedAirportsWindsAloft_Class = new List<Weather.WindsAloft>(
             AppState.WeatherController.WindsAloftGeoSearch(Position, Distance.FromNauticalMiles(100)).Take(5));
 
-        var tw = new Rectangle(x, y, ButtonWidth, hh2);
+        var tw = new Rectangle(x, y, ButtonWidth, buttonHeight);
         tabGroup = new MenuItem.MenuGroup(StringTable.Lookup(230564));
         Button_Metar = CreateTab(StringTable.Lookup(169730), ref tw);
         DisableIfEmpty(Button_Metar, SelectedAirportsWX_Class2.Count == 0);
@@ -558,10 +558,10 @@ internal partial class WeatherBriefingForm : InfoFormBase
                     // The style table is offset by one from the icon table: style 1 + FR, but icon
                     // FR.
                     ThemeBrush style = Weather.frStyles[1 + (byte)m_i.ActiveChange.FR];
-                    Airport.Header a2 = Find.AirportByCode(m_i.AirportID.Value);
+                    Airport.Header airport = Find.AirportByCode(m_i.AirportID.Value);
                     string posted = FormatRelativeTime(m_i.PostedDate_UTC.GetFullDateTime(), update_dt);
-                    string prefix = (string)m_i.AirportID + FormatAirportName(a2) + StringTable.Lookup(35801)
-                        + CalcDistance_Airport_TAF(a2, m_i.Location).ToString(StringTable.Lookup(26410))
+                    string prefix = (string)m_i.AirportID + FormatAirportName(airport) + StringTable.Lookup(35801)
+                        + CalcDistance_Airport_TAF(airport, m_i.Location).ToString(StringTable.Lookup(26410))
                         + StringTable.Lookup(36245) + posted;
                     // The header shows the validity window of the first change, which covers the
                     // whole forecast.
