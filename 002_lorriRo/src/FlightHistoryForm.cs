@@ -154,11 +154,11 @@ class FlightHistoryForm : FormBase
                     // The name after the separator is taken past one extra character beyond the
                     // separator. A path without the separator falls back to the bare file name.
                     int index              = file.IndexOf(separator);
-                    string  part2;
+                    string  name;
                     if (index >= 0)
-                        part2 = file.Substring(index + 1+ separator.Length);
+                        name = file.Substring(index + 1+ separator.Length);
                     else
-                        part2 = Paths.GetFileNameFromPath(file);
+                        name = Paths.GetFileNameFromPath(file);
 
                     FileInfo fileInfo      = new FileInfo(file);
 
@@ -176,16 +176,16 @@ class FlightHistoryForm : FormBase
                         }
                     }
 
-                    string  display        = part2;
-                    string  display2       = "";
+                    string  display        = name;
+                    string  aircraftText       = "";
                     try
                     {
                         // A name that starts with a digit is read as a timestamp in its first 14
                         // characters, yyyyMMddHHmmss. A short or non-numeric name throws here, and
                         // the empty catch below keeps the raw name as the row text.
-                        if (Char.IsDigit(part2[0]))
+                        if (Char.IsDigit(name[0]))
                         {
-                            DateTime date = new DateTime(int.Parse(part2.Substring(0, 4)), int.Parse(part2.Substring(4, 2)), int.Parse(part2.Substring(6, 2)), int.Parse(part2.Substring(8, 2)), int.Parse(part2.Substring(10, 2)), int.Parse(part2.Substring(12, 2)));
+                            DateTime date = new DateTime(int.Parse(name.Substring(0, 4)), int.Parse(name.Substring(4, 2)), int.Parse(name.Substring(6, 2)), int.Parse(name.Substring(8, 2)), int.Parse(name.Substring(10, 2)), int.Parse(name.Substring(12, 2)));
 
                             // Wide screens always show the long date format. Narrow screens use it
                             // only for logs more than 300 days old, and the shorter format
@@ -205,9 +205,9 @@ class FlightHistoryForm : FormBase
                             // A '-' at position 14 marks an aircraft part after the timestamp.
                             // That part runs from index 15 and drops the last 4 characters, e.g. a
                             // 24-character name yields 5 characters.
-                            if (part2.IndexOf('-') == 14)
+                            if (name.IndexOf('-') == 14)
                             {
-                                string aircs = part2.Substring(15, part2.Length - 19);
+                                string aircs = name.Substring(15, name.Length - 19);
                                 // About 14 pixels per character. With a 450-pixel panel,
                                 // (450-30)/14 = 30 characters, and longer text is cut to 28 plus a
                                 // suffix.
@@ -216,7 +216,7 @@ class FlightHistoryForm : FormBase
                                 if (aircs.Length > aircWidth)
                                     aircs            = aircs.Substring(0, aircWidth - 2) + StringTable.Lookup(49659);
 
-                                display2     = StringTable.Lookup(161843) + aircs + StringTable.Lookup(53321);
+                                aircraftText     = StringTable.Lookup(161843) + aircs + StringTable.Lookup(53321);
                             }
                         }
                         else
@@ -234,8 +234,8 @@ class FlightHistoryForm : FormBase
                     if (filesList.items.Count < 7)
                         snowFile.DisplayText = MetaDataResult(snowFile, display);
 
-                    if (display2 != "")
-                        snowFile.DisplayText += display2;
+                    if (aircraftText != "")
+                        snowFile.DisplayText += aircraftText;
 
                     filesList.Add(snowFile.ToString(), snowFile);
                 }
@@ -304,8 +304,8 @@ class FlightHistoryForm : FormBase
                 while (track != null && !track.StartsWith(StringTable.Lookup(98364)))
                     track = reader.ReadLine();
 
-                string[]   gpmc1      = track.Split(',');
-                DateTime   takeoffTime = NMEAHelper.DateTimeFromNMEA(gpmc1[1], gpmc1[9]);
+                string[]   takeoffFields      = track.Split(',');
+                DateTime   takeoffTime = NMEAHelper.DateTimeFromNMEA(takeoffFields[1], takeoffFields[9]);
 
                 reader.Close();
                 reader                = new StreamReader(path);
@@ -318,9 +318,9 @@ class FlightHistoryForm : FormBase
                 while (track != null && !track.StartsWith(StringTable.Lookup(98364)))
                     track             = reader.ReadLine();
 
-                string[]   gpmc2      = track.Split(',');
-                DateTime   touchdownTime = NMEAHelper.DateTimeFromNMEA(gpmc2[1], gpmc2[9]);
-                int.Parse(gpmc2[1]);
+                string[]   touchdownFields      = track.Split(',');
+                DateTime   touchdownTime = NMEAHelper.DateTimeFromNMEA(touchdownFields[1], touchdownFields[9]);
+                int.Parse(touchdownFields[1]);
 
                 TimeSpan   duration   = touchdownTime - takeoffTime;
 
@@ -370,9 +370,9 @@ class FlightHistoryForm : FormBase
 
             // This counts the selected row and every row after it. For 10 rows with the 4th
             // selected (index 3), 7 logs are deleted.
-            int num = filesList.items.Count - filesList.SelectedIndex;
+            int deleteCount = filesList.items.Count - filesList.SelectedIndex;
 
-            iDialogResult iDialogResult = iMessageBox.ShowModal(this, string.Concat(StringTable.Lookup(161880), num, StringTable.Lookup(162021)), StringTable.Lookup(161986), iMessageBox.Buttons.YesNo, StringTable.Lookup(162004), StringTable.Lookup(56644));
+            iDialogResult iDialogResult = iMessageBox.ShowModal(this, string.Concat(StringTable.Lookup(161880), deleteCount, StringTable.Lookup(162021)), StringTable.Lookup(161986), iMessageBox.Buttons.YesNo, StringTable.Lookup(162004), StringTable.Lookup(56644));
 
             // are they sure?
             if (iDialogResult != iDialogResult.Yes)
