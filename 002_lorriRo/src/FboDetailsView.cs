@@ -183,21 +183,21 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 			// Ages under 60 minutes show in minutes and ages under 48 hours show in hours; longer
 			// ages show in days. For example, 90 minutes rounds to 2 hours, and 3000 minutes is 50
 			// hours, which rounds to 2 days.
-			var ts2 = (int)Math.Round(FBO.DatabaseAge.TotalMinutes);
-			var updated2 = ts2 + " mins ago";
-			if (ts2 >= 60) 
+			var ageMinutes = (int)Math.Round(FBO.DatabaseAge.TotalMinutes);
+			var ageText = ageMinutes + " mins ago";
+			if (ageMinutes >= 60) 
 			{
-				var tsHrs = (int)Math.Round(ts2/60f);
+				var tsHrs = (int)Math.Round(ageMinutes/60f);
 
 				if (tsHrs < 48) 
 				{
-					updated2 = tsHrs + " hours ago";
+					ageText = tsHrs + " hours ago";
 				}else{
-					updated2 = (int)Math.Round(tsHrs/24f) + " days ago";
+					ageText = (int)Math.Round(tsHrs/24f) + " days ago";
 				}
 			}
-			var tex2 = this.ContentPanel.Add(new LabelLayer("Database updated " + FBO.DatabaseTimeStampUtc.Value.ToString("d MMM yyyy h:mmtt") + " (" + updated2 + ")", new Rectangle(10,height,this.ContentPanel.Width-20,23), 0, FontScaling.Font10Italic, null, lorriRo.iColors.UI.TextLink));
-			tex2.Selectable = true;
+			var updatedLabel = this.ContentPanel.Add(new LabelLayer("Database updated " + FBO.DatabaseTimeStampUtc.Value.ToString("d MMM yyyy h:mmtt") + " (" + ageText + ")", new Rectangle(10,height,this.ContentPanel.Width-20,23), 0, FontScaling.Font10Italic, null, lorriRo.iColors.UI.TextLink));
+			updatedLabel.Selectable = true;
 		}
 		int right = Width-20;
 		// The OK button goes below the content panel, in the space kept free by the panelHeight
@@ -267,25 +267,25 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 	
 		var curItem = ContentPanel.Add(new LabelLayer(item, new Rectangle(item1X,y,item1Width,item1Wide), 0, m_FontStandard, null, null));
 		
-		var curItem2 = ContentPanel.Add(new TextField(value, new Rectangle(item2X,y,item2Width,item1Wide), 3, m_FontHeader));
-		curItem2.HighlightTextBrush = ColorPalette.White;
-		curItem2.TextBrush = ColorPalette.White;
-		curItem2.AutoShrinkText = false;
-		curItem2.RequiresRedraw = false;
+		var valueField = ContentPanel.Add(new TextField(value, new Rectangle(item2X,y,item2Width,item1Wide), 3, m_FontHeader));
+		valueField.HighlightTextBrush = ColorPalette.White;
+		valueField.TextBrush = ColorPalette.White;
+		valueField.AutoShrinkText = false;
+		valueField.RequiresRedraw = false;
 		
 		// While a refresh is pending, fields get a light background with dark text and a gray
 		// border.
 		bool lightTheme = !AppState.RefreshPending;
 		if (!lightTheme) {
-			curItem2.BackgroundColor = (lorriRo.iColor)lorriRo.iColors.Gray_Light;
-			curItem2.TextBrush = m_ColorGrayDark;
+			valueField.BackgroundColor = (lorriRo.iColor)lorriRo.iColors.Gray_Light;
+			valueField.TextBrush = m_ColorGrayDark;
 		}
-		curItem2.NormalPen = lightTheme ? MapStyleCatalog.BlackPen1 : MapStyleCatalog.LighterGrayPen;
-		curItem2.ShowBorder = true;
+		valueField.NormalPen = lightTheme ? MapStyleCatalog.BlackPen1 : MapStyleCatalog.LighterGrayPen;
+		valueField.ShowBorder = true;
 		m_TextBlocks.Add(curItem);
 		y += item1Wide + this.m_VerticalSpacing;
 	
-		return curItem2;
+		return valueField;
 	}
 	protected override void OnEnter()
 	{
