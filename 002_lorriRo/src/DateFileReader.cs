@@ -100,11 +100,11 @@ internal class DateFileReader
 		string result;
 		try
 		{
-			int num = Convert.ToInt32(fileStream.Length);
+			int length = Convert.ToInt32(fileStream.Length);
 			// The buffer has one spare byte that is never decoded.
-			byte[] array = new byte[num + 1];
-			fileStream.Read(array, 0, num);
-			result = System.Text.Encoding.ASCII.GetString(array, 0, num);
+			byte[] buffer = new byte[length + 1];
+			fileStream.Read(buffer, 0, length);
+			result = System.Text.Encoding.ASCII.GetString(buffer, 0, length);
 		}
 		finally
 		{
