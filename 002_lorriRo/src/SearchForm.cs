@@ -417,24 +417,24 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			start += marker.Length + 1;
-			int i1 = responseFromServer.IndexOf('"', start);
-			int i2 = responseFromServer.IndexOf('"', i1 + 2);
-			if (i1 <= 0 || i2 <= 0)
+			int openQuote = responseFromServer.IndexOf('"', start);
+			int closeQuote = responseFromServer.IndexOf('"', openQuote + 2);
+			if (openQuote <= 0 || closeQuote <= 0)
 			{
 				return;
 			}
 
-			int len = i2 - i1 - 1;
-			string name = responseFromServer.Substring(i1 + 1, len);
-			int f1 = name.IndexOf(',');
+			int len = closeQuote - openQuote - 1;
+			string name = responseFromServer.Substring(openQuote + 1, len);
+			int firstComma = name.IndexOf(',');
 			// A name with fewer than two commas is rejected with a message.
-			if (name.IndexOf(',', f1 + 1) < 0)
+			if (name.IndexOf(',', firstComma + 1) < 0)
 			{
 				iMessageBox.ShowModal(this, StringTable.Lookup(162965), StringTable.Lookup(163067), iMessageBox.Buttons.OK);
 				return;
 			}
 
-			int position = responseFromServer.IndexOf(StringTable.Lookup(163028), i2);
+			int position = responseFromServer.IndexOf(StringTable.Lookup(163028), closeQuote);
 			if (position <= 0)
 			{
 				return;
