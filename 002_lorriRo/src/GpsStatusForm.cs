@@ -340,10 +340,10 @@ partial class GpsStatusForm : FormBase
 
         ThemeBrush b;
         {
-            int c1 = Color.Black.R;
-            int c2 = Color.LightGray.R;
-            int cd = c2 - c1;
-            int c = c1 + (cd * colorVal / 100);
+            int darkLevel = Color.Black.R;
+            int lightLevel = Color.LightGray.R;
+            int cd = lightLevel - darkLevel;
+            int c = darkLevel + (cd * colorVal / 100);
             b = ThemeBrush.GetOrCreateFromColor(Color.FromArgb(c, c, c));
         }
         g.FillEllipse((SolidBrush)b, new Rectangle(Convert.ToInt32(x) - 4, Convert.ToInt32(y) - 4, 8, 8));
