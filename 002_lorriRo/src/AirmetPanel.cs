@@ -85,11 +85,11 @@ internal class AirmetPanel : FormBase
         int s = 2;
         // Four buttons share the width, with 2 px gaps and margins. A width of 254 gives (254 -
         // 12) / 4 = 60 px each.
-        int w1 = (Width - 5 * s - 2) / 4;
-        turbulenceButton = AddClassButton("Turbulence", ref x, y, w1, h, ClassTypes.Turbulence);
-        ifrButton = AddClassButton("IFR", ref x, y, w1, h, ClassTypes.IFR);
-        icingButton = AddClassButton("Icing", ref x, y, w1, h, ClassTypes.Ice);
-        lightningButton = AddClassButton("Lightning", ref x, y, w1, h, ClassTypes.Lightning);
+        int buttonWidth = (Width - 5 * s - 2) / 4;
+        turbulenceButton = AddClassButton("Turbulence", ref x, y, buttonWidth, h, ClassTypes.Turbulence);
+        ifrButton = AddClassButton("IFR", ref x, y, buttonWidth, h, ClassTypes.IFR);
+        icingButton = AddClassButton("Icing", ref x, y, buttonWidth, h, ClassTypes.Ice);
+        lightningButton = AddClassButton("Lightning", ref x, y, buttonWidth, h, ClassTypes.Lightning);
         ControlBase.EqualizeFontSizes(icingButton, ifrButton, lightningButton, turbulenceButton);
         ContentCanvas.HasExactHitTest = true;
 
@@ -143,10 +143,10 @@ internal class AirmetPanel : FormBase
             txt = txt.Substring(0, n);
 
         // For example "Icing\n3 Warning".
-        var txt1 = txt + "\n" + lorriRo.MET.ActiveSuas.GetAirmetClassCount(c) + " Warning";
+        var label = txt + "\n" + lorriRo.MET.ActiveSuas.GetAirmetClassCount(c) + " Warning";
         // Assign only on change, to avoid needless redraws.
-        if (a.Text != txt1)
-            a.Text = txt1;
+        if (a.Text != label)
+            a.Text = label;
 
         if ((lorriRo.MET.Suas.ClassesShown & c) == 0) // class not shown
         {
