@@ -215,7 +215,7 @@ internal class MessageBoxForm : FormBase
 		}
 
 		var offsetX = margin;
-		var width2 = 180;
+		var buttonWidth = 180;
 		var offsetY = LayoutMetrics.HeaderHeight + 2;
 		ContentPanel = new ContentPanel2 (this, offsetX - 1, offsetY, innerWidth, height);
 		var msgField = ContentPanel.AddControl (new LabelLayer (Text, new Rectangle (5, 5, textWidth, sizeMsg.Height), 0, font, (ThemeBrush)null, UI.MessageBoxText));
@@ -243,17 +243,17 @@ internal class MessageBoxForm : FormBase
 		// The buttons sit 7 pixels below the content panel.
 		offsetY = ContentPanel.Bottom + 7;
 		if (cancelText == null) {
-			width2 = 200;
-			offsetX = (Width - width2)/2;
-			SecondaryButton = AddCmdButton(okText, offsetX, offsetY, width2, null);
+			buttonWidth = 200;
+			offsetX = (Width - buttonWidth)/2;
+			SecondaryButton = AddCmdButton(okText, offsetX, offsetY, buttonWidth, null);
 		} else {
 			// Example: with two 180-wide buttons and a 20 gap on a 620 form, x = (620 - 360 - 20)
 			// / 2 = 120.
-			offsetX = (Width - (width2 * 2) - 20)/2;
-			PrimaryButton = AddCmdButton(cancelText, offsetX, offsetY, width2, null);
+			offsetX = (Width - (buttonWidth * 2) - 20)/2;
+			PrimaryButton = AddCmdButton(cancelText, offsetX, offsetY, buttonWidth, null);
 			PrimaryButton.Result = cancelResult;
 			offsetX = PrimaryButton.Right + 20;
-			SecondaryButton = AddCmdButton(okText, offsetX, offsetY, width2, null);
+			SecondaryButton = AddCmdButton(okText, offsetX, offsetY, buttonWidth, null);
 		}
 		SecondaryButton.Result = okResult;
 
