@@ -288,16 +288,16 @@ internal partial class TextField : ControlBase
 
     private void MeasureTextBounds(Graphics graphics)
     {
-        System.Drawing.Rectangle rect2;
+        System.Drawing.Rectangle measured;
         var size = Theme.MeasureScaled(Text, Area.Width, Text_FontSize);
 
-        rect2 = Area;
+        measured = Area;
 
         // The cached width is the smaller of text width and box width; height stays the box
         // height.
-        if (size.Width < rect2.Width) { rect2.Width = size.Width; }
+        if (size.Width < measured.Width) { measured.Width = size.Width; }
 
-        measuredBounds = rect2;
+        measuredBounds = measured;
     }
 
     private void UpdateTextBounds(Graphics graphics)
