@@ -29,15 +29,15 @@ internal class ImageSwitcherForm : FormBase
 		SetFormBounds(0, top, Constants.Width, Constants.Height);
 		// The count 5 here must match the bounds checks in OnNext and OnPrevious.
 		pages = new ImageLayer2[5];
-		for (int num = 0; num < 5; num++)
+		for (int page = 0; page < 5; page++)
 		{
-			pages[num] = AddControl<ImageLayer2>(new ImageLayer2(new System.Drawing.Rectangle(0, top, Constants.Width, Constants.Height), ColorPalette.Blue));
+			pages[page] = AddControl<ImageLayer2>(new ImageLayer2(new System.Drawing.Rectangle(0, top, Constants.Width, Constants.Height), ColorPalette.Blue));
 			// Each page's file name is built from the page number 0 to 4 between two looked-up
 			// strings.
-			pages[num].ImageBitmap = lorriRo.Bitmaps.LoadFromFile(Constants.ImagesDir + StringTable.Lookup(182982) + num.ToString() + StringTable.Lookup(45478));
-			pages[num].Stretch = true;
+			pages[page].ImageBitmap = lorriRo.Bitmaps.LoadFromFile(Constants.ImagesDir + StringTable.Lookup(182982) + page.ToString() + StringTable.Lookup(45478));
+			pages[page].Stretch = true;
 			// All pages start hidden; ShowCurrentPanel reveals page 0 when the form is shown.
-			pages[num].Visible = false;
+			pages[page].Visible = false;
 		}
 		previousButton = AddControl<PushButton>(new PushButton(StringTable.Lookup(183001), 50, 800, 200));
 		previousButton.Clicked += new System.Action<ControlBase, System.Drawing.Point>(OnPrevious);
