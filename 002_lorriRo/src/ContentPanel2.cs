@@ -1201,9 +1201,9 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			Owner.NeedsRedraw = false;
 
 			if ( FillHeight > 0 ) {
-				System.Drawing.Graphics graphics0 = Owner.BeginDraw();
+				System.Drawing.Graphics graphics = Owner.BeginDraw();
 				try {
-					graphics0.FillRectangle( Owner.backgroundBrush, new System.Drawing.Rectangle( 0, a, Owner.Width, FillHeight ) );
+					graphics.FillRectangle( Owner.backgroundBrush, new System.Drawing.Rectangle( 0, a, Owner.Width, FillHeight ) );
 
 					// The fill strip is turned into content coordinates by adding Gap, which is
 					// the scroll offset. With Gap 500 and the strip at 370..400, only elements
@@ -1222,17 +1222,17 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 							continue;
 						}
 
-						ctrl.DrawAt( graphics0, Owner.renderBitmap, 0, -Gap );
+						ctrl.DrawAt( graphics, Owner.renderBitmap, 0, -Gap );
 					}
 
 					if ( Owner.IsSnapping ) {
 						if ( Owner.dragging | HasImage ) {
-							Owner.DrawScrollThumb( graphics0 );
+							Owner.DrawScrollThumb( graphics );
 						}
 					}
 				} finally {
-					if ( graphics0 != null ) {
-						( ( IDisposable ) graphics0 ).Dispose();
+					if ( graphics != null ) {
+						( ( IDisposable ) graphics ).Dispose();
 					}
 				}
 			}
