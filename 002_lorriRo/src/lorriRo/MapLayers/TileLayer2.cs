@@ -732,10 +732,10 @@ namespace lorriRo.MapLayers
 					uint pixel = bpp == 4 ? *(uint*)s : *(ushort*)s;
 					if(pixel == transparent)
 						continue;
-					uint flag = 1u << (bit & 31);
-					if((_coverageMask[bit >> 5] & flag) != 0)
+					uint coverageBit = 1u << (bit & 31);
+					if((_coverageMask[bit >> 5] & coverageBit) != 0)
 						continue;
-					_coverageMask[bit >> 5] |= flag;
+					_coverageMask[bit >> 5] |= coverageBit;
 					count++;
 					if(bpp == 4)
 						*(uint*)d = pixel;
