@@ -535,24 +535,24 @@ namespace lorriRo.MapLayers
                             if (!runway.IsRunwayEstimated)
                             {
                                 Distance distance = Distance.FromFeet(runway.Width.Feet / 2);
-                                Coordinate coordinate3;
+                                Coordinate corner;
                                 int x;
                                 int y;
                                 var points = new System.Drawing.Point[5];
                                 // The outline corners come from offsets of half the runway width
                                 // from each threshold at the bearings given; the fifth point
                                 // repeats the first to close the shape.
-                                coordinate3 = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(bCoord, distance, heading.AddDegrees(90.0));
-                                map.Projection.CoordToScreenXY_Precise(coordinate3, out x, out y);
+                                corner = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(bCoord, distance, heading.AddDegrees(90.0));
+                                map.Projection.CoordToScreenXY_Precise(corner, out x, out y);
                                 points[0] = new System.Drawing.Point(x, y);
-                                coordinate3 = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(bCoord, distance, heading.AddDegrees(-180));
-                                map.Projection.CoordToScreenXY_Precise(coordinate3, out x, out y);
+                                corner = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(bCoord, distance, heading.AddDegrees(-180));
+                                map.Projection.CoordToScreenXY_Precise(corner, out x, out y);
                                 points[1] = new System.Drawing.Point(x, y);
-                                coordinate3 = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(rCoord, distance, heading);
-                                map.Projection.CoordToScreenXY_Precise(coordinate3, out x, out y);
+                                corner = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(rCoord, distance, heading);
+                                map.Projection.CoordToScreenXY_Precise(corner, out x, out y);
                                 points[2] = new System.Drawing.Point(x, y);
-                                coordinate3 = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(rCoord, distance, heading.AddDegrees(180.0));
-                                map.Projection.CoordToScreenXY_Precise(coordinate3, out x, out y);
+                                corner = Utilities.Geo.FindCoordinateAtDistanceAndBearing_Precise(rCoord, distance, heading.AddDegrees(180.0));
+                                map.Projection.CoordToScreenXY_Precise(corner, out x, out y);
                                 points[3] = new System.Drawing.Point(x, y);
                                 points[4] = points[0];
                                 map.ImageManager.BaseImageG.DrawLines((System.Drawing.Pen)greenPen, points);
