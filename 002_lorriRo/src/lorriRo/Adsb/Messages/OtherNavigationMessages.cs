@@ -40,12 +40,12 @@ namespace lorriRo.Adsb.Messages
         public byte[] Serialize()
         {
             // A negative height is cast to ushort, so it keeps its two's-complement bits.
-            ushort num = (!this.IsHeightValid) ? (ushort)32768 : ((ushort)this.FeetAboveTerrain);
+            ushort rawHeight = (!this.IsHeightValid) ? (ushort)32768 : ((ushort)this.FeetAboveTerrain);
             byte[] result = new byte[]
             {
                 (byte)this.MessageType,
-                (byte)(num >> 8),
-                (byte)num
+                (byte)(rawHeight >> 8),
+                (byte)rawHeight
             };
             return result;
         }
@@ -126,9 +126,9 @@ namespace lorriRo.Adsb.Messages
             byte[] result = new byte[6];
             result[0] = (byte)this.MessageType;
             // The division truncates. For example, 1003 ft becomes 200 and reads back as 1000 ft.
-            ushort num = (ushort)((double)this.AltitudeFeet / 5.0);
-            result[2] = (byte)(num >> 8);
-            result[3] = (byte)num;
+            ushort altitudeUnits = (ushort)((double)this.AltitudeFeet / 5.0);
+            result[2] = (byte)(altitudeUnits >> 8);
+            result[3] = (byte)altitudeUnits;
             if (this.IsVerticalWarning)
             {
                 result[4] = 128;
