@@ -128,8 +128,8 @@ namespace lorriRo.Adsb.Messages
             // With a threshold of 0.05, a change from 29.92 to 29.98 warns.
             if (warningThresholdInHg != 0.0)
             {
-                double num = this.AltimeterPressureSetting - this.acknowledgedPressureSetting;
-                this.WarnUserOfPressureChange = (Math.Abs(num) >= warningThresholdInHg);
+                double pressureChange = this.AltimeterPressureSetting - this.acknowledgedPressureSetting;
+                this.WarnUserOfPressureChange = (Math.Abs(pressureChange) >= warningThresholdInHg);
             }
         }
         private Time indicatedAltitudeExpiry = Time.Zero;
@@ -314,8 +314,8 @@ namespace lorriRo.Adsb.Messages
         public static OwnshipReport DeserializeGA(byte[] bytes)
         {
             // This is a signed 16-bit value in 5 ft steps. For example, 0xFFFF reads as -5 ft.
-            short num = (short)((int)bytes[1] << 8 | (int)bytes[2]);
-            OwnshipReport.Current.Altitude = Altitude.FromFeet((int)(num * 5));
+            short altitudeUnits = (short)((int)bytes[1] << 8 | (int)bytes[2]);
+            OwnshipReport.Current.Altitude = Altitude.FromFeet((int)(altitudeUnits * 5));
             return OwnshipReport.Current;
         }
         public static OwnshipReport Deserialize(byte[] bytes)
