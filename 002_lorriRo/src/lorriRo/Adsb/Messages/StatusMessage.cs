@@ -117,29 +117,29 @@ namespace lorriRo.Adsb.Messages
 				length = 11;
 			}
 			
-			byte[] array = new byte[length];
+			byte[] message = new byte[length];
 			
-			array[1] = this.FirmwareVersion;
-			array[3] = (byte)this.PositionQuality;
+			message[1] = this.FirmwareVersion;
+			message[3] = (byte)this.PositionQuality;
 			// The message number is 24 bits, little-endian; bits 24 to 31 are dropped, so
 			// 0x01ABCDEF goes out as EF CD AB and reads back as 0x00ABCDEF.
-			array[4] = (byte)this.CurrentMessageNumber;
-			array[5] = (byte)(this.CurrentMessageNumber >> 8);
-			array[6] = (byte)(this.CurrentMessageNumber >> 16);
+			message[4] = (byte)this.CurrentMessageNumber;
+			message[5] = (byte)(this.CurrentMessageNumber >> 8);
+			message[6] = (byte)(this.CurrentMessageNumber >> 16);
 			
 			if (this.FirmwareVersion > 1)
 			{
-				array[7] = this.UtcTimeHours;
-				array[8] = this.UtcTimeMinutes;
+				message[7] = this.UtcTimeHours;
+				message[8] = this.UtcTimeMinutes;
 			}
 			
 			if (this.FirmwareVersion > 2)
 			{
-				array[9] = (byte)this.MissedMessages;
-				array[10] = (byte)(this.MissedMessages >> 8);
+				message[9] = (byte)this.MissedMessages;
+				message[10] = (byte)(this.MissedMessages >> 8);
 			}
 			
-			return array;
+			return message;
 		}
 
 		public override string ToString()
