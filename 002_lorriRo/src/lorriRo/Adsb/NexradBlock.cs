@@ -241,7 +241,7 @@ namespace lorriRo.Adsb
 						// The upper five bits give a run of 1..32 bins and the low three bits the
 						// bin value.
 						int runLength = (header >> 3) + 1;
-						var val2 = (byte) (header & 0x7);
+						var binValue = (byte) (header & 0x7);
 						// A run that would go past bin 127 rejects the whole frame.
 						if (index + runLength > 128)
 						{
@@ -251,13 +251,13 @@ namespace lorriRo.Adsb
 						}
 						// Runs of value 0 or 1 only advance the index, so a frame with no higher
 						// values leaves Bins null and the block empty.
-						if (val2 >= 2)
+						if (binValue >= 2)
 						{
 							if (block.Bins == null)
 								block.Bins = new BinsData();
 							while (runLength > 0)
 							{
-								block.Bins[index++] = val2;
+								block.Bins[index++] = binValue;
 								--runLength;
 							}
 						}
