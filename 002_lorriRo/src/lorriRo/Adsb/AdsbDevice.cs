@@ -1844,10 +1844,10 @@ namespace lorriRo.Adsb
 
 			// This is the bad percentage of all CRC checks, and 0 until a good CRC has been seen.
 			// For example, 1 bad and 99 good gives 1.0.
-			double delta2 = Math.Round(Stats.GoodCRC > 0 ? 100d * Stats.BadCRC / (Stats.BadCRC + Stats.GoodCRC) : 0d, 1);
+			double badPercent = Math.Round(Stats.GoodCRC > 0 ? 100d * Stats.BadCRC / (Stats.BadCRC + Stats.GoodCRC) : 0d, 1);
 			sb.Append("1643");
 
-			sb.AppendLine(Stats.BadCRC + "1870" + Stats.GoodCRC + "4835" + delta2 + "5495" + delta);
+			sb.AppendLine(Stats.BadCRC + "1870" + Stats.GoodCRC + "4835" + badPercent + "5495" + delta);
 
 			if (Stats.ExceptionCount > 0)
 			{
