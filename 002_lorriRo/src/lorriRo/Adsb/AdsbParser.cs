@@ -796,14 +796,14 @@ namespace lorriRo.Adsb
             {
                 var orig = fulltext.Replace(Environment.NewLine, " ");
 
-                var test1 = orig;
+                var normalized = orig;
 
-                if (test1.Contains(" "))
+                if (normalized.Contains(" "))
                 {
-                    test1 = test1.Replace('\n', ' ');
+                    normalized = normalized.Replace('\n', ' ');
                 }
 
-                fulltext = test1;
+                fulltext = normalized;
             }
 
             private static bool UpdatedAndAddSuaReport(NOTAM notam, string text)
