@@ -178,13 +178,13 @@ namespace lorriRo.Adsb
             {
                 if (ByteCount != str.ByteCount) return false;
 
-                var i1 = FirstByteIndex;
-                var i2 = str.FirstByteIndex;
+                var thisIndex = FirstByteIndex;
+                var otherIndex = str.FirstByteIndex;
                 int differenceCount = 0;
 
                 for (int count = ByteCount - 1; count >= 0; count--)
                 {
-                    if (Bytes[i1++] != str.Bytes[i2++])
+                    if (Bytes[thisIndex++] != str.Bytes[otherIndex++])
                     {
                         differenceCount++;
                         if (differenceCount > maxDifferences) return false;
@@ -487,8 +487,8 @@ namespace lorriRo.Adsb
                 string str = "";
                 if (MaxAltitude.IsValid)
                 {
-                    string str1 = MinAltitude.IsValid ? MinAltitude.Feet.ToString("#,##0") + " - " : "SFC - ";
-                    str = str1 + StringTable.Lookup(46316) + MaxAltitude.Feet.ToString("#,##0") + " Ft " + AltitudeReference.ToString().ToLower();
+                    string minText = MinAltitude.IsValid ? MinAltitude.Feet.ToString("#,##0") + " - " : "SFC - ";
+                    str = minText + StringTable.Lookup(46316) + MaxAltitude.Feet.ToString("#,##0") + " Ft " + AltitudeReference.ToString().ToLower();
                 }
 
                 return str;
@@ -832,16 +832,16 @@ namespace lorriRo.Adsb
 
             private bool IsNotamDuplicateOfExisting(NOTAM notamIn, NOTAM notamInList)
             {
-                var g1 = notamIn.Shape;
-                var g2 = notamInList.Shape;
+                var newShape = notamIn.Shape;
+                var existingShape = notamInList.Shape;
 
-                if (g1 == null || g2 == null)
+                if (newShape == null || existingShape == null)
                     return false;
-                if (g1.Points.Count != g2.Points.Count)
+                if (newShape.Points.Count != existingShape.Points.Count)
                     return false;      
-                for (var i = g1.Points.Count - 1; i >= 0; i--)
+                for (var i = newShape.Points.Count - 1; i >= 0; i--)
                 {
-                    if (g1.Points[i] != g2.Points[i])
+                    if (newShape.Points[i] != existingShape.Points[i])
                     {
                         return false;
                     }
