@@ -26,8 +26,8 @@ namespace lorriRo.Vision3D
         /// </summary>
         public static int GetUniformLocation(int shaderID, string name)
         {
-            int num = GL.GetUniformLocation(shaderID, name);
-            if (num < 0)
+            int location = GL.GetUniformLocation(shaderID, name);
+            if (location < 0)
             {
                 Log.Warn("GL.GetUniformLocation Warning: ", new object[]
                 {
@@ -35,7 +35,7 @@ namespace lorriRo.Vision3D
                     name
                 });
             }
-            return num;
+            return location;
         }
 
         public static void Uniform4(int id, ref Vector4 val)
@@ -135,11 +135,11 @@ namespace lorriRo.Vision3D
             List<IntPtr> list;
             if (memoryPool.TryGetValue(byteCount, out list))
             {
-                int num = list.Count - 1;
-                if (num >= 0)
+                int lastIndex = list.Count - 1;
+                if (lastIndex >= 0)
                 {
-                    ptr = list[num];
-                    list.RemoveAt(num);
+                    ptr = list[lastIndex];
+                    list.RemoveAt(lastIndex);
                 }
                 if (list.Count == 0)
                 {
@@ -164,11 +164,11 @@ namespace lorriRo.Vision3D
             List<IntPtr> list;
             if (memoryPool.TryGetValue(byteCount, out list))
             {
-                int num = list.Count - 1;
-                if (num >= 0)
+                int lastIndex = list.Count - 1;
+                if (lastIndex >= 0)
                 {
-                    intPtr = list[num];
-                    list.RemoveAt(num);
+                    intPtr = list[lastIndex];
+                    list.RemoveAt(lastIndex);
                 }
                 if (list.Count == 0)
                 {
@@ -523,11 +523,11 @@ namespace lorriRo.Vision3D
                 // CreateGraphicsMode, so a later control skips modes that already failed. The loop
                 // ends only by a return: an option that throws is logged and the next one is
                 // tried, and an option past the last case yields null and stops the search.
-                for (int num = Control.graphicsOption; ; num++)
+                for (int option = Control.graphicsOption; ; option++)
                 {
                     try
                     {
-                        this.GraphicsMode = this.CreateGraphicsMode(num);
+                        this.GraphicsMode = this.CreateGraphicsMode(option);
                         if (this.GraphicsMode == null)
                         {
                             // Once set, MakeCurrent does nothing for the life of this control, so
@@ -535,7 +535,7 @@ namespace lorriRo.Vision3D
                             this.isUnsupported = true;
                             Log.Error("ControlOpenGL error on options {0}", new object[]
                             {
-                                num
+                                option
                             });
                             return false;
                         }
@@ -543,7 +543,7 @@ namespace lorriRo.Vision3D
                         {
                             Log.Info("OpenGL settings succeeded: {0}", new object[]
                             {
-                                num
+                                option
                             });
                             return true;
                         }
@@ -552,7 +552,7 @@ namespace lorriRo.Vision3D
                     {
                         Log.Warn("Failed OpenGL settings on option {0}, ({1}, {2})", new object[]
                         {
-                            num,
+                            option,
                             this.GraphicsMode,
                             ex
                         });
