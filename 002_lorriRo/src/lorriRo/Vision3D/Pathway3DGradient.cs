@@ -443,7 +443,7 @@ namespace lorriRo.Vision3D
         }
         // Starts at -1 so the first path always sets the line width; later calls happen only when
         // the thickness changes.
-        float num = -1f;
+        float currentWidth = -1f;
         // Outlines are drawn before the main lines so the thinner colored line lands on top of the
         // border.
         if (this.UsesOutlines)
@@ -453,10 +453,10 @@ namespace lorriRo.Vision3D
           OGL.Uniform2(Pathway3DGradient.Batch.sLineParamsLocation, new Vector2(1f, 0.05f));
           foreach (Pathway3DGradient currentPath in this.CurrentPaths)
           {
-            if ((double) num != (double) currentPath.OutlineThickness)
+            if ((double) currentWidth != (double) currentPath.OutlineThickness)
             {
-              num = currentPath.OutlineThickness;
-              GL.LineWidth(num);
+              currentWidth = currentPath.OutlineThickness;
+              GL.LineWidth(currentWidth);
             }
             GL.DrawArrays(PrimitiveType.LineStrip, (int) currentPath.Buffer.StartIndex, (int) currentPath.Buffer.Count);
             this.CheckError(5);
@@ -467,10 +467,10 @@ namespace lorriRo.Vision3D
         OGL.Uniform3(Pathway3DGradient.Batch.sNearColorLocation, ref this.NearColor);
         foreach (Pathway3DGradient currentPath in this.CurrentPaths)
         {
-          if ((double) num != (double) currentPath.LineThickness)
+          if ((double) currentWidth != (double) currentPath.LineThickness)
           {
-            num = currentPath.LineThickness;
-            GL.LineWidth(num);
+            currentWidth = currentPath.LineThickness;
+            GL.LineWidth(currentWidth);
           }
           GL.DrawArrays(PrimitiveType.LineStrip, (int) currentPath.Buffer.StartIndex, (int) currentPath.Buffer.Count);
           this.CheckError(5);
