@@ -479,10 +479,10 @@ namespace lorriRo.MapLayers
                 int realAlt = (FontScaling.isHighDensity) ? 112000 : 84000;
                 // When zoomed in past the threshold and not in Danger, the text is drawn in
                 // palette colour with a dark outline. Otherwise the colours are swapped.
-                bool tst1 = map.MapInfo.ScaleEquiv < realAlt && t.AlertState != TrafficReport.AlertStateEnum.Danger;
-                int outlineTags = (tst1 || AviationMap.Instance.MapModeType != AviationMap.ModeType.Vector) ? 3 : 2;
-                Color cloutColor = (tst1) ? palette.FontOutlineColor.CurrentColor : palColor.ActiveColor;
-                Color ccolor = (tst1) ? palColor.ActiveColor : palette.FontOutlineColor.CurrentColor;
+                bool useOutline = map.MapInfo.ScaleEquiv < realAlt && t.AlertState != TrafficReport.AlertStateEnum.Danger;
+                int outlineTags = (useOutline || AviationMap.Instance.MapModeType != AviationMap.ModeType.Vector) ? 3 : 2;
+                Color cloutColor = (useOutline) ? palette.FontOutlineColor.CurrentColor : palColor.ActiveColor;
+                Color ccolor = (useOutline) ? palColor.ActiveColor : palette.FontOutlineColor.CurrentColor;
 
                 if (tag >= textPriorityLevel)
                 {
