@@ -212,61 +212,61 @@ namespace lorriRo.MapLayers
 			int dotSize = 2 * dotRadius;
 			// dotRect is only sized here; its position is set again for each location in the loop.
 			Rectangle dotRect = new Rectangle(screenPt.X - dotRadius, screenPt.Y - dotRadius, dotSize, dotSize);
-			foreach (lorriRo.Data.CustomLocation item2 in renderedLocations)
+			foreach (lorriRo.Data.CustomLocation location in renderedLocations)
 			{
-				screenPt = Map.Drawing.CoordToScreenPoint(item2.Location, map.Projection);
+				screenPt = Map.Drawing.CoordToScreenPoint(location.Location, map.Projection);
 				int edgeY;
 				// The leader starts on the box edge nearest the point: the bottom edge when the
 				// point is below the box top, otherwise the top edge.
-				if (screenPt.Y > item2.RenderedRectangle.Y)
+				if (screenPt.Y > location.RenderedRectangle.Y)
 				{
-					edgeY = item2.RenderedRectangle.Y + item2.RenderedLabel.Height - 1;
+					edgeY = location.RenderedRectangle.Y + location.RenderedLabel.Height - 1;
 				}
 				else
 				{
-					edgeY = item2.RenderedRectangle.Y;
+					edgeY = location.RenderedRectangle.Y;
 				}
 				int startX;
 				int endX;
 				// The two-point base of the leader sits leaderInset pixels inside the box, on the
 				// side facing the point.
-				if (screenPt.X < item2.RenderedRectangle.X)
+				if (screenPt.X < location.RenderedRectangle.X)
 				{
-					startX = item2.RenderedRectangle.X + leaderInset;
+					startX = location.RenderedRectangle.X + leaderInset;
 					endX = startX + leaderInset;
 				}
 				else
 				{
-					startX = item2.RenderedRectangle.X + item2.RenderedLabel.Width - leaderInset;
+					startX = location.RenderedRectangle.X + location.RenderedLabel.Width - leaderInset;
 					endX = startX - leaderInset;
 				}
 				// These points are kept so the later pass can draw over the leader's base with the
 				// wio pen.
-				item2.RenderedErasePt1 = new Point(startX, edgeY);
-				item2.RenderedErasePt2 = new Point(endX, edgeY);
-				leaderPolygon[0] = item2.RenderedErasePt1;
-				leaderPolygon[1] = item2.RenderedErasePt2;
+				location.RenderedErasePt1 = new Point(startX, edgeY);
+				location.RenderedErasePt2 = new Point(endX, edgeY);
+				leaderPolygon[0] = location.RenderedErasePt1;
+				leaderPolygon[1] = location.RenderedErasePt2;
 				leaderPolygon[2] = new Point(screenPt.X, screenPt.Y);
 				// A label that another location was pushed onto is tinted with that location's
 				// colour as an overlap cue.
-				if (item2.Overlapped != null)
+				if (location.Overlapped != null)
 				{
-					Rectangle overlapRect = item2.RenderedRectangle;
+					Rectangle overlapRect = location.RenderedRectangle;
 					overlapRect.X += 2;
 					overlapRect.Y += 3;
 					overlapRect.Width -= 2;
 					overlapRect.Height -= 2;
-					map.ImageManager.BaseImageG.FillRectangle(item2.Overlapped.Color.Tint, overlapRect);
-					map.mapGraphics.FillRectangle(item2.Overlapped.Color.Tint, overlapRect);
-					map.ImageManager.BaseImageG.DrawRectangle(item2.Overlapped.Color.Outline, overlapRect);
+					map.ImageManager.BaseImageG.FillRectangle(location.Overlapped.Color.Tint, overlapRect);
+					map.mapGraphics.FillRectangle(location.Overlapped.Color.Tint, overlapRect);
+					map.ImageManager.BaseImageG.DrawRectangle(location.Overlapped.Color.Outline, overlapRect);
 				}
-				map.ImageManager.BaseImageG.FillPolygon(item2.Color.Tint, leaderPolygon);
-				map.mapGraphics.FillPolygon(item2.Color.Tint, leaderPolygon);
-				map.ImageManager.BaseImageG.DrawPolygon(item2.Color.Outline, leaderPolygon);
+				map.ImageManager.BaseImageG.FillPolygon(location.Color.Tint, leaderPolygon);
+				map.mapGraphics.FillPolygon(location.Color.Tint, leaderPolygon);
+				map.ImageManager.BaseImageG.DrawPolygon(location.Color.Outline, leaderPolygon);
 				dotRect.X = screenPt.X - dotRadius;
 				dotRect.Y = screenPt.Y - dotRadius;
-				map.ImageManager.BaseImageG.FillEllipse(item2.Color.Tint, dotRect);
-				map.ImageManager.BaseImageG.DrawEllipse(item2.Color.Outline, dotRect);
+				map.ImageManager.BaseImageG.FillEllipse(location.Color.Tint, dotRect);
+				map.ImageManager.BaseImageG.DrawEllipse(location.Color.Outline, dotRect);
 			}
 			// Label bitmaps are drawn under Lock, the same lock RenderLabel holds while it
 			// rebuilds them.
