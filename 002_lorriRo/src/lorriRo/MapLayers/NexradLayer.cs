@@ -995,28 +995,28 @@ namespace lorriRo.MapLayers
 
                 lock (_AllocationPile)
                 {
-                for (int i2 = _AllocationPile.Count - 1; i2 >= 0; i2--)
+                for (int index = _AllocationPile.Count - 1; index >= 0; index--)
                 {
-                    BitmapPoolEntry    r = _AllocationPile[i2];
+                    BitmapPoolEntry    r = _AllocationPile[index];
                     if (approx_byte_size <= r.allocationSize && r.allocationSize < smallest_ac)
                     {
-                        optimal_alloc = i2;
+                        optimal_alloc = index;
                         smallest_ac = r.allocationSize;
                     }
                 }
 
                 if (optimal_alloc >= 0)
                 {
-                    BitmapPoolEntry    z2 = _AllocationPile[optimal_alloc];
+                    BitmapPoolEntry    bestEntry = _AllocationPile[optimal_alloc];
 
                     // A reused block leaves the pool. Blocks return to it only when CacheBitmap
                     // replaces an image's bitmap.
                     _AllocationPile.RemoveAt(optimal_alloc);
-                    b.pBits = z2.allocation;
-                    b.ActualAllocationSize = z2.allocationSize;
+                    b.pBits = bestEntry.allocation;
+                    b.ActualAllocationSize = bestEntry.allocationSize;
                     _ReusedAllocations++;
 
-                    Log.Info("{#}, {#} bytes. Using Optimal({#}), {#} bytes.", z2.allocationSize, approx_byte_size, z2.allocationSize - approx_byte_size,
+                    Log.Info("{#}, {#} bytes. Using Optimal({#}), {#} bytes.", bestEntry.allocationSize, approx_byte_size, bestEntry.allocationSize - approx_byte_size,
                         _ReusedAllocations, _AllocationPile.Count, optimal_alloc, bmp_width, bmp_height);
                     return b;
                 }
