@@ -772,18 +772,18 @@ namespace lorriRo.Alerting
 						if ( value == null )
 							return;
 
-						var count1 = value.Length;
-						for ( var r = 0;  r < count1;  r++ )
+						var rowCount = value.Length;
+						for ( var r = 0;  r < rowCount;  r++ )
 						{
 							var line	= value[r];
-							var count2	= line.Length;
+							var columnCount	= line.Length;
 
 							// The existing array is reused when its shape already matches, so
 							// cells are overwritten rather than reallocated.
-							if ( r == 0 && ( Table == null || Table.GetLength( 0 ) != count1 || Table.GetLength( 1 ) != count2 ) )
-								Table = new AlertSeverity[count1, count2];
+							if ( r == 0 && ( Table == null || Table.GetLength( 0 ) != rowCount || Table.GetLength( 1 ) != columnCount ) )
+								Table = new AlertSeverity[rowCount, columnCount];
 
-							for ( var c = 0;  c < count2;  c++ )
+							for ( var c = 0;  c < columnCount;  c++ )
 							{
 								var chr = line[c];
 								Table[r,c] = fromChar( chr );
@@ -852,16 +852,16 @@ namespace lorriRo.Alerting
 
 				var lineCount = reader.ReadInt32();
 
-				var array = new string[lineCount];
+				var lines = new string[lineCount];
 
 				for ( int i = 0;  i < lineCount;  i++ )
 				{
 					var line = reader.ReadString();
 
-					array[i] = line;
+					lines[i] = line;
 				}
 
-				result.tableData = array;
+				result.tableData = lines;
 				return result;
 			}
 
@@ -1004,14 +1004,14 @@ namespace lorriRo.Alerting
 				{
 					var count = reader.ReadInt32();
 
-					var array = new LowSinkThreshold[count];
+					var thresholds = new LowSinkThreshold[count];
 					for ( int i = 0;  i < count;  i++ )
 					{
 						var t = LowSinkThreshold.Deserialize( reader );
-						array[i] = t;
+						thresholds[i] = t;
 					}
 
-					result.LowSinkThresholds = array;
+					result.LowSinkThresholds = thresholds;
 				}
 
 				return result;
@@ -1050,11 +1050,11 @@ namespace lorriRo.Alerting
 				{
 					writer.Write( LowSinkThresholds.Length );
 
-					var array = LowSinkThresholds;
+					var thresholds = LowSinkThresholds;
 
-					for ( int i = 0;  i < array.Length;  i++ )
+					for ( int i = 0;  i < thresholds.Length;  i++ )
 					{
-						array[i].Serialize( writer );
+						thresholds[i].Serialize( writer );
 					}
 				}
 			}
