@@ -342,9 +342,9 @@ namespace lorriRo.Alerting
 			if (result != null)
 			{
 				// Rewrites the binary cache so the next load skips XML parsing.
-				using (var fs2 = new FileStream(baseUserFile, FileMode.Create, FileAccess.Write, FileShare.None))
+				using (var cacheStream = new FileStream(baseUserFile, FileMode.Create, FileAccess.Write, FileShare.None))
 				{
-					var writer = new BinaryWriter(fs2);
+					var writer = new BinaryWriter(cacheStream);
 					result.Serialize(writer);
 				}
 			}
