@@ -91,24 +91,24 @@ internal partial class ComponentCatalog : FormBase
 									ComponentCatalog.GroupCodes.Add(groupCode);
 								}
 							}
-							catch (Exception ex2)
+							catch (Exception codeError)
 							{
 								Log.Warn("{0} is not a valid group code: {1}", new object[]
 								{
 									code,
-									ex2.Message
+									codeError.Message
 								});
 							}
 						}
 					}
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
 				Log.Error("Error parsing DownloadSelections: {0} - {1}", new object[]
 				{
 					AppState.AppSettings.DownloadSelections,
-					ex3
+					ex
 				});
 			}
 		}
