@@ -236,12 +236,12 @@ internal partial class ComponentCatalog : FormBase
                 baseData = this.BaseBitmap.LockBits(lockRect, ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
                 overlayData = this.OverlayBitmap.LockBits(lockRect, ImageLockMode.ReadOnly, Bitmaps.PixelFormat);
                 targetData = this.mapView.ImageBitmap.LockBits(lockRect, ImageLockMode.ReadWrite, Bitmaps.PixelFormat);
-                IntPtr scan = baseData.Scan0;
-                int* basePixels = (int*)scan.ToPointer();
-                IntPtr scan2 = overlayData.Scan0;
-                int* overlayPixels = (int*)scan2.ToPointer();
-                IntPtr scan3 = targetData.Scan0;
-                int* targetPixels = (int*)scan3.ToPointer();
+                IntPtr baseScan = baseData.Scan0;
+                int* basePixels = (int*)baseScan.ToPointer();
+                IntPtr overlayScan = overlayData.Scan0;
+                int* overlayPixels = (int*)overlayScan.ToPointer();
+                IntPtr targetScan = targetData.Scan0;
+                int* targetPixels = (int*)targetScan.ToPointer();
                 Color gray = Color.FromArgb(188, 188, 188);
                 int x;
                 // Bounds are walked inclusively on both edges, and only pixels whose base color
