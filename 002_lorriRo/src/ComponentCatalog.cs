@@ -157,9 +157,9 @@ internal partial class ComponentCatalog : FormBase
 			SetButtonsEnabled(false);
 			Initialize_Events();
 		}
-		catch (Exception x3)
+		catch (Exception ex)
 		{
-			lorriRo.Log.Error(StringTable.Lookup(184533), x3);
+			lorriRo.Log.Error(StringTable.Lookup(184533), ex);
 		}
 	}
 
