@@ -584,10 +584,10 @@ internal partial class AirportMapLayer : FormBase
 		{
 			Rectangle rectangle = new Rectangle(Origin.X, Origin.Y, Width, Height);
 			AviationMap.Instance.Projection.CoordToScreenXY_Precise(Position, out var x, out var y);
-			Point point2 = new Point(x, y);
+			Point screenPoint = new Point(x, y);
 			// If the stored position would still cover the spot, the panel jumps to a fixed corner
 			// on the other side.
-			if (rectangle.Contains(point2))
+			if (rectangle.Contains(screenPoint))
 			{
 				Origin = (IsOnRightSide() ? GetOriginPosition() : GetDefaultPosition());
 			}
