@@ -228,13 +228,13 @@ internal partial class AirportMapLayer : FormBase
             if (IsLocationPinned)
             {
                 LabelWidth = MaxRowHeight - 16;
-                lorriRo.Data.CustomLocation c3 = Owner.Destination;
-                TitleLabel = AddColoredRow(c3.Name, AlertBrush, HeaderStyle.TextColor, ValueStyle.Theme, ref wd);
+                lorriRo.Data.CustomLocation destination = Owner.Destination;
+                TitleLabel = AddColoredRow(destination.Name, AlertBrush, HeaderStyle.TextColor, ValueStyle.Theme, ref wd);
                 TitleLabel.Text_Antialiased = true;
                 TitleLabel.DrawImage = new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(DrawLocationImage);
                 // The title row is made at least as tall as the location icon plus 4 pixels, so
                 // DrawLocationImage has room to paint it.
-                int minHheight = c3.IconType.Icon.Bitmap.Height + 4;
+                int minHheight = destination.IconType.Icon.Bitmap.Height + 4;
                 if (TitleLabel.Height < minHheight)
                 {
                     TitleLabel.Height = minHheight;
@@ -243,15 +243,15 @@ internal partial class AirportMapLayer : FormBase
                 TitleLabel.TextPadding = minHheight;
                 TitleLabel.Text_Antialiased = false;
                 TitleLabel.Text_Shadow = lorriRo.iColors.Black;
-                AddSection(StringTable.Lookup(60998), c3.IconType.DisplayName, ref wd);
+                AddSection(StringTable.Lookup(60998), destination.IconType.DisplayName, ref wd);
                 // The group line is added only for short or missing descriptions, and never for
                 // the group whose name matches the excluded entry.
-                if ((c3.Description == null) || (c3.Description.Length < 40))
+                if ((destination.Description == null) || (destination.Description.Length < 40))
                 {
-                    if (c3.GroupName != StringTable.Lookup(61993))
-                        AddSection(StringTable.Lookup(93150), c3.GroupName, ref wd);
+                    if (destination.GroupName != StringTable.Lookup(61993))
+                        AddSection(StringTable.Lookup(93150), destination.GroupName, ref wd);
                 }
-                AddWrappedBlock(StringTable.Lookup(92706), c3.Description, ref wd, 999, MinLineHeight);
+                AddWrappedBlock(StringTable.Lookup(92706), destination.Description, ref wd, 999, MinLineHeight);
                 LabelWidth = MaxRowHeight;
             }
             else
