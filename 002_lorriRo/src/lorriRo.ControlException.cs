@@ -384,10 +384,10 @@ internal partial class ComponentCatalog : FormBase
 	/// </summary>
 	private void SaveSettings()
 	{
-		bool? flag = PlatesEnabled;
+		bool? platesEnabled = PlatesEnabled;
 		// A null PlatesEnabled does not count as off here, so this branch runs for null only when
 		// there are no pending changes.
-		if (!this.HasPendingChanges || (flag.HasValue && !flag.Value))
+		if (!this.HasPendingChanges || (platesEnabled.HasValue && !platesEnabled.Value))
 		{
 			PlatesEnabled = null;
 			if (!ComponentCatalog.GroupCodes.Contains(lorriRo.Updating.GroupCode.Plates))
@@ -405,10 +405,10 @@ internal partial class ComponentCatalog : FormBase
 			AppState.AppSettings.Save();
 			return;
 		}
-		flag = PlatesEnabled;
+		platesEnabled = PlatesEnabled;
 		// Reaching this point with plates null or false leaves the group list and the stored
 		// settings unchanged.
-		if (!flag.HasValue || !flag.Value)
+		if (!platesEnabled.HasValue || !platesEnabled.Value)
 		{
 			return;
 		}
