@@ -1446,9 +1446,9 @@ internal class AlertForm : FormBase
     /// </summary>
     private static int CompareByPriority(Alert first, Alert second)
     {
-        int level = first.Priority.Level;
-        int level2 = second.Priority.Level;
-        if (level == level2)
+        int firstLevel = first.Priority.Level;
+        int secondLevel = second.Priority.Level;
+        if (firstLevel == secondLevel)
         {
             return 0;
         }
