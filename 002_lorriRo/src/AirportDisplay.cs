@@ -414,10 +414,10 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		});
 	}
 
-	public static void ShowResultsMenu(IForm caller, Point location, bool useGPS, Action<lorriRo.Coordinate, Point, ResultsType> action, params ResultsType[] array)
+	public static void ShowResultsMenu(IForm caller, Point location, bool useGPS, Action<lorriRo.Coordinate, Point, ResultsType> action, params ResultsType[] resultTypes)
 	{
 		PopupMenu popupMenu = new PopupMenu(StringTable.Lookup(158913), lorriRo.Coordinate.Null, location, caller);
-		foreach (ResultsType resultsType in array)
+		foreach (ResultsType resultsType in resultTypes)
 		{
 			// Airways are listed only when useGPS is true.
 			if (!useGPS && resultsType == ResultsType.Airways)
