@@ -316,7 +316,7 @@ namespace lorriRo.Vision3D
 			m_LastTickCount = tickCount;
 		}
 
-		public static bool WarnError(int num)
+		public static bool WarnError(int errorCode)
 		{
 			return false;
 		}
