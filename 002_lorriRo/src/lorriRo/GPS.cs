@@ -233,7 +233,7 @@ namespace lorriRo
             }
         }
 
-        void Map_MapRendered(Map obj)
+        void Map_MapRendered(Map map)
         {
             if (_demoThread != null)
                 return;
