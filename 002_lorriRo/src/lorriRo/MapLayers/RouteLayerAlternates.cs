@@ -209,7 +209,7 @@ namespace lorriRo.MapLayers
         /// Draws the route one leg at a time. coords acts as a two-point sliding window: one point
         /// is removed after each leg so the next waypoint pairs with the current one.
         /// </summary>
-        private bool _DrawRouteLegs(Map map, Map.Drawing.BitmapGraphics obj, WaypointList wpl, bool isNight)
+        private bool _DrawRouteLegs(Map map, Map.Drawing.BitmapGraphics graphics, WaypointList wpl, bool isNight)
         {
             int halfLen = 0;
 
@@ -251,16 +251,16 @@ namespace lorriRo.MapLayers
                 // pen is drawn over it.
                 if (isNight == false)
                 {
-                    obj.DrawFlightPath(coords, linePen, halfLen, map.Projection, ref szPoints, ref drewAtLeastOneChange, turnInfo);
+                    graphics.DrawFlightPath(coords, linePen, halfLen, map.Projection, ref szPoints, ref drewAtLeastOneChange, turnInfo);
                 }
-                obj.DrawFlightPath(coords, yell, halfLen, map.Projection, ref szPoints, ref drewAtLeastOneChange, turnInfo);
+                graphics.DrawFlightPath(coords, yell, halfLen, map.Projection, ref szPoints, ref drewAtLeastOneChange, turnInfo);
 
                 coords.RemoveAt(0);
             }
             return true;
         }
 
-        private bool _DrawWaypointMarkers(Map map, Map.Drawing.BitmapGraphics obj, WaypointList wpl, bool isNight)
+        private bool _DrawWaypointMarkers(Map map, Map.Drawing.BitmapGraphics graphics, WaypointList wpl, bool isNight)
         {
             var pixelRadius = 4;
             // Shrinks the radius by 11/16: 4 * 11 = 44, shifted right by 4 gives 2.
@@ -282,8 +282,8 @@ namespace lorriRo.MapLayers
                     prim = ColorPalette.White;
 
                 var col = isNight ? MapStyleCatalog.BlackPen1 : AppState.RefreshPending ? MapStyleCatalog.DarkGrayPen2 : MapStyleCatalog.BlackPen2;
-                obj.FillEllipse(prim, pt.X - pixelRadius, pt.Y - pixelRadius, diameter, diameter);
-                obj.DrawEllipse(col, pt.X - pixelRadius, pt.Y - pixelRadius, diameter, diameter);
+                graphics.FillEllipse(prim, pt.X - pixelRadius, pt.Y - pixelRadius, diameter, diameter);
+                graphics.DrawEllipse(col, pt.X - pixelRadius, pt.Y - pixelRadius, diameter, diameter);
             }
             return true;
         }
