@@ -55,7 +55,7 @@ namespace lorriRo.SerialDevices
         private bool successfulReceptionOfAmessage = false;
         private Func<bool> testMethod = null;
        
-        private void AdsbSuccess(byte[] obj)
+        private void AdsbSuccess(byte[] message)
         {
             successfulReceptionOfAmessage = true;
         }
