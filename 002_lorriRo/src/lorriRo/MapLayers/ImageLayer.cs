@@ -593,18 +593,18 @@ namespace lorriRo.MapLayers
             if (cf != null && airport != null)
             {
                 var darkenFactor = AppState.RefreshPending ? 50 : 0;
-                var str = BitmapCache.BitmapGet(cf, airport.AirportCode.ToLower() + StringTable.Lookup(54255), ref isFromCache, darkenFactor, out var actualFilename);
+                var bitmap = BitmapCache.BitmapGet(cf, airport.AirportCode.ToLower() + StringTable.Lookup(54255), ref isFromCache, darkenFactor, out var actualFilename);
                 // Colour fixes, the circle and the banner are applied only on a fresh decode; a
                 // cached bitmap already holds them, and drawing them again would change it a
                 // second time.
-                if (!isFromCache && str.pBits != IntPtr.Zero)
+                if (!isFromCache && bitmap.pBits != IntPtr.Zero)
                 {
                     if (!AppState.RefreshPending)
-                        FixTransparentColor(str, 0xFFFF00FF);
+                        FixTransparentColor(bitmap, 0xFFFF00FF);
                     else
-                        FixDarkenedTransparentColor(str);
+                        FixDarkenedTransparentColor(bitmap);
 
-                    DrawCircleAroundCenter(str, 8, str.Width / 2 + 17, transparentColor, 20);
+                    DrawCircleAroundCenter(bitmap, 8, bitmap.Width / 2 + 17, transparentColor, 20);
 
                     var mustApplyWarningText = false;
                     // The banner is added when there are no runways, or when the first runway is
@@ -619,10 +619,10 @@ namespace lorriRo.MapLayers
                     if (mustApplyWarningText)
                     {
                         BitmapData warningTextData = GetWarningTextImageData();
-                        byte* dest = (byte*)str.pBits.ToPointer();
+                        byte* dest = (byte*)bitmap.pBits.ToPointer();
                         byte* src = (byte*)warningTextData.Scan0.ToPointer();
                         // The banner is centred horizontally at the top row of the image.
-                        ImageUtility.Blit16Bit(dest, src, str.Pitch, warningTextData.Stride, str.Width, str.Height, warningTextData.Width, warningTextData.Height, (str.Width / 2) - (warningTextData.Width / 2), 0);
+                        ImageUtility.Blit16Bit(dest, src, bitmap.Pitch, warningTextData.Stride, bitmap.Width, bitmap.Height, warningTextData.Width, warningTextData.Height, (bitmap.Width / 2) - (warningTextData.Width / 2), 0);
                     }
                 }
 
@@ -637,7 +637,7 @@ namespace lorriRo.MapLayers
 
                 imgScale = Math.Cos(latImageCenter) * metersPerPixel;//get to OpenGL scale
 
-                bitbankryExtended = str;
+                bitbankryExtended = bitmap;
             }
             else
             {
