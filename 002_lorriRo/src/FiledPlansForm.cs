@@ -143,12 +143,12 @@ internal class FiledPlansForm : FormBase
       // data; otherwise the editor opens read-only.
       if (filedPlan.IsOpen && !isTooLateForAmends && filedPlan.FlightPlanDataString != null)
       {
-        string str = StringTable.Lookup(236490);
+        string prompt = StringTable.Lookup(236490);
         if (filedPlan.IsVFR)
-          str = filedPlan.IsActive ? StringTable.Lookup(236074) : StringTable.Lookup(236499);
+          prompt = filedPlan.IsActive ? StringTable.Lookup(236074) : StringTable.Lookup(236499);
         // Declining activation returns before the editor is shown, so the plan is not opened at
         // all.
-        if (iMessageBox.ShowModal((IForm) null, StringTable.Lookup(236082) + str + StringTable.Lookup(236200), StringTable.Lookup(236227), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
+        if (iMessageBox.ShowModal((IForm) null, StringTable.Lookup(236082) + prompt + StringTable.Lookup(236200), StringTable.Lookup(236227), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
           return;
         filedPlan.IsEditable = true;
         FlightPlan.FiledPlan.ActivePlan = filedPlan;
@@ -227,10 +227,10 @@ internal class FiledPlansForm : FormBase
     {
       Utilities.Paths.EnsureDirectoryExists(FlightPlan.FiledPlan.BaseFilepath);
       files = System.IO.Directory.GetFiles(FlightPlan.FiledPlan.BaseFilepath);
-      string str = (string) null;
+      string activeFilename = (string) null;
       FlightPlan.FiledPlan activePlan = FlightPlan.FiledPlan.ActivePlan;
       if (activePlan != null && activePlan.IsOpen)
-        str = activePlan.BaseFilename;
+        activeFilename = activePlan.BaseFilename;
       // Files are walked from the last index down, so the list shows them in reverse of the order
       // returned by GetFiles.
       for (int index = files.Length - 1; index >= 0; --index)
@@ -238,7 +238,7 @@ internal class FiledPlansForm : FormBase
         string path = files[index];
         // The open active plan is left out of the list; any file whose path contains its base
         // filename is skipped, not just an exact match.
-        if (str == null || !path.Contains(str))
+        if (activeFilename == null || !path.Contains(activeFilename))
         {
           string displayName = this.GetDisplayName(path);
           this.planList.Add(displayName, path);
