@@ -49,8 +49,8 @@ namespace lorriRo.MapControls
 
         protected override bool _IsFlickering()
         {
-            var flag = IsOverrideExpired();
-            switch (flag ? 0 : 1)
+            var expired = IsOverrideExpired();
+            switch (expired ? 0 : 1)
             {
                 case 0:
                     return true;
