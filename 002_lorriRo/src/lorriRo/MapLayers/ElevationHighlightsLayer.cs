@@ -602,9 +602,9 @@ namespace lorriRo.MapLayers
 					{
 						newArray = new ImageUtility.BlockShape[newSize];
 					}
-					catch(Exception ex2)
+					catch(Exception allocError)
 					{
-						Log.Error(StringTable.Lookup(250478), new object[] {newSize, ex2});
+						Log.Error(StringTable.Lookup(250478), new object[] {newSize, allocError});
 					}
 				}
 
