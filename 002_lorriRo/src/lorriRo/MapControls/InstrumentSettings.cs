@@ -458,9 +458,9 @@ namespace lorriRo.MapControls
                         settingsFile.Close();
                     File.Delete(filepath);
                 }
-                catch (Exception ex2)
+                catch (Exception deleteError)
                 {
-                    Log.Error("ERROR LoadSettingsFromFile deleting file. {0} ex {1}", filepath, ex2);
+                    Log.Error("ERROR LoadSettingsFromFile deleting file. {0} ex {1}", filepath, deleteError);
                 }
             }
 
