@@ -173,10 +173,10 @@ namespace lorriRo.MapLayers
                 // lie within the radius.
                 if (extendedGeoMbr.ContainsCoord(current.Location))
                 {
-                    Distance distance2 = coord.FindDistance(current.Location);
-                    if (distance2 < d)
+                    Distance markerDistance = coord.FindDistance(current.Location);
+                    if (markerDistance < d)
                     {
-                        d = distance2;
+                        d = markerDistance;
                         marker = current;
                     }
                 }
