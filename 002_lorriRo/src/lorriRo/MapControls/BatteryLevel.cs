@@ -90,9 +90,9 @@ namespace lorriRo.MapControls
             _batteryBitmapsBlackBG.Add(icon, bitbank);
             // Each darkened copy gets the same dimensions as its source and is stored under the
             // same icon key.
-            var bitbank1 = new Bitmaps.Bitbank("BatteryWhiteTemp.bmp", bitbank.Width, bitbank.Height);
-            ImageUtility.DarkenImage(bitbank.pBits, bitbank1.pBits, bitbank.Width, bitbank.Height, 3, 2, 0);
-            _batteryBitmapsWhiteBG.Add(icon, bitbank1);
+            var darkened = new Bitmaps.Bitbank("BatteryWhiteTemp.bmp", bitbank.Width, bitbank.Height);
+            ImageUtility.DarkenImage(bitbank.pBits, darkened.pBits, bitbank.Width, bitbank.Height, 3, 2, 0);
+            _batteryBitmapsWhiteBG.Add(icon, darkened);
         }
 
         /// <summary>
