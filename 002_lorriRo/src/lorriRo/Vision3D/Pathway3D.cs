@@ -261,10 +261,10 @@ namespace lorriRo.Vision3D
                 int copied = BuffMgr.CopyFromPrevBuffer(firstPath.Buffer.StartIndex, (ushort)ln);
                 if (copied != 0)
                 {
-                    foreach (Pathway3D p2 in batchedPaths)
+                    foreach (Pathway3D path in batchedPaths)
                     {
-                        int startIndex = p2.Buffer.StartIndex + copied;
-                        p2.Buffer.StartIndex = (ushort) startIndex;
+                        int startIndex = path.Buffer.StartIndex + copied;
+                        path.Buffer.StartIndex = (ushort) startIndex;
                     }
                 }
                 // Returns how many paths rode along with the first one in a single copy, which
