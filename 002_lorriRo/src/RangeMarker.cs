@@ -148,11 +148,11 @@ class RangeMarker
 				float distFraction = 1f / delta;
 				var fractionPoint = new System.Drawing.PointF(dx * distFraction, dy * distFraction);
 
-				int p1 = Center.X + (int)(fractionPoint.X * Margin);
-				int pp1 = Center.Y + (int)(fractionPoint.Y * Margin);
-				int p2 = x - (int)(fractionPoint.X * goalRadius);
-				int pp2 = y - (int)(fractionPoint.Y * goalRadius);
-				bool fromBottom = pp1 > pp2;
+				int startX = Center.X + (int)(fractionPoint.X * Margin);
+				int startY = Center.Y + (int)(fractionPoint.Y * Margin);
+				int endX = x - (int)(fractionPoint.X * goalRadius);
+				int endY = y - (int)(fractionPoint.Y * goalRadius);
+				bool fromBottom = startY > endY;
 				// The map is flagged as changed only when the line's direction flips, not on every
 				// draw.
 				if (fromBottom != NavaidLayer.IsHighlightLineFromBottom)
@@ -163,9 +163,9 @@ class RangeMarker
 
 				if (HaloPen != null)
 				{
-					graphics.DrawLine((Pen)HaloPen, p1, pp1, p2, pp2);
+					graphics.DrawLine((Pen)HaloPen, startX, startY, endX, endY);
 				}
-				graphics.DrawLine((Pen)LinePen, p1, pp1, p2, pp2);
+				graphics.DrawLine((Pen)LinePen, startX, startY, endX, endY);
 				HasDrawn = true;
 			}
 
