@@ -128,7 +128,7 @@ internal partial class AirportMapLayer : FormBase
             CurrentItem.Clicked += OpenAirportDiagram;
         }
 
-        private void OnInfoClicked(ControlBase a, Point b)
+        private void OnInfoClicked(ControlBase sender, Point location)
         {
             AppServices.AppSettings.Redraw();
         }

@@ -10,7 +10,7 @@ internal partial class AirportMapLayer : FormBase
 {
     public partial class AirspaceInfoPanel : OverlayBase
     {
-        void ShowAirspaceDetailsAt(ControlBase a, System.Drawing.Point b)
+        void ShowAirspaceDetailsAt(ControlBase sender, System.Drawing.Point location)
         {
             // Shows only the group currently selected by RefreshCount, wrapped in a one-element
             // list because ShowAirspaceDetails takes a list of groups.
@@ -20,7 +20,7 @@ internal partial class AirportMapLayer : FormBase
             lorriRo.Airspace.ShowAirspaceDetails(Owner.Position, lorriRo.Platform.Instance.MousePosition, list);
         }
 
-        void CycleAirspaceList(ControlBase a, System.Drawing.Point b)
+        void CycleAirspaceList(ControlBase sender, System.Drawing.Point location)
         {
             // Wraps back to the first group after the last. Throws DivideByZeroException when
             // MetaDataGroups is empty, so callers need at least one group.
@@ -480,7 +480,7 @@ internal partial class AirportMapLayer : FormBase
             Owner.ContentCanvas.RequestRender(StringTable.Lookup(92860));
         }
 
-        void OnLocationClicked(ControlBase a, System.Drawing.Point b)
+        void OnLocationClicked(ControlBase sender, System.Drawing.Point point)
         {
             lorriRo.Data.CustomLocation cl = Owner.Destination;
             if (cl == null)
@@ -504,18 +504,18 @@ internal partial class AirportMapLayer : FormBase
             this.RefreshPanel();
         }
 
-        void OnNavaidClicked(ControlBase a, System.Drawing.Point b)
+        void OnNavaidClicked(ControlBase sender, System.Drawing.Point location)
         {
-            bool isNavaid = a.Tag is lorriRo.NavDB.NavaidInfo;
+            bool isNavaid = sender.Tag is lorriRo.NavDB.NavaidInfo;
             // The clicked row's attached object decides between navaid and fix, and the coordinate
             // is read from that object.
-            lorriRo.Coordinate coordinate = isNavaid ? ((lorriRo.NavDB.NavaidInfo)a.Tag).Location : ((lorriRo.NavDB.FixInfo)a.Tag).Location;
+            lorriRo.Coordinate coordinate = isNavaid ? ((lorriRo.NavDB.NavaidInfo)sender.Tag).Location : ((lorriRo.NavDB.FixInfo)sender.Tag).Location;
             lorriRo.AviationMap.Instance.CenterLocation = coordinate;
             Owner.Position = coordinate;
 
             if (!isNavaid)
             {
-                lorriRo.NavDB.NavaidLayer.HighlightedFix = (lorriRo.NavDB.FixInfo)a.Tag;
+                lorriRo.NavDB.NavaidLayer.HighlightedFix = (lorriRo.NavDB.FixInfo)sender.Tag;
             }
             this.RefreshPanel();
         }

@@ -66,7 +66,7 @@ internal partial class AirportMapLayer : FormBase
             }
         }
 
-        private void ShowAirportDetails(ControlBase a, Point b)
+        private void ShowAirportDetails(ControlBase sender, Point location)
         {
             // An open airport display is closed before the details are opened.
             if (AirportDisplay.Instance != null)
@@ -77,7 +77,7 @@ internal partial class AirportMapLayer : FormBase
             AppServices.AppSettings.OpenAirportDetails(this.Owner.CurrentHeader, false, true);
         }
 
-        private void ShowAirportContextMenu(ControlBase a, Point b)
+        private void ShowAirportContextMenu(ControlBase sender, Point point)
         {
             PopupMenu popupMenu = null;
             Header location = this.Owner.CurrentHeader;
@@ -85,9 +85,9 @@ internal partial class AirportMapLayer : FormBase
                 return;
             // The click point is local to the popup; adding ScreenOrigin converts it to screen
             // coordinates for the menu.
-            b.X += this.Owner.ScreenOrigin.X;
-            b.Y += this.Owner.ScreenOrigin.Y;
-            popupMenu = new PopupMenu(StringTable.Lookup(92227), location.Location, b, this.Owner);
+            point.X += this.Owner.ScreenOrigin.X;
+            point.Y += this.Owner.ScreenOrigin.Y;
+            popupMenu = new PopupMenu(StringTable.Lookup(92227), location.Location, point, this.Owner);
             popupMenu.AddItem(StringTable.Lookup(49642), (string) null, new PopupMenu.MenuItemSelectedDelegate(this.ShowNearbyAirports));
             popupMenu.HighlightLastItem();
             popupMenu.AddItem<Header>(StringTable.Lookup(92276), StringTable.Lookup(49476), location, new Action<Coordinate, Point, Header>(this.SelectRunwayExtension));
@@ -141,7 +141,7 @@ internal partial class AirportMapLayer : FormBase
             this.RefreshAirportInfo();
         }
 
-        private void OpenAirportPage(ControlBase a, Point b)
+        private void OpenAirportPage(ControlBase sender, Point location)
         {
             if (AirportDisplay.Instance != null)
                 this.Owner.CloseWindow();
@@ -151,31 +151,31 @@ internal partial class AirportMapLayer : FormBase
             AppServices.AppSettings.OpenAirportInfo(this.Owner.CurrentHeader);
         }
 
-        private void ViewChartPlates(ControlBase a, Point b)
+        private void ViewChartPlates(ControlBase sender, Point location)
         {
             // Here the click point is replaced by the popup's screen origin, not offset by it, so
             // the chart menu anchors at the popup's corner.
-            b.X = this.Owner.ScreenOrigin.X;
-            b.Y = this.Owner.ScreenOrigin.Y;
-            lorriRo.Charts.Menu.ViewPlates(b, this.Owner.CurrentHeader);
+            location.X = this.Owner.ScreenOrigin.X;
+            location.Y = this.Owner.ScreenOrigin.Y;
+            lorriRo.Charts.Menu.ViewPlates(location, this.Owner.CurrentHeader);
         }
 
-        private void ViewChartOptions(ControlBase a, Point b)
+        private void ViewChartOptions(ControlBase sender, Point location)
         {
-            b.X = this.Owner.ScreenOrigin.X;
-            b.Y = this.Owner.ScreenOrigin.Y;
-            lorriRo.Charts.Menu.ViewPlateOptions(b, this.Owner.CurrentHeader);
+            location.X = this.Owner.ScreenOrigin.X;
+            location.Y = this.Owner.ScreenOrigin.Y;
+            lorriRo.Charts.Menu.ViewPlateOptions(location, this.Owner.CurrentHeader);
         }
 
-        private void ZoomToAirportView(ControlBase a, Point b)
+        private void ZoomToAirportView(ControlBase sender, Point location)
         {
             this.Owner.CloseWindow();
             AppState.Instance2.ZoomToAirportView(this.Owner.CurrentHeader);
         }
 
-        private void ShowFlightPlanMenu(ControlBase a, Point b)
+        private void ShowFlightPlanMenu(ControlBase sender, Point location)
         {
-            AirportMapLayer.DefaultView.ShowFlightPlanOptions(b, this.Owner, this.Owner.CurrentHeader);
+            AirportMapLayer.DefaultView.ShowFlightPlanOptions(location, this.Owner, this.Owner.CurrentHeader);
         }
     }
 

@@ -11,7 +11,7 @@ using lorriRo.Vision3D;
 
 internal partial class ComponentCatalog : FormBase
 {
-	private void ShowDownloadPrompt(ControlBase a, Point b)
+	private void ShowDownloadPrompt(ControlBase sender, Point location)
 	{
 		// The prompt appears only while ElapsedTicks is at most 1000. A Yes answer stops here and
 		// leaves the view unchanged.

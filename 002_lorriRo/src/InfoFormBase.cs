@@ -49,7 +49,7 @@ InfoFormBase: FormBase
 		}
 	}
 
-	protected virtual void OnItemSelected(ControlBase a, Point b)
+	protected virtual void OnItemSelected(ControlBase sender, Point location)
 	{
 		Close();
 	}
@@ -216,7 +216,7 @@ InfoFormBase: FormBase
 			ContentPanel.EnterPressed -= _onFormTitleClick;
 		}
 	}
-	protected void OnScrollUp(ControlBase a, Point b)
+	protected void OnScrollUp(ControlBase sender, Point location)
 	{
 		// The form is redrawn only when the step actually changed the rating.
 		if (FontSizes.StepRating(1))
@@ -224,7 +224,7 @@ InfoFormBase: FormBase
 			SetVisibility(true);
 		}
 	}
-	protected void OnScrollDown(ControlBase a, Point b)
+	protected void OnScrollDown(ControlBase sender, Point location)
 	{
 		if (FontSizes.StepRating(-1))
 		{

@@ -425,12 +425,12 @@ internal class InstrumentEditorForm : FormBase
 		base.Close();
 	}
 
-	private void OnSettingsClick(ControlBase a, Point b)
+	private void OnSettingsClick(ControlBase sender, Point location)
 	{
 		lorriRo.MapControls.InstrumentSettings.SettingsMenu_Instruments(lorriRo.Coordinate.Null, lorriRo.Platform.Instance.MousePosition, null, null);
 	}
 
-	private void OnOptionsClick(ControlBase a, Point b)
+	private void OnOptionsClick(ControlBase sender, Point point)
 	{
 		if (this.SelectedControl.ShowOptions != null)
 		{
@@ -499,7 +499,7 @@ internal class InstrumentEditorForm : FormBase
 		AppState.Map.SetMapChanged(StringTable.Lookup(174300));
 	}
 
-	private void OnSizeClick(ControlBase a, Point b)
+	private void OnSizeClick(ControlBase sender, Point location)
 	{
 		try
 		{
@@ -535,7 +535,7 @@ internal class InstrumentEditorForm : FormBase
 		AppState.Map.SetMapChanged(StringTable.Lookup(174940));
 	}
 
-	private void OnColorClick(ControlBase a, Point b)
+	private void OnColorClick(ControlBase sender, Point location)
 	{
 		try
 		{
@@ -565,7 +565,7 @@ internal class InstrumentEditorForm : FormBase
 		}
 	}
 
-	private void OnRemoveClick(ControlBase a, Point b)
+	private void OnRemoveClick(ControlBase sender, Point location)
 	{
 		try
 		{
@@ -614,7 +614,7 @@ internal class InstrumentEditorForm : FormBase
 		this.UpdateButtons();
 	}
 
-	private void OnAddClick(ControlBase a, Point b)
+	private void OnAddClick(ControlBase sender, Point location)
 	{
 		try
 		{
@@ -697,7 +697,7 @@ internal class InstrumentEditorForm : FormBase
 		AppState.Map.SetMapChanged(StringTable.Lookup(174978));
 	}
 
-	private void OnHelpClick(ControlBase a, Point b)
+	private void OnHelpClick(ControlBase sender, Point location)
 	{
 		try
 		{
@@ -713,7 +713,7 @@ internal class InstrumentEditorForm : FormBase
 		}
 	}
 
-	private void OnSaveClick(ControlBase a, Point b)
+	private void OnSaveClick(ControlBase sender, Point location)
 	{
 		try
 		{
@@ -739,7 +739,7 @@ internal class InstrumentEditorForm : FormBase
 		}
 	}
 
-	private void OnRevertClick(ControlBase a, Point b)
+	private void OnRevertClick(ControlBase sender, Point location)
 	{
 		this.ReloadSettings();
 	}

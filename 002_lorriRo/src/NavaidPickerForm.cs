@@ -64,7 +64,7 @@ internal class NavaidPickerForm : FormBase {
         (ContentPanel.AddControl(new PushButton(StringTable.Lookup(59037), 10, a, 160)) as PushButton).Clicked += new System.Action<ControlBase, System.Drawing.Point>(OnCloseClicked);
         base.EndLayout();
     }
-    private void OnCloseClicked(ControlBase a, System.Drawing.Point b) {
+    private void OnCloseClicked(ControlBase sender, System.Drawing.Point location) {
         Close();
     }
     private static lorriRo.iColor HighlightColor = new lorriRo.iColor(lorriRo.iColors.Orange_Dark, lorriRo.iColors.Orange_Dark);

@@ -206,7 +206,7 @@ internal class NmeaOutputDialog : FormBase
 		}
 	}
 
-	private void OnCancelClicked(ControlBase a, Point b) {
+	private void OnCancelClicked(ControlBase sender, Point location) {
 		this.DialogResult = iDialogResult.Cancel;
 		this.Close();
 	}
@@ -215,7 +215,7 @@ internal class NmeaOutputDialog : FormBase
 	/// The checked toggles are saved as the custom list in every mode, not only in custom mode;
 	/// baud rate and mode are written after it from the working copies.
 	/// </summary>
-	private void OnOkClicked(ControlBase a, Point b) {
+	private void OnOkClicked(ControlBase sender, Point location) {
 		this.customSentenceTypes = this.GetCheckedSentenceTypes();
 		this.settings.CustomSentenceTypes = this.customSentenceTypes;
 		NmeaOutputPortSettings nmeaOutputPortSettings = this.settings;

@@ -342,14 +342,14 @@ internal partial class RoutePanel : FormBase
             AppServices.AppSettings.OpenAirport(airport, true);
         }
 
-        private void OnCollapseClicked(ControlBase a, System.Drawing.Point b)
+        private void OnCollapseClicked(ControlBase sender, System.Drawing.Point location)
         {
             // Clearing the expanded path collapses every procedure, and then the panel is rebuilt.
             AppState.ActiveFlightPlan.ExpandedPath = null;
             RoutePanel.Instance.RefreshAfterPlanChange(StringTable.Lookup(132926));
         }
 
-        private void OnDetailsClicked(ControlBase a, System.Drawing.Point b)
+        private void OnDetailsClicked(ControlBase sender, System.Drawing.Point location)
         {
             RoutePanel.Instance.ExecuteDirectTo(Waypoint);
         }

@@ -152,14 +152,14 @@ internal class TimeEditDialog: FormBase
 		return result;
 	}
 
-	private void OnReset(ControlBase a, Point b)
+	private void OnReset(ControlBase sender, Point location)
 	{
 		this.CurrentTime = this.originalTime;
 		this.UpdateFields();
 		this.ContentCanvas.RequestRender(StringTable.Lookup(1764));
 	}
 
-	private void OnOk(ControlBase a, Point b)
+	private void OnOk(ControlBase sender, Point location)
 	{
 		// Fields are read before the result is set, so CurrentTime matches what was entered.
 		this.ReadFields();

@@ -8,10 +8,10 @@ partial class WeatherBriefingForm
     /// shows the row's place on the map. Expects a Coordinate tag; any other tag, or an invalid
     /// location, is ignored.
     /// </summary>
-    private void OnRowClick(ControlBase a, Point b)
+    private void OnRowClick(ControlBase sender, Point point)
     {
-        if (!(a.Tag is Coordinate)) return;
-        Coordinate location = (Coordinate)a.Tag;
+        if (!(sender.Tag is Coordinate)) return;
+        Coordinate location = (Coordinate)sender.Tag;
         if (!location.IsValid) return;
         if (RoutePanel.Instance != null) RoutePanel.Instance.Close();
         Close();

@@ -332,7 +332,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         }
     }
 
-    private void OnMapButtonClick(ControlBase a, Point b)
+    private void OnMapButtonClick(ControlBase sender, Point location)
     {
         Close();
         // Closing always happens. The overlay is only switched on if it is off and has not already
@@ -341,10 +341,10 @@ internal partial class WeatherBriefingForm : InfoFormBase
         if (!weatherOverlayShown) AppServices.AppSettings.ShowWeatherOverlay = true;
     }
 
-    private void OnOptionsClick(ControlBase a, Point b)
+    private void OnOptionsClick(ControlBase sender, Point location)
     {
-        var pmen = new PopupMenu(StringTable.Lookup(230542), Coordinate.Null, b, (IForm)null);
-        pmen.AddItem<Point>(StringTable.Lookup(230628), pmen.CheckImage(AppState.AppSettings.ShowWxRawFormat), b, ToggleRawFormat);
+        var pmen = new PopupMenu(StringTable.Lookup(230542), Coordinate.Null, location, (IForm)null);
+        pmen.AddItem<Point>(StringTable.Lookup(230628), pmen.CheckImage(AppState.AppSettings.ShowWxRawFormat), location, ToggleRawFormat);
         pmen.AddItem(StringTable.Lookup(173911), (string)null, new PopupMenu.MenuItemSelectedDelegate(OnRefreshClick));
         pmen.Show();
     }
@@ -808,9 +808,9 @@ internal partial class WeatherBriefingForm : InfoFormBase
     /// <summary>
     /// Expects a MetarEntry tag. Any other tag, or an invalid location, is ignored.
     /// </summary>
-    private void OnMetarClick(ControlBase a, Point b)
+    private void OnMetarClick(ControlBase sender, Point location)
     {
-        MetarEntry entry = a.Tag as MetarEntry;
+        MetarEntry entry = sender.Tag as MetarEntry;
         if (entry == null || !entry.location.IsValid) return;
         // An open route panel is closed before the map is moved.
         if (RoutePanel.Instance != null) RoutePanel.Instance.Close();
@@ -876,7 +876,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         ResolveElement(row);
     }
 
-    private void OnInfoIconClick(ControlBase a, Point b)
+    private void OnInfoIconClick(ControlBase sender, Point location)
     {
         iMessageBox.ShowModal(this, StringTable.Lookup(231023), StringTable.Lookup(231088), iMessageBox.Buttons.OK);
     }
