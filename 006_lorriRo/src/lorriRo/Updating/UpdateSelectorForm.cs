@@ -779,7 +779,7 @@ namespace lorriRo.Updating
                         // The rate is the bytes received since the previous tick divided by the
                         // time elapsed. For example, 512,000 bytes over 1.0 s gives 500 KB/s
                         // before averaging.
-                        double newDownloadRate = ((double)(lastEvent.TotalReceived - lastByteCount)) / timeDiff.TotalSeconds;
+                        double newDownloadRate = (lastEvent.TotalReceived - lastByteCount) / timeDiff.TotalSeconds;
                         downloadRate.AddValue(newDownloadRate);
 
                         // This is averaged over the last 50 samples. At one tick per second, that
@@ -822,8 +822,8 @@ namespace lorriRo.Updating
 
                     // Both percentages are clamped to 0..100 below. ProgressBar.Value throws
                     // outside its Minimum..Maximum range, which is 0..100 unless changed.
-                    int componentpercent = (int)(((double)lastEvent.ItemReceived / (double)lastEvent.ItemLength) * 100);
-                    int overallpercent = (int)(((double)lastEvent.TotalReceived / (double)lastEvent.TotalLength) * 100);
+                    int componentpercent = (int)((lastEvent.ItemReceived / (double)lastEvent.ItemLength) * 100);
+                    int overallpercent = (int)((lastEvent.TotalReceived / (double)lastEvent.TotalLength) * 100);
 
                     if (componentpercent > 100)
                         componentpercent = 100;

@@ -489,7 +489,7 @@ namespace lorriRo.Updating
             if (_estimatedZipArchiveExtractedSize > 0)
             {
                 _progressForZipEntry = bytesProcessedForEntry;
-                double percentDone = ((double)(_progressForZipEntry + _progressForZipArchive) / (double)_estimatedZipArchiveExtractedSize);
+                double percentDone = ((_progressForZipEntry + _progressForZipArchive) / (double)_estimatedZipArchiveExtractedSize);
                 totalPercentDone = (int)(percentDone * 100);
                 if (totalPercentDone > 100)
                     totalPercentDone = 100;
