@@ -217,7 +217,7 @@ namespace lorriRo.Data
     
 
     // ******************************************************************** 
-    public IEnumerator GetEnumerator1()
+    public IEnumerator GetNonGenericEnumerator()
     {
       return set.Keys.GetEnumerator();
     }
@@ -229,7 +229,7 @@ namespace lorriRo.Data
     {
       // Routes the non-generic enumerator through a separately named method to avoid clashing with
       // the generic GetEnumerator.
-      return GetEnumerator1();
+      return GetNonGenericEnumerator();
     }
 
     #endregion
