@@ -311,8 +311,8 @@ namespace lorriRo
 								break;
 							var pt2 = pts[newEntry];
 							int toEntry = startLoc.FindApproxNauticalMilesTo(pt2);
-							int toEntry2 = pt.FindApproxNauticalMilesTo(pt2);
-							int nextWpDist = dist + toEntry2;
+							int entryToNext = pt.FindApproxNauticalMilesTo(pt2);
+							int nextWpDist = dist + entryToNext;
 
 							// The entry keeps moving along the airway while going straight to the
 							// next waypoint beats reaching it through the current one by at least
@@ -336,12 +336,12 @@ namespace lorriRo
 								break;
 							var pt2 = pts[newExit];
 							int toExit = targetLoc.FindApproxNauticalMilesTo(pt2);
-							int toExit2 = pte.FindApproxNauticalMilesTo(pt2);
-							int distExit = dist + toExit2;
+							int exitToPrevious = pte.FindApproxNauticalMilesTo(pt2);
+							int distExit = dist + exitToPrevious;
 							// The exit is pulled back toward the entry while the earlier waypoint
 							// is almost as close to the target, within a quarter of the leg plus
 							// rounding, and it never moves past the entry.
-							if (toExit <= dist + ((toExit2 + 3) >> 2) || toExit < (distExit * 3) >> 2)
+							if (toExit <= dist + ((exitToPrevious + 3) >> 2) || toExit < (distExit * 3) >> 2)
 							{
 								ExitIndex = newExit;
 								pte = pts[ExitIndex];
