@@ -454,10 +454,10 @@ namespace lorriRo
 				{
 					return;
 				}
-				string str = lorriRo.FlightPlan.ToSaveString((IList<Waypoint>)Waypoints, 0, true);
-				if (str != DefaultWaypointSaveString)
+				string saveString = lorriRo.FlightPlan.ToSaveString((IList<Waypoint>)Waypoints, 0, true);
+				if (saveString != DefaultWaypointSaveString)
 				{
-					DefaultWaypointSaveString = str;
+					DefaultWaypointSaveString = saveString;
 				}
 				fp.SetCustomProcPath(Plate, "");
 			}

@@ -153,13 +153,13 @@ namespace lorriRo
                 {
                     var ptr =
                         bitmapData.Scan0;
-                    var intPtr =
+                    var pixels =
                         (System.IntPtr)ptr.ToPointer();
                     // PixelFilterEnabled is set by RestoreSavedPixels. When it is true the mask is
                     // not applied to these bits.
                     if (!PixelFilterEnabled)
                     {
-                        ApplyPixelFilter(intPtr, bitmapData.Width, bitmapData.Height);
+                        ApplyPixelFilter(pixels, bitmapData.Width, bitmapData.Height);
                     }
                     // awaiting takes priority. The colours are inverted and the invert flag is
                     // passed through. Only when awaiting is false does invert mean darkening by

@@ -487,43 +487,43 @@ namespace lorriRo {
                 if (dontUseLeadingPoints) {
                   magCorrectionRatio = 0;
                 }
-                var num = minNum * (1 + magCorrectionRatio * magCorrectionRatio);
+                var weightedDistance = minNum * (1 + magCorrectionRatio * magCorrectionRatio);
 
                 if (!notInFlight) {
                   if (preferPrecision) {
                     // Right shifts lower the score and so favor the line. Lines into the current
                     // target get the strongest shift, and lines into the next waypoint get the
                     // closest-waypoint weight.
-                    num >>= weightDueToMoreDistance;
+                    weightedDistance >>= weightDueToMoreDistance;
                   } else if (nextRealWaypointOfLoopingWaypoint == nextRealWaypoint) {
-                    num >>= distanceWeightForClosestWaypoints;
+                    weightedDistance >>= distanceWeightForClosestWaypoints;
                   }
                 }
 
                 if (disableDistanceWeight) {
-                  num >>= 5;
+                  weightedDistance >>= 5;
                 } else {
-                  num <<= overshootPenalty;
+                  weightedDistance <<= overshootPenalty;
                 }
 
                 if (!disableDistanceWeight) {
                   if (nextRealWaypointOfLoopingWaypoint != null && currentTargetWaypoint != null) {
                     if (nextRealWaypointOfLoopingWaypoint.Index < currentTargetWaypoint.Index) {
                       // Any point behind us is automatically at a disadvantage.
-                      num <<= 1;
+                      weightedDistance <<= 1;
                     }
                   }
                 }
 
                 // Negative scores are never selected.
-                if (num >= 0) {
+                if (weightedDistance >= 0) {
                   if (onlyWeightWaypointsAheadOfYouDistance != 0) {
-                    num >>= onlyWeightWaypointsAheadOfYouDistance;
+                    weightedDistance >>= onlyWeightWaypointsAheadOfYouDistance;
                   }
 
                   // Using <= means that of equal scores, the later line in the route wins.
-                  if (num <= shortestDistanceToLine) {
-                    shortestDistanceToLine = num;
+                  if (weightedDistance <= shortestDistanceToLine) {
+                    shortestDistanceToLine = weightedDistance;
                     selectedDirectToWaypoint = loopingWaypoint;
                   }
                 }

@@ -188,7 +188,7 @@ namespace lorriRo {
                     // When an altitude error is recorded, the summary line shows the upper AGL
                     // bound rather than the nominal AGL, so the headline never understates the
                     // height.
-                    Altitude local = hasAltitudeError ? obs.AGL_Max : obs.AGL;
+                    Altitude shownAgl = hasAltitudeError ? obs.AGL_Max : obs.AGL;
                     double distanceNm = value.Distance.InNauticalMiles;
                     string format = StringTable.Lookup(28413);
 
@@ -212,7 +212,7 @@ namespace lorriRo {
                         StringTable.Lookup(36245),
                         obs.MSL_Max.Feet,
                         StringTable.Lookup(102962),
-                        local.Feet,
+                        shownAgl.Feet,
                         StringTable.Lookup(102954),
                         distanceNm.ToString(format),
                         StringTable.Lookup(162071)
@@ -230,7 +230,7 @@ namespace lorriRo {
                         string mslText = string.Concat(new object[] { obs.MSL, StringTable.Lookup(162153), obs.MSL_Min.Feet, StringTable.Lookup(52129), obs.MSL_Max, StringTable.Lookup(36248) });
                         CreateItem(StringTable.Lookup(46312), mslText);
                     } else {
-                        CreateItem(StringTable.Lookup(46308), local.ToString());
+                        CreateItem(StringTable.Lookup(46308), shownAgl.ToString());
                         string mslLabel = StringTable.Lookup(46312);
                         string mslMaxText = obs.MSL_Max.ToString();
                         CreateItem(mslLabel, mslMaxText);

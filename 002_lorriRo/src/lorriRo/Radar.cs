@@ -302,8 +302,8 @@ namespace lorriRo
                             frame = new ImageSet.Frame(file);
                         }
 
-                        string local = region.Images.GetFileName(frame);
-                        string localFilepath = localRegionFolder + local;
+                        string fileName = region.Images.GetFileName(frame);
+                        string localFilepath = localRegionFolder + fileName;
 
                         // Suffixes come from the index file; a suffix that would resolve outside
                         // the region folder is skipped.
@@ -319,7 +319,7 @@ namespace lorriRo
                             {
                                 if (!File.Exists(localFilepath))
                                 {
-                                    string tempPath = local + ".tmp";
+                                    string tempPath = fileName + ".tmp";
                                     Stream localZipStream = Client.DownloadFromZipStreamFromServer(Client.DownloadURL, localRegionFolder, region.Prefix + "/", tempPath, 0L);
                                     if (localZipStream != null)
                                     {
