@@ -365,7 +365,7 @@ namespace lorriRo
 
 			public override string ToString()
 			{
-				return GetDisplayName() + " " + State + ", clearingMonkeyCount=" + cos;
+				return GetDisplayName() + " " + State + ", clearingMonkeyCount=" + sequenceNumber;
 			}
 
 			public void Initialize(lorriRo.Data.AircraftProfile prof, FlightPlan plan)
@@ -553,7 +553,7 @@ namespace lorriRo
 			public FiledPlan()
 			{
 				// Each instance gets a sequence number, which ToString shows.
-				cos = instanceCounter++;
+				sequenceNumber = instanceCounter++;
 			}
 		}
 	}

@@ -48,7 +48,7 @@ namespace lorriRo
 		public partial class FiledPlan
 		{
 			/// <summary>Sequence number of this instance (shown by ToString).</summary>
-			private int cos;
+			private int sequenceNumber;
 		}
 
 		/// <summary>
