@@ -1364,20 +1364,20 @@ namespace lorriRo
                 /// negative total reverses the list, so every polygon has the same winding sign. An
                 /// empty list skips the loop and is left as it is.
                 /// </summary>
-                private void AdjustWindingOrder (TFRPolygon a)
+                private void AdjustWindingOrder (TFRPolygon polygon)
                 {
                     double AngleSum = 0;
 
-                    for (int index = 0; index != a.Vertices.Count; index++)
+                    for (int index = 0; index != polygon.Vertices.Count; index++)
                     {
-                        TFRPolygon.Vertex curVertex = (TFRPolygon.Vertex) a.Vertices[index];
-                        TFRPolygon.Vertex nextVertex = (TFRPolygon.Vertex) a.Vertices[(index + 1) % a.Vertices.Count];
-                        TFRPolygon.Vertex nextNextVertex = (TFRPolygon.Vertex) a.Vertices[(index + 2) % a.Vertices.Count];
+                        TFRPolygon.Vertex curVertex = (TFRPolygon.Vertex) polygon.Vertices[index];
+                        TFRPolygon.Vertex nextVertex = (TFRPolygon.Vertex) polygon.Vertices[(index + 1) % polygon.Vertices.Count];
+                        TFRPolygon.Vertex nextNextVertex = (TFRPolygon.Vertex) polygon.Vertices[(index + 2) % polygon.Vertices.Count];
                         AngleSum += GetAngle (curVertex, nextVertex, nextNextVertex);
                     }
 
                     if (AngleSum < 0)
-                        a.Vertices.Reverse ();
+                        polygon.Vertices.Reverse ();
                 }
 
                 private double GetAngle (TFRPolygon.Vertex a, TFRPolygon.Vertex b, TFRPolygon.Vertex c)
@@ -1850,49 +1850,49 @@ namespace lorriRo
                 }
 
                 /// <summary>
-                /// Finds b by reference and returns the vertex before it, wrapping to the last. b
+                /// Finds vertex by reference and returns the vertex before it, wrapping to the last. vertex
                 /// must be in the list or the index runs past the end.
                 /// </summary>
-                private TFRPolygon.Vertex GetPreviousPolyPoint (TFRPolygon a, TFRPolygon.Vertex b)
+                private TFRPolygon.Vertex GetPreviousPolyPoint (TFRPolygon polygon, TFRPolygon.Vertex vertex)
                 {
                     int index = 0;
-                    while (a.Vertices[index] != (object) b)
+                    while (polygon.Vertices[index] != (object) vertex)
                         index++;
 
                     index -= 1;
                     if (index > -1)
-                        return ((TFRPolygon.Vertex) a.Vertices[index]);
+                        return ((TFRPolygon.Vertex) polygon.Vertices[index]);
 
-                    return ((TFRPolygon.Vertex) a.Vertices[a.Vertices.Count - 1]);
+                    return ((TFRPolygon.Vertex) polygon.Vertices[polygon.Vertices.Count - 1]);
                 }
 
                 /// <summary>
-                /// Finds b by reference and returns the vertex after it, wrapping to the first. b
+                /// Finds vertex by reference and returns the vertex after it, wrapping to the first. vertex
                 /// must be in the list.
                 /// </summary>
-                private TFRPolygon.Vertex GetNextPolyPoint (TFRPolygon a, TFRPolygon.Vertex b)
+                private TFRPolygon.Vertex GetNextPolyPoint (TFRPolygon polygon, TFRPolygon.Vertex vertex)
                 {
                     int index = 0;
-                    while (a.Vertices[index] != (object) b)
+                    while (polygon.Vertices[index] != (object) vertex)
                         index++;
 
                     index += 1;
 
-                    if (index < a.Vertices.Count)
-                        return ((TFRPolygon.Vertex) a.Vertices[index]);
+                    if (index < polygon.Vertices.Count)
+                        return ((TFRPolygon.Vertex) polygon.Vertices[index]);
 
-                    return ((TFRPolygon.Vertex) a.Vertices[0]);
+                    return ((TFRPolygon.Vertex) polygon.Vertices[0]);
                 }
 
                 /// <summary>
-                /// Returns the first vertex of this polygon outside a, or null when every vertex
+                /// Returns the first vertex of this polygon outside other, or null when every vertex
                 /// lies inside. The walks add that null as their start.
                 /// </summary>
-                private TFRPolygon.Vertex FindCrossVertex (TFRPolygon a)
+                private TFRPolygon.Vertex FindCrossVertex (TFRPolygon other)
                 {
                     foreach (TFRPolygon.Vertex v1 in Vertices)
                     {
-                        if (IsPointInPolygon (a, v1) == false)
+                        if (IsPointInPolygon (other, v1) == false)
                         {
                             return (v1);
                         }
@@ -1902,26 +1902,26 @@ namespace lorriRo
                 }
 
                 /// <summary>
-                /// Ray test from b to a point at 420°,420°, well outside any real coordinate range,
+                /// Ray test from point to a point at 420°,420°, well outside any real coordinate range,
                 /// so the ray leaves every polygon. An odd number of edge crossings means inside.
                 /// Crossings exactly at an edge end are not counted, because BoundaryLineIntersect
                 /// excludes endpoints.
                 /// </summary>
-                private bool IsPointInPolygon (TFRPolygon a, TFRPolygon.Vertex b)
+                private bool IsPointInPolygon (TFRPolygon polygon, TFRPolygon.Vertex point)
                 {
                     TFRPolygon.Vertex coordTest = new TFRPolygon.Vertex (Coordinate.FromDegrees (420, 420), false);
                     int countHit = 0;
 
-                    for (int index = 0; index != a.Vertices.Count; index++)
+                    for (int index = 0; index != polygon.Vertices.Count; index++)
                     {
-                        TFRPolygon.Vertex segPoint1 = (TFRPolygon.Vertex) a.Vertices[index];
+                        TFRPolygon.Vertex segPoint1 = (TFRPolygon.Vertex) polygon.Vertices[index];
                         TFRPolygon.Vertex segPoint2;
-                        if (index < a.Vertices.Count - 1)
-                            segPoint2 = (TFRPolygon.Vertex) a.Vertices[index + 1];
+                        if (index < polygon.Vertices.Count - 1)
+                            segPoint2 = (TFRPolygon.Vertex) polygon.Vertices[index + 1];
                         else
-                            segPoint2 = (TFRPolygon.Vertex) a.Vertices[0];
+                            segPoint2 = (TFRPolygon.Vertex) polygon.Vertices[0];
 
-                        if (BoundaryLineIntersect (b, coordTest, segPoint1, segPoint2) != null)
+                        if (BoundaryLineIntersect (point, coordTest, segPoint1, segPoint2) != null)
                             countHit += 1;
                     }
 
@@ -1963,12 +1963,12 @@ namespace lorriRo
 
                 /// <summary>
                 /// Splits the edges of both polygons at every crossing. Each crossing point is
-                /// added to a right after the edge it splits, and to this polygon in order of
+                /// added to other right after the edge it splits, and to this polygon in order of
                 /// distance from the edge start. Edges that touch a shared point are skipped, so a
                 /// point already inserted is not split again. SortedList.Add throws if two
                 /// crossings on one edge are exactly the same distance from its start.
                 /// </summary>
-                private bool InsertIntersections (TFRPolygon a)
+                private bool InsertIntersections (TFRPolygon other)
                 {
                     bool boolAnyIntersection = false;
                     /*  Insert new intersection points
@@ -1988,21 +1988,21 @@ namespace lorriRo
                         pointIndexSortedList.Clear ();
                         if ((segStart.IsShared | segEnd.IsShared) == false)
                         {
-                            for (int otherIndex = 0; otherIndex != a.Vertices.Count; otherIndex++)
+                            for (int otherIndex = 0; otherIndex != other.Vertices.Count; otherIndex++)
                             {
-                                TFRPolygon.Vertex otherStart = (TFRPolygon.Vertex) a.Vertices[otherIndex];
+                                TFRPolygon.Vertex otherStart = (TFRPolygon.Vertex) other.Vertices[otherIndex];
                                 TFRPolygon.Vertex otherEnd;
-                                if (otherIndex >= a.Vertices.Count - 1)
-                                    otherEnd = (TFRPolygon.Vertex) a.Vertices[0];
+                                if (otherIndex >= other.Vertices.Count - 1)
+                                    otherEnd = (TFRPolygon.Vertex) other.Vertices[0];
                                 else
-                                    otherEnd = (TFRPolygon.Vertex) a.Vertices[otherIndex + 1];
+                                    otherEnd = (TFRPolygon.Vertex) other.Vertices[otherIndex + 1];
 
                                 TFRPolygon.Vertex newPoint = BoundaryLineIntersect (segStart, segEnd, otherStart, otherEnd);
                                 if (newPoint != null)
                                 {
                                     boolAnyIntersection = true;
                                     newPoint.IsShared = true;
-                                    a.Vertices.Insert (otherIndex + 1, newPoint);
+                                    other.Vertices.Insert (otherIndex + 1, newPoint);
                                     // Steps past the vertex just inserted so the half-edge it
                                     // created is not tested again on this pass.
                                     otherIndex++;
