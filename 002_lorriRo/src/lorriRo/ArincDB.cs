@@ -135,26 +135,26 @@ namespace lorriRo {
     /// <summary>
     /// Uses a cache to quickly find the index to AirportProcedures.Header for the specified 'a'.  Note that this index can change whenever we modify the procedures database!
     /// </summary>
-    private int FindHeaderIndex(Airport.Header a) {
+    private int FindHeaderIndex(Airport.Header airport) {
       if (DataFile == null)
         return -1;
       int ret;
       // Misses are cached as -1 too, and the cache is never cleared here, so an entry can go stale
       // if the data file's headers change.
-      if (ProcIndexCache.TryGetValue(a.AirportCode._value, out ret))
+      if (ProcIndexCache.TryGetValue(airport.AirportCode._value, out ret))
         return ret;
-      ret = SearchHeaderIndex(a);
-      ProcIndexCache.Add(a.AirportCode._value, ret);
+      ret = SearchHeaderIndex(airport);
+      ProcIndexCache.Add(airport.AirportCode._value, ret);
       return ret;
     }
 
     /// <summary>
     /// Finds the index of the AirportProcedures for the specified Airport.Header by searching the headers from the end.
     /// </summary>
-    private int SearchHeaderIndex(Airport.Header a) {
+    private int SearchHeaderIndex(Airport.Header airport) {
 
-      string idIcao = a.MoreInfo.ICAO_Code;
-      string id4Char = a.AirportCode.StringValue;
+      string idIcao = airport.MoreInfo.ICAO_Code;
+      string id4Char = airport.AirportCode.StringValue;
 
       if (id4Char.Length > 4) {
         unmatchedLookups++;

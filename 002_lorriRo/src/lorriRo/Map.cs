@@ -1374,11 +1374,11 @@ namespace lorriRo
                 return placed;
             }
 
-            private static bool IsOverlapped(ArrayList a, Rectangle b)
+            private static bool IsOverlapped(ArrayList placedRectangles, Rectangle candidate)
             {
-                foreach (Rectangle rectangle in a)
+                foreach (Rectangle rectangle in placedRectangles)
                 {
-                    if (rectangle.IntersectsWith(b))
+                    if (rectangle.IntersectsWith(candidate))
                     {
                         return true;
                     }

@@ -543,9 +543,9 @@ namespace lorriRo
 
             // -------------------------------------------------------------------------
 
-            internal static void SelectPlateTypeForAirport(Coordinate clickCoord, Point clickPoint, Airport.Header a)
+            internal static void SelectPlateTypeForAirport(Coordinate clickCoord, Point clickPoint, Airport.Header airport)
             {
-                SelectPlateType(null, a, null, false, true, false, false);
+                SelectPlateType(null, airport, null, false, true, false, false);
             }
 
             //---------------------------------------------------------------------------

@@ -375,12 +375,12 @@ namespace lorriRo
 				return ret;
 			}
 
-			static void AddResults<T>(GeoSearchable.ResultsList a, List<T> b) where T : GeoSearchable
+			static void AddResults<T>(GeoSearchable.ResultsList results, List<T> found) where T : GeoSearchable
 			{
-				if (b != null)
+				if (found != null)
 				{
-					foreach (var rec in b)
-						a.Add(rec);
+					foreach (var rec in found)
+						results.Add(rec);
 				}
 			}
 

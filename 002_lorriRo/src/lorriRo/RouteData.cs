@@ -585,18 +585,18 @@ namespace lorriRo
 					return ToString();
 				}
 
-				private string _altStr(Altitude a, Airspace.AltitudeType b) {
+				private string _altStr(Altitude altitude, Airspace.AltitudeType altitudeType) {
 					// A type with neither of the two low bits set carries no number, so only its
 					// name is shown.
-					if (((int)b & 3) == 0) {
-						return b.ToString();
+					if (((int)altitudeType & 3) == 0) {
+						return altitudeType.ToString();
 					}
 
-					if (b == lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL) {
-						return a + " AGL";
+					if (altitudeType == lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL) {
+						return altitude + " AGL";
 					}
 
-					return a.ToString();
+					return altitude.ToString();
 				}
 
 				static AirspaceType TypeFromLayerType(VectorLayer.Type type) {
