@@ -416,11 +416,11 @@ internal class AlertForm : FormBase
         }
 
         AppState.MapEventRouter.UpdateAlertIndicator();
-        if (DetailForm.aamp != null)
+        if (DetailForm.OpenMenu != null)
         {
-            if (DetailForm.aamp.Visible)
+            if (DetailForm.OpenMenu.Visible)
             {
-                DetailForm.aamp.Close();
+                DetailForm.OpenMenu.Close();
             }
         }
     }

@@ -13,7 +13,7 @@ using lorriRo.Application;
 internal class DetailForm : FormBase
 {
 	/// <summary>The menu window now open, if any.</summary>
-	public static DetailForm aamp;
+	public static DetailForm OpenMenu;
 
 	readonly PopupMenu menu;
 	readonly Coordinate clickCoord;
@@ -54,22 +54,20 @@ internal class DetailForm : FormBase
 		}
 	}
 
-	public IEnumerable<PushButton> rab { get { return Items; } }
 
 	/// <summary>When set, the menu ends with a button of this text that closes it without a choice.</summary>
 	public string DoneText;
-	public string aamz { get { return DoneText; } set { DoneText = value; } }
 
 	/// <summary>Names the menu for the quick-menu handling.</summary>
 	public string QuickMenuContextString;
 
 	/// <summary>
-	/// When rah and raj are set, the menu starts with a button that switches between the two view
-	/// names rah and rai and calls raj on each switch.
+	/// When ViewName and ViewSwitched are set, the menu starts with a button that switches between the two view
+	/// names ViewName and OtherViewName and calls ViewSwitched on each switch.
 	/// </summary>
-	public string rah;
-	public string rai;
-	public Action raj;
+	public string ViewName;
+	public string OtherViewName;
+	public Action ViewSwitched;
 
 	/// <summary>Adds an item; choosing it closes the menu and calls the callback with the tag.</summary>
 	public PushButton CreateNewButton(string text, string iconFilename, object tag, PopupMenu.MenuItemSelectedDelegate callback)
@@ -139,11 +137,11 @@ internal class DetailForm : FormBase
 			};
 			all.Insert(0, back);
 		}
-		if (rah != null && raj != null) {
-			PushButton toggle = new PushButton(rah, new Rectangle(0, 0, menu.RowWidth, menu.RowHeight));
+		if (ViewName != null && ViewSwitched != null) {
+			PushButton toggle = new PushButton(ViewName, new Rectangle(0, 0, menu.RowWidth, menu.RowHeight));
 			toggle.Click += (sender, point) => {
-				toggle.Text = toggle.Text == rah ? (rai ?? rah) : rah;
-				raj();
+				toggle.Text = toggle.Text == ViewName ? (OtherViewName ?? ViewName) : ViewName;
+				ViewSwitched();
 			};
 			all.Insert(0, toggle);
 		}
@@ -182,14 +180,14 @@ internal class DetailForm : FormBase
 		if (!laidOut) {
 			Layout();
 		}
-		aamp = this;
+		OpenMenu = this;
 		return base.OnBeforeShow();
 	}
 
 	protected override void OnClosed()
 	{
-		if (aamp == this) {
-			aamp = null;
+		if (OpenMenu == this) {
+			OpenMenu = null;
 		}
 	}
 }

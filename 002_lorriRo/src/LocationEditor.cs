@@ -369,7 +369,7 @@ using lorriRo.Data;
 			PopupMenu menu = PopupMenu.CreateStringListSelectionMenu(this,StringTable.Lookup(195135),CustomLocation.LocationRecord.IconsByKey.Keys,iconButton.Text,Platform.Instance.MousePosition,OnIconSelected);
 
 			// Each menu entry's text is an icon key; the matching icon is shown next to it.
-			foreach(var entry in menu.menuView.rab)
+			foreach(var entry in menu.menuView.Items)
 			{
 				CustomLocation.LocationRecord record = CustomLocation.LocationRecord.IconsByKey[entry.Text];
 

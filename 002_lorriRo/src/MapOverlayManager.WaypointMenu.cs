@@ -217,7 +217,7 @@ internal partial class MapOverlayManager
 			popupMenu.AddItem(StringTable.Lookup(49642), StringTable.Lookup(43882), new lorriRo.Application.PopupMenu.MenuItemSelectedDelegate(lorriRo.FlightPlan._SearchNearby));
 		}
 
-		popupMenu.menuView.aamz = StringTable.Lookup(56644);
+		popupMenu.menuView.DoneText = StringTable.Lookup(56644);
 		this.activeMenu = popupMenu;
 
 		// The menu is kept as active even when it is not shown, so OnPopupMenuDismissed compares

@@ -178,7 +178,7 @@ public class ScreenTests
 		Click(view, view.Controls.OfType<PushButton>().First(b => b.Text == StringTable.Lookup(300265)));
 		Assert.NotEqual(before, AppState.AppSettings.CollisionAlertPopupsEnabled);
 		Assert.True(view.IsClosed);
-		Assert.Null(DetailForm.aamp);
+		Assert.Null(DetailForm.OpenMenu);
 	}
 
 	[Fact]

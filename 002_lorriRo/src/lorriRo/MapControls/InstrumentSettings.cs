@@ -593,9 +593,9 @@ namespace lorriRo.MapControls
 
             if (AppState.IsInstrumentConfigMode == false)
             {
-                menu.menuView.rah = "Detailed";
-                menu.menuView.rai = "Condensed";
-                menu.menuView.raj = MenuView_Action;
+                menu.menuView.ViewName = "Detailed";
+                menu.menuView.OtherViewName = "Condensed";
+                menu.menuView.ViewSwitched = MenuView_Action;
             }
 
             menu.Show(backMenuMethod);
