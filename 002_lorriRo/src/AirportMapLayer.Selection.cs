@@ -99,7 +99,7 @@ internal partial class AirportMapLayer : FormBase {
         // The plate group is released only once, since the flag is cleared before the call.
         if ((IsAvailable)) {
             IsAvailable = false;
-            PlateGroup.sgn(AppState.MainForm, false);
+            PlateGroup.Open(AppState.MainForm, false);
         }
     }
     private void RefreshSelection() {
@@ -188,7 +188,7 @@ internal partial class AirportMapLayer : FormBase {
         AppServices.AppSettings.ConfigureOverlayLayer(lorriRo.Charts.GeorefPlateLayer.PlateOverlay);
     }
     protected override bool OnLoaded() {
-        FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
+        FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current });
         UpdateBounds();
         Refresh();
         IsPanelOpen = true;

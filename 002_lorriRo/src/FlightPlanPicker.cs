@@ -371,7 +371,7 @@ internal class FlightPlanPicker : FormBase
 
 	protected override bool ValidateInitialState()
 	{
-		FormBase.CloseForms(new FormBase[3] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
+		FormBase.CloseForms(new FormBase[3] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current });
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 		IsModal = true;
 		AutoClose = false;

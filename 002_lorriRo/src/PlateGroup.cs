@@ -4,7 +4,7 @@ using lorriRo;
 /// The route's plates screen under the name its callers use. Nothing else opens
 /// PinnedPlatesForm (the plates pinned to the route's waypoints), and the route altitude form
 /// (RouteForm) and the map's info panel hand back to this screen when they close, so PlateGroup
-/// is that screen: Current is the open one, sgn opens a new one.
+/// is that screen: Current is the open one, Open opens a new one.
 /// </summary>
 internal static class PlateGroup
 {
@@ -14,17 +14,12 @@ internal static class PlateGroup
 		get { return PinnedPlatesForm.Current; }
 	}
 
-	public static PinnedPlatesForm sdj
-	{
-		get { return Current; }
-	}
-
 	/// <summary>
 	/// Opens the plates screen over the owner; the one open before closes as the new one
 	/// prepares its route. The plates screen looks the same whether the caller was opened from
 	/// the map or not.
 	/// </summary>
-	public static void sgn(IForm owner, bool openedFromMap)
+	public static void Open(IForm owner, bool openedFromMap)
 	{
 		PinnedPlatesForm.Create(owner).Show();
 	}

@@ -609,7 +609,7 @@ class RouteForm : FormBase
     {
         Close();
 
-        PlateGroup.sgn(AppState.MainForm, openedFromMap);
+        PlateGroup.Open(AppState.MainForm, openedFromMap);
     }
 
     public override bool TryClose()
@@ -619,7 +619,7 @@ class RouteForm : FormBase
         if (!handled)
             return false;
 
-        PlateGroup.sgn(AppState.MainForm, openedFromMap);
+        PlateGroup.Open(AppState.MainForm, openedFromMap);
         return true;
     }
 

@@ -822,7 +822,7 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	{
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 		Request = null;
-		FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.sdj, AirspaceCheckForm.Current });
+		FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current });
 		Refresh();
 		base.OnShown();
 	}

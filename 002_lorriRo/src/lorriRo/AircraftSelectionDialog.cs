@@ -196,7 +196,7 @@ namespace lorriRo
 			FormBase[] array = new FormBase[]
 			{
 				RouteForm.Instance,
-				PlateGroup.sdj,
+				PlateGroup.Current,
 				AirspaceCheckForm.Current
 			};
 
