@@ -275,7 +275,7 @@ internal partial class ComponentCatalog : FormBase {
 				item.Theme = FontScaling.Font14Regular;
 			}
 			item.IsChecked = isChecked;
-			item.Click += new System.Action<ControlBase, System.Drawing.Point>(oqo);
+			item.Click += new System.Action<ControlBase, System.Drawing.Point>(OnGroupClicked);
 			// y moves past this row so the next call stacks below it, which is why the callers
 			// pass it by ref.
 			y = y + height;

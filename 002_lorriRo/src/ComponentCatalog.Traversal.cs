@@ -52,7 +52,7 @@ internal partial class ComponentCatalog
 		/// stays off; any other is selected or deselected in the catalog (GroupCodes keeps the
 		/// deselected ones) and the sizes are shown again.
 		/// </summary>
-		private void oqo(ControlBase sender, Point point)
+		private void OnGroupClicked(ControlBase sender, Point point)
 		{
 			ToggleImageButton item = sender as ToggleImageButton;
 			if (item == null || !(item.Tag is GroupCode))

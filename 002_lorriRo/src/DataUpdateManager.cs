@@ -173,7 +173,7 @@ internal class DataUpdateManager : IStopRenderingSource
     private void ShowHostStatus(string text)
     {
         if (owner != null)
-            owner.lis(text);
+            owner.ShowStatus(text);
     }
 
     #endregion

@@ -12,7 +12,7 @@ internal class FormHost : FormBase
 	}
 
 	/// <summary>Shows a status line.</summary>
-	public void lis(string text)
+	public void ShowStatus(string text)
 	{
 		LayoutMetrics.Text = text;
 		Invalidate();
