@@ -218,7 +218,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// are logged through the rate-limited warning and are not rethrown, so a failing handler
     /// cannot break the input pipeline.
     /// </summary>
-    private void BeginInput(int a, int b)
+    private void BeginInput(int x, int y)
     {
         try
         {
@@ -227,22 +227,22 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 return;
             }
 
-            lastInputPoint = new System.Drawing.Point(a, b);
+            lastInputPoint = new System.Drawing.Point(x, y);
             {
-                var e = ItemPressed;
-                if (e != null)
+                var handler = ItemPressed;
+                if (handler != null)
                 {
-                    e(this, new System.Drawing.Point(a, b));
+                    handler(this, new System.Drawing.Point(x, y));
                 }
             }
 
-            UpdateActiveItem(a, b, true);
-            var c = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
-            ownerForm.OnCanvasMouseDown(c);
+            UpdateActiveItem(x, y, true);
+            var args = new lorriRo.Forms.iMouseEventArgs(ownerForm, x, y);
+            ownerForm.OnCanvasMouseDown(args);
         }
-        catch (System.Exception d)
+        catch (System.Exception ex)
         {
-            lorriRo.Log.WarnLimited(StringTable.Lookup(118094), this, d);
+            lorriRo.Log.WarnLimited(StringTable.Lookup(118094), this, ex);
         }
     }
 
@@ -252,15 +252,15 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// stays; if there was none, the canvas enters dragging mode, so moves are forwarded with no
     /// item.
     /// </summary>
-    private void UpdateActiveItem(int a, int b, bool c)
+    private void UpdateActiveItem(int x, int y, bool takeOver)
     {
-        var d = activeItem;
-        activeItem = FindItemAt(a, b);
-        var e = activeItem;
-        if (e == null || (c == false && e.TakesOverPress == false))
+        var previous = activeItem;
+        activeItem = FindItemAt(x, y);
+        var found = activeItem;
+        if (found == null || (takeOver == false && found.TakesOverPress == false))
         {
-            activeItem = d;
-            if (d == null)
+            activeItem = previous;
+            if (previous == null)
             {
                 IsDragging = true;
             }
@@ -270,18 +270,18 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
         // The item that loses the press is told first through CancelPress and then ReleaseAt, before the new
         // item gets PressAt.
-        if (d != null && e != d)
+        if (previous != null && found != previous)
         {
-            d.CancelPress();
-            d.ReleaseAt(a, b);
+            previous.CancelPress();
+            previous.ReleaseAt(x, y);
         }
 
-        e.PressAt(a, b);
+        found.PressAt(x, y);
         // While the canvas is locked, only the pressed item is redrawn; otherwise the whole canvas
         // is rendered.
         if (IsLocked == true)
         {
-            DrawItems(new ControlBase[] { e });
+            DrawItems(new ControlBase[] { found });
         }
         else
         {
@@ -294,24 +294,24 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// or hidden check. This makes sure a release always resets the input state even if nothing can
     /// be drawn.
     /// </summary>
-    private void EndInput(int a, int b)
+    private void EndInput(int x, int y)
     {
         try
         {
             multiTouchActive = false;
-            lastInputPoint = new System.Drawing.Point(a, b);
+            lastInputPoint = new System.Drawing.Point(x, y);
             {
-                var f = ItemReleased;
-                if (f != null)
+                var handler = ItemReleased;
+                if (handler != null)
                 {
-                    f(this, new System.Drawing.Point(a, b));
+                    handler(this, new System.Drawing.Point(x, y));
                 }
             }
 
-            var c = activeItem;
+            var released = activeItem;
             if (activeItem != null)
             {
-                activeItem.ReleaseAt(a, b);
+                activeItem.ReleaseAt(x, y);
                 activeItem = null;
             }
 
@@ -321,28 +321,28 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 return;
             }
 
-            lorriRo.Forms.iMouseEventArgs d;
-            d = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
-            ownerForm.OnCanvasMouseUp(d);
+            lorriRo.Forms.iMouseEventArgs args;
+            args = new lorriRo.Forms.iMouseEventArgs(ownerForm, x, y);
+            ownerForm.OnCanvasMouseUp(args);
             // The partial redraw for a one-character keypad key also redraws the current entry
             // field, but only when there is no selection; its panel is then told to refresh.
-            if (IsLocked == true && c != null)
+            if (IsLocked == true && released != null)
             {
-                if (c is NumericKeypad.KeyButton && c.Text.Length == 1)
+                if (released is NumericKeypad.KeyButton && released.Text.Length == 1)
                 {
-                    var e = (ownerForm.Keypad != null ? ownerForm.Keypad.CurrentEntry : null);
-                    if (e != null && !ownerForm.Keypad.HasSelection)
+                    var entry = (ownerForm.Keypad != null ? ownerForm.Keypad.CurrentEntry : null);
+                    if (entry != null && !ownerForm.Keypad.HasSelection)
                     {
-                        DrawItems(new ControlBase[] { c, e });
-                        var f = e.Parent as ContentPanel2;
-                        if (f != null)
+                        DrawItems(new ControlBase[] { released, entry });
+                        var panel = entry.Parent as ContentPanel2;
+                        if (panel != null)
                         {
-                            f.RequestRedraw(StringTable.Lookup(118162));
+                            panel.RequestRedraw(StringTable.Lookup(118162));
                         }
                     }
                     else
                     {
-                        DrawItems(new ControlBase[] { c });
+                        DrawItems(new ControlBase[] { released });
                     }
                 }
                 else
@@ -363,9 +363,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 }
             }
         }
-        catch (System.Exception f)
+        catch (System.Exception ex)
         {
-            lorriRo.Log.ErrorLimited(StringTable.Lookup(118258), this, f);
+            lorriRo.Log.ErrorLimited(StringTable.Lookup(118258), this, ex);
         }
     }
 
@@ -373,7 +373,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// Moves are ignored during multi-touch, and also when there is neither a drag nor an active
     /// item.
     /// </summary>
-    private void MoveInput(int a, int b)
+    private void MoveInput(int x, int y)
     {
         if (multiTouchActive == true)
         {
@@ -390,12 +390,12 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 }
             }
 
-            lastInputPoint = new System.Drawing.Point(a, b);
+            lastInputPoint = new System.Drawing.Point(x, y);
             {
-                var d = ItemDragged;
-                if (d != null)
+                var handler = ItemDragged;
+                if (handler != null)
                 {
-                    d(this, new System.Drawing.Point(a, b));
+                    handler(this, new System.Drawing.Point(x, y));
                 }
             }
 
@@ -404,31 +404,31 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             // to the item now under it, but only to an item with TakesOverPress set.
             if (IsDragLocked == true && activeItem != null && activeItem.CapturesDrag == true)
             {
-                var f = GetHitRectangle(a, b);
-                var e = activeItem.ContentBounds;
-                if (e.IntersectsWith(f) == true)
+                var hitRect = GetHitRectangle(x, y);
+                var bounds = activeItem.ContentBounds;
+                if (bounds.IntersectsWith(hitRect) == true)
                 {
-                    activeItem.MoveTo(a, b);
+                    activeItem.MoveTo(x, y);
                 }
                 else
                 {
-                    UpdateActiveItem(a, b, false);
+                    UpdateActiveItem(x, y, false);
                 }
             }
             else
             {
                 if (activeItem != null)
                 {
-                    activeItem.MoveTo(a, b);
+                    activeItem.MoveTo(x, y);
                 }
             }
 
-            var g = new lorriRo.Forms.iMouseEventArgs(ownerForm, a, b);
-            ownerForm.OnCanvasMouseMove(g);
+            var args = new lorriRo.Forms.iMouseEventArgs(ownerForm, x, y);
+            ownerForm.OnCanvasMouseMove(args);
         }
-        catch (System.Exception c)
+        catch (System.Exception ex)
         {
-            lorriRo.Log.WarnLimited(StringTable.Lookup(118238), this, c);
+            lorriRo.Log.WarnLimited(StringTable.Lookup(118238), this, ex);
         }
     }
 
@@ -436,22 +436,22 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// Items are searched from the top of the list down, so the item drawn last wins. Disabled
     /// (Enabled) or hidden items are skipped, along with their children.
     /// </summary>
-    private ControlBase FindItemAt(int a, int b)
+    private ControlBase FindItemAt(int x, int y)
     {
-        var c = GetHitRectangle(a, b);
+        var hitRect = GetHitRectangle(x, y);
         for (int i = items.Count - 1; i >= 0; i--)
         {
-            var e = items[i];
-            if (e.Enabled == false || e.Visible == false)
+            var item = items[i];
+            if (item.Enabled == false || item.Visible == false)
             {
                 continue;
             }
 
-            e.CanvasLocation = e.Location;
-            var f = HitTest(e, c);
-            if (f != null)
+            item.CanvasLocation = item.Location;
+            var hit = HitTest(item, hitRect);
+            if (hit != null)
             {
-                return f;
+                return hit;
             }
         }
 
@@ -463,49 +463,49 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// a rectangle at (95, 45) sized 11x11. With exact hit testing the margin is 0, giving a 1x1
     /// rectangle.
     /// </summary>
-    private System.Drawing.Rectangle GetHitRectangle(int a, int b)
+    private System.Drawing.Rectangle GetHitRectangle(int x, int y)
     {
-        int c = (HasExactHitTest ? 0 : lorriRo.Constants.ClickMargin);
-        return new System.Drawing.Rectangle(a - c, b - c, 2 * c + 1, 2 * c + 1);
+        int margin = (HasExactHitTest ? 0 : lorriRo.Constants.ClickMargin);
+        return new System.Drawing.Rectangle(x - margin, y - margin, 2 * margin + 1, 2 * margin + 1);
     }
 
-    private ControlBase HitTest(ControlBase a, System.Drawing.Rectangle b)
+    private ControlBase HitTest(ControlBase item, System.Drawing.Rectangle hitRect)
     {
         // Items with HitTestCenter set are hit-tested only with the centre pixel of the rectangle, never
         // with the margin.
-        if (a.HitTestCenter == true)
+        if (item.HitTestCenter == true)
         {
-            int c = b.X + (b.Width >> 1);
-            int d = b.Y + (b.Height >> 1);
-            var f = new System.Drawing.Rectangle(c, d, 1, 1);
-            b = f;
+            int centerX = hitRect.X + (hitRect.Width >> 1);
+            int centerY = hitRect.Y + (hitRect.Height >> 1);
+            var centerRect = new System.Drawing.Rectangle(centerX, centerY, 1, 1);
+            hitRect = centerRect;
         }
 
-        if (a.Children != null)
+        if (item.Children != null)
         {
-            if (a.Children.Count > 0)
+            if (item.Children.Count > 0)
             {
-                var e = a.ContentBounds;
-                if (e.IntersectsWith(b) == true)
+                var bounds = item.ContentBounds;
+                if (bounds.IntersectsWith(hitRect) == true)
                 {
                     // The hit rectangle is moved into the child's frame by the parent's Area
                     // offset. Each child's CanvasLocation is rebuilt from Location plus the parent's CanvasLocation before
                     // recursing, so nesting adds up the offsets.
-                    var g = a.Area;
-                    System.Drawing.Rectangle h;
-                    h = b;
-                    h.X -= g.Left;
-                    h.Y -= g.Top;
-                    for (int i = a.Children.Count - 1; i >= 0; i--)
+                    var area = item.Area;
+                    System.Drawing.Rectangle childRect;
+                    childRect = hitRect;
+                    childRect.X -= area.Left;
+                    childRect.Y -= area.Top;
+                    for (int i = item.Children.Count - 1; i >= 0; i--)
                     {
-                        var j = a.Children[i];
-                        j.CanvasLocation = j.Location;
-                        j.CanvasLocation.X += a.CanvasLocation.X;
-                        j.CanvasLocation.Y += a.CanvasLocation.Y;
-                        var k = HitTest(j, h);
-                        if (k != null)
+                        var child = item.Children[i];
+                        child.CanvasLocation = child.Location;
+                        child.CanvasLocation.X += item.CanvasLocation.X;
+                        child.CanvasLocation.Y += item.CanvasLocation.Y;
+                        var hit = HitTest(child, childRect);
+                        if (hit != null)
                         {
-                            return k;
+                            return hit;
                         }
                     }
                 }
@@ -514,12 +514,12 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
         // A parent is returned only when no child matched and the parent itself has
         // RequiresRedraw, Enabled and Visible set.
-        if (a.RequiresRedraw == true && a.Enabled == true && a.Visible == true)
+        if (item.RequiresRedraw == true && item.Enabled == true && item.Visible == true)
         {
-            var e = a.ContentBounds;
-            if (e.IntersectsWith(b) == true)
+            var bounds = item.ContentBounds;
+            if (bounds.IntersectsWith(hitRect) == true)
             {
-                return a;
+                return item;
             }
         }
 
