@@ -75,17 +75,17 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     public event System.Action<ItemCanvas, System.Drawing.Point> ItemPressed;
     public event System.Action<ItemCanvas, System.Drawing.Point> ItemReleased;
     public event System.Action<ItemCanvas, System.Drawing.Point> ItemDragged;
-    public ItemCanvas(lorriRo.IForm a)
+    public ItemCanvas(lorriRo.IForm form)
     {
-        Attach(a);
+        Attach(form);
     }
 
-    public void Attach(lorriRo.IForm a)
+    public void Attach(lorriRo.IForm form)
     {
-        if (ownerForm != a)
+        if (ownerForm != form)
         {
-            parentHost = a as FieldNotifier;
-            ownerForm = a as FormBase;
+            parentHost = form as FieldNotifier;
+            ownerForm = form as FormBase;
             ResetClickWindow();
             HookInputEvents();
         }
@@ -154,36 +154,36 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// Adding an item that is already present does nothing; it is not added twice and its Parent is
     /// not set again. New items go on top and are hit-tested first.
     /// </summary>
-    public T AddControl<T>(T a) where T : ControlBase
+    public T AddControl<T>(T control) where T : ControlBase
     {
-        return AddChild2(a);
+        return AddChild2(control);
     }
 
-    public T AddChild2<T>(T a) where T : ControlBase
+    public T AddChild2<T>(T control) where T : ControlBase
     {
-        if (!items.Contains(a))
+        if (!items.Contains(control))
         {
-            a.Parent = this;
-            items.Add(a);
+            control.Parent = this;
+            items.Add(control);
         }
 
-        return a;
+        return control;
     }
 
     /// <summary>
     /// Parent is cleared only when it still points at this canvas, so an item that has already moved
     /// to another container keeps its link.
     /// </summary>
-    public void RemoveChild(ControlBase a)
+    public void RemoveChild(ControlBase control)
     {
-        if (items.Contains(a))
+        if (items.Contains(control))
         {
-            if (a.Parent == this)
+            if (control.Parent == this)
             {
-                a.Parent = null;
+                control.Parent = null;
             }
 
-            items.Remove(a);
+            items.Remove(control);
         }
     }
 
@@ -545,7 +545,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// rendered. In any other state the buffer may not match the screen, so it drops the tooltip
     /// backup, clears RenderBlocked and falls back to a full render.
     /// </summary>
-    public void DrawItems(params ControlBase[] a)
+    public void DrawItems(params ControlBase[] controls)
     {
         if (IsLocked == false || RenderBlocked == true || this != LastRenderedCanvas)
         {
@@ -566,9 +566,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 // restored from its backup, and a fresh backup is taken before the new tooltip is
                 // painted.
                 DrawKeyTooltip(c);
-                for (int i = 0; i < a.Length; i++)
+                for (int i = 0; i < controls.Length; i++)
                 {
-                    a[i].DrawAt(c, backBuffer, 0, 0);
+                    controls[i].DrawAt(c, backBuffer, 0, 0);
                 }
             }
             }
@@ -587,7 +587,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// Before drawing, it restores the pixels saved under the previous callout so old callouts do
     /// not build up on the back buffer.
     /// </summary>
-    private void DrawKeyTooltip(System.Drawing.Graphics a)
+    private void DrawKeyTooltip(System.Drawing.Graphics graphics)
     {
         NumericKeypad.KeyButton h = null;
         if (lorriRo.Time.ApplicationTime < NumericKeypad.KeyHoldUntil)
@@ -611,7 +611,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             var backupX = tooltipBackupLocation.X;
             var backupY = tooltipBackupLocation.Y;
             var backupRect = new System.Drawing.Rectangle(backupX, backupY, tooltipBackup.Size.Width, tooltipBackup.Size.Height);
-            a.DrawImage(tooltipBackup, backupRect);
+            graphics.DrawImage(tooltipBackup, backupRect);
         }
 
         // The callout is skipped for keys whose Width value is 150 or more.
@@ -661,8 +661,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         var o = (AppState.IsNightMode == true ? lorriRo.iColors.Blue_Pale : lorriRo.iColors.Red_Darkest);
         var p = (AppState.IsNightMode == true ? ColorPalette.Black : ColorPalette.YellowPale);
         var q = (AppState.IsNightMode == true ? MapStyleCatalog.LighterGrayBluePen4 : MapStyleCatalog.BlackPen4);
-        a.FillPolygon(p, g);
-        a.DrawPolygon(q, g);
+        graphics.FillPolygon(p, g);
+        graphics.DrawPolygon(q, g);
         var r = h.Text;
         var s = h.Theme;
         if (r.Length == 1)
@@ -730,7 +730,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// call made off the background thread is queued for the next map tick and re-enters on that
     /// thread.
     /// </summary>
-    public void RequestRender(string a)
+    public void RequestRender(string reason)
     {
         if (IsRenderPending == true)
         {
@@ -744,7 +744,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
         if (AppState.IsBackgroundThread == false)
         {
-            AppState.Map.ExecuteOnNextTick(new System.Action(() => RequestRender(a)));
+            AppState.Map.ExecuteOnNextTick(new System.Action(() => RequestRender(reason)));
             return;
         }
 
@@ -846,9 +846,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
     public bool KeypadShown { get; set; }
 
-    void FieldNotifier.NotifyHosts(params ControlBase[] a)
+    void FieldNotifier.NotifyHosts(params ControlBase[] controls)
     {
-        DrawItems(a);
+        DrawItems(controls);
     }
 
     void FieldNotifier.RequestRedraw()
@@ -872,78 +872,78 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         }
     }
 
-    void FieldNotifier.OnKeyFocus(ControlBase a, int b, int c)
+    void FieldNotifier.OnKeyFocus(ControlBase control, int x, int y)
     {
-        OnChildClicked(a, b, c);
+        OnChildClicked(control, x, y);
         if (parentHost != null)
         {
-            parentHost.OnKeyFocus(a, b, c);
+            parentHost.OnKeyFocus(control, x, y);
         }
     }
 
-    protected virtual void OnChildClicked(ControlBase a, int b, int c)
+    protected virtual void OnChildClicked(ControlBase control, int x, int y)
     {
-        var e = ChildClicked;
-        if (e != null)
+        var handler = ChildClicked;
+        if (handler != null)
         {
-            e(a, b, c);
+            handler(control, x, y);
         }
     }
 
     public event System.Action<ControlBase, int, int> ChildClicked;
-    void FieldNotifier.OnKeyBlur(ControlBase a, int b, int c)
+    void FieldNotifier.OnKeyBlur(ControlBase control, int x, int y)
     {
-        OnChildHovered(a, b, c);
+        OnChildHovered(control, x, y);
         if (parentHost != null)
         {
-            parentHost.OnKeyBlur(a, b, c);
+            parentHost.OnKeyBlur(control, x, y);
         }
     }
 
-    protected virtual void OnChildHovered(ControlBase a, int b, int c)
+    protected virtual void OnChildHovered(ControlBase control, int x, int y)
     {
-        var e = ChildHovered;
-        if (e != null)
+        var handler = ChildHovered;
+        if (handler != null)
         {
-            e(a, b, c);
+            handler(control, x, y);
         }
     }
 
     public event System.Action<ControlBase, int, int> ChildHovered;
-    void FieldNotifier.OnKeyDrag(ControlBase a, int b, int c)
+    void FieldNotifier.OnKeyDrag(ControlBase control, int x, int y)
     {
-        OnChildDragged(a, b, c);
+        OnChildDragged(control, x, y);
         if (parentHost != null)
         {
-            parentHost.OnKeyDrag(a, b, c);
+            parentHost.OnKeyDrag(control, x, y);
         }
     }
 
-    protected virtual void OnChildDragged(ControlBase a, int b, int c)
+    protected virtual void OnChildDragged(ControlBase control, int x, int y)
     {
-        var e = ChildDragged;
-        if (e != null)
+        var handler = ChildDragged;
+        if (handler != null)
         {
-            e(a, b, c);
+            handler(control, x, y);
         }
     }
 
     public event System.Action<ControlBase, int, int> ChildDragged;
-    void FieldNotifier.OnKeyUp(ControlBase a, int b, int c)
+    void FieldNotifier.OnKeyUp(ControlBase control, int x, int y)
     {
-        OnChildReleased(a, b, c);
+        OnChildReleased(control, x, y);
         if (parentHost != null)
         {
-            parentHost.OnKeyUp(a, b, c);
+            parentHost.OnKeyUp(control, x, y);
         }
     }
 
-    protected virtual void OnChildReleased(ControlBase a, int b, int c)
+    protected virtual void OnChildReleased(ControlBase control, int x, int y)
     {
-        var e = ChildReleased;
-        if (e != null)
+        var handler = ChildReleased;
+        if (handler != null)
         {
-            e(a, b, c);
+            handler(control, x, y);
         }
     }
 
@@ -996,15 +996,15 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// Two or more manipulators mean multi-touch. Starting multi-touch ends any press or drag at
     /// the last known point, so a pinch does not leave an item held.
     /// </summary>
-    private void UpdateManipulatorCount(System.Collections.Generic.IEnumerable<System.Windows.Input.IManipulator> a)
+    private void UpdateManipulatorCount(System.Collections.Generic.IEnumerable<System.Windows.Input.IManipulator> manipulators)
     {
-        int b = 0;
-        foreach (var x in a)
+        int count = 0;
+        foreach (var x in manipulators)
         {
-            b++;
+            count++;
         }
 
-        var c = b > 1;
+        var c = count > 1;
         if (multiTouchActive != c)
         {
             multiTouchActive = c;
@@ -1042,20 +1042,20 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// truncates. It also records the screen position, with the canvas and form offsets added, as
     /// the last mouse position.
     /// </summary>
-    private System.Drawing.Point ToCanvasPoint(System.Windows.Point a, bool b = false)
+    private System.Drawing.Point ToCanvasPoint(System.Windows.Point position, bool fromTouch = false)
     {
-        var c = new System.Drawing.Point((int)(a.X * lorriRo.Constants.ScreenScaleX_Inv), (int)(a.Y * lorriRo.Constants.ScreenScaleY_Inv));
-        lorriRo.Forms.iMouseEventArgs.LastMousePosition = new System.Drawing.Point(c.X + this.Left + ownerForm.Left, c.Y + this.Top + ownerForm.Top);
-        return c;
+        var point = new System.Drawing.Point((int)(position.X * lorriRo.Constants.ScreenScaleX_Inv), (int)(position.Y * lorriRo.Constants.ScreenScaleY_Inv));
+        lorriRo.Forms.iMouseEventArgs.LastMousePosition = new System.Drawing.Point(point.X + this.Left + ownerForm.Left, point.Y + this.Top + ownerForm.Top);
+        return point;
     }
 
-    private System.Drawing.Point GetTouchPosition(System.Windows.Input.TouchEventArgs a)
+    private System.Drawing.Point GetTouchPosition(System.Windows.Input.TouchEventArgs args)
     {
-        var b = a.GetTouchPoint(null).Position;
-        return ToCanvasPoint(b, true);
+        var position = args.GetTouchPoint(null).Position;
+        return ToCanvasPoint(position, true);
     }
 
-    private void HandleTouchDown(object a, System.Windows.Input.TouchEventArgs b)
+    private void HandleTouchDown(object sender, System.Windows.Input.TouchEventArgs e)
     {
         if (IsInteractive == true)
         {
@@ -1063,13 +1063,13 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         }
 
         touchActive = true;
-        b.Handled = true;
-        var c = GetTouchPosition(b);
-        this.CaptureTouch(b.TouchDevice);
-        BeginInput(c.X, c.Y);
+        e.Handled = true;
+        var point = GetTouchPosition(e);
+        this.CaptureTouch(e.TouchDevice);
+        BeginInput(point.X, point.Y);
     }
 
-    private void HandleTouchUp(object a, System.Windows.Input.TouchEventArgs b)
+    private void HandleTouchUp(object sender, System.Windows.Input.TouchEventArgs e)
     {
         if (IsInteractive == true)
         {
@@ -1077,23 +1077,23 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         }
 
         touchActive = false;
-        b.Handled = true;
-        this.ReleaseTouchCapture(b.TouchDevice);
-        var c = GetTouchPosition(b);
-        EndInput(c.X, c.Y);
+        e.Handled = true;
+        this.ReleaseTouchCapture(e.TouchDevice);
+        var point = GetTouchPosition(e);
+        EndInput(point.X, point.Y);
     }
 
-    private void HandleTouchMove(object a, System.Windows.Input.TouchEventArgs b)
+    private void HandleTouchMove(object sender, System.Windows.Input.TouchEventArgs e)
     {
         if (IsInteractive == true)
         {
             return;
         }
 
-        b.Handled = true;
+        e.Handled = true;
         touchActive = true;
-        var c = GetTouchPosition(b);
-        MoveInput(c.X, c.Y);
+        var point = GetTouchPosition(e);
+        MoveInput(point.X, point.Y);
     }
 
     protected override void OnPreviewKeyUp(System.Windows.Input.KeyEventArgs e)
@@ -1119,28 +1119,28 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         this.Invalidate();
     }
 
-    public void DrawBackBuffer(System.Windows.Media.DrawingContext a)
+    public void DrawBackBuffer(System.Windows.Media.DrawingContext context)
     {
-        var b = backBuffer;
-        if (b == null)
+        var buffer = backBuffer;
+        if (buffer == null)
         {
             return;
         }
 
-        b.BlitScaledImage(a, Width, Height);
+        buffer.BlitScaledImage(context, Width, Height);
     }
 
     /// <summary>
     /// Position is converted to device-independent units through the margin. A back buffer of the
     /// wrong size is dropped unless it is shared, and is rebuilt on the next draw.
     /// </summary>
-    public void SetBounds2(int a, int b, int c, int d)
+    public void SetBounds2(int x, int y, int width, int height)
     {
-        this.Margin = new System.Windows.Thickness(a * lorriRo.Constants.ScreenScaleX, b * lorriRo.Constants.ScreenScaleY, 0, 0);
-        Size = new System.Drawing.Size(c, d);
+        this.Margin = new System.Windows.Thickness(x * lorriRo.Constants.ScreenScaleX, y * lorriRo.Constants.ScreenScaleY, 0, 0);
+        Size = new System.Drawing.Size(width, height);
         if (backBuffer != null)
         {
-            if (backBuffer.Width != c || backBuffer.Height != d)
+            if (backBuffer.Width != width || backBuffer.Height != height)
             {
                 if (backBuffer != sharedBufferA)
                 {
@@ -1155,7 +1155,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// Mouse input is ignored while touch is active, because WPF also raises mouse events for
     /// touch. A second press is ignored while one is still held.
     /// </summary>
-    private void HandleMouseDown(object a, System.Windows.Input.MouseButtonEventArgs b)
+    private void HandleMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         if (IsInteractive == true)
         {
@@ -1172,13 +1172,13 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             return;
         }
 
-        b.Handled = true;
+        e.Handled = true;
         this.CaptureMouse();
-        var c = ToCanvasPoint(b.GetPosition(null));
-        BeginInput(c.X, c.Y);
+        var point = ToCanvasPoint(e.GetPosition(null));
+        BeginInput(point.X, point.Y);
     }
 
-    private void HandleMouseUp(object a, System.Windows.Input.MouseButtonEventArgs b)
+    private void HandleMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Mouse capture is released before the checks, so it is never left held when input is
         // blocked.
@@ -1193,11 +1193,11 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             return;
         }
 
-        var c = ToCanvasPoint(b.GetPosition(null));
-        EndInput(c.X, c.Y);
+        var point = ToCanvasPoint(e.GetPosition(null));
+        EndInput(point.X, point.Y);
     }
 
-    private void HandleMouseMove(object a, System.Windows.Input.MouseEventArgs b)
+    private void HandleMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
     {
         if (IsInteractive == true)
         {
@@ -1209,13 +1209,13 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             return;
         }
 
-        var c = ToCanvasPoint(b.GetPosition(null));
-        MoveInput(c.X, c.Y);
+        var point = ToCanvasPoint(e.GetPosition(null));
+        MoveInput(point.X, point.Y);
     }
 
-    private void HandleKeyDown(object a, System.Windows.Input.KeyEventArgs b)
+    private void HandleKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        switch (b.Key)
+        switch (e.Key)
         {
             case global::System.Windows.Input.Key.NumPad8:
                 {
