@@ -24,11 +24,11 @@ internal partial class AirportMapLayer : FormBase
             LabelStyle2 = ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.Green_PlaneIcon, iColors.Green));
         }
 
-        private void BuildFrequencyLines(Details a, ref int b)
+        private void BuildFrequencyLines(Details details, ref int y)
         {
             int maxCut = 0;
             int cutAt = 0;
-            List<Details.CommFrequency> commFrequencies = new List<Details.CommFrequency>(a.GetCommFrequencies());
+            List<Details.CommFrequency> commFrequencies = new List<Details.CommFrequency>(details.GetCommFrequencies());
             // With more than two frequencies each block is 4 pixels shorter, so the list fits.
             int lineHeight = commFrequencies.Count > 2 ? MinLineHeight - 4 : MinLineHeight;
             bool wrapped = false;
@@ -58,7 +58,7 @@ internal partial class AirportMapLayer : FormBase
                         blockHeight += lineHeight - 12;
                     }
                 }
-                AddWrappedBlock(current.Type.ToString(), str, ref b, blockHeight, blockHeight);
+                AddWrappedBlock(current.Type.ToString(), str, ref y, blockHeight, blockHeight);
                 this.LastText.IsActive = true;
                 this.LastText.LinkColor = iColors.UI.TextLink_Dark;
                 this.LastText.LinkFont = FontScaling.Font13BoldUnderline;
@@ -100,29 +100,29 @@ internal partial class AirportMapLayer : FormBase
             popupMenu.Show();
         }
 
-        private void ShowAirportInfo(Coordinate a, Point b, object c)
+        private void ShowAirportInfo(Coordinate location, Point point, object tag)
         {
-            AppServices.AppSettings.ShowLocationInfo(AppState.MainForm, a, null, null, false);
+            AppServices.AppSettings.ShowLocationInfo(AppState.MainForm, location, null, null, false);
         }
 
-        private void AddAirportToPlan(Coordinate a, Point b, object c)
+        private void AddAirportToPlan(Coordinate location, Point point, object tag)
         {
             AirportMapLayer.DefaultView.StartMeasureTool(this.Owner);
         }
 
-        private void ZoomToAirport(Coordinate a, Point b, Header c)
+        private void ZoomToAirport(Coordinate location, Point point, Header header)
         {
-            AppState.Instance2.ZoomToAirportView(c);
+            AppState.Instance2.ZoomToAirportView(header);
             this.Owner.CloseWindow();
         }
 
-        private void SelectRunwayExtension(Coordinate a, Point b, Header c)
+        private void SelectRunwayExtension(Coordinate location, Point point, Header header)
         {
             this.Owner.CloseWindow();
-            FlightPlan.ExtendRunway_SelectRunway(b, c);
+            FlightPlan.ExtendRunway_SelectRunway(point, header);
         }
 
-        private void ShowNearbyAirports(Coordinate a, Point b, object c)
+        private void ShowNearbyAirports(Coordinate location, Point point, object tag)
         {
             // The header is read before CloseWindow, which may change the owner's state.
             Header aaez = this.Owner.CurrentHeader;
@@ -131,9 +131,9 @@ internal partial class AirportMapLayer : FormBase
             Find.ShowNearbySearchResults(aaez.Location, false, null);
         }
 
-        private void CenterOnAirport(Coordinate a, Point b, int c)
+        private void CenterOnAirport(Coordinate location, Point point, int headerIndex)
         {
-            this.Owner.HeaderIndex = c;
+            this.Owner.HeaderIndex = headerIndex;
             Header aaez = this.Owner.CurrentHeader;
             // The map only recentres when the airport lies outside the extended visible bounds.
             if (aaez.IsValid && !AviationMap.Instance.CurrentMap.MapInfo.ExtendedGeoMbr.ContainsCoord(aaez.Location))
@@ -189,16 +189,16 @@ internal partial class AirportMapLayer : FormBase
         private GeoShape currentShape;
         private StringBuilder infoText = new StringBuilder();
 
-        public static AirportMapLayer.OverlayBase Create(AirportMapLayer a)
+        public static AirportMapLayer.OverlayBase Create(AirportMapLayer owner)
         {
-            return new AirportMapLayer.AirspaceInfoPanel(a);
+            return new AirportMapLayer.AirspaceInfoPanel(owner);
         }
 
-        private AirspaceInfoPanel(AirportMapLayer a) : base(a, AirspaceGradient)
+        private AirspaceInfoPanel(AirportMapLayer owner) : base(owner, AirspaceGradient)
         {
         }
 
-        private ThemeBrush GetShapeStyle(MetaDataResult a)
+        private ThemeBrush GetShapeStyle(MetaDataResult result)
         {
             IMetShape val = this.currentShape as IMetShape;
             if (val != null)
@@ -226,7 +226,7 @@ internal partial class AirportMapLayer : FormBase
             // Fallback when the shape has no fixed MET colour: the layer's fill colour darkened by
             // ScaleColor. The panel's current brush is reused when the colour already matches, so
             // no new brush is created.
-            ThemeBrush newcolors = ((LineShapeSectorLayer) a.Layer).GetFillBrush(a.Shape);
+            ThemeBrush newcolors = ((LineShapeSectorLayer) result.Layer).GetFillBrush(result.Shape);
             Color color = this.ScaleColor(newcolors.ActiveColor);
             if (color != this.infoPanel.BackBrush.ActiveColor)
                 return ThemeBrush.GetOrCreateFromColor(color);
@@ -401,14 +401,14 @@ internal partial class AirportMapLayer : FormBase
             this.actionPanel.Text = this.BuildHeaderText();
         }
 
-        private Color ScaleColor(Color a)
+        private Color ScaleColor(Color color)
         {
             // Night mode scales each channel by 2/4 (halves it), day mode by 3/4; e.g. R=200
             // becomes 100 at night and 150 by day. The shift happens after the multiply, so 255*3
             // = 765 >> 2 = 191 stays within byte range.
             if (AppState.IsNightMode)
-                return Color.FromArgb(a.R * 2 >> 2, a.G * 2 >> 2, a.B * 2 >> 2);
-            return Color.FromArgb(a.R * 3 >> 2, a.G * 3 >> 2, a.B * 3 >> 2);
+                return Color.FromArgb(color.R * 2 >> 2, color.G * 2 >> 2, color.B * 2 >> 2);
+            return Color.FromArgb(color.R * 3 >> 2, color.G * 3 >> 2, color.B * 3 >> 2);
         }
     }
 }
