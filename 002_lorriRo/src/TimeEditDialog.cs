@@ -22,9 +22,9 @@ internal class TimeEditDialog: FormBase
 
 	private TextField lastField;
 
-	public static TimeEditDialog Create(lorriRo.IForm a, lorriRo.Time b, string c)
+	public static TimeEditDialog Create(lorriRo.IForm owner, lorriRo.Time time, string caption)
 	{
-		return new TimeEditDialog(a, b, c);
+		return new TimeEditDialog(owner, time, caption);
 	}
 
 	public lorriRo.Time CurrentTime
@@ -39,11 +39,11 @@ internal class TimeEditDialog: FormBase
 		}
 	}
 
-	protected TimeEditDialog(lorriRo.IForm a, lorriRo.Time b, string c) : base(a, true)
+	protected TimeEditDialog(lorriRo.IForm owner, lorriRo.Time time, string caption) : base(owner, true)
 	{
-		this.originalTime = b;
-		this.CurrentTime = b;
-		this.Caption = c;
+		this.originalTime = time;
+		this.CurrentTime = time;
+		this.Caption = caption;
 		// Instance always refers to the most recently constructed dialog.
 		TimeEditDialog.Instance = this;
 		this.BuildControls();
@@ -75,10 +75,10 @@ internal class TimeEditDialog: FormBase
 		this.FinishLayout();
 	}
 
-	private TextField AddField(string a, ref int b)
+	private TextField AddField(string label, ref int y)
 	{
 		int height = 43;
-		Rectangle rect = new Rectangle(this.Keypad.Right + 10, b, 90, height);
+		Rectangle rect = new Rectangle(this.Keypad.Right + 10, y, 90, height);
 		TextField field = this.AddControl<TextField>(new TextField("", rect, 5, FontScaling.SmallLabelFont, null, null));
 		field.RequiresRedraw = true;
 		field.MaxLength = 2;
@@ -95,9 +95,9 @@ internal class TimeEditDialog: FormBase
 		this.lastField = field;
 		rect.X = field.Right + 10;
 		rect.Width = base.Width - rect.X - 10;
-		this.AddControl<LabelLayer>(new LabelLayer(a, rect, 0, FontScaling.SmallLabelFont, null, null));
+		this.AddControl<LabelLayer>(new LabelLayer(label, rect, 0, FontScaling.SmallLabelFont, null, null));
 		// Advancing the shared y position puts the next field 6 pixels below this one.
-		b += height + 6;
+		y += height + 6;
 		return field;
 	}
 
@@ -144,11 +144,11 @@ internal class TimeEditDialog: FormBase
 		this.ContentCanvas.RequestRender(StringTable.Lookup(1676));
 	}
 
-	private int ParseField(TextField a, int b, int c)
+	private int ParseField(TextField field, int min, int max)
 	{
-		int result = b;
-		lorriRo.Utilities.TryParse(a.Text, ref result);
-		result = lorriRo.MathUtil.Clamp(result, b, c);
+		int result = min;
+		lorriRo.Utilities.TryParse(field.Text, ref result);
+		result = lorriRo.MathUtil.Clamp(result, min, max);
 		return result;
 	}
 
@@ -176,7 +176,7 @@ internal class TimeEditDialog: FormBase
 		this.CurrentTime = lorriRo.Time.FromHours(hours) + lorriRo.Time.FromMinutes(minutes);
 	}
 
-	private void OnEntryChanged(NumericKeypad a)
+	private void OnEntryChanged(NumericKeypad keypad)
 	{
 		// Reading and then rewriting the fields normalises what is shown. Out-of-range values are
 		// pulled back to their clamped form, and minutes are re-padded.
