@@ -236,15 +236,15 @@ internal class InstrumentEditorForm : FormBase
 		StatusNotifier.Post(StringTable.Lookup(175302));
 	}
 
-	public void OnAnyMouseDown(lorriRo.MapControl a, Point b)
+	public void OnAnyMouseDown(lorriRo.MapControl control, Point location)
 	{
 		try
 		{
 			if (AppState.IsInstrumentConfigMode)
 			{
 				this.isDragging = true;
-				this.SelectControl(a);
-				a.BringToFront();
+				this.SelectControl(control);
+				control.BringToFront();
 				if (this.SelectedControl != null)
 				{
 					List<lorriRo.MapControls.InstrumentInfo> instrumentInfos = InstrumentEditorForm.CurrentGroup.InstrumentInfos;
@@ -267,7 +267,7 @@ internal class InstrumentEditorForm : FormBase
 		}
 	}
 
-	public void OnAnyMouseMove(lorriRo.MapControl a, Point b)
+	public void OnAnyMouseMove(lorriRo.MapControl control, Point location)
 	{
 		try
 		{
@@ -284,7 +284,7 @@ internal class InstrumentEditorForm : FormBase
 				// Distance of the control's centre from the screen's horizontal centre, using
 				// halved widths. For a 100-wide control on an 800-wide screen at x = 349, 349 + 50
 				// - 400 = -1.
-				int centerOffset = x + (a.Size.Width >> 1) - (Constants.Width >> 1);
+				int centerOffset = x + (control.Size.Width >> 1) - (Constants.Width >> 1);
 				// Within one pixel of centre the control is pulled exactly onto the centre line.
 				// Otherwise x snaps to the 5-pixel grid like y, so a centred control is never
 				// knocked off centre by the grid.
@@ -301,10 +301,10 @@ internal class InstrumentEditorForm : FormBase
 				// another instrument whose left edge is within 2 pixels of it.
 				if (x > Constants.Width >> 1)
 				{
-					int right = x + a.Size.Width;
+					int right = x + control.Size.Width;
 					foreach (lorriRo.MapControls.InstrumentControl current in AppState.Instruments)
 					{
-						if (current == a)
+						if (current == control)
 							continue;
 						if (Math.Abs(current.Location.X - right) > 2)
 							continue;
@@ -317,11 +317,11 @@ internal class InstrumentEditorForm : FormBase
 							continue;
 						// Only the first matching instrument is used, so the order of
 						// AppState.Instruments decides between overlapping candidates.
-						x = current.Location.X - a.Size.Width;
+						x = current.Location.X - control.Size.Width;
 						break;
 					}
 				}
-				this.MoveControl(a, x, y);
+				this.MoveControl(control, x, y);
 			}
 		}
 		catch (Exception ex)
@@ -330,12 +330,12 @@ internal class InstrumentEditorForm : FormBase
 		}
 	}
 
-	public void MoveControl(lorriRo.MapControl a, int x, int y)
+	public void MoveControl(lorriRo.MapControl control, int x, int y)
 	{
-		this.SetControlLocation(a, x, y, false);
+		this.SetControlLocation(control, x, y, false);
 	}
 
-	public void SetControlLocation(lorriRo.MapControl a, int x, int y, bool calledInternally)
+	public void SetControlLocation(lorriRo.MapControl control, int x, int y, bool calledInternally)
 	{
 		// Callers from outside skip the work when nothing is selected or the position is
 		// unchanged. Internal calls, such as after a resize, always re-clamp and re-store the
@@ -359,7 +359,7 @@ internal class InstrumentEditorForm : FormBase
 		this.SelectedControl.OnMoved();
 	}
 
-	public void OnAnyMouseUp(lorriRo.MapControl a, Point b)
+	public void OnAnyMouseUp(lorriRo.MapControl control, Point location)
 	{
 		this.isDragging = false;
 		try
@@ -595,22 +595,22 @@ internal class InstrumentEditorForm : FormBase
 		AppState.Map.SetMapChanged(StringTable.Lookup(175025));
 	}
 
-	private bool RemoveLastOfType(InstrumentType a, List<lorriRo.MapControls.InstrumentInfo> b)
+	private bool RemoveLastOfType(InstrumentType type, List<lorriRo.MapControls.InstrumentInfo> instruments)
 	{
-		for (int i = b.Count - 1; i >= 0; i--)
+		for (int i = instruments.Count - 1; i >= 0; i--)
 		{
-			if (b[i].Type == a)
+			if (instruments[i].Type == type)
 			{
-				b.RemoveAt(i);
+				instruments.RemoveAt(i);
 				return true;
 			}
 		}
 		return false;
 	}
 
-	private void AddInstrumentAndUpdate(lorriRo.MapControls.InstrumentInfo a)
+	private void AddInstrumentAndUpdate(lorriRo.MapControls.InstrumentInfo info)
 	{
-		this.AddInstrument(a);
+		this.AddInstrument(info);
 		this.UpdateButtons();
 	}
 
@@ -633,16 +633,16 @@ internal class InstrumentEditorForm : FormBase
 		}
 	}
 
-	private void AddInstrument(lorriRo.MapControls.InstrumentInfo a)
+	private void AddInstrument(lorriRo.MapControls.InstrumentInfo info)
 	{
-		if (null == a)
+		if (null == info)
 			return;
 
 		List<lorriRo.MapControls.InstrumentInfo> instrumentInfos = InstrumentEditorForm.CurrentGroup.InstrumentInfos;
 		bool exists = false;
 		foreach (lorriRo.MapControls.InstrumentInfo current in instrumentInfos)
 		{
-			if (current.Type == a.Type)
+			if (current.Type == info.Type)
 			{
 				exists = true;
 			}
@@ -651,13 +651,13 @@ internal class InstrumentEditorForm : FormBase
 		// instrument and leaves it where it is.
 		if (!exists)
 		{
-			instrumentInfos.Add(a);
+			instrumentInfos.Add(info);
 		}
 		this.RefreshState();
 
 		foreach (lorriRo.MapControls.InstrumentControl control in AppState.Instruments)
 		{
-			if (control.Info.Type != a.Type)
+			if (control.Info.Type != info.Type)
 				continue;
 			this.SelectControl(control);
 			if (exists)
