@@ -27,7 +27,7 @@ internal partial class AirportMapLayer : FormBase {
 
 //==============================================================
 
-	private static void OnFinalDraw(lorriRo.ImageLayerManager a) {
+	private static void OnFinalDraw(lorriRo.ImageLayerManager manager) {
 		AirportMapLayer uPopup = AirportMapLayer.ActiveInstance;
 		if (uPopup == null)	return;
 		// Redraw is skipped during a pinch, so the scale is not sampled mid-gesture.
@@ -36,21 +36,21 @@ internal partial class AirportMapLayer : FormBase {
 		// The scale is cached here for the pixel distances worked out in ResolveNearestWeather.
 		AirportMapLayer.ScaleDistance = AviationMap.Instance.ApproxDistancePerPixelX(AirportMapLayer.ActiveInstance.Position);
 
-		AirportMapLayer.ActiveInstance.DrawActiveMode(a);
+		AirportMapLayer.ActiveInstance.DrawActiveMode(manager);
 	} //	OnFinalDraw
 
 //==============================================================
 
-	private void ResolveNearestWeather(List<Weather.Metar.Stub> a, List<Weather.Taf.Stub> b, out lorriRo.Coordinate c, out PixelCount d) {
-		c = lorriRo.Coordinate.Null;
+	private void ResolveNearestWeather(List<Weather.Metar.Stub> metars, List<Weather.Taf.Stub> tafs, out lorriRo.Coordinate location, out PixelCount pixels) {
+		location = lorriRo.Coordinate.Null;
 
-		d = PixelCount.MaxValue;
+		pixels = PixelCount.MaxValue;
 		if (this.NearbyResults == null || 
 			this.NearbyResults.Count == 0)	return;
 
 		try {
-			this.MetarStub =		a.Count > 0?	a[0] : Weather.Metar.Stub.Null;
-			this.TafStub =		b.Count > 0?	b[0] : Weather.Taf.Stub.Null;
+			this.MetarStub =		metars.Count > 0?	metars[0] : Weather.Metar.Stub.Null;
+			this.TafStub =		tafs.Count > 0?	tafs[0] : Weather.Taf.Stub.Null;
 
 			if (this.TafStub.IsValid) {
 				// Active-change state is recomputed before the expiry check, so IsExpired reflects
@@ -89,18 +89,18 @@ internal partial class AirportMapLayer : FormBase {
 
 		// On an exception the stubs set so far are kept, and this still yields a location. If both
 		// stubs are null, the location is the TAF stub's location.
-		c = this.MetarStub.IsValid? this.MetarStub.Location : this.TafStub.Location;
+		location = this.MetarStub.IsValid? this.MetarStub.Location : this.TafStub.Location;
 
 		// Pixel offset of the chosen report from the tap, using the scale cached by OnFinalDraw. A
 		// zero or negative distance gives zero pixels, so a report at the tapped spot ranks as
 		// nearest.
-		Distance r = this.Position.FindDistance(c);
-		d = r.Feet <= 0? PixelCount.Zero : new PixelCount(r.Feet / AirportMapLayer.ScaleDistance.Feet);
+		Distance r = this.Position.FindDistance(location);
+		pixels = r.Feet <= 0? PixelCount.Zero : new PixelCount(r.Feet / AirportMapLayer.ScaleDistance.Feet);
 	} //	ResolveNearestWeather
 
 //==============================================================
 
-	private bool FilterAirportsWithFuelPrices(List<Airport.SearchResult> a) {
+	private bool FilterAirportsWithFuelPrices(List<Airport.SearchResult> results) {
 		if (!lorriRo.FBO.FuelPriceLayer.ShowFuelPrices)   return false;
 
 		lorriRo.FBO.FuelPriceLayer uPriceLayer = lorriRo.FBO.FuelPriceLayer.Instance;
@@ -108,17 +108,17 @@ internal partial class AirportMapLayer : FormBase {
 
 		Airport.SearchResult uFBO;
 		uint uAirportCode;
-		for (int i=0; i < a.Count; ++i) {
-			uFBO = a[i];
+		for (int i=0; i < results.Count; ++i) {
+			uFBO = results[i];
 			uAirportCode = lorriRo.NavDB.StaticString.ConvertString4ToUint32(uFBO.Airport.AirportCode);
 			foreach (var uFuelPriceData in lorriRo.FBO.FuelPriceLayer.Instance.DisplayedPricesInRenderedArea) {
                 if (uAirportCode != uFuelPriceData._AirportID) continue;
 			
 				// On the first airport whose code appears among the displayed prices, the caller's
 				// list is replaced by that single airport. The list is changed in place.
-				a.Clear();
+				results.Clear();
 
-				a.Add(uFBO);
+				results.Add(uFBO);
 				return true;
             }
         }
@@ -128,9 +128,9 @@ internal partial class AirportMapLayer : FormBase {
 
 //==============================================================
 
-	private List<List<lorriRo.Data.MetaDataResult>> GetAirspaceGroups(lorriRo.Coordinate a) {
+	private List<List<lorriRo.Data.MetaDataResult>> GetAirspaceGroups(lorriRo.Coordinate location) {
 		if (lorriRo.MET.Suas.ShowOnMap) {
-			List<List<lorriRo.Data.MetaDataResult>> uRawList = GroupMetaDataAt(a, lorriRo.MET.ActiveSuas.ClickableLayer);
+			List<List<lorriRo.Data.MetaDataResult>> uRawList = GroupMetaDataAt(location, lorriRo.MET.ActiveSuas.ClickableLayer);
 			// This is set before the null check and depends only on whether the SUA layer had
 			// hits.
 			this.IsCompactView = uRawList.Count > 0;
@@ -140,14 +140,14 @@ internal partial class AirportMapLayer : FormBase {
 			}
 		}
 
-		return GroupMetaDataAt(a, lorriRo.Map.VectorLayer.AirspaceLayers);
+		return GroupMetaDataAt(location, lorriRo.Map.VectorLayer.AirspaceLayers);
 	} //  GetAirspaceGroups
 
 //==============================================================
 
-	public static List<List<lorriRo.Data.MetaDataResult>> GroupMetaDataAt(lorriRo.Coordinate a, List<AviationMap.IClickableLayer> b) {
-		GeoRectangle rect = AppState.Map.CurrentMap.FindBoundingRectangle(a);
-		List<lorriRo.Data.MetaDataResult> uRawList = new List<lorriRo.Data.MetaDataResult>(AppState.Map.GetMetaData(rect, false, b).ToFlatList());
+	public static List<List<lorriRo.Data.MetaDataResult>> GroupMetaDataAt(lorriRo.Coordinate location, List<AviationMap.IClickableLayer> layers) {
+		GeoRectangle rect = AppState.Map.CurrentMap.FindBoundingRectangle(location);
+		List<lorriRo.Data.MetaDataResult> uRawList = new List<lorriRo.Data.MetaDataResult>(AppState.Map.GetMetaData(rect, false, layers).ToFlatList());
 		if (uRawList.Count > 0) {
 			// The loop walks backward so RemoveAt does not skip the next element.
 			for (int y = uRawList.Count - 1; y >= 0; --y) {
@@ -169,7 +169,7 @@ internal partial class AirportMapLayer : FormBase {
 					GeoRectangle uRectangle = new GeoRectangle(uPart.Points);
 					// A shape is kept only if one of its parts actually contains the tap. The
 					// bounding rectangle alone is not enough.
-					if (!lorriRo.GeoPoly.ContainsCoordinate(a, uRectangle, uPart.Points))	continue;
+					if (!lorriRo.GeoPoly.ContainsCoordinate(location, uRectangle, uPart.Points))	continue;
 					
 					uIsOnMap = true;
 					break;
@@ -185,7 +185,7 @@ internal partial class AirportMapLayer : FormBase {
 
 		// Only the first layer's name is checked, so b must not be empty. For sectional layers
 		// each hit becomes its own group, with no merging by name.
-		if (b[0].ToString().Contains("Sectional")) {
+		if (layers[0].ToString().Contains("Sectional")) {
 			uResult = new List<List<lorriRo.Data.MetaDataResult>>();
 
 			foreach (var uData in uRawList) {
@@ -226,38 +226,38 @@ internal partial class AirportMapLayer : FormBase {
 
 //==============================================================
 
-	public static lorriRo.NavDB.FixInfo FindNearestFix(lorriRo.Coordinate a, out lorriRo.NavDB.FixInfo b, out PixelCount c) {
+	public static lorriRo.NavDB.FixInfo FindNearestFix(lorriRo.Coordinate location, out lorriRo.NavDB.FixInfo nearest, out PixelCount pixels) {
 		Distance uBestDist = Distance.MaxValue;
 
-		b = null;
+		nearest = null;
 
-		c = PixelCount.MaxValue;
+		pixels = PixelCount.MaxValue;
 
 		PixelCount uSearchPixels = (AppState.AppSettings.ShowFixesOnMap)? PixelCount.Far : PixelCount.Standard;
 
-		Distance uDimmestMapWidth = AppState.Map.ApproxDistancePerPixelX(a);
+		Distance uDimmestMapWidth = AppState.Map.ApproxDistancePerPixelX(location);
 
 		if (NavDB.NavaidLayer.Instance != null && NavDB.NavaidLayer.Instance.FixesFound.Count > 0) {
 			foreach (var uFixData in NavDB.NavaidLayer.Instance.FixesFound) {
-				Distance uDist = lorriRo.Utilities.Geo.FindDistance(uFixData.ObjectLocation, a, false);
+				Distance uDist = lorriRo.Utilities.Geo.FindDistance(uFixData.ObjectLocation, location, false);
 				if (uDist >= uBestDist)   continue;
 
 				uBestDist = uDist;
-				b = uFixData.Fix;
+				nearest = uFixData.Fix;
 			}
 		} else {
 			// Without a rendered fix list, the database is searched with the wide radius
 			// regardless of the fix display setting. The same radius also gates the result below.
 			uSearchPixels = PixelCount.Far;
-			List<lorriRo.NavDB.FixInfo.SearchResult> uResults = NavDB.Find.FixesByLocation(a, uSearchPixels, 1);
+			List<lorriRo.NavDB.FixInfo.SearchResult> uResults = NavDB.Find.FixesByLocation(location, uSearchPixels, 1);
 			if (uResults.Count > 0) {
-				b = uResults[0].Fix;
+				nearest = uResults[0].Fix;
 			}
 		}
 
-		if (b == null)	return b;
+		if (nearest == null)	return nearest;
 
-		uBestDist = a.FindDistance(b.Location);
+		uBestDist = location.FindDistance(nearest.Location);
 
 		// Up to 40 ft is subtracted before conversion, clamped at zero so the pixel count never
 		// goes negative.
@@ -265,23 +265,23 @@ internal partial class AirportMapLayer : FormBase {
 
 		// Distance to pixels, rounded to nearest by adding half a pixel's width first. Example:
 		// 1000 ft at 300 ft per pixel gives (1000 + 150) / 300 = 3 pixels.
-		c = new PixelCount((uBestDist.Feet + (uDimmestMapWidth.Feet >> 1)) / uDimmestMapWidth.Feet);
+		pixels = new PixelCount((uBestDist.Feet + (uDimmestMapWidth.Feet >> 1)) / uDimmestMapWidth.Feet);
 
 		// A fix beyond the search radius counts as no hit, and both outputs are reset.
-		if (c.Value <= uSearchPixels.Value)		return b;
+		if (pixels.Value <= uSearchPixels.Value)		return nearest;
 
-		c = PixelCount.MaxValue;
-		b = null;
+		pixels = PixelCount.MaxValue;
+		nearest = null;
 
-		return b;
+		return nearest;
 	} //	FindNearestFix
 
 //==============================================================
 
-	public NavDB.NavaidInfo FindNearestNavaid(lorriRo.Coordinate a, out NavDB.NavaidInfo b, out PixelCount c) {
-		c = PixelCount.MaxValue;
+	public NavDB.NavaidInfo FindNearestNavaid(lorriRo.Coordinate location, out NavDB.NavaidInfo nearest, out PixelCount pixels) {
+		pixels = PixelCount.MaxValue;
 
-		b = null;
+		nearest = null;
 
 		Distance uBestDist = Distance.MaxValue;
 		
@@ -291,42 +291,42 @@ internal partial class AirportMapLayer : FormBase {
 			return new NavDB.NavaidInfo();
 		}
 
-		if (a.IsValid) {
-			Distance uSearchDist = NavDB.Find.ConvertPixelsToDist(a, PixelCount.Far);
+		if (location.IsValid) {
+			Distance uSearchDist = NavDB.Find.ConvertPixelsToDist(location, PixelCount.Far);
 
 			// Below 60000 ft, the search distance is raised to 10 NM so that close zoom still
 			// finds a navaid.
 			if (uSearchDist.Feet < 60000) uSearchDist = Distance.FromNauticalMiles(10);
 
-			List<NavDB.NavaidInfo.SearchResult> uResults = NavDB.Find.NavaidsByLocation(a, uSearchDist, 1, false);
+			List<NavDB.NavaidInfo.SearchResult> uResults = NavDB.Find.NavaidsByLocation(location, uSearchDist, 1, false);
 			if (uResults.Count > 0) {
-				b = uResults[0].Navaid;
+				nearest = uResults[0].Navaid;
 
-				Distance uDimmestMapWidth = AppState.Map.ApproxDistancePerPixelX(a);
-				uBestDist = a.FindDistance(b.Location);
+				Distance uDimmestMapWidth = AppState.Map.ApproxDistancePerPixelX(location);
+				uBestDist = location.FindDistance(nearest.Location);
 
-				c = new PixelCount((uBestDist.Feet + (uDimmestMapWidth.Feet >> 1)) / uDimmestMapWidth.Feet);
+				pixels = new PixelCount((uBestDist.Feet + (uDimmestMapWidth.Feet >> 1)) / uDimmestMapWidth.Feet);
 			}
 		}
 
-		if (b == null) {
+		if (nearest == null) {
 			// The caller always gets a non-null navaid. A blank one means none was found, with c
 			// left at MaxValue.
-			b = new NavDB.NavaidInfo();
+			nearest = new NavDB.NavaidInfo();
 		}
 
-		return b;
+		return nearest;
 	} //	FindNearestNavaid
 
 //==============================================================
 
-	public static List<lorriRo.Adsb.Messages.TrafficReport> FindTrafficAtPoint(Point a, out lorriRo.Adsb.Messages.TrafficReport b, out PixelCount c) {
+	public static List<lorriRo.Adsb.Messages.TrafficReport> FindTrafficAtPoint(Point point, out lorriRo.Adsb.Messages.TrafficReport nearest, out PixelCount pixels) {
 		TrafficContext uSelf = new TrafficContext();
 
-		uSelf.ClickPoint = a;
+		uSelf.ClickPoint = point;
 
-		b = null;
-		c = PixelCount.MaxValue;
+		nearest = null;
+		pixels = PixelCount.MaxValue;
 
 		// Ground traffic is included only at zoom level 10 and above.
 		uSelf.IncludeGround = AviationMap.Instance.ZoomLevel >= 10;
@@ -349,8 +349,8 @@ internal partial class AirportMapLayer : FormBase {
 		}
 
 		if (uSelf.Matches.Count > 0) {
-			b = uSelf.Matches[0];
-			c = new PixelCount(b.PixelsFromClickPoint);
+			nearest = uSelf.Matches[0];
+			pixels = new PixelCount(nearest.PixelsFromClickPoint);
 		}
 
 		return uSelf.Matches;
