@@ -28,24 +28,24 @@ internal partial class AirportMapLayer : FormBase
             UpdateShapeInfo();
         }
 
-        void AppendAirspaceText(System.Text.StringBuilder a, List<MetaDataResult> b)
+        void AppendAirspaceText(System.Text.StringBuilder text, List<MetaDataResult> results)
         {
             // An empty list appends nothing and leaves the builder untouched.
-            if (b.Count == 0)
+            if (results.Count == 0)
             {
                 return;
             }
             // Sorting and filtering happen before text is appended, and they change b itself, so
             // the caller's list comes back reordered.
-            lorriRo.Airspace.Processing.SortAndFilterAltitudes(b);
+            lorriRo.Airspace.Processing.SortAndFilterAltitudes(results);
 
             // The first entry is appended with the flag true and every later one with false, so
             // only the first result gets the leading form.
-            lorriRo.Airspace.Processing.AppendText(b[0], a, true);
+            lorriRo.Airspace.Processing.AppendText(results[0], text, true);
 
-            for (int i = 1; i < b.Count; i++)
+            for (int i = 1; i < results.Count; i++)
             {
-                lorriRo.Airspace.Processing.AppendText(b[i], a, false);
+                lorriRo.Airspace.Processing.AppendText(results[i], text, false);
             }
         }
 
@@ -137,9 +137,9 @@ internal partial class AirportMapLayer : FormBase
         lorriRo.Angle? Bearing = null;
         bool isRouteEmpty;
 
-        public static OverlayBase Create(AirportMapLayer a)
+        public static OverlayBase Create(AirportMapLayer owner)
         {
-            return new DefaultView(a);
+            return new DefaultView(owner);
         }
 
         public lorriRo.NavDB.NavaidInfo SelectedNavaid
@@ -158,8 +158,8 @@ internal partial class AirportMapLayer : FormBase
             }
         }
 
-        DefaultView(AirportMapLayer a)
-            : base(a, GreenBrush)
+        DefaultView(AirportMapLayer owner)
+            : base(owner, GreenBrush)
         {
             if (Owner.Destination != null)
             {
@@ -458,11 +458,11 @@ internal partial class AirportMapLayer : FormBase
             PhraseLabel.Text = gbPhraseInfo.GeohashPhrase;
         }
 
-        void DrawLocationImage(ControlBase a, Graphics b, Bitmap c, System.Drawing.Point d)
+        void DrawLocationImage(ControlBase control, Graphics graphics, Bitmap bitmap, System.Drawing.Point offset)
         {
             var bc = Owner.Destination.IconType.Icon.Bitmap.Bitmap;
-            System.Drawing.Rectangle dest = new System.Drawing.Rectangle(a.Left + 3, a.Top + 4, bc.Width, bc.Height);
-            b.DrawImage(bc, dest);
+            System.Drawing.Rectangle dest = new System.Drawing.Rectangle(control.Left + 3, control.Top + 4, bc.Width, bc.Height);
+            graphics.DrawImage(bc, dest);
         }
 
         public override void OnClosed()
