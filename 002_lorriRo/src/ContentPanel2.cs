@@ -137,15 +137,15 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		return touchDriven ? CollapsedMargin : ExpandedMargin;
 	}
 
-	public T AddElement<T>(T a) where T : ControlBase {
-		return AttachElement(a) as T;
+	public T AddElement<T>(T control) where T : ControlBase {
+		return AttachElement(control) as T;
 	}
 
-	public T AddControl<T>(T a) where T : ControlBase {
-		return AttachElement(a) as T;
+	public T AddControl<T>(T control) where T : ControlBase {
+		return AttachElement(control) as T;
 	}
 
-	public T AddChild<T>(T a) where T : ControlBase { return AddControl(a); }
+	public T AddChild<T>(T control) where T : ControlBase { return AddControl(control); }
 	public bool KeypadShown { get; set; }
 
 	// Other names callers use for members above.
@@ -166,7 +166,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		RequestRedraw( "ShowMessage" );
 		return label;
 	}
-	public T Add<T>(T a) where T : ControlBase { return AddControl(a); }
+	public T Add<T>(T control) where T : ControlBase { return AddControl(control); }
 
 	public ControlBase AttachElement( ControlBase uiElement ) {
 		// lastElement is the element with the greatest Bottom + 5, which becomes ContentBottom. On a
@@ -214,13 +214,13 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 	}
 
-	void OnScrollDragStarted( ImageScrollBar a ) {
+	void OnScrollDragStarted( ImageScrollBar scrollBar ) {
 		if ( scrollVelocity != 0.0f ) {
 			scrollVelocity = 0.0f;
 		}
 	}
 
-	void OnScrollDragEnded( ImageScrollBar a ) {
+	void OnScrollDragEnded( ImageScrollBar scrollBar ) {
 		RequestRedraw( "SnapToBound" );
 	}
 
@@ -392,7 +392,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		dragStartY = nY;
 	}
 
-	protected virtual void OnPressEnded( lorriRo.Time e, int nX, int nY ) {
+	protected virtual void OnPressEnded( lorriRo.Time time, int nX, int nY ) {
 		isMultiTouch = false;
 
 		if ( scrollBarDragging ) {
@@ -407,7 +407,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			CheckPendingGesture();
 		}
 		// A finger that rested more than 250 ms before lifting starts no fling.
-		if ( e.Milliseconds - lastMoveTime.Milliseconds > 250 ) {
+		if ( time.Milliseconds - lastMoveTime.Milliseconds > 250 ) {
 			scrollVelocity = 0.0f;
 		}
 		if ( Math.Abs( scrollVelocity ) < StopThreshold ) {
@@ -430,7 +430,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 	}
 
-	protected virtual void OnPressMoved( lorriRo.Time e, int nX, int nY ) {
+	protected virtual void OnPressMoved( lorriRo.Time time, int nX, int nY ) {
 		if ( isMultiTouch ) {
 			return;
 		}
@@ -453,7 +453,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 		int dY = dragStartY - nY;
 		ViewportOffset = dragStartOffset + dY;
-		TrackVelocity( e, nX, nY );
+		TrackVelocity( time, nX, nY );
 	}
 
 	void CheckPendingGesture() {
@@ -489,7 +489,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	/// <summary>The Enter key was pressed in the panel.</summary>
 	public event Action EnterPressed;
 
-	private void TrackVelocity( lorriRo.Time e, int nX, int nY ) {
+	private void TrackVelocity( lorriRo.Time time, int nX, int nY ) {
 		isFlinging = false;
 
 		Time.UpdateApplicationTime();
@@ -498,7 +498,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 		int tickCountNow = Environment.TickCount;
 
-		int nElapsedValue = ( int ) ( e.Milliseconds - lastMoveTime.Milliseconds );
+		int nElapsedValue = ( int ) ( time.Milliseconds - lastMoveTime.Milliseconds );
 
 		// Some devices or configurations will generate movement without elapsed time, such as
 		// the mouse. We have no velocity information without any time element.
@@ -541,7 +541,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		lastPoint = new System.Drawing.Point( nX, nY );
 
 		lastDeltaY = nTransY2;
-		lastMoveTime = e;
+		lastMoveTime = time;
 		lastElapsed = nElapsedValue;
 	}
 
@@ -956,7 +956,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 
 
-	private void HandleMouseWheel( object a, MouseWheelEventArgs args ) {
+	private void HandleMouseWheel( object sender, MouseWheelEventArgs args ) {
 		// Turning the wheel against the current motion first stops it. Otherwise each notch adds
 		// one step to the velocity. Wheel-up moves the offset toward 0.
 		if ( args.Delta > 0 ) {
