@@ -28,7 +28,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         public string title;
         public string rawText;
 
-        public TafEntry(string p, ThemeBrush c) { title = p; style = c; }
+        public TafEntry(string titleText, ThemeBrush brush) { title = titleText; style = brush; }
     }
 
     public class MetarEntry
@@ -40,7 +40,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         public string metarText;
         public string rawDisplay;
 
-        public MetarEntry(string p, ThemeBrush c) { title = p; style = c; }
+        public MetarEntry(string titleText, ThemeBrush brush) { title = titleText; style = brush; }
     }
 
     private struct PirepEntry
@@ -146,11 +146,11 @@ internal partial class WeatherBriefingForm : InfoFormBase
         private set { _AID = value; }
     }
 
-    public WeatherBriefingForm(IForm owner, AdsbDevice ad, Coordinate c) :
+    public WeatherBriefingForm(IForm owner, AdsbDevice ad, Coordinate position) :
         base(owner, false)
     {
         adsbinstance = ad;
-        Position = c;
+        Position = position;
         InitializeComponents();
         // Runs after InitializeComponents, so the base layout is built with the full label width
         // and only later rows use the narrower one.
@@ -349,7 +349,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         pmen.Show();
     }
 
-    private void ToggleRawFormat(Coordinate a, Point b, Point c)
+    private void ToggleRawFormat(Coordinate location, Point point, Point menuPoint)
     {
         AppState.AppSettings.ShowWxRawFormat = !AppState.AppSettings.ShowWxRawFormat;
         AppState.AppSettings.Save();
@@ -360,10 +360,10 @@ internal partial class WeatherBriefingForm : InfoFormBase
         SetVisibility(true);
         ContentPanel.ShowNotice(StringTable.Lookup(230642));
         // Reopens the options menu at the same point so its check mark shows the new state.
-        OnOptionsClick(optionsButton, c);
+        OnOptionsClick(optionsButton, menuPoint);
     }
 
-    private void SetTextFormat(Coordinate a, Point b, string format)
+    private void SetTextFormat(Coordinate location, Point point, string format)
     {
         // Choosing the current format does nothing. Otherwise the dialog is closed and reopened so
         // every row is rebuilt in the new format.
@@ -374,7 +374,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         AppServices.AppSettings.ShowWeatherBriefing(null, adsbinstance, Position);
     }
 
-    private void OnRefreshClick(Coordinate a, Point b, object c)
+    private void OnRefreshClick(Coordinate location, Point point, object tag)
     {
         Time now = Time.ApplicationTime;
         AppState.MapEventRouter.NextUpdateTime = now;
