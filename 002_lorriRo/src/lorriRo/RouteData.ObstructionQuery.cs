@@ -32,16 +32,12 @@ namespace lorriRo
 				tree.Search(dfl, ref foundObstructions);
 
 				if (foundObstructions.Count > 0) {
-					var t4		 = this;
-					var t4_norm  = normalizedStartDistance;
-					var t4_range = normalizedDistanceSpan;
-					var t4_dfl   = dfl;
 					lorriRo.Lock.Execute(Lock, "Obstructions.Add", () => {
-						t4._add(t4_dfl, t4_norm, t4_range);
+						_add(dfl, normalizedStartDistance, normalizedDistanceSpan);
 
-						if (t4.applySpacingFilter) {
-							if (t4.FilteredList.Count > 0) {
-								t4._advanceSpacing(DefaultNormalizedObstructionSpacing);
+						if (applySpacingFilter) {
+							if (FilteredList.Count > 0) {
+								_advanceSpacing(DefaultNormalizedObstructionSpacing);
 							}
 						}
 					});
