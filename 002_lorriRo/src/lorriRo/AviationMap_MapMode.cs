@@ -256,8 +256,8 @@ namespace lorriRo
           retval.SetVectorLayerConfig(VectorLayerType.Hydro, 19);
         else
         {
-          var tmp = retval.SetVectorLayerConfig(VectorLayerType.NorthAmerica, false);
-          var tmp2 = retval.SetVectorLayerConfig(VectorLayerType.Water, 20, 0, 99);
+          retval.SetVectorLayerConfig(VectorLayerType.NorthAmerica, false);
+          retval.SetVectorLayerConfig(VectorLayerType.Water, 20, 0, 99);
         }
 
         retval.SetVectorLayerConfig(VectorLayerType.Procedures, true, 8, 20);
