@@ -451,22 +451,22 @@ namespace lorriRo.Data
         {
             // With the last argument true, an out-of-range value is replaced by the default, not
             // clamped. A speed of 0 becomes 100 kt, not 10.
-            CruiseSpeedKnots = (int)ValidateVariable(CruiseSpeedKnots, 10, 9999, 100, true);
-            ClimbSpeedKnots = (int)ValidateVariable(ClimbSpeedKnots, 10, 9999, 100, true);
-            DescendSpeedKnots = (int)ValidateVariable(DescendSpeedKnots, 10, 9999, 100, true);
+            CruiseSpeedKnots = ValidateVariable(CruiseSpeedKnots, 10, 9999, 100, true);
+            ClimbSpeedKnots = ValidateVariable(ClimbSpeedKnots, 10, 9999, 100, true);
+            DescendSpeedKnots = ValidateVariable(DescendSpeedKnots, 10, 9999, 100, true);
 
             // Zero or negative means "not set" and is kept as 0 instead of being forced to a
             // default.
             if (BestGlideSpeedKnots > 0)
-                BestGlideSpeedKnots = (int)ValidateVariable(BestGlideSpeedKnots, 10, 9999, 70, true);
+                BestGlideSpeedKnots = ValidateVariable(BestGlideSpeedKnots, 10, 9999, 70, true);
             else
                 BestGlideSpeedKnots = 0;
 
             // Glide ratio is the one value that is clamped, so 150 becomes 99.9 rather than 8.
             GlideRatio = ValidateVariable(GlideRatio, 0.1, 99.9, 8.0, false);
 
-            ClimbRateFPM = (int)ValidateVariable(ClimbRateFPM, 10, 9999, 250, true);
-            DescentRateFPM = (int)ValidateVariable(DescentRateFPM, 10, 9999, 500, true);
+            ClimbRateFPM = ValidateVariable(ClimbRateFPM, 10, 9999, 250, true);
+            DescentRateFPM = ValidateVariable(DescentRateFPM, 10, 9999, 500, true);
 
             // The climb rate must be at least 1% of the horizontal distance per minute. At 100 kt
             // that is about 101 fpm. This runs after the speeds are validated, so it uses the
@@ -482,7 +482,7 @@ namespace lorriRo.Data
             Speed cSpeed = Speed.FromKnots(DescendSpeedKnots);
 
             Distance PerMinuteSpeed = cSpeed.ToDistancePerMinute();  // How far will this slide in a minute?
-            int MiniumumDefaultDescend = (int)(PerMinuteSpeed.Feet / 100);  
+            int MiniumumDefaultDescend = PerMinuteSpeed.Feet / 100;  
 
             if (DescentRateFPM < MiniumumDefaultDescend)
                 DescentRateFPM = MiniumumDefaultDescend;
@@ -493,8 +493,8 @@ namespace lorriRo.Data
             DescentBurnRate = ValidateVariable(DescentBurnRate, 0.2, 9999, 5.5, true);
             FuelCapacity = ValidateVariable(FuelCapacity, 0.5, 99999, 25.0, true);
 
-            MinRunwayLength = (int)ValidateVariable(MinRunwayLength, 5, 50000, 700, true);
-            ServiceCeiling = (int)ValidateVariable(ServiceCeiling, 100, 99999, 15000, true);
+            MinRunwayLength = ValidateVariable(MinRunwayLength, 5, 50000, 700, true);
+            ServiceCeiling = ValidateVariable(ServiceCeiling, 100, 99999, 15000, true);
         }
 
 

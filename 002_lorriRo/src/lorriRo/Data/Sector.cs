@@ -89,7 +89,7 @@ namespace lorriRo.Data
 			Coordinate result = default(Coordinate);
 			// Half a sector: the sector spans four cells of 2^shift base units, so the midpoint is
 			// 2^(shift+1) from the minimum.
-			int halfSector = 1 << (int)(this.BitShiftSubSectorIndex + 1);
+			int halfSector = 1 << (this.BitShiftSubSectorIndex + 1);
 			result = this.MinimumCoordinate + baseOffset;
 			result.Latitude.BaseUnits += halfSector;
 			int centerLongitudeUnits = result.Longitude.BaseUnits + halfSector;
