@@ -125,8 +125,8 @@ namespace lorriRo
             }
             // Clears both hour and minute before they are rewritten.
             this.CodedValue &= 0xFFFF0000;
-            CodedValue = (uint)(CodedValue | (hours << 11)); // set hour
-            CodedValue = (uint)(CodedValue | (uint)minutes);
+            CodedValue = CodedValue | (hours << 11); // set hour
+            CodedValue = CodedValue | (uint)minutes;
         }
 
         /// <summary>
@@ -266,8 +266,8 @@ namespace lorriRo
 
         static uint Compute(DateTime a)
         {
-            var year = (uint)((uint)a.Year - 2000U);
-            var month = (uint)((uint)a.Month);
+            var year = (uint)a.Year - 2000U;
+            var month = (uint)a.Month;
             var day = (uint)a.Day;
             var hour = (uint)a.Hour;
             var minute = (uint)a.Minute;
