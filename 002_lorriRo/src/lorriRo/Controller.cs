@@ -403,7 +403,7 @@ namespace lorriRo
                     {
                         // The buffer is allocated lazily and once, with 0x4000 bytes past
                         // cacheBufferSize.
-                        this.buffer = (byte*)(void*)(IntPtr)Platform.MemoryManager.VirtualAllocAndLockWrap(cacheBufferSize + 0x4000, StringTable.Lookup(54172));
+                        this.buffer = (byte*)(void*)Platform.MemoryManager.VirtualAllocAndLockWrap(cacheBufferSize + 0x4000, StringTable.Lookup(54172));
                         if (cachedBufferStart == null)
                         {
                             // The shared tail is zeroed only on the first allocation: 0x1000 ints

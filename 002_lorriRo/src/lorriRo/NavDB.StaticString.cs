@@ -185,7 +185,7 @@ namespace lorriRo
             {
 
                 if (!isInitialized)
-                    CharBuffer = (byte*)(void*)(IntPtr)Platform.MemoryManager.VirtualAllocAndLockWrap(bufferBaseSize + 100, StringTable.Lookup(1449));
+                    CharBuffer = (byte*)(void*)Platform.MemoryManager.VirtualAllocAndLockWrap(bufferBaseSize + 100, StringTable.Lookup(1449));
                 isInitialized = true;
             }
 

@@ -115,7 +115,7 @@ namespace lorriRo
                         bufferBaseSize
                     });
                     int newSize = bufferBaseSize + 1048576;
-                    byte* newBuffer = (byte*)(void*)(IntPtr)Platform.MemoryManager.VirtualAllocAndLockWrap(newSize + 100, "NavDB.StaticString.AllocateNewBuffer()");
+                    byte* newBuffer = (byte*)(void*)Platform.MemoryManager.VirtualAllocAndLockWrap(newSize + 100, "NavDB.StaticString.AllocateNewBuffer()");
                     Platform.Instance.MemoryCopy((IntPtr)(void*)newBuffer, (IntPtr)(void*)CharBuffer, (uint)bufferBaseSize);
                     CharBuffer = newBuffer;
                     bufferBaseSize = newSize;
