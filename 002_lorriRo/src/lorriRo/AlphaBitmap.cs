@@ -1381,10 +1381,10 @@ namespace lorriRo
 				uint previousR = (c565 >> 16) & 0x0000ff;
 				uint r = (previousR);
 
-				uint g = (uint)((c565 >>8) & 255);
+				uint g = (c565 >>8) & 255;
 
 				uint previousB = (c565 & 255) ;
-				uint b = (uint)(previousB);
+				uint b = previousB;
 
 				Color c = Color.FromArgb((int)r, (int)g, (int)b);
 

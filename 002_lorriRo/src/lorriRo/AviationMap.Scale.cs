@@ -306,7 +306,7 @@ namespace lorriRo
                 if (clearImage || !isZooming)
                 {
                     ImageUtility.ClearImage(mergedScan0, mergedImage.Size,
-                        (System.Drawing.Color) ImageManager.BackgroundColor);
+                        ImageManager.BackgroundColor);
                 }
                 if (doIt)
                 {

@@ -233,7 +233,7 @@ namespace lorriRo
 
         public static Coordinate1 FromDegrees(double degrees)
         {
-            return Coordinate1.FromBaseUnits((int)Math.Round((double)(degrees * Coordinate1.BaseUnitsPerDegree)));
+            return Coordinate1.FromBaseUnits((int)Math.Round(degrees * Coordinate1.BaseUnitsPerDegree));
         }
 
         public static Coordinate1 FromDegrees(int degrees)

@@ -215,7 +215,7 @@ namespace lorriRo
             {
                 // The write order (ID, flags, location) must match Deserialize. GetByteSize
                 // reports 16 bytes, so the location is expected to take 10.
-                writer.Write((uint)this._AirportID);
+                writer.Write(this._AirportID);
                 writer.Write(this.bitFlags);
                 this.Location.SerializeBaseUnits(writer);
             }

@@ -2289,7 +2289,7 @@ namespace lorriRo
                 }
                 else if (lorriRo.Adsb.AdsbDevice.Playback != null)
                 {
-                    feetPerMinute /= (float)lorriRo.Adsb.AdsbDevice.Playback.PlaybackSpeed;
+                    feetPerMinute /= lorriRo.Adsb.AdsbDevice.Playback.PlaybackSpeed;
                 }
 
                 int roundedFpm = 0;

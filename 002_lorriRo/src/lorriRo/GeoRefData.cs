@@ -92,7 +92,7 @@ namespace lorriRo
                 {
                     // A count of -1 marks a null list, which BinDeserialize tells apart from an
                     // empty list (count 0).
-                    writer.Write((int)(-1));
+                    writer.Write(-1);
                 }
             }
 

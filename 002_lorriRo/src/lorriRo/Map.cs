@@ -815,7 +815,7 @@ namespace lorriRo
                 {
                     this.scaleEquiv = value;
                     // Pixel size is one hundredth of the scale, rounded: 2550 gives 26.
-                    this.PixelSize_Inches = (int) Math.Round((double) (0.01 * this.scaleEquiv));
+                    this.PixelSize_Inches = (int) Math.Round(0.01 * this.scaleEquiv);
                     if (Constants.Width > Constants.Height)
                     {
                         this.MinScreenDimension_Nm10 = this.PixelSize_Inches * Constants.Height;

@@ -898,8 +898,8 @@ namespace lorriRo
 					Projection.CoordToScreenXY_Precise(geoRect.TopRightPoint, out p1.X, out p1.Y);
 					var y = new IntegerFloats.Scalar14(p1.Y._Units - p0.Y._Units);
 					var x = new IntegerFloats.Scalar14(p1.X._Units - p0.X._Units);
-					lonStepY = (double) y.Value / width.BaseUnits;
-					lonStepX = (double) x.Value / width.BaseUnits;
+					lonStepY = y.Value / width.BaseUnits;
+					lonStepX = x.Value / width.BaseUnits;
 					var lonSampleCount = width.BaseUnits >> SampleSpacingPow2;
 					y._Units = y._Units / lonSampleCount;
 					x._Units = x._Units / lonSampleCount;
@@ -939,8 +939,8 @@ namespace lorriRo
 						var stepY = new IntegerFloats.Scalar14(next.Y._Units - sample.Y._Units);
 						var stepX = new IntegerFloats.Scalar14(next.X._Units - sample.X._Units);
 						rowSamples[sampleCount++] = sample;
-						var yCoordinate1 = (double) stepY.Value * idealSpacingCoordinate1;
-						var xCoordinate1 = (double) stepX.Value * idealSpacingCoordinate1;
+						var yCoordinate1 = stepY.Value * idealSpacingCoordinate1;
+						var xCoordinate1 = stepX.Value * idealSpacingCoordinate1;
 						rowStepYValues.Add(yCoordinate1);
 						rowStepXValues.Add(xCoordinate1);
 					}

@@ -225,7 +225,7 @@ namespace lorriRo {
 
                         // The record count arrives as the list capacity, so the caller must
                         // presize the list to exactly the number of stored headers.
-                        int cnt = (int)headers.Capacity;
+                        int cnt = headers.Capacity;
                         for(int i = 0; i < cnt;i++) {
                             // Same layout as Header.Serialize: a uint name, then latitude and
                             // longitude as two Int32 base-unit values.

@@ -384,7 +384,7 @@ namespace lorriRo
 
                 var relAltitude = routeAltitude - groundElevation;
                 var alertType = DetermineAlertType(segment, relAltitude, segmentType, previousWaypoint);
-                packedData = ((uint)alertType << 28) + (uint)((uint)(distanceFromSegmentStart.Feet) & ~0xF0000000);
+                packedData = ((uint)alertType << 28) + ((uint)(distanceFromSegmentStart.Feet) & ~0xF0000000);
                 GroundElevation = groundElevation;
             }
 

@@ -29,7 +29,7 @@ namespace lorriRo
 
 					// render dot to designate wind direction
 					var angle = metar.Winds == null ? Angle.Null : metar.Winds.Winddir;
-					int windSpeed = metar.Winds != null ? (int)metar.Winds.WindSpeed : -1;
+					int windSpeed = metar.Winds != null ? metar.Winds.WindSpeed : -1;
 					int degrees = angle.IsValid ? angle.Degrees360 : -1;
 					int dx, dy;
 
