@@ -1143,8 +1143,7 @@ namespace lorriRo
 				uint newG = (((srcG * (uint)alphaFactor + destG * inverseAlpha) >> 8));
 				uint newB = (((srcB * (uint)alphaFactor + destB * inverseAlpha) >> 8));
 
-				uint finalPixel = (newR << 16) | (newG << 8) | (newB) | 0xff000000;
-				return finalPixel;
+				return (newR << 16) | (newG << 8) | (newB) | 0xff000000;
 			}
 
 			public unsafe Bitmap GenerateBitmap(string name)
@@ -1365,8 +1364,7 @@ namespace lorriRo
 				uint g = c.G;
 				uint b = c.B;
 				// Packs R, G and B into bits 16-23, 8-15 and 0-7, leaving the top byte zero.
-				uint result = (r << 16) | (g << 8) | b;
-				return result;
+				return (r << 16) | (g << 8) | b;
 			}
 
 			public static Color ConvertColor565ToColor(uint c565)

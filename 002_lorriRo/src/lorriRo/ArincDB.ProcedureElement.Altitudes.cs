@@ -348,11 +348,11 @@ namespace lorriRo
                     // termination use a hint of 40 feet per knot of the current profile's cruise
                     // speed, for example 120 kt gives 4800 feet. That hint comes from
                     // AircraftProfile.Current, not from acp.
-                    case PathAndTermination.FA: case PathAndTermination.CA: case PathAndTermination.VA: { Coordinate ret = ComputeLocation(wp, acp, distSinceTakeOff, takeOffAlt, Distance.Null, out distFromPrevWP); return ret; }
-                    case PathAndTermination.FM: case PathAndTermination.VM: { Coordinate ret = ComputeLocation(wp, acp, distSinceTakeOff, takeOffAlt, Distance.FromFeet(AircraftProfile.Current.CruiseSpeedKnots * 40), out distFromPrevWP); return ret; }
+                    case PathAndTermination.FA: case PathAndTermination.CA: case PathAndTermination.VA: return ComputeLocation(wp, acp, distSinceTakeOff, takeOffAlt, Distance.Null, out distFromPrevWP);
+                    case PathAndTermination.FM: case PathAndTermination.VM: return ComputeLocation(wp, acp, distSinceTakeOff, takeOffAlt, Distance.FromFeet(AircraftProfile.Current.CruiseSpeedKnots * 40), out distFromPrevWP);
                     case PathAndTermination.CI: case PathAndTermination.VI: return CalculateTurnExitFix(wp, acp, distSinceTakeOff, takeOffAlt, out distFromPrevWP);
                     case PathAndTermination.VR: return CalculateTurnExitFix(wp, acp, distSinceTakeOff, takeOffAlt, out distFromPrevWP);
-                    case PathAndTermination.PI: { Coordinate ret = CalculateTurnEndFix(wp, acp, distSinceTakeOff, takeOffAlt, out distFromPrevWP, wpList, ref listIndex); return ret; }
+                    case PathAndTermination.PI: return CalculateTurnEndFix(wp, acp, distSinceTakeOff, takeOffAlt, out distFromPrevWP, wpList, ref listIndex);
                     case PathAndTermination.FD: case PathAndTermination.CD: case PathAndTermination.VD: return CalculateIntersectionFix(wp, acp, distSinceTakeOff, takeOffAlt, out distFromPrevWP);
                     // Leg types not listed here get a zero distance and a null location.
                     default: distFromPrevWP = Distance.Zero; break;

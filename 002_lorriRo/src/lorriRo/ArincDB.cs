@@ -203,8 +203,7 @@ namespace lorriRo {
       if (i < 0)
         return name;
 
-      var ret = name.Substring(0, i);
-      return ret;
+      return name.Substring(0, i);
     }
 
     private static void IndexFixNames(params string[] args) {
