@@ -404,8 +404,7 @@ namespace lorriRo
                                 mostRecentCache = list[0];
                             }
                         }
-                        var result = mostRecentCache;
-                        return result;
+                        return mostRecentCache;
                     }
                 }
                 public PlateSetData(NavDB.StaticString airportCode)

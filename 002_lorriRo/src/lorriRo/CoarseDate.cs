@@ -85,8 +85,7 @@ namespace lorriRo
             int day = (int)(CodedValue >> 16) & 0x1F;
             int hour = (int)(CodedValue >> 11) & 0x1F;
             int minute = (int)CodedValue & 0x7FF;
-            var dt = new DateTime((int)year, month, day, hour, minute, 0);
-            return dt;
+            return new DateTime((int)year, month, day, hour, minute, 0);
         }
 
         public int Year => 2000 + (int)(CodedValue >> 25);

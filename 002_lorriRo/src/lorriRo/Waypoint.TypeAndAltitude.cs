@@ -139,8 +139,7 @@ namespace lorriRo
 		public lorriRo.Data.CustomLocation GetAssociatedCustomLocation()
 		{
 			Waypoint.WaypointTypeInfo.CustomLocationWaypointInfo customLocationWaypointInfo = TypeInfo as Waypoint.WaypointTypeInfo.CustomLocationWaypointInfo;
-			lorriRo.Data.CustomLocation customLocation = (customLocationWaypointInfo != null ? customLocationWaypointInfo.CustomLocation : null);
-			return customLocation;
+			return (customLocationWaypointInfo != null ? customLocationWaypointInfo.CustomLocation : null);
 		}
 
 		public Airport.Header GetAssociatedAirport(bool allowInheritance)

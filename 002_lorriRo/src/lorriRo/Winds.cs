@@ -857,8 +857,7 @@ namespace lorriRo
 					ampm = "p";
 				}
 
-				string message = hour + ":" + mtime.Minute.ToString("00") + ampm + datestr;
-				return message;
+				return hour + ":" + mtime.Minute.ToString("00") + ampm + datestr;
 			}
 
 			static Database()

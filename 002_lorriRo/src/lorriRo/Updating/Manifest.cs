@@ -64,8 +64,7 @@ namespace lorriRo.Updating
 					{
 						url
 					});
-					Manifest result = null;
-					return result;
+					return null;
 				}
 				using (List<FileHeader>.Enumerator enumerator = inflateZipFile.ZipDir.GetEnumerator())
 				{
