@@ -929,7 +929,6 @@ namespace lorriRo
 													int destStartX, int destStartY, int destRowIncrement,
 													int masterAlpha, byte[,] alphaFactors)
 			{
-				IntPtr scan0 = bData.Scan0;
 				uint *bPtr = (uint*)bData.Scan0.ToPointer();
 				bPtr += destStartX + (bData.Width * destStartY);
 
@@ -1035,7 +1034,6 @@ namespace lorriRo
 				// is copied as it is.
 				bool IsMask = (alphaFactor < 256); // set this in advance for speed
 				
-				IntPtr scan0 = bData.Scan0;
 				uint *bPtr = (uint*)bData.Scan0.ToPointer();
 				bPtr += destStartX + (bData.Width * destStartY);
 
@@ -1096,7 +1094,6 @@ namespace lorriRo
 														int destStartX, int destStartY, int destRowIncrement,
 														int alphaFactor)
 			{
-				IntPtr scan0 = bData.Scan0;
 				uint *bPtr = (uint*)bData.Scan0.ToPointer();
 				bPtr += destStartX + (bData.Width * destStartY);
 

@@ -318,7 +318,6 @@ namespace lorriRo
 
                 char[] returnValue;
                 int counter;
-                byte[] buffer = new byte[4];
 
                 maxValue = 0x00FFFFFF;
                 for (maxCount = 4; maxCount > 0; maxCount--)
