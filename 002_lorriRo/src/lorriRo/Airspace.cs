@@ -221,7 +221,7 @@ namespace lorriRo
         /// </summary>
         protected override object OnDeserialize (ushort serializationFormat, BinaryReader reader)
         {
-            object obj = base.OnDeserialize (serializationFormat, reader);
+            base.OnDeserialize (serializationFormat, reader);
             this.LowAltitudeType = (AltitudeType) reader.ReadByte ();
             switch ((byte) LowAltitudeType & (byte) AltitudeType.SpecifiedInFeet)
             {

@@ -107,7 +107,7 @@ namespace lorriRo
                 MapMode mode = new MapMode(ModeType.Custom, StringTable.Lookup(41397), Map.ProjectionType.Mercator2);
 
                 // Background
-                LayerConfig bckgrnd = mode.SetVectorLayerConfig(VectorLayerType.RasterMap, true);
+                mode.SetVectorLayerConfig(VectorLayerType.RasterMap, true);
 
                 LayerConfig hydro;
                 // hydro is assigned only when the constant is set and is not used after this.

@@ -203,7 +203,7 @@ namespace lorriRo
                 if (charts.Count > 0)
                 {
                     string displayValue = pluralText + " (" + charts.Count + ")";
-                    PopupMenu submenu = menu.AddItem<ChartList>(prefix + displayValue, imageFile, charts, ShowChartListAt);
+                    menu.AddItem<ChartList>(prefix + displayValue, imageFile, charts, ShowChartListAt);
 
                     if (allowHighlighting)
                     {
@@ -460,7 +460,7 @@ namespace lorriRo
                 for (int i = 0; i < shared.LegendNames.Count; i++)
                 {
                     string legendName = shared.LegendNames[i];
-                    PopupMenu m = menu.AddItem<int>(legendName, null, i + prefixPages, SelectLegendItem);
+                    menu.AddItem<int>(legendName, null, i + prefixPages, SelectLegendItem);
                 }
             }
 

@@ -220,7 +220,7 @@ namespace lorriRo.Data
             // its name, not by its path.
             if (CorruptedResourceFiles.Contains(Filename))
             {
-                var nouse = CorruptedResourceFiles.Remove(Filename);
+                CorruptedResourceFiles.Remove(Filename);
             }
 
             for (var i = Users.Count - 1; i >= 0; i--)
