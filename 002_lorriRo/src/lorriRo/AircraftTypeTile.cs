@@ -262,15 +262,14 @@ namespace lorriRo
 
 			private void ApplyTextColor(iColor color, params LabelLayer[] labels)
 			{
-				LabelLayer[] array = labels;
 
 				int index = 0;
 
 				while (true)
 				{
-					if (index < array.Length)
+					if (index < labels.Length)
 					{
-						LabelLayer label = array[index];
+						LabelLayer label = labels[index];
 
 						// Null entries are skipped, so recoloring before both labels exist does
 						// not throw.

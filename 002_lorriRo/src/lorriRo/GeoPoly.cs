@@ -333,10 +333,9 @@ namespace lorriRo
         public static Distance DistanceFromRoute(Coordinate[] geoPoints, Coordinate pointA, Coordinate pointB)
         {
             Distance shortestDist = Distance.MaxValue;
-            Coordinate[] points1 = geoPoints;
-            for(int p = 0; p < points1.Length; p++)
+            for(int p = 0; p < geoPoints.Length; p++)
             {
-                Coordinate point1 = points1[p];
+                Coordinate point1 = geoPoints[p];
                 Distance crossTrackDist = Utilities.Geo.CrossTrackError(pointA, pointB, point1);
                 Distance abs = crossTrackDist.Abs();
                 if (abs < shortestDist)

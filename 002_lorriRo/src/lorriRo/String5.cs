@@ -92,16 +92,15 @@ namespace lorriRo {
         }
 
         public bool Matches (byte[] strBytes) {
-            byte[] strMatching = strBytes;
             // Bytes are compared against codes plus 31, so this assumes one byte per character in
             // the same ' '..']' range.
-            if (strMatching.Length != Length)
+            if (strBytes.Length != Length)
                 return false;
 
             int remaining = 0;
             int i = 0;
-			while (i < strMatching.Length) {
-                byte c = strMatching[i];
+			while (i < strBytes.Length) {
+                byte c = strBytes[i];
 
                 byte value = (byte)((ushort)31 + ((EncodedValue >> remaining) & 0b111111));
                 if (c != value)
@@ -120,12 +119,11 @@ namespace lorriRo {
         /// </summary>
         public bool PartiallyMatches(byte[] strBytes, out bool isFullMatch) {
             isFullMatch = false;
-            byte[] strMatching = strBytes;
 
             int remaining = 0;
             int i = 0;
-			while (i < strMatching.Length) {
-                byte c = strMatching[i];
+			while (i < strBytes.Length) {
+                byte c = strBytes[i];
 
                 uint value = EncodedValue >> remaining;
                 if (c != (byte)((ushort)31 + (value & 0b111111)))

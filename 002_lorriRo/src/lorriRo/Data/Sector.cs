@@ -759,10 +759,9 @@ namespace lorriRo.Data
 					ItemEntry[] localContents = sector.LocalContents;
 					if (localContents != null)
 					{
-						ItemEntry[] localItems = localContents;
-						for (int i = 0; i < localItems.Length; i++)
+						for (int i = 0; i < localContents.Length; i++)
 						{
-							ItemEntry itemEntry = localItems[i];
+							ItemEntry itemEntry = localContents[i];
 							if (itemEntry.IsDuplicate)
 							{
 								if (duplicateItems.ContainsKey(itemEntry.DuplicateID))
@@ -775,10 +774,9 @@ namespace lorriRo.Data
 					LargeItemEntry[] largeContents = sector.LargeContents;
 					if (largeContents != null)
 					{
-						LargeItemEntry[] largeItems = largeContents;
-						for (int j = 0; j < largeItems.Length; j++)
+						for (int j = 0; j < largeContents.Length; j++)
 						{
-							LargeItemEntry itemEntry2 = largeItems[j];
+							LargeItemEntry itemEntry2 = largeContents[j];
 							if (itemEntry2.IsDuplicate)
 							{
 								if (duplicateItems.ContainsKey(itemEntry2.DuplicateID))

@@ -381,10 +381,9 @@ namespace lorriRo.Platforms
 				// a fixed set.
 				WatchDog.Entry[] array = WatchDog.WatchList.ToArray();
 				this.AbortThread("watchdog thread", WatchDog._watchdogThread);
-				WatchDog.Entry[] entries = array;
-				for (int i = 0; i < entries.Length; i++)
+				for (int i = 0; i < array.Length; i++)
 				{
-					WatchDog.Entry entry = entries[i];
+					WatchDog.Entry entry = array[i];
 					this.AbortThread(entry.Name, entry.Thread);
 				}
 				foreach (KeyValuePair<Thread, Action> otherThread in ThreadHandler.OtherThreads)

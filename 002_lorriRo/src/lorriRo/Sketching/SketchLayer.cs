@@ -538,10 +538,9 @@ namespace lorriRo.Sketching
 
                     bool isNumber = true;
                     int digitsAsInt = -1;
-                    string s = text;
-                    for (int k = 0; k < s.Length; k++)
+                    for (int k = 0; k < text.Length; k++)
                     {
-                        if (!char.IsDigit(s[k]))
+                        if (!char.IsDigit(text[k]))
                         {
                             isNumber = false;
                         }
