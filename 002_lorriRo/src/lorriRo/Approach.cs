@@ -62,11 +62,10 @@ namespace lorriRo {
 
           return proc;
         } else {
-          Waypoint.WaypointTypeInfo.AirportWaypointInfo info = aptInfo;
 
           // Unloading only clears the airport's reference and returns null; the waypoints
           // themselves are not touched here.
-          info.LoadedApproach = null;
+          aptInfo.LoadedApproach = null;
 
           return null;
         }

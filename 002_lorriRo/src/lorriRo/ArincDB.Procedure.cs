@@ -278,7 +278,6 @@ namespace lorriRo
 					// records and saves the state.
 					fp.Route.SetCorrectIndices();
 
-					var returnVal = loadedPro;
 
 
 					var plate = path.Plate;
@@ -288,7 +287,7 @@ namespace lorriRo
 					fp.SetPlatePinning(true, plate, false, false);
 					fp.SaveActive();
 
-					return returnVal;
+					return loadedPro;
 
 			}
 

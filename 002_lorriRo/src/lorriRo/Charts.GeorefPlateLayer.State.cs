@@ -310,8 +310,7 @@ namespace lorriRo
                     // Any chart change clears the missed approach reference point, as do Enabled
                     // and suppression changes.
                     AppState.FeatureFlags.MissedApproachReferencePoint = null;
-                    FileSet x = value;
-                    Charts.Controller.EnsureChartFromFlightPlan(x);
+                    Charts.Controller.EnsureChartFromFlightPlan(value);
                     // EnsureChartFromFlightPlan can itself assign CurrentChart through this
                     // setter, so the equality test runs again before the old chart's crop is
                     // cached and saved.

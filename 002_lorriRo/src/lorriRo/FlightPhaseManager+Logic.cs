@@ -117,12 +117,11 @@ namespace lorriRo {
 				}
 				else {
 					Waypoint oldLandingPoint = this.NextLandingPoint;
-					Waypoint newLandingPoint = nextLandingPoint;
 
 					// Closure, towards or away, is judged only when two readings for the same
 					// landing point follow each other; a new point or a missing distance resets it
 					// to Unknown.
-					if (oldLandingPoint != newLandingPoint || oldLandingPoint == null || this.DistanceToNextLandingPoint.IsNull) {
+					if (oldLandingPoint != nextLandingPoint || oldLandingPoint == null || this.DistanceToNextLandingPoint.IsNull) {
 						this._nextLandingPointClosure = ClosureMode.Unknown;
 					}
 					else {

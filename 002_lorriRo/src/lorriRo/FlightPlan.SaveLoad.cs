@@ -48,8 +48,7 @@ namespace lorriRo
                             popImport.AddItem(StringTable.Lookup(49993) + navaidInfo.Navaid.FacilityId + StringTable.Lookup(36245) + navaidInfo.Navaid.Name + StringTable.Lookup(47022) + navaidInfo.Navaid.TypeCode, StringTable.Lookup(49985), navaidInfo, Menu_FlyDirectToNavaid );
                             break;
                         case FixInfo.SearchResult fix:
-                            FixInfo.SearchResult fixInfo = fix;
-                            popImport.AddItem(StringTable.Lookup(50299) + fixInfo.Fix.FixName, StringTable.Lookup(50241), fixInfo, Menu_FlyDirectToFix );
+                            popImport.AddItem(StringTable.Lookup(50299) + fix.Fix.FixName, StringTable.Lookup(50241), fix, Menu_FlyDirectToFix );
                             break;
                     }
                 }

@@ -334,8 +334,7 @@ namespace lorriRo
             /// </summary>
             public static void ShowPlate(Coordinate clickCoord, System.Drawing.Point clickPoint, FileSet chart)
             {
-                FileSet c = chart;
-                Controller.SetMapModeToChart(c);
+                Controller.SetMapModeToChart(chart);
             }
 
             #endregion

@@ -577,8 +577,7 @@ namespace lorriRo.Application
                 {
                     var sr = new StreamReader(fs);
                     var dataMountLine = sr.ReadLine();
-                    var s = dataMountLine;
-                    var mount = GetMount(s[0]);
+                    var mount = GetMount(dataMountLine[0]);
                     if (mount != null && mount.EnsureBaseFolderExists() == true)
                     {
                         CurrentDataMount = mount;
