@@ -383,12 +383,11 @@ namespace lorriRo.Application
             public string DisplaySize { get { return "Free=" + BytesToString(this.FreeSpaceMB) + " Total=" + BytesToString(this.TotalSpaceMB) + StringTable.Lookup(36853); } }
             private string BytesToString(long byteCount)
             {
-                long bytes = byteCount;
                 // The value passed in is in MB despite the name. Below 2048 it is shown as MB,
                 // otherwise divided by 1024 and rounded to one decimal place. For example, 5120
                 // gives "5 GB" and 1500 gives "1500 MB".
-                if (bytes < 2 * 1024)
-                    return bytes.ToString() + " MB";
+                if (byteCount < 2 * 1024)
+                    return byteCount.ToString() + " MB";
 
                 double KB = Math.Round(byteCount * (1.0 / 1024), 1);
                 return KB.ToString() + " GB";

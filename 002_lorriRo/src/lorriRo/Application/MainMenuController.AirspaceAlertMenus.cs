@@ -57,11 +57,10 @@ namespace lorriRo.Application
 
         static void ConfirmCompactLayout(Coordinate coord, Point point, bool isCompact)
         {
-            var useCompact = isCompact;
 
             // Picking the layout that is already active skips the prompt and simply shows the
             // display menu again.
-            if (useCompact != Constants.IsCompactLayout)
+            if (isCompact != Constants.IsCompactLayout)
             {
                 iMessageBox.HighlightButtonIndex = 2;
                 var warningMessage = "Several features and displays are designed to take advantage of the standard lorriRo layout.";

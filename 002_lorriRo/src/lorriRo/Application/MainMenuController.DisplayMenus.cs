@@ -15,7 +15,6 @@ namespace lorriRo.Application
 			PopupMenu popup;
 			// The point is kept in LastMenuPoint for code that reopens a menu at the last place.
 			LastMenuPoint = point;
-			var pos = point;
 			var items = new string[] {
 				StringTable.Lookup(88704),
 				StringTable.Lookup(222242),
@@ -25,7 +24,7 @@ namespace lorriRo.Application
 			var settings = AppState.AppSettings;
 
 			var magneticLabel = settings.MagneticBearings ? "Magnetic" : "True";
-			popup = new PopupMenu("Settings", Coordinate.Null, pos, AppState.MainForm);
+			popup = new PopupMenu("Settings", Coordinate.Null, point, AppState.MainForm);
 
 			// The int value of DistanceDisplayMode indexes the three unit labels above, so it must
 			// stay in the range 0 to 2.

@@ -285,10 +285,9 @@ namespace lorriRo.Application
 
 		private static void ToggleAutoDisplayAirports(Coordinate coordinate, System.Drawing.Point point, System.Drawing.Point menuPoint)
 		{
-			System.Drawing.Point z = menuPoint;
 			// Kept in a static field so that DisableAutoDisplayAirports can reopen the map display
 			// menu at the same spot after the zoom menu closes.
-			AutoDisplayMenuPoint = z;
+			AutoDisplayMenuPoint = menuPoint;
 			Boolean zValue = false;
 			// If auto display is already on with a zoom threshold above 0, the setting is not
 			// flipped here. zValue then skips the confirmation and opens the zoom menu with an OFF

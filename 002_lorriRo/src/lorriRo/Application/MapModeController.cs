@@ -67,9 +67,8 @@ namespace lorriRo.Application
 
 		public static void SetMode(AviationMap.ModeType modeType)
 		{
-			AviationMap.ModeType modeType2 = modeType;
 			AviationMap.MapMode mode;
-			if (AppState.Map.MapModes.TryGetValue(modeType2, out mode))
+			if (AppState.Map.MapModes.TryGetValue(modeType, out mode))
 			{
 				if (!AppState.MainForm.InvokeRequired)
 				{
@@ -82,7 +81,7 @@ namespace lorriRo.Application
 					// ignored.
 					AppState.MainForm.Invoke(StringTable.Lookup(214062), new Action(delegate
 					{
-						SetMode(modeType2);
+						SetMode(modeType);
 					}));
 				}
 			}
