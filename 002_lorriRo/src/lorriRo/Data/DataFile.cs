@@ -635,13 +635,12 @@ namespace lorriRo.Data
 			List<SR> results = new List<SR>();
 			if (!mIsEnabled)
 				return results;
-			Coordinate sp = searchPoint;
 			// Search radius in latitude base units, taking 0x8000 units per nautical mile; for
 			// example 10 NM gives 327680.
 			int maxDistBase = (int)(distance.InNauticalMiles * 0x8000);
-			int sClat = sp.Latitude.BaseUnits;
-			int sClon = sp.Longitude.BaseUnits;
-			double latCos = sp.Latitude.CosOf();
+			int sClat = searchPoint.Latitude.BaseUnits;
+			int sClon = searchPoint.Longitude.BaseUnits;
+			double latCos = searchPoint.Latitude.CosOf();
 			// Cosine of the search latitude as a fixed-point value scaled by 1024, so that 0.5
 			// becomes 512.
 			int cosRadBase = (int)Math.Round(latCos * (1 << 10));
@@ -725,9 +724,8 @@ namespace lorriRo.Data
 		public List<SR> HydrateList<SR>(List<H> hdrList, int maxResults, Func<H, DistanceBearing, SR> createSearchResult) where SR : NavDB.GeoSearchable
 		{
 			int searchResultCount = hdrList.Count;
-			int maxCount = maxResults;
 			// The caller's list is trimmed in place before the enabled check.
-			if (searchResultCount > maxCount)
+			if (searchResultCount > maxResults)
 				hdrList.RemoveRange(maxResults, hdrList.Count - maxResults);
 			List<SR> results = new List<SR>(hdrList.Count);
 			if (!mIsEnabled)

@@ -439,8 +439,7 @@ namespace lorriRo.Data
             var searchEnd = new Coordinate(Coordinate1.FromBaseUnits(point.Latitude.BaseUnits + searchDistance.Latitude.BaseUnits),
                 Coordinate1.FromBaseUnits(point.Longitude.BaseUnits + searchDistance.Longitude.BaseUnits));
             var searchArea = new GeoRectangle(searchStart, searchEnd);
-            var searchArea2 = searchArea;
-            Search(searchArea2, ref itemsFound);
+            Search(searchArea, ref itemsFound);
         }
 
         public void Search(GeoRectangle searchArea, ref List<T> items)

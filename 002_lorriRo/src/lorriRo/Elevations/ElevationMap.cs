@@ -166,7 +166,6 @@ namespace lorriRo.Elevations
 		{
 			#region Clean up old regions
 
-            Time timethresh = timeThreshold;
             ByteCount bytesLoaded = new ByteCount();
             int regionsLoaded = 0;
             Lock.Execute(this.DataLock, "ElevationMap.CleanCache", delegate
@@ -193,7 +192,7 @@ namespace lorriRo.Elevations
                                     if (region != null)
                                     {
                                         // drop regions created before the threshold
-                                        if (region.creationTime < timethresh)
+                                        if (region.creationTime < timeThreshold)
                                         {
                                             // Only the region slot is cleared; the scope container
                                             // stays allocated. The region lookup caches in
