@@ -601,8 +601,7 @@ namespace lorriRo
 
 			// A defaultOpacity of 0 leaves the new array all zero, which is a fully transparent
 			// mask. So does createFromTransparentColor when there is no Bitmap.
-			byte color = defaultOpacity;
-			if (color != 0)
+			if (defaultOpacity != 0)
 			{
 				if (createFromTransparentColor)
 				{
@@ -630,7 +629,7 @@ namespace lorriRo
 				{
 					for (int x = 0; x < Width; ++x)
 					{
-						alphaFactors[y, x] = color;
+						alphaFactors[y, x] = defaultOpacity;
 					}
 				}
 			}

@@ -155,10 +155,9 @@ namespace lorriRo
 
 			// Needs a pending origin; Value throws when OriginMeasurePointForNextMouseTap is null.
 			var origin = OriginMeasurePointForNextMouseTap.Value;
-			var target = point;
 
-			MeasureTool.Instance.UpdatePoints(true, origin, target);
-			MeasureTool.Instance.UpdatePoints(false, origin, target);
+			MeasureTool.Instance.UpdatePoints(true, origin, point);
+			MeasureTool.Instance.UpdatePoints(false, origin, point);
 
 			MeasureTool.Instance.IsActive = false;
 		}

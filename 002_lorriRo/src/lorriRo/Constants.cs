@@ -143,8 +143,7 @@ namespace lorriRo {
 			// A choice that matches the startup default just deletes the override file; only a
 			// choice that differs from the default is saved.
 			if (isCompact != lastCompactModeSetting) {
-				var userIsCompact = isCompact;
-				writeTextFile(compactModeFilePath, userIsCompact ? StringTable.Lookup(100777) : StringTable.Lookup(100769));
+				writeTextFile(compactModeFilePath, isCompact ? StringTable.Lookup(100777) : StringTable.Lookup(100769));
 			} else {
 				Utilities.Paths.TryDeleteFile(compactModeFilePath);
 			}

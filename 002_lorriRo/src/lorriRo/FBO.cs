@@ -1428,7 +1428,6 @@ namespace lorriRo
                 {
                     if (_lastRange.Encloses(filterBoundedRectangle) == false || mapSettingsChanged) // only refresh the search when out of bounds
                     {
-                        var mbr = filterBoundedRectangle;
 
                         var sc = map.MapInfo.GeoPoly.GeoMbr; // first have the bounds of the rendered area
 
@@ -1438,10 +1437,10 @@ namespace lorriRo
                             (sc.MaxCoordinate.Longitude.BaseUnits - sc.MinCoordinate.Longitude.BaseUnits) >> 5);
 
                         _lastRange = new GeoRectangle( // this is the filter we're going to draw from; we want to use one larger than currently rendered
-                            new Coordinate(mbr.MinCoordinate.Latitude - maxLayerEnhancingLatExpansionInDegrees,
-                                           mbr.MinCoordinate.Longitude - maxLayerEnhancingLonExpansionInDegrees),
-                            new Coordinate(mbr.MaxCoordinate.Latitude + maxLayerEnhancingLatExpansionInDegrees,
-                                           mbr.MaxCoordinate.Longitude + maxLayerEnhancingLonExpansionInDegrees));
+                            new Coordinate(filterBoundedRectangle.MinCoordinate.Latitude - maxLayerEnhancingLatExpansionInDegrees,
+                                           filterBoundedRectangle.MinCoordinate.Longitude - maxLayerEnhancingLonExpansionInDegrees),
+                            new Coordinate(filterBoundedRectangle.MaxCoordinate.Latitude + maxLayerEnhancingLatExpansionInDegrees,
+                                           filterBoundedRectangle.MaxCoordinate.Longitude + maxLayerEnhancingLonExpansionInDegrees));
                         this.ActiveDataSet.Search(this._lastRange, ref this.DisplayedPricesInRenderedArea);
                     }
                 }

@@ -82,9 +82,8 @@ namespace lorriRo
                 // Without a pending range-marker point, the measurement starts at screen centre.
                 // For example, an 800 x 600 map gives (400, 300).
                 Point start = p.HasValue ? p.Value : new Point(Constants.Width / 2, Constants.Height / 2);
-                Point end = endPoint;
-                AviationMap.MeasureTool.Instance.UpdatePoints(true, start, end);
-                AviationMap.MeasureTool.Instance.UpdatePoints(false, start, end);
+                AviationMap.MeasureTool.Instance.UpdatePoints(true, start, endPoint);
+                AviationMap.MeasureTool.Instance.UpdatePoints(false, start, endPoint);
                 AviationMap.MeasureTool.Instance.IsActive = false;
             }
             else
@@ -164,8 +163,7 @@ namespace lorriRo
 
         private static void ToggleExtendedRunway(Coordinate coord, Point point, AirportRunway rw, AirportRunway.RunwayDirection dir)
         {
-            AirportRunway.RunwayDirection enm = dir;
-            AirportRunway.DirectionalRunway rw_dir = enm == AirportRunway.RunwayDirection.BaseToReciprocal ? rw.BaseDirection : rw.ReciprocalDirection;
+            AirportRunway.DirectionalRunway rw_dir = dir == AirportRunway.RunwayDirection.BaseToReciprocal ? rw.BaseDirection : rw.ReciprocalDirection;
             AppState.Map.ExtendedRunwayLayer.ToggleRunway(rw_dir);
             AppState.Map.SetMapChanged("Refresh after extended runway requested");
             // Rebuild the menu at the stored mouse location and airport so the check marks show

@@ -91,8 +91,7 @@ namespace lorriRo {
 					deadlockAction(lockRecord);
 				}
 
-                var forceProceed = forced;
-                if (!forceProceed) {
+                if (!forced) {
 					Log.Error("Aborting deadlocked lock {0} {1}", reason, lockRecord);
                     return false;
                 }

@@ -336,19 +336,18 @@ namespace lorriRo
 
 				var ret = new GeoSearchable.ResultsList();
 				var maxRange = Distance.FromNauticalMiles(50);
-				var mapRange = maxRange;
 				var maxTotal = maxItems;
 
 				bool searchAll = Filter.ResultsType == ResultsType.AllTypes;
 
 				if (searchAll || Filter.ResultsType <= ResultsType.AirportsOnlyUSLike)
-					AddResults(ret, AirportsByLocation(loc, mapRange, maxTotal, false, false));
+					AddResults(ret, AirportsByLocation(loc, maxRange, maxTotal, false, false));
 
 				if (searchAll || Filter.ResultsType == ResultsType.CustomWaypoints)
-					AddResults(ret, Data.CustomLocation.Controller.Instance.GetByLocation(loc, mapRange, maxTotal, false));
+					AddResults(ret, Data.CustomLocation.Controller.Instance.GetByLocation(loc, maxRange, maxTotal, false));
 
 				if (searchAll || Filter.ResultsType == ResultsType.NavaidsVORs)
-					AddResults(ret, NavaidsByLocation(loc, mapRange, maxTotal, false));
+					AddResults(ret, NavaidsByLocation(loc, maxRange, maxTotal, false));
 
 				// Fixes are dense. Under the all-types filter they add ten slots within 8 nm;
 				// under the fixes-only filter they allow 400 within 30 nm.

@@ -313,13 +313,11 @@ namespace lorriRo
 			}
 
 			protected override void _QueryForObstructionsAndAirspaces(Coordinate projectionStart, Coordinate projectionEnd) {
-				Coordinate     lineStart = projectionStart;
-				Coordinate	   lineEnd = projectionEnd;
 
 				// The projection is one straight line covering the whole normalised range, 0 to
 				// 1024.
 				IntegerFloats.Scalar10 startDistance = new IntegerFloats.Scalar10() { _Units = 0 * 1024 };
-				_QueryLineForObstructionsAndAirspaces(lineStart, lineEnd, startDistance, new IntegerFloats.Scalar10() { _Units = 1 * 1024 });
+				_QueryLineForObstructionsAndAirspaces(projectionStart, projectionEnd, startDistance, new IntegerFloats.Scalar10() { _Units = 1 * 1024 });
 			}
 
 			protected override void DetermineIsDirty() {

@@ -233,10 +233,8 @@ namespace lorriRo
             Coordinate nextCoord, int minutesRadius, bool amplifyDirectPath)
         {
             var retVal = new List<ArincDB.AirwayDef.SearchResult>();
-            Coordinate testLocLast = prevCoord;
-            Coordinate testLocNext = nextCoord;
-            Coordinate.CoarseCoordinate testCoordLast = new Coordinate.CoarseCoordinate(testLocLast);
-            Coordinate.CoarseCoordinate testCoordNext = new Coordinate.CoarseCoordinate(testLocNext);
+            Coordinate.CoarseCoordinate testCoordLast = new Coordinate.CoarseCoordinate(prevCoord);
+            Coordinate.CoarseCoordinate testCoordNext = new Coordinate.CoarseCoordinate(nextCoord);
             bool lastIsValid = testCoordLast.IsValid;
 
             List<ArincDB.AirwayDef.Header> headers;
