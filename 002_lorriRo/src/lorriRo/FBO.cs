@@ -567,8 +567,7 @@ namespace lorriRo
                 collective[0] = result;
                 for (int i = 1; i < size; i++)
                 {
-                    FuelPrice r = getPricesByIndex(ref dataPosition, out int _);
-                    collective[i] = r;
+                    collective[i] = getPricesByIndex(ref dataPosition, out int _);
                 }
                 return collective;
             }
@@ -758,8 +757,7 @@ namespace lorriRo
                     FuelPriceHeader.priceOffsets = new List<ushort>(count);
                     for (int i = 0; i < count; i++)
                     {
-                        ushort p = reader.ReadUInt16();
-                        FuelPriceHeader.priceOffsets.Add(p);
+                        FuelPriceHeader.priceOffsets.Add(reader.ReadUInt16());
                     }
                 }
             }
@@ -902,8 +900,7 @@ namespace lorriRo
                 var here = this;
                 while (here != null)
                 {
-                    var w = here;
-                    w.serialize(writer);
+                    here.serialize(writer);
                     here = here.NextFBO;
                 }
             }

@@ -497,8 +497,7 @@ namespace lorriRo.Data
             {
               ReadChar(ref numLinesRead);
             }
-            string item = ReadCharacters(unquoted, ref numLinesRead);
-            result.Add(name, item);
+            result.Add(name, ReadCharacters(unquoted, ref numLinesRead));
           }
         }
         catch (Exception e)
@@ -784,8 +783,7 @@ namespace lorriRo.Data
       public void WriteValue(string value)
       {
         WriteSeparator(WriteState.Value);
-        string text = EscapeString(value);
-        Writer.Write(text);
+        Writer.Write(EscapeString(value));
         SetState(WriteState.Value);
       }
 
