@@ -245,9 +245,7 @@ namespace lorriRo
 						Platform.Instance.PlayClick();
 					}
 
-					iColor a = value ? AircraftTypeTile.SelectedColor : this.Text_Color;
-
-					this.SetTextColor(a);
+					this.SetTextColor(value ? AircraftTypeTile.SelectedColor : this.Text_Color);
 				}
 			}
 

@@ -497,8 +497,7 @@ namespace lorriRo
                 int day = int.Parse (dateString.Substring (3, 2));
                 int year = int.Parse (dateString.Substring (6, 2));
                 int hour = int.Parse (dateString.Substring (9, 2));
-                int retval = ((((year * 100) + month) * 100 + day) * 100 + hour);
-                return (retval);
+                return ((((year * 100) + month) * 100 + day) * 100 + hour);
             }
 
             private static int AdjustStartEndHour (string active, int index)

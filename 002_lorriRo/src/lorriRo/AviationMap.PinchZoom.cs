@@ -409,8 +409,7 @@ namespace lorriRo
 		private void LoadRasterMap(string path)
 		{
 			bootLog.Add("Setting VectorLayerType RasterMap");
-			lorriRo.MapLayers.TileLayer2 item = new lorriRo.MapLayers.TileLayer2(path);
-			AddVectorLayer(VectorLayerType.RasterMap, item);
+			AddVectorLayer(VectorLayerType.RasterMap, new lorriRo.MapLayers.TileLayer2(path));
 		}
 
 		private void LoadMapLayers(string path, Weather.Controller controller, string airplaneSetting)

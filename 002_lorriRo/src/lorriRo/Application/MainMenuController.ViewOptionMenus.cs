@@ -26,8 +26,7 @@ namespace lorriRo.Application
 			AppState.AppSettings.Save();
 			AppState.MapEventRouter.RefreshLayout();
 			AviationMap map = AppState.Map;
-			string s = "SettingsMenu_AutoTaxiExitZoom";
-			map.SetMapChanged(s);
+			map.SetMapChanged("SettingsMenu_AutoTaxiExitZoom");
 			// The setting is still saved in demo mode; the message only explains why markers are
 			// not drawn.
 			if (zoomLevel > 0 && GPS.Instance.InDemoMode)
