@@ -1404,8 +1404,7 @@ namespace lorriRo
                     {
                         projection.CoordToScreenXY(coordinate, out x, out y, true);
                     }
-                    Point item = new Point(x, y);
-                    points.Add(item);
+                    points.Add(new Point(x, y));
                 }
             }
 
@@ -1438,8 +1437,7 @@ namespace lorriRo
                             {
                                 projection.CoordToScreenXY_Precise(arcPoint, out x, out y);
                             }
-                            Point item = new Point(x, y);
-                            list.Add(item);
+                            list.Add(new Point(x, y));
                             arcIndex++;
                         }
                     }

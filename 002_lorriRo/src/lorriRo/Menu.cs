@@ -472,8 +472,7 @@ namespace lorriRo
 
                 FileSet set = new FileSet();
 
-                TextFileIndex l2 = LegendIndex;
-                set.CondoFile = l2;
+                set.CondoFile = LegendIndex;
 
                 // This offset must match the numbering used in ShowLegendMenu; a page below
                 // countForFirst is local and the rest are shared.

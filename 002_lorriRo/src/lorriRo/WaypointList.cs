@@ -2039,10 +2039,7 @@ namespace lorriRo
 								  int hoursAhead,
 								  Altitude altitude )
 		{
-			sbyte value = 0;
-
-
-			return value;
+			return 0;
 		}
 
 		/// <summary>
