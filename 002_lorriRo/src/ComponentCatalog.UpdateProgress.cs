@@ -222,16 +222,16 @@ internal partial class ComponentCatalog : FormBase
 		this.SetButtonsEnabled(hips_only);
 	}
 
-	private void SetButtonsEnabled(bool a)
+	private void SetButtonsEnabled(bool enabled)
 	{
-		this.mapView.IsEnabled = a;
-		this.aviationToggle.IsEnabled = a;
-		this.detailPanel.IsEnabled = a;
-		this.InfoHeader.IsEnabled = a;
-		this.FirstButton.IsEnabled = a;
+		this.mapView.IsEnabled = enabled;
+		this.aviationToggle.IsEnabled = enabled;
+		this.detailPanel.IsEnabled = enabled;
+		this.InfoHeader.IsEnabled = enabled;
+		this.FirstButton.IsEnabled = enabled;
 		// The first button is highlighted only while the controls are disabled.
 		this.FirstButton.Highlighted = !this.InfoHeader.IsEnabled;
-		this.cancelButton.IsEnabled = a;
+		this.cancelButton.IsEnabled = enabled;
 		this.SetGroupItemsVisible();
 	}
 
@@ -314,11 +314,11 @@ internal partial class ComponentCatalog : FormBase
 		this.SetAlwaysDownload(isAlwaysRegenerating);
 	}
 
-	public void SetAlwaysDownload(bool a)
+	public void SetAlwaysDownload(bool alwaysDownload)
 	{
-		this.IsDirty = a;
-		this.Route.ComponentManifest.GetGroupByCode(GroupCode.AviationDB).IsAlwaysDownloaded = a;
-		this.Route.ComponentManifest.GetGroupByCode(GroupCode.GeographicDB).IsAlwaysDownloaded = a;
+		this.IsDirty = alwaysDownload;
+		this.Route.ComponentManifest.GetGroupByCode(GroupCode.AviationDB).IsAlwaysDownloaded = alwaysDownload;
+		this.Route.ComponentManifest.GetGroupByCode(GroupCode.GeographicDB).IsAlwaysDownloaded = alwaysDownload;
 	}
 
 	private long ComputeAvailableSpace()
@@ -435,32 +435,32 @@ internal partial class ComponentCatalog : FormBase
 		this.StatusNotifier.Notify(StringTable.Lookup(180727));
 	}
 
-	private void SetSizeLabel(LabelLayer a, long b, long c)
+	private void SetSizeLabel(LabelLayer label, long current, long total)
 	{
 		if (Constants.Width >= 600)
 		{
 			// Totals of 20 MiB or more are shown in MB, smaller ones in KB. Screens narrower than
 			// 600 show only the current value.
-			if (c >= 20971520L)
+			if (total >= 20971520L)
 			{
-				a.Text = string.Concat(new object[] { b >> 20, StringTable.Lookup(180674), c >> 20, StringTable.Lookup(180682) });
+				label.Text = string.Concat(new object[] { current >> 20, StringTable.Lookup(180674), total >> 20, StringTable.Lookup(180682) });
 			}
 			else
 			{
-				a.Text = string.Concat(new object[] { b >> 10, StringTable.Lookup(180697), c >> 10, StringTable.Lookup(180257) });
+				label.Text = string.Concat(new object[] { current >> 10, StringTable.Lookup(180697), total >> 10, StringTable.Lookup(180257) });
 			}
 		}
-		else if (c >= 20971520L)
+		else if (total >= 20971520L)
 		{
-			a.Text = (b >> 20).ToString() + StringTable.Lookup(179099);
+			label.Text = (current >> 20).ToString() + StringTable.Lookup(179099);
 		}
 		else
 		{
-			a.Text = (b >> 10).ToString() + StringTable.Lookup(32545);
+			label.Text = (current >> 10).ToString() + StringTable.Lookup(32545);
 		}
 	}
 
-	private void OnRefreshTimerTick(object a, EventArgs b)
+	private void OnRefreshTimerTick(object sender, EventArgs e)
 	{
 		if (!this.refreshTimer.Enabled)
 		{
