@@ -233,14 +233,14 @@ namespace lorriRo.MapControls
 			}
 		}
 
-		private void DarkenPixels(System.IntPtr a, System.IntPtr b, int c, int d)
+		private void DarkenPixels(System.IntPtr source, System.IntPtr target, int width, int height)
 		{
-			ImageUtility.DarkenImage(a, b, c, d, darkenFactor, darkenStrength, 2);
+			ImageUtility.DarkenImage(source, target, width, height, darkenFactor, darkenStrength, 2);
 		}
 
-		private void InvertPixels(System.IntPtr a, System.IntPtr b, int c, int d)
+		private void InvertPixels(System.IntPtr source, System.IntPtr target, int width, int height)
 		{
-			ImageUtility.InvertImage(a, b, c, d, 5);
+			ImageUtility.InvertImage(source, target, width, height, 5);
 		}
 
 		public override void OnMouseUp(MapControl mapControl, int x, int y)
