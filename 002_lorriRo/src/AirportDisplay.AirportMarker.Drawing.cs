@@ -241,24 +241,24 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		    g.DrawLine((System.Drawing.Pen) pen, point.X + pair.X, point.Y + pair.Y, point.X + pair.Width, point.Y + pair.Height);
 		}
 
-		protected override void OnSizeChanged(int a, int b)
+		protected override void OnSizeChanged(int width, int height)
 		{
-		    base.OnSizeChanged(a, b);
+		    base.OnSizeChanged(width, height);
 		    if (this.Parent != null)
-		        this.Parent.OnKeyUp(this, a, b);
+		        this.Parent.OnKeyUp(this, width, height);
 		    // Any resize makes this marker the active one, which runs the selection logic in
 		    // IsActive.
 		    this.IsActive = true;
 		}
 
-		protected override void OnLocationChanged(int a, int b)
+		protected override void OnLocationChanged(int x, int y)
 		{
-		    base.OnLocationChanged(a, b);
+		    base.OnLocationChanged(x, y);
 		}
 
-		protected override void OnClientSizeChanged(int a, int b)
+		protected override void OnClientSizeChanged(int width, int height)
 		{
-		    base.OnClientSizeChanged(a, b);
+		    base.OnClientSizeChanged(width, height);
 		}
 
 		/// <summary>
@@ -376,12 +376,12 @@ internal partial class AirportDisplay : FormBase, System.IDisposable, lorriRo.IF
 		    base.PaintItem(g, bitmap, offsetX, offsetY);
 		}
 
-		private string FormatCommFreq(lorriRo.Airport.Details.CommFreqType a)
+		private string FormatCommFreq(lorriRo.Airport.Details.CommFreqType type)
 		{
-		    if (a == lorriRo.Airport.Details.CommFreqType.Unicom)
+		    if (type == lorriRo.Airport.Details.CommFreqType.Unicom)
 		        return StringTable.Lookup(158091);
 
-		    return a.ToString();
+		    return type.ToString();
 		}
 
 		internal static AirportDisplay.AirportMarker ActiveMarker
