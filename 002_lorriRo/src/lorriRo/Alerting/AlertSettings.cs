@@ -803,9 +803,9 @@ namespace lorriRo.Alerting
 			/// Deadly is written as 'c', so it is read back as Critical. Any value not listed is
 			/// written as 'i'.
 			/// </summary>
-			private char toChar( AlertSeverity a )
+			private char toChar( AlertSeverity severity )
 			{
-				switch ( a )
+				switch ( severity )
 				{
 					case AlertSeverity.Ignore:		return '-';
 					case AlertSeverity.Inform:		return 'i';
@@ -823,9 +823,9 @@ namespace lorriRo.Alerting
 			/// 'd' and 'c' both read as Critical. Upper-case letters are folded to lower case and
 			/// tried again. Any other character is logged and read as Inform.
 			/// </summary>
-			private AlertSeverity fromChar( char a )
+			private AlertSeverity fromChar( char code )
 			{
-				switch ( a )
+				switch ( code )
 				{
 					case '-':							return AlertSeverity.Ignore;
 					case 'i':							return AlertSeverity.Inform;
@@ -834,11 +834,11 @@ namespace lorriRo.Alerting
 					case 'd':							return AlertSeverity.Critical;
 				}
 
-				var ch = new string( a, 1 ).ToLower()[0];
+				var ch = new string( code, 1 ).ToLower()[0];
 
-				if ( ch != a )								return fromChar( ch );
+				if ( ch != code )								return fromChar( ch );
 
-				Log.Error( "BAD SeverityTable CHAR", a );
+				Log.Error( "BAD SeverityTable CHAR", code );
 				return AlertSeverity.Inform;
 			}
 
@@ -1607,9 +1607,9 @@ namespace lorriRo.Alerting
 
 			//	-=-=-=-=-=-=-		EnsureComplete		-=-=-=-=-=-=-
 
-			private string toSeconds( Time a )
+			private string toSeconds( Time time )
 			{
-				var val = (int) a.ToSeconds();
+				var val = (int) time.ToSeconds();
 				return val.ToString();
 			}
 
