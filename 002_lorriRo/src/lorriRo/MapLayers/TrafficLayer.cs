@@ -274,29 +274,29 @@ namespace lorriRo.MapLayers
             map.mapGraphics.FillEllipse(SafePalette.FillBrush, lastRenderedOnScreenX - 4, lastRenderedOnScreenY - 4, 10, 10);
         }
 
-        private static Point OrientByAngle(Point a, Angle angle)
+        private static Point OrientByAngle(Point point, Angle angle)
         {
-            return OrientByAngle(a, new Point(0, 0), angle);
+            return OrientByAngle(point, new Point(0, 0), angle);
         }
         
-        /// <param name="b"> center of rotation</param>
-        private static Point OrientByAngle(Point a, Point b, Angle angle)
+        /// <param name="center"> center of rotation</param>
+        private static Point OrientByAngle(Point point, Point center, Angle angle)
         {
-            Point c = new Point();
-            a.X -= b.X;
-            a.Y -= b.Y;
-            c.X = (int)(a.X * angle.CosOf() - a.Y * angle.SinOf());
-            c.Y = (int)(angle.SinOf() * a.X + angle.CosOf() * a.Y);
-            c.X += b.X;
-            c.Y += b.Y;
-            return c;
+            Point rotated = new Point();
+            point.X -= center.X;
+            point.Y -= center.Y;
+            rotated.X = (int)(point.X * angle.CosOf() - point.Y * angle.SinOf());
+            rotated.Y = (int)(angle.SinOf() * point.X + angle.CosOf() * point.Y);
+            rotated.X += center.X;
+            rotated.Y += center.Y;
+            return rotated;
         }
-        private static Point Offset(Point a, int x, int y)
+        private static Point Offset(Point point, int x, int y)
         {
-            Point c = new Point();
-            c.X = a.X + x;
-            c.Y = a.Y + y;
-            return c;
+            Point result = new Point();
+            result.X = point.X + x;
+            result.Y = point.Y + y;
+            return result;
         }
 
         /// <summary>
