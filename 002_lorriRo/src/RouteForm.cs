@@ -203,14 +203,14 @@ class RouteForm : FormBase
     /// Only the sign of the argument is used; the size of the step is fixed at 500 ft in
     /// ComputeAltitudeToSet.
     /// </summary>
-    private void handleClick_AltitudeUp(ControlBase b, int c)
+    private void handleClick_AltitudeUp(ControlBase sender, int c)
     {
         Platform.Instance.PlayClick();
         SetCurrentWaypointToAltitude(Altitude.FromFeet(500));
     }
 
 
-    private void handleClick_decreaseAltitude(ControlBase b, int c)
+    private void handleClick_decreaseAltitude(ControlBase sender, int c)
     {
         Platform.Instance.PlayClick();
         SetCurrentWaypointToAltitude(Altitude.FromFeet(-500));
@@ -605,7 +605,7 @@ class RouteForm : FormBase
         StatusNotifier.RequestRender(StringTable.Lookup(158257));
     }
 
-    private void handleClick_SetCharts(ControlBase b, Point offset)
+    private void handleClick_SetCharts(ControlBase sender, Point offset)
     {
         Close();
 
@@ -805,7 +805,7 @@ class RouteForm : FormBase
         return ActivePlan.Route.GetActualWaypointAltitude(CurrentWaypoint);
     }
 
-    private void handleClick_Reanalyze(ControlBase b, Point offset)
+    private void handleClick_Reanalyze(ControlBase sender, Point offset)
     {
         Route.DoFullAnalysisNextTime = true;
 
@@ -814,12 +814,12 @@ class RouteForm : FormBase
         AviationMap.Instance.SetMapChanged(StringTable.Lookup(158300));
     }
 
-    private void handleClick_AltitudeUpSmall(ControlBase b, Point offset)
+    private void handleClick_AltitudeUpSmall(ControlBase sender, Point offset)
     {
         StepAltitude(1);
     }
 
-    private void handleClick_AltitudeDownSmall(ControlBase b, Point offset)
+    private void handleClick_AltitudeDownSmall(ControlBase sender, Point offset)
     {
         StepAltitude(-1);
     }
