@@ -117,8 +117,8 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
 
             if (ownerForm.AlwaysAcceptsInput == false)
             {
-                lorriRo.IForm a = AppServices.AppSettings.OpenDialog;
-                if (a != null && ownerForm != a)
+                lorriRo.IForm openDialog = AppServices.AppSettings.OpenDialog;
+                if (openDialog != null && ownerForm != openDialog)
                 {
                     return true;
                 }
@@ -195,12 +195,12 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     {
         for (int i = items.Count - 1; i >= 0; i--)
         {
-            var a = items[i];
+            var child = items[i];
             items.RemoveAt(i);
-            var b = a.Parent;
-            if (b == this)
+            var parent = child.Parent;
+            if (parent == this)
             {
-                a.Parent = null;
+                child.Parent = null;
             }
         }
     }
@@ -560,15 +560,15 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             lock (SyncRoot)
             {
             EnsureBackBuffer();
-            using (var c = System.Drawing.Graphics.FromImage(backBuffer))
+            using (var graphics = System.Drawing.Graphics.FromImage(backBuffer))
             {
                 // The tooltip is handled before the items are drawn. Any earlier tooltip area is
                 // restored from its backup, and a fresh backup is taken before the new tooltip is
                 // painted.
-                DrawKeyTooltip(c);
+                DrawKeyTooltip(graphics);
                 for (int i = 0; i < controls.Length; i++)
                 {
-                    controls[i].DrawAt(c, backBuffer, 0, 0);
+                    controls[i].DrawAt(graphics, backBuffer, 0, 0);
                 }
             }
             }
@@ -576,9 +576,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             AppServices.InvokeOnUiThread(StringTable.Lookup(117867), new System.Action(InvalidateCanvas));
             RenderCount++;
         }
-        catch (System.Exception e)
+        catch (System.Exception ex)
         {
-            lorriRo.Log.Error(StringTable.Lookup(117887), this, e);
+            lorriRo.Log.Error(StringTable.Lookup(117887), this, ex);
         }
     }
 
@@ -589,15 +589,15 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     /// </summary>
     private void DrawKeyTooltip(System.Drawing.Graphics graphics)
     {
-        NumericKeypad.KeyButton h = null;
+        NumericKeypad.KeyButton key = null;
         if (lorriRo.Time.ApplicationTime < NumericKeypad.KeyHoldUntil)
         {
-            h = NumericKeypad.LastFocusedKey;
+            key = NumericKeypad.LastFocusedKey;
         }
 
-        if (h != null)
+        if (key != null)
         {
-            if (h.Text == StringTable.Lookup(117943))
+            if (key.Text == StringTable.Lookup(117943))
             {
                 return;
             }
@@ -615,79 +615,79 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         }
 
         // The callout is skipped for keys whose Width value is 150 or more.
-        if (h == null || h.Width >= 150)
+        if (key == null || key.Width >= 150)
         {
             return;
         }
 
-        var k = h.Area;
-        var l = h.Parent as NumericKeypad;
+        var box = key.Area;
+        var keypad = key.Parent as NumericKeypad;
         // The callout box is the key rectangle moved by the keypad offset and grown by 24 across
         // and 2 down, so it sits above the key. For example, a 40x30 key at keypad offset (100,
         // 200) and key position (10, 5) gives a box at (98, 172) sized 64x32.
-        k.X += (l.Location.X - 12);
-        k.Y += (l.Location.Y - 3 - k.Height);
-        k.Width += (24);
-        k.Height += (2);
+        box.X += (keypad.Location.X - 12);
+        box.Y += (keypad.Location.Y - 3 - box.Height);
+        box.Width += (24);
+        box.Height += (2);
         // Backup bitmaps are cached in a shared table keyed by width and height and never freed,
         // so repeated callouts of one size reuse the same bitmap.
-        if (tooltipBackup == null || tooltipBackup.Size != k.Size)
+        if (tooltipBackup == null || tooltipBackup.Size != box.Size)
         {
-            var x = k.Width + StringTable.Lookup(29601) + k.Height;
-            if (tooltipBuffers.TryGetValue(x, out tooltipBackup) == false)
+            var sizeKey = box.Width + StringTable.Lookup(29601) + box.Height;
+            if (tooltipBuffers.TryGetValue(sizeKey, out tooltipBackup) == false)
             {
-                tooltipBackup = lorriRo.Bitmaps.Create(StringTable.Lookup(117948), k.Width, k.Height);
-                tooltipBuffers.Add(x, tooltipBackup);
+                tooltipBackup = lorriRo.Bitmaps.Create(StringTable.Lookup(117948), box.Width, box.Height);
+                tooltipBuffers.Add(sizeKey, tooltipBackup);
             }
         }
 
-        using (var n = System.Drawing.Graphics.FromImage(tooltipBackup))
+        using (var backupGraphics = System.Drawing.Graphics.FromImage(tooltipBackup))
         {
             hasTooltipBackup = true;
-            tooltipBackupLocation = k.Location;
+            tooltipBackupLocation = box.Location;
             // Copies the back-buffer pixels under the callout box before anything is painted over
             // them, so the next call can put them back.
-            n.DrawImage(backBuffer, new System.Drawing.Rectangle(0, 0, k.Width, k.Height), k, System.Drawing.GraphicsUnit.Pixel);
+            backupGraphics.DrawImage(backBuffer, new System.Drawing.Rectangle(0, 0, box.Width, box.Height), box, System.Drawing.GraphicsUnit.Pixel);
         }
 
         // The polygon is inset 2 px on the left and right, 2 px from the top and 4 px from the
         // bottom. Its five points form a box whose lower half narrows to a point at the bottom
         // centre, which points at the key.
-        k.X += (2);
-        k.Width -= (4);
-        k.Y += 2;
-        k.Height -= (6);
-        var g = new System.Drawing.Point[] { new System.Drawing.Point(k.X, k.Y), new System.Drawing.Point(k.X + k.Width, k.Y), new System.Drawing.Point(k.X + k.Width, k.Y + (k.Height / 2)), new System.Drawing.Point(k.X + (k.Width / 2), k.Y + k.Height), new System.Drawing.Point(k.X, k.Y + (k.Height / 2)) };
-        var o = (AppState.IsNightMode == true ? lorriRo.iColors.Blue_Pale : lorriRo.iColors.Red_Darkest);
-        var p = (AppState.IsNightMode == true ? ColorPalette.Black : ColorPalette.YellowPale);
-        var q = (AppState.IsNightMode == true ? MapStyleCatalog.LighterGrayBluePen4 : MapStyleCatalog.BlackPen4);
-        graphics.FillPolygon(p, g);
-        graphics.DrawPolygon(q, g);
-        var r = h.Text;
-        var s = h.Theme;
-        if (r.Length == 1)
-            s = FontScaling.GetLargerFont(s);
-        var t = s.MeasureLine(r);
-        var u = k.Width - 15;
+        box.X += (2);
+        box.Width -= (4);
+        box.Y += 2;
+        box.Height -= (6);
+        var outline = new System.Drawing.Point[] { new System.Drawing.Point(box.X, box.Y), new System.Drawing.Point(box.X + box.Width, box.Y), new System.Drawing.Point(box.X + box.Width, box.Y + (box.Height / 2)), new System.Drawing.Point(box.X + (box.Width / 2), box.Y + box.Height), new System.Drawing.Point(box.X, box.Y + (box.Height / 2)) };
+        var textColor = (AppState.IsNightMode == true ? lorriRo.iColors.Blue_Pale : lorriRo.iColors.Red_Darkest);
+        var fill = (AppState.IsNightMode == true ? ColorPalette.Black : ColorPalette.YellowPale);
+        var pen = (AppState.IsNightMode == true ? MapStyleCatalog.LighterGrayBluePen4 : MapStyleCatalog.BlackPen4);
+        graphics.FillPolygon(fill, outline);
+        graphics.DrawPolygon(pen, outline);
+        var label = key.Text;
+        var font = key.Theme;
+        if (label.Length == 1)
+            font = FontScaling.GetLargerFont(font);
+        var textSize = font.MeasureLine(label);
+        var maxWidth = box.Width - 15;
         // If the label is wider than the box less 15 px, its measured width is clamped. One
         // specific label is swapped for an alternative string, and any other label falls back to
         // the key's theme font.
-        if (t.Width > u)
+        if (textSize.Width > maxWidth)
         {
-            t.Width = u;
-            if (r == StringTable.Lookup(48331))
+            textSize.Width = maxWidth;
+            if (label == StringTable.Lookup(48331))
             {
-                r = StringTable.Lookup(62402);
+                label = StringTable.Lookup(62402);
             }
             else
             {
-                s = h.Theme;
+                font = key.Theme;
             }
         }
 
-        var v = k.X + ((k.Width - t.Width) / 2);
-        var w = k.Y;
-        BitmapFont.FontRenderer.DrawTextInBox(r, s, backBuffer, o, v, w, u, t.Height, 1f);
+        var textX = box.X + ((box.Width - textSize.Width) / 2);
+        var textY = box.Y;
+        BitmapFont.FontRenderer.DrawTextInBox(label, font, backBuffer, textColor, textX, textY, maxWidth, textSize.Height, 1f);
     }
 
     /// <summary>
@@ -705,7 +705,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             return;
         }
 
-        System.Drawing.Bitmap a = backBuffer;
+        System.Drawing.Bitmap oldBuffer = backBuffer;
         if (KeepSize == true)
         {
             Width = ownerForm.Width;
@@ -713,13 +713,13 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
         }
 
         backBuffer = new System.Drawing.Bitmap(Width, Height, lorriRo.Bitmaps.PixelFormat);
-        if (a != null)
+        if (oldBuffer != null)
         {
-            if (a != sharedBufferA)
+            if (oldBuffer != sharedBufferA)
             {
-                if (a != sharedBufferB)
+                if (oldBuffer != sharedBufferB)
                 {
-                    a.Dispose();
+                    oldBuffer.Dispose();
                 }
             }
         }
@@ -766,39 +766,39 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             {
             EnsureBackBuffer();
             lorriRo.DebugTimer.StartEvent(StringTable.Lookup(116471));
-            using (var e = System.Drawing.Graphics.FromImage(backBuffer))
+            using (var graphics = System.Drawing.Graphics.FromImage(backBuffer))
             {
                 lorriRo.DebugTimer.StartEvent(StringTable.Lookup(117901));
-                e.FillRectangle(backgroundBrush, new System.Drawing.Rectangle(0, 0, Width, Height));
+                graphics.FillRectangle(backgroundBrush, new System.Drawing.Rectangle(0, 0, Width, Height));
                 if (BorderPen != null)
                 {
                     // The border is inset by half its rounded width so the whole stroke falls
                     // inside the canvas. A 2 px pen draws the rectangle at (1, 1) sized Width-2 by
                     // Height-2.
-                    var f = (int)System.Math.Round(BorderPen.Width);
-                    var g = f / 2;
-                    e.DrawRectangle(BorderPen, new System.Drawing.Rectangle(g, g, Width - f, Height - f));
+                    var borderWidth = (int)System.Math.Round(BorderPen.Width);
+                    var inset = borderWidth / 2;
+                    graphics.DrawRectangle(BorderPen, new System.Drawing.Rectangle(inset, inset, Width - borderWidth, Height - borderWidth));
                 }
 
-                var h = Height;
+                var visibleHeight = Height;
                 ControlBase.DrawCount = 0;
                 for (int i = 0; i < items.Count; i++)
                 {
-                    var k = items[i];
-                    var l = k.Area;
+                    var item = items[i];
+                    var area = item.Area;
                     // Items lying fully below or above the visible height are skipped; horizontal
                     // overflow is not checked.
-                    if (l.Y >= h)
+                    if (area.Y >= visibleHeight)
                     {
                         continue;
                     }
 
-                    if (l.Y + l.Height <= 0)
+                    if (area.Y + area.Height <= 0)
                     {
                         continue;
                     }
 
-                    k.DrawAt(e, backBuffer, 0, 0);
+                    item.DrawAt(graphics, backBuffer, 0, 0);
                 }
 
                 lorriRo.DebugTimer.EndEvent(StringTable.Lookup(117901));
@@ -825,9 +825,9 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 return;
             }
         }
-        catch (System.Exception p)
+        catch (System.Exception ex)
         {
-            lorriRo.Log.WarnLimited(StringTable.Lookup(117998), this, p);
+            lorriRo.Log.WarnLimited(StringTable.Lookup(117998), this, ex);
         }
     }
 
@@ -1004,11 +1004,11 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
             count++;
         }
 
-        var c = count > 1;
-        if (multiTouchActive != c)
+        var isMultiTouch = count > 1;
+        if (multiTouchActive != isMultiTouch)
         {
-            multiTouchActive = c;
-            if (c == true && (IsDragging == true || activeItem != null))
+            multiTouchActive = isMultiTouch;
+            if (isMultiTouch == true && (IsDragging == true || activeItem != null))
             {
                 EndInput(lastInputPoint.X, lastInputPoint.Y);
                 activeItem = null;
@@ -1285,15 +1285,15 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
     protected override void OnSizeChanged()
     {
         base.OnSizeChanged();
-        var a = backBuffer;
-        if (a == null)
+        var buffer = backBuffer;
+        if (buffer == null)
         {
             return;
         }
 
-        if (a.Width != Width || a.Height != Height)
+        if (buffer.Width != Width || buffer.Height != Height)
         {
-            a.Dispose();
+            buffer.Dispose();
             backBuffer = new System.Drawing.Bitmap(Width, Height);
         }
     }
