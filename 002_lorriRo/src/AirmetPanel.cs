@@ -82,10 +82,10 @@ internal class AirmetPanel : FormBase
         y = LayoutMetrics.Bottom + 2;
         x = 4;
 
-        int s = 2;
+        int gap = 2;
         // Four buttons share the width, with 2 px gaps and margins. A width of 254 gives (254 -
         // 12) / 4 = 60 px each.
-        int buttonWidth = (Width - 5 * s - 2) / 4;
+        int buttonWidth = (Width - 5 * gap - 2) / 4;
         turbulenceButton = AddClassButton("Turbulence", ref x, y, buttonWidth, h, ClassTypes.Turbulence);
         ifrButton = AddClassButton("IFR", ref x, y, buttonWidth, h, ClassTypes.IFR);
         icingButton = AddClassButton("Icing", ref x, y, buttonWidth, h, ClassTypes.Ice);
@@ -96,29 +96,29 @@ internal class AirmetPanel : FormBase
         CompleteLayout();
     }
 
-    PushButton AddClassButton(string txt, ref int x, int y, int w, int h, lorriRo.MET.ClassTypes d)
+    PushButton AddClassButton(string txt, ref int x, int y, int w, int h, lorriRo.MET.ClassTypes classType)
     {
-        var b = AddControl<PushButton>(new PushButton(txt, new Rectangle(x, y, w, h)));
-        b.Click += Button_Click;
-        b.Tag = d;
-        b.Text_FontSize = 0.93f;
-        UpdateButton(b);
+        var button = AddControl<PushButton>(new PushButton(txt, new Rectangle(x, y, w, h)));
+        button.Click += Button_Click;
+        button.Tag = classType;
+        button.Text_FontSize = 0.93f;
+        UpdateButton(button);
         // Step past this button plus the same 2 px gap used for the widths above.
         x += w + 2;
-        return b;
+        return button;
     }
 
-    void Button_Click(ControlBase a, Point p)
+    void Button_Click(ControlBase sender, Point location)
     {
-        var c = (lorriRo.MET.ClassTypes) a.Tag;
+        var classType = (lorriRo.MET.ClassTypes) sender.Tag;
         // toggle the class
-        if ((lorriRo.MET.Suas.ClassesShown & c) != 0)
-            lorriRo.MET.Suas.ClassesShown -= c;
+        if ((lorriRo.MET.Suas.ClassesShown & classType) != 0)
+            lorriRo.MET.Suas.ClassesShown -= classType;
         else
-            lorriRo.MET.Suas.ClassesShown |= c;
+            lorriRo.MET.Suas.ClassesShown |= classType;
 
         // Set the display accordingly
-        UpdateButton(a as PushButton);
+        UpdateButton(sender as PushButton);
         ContentCanvas.RequestRender("Element Clicked");
         lorriRo.AviationMap.Instance.SetMapChanged("Element Clicked");
     }
@@ -131,36 +131,36 @@ internal class AirmetPanel : FormBase
         UpdateButton(turbulenceButton);
     }
 
-    void UpdateButton(PushButton a)
+    void UpdateButton(PushButton button)
     {
-        var c = (lorriRo.MET.ClassTypes) a.Tag;
+        var classType = (lorriRo.MET.ClassTypes) button.Tag;
 
-        var txt = a.Text;
+        var txt = button.Text;
         // Keep only the first line of the label so the count line is rebuilt, not appended. A
-        // label that starts with '\n' is left whole, because n is 0.
-        int n = txt.IndexOf('\n');
-        if (n > 0)
-            txt = txt.Substring(0, n);
+        // label that starts with '\n' is left whole, because newline is 0.
+        int newline = txt.IndexOf('\n');
+        if (newline > 0)
+            txt = txt.Substring(0, newline);
 
         // For example "Icing\n3 Warning".
-        var label = txt + "\n" + lorriRo.MET.ActiveSuas.GetAirmetClassCount(c) + " Warning";
+        var label = txt + "\n" + lorriRo.MET.ActiveSuas.GetAirmetClassCount(classType) + " Warning";
         // Assign only on change, to avoid needless redraws.
-        if (a.Text != label)
-            a.Text = label;
+        if (button.Text != label)
+            button.Text = label;
 
-        if ((lorriRo.MET.Suas.ClassesShown & c) == 0) // class not shown
+        if ((lorriRo.MET.Suas.ClassesShown & classType) == 0) // class not shown
         {
-            a.Text_Shadow = null;
-            a.BackgroundGradient = unselectedGradient;
+            button.Text_Shadow = null;
+            button.BackgroundGradient = unselectedGradient;
             // Text is dimmer while a refresh is pending, both when shown and when hidden.
-            a.Text_Color = AppState.RefreshPending ? lorriRo.iColors.Gray_Light : lorriRo.iColors.Gray_Darker;
+            button.Text_Color = AppState.RefreshPending ? lorriRo.iColors.Gray_Light : lorriRo.iColors.Gray_Darker;
         }
         else // a class button that is selected
         {
-            a.Text_Shadow = blackColor;
-            a.Text_ShadowOffset = true;
-            a.BackgroundGradient = GradientFor(c);
-            a.Text_Color = (lorriRo.iColor) (AppState.RefreshPending ? lorriRo.iColors.Gray_Lighter2 : lorriRo.iColors.White);
+            button.Text_Shadow = blackColor;
+            button.Text_ShadowOffset = true;
+            button.BackgroundGradient = GradientFor(classType);
+            button.Text_Color = (lorriRo.iColor) (AppState.RefreshPending ? lorriRo.iColors.Gray_Lighter2 : lorriRo.iColors.White);
         }
     }
     static readonly lorriRo.iColor blackColor = new lorriRo.iColor(lorriRo.iColors.Black);
