@@ -85,9 +85,9 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
 
     internal void RefreshView(Coordinate location, int zLevel)
     {
-        Coordinate b = AppState.StateStore.CurrentLocation;
-        Distance c = Geo.FindDistance(b, location, false);
-        bool startOnScreen = IsOnScreen(b);
+        Coordinate start = AppState.StateStore.CurrentLocation;
+        Distance distance = Geo.FindDistance(start, location, false);
+        bool startOnScreen = IsOnScreen(start);
         bool locationOnScreen = IsOnScreen(location);
         // After a reset, the map only pans so the location sits at the label point, at the current
         // scale.
@@ -100,24 +100,24 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
         }
         // The view is recentred when state is dirty and the target is over 3 NM away, or when
         // neither point is visible and the map is zoomed out beyond twice zLevel.
-        if ((isDirty && c.InNauticalMiles > 3.0) || (!startOnScreen && !locationOnScreen && AviationMap.Instance.Scale > zLevel * 2))
+        if ((isDirty && distance.InNauticalMiles > 3.0) || (!startOnScreen && !locationOnScreen && AviationMap.Instance.Scale > zLevel * 2))
         {
             Coordinate center = SearchCenter;
             if (center.IsValid)
             {
-                b = center;
-                startOnScreen = IsOnScreen(b);
+                start = center;
+                startOnScreen = IsOnScreen(start);
             }
             else
             {
-                b = location;
+                start = location;
                 startOnScreen = locationOnScreen;
                 // Without a search centre, the start is shifted by 8192 base units along the axis
                 // the panel lies on.
                 if (Constants.IsPortraitMode)
-                    b.Latitude = Coordinate1.FromBaseUnits(b.Latitude.BaseUnits + 8192);
+                    start.Latitude = Coordinate1.FromBaseUnits(start.Latitude.BaseUnits + 8192);
                 else
-                    b.Longitude = Coordinate1.FromBaseUnits(b.Longitude.BaseUnits + 8192);
+                    start.Longitude = Coordinate1.FromBaseUnits(start.Longitude.BaseUnits + 8192);
             }
         }
         else
@@ -125,7 +125,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
             isActive = true;
         }
         // The redraw never zooms out past zLevel.
-        int val = Math.Min(AviationMap.Instance.Scale, zLevel);
+        int redrawScale = Math.Min(AviationMap.Instance.Scale, zLevel);
         // When neither point is visible and the view is not paused, no redraw is scheduled and the
         // closing flag is cleared.
         if (!isPaused && !startOnScreen && !locationOnScreen)
@@ -134,7 +134,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
             return;
         }
         isPaused = false;
-        ScheduleRedraw(b, location, val);
+        ScheduleRedraw(start, location, redrawScale);
     }
 
     internal void ScheduleRedraw(Coordinate start, Coordinate location, int zoomLevel)
@@ -204,8 +204,8 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
     {
         // The span is twice the straight-line separation in base units, measured from absolute
         // lat/long differences, so argument order does not change it.
-        Coordinate b = Coordinate.FromBaseUnits(Math.Abs(location.Latitude.BaseUnits - thisPage.Latitude.BaseUnits), Math.Abs(location.Longitude.BaseUnits - thisPage.Longitude.BaseUnits));
-        double wantedSpan = 2.0 * Math.Sqrt((double)b.Latitude.BaseUnits * (double)b.Latitude.BaseUnits + (double)b.Longitude.BaseUnits * (double)b.Longitude.BaseUnits);
+        Coordinate separation = Coordinate.FromBaseUnits(Math.Abs(location.Latitude.BaseUnits - thisPage.Latitude.BaseUnits), Math.Abs(location.Longitude.BaseUnits - thisPage.Longitude.BaseUnits));
+        double wantedSpan = 2.0 * Math.Sqrt((double)separation.Latitude.BaseUnits * (double)separation.Latitude.BaseUnits + (double)separation.Longitude.BaseUnits * (double)separation.Longitude.BaseUnits);
         AviationMap map = AviationMap.Instance;
         Distance distance = AppState.AircraftStatus.Location.FindDistance(location);
         int distanceNm = (int)distance.InNauticalMiles;
@@ -352,8 +352,8 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
             }
             // Range scaling is taken at the active marker if there is one, otherwise at the search
             // centre.
-            Coordinate c = (AirportMarker.ActiveMarker != null) ? AirportMarker.ActiveMarker.Target.ObjectLocation : Instance.SearchCenter;
-            RangeMarker.ScaleDistance = map.ApproxDistancePerPixelX(c);
+            Coordinate scaleLocation = (AirportMarker.ActiveMarker != null) ? AirportMarker.ActiveMarker.Target.ObjectLocation : Instance.SearchCenter;
+            RangeMarker.ScaleDistance = map.ApproxDistancePerPixelX(scaleLocation);
             Instance.RenderAirportLayer(v);
         }
     }
