@@ -48,7 +48,7 @@ internal class FlightPlanPicker : FormBase
 		ClearContent();
 		int margin = 10;
 		int x = margin;
-		int val = 10;
+		int y = 10;
 		int buttonWidth = 160;
 		if (lorriRo.Constants.IsCompactLayout && lorriRo.Constants.Width < 700)
 		{
@@ -56,22 +56,22 @@ internal class FlightPlanPicker : FormBase
 		}
 		bool hasSelection = false;
 		string title = (IsSaveMode ? StringTable.Lookup(160036) : StringTable.Lookup(161483));
-		this.AddControl<LabelLayer>(new LabelLayer(title, new Rectangle(x, val - 3, Width - 2 * x, 30), 0, FontScaling.Font14Bold, null, null));
+		this.AddControl<LabelLayer>(new LabelLayer(title, new Rectangle(x, y - 3, Width - 2 * x, 30), 0, FontScaling.Font14Bold, null, null));
 		int listHeight = ((lorriRo.Constants.IsCompactLayout && lorriRo.Constants.IsLandscapeMode) ? (Height - 112) : (Height - 140));
 		planList = new SelectableList<string>(this, 2, 42, Width - 4, listHeight);
 		planList.ContentChanged += UpdateSelectionDetails;
 		planList.SelectionChanged += OnSelectionChanged;
 		ContentPanel = planList;
-		val = ContentPanel.Bottom + 10;
-		deleteButton = AddButton(StringTable.Lookup(178875), x, val, buttonWidth, OnDeleteClicked);
+		y = ContentPanel.Bottom + 10;
+		deleteButton = AddButton(StringTable.Lookup(178875), x, y, buttonWidth, OnDeleteClicked);
 		deleteButton.Enabled = hasSelection;
 		x = deleteButton.Right + margin;
-		openButton = AddButton(StringTable.Lookup(160063), x, val, buttonWidth, OnSaveAsClicked);
+		openButton = AddButton(StringTable.Lookup(160063), x, y, buttonWidth, OnSaveAsClicked);
 		openButton.Enabled = hasSelection;
 		x = Width - 2 * (margin + buttonWidth);
-		cancelButton = AddButton(StringTable.Lookup(56644), x, val, buttonWidth, OnCancelClicked);
+		cancelButton = AddButton(StringTable.Lookup(56644), x, y, buttonWidth, OnCancelClicked);
 		x += buttonWidth + margin;
-		okButton = AddButton(StringTable.Lookup(160006), x, val, buttonWidth, OnOkClicked);
+		okButton = AddButton(StringTable.Lookup(160006), x, y, buttonWidth, OnOkClicked);
 		okButton.Enabled = hasSelection;
 		FinishLayout();
 	}
