@@ -599,22 +599,22 @@ namespace lorriRo.Adsb
                 // Try and tease out date stamp from NOTAM text
                 if (fullText != null && productID == ProductId.NOTAM)
                 {
-                    int a = 1;
+                    int separatorLength = 1;
                     int len = fullText.Length;
                     while (char.IsWhiteSpace(fullText[len - 1]))
                         len--;
                     if (len < fullText.Length) fullText = fullText.Substring(0, len);
-                    int b = fullText.LastIndexOf(' ');
-                    int d = fullText.LastIndexOf(Environment.NewLine);
-                    if (d > b)
+                    int separatorIndex = fullText.LastIndexOf(' ');
+                    int newlineIndex = fullText.LastIndexOf(Environment.NewLine);
+                    if (newlineIndex > separatorIndex)
                     {
-                        a = Environment.NewLine.Length;
-                        b = d;
+                        separatorLength = Environment.NewLine.Length;
+                        separatorIndex = newlineIndex;
                     }
 
-                    if (b > 1)
+                    if (separatorIndex > 1)
                     {
-                        string date = fullText.Substring(b + a);
+                        string date = fullText.Substring(separatorIndex + separatorLength);
                         int stampOffset = 0;
                         if (date.Length >= 15)
                         {
@@ -646,7 +646,7 @@ namespace lorriRo.Adsb
                                 EndTime = new CoarseDate(timeStamps[1], stampOffset);
                             }
 
-                            IndexOfDateStamp = (ushort)b;
+                            IndexOfDateStamp = (ushort)separatorIndex;
                         }
                     }
                 }
@@ -716,9 +716,9 @@ namespace lorriRo.Adsb
             if (StartTime.IsNull)
                 return "";
 
-            var a = EndTime.GetRelativeDisplayString(StartTime);
-            var b = useTwoLines && a.Contains(" thru ") ? " thru" : " thru";
-            return StartTime + " for" + b + a;
+            var relative = EndTime.GetRelativeDisplayString(StartTime);
+            var separator = useTwoLines && relative.Contains(" thru ") ? " thru" : " thru";
+            return StartTime + " for" + separator + relative;
         }
 
         public string _GetTruncText()
@@ -726,25 +726,25 @@ namespace lorriRo.Adsb
             if (Text == null)
                 return "[EMPTY]";
 
-            string t = Text.GetStringValue();
+            string text = Text.GetStringValue();
             const int maxChars = 65;
 
-            if (Text.ByteCount <= maxChars || t.Length <= maxChars)
-                return t;
+            if (Text.ByteCount <= maxChars || text.Length <= maxChars)
+                return text;
 
-            string b = string.Empty;
+            string suffix = string.Empty;
 
-            int ind = t.IndexOf('\n');
+            int ind = text.IndexOf('\n');
 
             if (ind > maxChars || ind < 0)
             {
-                b = "..";
-                ind = t.LastIndexOf(' ', maxChars, maxChars);
+                suffix = "..";
+                ind = text.LastIndexOf(' ', maxChars, maxChars);
             }
 
             if (ind >= 20)
-                return t.Substring(0, ind) + b;
-            return t.Substring(0, Math.Min((int)Text.ByteCount, maxChars)) + b;
+                return text.Substring(0, ind) + suffix;
+            return text.Substring(0, Math.Min((int)Text.ByteCount, maxChars)) + suffix;
         }
 
         public class Suas : IDisposable, lorriRo.Data.ISpatialDatabase<GeoShape>, MET.ISuas
