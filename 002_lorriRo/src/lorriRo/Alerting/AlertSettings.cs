@@ -583,12 +583,12 @@ namespace lorriRo.Alerting
 					// example, 30 s at 6000 ft/min gives 30 * 6000 / 60 = 3000 ft.
 					var projectedTraveledFt = EtaSeconds * ( AppState.AircraftStatus.Speed.ToDistancePerMinute() ).Feet / 60;
 
-					var d = Distance.FromFeet( projectedTraveledFt );
-					var a = Distance;
+					var projected = Distance.FromFeet( projectedTraveledFt );
+					var configured = Distance;
 
 					// Uses whichever is larger, the projected travel or the configured Distance,
 					// so the value never drops below the configured distance.
-					CurrentDistance = ( d > a ) ? d : a;
+					CurrentDistance = ( projected > configured ) ? projected : configured;
 				}
 
 
