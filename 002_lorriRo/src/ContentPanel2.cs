@@ -171,9 +171,9 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public ControlBase AttachElement( ControlBase uiElement ) {
 		// lastElement is the element with the greatest Bottom + 5, which becomes ContentBottom. On a
 		// tie, the earlier element is kept.
-		int n = uiElement.Bottom + 5;
+		int bottom = uiElement.Bottom + 5;
 		int controlStartValue = ContentBottom;
-		if ( controlStartValue < n ) {
+		if ( controlStartValue < bottom ) {
 			lastElement = uiElement;
 		}
 
@@ -1180,18 +1180,18 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		public RenderJob() {
 		}
 		internal void Render() {
-			int a = 0;
+			int fillTop = 0;
 			// Only the strip uncovered by the scroll is redrawn when the old image can be reused.
 			// The bitmap is shifted by -ScrollDelta first. With Height 400 and ScrollDelta 30, the
-			// content moves up 30 and rows 370..400 are refilled (a = 370, FillHeight = 30). With
+			// content moves up 30 and rows 370..400 are refilled (fillTop = 370, FillHeight = 30). With
 			// ScrollDelta -30, rows 0..30 are refilled. Without an image, FillHeight stays at the
-			// full Height and a is 0.
+			// full Height and fillTop is 0.
 			if ( HasImage ) {
 				if ( ScrollDelta != 0 ) {
 					lorriRo.ImageUtility.Blit16Bit( Owner.renderBitmap, Owner.renderBitmap, 0, -ScrollDelta );
 				}
 				if ( ScrollDelta > 0 ) {
-					a = Owner.Height - ScrollDelta;
+					fillTop = Owner.Height - ScrollDelta;
 					FillHeight = ScrollDelta;
 				} else {
 					FillHeight = -ScrollDelta;
@@ -1203,13 +1203,13 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			if ( FillHeight > 0 ) {
 				System.Drawing.Graphics graphics = Owner.BeginDraw();
 				try {
-					graphics.FillRectangle( Owner.backgroundBrush, new System.Drawing.Rectangle( 0, a, Owner.Width, FillHeight ) );
+					graphics.FillRectangle( Owner.backgroundBrush, new System.Drawing.Rectangle( 0, fillTop, Owner.Width, FillHeight ) );
 
 					// The fill strip is turned into content coordinates by adding Gap, which is
 					// the scroll offset. With Gap 500 and the strip at 370..400, only elements
 					// overlapping 870..900 are drawn.
-					int i = a + FillHeight + Gap;
-					a += Gap;
+					int i = fillTop + FillHeight + Gap;
+					fillTop += Gap;
 					ControlBase.DrawCount = 0;
 
 					foreach ( var ctrl in Owner.elements ) {
@@ -1218,7 +1218,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 						if ( ctrlRect.Y >= i ) {
 							continue;
 						}
-						if ( ctrlRect.Y + ctrlRect.Height <= a ) {
+						if ( ctrlRect.Y + ctrlRect.Height <= fillTop ) {
 							continue;
 						}
 
