@@ -10,29 +10,29 @@ internal class NavaidPickerForm : FormBase {
         BuildLayout();
     }
     private void BuildLayout() {
-        int a, b;
-        BitmapFont c, d, e, f;
-        int g, i;
-        String m;
-        Size n;
-        String o;
-        Size p;
+        int y, x;
+        BitmapFont headingFont, scaledHeadingFont, bodyFont, scaledBodyFont;
+        int textWidth, i;
+        String body;
+        Size bodySize;
+        String heading;
+        Size headingSize;
         BeginLayout();
         Title = StringTable.Lookup(149132);
         BuildHeader();
-        a = LayoutMetrics.HeaderBottom + 5;
-        int v = 10;
-        b = v;
-        BitmapFont u = FontScaling.Font14Bold;
-        c = u;
-        d = FontScaling.ScaleFont(c);
-        e = FontScaling.Font14Regular;
-        f = FontScaling.ScaleFont(e);
-        ContentPanel = new ContentPanel2((lorriRo.IForm)this, b, a, lorriRo.Constants.Width - 2 * b, Height - a - 10);
+        y = LayoutMetrics.HeaderBottom + 5;
+        int margin = 10;
+        x = margin;
+        BitmapFont boldFont = FontScaling.Font14Bold;
+        headingFont = boldFont;
+        scaledHeadingFont = FontScaling.ScaleFont(headingFont);
+        bodyFont = FontScaling.Font14Regular;
+        scaledBodyFont = FontScaling.ScaleFont(bodyFont);
+        ContentPanel = new ContentPanel2((lorriRo.IForm)this, x, y, lorriRo.Constants.Width - 2 * x, Height - y - 10);
         // The y position restarts at 10 because controls are now placed inside the panel.
-        a = 10;
+        y = 10;
         // Text width leaves a 10-pixel margin on each side of the panel.
-        g = ContentPanel.Width - 20;
+        textWidth = ContentPanel.Width - 20;
         i = -1;
         // Paragraphs[0] is the opening paragraph with no heading; after it, entries alternate
         // heading then paragraph. The length must stay odd (now 11: 1 + 5 pairs), or reading the
@@ -41,19 +41,19 @@ internal class NavaidPickerForm : FormBase {
         {
             if (i >= 0)
             {
-                o = Paragraphs[i];
+                heading = Paragraphs[i];
                 // Height is measured with the scaled bold font but the label draws with the
                 // unscaled one, plus 5 pixels of slack.
-                p = d.MeasureWrapped(o, g);
-                a = ContentPanel.AddControl(new LabelLayer(o, new System.Drawing.Rectangle(b, a, g, p.Height + 5), 0, c, (ThemeBrush)null, (lorriRo.iColor)lorriRo.iColors.Orange_Dark)).Bottom;
+                headingSize = scaledHeadingFont.MeasureWrapped(heading, textWidth);
+                y = ContentPanel.AddControl(new LabelLayer(heading, new System.Drawing.Rectangle(x, y, textWidth, headingSize.Height + 5), 0, headingFont, (ThemeBrush)null, (lorriRo.iColor)lorriRo.iColors.Orange_Dark)).Bottom;
             }
 
             i++;
-            m = Paragraphs[i];
-            n = f.MeasureWrapped(m, g);
+            body = Paragraphs[i];
+            bodySize = scaledBodyFont.MeasureWrapped(body, textWidth);
             // Body labels get 20 extra pixels of height, then a further 20-pixel gap before the
             // next heading.
-            a = ContentPanel.AddControl(new LabelLayer(m, new System.Drawing.Rectangle(b, a, g, 20 + n.Height), 0, e, (ThemeBrush)null, (lorriRo.iColor)null)).Bottom + 20;
+            y = ContentPanel.AddControl(new LabelLayer(body, new System.Drawing.Rectangle(x, y, textWidth, 20 + bodySize.Height), 0, bodyFont, (ThemeBrush)null, (lorriRo.iColor)null)).Bottom + 20;
             i++;
             if (i >= Paragraphs.Length)
             {
@@ -61,7 +61,7 @@ internal class NavaidPickerForm : FormBase {
             }
         }
 
-        (ContentPanel.AddControl(new PushButton(StringTable.Lookup(59037), 10, a, 160)) as PushButton).Clicked += new System.Action<ControlBase, System.Drawing.Point>(OnCloseClicked);
+        (ContentPanel.AddControl(new PushButton(StringTable.Lookup(59037), 10, y, 160)) as PushButton).Clicked += new System.Action<ControlBase, System.Drawing.Point>(OnCloseClicked);
         base.EndLayout();
     }
     private void OnCloseClicked(ControlBase sender, System.Drawing.Point location) {
