@@ -139,16 +139,16 @@ namespace lorriRo.Vision3D
         #region programs and buffers
         private void Allocate()
         {
-            float[] v = new float[2 * MaxInstances];
-            fakeAry = v;
-            for (int d = 0; d < MaxInstances; d++)
+            float[] positions = new float[2 * MaxInstances];
+            fakeAry = positions;
+            for (int instance = 0; instance < MaxInstances; instance++)
             {
                 // Lays instances out 8 per row with x stepping by 2, so instance 9 maps to (2, 1).
-                float x = 2f * (d & 7);
-                float y = d >> 3;
-                int g = d * 2;
-                fakeAry[g++] = x;
-                fakeAry[g++] = y;
+                float x = 2f * (instance & 7);
+                float y = instance >> 3;
+                int slot = instance * 2;
+                fakeAry[slot++] = x;
+                fakeAry[slot++] = y;
             }
 
             ushort[] quadIndices = new ushort[] { 0, 2, 1, 3, 1, 2,
@@ -157,21 +157,21 @@ namespace lorriRo.Vision3D
             // Each instance owns 8 vertices forming two quads of 6 indices each. Indices are
             // ushort, so MaxInstances * 8 must stay below 65536, which the cap of 100 keeps.
             elementAry = new ushort[MaxInstances * 12];
-            int p = 0;
-            for (int q = 0, r = 0; q < MaxInstances; q++)
+            int next = 0;
+            for (int instance = 0, firstVertex = 0; instance < MaxInstances; instance++)
             {
-                for (int s = 0; s < 12; s++)
-                    elementAry[p++] = (ushort)(quadIndices[s] + r);
+                for (int corner = 0; corner < 12; corner++)
+                    elementAry[next++] = (ushort)(quadIndices[corner] + firstVertex);
                 // Shift the next instance's indices past this instance's 8 vertices, so instance 2
                 // starts at vertex 16.
-                r += 8;
+                firstVertex += 8;
             }
 
             vertexAry = new Vector2[MaxInstances * 8];
-            p = 0;
-            for (int u = 0; u < MaxInstances; u++)
-                for (int w = 0; w < 8; w++)
-                    vertexAry[p++] = new Vertex(w, u).Value;
+            next = 0;
+            for (int instance = 0; instance < MaxInstances; instance++)
+                for (int vertex = 0; vertex < 8; vertex++)
+                    vertexAry[next++] = new Vertex(vertex, instance).Value;
 
             // Sizes in bytes: a Vector2 vertex is 8 bytes, an index is 2 bytes, and one instance
             // holds 4 floats, which is 16 bytes.
