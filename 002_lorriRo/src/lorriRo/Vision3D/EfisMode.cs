@@ -994,27 +994,27 @@ namespace lorriRo.Vision3D
 
         public Point GetScreenFocalPoint(out Coordinate coord)
         {
-            AviationMap a = AviationMap.Instance;
+            AviationMap map = AviationMap.Instance;
             if (_MyZoomFocalProjection == null)
-                _MyZoomFocalProjection = a.Projection.Clone(true);
-            _MyZoomFocalProjection.PreCompute(a.ZoomLevel, a.CenterLocation,
+                _MyZoomFocalProjection = map.Projection.Clone(true);
+            _MyZoomFocalProjection.PreCompute(map.ZoomLevel, map.CenterLocation,
                 Constants.Width, Constants.Height,
-                a.CurrentMap.MapInfo.PixelsPerMeter, a.Scale, a.Rotation);
-            Point d = GetScreenFocalOffset();
+                map.CurrentMap.MapInfo.PixelsPerMeter, map.Scale, map.Rotation);
+            Point offset = GetScreenFocalOffset();
             // The focal point is the screen center moved by the offset. In landscape this shifts
             // it right by half the 3D view's width.
-            Point focalPoint = new Point((Constants.Width >> 1) - d.X, (Constants.Height >> 1) - d.Y);
+            Point focalPoint = new Point((Constants.Width >> 1) - offset.X, (Constants.Height >> 1) - offset.Y);
             coord = _MyZoomFocalProjection.ScreenXYToCoord(focalPoint.X, focalPoint.Y);
             return focalPoint;
         }
         public Coordinate GetScreenFocalLocation(int newZoom, Coordinate newCenter, int newScale)
         {
-            AviationMap a = AviationMap.Instance;
+            AviationMap map = AviationMap.Instance;
             if (_MyZoomFocalProjection == null)
-                _MyZoomFocalProjection = a.Projection.Clone(true);
-            _MyZoomFocalProjection.PreCompute(newZoom, newCenter, newScale, a.Rotation);
-            Point d = GetScreenFocalOffset();
-            Point focalPoint = new Point((Constants.Width >> 1) - d.X, (Constants.Height >> 1) - d.Y);
+                _MyZoomFocalProjection = map.Projection.Clone(true);
+            _MyZoomFocalProjection.PreCompute(newZoom, newCenter, newScale, map.Rotation);
+            Point offset = GetScreenFocalOffset();
+            Point focalPoint = new Point((Constants.Width >> 1) - offset.X, (Constants.Height >> 1) - offset.Y);
             return _MyZoomFocalProjection.ScreenXYToCoord(focalPoint.X, focalPoint.Y);
         }
 
