@@ -169,9 +169,9 @@ namespace lorriRo.MapLayers
         /// </summary>
         private Data.SectorTree<Airport.Info> OpenAirportDatabase(string name)
         {
-            string b = "Airports\\" + name;
-            string c = Constants.DataDir + b + ".dat";
-            return Data.SectorTree<Airport.Info>.Create(b, c, new Airport.Info.SectorSerializer(), false, null);
+            string relativePath = "Airports\\" + name;
+            string filePath = Constants.DataDir + relativePath + ".dat";
+            return Data.SectorTree<Airport.Info>.Create(relativePath, filePath, new Airport.Info.SectorSerializer(), false, null);
         }
 
         /// <summary>
@@ -774,8 +774,8 @@ namespace lorriRo.MapLayers
 
         internal void DrawAirportNameLabel(Map map, Airport.Info airport, ThemeBrush brush)
         {
-            int e;
-            int g;
+            int smallOffset;
+            int largeOffset;
             string text = "";
             bool showName;
             bool showIdentifier;
@@ -799,11 +799,11 @@ namespace lorriRo.MapLayers
                 if (showIdentifier) {
                     text = airport.AirportCode;
                 }
-                g = (int)Math.Round(24575.999959621615);
-                e = (int)Math.Round(16383.999973081074);
-                // Hard-surface or public airports use offset g, the others e, both in latitude
+                largeOffset = (int)Math.Round(24575.999959621615);
+                smallOffset = (int)Math.Round(16383.999973081074);
+                // Hard-surface or public airports use offset largeOffset, the others smallOffset, both in latitude
                 // base units.
-                int offset = (airport.HasHardSurface || airport.IsPublic) ? g : e;
+                int offset = (airport.HasHardSurface || airport.IsPublic) ? largeOffset : smallOffset;
                 Coordinate1 latitude = Coordinate1.FromBaseUnits(airport.Location.Latitude.BaseUnits - offset);
                 List<AirportRunway.Info>.Enumerator enumerator = airport.Runways.GetEnumerator();
                 while (enumerator.MoveNext()) {
