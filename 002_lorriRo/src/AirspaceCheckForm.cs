@@ -105,12 +105,12 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
 
     protected override bool OnBeforeShow()
     {
-        var r = base.OnBeforeShow();
+        var canShow = base.OnBeforeShow();
 
-        if (r)
+        if (canShow)
             Current = this;
         ShowAirspace();
-        return r;
+        return canShow;
     }
 
     protected override void OnPositionForm()
@@ -174,22 +174,22 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
         // Clamping keeps the index valid even if it was set from outside or the list changed; the
         // list is non-empty here, so the upper bound is at least zero.
         CurrentIndex = MathUtil.Clamp(CurrentIndex, 0, _Checkpoints.Count - 1);
-        CheckPoint c = _Checkpoints[CurrentIndex];
+        CheckPoint checkpoint = _Checkpoints[CurrentIndex];
 
         if (AppState.Map != null)
         {
             AppState.Map.TrackingAirplane = false;
             AppState.MapEventRouter.MapControl.Visible = true;
-            AppState.Map.CenterLocation = c.Location;
+            AppState.Map.CenterLocation = checkpoint.Location;
             AppState.Map.SetMapChanged(StringTable.Lookup(177292));
         }
 
-        if (c.Airspace != null)
+        if (checkpoint.Airspace != null)
         {
-            string t = "";
+            string altitudeText = "";
             // Only the first metadata entry decides how the limits are worded; an entry with no
             // metadata has no shape.
-            GeoShape shape = c.Airspace.MetaDatas.Count > 0 ? c.Airspace.MetaDatas[0].Shape : null;
+            GeoShape shape = checkpoint.Airspace.MetaDatas.Count > 0 ? checkpoint.Airspace.MetaDatas[0].Shape : null;
 
             if (shape is lorriRo.Airspace.SUA)
             {
@@ -199,7 +199,7 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
                 {
                     if (!string.IsNullOrEmpty(sua.AltitudeText))
                     {
-                        t = StringTable.Lookup(48355) + sua.AltitudeText + StringTable.Lookup(36853);
+                        altitudeText = StringTable.Lookup(48355) + sua.AltitudeText + StringTable.Lookup(36853);
                     }
                 }
             }
@@ -208,29 +208,29 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
                 // A lone stadium TFR entry with zero floor and ceiling and no ceiling type is
                 // given a surface-relative 3000 ft AGL ceiling. This writes into the shared entry,
                 // so later displays and the details text see the changed limits.
-                if (c.Airspace.HighAltitudeType == lorriRo.Airspace.AltitudeType.None && c.Airspace.HighAltitude.Feet == 0)
+                if (checkpoint.Airspace.HighAltitudeType == lorriRo.Airspace.AltitudeType.None && checkpoint.Airspace.HighAltitude.Feet == 0)
                 {
-                    if (c.Airspace.LowAltitude.Feet == 0 &&
-                    c.Airspace.MetaDatas.Count == 1 && ReferenceEquals(
-                        c.Airspace.MetaDatas[0].Layer,
+                    if (checkpoint.Airspace.LowAltitude.Feet == 0 &&
+                    checkpoint.Airspace.MetaDatas.Count == 1 && ReferenceEquals(
+                        checkpoint.Airspace.MetaDatas[0].Layer,
                         lorriRo.AviationMap.Instance.TFRStadiumLayer))
                     {
-                        c.Airspace.LowAltitudeType = lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL;
-                        c.Airspace.HighAltitudeType = lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL;
-                        c.Airspace.HighAltitude = Altitude.FromFeet(3000);
+                        checkpoint.Airspace.LowAltitudeType = lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL;
+                        checkpoint.Airspace.HighAltitudeType = lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL;
+                        checkpoint.Airspace.HighAltitude = Altitude.FromFeet(3000);
                     }
                 }
 
                 // A surface floor is shown as text; any other floor is printed as its raw feet
                 // value, while the ceiling uses the altitude's own string form.
-                string lowAlt = c.Airspace.LowAltitudeType == lorriRo.Airspace.AltitudeType.Surface ? StringTable.Lookup(46234) : c.Airspace.LowAltitude._Feet.ToString();
+                string lowAlt = checkpoint.Airspace.LowAltitudeType == lorriRo.Airspace.AltitudeType.Surface ? StringTable.Lookup(46234) : checkpoint.Airspace.LowAltitude._Feet.ToString();
 
-                string agl = c.Airspace.HighAltitudeType == lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL ? StringTable.Lookup(9567) : "";
+                string agl = checkpoint.Airspace.HighAltitudeType == lorriRo.Airspace.AltitudeType.SpecifiedInFeetAGL ? StringTable.Lookup(9567) : "";
 
-                t = StringTable.Lookup(48355) + lowAlt + StringTable.Lookup(46316) + c.Airspace.HighAltitude + agl + StringTable.Lookup(36853);
+                altitudeText = StringTable.Lookup(48355) + lowAlt + StringTable.Lookup(46316) + checkpoint.Airspace.HighAltitude + agl + StringTable.Lookup(36853);
             }
 
-            this._TitleLabel.Text = _Checkpoints[CurrentIndex].Name + t;
+            this._TitleLabel.Text = _Checkpoints[CurrentIndex].Name + altitudeText;
         }
         else
             this._TitleLabel.Text = _Checkpoints[CurrentIndex].Name;
