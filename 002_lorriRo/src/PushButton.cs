@@ -181,11 +181,11 @@ internal partial class PushButton : ControlBase {
 	protected override void DrawContent(Graphics graphics, Bitmap background, int xOffset, int yOffset)
 	{
 		Offset = new Point(xOffset, yOffset);
-		var X = Bounds.X + xOffset;
-		var Y = Bounds.Y + yOffset;
-		var Width = Bounds.Width;
-		var Height = Bounds.Height;
-		Rectangle rect = new Rectangle(X, Y, Width, Height);
+		var drawX = Bounds.X + xOffset;
+		var drawY = Bounds.Y + yOffset;
+		var drawWidth = Bounds.Width;
+		var drawHeight = Bounds.Height;
+		Rectangle rect = new Rectangle(drawX, drawY, drawWidth, drawHeight);
 		// SuppressPressed makes a held button draw as if released.
 		bool pressed = IsPressed && !SuppressPressed;
 		ThemeBrush brush = pressed ? PressedBrush :

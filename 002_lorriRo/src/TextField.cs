@@ -158,9 +158,9 @@ internal partial class TextField : ControlBase
 
         Offset = new System.Drawing.Point(x, y);
 
-        var X = x + Area.X;
-        var Y = y + Area.Y;
-        System.Drawing.Rectangle lv = new System.Drawing.Rectangle(X, Y, Area.Width, Area.Height);
+        var drawX = x + Area.X;
+        var drawY = y + Area.Y;
+        System.Drawing.Rectangle lv = new System.Drawing.Rectangle(drawX, drawY, Area.Width, Area.Height);
 
         // Unfocused fields paint with their own brush; a null brush leaves the box unfilled.
         ThemeBrush fmBushMain = IsFocused ? ActiveBrush : Background;
