@@ -131,8 +131,8 @@ class RouteForm : FormBase
         var PageHeight = Constants.IsCompactLayout ? 195 : 215;
         AddFormBase(Constants.Width - 270, 0, 270, PageHeight, null);
 
-        var X = 5;
-        var Y = 0;
+        var x = 5;
+        var y = 0;
         var ButtonWidthStd = 145;
         var ButtonWidthNarrow = 110;
 
@@ -143,52 +143,52 @@ class RouteForm : FormBase
         var SmallRowHeight = ButtonHeightAdjusted + 5;
 
         // Altitude caption.
-        altitudeCaptionLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(190049), new Rectangle(X, Y + 10, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
+        altitudeCaptionLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(190049), new Rectangle(x, y + 10, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(altitudeCaptionLabel);
 
-        Y += SmallRowHeight - 10;
+        y += SmallRowHeight - 10;
 
-        LabelLayer tTopLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(158502), new Rectangle(X, Y + 5, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
+        LabelLayer tTopLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(158502), new Rectangle(x, y + 5, ButtonWidthStd, ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(tTopLabel);
 
-        LabelLayer tBottomLabel = this.AddControl<LabelLayer>(new LabelLayer("", new Rectangle(X, Y + ButtonHeightAdjusted, ButtonWidthStd, RowHeight - ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
+        LabelLayer tBottomLabel = this.AddControl<LabelLayer>(new LabelLayer("", new Rectangle(x, y + ButtonHeightAdjusted, ButtonWidthStd, RowHeight - ButtonHeightAdjusted), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(tBottomLabel);
 
-        Y += RowHeight;
+        y += RowHeight;
 
         // Ground elevation caption and value.
-        groundCaptionLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(158516), new Rectangle(X, Y, ButtonWidthStd, PushButton.DefaultSize), 0, FontScaling.Font14Bold, null, null));
+        groundCaptionLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(158516), new Rectangle(x, y, ButtonWidthStd, PushButton.DefaultSize), 0, FontScaling.Font14Bold, null, null));
         LayoutStandardControl(groundCaptionLabel);
 
-        Y += SmallRowHeight - 10;
+        y += SmallRowHeight - 10;
 
-        groundElevationLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(55245), new Rectangle(X, Y, ButtonWidthNarrow, ButtonHeightStd - 10), 0, FontScaling.Font16Regular, null, null));
+        groundElevationLabel = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(55245), new Rectangle(x, y, ButtonWidthNarrow, ButtonHeightStd - 10), 0, FontScaling.Font16Regular, null, null));
         groundElevationLabel.Text_Antialiased = true;
         LayoutStandardControl(groundElevationLabel);
 
-        Y += SmallRowHeight + 5;
+        y += SmallRowHeight + 5;
 
         // The charts button is 145 + 5 + 110 = 260 px wide, so it spans both the caption column
         // and the button column.
-        AddButton(StringTable.Lookup(59037), X, Y, ButtonWidthStd + 5 + ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_SetCharts));
+        AddButton(StringTable.Lookup(59037), x, y, ButtonWidthStd + 5 + ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_SetCharts));
 
         #region Altitude Adjustment Buttons
 
         // The second column starts at 5 + 145 + 5 = 155 px and its Y restarts near the top, beside
         // the captions.
-        X += ButtonWidthStd + 5;
-        Y = 5;
+        x += ButtonWidthStd + 5;
+        y = 5;
 
-        altitudeUpButton = AddButton(StringTable.Lookup(158465), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeUpSmall));
+        altitudeUpButton = AddButton(StringTable.Lookup(158465), x, y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeUpSmall));
         altitudeUpButton.RepeatClicks = false;
         altitudeUpButton.HeldRepeat += handleClick_AltitudeUp;
         altitudeUpButton.Released += handleClick_Reanalyze;
 
-        Y += RowHeight;
-        altitudeField = this.AddControl<TextField>(new TextField("", new Rectangle(X + 1, Y, ButtonWidthNarrow - 1, ButtonHeightAdjusted), 3, FontScaling.Font16Regular));
+        y += RowHeight;
+        altitudeField = this.AddControl<TextField>(new TextField("", new Rectangle(x + 1, y, ButtonWidthNarrow - 1, ButtonHeightAdjusted), 3, FontScaling.Font16Regular));
 
-        Y += SmallRowHeight;
-        altitudeDownButton = AddButton(StringTable.Lookup(158473), X, Y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeDownSmall));
+        y += SmallRowHeight;
+        altitudeDownButton = AddButton(StringTable.Lookup(158473), x, y, ButtonWidthNarrow, new Action<ControlBase, Point>(handleClick_AltitudeDownSmall));
         altitudeDownButton.RepeatClicks = false;
         altitudeDownButton.HeldRepeat += handleClick_decreaseAltitude;
         altitudeDownButton.Released += handleClick_Reanalyze;
