@@ -81,32 +81,32 @@ class DisplayMenuForm : FormBase
         InitializeForm(x, y, width, height, StringTable.Lookup(159208));
 
         int margin = 6;
-        int X = margin;
-        int Y = LayoutMetrics.Bottom + 3;
+        int buttonX = margin;
+        int buttonY = LayoutMetrics.Bottom + 3;
         int spacing = 6;
         // Three buttons share the width. With 336 px, (336 − 24) / 3 = 104 each. The last button
         // gets +1 px.
-        int w = (Width - 2 * (margin + spacing)) / 3;
+        int buttonWidth = (Width - 2 * (margin + spacing)) / 3;
 
         // 
         // btnUp
         // 
-        PushButton btnUp = addButton(StringTable.Lookup(159169), X, Y, w, new Action<ControlBase, Point>(Up_Click));
+        PushButton btnUp = addButton(StringTable.Lookup(159169), buttonX, buttonY, buttonWidth, new Action<ControlBase, Point>(Up_Click));
         btnUp.Height += 6;
-        X += (w + spacing);
+        buttonX += (buttonWidth + spacing);
 
         // 
         // btnDown
         // 
-        PushButton btnDown = addButton(StringTable.Lookup(159185), X, Y, w, new Action<ControlBase, Point>(Down_Click));
+        PushButton btnDown = addButton(StringTable.Lookup(159185), buttonX, buttonY, buttonWidth, new Action<ControlBase, Point>(Down_Click));
         btnDown.Height += 6;
-        X += (w + spacing);
+        buttonX += (buttonWidth + spacing);
 
         // 
         // btnMode
         // 
         string text = AppState.RefreshPending ? StringTable.Lookup(158762) : StringTable.Lookup(159199);
-        PushButton btnMode = addButton(text, X, Y, w + 1, new Action<ControlBase, Point>(Static_Click));
+        PushButton btnMode = addButton(text, buttonX, buttonY, buttonWidth + 1, new Action<ControlBase, Point>(Static_Click));
         btnMode.Highlighted = true;
         btnMode.Height += 6;
 
