@@ -449,14 +449,14 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 
 			var ep = Coordinate.FromDegrees(lat, lon);
 			var db = new DistanceBearing(AppState.AircraftStatus.Location, ep);
-			var p = new LocationResult(name, ep, db);
+			var addressResult = new LocationResult(name, ep, db);
 			results.Clear();
-			results.Add(p);
+			results.Add(addressResult);
 			// Turns 25 NM into a pixel radius at the current map scale, e.g. 25 NM at 500 ft per
 			// pixel gives about 304 px.
-			var v = AppState.Map.ApproxDistancePerPixelX(ep);
+			var distancePerPixel = AppState.Map.ApproxDistancePerPixelX(ep);
 			var dist = Distance.FromNauticalMiles(25);
-			var pd = new PixelCount(dist.Feet / v.Feet);
+			var pd = new PixelCount(dist.Feet / distancePerPixel.Feet);
 			// Up to 20 nearby objects are added after the address itself, which stays first.
 			GeoSearchable.ResultsList list = Find.ObjectsByLocation(ep, pd, 20, true, false, true, false);
 			results.AddRange(list);
@@ -612,13 +612,13 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 	void AddToHistory(SearchRequest entry)
 	{
 		int index = -1;
-		for (var c = 0; c < searchHistory.Count; c++)
+		for (var i = 0; i < searchHistory.Count; i++)
 		{
 			// Compares with the current QueryText, not entry.SearchText; both come from Keypad.Text
 			// at close time.
-			if (searchHistory[c].SearchText == QueryText)
+			if (searchHistory[i].SearchText == QueryText)
 			{
-				index = c;
+				index = i;
 				break;
 			}
 		}
