@@ -18,26 +18,26 @@ partial class WeatherBriefingForm
 
         using (ContentPanel.BeginUpdate())
         {
-            foreach (Weather.WindsAloft s in SelectedAirportsWindsAloft_Class)
+            foreach (Weather.WindsAloft windsAloft in SelectedAirportsWindsAloft_Class)
             {
-                ShowMessage(WeatherStationDistance(s.Airport).ToString(StringTable.Lookup(26410)) + StringTable.Lookup(36245) + s.Airport, 0);
-                foreach (var f in s.Forcasts)
+                ShowMessage(WeatherStationDistance(windsAloft.Airport).ToString(StringTable.Lookup(26410)) + StringTable.Lookup(36245) + windsAloft.Airport, 0);
+                foreach (var forecast in windsAloft.Forcasts)
                 {
                     string val;
                     // Zero direction with zero speed gets its own text instead of a bearing and
                     // speed.
-                    if (f.Speed == 0 && f.Direction == 0) val = StringTable.Lookup(231071);
+                    if (forecast.Speed == 0 && forecast.Direction == 0) val = StringTable.Lookup(231071);
                     else
-                        val = f.Direction.ToString(StringTable.Lookup(41647)) + StringTable.Lookup(231149) + f.Speed + StringTable.Lookup(234556);
+                        val = forecast.Direction.ToString(StringTable.Lookup(41647)) + StringTable.Lookup(231149) + forecast.Speed + StringTable.Lookup(234556);
 
                     // The temperature is only appended when the forecast level carries one. It is
                     // shown in Fahrenheit, converted from Celsius, followed by the Celsius value.
-                    if (f.DegreesCelsius.HasValue)
+                    if (forecast.DegreesCelsius.HasValue)
                     {
-                        var fahr = MathUtil.ConvertCelsiusToFahrenheit(f.DegreesCelsius.Value);
-                        val = val + StringTable.Lookup(36245) + fahr.ToString(StringTable.Lookup(26410)) + StringTable.Lookup(231154) + f.DegreesCelsius + StringTable.Lookup(231160);
+                        var fahr = MathUtil.ConvertCelsiusToFahrenheit(forecast.DegreesCelsius.Value);
+                        val = val + StringTable.Lookup(36245) + fahr.ToString(StringTable.Lookup(26410)) + StringTable.Lookup(231154) + forecast.DegreesCelsius + StringTable.Lookup(231160);
                     }
-                    CreateItem(f.Altitude + StringTable.Lookup(43839), val);
+                    CreateItem(forecast.Altitude + StringTable.Lookup(43839), val);
                 }
             }
         }

@@ -650,19 +650,19 @@ internal partial class WeatherBriefingForm : InfoFormBase
             // Reset so the first successfully decoded station supplies the raw METAR text.
             rawMetarText = null;
 
-            foreach (Weather.Metar.Stub c in SelectedAirportsWX_Class2)
+            foreach (Weather.Metar.Stub stub in SelectedAirportsWX_Class2)
             {
                 try
                 {
-                    Weather.Metar m_i = Weather.Metar.Data.DeserializeItem(c);
+                    Weather.Metar m_i = Weather.Metar.Data.DeserializeItem(stub);
                     if (rawMetarText == null) rawMetarText = m_i.Text;
                     // The location comes from the stub, since the deserialized item is used for
                     // parsing only.
-                    m_i.Location = c.Location;
+                    m_i.Location = stub.Location;
                     m_i.Parse(m_i.Text);
                     m_i.ParseDetails();
 
-                    var _aptcode = c.AirportID.Value;
+                    var _aptcode = stub.AirportID.Value;
                     Airport.Header ap = Find.AirportByCode(_aptcode);
                     // If the code is not an airport, the station's own location is used to find
                     // the nearest airport within 1 NM. If none is found, ap stays null and the
@@ -678,9 +678,9 @@ internal partial class WeatherBriefingForm : InfoFormBase
                         }
                     }
 
-                    string reported = FormatRelativeTime(c.ReportedDate_UTC.GetFullDateTime(), update_dt);
-                    string prefix = (string)c.AirportID + FormatAirportName(ap) + StringTable.Lookup(35801)
-                        + CalcDistance_Airport_TAF(ap, c.Location).ToString(StringTable.Lookup(26410))
+                    string reported = FormatRelativeTime(stub.ReportedDate_UTC.GetFullDateTime(), update_dt);
+                    string prefix = (string)stub.AirportID + FormatAirportName(ap) + StringTable.Lookup(35801)
+                        + CalcDistance_Airport_TAF(ap, stub.Location).ToString(StringTable.Lookup(26410))
                         + StringTable.Lookup(36245) + reported;
                     // Same one-offset style lookup as the TAFs.
                     ThemeBrush style = Weather.frStyles[1 + (byte)m_i.FR];
@@ -688,7 +688,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
                     sections_metar.Add(new MetarEntry(prefix, style)
                     {
                         metar = m_i,
-                        location = c.Location,
+                        location = stub.Location,
                         metarText = m_i.ToString(),
                         rawDisplay = m_i.Text
                     });
@@ -717,31 +717,31 @@ internal partial class WeatherBriefingForm : InfoFormBase
             // Placeholder entries have no METAR and get only the header row.
             if (section.metar == null) continue;
 
-            Weather.Metar m = section.metar;
+            Weather.Metar metar = section.metar;
             // Detail rows start 4 px under the header. Each AddMetarRow moves y down past what it
             // draws.
             int y = ControlBase.LastBottom + 4;
             // Rows with an empty first value are skipped, so missing fields leave no gap.
             AddMetarRow(StringTable.Lookup(11367), default(Weather.FRType), ref y,
-                new string[] { m.Winds != null ? m.Winds.DisplayString(false) : "" });
-            if (m.Visibility != null)
-                AddMetarRow(StringTable.Lookup(169742), m.Visibility.FR, ref y, new string[] { m.Visibility.DisplayString() });
+                new string[] { metar.Winds != null ? metar.Winds.DisplayString(false) : "" });
+            if (metar.Visibility != null)
+                AddMetarRow(StringTable.Lookup(169742), metar.Visibility.FR, ref y, new string[] { metar.Visibility.DisplayString() });
             else
                 AddMetarRow(StringTable.Lookup(169742), Weather.FRType.UNKNOWN, ref y, new string[] { StringTable.Lookup(169747) });
             AddMetarRow(StringTable.Lookup(93355), default(Weather.FRType), ref y,
-                new string[] { m.WeatherConditions != null ? m.WeatherConditions.ToString() : "" });
+                new string[] { metar.WeatherConditions != null ? metar.WeatherConditions.ToString() : "" });
 
-            string[] clouds = m.SkyCondition != null ? m.SkyCondition.GetDescriptions(false, false).ToArray() : new string[] { StringTable.Lookup(169747) };
-            Weather.FRType cloudRating = m.SkyCondition != null ? m.SkyCondition.FR : Weather.FRType.UNKNOWN;
+            string[] clouds = metar.SkyCondition != null ? metar.SkyCondition.GetDescriptions(false, false).ToArray() : new string[] { StringTable.Lookup(169747) };
+            Weather.FRType cloudRating = metar.SkyCondition != null ? metar.SkyCondition.FR : Weather.FRType.UNKNOWN;
             AddMetarRow(StringTable.Lookup(231384), cloudRating, ref y, clouds);
             AddMetarRow(StringTable.Lookup(231391), default(Weather.FRType), ref y,
-                new string[] { m.Temps != null ? m.Temps.DisplayString() : "" });
+                new string[] { metar.Temps != null ? metar.Temps.DisplayString() : "" });
             AddMetarRow(StringTable.Lookup(230949), default(Weather.FRType), ref y,
-                new string[] { m.Pressure != null ? m.Pressure.DisplayString(true) : "" });
+                new string[] { metar.Pressure != null ? metar.Pressure.DisplayString(true) : "" });
             AddMetarRow(StringTable.Lookup(169844), default(Weather.FRType), ref y,
-                new string[] { m.DensityAltitude.IsValid ? m.DensityAltitude.Feet + StringTable.Lookup(43839) : "" });
+                new string[] { metar.DensityAltitude.IsValid ? metar.DensityAltitude.Feet + StringTable.Lookup(43839) : "" });
             AddMetarRow(StringTable.Lookup(230956), default(Weather.FRType), ref y,
-                new string[] { string.IsNullOrEmpty(m.Remarks) ? "" : m.Remarks.Replace(StringTable.Lookup(230961), "") });
+                new string[] { string.IsNullOrEmpty(metar.Remarks) ? "" : metar.Remarks.Replace(StringTable.Lookup(230961), "") });
 
             if (AppState.AppSettings.ShowWxRawFormat)
             {
