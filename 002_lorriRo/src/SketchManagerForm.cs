@@ -257,11 +257,11 @@ class SketchManagerForm : FormBase
                 XCurrent = 10; YCurrent += 180;
             }
 
-            ShadedPaintLayer p = this.ContentPanel.AddControl<ShadedPaintLayer>(new ShadedPaintLayer(new Rectangle(XCurrent, YCurrent, 120, 120), null, new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(RenderThumbnail)));
-            p.IsActive = true;
-            p.Click += HndlGrp_Click;
-            p.RightClick += HndlGrp_RightClick;
-            p.UserData = i;
+            ShadedPaintLayer thumbnail = this.ContentPanel.AddControl<ShadedPaintLayer>(new ShadedPaintLayer(new Rectangle(XCurrent, YCurrent, 120, 120), null, new Action<ControlBase, Graphics, Bitmap, System.Drawing.Point>(RenderThumbnail)));
+            thumbnail.IsActive = true;
+            thumbnail.Click += HndlGrp_Click;
+            thumbnail.RightClick += HndlGrp_RightClick;
+            thumbnail.UserData = i;
 
             string name = i.Name;
             LabelLayer tLayer = this.ContentPanel.AddControl<LabelLayer>(new LabelLayer(name, new Rectangle(XCurrent, YCurrent + 120 + 2, 120, 46), 0, FontScaling.SmallLabelFont, null, null));
@@ -408,12 +408,12 @@ class SketchManagerForm : FormBase
             return;
         }
 
-        string f = GetPathForSketch(newName, sketch.Mode);
+        string newPath = GetPathForSketch(newName, sketch.Mode);
         try
         {
             // The file is moved first, so if the move throws, none of the in-memory names have
             // changed yet. The catch only shows a message.
-            File.Move(GetPathForSketch(sketch.Name, sketch.Mode), f);
+            File.Move(GetPathForSketch(sketch.Name, sketch.Mode), newPath);
             // The list is rebuilt from disk, so it already shows the new file name even though
             // sketch.Name is still the old one.
             RefreshButtonBar();
