@@ -408,10 +408,10 @@ class FlightHistoryForm : FormBase
     {
         try
         {
-            iDialogResult a = iMessageBox.ShowModal(this, StringTable.Lookup(162669), StringTable.Lookup(160208), iMessageBox.Buttons.YesNo);
+            iDialogResult answer = iMessageBox.ShowModal(this, StringTable.Lookup(162669), StringTable.Lookup(160208), iMessageBox.Buttons.YesNo);
 
             // make sure they are sure.
-            if (a != iDialogResult.Yes)
+            if (answer != iDialogResult.Yes)
                 return;
 
             File.Delete(filesList.SelectedItem.FilePath.ToString());
