@@ -107,8 +107,8 @@ internal partial class ComponentCatalog : FormBase
 				{
 					using (StreamReader streamReader = new StreamReader(stream))
 					{
-						string a = streamReader.ReadToEnd();
-						if (!string.IsNullOrEmpty(a) && a.ToLower() == StringTable.Lookup(181489))
+						string content = streamReader.ReadToEnd();
+						if (!string.IsNullOrEmpty(content) && content.ToLower() == StringTable.Lookup(181489))
 						{
 							AppSettings.OverrideFile = AppSettings.Tag;
 						}
