@@ -227,21 +227,21 @@ class RouteForm : FormBase
 
         // The highest ground on the route sets the seed, starting from the minimum so that low
         // ground still yields a value.
-        var b = Altitude.MinimumAltitude;
+        var seedAltitude = Altitude.MinimumAltitude;
 
         foreach (var tWaypoint in Route)
-            if (tWaypoint.GroundElevation > b)
-                b = tWaypoint.GroundElevation;
+            if (tWaypoint.GroundElevation > seedAltitude)
+                seedAltitude = tWaypoint.GroundElevation;
 
         // If WarningBuffer were 1,000 ft and the highest ground 2,300 ft, this gives 3,800 ft
         // before rounding to 500.
-        b = b + Waypoint.RouteSubSegment.WarningBuffer + Altitude.FromFeet(500);
+        seedAltitude = seedAltitude + Waypoint.RouteSubSegment.WarningBuffer + Altitude.FromFeet(500);
 
-        b.Round(Altitude.FromFeet(500));
+        seedAltitude.Round(Altitude.FromFeet(500));
 
         // Only the first waypoint gets the seed; UpdateRouteData is then called so the route data
         // reflects the new altitude.
-        Route[0].TargetAltitude = b;
+        Route[0].TargetAltitude = seedAltitude;
 
         Route.UpdateRouteData();
     }
