@@ -431,9 +431,9 @@ namespace lorriRo.MapLayers
 			}
 			foreach(ChartInfoM chart in XchartsInScope)
 			{
-				foreach(Coordinate C in aimPointsAroundAirplane)
+				foreach(Coordinate aimPoint in aimPointsAroundAirplane)
 				{
-					if(chart.ImageGeoRectangle.ContainsCoord(C))
+					if(chart.ImageGeoRectangle.ContainsCoord(aimPoint))
 					{
 						visited.Add(chart);
 						break;
@@ -1656,18 +1656,18 @@ namespace lorriRo.MapLayers
 						missing.Add(x);
 				}
 				List<ChartInfoM> loadedCharts = ChartsTable[_currentMode];
-				for(int I = missing.Count - 1; I >= 0; I--)
+				for(int index = missing.Count - 1; index >= 0; index--)
 				{
-					string map_name = missing[I].Key;
+					string map_name = missing[index].Key;
 					if(s_MissingItemsCheckedOrWarned.ContainsKey(map_name)) {
-						missing.RemoveAt(I);
+						missing.RemoveAt(index);
 						continue;
 					}
 					foreach(ChartInfoM loaded in loadedCharts)
 					{
 						if(loaded.NiceChartName == map_name)
 						{
-							missing.RemoveAt(I);
+							missing.RemoveAt(index);
 							break;
 						}
 					}
@@ -1733,8 +1733,8 @@ namespace lorriRo.MapLayers
 					continue;
 				GeoRectangle eMbr = GeoRectangle.FindIntersection(chart.ImageGeoRectangle, tileBounds);
 				// Widened to long because the product of two base-unit spans can exceed int.
-				long A = (long)eMbr.GetHeight().BaseUnits * (long)eMbr.GetWidth().BaseUnits;
-				if(A <= largestArea)
+				long area = (long)eMbr.GetHeight().BaseUnits * (long)eMbr.GetWidth().BaseUnits;
+				if(area <= largestArea)
 					continue;
 				// Once mode 0 is forced and has rendered at least twice in a row, its charts are
 				// no longer skipped for missing the tile center.
@@ -1751,7 +1751,7 @@ namespace lorriRo.MapLayers
 						continue;
 					}
 				}
-				largestArea = A;
+				largestArea = area;
 				bestChart = chart;
 			}
 			if(skipped != null)
