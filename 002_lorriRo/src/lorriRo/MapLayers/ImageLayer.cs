@@ -425,20 +425,20 @@ namespace lorriRo.MapLayers
             uint* buffx = (uint*)img.pBits.ToPointer();
             for (int i = 0; i < count; ++i, ++buffx)
             {
-                uint R = *buffx;
+                uint pixel = *buffx;
 
-                bool isBadTransparentColor = R == badTransparentColor;
+                bool isBadTransparentColor = pixel == badTransparentColor;
 
                 if (!isBadTransparentColor)
                 {
                     // Near-magenta test: the low byte and bits 16 to 23 must both be at least 250
                     // and bits 8 to 15 at most 5, so colours blurred by JPEG compression close to
                     // magenta also become transparent.
-                    if ((R & 0x000000FF) >= 250)
+                    if ((pixel & 0x000000FF) >= 250)
                     {
-                        if (((R >> 16) & 0x000000FF) >= 250)
+                        if (((pixel >> 16) & 0x000000FF) >= 250)
                         {
-                            if (((R >> 8) & 0x000000FF) <= 5)
+                            if (((pixel >> 8) & 0x000000FF) <= 5)
                             {
                                 isBadTransparentColor = true;
                             }
@@ -507,10 +507,10 @@ namespace lorriRo.MapLayers
                 var pivot = new System.Drawing.Point(_bitbankryExtended.Width / 2, _bitbankryExtended.Height / 2);
                 var dst = new System.Drawing.Point(xi, yi);
 
-                Bitmaps.Bitbank b = GetBitmapLayer(map);
+                Bitmaps.Bitbank layerBitmap = GetBitmapLayer(map);
                 try
                 {
-                    ImageUtility.RotateFromToWrapper(_bitbankryExtended, pivot, src, b, dst, theta, scale, TransparentColor);
+                    ImageUtility.RotateFromToWrapper(_bitbankryExtended, pivot, src, layerBitmap, dst, theta, scale, TransparentColor);
                 }
                 finally
                 {
