@@ -383,12 +383,12 @@ namespace lorriRo.MapControls
         {
             var current = GetDefault();
             var found = new List<InstrumentGroup>();
-            foreach (var c in current.InstrumentGroups)
+            foreach (var defaultGroup in current.InstrumentGroups)
             {
-                var g = GetGroup(c.Name);
-                if (g == null)
+                var group = GetGroup(defaultGroup.Name);
+                if (group == null)
                 {
-                    found.Add(c);
+                    found.Add(defaultGroup);
                     continue;
                 }
             }
@@ -491,13 +491,13 @@ namespace lorriRo.MapControls
             {
                 try
                 {
-                    int h = 0, w = 0;
+                    int height = 0, width = 0;
                     var parts = settings.ConfiguredScreenSize.Split(new char[] { 'x' });
                     if (parts.Length == 2)
                     {
-                        w = int.Parse(parts[0]);
-                        h = int.Parse(parts[1]);
-                        def = new Size(w, h);
+                        width = int.Parse(parts[0]);
+                        height = int.Parse(parts[1]);
+                        def = new Size(width, height);
                     }
                 }
                 catch (Exception ex)
