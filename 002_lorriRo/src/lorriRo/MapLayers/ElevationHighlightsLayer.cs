@@ -1268,11 +1268,11 @@ namespace lorriRo.MapLayers
 						return null;
 					}
 					
-					var t = wpAltitude - layer.settings.InformBuffer;
+					var wpInformAltitude = wpAltitude - layer.settings.InformBuffer;
 					
-					Altitude u = wpAltitude - layer.settings.WarnBuffer;
+					Altitude wpWarnAltitude = wpAltitude - layer.settings.WarnBuffer;
 					
-					elevationMap.GetAreaProfileThresholds(SampledArea, t, u, arraySize, ref ratings);
+					elevationMap.GetAreaProfileThresholds(SampledArea, wpInformAltitude, wpWarnAltitude, arraySize, ref ratings);
 
 					return ratings;
 				}
