@@ -284,20 +284,20 @@ namespace lorriRo.Vision3D
                 {
                     for (int k = 0; k < path.Points.Length; ++k)
                     {
-                        Coordinate c = path.Points[k];
-                        ret.Add(t3d.GetPos3D_Ground(c));
+                        Coordinate point = path.Points[k];
+                        ret.Add(t3d.GetPos3D_Ground(point));
                     }
                 }
                 else
                 {
-                    Coordinate a = path.Points[0];
-                    Coordinate b;
-                    ret.Add(t3d.GetPos3D_Ground(a));
+                    Coordinate start = path.Points[0];
+                    Coordinate end;
+                    ret.Add(t3d.GetPos3D_Ground(start));
                     for (int k = 1; k < nPoints; ++k)
                     {
-                        b = path.Points[k];
-                        AddSubdividedSegment(a, b);
-                        a = b;
+                        end = path.Points[k];
+                        AddSubdividedSegment(start, end);
+                        start = end;
                     }
                 }
                 return ret;
