@@ -88,7 +88,7 @@ namespace lorriRo.Vision3D
 
         public static Route3D GetOrCreate()
         {
-            Route3D r = GetOrCreateInstance();
+            Route3D route = GetOrCreateInstance();
             Vector4 color = OGL.SetColor4(1f, 0.42f, 1f, 1f);
             Vector4 borderColor = OGL.SetColor4(0.42f, 0f, 0.42f, 1f);
             float d = 2f;
@@ -99,15 +99,15 @@ namespace lorriRo.Vision3D
             if (inv0 <= 0.69f)
                 d = -999;
 
-            r.Color = color;
+            route.Color = color;
 
             // For example, a size factor of 1 gives a 2.5 line and a 4.5 outline.
             float width = 2.50f * inv0;
 
             BaseLineThickness = width;
             BaseOutlineThickness = width + d;
-            r.BorderColor = borderColor;
-            return r;
+            route.BorderColor = borderColor;
+            return route;
         }
 
         #endregion
@@ -126,7 +126,7 @@ namespace lorriRo.Vision3D
             // draped on the terrain, without depth test, drop lines or sides.
             noAltitudes = fp.Route.Count == 0 || fp.Route[0]._TargetAltitudeSet.IsNull;
 
-            List<OpenTK.Vector3> l = CalculatePoints(fp);
+            List<OpenTK.Vector3> points = CalculatePoints(fp);
             int k;
 
             IsValid = fp.Route.Count >= 2;
@@ -134,11 +134,11 @@ namespace lorriRo.Vision3D
             int maxMeshPoints = MeshPointsPerRoutePoint * MaxPoints;
             // Only whole mesh points past MeshPointsPerRoutePoint * MaxPoints are dropped. With
             // MaxRoutePoints 2048 that limit is 16384 points.
-            k = l.Count - maxMeshPoints;
+            k = points.Count - maxMeshPoints;
             if (k > 0)
             {
-                Log.WarnLimited("Vision System: Attempt to configure more route points than supported by our buffers ({0})", l.Count);
-                l.RemoveRange(maxMeshPoints, k);
+                Log.WarnLimited("Vision System: Attempt to configure more route points than supported by our buffers ({0})", points.Count);
+                points.RemoveRange(maxMeshPoints, k);
             }
 
             IsDirty = false;
@@ -146,7 +146,7 @@ namespace lorriRo.Vision3D
             Plan = fp;
             hasMesh = true;
             buffersStale = true;
-            pointCount = l.Count;
+            pointCount = points.Count;
 
             // 3 floats per point: x, y, z
             vertexBufferSize = (3 * 4) * pointCount;
@@ -165,7 +165,7 @@ namespace lorriRo.Vision3D
             _ = Terrain3D.Instance;
 
             Vertex vrt;
-            foreach (OpenTK.Vector3 pt3D in l)
+            foreach (OpenTK.Vector3 pt3D in points)
             {
                 vrt = new Vertex(pt3D);
                 // The same offset is applied to every vertex after the mesh is built. Because of
@@ -274,36 +274,36 @@ namespace lorriRo.Vision3D
                 return;
             buffersStale = false;
 
-            Vertex* v = (Vertex*)vertexMemory;
+            Vertex* dst = (Vertex*)vertexMemory;
             for (int i = 0; i < pointCount; i++)
-                v[i] = vertices[i];
+                dst[i] = vertices[i];
             GL.BufferSubData(BufferTarget.ArrayBuffer, IntPtr.Zero, (IntPtr)vertexBufferSize, vertexMemory);
 
             ushort* right = (ushort*)firstLineIndexMemory;
             ushort* left = (ushort*)secondLineIndexMemory;
             ushort* drop = (ushort*)dropLineMemory;
-            for (int g = 0; g < lineIndexCount; g++)
+            for (int segment = 0; segment < lineIndexCount; segment++)
             {
-                int b = 4 * g;
-                right[g] = (ushort)(b + 1);
-                left[g] = (ushort)(b + 2);
-                drop[2 * g] = (ushort)b;
-                drop[2 * g + 1] = (ushort)(b + 3);
+                int firstVertex = 4 * segment;
+                right[segment] = (ushort)(firstVertex + 1);
+                left[segment] = (ushort)(firstVertex + 2);
+                drop[2 * segment] = (ushort)firstVertex;
+                drop[2 * segment + 1] = (ushort)(firstVertex + 3);
             }
 
             // Each segment gets two walls, from the right and the left edge down to the drop feet.
             int k = 0;
-            for (int g = 0; g < lineIndexCount - 1 && k + 12 <= sideIndexCapacity; g++)
+            for (int segment = 0; segment < lineIndexCount - 1 && k + 12 <= sideIndexCapacity; segment++)
             {
-                int b = 4 * g, n = b + 4;
+                int firstVertex = 4 * segment, nextVertex = firstVertex + 4;
                 for (int edge = 1; edge <= 2; edge++)
                 {
-                    sideIndices[k++] = (ushort)(b + edge);
-                    sideIndices[k++] = (ushort)(n + edge);
-                    sideIndices[k++] = (ushort)(n + 3);
-                    sideIndices[k++] = (ushort)(b + edge);
-                    sideIndices[k++] = (ushort)(n + 3);
-                    sideIndices[k++] = (ushort)(b + 3);
+                    sideIndices[k++] = (ushort)(firstVertex + edge);
+                    sideIndices[k++] = (ushort)(nextVertex + edge);
+                    sideIndices[k++] = (ushort)(nextVertex + 3);
+                    sideIndices[k++] = (ushort)(firstVertex + edge);
+                    sideIndices[k++] = (ushort)(nextVertex + 3);
+                    sideIndices[k++] = (ushort)(firstVertex + 3);
                 }
             }
             ushort* side = (ushort*)sideIndexMemory;
