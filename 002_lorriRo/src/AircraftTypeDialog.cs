@@ -121,7 +121,7 @@ internal class AircraftTypeDialog : FormBase
     {
         ScreenInfo.Text = "";
         typeField.Text = "";
-        StatusNotifier.Show(StringTable.Lookup(167091));
+        StatusNotifier.RequestRender(StringTable.Lookup(167091));
     }
 
     void OnCancelClicked(ControlBase control, System.Drawing.Point point)
@@ -212,6 +212,6 @@ internal class AircraftTypeDialog : FormBase
         // Skipped while hidden, so the notice does not appear during layout before the dialog is
         // shown.
         if (Visible)
-            StatusNotifier.Show(StringTable.Lookup(167459));
+            StatusNotifier.RequestRender(StringTable.Lookup(167459));
     }
 }

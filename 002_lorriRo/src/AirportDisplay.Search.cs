@@ -618,6 +618,6 @@ searchDeadline = lorriRo.Time.Zero;
 
 ContentPanel.Invalidate();
 
-StatusNotifier.Notify(StringTable.Lookup(159680));
+StatusNotifier.RequestRender(StringTable.Lookup(159680));
 }
 }

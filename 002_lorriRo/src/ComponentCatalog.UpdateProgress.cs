@@ -67,7 +67,7 @@ internal partial class ComponentCatalog : FormBase
 		this.FirstButton.Visible = false;
 		this.InfoHeader.Visible = false;
 		this.cancelButton.Visible = false;
-		this.StatusNotifier.Notify(StringTable.Lookup(181428));
+		this.StatusNotifier.RequestRender(StringTable.Lookup(181428));
 		// All three tick markers start from the same moment, so the first speed and ETA intervals
 		// are measured from the start.
 		this.pageIndex = Environment.TickCount;
@@ -145,7 +145,7 @@ internal partial class ComponentCatalog : FormBase
 		this.cancelButton.Visible = true;
 		this.SetButtonsEnabled(true);
 		this.Reset();
-		this.StatusNotifier.Notify(StringTable.Lookup(181428));
+		this.StatusNotifier.RequestRender(StringTable.Lookup(181428));
 	}
 
 	private void MarkDataUpdated()
@@ -300,7 +300,7 @@ internal partial class ComponentCatalog : FormBase
 		this.Route.Refresh();
 		this.Reset();
 		Log.Info(StringTable.Lookup(180487), new object[] { this.BytesRead, this.DownloadedBytes, this.ElapsedTicks });
-		this.StatusNotifier.Notify(StringTable.Lookup(180548));
+		this.StatusNotifier.RequestRender(StringTable.Lookup(180548));
 	}
 
 	private void ResetGeographicData()
@@ -432,7 +432,7 @@ internal partial class ComponentCatalog : FormBase
 				this.etaLabel.Text = string.Concat(new object[] { this.etaLabel.Text, StringTable.Lookup(180712), remainingMinutes, StringTable.Lookup(62216) });
 			}
 		}
-		this.StatusNotifier.Notify(StringTable.Lookup(180727));
+		this.StatusNotifier.RequestRender(StringTable.Lookup(180727));
 	}
 
 	private void SetSizeLabel(LabelLayer label, long current, long total)
@@ -514,6 +514,6 @@ internal partial class ComponentCatalog : FormBase
 			this.RefreshButtonStates();
 			this.ApplyTerrainState(true);
 		}
-		this.StatusNotifier.Notify(StringTable.Lookup(180429));
+		this.StatusNotifier.RequestRender(StringTable.Lookup(180429));
 	}
 }

@@ -505,7 +505,7 @@ internal partial class ComponentCatalog : FormBase
 			return;
 		}
 		this.ToggleMapVisibility();
-		StatusNotifier.Notify("IDX Selections Tool");
+		StatusNotifier.RequestRender("IDX Selections Tool");
 	}
 
 	private void ToggleMapVisibility()

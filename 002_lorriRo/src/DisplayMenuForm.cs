@@ -126,7 +126,7 @@ class DisplayMenuForm : FormBase
         }
         if (notify)
         {
-            StatusNotifier.Notify(StringTable.Lookup(118071));
+            StatusNotifier.RequestRender(StringTable.Lookup(118071));
         }
     }
 

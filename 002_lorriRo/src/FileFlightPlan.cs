@@ -186,7 +186,7 @@ class BriefingDialog : FormBase
         mmBuildListItems();
 
         mszSectionBar.Prepare(StringTable.Lookup(237119));
-        StatusNotifier.Notify(StringTable.Lookup(237119));
+        StatusNotifier.RequestRender(StringTable.Lookup(237119));
     }
 
     private void OnCloseClicked(ControlBase btn, Point clickPoint)

@@ -264,7 +264,7 @@ class FlightHistoryForm : FormBase
         load.Enabled        = itemSelected;
         load.Highlighted    = itemSelected;
         cancel.Highlighted  = !load.Highlighted;
-        StatusNotifier.Notify(StringTable.Lookup(186361));
+        StatusNotifier.RequestRender(StringTable.Lookup(186361));
     }
 
     void filesList_ContentChanged(SelectableList<FlightLogEntry> files)

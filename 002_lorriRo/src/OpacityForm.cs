@@ -242,19 +242,19 @@ class OpacityForm : FormBase
     {
         invertButton.Enabled = true;
         invertButton.Highlighted = true;
-        StatusNotifier.ShowMessage(StringTable.Lookup(158356));
+        StatusNotifier.RequestRender(StringTable.Lookup(158356));
     }
 
     private void OnSliderPressed(ControlBase sender, Point point)
     {
         Title = FormatOpacity(slider.RoundedValue);
-        StatusNotifier.ShowMessage(StringTable.Lookup(158440));
+        StatusNotifier.RequestRender(StringTable.Lookup(158440));
     }
 
     private void OnValueChanged(int value)
     {
         Title = FormatOpacity(slider.RoundedValue);
-        StatusNotifier.ShowMessage(StringTable.Lookup(158457));
+        StatusNotifier.RequestRender(StringTable.Lookup(158457));
     }
 
     private void OnSliderReleased(ControlBase sender, Point point)

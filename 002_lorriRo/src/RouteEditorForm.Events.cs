@@ -276,6 +276,6 @@ internal partial class RouteEditorForm : DialogBase {
 	}
 
 	void ShowPleaseWait() {
-		StatusNotifier.Show(StringTable.Lookup(147149));
+		StatusNotifier.RequestRender(StringTable.Lookup(147149));
 	}
 }

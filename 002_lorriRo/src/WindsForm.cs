@@ -309,26 +309,26 @@ class WindsForm : FormBase
         ControlBase.EqualizeSizes(new ControlBase[] { timeLabel, altitudeLabel });
         registerLabels(new ControlBase[] { timeLabel, altitudeLabel });
 
-        StatusNotifier.LayoutChanged = true;
+        StatusNotifier.KeepSize = true;
         finishLayout();
     }
 
     void TimeBox_Click(ControlBase ctrl, Point pt)
     {
         Caption = GetSelectedTimeText();
-        StatusNotifier.Invalidate(new ControlBase[] { LayoutMetrics });
+        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics });
     }
 
     void AlitudeBox_Click(ControlBase ctrl, Point pt)
     {
         Caption = GetSelectedAltitudeText();
-        StatusNotifier.Invalidate(new ControlBase[] { LayoutMetrics });
+        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics });
     }
 
     void Box_DragEnded(ControlBase ctrl, Point pt)
     {
         UpdateTitle();
-        StatusNotifier.Notify(StringTable.Lookup(235379));
+        StatusNotifier.RequestRender(StringTable.Lookup(235379));
     }
 
     /// <summary>
@@ -361,7 +361,7 @@ class WindsForm : FormBase
 
         Caption = GetSelectedTimeText();
         LayoutMetrics.TextColor = AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White;
-        StatusNotifier.Invalidate(new ControlBase[] { LayoutMetrics, TimeBox });
+        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics, TimeBox });
     }
 
     string GetSelectedTimeText()
@@ -388,7 +388,7 @@ class WindsForm : FormBase
         AviationMap.Instance.SetMapChanged(StringTable.Lookup(235169));
 
         Caption = GetSelectedAltitudeText();
-        StatusNotifier.Invalidate(new ControlBase[] { LayoutMetrics, AlitudeBox });
+        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics, AlitudeBox });
     }
 
     /// <summary>

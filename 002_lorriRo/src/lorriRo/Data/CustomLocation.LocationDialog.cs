@@ -207,7 +207,7 @@ namespace lorriRo.Data
 				if(NeedsUpdate == true)
 				{
 					EditButton.Enabled = HasGroups;
-					StatusNotifier.Notify(StringTable.Lookup(186361));
+					StatusNotifier.RequestRender(StringTable.Lookup(186361));
 				}
 			}
 
