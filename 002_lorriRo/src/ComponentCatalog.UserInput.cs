@@ -490,7 +490,7 @@ internal partial class ComponentCatalog : FormBase
 		}
 		StateMembershipMap.ResetTables();
 		this.Result = iDialogResult.Cancel;
-		if (!this.InfoHeader.Checked)
+		if (!this.InfoHeader.Highlighted)
 		{
 			this.MarkDataUpdated();
 		}

@@ -212,7 +212,7 @@ class OpacityForm : FormBase
         if (canInvert)
         {
             invertButton = AddControl(new PushButton(StringTable.Lookup(158385), new Rectangle(sliderLeft, rowTop + 1, buttonWidth, rowHeight - 2)));
-            invertButton.StateText = Source.AreColorsInverted ? StringTable.Lookup(158342) : StringTable.Lookup(158392);
+            invertButton.Text = Source.AreColorsInverted ? StringTable.Lookup(158342) : StringTable.Lookup(158392);
             invertButton.Clicked += OnInvertClicked;
             invertButton.Highlighted = true;
             sliderLeft = invertButton.MaxX + 3;
@@ -234,7 +234,7 @@ class OpacityForm : FormBase
         invertButton.Enabled = false;
         invertButton.Highlighted = false;
         Source.InvertColors();
-        invertButton.StateText = Source.AreColorsInverted ? StringTable.Lookup(158342) : StringTable.Lookup(158392);
+        invertButton.Text = Source.AreColorsInverted ? StringTable.Lookup(158342) : StringTable.Lookup(158392);
         lorriRo.Platform.Instance.ExecuteDelayedAction(lorriRo.Time.FromSeconds(1), ReenableInvertButton);
     }
 

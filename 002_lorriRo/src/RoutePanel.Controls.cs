@@ -467,10 +467,10 @@ internal partial class RoutePanel : FormBase
         for (int i = 0; i < buttons.Length; i++)
         {
             PushButton button = buttons[i];
-            if (button.IsChecked != isChecked)
+            if (button.Highlighted != isChecked)
             {
                 changed = true;
-                button.IsChecked = isChecked;
+                button.Highlighted = isChecked;
             }
         }
         return changed;

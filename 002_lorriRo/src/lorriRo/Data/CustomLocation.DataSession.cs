@@ -119,7 +119,7 @@ namespace lorriRo.Data
                 LabelLayer iconLabel = Add(new LabelLayer(StringTable.Lookup(207292), new System.Drawing.Rectangle(x, y, 200, h), 0, labelFont, null, null));
                 y = iconLabel.Bottom + 1;
                 SaveButton = Add(new PushButton(StringTable.Lookup(207243), new System.Drawing.Rectangle(x, y, width, rowHeight)));
-                SaveButton.ImageWidth = SaveButton.Height;
+                SaveButton.TextOffset = SaveButton.Height;
                 SaveButton.CenterText = false;
                 SaveButton.DrawImage = new Action<ControlBase, Graphics, Bitmap, Point>(DrawIconPreview);
                 SaveButton.SelectItem += new Action<ControlBase, Point>(ShowCodeMenu);
