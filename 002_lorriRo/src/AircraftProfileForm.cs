@@ -128,7 +128,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
         if (compact)
             buttonWidth -= 5;
         int panelHeight = (rowHeight + rowGap) * buttonWidth + 2 * 5;
-        infoPanel = ContentPanel.AddChild2(new OutlinedLayer(new Rectangle(0, 0, ContentPanel.Width, panelHeight), null));
+        infoPanel = ContentPanel.AddControl(new OutlinedLayer(new Rectangle(0, 0, ContentPanel.Width, panelHeight), null));
 
         if (AppState.AppSettings.DistanceDisplayMode == Distance.DisplayModeEnum.Miles)
             distanceAbbrev = StringTable.Lookup(164996);
@@ -1339,7 +1339,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
     {
         ApplyTheme();
         StatusNotifier.RequestRender(StringTable.Lookup(164572));
-        ContentPanel.RedrawAll(StringTable.Lookup(164572));
+        ContentPanel.RequestRedraw(StringTable.Lookup(164572));
         Refresh();
     }
 

@@ -68,7 +68,7 @@ int panelWidth = Width - buttonWidth - 14;
 
 ContentPanel = new ContentPanel2(this, 3, top, panelWidth, Height - top - 4, true);
 
-ContentPanel.ShowScrollBar = false;
+ContentPanel.IsScrollBarVisible = false;
 
 AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(1, top - 1, panelWidth + 2, ContentPanel.Height + 2), null)).OutlinePen = MapStyleCatalog.BlackPen2;
 

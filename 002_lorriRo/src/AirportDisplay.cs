@@ -366,7 +366,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		// The content panel fills the space between the header row and the button row, leaving an
 		// 8 px margin plus one button height.
 		this.ContentPanel = new ContentPanel2(this, 2, top, this.Width - 4, this.Height - top - 8 - buttonHeight, true);
-		this.ContentPanel.ShowScrollBar = false;
+		this.ContentPanel.IsScrollBarVisible = false;
 		this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(1, top - 1, this.Width - 2, this.ContentPanel.Height + 2), null)).OutlinePen = MapStyleCatalog.BlackPen2;
 		int buttonWidth = 92;
 		int step = buttonWidth + 5;

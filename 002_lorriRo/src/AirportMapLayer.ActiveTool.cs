@@ -113,7 +113,7 @@ internal partial class AirportMapLayer : FormBase
             outline_rect.Y -= 2;
             outline_rect.Height += 2;
             outline_rect.Width += 1;
-            outline_rect.Width += fbo_group.ExtraWidth;
+            outline_rect.Width += fbo_group.ScrollbarWidth;
             this.Add<OutlinedLayer>(new OutlinedLayer(outline_rect, null)).OutlinePen = MapStyleCatalog.BlackPen2;
 
             // CurrentItem has to be set before RenderAirport, because SharedMap reads its size.

@@ -1652,7 +1652,7 @@ internal partial class CountdownTimer
             {
                 SetFormBounds(Location.X, Location.Y, Width, Height);
                 ContentPanel.Height = Height - footerHeight;
-                ContentPanel.ScrollArea.Height = ContentPanel.Height;
+                ContentPanel.ScrollBar.Height = ContentPanel.Height;
                 outline.Height = ContentPanel.Height + 2;
                 int buttonTop = ContentPanel.Top + ContentPanel.Height + 5;
                 addButton.Bounds = new Rectangle(addButton.Position.X, buttonTop, addButton.ActualWidth, addButton.Height);
@@ -1787,8 +1787,8 @@ internal partial class CountdownTimer
             Rebuild();
             CountdownTimer.SaveTimers();
             // The view scrolls to the end so the new, selected timer is visible.
-            ContentPanel.ScrollArea.Offset = ContentPanel.ScrollArea.MaxOffset;
-            ContentPanel.AutoScroll = false;
+            ContentPanel.ScrollBar.Offset = ContentPanel.ScrollBar.MaxOffset;
+            ContentPanel.InertiaEnabled = false;
             PromptInstrumentSetup(timer);
         }
 

@@ -169,7 +169,7 @@ class BriefingDialog : FormBase
         mszSectionBar.AlwaysLimitTextWidth = true;
         mszSectionBar.ActiveItemIndex = 0;
 
-        mszSectionBar.Prepare(StringTable.Lookup(237073));
+        mszSectionBar.RequestRedraw(StringTable.Lookup(237073));
         // The short pause gives the list a chance to show the placeholder before the blocking
         // briefing request runs.
         Thread.Sleep(40);
@@ -185,7 +185,7 @@ class BriefingDialog : FormBase
 
         mmBuildListItems();
 
-        mszSectionBar.Prepare(StringTable.Lookup(237119));
+        mszSectionBar.RequestRedraw(StringTable.Lookup(237119));
         StatusNotifier.RequestRender(StringTable.Lookup(237119));
     }
 
@@ -210,7 +210,7 @@ class BriefingDialog : FormBase
         // dialog.
         mszSectionBar.SelectedIndex = -1;
         mszSectionBar.SelectedItem = null;
-        mszSectionBar.Prepare(StringTable.Lookup(237156));
+        mszSectionBar.RequestRedraw(StringTable.Lookup(237156));
     }
 
     protected override bool TryAccept()
@@ -237,7 +237,7 @@ class BriefingDialog : FormBase
             return false;
         }
 
-        ContentPanel.Prepare(StringTable.Lookup(237174));
+        ContentPanel.RequestRedraw(StringTable.Lookup(237174));
         return true;
     }
 

@@ -253,7 +253,7 @@ internal partial class RoutePanel : FormBase
         // selectedWaypoint is set, only that waypoint's row counts; otherwise the first row on the
         // same route path is used.
         if (planState != null) {
-            foreach (ControlBase control in ContentPanel.Items) {
+            foreach (ControlBase control in ContentPanel.Elements) {
                 NavaidItem item = control as NavaidItem;
                 if (item == null || !ReferenceEquals(item.RoutePath, planState.RoutePath))
                     continue;
@@ -279,7 +279,7 @@ internal partial class RoutePanel : FormBase
         // made through this panel.
         if (FlightPlan.IsSharingToOtherDevicesNow)
             lorriRo.Data.DataSharing.Instance.ShareFlightPlan(AppState.ActiveFlightPlan, false);
-        ContentPanel.Redraw(StringTable.Lookup(139197));
+        ContentPanel.RequestRedraw(StringTable.Lookup(139197));
     }
 
     private void LoadPlanByName(Coordinate coordinate, Point point, object tag)

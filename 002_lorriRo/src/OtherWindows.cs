@@ -474,7 +474,7 @@ class InstrumentPickerDialog : FormBase
 
 	void isw_show_tool_tip_once()
 	{
-		this.ContentPanel.ShowTip(StringTable.Lookup(168217));
+		this.ContentPanel.ShowMessage(StringTable.Lookup(168217));
 	}
 
 	void isw_Close()

@@ -265,7 +265,7 @@ partial class RoutePanel : FormBase
 			secondaryWidth = iWidth - ContentPanel.ScrollbarWidth - detailWidth;
 		}
 
-		ContentPanel.ItemClicked +=
+		ContentPanel.ElementClicked +=
 			new System.Action<ControlBase, int, int>(
 				TrackDoubleClick
 			);
@@ -459,7 +459,7 @@ partial class RoutePanel : FormBase
 		isDirty = true;
 		isInitialized = false;
 		Instance = this;
-		ContentPanel.HeaderColor = HeaderColor;
+		ContentPanel.PanelColor = HeaderColor;
 		StatusNotifier.ArmClickWindow();
 		UpdateLayout();
 
@@ -508,9 +508,9 @@ partial class RoutePanel : FormBase
 
 		// A label near the end cannot scroll to the top. Clamp it so the offset stays within the
 		// scroll range.
-		if ( iVisiblePositionY > ContentPanel.ScrollRange.Maximum )
+		if ( iVisiblePositionY > ContentPanel.ScrollBar.Maximum )
 		{
-			iVisiblePositionY = ContentPanel.ScrollRange.Maximum;
+			iVisiblePositionY = ContentPanel.ScrollBar.Maximum;
 		}
 
 		ContentPanel.ViewportOffset = iVisiblePositionY;

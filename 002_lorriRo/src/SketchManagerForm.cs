@@ -90,7 +90,7 @@ class SketchManagerForm : FormBase
 
         // The panel height leaves room below it for the row of bottom buttons and their margins.
         this.ContentPanel = new ContentPanel2(this, 0, TitleHeight + 2, this.Width, this.Height - TitleHeight - 1 - 2 * xmargin - btnHeight);
-        this.ContentPanel.AutoScroll = true;
+        this.ContentPanel.InertiaEnabled = true;
         this.ContentPanel.BackgroundColor = iColors.Map.Land;
 
         // Control buttons at the bottom of the dialog.
@@ -519,7 +519,7 @@ class SketchManagerForm : FormBase
         GenerateButtonBar();
 
         this.ContentPanel.Invalidate();
-        this.ContentPanel.RecalculateLayout(StringTable.Lookup(232567));
+        this.ContentPanel.RequestRedraw(StringTable.Lookup(232567));
     }
 
 

@@ -358,7 +358,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         metarsLoaded = false;
         tafsLoaded = false;
         SetVisibility(true);
-        ContentPanel.ShowNotice(StringTable.Lookup(230642));
+        ContentPanel.ShowMessage(StringTable.Lookup(230642));
         // Reopens the options menu at the same point so its check mark shows the new state.
         OnOptionsClick(optionsButton, menuPoint);
     }
