@@ -167,7 +167,7 @@ class BriefingDialog : FormBase
         mszSectionBar.ClearControls();
         mszSectionBar.Add(StringTable.Lookup(237535), null);
         mszSectionBar.AlwaysLimitTextWidth = true;
-        mszSectionBar.ActiveItemIndex = 0;
+        mszSectionBar.SelectedIndex = 0;
 
         mszSectionBar.RequestRedraw(StringTable.Lookup(237073));
         // The short pause gives the list a chance to show the placeholder before the blocking

@@ -395,7 +395,7 @@ class FlightHistoryForm : FormBase
             // The selection is cleared after the refresh so no row refers to a deleted file. This
             // also disables the buttons again through UpdateButtons.
             filesList.SelectedItem = null;
-            filesList.NeedsRefresh = true;
+            filesList.IsDirty = true;
             filesList.ShowMessage(StringTable.Lookup(162594));
         }
         catch (Exception ex)
@@ -419,7 +419,7 @@ class FlightHistoryForm : FormBase
             RefreshList(); // show current list
 
             filesList.SelectedItem = null;
-            filesList.NeedsRefresh = true;
+            filesList.IsDirty = true;
             filesList.ShowMessage(StringTable.Lookup(162594));
         }
         catch (Exception ex)

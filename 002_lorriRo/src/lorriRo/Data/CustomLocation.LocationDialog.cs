@@ -333,7 +333,7 @@ namespace lorriRo.Data
 						RefreshLocationList();
 
 						LocationList.IsDirty = true;
-						LocationList.FlashMessage(StringTable.Lookup(208548));
+						LocationList.ShowMessage(StringTable.Lookup(208548));
 					}
 				}
 				catch(Exception ex)
@@ -451,7 +451,7 @@ namespace lorriRo.Data
 						RefreshLocationList();
 
 						LocationList.IsDirty = true;
-						LocationList.FlashMessage(StringTable.Lookup(207108));
+						LocationList.ShowMessage(StringTable.Lookup(207108));
 					}
 				}
 				catch(Exception ex)
