@@ -1,4 +1,4 @@
-// The names under which the screens reach a text field.
+// A text field's editable state, text colour and fitting, and the start of an edit.
 internal partial class TextField
 {
     /// <summary>Whether the user may change the text; a locked field keeps it.</summary>
