@@ -420,9 +420,9 @@ namespace lorriRo.Vision3D
         public void OnMouseDown(Point mouseLoc, bool isLeftMouseButton)
         {
             _MouseTriggeredUpdateScreenCenter = Coordinate.Null;
-            Renderer3D r = _RenderHost.Renderer;
+            Renderer3D renderer = _RenderHost.Renderer;
 
-            if (r == null)
+            if (renderer == null)
                 return;
 
             // Render thread priority is raised during interaction; OnMouseUp restores it.
@@ -483,9 +483,9 @@ namespace lorriRo.Vision3D
 
         public void OnMouseUp(Point mouseLoc, bool isLeftMouseButton)
         {
-            Renderer3D r = _RenderHost.Renderer;
+            Renderer3D renderer = _RenderHost.Renderer;
 
-            if (r == null)
+            if (renderer == null)
                 return;
 
             // Render thread priority is restored on the next tick, after this mouse-up has queued
@@ -532,7 +532,7 @@ namespace lorriRo.Vision3D
 
             GetMouseLookVectorOld(mouseLoc, out azimuth, out pitch, out rotation);
 
-            Camera c = Camera.Instance;
+            Camera camera = Camera.Instance;
 
             if (!IsTurningMouse)
             {
@@ -593,8 +593,8 @@ namespace lorriRo.Vision3D
                     flt_turnSpeed = -flt_turnSpeed;
                 double sum = 1.3f * fov * (distY / bounds.Height);
 
-                c.TargetFacing = dp.StartFacing + (float)flt_turnSpeed;
-                c.Facing = c.TargetFacing;
+                camera.TargetFacing = dp.StartFacing + (float)flt_turnSpeed;
+                camera.Facing = camera.TargetFacing;
                 // The actual angle we will rotate.
                 double deltaZ = flt_turnSpeed - _DeltaTurnRads;
                 _DeltaTurnRads = flt_turnSpeed;
@@ -602,7 +602,7 @@ namespace lorriRo.Vision3D
                 Coordinate screenCenter = map.TrackingAirplane ? map.ModifiedCenterLocation : map.GetScreenFocalLocation();
                 EFIS.RotationSinceLastMapRender -= (float)deltaZ;
                 // Track-up angle is the negated facing, offset by a quarter turn (pi/2).
-                map.EfisTrackUpAngle = Angle.FromRadians(-1f * (c.Facing + 1.5707964f));
+                map.EfisTrackUpAngle = Angle.FromRadians(-1f * (camera.Facing + 1.5707964f));
 
                 if (map.Orientation != Map.OrientationMode.NorthUp)
                 {
@@ -632,7 +632,7 @@ namespace lorriRo.Vision3D
                 // When following the aircraft, the camera may look straight down (-1.57 rad).
                 // Otherwise the limit is -1.2 rad.
                 float minPitch = IsTrackingOwnship ? -1.57f : -1.2f;
-                c.TargetPitch = (float)MathUtil.Clamp(dp.StartPitch + sum, minPitch, _MaxPitch);
+                camera.TargetPitch = (float)MathUtil.Clamp(dp.StartPitch + sum, minPitch, _MaxPitch);
 
                 EFIS.SnapNextUpdateTimeout = Time.ApplicationTime + Time.FromMilliseconds(200);
                 CameraFollower.Instance.snapPending = true;
@@ -648,26 +648,26 @@ namespace lorriRo.Vision3D
             float pitch;
             Quaternion yp;
             GetMouseLookVectorOld(mouseLoc, out azimuth, out pitch, out yp);
-            Camera c = _RenderHost.Renderer.Camera;
+            Camera camera = _RenderHost.Renderer.Camera;
             Quaternion xRot = Quaternion.FromAxisAngle(Vector3.UnitX, pitch);
             Quaternion lookRotation = yp * xRot;
             Vector3 dir = Vector3.Transform(-Vector3.UnitZ, lookRotation);
-            Vector3 pos = c.Position;
-            Coordinate coord = c.Location;
+            Vector3 pos = camera.Position;
+            Coordinate coord = camera.Location;
             float travelled = 0;
             Altitude elevation = Terrain3D.GetElevation(coord);
             float groundHeight = Terrain3D.YScale * elevation.Feet;
             float heightAboveGround = pos.Y - groundHeight;
             dp.MouseLocation = mouseLoc;
-            dp.StartFacing = c.Facing;
-            dp.StartPitch = c.Pitch;
+            dp.StartFacing = camera.Facing;
+            dp.StartPitch = camera.Pitch;
             dp.Azimuth = azimuth;
             dp.Pitch = pitch;
             dp.IsAboveHorizon = pitch > -0.07f;
-            dp.StartPosition = c.Position;
+            dp.StartPosition = camera.Position;
             dp.StartCenter = AviationMap.Instance.CenterLocation;
-            dp.StartLocation = c.Location;
-            dp.StartHeight = c.Position.Y;
+            dp.StartLocation = camera.Location;
+            dp.StartHeight = camera.Position.Y;
             // The stop height grows as the ray points more steeply down: about 0.1 at pitch 0, and
             // about 7.9 at pitch -0.785 (45 degrees down).
             float minHeight = (float)Math.Abs(10d * (0.01 + Math.Atan(-pitch)));
@@ -742,10 +742,10 @@ namespace lorriRo.Vision3D
             if (height < minClearance && !IsTrackingOwnship)
             {
                 float raise = minClearance - height;
-                c.Position.Y += raise;
+                camera.Position.Y += raise;
                 dp.StartHeight += raise;
-                dp.StartPosition = c.Position;
-                CameraFollower.Instance.targetAltitude.Feet = (int)(c.Position.Y / Terrain3D.YScale);
+                dp.StartPosition = camera.Position;
+                CameraFollower.Instance.targetAltitude.Feet = (int)(camera.Position.Y / Terrain3D.YScale);
                 CameraFollower.Instance.UpdateCameraState();
                 height = minClearance;
                 float pitchDrop = (float)Math.Atan2(raise, travelled);
@@ -765,24 +765,24 @@ namespace lorriRo.Vision3D
             dp.IsHandled = dp.AnchorLocation.IsValid;
         }
 
-        private void GetMouseLookVectorOld(Point a, out float d, out float c, out Quaternion r)
+        private void GetMouseLookVectorOld(Point pixel, out float yaw, out float pitch, out Quaternion yawRotation)
         {
-            Camera e = Camera.Instance;
+            Camera camera = Camera.Instance;
             Renderer3D renderer = _RenderHost.Renderer;
             // The pixel is mapped to normalized device coordinates in the range -1..1, with Y
             // flipped because screen Y grows downward.
-            float k = 2f * a.X * InvViewportSize.X - 1f;
-            float h = 1f - 2f * a.Y * InvViewportSize.Y;
-            Vector3 f = renderer.FrustumNearSize.Y * e.Up;
-            Vector3 m = renderer.FrustumNearSize.X * e.Right;
-            Vector3 n = e.Forward * renderer.FrustumNearFar.X + k * m + h * f;
-            n.Normalize();
-            double q = Math.Sqrt(n.X * n.X + n.Z * n.Z);
-            c = (float)Math.Atan2(n.Y, q);
+            float ndcX = 2f * pixel.X * InvViewportSize.X - 1f;
+            float ndcY = 1f - 2f * pixel.Y * InvViewportSize.Y;
+            Vector3 up = renderer.FrustumNearSize.Y * camera.Up;
+            Vector3 right = renderer.FrustumNearSize.X * camera.Right;
+            Vector3 ray = camera.Forward * renderer.FrustumNearFar.X + ndcX * right + ndcY * up;
+            ray.Normalize();
+            double horizontal = Math.Sqrt(ray.X * ray.X + ray.Z * ray.Z);
+            pitch = (float)Math.Atan2(ray.Y, horizontal);
             // The returned yaw and pitch describe the ray through the pixel. Yaw is measured so
             // that -Z is 0, and pitch is the elevation above the XZ plane.
-            d = -(float)(Math.PI / 2 + Math.Atan2(n.Z, n.X));
-            r = Quaternion.FromAxisAngle(Vector3.UnitY, d);
+            yaw = -(float)(Math.PI / 2 + Math.Atan2(ray.Z, ray.X));
+            yawRotation = Quaternion.FromAxisAngle(Vector3.UnitY, yaw);
         }
 
         private Coordinate GetMousePullback(Vector3 p, Quaternion rotq, float pitchRads, ref float o)
