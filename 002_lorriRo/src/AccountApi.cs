@@ -1146,7 +1146,7 @@ static class AccountApi
                     lastUserUpdateRequest = price;
                 }
 
-                uri = string.Concat(new object[] { AppSettings.BaseDir, AppSettings.VersionFolder, StringTable.Lookup(257063), AppState.FeatureFlags.GetVersionString() });
+                uri = string.Concat(new object[] { AppSettings.BaseDir, AppSettings.VersionFolder, StringTable.Lookup(257063), AppState.MapEventRouter.GetVersionString() });
 
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(uri);
                 webRequest.Method = StringTable.Lookup(4114);

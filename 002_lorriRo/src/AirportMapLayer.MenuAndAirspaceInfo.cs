@@ -112,7 +112,7 @@ internal partial class AirportMapLayer : FormBase
 
         private void ZoomToAirport(Coordinate location, Point point, Header header)
         {
-            AppState.Instance2.ZoomToAirportView(header);
+            AppState.Map.ZoomToAirportView(header);
             this.Owner.CloseWindow();
         }
 
@@ -170,7 +170,7 @@ internal partial class AirportMapLayer : FormBase
         private void ZoomToAirportView(ControlBase sender, Point location)
         {
             this.Owner.CloseWindow();
-            AppState.Instance2.ZoomToAirportView(this.Owner.CurrentHeader);
+            AppState.Map.ZoomToAirportView(this.Owner.CurrentHeader);
         }
 
         private void ShowFlightPlanMenu(ControlBase sender, Point location)

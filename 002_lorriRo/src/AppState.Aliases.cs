@@ -14,56 +14,6 @@ internal partial class AppState
 		set { RefreshPending = value; }
 	}
 
-	public static bool NightModeEnabled
-	{
-		get { return RefreshPending; }
-	}
-
-	/// <summary>
-	/// The main-screen controller (callers use its historyItems): MapEventRouter.
-	/// </summary>
-	internal static MapOverlayManager FeatureFlags
-	{
-		get { return MapEventRouter; }
-	}
-
-	/// <summary>
-	/// The user settings (callers use MapSketchName and other settings fields): AppSettings.
-	/// </summary>
-	public static lorriRo.Application.Settings GpsConfiguration
-	{
-		get { return AppSettings; }
-	}
-
-	public static lorriRo.Application.Settings Settings
-	{
-		get { return AppSettings; }
-	}
-
-	/// <summary>
-	/// The aviation map (callers use ZoomToAirportView(Airport.Header)): Map.
-	/// </summary>
-	public static lorriRo.AviationMap Instance2
-	{
-		get { return Map; }
-	}
-
-	/// <summary>
-	/// The active flight plan (callers use CurrentTargetWaypoint, ExpandedPath).
-	/// </summary>
-	public static lorriRo.FlightPlan FlightPlanSource
-	{
-		get { return ActiveFlightPlan; }
-	}
-
-	/// <summary>
-	/// The display/app state kept in PersistentState2 (LastAcceptedSoftwareVersion).
-	/// </summary>
-	public static lorriRo.Data.PersistentState2 StateData
-	{
-		get { return DisplayState; }
-	}
-
 	/// <summary>
 	/// The UI services (callers use SetBusy: the wait cursor while an owner is busy, null when
 	/// done).

@@ -148,9 +148,9 @@ internal partial class ComponentCatalog : FormBase
         if (IsPending)
         {
             IsPending = false;
-            if (AppState.FeatureFlags.IsCatalogHintDue && !InfoHeader.Enabled)
+            if (AppState.MapEventRouter.IsCatalogHintDue && !InfoHeader.Enabled)
             {
-                AppState.FeatureFlags.IsCatalogHintDue = false;
+                AppState.MapEventRouter.IsCatalogHintDue = false;
                 MarkDataUpdated();
                 lorriRo.iMessageBox.ShowModal(this, StringTable.Lookup(181018), StringTable.Lookup(181172), lorriRo.iMessageBox.Buttons.OK);
             }

@@ -159,7 +159,7 @@ internal abstract class DialogBase : FormBase
 		pendingFormFactory = factory;
 		// The form opens on the next tick, after Close has run, so it never opens while this
 		// dialog is still up.
-		AppState.Instance2.ExecuteOnNextTick(ShowPendingForm);
+		AppState.Map.ExecuteOnNextTick(ShowPendingForm);
 		Close();
 	}
 
@@ -272,7 +272,7 @@ internal abstract class DialogBase : FormBase
 		if (!AllowOverwrite && interactive)
 		{
 			SubscriptionManager.isRunning = true;
-			AppState.Instance2.ExecuteOnNextTick(ShowStatusWhenReady);
+			AppState.Map.ExecuteOnNextTick(ShowStatusWhenReady);
 		}
 		return true;
 	}

@@ -25,7 +25,7 @@ internal class ImageSwitcherForm : FormBase
 	private void BuildLayout()
 	{
 		// With a top bar the form and every page start 20 pixels down; otherwise at 0.
-		int top = AppState.FeatureFlags.HasTopBar ? 20 : 0;
+		int top = AppState.MapEventRouter.HasTopBar ? 20 : 0;
 		SetFormBounds(0, top, Constants.Width, Constants.Height);
 		// The count 5 here must match the bounds checks in OnNext and OnPrevious.
 		pages = new ImageLayer2[5];

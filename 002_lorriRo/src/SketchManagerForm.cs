@@ -417,12 +417,12 @@ class SketchManagerForm : FormBase
             // The list is rebuilt from disk, so it already shows the new file name even though
             // sketch.Name is still the old one.
             RefreshButtonBar();
-            Int32 indexOfSketch = AppState.FeatureFlags.historyItems.IndexOf(sketch);
+            Int32 indexOfSketch = AppState.MapEventRouter.historyItems.IndexOf(sketch);
 
             if (indexOfSketch >= 0)
             {
-                (AppState.FeatureFlags.historyItems[indexOfSketch] as Sketch).Name = newName;
-                AppState.FeatureFlags.TrimHistory();
+                (AppState.MapEventRouter.historyItems[indexOfSketch] as Sketch).Name = newName;
+                AppState.MapEventRouter.TrimHistory();
             }
 
 
@@ -438,9 +438,9 @@ class SketchManagerForm : FormBase
 
             if (sketch.Mode == SketchMode.Map)
             {
-                if (AppState.GpsConfiguration.MapSketchName == sketch.Name)
+                if (AppState.AppSettings.MapSketchName == sketch.Name)
                 {
-                    AppState.GpsConfiguration.MapSketchName = newName; AppState.GpsConfiguration.Save();
+                    AppState.AppSettings.MapSketchName = newName; AppState.AppSettings.Save();
                 }
             }
 
@@ -477,8 +477,8 @@ class SketchManagerForm : FormBase
             // History and the references to the current sketch are cleared before the file is
             // deleted. The list is rebuilt afterwards, so the thumbnail disappears only once the
             // file is gone.
-            AppState.FeatureFlags.historyItems.Remove(sketch);
-            AppState.FeatureFlags.TrimHistory();
+            AppState.MapEventRouter.historyItems.Remove(sketch);
+            AppState.MapEventRouter.TrimHistory();
 
             if (CurrentSketchName == sketchName)
             {
@@ -779,9 +779,9 @@ class SketchManagerForm : FormBase
         // sketch mode starts.
         if (sketchMode == SketchMode.Map)
         {
-            AppState.GpsConfiguration.ShowSketchesOnMap = true;
-            AppState.GpsConfiguration.MapSketchName = sketchName;
-            AppState.GpsConfiguration.Save();
+            AppState.AppSettings.ShowSketchesOnMap = true;
+            AppState.AppSettings.MapSketchName = sketchName;
+            AppState.AppSettings.Save();
         }
 
         // The dialog closes before the current name and mode are set and sketch mode starts.

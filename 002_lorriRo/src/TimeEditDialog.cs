@@ -104,7 +104,7 @@ internal class TimeEditDialog: FormBase
 	protected override void OnAfterPaint()
 	{
 		base.OnAfterPaint();
-		AppState.Instance2.ExecuteAfterNextPaint(new Action(SubscriptionManager.CheckTrialStatus));
+		AppState.Map.ExecuteAfterNextPaint(new Action(SubscriptionManager.CheckTrialStatus));
 	}
 
 	private void UpdateFields()

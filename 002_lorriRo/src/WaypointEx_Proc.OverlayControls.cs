@@ -83,7 +83,7 @@ internal partial class RoutePanel : FormBase
 
       // Updated only when there is no target waypoint, so VNAV values are valid by the time the
       // rows ask for them.
-      if (AppState.FlightPlanSource.CurrentTargetWaypoint == null)
+      if (AppState.ActiveFlightPlan.CurrentTargetWaypoint == null)
         AppState.FlightInfo.EnsureUpdated();  // doing it now in the layout routine means we get valid VNAV values when we ask
       BackBrush = (AppState.IsNightMode ? ColorPalette.GrayDarker2 : ColorPalette.GrayLighter2);
       RefreshLayout();
@@ -229,7 +229,7 @@ internal partial class RoutePanel : FormBase
       {
       // Uses PathWaypoints[0] when the list has entries. BuildLayout also adds the path
       // button when only RoutePath is non-empty; that path is expanded then.
-      AppState.FlightPlanSource.ExpandedPath = PathWaypoints.Length != 0 ? PathWaypoints[0].PathOwner : RoutePath;
+      AppState.ActiveFlightPlan.ExpandedPath = PathWaypoints.Length != 0 ? PathWaypoints[0].PathOwner : RoutePath;
       RoutePanel.Instance.planState = this;
       RoutePanel.Instance.selectedWaypoint = waypoint;
       RoutePanel.Instance.RefreshAfterPlanChange(StringTable.Lookup(132172));

@@ -345,7 +345,7 @@ internal static class WebDownloader
 			int buffered = 0;
 			long contentLength = httpWebResponse.ContentLength;
 			stream = httpWebResponse.GetResponseStream();
-			if (AppState.FeatureFlags.IsTrafficHeld)
+			if (AppState.MapEventRouter.IsTrafficHeld)
 			{
 				return false;
 			}
@@ -364,7 +364,7 @@ internal static class WebDownloader
 			while (contentLength < 0 || totalRead < contentLength)
 			{
 				int bytesRead = stream.Read(buffer, buffered, 1024);
-				if (AppState.FeatureFlags.IsTrafficHeld)
+				if (AppState.MapEventRouter.IsTrafficHeld)
 				{
 					return false;
 				}
@@ -422,7 +422,7 @@ internal static class WebDownloader
 			stream = null;
 			httpWebResponse = null;
 			httpWebRequest = null;
-			if (AppState.FeatureFlags.IsTrafficHeld)
+			if (AppState.MapEventRouter.IsTrafficHeld)
 			{
 				lorriRo.Utilities.Paths.TryDeleteFile(filename);
 			}

@@ -239,11 +239,11 @@ internal partial class ComponentCatalog : FormBase
 	{
 		get
 		{
-			return AppState.FeatureFlags.PlatesEnabled;
+			return AppState.MapEventRouter.PlatesEnabled;
 		}
 		set
 		{
-			AppState.FeatureFlags.PlatesEnabled = value;
+			AppState.MapEventRouter.PlatesEnabled = value;
 		}
 	}
 
@@ -337,7 +337,7 @@ internal partial class ComponentCatalog : FormBase
 		this.SaveDownloadSelections();
 		base.OnActivate();
 		// Schedules the next update check three seconds of application time from now.
-		AppState.FeatureFlags.NextUpdateCheck = lorriRo.Time.ApplicationTime + lorriRo.Time.FromSeconds(3);
+		AppState.MapEventRouter.NextUpdateCheck = lorriRo.Time.ApplicationTime + lorriRo.Time.FromSeconds(3);
 		DataUpdateManager.Enabled = false;
 		if (this.Session != null)
 		{
@@ -367,11 +367,11 @@ internal partial class ComponentCatalog : FormBase
 	{
 		get
 		{
-			return AppState.FeatureFlags.EnrHighEnabled;
+			return AppState.MapEventRouter.EnrHighEnabled;
 		}
 		set
 		{
-			AppState.FeatureFlags.EnrHighEnabled = value;
+			AppState.MapEventRouter.EnrHighEnabled = value;
 		}
 	}
 

@@ -76,7 +76,7 @@ namespace lorriRo
 				// In night mode this returns NightModeBitmap instead of the day image.
 				if(UsesNightModeBitmap)
 				{
-					if(AppContext.NightModeEnabled)
+					if(AppContext.IsNightMode)
 					{
 						if(NightModeDataSource)
 						{
@@ -154,7 +154,7 @@ namespace lorriRo
 			{
 				// In night mode, instances with UsesNightModeBitmap hand out darkened pixels
 				// instead of the stored ones.
-				if (AppContext.NightModeEnabled)
+				if (AppContext.IsNightMode)
 				{
 					if (UsesNightModeBitmap)
 					{

@@ -345,7 +345,7 @@ namespace lorriRo
             GeoRectangle fullArea = GeoRectangle.FromPoints(new Coordinate[] { AppContext.AircraftStatus.Location, closure.location });
             // The area gets padding factor 2 when MapOrientation is 0 and 3 otherwise, giving more
             // room for rotated maps.
-            float quadsConst = AppContext.GpsConfiguration.MapOrientation == 0 ? 2f : 3f;
+            float quadsConst = AppContext.AppSettings.MapOrientation == 0 ? 2f : 3f;
             Instance.FitAreaToScreen(fullArea, quadsConst, true, minZoom);
 			if (showQV)
 				Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(420L), new Action(closure.ApplyLocation));
@@ -492,7 +492,7 @@ namespace lorriRo
                 if (Math.Abs(c2.Latitude.BaseUnits) < 2000 &&
                     Math.Abs(c2.Longitude.BaseUnits) < 2000)
                 {
-                    AppContext.FeatureFlags.IsZoomToFitPending = false;
+                    AppContext.MapEventRouter.IsZoomToFitPending = false;
                     ClearEarliestTimeForNextRender("Same location");
                     QuickDrawMode = false;
                     ImageManager.EarliestTimeToCombine = Time.Zero;
@@ -506,7 +506,7 @@ namespace lorriRo
                     DisableNextFastZoom = true;
                     SetModifiedCenterLocation(center, zlRat);
                     QuickDrawMode = false;
-                    AppContext.FeatureFlags.IsZoomToFitPending = false;
+                    AppContext.MapEventRouter.IsZoomToFitPending = false;
                     ImageManager.EarliestTimeToCombine = Time.Zero;
                     ClearEarliestTimeForNextRender("Snap to rc");
                     SetMapChanged("Quickview2Landscape");

@@ -106,7 +106,7 @@ namespace lorriRo
             // Stamped before the pause checks, so the time of the last call is recorded even when
             // nothing is drawn.
             this.lastFrameTime = Time.ApplicationTime;
-            if ((AppState.FeatureFlags.IsPaused) || (AppState.FeatureFlags.IsClosing))
+            if ((AppState.MapEventRouter.IsPaused) || (AppState.MapEventRouter.IsClosing))
                 return;
             if (this.ImageManager == null)
                 return;
@@ -151,7 +151,7 @@ namespace lorriRo
                     result = false;
                     return result;
                 }
-                if (AppState.FeatureFlags.IsMinimized)
+                if (AppState.MapEventRouter.IsMinimized)
                 {
                     result = false;
                     return result;
@@ -330,7 +330,7 @@ namespace lorriRo
                 {
                     try
                     {
-                        if (AppState.FeatureFlags.IsShuttingDown)
+                        if (AppState.MapEventRouter.IsShuttingDown)
                         {
                             return;
                         }
@@ -339,7 +339,7 @@ namespace lorriRo
                         this.lastDrawTicks++;
                         this.drawStartTime = Time.ApplicationTime;
                         Time.UpdateApplicationTime();
-                        if (AppState.FeatureFlags.IsPaused)
+                        if (AppState.MapEventRouter.IsPaused)
                         {
                             Thread.Sleep(500);
                             continue;
@@ -446,7 +446,7 @@ namespace lorriRo
                                     this.drawFailedCallback = null;
                                     this.SetMapChanged("_nextOneTimePaintAction");
                                 }
-                                AppState.FeatureFlags.IsOpenGLIconsDirty = false;
+                                AppState.MapEventRouter.IsOpenGLIconsDirty = false;
                             }
                         }
                         else if (!this.IsMapDragging)

@@ -56,7 +56,7 @@ namespace lorriRo
             {
                 get
                 {
-                    return AppState.GpsConfiguration.ShowPlatesOnMap;
+                    return AppState.AppSettings.ShowPlatesOnMap;
                 }
             }
 
@@ -147,7 +147,7 @@ namespace lorriRo
                 AreColorsInverted = !AreColorsInverted;
                 Log.Info("Inverting colors to", AreColorsInverted);
                 AviationMap.Instance.SetMapChanged("InvertColors");
-                AppState.GpsConfiguration.Save();
+                AppState.AppSettings.Save();
             }
             public string GetCaption()
             {
@@ -160,7 +160,7 @@ namespace lorriRo
             public void SetOpacity(int opacity)
             {
                 Opacity = opacity;
-                AppState.Instance2.SetMapChanged("SetOpacity");
+                AppState.Map.SetMapChanged("SetOpacity");
             }
             public int MinOpacity
             {
@@ -180,7 +180,7 @@ namespace lorriRo
                     // Opacity is kept per map mode, so a value set in one mode does not carry into
                     // another; PlateOverlay uses the plate value and every other layer the diagram
                     // value.
-                    var os = AppState.GpsConfiguration.Opacities.GetSettings(AppState.Instance2.MapModeType);
+                    var os = AppState.AppSettings.Opacities.GetSettings(AppState.Map.MapModeType);
 
                     if (this == GeorefPlateLayer.PlateOverlay)
                     {
@@ -190,7 +190,7 @@ namespace lorriRo
                 }
                 set
                 {
-                    var os = AppState.GpsConfiguration.Opacities.GetSettings(AppState.Instance2.MapModeType);
+                    var os = AppState.AppSettings.Opacities.GetSettings(AppState.Map.MapModeType);
                     if (this == GeorefPlateLayer.PlateOverlay)
                     {
                         os.PlateOpacity = value;
@@ -205,14 +205,14 @@ namespace lorriRo
                 get
                 {
                     bool invert;
-                    AviationMap.ModeType modeType = AppState.Instance2.MapModeType;
+                    AviationMap.ModeType modeType = AppState.Map.MapModeType;
                     // A temporary mode, when set, picks the settings used for inversion instead of
                     // the live map mode.
                     if (TempMapModeType.HasValue)
                     {
                         modeType = TempMapModeType.Value;
                     }
-                    var os = AppState.GpsConfiguration.Opacities.GetSettings(modeType);
+                    var os = AppState.AppSettings.Opacities.GetSettings(modeType);
 
                     if (this == GeorefPlateLayer.GeoDiagramOverlay)
                     {
@@ -244,8 +244,8 @@ namespace lorriRo
                 {
                     // The setter always writes to the live mode's settings and ignores
                     // TempMapModeType, unlike the getter.
-                    AviationMap.ModeType modeType = AppState.Instance2.MapModeType;
-                    var os = AppState.GpsConfiguration.Opacities.GetSettings(modeType);
+                    AviationMap.ModeType modeType = AppState.Map.MapModeType;
+                    var os = AppState.AppSettings.Opacities.GetSettings(modeType);
                     if (this == GeorefPlateLayer.GeoDiagramOverlay)
                     {
                         os.DiagramColorsInverted = value;
@@ -309,7 +309,7 @@ namespace lorriRo
                     }
                     // Any chart change clears the missed approach reference point, as do Enabled
                     // and suppression changes.
-                    AppState.FeatureFlags.MissedApproachReferencePoint = null;
+                    AppState.MapEventRouter.MissedApproachReferencePoint = null;
                     Charts.Controller.EnsureChartFromFlightPlan(value);
                     // EnsureChartFromFlightPlan can itself assign CurrentChart through this
                     // setter, so the equality test runs again before the old chart's crop is
@@ -335,7 +335,7 @@ namespace lorriRo
                         lastChartSet = value;
                         if (this == ActiveLayer)
                         {
-                            AppState.Instance2.ShowZoomLevel();
+                            AppState.Map.ShowZoomLevel();
                         }
                     }
                 }
@@ -363,13 +363,13 @@ namespace lorriRo
                             // type is always added.
                             if (SketchModeManager.Instance.ActiveLayer.Mode == SketchMode.SketchPad)
                             {
-                                AppState.FeatureFlags.AddHistoryItem(SketchModeManager.Instance.CurrentSketch);
+                                AppState.MapEventRouter.AddHistoryItem(SketchModeManager.Instance.CurrentSketch);
                             }
                         }
                     }
                     else
                     {
-                        AppState.FeatureFlags.AddHistoryItem(CurrentChart);
+                        AppState.MapEventRouter.AddHistoryItem(CurrentChart);
                     }
                 }
             }
@@ -445,7 +445,7 @@ namespace lorriRo
                     GeoDiagramOverlay = this;
                     ActiveLayer = this;
                     // Diagrams start hidden unless configuration asks to show them by default.
-                    HideAptDiagram = !AppState.GpsConfiguration.DefaultToShowAptDiagrams;
+                    HideAptDiagram = !AppState.AppSettings.DefaultToShowAptDiagrams;
                 }
                 else
                 {
@@ -461,7 +461,7 @@ namespace lorriRo
             }
             protected override void OnEnabledChanged()
             {
-                AppState.FeatureFlags.MissedApproachReferencePoint = null;
+                AppState.MapEventRouter.MissedApproachReferencePoint = null;
                 base.OnEnabledChanged();
             }
             bool IsShowSuppressed
@@ -479,9 +479,9 @@ namespace lorriRo
                         return;
                     }
                     isShowSuppressed = value;
-                    AppState.FeatureFlags.MissedApproachReferencePoint = null;
+                    AppState.MapEventRouter.MissedApproachReferencePoint = null;
                     // The overlay update is deferred to the next tick, not run inside the setter.
-                    Platform.Instance.ExecuteOnNextTick(new Action(AppState.FeatureFlags.UpdateMapOverlays));
+                    Platform.Instance.ExecuteOnNextTick(new Action(AppState.MapEventRouter.UpdateMapOverlays));
                     if (ChartChanged != null)
                     {
                         ChartChanged(this);

@@ -200,7 +200,7 @@ namespace lorriRo
 
                 // The entry to turn off the warning appears only while the warning flag is set and
                 // the menu came from the plates button.
-                if (AppState.FeatureFlags.ShowWarnBeforeLoadPlate )
+                if (AppState.MapEventRouter.ShowWarnBeforeLoadPlate )
                     if( wasPlatesButtonClicked )
                         menu.AddItem(StringTable.Lookup(54487), StringTable.Lookup(55080), PromptShowChart); 
 
@@ -237,8 +237,8 @@ namespace lorriRo
 
 				// The flag is cleared and saved after the chart is shown, so the menu entry stops
 				// appearing from then on.
-				AppState.FeatureFlags.ShowWarnBeforeLoadPlate = false;
-                AppState.FeatureFlags.Save();
+				AppState.MapEventRouter.ShowWarnBeforeLoadPlate = false;
+                AppState.MapEventRouter.Save();
             }
 
             static void SetChartMapMode( Coordinate coord, Point point, object tag )

@@ -302,7 +302,7 @@ namespace lorriRo.Alerting
 
             private void FivehundredCalloutAlert()
             {
-                if (!Alert.AlertStore.CalloutsEnabled.FiveHundred || !AppContext.GpsConfiguration.CollisionAlertPopupsEnabled)
+                if (!Alert.AlertStore.CalloutsEnabled.FiveHundred || !AppContext.AppSettings.CollisionAlertPopupsEnabled)
                     return;
 
                 // The 500 callout is armed only after climbing above 650 ft; the gap to 500 ft
@@ -453,7 +453,7 @@ namespace lorriRo.Alerting
                 else if (AlertInstance.Severity == AlertSeverity.Inform)
                     alertLevel = 1;
 
-                AppContext.Instance2.CurrentMap.TerrainAlertLevel = alertLevel;
+                AppContext.Map.CurrentMap.TerrainAlertLevel = alertLevel;
             }
 
             #endregion
@@ -537,14 +537,14 @@ namespace lorriRo.Alerting
         /// <summary>
         /// Disabling collision popups both inhibits and acknowledges the alert.
         /// </summary>
-        public override bool IsInhibited { get { return base.IsInhibited || !AppContext.GpsConfiguration.CollisionAlertPopupsEnabled; } }
-        public override bool IsDisabled { get { return !AppContext.GpsConfiguration.CollisionAlertPopupsEnabled; } }
+        public override bool IsInhibited { get { return base.IsInhibited || !AppContext.AppSettings.CollisionAlertPopupsEnabled; } }
+        public override bool IsDisabled { get { return !AppContext.AppSettings.CollisionAlertPopupsEnabled; } }
 
         public override bool IsAcknowledged
         {
             get
             {
-                if (!AppContext.GpsConfiguration.CollisionAlertPopupsEnabled) return true;
+                if (!AppContext.AppSettings.CollisionAlertPopupsEnabled) return true;
 
                 return base.IsAcknowledged;
             }
@@ -754,7 +754,7 @@ namespace lorriRo.Alerting
             var latestAlertSeverity = _commitSeverity;
             int loopIndex;
 
-            if (latestAlertSeverity > AlertSeverity.Ignore && AppContext.GpsConfiguration.CollisionAlertPopupsEnabled)
+            if (latestAlertSeverity > AlertSeverity.Ignore && AppContext.AppSettings.CollisionAlertPopupsEnabled)
             {
                 for (loopIndex = _clearanceThresholdList.Length - 1; loopIndex >= 0; loopIndex--)
                 {
@@ -779,7 +779,7 @@ namespace lorriRo.Alerting
         {
             int loop;
 
-            if (!AppContext.GpsConfiguration.CollisionAlertPopupsEnabled)
+            if (!AppContext.AppSettings.CollisionAlertPopupsEnabled)
                 return;
 
             Callouts.Update();

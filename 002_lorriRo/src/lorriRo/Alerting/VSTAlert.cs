@@ -19,7 +19,7 @@ namespace lorriRo.Alerting
         private static StringBuilder sb = new StringBuilder(1000);
 #pragma warning restore
 
-        public override WarningMode GetVisualResponse { get { return AppContext.GpsConfiguration.VSTAlertMode; } }
+        public override WarningMode GetVisualResponse { get { return AppContext.AppSettings.VSTAlertMode; } }
 
         public VSTAlert()
             : base(null, AlertType.VST)

@@ -43,7 +43,7 @@ namespace lorriRo.Application
                 }    
 
                 // Only the newest entry's version is compared with the last accepted one.
-                bool unseenChanges = v.Version != AppContext.StateData.LastAcceptedSoftwareVersion;
+                bool unseenChanges = v.Version != AppContext.DisplayState.LastAcceptedSoftwareVersion;
 
                 if (evenIfAccepted || unseenChanges)
                 {

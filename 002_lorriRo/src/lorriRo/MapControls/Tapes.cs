@@ -229,7 +229,7 @@ namespace lorriRo.MapControls
             // rounded twice. For example, 120 kt gives round(138.09) = 138 MPH or round(222.24) =
             // 222 KM/H.
             int gsval = (groundSpeed != null) ? groundSpeed.Value.Knots : 0;
-            switch (AppContext.GpsConfiguration.DistanceDisplayMode)
+            switch (AppContext.AppSettings.DistanceDisplayMode)
             {
                 case Distance.DisplayModeEnum.Miles:
                     SpeedText = "MPH";

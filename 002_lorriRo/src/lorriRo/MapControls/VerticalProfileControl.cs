@@ -193,7 +193,7 @@ namespace lorriRo.MapControls
 
         public override bool Render()
         {
-            if (AppState.FeatureFlags.DebugNoRender)
+            if (AppState.MapEventRouter.DebugNoRender)
                 return false;
 
             // A change in the shared mouse-down state forces a redraw even when ShouldUpdate

@@ -27,7 +27,7 @@ namespace lorriRo.MapLayers
                 // selected keeps whatever flag it already had.
                 UpdateRunwayVisibility(map);
 
-                bool nonGeorefMode = AppState.Instance2.IsNonGeorefPlatesMode;
+                bool nonGeorefMode = AppState.Map.IsNonGeorefPlatesMode;
                 // Pixels per foot, measured at the map centre and then used for every runway. Away
                 // from the centre the scale is approximate.
                 double PtsPerFt = 1.0 / map.ApproxDistancePerPixelX(map.MapInfo.CenterLocation).Feet;

@@ -119,12 +119,12 @@ namespace lorriRo.SerialDevices
         #region ISerialDeviceController
         public void OnSystemReadyForData()
         {
-            Log.Info("AdsbController.OnSystemReady. {0}, {1}, {2}, {3}", this, Constants.IsNetworkCapable, AppState.GpsConfiguration.SelectedWifiDevice, this.UDPSerialPort);
+            Log.Info("AdsbController.OnSystemReady. {0}, {1}, {2}, {3}", this, Constants.IsNetworkCapable, AppState.AppSettings.SelectedWifiDevice, this.UDPSerialPort);
 
             //if any device is connectable
             if (Constants.IsNetworkCapable)
             {
-                if (AppState.GpsConfiguration.SelectedWifiDevice == Brand.AutoDetect)
+                if (AppState.AppSettings.SelectedWifiDevice == Brand.AutoDetect)
                 {
                     Log.Info("AdsbController.OnSystemReady: Auto detecting device");
                     WaitForAnyDevice();
@@ -134,13 +134,13 @@ namespace lorriRo.SerialDevices
                     // While playback auto-starts, the chosen brand is bound directly, even
                     // NavWorx, so no port detection thread is started.
                     if (AdsbDevice.IsPlaybackAutoStarted)
-                        BindToDevice(AppState.GpsConfiguration.SelectedWifiDevice);
+                        BindToDevice(AppState.AppSettings.SelectedWifiDevice);
 
-                    else if (AppState.GpsConfiguration.SelectedWifiDevice == Brand.NavWorx)
+                    else if (AppState.AppSettings.SelectedWifiDevice == Brand.NavWorx)
                         BindToNavworxDevice();
 
-                    else if (AppState.GpsConfiguration.SelectedWifiDevice != Brand.None)
-                        BindToDevice(AppState.GpsConfiguration.SelectedWifiDevice);
+                    else if (AppState.AppSettings.SelectedWifiDevice != Brand.None)
+                        BindToDevice(AppState.AppSettings.SelectedWifiDevice);
                 }
             }
         }
@@ -218,7 +218,7 @@ namespace lorriRo.SerialDevices
             // Runs until a detector reports a match or the feature flag disables detection.
             // Exceptions are logged and the loop keeps going, so one faulty detector cannot end
             // the scan.
-            while (!deviceFound && !AppState.FeatureFlags.DisableDeviceDetection)
+            while (!deviceFound && !AppState.MapEventRouter.DisableDeviceDetection)
             {
                 try
                 {
@@ -327,7 +327,7 @@ namespace lorriRo.SerialDevices
                 // the brand argument.
                 if (this.UDPSerialPort == null && brand != Brand.Dual_XGPS)
                 {
-                    int port = Settings.Wifi.GetUdpPortByBrand(AppState.GpsConfiguration.SelectedWifiDevice);
+                    int port = Settings.Wifi.GetUdpPortByBrand(AppState.AppSettings.SelectedWifiDevice);
                     HolePuncher.PunchHole(port);
                     this.UDPSerialPort = new UDPSerialPort(port);
                     Log.Info("AdsbController.BindToDevice: Port {0}", this.UDPSerialPort);

@@ -480,7 +480,7 @@ namespace lorriRo.SerialDevices
         {
             if (!this.isReading)
             {
-                if (AppState.FeatureFlags.DelaySerialRead)
+                if (AppState.MapEventRouter.DelaySerialRead)
                 {
                     System.Threading.Thread.Sleep(400);
                 }

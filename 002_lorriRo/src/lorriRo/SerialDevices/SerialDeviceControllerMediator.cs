@@ -103,7 +103,7 @@ namespace lorriRo.SerialDevices
                 return;
             }
 
-            if (AppState.FeatureFlags.IsShuttingDown)
+            if (AppState.MapEventRouter.IsShuttingDown)
             {
                 return;
             }

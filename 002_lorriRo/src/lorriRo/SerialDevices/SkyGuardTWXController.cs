@@ -24,7 +24,7 @@ namespace lorriRo.SerialDevices {
          // the serial port.
          if (skyguard != null && skyguard._adsbDevice.SerialPort != null && skyguard._adsbDevice.SerialPort is SmartSerialPort)
            _useSerialPort = true;
-         AppContext.Instance2.StopRendering(state, StringLookup.Lookup(238692));
+         AppContext.Map.StopRendering(state, StringLookup.Lookup(238692));
          int attempts = 0;
          while (attempts < numNormalAttempts && !success) {
            success = UpdateTransceiverStandardMethod(state, sendIdent);
@@ -43,7 +43,7 @@ namespace lorriRo.SerialDevices {
        } finally {
          CloseNetworkSockets();
          // This runs in finally so that rendering always resumes, even after an exception.
-         AppContext.Instance2.StartRendering(state, StringLookup.Lookup(238692));
+         AppContext.Map.StartRendering(state, StringLookup.Lookup(238692));
        }
        return success;
      }

@@ -928,7 +928,7 @@ namespace lorriRo.Vision3D
 
 				m_IsRouteDirty = false;
 
-				var route = AppState.FlightPlanSource.Route;
+				var route = AppState.ActiveFlightPlan.Route;
 				// Route boxes are only built when the first waypoint has a valid target altitude.
 				m_HasRouteTarget = route.Count > 0 && route[0]._TargetAltitudeSet.IsValid;
 
@@ -936,14 +936,14 @@ namespace lorriRo.Vision3D
 				{
 					if (m_Route == null) m_Route = Route3D.GetOrCreate();
 
-					m_Route.Configure(AppState.FlightPlanSource, IndicatedAltitudeOffset);
+					m_Route.Configure(AppState.ActiveFlightPlan, IndicatedAltitudeOffset);
 
 					_UpdateRouteWaypoints(wpRect);
 					_ConfigureRouteColors();
 				}
 				else if (m_Route != null)
 				{
-					m_Route.Configure(AppState.FlightPlanSource, IndicatedAltitudeOffset);
+					m_Route.Configure(AppState.ActiveFlightPlan, IndicatedAltitudeOffset);
 
 					_UpdateRouteWaypoints(wpRect);
 				}
@@ -983,7 +983,7 @@ namespace lorriRo.Vision3D
 				var feetPerStep = 30380/spacingSteps;
 				var spacingFactor = 1f/spacingSteps;
 
-				foreach (var waypoint in AppState.FlightPlanSource.Route)
+				foreach (var waypoint in AppState.ActiveFlightPlan.Route)
 				{
 					_UpdateWaypointLabel(waypoint);
 
@@ -1049,7 +1049,7 @@ namespace lorriRo.Vision3D
 				// When the route ends in a landing, the final box, which sits on the destination,
 				// is dropped.
 				if (m_RouteLines.Count > 1 &&
-				    AppState.FlightPlanSource.Route.LastWaypoint.IsAirportLanding)
+				    AppState.ActiveFlightPlan.Route.LastWaypoint.IsAirportLanding)
 				{
 					m_RouteLines.RemoveAt(m_RouteLines.Count - 1);
 				}
@@ -1186,7 +1186,7 @@ namespace lorriRo.Vision3D
 
 			public void _FilterObstructions(List<Obstruction> list)
 			{
-				var minAglFeet = AppState.GpsConfiguration.FilterObstructions;
+				var minAglFeet = AppState.AppSettings.FilterObstructions;
 				// A threshold of zero or less turns the filter off.
 				if (minAglFeet <= 0) return;
 
@@ -1212,7 +1212,7 @@ namespace lorriRo.Vision3D
 				{
 					if (isFirst)
 					{
-						AppState.FeatureFlags.IsFirstContentUpdate = true;
+						AppState.MapEventRouter.IsFirstContentUpdate = true;
 					}
 
 					Lock.Execute(Terrain3D.ElevationMap.DataLock, StringTable.Lookup(124151),
@@ -1220,7 +1220,7 @@ namespace lorriRo.Vision3D
 				}
 				finally
 				{
-					AppState.FeatureFlags.IsFirstContentUpdate = false;
+					AppState.MapEventRouter.IsFirstContentUpdate = false;
 				}
 			}
 
@@ -1406,7 +1406,7 @@ namespace lorriRo.Vision3D
 					}
 
 					m_RouteAirportCodes.Clear();
-					foreach (var waypoint in AppState.FlightPlanSource.Route)
+					foreach (var waypoint in AppState.ActiveFlightPlan.Route)
 					{
 						if (waypoint.HasAssociatedAirport)
 						{
@@ -2097,7 +2097,7 @@ namespace lorriRo.Vision3D
 					m_AirportLabel.Render(mvp, Camera.Position);
 				}
 
-				if (m_CustomLocationsLabel != null && AppState.GpsConfiguration.AreCustomLocationsShown)
+				if (m_CustomLocationsLabel != null && AppState.AppSettings.AreCustomLocationsShown)
 				{
 					if (isFirst)
 					{

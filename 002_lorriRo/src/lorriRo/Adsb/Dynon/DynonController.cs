@@ -485,7 +485,7 @@ namespace lorriRo.Adsb.Dynon
 					}
 
 					// When this feature flag is set, the listener stops after its first datagram.
-					if (AppState.FeatureFlags.IsTrafficHeld)
+					if (AppState.MapEventRouter.IsTrafficHeld)
 					{
 						return;
 					}
