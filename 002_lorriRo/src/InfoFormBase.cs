@@ -379,7 +379,7 @@ InfoFormBase: FormBase
 	{
 		get
 		{
-			return (int)Math.Round((double)(FontScaling.HeaderScale * ContentPanel.HeaderHeight));
+			return (int)Math.Round((double)(FontScaling.layoutScale * ContentPanel.HeaderHeight));
 		}
 	}
 	protected int LabelWidth
@@ -394,19 +394,19 @@ InfoFormBase: FormBase
 				{
 					if (this is WeatherBriefingForm)
 					{
-						if (FontScaling.IsDayMode)
+						if (FontScaling.isHighDensity)
 						{
 							return 115;
 						}
 						return 96;
 					}
-					if (FontScaling.IsDayMode)
+					if (FontScaling.isHighDensity)
 					{
 						return 132;
 					}
 					return 110;
 				}
-				if (FontScaling.IsDayMode)
+				if (FontScaling.isHighDensity)
 				{
 					return 202;
 				}

@@ -297,7 +297,7 @@ internal partial class NumericKeypad : OutlinedLayer, Container2, FieldNotifier
             {
                 return lorriRo.Constants.IsPortraitMode ? 52 : 46;
             }
-            if (!lorriRo.Constants.IsPortraitMode || !FontScaling.IsDayMode)
+            if (!lorriRo.Constants.IsPortraitMode || !FontScaling.isHighDensity)
             {
                 return 69;
             }

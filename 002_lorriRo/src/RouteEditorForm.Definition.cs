@@ -47,8 +47,8 @@ internal partial class RouteEditorForm : DialogBase {
 		int l_iLeft = 10;
 		BitmapFont l_eFieldFont = FontScaling.Font14Regular;
 		BitmapFont l_eLabelFont = FontScaling.LargeCoordinateFont;
-		int l_iLabelHeight = FontScaling.IsDayMode ? 35 : 30;
-		int l_iFieldHeight = FontScaling.IsDayMode ? 60 : 50;
+		int l_iLabelHeight = FontScaling.isHighDensity ? 35 : 30;
+		int l_iFieldHeight = FontScaling.isHighDensity ? 60 : 50;
 		int l_iWideWidth = 425 + Constants.ExtraWidth;
 		// Two name fields share the wide width with a 10 pixel gap; for example 425 + 0 extra
 		// gives (425 - 10) / 2 = 207 each, the second starting at 10 + 207 + 10 = 227.

@@ -1029,7 +1029,7 @@ namespace lorriRo.Alerting
             StringBuilder sb = _sb;
             sb.Length = 0;
 
-            if (FontScaling.IsDayMode && Constants.IsPortraitMode)
+            if (FontScaling.isHighDensity && Constants.IsPortraitMode)
                 sb.AppendLine("Phase: " + FlightPhaseManager.Instance.CurrentPhase.ToString() + " (MSL " + AppContext.AircraftStatus.Altitude_Displayed + ", AGL " + DisplayAGL + ")");
             else
                 sb.AppendLine("Alt: " + AppContext.AircraftStatus.Altitude_Displayed + " (AGL: " + DisplayAGL + ")   Phase: " + FlightPhaseManager.Instance.CurrentPhase.ToString());

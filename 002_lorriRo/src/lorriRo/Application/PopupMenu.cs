@@ -149,7 +149,7 @@ namespace lorriRo.Application
             {
                 if (!Constants.IsCompactLayout)
                 {
-                    if (FontScaling.IsDayMode) return 75;
+                    if (FontScaling.isHighDensity) return 75;
                     else return 55;
                 }
 
@@ -159,7 +159,7 @@ namespace lorriRo.Application
                     // a height of 800 gives 760 / 12 = 63, and in day mode Math.Min(62, 63) gives
                     // 62.
                     int maxPer = (Constants.Height - 40) / 12;
-                    int defaultRow = FontScaling.IsDayMode ? 62 : 52;
+                    int defaultRow = FontScaling.isHighDensity ? 62 : 52;
 
                     return Math.Min(defaultRow, maxPer);
                 }
@@ -168,7 +168,7 @@ namespace lorriRo.Application
             }
         }
         public int RowSpace { get { return RowHeight + 2; } }  // a space between
-        public static int HeaderLabelHeight { get { return (int)(29f * FontScaling.HeaderScale); } }
+        public static int HeaderLabelHeight { get { return (int)(29f * FontScaling.layoutScale); } }
 
         public static int GetMaxItemsPerScreen(int height)
         {
@@ -188,7 +188,7 @@ namespace lorriRo.Application
 
             if (Constants.IsCompactLayout)
             {
-                if (Constants.IsLandscapeMode || !FontScaling.IsDayMode)
+                if (Constants.IsLandscapeMode || !FontScaling.isHighDensity)
                 {
                     // Two columns are used on screens between 700 and 800 wide. The shifts round
                     // half the width down to an even number, then 4 is taken off. For example, a
@@ -196,7 +196,7 @@ namespace lorriRo.Application
                     if (Constants.Width > 700 && Constants.Width < 800) width = (Constants.Width / 2 >> 1 << 1) - 4;
                 }
             }
-            else if (FontScaling.IsDayMode && (int)FontSizes.Rating > 7)
+            else if (FontScaling.isHighDensity && (int)FontSizes.Rating > 7)
             {
                 width = 500;
                 height = 80;

@@ -181,7 +181,7 @@ namespace lorriRo.MapLayers
         private void UpdateFonts(Map map)
         {
             int size;
-            if (FontScaling.IsDayMode)
+            if (FontScaling.isHighDensity)
             {
                 size = MathUtil.MinMax(11, 50, Convert.ToInt32(7500000 / map.MapInfo.Scale));
             }
@@ -189,7 +189,7 @@ namespace lorriRo.MapLayers
             {
                 size = MathUtil.MinMax(9, 40, Convert.ToInt32(6000000 / map.MapInfo.Scale));
             }
-            size = (int)Math.Round(size * FontScaling.HeaderScale);
+            size = (int)Math.Round(size * FontScaling.layoutScale);
             if (AppServices.AppSettings.UseSmallLabels)
             {
                 // Only the primary font is halved. The secondary size is computed afresh below.
@@ -201,7 +201,7 @@ namespace lorriRo.MapLayers
             {
                 this.primaryLabelFont = BitmapFont.FontCache.Load("serif", size, FontStyle.Bold);
             }
-            if (FontScaling.IsDayMode)
+            if (FontScaling.isHighDensity)
             {
                 size = MathUtil.MinMax(11, 40, Convert.ToInt32(2500000 / map.MapInfo.Scale));
             }
@@ -209,7 +209,7 @@ namespace lorriRo.MapLayers
             {
                 size = MathUtil.MinMax(9, 40, Convert.ToInt32(2000000 / map.MapInfo.Scale));
             }
-            size = (int)Math.Round(size * FontScaling.HeaderScale);
+            size = (int)Math.Round(size * FontScaling.layoutScale);
             if (this.secondaryLabelFont == null || this.secondaryLabelFont.Size != size)
             {
                 this.secondaryLabelFont = BitmapFont.FontCache.Load("serif", size, FontStyle.Bold);
@@ -510,7 +510,7 @@ namespace lorriRo.MapLayers
                                         // still map.
                                         if (ShowRunwayID != TriState.False && map.MapInfo.Scale < 400000) {
                                             int fontSize;
-                                            if (FontScaling.IsDayMode) {
+                                            if (FontScaling.isHighDensity) {
                                                 fontSize = MathUtil.MinMax(7, 32, Convert.ToInt32(1200000 / map.MapInfo.Scale));
                                             } else {
                                                 fontSize = MathUtil.MinMax(6, 32, Convert.ToInt32(1000000 / map.MapInfo.Scale));
@@ -520,7 +520,7 @@ namespace lorriRo.MapLayers
                                             if (runwayIdFont == null || runwayIdFont.Size != fontSize) {
                                                 runwayIdFont = BitmapFont.FontCache.Load("serif", fontSize, FontStyle.Regular);
                                             }
-                                            fontSize = (int)Math.Round(FontScaling.HeaderScale * fontSize);
+                                            fontSize = (int)Math.Round(FontScaling.layoutScale * fontSize);
                                             if (fontSize >= 16) {
                                                 // The angle runs from the reciprocal end to the base
                                                 // end. Each ID is pushed outward past its own end by

@@ -121,13 +121,13 @@ namespace lorriRo.MapLayers
                 lengthToUse = 60;
             }
 
-            // Example: with HeaderScale 1, 100 px gives 12, which is big enough for a label. The
+            // Example: with layoutScale 1, 100 px gives 12, which is big enough for a label. The
             // 60 px minimum gives 7, so there is no label.
-            int newFontSize = (int)Math.Round(FontScaling.HeaderScale * lengthToUse * 0.12);
+            int newFontSize = (int)Math.Round(FontScaling.layoutScale * lengthToUse * 0.12);
 
             if (newFontSize > 11)
             {
-                int maxSize = FontScaling.IsDayMode ? 24 : 22;
+                int maxSize = FontScaling.isHighDensity ? 24 : 22;
 
                 if (newFontSize > maxSize)
                 {

@@ -1315,7 +1315,7 @@ namespace lorriRo.Vision3D
 					ContentRangeFactor*MathUtil.Clamp((double) (3f + agl.Feet/150f), 1d, maxRangeNm))*6000f;
 
 				m_LabelSizeFactor = Renderer.SizeFactor;
-				TextLabel3D.BaseSizeBoost = (FontScaling.IsDayMode ? 1.25f : 1f)/m_LabelSizeFactor;
+				TextLabel3D.BaseSizeBoost = (FontScaling.isHighDensity ? 1.25f : 1f)/m_LabelSizeFactor;
 
 				// Integer division; near range is 10 to 25, far range is near + 12, both limited
 				// to the max range.
