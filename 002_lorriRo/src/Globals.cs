@@ -30,32 +30,6 @@ internal static partial class Globals
 	}
 
 	/// <summary>
-	/// Where the map is centred on the aircraft's last known place (AppState.StateStore's
-	/// CurrentLocation).
-	/// </summary>
-	public static lorriRo.Data.PersistentState LocationProvider
-	{
-		get { return AppState.StateStore; }
-	}
-
-	/// <summary>
-	/// The navigation state along the route (FlightData: CurrentRouteLine).
-	/// </summary>
-	public static lorriRo.Data.FlightData Navigator
-	{
-		get { return lorriRo.Data.FlightData.Instance; }
-	}
-
-	/// <summary>
-	/// True while the demo flight simulates the aircraft, so readings come from the simulation,
-	/// not from sensors (MapOverlayManager.IsDemoMode).
-	/// </summary>
-	public static bool IsEmulator
-	{
-		get { return MapOverlayManager.IsDemoMode; }
-	}
-
-	/// <summary>
 	/// Whether a network connection is up (the online time sync waits for one).
 	/// </summary>
 	public static bool IsOnline

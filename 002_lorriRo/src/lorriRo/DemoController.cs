@@ -485,11 +485,11 @@ namespace lorriRo
         /// </summary>
         static void ShowDemoModeControls()
         {
-            Altitude altitude = ElevationService.Instance.GetElevation(0, true, Globals.LocationProvider.CurrentLocation);
+            Altitude altitude = ElevationService.Instance.GetElevation(0, true, AppState.StateStore.CurrentLocation);
             // With no current route line, the altitude comes from the expected altitude of the
             // waypoint before the target. A route line only raises the altitude to its start
             // altitude, never lowers it below terrain.
-            WaypointList.RouteLine line = Globals.Navigator.CurrentRouteLine;
+            WaypointList.RouteLine line = FlightData.Instance.CurrentRouteLine;
             if (line == null)
             {
                 Waypoint target = Globals.ActiveFlightPlan.CurrentTargetWaypoint;

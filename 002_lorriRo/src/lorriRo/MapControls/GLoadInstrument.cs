@@ -30,7 +30,7 @@ namespace lorriRo.MapControls
 			var text = "";
 			base.OnClick(reason, mapControl, x, y);
 
-			if (Globals.IsEmulator)
+			if (MapOverlayManager.IsDemoMode)
 				return;
 
 			if (Globals.Flight.MaxGLoad != null)

@@ -32,7 +32,7 @@ namespace lorriRo.MapControls
 			int nUnrounded;
 			int nRounded;
 
-			_minDigits = Globals.IsEmulator ? 3 : 2;
+			_minDigits = MapOverlayManager.IsDemoMode ? 3 : 2;
 
 			if (Globals.Settings.SupportAirspeed && Globals.Flight.IndicatedAirspeed != null)
 			{
