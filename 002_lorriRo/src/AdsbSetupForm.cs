@@ -274,7 +274,7 @@ internal class AdsbSetupForm : FormBase
       if (AdsbDevice.Playback != null)
       {  AdsbDevice.Playback.Stop(StringTable.Lookup(173029));
          AdsbDevice.Playback = null;
-         AppState.MapEventRouter.Messages.AddMessage(10d, StringTable.Lookup(173041));
+         AppState.MapEventRouter.MessageView.AddMessage(10d, StringTable.Lookup(173041));
          return;
       }
 
@@ -355,7 +355,7 @@ internal class AdsbSetupForm : FormBase
       }
 
       SerialDeviceControllerMediator.Instance.OnPortHandled(AdsbController.Instance.UDPSerialPort, AdsbController.Instance);
-      AppState.MapEventRouter.Messages.AddMessage(10d, StringTable.Lookup(172560));
+      AppState.MapEventRouter.MessageView.AddMessage(10d, StringTable.Lookup(172560));
    }
 
    private void ToggleRecording(Coordinate c, Point p, object o)

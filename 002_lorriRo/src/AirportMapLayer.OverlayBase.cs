@@ -28,7 +28,7 @@ internal partial class AirportMapLayer : FormBase
 
         private void HandleClose(ControlBase sender, System.Drawing.Point location)
         {
-            AppState.MapEventRouter.RefreshLayout();
+            AppState.MapEventRouter.LayoutControls();
             this.UpdateButtonState(true);
         }
 

@@ -135,7 +135,7 @@ internal partial class AirportMapLayer : FormBase
             lorriRo.AviationMap.MeasureTool.Instance.UpdatePoints(true, start, end);
             lorriRo.AviationMap.MeasureTool.Instance.UpdatePoints(false, start, end);
             lorriRo.AviationMap.MeasureTool.Instance.IsActive = false;
-            AppState.MapEventRouter.Messages.AddMessage(5d, StringTable.Lookup(169217));
+            AppState.MapEventRouter.MessageView.AddMessage(5d, StringTable.Lookup(169217));
         }
 
         private void AddMarkerAtPoint(lorriRo.Coordinate coordinate, Point location, object tag)

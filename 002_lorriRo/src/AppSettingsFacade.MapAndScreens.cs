@@ -154,7 +154,7 @@ internal partial class AppSettingsFacade
 	{
 		MapButtonsEnabled = enabled;
 		if (AppState.MapEventRouter != null)
-			AppState.MapEventRouter.RefreshLayout();
+			AppState.MapEventRouter.LayoutControls();
 	}
 
 	/// <summary>
@@ -163,7 +163,7 @@ internal partial class AppSettingsFacade
 	public void RefreshMapLayout()
 	{
 		if (AppState.MapEventRouter != null)
-			AppState.MapEventRouter.RefreshLayout();
+			AppState.MapEventRouter.LayoutControls();
 	}
 
 	/// <summary>
@@ -346,7 +346,7 @@ internal partial class AppSettingsFacade
 		IsSplitView = true;
 		ShowChart(airport, chartType, chart, autoLoad, allowFullscreen);
 		if (AppState.MapEventRouter != null)
-			AppState.MapEventRouter.RefreshLayout();
+			AppState.MapEventRouter.LayoutControls();
 	}
 
 	/// <summary>
@@ -356,7 +356,7 @@ internal partial class AppSettingsFacade
 	{
 		IsSplitView = false;
 		if (AppState.MapEventRouter != null)
-			AppState.MapEventRouter.RefreshLayout();
+			AppState.MapEventRouter.LayoutControls();
 	}
 
 	/// <summary>
@@ -780,7 +780,7 @@ internal partial class AppSettingsFacade
 	{
 		IsPanelEnabled = enabled;
 		if (AppState.MapEventRouter != null)
-			AppState.MapEventRouter.RefreshLayout();
+			AppState.MapEventRouter.LayoutControls();
 	}
 
 	/// <summary>

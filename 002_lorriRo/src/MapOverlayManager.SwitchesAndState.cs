@@ -525,7 +525,7 @@ internal partial class MapOverlayManager
 	public void ShowSketch(object chartOrSketch)
 	{
 		Log.Info("ShowSketch {0}", chartOrSketch);
-		RefreshLayout();
+		LayoutControls();
 	}
 
 	/// <summary>

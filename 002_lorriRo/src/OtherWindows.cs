@@ -110,7 +110,7 @@ class FlightLogDialog : FormBase
 		{
 			AdsbDevice.Recorder.Close();
 			AdsbDevice.Recorder = null;
-			AppState.MapEventRouter.Messages.AddMessage(10d, StringTable.Lookup(158205));
+			AppState.MapEventRouter.MessageView.AddMessage(10d, StringTable.Lookup(158205));
 		}
 	}
 

@@ -72,7 +72,7 @@ namespace Esectional.Scene.Tests
 		public void DemoFlightTurnedOffAtOnceStopsItsGps()
 		{
 			StartOrder.Ensure();
-			AppState.MapEventRouter.RestartFlight = true;
+			AppState.MapEventRouter.DemoMode = true;
 			System.Threading.Thread emulator = null;
 			for (int i = 0; i < 100 && emulator == null; i++)
 			{
@@ -82,7 +82,7 @@ namespace Esectional.Scene.Tests
 						emulator = e.Thread;
 			}
 			Assert.NotNull(emulator);
-			AppState.MapEventRouter.RestartFlight = false;
+			AppState.MapEventRouter.DemoMode = false;
 			Assert.True(emulator.Join(5000));
 		}
 	}

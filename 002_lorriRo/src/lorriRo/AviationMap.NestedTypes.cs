@@ -773,7 +773,7 @@ namespace lorriRo
                 // returns early at the check above.
                 map.Presentation.IsRendering = true;
                 if (forceRender)
-                    AppState.MapEventRouter.RequestRender();
+                    AppState.MapEventRouter.Refresh();
             }
         }
 

@@ -146,7 +146,7 @@ namespace lorriRo
 				if (IsSketchMode)
 				{
 					AppState.MapEventRouter.Sketch.IsPanningOn = isMapZoomEnabled;
-					AppState.MapEventRouter.RefreshLayout();
+					AppState.MapEventRouter.LayoutControls();
 					AllowFastRenderInSketchMode();
 				}
 			}

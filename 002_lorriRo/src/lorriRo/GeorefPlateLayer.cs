@@ -161,7 +161,7 @@ namespace lorriRo
                                 CurrentChart = null;
                                 AppServices.AppSettings.CloseOpacitySlider(this);
                                 AppServices.AppSettings.CloseChartView(true);
-                                AppState.MapEventRouter.RefreshLayout();
+                                AppState.MapEventRouter.LayoutControls();
                             }
                             return;
                         }
@@ -169,7 +169,7 @@ namespace lorriRo
                         if (newPlateChart != CurrentChart)
                         {
                             Controller.ShowChart(newPlateChart, false);
-                            AppState.MapEventRouter.RefreshLayout();
+                            AppState.MapEventRouter.LayoutControls();
                             Controller.NotifyUserOfPlate();
                         }
                     }

@@ -425,7 +425,7 @@ namespace lorriRo
                 if (percentage == 0 && Region.FailedUnzipCount > 0 && !mitigationShown)
                 {
                     mitigationShown = true;
-                    AppContext.MapEventRouter.Messages.AddMessage(5.0, "We are having issues getting radar information delivered to you. You can restart the app, but once it has been connected to the server, periodic issues delivering radar may occur if other network applications are simultaneously active.  To mitigate use of radar and other data from the server, we suggest you click the checkbox for the use exclusively of cached data.");
+                    AppContext.MapEventRouter.MessageView.AddMessage(5.0, "We are having issues getting radar information delivered to you. You can restart the app, but once it has been connected to the server, periodic issues delivering radar may occur if other network applications are simultaneously active.  To mitigate use of radar and other data from the server, we suggest you click the checkbox for the use exclusively of cached data.");
                 }
                 Region.DecompressRadarImagesLocked(zipStream, targetFolder, fileName);
                 Thread.Sleep(10);
@@ -511,7 +511,7 @@ namespace lorriRo
                     return;
 
                 Region.IssuesReported = true;
-                AppContext.MapEventRouter.Messages.AddMessage(5.0, "We are having issues getting radar information delivered to you. You can restart the app, but once it has been connected to the server, periodic issues delivering radar may occur if other network applications are simultaneously active.");
+                AppContext.MapEventRouter.MessageView.AddMessage(5.0, "We are having issues getting radar information delivered to you. You can restart the app, but once it has been connected to the server, periodic issues delivering radar may occur if other network applications are simultaneously active.");
             }
 
             public string GFWName
@@ -976,9 +976,9 @@ namespace lorriRo
                     if (downloaded)
                     {
                         if (Radar.Region.IssuesReported)
-                            AppContext.MapEventRouter.Messages.AddMessage(5.0, "The list of available radar snapshot files changed, so some data needs to be cleared and obtained anew from the server; this happens periodically during software updates.");
+                            AppContext.MapEventRouter.MessageView.AddMessage(5.0, "The list of available radar snapshot files changed, so some data needs to be cleared and obtained anew from the server; this happens periodically during software updates.");
                         else
-                            AppContext.MapEventRouter.Messages.AddMessage(2.0, "fFor the debug output:\nRadar file changed... " + count + StringLookup.Lookup(36248));
+                            AppContext.MapEventRouter.MessageView.AddMessage(2.0, "fFor the debug output:\nRadar file changed... " + count + StringLookup.Lookup(36248));
                     }
                 }
                 catch (Exception ex)

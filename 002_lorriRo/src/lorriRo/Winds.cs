@@ -146,17 +146,17 @@ namespace lorriRo
 						}
 					}
 					if (!wasTimeStampChanged)
-						AppState.MapEventRouter.Messages.AddMessage(5, "%DBd_dwnlwdsNoFile%");
+						AppState.MapEventRouter.MessageView.AddMessage(5, "%DBd_dwnlwdsNoFile%");
 
 					// Copy the index file and the data files into the datafolder.
 					InstallDatafiles(unzipPath, folderPath, newTimeStamp, newContent);
 
 					Log.Info("Downloaded winds db files in '{0}'.", unzipPath);
-					AppState.MapEventRouter.Messages.AddMessage(5, "%DBd_dwnldDone%");
+					AppState.MapEventRouter.MessageView.AddMessage(5, "%DBd_dwnldDone%");
 				}
 				catch (Exception ex)
 				{
-					AppState.MapEventRouter.Messages.AddMessage(5, "%DBd_dwnldWinErr%");
+					AppState.MapEventRouter.MessageView.AddMessage(5, "%DBd_dwnldWinErr%");
 					Log.Warn("Unable to download new winds db files - {0}.", ex);
 				}
 				finally

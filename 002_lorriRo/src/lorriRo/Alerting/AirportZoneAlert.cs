@@ -136,7 +136,7 @@ namespace lorriRo.Alerting
 
 					// With the zone alert disabled in settings, entry is reported only as a
 					// message and the alert stays ignored.
-					AppState.MapEventRouter.MessageBoxEx.AddMessage(7, StringTable.Lookup(120098), 1);
+					AppState.MapEventRouter.MessageView.AddMessage(7, StringTable.Lookup(120098), 1);
 					return AlertSeverity.Ignore;
 				}
 			}
@@ -151,7 +151,7 @@ namespace lorriRo.Alerting
 
 					// Leaving the zone never raises the alert; it only posts a message, and any
 					// remaining inform window still runs out below.
-					AppState.MapEventRouter.MessageBoxEx.AddMessage(7, StringTable.Lookup(120065), 1);
+					AppState.MapEventRouter.MessageView.AddMessage(7, StringTable.Lookup(120065), 1);
 					return AlertSeverity.Ignore;
 				}
 			}

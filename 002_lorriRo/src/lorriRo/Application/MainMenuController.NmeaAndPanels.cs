@@ -152,7 +152,7 @@ namespace lorriRo.Application
         /// </summary>
         private static void ToggleDemoFlight(Coordinate coord, System.Drawing.Point point, object tag)
         {
-            if (!AppState.MapEventRouter.RestartFlight)
+            if (!AppState.MapEventRouter.DemoMode)
             {
                 string msg = StringTable.Lookup(301577);
                 if (iMessageBox.ShowModal((IForm)null, msg, StringTable.Lookup(103276), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
@@ -162,7 +162,7 @@ namespace lorriRo.Application
             }
             // The confirmation above is shown only when turning the demo on, so this reads the
             // state after the user has agreed. Turning it off is never confirmed.
-            bool bRestart = !AppState.MapEventRouter.RestartFlight;
+            bool bRestart = !AppState.MapEventRouter.DemoMode;
             Coordinate location = AppState.Map.ModifiedCenterLocation;
             if (bRestart)
             {
@@ -182,7 +182,7 @@ namespace lorriRo.Application
                 AppState.AircraftStatus.Altitude = ElevationService.Instance.GetElevation(0, false, AppState.AircraftStatus.Location);
                 Log.Info(StringTable.Lookup(296419), AppState.StateStore.CurrentLocation);
             }
-            AppState.MapEventRouter.RestartFlight = bRestart;
+            AppState.MapEventRouter.DemoMode = bRestart;
             if (!bRestart)
             {
                 return;
@@ -211,7 +211,7 @@ namespace lorriRo.Application
             }
             AppState.ActiveFlightPlan.AutoDetectTarget(AppState.Map.ModifiedCenterLocation, AppState.StateStore.CurrentCourse, false, true);
             AviationMap.Instance.TrackingAirplane = true;
-            AppState.MapEventRouter.AppStatusControl.AddMessage(3.0, StringTable.Lookup(295980), 1);
+            AppState.MapEventRouter.MessageView.AddMessage(3.0, StringTable.Lookup(295980), 1);
             // The altitude is applied 2100 ms later rather than now, after AutoDetectTarget has
             // picked a target. ApplyDemoAltitude reads the current route line and target waypoint.
             Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(2100L), new Action(ApplyDemoAltitude));

@@ -24,7 +24,7 @@ namespace lorriRo.Application
 		{
 			AppState.AppSettings.AutoTaxiExitZoom = zoomLevel;
 			AppState.AppSettings.Save();
-			AppState.MapEventRouter.RefreshLayout();
+			AppState.MapEventRouter.LayoutControls();
 			AviationMap map = AppState.Map;
 			map.SetMapChanged("SettingsMenu_AutoTaxiExitZoom");
 			// The setting is still saved in demo mode; the message only explains why markers are
@@ -316,13 +316,13 @@ namespace lorriRo.Application
 						// so round trips can differ by one percent.
 						AppState.AppSettings.FadedAlpha = 255 - (int)Math.Round(2.55 * (double)newPercent);
 						AppState.AppSettings.Save();
-						AppState.MapEventRouter.RefreshLayout();
+						AppState.MapEventRouter.LayoutControls();
 					}
 				}
 			}
 			catch
 			{
-				AppState.MapEventRouter.StatusMessages.AddMessage(3.0, "Invalid entry for Opacity of Faded Interfaces on Main Screen - shoud be 0 - 95");
+				AppState.MapEventRouter.MessageView.AddMessage(3.0, "Invalid entry for Opacity of Faded Interfaces on Main Screen - shoud be 0 - 95");
 			}
 			ShowFadedAlphaMenu(coord, mouseLoc, null);
 		}
@@ -389,7 +389,7 @@ namespace lorriRo.Application
 			AppState.AppSettings.CourseLineEteLength = length;
 			Settings instance = AppState.AppSettings;
 			instance.Save();
-			AppState.MapEventRouter.RefreshLayout();
+			AppState.MapEventRouter.LayoutControls();
 			ShowCompassMenu(coord, mouseLoc, null);
 		}
 	}

@@ -52,7 +52,7 @@ namespace lorriRo.MapControls
                 TrafficReport.LastSelectedReport = this.worstReport;
             }
             this.IsDirty = true;
-            AppState.MapEventRouter.Invalidate();
+            AppState.MapEventRouter.Refresh();
         }
 
         public override string InstrumentName =>

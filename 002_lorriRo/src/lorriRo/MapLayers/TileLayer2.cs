@@ -1495,7 +1495,7 @@ namespace lorriRo.MapLayers
 		{
 			if(FlightPhaseManager.Instance.IsInFlight)
 			{
-				AppState.MapEventRouter.MessageBar.AddMessage(5d, StringTable.Lookup(240945));
+				AppState.MapEventRouter.MessageView.AddMessage(5d, StringTable.Lookup(240945));
 				return;
 			}
 			if(iMessageBox.ShowModal((IForm)null, StringTable.Lookup(240903) + AviationMap.Instance.Mode.ModeName + StringTable.Lookup(241000),
@@ -1814,7 +1814,7 @@ namespace lorriRo.MapLayers
 
 		private void _A_UserInfotainmentApp_TellUserNationalChartPackageNotUpdated()
 		{
-			AppState.MapEventRouter.MessageBar.AddMessage(3d, StringTable.Lookup(240871) + GetModeDisplayNameSafe());
+			AppState.MapEventRouter.MessageView.AddMessage(3d, StringTable.Lookup(240871) + GetModeDisplayNameSafe());
 		}
 
 		public static class ImageProcessing

@@ -705,7 +705,7 @@ namespace lorriRo.Vision3D
                     if (indexAllocationSum >= (1 << 16) - 1)
                     {
                         Log.WarnLimited("TO DO: FilledShape3D.OnContentComplete() needs to resize index buffer; currently, we're over 64k indices", iterCount, CurrentShapes.Count);
-                        AppState.MapEventRouter.Messages.AddMessage(10, "TO DO: FilledShape3D.OnContentComplete() needs to resize index buffer; currently, we're over 64k indices, putting at iter count " + iterCount + " of " + CurrentShapes.Count);
+                        AppState.MapEventRouter.MessageView.AddMessage(10, "TO DO: FilledShape3D.OnContentComplete() needs to resize index buffer; currently, we're over 64k indices, putting at iter count " + iterCount + " of " + CurrentShapes.Count);
                         indexAllocationSum -= shape.IndexCount;
                         break;
                     }

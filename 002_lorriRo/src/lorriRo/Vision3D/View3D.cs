@@ -110,7 +110,7 @@ namespace lorriRo.Vision3D
 
 			// The renderer-disabled message is posted after one second instead of during the add.
 			if (mWindowManager.IsRendererDisabled)
-				Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(1), () => { AppState.MapEventRouter.Notify.AddMessage(3, StringTable.Lookup(129344)); });
+				Platform.Instance.ExecuteDelayedAction(Time.FromSeconds(1), () => { AppState.MapEventRouter.MessageView.AddMessage(3, StringTable.Lookup(129344)); });
 		}
 
 		public override void OnInstrumentRemoved()
