@@ -68,7 +68,7 @@ class AboutForm : FormBase
 		{
 			string part = parts[index];
 			Size textSize = bodyFont.MeasureScaled(part, titleWidth, lineSpacing);
-			ControlBase label = ContentPanel.Add(new LabelLayer(part, new Rectangle(5, top, titleWidth, textSize.Height), 0, bodyFont, (ThemeBrush)null, lorriRo.iColors.UI.MessageBoxText));
+			ControlBase label = ContentPanel.Add(new LabelLayer(part, new Rectangle(5, top, titleWidth, textSize.Height), 0, bodyFont, null, lorriRo.iColors.UI.MessageBoxText));
 			label.LineSpacing = lineSpacing;
 			label.AutoSize = false;
 			label.Padding = 0;
@@ -78,7 +78,7 @@ class AboutForm : FormBase
 		}
 		top += 20;
 
-		LabelLayer serviceLink = ContentPanel.AddControl(new LabelLayer(StringTable.Lookup(168664), new Rectangle(5, top, titleWidth, 26), 0, linkFont, (ThemeBrush)null, lorriRo.iColors.UI.TextLink));
+		LabelLayer serviceLink = ContentPanel.AddControl(new LabelLayer(StringTable.Lookup(168664), new Rectangle(5, top, titleWidth, 26), 0, linkFont, null, lorriRo.iColors.UI.TextLink));
 		serviceLink.IsHighlighted = true;
 		serviceLink.Clicked += OnServiceLinkClick;
 
@@ -126,7 +126,7 @@ class AboutForm : FormBase
 	void OnServiceLinkClick(ControlBase sender, Point location)
 	{
 		Close();
-		if (iMessageBox.ShowModal((IForm)null, StringTable.Lookup(171264), StringTable.Lookup(171512), iMessageBox.Buttons.OKCancel, StringTable.Lookup(2980), StringTable.Lookup(56644)) == iDialogResult.Cancel)
+		if (iMessageBox.ShowModal(null, StringTable.Lookup(171264), StringTable.Lookup(171512), iMessageBox.Buttons.OKCancel, StringTable.Lookup(2980), StringTable.Lookup(56644)) == iDialogResult.Cancel)
 		{
 			return;
 		}
@@ -167,7 +167,7 @@ class AboutForm : FormBase
 
 		// A wrong reply blocks this thread for five seconds before the message appears.
 		Thread.Sleep(5000);
-		iMessageBox.ShowModal((IForm)null, StringTable.Lookup(171042), StringTable.Lookup(171176), iMessageBox.Buttons.OK);
+		iMessageBox.ShowModal(null, StringTable.Lookup(171042), StringTable.Lookup(171176), iMessageBox.Buttons.OK);
 	}
 
 	string[] CheckGetInfoAboutSoftware()

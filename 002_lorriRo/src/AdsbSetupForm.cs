@@ -255,7 +255,7 @@ internal class AdsbSetupForm : FormBase
       bool isPlaying = AdsbDevice.Playback != null;
       if (AdsbStreamRecorder.DoLogFilesExist())
       {
-         popup.AddItem((isPlaying ? StringTable.Lookup(3120) : StringTable.Lookup(381)) + StringTable.Lookup(172950), (string)null,
+         popup.AddItem((isPlaying ? StringTable.Lookup(3120) : StringTable.Lookup(381)) + StringTable.Lookup(172950), null,
                        new PopupMenu.MenuItemSelectedDelegate(ShowPlaybackMenu));
          popup.HighlightLastItem();
       }
@@ -285,7 +285,7 @@ internal class AdsbSetupForm : FormBase
          FileInfo info = new FileInfo(file);
          // The size is shown in units of 1024 bytes. For example, 5120 bytes shows as 5.
          string description = string.Concat(new object[] { fn.Replace(StringTable.Lookup(29479), ""), StringTable.Lookup(166427), info.Length >> 10, StringTable.Lookup(172585) });
-         popup.AddItem<string>(description, (string)null, file, SelectPlaybackLog);
+         popup.AddItem<string>(description, null, file, SelectPlaybackLog);
       }
       popup.Show();
    }

@@ -52,7 +52,7 @@ internal class AircraftTypeDialog : FormBase
             .AddControl<LabelLayer>(
                 new LabelLayer(StringTable.Lookup(167083),
                     new System.Drawing.Rectangle(left + 5, y, 120, PushButton.DefaultSize),
-                    0, FontScaling.Font12Bold, (ThemeBrush)null, lorriRo.iColors.UI.LabelText));
+                    0, FontScaling.Font12Bold, null, lorriRo.iColors.UI.LabelText));
 
         BitmapFont font = FontScaling.Font16Bold;
 
@@ -141,7 +141,7 @@ internal class AircraftTypeDialog : FormBase
         if (AircraftTypeText.Length < 2)
         {
             lorriRo.iMessageBox.ShowModal(
-                (lorriRo.IForm)null,
+                null,
                 StringTable.Lookup(167045),
                 StringTable.Lookup(167106),
                 lorriRo.iMessageBox.Buttons.OK);
@@ -159,7 +159,7 @@ internal class AircraftTypeDialog : FormBase
         // custom entry.
         if (needsConfirmation &&
             lorriRo.iMessageBox.ShowModal(
-                (lorriRo.IForm)null,
+                null,
                 StringTable.Lookup(167130),
                 StringTable.Lookup(167818),
                 lorriRo.iMessageBox.Buttons.YesNo,

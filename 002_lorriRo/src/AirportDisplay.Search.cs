@@ -178,7 +178,7 @@ var selected = SelectedResult;
 
 if (selected != null)
 {
-lorriRo.FlightPlan.ShowFlightPlanningOptions(location, selected, false, selected.ObjectLocation, CurrentAirport, (lorriRo.MapLayers.Marker)null, false, false);
+lorriRo.FlightPlan.ShowFlightPlanningOptions(location, selected, false, selected.ObjectLocation, CurrentAirport, null, false, false);
 }
 }
 
@@ -511,8 +511,8 @@ new Rectangle(
 20, 30, ContentPanel.Width - 9 - 40, 40),
 0,
 FontScaling.Font13Regular,
-(ThemeBrush)null,
-(lorriRo.iColor)null);
+null,
+null);
 
 AirportMarker.ActiveMarker = null;
 

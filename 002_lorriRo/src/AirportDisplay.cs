@@ -177,7 +177,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		this.isDirty = true;
 		this.isBusy = false;
 		this.ContentPanel.Elements.Clear();
-		LabelLayer label = new LabelLayer(StringTable.Lookup(158831), new Rectangle(10, 10, 250, 30), 0, FontScaling.Font14Bold, (ThemeBrush)null, (iColor)null);
+		LabelLayer label = new LabelLayer(StringTable.Lookup(158831), new Rectangle(10, 10, 250, 30), 0, FontScaling.Font14Bold, null, null);
 		this.ContentPanel.AddControl(label);
 		// FinishSearch runs before the new deadline is stored, so it sees the cleared results and
 		// the flags set just above.

@@ -88,7 +88,7 @@ internal partial class AirportMapLayer : FormBase
             point.X += this.Owner.ScreenOrigin.X;
             point.Y += this.Owner.ScreenOrigin.Y;
             popupMenu = new PopupMenu(StringTable.Lookup(92227), location.Location, point, this.Owner);
-            popupMenu.AddItem(StringTable.Lookup(49642), (string) null, new PopupMenu.MenuItemSelectedDelegate(this.ShowNearbyAirports));
+            popupMenu.AddItem(StringTable.Lookup(49642), null, new PopupMenu.MenuItemSelectedDelegate(this.ShowNearbyAirports));
             popupMenu.HighlightLastItem();
             popupMenu.AddItem<Header>(StringTable.Lookup(92276), StringTable.Lookup(49476), location, new Action<Coordinate, Point, Header>(this.SelectRunwayExtension));
             if (location.MoreInfo.HasRealviewImage)

@@ -54,7 +54,7 @@ internal partial class AirportMapLayer : FormBase
             // The menu location is moved from panel coordinates to screen coordinates by the
             // layer's screen offset.
             lorriRo.FlightPlan.ShowFlightPlanningOptions(new Point(location.X + layer.ScreenOffset.X, location.Y + layer.ScreenOffset.Y),
-                layer.RoutePoint, AirportMapLayer.ShowRouteLine, target, header, (lorriRo.MapLayers.Marker)null, false, false);
+                layer.RoutePoint, AirportMapLayer.ShowRouteLine, target, header, null, false, false);
         }
 
         private void ShowPointMenu(ControlBase sender, Point location)
@@ -274,7 +274,7 @@ internal partial class AirportMapLayer : FormBase
             if (!report.IsBeingTracked)
             {
                 string message = StringTable.Lookup(169368) + report.CallSign + StringTable.Lookup(169456);
-                confirmed = lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, message, StringTable.Lookup(169006), lorriRo.iMessageBox.Buttons.OKCancel) == lorriRo.iDialogResult.OK;
+                confirmed = lorriRo.iMessageBox.ShowModal(null, message, StringTable.Lookup(169006), lorriRo.iMessageBox.Buttons.OKCancel) == lorriRo.iDialogResult.OK;
             }
 
             if (confirmed)

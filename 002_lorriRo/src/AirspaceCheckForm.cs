@@ -80,7 +80,7 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
         top = _MapButton.Bottom + 2;
         BitmapFont font = lorriRo.Constants.IsCompactLayout ? FontScaling.Font13Bold : FontScaling.Font14Bold;
 
-        _TitleLabel = AddControl(new LabelLayer(StringTable.Lookup(167556), new Rectangle(left, top, Width - 2 * left, Height - 5 - top), 0, font, (ThemeBrush)null, (iColor)null));
+        _TitleLabel = AddControl(new LabelLayer(StringTable.Lookup(167556), new Rectangle(left, top, Width - 2 * left, Height - 5 - top), 0, font, null, null));
         CompleteLayout();
     }
 

@@ -556,7 +556,7 @@ internal class AlertForm : FormBase
             // The fill alternates with AppState.RefreshPending, so warning-level traffic flashes
             // between the two reds.
             Color fill = AppState.RefreshPending ? lorriRo.iColors.Red_Dark : lorriRo.iColors.Red_Paler;
-            lorriRo.ImageUtility.GradientFill(bitmap, bounds, (lorriRo.iColor)fill, 0.2f, (lorriRo.iGradientColor)null);
+            lorriRo.ImageUtility.GradientFill(bitmap, bounds, (lorriRo.iColor)fill, 0.2f, null);
         }
 
         AirportDisplay.AirportMarker.DrawDistanceMarker(control, report.RelativeCourse, report.Distance, origin, bitmap, graphics);

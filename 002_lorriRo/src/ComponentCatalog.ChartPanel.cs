@@ -16,7 +16,7 @@ internal partial class ComponentCatalog : FormBase {
 			ParentControl.Name = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
 			int itemWidth = wide ? 300 : 450;
-			ParentControl.AddControl(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			ParentControl.AddControl(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, null, null));
 			int y = 45;
 			AddGroupItem(StringTable.Lookup(179252), lorriRo.Updating.GroupCode.VfrSec, ref y, itemWidth, left);
 			AddGroupItem(StringTable.Lookup(180815), lorriRo.Updating.GroupCode.VfrTac, ref y, itemWidth, left);
@@ -40,7 +40,7 @@ internal partial class ComponentCatalog : FormBase {
 			left = 2;
 			OutlinedLayer group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 200), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.AddControl(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 5, 340, 35), 0, FontScaling.Font16Underline, null, null));
 			y = 45;
 			Formatter = MenuItem.CreateGroup(StringTable.Lookup(183586));
 			MenuItem fullItem = group.AddControl(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(5, y, itemWidth, 45)));
@@ -59,7 +59,7 @@ internal partial class ComponentCatalog : FormBase {
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
 			Formatter.SelectionChanged += new System.Action<MenuItem>(ToggleLowResolutionDownload);
 			ControlBase.EqualizeFontSizes(new ControlBase[] { fullItem, lowItem });
-			group.AddControl(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(left + 42, y + 34, itemWidth, 28), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(left + 42, y + 34, itemWidth, 28), 0, FontScaling.Font14Regular, null, null));
 			// The box height follows y, so the narrow layout gets a box 60 px taller than the wide
 			// one.
 			group.Height = y + 70;
@@ -74,7 +74,7 @@ internal partial class ComponentCatalog : FormBase {
 			top = group.Bottom + 15;
 			group = ((Container2)Options).AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, Width - 4, 185), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.AddControl(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 5, 330, 35), 0, FontScaling.Font16Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 5, 330, 35), 0, FontScaling.Font16Underline, null, null));
 			Layout = group.AddControl(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 45, 455, 70), 5, FontScaling.Font14Bold));
 			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
@@ -98,7 +98,7 @@ internal partial class ComponentCatalog : FormBase {
 			ParentControl = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 360, Height - 20), BackgroundBrush));
 			ParentControl.Name = StringTable.Lookup(180848);
 			ParentControl.OutlinePen = MapStyleCatalog.BlackPen2;
-			ParentControl.AddControl(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			ParentControl.AddControl(new LabelLayer(StringTable.Lookup(180858), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, null, null));
 			int y = 50;
 			AddGroupItem(StringTable.Lookup(179252), lorriRo.Updating.GroupCode.VfrSec, ref y, 350, 5);
 			AddGroupItem(StringTable.Lookup(180815), lorriRo.Updating.GroupCode.VfrTac, ref y, 350, 5);
@@ -115,7 +115,7 @@ internal partial class ComponentCatalog : FormBase {
 			left = ParentControl.Right + 15;
 			OutlinedLayer group = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 190), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.AddControl(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(180935), new System.Drawing.Rectangle(5, 10, 340, 35), 0, FontScaling.Font18Underline, null, null));
 			y = 50;
 			Formatter = MenuItem.CreateGroup(StringTable.Lookup(183586));
 			group.AddControl(new MenuItem(Formatter, StringTable.Lookup(183602), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
@@ -123,7 +123,7 @@ internal partial class ComponentCatalog : FormBase {
 			group.AddControl(new MenuItem(Formatter, StringTable.Lookup(183561), new System.Drawing.Rectangle(10, y, 330, 50))).Theme = FontScaling.Font16Bold;
 			Formatter.SelectedIndex = AppState.AppSettings.DownloadLowResolutionChartData ? 1 : 0;
 			Formatter.SelectionChanged += new System.Action<MenuItem>(ToggleLowResolutionDownload);
-			group.AddControl(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(48, y + 34, 340, 30), 0, FontScaling.Font14Regular, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183635), new System.Drawing.Rectangle(48, y + 34, 340, 30), 0, FontScaling.Font14Regular, null, null));
 			top = group.Bottom + 15;
 			group = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 80), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
@@ -134,7 +134,7 @@ internal partial class ComponentCatalog : FormBase {
 			top = group.Bottom + 15;
 			group = AddControl(new OutlinedLayer(new System.Drawing.Rectangle(left, top, 350, 205), BackgroundBrush));
 			group.OutlinePen = MapStyleCatalog.BlackPen2;
-			group.AddControl(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 10, 330, 35), 0, FontScaling.Font18Underline, (ThemeBrush)null, (lorriRo.iColor)null));
+			group.AddControl(new LabelLayer(StringTable.Lookup(183617), new System.Drawing.Rectangle(5, 10, 330, 35), 0, FontScaling.Font18Underline, null, null));
 			Layout = group.AddControl(new TextField(StringTable.Lookup(183670), new System.Drawing.Rectangle(10, 55, 330, 70), 5, FontScaling.Font16Bold));
 			Layout.Text_FontSize = 1.4f;
 			Layout.RequiresRedraw = true;
@@ -174,7 +174,7 @@ internal partial class ComponentCatalog : FormBase {
 			// With fewer than two mounts there is nothing to switch to, so a message is shown
 			// instead of the dialog.
 			if (lorriRo.Application.DiskMountManager.AvailableMounts.Count < 2) {
-				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(183692), StringTable.Lookup(183749), lorriRo.iMessageBox.Buttons.OK);
+				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(183692), StringTable.Lookup(183749), lorriRo.iMessageBox.Buttons.OK);
 				return;
 			}
 			ComponentCatalog.DiskMountDialog dialog = new ComponentCatalog.DiskMountDialog(ComponentCatalog.Current);
@@ -193,7 +193,7 @@ internal partial class ComponentCatalog : FormBase {
 			string to = lowSelected ? StringTable.Lookup(48825) : StringTable.Lookup(48816);
 			// From and to name the old and new resolution. Choosing low (index 1) gives from =
 			// 48816 and to = 48825, and choosing full swaps them.
-			if (lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(183338) + from + StringTable.Lookup(20993) + to + StringTable.Lookup(183309), StringTable.Lookup(184078), lorriRo.iMessageBox.Buttons.OKCancel) == lorriRo.iDialogResult.OK) {
+			if (lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(183338) + from + StringTable.Lookup(20993) + to + StringTable.Lookup(183309), StringTable.Lookup(184078), lorriRo.iMessageBox.Buttons.OKCancel) == lorriRo.iDialogResult.OK) {
 				// The setting is saved before both forms close. The scheduled call then runs only
 				// after this handler and the closes have returned.
 				AppState.AppSettings.DownloadLowResolutionChartData = Formatter.SelectedIndex == 1;
@@ -337,7 +337,7 @@ internal partial class ComponentCatalog : FormBase {
 			}
 		}
 
-		public DiskMountDialog(lorriRo.IForm owner) : base((lorriRo.IForm)null, StringTable.Lookup(184238)) {
+		public DiskMountDialog(lorriRo.IForm owner) : base(null, StringTable.Lookup(184238)) {
 			BuildControls();
 			Owner = owner;
 		}

@@ -162,7 +162,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		int width = Width - 10;
 		int height = TextMeasurer.MeasureScaled( text, width, 1f ).Height + 4;
 		LabelLayer label = AddControl( new LabelLayer( text, new System.Drawing.Rectangle( 5, Math.Max( 5, ContentBottom + 5 ), width, height ),
-			0, TextMeasurer, (ThemeBrush)null, iColors.UI.ButtonText ) );
+			0, TextMeasurer, null, iColors.UI.ButtonText ) );
 		RequestRedraw( "ShowMessage" );
 		return label;
 	}

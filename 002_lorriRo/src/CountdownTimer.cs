@@ -800,7 +800,7 @@ internal partial class CountdownTimer
         {
             int fieldHeight = 43;
             Rectangle bounds = new Rectangle(Keypad.Right + 10, y, 90, fieldHeight);
-            TextField field = AddControl(new TextField("", bounds, 5, FontScaling.Font13Bold, (ThemeBrush)null, (iColor)null));
+            TextField field = AddControl(new TextField("", bounds, 5, FontScaling.Font13Bold, null, null));
             field.RequiresRedraw = true;
             field.MaxLength = 2;
             field.Decoration = InputMode.NumericOnlyMode | InputMode.ModeFlags.ShowDoneKey;
@@ -815,7 +815,7 @@ internal partial class CountdownTimer
 
             bounds.X = field.Right + 10;
             bounds.Width = Width - bounds.X - 10;
-            AddControl(new LabelLayer(label, bounds, 0, FontScaling.Font13Bold, (ThemeBrush)null, (iColor)null));
+            AddControl(new LabelLayer(label, bounds, 0, FontScaling.Font13Bold, null, null));
             y = y + (fieldHeight + 6);
             return field;
         }
@@ -1019,7 +1019,7 @@ internal partial class CountdownTimer
         private List<TextField> timeFields = new List<TextField>();
 
         public TimerPanel(CountdownTimer timer)
-            : base((IForm)null, true)
+            : base(null, true)
         {
             initialTimer = timer;
             BuildControls();
@@ -1217,7 +1217,7 @@ internal partial class CountdownTimer
         {
             if (CountdownTimer.AllTimers.Count == 0)
             {
-                ContentPanel.AddControl(new LabelLayer(StringTable.Lookup(271), new Rectangle(10, 10, Width - 20, 50), 0, FontScaling.Font13Bold, (ThemeBrush)null, (iColor)iColors.Red_Palest));
+                ContentPanel.AddControl(new LabelLayer(StringTable.Lookup(271), new Rectangle(10, 10, Width - 20, 50), 0, FontScaling.Font13Bold, null, (iColor)iColors.Red_Palest));
                 return;
             }
 
@@ -1335,7 +1335,7 @@ internal partial class CountdownTimer
         private void OnHelpClick(ControlBase sender, Point point)
         {
             string text = sender.Tag as string;
-            iMessageBox.ShowModal((IForm)null, text, StringTable.Lookup(3410) + sender.HelpTitle, iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, text, StringTable.Lookup(3410) + sender.HelpTitle, iMessageBox.Buttons.OK);
         }
 
         private void OnKindChanged(ToggleImageButton option)
@@ -1705,7 +1705,7 @@ internal partial class CountdownTimer
             PopupMenu menu = new PopupMenu(StringTable.Lookup(4095), Coordinate.Null, point, (IForm)this);
             foreach (TimerPreset preset in presets)
                 menu.AddItem<TimerPreset>(preset.Name, StringTable.Lookup(3227), preset, new Action<Coordinate, Point, TimerPreset>(OnPresetSelected));
-            menu.AddItem(StringTable.Lookup(4051), (string)null, new PopupMenu.MenuItemSelectedDelegate(OnCustomSelected));
+            menu.AddItem(StringTable.Lookup(4051), null, new PopupMenu.MenuItemSelectedDelegate(OnCustomSelected));
             menu.HighlightLastItem();
             menu.Show();
         }
@@ -1744,11 +1744,11 @@ internal partial class CountdownTimer
             {
                 iMessageBox.HighlightButtonIndex = 2;
                 string question = timer.IsUnassigned ? StringTable.Lookup(2337) : StringTable.Lookup(3763);
-                if (iMessageBox.ShowModal((IForm)null, string.Concat(question, StringTable.Lookup(2388)), StringTable.Lookup(2159), iMessageBox.Buttons.YesNo, StringTable.Lookup(2117), StringTable.Lookup(2132)) != iDialogResult.Yes)
+                if (iMessageBox.ShowModal(null, string.Concat(question, StringTable.Lookup(2388)), StringTable.Lookup(2159), iMessageBox.Buttons.YesNo, StringTable.Lookup(2117), StringTable.Lookup(2132)) != iDialogResult.Yes)
                     return;
 
                 iMessageBox.HighlightButtonIndex = 2;
-                if (iMessageBox.ShowModal((IForm)null, StringTable.Lookup(2135), StringTable.Lookup(2941), iMessageBox.Buttons.OKCancel, StringTable.Lookup(2980), StringTable.Lookup(56644)) != iDialogResult.OK)
+                if (iMessageBox.ShowModal(null, StringTable.Lookup(2135), StringTable.Lookup(2941), iMessageBox.Buttons.OKCancel, StringTable.Lookup(2980), StringTable.Lookup(56644)) != iDialogResult.OK)
                     return;
 
                 // The panel closes before instrument settings open. The reset callback reopens the
@@ -2172,8 +2172,8 @@ internal partial class CountdownTimer
 
         private void ShowOptionsMenu(Point point)
         {
-            PopupMenu menu = new PopupMenu(StringTable.Lookup(13619), Coordinate.Null, point, (IForm)null);
-            menu.AddItem<CountdownTimer>(StringTable.Lookup(13577), menu.RadioImage(Timer == null), (CountdownTimer)null, new Action<Coordinate, Point, CountdownTimer>(OnTimerSelected));
+            PopupMenu menu = new PopupMenu(StringTable.Lookup(13619), Coordinate.Null, point, null);
+            menu.AddItem<CountdownTimer>(StringTable.Lookup(13577), menu.RadioImage(Timer == null), null, new Action<Coordinate, Point, CountdownTimer>(OnTimerSelected));
             if (Timer == null)
                 menu.HighlightLastItem();
 
@@ -2194,7 +2194,7 @@ internal partial class CountdownTimer
             // The first timer instrument is never bound to a chosen timer. It only offers "none".
             if ((int)instrumentType == FirstTimerInstrument && timer != null)
             {
-                iMessageBox.ShowModal((IForm)null, StringTable.Lookup(13633), StringTable.Lookup(13398), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, StringTable.Lookup(13633), StringTable.Lookup(13398), iMessageBox.Buttons.OK);
                 return;
             }
 
@@ -2310,7 +2310,7 @@ internal partial class CountdownTimer
                 return;
             }
 
-            PopupMenu menu = new PopupMenu(StringTable.Lookup(13447) + Timer.Name, Coordinate.Null, new Point(x, y), (IForm)null);
+            PopupMenu menu = new PopupMenu(StringTable.Lookup(13447) + Timer.Name, Coordinate.Null, new Point(x, y), null);
             lastClickPoint = new Point(x, y);
 
             if (Timer.IsIdle)

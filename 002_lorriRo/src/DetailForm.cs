@@ -117,7 +117,7 @@ internal class DetailForm : FormBase
 	public void AddSectionHeader(string text)
 	{
 		LabelLayer header = new LabelLayer(text, new Rectangle(0, 0, menu.RowWidth, menu.RowHeight), 5,
-			FontScaling.Font16Bold, (ThemeBrush)null, iColors.UI.ButtonText);
+			FontScaling.Font16Bold, null, iColors.UI.ButtonText);
 		rows.Add(header);
 		laidOut = false;
 	}

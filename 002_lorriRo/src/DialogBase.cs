@@ -226,7 +226,7 @@ internal abstract class DialogBase : FormBase
 		{
 			if (interactive)
 			{
-				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(145702), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.OK);
+				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(145702), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.OK);
 			}
 			return false;
 		}
@@ -240,7 +240,7 @@ internal abstract class DialogBase : FormBase
 				}
 				if (lookupResult.IsDirty)
 				{
-					lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(145831), StringTable.Lookup(145507), lorriRo.iMessageBox.Buttons.OK);
+					lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(145831), StringTable.Lookup(145507), lorriRo.iMessageBox.Buttons.OK);
 					return false;
 				}
 				// Each pending retry waits RetryDelay milliseconds on the calling thread, then
@@ -252,14 +252,14 @@ internal abstract class DialogBase : FormBase
 				// starts from an empty password.
 				Keypad.CurrentEntry = CompareRecord;
 				Keypad.Text = "";
-				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(145526), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.OK);
+				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(145526), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.OK);
 				return false;
 			}
 			if (AllowOverwrite)
 			{
-				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(146239), StringTable.Lookup(146283), lorriRo.iMessageBox.Buttons.OK);
+				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(146239), StringTable.Lookup(146283), lorriRo.iMessageBox.Buttons.OK);
 			}
-			else if (interactive && lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(146300) + account + StringTable.Lookup(146354), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(145959), StringTable.Lookup(95668)) == lorriRo.iDialogResult.Yes)
+			else if (interactive && lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(146300) + account + StringTable.Lookup(146354), StringTable.Lookup(145754), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(145959), StringTable.Lookup(95668)) == lorriRo.iDialogResult.Yes)
 			{
 				SwitchTo(RouteEditorForm.Create);
 			}

@@ -231,7 +231,7 @@ class BriefingDialog : FormBase
         {
             Platform.Instance.ExecuteOnNextTick(delegate
             {
-                iMessageBox.ShowModal((IForm)null, StringTable.Lookup(237283), StringTable.Lookup(235834), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, StringTable.Lookup(237283), StringTable.Lookup(235834), iMessageBox.Buttons.OK);
             });
             m_DialogResult = iDialogResult.Cancel;
             return false;
@@ -319,7 +319,7 @@ class SectionDialog : FormBase
         // label taller than the panel.
         Size textSize = FontScaling.ScaleFont(font).MeasureWrapped(txt, ContentPanel.Width);
 
-        LabelLayer content = ContentPanel.AddControl(new LabelLayer(txt, new Rectangle(0, 0, ContentPanel.Width, textSize.Height), 0, font, (ThemeBrush)null, (iColor)null));
+        LabelLayer content = ContentPanel.AddControl(new LabelLayer(txt, new Rectangle(0, 0, ContentPanel.Width, textSize.Height), 0, font, null, null));
         content.AutoSize = false;
         content.InsetX = 0;
 

@@ -105,8 +105,8 @@ internal class FiledPlansForm : FormBase
       this.planFiles.Remove(selectedFile);
       this.planList.Remove(selectedFile);
       Utilities.Paths.TryDeleteFile(selectedFile);
-      this.planList.SelectedItem = (string) null;
-      this.pendingFile = (string) null;
+      this.planList.SelectedItem = null;
+      this.pendingFile = null;
       this.ContentPanel.ShowMessage(StringTable.Lookup(236539));
     }
     catch (Exception ex)
@@ -118,7 +118,7 @@ internal class FiledPlansForm : FormBase
   private void OnCloseClicked(ControlBase btn, Point pt)
   {
     this.DialogResultValue = iDialogResult.OK;
-    this.planList.SelectedItem = (string) null;
+    this.planList.SelectedItem = null;
     this.Close();
   }
 
@@ -130,7 +130,7 @@ internal class FiledPlansForm : FormBase
 
   private void OpenPendingPlan()
   {
-    this.planList.lastSelectedItem = (string) null;
+    this.planList.lastSelectedItem = null;
     string path = this.pendingFile;
     if (path == null)
       return;
@@ -148,7 +148,7 @@ internal class FiledPlansForm : FormBase
           prompt = filedPlan.IsActive ? StringTable.Lookup(236074) : StringTable.Lookup(236499);
         // Declining activation returns before the editor is shown, so the plan is not opened at
         // all.
-        if (iMessageBox.ShowModal((IForm) null, StringTable.Lookup(236082) + prompt + StringTable.Lookup(236200), StringTable.Lookup(236227), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
+        if (iMessageBox.ShowModal(null, StringTable.Lookup(236082) + prompt + StringTable.Lookup(236200), StringTable.Lookup(236227), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
           return;
         filedPlan.IsEditable = true;
         FlightPlan.FiledPlan.ActivePlan = filedPlan;
@@ -164,14 +164,14 @@ internal class FiledPlansForm : FormBase
     }
     else
     {
-      iMessageBox.ShowModal((IForm) null, StringTable.Lookup(230691), StringTable.Lookup(230722), iMessageBox.Buttons.OK);
+      iMessageBox.ShowModal(null, StringTable.Lookup(230691), StringTable.Lookup(230722), iMessageBox.Buttons.OK);
       this.Close();
     }
   }
 
   protected override void OnClosed()
   {
-    FiledPlansForm.CurrentInstance = (FiledPlansForm) null;
+    FiledPlansForm.CurrentInstance = null;
     base.OnClosed();
   }
 
@@ -189,7 +189,7 @@ internal class FiledPlansForm : FormBase
     AppState.MainForm.CenterAndMaximizeChildForm((IForm) this);
     this.IsMaximized = true;
     this.AllowResize = false;
-    this.planList.SelectedItem = (string) null;
+    this.planList.SelectedItem = null;
     this.openButton.Enabled = false;
     base.OnOpen();
     this.RefreshLayout();
@@ -199,7 +199,7 @@ internal class FiledPlansForm : FormBase
     {
       lorriRo.Platform.Instance.ExecuteOnNextTick(() =>
       {
-        iMessageBox.ShowModal((IForm) null, StringTable.Lookup(237283), StringTable.Lookup(235834), iMessageBox.Buttons.OK);
+        iMessageBox.ShowModal(null, StringTable.Lookup(237283), StringTable.Lookup(235834), iMessageBox.Buttons.OK);
       });
       this.DialogResultValue = iDialogResult.Cancel;
       return false;
@@ -227,7 +227,7 @@ internal class FiledPlansForm : FormBase
     {
       Utilities.Paths.EnsureDirectoryExists(FlightPlan.FiledPlan.BaseFilepath);
       files = System.IO.Directory.GetFiles(FlightPlan.FiledPlan.BaseFilepath);
-      string activeFilename = (string) null;
+      string activeFilename = null;
       FlightPlan.FiledPlan activePlan = FlightPlan.FiledPlan.ActivePlan;
       if (activePlan != null && activePlan.IsOpen)
         activeFilename = activePlan.BaseFilename;
@@ -282,7 +282,7 @@ internal class FiledPlansForm : FormBase
           if (!Utilities.TryParse(strArray[1], ref result))
           {
             Log.Error(StringTable.Lookup(230744), (object) strArray[1], (object) route);
-            return (string) null;
+            return null;
           }
         }
         string displayName = FlightPlan.FiledPlan.GetDisplayTimeFormat(time) + StringTable.Lookup(36245) + route;
@@ -297,7 +297,7 @@ internal class FiledPlansForm : FormBase
     {
       Log.Error(StringTable.Lookup(230799), (object) path, (object) ex);
     }
-    return (string) null;
+    return null;
   }
 
   private int ParseInt(string text)

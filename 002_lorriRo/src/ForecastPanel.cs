@@ -85,7 +85,7 @@ internal partial class ForecastPanel : FormBase
 		int sliderWidth = width - margin * 2 - (labelWidth + 1);
 		int rowTop = this.TitleLabel.Bottom;
 		int sliderLeft = margin + labelWidth;
-		LabelLayer label = this.AddControl(new LabelLayer(StringTable.Lookup(235288), new Rectangle(margin, rowTop, labelWidth, rowHeight), 0, FontScaling.Font13Bold, (ThemeBrush)null, (iColor)null));
+		LabelLayer label = this.AddControl(new LabelLayer(StringTable.Lookup(235288), new Rectangle(margin, rowTop, labelWidth, rowHeight), 0, FontScaling.Font13Bold, null, null));
 		label.BackgroundBrush = null;
 		label.CenterText = true;
 		int[] hourOffsets = this.BuildHourOffsets();

@@ -38,7 +38,7 @@ internal class GpsPortForm : FormBase
         int x = leftSpace;
         int y = LayoutMetrics.MainMenuHeight + topSpace;
 
-        this.ControlCreate<LabelLayer>(new LabelLayer(StringTable.Lookup(172608), new Rectangle(x, y, 300, 30), 0, FontScaling.Font13Bold, (ThemeBrush)null, (iColor)null));
+        this.ControlCreate<LabelLayer>(new LabelLayer(StringTable.Lookup(172608), new Rectangle(x, y, 300, 30), 0, FontScaling.Font13Bold, null, null));
         y += 35;
 
         funToggleList1 = new SelectableList<string>(this, x, y, 140, 200);

@@ -13,14 +13,14 @@ internal partial class MapOverlayManager {
     }
 
     private void ShowElevationMissingMessage() {
-        lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(309473), StringTable.Lookup(309765), lorriRo.iMessageBox.Buttons.OK);
+        lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(309473), StringTable.Lookup(309765), lorriRo.iMessageBox.Buttons.OK);
     }
 
     private void PromptAdsbLogging() {
         AppState.AppSettings.EnableAdsbLogging = false;
         AppState.AppSettings.Save();
         lorriRo.iMessageBox.HighlightButtonIndex = 2;
-        lorriRo.iDialogResult result = lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(309857), StringTable.Lookup(309953), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(163923), StringTable.Lookup(2132));
+        lorriRo.iDialogResult result = lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(309857), StringTable.Lookup(309953), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(163923), StringTable.Lookup(2132));
         if (result == lorriRo.iDialogResult.Yes) {
             lorriRo.Adsb.AdsbDevice.ToggleAdsbLogging(true);
         }
@@ -66,7 +66,7 @@ internal partial class MapOverlayManager {
         TimeSpan age = TimeSpan.FromTicks(now.Ticks - AppState.DisplayState.TicksOfLastDataUpdate);
         int days = (int)Math.Round(age.TotalDays);
         if (LatestSoftwareVersion > lorriRo.Constants.SoftwareVersionNumber) {
-            if (lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(304492), StringTable.Lookup(304616), lorriRo.iMessageBox.Buttons.YesNo) == lorriRo.iDialogResult.Yes) {
+            if (lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(304492), StringTable.Lookup(304616), lorriRo.iMessageBox.Buttons.YesNo) == lorriRo.iDialogResult.Yes) {
                 lorriRo.Platform.Instance.GetSoftwareUpdate();
                 lorriRo.Platform.Instance.ExitApplication(null, null);
                 return;
@@ -82,7 +82,7 @@ internal partial class MapOverlayManager {
         }
         lorriRo.Log.Warn(StringTable.Lookup(304583), new object[]{AppState.DisplayState.TicksOfLastDataUpdate, lastUpdate, age.TotalDays, AppState.DisplayState.VersionOfLastDataUpdate, AppState.MapEventRouter.LatestDataVersion});
         string reason = days >= 30 ? StringTable.Lookup(304255) : StringTable.Lookup(304187);
-        lorriRo.iDialogResult result = lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(54121) + reason + StringTable.Lookup(304319), StringTable.Lookup(305061), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(305085), StringTable.Lookup(305032));
+        lorriRo.iDialogResult result = lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(54121) + reason + StringTable.Lookup(304319), StringTable.Lookup(305061), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(305085), StringTable.Lookup(305032));
         IsDataUpdatePending = true;
         if (result == lorriRo.iDialogResult.Yes) {
             AppServices.AppSettings.ShowDownloadCatalog();

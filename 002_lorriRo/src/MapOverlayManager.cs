@@ -541,7 +541,7 @@ internal partial class MapOverlayManager
                 {
                     message = "FACILITIES";
                 }
-                lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, "The Data Package files must be intact to load and run " + message + ".\n\n ..An invalid or corrupt Data Package has been detected. Please run the Data Setup Workspace to update the Data Package. \n\nIf an invalid Data Package message continues to appear, run the Data Setup Workspace again or manually copy the Data_" + message + "_YYYYMMDD.zip file from the DataUpdate directory to the DataInstall directory.", "Data Package Alert!", lorriRo.iMessageBox.Buttons.OK);
+                lorriRo.iMessageBox.ShowModal(null, "The Data Package files must be intact to load and run " + message + ".\n\n ..An invalid or corrupt Data Package has been detected. Please run the Data Setup Workspace to update the Data Package. \n\nIf an invalid Data Package message continues to appear, run the Data Setup Workspace again or manually copy the Data_" + message + "_YYYYMMDD.zip file from the DataUpdate directory to the DataInstall directory.", "Data Package Alert!", lorriRo.iMessageBox.Buttons.OK);
                 // The update-complete marker is deleted, so the data check treats the update as
                 // unfinished on the next launch.
                 lorriRo.Utilities.DeleteFile(lorriRo.Constants.DataUpdateCompleteFile);

@@ -45,7 +45,7 @@ internal class NavaidPickerForm : FormBase {
                 // Height is measured with the scaled bold font but the label draws with the
                 // unscaled one, plus 5 pixels of slack.
                 headingSize = scaledHeadingFont.MeasureWrapped(heading, textWidth);
-                y = ContentPanel.AddControl(new LabelLayer(heading, new System.Drawing.Rectangle(x, y, textWidth, headingSize.Height + 5), 0, headingFont, (ThemeBrush)null, (lorriRo.iColor)lorriRo.iColors.Orange_Dark)).Bottom;
+                y = ContentPanel.AddControl(new LabelLayer(heading, new System.Drawing.Rectangle(x, y, textWidth, headingSize.Height + 5), 0, headingFont, null, (lorriRo.iColor)lorriRo.iColors.Orange_Dark)).Bottom;
             }
 
             i++;
@@ -53,7 +53,7 @@ internal class NavaidPickerForm : FormBase {
             bodySize = scaledBodyFont.MeasureWrapped(body, textWidth);
             // Body labels get 20 extra pixels of height, then a further 20-pixel gap before the
             // next heading.
-            y = ContentPanel.AddControl(new LabelLayer(body, new System.Drawing.Rectangle(x, y, textWidth, 20 + bodySize.Height), 0, bodyFont, (ThemeBrush)null, (lorriRo.iColor)null)).Bottom + 20;
+            y = ContentPanel.AddControl(new LabelLayer(body, new System.Drawing.Rectangle(x, y, textWidth, 20 + bodySize.Height), 0, bodyFont, null, null)).Bottom + 20;
             i++;
             if (i >= Paragraphs.Length)
             {

@@ -125,7 +125,7 @@ internal class NotamListForm : FormBase, IDisposable, lorriRo.IForm, lorriRo.For
     // The static instance is cleared only when it still points at this form, so disposing an older
     // form leaves a newer one registered.
     if (NotamListForm.ActiveInstance == this)
-      NotamListForm.ActiveInstance = (NotamListForm) null;
+      NotamListForm.ActiveInstance = null;
     base.Dispose(disposing);
   }
 

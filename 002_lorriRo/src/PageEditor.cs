@@ -79,7 +79,7 @@ internal partial class PageEditor : FormBase
 			Thread.Sleep(3000);
 			if (AppCore.IsSyncRunning)
 			{
-				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(145978), StringTable.Lookup(146011), lorriRo.iMessageBox.Buttons.OK);
+				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(145978), StringTable.Lookup(146011), lorriRo.iMessageBox.Buttons.OK);
 				return;
 			}
 		}
@@ -126,7 +126,7 @@ internal partial class PageEditor : FormBase
 		int innerWidth = Width - 2 * margin;
 		BitmapFont font = FontScaling.Font12Regular;
 		string heading = readOnly ? StringTable.Lookup(146155) : StringTable.Lookup(140548);
-		y = this.AddControl<LabelLayer>(new LabelLayer(heading, new Rectangle(x, y, innerWidth, 60), 0, font, (ThemeBrush)null, (lorriRo.iColor)null)).Bottom + 4;
+		y = this.AddControl<LabelLayer>(new LabelLayer(heading, new Rectangle(x, y, innerWidth, 60), 0, font, null, null)).Bottom + 4;
 		int rowHeight = 42;
 		ThemeBrush background = AppState.RefreshPending ? ColorPalette.GrayDark : ColorPalette.GrayLight;
 		int panelHeight = 315;
@@ -135,8 +135,8 @@ internal partial class PageEditor : FormBase
 		progressPanel = this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(x, y, innerWidth, panelHeight), background));
 		progressPanel.OutlinePen = MapStyleCatalog.BlackPen2;
 		progressPanel.Visible = false;
-		progressPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(140628), new Rectangle(10, 10, 460, 40), 0, font, (ThemeBrush)null, (lorriRo.iColor)null));
-		statusLabel = progressPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(43433), new Rectangle(10, 70, 460, 60), 0, font, (ThemeBrush)null, (lorriRo.iColor)null));
+		progressPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(140628), new Rectangle(10, 10, 460, 40), 0, font, null, null));
+		statusLabel = progressPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(43433), new Rectangle(10, 70, 460, 60), 0, font, null, null));
 		// Only shared data (plans, waypoints, sketches) is checked by default for any device. Main
 		// and instruments are checked only for this device, and settings only for this device when
 		// not read-only. Filed and logs always start unchecked.
@@ -330,16 +330,16 @@ internal partial class PageEditor : FormBase
 			if (!AppState.AppSettings.IsDeviceSyncingDisabled)
 			{
 				lorriRo.iMessageBox.HighlightButtonIndex = 2;
-				if (lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(154968), StringTable.Lookup(154694), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(154718), StringTable.Lookup(154802)) == lorriRo.iDialogResult.Yes)
+				if (lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(154968), StringTable.Lookup(154694), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(154718), StringTable.Lookup(154802)) == lorriRo.iDialogResult.Yes)
 				{
 					AppState.AppSettings.IsDeviceSyncingDisabled = true;
 					AppState.AppSettings.Save();
-					lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(154815), StringTable.Lookup(155417), lorriRo.iMessageBox.Buttons.OK);
+					lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(154815), StringTable.Lookup(155417), lorriRo.iMessageBox.Buttons.OK);
 				}
 			}
 			else
 			{
-				lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(155505), StringTable.Lookup(155532), lorriRo.iMessageBox.Buttons.OK);
+				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(155505), StringTable.Lookup(155532), lorriRo.iMessageBox.Buttons.OK);
 			}
 		}
 		// This is a separate check from the one above, not an else branch. The later sync is
@@ -405,7 +405,7 @@ internal partial class PageEditor : FormBase
 		// Deletion needs two answers: Yes on the list dialog, then OK on the count dialog. Any
 		// other answer to either returns before anything is deleted, and the second dialog is only
 		// shown after a Yes.
-		if (lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, text.ToString(), StringTable.Lookup(141345), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(94623), StringTable.Lookup(94700)) != lorriRo.iDialogResult.Yes || lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, string.Concat(new object[] { StringTable.Lookup(184756), entries.Count, StringTable.Lookup(141375), name, StringTable.Lookup(141330) }), StringTable.Lookup(141510), lorriRo.iMessageBox.Buttons.OKCancel, StringTable.Lookup(142116), StringTable.Lookup(56644)) != lorriRo.iDialogResult.OK)
+		if (lorriRo.iMessageBox.ShowModal(null, text.ToString(), StringTable.Lookup(141345), lorriRo.iMessageBox.Buttons.YesNo, StringTable.Lookup(94623), StringTable.Lookup(94700)) != lorriRo.iDialogResult.Yes || lorriRo.iMessageBox.ShowModal(null, string.Concat(new object[] { StringTable.Lookup(184756), entries.Count, StringTable.Lookup(141375), name, StringTable.Lookup(141330) }), StringTable.Lookup(141510), lorriRo.iMessageBox.Buttons.OKCancel, StringTable.Lookup(142116), StringTable.Lookup(56644)) != lorriRo.iDialogResult.OK)
 		{
 			return;
 		}
@@ -414,7 +414,7 @@ internal partial class PageEditor : FormBase
 			// Rounds to 5-minute steps by integer division: 30 entries give 5 + 5*2 = 15, 44 give
 			// 5 + 5*2 = 15, 45 give 5 + 5*3 = 20. Below 30 entries no time estimate is shown.
 			int minutes = 5 + 5 * (entries.Count / 15);
-			lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, string.Concat(StringTable.Lookup(142128), minutes, StringTable.Lookup(142105)), StringTable.Lookup(142242), lorriRo.iMessageBox.Buttons.OK, StringTable.Lookup(2980), "");
+			lorriRo.iMessageBox.ShowModal(null, string.Concat(StringTable.Lookup(142128), minutes, StringTable.Lookup(142105)), StringTable.Lookup(142242), lorriRo.iMessageBox.Buttons.OK, StringTable.Lookup(2980), "");
 		}
 		// Deletes one remote file per entry, in list order, on the calling thread. Only entries
 		// that were listed in the confirmation text are removed.
@@ -450,7 +450,7 @@ internal partial class PageEditor : FormBase
 				if (owner == null && !AccountApi.PerformLogin(SubscriptionManager.Instance.CurrentProfile).Succeeded)
 				{
 					lorriRo.iMessageBox.HighlightButtonIndex = 2;
-					if (lorriRo.iMessageBox.ShowModal((lorriRo.IForm)null, StringTable.Lookup(141836), StringTable.Lookup(141898), lorriRo.iMessageBox.Buttons.OKCancel, StringTable.Lookup(16837), StringTable.Lookup(56644)) == lorriRo.iDialogResult.OK)
+					if (lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(141836), StringTable.Lookup(141898), lorriRo.iMessageBox.Buttons.OKCancel, StringTable.Lookup(16837), StringTable.Lookup(56644)) == lorriRo.iDialogResult.OK)
 					{
 						lorriRo.Platform.Instance.ExecuteOnNextTick(() => AppServices.AppSettings.StopSync(true));
 					}

@@ -82,7 +82,7 @@ internal class PinnedPlatesForm : FormBase
 		int startY = 10;
 		int titleHeight = PushButton.DefaultSize + 5;
 
-		LabelLayer title = this.AddControl(new LabelLayer(StringTable.Lookup(157616), new Rectangle(x - 2, startY - 8, Width - 10, titleHeight), 0, FontScaling.Font16Bold, (ThemeBrush)null, (iColor)null));
+		LabelLayer title = this.AddControl(new LabelLayer(StringTable.Lookup(157616), new Rectangle(x - 2, startY - 8, Width - 10, titleHeight), 0, FontScaling.Font16Bold, null, null));
 		title.TextColor = (iColor)(AppState.RefreshPending ? iColors.Black : iColors.Gray_Lighter2);
 		title.CanTouchDrag = true;
 		title.CanMouseDrag = true;
@@ -200,7 +200,7 @@ internal class PinnedPlatesForm : FormBase
 		iMessageBox.HighlightButtonIndex = 2;
 		// Confirmation before all pins are removed; any answer other than Yes leaves the plan
 		// untouched.
-		iDialogResult answer = iMessageBox.ShowModal((IForm)null, StringTable.Lookup(157232), StringTable.Lookup(157205), iMessageBox.Buttons.YesNo, StringTable.Lookup(157584), StringTable.Lookup(56644));
+		iDialogResult answer = iMessageBox.ShowModal(null, StringTable.Lookup(157232), StringTable.Lookup(157205), iMessageBox.Buttons.YesNo, StringTable.Lookup(157584), StringTable.Lookup(56644));
 		if (answer != iDialogResult.Yes)
 			return;
 
@@ -372,7 +372,7 @@ internal class PinnedPlatesForm : FormBase
 
 		if (showIcon)
 		{
-			ToggleImageButton icon = section.AddControl(new ToggleImageButton("", (BitmapFont)null, new Rectangle(x, y - 3, size, size), StringTable.Lookup(160006)));
+			ToggleImageButton icon = section.AddControl(new ToggleImageButton("", null, new Rectangle(x, y - 3, size, size), StringTable.Lookup(160006)));
 			icon.outerPadding = 0;
 			icon.innerPadding = 0;
 			icon.iconSize = 0;
@@ -478,7 +478,7 @@ internal class PinnedPlatesForm : FormBase
 			name = name.Substring(0, maxLength - 2) + StringTable.Lookup(43433);
 		}
 
-		LabelLayer title = section.AddControl(new LabelLayer((string)airport.AirportCode + StringTable.Lookup(44962) + name, new Rectangle(x, bottom, section.ClientWidth - x - 10, 45), 0, FontScaling.Font16BoldUnderline, (ThemeBrush)null, iColors.UI.TextLink));
+		LabelLayer title = section.AddControl(new LabelLayer((string)airport.AirportCode + StringTable.Lookup(44962) + name, new Rectangle(x, bottom, section.ClientWidth - x - 10, 45), 0, FontScaling.Font16BoldUnderline, null, iColors.UI.TextLink));
 		title.IsActive = true;
 		title.Data = airport;
 		title.Click += OnAirportTitleClick;
@@ -529,7 +529,7 @@ internal class PinnedPlatesForm : FormBase
 				if (lorriRo.Charts.AirportCharts.Create(airport.AirportCode.StringValue, airport.State).ArePlatesMissing)
 				{
 					shown = true;
-					LabelLayer message = section.AddControl(new LabelLayer(StringTable.Lookup(157150) + airport.State + StringTable.Lookup(156715), new Rectangle(x, y, section.ClientWidth - 2 * x, PushButton.DefaultSize), 0, FontScaling.Font14BoldUnderline, (ThemeBrush)null, (iColor)iColors.Red_Dim));
+					LabelLayer message = section.AddControl(new LabelLayer(StringTable.Lookup(157150) + airport.State + StringTable.Lookup(156715), new Rectangle(x, y, section.ClientWidth - 2 * x, PushButton.DefaultSize), 0, FontScaling.Font14BoldUnderline, null, (iColor)iColors.Red_Dim));
 					message.IsActive = true;
 					message.Click += OnMissingPlatesClick;
 					y += PushButton.DefaultSize + 5;
@@ -570,7 +570,7 @@ internal class PinnedPlatesForm : FormBase
 
 			if (!anyShown)
 			{
-				Content.AddControl(new LabelLayer(StringTable.Lookup(157261), new Rectangle(10, 10, Content.Width - 20, 60), 0, FontScaling.Font14Bold, (ThemeBrush)null, (iColor)iColors.Red_Pale));
+				Content.AddControl(new LabelLayer(StringTable.Lookup(157261), new Rectangle(10, 10, Content.Width - 20, 60), 0, FontScaling.Font14Bold, null, (iColor)iColors.Red_Pale));
 			}
 
 			// Clearing pins is only offered when something is pinned.

@@ -440,7 +440,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
 
     private void OnHelpSelected(Coordinate coordinate, Point point, object tag)
     {
-        iMessageBox.ShowModal((IForm)null, StringTable.Lookup(188571), StringTable.Lookup(191614), iMessageBox.Buttons.OK);
+        iMessageBox.ShowModal(null, StringTable.Lookup(188571), StringTable.Lookup(191614), iMessageBox.Buttons.OK);
     }
 
     private void OnFieldEdited(string reason)
@@ -474,7 +474,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
             string duration = FormatDisplayDuration((long)timeToDeparture.TotalMilliseconds);
             details = StringTable.Lookup(191731) + duration + StringTable.Lookup(191682);
         }
-        return iMessageBox.ShowModal((IForm)null, StringTable.Lookup(96523) + action + StringTable.Lookup(191685) + details, action + StringTable.Lookup(191711), iMessageBox.Buttons.YesNo) == iDialogResult.Yes;
+        return iMessageBox.ShowModal(null, StringTable.Lookup(96523) + action + StringTable.Lookup(191685) + details, action + StringTable.Lookup(191711), iMessageBox.Buttons.YesNo) == iDialogResult.Yes;
     }
 
     private void OnFileSelected(Coordinate coordinate, Point point, object tag)
@@ -517,7 +517,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         {
             if (!this.AmendPlan())
             {
-                iMessageBox.ShowModal((IForm)null, StringTable.Lookup(192315), StringTable.Lookup(192344), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, StringTable.Lookup(192315), StringTable.Lookup(192344), iMessageBox.Buttons.OK);
                 return;
             }
         }
@@ -532,9 +532,9 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         {
             DateTime newDeparture = Time.Now + TimeSpan.FromMinutes(15d);
             string newDepartureText = FormatDisplayTime(newDeparture);
-            if (iMessageBox.ShowModal((IForm)null, StringTable.Lookup(192426) + FormatDisplayTime(departure) + StringTable.Lookup(192413) + newDepartureText + StringTable.Lookup(192096), StringTable.Lookup(192099), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
+            if (iMessageBox.ShowModal(null, StringTable.Lookup(192426) + FormatDisplayTime(departure) + StringTable.Lookup(192413) + newDepartureText + StringTable.Lookup(192096), StringTable.Lookup(192099), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
             {
-                iMessageBox.ShowModal((IForm)null, StringTable.Lookup(192064), StringTable.Lookup(192243), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, StringTable.Lookup(192064), StringTable.Lookup(192243), iMessageBox.Buttons.OK);
                 return;
             }
             // The new departure time is filed through an amendment before activation. If the
@@ -542,20 +542,20 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
             this.Plan.DepartureTimeLocal = newDeparture;
             if (!this.AmendPlan())
             {
-                iMessageBox.ShowModal((IForm)null, StringTable.Lookup(192315), StringTable.Lookup(192344), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, StringTable.Lookup(192315), StringTable.Lookup(192344), iMessageBox.Buttons.OK);
                 return;
             }
         }
         if (!Filing.ActivateFlightPlan(this.Plan, AppState.ActiveFlightPlan, 1))
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(192211), StringTable.Lookup(190835), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(192211), StringTable.Lookup(190835), iMessageBox.Buttons.OK);
         }
         this.RefreshView();
     }
 
     private void OnRevertSelected(Coordinate coordinate, Point point, object tag)
     {
-        iDialogResult result = iMessageBox.ShowModal((IForm)null, StringTable.Lookup(190796), StringTable.Lookup(190972), iMessageBox.Buttons.YesNo, StringTable.Lookup(190936), StringTable.Lookup(2132));
+        iDialogResult result = iMessageBox.ShowModal(null, StringTable.Lookup(190796), StringTable.Lookup(190972), iMessageBox.Buttons.YesNo, StringTable.Lookup(190936), StringTable.Lookup(2132));
         if (result != iDialogResult.Yes)
         {
             return;
@@ -590,7 +590,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         bool result = true;
         if (Filing.AmendFlightPlan(this.Plan, AppState.ActiveFlightPlan, 1))
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(190506), StringTable.Lookup(190475), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(190506), StringTable.Lookup(190475), iMessageBox.Buttons.OK);
         }
         else
         {
@@ -610,7 +610,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         string filepath = this.Plan.Filepath;
         if (!Filing.CloseFlightPlan(this.Plan, AppState.ActiveFlightPlan, 1))
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(192211), StringTable.Lookup(190835), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(192211), StringTable.Lookup(190835), iMessageBox.Buttons.OK);
             return;
         }
         FiledPlan reloaded = FiledPlan.LoadRecord(filepath);
@@ -636,7 +636,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         string filepath = this.Plan.Filepath;
         if (!Filing.CancelFlightPlan(this.Plan, AppState.ActiveFlightPlan, 1))
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(192211), StringTable.Lookup(190835), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(192211), StringTable.Lookup(190835), iMessageBox.Buttons.OK);
             return;
         }
         // The reloaded record decides whether the cancel completed the plan. Only then is the page
@@ -665,7 +665,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
             // No briefing is requested when departure is more than 25 days away.
             if (timeTilDeparture.TotalDays > 25d)
             {
-                iMessageBox.ShowModal((IForm)null, StringTable.Lookup(190569), StringTable.Lookup(190628), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, StringTable.Lookup(190569), StringTable.Lookup(190628), iMessageBox.Buttons.OK);
                 return;
             }
             // A briefing is fetched only when the plan says its current briefing is outdated or
@@ -694,7 +694,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         AircraftProfile profile = AircraftProfile.Current;
         if (string.IsNullOrEmpty(profile.AircraftType) || string.IsNullOrEmpty(profile.AircraftColor) || string.IsNullOrEmpty(profile.AircraftID) || string.IsNullOrEmpty(profile.SpecialEquip) || string.IsNullOrEmpty(profile.SurveilEquip))
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(190599), StringTable.Lookup(191398), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(190599), StringTable.Lookup(191398), iMessageBox.Buttons.OK);
             // The profile editor opens on the next tick, so it starts after the modal message has
             // closed.
             Platform.Instance.ExecuteOnNextTick(new Action(this.EditAircraftProfile));
@@ -722,7 +722,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         {
             if (!AppState.ActiveFlightPlan.IsValidforFssFiling())
             {
-                iMessageBox.ShowModal((IForm)null, StringTable.Lookup(191364), StringTable.Lookup(190980), iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, StringTable.Lookup(191364), StringTable.Lookup(190980), iMessageBox.Buttons.OK);
                 return false;
             }
             if (this.Plan.IsIFR)
@@ -731,7 +731,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
                 // An IFR plan cannot be filed once its UTC departure time has passed.
                 if (Time.UtcNow >= departureUtc)
                 {
-                    iMessageBox.ShowModal((IForm)null, StringTable.Lookup(191073), StringTable.Lookup(191129), iMessageBox.Buttons.OK);
+                    iMessageBox.ShowModal(null, StringTable.Lookup(191073), StringTable.Lookup(191129), iMessageBox.Buttons.OK);
                     return false;
                 }
             }
@@ -740,7 +740,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         // character. For example, "Jo Li" passes, while "JoLi" and " Jo Li" fail.
         if (this.Plan.PilotName == null || this.Plan.PilotName.Length < 5 || this.Plan.PilotName.LastIndexOf(' ') < 1)
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(191170), StringTable.Lookup(136468), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(191170), StringTable.Lookup(136468), iMessageBox.Buttons.OK);
             return false;
         }
         // Only digits count toward the phone number, so "(555) 123-4567" has 10 and passes. A null
@@ -759,20 +759,20 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         }
         if (digitCount < 10)
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(136554), StringTable.Lookup(136576), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(136554), StringTable.Lookup(136576), iMessageBox.Buttons.OK);
             return false;
         }
         // The home base must be at least 3 characters. Null fails.
         if (this.Plan.PilotHomeBase == null || this.Plan.PilotHomeBase.Length < 3)
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(136594), StringTable.Lookup(136231), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(136594), StringTable.Lookup(136231), iMessageBox.Buttons.OK);
             return false;
         }
         // Fuel on board and flight duration are both times in milliseconds. Fuel must cover at
         // least the flight duration.
         if (this.Plan.FuelOnBoardMsec < this.Plan.FlightDurationMsec)
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(136255), StringTable.Lookup(136345), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(136255), StringTable.Lookup(136345), iMessageBox.Buttons.OK);
             return false;
         }
         // An empty route skips the endpoint check and passes validation.
@@ -793,7 +793,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         // aborts the action, and any other answer continues.
         if (routeHasEndpoints)
         {
-            if (iMessageBox.ShowModal((IForm)null, StringTable.Lookup(136434) + action + StringTable.Lookup(137041), StringTable.Lookup(137129), iMessageBox.Buttons.YesNo, StringTable.Lookup(137148) + action, StringTable.Lookup(2132)) == iDialogResult.No)
+            if (iMessageBox.ShowModal(null, StringTable.Lookup(136434) + action + StringTable.Lookup(137041), StringTable.Lookup(137129), iMessageBox.Buttons.YesNo, StringTable.Lookup(137148) + action, StringTable.Lookup(2132)) == iDialogResult.No)
             {
                 return false;
             }

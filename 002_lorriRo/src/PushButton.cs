@@ -96,7 +96,7 @@ internal partial class PushButton : ControlBase {
 	}
 	#endregion
 
-	public PushButton(string text, int x, int y, int width) : this(text, new Rectangle(x, y, width, DefaultSize), (Action<ControlBase, Point>)null)
+	public PushButton(string text, int x, int y, int width) : this(text, new Rectangle(x, y, width, DefaultSize), null)
 	{
 	}
 
@@ -104,7 +104,7 @@ internal partial class PushButton : ControlBase {
 	{
 	}
 
-	public PushButton(string text, Rectangle bounds) : this(text, bounds, (Action<ControlBase, Point>)null)
+	public PushButton(string text, Rectangle bounds) : this(text, bounds, null)
 	{
 	}
 	public PushButton(string text, Rectangle bounds, Action<ControlBase, Point> onClick)

@@ -30,7 +30,7 @@ internal partial class RoutePanel : FormBase
             int section = 0;
             if (AircraftProfile.Profiles.Count > 1)
             {
-                LabelLayer aircraftLabel = ContentPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(137500) + AircraftProfile.Current.DisplayName, new Rectangle(40, 0, 380, 50), 0, FontScaling.Font16Underline, (ThemeBrush)null, iColors.UI.TextLink));
+                LabelLayer aircraftLabel = ContentPanel.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(137500) + AircraftProfile.Current.DisplayName, new Rectangle(40, 0, 380, 50), 0, FontScaling.Font16Underline, null, iColors.UI.TextLink));
                 aircraftLabel.IsHighlighted = true;
                 aircraftLabel.IsActive = true;
                 aircraftLabel.Tapped += new Action<ControlBase, Point>(OnAircraftTapped);
@@ -284,7 +284,7 @@ internal partial class RoutePanel : FormBase
                     string windSourceText = windsAvailable ? StringTable.Lookup(137537) : StringTable.Lookup(137575);
                     top = actionButton.Bottom + 12;
                     iColor textLink = windsAvailable ? iColors.UI.TextLink : iColors.UI.RedLink;
-                    LabelLayer windLabel = RegisterControl(new LabelLayer(windSourceText, new Rectangle(left, top, detailWidth, 40), 0, FontScaling.Font10Italic, (ThemeBrush)null, textLink)) as LabelLayer;
+                    LabelLayer windLabel = RegisterControl(new LabelLayer(windSourceText, new Rectangle(left, top, detailWidth, 40), 0, FontScaling.Font10Italic, null, textLink)) as LabelLayer;
                     windLabel.IsActive = true;
                     windLabel.Tapped += new Action<ControlBase, Point>(ActivateDefaultMapMode);
                     if (windsAvailable)
@@ -294,7 +294,7 @@ internal partial class RoutePanel : FormBase
                         top = windLabel.Bottom - 7;
                         string dateTimeTextFromMinutesAhead = lorriRo.Winds.Database.Instance.GetDateTimeTextFromMinutesAhead(lorriRo.Winds.Database.Instance.QueryMinutesAhead, true);
                         string forecastText = StringTable.Lookup(137562) + dateTimeTextFromMinutesAhead + StringTable.Lookup(44544) + Time.GetTimeZoneUTCOffset() + StringTable.Lookup(36853);
-                        LabelLayer forecastLabel = RegisterControl(new LabelLayer(forecastText, new Rectangle(left, top, ContentPanel.Width - left - 5, 40), 0, FontScaling.Font12Bold, (ThemeBrush)null, iColors.UI.TextLink)) as LabelLayer;
+                        LabelLayer forecastLabel = RegisterControl(new LabelLayer(forecastText, new Rectangle(left, top, ContentPanel.Width - left - 5, 40), 0, FontScaling.Font12Bold, null, iColors.UI.TextLink)) as LabelLayer;
                         forecastLabel.IsActive = true;
                         forecastLabel.Tapped += new Action<ControlBase, Point>(ActivateDefaultMapMode);
                     }
@@ -428,7 +428,7 @@ internal partial class RoutePanel : FormBase
     private void ClearPinnedPlates(ControlBase control, Point point)
     {
         // Only an explicit Yes clears the pins.
-        iDialogResult result = iMessageBox.ShowModal((IForm)null, StringTable.Lookup(137705), StringTable.Lookup(137675), iMessageBox.Buttons.YesNo, StringTable.Lookup(137250), StringTable.Lookup(56644));
+        iDialogResult result = iMessageBox.ShowModal(null, StringTable.Lookup(137705), StringTable.Lookup(137675), iMessageBox.Buttons.YesNo, StringTable.Lookup(137250), StringTable.Lookup(56644));
         if (result == iDialogResult.Yes)
         {
             // Clears, saves, refreshes, and only then shares, so other devices receive the saved

@@ -35,7 +35,7 @@ internal class SharedDeviceDialog : FormBase
 
         // The label is 120 high, and the next control starts 10 below the label's Bottom rather than
         // at a fixed offset.
-        LabelLayer label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(135459) + deviceName + StringTable.Lookup(43156), new Rectangle(x, y, Width - 20, 120), 0, FontScaling.Font16Regular, (ThemeBrush)null, (iColor)null));
+        LabelLayer label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(135459) + deviceName + StringTable.Lookup(43156), new Rectangle(x, y, Width - 20, 120), 0, FontScaling.Font16Regular, null, null));
         label.ifu = false;
         y = label.Bottom + 10;
 

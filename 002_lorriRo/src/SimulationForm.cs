@@ -30,7 +30,7 @@ internal class SimulationForm : FormBase
 		InitializeForm(margin, Constants.Height - height - margin, width, height, "GPS");
 
 		int y = LayoutMetrics.Bottom + 2;
-		stateLabel = AddControl(new LabelLayer("", new Rectangle(margin, y, width - 2 * margin, 26), 0, FontScaling.Font13Bold, (ThemeBrush)null, (iColor)null));
+		stateLabel = AddControl(new LabelLayer("", new Rectangle(margin, y, width - 2 * margin, 26), 0, FontScaling.Font13Bold, null, null));
 		y = stateLabel.Bottom + margin;
 
 		int left = margin, middle = margin * 2 + buttonWidth, right = margin * 3 + 2 * buttonWidth;

@@ -55,7 +55,7 @@ class SketchManagerForm : FormBase
 
 
     SketchManagerForm()
-        : base((IForm)null, true)
+        : base(null, true)
     {
         // The scale lock is cleared even if building the controls throws.
         try

@@ -102,7 +102,7 @@ internal class StatusForm:
     label = container.AddControl<LabelLayer>(new LabelLayer(
       StringTable.Lookup(131448) + profile.DisplayName,
       new Rectangle(left, top, panelWidth - 2 * left, rowHeight + 5),
-      5, textFont, (ThemeBrush)null, (iColor)null));
+      5, textFont, null, null));
     AddHeaderButton(panel, iDialogResult.Cancel, label.Height + 4);
     top = label.Bottom + 5;
     int boxHeight = compact ? 130 : 100;
@@ -130,7 +130,7 @@ internal class StatusForm:
       label = box.AddLabel(new LabelLayer(
         StringTable.Lookup(131491),
         new Rectangle(left, top, textWidth, rowHeight),
-        0, textFont, (ThemeBrush)null, warningTextColor));
+        0, textFont, null, warningTextColor));
     }
     else
     {
@@ -144,7 +144,7 @@ internal class StatusForm:
         cycle.PrimaryRecord.IsCurrent ? warningTextColor : defaultTextColor;
       label = box.AddControl<LabelLayer>(new LabelLayer(
         status, new Rectangle(left, top, textWidth, rowHeight),
-        0, textFont, (ThemeBrush)null, statusColor));
+        0, textFont, null, statusColor));
       top = label.Bottom;
 
       if (!cycle.IsDraft)
@@ -163,7 +163,7 @@ internal class StatusForm:
           Size textSize = measureFont.MeasureWrapped(text, recordWidth);
           label = box.AddControl<LabelLayer>(new LabelLayer(
             text, new Rectangle(left + 10, top, recordWidth, textSize.Height),
-            5, smallFont, (ThemeBrush)null, (iColor)null));
+            5, smallFont, null, null));
 
           if (Math.Abs(difference.TotalDays) >= 1.2)
           {
@@ -179,7 +179,7 @@ internal class StatusForm:
               label = box.AddLabel(new LabelLayer(
                 text,
                 new Rectangle(left + 40, top - 2, textWidth - 40, label.Height),
-                0, smallFont, (ThemeBrush)null, warningTextColor));
+                0, smallFont, null, warningTextColor));
             }
             else
             {
@@ -188,7 +188,7 @@ internal class StatusForm:
                 new Rectangle(
                   label.Right + 5, top,
                   box.InnerWidth - label.Right - 10, label.Height),
-                0, headerFont, (ThemeBrush)null, warningTextColor));
+                0, headerFont, null, warningTextColor));
             }
             recordLabels.Add(label);
           }
@@ -205,7 +205,7 @@ internal class StatusForm:
             StringTable.Lookup(131549),
             new Rectangle(
               left, top, textWidth, compact ? (int)(1.9 * rowHeight) : rowHeight),
-            0, textFont, (ThemeBrush)null, defaultTextColor));
+            0, textFont, null, defaultTextColor));
           top = label.Bottom;
         }
         else if (!cycle.IsUsable && !cycle.PrimaryRecord.IsCurrent)
@@ -226,7 +226,7 @@ internal class StatusForm:
             hint,
             new Rectangle(
               left, top, textWidth, compact ? (int)(1.9 * rowHeight) : rowHeight),
-            0, textFont, (ThemeBrush)null, warningTextColor));
+            0, textFont, null, warningTextColor));
           top = label.Bottom;
         }
 
@@ -243,7 +243,7 @@ internal class StatusForm:
               GetExpiryText(manager.CurrentAccount.Location.PrimaryRecord) +
               StringTable.Lookup(36853),
             new Rectangle(left, top, textWidth, rowHeight),
-            0, headerFont, (ThemeBrush)null, defaultTextColor));
+            0, headerFont, null, defaultTextColor));
           top = label.Bottom + 10;
         }
       }
@@ -255,7 +255,7 @@ internal class StatusForm:
         label = box.AddControl<LabelLayer>(new LabelLayer(
           StringTable.Lookup(131873),
           new Rectangle(left, top, textWidth - 130, rowHeight),
-          0, textFont, (ThemeBrush)null, (iColor)null));
+          0, textFont, null, null));
         top = label.Bottom;
         foreach (string identifier in cycle.Identifiers)
         {
@@ -266,7 +266,7 @@ internal class StatusForm:
           label = box.AddControl<LabelLayer>(new LabelLayer(
             DeviceProfile.FormatDisplayName(identifier) + suffix,
             new Rectangle(left + 15, top, textWidth - 15, rowHeight - 4),
-            0, smallFont, (ThemeBrush)null, defaultTextColor));
+            0, smallFont, null, defaultTextColor));
           top = label.Bottom;
         }
       }
@@ -282,7 +282,7 @@ internal class StatusForm:
     LabelLayer link = container.AddControl<LabelLayer>(new LabelLayer(
       StringTable.Lookup(131844),
       new Rectangle(left, top, panelWidth - 2 * left, 50),
-      0, FontScaling.Font16BoldUnderline, (ThemeBrush)null,
+      0, FontScaling.Font16BoldUnderline, null,
       iColors.UI.TextLink_Dark));
     link.IsActive = true;
     link.Clicked += new Action<ControlBase, Point>(OnLinkClicked);
@@ -554,7 +554,7 @@ internal class StatusForm:
       )
       {
         iMessageBox.ShowModal(
-          (IForm)null, StringTable.Lookup(134459),
+          null, StringTable.Lookup(134459),
           StringTable.Lookup(134563), iMessageBox.Buttons.OK);
         return;
       }
@@ -579,7 +579,7 @@ internal class StatusForm:
         // The age is rounded to whole days, so 2.6 days shows as 3.
         int days = (int)Math.Round(age.TotalDays);
         answer = iMessageBox.ShowModal(
-          (IForm)null,
+          null,
           string.Concat(StringTable.Lookup(134529), days, StringTable.Lookup(134599)),
           StringTable.Lookup(134321), iMessageBox.Buttons.YesNo,
           StringTable.Lookup(134280), StringTable.Lookup(56644));
@@ -587,7 +587,7 @@ internal class StatusForm:
       else
       {
         answer = iMessageBox.ShowModal(
-          (IForm)null, StringTable.Lookup(134296),
+          null, StringTable.Lookup(134296),
           StringTable.Lookup(135136), iMessageBox.Buttons.YesNo,
           StringTable.Lookup(135160), StringTable.Lookup(56644));
       }
@@ -596,7 +596,7 @@ internal class StatusForm:
         return;
     }
     else if (iMessageBox.ShowModal(
-      (IForm)null,
+      null,
       StringTable.Lookup(135119) + DeviceProfile.FormatDisplayName(macAddress) +
         StringTable.Lookup(3846),
       StringTable.Lookup(134782), iMessageBox.Buttons.YesNo,
@@ -617,7 +617,7 @@ internal class StatusForm:
       if (result == ServiceResult.Rejected)
       {
         iMessageBox.ShowModal(
-          (IForm)null, StringTable.Lookup(134833),
+          null, StringTable.Lookup(134833),
           StringTable.Lookup(133462), iMessageBox.Buttons.OK);
       }
       return;
@@ -635,7 +635,7 @@ internal class StatusForm:
     }
 
     iMessageBox.ShowModal(
-      (IForm)null,
+      null,
       DeviceProfile.FormatDisplayName(macAddress) + StringTable.Lookup(133553),
       StringTable.Lookup(133600), iMessageBox.Buttons.OK);
     // The dialog closes before the settings reload is queued for the next tick.

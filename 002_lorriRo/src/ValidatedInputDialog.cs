@@ -166,7 +166,7 @@ internal class ValidatedInputDialog : FormBase
 			// The prompt is narrowed so the link fits on the same row to its right.
 			PromptLabel.Width -= linkWidth + 10;
 
-			LinkLabel = this.AddControl( new LabelLayer( LinkText, new Rectangle( PromptLabel.Right + 10, y, linkWidth, labelHeight ), 0, FontScaling.Font14BoldUnderline, (ThemeBrush)null, iColors.UI.TextLink ) );
+			LinkLabel = this.AddControl( new LabelLayer( LinkText, new Rectangle( PromptLabel.Right + 10, y, linkWidth, labelHeight ), 0, FontScaling.Font14BoldUnderline, null, iColors.UI.TextLink ) );
 			LinkLabel.IsActive = true;
 
 			ControlBase.LinkSiblings( new ControlBase[] { PromptLabel, LinkLabel } );

@@ -190,7 +190,7 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
   protected override void Dispose(bool disposing)
   {
     if (VerticalProfileForm.Current == this)
-      VerticalProfileForm.Current = (VerticalProfileForm) null;
+      VerticalProfileForm.Current = null;
     base.Dispose(disposing);
     if (this.refreshTimer != null)
     {

@@ -50,9 +50,9 @@ internal partial class RoutePanel : FormBase
       SetFrame(null, null, new Rectangle(1, 1, width, frameHeight + 5), null, null);
       LabelOffset = ButtonImage.Width - 1;
       int labelWidth = width - 57;
-      PlateLabel = AddText(new LabelLayer(StringTable.Lookup(132575), new Rectangle(left + LabelOffset, 4, labelWidth, 25), 0, PlateFill, (ThemeBrush)null, TextColor));
+      PlateLabel = AddText(new LabelLayer(StringTable.Lookup(132575), new Rectangle(left + LabelOffset, 4, labelWidth, 25), 0, PlateFill, null, TextColor));
       if (hasProcedure)
-        AirportLabel = AddText(new LabelLayer(StringTable.Lookup(132134), new Rectangle(left + LabelOffset, PlateLabel.Bottom + 2, labelWidth, 25), 0, (BitmapFont)null, (ThemeBrush)null, linkColour));
+        AirportLabel = AddText(new LabelLayer(StringTable.Lookup(132134), new Rectangle(left + LabelOffset, PlateLabel.Bottom + 2, labelWidth, 25), 0, null, null, linkColour));
 
       if (Airway != null)
         AddLabel(this, PlateLabel, null, StringTable.Lookup(132141) + (string)Airway.ID, labelWidth, false);
@@ -75,7 +75,7 @@ internal partial class RoutePanel : FormBase
 
       if (!RoutePath.IsEmpty || PathWaypoints.Length != 0)
         {
-        ChartButton = AddButton(new PushButton(StringTable.Lookup(132158), new Rectangle(Width - ChartIcon.Width - 9, 4, ChartIcon.Width + 4, ChartIcon.Height + 4), (Action<ControlBase, Point>)null));
+        ChartButton = AddButton(new PushButton(StringTable.Lookup(132158), new Rectangle(Width - ChartIcon.Width - 9, 4, ChartIcon.Width + 4, ChartIcon.Height + 4), null));
         ChartButton.Image = ChartIcon;
         ChartButton.Click += OnPathButtonClicked;
         ChartButton.Tag = RoutePath;
@@ -172,7 +172,7 @@ internal partial class RoutePanel : FormBase
 
       int width = Width - LabelOffset - 23;
       int height = ButtonSpacing;
-      LabelLayer label = AddText(new LabelLayer(text, new Rectangle(20 + LabelOffset, top, width, height), 0, font, (ThemeBrush)null, TextColor));
+      LabelLayer label = AddText(new LabelLayer(text, new Rectangle(20 + LabelOffset, top, width, height), 0, font, null, TextColor));
       label.Layer = Layer;
       if (selected)
         label.TextColor = LayoutMetrics.TextHighlight;

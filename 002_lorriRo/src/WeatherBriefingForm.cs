@@ -248,7 +248,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
 
         statusRow = this.AddControl(new LabelLayer(GetStatusText(),
             new Rectangle(tafl, y, Width - tafl, titleHeight), 5,
-            prefnt, (ThemeBrush)null, (iColor)iColors.Blue_Darker));
+            prefnt, null, (iColor)iColors.Blue_Darker));
 
         y += Caption.Height + 3;
 
@@ -343,9 +343,9 @@ internal partial class WeatherBriefingForm : InfoFormBase
 
     private void OnOptionsClick(ControlBase sender, Point location)
     {
-        var pmen = new PopupMenu(StringTable.Lookup(230542), Coordinate.Null, location, (IForm)null);
+        var pmen = new PopupMenu(StringTable.Lookup(230542), Coordinate.Null, location, null);
         pmen.AddItem<Point>(StringTable.Lookup(230628), pmen.CheckImage(AppState.AppSettings.ShowWxRawFormat), location, ToggleRawFormat);
-        pmen.AddItem(StringTable.Lookup(173911), (string)null, new PopupMenu.MenuItemSelectedDelegate(OnRefreshClick));
+        pmen.AddItem(StringTable.Lookup(173911), null, new PopupMenu.MenuItemSelectedDelegate(OnRefreshClick));
         pmen.Show();
     }
 
@@ -382,7 +382,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         // is started and the user is told.
         if (AppState.MapEventRouter.NextUpdateTime.Milliseconds != now.Milliseconds)
         {
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(230609), StringTable.Lookup(231188), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(230609), StringTable.Lookup(231188), iMessageBox.Buttons.OK);
             return;
         }
         statusRow.Text = StringTable.Lookup(230593);
@@ -786,14 +786,14 @@ internal partial class WeatherBriefingForm : InfoFormBase
         int left = 4;
         int valueLeft = left + labelWidth + 4;
 
-        LabelLayer labelRow = new LabelLayer(label, new Rectangle(left, y, labelWidth, height), 0, LabelStyle, (ThemeBrush)null, InfoFormBase.DataTextColor);
+        LabelLayer labelRow = new LabelLayer(label, new Rectangle(left, y, labelWidth, height), 0, LabelStyle, null, InfoFormBase.DataTextColor);
         ResolveElement(labelRow);
 
         foreach (string value in values)
         {
             Size valueSize = BodyStyle.MeasureWrapped(value, ContentPanel.Width - valueLeft);
             height = valueSize.Height;
-            LabelLayer valueRow = new LabelLayer(value, new Rectangle(valueLeft, y, right - valueLeft, height), 0, DataStyle, (ThemeBrush)null, InfoFormBase.DataTextColor);
+            LabelLayer valueRow = new LabelLayer(value, new Rectangle(valueLeft, y, right - valueLeft, height), 0, DataStyle, null, InfoFormBase.DataTextColor);
             Weather.ApplyFRColor(valueRow, rating);
             valueRow.TextScale = 0.9f;
             ResolveElement(valueRow);
@@ -845,7 +845,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         iconLayer.AlphaImage = icon;
         row.AddControl(iconLayer);
 
-        LabelLayer label = new LabelLayer(text, new Rectangle(labelColumnWidth, 0, width - labelColumnWidth, height), 3, DataStyle, (ThemeBrush)null, InfoFormBase.DataTextColor);
+        LabelLayer label = new LabelLayer(text, new Rectangle(labelColumnWidth, 0, width - labelColumnWidth, height), 3, DataStyle, null, InfoFormBase.DataTextColor);
         if (isActive)
         {
             label.AccentColor = (iColor)(AppState.RefreshPending ? iColors.Gray_Lighter2 : iColors.Gray_Lightest);
@@ -903,14 +903,14 @@ internal partial class WeatherBriefingForm : InfoFormBase
         int left = 4;
         int valueLeft = left + labelColumnWidth + 4;
 
-        LabelLayer labelRow = new LabelLayer(label, new Rectangle(left, y, labelColumnWidth, height), 0, LabelStyle, (ThemeBrush)null, InfoFormBase.DataTextColor);
+        LabelLayer labelRow = new LabelLayer(label, new Rectangle(left, y, labelColumnWidth, height), 0, LabelStyle, null, InfoFormBase.DataTextColor);
         ResolveElement(labelRow);
 
         foreach (string value in values)
         {
             Size valueSize = BodyStyle.MeasureWrapped(value, ContentPanel.Width - valueLeft);
             height = valueSize.Height;
-            LabelLayer valueRow = new LabelLayer(value, new Rectangle(valueLeft, y, right - valueLeft, height), 0, DataStyle, (ThemeBrush)null, InfoFormBase.DataTextColor);
+            LabelLayer valueRow = new LabelLayer(value, new Rectangle(valueLeft, y, right - valueLeft, height), 0, DataStyle, null, InfoFormBase.DataTextColor);
             ResolveElement(valueRow);
             // Wrapped value lines overlap by 2 px. A value array such as cloud layers gives one
             // line per layer.

@@ -534,7 +534,7 @@ using static lorriRo.NavDB.Find;
 				// lower one.
 				top = this.Height - 2 * buttonHeight - 20;
 				top += buttonHeight + 10;
-				PushButton searchButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(1722), new Rectangle(buttonLeft, top, 90, buttonHeight), (Action<ControlBase, Point>)null));
+				PushButton searchButton = this.AddControl<PushButton>(new PushButton(StringTable.Lookup(1722), new Rectangle(buttonLeft, top, 90, buttonHeight), null));
 				searchButton.Highlighted = true;
 				searchButton.Click += new Action<ControlBase, Point>(this.OnSearchClicked);
 				ControlBase.EqualizeFontSizes(new ControlBase[] { this.fuelCheck, this.platesCheck, this.lightedRunwayCheck, this.runwayLengthCheck });

@@ -37,7 +37,7 @@ namespace lorriRo
                     Log.Warn(caption + " FilePlan() error: PilotAccountName={0}, LastErrorMessage={1}", (object)plan.PilotAccountName, (object)plan.LastErrorMessage);
                     string problem = plan.LastErrorMessage.StartsWith("MD:") ? "network problem" : "internet problem";
                     details = BaseURL_LM.Replace(StringTable.Lookup(59925), "");
-                    iMessageBox.ShowModal((IForm)null, StringTable.Lookup(59463) + caption + StringTable.Lookup(59577) + plan.PilotAccountName + StringTable.Lookup(59543) + problem + StringTable.Lookup(59546) + details + StringTable.Lookup(60242), "Error", iMessageBox.Buttons.OK);
+                    iMessageBox.ShowModal(null, StringTable.Lookup(59463) + caption + StringTable.Lookup(59577) + plan.PilotAccountName + StringTable.Lookup(59543) + problem + StringTable.Lookup(59546) + details + StringTable.Lookup(60242), "Error", iMessageBox.Buttons.OK);
                     return;
                 }
 
@@ -45,13 +45,13 @@ namespace lorriRo
                 // null check a few lines down only matters for texts of up to four characters.
                 if (plan.LastErrorMessage.Contains("up-to-date"))
                 {
-                    iMessageBox.ShowModal((IForm)null, "You must update SkyDemon before you can file this flight.", "Error", iMessageBox.Buttons.OK);
+                    iMessageBox.ShowModal(null, "You must update SkyDemon before you can file this flight.", "Error", iMessageBox.Buttons.OK);
                     return;
                 }
 
                 if (plan.LastErrorMessage.Contains("aircraft type"))
                 {
-                    iMessageBox.ShowModal((IForm)null, "Aircraft type (" + plan.AircraftType + ") invalid.", "Error", iMessageBox.Buttons.OK);
+                    iMessageBox.ShowModal(null, "Aircraft type (" + plan.AircraftType + ") invalid.", "Error", iMessageBox.Buttons.OK);
                     return;
                 }
 
@@ -61,12 +61,12 @@ namespace lorriRo
                 if (plan.LastErrorMessage == null || plan.LastErrorMessage.Length < 5)
                     errorText = errorText + " FlightPlan data: " + response.JsonString;
                 Log.Warn(caption + " FilePlan() error: PlatformID={0}, Response={1}, LastErrorMessage={2}", (object)platformId, (object)response.JsonString, (object)plan.LastErrorMessage);
-                iMessageBox.ShowModal((IForm)null, "Yikes.\n\n" + caption + " FilePlan() error:\n" + errorText, caption + " Error", iMessageBox.Buttons.OK);
+                iMessageBox.ShowModal(null, "Yikes.\n\n" + caption + " FilePlan() error:\n" + errorText, caption + " Error", iMessageBox.Buttons.OK);
 
                 // After the general error box, an "MD:" text gets a second message. Earlier "MD:"
                 // texts already return above, so this only runs if that first test changes.
                 if (plan.LastErrorMessage.StartsWith("MD:"))
-                    iMessageBox.ShowModal((IForm)null, StringTable.Lookup(5949), StringTable.Lookup(5977), iMessageBox.Buttons.OK);
+                    iMessageBox.ShowModal(null, StringTable.Lookup(5949), StringTable.Lookup(5977), iMessageBox.Buttons.OK);
             }
 
             private static string BuildVersionKey(FlightPlan.FiledPlan plan)
@@ -350,7 +350,7 @@ namespace lorriRo
             private static bool TryReadResponse(string requestMethod, bool isPostRequest, string dataToFile, int timeout, bool useProxy, out FlightPlan.Filing.Response response)
             {
                 bool succeeded = false;
-                WebResponse webResponse = (WebResponse)null;
+                WebResponse webResponse = null;
 
                 try
                 {
@@ -411,7 +411,7 @@ namespace lorriRo
                 {
                     // An error response has no JSON text but comes with parsed data already set,
                     // so Data never parses null. The null text also fixes its status to false.
-                    return new FlightPlan.Filing.Response((string)null)
+                    return new FlightPlan.Filing.Response(null)
                     {
                         parsedData = JsonObject.CreateDefinedObject("error", errorMessage)
                     };

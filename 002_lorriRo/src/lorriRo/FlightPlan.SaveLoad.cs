@@ -514,7 +514,7 @@ namespace lorriRo
                 if (formatVersion > CurrentFormatVersion)
                 {
                     Log.Error(StringTable.Lookup(49830), formatVersion, filePath);
-                    iMessageBox.ShowModal((IForm)null, StringTable.Lookup(52529), StringTable.Lookup(52670), iMessageBox.Buttons.OK);
+                    iMessageBox.ShowModal(null, StringTable.Lookup(52529), StringTable.Lookup(52670), iMessageBox.Buttons.OK);
                     return outVal;
                 }
                 outVal.FormatVersion = formatVersion;

@@ -253,18 +253,18 @@ namespace lorriRo
         private static void BuildAirwayMenu(Coordinate coord, Point point, Waypoint wp)
         {
             ArincDB.Airway AW = wp.AirwayOwner;
-            PopupMenu pmenu = new PopupMenu("Options for " + (string)AW.ID, coord, point, (IForm)null);
+            PopupMenu pmenu = new PopupMenu("Options for " + (string)AW.ID, coord, point, null);
             pmenu.AddItem("Delete " + (string)AW.ID, "Remove this airway from the flight plan", AW, UnloadAirwayFromPlan);
             if (AW.IsCustomPath())
             {
                 // A custom path gets a highlighted restore item. A default path gets a plain
                 // reload item.
-                pmenu.AddItem("Restore default path of " + (string)AW.ID, (string)null, AW, ReloadAirwayDefaultPath);
+                pmenu.AddItem("Restore default path of " + (string)AW.ID, null, AW, ReloadAirwayDefaultPath);
                 pmenu.HighlightLastItem();
             }
             else
             {
-                pmenu.AddItem("Reload all " + (string)AW.ID, (string)null, AW, ReloadAirwayDefaultPath);
+                pmenu.AddItem("Reload all " + (string)AW.ID, null, AW, ReloadAirwayDefaultPath);
             }
 
             // Later-entry and earlier-exit apply only to interior waypoints. The first and last

@@ -180,7 +180,7 @@ namespace lorriRo
                             }
                             else
                             {
-                                menu.AddItem(tran, (string)null, tran, InvokeSelectionCallback);
+                                menu.AddItem(tran, null, tran, InvokeSelectionCallback);
                             }
                         }
                         else
@@ -227,7 +227,7 @@ namespace lorriRo
                     coord, point, null);
                 for (int i = 1; i <= chart.Filenames.Count; ++i)
                 {
-                    menu.AddItem(StringLookup.Lookup(53616) + i, (string)null, i, SelectPage);
+                    menu.AddItem(StringLookup.Lookup(53616) + i, null, i, SelectPage);
                     // Page is zero-based while menu items are one-based.
                     if (i == chart.Page + 1)
                         menu.HighlightLastItem();

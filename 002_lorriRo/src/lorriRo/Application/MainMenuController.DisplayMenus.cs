@@ -96,7 +96,7 @@ namespace lorriRo.Application
 
 		static void AddRouteMenuItem(PopupMenu menu, string id)
 		{
-			menu.AddItem(id + StringTable.Lookup(223176) + RouteLayer.GetRoute(id) + StringTable.Lookup(36853), (string)null, id, OnRouteItemChosen);
+			menu.AddItem(id + StringTable.Lookup(223176) + RouteLayer.GetRoute(id) + StringTable.Lookup(36853), null, id, OnRouteItemChosen);
 		}
 
 		static void OnRouteItemChosen(Coordinate coordinate, System.Drawing.Point pSelected, string option)

@@ -155,7 +155,7 @@ namespace lorriRo.Application
             if (!AppState.MapEventRouter.DemoMode)
             {
                 string msg = StringTable.Lookup(301577);
-                if (iMessageBox.ShowModal((IForm)null, msg, StringTable.Lookup(103276), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
+                if (iMessageBox.ShowModal(null, msg, StringTable.Lookup(103276), iMessageBox.Buttons.YesNo) != iDialogResult.Yes)
                 {
                     return;
                 }
@@ -279,7 +279,7 @@ namespace lorriRo.Application
         private static void ShowLayoutInfo(Coordinate coord, System.Drawing.Point point, object tag)
         {
             string layoutName = (Constants.IsCompactLayout && Constants.IsPortraitMode) ? StringTable.Lookup(296046) : StringTable.Lookup(228179);
-            iMessageBox.ShowModal((IForm)null, StringTable.Lookup(296062) + layoutName + StringTable.Lookup(43839), StringTable.Lookup(296109), iMessageBox.Buttons.OK);
+            iMessageBox.ShowModal(null, StringTable.Lookup(296062) + layoutName + StringTable.Lookup(43839), StringTable.Lookup(296109), iMessageBox.Buttons.OK);
         }
 
         public static void SettingsMenu_PastFlights(Coordinate coord, System.Drawing.Point point, object tag)
@@ -390,7 +390,7 @@ namespace lorriRo.Application
             }
 
             var o = (AppState.Map.CurrentMap.TransOverlayLayer.AlphaFactor * 100) >> 8; // percent of the 0..256 alpha
-            popup.AddItem(string.Concat(StringTable.Lookup(173598), o, StringTable.Lookup(54950)), (string)null, new PopupMenu.MenuItemSelectedDelegate(ToggleTransparencyOverlay));
+            popup.AddItem(string.Concat(StringTable.Lookup(173598), o, StringTable.Lookup(54950)), null, new PopupMenu.MenuItemSelectedDelegate(ToggleTransparencyOverlay));
 
             // Closing hands control back to whichever menu opened this one.
             popup.Show(nextSettingsMenu);

@@ -31,7 +31,7 @@ namespace lorriRo.Application
 			// not drawn.
 			if (zoomLevel > 0 && GPS.Instance.InDemoMode)
 			{
-				iMessageBox.ShowModal((IForm) null, "Cannot display Auto Taxi Markers in Demo Mode", "", iMessageBox.Buttons.OK);
+				iMessageBox.ShowModal(null, "Cannot display Auto Taxi Markers in Demo Mode", "", iMessageBox.Buttons.OK);
 			}
 			ShowMapDisplayMenu(AutoDisplayMenuPoint);
 		}
@@ -235,7 +235,7 @@ namespace lorriRo.Application
 			// count is raised by 99.
 			if (Constants.IsiPhone && !Constants.IsiPhone6R && !Constants.IsiPhone6P)
 			{
-				iMessageBox.ShowModal((IForm) null, "To disable the screen orientation correction, start up lorriRo in landscape mode and then rotate your iPhone 180 degrees so that the statusbar associated with the notch is against the left edge of a landscape Airplane.\n\nYour iPhone is now in a reverse-landscape mode that Apple doesn't correctly support.", "Landscape Iphone X Behavior", iMessageBox.Buttons.OK);
+				iMessageBox.ShowModal(null, "To disable the screen orientation correction, start up lorriRo in landscape mode and then rotate your iPhone 180 degrees so that the statusbar associated with the notch is against the left edge of a landscape Airplane.\n\nYour iPhone is now in a reverse-landscape mode that Apple doesn't correctly support.", "Landscape Iphone X Behavior", iMessageBox.Buttons.OK);
 				AppServices.OrientationPromptCount += 99;
 				return;
 			}
@@ -243,7 +243,7 @@ namespace lorriRo.Application
 			iMessageBox.NextLocation = iMessageBox.Location.TopLeft;
 			// OK (Use Portrait) saves the active plan and exits, since the setting needs a
 			// restart; Cancel (Use Landscape) just closes the dialog.
-			if (iMessageBox.ShowModal((IForm) null, "iPhone X provides more screen estate by placing the status bar inside the notch, which means you'll need to rotate in the opposite direction.\n\nThese settings require restarting lorriRo.", "Iphone X Landscape Behavior", iMessageBox.Buttons.OKCancel, "Use Portrait", "Use Landscape") == iDialogResult.OK)
+			if (iMessageBox.ShowModal(null, "iPhone X provides more screen estate by placing the status bar inside the notch, which means you'll need to rotate in the opposite direction.\n\nThese settings require restarting lorriRo.", "Iphone X Landscape Behavior", iMessageBox.Buttons.OKCancel, "Use Portrait", "Use Landscape") == iDialogResult.OK)
 			{
 				// Cleared before saving so that only the active plan is written.
 				AppState.ReplacedPlan = null;
@@ -332,7 +332,7 @@ namespace lorriRo.Application
 		/// </summary>
 		private static void ShowCourseLineMenu(Coordinate coord, Point mouseLoc, object tag)
 		{
-			PopupMenu popupMenu = new PopupMenu("Course Lines", coord, mouseLoc, (IForm) null);
+			PopupMenu popupMenu = new PopupMenu("Course Lines", coord, mouseLoc, null);
 			AddCourseLineItems(popupMenu, new int[]
 			{
 				0,

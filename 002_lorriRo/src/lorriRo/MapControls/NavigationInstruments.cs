@@ -492,7 +492,7 @@ namespace lorriRo.MapControls
             string otherName = displayName.Replace(StringTable.Lookup(255107), StringTable.Lookup(260921));
             string question = StringTable.Lookup(255421) + displayName
                 + StringTable.Lookup(255383) + otherName + StringTable.Lookup(255442);
-            iDialogResult reply = iMessageBox.ShowModal((IForm)null, question, StringTable.Lookup(255057) + displayName + StringTable.Lookup(255066),
+            iDialogResult reply = iMessageBox.ShowModal(null, question, StringTable.Lookup(255057) + displayName + StringTable.Lookup(255066),
                                                         iMessageBox.Buttons.YesNo, StringTable.Lookup(255150), StringTable.Lookup(255163));
 
             instr.Info.Configuration = (reply == iDialogResult.Yes ? StringTable.Lookup(52328) : null);

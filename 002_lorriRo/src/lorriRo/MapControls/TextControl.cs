@@ -100,7 +100,7 @@ namespace lorriRo.MapControls
         {
             // Overlay slot 0 is the only one this control uses; Text, blinking and image
             // generation all assume it exists, so this must run first.
-            base.AddOverlay(StringLookup.Lookup(255997) + base.Name, (AlphaBitmap)null, base.AlphaFactor, base.Location.X, base.Location.Y);
+            base.AddOverlay(StringLookup.Lookup(255997) + base.Name, null, base.AlphaFactor, base.Location.X, base.Location.Y);
         }
 
         public void EnableBlinking()

@@ -1175,7 +1175,7 @@ namespace lorriRo.MapControls
 
 		void ShowOptionsMenu(Point point)
 		{
-			var menu = new PopupMenu(StringTable.Lookup(253598), Coordinate.Null, point, (IForm)null);
+			var menu = new PopupMenu(StringTable.Lookup(253598), Coordinate.Null, point, null);
 			_chngMode(menu, StringTable.Lookup(252207), 'T');
 			_chngMode(menu, StringTable.Lookup(253689), 'M');
 			_chngMode(menu, StringTable.Lookup(252169), 'A');
@@ -1211,7 +1211,7 @@ namespace lorriRo.MapControls
 
 		void _tagInfo()
 		{
-			iMessageBox.ShowModal((IForm)null, StringTable.Lookup(252279),
+			iMessageBox.ShowModal(null, StringTable.Lookup(252279),
 						  StringTable.Lookup(252889), iMessageBox.Buttons.OK);
 		}
 
@@ -1241,19 +1241,19 @@ namespace lorriRo.MapControls
 			if (newMode == 'A')
 			{
 				iMessageBox.HighlightButtonIndex = 2;
-				result = iMessageBox.ShowModal((IForm)null, StringTable.Lookup(252473),
+				result = iMessageBox.ShowModal(null, StringTable.Lookup(252473),
 					StringTable.Lookup(247222), iMessageBox.Buttons.YesNo);
 			}
 			else if (newMode == 'T')
 			{
 				iMessageBox.HighlightButtonIndex = 2;
-				result = iMessageBox.ShowModal((IForm)null, StringTable.Lookup(247185),
+				result = iMessageBox.ShowModal(null, StringTable.Lookup(247185),
 					StringTable.Lookup(247029), iMessageBox.Buttons.YesNo);
 			}
 			else if (newMode == 'M')
 			{
 				iMessageBox.HighlightButtonIndex = 2;
-				result = iMessageBox.ShowModal((IForm)null, StringTable.Lookup(246999),
+				result = iMessageBox.ShowModal(null, StringTable.Lookup(246999),
 					StringTable.Lookup(247686), iMessageBox.Buttons.YesNo);
 			}
 

@@ -667,7 +667,7 @@ namespace lorriRo.MapLayers
                     AppState.MapEventRouter.MessageView.AddMessage(5d, airport.AirportCode + StringTable.Lookup(239804));
                     return;
                 }
-                var result = iMessageBox.ShowModal((IForm)null, airport.AirportCode + StringTable.Lookup(239772), "Is this Reallly Happenning", iMessageBox.Buttons.YesNo, "Yes", "No");
+                var result = iMessageBox.ShowModal(null, airport.AirportCode + StringTable.Lookup(239772), "Is this Reallly Happenning", iMessageBox.Buttons.YesNo, "Yes", "No");
                 if (result == iDialogResult.Yes)
                     AppServices.AppSettings.ShowDownloadCatalog();
             }

@@ -245,7 +245,7 @@ namespace lorriRo.MapLayers
 
 		public void UserSelectMap()
 		{
-			lorriRo.Application.PopupMenu menu = new lorriRo.Application.PopupMenu(StringTable.Lookup(237693), AviationMap.Instance.CenterLocation, Platform.Instance.MousePosition, (IForm)null);
+			lorriRo.Application.PopupMenu menu = new lorriRo.Application.PopupMenu(StringTable.Lookup(237693), AviationMap.Instance.CenterLocation, Platform.Instance.MousePosition, null);
 			menu.AddItem(StringTable.Lookup(92872), menu.ForwardImgPath, new lorriRo.Application.PopupMenu.MenuItemSelectedDelegate(Charts.Menu.SelectBrowseLegends));
 
 			List<int> modes = new List<int>(m_ChartTypeInScope);
@@ -264,7 +264,7 @@ namespace lorriRo.MapLayers
 			}
 
 			if(PeerOptions.Count > 1 && PeerOptions[0].TypeValue == CurrentMode && CurrentMode <= _maxMode) {
-				menu.AddItem(StringTable.Lookup(237661) + GetModeDisplayName() + StringTable.Lookup(237733), (string)null, new lorriRo.Application.PopupMenu.MenuItemSelectedDelegate(_ShowPeerChartsMenu));
+				menu.AddItem(StringTable.Lookup(237661) + GetModeDisplayName() + StringTable.Lookup(237733), null, new lorriRo.Application.PopupMenu.MenuItemSelectedDelegate(_ShowPeerChartsMenu));
 			}
 
 			Charts.GeorefPlateLayer plateLayer = Charts.Controller.ActiveLayer;
@@ -290,7 +290,7 @@ namespace lorriRo.MapLayers
 			if(charts.Count < 2)
 				return;
 			charts.Sort(_CompareDisplayNames);
-			lorriRo.Application.PopupMenu menu = new lorriRo.Application.PopupMenu(StringTable.Lookup(237696) + GetModeDisplayName(), AviationMap.Instance.CenterLocation, Platform.Instance.MousePosition, (IForm)null);
+			lorriRo.Application.PopupMenu menu = new lorriRo.Application.PopupMenu(StringTable.Lookup(237696) + GetModeDisplayName(), AviationMap.Instance.CenterLocation, Platform.Instance.MousePosition, null);
 			foreach(ChartInfoM chart in charts) {
 				menu.AddItem<ChartInfoM>(chart.DisplayName, menu.RadioImage(chart == TopMostChart), chart, new Action<Coordinate, Point, ChartInfoM>(_OnPeerChartSelected));
 			}
@@ -1498,7 +1498,7 @@ namespace lorriRo.MapLayers
 				AppState.MapEventRouter.MessageView.AddMessage(5d, StringTable.Lookup(240945));
 				return;
 			}
-			if(iMessageBox.ShowModal((IForm)null, StringTable.Lookup(240903) + AviationMap.Instance.Mode.ModeName + StringTable.Lookup(241000),
+			if(iMessageBox.ShowModal(null, StringTable.Lookup(240903) + AviationMap.Instance.Mode.ModeName + StringTable.Lookup(241000),
 				StringTable.Lookup(241077), iMessageBox.Buttons.YesNo, StringTable.Lookup(56695), StringTable.Lookup(2132)) == iDialogResult.Yes)
 			{
 				AppServices.AppSettings.StartChartDownload();
@@ -1803,7 +1803,7 @@ namespace lorriRo.MapLayers
 		{
 			try
 			{
-				if(iMessageBox.ShowModal((IForm)null, StringTable.Lookup(240703) + GetModeDisplayNameSafe() + StringTable.Lookup(240745),
+				if(iMessageBox.ShowModal(null, StringTable.Lookup(240703) + GetModeDisplayNameSafe() + StringTable.Lookup(240745),
 					StringTable.Lookup(240784), iMessageBox.Buttons.YesNo, StringTable.Lookup(56695), StringTable.Lookup(56644)) == iDialogResult.Yes)
 				{
 					AppServices.AppSettings.StartChartDownload();

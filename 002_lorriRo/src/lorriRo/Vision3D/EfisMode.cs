@@ -896,7 +896,7 @@ namespace lorriRo.Vision3D
             _ContextMenu = new lorriRo.Application.PopupMenu("Efis Mode", Coordinate.Null, mouseLoc, null);
             if (!Camera.AutoUpdatePitchYaw && !CameraFollower.Instance.isTrackingOwnship)
             {
-                _ContextMenu.AddItem("Output Vision Through: " + StringTable.Lookup(117703), (string)null, OnClickChangeView);
+                _ContextMenu.AddItem("Output Vision Through: " + StringTable.Lookup(117703), null, OnClickChangeView);
                 _ContextMenu.HighlightLastItem();
             }
 

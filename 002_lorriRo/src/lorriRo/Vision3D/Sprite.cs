@@ -5,7 +5,7 @@ namespace lorriRo.Vision3D
     /// </summary>
     public class Sprite
     {
-        private static Sprite.UVMap[] obstructionUVMaps = (Sprite.UVMap[])null;
+        private static Sprite.UVMap[] obstructionUVMaps = null;
         /// <summary>
         /// A collection of tex-coords for material charactistics of the
         /// obstruction size and danger symbols

@@ -117,7 +117,7 @@ namespace lorriRo.Vision3D
 				Platform.Instance.ExecuteOnNextTick(() =>
 				{
 					AppState.MapEventRouter.MessageView.AddMessage(10d, StringTable.Lookup(126172));
-					iMessageBox.ShowModal((IForm)null, StringTable.Lookup(117398), StringTable.Lookup(128355), iMessageBox.Buttons.OK);
+					iMessageBox.ShowModal(null, StringTable.Lookup(117398), StringTable.Lookup(128355), iMessageBox.Buttons.OK);
 				});
 				return;
 			}
