@@ -283,7 +283,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, IForm, IAirportVi
                 for (int attempt = 0; attempt < 12; attempt++)
                 {
                     double step = zoomingIn ? ratio : (1.0 / ratio);
-                    steppedScale = AppState.MapEventRouter.StepScale(zoomingIn, direction, steppedScale, step);
+                    steppedScale = AppState.MapEventRouter.ComputeNextZoomScale(zoomingIn, direction, steppedScale, step);
                     ratio = (double)newScale / (double)steppedScale;
                     if (ratio > 0.6 && ratio < 1.69)
                     {

@@ -294,7 +294,7 @@ Instance = null;
 
 AppServices.AppSettings.ActivePanel = 0;
 
-AppState.MapEventRouter.Pointer.MoveTo(lorriRo.Coordinate.Null, StringTable.Lookup(159547));
+AppState.MapEventRouter.Pointer.Set(lorriRo.Coordinate.Null, StringTable.Lookup(159547));
 
 base.OnClosed();
 

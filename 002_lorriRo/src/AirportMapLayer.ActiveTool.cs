@@ -385,7 +385,7 @@ internal partial class AirportMapLayer : FormBase
         else
             AppState.Map.CurrentMap.Projection.CoordToScreenXY(report.Location, out screen_x, out screen_y);
 
-        AppState.MapEventRouter.Annotations.ShowLabel(report.Location, StringTable.Lookup(93840));
+        AppState.MapEventRouter.Pointer.Set(report.Location, StringTable.Lookup(93840));
 
         ViewStateHolder.DrawRing(a, screen_x, screen_y, zoom, 10, false, true);
         return true;

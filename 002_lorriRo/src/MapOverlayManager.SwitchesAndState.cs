@@ -4,25 +4,12 @@ using lorriRo.MapControls;
 
 /// <summary>
 /// More members of the main-screen controller that its callers use:
-/// the switches the callers read through AppState.FeatureFlags, the sketch input handler, the
+/// the switches the callers read through AppState.MapEventRouter, the sketch input handler, the
 /// on-map pointer, and the data-update state of the download catalog.
 /// </summary>
 internal partial class MapOverlayManager
 {
-	// ---- Switches (AppState.FeatureFlags is this controller) ----
-
-	/// <summary>
-	/// The app is closing: device threads stop their loops.
-	/// </summary>
-	public bool ApplicationExiting
-	{
-		get { return IsShuttingDown; }
-	}
-
-	public bool IsClosing
-	{
-		get { return IsShuttingDown; }
-	}
+	// ---- Switches (AppState.MapEventRouter is this controller) ----
 
 	/// <summary>
 	/// The app is in the background (paused) or its window minimised: the map skips rendering.
@@ -122,22 +109,11 @@ internal partial class MapOverlayManager
 		get { return lorriRo.SketchModeManager.Instance; }
 	}
 
-	public lorriRo.SketchModeManager SketchHandler
-	{
-		get { return lorriRo.SketchModeManager.Instance; }
-	}
-
-	public lorriRo.SketchModeManager MouseHandler
-	{
-		get { return lorriRo.SketchModeManager.Instance; }
-	}
-
 	// ---- The pointer at a place on the map ----
 
 	/// <summary>
 	/// A place the map points at (the highlighted goal of a range marker, the location a list
-	/// selected); setting it redraws the map. Highlight, Pointer, Notifier, MouseEvents and
-	/// Annotations are the callers' names for it.
+	/// selected); setting it redraws the map.
 	/// </summary>
 	internal class MapPointer
 	{
@@ -158,26 +134,6 @@ internal partial class MapOverlayManager
 			Label = label;
 			owner.Refresh();
 		}
-
-		public void MoveTo(Coordinate target, string label)
-		{
-			Set(target, label);
-		}
-
-		public void Post(Coordinate target, string label)
-		{
-			Set(target, label);
-		}
-
-		public void OnClick(Coordinate target, string label)
-		{
-			Set(target, label);
-		}
-
-		public void ShowLabel(Coordinate target, string label)
-		{
-			Set(target, label);
-		}
 	}
 
 	private MapPointer pointer;
@@ -186,19 +142,6 @@ internal partial class MapOverlayManager
 	{
 		get { return pointer ?? (pointer = new MapPointer(this)); }
 	}
-
-	public MapPointer Highlight { get { return Pointer; } }
-	public MapPointer Notifier { get { return Pointer; } }
-	public MapPointer MouseEvents { get { return Pointer; } }
-	public MapPointer Annotations { get { return Pointer; } }
-
-	// ---- Messages ----
-
-	/// <summary>
-	/// The on-map message bar (MessageView) under two more names.
-	/// </summary>
-	public MessageControl MessageLine { get { return MessageView; } }
-	public MessageControl Notifications { get { return MessageView; } }
 
 	/// <summary>
 	/// No chart covers the map here: the reason goes to the message bar once until the charts
@@ -266,22 +209,9 @@ internal partial class MapOverlayManager
 		get { return IsDemoMode; }
 	}
 
-	public bool IsEnabled
-	{
-		get { return IsInitialized; }
-	}
-
 	public int GetScale()
 	{
 		return AppState.Map.Scale;
-	}
-
-	/// <summary>
-	/// The next zoom scale one step in a direction by a factor (ComputeNextZoomScale).
-	/// </summary>
-	public int StepScale(bool zoomIn, int direction, int currentScale, double factor)
-	{
-		return ComputeNextZoomScale(zoomIn, direction, currentScale, factor);
 	}
 
 	/// <summary>
@@ -319,33 +249,6 @@ internal partial class MapOverlayManager
 	/// </summary>
 	public bool IsNexradFramePending { get; set; }
 
-	// ---- Rebuilding the on-map controls ----
-
-	/// <summary>
-	/// Builds the panel controls again (BuildMapControls) for the reason given; ReloadActivePanel,
-	/// ChangeEliteActivePanelIfNeeded, ConsolidateCommands and CheckOverlayStatus are the callers'
-	/// names.
-	/// </summary>
-	public void ReloadActivePanel(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
-	{
-		BuildMapControls(bootLog, firstPass, reason);
-	}
-
-	public void ChangeEliteActivePanelIfNeeded(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
-	{
-		BuildMapControls(bootLog, firstPass, reason);
-	}
-
-	public void ConsolidateCommands(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
-	{
-		BuildMapControls(bootLog, firstPass, reason);
-	}
-
-	public void CheckOverlayStatus(lorriRo.Application.BootLog bootLog, bool firstPass, string reason)
-	{
-		BuildMapControls(bootLog, firstPass, reason);
-	}
-
 	/// <summary>
 	/// The instrument group the panel shows (the saved active group).
 	/// </summary>
@@ -361,11 +264,6 @@ internal partial class MapOverlayManager
 	{
 		ApplySettingsToLayers();
 		Refresh();
-	}
-
-	public void UpdateHudColorsToMatchPartnerID()
-	{
-		RefreshDisplayMode();
 	}
 
 	/// <summary>
@@ -397,18 +295,12 @@ internal partial class MapOverlayManager
 
 	/// <summary>
 	/// Shows or hides a chart layer: hiding leaves the chart view (LeaveChartView).
-	/// ShowActiveLayerInSplit is the callers' other name.
 	/// </summary>
 	public void SetLayerVisible(lorriRo.Charts.GeorefPlateLayer layer, bool visible)
 	{
 		if (layer != null && !visible)
 			LeaveChartView(layer, false);
 		Refresh();
-	}
-
-	public void ShowActiveLayerInSplit(lorriRo.Charts.GeorefPlateLayer layer, bool visible)
-	{
-		SetLayerVisible(layer, visible);
 	}
 
 	/// <summary>
@@ -526,13 +418,5 @@ internal partial class MapOverlayManager
 	{
 		Log.Info("ShowSketch {0}", chartOrSketch);
 		LayoutControls();
-	}
-
-	/// <summary>
-	/// A display setting of the map changed (flight trails): the layers take it.
-	/// </summary>
-	public void HideCenterHLineData()
-	{
-		ApplySettingsToLayers();
 	}
 }

@@ -101,7 +101,7 @@ class RangeMarker
 			}
 		}
 
-		AppState.MapEventRouter.Highlight.Set(goalCoordinate, StringTable.Lookup(168585));
+		AppState.MapEventRouter.Pointer.Set(goalCoordinate, StringTable.Lookup(168585));
 		DrawRing(ilm, x, y, labelMinRadius, minGoalRadius, drawCircle, drawLine);
 	}
 
@@ -112,7 +112,7 @@ class RangeMarker
 		if (ilm.BaseImageZoom != 1d)
 		{
 			drawLine = false;
-			if (!AppState.MapEventRouter.Highlight.Target.IsNull)
+			if (!AppState.MapEventRouter.Pointer.Target.IsNull)
 			{
 				int goalOffsetX = x - ilm.BaseImageZoomCenterPoint.X;
 				int goalOffsetY = y - ilm.BaseImageZoomCenterPoint.Y;

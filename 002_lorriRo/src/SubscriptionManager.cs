@@ -373,7 +373,7 @@ internal class SubscriptionManager
 	{
 		if (Instance.HasActiveSubscription || !Instance.IsExpired)
 		{
-			AppState.MapEventRouter.Notifications.AddMessage(StringTable.Lookup(199971), iMessageBoxIcon.Information, 7d);
+			AppState.MapEventRouter.MessageView.AddMessage(StringTable.Lookup(199971), iMessageBoxIcon.Information, 7d);
 		}
 		EvaluationRestorePending = false;
 	}

@@ -89,7 +89,7 @@ namespace lorriRo
 
 			if (IsSketchModeDrawing)
 			{
-				if (AppState.MapEventRouter.SketchHandler.HandleMouseDown(reason, e)) // give control to sketch mode as well
+				if (AppState.MapEventRouter.Sketch.HandleMouseDown(reason, e)) // give control to sketch mode as well
 					return;
 			}
 
@@ -257,7 +257,7 @@ namespace lorriRo
 
 				if (IsSketchModeDrawing)
 				{
-					if (AppState.MapEventRouter.SketchHandler.HandleMouseMove(e)) return;
+					if (AppState.MapEventRouter.Sketch.HandleMouseMove(e)) return;
 				}
 
 				if (!e.IsLeftButton) return;

@@ -228,7 +228,7 @@ namespace lorriRo
 			this.IsMouseDownOverRoute = false;
 			if (this.IsSketchModeDrawing)
 			{
-				AppState.MapEventRouter.MouseHandler.HandleMouseUp(reason, e);
+				AppState.MapEventRouter.Sketch.HandleMouseUp(reason, e);
 			}
 		}
 

@@ -106,7 +106,7 @@ namespace lorriRo
             // Stamped before the pause checks, so the time of the last call is recorded even when
             // nothing is drawn.
             this.lastFrameTime = Time.ApplicationTime;
-            if ((AppState.MapEventRouter.IsPaused) || (AppState.MapEventRouter.IsClosing))
+            if ((AppState.MapEventRouter.IsPaused) || (AppState.MapEventRouter.IsShuttingDown))
                 return;
             if (this.ImageManager == null)
                 return;

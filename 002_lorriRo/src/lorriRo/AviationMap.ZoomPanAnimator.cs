@@ -297,7 +297,7 @@ namespace lorriRo
 			private void Finish() {
 				// Finish always snaps exactly to the target and turns quick drawing off, whatever
 				// the last step reached.
-				AppState.MapEventRouter.Notifier.Post(Coordinate.Null, StringTable.Lookup(44323));
+				AppState.MapEventRouter.Pointer.Set(Coordinate.Null, StringTable.Lookup(44323));
 				IsAnimating = false;
 				Map.CenterLocation = TargetLocation;
 				Map.SetScale(TargetScale);

@@ -144,7 +144,7 @@ namespace lorriRo
                     // events are routed, and the diagram was not just requested.
                     if (HideAptDiagram)
                     {
-                        if (AppState.MapEventRouter.IsEnabled)
+                        if (AppState.MapEventRouter.IsInitialized)
                         {
                             if (!airportDiagramRequested)
                             {

@@ -57,7 +57,7 @@ namespace lorriRo
 
         private static void HideActiveChartLayer(Coordinate coord, Point point, object tag)
         {
-            AppState.MapEventRouter.ShowActiveLayerInSplit(Charts.GeorefPlateLayer.ActiveLayer, false);
+            AppState.MapEventRouter.SetLayerVisible(Charts.GeorefPlateLayer.ActiveLayer, false);
         }
 
         private static void OpenCustomLocation(Coordinate coord, Point point, CustomLocation airport)

@@ -247,7 +247,7 @@ namespace lorriRo
 
       sketchToLoad.GeoArea = AviationMap.Instance.CurrentMap.MapInfo.GeoPoly.GeoMbr;
 
-      AppState.MapEventRouter.ConsolidateCommands(null, false, "StartMapSketchMode");
+      AppState.MapEventRouter.BuildMapControls(null, false, "StartMapSketchMode");
       AviationMap.Instance.SetMapChanged("StartMapSketchMode");
     }
 
@@ -306,7 +306,7 @@ namespace lorriRo
         }
       }
 
-      AppState.MapEventRouter.ConsolidateCommands(null, false, "ExitMapSketchMode");
+      AppState.MapEventRouter.BuildMapControls(null, false, "ExitMapSketchMode");
       PrevAirportZoom = null;
     }
 

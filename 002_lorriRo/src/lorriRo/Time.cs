@@ -140,9 +140,9 @@ namespace lorriRo
                     UtcTimeSeconds = 0;
                     IsUtcSynchingDone = false;
                     Log.Warn("Time.UpdateDateTimeNow() - System clock changed, online time offset dropped", diffSeconds);
-                    if (AppContext.MapEventRouter.MessageLine != null)
+                    if (AppContext.MapEventRouter.MessageView != null)
                     {
-                        AppContext.MapEventRouter.MessageLine.AddMessage(5.0, "TIME MISMATCH - Startup timing service to insure accurate time of day");
+                        AppContext.MapEventRouter.MessageView.AddMessage(5.0, "TIME MISMATCH - Startup timing service to insure accurate time of day");
                     }
                 }
                 Now = nativeTimeNow + TimeZoneAdjustment;
@@ -669,9 +669,9 @@ namespace lorriRo
                     Platform.Instance.ExecuteDelayedAction(FromSeconds(3), () =>
                     {
                         string snatched = doSnatch ? " snatched from network" : "";
-                        if (AppContext.MapEventRouter.MessageLine != null)
+                        if (AppContext.MapEventRouter.MessageView != null)
                         {
-                            AppContext.MapEventRouter.MessageLine.AddMessage(5.0, source + " time" + snatched + ", offset = " + (int)(TimeZoneAdjustment.TotalMinutes) + " minutes");
+                            AppContext.MapEventRouter.MessageView.AddMessage(5.0, source + " time" + snatched + ", offset = " + (int)(TimeZoneAdjustment.TotalMinutes) + " minutes");
                         }
                         if (fractionLeftOver > 600.0)
                         {

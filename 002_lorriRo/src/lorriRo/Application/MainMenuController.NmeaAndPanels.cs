@@ -300,7 +300,7 @@ namespace lorriRo.Application
             // so the user can keep adjusting.
             AppState.AppSettings.ShowFlightTrails = !AppState.AppSettings.ShowFlightTrails;
             AppState.AppSettings.Save();
-            AppState.MapEventRouter.HideCenterHLineData();
+            AppState.MapEventRouter.ApplySettingsToLayers();
             AppState.Map.SetMapChanged(StringTable.Lookup(296080));
             ShowMapDisplayMenu(actualPoint);
         }

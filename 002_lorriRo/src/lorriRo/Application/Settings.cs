@@ -1147,7 +1147,7 @@ namespace lorriRo.Application
 						// Reads the icon back through AppState.AppSettings, which is the same
 						// value only if this object is the app's active settings.
 						AppState.Map.AirplaneLayer.SetupIcon(Constants.ImagesDir + "Patterns/Airplane/AirplaneHud.svg", AppState.AppSettings.PositionIcon);
-						AppState.MapEventRouter.UpdateHudColorsToMatchPartnerID();
+						AppState.MapEventRouter.RefreshDisplayMode();
 					}
 				}
 			}

@@ -151,7 +151,7 @@ namespace lorriRo.SerialDevices {
 
     private void ListenForever() {
       try {
-        while (IsOpen && socketListenTimeoutThread != null && !AppState.MapEventRouter.ApplicationExiting) {
+        while (IsOpen && socketListenTimeoutThread != null && !AppState.MapEventRouter.IsShuttingDown) {
           try {
             var receive = serialSocket.Receive(ref remote);
             if (receive != null && receive.Length > 0) {

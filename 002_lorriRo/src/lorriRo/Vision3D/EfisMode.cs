@@ -284,13 +284,13 @@ namespace lorriRo.Vision3D
         private void LoadInstrumentSettings()
         {
             AppState.InstrumentOptions = lorriRo.MapControls.InstrumentSettings.Load();
-            AppState.MapEventRouter.ReloadActivePanel(null, false, StringTable.Lookup(117541));
+            AppState.MapEventRouter.BuildMapControls(null, false, StringTable.Lookup(117541));
         }
 
         public void EnsureInstrumentGroup()
         {
             if (AppState.StateStore.ActiveInstrumentGroup != AppState.MapEventRouter.EliteActiveGroup)
-                AppState.MapEventRouter.ChangeEliteActivePanelIfNeeded(null, false, "Ensure we are on our Elite Group");
+                AppState.MapEventRouter.BuildMapControls(null, false, "Ensure we are on our Elite Group");
         }
 
         private void ResizeViewport()
@@ -375,7 +375,7 @@ namespace lorriRo.Vision3D
             _LastAutoCenter = AviationMap.Instance.CenterLocation;
             Platform.Instance.ExecuteOnNextTick(OnNextCenterTimeout);
             EnsureInstrumentGroup();
-            AppState.MapEventRouter.MouseEvents.OnClick(Coordinate.Null, "RESET Map Location");
+            AppState.MapEventRouter.Pointer.Set(Coordinate.Null, "RESET Map Location");
         }
 
         public void OnBlitted(BitmapData destData)

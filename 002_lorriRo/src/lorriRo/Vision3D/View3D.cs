@@ -99,7 +99,7 @@ namespace lorriRo.Vision3D
 				if (AppState.StateStore.ActiveInstrumentGroup != groupSize)
 				{
 					AppState.StateStore.ActiveInstrumentGroup = groupSize;
-					AppState.MapEventRouter.CheckOverlayStatus(null, isPanelModeActive, StringTable.Lookup(130789));
+					AppState.MapEventRouter.BuildMapControls(null, isPanelModeActive, StringTable.Lookup(130789));
 				}
 			}
 
