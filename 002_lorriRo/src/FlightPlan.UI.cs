@@ -300,7 +300,7 @@ internal partial class RoutePanel : FormBase
     private void ShowOptionsDialog(Coordinate coordinate, Point point, bool reload)
     {
         try {
-            AppServices.AppSettings.CreateOptionsForm(this, reload).ShowDialog();
+            AppServices.AppSettings.CreateFlightPlanPicker(this, reload).ShowDialog();
             RefreshAfterPlanChange(StringTable.Lookup(138873));
         } catch (Exception ex) {
             Log.ErrorLimited(StringTable.Lookup(138826), new object[] { ex });

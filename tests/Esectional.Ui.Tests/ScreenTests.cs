@@ -362,13 +362,13 @@ public class ScreenTests
 	[Fact]
 	public void FlightLogsListTheOnlyRecordedFlight()
 	{
-		// The report panel's flight logs (AppSettings.ShowReportPanel) with one flight recorded: the
+		// The report panel's flight logs (AppSettings.ShowFlightLogDialog) with one flight recorded: the
 		// list opens with it (a list with nothing to show is refused, with a notice).
 		string flight = Log.LogFolderPath + "20240102_" + Strings.EXT_FULL_FLP;
 		File.WriteAllText(flight, "x\n");
 		FlightLogDialog dialog = null;
 		try {
-			AppServices.AppSettings.ShowReportPanel();
+			AppServices.AppSettings.ShowFlightLogDialog();
 			dialog = FormBase.OpenForms.OfType<FlightLogDialog>().LastOrDefault();
 			Assert.NotNull(dialog);
 			Assert.False(dialog.IsClosed);
@@ -402,7 +402,7 @@ public class ScreenTests
 	{
 		// The route menu's plans item (FlightPlan.ShowOptionsDialog): the picker's start hook finds
 		// no plans, so the dialog returns Cancel without opening, and a notice follows on the next tick.
-		var picker = AppServices.AppSettings.CreateOptionsForm(null, false);
+		var picker = AppServices.AppSettings.CreateFlightPlanPicker(null, false);
 		RunQueuedBy(() => {
 			Assert.Equal(iDialogResult.Cancel, picker.ShowDialog());
 			Assert.DoesNotContain(picker, FormBase.OpenForms);

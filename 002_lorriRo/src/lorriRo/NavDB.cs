@@ -249,7 +249,7 @@ namespace lorriRo
 				else
 					Find.Filter.ResultsType = ResultsType.All;
 
-				ISearchHost dlg = AppServices.AppSettings.ObjectByText(parentForm, returnToNearest, airportsOnly, initialSearch ?? "", isMuliEntryAllowed, includeAirways, centerLoc, nextLoc);
+				ISearchHost dlg = AppServices.AppSettings.CreateSearchForm(parentForm, returnToNearest, airportsOnly, initialSearch ?? "", isMuliEntryAllowed, includeAirways, centerLoc, nextLoc);
 
 				results = dlg.results;
 				iDialogResult res = dlg.ShowDialog();

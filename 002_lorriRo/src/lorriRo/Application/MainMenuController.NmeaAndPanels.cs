@@ -142,7 +142,7 @@ namespace lorriRo.Application
 
         private static void ShowSettingsDialog(Coordinate coord, System.Drawing.Point point, object tag)
         {
-            AppServices.AppSettings.CreateSettingsDialog(AppState.MainForm).ShowDialog();
+            AppServices.AppSettings.CreateChartLibraryPage(AppState.MainForm).ShowDialog();
         }
 
         /// <summary>
@@ -253,12 +253,12 @@ namespace lorriRo.Application
 
         private static void OpenAuxiliaryPanel(Coordinate coord, System.Drawing.Point point, object tag)
         {
-            AppServices.AppSettings.ShowAuxiliaryPanel();
+            AppServices.AppSettings.ShowAboutForm();
         }
 
         private static void OpenReportPanel(Coordinate coord, System.Drawing.Point point, object tag)
         {
-            AppServices.AppSettings.ShowReportPanel();
+            AppServices.AppSettings.ShowFlightLogDialog();
         }
 
         private static void ReloadOnNextTick(Coordinate coord, System.Drawing.Point point, object tag)

@@ -31,7 +31,7 @@ namespace lorriRo.Forms
 		void Dispose();
 	}
 
-	/// <summary>The search dialog made by AppSettings.ObjectByText.</summary>
+	/// <summary>The search dialog made by AppSettings.CreateSearchForm.</summary>
 	internal interface ISearchHost
 	{
 		NavDB.GeoSearchable.ResultsList results { get; }

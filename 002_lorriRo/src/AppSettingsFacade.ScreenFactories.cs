@@ -7,7 +7,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The chart library page: the panels menu's item carries the page's own title.
 	/// </summary>
-	public FormBase CreateSettingsDialog(IForm owner)
+	public FormBase CreateChartLibraryPage(IForm owner)
 	{
 		return new ChartLibraryPage(owner ?? Owner);
 	}
@@ -15,7 +15,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The saved flight plans (FlightPlanPicker); saveMode opens it to save the active plan.
 	/// </summary>
-	public FormBase CreateOptionsForm(IForm owner, bool saveMode)
+	public FormBase CreateFlightPlanPicker(IForm owner, bool saveMode)
 	{
 		return new FlightPlanPicker(owner ?? Owner, saveMode);
 	}
@@ -23,7 +23,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The product information window (AboutForm).
 	/// </summary>
-	public void ShowAuxiliaryPanel()
+	public void ShowAboutForm()
 	{
 		new AboutForm(Owner).Show();
 	}
@@ -31,7 +31,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The recorded flight logs (FlightLogDialog), with nothing played on opening.
 	/// </summary>
-	public void ShowReportPanel()
+	public void ShowFlightLogDialog()
 	{
 		new FlightLogDialog(Owner, null).Show();
 	}

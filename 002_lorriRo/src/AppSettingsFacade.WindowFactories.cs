@@ -24,7 +24,7 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>The search dialog for a text search.</summary>
-	public lorriRo.Forms.ISearchHost ObjectByText(IForm owner, bool returnToNearest, bool airportsOnly, string initialText, bool multiEntry, bool includeAirways, Coordinate center, Coordinate next)
+	public lorriRo.Forms.ISearchHost CreateSearchForm(IForm owner, bool returnToNearest, bool airportsOnly, string initialText, bool multiEntry, bool includeAirways, Coordinate center, Coordinate next)
 	{
 		return SearchForm.Create(owner, returnToNearest, airportsOnly, initialText, multiEntry, includeAirways, center, next);
 	}
