@@ -70,14 +70,6 @@ internal partial class AppSettingsFacade
 
 	// ---- Touch, click and panel state of the map ----
 
-	/// <summary>
-	/// Input comes from touch (the screen is a tablet).
-	/// </summary>
-	public bool IsTouchMode
-	{
-		get { return IsTouchDevice; }
-	}
-
 	public bool IsTouchHeld { get; private set; }
 	public bool IsMouseHeld { get; private set; }
 	public bool IsTouchEnded { get; private set; }
@@ -961,27 +953,17 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The vertical profile window (VerticalProfileForm), which its instrument opens and closes.
 	/// </summary>
-	public VerticalProfileForm SettingsForm
-	{
-		get { return VerticalProfileForm.Current; }
-	}
-
-	public void ShowSettingsForm(IForm owner)
+	public void ShowVerticalProfileForm(IForm owner)
 	{
 		VerticalProfileForm.Create(owner ?? Owner);
 	}
 
 	/// <summary>
 	/// The alert list window (AlertForm), which the map's alert bell (the button whose icon
-	/// MapOverlayManager.UpdateAlertIndicator sets) opens and closes; OpenChartForms lists it while
+	/// MapOverlayManager.UpdateAlertIndicator sets) opens and closes; OpenAlertForms lists it while
 	/// it shows.
 	/// </summary>
-	public AlertForm ChartForm
-	{
-		get { return AlertForm.Instance; }
-	}
-
-	public List<AlertForm> OpenChartForms
+	public List<AlertForm> OpenAlertForms
 	{
 		get
 		{
@@ -992,7 +974,7 @@ internal partial class AppSettingsFacade
 		}
 	}
 
-	public void ShowChartForm(bool expand)
+	public void ShowAlertForm(bool expand)
 	{
 		AlertForm.ShowAlertWindow(expand);
 	}

@@ -190,18 +190,18 @@ internal partial class MapOverlayManager
 
 	private void CloseActiveChartForm(MapControl map)
 	{
-		var dialog = AppServices.AppSettings.ChartForm;
+		var dialog = AlertForm.Instance;
 		if ((dialog != null) && (dialog.Visible))
 		{
 			Log.Info(StringTable.Lookup(316927));
 			dialog.Close();
 		} else
 		{
-			AppServices.AppSettings.ShowChartForm(false);
+			AppServices.AppSettings.ShowAlertForm(false);
 
-			dialog = AppServices.AppSettings.ChartForm;
+			dialog = AlertForm.Instance;
 			// When no chart form remains open, closing is delayed by 70 ms.
-			if (AppServices.AppSettings.OpenChartForms.Count == 0)
+			if (AppServices.AppSettings.OpenAlertForms.Count == 0)
 			{
 				Log.WarnLimited(StringTable.Lookup(316814));
 				Platform.Instance.ExecuteDelayedAction(

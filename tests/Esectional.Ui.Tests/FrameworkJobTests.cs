@@ -206,7 +206,7 @@ public class FrameworkJobTests
 	[Fact]
 	public void VerticalProfileClosesOnceWithItsCloseButton()
 	{
-		AppServices.AppSettings.ShowSettingsForm(AppState.MainForm);
+		AppServices.AppSettings.ShowVerticalProfileForm(AppState.MainForm);
 		var profile = VerticalProfileForm.Current;
 		Assert.NotNull(profile);
 		ScreenTests.Click(profile, ScreenTests.Button(profile, 59037));

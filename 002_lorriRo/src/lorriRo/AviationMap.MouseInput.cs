@@ -17,7 +17,7 @@ namespace lorriRo
 
 			ZPAnimator.Stop();
 
-			if (AppServices.AppSettings.IsTouchMode)
+			if (AppServices.AppSettings.IsTouchDevice)
 				AppServices.AppSettings.SetTouchHold(false);
 			else
 				AppServices.AppSettings.SetMouseHold(false);
@@ -210,7 +210,7 @@ namespace lorriRo
 
 				if (HandleMouseMove(e) || !IsMapDragging) return;
 
-				if (AppServices.AppSettings.IsTouchMode && Time.ApplicationTime < NextAllowedDragTime)
+				if (AppServices.AppSettings.IsTouchDevice && Time.ApplicationTime < NextAllowedDragTime)
 				{
 					IsMapChangePending = true;
 					AppServices.AppSettings.CancelTouchHold();

@@ -110,10 +110,10 @@ namespace lorriRo.MapControls
             if (AppState.IsInstrumentConfigMode)
                 return;
 
-            if (AppServices.AppSettings.SettingsForm != null && AppServices.AppSettings.SettingsForm.Visible)
-                AppServices.AppSettings.SettingsForm.Close();
+            if (VerticalProfileForm.Current != null && VerticalProfileForm.Current.Visible)
+                VerticalProfileForm.Current.Close();
             else
-                AppServices.AppSettings.ShowSettingsForm(AppState.MainForm);
+                AppServices.AppSettings.ShowVerticalProfileForm(AppState.MainForm);
         }
 
         /// <summary>
