@@ -102,7 +102,7 @@ internal partial class AirportMapLayer : FormBase
 
         private void ShowAirportInfo(Coordinate location, Point point, object tag)
         {
-            AppServices.AppSettings.ShowLocationInfo(AppState.MainForm, location, null, null, false);
+            AppServices.AppSettings.ShowCustomLocationEditor(AppState.MainForm, location, null, null, false);
         }
 
         private void AddAirportToPlan(Coordinate location, Point point, object tag)

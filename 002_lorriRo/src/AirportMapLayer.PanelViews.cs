@@ -89,7 +89,7 @@ internal partial class AirportMapLayer : FormBase
 
         private void ShowLocationDetails(lorriRo.Coordinate coordinate, Point location, object tag)
         {
-            AppServices.AppSettings.ShowPointDetails(null, Owner.Position);
+            AppServices.AppSettings.ShowObstructionDetails(null, Owner.Position);
         }
 
         private void SearchNearbyAll(lorriRo.Coordinate coordinate, Point location, object tag)
@@ -171,10 +171,10 @@ internal partial class AirportMapLayer : FormBase
             // by way of the owner's destination.
             if (sender.Text.StartsWith(StringTable.Lookup(50199)))
             {
-                AppServices.AppSettings.ShowRouteTo(AppState.MainForm, Owner.Position, null, null, false);
+                AppServices.AppSettings.ShowCustomLocationEditor(AppState.MainForm, Owner.Position, null, null, false);
                 return;
             }
-            AppServices.AppSettings.ShowRouteTo(AppState.MainForm, Owner.Position, Owner.Destination, null, false);
+            AppServices.AppSettings.ShowCustomLocationEditor(AppState.MainForm, Owner.Position, Owner.Destination, null, false);
         }
 
         static DefaultView()

@@ -287,9 +287,8 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// Shows a chart on the map (Charts.Controller.SetMapModeToChart); without one, the chart
-	/// choices of the airport (GeorefPlateLayer.ShowActiveChartOptions). OpenChart,
-	/// ShowChartBrowser, SetMapModeToPlateChart, DetectFavoriteFolder and LoadAirportPlate are
-	/// the callers' names for it.
+	/// choices of the airport (GeorefPlateLayer.ShowActiveChartOptions). LoadAirportPlate
+	/// is the callers' other name for it.
 	/// </summary>
 	public void ShowChart(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
 	{
@@ -303,26 +302,6 @@ internal partial class AppSettingsFacade
 			lorriRo.Charts.GeorefPlateLayer.ShowActiveChartOptions(Point.Empty, airport, true, autoLoad);
 			IsChartBrowserVisible = true;
 		}
-	}
-
-	public void OpenChart(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
-	{
-		ShowChart(airport, chartType, chart, autoLoad, allowFullscreen);
-	}
-
-	public void ShowChartBrowser(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
-	{
-		ShowChart(airport, chartType, chart, autoLoad, allowFullscreen);
-	}
-
-	public void SetMapModeToPlateChart(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
-	{
-		ShowChart(airport, chartType, chart, autoLoad, allowFullscreen);
-	}
-
-	public void DetectFavoriteFolder(Airport.Header airport, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
-	{
-		ShowChart(airport, chartType, chart, autoLoad, allowFullscreen);
 	}
 
 	public void LoadAirportPlate(Airport.Header airport, Waypoint airportWaypoint, lorriRo.Charts.Type chartType, lorriRo.Charts.FileSet chart, bool autoLoad, bool allowFullscreen)
@@ -417,17 +396,12 @@ internal partial class AppSettingsFacade
 	// ---- Places: info panel, custom locations, weather ----
 
 	/// <summary>
-	/// The info panel of an airport (AirportMapLayer.ShowPanel on its place). ShowAirport,
-	/// OpenAirport and OpenAirportDetails are the callers' names.
+	/// The info panel of an airport (AirportMapLayer.ShowPanel on its place). OpenAirport
+	/// and OpenAirportDetails are the callers' names.
 	/// </summary>
 	public void OpenAirportInfo(Airport.Header airport)
 	{
 		AirportMapLayer.ShowPanel(airport.Location, airport, false, true);
-	}
-
-	public void ShowAirport(Airport.Header airport)
-	{
-		OpenAirportInfo(airport);
 	}
 
 	public void OpenAirport(Airport.Header airport, bool centerMap)
@@ -443,37 +417,8 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// The info panel on a place; ShowMoreOptions, ShowQuickView and CommitWaypoint are the
-	/// callers' names.
-	/// </summary>
-	public void ShowMoreOptions(Coordinate location, object item, bool highlightOnRoute)
-	{
-		ShowLocation(location, item, highlightOnRoute);
-	}
-
-	public void ShowQuickView(Coordinate location, object item, bool highlightOnRoute)
-	{
-		ShowLocation(location, item, highlightOnRoute);
-	}
-
-	public void CommitWaypoint(Coordinate location, object item, bool highlightOnRoute)
-	{
-		ShowLocation(location, item, highlightOnRoute);
-	}
-
-	public void ResetQuickView()
-	{
-		EndSession();
-	}
-
-	/// <summary>
 	/// Centres the map on a place (ShowOnMap); ShowLocationPulse also marks it.
 	/// </summary>
-	public void CenterMap(Coordinate location, object item, bool centerEvenIfInView)
-	{
-		ShowOnMap(location, item, centerEvenIfInView);
-	}
-
 	public void ShowLocationPulse(Coordinate location, object marker, bool highlightOnRoute, bool centerMap, bool centerEvenIfInView)
 	{
 		if (centerMap)
@@ -483,9 +428,7 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The editor of a user waypoint (LocationEditor): an existing one, or a new one at the
-	/// place in the group named (the last edited group when none). ShowCustomLocationEditor,
-	/// ShowEditLocation, ShowLocationInfo, ShowRouteTo, OnShowButtonMenu and AddCustomWaypoint
-	/// are the callers' names.
+	/// place in the group named (the last edited group when none).
 	/// </summary>
 	public void ShowCustomLocationEditor(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
 	{
@@ -496,53 +439,6 @@ internal partial class AppSettingsFacade
 		if (existingLocation == null && location.IsValid)
 			editor.ApplyCoordinate(location);
 		editor.Show();
-	}
-
-	public void ShowEditLocation(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
-	{
-		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
-	}
-
-	public void ShowLocationInfo(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
-	{
-		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
-	}
-
-	public void ShowRouteTo(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
-	{
-		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
-	}
-
-	public void OnShowButtonMenu(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
-	{
-		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
-	}
-
-	public void AddCustomWaypoint(IForm owner, Coordinate location, object existing, string groupName, bool isNew)
-	{
-		ShowCustomLocationEditor(owner, location, existing, groupName, isNew);
-	}
-
-	/// <summary>
-	/// The weather briefing around a place (ShowWeatherBriefing); SetLocation and
-	/// ShowWhatsHere are the callers' names.
-	/// </summary>
-	public void SetLocation(IForm owner, lorriRo.Adsb.AdsbDevice device, Coordinate location)
-	{
-		ShowWeatherBriefing(owner, device, location);
-	}
-
-	public void ShowWhatsHere(IForm owner, lorriRo.Adsb.AdsbDevice device, Coordinate location)
-	{
-		ShowWeatherBriefing(owner, device, location);
-	}
-
-	/// <summary>
-	/// The obstructions around a place (ShowObstructionDetails).
-	/// </summary>
-	public void ShowPointDetails(IForm owner, Coordinate location)
-	{
-		ShowObstructionDetails(owner, location);
 	}
 
 	/// <summary>
@@ -562,18 +458,6 @@ internal partial class AppSettingsFacade
 			|| Math.Abs(latitude) > 90 || Math.Abs(longitude) > 180)
 			return Coordinate.Null;
 		return Coordinate.FromDegrees(latitude, longitude);
-	}
-
-	// ---- Text prompts under the callers' names ----
-
-	public string ShowTextInput(IForm owner, string title, string buttonText, string text)
-	{
-		return PromptForText(owner, title, buttonText, text);
-	}
-
-	public string OnShowPromptInput(IForm owner, string title, string buttonText, string text, bool allowEmpty, bool isMasked, int minChars, int maxChars, bool isMultiline)
-	{
-		return PromptForText(owner, title, buttonText, text, allowEmpty, isMasked, minChars, maxChars, isMultiline);
 	}
 
 	// ---- Demo flight ----
@@ -640,11 +524,6 @@ internal partial class AppSettingsFacade
 	/// </summary>
 	public bool IsExternalAppActive { get; private set; }
 
-	public void PrepareExternalLaunch()
-	{
-		ClosePopups();
-	}
-
 	public void SetExternalAppActive(bool active)
 	{
 		IsExternalAppActive = active;
@@ -681,16 +560,11 @@ internal partial class AppSettingsFacade
 	}
 
 	/// <summary>
-	/// Writes the user settings; Flush is the route panel's name.
+	/// Writes the user settings.
 	/// </summary>
 	public void Save()
 	{
 		AppState.AppSettings.Save();
-	}
-
-	public void Flush()
-	{
-		Save();
 	}
 
 	/// <summary>
@@ -721,20 +595,6 @@ internal partial class AppSettingsFacade
 	}
 
 	// ---- Data and chart downloads ----
-
-	/// <summary>
-	/// The download catalog (ShowDownloadCatalog); StartChartDownload and CheckForUpdate are the callers'
-	/// names.
-	/// </summary>
-	public void StartChartDownload()
-	{
-		ShowDownloadCatalog();
-	}
-
-	public void CheckForUpdate()
-	{
-		ShowDownloadCatalog();
-	}
 
 	public bool IsDownloadInProgress
 	{
@@ -801,27 +661,12 @@ internal partial class AppSettingsFacade
 
 	/// <summary>
 	/// The route, a selection or a place on the map is about to change: the info panel and
-	/// popups close. ResetMapSelection, Validate and Prepare are the callers' names.
+	/// popups close.
 	/// </summary>
 	public void PrepareRouteChange()
 	{
 		ClosePopups();
 		EndSession();
-	}
-
-	public void ResetMapSelection()
-	{
-		PrepareRouteChange();
-	}
-
-	public void Validate()
-	{
-		PrepareRouteChange();
-	}
-
-	public void Prepare()
-	{
-		PrepareRouteChange();
 	}
 
 	public void ClearTrafficFocus()
@@ -882,14 +727,6 @@ internal partial class AppSettingsFacade
 	public void Launch(string target)
 	{
 		Platform.Instance.RunExternalProcess(target, "");
-	}
-
-	/// <summary>
-	/// Drops the settings held in memory and reads them again from their file.
-	/// </summary>
-	public void Reset()
-	{
-		Reload();
 	}
 
 	/// <summary>
@@ -983,15 +820,6 @@ internal partial class AppSettingsFacade
 	/// A download's progress window while one shows (set by whoever opens it).
 	/// </summary>
 	public FormBase ProgressWindow { get; set; }
-
-	/// <summary>
-	/// The ADS-B receiver setup (ShowSetupDialog: the menu item's label is the setup form's
-	/// title).
-	/// </summary>
-	public void ShowServicePanel(IForm owner)
-	{
-		ShowSetupDialog(owner);
-	}
 
 	/// <summary>
 	/// The transceiver's settings, offered only with a SkyGuard transceiver (the transponder

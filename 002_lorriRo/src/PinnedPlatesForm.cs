@@ -133,7 +133,7 @@ internal class PinnedPlatesForm : FormBase
 		}
 
 		AppServices.AppSettings.ClosePopups();
-		AppServices.AppSettings.ResetMapSelection();
+		AppServices.AppSettings.PrepareRouteChange();
 		AppState.MainForm.CenterAndMaximizeChildForm(this);
 
 		// Without an active plan, a new one is created and seeded with the guessed departure

@@ -422,7 +422,7 @@ internal partial class RoutePanel : FormBase
         }
         // The form closes before the chart is opened.
         Close();
-        AppServices.AppSettings.OpenChart(chartFile.Airport, chartFile.ChartType, chartFile, true, true);
+        AppServices.AppSettings.ShowChart(chartFile.Airport, chartFile.ChartType, chartFile, true, true);
     }
 
     private void ClearPinnedPlates(ControlBase control, Point point)

@@ -268,7 +268,7 @@ partial class RoutePanel : FormBase
 
 	void SetWaypointLocation(lorriRo.Coordinate pointOfInput, Point pointOfPopup, Waypoint waypoint)
 		{
-		AppServices.AppSettings.SetLocation(AppState.MainForm, SystemInitializer.Instance.AdsbHardware, waypoint.Location);
+		AppServices.AppSettings.ShowWeatherBriefing(AppState.MainForm, SystemInitializer.Instance.AdsbHardware, waypoint.Location);
 		}
 
 	public void CommitWaypointAndClose(lorriRo.Coordinate pointOfInput, Point pointOfPopup, Waypoint waypointSelected)
@@ -276,7 +276,7 @@ partial class RoutePanel : FormBase
 		// A commit failure is logged and the panel stays open.
 		try
 			{
-			AppServices.AppSettings.CommitWaypoint(waypointSelected.Location, waypointSelected, false);
+			AppServices.AppSettings.ShowLocation(waypointSelected.Location, waypointSelected, false);
 			Close();
 			}
 		catch (Exception e)

@@ -428,7 +428,7 @@ partial class RoutePanel : FormBase
 			wdDatabase.SetQueryMinutesAheadToDefault ( bIncrement );
 		}
 
-		AppServices.AppSettings.Flush();
+		AppServices.AppSettings.Save();
 		AppServices.AppSettings.Refresh();
 		AppState.MainForm.CenterAndMaximizeChildForm( this );
 

@@ -82,7 +82,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
     {
         // Settings are prepared before the form is built, because the constructor's layout reads
         // app state.
-        AppServices.AppSettings.Prepare();
+        AppServices.AppSettings.PrepareRouteChange();
         // With a manual forecast time, the dialog opens on the TAF tab: this key matches the TAF
         // tab's text, and CreateTab activates the tab whose text equals SelectedKey.
         if (Weather.IsManualForecastTime) SelectedKey = StringTable.Lookup(169193);

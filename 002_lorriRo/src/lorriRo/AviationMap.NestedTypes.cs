@@ -791,7 +791,7 @@ namespace lorriRo
                 // Centering is skipped while a modal form is open. The location is dropped, not
                 // retried.
                 if (FormBase.ActiveModalForm == null)
-                    AppServices.AppSettings.CenterMap(location, context, true);
+                    AppServices.AppSettings.ShowOnMap(location, context, true);
             }
         }
     }

@@ -377,7 +377,7 @@ namespace lorriRo
 
         private static void ShowChartFromFileSet(Coordinate coord, Point point, Charts.FileSet chart)
         {
-            AppServices.AppSettings.DetectFavoriteFolder(chart.Airport, chart.ChartType, chart, false, false);
+            AppServices.AppSettings.ShowChart(chart.Airport, chart.ChartType, chart, false, false);
         }
         #endregion
 

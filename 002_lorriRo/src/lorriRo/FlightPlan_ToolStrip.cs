@@ -62,7 +62,7 @@ namespace lorriRo
 
         private static void OpenCustomLocation(Coordinate coord, Point point, CustomLocation airport)
         {
-            AppServices.AppSettings.AddCustomWaypoint(AppState.MainForm, coord, airport, null, false);
+            AppServices.AppSettings.ShowCustomLocationEditor(AppState.MainForm, coord, airport, null, false);
         }
 
         private static void RemoveMarkerAtPoint(Coordinate coord, Point point, lorriRo.MapLayers.Marker mark)
@@ -238,12 +238,12 @@ namespace lorriRo
 
         public static void _ShowQuickView(Coordinate coord, Point point, bool isOnRouteLine)
         {
-            AppServices.AppSettings.ShowQuickView(coord, null, isOnRouteLine);
+            AppServices.AppSettings.ShowLocation(coord, null, isOnRouteLine);
         }
 
         private static void ResetRouteView(PopupMenu menu)
         {
-            AppServices.AppSettings.ResetQuickView();
+            AppServices.AppSettings.EndSession();
         }
 
         //============================================================================

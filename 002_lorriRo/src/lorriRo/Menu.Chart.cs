@@ -188,7 +188,7 @@ namespace lorriRo
                 // Only the first chart of the list is pinned and opened.
                 FileSet chart = charts[0];
                 AppState.ActiveFlightPlan.SetPlatePinning(true, chart, false, true);
-                AppServices.AppSettings.ShowChartBrowser(chart.Airport, chart.ChartType, chart, false, true);
+                AppServices.AppSettings.ShowChart(chart.Airport, chart.ChartType, chart, false, true);
             }
 
             // -------------------------------------------------------------------------
@@ -245,7 +245,7 @@ namespace lorriRo
             public static void _ShowPlateBrowser(Coordinate clickCoord, Point clickPoint,
                                                  object ignore)
             {
-                AppServices.AppSettings.ShowChartBrowser(Airport.Header.Null, Charts.Type.Unknown, null, false, false);
+                AppServices.AppSettings.ShowChart(Airport.Header.Null, Charts.Type.Unknown, null, false, false);
             }
 
             public static void SearchForAirport(Coordinate clickCoord, Point clickPoint,

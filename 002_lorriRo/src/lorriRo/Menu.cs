@@ -146,7 +146,7 @@ namespace lorriRo
                 // When the setting is on and a chart is already open, the new airport opens
                 // straight to the same chart type and the plate selection menu is skipped.
                 if (AppServices.AppSettings.KeepChartTypeForNewAirport && GeorefPlateLayer.ActiveLayer != null && GeorefPlateLayer.ActiveLayer.CurrentChart != null)
-                    AppServices.AppSettings.SetMapModeToPlateChart(airport, GeorefPlateLayer.ActiveLayer.CurrentChart.ChartType, null, false, false);
+                    AppServices.AppSettings.ShowChart(airport, GeorefPlateLayer.ActiveLayer.CurrentChart.ChartType, null, false, false);
                 else
                     SelectPlatesForAirport_View(airport.Location, point, airport);
             }
@@ -355,7 +355,7 @@ namespace lorriRo
 
                 // The map mode change is posted to the main thread and runs after this method has
                 // returned.
-                Platform.Instance.OnMainThreadAsync(() => AppServices.AppSettings.SetMapModeToPlateChart(selParams.Airport, selParams.ChartType, selParams.Chart, true, true));
+                Platform.Instance.OnMainThreadAsync(() => AppServices.AppSettings.ShowChart(selParams.Airport, selParams.ChartType, selParams.Chart, true, true));
             }
 
             #region Charts Legends

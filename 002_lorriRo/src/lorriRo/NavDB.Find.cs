@@ -421,7 +421,7 @@ namespace lorriRo
 					var airSelResult = selResult as Airport.SearchResult;
 					if (airSelResult != null)
 					{
-						AppServices.AppSettings.ShowAirport(airSelResult.Airport);
+						AppServices.AppSettings.OpenAirportInfo(airSelResult.Airport);
 						return;
 					}
 

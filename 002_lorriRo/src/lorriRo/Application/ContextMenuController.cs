@@ -564,7 +564,7 @@ namespace lorriRo.Application
 
         private void Menu_MoreOptions(Coordinate coord, Point point, object tag)
         {
-            AppServices.AppSettings.ShowMoreOptions(coord, null, false);
+            AppServices.AppSettings.ShowLocation(coord, null, false);
         }
 
         private static void Popup_Closed(object sender, EventArgs e)
@@ -1280,7 +1280,7 @@ namespace lorriRo.Application
 
         private void Menu_WhatsHere(Coordinate c, Point p, object tag)
         {
-            AppServices.AppSettings.ShowWhatsHere(AppState.MainForm, SystemInitializer.Instance.AdsbHardware, c);
+            AppServices.AppSettings.ShowWeatherBriefing(AppState.MainForm, SystemInitializer.Instance.AdsbHardware, c);
         }
 
         private void Obstruction_List_Details(Coordinate c, Point p, object tag)

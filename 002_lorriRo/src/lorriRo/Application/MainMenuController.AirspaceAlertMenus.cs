@@ -173,7 +173,7 @@ namespace lorriRo.Application
         static void ResetGlobalCache(Coordinate coord, Point point, object tag)
         {
             // This resets the global settings cache only. No menu is reopened afterwards.
-            Globals.AppSettings.Reset();
+            Globals.AppSettings.Reload();
         }
 
         static void ShowAirspaceAlertsMenuFromPopup(Coordinate coord, Point point, bool isEnabled)

@@ -154,7 +154,7 @@ namespace lorriRo.Application
 					Globals.AppSettings.CloseTripReport();
 					System.Threading.Thread.Sleep(70);
 				}
-				Globals.AppSettings.PrepareExternalLaunch();
+				Globals.AppSettings.ClosePopups();
 				Globals.AppSettings.SetExternalAppActive(true);
 				// Any open PDF form is closed before the external viewer is launched.
 				if (Globals.AppSettings.PdfForm != null)
@@ -202,7 +202,7 @@ namespace lorriRo.Application
 					iMessageBox.ShowModal(null,  "ChecK For Updates is not implemented on this platform.", "Not Available", iMessageBox.Buttons.OK);
 					return;
 				}
-				Globals.AppSettings.CheckForUpdate();
+				Globals.AppSettings.ShowDownloadCatalog();
 			}
 			catch (Exception exc)
 			{
@@ -220,7 +220,7 @@ namespace lorriRo.Application
 			// Airports open through their own view; any other match is shown at its location.
 			if (result is Airport.SearchResult ap)
 			{
-				Globals.AppSettings.ShowAirport(ap.Airport);
+				Globals.AppSettings.OpenAirportInfo(ap.Airport);
 			}
 			else
 			{
@@ -315,7 +315,7 @@ namespace lorriRo.Application
 		}
 		static void OpenNewLocationDialog(Coordinate coord, Point point, object tag)
 		{
-			Globals.AppSettings.ShowEditLocation(AppContext.MainForm, AppContext.StateStore.CurrentLocation, null, null, false);
+			Globals.AppSettings.ShowCustomLocationEditor(AppContext.MainForm, AppContext.StateStore.CurrentLocation, null, null, false);
 		}
 
 		static void ShowGroupMenu(Coordinate coord, Point point, object tag)

@@ -43,7 +43,7 @@ public partial class MainMenuController
             // The default group and the example group are never offered the name prompt.
             if (group != Group.Default && group.Name != Group.ExampleGroupName)
             {
-               string s = AppServices.AppSettings.ShowTextInput(null, iApp.EnterNewCustomLocationsGroupName,
+               string s = AppServices.AppSettings.PromptForText(null, iApp.EnterNewCustomLocationsGroupName,
                   iApp.RenameCustomLocationsGroupPrompt, group.Name);
 
                if (Group.IsValidName(s))

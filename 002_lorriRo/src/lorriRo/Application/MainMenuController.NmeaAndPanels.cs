@@ -122,7 +122,7 @@ namespace lorriRo.Application
 
         private static void OpenServicePanel(Coordinate coord, System.Drawing.Point point, object tag)
         {
-            AppServices.AppSettings.ShowServicePanel(AppState.MainForm);
+            AppServices.AppSettings.ShowSetupDialog(AppState.MainForm);
         }
 
         private static void OpenNamedPanel(Coordinate coord, System.Drawing.Point point, object tag)

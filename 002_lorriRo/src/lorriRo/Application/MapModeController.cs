@@ -103,7 +103,7 @@ namespace lorriRo.Application
 				return;
 
 			AviationMap me = AviationMap.Instance;
-			AppServices.AppSettings.Validate();
+			AppServices.AppSettings.PrepareRouteChange();
 			AviationMap.MeasureTool.Instance.IsVisible = false;
 
 			// While instruments are being edited, entering or leaving the instrument panel is

@@ -345,7 +345,7 @@ namespace lorriRo.MapControls
             switch (radio)
             {
                 case 0:
-                    string str = AppServices.AppSettings.OnShowPromptInput(null, "Altimeter Setting", "Shows the current altimeter setting.\n\nThe shift's for float values.\n\nThe number should be in the range\n28.00 - 32.00 inHg", AppState.AppSettings.AltSetting, true, false, 2, 5, false);
+                    string str = AppServices.AppSettings.PromptForText(null, "Altimeter Setting", "Shows the current altimeter setting.\n\nThe shift's for float values.\n\nThe number should be in the range\n28.00 - 32.00 inHg", AppState.AppSettings.AltSetting, true, false, 2, 5, false);
                     switch (string.IsNullOrEmpty(str) ? 1 : 0)
                     {
                         case 0:

@@ -54,7 +54,7 @@ namespace lorriRo.MapControls
         {
             base.OnClick(reason, mapControl, x, y);
 
-            AppServices.AppSettings.OnShowButtonMenu(null, AppState.AircraftStatus.Location, null, null, false);
+            AppServices.AppSettings.ShowCustomLocationEditor(null, AppState.AircraftStatus.Location, null, null, false);
         }
     }
 }

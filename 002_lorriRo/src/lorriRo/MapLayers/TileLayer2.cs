@@ -1501,7 +1501,7 @@ namespace lorriRo.MapLayers
 			if(iMessageBox.ShowModal(null, StringTable.Lookup(240903) + AviationMap.Instance.Mode.ModeName + StringTable.Lookup(241000),
 				StringTable.Lookup(241077), iMessageBox.Buttons.YesNo, StringTable.Lookup(56695), StringTable.Lookup(2132)) == iDialogResult.Yes)
 			{
-				AppServices.AppSettings.StartChartDownload();
+				AppServices.AppSettings.ShowDownloadCatalog();
 			}
 		}
 
@@ -1806,7 +1806,7 @@ namespace lorriRo.MapLayers
 				if(iMessageBox.ShowModal(null, StringTable.Lookup(240703) + GetModeDisplayNameSafe() + StringTable.Lookup(240745),
 					StringTable.Lookup(240784), iMessageBox.Buttons.YesNo, StringTable.Lookup(56695), StringTable.Lookup(56644)) == iDialogResult.Yes)
 				{
-					AppServices.AppSettings.StartChartDownload();
+					AppServices.AppSettings.ShowDownloadCatalog();
 				}
 			}
 			finally { AppState.IsRunning = false; }
