@@ -617,7 +617,7 @@ internal class AdsbStatusForm : FormBase
         // Closes this form before the settings window opens, so the status form does not stay open
         // underneath it.
         Close();
-        AppServices.AppSettings.Show(AppState.MainForm);
+        AppServices.AppSettings.ShowAdsbSettingsForm(AppState.MainForm);
     }
 
     private void SelectDeviceClicked(Coordinate point, System.Drawing.Point ev, object data)

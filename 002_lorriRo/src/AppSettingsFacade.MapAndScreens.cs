@@ -472,7 +472,7 @@ internal partial class AppSettingsFacade
 	/// <summary>
 	/// The settings of the ADS-B receiver (AdsbSettingsForm).
 	/// </summary>
-	public void Show(IForm owner)
+	public void ShowAdsbSettingsForm(IForm owner)
 	{
 		new AdsbSettingsForm(owner ?? Owner).Show();
 	}
@@ -829,15 +829,6 @@ internal partial class AppSettingsFacade
 	{
 		Log.Info("ShowSettings {0}", reason);
 		ShowTransceiverControlPanel(Owner);
-	}
-
-	/// <summary>
-	/// The setup menu's ADS-B device item (its label names the chosen Wi-Fi brand): the ADS-B
-	/// settings (AdsbSettingsForm).
-	/// </summary>
-	public void ShowOperations(IForm owner)
-	{
-		Show(owner);
 	}
 
 	/// <summary>

@@ -190,7 +190,7 @@ namespace lorriRo.Application
 		}
 		static void RunFcaAction(Coordinate coord, Point point, object tag)
 		{
-			Globals.AppSettings.ShowOperations(AppContext.MainForm);
+			Globals.AppSettings.ShowAdsbSettingsForm(AppContext.MainForm);
 		}
 
 		public static void Select_CheckForUpdates(Coordinate coord, Point point, object tag)
