@@ -198,8 +198,7 @@ internal partial class AppSettingsFacade
 	// ---- Opacity of a layer (OpacityForm) ----
 
 	/// <summary>
-	/// Opens the opacity slider for a layer; ConfigureOverlayLayer and ShowControl are the
-	/// callers' names.
+	/// Opens the opacity slider for a layer.
 	/// </summary>
 	public void ConfigureOverlayLayer(IHasOpacity layer)
 	{
@@ -255,11 +254,6 @@ internal partial class AppSettingsFacade
 			AppState.AppSettings.MapAirspaceOpacity256 = layer.AlphaFactor;
 			AppState.AppSettings.Save();
 		}
-	}
-
-	public void ShowControl(IHasOpacity control)
-	{
-		OpacityForm.ShowFor(control);
 	}
 
 	/// <summary>
@@ -581,7 +575,7 @@ internal partial class AppSettingsFacade
 	/// The map's navigation button (btnNav, MapOverlayManager.ProcessMapAction, which updates the
 	/// overlays after it): the route panel (RoutePanel) with the active plan's route.
 	/// </summary>
-	public void ApplyPendingChanges()
+	public void ShowRoutePanel()
 	{
 		RoutePanel.Create(Owner).ShowAndGetResult();
 	}

@@ -442,7 +442,7 @@ internal partial class MapOverlayManager
 
     void RunDeferredAction(lorriRo.MapControl sender)
     {
-        Platform.Instance.ExecuteOnNextTick(AppServices.AppSettings.ApplyPendingChanges);
+        Platform.Instance.ExecuteOnNextTick(AppServices.AppSettings.ShowRoutePanel);
     }
     #endregion
 }

@@ -385,7 +385,7 @@ internal partial class MapOverlayManager
         PendingScrollX = 0;
         PendingRedrawCount = 0;
         AppSettingsFacade settings = AppServices.AppSettings;
-        settings.ApplyPendingChanges();
+        settings.ShowRoutePanel();
         UpdateMapOverlays();
     }
 

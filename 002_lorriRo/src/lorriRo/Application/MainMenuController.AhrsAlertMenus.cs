@@ -377,7 +377,7 @@ namespace lorriRo.Application
         public static void SettingsMenu_ElevationHighlightsOpacity(Coordinate clickCoord, System.Drawing.Point clickpoint, object tag)
         {
             var opacityControl = new MapOpacityControl();
-            Globals.AppSettings.ShowControl(opacityControl);
+            Globals.AppSettings.ConfigureOverlayLayer(opacityControl);
         }
     }
 }
