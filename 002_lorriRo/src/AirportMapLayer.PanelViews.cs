@@ -504,7 +504,7 @@ internal partial class AirportMapLayer : FormBase
             if (updateButton == null)
                 return;
 
-            bool updating = AppState.MapEventRouter.IsUpdating();
+            bool updating = AppState.MapEventRouter.IsBackgroundUpdateRunning;
             bool canUpdate = AppState.MapEventRouter.CanUpdate();
             // This works out to canUpdate or updating, so the button stays enabled during an
             // update as well as when one can start.

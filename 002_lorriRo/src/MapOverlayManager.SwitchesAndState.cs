@@ -180,11 +180,6 @@ internal partial class MapOverlayManager
 		return !ValidateDataFiles();
 	}
 
-	public bool IsUpdating()
-	{
-		return IsBackgroundUpdateRunning;
-	}
-
 	public bool CanUpdate()
 	{
 		return !IsBackgroundUpdateRunning && AppServices.IsWebAccessAllowed;
@@ -203,11 +198,6 @@ internal partial class MapOverlayManager
 	}
 
 	// ---- Map state ----
-
-	public bool IsDemoFlightActive
-	{
-		get { return IsDemoMode; }
-	}
 
 	public int GetScale()
 	{
@@ -343,11 +333,6 @@ internal partial class MapOverlayManager
 	public GpsView Gps
 	{
 		get { return gpsView; }
-	}
-
-	public lorriRo.Data.AircraftState UserAircraft
-	{
-		get { return AppState.AircraftStatus; }
 	}
 
 	/// <summary>

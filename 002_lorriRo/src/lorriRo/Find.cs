@@ -49,7 +49,7 @@ namespace lorriRo
 
                     // Even when fixes are hidden, the search still runs if a user aircraft exists,
                     // so a fix sitting exactly at the aircraft position can still be reported.
-                    var skipFixes = !showFixes && AppState.MapEventRouter.UserAircraft == null;
+                    var skipFixes = !showFixes && AppState.AircraftStatus == null;
                     if (!skipFixes)
                     {
                         // The third argument is a result count, not a distance: only one fix is
@@ -61,14 +61,14 @@ namespace lorriRo
 
                         var fixList = FixesByLocation(geoPoint, pixelBuffer, searchRadius);
                         var includeFocus = true;
-                        if (AppState.MapEventRouter.UserAircraft != null)
+                        if (AppState.AircraftStatus != null)
                         {
                             foreach (var searchItem in fixList)
                             {
                                 // Only an exact coordinate match with the aircraft location
                                 // counts; the first such fix is added and the rest of the fix list
                                 // is then dropped.
-                                if (searchItem.ObjectLocation == AppState.MapEventRouter.UserAircraft.Location)
+                                if (searchItem.ObjectLocation == AppState.AircraftStatus.Location)
                                 {
                                     includeFocus = false;
                                     resultList.Add(searchItem);

@@ -292,7 +292,7 @@ namespace lorriRo.Application
 			main_menu.AddItem(StringLookup.Lookup(172854), main_menu.ForwardImgPath, new PopupMenu.MenuItemSelectedDelegate(OpenServicePanel));
 			// The label and icon switch to match whether a demo flight is running, so the same
 			// item starts or stops it.
-			main_menu.AddItem(StringLookup.Lookup(AppContext.MapEventRouter.IsDemoFlightActive ? 228055 : 228033), Constants.ImagesDir + StringLookup.Lookup(AppContext.MapEventRouter.IsDemoFlightActive ? 49304 : 229166), new PopupMenu.MenuItemSelectedDelegate(ToggleDemoFlight));
+			main_menu.AddItem(StringLookup.Lookup(MapOverlayManager.IsDemoMode ? 228055 : 228033), Constants.ImagesDir + StringLookup.Lookup(MapOverlayManager.IsDemoMode ? 49304 : 229166), new PopupMenu.MenuItemSelectedDelegate(ToggleDemoFlight));
 			main_menu.Show(new Action<Point>(OpenPopupMenu));
 		}
 
