@@ -19,17 +19,17 @@ internal partial class ComponentCatalog : FormBase
         int count = 0;
         BytesRead = 0L;
         DownloadedBytes = 0L;
-        StartTicks = 0L;
+        BytesToDownload = 0L;
         // BeginUpdate and EndUpdate bracket the size computation; the finally block guarantees EndUpdate runs even if
         // UpdateStateMaps or ComputeDownloadSizes throws.
         BeginUpdate();
         try
         {
             Route.UpdateStateMaps();
-            Route.ComputeDownloadSizes(ref count, ref StartTicks, ref BytesRead, ref DownloadedBytes);
+            Route.ComputeDownloadSizes(ref count, ref BytesToDownload, ref BytesRead, ref DownloadedBytes);
             // Zero bytes left to fetch means nothing is pending, so the complete marker is
             // written.
-            if (StartTicks == 0L)
+            if (BytesToDownload == 0L)
             {
                 DataUpdateManager.WriteCompleteMarker();
             }
@@ -48,14 +48,14 @@ internal partial class ComponentCatalog : FormBase
                 ApplyStateColor(entry, true, false);
             }
         }
-        ElapsedTicks = ComputeAvailableSpace() - StartTicks;
+        FreeBytes = ComputeAvailableSpace() - BytesToDownload;
         long readSize = BytesRead >> 10;
-        // Shift binds looser than subtraction, so this is (BytesRead - StartTicks) >> 10, e.g. (5
+        // Shift binds looser than subtraction, so this is (BytesRead - BytesToDownload) >> 10, e.g. (5
         // MiB - 1 MiB) >> 10 = 4096.
-        long pendingSize = BytesRead - StartTicks >> 10;
+        long pendingSize = BytesRead - BytesToDownload >> 10;
         long downloadedSize = DownloadedBytes >> 10;
-        long freeSize = ElapsedTicks >> 10;
-        long startSize = StartTicks >> 10;
+        long freeSize = FreeBytes >> 10;
+        long startSize = BytesToDownload >> 10;
         // The overlay shows only when nothing is pending or downloaded.
         bool visible = pendingSize + downloadedSize <= 0;
         Overlay.Visible = visible;

@@ -13,13 +13,13 @@ internal partial class ComponentCatalog : FormBase
 {
 	private void ShowDownloadPrompt(ControlBase sender, Point location)
 	{
-		// The prompt appears only while ElapsedTicks is at most 1000. A Yes answer stops here and
+		// The prompt appears only while FreeBytes is at most 1000. A Yes answer stops here and
 		// leaves the view unchanged.
-		if (this.ElapsedTicks <= 1000L)
+		if (this.FreeBytes <= 1000L)
 		{
 			// Shifting right by 10 turns bytes into KiB before formatting.
-			string startSizeText = this.FormatSize(this.StartTicks >> 10);
-			string totalSizeText = this.FormatSize((this.ElapsedTicks + this.StartTicks) >> 10);
+			string startSizeText = this.FormatSize(this.BytesToDownload >> 10);
+			string totalSizeText = this.FormatSize((this.FreeBytes + this.BytesToDownload) >> 10);
 			string downloadedText = this.FormatSize(this.DownloadedBytes >> 10);
 			string downloadedNote = "";
 			// Extra wording about downloaded data appears only above 10 MiB.
@@ -70,9 +70,9 @@ internal partial class ComponentCatalog : FormBase
 		this.StatusNotifier.RequestRender(StringTable.Lookup(181428));
 		// All three tick markers start from the same moment, so the first speed and ETA intervals
 		// are measured from the start.
-		this.pageIndex = Environment.TickCount;
-		this.lastProgressTicks = this.pageIndex;
-		this.lastReportTicks = this.pageIndex;
+		this.updateStartTicks = Environment.TickCount;
+		this.lastProgressTicks = this.updateStartTicks;
+		this.lastReportTicks = this.updateStartTicks;
 		this.averageSpeed = 0.0;
 		// Set before the worker thread starts, so the refresh runs with matching enabled.
 		lorriRo.NavDB.StaticString.EnableMatching(true);
@@ -299,7 +299,7 @@ internal partial class ComponentCatalog : FormBase
 		}
 		this.Route.Refresh();
 		this.Reset();
-		Log.Info(StringTable.Lookup(180487), new object[] { this.BytesRead, this.DownloadedBytes, this.ElapsedTicks });
+		Log.Info(StringTable.Lookup(180487), new object[] { this.BytesRead, this.DownloadedBytes, this.FreeBytes });
 		this.StatusNotifier.RequestRender(StringTable.Lookup(180548));
 	}
 
@@ -323,7 +323,7 @@ internal partial class ComponentCatalog : FormBase
 
 	private long ComputeAvailableSpace()
 	{
-		long netBytes = this.DownloadedBytes + this.BytesRead - this.StartTicks;
+		long netBytes = this.DownloadedBytes + this.BytesRead - this.BytesToDownload;
 		// 16 GiB less the net bytes in play, less a 40 MiB reserve. For example, 1 GiB net leaves
 		// 17179869184 - 1073741824 - 41943040 = 16064184320 bytes.
 		return 17179869184L - netBytes - 41943040L;
@@ -388,7 +388,7 @@ internal partial class ComponentCatalog : FormBase
 			int percent = (int)(this.Session.Context.SessionBytes * 100L / this.Session.Context.CurrentGroupSize);
 			this.secondaryProgress.Percent = lorriRo.MathUtil.Clamp(percent, 0, 99);
 		}
-		int elapsedMs = tickCount - this.pageIndex;
+		int elapsedMs = tickCount - this.updateStartTicks;
 		// averageSpeed is in bytes per second, and this converts it to thousands per second for
 		// display.
 		int speedK = (int)Math.Round(this.averageSpeed * 0.001);

@@ -93,7 +93,7 @@ internal partial class ComponentCatalog : FormBase
 	protected ComponentTraversal Route;
 	SessionState Session;
 	long lastSampleBytes = -1;
-	int pageIndex;
+	int updateStartTicks;
 	int lastProgressTicks;
 	double averageSpeed;
 	lorriRo.Forms.ToggleState toggleState = lorriRo.Forms.ToggleState.Any;
@@ -115,8 +115,8 @@ internal partial class ComponentCatalog : FormBase
 	static ThemeBrush DefaultBrush;
 	ThemeBrush backgroundBrush = ThemeBrush.GetOrCreateFromIColor(new iColor(iColors.White, iColors.Gray_Dark));
 	OutlinedLayer Overlay;
-	public long StartTicks;
-	public long ElapsedTicks;
+	public long BytesToDownload;
+	public long FreeBytes;
 	public long DownloadedBytes;
 	public long BytesRead;
 	int corruptedFileCount = 0;
