@@ -139,7 +139,7 @@ internal partial class AirportMapLayer : FormBase
                     for (int end = 0; end < 2; end++)
                     {
                         Point p = picture.Runways[i][end];
-                        BitmapFont.FontRenderer.DrawTextFlagged(picture.EndIds[i][end], FontScaling.Font11Regular, bitmap, (Color)iColors.Black, p.X, p.Y, true, 1f);
+                        BitmapFont.FontRenderer.DrawTextFlagged(picture.EndIds[i][end], FontScaling.Font11Regular, bitmap, iColors.Black, p.X, p.Y, true, 1f);
                     }
                 }
             }

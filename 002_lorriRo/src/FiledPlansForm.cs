@@ -215,7 +215,7 @@ internal class FiledPlansForm : FormBase
     // just before.
     if (this.planList.items.Count != 0)
       return;
-    iMessageBox.ShowModal((IForm) this.Owner, StringTable.Lookup(237142), StringTable.Lookup(237202), iMessageBox.Buttons.OK);
+    iMessageBox.ShowModal(this.Owner, StringTable.Lookup(237142), StringTable.Lookup(237202), iMessageBox.Buttons.OK);
     this.DialogResultValue = iDialogResult.Cancel;
   }
 

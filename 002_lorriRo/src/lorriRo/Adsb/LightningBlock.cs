@@ -43,7 +43,7 @@ namespace lorriRo.Adsb
             var strikes = accumulatedStrikeCountPlus1 & 127;
             if (strikes >= 7) strikes = 6;
             if (accumulatedStrikeCountPlus1 >= 128)
-                return (byte)(128 | (int)strikes);
+                return (byte)(128 | strikes);
             return (byte)strikes;
         }
         public int StrikesIndex(int index)

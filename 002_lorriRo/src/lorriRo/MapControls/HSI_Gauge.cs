@@ -294,7 +294,7 @@ namespace lorriRo.MapControls
 
 		        // Signed deviation, e.g. 1.5 NM on Large is round(33) = 33 px. The clamp stops a
 		        // large error from pushing the bar outside the dial.
-		        int gpos = (int)Math.Round(s_Settings.CourseBarScale * (double)distance.InNauticalMiles);
+		        int gpos = (int)Math.Round(s_Settings.CourseBarScale * distance.InNauticalMiles);
 
 		        gpos = MathUtil.Clamp(gpos, -s_Settings.CourseBarMaxShift, s_Settings.CourseBarMaxShift);
 

@@ -791,10 +791,10 @@ namespace lorriRo.MapControls
 							// Centre the value horizontally, with a 3 px nudge to the left. The
 							// subtext follows 1 px after the value. The vertical position starts
 							// below the 14 px label strip.
-							lastValueLocation.X = -3 + Math.Max(0, (int) (fullWidth - textSize.Width) / 2);
+							lastValueLocation.X = -3 + Math.Max(0, (fullWidth - textSize.Width) / 2);
 							lastTextLocation.X = lastValueLocation.X + valueSize.Width + 1;
-							lastValueLocation.Y = smallTextLeftPixel + Math.Max(14, 14 + (int) (halfHeight - textSize.Height) / 2);
-							lastTextLocation.Y = Math.Max(14, 14 + (int) (halfHeight - textSize2.Height) / 2);
+							lastValueLocation.Y = smallTextLeftPixel + Math.Max(14, 14 + (halfHeight - textSize.Height) / 2);
+							lastTextLocation.Y = Math.Max(14, 14 + (halfHeight - textSize2.Height) / 2);
 
 						} while (false);
 					}

@@ -328,8 +328,8 @@ namespace lorriRo.MapLayers
 						scaledWidth = style.Transform(scaledWidth);
 					// Clamp the scaled width between style.Priority as the lower bound and
 					// style.Width as the upper bound, then round it for the pen.
-					float clampedWidth = (float)System.Math.Max(scaledWidth, style.Priority);
-					clampedWidth = (float)System.Math.Min(clampedWidth, style.Width);
+					float clampedWidth = System.Math.Max(scaledWidth, style.Priority);
+					clampedWidth = System.Math.Min(clampedWidth, style.Width);
 					style.Layer = (int)System.Math.Round(clampedWidth);
 					style.Pen.Width = (float)System.Math.Round(clampedWidth);
 				}

@@ -242,7 +242,7 @@ namespace lorriRo.Vision3D
                     newVertexCount = VertexCount + count;
                 }
 
-                var totalCegBytes = (uint) (count * VertexByteSize);
+                var totalCegBytes = count * VertexByteSize;
                 IntPtr result = new IntPtr(CopyPtr);
                 CopyPtr += (int) totalCegBytes;
                 VertexCount += count;
@@ -272,9 +272,9 @@ namespace lorriRo.Vision3D
                 }
                 var num = startIndex * VertexByteSize;
                 IntPtr srcPtr = new IntPtr(swapNativePtr + num);
-                var src = (ushort*) (void*) (IntPtr) srcPtr;
+                var src = (ushort*) (void*) srcPtr;
                 IntPtr dstPtr = new IntPtr(CopyPtr);
-                var dst = (ushort*) (void*) (IntPtr) dstPtr;
+                var dst = (ushort*) (void*) dstPtr;
                 var result = 0;
                 while (result < count)
                 {
@@ -285,7 +285,7 @@ namespace lorriRo.Vision3D
                     result++;
                 }
 
-                num = (uint) (count * VertexByteSize);
+                num = count * VertexByteSize;
                 CopyPtr += (int) num;
                 VertexCount += count;
                 return countAfterStart;
@@ -315,7 +315,7 @@ namespace lorriRo.Vision3D
                     newVertexCount = VertexCount + vertCount;
                 }
 
-                var totalBytes = (uint) (vertCount * VertexByteSize);
+                var totalBytes = vertCount * VertexByteSize;
                 IntPtr ptr = new IntPtr(CopyPtr);
                 Platform.Instance.MemoryCopy(ptr, srcPtr, totalBytes);
                 CopyPtr += (int) totalBytes;

@@ -325,7 +325,7 @@ namespace lorriRo.Vision3D
             {
                 if (ctd == null)
                 {
-                    var c = Terrain3D.GetElevation_16((Coordinate) part.Points[0]);
+                    var c = Terrain3D.GetElevation_16(part.Points[0]);
                     // Terrain values outside -1400 to 30000 ft are treated as 0 so that shapes are
                     // not placed at extreme heights.
                     if (c.Feet > 30_000 || c.Feet < -1400)
@@ -336,7 +336,7 @@ namespace lorriRo.Vision3D
                     yield return (short) c.Feet;
                     for (int i = 1; i < pointCount; i++)
                     {
-                        var v = Terrain3D.GetElevation_16((Coordinate) part.Points[i]);
+                        var v = Terrain3D.GetElevation_16(part.Points[i]);
                         
                         if (v.Feet > 30_000 || v.Feet < -1400)
                         {
@@ -875,7 +875,7 @@ namespace lorriRo.Vision3D
                 foreach (var elev in CompressedTriangulationData.GetElevations(cor, ctd, part))
                 {
                     Vector3 worldXYZ;
-                    var thisCoordGeo = (Coordinate) part.Points[ctr++];
+                    var thisCoordGeo = part.Points[ctr++];
                     worldXYZ = terrain.GetPos3D_GroundPrecise(thisCoordGeo, elev);
                     reusableTransformedPoints.Add(worldXYZ);
                 }

@@ -315,14 +315,14 @@ namespace lorriRo.Adsb.Messages
         {
             // This is a signed 16-bit value in 5 ft steps. For example, 0xFFFF reads as -5 ft.
             short altitudeUnits = (short)((int)bytes[1] << 8 | (int)bytes[2]);
-            OwnshipReport.Current.Altitude = Altitude.FromFeet((int)(altitudeUnits * 5));
+            OwnshipReport.Current.Altitude = Altitude.FromFeet(altitudeUnits * 5);
             return OwnshipReport.Current;
         }
         public static OwnshipReport Deserialize(byte[] bytes)
         {
             // The heading type comes from the low two bits of byte 12. The high nibble of that
             // byte belongs to the altitude field.
-            HeadingType headingType = (HeadingType)((int)(bytes[12] & 15) & 3);
+            HeadingType headingType = (HeadingType)((bytes[12] & 15) & 3);
             OwnshipReport.Current.DecodedTime = Time.ApplicationTime;
             uint rawLatitude = 0U;
             // Sign-extends the 24-bit two's-complement field to 32 bits before the signed cast.
