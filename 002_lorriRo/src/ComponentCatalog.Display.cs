@@ -399,10 +399,9 @@ internal partial class ComponentCatalog : FormBase
                 // cleared entries.
                 string[] files = FileResource.OtherCorruptedDataFiles.ToArray();
                 FileResource.OtherCorruptedDataFiles.Clear();
-                string[] pending = files;
-                for (int j = 0; j < pending.Length; j++)
+                for (int j = 0; j < files.Length; j++)
                 {
-                    string text = pending[j];
+                    string text = files[j];
                     if (Paths.FileExists(text))
                     {
                         Log.Warn(StringTable.Lookup(181246), text);

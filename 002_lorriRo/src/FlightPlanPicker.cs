@@ -415,10 +415,9 @@ internal class FlightPlanPicker : FormBase
 			// Only plans from the save folder go into planNames; externally found files are added
 			// to the list but not tracked here.
 			planNames = new List<string>(files.Length);
-			string[] planFiles = files;
-			for (int i = 0; i < planFiles.Length; i++)
+			for (int i = 0; i < files.Length; i++)
 			{
-				string text = lorriRo.Utilities.Paths.GetFileNameFromPath(planFiles[i]).Replace(StringTable.Lookup(50133), "");
+				string text = lorriRo.Utilities.Paths.GetFileNameFromPath(files[i]).Replace(StringTable.Lookup(50133), "");
 				planNames.Add(text);
 			}
 			foreach (string item in planNames)

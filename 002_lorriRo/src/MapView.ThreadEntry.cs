@@ -28,11 +28,10 @@ internal partial class MapOverlayManager
 
 	private void CommitWaypointInsertion(Coordinate coord, Point clickLoc, Waypoint currWaypoint, Action endAction)
 	{
-		Action endAct = endAction;
 
 		// The caller's end action runs before the waypoint flags are cleared and the insertion is
 		// announced.
-		endAct();
+		endAction();
 
 		if (currWaypoint.IsDirectToInsertion)
 			currWaypoint.IsDirectToInsertion = false;

@@ -157,8 +157,7 @@ internal partial class PushButton : ControlBase {
 
 	private void Border(Graphics graphics, ThemedPen pen, Rectangle rectangle)
 	{
-		ThemedPen pen2 = pen;
-		if (pen2 == null)
+		if (pen == null)
 		{
 			return;
 		}

@@ -287,11 +287,10 @@ partial class RoutePanel : FormBase
 
 	void UnassignRoutePath(lorriRo.Coordinate pointOfInput, Point pointOfPopup, ILoadedRoutePath proc)
 		{
-		ILoadedRoutePath theProcedure = proc;
 		String caller = StringTable.Lookup(137752);
 		Boolean allowDepartures = true;
 
-		theProcedure.UnAssign(caller, allowDepartures);
+		proc.UnAssign(caller, allowDepartures);
 		// Unloading this path type may leave the plan at an altitude it no longer fits, so
 		// altitude is rechecked.
 		if (proc.PathType == StringTable.Lookup(44253))

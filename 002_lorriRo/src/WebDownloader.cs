@@ -511,10 +511,9 @@ internal static class WebDownloader
 		try
 		{
 			Stream stream = webResponse.GetResponseStream();
-			Stream stream2 = stream;
-			if (stream2 != null)
+			if (stream != null)
 			{
-				return new StreamReader(stream2).ReadToEnd();
+				return new StreamReader(stream).ReadToEnd();
 			}
 		}
 		finally
