@@ -350,11 +350,10 @@ namespace lorriRo.Adsb
                             if (mt == MessageType.SkyGuardTWX)
                             {
                                 writer.Write("PACKET: ");
-                                var m = msg;
                                 i = 0;
-                                while (i < m.Length)
+                                while (i < msg.Length)
                                 {
-                                    var b = m[i];
+                                    var b = msg[i];
                                     writer.Write("0x" + b.ToString("X2"));
                                     i++;
                                 }

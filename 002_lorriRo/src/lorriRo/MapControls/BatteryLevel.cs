@@ -85,8 +85,7 @@ namespace lorriRo.MapControls
 
         private static void LoadFromFile(string dir, BatteryIcons icon, string imageName)
         {
-            string str = imageName;
-            Bitmaps.Bitbank bitbank = ImageUtility.LoadBitbankFromFile(dir + str);
+            Bitmaps.Bitbank bitbank = ImageUtility.LoadBitbankFromFile(dir + imageName);
             _batteryBitmapsBlackBG.Add(icon, bitbank);
             // Each darkened copy gets the same dimensions as its source and is stored under the
             // same icon key.

@@ -699,7 +699,6 @@ namespace lorriRo.MapLayers
 		}
 		private bool DetermineClosestLineToObject(GeoShape a, MathUtil.DistanceFromLineCalculator dfl, ref IntegerFloats.Scalar10 bestProg, ref Coordinate bestCoord)
 		{
-			MathUtil.DistanceFromLineCalculator calc = dfl;
 			bool sideState = false;
 			bool lineHit = false;
 			// Reset once per shape so the nearest crossing over all parts is kept. bestCoord is
@@ -711,19 +710,19 @@ namespace lorriRo.MapLayers
 				// Start from the last vertex so the closing edge from the last point back to the
 				// first is tested as well. This also primes sideState before the loop runs.
 				Coordinate lineStart = coordinates[coordinates.Length - 1];
-				calc.IsLineIntersection(lineStart, ref sideState);
+				dfl.IsLineIntersection(lineStart, ref sideState);
 
 				for (int coordIndex = 0; coordIndex < coordinates.Length; coordIndex++)
 				{
 					Coordinate lineEnd = coordinates[coordIndex];
-					if (calc.IsLineIntersection(lineEnd, ref sideState))
+					if (dfl.IsLineIntersection(lineEnd, ref sideState))
 					{
 						IntegerFloats.Scalar10 dist;
-						IntegerFloats.Scalar10 prog = calc.FindIntersectionWithLineSegment(lineStart, lineEnd, out dist);
+						IntegerFloats.Scalar10 prog = dfl.FindIntersectionWithLineSegment(lineStart, lineEnd, out dist);
 						// Progress is in 1/1024 units, so 0..1024 means the crossing lies within
 						// the query line's own endpoints. It only counts outside that range when
 						// the calculator allows queries beyond the endpoints.
-						if (calc.QueryBeyondEndpoints || (prog._Units >= 0 && prog._Units <= 1024))
+						if (dfl.QueryBeyondEndpoints || (prog._Units >= 0 && prog._Units <= 1024))
 						{
 							lineHit = true;
 							if (prog._Units < bestProg._Units)

@@ -509,10 +509,9 @@ namespace lorriRo.MapLayers
 				minY = int.MaxValue,
 				maxX = int.MinValue,
 				maxY = int.MinValue;
-			Point[] allpnts = points;
-			for(int n = 0; n < allpnts.Length; n++)
+			for(int n = 0; n < points.Length; n++)
 			{
-				Point point = allpnts[n];
+				Point point = points[n];
 				if(point.X < minX)
 				{
 					minX = point.X;

@@ -175,9 +175,8 @@ namespace lorriRo.SerialDevices
         private bool blueToothReceiving(SerialPortSample sample)
         {
             string shiftedIndex = "AdsbPortDetector.blueToothReceiving";
-            SerialPortSample sample1 = sample;
             
-            Utilities.CheckArgumentNotNull(shiftedIndex, sample1);
+            Utilities.CheckArgumentNotNull(shiftedIndex, sample);
             this.parser.Consume(sample.Bytes, sample.Bytes.Length);
 
             bool success = parser.Parse().Count > 0;

@@ -85,9 +85,8 @@ namespace lorriRo.SerialDevices {
             var names = System.IO.Ports.SerialPort.GetPortNames();
             List<string> nonEmpties = new List<string>();
             foreach ( var i in names ) {
-                var p = i;
-                if ( !String.IsNullOrEmpty(p) )
-                    nonEmpties.Add(p);
+                if ( !String.IsNullOrEmpty(i) )
+                    nonEmpties.Add(i);
             }
             return nonEmpties.ToArray();
         }

@@ -535,8 +535,7 @@ namespace lorriRo.Vision3D
                     this.InstanceIndex,
                     StringTable.Lookup(36248)
                 };
-                object[] objArray2 = objArray;
-                return string.Concat(objArray2);
+                return string.Concat(objArray);
             }
         }
 

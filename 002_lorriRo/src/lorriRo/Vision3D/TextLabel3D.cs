@@ -202,11 +202,10 @@ namespace lorriRo.Vision3D
         private void AppendVertexDefs(params VertexDef[] vertexDefs)
         {
             int offset = 0;
-            VertexDef[] defs = vertexDefs;
 
-            for (int i = 0; i < defs.Length; i++)
+            for (int i = 0; i < vertexDefs.Length; i++)
             {
-                VertexDef def = defs[i];
+                VertexDef def = vertexDefs[i];
                 def.Append(ffGlobalVertices, ref offset);
             }
         }
