@@ -167,8 +167,7 @@ namespace lorriRo.Adsb
 
 				public AptNotamHeader Deserialize(BinaryReader reader)
                 {
-                    AptNotamHeader o = AptNotamHeader.Deserialize(reader);
-                    return o;
+                    return AptNotamHeader.Deserialize(reader);
                 }
 				public void Serialize(AptNotamHeader fbo, BinaryWriter writer)
                 {

@@ -181,10 +181,9 @@ namespace lorriRo.Alerting
             { inOut = (this.IsAboveOrBelow == false ? "inside"
                 : (AppContext.Map.AirplaneAltitude.Feet > this.AirspaceEntry.MaxMSL.Feet ? "above" : "below")); }
 
-            string s = this.AirspaceEntry.AirspaceType
+            return this.AirspaceEntry.AirspaceType
                 + Constants.kEnDashSpaces + inOut 
                 + Constants.kEnDashSpaces + this.AirspaceEntry.Airspace.Name;
-            return s;
         }
 
         protected override string _GetDetailedText()

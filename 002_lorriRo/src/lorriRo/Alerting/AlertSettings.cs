@@ -1590,12 +1590,10 @@ namespace lorriRo.Alerting
 			public static TimeThresholds Deserialize( BinaryReader reader )
 			{
 				// The binary form is the same comma-separated text as the XML attribute.
-				var thresholds = new TimeThresholds
+				return new TimeThresholds
 				{
 					_ListValues = reader.ReadString(),
 				};
-
-				return thresholds;
 			}
 
 			public void Serialize( BinaryWriter writer )
@@ -1750,12 +1748,10 @@ namespace lorriRo.Alerting
 
 			public static AltitudeThresholds Deserialize( BinaryReader reader )
 			{
-				var thresholds = new AltitudeThresholds
+				return new AltitudeThresholds
 				{
 					_ListValues = reader.ReadString(),
 				};
-
-				return thresholds;
 			}
 
 			public void Serialize( BinaryWriter writer )

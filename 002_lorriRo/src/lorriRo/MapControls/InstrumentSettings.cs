@@ -40,8 +40,7 @@ namespace lorriRo.MapControls
         private static string GetSavedFilePath(out string filename)
         {
             filename = GetSavedFilename(AviationMap.Instance.IsInstrumentPanelMode, EFIS.Instance.IsActive);
-            var filepath = Constants.UserDir + filename;
-            return filepath;
+            return Constants.UserDir + filename;
         }
 
         public static string GetSavedFilename(bool isPanelMode, bool isEfisActive)

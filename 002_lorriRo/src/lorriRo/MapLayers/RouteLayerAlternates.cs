@@ -201,8 +201,7 @@ namespace lorriRo.MapLayers
                 map.Projection.CoordToScreenXY_Precise(c, out xx, out yy);
             else
                 map.Projection.CoordToScreenXY(c, out xx, out yy);
-            var pw = new Point(xx, yy);
-            return pw;
+            return new Point(xx, yy);
         }
 
         /// <summary>

@@ -355,8 +355,7 @@ namespace lorriRo.MapLayers
             s_reuse_tailTriangle[1] = new Point((int)(-0.18f * symbolSize), (int)(0.57f * symbolSize));
             s_reuse_tailTriangle[2] = new Point((int)(0.18f * symbolSize), (int)(0.57f * symbolSize));
             
-            Point[] retVal = s_reuse_tailTriangle.Select(x => Offset(OrientByAngle(x, angle), c.X, c.Y)).ToArray();
-            return retVal;
+            return s_reuse_tailTriangle.Select(x => Offset(OrientByAngle(x, angle), c.X, c.Y)).ToArray();
         }
 
         /// <summary>

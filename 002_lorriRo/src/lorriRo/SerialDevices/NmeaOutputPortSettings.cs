@@ -67,15 +67,13 @@ namespace lorriRo.SerialDevices
         /// </summary>
         public static NmeaOutputPortSettings GetDefaultSettings(string portName)
         {
-            var result = new NmeaOutputPortSettings
+            return new NmeaOutputPortSettings
                 {
                     BaudRate = 4800,
                     CustomSentenceTypes = NmeaOutputController.ExtendedSentenceTypes.ToList(),
                     Mode = NmeaOutputMode.Extended,
                     PortName = portName
                 };
-
-            return result;
         }
 
         #endregion

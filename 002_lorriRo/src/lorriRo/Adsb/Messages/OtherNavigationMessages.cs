@@ -41,13 +41,12 @@ namespace lorriRo.Adsb.Messages
         {
             // A negative height is cast to ushort, so it keeps its two's-complement bits.
             ushort rawHeight = (!this.IsHeightValid) ? (ushort)32768 : ((ushort)this.FeetAboveTerrain);
-            byte[] result = new byte[]
+            return new byte[]
             {
                 (byte)this.MessageType,
                 (byte)(rawHeight >> 8),
                 (byte)rawHeight
             };
-            return result;
         }
         public static HeightAboveTerrain Deserialize(byte[] bytes)
         {
