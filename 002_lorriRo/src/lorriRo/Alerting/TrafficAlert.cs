@@ -223,10 +223,6 @@ namespace lorriRo.Alerting
                 return;
             }
 
-            var currLoc = AppState.StateStore.CurrentLocation;
-            var currCourse = AppState.StateStore.CurrentCourse;
-            var currAlt = AppState.StateStore.CurrentAltitude;
-
             var carProfile = AircraftProfile.Current.AircraftID;
 
             Lock.Execute(ReportsLock, "TrafficAlert.Update", () =>

@@ -212,7 +212,6 @@ namespace lorriRo.MapLayers
             if (stubs.Count > 0)
             {
                 stub = stubs[0];
-                var windSpeed = stub.WindSpeed;
             }
         }
         /// <summary>

@@ -164,7 +164,6 @@ namespace lorriRo.MapLayers
                             int x;
                             int y;
                             map.Projection.CoordToScreenXY(coord, out x, out y);
-                            Rectangle destinationZone = new Rectangle(x - 5, y - 5, 50, 24);
                             int brite;
                             // StrikesIndex 0 or 1 uses the plain icon (index 0); 2 or more uses
                             // the halo icon (index 1).
