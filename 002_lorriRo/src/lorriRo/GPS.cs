@@ -2791,12 +2791,10 @@ namespace lorriRo
                 return Time.Now;
             }
 
-            public bool AddPoint(Coordinate position, Speed speed, Angle courseRadians, Altitude altitude, bool forceAdd)
+            public bool AddPoint(Coordinate position, Speed speed, Angle course, Altitude altitude, bool forceAdd)
             {
                 if (position.IsNull)
                     return false;
-
-                Angle course = courseRadians;
 
                 if (altitude.IsNull && _lastKeyPoint.HasValue)
                 {
