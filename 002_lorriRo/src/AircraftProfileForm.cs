@@ -1088,12 +1088,10 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
     {
         string modifiedValue = v.Text.Trim().Replace(StringTable.Lookup(47022), "");
 
-        string CorrectedValue = modifiedValue;
-
         bool valueIsnotChanged = true;
-        for (int charCount = 0; charCount < CorrectedValue.Length; charCount++)
+        for (int charCount = 0; charCount < modifiedValue.Length; charCount++)
         {
-            if (char.IsLetterOrDigit(CorrectedValue[charCount]) == false)
+            if (char.IsLetterOrDigit(modifiedValue[charCount]) == false)
                 valueIsnotChanged = false;
         }
 

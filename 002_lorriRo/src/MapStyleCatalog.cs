@@ -173,17 +173,15 @@ internal class MapStyleCatalog
     /// </summary>
     static float CustomChildAirspacesLineWidthExp(float zoom)
     {
-        float _zoomLevel = zoom;
-
         const float minZoomLevel = 0.31f;
         const float maxZoomLevel = 2f;
 
 
         // Both comparisons are strict, so exactly 2 and exactly 0.31 fall into the middle band.
-        if (_zoomLevel > maxZoomLevel)
+        if (zoom > maxZoomLevel)
             return zoom;              // width follows the zoom level
 
-        if (_zoomLevel < minZoomLevel)
+        if (zoom < minZoomLevel)
             return 1f;                // thin constant width
 
         return 2f;                    // default constant width

@@ -147,12 +147,11 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
   {
     int oldZoomIndex = this.CurrentProjection.ZoomIndex;
     this.CurrentProjection.ZoomIndex = oldZoomIndex + value;
-    int previousZoomIndex = oldZoomIndex;
     // The setter may clamp or reject the new index, so the value is read back. The click sounds
     // only when the zoom actually changed, which keeps held repeat buttons silent at the limits.
     RouteData_CurrentProjection routeProjection = this.CurrentProjection;
     int zoomIndex = routeProjection.ZoomIndex;
-    if (previousZoomIndex == zoomIndex)
+    if (oldZoomIndex == zoomIndex)
       return;
     Platform.Instance.PlayClick();
   }

@@ -173,11 +173,10 @@ class WindsForm : FormBase
 
         foreach (int i in metaData.RelativeHoursAhead)
         {
-            int testVal = i;
             // Only forecast hours at or after -2 become slider stops, in minutes; e.g. hours -3,
             // -1, 0, 3 give 0-based stops -60, 0, 180.
             int maxValue = -2;
-            if (testVal >= maxValue)
+            if (i >= maxValue)
                 timeHoursAhead.Add(i * 60);
         }
 
