@@ -254,9 +254,7 @@ internal partial class ComponentCatalog : FormBase
 
 	private void ApplySelectedGroups()
 	{
-		ComponentCatalog recoveryData = this;
-		bool flag = false;
-		recoveryData.isMouseDown = flag;
+		this.isMouseDown = false;
 		Manifest manifest = this.Session.Context.Manifest;
 		// Without a manifest there is nothing to select, so the dialog ends as Cancel.
 		if (manifest == null)
