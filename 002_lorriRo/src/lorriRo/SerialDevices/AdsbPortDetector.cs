@@ -174,9 +174,9 @@ namespace lorriRo.SerialDevices
 
         private bool blueToothReceiving(SerialPortSample sample)
         {
-            string shiftedIndex = "AdsbPortDetector.blueToothReceiving";
+            string argumentName = "AdsbPortDetector.blueToothReceiving";
             
-            Utilities.CheckArgumentNotNull(shiftedIndex, sample);
+            Utilities.CheckArgumentNotNull(argumentName, sample);
             this.parser.Consume(sample.Bytes, sample.Bytes.Length);
 
             bool success = parser.Parse().Count > 0;
