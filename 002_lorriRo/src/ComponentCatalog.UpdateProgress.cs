@@ -194,9 +194,7 @@ internal partial class ComponentCatalog : FormBase
 		// isMouseDown marks the worker as running and keeps the buttons disabled until the
 		// manifest is handled.
 		this.isMouseDown = true;
-		ComponentCatalog recoveryData = this;
-		Thread value = Application.ThreadHandler.CreateThread(StringTable.Lookup(181871), new Action(this.RunWorkerLocked));
-		recoveryData.workerThread = value;
+		this.workerThread = Application.ThreadHandler.CreateThread(StringTable.Lookup(181871), new Action(this.RunWorkerLocked));
 		this.workerThread.Start();
 		this.RefreshButtonStates();
 	}

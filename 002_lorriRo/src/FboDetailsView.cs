@@ -301,9 +301,7 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 	{
 		// Current is cleared only when it still refers to this instance, so disposing an older
 		// view leaves a newer one registered.
-		var a = Current;
-		var b = this;
-		if (a == b)
+		if (Current == this)
 		{
 			FboDetailsView.Current = null;
 	    }

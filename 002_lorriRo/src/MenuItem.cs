@@ -74,8 +74,7 @@ internal class MenuItem : ControlBase
 	protected override void OnDeactivated(int x, int y)
 	{
 		MenuItem hovered = Group.HoveredItem;
-		MenuItem self = this;
-		if (hovered == self)
+		if (hovered == this)
 		{
 			Group.HoveredItem = null;
 		}
