@@ -23,8 +23,7 @@ internal class DateFileReader
 		}
 		finally
 		{
-			bool flag = streamReader != null;
-			if (flag)
+			if (streamReader != null)
 			{
 				streamReader.Dispose();
 			}

@@ -112,8 +112,7 @@ namespace lorriRo.Vision3D
             // 2000 vertices × 16 bytes gives a 32000-byte shared buffer for all pieces.
             maxCapacity = MaxVertexCount * Vertex.Stride;
 			string parameterName = StringTable.Lookup(128329);
-			int num = maxCapacity;
-			OGL.AllocateMemory(parameterName, num, ref memoryAllocated);
+			OGL.AllocateMemory(parameterName, maxCapacity, ref memoryAllocated);
 			memoryInUse = memoryAllocated;
 
 			OGL.GenBuffers(StringTable.Lookup(128425), 1, out vbObject);
