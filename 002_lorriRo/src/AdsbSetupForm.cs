@@ -93,7 +93,7 @@ internal class AdsbSetupForm : FormBase
    {  base.OnMouseDown(e);
       // Only taps near the top right of the focused status field count toward the hidden
       // diagnostics challenge.
-      if (StatusNotifier.activeItem != StatusField || e.X <= 400 || e.Y >= StatusField.Top + 80)
+      if (ContentCanvas.activeItem != StatusField || e.X <= 400 || e.Y >= StatusField.Top + 80)
          return;
 
       NumAdvancedTaps++;
@@ -199,7 +199,7 @@ internal class AdsbSetupForm : FormBase
       }
 
       ContentPanel.RequestRedraw(StringTable.Lookup(118071));
-      StatusNotifier.RequestRender(StringTable.Lookup(118071));
+      ContentCanvas.RequestRender(StringTable.Lookup(118071));
    }
 
    private void UpdateStatusText()
@@ -216,7 +216,7 @@ internal class AdsbSetupForm : FormBase
    private void OnDevicesChanged(SelectableList<ISerialDeviceController> e)
    {
       UpdateStatusText();
-      StatusNotifier.RequestRender(StringTable.Lookup(172935));
+      ContentCanvas.RequestRender(StringTable.Lookup(172935));
    }
 
    private void OnCloseClicked(ControlBase sender, Point p)

@@ -317,7 +317,7 @@ internal class AdsbStatusForm : FormBase
         // clears the flag.
         if (_needsRedraw)
         {
-            StatusNotifier.RequestRender(StringTable.Lookup(118071));
+            ContentCanvas.RequestRender(StringTable.Lookup(118071));
             _needsRedraw = false;
         }
     }

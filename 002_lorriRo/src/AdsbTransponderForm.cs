@@ -140,7 +140,7 @@ internal partial class AdsbTransponderForm : FormBase
             return;
 
         UpdateTransceiverSettingValues();
-        StatusNotifier.RequestRender(StringTable.Lookup(170157));
+        ContentCanvas.RequestRender(StringTable.Lookup(170157));
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ internal partial class AdsbTransponderForm : FormBase
         // is replaced at once.
         UpdateTransceiverSettingValues();
         base.OnFormShown();
-        StatusNotifier.RequestRender(StringTable.Lookup(170543));
+        ContentCanvas.RequestRender(StringTable.Lookup(170543));
     }
 
     protected override bool CanClose()

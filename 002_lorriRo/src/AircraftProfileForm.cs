@@ -707,7 +707,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
                 selectedColors.Remove(color);
 
             colorDialog.Title = colorDialogTitle();
-            colorDialog.StatusNotifier.RequestRender(StringTable.Lookup(167038));
+            colorDialog.ContentCanvas.RequestRender(StringTable.Lookup(167038));
         };
         colorDialog.ShowDialog();
         refreshColorText();
@@ -1336,7 +1336,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
     protected void RefreshView()
     {
         ApplyTheme();
-        StatusNotifier.RequestRender(StringTable.Lookup(164572));
+        ContentCanvas.RequestRender(StringTable.Lookup(164572));
         ContentPanel.RequestRedraw(StringTable.Lookup(164572));
         Refresh();
     }

@@ -121,7 +121,7 @@ internal class AircraftTypeDialog : FormBase
     {
         ScreenInfo.Text = "";
         typeField.Text = "";
-        StatusNotifier.RequestRender(StringTable.Lookup(167091));
+        ContentCanvas.RequestRender(StringTable.Lookup(167091));
     }
 
     void OnCancelClicked(ControlBase control, System.Drawing.Point point)
@@ -212,6 +212,6 @@ internal class AircraftTypeDialog : FormBase
         // Skipped while hidden, so the notice does not appear during layout before the dialog is
         // shown.
         if (Visible)
-            StatusNotifier.RequestRender(StringTable.Lookup(167459));
+            ContentCanvas.RequestRender(StringTable.Lookup(167459));
     }
 }

@@ -618,6 +618,6 @@ searchDeadline = lorriRo.Time.Zero;
 
 ContentPanel.Invalidate();
 
-StatusNotifier.RequestRender(StringTable.Lookup(159680));
+ContentCanvas.RequestRender(StringTable.Lookup(159680));
 }
 }

@@ -334,7 +334,7 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
                 // them even if showing it throws.
                 _Printing = true;
                 ShowContent(false);
-                StatusNotifier.RequestRender(StringTable.Lookup(177349));
+                ContentCanvas.RequestRender(StringTable.Lookup(177349));
 
                 lorriRo.iMessageBox.ShowModal(AppState.MainForm, sb.ToString(), StringTable.Lookup(35766), iMessageBox.Buttons.OK);
             }

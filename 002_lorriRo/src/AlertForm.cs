@@ -140,7 +140,7 @@ internal class AlertForm : FormBase
     private void BuildCompactLayout()
     {
         AddFormBase(0, 0, 480, 110, null);
-        StatusNotifier.IsLocked = true;
+        ContentCanvas.IsLocked = true;
         ShowsCloseButton = false;
 
         #region Header
@@ -220,7 +220,7 @@ internal class AlertForm : FormBase
     {
         int width = FontScaling.isHighDensity ? 690 : 600;
         AddFormBase(0, 0, width, 110, null);
-        StatusNotifier.IsLocked = true;
+        ContentCanvas.IsLocked = true;
         ShowsCloseButton = false;
 
         #region Header
@@ -325,7 +325,7 @@ internal class AlertForm : FormBase
     {
         AppState.MapEventRouter.UpdateAlertIndicator();
         UpdateTopMost();
-        StatusNotifier.ArmClickWindow();
+        ContentCanvas.ArmClickWindow();
         currentIndex = 0;
         ScrollBar.ScrollPosition = 0;
         IsExpanded = false;
@@ -741,7 +741,7 @@ internal class AlertForm : FormBase
             this.counterLabel.Text = StringTable.Lookup(177747) + number.ToString() + StringTable.Lookup(1870) + AlertCount.ToString();
         }
         this.UpdateButtons();
-        StatusNotifier.RequestRender(StringTable.Lookup(164572));
+        ContentCanvas.RequestRender(StringTable.Lookup(164572));
         if (FormShown != null)
         {
             FormShown(this);
@@ -824,14 +824,14 @@ internal class AlertForm : FormBase
 
             if (currentAlert == null)
             {
-                StatusNotifier.BackColor = this.severityColors[1];
+                ContentCanvas.BackColor = this.severityColors[1];
                 WindowBackColor = (Color)this.severityColors[1];
                 bitmap = acknowledgedIcons[0];
             }
             else
             {
                 int severity = (int)currentAlert.Severity;
-                StatusNotifier.BackColor = this.severityColors[severity];
+                ContentCanvas.BackColor = this.severityColors[severity];
                 WindowBackColor = (Color)this.severityColors[severity];
                 if (currentAlert.IsStale)
                     bitmap = staleIcon;

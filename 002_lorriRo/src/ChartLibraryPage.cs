@@ -77,7 +77,7 @@ internal class ChartLibraryPage : FormBase {
 		btnX = 2;
 		unitLblWidth = Width - 2 * btnX;
 		unitLblHeight = Height - 5 - btnY;
-		StatusNotifier.ArmClickWindow();
+		ContentCanvas.ArmClickWindow();
 
 		ContentPanel = new ContentPanel2(this, btnX, btnY, unitLblWidth, unitLblHeight);
 		this.ReloadList();

@@ -317,7 +317,7 @@ internal partial class ComponentCatalog : FormBase {
 			ClearContent();
 			Title = StringTable.Lookup(184144);
 			ContentPanel = new ContentPanel2((lorriRo.IForm)this, 0, HeaderHeight + 2, Width + 42, Height - HeaderHeight - 3);
-			ContentPanel.PanelColor = StatusNotifier.BackColor;
+			ContentPanel.PanelColor = ContentCanvas.BackColor;
 			ContentPanel.DrawBorder = false;
 			// The panel starts 1 px high. Its own height is set when BuildLayout finishes.
 			chartPanel = new ComponentCatalog.ChartPanel(new System.Drawing.Rectangle(0, 0, Width - 2, 1), ColorPalette.GrayDark, ContentPanel);

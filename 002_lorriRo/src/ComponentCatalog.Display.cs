@@ -324,7 +324,7 @@ internal partial class ComponentCatalog : FormBase
     public void Reset()
     {
         RefreshDisplay();
-        StatusNotifier.RequestRender(StringTable.Lookup(181238));
+        ContentCanvas.RequestRender(StringTable.Lookup(181238));
     }
     /// <summary>
     /// Runs only once a GPS update has arrived, and only when no region is visible yet. It enables

@@ -67,7 +67,7 @@ internal partial class ComponentCatalog : FormBase
 		this.FirstButton.Visible = false;
 		this.InfoHeader.Visible = false;
 		this.cancelButton.Visible = false;
-		this.StatusNotifier.RequestRender(StringTable.Lookup(181428));
+		this.ContentCanvas.RequestRender(StringTable.Lookup(181428));
 		// All three tick markers start from the same moment, so the first speed and ETA intervals
 		// are measured from the start.
 		this.updateStartTicks = Environment.TickCount;
@@ -145,7 +145,7 @@ internal partial class ComponentCatalog : FormBase
 		this.cancelButton.Visible = true;
 		this.SetButtonsEnabled(true);
 		this.Reset();
-		this.StatusNotifier.RequestRender(StringTable.Lookup(181428));
+		this.ContentCanvas.RequestRender(StringTable.Lookup(181428));
 	}
 
 	private void MarkDataUpdated()
@@ -296,7 +296,7 @@ internal partial class ComponentCatalog : FormBase
 		this.Route.Refresh();
 		this.Reset();
 		Log.Info(StringTable.Lookup(180487), new object[] { this.BytesRead, this.DownloadedBytes, this.FreeBytes });
-		this.StatusNotifier.RequestRender(StringTable.Lookup(180548));
+		this.ContentCanvas.RequestRender(StringTable.Lookup(180548));
 	}
 
 	private void ResetGeographicData()
@@ -428,7 +428,7 @@ internal partial class ComponentCatalog : FormBase
 				this.etaLabel.Text = string.Concat(new object[] { this.etaLabel.Text, StringTable.Lookup(180712), remainingMinutes, StringTable.Lookup(62216) });
 			}
 		}
-		this.StatusNotifier.RequestRender(StringTable.Lookup(180727));
+		this.ContentCanvas.RequestRender(StringTable.Lookup(180727));
 	}
 
 	private void SetSizeLabel(LabelLayer label, long current, long total)
@@ -510,6 +510,6 @@ internal partial class ComponentCatalog : FormBase
 			this.RefreshButtonStates();
 			this.ApplyTerrainState(true);
 		}
-		this.StatusNotifier.RequestRender(StringTable.Lookup(180429));
+		this.ContentCanvas.RequestRender(StringTable.Lookup(180429));
 	}
 }

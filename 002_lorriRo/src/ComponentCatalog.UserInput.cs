@@ -505,7 +505,7 @@ internal partial class ComponentCatalog : FormBase
 			return;
 		}
 		this.ToggleMapVisibility();
-		StatusNotifier.RequestRender("IDX Selections Tool");
+		ContentCanvas.RequestRender("IDX Selections Tool");
 	}
 
 	private void ToggleMapVisibility()

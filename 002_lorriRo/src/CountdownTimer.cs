@@ -880,7 +880,7 @@ internal partial class CountdownTimer
             if (!isNew)
                 cancelButton.Text = StringTable.Lookup(1670);
 
-            StatusNotifier.RequestRender(StringTable.Lookup(1676));
+            ContentCanvas.RequestRender(StringTable.Lookup(1676));
         }
 
         /// <summary>
@@ -893,7 +893,7 @@ internal partial class CountdownTimer
             if (!isNew && cancelButton.Text != StringTable.Lookup(56644))
             {
                 LoadFields();
-                StatusNotifier.RequestRender(StringTable.Lookup(1764));
+                ContentCanvas.RequestRender(StringTable.Lookup(1764));
                 return;
             }
 
@@ -1663,7 +1663,7 @@ internal partial class CountdownTimer
             PopulateRows();
             ContentPanel.RequestRedraw(StringTable.Lookup(3264));
             if (resized)
-                StatusNotifier.RequestRender(StringTable.Lookup(3264));
+                ContentCanvas.RequestRender(StringTable.Lookup(3264));
         }
 
         private void OnDeleteClick(ControlBase sender, Point point)

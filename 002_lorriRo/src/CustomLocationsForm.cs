@@ -265,7 +265,7 @@ internal class CustomLocationsForm : FormBase
 		{
 			editButton.Highlighted = hasSelection;
 			newButton.Highlighted = isEmpty;
-			StatusNotifier.RequestRender(StringTable.Lookup(186361));
+			ContentCanvas.RequestRender(StringTable.Lookup(186361));
 		}
 	}
 

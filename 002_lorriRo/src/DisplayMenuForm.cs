@@ -126,7 +126,7 @@ class DisplayMenuForm : FormBase
         }
         if (notify)
         {
-            StatusNotifier.RequestRender(StringTable.Lookup(118071));
+            ContentCanvas.RequestRender(StringTable.Lookup(118071));
         }
     }
 

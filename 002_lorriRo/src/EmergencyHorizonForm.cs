@@ -37,7 +37,7 @@ internal class EmergencyHorizonForm : FormBase, System.IDisposable, IForm, lorri
 
         label = AddButton("MUTE", 1, layer.Bottom + 1, Width - 3, OnBrightnessButtonClicked);
 
-        StatusNotifier.BorderPen = MapStyleCatalog.GrayPen1;
+        ContentCanvas.BorderPen = MapStyleCatalog.GrayPen1;
 
         // The bitmap is created once at the panel's image size; OnPreRender sizes the layer from
         // it, so it must exist before the first render.
@@ -78,6 +78,6 @@ internal class EmergencyHorizonForm : FormBase, System.IDisposable, IForm, lorri
 
     public void InvalidatePicture()
     {
-        StatusNotifier.RequestRender("Panel.Invalidate");
+        ContentCanvas.RequestRender("Panel.Invalidate");
     }
 }

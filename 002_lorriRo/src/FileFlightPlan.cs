@@ -186,7 +186,7 @@ class BriefingDialog : FormBase
         mmBuildListItems();
 
         mszSectionBar.RequestRedraw(StringTable.Lookup(237119));
-        StatusNotifier.RequestRender(StringTable.Lookup(237119));
+        ContentCanvas.RequestRender(StringTable.Lookup(237119));
     }
 
     private void OnCloseClicked(ControlBase btn, Point clickPoint)

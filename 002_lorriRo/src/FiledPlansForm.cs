@@ -79,7 +79,7 @@ internal class FiledPlansForm : FormBase
       {
         this.deleteButton.Enabled = hasSelection;
         this.openButton.Enabled = hasSelection;
-        this.StatusNotifier.RequestRender(StringTable.Lookup(160011));
+        this.ContentCanvas.RequestRender(StringTable.Lookup(160011));
       }
     }
     catch (Exception ex)

@@ -264,7 +264,7 @@ class FlightHistoryForm : FormBase
         load.Enabled        = itemSelected;
         load.Highlighted    = itemSelected;
         cancel.Highlighted  = !load.Highlighted;
-        StatusNotifier.RequestRender(StringTable.Lookup(186361));
+        ContentCanvas.RequestRender(StringTable.Lookup(186361));
     }
 
     void filesList_ContentChanged(SelectableList<FlightLogEntry> files)

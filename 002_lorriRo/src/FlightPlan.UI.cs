@@ -247,7 +247,7 @@ internal partial class RoutePanel : FormBase
     {
         AppState.FlightInfo.UpdateFlightPlanStats(true);
         UpdateLayout();
-        ItemCanvas canvas = StatusNotifier;
+        ItemCanvas canvas = ContentCanvas;
         canvas.RequestRender(reason);
         // Restores the scroll position to the waypoint captured before the change. When
         // selectedWaypoint is set, only that waypoint's row counts; otherwise the first row on the

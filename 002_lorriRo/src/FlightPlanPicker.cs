@@ -122,7 +122,7 @@ internal class FlightPlanPicker : FormBase
 					planList.RequestRedraw(StringTable.Lookup(186324));
 				}
 			}
-			StatusNotifier.RequestRender(StringTable.Lookup(160011));
+			ContentCanvas.RequestRender(StringTable.Lookup(160011));
 		}
 		catch (Exception ex)
 		{
@@ -230,7 +230,7 @@ internal class FlightPlanPicker : FormBase
 		string text = SelectedPlanName;
 		if (text == null)
 		{
-			StatusNotifier.RequestRender(StringTable.Lookup(160138));
+			ContentCanvas.RequestRender(StringTable.Lookup(160138));
 			return;
 		}
 		try

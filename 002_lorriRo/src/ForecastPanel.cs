@@ -98,7 +98,7 @@ internal partial class ForecastPanel : FormBase
 		{
 			label
 		});
-		StatusNotifier.KeepSize = true;
+		ContentCanvas.KeepSize = true;
 		this.FinishLayout();
 	}
 
@@ -141,7 +141,7 @@ internal partial class ForecastPanel : FormBase
 	{
 		// During a drag only the title previews the time. The map updates in OnSliderValueChanged.
 		this.TitleText = this.FormatForecastTime();
-		StatusNotifier.DrawItems(new ControlBase[]
+		ContentCanvas.DrawItems(new ControlBase[]
 		{
 			this.TitleLabel
 		});
@@ -150,7 +150,7 @@ internal partial class ForecastPanel : FormBase
 	private void OnSliderReleased(ControlBase sender, Point location)
 	{
 		this.ResetTitle();
-		StatusNotifier.RequestRender(StringTable.Lookup(235379));
+		ContentCanvas.RequestRender(StringTable.Lookup(235379));
 	}
 
 	private void ResetTitle()
@@ -165,7 +165,7 @@ internal partial class ForecastPanel : FormBase
 		lorriRo.AviationMap.Instance.SetMapChanged(StringTable.Lookup(235329));
 		this.TitleText = this.FormatForecastTime();
 		this.TitleLabel.TextColor = (iColor)(AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White);
-		StatusNotifier.DrawItems(new ControlBase[]
+		ContentCanvas.DrawItems(new ControlBase[]
 		{
 			this.TitleLabel,
 			this._slider

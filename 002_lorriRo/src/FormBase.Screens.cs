@@ -51,7 +51,6 @@ internal partial class FormBase
 
 	public void Center() { CenterForm(); }
 	public FormHeader headerBar { get { return LayoutMetrics; } }
-	public ItemCanvas statusPanel { get { return StatusNotifier; } }
 
 	/// <summary>Refreshes the form's list and redraws it.</summary>
 	public void RefreshRouteList() { Refresh(); }

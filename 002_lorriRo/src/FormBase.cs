@@ -332,7 +332,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		set { canvas = value; }
 	}
 
-	public ItemCanvas StatusNotifier { get { return ContentCanvas; } }
 	internal ItemCanvas CanvasIfMade { get { return (ItemCanvas)canvas; } }
 
 	/// <summary>While set, the form's panels skip drawing.</summary>

@@ -179,7 +179,7 @@ internal class GpsPortForm : FormBase
             }
         }
         updating = false;
-        StatusNotifier.RequestRender(StringTable.Lookup(175522));
+        ContentCanvas.RequestRender(StringTable.Lookup(175522));
         ContentPanel.NotifyChanged(StringTable.Lookup(175522));
     }
 

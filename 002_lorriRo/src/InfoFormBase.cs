@@ -83,7 +83,7 @@ InfoFormBase: FormBase
 			lorriRo.Log.WarnLimited(StringTable.Lookup(169892), this, ex);
 		}
 		
-		StatusNotifier.ArmClickWindow();
+		ContentCanvas.ArmClickWindow();
 		SetVisibility(true);
 		// The stored size is applied only when its height is at least 50, so an unset or tiny size
 		// never shrinks the window.
@@ -191,7 +191,7 @@ InfoFormBase: FormBase
 
 		if (a)
 		{
-			StatusNotifier.RequestRender(StringTable.Lookup(169474));
+			ContentCanvas.RequestRender(StringTable.Lookup(169474));
 		}
 	}
 	protected virtual void OnBeforeShow()

@@ -208,7 +208,7 @@ internal class InputPromptDialog : FormBase
 		base.OnBoundsChanged( control, width, height );
 
 		if ( Visible )
-			StatusNotifier.RequestRender( StringTable.Lookup( 167459 ) );
+			ContentCanvas.RequestRender( StringTable.Lookup( 167459 ) );
 	}
 
 	public static ThemedPen PromptPanelStyle = new ThemedPen( new iColor( iColors.Black, (Color)iColor.FromGreyscale( 200 ) ) );

@@ -73,7 +73,7 @@ internal class InstrumentEditorForm : FormBase
 		int top = this.HeaderLabel.Bottom + 5;
 		int rowHeight = PushButton.DefaultSize + (Constants.IsCompactLayout ? 5 : 7);
 
-		this.AddLayer<OutlinedLayer>(new OutlinedLayer(new Rectangle(1, top - 5, base.Width - 3, 5 + 3 * rowHeight), ColorPalette.Gray)).OutlinePen = StatusNotifier.BorderPen;
+		this.AddLayer<OutlinedLayer>(new OutlinedLayer(new Rectangle(1, top - 5, base.Width - 3, 5 + 3 * rowHeight), ColorPalette.Gray)).OutlinePen = ContentCanvas.BorderPen;
 		this.optionsButton = this.AddButton(StringTable.Lookup(175108), left, top, buttonWidth, new Action<ControlBase, Point>(this.OnOptionsClick));
 		this.AddButton(StringTable.Lookup(175209), right, top, buttonWidth, new Action<ControlBase, Point>(this.OnSettingsClick));
 		top += rowHeight;
@@ -233,7 +233,7 @@ internal class InstrumentEditorForm : FormBase
 		bool hasOptions = this.SelectedControl != null && this.SelectedControl.ShowOptions != null;
 		this.optionsButton.Enabled = hasOptions;
 		this.optionsButton.Highlighted = hasOptions;
-		StatusNotifier.RequestRender(StringTable.Lookup(175302));
+		ContentCanvas.RequestRender(StringTable.Lookup(175302));
 	}
 
 	public void OnAnyMouseDown(lorriRo.MapControl control, Point location)

@@ -155,8 +155,8 @@ internal class LicenseDialog : FormBase
             LabelLayer title = AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(196221), new Rectangle(3, 3, Width - 6, num), 0, hgaliik, ColorPalette.White, (iColor)iColors.Red_Dark));
             title.Text_Antialiased = true;
             AddDragHandle(title);
-            StatusNotifier.BorderPen = MapStyleCatalog.RedPen3;
-            StatusNotifier.BackColor = (iColor)iColors.Gray_Dark;
+            ContentCanvas.BorderPen = MapStyleCatalog.RedPen3;
+            ContentCanvas.BackColor = (iColor)iColors.Gray_Dark;
             // The content panel starts 2 px below the title and leaves room at the bottom for the
             // buttons plus 40 px.
             ContentPanel = new ContentPanel2(this, 4, title.Bottom + 2, Width - 8, Height - title.Bottom - PushButton.DefaultSize - 40);

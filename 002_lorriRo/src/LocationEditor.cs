@@ -359,7 +359,7 @@ using lorriRo.Data;
 			// before OK is pressed.
 			editedLocation.OnEdited();
 
-			StatusNotifier.RequestRender(reason);
+			ContentCanvas.RequestRender(reason);
 
 			AviationMap.Instance.SetMapChanged(reason);
 		}

@@ -298,7 +298,7 @@ internal class NmeaOutputDialog : FormBase
 			"Nmea_TA",
 			"Nmea_TX"
 		};
-		foreach (ToggleImageButton item in StatusNotifier.Items.OfType<ToggleImageButton>())
+		foreach (ToggleImageButton item in ContentCanvas.Items.OfType<ToggleImageButton>())
 		{
 			if (!list.Contains(item.Text))
 			{
@@ -320,7 +320,7 @@ internal class NmeaOutputDialog : FormBase
 	/// </summary>
 	private List<NmeaSentenceType> GetCheckedSentenceTypes()
 	{
-		return StatusNotifier.Items.OfType<ToggleImageButton>().Where((ToggleImageButton h) => h.IsChecked).Select(ToSentenceType)
+		return ContentCanvas.Items.OfType<ToggleImageButton>().Where((ToggleImageButton h) => h.IsChecked).Select(ToSentenceType)
 			.ToList();
 	}
 }

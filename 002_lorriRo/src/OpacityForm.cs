@@ -198,7 +198,7 @@ class OpacityForm : FormBase
         LayoutMetrics.IsOpen = true;
         LayoutMetrics.BoldHeader = true;
         LayoutMetrics.HeaderFont = FontScaling.Font14Bold;
-        StatusNotifier.BackColor = (lorriRo.iColor)lorriRo.iColors.Gray_Dark;
+        ContentCanvas.BackColor = (lorriRo.iColor)lorriRo.iColors.Gray_Dark;
 
         bool canInvert = Source.CanInvertColors;
         int buttonWidth = 75, rowHeight = 46;
@@ -242,19 +242,19 @@ class OpacityForm : FormBase
     {
         invertButton.Enabled = true;
         invertButton.Highlighted = true;
-        StatusNotifier.RequestRender(StringTable.Lookup(158356));
+        ContentCanvas.RequestRender(StringTable.Lookup(158356));
     }
 
     private void OnSliderPressed(ControlBase sender, Point point)
     {
         Title = FormatOpacity(slider.RoundedValue);
-        StatusNotifier.RequestRender(StringTable.Lookup(158440));
+        ContentCanvas.RequestRender(StringTable.Lookup(158440));
     }
 
     private void OnValueChanged(int value)
     {
         Title = FormatOpacity(slider.RoundedValue);
-        StatusNotifier.RequestRender(StringTable.Lookup(158457));
+        ContentCanvas.RequestRender(StringTable.Lookup(158457));
     }
 
     private void OnSliderReleased(ControlBase sender, Point point)

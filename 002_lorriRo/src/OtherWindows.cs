@@ -253,7 +253,7 @@ class FlightLogDialog : FormBase
 		if (has_track != this.flp_play_button.Enabled)
 		{
 			this.flp_play_button.Enabled = has_track;
-			StatusNotifier.RequestRender(StringTable.Lookup(186361));
+			ContentCanvas.RequestRender(StringTable.Lookup(186361));
 		}
 	}
 
@@ -463,7 +463,7 @@ class InstrumentPickerDialog : FormBase
 			{
 				this.instrumentButton.Enabled = has_instrument;
 				this.instrumentButton.Highlighted = true;
-				StatusNotifier.RequestRender(StringTable.Lookup(157904));
+				ContentCanvas.RequestRender(StringTable.Lookup(157904));
 			}
 		}
 		catch (Exception ex)

@@ -220,7 +220,7 @@ internal partial class PageEditor : FormBase
 		// The check list is swapped for the progress panel, which occupies the same rectangle.
 		ContentPanel.Visible = false;
 		progressPanel.Visible = true;
-		StatusNotifier.RequestRender(StringTable.Lookup(142944));
+		ContentCanvas.RequestRender(StringTable.Lookup(142944));
 		Thread worker = new Thread(new ThreadStart(RunSync));
 		worker.Start();
 	}
@@ -550,7 +550,7 @@ internal partial class PageEditor : FormBase
 
 	private void RefreshStatus()
 	{
-		StatusNotifier.RequestRender(StringTable.Lookup(152794));
+		ContentCanvas.RequestRender(StringTable.Lookup(152794));
 		Refresh();
 	}
 }

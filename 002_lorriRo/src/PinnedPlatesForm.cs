@@ -152,7 +152,7 @@ internal class PinnedPlatesForm : FormBase
 		_WasShown = true;
 		_IsClosing = false;
 		Current = this;
-		StatusNotifier.ArmClickWindow();
+		ContentCanvas.ArmClickWindow();
 		RequestRefresh();
 		// Scroll position is kept in a static field, so it survives between openings of the
 		// dialog.
@@ -226,7 +226,7 @@ internal class PinnedPlatesForm : FormBase
 	{
 		AppState.FlightInfo.UpdateFlightPlanStats(true);
 		RequestRefresh();
-		StatusNotifier.RequestRender(reason);
+		ContentCanvas.RequestRender(reason);
 
 		if (FlightPlan.IsSharingToOtherDevicesNow)
 		{

@@ -380,6 +380,6 @@ internal class PlanEditorForm : DialogBase
 
    private void NotifyStateChanged()
    {
-      StatusNotifier.RequestRender(StringTable.Lookup(149386));
+      ContentCanvas.RequestRender(StringTable.Lookup(149386));
    }
 }

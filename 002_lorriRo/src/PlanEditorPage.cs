@@ -1362,7 +1362,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
     protected void RefreshView()
     {
         UpdateLayout();
-        StatusNotifier.RequestRender(StringTable.Lookup(164572));
+        ContentCanvas.RequestRender(StringTable.Lookup(164572));
         this.ContentPanel.NotifyChanged(StringTable.Lookup(164572));
         this.Refresh();
     }

@@ -132,6 +132,6 @@ internal class PlanNameDialog : DialogBase
 
    private void NotifyStateChanged()
    {
-      StatusNotifier.RequestRender(StringTable.Lookup(147149));
+      ContentCanvas.RequestRender(StringTable.Lookup(147149));
    }
 }

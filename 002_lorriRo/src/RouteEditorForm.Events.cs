@@ -276,6 +276,6 @@ internal partial class RouteEditorForm : DialogBase {
 	}
 
 	void ShowPleaseWait() {
-		StatusNotifier.RequestRender(StringTable.Lookup(147149));
+		ContentCanvas.RequestRender(StringTable.Lookup(147149));
 	}
 }

@@ -314,7 +314,7 @@ class RouteForm : FormBase
 
         UpdateAltitudeDisplay();
 
-        StatusNotifier.RequestRender(StringTable.Lookup(158481));
+        ContentCanvas.RequestRender(StringTable.Lookup(158481));
     }
 
 
@@ -602,7 +602,7 @@ class RouteForm : FormBase
             groundElevationLabel.idz = (iColor)textColor;
         }
 
-        StatusNotifier.RequestRender(StringTable.Lookup(158257));
+        ContentCanvas.RequestRender(StringTable.Lookup(158257));
     }
 
     private void handleClick_SetCharts(ControlBase sender, Point offset)

@@ -440,7 +440,7 @@ partial class RoutePanel : FormBase
 			AppState.ActiveFlightPlan.InsertRoutePoint(nextToBeWaypoint, -1, true, false);
 			Instance.RefreshRouteList();
 			Instance.headerBar.SetCaption(StringTable.Lookup(137888));
-			Instance.statusPanel.RequestRender(StringTable.Lookup(137888));
+			Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
 			return nextToBeWaypoint;
 			}
 
@@ -462,7 +462,7 @@ partial class RoutePanel : FormBase
 
 		Instance.RefreshRouteList();
 		Instance.headerBar.SetCaption(StringTable.Lookup(137888));
-		Instance.statusPanel.RequestRender(StringTable.Lookup(137888));
+		Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
 		return nextToBeWaypoint;
 		}
 

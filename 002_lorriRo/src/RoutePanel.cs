@@ -460,7 +460,7 @@ partial class RoutePanel : FormBase
 		isInitialized = false;
 		Instance = this;
 		ContentPanel.PanelColor = HeaderColor;
-		StatusNotifier.ArmClickWindow();
+		ContentCanvas.ArmClickWindow();
 		UpdateLayout();
 
 		base.OnShown();
@@ -677,14 +677,14 @@ partial class RoutePanel : FormBase
 
 		NameBox.Text = fpPlan.Name;
 		RefreshAfterPlanChange( StringTable.Lookup( 135212 ) );
-		StatusNotifier.RequestRender( StringTable.Lookup( 135170 ) );
+		ContentCanvas.RequestRender( StringTable.Lookup( 135170 ) );
 	}
 
 	private void ClearPlanName( Coordinate coordZero, System.Drawing.Point pt, object obj )
 	{
 		AppState.ActiveFlightPlan.Name = "";
 		NameBox.Text = AppState.ActiveFlightPlan.Name;
-		StatusNotifier.RequestRender( StringTable.Lookup( 135170 ) );
+		ContentCanvas.RequestRender( StringTable.Lookup( 135170 ) );
 	}
 
 	private void HandleMenuClick( ControlBase kclSender, System.Drawing.Point pt )

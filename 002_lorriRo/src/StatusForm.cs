@@ -83,7 +83,7 @@ internal class StatusForm:
 
     // Content panel
     ContentPanel = new ContentPanel2(this, 0, top, Width + 42 - 3, Height - top);
-    ContentPanel.BackgroundColor = StatusNotifier.BackColor;
+    ContentPanel.BackgroundColor = ContentCanvas.BackColor;
     ContentPanel.DrawBorder = false;
     int panelWidth = ContentPanel.Width;
     FieldNotifier panel = ContentPanel;

@@ -248,7 +248,7 @@ internal class TrafficAlertPanel : FormBase
     public void Refresh()
     {
         this.UpdateButtonTexts();
-        StatusNotifier.RequestRender(StringTable.Lookup(234696));
+        ContentCanvas.RequestRender(StringTable.Lookup(234696));
     }
 
     /// <summary>
@@ -298,7 +298,7 @@ internal class TrafficAlertPanel : FormBase
         ((PushButton)selected).Highlighted = true;
         // The cast assumes the selected control is a PushButton, which holds for the range buttons
         // passed in.
-        StatusNotifier.RequestRender(StringTable.Lookup(234708));
+        ContentCanvas.RequestRender(StringTable.Lookup(234708));
     }
 
     private void OnRangeClick(ControlBase sender, Point location)

@@ -218,7 +218,7 @@ internal class ValidatedInputDialog : FormBase
 		if ( enoughText != OkButton.Enabled )
 		{
 			OkButton.Enabled = enoughText;
-			StatusNotifier.RequestRender( StringTable.Lookup( 131379 ) );
+			ContentCanvas.RequestRender( StringTable.Lookup( 131379 ) );
 		}
 	}
 
@@ -307,7 +307,7 @@ internal class ValidatedInputDialog : FormBase
 		base.OnBoundsChanged( control, width, height );
 
 		if ( Visible )
-			StatusNotifier.RequestRender( StringTable.Lookup( 167459 ) );
+			ContentCanvas.RequestRender( StringTable.Lookup( 167459 ) );
 	}
 
 	public static ThemedPen PanelStyle   = new ThemedPen( new iColor( iColors.Black, (Color)iColor.FromGreyscale( 200 ) ) );

@@ -255,7 +255,7 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
       return;
     // Every zoom-button update also re-renders the profile and records the render time.
     this.MeasureRedraw();
-    StatusNotifier.RequestRender(StringTable.Lookup(237399));
+    ContentCanvas.RequestRender(StringTable.Lookup(237399));
     // Each button is disabled at its end of the zoom range, which also stops auto-repeat from
     // pushing past the limit.
     this.zoomOutButton.Enabled = this.CurrentProjection.ZoomIndex > this.CurrentProjection.MinZoomIndex;

@@ -308,26 +308,26 @@ class WindsForm : FormBase
         ControlBase.EqualizeSizes(new ControlBase[] { timeLabel, altitudeLabel });
         registerLabels(new ControlBase[] { timeLabel, altitudeLabel });
 
-        StatusNotifier.KeepSize = true;
+        ContentCanvas.KeepSize = true;
         finishLayout();
     }
 
     void TimeBox_Click(ControlBase ctrl, Point pt)
     {
         Caption = GetSelectedTimeText();
-        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics });
+        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics });
     }
 
     void AlitudeBox_Click(ControlBase ctrl, Point pt)
     {
         Caption = GetSelectedAltitudeText();
-        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics });
+        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics });
     }
 
     void Box_DragEnded(ControlBase ctrl, Point pt)
     {
         UpdateTitle();
-        StatusNotifier.RequestRender(StringTable.Lookup(235379));
+        ContentCanvas.RequestRender(StringTable.Lookup(235379));
     }
 
     /// <summary>
@@ -360,7 +360,7 @@ class WindsForm : FormBase
 
         Caption = GetSelectedTimeText();
         LayoutMetrics.TextColor = AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White;
-        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics, TimeBox });
+        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics, TimeBox });
     }
 
     string GetSelectedTimeText()
@@ -387,7 +387,7 @@ class WindsForm : FormBase
         AviationMap.Instance.SetMapChanged(StringTable.Lookup(235169));
 
         Caption = GetSelectedAltitudeText();
-        StatusNotifier.DrawItems(new ControlBase[] { LayoutMetrics, AlitudeBox });
+        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics, AlitudeBox });
     }
 
     /// <summary>

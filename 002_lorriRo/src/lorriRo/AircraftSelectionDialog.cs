@@ -235,7 +235,7 @@ namespace lorriRo
 				{
 					this.OkButton.Enabled = true;
 
-					StatusNotifier.RequestRender(StringTable.Lookup(167459));
+					ContentCanvas.RequestRender(StringTable.Lookup(167459));
 				}
 			}
 		}

@@ -507,7 +507,7 @@ using static lorriRo.NavDB.Find;
 				this.HeaderHeight -= 5;
 				Point point = this.location;
 				this.AddFormBase(point.X, point.Y, 420, 220, StringTable.Lookup(159342));
-				StatusNotifier.BackColor = (iColor)Resources.oam.ActiveColor;
+				ContentCanvas.BackColor = (iColor)Resources.oam.ActiveColor;
 				int margin = 5;
 				int left = margin - 5;
 				int top = LayoutMetrics.Bottom;

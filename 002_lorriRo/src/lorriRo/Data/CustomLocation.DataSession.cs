@@ -168,7 +168,7 @@ namespace lorriRo.Data
                 SaveButton.Text = code;
                 if (LocationName == "" && !LocationRecord.IconsByKey.ContainsKey(code))
                     LocationName = code;
-                StatusNotifier.RequestRender(StringTable.Lookup(207261));
+                ContentCanvas.RequestRender(StringTable.Lookup(207261));
             }
 
             private void ConfirmDelete(ControlBase sender, Point location)
@@ -285,7 +285,7 @@ namespace lorriRo.Data
                             SaveButton.Text = try1;
                         }
                     }
-                    StatusNotifier.RequestRender(StringTable.Lookup(189610));
+                    ContentCanvas.RequestRender(StringTable.Lookup(189610));
                 }
                 catch (Exception ex)
                 {

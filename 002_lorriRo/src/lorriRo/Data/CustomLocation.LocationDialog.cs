@@ -207,7 +207,7 @@ namespace lorriRo.Data
 				if(NeedsUpdate == true)
 				{
 					EditButton.Enabled = HasGroups;
-					StatusNotifier.RequestRender(StringTable.Lookup(186361));
+					ContentCanvas.RequestRender(StringTable.Lookup(186361));
 				}
 			}
 
