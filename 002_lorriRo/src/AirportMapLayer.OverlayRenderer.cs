@@ -476,7 +476,7 @@ internal partial class AirportMapLayer : FormBase
                 // ClickBounds is passed by ref, so a render can change the area tested on the next
                 // move.
                 ImageRenderer.Render(CurrentItem.ImageBitmap, CurrentItem, Airport, IsHovered, false, ref ClickBounds);
-                Layer.Canvas.DrawItems(new ControlBase[] { CurrentItem });
+                Layer.ContentCanvas.DrawItems(new ControlBase[] { CurrentItem });
             }
 
             if (WasHovered)
@@ -496,7 +496,7 @@ internal partial class AirportMapLayer : FormBase
             Point p)
         {
             ImageRenderer.Render(CurrentItem.ImageBitmap, CurrentItem, Airport, IsHovered, false, ref ClickBounds);
-            Layer.Canvas.DrawItems(new ControlBase[] { CurrentItem });
+            Layer.ContentCanvas.DrawItems(new ControlBase[] { CurrentItem });
         }
 
         // ------------------------------------------------------------------

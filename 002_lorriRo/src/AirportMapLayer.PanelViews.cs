@@ -405,7 +405,7 @@ internal partial class AirportMapLayer : FormBase
                 pageButton.Text = GetPageText();
                 trackButton.Text = GetTrackText();
             }
-            Owner.Canvas.RequestRender(StringTable.Lookup(169109));
+            Owner.ContentCanvas.RequestRender(StringTable.Lookup(169109));
         }
     }
 
@@ -512,7 +512,7 @@ internal partial class AirportMapLayer : FormBase
             updateButton.Text = updating ? StringTable.Lookup(169183) : StringTable.Lookup(169168);
 
             if (redraw)
-                Owner.Canvas.RequestRender(StringTable.Lookup(169774));
+                Owner.ContentCanvas.RequestRender(StringTable.Lookup(169774));
         }
     }
 }

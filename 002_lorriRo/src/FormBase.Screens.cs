@@ -67,7 +67,6 @@ internal partial class FormBase
 	public void PlaceWindow(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
 	public void MoveWindow(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
 	public string DialogTitle { get { return TitleText; } set { TitleText = value; } }
-	public ItemCanvas Canvas { get { return ContentCanvas; } }
 	public ContentPanel2 DetailsPanel { get { return ContentPanel; } set { ContentPanel = value; } }
 	public T RegisterControl<T>(T control) where T : ControlBase { return AddControl(control); }
 
