@@ -39,8 +39,8 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public static ContentPanel2 ActiveInstance { get; private set; }
 
 	public readonly object SyncRoot = new object();
-	int scrollOffset;
-	public int ScrollOffset { get { return scrollOffset; } private set { scrollOffset = value; } }
+	int scrollbarWidth;
+	public int ScrollbarWidth { get { return scrollbarWidth; } private set { scrollbarWidth = value; } }
 
 	public bool IsSnapping = false;
 	public bool InertiaEnabled = true;
@@ -152,7 +152,6 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public void NotifyChanged(string why) { RequestRedraw(why); }
 	public float ScrollVelocity { get { return scrollVelocity; } }
 	public int ScrollPosition { get { return ViewportOffset; } set { ViewportOffset = value; } }
-	public int ScrollbarWidth { get { return ScrollOffset; } }
 	public bool ScrollBarVisible { get { return IsScrollBarVisible; } set { IsScrollBarVisible = value; } }
 	public iColor BackgroundColor { get { return PanelColor; } set { PanelColor = value; } }
 	public List<ControlBase> Controls { get { return Elements; } }
@@ -246,15 +245,15 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 	public void ApplyLayout( int x, int y, int width, int height ) {
 		if ( scrollBar == null ) {
-			ScrollOffset = GetMargin( IsTouchDriven );
+			ScrollbarWidth = GetMargin( IsTouchDriven );
 			scrollBar = new ImageScrollBar( this, IsTouchDriven );
 		}
 		// The scroll bar is created once. Its width is reserved out of the given width: 9 for
 		// touch, 42 otherwise. With width 400 on touch, the panel is 391 wide and the bar sits at
 		// x + 391.
-		int dx = width - ScrollOffset;
+		int dx = width - ScrollbarWidth;
 		SetLocationAndSize( x, y, dx, height );
-		scrollBar.SetBoundsRect( x + dx, y, ScrollOffset, height );
+		scrollBar.SetBoundsRect( x + dx, y, ScrollbarWidth, height );
 	}
 
 	public System.Drawing.Graphics BeginDraw() {
