@@ -152,7 +152,6 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public void NotifyChanged(string why) { RequestRedraw(why); }
 	public float ScrollVelocity { get { return scrollVelocity; } }
 	public int ScrollPosition { get { return ViewportOffset; } set { ViewportOffset = value; } }
-	public bool ScrollBarVisible { get { return IsScrollBarVisible; } set { IsScrollBarVisible = value; } }
 	public iColor BackgroundColor { get { return PanelColor; } set { PanelColor = value; } }
 	public List<ControlBase> Controls { get { return Elements; } }
 

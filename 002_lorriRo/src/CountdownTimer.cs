@@ -1098,7 +1098,7 @@ internal partial class CountdownTimer
             footerHeight = top + buttonHeight + 10;
 
             ContentPanel = new ContentPanel2((IForm)this, 2, top, Width - 4 + 42, Height - footerHeight, true);
-            ContentPanel.ScrollBarVisible = true;
+            ContentPanel.IsScrollBarVisible = true;
             ContentPanel.DrawBorder = false;
             ContentPanel.BackgroundColor = (iColor)iColors.Gray_Dark;
             outline = AddControl(new OutlinedLayer(new Rectangle(1, top - 1, Width - 2, ContentPanel.Height + 2), null));
