@@ -119,7 +119,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
         int aX = 2;
         int aY = LayoutMetrics.TitleBarHeight + 2;
         ContentPanel = new ContentPanel2(this, aX, aY, Width - 2 * aX, Height - aY - 20 - PushButton.DefaultSize);
-        if (AppState.RefreshPending)
+        if (AppState.IsNightMode)
             ContentPanel.BackgroundColor = iColors.Gray_Darker3;
 
         // In compact layout the panel holds 10 rows instead of 15, since paired fields share rows.
@@ -846,7 +846,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
         field.Decoration.Flags |= InputMode.ModeFlags.ShowDoneKey;
         field.Prompt = StringTable.Lookup(1722);
 
-        bool dayMode = !AppState.RefreshPending;
+        bool dayMode = !AppState.IsNightMode;
         if (!isActive)
         {
             if (!dayMode)

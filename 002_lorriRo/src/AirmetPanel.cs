@@ -153,14 +153,14 @@ internal class AirmetPanel : FormBase
             button.Text_Shadow = null;
             button.BackgroundGradient = unselectedGradient;
             // Text is dimmer while a refresh is pending, both when shown and when hidden.
-            button.Text_Color = AppState.RefreshPending ? lorriRo.iColors.Gray_Light : lorriRo.iColors.Gray_Darker;
+            button.Text_Color = AppState.IsNightMode ? lorriRo.iColors.Gray_Light : lorriRo.iColors.Gray_Darker;
         }
         else // a class button that is selected
         {
             button.Text_Shadow = blackColor;
             button.Text_ShadowOffset = true;
             button.BackgroundGradient = GradientFor(classType);
-            button.Text_Color = (lorriRo.iColor) (AppState.RefreshPending ? lorriRo.iColors.Gray_Lighter2 : lorriRo.iColors.White);
+            button.Text_Color = (lorriRo.iColor) (AppState.IsNightMode ? lorriRo.iColors.Gray_Lighter2 : lorriRo.iColors.White);
         }
     }
     static readonly lorriRo.iColor blackColor = new lorriRo.iColor(lorriRo.iColors.Black);

@@ -333,7 +333,7 @@ internal partial class AirportDisplay :
             // Colouring happens only when the cache flag is set and altitude is valid; otherwise
             // just the distance marker is drawn with no gradient fill.
             if ( AirportDisplay.cacheEnabled && aircraft.Altitude.IsValid ) {
-                var night = AppState.RefreshPending;
+                var night = AppState.IsNightMode;
                 iColor fill;
                 // On the ground or taxiing the marker is always red, whatever the distance.
                 if ( aircraft.FlightPhase <= FlightPhase.Taxi ) {

@@ -236,7 +236,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 	protected void InitializeView()
 	{
 		AirportDisplay.ResetCaches();
-		this.regionName = (AppState.RefreshPending ? StringTable.Lookup(158813) : StringTable.Lookup(45478));
+		this.regionName = (AppState.IsNightMode ? StringTable.Lookup(158813) : StringTable.Lookup(45478));
 		if (!lorriRo.Constants.IsPortraitMode)
 		{
 			this.CreateControls();
@@ -396,7 +396,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
 		Filter.ResultsType = ResultsType.AllAirports;
 		AirportDisplay.cacheEnabled = true;
 		this.SearchCenter = lorriRo.Coordinate.Null;
-		this.resultsList.Background = (AppState.RefreshPending ? ColorPalette.RedDark : ColorPalette.RedPaler);
+		this.resultsList.Background = (AppState.IsNightMode ? ColorPalette.RedDark : ColorPalette.RedPaler);
 		this.ScheduleRefresh();
 	}
 

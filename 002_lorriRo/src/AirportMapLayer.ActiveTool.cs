@@ -39,7 +39,7 @@ internal partial class AirportMapLayer : FormBase
         {
             this.IsActive = true;
             this.Layer.DetailsPanel = new ContentPanel2(this.Layer, btn_size.X, btn_size.Y, btn_size.Width, btn_size.Height, true);
-            this.Layer.DetailsPanel.BackgroundColor = (iColor)(AppState.RefreshPending ? iColors.Gray_MedLight : iColors.Gray_Lighter3);
+            this.Layer.DetailsPanel.BackgroundColor = (iColor)(AppState.IsNightMode ? iColors.Gray_MedLight : iColors.Gray_Lighter3);
             this.Layer.DetailsPanel.Visible = true;
             ContentPanel2 fbo_group = this.Layer.DetailsPanel;
             Rectangle extra_buttons_rect = this.ClientBounds;

@@ -553,9 +553,9 @@ internal class AlertForm : FormBase
         bool alerting = report.AlertSeverity >= lorriRo.Alerting.AlertSeverity.Warning;
         if (alerting)
         {
-            // The fill alternates with AppState.RefreshPending, so warning-level traffic flashes
+            // The fill alternates with AppState.IsNightMode, so warning-level traffic flashes
             // between the two reds.
-            Color fill = AppState.RefreshPending ? lorriRo.iColors.Red_Dark : lorriRo.iColors.Red_Paler;
+            Color fill = AppState.IsNightMode ? lorriRo.iColors.Red_Dark : lorriRo.iColors.Red_Paler;
             lorriRo.ImageUtility.GradientFill(bitmap, bounds, (lorriRo.iColor)fill, 0.2f, null);
         }
 

@@ -5,16 +5,6 @@
 internal partial class AppState
 {
 	/// <summary>
-	/// Night mode: the flag the code keeps as RefreshPending (Map.IsNightMode reads it, and
-	/// ThrobbingOpacity256 picks the night opacity by it).
-	/// </summary>
-	public static bool IsNightMode
-	{
-		get { return RefreshPending; }
-		set { RefreshPending = value; }
-	}
-
-	/// <summary>
 	/// The UI services (callers use SetBusy: the wait cursor while an owner is busy, null when
 	/// done).
 	/// </summary>

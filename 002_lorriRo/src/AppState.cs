@@ -37,7 +37,7 @@ internal partial class AppState {
 	public static lorriRo.Weather.Controller WeatherController;
 	public static List<InstrumentControl> Instruments = new List<InstrumentControl>();
 
-	private static bool refreshPending = false;
+	private static bool isNightMode = false;
 	public static event Action RefreshRequested;
 
 	private static Dictionary<string, MapSnapshot> persistentStateDictionary = new Dictionary<string, MapSnapshot>(); // label, state
@@ -89,7 +89,7 @@ internal partial class AppState {
 	/// RefreshRequested fires on each real change in either direction, so subscribers see both set
 	/// and clear.
 	/// </summary>
-	public static bool RefreshPending { get { return refreshPending; } set { if (refreshPending == value) return; refreshPending = value; RefreshRequested?.Invoke(); } }
+	public static bool IsNightMode { get { return isNightMode; } set { if (isNightMode == value) return; isNightMode = value; RefreshRequested?.Invoke(); } }
 
 	public static FileSet ActiveChart { get { return Controller.ActiveLayer == null ? null : Controller.ActiveLayer.CurrentChart; } }
 

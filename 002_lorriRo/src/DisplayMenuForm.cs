@@ -105,7 +105,7 @@ class DisplayMenuForm : FormBase
         // 
         // btnMode
         // 
-        string text = AppState.RefreshPending ? StringTable.Lookup(158762) : StringTable.Lookup(159199);
+        string text = AppState.IsNightMode ? StringTable.Lookup(158762) : StringTable.Lookup(159199);
         PushButton btnMode = addButton(text, buttonX, buttonY, buttonWidth + 1, new Action<ControlBase, Point>(Static_Click));
         btnMode.Highlighted = true;
         btnMode.Height += 6;
@@ -151,9 +151,9 @@ class DisplayMenuForm : FormBase
     private void Static_Click(ControlBase sender, Point point)
     {
         // Closing first disposes the form and clears Instance. Otherwise ShowInstance would see an
-        // open menu and not rebuild it with the caption that matches the flipped RefreshPending.
+        // open menu and not rebuild it with the caption that matches the flipped IsNightMode.
         Close();
-        AppState.RefreshPending = !AppState.RefreshPending;
+        AppState.IsNightMode = !AppState.IsNightMode;
         ShowInstance();
     }
 }

@@ -44,7 +44,7 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		height = LayoutMetrics.Bottom + 2;
 		panelHeight = Height - height - 20 - PushButton.DefaultSize;
 		ContentPanel = new ContentPanel2(this, padX, height, Width - 2 * padX, panelHeight);
-		if (AppState.RefreshPending)
+		if (AppState.IsNightMode)
 		{
 			ContentPanel.BackgroundColor = (lorriRo.iColor)lorriRo.iColors.Gray_Darker2;
 		}
@@ -143,7 +143,7 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		// The outline is sized for eight check rows, which is the longer left column. The right
 		// column has seven.
 		OutlinedLayer pn = ContentPanel.Add(new OutlinedLayer(new Rectangle(10,height,ContentPanel.Width-15,10 + ((FboDetailsView.YesIcon.Height + this.m_VerticalSpacing)*8)), null));
-		pn.OutlinePen = AppState.RefreshPending ? MapStyleCatalog.LighterGrayPen2 : MapStyleCatalog.BlackPen2;
+		pn.OutlinePen = AppState.IsNightMode ? MapStyleCatalog.LighterGrayPen2 : MapStyleCatalog.BlackPen2;
 		height += this.m_VerticalSpacing;
 	
 		int colWid = 145;
@@ -275,7 +275,7 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		
 		// While a refresh is pending, fields get a light background with dark text and a gray
 		// border.
-		bool lightTheme = !AppState.RefreshPending;
+		bool lightTheme = !AppState.IsNightMode;
 		if (!lightTheme) {
 			valueField.BackgroundColor = (lorriRo.iColor)lorriRo.iColors.Gray_Light;
 			valueField.TextBrush = m_ColorGrayDark;

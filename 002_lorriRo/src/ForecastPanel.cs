@@ -156,7 +156,7 @@ internal partial class ForecastPanel : FormBase
 	private void ResetTitle()
 	{
 		this.TitleText = this._title;
-		this.TitleLabel.TextColor = (iColor)(AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White);
+		this.TitleLabel.TextColor = (iColor)(AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White);
 	}
 
 	private void OnSliderValueChanged(int value)
@@ -164,7 +164,7 @@ internal partial class ForecastPanel : FormBase
 		lorriRo.Weather.ForecastTimeUTC = this.SelectedForecastTime();
 		lorriRo.AviationMap.Instance.SetMapChanged(StringTable.Lookup(235329));
 		this.TitleText = this.FormatForecastTime();
-		this.TitleLabel.TextColor = (iColor)(AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White);
+		this.TitleLabel.TextColor = (iColor)(AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White);
 		ContentCanvas.DrawItems(new ControlBase[]
 		{
 			this.TitleLabel,

@@ -279,7 +279,7 @@ internal partial class MapOverlayManager
     {
         get
         {
-            return (AppState.RefreshPending ? 0xc0 : 0x100);
+            return (AppState.IsNightMode ? 0xc0 : 0x100);
         }
     }
 
@@ -295,7 +295,7 @@ internal partial class MapOverlayManager
 
     public void RefreshDisplayMode()
     {
-        this.ApplyDisplayMode(AppState.RefreshPending);
+        this.ApplyDisplayMode(AppState.IsNightMode);
     }
 
     public void ApplyDisplayMode(bool enabled)

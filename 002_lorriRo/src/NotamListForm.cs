@@ -65,7 +65,7 @@ internal class NotamListForm : FormBase, IDisposable, lorriRo.IForm, lorriRo.For
       ++index;
       this.AddNotamLabel(StringTable.Lookup(36769) + index + StringTable.Lookup(36771) + @ref.Notam.DateRange(false) + Environment.NewLine + @ref.Notam.Text.GetDisplayText(this.airport, @ref.Notam.IndexOfDateStamp), ref labelY);
     }
-    if (AppState.RefreshPending)
+    if (AppState.IsNightMode)
       this.ContentPanel.BackgroundColor = (iColor) iColors.Gray_Darker2;
     int buttonWidth = this.Width - 20;
     int buttonY = this.ContentPanel.Bottom + 10;
@@ -96,12 +96,12 @@ internal class NotamListForm : FormBase, IDisposable, lorriRo.IForm, lorriRo.For
     label.Enabled = false;
     label.RequiresRedraw = false;
     // While a refresh is pending, labels and panel turn grey to show that the data may be stale.
-    if (AppState.RefreshPending)
+    if (AppState.IsNightMode)
     {
       label.ForeColor = (iColor) iColors.Gray_Light;
       label.FillBrush = NotamListForm.darkerGrayBrush;
     }
-    label.NormalPen = !AppState.RefreshPending ? MapStyleCatalog.BlackPen1 : MapStyleCatalog.LighterGrayPen;
+    label.NormalPen = !AppState.IsNightMode ? MapStyleCatalog.BlackPen1 : MapStyleCatalog.LighterGrayPen;
     label.ShowBorder = true;
     y += height + this.spacing;
     return label;

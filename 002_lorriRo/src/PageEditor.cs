@@ -128,7 +128,7 @@ internal partial class PageEditor : FormBase
 		string heading = readOnly ? StringTable.Lookup(146155) : StringTable.Lookup(140548);
 		y = this.AddControl<LabelLayer>(new LabelLayer(heading, new Rectangle(x, y, innerWidth, 60), 0, font, null, null)).Bottom + 4;
 		int rowHeight = 42;
-		ThemeBrush background = AppState.RefreshPending ? ColorPalette.GrayDark : ColorPalette.GrayLight;
+		ThemeBrush background = AppState.IsNightMode ? ColorPalette.GrayDark : ColorPalette.GrayLight;
 		int panelHeight = 315;
 		ContentPanel = new ContentPanel2((lorriRo.IForm)this, x, y, innerWidth, panelHeight, true);
 		this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(x, y, innerWidth - 2, panelHeight), background)).OutlinePen = MapStyleCatalog.BlackPen2;

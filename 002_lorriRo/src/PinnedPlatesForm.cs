@@ -83,7 +83,7 @@ internal class PinnedPlatesForm : FormBase
 		int titleHeight = PushButton.DefaultSize + 5;
 
 		LabelLayer title = this.AddControl(new LabelLayer(StringTable.Lookup(157616), new Rectangle(x - 2, startY - 8, Width - 10, titleHeight), 0, FontScaling.Font16Bold, null, null));
-		title.TextColor = (iColor)(AppState.RefreshPending ? iColors.Black : iColors.Gray_Lighter2);
+		title.TextColor = (iColor)(AppState.IsNightMode ? iColors.Black : iColors.Gray_Lighter2);
 		title.CanTouchDrag = true;
 		title.CanMouseDrag = true;
 
@@ -454,10 +454,10 @@ internal class PinnedPlatesForm : FormBase
 
 	private OutlinedLayer CreateAirportSection(Airport.Header airport, int x, int y, out int bottom)
 	{
-		ThemeBrush background = AppState.RefreshPending ? ColorPalette.GrayDarker : ColorPalette.GrayLighter;
+		ThemeBrush background = AppState.IsNightMode ? ColorPalette.GrayDarker : ColorPalette.GrayLighter;
 
 		OutlinedLayer section = new OutlinedLayer(new Rectangle(2, y, Content.Width - 6, 100), null);
-		section.OutlinePen = AppState.RefreshPending ? MapStyleCatalog.GrayPen2 : MapStyleCatalog.BlackPen2;
+		section.OutlinePen = AppState.IsNightMode ? MapStyleCatalog.GrayPen2 : MapStyleCatalog.BlackPen2;
 		section.BackBrush = background;
 		bottom = 2;
 

@@ -109,7 +109,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         int panelHeight = base.Height - top - 20 - PushButton.DefaultSize;
         this.ContentPanel = new ContentPanel2(this, left, top, base.Width - 2 * left, panelHeight);
 
-        if (AppState.RefreshPending)
+        if (AppState.IsNightMode)
         {
             this.ContentPanel.BackgroundColor = (iColor)iColors.Gray_Darker2;
         }
@@ -1089,7 +1089,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         field.Prompt = StringTable.Lookup(1722);
         field.MaskChar = '|';
         // A pending refresh uses the darker night styling for both read-only and active fields.
-        bool dayMode = !AppState.RefreshPending;
+        bool dayMode = !AppState.IsNightMode;
         if (!isActive)
         {
             if (!dayMode)
@@ -1430,7 +1430,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
             }
         }
         this.StatusLabel.Text = status;
-        this.StatusLabel.BackColor = (iColor)(AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White);
+        this.StatusLabel.BackColor = (iColor)(AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White);
         // The label color follows the state: gray when not filed, blue when filed, green when
         // activated. Every other state is red.
         if (this.Plan.State == FiledPlanState.Not_Filed)

@@ -219,7 +219,7 @@ internal partial class RoutePanel : FormBase
                 put.Text_Color = RoutePanel.LayoutMetrics.TextHighlight;
                 Background = RoutePanel.LayoutMetrics.BackgroundBrush;
             }
-            else if (AppState.RefreshPending)
+            else if (AppState.IsNightMode)
                 Background = ColorPalette.GrayDarker;
             else
                 Background = ColorPalette.GrayLighter2;

@@ -390,7 +390,7 @@ internal partial class RoutePanel : FormBase
 
 		private ImageLayer2 CreateIconControl(int top)
 		{
-			Bitmap bitmap = AppState.RefreshPending ? HighlightIcon : ButtonImage;
+			Bitmap bitmap = AppState.IsNightMode ? HighlightIcon : ButtonImage;
 			int left = 2;
 			Rectangle bounds = new Rectangle(left, top, bitmap.Width, bitmap.Height);
 			iconControl = this.AddControl<ImageLayer2>(new ImageLayer2(bounds, null));

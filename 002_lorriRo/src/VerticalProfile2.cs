@@ -317,7 +317,7 @@ partial class VerticalProfile2
 
   void DrawAltitudeScale(bool drawLines)
   {
-    ThemedPen pen = AppState.RefreshPending ? MapStyleCatalog.DarkerGrayPen1 : MapStyleCatalog.GrayPen1;
+    ThemedPen pen = AppState.IsNightMode ? MapStyleCatalog.DarkerGrayPen1 : MapStyleCatalog.GrayPen1;
 
     int labelOffset = FontDigitWidth >> 1,
         left = 0,

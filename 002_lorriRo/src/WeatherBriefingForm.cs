@@ -302,7 +302,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         if (isportraitmode) height += 48;
 
         ContentPanel = new ContentPanel2(this, 0, y, contentWidth, height, isportraitmode);
-        ContentPanel.BackColor = (iColor)(AppState.RefreshPending ? iColors.Gray : iColors.Gray_Lightest);
+        ContentPanel.BackColor = (iColor)(AppState.IsNightMode ? iColors.Gray : iColors.Gray_Lightest);
 
         // In landscape the three buttons are stacked upward from the bottom, each taking
         // ButtonHeight plus a 10 px gap.
@@ -633,7 +633,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
                     // reaching here because their change slots are null.
                     LabelLayer raw = CreateWrappedRow(section.rawText, LabelStyle, TitleStyle);
                     raw.Font = LabelStyle;
-                    raw.Background = AppState.RefreshPending ? ColorPalette.GrayDim : ColorPalette.GrayLighter2;
+                    raw.Background = AppState.IsNightMode ? ColorPalette.GrayDim : ColorPalette.GrayLighter2;
                     raw.MarginTop += 5;
                     raw.BorderPen = MapStyleCatalog.DarkerGrayPen1;
                 }
@@ -747,7 +747,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
             {
                 LabelLayer raw = CreateTextRow(section.rawDisplay);
                 raw.MarginTop += 7;
-                raw.Background = AppState.RefreshPending ? ColorPalette.GrayDim : ColorPalette.GrayLighter2;
+                raw.Background = AppState.IsNightMode ? ColorPalette.GrayDim : ColorPalette.GrayLighter2;
                 raw.BorderPen = MapStyleCatalog.BlackPen1;
             }
 
@@ -835,8 +835,8 @@ internal partial class WeatherBriefingForm : InfoFormBase
         int margin = 7;
         int width = ContentPanel.Width - margin;
 
-        ThemeBrush background = AppState.RefreshPending ? ColorPalette.GrayDim : ColorPalette.GrayLighter2;
-        if (isActive) background = AppState.RefreshPending ? ColorPalette.GrayLight : ColorPalette.Gray;
+        ThemeBrush background = AppState.IsNightMode ? ColorPalette.GrayDim : ColorPalette.GrayLighter2;
+        if (isActive) background = AppState.IsNightMode ? ColorPalette.GrayLight : ColorPalette.Gray;
         OutlinedLayer row = new OutlinedLayer(new Rectangle(3, top, width, height), background);
 
         // Centres the 36 px icon vertically in the row.
@@ -848,7 +848,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
         LabelLayer label = new LabelLayer(text, new Rectangle(labelColumnWidth, 0, width - labelColumnWidth, height), 3, DataStyle, null, InfoFormBase.DataTextColor);
         if (isActive)
         {
-            label.AccentColor = (iColor)(AppState.RefreshPending ? iColors.Gray_Lighter2 : iColors.Gray_Lightest);
+            label.AccentColor = (iColor)(AppState.IsNightMode ? iColors.Gray_Lighter2 : iColors.Gray_Lightest);
             label.UseAccent = true;
         }
         label.IsActive = true;

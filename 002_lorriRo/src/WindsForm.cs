@@ -345,7 +345,7 @@ class WindsForm : FormBase
         else
         {
             Caption = titleText;
-            LayoutMetrics.TextColor = AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White;
+            LayoutMetrics.TextColor = AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White;
         }
     }
 
@@ -359,7 +359,7 @@ class WindsForm : FormBase
         client.SetMapChanged(StringTable.Lookup(235079));
 
         Caption = GetSelectedTimeText();
-        LayoutMetrics.TextColor = AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White;
+        LayoutMetrics.TextColor = AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White;
         ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics, TimeBox });
     }
 

@@ -53,8 +53,8 @@ namespace Esectional.Core.Tests
 				Assert.Equal("", page.Alternate1Field.Text);
 				Assert.Equal("", page.Plan.AlternateAirport1);
 				// The app-wide refresh reaches the page's hook, which lays the page out again once.
-				AppState.RefreshPending = !AppState.RefreshPending;
-				AppState.RefreshPending = !AppState.RefreshPending;
+				AppState.IsNightMode = !AppState.IsNightMode;
+				AppState.IsNightMode = !AppState.IsNightMode;
 				Assert.False(page.IsClosed);
 			}
 			finally

@@ -515,7 +515,7 @@ using static lorriRo.NavDB.Find;
 				int rowHeight = 44;
 				int rowStep = rowHeight;
 				int checkWidth = this.Width - margin - 110;
-				Bitmap image = AppState.RefreshPending ? Resources.oax : Resources.oaw;
+				Bitmap image = AppState.IsNightMode ? Resources.oax : Resources.oaw;
 				this.runwayLengthCheck = this.CreateFilterCheck(this, StringTable.Lookup(159301), new Rectangle(left, top, this.Width - 70 - margin, rowHeight), Filter.FilterAirportsByRunwayLengthType);
 				this.UpdateAircraftLabel();
 				ImageLayer2 profileImage = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(this.Width - 70, top, image.Width, image.Height), null));

@@ -227,9 +227,9 @@ namespace lorriRo
                     Rectangle textRect = new System.Drawing.Rectangle(location.X, location.Y, size.Width + 5,
                         size.Height);
 
-                    ThemeBrush backBrush = AppState.RefreshPending ? ColorPalette.GrayDarker : ColorPalette.GrayLight;
-                    iColor foreColor = (iColor)(AppState.RefreshPending ? iColors.Gray_Light : iColors.Black);
-                    ThemedPen framePen = AppState.RefreshPending ? MapStyleCatalog.LighterGrayPen : MapStyleCatalog.BlackPen1;
+                    ThemeBrush backBrush = AppState.IsNightMode ? ColorPalette.GrayDarker : ColorPalette.GrayLight;
+                    iColor foreColor = (iColor)(AppState.IsNightMode ? iColors.Gray_Light : iColors.Black);
+                    ThemedPen framePen = AppState.IsNightMode ? MapStyleCatalog.LighterGrayPen : MapStyleCatalog.BlackPen1;
                     Graphics graphics = Graphics.FromImage(ImageManager.MergedImage);
                     try
                     {

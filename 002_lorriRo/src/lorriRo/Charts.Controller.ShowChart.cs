@@ -492,7 +492,7 @@ namespace lorriRo
                 {
                     uninitializedChart.Airport = NavDB.Find.AirportByCode(uninitializedChart.AirportCode);
 
-                    uninitializedChart = ResolveChart(uninitializedChart, uninitializedChart.Airport, AppState.RefreshPending, centerMap);
+                    uninitializedChart = ResolveChart(uninitializedChart, uninitializedChart.Airport, AppState.IsNightMode, centerMap);
 
                     if (uninitializedChart == null) return ResetToNormalMap();
                 }

@@ -1556,7 +1556,7 @@ namespace lorriRo
                 int height = 2 * halfHeight;
                 const int aa = 1;
                 LastRectangleSize = new Size(width, height);
-                ThemeBrush pointerBrush = AppState.RefreshPending ? ColorPalette.GrayLight : ColorPalette.Black;
+                ThemeBrush pointerBrush = AppState.IsNightMode ? ColorPalette.GrayLight : ColorPalette.Black;
                 var pieArray = new Point[3];
                 foreach (var marker in markers)
                 {
@@ -1599,7 +1599,7 @@ namespace lorriRo
                         rct.X += 1;
                         rct.Y += 1;
                     }
-                    var lbl = (iColor)(AppState.RefreshPending ? iColors.Gray_Lighter : iColors.White);
+                    var lbl = (iColor)(AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White);
                     BitmapFont.FontRenderer.DrawTextInRectangle(value, font, bitmap, (Color)lbl, rct, 1f);
                 }
             }

@@ -77,7 +77,7 @@ namespace lorriRo
                 }
 
                 // ** Change the chart night / day mode if the map has just changed between the night and day mode. **
-                if (CurrentChart != null && (CurrentChart.IsNightMode != AppState.RefreshPending || AreColorsInverted != CurrentChart.AreColorsInverted) && IsShowing && (this != PlateOverlay || !CurrentChart.IsDiagram || FileSet.ShowInFullScreen))
+                if (CurrentChart != null && (CurrentChart.IsNightMode != AppState.IsNightMode || AreColorsInverted != CurrentChart.AreColorsInverted) && IsShowing && (this != PlateOverlay || !CurrentChart.IsDiagram || FileSet.ShowInFullScreen))
                     Controller.ShowChart(CurrentChart, false);
 
                 if (AviationMap.Instance.IsSketchMode && SketchModeManager.Instance.Mode == SketchMode.SketchPad)

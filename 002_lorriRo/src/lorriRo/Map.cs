@@ -485,12 +485,12 @@ namespace lorriRo
         {
             get
             {
-                // RefreshPending picks the night opacity, as IsNightMode does below.
-                return (!AppState.RefreshPending ? AppState.AppSettings.MapTerrainOpacity256 : AppState.AppSettings.MapTerrainOpacity256_Night);
+                // AppState.IsNightMode picks the night opacity, as IsNightMode does below.
+                return (!AppState.IsNightMode ? AppState.AppSettings.MapTerrainOpacity256 : AppState.AppSettings.MapTerrainOpacity256_Night);
             }
             set
             {
-                if (AppState.RefreshPending)
+                if (AppState.IsNightMode)
                 {
                     AppState.AppSettings.MapTerrainOpacity256_Night = value;
                 }
@@ -541,7 +541,7 @@ namespace lorriRo
         {
             get
             {
-                return AppState.RefreshPending;
+                return AppState.IsNightMode;
             }
         }
 

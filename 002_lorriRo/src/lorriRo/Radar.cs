@@ -2144,9 +2144,9 @@ namespace lorriRo
                     if (BinImage != null)
                     {
                         if (Bitmap.pBits == IntPtr.Zero ||
-                            AppContext.RefreshPending != BinImage.IsNightMode)
+                            AppContext.IsNightMode != BinImage.IsNightMode)
                         {
-                            BinImage.ConfigureForNightMode(AppContext.RefreshPending);
+                            BinImage.ConfigureForNightMode(AppContext.IsNightMode);
                             int startMsec = Environment.TickCount;
                             BinImage.ToFrameBitBank(this);
                             int diff = Environment.TickCount - startMsec;

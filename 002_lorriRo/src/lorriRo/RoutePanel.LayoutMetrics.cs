@@ -12,21 +12,21 @@ using System.Drawing;
             protected LabelLayer procedureLabel, nameLabel, fuelLabel;
             public static ThemeBrush BackgroundBrush
             {
-                // Brush and colors depend on AppState.RefreshPending each time they are read, so
+                // Brush and colors depend on AppState.IsNightMode each time they are read, so
                 // rows built at different moments can differ.
-                get { return (AppState.RefreshPending ? ThemeBrush.GetOrCreateFromColor(Color.FromArgb(20, 70, 20)) : ThemeBrush.GetOrCreateFromColor(Color.FromArgb(220, 255, 200))); }
+                get { return (AppState.IsNightMode ? ThemeBrush.GetOrCreateFromColor(Color.FromArgb(20, 70, 20)) : ThemeBrush.GetOrCreateFromColor(Color.FromArgb(220, 255, 200))); }
             }
             public static ThemeBrush FrameBrush
             {
-                get { return (AppState.RefreshPending ? ColorPalette.Purple : ColorPalette.Magenta); }
+                get { return (AppState.IsNightMode ? ColorPalette.Purple : ColorPalette.Magenta); }
             }
             public static ThemedPen FramePen
             {
-                get { return (AppState.RefreshPending ? MapStyleCatalog.PurplePen3 : MapStyleCatalog.MagentaPen3); }
+                get { return (AppState.IsNightMode ? MapStyleCatalog.PurplePen3 : MapStyleCatalog.MagentaPen3); }
             }
             public static iColor TextHighlight
             {
-                get { return (AppState.RefreshPending ? iColors.Red_Paler : iColors.Red_Darker); }
+                get { return (AppState.IsNightMode ? iColors.Red_Paler : iColors.Red_Darker); }
             }
             private Waypoint currentWaypoint;
             public static LayoutMetrics Create(Waypoint waypoint, FieldNotifier notifier, int minHeight)
@@ -88,7 +88,7 @@ using System.Drawing;
             }
             private ImageLayer2 BuildImageItem(int top)
             {
-                var img = (AppState.RefreshPending ? highlightImage : normalImage);
+                var img = (AppState.IsNightMode ? highlightImage : normalImage);
                 int left = 2;
                 var rect = new Rectangle(left, top, img.Width, img.Height);
                 imageItem = AddChild<ImageLayer2>(new ImageLayer2(rect, null));

@@ -89,9 +89,9 @@ namespace lorriRo
 						}
 					}
 
-					ThemedPen feathers = AppState.RefreshPending ? MapStyleCatalog.LighterGrayPen2 : MapStyleCatalog.BlackPen2;
+					ThemedPen feathers = AppState.IsNightMode ? MapStyleCatalog.LighterGrayPen2 : MapStyleCatalog.BlackPen2;
 					ThemedPen feathersShade = MapStyleCatalog.GrayPen4;
-					ThemeBrush flags = AppState.RefreshPending ? ColorPalette.GrayLighter2 : ColorPalette.Black;
+					ThemeBrush flags = AppState.IsNightMode ? ColorPalette.GrayLighter2 : ColorPalette.Black;
 
 					// render wind speed
 					DrawWindShaft(windSpeed, gustSpeed, degrees, calm, LineLength, new Point(dx + offset.X + 3 + LineLength, dy + offset.Y + 3 + LineLength), 11d, -3.3, 6d, -1.8, 4.8, feathers, flags, feathersShade, g);
@@ -135,8 +135,8 @@ namespace lorriRo
 				// The shaft starts as a vertical line of barbLineLength, then is rotated by the
 				// wind direction so the tip points the way the wind comes from.
 				Point shaft = RotatePoint(0d, -barbLineLength, windDirAngle);
-				ThemedPen gustPen = AppState.RefreshPending ? MapStyleCatalog.DarkRedPen2 : MapStyleCatalog.RedPen2;
-				ThemedPen gustShadePen = AppState.RefreshPending ? MapStyleCatalog.PurplePen3 : MapStyleCatalog.MagentaPen3;
+				ThemedPen gustPen = AppState.IsNightMode ? MapStyleCatalog.DarkRedPen2 : MapStyleCatalog.RedPen2;
+				ThemedPen gustShadePen = AppState.IsNightMode ? MapStyleCatalog.PurplePen3 : MapStyleCatalog.MagentaPen3;
 
 				int baseX = barbLineOffset.X;
 				int baseY = barbLineOffset.Y;

@@ -1138,7 +1138,7 @@ namespace lorriRo
 				else
 					pen = MapStyleCatalog.BlackPen2;
 
-				ThemeBrush brush = (AppState.RefreshPending ? ColorPalette.GrayLighter2 : ColorPalette.Black);
+				ThemeBrush brush = (AppState.IsNightMode ? ColorPalette.GrayLighter2 : ColorPalette.Black);
 
 				double longHashP = isSmall ? 10 : 18;
 				double longHashM = isSmall ? -5 : -7;

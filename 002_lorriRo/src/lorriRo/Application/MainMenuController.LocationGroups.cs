@@ -323,7 +323,7 @@ public partial class MainMenuController
          float op = opacity * 0.02f;
          // The alpha factor comes from the night table while a refresh is pending and from the day
          // table otherwise, and only the first entry is used.
-         int alertFactorThrobbing = AppState.RefreshPending ? AppState.Map.CurrentMap.ThrobbingFactorsNight[0] : AppState.Map.CurrentMap.ThrobbingFactors[0];
+         int alertFactorThrobbing = AppState.IsNightMode ? AppState.Map.CurrentMap.ThrobbingFactorsNight[0] : AppState.Map.CurrentMap.ThrobbingFactors[0];
 
          AppState.Map.CurrentMap.ThrobbingOpacity256 = (int)(op*256.0f);
          // The elevation overlay alpha scales with the same op, so at op 1.0 it equals the chosen

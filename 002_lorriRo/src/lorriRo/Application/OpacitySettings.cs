@@ -31,16 +31,16 @@ namespace lorriRo.Application
 		{
 			if (mt == AviationMap.ModeType.VFR)
 			{
-				// The night variant is chosen while AppState.RefreshPending is true.
-				return AppState.RefreshPending ? VFR_Night : VFR_Day;
+				// The night variant is chosen while AppState.IsNightMode is true.
+				return AppState.IsNightMode ? VFR_Night : VFR_Day;
 			}
 
 			if (AviationMap.IsIfrModeType(mt))
 			{
-				return AppState.RefreshPending ? IFR_Night : IFR_Day;
+				return AppState.IsNightMode ? IFR_Night : IFR_Day;
 			}
 
-			return AppState.RefreshPending ? Vector_Night : Vector_Day;
+			return AppState.IsNightMode ? Vector_Night : Vector_Day;
 		}
 
 		public class OpacitySettingsForMode

@@ -158,7 +158,7 @@ namespace lorriRo.MapControls
 
 	    // Odd colour values declutter only while a refresh is pending outside config mode; even
 	    // values always declutter.
-	    _lastDecluttered = ((int)Info.Color%2)!=0? (AppContext.RefreshPending && !AppContext.IsInstrumentConfigMode) : true;
+	    _lastDecluttered = ((int)Info.Color%2)!=0? (AppContext.IsNightMode && !AppContext.IsInstrumentConfigMode) : true;
 
 		
 
@@ -189,7 +189,7 @@ namespace lorriRo.MapControls
 
 	    // Set the alpha factor of our layer
 
-	    _ilMain.AlphaFactor = (AppContext.RefreshPending? 192 : 256);
+	    _ilMain.AlphaFactor = (AppContext.IsNightMode? 192 : 256);
 
 
 
@@ -222,7 +222,7 @@ namespace lorriRo.MapControls
 
 		  //Redeclutter the tape if necessary
 
-		  _lastDecluttered = ((int)Info.Color%2)!=0? (AppContext.RefreshPending && !AppContext.IsInstrumentConfigMode) : true;
+		  _lastDecluttered = ((int)Info.Color%2)!=0? (AppContext.IsNightMode && !AppContext.IsInstrumentConfigMode) : true;
 
 		  //Initialize the control again if the declutter state changed
 

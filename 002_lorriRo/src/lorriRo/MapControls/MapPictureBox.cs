@@ -291,7 +291,7 @@ namespace lorriRo.MapControls
 			}
 			else if (!isPressed || ClickImage == null)
 			{
-				if (AppState.RefreshPending)
+				if (AppState.IsNightMode)
 				{
 					if (nightModeImage == null)
 					{

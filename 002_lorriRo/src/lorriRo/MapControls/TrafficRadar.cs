@@ -783,7 +783,7 @@ namespace lorriRo.MapControls
 			{
 				g.DrawImage(bitmap, 0, 0);
 
-				Color labelColor = AppState.RefreshPending ? borderColor : textColor;
+				Color labelColor = AppState.IsNightMode ? borderColor : textColor;
 
 				BitmapFont labelFont = Info.Size <= 1 ?
 					(FontScaling.isHighDensity ? FontScaling.Font12Regular : FontScaling.Font11Regular) : Info.Size >= 4 ?

@@ -152,10 +152,10 @@ namespace lorriRo.MapLayers
                                     {
                                         if (runway.BaseEnd.Location.IsValid)
                                         {
-                                            // The pen color shows whether AppState.RefreshPending
+                                            // The pen color shows whether AppState.IsNightMode
                                             // is set. No outline pen is passed, so each indicator
                                             // is drawn once with the inner pen.
-                                            ThemedPen pen = AppState.RefreshPending ? MapStyleCatalog.DarkRedPen3 : MapStyleCatalog.DimRedPen3;
+                                            ThemedPen pen = AppState.IsNightMode ? MapStyleCatalog.DarkRedPen3 : MapStyleCatalog.DimRedPen3;
                                             DrawPatternIndicators(map, runway, pen.CurrentPen, null, 15);
                                         }
                                     }

@@ -425,7 +425,7 @@ namespace lorriRo.MapLayers
 				}
 				location.RenderedFont = font;
 				location.RenderedName = text;
-				location.IsNightMode = AppState.RefreshPending;
+				location.IsNightMode = AppState.IsNightMode;
 				using (Graphics graphics = Graphics.FromImage(location.RenderedLabel))
 				{
 					graphics.FillRectangle(location.Color.Tint, 0, 0, size.Width, size.Height);

@@ -485,10 +485,10 @@ namespace lorriRo.MapLayers
 
             // The image is loaded again when the airport changes, when the refresh-pending state
             // flips (which changes the darken factor), or after a data update finished.
-            if (_airportLastLoaded == null || airport.AirportCode != _airportLastLoaded.AirportCode || _wasRefreshPending != AppState.RefreshPending || _isDataUpdated)
+            if (_airportLastLoaded == null || airport.AirportCode != _airportLastLoaded.AirportCode || _wasRefreshPending != AppState.IsNightMode || _isDataUpdated)
             {
                 _isDataUpdated = false;
-                _wasRefreshPending = AppState.RefreshPending;
+                _wasRefreshPending = AppState.IsNightMode;
                 _airportLastLoaded = airport;
 
                 // The image is shared through the cache, so it must not be changed here after
@@ -592,14 +592,14 @@ namespace lorriRo.MapLayers
             isFromCache = false;
             if (cf != null && airport != null)
             {
-                var darkenFactor = AppState.RefreshPending ? 50 : 0;
+                var darkenFactor = AppState.IsNightMode ? 50 : 0;
                 var bitmap = BitmapCache.BitmapGet(cf, airport.AirportCode.ToLower() + StringTable.Lookup(54255), ref isFromCache, darkenFactor, out var actualFilename);
                 // Colour fixes, the circle and the banner are applied only on a fresh decode; a
                 // cached bitmap already holds them, and drawing them again would change it a
                 // second time.
                 if (!isFromCache && bitmap.pBits != IntPtr.Zero)
                 {
-                    if (!AppState.RefreshPending)
+                    if (!AppState.IsNightMode)
                         FixTransparentColor(bitmap, 0xFFFF00FF);
                     else
                         FixDarkenedTransparentColor(bitmap);

@@ -79,7 +79,7 @@ namespace lorriRo.MapLayers
             isHighDensity = FontScaling.isHighDensity;
             
             String splitSuffix = isHighDensity ? StringTable.Lookup(48821) : StringTable.Lookup(3404);
-            String marker = StringTable.Lookup(253434) + (AppState.RefreshPending ? StringTable.Lookup(172039) : "") +
+            String marker = StringTable.Lookup(253434) + (AppState.IsNightMode ? StringTable.Lookup(172039) : "") +
                 StringTable.Lookup(54255) + splitSuffix + StringTable.Lookup(45478);
             markerImage = AlphaBitmap.CreateWithMask(Constants.ImagesDir + marker);
 
@@ -332,7 +332,7 @@ namespace lorriRo.MapLayers
 				return;
 
             bool densityChanged = FontScaling.isHighDensity != isHighDensity;
-            bool refreshChanged = renderedRefreshPending != AppState.RefreshPending;
+            bool refreshChanged = renderedRefreshPending != AppState.IsNightMode;
             bool updatePosition = densityChanged | refreshChanged;
 
             // Reconfigures when the density setting or the refresh-pending state changes, and in
@@ -344,7 +344,7 @@ namespace lorriRo.MapLayers
 
             // Recorded after configuring so the next Render can detect a change in the
             // refresh-pending state.
-            renderedRefreshPending = AppState.RefreshPending;
+            renderedRefreshPending = AppState.IsNightMode;
             activeMap = map;
 						
 			List<Marker>	deads =
@@ -426,7 +426,7 @@ namespace lorriRo.MapLayers
                         m.HasBeenForceRendered = true;
                     }
 
-                    ThemeBrush background = AppState.RefreshPending ? ColorPalette.Black : ColorPalette.White;
+                    ThemeBrush background = AppState.IsNightMode ? ColorPalette.Black : ColorPalette.White;
                     gfx.FillRectangle((SolidBrush)background, backgroundRect);
 
                     Altitude elevAlt = lorriRo.Elevations.ElevationService.Instance.GetElevation(0, false, m.Location);

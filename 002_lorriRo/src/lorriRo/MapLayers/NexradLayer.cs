@@ -411,7 +411,7 @@ namespace lorriRo.MapLayers
 
             // The conversion only runs on a decoded bitmap. A just-loaded image is decoded in
             // RenderImageOverlay below, so it changes colour from the next render.
-            Lock.Execute(CurrentImage.Lock, "Night Mode", new Action(() => CurrentImage.ConfigureForNightMode (AppState.RefreshPending)));
+            Lock.Execute(CurrentImage.Lock, "Night Mode", new Action(() => CurrentImage.ConfigureForNightMode (AppState.IsNightMode)));
 
             // Coverage is taken from the current frame only when not animating. This way, older
             // frames shown during animation do not move the area used above to choose the source.

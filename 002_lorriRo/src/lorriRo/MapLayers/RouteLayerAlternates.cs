@@ -280,7 +280,7 @@ namespace lorriRo.MapLayers
                 else
                     prim = ColorPalette.White;
 
-                var col = isNight ? MapStyleCatalog.BlackPen1 : AppState.RefreshPending ? MapStyleCatalog.DarkGrayPen2 : MapStyleCatalog.BlackPen2;
+                var col = isNight ? MapStyleCatalog.BlackPen1 : AppState.IsNightMode ? MapStyleCatalog.DarkGrayPen2 : MapStyleCatalog.BlackPen2;
                 graphics.FillEllipse(prim, pt.X - pixelRadius, pt.Y - pixelRadius, diameter, diameter);
                 graphics.DrawEllipse(col, pt.X - pixelRadius, pt.Y - pixelRadius, diameter, diameter);
             }

@@ -667,7 +667,7 @@ namespace lorriRo.MapLayers
 			double angle = projection.Rotation.InRadians();
 			double cos = Math.Cos(angle) * pixelScale;
 			double sin = Math.Sin(angle) * pixelScale;
-			int darkenFactor = AppState.RefreshPending ? 50 : 0;
+			int darkenFactor = AppState.IsNightMode ? 50 : 0;
 			int bpp = Bitmaps.PixelFormatByteSize;
 			bool drawn = false;
 			for(int ty = LL.Y; ty <= UR.Y; ty++)

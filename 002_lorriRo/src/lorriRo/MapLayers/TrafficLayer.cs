@@ -459,7 +459,7 @@ namespace lorriRo.MapLayers
                 {
                     Rectangle smallDot = new Rectangle(c.X - 3, c.Y - 3, 5, 5);
                     map.ImageManager.BaseImageG.FillEllipse(palette.FillBrush, smallDot);
-                    ThemedPen stinger = (AppState.RefreshPending) ? MapStyleCatalog.DarkerGrayPen1 : MapStyleCatalog.BlackPen1;
+                    ThemedPen stinger = (AppState.IsNightMode) ? MapStyleCatalog.DarkerGrayPen1 : MapStyleCatalog.BlackPen1;
                     map.ImageManager.BaseImageG.DrawEllipse(stinger, smallDot);
                 }
 

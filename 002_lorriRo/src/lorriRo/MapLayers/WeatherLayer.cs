@@ -351,9 +351,9 @@ namespace lorriRo.MapLayers
             if (IsWeatherFocused && AppState.MapEventRouter.GetAmbientBrightness() > 0.01f)
             {
                 if (Charts.GeorefPlateLayer.ActiveLayer.AreColorsInverted)
-                    penBorder = AppState.RefreshPending ? MapStyleCatalog.GrayPen4 : MapStyleCatalog.WhitePen4;
+                    penBorder = AppState.IsNightMode ? MapStyleCatalog.GrayPen4 : MapStyleCatalog.WhitePen4;
             }
-            ThemeBrush fontBrush = AppState.RefreshPending
+            ThemeBrush fontBrush = AppState.IsNightMode
                 ? (AviationMap.Instance.MapModeType == AviationMap.ModeType.Vector ? ColorPalette.GrayLight : ColorPalette.GrayLighter2)
                 : ColorPalette.Black;
             if (map.isPanningMap)

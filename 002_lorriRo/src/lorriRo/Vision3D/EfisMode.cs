@@ -1235,8 +1235,8 @@ namespace lorriRo.Vision3D
                     _BorderPoints[0] = new Point(em.ViewportBounds.Width - 1, 0);
                     _BorderPoints[1] = new Point(em.ViewportBounds.Width - 1, Constants.Height);
                 }
-                ImageUtility.Color565 outerColor = AppState.RefreshPending ? ImageUtility.Color565.LightestGray : ImageUtility.Color565.Black;
-                ImageUtility.Color565 innerColor = AppState.RefreshPending ? ImageUtility.Color565.Black : ImageUtility.Color565.White;
+                ImageUtility.Color565 outerColor = AppState.IsNightMode ? ImageUtility.Color565.LightestGray : ImageUtility.Color565.Black;
+                ImageUtility.Color565 innerColor = AppState.IsNightMode ? ImageUtility.Color565.Black : ImageUtility.Color565.White;
                 // A wide outer line is drawn first and a narrower inner line over it, which gives
                 // a two-tone divider.
                 ImageUtility.DrawLines(destData, outerColor, _BorderPoints, 4, false);

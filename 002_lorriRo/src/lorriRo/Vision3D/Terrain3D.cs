@@ -573,7 +573,7 @@ namespace lorriRo.Vision3D
 
 				OGL.Uniform3(_skyColorLoc, ref Renderer3D.Instance.TerrainSkyColor);
 
-				float nvdGridMode = AppState.RefreshPending ? 0.6f : 1.0f;
+				float nvdGridMode = AppState.IsNightMode ? 0.6f : 1.0f;
 				OpenTK.Graphics.ES20.GL.Uniform1(_gridModeLoc, nvdGridMode);
 
 				int trisDrawn = 0;
