@@ -273,7 +273,7 @@ namespace lorriRo.MapLayers
 
         private bool _isRealViewEnabled;
         private static bool _isDataUpdated;
-        private bool _wasRefreshPending;
+        private bool _wasNightMode;
 
         private CondoFile.SearchableIndex _condoFileIndexExtended;
         private Bitmaps.Bitbank _bitbankryExtended;
@@ -483,12 +483,12 @@ namespace lorriRo.MapLayers
         {
             double theta = map.MapInfo.Rotation.InRadians();
 
-            // The image is loaded again when the airport changes, when the refresh-pending state
+            // The image is loaded again when the airport changes, when the night-mode state
             // flips (which changes the darken factor), or after a data update finished.
-            if (_airportLastLoaded == null || airport.AirportCode != _airportLastLoaded.AirportCode || _wasRefreshPending != AppState.IsNightMode || _isDataUpdated)
+            if (_airportLastLoaded == null || airport.AirportCode != _airportLastLoaded.AirportCode || _wasNightMode != AppState.IsNightMode || _isDataUpdated)
             {
                 _isDataUpdated = false;
-                _wasRefreshPending = AppState.IsNightMode;
+                _wasNightMode = AppState.IsNightMode;
                 _airportLastLoaded = airport;
 
                 // The image is shared through the cache, so it must not be changed here after

@@ -30,7 +30,7 @@ namespace lorriRo.MapLayers
         
         private ImageLayerManager frontmostImageLayerManager;
         
-        private bool renderedRefreshPending;
+        private bool renderedNightMode;
         
         private bool isHighDensity;
         
@@ -332,19 +332,19 @@ namespace lorriRo.MapLayers
 				return;
 
             bool densityChanged = FontScaling.isHighDensity != isHighDensity;
-            bool refreshChanged = renderedRefreshPending != AppState.IsNightMode;
-            bool updatePosition = densityChanged | refreshChanged;
+            bool nightModeChanged = renderedNightMode != AppState.IsNightMode;
+            bool updatePosition = densityChanged | nightModeChanged;
 
-            // Reconfigures when the density setting or the refresh-pending state changes, and in
+            // Reconfigures when the density setting or the night-mode state changes, and in
             // that case redraws every panel from the base image.
             if (markerImage == null ||
                 densityChanged ||
-                refreshChanged)
+                nightModeChanged)
                 ConfigureImages();
 
             // Recorded after configuring so the next Render can detect a change in the
-            // refresh-pending state.
-            renderedRefreshPending = AppState.IsNightMode;
+            // night-mode state.
+            renderedNightMode = AppState.IsNightMode;
             activeMap = map;
 						
 			List<Marker>	deads =
