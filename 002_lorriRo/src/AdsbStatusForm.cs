@@ -98,7 +98,7 @@ internal class AdsbStatusForm : FormBase
         // The compact layout makes the form 20 pixels shorter; the width is fixed at 460.
         int iHeight = Constants.IsCompactLayout ? 480 : 500;
 
-        SetFormLocation(0, 0, iWidth, iHeight, StringTable.Lookup(171558));
+        AddFormBase(0, 0, iWidth, iHeight, StringTable.Lookup(171558));
         CreateHeader();
 
         int iDataWidth;

@@ -30,7 +30,7 @@ formWidth = 480;
 // layout and 20 otherwise. For example, 5 rows of a 60-pixel marker give 5 * 60 + 58 + 20 = 378.
 formHeight = rows * AirportMarker.MarkerSize + headerHeight + (rows < 4 ? 40 : 20);
 
-Rect(0, 0, formWidth, formHeight, null);
+AddFormBase(0, 0, formWidth, formHeight, null);
 
 int buttonWidth = 76;
 

@@ -737,7 +737,7 @@ internal partial class CountdownTimer
             Point location = TimerPanel.AnchorPoint;
             if (TimerPanel.Instance != null)
                 location = TimerPanel.Instance.Location;
-            InitializeFrame(location.X, location.Y, 475, height, title + Timer.Name);
+            AddFormBase(location.X, location.Y, 475, height, title + Timer.Name);
 
             int margin = 10;
             int x = margin;
@@ -1093,7 +1093,7 @@ internal partial class CountdownTimer
             panelHeight = CalculateHeight();
             panelWidth = 480;
             int buttonHeight = PushButton.DefaultSize + 10;
-            InitializeFrame(AnchorPoint.X, AnchorPoint.Y, panelWidth, panelHeight, StringTable.Lookup(1758));
+            AddFormBase(AnchorPoint.X, AnchorPoint.Y, panelWidth, panelHeight, StringTable.Lookup(1758));
             int top = LayoutMetrics.Bottom + 2;
             footerHeight = top + buttonHeight + 10;
 

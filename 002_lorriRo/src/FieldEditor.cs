@@ -39,7 +39,7 @@ internal class FieldEditor : FormBase
 		int margin = 10;
 		int width = Constants.Width;
 		int height = HeaderHeight + 5 + fieldHeight + 5 + keypadHeight + 10 + PushButton.DefaultSize + 10;
-		InitializeFrame(0, Math.Max(0, Constants.Height - height), width, height, title);
+		AddFormBase(0, Math.Max(0, Constants.Height - height), width, height, title);
 
 		int y = LayoutMetrics.Bottom + 5;
 		preview = AddControl(new TextField(target.Text, new Rectangle(margin, y, width - 2 * margin, fieldHeight), 5, FontScaling.Font14Bold));

@@ -11,15 +11,6 @@ internal partial class FormBase
 	// ------------------------------------------------------------
 	// Frame
 
-	public void SetupWindow(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void setForm(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void SetFormLocation(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void InitializeFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void InitializeBounds(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void Rect(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void mHookAPI(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public void InitForm(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
-	public void SetWindowBounds(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 
 	/// <summary>Gives the form a new height and title, keeping its place and width.</summary>
 	public void SetHeightAndTitle(int height, string title)

@@ -32,7 +32,7 @@ internal class GpsPortForm : FormBase
         const int leftSpace = 10;
         const int topSpace = 5;
         const int height = 478;
-        mHookAPI(0, 0, 460, height, StringTable.Lookup(172674));
+        AddFormBase(0, 0, 460, height, StringTable.Lookup(172674));
         mHookCapture();
 
         int x = leftSpace;

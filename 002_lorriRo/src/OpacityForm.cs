@@ -194,7 +194,7 @@ class OpacityForm : FormBase
 
         HeaderHeight = HeaderHeight;
 
-        InitializeBounds(left, top, width, height, Caption);
+        AddFormBase(left, top, width, height, Caption);
         LayoutMetrics.IsOpen = true;
         LayoutMetrics.BoldHeader = true;
         LayoutMetrics.HeaderFont = FontScaling.Font14Bold;

@@ -119,7 +119,7 @@ internal partial class PageEditor : FormBase
 		int top = (lorriRo.Constants.Height - height) / 2;
 		HeaderOffset -= 12;
 		string title = readOnly ? StringTable.Lookup(146050) + displayName + StringTable.Lookup(43839) : StringTable.Lookup(146062);
-		SetupWindow(left, top, width, height, title);
+		AddFormBase(left, top, width, height, title);
 		int margin = 10;
 		int x = margin;
 		int y = LayoutMetrics.TopMargin;

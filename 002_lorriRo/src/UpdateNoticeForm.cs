@@ -48,7 +48,7 @@ class UpdateNoticeForm : FormBase
         var textWidth = LabelContentWidth - 42 - 10;
         var contentHeight = dialogHeight - TitleBarHeight - 20 - PushButton.DefaultSize;
 
-        InitForm(0, 0, dialogWidth, dialogHeight, StringTable.Lookup(229643), false);
+        AddFormBase(0, 0, dialogWidth, dialogHeight, StringTable.Lookup(229643), false);
 
         ClearContent();
 

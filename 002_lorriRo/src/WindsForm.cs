@@ -258,7 +258,7 @@ class WindsForm : FormBase
 
         HeaderHeight -= 12;
 
-        setForm(x, y, width, height, titleText);
+        AddFormBase(x, y, width, height, titleText);
         LayoutMetrics.AutoWidth = true;
         LayoutMetrics.UseCustomFont = true;
         LayoutMetrics.Font = FontScaling.Font14Bold;

@@ -91,7 +91,7 @@ namespace lorriRo.Data
             {
                 int height = 40 + PushButton.DefaultSize * 2 + TitleBarHeight;
                 string title = EditedRecord == null ? StringTable.Lookup(207267) : StringTable.Lookup(207177);
-                SetupWindow(lastClickLocation.X, lastClickLocation.Y, 480, height, title);
+                AddFormBase(lastClickLocation.X, lastClickLocation.Y, 480, height, title);
 
                 int margin = 5;
                 int x = margin;

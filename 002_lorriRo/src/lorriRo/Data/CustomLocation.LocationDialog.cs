@@ -21,7 +21,7 @@ namespace lorriRo.Data
 				int WindowX = MenuOrigin.X;
 				int WindowY = MenuOrigin.Y;
 				ExtraHeight += 10;
-				SetWindowBounds(WindowX, WindowY, 480, 480, StringTable.Lookup(208670));
+				AddFormBase(WindowX, WindowY, 480, 480, StringTable.Lookup(208670));
 				// The toolbar row sits one default button height plus 6 pixels above the bottom,
 				// and the list ends 5 pixels above the toolbar.
 				int FormHeight = (Height - (PushButton.DefaultSize + 6));
