@@ -59,7 +59,7 @@ class AboutForm : FormBase
 		ClearContent();
 		int left = borderSpacing;
 		int buttonWidth = 180;
-		int top = LayoutMetrics.BottomEdge + 2;
+		int top = TitleBar.BottomEdge + 2;
 		ContentPanel = new ContentPanel2(this, left - 1, top, contentWidth, bottomHeight);
 
 		string[] parts = CheckGetInfoAboutSoftware();

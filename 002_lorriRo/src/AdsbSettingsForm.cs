@@ -107,7 +107,7 @@ internal partial class AdsbSettingsForm : FormBase
         int ssw = 140; // 短输入框宽度
         int scbs = sib + ssw + 20; // 次列按钮左边
         int scbw = 155; // 次列按钮宽度
-        int ty = 5 + LayoutMetrics.Bottom;
+        int ty = 5 + TitleBar.Bottom;
         int cbh = PushButton.DefaultSize; // 按钮高度
 
         //
@@ -196,7 +196,7 @@ internal partial class AdsbSettingsForm : FormBase
         int sib = fcbs + lbw + 10; // 输入框左边
         int pw = 300; // 左侧面板宽度
         int siw = 110; // 输入框宽度
-        int ty = 5 + LayoutMetrics.Bottom;
+        int ty = 5 + TitleBar.Bottom;
         int rsp = 55; // 编码行间距
         int cbh = PushButton.DefaultSize; // 按钮高度
 
@@ -208,7 +208,7 @@ internal partial class AdsbSettingsForm : FormBase
         deviceText = this.AddControl(new TextField(StringTable.Lookup(170072), new Rectangle(fcbs, ty, pw, cbh), 5, FontScaling.Font14Regular));
         int rcl = deviceText.Right + 5; // 右侧左边
 
-        ty = LayoutMetrics.Bottom + 5;
+        ty = TitleBar.Bottom + 5;
         this.AddControl(new LabelLayer(StringTable.Lookup(33218), new Rectangle(rcl, ty, Width - rcl - 5, cbh), 0, FontScaling.Font14Regular, null, null));
         ty += cbh;
         statusText = this.AddControl(new TextField(StringTable.Lookup(170519), new Rectangle(rcl, ty, Width - rcl - 5, Height - ty - 10), 5, FontScaling.Font14Regular, null, null));

@@ -35,7 +35,7 @@ internal class AdsbSetupForm : FormBase
       BeginLayout();
 
       int left = 10;
-      int top = LayoutMetrics.TitleBarHeight + 5;
+      int top = TitleBar.TitleBarHeight + 5;
       int width = Width - 20;
 
       WifiDevicesControl = new SelectableList<ISerialDeviceController>(this, left, top, width, 84);

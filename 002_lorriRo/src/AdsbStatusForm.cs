@@ -106,7 +106,7 @@ internal class AdsbStatusForm : FormBase
 
         // The grid fills the space between the header and the button row, leaving a 9-pixel left
         // margin.
-        _grid = Add(new OutlinedLayer(new Rectangle(9, LayoutMetrics.Bottom + 4, iDataWidth + 1, Height - LayoutMetrics.Height - PushButton.DefaultSize - 15), null));
+        _grid = Add(new OutlinedLayer(new Rectangle(9, TitleBar.Bottom + 4, iDataWidth + 1, Height - TitleBar.Height - PushButton.DefaultSize - 15), null));
         _grid.OutlinePen = MapStyleCatalog.BlackPen1;
         _grid.OutlinePen = null;
 

@@ -27,7 +27,7 @@ internal partial class AdsbTransponderForm : FormBase
         AddFormBase(20, 20, 400, 460, StringTable.Lookup(170102));
         ShowTitleBar();
 
-        var y = LayoutMetrics.Bottom + 5;
+        var y = TitleBar.Bottom + 5;
         var x = 10;
 
         var lbh = 40;

@@ -117,7 +117,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
         Title = StringTable.Lookup(165035);
 
         int aX = 2;
-        int aY = LayoutMetrics.TitleBarHeight + 2;
+        int aY = TitleBar.TitleBarHeight + 2;
         ContentPanel = new ContentPanel2(this, aX, aY, Width - 2 * aX, Height - aY - 20 - PushButton.DefaultSize);
         if (AppState.IsNightMode)
             ContentPanel.BackgroundColor = iColors.Gray_Darker3;

@@ -46,7 +46,7 @@ internal class AircraftTypeDialog : FormBase
 
         int left = 5;
         x = left;
-        y = LayoutMetrics.TitleBarHeight + 10;
+        y = TitleBar.TitleBarHeight + 10;
 
         var label = this
             .AddControl<LabelLayer>(

@@ -76,10 +76,10 @@ internal class AirmetPanel : FormBase
             OpacityForm.Current.Top = y - OpacityForm.Current.Height - 2; // We overlap so move the bottom form up.
         AddFormBase(x, y, width, height, "Body");
 
-        LayoutMetrics.ifv = true;
-        LayoutMetrics.zxb = true;
-        LayoutMetrics.Theme = FontScaling.Font14Bold;
-        y = LayoutMetrics.Bottom + 2;
+        TitleBar.ifv = true;
+        TitleBar.zxb = true;
+        TitleBar.Theme = FontScaling.Font14Bold;
+        y = TitleBar.Bottom + 2;
         x = 4;
 
         int gap = 2;

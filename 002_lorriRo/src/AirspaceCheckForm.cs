@@ -57,7 +57,7 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
 
         int left = 5;
         int buttonWidth = 110;
-        int top = _Label.Bottom + 5;
+        int top = TitleBar.Bottom + 5;
         int step = buttonWidth + 10;
 
         _PrintButton = NewButton(StringTable.Lookup(63389), left, top, buttonWidth, PrintButton_Clicked);
@@ -249,7 +249,7 @@ internal class AirspaceCheckForm : FormBase, IDisposable, lorriRo.IForm, lorriRo
         _PrevButton.Visible = CurrentIndex > 0;
 
         // The counter is one-based: index 2 of 5 crossings is shown as 3 of 5.
-        _Label.Text = StringTable.Lookup(177305) + (CurrentIndex + 1) + StringTable.Lookup(1870) + _Checkpoints.Count + StringTable.Lookup(36248);
+        TitleBar.Text = StringTable.Lookup(177305) + (CurrentIndex + 1) + StringTable.Lookup(1870) + _Checkpoints.Count + StringTable.Lookup(36248);
 
         // Listeners are told about every crossing shown, including the first display from
         // OnBeforeShow.

@@ -54,7 +54,7 @@ internal class ChartLibraryPage : FormBase {
 		UpdateTitle();
 
 		btnX = 10;
-		btnY = LayoutMetrics.HeaderBottom + 10;
+		btnY = TitleBar.HeaderBottom + 10;
 
 		this.menuGroup = new MenuItem.MenuGroup(StringTable.Lookup(179306));
 		menuGroup.SelectionChanged += new Action<MenuItem>(OnCategoryChanged);

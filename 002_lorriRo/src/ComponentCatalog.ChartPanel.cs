@@ -347,7 +347,7 @@ internal partial class ComponentCatalog : FormBase {
 			mountGroup = MenuItem.CreateGroup(StringTable.Lookup(184220));
 			mountGroup.SelectionChanged += new System.Action<MenuItem>(OnMountSelected);
 			int margin = 20;
-			int top = LayoutMetrics.Bottom + 10;
+			int top = TitleBar.Bottom + 10;
 			int itemWidth = Width - 2 * margin;
 			MenuItem selected = null;
 			foreach (lorriRo.Application.DiskMountManager.DiskMount mount in lorriRo.Application.DiskMountManager.AvailableMounts) {

@@ -741,7 +741,7 @@ internal partial class CountdownTimer
 
             int margin = 10;
             int x = margin;
-            int y = LayoutMetrics.Bottom + 5;
+            int y = TitleBar.Bottom + 5;
             Keypad = AddControl(NumericKeypad.Create(new Rectangle(x, y, 245, keypadHeight), 5, ColorPalette.Gray));
             Keypad.Changed += new NumericKeypad.ChangedHandler(OnKeypadChanged);
             Keypad.MaxLength = 3;
@@ -1094,7 +1094,7 @@ internal partial class CountdownTimer
             panelWidth = 480;
             int buttonHeight = PushButton.DefaultSize + 10;
             AddFormBase(AnchorPoint.X, AnchorPoint.Y, panelWidth, panelHeight, StringTable.Lookup(1758));
-            int top = LayoutMetrics.Bottom + 2;
+            int top = TitleBar.Bottom + 2;
             footerHeight = top + buttonHeight + 10;
 
             ContentPanel = new ContentPanel2((IForm)this, 2, top, Width - 4 + 42, Height - footerHeight, true);

@@ -68,7 +68,7 @@ internal class CustomLocationsForm : FormBase
 		PushButton closeButton = AddButton(StringTable.Lookup(59037), left, top, width, OnCloseClicked);
 		closeButton.Highlighted = true;
 		ControlBase.EqualizeFontSizes(new ControlBase[] { closeButton, optionsButton, newButton, editButton });
-		locationList = new SelectableList<CustomLocation>(this, 5, LayoutMetrics.Bottom + 2, Width - 10, listBottom - LayoutMetrics.Bottom - 2);
+		locationList = new SelectableList<CustomLocation>(this, 5, TitleBar.Bottom + 2, Width - 10, listBottom - TitleBar.Bottom - 2);
 		locationList.focusBorder = focusPen;
 		locationList.ContentChanged += OnContentChanged;
 		locationList.SelectionChanged += OnSelectionChanged;

@@ -158,7 +158,7 @@ internal class DetailForm : FormBase
 		int x = Math.Max(0, Math.Min(clickPoint.X, Constants.Width - width));
 		int y = Math.Max(0, Math.Min(clickPoint.Y, Constants.Height - height));
 		AddFormBase(x, y, width, height, Title, false);
-		int top = LayoutMetrics.Bottom + 2;
+		int top = TitleBar.Bottom + 2;
 		for (int i = 0; i < all.Count; i++) {
 			ControlBase row = all[i];
 			row.Location = new Point(4 + (i / perColumn) * (menu.RowWidth + 4), top + (i % perColumn) * menu.RowSpace);

@@ -82,7 +82,7 @@ class DisplayMenuForm : FormBase
 
         int margin = 6;
         int buttonX = margin;
-        int buttonY = LayoutMetrics.Bottom + 3;
+        int buttonY = TitleBar.Bottom + 3;
         int spacing = 6;
         // Three buttons share the width. With 336 px, (336 − 24) / 3 = 104 each. The last button
         // gets +1 px.
@@ -120,9 +120,9 @@ class DisplayMenuForm : FormBase
         string level = lorriRo.Platform.Backlight.CurrentBrightness + StringTable.Lookup(55646);
         string title = StringTable.Lookup(158771) + level + StringTable.Lookup(36853);
         // Assigned only on change, to avoid redundant title updates on each timer tick.
-        if (title != LayoutMetrics.Text)
+        if (title != TitleBar.Text)
         {
-            LayoutMetrics.Text = title;
+            TitleBar.Text = title;
         }
         if (notify)
         {

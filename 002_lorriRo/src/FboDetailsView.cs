@@ -35,13 +35,13 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		BeginLayout();
 		string title = "" + m_FboInfo.FBOCompanyName + " (" + m_FboInfo.AirportID + ")";
 		this.Text = title;
-		LayoutMetrics.Height += 15;
+		TitleBar.Height += 15;
 		HeaderMetrics.Height += 15;
 		// Row height is 26 at base scale and grows with font scaling; every label row, value field
 		// and check row below uses it for its height.
 		m_RowHeight = (int)Math.Round(26f * FontScaling.baseScale);
 		padX = 2;
-		height = LayoutMetrics.Bottom + 2;
+		height = TitleBar.Bottom + 2;
 		panelHeight = Height - height - 20 - PushButton.DefaultSize;
 		ContentPanel = new ContentPanel2(this, padX, height, Width - 2 * padX, panelHeight);
 		if (AppState.IsNightMode)

@@ -41,7 +41,7 @@ internal class FieldEditor : FormBase
 		int height = HeaderHeight + 5 + fieldHeight + 5 + keypadHeight + 10 + PushButton.DefaultSize + 10;
 		AddFormBase(0, Math.Max(0, Constants.Height - height), width, height, title);
 
-		int y = LayoutMetrics.Bottom + 5;
+		int y = TitleBar.Bottom + 5;
 		preview = AddControl(new TextField(target.Text, new Rectangle(margin, y, width - 2 * margin, fieldHeight), 5, FontScaling.Font14Bold));
 		preview.Decoration = target.Decoration;
 		preview.MaxLength = target.MaxLength;

@@ -41,13 +41,13 @@ class BriefingDialog : FormBase
         // The narrow layout doubles the title height, because the title text then uses the narrow
         // separator between its parts.
         if (mbNarrowLayout)
-            LayoutMetrics.Height *= 2;
+            TitleBar.Height *= 2;
 
-        LayoutMetrics.Font = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold;
+        TitleBar.Font = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold;
 
         mmBindTitle();
 
-        int y = LayoutMetrics.Bottom + 5;
+        int y = TitleBar.Bottom + 5;
         // The list fills the space between the title and the button row, leaving 15 pixels of
         // margin plus one button height.
         int height = Height - y - 15 - PushButton.DefaultSize;
@@ -134,7 +134,7 @@ class BriefingDialog : FormBase
 
         string sub2 = StringTable.Lookup(36769) + FiledPlan.GetDisplayTimeFormat(timeStamp) + StringTable.Lookup(36248);
 
-        LayoutMetrics.Text = title + subtitle + separator + sub2;
+        TitleBar.Text = title + subtitle + separator + sub2;
     }
 
     #endregion
@@ -301,11 +301,11 @@ class SectionDialog : FormBase
         AddTitleBox();
 
         Title = msSection.Caption;
-        LayoutMetrics.Font = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold;
+        TitleBar.Font = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold;
 
-        int y = LayoutMetrics.Bottom + 5;
+        int y = TitleBar.Bottom + 5;
         int height = Height - y - 15 - PushButton.DefaultSize;
-        ContentPanel = new ContentPanel2((IForm)this, 2, LayoutMetrics.Height + 2, Width - 4, height);
+        ContentPanel = new ContentPanel2((IForm)this, 2, TitleBar.Height + 2, Width - 4, height);
 
         string txt = msSection.Text;
         // An empty section still shows a placeholder text rather than a blank panel.

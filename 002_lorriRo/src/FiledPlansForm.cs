@@ -38,8 +38,8 @@ internal class FiledPlansForm : FormBase
     if (Constants.IsCompactLayout && Constants.Width < 700)
       buttonWidth = 120;
     this.Title = StringTable.Lookup(236319);
-    this.LayoutMetrics.TitleFont = (Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold);
-    int top = this.LayoutMetrics.TitleHeight + 5;
+    this.TitleBar.TitleFont = (Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold);
+    int top = this.TitleBar.TitleHeight + 5;
     // The list fills the height left between the title and one button row, with 15 pixels of
     // margin.
     int height = this.Height - top - 15 - PushButton.DefaultSize;

@@ -50,7 +50,7 @@ class FlightHistoryForm : FormBase
         InitializeLayout();
         Text = StringTable.Lookup(162132);
 
-        int top     = LayoutMetrics.HeaderBottom + 7;
+        int top     = TitleBar.HeaderBottom + 7;
         int padding = lorriRo.Constants.IsCompactLayout ? 5 : 10;
 
         if (AppState.AppSettings.ShowHistoricFlightTrails)

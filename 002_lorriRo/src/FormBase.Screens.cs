@@ -30,18 +30,16 @@ internal partial class FormBase
 	}
 
 	/// <summary>Lets the user drag the form by its title bar.</summary>
-	public void mHookCapture() { AddDragHandle(LayoutMetrics); }
+	public void mHookCapture() { AddDragHandle(TitleBar); }
 	public void TrackControl(ControlBase control) { AddDragHandle(control); }
 	public void AddTitleBox() { ShowTitleBar(); }
 	public FormHeader HeaderBar { get { return HeaderLabel; } }
-	public FormHeader _Label { get { return LayoutMetrics; } }
 	public int HeaderOffset { get { return HeaderHeight; } set { HeaderHeight = value; } }
 
 	/// <summary>Shows or hides the close button of the title bar.</summary>
 	public void ShowCloseButton(bool show) { ShowsCloseButton = show; }
 
 	public void Center() { CenterForm(); }
-	public FormHeader headerBar { get { return LayoutMetrics; } }
 
 	/// <summary>Refreshes the form's list and redraws it.</summary>
 	public void RefreshRouteList() { Refresh(); }
@@ -51,7 +49,7 @@ internal partial class FormBase
 	/// <summary>The keypad's done key: runs the form's submit hooks.</summary>
 
 	/// <summary>Shows Title in the title bar.</summary>
-	public void UpdateTitle() { LayoutMetrics.Text = Title; }
+	public void UpdateTitle() { TitleBar.Text = Title; }
 	public Rectangle WindowBounds { get { return Bounds; } set { Bounds = value; } }
 	public Point WindowLocation { get { return Location; } set { Location = value; } }
 	public Point CurrentLocation { get { return Location; } set { Location = value; } }

@@ -400,8 +400,8 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void InitializeWindow(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
 	public void InitializeWindow(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void SetFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public FormHeader HeaderMetrics { get { return LayoutMetrics; } }
-	public FormHeader TitleLabel { get { return LayoutMetrics; } }
+	public FormHeader HeaderMetrics { get { return TitleBar; } }
+	public FormHeader TitleLabel { get { return TitleBar; } }
 
 	/// <summary>The title, shown in the title bar.</summary>
 	public string TitleText
@@ -409,12 +409,12 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		get { return Title; }
 		set {
 			Title = value;
-			LayoutMetrics.Text = value;
+			TitleBar.Text = value;
 		}
 	}
 
 	/// <summary>Shows the title bar, making it first if the frame has none.</summary>
-	public void ShowTitleBar() { LayoutMetrics.Visible = true; }
+	public void ShowTitleBar() { TitleBar.Visible = true; }
 
 	/// <summary>Points the on-screen keypad at the given field.</summary>
 	public void SetKeypadEntry(TextField field)
@@ -423,12 +423,12 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	}
 
 	public void BuildHeader() { ShowTitleBar(); }
-	public int TitleHeight { get { return LayoutMetrics.Height; } }
+	public int TitleHeight { get { return TitleBar.Height; } }
 	public void CreateHeader(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void CreateHeader() { AddFormBase(Left, Top, Width, Height, Title, true); }
 
 	/// <summary>The title bar at the top of the form; content is laid out below its bottom.</summary>
-	public FormHeader LayoutMetrics
+	public FormHeader TitleBar
 	{
 		get {
 			if (HeaderLabel == null) {

@@ -14,7 +14,7 @@ internal class FormHost : FormBase
 	/// <summary>Shows a status line.</summary>
 	public void ShowStatus(string text)
 	{
-		LayoutMetrics.Text = text;
+		TitleBar.Text = text;
 		Invalidate();
 	}
 }

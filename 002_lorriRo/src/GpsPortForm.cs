@@ -36,7 +36,7 @@ internal class GpsPortForm : FormBase
         mHookCapture();
 
         int x = leftSpace;
-        int y = LayoutMetrics.MainMenuHeight + topSpace;
+        int y = TitleBar.MainMenuHeight + topSpace;
 
         this.ControlCreate<LabelLayer>(new LabelLayer(StringTable.Lookup(172608), new Rectangle(x, y, 300, 30), 0, FontScaling.Font13Bold, null, null));
         y += 35;

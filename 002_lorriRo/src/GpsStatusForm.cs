@@ -105,7 +105,7 @@ partial class GpsStatusForm : FormBase
         xPosition = 10;
         // The sky plot sits under the title area. The readout rows start at the same y, to its
         // right.
-        yPosition = LayoutMetrics.Bottom + 10;
+        yPosition = TitleBar.Bottom + 10;
         satelliteView = AddControl(new ImageLayer2(new Rectangle(xPosition, yPosition, 210, 225), ColorPalette.White));
         // The loaded image is kept as backBuffer and the view shows a clone, so drawing on the
         // view leaves backBuffer unchanged.

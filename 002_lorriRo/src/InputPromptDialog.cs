@@ -95,7 +95,7 @@ internal class InputPromptDialog : FormBase
 
 		var left = 10;
 		var x    = left;
-		var y    = LayoutMetrics.Bottom + 5;
+		var y    = TitleBar.Bottom + 5;
 
 		var rowHeight = PushButton.DefaultSize;
 

@@ -244,7 +244,7 @@ internal class ContentPanel3 : FormBase
             AddFormBase(0, 0, width, height, title, true);
             ShowTitleBar();
             int x = mar;
-            int y = LayoutMetrics.Bottom + 2;
+            int y = TitleBar.Bottom + 2;
             ContentPanel = new ContentPanel2(this, x - 1, y, panelWidth, panelHeight);
             // topOffsetProvider must be set before BuildLayout runs; it is invoked with no null
             // check and its result positions the close button.

@@ -213,7 +213,7 @@ using lorriRo.Data;
             int top = lastPosition.Y;
             AddFormBase(left, top, 480, height, existingLocation == null ? StringTable.Lookup(49212) : StringTable.Lookup(195376));
 
-            int margin = 5, x = margin, y = LayoutMetrics.Bottom, rowHeight = PushButton.DefaultSize;
+            int margin = 5, x = margin, y = TitleBar.Bottom, rowHeight = PushButton.DefaultSize;
 			int labelHeight = Constants.IsCompactLayout ? 16 : 20;
 
             BitmapFont labelFont = FontScaling.Font11Regular, descriptionFont = FontScaling.Font13Bold, valueFont = FontScaling.Font16Bold;

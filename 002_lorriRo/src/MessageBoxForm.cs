@@ -216,7 +216,7 @@ internal class MessageBoxForm : FormBase
 
 		var offsetX = margin;
 		var buttonWidth = 180;
-		var offsetY = LayoutMetrics.HeaderHeight + 2;
+		var offsetY = TitleBar.HeaderHeight + 2;
 		ContentPanel = new ContentPanel2 (this, offsetX - 1, offsetY, innerWidth, height);
 		var msgField = ContentPanel.AddControl (new LabelLayer (Text, new Rectangle (5, 5, textWidth, sizeMsg.Height), 0, font, null, UI.MessageBoxText));
 		msgField.LineSpacing = lineSpacing;

@@ -20,7 +20,7 @@ internal class NavaidPickerForm : FormBase {
         BeginLayout();
         Title = StringTable.Lookup(149132);
         BuildHeader();
-        y = LayoutMetrics.HeaderBottom + 5;
+        y = TitleBar.HeaderBottom + 5;
         int margin = 10;
         x = margin;
         BitmapFont boldFont = FontScaling.Font14Bold;

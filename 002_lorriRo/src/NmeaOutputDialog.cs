@@ -85,7 +85,7 @@ internal class NmeaOutputDialog : FormBase
 		this.ShowTitleBar();
 		int left = 10;
 		int x = left;
-		int y = LayoutMetrics.Bottom + 5;
+		int y = TitleBar.Bottom + 5;
 		BitmapFont font = FontScaling.Font14Bold;
 		LabelLayer label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(163126), new Rectangle(x, y, 300, 35), 0, font, null, null));
 		this.portGroup = MenuItem.CreateGroup(StringTable.Lookup(163080));

@@ -195,9 +195,9 @@ class OpacityForm : FormBase
         HeaderHeight = HeaderHeight;
 
         AddFormBase(left, top, width, height, Caption);
-        LayoutMetrics.IsOpen = true;
-        LayoutMetrics.BoldHeader = true;
-        LayoutMetrics.HeaderFont = FontScaling.Font14Bold;
+        TitleBar.IsOpen = true;
+        TitleBar.BoldHeader = true;
+        TitleBar.HeaderFont = FontScaling.Font14Bold;
         ContentCanvas.BackColor = (lorriRo.iColor)lorriRo.iColors.Gray_Dark;
 
         bool canInvert = Source.CanInvertColors;
@@ -207,7 +207,7 @@ class OpacityForm : FormBase
         int sliderWidth = width - border * 2;
         if (canInvert)
             sliderWidth -= buttonWidth + 5;
-        int rowTop = LayoutMetrics.ContentTop;
+        int rowTop = TitleBar.ContentTop;
         int sliderLeft = border;
         if (canInvert)
         {

@@ -47,7 +47,7 @@ class FlightLogDialog : FormBase
 	{
 		this.BeginLayout();
 		this.Title = StringTable.Lookup(158110);
-		int y = LayoutMetrics.InstrumentTapeHeight + 7;
+		int y = TitleBar.InstrumentTapeHeight + 7;
 		int margin = Constants.IsCompactLayout ? 5 : 10;
 		int width = this.Width - 2 * margin;
 
@@ -314,7 +314,7 @@ class InstrumentPickerDialog : FormBase
 
 		#region Instruments listbox
 
-		this.isw_listbox = new SelectableList<InstrumentInfo>(this, 4, LayoutMetrics.InstrumentTapeHeight + 2, this.Width - 8, sz.Height - LayoutMetrics.InstrumentTapeHeight - PushButton.DefaultSize - 20);
+		this.isw_listbox = new SelectableList<InstrumentInfo>(this, 4, TitleBar.InstrumentTapeHeight + 2, this.Width - 8, sz.Height - TitleBar.InstrumentTapeHeight - PushButton.DefaultSize - 20);
 		this.isw_listbox.ContentChanged += (lb) =>
 		{
 			this.isw_EnableDisableButtons();

@@ -122,7 +122,7 @@ internal partial class PageEditor : FormBase
 		AddFormBase(left, top, width, height, title);
 		int margin = 10;
 		int x = margin;
-		int y = LayoutMetrics.TopMargin;
+		int y = TitleBar.TopMargin;
 		int innerWidth = Width - 2 * margin;
 		BitmapFont font = FontScaling.Font12Regular;
 		string heading = readOnly ? StringTable.Lookup(146155) : StringTable.Lookup(140548);

@@ -56,7 +56,7 @@ internal class PlanEditorForm : DialogBase
       // cleared so the next form opens normally.
       AllowOverwrite = PendingReset;
       PendingReset = false;
-      int top = LayoutMetrics.Bottom + spacing;
+      int top = TitleBar.Bottom + spacing;
       int left = 10;
       BitmapFont textFont = Constants.IsCompactLayout ? FontScaling.Font13Regular : FontScaling.Font14Regular;
       BitmapFont scaledFont = FontScaling.ScaleFont(textFont);

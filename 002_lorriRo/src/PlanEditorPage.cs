@@ -97,7 +97,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         this.HelpPath = StringTable.Lookup(190049);
 
         int left = 2;
-        int top = this.LayoutMetrics.BottomEdge + 2;
+        int top = this.TitleBar.BottomEdge + 2;
         this.canEdit = true;
         if (!this.Plan.IsEditable || this.Plan.IsCompleted || tooLateForAmends)
         {
@@ -1461,7 +1461,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
         this.Plan.Validate();
         this.LoadAircraftFields();
         this.UpdateStatusLabel();
-        this.LayoutMetrics.Text = string.Concat(new string[]
+        this.TitleBar.Text = string.Concat(new string[]
         {
             StringTable.Lookup(36769),
             FormatState(this.Plan.State.ToString().Replace(StringTable.Lookup(54255), StringTable.Lookup(47022))),
@@ -1476,11 +1476,11 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
             {
                 if (this.Plan.IsExpired)
                 {
-                    this.LayoutMetrics.Text += StringTable.Lookup(136853);
+                    this.TitleBar.Text += StringTable.Lookup(136853);
                 }
                 else
                 {
-                    this.LayoutMetrics.Text += StringTable.Lookup(136928);
+                    this.TitleBar.Text += StringTable.Lookup(136928);
                 }
             }
         }

@@ -40,7 +40,7 @@ internal class PlanNameDialog : DialogBase
       SubscriptionManager manager = SubscriptionManager.Instance;
       Title = StringTable.Lookup(149475);
       ShowTitleBar(false);
-      int top = LayoutMetrics.Bottom + 5;
+      int top = TitleBar.Bottom + 5;
       int left = 10;
       BitmapFont textFont = FontScaling.Font14Regular;
       BitmapFont headerFont = FontScaling.Font14Bold;

@@ -43,7 +43,7 @@ internal partial class RouteEditorForm : DialogBase {
 
 		// Layout runs top to bottom: l_iTop is advanced after each row and every later control is
 		// placed relative to it.
-		int l_iTop = LayoutMetrics.Bottom + 5;
+		int l_iTop = TitleBar.Bottom + 5;
 		int l_iLeft = 10;
 		BitmapFont l_eFieldFont = FontScaling.Font14Regular;
 		BitmapFont l_eLabelFont = FontScaling.LargeCoordinateFont;

@@ -439,7 +439,7 @@ partial class RoutePanel : FormBase
 			nextToBeWaypoint = new Waypoint(theTarget.Route, AppState.AircraftStatus.Location);
 			AppState.ActiveFlightPlan.InsertRoutePoint(nextToBeWaypoint, -1, true, false);
 			Instance.RefreshRouteList();
-			Instance.headerBar.SetCaption(StringTable.Lookup(137888));
+			Instance.TitleBar.SetCaption(StringTable.Lookup(137888));
 			Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
 			return nextToBeWaypoint;
 			}
@@ -461,7 +461,7 @@ partial class RoutePanel : FormBase
 			}
 
 		Instance.RefreshRouteList();
-		Instance.headerBar.SetCaption(StringTable.Lookup(137888));
+		Instance.TitleBar.SetCaption(StringTable.Lookup(137888));
 		Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
 		return nextToBeWaypoint;
 		}

@@ -31,7 +31,7 @@ internal class SharedDeviceDialog : FormBase
         this.ShowTitleBar();
 
         int x = 10;
-        int y = LayoutMetrics.Bottom + 5;
+        int y = TitleBar.Bottom + 5;
 
         // The label is 120 high, and the next control starts 10 below the label's Bottom rather than
         // at a fixed offset.

@@ -29,7 +29,7 @@ internal class SimulationForm : FormBase
 		int height = HeaderHeight + 30 + 3 * (PushButton.DefaultSize + margin) + margin;
 		InitializeForm(margin, Constants.Height - height - margin, width, height, "GPS");
 
-		int y = LayoutMetrics.Bottom + 2;
+		int y = TitleBar.Bottom + 2;
 		stateLabel = AddControl(new LabelLayer("", new Rectangle(margin, y, width - 2 * margin, 26), 0, FontScaling.Font13Bold, null, null));
 		y = stateLabel.Bottom + margin;
 

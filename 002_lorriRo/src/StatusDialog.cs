@@ -23,7 +23,7 @@ internal class StatusDialog : FormBase
 		int height = Math.Min(Constants.Height > 0 ? Constants.Height : 480, 480);
 		AddFormBase(0, 0, width, height, "Status", true);
 		CenterForm();
-		int top = LayoutMetrics.Bottom + 5;
+		int top = TitleBar.Bottom + 5;
 		int buttonTop = height - PushButton.DefaultSize - 8;
 		ContentPanel = new ContentPanel2(this, 5, top, width - 10, buttonTop - top - 5);
 		foreach (string line in StatusLines()) {

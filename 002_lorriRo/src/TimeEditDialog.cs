@@ -55,7 +55,7 @@ internal class TimeEditDialog: FormBase
 		int height = this.HeaderHeight + 5 + keyWidth + 10 + PushButton.DefaultSize + 10;
 		this.AddFormBase(0, 0, 475, height, this.Caption);
 		int left = 10;
-		int keypadTop = this.LayoutMetrics.Bottom + 5;
+		int keypadTop = this.TitleBar.Bottom + 5;
 		this.Keypad = this.AddControl<NumericKeypad>(NumericKeypad.Create(new Rectangle(left, keypadTop, 245, keyWidth), 5, ColorPalette.Gray));
 		this.Keypad.Changed += new NumericKeypad.ChangedHandler(this.OnKeypadChanged);
 		this.Keypad.MaxLength = 2;

@@ -54,7 +54,7 @@ class UpdateNoticeForm : FormBase
 
         var Left = Padding;
         var buttonWidth = 180;
-        var contentTop = LayoutMetrics.HeaderHeight + 2;
+        var contentTop = TitleBar.HeaderHeight + 2;
 
         var textSize = fDialog.MeasureScaled(MessageText, textWidth, FontSize);
         // One extra line height is added to the measured text so the wrapped label is not cut off

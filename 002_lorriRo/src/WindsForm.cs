@@ -259,14 +259,14 @@ class WindsForm : FormBase
         HeaderHeight -= 12;
 
         AddFormBase(x, y, width, height, titleText);
-        LayoutMetrics.AutoWidth = true;
-        LayoutMetrics.UseCustomFont = true;
-        LayoutMetrics.Font = FontScaling.Font14Bold;
+        TitleBar.AutoWidth = true;
+        TitleBar.UseCustomFont = true;
+        TitleBar.Font = FontScaling.Font14Bold;
 
         int labelWidth = 58;
         int rowHeight = 46;
         int barWidth = width - margin * 2 - (labelWidth + 1);
-        int top = LayoutMetrics.Bottom;
+        int top = TitleBar.Bottom;
         int barX = margin + labelWidth;
 
         //time
@@ -315,13 +315,13 @@ class WindsForm : FormBase
     void TimeBox_Click(ControlBase ctrl, Point pt)
     {
         Caption = GetSelectedTimeText();
-        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics });
+        ContentCanvas.DrawItems(new ControlBase[] { TitleBar });
     }
 
     void AlitudeBox_Click(ControlBase ctrl, Point pt)
     {
         Caption = GetSelectedAltitudeText();
-        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics });
+        ContentCanvas.DrawItems(new ControlBase[] { TitleBar });
     }
 
     void Box_DragEnded(ControlBase ctrl, Point pt)
@@ -340,12 +340,12 @@ class WindsForm : FormBase
         if (Winds.Database.Instance.QueryMinutesAhead >= Winds.Database.MaxMinutesAhead)
         {
             Caption = StringTable.Lookup(235122);
-            LayoutMetrics.TextColor = iColors.Red_Paler;
+            TitleBar.TextColor = iColors.Red_Paler;
         }
         else
         {
             Caption = titleText;
-            LayoutMetrics.TextColor = AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White;
+            TitleBar.TextColor = AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White;
         }
     }
 
@@ -359,8 +359,8 @@ class WindsForm : FormBase
         client.SetMapChanged(StringTable.Lookup(235079));
 
         Caption = GetSelectedTimeText();
-        LayoutMetrics.TextColor = AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White;
-        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics, TimeBox });
+        TitleBar.TextColor = AppState.IsNightMode ? iColors.Gray_Lighter : iColors.White;
+        ContentCanvas.DrawItems(new ControlBase[] { TitleBar, TimeBox });
     }
 
     string GetSelectedTimeText()
@@ -387,7 +387,7 @@ class WindsForm : FormBase
         AviationMap.Instance.SetMapChanged(StringTable.Lookup(235169));
 
         Caption = GetSelectedAltitudeText();
-        ContentCanvas.DrawItems(new ControlBase[] { LayoutMetrics, AlitudeBox });
+        ContentCanvas.DrawItems(new ControlBase[] { TitleBar, AlitudeBox });
     }
 
     /// <summary>

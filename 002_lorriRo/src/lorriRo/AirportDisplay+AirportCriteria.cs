@@ -510,7 +510,7 @@ using static lorriRo.NavDB.Find;
 				ContentCanvas.BackColor = (iColor)Resources.oam.ActiveColor;
 				int margin = 5;
 				int left = margin - 5;
-				int top = LayoutMetrics.Bottom;
+				int top = TitleBar.Bottom;
 				_ = FontScaling.Font14Bold;
 				int rowHeight = 44;
 				int rowStep = rowHeight;

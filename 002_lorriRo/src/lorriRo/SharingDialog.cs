@@ -22,7 +22,7 @@ namespace lorriRo
       this.ShowTitleBar();
       var left = 10;
       // Content starts 5 pixels below the title bar's bottom edge.
-      var top = this.LayoutMetrics.Bottom + 5;
+      var top = this.TitleBar.Bottom + 5;
       var label = this.AddControl<LabelLayer>(new LabelLayer(StringTable.Lookup(132736), new Rectangle(left, top, base.Width - 20, 60), 0, FontScaling.Font16Regular, null, null));
       label.ifu = false;
       top = label.Bottom + 10;

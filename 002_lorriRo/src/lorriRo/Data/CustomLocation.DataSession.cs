@@ -95,7 +95,7 @@ namespace lorriRo.Data
 
                 int margin = 5;
                 int x = margin;
-                int y = LayoutMetrics.TopMargin;
+                int y = TitleBar.TopMargin;
                 int rowHeight = PushButton.DefaultSize;
                 int h = 0;
                 if (Constants.IsCompactLayout)

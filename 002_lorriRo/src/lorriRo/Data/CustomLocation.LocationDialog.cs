@@ -51,7 +51,7 @@ namespace lorriRo.Data
 				ControlBase.AlignGroup(new ControlBase[]{AddButton, EditButton, MoreButton, CancelButton});
 
 				// Fill in rest of window with list
-				LocationList = new SelectableList<LocationRecord>(this, 5, LayoutMetrics.HeaderHeight + 2, Width - 10, ListBottom - LayoutMetrics.HeaderHeight - 2);
+				LocationList = new SelectableList<LocationRecord>(this, 5, TitleBar.HeaderHeight + 2, Width - 10, ListBottom - TitleBar.HeaderHeight - 2);
 				LocationList.focusBorder = HighlightPen;
 				LocationList.ContentChanged += OnSelectionChanged;
 				LocationList.SelectionChanged += OnListChanged;
