@@ -38,10 +38,10 @@ internal partial class AirportMapLayer : FormBase
         public void BuildPanel(Rectangle size, Rectangle btn_size, Rectangle extra_buttons_size)
         {
             this.IsActive = true;
-            this.Layer.DetailsPanel = new ContentPanel2(this.Layer, btn_size.X, btn_size.Y, btn_size.Width, btn_size.Height, true);
-            this.Layer.DetailsPanel.BackgroundColor = (iColor)(AppState.IsNightMode ? iColors.Gray_MedLight : iColors.Gray_Lighter3);
-            this.Layer.DetailsPanel.Visible = true;
-            ContentPanel2 fbo_group = this.Layer.DetailsPanel;
+            this.Layer.ContentPanel = new ContentPanel2(this.Layer, btn_size.X, btn_size.Y, btn_size.Width, btn_size.Height, true);
+            this.Layer.ContentPanel.BackgroundColor = (iColor)(AppState.IsNightMode ? iColors.Gray_MedLight : iColors.Gray_Lighter3);
+            this.Layer.ContentPanel.Visible = true;
+            ContentPanel2 fbo_group = this.Layer.ContentPanel;
             Rectangle extra_buttons_rect = this.ClientBounds;
             OutlinedLayer extra_buttons = this.Add<OutlinedLayer>(new OutlinedLayer(extra_buttons_rect, null));
             extra_buttons.OutlinePen = MapStyleCatalog.RoadOutlinePen;

@@ -476,12 +476,12 @@ internal partial class AirportMapLayer : FormBase
 		Point location = ScreenLocation;
 		// Keeps the wind panel on screen. If the right edge is 1030 on a 1024 px screen, the panel
 		// moves 6 px left.
-		int overflowX = RightEdge - Constants.Width;
+		int overflowX = Right - Constants.Width;
 		if (overflowX > 0)
 		{
 			location.X -= overflowX;
 		}
-		int overflowY = BottomEdge - Constants.Height;
+		int overflowY = Bottom - Constants.Height;
 		if (overflowY > 0)
 		{
 			location.Y -= overflowY;
@@ -592,7 +592,7 @@ internal partial class AirportMapLayer : FormBase
 				Origin = (IsOnRightSide() ? GetOriginPosition() : GetDefaultPosition());
 			}
 		}
-		ScreenRect = new Rectangle(Origin.X, Origin.Y, Width, Height);
+		Bounds = new Rectangle(Origin.X, Origin.Y, Width, Height);
 	}
 
 	protected void BuildLayout()

@@ -122,7 +122,7 @@ internal partial class ForecastPanel : FormBase
 		{
 			ForecastPanel._instance = null;
 		}
-		ForecastPanel._lastLocation = new Point?(this.CurrentLocation);
+		ForecastPanel._lastLocation = new Point?(this.Location);
 		// A zero DateTime marks that no forecast time is selected; the weather query timer is
 		// reset so current data is fetched again right away.
 		lorriRo.Weather.ForecastTimeUTC = new DateTime(0L);

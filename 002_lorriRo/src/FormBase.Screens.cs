@@ -33,8 +33,6 @@ internal partial class FormBase
 	public void mHookCapture() { AddDragHandle(TitleBar); }
 	public void TrackControl(ControlBase control) { AddDragHandle(control); }
 	public void AddTitleBox() { ShowTitleBar(); }
-	public FormHeader HeaderBar { get { return HeaderLabel; } }
-	public int HeaderOffset { get { return HeaderHeight; } set { HeaderHeight = value; } }
 
 	/// <summary>Shows or hides the close button of the title bar.</summary>
 	public void ShowCloseButton(bool show) { ShowsCloseButton = show; }
@@ -50,13 +48,6 @@ internal partial class FormBase
 
 	/// <summary>Shows Title in the title bar.</summary>
 	public void UpdateTitle() { TitleBar.Text = Title; }
-	public Rectangle WindowBounds { get { return Bounds; } set { Bounds = value; } }
-	public Point WindowLocation { get { return Location; } set { Location = value; } }
-	public Point CurrentLocation { get { return Location; } set { Location = value; } }
-	public void PlaceWindow(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
-	public void MoveWindow(int x, int y, int width, int height) { SetBounds(x, y, width, height); }
-	public string DialogTitle { get { return TitleText; } set { TitleText = value; } }
-	public ContentPanel2 DetailsPanel { get { return ContentPanel; } set { ContentPanel = value; } }
 	public T RegisterControl<T>(T control) where T : ControlBase { return AddControl(control); }
 
 	/// <summary>Adds the layer drawn behind the form's other controls; call it first.</summary>
@@ -69,14 +60,7 @@ internal partial class FormBase
 			AddControl(c);
 		}
 	}
-	public int ClientWidth { get { return Width; } }
-	public int RightEdge { get { return Right; } }
-	public int BottomEdge { get { return Bottom; } }
-	public Rectangle ScreenRect { get { return Bounds; } set { Bounds = value; } }
-	public Point ScreenPosition { get { return Location; } set { Location = value; } }
-	public Point FormLocation { get { return Location; } set { Location = value; } }
 	/// <summary>Where the form was opened: its location.</summary>
-	public Point LaunchPoint { get { return Location; } set { Location = value; } }
 
 	/// <summary>The form covers the whole screen.</summary>
 	public bool FillsScreen;

@@ -101,7 +101,7 @@ internal class InstrumentEditorForm : FormBase
 		// The final top is recomputed from the real content height, so the window stays
 		// bottomMargin above the screen bottom after the buttons are laid out.
 		int windowTop = Constants.Height - windowHeight - bottomMargin;
-		this.PlaceWindow(this.Left, windowTop, this.Width, windowHeight);
+		this.SetBounds(this.Left, windowTop, this.Width, windowHeight);
 		this.CompleteLayout();
 	}
 
@@ -665,14 +665,14 @@ internal class InstrumentEditorForm : FormBase
 
 			int x = (Constants.Width - this.SelectedControl.Size.Width) / 2;
 			int y = (Constants.Height - this.SelectedControl.Size.Height) / 2;
-			Point windowLocation = this.WindowLocation;
+			Point windowLocation = this.Location;
 			// A new instrument is centred horizontally and kept clear of this window vertically.
 			// When the window sits low, the instrument goes above it with a 40-pixel gap.
 			// Otherwise it goes below the window's bottom, capped so at least 40 pixels of the
 			// screen remain.
 			if (windowLocation.Y > 80)
 			{
-				windowLocation = this.WindowLocation;
+				windowLocation = this.Location;
 				int maxY = windowLocation.Y - 40;
 				if (maxY < 0)
 				{
@@ -682,7 +682,7 @@ internal class InstrumentEditorForm : FormBase
 			}
 			else
 			{
-				Rectangle windowBounds = this.WindowBounds;
+				Rectangle windowBounds = this.Bounds;
 				int minY = windowBounds.Bottom;
 				if (minY > Constants.Height - 40)
 				{

@@ -162,7 +162,7 @@ class OpacityForm : FormBase
         if (Current == this)
             Current = null;
 
-        savedLocation = FormLocation;
+        savedLocation = Location;
         Source.OnOpacityFormClosed();
         // Settings are saved only when the opacity differs from the value captured in
         // CaptureOpacity.

@@ -117,7 +117,7 @@ internal partial class PageEditor : FormBase
 		int height = 480;
 		int left = (lorriRo.Constants.Width - width) / 2;
 		int top = (lorriRo.Constants.Height - height) / 2;
-		HeaderOffset -= 12;
+		HeaderHeight -= 12;
 		string title = readOnly ? StringTable.Lookup(146050) + displayName + StringTable.Lookup(43839) : StringTable.Lookup(146062);
 		AddFormBase(left, top, width, height, title);
 		int margin = 10;

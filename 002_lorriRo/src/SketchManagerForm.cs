@@ -75,7 +75,7 @@ class SketchManagerForm : FormBase
 
         BeginLayout();
 
-        this.DialogTitle = StringTable.Lookup(229858);
+        this.TitleText = StringTable.Lookup(229858);
 
         int btnHeight = PushButton.DefaultSize;
         int xmargin = 3;
@@ -152,7 +152,7 @@ class SketchManagerForm : FormBase
         // is highlighted.
         this.m_toggleMode.Highlighted = this.NightMode;
         this.m_toggleMode.Caption = (this.NightMode ? StringTable.Lookup(230107) : StringTable.Lookup(229878));
-        this.DialogTitle = (this.NightMode ? StringTable.Lookup(232705) : StringTable.Lookup(232745));
+        this.TitleText = (this.NightMode ? StringTable.Lookup(232705) : StringTable.Lookup(232745));
         this.m_closeBtn.Highlighted = !this.m_toggleMode.Highlighted;
 
         // Everything in the panel is rebuilt on every refresh, including the thumbnails.

@@ -194,7 +194,7 @@ internal class TrafficAlertPanel : FormBase
                 top = Constants.Height - height;
             }
         }
-        this.MoveWindow(left, top, this.Width, height);
+        this.SetBounds(left, top, this.Width, height);
         this.FinishLayout();
     }
 

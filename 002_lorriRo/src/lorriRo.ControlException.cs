@@ -48,9 +48,9 @@ internal partial class ComponentCatalog : FormBase
 			offset += (lorriRo.Constants.Height - 748) / 2;
 		}
 		int panelTop = offset;
-		if (HeaderBar != null)
+		if (HeaderLabel != null)
 		{
-			panelTop += HeaderBar.BoundsBottom;
+			panelTop += HeaderLabel.BoundsBottom;
 		}
 		BitmapFont captionFont = FontScaling.Font16Bold;
 		System.Drawing.Rectangle bounds = new System.Drawing.Rectangle(left, panelTop, panelWidth, 530);
@@ -77,7 +77,7 @@ internal partial class ComponentCatalog : FormBase
 		confirmButton = this.AddChild<ComponentCatalog.ChartPanel>(new ComponentCatalog.ChartPanel(bounds, ColorPalette.GrayDark, null));
 		confirmButton.OutlinePen = MapStyleCatalog.BlackPen1;
 		confirmButton.Visible = false;
-		dialogPanel = this.AddChild<OutlinedLayer>(new OutlinedLayer(new System.Drawing.Rectangle((ClientWidth - 300) / 2, (mainPanel.BoundsTop + mainPanel.BoundsBottom - 130) / 2, 300, 130), ColorPalette.PanelBackground));
+		dialogPanel = this.AddChild<OutlinedLayer>(new OutlinedLayer(new System.Drawing.Rectangle((Width - 300) / 2, (mainPanel.BoundsTop + mainPanel.BoundsBottom - 130) / 2, 300, 130), ColorPalette.PanelBackground));
 		dialogPanel.Identifier = StringTable.Lookup(185277);
 		int detailHeight = (!isVeryShort) ? 170 : 125;
 		int gap = (!isVeryShort) ? 10 : 2;

@@ -77,7 +77,7 @@ namespace lorriRo.Data
             {
                 ActiveEditor = null;
                 base.OnClosed();
-                lastClickLocation = ScreenPosition;
+                lastClickLocation = Location;
             }
             protected override void Activate()
             {

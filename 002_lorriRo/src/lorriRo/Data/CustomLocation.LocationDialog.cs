@@ -101,7 +101,7 @@ namespace lorriRo.Data
 			{
 				// The launch point is kept in a static so the next dialog opens where the last one
 				// was launched.
-				MenuOrigin = LaunchPoint;
+				MenuOrigin = Location;
 				return base.OnBeforeShow();
 			}
 
