@@ -260,7 +260,7 @@ internal class AdsbStatusForm : FormBase
         _grid.Add(_indicatorMessages);
 
         // Refreshes the status four times a second.
-        StartUpdateTimer(true, 250, OnTimerTick);
+        MakeTimer(true, 250, OnTimerTick);
         UpdateLayout();
     }
 

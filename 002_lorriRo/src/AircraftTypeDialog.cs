@@ -42,7 +42,7 @@ internal class AircraftTypeDialog : FormBase
         // worked out for five keys.
         SetHeightAndTitle(130 + PushButton.DefaultSize + keyWidth, StringTable.Lookup(166987));
 
-        ClearControls();
+        ClearContent();
 
         int left = 5;
         x = left;
@@ -91,7 +91,7 @@ internal class AircraftTypeDialog : FormBase
         searchButton.Highlighted = true;
 
         searchButton.Clicked += OnSearchClicked;
-        SetFocus(typeField);
+        SetKeypadEntry(typeField);
 
         ScreenInfo.Changed +=
             new NumericKeypad.ChangedHandler(OnKeypadChanged);

@@ -49,7 +49,7 @@ internal class ChartLibraryPage : FormBase {
 
 	private void init() {
 		int btnX, btnY, unitLblWidth, unitLblHeight;
-		InitializeLayout();
+		ClearContent();
 		Title = StringTable.Lookup(179214);
 		UpdateTitle();
 
@@ -81,7 +81,7 @@ internal class ChartLibraryPage : FormBase {
 
 		ContentPanel = new ContentPanel2(this, btnX, btnY, unitLblWidth, unitLblHeight);
 		this.ReloadList();
-		base.FinishInitialization();
+		base.FinishLayout();
 	}
 
 	private MenuItem AddMenuItem(string txt, ChartCategory forlist, Func<List<ChartEntry>> loader, ref int btnX, ref int btnY) {

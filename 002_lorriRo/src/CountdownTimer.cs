@@ -1126,7 +1126,7 @@ internal partial class CountdownTimer
             base.FinishLayout();
             // The update timer fires every 1200 ms, but fields refresh only after the 1100 ms
             // deadline set by the last refresh.
-            SetUpdateTimer(true, 1200, new EventHandler(OnUpdateTimer));
+            MakeTimer(true, 1200, new EventHandler(OnUpdateTimer));
         }
 
         private void OnUpdateTimer(object sender, EventArgs e)

@@ -47,7 +47,7 @@ class FlightHistoryForm : FormBase
 
     void InitializeControls()
     {
-        InitializeLayout();
+        ClearContent();
         Text = StringTable.Lookup(162132);
 
         int top     = TitleBar.HeaderBottom + 7;

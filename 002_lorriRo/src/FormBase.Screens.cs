@@ -74,23 +74,10 @@ internal partial class FormBase
 	// ------------------------------------------------------------
 	// Layout
 
-	public void InitializeLayout() { ClearContent(); }
-	public void ClearControls() { ClearContent(); }
-	public void ClearComponents() { ClearContent(); }
-	public void ResetLayout() { ClearContent(); }
-	public void BeginContentLayout() { BeginLayout(); }
-	public void EndContentLayout() { FinishLayout(); }
-	public void finishLayout() { FinishLayout(); }
-	public void FinishInitialization() { FinishLayout(); }
-	public void registerLabels(params ControlBase[] controls) { ControlBase.EqualizeFontSizes(controls); }
 	public T AddLayer<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T AddText<T>(T control) where T : ControlBase { return AddControl(control); }
 	public T InitializeControl<T>(T control) where T : ControlBase { return AddControl(control); }
 	public PushButton Button(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddCmdButton(text, x, y, width, onClick); }
-	public void SetActiveEntry(TextField field) { SetKeypadEntry(field); }
-	public void SetFocus(TextField field) { SetKeypadEntry(field); }
-	public ITimer StartUpdateTimer(bool enabled, int interval, EventHandler handler) { return MakeTimer(enabled, interval, handler); }
-	public ITimer SetUpdateTimer(bool enabled, int interval, EventHandler handler) { return MakeTimer(enabled, interval, handler); }
 
 	// ------------------------------------------------------------
 	// State

@@ -67,7 +67,7 @@ internal class FrmVisibilityOptions : FormBase
 
 	protected void BuildLayout()
 	{
-		ClearControls();
+		ClearContent();
 		// The optional action button adds a fifth slot, so the other buttons shift right by one
 		// step.
 		int buttonCount = ActionLabel != null ? 5 : 4;

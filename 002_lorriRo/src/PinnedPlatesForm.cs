@@ -74,7 +74,7 @@ internal class PinnedPlatesForm : FormBase
 
 	protected void BuildLayout()
 	{
-		InitializeLayout();
+		ClearContent();
 
 		int sideMargin = 5;
 		int contentWidth = Constants.Width - 2 * sideMargin;

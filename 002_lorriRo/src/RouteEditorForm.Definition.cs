@@ -36,7 +36,7 @@ internal partial class RouteEditorForm : DialogBase {
 	/// </summary>
 	protected override void InitializeComponents() {
 		Current = this;
-		ClearComponents();
+		ClearContent();
 		var l_eManager = SubscriptionManager.Instance;
 		Title = StringTable.Lookup(144825);
 		ShowCloseButton(false);
@@ -217,7 +217,7 @@ internal partial class RouteEditorForm : DialogBase {
 		currentItem = AddButton(StringTable.Lookup(56644), l_iLeft + (l_iButtonWidth + 10) * 2, l_iTop, l_iButtonWidth, OnItemClick);
 		currentItem.Height = l_iButtonHeight;
 
-		SetActiveEntry(departureBox);
+		SetKeypadEntry(departureBox);
 		// Order here sets the order the entry focus moves through the fields.
 		ScreenInfo.LinkEntries(new TextField[] { departureBox, arrivalBox, CurrentRecord, CompareRecord, PendingRecord });
 		FinishLayout();

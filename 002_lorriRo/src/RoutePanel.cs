@@ -131,7 +131,7 @@ partial class RoutePanel : FormBase
 					);
 		}
 
-		InitializeLayout();
+		ClearContent();
 
 		int		iLeft = 5;
 		int		iWidth = Constants.Width - 2 * iLeft;

@@ -53,7 +53,7 @@ internal class StatusForm:
   protected override void InitializeComponents()
   {
     Current = this;
-    BeginContentLayout();
+    BeginLayout();
 
     bool compact;
     // Layouts narrower than 748 are always compact; between 748 and 899 they are compact only when
@@ -362,7 +362,7 @@ internal class StatusForm:
       new ControlBase[] { activateButton, devicesButton, aircraftButton, currentItem });
     Reset();
 
-    EndContentLayout();
+    FinishLayout();
     // This flag is set after layout ends. UpdatePackageTotals returns early while totalButton is
     // null.
     isInitialized = true;

@@ -213,7 +213,7 @@ internal partial class WeatherBriefingForm : InfoFormBase
     {
         bool isportraitmode = false;
         if (Constants.IsCompactLayout && Constants.IsPortraitMode) isportraitmode = true;
-        ResetLayout();
+        ClearContent();
 
         bool landscape = Constants.IsLandscapeMode;
         // In landscape the content takes 768 px plus any extra width, and the button column gets

@@ -306,10 +306,10 @@ class WindsForm : FormBase
         AlitudeBox.DragEnded += new Action<ControlBase, Point>(Box_DragEnded);
 
         ControlBase.EqualizeSizes(new ControlBase[] { timeLabel, altitudeLabel });
-        registerLabels(new ControlBase[] { timeLabel, altitudeLabel });
+        ControlBase.EqualizeFontSizes(new ControlBase[] { timeLabel, altitudeLabel });
 
         ContentCanvas.KeepSize = true;
-        finishLayout();
+        FinishLayout();
     }
 
     void TimeBox_Click(ControlBase ctrl, Point pt)
