@@ -20,7 +20,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
     public static AircraftProfileForm Current { get; private set; }
     public static void ShowProfileDialog(IForm parent, bool isNewInstall)
     {
-        new AircraftProfileForm(parent ?? FormBase.TopForm) { newInstall = isNewInstall }.ShowDialog();
+        new AircraftProfileForm(parent ?? FormBase.TopMostForm) { newInstall = isNewInstall }.ShowDialog();
     }
 
     public AircraftProfile Profile => AircraftProfile.Current;

@@ -604,7 +604,7 @@ internal partial class AirportMapLayer : FormBase
 		// During a relayout the tab bar is not tracked again.
 		if (!NeedsRelayout)
 		{
-			TrackControl(ButtonBar);
+			AddDragHandle(ButtonBar);
 		}
 		MetaDataGroups = GetAirspaceGroups(Position);
 		FirstTab = CreateStyledItem(StringTable.Lookup(6220));

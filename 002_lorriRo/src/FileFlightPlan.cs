@@ -25,7 +25,7 @@ class BriefingDialog : FormBase
 
     protected void BuildControls()
     {
-        AddTitleBox();
+        ShowTitleBar();
 
         mbNarrowLayout = Constants.Width < 760;
 
@@ -218,7 +218,7 @@ class BriefingDialog : FormBase
         FormBase.CloseForms(new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current });
 
         AppState.MainForm.CenterAndMaximizeChildForm(this);
-        Modal = true;
+        IsModal = true;
         AutoClose = false;
         mszSectionBar.SelectedItem = null;
 
@@ -298,7 +298,7 @@ class SectionDialog : FormBase
 
     protected void BuildLayout()
     {
-        AddTitleBox();
+        ShowTitleBar();
 
         Title = msSection.Caption;
         TitleBar.Font = Constants.IsCompactLayout ? FontScaling.Font16Bold : FontScaling.Font18Bold;

@@ -31,16 +31,12 @@ internal partial class FormBase
 
 	/// <summary>Lets the user drag the form by its title bar.</summary>
 	public void mHookCapture() { AddDragHandle(TitleBar); }
-	public void TrackControl(ControlBase control) { AddDragHandle(control); }
-	public void AddTitleBox() { ShowTitleBar(); }
 
 	/// <summary>Shows or hides the close button of the title bar.</summary>
 	public void ShowCloseButton(bool show) { ShowsCloseButton = show; }
 
-	public void Center() { CenterForm(); }
 
 	/// <summary>Refreshes the form's list and redraws it.</summary>
-	public void RefreshRouteList() { Refresh(); }
 	public PushButton BuildButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
 	public T CreateChild<T>(T control) where T : ControlBase { return AddControl(control); }
 
@@ -82,13 +78,10 @@ internal partial class FormBase
 	// ------------------------------------------------------------
 	// State
 
-	public bool Modal { get { return IsModal; } set { IsModal = value; } }
 
 	/// <summary>Whether the form closes by itself; the dialogs turn it off.</summary>
 	public bool AutoClose;
 
-	public iDialogResult ReturnValue { get { return DialogResult; } set { DialogResult = value; } }
-	public iDialogResult FinalResult { get { return DialogResult; } set { DialogResult = value; } }
 
 	/// <summary>Whether the form has been shown and is not closed.</summary>
 	public bool IsReady { get { return shownOnce && !IsClosed; } }
@@ -100,12 +93,9 @@ internal partial class FormBase
 	public bool RedrawPending;
 
 	/// <summary>The modal dialog now showing.</summary>
-	public static IForm ActiveModalForm { get { return ModalForm; } }
 	public static IForm OpenPopup { get { return ModalForm; } }
-	public static IForm TopForm { get { return TopMostForm; } }
 
 	/// <summary>Closes the given forms that sit over the map; null entries are skipped.</summary>
-	public static void CloseOverlappingForms(FormBase[] forms) { CloseForms(forms); }
 
 	/// <summary>Closes the map's popup windows.</summary>
 	public static void DismissPopups() { AppServices.AppSettings.ClosePopups(); }

@@ -196,7 +196,7 @@ internal class InputPromptDialog : FormBase
 
 		OkButton.Enabled = ScreenInfo.Text.Length >= MinimumLength;
 
-		FormBase.CloseOverlappingForms( new FormBase[] { RouteForm.Instance, AirspaceCheckForm.Current } );
+		FormBase.CloseForms( new FormBase[] { RouteForm.Instance, AirspaceCheckForm.Current } );
 
 		ActivateForm();
 

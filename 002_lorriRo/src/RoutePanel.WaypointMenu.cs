@@ -438,7 +438,7 @@ partial class RoutePanel : FormBase
 
 			nextToBeWaypoint = new Waypoint(theTarget.Route, AppState.AircraftStatus.Location);
 			AppState.ActiveFlightPlan.InsertRoutePoint(nextToBeWaypoint, -1, true, false);
-			Instance.RefreshRouteList();
+			Instance.Refresh();
 			Instance.TitleBar.SetCaption(StringTable.Lookup(137888));
 			Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
 			return nextToBeWaypoint;
@@ -460,7 +460,7 @@ partial class RoutePanel : FormBase
 			return nextToBeWaypoint;
 			}
 
-		Instance.RefreshRouteList();
+		Instance.Refresh();
 		Instance.TitleBar.SetCaption(StringTable.Lookup(137888));
 		Instance.ContentCanvas.RequestRender(StringTable.Lookup(137888));
 		return nextToBeWaypoint;

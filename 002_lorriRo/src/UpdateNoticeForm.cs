@@ -102,7 +102,7 @@ class UpdateNoticeForm : FormBase
 			Close();
 		};
 
-        Center();
+        CenterForm();
     }
 
 	protected override void OnLoad()

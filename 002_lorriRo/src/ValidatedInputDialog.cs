@@ -263,7 +263,7 @@ internal class ValidatedInputDialog : FormBase
 		// the minimum.
 		OkButton.Enabled = ScreenInfo.Text.Length >= MinimumLength;
 
-		FormBase.CloseOverlappingForms( new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current } );
+		FormBase.CloseForms( new FormBase[] { RouteForm.Instance, PlateGroup.Current, AirspaceCheckForm.Current } );
 
 		ActivateForm();
 

@@ -790,7 +790,7 @@ namespace lorriRo
             {
                 // Centering is skipped while a modal form is open. The location is dropped, not
                 // retried.
-                if (FormBase.ActiveModalForm == null)
+                if (FormBase.ModalForm == null)
                     AppServices.AppSettings.ShowOnMap(location, context, true);
             }
         }

@@ -248,7 +248,7 @@ namespace lorriRo.Data
                         loc.IsRenderedLabelDirty = true;
                 }
                 AppState.MapEventRouter.Refresh();
-                ReturnValue = iDialogResult.OK;
+                DialogResult = iDialogResult.OK;
                 Close();
             }
 

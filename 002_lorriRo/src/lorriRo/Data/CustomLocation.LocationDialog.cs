@@ -93,7 +93,7 @@ namespace lorriRo.Data
 
 			private void OnCancelClicked(ControlBase sender, Point mouse_point)
 			{
-				FinalResult = iDialogResult.Cancel;
+				DialogResult = iDialogResult.Cancel;
 				Close();
 			}
 
