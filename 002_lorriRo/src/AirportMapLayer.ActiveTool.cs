@@ -60,7 +60,7 @@ internal partial class AirportMapLayer : FormBase
             int rowStep = item_height + 2;
             OutlinedLayer background = this.Add<OutlinedLayer>(new OutlinedLayer(size, ColorPalette.Black));
             background.OutlinePen = MapStyleCatalog.BlackPen2;
-            this.Layer.RegisterControl(background);
+            this.Layer.AddControl(background);
             LabelLayer code_label = this.Add<LabelLayer>(new LabelLayer(this.Airport.AirportCode.StringValue, new Rectangle(labelX, rowY, item_width, item_height), 0, CodeStyle));
             // The identifier style reflects whether the airport has ATC.
             code_label.Style = info.HasATC == Bool3.Yes ? AirportMenuBuilder.AtcStyle : AirportMenuBuilder.NoAtcStyle;
@@ -119,10 +119,10 @@ internal partial class AirportMapLayer : FormBase
             // CurrentItem has to be set before RenderAirport, because SharedMap reads its size.
             CurrentItem = this.Add<ImageLayer2>(new ImageLayer2(extra_buttons_size, ColorPalette.Blue));
             CurrentItem.BorderPen = MapStyleCatalog.BlackPen2;
-            this.Layer.RegisterControl(CurrentItem);
+            this.Layer.AddControl(CurrentItem);
             ImageRenderer.RenderAirport(CurrentItem, SharedMap, this.Airport, this.Weather, false, ref HoverBounds, ref ClickBounds);
             CurrentItem.IsActive = true;
-            this.Layer.RegisterControl(CurrentItem);
+            this.Layer.AddControl(CurrentItem);
             CurrentItem.MouseMoved += UpdateHoverState;
             CurrentItem.MouseLeft += RedrawAirportImage;
             CurrentItem.Clicked += OpenAirportDiagram;

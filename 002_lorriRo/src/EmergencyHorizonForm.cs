@@ -31,7 +31,7 @@ internal class EmergencyHorizonForm : FormBase, System.IDisposable, IForm, lorri
 
         InitializeWindow(Constants.Width - StatusBarWidth - 5, viewPanelTop, 282, viewPanelHeight, "VirtualLCD", false);
 
-        layer = InitializeControl(new ImageLayer2(new Rectangle(2, TitleBar.ToolbarHeight, 276, 275), null));
+        layer = AddControl(new ImageLayer2(new Rectangle(2, TitleBar.ToolbarHeight, 276, 275), null));
         layer.Caption = StringTable.Lookup(179528);
         layer.BorderPen = MapStyleCatalog.GrayPen1;
 

@@ -37,14 +37,11 @@ internal partial class FormBase
 
 
 	/// <summary>Refreshes the form's list and redraws it.</summary>
-	public PushButton BuildButton(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddButton(text, x, y, width, onClick); }
-	public T CreateChild<T>(T control) where T : ControlBase { return AddControl(control); }
 
 	/// <summary>The keypad's done key: runs the form's submit hooks.</summary>
 
 	/// <summary>Shows Title in the title bar.</summary>
 	public void UpdateTitle() { TitleBar.Text = Title; }
-	public T RegisterControl<T>(T control) where T : ControlBase { return AddControl(control); }
 
 	/// <summary>Adds the layer drawn behind the form's other controls; call it first.</summary>
 	public void SetBackground(ControlBase background) { AddControl(background); }
@@ -70,10 +67,6 @@ internal partial class FormBase
 	// ------------------------------------------------------------
 	// Layout
 
-	public T AddLayer<T>(T control) where T : ControlBase { return AddControl(control); }
-	public T AddText<T>(T control) where T : ControlBase { return AddControl(control); }
-	public T InitializeControl<T>(T control) where T : ControlBase { return AddControl(control); }
-	public PushButton Button(string text, int x, int y, int width, Action<ControlBase, Point> onClick) { return AddCmdButton(text, x, y, width, onClick); }
 
 	// ------------------------------------------------------------
 	// State

@@ -73,7 +73,7 @@ internal class InstrumentEditorForm : FormBase
 		int top = this.HeaderLabel.Bottom + 5;
 		int rowHeight = PushButton.DefaultSize + (Constants.IsCompactLayout ? 5 : 7);
 
-		this.AddLayer<OutlinedLayer>(new OutlinedLayer(new Rectangle(1, top - 5, base.Width - 3, 5 + 3 * rowHeight), ColorPalette.Gray)).OutlinePen = ContentCanvas.BorderPen;
+		this.AddControl<OutlinedLayer>(new OutlinedLayer(new Rectangle(1, top - 5, base.Width - 3, 5 + 3 * rowHeight), ColorPalette.Gray)).OutlinePen = ContentCanvas.BorderPen;
 		this.optionsButton = this.AddButton(StringTable.Lookup(175108), left, top, buttonWidth, new Action<ControlBase, Point>(this.OnOptionsClick));
 		this.AddButton(StringTable.Lookup(175209), right, top, buttonWidth, new Action<ControlBase, Point>(this.OnSettingsClick));
 		top += rowHeight;

@@ -80,13 +80,13 @@ class FlightLogDialog : FormBase
 
 		#region Close button
 
-		PushButton close_button = this.BuildButton("Close", this.Width - margin - btn_width, y, btn_width, this.flp_close_button_Clicked);
+		PushButton close_button = this.AddButton("Close", this.Width - margin - btn_width, y, btn_width, this.flp_close_button_Clicked);
 
 		#endregion Close button
 
 		#region Play button
 
-		this.flp_play_button = this.BuildButton(
+		this.flp_play_button = this.AddButton(
 			Lang.GetString("Play"),
 			close_button.Left - gap - btn_width,
 			y,
@@ -334,7 +334,7 @@ class InstrumentPickerDialog : FormBase
 
 		#region Toggle instrument button
 
-		this.instrumentButton = this.BuildButton(
+		this.instrumentButton = this.AddButton(
 			Lang.GetString("AddInstrument"),
 			btn_x,
 			btn_y,
@@ -346,7 +346,7 @@ class InstrumentPickerDialog : FormBase
 
 		#region Close button
 
-		this.BuildButton("Close", btn_x + 160, btn_y, 150, this.isw_close_button_Clicked);
+		this.AddButton("Close", btn_x + 160, btn_y, 150, this.isw_close_button_Clicked);
 
 		#endregion Close button
 

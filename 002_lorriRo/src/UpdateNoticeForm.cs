@@ -80,7 +80,7 @@ class UpdateNoticeForm : FormBase
 			// form.
 			buttonLeft = (Width - 2 * buttonWidth - 20) / 2;
 
-			CloseButton = Button(StringTable.Lookup(229735), buttonLeft, buttonTop, buttonWidth, null);
+			CloseButton = AddCmdButton(StringTable.Lookup(229735), buttonLeft, buttonTop, buttonWidth, null);
 			CloseButton.OnTap += (b, p) => Close();
 
 			buttonLeft = CloseButton.Right + 20;
@@ -88,7 +88,7 @@ class UpdateNoticeForm : FormBase
 		else
 			buttonLeft = (Width - buttonWidth) / 2;
 
-		AcceptButton = Button(StringTable.Lookup(88770), buttonLeft, buttonTop, buttonWidth, null);
+		AcceptButton = AddCmdButton(StringTable.Lookup(88770), buttonLeft, buttonTop, buttonWidth, null);
 		AcceptButton.OnTap += (b, p) =>
 		{
 			// The version is stored and saved only for a required notice; an optional one never

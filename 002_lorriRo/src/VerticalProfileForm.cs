@@ -99,7 +99,7 @@ internal class VerticalProfileForm : FormBase, lorriRo.Forms.IVerticalProfileVie
     // the layer offset.
     this.HeaderHeight -= 10;
     this.SetupFrame(x, y, VerticalProfileForm.DefaultSize.Width + 8, this.HeaderHeight + VerticalProfileForm.DefaultSize.Height + PushButton.DefaultSize + 12, StringTable.Lookup(237382));
-    this.profileLayer = this.CreateChild<ImageLayer2>(new ImageLayer2(new Rectangle(4, TitleBar.TitleBarHeight + 2, VerticalProfileForm.DefaultSize.Width, VerticalProfileForm.DefaultSize.Height), ColorPalette.Black));
+    this.profileLayer = this.AddControl<ImageLayer2>(new ImageLayer2(new Rectangle(4, TitleBar.TitleBarHeight + 2, VerticalProfileForm.DefaultSize.Width, VerticalProfileForm.DefaultSize.Height), ColorPalette.Black));
     int buttonY = this.profileLayer.Bottom + 3;
     int gap = 6;
     int buttonX = gap;
