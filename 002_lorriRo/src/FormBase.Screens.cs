@@ -3,14 +3,12 @@ using System.Drawing;
 using lorriRo;
 
 /// <summary>
-/// More of FormBase: the names under which single screens reach the frame, layout,
-/// flags and hooks of the form. Most forward to one member in FormBase.cs.
+/// More of FormBase: the frame, flags and hooks of the form that single screens use.
 /// </summary>
 internal partial class FormBase
 {
 	// ------------------------------------------------------------
 	// Frame
-
 
 	/// <summary>Gives the form a new height and title, keeping its place and width.</summary>
 	public void SetHeightAndTitle(int height, string title)
@@ -30,13 +28,10 @@ internal partial class FormBase
 	}
 
 	/// <summary>Lets the user drag the form by its title bar.</summary>
-	public void mHookCapture() { AddDragHandle(TitleBar); }
+	public void AddTitleBarDragHandle() { AddDragHandle(TitleBar); }
 
 	/// <summary>Shows or hides the close button of the title bar.</summary>
 	public void ShowCloseButton(bool show) { ShowsCloseButton = show; }
-
-
-	/// <summary>Refreshes the form's list and redraws it.</summary>
 
 	/// <summary>The keypad's done key: runs the form's submit hooks.</summary>
 
@@ -53,7 +48,6 @@ internal partial class FormBase
 			AddControl(c);
 		}
 	}
-	/// <summary>Where the form was opened: its location.</summary>
 
 	/// <summary>The form covers the whole screen.</summary>
 	public bool FillsScreen;
@@ -65,16 +59,10 @@ internal partial class FormBase
 	public Color WindowBackColor;
 
 	// ------------------------------------------------------------
-	// Layout
-
-
-	// ------------------------------------------------------------
 	// State
-
 
 	/// <summary>Whether the form closes by itself; the dialogs turn it off.</summary>
 	public bool AutoClose;
-
 
 	/// <summary>Whether the form has been shown and is not closed.</summary>
 	public bool IsReady { get { return shownOnce && !IsClosed; } }
@@ -87,8 +75,6 @@ internal partial class FormBase
 
 	/// <summary>The modal dialog now showing.</summary>
 	public static IForm OpenPopup { get { return ModalForm; } }
-
-	/// <summary>Closes the given forms that sit over the map; null entries are skipped.</summary>
 
 	/// <summary>Closes the map's popup windows.</summary>
 	public static void DismissPopups() { AppServices.AppSettings.ClosePopups(); }

@@ -33,7 +33,7 @@ internal class GpsPortForm : FormBase
         const int topSpace = 5;
         const int height = 478;
         AddFormBase(0, 0, 460, height, StringTable.Lookup(172674));
-        mHookCapture();
+        AddTitleBarDragHandle();
 
         int x = leftSpace;
         int y = TitleBar.MainMenuHeight + topSpace;
