@@ -51,7 +51,7 @@ internal class AlertForm : FormBase
 
     static AlertForm()
     {
-        AppState.RefreshRequested += OnRefreshRequested;
+        AppState.NightModeChanged += OnRefreshRequested;
     }
 
     private static void OnRefreshRequested()

@@ -38,7 +38,7 @@ internal partial class AppState {
 	public static List<InstrumentControl> Instruments = new List<InstrumentControl>();
 
 	private static bool isNightMode = false;
-	public static event Action RefreshRequested;
+	public static event Action NightModeChanged;
 
 	private static Dictionary<string, MapSnapshot> persistentStateDictionary = new Dictionary<string, MapSnapshot>(); // label, state
 
@@ -86,10 +86,10 @@ internal partial class AppState {
 	public static bool IsPortrait { get { return (DisplayState.DeviceOrientation != DisplayOrientationMode.Landscape); } }
 
 	/// <summary>
-	/// RefreshRequested fires on each real change in either direction, so subscribers see both set
+	/// NightModeChanged fires on each real change in either direction, so subscribers see both set
 	/// and clear.
 	/// </summary>
-	public static bool IsNightMode { get { return isNightMode; } set { if (isNightMode == value) return; isNightMode = value; RefreshRequested?.Invoke(); } }
+	public static bool IsNightMode { get { return isNightMode; } set { if (isNightMode == value) return; isNightMode = value; NightModeChanged?.Invoke(); } }
 
 	public static FileSet ActiveChart { get { return Controller.ActiveLayer == null ? null : Controller.ActiveLayer.CurrentChart; } }
 

@@ -33,7 +33,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	}
 
 	static ContentPanel2() {
-		AppState.RefreshRequested += OnRefreshRequested;
+		AppState.NightModeChanged += OnRefreshRequested;
 	}
 
 	public static ContentPanel2 ActiveInstance { get; private set; }

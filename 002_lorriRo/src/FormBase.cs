@@ -62,9 +62,9 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 
 	static FormBase()
 	{
-		// The app-wide refresh (AppState.RefreshRequested) reaches each open form's hook (named
+		// A night-mode change (AppState.NightModeChanged) reaches each open form's hook (named
 		// OnRefreshRequested or OnRefreshed); Refresh doesn't call it, as a form's hook may call Refresh itself.
-		AppState.RefreshRequested += () => { foreach (IForm form in OpenForms.ToArray()) { (form as FormBase)?.OnRefreshRequested(); (form as FormBase)?.OnRefreshed(); } };
+		AppState.NightModeChanged += () => { foreach (IForm form in OpenForms.ToArray()) { (form as FormBase)?.OnRefreshRequested(); (form as FormBase)?.OnRefreshed(); } };
 	}
 
 	/// <summary>The modal dialog now showing; while set, other forms' panels ignore presses.</summary>

@@ -283,7 +283,7 @@ internal class MainWindow2 : FormBase
             AppState.Map.ImagePainted += lorriRo.SerialDevices.GyroController.RenderInstrument;
 
             mapRenderer.ApplyDisplayMode(false);
-            AppState.RefreshRequested += mapRenderer.RefreshDisplayMode;
+            AppState.NightModeChanged += mapRenderer.RefreshDisplayMode;
 
             AppServices.AppSettings.CreateTimer(StringTable.Lookup(176881), 200, OnLogTimerTick).Enabled = true;
 

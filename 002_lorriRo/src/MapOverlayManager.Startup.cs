@@ -337,7 +337,7 @@ internal partial class MapOverlayManager {
             AppState.Map.StartRendering(this, StringTable.Lookup(176891));
             AppState.Map.ImagePainted += new Action(lorriRo.SerialDevices.GyroController.RenderInstrument);
             ApplyDisplayMode(false);
-            AppState.RefreshRequested += new Action(RefreshDisplayMode);
+            AppState.NightModeChanged += new Action(RefreshDisplayMode);
             lorriRo.Application.BootLog.Instance.Add(StringTable.Lookup(1722));
             lorriRo.Time.IsStartupComplete = true;
             AppState.Map.ExecuteAfterNextPaint(new Action(DisableMapRedraw));

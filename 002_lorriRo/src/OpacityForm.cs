@@ -19,7 +19,7 @@ class OpacityForm : FormBase
         // Current, so they do nothing while no form is open.
         lorriRo.Charts.GeorefPlateLayer.PlateOverlay.ChartChanged += OnChartChanged;
         AppState.Map.MapModeChanged += OnMapRefresh;
-        AppState.RefreshRequested += OnMapRefresh;
+        AppState.NightModeChanged += OnMapRefresh;
     }
 
     /// <summary>

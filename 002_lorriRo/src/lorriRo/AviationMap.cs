@@ -294,7 +294,7 @@ namespace lorriRo
 			DrawComplete += ThrottledRefresh;
 			ChartChanged += AviationMap_ChartChanged;
 			MapModeChanged += AviationMap_MapModeChanged;
-			AppState.RefreshRequested += RefreshMapState;
+			AppState.NightModeChanged += RefreshMapState;
 		}
 		public int Width { get { return Presentation.Size.Width; } }
 		public int Height { get { return Presentation.Size.Height; } }

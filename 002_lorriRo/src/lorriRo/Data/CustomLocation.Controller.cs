@@ -113,7 +113,7 @@ public partial class CustomLocation : IBinSerializable, IComparable<CustomLocati
 		#region Events
 
 		public void Initialize() {
-			AppState.RefreshRequested += OnSettingsChanged;
+			AppState.NightModeChanged += OnSettingsChanged;
 			FontSizes.SizeChanged += OnMapDataChanged;
 
 			try {

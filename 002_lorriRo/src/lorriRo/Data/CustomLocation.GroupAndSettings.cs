@@ -438,7 +438,7 @@ namespace lorriRo.Data
             /// </summary>
             public static void Initialize()
             {
-                AppState.RefreshRequested += OnPaletteChanged;
+                AppState.NightModeChanged += OnPaletteChanged;
                 FontSizes.SizeChanged += OnLayoutChanged;
 
 
