@@ -36,7 +36,7 @@ internal class FboDetailsView : FormBase, IDisposable, lorriRo.IForm, lorriRo.Fo
 		string title = "" + m_FboInfo.FBOCompanyName + " (" + m_FboInfo.AirportID + ")";
 		this.Text = title;
 		TitleBar.Height += 15;
-		HeaderMetrics.Height += 15;
+		TitleBar.Height += 15;
 		// Row height is 26 at base scale and grows with font scaling; every label row, value field
 		// and check row below uses it for its height.
 		m_RowHeight = (int)Math.Round(26f * FontScaling.baseScale);

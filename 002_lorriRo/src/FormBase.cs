@@ -400,7 +400,6 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 	public void InitializeWindow(int x, int y, int width, int height, string title, bool movable) { AddFormBase(x, y, width, height, title, movable); }
 	public void InitializeWindow(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void SetFrame(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
-	public FormHeader HeaderMetrics { get { return TitleBar; } }
 	public FormHeader TitleLabel { get { return TitleBar; } }
 
 	/// <summary>The title, shown in the title bar.</summary>
@@ -422,9 +421,7 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		ScreenInfo.CurrentEntry = field;
 	}
 
-	public void BuildHeader() { ShowTitleBar(); }
 	public int TitleHeight { get { return TitleBar.Height; } }
-	public void CreateHeader(int x, int y, int width, int height, string title) { AddFormBase(x, y, width, height, title, true); }
 	public void CreateHeader() { AddFormBase(Left, Top, Width, Height, Title, true); }
 
 	/// <summary>The title bar at the top of the form; content is laid out below its bottom.</summary>

@@ -91,7 +91,7 @@ internal class InputPromptDialog : FormBase
 		// the keypad is as tall as one key is wide.
 		var headerHeight = 180 + keyWidth;
 
-		CreateHeader( 10, 10, 266, headerHeight, Caption );
+		AddFormBase( 10, 10, 266, headerHeight, Caption );
 
 		var left = 10;
 		var x    = left;

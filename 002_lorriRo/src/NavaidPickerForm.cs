@@ -19,7 +19,7 @@ internal class NavaidPickerForm : FormBase {
         Size headingSize;
         BeginLayout();
         Title = StringTable.Lookup(149132);
-        BuildHeader();
+        ShowTitleBar();
         y = TitleBar.HeaderBottom + 5;
         int margin = 10;
         x = margin;

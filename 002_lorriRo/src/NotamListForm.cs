@@ -49,7 +49,7 @@ internal class NotamListForm : FormBase, IDisposable, lorriRo.IForm, lorriRo.For
       this.Title = string.Concat(new object[12]{(object) this.notams.Count, (object) StringTable.Lookup(47022), (object) this.headerTitle, (object) StringTable.Lookup(46917), (object) (string) this.airport.AirportCode, (object) StringTable.Lookup(48355), (object) (string) this.airport.AirportName, (object) StringTable.Lookup(36245), (object) this.airport.City, (object) StringTable.Lookup(36245), (object) this.airport.State, (object) StringTable.Lookup(36853)});
     // Both the title area and the header are grown by 15 pixels to fit the longer title text.
     this.TitleBar.Height += 15;
-    this.HeaderMetrics.Height += 15;
+    this.TitleBar.Height += 15;
     // Row height follows font scaling; at a base scale of 1.5 it is round(39.0) = 39.
     this.rowHeight = (int) System.Math.Round((double) (26f * FontScaling.baseScale));
     int panelX = 2;
