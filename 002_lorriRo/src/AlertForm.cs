@@ -112,7 +112,7 @@ internal class AlertForm : FormBase
 
     private ImageScrollBar ScrollBar
     {
-        get { return ContentPanel.Viewport; }
+        get { return ContentPanel.ScrollBar; }
     }
 
     private BitmapFont detailFont = FontScaling.Font13Bold;
@@ -895,7 +895,7 @@ internal class AlertForm : FormBase
         if (this.isExpanded)
         {
             this.ContentPanel.Visible = true;
-            this.ContentPanel.Viewport.Visible = true;
+            this.ContentPanel.ScrollBar.Visible = true;
             UpdateView();
             this.expandButton.Text = StringTable.Lookup(177811);
 
@@ -914,7 +914,7 @@ internal class AlertForm : FormBase
         else
         {
             this.ContentPanel.Visible = false;
-            this.ContentPanel.Viewport.Visible = false;
+            this.ContentPanel.ScrollBar.Visible = false;
             this.expandButton.Text = StringTable.Lookup(178102);
             if (this.restoreTop.HasValue)
             {

@@ -31,9 +31,6 @@ partial class ContentPanel2
 	/// <summary>Whether a 1-pixel frame is drawn round the panel.</summary>
 	public bool DrawBorder = true;
 
-	/// <summary>The panel's scroll bar, with its range and position.</summary>
-	public ImageScrollBar ScrollBar { get { return Viewport; } }
-
 	/// <summary>The margin the panel keeps for its scroll bar.</summary>
 	public int LeftMargin { get { return GetMargin( IsTouchDriven ); } }
 

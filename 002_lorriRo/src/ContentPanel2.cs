@@ -47,7 +47,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public bool IsFastMode = false;
 	public static int StopThreshold = 120;
 
-	public bool IsScrollBarVisible { get { return Viewport.Visible; } set { Viewport.Visible = value; } }
+	public bool IsScrollBarVisible { get { return ScrollBar.Visible; } set { ScrollBar.Visible = value; } }
 
 	public const int ExpandedMargin = 42;
 	public const int CollapsedMargin = 9;
@@ -128,8 +128,8 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	static void OnRefreshRequested() {
 		ContentPanel2 active = ActiveInstance;
 		if ( active != null ) {
-			ActiveInstance.Viewport.needsRedraw = true;
-			ActiveInstance.Viewport.Invalidate();
+			ActiveInstance.ScrollBar.needsRedraw = true;
+			ActiveInstance.ScrollBar.Invalidate();
 		}
 	}
 
@@ -208,7 +208,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		// Redraws only when the offset differs from the one last rendered.
 		if ( ViewportOffset != lastRenderedOffset ) {
 			RequestRedraw( "Enable" );
-			Viewport.Invalidate();
+			ScrollBar.Invalidate();
 		}
 	}
 
@@ -233,7 +233,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 	}
 
-	public ImageScrollBar Viewport {
+	public ImageScrollBar ScrollBar {
 		get { return scrollBar; }
 	}
 
@@ -304,20 +304,20 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 			return;
 		}
 
-		if ( Viewport.ViewportHeight != this.ContentBottom ) {
-			Viewport.ViewportHeight = this.ContentBottom;
+		if ( ScrollBar.ViewportHeight != this.ContentBottom ) {
+			ScrollBar.ViewportHeight = this.ContentBottom;
 		}
 
 		// The first time content exceeds the viewport by more than 10 px, a hidden-scrollbar panel
 		// with inertia starts off scrolled. It starts at the bottom, or at -2 * Height in fast
 		// mode. It then flings back after 700 ms, or 40 ms in fast mode. This happens once per
 		// initialScrollDone.
-		if ( Viewport.MaxScroll > 10 ) {
+		if ( ScrollBar.MaxScroll > 10 ) {
 			if ( !initialScrollDone ) {
 				initialScrollDone = true;
 				if ( !IsScrollBarVisible && InertiaEnabled ) {
 					if ( !IsFastMode ) {
-						ViewportOffset = Viewport.MaxScroll;
+						ViewportOffset = ScrollBar.MaxScroll;
 					} else {
 						ViewportOffset = -2 * Height;
 					}
@@ -366,9 +366,9 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 		// While the scroll bar is active, presses within 36 px of the right edge drive the scroll
 		// bar instead of the list.
-		if ( Viewport.IsActive && nX > Width - 36 ) {
+		if ( ScrollBar.IsActive && nX > Width - 36 ) {
 			scrollBarDragging = true;
-			Viewport.HandlePress( nY );
+			ScrollBar.HandlePress( nY );
 			return;
 		}
 
@@ -395,7 +395,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 
 		if ( scrollBarDragging ) {
 			scrollBarDragging = false;
-			Viewport.EndDrag( nY );
+			ScrollBar.EndDrag( nY );
 			return;
 		}
 
@@ -434,7 +434,7 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 		}
 
 		if ( scrollBarDragging ) {
-			Viewport.MoveDrag( nY );
+			ScrollBar.MoveDrag( nY );
 			return;
 		}
 
@@ -799,9 +799,9 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	}
 
 	private void DrawScrollThumb( System.Drawing.Graphics graphics ) {
-		Viewport.RecalculateLayout();
-		int top = Viewport.thumbTop;
-		int length = Viewport.thumbLength;
+		ScrollBar.RecalculateLayout();
+		int top = ScrollBar.thumbTop;
+		int length = ScrollBar.thumbLength;
 		graphics.FillRectangle( ColorPalette.Red, new System.Drawing.Rectangle( Width - 10, top, 10, length ) );
 	}
 
@@ -962,13 +962,13 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 				scrollVelocity = 0.0f;
 				return;
 			}
-			scrollVelocity += Viewport.stepHeight;
+			scrollVelocity += ScrollBar.stepHeight;
 		} else if ( args.Delta < 0 ) {
 			if ( scrollVelocity > 0.0f ) {
 				scrollVelocity = 0.0f;
 				return;
 			}
-			scrollVelocity -= Viewport.stepHeight;
+			scrollVelocity -= ScrollBar.stepHeight;
 		}
 	}
 

@@ -104,7 +104,7 @@ internal class CustomLocationsForm : FormBase
 					Point position = locationList.SelectedEntry.cell.Location;
 					// The scroll offset is kept between 0 and the scroll limit so the selected row
 					// stays visible without scrolling past either end.
-					locationList.ViewportOffset = MathUtil.Clamp(position.Y - locationList.ItemHeight, 0, locationList.Viewport.MaxScroll);
+					locationList.ViewportOffset = MathUtil.Clamp(position.Y - locationList.ItemHeight, 0, locationList.ScrollBar.MaxScroll);
 				}
 				return;
 			}
@@ -148,7 +148,7 @@ internal class CustomLocationsForm : FormBase
 			locationList.SelectedIndex = locationList.IndexOf(PendingLocation);
 			if (locationList.SelectedEntry != null)
 			{
-				locationList.Viewport.PendingOffset = locationList.SelectedEntry.cell.Top;
+				locationList.ScrollBar.PendingOffset = locationList.SelectedEntry.cell.Top;
 			}
 		}
 		else
@@ -308,9 +308,9 @@ internal class CustomLocationsForm : FormBase
 					locationList.PositionItems();
 					// If the top of the selected row is above the current scroll offset, the list
 					// scrolls back so the row stays in view.
-					if (locationList.Viewport.PendingOffset > locationList.SelectedEntry.cell.Top)
+					if (locationList.ScrollBar.PendingOffset > locationList.SelectedEntry.cell.Top)
 					{
-						locationList.Viewport.PendingOffset = locationList.SelectedEntry.cell.Top;
+						locationList.ScrollBar.PendingOffset = locationList.SelectedEntry.cell.Top;
 					}
 					locationList.RequestRedraw(StringTable.Lookup(186324));
 				}

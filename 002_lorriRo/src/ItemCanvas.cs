@@ -1221,7 +1221,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 {
                     if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.ContentPanel.Viewport.ScrollHalfPageUp();
+                        ownerForm.ContentPanel.ScrollBar.ScrollHalfPageUp();
                         return;
                     }
 
@@ -1232,7 +1232,7 @@ internal partial class ItemCanvas : lorriRo.Controls.UserControl_Win, System.IDi
                 {
                     if (ownerForm.ContentPanel != null)
                     {
-                        ownerForm.ContentPanel.Viewport.ScrollHalfPageDown();
+                        ownerForm.ContentPanel.ScrollBar.ScrollHalfPageDown();
                         return;
                     }
 

@@ -346,8 +346,8 @@ internal class SearchForm : FormBase, IForm, ISearchHost
 			}
 
 			// Scroll is set now and again after 200 ms, since layout may change in the meantime.
-			ContentPanel.ViewportOffset = ContentPanel.Viewport.MaxScroll;
-			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { ContentPanel.ViewportOffset = ContentPanel.Viewport.MaxScroll; });
+			ContentPanel.ViewportOffset = ContentPanel.ScrollBar.MaxScroll;
+			Platform.Instance.ExecuteDelayedAction(Time.FromMilliseconds(200), delegate { ContentPanel.ViewportOffset = ContentPanel.ScrollBar.MaxScroll; });
 		}
 		else
 		{
