@@ -149,7 +149,6 @@ partial class ContentPanel2 : UserControl_Win, Container2, FieldNotifier
 	public bool KeypadShown { get; set; }
 
 	// Other names callers use for members above.
-	public void NotifyChanged(string why) { RequestRedraw(why); }
 	public float ScrollVelocity { get { return scrollVelocity; } }
 	public int ScrollPosition { get { return ViewportOffset; } set { ViewportOffset = value; } }
 	public iColor BackgroundColor { get { return PanelColor; } set { PanelColor = value; } }

@@ -180,7 +180,7 @@ internal class GpsPortForm : FormBase
         }
         updating = false;
         ContentCanvas.RequestRender(StringTable.Lookup(175522));
-        ContentPanel.NotifyChanged(StringTable.Lookup(175522));
+        ContentPanel.RequestRedraw(StringTable.Lookup(175522));
     }
 
     private void refreshTimer_Tick(object sender, EventArgs e)

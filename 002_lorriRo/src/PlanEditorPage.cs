@@ -1363,7 +1363,7 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
     {
         UpdateLayout();
         ContentCanvas.RequestRender(StringTable.Lookup(164572));
-        this.ContentPanel.NotifyChanged(StringTable.Lookup(164572));
+        this.ContentPanel.RequestRedraw(StringTable.Lookup(164572));
         this.Refresh();
     }
 
