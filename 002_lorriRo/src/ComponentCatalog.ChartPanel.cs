@@ -286,7 +286,7 @@ internal partial class ComponentCatalog : FormBase {
 
 		private long GetFreeMemory() {
 			ComponentCatalog catalog = ComponentCatalog.Current;
-			long used = catalog.DownloadedBytes + catalog.BytesRead - catalog.BytesToDownload;
+			long used = catalog.RemovableBytes + catalog.SelectedBytes - catalog.BytesToDownload;
 			// The free figure is a fixed 16 GiB (17179869184 bytes) minus the usage and a 40 MiB
 			// (41943040 bytes) reserve. For example, a usage of 1 GiB gives 17179869184 -
 			// 1073741824 - 41943040 = 16064184320 bytes. The result can be negative once the usage

@@ -21,10 +21,10 @@ internal partial class ComponentCatalog : FormBase
 			{
 				return;
 			}
-			// BytesRead >> 20 converts bytes to whole megabytes, e.g. 3,221,225,472 bytes gives
+			// SelectedBytes >> 20 converts bytes to whole megabytes, e.g. 3,221,225,472 bytes gives
 			// 3072. The move is refused only when the target lacks that much free space and has no
 			// existing data path to reuse.
-			if ((int)(ComponentCatalog.Current.BytesRead >> 20) > dataDiskMount.GetFreeSpaceMB() && !dataDiskMount.DoesDataPathExist)
+			if ((int)(ComponentCatalog.Current.SelectedBytes >> 20) > dataDiskMount.GetFreeSpaceMB() && !dataDiskMount.DoesDataPathExist)
 			{
 				lorriRo.iMessageBox.ShowModal(null, StringTable.Lookup(183994) + dataDiskMount.BriefDescription + StringTable.Lookup(183957), StringTable.Lookup(182538), lorriRo.iMessageBox.Buttons.OK);
 				return;

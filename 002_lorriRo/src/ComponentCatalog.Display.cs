@@ -17,8 +17,8 @@ internal partial class ComponentCatalog : FormBase
     private void RefreshDisplay()
     {
         int count = 0;
-        BytesRead = 0L;
-        DownloadedBytes = 0L;
+        SelectedBytes = 0L;
+        RemovableBytes = 0L;
         BytesToDownload = 0L;
         // BeginUpdate and EndUpdate bracket the size computation; the finally block guarantees EndUpdate runs even if
         // UpdateStateMaps or ComputeDownloadSizes throws.
@@ -26,7 +26,7 @@ internal partial class ComponentCatalog : FormBase
         try
         {
             Route.UpdateStateMaps();
-            Route.ComputeDownloadSizes(ref count, ref BytesToDownload, ref BytesRead, ref DownloadedBytes);
+            Route.ComputeDownloadSizes(ref count, ref BytesToDownload, ref SelectedBytes, ref RemovableBytes);
             // Zero bytes left to fetch means nothing is pending, so the complete marker is
             // written.
             if (BytesToDownload == 0L)
@@ -49,11 +49,11 @@ internal partial class ComponentCatalog : FormBase
             }
         }
         FreeBytes = ComputeAvailableSpace() - BytesToDownload;
-        long readSize = BytesRead >> 10;
-        // Shift binds looser than subtraction, so this is (BytesRead - BytesToDownload) >> 10, e.g. (5
+        long readSize = SelectedBytes >> 10;
+        // Shift binds looser than subtraction, so this is (SelectedBytes - BytesToDownload) >> 10, e.g. (5
         // MiB - 1 MiB) >> 10 = 4096.
-        long pendingSize = BytesRead - BytesToDownload >> 10;
-        long downloadedSize = DownloadedBytes >> 10;
+        long pendingSize = SelectedBytes - BytesToDownload >> 10;
+        long downloadedSize = RemovableBytes >> 10;
         long freeSize = FreeBytes >> 10;
         long startSize = BytesToDownload >> 10;
         // The overlay shows only when nothing is pending or downloaded.

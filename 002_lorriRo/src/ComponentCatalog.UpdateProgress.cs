@@ -20,10 +20,10 @@ internal partial class ComponentCatalog : FormBase
 			// Shifting right by 10 turns bytes into KiB before formatting.
 			string startSizeText = this.FormatSize(this.BytesToDownload >> 10);
 			string totalSizeText = this.FormatSize((this.FreeBytes + this.BytesToDownload) >> 10);
-			string downloadedText = this.FormatSize(this.DownloadedBytes >> 10);
+			string downloadedText = this.FormatSize(this.RemovableBytes >> 10);
 			string downloadedNote = "";
 			// Extra wording about downloaded data appears only above 10 MiB.
-			if (this.DownloadedBytes > 10485760L)
+			if (this.RemovableBytes > 10485760L)
 			{
 				downloadedNote = StringTable.Lookup(186521) + downloadedText + StringTable.Lookup(186605);
 			}
@@ -295,7 +295,7 @@ internal partial class ComponentCatalog : FormBase
 		}
 		this.Route.Refresh();
 		this.Reset();
-		Log.Info(StringTable.Lookup(180487), new object[] { this.BytesRead, this.DownloadedBytes, this.FreeBytes });
+		Log.Info(StringTable.Lookup(180487), new object[] { this.SelectedBytes, this.RemovableBytes, this.FreeBytes });
 		this.ContentCanvas.RequestRender(StringTable.Lookup(180548));
 	}
 
@@ -319,7 +319,7 @@ internal partial class ComponentCatalog : FormBase
 
 	private long ComputeAvailableSpace()
 	{
-		long netBytes = this.DownloadedBytes + this.BytesRead - this.BytesToDownload;
+		long netBytes = this.RemovableBytes + this.SelectedBytes - this.BytesToDownload;
 		// 16 GiB less the net bytes in play, less a 40 MiB reserve. For example, 1 GiB net leaves
 		// 17179869184 - 1073741824 - 41943040 = 16064184320 bytes.
 		return 17179869184L - netBytes - 41943040L;

@@ -117,8 +117,8 @@ internal partial class ComponentCatalog : FormBase
 	OutlinedLayer Overlay;
 	public long BytesToDownload;
 	public long FreeBytes;
-	public long DownloadedBytes;
-	public long BytesRead;
+	public long RemovableBytes;
+	public long SelectedBytes;
 	int corruptedFileCount = 0;
 	bool IsPending = true;
 	public bool IsDirty;
