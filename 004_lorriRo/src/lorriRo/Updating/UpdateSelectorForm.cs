@@ -160,10 +160,10 @@ namespace lorriRo.Updating
             _diffManifest = diffManifest;
             _serverManifest = serverManifest;
             lstUpdates.Items.Clear();
-            LoadIgnoredUpdatesList();
 
-            // Converts v8 component names in the ignore list to their v9 names.
+            // Converts v8 component names in the ignore list to their v9 names, before the list is loaded.
             ConvertIngoredListFromV8ToV9();
+            LoadIgnoredUpdatesList();
 
             // These flags are set while components are added and passed to later calls. They
             // therefore only affect enrhigh and inset components that come after the matching
