@@ -164,6 +164,18 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void DepartureLoadedAsPublishedIsNoCustomPath()
+		{
+			// The route panel and the plan's save ask this; an unchanged departure is saved by its name.
+			var plan = new FlightPlan();
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KSEA", false).Single()));
+			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KPAE", false).Single()));
+			ArincDB.Departure departure = ArincDB.Instance.GetProceduresForAirport(NavDB.Find.AirportByCode("KSEA")).Departures.Single();
+			departure.Plate = Charts.FileSet.FromSerializedString(null, "KSEA\tWA\t" + (byte)Charts.Type.Departure + "\tSUMMA ONE");
+			Assert.False(departure.GetPath("ALKIA").LoadToFlightPlan(plan).IsCustomPath());
+		}
+
+		[Fact]
 		public void PlatesOfAnAirportComeFromTheRegionIndex()
 		{
 			CondoFile index = Charts.AirportCharts.GetCachedStateCondo("US", Constants.PlatesDir, "", false);

@@ -426,22 +426,22 @@ namespace lorriRo
 					{
 						continue;
 					}
-					ProcedureElement procedureElement = list[elementIndex];
 					if (waypoint.IsPseudoWaypoint || waypoint.HasDynamicLocation || waypoint.IsProceduralRunway)
 					{
 						continue;
 					}
+					// Any loaded fix beyond the expected count counts as custom.
+					if (elementIndex >= list.Count)
+					{
+						return true;
+					}
+					ProcedureElement procedureElement = list[elementIndex];
 					if (waypoint.ObjectShortName != procedureElement.FixID.Value)
 					{
 						return true;
 					}
 					text = waypoint.ObjectShortName;
 					elementIndex++;
-					// Any loaded fix beyond the expected count counts as custom.
-					if (elementIndex >= list.Count)
-					{
-						return true;
-					}
 				}
 				return elementIndex != list.Count;
 			}
