@@ -127,7 +127,7 @@ namespace lorriRo
                             {
                                 // A path that starts at an IAF gets the suffix only when plain IDs
                                 // are asked for.
-                                yield return p.FullID + "IAF_SUFFIX";
+                                yield return p.FullID + " (IAF)";
                             }
                             else
                             {
