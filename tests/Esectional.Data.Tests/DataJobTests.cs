@@ -42,6 +42,22 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void APlanSavedToTheListIsReadBack()
+		{
+			var list = FlightPlan.FlightPlanList.Load(false);
+			list.FlightPlans.Add(new FlightPlan { Name = "LISTED" });
+			list.Save();
+			try
+			{
+				Assert.Contains(FlightPlan.FlightPlanList.Load(false).FlightPlans, p => p.Name == "LISTED");
+			}
+			finally
+			{
+				File.Delete(FlightPlan.FlightPlanList.OldSavePath);
+			}
+		}
+
+		[Fact]
 		public void CustomLocationIsFoundByTextAndNearby()
 		{
 			// Filed in the user's Default group as the location editor does, and saved.

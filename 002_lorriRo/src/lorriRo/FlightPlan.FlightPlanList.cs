@@ -43,7 +43,7 @@ namespace lorriRo
 				}
 				catch (Exception ex)
 				{
-					Log.Error("Error opening {0}: {1}", FlightPlan.ActiveSavePath, ex);
+					Log.Error("Error opening {0}: {1}", OldSavePath, ex);
 				}
 				finally
 				{
@@ -116,12 +116,12 @@ namespace lorriRo
 				{
 					// FileMode.Create truncates the file, so a serialisation failure partway
 					// through can leave it partial or empty.
-					stream = new FileStream(FlightPlan.ActiveSavePath, FileMode.Create);
+					stream = new FileStream(OldSavePath, FileMode.Create);
 					Serializer.Serialize(stream, this);
 				}
 				catch (Exception ex)
 				{
-					Log.Error("Error saving {0}: {1}", FlightPlan.ActiveSavePath, ex);
+					Log.Error("Error saving {0}: {1}", OldSavePath, ex);
 				}
 				if (stream != null)
 				{
@@ -135,7 +135,7 @@ namespace lorriRo
 			{
 				// Migration is skipped when the current file already exists, so the legacy XML is
 				// never merged over newer data.
-				if (Paths.FileExists(FlightPlan.ActiveSavePath))
+				if (Paths.FileExists(OldSavePath))
 					return;
 
 				var oldPath = MapOverlayManager.StatusText2 + @"flightplan.xml";
