@@ -42,6 +42,14 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void NearbyNavaidsAreAsManyAsAskedFor()
+		{
+			// Both navaids lie within 50 NM of Boeing Field; one is asked for, the nearer.
+			var near = NavDB.Find.NavaidsByLocation(NavData.BoeingField, Distance.FromNauticalMiles(50), 1, false);
+			Assert.Equal("SEA", near.Single().ObjectCode);
+		}
+
+		[Fact]
 		public void APlanSavedToTheListIsReadBack()
 		{
 			var list = FlightPlan.FlightPlanList.Load(false);

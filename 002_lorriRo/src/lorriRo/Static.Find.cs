@@ -28,10 +28,8 @@ namespace lorriRo
                 return true;
             }
 
-            // The caller's maxResults is not passed on. The location search is always capped at
-            // 200 results.
             var results = NavaidInfo.DataFile.FindByLocation<NavaidInfo.SearchResult>(searchPoint,
-                dist, chkTypeFunc, 200, NavaidInfo.SearchResult.Create);
+                dist, chkTypeFunc, maxResults, NavaidInfo.SearchResult.Create);
 
             EndDebugTimer();
             return results;
