@@ -127,9 +127,9 @@ namespace lorriRo
                         bufferBaseSize,
                         e
                     });
-                    // If allocation fails, the write position is reset to zero. Later writes then
-                    // overwrite text that existing values still point at.
-                    s_NextBufferIndex = 0;
+                    // If allocation fails, the failure is passed on, so no write goes past the
+                    // buffer or over text that existing values still point at.
+                    throw;
                 }
             }
 
