@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using lorriRo;
 using Xunit;
 
@@ -91,5 +92,15 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(Weather.Taf.ChangeKind.FromGroup, taf.Changes[2].Kind);
 			Assert.Equal(Weather.FRType.VFR, taf.Changes[2].FR);
 		}
+
+		[Fact]
+		public void NotamDateRangeInEasternTimeIsTurnedIntoUtc()
+		{
+			var notam = new lorriRo.Adsb.NOTAM(new lorriRo.Adsb.NOTAM.String4("SEA"), NavDB.StaticString.Empty, 1, 17, true, null, 1,
+				lorriRo.Adsb.ProductId.NOTAM, false, "!SEA 12/001 SEA RWY 16L CLSD 1712011200-1712012000EST");
+			Assert.Equal(new CoarseDate("1712011700", 0).CodedValue, notam.StartTime.CodedValue);
+			Assert.Equal(new CoarseDate("1712020100", 0).CodedValue, notam.EndTime.CodedValue);
+		}
+
 	}
 }

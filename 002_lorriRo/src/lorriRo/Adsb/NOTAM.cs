@@ -659,10 +659,22 @@ namespace lorriRo.Adsb
 
         private int ConvertTimeZoneToOffset(string a)
         {
+            // Hours added to a local time to give UTC.
             switch (a.ToUpper())
             {
-                case "UTC":
+                case "EDT":
+                    return 4;
+                case "EST":
+                case "CDT":
                     return 5;
+                case "CST":
+                case "MDT":
+                    return 6;
+                case "MST":
+                case "PDT":
+                    return 7;
+                case "PST":
+                    return 8;
                 default:
                     return 0;
             }
