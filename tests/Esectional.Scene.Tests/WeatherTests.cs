@@ -102,5 +102,11 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(new CoarseDate("1712020100", 0).CodedValue, notam.EndTime.CodedValue);
 		}
 
+		[Fact]
+		public void TfrBoundaryWithAnExcludedAreaGivesAnIncludedAndAnExcludedShape()
+		{
+			var shapes = new Airspace.TFR.TFRInfo().GetAllShapes("INCLUDE;CIRCLE;+38.00;+077.00;5.0;EXCLUDE;CIRCLE;+38.00;+077.00;1.0");
+			Assert.Equal(new[] { false, true }, shapes.Cast<Airspace.TFR.TFRInfo.BoundaryShape>().Select(s => s.Exclude).ToArray());
+		}
 	}
 }

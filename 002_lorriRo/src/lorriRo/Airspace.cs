@@ -1452,9 +1452,9 @@ namespace lorriRo
                     BoundaryShape shape = null;
                     ArrayList Shapes = new ArrayList ();
 
-                    Regex arcRegex = new Regex ("ARC;(?<Lat>[+-]\\d\\d(?:\\.\\d+)?);(?<Lon>[+-]\\d\\d\\d(?:\\.\\d+)?)" + ";(?<Orientation>(?:CLOCK|COUNTER)WISE);(?<BeginLat>[+-]\\d\\d(?:\\.\\d+)?);(?<BeginLon>[+-]\\" + "d\\d\\d(?:\\.\\d+)?)");
-                    Regex lineRegex = new Regex ("LINE;(?<Lat>[+-]\\d\\d(?:\\.\\d+)?);(?<Lon>[+-]\\d\\d\\d(?:\\.\\d+)?)");
-                    Regex circleRegex = new Regex ("CIRCLE;(?<Lat>[+-]\\d\\d(?:\\.\\d+)?);(?<Lon>[+-]\\d\\d\\d(?:\\.\\d+)?);(?<Radius>\\" + "d+\\.\\d+)");
+                    Regex arcRegex = new Regex ("(?:(?<Include>INCLUDE|EXCLUDE);)?ARC;(?<Lat>[+-]\\d\\d(?:\\.\\d+)?);(?<Lon>[+-]\\d\\d\\d(?:\\.\\d+)?)" + ";(?<Orientation>(?:CLOCK|COUNTER)WISE);(?<BeginLat>[+-]\\d\\d(?:\\.\\d+)?);(?<BeginLon>[+-]\\" + "d\\d\\d(?:\\.\\d+)?)");
+                    Regex lineRegex = new Regex ("(?:(?<Include>INCLUDE|EXCLUDE);)?LINE;(?<Lat>[+-]\\d\\d(?:\\.\\d+)?);(?<Lon>[+-]\\d\\d\\d(?:\\.\\d+)?)");
+                    Regex circleRegex = new Regex ("(?:(?<Include>INCLUDE|EXCLUDE);)?CIRCLE;(?<Lat>[+-]\\d\\d(?:\\.\\d+)?);(?<Lon>[+-]\\d\\d\\d(?:\\.\\d+)?);(?<Radius>\\" + "d+\\.\\d+)");
 
                     Match foundMatch;
                     do
