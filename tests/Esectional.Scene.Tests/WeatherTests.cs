@@ -108,5 +108,13 @@ namespace Esectional.Scene.Tests
 			var shapes = new Airspace.TFR.TFRInfo().GetAllShapes("INCLUDE;CIRCLE;+38.00;+077.00;5.0;EXCLUDE;CIRCLE;+38.00;+077.00;1.0");
 			Assert.Equal(new[] { false, true }, shapes.Cast<Airspace.TFR.TFRInfo.BoundaryShape>().Select(s => s.Exclude).ToArray());
 		}
+
+		[Fact]
+		public void TfrBoundaryOfManyLinesGivesEachLineOnce()
+		{
+			string bound = string.Join(";", Enumerable.Range(0, 25).Select(i => "LINE;+38." + (10 + i) + ";+077.00"));
+			var shape = (Airspace.TFR.TFRInfo.BoundaryShape)new Airspace.TFR.TFRInfo().GetAllShapes(bound).Cast<object>().Single();
+			Assert.Equal(25, shape.Segments.Count);
+		}
 	}
 }

@@ -1493,10 +1493,10 @@ namespace lorriRo
                             }
                             shape.Segments.Add (segment);
 
-                            // Drops as many leading characters as the match is long. Matching
-                            // resumes on the text that is left.
-                            if (boundaryData.Length > foundMatch.Length)
-                                boundaryData = boundaryData.Substring (foundMatch.Length);
+                            // Drops the text up to the end of the match. Matching resumes on the
+                            // text that is left.
+                            if (boundaryData.Length > foundMatch.Index + foundMatch.Length)
+                                boundaryData = boundaryData.Substring (foundMatch.Index + foundMatch.Length);
                             else
                                 boundaryData = "";
                         }
