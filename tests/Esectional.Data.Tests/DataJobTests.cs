@@ -42,11 +42,12 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
-		public void NearbyNavaidsAreAsManyAsAskedFor()
+		public void NearbySearchesGiveAsManyAsAskedFor()
 		{
-			// Both navaids lie within 50 NM of Boeing Field; one is asked for, the nearer.
+			// Both navaids and several airports lie within 50 NM of Boeing Field; one is asked for.
 			var near = NavDB.Find.NavaidsByLocation(NavData.BoeingField, Distance.FromNauticalMiles(50), 1, false);
 			Assert.Equal("SEA", near.Single().ObjectCode);
+			Assert.Single(NavDB.Find.AirportsByArea(new GeoRectangle(NavData.BoeingField, Distance.FromNauticalMiles(50)), 1, false, false));
 		}
 
 		[Fact]

@@ -476,11 +476,10 @@ namespace lorriRo
                     filter.RequireLightedRunway = false;
                     StartDebugTimer();
 
-                    // The result cap is fixed at 200 in area searches; maxResults is not used.
                     results = Airport.DataFile.FindByArea<Airport.SearchResult>(
                         searchArea,
                         filter.Matches,
-                        200,
+                        maxResults,
                         Airport.SearchResult.Create);
 
                     EndDebugTimer();
