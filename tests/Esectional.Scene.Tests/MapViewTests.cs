@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Threading;
 using lorriRo;
 using Xunit;
@@ -31,6 +32,32 @@ namespace Esectional.Scene.Tests
 				Assert.Equal(start / 4, map.Scale);
 			} finally {
 				map.ZPAnimator.Stop();
+				map.SetScale(before);
+				map.CenterLocation = center;
+			}
+		}
+
+		// A fit to a small area where the map already looks, at the closest zoom the fit allows (a
+		// waypoint just by the aircraft, as the route's readouts crop to it): the scale stays as it
+		// is, and so does the size of the extent the map keeps of its view.
+		[Fact]
+		public void FitThatKeepsTheScaleKeepsTheMapsExtent()
+		{
+			AviationMap map = AppState.Map;
+			int before = map.Scale;
+			Coordinate center = map.CenterLocation;
+			try {
+				map.SetScale(AviationMap.ScalesPerZoomLevel[5]);
+				Coordinate focal;
+				map.GetScreenFocalPoint(out focal);
+				// The extent as the map's render takes it from its view.
+				var view = new Map.RenderRequest { CenterLocation = map.CenterLocation, Scale = map.Scale, ZoomLevel = map.ZoomLevel };
+				typeof(Map).GetMethod("ApplyRequest", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(map.CurrentMap, new object[] { view });
+				GeoRectangle extent = map.CurrentMap.MapInfo.GeoPoly.GeoMbr;
+				var area = GeoRectangle.FromCenterAndSize(focal, Coordinate.FromBaseUnits(extent.GetHeight().BaseUnits / 10, extent.GetWidth().BaseUnits / 10));
+				Assert.Equal(map.Scale, map.FitAreaToScreen(area, 2, true, 5));
+				Assert.Equal(extent.GetSize(), map.CurrentMap.MapInfo.GeoPoly.GeoMbr.GetSize());
+			} finally {
 				map.SetScale(before);
 				map.CenterLocation = center;
 			}

@@ -475,11 +475,12 @@ namespace lorriRo
                 }
             }
             Coordinate mapSize = mapBase.GetSize();
-            mapSize.Latitude.BaseUnits = (int)(mapSize.Latitude.BaseUnits * scaleMult);
-            mapSize.Longitude.BaseUnits = (int)(mapSize.Longitude.BaseUnits * scaleMult);
+            mapSize.Latitude.BaseUnits = (int)(mapSize.Latitude.BaseUnits * zlRat);
+            mapSize.Longitude.BaseUnits = (int)(mapSize.Longitude.BaseUnits * zlRat);
             mapBase = GeoRectangle.FromCenterAndSize(mapBase.GetCenter(), mapSize);
-            // The map's bounding rectangle is rewritten in place scaled by scaleMult, so later
-            // fits measure against the new extent.
+            // The map's bounding rectangle is rewritten in place scaled by the scale change the
+            // fit makes (zlRat, after the minZoom limit), so later fits measure against the new
+            // extent.
             CurrentMap.MapInfo.GeoPoly.GeoMbr = mapBase;
             Coordinate focalCtr;
             GetScreenFocalPoint(out focalCtr);
