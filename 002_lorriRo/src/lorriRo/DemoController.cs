@@ -228,17 +228,16 @@ namespace lorriRo
         }
 
         /// <summary>
-        /// Runs until demoThreadStopRequested is set. The flag is cleared only after the initial
-        /// 2.2 second sleep, so a stop request made during that sleep is overwritten and the loop
-        /// still starts.
+        /// Runs until demoThreadStopRequested is set. The flag is cleared before the initial
+        /// 2.2 second sleep, so a stop request made during that sleep keeps the loop from running.
         /// </summary>
         static void DemoModeLogicThread()
         {
             int msWait = 2200;
 
+            demoThreadStopRequested = false;
             Thread.Sleep(msWait);
             updateCount = 0;
-            demoThreadStopRequested = false;
 
             int ticks = Environment.TickCount;
 
