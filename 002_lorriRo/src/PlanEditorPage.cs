@@ -975,7 +975,12 @@ internal class PlanEditorPage : FormBase, IDisposable, IForm, IVerticalProfileVi
 
     private void OnAirspeedChanged(ControlBase control, bool triggerFlightPlanUpdate)
     {
-        Utilities.TryParse(control.Text.Trim(), ref this.Plan.AirspeedKnots);
+        // The field shows knots times the conversion factor (see LoadAircraftFields), so the
+        // entry is divided by it again. A failed parse keeps the stored knots.
+        double conversionFactor = AircraftProfile.GetCruiseSpeedConversionFactor();
+        int speed = (int)Math.Round(this.Plan.AirspeedKnots * conversionFactor);
+        Utilities.TryParse(control.Text.Trim(), ref speed);
+        this.Plan.AirspeedKnots = (int)Math.Round(speed / conversionFactor);
     }
 
     private void OnCruiseAltitudeChanged(ControlBase control, bool triggerFlightPlanUpdate)

@@ -279,6 +279,31 @@ public class ScreenTests
 	}
 
 	[Fact]
+	public void PlanAirspeedShownInMilesPerHourIsStoredBackAsKnots()
+	{
+		// In statute miles the filing page shows the plan's 120 knots as 138 mph; Done in the
+		// field's editor keeps 120 knots.
+		var units = AppState.AppSettings.DistanceDisplayMode;
+		AppState.AppSettings.DistanceDisplayMode = Distance.DisplayModeEnum.Miles;
+		var plan = new FlightPlan.FiledPlan { State = FlightPlan.FiledPlanState.Not_Filed };
+		plan.ApplyAircraftProfile(lorriRo.Data.AircraftProfile.Current);
+		plan.AirspeedKnots = 120;
+		var page = new PlanEditorPage(null, plan);
+		page.ShowDialog();
+		try {
+			Assert.Equal("138", page.AirspeedField.Text);
+			page.AirspeedField.PerformClick(1, 1);
+			var editor = (FormBase)FormBase.OpenForms.Last();
+			Click(editor, Button(editor, 1722));
+			Assert.True(editor.IsClosed);
+			Assert.Equal(120, page.Plan.AirspeedKnots);
+		} finally {
+			page.Close();
+			AppState.AppSettings.DistanceDisplayMode = units;
+		}
+	}
+
+	[Fact]
 	public void AProfileWithTwoEquipmentCodesIsReadBackWhole()
 	{
 		// Written and read as SaveProfiles and LoadProfiles do, one profile at a time.
