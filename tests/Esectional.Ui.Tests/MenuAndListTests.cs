@@ -71,6 +71,20 @@ public class MenuAndListTests
 	}
 
 	[Fact]
+	public void AirportZoneAlertsStayOnUnlessChangeIsAnswered()
+	{
+		// With the alerts on, the box offers to change the setting; it is answered Never Mind (the
+		// box returns before its press, so with no Change answer) and the alerts stay on.
+		AppState.AppSettings.EnableAirportZoneAlert = true;
+		MainMenuController.ToggleAirportZoneAlert(Coordinate.Null, new Point(10, 10), null);
+		var box = FormBase.OpenForms.OfType<MessageBoxForm>().Last();
+		ScreenTests.Click(box, box.PrimaryButton);
+		Assert.Equal(iDialogResult.No, box.DialogResult);
+		Assert.True(AppState.AppSettings.EnableAirportZoneAlert);
+		FormBase.OpenForms.Last().Close();
+	}
+
+	[Fact]
 	public void FiledPlanRecordIsListedByTheFiledPlansScreen()
 	{
 		// A closed flight plan, saved as closing it with the filing service saves it

@@ -35,9 +35,9 @@ namespace lorriRo.Application
             // on, the first when they are off.
             iMessageBox.HighlightButtonIndex = alarmEnabled ? 2 : 1;
             var result = iMessageBox.ShowModal(null, "Airport Zone Alert Message", "Airport Zone alerts are " + stateText, iMessageBox.Buttons.YesNo, "Change Airport Zone Alert Setting", "Never Mind");
-            // Only a Yes answer leaves alerts enabled. Any other result turns them off. The choice
+            // Only a Yes answer (change) flips the setting. Any other result keeps it. The choice
             // is saved before the layers are refreshed, so they read the new value.
-            AppContext.AppSettings.EnableAirportZoneAlert = result == iDialogResult.Yes;
+            AppContext.AppSettings.EnableAirportZoneAlert = alarmEnabled != (result == iDialogResult.Yes);
             AppContext.AppSettings.Save();
             AppContext.MapEventRouter.ApplySettingsToLayers();
             // Reopens the menu 100 pixels to the left, clamped at zero so it never opens off the
