@@ -21,7 +21,7 @@ public partial class MainMenuController
       switch(SelectedAction)
       {
          //------------------------------------------------------------------------------------------
-         case iApp.RenameCustomLocationGroupClick:
+         case iApp.DeleteCustomLocationGroupClick:
 
             // Index 2 highlights the second custom button, "No", so a quick confirm does not act.
             iMessageBox.HighlightButtonIndex = 2;
@@ -38,7 +38,7 @@ public partial class MainMenuController
             break;
 
          //------------------------------------------------------------------------------------------
-         case iApp.DeleteCustomLocationGroupClick:
+         case iApp.RenameCustomLocationGroupClick:
 
             // The default group and the example group are never offered the name prompt.
             if (group != Group.Default && group.Name != Group.ExampleGroupName)
