@@ -304,6 +304,41 @@ public class ScreenTests
 	}
 
 	[Fact]
+	public void WaypointReadoutTapFramesTheWaypointOnTheMapAndFromThePlates()
+	{
+		// A waypoint readout's tap (FinalNameInstrument's, which the other readouts hand on) frames
+		// the ownship and the waypoint, leaving airplane tracking: on the map with no info panel
+		// open, and on the plates map with the waypoint's panel still open from an earlier tap.
+		AviationMap map = AppState.Map;
+		var mode = map.MapModeType;
+		var last = lorriRo.Application.MapModeController.LastAviationMapMode;
+		int scale = map.Scale;
+		Coordinate center = map.CenterLocation;
+		var waypoint = new Waypoint(AppState.ActiveFlightPlan.Route, Coordinate.FromDegrees(35.6, -97.4));
+		try {
+			map.TrackingAirplane = true;
+			lorriRo.MapControls.FinalNameInstrument.HandleWaypointInstrumentClick(waypoint);
+			Assert.False(map.TrackingAirplane);
+
+			AppServices.AppSettings.ShowInfoPanel(waypoint.Location, waypoint, false, true, false);
+			lorriRo.Application.MapModeController.SetMode(AviationMap.ModeType.NonGeorefPlates);
+			// The plates were opened from the VFR map, which the tap goes back to.
+			lorriRo.Application.MapModeController.LastAviationMapMode = AviationMap.ModeType.VFR;
+			Assert.True(map.IsNonGeorefPlatesMode && AirportMapLayer.ActiveInstance.Target == waypoint);
+			map.TrackingAirplane = true;
+			lorriRo.MapControls.FinalNameInstrument.HandleWaypointInstrumentClick(waypoint);
+			Assert.False(map.TrackingAirplane);
+		} finally {
+			if (AirportMapLayer.ActiveInstance != null)
+				AirportMapLayer.ActiveInstance.CloseWindow();
+			lorriRo.Application.MapModeController.SetMode(mode);
+			lorriRo.Application.MapModeController.LastAviationMapMode = last;
+			map.SetScale(scale);
+			map.CenterLocation = center;
+		}
+	}
+
+	[Fact]
 	public void AProfileWithTwoEquipmentCodesIsReadBackWhole()
 	{
 		// Written and read as SaveProfiles and LoadProfiles do, one profile at a time.

@@ -77,11 +77,10 @@ namespace lorriRo.MapControls
                 }
 
                 // Handling is different for regular map and plates map.
+                // This check runs before the map mode switch, so it sees the mode the tap came
+                // from: from the plates map, or with no info panel open, the waypoint is framed.
+                bool zoomedToShowOwnshipAndWaypoint = AppServices.AppSettings.IsAviationMapMode && AirportMapLayer.ActiveInstance?.Target == waypoint;
                 Application.MapModeController.SetToLastFullAviationMapMode();
-
-                // This check runs after the map mode switch, so it sees the mode the map is now
-                // in.
-                bool zoomedToShowOwnshipAndWaypoint = AppServices.AppSettings.IsAviationMapMode && AirportMapLayer.ActiveInstance.Target == waypoint;
                 if (!zoomedToShowOwnshipAndWaypoint)
                 {
                     AviationMap.Instance.CropScreenToOwnshipAndPoint(waypoint.Location, true, waypoint);
