@@ -573,15 +573,6 @@ int index = maxResultCount;
 
 foreach (var result in SearchResults)
 {
-// This counts every raw result, filtered or not, so the first maxResultCount entries of
-// SearchResults are skipped even when some of them failed the filter on the first pass.
-skipped++;
-
-if (skipped <= maxResultCount)
-{
-continue;
-}
-
 if (!MatchesFilter(result))
 {
 continue;
@@ -590,6 +581,15 @@ continue;
 var marker = AirportMarker.Create(result, index);
 
 if (!marker.IsVisible)
+{
+continue;
+}
+
+// Only results that pass the filter and are visible are counted, as on the first pass, so the
+// maxResultCount results the first page shows are skipped and none of them is added again.
+skipped++;
+
+if (skipped <= maxResultCount)
 {
 continue;
 }
