@@ -15,7 +15,7 @@ internal partial class AirportDisplay : FormBase, IDisposable, lorriRo.IForm, IA
         /// </summary>
         private void ResetState()
         {
-            ActiveMarker.ApplyColor(Text_Color);
+            ApplyColor(Text_Color);
             titleBox.Highlighted = false;
             directButton.Visible = false;
             MapLayer.Visible = false;
