@@ -235,7 +235,7 @@ internal partial class AdsbTransponderForm : FormBase
 
     protected override bool CanClose()
     {
-        // The base result is ignored. Closing is always allowed.
+        // The base result is ignored. The form always opens.
         base.CanClose();
         return true;
     }

@@ -754,6 +754,12 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 			BuildContent();
 			OnInitialize();
 			ApplyLayout();
+			// The screens' CanClose readies an opening screen (AirportDisplay registers itself as the
+			// open panel and closes the others, AlertForm places itself, LocationEditor closes other
+			// editors), so it runs once its content is built, before it counts as opened.
+			if (!CanClose()) {
+				return;
+			}
 			OnOpened();
 			OnFirstShow();
 			LoadValues();
@@ -851,13 +857,10 @@ internal partial class FormBase : IForm, IDisposable, FieldNotifier, Container2
 		TopMost = true;
 	}
 
-	/// <summary>Closes the form unless CanClose refuses.</summary>
+	/// <summary>Closes the form.</summary>
 	public void Close()
 	{
 		if (IsClosed) {
-			return;
-		}
-		if (!CanClose()) {
 			return;
 		}
 		// Closed from here on, so a hook that disposes the form doesn't close it again.

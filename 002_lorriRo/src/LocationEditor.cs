@@ -168,7 +168,7 @@ using lorriRo.Data;
 		/// </summary>
 		protected override bool CanClose()
 		{
-			// Other location editors and lists are closed before this dialog closes, and any other
+			// Other location editors and lists are closed before this dialog opens, and any other
 			// open instance of this editor is closed too, so only one edits at a time.
 			FormBase.CloseForms(new FormBase[] { CustomLocation.DataSession.ActiveEditor, CustomLocation.LocationDialog.Instance, CustomLocationsForm.Current });
             if (ActiveEditor != null && ActiveEditor != this)

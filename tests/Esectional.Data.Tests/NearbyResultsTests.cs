@@ -39,6 +39,22 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void ATappedResultBecomesTheActiveOne()
+		{
+			var results = new NavDB.GeoSearchable.ResultsList();
+			results.Add(new AirportResult(NavDB.Find.AirportByCode("KPAE")));
+			var display = AppServices.AppSettings.CreateNearbySearchForm(AppState.MainForm, NavData.Seatac, null, false, results);
+			try {
+				RunQueued(display.Show);
+				var marker = display.ContentPanel.Controls.OfType<AirportDisplay.AirportMarker>().Single();
+				marker.PerformClick(1, 1);
+				Assert.True(marker.IsActive);
+			} finally {
+				display.Close();
+			}
+		}
+
+		[Fact]
 		public void MoreResultsAddsOnlyTheResultsTheFirstPageLeftOut()
 		{
 			// With only airports that have plates wanted, KPAE (no plates) is left off the first page; 25
