@@ -183,21 +183,13 @@ namespace Esectional.Data.Tests
 			ArincDB.Departure departure = ArincDB.Instance.GetProceduresForAirport(NavDB.Find.AirportByCode("KSEA")).Departures.Single();
 			// Its plate, as a route's saved plates list gives it (code, state, type, name).
 			departure.Plate = Charts.FileSet.FromSerializedString(null, "KSEA\tWA\t" + (byte)Charts.Type.Departure + "\tSUMMA ONE");
-			Assert.NotNull(departure.GetPath("ALKIA").LoadToFlightPlan(plan));
+			var loaded = departure.GetPath("ALKIA").LoadToFlightPlan(plan);
+			Assert.NotNull(loaded);
 			var named = new[] { "KSEA", "SUMMA", "ALKIA", "KPAE" };
 			Assert.Equal(named, plan.Route.Select(w => w.ObjectShortName).Where(named.Contains).ToArray());
-		}
-
-		[Fact]
-		public void DepartureLoadedAsPublishedIsNoCustomPath()
-		{
-			// The route panel and the plan's save ask this; an unchanged departure is saved by its name.
-			var plan = new FlightPlan();
-			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KSEA", false).Single()));
-			plan.Route.Add(FlightPlan.SelectedObjectToWaypoint(plan.Route, NavDB.Find.AirportsByText("KPAE", false).Single()));
-			ArincDB.Departure departure = ArincDB.Instance.GetProceduresForAirport(NavDB.Find.AirportByCode("KSEA")).Departures.Single();
-			departure.Plate = Charts.FileSet.FromSerializedString(null, "KSEA\tWA\t" + (byte)Charts.Type.Departure + "\tSUMMA ONE");
-			Assert.False(departure.GetPath("ALKIA").LoadToFlightPlan(plan).IsCustomPath());
+			// Loaded as published, it is no custom path: the route panel and the plan's save ask this,
+			// and an unchanged departure is saved by its name.
+			Assert.False(loaded.IsCustomPath());
 		}
 
 		[Fact]

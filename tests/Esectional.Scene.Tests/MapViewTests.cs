@@ -15,13 +15,10 @@ namespace Esectional.Scene.Tests
 		[Fact]
 		public void AnimatedMoveToAFarPlaceOnlyScalesTowardTheTarget()
 		{
-			AviationMap map = AppState.Map;
-			int before = map.Scale;
-			Coordinate center = map.CenterLocation;
-			try {
+			OnTheMapsView(map => {
 				map.SetScale(20000000);
 				int start = map.Scale;
-				var far = Coordinate.FromDegrees(center.Latitude.Degrees + 3, center.Longitude.Degrees + 3);
+				var far = Coordinate.FromDegrees(map.CenterLocation.Latitude.Degrees + 3, map.CenterLocation.Longitude.Degrees + 3);
 				map.ZPAnimator.Start(far, start / 4, true, true, 1f);
 				for (int frame = 0; frame < 100 && map.ZPAnimator.IsAnimating; frame++) {
 					Thread.Sleep(40);
@@ -30,6 +27,17 @@ namespace Esectional.Scene.Tests
 				}
 				Assert.False(map.ZPAnimator.IsAnimating);
 				Assert.Equal(start / 4, map.Scale);
+			});
+		}
+
+		// Runs a test's steps on the map, then stops any animation and puts its scale and centre back.
+		static void OnTheMapsView(System.Action<AviationMap> steps)
+		{
+			AviationMap map = AppState.Map;
+			int before = map.Scale;
+			Coordinate center = map.CenterLocation;
+			try {
+				steps(map);
 			} finally {
 				map.ZPAnimator.Stop();
 				map.SetScale(before);
@@ -43,10 +51,7 @@ namespace Esectional.Scene.Tests
 		[Fact]
 		public void FitThatKeepsTheScaleKeepsTheMapsExtent()
 		{
-			AviationMap map = AppState.Map;
-			int before = map.Scale;
-			Coordinate center = map.CenterLocation;
-			try {
+			OnTheMapsView(map => {
 				map.SetScale(AviationMap.ScalesPerZoomLevel[5]);
 				Coordinate focal;
 				map.GetScreenFocalPoint(out focal);
@@ -57,10 +62,7 @@ namespace Esectional.Scene.Tests
 				var area = GeoRectangle.FromCenterAndSize(focal, Coordinate.FromBaseUnits(extent.GetHeight().BaseUnits / 10, extent.GetWidth().BaseUnits / 10));
 				Assert.Equal(map.Scale, map.FitAreaToScreen(area, 2, true, 5));
 				Assert.Equal(extent.GetSize(), map.CurrentMap.MapInfo.GeoPoly.GeoMbr.GetSize());
-			} finally {
-				map.SetScale(before);
-				map.CenterLocation = center;
-			}
+			});
 		}
 
 		// A picture of the same place drawn first small, then at a larger size (as the airport
