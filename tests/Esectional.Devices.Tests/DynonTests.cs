@@ -62,7 +62,10 @@ namespace Esectional.Devices.Tests
 					var adsb = new PB_BcastMsg { MsgType = PB_BcastMsgType.BcastMsgTypeDataAdsb, DataAdsb = new PB_Data_ADSB { RawData = ByteString.CopyFrom(Gdl90.Frame(Gdl90.Report(20, 0x40506, 45.6, -122.8, 3000, 90, 0, "DYN1"))) } }.ToByteArray();
 					using (var udp = new UdpClient())
 					{
-						Assert.True(Device.Within(6000, () =>
+						// Detection takes up to about 12 s by the program's own waits: 1.2 s before its first
+						// pass, up to 5 s for the listener's first datagram, then two 3.1 s listens (the
+						// detector's check and the binding).
+						Assert.True(Device.Within(15000, () =>
 						{
 							udp.Send(gps, gps.Length, "127.0.0.1", DynonController.DynonUdpPort);
 							udp.Send(attitude, attitude.Length, "127.0.0.1", DynonController.DynonUdpPort);
