@@ -188,8 +188,8 @@ namespace lorriRo.SerialDevices {
             const int ERRORS_LIMIT = 12;
             ErrorCount++;
             Log.Warn("Socket error #{0} total errors {1}", ErrorCount, SuccessiveErrors, ex);
-            // Stops after 3 errors in a row or more than 12 in total; the socket is then closed
-            // below and the listener field cleared.
+            // Stops after 3 errors in a row or more than 12 in total; the listener field is then
+            // cleared below and the socket kept for the next listener.
             if (SuccessiveErrors >= SUCCESSIVE_LIMIT || ErrorCount > ERRORS_LIMIT) {
               Log.Warn("Failing threads {0} Socket threads {1}", SuccessiveErrors, ErrorCount);
               break;
@@ -197,8 +197,9 @@ namespace lorriRo.SerialDevices {
           }
         }
         // Reached on loop exit, whether from Close, application exit or too many errors; clearing
-        // the thread field lets the next ReadExistingBytes start a new listener.
-        if (serialSocket != null) {
+        // the thread field lets the next ReadExistingBytes start a new listener on the socket,
+        // which only application exit closes here (Close has closed it already).
+        if (serialSocket != null && AppState.MapEventRouter.IsShuttingDown) {
           serialSocket.Close();
           serialSocket = null;
         }
