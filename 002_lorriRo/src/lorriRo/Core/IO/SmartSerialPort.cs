@@ -11,9 +11,7 @@ namespace lorriRo.Core.IO
 {
     /// <summary>
     /// Wraps either a System.IO.Ports port or an FTDI device behind one interface and pauses reads
-    /// and writes for 5 seconds after each failure. Once three consecutive failures are counted,
-    /// the pause check stays false, because only a successful WriteLine or WriteLines resets the
-    /// count.
+    /// and writes for 5 seconds after each failure, then tries again, however many failed in a row.
     /// </summary>
     public class SmartSerialPort : ISmartSerialPort
     {
@@ -182,12 +180,11 @@ namespace lorriRo.Core.IO
         }
 
         /// <summary>
-        /// Both conditions must hold: the pause has expired and fewer than 3 consecutive errors
-        /// have been counted.
+        /// True once the pause after the last failure has expired.
         /// </summary>
         private bool OkToSend()
         {
-            return (Time.Now > _resumeSending && _errorCount < 3);
+            return (Time.Now > _resumeSending);
         }
 
         /// <summary>
