@@ -37,6 +37,29 @@ namespace Esectional.Account.Tests
 		}
 
 		[Fact]
+		public void AWindsIndexWhoseDataFilesAllFailKeepsTheInstalledForecast()
+		{
+			using (StandIn server = new StandIn("dataserver/dataserver.py"))
+			{
+				string index = Path.Combine(server.Root, "windswinds.index");
+				string installed = DateTime.UtcNow.AddHours(-3).ToString("yyyyMMddHHmmss");
+				File.WriteAllText(index, "*var/winsI\n" + installed + "\n1\nw2:H\n");
+				StandIn.Zip(Path.Combine(server.Root, "windsw2.zip"), "w2_a.wx.dat", Encoding.ASCII.GetBytes("installed winds"));
+				Winds.Database.DownloadURL = server.Url + "/winds%Ext%/";
+				Winds.Database database = Winds.Database.Instance;
+				database.UpdateDataFiles();
+
+				// A newer index whose data file the server does not have.
+				File.WriteAllText(index, "*var/winsI\n" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "\n1\nw2:H\n");
+				File.Delete(Path.Combine(server.Root, "windsw2.zip"));
+				database.UpdateDataFiles();
+
+				Assert.Equal("installed winds", File.ReadAllText(Winds.Database.DataFolder + "w2_a.wx.dat"));
+				Assert.Equal(installed, database.TimeStamp.ToString("yyyyMMddHHmmss"));
+			}
+		}
+
+		[Fact]
 		public void ARadarFrameIsFetchedZippedAndInflatedUnderItsFinalName()
 		{
 			using (StandIn server = new StandIn("dataserver/dataserver.py"))

@@ -145,8 +145,13 @@ namespace lorriRo
 							UnzipDownloadedFile(zipFilename, unzipPath);
 						}
 					}
+					// With no data file downloaded, the installed files and index are kept, so the
+					// next update tries this index again.
 					if (!wasTimeStampChanged)
+					{
 						AppState.MapEventRouter.MessageView.AddMessage(5, "%DBd_dwnlwdsNoFile%");
+						return;
+					}
 
 					// Copy the index file and the data files into the datafolder.
 					InstallDatafiles(unzipPath, folderPath, newTimeStamp, newContent);
