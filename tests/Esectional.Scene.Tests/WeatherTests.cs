@@ -65,15 +65,7 @@ namespace Esectional.Scene.Tests
 		[Fact]
 		public void TafChangesAreSplitAndRatedByCeilingAndVisibility()
 		{
-			// The station's place comes from the reporting-stations file (no 3-letter entries,
-			// one 4-letter entry), as the data update installs it.
-			using (var writer = new BinaryWriter(File.Create(Constants.DataDir + StringTable.Lookup(16055))))
-			{
-				writer.Write(0);
-				writer.Write(1);
-				writer.Write(new String5("KOKC").EncodedValue);
-				Coordinate.FromDegrees(35.39, -97.60).SerializeBaseUnits(writer);
-			}
+			InstallReportingStations();
 
 			// Visibility in metres: the statute-mile suffixes are hidden strings here.
 			var taf = new Weather.Taf.Parser().Parse(
@@ -91,6 +83,45 @@ namespace Esectional.Scene.Tests
 			Assert.Equal(Weather.FRType.MVFR, taf.Changes[1].FR);
 			Assert.Equal(Weather.Taf.ChangeKind.FromGroup, taf.Changes[2].Kind);
 			Assert.Equal(Weather.FRType.VFR, taf.Changes[2].FR);
+		}
+
+		[Fact]
+		public void AltimeterSettingAndItsStationListTakeOnlyReportsWithAnAltimeterGroup()
+		{
+			// Received reports, as the ADS-B receiver hands them to the weather controller: Seatac's
+			// has no altimeter group (only its sea-level pressure remark), Boeing Field's has one.
+			InstallReportingStations();
+			string time = " " + System.DateTime.UtcNow.AddMinutes(-10).ToString("ddHHmm") + "Z";
+			AppState.WeatherController.MetarUpdate("KSEA", StringTable.Lookup(9370) + " KSEA" + time + " 28012KT 10SM FEW015 18/M02 RMK AO2 SLP132");
+			AppState.WeatherController.MetarUpdate("KBFI", StringTable.Lookup(9370) + " KBFI" + time + " 28010KT 10SM FEW015 18/M02 A3002");
+			AppState.StateStore.CurrentLocation = Coordinate.FromDegrees(47.4490, -122.3093);
+
+			// A tap on the altimeter tile looks the closest report up afresh.
+			AppState.WeatherController.TimeForNextPressureUpdate = Time.Zero;
+			var airplane = lorriRo.Adsb.Messages.OwnshipReport.Current;
+			airplane.UpdateClosestMetarWithPressure();
+			Assert.Equal("KBFI", (string)airplane.ClosestMetarWithPressure.AirportID);
+			Assert.Equal(30.02, airplane.AltimeterPressureSetting, 2);
+			// The stations the altimeter tile offers for a manual pick.
+			var offered = AppState.WeatherController.FindNearbyPressureReports(AppState.StateStore.CurrentLocation, 100);
+			Assert.Equal(new[] { "KBFI" }, offered.Select(r => (string)r.Metar.AirportID).ToArray());
+		}
+
+		// The stations' places come from the reporting-stations file (no 3-letter entries, then
+		// the 4-letter ones), as the data update installs it; the program reads it once.
+		static void InstallReportingStations()
+		{
+			using (var writer = new BinaryWriter(File.Create(Constants.DataDir + StringTable.Lookup(16055))))
+			{
+				writer.Write(0);
+				writer.Write(3);
+				writer.Write(new String5("KOKC").EncodedValue);
+				Coordinate.FromDegrees(35.39, -97.60).SerializeBaseUnits(writer);
+				writer.Write(new String5("KSEA").EncodedValue);
+				Coordinate.FromDegrees(47.4490, -122.3093).SerializeBaseUnits(writer);
+				writer.Write(new String5("KBFI").EncodedValue);
+				Coordinate.FromDegrees(47.5300, -122.3020).SerializeBaseUnits(writer);
+			}
 		}
 
 		[Fact]

@@ -149,7 +149,7 @@ namespace lorriRo
                     CoarseDate expiration = new CoarseDate(Time.UtcNow.AddHours(-2));
 
                     // The list is sorted nearest first, so the first report whose pressure parses
-                    // is the closest usable one and ends the search.
+                    // as valid is the closest usable one and ends the search.
                     foreach (var m in nearbyMetars)
                     {
                         // Reports at or older than two hours are skipped, so a stale but close
@@ -165,7 +165,7 @@ namespace lorriRo
 
                         var foundPressure = new Metar.ParsedPressure();
                         var metarText = foundMetar.Text;
-                        if (foundPressure.Parse(ref metarText, false))
+                        if (foundPressure.Parse(ref metarText, false) && foundPressure.IsValid)
                         {
                             sourceMetar = m;
                             pressure = foundPressure;
@@ -182,8 +182,8 @@ namespace lorriRo
                 // may poll this often.
                 if (Time.ApplicationTime > TimeForNextPressureUpdate)
                 {
-                    // Searches 60 NM around the current location. hasPressure keeps the search
-                    // result even when the pressure is then cleared as invalid below.
+                    // Searches 60 NM around the current location. The search takes only a valid
+                    // pressure, so the check below clears none that it found.
                     hasPressure = TryFindCurrentPressure(60, ref currentPressure, ref currentMetar);
 
                     if(currentPressure != null)
@@ -241,9 +241,9 @@ namespace lorriRo
 
                     Metar.ParsedPressure pressure = new Metar.ParsedPressure();
                     var metarText = metar.Text;
-                    // Reports whose text holds no parsable pressure are left out, so the result
-                    // may be shorter than the search hit count or empty.
-                    if (pressure.Parse(ref metarText, false) == false)
+                    // Reports whose text holds no parsable, valid pressure are left out, so the
+                    // result may be shorter than the search hit count or empty.
+                    if (pressure.Parse(ref metarText, false) == false || pressure.IsValid == false)
                         continue;
                     
                     MetarPressure res = new MetarPressure()
