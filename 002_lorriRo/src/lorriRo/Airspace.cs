@@ -1044,13 +1044,13 @@ namespace lorriRo
                 private DateTime created;
 
                 /// <summary>
-                /// Shifts the stored time by the UTC-minus-local offset, rounded to whole minutes.
+                /// Shifts the stored UTC time by the local-minus-UTC offset, rounded to whole minutes.
                 /// </summary>
                 public DateTime CREATED_Local
                 {
                     get
                     {
-                        TimeSpan offset = Time.UtcNow - Time.Now;
+                        TimeSpan offset = Time.Now - Time.UtcNow;
                         return created.AddMinutes ((int) Math.Round (offset.TotalMinutes));
                     }
                 }
@@ -1069,7 +1069,7 @@ namespace lorriRo
                 {
                     get
                     {
-                        TimeSpan offset = Time.UtcNow - Time.Now;
+                        TimeSpan offset = Time.Now - Time.UtcNow;
                         return modified.AddMinutes (Convert.ToInt32 (offset.TotalMinutes));
                     }
                 }
@@ -1088,7 +1088,7 @@ namespace lorriRo
                 {
                     get
                     {
-                        TimeSpan offset = Time.UtcNow - Time.Now;
+                        TimeSpan offset = Time.Now - Time.UtcNow;
                         return active.AddMinutes (Convert.ToInt32 (offset.TotalMinutes));
                     }
                 }
@@ -1107,7 +1107,7 @@ namespace lorriRo
                 {
                     get
                     {
-                        TimeSpan offset = Time.UtcNow - Time.Now;
+                        TimeSpan offset = Time.Now - Time.UtcNow;
                         return (expires.AddMinutes (Convert.ToInt32 (offset.TotalMinutes)));
                     }
                 }
