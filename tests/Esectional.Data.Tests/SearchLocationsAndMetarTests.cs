@@ -61,6 +61,10 @@ namespace Esectional.Data.Tests
 			Assert.Equal(20, seatac.ToStub().GustSpeed);
 			Assert.Equal(0.5, seatac.Visibility.Visibility);
 			Assert.Equal(Weather.Metar.DistanceUnit.Miles, seatac.Visibility.VisibilityUnits);
+			// Whole miles and a fraction: 1 1/4 miles is IFR.
+			Weather.Metar seatacLater = Decoded(" KSEA 121856Z 28012KT 1 1/4SM BR FEW015 18/M02 A3002");
+			Assert.Equal(1.25, seatacLater.Visibility.Visibility);
+			Assert.Equal(Weather.FRType.IFR, seatacLater.Visibility.FR);
 
 			// Winds in metres per second are turned into knots; visibility in metres into miles.
 			Weather.Metar paine = Decoded(" KPAE 121756Z VRB05MPS 9999 FEW015 18/M02 A3002");

@@ -43,7 +43,7 @@ namespace lorriRo
 		public bool parse(ref string rawText)
 		{
 			Metar._EnsureSpace(ref rawText);
-			Match match = Regex.Match(rawText, "((\\s|^)((?<quantity>[\\d\\/]+)(?<units>SM|NM|KM)))\\s+", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			Match match = Regex.Match(rawText, "((\\s|^)((?<quantity>(\\d+\\s)?[\\d\\/]+)(?<units>SM|NM|KM)))\\s+", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 			if (match != null && match.Success)
 			{
 				this.Visibility = ParseVisibilityValue(match.Groups["quantity"].Value);
