@@ -51,14 +51,20 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
-		public void APlanSavedToTheListIsReadBack()
+		public void APlanSavedToTheListIsReadBackAndListedOnceWhenRenamed()
 		{
 			var list = FlightPlan.FlightPlanList.Load(false);
 			list.FlightPlans.Add(new FlightPlan { Name = "LISTED" });
 			list.Save();
 			try
 			{
-				Assert.Contains(FlightPlan.FlightPlanList.Load(false).FlightPlans, p => p.Name == "LISTED");
+				FlightPlan listed = FlightPlan.FlightPlanList.Load(false).FlightPlans.Single(p => p.Name == "LISTED");
+				// Renamed and saved again, it is listed once, under its new name; so again after a second rename.
+				listed.Name = "RENAMED";
+				FlightPlan.FlightPlanList.SavePlan(listed);
+				listed.Name = "RENAMED AGAIN";
+				FlightPlan.FlightPlanList.SavePlan(listed);
+				Assert.Equal(new[] { "RENAMED AGAIN" }, FlightPlan.FlightPlanList.Load(false).FlightPlans.Select(p => p.Name).ToArray());
 			}
 			finally
 			{

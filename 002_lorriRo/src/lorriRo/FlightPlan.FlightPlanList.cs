@@ -88,18 +88,21 @@ namespace lorriRo
 				try
 				{
 					var name = fp.LastSavedName;
-					// A rename clears the cache, so the list is re-read and Remove can still find
-					// the entry by its old stored name.
+					// A rename clears the cache, so the list is re-read; the entry is still stored
+					// under the old name, and is removed by it below.
 					if (name != null && fp.LastSavedName != fp.Name)
 						cachedList = null; // clear the cache if the plan was renamed
 
 					var savedPlans = Load(false);
 					savedPlans.Remove(fp);
+					if (!string.IsNullOrEmpty(name) && name != fp.Name)
+						savedPlans.FlightPlans.RemoveAll(p => p.Name == name);
 					// Remove followed by insert at 0 keeps a single copy of the plan, with the
 					// most recently saved plan first.
 					savedPlans.FlightPlans.Insert(0, fp); // new plans go at the top of the list
 					fp.IsSavedToList = true;
 					savedPlans.Save();
+					fp.LastSavedName = fp.Name;
 
 					fp.SaveActive();
 				}
