@@ -86,6 +86,26 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void AMapTapOffersTheShownGroupsLocationNearIt()
+		{
+			// Two saved locations by the tap: the nearer in a group not shown, the other in a shown one.
+			var controller = lorriRo.Data.CustomLocation.Controller.Instance;
+			controller.AddGroup("Unshown");
+			controller.HideGroup("Unshown");
+			controller.AddGroup("Shown");
+			controller.ShowGroup("Shown");
+			new lorriRo.Data.CustomLocation { Name = "UNSHOWN BAR", Location = Coordinate.FromDegrees(47.8001, -122.5000) }.SetGroup("Unshown", true);
+			new lorriRo.Data.CustomLocation { Name = "SHOWN BAR", Location = Coordinate.FromDegrees(47.8003, -122.5000) }.SetGroup("Shown", true);
+			// The map's info panel, as a tap opens it.
+			AppServices.AppSettings.ShowInfoPanel(Coordinate.FromDegrees(47.8000, -122.5000), null, false, true, false);
+			try {
+				Assert.Equal("SHOWN BAR", AirportMapLayer.ActiveInstance.Callback.NearestCustomLocation.Item.Name);
+			} finally {
+				AirportMapLayer.ActiveInstance.CloseWindow();
+			}
+		}
+
+		[Fact]
 		public void ObstructionsAroundAPlaceComeFromTheFinestTree()
 		{
 			// What the obstruction list shows around a point: the finest tree's items in the area.

@@ -462,7 +462,7 @@ public partial class CustomLocation : IBinSerializable, IComparable<CustomLocati
 			searchRectangle = new GeoRectangle(searchCoordinates);
 
 			// Determine which locations to search through
-			IEnumerable<CustomLocation> locations = visibleOnly ? GetAllVisible(false, null) : All;
+			IEnumerable<CustomLocation> locations = selectedOnly ? GetAllVisible(false, null) : All;
 
 			// Search for the closest location within the search rectangle
 			using (var locationEnumerator = locations.GetEnumerator()) {
