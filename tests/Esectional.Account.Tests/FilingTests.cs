@@ -20,6 +20,24 @@ namespace Esectional.Account.Tests
 		}
 
 		[Fact]
+		public void ThePlanPageDescribesTheSurveillanceModeAndItsAdsbOptions()
+		{
+			GC.KeepAlive(ProgramStart.Window);
+			// Picked as the aircraft profile's menus pick them: the mode, then two ADS-B options (each
+			// option's code is its text up to the first space).
+			string equipment = "S";
+			foreach (string option in new[] { FlightPlan.FiledPlan.SurveilAdsbOptions[0], FlightPlan.FiledPlan.SurveilAdsbOptions[7] })
+				FlightPlan.FiledPlan.ToggleSurveilAdsbOption(ref equipment, option.Substring(0, option.IndexOf(' ')));
+			PlanEditorPage page = new PlanEditorPage(null, new FlightPlan.FiledPlan { DeparturePoint = "KSEA", Destination = "KPDX", AircraftID = "N123", AircraftType = "C172", SpecialEquip = "G", SurveilEquip = equipment });
+			page.ShowDialog();
+			try {
+				Assert.EndsWith("capability: NUC<1, NACV=2", page.SurveillanceField.Caption);
+			} finally {
+				page.Close();
+			}
+		}
+
+		[Fact]
 		public void APlanIsFiledAmendedAndClosedAndThenRefused()
 		{
 			using (StandIn server = new StandIn("filingserver/filingserver.py", false))

@@ -177,8 +177,8 @@ namespace lorriRo
 				"S2 - SSR Airborne ACAS capability"
 				};
 
-				// Each entry starts with its full code, which GetSurveilAdsbDescription compares
-				// against two characters of the input, then trims by fixed offsets of 5 or 12.
+				// Each entry starts with its full code, which GetSurveilAdsbDescription looks for
+				// in the input, then trims up to the text after the code and " - ".
 				SurveilAdsbOptions =
 				new string[]
 				{
@@ -376,13 +376,13 @@ namespace lorriRo
 
 			/// <summary>
 			/// The first character selects the surveillance description; each following
-			/// two-character pair is then looked up in the ADS-B list.
+			/// ADS-B code is then looked up in the ADS-B list.
 			/// </summary>
 			public static string GetSurveilAdsbDescription(string code)
 			{
 				string[] options;
 				string meaning=null;
-				int i = 2;
+				int i = 1;
 				string initial;
 				string partialMeaning=null;
 
@@ -399,17 +399,18 @@ namespace lorriRo
 				
 				string daStar = GetSurveilEquipDescription(code[0]);
 
-				// i starts at 2 and steps by 2, so the pairs read are characters 1-2, 3-4 and so
-				// on; a trailing odd character is never read.
+				// i starts after the first character; each option's code (its text before the
+				// first space) is tried at i, and i steps past the one found, or one character on.
 				while (i < code.Length)
 				{
-					initial = code.Substring(i - 1, 2) + " ";
+					initial = null;
 					meaning = null;
 					
 					options = FlightPlan.FiledPlan.SurveilAdsbOptions;
 					for (Int32 j = 0; j < options.Length; j++)
 					{
-						if (options[j].StartsWith(initial))
+						initial = options[j].Substring(0, options[j].IndexOf(' '));
+						if (String.CompareOrdinal(code, i, initial, 0, initial.Length) == 0)
 						{
 							meaning = options[j];
 							break;
@@ -418,20 +419,18 @@ namespace lorriRo
 					
 					if (meaning != null)
 					{
-						// The first match keeps everything after its fifth character, later
-						// matches only after the twelfth, so the joined list reads shorter after
-						// the first item.
+						// Each match adds its description, the text after its code and " - ".
 						if (partialMeaning == null)
-							partialMeaning = meaning.Substring(5);
+							partialMeaning = meaning.Substring(initial.Length + 3);
 						else
 							partialMeaning = partialMeaning + ", " +
-							meaning.Substring(12);
+							meaning.Substring(initial.Length + 3);
 					}
 					
-					i += 2;
+					i += meaning != null ? initial.Length : 1;
 				}
 				
-				// With no ADS-B pair matched, only the surveillance description is returned.
+				// With no ADS-B code matched, only the surveillance description is returned.
 				if (partialMeaning == null)
 					return daStar;
 
