@@ -216,6 +216,13 @@ namespace Esectional.Data.Tests
 			// Loaded as published, it is no custom path: the route panel and the plan's save ask this,
 			// and an unchanged departure is saved by its name.
 			Assert.False(loaded.IsCustomPath());
+
+			// A departure flown by vectors: its runway leg only, no named fix to expect.
+			var vectors = new ArincDB.Departure(departure.Procedures) { ID = "VECTR1", PlateName = "VECTOR ONE", AirportId = new String5("KSEA") };
+			vectors.CommonPath.Waypoints.Add(departure.CommonPath.Waypoints.First(e => e.IsRunway));
+			vectors.Plate = Charts.FileSet.FromSerializedString(null, "KSEA\tWA\t" + (byte)Charts.Type.Departure + "\tVECTOR ONE");
+			loaded = vectors.GetPath("").LoadToFlightPlan(plan);
+			Assert.False(loaded.IsCustomPath());
 		}
 
 		[Fact]
