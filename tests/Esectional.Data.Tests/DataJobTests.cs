@@ -73,6 +73,27 @@ namespace Esectional.Data.Tests
 		}
 
 		[Fact]
+		public void MovingTheOldPlanListToPlanFilesLeavesTheActivePlan()
+		{
+			// The first load of the active plan moves a plan list left by an older version to one
+			// file a plan (FlightPlan.LoadActive), then reads the active plan.
+			AppState.ActiveFlightPlan.SaveActive();
+			string active = File.ReadAllText(FlightPlan.ActiveSavePath);
+			var list = FlightPlan.FlightPlanList.Load(false);
+			list.FlightPlans.Add(new FlightPlan { Name = "OLDER" });
+			list.Save();
+			try
+			{
+				FlightPlan.FlightPlanList.MigrateFromOldFormat();
+				Assert.Equal(active, File.ReadAllText(FlightPlan.ActiveSavePath));
+			}
+			finally
+			{
+				File.Delete(FlightPlan.FlightPlanList.OldSavePath);
+			}
+		}
+
+		[Fact]
 		public void CustomLocationIsFoundByTextAndNearby()
 		{
 			// Filed in the user's Default group as the location editor does, and saved.

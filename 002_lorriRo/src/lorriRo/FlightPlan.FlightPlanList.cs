@@ -157,10 +157,12 @@ namespace lorriRo
 
 				Log.Warn("Upgrading to new format for filed plan records: {0}", OldSavePath);
 
-				// Load all the old records and resave them
+				// Load all the old records and resave them, each to its own file only (Save would
+				// also write each over the active plan, which is read right after this)
 				foreach (var record in Load(true).FlightPlans)
 				{
-					record.Save();
+					if (record.Route.Count > 0)
+						record.WriteToFile(GetSavePath(record.Name));
 				}
 
 				// The old file is deleted only after every record has been re-saved individually.
