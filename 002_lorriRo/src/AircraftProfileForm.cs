@@ -458,7 +458,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
     {
         lastAdsbMenuPoint = p;
         // ADS-B options are only read when the code has at least 3 characters, meaning a mode
-        // letter plus at least one 2-character ADS-B code.
+        // letter plus at least one ADS-B code (an option's text up to its first space).
         string adsbCodes = AircraftProfile.Current.SurveilEquip.Length >= 3 ? AircraftProfile.Current.SurveilEquip.Substring(1) : null;
 
         PopupMenu aMenu = new PopupMenu(StringTable.Lookup(165378), Coordinate.Null, p, this);
@@ -467,7 +467,7 @@ internal class AircraftProfileForm : FormBase, IDisposable, IForm, IVerticalProf
             bool isChecked = false;
             if (adsbCodes != null)
             {
-                string code = option.Substring(0, 2);
+                string code = option.Substring(0, option.IndexOf(' '));
                 if (adsbCodes.Contains(code))
                     isChecked = true;
             }
