@@ -1,6 +1,8 @@
+using System.Drawing;
 using System.Reflection;
 using System.Threading;
 using lorriRo;
+using lorriRo.Application;
 using Xunit;
 
 namespace Esectional.Scene.Tests
@@ -30,6 +32,41 @@ namespace Esectional.Scene.Tests
 			});
 		}
 
+		// A press held on the map: the hold's 40 ms ticks (its timer's, run here as the tests have no
+		// message loop), each followed by the map's screen update, which draws the hold's dots, until
+		// the hold is complete; its release is then the long-press menu.
+		[Fact]
+		public void AHeldPressDrawsItsDotsAndItsReleaseOpensTheLongPressMenu()
+		{
+			OnTheMapsView(map => InTheChartView(map, () => {
+				// A press goes through while the render that a new scale asks for is held off.
+				map.SetScale(map.Scale * 2);
+				AviationMap.TapHoldAnimator hold = map._tapHoldAnimator;
+				MethodInfo tick = typeof(AviationMap.TapHoldAnimator).GetMethod("OnAnimationTick", BindingFlags.NonPublic | BindingFlags.Instance);
+				Color under = map.ImageManager.MergedImage.GetPixel(200, 160);
+				map.OnMouseDown("test", new lorriRo.Forms.iMouseEventArgs(200, 200));
+				Assert.True(hold.IsAnimating);
+				for (int i = 0; i < 50 && !hold.IsCompleted; i++) {
+					Thread.Sleep(40);
+					tick.Invoke(hold, new object[] { null, System.EventArgs.Empty });
+					Assert.True(hold.Draw());
+				}
+				Assert.True(hold.IsCompleted);
+				// The first dot sits straight above the press.
+				Assert.NotEqual(under, map.ImageManager.MergedImage.GetPixel(200, 160));
+				int menus = 0;
+				AviationMap.MapRightClickedEventHandler opened = (coord, marker, x, y, isTapHold) => menus++;
+				map.MapRightClicked += opened;
+				try {
+					map.OnMouseUp("test", new lorriRo.Forms.iMouseEventArgs(200, 200));
+				} finally {
+					map.MapRightClicked -= opened;
+					FormBase.CloseOpenForms();
+				}
+				Assert.Equal(1, menus);
+			}));
+		}
+
 		// Runs a test's steps on the map, then stops any animation and puts its scale and centre back.
 		static void OnTheMapsView(System.Action<AviationMap> steps)
 		{
@@ -42,6 +79,19 @@ namespace Esectional.Scene.Tests
 				map.ZPAnimator.Stop();
 				map.SetScale(before);
 				map.CenterLocation = center;
+			}
+		}
+
+		// Runs steps with the map in its VFR chart view (a sketch pad leaves it in the plates view),
+		// then puts its view back.
+		static void InTheChartView(AviationMap map, System.Action steps)
+		{
+			AviationMap.ModeType before = map.MapModeType;
+			MapModeController.SetMode(AviationMap.ModeType.VFR, Coordinate.Null, Point.Empty, false);
+			try {
+				steps();
+			} finally {
+				MapModeController.SetMode(before, Coordinate.Null, Point.Empty, false);
 			}
 		}
 

@@ -5,6 +5,7 @@ using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using static lorriRo.Data.MetaDataResult;
 
@@ -42,8 +43,8 @@ namespace lorriRo
       private int TimerStartTick;
       private int AnimationDuration;
       private ITimer AnimationTimer;
-      internal ThemeBrush NormalBrush;
-      internal ThemeBrush ActiveBrush;
+      internal ThemeBrush NormalBrush = ColorPalette.White;
+      internal ThemeBrush ActiveBrush = ColorPalette.Green;
       private int SpareValue;
       private int CircleRadius;
       private int SpareCounter;
@@ -52,7 +53,10 @@ namespace lorriRo
       public delegate void TapHoldCompleteEventHandler(int X, int Y);
       public delegate void TapHoldIncrementEventHandler(int X, int Y, int increment, int maxIncrements);
       private bool isTicking;
-      private static List<Point> circlePoints;
+      // The dots' offsets from the hold point: nine, clockwise from 12 o'clock on a 40-pixel ring,
+      // one more per step, so the ring closes as the hold completes.
+      private static List<Point> circlePoints = Enumerable.Range(0, 9).Select(i => new Point(
+        (int)Math.Round(40 * Math.Sin(i * 2 * Math.PI / 9)), (int)Math.Round(-40 * Math.Cos(i * 2 * Math.PI / 9)))).ToList();
       private int maxStep;
       private int lastDrawnIndex;
 
