@@ -33,6 +33,17 @@ namespace Esectional.Core.Tests
 			Assert.True(Utilities.Geo.IsNorthEast(c, a));
 		}
 
+		// A leg south from 60N to 40N and 10 degrees east: its east-west distance is 10 degrees of
+		// longitude at the leg's middle latitude, 50N.
+		[Fact]
+		public void ArcDistanceOfALegSouthMeasuresLongitudeAtItsMiddle()
+		{
+			Distance north, east;
+			Coordinate.GetArcDistanceTo(Coordinate.FromDegrees(60.0, 0.0), Coordinate.FromDegrees(40.0, 10.0), out north, out east);
+			double expected = Coordinate.RadiusOfEarthInMeters * 10 * System.Math.PI / 180 * System.Math.Cos(50 * System.Math.PI / 180);
+			Assert.InRange(east.InMeters, expected * 0.99, expected * 1.01);
+		}
+
 		[Fact]
 		public void NmeaPositionReadsBackThroughTheGpsReader()
 		{

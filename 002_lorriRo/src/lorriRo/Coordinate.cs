@@ -144,9 +144,8 @@ namespace lorriRo
             latitudeDistance = Distance.FromFeet(latitudeFeet);
             // This is half the latitude and longitude difference. Adding it to coord1 gives the
             // latitude near the middle of the leg, whose cosine scales the east-west distance. The
-            // latitude half is taken from the absolute delta, so it always moves north from
-            // coord1.
-            var midOffset = FromBaseUnits(absDeltaLat.BaseUnits >> 1, shortestLongtDiff.BaseUnits >> 1);
+            // latitude half keeps its sign, so it moves toward coord2.
+            var midOffset = FromBaseUnits((coord2.Latitude.BaseUnits - coord1.Latitude.BaseUnits) >> 1, shortestLongtDiff.BaseUnits >> 1);
             var cosLat = MathUtil.TrigMath.CosOf((coord1 + midOffset).Latitude);
             longitudeDistance = Distance.FromMeters(shortestLongtDiff.Radians * RadiusOfEarthInMeters * cosLat);
         }
