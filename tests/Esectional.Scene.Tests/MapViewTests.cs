@@ -67,6 +67,19 @@ namespace Esectional.Scene.Tests
 			}));
 		}
 
+		// The map at its farthest zoom switched to the view of plates without georef data (as a
+		// chart is opened there): the zoom comes within that view's limit.
+		[Fact]
+		public void SwitchingToThePlatesViewBringsTheZoomWithinItsLimit()
+		{
+			OnTheMapsView(map => InTheChartView(map, () => {
+				map.ZoomLevel = AviationMap.ScalesPerZoomLevel.Length - 1;
+				MapModeController.SetMode(AviationMap.ModeType.NonGeorefPlates, Coordinate.Null, Point.Empty, false);
+				Assert.Equal(AviationMap.ModeType.NonGeorefPlates, map.MapModeType);
+				Assert.InRange(map.ZoomLevel, 0, AppState.StateStore.FindMaxZoomLevel(map.MapModeType));
+			}));
+		}
+
 		// Runs a test's steps on the map, then stops any animation and puts its scale and centre back.
 		static void OnTheMapsView(System.Action<AviationMap> steps)
 		{

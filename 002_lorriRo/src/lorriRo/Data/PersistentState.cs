@@ -271,7 +271,7 @@ namespace lorriRo.Data
 				return AviationMap.ScalesPerZoomLevel.Length - 1;
 			}
 			
-			if (AviationMap.Instance.IsNonGeorefPlatesMode)
+			if (mode == AviationMap.ModeType.NonGeorefPlates)
             {
                 return AviationMap.ScalesPerZoomLevel.Length - 6;
             }
