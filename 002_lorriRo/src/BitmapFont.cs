@@ -304,7 +304,13 @@ internal class BitmapFont : IEnumerable<BitmapFont.Glyph>, lorriRo.IHasByteSize
 
         public static void DrawTextFlagged(string text, BitmapFont font, Bitmap bitmap, Color color, int x, int y, bool center, float scale)
         {
-            FontRenderer.DrawTextWithOptions(text, font, bitmap, color, x, y, 99999, 99999, center, scale);
+            // There is no box to centre in (99999 is the no-box width), so centring puts the
+            // text's middle at x.
+            if (center)
+            {
+                x -= font.MeasureLine(text).Width / 2;
+            }
+            FontRenderer.DrawTextWithOptions(text, font, bitmap, color, x, y, 99999, 99999, false, scale);
         }
 
         public static void DrawTextInRectangle(string text, BitmapFont font, Bitmap bitmap, Color color, Rectangle rect, float scale)

@@ -271,6 +271,22 @@ public class GraphicsTests
 		Assert.Equal(0x0000FFu, At(map2, 3, 3)); // paper lets the map through
 	}
 
+	// A runway's end id centred on the end's point (as the airport card's picture labels its
+	// runways), with no box: the id is drawn about that point. The font is the underlined face,
+	// whose line shows where the text went (the shipped glyphs are blank).
+	[Fact]
+	public void CentredTextWithoutABoxIsDrawnAboutItsPoint()
+	{
+		Bitmap b = Solid(100, 40, Color.White);
+		BitmapFont.FontRenderer.DrawTextFlagged("36", FontScaling.Font11Underline, b, Color.Black, 50, 10, true, 1f);
+		int left = 100, right = -1;
+		for (int x = 0; x < 100; x++)
+			for (int y = 0; y < 40; y++)
+				if (Rgb(b, x, y) != 0xFFFFFF) { left = Math.Min(left, x); right = Math.Max(right, x); }
+		Assert.InRange(50, left, right);
+		Assert.InRange((left + right) / 2, 47, 53);
+	}
+
 	// Wrapped text whose line breaks right after a character past the font's glyph table (a
 	// typographic apostrophe, as in "O\u2019Hare") draws: the break measures that character as
 	// the rest of the wrap does, as '_'.
