@@ -44,6 +44,14 @@ namespace Esectional.Core.Tests
 			Assert.InRange(east.InMeters, expected * 0.99, expected * 1.01);
 		}
 
+		// A map point's coordinates in degrees and minutes, as a waypoint at a map point takes its
+		// name from them: the degrees are marked with the degree sign.
+		[Fact]
+		public void CoordinatesInDegreesAndMinutesMarkTheDegrees()
+		{
+			Assert.Equal("35\u00B07'N, 96\u00B029'W", Coordinate.FromDegrees(35.11, -96.48).ToMinutesStringNoSpaces(0));
+		}
+
 		[Fact]
 		public void NmeaPositionReadsBackThroughTheGpsReader()
 		{

@@ -365,10 +365,10 @@ namespace lorriRo
             string latlon;
 
             ToDegreesAndMinutes(Latitude.Degrees, out targetDegrees, out targetMinutes);
-            latlon = targetDegrees.ToString("00") + "째 " + targetMinutes.ToString("00.00") + "' ";
+            latlon = targetDegrees.ToString("00") + "° " + targetMinutes.ToString("00.00") + "' ";
 
             ToDegreesAndMinutes(Longitude.Degrees, out targetDegrees, out targetMinutes);
-            latlon += targetDegrees.ToString("00") + "째 " + targetMinutes.ToString("00.00") + "'";
+            latlon += targetDegrees.ToString("00") + "° " + targetMinutes.ToString("00.00") + "'";
             return latlon;
         }
 
@@ -402,7 +402,7 @@ namespace lorriRo
             double seconds = 0;
             ToDegreesMinutesSeconds(Latitude.Degrees, out degrees, out minutes, out seconds);
             var ns = Latitude.BaseUnits < 0 ? "S" : "N";
-            return degrees + "째" + minutes.ToString(Formats.Minutes) + "'" + seconds.ToString(secondsFormat) + "\" " + ns;
+            return degrees + "°" + minutes.ToString(Formats.Minutes) + "'" + seconds.ToString(secondsFormat) + "\" " + ns;
         }
 
         public string ToLatMinutesStringNoSpaces(int minutesDecimals)
@@ -411,7 +411,7 @@ namespace lorriRo
             int degrees;
             var minutesFormat = ToDegreesAndRoundedMinutes(Latitude.Degrees, out degrees, out minutes, minutesDecimals);
             var ns = Latitude.BaseUnits < 0 ? "S" : "N";
-            return degrees + "째" + minutes.ToString(minutesFormat) + "'" + ns;
+            return degrees + "°" + minutes.ToString(minutesFormat) + "'" + ns;
         }
 
         public string ToLonDmsString(string secondsFormat)
@@ -421,7 +421,7 @@ namespace lorriRo
             double seconds = 0;
             ToDegreesMinutesSeconds(Longitude.Degrees, out degrees, out minutes, out seconds);
             var ns = Longitude.BaseUnits < 0 ? "W" : "E";
-            return degrees + "째" + minutes.ToString(Formats.Minutes) + "'" + seconds.ToString(secondsFormat) + "\" " + ns;
+            return degrees + "°" + minutes.ToString(Formats.Minutes) + "'" + seconds.ToString(secondsFormat) + "\" " + ns;
         }
 
         public string ToLonMinutesStringNoSpaces(int minutesDecimals)
@@ -430,7 +430,7 @@ namespace lorriRo
             double minutes = 0;
             var minutesFormat = ToDegreesAndRoundedMinutes(Longitude.Degrees, out degrees, out minutes, minutesDecimals);
             var ns = Longitude.BaseUnits < 0 ? "W" : "E";
-            return degrees + "째" + minutes.ToString(minutesFormat) + "'" + ns;
+            return degrees + "°" + minutes.ToString(minutesFormat) + "'" + ns;
         }
 
         public string ToNMEAString()
