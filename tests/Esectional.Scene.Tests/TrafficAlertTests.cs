@@ -112,13 +112,33 @@ namespace Esectional.Scene.Tests
 		// with worst as its worst report.
 		static void AssertOneWarning(TrafficReport worst, params TrafficReport[] reports)
 		{
+			Assert.Equal(AlertSeverity.Warning, OneAlert(reports).Severity);
+			Assert.Same(worst, TrafficAlert.Updater.AlertInstance.WorstReport);
+		}
+
+		static Alert OneAlert(params TrafficReport[] reports)
+		{
 			TrafficLayer.Reports = new System.Collections.Generic.List<TrafficReport>(reports);
 			var updater = new TrafficAlert.Updater(null);
 			Alert.CurrentTime = Time.ApplicationTime;
 			updater.Update();
-			var alert = Assert.Single(updater.ActiveAlerts);
-			Assert.Equal(AlertSeverity.Warning, alert.Severity);
-			Assert.Same(worst, TrafficAlert.Updater.AlertInstance.WorstReport);
+			return Assert.Single(updater.ActiveAlerts);
+		}
+
+		// Traffic only near (3500 ft above, outside the warning band) is an Inform alert: merged into
+		// the alerts' response it dings and shows the alert's button.
+		[Fact]
+		public void NearTrafficDingsAndShowsItsButton()
+		{
+			Cruise(StartOrder.Services());
+			Alert.UpdateAlertStore();
+			var alert = OneAlert(Target(35.40, -97.59, 8500));
+			Assert.Equal(AlertSeverity.Inform, alert.Severity);
+			var sound = AlertSoundResponse.Silent;
+			var visual = WarningMode.Disabled;
+			alert.UpdateResponse(ref sound, ref visual);
+			Assert.Equal(AlertSoundResponse.Ding, sound);
+			Assert.Equal(WarningMode.ShowButton, visual);
 		}
 
 		// The radar, as the instrument panel makes and places it, always visible (sizes 0-3) and

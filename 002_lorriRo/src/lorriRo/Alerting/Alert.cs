@@ -299,10 +299,8 @@ namespace lorriRo.Alerting
                 if (Severity >= AlertSeverity.Warning)
                     return WarningMode.PopUp;
 
-                // Only Ignore maps to ShowButton; severities between Ignore and Warning map to
-                // Disabled, which the max-merge in UpdateResponse treats as lower or higher purely
-                // by enum order.
-                if (Severity == AlertSeverity.Ignore)
+                // Any severity between Ignore and Warning shows a button; Ignore shows nothing.
+                if (Severity > AlertSeverity.Ignore)
                     return WarningMode.ShowButton;
 
                 return WarningMode.Disabled;
