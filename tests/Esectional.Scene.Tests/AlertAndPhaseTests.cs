@@ -24,6 +24,22 @@ namespace Esectional.Scene.Tests
 			Assert.False(takeoff.IsEnabled);
 		}
 
+		// An alert store file that names only its baseline: the load fills every phase (terrain off,
+		// with no thresholds, in the low phases) and writes the binary cache beside the file, which
+		// serves the next load on its own.
+		[Fact]
+		public void AStoreLoadedFromItsFileIsLoadedAgainFromItsCache()
+		{
+			string path = Constants.UserDir + "PartialAlertStore.xml";
+			System.IO.File.WriteAllText(path, "<AlertStore><Baseline>Strict</Baseline></AlertStore>");
+			Assert.False(AlertSettingsStore.Load(path).Takeoff_Low.Terrain.IsEnabled);
+			System.IO.File.Delete(path);
+			var cached = AlertSettingsStore.Load(path);
+			Assert.NotNull(cached);
+			Assert.Equal(BaselineMode.Strict, cached.Baseline);
+			Assert.False(cached.Landing_Low.Terrain.IsEnabled);
+		}
+
 		// A level leg of the route (as ComputeSubSegments marks it against the sampled ground) flown
 		// between the warning and the critical heights above the ground.
 		[Fact]

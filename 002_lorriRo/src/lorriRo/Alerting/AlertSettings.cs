@@ -982,7 +982,7 @@ namespace lorriRo.Alerting
 			public static TerrainSettings Deserialize( BinaryReader reader )
 			{
 				// The read order must match Serialize field for field, including the presence
-				// flags for PDA and the low-sink list.
+				// flags for PDA, the thresholds and the low-sink list.
 				var result = new TerrainSettings();
 				result.maxDescentProjectionSeconds = reader.ReadInt64();
 				result.IsEnabled = reader.ReadBoolean();
@@ -993,11 +993,15 @@ namespace lorriRo.Alerting
 				var usePDA = reader.ReadBoolean();
 				result.PDA = usePDA ? PrematureDescentThresholds.Deserialize( reader ) : null;
 
-				result.EtaThresholds = TimeThresholds.Deserialize( reader );
+				var useThresholds = reader.ReadBoolean();
+				if ( useThresholds )
+				{
+					result.EtaThresholds = TimeThresholds.Deserialize( reader );
 
-				result.ClearanceThresholds = AltitudeThresholds.Deserialize( reader );
+					result.ClearanceThresholds = AltitudeThresholds.Deserialize( reader );
 
-				result.Severities = SeverityTable.Deserialize( reader );
+					result.Severities = SeverityTable.Deserialize( reader );
+				}
 
 				var useLowSink = reader.ReadBoolean();
 				if ( useLowSink )
@@ -1019,9 +1023,9 @@ namespace lorriRo.Alerting
 
 
 			/// <summary>
-			/// EtaThresholds, ClearanceThresholds and Severities are written without presence
-			/// flags, so they must be non-null. After the early return in EnsureComplete for the
-			/// low phases, they are null.
+			/// EtaThresholds, ClearanceThresholds and Severities share one presence flag: after the
+			/// early return in EnsureComplete for the low phases all three are null, otherwise all
+			/// three are set.
 			/// </summary>
 			public void Serialize( BinaryWriter writer )
 			{
@@ -1037,11 +1041,16 @@ namespace lorriRo.Alerting
 				if ( usePDA )
 					PDA.Serialize( writer );
 
-				EtaThresholds.Serialize( writer );
+				var useThresholds = EtaThresholds != null;
+				writer.Write( useThresholds );
+				if ( useThresholds )
+				{
+					EtaThresholds.Serialize( writer );
 
-				ClearanceThresholds.Serialize( writer );
+					ClearanceThresholds.Serialize( writer );
 
-				Severities.Serialize( writer );
+					Severities.Serialize( writer );
+				}
 
 				var useLowSink = LowSinkThresholds != null;
 				writer.Write( useLowSink );

@@ -20,7 +20,7 @@ namespace lorriRo.Alerting
 		/// Deserialize returns null on any other value, so changing the field order or adding a
 		/// field requires bumping this; old caches then fall back to XML.
 		/// </summary>
-		private static readonly int SerializedVersion = 1000;
+		private static readonly int SerializedVersion = 1001;
 
 		public class CalloutEnableSettings
 		{
