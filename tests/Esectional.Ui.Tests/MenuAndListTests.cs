@@ -84,6 +84,41 @@ public class MenuAndListTests
 		FormBase.OpenForms.Last().Close();
 	}
 
+	// The ADS-B menu's details item (shown with a Stratux attached) checks the host it reaches over
+	// HTTPS. The way there is refused: the system's web proxy, a stand-in on this machine, answers the
+	// tunnel with 502. The user is told the host can't be reached, by its name.
+	[Fact]
+	public void AFailedCheckOfTheDetailsHostIsShownNamingTheHost()
+	{
+		var proxy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		proxy.Start();
+		var refusing = System.Threading.Tasks.Task.Run(() => {
+			using (var client = proxy.AcceptTcpClient()) {
+				var stream = client.GetStream();
+				var request = new StreamReader(stream);
+				while (!string.IsNullOrEmpty(request.ReadLine())) { }
+				var reply = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+				stream.Write(reply, 0, reply.Length);
+			}
+		});
+		var systemProxy = System.Net.WebRequest.DefaultWebProxy;
+		System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("127.0.0.1", ((System.Net.IPEndPoint)proxy.LocalEndpoint).Port);
+		var before = FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault();
+		try {
+			typeof(MainMenuController).GetMethod("ShowAdsbDetails", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+				.Invoke(null, new object[] { Coordinate.Null, Point.Empty, null });
+			Assert.True(refusing.Wait(5000));
+			var box = FormBase.OpenForms.OfType<MessageBoxForm>().LastOrDefault();
+			Assert.NotSame(before, box);
+			Assert.Contains(StringLookup.Lookup(227920), box.TitleText);
+			Assert.DoesNotContain("{0}", box.TitleText);
+			ScreenTests.Click(box, box.SecondaryButton);
+		} finally {
+			System.Net.WebRequest.DefaultWebProxy = systemProxy;
+			proxy.Stop();
+		}
+	}
+
 	[Fact]
 	public void FiledPlanRecordIsListedByTheFiledPlansScreen()
 	{

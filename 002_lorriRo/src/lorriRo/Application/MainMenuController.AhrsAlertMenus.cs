@@ -216,7 +216,8 @@ namespace lorriRo.Application
 
         /// <summary>
         /// Returns true only when the GET completes and the body is read without an exception. Any
-        /// exception, including a timeout after 5000 ms, is logged and yields false.
+        /// exception, including a timeout after 5000 ms, is logged, shown to the user and yields
+        /// false.
         /// </summary>
         private static bool TryPingUrl(string url)
         {
@@ -237,13 +238,12 @@ namespace lorriRo.Application
                 reader.Close();
                 response.Close();
                 Log.Warn("AHRS cert issue test for {0}: {1}", url, result);
-
-                iMessageBox.ShowModal(null, "We cannot currently connect to " + url + ". \nResult: " + result, "Cannot Connect to {0} Right Now. Please Check You Internet Connection.", iMessageBox.Buttons.OK);
                 didNotFail = true;
             }
             catch (Exception ex)
             {
                 Log.Warn("AHRS cert issue test for {0}: {1}", url, ex.Message);
+                iMessageBox.ShowModal(null, "We cannot currently connect to " + url + ". \nResult: " + ex.Message, string.Format("Cannot Connect to {0} Right Now. Please Check You Internet Connection.", url), iMessageBox.Buttons.OK);
             }
             return didNotFail;
         }
