@@ -119,6 +119,23 @@ public class MenuAndListTests
 		}
 	}
 
+	// The attitude menu's recalibrate item, with the attitude source reading 3 degrees nose up and
+	// 2 left, within the 15 degrees it takes: the offsets are stored and the notice says so.
+	[Fact]
+	public void RecalibratingNearLevelStoresTheOffsetsAndSaysSo()
+	{
+		lorriRo.SerialDevices.GyroController.Instance.SetPitchAndRoll("test", 3, -2);
+		try {
+			MainMenuController.RecalibrateAHRS(Coordinate.Null, new Point(10, 10), null);
+			Assert.Equal(new[] { -3, 2 }, new[] { AppState.AppSettings.PitchAdjustment, AppState.AppSettings.RollAdjustment });
+			var box = FormBase.OpenForms.OfType<MessageBoxForm>().Last();
+			Assert.DoesNotContain("Clearing", box.Text);
+			ScreenTests.Click(box, box.SecondaryButton);
+		} finally {
+			MainMenuController.ClearCalibAHRS(Coordinate.Null, new Point(10, 10), null);
+		}
+	}
+
 	[Fact]
 	public void FiledPlanRecordIsListedByTheFiledPlansScreen()
 	{

@@ -322,7 +322,7 @@ namespace lorriRo.Application
                 AppContext.AppSettings.PitchAdjustment = pitch;
                 AppContext.AppSettings.RollAdjustment = roll;
                 AppContext.AppSettings.Save();
-                verboseSuccessMessage = "Attitude calibration off by more than 15 degrees (Pitch: " + pitch + ", Roll: " + roll + ").  Clearing";
+                verboseSuccessMessage = "Attitude calibration updated (Pitch: " + pitch + ", Roll: " + roll + ").";
                 iMessageBox.Show(AppContext.MainForm, verboseSuccessMessage, "Attitude Calibration Updated", iMessageBox.Buttons.OK);
             }
             
