@@ -43,8 +43,10 @@ namespace Esectional.Scene.Tests
 				map.SetScale(map.Scale * 2);
 				AviationMap.TapHoldAnimator hold = map._tapHoldAnimator;
 				MethodInfo tick = typeof(AviationMap.TapHoldAnimator).GetMethod("OnAnimationTick", BindingFlags.NonPublic | BindingFlags.Instance);
-				Color under = map.ImageManager.MergedImage.GetPixel(200, 160);
-				map.OnMouseDown("test", new lorriRo.Forms.iMouseEventArgs(200, 200));
+				// Pressed mid-screen, clear of the instruments a panel may show along the edges.
+				int pressX = Constants.Width / 2, pressY = Constants.Height / 2;
+				Color under = map.ImageManager.MergedImage.GetPixel(pressX, pressY - 40);
+				map.OnMouseDown("test", new lorriRo.Forms.iMouseEventArgs(pressX, pressY));
 				Assert.True(hold.IsAnimating);
 				for (int i = 0; i < 50 && !hold.IsCompleted; i++) {
 					Thread.Sleep(40);
@@ -53,12 +55,12 @@ namespace Esectional.Scene.Tests
 				}
 				Assert.True(hold.IsCompleted);
 				// The first dot sits straight above the press.
-				Assert.NotEqual(under, map.ImageManager.MergedImage.GetPixel(200, 160));
+				Assert.NotEqual(under, map.ImageManager.MergedImage.GetPixel(pressX, pressY - 40));
 				int menus = 0;
 				AviationMap.MapRightClickedEventHandler opened = (coord, marker, x, y, isTapHold) => menus++;
 				map.MapRightClicked += opened;
 				try {
-					map.OnMouseUp("test", new lorriRo.Forms.iMouseEventArgs(200, 200));
+					map.OnMouseUp("test", new lorriRo.Forms.iMouseEventArgs(pressX, pressY));
 				} finally {
 					map.MapRightClicked -= opened;
 					FormBase.CloseOpenForms();
